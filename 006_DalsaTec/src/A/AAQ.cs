@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class AAQ
+	{
+		internal static readonly AAQ Instance;
+	}
+}

@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace A
+{
+	internal sealed class ACQ
+	{
+		internal static readonly ACQ Instance;
+	}
+}

@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class ADJ
+	{
+		protected internal static readonly ADJ Instance;
+	}
+}

@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class AEJ
+	{
+		protected internal static readonly AEJ Instance;
+	}
+}

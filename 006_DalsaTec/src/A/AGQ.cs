@@ -1,0 +1,9 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace A
+{
+	internal sealed class AGQ
+	{
+		internal static readonly AGQ Instance;
+	}
+}

@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class AGW
+	{
+		protected internal static readonly AGW Instance;
+	}
+}

@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class AHJ
+	{
+		internal static readonly AHJ Instance;
+	}
+}

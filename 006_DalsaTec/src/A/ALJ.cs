@@ -1,0 +1,4 @@
+namespace A
+{
+	internal delegate void ALJ(object sender, KLJ e);
+}

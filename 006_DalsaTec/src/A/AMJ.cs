@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class AMJ
+	{
+		internal static readonly AMJ Instance;
+	}
+}

@@ -1,0 +1,7 @@
+namespace A
+{
+	internal sealed class ANW
+	{
+		protected internal static readonly ANW Instance;
+	}
+}

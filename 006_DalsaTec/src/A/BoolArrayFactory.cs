@@ -1,0 +1,10 @@
+namespace A
+{
+	internal sealed class BoolArrayFactory
+	{
+		internal static bool[] Create(int length)
+		{
+			return new bool[length];
+		}
+	}
+}

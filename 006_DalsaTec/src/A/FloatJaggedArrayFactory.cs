@@ -1,0 +1,10 @@
+namespace A
+{
+	internal sealed class FloatJaggedArrayFactory
+	{
+		internal static float[][] Create(int length)
+		{
+			return new float[length][];
+		}
+	}
+}

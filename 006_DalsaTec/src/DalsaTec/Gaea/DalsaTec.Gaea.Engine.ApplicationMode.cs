@@ -1,0 +1,16 @@
+using System;
+
+namespace DalsaTec.Gaea
+{
+    public enum ApplicationMode : Int32
+    {
+        /// <summary>
+        /// UI is 0, so default(ApplicationMode) is UI.
+        /// </summary>
+        UI = 0,
+        Swarm = 1,
+        SwarmAutomated = 2,
+        ErosionStudio = 3,
+        Animator = 4,
+    }
+}

@@ -1,0 +1,115 @@
+/*
+ * Carries the per-build settings that a node or tile reads during a terrain build: the kind of
+ * build, the target resolution, the current cache cluster, whether nodes may pick their own
+ * internal resolutions, and the tile bounds for tiled builds. It is a plain mutable holder, and
+ * nothing here validates or links these values.
+ */
+namespace DalsaTec.Gaea.Engine.Fx
+{
+	/// <summary>
+	/// The build context is passed around to individual nodes/tiles - it determines the work plan for the engine
+	/// </summary>
+	public class BuildContext
+	{
+		private BuildContextType type;
+		private Resolution resolution;
+		private CacheClusters clusters;
+		private bool local;
+		private Bucket tile; // tile bounds, which will be appended to the cache key to do full hash rather than int
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		public BuildContext()
+		{
+			// The parameterless form takes its resolution from the session's current preview
+			// resolution, so the engine session must already hold a terrain state; that assignment
+			// replaces the 4096 value set here first.
+			resolution = new Resolution(4096);
+			local = true;
+			Resolution = new Resolution(EngineSession.CurrentTerrainState.PreviewResolution);    // default if none provided
+		}
+
+		/// <summary>
+		/// Constructor
+		/// </summary>
+		/// <param name="resolution">The specified build resolution</param>
+		public BuildContext(Resolution resolution)
+		{
+			this.resolution = new Resolution(4096);
+			// Both constructors allow local resolutions by default; Type, Cluster and Tile keep
+			// their default values until assigned.
+			local = true;
+			Resolution = resolution;
+		}
+
+		/// <summary>
+		/// The kind of build context this is
+		/// </summary>
+		public BuildContextType Type
+		{
+			get
+			{
+				return type;
+			}
+			set
+			{
+				type = value;
+			}
+		}
+
+		/// <summary>
+		/// The desired resulution of the build
+		/// </summary>
+		public Resolution Resolution
+		{
+			get
+			{
+				return resolution;
+			}
+			set
+			{
+				resolution = value;
+			}
+		}
+
+		/// <summary>
+		/// Specifies the current cluster 
+		/// </summary>
+		public CacheClusters Cluster
+		{
+			get
+			{
+				return clusters;
+			}
+			set
+			{
+				clusters = value;
+			}
+		}
+
+		/// <summary>
+		/// True if nodes can request their own totally-internal resolutions
+		/// </summary>
+		public bool AllowLocalResolutions
+		{
+			get
+			{
+				return local;
+			}
+			set
+			{
+				local = value;
+			}
+		}
+
+		/// <summary>
+		/// When tile building bound resolution, this will indicate the tile we're building
+		/// </summary>
+		public Bucket Tile
+		{
+			get { return tile; }
+			set { tile = value; }
+		}
+	}
+}

@@ -1,0 +1,13 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// Values are pinned 0 to 3, and None is 0 and the default.
+/// </summary>
+public enum HybridSubdivision
+{
+    None = 0, // Turn Off
+    Faster = 1,
+    Balanced = 2,
+    Slower = 3,
+   
+}

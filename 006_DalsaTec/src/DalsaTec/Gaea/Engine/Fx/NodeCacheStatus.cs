@@ -1,0 +1,12 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// None is 0, so it is the default.
+/// </summary>
+public enum NodeCacheStatus
+{
+    None,
+    Cached,
+    Offloaded,
+    Locked
+}

@@ -1,0 +1,11 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// None is 0, so it is the default.
+/// </summary>
+public enum OrganizeFiles
+{
+    None,
+    NodeSubFolder,
+    NodeAndPortSubFolder
+}

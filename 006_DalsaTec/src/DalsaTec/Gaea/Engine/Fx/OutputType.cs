@@ -1,0 +1,10 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// SingleImage is 0, so it is the default.
+/// </summary>
+public enum OutputType
+{
+    SingleImage,
+    CroppedTiles
+}

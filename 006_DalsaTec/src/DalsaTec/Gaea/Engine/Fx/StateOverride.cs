@@ -1,0 +1,21 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// Payload state override
+/// </summary>
+public enum StateOverride
+{
+	/// <summary>
+	/// There's no override
+	/// </summary>
+	None = 0,
+
+	/// <summary>
+	/// Payload should be bypassed
+	/// </summary>
+	Bypassed = 1,
+	/// <summary>
+	/// Pinned to 2 like its siblings, so the values stay stable.
+	/// </summary>
+	Baked = 2
+}

@@ -1,0 +1,13 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+/// <summary>
+/// None is 0, so it is the default.
+/// </summary>
+public enum TickType
+{
+    None,
+    Curve,
+    TerrainMarks,
+    Degrees90,
+    Degrees360
+}

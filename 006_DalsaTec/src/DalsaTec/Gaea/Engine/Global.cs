@@ -1,0 +1,19 @@
+using System;
+
+namespace DalsaTec.Gaea.Engine;
+
+/// <summary>
+/// Global random source.
+/// </summary>
+public static class Global
+{
+	/// <summary>
+	/// Returns a random seed.
+	/// </summary>
+	public static int GetRandomSeed() => Random.NextInt(0, 10000);
+
+	/// <summary>
+	/// Shared random generator, seeded from the tick count.
+	/// </summary>
+	public static XorShift64Star Random = new XorShift64Star(Environment.TickCount / 1000);
+}

@@ -1,0 +1,11 @@
+namespace DalsaTec.Gaea.Engine;
+
+/// <summary>
+/// Normalized is 0, so it is the default scale.
+/// </summary>
+public enum MeshScale
+{
+    Normalized,
+    Meter,
+    Kilometer
+}

@@ -1,0 +1,11 @@
+namespace DalsaTec.Gaea.Engine.Processing;
+
+/// <summary>
+/// Raytraced is 0, and AOModel carries this value as a 4-byte int.
+/// </summary>
+public enum LightingAmbientOcclusionModel
+{
+    Raytraced,
+    Hybrid,
+    Local
+}

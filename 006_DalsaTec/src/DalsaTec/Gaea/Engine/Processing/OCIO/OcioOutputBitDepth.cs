@@ -1,0 +1,17 @@
+using System;
+using System.Numerics;
+using Serilog.Sinks.File;
+
+namespace DalsaTec.Gaea.Engine.Processing.OCIO;
+
+/// <summary>
+/// Default is 0, which is separate from the explicit depths that follow.
+/// </summary>
+public enum OcioOutputBitDepth
+{
+    Default,
+    UInt8,
+    UInt16,
+    Half,
+    Float
+}

@@ -1,0 +1,10 @@
+namespace DalsaTec.Gaea.Engine.Processing.OCIO;
+
+/// <summary>
+/// ColorSpace is 0, so it is the default.
+/// </summary>
+public enum OcioTransformKind
+{
+    ColorSpace,
+    DisplayView
+}

@@ -1,0 +1,11 @@
+namespace DalsaTec.Gaea.Engine;
+
+/// <summary>
+/// Pending is 0, so a default value reads as pending.
+/// </summary>
+public enum Purge
+{
+    Pending,
+    Protected,
+    Purged
+}

@@ -1,0 +1,13 @@
+namespace DalsaTec.Gaea.Engine;
+
+/// <summary>
+/// Percentage is 0, so it is the default.
+/// </summary>
+public enum SliderType
+{
+    Percentage,
+    Float,
+    Integer,
+    Degrees,
+    Altitude
+}

@@ -1,0 +1,107 @@
+using DalsaTec.Gaea.Engine.InteropHelpers;
+using System.Numerics;
+using System.Runtime.InteropServices;
+using Map = DalsaTec.Gaea.Map;
+
+namespace DalsaTec.Gaea.Engine.SyclFunctions;
+
+/// <summary>
+/// SYCL-accelerated mesh rasterization operations.
+/// </summary>
+public static class MeshRasterizer
+{
+	/// <summary>
+	/// Parameters for mesh rasterization operations.
+	/// </summary>
+	[StructLayout(LayoutKind.Sequential)]
+	public struct Parameters
+	{
+		/// <summary>
+		/// Sequential layout means the native side reads these fields in this order, so fields must
+		/// not be reordered, inserted or removed here alone.
+		/// </summary>
+		internal Resolution TargetResolution;
+		internal int Seed;
+
+		internal float Amplitude;
+		internal float Frequency;
+		internal float Lacunarity;
+		internal float Gain;
+		internal float Offset;
+		internal float Scale;
+		internal float Sharpness;
+		internal float Bias;
+		internal float Blend;
+		internal float Contrast;
+		internal float Tilt;
+		internal float Falloff;
+		internal float Strength;
+		internal float Threshold;
+		internal float Smoothing;
+		internal float Rotation;
+		internal float Spread;
+		internal float Weight;
+
+		/// <summary>
+		/// Each bool is marshalled as a single byte to keep the native field size and offsets.
+		/// </summary>
+		[MarshalAs(UnmanagedType.I1)]
+		internal bool UseSmoothNormals;
+		[MarshalAs(UnmanagedType.I1)]
+		internal bool forceLinebuffer;
+	}
+
+	/// <summary>
+	/// Interpolates each channel of the input map at each mesh point's position.
+	/// </summary>
+	internal static Map Rasterize(Map map, Map<Vector2> meshTexture)
+	{
+		var result = new Map(map.Resolution, map.NumberOfChannels);
+		for (var i = 0; i < map.NumberOfChannels; i++)
+		{
+			// Each row writes only its own cells, so rows run in parallel without locking;
+			// channels still run one after another.
+			System.Threading.Tasks.Parallel.For(0, map.Resolution.Y, y =>
+			{
+				for (var x = 0; x < map.Resolution.X; x++)
+				{
+					// meshTexture is indexed with the input map's resolution, so it must be at
+					// least that large in both axes.
+					result[i, x, y] = map[i].InterpolateBilinear(meshTexture[x, y]);
+				}
+			});
+		}
+		return result;
+	}
+
+	/// <summary>
+	/// Render a mesh with triplanar displacement into a new output map.
+	/// </summary>
+	internal static NativeResult RenderDisplacedMesh(
+		Parameters parameters,
+		NativeBindings.MeshPort.MeshHandle meshHandle,
+		in (Map indices, Map positions, Map textures) textures,
+		out Map map)
+	{
+		// The output always has one channel, sized by TargetResolution rather than by the input
+		// maps.
+		map = new Map(parameters.TargetResolution, 1);
+		// Cleared before the native call so any cells the mesh does not cover keep a defined
+		// value.
+		map.Clear();
+
+		// Get devices, prioritizing GPUs then falling back to CPU
+		var deviceTypes = new[] { Sycl.DeviceType.GPU, Sycl.DeviceType.CPU };
+		// Array order sets the preference: GPU devices come before CPU.
+		var devices = Sycl.GetDeviceIdsByTypes(deviceTypes);
+		return Sycl.Functions.MeshRasterizer_RenderMeshWithTriplanarDisplacement.Invoke(
+			devices,
+			meshHandle.DangerousGetHandle(),
+			map.Data,
+			textures.indices.Data,
+			textures.positions.Data,
+			textures.textures.Data,
+			parameters,
+			InteropBridge.defaultInteropBridge);
+	}
+}

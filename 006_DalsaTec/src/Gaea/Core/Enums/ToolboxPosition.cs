@@ -1,0 +1,12 @@
+namespace Gaea.Core.Enums
+{
+	/// <summary>
+	/// Full is 0 and is the default position.
+	/// </summary>
+	public enum ToolboxPosition
+	{
+		Full,
+		Top,
+		Bottom
+	}
+}

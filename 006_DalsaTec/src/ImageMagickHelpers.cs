@@ -1,0 +1,30 @@
+using ImageMagick;
+using DalsaTec.Gaea.Engine;
+
+static class ImageMagickHelpers
+{
+    #region CHANNELS
+
+    public static void ApplyAlphaAction(MagickImage image, Map map)
+    {
+        // Alpha is turned on for every map that does not have exactly four channels.
+        if (map.NumberOfChannels != 4)
+            image.Alpha(AlphaAction.Activate);
+    }
+    #endregion
+
+    #region COLORS
+    /// <summary>
+    /// Applies the current color space.
+    /// </summary>
+    /// <param name="image">Magick Image</param>
+    /// <param name="map">Map</param>
+    public static void ApplyColorSpace(MagickImage image, Map map)
+    {
+        // Single-channel maps keep the image's color space, and others take the build output's
+        // color space.
+        if (map.NumberOfChannels > 1)
+            image.ColorSpace = ProjectSession.CurrentBuildDefinition.Output.ColorSpace;
+    }
+    #endregion
+}

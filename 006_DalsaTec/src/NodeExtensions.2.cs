@@ -1,0 +1,429 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Converters;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Utilities;
+
+internal static class NodeExtensions
+{
+    internal static JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
+    {
+        FloatParseHandling = FloatParseHandling.Double,
+        TypeNameHandling = TypeNameHandling.Auto,
+        ObjectCreationHandling = ObjectCreationHandling.Replace,
+        ConstructorHandling = ConstructorHandling.AllowNonPublicDefaultConstructor,
+        TypeNameAssemblyFormatHandling = TypeNameAssemblyFormatHandling.Simple,
+        NullValueHandling = NullValueHandling.Ignore,
+        PreserveReferencesHandling = PreserveReferencesHandling.All,
+        DefaultValueHandling = DefaultValueHandling.IgnoreAndPopulate,
+        Converters = new List<JsonConverter>
+        {
+            new StringEnumConverter
+            {
+                AllowIntegerValues = false
+            },
+            new VersionConverter(),
+            new KeyValuePairConverter()
+        }
+    };
+
+    /// <summary>
+    /// Resets the given node to it's default values.
+    /// </summary>
+    internal static Node RestoreParameterDefaults(this Node node)
+    {
+        PropertyInfo[] properties;
+        int num = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < num; index++)
+        {
+            PropertyInfo val = properties[index];
+            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute)
+            {
+                try
+                {
+                    // Default values come from the metadata's template instance. Properties that
+                    // cannot be set, such as read-only ones, are skipped silently.
+                    val.SetValue(node, val.GetValue(node.Metadata.Instance));
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+        // ResetToDefaults runs after the reflected copy, so anything it sets overrides the copied
+        // values.
+        node.ResetToDefaults();
+        return node;
+    }
+
+    /// <summary>
+    /// Get the node you need for the upstream stuff
+    /// It needs to be the same type of node and it needs valid connection or something
+    /// </summary>
+    /// <param name="node"></param>
+    /// <param name="Index"></param>
+    /// <returns></returns>
+    internal static Node FindUpstreamSameType(this Node node, int Index, int UpstreamIndex = 1)
+    {
+        if (node == null)
+        {
+            return null;
+        }
+        Type type = node.GetType();
+        // The walk stops as soon as it reaches a node of a different type or an open upstream
+        // port, so it never crosses into another node kind.
+        while (node != null && node.GetType() == type)
+        {
+            if (node.InputPorts[Index]?.Connection != null)
+            {
+                return node;
+            }
+            // Follows the UpstreamIndex input, port 1 by default, while a node lacks a connection
+            // on Index; the first same-type node with one is returned.
+            node = node.InputPorts[UpstreamIndex]?.Connection?.TargetNode();
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Resets the values for this node but only for parameters that are not visible.
+    /// </summary>
+    internal static Node ResetVisibleParameters(this Node node)
+    {
+        // A null table skips this branch, because null == 0 is false. The table is rebuilt only
+        // when it exists but is empty, before UpdateUI refreshes which parameters are visible.
+        if (node.VisibilityTable?.Count == 0)
+        {
+            node.CreateVisibilityTable();
+        }
+        node.UpdateUI();
+        PropertyInfo[] properties;
+        int num = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < num; index++)
+        {
+            PropertyInfo val = properties[index];
+            // The VisibilityTable indexer throws if a parameter name is missing from the table,
+            // and that lookup sits outside the try, so the table must hold every parameter name.
+            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute && !node.VisibilityTable[val.Name])
+            {
+                try
+                {
+                    val.SetValue(node, val.GetValue(node.Metadata.Instance));
+                }
+                catch (Exception)
+                {
+                }
+            }
+        }
+        node.ResetToDefaults();
+        return node;
+    }
+
+    private static IEnumerable<(string Name, object Value)> GetParameterValues(Node Node, bool IgnoreDefaults)
+    {
+        PropertyInfo[] ParameterInfo = NodeGraphHub.GetAttributedProperties(Node);
+        PropertyInfo[] array = ParameterInfo;
+        for (var index = 0; index < array.Length; index++)
+        {
+            PropertyInfo parameterInfo = array[index];
+            if (AttributeHelper.GetAttribute(parameterInfo, typeof(ParameterAttribute)) is ParameterAttribute)
+            {
+                object value = parameterInfo.GetValue(Node);
+                // Equals compares boxed values, so value types compare by value and reference
+                // types by their own Equals.
+                if (IgnoreDefaults && Equals(NodeGraphHub.GetPropertyValue(Node.Metadata.Instance, parameterInfo.Name), value))
+                {
+                    continue;
+                }
+                yield return (Name: parameterInfo.Name, Value: value);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Returns a string with only non default parameters.
+    /// </summary>
+    internal static string DescribeNode(Node Node, bool IgnoreDefaults)
+    {
+        string text = string.Join("\r\n", GetParameterValues(Node, IgnoreDefaults).Select(x => $"{x.Name}{ResourceStrings.LookupString(29259)}{x.Value}"));
+        return Node.Metadata.Name + "\r\n\r\n" + text + "\r\n";
+    }
+
+    internal static string DescribeChangedParameters(Node Node, bool IgnoreDefaults)
+    {
+        PropertyInfo[] k = NodeGraphHub.GetAttributedProperties(Node);
+        StringBuilder stringBuilder = new StringBuilder();
+        PropertyInfo[] array = k;
+        for (var index = 0; index < array.Length; index++)
+        {
+            PropertyInfo parameterInfo = array[index];
+            try
+            {
+                object value = parameterInfo.GetValue(Node);
+                // Compares ToString forms, so values that print the same count as unchanged. A
+                // null default or current value throws, and the catch then drops that parameter.
+                if (!IgnoreDefaults || NodeGraphHub.GetPropertyValue(Node.Metadata.Instance, parameterInfo.Name).ToString() != value.ToString())
+                {
+                    stringBuilder.AppendLine($"{parameterInfo.Name}: {value}");
+                }
+            }
+            catch (Exception)
+            {
+            }
+        }
+        return stringBuilder.ToString();
+    }
+
+    internal static long EstimateRenderCost(this Node node, Resolution res, bool exportOnly = false)
+    {
+        if (exportOnly && (node.SaveDefinition == null || !node.SaveDefinition.IsEnabled))
+        {
+            return 1L;
+        }
+        // Starts at 1 rather than 0, so a node with no counted outputs still reports a cost of 1,
+        // the same value returned when export is off.
+        long num = 1L;
+        long Area = res.Area;
+        Port[] outs = node.Outs;
+        for (var index = 0; index < outs.Length; index++)
+        {
+            Port val = outs[index];
+            // In export-only mode a port counts only while it is exporting; otherwise a port that
+            // is merely connected to another node also counts.
+            if (exportOnly && !val.IsExporting)
+            {
+                continue;
+            }
+            if (val.IsExporting || BuildOrchestrator.IsPortConnectedToAnyNode(val))
+            {
+                // Only heightmap outputs add cost; any other render intent multiplies by zero.
+                // Example: a 1024x1024 heightmap output adds 1048576 * 4 * 2 = 8388608 bytes.
+                int num2 = ((val.RenderIntent == RenderIntent.Heightmap) ? 4 : 0);
+                num += Area * num2 * 2;
+            }
+        }
+        return num;
+    }
+
+    internal static bool IsBookmarked(this Node node)
+    {
+        return ProjectSession.CurrentTerrainState.NodeBookmarks.Contains(node.Id);
+    }
+
+    internal static bool IsSaveEnabled(this Node node)
+    {
+        SaveDefinition? saveDefinition = node.SaveDefinition;
+        if (saveDefinition == null)
+        {
+            return false;
+        }
+        return saveDefinition.IsEnabled == true;
+    }
+
+    /// <summary>
+    /// Will set the defaults only for parameters that are null
+    /// </summary>
+    internal static Node FillNullParameterDefaults(this Node node)
+    {
+        PropertyInfo[] properties;
+        int num = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < num; index++)
+        {
+            PropertyInfo val = properties[index];
+            // Only parameters that declare a Default and currently hold null are filled;
+            // parameters that are already set keep their values.
+            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is not ParameterAttribute parameterAttribute || parameterAttribute.Default == null || val.GetValue(node) != null)
+            {
+                continue;
+            }
+            try
+            {
+                val.SetValue(node, NodeGraphHub.FindParameterProperty(node.Metadata.Instance, val.Name));
+            }
+            catch (Exception)
+            {
+            }
+        }
+        node.ResetToDefaults();
+        return node;
+    }
+
+    internal static void ReconnectPorts(this Node node)
+    {
+        Port[] ports = node.Ports;
+        foreach (Port val in ports)
+        {
+            if (val.Record != null)
+            {
+                val.Connection = NodeGraphHub.ToConnection(val.Record);
+            }
+        }
+    }
+
+    internal static void TransferConnections(this Node node, Node target)
+    {
+        // ToDictionary throws on duplicate input port names. Record values may be null, and those
+        // ports are left untouched on the target.
+        Dictionary<string, ConnectionRecord> dictionary = node.InputPorts.ToDictionary(x => x.Name, x => x.Record);
+        foreach (Port port in target.Ports)
+        {
+            if (dictionary.ContainsKey(port.Name))
+            {
+                ConnectionRecord? obj = dictionary[port.Name];
+                if (obj != null)
+                {
+                    // The record object is shared, not copied, so repointing To also changes the
+                    // record still held by the source port.
+                    obj.To = target.Id;
+                    port.Record = obj;
+                }
+            }
+        }
+        // The mask record is moved separately when the node is masked, which covers a target whose
+        // Ports did not already match "Mask".
+        if (node.IsMaskable && node.IsMasked && dictionary.ContainsKey("Mask"))
+        {
+            ConnectionRecord? obj2 = dictionary["Mask"];
+            if (obj2 != null)
+            {
+                obj2.To = target.Id;
+                NodeGraphHub.FindInputPort(target, "Mask").Record = obj2;
+            }
+        }
+    }
+
+    internal static bool HasConnectionTo(this Node node, Node target)
+    {
+        return node.InputPorts.Any((Port x) => x.Connection?.Target?.Parent?.Id == target.Id);
+    }
+
+    internal static Node CloneNode(this Node node)
+    {
+        return IoHelpers.LoadJsonOrDefault<Node>(IoHelpers.SerializeToJson(node), null) as Node;
+    }
+
+    internal static T1 CloneValue<T1>(this T1 a)
+    {
+        return IoHelpers.LoadJsonOrDefault<T1>(IoHelpers.SerializeToJson(a), default(T1));
+    }
+
+    internal static object CloneObjectThroughJson(this object a)
+    {
+        Type type = a.GetType();
+        // Serializing and deserializing with the runtime type and the shared settings keeps
+        // derived modifier types, because TypeNameHandling is Auto.
+        return JsonConvert.DeserializeObject(JsonConvert.SerializeObject(a, SerializerSettings), type, SerializerSettings);
+    }
+
+    internal static List<Modifier> CloneModifiers(this Node node)
+    {
+        List<Modifier> list = new List<Modifier>();
+        foreach (Modifier modifier in node.Modifiers)
+        {
+            list.Add(CloneObjectThroughJson(modifier) as Modifier);
+        }
+        return list;
+    }
+
+    internal static string SerializeNode(this Node node)
+    {
+        return IoHelpers.SerializeToJson(node);
+    }
+
+    internal static string SerializeNodeCopy(this Node node)
+    {
+        return IoHelpers.SerializeToJson(CreateNodeCopy(node));
+    }
+
+    internal static Node CreateNodeCopy(this Node node)
+    {
+        Node node2 = node.Metadata.Create();
+        NodeGraphHub.CopyNodeParameters(node2, node);
+        // Keeping the source Id means the copy would collide with the original if both were placed
+        // in the same graph.
+        node2.Id = node.Id;
+        return node2;
+    }
+
+    internal static float Lerp(this float x, float Min, float Max)
+    {
+        // x is not clamped, so values outside 0 to 1 extrapolate beyond Min and Max.
+        return Min + x * (Max - Min);
+    }
+
+    internal static Node GetRightmostNode()
+    {
+        // MaxBy returns null on an empty node array.
+        return NodeQueries.NodeArray.MaxBy(x => x.Position.X);
+    }
+
+    internal static Node GetLeftmostNode()
+    {
+        return NodeQueries.NodeArray.MinBy(x => x.Position.X);
+    }
+
+    internal static List<Node> GetSiblingNodes(Node node, bool primaryInputOnly = false)
+    {
+        // Throws a NullReferenceException when the primary input is unconnected, because parent is
+        // then null.
+        Node parent = NodeGraphHub.GetConnectedNode(node.InputPort);
+        int NodeId = parent.Id;
+        if (primaryInputOnly)
+        {
+            return (from x in NodeQueries.NodeArray
+                where x.InputPort.Parent!.Id == NodeId
+                select x).ToList();
+        }
+        return (from x in NodeQueries.NodeArray
+            where x.InputPorts.Any((Port y) => y.Parent!.Id == NodeId)
+            select x).ToList();
+    }
+
+    internal static List<Node> GetInputNodes(Node node)
+    {
+        List<Node> list = new List<Node>();
+        Port[] ins = node.InputPorts;
+        for (var index = 0; index < ins.Length; index++)
+        {
+            Node val = NodeGraphHub.GetConnectedNode(ins[index]);
+            if (val != null)
+            {
+                list.Add(val);
+            }
+        }
+        return list;
+    }
+
+    internal static List<Node> GetDownstreamNodes(Node node, bool primaryInputOnly = false)
+    {
+        Node node2 = node;
+        if (primaryInputOnly)
+        {
+            return (from x in NodeQueries.NodeArray
+                where x.InputPort.Parent!.Id == node2.Id
+                select x).ToList();
+        }
+        List<Node> list = (from x in NodeQueries.NodeArray
+            where x.InputPorts.Any((Port y) => y.Parent!.Id == node2.Id)
+            select x).ToList();
+        List<Node> list2 = new List<Node>();
+        // Results are grouped by the order of output ports. A node linked from several outputs
+        // appears once per output.
+        foreach (Port item in node2.Outs.OrderBy(x => x.Order))
+        {
+            Node[] array = (from x in list
+                where x.Ports.Any((Port y) => (object)y.Connection?.Parent == item)
+                select x).ToArray();
+            if (array.Any())
+            {
+                list2.AddRange(array);
+            }
+        }
+        return list2;
+    }
+}

@@ -1,0 +1,142 @@
+/*
+ * Orders the nodes reachable from the roots so predecessors come first. It then walks that order,
+ * adding each node's render cost to a running total and a live set. CanRelease judges each live
+ * node from its export, purge and accumulation flags and whether an unstarted node still reads it.
+ * GetPeakFinish takes the largest Finish.
+ */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+
+internal static class NodeScheduler
+{
+    /// <summary>
+    /// requested starts at 1, and Finish is its value right after a node's cost is added, so a
+    /// first node costing 3 gets Finish 4. Each live node CanRelease rejects then leaves the set,
+    /// its cost moved from requested into peak, which is stored as Delay.
+    /// </summary>
+    internal static List<NodeTiming> ScheduleNodes(IEnumerable<Node> roots, DalsaTec.Gaea.Engine.Resolution resolution)
+    {
+        List<Node> list = SortTopologically(roots);
+        Node[] nodes = list.ToArray();
+        Dictionary<Node, NodeState> dictionary = new Dictionary<Node, NodeState>(nodes.Length);
+        HashSet<Node> hashSet = new HashSet<Node>(nodes.Length);
+        List<NodeTiming> list2 = new List<NodeTiming>(list.Count);
+        Node[] array = nodes;
+        foreach (Node value in array)
+        {
+            dictionary[value] = NodeState.NotStarted;
+        }
+        bool hasAccumulation = nodes.Any((Node x) => x.Metadata.UsesAccumulation);
+        long requested = 1L;
+        long num;
+        foreach (Node item in list)
+        {
+            long num2 = NodeExtensions.CalculateRenderCost(item, resolution, false);
+            hashSet.Add(item);
+            requested += num2;
+            long selfExport = requested;
+            dictionary[item] = NodeState.FinalReady;
+            long peak = 1L;
+            // Iterates a copy because the loop removes from the set.
+            IEnumerable<Node> ready = hashSet.ToArray();
+            foreach (Node node in ready)
+            {
+                if (!CanRelease(node, nodes, dictionary, hasAccumulation))
+                {
+                    long num3 = NodeExtensions.CalculateRenderCost(node, resolution, false);
+                    requested -= num3;
+                    peak += num3;
+                    hashSet.Remove(node);
+                }
+            }
+            num = requested;
+            list2.Add(new NodeTiming(item, num2, peak, num, selfExport));
+        }
+        return list2;
+    }
+
+    /// <summary>
+    /// Never below 1, so an empty sequence gives 1.
+    /// </summary>
+    internal static long GetPeakFinish(IEnumerable<NodeTiming> sequence)
+    {
+        long num = 1L;
+        foreach (var item2 in sequence)
+        {
+            num = Math.Max(num, item2.Finish);
+        }
+        return num;
+    }
+
+    /// <summary>
+    /// Flag checks return false early. Otherwise it is false while any NotStarted node has an input
+    /// wired to a node with this Id, a full pass over the tree per call.
+    /// </summary>
+    private static bool CanRelease(Node node, Node[] buildTree, Dictionary<Node, NodeState> dictionary, bool hasAccumulation)
+    {
+        if ((int)node.ExportState == 0)
+        {
+            return false;
+        }
+        if (dictionary[node] != NodeState.FinalReady)
+        {
+            return false;
+        }
+        if ((int)node.Purge == 0 || node.Metadata.PreventPurge)
+        {
+            return false;
+        }
+        // An accumulation node is held whenever any node in the tree uses accumulation.
+        if (node.Metadata.AccumulationType.HasValue && hasAccumulation)
+        {
+            return false;
+        }
+        Node[] array = buildTree;
+        foreach (Node node2 in array)
+        {
+            if (dictionary[node2] == NodeState.NotStarted && node2.Ins.Any((Port port) =>
+            {
+                int? id = NodeOps.GetConnectedNode(port)?.Id;
+                int id2 = node.Id;
+                return id == id2;
+            }))
+            {
+                return false;
+            }
+        }
+        return true;
+    }
+
+    private static List<Node> SortTopologically(IEnumerable<Node> roots)
+    {
+        var value = (ExportList: new List<Node>(8), Seen: new HashSet<Node>(8));
+        {
+            foreach (Node root in roots)
+            {
+                Visit(root, ref value);
+            }
+            return value.ExportList;
+        }
+    }
+
+    /// <summary>
+    /// Post-order: predecessors are added before the node. Seen stops repeats, so shared inputs and
+    /// duplicate roots appear once and a cycle ends the recursion.
+    /// </summary>
+    private static void Visit(Node node, ref (List<Node> ExportList, HashSet<Node> Seen) values)
+    {
+        if (!values.Seen.Add(node))
+        {
+            return;
+        }
+        Node[] array = NodeOps.Predecessors(node);
+        foreach (Node root in array)
+        {
+            Visit(root, ref values);
+        }
+        values.ExportList.Add(node);
+    }
+}

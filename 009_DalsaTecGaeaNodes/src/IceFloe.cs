@@ -1,0 +1,234 @@
+/*
+ * Builds a layered ice-floe pattern on top of a base height map. The second input is normalized,
+ * optionally reversed and profiled, and both variants are fed as a pair into a 3D cellular render.
+ * Its first output is recurved, modulated by that input, scaled by Thickness and added to the
+ * base. Side outputs carry the floe layer itself and a second mask.
+ */
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.SyclFunctions;
+using DalsaTec.Gaea.Nodes.Core;
+
+namespace DalsaTec.Gaea.Nodes;
+
+[Family("Snow")]
+[Name("IceFloe")]
+[Toolbox(NodeCategory.Waters)]
+[Classification(Classification.Advanced)]
+[ShortCode("if")]
+public class IceFloe : Node
+{
+	private float shaper1 = 0.0f;
+
+	private float shaper2 = 0.0f;
+
+	private float size = 0.3f;
+
+	private float density = 0.5f;
+
+	private bool reverse = false;
+
+	private bool reverse2 = false;
+
+	private float layers = 0.5f;
+
+	private float thickness = 0.5f;
+
+	private int seed = Global.GetRandomSeed();
+	[Parameter(0.3f, 0f, 1f)]
+	public float Size
+	{
+		get
+		{
+			return size;
+		}
+		set
+		{
+			size = value;
+		}
+	}
+
+	[Parameter(0.5f, 0f, 1f)]
+	public float Density
+	{
+		get
+		{
+			return density;
+		}
+		set
+		{
+			density = value;
+		}
+	}
+
+	[Parameter(0.5f, 0f, 1f)]
+	public float Layers
+	{
+		get
+		{
+			return layers;
+		}
+		set
+		{
+			layers = value;
+		}
+	}
+
+	[Parameter(0.5f, 0f, 1f)]
+	public float Thickness
+	{
+		get
+		{
+			return thickness;
+		}
+		set
+		{
+			thickness = value;
+		}
+	}
+
+	[Parameter(0.0f, -1f, 1f)]
+	public float Shaper1
+	{
+		get
+		{
+			return shaper1;
+		}
+		set
+		{
+			shaper1 = value;
+		}
+	}
+
+	[Parameter(0.0f, -1f, 1f)]
+	public float Shaper2
+	{
+		get
+		{
+			return shaper2;
+		}
+		set
+		{
+			shaper2 = value;
+		}
+	}
+
+	[Parameter(false, 0f, 1f)]
+	public bool Reverse
+	{
+		get
+		{
+			return reverse;
+		}
+		set
+		{
+			reverse = value;
+		}
+	}
+
+	[Parameter(false, 0f, 1f)]
+	public bool Reverse2
+	{
+		get
+		{
+			return reverse2;
+		}
+		set
+		{
+			reverse2 = value;
+		}
+	}
+
+	[Parameter(Parameters.Seed)]
+	public int Seed
+	{
+		get
+		{
+			return seed;
+		}
+		set
+		{
+			seed = value;
+		}
+	}
+
+	public IceFloe()
+	{
+		base.Name = "IceFloe";
+		Ports.Add(new Port("Height", PortType.Any));
+		Ports.Add(new Port("Height2", PortType.Float1));
+		Ports.Add(new Port("Noise", PortType.Mask));
+		Ports.Add(new Port("Noise2", PortType.Mask));
+	}
+
+	internal override void Build()
+	{
+		RenderAsMask(false);
+		// The inputs are copied so that the normalizing, reversing and arithmetic below never
+		// change the upstream maps.
+		Map map = In.Map()?.Copy();
+		Map map2 = Ins[1].Map()?.Copy();
+		Map map3 = Ins[3].Map()?.Copy();
+		if (map == null)
+		{
+			throw ExHelper.RequiredNotConnected("Noise");
+		}
+		if (map2 == null)
+		{
+			throw ExHelper.RequiredNotConnected("Noise2");
+		}
+		Map map4 = map2.Copy().Normalize();
+		Map src = map4.Copy();
+		// The two variants are reversed independently: src is reversed when Reverse is off, and
+		// map4 when Reverse2 is on, so leaving both off gives one inverted copy and one plain
+		// copy.
+		if (!Reverse)
+		{
+			src = src.Reverse();
+		}
+		if (Reverse2)
+		{
+			map4 = map4.Reverse();
+		}
+		// BaseFrequency is 5 divided by the converted Size, so a larger converted Size gives a
+		// lower frequency.
+		Cellular3D.Parameters paras = new Cellular3D.Parameters
+		{
+			ResolutionPassThrough = context.Resolution,
+			BaseFrequency = 5f / ToUnit.PercentFromUnit(Size),
+			Density = Density,
+			Height3 = 5f,
+			Height4 = 5f,
+			BaseHeight = 91.999985f * Layers,
+			Height = 5f,
+			Height2 = 5f,
+			Height5 = 5f,
+			Seed = (uint)Seed,
+			Width = Gaea.Settings.Terrain.Width,
+			Height6 = Gaea.Settings.Terrain.Height,
+			Scale = 1
+		};
+		(Map, Map) inputs = (src.Profile(Shaper1), map4.Profile(Shaper2));
+		(Map, Map) outputs = default;
+		Cellular3D.Render(paras, ref inputs, ref outputs);
+		Map item = outputs.Item1;
+		item = Profiles.Recurve(item, 0.5f, 2, true, false, 0.1f);
+		item *= map2.Normalize(true);
+		// Mask2 is committed before the Thickness scaling, so it comes from the unscaled floe
+		// layer; without the third input, a zeroed two-channel map is published so that the output
+		// still exists.
+		if (map3 != null)
+		{
+			Commit("Mask2", (map3 / item.Normalize()).Clamp(0f, 1f));
+		}
+		else
+		{
+			Map extra2 = new Map(context.Resolution, 2);
+			extra2.Clear(new float[2]);
+			Commit("Mask2", extra2);
+		}
+		item *= Thickness * 92f;
+		Commit(map + item);
+		Commit("Mask", item);
+	}
+}

@@ -1,0 +1,26 @@
+using JetBrains.Annotations;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Nodes.Core;
+using DalsaTec.Gaea.Nodes.Families;
+using DalsaTec.Gaea.Nodes.Helpers;
+using DalsaTec.Gaea.Nodes.Nodes.Modifiers.Occlusion;
+using DalsaTec.Gaea.Resources;
+
+namespace DalsaTec.Gaea.Nodes.Modifiers;
+
+/// <summary>
+/// Autolevel has no parameters, so it hides its UI and simply applies the map's own Autolevel step.
+/// </summary>
+public class Autolevel : Modifier
+{
+    public Autolevel()
+    {
+        HasUI = false;
+    }
+
+    internal override Map Process(Map map)
+    {
+        return map.Autolevel();
+    }
+}

@@ -1,0 +1,86 @@
+using System;
+using System.Reflection;
+using System.Windows.Controls;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+
+namespace DalsaTec.Gaea.Controls
+{
+    class EditorLabel : TextBlock, IEditorControl
+    {
+        private EditorBase _editor;
+        public IPropable Target { get; set; }
+        public PropertyInfo Property { get; set; }
+        public EditorBase Editor
+        {
+            get
+            {
+                return _editor;
+            }
+            set
+            {
+                _editor = value;
+                // if we are bound to a string parameter, listen to update method
+
+                if (Property.PropertyType == typeof(string))
+                {
+                    // Removing first keeps one subscription when Editor is assigned more than
+                    // once.
+                    _editor.Updated -= _editor_Updated;
+                    _editor.Updated += _editor_Updated;
+                }
+
+            }
+        }
+
+        private void _editor_Updated(object sender, IPropable node, PropertyInfo pi)
+        {
+            // important to be careful here, since they could be recycled!
+
+            if (Property != null && Target != null)
+            {
+                try
+                {
+                    // A null value throws here; the catch reports it rather than letting it escape
+                    // the update handler.
+                    this.Text = Property.GetValue(Target).ToString();
+                }
+                catch (Exception ex)
+                {
+                    ex.HandleAndDisplay("Editor failed to update label.");
+                }
+            }
+        }
+
+        public void SetDefault()
+        {
+        }
+
+        public void RefreshFromTarget()
+        {
+        }
+
+        public event IEditorControl.ChangedHandler Changed;
+
+        public void RaiseChanged()
+        {
+            try
+            {
+                if (Property != null && Target != null)
+                {
+                    if (Property.PropertyType == typeof(string))
+                    {
+                        // Unlike the update handler, a null value becomes an empty string instead
+                        // of an exception.
+                        this.Text = Property.GetValue(Target)?.ToString() ?? "";
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                ex.HandleAndDisplay("EditorLabel_RaiseChanged");
+            }
+        }
+
+    }
+}

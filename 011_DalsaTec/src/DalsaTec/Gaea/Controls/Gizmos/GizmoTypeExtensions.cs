@@ -1,0 +1,25 @@
+using DalsaTec.Gaea.Engine.Fx;
+
+namespace DalsaTec.Gaea.Controls.Gizmos
+{
+    public static class GizmoTypeExtensions
+    {
+        /// <summary>
+        /// Types not listed here get no capabilities.
+        /// </summary>
+        public static GizmoCapabilities GetCapabilities( this GizmoType type ) => type switch
+        {
+            GizmoType.XY => GizmoCapabilities.TranslateXY,
+            GizmoType.XYZ => GizmoCapabilities.TranslateXYZ,
+            GizmoType.RS => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale,
+            GizmoType.RSR => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale | GizmoCapabilities.Rotate,
+            GizmoType.H => GizmoCapabilities.TranslateY,
+            _ => GizmoCapabilities.None
+        };
+
+        /// <summary>
+        /// Only the height type H uses the horizontal axis guide instead of the transform control.
+        /// </summary>
+        public static bool UsesAxisGuide( this GizmoType type ) => type == GizmoType.H;
+    }
+}

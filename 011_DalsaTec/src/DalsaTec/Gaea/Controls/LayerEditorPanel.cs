@@ -1,0 +1,484 @@
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Enumerations;
+using DalsaTec.Gaea.Nodes;
+using GongSolutions.Wpf.DragDrop;
+using Humanizer;
+using System.Linq;
+using System.Windows.Documents;
+using System.Windows.Threading;
+using Section = DalsaTec.Gaea.Engine.Fx.Section;
+using static DalsaTec.Gaea.Resources.FontIcon;
+
+namespace DalsaTec.Gaea.Controls;
+
+
+
+/// <summary>
+/// Lists a mixer's blend layers top to bottom with the ground input last, hosts an editor for the
+/// selected layer and turns drag reordering into each layer's Order value.
+/// </summary>
+internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
+{
+    /// <summary>
+    /// Set when a preview map is not yet available; the next build finish for this node rebuilds
+    /// the list once and clears it.
+    /// </summary>
+    private bool needsRegen;
+
+    public IPropable Target { get; set; }
+
+    private Node Node => Target as Node;
+    private Mixer mixer { get; set; }
+
+
+
+    public PropertyInfo Property { get; set; }
+    public IPropable AdditionalObject { get; set; }
+    public EditorBase Editor { get; set; }
+
+
+
+    /// <summary>
+    /// Keyed by property name, which is also the port name; only properties with a matching port
+    /// are added.
+    /// </summary>
+    Dictionary<String, BlendLayer> blendLayers = new Dictionary<string, BlendLayer>();
+
+    /// <summary>
+    /// Fallback palette for layers whose color is black; index lookups below wrap or use the layer
+    /// index.
+    /// </summary>
+    internal static readonly Color[] brushes =
+    [
+        //red
+        new Color("#d63939"),
+        
+        //orange
+        new Color("#f76707"),
+        
+        //yellow
+        new Color("#f59f00"),
+
+        //lime
+        new Color("#82c91e"),
+
+        //green
+        new Color("#2fb344"),
+
+        //teal
+        new Color("#0ca678"),
+
+        //cyan
+        new Color("#17a2b8"),
+
+        //light blue
+        new Color("#228be6"),
+
+        //blue
+        new Color("#066fd1"),
+
+        //indigo
+        new Color("#4263eb"),
+
+        //purple
+        new Color("#7048e8"),
+
+        //violet
+        new Color("#ae3ec9"),
+
+        //pink
+        new Color("#d6336c"),
+
+        new Color("#e64980"),
+
+        new Color("#f783ac"),
+    ];
+
+    protected override void OnInitialized(EventArgs e)
+    {
+        base.OnInitialized(e);
+
+        // Every property typed BlendLayer is a candidate layer, whether or not it has a port yet.
+        var props = Node.Props().Where(x => x.PropertyType == typeof(BlendLayer));
+        mixer = Node as Mixer;
+
+        foreach (var pp in props)
+        {
+            // Properties without a port are skipped so they never show up in the list.
+            if (Node.Port(pp.Name) != null)
+            {
+                blendLayers.Add(pp.Name, pp.GetValue(Node) as BlendLayer);
+            }
+        }
+
+        brushes.WriteableBitmapSwatch(Node.Id);
+
+        RegenerateEditors();
+
+        // Subscribed to both build events so previews refresh whichever one fires for this node.
+        TreeNode.BuildFinished += Build_TreeNodeBuildFinished;
+        TreeNode.BuildFinishedInternal += Build_TreeNodeBuildFinished;
+
+        Children.Add(list);
+        Children.Add(editorPanel);
+
+
+        list.Style = (Style)FindResource("MixerListBox");
+
+        list.SelectionChanged += List_SelectionChanged;
+
+
+        // The panel acts as the drop handler so Drop can renumber Order after the library moves an
+        // item.
+        DragDrop.SetIsDragSource(list, true);
+        DragDrop.SetIsDropTarget(list, true);
+        DragDrop.SetDropHandler(list, this);
+    }
+
+    private void List_SelectionChanged(object _, SelectionChangedEventArgs e)
+    {
+        // The editor area is emptied first so a cleared selection leaves nothing shown.
+        editorPanel.Children.Clear();
+
+        if (list.SelectedIndex == -1)
+        {
+            return;
+        }
+
+        var lbi = list.SelectedItem as ListBoxItem;
+        if (lbi != null)
+        {
+            var tag = lbi.Tag;
+
+            if (tag is BlendLayer blendLayer)
+            {
+                // Finds the property name by reference to the tagged layer object.
+                var (name, layer) = blendLayers.FirstOrDefault(x => x.Value == blendLayer);
+                // A black color means unset, so the color comes from the palette by the layer's
+                // own Index.
+                var brush = (layer.Color.IsBlack() ? WPF.ToWPFColor(brushes[layer.Index], 1) : WPF.ToWPFColor(layer.Color, 1)).ToSolidColorBrush();
+                var port = Node.Port(name);
+                var wsrc = port.GetMap()?.ToWriteableBitmap(64);
+
+                var editor = new LayerEditor
+                {
+                    Node = this.Node,
+                    Target = layer,
+                    Margin = new Thickness(16),
+                    BorderBrush = brush,
+                    Label =
+                    {
+                        Text = name,
+                        Foreground = brush
+                    },
+                    Layer_Name =
+                    {
+                        Text = port.Name.Humanize()
+                    }
+                };
+
+                editor.Changed += Editor_Changed;
+
+                // A missing map means the port has not been built yet; the next build finish
+                // regenerates.
+                if (wsrc == null)
+                {
+                    needsRegen = true;
+                }
+
+                editorPanel.Children.Add(editor);
+            }
+        }
+    }
+
+    private int lastIndex = -1;
+
+    private void Build_TreeNodeBuildFinished(Node node, BuildResult result, BuildContext buildContext)
+    {
+        // Only builds of this node with a pending regen trigger a rebuild, and the flag is cleared
+        // right away so repeated build events do not queue more rebuilds.
+        if (node.Id == Node.Id && needsRegen)
+        {
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+            {
+                // Saves the selection so the deferred step at the end of RegenerateEditors can
+                // restore it after the list is refilled.
+                lastIndex = list.SelectedIndex;
+                RegenerateEditors();
+            });
+
+            needsRegen = false;
+        }
+    }
+
+    ListBox list = new ListBox();
+    StackPanel editorPanel = new StackPanel();
+
+    void RegenerateEditors()
+    {
+        list.Items.Clear();
+
+        // Highest Order first, so the top layer is listed first and the ground row sits at the
+        // bottom.
+        var sortedLayers = blendLayers.OrderByDescending(x => x.Value.Order).ToDictionary();
+
+        // The add row appears only below 30 ports, so it is absent from 30 on.
+        if (mixer.PortCount < 30)
+        {
+            var b = new TextBlock { Text = "Add layer", Foreground = WPF.GetBrush(BrushName.Gray, BrushSet.Standard), Margin = new Thickness(0), TextAlignment = TextAlignment.Center, Padding = new Thickness(4), };
+            b.MouseLeftButtonUp += B_Click;
+            list.Items.Add(b);
+        }
+
+
+        foreach (var (name, layer) in sortedLayers)
+        {
+            var port = Node.Port(name);
+            var map = port.GetMap();
+
+
+            // Here a black color falls back to the palette slot for the layer count, so with 3
+            // layers and 15 colors every black layer gets brushes[3].
+            var imgColor = layer.Color.IsBlack() ? brushes[sortedLayers.Count % brushes.Length] : layer.Color;
+
+            if (map == null)
+            {
+                // Placeholder map filled with the layer color so the row still has a preview
+                // before the port is built.
+                map = new Map(64.WriteableBitmapSwatch(), 3);
+                var layerColor = layer.Color;
+                map.Clear(new float[] { layerColor.R, layerColor.G, layerColor.B });
+            }
+
+            var wbmp = map?.ToWriteableBitmap(64);
+
+
+            var editor = new LayerListItem
+            {
+                Node = this.Node,
+                Target = layer,
+                Margin = new Thickness(0),
+
+                imgPreview =
+                {
+                    Source = wbmp
+                },
+
+                Label =
+                {
+                    Foreground = WPF.ToWPFColor(imgColor, 1).ToSolidColorBrush(),
+                    Text = port.Connection?.TargetNode()?.Name ?? name
+                },
+
+                Layer =
+                {
+                    Text = name.Humanize()
+                }
+            };
+
+            if (wbmp == null)
+            {
+                needsRegen = true;
+            }
+
+            editor.Changed += Editor_Changed;
+
+            var lb = new ListBoxItem()
+            {
+                Content = editor,
+                Tag = layer
+            };
+
+            list.Items.Add(lb);
+
+            // Deferred to render priority so the item is in the visual tree; before that no
+            // adorner layer may exist and the method returns without adding the drag handle.
+            Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+            {
+                editor.color?.mcp?.SetColor(WPF.ToWPFColor(imgColor, 1), true);
+
+                var adornerLayer = AdornerLayer.GetAdornerLayer(lb);
+                if (adornerLayer == null)
+                {
+                    return;
+                }
+
+                adornerLayer.Add(new DragButtonAdorner(lb));
+            });
+        }
+
+        var inputMap = Node.In.GetMap();
+        var wbmp2 = inputMap?.ToWriteableBitmap(64);
+
+        if (wbmp2 == null)
+        {
+            needsRegen = true;
+        }
+
+        // The ground row always comes last, under the layers it sits beneath.
+        var row = new StackPanel
+        {
+            Orientation = Orientation.Horizontal,
+            Margin = new Thickness(0, 8, 0, 8),
+            Children =
+            {
+                new Border
+                {
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    BorderBrush = WPF.GetBrush(BrushName.Gray, BrushSet.Muted),
+                    BorderThickness = new Thickness(1),
+                    Height = 48,
+                    Width = 48,
+                    
+                    Child = new Image
+                    {
+                        Source = wbmp2,
+                        Stretch = Stretch.UniformToFill,
+                    }
+                },
+                new TextBlock
+                {
+                    Margin = new Thickness(8),
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Foreground = WPF.GetBrush(BrushName.Gray, BrushSet.Standard),
+                    Inlines =
+                    {
+                        new Run
+                        {
+                            Text = Node.In.Connection?.TargetNode()?.Name + " (Ground Layer)",
+                            FontWeight = FontWeights.SemiBold
+                        },
+                        new LineBreak(),
+                        new Run("Each layer is added above this, bottom to top.")
+                        {
+                            FontSize = 10,
+                            Foreground = WPF.GetBrush (BrushName.Gray, BrushSet.Muted)
+                        }
+                    }
+                }
+            }
+        };
+
+        // Disabled so the ground row cannot be selected.
+        var lbx = new ListBoxItem
+        {
+            Content = row,
+            IsEnabled = false
+        };
+
+
+        list.Items.Add(lbx);
+
+        Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+        {
+            DragDrop.SetIsDragSource(lbx, false);
+
+            // Runs after the rebuilt items exist; lastIndex starts at -1, which leaves nothing
+            // selected.
+            list.SelectedIndex = lastIndex;
+        });
+    }
+
+    private void B_Click(object sender, RoutedEventArgs e)
+    {
+        mixer.AddNewPort();
+        O.PropertyArea.editor.GenerateControls();
+    }
+
+    /// <summary>
+    /// Writes every layer back through its property, not only the changed one, then raises a single
+    /// change.
+    /// </summary>
+    private void Editor_Changed(object sender)
+    {
+        foreach (var layer in blendLayers)
+        {
+            Node.Prop(layer.Key).SetValue(Node, layer.Value);
+        }
+
+
+        RaiseChanged();
+    }
+
+    public void SetDefault()
+    {
+
+    }
+
+    public void RefreshFromTarget()
+    {
+    }
+
+    public event ChangedHandler Changed;
+
+    public void RaiseChanged()
+    {
+        Changed?.Invoke(this);
+    }
+
+    public void DragOver(IDropInfo dropInfo)
+    {
+        // Only moves from one layer row onto another are allowed; the add row and ground row are
+        // refused.
+        if (dropInfo.Data is ListBoxItem sourceItem && dropInfo.TargetItem is ListBoxItem targetItem)
+        {
+            if (!(sourceItem.Tag is BlendLayer sourceLayer) ||
+                !(targetItem.Tag is BlendLayer targetLayer))
+            {
+                dropInfo.Effects = DragDropEffects.None;
+                return;
+            }
+
+            // Allow only layer-to-layer drops
+            dropInfo.Effects = DragDropEffects.Move;
+            dropInfo.DropTargetAdorner = DropTargetAdorners.Insert;
+        }
+    }
+
+    public void Drop(IDropInfo dropInfo)
+    {
+        if (dropInfo.Data is ListBoxItem sourceItem && dropInfo.TargetItem is ListBoxItem targetItem)
+        {
+            var itemsControl = list;
+            int sourceIndex = itemsControl.Items.IndexOf(sourceItem);
+            int targetIndex = itemsControl.Items.IndexOf(targetItem);
+
+            if (sourceIndex != -1 && targetIndex != -1 && sourceIndex != targetIndex)
+            {
+                if (!(sourceItem.Tag is BlendLayer))
+                {
+                    return;
+                }
+
+                // Removing before inserting shifts the indices when moving down, so the item lands
+                // at targetIndex of the shortened list.
+                itemsControl.Items.Remove(sourceItem);
+                itemsControl.Items.Insert(targetIndex, sourceItem);
+            }
+
+            // Orders are counted down from the layer count in list order, so with 3 layers the top
+            // row gets 3 and the bottom gets 1, matching the descending sort.
+            int i = blendLayers.Count;
+            var style = (Style)FindResource("MixerListBoxItem");
+
+            foreach (var item in itemsControl.Items)
+            {
+                if (item is ListBoxItem lbi)
+                {
+                    if (lbi.Tag is BlendLayer layer)
+                    {
+                        layer.Order = i;
+                        // Clearing the style then setting it again makes the style's setters apply
+                        // afresh after the move.
+                        lbi.Style = null;
+                        lbi.Style = style;
+                        i--;
+                    }
+                }
+            }
+
+            RaiseChanged();
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System.Windows;
+using System.Windows.Controls;
+using Babel.Licensing.Helpers;
+
+namespace DalsaTec.Gaea.Dialogs;
+
+/// <summary>
+/// Interaction logic for ProjectWizard.xaml
+/// </summary>
+public partial class ProjectWizard : Window
+{
+    public ProjectWizard()
+    {
+        InitializeComponent();
+        Loaded += ProjectWizard_Loaded;
+    }
+
+    /// <summary>
+    /// Version is read when the window loads, so the heading always shows the running build.
+    /// </summary>
+    private void ProjectWizard_Loaded(object sender, RoutedEventArgs e)
+    {
+        title.Text = $"What's new in Gaea {AppHelper.ApplicationVersion}?";
+    }
+
+    private void Button_Click(object sender, RoutedEventArgs e)
+    {
+        Close();
+    }
+}

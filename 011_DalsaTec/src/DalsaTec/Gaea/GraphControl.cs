@@ -1,0 +1,889 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Animation;
+using DalsaTec.Gaea.Controls;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Nodes;
+using DalsaTec.Gaea.Toolbars;
+
+namespace DalsaTec.Gaea;
+
+public sealed partial class GraphControl : Control
+{
+    private const float nodeGap = 70f;
+
+    private float verticalHeight;
+
+    private List<NodeElement> StackedNodes;
+
+    internal bool ConnectNodes;
+
+    public double SnapRadius = 16.0;
+
+    public double MagnetRadiusX = 700.0;
+
+    public double MagnetRadiusY = 500.0;
+
+    internal ConnectionElement ConnectionLine;
+
+    internal System.Windows.Shapes.Rectangle SelectionRect;
+
+    internal System.Windows.Shapes.Rectangle VerticalDragRect;
+
+    internal System.Windows.Shapes.Line SnapLine1;
+
+    internal System.Windows.Shapes.Line SnapLine2;
+
+    internal TransformGroup Transform;
+
+    public PortElement FromPort;
+
+    public PortElement ToPort;
+
+    public NodeElement FromNode;
+
+    public NodeElement ToNode;
+
+    internal SearchBase SearchX;
+
+    internal SearchBase ReusableSearchX;
+
+    internal bool IsManipulating;
+
+    internal System.Windows.Point ManipulationStartPosition;
+
+    internal bool ConnectNode;
+
+    internal System.Windows.Point MousePos;
+
+    internal bool IsAddingNode;
+
+    internal MouseButton PanButton;
+
+    internal System.Windows.Controls.ContextMenu ctxCreateNode;
+
+    internal MenuItem miMakePortal;
+
+    internal Separator miSeparator;
+
+    internal MenuItem miAddNote;
+
+    internal MenuItem miStartSearch;
+
+    internal Cursor CursorPush;
+
+    internal System.Windows.Point InitialMousePos;
+
+    public static readonly DependencyProperty GridUnitProperty = DependencyProperty.Register("GridUnit", typeof(double), typeof(GraphControl), new PropertyMetadata(13.0));
+
+    public static readonly DependencyProperty CanvasExtentsProperty = DependencyProperty.Register("CanvasExtents", typeof(Size), typeof(GraphControl), new FrameworkPropertyMetadata(new Size(1000.0, 1000.0), GridUnitPropertyChanged));
+
+    public static readonly DependencyProperty ShowGridProperty = DependencyProperty.Register("ShowGrid", typeof(bool), typeof(GraphControl), new PropertyMetadata(true));
+
+    public static readonly DependencyProperty SnapToGridProperty = DependencyProperty.Register("SnapToGrid", typeof(bool), typeof(GraphControl), new PropertyMetadata(false));
+
+    public static readonly DependencyProperty SnapToItemsProperty = DependencyProperty.Register("SnapToItems", typeof(bool), typeof(GraphControl), new PropertyMetadata(false));
+
+    private PortalMenuGenerator portalGenerator;
+
+    internal System.Windows.Shapes.Line Visual;
+
+    internal Border dragRect;
+
+    private const double draggedObjectOffset = 8;
+
+    internal ConnectionElement InterjectConnection;
+
+    internal PortElement PickedPort;
+
+    internal System.Windows.Point DragArrangePoint;
+
+    internal List<Element> DragArrangeList;
+
+    internal System.Windows.Point mouseDownPoint;
+
+    public float GroupMinWidth = 500f;
+
+    public float GroupMinHeight = 300f;
+
+    internal int AffectedGroupID;
+
+    internal Dictionary<int, int> Ids = new Dictionary<int, int>();
+
+    internal List<Node> CopiedNodes;
+
+    internal Dictionary<int, NodeElement> SourceNodes;
+
+    internal CopyMode NodeCopyMode = CopyMode.Grouped;
+
+    internal bool IsPasteActive;
+
+    internal bool PreserveInputConnectionsOnDuplicate;
+
+    internal Action<NodeElement> NodePicked;
+
+    internal System.Windows.Controls.ContextMenu _ctxConnection;
+
+    internal System.Windows.Controls.ContextMenu _ctxNodeMenu;
+
+    internal System.Windows.Controls.ContextMenu _ctxPorts;
+
+    internal System.Windows.Controls.ContextMenu _ctxOutPorts;
+
+    private SolidColorBrush DirectionalBrush;
+
+    private MenuItem _miRefresh;
+
+    private MenuItem _miRename;
+
+    private MenuItem _miReset;
+
+    private MenuItem _miDuplicate;
+
+    private MenuItem _miBypass;
+
+    private MenuItem _miBookmark;
+
+    private MenuItem _miExport;
+
+    private MenuItem _miReplace;
+
+    private MenuItem _miDelete;
+
+    private MenuItem _miShowViewport;
+
+    private MenuItem _miPortal;
+
+    private MenuItem _miCopy;
+
+    private MenuItem _miPaste;
+
+    private MenuItem _miMix;
+
+    private MenuItem _miMixLayers;
+
+    private MenuItem _miMixCombine;
+
+    private MenuItem _miMixMixer;
+
+    private Separator _separator1CopyPaste;
+
+    private Separator _separator2CopyPaste;
+
+    private MenuItem _miChokePoint;
+
+    private MenuItem _miPin;
+
+    private MenuItem _miPinUnderlay;
+
+    private MenuItem _miIgnoreUnderlay;
+
+    private MenuItem _miArrange;
+
+    public EditablePopup editablePopup;
+
+    private readonly TranslateTransform TranslateTransform;
+    private readonly ScaleTransform     ScaleTransform;
+
+    public static readonly DependencyProperty IsZoomedOutProperty =
+        DependencyProperty.Register(
+            nameof(IsZoomedOut),
+            typeof(bool),
+            typeof(GraphControl),
+            new FrameworkPropertyMetadata(false));
+
+    public static readonly DependencyProperty ViewportSizeProperty =
+        DependencyProperty.Register(
+            nameof(ViewportSize),
+            typeof(Size),
+            typeof(GraphControl),
+            new FrameworkPropertyMetadata(new Size()));
+
+    private static readonly DependencyPropertyKey ViewportTransformPropertyKey =
+        DependencyProperty.RegisterReadOnly(
+            nameof(ViewportTransform),
+            typeof(Matrix),
+            typeof(GraphControl),
+            new FrameworkPropertyMetadata(
+                Matrix.Identity,
+                FrameworkPropertyMetadataOptions.AffectsArrange));
+    public static readonly DependencyProperty ViewportTransformProperty =
+        ViewportTransformPropertyKey.DependencyProperty;
+
+    public static readonly DependencyProperty AutoPanSpeedProperty =
+        DependencyProperty.Register(
+            nameof(AutoPanSpeed),
+            typeof(double),
+            typeof(GraphControl),
+            new PropertyMetadata(800.0));
+
+    public static readonly DependencyProperty AutoPanEdgeDistanceProperty =
+        DependencyProperty.Register(
+            nameof(AutoPanEdgeDistance),
+            typeof(double),
+            typeof(GraphControl),
+            new PropertyMetadata(120.0));
+
+    private static ExponentialEase EasingFunction = new ExponentialEase
+    {
+        Exponent = 5,
+        EasingMode = EasingMode.EaseOut
+    };
+
+    public static readonly RoutedEvent ViewportUpdatedEvent = EventManager.RegisterRoutedEvent(
+        "ViewportUpdated",
+        RoutingStrategy.Bubble,
+        typeof(RoutedEventHandler),
+        typeof(GraphControl)
+    );
+
+    private static Duration duration = new Duration(TimeSpan.FromSeconds(0.08));
+
+    private DoubleAnimation dx = new DoubleAnimation()
+    {
+        EasingFunction = EasingFunction
+    };
+
+    private DoubleAnimation dy = new DoubleAnimation()
+    {
+        EasingFunction = EasingFunction
+    };
+
+    private DoubleAnimation sx = new DoubleAnimation()
+    {
+        EasingFunction = EasingFunction
+    };
+
+    private DoubleAnimation sy = new DoubleAnimation()
+    {
+        EasingFunction = EasingFunction
+    };
+
+    public bool IsReplaceMode;
+
+    public bool IsInterjectMode;
+
+    public NodeElement CurrentNodeToReplace;
+
+    public System.Windows.Point ReplacePos;
+
+    private bool _isHandlingMultipleItems;
+
+    private static int ConnectedNodeCount = 0;
+
+    internal Dictionary<int, Float2> RelativePos;
+
+    private System.Windows.Point _dragStart;
+
+    private System.Windows.Point _dragCurrent;
+
+    private bool IsDragSelecting;
+
+    internal SnapDirection snapDirection;
+
+    private bool IsSnapShapesSetup = false;
+
+    private NodeElement[] snapElements;
+
+    private GroupElement _hoveredStack;
+
+    private int _hoveredInsertIndex;
+
+    public NodeElement AddNode(Type nodeType, Float2 position = default, bool select = true)
+    {
+        if (!(Activator.CreateInstance(nodeType) is Node node))
+        {
+            return null;
+        }
+        return AddNode(node.Configure(enableUserDrivenEvents: false), position, select);
+    }
+
+    public NodeElement AddNode(string metadata, Float2 position = default, bool select = true)
+    {
+        return AddNode(Metadata.Metadata[metadata].Create().Configure(enableUserDrivenEvents: false), position, select);
+    }
+
+    public NodeElement AddNode(NodeMetadata metadata, Float2 position = default, bool select = true)
+    {
+        return AddNode(metadata.Create().Configure(enableUserDrivenEvents: false), position, select);
+    }
+
+    public NodeElement AddNode(Node node, Float2 position = default, bool select = true)
+    {
+        NodeElement nodeElement = new NodeElement
+        {
+            Id = node.Id,
+            Position = position,
+            DisplayName = Metadata.Metadata[node.GetType().Name].Name,
+            Graph = this,
+            Node = node,
+            DataContext = node
+        };
+        node.Position = position;
+        Canvas.SetLeft(nodeElement, nodeElement.Position.X);
+        Canvas.SetTop(nodeElement, nodeElement.Position.Y);
+        nodeElement.MoveCompleted -= NodeElement_MoveCompleted;
+        nodeElement.MoveCompleted += NodeElement_MoveCompleted;
+        Source.Add(node.Id, nodeElement);
+        nodeElement.SetGraphIndex(++GraphIndex);
+        AddToGraph(nodeElement);
+        // Only the first group whose box contains the node's top-left corner adopts it; when
+        // groups overlap, the order of Groups decides.
+        Groups.FirstOrDefault(delegate (GroupElement x)
+        {
+            System.Windows.Rect boundingBox = x.GetBoundingBox(0.0, 0.0);
+            return boundingBox.Contains(nodeElement.Position.X, nodeElement.Position.Y);
+        })?.AddChildren(nodeElement);
+        OnSourceUpdated();
+        O.Explorer.lastId = node.Id;
+        nodeElement.ApplyTemplate();
+        // IsAddingNode is set and cleared around the handler subscription only; Loaded fires
+        // later, after the flag is already false again.
+        IsAddingNode = true;
+        nodeElement.Loaded += NodeElement_Loaded;
+        IsAddingNode = false;
+        // Load runs after the element is in the graph and registered in Source.
+        node.Load();
+        if (select)
+        {
+            nodeElement.Select();
+        }
+        // A node added while the graph is simplified is simplified at once, so it matches the
+        // nodes already there.
+        if (IsSimplified)
+        {
+            nodeElement.IsSimplified = true;
+            nodeElement.Simplify(initialize: true);
+        }
+        return nodeElement;
+    }
+
+    internal NodeElement CreateNodeElementFromKey(string key, Float2 position)
+    {
+        // A key with a dot is looked up as a macro, any other key as a node type.
+        if (!key.Contains("."))
+        {
+            NodeMetadata nodeMetadata = Metadata.Metadata[key];
+            return AddNode(nodeMetadata, position);
+        }
+        MacroMetadata macroMetadata = Metadata.MacroMetadata[key];
+        Macro node = new Macro
+        {
+            Name = macroMetadata.Name,
+            MacroId = macroMetadata.Id
+        };
+        // If adding the macro to the project throws, the user is told and null is returned; no
+        // element is created.
+        try
+        {
+            M.AddToProject(key);
+        }
+        catch (Exception ex)
+        {
+            Logging.RaiseNotifyUser(ex.Message, isVerbose: false);
+            return null;
+        }
+        node.Configure(enableUserDrivenEvents: false);
+        return AddNode(node, position);
+    }
+
+    internal Node CreateNodeInstance(object tag, FoundItem item)
+    {
+        if (item == null)
+        {
+            return null;
+        }
+        if (!(tag?.GetType() is Type type))
+        {
+            return null;
+        }
+        // Presets build the tag's runtime type and apply the preset on top of it. Macros are built
+        // from their metadata instead, and any other tag gets a fresh instance of its own type.
+        if (item.Type == SearchItemType.Presets)
+        {
+            Node node2 = Activator.CreateInstance(type) as Node;
+            PresetService.ApplyPreset(node2, item.Preset, true);
+            return node2;
+        }
+        if (item.Metadata.Toolbox != NodeCategory.Macro)
+        {
+            return Activator.CreateInstance(type) as Node;
+        }
+        MacroMetadata macroMetadata = Metadata.MacroMetadata[item.Name];
+        Macro node = new Macro
+        {
+            Name = macroMetadata.Name,
+            MacroId = macroMetadata.Id
+        };
+        try
+        {
+            M.AddToProject(item.Name);
+        }
+        catch (Exception ex)
+        {
+            Logging.RaiseNotifyUser(ex.Message, isVerbose: false);
+            return null;
+        }
+        return node;
+    }
+
+    private void NodeElement_MoveCompleted(NodeElement sender)
+    {
+        // A node already in a group can only leave it, here by moving its top-left corner outside
+        // the group box; it is not re-homed into another group in the same step.
+        if (sender.Group != 0)
+        {
+            GroupElement groupElement = Groups.FirstOrDefault((GroupElement x) => x.Id == sender.Group);
+            if (groupElement != null && !groupElement.GetBoundingBox(0.0, 0.0).Contains(sender.Position.X, sender.Position.Y))
+            {
+                groupElement.RemoveChildren(sender);
+            }
+            return;
+        }
+        System.Windows.Rect nodeBounds = sender.GetBoundingBox(0.0, 0.0);
+        double nodeArea = nodeBounds.Width * nodeBounds.Height;
+        Groups.FirstOrDefault(delegate (GroupElement x)
+        {
+            // Plain groups take a node by its top-left corner against a box built with -1.0 for
+            // the first GetBoundingBox argument. Stack-mode groups instead require the overlap to
+            // cover at least 10% of the node's area, e.g. a 200x100 node needs 2000 of overlap.
+            if (!x.IsStackMode)
+            {
+                System.Windows.Rect boundingBox2 = x.GetBoundingBox(-1.0, 0.0);
+                return boundingBox2.Contains(sender.Position.X, sender.Position.Y);
+            }
+            System.Windows.Rect rect = System.Windows.Rect.Intersect(x.GetBoundingBox(0.0, 0.0), nodeBounds);
+            // The nodeArea > 0 test keeps a zero-size node from matching, since 0 >= 0 would pass
+            // otherwise.
+            return !rect.IsEmpty && nodeArea > 0.0 && rect.Width * rect.Height >= nodeArea * 0.1;
+        })?.AddChildren(sender);
+    }
+
+    private void NodeElement_Loaded(object sender, RoutedEventArgs e)
+    {
+        NodeElement nodeElement = sender as NodeElement;
+        OnNodeAdded(nodeElement);
+    }
+
+    internal void OnNodeAdded(NodeElement nodeElement)
+    {
+        if (ConnectNode)
+        {
+            ToNode = nodeElement;
+            // When the drag started from an Out port, the new node is joined by its first Out
+            // port, otherwise by its first In port. CreateConnection then reorders the ends by
+            // port type.
+            if (FromPort != null && FromPort.Port.Type.HasFlag(PortType.Out))
+            {
+                ToPort = nodeElement.OutPort(0);
+            }
+            else
+            {
+                ToPort = nodeElement.InPort(0);
+            }
+            CreateConnection(false);
+            // Cleared after one use so that later Loaded events do not connect again.
+            ConnectNode = false;
+        }
+        this.NodeAdded?.Invoke(nodeElement);
+    }
+
+    internal void AddNoteElement(System.Windows.Point point = default)
+    {
+        U.Add(U.GraphModified("New Note added"));
+        if (point == default)
+        {
+            point = new System.Windows.Point(ViewportLocation.X + 200.0, ViewportLocation.Y + 50.0);
+        }
+        point = ElementAddLocation(point);
+        Note note = new Note();
+        AddNote(note.Configure(), new Float2((float)point.X, (float)point.Y));
+        GraphState = GraphStateType.Normal;
+    }
+
+    public NoteElement AddNote(Note Note, Float2 position = default)
+    {
+        NoteElement noteElement = new NoteElement
+        {
+            Id = Note.Id,
+            Position = position,
+            NoteText = Note.Markdown,
+            Note = Note,
+            Graph = this
+        };
+        Note.Position = position;
+        Canvas.SetLeft(noteElement, noteElement.Position.X);
+        Canvas.SetTop(noteElement, noteElement.Position.Y);
+        noteElement.MoveCompleted -= NoteElement_MoveCompleted;
+        noteElement.MoveCompleted += NoteElement_MoveCompleted;
+        Notes.Add(noteElement);
+        noteElement.SetGraphIndex(++GraphIndex);
+        AddToGraph(noteElement);
+        OnSourceUpdated();
+        noteElement.Select();
+        return noteElement;
+    }
+
+    private void NoteElement_MoveCompleted(NoteElement sender)
+    {
+        if (sender.Group != 0)
+        {
+            GroupElement groupElement = Groups.FirstOrDefault((GroupElement x) => x.Id == sender.Group);
+            if (groupElement != null && !groupElement.GetBoundingBox(0.0, 0.0).Contains(sender.Position.X, sender.Position.Y))
+            {
+                groupElement.RemoveChildren(sender);
+            }
+        }
+        else
+        {
+            Groups.FirstOrDefault(delegate (GroupElement x)
+            {
+                System.Windows.Rect boundingBox = x.GetBoundingBox(0.0, 0.0);
+                return boundingBox.Contains(sender.Position.X, sender.Position.Y);
+            })?.AddChildren(sender);
+        }
+    }
+
+    internal System.Windows.Point ElementAddLocation(System.Windows.Point point, bool vertical = false)
+    {
+        int attempts = 0;
+        // Up to about 101 tries: each occupied spot moves 40 past the hit element, to the right,
+        // or below it when vertical, until an empty spot is found. After the limit the last point
+        // is returned even if occupied.
+        for (bool empty = IsLocationEmpty(point); !empty && attempts <= 100; empty = IsLocationEmpty(point), attempts++)
+        {
+            HitTestResult hitTestResult = System.Windows.Media.VisualTreeHelper.HitTest(GraphCanvas, point);
+            // The hit is taken from a location IsLocationEmpty just reported as occupied, so a hit
+            // result and an owning Element are expected here.
+            Element element = FindParentElement(hitTestResult.VisualHit as FrameworkElement);
+            if (vertical)
+            {
+                point = new System.Windows.Point(element.Position.X, element.Position.Y + element.ActualHeight + 40.0);
+            }
+            else
+            {
+                point = new System.Windows.Point(element.Position.X + element.ActualWidth + 40.0, element.Position.Y);
+            }
+        }
+        return point;
+    }
+
+    internal bool IsLocationEmpty(System.Windows.Point point)
+    {
+        Element element = null;
+        HitTestResult hitTestResult = System.Windows.Media.VisualTreeHelper.HitTest(GraphCanvas, point);
+        if (hitTestResult != null)
+        {
+            element = FindParentElement(hitTestResult.VisualHit as FrameworkElement);
+        }
+        return element == null;
+    }
+
+    internal Element FindParentElement(FrameworkElement element)
+    {
+        int depth = 0;
+        // The climb through the visual tree stops after about 100 levels. A non-FrameworkElement
+        // parent also ends the climb and yields null.
+        while (element != null && depth <= 100)
+        {
+            if (element is Element result)
+            {
+                return result;
+            }
+            element = System.Windows.Media.VisualTreeHelper.GetParent(element) as FrameworkElement;
+            depth++;
+        }
+        return null;
+    }
+
+    internal void LayoutGraph()
+    {
+        // One selected node lays out its own branch, and more than two selected nodes each lay out
+        // their selected branches. Zero or two selected lay out the whole graph; with the new
+        // layout that starts from the leftmost node.
+        int count = Selection.All.Count;
+        if (count <= 2)
+        {
+            if (count != 1)
+            {
+                if (User.Options.Graph.NewAutolayout)
+                {
+                    new MetaGrid().StartLayout(CurrentGraph.Nodes.MinBy((Node x) => x.Position.X));
+                }
+                else
+                {
+                    LayoutAllNodes();
+                }
+            }
+            else if (Selection.All[0] is NodeElement nodeElement)
+            {
+                U.Add(U.GraphModified("Layout node applied on " + nodeElement.Node.Name));
+                if (User.Options.Graph.NewAutolayout)
+                {
+                    new MetaGrid().StartLayout(nodeElement.Node);
+                }
+                else
+                {
+                    LayoutNode(nodeElement);
+                    // Laying out can move nodes that sit in stack groups. Each such stack group is
+                    // moved to its first ordered node and rebuilt, and the list is cleared for the
+                    // next run.
+                    if (StackedNodes.Count > 1)
+                    {
+                        int[] array = (from x in StackedNodes
+                                       where x.Group > 0
+                                       select x.Group).Distinct().ToArray();
+                        for (int i = 0; i < array.Length; i++)
+                        {
+                            int num = array[i];
+                            GroupElement groupElement = Groups.FirstOrDefault((GroupElement x) => x.Id == num);
+                            if (groupElement != null && groupElement.IsStackMode)
+                            {
+                                NodeElement nodeElement2 = groupElement.GetOrderedStackNodes().FirstOrDefault();
+                                if (nodeElement2 != null)
+                                {
+                                    groupElement.Position = nodeElement2.Position;
+                                    groupElement.UpdatePosition(nodeElement2.Position, true);
+                                }
+                                groupElement.RefreshNodeStack();
+                            }
+                        }
+                        StackedNodes.Clear();
+                    }
+                }
+            }
+        }
+        else
+        {
+            U.Add(U.GraphModified("Layout node applied on multiple selected nodes"));
+            foreach (NodeElement item in Selection.All.Where((Element x) => x is NodeElement))
+            {
+                LayoutNode(item, selectedOnly: true);
+            }
+        }
+        RefreshAll();
+    }
+
+    internal void LayoutNode(NodeElement ne, bool selectedOnly = false)
+    {
+        // Gathers the nodes that take input from ne, meaning its downstream neighbours, and places
+        // them to its right.
+        List<NodeElement> list = (from x in Source.Values
+                                  where x.Node.Ins.Any((Port y) => y.Connection?.Target.Parent.Id == ne.Id)
+                                  select x).ToList();
+        int num = 1;
+        foreach (NodeElement item in list)
+        {
+            if (item.IsInStack)
+            {
+                StackedNodes.Add(item);
+            }
+            // 70 here and below matches nodeGap. Each child goes right of ne, or right of its
+            // primary-input source when that source lies further right.
+            float num2 = (float)(ne.Position.X + ne.ActualWidth + 70.0);
+            Connection connection = item.Node.Ins.FirstOrDefault((Port x) => x.Type.HasFlag(PortType.InPrimary))?.Connection;
+            if (connection != null)
+            {
+                NodeElement nodeElement = Source[connection.Target.Parent.Id];
+                Float2 position = connection.Target.Parent.Position;
+                if (num2 <= position.X)
+                {
+                    num2 = (float)(position.X + nodeElement.ActualWidth + 70.0);
+                }
+            }
+            // The first child shares ne's Y. A later child with index n is placed at ne.Y +
+            // ne.ActualHeight + 70*n; for example the second child lands at ne.Y + height + 140.
+            float num3 = (float)(ne.Position.Y + ((num != 1) ? ne.ActualHeight : 0.0) + ((num == 1) ? 0f : (70f * (float)num)));
+            if (verticalHeight < num3)
+            {
+                verticalHeight = num3;
+            }
+            ConnectionElement connectionElement = Connections.FirstOrDefault((ConnectionElement x) => x.Connection.Target.Parent.Id == item.Id);
+            if (connectionElement != null)
+            {
+                // Children whose feeding port is consuming are skipped and keep their position and
+                // subtree.
+                if (connectionElement.Connection.Parent.IsConsuming)
+                {
+                    continue;
+                }
+                NodeElement nodeElement2 = Source[connectionElement.Connection.Parent.Parent.Id];
+                if (nodeElement2.Position.X < item.Position.X)
+                {
+                    nodeElement2.Position = new Float2(item.Position.X + nodeElement2.ActualWidth + 70.0, (float)nodeElement2.Position.Y);
+                    nodeElement2.Node.Position = nodeElement2.Position;
+                    nodeElement2.SetCanvasPosition(nodeElement2.Position);
+                    if (verticalHeight < (float)nodeElement2.Position.Y)
+                    {
+                        verticalHeight = nodeElement2.Position.Y;
+                    }
+                }
+            }
+            item.Position = new Float2(num2, num3);
+            item.Node.Position = item.Position;
+            item.SetCanvasPosition(item.Position);
+            // With selectedOnly, recursion continues only through selected children, so a
+            // multi-selection layout touches only selected branches.
+            if (!selectedOnly || Selection.All.Contains(item))
+            {
+                LayoutNode(item);
+            }
+            num++;
+        }
+    }
+
+    internal void LayoutAllNodes()
+    {
+        // An empty graph returns before list.First(), which would throw on an empty list.
+        if (Source.Count == 0)
+        {
+            return;
+        }
+        U.Add(U.GraphModified("Layout node applied on all nodes"));
+        verticalHeight = 0f;
+        List<NodeElement> list = new List<NodeElement>();
+        // Root nodes are the ones with no connected input; each root begins a layout pass.
+        foreach (NodeElement value in Source.Values)
+        {
+            bool flag = true;
+            foreach (Port @in in value.Node.Ins)
+            {
+                if (@in.IsConnected)
+                {
+                    flag = false;
+                    break;
+                }
+            }
+            if (flag)
+            {
+                list.Add(value);
+            }
+        }
+        float num = list.First().Position.X;
+        foreach (NodeElement item in list)
+        {
+            // Roots after the first are stacked below the lowest Y reached so far, plus the node's
+            // height and a 70 gap; the first root keeps its place.
+            if (verticalHeight != 0f)
+            {
+                item.Position = new Float2(num, (float)(verticalHeight + item.ActualHeight + 70.0));
+            }
+            item.Node.Position = item.Position;
+            item.SetCanvasPosition(item.Position);
+            // Each root is laid out twice; the second pass starts from positions the first pass
+            // already moved.
+            LayoutNode(item);
+            LayoutNode(item);
+        }
+    }
+
+    public void CreateConnection(NodeElement fromNode, NodeElement toNode, bool userInitiated = false)
+    {
+        CreateConnection(fromNode, fromNode.OutPort(0), toNode, toNode.InPort(0), userInitiated);
+    }
+
+    /// <summary>
+    /// Both ports must be non-null or nothing happens. The call overwrites the FromNode, ToNode,
+    /// FromPort and ToPort fields as a side effect.
+    /// </summary>
+    public void CreateConnection(NodeElement fromNode, PortElement fromPort, NodeElement toNode, PortElement toPort, bool userInitiated = false)
+    {
+        if (toPort == null || fromPort == null)
+        {
+            return;
+        }
+        // Normalizes the pair so FromNode/FromPort is always the output side; if the second port
+        // is not an Out port the two ends are swapped. The rest of the method reads the FromNode,
+        // ToNode, FromPort and ToPort fields, not the parameters.
+        ReverseConnection(fromNode, fromPort, toNode, toPort);
+        // Refuses a link that would close a cycle: if the target node already lies on the source
+        // node's branch the call returns without connecting. Features.SkipTraversal bypasses this
+        // check.
+        if (!Features.SkipTraversal && FromNode.Node.GetBranch().Contains(ToNode.Id))
+        {
+            return;
+        }
+        if (!IsConnectionValid())
+        {
+            return;
+        }
+        // Two Out ports cannot form an ordinary connection; they are routed to CombineOutPorts,
+        // with the nodes passed in swapped order.
+        if (FromPort.IsOut() && ToPort.IsOut())
+        {
+            CombineOutPorts(ToNode, ToPort, FromNode, FromPort, userInitiated);
+        }
+        else
+        {
+            CreateConnectionElement(userInitiated);
+        }
+    }
+
+    private void ReverseConnection(NodeElement fromNode, PortElement fromPort, NodeElement toNode, PortElement toPort)
+    {
+        if (!toPort.Port.Type.HasFlag(PortType.Out))
+        {
+            FromNode = toNode;
+            ToNode = fromNode;
+            FromPort = toPort;
+            ToPort = fromPort;
+        }
+        else
+        {
+            FromNode = fromNode;
+            ToNode = toNode;
+            FromPort = fromPort;
+            ToPort = toPort;
+        }
+    }
+
+    private void CreateConnectionElement(bool userInitiated)
+    {
+        // An undo step is recorded only for user-initiated connections, so programmatic wiring
+        // such as auto-connect on add adds no undo entry.
+        if (userInitiated)
+        {
+            U.Add(U.GraphModified($"Connection: {FromNode.Node.Name}-{FromPort.Name} ⇢ {ToNode.Node.Name}-{ToPort.Name}"));
+        }
+        ConnectionElement connectionElement = new ConnectionElement
+        {
+            Graph = this
+        };
+        connectionElement.SetGraphIndex(++GraphIndex);
+        // BindTo creates the model connection first; RemoveExistingConnections then receives it so
+        // that older connections tied to it can be cleared before the new element is registered.
+        Connection connection = FromNode.Node.BindTo(ToNode.Node, FromPort.Port, ToPort.Port);
+        RemoveExistingConnections(connection);
+        Pairing pairing = new Pairing(in FromPort, in FromNode, in ToNode, in ToPort);
+        // Both ends are marked connected and their hover highlight is cleared, so no port stays
+        // lit once the drag ends.
+        ToPort.IsConnected = (FromPort.IsConnected = true);
+        ToPort.IsConnectingHover = (FromPort.IsConnectingHover = false);
+        connectionElement.Pairing = pairing;
+        connectionElement.Connection = connection;
+        Connections.Add(connectionElement);
+        AddToGraph(connectionElement);
+        AffectedConnections.Add(connectionElement);
+        ConveyRenderIntent();
+        OnSourceUpdated();
+        Analytics.TrackConnection(FromNode.Node.Name, FromPort.Port.Name, ToNode.Node.Name);
+        // The bind request goes to the service only while events are enabled; the visual
+        // connection and the undo step are recorded either way.
+        if (!O.AreEventsDisabled)
+        {
+            Service.OnBindRequested(FromNode.Node, FromPort.Port, ToNode.Node, ToPort.Port);
+        }
+        // Selects the target only for user-initiated connections, so a connection made while
+        // adding a node does not take the selection from that node.
+        if (userInitiated)
+        {
+            ToNode.Select();
+        }
+    }
+}

@@ -1,0 +1,116 @@
+using DalsaTec.Gaea.Controls;
+using System;
+using System.CodeDom;
+using System.Collections.Generic;
+using DalsaTec.Gaea.Areas;
+using System.Windows;
+using System.Windows.Threading;
+using Humanizer;
+using DalsaTec.Gaea.Engine;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Helpers;
+using Color = System.Windows.Media.Color;
+using Point = System.Windows.Point;
+using OperationCanceledException = System.OperationCanceledException;
+
+namespace DalsaTec.Gaea
+{
+	// A container for Gaea's global variables.
+	internal static class O
+	{
+		// Root UI controller (exposes areas and windows).
+		internal static Shell Shell { get; set; }
+
+		/// <summary>
+		/// Area shortcuts return null until the Shell is set.
+		/// </summary>
+		internal static ViewportArea ViewportArea => Shell?.ViewportArea;
+		internal static Viewport2DArea View2D => Shell?.Viewport2DArea;
+		internal static BuildArea BuildArea => Shell?.BuildArea;
+		internal static AssetArea AssetArea => Shell?.AssetArea;
+		internal static ToolboxArea ToolboxArea => Shell?.ToolboxArea;
+		internal static GraphArea GraphArea => Shell?.GraphArea;
+		internal static PropertyArea PropertyArea => Shell?.EditorArea;
+		internal static ViewportControl Viewport => ViewportArea?.Viewport;
+		internal static GraphControl Graph => GraphArea?.graph;
+
+		internal static TerminalArea TerminalArea => Shell?.TerminalArea;
+		/// <summary>
+		/// No null check here: this throws if read before the Shell and its TerminalArea exist.
+		/// </summary>
+		public static TerminalControl Terminal => TerminalArea.terminal;
+
+		internal static ExplorerArea Explorer => Shell?.ExplorerArea;
+
+		public static List<MapViewer> MapViewers = new List<MapViewer>();
+
+		// CLI Arguments processor.
+		internal static Arguments Arguments { get; set; } = null;
+		/// <summary>
+		/// Null until something assigns it; readers must check for null.
+		/// </summary>
+		internal static Dictionary<Guid, BitmapSource> CLUTPreviews = null;
+
+		internal static AnnotationHost annotationHost = new AnnotationHost();
+		internal static readonly Pen pen = new Pen(Brushes.Black, 2);
+
+		public static bool Verbose { get; set; }
+
+		#region Events and Delegates
+
+		public delegate void InterfaceScaleChangedHandler(double scale);
+		public static event InterfaceScaleChangedHandler InterfaceScaleChanged;
+
+		#endregion
+
+		// Disable a few event handlers in some situations
+		internal static bool IsLoading { get; set; } = false;
+		internal static bool IsStarting { get; set; } = true;
+		public static bool AllowCursorOverride { get; set; } = true;
+
+		/// <summary>
+		/// While true, some event handlers skip their work; DisableEvents and EnableEvents do not
+		/// nest, so one EnableEvents turns them all back on.
+		/// </summary>
+		internal static bool AreEventsDisabled { get; set; } = false;
+
+		public static void DisableEvents()
+		{
+			AreEventsDisabled = true;
+		}
+
+		public static void EnableEvents()
+		{
+			AreEventsDisabled = false;
+		}
+
+		// x1.00 default UI scale.
+		public static double UIScale { get; set; } = 1.0;
+
+		/// <summary>
+		/// Updates UIScale before notifying, so handlers can read either the argument or UIScale.
+		/// </summary>
+		internal static void SetInterfaceScale(double scale = 1.0)
+		{
+			UIScale = scale;
+			RaiseInterfaceScaleChanged(scale);
+		}
+
+		internal static void UpdateStatus(string text = "", bool isError = false)
+		{
+			// Queued at Render priority so callers on any thread can set the text; isError is
+			// ignored.
+			Shell.Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+			{
+				Shell.StatusText.Text = text;
+			});
+		}
+
+		private static void RaiseInterfaceScaleChanged(double scale)
+		{
+			InterfaceScaleChanged?.Invoke(scale);
+		}
+	}
+}

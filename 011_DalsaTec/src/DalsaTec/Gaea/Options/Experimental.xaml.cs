@@ -1,0 +1,47 @@
+using DalsaTec.Gaea.Engine;
+
+namespace DalsaTec.Gaea.Options;
+
+/// <summary>
+/// Interaction logic for Experimental.xaml
+/// </summary>
+public partial class ExperimentalTab : UserControl, IOptionsTab
+{
+	#region Constructor
+	public ExperimentalTab()
+	{
+		InitializeComponent();
+	}
+	#endregion
+
+	/// <summary>
+	/// Two of these flags are held in Globals.Settings and two in User.Options, so each one has to
+	/// be read from and written to the same store.
+	/// </summary>
+	public void LoadSettings()
+	{
+		chkNewAutolayout.IsChecked = User.Options.Graph.NewAutolayout;
+		chkAllowValuesBeyondRange.IsChecked = Globals.Settings.AllowSliderValuesBeyondRange;
+		chkAllowHeightfieldValuesBeyondRange.IsChecked = Globals.Settings.AllowHeightfieldValuesBeyondRange;
+		chkRankedSearch.IsChecked = User.Options.Toolbox.RankedSearch;
+	}
+	public void SaveSettings()
+	{
+		User.Options.Graph.NewAutolayout = chkNewAutolayout.IsChecked();
+		User.Options.Toolbox.RankedSearch = chkRankedSearch.IsChecked();
+		Globals.Settings.AllowSliderValuesBeyondRange = chkAllowValuesBeyondRange.IsChecked();
+		Globals.Settings.AllowHeightfieldValuesBeyondRange = chkAllowHeightfieldValuesBeyondRange.IsChecked();
+	}
+	public void ResetDefaults()
+	{
+		var defaults = new Options();
+		// The beyond-range defaults come from a new Preferences, not from Options, because that is
+		// where they are kept.
+		var gfx = new Preferences();
+
+		chkNewAutolayout.IsChecked = defaults.Graph.NewAutolayout;
+		chkRankedSearch.IsChecked = defaults.Toolbox.RankedSearch;
+		chkAllowValuesBeyondRange.IsChecked = gfx.AllowSliderValuesBeyondRange;
+		chkAllowHeightfieldValuesBeyondRange.IsChecked = gfx.AllowHeightfieldValuesBeyondRange;
+	}
+}

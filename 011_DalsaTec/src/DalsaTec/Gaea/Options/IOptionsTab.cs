@@ -1,0 +1,17 @@
+namespace DalsaTec.Gaea.Options;
+
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Presentation;
+using DalsaTec.Gaea.Shell;
+
+internal interface IOptionsTab
+{
+	internal void LoadSettings();
+	internal void SaveSettings();
+	internal void ResetDefaults();
+
+	/// <summary>
+	/// Cancel has a default empty body, so tabs with nothing to undo do not need to implement it.
+	/// </summary>
+	internal void Cancel() { }
+}

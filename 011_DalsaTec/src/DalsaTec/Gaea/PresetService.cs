@@ -1,0 +1,230 @@
+using System.Reflection;
+using DalsaTec.Gaea.Engine.Data.Data;
+using DalsaTec.Gaea.Engine.Exceptions;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Nodes;
+using Newtonsoft.Json;
+using DalsaTec.Gaea.Engine.Extensions;
+using DalsaTec.Gaea.Licensing;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using DalsaTec.Gaea.QPL;
+using Serilog;
+
+namespace DalsaTec.Gaea;
+
+public static class PresetService
+{
+    #region Fields
+
+    public static List<Preset> Presets = new List<Preset>();
+    public static string PresetExtension = ".preset";
+
+    #endregion
+    
+    #region Public Methods
+
+    public static string PresetFolder;
+
+    public static void Initialize(string location)
+    {
+        PresetFolder = location;
+        if (!Directory.Exists(PresetFolder))
+            Directory.CreateDirectory(PresetFolder);
+    }
+
+    internal static void MigrateDataToDocs()
+    {
+        try
+        {
+            if (Directory.Exists(Paths.Data + @"\Presets"))
+            {
+                FileHelpers.CopyDirectory(Paths.Data + @"\Presets", Paths.Presets);
+                Directory.Delete(Paths.Data + @"\Presets", true);
+            }
+        }
+        catch (Exception ex)
+        {
+            Log.Error(ex.ToString());
+        }
+    }
+
+    // Helps the Preset methods
+    internal static string StoreProperties(PropertyInfo[] properties, Node node)
+    {
+        var dictionary = new Dictionary<string, object>();
+        foreach (var property in properties)
+        {
+            var key = property.Name;
+            var val = property.GetValue(node);
+            
+            dictionary.Add(key, val);
+        }
+
+        return JsonConvert.SerializeObject(dictionary);
+    }
+
+    public delegate void NodePresetAppliedHandler();
+
+    /// <summary>
+    /// Raised when a node has finished applying a preset, unless the caller
+    /// asked to skip the event.
+    /// </summary>
+    public static event NodePresetAppliedHandler NodePresetApplied;
+
+    private static void OnNodePresetApplied()
+    {
+        NodePresetApplied?.Invoke();
+    }
+
+    internal static Dictionary<string, object> GetProperties(string json, Node node)
+    {
+        var p = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
+        return p;
+    }
+
+    public static void LoadAllPresets()
+    {
+        Presets = new List<Preset>();
+        if (!Directory.Exists(PresetFolder))
+        {
+            return;
+        }
+
+        var list = Directory.GetFiles(PresetFolder, $"*{PresetExtension}");
+        var newer = new List<Preset>();
+        foreach (var file in list)
+        {
+            var preset = FileHelpers.LoadFromFile<Preset>(file);
+            if (preset == null) continue;
+            var keys = Engine.Extensions.EnumerableExtensions
+                .AsEnumerable(GaeaGlobals.Metadata.Keys);
+            if (keys.Any(p => p == preset.ApplicableType)) 
+                newer.Add(preset);
+        }
+        Presets.AddRange(newer);
+        Presets.AddRange(GetProxyPresets());
+    }
+
+    public static void SavePreset(Preset preset, string label)
+    {
+        var name = $"{preset.ApplicableType}--{label}";
+        var file = $@"{PresetFolder}\{name}{PresetExtension}";
+        try
+        {
+            if (File.Exists(file) && label != "_default")
+            {
+                var guid = Guid.NewGuid().ToString("N").Substring(0, 6);
+                name = $"{name}--{guid}";
+                preset.Name = $"{label} ({guid})";
+                file = $@"{PresetFolder}\{name}{PresetExtension}";
+            }
+
+            FileHelpers.SaveToFile(file, preset);
+            LoadAllPresets();
+
+        }
+        catch (Exception ex)
+        {
+            Log.Error("Failed to create Preset.");
+            Log.Error(ex.ToString());
+            FileHelpers.TryDelete(file);
+        }
+    }
+
+    public static Preset GetPresetByName(string name)
+    {
+        return Presets.FirstOrDefault(x => x.Name == name);
+    }
+
+    public static Preset GetPresetByName(string name, string type)
+    {
+        return Presets.FirstOrDefault(x => x.Name == name && x.ApplicableType == type);
+    }
+
+    public static Preset GetDefaultPreset(string type)
+    {
+        return Presets.FirstOrDefault(x => x.Name == "_default" && x.ApplicableType == type);
+    }
+
+    public static List<Preset> GetPresetsByType(string Type)
+    {
+        return Presets.Where(p => p.ApplicableType == Type).ToList();
+    }
+
+    public static Preset CreatePreset(string name, Node node, string shortcode = "")
+    {
+        var p = CreatePreset(node, node.GetProperties(), shortcode);
+        p.Name = name;
+        return p;
+    }
+    
+    public static Preset CreatePreset(Node node, PropertyInfo[] properties, string shortcode = "")
+    {
+        var p = new Preset
+        {
+            // only supporting node presets
+            ApplicableType = node.Metadata.Name,
+            Type = PresetType.Node,
+            ShortCode = shortcode,
+            Json = StoreProperties(properties, node)
+        };
+        return p;
+    }
+
+    public static void ApplyPreset(Node node, Preset preset, bool skipEvent = false)
+    {
+        var q = GetProperties(preset.Json, node);
+        node.ApplyProperties(q);
+
+        if (!skipEvent)
+            OnNodePresetApplied();
+    }
+
+    #endregion
+
+    #region Private Methods
+
+    internal static List<Preset> GetProxyPresets()
+    {
+        var betterPresets = new List<Preset>(new[]
+        {
+            CreatePreset("LinearGradient", new Gradient {Type = GradientType.Horizontal}, "lg"),
+            CreatePreset("RadialGradient", new Gradient {Type = GradientType.Radial}, "rg"),
+            CreatePreset("Cone", new Gradient {Type = GradientType.Cone}, "con"),
+            CreatePreset("Hemisphere", new Gradient {Type = GradientType.Hemisphere}, "do"),
+            CreatePreset("RGBSplit", new RGB {Mode = RGBOperation.Split}, "rsp"),
+            CreatePreset("RGBMerge", new RGB {Mode = RGBOperation.Merge}, "rm"),
+            CreatePreset("Splat", new RGB {Mode = RGBOperation.ColorClassification}, "spl"),
+            CreatePreset("Transpose", new Combine {Mechanism = BlendMechanism.Transpose}, "tx"),
+            CreatePreset("Wizard1", new Wizard {Type = WizardType.Site}, "z1"),
+            CreatePreset("Wizard2", new Wizard {Type = WizardType.Site2}, "z2"),
+            CreatePreset("EasyErosion", new Wizard {Type = WizardType.EasyErosion}, "ee"),
+            CreatePreset("Anastamosis", new Glaciation {Mode = GlaciationMode.Anastamosis}, "nas"),
+            CreatePreset("Crumble", new Glaciation {Mode = GlaciationMode.Crumble}, "cru"),
+            CreatePreset("Whorl", new Swirl {Mode = SwirlType.BlackHole}, "wh"),
+        });
+
+        foreach (var (_, md) in GaeaGlobals.Metadata)
+        {
+            var item = md.Instance.GetEnumProperty();
+            if (item?.property == null) continue;
+            var index = 1;
+            foreach (var s in item.Value.names)
+            {
+                var name = $"{md.Name} {s}";
+                var shortcode = $"{md.ShortCode}{index}";
+                var node = md.Create();
+                item.Value.property.SetValue(node, index - 1);
+                var prime = CreatePreset(name, node, shortcode);
+                prime.Type = PresetType.NodePrime;
+                betterPresets.Add(prime);
+                index++;
+            }
+        }
+
+        return betterPresets;
+    }
+
+    #endregion
+}

@@ -1,0 +1,577 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using DalsaTec.Gaea.Controls;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Object;
+using DalsaTec.Gaea.Options;
+using Serilog;
+using Application = System.Windows.Application;
+using MessageBox = System.Windows.MessageBox;
+
+namespace DalsaTec.Gaea
+{
+    public partial class Shell
+    {
+        #region ICommand implementations
+
+        internal void ShowCommandLine(Window window)
+        {
+            Log.Verbose("action-560E55");
+            var variable = new StringBuilder();
+            foreach (var ec in VariableStore.Variables)
+            {
+                variable.Append($"\n    -v {ec.Key}={ec.Value.Value.ToString().QuoteIfNeeded()} ");
+            }
+            // Single-line form built from VariableStore.ToCommandLine(), trimmed so that an empty
+            // variable set leaves no trailing space. This is what finally reaches the clipboard.
+            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" -filename {Session.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
+            // Multi-line form shown in the dialog, with one "-v key=value" per line and values
+            // quoted when needed. With no variables it is just the exe path and the filename.
+            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    -filename {Session.Filename.Surround()}{variable.ToString().TrimEnd()}";
+            var save = QTaskDialogButton.Primary("copy", "Copy to Clipboard");
+            var close = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary);
+            var options = new QTaskDialogOptions
+            {
+                Title = "Build Command Line",
+                MainInstruction = "Build Command Line",
+                Content = gamer,
+                FooterText = "You can use this command line directly from any command prompt.",
+                Icon = QTaskDialogIcon.Information,
+                Buttons = new List<QTaskDialogButton> { save, close },
+                ButtonLayout = QTaskDialogButtonLayout.Classic,
+                DefaultButtonId = save.Id,
+                CancelButtonId = close.Id,
+                AllowHyperlinks = true,
+                Width = 520
+            };
+            var result = QTaskDialog.Show(window, options);
+            if (result.ButtonId == "close")
+                return;
+            if (result.ButtonId == "copy")
+                System.Windows.Clipboard.SetText(gamer);
+            // Unless the dialog was closed, the clipboard ends up holding the one-line form. Any
+            // other button result also reaches this line, so the multi-line text set just above is
+            // always overwritten.
+            System.Windows.Clipboard.SetText(regular);
+        }
+
+        private void CommandToggleTilePreview()
+        {
+            Log.Verbose("action-CD65A0");
+        }
+
+        private void CommandBatchBuild()
+        {
+            Log.Verbose("action-FFD190");
+            if (!File.Exists(Session.Filename))
+            {
+                MboxService.MBox(this, "You must save the file before executing a Batch Build.", "Save File to Proceed", MessageBoxButton.OK, QTaskDialogIcon.Information);
+                return;
+            }
+            if (Session.RefusesBatchBuilds())
+            {
+                MboxService.MBox(this, "Batch Builds are not available in your edition.", "Gaea", MessageBoxButton.OK, QTaskDialogIcon.Information);
+                return;
+            }
+            var batchBuildWindow = new BatchBuildWindow { Owner = this };
+            batchBuildWindow.ShowDialog();
+        }
+        #endregion
+
+        #region Watchers
+
+        public delegate void RegionSelectionChangeHandler(Region region);
+
+        public event RegionSelectionChangeHandler RegionSelectionChanged;
+
+        protected virtual void OnRegionSelectionChanged(Region region)
+        {
+            Log.Verbose("action-80FBDE");
+            var handler = RegionSelectionChanged;
+            if (handler != null) handler(region);
+        }
+        #endregion
+
+        public void NewFile()
+        {
+            Log.Verbose("action-27C3EC");
+            var result = SavePrompt();
+            switch (result)
+            {
+                case SavePromptResult.Yes:
+                    SaveFile();
+                    break;
+                case SavePromptResult.Cancel:
+                    return;
+            }
+            CloseFile();
+            SetupNewFile();
+        }
+
+        internal void SetupNewFile()
+        {
+            Log.Verbose("action-AA66F4");
+            // Returns early only when a build is running and the user answers Yes.
+            if (PreventCloseWhileBuilding())
+                return;
+            // IsLoading stays true while the UI is rebuilt and is switched off before the toolbar
+            // and annotation setup.
+            O.IsLoading = true;
+            O.Graph.Selection.Clear(false);
+            Session.CreateNew();
+            // The resolution carried over is capped at the default, never raised.
+            Session.State.Sizing.Resolution = Math.Min(Session.State.Sizing.Resolution, Session.GetDefaultResolution());
+            B.ClearViewport();
+            NodeViewer.ClearCache();
+            UpdateProjectName(Session.Filename);
+            BuildState.Metadata = null;
+            Session.CurrentPortion = CurrentPortion.Unknown;
+            ResetRegionPreviewMenu();
+            GraphArea.Reset(false);
+            O.Explorer.RecreateTree();
+            O.AssetArea.RecreateExportView();
+            ViewportArea.ViewportToolbar.SetupSkyEditor();
+            ViewportArea.ViewportToolbar.ReloadSettings();
+            O.PropertyArea.HidePropertyToolbar();
+            O.IsLoading = false;
+            ToolbarLoaded();
+            O.annotationHost = new AnnotationHost();
+            O.BuildArea.Reload(true);
+            O.ViewportArea.SetRenderRealistic();
+            SetResolutionMenuItem();
+            ClearAutoSaves();
+            O.Shell.RegionPreviewMenuVisibility();
+            Session.LastTimeSaved = DateTime.Now;
+
+        }
+
+        private bool PreventCloseWhileBuilding()
+        {
+            Log.Verbose("action-911C35");
+            if(BuildState.IsBuilding && MboxService.MBox(this, "Nodes are building, are you sure you want close the existing project?", "Nodes are building?", MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result== QTaskDialogButtonResult.Yes)
+                return true;
+            return false;
+        }
+
+        private void ResetRegionPreviewMenu()
+        {
+            Log.Verbose("action-5F814E");
+            miRegionsPreview.IsChecked = false;
+            miRegionsPreview.ToolTip = "Current region : Whole Terrain";
+        }
+
+        internal void ClearAutoSaves()
+        {
+            Log.Verbose("action-CC9FCC");
+            Session.AutoSaves.Clear();
+            RecreateAutosaveMenu();
+        }
+
+        public bool CloseFileWithPrompt()
+        {
+            Log.Verbose("action-4B69CD");
+            var result = SavePrompt();
+            switch (result)
+            {
+                case SavePromptResult.Yes:
+                    SaveFile();
+                    break;
+                case SavePromptResult.Cancel:
+                    return false;
+            }
+            CloseFile();
+            return true;
+        }
+
+
+        public void CloseFile()
+        {
+            Log.Verbose("action-0C87BA");
+            // Data is frozen to disk only when caching is requested and the cache is not already
+            // frozen.
+            if (UserPrefs.Options.Cache.AlwaysSaveCache || Session.State.Runtime.PersistOnSave)
+            {
+                if (!Session.IsDiskCacheFrozen)
+                {
+                    // The progress dialog is shown for the duration of the freeze and closed when
+                    // disposed at the end of this block.
+                    using var dialog = new Dialogs.ProgressDialog("Freezing Cached Data to Disk", "Please wait, this may take some time...", false);
+                    DiskCache.Freeze();
+                }
+            }
+
+            // close all map viewers
+            if (O.MapViewers.Any())
+            {
+                foreach (var v in O.MapViewers)
+                {
+                    v.Close();
+                }
+            }
+            O.MapViewers.Clear();
+
+            O.AssetArea.RecreateExportView();
+
+            ColorPickerRepository.ClearAllHistories();
+            ChangeFilenameColor(false);
+            B.ClearViewport();
+            Session.LastTimeSaved = DateTime.Now;
+        }
+
+        private void Session_FileOpenFailed(string filename, string reason)
+        {
+            Log.Verbose("action-DF8BBD");
+            MboxService.MBox(this, $"Failed to open file: {Path.GetFileName(filename)}", $"Failed to open file.\n\n{reason}",MessageBoxButton.OK,QTaskDialogIcon.Error);
+            Session.CloseFile();
+        }
+
+        internal void SaveFile()
+        {
+            Log.Verbose("action-1AB398");
+            try
+            {
+                foreach (var v in VariableStore.Variables)
+                {
+                    // File variables whose ExtraData is not yet a string are converted, so they
+                    // serialise as text. An exception on one variable is logged and does not stop
+                    // the others or the save.
+                    if (v.Value.Type != VarType.File || v.Value.ExtraData is string) continue;
+                    try
+                    {
+                        v.Value.ExtraData = v.Value.ExtraData.ToString();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Verbose($"action-705240: {ex}");
+                        Log.Error(ex.ToStringDemystified());
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Verbose($"action-705240-1: {ex}");
+                Log.Error("Enforcing string for existing variables.");
+                Log.Error(ex.ToStringDemystified());
+            }
+            string backup;
+            backup = Session.Filename;
+            // Clearing the filename forces the save dialog below to open. The previous name is
+            // kept in backup so the dialog can suggest its incremented name.
+            if(SaveAs) Session.Filename = null;
+            var fileName = Session.Filename;
+            // A name that is empty, "Untitled" or not ending in ".terrain" is treated as unsaved,
+            // so the user must pick a file.
+            if(string.IsNullOrEmpty(fileName) || fileName == "Untitled" || !fileName.EndsWith(".terrain"))
+			{
+				// If building the suggested name or directory throws, the dialog opens again
+				// without them, so a save is still possible.
+				try
+				{
+                    //save
+					FileDialogs.Save(new FileDialogOptions
+					{
+						Filter = Factory.ProjectFilter,
+						InitialDirectory = MRULocations.GetLocation("save", ""),
+						Title = "Save Terrain",
+						FileName = Path.GetFileName(Increment(backup))
+					}, f => fileName = f);
+				}catch(Exception e)
+				{
+					Log.Verbose($"action-705240-2: {e}");
+					e.HandleException("Save File");
+					//save
+					FileDialogs.Save(new FileDialogOptions
+					{
+						Filter = Factory.ProjectFilter,
+						Title = "Save Terrain"
+					}, f => fileName = f);
+				}
+			}
+            // Reset here as well as at the end, because the early returns below would otherwise
+            // leave SaveAs set for the next save.
+            SaveAs = false;
+            if (string.IsNullOrEmpty(fileName) || fileName == "Untitled")
+                return;
+            // Refuses saving into the install folder. The trailing backslash is trimmed so "Root\"
+            // and "Root" compare equal.
+            if (Path.GetDirectoryName(fileName).TrimEnd('\\') == Paths.Root)
+            {
+                Log.Warning("File not saved. Trying to save at Gaea install location: " + fileName);
+                ShowAlert("File not saved!", "The file was not saved. You still have unsaved changes. Try saving to a new location.", AlertType.Error);
+                return;
+            }
+            if (File.Exists(fileName) && new FileInfo(fileName).IsReadOnly)
+            {
+                Log.Warning("File not saved. Read-only location at " + fileName);
+                ShowAlert("File not saved!", "The file was not saved as it is read-only. You still have unsaved changes. Try saving to a new location.", AlertType.Error);
+                // A read-only target still gets an autosave, so the unsaved changes are not lost.
+                TryAutosave();
+                return;
+            }
+            MRULocations.SetLocation("save", Path.GetDirectoryName(fileName));
+            // Session state is updated only after every rejection check has passed. If
+            // Factory.SaveProj then fails, Session.Filename already points at the new name.
+            Session.Filename = fileName;
+            Session.LastTimeSaved = DateTime.Now;
+            txbFileName.Text = fileName;
+            UpdateProjectName(fileName);
+            // Nodes must flush their state before the project is serialised.
+            foreach (var n in GraphDocument.Nodes)
+                n.OnSaving();
+
+            Session.Project.Metadata["ModifiedVersion"] = Assembly.VersionString;
+            Session.Project.Metadata["DateLastSaved"] = DateTime.Now.ToString("u");
+            var camera = O.Viewport.GetCamera();
+            // Orbit packs yaw, distance and pitch into X, Y and Z. Settings carries the target
+            // position.
+            Session.Project.CurrentTerrain.State.Viewport.Camera = new CameraPreset
+            {
+                Orbit = new Float3(camera.Yaw, camera.Distance, camera.Pitch),
+                Settings = new Float3(camera.Target.X, camera.Target.Y, camera.Target.Z)
+            };
+            // Bookmarks and node references are pruned before serialising, so the saved file holds
+            // no IDs of deleted nodes.
+            SanitizeStateObject();
+            Session.Project.CurrentAsset.Annotations = O.annotationHost.Save();
+
+            try
+            {
+                // attempt to save
+                Factory.SaveProj(fileName, Session.Project);
+            }
+            catch (Exception e)
+            {
+                Log.Verbose($"action-705240-3: {e}");
+                MboxService.MBox(this, "There was an error saving the file.", "Gaea", MessageBoxButton.OK, QTaskDialogIcon.Information);
+                Log.Error(e.ToString().Scrub());
+                // Returning here skips the thumbnail, MRU update and cache clone, so a failed save
+                // is never recorded as recent.
+                return;
+            }
+            NodeViewer.CloseAllPreviews();
+            SaveThumbnail();
+            ChangeFilenameColor(false);
+            Shine();
+            //clone baked data
+            if (Directory.Exists(oldCachePath))
+            {
+                using var dialog = new Dialogs.ProgressDialog("Cloning baked data for new file...", "Please wait, this may take some time...", true);
+                var newCachePath = ProjectCache.CurrentPath;
+                Directory.CreateDirectory(newCachePath);
+                Factory.DirectoryCloneFiles(oldCachePath, newCachePath);
+                oldCachePath = "";
+            }
+            Session.SaveRecentFiles();
+            User.MRU_TOR.AddItem(fileName, false);
+            User.MRU_SUPER.AddItem(fileName, false);
+            RecreateMRU();
+            // Cleared again in case the path above set it.
+            SaveAs = false;
+        }
+
+        private void ChangeFilenameColor(bool makeRed = false)
+        {
+            Log.Verbose("action-C0E8CD");
+            if (makeRed)
+            {
+                txbFileName.Foreground = WPF.GetBrush(BrushName.Red, BrushSet.Muted);
+            }
+            else
+            {
+                txbFileName.Foreground = (System.Windows.Media.Brush) FindResource("Label-Default");
+            }
+        }
+
+        private void RecoverOrphans()
+        {
+            Log.Verbose("action-442A99");
+            var orphans = GraphDocument.Nodes
+                .Where(x => Session.Terrain.GraphTabs.All(g => g.Index != x.GraphIndex)).ToArray();
+            if (orphans.Any())
+            {
+                var result = MboxService.MBox(this, "Gaea found orphan nodes in this file. Should it place them in new tabs for you to review? If you say NO, then the orphan nodes will be deleted.", "Review Orphan Nodes?", MessageBoxButton.YesNo, QTaskDialogIcon.Information);
+                if (result.Result == QTaskDialogButtonResult.No)
+                {
+                    foreach (var id in orphans.Select(x => x.Id))
+                        GraphDocument.Nodes.Remove(id);
+                }
+                else
+                {
+                    // One recovered tab is made per distinct orphan index, reusing that index so
+                    // the orphans reappear under it. Order is appended at the end.
+                    foreach (var grp in orphans.Select(x => x.GraphIndex).Distinct().ToArray())
+                    {
+                        Session.Terrain.GraphTabs.Add(new GraphTab
+                        {
+                            Name = $"Recovered Graph {grp}",
+                            Index = grp,
+                            Order = Session.Terrain.GraphTabs.Count
+                        });
+                    }
+                }
+            }
+        }
+
+        private static void SanitizeStateObject()
+        {
+            Log.Verbose("action-659751");
+            // remove orphan node bookmarks
+            try
+            {
+                // Iterates over a snapshot because entries are removed from the live collection
+                // inside the loop.
+                var ids = Session.State.NodeBookmarks.ToArray();
+                for (var i = 0; i < ids.Length; i++)
+                {
+                    if(!GraphDocument.Nodes.ContainsKey(ids[i]))
+                        Session.State.NodeBookmarks.Remove(ids[i]);
+                }
+            }
+            catch (Exception)
+            {
+                Log.Verbose("action-1A32D0");
+            }
+
+            // check for existence of selected, locked, and underlay ID
+            if (!GraphDocument.Nodes.ContainsKey(Session.State.SelectedNode))
+                Session.State.SelectedNode = -1;
+            if (!GraphDocument.Nodes.ContainsKey(Session.State.LockedNode))
+                Session.State.LockedNode = 0;
+            if (!GraphDocument.Nodes.ContainsKey(Session.State.UnderlayNode))
+                Session.State.UnderlayNode = 0;
+        }
+
+        /// <summary>
+        /// Async void: the caller does not wait, and exceptions are caught here because they would
+        /// not reach it.
+        /// </summary>
+        private static async void SaveThumbnail()
+        {
+            try
+            {
+                // Pixel scale is capped at 1 so high-DPI screens do not enlarge the thumbnail.
+                var prev = O.ViewportArea.GetViewportScreenshot(200, null, (float)Math.Min(O.ViewportArea.Viewport.PixelScale, 1f));
+                var filename = GetScreenshotFilename(Assembly.FilenameTitle);
+                if (filename != null)
+                {
+                    var f = prev;
+                    try
+                    {
+                        await IOHelpers.WriteJpg(System.IO.Path.ChangeExtension(filename, "jpg"), f, 90);
+                        // Disposed only after a successful write. If WriteJpg throws, the
+                        // screenshot is not disposed.
+                        f.Dispose();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.Verbose($"{ex}");
+                        Log.Error(ex.ToStringDemystified());
+                    }
+                }
+            }catch(Exception e)
+            {
+                Log.Verbose($"{e}");
+                Log.Error(e.ToStringDemystified());
+            }
+        }
+
+        internal static string GetScreenshotFilename(string file)
+        {
+            Log.Verbose("action-688CB9");
+            // With non-central storage the thumbnail sits beside the project as a .jpg of the same
+            // name, and the argument is ignored.
+            if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.Central) return System.IO.Path.ChangeExtension(Session.Filename,".jpg");
+            return $"{Paths.Thumbnails}\\" + Factory.SafeFilename(file) + ".jpg";
+        }
+
+        public void SaveFileAs()
+        {
+            Log.Verbose("action-479903");
+            // Captured before SaveFile changes the filename, so the old cache can be cloned into
+            // the new one.
+            oldCachePath = ProjectCache.CurrentPath;
+            SaveAs = true;
+            SaveFile();
+            if (Session.Filename != null)
+                UpdateProjectName(Session.Filename);
+            SaveAs = false;
+        }
+
+        private void CommandSaveIncremental()
+        {
+            Log.Verbose("action-4A5A38");
+            // A file never written to disk has nothing to increment, so this falls back to a
+            // normal save, which prompts for a name.
+            if (!File.Exists(Session.Filename))
+            {
+                SaveFile();
+                return;
+            }
+            oldCachePath = ProjectCache.CurrentPath;
+            // Setting the incremented name first means SaveFile sees a valid .terrain name and
+            // writes without a dialog.
+            Session.Filename = Increment(Session.Filename);
+            SaveFile();
+        }
+
+        public void UpdateProjectName(string name = null)
+        {
+            Log.Verbose("action-EA9AAF");
+            // An explicit name wins. Otherwise only the file part of the session path is used.
+            var tmpName = name ?? Path.GetFileName(Session.Filename);
+            txbFileName.Text = Path.GetFileNameWithoutExtension(tmpName);
+            Title = $"Gaea {Assembly.Version} ({Assembly.Version.Revision}) - {tmpName}";
+        }
+
+        private void CommandImportImage()
+        {
+            Log.Verbose("action-E98419");
+            var d = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = BuildFilterString(typeof(Engine.Services.Export.FileFormats)),
+                InitialDirectory = MRULocations.GetLocation("open", ""),
+                DefaultDirectory = Paths.Projects
+            };
+            User.AssignCustomLocations(d);
+            d.ShowDialog();
+            var file = d.FileName;
+            if (!File.Exists(file)) return;
+            var import = new Nodes.Import { Id = O.Graph.GetNextId(), Filename = file };
+            NodeViewer.SelectNode(import, false);
+            import.Filename = file;
+            // The import node is placed at the centre of the visible graph area of the current
+            // tab.
+            var tab = Session.Terrain.GraphTabs[NodeViewer.CurrentIndex].ViewportLocation;
+            // Offset by half the graph control's size from the tab's viewport location.
+            tab.X += (float)O.Graph.ActualWidth / 2;
+            tab.Y += (float)O.Graph.ActualHeight / 2;
+            O.Graph.AddNode(import, tab, true);
+        }
+
+        private void CommandImportGraph()
+        {
+            Log.Verbose("action-91859A");
+            var d = new Microsoft.Win32.OpenFileDialog
+            {
+                Filter = "Gaea Project File (*.terrain)|*.terrain|Gaea Graph Fragment (*.tfrag)|*.tfrag",
+                InitialDirectory = MRULocations.GetLocation("open", "")
+            };
+            d.ShowDialog();
+            var file = d.FileName;
+            if (!File.Exists(file)) return;
+            // Only the current terrain of the loaded project is imported. A load that does not
+            // yield a Project is ignored.
+            if (Factory.LoadProj<Project>(file, null) is Project p)
+            {
+                var terrain = p.CurrentTerrain.Terrain;
+                ImportTerrain(terrain, file, false);
+            }
+        }
+    }
+}

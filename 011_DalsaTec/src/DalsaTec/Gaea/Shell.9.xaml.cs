@@ -1,0 +1,342 @@
+using AvalonDock;
+using AvalonDock.Layout;
+using AvalonDock.Themes;
+using DalsaTec.Gaea.Dialogs;
+using DalsaTec.Gaea.Dialogs.Documentation;
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.ChangeTracking;
+using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Nodes;
+using DalsaTec.Gaea.Engine.Services.IO;
+using DalsaTec.Gaea.Engine.Services.Logging;
+using DalsaTec.Gaea.Engine.Services.Rendering;
+using DalsaTec.Gaea.Engine.Services.Scripting;
+using DalsaTec.Gaea.Engine.Tools;
+using DalsaTec.Gaea.Engine.Tools.Nvidia;
+using DalsaTec.Gaea.Nodes;
+using DalsaTec.Gaea.Resources;
+using DalsaTec.Gaea.Resources.Localization;
+using DalsaTec.Gaea.Services;
+using DalsaTec.Gaea.Views;
+using DalsaTec.Gaea.Views.Base;
+using DalsaTec.Gaea.Widgets;
+using DalsaTec.Gaea.Widgets.ContextMenus;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Application = System.Windows.Application;
+using Button = System.Windows.Controls.Button;
+using ComboBox = System.Windows.Controls.ComboBox;
+using MessageBox = System.Windows.MessageBox;
+using SettingsManager = DalsaTec.Gaea.Engine.Services.SettingsManager;
+
+namespace DalsaTec.Gaea;
+
+/// <summary>
+///     Interaction logic for Shell.xaml
+/// </summary>
+public partial class Shell : Window
+{
+    private enum DefaultBottomPane
+    {
+        Toolbox,
+        Graph,
+        DataView
+    }
+
+    private async void LoadFile(string filename)
+    {
+        Log.Verbose("action-85499B");
+        try
+        {
+            try
+            {
+                using (new ProgressDialog(Statuses.Progress_OpeningFile, "Please wait, this may take some time...", isIndeterminate: false))
+                {
+                    Mouse.OverrideCursor = Cursors.Wait;
+                    GraphArea.Reset(true);
+                    // The preview resolution is reset to 512 only for a normal open of a session
+                    // or project. Recovery keeps the resolution that was stored.
+                    if (!EngineConstants.IsRecovering && EngineConstants.LoadingType == LoadingMechanism.OpenSessionOrProject)
+                    {
+                        O.Session.Settings.PreviewResolution = 512;
+                    }
+                    // The migration copy is saved before any graph repair below changes the loaded
+                    // data.
+                    SaveMigrationCopy(filename);
+                    SetResolutionMenuItem();
+                    M.EnsureMacros();
+                    foreach (Node node in O.Session.Graph.Nodes.Values)
+                    {
+                        // A null modifier list becomes empty so that the parent wiring and pruning
+                        // below can run on every node.
+                        if (node.Modifiers == null)
+                        {
+                            node.Modifiers = new List<Modifier>();
+                        }
+                        // Every modifier gets its parent set again after loading, since the loop
+                        // assigns it for each one.
+                        node.Modifiers?.ForEach(delegate (Modifier x)
+                        {
+                            x.Parent = node;
+                        });
+                        if (User.Options.Application.PruneOldData)
+                        {
+                            node.PruneModifiers();
+                        }
+                    }
+                    // The repair passes run before the graph is recreated from the terrain, so the
+                    // view is built from the fixed data.
+                    RecoverSaveDefinitions();
+                    RecoverPorts();
+                    RecoverOrphans();
+                    ChangeFilenameColor(gray: false);
+                    RecreateGraphFromTerrain();
+                    O.GraphArea.GraphTabSelectionChanged(forceRun: true);
+                    miBakePersistData.IsChecked = O.Session.Settings.Runtime.PersistOnSave;
+                    switch (O.Session.Settings.Viewport.Settings.RenderMode)
+                    {
+                    case RenderMode.Raw:
+                        ViewportArea.SetRenderRaw();
+                        break;
+                    case RenderMode.Clay:
+                        ViewportArea.SetRenderClay();
+                        break;
+                    case RenderMode.Realistic:
+                        ViewportArea.SetRenderRealistic();
+                        break;
+                    }
+                    if (!EngineConstants.IsRecovering)
+                    {
+                        UpdateProjectName(filename);
+                        try
+                        {
+                            ProgressDialog.SetProgressMessage(Statuses.Progress_LoadingBakedCache);
+                            // The baked cache is loaded on a worker thread. A failure replaces the
+                            // project with a new file and reports it on the UI thread. Loading
+                            // still carries on with the output reload below.
+                            await Task.Run(delegate
+                            {
+                                LoadBakedCache(false);
+                            });
+                        }
+                        catch (Exception ex)
+                        {
+                            Log.Verbose($"{"action-B41334"}: {ex}");
+                            Log.Error(Logger.Sanitize(ex.ToString()));
+                            await Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)delegate
+                            {
+                                // Errors whose message mentions System.Drawing also force the log
+                                // to be flushed.
+                                if (ex.Message.Contains("System.Drawing"))
+                                {
+                                    Logger.ForceFlush();
+                                }
+                                SetupNewFile();
+                                MboxService.MBox(this, Errors.Shell_OpenFailed_Body, Errors.Shell_OpenFailed_Instruction, MessageBoxButton.OK, QTaskDialogIcon.Information, ex.Message, QTaskDialogIcon.Error);
+                            });
+                        }
+                        await Task.Run(delegate
+                        {
+                            OutputNode.Reload(force: false);
+                        });
+                    }
+                    // Zero means no underlay. The id must also still exist in the graph before it
+                    // is used.
+                    if (O.Session.Graph.UnderlayNode != 0 && O.Session.Graph.Nodes.ContainsKey(O.Session.Graph.UnderlayNode))
+                    {
+                        O.Graph.SetUnderlay(O.Graph.Source[O.Session.Graph.UnderlayNode]);
+                    }
+                    // -1 means nothing is selected. A stored id with no matching element also
+                    // clears the selection, and a failed Select is only logged.
+                    if (O.Session.Graph.SelectedNode != -1 && O.Graph.Source.ContainsKey(O.Session.Graph.SelectedNode))
+                    {
+                        try
+                        {
+                            O.Graph.Source[O.Session.Graph.SelectedNode].Select();
+                        }
+                        catch (Exception)
+                        {
+                            Log.Verbose("action-11B747");
+                        }
+                    }
+                    else
+                    {
+                        O.SelectedNode = null;
+                    }
+                    O.ViewportArea.ViewportToolbar.SetupSkyEditor();
+                    O.annotationHost.Load(O.Session.CurrentAsset.Annotations);
+                    // Asset loads drop their baked caches and, by the condition below, never build
+                    // the selected node.
+                    if (EngineConstants.LoadingType == LoadingMechanism.Asset)
+                    {
+                        O.Session.ClearBakedCaches();
+                    }
+                    // The selected node is built only when persisted data is not kept on save,
+                    // because otherwise the loaded cache already holds its result.
+                    if (!O.Session.Settings.Runtime.PersistOnSave && O.SelectedNode != null && EngineConstants.LoadingType != LoadingMechanism.Asset)
+                    {
+                        B.SafelyBuildNode(O.SelectedNode, false, false);
+                    }
+                    // The node elements copy the cache status that was restored from their nodes.
+                    foreach (KeyValuePair<int, NodeElement> current in O.Graph.Source)
+                    {
+                        current.Value.CacheStatus = current.Value.Node.CacheStatus;
+                    }
+                    SetOverrideResolutionMenuItem();
+                    SetBakeResolutionMenuItem();
+                    if (!EngineConstants.IsRecovering)
+                    {
+                        // Templates and safe mode are never added to the recent-file lists.
+                        if (EngineConstants.LoadingType != LoadingMechanism.Template && !CommandLine.SafeMode)
+                        {
+                            User.MRU_TOR.AddItem(filename, false);
+                            User.MRU_SUPER.AddItem(filename, false);
+                        }
+                        O.BuildArea.Reload(asyncEval: true);
+                        O.AssetArea.RecreateExportView();
+                        RecreateMRU();
+                        ToolbarLoaded();
+                        DebugWindow.Refresh();
+                        ResetRegionPreviewMenu();
+                        RegionPreviewMenuVisibility();
+                        ViewportArea.ViewportToolbar.ReloadSettings();
+                    }
+                    // Recovery is ended only after the steps that recovery skips, so IsRecovering
+                    // holds true for the whole load.
+                    if (EngineConstants.IsRecovering)
+                    {
+                        EngineConstants.EndRecovery();
+                        EngineConstants.IsRecovering = false;
+                    }
+                    if (EngineConstants.LoadingType == LoadingMechanism.Template)
+                    {
+                        // A template opens as "Untitled" so that saving does not write over the
+                        // template file.
+                        O.Session.Filename = "Untitled";
+                        UpdateProjectName(O.Session.Filename);
+                    }
+                    O.Explorer.RecreateVariables();
+                    UpdateBookmarkMenu();
+                    // Resetting the loading type last keeps the checks above seeing the mechanism
+                    // that was in use.
+                    EngineConstants.LoadingType = LoadingMechanism.None;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Verbose($"{"action-B41334-1"}: {ex}");
+                Log.Fatal("File open failed");
+                Log.Fatal(Logger.Sanitize(ex.ToString()));
+                User.RecordFailedFile(filename, ex.Message);
+                // On failure the file is recorded, the loading type is cleared, and a new empty
+                // file is set up, so the finally block still finds a session.
+                EngineConstants.LoadingType = LoadingMechanism.None;
+                SetupNewFile();
+            }
+        }
+        finally
+        {
+            // Runs at Render priority and is awaited, so the cursor and loading type are cleared
+            // only when no session exists. Lines after this dereference O.Session and assume one
+            // is present.
+            await Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)delegate
+            {
+                if (O.Session == null)
+                {
+                    Mouse.OverrideCursor = null;
+                    EngineConstants.LoadingType = LoadingMechanism.None;
+                }
+            });
+            // A pending save keeps only the bare name without extension, so the next save has to
+            // ask for a location rather than overwrite the file that was opened.
+            if (O.Session.PendSave)
+            {
+                O.Session.Filename = Path.GetFileNameWithoutExtension(O.Session.Filename);
+                O.Session.PendSave = false;
+                UpdateProjectName(O.Session.Filename);
+            }
+            MigrationReport report = O.Session.MigrationReport;
+            if (report != null && (report.HasChanges || report.HasWarnings))
+            {
+                string sessionFile = O.Session.Filename;
+                try
+                {
+                    // The report is written beside the session file before the filename is
+                    // renamed, so it sits next to the file that was actually loaded. A failure
+                    // here is shown and logged but does not stop the renamed filename or the
+                    // report view.
+                    MigrationReportVisualizer.SaveNextTo(report, sessionFile);
+                }
+                catch (Exception ex)
+                {
+                    MboxService.MBox(this, "Migration Report could not be shown.", "Migration Log Failure", MessageBoxButton.OK, QTaskDialogIcon.Error, ex.Message, QTaskDialogIcon.Information);
+                    Log.Error(ex, "Migration report failed.");
+                }
+                // Worked example: a session at "C:\Maps\Ridge.terrain" becomes
+                // "C:\Maps\Migrated_Ridge.terrain". A name that already starts with "Migrated_" in
+                // any letter case is left as it is, so the prefix is never doubled.
+                string directory = Path.GetDirectoryName(Path.GetFullPath(sessionFile));
+                string name = Path.GetFileName(sessionFile);
+                if (!name.StartsWith("Migrated_", StringComparison.OrdinalIgnoreCase))
+                {
+                    O.Session.Filename = Path.Combine(directory, "Migrated_" + name);
+                }
+                UpdateProjectName(null);
+                ShowMigrationReport();
+            }
+            Mouse.OverrideCursor = null;
+            // The graph is redrawn 2 seconds after loading ends so that elements created during
+            // the load get refreshed.
+            WPF.Delayed(Dispatcher, delegate
+            {
+                O.Graph.RefreshAll();
+            }, 2000, DispatcherPriority.Render, default);
+        }
+    }
+
+    /// <summary>
+    /// Copies the current log, records the loaded modules, and waits for Diagnostics.exe. It then
+    /// opens the form with the log code that was read back from lastLog.txt.
+    /// </summary>
+    private async void SubmitFeedback()
+    {
+        using (new ProgressDialog("Preparing Diagnostics Log", "This log will be added to your feedback to help us understand the state of the software.", true))
+        {
+            // If lastLog.txt is missing after diagnostics has run, this placeholder is sent in its
+            // place.
+            string logCode = "COULD_NOT_GENERATE";
+            Logger.CopyLog(Paths.Local + "\\lastLog.txt");
+            RecordLoadedModules();
+            await Process.Start(new ProcessStartInfo("Diagnostics.exe", "--silent")
+            {
+                CreateNoWindow = true,
+                WindowStyle = ProcessWindowStyle.Hidden
+            }).WaitForExitAsync();
+            if (File.Exists(Paths.Local + "\\lastLog.txt"))
+            {
+                logCode = await File.ReadAllTextAsync(Paths.Local + "\\lastLog.txt");
+            }
+            new BrowserWindow("Gaea Early Access Feedback Form", new Uri("https://feedback.example/@public/forms/FORM_ID?log+code=" + logCode, UriKind.Absolute), BrowserWindowMode.Normal, this, null, BrowserCssMode.Append).ShowDialog();
+        }
+    }
+
+    private async Task SaveScreenshotAsync(string filename)
+    {
+        Log.Verbose("action-5D27F6");
+        (PoolArray<byte> pixels, Resolution resolution) = await O.Viewport.CaptureScreenshotAsync();
+        // The captured pixels are turned into an image with 3 channels per pixel.
+        ImageUtils.Save(ImageUtils.ToImage(pixels, resolution, 3), filename);
+    }
+
+    public delegate void RegionSelectionChangeHandler(Region region);
+}

@@ -1,0 +1,16 @@
+using Gaea.Engine.Attributes;
+using Gaea.Engine.Core.Parameters;
+using Gaea.Properties;
+
+namespace Gaea.Internals.UndoSystem
+{
+    /// <summary>
+    /// Holds no state or behaviour of its own.
+    /// </summary>
+    public class UndoService
+    {
+        public UndoService()
+        {
+        }
+    }
+}

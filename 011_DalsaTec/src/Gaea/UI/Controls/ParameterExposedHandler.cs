@@ -1,0 +1,12 @@
+using System.Windows;
+using System.Windows.Controls;
+using Gaea.Engine.Core.Parameters;
+
+namespace Gaea.UI.Controls
+{
+	/// <summary>
+	/// Callers that omit active pass true, so invoking with only the parameter means it is being
+	/// exposed.
+	/// </summary>
+	public delegate void ParameterExposedHandler(Parameter p, bool active = true);
+}

@@ -1,0 +1,11 @@
+namespace DalsaTec.Gaea.Swarm;
+
+/// <summary>
+/// Represents the terminal status of a Swarm execution.
+/// </summary>
+public enum SwarmResultStatus
+{
+    Success,
+    Cancelled,
+    Failed,
+}
