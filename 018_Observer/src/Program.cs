@@ -15,7 +15,7 @@ class ProcessMonitor
         {
             // The first argument is taken to be the link itself; it is written whole, replacing
             // any earlier file.
-            File.WriteAllText(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\DalsaTec\Gaea\2.0\temp.uri", args[0]);
+            File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "DalsaTec", "Gaea", "2.0", "temp.uri"), args[0]);
             return;
         }
         else if (args.Length < 2)
@@ -29,6 +29,8 @@ class ProcessMonitor
         process2 = FindProcessById(int.Parse(args[1]));
 
         // Attach event handlers for process exit
+        process1.EnableRaisingEvents = true;
+        process2.EnableRaisingEvents = true;
         process1.Exited += (sender, e) => TerminateAll();
         process2.Exited += (sender, e) => TerminateAll();
 
