@@ -181,7 +181,7 @@ public class Comms : MonoBehaviour
 
                 if (colliderSrc != null)
                 {
-                    var mousevalue = colliderSrc[(int)(mousey * 512 * 512 + mousex * 512)];
+                    var mousevalue = colliderSrc[(int)(mousey * 511) * 512 + (int)(mousex * 511)];
                     MetricText.GetComponent<Text>().text = (mousevalue * metricHeight).ToString("###,##0.0") + " m";
                 }
 
