@@ -10,7 +10,7 @@ public static class Logging
     /// The folder is created by the Paths static constructor, which runs when Paths.Logs is first
     /// read here.
     /// </summary>
-    public static string Logfile = $@"{Paths.Logs}\Devices.txt";
+    public static string Logfile = $@"{Paths.Logs}/Devices.txt";
 
     public static void Initialize()
     {

@@ -11,12 +11,12 @@ public static class Paths
     /// constructor fails to write a test file there.
     /// </summary>
     public static string Root { get; set; } = Environment.CurrentDirectory ?? "";
-    public static string Data { get; set; } = $"{Root}\\Data";
-    public static string AppData => $"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}\\DalsaTec\\Gaea\\2.0";
-    public static string Resources => $"{Root}\\Resources";
-    public static string Settings => $"{Data}\\Settings";
-    public static string Logs => $"{Data}\\Logs";
-    public static string Docs { get; set; } = $"{Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)}\\Gaea";
+    public static string Data { get; set; } = $"{Root}/Data";
+    public static string AppData => $"{Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData)}/DalsaTec/Gaea/2.0";
+    public static string Resources => $"{Root}/Resources";
+    public static string Settings => $"{Data}/Settings";
+    public static string Logs => $"{Data}/Logs";
+    public static string Docs { get; set; } = $"{Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)}/Gaea";
 
     /// <summary>
     /// Runs before any path is read, so Logs always points at a folder that exists.

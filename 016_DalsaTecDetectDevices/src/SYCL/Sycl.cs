@@ -420,6 +420,7 @@ public static class Sycl
         private Device(DeviceInfo deviceInfo, SyclQueueHandle safeHandle, SyclLibrary syclLibrary)
         {
             this.syclLibrary = syclLibrary;
+            this.syclQueueHandle = safeHandle;
 
             SyclFunctions = new SyclFunctions()
             {
@@ -583,8 +584,9 @@ public static class Sycl
             {
                 Log.Information("Loading library: " + library + "...");
                 // NativeLibrary.Load throws on failure; catching it leaves the handle zero, so the
-                // caller sees an invalid library instead of an exception.
-                handle = NativeLibrary.Load(library);
+                // caller sees an invalid library instead of an exception. The application folder is
+                // searched first, as the Windows loader does for a bare file name.
+                handle = NativeLibrary.Load(library, typeof(LibraryHandle).Assembly, null);
                 Log.Information("Library loaded successfully");
             }
             catch

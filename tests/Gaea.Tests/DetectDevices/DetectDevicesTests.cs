@@ -1,0 +1,24 @@
+using System.Diagnostics;
+
+namespace Gaea.Tests.DetectDevices;
+
+public class DetectDevicesTests
+{
+    [Fact]
+    public void ActivatesAndDeactivatesEachDeviceIntoAFreshLog()
+    {
+        var dir = Run.TempDir();
+        // Two runs in one folder: the log holds only the last one.
+        for (var i = 0; i < 2; i++)
+        {
+            using var p = Process.Start(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "DetectDevices.dll")]) { WorkingDirectory = dir })!;
+            Assert.True(p.WaitForExit(60_000));
+            Assert.Equal(0, p.ExitCode);
+        }
+
+        var log = File.ReadAllLines(Path.Combine(dir, "Data", "Logs", "Devices.txt"));
+        Assert.Single(log, l => l.StartsWith("INF Activating: AdaptiveCpp/Cpu/cpu/"));
+        Assert.Single(log, l => l.StartsWith("INF Deactivating: AdaptiveCpp/Cpu/cpu/"));
+        Assert.Equal("INF End", log[^1]);
+    }
+}
