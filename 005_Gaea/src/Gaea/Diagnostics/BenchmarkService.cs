@@ -8,7 +8,7 @@
  */
 using Gaea.Diagnostics.SYCL;
 using Newtonsoft.Json;
-using Sycl;
+using static Gaea.Diagnostics.Sycl;
 using System.IO;
 using System.Text;
 
@@ -97,7 +97,7 @@ public sealed class BenchmarkService : OperationService
             File.WriteAllText(diagnosticsPath, Diagnostics.GetHardwareInfo());
             Sycollector.Information("SYCL Collection - " + DateTime.Now.ToLongTimeString());
 
-            List<DeviceInfo> devices        = Sycl.Sycl.GetAvailableDevices(includeThermalCapablityScan: true);
+            List<DeviceInfo> devices        = Sycl.GetAvailableDevices(verbose: true);
 
             WriteRule("Device Activation");
             Write($"Detected {devices.Count} device(s).");
@@ -115,7 +115,7 @@ public sealed class BenchmarkService : OperationService
                 else
                 {
                     Write($"Activating {device.DeviceName} ({device.BackendName})");
-                    if (Sycl.Sycl.Device.TryActivate(device.Id))
+                    if (Sycl.Device.TryActivate(device.Id))
                         Write("Device activated.");
                     else
                         Write("Device did not activate.");
@@ -123,7 +123,7 @@ public sealed class BenchmarkService : OperationService
             }
             // The active list is read back from Sycl rather than built from the TryActivate
             // results, so this list is what gets benchmarked.
-            List<DeviceInfo> activeDevices = Sycl.Sycl.GetActiveDevices();
+            List<DeviceInfo> activeDevices = Sycl.GetActiveDevices();
             if (activeDevices.Count == 0)
             {
                 throw new InvalidOperationException("No SYCL devices were successfully activated.");
@@ -155,7 +155,7 @@ public sealed class BenchmarkService : OperationService
 
                 // A list with a single id is passed, so each call measures one device alone and
                 // returns its elapsed time in totalMs.
-                NativeResult inferenceResult = Sycl.Sycl.Functions.ThermalBenchmarkWithTransfer.Invoke(new List<string> { device.Id }, inputData, outputData, Resolution, 60, iterations, out double totalMs, InteropBridge.defaultInteropBridge);
+                NativeResult inferenceResult = Sycl.Functions.ThermalBenchmarkWithTransfer.Invoke(new List<string> { device.Id }, inputData, outputData, Resolution, 60, iterations, out double totalMs, InteropBridge.defaultInteropBridge);
 
                 // Score is 5000 / totalMs; for example, 2500 ms gives 2.0. A failed call, or a
                 // time that is zero, negative, NaN or infinite, gives 0, which is logged as
@@ -199,11 +199,11 @@ public sealed class BenchmarkService : OperationService
             // earlier exception still propagates.
             try
             {
-                foreach (var activeDevice in Sycl.Sycl.GetActiveDevices())
+                foreach (var activeDevice in Sycl.GetActiveDevices())
                 {
                     try
                     {
-                        if (!Sycl.Sycl.Device.TryDeactivate(activeDevice.Id))
+                        if (!Sycl.Device.TryDeactivate(activeDevice.Id))
                         {
                             Write($"Warning: Cleanup could not deactivate device {activeDevice.DeviceName}.");
                         }

@@ -247,7 +247,7 @@ public sealed partial class DiagnosticsService : OperationService
 
             using HttpResponseMessage response = await PostZipAsync(
                 package.ArchivePath,
-                crash ? "https://diagnostics.example/crash" : "https://diagnostics.example/upload",
+                crash ? Server + "/crash" : Server + "/upload",
                 token);
 
             // The body is read before the status check so that an error message can include

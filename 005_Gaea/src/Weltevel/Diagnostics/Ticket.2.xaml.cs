@@ -22,7 +22,7 @@ namespace Weltevel.Diagnostics
                 // and the label blank.
                 if (lines.Length > 1)
                 {
-                    txn = Simcrypt.ConvertString(lines[1]);
+                    txn = Simcrypt.Decrypt(lines[1]);
                     // Substring(0, 4) throws when the decoded value is shorter than four
                     // characters, and the catch then sets txn to "XXX" while the label stays
                     // empty.

@@ -33,7 +33,7 @@ public static class SyclLoader
             if (device.IsFallbackDevice) continue;
             if (device.RequiresDriverUpdate) continue;
             // This triggers the actual backend/driver loading
-            SYCL.Sycl.Device.TryActivate(device.Id);
+            Sycl.Device.TryActivate(device.Id);
             // This is logged whether or not TryActivate succeeded, because its result is not
             // checked.
             Log.Debug($"\tLoaded backend for device: {device.DeviceName} ({device.BackendName})");
@@ -59,7 +59,7 @@ public static class SyclLoader
         // nothing.
         foreach (var id in backendIds)
         {
-            SYCL.Sycl.Device.TryActivate(id);
+            Sycl.Device.TryActivate(id);
             Log.Debug("\tLoaded SYCL backend: " + id);
         }
     }

@@ -253,7 +253,7 @@ public partial class TerminalControl : UserControl
             name,
             description,
             arguments => Task.FromResult(handler(arguments)),
-            isAsync: false,
+            IsAsync: false,
             isHidden);
         InvalidateAutocompleteCache();
     }
@@ -265,7 +265,7 @@ public partial class TerminalControl : UserControl
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         ArgumentNullException.ThrowIfNull(handler);
-        _commands[name] = new ConsoleCommand(name, description, handler, isAsync: true, isHidden);
+        _commands[name] = new ConsoleCommand(name, description, handler, IsAsync: true, isHidden);
         InvalidateAutocompleteCache();
     }
 
