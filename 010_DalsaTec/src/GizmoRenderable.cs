@@ -5,7 +5,7 @@ using DalsaTec.Gaea.RenderEngine.Rendering;
 /// GPU-side drawable created per scene object and disposed by RenderScene when the object is no
 /// longer drawn.
 /// </summary>
-internal interface GizmoRenderable : IDisposable
+internal interface ObjectRenderer : IDisposable
 {
     void Draw(in DrawContext dc);
 }

@@ -8,7 +8,7 @@ using System.Text;
 internal static class ShaderIncluder
 {
     private static EmbeddedShaderSourceProvider shaderSource =
-        new("Gaea.Viewport.Shaders");
+        new("Gaea.Viewport.Shaders.");
 
     /// <summary>
     /// The directive must fill the whole line apart from surrounding whitespace, with a quoted path

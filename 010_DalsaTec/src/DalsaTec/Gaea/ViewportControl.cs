@@ -282,15 +282,15 @@ public sealed class ViewportControl : GLWpfControl
 		set
 		{
 			_fxaaQuality = value;
-			// The quality preset goes to the BlurEffect post effect as its integer Mode; if the
-			// device or effect does not exist yet, only the cached value changes.
-			BlurEffect fxaa = _device?.GetPostEffect<BlurEffect>();
+			// The quality preset goes to the PoissonBlurEffect post effect as its integer Quality;
+			// if the device or effect does not exist yet, only the cached value changes.
+			PoissonBlurEffect fxaa = _device?.GetPostEffect<PoissonBlurEffect>();
 			if(fxaa == null)
 			{
 				return;
 			}
 
-			fxaa.Mode = (int)value;
+			fxaa.Quality = (int)value;
 		}
 	}
 
@@ -317,14 +317,15 @@ public sealed class ViewportControl : GLWpfControl
 		{
 			_fogDensity = value;
 			// Each fog setter follows one pattern: the value is always cached in its field, and it
-			// is written to the FogEffect only when the device and that effect both exist.
-			FogEffect fog = _device?.GetPostEffect<FogEffect>();
+			// is written to the LightingEffect (the fog pass) only when the device and that
+			// effect both exist.
+			LightingEffect fog = _device?.GetPostEffect<LightingEffect>();
 			if(fog == null)
 			{
 				return;
 			}
 
-			fog.Density = value;
+			fog.Strength = value;
 		}
 	}
 
@@ -337,12 +338,12 @@ public sealed class ViewportControl : GLWpfControl
 		set
 		{
 			_fogAmbientColor = value;
-			FogEffect fog = _device?.GetPostEffect<FogEffect>();
+			LightingEffect fog = _device?.GetPostEffect<LightingEffect>();
 			if(fog == null)
 			{
 				return;
 			}
-			fog.SkyColor = value;
+			fog.AmbientColor = value;
 		}
 	}
 
@@ -355,12 +356,12 @@ public sealed class ViewportControl : GLWpfControl
 		set
 		{
 			_fogHorizonColor = value;
-			FogEffect fog = _device?.GetPostEffect<FogEffect>();
+			LightingEffect fog = _device?.GetPostEffect<LightingEffect>();
 			if(fog == null)
 			{
 				return;
 			}
-			fog.HorizonColor = value;
+			fog.SunColor = value;
 		}
 	}
 
@@ -373,12 +374,12 @@ public sealed class ViewportControl : GLWpfControl
 		set
 		{
 			_fogZenithColor = value;
-			FogEffect fog = _device?.GetPostEffect<FogEffect>();
+			LightingEffect fog = _device?.GetPostEffect<LightingEffect>();
 			if(fog == null)
 			{
 				return;
 			}
-			fog.GroundColor = value;
+			fog.ShadowColor = value;
 		}
 	}
 
@@ -387,15 +388,15 @@ public sealed class ViewportControl : GLWpfControl
 	/// </summary>
 	public FogMode FogMode
 	{
-		get => (FogMode)_device?.GetPostEffect<FogEffect>()?.Mode;
+		get => (FogMode)_device?.GetPostEffect<LightingEffect>()?.LightingMode;
 		set
 		{
-			var fog = _device?.GetPostEffect<FogEffect>();
+			var fog = _device?.GetPostEffect<LightingEffect>();
 			if(fog == null)
 			{
 				return;
 			}
-			fog.Mode = (int)value;
+			fog.LightingMode = (int)value;
 		}
 	}
 
@@ -454,7 +455,7 @@ public sealed class ViewportControl : GLWpfControl
 		// Only the WPF adapter keeps modifier state, so other adapter types are left untouched.
 		if(_inputAdapter is WpfInputAdapter wpfInputAdapter)
 		{
-			wpfInputAdapter.ReleaseModifiers();
+			wpfInputAdapter.ResetState();
 		}
 	}
 
@@ -481,7 +482,7 @@ public sealed class ViewportControl : GLWpfControl
 	/// <param name="e">The event data.</param>
 	private void OnViewportLostFocus(object sender, RoutedEventArgs e)
 	{
-		(_inputAdapter as WpfInputAdapter)?.ReleaseModifiers();
+		(_inputAdapter as WpfInputAdapter)?.ResetState();
 	}
 
 	/// <summary>
@@ -647,8 +648,7 @@ public sealed class ViewportControl : GLWpfControl
 			_scene,
 			CreateRenderContext,
 			() => _dpiScaleX,
-			() => _dpiScaleY,
-			requireRepeatedWheelForAltZoom: false);
+			() => _dpiScaleY);
 
 		// ViewportLoaded is raised from inside this call, when controllers and scene exist but
 		// post effects are not yet added and isRenderReady is still false.
@@ -669,8 +669,8 @@ public sealed class ViewportControl : GLWpfControl
 		CameraSetSpeed(_cameraSpeed);
 
 		// Fog is added before blur, which fixes their order in the post-effect list.
-		_device.PostEffects.Add(new FogEffect(_device));
-		_device.PostEffects.Add(new BlurEffect(_device));
+		_device.PostEffects.Add(new LightingEffect(_device));
+		_device.PostEffects.Add(new PoissonBlurEffect(_device));
 
 		var renderContext = CreateRenderContext();
 		// A zero-length update applies the orbit to the camera without any time-based movement
@@ -942,6 +942,50 @@ public sealed class ViewportControl : GLWpfControl
 			_scene.RemoveObject(annotation);
 		}
 	}
+
+	/// <summary>
+	/// Gets whether initialization has built the device, scene, camera and controllers.
+	/// </summary>
+	public bool IsReady => isRenderReady;
+
+	/// <summary>
+	/// Gets the orientation grid overlay, or null before initialization.
+	/// </summary>
+	public GridObject Grid => gridOverlay;
+
+	/// <summary>
+	/// Gets the scene object that draws the terrain, or null before initialization.
+	/// </summary>
+	public TerrainGridObject TerrainObject => terrainOverlay;
+
+	/// <summary>
+	/// Stops composition ticks from requesting redraws; explicit redraws (camera changes,
+	/// screenshots) still render, and the next load starts ticking again.
+	/// </summary>
+	public void PauseRendering() => _isRenderingWhenReady = false;
+
+	/// <summary>
+	/// Frees the terrain's maps by putting a flat placeholder of the given size in their place.
+	/// </summary>
+	/// <param name="size">Placeholder heightmap size in texels per side.</param>
+	public void Clear(int size)
+	{
+		TerrainData terrain = _scene?.Terrain;
+		if(terrain == null)
+		{
+			return;
+		}
+
+		Map map = GenerateHeightmap(new Resolution(size, size));
+		terrain.SetHeightmap(map, disposeOld: true);
+		terrain.SetAlbedo(GenerateAlbedo(map, terrain.Definition), disposeOld: true);
+		InvalidateVisual();
+	}
+
+	/// <summary>
+	/// Tears the viewport down as unloading does; the next render frame builds it anew.
+	/// </summary>
+	public void Dispose() => OnUnloaded(this, null);
 
 	/// <summary>
 	/// Gets the current orbit camera yaw in radians.
@@ -1219,7 +1263,7 @@ public sealed class ViewportControl : GLWpfControl
 			PoolArray<byte> screenshot =
 				_device.ReadCurrentFramebufferRgb(
 					viewportSize,
-					flipVertical: true);
+					flipY: true);
 
 			// Every caller that shared the request receives this same buffer.
 			source.SetResult((screenshot, viewportSize));

@@ -28,7 +28,7 @@ public sealed class GlCopyEffect : IGlPostProcessEffect, IDisposable
         program.Bind();
         // Only the color input is bound; depthTex is not used by this effect.
         PassHelpers.BindColorInput(program, inputColorTex);
-        // Closes the GPU timer for this pass; every effect calls it last.
+        // Draws the pass (the device's fullscreen triangle); every effect calls it last.
         device.EndGpuTimer();
     }
 

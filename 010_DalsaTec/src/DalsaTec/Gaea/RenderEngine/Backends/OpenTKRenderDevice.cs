@@ -46,7 +46,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
         private PickBuffer? _pick;
 
         // Scene depth (range depth for snapping) cached FBO
-        private DepthTarget? _sceneDepth;
+        private DepthBuffer? _sceneDepth;
         /// <summary>
         /// Viewport size at the last depth copy; a change forces a fresh copy.
         /// </summary>
@@ -129,7 +129,11 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             }
         }
 
-        internal void ReleaseResources() => _fullscreenTriangle.Draw();
+        /// <summary>
+        /// Draws the fullscreen triangle with the program a post effect has bound; each effect
+        /// calls it last in Apply.
+        /// </summary>
+        internal void EndGpuTimer() => _fullscreenTriangle.Draw();
 
         public IList<IGlPostProcessEffect> PostEffects => _postEffects;
 
@@ -140,7 +144,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
         public void SetPostEffectEnabled(string name, bool enabled)
         {
             var fx = GetPostEffectByName(name);
-            if (fx != null) fx.Enabled = enabled;
+            if (fx != null) fx.IsEnabled = enabled;
         }
 
         /// <summary>
@@ -236,7 +240,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             for (int i = 0; i < _postEffects.Count; i++)
             {
                 var fx = _postEffects[i];
-                if (!fx.Enabled)
+                if (!fx.IsEnabled)
                     continue;
 
                 executed = true;
@@ -273,7 +277,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
         private bool IsLastEnabledAfter(int index)
         {
             for (int j = index + 1; j < _postEffects.Count; j++)
-                if (_postEffects[j].Enabled) return false;
+                if (_postEffects[j].IsEnabled) return false;
             return true;
         }
 
@@ -428,10 +432,10 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
         public override void BeginPickPass(int viewportWidth, int viewportHeight)
         {
             _pick ??= new PickBuffer();
-            _pick.ClearTargets(viewportWidth, viewportHeight);
+            _pick.BeginPass(viewportWidth, viewportHeight);
         }
 
-        public override void EndPickPass() => _pick?.RestoreOutput();
+        public override void EndPickPass() => _pick?.EndPass();
 
         /// <summary>
         /// When no pick pass has ever run, it returns false with id 0 and depth 1.
@@ -442,7 +446,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             // Ensure read from FBO attachment 0
             GL.ReadBuffer(ReadBufferMode.ColorAttachment0);
             // yTopLeft counts rows from the top of the viewport.
-            return _pick != null && _pick.ReadPixel(x, yTopLeft, out id, out depth01);
+            return _pick != null && _pick.TryReadPick(x, yTopLeft, out id, out depth01);
         }
 
         // Projection-only inverse using NDC depth
@@ -485,7 +489,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             in Vector4 color,
             PolygonFillMode mode)
         {
-            if (mode != PolygonFillMode.StencilCover) return; // StencilCover only
+            if (mode != PolygonFillMode.Fan) return; // Fan only: PolygonRenderer fills a triangle fan
 
             // Fewer than three vertices enclose no area.
             if (polygonLocal.Length < 3) return;
@@ -562,7 +566,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
         /// </summary>
         public override void UpdateSceneDepthCache(RenderContext rc)
         {
-            _sceneDepth ??= new DepthTarget();
+            _sceneDepth ??= new DepthBuffer();
 
             if (_sdW != rc.Viewport.Width || _sdH != rc.Viewport.Height)
             {
@@ -579,7 +583,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
 
             if (!_sdDirty) return;
 
-            _sceneDepth.CopyPreservingBinding(rc.Viewport.Width, rc.Viewport.Height);
+            _sceneDepth.CopyFromBound(rc.Viewport.Width, rc.Viewport.Height);
             _sdDirty = false;
         }
 
@@ -593,7 +597,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             // Rounds to the nearest pixel; y counts from the top, as in picking.
             int x = (int)MathF.Round(screenPx.X);
             int yTop = (int)MathF.Round(screenPx.Y);
-            return _sceneDepth.ReadDepth(x, yTop, out depth01);
+            return _sceneDepth.TryReadDepth(x, yTop, out depth01);
         }
 
         /// <summary>

@@ -231,6 +231,10 @@ public sealed class FreeLookCameraController : ICameraController
     /// <param name="dtSeconds">Delta time in seconds.</param>
     public void Update(Camera camera, InputState input, float dtSeconds, in RenderContext render)
     {
+        // Each frame reports only its own action, so an idle frame reads None (as the orbit
+        // controller does).
+        CurrentAction = CameraAction.None;
+
         // Rotate when LookButton is held, optionally with Alt modifier
         if (IsActive && !(Scene?.IsInteracting ?? false) && input.IsButtonDown(LookButton) && (!LookRequiresAlt || input.IsKeyDown(Key.Alt)))
         {

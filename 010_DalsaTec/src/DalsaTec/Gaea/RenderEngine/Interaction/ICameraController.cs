@@ -11,7 +11,7 @@ public interface ICameraController
     /// <summary>
     /// Applies camera movement based on the current input state.
     /// </summary>
-    void Update2(
+    void Update(
         Camera camera,
         InputState input,
         float dtSeconds,

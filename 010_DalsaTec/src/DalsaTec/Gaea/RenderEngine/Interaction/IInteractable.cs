@@ -6,18 +6,18 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction;
 public interface IInteractable
 {
     /// <summary>
-    /// Hit-test entry point used by controllers.
-    /// Returns <see langword="true"/> when the pointer hits this element.
+    /// Pointer-down entry point used by controllers.
+    /// Returns <see langword="true"/> when the pointer hits this element and it takes capture.
     /// </summary>
-    bool HitTest(in InteractionContext ctx, in PointerEvent e);
+    bool OnPointerDown(in InteractionContext ctx, in PointerEvent e);
 
     /// <summary>
-    /// Receives a pointer-down event for this element.
+    /// Receives pointer moves while this element holds capture.
     /// </summary>
-    void OnPointerDown2(in InteractionContext ctx, in PointerEvent e);
+    void OnPointerMove(in InteractionContext ctx, in PointerEvent e);
 
     /// <summary>
     /// Receives a pointer-up event for this element.
     /// </summary>
-    void OnPointerUp2(in InteractionContext ctx, in PointerEvent e);
+    void OnPointerUp(in InteractionContext ctx, in PointerEvent e);
 }

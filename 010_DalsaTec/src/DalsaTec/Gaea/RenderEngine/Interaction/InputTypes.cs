@@ -64,11 +64,11 @@ public readonly struct KeyEvent
         KeyEventType type,
         Key key,
         Modifiers modifiers,
-        char charValue = '\0')
+        char charUtf32 = '\0')
     {
         Type = type;
         Key = key;
         Modifiers = modifiers;
-        Char = charValue;
+        Char = charUtf32;
     }
 }
