@@ -1,7 +1,6 @@
 using System;
 using System.Numerics;
 using System.Windows;
-using DalsaTec.Gaea.Annotations.Viewport3D;
 using DalsaTec.Gaea.Controls.Annotations;
 using DalsaTec.Gaea.Engine.Fx;
 

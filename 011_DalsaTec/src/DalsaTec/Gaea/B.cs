@@ -4,14 +4,10 @@ using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Resources;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Parsers;
 using DalsaTec.Gaea.Render;
 using DalsaTec.Gaea.RenderEngine.Core;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Viewport3D;
-using DalsaTec.Gaea.WPF.Services;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -156,16 +152,16 @@ namespace DalsaTec.Gaea
 			}
 		}
 
-		private static void LaunchBuild(SwarmRunnerType type = SwarmRunnerType.GaeaConsole, bool waitForExit = true)
+		private static void LaunchBuild(SwarmRunnerType type = SwarmRunnerType.UI, bool waitForExit = true)
 		{
 			// Launch Process
 			var startInfo = type switch
 			{
-				SwarmRunnerType.GaeaConsole => new ProcessStartInfo($@"{Paths.Root}\Gaea.exe",
+				SwarmRunnerType.UI => new ProcessStartInfo($@"{Paths.Root}\Gaea.exe",
 					$"-build \"{PGraph.Filename}\""),
-				SwarmRunnerType.GaeaSwarm => new ProcessStartInfo($@"{Paths.Root}\Gaea.Swarm.exe",
+				SwarmRunnerType.CLI => new ProcessStartInfo($@"{Paths.Root}\Gaea.Swarm.exe",
 					$"\"{PGraph.Filename}\""),
-				SwarmRunnerType.GaeaSwarmController => new ProcessStartInfo($@"{Paths.Root}\Gaea.SwarmHost.exe",
+				SwarmRunnerType.SwarmHost => new ProcessStartInfo($@"{Paths.Root}\Gaea.SwarmHost.exe",
 					$"\"{PGraph.Filename}\""),
 				_ => null
 			};
@@ -299,12 +295,12 @@ namespace DalsaTec.Gaea
 		{
 			return resolution switch
 			{
-				BuildResolution.Resolution512 => 0,
-				BuildResolution.Resolution1024 => 1,
-				BuildResolution.Resolution2048 => 2,
-				BuildResolution.Resolution4096 => 3,
-				BuildResolution.Resolution8192 => 4,
-				BuildResolution.Resolution16384 => 5,
+				BuildResolution.x512 => 0,
+				BuildResolution.x1024 => 1,
+				BuildResolution.x2048 => 2,
+				BuildResolution.x4096 => 3,
+				BuildResolution.x8192 => 4,
+				BuildResolution.x16384 => 5,
 				_ => 2
 			};
 		}

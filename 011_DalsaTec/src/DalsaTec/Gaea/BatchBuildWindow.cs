@@ -18,7 +18,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Dark.Net;
-using Gaea.Application.SwarmControl;
 using Microsoft.Win32;
 using DalsaTec.Gaea.Swarm;
 
@@ -61,9 +60,9 @@ public partial class BatchBuildWindow : Window
 	};
 
 	/// <summary>
-	/// Used to spawn each queued job as its own child process.
+	/// Used to spawn each queued job as its own child process: the Swarm command line beside Gaea.
 	/// </summary>
-	private static string Exe => Environment.ProcessPath!;
+	private static string Exe => Path.Combine(Paths.Root, "Gaea.Swarm.exe");
 
 	public BatchBuildWindow() : this(null)
 	{
@@ -533,8 +532,7 @@ public partial class BatchBuildWindow : Window
 
 				Queue.Items.Refresh();
 				Status.Text = $"Running {i + 1} of {jobs.Length}";
-				// Each job runs the current executable with that job's Swarm arguments, started
-				// from Paths.Root.
+				// Each job runs Gaea.Swarm with that job's Swarm arguments, started from Paths.Root.
 				var process = new ProcessStartInfo(Exe) { UseShellExecute = false, WorkingDirectory = Paths.Root };
 				foreach (var argument in SwarmCommandFormatter.Arguments(job))
 				{

@@ -1,5 +1,4 @@
 using ImageMagick;
-using DalsaTec.Gaea.Engine.Extensions;
 using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea;

@@ -6,6 +6,7 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using DalsaTec.Gaea.Engine.Fx;
 using Path = System.Windows.Shapes.Path;
+using DalsaTec.Gaea.UI;
 
 namespace DalsaTec.Gaea;
 

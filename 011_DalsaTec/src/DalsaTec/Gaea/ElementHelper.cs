@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Media;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using Color = System.Windows.Media.Color;
 
 namespace DalsaTec.Gaea;
 

@@ -164,3 +164,50 @@ public enum SnapToItemMode
     EdgeOnly,
     CenterOnly
 }
+
+/// <summary>
+/// How a group holds its nodes: laid out freely, as a plain group, or as a stack.
+/// </summary>
+public enum GroupMode
+{
+    Free,
+    Group,
+    Stack
+}
+
+/// <summary>
+/// Severity of an alert shown by AlertPresenter; it picks the alert's palette.
+/// </summary>
+public enum AlertType
+{
+    Information,
+    Warning,
+    Error,
+    Success
+}
+
+/// <summary>
+/// Accent colours of the theme; WPF.GetBrush looks up "Accent-[set-]name".
+/// </summary>
+public enum BrushName
+{
+    Red,
+    Green,
+    Gray,
+    Blue,
+    Bright,
+    Yellow,
+    Teal,
+    Orange
+}
+
+/// <summary>
+/// Variants of each accent colour; Standard has no infix in the resource key.
+/// </summary>
+public enum BrushSet
+{
+    Standard,
+    Muted,
+    Strong,
+    Transparent
+}

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using Microsoft.Win32;
-using DalsaTec.Gaea.GraphicalUserInterface;
 
 namespace DalsaTec.Gaea;
 

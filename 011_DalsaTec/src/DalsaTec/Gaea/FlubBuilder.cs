@@ -5,16 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
-using Gaea.Compiler;
-using Gaea.Compiler.Type;
-using Gaea.Framework;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Runtime;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using static DalsaTec.Gaea.Engine.Compiler.GSDCompiler;
 
 namespace DalsaTec.Gaea
 {

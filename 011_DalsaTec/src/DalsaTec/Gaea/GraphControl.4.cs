@@ -12,20 +12,12 @@ using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Controls.Interactions;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Analysis;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Keying.Capabilities;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Resources.Styles;
-using DalsaTec.Gaea.Services.Books;
-using DalsaTec.Gaea.Services.Projects;
-using DalsaTec.Gaea.Windows;
-using DalsaTec.PictViewer;
 using Serilog;
 using Windows.Win32;
 
-using Graph = DalsaTec.Gaea.Engine.Fx.Graph;
 
 using Node = DalsaTec.Gaea.Engine.Fx.Node;
 using Point = System.Windows.Point;

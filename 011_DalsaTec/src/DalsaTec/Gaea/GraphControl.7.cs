@@ -10,9 +10,7 @@ using System.Windows.Threading;
 using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Controls.Interactions;
-using DalsaTec.Gaea.Engine.ClassLibrary;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Styling;
 using Serilog;
 
 namespace DalsaTec.Gaea;
@@ -421,11 +419,6 @@ public sealed partial class GraphControl : Control
     }
 
     #region Helpers
-
-    NodeElement? GetNodeElement(int id)
-    {
-        return Source.GetValueOrDefault(id);
-    }
 
     internal static MenuItem CreateColorMenuItem(int colorIndex, string? header = null)
     {

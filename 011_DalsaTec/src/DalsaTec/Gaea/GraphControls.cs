@@ -12,11 +12,9 @@ using DalsaTec.Gaea;
 using DalsaTec.Gaea.Controls.Interactions;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Resources;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Toolbars;
 using DalsaTec.Gaea.Resources.Localization;
-using UI.Style;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using AvalonDock.Layout;
@@ -25,10 +23,8 @@ using AvalonDock;
 using AvalonDock.Layout.Serialization;
 using GongSolutions.Wpf.DragDrop;
 using GongSolutions.Wpf.DragDrop.Utilities;
-using DalsaTec.Gaea.UIComponents;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
-using QTaskDialogLibrary;
 
 namespace DalsaTec.Gaea;
 

@@ -1,10 +1,6 @@
-using Gaea.Elements;
-using Gaea.Helpers;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.Engine.Events;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Helpers;
-using DalsaTec.Gaea.Properties;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
-using static DalsaTec.Gaea.NodeCatalog;
 using Version = System.Version;
 
 namespace DalsaTec.Gaea

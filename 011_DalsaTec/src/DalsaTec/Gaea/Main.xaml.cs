@@ -8,30 +8,9 @@ using AvalonDock.Layout;
 using Babel.Licensing;
 using GongSolutions.Wpf.DragDrop;
 using Humanizer;
-using DalsaTec.Gaea.Database;
-using Gaea.Nodes;
-using DalsaTec.Gaea.BindingModel;
-using DalsaTec.Gaea.Changes;
 using DalsaTec.Gaea.Commands;
-using DalsaTec.Gaea.Debugging;
-using DalsaTec.Gaea.Diagnostics;
 using DalsaTec.Gaea.Editors;
-using DalsaTec.Gaea.Exceptions;
-using DalsaTec.Gaea.Interfaces;
-using DalsaTec.Gaea.Namers;
-using DalsaTec.Gaea.Powershell;
-using DalsaTec.Gaea.Preferences;
-using DalsaTec.Gaea.Serial;
-using DalsaTec.Gaea.Serial.Graph;
-using DalsaTec.Gaea.Services;
-using DalsaTec.Gaea.Usages;
-using DalsaTec.Gaea.Variables;
-using DalsaTec.Gaea.ViewModel;
-using Rectangle = Gaea.Core.Structures.Rectangle;
 using DalsaTec.Gaea.Helpers;
-using DalsaTec.Gaea.Interaction;
-using DalsaTec.Gaea.Init;
-using Workspace = DalsaTec.Gaea.ViewModel.Workspace;
 
 // ReSharper disable ObjectCreationAsStatement
 #pragma warning disable CS8602 // Dereference of a possibly null reference.

@@ -13,6 +13,9 @@ using DalsaTec.Gaea.Controls.Interactions;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
+using Grid = System.Windows.Controls.Grid;
+using Color = System.Windows.Media.Color;
+using Action = System.Action;
 
 namespace DalsaTec.Gaea
 {

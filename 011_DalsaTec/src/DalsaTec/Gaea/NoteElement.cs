@@ -9,7 +9,6 @@ using System.Windows.Media;
 using GongSolutions;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Events;
 
 namespace DalsaTec.Gaea{
     public class NoteElement : Element, INotifyPropertyChanged{

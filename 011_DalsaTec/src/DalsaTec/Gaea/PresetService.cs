@@ -1,15 +1,11 @@
 using System.Reflection;
-using DalsaTec.Gaea.Engine.Data.Data;
-using DalsaTec.Gaea.Engine.Exceptions;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
 using Newtonsoft.Json;
-using DalsaTec.Gaea.Engine.Extensions;
-using DalsaTec.Gaea.Licensing;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using DalsaTec.Gaea.QPL;
 using Serilog;
+using System.IO;
 
 namespace DalsaTec.Gaea;
 

@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using DalsaTec.Gaea.Core.Misc;
 using Dark.Net;
 using DalsaTec.Gaea.Controls;
 
@@ -227,7 +226,7 @@ public partial class QTaskDialogWindow : Window
         // A per-button Size overrides the dialog-wide ButtonSize; Default then resolves by layout,
         // to CommandLink for stacked buttons and Normal for the classic row.
         var size = dialogButton.Size ?? _options.ButtonSize;
-        if (size == QTaskDialogButtonSize.Default)
+        if (size == QTaskDialogButtonSize.Auto)
         {
             size = isCommandLink ? QTaskDialogButtonSize.CommandLink : QTaskDialogButtonSize.Normal;
         }

@@ -13,7 +13,6 @@ using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.QEL;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Resources.Localization;
 using Region = DalsaTec.Gaea.Engine.Fx.Region;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.ComponentModel;
 using Dark.Net;
-using DalsaTec.GaeaUI.Fx;
 using DalsaTec.Gaea.Engine;
 using static DalsaTec.Gaea.O;
 using Region = DalsaTec.Gaea.Engine.Fx.Region;

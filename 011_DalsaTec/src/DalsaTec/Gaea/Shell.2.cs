@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using GaeaCmd;
 using Humanizer;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
@@ -21,6 +20,7 @@ using DalsaTec.Gaea.Engine.Services.IO;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Resources.Localization;
 using Serilog;
+using Timer = System.Timers.Timer;
 
 // ReSharper disable InconsistentNaming
 

@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Object;
 using DalsaTec.Gaea.Options;
 using Serilog;
 using Application = System.Windows.Application;

@@ -5,11 +5,10 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using AvalonDock;
 using AvalonDock.Layout;
-using AvalonDock.Serializer.Xml;
 using Serilog;
 
 using DalsaTec.Gaea.Areas;
-using DalsaTec.Gaea.Nodes.Viewports.ThreeDimensional;
+using AvalonDock.Layout.Serialization;
 
 namespace DalsaTec.Gaea;
 

@@ -13,26 +13,18 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using AvalonDock;
 using AvalonDock.Layout.Serialization;
-using GongSolutions.WPF.DragDrop;
 using Microsoft.Win32;
-using DalsaTec.Alert;
-using DalsaTec.Dialog;
-using DalsaTec.FileLogger;
 using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Extensions;
-using DalsaTec.Gaea.Pages;
-using DalsaTec.Gaea.Properties;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.WebUtility;
 using Serilog;
 using Babel.Licensing;
 using DalsaTec.Gaea.Areas;
-using DalsaTec.Numerics;
-using DalsaTec.Serialization;
 using Process = System.Diagnostics.Process;
+using ExecutionContext = DalsaTec.Gaea.Engine.ExecutionContext;
+using EntryPoint = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea
 {

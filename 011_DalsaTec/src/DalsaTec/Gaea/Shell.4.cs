@@ -20,10 +20,12 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Services.IO;
 using Serilog;
+using Action = System.Action;
+using ExecutionContext = DalsaTec.Gaea.Engine.ExecutionContext;
 
 namespace DalsaTec.Gaea;
 
-public partial class Shell : Window, IComponentConnector
+public partial class Shell : Window
 {
     internal void OpenFile(string fileName)
     {

@@ -21,7 +21,7 @@ using System.Windows.Threading;
 
 namespace DalsaTec.Gaea
 {
-	public partial class Shell : Window, IComponentConnector
+	public partial class Shell : Window
 	{
 		public void MultiCombine()
 		{

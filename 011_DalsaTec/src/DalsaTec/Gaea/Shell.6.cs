@@ -16,35 +16,25 @@ using System.Windows.Threading;
 using AvalonDock;
 using AvalonDock.Layout;
 using AvalonDock.Layout.Serialization;
-using Gaea.Tutorial;
 using Hardware.Info;
 using Humanizer;
 using ImageMagick;
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
-using DalsaTec.Gaea.Annotations;
-using DalsaTec.Gaea.CLI;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.Data;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.IO;
-using DalsaTec.Gaea.Engine.Serialization;
-using DalsaTec.Gaea.Engine.Sycl;
-using DalsaTec.Gaea.Models;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.Overlays;
-using DalsaTec.Gaea.Panels;
-using DalsaTec.Gaea.Pixels;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Viewport;
 using Serilog;
 using Serilog.Events;
+using static DalsaTec.Gaea.Engine.Sycl;
 
 namespace DalsaTec.Gaea
 {
-	public partial class Shell : Window, IComponentConnector
+	public partial class Shell : Window
 	{
 		private sealed class LambdaCache
 		{

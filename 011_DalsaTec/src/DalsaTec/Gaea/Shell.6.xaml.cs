@@ -5,26 +5,11 @@ using Humanizer;
 using MdXaml;
 using Microsoft.Win32;
 using DalsaTec.Gaea.Areas;
-using DalsaTec.Gaea.Assets;
-using DalsaTec.Gaea.Codec;
 using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Sycl;
-using DalsaTec.Gaea.Events;
-using DalsaTec.Gaea.Extensions;
-using DalsaTec.Gaea.Licensing;
-using DalsaTec.Gaea.Notifications;
-using DalsaTec.Gaea.Properties;
-using DalsaTec.Gaea.Media;
-using DalsaTec.Gaea.Pickers;
-using DalsaTec.Gaea.Services;
-using DalsaTec.Gaea.Sharing;
-using DalsaTec.Gaea.Sucrose;
-using DalsaTec.Gaea.Tools;
-using DalsaTec.Gaea.Viewport;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -49,13 +34,12 @@ using System.Runtime.CompilerServices;
 using System.Management;
 
 using Color = System.Windows.Media.Color;
-using DalsaTec.Gaea.BakeStation;
-using DalsaTec.Gaea.Files;
 using Hardware.Info;
 using System.Windows.Forms;
 using File = System.IO.File;
 using MessageBox = System.Windows.MessageBox;
 using UserControl = System.Windows.Controls.UserControl;
+using MenuItem = System.Windows.Controls.MenuItem;
 
 #endregion
 

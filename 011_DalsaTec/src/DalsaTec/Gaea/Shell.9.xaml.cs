@@ -2,25 +2,12 @@ using AvalonDock;
 using AvalonDock.Layout;
 using AvalonDock.Themes;
 using DalsaTec.Gaea.Dialogs;
-using DalsaTec.Gaea.Dialogs.Documentation;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.ChangeTracking;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Nodes;
 using DalsaTec.Gaea.Engine.Services.IO;
-using DalsaTec.Gaea.Engine.Services.Logging;
-using DalsaTec.Gaea.Engine.Services.Rendering;
-using DalsaTec.Gaea.Engine.Services.Scripting;
-using DalsaTec.Gaea.Engine.Tools;
-using DalsaTec.Gaea.Engine.Tools.Nvidia;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Resources;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Services;
-using DalsaTec.Gaea.Views;
-using DalsaTec.Gaea.Views.Base;
-using DalsaTec.Gaea.Widgets;
-using DalsaTec.Gaea.Widgets.ContextMenus;
 using Serilog;
 using System;
 using System.Collections.Generic;
@@ -37,7 +24,6 @@ using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;
 using MessageBox = System.Windows.MessageBox;
-using SettingsManager = DalsaTec.Gaea.Engine.Services.SettingsManager;
 
 namespace DalsaTec.Gaea;
 
@@ -338,5 +324,4 @@ public partial class Shell : Window
         ImageUtils.Save(ImageUtils.ToImage(pixels, resolution, 3), filename);
     }
 
-    public delegate void RegionSelectionChangeHandler(Region region);
 }

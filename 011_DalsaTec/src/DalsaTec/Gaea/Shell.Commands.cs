@@ -12,7 +12,6 @@ using System.Windows.Input;
 using Commands;
 using Controls;
 using Dialogs;
-using Drawing;
 using Engine;
 using Engine.Fx;
 

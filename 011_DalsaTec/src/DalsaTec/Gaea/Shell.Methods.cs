@@ -2,6 +2,8 @@ using Hardware.Info;
 using Humanizer;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Resources.Localization;
+using static DalsaTec.Gaea.Debug;
+using System.IO;
 
 namespace DalsaTec.Gaea;
 

@@ -33,6 +33,7 @@ using DalsaTec.Gaea.Options;
 using DalsaTec.Gaea.Resources.Localization;
 using DalsaTec.Gaea.Toolbars;
 using CommandStrings = DalsaTec.Gaea.Resources.Localization.Commands;
+using Action = System.Action;
 
 namespace DalsaTec.Gaea
 {

@@ -11,13 +11,10 @@ using AvalonDock.Layout;
 using AvalonDock.Layout.Serialization;
 using DalsaTec.Gaea.Areas;
 using DalsaTec.Gaea.Commands;
-using DalsaTec.Gaea.Configuration;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Fx.Nodes;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Services;
 using DalsaTec.Gaea.Toolbars;
 using Serilog;
 

@@ -15,6 +15,7 @@ using DalsaTec.Gaea.Resources.Localization;
 using Serilog;
 using Babel.Licensing;
 using System.Windows.Threading;
+using static DalsaTec.Gaea.Debug;
 
 namespace DalsaTec.Gaea;
 

@@ -16,15 +16,8 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Dark.Net;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Extensions;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Profiles;
-using DalsaTec.Gaea.Messaging;
-using DalsaTec.Gaea.Ops;
 using DalsaTec.Gaea.Swarm;
-using DalsaTec.Gaea.Viewport;
-using DalsaTec.QDK;
-using DalsaTec.QDK.MBox.QTaskDialog;
 using Serilog;
 using System.Text.Json.Serialization;
 using System.Windows.Media.Animation;
@@ -34,6 +27,7 @@ using System.Windows.Controls.Primitives;
 using DalsaTec.Gaea.Areas;
 using DalsaTec.Gaea.Controls;
 using Size = System.Windows.Size;
+using AppGlobals = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea;
 

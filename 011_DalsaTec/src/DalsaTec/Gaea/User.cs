@@ -11,19 +11,13 @@ using Microsoft.Win32;
 using MdXaml;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.Documentation;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Node.Headers;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.RenderEngine.Core.Pipeline;
 using DalsaTec.Gaea.RenderEngine.Interaction;
 using DalsaTec.Gaea.RenderEngine.Rendering;
-using DalsaTec.Gaea.RenderEngine.Utility;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Services;
 using DalsaTec.Gaea.Toolbars;
-using DalsaTec.ImageTools;
 
 namespace DalsaTec.Gaea
 {

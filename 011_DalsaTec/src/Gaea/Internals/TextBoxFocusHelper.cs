@@ -5,7 +5,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-namespace Gaea.Internals
+namespace DalsaTec.Gaea.Controls
 {
     /// <summary>
     /// Makes registered text boxes select all their text when they gain focus, including when focus

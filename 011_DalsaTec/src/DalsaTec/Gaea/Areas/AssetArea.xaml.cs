@@ -1,10 +1,6 @@
-using Gaea.Engine;
-using Gaea.UI.Controls;
-using DalsaTec.Gaea.Areas.Keyboard;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -18,6 +18,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Builders;
 using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
+using AppGlobals = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea.Areas;
 

@@ -3,12 +3,10 @@
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Graphics;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.UI;
 using DalsaTec.Gaea.UI.Controls;
-using DalsaTec.Gaea.UI.Processing;
 using System;
 using System.ComponentModel;
 using System.IO;

@@ -1,8 +1,6 @@
 using System;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Services.Renderer;
-using DalsaTec.Gaea.Engine.Services.Session;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Nodes.Modifiers;

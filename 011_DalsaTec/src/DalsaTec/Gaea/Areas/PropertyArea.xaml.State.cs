@@ -1,7 +1,6 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Engine.Utilities.Crypto;
 using DalsaTec.Gaea.Nodes;
 using Serilog;
 using System;

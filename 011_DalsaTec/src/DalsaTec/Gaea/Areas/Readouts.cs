@@ -21,11 +21,11 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using System.Windows.Media;
 using global::Humanizer;
-using DalsaTec.Gaea.Areas.SubAreas;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
+using AppGlobals = DalsaTec.Gaea.O;
 
 #endregion
 

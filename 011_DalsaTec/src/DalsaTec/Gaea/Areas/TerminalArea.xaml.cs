@@ -1,18 +1,12 @@
-using Gaea.Swarm;
 using System.Management;
 using Humanizer;
-using Humanizer.Localisation;
 using Microsoft.Win32;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Fx.Graph;
-using DalsaTec.Gaea.Engine.Fx.Nodes;
 using static DalsaTec.Gaea.Engine.Sycl;
-using DalsaTec.Gaea.UI.ViewModels;
-using DalsaTec.Math.Simd;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

@@ -13,8 +13,6 @@ using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Json;
-using DalsaTec.Serializers;
 using Serilog;
 
 namespace DalsaTec.Gaea.Areas;

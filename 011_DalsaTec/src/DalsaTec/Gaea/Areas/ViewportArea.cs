@@ -1,9 +1,7 @@
 using DalsaTec.Gaea.Commands;
 using DalsaTec.Gaea.Components.Others;
 using static DalsaTec.Gaea.Components.Others.Interferers;
-using DalsaTec.Gaea.Components.Primitives;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.Controls.Widgets;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
@@ -17,7 +15,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using DalsaTec.Gaea.Engine.Node.Export;
 using System.Windows.Controls.Primitives;
 using Thumb = System.Windows.Controls.Primitives.Thumb;
 using Grid = System.Windows.Controls.Grid;

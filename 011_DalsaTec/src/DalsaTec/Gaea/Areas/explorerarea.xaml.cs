@@ -12,6 +12,8 @@ using DalsaTec.Gaea.Options;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using Timer = System.Timers.Timer;
+using Group = DalsaTec.Gaea.Engine.Fx.Group;
 
 namespace DalsaTec.Gaea.Areas;
 

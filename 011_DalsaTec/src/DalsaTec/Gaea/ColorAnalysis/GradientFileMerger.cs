@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using Byte3 = DalsaTec.Gaea.Engine.Fx.Byte3;
+using System.IO;
 
 namespace DalsaTec.Gaea.ColorAnalysis;
 

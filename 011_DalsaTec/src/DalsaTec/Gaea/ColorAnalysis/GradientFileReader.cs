@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 
 using DalsaTec.Gaea.Engine.Fx;
+using System.IO;
 
 namespace DalsaTec.Gaea.ColorAnalysis;
 

@@ -1,6 +1,5 @@
 namespace DalsaTec.Gaea.Commands;
 
-using Gaea.Core;
 using System;
 using System.Windows;
 using System.Windows.Controls;

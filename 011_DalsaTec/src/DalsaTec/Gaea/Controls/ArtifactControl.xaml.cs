@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Humanizer;
-using DalsaTec.Artifacts;
 
 namespace DalsaTec.Gaea.Controls
 {

@@ -1,7 +1,6 @@
 using DalsaTec.Gaea.Editors.GradientCapture;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Properties;
 using DalsaTec.Gaea.Share.Client;
 using DalsaTec.Gaea.Share.Contract;
 using Serilog;

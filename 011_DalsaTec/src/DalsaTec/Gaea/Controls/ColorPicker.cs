@@ -13,7 +13,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using DalsaTec.Gaea.Controls.ExpandedPicker;
-using DalsaTec.Gaea.Compute.Platform.GlobalSettings;
+using AppGlobals = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea.Controls
 {

@@ -11,8 +11,6 @@ using System.Windows;
 using System.Windows.Threading;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Fx.MVVM;
-using WPF = DalsaTec.Gaea.Engine.Fx.WPF.WPF;
 
 namespace DalsaTec.Gaea.Controls
 {

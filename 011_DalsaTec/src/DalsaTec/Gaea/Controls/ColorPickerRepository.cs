@@ -8,7 +8,6 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Windows.Media;
-using DalsaTec.Gaea.Engine.Fx.WPF;
 
 namespace DalsaTec.Gaea.Controls
 {

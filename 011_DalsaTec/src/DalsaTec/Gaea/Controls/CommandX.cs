@@ -13,7 +13,7 @@ namespace DalsaTec.Gaea.Controls
             Target = node;
             Property = prop;
             // The button caption is the property's pretty name in humanized form.
-            Content = prop.PrettyName().Humanize();
+            Content = prop.GetDisplayName().Humanize();
         }
 
         public IPropable Target { get; set; }

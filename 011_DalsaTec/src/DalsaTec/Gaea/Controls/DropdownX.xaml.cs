@@ -1,4 +1,3 @@
-using Gaea.UI.Attributes;
 using Humanizer;
 using Serilog;
 using System;
@@ -40,7 +39,7 @@ namespace DalsaTec.Gaea.Controls
 
         public DropdownX(IPropable node, PropertyInfo property)
         {
-            Header = property.PropertyDisplayName();
+            Header = property.GetDisplayName();
             Target = node;
             Property = property;
             // Labels come from the enum values in declaration order, so SelectedIndex equals the

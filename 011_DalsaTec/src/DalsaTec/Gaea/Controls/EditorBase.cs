@@ -5,9 +5,6 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.Widgets;
-using DalsaTec.Gaea.Widgets.PortalSystem.Portals;
-using DalsaTec.Shared.Markdown;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -18,6 +15,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DragDrop = GongSolutions.Wpf.DragDrop.DragDrop;
+using Grid = System.Windows.Controls.Grid;
 
 namespace DalsaTec.Gaea.Controls;
 

@@ -7,9 +7,6 @@ using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.UI.ViewModels;
-using DalsaTec.Gaea.Utils;
-using Variables = DalsaTec.Gaea.UI.ViewModels.Variables;
 
 namespace DalsaTec.Gaea.Controls;
 

@@ -209,13 +209,6 @@ public enum Shrunken
     Lot
 }
 
-public enum TabShapeType
-{
-    TabMiddle,
-    TabLeft,
-    TabRight
-}
-
 public enum TemperatureFilter
 {
     Any,

@@ -1,5 +1,3 @@
-using Gaea.Io;
-using Gaea.Nodes;
 using System;
 using System.Collections.Generic;
 using System.Linq;

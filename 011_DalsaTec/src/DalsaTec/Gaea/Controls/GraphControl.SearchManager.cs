@@ -1,4 +1,3 @@
-using Gaea.Nodes;
 using System.Windows.Controls;
 
 namespace DalsaTec.Gaea.Controls;

@@ -58,7 +58,7 @@ namespace DalsaTec.Gaea.Controls
 
             if (Header != null)
             {
-                Header.Text = Property.PropertyDisplayName();
+                Header.Text = Property.GetDisplayName();
             }
 
             // One slot per whole number from min to max inclusive; for example min 2 and max 5

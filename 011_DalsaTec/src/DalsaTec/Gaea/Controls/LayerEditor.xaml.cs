@@ -5,7 +5,6 @@ using System.Windows.Threading;
 using Humanizer;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.UI.ViewModels;
 
 namespace DalsaTec.Gaea.Controls;
 

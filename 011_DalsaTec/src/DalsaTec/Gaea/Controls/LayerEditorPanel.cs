@@ -1,14 +1,16 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Enumerations;
 using DalsaTec.Gaea.Nodes;
 using GongSolutions.Wpf.DragDrop;
 using Humanizer;
 using System.Linq;
 using System.Windows.Documents;
 using System.Windows.Threading;
-using Section = DalsaTec.Gaea.Engine.Fx.Section;
-using static DalsaTec.Gaea.Resources.FontIcon;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using static DalsaTec.Gaea.Controls.IEditorControl;
+using DragDrop = GongSolutions.Wpf.DragDrop.DragDrop;
 
 namespace DalsaTec.Gaea.Controls;
 

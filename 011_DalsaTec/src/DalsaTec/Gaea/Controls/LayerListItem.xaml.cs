@@ -5,6 +5,10 @@ using DalsaTec.Gaea.Nodes;
 using System.Globalization;
 using System.Windows.Media;
 using System.Windows.Threading;
+using System.Reflection;
+using System.Windows;
+using System.Windows.Controls;
+using static DalsaTec.Gaea.Controls.IEditorControl;
 
 namespace DalsaTec.Gaea.Controls;
 public sealed class NumericEditOptions

@@ -1,8 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.UI.ViewModels;
-using Variables = DalsaTec.Gaea.UI.ViewModels.Variables;
 
 namespace DalsaTec.Gaea.Controls;
 

@@ -79,7 +79,7 @@ namespace DalsaTec.Gaea.Controls
 
         private void ContraintValue()
         {
-            if (Type == NumericType.Integer)
+            if (Type == NumericType.Int)
             {
                 if (!int.TryParse(AssociatedObject.Text, out int v1))
                 {
@@ -118,7 +118,7 @@ namespace DalsaTec.Gaea.Controls
         {
             if (string.IsNullOrEmpty(text)) return true;
 
-            if (Type == NumericType.Integer)
+            if (Type == NumericType.Int)
             {
                 // A lone "-" is allowed so a negative number can be started.
                 if (text == "-") return true;

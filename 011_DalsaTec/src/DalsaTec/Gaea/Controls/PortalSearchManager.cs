@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Extensions;
 
 namespace DalsaTec.Gaea.Controls;
 

@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Timers;
 using DalsaTec.Gaea.Controls;
+using Timer = System.Timers.Timer;
 
 namespace DalsaTec.Gaea.Controls
 {

@@ -1,6 +1,5 @@
 using Humanizer;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Nodes.Wpf;
 using System;
 using System.Linq;
 using System.Reflection;
@@ -105,7 +104,7 @@ internal class QSelect : Control, IEditorControl
 
         if (Header is not null)
         {
-            Header.Text = Property.GetDisplayAttributeName();
+            Header.Text = Property.GetDisplayName();
         }
 
         if (OptionsList is not null)

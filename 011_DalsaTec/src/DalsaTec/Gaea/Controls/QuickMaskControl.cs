@@ -8,10 +8,10 @@ using System.Windows.Media;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Nodes.Nodes.V3;
-using DalsaTec.Gaea.Nodes.Wpf;
 using Control = System.Windows.Controls.Control;
 using Orientation = System.Windows.Controls.Orientation;
-using GaeaBlendMode = DalsaTec.Gaea.Nodes.BlendMode;
+using GaeaBlendMode = DalsaTec.Gaea.Engine.Utilities.Transformer.BlendMode;
+using Grid = System.Windows.Controls.Grid;
 
 namespace DalsaTec.Gaea.Controls;
 

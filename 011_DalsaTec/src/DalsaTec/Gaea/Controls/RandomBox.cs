@@ -1,7 +1,6 @@
 using Humanizer;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Nodes.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Services.Export;
-using DalsaTec.Gaea.Viewport;
 
 namespace DalsaTec.Gaea.Controls
 {

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Widgets;
 using Canvas = System.Windows.Controls.Canvas;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Orientation = System.Windows.Controls.Orientation;

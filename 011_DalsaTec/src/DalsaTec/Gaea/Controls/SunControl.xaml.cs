@@ -9,8 +9,6 @@ using Point = System.Windows.Point;
 
 namespace DalsaTec.Gaea.Controls;
 using Engine;
-using GaeaEngine;
-using static Gaea.Viewport.TTL;
 
 public partial class SunControl
 {

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Input;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Properties;
 
 
 namespace DalsaTec.Gaea.Controls;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Viewport;
 using Port = DalsaTec.Gaea.Engine.Fx.Port;
 
 namespace DalsaTec.Gaea.Controls

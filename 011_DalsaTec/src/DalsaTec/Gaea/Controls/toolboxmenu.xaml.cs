@@ -1,9 +1,7 @@
 using System;
-using DalsaTec.Gaea.Engine.Devices;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Options;
-using DalsaTec.Viewport.Primitives;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;

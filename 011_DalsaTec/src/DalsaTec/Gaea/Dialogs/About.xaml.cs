@@ -6,6 +6,7 @@
 using Dark.Net;
 using System.Windows;
 using System.Windows.Controls;
+using AppGlobals = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea.Dialogs;
 

@@ -7,10 +7,8 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Xml.Serialization;
-using DalsaTec.Gaea.UI.Selection;
 using DalsaTec.Gaea.UI.Controls;
 using DalsaTec.Gaea.UI.Graph.Elements;
-using DalsaTec.Gaea.Engine.Logging;
 using Humanizer;
 
 namespace DalsaTec.Gaea.Dialogs

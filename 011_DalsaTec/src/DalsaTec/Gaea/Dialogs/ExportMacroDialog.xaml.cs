@@ -5,7 +5,6 @@ using System.IO;
 using System.Windows;
 using Dark.Net;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.System;
 using static DalsaTec.Gaea.Debug;
 using mbox = DalsaTec.Gaea.MboxService;
 

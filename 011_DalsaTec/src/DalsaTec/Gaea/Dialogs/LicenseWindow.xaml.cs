@@ -15,8 +15,8 @@ using Dark.Net;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Resources.Localization;
-using DalsaTec.Gaea.Services;
 using Serilog;
+using AppGlobals = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea.Dialogs;
 

@@ -3,6 +3,7 @@ using DalsaTec.Gaea.Engine.Services.IO;
 using Newtonsoft.Json;
 using System.Security.Cryptography;
 using System.Text;
+using System.IO;
 
 namespace DalsaTec.Gaea.Dialogs
 {

@@ -5,6 +5,7 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using DalsaTec.Gaea.Engine.Services.IO;
 using Serilog;
+using System.IO;
 
 namespace DalsaTec.Gaea.Dialogs {
     /// <summary>Native WebView2 viewer for migration reports.</summary>

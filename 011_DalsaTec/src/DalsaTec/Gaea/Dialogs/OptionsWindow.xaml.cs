@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using DalsaTec;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Fx.Graph;
 using DalsaTec.Gaea.Options;
 using DalsaTec.Gaea.Themes;
 using Serilog;

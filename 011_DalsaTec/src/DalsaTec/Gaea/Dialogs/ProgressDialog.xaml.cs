@@ -2,16 +2,12 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Babel.Licensing.Helpers;
 using Dark.Net;
 using Microsoft.VisualBasic;
 using Ookii.CommandLine.Support;
-using DalsaTec.Gaea.Proxies;
-using DalsaTec.Gaea.Remote;
 using Serilog;
 using ListBox = System.Windows.Controls.ListBox;
 using MessageBoxResult = System.Windows.MessageBoxResult;
-using SpinDirection = System.Windows.Controls.SpinDirection;
 using TextBox = System.Windows.Controls.TextBox;
 using WinFormsApp = System.Windows.Forms.Application;
 

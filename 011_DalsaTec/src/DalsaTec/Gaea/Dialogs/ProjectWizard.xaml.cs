@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Babel.Licensing.Helpers;
 
 namespace DalsaTec.Gaea.Dialogs;
 

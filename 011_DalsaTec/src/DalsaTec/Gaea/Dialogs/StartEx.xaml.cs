@@ -12,7 +12,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Dark.Net;
 using Humanizer;
-using DalsaTec.Gaea.Best;
 using DalsaTec.Gaea.Engine;
 // ReSharper disable StringLiteralTypo
 

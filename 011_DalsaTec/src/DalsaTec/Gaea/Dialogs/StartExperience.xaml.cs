@@ -1,7 +1,4 @@
-using ActiproSoftware.Windows.Controls;
-using DalsaTec.Gaea.App;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.UI.Utilities;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -15,9 +12,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Dark.Net;
 using MdXaml;
-using DalsaTec.Gaea.Export;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.Types;
 using System.Timers;
 
 

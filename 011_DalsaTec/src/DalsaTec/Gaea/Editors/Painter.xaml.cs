@@ -3,7 +3,6 @@ using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
-using DalsaTec.Gaea.Nodes.Core.Fx;
 using DalsaTec.Gaea.Nodes.Fx;
 using DalsaTec.Gaea.Render;
 using System;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using DalsaTec.Gaea.Controls;
-using DalsaTec.Gaea.Controls.Editor;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Editors;
 using DalsaTec.Gaea.Nodes;

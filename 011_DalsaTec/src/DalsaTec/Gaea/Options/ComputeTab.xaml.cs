@@ -13,9 +13,9 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Sycl;
 using DalsaTec.Gaea.Resources.Localization;
 using Serilog;
+using static DalsaTec.Gaea.Engine.Sycl;
 
 
 

@@ -1,4 +1,5 @@
-using DalsaTec.Gaea.Shell;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace DalsaTec.Gaea.Options;
 

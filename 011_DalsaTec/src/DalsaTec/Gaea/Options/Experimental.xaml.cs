@@ -1,4 +1,6 @@
 using DalsaTec.Gaea.Engine;
+using System.Windows;
+using System.Windows.Controls;
 
 namespace DalsaTec.Gaea.Options;
 

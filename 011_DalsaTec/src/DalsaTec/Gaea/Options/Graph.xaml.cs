@@ -1,6 +1,7 @@
+using System.Windows;
+using System.Windows.Controls;
 namespace DalsaTec.Gaea.Options;
 
-using DalsaTec.Gaea.Shell;
 
 /// <summary>
 /// Interaction logic for GraphSettings.xaml

@@ -1,8 +1,6 @@
 namespace DalsaTec.Gaea.Options;
 
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Presentation;
-using DalsaTec.Gaea.Shell;
 
 internal interface IOptionsTab
 {

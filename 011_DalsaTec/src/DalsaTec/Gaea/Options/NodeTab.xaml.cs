@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using GraphControl;
 using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Library;
-using SelectionMode = GraphControl.SelectionMode;
 
 namespace DalsaTec.Gaea.Options;
 

@@ -27,14 +27,14 @@ internal sealed class BuildOptions
     [DefaultValue(false)]
     public bool PreventHiRes { get; set; }
 
-    [DefaultValue(BuildResolution.Res4096)]
-    public BuildResolution DefaultResolution { get; set; } = BuildResolution.Res4096;
+    [DefaultValue(BuildResolution.x4096)]
+    public BuildResolution DefaultResolution { get; set; } = BuildResolution.x4096;
 
-    [DefaultValue(BuildResolution.Res1024)]
-    public BuildResolution DefaultPreviewResolution { get; set; } = BuildResolution.Res1024;
+    [DefaultValue(BuildResolution.x1024)]
+    public BuildResolution DefaultPreviewResolution { get; set; } = BuildResolution.x1024;
 
-    [DefaultValue(BuildResolution.Res2048)]
-    public BuildResolution DefaultRenderResolution { get; set; } = BuildResolution.Res2048;
+    [DefaultValue(BuildResolution.x2048)]
+    public BuildResolution DefaultRenderResolution { get; set; } = BuildResolution.x2048;
 
     [DefaultValue(ThumbnailStorage.Local)]
     public ThumbnailStorage ThumbnailStorage { get; set; } = ThumbnailStorage.Local;

@@ -1,9 +1,5 @@
 using System;
 using System.Windows.Threading;
-using MboxService  = global::Gaea.Services.MessageBoxService;
-using O            = global::Gaea.AppOld.QOpenObjects;
-using QTaskDialogIcon = global::Gaea.Controls.QTaskDialogIcon;
-using QTaskDialogButtonResult = global::Gaea.Controls.QTaskDialogButtonResult;
 
 namespace DalsaTec.Gaea.Protocol;
 

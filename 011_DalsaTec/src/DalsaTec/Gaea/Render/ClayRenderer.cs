@@ -1,15 +1,7 @@
 #region Using Directives
 
 using System;
-using DalsaTec.Gaea.Devices;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Collections;
-using DalsaTec.Gaea.Engine.Economics;
-using DalsaTec.Gaea.Engine.NoiseFunctions.Advanced;
-using DalsaTec.Gaea.Engine.NoiseFunctions.Intermediate;
-using DalsaTec.Gaea.Engine.NoiseFunctions.Intermediate.Beta;
-using DalsaTec.Gaea.Engine.NoiseFunctions.Intermediate.Nvidia;
-using DalsaTec.Gaea.Engine.NoiseFunctions.Intermediate.Stable;
 using DalsaTec.Gaea.Engine.Processing;
 
 #endregion

@@ -1,7 +1,6 @@
 #region Using Directives
 
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Collections;
 
 #endregion
 

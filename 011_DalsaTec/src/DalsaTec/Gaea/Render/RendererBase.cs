@@ -3,7 +3,6 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Nodes;
-using static DalsaTec.Gaea.Engine.GaeaGlobal;
 
 namespace DalsaTec.Gaea.Render;
 

@@ -13,7 +13,6 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Render;
-using DalsaTec.Setup;
 using Binding = System.Windows.Data.Binding;
 using Color = System.Windows.Media.Color;
 

@@ -2,9 +2,10 @@ using System.Text;
 
 using MessagePack;
 
-using DalsaTec.Weltevel.Engine.Fx;
+using DalsaTec.Gaea.Engine.Fx;
+using System.IO;
 
-namespace DalsaTec.Weltevel.ColorAnalysis;
+namespace DalsaTec.Gaea.ColorAnalysis;
 
 /// <summary>
 /// Reads a catalogue file laid out as magic, envelope version, 12-byte nonce, 16-byte tag, cipher

@@ -1,8 +1,9 @@
 using System.Security.Cryptography;
 
-using DalsaTec.Weltevel.Engine.Fx;
+using DalsaTec.Gaea.Engine.Fx;
+using System.IO;
 
-namespace DalsaTec.Weltevel.ColorAnalysis;
+namespace DalsaTec.Gaea.ColorAnalysis;
 
 public sealed class GradientAnalyzerEngine
 {

@@ -6,9 +6,8 @@ using System.Windows;
 using System.Windows.Controls;
 using DalsaTec.Gaea.Controls.Elements;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Extensions;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Extensions;
+using ApplicationHelper = DalsaTec.Gaea;
 
 namespace DalsaTec.Gaea.Controls.Connection
 {

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Input;
-using DalsaTec.Gaea.Controls.Interaction;
 using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea.Controls.Interactions

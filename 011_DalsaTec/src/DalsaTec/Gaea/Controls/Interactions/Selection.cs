@@ -322,11 +322,4 @@ namespace DalsaTec.Gaea.Controls.Interactions
             }
         }
     }
-
-    internal enum SelectionType
-    {
-        None,
-        Single,
-        Multiple
-    }
 }

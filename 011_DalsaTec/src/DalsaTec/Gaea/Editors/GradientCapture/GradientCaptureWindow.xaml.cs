@@ -11,6 +11,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Nodes.V3;
 using Serilog;
+using Color = System.Windows.Media.Color;
 
 namespace DalsaTec.Gaea.Editors.GradientCapture
 {

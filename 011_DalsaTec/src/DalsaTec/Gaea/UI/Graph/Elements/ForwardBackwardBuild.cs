@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using DalsaTec.Gaea.Logic;
 
 
 namespace DalsaTec.Gaea.UI.Graph.Elements

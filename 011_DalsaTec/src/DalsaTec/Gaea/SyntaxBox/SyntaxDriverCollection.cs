@@ -1,0 +1,10 @@
+using System.Collections.ObjectModel;
+
+namespace DalsaTec.Gaea.SyntaxBox;
+
+/// <summary>
+/// The syntax drivers an AggregateSyntaxDriver combines.
+/// </summary>
+public class SyntaxDriverCollection : Collection<ISyntaxDriver>
+{
+}
