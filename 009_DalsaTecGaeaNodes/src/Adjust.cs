@@ -24,7 +24,7 @@ public class Adjust : Node
         Name = "Adjust";
     }
 
-    [Group("Modifications", open: false), Parameter(1f, 0.001f, 10f)]
+    [Group("Modifications", isCollapsed: true), Parameter(1f, 0.001f, 10f)]
     public float Multiply { get; set; } = 1f;
 
     [Parameter(0f, -1f, 1f)]
@@ -39,7 +39,7 @@ public class Adjust : Node
     [Parameter(0f, 1f, 0f, 1f)]
     public Float2 Clip { get; set; } = new Float2(0f, 1f);
 
-    [Group("Switches", open: false), Parameter()]
+    [Group("Switches", isCollapsed: true), Parameter()]
     public bool Drop { get; set; } = false;
 
     [Parameter()]
@@ -54,7 +54,7 @@ public class Adjust : Node
     [Parameter()]
     public bool Invert { get; set; } = false;
 
-    [Group("Color", open: false), Parameter(), Description("Connect a color map to get more options.")]
+    [Group("Color", isCollapsed: true), Parameter(), Description("Connect a color map to get more options.")]
     public byte Information { get; set; } = 0;
 
     [Parameter(0f, -1f, 1f)]

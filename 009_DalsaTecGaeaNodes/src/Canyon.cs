@@ -35,7 +35,7 @@ namespace DalsaTec.Gaea.Nodes {
             base.Name = "Canyon";
             // Build commits the second generated map to this port by the literal name "Depth", so
             // the two strings must stay identical or that commit has no matching port.
-            base.Ports.Add(new Port("Depth", PortType.Output) {
+            base.Ports.Add(new Port("Depth", PortType.Out) {
                 RenderIntent = RenderIntent.Preview
             });
         }

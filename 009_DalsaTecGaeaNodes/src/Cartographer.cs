@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Nodes.Utilities;
 
 namespace DalsaTec.Gaea.Nodes
 {

@@ -55,10 +55,10 @@ namespace DalsaTec.Gaea.Nodes {
 		/// </summary>
 		public Cellular3D() {
 			base.Name = "Cellular3D";
-			base.Ports.Add(new Port("Gap", PortType.Output) {
+			base.Ports.Add(new Port("Gap", PortType.Out) {
 				RenderIntent = RenderIntent.Preview
 			});
-			base.Ports.Add(new Port("Hashmap", PortType.Input) {
+			base.Ports.Add(new Port("Hashmap", PortType.In) {
 				RenderIntent = RenderIntent.Preview
 			});
 			base.Version = 3;

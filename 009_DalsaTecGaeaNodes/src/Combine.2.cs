@@ -217,7 +217,7 @@ public class Combine : Node
         Map a = src.Copy();
         if (src.NumberOfChannels > 1)
         {
-            RenderAsColor(value: true);
+            RenderAsColor(true);
             RenderIntentOverride = RenderIntent.Equalizer;
         }
 
@@ -281,7 +281,7 @@ public class Combine : Node
         // mask-intent nodes.
         if (In.Connection.Target.RenderIntent == RenderIntent.Mask && base.Ins[1].Connection.Target.RenderIntent == RenderIntent.Mask)
         {
-            RenderAsMask(value: true);
+            RenderAsMask(true);
         }
 
         Commit(a, false, false);

@@ -215,11 +215,11 @@ public class Combine : Node
 		num = -46830 + 59730;
 		base.Ports.Add(new Port(this, ns.ebj(num))
 		{
-			Type = PortType.Input
+			Type = PortType.In
 		});
 		base.Ports.Add(new Port(this, ns.ebj(num = -28771 + 44305))
 		{
-			Type = PortType.Input,
+			Type = PortType.In,
 			Order = nv.ebp(97)
 		});
 	}
@@ -254,7 +254,7 @@ public class Combine : Node
 			// suffix 4.
 			Port port = new Port(combine, $"{ns.ebj(16269)}{PortCount + 1}")
 			{
-				Type = PortType.Input
+				Type = PortType.In
 			};
 			base.Ports.Add(port);
 			// The count is raised only after the port is added, and listeners are notified only

@@ -50,7 +50,7 @@ public class Compare : Node
         Name = "Compare";
         // This second input is Ins[1], the B map; when it is unconnected, B comes from the
         // upstream node's own input.
-        Ports.Add(new Port("Input2", PortType.Input));
+        Ports.Add(new Port("Input2", PortType.In));
     }
 
     /// <summary>

@@ -84,7 +84,7 @@ namespace DalsaTec.Gaea.Nodes {
                     map *= map3;
                 }
             }
-            base.Commit(map, preview: true, isPreview: true);
+            base.Commit(map, true, true);
         }
     }
 }

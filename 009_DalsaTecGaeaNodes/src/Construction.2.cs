@@ -211,7 +211,7 @@ public class Construction : Node
             }, null, 0);
             // The compositor is disposed after Commit, which is why the commit sits inside the
             // using block.
-            Commit(output, emitMask: true, blank: true);
+            Commit(output, true, true);
         }
     }
 

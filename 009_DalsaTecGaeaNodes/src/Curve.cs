@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using Newtonsoft.Json;
-using DalsaTec.Gaea.Nodes.Common;
 using DalsaTec.Gaea.Engine.Processing;
 
 #endregion

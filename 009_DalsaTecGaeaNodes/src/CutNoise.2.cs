@@ -88,6 +88,6 @@ public class CutNoise : Node
         {
             map *= base.In.GetMap();
         }
-        Commit(map, emitMask: true, blank: true);
+        Commit(map, true, true);
     }
 }

@@ -163,8 +163,8 @@ public class ColorErosion : Node
 		Map? results = null;
 		// The simulation fills results through the ref argument; results stays null until it runs.
 		ColorTransport.Simulation(arg, ref tuple, ref results);
-		RenderAsColor(asColor: true);
-		RenderAsMask(mask: false);
-		Commit(results, silent: true, asMain: true);
+		RenderAsColor(true);
+		RenderAsMask(false);
+		Commit(results, true, true);
 	}
 }

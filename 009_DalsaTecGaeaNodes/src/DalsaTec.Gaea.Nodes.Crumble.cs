@@ -177,7 +177,7 @@ public class Crumble : Node
 			Map?[] array2 = array;
 			array2[0] -= map2;
 		}
-		Commit(array[0], silent: true, asMain: true);
+		Commit(array[0], true, true);
 		// The Difference output goes to the extra port declared in the constructor, rendered as a
 		// mask.
 		Commit("Difference", array[1]);

@@ -268,13 +268,13 @@ public class Dusting : Node
 			}
 			// Without a mask the snow layer is shown as a mask. With a mask, the result of gr.cqh
 			// on the mask and the snow is committed and shown as colour.
-			RenderAsMask(mask: true);
-			Commit(map3, silent: true, asMain: true);
+			RenderAsMask(true);
+			Commit(map3, true, true);
 		}
 		else
 		{
-			RenderAsColor(asColor: true);
-			Commit(gr.cqh(mask, map3), silent: true, asMain: true);
+			RenderAsColor(true);
+			Commit(gr.cqh(mask, map3), true, true);
 		}
 		// The intermediate maps are disposed only after both commit branches have run, because
 		// map3 and the committed results are built from them.

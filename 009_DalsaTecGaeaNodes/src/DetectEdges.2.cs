@@ -35,11 +35,11 @@ public class DetectEdges : Node
 
     internal override void Build()
     {
-        RenderAsMask(useMask: true);
+        RenderAsMask(true);
         // The curvature is normalized first, so the filter sees values in a fixed range whatever
         // the input's heights. The radius comes from the resolution: with Size 0.05 at a width of
         // 1024 it is 51.2.
         Map map = gb.GetCurvature(base.In.GetMap()).Normalize().cyl(context.Resolution.X * Size, ApertureKernel.Kernel5, ApertureMode.Mean, 5, debug: true, 0f, 151f);
-        Commit(map, emitMask: true, blank: true);
+        Commit(map, true, true);
     }
 }

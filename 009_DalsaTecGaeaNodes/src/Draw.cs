@@ -65,17 +65,17 @@ public class Draw : Node
 	[Parameter(0f, 0f, 1f)]
 	public float Scatter { get; set; }
 
-	private readonly Core.lp vectorMask = new Core.lp();
+	private readonly Core.Brush_Core vectorMask = new Core.Brush_Core();
 
 	[JsonIgnore]
-	internal Core.lp.lq.lr currentBrush = new Core.lp.lq.lr
+	internal Core.Brush_Core.Stroke.StrokeBrush currentBrush = new Core.Brush_Core.Stroke.StrokeBrush
 	{
-		dne = global::oa.edt(5),
-		dnc = global::oa.edt(2),
-		dnd = global::oa.edt(241)
+		hardness = global::oa.edt(5),
+		opacity = global::oa.edt(2),
+		size = global::oa.edt(241)
 	};
 
-	private Core.lp.lq currentStroke;
+	private Core.Brush_Core.Stroke currentStroke;
 
 	private Map rasterMask;
 
@@ -104,7 +104,7 @@ Name = global::nv.edl(9299);
 			{
 				Monitor.Enter(maskLock, ref lockTaken);
 				EnsureStrokesLoaded();
-				vectorMask.dmf(map);
+				vectorMask.GetHeight(map);
 			}
 			finally
 			{
@@ -124,9 +124,9 @@ Name = global::nv.edl(9299);
 
 	// Adds a stroke painted in a preview session to the saved strokes. Null or empty strokes are
 	// ignored.
-	internal void CommitPreviewStroke(Core.lp.lq stroke)
+	internal void CommitPreviewStroke(Core.Brush_Core.Stroke stroke)
 	{
-		if (stroke == null || stroke.dmj.Count == 0)
+		if (stroke == null || stroke._points.Count == 0)
 		{
 			return;
 		}
@@ -137,7 +137,7 @@ Name = global::nv.edl(9299);
 			Monitor.Enter(maskLock, ref lockTaken);
 			EnsureStrokesLoaded();
 			EndStroke();
-			vectorMask.dma(stroke);
+			vectorMask.Add(stroke);
 			// Stored stroke text is cleared because the vector list is now the source of truth;
 			// OnSaving writes it again.
 			StrokeData = null;
@@ -153,7 +153,7 @@ Name = global::nv.edl(9299);
 			{
 				// Only the new stroke is drawn onto the existing raster, which avoids redrawing
 				// every stroke.
-				new Core.lp(new List<Core.lp.lq> { stroke }).dmf(rasterMask);
+				new Core.Brush_Core(new List<Core.Brush_Core.Stroke> { stroke }).GetHeight(rasterMask);
 			}
 			catch (Exception ex)
 			{
@@ -193,10 +193,10 @@ Name = global::nv.edl(9299);
 			Monitor.Enter(maskLock, ref lockTaken);
 			EnsureStrokesLoaded();
 			CreateMaskIfNeeded(global::oa.edr(1) != 0);
-			Core.lp vectorMask = this.vectorMask;
+			Core.Brush_Core vectorMask = this.vectorMask;
 			Map rasterMask = this.rasterMask;
-			Core.lp.lq stroke = currentStroke;
-			vectorMask.dmf(rasterMask, default(Vector2), default(Vector2?), stroke);
+			Core.Brush_Core.Stroke stroke = currentStroke;
+			vectorMask.GetHeight(rasterMask, default(Vector2), default(Vector2?), stroke);
 		}
 		finally
 		{
@@ -228,19 +228,19 @@ Name = global::nv.edl(9299);
 			// AddStroke does nothing.
 			if (currentStroke != null && IsFinite(point))
 			{
-				int count = currentStroke.dmj.Count;
+				int count = currentStroke._points.Count;
 				try
 				{
 					EnsureRaster();
-					currentStroke.dmt(point, rasterMask);
+					currentStroke.UpdateMask(point, rasterMask);
 				}
 				catch (Exception ex)
 				{
 					// Points this call appended are rolled back so the stroke keeps only what was
 					// drawn before the failure.
-					if (currentStroke.dmj.Count > count)
+					if (currentStroke._points.Count > count)
 					{
-						currentStroke.dmj.RemoveRange(count, currentStroke.dmj.Count - count);
+						currentStroke._points.RemoveRange(count, currentStroke._points.Count - count);
 					}
 					EndStroke();
 					InvalidateRaster();
@@ -268,7 +268,7 @@ Name = global::nv.edl(9299);
 			Monitor.Enter(maskLock, ref lockTaken);
 			EnsureStrokesLoaded();
 			EndStroke();
-			vectorMask.dmb();
+			vectorMask.RemoveLast();
 			StrokeData = null;
 			InvalidateRaster();
 		}
@@ -299,10 +299,10 @@ Name = global::nv.edl(9299);
 				EndStroke();
 				EnsureRaster();
 				// The stroke is built from the current brush object as it is at this moment.
-				currentStroke = new Core.lp.lq(currentBrush);
-				currentStroke.dmt(point, rasterMask);
+				currentStroke = new Core.Brush_Core.Stroke(currentBrush);
+				currentStroke.UpdateMask(point, rasterMask);
 				// The stroke is added to the list only after its first point draws without error.
-				vectorMask.dma(currentStroke);
+				vectorMask.Add(currentStroke);
 			}
 			catch (Exception ex)
 			{
@@ -327,7 +327,7 @@ Name = global::nv.edl(9299);
 		try
 		{
 			Monitor.Enter(maskLock, ref lockTaken);
-			currentStroke?.dmo();
+			currentStroke?.ReleaseMask();
 			currentStroke = null;
 		}
 		finally
@@ -394,7 +394,7 @@ Name = global::nv.edl(9299);
 		}
 	}
 
-	internal void SetBrush(Core.lp.lq.lr brush)
+	internal void SetBrush(Core.Brush_Core.Stroke.StrokeBrush brush)
 	{
 		object maskLock = _maskLock;
 		bool lockTaken = global::oa.edr(0) != 0;
@@ -419,10 +419,10 @@ Name = global::nv.edl(9299);
 		try
 		{
 			Monitor.Enter(maskLock, ref lockTaken);
-			currentBrush.dne = ClampFinite(hardness, global::oa.edt(2));
-			currentBrush.dnc = ClampFinite(intensity, global::oa.edt(2));
-			currentBrush.dnd = ClampFinite(radius, global::oa.edt(241));
-			currentBrush.dnb = mode;
+			currentBrush.hardness = ClampFinite(hardness, global::oa.edt(2));
+			currentBrush.opacity = ClampFinite(intensity, global::oa.edt(2));
+			currentBrush.size = ClampFinite(radius, global::oa.edt(241));
+			currentBrush.mode = mode;
 		}
 		finally
 		{
@@ -444,7 +444,7 @@ Name = global::nv.edl(9299);
 			// Marked as loaded so the stroke text, which is cleared below, is not parsed back in
 			// later.
 			strokesLoaded = global::oa.edr(1) != 0;
-			vectorMask.dmc();
+			vectorMask.Clear();
 			InvalidateRaster();
 			StrokeData = null;
 		}
@@ -507,17 +507,17 @@ Name = global::nv.edl(9299);
 			try
 			{
 				EnsureStrokesLoaded();
-				List<Stroke> source = Enumerable.ToList(Enumerable.Select(vectorMask.ejz, delegate(Core.lp.lq vectorStroke)
+				List<Stroke> source = Enumerable.ToList(Enumerable.Select(vectorMask.Strokes, delegate(Core.Brush_Core.Stroke vectorStroke)
 				{
-					List<Core.lp.lq.lr> dmk = vectorStroke.dmk;
-					Core.lp.lq.lr brush = ((dmk != null && dmk.Count > global::oa.edr(0)) ? vectorStroke.dmk[global::oa.edr(0)] : new Core.lp.lq.lr());
+					List<Core.Brush_Core.Stroke.StrokeBrush> dmk = vectorStroke._brushModes;
+					Core.Brush_Core.Stroke.StrokeBrush brush = ((dmk != null && dmk.Count > global::oa.edr(0)) ? vectorStroke._brushModes[global::oa.edr(0)] : new Core.Brush_Core.Stroke.StrokeBrush());
 					return new Stroke
 					{
-						Points = vectorStroke.dmj?.ToList() ?? new List<Vector2>(),
-						Hardness = brush.dne,
-						Intensity = brush.dnc,
-						Radius = brush.dnd,
-						Mode = brush.dnb
+						Points = vectorStroke._points?.ToList() ?? new List<Vector2>(),
+						Hardness = brush.hardness,
+						Intensity = brush.opacity,
+						Radius = brush.size,
+						Mode = brush.mode
 					};
 				}));
 				StrokeData = JsonConvert.SerializeObject(source) ?? global::nv.edl(8970);
@@ -559,34 +559,34 @@ Name = global::nv.edl(9299);
 			// modes fall back, non-finite points are skipped, and strokes left with no points are
 			// dropped.
 			List<Stroke> list = JsonConvert.DeserializeObject<List<Stroke>>(StrokeData) ?? new List<Stroke>();
-			vectorMask.dmc();
+			vectorMask.Clear();
 			foreach (Stroke stroke in list)
 			{
 				if (stroke == null)
 				{
 					continue;
 				}
-				Core.lp.lq.lr brush = new Core.lp.lq.lr
+				Core.Brush_Core.Stroke.StrokeBrush brush = new Core.Brush_Core.Stroke.StrokeBrush
 				{
-					dne = ClampFinite(stroke.Hardness, global::oa.edt(2)),
-					dnc = ClampFinite(stroke.Intensity, global::oa.edt(2)),
-					dnd = ClampFinite(stroke.Radius, global::oa.edt(241)),
-					dnb = (Enum.IsDefined<BrushMode>(stroke.Mode) ? stroke.Mode : ((BrushMode)global::oa.edr(0)))
+					hardness = ClampFinite(stroke.Hardness, global::oa.edt(2)),
+					opacity = ClampFinite(stroke.Intensity, global::oa.edt(2)),
+					size = ClampFinite(stroke.Radius, global::oa.edt(241)),
+					mode = (Enum.IsDefined<BrushMode>(stroke.Mode) ? stroke.Mode : ((BrushMode)global::oa.edr(0)))
 				};
-				Core.lp.lq vectorStroke = new Core.lp.lq(brush);
+				Core.Brush_Core.Stroke vectorStroke = new Core.Brush_Core.Stroke(brush);
 				if (stroke.Points != null)
 				{
 					foreach (Vector2 point in stroke.Points)
 					{
 						if (IsFinite(point))
 						{
-							vectorStroke.dmr(point, brush);
+							vectorStroke.Add(point, brush);
 						}
 					}
 				}
-				if (vectorStroke.dmj.Count > global::oa.edr(0))
+				if (vectorStroke._points.Count > global::oa.edr(0))
 				{
-					vectorMask.dma(vectorStroke);
+					vectorMask.Add(vectorStroke);
 				}
 			}
 		}
@@ -627,7 +627,7 @@ Name = global::nv.edl(9299);
 	{
 		private readonly Map _raster;
 
-		private Core.lp.lq activeStroke;
+		private Core.Brush_Core.Stroke activeStroke;
 
 		internal Map Raster => _raster;
 
@@ -639,30 +639,30 @@ Name = global::nv.edl(9299);
 		/// <summary>
 		/// Only one stroke can be active at a time; a second Begin before Complete throws.
 		/// </summary>
-		internal void Begin(Vector2 point, Core.lp.lq.lr brush)
+		internal void Begin(Vector2 point, Core.Brush_Core.Stroke.StrokeBrush brush)
 		{
 			if (activeStroke != null)
 			{
 				throw new InvalidOperationException(global::nv.edl(9309));
 			}
-			activeStroke = new Core.lp.lq(brush);
-			activeStroke.dmt(point, Raster);
+			activeStroke = new Core.Brush_Core.Stroke(brush);
+			activeStroke.UpdateMask(point, Raster);
 		}
 
 		internal void AddPoint(Vector2 point)
 		{
-			activeStroke?.dmt(point, Raster);
+			activeStroke?.UpdateMask(point, Raster);
 		}
 
 		/// <summary>
 		/// Closes the active stroke and hands it to the caller. Returns null if no stroke was
 		/// started.
 		/// </summary>
-		internal Core.lp.lq Complete()
+		internal Core.Brush_Core.Stroke Complete()
 		{
-			Core.lp.lq stroke = activeStroke;
+			Core.Brush_Core.Stroke stroke = activeStroke;
 			activeStroke = null;
-			stroke?.dmo();
+			stroke?.ReleaseMask();
 			return stroke;
 		}
 

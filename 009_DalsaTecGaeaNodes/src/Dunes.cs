@@ -88,11 +88,11 @@ public class Dunes : Node
 		Ports.Add(new Port("", PortType.Bidirectional));
 		Ports.Add(new Port("", PortType.Bidirectional));
 		Ports.Add(new Port("", PortType.Bidirectional));
-		Ports.Add(new Port("", PortType.Output)
+		Ports.Add(new Port("", PortType.Out)
 		{
 			RenderIntent = RenderIntent.Grayscale
 		});
-		Ports.Add(new Port("", PortType.Output)
+		Ports.Add(new Port("", PortType.Out)
 		{
 			RenderIntent = RenderIntent.Grayscale
 		});

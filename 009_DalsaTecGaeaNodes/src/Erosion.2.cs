@@ -36,13 +36,13 @@ public class Erosion : Node
         Name = (Nv.ErosionName__n5824dc47d4d663a36797cfac);
         // Port order matters: Build reads Ins[1] as the area-effect mask and Ins[2] as the
         // under-terrain map by position.
-        Ports.Add(new Port(Nv.Erosion8__n5824dc47d4d663a36797cfac, PortType.In2) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(Nv.Erosion9__n5824dc47d4d663a36797cfac, PortType.In2) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion8__n5824dc47d4d663a36797cfac, PortType.In) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion9__n5824dc47d4d663a36797cfac, PortType.In) { RenderIntent = RenderIntent.Preview });
 
         // Three extra outputs receive maps[1] to maps[3] from Build, in this order.
-        Ports.Add(new Port(Nv.Erosion10__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(Nv.Erosion11__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(Nv.Erosion12__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion10__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion11__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion12__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
     }
 
     [Group("Erosion", GroupType.Header)]

@@ -49,10 +49,10 @@ public class Erosion2 : Node
     public Erosion2()
     {
         Name = (Nv.Erosion30__n5824dc47d4d663a36797cfac);
-        Ports.Add(new Port(Nv.Erosion31__n5824dc47d4d663a36797cfac, PortType.In2));
-        Ports.Add(new Port(Nv.Erosion32__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(Nv.Erosion33__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(Nv.Erosion34__n5824dc47d4d663a36797cfac, PortType.Out2) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion31__n5824dc47d4d663a36797cfac, PortType.In));
+        Ports.Add(new Port(Nv.Erosion32__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion33__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(Nv.Erosion34__n5824dc47d4d663a36797cfac, PortType.Out) { RenderIntent = RenderIntent.Preview });
         // Version 2 marks the node format; saved graphs may rely on it to tell this node's layout
         // apart.
         Version = 2;

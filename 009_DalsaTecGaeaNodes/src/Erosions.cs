@@ -2,9 +2,7 @@ using System;
 using DalsaTec.Gaea.Engine;
 using static DalsaTec.Gaea.Engine.Sycl;
 using DalsaTec.Gaea.Engine.SyclFunctions;
-using DalsaTec.Gaea.Engine.SyclFunctions.Shaders;
 using DalsaTec.Gaea.Nodes.Core;
-using static DalsaTec.TerrainTools;
 using Resolution = DalsaTec.Gaea.Engine.Resolution;
 
 namespace DalsaTec.Gaea.Nodes;

@@ -201,7 +201,7 @@ public class FloodFill : Node
 				// Gain below 1 scales the main output, so a gain of 0.5 turns 0.8 into 0.4. At 1
 				// the kernel result is committed unchanged. The "Mask" output always gets the
 				// unscaled second kernel map.
-				Commit((Gain < 1) ? (maskResult.Item1 * Gain) : maskResult.Item1, render: true, draft: true);
+				Commit((Gain < 1) ? (maskResult.Item1 * Gain) : maskResult.Item1, true, true);
 				Commit("Mask", maskResult.Item2);
 				break;
 			case FloodFillType.Color:
@@ -225,7 +225,7 @@ public class FloodFill : Node
 				// This branch sets the colour render mode after committing. It then switches the
 				// mask render to false.
 				RenderAsColor();
-				RenderAsMask(render: false);
+				RenderAsMask(false);
 				break;
 			default:
 				RenderAsMask();

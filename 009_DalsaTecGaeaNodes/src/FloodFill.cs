@@ -187,9 +187,9 @@ namespace DalsaTec.Gaea.Nodes
             Name = "FloodFill";
             // Ports are added in the order In, Constrain, Out. The Color branch reads its
             // constraint from Ins[1].
-            Ports.Add(new DalsaTec.Gaea.Engine.Fx.Port("In", DalsaTec.Gaea.Engine.Fx.PortType.Input));
+            Ports.Add(new DalsaTec.Gaea.Engine.Fx.Port("In", DalsaTec.Gaea.Engine.Fx.PortType.In));
             Ports.Add(new DalsaTec.Gaea.Engine.Fx.Port("Constrain", DalsaTec.Gaea.Engine.Fx.PortType.FixedInput));
-            Ports.Add(new DalsaTec.Gaea.Engine.Fx.Port("Out", DalsaTec.Gaea.Engine.Fx.PortType.Input));
+            Ports.Add(new DalsaTec.Gaea.Engine.Fx.Port("Out", DalsaTec.Gaea.Engine.Fx.PortType.In));
         }
 
         /// <summary>

@@ -1,4 +1,3 @@
-using DalsaTec.Gaea.Collections;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
 using DalsaTec.Gaea.Engine.Fx;

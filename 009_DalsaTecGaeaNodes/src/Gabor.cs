@@ -65,7 +65,7 @@ namespace DalsaTec.Gaea.Nodes
             set { adk = value; }
         }
 
-        [Parameter(Engine.Parameters.Seed)]
+        [Parameter(Parameters.Seed)]
         public int Seed
         {
             get { return adl; }

@@ -9,11 +9,6 @@ using DalsaTec.Gaea.Nodes.Fx.Colors;
 using DalsaTec.Gaea.Nodes.Fx.GodMode;
 using DalsaTec.Gaea.Nodes.Nodes.Processor;
 using DalsaTec.Gaea.Nodes.Nodes.V3;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Core.Interop.Gpu;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
 namespace DalsaTec.Gaea.Nodes
 {
     /// <summary>
@@ -27,6 +22,10 @@ namespace DalsaTec.Gaea.Nodes
         Transpose,
         Embed,
         Insert,
+        // Members the nodes name
+        Mask,
+        Extend,
+        Merge
     }
     public enum ColorGradeMode
     {
@@ -50,6 +49,8 @@ namespace DalsaTec.Gaea.Nodes
         Solid,
         Gradient,
         Color,
+        // Members the nodes name
+        Mask
     }
     public enum FlowLinesDowncutting
     {
@@ -62,6 +63,15 @@ namespace DalsaTec.Gaea.Nodes
         Flooding,
         Floodingx2,
         Flooding_x4,
+        // Members the nodes name
+        Grooves,
+        FlowDowncut,
+        Curves,
+        GroovesCurvesLowerFlow,
+        CurvesLowerFlow,
+        GroovesLowerFlow,
+        GroovesLowerFlowCurves,
+        CurvesLower
     }
     public enum ForestViewLayer
     {
@@ -126,6 +136,14 @@ namespace DalsaTec.Gaea.Nodes
         DAE,
         GLTF,
         GLB,
+        // Members the nodes name
+        None,
+        PLY,
+        STL,
+        PLY_ASCII,
+        PLY_Binary,
+        GaeaScene,
+        Unreal_ASE
     }
     public enum Mountain3Mode
     {
@@ -141,6 +159,9 @@ namespace DalsaTec.Gaea.Nodes
         None,
         Solid,
         Skirt,
+        // Members the nodes name
+        SolidWalls,
+        EdgeSkirt
     }
     public enum ObjGeometry
     {
@@ -257,6 +278,17 @@ namespace DalsaTec.Gaea.Nodes
         RadialSteps,
         Saddle,
         Wedge,
+        // Members the nodes name
+        Radial,
+        Linear,
+        Annulus,
+        Cone,
+        Bilinear,
+        Noise,
+        Star,
+        Polygon,
+        Torus,
+        Capsule
     }
     public enum ParametricProfile
     {
@@ -272,6 +304,11 @@ namespace DalsaTec.Gaea.Nodes
         Sigmoid,
         Terraced,
         Hard,
+        // Members the nodes name
+        Crater,
+        Ring,
+        Stepped,
+        Noise
     }
     public enum ParametricShape
     {
@@ -285,6 +322,12 @@ namespace DalsaTec.Gaea.Nodes
         Star,
         Capsule,
         Ridge,
+        // Members the nodes name
+        Sharp,
+        Side,
+        Squircle,
+        Terraced,
+        Rounded
     }
     public enum PeakDetection
     {
@@ -297,12 +340,21 @@ namespace DalsaTec.Gaea.Nodes
         FBM,
         Ridged,
         Billowy,
+        // Members the nodes name
+        Simple,
+        FlatHermite,
+        None,
+        Canonical,
+        Standard,
+        Regular
     }
     public enum Perturb
     {
         None,
         Simple,
         Complex,
+        // Members the nodes name
+        Off
     }
     public enum PrimitiveBlendMode
     {
@@ -315,6 +367,12 @@ namespace DalsaTec.Gaea.Nodes
         None,
         Autolevel,
         Equalize,
+        // Members the nodes name
+        HeavyAutolevel,
+        Lifted,
+        LowSlope,
+        AdaptiveHistogram,
+        Smooth
     }
     public enum QuickErosion
     {
@@ -333,6 +391,9 @@ namespace DalsaTec.Gaea.Nodes
         SoftSoil2,
         Dessicated,
         Thin,
+        // Members the nodes name
+        Cumulative,
+        Power
     }
     public enum QuickTexture
     {
@@ -370,6 +431,10 @@ namespace DalsaTec.Gaea.Nodes
         Third,
         Half,
         Full,
+        // Members the nodes name
+        Low,
+        LowMedium,
+        Medium
     }
     public enum ResizeQuality
     {
@@ -398,6 +463,8 @@ namespace DalsaTec.Gaea.Nodes
         plus2,
         [Description("+4")]
         plus4,
+        // Members the nodes name
+        small
     }
     public enum RoadPreset
     {
@@ -413,6 +480,8 @@ namespace DalsaTec.Gaea.Nodes
         Large,
         Small,
         Shattered,
+        // Members the nodes name
+        Full
     }
     public enum RockRelief
     {
@@ -420,6 +489,8 @@ namespace DalsaTec.Gaea.Nodes
         Sharp,
         Soft,
         Stratified,
+        // Members the nodes name
+        Full
     }
     public enum SaveLocation
     {
@@ -437,6 +508,8 @@ namespace DalsaTec.Gaea.Nodes
         Fine,
         Bulky,
         Classic,
+        // Members the nodes name
+        Deposit
     }
     public enum ShadeStyle
     {
@@ -468,6 +541,13 @@ namespace DalsaTec.Gaea.Nodes
         Ridge,
         Power,
         Terrace,
+        // Members the nodes name
+        Linear,
+        Sinusoidal,
+        Ramped,
+        Triangular,
+        Curved,
+        Stepped
     }
     public enum ShapeMode
     {
@@ -479,6 +559,11 @@ namespace DalsaTec.Gaea.Nodes
         Plateau,
         Basin,
         Outside,
+        // Members the nodes name
+        Negative,
+        ContourSubtract,
+        InvertedGradient,
+        GradientContour
     }
     public enum Shapes
     {
@@ -496,6 +581,8 @@ namespace DalsaTec.Gaea.Nodes
     {
         Edge,
         Frequency,
+        // Members the nodes name
+        Curvature
     }
     public enum ShortSharp
     {
@@ -507,11 +594,17 @@ namespace DalsaTec.Gaea.Nodes
         Off,
         x4,
         x16,
+        // Members the nodes name
+        Disabled,
+        Low,
+        None
     }
     public enum SlopeMapType
     {
         Accurate,
         Normalized,
+        // Members the nodes name
+        Fast
     }
     public enum SlopeQuality
     {
@@ -519,11 +612,17 @@ namespace DalsaTec.Gaea.Nodes
         Medium,
         High,
         Ultra,
+        // Members the nodes name
+        Dense,
+        Standard
     }
     public enum SlopeWindow
     {
         Bell,
         Box,
+        // Members the nodes name
+        Diamond,
+        Balanced
     }
     public enum StratifyMode
     {
@@ -544,6 +643,8 @@ namespace DalsaTec.Gaea.Nodes
     {
         Alpine,
         Preserving,
+        // Members the nodes name
+        Legacy
     }
     public enum ThermalMode
     {
@@ -561,6 +662,8 @@ namespace DalsaTec.Gaea.Nodes
         Point,
         Canopy,
         UniformCanopy,
+        // Members the nodes name
+        Cone
     }
     public enum TreeVisualization
     {
@@ -633,6 +736,8 @@ namespace DalsaTec.Gaea.Nodes
     {
         SecondaryFractal,
         SelfModulation,
+        // Members the nodes name
+        Off
     }
     public enum VoronoiForm
     {
@@ -644,11 +749,17 @@ namespace DalsaTec.Gaea.Nodes
         S,
         M,
         D,
+        // Members the nodes name
+        F1Minus,
+        Flat
     }
     public enum VoronoiFunction
     {
         Euclidean,
         Manhattan,
+        // Members the nodes name
+        F1F2,
+        Squared
     }
     public enum WarpMode
     {
@@ -665,6 +776,22 @@ namespace DalsaTec.Gaea.Nodes
         VoronoiS,
         VoronoiM,
         VoronoiD,
+        // Members the nodes name
+        Simplex,
+        Perlin,
+        Unmodulated,
+        Billowy,
+        Billow,
+        Original,
+        OpenSimplex2,
+        Voronoi,
+        Gabor,
+        Worms,
+        SimplexDistanced,
+        OpenSimplex2S,
+        CheapRidge,
+        RidgedMulti,
+        Gobsmacker
     }
     public enum WaterAffinity
     {
@@ -692,12 +819,17 @@ namespace DalsaTec.Gaea.Nodes
     {
         Stretch,
         Spin,
+        // Members the nodes name
+        Offset
     }
     public enum WizardType
     {
         Erosion1,
         Erosion2,
         Recipes,
+        // Members the nodes name
+        Weather,
+        Stylize
     }
 }
 namespace DalsaTec.Gaea.Nodes.Core
@@ -715,6 +847,9 @@ namespace DalsaTec.Gaea.Nodes.Core
         BandPass,
         Notch,
         Bell,
+        // Members the nodes name
+        Gaussian,
+        Whittaker
     }
     public enum OutcropType
     {

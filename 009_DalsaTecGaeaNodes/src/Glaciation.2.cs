@@ -1,6 +1,5 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Signature;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;

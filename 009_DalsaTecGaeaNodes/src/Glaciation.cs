@@ -103,7 +103,7 @@ public class Glaciation : Node
 	/// needs a case in both places.
 	/// </summary>
 	[IsPrime]
-	[Parameter(Parameters.Tabs, value: GlaciationMode.Glaciation, min: 0f, max: 1f)]
+	[Parameter(Parameters.Tabs, defaultValue: GlaciationMode.Glaciation, min: 0f, max: 1f)]
 	public GlaciationMode Mode
 	{
 		get
@@ -278,7 +278,7 @@ public class Glaciation : Node
 		}
 	}
 
-	[Parameter(Parameters.Menu, value: GradientDirection.X, min: 0f, max: 1f)]
+	[Parameter(Parameters.Menu, defaultValue: GradientDirection.X, min: 0f, max: 1f)]
 	public GradientDirection Direction
 	{
 		get
@@ -330,7 +330,7 @@ public class Glaciation : Node
 		}
 	}
 
-	[Parameter(Parameters.Dropdown, value: FlowLinesDowncutting.Flows, min: 0f, max: 1f)]
+	[Parameter(Parameters.Dropdown, defaultValue: FlowLinesDowncutting.Flows, min: 0f, max: 1f)]
 	public FlowLinesDowncutting FlowDowncutting
 	{
 		get
@@ -343,7 +343,7 @@ public class Glaciation : Node
 		}
 	}
 
-	[Parameter(Parameters.Menu, value: RelativeQuality.Quarter, min: 0f, max: 1f)]
+	[Parameter(Parameters.Menu, defaultValue: RelativeQuality.Quarter, min: 0f, max: 1f)]
 	public RelativeQuality Quality
 	{
 		get
@@ -406,7 +406,7 @@ public class Glaciation : Node
 		// Every route works on this copy of In, while the glaciation route also reads the terrain
 		// size from Ins[0].
 		Map map = base.In.Copy();
-		RenderAsMask(renderAsMask: false);
+		RenderAsMask(false);
 		switch (Mode)
 		{
 		case GlaciationMode.Glaciation:

@@ -67,7 +67,7 @@ namespace DalsaTec.Gaea.Nodes
 
         public Glacier() { 
 			Name = "Glacier"; 
-			Ports.Add(new Port("In", PortType.Input)); 
+			Ports.Add(new Port("In", PortType.In)); 
 			Ports.Add(new Port("Noise"));
 		}
 		

@@ -30,7 +30,7 @@ namespace DalsaTec.Gaea.Nodes
         }
 
         [IsPrime]
-        [Parameter(Engine.Parameters.Enumerator)]
+        [Parameter(Parameters.Enumerator)]
         public GradientType Type
         {
             get { return adm; }
@@ -51,7 +51,7 @@ namespace DalsaTec.Gaea.Nodes
             set { ado = value; }
         }
 
-        [Parameter(Engine.Parameters.Behaviour)] [Name("Edge Behavior")]
+        [Parameter(Parameters.Behaviour)] [Name("Edge Behavior")]
         public GradientEdgeBehaviour Edge
         {
             get { return adp; }

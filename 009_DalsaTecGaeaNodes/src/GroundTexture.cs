@@ -1,6 +1,5 @@
 #region Using Directives
 
-using DalsaTec.Gaea.Collections;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
 using DalsaTec.Gaea.Engine.Fx;

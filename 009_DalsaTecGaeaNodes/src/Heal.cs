@@ -1,7 +1,6 @@
 #region Using Directives
 
 using ImageMagick;
-using DalsaTec.Gaea.Collections;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
 using DalsaTec.Gaea.Engine.Fx;

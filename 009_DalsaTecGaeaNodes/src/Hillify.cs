@@ -91,7 +91,7 @@ public class Hillify : Node
 
 	internal override void Build()
 	{
-		(Map, Map) tuple = Erosions.Hillify(In.Map().Copy(), Coverage, Creep, Surface, Seed);
+		(Map, Map) tuple = Erosions.Hillify(In.GetMap().Copy(), Coverage, Creep, Surface, Seed);
 		Map item = tuple.Item1;
 		Map item2 = tuple.Item2;
 		Commit(item);

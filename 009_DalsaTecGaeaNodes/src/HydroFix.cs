@@ -37,7 +37,7 @@ public class HydroFix : Node
 
 	internal override void Build()
 	{
-		Map map = In.Map();
+		Map map = In.GetMap();
 		Map result = null;
 		global::HydroFix.Hydrofix.Parameters paras = new global::HydroFix.Hydrofix.Parameters
 		{

@@ -166,9 +166,9 @@ public class IceFloe : Node
 		RenderAsMask(false);
 		// The inputs are copied so that the normalizing, reversing and arithmetic below never
 		// change the upstream maps.
-		Map map = In.Map()?.Copy();
-		Map map2 = Ins[1].Map()?.Copy();
-		Map map3 = Ins[3].Map()?.Copy();
+		Map map = In.GetMap()?.Copy();
+		Map map2 = Ins[1].GetMap()?.Copy();
+		Map map3 = Ins[3].GetMap()?.Copy();
 		if (map == null)
 		{
 			throw ExHelper.RequiredNotConnected("Noise");

@@ -5,7 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Managed;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;

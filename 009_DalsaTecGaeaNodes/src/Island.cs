@@ -1,5 +1,4 @@
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Extensions;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using static DalsaTec.Gaea.Engine.Global;
@@ -37,7 +36,7 @@ namespace DalsaTec.Gaea.Nodes
             set { adv = value; }
         }
 
-        [Parameter(Engine.Parameters.Seed)]
+        [Parameter(Parameters.Seed)]
         public int Seed
         {
             get { return adw; }

@@ -42,11 +42,11 @@ public class Lake : Node
         this.darkBlue      = new Color(0.22745098f, 0.247058824f, 0.282352954f);
         this.lightBlue     = new Color(0.917647064f, 0.9490196f, 0.882352948f);
         this.Name          = "Lake";
-        this.Ports.Add(new Port("In", PortType.Input));
-        this.Ports.Add(new Port("Out", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Visualization", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Water", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Floor", PortType.Output){ RenderIntent = RenderIntent.Color});
+        this.Ports.Add(new Port("In", PortType.In));
+        this.Ports.Add(new Port("Out", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Visualization", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Water", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Floor", PortType.Out){ RenderIntent = RenderIntent.Color});
     }
 
     [Parameter(Parameters.Dropdown, LakeType.Simple, 0, 1)]

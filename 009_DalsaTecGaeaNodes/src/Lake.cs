@@ -57,7 +57,7 @@ namespace DalsaTec.Gaea.Nodes {
 
         #region Properties
         [Group("Lake Formation", GroupType.Main)]
-        [Parameter(parameter: Parameters.SelectorList, defaultValue: LakeType.Simple, min: 0f, max: 1f)]
+        [Parameter(parameterType: Parameters.SelectorList, defaultValue: LakeType.Simple, min: 0f, max: 1f)]
         public LakeType Type { get => type; set => type = value; }
 
         [Parameter(defaultValue: 0f, min: -1f, max: 1f)]
@@ -108,7 +108,7 @@ namespace DalsaTec.Gaea.Nodes {
             Name = "Lake";
             // Lakes, Ocean and River are exported, and Flow is preview-only; GetCustomColorMap
             // looks these ports up by the same names.
-            Ports.Add(new Port("Input", PortType.Input));
+            Ports.Add(new Port("Input", PortType.In));
             Ports.Add(new Port("Lakes", PortType.BitMask) { RenderIntent = RenderIntent.Export });
             Ports.Add(new Port("Ocean", PortType.BitMask) { RenderIntent = RenderIntent.Export });
             Ports.Add(new Port("River", PortType.BitMask) { RenderIntent = RenderIntent.Export });

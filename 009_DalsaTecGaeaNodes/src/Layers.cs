@@ -31,8 +31,8 @@ public class Layers : Node
     {
         Name = "Layers";
         CanMask = false;
-        Ports.Add(new Port("Input1 (Base)", PortType.Input));
-        Ports.Add(new Port("Input2 (Overlay 1)", PortType.Input));
+        Ports.Add(new Port("Input1 (Base)", PortType.In));
+        Ports.Add(new Port("Input2 (Overlay 1)", PortType.In));
 
         // Starting at 3 makes the first pair added by AddNewPort number 3 / 2 + 1 = 2.
         PortCount = 3;
@@ -169,13 +169,13 @@ public class Layers : Node
             var iteration = PortCount / 2 + 1;
             var port = new Port(this, $"Input{iteration}")
             {
-                Type = PortType.Input
+                Type = PortType.In
             };
             Ports.Add(port);
             PortCount++;
             var port2 = new Port(this, $"Level{iteration}")
             {
-                Type = PortType.Input
+                Type = PortType.In
             };
             Ports.Add(port2);
             PortCount++;

@@ -29,14 +29,14 @@ namespace DalsaTec.Gaea.Nodes
             Name = "Line Noise";
         }
 
-        [Parameter(Engine.Parameters.Options, LineNoiseSize.X1, 0, 1)]
+        [Parameter(Parameters.Options, LineNoiseSize.X1, 0, 1)]
         public LineNoiseSize BucketSize
         {
             get { return adx; }
             set { adx = value; }
         }
 
-        [Parameter(Engine.Parameters.Options, LineNoiseStyle.Sharp, 0, 1)]
+        [Parameter(Parameters.Options, LineNoiseStyle.Sharp, 0, 1)]
         public LineNoiseStyle Style
         {
             get { return ady; }
@@ -57,7 +57,7 @@ namespace DalsaTec.Gaea.Nodes
             set { aea = value; }
         }
 
-        [Parameter(Engine.Parameters.Seed)]
+        [Parameter(Parameters.Seed)]
         public int Seed
         {
             get { return aeb; }

@@ -23,7 +23,7 @@ public class LoopBegin : Node
     {
         Name = "LoopBegin";
         // This port is Ins[1], the one Build walks back from.
-        Ports.Add(new Port("Loop", PortType.Input));
+        Ports.Add(new Port("Loop", PortType.In));
     }
 
     /// <summary>

@@ -213,10 +213,10 @@ public class Macro:Node
         {
             if (!this.Ports.Any((Port x) => x.Name == io.Name))
             {
-                PortType portType = PortType.Output;
+                PortType portType = PortType.Out;
                 if (io.Direction == PortDirection.Input)
                 {
-                    portType = PortType.Input;
+                    portType = PortType.In;
                 }
 
                 if (!io.IsOptional)

@@ -1,6 +1,6 @@
+using static DalsaTec.Gaea.Engine.Utilities.Transformer;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Utilities.Threading;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Fx.GodMode;
 using System.Runtime.CompilerServices;
@@ -9,8 +9,6 @@ using System.Numerics;
 using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 using System.Runtime.Intrinsics.Arm;
-using static DalsaTec.Gaea.Engine.Utilities.Transformer;
-using DalsaTec.Gaea.Engine.Terrain;
 using DalsaTec.Gaea.Engine.Utilities;
 
 namespace DalsaTec.Gaea.Nodes
@@ -136,9 +134,9 @@ namespace DalsaTec.Gaea.Nodes
         {
             Name = _("Mask");
             // Background is the first added input, with the mask shape as the second.
-            Ports.Add(new Port(_("Background"), PortType.Input));
-            Ports.Add(new Port(_("Mask"), PortType.Input));
-            Ports.Add(new Port(_("Mask"), PortType.Output));
+            Ports.Add(new Port(_("Background"), PortType.In));
+            Ports.Add(new Port(_("Mask"), PortType.In));
+            Ports.Add(new Port(_("Mask"), PortType.Out));
         }
 
         /// <summary>

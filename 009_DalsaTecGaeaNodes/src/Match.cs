@@ -37,7 +37,7 @@ public class Match : Node
 	internal override void Build()
 	{
 		Port port = base.In;
-		Map map = ((port != null) ? port.Map()?.Copy() : null);
+		Map map = ((port != null) ? port.GetMap()?.Copy() : null);
 		Map map2 = Ins[1]?.Map()?.Copy();
 		if (map == null || map2 == null)
 		{

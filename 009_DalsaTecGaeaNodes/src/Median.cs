@@ -67,7 +67,7 @@ public class Median : Node
 
 	internal override void Build()
 	{
-		Map map = In.Map().Copy();
+		Map map = In.GetMap().Copy();
 		// Strength maps X1 to 1, X2 to 3, X4 to 5, X8 to 9 and any other value to 1. The product
 		// num × Iterations is passed to the filter, so X4 with Iterations 3 passes 15.
 		int num = ((Strength == MedianStrength.X1) ? 1 : ((Strength == MedianStrength.X2) ? 3 : ((Strength != MedianStrength.X4) ? ((Strength == MedianStrength.X8) ? 9 : 1) : 5)));

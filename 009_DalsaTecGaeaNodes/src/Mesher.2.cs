@@ -71,9 +71,9 @@ namespace DalsaTec.Gaea.Nodes
 		[Parameter(Parameters.Behavior, TextureCoordinateMode.Gaea, 0f, 1f)]
         public TextureCoordinateMode UVMode { get; set; } = TextureCoordinateMode.Gaea;
 
-		[Parameter(Parameters.Behavior, TextureVOrigin.Bottom, 0f, 1f)]
+		[Parameter(Parameters.Behavior, TextureVOrigin.BottomLeft, 0f, 1f)]
 		[Name("UV Origin")]
-        public TextureVOrigin UVOrigin { get; set; } = TextureVOrigin.Bottom;
+        public TextureVOrigin UVOrigin { get; set; } = TextureVOrigin.BottomLeft;
 
 		/// <summary>
 		/// FlipV is not saved with the node and keeps its default unless set in code.
@@ -191,15 +191,15 @@ namespace DalsaTec.Gaea.Nodes
 			VisibilityTable[nameof(LODInfo)] = isObj;
 			
 			VisibilityTable[nameof(HeightOffsetNormalized)] = !isObj && Scale == MeshScale.Normalized;
-			VisibilityTable[nameof(HeightOffsetMeters)] = !isObj && Scale == MeshScale.Meters;
-			VisibilityTable[nameof(HeightOffsetKilometers)] = !isObj && Scale == MeshScale.Kilometers;
+			VisibilityTable[nameof(HeightOffsetMeters)] = !isObj && Scale == MeshScale.Meter;
+			VisibilityTable[nameof(HeightOffsetKilometers)] = !isObj && Scale == MeshScale.Kilometer;
 			
 			VisibilityTable[nameof(BaseHeightNormalized)] = !isObj && Edge == ObjEdgeGeometry.SolidWalls && Scale == MeshScale.Normalized;
-			VisibilityTable[nameof(BaseHeightMeters)] = !isObj && Edge == ObjEdgeGeometry.SolidWalls && Scale == MeshScale.Meters;
-			VisibilityTable[nameof(BaseHeightKilometers)] = !isObj && Edge == ObjEdgeGeometry.SolidWalls && Scale == MeshScale.Kilometers;
+			VisibilityTable[nameof(BaseHeightMeters)] = !isObj && Edge == ObjEdgeGeometry.SolidWalls && Scale == MeshScale.Meter;
+			VisibilityTable[nameof(BaseHeightKilometers)] = !isObj && Edge == ObjEdgeGeometry.SolidWalls && Scale == MeshScale.Kilometer;
 			VisibilityTable[nameof(SkirtDepthNormalized)] = !isObj && Edge == ObjEdgeGeometry.EdgeSkirt && Scale == MeshScale.Normalized;
-			VisibilityTable[nameof(SkirtDepthMeters)] = !isObj && Edge == ObjEdgeGeometry.EdgeSkirt && Scale == MeshScale.Meters;
-			VisibilityTable[nameof(SkirtDepthKilometers)] = !isObj && Edge == ObjEdgeGeometry.EdgeSkirt && Scale == MeshScale.Kilometers;
+			VisibilityTable[nameof(SkirtDepthMeters)] = !isObj && Edge == ObjEdgeGeometry.EdgeSkirt && Scale == MeshScale.Meter;
+			VisibilityTable[nameof(SkirtDepthKilometers)] = !isObj && Edge == ObjEdgeGeometry.EdgeSkirt && Scale == MeshScale.Kilometer;
 			
 			bool solidWalls = Edge == ObjEdgeGeometry.SolidWalls;
 			bool edgeSkirt = Edge == ObjEdgeGeometry.EdgeSkirt;
@@ -438,22 +438,22 @@ namespace DalsaTec.Gaea.Nodes
 
             float heightOffset = Scale switch
             {
-                MeshScale.Meters => HeightOffsetMeters,
-                MeshScale.Kilometers => HeightOffsetKilometers,
+                MeshScale.Meter => HeightOffsetMeters,
+                MeshScale.Kilometer => HeightOffsetKilometers,
                 _ => HeightOffsetNormalized,
             };
 
             float baseHeight = Scale switch
             {
-                MeshScale.Meters => BaseHeightMeters,
-                MeshScale.Kilometers => BaseHeightKilometers,
+                MeshScale.Meter => BaseHeightMeters,
+                MeshScale.Kilometer => BaseHeightKilometers,
                 _ => BaseHeightNormalized,
             };
 
             float skirtDepth = Scale switch
             {
-                MeshScale.Meters => SkirtDepthMeters,
-                MeshScale.Kilometers => SkirtDepthKilometers,
+                MeshScale.Meter => SkirtDepthMeters,
+                MeshScale.Kilometer => SkirtDepthKilometers,
                 _ => SkirtDepthNormalized,
             };
 
@@ -492,12 +492,12 @@ namespace DalsaTec.Gaea.Nodes
             // becomes 4.096 units.
             float scale = Scale switch
             {
-                MeshScale.Meters => 1f,
-                MeshScale.Kilometers => 0.001f,
+                MeshScale.Meter => 1f,
+                MeshScale.Kilometer => 0.001f,
                 _ => 1f,
             };
 
-            bool useWorldScale = Scale is MeshScale.Meters or MeshScale.Kilometers;
+            bool useWorldScale = Scale is MeshScale.Meter or MeshScale.Kilometer;
 
             var opt = new TerrainMeshOptions
             {

@@ -296,22 +296,22 @@ public class Mesher : Node
         VisibilityTable[Bridge.AXQ(197, 166)] = Bridge.aOe(1) != 0;
         // Exactly one entry of each per-unit group is visible, chosen by the active Scale.
         VisibilityTable[Bridge.krx(125, 145)] = Scale == MeshScale.Normalized01;
-        VisibilityTable[Bridge.jOT(110, 110)] = Scale == MeshScale.Meters;
-        VisibilityTable[Bridge.dZf(53, 257)] = Scale == MeshScale.Kilometers;
+        VisibilityTable[Bridge.jOT(110, 110)] = Scale == MeshScale.Meter;
+        VisibilityTable[Bridge.dZf(53, 257)] = Scale == MeshScale.Kilometer;
         // These visibility flags combine the chosen Edge geometry with the active Scale. A Solid
         // edge and a Skirt edge each drive a separate group of three.
         VisibilityTable[Bridge.soz(79, 201)] = (Edge == ObjEdgeGeometry.Solid ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
             && Scale == MeshScale.Normalized01;
         VisibilityTable[Bridge.AHq(134, 90)] = (Edge == ObjEdgeGeometry.Solid ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
-            && Scale == MeshScale.Meters;
+            && Scale == MeshScale.Meter;
         VisibilityTable[Bridge.qJm(205, 163)] = (Edge == ObjEdgeGeometry.Solid ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
-            && Scale == MeshScale.Kilometers;
+            && Scale == MeshScale.Kilometer;
         VisibilityTable[Bridge.ezA(150, 84)] = (Edge == ObjEdgeGeometry.Skirt ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
             && Scale == MeshScale.Normalized01;
         VisibilityTable[Bridge.qDu(255, 192)] = (Edge == ObjEdgeGeometry.Skirt ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
-            && Scale == MeshScale.Meters;
+            && Scale == MeshScale.Meter;
         VisibilityTable[Bridge.hPh(232, 255)] = (Edge == ObjEdgeGeometry.Skirt ? Bridge.aOe(1) : Bridge.aOe(0)) != 0
-            && Scale == MeshScale.Kilometers;
+            && Scale == MeshScale.Kilometer;
         var solidBase = Edge == ObjEdgeGeometry.Solid;
         var hasSkirt = Edge == ObjEdgeGeometry.Skirt;
         VisibilityTable[Bridge.eaU(168, 211)] = UVMode != TextureCoordinateMode.None;
@@ -486,20 +486,20 @@ public class Mesher : Node
         // Meters or Kilometers.
         var heightOffset = Scale switch
         {
-            MeshScale.Meters => HeightOffsetMeters,
-            MeshScale.Kilometers => HeightOffsetKilometers,
+            MeshScale.Meter => HeightOffsetMeters,
+            MeshScale.Kilometer => HeightOffsetKilometers,
             _ => HeightOffsetNormalized
         };
         var baseHeight = Scale switch
         {
-            MeshScale.Meters => BaseHeightMeters,
-            MeshScale.Kilometers => BaseHeightKilometers,
+            MeshScale.Meter => BaseHeightMeters,
+            MeshScale.Kilometer => BaseHeightKilometers,
             _ => BaseHeightNormalized
         };
         var skirtDepth = Scale switch
         {
-            MeshScale.Meters => SkirtDepthMeters,
-            MeshScale.Kilometers => SkirtDepthKilometers,
+            MeshScale.Meter => SkirtDepthMeters,
+            MeshScale.Kilometer => SkirtDepthKilometers,
             _ => SkirtDepthNormalized
         };
         // Infinite and NaN values are rejected. A base height is checked only with a Solid edge,
@@ -521,8 +521,8 @@ public class Mesher : Node
         map = GlobalOutputMods(map);
         var scaleUnit = Scale switch
         {
-            MeshScale.Meters => Bridge.htz(5),
-            MeshScale.Kilometers => Bridge.htz(163),
+            MeshScale.Meter => Bridge.htz(5),
+            MeshScale.Kilometer => Bridge.htz(163),
             _ => Bridge.htz(5)
         };
         // X and Y both take Terrain.Width, and Z takes Terrain.Height. All three are multiplied by

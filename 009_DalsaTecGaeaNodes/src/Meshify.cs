@@ -22,7 +22,7 @@ public class Meshify : Node
     private float vertices = 98f;
 
     [Group("Meshify")]
-    [Parameter(from: 4, to: 1000000, value: 10000f)]
+    [Parameter(min: 4, max: 1000000, defaultValue: 10000f)]
     [Curve(8f)]
     public float Vertices
     {
@@ -41,7 +41,7 @@ public class Meshify : Node
 
     private float density = 0.5f;
 
-    [Parameter(from: 0f, to: 1f, value: 0.5f)]
+    [Parameter(min: 0f, max: 1f, defaultValue: 0.5f)]
     public float DetailSensitivity
     {
         get => density;

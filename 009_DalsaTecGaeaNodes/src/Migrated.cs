@@ -9,7 +9,6 @@ using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Engine.Processing._1D.Spline;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
-using EdgeBehaviour = DalsaTec.Gaea.Engine.EdgeBehaviour;
 using Gaea = DalsaTec.Gaea;
 using float4 = DalsaTec.Gaea.Engine.Fx.Float4;
 using float2 = DalsaTec.Gaea.Engine.Fx.Float2;
@@ -94,7 +93,7 @@ internal static class Migrated
         _ => null,
     };
 
-    internal static Map FlipProcess(Map result, FlipType Type = FlipType.X)
+    internal static Map FlipProcess(this Map result, FlipType Type = FlipType.X)
     {
         switch (Type)
         {
@@ -112,7 +111,7 @@ internal static class Migrated
         return result;
     }
 
-    internal static Map FoldProcess(Map map, Map mask, FoldWaveform Waveform = FoldWaveform.Sine, float Folds = 2f, bool Symmetric = true) => Waveform switch
+    internal static Map FoldProcess(this Map map, Map mask, FoldWaveform Waveform = FoldWaveform.Sine, float Folds = 2f, bool Symmetric = true) => Waveform switch
     {
         FoldWaveform.Sine => Profiles.Sine(map, mask, Folds, Symmetric),
         FoldWaveform.Triangle => Profiles.Triangle(map, mask, Folds, Symmetric),
@@ -210,7 +209,7 @@ internal static class Migrated
         return magickImage.ToMap(true);
     }
 
-    internal static Map GroundTextureProcess(Map map, GroundStyle Method = GroundStyle.Harsh, float Strength = 0.25f, float Coverage = 0.33f, float Density = 0f)
+    internal static Map GroundTextureProcess(this Map map, GroundStyle Method = GroundStyle.Harsh, float Strength = 0.25f, float Coverage = 0.33f, float Density = 0f)
     {
         Map map2;
         if (Method == GroundStyle.Harsh)
@@ -227,7 +226,7 @@ internal static class Migrated
         return map2;
     }
 
-    internal static Map HalftoneProcess(Map data, int depth = 5, HalftonePattern Pattern = HalftonePattern.FloydSteinberg, string[] maps = null)
+    internal static Map HalftoneProcess(this Map data, int depth = 5, HalftonePattern Pattern = HalftonePattern.FloydSteinberg, string[] maps = null)
     {
         maps = maps ?? Halftone.maps;
         using (MagickImage data2 = data.ToMagickImage())
@@ -394,7 +393,7 @@ internal static class Migrated
         // The two warps use different seeds (Seed + 1 and Seed + 2) so their distortions do not
         // line up.
         map = map.FractalWarp(Chaos.Map(0.83f, 1f), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, reverseWarp: false, 3, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 1);
-        map = map.FractalWarp(0.3f, 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, reverseWarp: false, 8, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 2);
+        map = map.FractalWarp(0.3f, 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 8, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 2);
         // After warping, the sigmoid and rescale are applied again to restore the same profile and
         // range as before.
         map = map.SigmoidReversed(-97f);

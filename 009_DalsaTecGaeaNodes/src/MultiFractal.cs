@@ -465,6 +465,6 @@ public class MultiFractal : Node
 		}
 		// Commit starts a render with the full effects chain, the same flags that MountainSide
 		// passes.
-		this.Commit(val, startRender: true, fullFX: true);
+		this.Commit(val, true, true);
 	}
 }

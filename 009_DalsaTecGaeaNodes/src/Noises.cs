@@ -194,7 +194,7 @@ internal static partial class Noises
             Map map2 = Noises.Voronoi(resolution.X, scale, VoronoiFunction.Euclidean, (VoronoiForm)NumberTable.Int(8), NumberTable.Float(2), 0, 0f, 0f, 0, seed + i * NumberTable.Int(3), 0f, 0f, scaleX, scaleY, jitter);
             if (warpSize > 0f && warpStrength > 0f)
             {
-                map2 = Warps.FractalWarp(map2, warpSize, warpStrength, fractalize: true, 0f, WarpNoiseType.Gabor, NumberTable.Float(123), NumberTable.Int(13), NumberTable.Float(2), rotate45: false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Clamp, seed + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
+                map2 = Warps.FractalWarp(map2, warpSize, warpStrength, true, 0f, WarpNoiseType.Gabor, NumberTable.Float(123), NumberTable.Int(13), NumberTable.Float(2), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Clamp, seed + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
             }
             map = Core.Combine.Max(map, map2);
         }
@@ -225,7 +225,7 @@ internal static partial class Noises
     {
         XorShift64Star xorShift64Star = new XorShift64Star(Seed);
         Map map = Gradients.LinearGradient(resolution, resolution / NumberTable.Float(1), resolution / NumberTable.Float(1), resolution * ScaleCurve.Small(ScaleSmall), WindDirectionSmall, OverlapShapes ? GradientEdgeBehaviour.Wrap : (GradientEdgeBehaviour)NumberTable.Int(3));
-        map = Warps.FractalWarp(map, ScaleSmall, TurbulenceSmall * NumberTable.Float(154), fractalize: true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(2), rotate45: false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + 1, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
+        map = Warps.FractalWarp(map, ScaleSmall, TurbulenceSmall * NumberTable.Float(154), true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(2), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + 1, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
         map = MapOps.Shear(map, 0f, NumberTable.Float(120));
         map = Profiles.Recurve(map, NumberTable.Float(5), OverlapShapes ? NumberTable.Int(3) : NumberTable.Int(11), false, false, NumberTable.Float(71));
         Map map2 = null;
@@ -239,7 +239,7 @@ internal static partial class Noises
                 float num = ((i == 0) ? NumberTable.Float(5) : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
                 float num2 = ((i == 0) ? 0f : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
                 Map map3 = Gradients.LinearGradient(resolution, resolution / NumberTable.Float(1), resolution / NumberTable.Float(1), resolution * ScaleCurve.Large(ScaleLarge), WindDirectionLarge + num, OverlapShapes ? GradientEdgeBehaviour.Wrap : (GradientEdgeBehaviour)NumberTable.Int(3));
-                map3 = Warps.FractalWarp(map3, ScaleLarge + NumberTable.Float(107), num2 + TurbulenceLarge * NumberTable.Float(1), fractalize: true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(74), rotate45: false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + NumberTable.Int(3) + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
+                map3 = Warps.FractalWarp(map3, ScaleLarge + NumberTable.Float(107), num2 + TurbulenceLarge * NumberTable.Float(1), true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(74), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + NumberTable.Int(3) + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
                 map3 = MapOps.Shear(map3, 0f, NumberTable.Float(120));
                 // The first layer is copied rather than aliased, so later Add calls never build on
                 // map3 itself.

@@ -83,7 +83,7 @@ public class Obj : Node
     [Parameter(true)]
     public bool CenterPivot { get => _center; set => _center = value; }
 
-    [Parameter(Parameters.List, TerrainUpAxis.YUp)]
+    [Parameter(Parameters.List, TerrainUpAxis.Y)]
     public TerrainUpAxis UpAxis { get => _axis; set => _axis = value; }
 
     [Parameter(Parameters.List, ObjEdgeGeometry.None)]
@@ -157,8 +157,8 @@ public class Obj : Node
         VisibilityTable[nameof(UpAxis)] = true;
         VisibilityTable[nameof(TilesPerAxis)] = split;
         bool unitless = Scale == MeshScale.Unitless;
-        bool meters = Scale == MeshScale.Meters;
-        bool km = Scale == MeshScale.Kilometers;
+        bool meters = Scale == MeshScale.Meter;
+        bool km = Scale == MeshScale.Kilometer;
         VisibilityTable[nameof(HeightOffsetNormalized)] = unitless;
         VisibilityTable[nameof(HeightOffsetMeters)] = meters;
         VisibilityTable[nameof(HeightOffsetKilometers)] = km;
@@ -264,22 +264,22 @@ public class Obj : Node
         bool skirt = Edge == ObjEdgeGeometry.Skirt;
         float offset = Scale switch
         {
-            MeshScale.Meters => HeightOffsetMeters,
-            MeshScale.Kilometers => HeightOffsetKilometers,
+            MeshScale.Meter => HeightOffsetMeters,
+            MeshScale.Kilometer => HeightOffsetKilometers,
             _ => HeightOffsetNormalized,
         };
         // Offset, base elevation and skirt depth each have one field per scale; only the field
         // matching Scale is used, which is also the only one shown in the UI.
         float base_ = Scale switch
         {
-            MeshScale.Meters => BaseHeightMeters,
-            MeshScale.Kilometers => BaseHeightKilometers,
+            MeshScale.Meter => BaseHeightMeters,
+            MeshScale.Kilometer => BaseHeightKilometers,
             _ => BaseHeightNormalized,
         };
         float height = Scale switch
         {
-            MeshScale.Meters => SkirtDepthMeters,
-            MeshScale.Kilometers => SkirtDepthKilometers,
+            MeshScale.Meter => SkirtDepthMeters,
+            MeshScale.Kilometer => SkirtDepthKilometers,
             _ => SkirtDepthNormalized,
         };
         if (!float.IsFinite(offset))
@@ -309,8 +309,8 @@ public class Obj : Node
         // Kilometers scale the project size by 0.001; meters and unitless keep it as is.
         float scale = Scale switch
         {
-            MeshScale.Meters => 1f,
-            MeshScale.Kilometers => 0.001f,
+            MeshScale.Meter => 1f,
+            MeshScale.Kilometer => 0.001f,
             _ => 1f,
         };
         // Unitless keeps the mesh in normalized space; meters and kilometers use the project's

@@ -16,7 +16,7 @@ public class Origami : Node
     /// <summary>
     /// The lower bound stays above zero, so the effect always receives a positive strength.
     /// </summary>
-    [Parameter(from: 0.0001f, to: 1f, value: 0.25f)]
+    [Parameter(min: 0.0001f, max: 1f, defaultValue: 0.25f)]
     public float Amount
     {
         get => amount;

@@ -1,8 +1,6 @@
 using System.Numerics;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Functions;
-using DalsaTec.Gaea.Engine.Misc;
 
 namespace DalsaTec.Gaea.Nodes;
 

@@ -17,7 +17,6 @@ using System.Threading;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.SyclFunctions;
-using DalsaTec.Gaea.Engine.SyclFunctions.ErosionSimulations;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
 
@@ -163,7 +162,7 @@ public class Outcrops : Node
                         Globals.PrintInfo($"[{j + 1}/{variations}] Creating Outcrop Stamp");
                         int variationSeed = seed + j;
                         using Map distance = Morph.DistanceRT(radial, DistanceRTStyle.Standard, 3, 1f, 0f, 0f, 1f, 0f, false, false, variationSeed).Gamma(0.5f);
-                        using (Map warped = Warps.FractalWarp(distance, 0.65f, 1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, variationSeed, null, 0f, 0.7f, 0.85f))
+                        using (Map warped = Warps.FractalWarp(distance, 0.65f, 1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, variationSeed, null, 0f, 0.7f, 0.85f))
                         {
                             using Map terraced = Profiles.ComplexTerraces(warped, 1f, shape, random.Range(strata, strata * 2f), 1f, 0, 13, seed + j + 7)[0];
                             using Map blurred = terraced.Blur(0.8f, 1f);
@@ -183,12 +182,12 @@ public class Outcrops : Node
                         using Map masked = cells * radial;
                         // The warp seed is offset by 83, so this warp and the second warp below,
                         // which uses seed + k, get different noise.
-                        using (Map warped = Warps.FractalWarp(masked, 0.7f, 1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + 83 + k, null, 0f, 0.7f, 0.85f))
+                        using (Map warped = Warps.FractalWarp(masked, 0.7f, 1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + 83 + k, null, 0f, 0.7f, 0.85f))
                         {
                             using Map distance = Morph.DistanceRT(warped, DistanceRTStyle.Sharp, 22, 1.5f, 0f, 0f, 0.1f, 0f, false, false, seed + k);
                             // Warps the distance field a second time, and its result is then
                             // terraced and median-filtered before being stored.
-                            using (Map rewarped = Warps.FractalWarp(distance, 0.7f, 1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + k, null, 0f, 0.7f, 0.85f))
+                            using (Map rewarped = Warps.FractalWarp(distance, 0.7f, 1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + k, null, 0f, 0.7f, 0.85f))
                             {
                                 using Map terraced = Profiles.ComplexTerraces(rewarped, 1f, shape, random.Range(strata, strata * 2f), 1f, 0, 13, seed + k)[0];
                                 using Map median = MedianFilter.ResolutionIndependent(terraced, 1, MedianFilter.MedianQuality.Fast, true);
@@ -210,11 +209,11 @@ public class Outcrops : Node
                         Globals.PrintInfo($"[{i + 1}/{variations}] Creating Outcrop Stamp");
                         using Map cells = Cellular3D.Cell3D(resolution, null, null, 0.5f, 0.1f, 1f, 1f, 1f, 1f, 1f, 1f, seed + i, false)[0];
                         using Map masked = cells * radial;
-                        using (Map warped = Warps.FractalWarp(masked, 0.7f, 1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + 83 + i, null, 0f, 0.7f, 0.85f))
+                        using (Map warped = Warps.FractalWarp(masked, 0.7f, 1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + 83 + i, null, 0f, 0.7f, 0.85f))
                         {
                             using Map terraced = Profiles.ComplexTerraces(warped, 1f, shape, random.Range(strata, strata * 2f), 1f, 0, 13, seed + i)[0];
                             using Map distance = Morph.DistanceRT(terraced, DistanceRTStyle.Sharp, 22, 1.5f, 0f, 0f, 0.1f, 0f, false, false, seed + i);
-                            using (Map rewarped = Warps.FractalWarp(distance, 0.7f, 1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + i, null, 0f, 0.7f, 0.85f))
+                            using (Map rewarped = Warps.FractalWarp(distance, 0.7f, 1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, 1, IterativeWarpMode.Iterative, EdgeBehaviour.None, seed + i, null, 0f, 0.7f, 0.85f))
                             {
                                 using Map reterraced = Profiles.ComplexTerraces(rewarped, 1f, shape, random.Range(strata, strata * 2f), 1f, 0, 13, seed + i)[0];
                                 using Map median = MedianFilter.ResolutionIndependent(reterraced, 1, MedianFilter.MedianQuality.Fast, true);

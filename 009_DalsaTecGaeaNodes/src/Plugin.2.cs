@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Fx.Attributes;
 using DalsaTec.Gaea.Engine.Fx.Plugin;
 using DalsaTec.Gaea.Nodes.Nodes.Processor;
 using DalsaTec.Gaea.Nodes.Nodes.V3;

@@ -9,7 +9,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
-using Gaea.Core;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
@@ -50,13 +49,13 @@ namespace DalsaTec.Gaea.Nodes
         /// <summary>
         /// Gets or sets the file format of the exported point cloud.
         /// </summary>
-        [Parameter(Engine.Services.Export.PointCloudFormats.XYZ, 0, 1, Parameters.Packed)]
+        [Parameter(Parameters.Packed, Engine.Services.Export.PointCloudFormats.XYZ, 0, 1)]
         public Engine.Services.Export.PointCloudFormats Format
         {
             get { return format; }
             set { format = value; }
         }
-        [Parameter(MeshScale.Meter, 0, 1, Parameters.Packed)]
+        [Parameter(Parameters.Packed, MeshScale.Meter, 0, 1)]
         public MeshScale Scale
         {
             get { return scale; }

@@ -470,7 +470,7 @@ internal static class Profiles
     /// restored. Output 0 is the terraced map; output 1 is the map passed to FractalTerrace as
     /// tectonics.
     /// </summary>
-    internal static Map[] FractalTerrace(Map map, Map modulator = null, float spacing = 0.1f, int octaves = 12,
+    internal static Map[] FractalTerrace(this Map map, Map modulator = null, float spacing = 0.1f, int octaves = 12,
     float intensity = 0.5f, float shape = 0f, int seed = -1, bool shapesSeparation = false, int macroOctaves = 5,
     float microShape = 0f, float character = 0f, float thicknessUniformity = 0f, float hardnessUniformity = 0f,
     float strataDetails = 0.6f, bool protectRange = false, bool modulating = false, bool tilt = false,
@@ -560,7 +560,7 @@ internal static class Profiles
     /// them. With num 5 the levels start as 0, 0.25, 0.5, 0.75 and 1. With forceZero an extra level
     /// at 0.2 is inserted after 0.
     /// </summary>
-    internal static Map Terrace(Map src, int num, float uniformity, float steepness, float intensity, int seed,
+    internal static Map Terrace(this Map src, int num, float uniformity, float steepness, float intensity, int seed,
         bool forceZero = false)
     {
         var dst = src.ToArray();
@@ -746,7 +746,7 @@ internal static class Profiles
         return output;
     }
 
-    internal static Map Filter(Map map, float frequency, float gain, float q, FilterMode a, bool keepDC)
+    internal static Map Filter(this Map map, float frequency, float gain, float q, FilterMode a, bool keepDC)
     {
         return HeightFilter.OnFilter(map, frequency, gain, q, a, keepDC);
     }
@@ -756,7 +756,7 @@ internal static class Profiles
     /// of the original minus the previous blur. Each band is scaled by its gain. With every gain at
     /// 1, the bands telescope back to the original.
     /// </summary>
-    internal static Map GraphicEQ(Map map,
+    internal static Map GraphicEQ(this Map map,
         float band1 = 1f,
         float band2 = 1f,
         float band3 = 1f,

@@ -1,8 +1,6 @@
-using Gaea.Engine;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
-using static Gaea.Engine.Noises;
 
 namespace DalsaTec.Gaea.Nodes;
 

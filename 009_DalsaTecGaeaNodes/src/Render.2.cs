@@ -1,7 +1,6 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Nodes.Fx.Replaced;
 using System.Numerics;
 
 namespace DalsaTec.Gaea.Nodes;

@@ -89,8 +89,8 @@ public class Repeat : Node
 	public Repeat()
 	{
 		base.Name = "Repeat";
-		base.Ports.Add(new Port("\u0003ish|ioXx{l|", PortType.Input));
-		base.Ports.Add(new Port("Worxjlw\u0007|wxm", PortType.Output));
+		base.Ports.Add(new Port("\u0003ish|ioXx{l|", PortType.In));
+		base.Ports.Add(new Port("Worxjlw\u0007|wxm", PortType.Out));
 	}
 
 	internal override void UpdateUI()

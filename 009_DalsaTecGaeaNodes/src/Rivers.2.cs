@@ -5,7 +5,6 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Tasks;
 
 namespace DalsaTec.Gaea.Nodes;
 
@@ -49,11 +48,11 @@ public class Rivers : Node
         // results the same after reload.
         this.Seed = Global.GetRandomSeed();
         this.Name = "Rivers";
-        this.Ports.Add(new Port("In", PortType.Input));
-        this.Ports.Add(new Port("Rivers", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Headwaters", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Downhill", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
-        this.Ports.Add(new Port("Temperature", PortType.Output){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("In", PortType.In));
+        this.Ports.Add(new Port("Rivers", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Headwaters", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Downhill", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
+        this.Ports.Add(new Port("Temperature", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
     }
 
     [Parameter(0.5f, 0, 1)]

@@ -58,7 +58,7 @@ namespace DalsaTec.Gaea.Nodes {
         [Parameter(defaultValue: 0.1f, min: 0f, max: 1f)]
         public float Downcutting { get => downcutting; set => downcutting = value; }
 
-        [Parameter(parameter: Parameters.SelectorList, defaultValue: RiverValleyWidths.zero, min: 0f, max: 1f)]
+        [Parameter(parameterType: Parameters.SelectorList, defaultValue: RiverValleyWidths.zero, min: 0f, max: 1f)]
         public RiverValleyWidths RiverValleyWidth { get => riverValleyWidth; set => riverValleyWidth = value; }
 
         [Parameter(defaultValue: 200f, min: 1f, max: 4000f)]
@@ -67,7 +67,7 @@ namespace DalsaTec.Gaea.Nodes {
         [Parameter(defaultValue: true, min: 0f, max: 1f)]
         public bool RenderSurface { get => renderSurface; set => renderSurface = value; }
         
-        [Parameter(parameter: Parameters.Seed)]
+        [Parameter(parameterType: Parameters.Seed)]
         public int Seed { get => seed; set => seed = value; }
 
         [Parameter(defaultValue: false, min: 0f, max: 1f)]
@@ -96,7 +96,7 @@ namespace DalsaTec.Gaea.Nodes {
             seed = Global.GetRandomSeed();
             
             Name = "Rivers";
-            Ports.Add(new Port("Input", PortType.Input));
+            Ports.Add(new Port("Input", PortType.In));
             // All four outputs are exported masks; GetCustomColorMap reads the Rivers port by this
             // name.
             Ports.Add(new Port("Rivers", PortType.BitMask) { RenderIntent = RenderIntent.Export});

@@ -59,8 +59,8 @@ public class Road : Node
         Ports.Add(new Port(IN_Texture, PortType.Image) { RenderIntent = RenderIntent.Preview });
         Ports.Add(new Port(IN_RoadTexture, PortType.Image) { RenderIntent = RenderIntent.Preview });
         Ports.Add(new Port(IN_Displacement, PortType.Image) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(OUT_Texture, PortType.Output) { RenderIntent = RenderIntent.Preview });
-        Ports.Add(new Port(OUT_Roadmask, PortType.Output) { RenderIntent = RenderIntent.Final });
+        Ports.Add(new Port(OUT_Texture, PortType.Out) { RenderIntent = RenderIntent.Preview });
+        Ports.Add(new Port(OUT_Roadmask, PortType.Out) { RenderIntent = RenderIntent.Final });
     }
     
     [Group("Road")]

@@ -1,4 +1,3 @@
-using Gaea.Core;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;

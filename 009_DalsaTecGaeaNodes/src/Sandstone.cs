@@ -17,7 +17,7 @@ namespace DalsaTec.Gaea.Nodes
 
             // The extra Layers port is drawn as a clipped plane; Build commits to it by the name
             // "Layers", which must match this label.
-            Ports.Add(new Port(_("Layers"), PortType.Output) { RenderIntent = RenderIntent.ClippedPlane });
+            Ports.Add(new Port(_("Layers"), PortType.Out) { RenderIntent = RenderIntent.ClippedPlane });
         }
 
         private int passes = 1;

@@ -1,6 +1,5 @@
 using System.Numerics;
 
-using Gaea.Engine;
 
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
@@ -8,7 +7,6 @@ using DalsaTec.Gaea.Engine.Utilities;
 
 using DalsaTec.Gaea.Nodes.Core;
 
-using static DalsaTec.Gaea.Nodes.Core.MapFalloff;
 
 namespace DalsaTec.Gaea.Nodes
 {

@@ -150,12 +150,12 @@ public class Sea : Node
         Name = "Sea";
         // Port order matters: Build reads the Level port as Ins[1], so it must stay the second
         // port, right after In.
-        this.Ports.Add(new Port("In", PortType.Input));
-        this.Ports.Add(new Port("Level", PortType.Input, RenderIntent.Preview));
-        this.Ports.Add(new Port("Ocean", PortType.Output, RenderIntent.Preview));
-        this.Ports.Add(new Port("Shore", PortType.Output, RenderIntent.Preview));
-        this.Ports.Add(new Port("Variation", PortType.Output, RenderIntent.Preview));
-        this.Ports.Add(new Port("Surface", PortType.Output, RenderIntent.Image));
+        this.Ports.Add(new Port("In", PortType.In));
+        this.Ports.Add(new Port("Level", PortType.In) { RenderIntent = RenderIntent.Preview });
+        this.Ports.Add(new Port("Ocean", PortType.Out) { RenderIntent = RenderIntent.Preview });
+        this.Ports.Add(new Port("Shore", PortType.Out) { RenderIntent = RenderIntent.Preview });
+        this.Ports.Add(new Port("Variation", PortType.Out) { RenderIntent = RenderIntent.Preview });
+        this.Ports.Add(new Port("Surface", PortType.Out) { RenderIntent = RenderIntent.Image });
     }
     #endregion
 

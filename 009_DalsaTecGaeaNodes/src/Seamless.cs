@@ -107,8 +107,8 @@ public class Seamless : Node
 	public Seamless()
 	{
 		base.Name = "Seamless";
-		base.Ports.Add(new Port("^h{", PortType.Input));
-		base.Ports.Add(new Port("Worxjlw\u0007|wxm", PortType.Output));
+		base.Ports.Add(new Port("^h{", PortType.In));
+		base.Ports.Add(new Port("Worxjlw\u0007|wxm", PortType.Out));
 	}
 
 	internal override void Build()

@@ -131,8 +131,8 @@ public class Sediments : Node
 	public Sediments()
 	{
 		base.Name = "Sediments";
-		base.Ports.Add(new Port("Sediments", PortType.Output));
-		base.Ports.Add(new Port("vx{e`{\u0007aylx{ld", PortType.Output));
+		base.Ports.Add(new Port("Sediments", PortType.Out));
+		base.Ports.Add(new Port("vx{e`{\u0007aylx{ld", PortType.Out));
 	}
 
 	internal override void UpdateUI()

@@ -6,10 +6,8 @@
  * follows the same style switch, so only the parameters that matter for the current style are
  * shown.
  */
-using Gaea.Core;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Generators;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
@@ -45,10 +43,10 @@ namespace DalsaTec.Gaea.Nodes
             Name = "Shade";
             // Only In is declared as a port; Build still reads Ins["Mask"] and substitutes a copy
             // of In when that yields null.
-            Ports.Add(new Port("In", PortType.Inbound));
+            Ports.Add(new Port("In", PortType.In));
         }
 
-        [Parameter(ShadeStyle.TableTop, 0, 1, Parameters.Packed)]
+        [Parameter(Parameters.Packed, ShadeStyle.TableTop, 0, 1)]
         public ShadeStyle RenderStyle
         {
             get { return renderStyle; }

@@ -11,7 +11,7 @@ namespace DalsaTec.Gaea.Nodes
     /// Basic Shape Node
     /// </summary>
     [New(NewNodeType.NewSection)]
-    [Family(nameof(NodeFamily.Basic))]
+    [Family("Basic")]
     [Name(nameof(Shape))]
     [Keywords(new[] { "blob geometry circle oval rectangle polygon star capsule ring mask" })]
     [ShortCode("s")]

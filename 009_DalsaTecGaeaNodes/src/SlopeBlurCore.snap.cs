@@ -1,7 +1,6 @@
 using System.Runtime.CompilerServices;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Nodes.Abstraction;
 
 namespace DalsaTec.Gaea.Nodes;
 

@@ -1,5 +1,4 @@
 using System;
-using Gaea.Core;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;

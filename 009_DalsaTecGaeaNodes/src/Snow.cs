@@ -250,13 +250,13 @@ public class Snow : Node
         // same seed.
         this.seed = Global.GetRandomSeed();
         Name = "Snow";
-        this.Ports.Add(new Port("In", PortType.Input));
-        this.Ports.Add(new Port("Data", PortType.Input));
+        this.Ports.Add(new Port("In", PortType.In));
+        this.Ports.Add(new Port("Data", PortType.In));
         // The output names are the keys Build commits to and GetCustomColorMap reads back, so
         // renaming one must be matched in both places.
-        this.Ports.Add(new Port("Snow", PortType.Output));
-        this.Ports.Add(new Port("Avalanche mask", PortType.Output));
-        this.Ports.Add(new Port("Accumulation mask", PortType.Output));
+        this.Ports.Add(new Port("Snow", PortType.Out));
+        this.Ports.Add(new Port("Avalanche mask", PortType.Out));
+        this.Ports.Add(new Port("Accumulation mask", PortType.Out));
     }
     #endregion
 

@@ -13,7 +13,6 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Services.Export;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Engine.Utilities;
-using DalsaTec.Gaea.Engine.Utilities.Logging;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

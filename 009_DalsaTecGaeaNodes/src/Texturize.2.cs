@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Filters;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
 using Map = DalsaTec.Gaea.Engine.Map;
@@ -31,7 +30,7 @@ internal static class Texturize
         patterns = patterns.RemapMonotonicImpl();
         var directional = gr.cqk(patterns, slopes + terrace, 2);
         var masked = gr.cqj(directional, slopes, 0.40f);
-        var warpped = Warps.FractalWarp(masked, Chaos * 5, Patches * 0.70f, true, Seed: Seed + 3);
+        var warpped = Warps.FractalWarp(masked, Chaos * 5, Patches * 0.70f, true, seed: Seed + 3);
         warpped = gr.cqi(masked, warpped);
         Map eqDust = (Profiles.GraphicEQ(map, 0, 0, 0, 0, Soil * 2, Soil * 5, Soil * 1)).RemapMonotonicImpl();
         warpped = gr.cqk(gr.cqj(warpped, eqDust, Soil), river, 0.05f);

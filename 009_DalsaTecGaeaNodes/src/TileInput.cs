@@ -16,7 +16,7 @@ using System.Text.RegularExpressions;
 namespace DalsaTec.Gaea.Nodes;
 
 [Name(nameof(TileInput))]
-[Family(Family.Assets)]
+[Family("Assets")]
 [ShortCode("til")]
 [RequiresBaking]
 [Icon("x-file")]
@@ -193,7 +193,7 @@ internal class TileInput : Node
         }
 
         // Commit
-        Commit(covered, enableColorInterpolation: true, enableColorSpace: true);
+        Commit(covered, true, true);
     }
 
     /// <summary>

@@ -4,7 +4,6 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Helpers;
 
 namespace DalsaTec.Gaea.Nodes
 {

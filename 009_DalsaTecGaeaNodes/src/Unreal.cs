@@ -361,7 +361,7 @@ namespace DalsaTec.Gaea.Nodes
       // "Input2", and at the last allowed value 58 it gives "Input20".
       if (PortCount < 59)
       {
-        var port = new Port(this, "Input" + ((PortCount / 3) + 1)) { Type = PortType.Input };
+        var port = new Port(this, "Input" + ((PortCount / 3) + 1)) { Type = PortType.In };
         var port2 = new Port(this, "Output" + ((PortCount / 3) + 1)) { Type = PortType.Preview };
 
         // The input and its preview are added together, which keeps Ins and Outs index-aligned for

@@ -11,7 +11,7 @@ using DalsaTec.Gaea.Nodes.Core;
 namespace DalsaTec.Gaea.Nodes;
 
 [Name(nameof(Uplift))]
-[Family(Family.Landscape)]
+[Family("Landscape")]
 [Toolbox(NodeCategory.Substance)]
 [Classification(Classification.Internal)]
 [RequiresBaking]
@@ -113,6 +113,6 @@ public class Uplift : Node
             var inData = In.GetData();
             map *= inData;
         }
-        Commit(map, enableColorInterpolation: true, enableColorSpace: true);
+        Commit(map, true, true);
     }
 }

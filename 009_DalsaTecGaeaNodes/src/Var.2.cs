@@ -72,7 +72,7 @@ public class Var : Node
             variable.Value = ((!(variable.Type == VarType.Increment)) ? ((!(variable.Type == VarType.Delta)) ? ((object)variable.Value) : ((object)(int)MathX.EvaluateExpression(Expression, (int)variable.Value))) : ((object)MathX.EvaluateExpression(Expression, (float)variable.Value)));
             Log.Verbose($"Var Build - Computed value {variable.Value}");
         }
-        Commit(dst, multiMapBehaviour: true, unmaskable: true);
+        Commit(dst, true, true);
     }
 
     /// <summary>

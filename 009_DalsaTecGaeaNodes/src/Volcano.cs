@@ -8,14 +8,13 @@
  */
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine;
-using Generators;
 using DalsaTec.Gaea.Nodes.Core;
 
 namespace DalsaTec.Gaea.Nodes;
 
 [Name(nameof(Volcano))]
 [RequiresBaking]
-[Family(Family.Primitive)]
+[Family("Primitive")]
 [ShortCode("vo")]
 [Toolbox(NodeCategory.Substance)]
 [Classification(Classification.Internal)]
@@ -130,6 +129,6 @@ public class Volcano : Node
             var inData = In.GetData();
             resultMap *= inData;
         }
-        Commit(resultMap, enableColorInterpolation: true, enableColorSpace: true);
+        Commit(resultMap, true, true);
     }
 }

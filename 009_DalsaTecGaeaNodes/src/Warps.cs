@@ -2,14 +2,13 @@ using System;
 using System.Numerics;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Nodes.Bridge;
 using DalsaTec.Gaea.Nodes.Core;
 
 namespace DalsaTec.Gaea.Nodes
 {
     internal static class Warps
     {
-        internal static Map FractalWarp(Map map,
+        internal static Map FractalWarp(this Map map,
             float size = 0.5f,
             float strength = 0.5f,
             bool persistStrength = true,

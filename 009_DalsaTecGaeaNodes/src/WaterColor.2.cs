@@ -1,8 +1,6 @@
 using Newtonsoft.Json.Linq;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Nodes;
-using DalsaTec.Gaea.Engine.Pool;
 using DalsaTec.Gaea.Nodes.Core;
 using System.Numerics;
 

@@ -6,12 +6,9 @@
  * selected, UpdateUI overwrites Shallow and Deep with that preset's pair, so only the Custom
  * palette keeps colours the user picked.
  */
-using Gaea.Core;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Generators;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Processing.Combine;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
 
@@ -67,17 +64,17 @@ namespace DalsaTec.Gaea.Nodes
         public WaterColor() : base()
         {
             Name = "WaterColor";
-            Ports.Add(new Port("In", PortType.Inbound));
-            Ports.Add(new Port("Mask", PortType.Inbound | PortType.Optional));
-            Ports.Add(new Port("Color", PortType.Inbound | PortType.Optional));
-            Ports.Add(new Port("StillWater", PortType.Inbound | PortType.Optional));
-            Ports.Add(new Port("Rivers", PortType.Inbound | PortType.Optional));
+            Ports.Add(new Port("In", PortType.In));
+            Ports.Add(new Port("Mask", PortType.In | PortType.Optional));
+            Ports.Add(new Port("Color", PortType.In | PortType.Optional));
+            Ports.Add(new Port("StillWater", PortType.In | PortType.Optional));
+            Ports.Add(new Port("Rivers", PortType.In | PortType.Optional));
         }
 
         #region Parameters
 
         [ForceRegenerate(false)]
-        [Parameter(WaterSource.Accumulation, 0, 1,Parameters.Packed)]
+        [Parameter(Parameters.Packed, WaterSource.Accumulation, 0, 1)]
         public WaterSource Source
         {
             get { return waterSource; }
@@ -89,7 +86,7 @@ namespace DalsaTec.Gaea.Nodes
             get { return restrictToGroup; }
             set { restrictToGroup = value; }
         }
-        [Parameter(WaterColors.Generic, 0, 1, Parameters.Packed)]
+        [Parameter(Parameters.Packed, WaterColors.Generic, 0, 1)]
         public WaterColors Palette
         {
             get { return palette; }

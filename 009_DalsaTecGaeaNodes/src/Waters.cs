@@ -2,11 +2,9 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.AE.Mathematics.Linear;
 using System.Numerics;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Terrain.Helpers;
 using DalsaTec;
 
 namespace DalsaTec.Gaea.Nodes

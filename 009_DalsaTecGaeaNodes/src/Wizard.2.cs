@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Nodes.Core.math;
 using DalsaTec.Gaea.Nodes.Fx;
 using Serilog;
 

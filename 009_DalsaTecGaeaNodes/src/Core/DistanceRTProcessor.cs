@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Processors;
 
 
 namespace DalsaTec.Gaea.Nodes.Core

@@ -85,7 +85,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 			return result;
 		}
 
-		internal static Map Equalize(Map source, float gain1 = 1f, float gain2 = 1f, float gain3 = 1f, float gain4 = 1f, float gain5 = 1f, float gain6 = 1f, float gain7 = 1f)
+		internal static Map Equalize(this Map source, float gain1 = 1f, float gain2 = 1f, float gain3 = 1f, float gain4 = 1f, float gain5 = 1f, float gain6 = 1f, float gain7 = 1f)
 		{
 			Map data0 = source.Copy();
 			Map result = new Map(data0.Resolution, 1);

@@ -3,7 +3,6 @@ using System.Numerics;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Processors;
 using DalsaTec.Gaea.Engine.Utilities;
 
 namespace DalsaTec.Gaea.Nodes.Core

@@ -959,7 +959,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Occlusion is built from hillshade minus height, clamped, and optionally inverted.
         /// </summary>
-        public static Map Occlusion(Map map, float strength, int octaves, bool invert = true)
+        public static Map Occlusion(this Map map, float strength, int octaves, bool invert = true)
         {
             var hillshadeOffset = Maps.HillShade(map, strength, octaves) - map;
 

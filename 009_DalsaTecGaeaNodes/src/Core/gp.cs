@@ -1,8 +1,5 @@
 using System;
 using System.Numerics;
-using DalsaTec.Gaea.Nodes.Graphics;
-using ReadOnly  = DalsaTec.Gaea.Engine.Meta.ReadOnly;
-using ReadWrite = DalsaTec.Gaea.Engine.Meta.ReadWrite;
 using DalsaTec.Gaea.Engine.Processing;
 
 namespace DalsaTec.Gaea.Nodes.Core

@@ -1,9 +1,6 @@
 using System;
 using System.Numerics;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Nodes.Graphics;
-using ReadOnly  = DalsaTec.Gaea.Engine.Meta.ReadOnly;
-using ReadWrite = DalsaTec.Gaea.Engine.Meta.ReadWrite;
 using DalsaTec.Gaea.Engine.Processing;
 
 namespace DalsaTec.Gaea.Nodes.Core
@@ -434,7 +431,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Strength info follows the cpv range, where 0 returns the base map.
         /// </summary>
-        internal static Map cqk(Map clip, Map mask, float info)
+        internal static Map cqk(this Map clip, Map mask, float info)
         {
             return cpv(BlendMode.Add, info, clip, mask);
         }

@@ -14,7 +14,7 @@ internal static class hy
         return a * (1f - c) + b * c;
     }
 
-    internal static Map cwl(Map a, float b = 0.5f, float c = 0.25f)
+    internal static Map cwl(this Map a, float b = 0.5f, float c = 0.25f)
     {
         // The minimum feather of 0.001 avoids division by zero and gives a near-hard edge.
         var feather = Math.Max(0.001f, Math.Clamp(c, 0.0f, 1.0f));
@@ -102,7 +102,7 @@ internal static class hy
         });
     }
 
-    internal static Map cwp(Map a, float b = 0.9f)
+    internal static Map cwp(this Map a, float b = 0.9f)
     {
         var cx = new Vector<float>(a.Resolution.X * 0.5f);
         var cy = new Vector<float>(a.Resolution.Y * 0.5f);

@@ -2,7 +2,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Modifiers;
-using DalsaTec.Gaea.Nodes.Noises;
+using static DalsaTec.Gaea.Nodes.Noises;
 using System.Numerics;
 
 namespace DalsaTec.Gaea.Nodes.Families;

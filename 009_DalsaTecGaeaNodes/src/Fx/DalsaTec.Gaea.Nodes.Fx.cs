@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
 namespace DalsaTec.Gaea.Nodes.Fx
 {
     /// <summary>
@@ -14,6 +10,8 @@ namespace DalsaTec.Gaea.Nodes.Fx
     {
         Absolute,
         Additive,
-        Erase
+        Erase,
+        // Members the nodes name
+        Mask
     }
 }

@@ -3,9 +3,6 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Families;
-using DalsaTec.Gaea.Nodes.Helpers;
-using DalsaTec.Gaea.Nodes.Nodes.Modifiers.Occlusion;
-using DalsaTec.Gaea.Resources;
 
 namespace DalsaTec.Gaea.Nodes.Modifiers;
 

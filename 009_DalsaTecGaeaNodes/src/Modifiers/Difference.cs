@@ -19,7 +19,7 @@ public class Difference : Modifier
     {
         // The comparison is against the parent node's input rather than the map this modifier
         // receives.
-        var parentInput = Parent.In.Map();
+        var parentInput = Parent.In.GetMap();
         
         var result = Blends.Difference(parentInput, map);
         return result;

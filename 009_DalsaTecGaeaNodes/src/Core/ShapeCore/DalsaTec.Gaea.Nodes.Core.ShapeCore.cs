@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
-using static Gaea.CE.SimpleItemExpanders;
 namespace DalsaTec.Gaea.Nodes.Core.ShapeCore
 {
     /// <summary>
@@ -34,7 +29,9 @@ namespace DalsaTec.Gaea.Nodes.Core.ShapeCore
         Linear,
         CatmullRom,
         Constrained,
-        Bezier
+        Bezier,
+        // Members the nodes name
+        Hermite
     }
     public enum SplineTangentMode
     {

@@ -43,8 +43,8 @@ public static class ShapeGenerator
 	public static Map Generate(int resolution, ShapeGeometry geometry, ShapeProfile profile)
 	{
 		resolution = Math.Max(resolution, 1);
-		ResolvedGeometryRecord resolvedGeometry = ResolveGeometry(geometry);
-		ResolvedProfileRecord resolvedProfile = ResolveProfile(profile);
+		ResolvedShapeGeometry resolvedGeometry = ResolveGeometry(geometry);
+		ResolvedShapeProfile resolvedProfile = ResolveProfile(profile);
 
 		// The SIMD path must give the same values as this scalar loop. CanUseVectorPath keeps out
 		// shapes that have no vector distance function.
@@ -151,7 +151,7 @@ public static class ShapeGenerator
 			return image;
 		}
 
-		ResolvedProfileRecord resolvedProfile = ResolveProfile(profile);
+		ResolvedShapeProfile resolvedProfile = ResolveProfile(profile);
 		float aa = 2.0f / resolution;
 		float softness = MathF.Max(resolvedProfile.Softness, aa);
 		float outlineThickness = MathF.Max(resolvedProfile.OutlineThickness, aa);
@@ -243,7 +243,7 @@ public static class ShapeGenerator
 	/// vertex arrays stay bounded. The per-seed vertex and radius arrays are built once here rather
 	/// than for every pixel.
 	/// </summary>
-	static ResolvedGeometryRecord ResolveGeometry(ShapeGeometry geometry)
+	static ResolvedShapeGeometry ResolveGeometry(ShapeGeometry geometry)
 	{
 		geometry.ScaleX = MathF.Max(geometry.ScaleX, Epsilon);
 		geometry.ScaleY = MathF.Max(geometry.ScaleY, Epsilon);
@@ -273,7 +273,7 @@ public static class ShapeGenerator
 				geometry.Irregularity)
 			: Array.Empty<float>();
 
-		return new ResolvedGeometryRecord(geometry, polygonVertices, blobRadii);
+		return new ResolvedShapeGeometry(geometry, polygonVertices, blobRadii);
 	}
 
 	/// <summary>
@@ -282,7 +282,7 @@ public static class ShapeGenerator
 	/// with zero softness. The interior profile applies only in Filled mode. The bevel survives
 	/// only in modes that read it.
 	/// </summary>
-	static ResolvedProfileRecord ResolveProfile(ShapeProfile profile)
+	static ResolvedShapeProfile ResolveProfile(ShapeProfile profile)
 	{
 		profile.OutlineThickness = MathF.Max(profile.OutlineThickness, 0.0f);
 		profile.ShellInnerRadius = Clamp(profile.ShellInnerRadius, 0.01f, 0.99f);
@@ -323,10 +323,10 @@ public static class ShapeGenerator
 			profile.UseBevel = false;
 		}
 
-		return new ResolvedProfileRecord(profile);
+		return new ResolvedShapeProfile(profile);
 	}
 
-	static float EvaluateProcedural(Vector2 point, ResolvedGeometryRecord geometry)
+	static float EvaluateProcedural(Vector2 point, ResolvedShapeGeometry geometry)
 	{
 		switch (geometry.Type)
 		{
@@ -723,8 +723,8 @@ public static class ShapeGenerator
 	}
 
 	static float EvaluateShapeAlpha(float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile,
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness,
 		float pixelSize)
@@ -739,7 +739,7 @@ public static class ShapeGenerator
 
 	static float EvaluateShapeAlpha(float distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness,
 		float pixelSize)
@@ -769,8 +769,8 @@ public static class ShapeGenerator
 	}
 
 	static float EvaluateEdgeAlpha(float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile,
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness)
 	{
@@ -783,7 +783,7 @@ public static class ShapeGenerator
 
 	static float EvaluateEdgeAlpha(float distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness)
 	{
@@ -839,8 +839,8 @@ public static class ShapeGenerator
 
 	static float ApplyInteriorProfile(float alpha,
 		float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile)
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile)
 	{
 		return ApplyInteriorProfile(alpha,
 			distance,
@@ -855,7 +855,7 @@ public static class ShapeGenerator
 	static float ApplyInteriorProfile(float alpha,
 		float distance,
 		float radius,
-		ResolvedProfileRecord profile)
+		ResolvedShapeProfile profile)
 	{
 		if (alpha <= 0.0f || distance > 0.0f)
 		{
@@ -877,7 +877,7 @@ public static class ShapeGenerator
 	static float ApplySplineInteriorProfile(float alpha,
 		float distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness)
 	{
 		if (profile.InteriorProfile == ShapeInteriorProfile.Flat)
@@ -917,7 +917,7 @@ public static class ShapeGenerator
 	/// </summary>
 	static float ApplyInnerBevel(float alpha,
 		float distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		if (profile.Bevel <= 0.0f || alpha <= 0.0f || distance >= 0.0f)
@@ -942,7 +942,7 @@ public static class ShapeGenerator
 	/// </summary>
 	static float ApplyRim(float alpha,
 		float distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness,
 		float pixelSize)
 	{
@@ -997,8 +997,8 @@ public static class ShapeGenerator
 	}
 
 	static float EvaluateShellAlpha(float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile,
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile,
 		float softness,
 		ShapeEdgeProfile curve,
 		float power)
@@ -1018,7 +1018,7 @@ public static class ShapeGenerator
 	/// </summary>
 	static float EvaluateShellAlpha(float distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness,
 		ShapeEdgeProfile curve,
 		float power)
@@ -1038,8 +1038,8 @@ public static class ShapeGenerator
 	/// band above, which puts the soft band's center at -width / 2.
 	/// </summary>
 	static float EvaluateHardShellAlpha(float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile)
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile)
 	{
 		return EvaluateHardShellAlpha(distance,
 			ReferenceRadius(geometry),
@@ -1048,7 +1048,7 @@ public static class ShapeGenerator
 
 	static float EvaluateHardShellAlpha(float distance,
 		float radius,
-		ResolvedProfileRecord profile)
+		ResolvedShapeProfile profile)
 	{
 		float width = MathF.Max(radius * (1.0f - profile.ShellInnerRadius),
 			Epsilon);
@@ -1142,7 +1142,7 @@ public static class ShapeGenerator
 	/// pixels, and both sides ramp over four pixels.
 	/// </summary>
 	static float EvaluateContourAlpha(float distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		if (distance > 0.0f)
@@ -1163,7 +1163,7 @@ public static class ShapeGenerator
 	}
 
 	static float EvaluateContourSubtractAlpha(float distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		if (distance > 0.0f)
@@ -1184,8 +1184,8 @@ public static class ShapeGenerator
 	}
 
 	static float EvaluateInvertedGradientAlpha(float distance,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile,
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		return EvaluateInvertedGradientAlpha(distance,
@@ -1200,7 +1200,7 @@ public static class ShapeGenerator
 	/// </summary>
 	static float EvaluateInvertedGradientAlpha(float distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		if (distance > 0.0f)
@@ -1219,7 +1219,7 @@ public static class ShapeGenerator
 		return Profile(value, profile.Profile, profile.ProfilePower);
 	}
 
-	static float ReferenceRadius(ResolvedGeometryRecord geometry)
+	static float ReferenceRadius(ResolvedShapeGeometry geometry)
 	{
 		return MathF.Max(MathF.Min(geometry.ScaleX,
 				geometry.ScaleY),
@@ -1971,7 +1971,7 @@ public static class ShapeGenerator
 	/// Only shapes with a Vector&lt;float&gt; distance function may take the SIMD path. A Blob
 	/// qualifies only as a plain circle, because the vector code ignores per-sector radii.
 	/// </summary>
-	static bool CanUseVectorPath(ResolvedGeometryRecord geometry)
+	static bool CanUseVectorPath(ResolvedShapeGeometry geometry)
 	{
 		return geometry.Type switch
 		{
@@ -1994,8 +1994,8 @@ public static class ShapeGenerator
 	/// the same order.
 	/// </summary>
 	static Map GenerateVectorized(int resolution,
-		ResolvedGeometryRecord geometry,
-		ResolvedProfileRecord profile)
+		ResolvedShapeGeometry geometry,
+		ResolvedShapeProfile profile)
 	{
 		Map image = new Map(resolution, 1);
 		image.Clear();
@@ -2114,7 +2114,7 @@ public static class ShapeGenerator
 	/// </summary>
 	static Map GenerateSplineVectorized(int resolution,
 		float[] distanceField,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float referenceRadius,
 		float outlineThickness,
 		float softness,
@@ -2212,7 +2212,7 @@ public static class ShapeGenerator
 	[MethodImpl(MethodImplOptions.AggressiveInlining)]
 	static Vector<float> ProceduralDistance(Vector<float> x,
 		Vector<float> y,
-		ResolvedGeometryRecord geometry)
+		ResolvedShapeGeometry geometry)
 	{
 		switch (geometry.Type)
 		{
@@ -2595,7 +2595,7 @@ public static class ShapeGenerator
 
 	static Vector<float> EvaluateShapeAlpha(Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness,
 		float pixelSize)
@@ -2626,7 +2626,7 @@ public static class ShapeGenerator
 
 	static Vector<float> EvaluateEdgeAlpha(Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float outlineThickness,
 		float softness)
 	{
@@ -2705,7 +2705,7 @@ public static class ShapeGenerator
 
 	static Vector<float> EvaluateShellAlpha(Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness,
 		ShapeEdgeProfile curve,
 		float power)
@@ -2723,7 +2723,7 @@ public static class ShapeGenerator
 
 	static Vector<float> EvaluateHardShellAlpha(Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile)
+		ResolvedShapeProfile profile)
 	{
 		float width = MathF.Max(radius * (1.0f - profile.ShellInnerRadius),
 			Epsilon);
@@ -2778,7 +2778,7 @@ public static class ShapeGenerator
 	}
 
 	static Vector<float> EvaluateContourAlpha(Vector<float> distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		float spacing = MathF.Max(profile.ContourSpacing, pixelSize * 2.0f);
@@ -2799,7 +2799,7 @@ public static class ShapeGenerator
 	}
 
 	static Vector<float> EvaluateContourSubtractAlpha(Vector<float> distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		Vector<float> result;
@@ -2820,7 +2820,7 @@ public static class ShapeGenerator
 
 	static Vector<float> EvaluateInvertedGradientAlpha(Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		Vector<float> normalized = Saturate(-distance / new Vector<float>(MathF.Max(radius, Epsilon)));
@@ -2837,7 +2837,7 @@ public static class ShapeGenerator
 	static Vector<float> ApplyInteriorProfile(Vector<float> alpha,
 		Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile)
+		ResolvedShapeProfile profile)
 	{
 		if (profile.InteriorProfile == ShapeInteriorProfile.Flat)
 		{
@@ -2857,7 +2857,7 @@ public static class ShapeGenerator
 	static Vector<float> ApplySplineInteriorProfile(Vector<float> alpha,
 		Vector<float> distance,
 		float radius,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness)
 	{
 		if (profile.InteriorProfile == ShapeInteriorProfile.Flat)
@@ -2891,7 +2891,7 @@ public static class ShapeGenerator
 
 	static Vector<float> ApplyInnerBevel(Vector<float> alpha,
 		Vector<float> distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float pixelSize)
 	{
 		if (profile.Bevel <= 0.0f)
@@ -2914,7 +2914,7 @@ public static class ShapeGenerator
 
 	static Vector<float> ApplyRim(Vector<float> alpha,
 		Vector<float> distance,
-		ResolvedProfileRecord profile,
+		ResolvedShapeProfile profile,
 		float softness,
 		float pixelSize)
 	{

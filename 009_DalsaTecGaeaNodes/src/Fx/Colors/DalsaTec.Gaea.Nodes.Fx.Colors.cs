@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
-using Gaea.Serialization.Models.Conversion;
 namespace DalsaTec.Gaea.Nodes.Fx.Colors
 {
     /// <summary>

@@ -1,11 +1,10 @@
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Erosion;
+using static DalsaTec.Gaea.Nodes.Erosion;
 using DalsaTec.Gaea.Nodes.Modifiers;
-using DalsaTec.Gaea.Nodes.Noises;
+using static DalsaTec.Gaea.Nodes.Noises;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Nodes.Convolutions;
 
 namespace DalsaTec.Gaea.Nodes.Fx.Colors;
 

@@ -1,5 +1,5 @@
+using static DalsaTec.Gaea.Engine.Utilities.Transformer;
 using System.Threading;
-using DalsaTec.Gaea.Engine.Utilities.Transformer;
 
 namespace DalsaTec.Gaea.Nodes.Fx.GodMode
 {

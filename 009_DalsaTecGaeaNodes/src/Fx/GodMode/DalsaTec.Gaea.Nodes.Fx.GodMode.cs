@@ -1,10 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
 namespace DalsaTec.Gaea.Nodes.Fx.GodMode
 {
     public enum TerrainBlendMode
@@ -18,6 +14,9 @@ namespace DalsaTec.Gaea.Nodes.Fx.GodMode
         Glue,
         Glue2,
         SuperGlue,
+        // Members the nodes name
+        Contraharmonic,
+        Harmonic
     }
     public enum TerrainBlendMask
     {
@@ -25,6 +24,11 @@ namespace DalsaTec.Gaea.Nodes.Fx.GodMode
         Square,
         Round,
         Soft,
+        // Members the nodes name
+        ThresholdTaper,
+        BandPass,
+        Terraced,
+        Fill
     }
     public enum ConstructionBlendOperation
     {
@@ -37,6 +41,10 @@ namespace DalsaTec.Gaea.Nodes.Fx.GodMode
         Pivot,
         Average,
         Adaptive,
+        // Members the nodes name
+        Distal,
+        Max,
+        AverageVisible
     }
     /// <summary>
     /// The nine named pivots run row by row from TopLeft 0 to BottomRight 8. Row = value / 3 and

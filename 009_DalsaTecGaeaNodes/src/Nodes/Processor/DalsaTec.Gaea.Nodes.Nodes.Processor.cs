@@ -2,10 +2,6 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
 using DalsaTec.Gaea.Nodes.Fx.GodMode;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
 namespace DalsaTec.Gaea.Nodes.Nodes.Processor
 {
     /// <summary>

@@ -3,8 +3,6 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Families;
-using DalsaTec.Gaea.Resources;
-using DalsaTec.UI.Core.Domain;
 
 namespace DalsaTec.Gaea.Nodes.Nodes.Processor;
 
@@ -138,7 +136,7 @@ public class Pattern : Node
         // A connected input acts as a multiplier over the pattern.
         if (In.IsConnected)
         {
-            map *= In.Map();
+            map *= In.GetMap();
         }
 
         Commit(map, true, true); 

@@ -1,11 +1,6 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json.Serialization;
-using Gaea.CE;
-using Gaea.CE.Gaea;
-using Gaea.Core.Interop.Gpu;
-using Gaea.Serialization;
-using Gaea.Serialization.Converters;
 namespace DalsaTec.Gaea.Nodes.Nodes.V3
 {
     /// <summary>
@@ -15,7 +10,10 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
     {
         None,
         Guided,
-        Inverted
+        Inverted,
+        // Members the nodes name
+        Mask,
+        Invert
     }
     public enum CliffType
     {

@@ -2,14 +2,9 @@ using System;
 using JetBrains.Annotations;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Interfaces;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Families;
-using DalsaTec.Gaea.Nodes.Helpers;
 using DalsaTec.Gaea.Nodes.Modifiers;
-using DalsaTec.Gaea.Nodes.Nodes.Erosion.Thermal;
-using DalsaTec.Gaea.Resources;
-using DalsaTec.UI.Core.Domain;
 // ReSharper disable InconsistentNaming
 
 namespace DalsaTec.Gaea.Nodes.Nodes.V3;
@@ -99,7 +94,7 @@ public class Fracture : Node
     {
         // The input is copied so the later Add builds on a separate map rather than on the
         // upstream map.
-        var surface = In.Map()?.Copy();
+        var surface = In.GetMap()?.Copy();
 
         // Mask passes a copy of the input and Invert passes its inverse; any other choice leaves
         // this guide null.

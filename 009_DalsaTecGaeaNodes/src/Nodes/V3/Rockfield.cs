@@ -3,11 +3,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
 using DalsaTec.Gaea.Nodes.Families;
-using DalsaTec.Gaea.Nodes.Helpers;
 using DalsaTec.Gaea.Nodes.Modifiers;
-using DalsaTec.Gaea.Nodes.Nodes.Erosion.Thermal;
-using DalsaTec.Gaea.Resources;
-using DalsaTec.UI.Core.Domain;
 
 // ReSharper disable InconsistentNaming
 

@@ -1,0 +1,103 @@
+// Hidden tables of the obfuscated node library: their data is an embedded resource that is not shipped, and no decoder exists, so every read stops here.
+using System.Resources;
+
+internal static class NodeHiddenTable
+{
+    /// <summary>
+    /// The exception a read of a hidden table ends in: the table's embedded resource is not in this assembly.
+    /// </summary>
+    internal static MissingManifestResourceException Missing(string table, int index) =>
+        new($"{table}: embedded resource '{table}' of {typeof(NodeHiddenTable).Assembly.GetName().Name} is not shipped (index {index}).");
+}
+
+internal static class oa
+{
+    internal static int edr(int index) => throw NodeHiddenTable.Missing(nameof(oa), index);
+    internal static float edt(int index) => throw NodeHiddenTable.Missing(nameof(oa), index);
+    internal static double edu(int index) => throw NodeHiddenTable.Missing(nameof(oa), index);
+}
+
+internal static class nv
+{
+    internal static int ebp(int index) => throw NodeHiddenTable.Missing(nameof(nv), index);
+    internal static float ebr(int index) => throw NodeHiddenTable.Missing(nameof(nv), index);
+    internal static string edl(int offset) => throw NodeHiddenTable.Missing(nameof(nv), offset);
+}
+
+internal static class ns
+{
+    internal static string ebj(int offset) => throw NodeHiddenTable.Missing(nameof(ns), offset);
+}
+
+internal static class StringTable
+{
+    internal static string Get(int offset) => throw NodeHiddenTable.Missing(nameof(StringTable), offset);
+}
+
+internal static class StringPool
+{
+    internal static string Get(int offset) => throw NodeHiddenTable.Missing(nameof(StringPool), offset);
+}
+
+internal static class IntTable
+{
+    internal static int Get(int index) => throw NodeHiddenTable.Missing(nameof(IntTable), index);
+}
+
+internal static class ConstantPool
+{
+    internal static int Int(int index) => throw NodeHiddenTable.Missing(nameof(ConstantPool), index);
+    internal static float Float(int index) => throw NodeHiddenTable.Missing(nameof(ConstantPool), index);
+}
+
+internal static class ConstantTable
+{
+    internal static int Int(int index) => throw NodeHiddenTable.Missing(nameof(ConstantTable), index);
+    internal static float Float(int index) => throw NodeHiddenTable.Missing(nameof(ConstantTable), index);
+}
+
+internal static class NumberTable
+{
+    internal static int Int(int index) => throw NodeHiddenTable.Missing(nameof(NumberTable), index);
+    internal static float Float(int index) => throw NodeHiddenTable.Missing(nameof(NumberTable), index);
+}
+
+/// <summary>
+/// The obfuscated noise generator the Core jobs drive: its tables are hidden like the others, so
+/// creating one stops there.
+/// </summary>
+internal sealed class kl : IDisposable
+{
+    internal enum km { chapter }
+    internal enum kn { _base }
+    internal enum ko { }
+    internal enum kp { }
+    internal enum kq { }
+
+    internal sealed class kr
+    {
+        internal kr(float[] positions, int resolution, int a, int b, int c) => throw NodeHiddenTable.Missing(nameof(kl), resolution);
+    }
+
+    internal kl(int seed) => throw NodeHiddenTable.Missing(nameof(kl), seed);
+
+    internal void dgz(int seed) { }
+    internal void dha(float frequency) { }
+    internal void dhb(km value) { }
+    internal void dhc(float x, float y, float z) { }
+    internal void dhd(int octaves) { }
+    internal void dhf(float gain) { }
+    internal void dhg(kn value) { }
+    internal void dhh(kp value) { }
+    internal void dhi(ko value) { }
+    internal void dhj(km value) { }
+    internal void dhk(float value) { }
+    internal void dhm(float value) { }
+    internal void dhn(kq value) { }
+    internal void dho(float value) { }
+    internal void dhp(float value) { }
+    internal void dhq(int octaves) { }
+    internal void dhx(float[] values, kr vectors, float x, float y, float z) { }
+    internal void dhu(float[] output, int a, int b, int c, int d, int e, int f, float g) { }
+    public void Dispose() { }
+}
