@@ -21,6 +21,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using EngineSession = global::ProjectSession;
 
 // ReSharper disable once CheckNamespace
 static class AssetAutomation
@@ -41,11 +42,11 @@ static class AssetAutomation
     /// These three properties look up the collections again on each access, so after the current
     /// project or asset changes they return that asset's collections.
     /// </summary>
-    internal static Dictionary<string, Variable> Variables => EngineSession.CurrentProject.CurrentAsset.Automation.Variables;
+    internal static Dictionary<string, Variable> Variables => EngineSession.project.CurrentAsset.Automation.Variables;
 
-    internal static List<VarBinding> Bindings => EngineSession.CurrentProject.CurrentAsset.Automation.Bindings;
+    internal static List<VarBinding> Bindings => EngineSession.project.CurrentAsset.Automation.Bindings;
 
-    internal static Dictionary<string, string> Expressions => EngineSession.CurrentProject.CurrentAsset.Automation.Expressions;
+    internal static Dictionary<string, string> Expressions => EngineSession.project.CurrentAsset.Automation.Expressions;
 
     //Base will be expression if exists
     internal static float ResolveFloat(string name, float baseVal)
@@ -63,7 +64,7 @@ static class AssetAutomation
             // Invariant culture keeps the decimal point a dot, so 2.5 turns "x+1" into "2.5+1"
             // (3.5) even in locales that write "2,5".
             var result =
-                ExpressionCalculator.Calculate(expression.Replace("x", parentValue.ToString(CultureInfo.InvariantCulture))
+                ExpressionEvaluator.TryCalculate(expression.Replace("x", parentValue.ToString(CultureInfo.InvariantCulture))
                 )!.Value;
 
             return result;
@@ -128,7 +129,7 @@ static class AssetAutomation
 
     internal static void SetVariableValue(string name, string value)
     {
-        U.Add(U.GraphModified($"Changing Variable:{name} to:{value}"));
+        UndoManager.Add(UndoManager.GraphModified($"Changing Variable:{name} to:{value}"));
 
         // The raw text is stored first and RecastToType runs before listeners are notified,
         // because VariableChanged is raised only after both steps.
@@ -339,7 +340,7 @@ static class AssetAutomation
                 }
             }
 
-            U.Add(U.GraphModified(message + StringTable.Lookup(30226)));
+            UndoManager.Add(UndoManager.GraphModified(message + StringTable.Lookup(30226)));
         }
 
         Variables.Remove(name);
@@ -353,7 +354,7 @@ static class AssetAutomation
 
     internal static void RenameVariable(string oldName, string newName)
     {
-        U.Add(U.GraphModified(StringTable.Lookup(31736) + oldName + StringTable.Lookup(31730) + newName));
+        UndoManager.Add(UndoManager.GraphModified(StringTable.Lookup(31736) + oldName + StringTable.Lookup(31730) + newName));
 
         var variable = Variables[oldName];
         variable.Name = newName;

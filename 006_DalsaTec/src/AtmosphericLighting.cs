@@ -310,7 +310,7 @@ internal class AtmosphericLighting
     /// <param name="result">The result data.</param>
     /// <param name="bridge">The interop bridge.</param>
     [DllImport(NativeLibraryName, EntryPoint = "SunLightIntegralIspc", CallingConvention = CallingConvention.Cdecl)]
-    private static extern void SunLightIntegralIspc([In] SyclFunctions.NativeLighting.Parameters parameters, [In] float[] heights, [Out] float[] result, InteropBridge bridge);
+    private static extern void SunLightIntegralIspc([In] DalsaTec.Gaea.Engine.SyclFunctions.NativeLighting.Parameters parameters, [In] float[] heights, [Out] float[] result, InteropBridge bridge);
 
     /// <summary>
     /// Native shading kernel.
@@ -329,7 +329,7 @@ internal class AtmosphericLighting
     /// <param name="bridge">The interop bridge.</param>
     /// <returns>The native result code.</returns>
     [DllImport(NativeLibraryName, EntryPoint = "ShadeIspc", CallingConvention = CallingConvention.Cdecl)]
-    private static extern int ShadeIspc([In] SyclFunctions.NativeLightingX.Parameters parameters, [In] float[] heights, [Out] float[] directLight, [Out] float[] shadows, [In, Out] float[] occlusion, [In] float[] bounceR, [In] float[] bounceG, [In] float[] bounceB, [In] float[] colorR, [In] float[] colorG, [In] float[] colorB, InteropBridge bridge);
+    private static extern int ShadeIspc([In] DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX.Parameters parameters, [In] float[] heights, [Out] float[] directLight, [Out] float[] shadows, [In, Out] float[] occlusion, [In] float[] bounceR, [In] float[] bounceG, [In] float[] bounceB, [In] float[] colorR, [In] float[] colorG, [In] float[] colorB, InteropBridge bridge);
 
     /// <summary>
     /// Initializes a new instance of the <see cref="AtmosphericLighting"/> class.
@@ -1212,7 +1212,7 @@ internal class AtmosphericLighting
         }
         // Snapshot of the current settings for this render. Property changes after this point do
         // not reach the kernels for this call.
-        SyclFunctions.NativeLightingX.Parameters parameters = new SyclFunctions.NativeLightingX.Parameters
+        DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX.Parameters parameters = new DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX.Parameters
         {
             Resolution = OutputResolution,
             TerrainWidth = ProjectSession.Terrain.Width,
@@ -1300,7 +1300,7 @@ internal class AtmosphericLighting
         {
             // The log line records the build resolution and the fallback device before the native
             // routine reruns the whole shading into the same maps.
-            Log.Information($"{ResourceStrings.LookupString(9729)}{BuildOrchestrator.ActiveBuildContext.Resolution}{ResourceStrings.LookupString(9780)}{Sycl.FallbackDeviceInfo.DeviceName}{ResourceStrings.LookupString(9761)}{Sycl.FallbackDeviceInfo.BackendName}{ResourceStrings.LookupString(9764)}");
+            Log.Information($"{ResourceStrings.LookupString(9729)}{BuildOrchestrator.CurrentContext.Resolution}{ResourceStrings.LookupString(9780)}{Sycl.FallbackDeviceInfo.DeviceName}{ResourceStrings.LookupString(9761)}{Sycl.FallbackDeviceInfo.BackendName}{ResourceStrings.LookupString(9764)}");
             ShadeIspc(parameters, heightMap.Data, DirectLightMap.Data, ShadowMap.Data, OcclusionCache.Data, BounceMap.R.Data, BounceMap.G.Data, BounceMap.B.Data, colors?.R.Data, colors?.G.Data, colors?.B.Data, InteropBridge.defaultInteropBridge);
         }
     }

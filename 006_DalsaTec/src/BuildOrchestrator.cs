@@ -23,6 +23,7 @@ using DalsaTec.Gaea.Engine.Services.Export;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;
 using TinyEXR;
+using EngineSession = global::ProjectSession;
 
 internal static class BuildOrchestrator
 {
@@ -105,7 +106,7 @@ internal static class BuildOrchestrator
     /// A System.Timers.Timer with a 100 ms interval. Its Elapsed handler runs on a thread-pool
     /// thread and refreshes the BuildTime of the node being built while Build is still running.
     /// </summary>
-    private static Timer buildTimer = new(100);
+    private static System.Timers.Timer buildTimer = new(100);
     private static Stopwatch buildStopwatch = new();
     /// <summary>
     /// Non-null only between StartJob and the finally block of BuildGraph, so timer ticks that
@@ -131,7 +132,7 @@ internal static class BuildOrchestrator
 
         if (partialRebake)
         {
-            NodeOps.arb(node);
+            node.InvalidateNode();
             BuildDependencies(node);
         }
 
@@ -218,14 +219,14 @@ internal static class BuildOrchestrator
         for (var index = 0; index < n.Length; index += 1)
         {
             var n2 = n[index];
-            NodeOps.arb(n2);
+            n2.InvalidateNode();
         }
     }
 
     internal static void ResetAllNodes()
     {
         foreach (var n in GraphNodes.hbz)
-            NodeOps.arb(n);
+            n.InvalidateNode();
     }
 
     /// <summary>
@@ -238,7 +239,7 @@ internal static class BuildOrchestrator
     public static void ApplyVariableBindings(Node node)
     {
         var varBindings = AssetAutomation.Bindings.Where(x => x.Node == node.Id).ToArray();
-        var propertyInfoArray = NodeOps.ayv(node);
+        var propertyInfoArray = NodeOps.GetProperties(node);
         if (varBindings.Any())
         {
             var array1 = varBindings;
@@ -316,7 +317,7 @@ internal static class BuildOrchestrator
         if (State.Engine != EngineState.Paused)
         {
             if (State.Engine == EngineState.Running)
-                Cancellation.amw();
+                Cancellation.RequestCancel();
             MarkEngineIdle();
         }
         else if (State.Engine == EngineState.Paused)
@@ -346,10 +347,10 @@ internal static class BuildOrchestrator
     {
         var definition = EngineSession.CurrentBuildDefinition;
 
-        foreach (var node in GraphNodes.hbz.Where(x => x.Metadata.Classification == NodeClassification.RenderOutput))
+        foreach (var node in GraphNodes.hbz.Where(x => x.Metadata.Classification == Classification.RenderOutput))
         {
             if (node.SaveDefinition == null)
-                NodeOps.aqz(node);
+                node.EnableSaveDefinition();
         }
 
         if (GraphNodes.hbz.All(x => NodeExtensions.IsSaveEnabled(x)))
@@ -388,7 +389,7 @@ internal static class BuildOrchestrator
 
         // Collects every node for which NodeOps.azl is true and NodeOps.azk is false, and reports
         // them together with one id/name line per node.
-        var linkedNodes = GraphNodes.hbz.Where(x => NodeOps.azl(x) && !NodeOps.azk(x)).ToArray();
+        var linkedNodes = GraphNodes.hbz.Where(x => NodeGraphHub.IsSourceNode(x) && !NodeGraphHub.HasConnectedInput(x)).ToArray();
 
         if (linkedNodes.Any())
         {
@@ -404,10 +405,10 @@ internal static class BuildOrchestrator
             definition.Tiles.WorldResolution > EngineSession.GetMaxResolution())
             ReportOrThrow(StringTable.Lookup(29791), preClean);
 
-        // Nodes in GraphNodes.hca are deferred for export. Every other node in GraphNodes.hbz,
+        // Nodes in NodeQueries.SaveEnabledNodes are deferred for export. Every other node in GraphNodes.hbz,
         // found with Except using default equality, is turned off.
-        var array = GraphNodes.hca;
-        var array2 = GraphNodes.hbz.Except(GraphNodes.hca).ToArray();
+        var array = NodeQueries.SaveEnabledNodes;
+        var array2 = GraphNodes.hbz.Except(NodeQueries.SaveEnabledNodes).ToArray();
 
         foreach (var node in array)
             node.ExportState = ExportState.Defer;
@@ -455,12 +456,12 @@ internal static class BuildOrchestrator
             BuildsDirectory = EngineSession.ProjectDirectory,
             SourceFilePath = EngineSession.ProjectPath,
             Seed = EngineSession.RandomSeed,
-            TargetResolution = EngineSession.OutputSize,
+            TargetResolution = EngineSession.SizingResolution,
             Portion = currentBucket
         };
 
         var resolver = new OutputPathResolver(contextInfo);
-        string outputDirectory = resolver.gdd();
+        string outputDirectory = resolver.ResolveOutputFolder();
         IsOutputDirty = resolver.IsPrepared;
         return outputDirectory;
     }
@@ -674,7 +675,7 @@ internal static class BuildOrchestrator
     }
 
     /// <summary>
-    /// For each bucket, node in GraphNodes.hca and exportable port, loads the bucket file, blends
+    /// For each bucket, node in NodeQueries.SaveEnabledNodes and exportable port, loads the bucket file, blends
     /// it with its left neighbour unless the bucket sits in the left column, and saves it back in
     /// place. Buckets are processed in array order, so a neighbour's file may already hold its own
     /// blended result. BucketsReady fires once per bucket.
@@ -683,7 +684,7 @@ internal static class BuildOrchestrator
     {
         foreach (var bucket in buckets)
         {
-            var nodes = GraphNodes.hca.ToArray();
+            var nodes = NodeQueries.SaveEnabledNodes.ToArray();
             var isLeftEdge = bucket.Type is BucketPosition.TopLeft or BucketPosition.Left or BucketPosition.BottomLeft;
 
             foreach (var node in nodes)
@@ -725,7 +726,7 @@ internal static class BuildOrchestrator
     {
         foreach (var bucket in buckets)
         {
-            var nodes = GraphNodes.hca.ToArray();
+            var nodes = NodeQueries.SaveEnabledNodes.ToArray();
             var isTopEdge = bucket.Type is BucketPosition.TopLeft or BucketPosition.Top or BucketPosition.TopRight;
 
             foreach (var node in nodes)
@@ -850,7 +851,7 @@ internal static class BuildOrchestrator
 
         foreach (var bucket in buckets)
         {
-            foreach (var node in GraphNodes.hca)
+            foreach (var node in NodeQueries.SaveEnabledNodes)
             {
                 var exportSet = new NodeExportSet(node.Id);
 
@@ -998,7 +999,7 @@ internal static class BuildOrchestrator
 
                     var exportFilename = node.GetExportFilename(portSuffix, tile.Suffix, null);
 
-                    node.ExportMap(map, exportFilename, NodeOps.ayk(node, channelFilename));
+                    node.ExportMap(map, exportFilename, NodeOps.GetPort(node, channelFilename));
 
                     RaiseProgress(progress, total);
 
@@ -1028,7 +1029,7 @@ internal static class BuildOrchestrator
     }
 
     /// <summary>
-    /// Stitches buckets into full maps. For each node in GraphNodes.hca and each port, it allocates
+    /// Stitches buckets into full maps. For each node in NodeQueries.SaveEnabledNodes and each port, it allocates
     /// a map at full Sizing.Resolution on the first bucket, using that bucket's channel count. Each
     /// bucket, stripped of its margin when resampled, is overwritten into place at its TopLeft. The
     /// result goes to the session cache under node id and port name. StartExport runs once per node
@@ -1038,7 +1039,7 @@ internal static class BuildOrchestrator
     {
         var definition = EngineSession.CurrentBuildDefinition;
         Log.Information(StringTable.Lookup(24059));
-        var nodes = GraphNodes.hca;
+        var nodes = NodeQueries.SaveEnabledNodes;
         foreach (var node in nodes)
         {
             foreach (var port in node.Exportables)
@@ -1054,10 +1055,10 @@ internal static class BuildOrchestrator
                         mapIn = Transformer.ExtractRegion(mapIn, margin, margin, GeneralExtensions.ToResolution(definition.Sizing.BucketResolution));
                     }
 
-                    Transformer.Insert(mapIn, map, tile.TopLeft, Transformer.BlendMode.Overwrite, null, Transformer.AnchorPosition.TopLeft);
+                    Transformer.Insert(mapIn, map, tile.TopLeft, Transformer.BlendMode.None, null, Transformer.AnchorPosition.TopLeft);
                 }
 
-                EngineSession.StoreCache(node.Id, port.Name, map, CacheClusters.Default);
+                EngineSession.CreateCache(node.Id, port.Name, map, CacheClusters.Default);
             }
 
             node.StartExport();
@@ -1080,12 +1081,12 @@ internal static class BuildOrchestrator
         try
         {
             if (node.RenderIntentOverride == RenderIntent.Final)
-                return EngineSession.FindActiveCache(node.Id, StringTable.Lookup(24220))?.Data;
+                return EngineSession.FindCache(node.Id, CurrentContext.Cluster, StringTable.Lookup(24220))?.Data;
 
             var parent = FindOutputNode(ref node);
 
             if (parent != null)
-                return NodeOps.aym(parent);
+                return EngineSession.FindCache(parent.Id, CurrentContext.Cluster)?.Data;
         }
         catch (Exception)
         {
@@ -1107,7 +1108,7 @@ internal static class BuildOrchestrator
         {
             bool isTerminal = tiledRoots.All(x => x.Ins.All(y =>
                                   y.Connection?.TargetNode()?.Id == t1.Id || y.Connection?.ParentId() != t1.Id))
-                              && t1.Metadata.Classification != NodeClassification.RenderOutput;
+                              && t1.Metadata.Classification != Classification.RenderOutput;
 
             if (isTerminal)
                 isTerminal = t1.SaveDefinition is not { IsEnabled: true };
@@ -1314,6 +1315,13 @@ internal static class BuildOrchestrator
         }
     }
 
+    /// <summary>
+    /// Writes a node's exported map to path in the file format its extension names (through the
+    /// export format registry).
+    /// </summary>
+    internal static void SaveExport(SaveDefinition definition, string path, Map map) =>
+        ExportFormatRegistry.Get(path).WriteMap(path, map);
+
     internal static bool IsPortConnected(Port port)
     {
         // The cast to object forces a reference comparison, so the result is not affected by any
@@ -1394,7 +1402,7 @@ internal static class BuildOrchestrator
             if (!visited.Add(n))
                 return;
 
-            foreach (var parent in NodeOps.azn(n))
+            foreach (var parent in NodeOps.GetInputNodes(n))
                 Visit(parent);
 
             ancestorNodes.Add(n);
@@ -1453,12 +1461,12 @@ internal static class BuildOrchestrator
                     n.LastError = string.Empty;
                     // Cancellation is checked both before and after validation, so a cancel that
                     // arrives during validation stops the node before NodeStarted is raised.
-                    if (State.Engine == EngineState.Paused || Cancellation.gvy)
+                    if (State.Engine == EngineState.Paused || Cancellation.IsCancelled)
                         throw new OperationCanceledException(StringTable.Lookup(8237));
                     var validationIssues = ValidateNode(n);
                     if (validationIssues.Any())
                         throw new NodeValidationException(GeneralExtensions.JoinLines(validationIssues) ?? "");
-                    if (State.Engine == EngineState.Paused || Cancellation.gvy)
+                    if (State.Engine == EngineState.Paused || Cancellation.IsCancelled)
                         throw new OperationCanceledException(StringTable.Lookup(8237));
                     RaiseNodeStarted(n);
                     // Trial licences build with the node's stored property values, skipping
@@ -1468,8 +1476,8 @@ internal static class BuildOrchestrator
                     n.State = NodeState.IsBuilding;
                     // Drops the pooled array for the node's thumbprint and the fixed-key entry in
                     // its cluster cache, so a rebuild cannot reuse stale output.
-                    EngineSession.RemovePoolArray(n.Thumbprint);
-                    if (EngineSession.GetClusterCache(CurrentContext.Cluster).TryGetValue(n.Id, out var cacheCollection)
+                    EngineSession.RemoveThumbprintBuffer(n.Thumbprint);
+                    if (EngineSession.GetClusterDictionary(CurrentContext.Cluster).TryGetValue(n.Id, out var cacheCollection)
                         && cacheCollection != null
                         && cacheCollection.ContainsKey(StringTable.Lookup(8275)))
                     {
@@ -1506,7 +1514,7 @@ internal static class BuildOrchestrator
                 catch (OperationCanceledException)
                 {
                     Log.Debug(StringTable.Lookup(9066));
-                    NodeOps.arb(n);
+                    n.InvalidateNode();
                     result = BuildResult.Quit;
                 }
                 catch (NodeValidationException ex)
@@ -1515,14 +1523,14 @@ internal static class BuildOrchestrator
                         Log.Debug(ex.Message);
                     else
                         Log.Warning(ex.Message);
-                    NodeOps.arb(n);
+                    n.InvalidateNode();
                     n.LastError = ex.Message;
                     n.State = NodeState.Error;
                     result = BuildResult.Failed;
                 }
                 catch (NodeFailedException ex)
                 {
-                    NodeOps.arb(n);
+                    n.InvalidateNode();
                     n.LastError = ex.Message;
                     Log.Warning($"{n.Id}{StringTable.Lookup(9354)}{n.Name}{StringTable.Lookup(10170)}{ex.Message}");
                     n.State = NodeState.Error;
@@ -1530,10 +1538,10 @@ internal static class BuildOrchestrator
                 }
                 catch (Exception ex)
                 {
-                    NodeOps.arb(n);
+                    n.InvalidateNode();
                     // The Error state and error log are applied only when no cancellation is
                     // flagged.
-                    if (!Cancellation.gvy)
+                    if (!Cancellation.IsCancelled)
                     {
                         Log.Error($"{n.Id}{StringTable.Lookup(9354)}{n.Name}{StringTable.Lookup(10170)}{ex.Message}");
                         n.State = NodeState.Error;
@@ -1622,7 +1630,7 @@ internal static class BuildOrchestrator
             {
                 var i = value == -1 ? ThreadCount : value;
 
-                threadCount = Math.Max(1, Math.Min(i, EngineSession.AppMode == AppMode.Headless
+                threadCount = Math.Max(1, Math.Min(i, EngineSession.AppMode == ApplicationMode.Headless
                     ? Environment.ProcessorCount
                     : Environment.ProcessorCount - 1));
             }

@@ -16,6 +16,7 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;
 using Region = DalsaTec.Gaea.Engine.Fx.Region;
+using EngineSession = global::ProjectSession;
 
 internal static class CacheBaker
 {
@@ -24,7 +25,7 @@ internal static class CacheBaker
     /// extension and the current project id, joined by lookup strings.
     /// </summary>
     internal static string CacheDescription =>
-        $"{EngineSession.GetClusterPath(CacheClusters.Baked)}{StringTable.Lookup(21562)}{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}{StringTable.Lookup(21914)}{EngineSession.CurrentProject.Id}{StringTable.Lookup(21562)}";
+        $"{EngineSession.GetClusterPath(CacheClusters.Baked)}{StringTable.Lookup(21562)}{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}{StringTable.Lookup(21914)}{EngineSession.project.Id}{StringTable.Lookup(21562)}";
 
     /// <summary>
     /// Bakes the node and every node in its build order that is not already baked. A failure that
@@ -59,8 +60,8 @@ internal static class CacheBaker
             // to idle so the build recomputes it at bake resolution.
             if (EngineSession.CurrentTerrainState.PreviewResolution == EngineSession.CurrentTerrainState.BakeResolution)
             {
-                var previewCaches = EngineSession.GetClusterCache(CacheClusters.Preview);
-                var bakedCaches = EngineSession.GetClusterCache(CacheClusters.Baked);
+                var previewCaches = EngineSession.GetClusterDictionary(CacheClusters.Preview);
+                var bakedCaches = EngineSession.GetClusterDictionary(CacheClusters.Baked);
 
                 targets.Where(x => x.State == NodeState.Completed).ToList().ForEach(n =>
                 {
@@ -115,7 +116,7 @@ internal static class CacheBaker
             if (targets.Any(x => x.State != NodeState.Completed && x.StateOverride == StateOverride.None))
             {
                 BuildOrchestrator.BuildDependencies(node);
-                NodeOps.arb(node);
+                node.InvalidateNode();
                 throw new Exception(StringTable.Lookup(22830));
             }
 
@@ -168,7 +169,7 @@ internal static class CacheBaker
     /// </summary>
     internal static void PrepareNodeCache(Node node)
     {
-        var bakedCaches = EngineSession.GetClusterCache(CacheClusters.Baked);
+        var bakedCaches = EngineSession.GetClusterDictionary(CacheClusters.Baked);
         var dependencies = BuildOrchestrator.GetDependencyNodes(node);
 
         UnbakeNode(node, bakedCaches);
@@ -222,7 +223,7 @@ internal static class CacheBaker
 
         // Offloaded copies are deleted only while the session still holds a baked entry for the
         // node. Ports without a primary cache are skipped by the null-conditional call.
-        if (EngineSession.GetClusterCache(CacheClusters.Baked).ContainsKey(node.Id))
+        if (EngineSession.GetClusterDictionary(CacheClusters.Baked).ContainsKey(node.Id))
         {
             foreach (var cache in node.Outs.Select(port => EngineSession.FindPrimaryCache(node.Id, port.Name)))
             {
@@ -241,7 +242,7 @@ internal static class CacheBaker
     /// </summary>
     public static void BakeAllNodes()
     {
-        var bakedCaches = EngineSession.GetClusterCache(CacheClusters.Baked);
+        var bakedCaches = EngineSession.GetClusterDictionary(CacheClusters.Baked);
         var bakedNodes = GraphNodes.hbz.Where(x => x.StateOverride == StateOverride.Baked).ToArray();
 
         int total = bakedNodes.Length;
@@ -357,7 +358,7 @@ internal static class CacheBaker
         {
             foreach (var port in node.Outs)
             {
-                var cache = EngineSession.StoreCache(node.Id, port.Name, new Map(GeneralExtensions.ToResolution(NumericConstants.gnd(29)), 1), CacheClusters.Baked);
+                var cache = EngineSession.CreateCache(node.Id, port.Name, new Map(GeneralExtensions.ToResolution(NumericConstants.gnd(29)), 1), CacheClusters.Baked);
                 cache.Reload();
 
                 var data = cache.Data;
@@ -402,7 +403,7 @@ internal static class CacheBaker
                 {
                     var region = (Region)BuildOrchestrator.currentBucket;
                     map = TilingHelpers.CropRegionMap(map, region);
-                    map = Transformer.Resize(map, ResolutionPresets.SecondaryResolution, Transformer.ResizeMethod.Bicubic);
+                    map = Transformer.Resize(map, ResolutionPresets.SecondaryResolution, Transformer.ResizeMethod.HighQuality);
                 }
                 else
                 {
@@ -411,7 +412,7 @@ internal static class CacheBaker
                     return;
                 }
 
-                EngineSession.StoreCache(node.Id, port.Name, map, CacheClusters.Preview);
+                EngineSession.CreateCache(node.Id, port.Name, map, CacheClusters.Preview);
             }
 
             EngineSession.ClearNodeCaches(node.Id, CacheClusters.Baked);
@@ -436,7 +437,7 @@ internal static class CacheBaker
 
         foreach (var node in GraphNodes.hbz)
         {
-            if (node.StateOverride != StateOverride.Baked && NodeExtensions.IsConnectedTo(node, bakedNode))
+            if (node.StateOverride != StateOverride.Baked && NodeExtensions.HasConnectionTo(node, bakedNode))
             {
                 bakeable = true;
                 break;
@@ -474,7 +475,7 @@ internal static class CacheBaker
     /// </summary>
     internal static void OffloadAllCaches()
     {
-        var bakedCaches = EngineSession.GetClusterCache(CacheClusters.Baked);
+        var bakedCaches = EngineSession.GetClusterDictionary(CacheClusters.Baked);
 
         foreach (var entry in bakedCaches.SelectMany(x => x.Value))
         {
@@ -509,28 +510,28 @@ internal static class CacheBaker
             if (map != null)
             {
                 var info = map.Info;
-                var method = Transformer.ResizeMethod.Bicubic;
+                var method = Transformer.ResizeMethod.HighQuality;
 
                 if (EngineSession.AppMode == default)
-                    method = Transformer.ResizeMethod.Bilinear;
+                    method = Transformer.ResizeMethod.LinearFast;
 
                 switch (EngineSession.ActivePortion)
                 {
                     case CurrentPortion.Bucket:
                         map = TilingHelpers.CopyPortionParallel(map, BuildOrchestrator.currentBucket, EngineSession.CurrentBuildDefinition.Sizing.EdgeBlending);
-                        if (map.Resolution != EngineSession.PreviewSize)
-                            map = Transformer.Resize(map, EngineSession.PreviewSize, method);
+                        if (map.Resolution != EngineSession.PreviewResolution)
+                            map = Transformer.Resize(map, EngineSession.PreviewResolution, method);
                         break;
 
                     case CurrentPortion.Region:
                         map = TilingHelpers.CropRegionMap(map, (Region)BuildOrchestrator.currentBucket);
-                        if (map.Resolution != EngineSession.PreviewSize)
-                            map = Transformer.Resize(map, EngineSession.PreviewSize, method);
+                        if (map.Resolution != EngineSession.PreviewResolution)
+                            map = Transformer.Resize(map, EngineSession.PreviewResolution, method);
                         break;
 
                     case CurrentPortion.Whole:
                     default:
-                        if (map.Resolution != EngineSession.PreviewSize)
+                        if (map.Resolution != EngineSession.PreviewResolution)
                             map = Transformer.Resize(map, previewResolution, method);
                         break;
                 }
@@ -538,7 +539,7 @@ internal static class CacheBaker
                 // The baked map's Info is put back on the result, whatever the crop and resize
                 // produced.
                 map.Info = info;
-                EngineSession.StoreCache(node.Id, port.Name, map, CacheClusters.Preview);
+                EngineSession.CreateCache(node.Id, port.Name, map, CacheClusters.Preview);
                 // This runs once per port that has data, so a node with two outputs triggers it
                 // twice.
                 BuildOrchestrator.BuildDependencies(node);
@@ -556,7 +557,7 @@ internal static class CacheBaker
     public static (int, long) MeasureBakeCost(Node node, Resolution resolution)
     {
         var buildOrder = BuildOrchestrator.GetBuildOrder(node);
-        long cost = buildOrder.Sum(x => NodeExtensions.CalculateRenderCost(x, resolution, false)) / NumericConstants.gnd(50) / NumericConstants.gnd(50);
+        long cost = buildOrder.Sum(x => NodeExtensions.EstimateRenderCost(x, resolution, false)) / NumericConstants.gnd(50) / NumericConstants.gnd(50);
         return (buildOrder.Count, cost);
     }
 }

@@ -13,12 +13,13 @@ using System.Linq;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 internal static class CacheMaintenance
 {
     // ReSharper disable once InconsistentNaming
     private static bool keysDown;
-    internal static string CachePath => $"{EngineSession.GetClusterPath(CacheClusters.ClusterA)}\\{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}_{EngineSession.CurrentProject.Id}\\Preview";
+    internal static string CachePath => $"{EngineSession.GetClusterPath(CacheClusters.ClusterA)}\\{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}_{EngineSession.project.Id}\\Preview";
 
     public static bool IsEnabled
     {
@@ -60,7 +61,7 @@ internal static class CacheMaintenance
     /// </summary>
     internal static bool HasValidDiskCache(Node node)
     {
-        Cache? cache = EngineSession.FindActiveCache(node.Id, "Map");
+        Cache? cache = EngineSession.FindCache(node.Id, BuildOrchestrator.CurrentContext.Cluster, "Map");
         return cache != null && !cache.IsDiskCacheValid();
     }
 
@@ -68,7 +69,7 @@ internal static class CacheMaintenance
     {
         Log.Information("Exporting graph previews.");
         // Only nodes in the Ok state with no state override are exported.
-        Node[] nodes = GraphNodes.hbz.Where(x => x.State == NodeState.Ok && x.StateOverride == NodeStateOverride.None)
+        Node[] nodes = GraphNodes.hbz.Where(x => x.State == NodeState.Ok && x.StateOverride == StateOverride.None)
             .ToArray();
         for (int i = 0; i < nodes.Length; i++)
         {
@@ -83,10 +84,10 @@ internal static class CacheMaintenance
     {
         Log.Information("Exporting fresh graph previews.");
         // Same filter as OffloadAll, plus LastUpdate must be older than
-        // EngineSession.IdleCheckInterval minutes.
+        // EngineSession.CacheIdleInterval minutes.
         Node[] nodes = GraphNodes.hbz
-            .Where(x => x.State == NodeState.Ok && x.StateOverride == NodeStateOverride.None &&
-                        MathHelpers.IsOlderThanMinutes(x.LastUpdate, EngineSession.IdleCheckInterval)).ToArray();
+            .Where(x => x.State == NodeState.Ok && x.StateOverride == StateOverride.None &&
+                        MathHelpers.IsOlderThanMinutes(x.LastUpdate, EngineSession.CacheIdleInterval)).ToArray();
         for (int i = 0; i < nodes.Length; i++)
         {
             ProgressReporter.SetProgress((float)i / nodes.Length * 11);
@@ -105,7 +106,7 @@ internal static class CacheMaintenance
             return false;
         }
 
-        foreach (CacheCollection cc in EngineSession.GetClusterCache(CacheClusters.ClusterA).Values)
+        foreach (CacheCollection cc in EngineSession.GetClusterDictionary(CacheClusters.ClusterA).Values)
         {
             foreach (Cache cache in cc.Values)
             {
@@ -128,7 +129,7 @@ internal static class CacheMaintenance
         {
             Node node = GraphNodes.hbz[i];
             // Disabled nodes are skipped, but progress still advances for them.
-            if (node.StateOverride != NodeStateOverride.Disabled)
+            if (node.StateOverride != StateOverride.Disabled)
             {
                 ReloadNode(node);
             }
@@ -139,7 +140,7 @@ internal static class CacheMaintenance
 
     private static void ReloadNode(Node node)
     {
-        if (node.StateOverride == NodeStateOverride.Disabled)
+        if (node.StateOverride == StateOverride.Disabled)
         {
             return;
         }
@@ -150,7 +151,7 @@ internal static class CacheMaintenance
             {
                 // Stores a new 1024-resolution Map under this node id and port name in cluster A,
                 // which Reload then fills.
-                Cache cache = EngineSession.StoreCache(node.Id, p.Name, new Map(GeneralExtensions.ToResolution(1024), 1), CacheClusters.ClusterA);
+                Cache cache = EngineSession.CreateCache(node.Id, p.Name, new Map(GeneralExtensions.ToResolution(1024), 1), CacheClusters.ClusterA);
 
                 if (File.Exists(cache.Filename))
                 {

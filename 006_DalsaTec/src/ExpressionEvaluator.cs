@@ -67,9 +67,9 @@ internal static class ExpressionEvaluator
 
 	internal static void RegisterTerrainConstants()
 	{
-		javaParser.AddConstant(Strings.TerrainResolution, BuildOrchestrator.ActiveBuildContext.Resolution.X);
+		javaParser.AddConstant(Strings.TerrainResolution, BuildOrchestrator.CurrentContext.Resolution.X);
 		// Example: a resolution of 1024 gives a pixel width of about 0.000977.
-		javaParser.AddConstant(Strings.PixelWidth, 1F / BuildOrchestrator.ActiveBuildContext.Resolution.X);
+		javaParser.AddConstant(Strings.PixelWidth, 1F / BuildOrchestrator.CurrentContext.Resolution.X);
 	}
 
 	internal static Vector<float> EvaluateVector(string calculation)

@@ -13,6 +13,7 @@ using DalsaTec.Gaea.Engine.Services.Export;
 using DalsaTec.Gaea.Engine.Services.Export.Formats;
 using DalsaTec.Gaea.Engine.Services.IO;
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 internal static class FileUtils
 {
@@ -171,7 +172,7 @@ internal static class FileUtils
     {
         try
         {
-            Paths.zc();
+            Paths.EnsureDirectories();
         }
         catch (Exception exception)
         {
@@ -196,7 +197,7 @@ internal static class FileUtils
                 rootDirectory = BuildOrchestrator.OutputFolder + "/";
         }
 
-        if (EngineSession.CurrentBuildDefinition.Output.OverwriteMode != FileExportOverwrite.Overwrite)
+        if (EngineSession.CurrentBuildDefinition.Output.OverwriteMode != OverwriteMode.Overwrite)
             return rootDirectory + fileName;
 
         return ResolveFilePath(rootDirectory + fileName, true);
@@ -294,7 +295,7 @@ internal static class FileUtils
                         var byteR = binaryReader.ReadByte();
                         var byteG = binaryReader.ReadByte();
                         var byteB = binaryReader.ReadByte();
-                        byte3Array[index2] = new Byte3(r: byteR, g: byteG, b: byteB);
+                        byte3Array[index2] = new Byte3(byteR, byteG, byteB);
                     }
 
                     list.Add(item: byte3Array);
@@ -380,8 +381,8 @@ internal static class FileUtils
         {
             var numFloat = ExportHelpers.LoadArray<float>(filePath);
             return asColor
-                ? Map.FromInterleavedArray(interleavedArray: numFloat,
-                    resolution: new Resolution(width: (int)Math.Sqrt(d: numFloat.Length / 12.0)), channels: 3)
+                ? Map.FromInterleavedArray(numFloat,
+                    new Resolution((int)Math.Sqrt(d: numFloat.Length / 12.0)), 3)
                 : MapExtensions.ToMap(numFloat);
         }
 
@@ -391,13 +392,13 @@ internal static class FileUtils
             var numFloat = new float[f.Length];
             Parallel.For(0, f.Length, i => numFloat[i] = f[i] / 65535f);
             return asColor
-                ? Map.FromInterleavedArray(interleavedArray: numFloat,
-                    resolution: new Resolution(width: (int)Math.Sqrt(d: f.Length / 12.0)), channels: 3)
+                ? Map.FromInterleavedArray(numFloat,
+                    new Resolution((int)Math.Sqrt(d: f.Length / 12.0)), 3)
                 : MapExtensions.ToMap(numFloat);
         }
 
         if (extension == FileUtils.FileExtensionsByFormat[FileFormats.Exr])
-            return new EXR().Read(filePath: filePath);
+            return new EXR().Read(filePath);
 
         if (extension == FileUtils.FileExtensionsByFormat[FileFormats.R32])
         {
@@ -405,8 +406,8 @@ internal static class FileUtils
             var numFloat = new float[raw.Length];
             Parallel.For(0, raw.Length, i => numFloat[i] = (float)raw[i]);
             return asColor
-                ? Map.FromInterleavedArray(interleavedArray: numFloat,
-                    resolution: new Resolution(width: (int)Math.Sqrt(d: raw.Length / 12.0)), channels: 3)
+                ? Map.FromInterleavedArray(numFloat,
+                    new Resolution((int)Math.Sqrt(d: raw.Length / 12.0)), 3)
                 : MapExtensions.ToMap(numFloat);
         }
 
@@ -420,7 +421,7 @@ internal static class FileUtils
             if (extension == "tif")
             {
                 magickImage.Settings.SetDefine(format: MagickFormat.Tiff, name: "exr:color-type", value: "color");
-                magickImage.Settings.Density = new Density(x: 72.0);
+                magickImage.Settings.Density = new Density(72.0, 72.0);
             }
 
             if (linearize)
@@ -454,7 +455,7 @@ internal static class FileUtils
         if (Path.GetExtension(path: filePath).ToLower() == "tif")
         {
             magickImage.Settings.SetDefine(format: MagickFormat.Tiff, name: "exr:color-type", value: "color");
-            magickImage.Settings.Density = new Density(x: 72.0);
+            magickImage.Settings.Density = new Density(72.0, 72.0);
         }
         return magickImage;
     }
@@ -596,7 +597,7 @@ internal static class FileUtils
                     if (File.GetLastWriteTime(path: file) < DateTime.Now.AddDays(value: (double)-daysOld))
                     {
                         if (moveToRecycleBin)
-                            RecycleBin.SendFile(filename: file);
+                            RecycleBin.SendFile(file);
                         else
                             File.Delete(path: file);
                     }
@@ -852,9 +853,9 @@ internal static class FileUtils
 
     internal static object DeserializeJson(string json, Type type) => JsonConvert.DeserializeObject(value: json, type: type, settings: FileUtils.IndentedJsonSettings);
 
-    internal static object DeserializeJsonAs<T>(string json) => JsonConvert.DeserializeObject<T>(value: json, settings: FileUtils.IndentedJsonSettings);
+    internal static T DeserializeJsonAs<T>(string json) => JsonConvert.DeserializeObject<T>(value: json, settings: FileUtils.IndentedJsonSettings);
 
-    internal static object DeserializeJsonOrDefault<T>(string source, T defaultValue)
+    internal static T DeserializeJsonOrDefault<T>(string source, T defaultValue)
     {
         try
         {
@@ -874,7 +875,7 @@ internal static class FileUtils
             FileUtils.DefaultJsonSettings.Error -= OnJsonError;
             FileUtils.DefaultJsonSettings.Error += OnJsonError;
 
-            json = NodeJsonMigrator2.MigrateTextWithReport(json, out MigrationReport migrationReport);
+            json = NodeMigrationHelpers.MigrateTextWithReport(json, out MigrationReport migrationReport);
 
             EngineSession.LastMigration = migrationReport;
 
@@ -905,7 +906,7 @@ internal static class FileUtils
     {
         try
         {
-            string json = NodeJsonMigrator2.MigrateText(LooksLikeJson(source) || source.Length >= 512 || !System.IO.Path.Exists(source) ? source : File.ReadAllText(source));
+            string json = NodeMigrationHelpers.MigrateText(LooksLikeJson(source) || source.Length >= 512 || !System.IO.Path.Exists(source) ? source : File.ReadAllText(source));
 
             T obj = JsonConvert.DeserializeObject<T>(value: json, settings: FileUtils.DefaultJsonSettings);
             if ((object)obj == null)
@@ -914,7 +915,7 @@ internal static class FileUtils
         }
         catch (PathTooLongException)
         {
-            T obj = JsonConvert.DeserializeObject<T>(value: NodeJsonMigrator2.MigrateText(source), settings: FileUtils.DefaultJsonSettings);
+            T obj = JsonConvert.DeserializeObject<T>(value: NodeMigrationHelpers.MigrateText(source), settings: FileUtils.DefaultJsonSettings);
             if ((object)obj == null)
                 throw new NullReferenceException();
             return (object)obj;

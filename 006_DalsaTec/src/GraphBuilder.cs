@@ -311,7 +311,7 @@ internal class GraphBuilder
                         val = VariableStore.EvaluateFloat($"{node.Id}{prop.Name}", val);
                         prop.SetValue(node, val);
                     }
-                    else if (v.Type == ParamType.Enum && prop.PropertyType != typeof(int))
+                    else if (v.Type == VarType.Enum && prop.PropertyType != typeof(int))
                     {
                         // Enum handling
                         prop.SetValue(node, Enum.ToObject(prop.PropertyType, v.Value));

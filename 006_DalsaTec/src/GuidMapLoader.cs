@@ -32,7 +32,7 @@ internal static class GuidMapLoader
     {
         // Registered before the try, so the resolver is set even when loading fails; lookups then
         // run against whatever map is already held.
-        NodeJsonMigrator2.ClutResolver = GetGuidFromJson;
+        NodeMigrationHelpers.ClutResolver = GetGuidFromJson;
         try
         {
             if (!File.Exists(path))

@@ -4,6 +4,7 @@
  */
 using ImageMagick;
 using DalsaTec.Gaea.Engine;
+using EngineSession = global::ProjectSession;
 
 /// <summary>
 /// Helper methods for handling image channel conversions.
@@ -26,6 +27,6 @@ internal static class ImageChannelHelper
 	{
 		if (map.NumberOfChannels <= 1)
 			return;
-		magick.ColorSpace = EngineSession.CurrentBuildDefinition.Output.ColorSpace;
+		magick.ColorSpace = DalsaTec.Gaea.Engine.Fx.ColorspaceExtensions.ToMagick(EngineSession.CurrentBuildDefinition.Output.ColorSpace);
 	}
 }

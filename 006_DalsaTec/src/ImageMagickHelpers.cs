@@ -24,7 +24,7 @@ static class ImageMagickHelpers
         // Single-channel maps keep the image's color space, and others take the build output's
         // color space.
         if (map.NumberOfChannels > 1)
-            image.ColorSpace = ProjectSession.CurrentBuildDefinition.Output.ColorSpace;
+            image.ColorSpace = DalsaTec.Gaea.Engine.Fx.ColorspaceExtensions.ToMagick(ProjectSession.CurrentBuildDefinition.Output.ColorSpace);
     }
     #endregion
 }

@@ -202,10 +202,10 @@ internal static class IoHelpers
         }
         else
         {
-            defaultPath ??= BuildOrchestrator.OutputDirectory + LocalPaths.OutputExtension;
+            defaultPath ??= BuildOrchestrator.OutputFolder + "/";
         }
 
-        if (ProjectSession.CurrentBuildDefinition.Output.OverwriteMode != OverwriteModes.Augment)
+        if (ProjectSession.CurrentBuildDefinition.Output.OverwriteMode != OverwriteMode.Increment)
         {
             return defaultPath + path;
         }
@@ -401,13 +401,13 @@ internal static class IoHelpers
         }
         else if (extension == FileFormatExtensions[FileFormats.tiff32])
         {
-            map = TIFF.Read(path).Item1;
+            map = MapExtensions.FromMagickImage(new ImageMagick.MagickImage(path));
         }
         else
         {
             using (var magicked = new MagickImage(path))
             {
-                if (extension == PNG.Extension)
+                if (extension == new PNG().Extension)
                 {
                     magicked.Settings.SetDefine(MagickFormat.Png, "exclude-chunks", "date,time");
                     magicked.Settings.Density = new Density(72);
@@ -450,7 +450,7 @@ internal static class IoHelpers
     internal static MagickImage LoadMagickImage(string file)
     {
         var magicked = new MagickImage(file);
-        if (Path.GetExtension(file).ToLower() == PNG.Extension)
+        if (Path.GetExtension(file).ToLower() == new PNG().Extension)
         {
             magicked.Settings.SetDefine(MagickFormat.Png, "exclude-chunks", "date,time");
             magicked.Settings.Density = new Density(72);
@@ -893,7 +893,7 @@ internal static class IoHelpers
         return JsonConvert.DeserializeObject(json, type, PlainJsonSettings);
     }
 
-    internal static object? DeserializeJsonAs<T>(string json)
+    internal static T DeserializeJsonAs<T>(string json)
     {
         return JsonConvert.DeserializeObject<T>(json, PlainJsonSettings);
     }
@@ -905,7 +905,7 @@ internal static class IoHelpers
     /// <param name="json"></param>
     /// <param name="def"></param>
     /// <returns></returns>
-    internal static object? LoadJsonOrDefault<T>(string json, T def)
+    internal static T LoadJsonOrDefault<T>(string json, T def)
     {
         try
         {

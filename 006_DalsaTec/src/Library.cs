@@ -27,6 +27,7 @@ using DalsaTec.Gaea.Engine.Processing.ColorAnalysis;
 using Serilog;
 
 using JsonConverter = Newtonsoft.Json.JsonConverter;
+using EngineSession = global::ProjectSession;
 
 /// <summary>
 /// All state is static, so every caller in the process shares a single progress value and status
@@ -289,11 +290,11 @@ internal static class PluginRegistry
 /// </summary>
 internal static class ResolutionPresets
 {
-    internal static int PrimaryWidth { get => EngineSession.PreviewSize.X; }
-    internal static Resolution PrimaryResolution { get => EngineSession.PreviewSize; }
+    internal static int PrimaryWidth { get => EngineSession.PreviewResolution.X; }
+    internal static Resolution PrimaryResolution { get => EngineSession.PreviewResolution; }
 
-    internal static int SecondaryWidth { get => EngineSession.OutputSize.X; }
-    internal static Resolution SecondaryResolution { get => EngineSession.OutputSize; }
+    internal static int SecondaryWidth { get => EngineSession.SizingResolution.X; }
+    internal static Resolution SecondaryResolution { get => EngineSession.SizingResolution; }
 
     internal static int HdSize { get => EngineSession.CurrentTerrainState.HDResolution; }
     internal static Resolution HdResolution { get => GeneralExtensions.ToResolution(EngineSession.CurrentTerrainState.HDResolution); }

@@ -15,16 +15,11 @@ using Newtonsoft.Json;
 
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.GUI;
-using DalsaTec.Gaea.Engine.Mesh;
-using DalsaTec.Gaea.Engine.Node.Terraces;
 using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Engine.Processing.ColorAnalysis;
 
 using Serilog;
 
-using ExecutionOrder = DalsaTec.Gaea.Engine.GUI.ExecutionOrder;
-using Version = DalsaTec.Gaea.Engine.GUI.Version;
 
 /// <summary>
 /// As a positional record, two entries are equal when the kind, the note and the license, by its

@@ -125,7 +125,7 @@ internal static partial class LightingBaker
         mapRenderer.UpdateSkyModel(-45f, 45f);
         // The occlusion values are scaled by 2 and then normalized, and the result is a copy of
         // the occlusion cache, not the cache itself.
-        return MapExtensions.NormalizeChannels(MapExtensions.ScaleChannels(mapRenderer.OcclusionCache.Copy(), 2f));
+        return MapFlip.AutoLevels(mapRenderer.OcclusionCache.Copy());
     }
 
     static internal void FillChannels(Map map, PoolArray<byte> array)

@@ -12,6 +12,8 @@ using System.Runtime.CompilerServices;
 
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
+using DalsaTec.Gaea.Engine.Renderers.Lighting;
+using EngineSession = global::ProjectSession;
 
 internal static class LightingProcessor
 {
@@ -57,7 +59,7 @@ internal static class LightingProcessor
             sunAltitude = 25f;
         }
         Occlusion.UpdateSunState(sunAzimuth, sunAltitude);
-        EngineSession.ClearPoolArrays();
+        EngineSession.ClearThumbprintBuffers();
     }
     /// <summary>
     /// Only map's resolution is read here. The sun is fixed at 45° azimuth and 80° altitude. The
@@ -161,7 +163,7 @@ internal static class LightingProcessor
             {
                 var lightingVector = new Vector<float>(map.Data, index);
                 lightingVector = ExtendedIntensity(lightingVector);
-                (lightingVector * intensity).StoreUnsafe(ref Unsafe.As<byte, float>(ref Unsafe.Add(ref destination.GetReferenceAt(0), index)));
+                (lightingVector * intensity).StoreUnsafe(ref Unsafe.As<byte, float>(ref Unsafe.Add(ref destination.Data[0], index)));
                 index += simdLength;
             }
         });
@@ -194,7 +196,7 @@ internal static class LightingProcessor
                 var exp = Vector.Clamp(MathV.Exp2(MathV.Log2(lightingVector) / 2.4f) * 1.055f - new Vector<float>(0.055f), Vector<float>.Zero, Vector<float>.One);
                 var l = Vector.Clamp(lightingVector * 12.92f, Vector<float>.Zero, Vector<float>.One);
                 var kk = Vector.Min(Vector.Max(Vector.ConditionalSelect(woot, exp, l), Vector<float>.Zero), Vector<float>.One);
-                ref var myPtr = ref destination.GetReferenceAt(storeOffset);
+                ref var myPtr = ref destination.Data[storeOffset];
                 (kk * multiplier).StoreUnsafe(ref Unsafe.As<byte, float>(ref myPtr));
             }
         });

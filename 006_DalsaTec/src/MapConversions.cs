@@ -30,12 +30,12 @@ internal static class MapConversions
     /// </summary>
     internal static Map GetOnesMap(bool inverse = false)
     {
-        if (OnesMap == null || OnesMap.Resolution != BuildOrchestrator.ActiveBuildContext.Resolution)
+        if (OnesMap == null || OnesMap.Resolution != BuildOrchestrator.CurrentContext.Resolution)
         {
             OnesMap?.Dispose();
             // Disposes the old map before the replacement is stored, so any earlier reference to
             // it becomes invalid.
-            OnesMap = Map.Generate(BuildOrchestrator.ActiveBuildContext.Resolution, 1, () => Vector<float>.One);
+            OnesMap = Map.Generate(BuildOrchestrator.CurrentContext.Resolution, 1, () => Vector<float>.One);
         }
         if (!inverse)
         {
@@ -49,10 +49,10 @@ internal static class MapConversions
     /// </summary>
     internal static Map GetZerosMap(bool inverse = false)
     {
-        if (ZerosMap == null || ZerosMap.Resolution != BuildOrchestrator.ActiveBuildContext.Resolution)
+        if (ZerosMap == null || ZerosMap.Resolution != BuildOrchestrator.CurrentContext.Resolution)
         {
             ZerosMap?.Dispose();
-            ZerosMap = Map.Generate(BuildOrchestrator.ActiveBuildContext.Resolution, 1, () => Vector<float>.Zero);
+            ZerosMap = Map.Generate(BuildOrchestrator.CurrentContext.Resolution, 1, () => Vector<float>.Zero);
         }
         if (!inverse)
         {
@@ -69,10 +69,10 @@ internal static class MapConversions
     {
         if (white)
         {
-            if (ScalarMapA == null || ScalarMapA.Resolution != BuildOrchestrator.ActiveBuildContext.Resolution)
+            if (ScalarMapA == null || ScalarMapA.Resolution != BuildOrchestrator.CurrentContext.Resolution)
             {
                 ScalarMapA?.Dispose();
-                ScalarMapA = new Map(BuildOrchestrator.ActiveBuildContext.Resolution, 1);
+                ScalarMapA = new Map(BuildOrchestrator.CurrentContext.Resolution, 1);
                 ScalarMapA.Clear(2f);
             }
             if (!inverse)
@@ -81,10 +81,10 @@ internal static class MapConversions
             }
             return ScalarMapA.Copy();
         }
-        if (ScalarMapB == null || ScalarMapB.Resolution != BuildOrchestrator.ActiveBuildContext.Resolution)
+        if (ScalarMapB == null || ScalarMapB.Resolution != BuildOrchestrator.CurrentContext.Resolution)
         {
             ScalarMapB?.Dispose();
-            ScalarMapB = new Map(BuildOrchestrator.ActiveBuildContext.Resolution, 1);
+            ScalarMapB = new Map(BuildOrchestrator.CurrentContext.Resolution, 1);
             ScalarMapB.Clear(4f);
         }
         if (!inverse)
@@ -190,7 +190,7 @@ internal static class MapConversions
     internal static Map FromArray(this float[] array)
     {
         // Assumes a square single-channel array: 65536 floats gives 256x256.
-        Resolution resolution = array.GetResolution();
+        Resolution resolution = GetResolution(array);
         return new Map(resolution, new float[1][] { array });
     }
 
@@ -275,13 +275,13 @@ internal static class MapConversions
 
     internal static Map FromSquareArray(float[] array)
     {
-        Resolution resolution = array.GetResolution();
+        Resolution resolution = GetResolution(array);
         return new Map(resolution, new float[1][] { array });
     }
 
     internal static Map FromInterleavedChannels(float[] array, int channels = 3)
     {
-        return Map.FromInterleavedArray(array, array.GetResolution(channels), channels);
+        return Map.FromInterleavedArray(array, GetResolution(array, channels), channels);
     }
 
     internal static Map ReplicateRed(Map map)
@@ -306,7 +306,7 @@ internal static class MapConversions
     /// </summary>
     internal static float Similarity(this Map left, Map right, int channel = 0)
     {
-        return (float)left.CountEqualPixels(right, channel) / (float)(left.Resolution.X * right.Resolution.Y);
+        return (float)CountEqualPixels(left, right, channel) / (float)(left.Resolution.X * right.Resolution.Y);
     }
 
     internal static PoolArray<byte> ToPoolBytes(this Map map)
@@ -418,10 +418,10 @@ internal static class MapConversions
                 magickImage.Alpha(AlphaAction.Remove);
                 break;
         }
-        using IUnsafePixelCollection<float> Pixels = magickImage.GetPixelsUnsafe();
+        using var Pixels = magickImage.GetPixelsUnsafe();
         // Expects the channel count to match the layout chosen above. Interleaved order means
         // RGBRGB... for three channels.
-        Pixels.SetPixels(map2.ToInterleavedArray());
+        Pixels.SetPixels(Array.ConvertAll(map2.ToInterleavedArray(), v => (byte)Math.Clamp(v, 0f, 255f)));
         return magickImage;
     }
 
@@ -432,7 +432,7 @@ internal static class MapConversions
     internal static Map FromMagickImage(this MagickImage image, bool dispose = true)
     {
         Map result = null;
-        using (IUnsafePixelCollection<float> pixelCollection = image.GetPixelsUnsafe())
+        using (var pixelCollection = image.GetPixelsUnsafe())
         {
             // Fewer than three channels are read as one gray plane.
             if (image.ChannelCount < 3)
@@ -440,12 +440,12 @@ internal static class MapConversions
                 image.ColorSpace = ColorSpace.Gray;
                 image.ColorType = ColorType.Grayscale;
                 image.Alpha(AlphaAction.Remove);
-                result = new Map(new Resolution((int)image.Width, (int)image.Height), new float[1][] { pixelCollection.GetValues() });
+                result = new Map(new Resolution((int)image.Width, (int)image.Height), new float[1][] { Array.ConvertAll(pixelCollection.GetValues(), b => (float)b) });
             }
             else
             {
                 image.Alpha(AlphaAction.Remove);
-                result = Map.FromInterleavedArray(pixelCollection.ToArray(), new Resolution((int)image.Width, (int)image.Height), (int)image.ChannelCount);
+                result = Map.FromInterleavedArray(Array.ConvertAll(pixelCollection.ToArray(), b => (float)b), new Resolution((int)image.Width, (int)image.Height), (int)image.ChannelCount);
             }
             if (dispose)
             {

@@ -15,6 +15,7 @@ using ImageMagick;
 using DalsaTec.Gaea.Engine;
 using PixelFormat = System.Windows.Media.PixelFormat;
 using PixelFormats = System.Windows.Media.PixelFormats;
+using EngineSession = global::ProjectSession;
 
 internal static class MapExtensions
 {
@@ -212,7 +213,7 @@ internal static class MapExtensions
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static Map ToMap(this float[] array)
     {
-        var resolution = array.GetResolution();
+        var resolution = GetResolution(array);
         return new Map(resolution, array);
     }
 
@@ -309,7 +310,7 @@ internal static class MapExtensions
 
     internal static Map ToMapSquare(float[] array)
     {
-        var resolution = array.GetResolution();
+        var resolution = GetResolution(array);
         return new Map(resolution, array);
     }
 
@@ -319,7 +320,7 @@ internal static class MapExtensions
     /// </summary>
     internal static Map ToMapInterleavedWithChannels(float[] arr, int numChannels = 3)
     {
-        return Map.FromInterleavedArray(arr, arr.GetResolution(numChannels), numChannels);
+        return Map.FromInterleavedArray(arr, GetResolution(arr, numChannels), numChannels);
     }
 
     /// <summary>
@@ -350,7 +351,7 @@ internal static class MapExtensions
     /// </summary>
     internal static float ComputeMatchRatio(this Map a, Map b, int channel = 0)
     {
-        var cov = a.CountEqualPixels(b, channel);
+        var cov = CountEqualPixels(a, b, channel);
         return cov / (float)(a.Resolution.X * b.Resolution.Y);
     }
 
@@ -498,7 +499,7 @@ internal static class MapExtensions
         }
 
         using var pixels = image.GetPixelsUnsafe();
-        pixels.SetPixels(newMap.ToInterleavedArray());
+        pixels.SetPixels(Array.ConvertAll(newMap.ToInterleavedArray(), v => (byte)Math.Clamp(v, 0f, 255f)));
         return image;
     }
 
@@ -519,12 +520,12 @@ internal static class MapExtensions
             image.ColorSpace = ColorSpace.Gray;
             image.ColorType = ColorType.Grayscale;
             image.Alpha(AlphaAction.Remove);
-            finalMap = new Map(new Resolution((int)image.Width, (int)image.Height), pixels.GetValues());
+            finalMap = new Map(new Resolution((int)image.Width, (int)image.Height), Array.ConvertAll(pixels.GetValues(), b => (float)b));
         }
         else
         {
             image.Alpha(AlphaAction.Remove);
-            finalMap = Map.FromInterleavedArray(pixels.ToArray(), new Resolution((int)image.Width, (int)image.Height), (int)image.ChannelCount);
+            finalMap = Map.FromInterleavedArray(Array.ConvertAll(pixels.ToArray(), b => (float)b), new Resolution((int)image.Width, (int)image.Height), (int)image.ChannelCount);
         }
         
         if (disposeImage) image.Dispose();

@@ -21,7 +21,7 @@ internal static class MapFileIO
 
         MapExport.SaveRawInt16(path, map);
         string text = Path.ChangeExtension(path, ".meta");
-        DalsaTec.Gaea.Engine.Fx.MetaDictionary metaDictionary = new DalsaTec.Gaea.Engine.Fx.MetaDictionary();
+        DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary metaDictionary = new DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary();
         // Only X is stored. LoadMap passes this single value to FromInterleaved, so maps are
         // treated as square.
         metaDictionary["Resolution"] = map.Resolution.X.ToString();
@@ -41,7 +41,7 @@ internal static class MapFileIO
         IoHelpers.WriteJsonAtomically(text, metaDictionary);
     }
 
-    internal static DalsaTec.Gaea.Engine.Fx.MetaDictionary LoadMetadata(string path)
+    internal static DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary LoadMetadata(string path)
     {
         string metaPath = Path.ChangeExtension(path, ".meta");
         if (!File.Exists(metaPath))
@@ -51,20 +51,20 @@ internal static class MapFileIO
             return null;
         }
 
-        return IoHelpers.LoadJsonOrDefault<DalsaTec.Gaea.Engine.Fx.MetaDictionary>(metaPath, new DalsaTec.Gaea.Engine.Fx.MetaDictionary()) as DalsaTec.Gaea.Engine.Fx.MetaDictionary;
+        return IoHelpers.LoadJsonOrDefault<DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary>(metaPath, new DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary()) as DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary;
     }
 
-    internal static (DalsaTec.Gaea.Engine.Map, DalsaTec.Gaea.Engine.Fx.MetaDictionary) LoadMap(string path)
+    internal static (DalsaTec.Gaea.Engine.Map, DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary) LoadMap(string path)
     {
         if (!File.Exists(path))
         {
             return (null, null);
         }
 
-        DalsaTec.Gaea.Engine.Fx.MetaDictionary metaDictionary = LoadMetadata(path);
+        DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary metaDictionary = LoadMetadata(path);
         if (metaDictionary == null)
         {
-            metaDictionary = new DalsaTec.Gaea.Engine.Fx.MetaDictionary();
+            metaDictionary = new DalsaTec.Gaea.Engine.Fx.Structure.Logic.MetaDictionary();
         }
 
         int resolution = metaDictionary.Resolution;

@@ -11,6 +11,7 @@ using System.Globalization;
 using System.IO;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Fx.Structure.Logic;
 
 internal static class MapFileIo
 {

@@ -55,7 +55,7 @@ static class MeshExporter
         {
             Map lodMap = map.Copy();
             int vertices = options.Vertices;
-            lodMap = Transformer.Resize(lodMap, GeneralExtensions.ToResolution(vertices), Transformer.ResizeMethod.UpperLeft);
+            lodMap = Transformer.Resize(lodMap, GeneralExtensions.ToResolution(vertices), Transformer.ResizeMethod.LinearFast);
             if (options.PlusOne || options.CreateWalls)
             {
                 Map previous = lodMap;
@@ -67,7 +67,7 @@ static class MeshExporter
             NativeBindings.MeshPort.MeshHandle mesh = NativeBindings.MeshPort.HeightmapToMesh(lodMap, false, 0);
             try
             {
-                BuildOrchestrator.RaiseNodeMessage(BuildOrchestrator.CurrentBuildNode, file);
+                BuildOrchestrator.RaiseNodeMessage(BuildOrchestrator.nodeUnderConstruction, file);
                 NativeBindings.MeshPort.Save(file, mesh, scale, options.Centered, options.CreateNormals, topology == Topology.Triangular, options.CreateTextureCoordinates, options.UVOrigin, options.TopLeft, options.BottomRight);
                 options.Vertices /= 2;
                 suffix = $"_{lod + 1}";

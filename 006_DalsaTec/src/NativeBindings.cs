@@ -97,7 +97,7 @@ internal static class NativeBindings
         {
             // The native blur works in place, so a clone is taken first and the caller's array
             // keeps its values.
-            var outputMap = GeneralExtensions.CloneArray(inputMap);
+            var outputMap = inputMap.ToArray();
             // Size is taken from the given resolution, not from the array length; the array must
             // hold at least that many samples.
             FastBlur_Process(new FastBlurParameters { Size = r, Radius = s, Passes = passes }, outputMap);
@@ -106,7 +106,7 @@ internal static class NativeBindings
 
         internal static float[] Blur4(float[] inputMap, Resolution r, float s)
         {
-            var outputMap = GeneralExtensions.CloneArray(inputMap);
+            var outputMap = inputMap.ToArray();
             // Passes is left at zero here; the four-way blur is called without a pass count.
             FastBlur4_Process(new FastBlurParameters { Size = r, Radius = s }, outputMap);
             return outputMap;
@@ -648,10 +648,10 @@ internal static class NativeBindings
         {
             string info = "";
             // If there is no active build context, w is written with no value at all.
-            info += $"param w {BuildOrchestrator.ActiveBuildContext?.Resolution.X} ";
+            info += $"param w {BuildOrchestrator.CurrentContext?.Resolution.X} ";
             // h is the reciprocal of the X resolution, e.g. 1024 gives 0.0009765625. With no
             // context it falls back to 1/1, which is 1.
-            info += "param h " + (1f / (BuildOrchestrator.ActiveBuildContext?.Resolution.X ?? 1)).ToString(CultureInfo.InvariantCulture) + " ";
+            info += "param h " + (1f / (BuildOrchestrator.CurrentContext?.Resolution.X ?? 1)).ToString(CultureInfo.InvariantCulture) + " ";
 
             foreach (var item in VariableStore.Variables)
             {

@@ -11,6 +11,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 
 using DalsaTec.Gaea.Engine;
+using EngineSession = global::ProjectSession;
 
 internal static partial class NativeInterop
 {

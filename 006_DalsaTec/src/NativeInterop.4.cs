@@ -17,6 +17,7 @@ using Microsoft.Win32.SafeHandles;
 using DalsaTec.Gaea.Engine;
 
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 internal static partial class NativeInterop
 {

@@ -13,6 +13,7 @@ using System.Reflection;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 /// <summary>
 ///     Builds node chains asynchronously
@@ -97,7 +98,7 @@ internal class NodeBuilder
                     n.LastError = string.Empty;
                     // Cancellation is checked both before and after validation, so an abort that
                     // arrives while validation runs still stops the build before it starts.
-                    if (State.Engine == EngineState.Aborted || Cancellation.IsCancellationRequested)
+                    if (State.Engine == EngineState.Aborted || Cancellation.IsCancelled)
                         throw new OperationCanceledException("Build aborted");
 
                     var errors = ValidateNode(n);
@@ -106,7 +107,7 @@ internal class NodeBuilder
                     if (errors.Any())
                         throw new NodeValidationException(GeneralExtensions.JoinLines(errors) ?? "");
 
-                    if (State.Engine == EngineState.Aborted || Cancellation.IsCancellationRequested)
+                    if (State.Engine == EngineState.Aborted || Cancellation.IsCancelled)
                         throw new OperationCanceledException("Build aborted");
 
                     OnNodeStarting(n);
@@ -119,9 +120,9 @@ internal class NodeBuilder
                     n.State = NodeState.Building;
                     // The pooled array for this thumbprint and the cached "result" entry are
                     // dropped before building, so the build cannot return stale output.
-                    EngineSession.RemovePoolArray(n.Thumbprint);
+                    EngineSession.RemoveThumbprintBuffer(n.Thumbprint);
 
-                    if (EngineSession.GetClusterCache(Context.Cluster).TryGetValue(n.Id, out var caches))
+                    if (EngineSession.GetClusterDictionary(Context.Cluster).TryGetValue(n.Id, out var caches))
                         caches?.Remove("result");
 
                     n.Touch();
@@ -184,7 +185,7 @@ internal class NodeBuilder
 
                     // Only an error that is not caused by cancellation is logged and marks the
                     // node Invalid.
-                    if (!Cancellation.IsCancellationRequested)
+                    if (!Cancellation.IsCancelled)
                     {
                         Log.Error($"{n.Id}({n.Name}): Execution error. {ex.Message}");
                         n.State = NodeState.Invalid;
@@ -350,7 +351,7 @@ internal class NodeBuilder
                         // A Selection variable bound to a property that is not an int is converted
                         // with Enum.ToObject to the property's enum type; every other type goes
                         // through Convert.ChangeType.
-                        if (variable.Type == VariableType.Selection && propertyInfo.PropertyType != typeof(int))
+                        if (variable.Type == VarType.Choice && propertyInfo.PropertyType != typeof(int))
                             propertyInfo.SetValue(node,
                                 Enum.ToObject(propertyInfo.PropertyType, variable.Value));
                         else

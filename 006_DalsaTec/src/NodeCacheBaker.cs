@@ -5,6 +5,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 internal static class NodeCacheBaker
 {
@@ -358,12 +359,12 @@ internal static class NodeCacheBaker
 				switch (ProjectSession.CurrentBuildDefinition.Mode.Type)
 				{
 					case BuildType.Bucket:
-						data = TileMapper.TransformBucketMap(data, (object)BuildOrchestrator.CurrentWorldPortion as Bucket);
+						data = TileMapper.TransformBucketMap(data, (object)BuildOrchestrator.currentBucket as Bucket);
 						break;
 
 					case BuildType.Region:
-						data = TileMapper.CropRegionMap(data, (Region)(object)BuildOrchestrator.CurrentWorldPortion);
-						data = Transformer.Resize(data, ResolutionSettings.FullResolution, Transformer.ResizeMethod.Lanczos3);
+						data = TileMapper.CropRegionMap(data, (Region)(object)BuildOrchestrator.currentBucket);
+						data = Transformer.Resize(data, ResolutionSettings.FullResolution, Transformer.ResizeMethod.HighQuality);
 						break;
 
 					default:
@@ -454,23 +455,23 @@ internal static class NodeCacheBaker
 			if (data == null) continue;
 
 			var info = data.Info;
-			var method = Transformer.ResizeMethod.Lanczos3;
+			var method = Transformer.ResizeMethod.HighQuality;
 
 			// The editor uses bilinear resizing and other modes use Lanczos3.
-			if (ProjectSession.AppMode == AppMode.Editor)
-				method = Transformer.ResizeMethod.Bilinear;
+			if (ProjectSession.AppMode == ApplicationMode.Editor)
+				method = Transformer.ResizeMethod.LinearFast;
 
 			switch (ProjectSession.Portion)
 			{
 				case CurrentPortion.Bucket:
-					data = TileMapper.CopyRegionParallel(data, BuildOrchestrator.CurrentWorldPortion, ProjectSession.CurrentBuildDefinition.Sizing.EdgeBlending);
+					data = TileMapper.CopyRegionParallel(data, BuildOrchestrator.currentBucket, ProjectSession.CurrentBuildDefinition.Sizing.EdgeBlending);
 
 					if (data.Resolution != ProjectSession.PreviewResolution)
 						data = Transformer.Resize(data, ProjectSession.PreviewResolution, method);
 					break;
 
 				case CurrentPortion.Region:
-					data = TileMapper.CropRegionMap(data, (Region)(object)BuildOrchestrator.CurrentWorldPortion);
+					data = TileMapper.CropRegionMap(data, (Region)(object)BuildOrchestrator.currentBucket);
 
 					if (data.Resolution != ProjectSession.PreviewResolution)
 						data = Transformer.Resize(data, ProjectSession.PreviewResolution, method);

@@ -79,13 +79,13 @@ internal static class NodeExtensions
         // port, so it never crosses into another node kind.
         while (node != null && node.GetType() == type)
         {
-            if (node.InputPorts[Index]?.Connection != null)
+            if (node.Ins[Index]?.Connection != null)
             {
                 return node;
             }
             // Follows the UpstreamIndex input, port 1 by default, while a node lacks a connection
             // on Index; the first same-type node with one is returned.
-            node = node.InputPorts[UpstreamIndex]?.Connection?.TargetNode();
+            node = node.Ins[UpstreamIndex]?.Connection?.TargetNode();
         }
         return null;
     }
@@ -199,7 +199,7 @@ internal static class NodeExtensions
             {
                 continue;
             }
-            if (val.IsExporting || BuildOrchestrator.IsPortConnectedToAnyNode(val))
+            if (val.IsExporting || BuildOrchestrator.IsPortConnected(val))
             {
                 // Only heightmap outputs add cost; any other render intent multiplies by zero.
                 // Example: a 1024x1024 heightmap output adds 1048576 * 4 * 2 = 8388608 bytes.
@@ -255,7 +255,7 @@ internal static class NodeExtensions
 
     internal static void ReconnectPorts(this Node node)
     {
-        Port[] ports = node.Ports;
+        Port[] ports = node.Ports.ToArray();
         foreach (Port val in ports)
         {
             if (val.Record != null)
@@ -269,7 +269,7 @@ internal static class NodeExtensions
     {
         // ToDictionary throws on duplicate input port names. Record values may be null, and those
         // ports are left untouched on the target.
-        Dictionary<string, ConnectionRecord> dictionary = node.InputPorts.ToDictionary(x => x.Name, x => x.Record);
+        Dictionary<string, ConnectionRecord> dictionary = node.Ins.ToDictionary(x => x.Name, x => x.Record);
         foreach (Port port in target.Ports)
         {
             if (dictionary.ContainsKey(port.Name))
@@ -299,7 +299,7 @@ internal static class NodeExtensions
 
     internal static bool HasConnectionTo(this Node node, Node target)
     {
-        return node.InputPorts.Any((Port x) => x.Connection?.Target?.Parent?.Id == target.Id);
+        return node.Ins.Any((Port x) => x.Connection?.Target?.Parent?.Id == target.Id);
     }
 
     internal static Node CloneNode(this Node node)
@@ -371,23 +371,23 @@ internal static class NodeExtensions
     {
         // Throws a NullReferenceException when the primary input is unconnected, because parent is
         // then null.
-        Node parent = NodeGraphHub.GetConnectedNode(node.InputPort);
+        Node parent = NodeGraphHub.GetConnectedNode(node.In);
         int NodeId = parent.Id;
         if (primaryInputOnly)
         {
             return (from x in NodeQueries.NodeArray
-                where x.InputPort.Parent!.Id == NodeId
+                where x.In.Parent!.Id == NodeId
                 select x).ToList();
         }
         return (from x in NodeQueries.NodeArray
-            where x.InputPorts.Any((Port y) => y.Parent!.Id == NodeId)
+            where x.Ins.Any((Port y) => y.Parent!.Id == NodeId)
             select x).ToList();
     }
 
     internal static List<Node> GetInputNodes(Node node)
     {
         List<Node> list = new List<Node>();
-        Port[] ins = node.InputPorts;
+        Port[] ins = node.Ins;
         for (var index = 0; index < ins.Length; index++)
         {
             Node val = NodeGraphHub.GetConnectedNode(ins[index]);
@@ -405,11 +405,11 @@ internal static class NodeExtensions
         if (primaryInputOnly)
         {
             return (from x in NodeQueries.NodeArray
-                where x.InputPort.Parent!.Id == node2.Id
+                where x.In.Parent!.Id == node2.Id
                 select x).ToList();
         }
         List<Node> list = (from x in NodeQueries.NodeArray
-            where x.InputPorts.Any((Port y) => y.Parent!.Id == node2.Id)
+            where x.Ins.Any((Port y) => y.Parent!.Id == node2.Id)
             select x).ToList();
         List<Node> list2 = new List<Node>();
         // Results are grouped by the order of output ports. A node linked from several outputs

@@ -1,3 +1,4 @@
+using DalsaTec.Gaea.Engine;
 using Humanizer;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -8,6 +9,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Map = DalsaTec.Gaea.Engine.Map;
+
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.Nodes")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.Tests")]
 
 static class NodeGraphHub
 {
@@ -285,7 +290,7 @@ static class NodeGraphHub
         ProjectSession.MarkNodeCachesStale(node.Id);
         node.WhenInvalidated();
         ProjectSession.RemoveThumbprintBuffer(node.Thumbprint);
-        node.BuildTime = TimeSpan.Zero;
+        node.BuildTime = 0f;
         node.LastError = null;
         node.LastUpdate = DateTime.Now;
         RaiseNodeUpdated(node);
@@ -400,7 +405,7 @@ static class NodeGraphHub
     }
     internal static Connection ConnectNodes(this Node from, Node to)
     {
-        return from.ConnectPorts(to, from.Out, to.InputPort);
+        return from.ConnectPorts(to, from.Out, to.In);
     }
     internal static Connection ConnectPorts(this Node from, Node to, Port fromPort, Port toPort)
     {
@@ -409,7 +414,7 @@ static class NodeGraphHub
         // links fromPort to toPort on the target node. The new link then replaces it instead of
         // sitting beside it.
         foreach (var node in ProjectSession.Terrain.Nodes.Values)
-            foreach (var floor in node.InputPorts)
+            foreach (var floor in node.Ins)
                 if (floor.IsConnected)
                 {
                     var basement = floor.Connection;
@@ -1153,9 +1158,9 @@ static class NodeGraphHub
         // Only input ports are scanned. A port's Connection points back through Target to the
         // upstream output port, and that port's Parent is the feeding node.
         var connections = new List<Node>(32);
-        for (var i = 0; i < node.InputPorts.Length; i++)
+        for (var i = 0; i < node.Ins.Length; i++)
         {
-            var port = node.InputPorts[i];
+            var port = node.Ins[i];
             if (port.IsConnected)
                 connections.Add(port.Connection.Target.Parent);
         }
@@ -1195,8 +1200,8 @@ static class NodeGraphHub
         // The map is resized only when its resolution differs from the active build context.
         // Otherwise the same instance is returned unchanged. Resizing works on map.Copy(), not on
         // the map the source node holds.
-        return map.Resolution != BuildOrchestrator.ActiveBuildContext.Resolution
-            ? Transformer.Resize(map.Copy(), BuildOrchestrator.ActiveBuildContext.Resolution)
+        return map.Resolution != BuildOrchestrator.CurrentContext.Resolution
+            ? Transformer.Resize(map.Copy(), BuildOrchestrator.CurrentContext.Resolution)
             : map;
     }
 
@@ -1222,4 +1227,48 @@ static class NodeGraphHub
     internal delegate void GroupRenamingHandler(Group group, string name);
     internal delegate void GroupRenamedHandler(Group group, string name);
     internal delegate void IntHandler(int value);
+
+    // The node library reads a port's input map and upstream node under many names: all of them
+    // lead to GetConnectedMap and GetConnectedNode.
+    internal static Map GetMap(this Port port) => port.GetConnectedMap();
+    internal static Map SafeGetMap(this Port port) => port.GetConnectedMap();
+    internal static Map ReadMap(this Port port) => port.GetConnectedMap();
+    internal static Map GetInMap(this Port port) => port.GetConnectedMap();
+    internal static Map GetSourceMap(this Port port) => port.GetConnectedMap();
+    internal static Map GetData(this Port port) => port.GetConnectedMap();
+    internal static Map GetImage(this Port port) => port.GetConnectedMap();
+    internal static Map GetNormalized(this Port port) => port.GetConnectedMap();
+    internal static Map AsHeightfield(this Port port) => port.GetConnectedMap();
+    internal static Map AsHeightMap(this Port port) => port.GetConnectedMap();
+    internal static Map AsMap(this Port port) => port.GetConnectedMap();
+    internal static Map AsTerrainLevel(this Port port) => port.GetConnectedMap();
+    internal static Map FastRead(this Port port) => port.GetConnectedMap();
+    internal static Map GetRawHeightMap(this Port port) => port.GetConnectedMap();
+    internal static Map GetSingleMap(this Port port) => port.GetConnectedMap();
+    internal static Map Get(this Port port) => port.GetConnectedMap();
+    internal static Map TempMap(this Port port) => port.GetConnectedMap();
+    internal static Map Connected(this Port port) => port.GetConnectedMap();
+    internal static Map edq(this Port port) => port.GetConnectedMap();
+    internal static Map __n3bb254ec5029f060b306b7df(this Port port) => port.GetConnectedMap();
+    internal static Map Output(this Port port, BuildContext context) => port.GetConnectedMap();
+    internal static Map Copy(this Port port) => port.GetConnectedMap()?.Copy();
+    internal static Map GetCopy(this Port port) => port.GetConnectedMap()?.Copy();
+    internal static Map Clone(this Port port) => port.GetConnectedMap()?.Copy();
+    internal static float[] ToArray(this Port port) => port.GetConnectedMap()?.ToArray();
+    internal static Node GetSafeNode(this Port port) => port.GetConnectedNode();
+    internal static Node GetSourceNode(this Port port) => port.GetConnectedNode();
+    internal static Node GetParentNode(this Port port) => port.GetConnectedNode();
+    internal static Node GetNode(this Port port) => port.GetConnectedNode();
+    internal static Node GetPreviousNode(this Port port) => port.GetConnectedNode();
+
+    extension(Port port)
+    {
+        internal Map Map => port.GetConnectedMap();
+        internal Map Input => port.GetConnectedMap();
+        internal Map Primary => port.GetConnectedMap();
+        internal Node Node => port.GetConnectedNode();
+        internal Port Source => port.Connection?.Target;
+        internal int NumberOfChannels => port.GetConnectedMap()?.NumberOfChannels ?? 0;
+        internal DalsaTec.Gaea.Engine.Resolution Resolution => port.GetConnectedMap()?.Resolution ?? default;
+    }
 }

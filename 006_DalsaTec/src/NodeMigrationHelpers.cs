@@ -61,7 +61,7 @@ internal static partial class NodeMigrationHelpers
         // Cleaning runs on every object document, whether or not a legacy migration happened.
         JsonReferenceSanitizer.CleanDocument(document);
         if (original != null)
-            report = MigrationReport.BuildReport(original, document);
+            report = MigrationReport.Compare(original, document);
         return document.ToString(Newtonsoft.Json.Formatting.Indented);
     }
 

@@ -34,7 +34,7 @@ internal static class NodeScheduler
         long num;
         foreach (Node item in list)
         {
-            long num2 = NodeExtensions.CalculateRenderCost(item, resolution, false);
+            long num2 = NodeExtensions.EstimateRenderCost(item, resolution, false);
             hashSet.Add(item);
             requested += num2;
             long selfExport = requested;
@@ -46,7 +46,7 @@ internal static class NodeScheduler
             {
                 if (!CanRelease(node, nodes, dictionary, hasAccumulation))
                 {
-                    long num3 = NodeExtensions.CalculateRenderCost(node, resolution, false);
+                    long num3 = NodeExtensions.EstimateRenderCost(node, resolution, false);
                     requested -= num3;
                     peak += num3;
                     hashSet.Remove(node);
@@ -99,7 +99,7 @@ internal static class NodeScheduler
         {
             if (dictionary[node2] == NodeState.NotStarted && node2.Ins.Any((Port port) =>
             {
-                int? id = NodeOps.GetConnectedNode(port)?.Id;
+                int? id = port.GetConnectedNode()?.Id;
                 int id2 = node.Id;
                 return id == id2;
             }))
@@ -132,7 +132,7 @@ internal static class NodeScheduler
         {
             return;
         }
-        Node[] array = NodeOps.Predecessors(node);
+        Node[] array = NodeOps.GetInputNodes(node).ToArray();
         foreach (Node root in array)
         {
             Visit(root, ref values);

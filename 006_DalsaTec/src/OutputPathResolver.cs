@@ -6,6 +6,7 @@
  * is kept, and the static BuildOutputPath adds node and port subfolders. Only those first two
  * methods read the context.
  */
+using EngineSession = global::ProjectSession;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
@@ -28,6 +29,18 @@ internal sealed class OutputPathResolver
     public OutputPathResolver(ExportContext context)
     {
         this.context = context;
+    }
+
+    /// <summary>
+    /// Turns the context's output name into the output folder, in the order the header gives:
+    /// builds-relative rooting, tokens, then a numbered and a unique folder name. Marks the
+    /// resolver prepared.
+    /// </summary>
+    public string ResolveOutputFolder()
+    {
+        var path = ResolveUniqueFolder(ResolveNumberToken(ReplaceTokens(ResolveBuildsRelativePath(context.OutputName))));
+        IsPrepared = true;
+        return path;
     }
 
     public bool IsPrepared

@@ -212,7 +212,7 @@ internal static partial class ProjectSession
         foreach (var cache in collection.Values)
         {
             // Caches that are on disk, null, or hold no map add nothing to the total.
-            if (cache is not { State: BlobState.OnDisk } && cache?.Data != null)
+            if (cache is not { State: CacheState.Offloaded } && cache?.Data != null)
             {
                 // Size is area × channels × 4 bytes per value. For example, 1024 × 1024 with 4
                 // channels gives 1,048,576 × 4 × 4 = 16,777,216 bytes (16 MiB). The cast to long
@@ -275,7 +275,7 @@ internal static partial class ProjectSession
     /// <returns></returns>
     internal static Cache FindPrimaryCache(int node, string port = "Out")
     {
-        var target = GetClusterDictionary(BuildOrchestrator.ActiveBuildContext.Cluster);
+        var target = GetClusterDictionary(BuildOrchestrator.CurrentContext.Cluster);
         if (target.ContainsKey(node))
         {
             if (target[node].ContainsKey(port))
@@ -424,7 +424,7 @@ internal static partial class ProjectSession
 
         // This checks whether any node that reads from this one is still Ready, meaning it still
         // needs this node's output.
-        if (nodes.Where(otherNode => otherNode.InputPorts.Any(port => NodeGraphHub.GetConnectedNode(port)?.Id == node.Id)).Any(otherNode => otherNode.State == NodeState.Ready))
+        if (nodes.Where(otherNode => otherNode.Ins.Any(port => NodeGraphHub.GetConnectedNode(port)?.Id == node.Id)).Any(otherNode => otherNode.State == NodeState.Ready))
         {
             return false;
         }
@@ -438,7 +438,7 @@ internal static partial class ProjectSession
     internal static void PurgeStaleCaches(CacheClusters cluster = CacheClusters.Primary)
     {
         // Purging is skipped during a build because the build may still read the caches.
-        if (BuildOrchestrator.IsBuilding)
+        if (BuildOrchestrator.IsBuildPending)
         {
             return;
         }
@@ -496,7 +496,7 @@ internal static partial class ProjectSession
                 // three conditions. The NodeMap indexer throws if a cached node is no longer in
                 // the map.
                 if (NodeQueries.NodeMap[cache.Node].StateOverride == StateOverride.None
-                    && cache.State != BlobState.OnDisk
+                    && cache.State != CacheState.Offloaded
                     && cache.LastAccess <= threshold)
                 {
                     continue;
@@ -519,7 +519,7 @@ internal static partial class ProjectSession
     {
         foreach (var cache in GetAllCaches(CacheClusters.Primary))
         {
-            if (cache.State == BlobState.OnDisk)
+            if (cache.State == CacheState.Offloaded)
             {
                 cache.Reload();
             }
@@ -531,7 +531,7 @@ internal static partial class ProjectSession
         var target = GetClusterDictionary(cluster);
         var caches = new List<Cache>(ResourceArrays.GetInt32(7));
         // Only collections in which every cache is on disk contribute to the result.
-        foreach (var collection in target.SelectMany(_ => target.Values.Where(cc => cc.Values.All(x => x.State == BlobState.OnDisk))))
+        foreach (var collection in target.SelectMany(_ => target.Values.Where(cc => cc.Values.All(x => x.State == CacheState.Offloaded))))
         {
             caches.AddRange(collection.Values);
         }
@@ -615,7 +615,7 @@ internal static partial class ProjectSession
         // any call during a build, gets only a pool trim and a default collection. This keeps
         // builds from stalling on compaction.
         if (!force &&
-            ((DateTime.Now - DataCacheChecked) <= TimeSpan.FromSeconds(ResourceArrays.GetInt32(51)) || BuildOrchestrator.IsBuilding))
+            ((DateTime.Now - DataCacheChecked) <= TimeSpan.FromSeconds(ResourceArrays.GetInt32(51)) || BuildOrchestrator.IsBuildPending))
         {
             PoolManager.Trim(MemoryPressure.Normal);
             GC.Collect();
@@ -1297,7 +1297,7 @@ internal static partial class ProjectSession
         project = new Project();
         LockedNodeId = 0;
         FocusedNodeId = 0;
-        BuildOrchestrator.CurrentWorldPortion = null;
+        BuildOrchestrator.currentBucket = null;
         // The maps are dropped without disposal, and thumbprint buffers are cleared with them. The
         // bake cluster is cleared once more at the end.
         ClearAllCaches(Array.Empty<Dictionary<int, CacheCollection>>());
@@ -1327,7 +1327,7 @@ internal static partial class ProjectSession
             // The graph tabs of the current terrain are cleared before the file is checked, so a
             // failed open still leaves them empty.
             Terrain.GraphTabs.Clear();
-            BuildOrchestrator.CurrentWorldPortion = null;
+            BuildOrchestrator.currentBucket = null;
             Portion = CurrentPortion.Start;
             if (!IsTransient)
             {
@@ -1450,7 +1450,7 @@ internal static partial class ProjectSession
                 _ => node.State
             };
 
-            foreach (var port in node.InputPorts)
+            foreach (var port in node.Ins)
             {
                 var record = port.Record;
                 // Only valid saved records are turned into live connections. Other ports stay

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using DalsaTec.Gaea;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
@@ -604,7 +605,7 @@ internal static class TileMapper
 		{
 			int x2 = bucket.Position.X * num2 - num3;
 			int num4 = bucket.Position.Y * num2 - num3;
-			a = Transformer.CropMap(a, x2, num4, GeneralExtensions.ToResolution(x));
+			a = Transformer.ExtractRegion(a, x2, num4, GeneralExtensions.ToResolution(x));
 		}
 		else
 		{
@@ -615,15 +616,15 @@ internal static class TileMapper
 			// not use the Map it passed in.
 			a.Dispose();
 			a = map;
-			a = Transformer.CropMap(a, x3, num5, GeneralExtensions.ToResolution(x));
+			a = Transformer.ExtractRegion(a, x3, num5, GeneralExtensions.ToResolution(x));
 		}
-		return Transformer.Resize(a, ResolutionSettings.BucketMarginResolution, Transformer.ResizeMethod.Lanczos);
+		return Transformer.Resize(a, ResolutionSettings.BucketMarginResolution, Transformer.ResizeMethod.HighQuality);
 	}
 
 	public static Map CropRegionMap(Map a, Region region)
 	{
 		int x = a.Resolution.X;
-		a = Transformer.CropMap(a, (int)(region.ProportionatePosition.X * (float)x), (int)(region.ProportionatePosition.Y * (float)x), GeneralExtensions.ToResolution((int)((float)x * region.ProportionateWidth)));
+		a = Transformer.ExtractRegion(a, (int)(region.ProportionatePosition.X * (float)x), (int)(region.ProportionatePosition.Y * (float)x), GeneralExtensions.ToResolution((int)((float)x * region.ProportionateWidth)));
 		return a;
 	}
 

@@ -10,9 +10,11 @@
  * run.
  */
 using System.Text.RegularExpressions;
+using DalsaTec.Gaea;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
+using EngineSession = global::ProjectSession;
 
 internal static class TilingHelpers
 {
@@ -748,7 +750,7 @@ internal static class TilingHelpers
       }
 
       // Every window, whatever its size, is resampled to the fixed bucket-with-margin resolution.
-      return Transformer.Resize(data, ResolutionPresets.BucketSizeWithMarginResolution, Transformer.ResizeMethod.Resample);
+      return Transformer.Resize(data, ResolutionPresets.BucketSizeWithMarginResolution, Transformer.ResizeMethod.HighQuality);
    }
 
    public static Map CropRegionMap(Map data, Region region)
@@ -1055,9 +1057,9 @@ internal static class TilingHelpers
 
    internal static string[] SupportedExtensions { get; } =
    [
-      TextureFormat.PNG.Extension,
-      TextureFormat.TIFF.Extension,
-      TextureFormat.EXR.Extension
+      new DalsaTec.Gaea.Engine.Services.Export.Formats.PNG().Extension,
+      new DalsaTec.Gaea.Engine.Services.Export.Formats.TIF().Extension,
+      new DalsaTec.Gaea.Engine.Services.Export.Formats.EXR().Extension
    ];
 
    internal static string[] MatchedFiles { get; private set; } = [];

@@ -91,7 +91,7 @@ internal static class VariableStore
         }
         catch (Exception ex)
         {
-            ExceptionFormatter.ckw(ex, ResourceStrings.LookupString( //$"Error occured while computing: {ex.Message}", 
+            ExceptionFormatter.Format(ex, ResourceStrings.LookupString( //$"Error occured while computing: {ex.Message}", 
                 25227
             ));
         }
@@ -119,7 +119,7 @@ internal static class VariableStore
         foreach (KeyValuePair<string, Variable> kv in Variables)
         {
             _ = sb.Append(
-                $"{ResourceStrings.LookupString(25391)}{kv.Key}{ResourceStrings.LookupString(26237)}{ExceptionFormatter.ckw(kv.Value.Value.ToString())}{ResourceStrings.LookupString(26231)}"
+                $"{ResourceStrings.LookupString(25391)}{kv.Key}{ResourceStrings.LookupString(26237)}{StringExtensions.Sanitize(kv.Value.Value.ToString())}{ResourceStrings.LookupString(26231)}"
             );
         }
 

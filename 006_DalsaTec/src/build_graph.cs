@@ -113,7 +113,7 @@ internal static class NodeScheduler
             Node other = tree[index];
             // This scans the whole tree for each candidate, so the cost grows with the square of
             // the node count.
-            if (states[other] == NodeState.Waiting && other.InputPorts.Any(port => NodeGraphHub.GetConnectedNode(port)?.Id == node.Id))
+            if (states[other] == NodeState.Waiting && other.Ins.Any(port => NodeGraphHub.GetConnectedNode(port)?.Id == node.Id))
             {
                 return true;
             }

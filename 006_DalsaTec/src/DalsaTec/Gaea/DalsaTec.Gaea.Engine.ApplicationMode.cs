@@ -12,5 +12,22 @@ namespace DalsaTec.Gaea
         SwarmAutomated = 2,
         ErosionStudio = 3,
         Animator = 4,
+        Desktop,
+        Editor,
+        Farm,
+        NetworkJob,
+        Runtime,
+        Worker,
+        Build,
+        Headless,
+        // Modes the nodes name
+        Normal,
+        Preview,
+        Render,
+        Bake,
+        RemoteBake,
+        Thumbnail,
+        ThumbnailAsset,
+        FullWithoutAssetFolder,
     }
 }

@@ -14,5 +14,16 @@ namespace DalsaTec.Gaea
         BottomLeft = 6,
         BottomMiddle = 7,
         BottomRight = 8,
+        Bottom,
+        BottomBorder,
+        Center,
+        Interior,
+        Left,
+        LeftBorder,
+        None,
+        Right,
+        RightBorder,
+        Top,
+        TopBorder,
     }
 }

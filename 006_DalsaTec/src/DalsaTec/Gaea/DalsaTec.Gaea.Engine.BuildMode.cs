@@ -9,5 +9,10 @@ namespace DalsaTec.Gaea
         /// </summary>
         UI = 0,
         Swarm = 1,
+        Direct,
+        Production,
+        Serial,
+        Preview,
+        Build,
     }
 }

@@ -96,7 +96,7 @@ public static class Paths
 		data = Path.Combine(AppContext.BaseDirectory, "User");
 		// When this check on the install root fails, user data moves from the install's User
 		// folder to the per-user Local folder.
-		if (!IoHelpers.DeserializeJsonAs(Root))
+		if (!IoHelpers.CanWriteToLocation(Root))
 		{
 			Data = Local;
 		}

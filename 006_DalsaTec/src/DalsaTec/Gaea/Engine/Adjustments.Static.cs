@@ -4,34 +4,35 @@ using System.Numerics;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Processing.Native;
+using static DalsaTec.Gaea.Engine.Processing.Native;
 using DalsaTec.Gaea.Engine.Utilities;
+using Build = global::BuildOrchestrator;
 
 namespace DalsaTec.Gaea.Engine;
 
 internal static class Adjustments
 {
     [Obsolete]
-    internal static DalsaTec.Gaea.Engine.Fx.Map BoxBlur(DalsaTec.Gaea.Engine.Fx.Map map, float size, int iterations)
+    internal static Map BoxBlur(Map map, float size, int iterations)
     {
         var bgBlurI64 = new DalsaTec.Gaea.Engine.Processing.BGBlurI64();
         var bgBlurI64Data = bgBlurI64.BoxBlur(map.Data, map.Resolution.X, size, iterations);
         var result = DalsaTec.Gaea.Engine.Utilities.MapHelper.MakeMapUnpadded(bgBlurI64Data);
         return result;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map Blur(this DalsaTec.Gaea.Engine.Fx.Map map, float size)
+    internal static Map Blur(this Map map, float size)
     {
-        DalsaTec.Gaea.Engine.Fx.Map map2 = map;
+        Map map2 = map;
         float num = 22f;
         float num2 = size / num;
         float scale = map2.Resolution.X * num2;
         return DalsaTec.Gaea.Engine.Processing.Native.FastBlur.Blur(map2, scale);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map BlurRadius(DalsaTec.Gaea.Engine.Fx.Map map, float size)
+    internal static Map BlurRadius(Map map, float size)
     {
         return FastBlur.Blur(map, size);
     }
-    internal static void CheckClamp(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static void CheckClamp(this Map map)
     {
         CalculateFastMinMax(map.Data, map.Resolution.X, out var max, out var min);
         if ((max > 1f) | (min < 0f))
@@ -39,9 +40,9 @@ internal static class Adjustments
             map.Clamp();
         }
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map Clamp(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map Clamp(this Map map)
     {
-        DalsaTec.Gaea.Engine.Fx.Map map2 = map;
+        Map map2 = map;
         map2.Process(map2, delegate(Vector<float> src)
         {
             src = Vector.Max(src, new Vector<float>(0f));
@@ -88,22 +89,22 @@ internal static class Adjustments
         }
         return res;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map ClampMap(this DalsaTec.Gaea.Engine.Fx.Map map, float minValue = 0f, float maxValue = 1f)
+    internal static Map ClampMap(this Map map, float minValue = 0f, float maxValue = 1f)
     {
         // The low bound is added after scaling, so an input in [0, 1] lands in [minValue,
         // maxValue]; with 0.2 and 0.8 an input of 0.5 gives 0.2 + 0.5 * 0.6 = 0.5. No clamp is
         // applied.
         Vector<float> clampHighV = new Vector<float>(maxValue - minValue);
-        DalsaTec.Gaea.Engine.Fx.Map result = DalsaTec.Gaea.Engine.Fx.Map.Generate(map, delegate(Vector<float> item)
+        Map result = Map.Generate(map, delegate(Vector<float> item)
         {
             Vector<float> vector2 = new Vector<float>(minValue) + item * clampHighV;
             return vector2;
         });
         return result;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map Invert(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map Invert(this Map map)
     {
-        DalsaTec.Gaea.Engine.Fx.Map map2 = map;
+        Map map2 = map;
         map2.Process(delegate(Vector<float> item)
         {
             return Vector<float>.One - item;
@@ -116,7 +117,7 @@ internal static class Adjustments
         CalculateFastMinMax(BasicFunctions.CopyArray(data), resolution, out _, out var min);
         return ContrastMinMax(BasicFunctions.CopyArray(data), min, 1f);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map CheckNegative(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map CheckNegative(this Map map)
     {
         CalculateFastMinMax(map.Data, map.Resolution.X, out _, out var min);
         if (!(min < 0f))
@@ -125,7 +126,7 @@ internal static class Adjustments
         }
         return SubtractMinimum(map);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map SubtractMinimum(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map SubtractMinimum(this Map map)
     {
         // Starting at 1 means a map whose values are all above 1 is shifted by 1, not by its true
         // minimum.
@@ -137,7 +138,7 @@ internal static class Adjustments
         }
         return ContrastMinMax(map, min, 1f);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map SubtractMinimumOf(DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map SubtractMinimumOf(Map map)
     {
         float min = 1f;
         float[] data = map.Data;
@@ -147,7 +148,7 @@ internal static class Adjustments
         }
         return ContrastMinMax(map, min, 1f);
     }
-    internal static void CalculateDepth(DalsaTec.Gaea.Engine.Fx.Map map, out float max, out float min)
+    internal static void CalculateDepth(Map map, out float max, out float min)
     {
         CalculateFastMinMax(map.Data, map.Resolution.X, out max, out min);
     }
@@ -199,7 +200,7 @@ internal static class Adjustments
         ArrayPool<Vector<float>>.Shared.Return(_vectorMax);
         ArrayPool<Vector<float>>.Shared.Return(_vectorMin);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map Compress(DalsaTec.Gaea.Engine.Fx.Map map, float max, float min, float compressHigh = 1f, float compressLow = 0f)
+    internal static Map Compress(Map map, float max, float min, float compressHigh = 1f, float compressLow = 0f)
     {
         // Maps [min, max] linearly onto [compressLow, compressHigh]; with min 2, max 6 and the
         // default target, multi is 0.25 and item is -0.5, so 4 becomes 0.5. Equal min and max
@@ -234,15 +235,15 @@ internal static class Adjustments
             }
         });
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map CompressHdr(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map CompressHdr(this Map map)
     {
         // Each of R, G and B is normalized on its own range, so channel ratios are not kept.
         if (map.NumberOfChannels > 1)
         {
-            var r = CompressHdr(new DalsaTec.Gaea.Engine.Fx.Map(map.Resolution, new[] { map.R.Data }));
-            var g = CompressHdr(new DalsaTec.Gaea.Engine.Fx.Map(map.Resolution, new[] { map.G.Data }));
-            var b = CompressHdr(new DalsaTec.Gaea.Engine.Fx.Map(map.Resolution, new[] { map.B.Data }));
-            return new DalsaTec.Gaea.Engine.Fx.Map(new[] { r, g, b });
+            var r = CompressHdr(new Map(map.Resolution, new[] { map.R.Data }));
+            var g = CompressHdr(new Map(map.Resolution, new[] { map.G.Data }));
+            var b = CompressHdr(new Map(map.Resolution, new[] { map.B.Data }));
+            return new Map(new[] { r, g, b });
         }
 
         // Stretches the map's own min and max to exactly 0 and 1 in place.
@@ -250,7 +251,7 @@ internal static class Adjustments
         Compress(map, max, min);
         return map;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map CompressHighlights(this DalsaTec.Gaea.Engine.Fx.Map map, float highLevel = 0f)
+    internal static Map CompressHighlights(this Map map, float highLevel = 0f)
     {
         if (highLevel != 0f)
         {
@@ -309,7 +310,7 @@ internal static class Adjustments
             split[i] -= 0.5f;
         }
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map ContrastMap(DalsaTec.Gaea.Engine.Fx.Map map, float minValue = 0f, float maxValue = 1f)
+    internal static Map ContrastMap(Map map, float minValue = 0f, float maxValue = 1f)
     {
         // Works on a copy; maxValue is not used, only the shift by minValue and the clamp to [0,
         // 1].
@@ -327,7 +328,7 @@ internal static class Adjustments
 
         return map2;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map ContrastMinMax(DalsaTec.Gaea.Engine.Fx.Map map, float minValue = 0f, float maxValue = 1f)
+    internal static Map ContrastMinMax(Map map, float minValue = 0f, float maxValue = 1f)
     {
         return MapHelper.MakeMapUnpadded(ContrastMinMax(map.ToArray(), minValue, maxValue));
     }
@@ -354,7 +355,7 @@ internal static class Adjustments
         });
         return res;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map ClampToRange(DalsaTec.Gaea.Engine.Fx.Map map, float minValue = 0f, float maxValue = 1f)
+    internal static Map ClampToRange(Map map, float minValue = 0f, float maxValue = 1f)
     {
         var result = map.Copy();
         System.Threading.Tasks.Parallel.For(0, map.Data.Length, delegate(int i)
@@ -372,7 +373,7 @@ internal static class Adjustments
         });
         return result;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map SoftClip(DalsaTec.Gaea.Engine.Fx.Map map, int resolution, bool clipAboveThreshold, float threshold, float softness = 0f, float clipping = 0f)
+    internal static Map SoftClip(Map map, int resolution, bool clipAboveThreshold, float threshold, float softness = 0f, float clipping = 0f)
     {
         return MapHelper.MakeMapUnpadded(SoftClip(BasicFunctions.CopyArray(map.Data), resolution, clipAboveThreshold, threshold, softness, clipping, null));
     }
@@ -442,11 +443,11 @@ internal static class Adjustments
         }
         return in_x;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map FlipX(DalsaTec.Gaea.Engine.Fx.Map src)
+    internal static Map FlipX(Map src)
     {
         // The result is made with one channel while every source channel is written into it, so
         // more than one channel needs a result that holds them.
-        var item = new DalsaTec.Gaea.Engine.Fx.Map(src.Resolution, 1);
+        var item = new Map(src.Resolution, 1);
         int width = src.Resolution.X - 1;
         for (int i = 0; i < src.NumberOfChannels; i++)
         {
@@ -460,9 +461,9 @@ internal static class Adjustments
         }
         return item;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map FlipY(DalsaTec.Gaea.Engine.Fx.Map src)
+    internal static Map FlipY(Map src)
     {
-        var item = new DalsaTec.Gaea.Engine.Fx.Map(src.Resolution, 1);
+        var item = new Map(src.Resolution, 1);
         // Y is mirrored with the X extent, so square maps are assumed.
         int width = src.Resolution.X - 1;
         for (int i = 0; i < src.NumberOfChannels; i++)
@@ -477,9 +478,9 @@ internal static class Adjustments
         }
         return item;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map FlipXY(DalsaTec.Gaea.Engine.Fx.Map src)
+    internal static Map FlipXY(Map src)
     {
-        var item = new DalsaTec.Gaea.Engine.Fx.Map(src.Resolution, 1);
+        var item = new Map(src.Resolution, 1);
         int width = src.Resolution.X - 1;
         for (int i = 0; i < src.NumberOfChannels; i++)
         {
@@ -493,12 +494,12 @@ internal static class Adjustments
         }
         return item;
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map HistogramFixing(this DalsaTec.Gaea.Engine.Fx.Map map)
+    internal static Map HistogramFixing(this Map map)
     {
         int bucketSize = 65536;
         return HistogramFixing(map, bucketSize);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map HistogramFixing(DalsaTec.Gaea.Engine.Fx.Map map, int bucketSize = 16384)
+    internal static Map HistogramFixing(Map map, int bucketSize = 16384)
     {
         // The histogram is built on a copy normalized to [0, 1], and the fixed map stays in that
         // range.
@@ -506,7 +507,7 @@ internal static class Adjustments
         var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Create(mapCompressed, bucketSize);
         return histSelf.FixHistogram(mapCompressed);
     }
-    internal static DalsaTec.Gaea.Engine.Fx.Map HistogramMatching(DalsaTec.Gaea.Engine.Fx.Map src, DalsaTec.Gaea.Engine.Fx.Map dest, int bucketSize = 65536)
+    internal static Map HistogramMatching(Map src, Map dest, int bucketSize = 65536)
     {
         var mapCompressed = src.CompressHdr();
         var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Create(mapCompressed, bucketSize);

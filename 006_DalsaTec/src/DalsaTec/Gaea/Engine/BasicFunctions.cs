@@ -188,7 +188,7 @@ internal static class BasicFunctions
         {
             n--;
             // The swap index is drawn from [0, n], so an element can stay in place.
-            var i = rnd.NextBounded(n + 1);
+            var i = rnd.NextInt(n + 1);
             var value = a[n];
             a[n] = a[i];
             a[i] = value;

@@ -10,5 +10,7 @@ public enum BuildResolution
     x2048   = 2048,
     x4096   = 4096,
     x8192   = 8192,
-    x16384  = 16384
+    x16384  = 16384,
+    Default,
+    Undefined,
 }

@@ -2,6 +2,8 @@ using System;
 using System.Numerics;
 using Jace;
 using DalsaTec.Gaea.Engine.Fx;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 namespace DalsaTec.Gaea.Engine
 {

@@ -138,6 +138,11 @@ public struct Color {
 	public Vector3 ToVector3() => new(R, G, B);
 
 	/// <summary>
+	/// Convert Color; with <paramref name="linear"/> the sRGB channels are converted to linear.
+	/// </summary>
+	public Vector3 ToVector3(bool linear) => linear ? Utilities.ColorHelper.SRGBToLinear(ToVector3()) : ToVector3();
+
+	/// <summary>
 	/// Convert Color
 	/// </summary>
 	public Float4 ToFloat3() => new(R, G, B, ResourceArrays.GetSingle(7));

@@ -8,5 +8,14 @@ public enum CurrentPortion
     Whole,
     Bucket,
     Region,
-    GodMode
+    GodMode,
+    Entire,
+    None,
+    Start,
+    Full,
+    Fx,
+    Standard,
+    Tiled,
+    Unknown,
+    World,
 }

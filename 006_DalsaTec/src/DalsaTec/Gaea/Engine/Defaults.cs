@@ -21,9 +21,9 @@ public class Defaults
     /// </summary>
     public Defaults()
     {
-        HeightfieldFormat = FileFormats.RAW;
-        MaskFormat = FileFormats.PNG;
-        ColorFormat = FileFormats.PNG;
+        HeightfieldFormat = FileFormats.FloatRaw;
+        MaskFormat = FileFormats.PNG16;
+        ColorFormat = FileFormats.PNG8;
         FilenameDelimiter = "_";
     }
 

@@ -16,5 +16,21 @@ public enum EngineState
     /// <summary>
     /// Application has been suspended - login required. Resume won't work when working. 
     /// </summary>
-    Suspended
+    Suspended,
+    Aborted,
+    Building,
+    Cancel,
+    Idling,
+    Processing,
+    Ready,
+    Stopped,
+    Paused,
+    Running,
+    Busy,
+    Loading,
+    Locked,
+    Reset,
+    Run,
+    Standby,
+    Started,
 }

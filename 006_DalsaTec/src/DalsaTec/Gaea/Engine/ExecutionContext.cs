@@ -10,5 +10,7 @@ public enum ExecutionContext
     Loading,
     Importing,
     Automation,
-    Building
+    Building,
+    Preview,
+    Unknown,
 }

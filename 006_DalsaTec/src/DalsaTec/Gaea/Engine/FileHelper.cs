@@ -7,6 +7,6 @@ internal static class FileHelper
     public static string Corrected(this string path)
     {
         // Resolution of the path is left wholly to FileService.FullPath.
-        return FileService.FullPath(path);
+        return Path.GetFullPath(path);
     }
 }

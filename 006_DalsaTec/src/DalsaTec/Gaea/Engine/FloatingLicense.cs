@@ -7,5 +7,11 @@ public enum FloatingLicense
 {
     None,
     Online,
-    Local
+    Local,
+    Engine,
+    Heartbeat,
+    Leased,
+    Primary,
+    Server,
+    Studio,
 }

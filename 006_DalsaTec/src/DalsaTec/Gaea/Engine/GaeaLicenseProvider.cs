@@ -24,6 +24,6 @@ public class GaeaLicenseProvider : ServiceLicenseProvider
 	protected override IServiceLicenseStore GetServiceStore()
 	{
 		// ServicePath goes in as the store's user key, so it decides the license file name.
-		return new FileLicenseStore(Storage.ApplicationStorage, ServicePath);
+		return new FileLicenseStore(Paths.Data, ServicePath);
 	}
 }

@@ -8,5 +8,7 @@ public enum GrayscaleConversion
     Average = 0,
     BT601 = 1,
     BT709 = 2,
-    RedChannel = 3
+    RedChannel = 3,
+    // Members the nodes name
+    None = 4
 }

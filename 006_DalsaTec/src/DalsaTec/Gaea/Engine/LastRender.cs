@@ -3,9 +3,6 @@
  * count and a pooled byte buffer. Each value sits behind a plain get/set property with no
  * validation.
  */
-using DalsaTec.Gaea.Engine.Graph.Nodes;
-using DalsaTec.Gaea.Interface;
-using DalsaTec.Gaea.Serialization;
 
 namespace DalsaTec.Gaea.Engine;
 

@@ -8,5 +8,14 @@ public enum LoadingMechanism
     Normal,
     ForceLowResolution,
     SuspendEngine,
-    Import
+    Import,
+    FullyComplete,
+    LoadingTerrain,
+    Asset,
+    LoadAndRunOnDemand,
+    LoadLowResPreviewOnly,
+    LowResolution,
+    None,
+    OpenSessionOrProject,
+    Template,
 }

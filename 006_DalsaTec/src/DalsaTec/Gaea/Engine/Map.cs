@@ -1,4 +1,5 @@
 using Serilog;
+using DalsaTec.Gaea.Engine.Fx;
 using System;
 using System.Collections.Concurrent;
 using System.Linq;

@@ -1,3 +1,4 @@
+using DalsaTec.Gaea.Engine.Fx;
 namespace DalsaTec.Gaea.Engine;
 
 /// <summary>

@@ -7,5 +7,12 @@ public enum MeshScale
 {
     Normalized,
     Meter,
-    Kilometer
+    Kilometer,
+    FromTerrain,
+    Normal,
+    Unscaled,
+    World,
+    WorldMachine,
+    // Members the nodes name
+    Unitless
 }

@@ -10,5 +10,10 @@ public enum NativeResult
     InsufficientDeviceMemory,
     DeviceMemoryAllocationFailed,
     BackendError,
-    UndefinedError
+    UndefinedError,
+    ALL_GPUS_FAILED_CPU_FALLBACK_USED,
+    CPU_FALLBACK_SUCCESS,
+    ERR_CPP_CORE_UNHANDLED_EXCEPTION,
+    ERR_INVALID_RESOURCE,
+    WARNING_VALIDATION_CPU_FALLBACK_USED,
 }

@@ -1,10 +1,7 @@
 using System.Drawing;
 using System.Numerics;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Plugin;
 using Constants = DalsaTec.Gaea.Constants;
-using Document = DalsaTec.Gaea.Engine.Fx.Document;
-using FRectangle = DalsaTec.Gaea.Engine.Fx.FRectangle;
 using Path = System.IO.Path;
 using Rectangle = System.Drawing.Rectangle;
 
@@ -45,17 +42,17 @@ internal static class NodeQueries {
     /// <summary>
     /// The given node is excluded by equality. The result is null when no terrain is open.
     /// </summary>
-    internal static Node[] GetOtherNodes(Node node) => ProjectSession.Terrain?.Nodes.Values.Except(new SingleItemList<Node>(node)).ToArray();
+    internal static Node[] GetOtherNodes(Node node) => ProjectSession.Terrain?.Nodes.Values.Except(new[] { node }).ToArray();
 
     /// <summary>
     ///     Access nodes that are saved or are sources
     /// </summary>
-    internal static Node[] SaveEnabledNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.SaveDefinition?.IsEnabled == true || n.Metadata.Classification == NodeClassification.Source).ToArray();
+    internal static Node[] SaveEnabledNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.SaveDefinition?.IsEnabled == true || n.Metadata.Classification == Classification.Source).ToArray();
 
     /// <summary>
     ///     Access nodes with an overridden state
     /// </summary>
-    internal static Node[] OverriddenNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.StateOverride == NodeState.Locked).ToArray();
+    internal static Node[] OverriddenNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.StateOverride == StateOverride.Locked).ToArray();
 
     /// <summary>
     ///     Access Groups
@@ -75,7 +72,7 @@ internal static class NodeQueries {
         // keeps a connection reached twice only once.
         HashSet<Connection> list = new(ResourceArrays.GetInt32(7));
         foreach (Node n in NodeMap.Values) {
-            foreach (var input in n.InputPorts) {
+            foreach (var input in n.Ins) {
                 if (input.Connection != null)
                     list.Add(input.Connection);
             }
@@ -106,7 +103,7 @@ internal static class NodeQueries {
             if (++attempts > ResourceArrays.GetInt32(69)) throw new InvalidOperationException(ResourceStrings.LookupString(25898));
             // Nodes, groups and notes share one id space, so a random id is redrawn until it is
             // free in all three maps and in the extra set.
-            newId = Global.Random.ckf(ResourceArrays.GetInt32(70), Constants.MaxId);
+            newId = Global.Random.NextInt(ResourceArrays.GetInt32(70), Constants.MaxId);
         } while (NodeMap.ContainsKey(newId) || GroupMap.ContainsKey(newId) || NoteMap.ContainsKey(newId) || additionalChecks?.Contains(newId) == true);
 
         // Once the node count passes a fraction of MaxId, MaxId is widened up to a cap, so later

@@ -7,5 +7,14 @@ public enum Purge
 {
     Pending,
     Protected,
-    Purged
+    Purged,
+    Auto,
+    Disabled,
+    Done,
+    Enabled,
+    FromDiscHD,
+    FromMemory,
+    Never,
+    None,
+    Original,
 }

@@ -9,5 +9,10 @@ public enum RenderMode
     Clay,
     Realistic,
     Mesh,
-    Experimental
+    Experimental,
+    Beauty,
+    Cpu,
+    Heightfield,
+    Raw,
+    Viewport,
 }

@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
 using Serilog;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine;
 

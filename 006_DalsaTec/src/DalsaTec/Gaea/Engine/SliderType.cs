@@ -9,5 +9,13 @@ public enum SliderType
     Float,
     Integer,
     Degrees,
-    Altitude
+    Altitude,
+    Normal,
+    Angle,
+    Int,
+    IntRange,
+    Percent,
+    Range,
+    ScaledDecay,
+    float2,
 }

@@ -1,7 +1,6 @@
 using MessagePack;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Fx;
-using Paths = DalsaTec.IO.Paths;
+using Paths = DalsaTec.Gaea.Paths;
 
 namespace DalsaTec.Gaea.Engine;
 

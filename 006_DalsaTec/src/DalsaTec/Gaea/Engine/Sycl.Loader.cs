@@ -28,7 +28,7 @@ public static class SyclLoader
         {
             // CPU devices are skipped along with fallback devices and devices needing a driver
             // update, so only non-CPU devices are activated here.
-            if (device.RequiresDriverUpdate || device.IsFallbackDevice || device.DeviceType == DeviceType.Cpu)
+            if (device.RequiresDriverUpdate || device.IsFallbackDevice || device.DeviceType == Sycl.DeviceType.Cpu)
                 continue;
 
             Sycl.Device.TryActivate(device.Id);

@@ -10,5 +10,12 @@ public enum Topology
     /// Only AdaptiveTris carries a Description, so lookups must cope with it being absent.
     /// </summary>
     [Description("Adaptive (Sophia)")]
-    AdaptiveTris
+    AdaptiveTris,
+    Adaptive,
+    Grid,
+    SmoothMesh,
+    Triangular,
+    TriStrip,
+    // Members the nodes name
+    Structured
 }

@@ -1,9 +1,7 @@
 using System.Linq.Expressions;
 using System.Reflection;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Plugin;
 using Newtonsoft.Json;
-using Environment = DalsaTec.Gaea.Engine.Fx.Environment;
 namespace DalsaTec.Gaea.Engine;
 
 /// <summary>

@@ -4,10 +4,13 @@ using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
 
-internal static class ExceptionFormatter
+internal static class NoiseMath
 {
+    internal static float Lerp(float a, float b, float t) => a + (b - a) * t;
+
     #region Math
 
     internal const double SQRT_3 = 1.7320508075688772;
@@ -672,6 +675,30 @@ namespace DalsaTec.Gaea.Engine
         internal float NextFloat(float lowerBound, float upperBound)
         {
             return lowerBound + (NextFloat() * (upperBound - lowerBound));
+        }
+
+        // The names the nodes call: Next()/Range()/NextDouble() give 0..1, int bounds give an int below the upper bound.
+        internal float Next() => NextFloat();
+        internal int Next(int n) => NextInt(n);
+        internal int Next(int lowerBound, int upperBound) => NextInt(lowerBound, upperBound);
+        internal float Next(float lowerBound, float upperBound) => NextFloat(lowerBound, upperBound);
+        internal float Range() => NextFloat();
+        internal int Range(int n) => NextInt(n);
+        internal int Range(int lowerBound, int upperBound) => NextInt(lowerBound, upperBound);
+        internal float Range(float lowerBound, float upperBound) => NextFloat(lowerBound, upperBound);
+        internal float __nf787c247ac9a7b959d7bee4a() => NextFloat();
+        internal int __nf787c247ac9a7b959d7bee4a(int n) => NextInt(n);
+        internal int __nf787c247ac9a7b959d7bee4a(int lowerBound, int upperBound) => NextInt(lowerBound, upperBound);
+        internal float __nf787c247ac9a7b959d7bee4a(float lowerBound, float upperBound) => NextFloat(lowerBound, upperBound);
+        internal float Between(float lowerBound, float upperBound) => NextFloat(lowerBound, upperBound);
+        internal float NextSingle(float lowerBound, float upperBound) => NextFloat(lowerBound, upperBound);
+        internal int Random(int lowerBound, int upperBound) => NextInt(lowerBound, upperBound);
+        internal float NextDouble() => NextFloat();
+
+        internal ulong NextU64()
+        {
+            _state = Iterate(_state);
+            return _state * 0x2545F4914F6CDD1DUL;
         }
     }
 }

@@ -328,7 +328,7 @@ namespace DalsaTec.Gaea.Engine
             return text.Substring(0, length);
         }
 
-        public static string ToSanitizedString(this Exception exception) => FileHelper.bfw(exception.ToString());
+        public static string ToSanitizedString(this Exception exception) => StringExtensions.Sanitize(exception.ToString());
 
         internal static bool IsBlank(this string text)
         {
@@ -361,7 +361,7 @@ namespace DalsaTec.Gaea.Engine
             if (!string.IsNullOrEmpty(message))
                 Log.Error(message);
 
-            Log.Error(FileHelper.bfw(exception.ToString()));
+            Log.Error(StringExtensions.Sanitize(exception.ToString()));
         }
 
         public static bool IsAtLeast(this int value, int min) => value >= min;

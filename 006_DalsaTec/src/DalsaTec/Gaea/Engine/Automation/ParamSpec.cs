@@ -65,7 +65,7 @@ namespace DalsaTec.Gaea.Engine.Automation;
 ///     <see langword="null" /> means no auxiliary data.
 /// </param>
 public readonly record struct ParamSpec(
-    Engine.ParamType Type,
+    ParamType Type,
     string Name,
     object? Default,
     object? Current,

@@ -64,12 +64,12 @@ public static class ParamSpecParser
 		// is parsed as a bool flag.
 		return type switch
 		{
-			ParamType.Float => new ParamSpec(type, name, Number(values[0]), Number(currentSection), Number(values[1]), Number(values[2]), metadata: metadata),
-			ParamType.Int => new ParamSpec(type, name, Int(values[0]), Int(currentSection), Int(values[1]), Int(values[2]), metadata: metadata),
-			ParamType.Bool => new ParamSpec(type, name, Bool(values[0]), Bool(currentSection), metadata: metadata),
-			ParamType.Enum => new ParamSpec(type, name, 0, Int(currentSection), enumItems: ParseEnum(valueSection), metadata: metadata),
-			ParamType.Color => new ParamSpec(type, name, ColorValues(values), ColorValues(current), metadata: metadata),
-			ParamType.String => new ParamSpec(type, name, Text(values[0]), Text(currentSection), flags: values.Skip(1).Select(Bool).ToArray(), metadata: metadata),
+			ParamType.Float => new ParamSpec(type, name, Number(values[0]), Number(currentSection), Number(values[1]), Number(values[2]), Metadata: metadata),
+			ParamType.Int => new ParamSpec(type, name, Int(values[0]), Int(currentSection), Int(values[1]), Int(values[2]), Metadata: metadata),
+			ParamType.Bool => new ParamSpec(type, name, Bool(values[0]), Bool(currentSection), Metadata: metadata),
+			ParamType.Enum => new ParamSpec(type, name, 0, Int(currentSection), EnumItems: ParseEnum(valueSection), Metadata: metadata),
+			ParamType.Color => new ParamSpec(type, name, ColorValues(values), ColorValues(current), Metadata: metadata),
+			ParamType.String => new ParamSpec(type, name, Text(values[0]), Text(currentSection), Flags: values.Skip(1).Select(Bool).ToArray(), Metadata: metadata),
 			_ => throw new NotSupportedException(type.ToString())
 		};
 	}

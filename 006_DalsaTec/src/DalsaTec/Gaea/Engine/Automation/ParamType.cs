@@ -15,5 +15,6 @@ public enum ParamType
     Float,
     Var,
     Custom,
-    Vec2
+    Vec2,
+    Color,
 }

@@ -8,4 +8,7 @@ public enum ExportExecutionMode
     DirectSingleImage = 0,
     SliceAfterExport = 1 << 0,
     TiledProcessing = 1 << 1,
+    BucketTiled,
+    Direct,
+    Tiled,
 }

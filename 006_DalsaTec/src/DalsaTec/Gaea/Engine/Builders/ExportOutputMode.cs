@@ -7,4 +7,6 @@ public enum ExportOutputMode
 {
     SingleImage,
     ImageTiles,
+    Tiled,
+    TileExport,
 }

@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using DalsaTec.Gaea.Engine.Fx;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Builders;
 

@@ -15,5 +15,9 @@ public enum ExportProcessingMode
     Direct,
     FastTiled,
     BalancedTiled,
-    HighQualityTiled
+    HighQualityTiled,
+    Conventional,
+    HybridQuarter,
+    HybridSingle,
+    HybridSixteenth,
 }

@@ -309,7 +309,9 @@ internal enum ArrayPoolTrimLevel
     /// <summary>
     /// Increases the status threshold to determine whether to discard an array.
     /// </summary>
-    Yellow
+    Yellow,
+    High,
+    Normal,
 }
 
 /// <summary>

@@ -14,7 +14,8 @@ public enum AnnotationChangeKind
     /// <summary>An annotation was removed.</summary>
     Removed,
     /// <summary>Every annotation was removed at once.</summary>
-    Cleared
+    Cleared,
+    Reset,
 }
 
 /// <summary>

@@ -27,5 +27,6 @@ public enum AssetType
     /// <summary>
     /// Represents a node component, which is a subgraph that is displayed as a regular node
     /// </summary>
-    Component
+    Component,
+    MacroTerrain,
 }

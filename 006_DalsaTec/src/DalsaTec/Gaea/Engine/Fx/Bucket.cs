@@ -9,6 +9,7 @@
 using System;
 using System.Numerics;
 using DalsaTec.Gaea.Engine.Utilities;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Fx
 {

@@ -1,3 +1,4 @@
+using EngineSession = global::ProjectSession;
 /*
  * Carries the per-build settings that a node or tile reads during a terrain build: the kind of
  * build, the target resolution, the current cache cluster, whether nodes may pick their own
@@ -28,6 +29,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 			resolution = new Resolution(4096);
 			local = true;
 			Resolution = new Resolution(EngineSession.CurrentTerrainState.PreviewResolution);    // default if none provided
+			Current = this;
 		}
 
 		/// <summary>
@@ -41,6 +43,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 			// their default values until assigned.
 			local = true;
 			Resolution = resolution;
+			Current = this;
 		}
 
 		/// <summary>
@@ -111,5 +114,19 @@ namespace DalsaTec.Gaea.Engine.Fx
 			get { return tile; }
 			set { tile = value; }
 		}
+
+		/// <summary>The build context made last (the one the running build uses).</summary>
+		public static BuildContext Current { get; private set; }
+
+		/// <summary>What the application is building for (preview, bake, render ...).</summary>
+		public ApplicationMode Mode { get; set; }
+
+		public ApplicationMode ApplicationMode { get => Mode; set => Mode = value; }
+
+		/// <summary>The node built before the current one.</summary>
+		public Node PreviousNode { get; set; }
+
+		/// <summary>The terrain of the session's current asset.</summary>
+		public Terrain Terrain => EngineSession.Terrain;
 	}
 }

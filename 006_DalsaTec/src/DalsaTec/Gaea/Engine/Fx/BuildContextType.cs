@@ -12,5 +12,6 @@ public enum BuildContextType
     /// <summary>
     /// Portable build context
     /// </summary>
-    Portable
+    Portable,
+    Preview,
 }

@@ -5,9 +5,7 @@
 using System; 
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Models;
 using DalsaTec.Gaea.Engine.Services;
-using DalsaTec.Gaea.Engine.Services.Build.Hybrid;
 using Serilog;
 
 namespace DalsaTec.Gaea.Engine.Fx; 

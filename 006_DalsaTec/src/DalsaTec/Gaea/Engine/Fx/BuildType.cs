@@ -20,5 +20,21 @@ public enum BuildType
     /// <summary>
     /// High Quality build
     /// </summary>
-    HQ = 0x8
+    HQ = 0x8,
+    Animated = 0x10,
+    Area = 0x20,
+    Backdrop = 0x40,
+    Bucket = 0x80,
+    ExternalInspection = 0x100,
+    Local = 0x200,
+    LocalInspection = 0x400,
+    Prime = 0x800,
+    Scale = 0x1000,
+    Selection = 0x2000,
+    Shaded = 0x4000,
+    Size = 0x8000,
+    Tiled = 0x10000,
+    Cache = 0x20000,
+    Export = 0x40000,
+    Process = 0x80000,
 }

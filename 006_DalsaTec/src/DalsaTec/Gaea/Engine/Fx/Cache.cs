@@ -18,8 +18,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Serialization.Converters;
+using DalsaTec.Gaea.Engine.Fx.Structure.Logic;
 using Serilog;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Fx
 {
@@ -141,7 +142,7 @@ namespace DalsaTec.Gaea.Engine.Fx
         /// <summary>
         /// Gets the filename for this cache based on cluster, project, node ID, and port
         /// </summary>
-        public string Filename => $"{EngineSession.GetClusterPath(Cluster)}{StringTable.Lookup(363)}{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}{StringTable.Lookup(355)}{EngineSession.CurrentProject.Id}{StringTable.Lookup(363)}{Node}{StringTable.Lookup(355)}{Port}{StringTable.Lookup(602)}";
+        public string Filename => $"{EngineSession.GetClusterPath(Cluster)}{StringTable.Lookup(363)}{FileUtils.GetNameWithoutExtension(EngineSession.ProjectPath)}{StringTable.Lookup(355)}{EngineSession.project.Id}{StringTable.Lookup(363)}{Node}{StringTable.Lookup(355)}{Port}{StringTable.Lookup(602)}";
 
         #endregion
 
@@ -458,7 +459,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                 if (_data == null)
                 {
                     //No reload for an offloaded cache whose node overrides its state
-                    if (State == CacheState.Offloaded && GraphNodes.Nodes[Node].StateOverride == CacheState.Requested) 
+                    if (State == CacheState.Offloaded && GraphNodes.Nodes[Node].StateOverride != StateOverride.None) 
                         return null;
                     // Reload enters the same gate again on this thread.
                     Reload();

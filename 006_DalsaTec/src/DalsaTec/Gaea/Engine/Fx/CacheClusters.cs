@@ -24,5 +24,22 @@ public enum CacheClusters
     /// <summary>
     /// Temporary cluster contains temporary cache blocks
     /// </summary>
-    Temporary
+    Temporary,
+    A,
+    B,
+    Bake,
+    Baked,
+    Build,
+    ClusterA,
+    Default,
+    HD,
+    HighResolution,
+    Output,
+    Preview,
+    Segment,
+    Cache,
+    None,
+    Performance,
+    Proxy,
+    Viewport,
 }

@@ -18,5 +18,10 @@ public enum CacheState
 	/// <summary>
 	/// The cache block is empty
 	/// </summary>
-	Empty
+	Empty,
+	Dirty,
+	NoCache,
+	Ready,
+	Rendered,
+	Requested,
 }

@@ -1,3 +1,4 @@
+using Session = global::ProjectSession;
 namespace DalsaTec.Gaea.Engine.Fx;
 
 /// <summary>

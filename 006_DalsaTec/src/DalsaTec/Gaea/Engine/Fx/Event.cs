@@ -13,7 +13,10 @@ public enum AnnotationKind
     Waypoint,
     Question,
     Note,
-    CameraShot
+    CameraShot,
+    Flag,
+    Label,
+    Viewpoint,
 }
 
 /// <summary>

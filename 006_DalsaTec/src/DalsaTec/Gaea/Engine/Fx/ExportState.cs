@@ -16,5 +16,13 @@ public enum ExportState
     /// <summary>
     /// Node has exported
     /// </summary>
-    HasExported = 2
+    HasExported = 2,
+    Enabled,
+    HasToCache,
+    None,
+    Pending,
+    Preserve,
+    Defer,
+    Off,
+    Finished,
 }

@@ -10,5 +10,17 @@ public enum GizmoType
 	XYZ,
 	TS,
 	SRT,
-	Y1
+	Y1,
+	// Members the nodes name
+	Gradients,
+	Polar,
+	Both,
+	_2DAnd3D,
+	SliderY,
+	Gizmo,
+	Gizmo2D,
+	Unified,
+	Position,
+	Vector,
+	Type2
 }

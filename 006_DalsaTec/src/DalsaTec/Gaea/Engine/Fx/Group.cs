@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Serialization.Converters;
 
 namespace DalsaTec.Gaea.Engine.Fx
 {

@@ -6,5 +6,21 @@ namespace DalsaTec.Gaea.Engine.Fx;
 public enum GroupType
 {
     Fixed,
-    Collapsible
+    Collapsible,
+    // Members the nodes name
+    Start,
+    Vertical,
+    Header,
+    Section,
+    Caching,
+    Normal,
+    Advanced,
+    Main,
+    Default,
+    Collapsed,
+    Visibility,
+    Begin,
+    Group,
+    Horizontal,
+    Nested
 }

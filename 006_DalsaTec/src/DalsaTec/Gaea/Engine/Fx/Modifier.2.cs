@@ -94,7 +94,7 @@ public class Modifier : IPropable
 		{
 			return NodeQueries.NodeMap[ProjectSession.FocusedNodeId];
 		}
-		List<Node> list = BuildOrchestrator.GetUpstreamNodes(Parent);
+		List<Node> list = BuildOrchestrator.CollectUpstreamNodes(Parent);
 		// The parent itself is excluded so the result is always a node other than the one this
 		// modifier is attached to.
 		if (list.Contains(Parent))

@@ -8,7 +8,6 @@
  * write them as one file, as a grid of tiles with matching edges, or as per-bucket raw files.
  * ToScript describes the parameters that differ from the registered defaults.
  */
-using DalsaTec.Gaea.Engine.Tools.Primitive;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -20,12 +19,9 @@ using System.Text;
 using Humanizer;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine.Core;
-using DalsaTec.Gaea.Engine.Fx.Compute;
-using DalsaTec.Gaea.Engine.Fx.Compute.Algorithmic;
-using DalsaTec.Gaea.Engine.Fx.Compute.Data;
-using DalsaTec.Gaea.Engine.Fx.Compute.Masking;
 using DalsaTec.Gaea.Engine.Utilities;
 using Transformer = DalsaTec.Gaea.Engine.Utilities.Transformer;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Fx
 {
@@ -38,6 +34,9 @@ namespace DalsaTec.Gaea.Engine.Fx
     public class Node : IPropable
     {
         internal const float NONZEROMIN = 0.0001f;
+
+        /// <summary>A display text of the node (names, ports, parameters); shown as written.</summary>
+        protected internal static string _(string text) => text;
         private int _id;
         private int _version;
         private string _name;
@@ -579,7 +578,7 @@ namespace DalsaTec.Gaea.Engine.Fx
         /// <summary>
         ///     States whether or not node is masked
         /// </summary>
-        internal bool IsMasked => NodeOps.GetPort(this, ParameterAttribute.MaskPortName) != null;
+        internal bool IsMasked => NodeOps.GetPort(this, "Mask") != null;
 
         /// <summary>
         ///     Props associative array
@@ -1042,7 +1041,7 @@ namespace DalsaTec.Gaea.Engine.Fx
             // with the number formatted by the app's number format.
             var m = Metadata;
             return src
-                .Replace(Cs.Token.BuildFrame, BuildTime.ToString(Gaea.Format.Number))
+                .Replace(Cs.Token.BuildFrame, BuildTime.ToString("0.0"))
                 .Replace(Cs.Token.BuildTime, TimeSpan.FromMilliseconds(BuildTime).Humanize(minUnit: Humanizer.TimeUnit.Millisecond))
                 .Replace(Cs.Token.Secondary, Secondary)
                 .Replace(Cs.Token.Family, m.Family)
@@ -1096,7 +1095,7 @@ namespace DalsaTec.Gaea.Engine.Fx
             // modify, so the method returns.
             if (src == null)
             {
-                var source = EngineSession.FindActiveCache(Id, PortBuild.PREAPP);
+                var source = EngineSession.FindCache(Id, BuildOrchestrator.CurrentContext.Cluster, PortBuild.PREAPP);
                 if (source == null)
                 {
                     return;
@@ -1190,7 +1189,7 @@ namespace DalsaTec.Gaea.Engine.Fx
             // During a cached build, a port with no downstream connection is stored only when
             // there is no save definition or it is enabled; otherwise the commit is skipped and
             // nothing is cached.
-            if (EngineSession.AppMode == AppMode.Build && EngineFlags.CacheNodes && !BuildOrchestrator.IsPortConnected(port))
+            if (EngineSession.AppMode == ApplicationMode.Build && EngineFlags.CacheNodes && !BuildOrchestrator.IsPortConnected(port))
             {
                 if (SaveDefinition != null && SaveDefinition.IsEnabled == false) return;
             }
@@ -1206,7 +1205,7 @@ namespace DalsaTec.Gaea.Engine.Fx
             // primary Out port.
             map.Info.RenderIntent = portintent ?? NodeOps.GetPort(this, portname)?.RenderIntent ?? Out.RenderIntent;
             // Commit to cache
-            EngineSession.StoreCache(Id, portname, map, context.Cluster);
+            EngineSession.CreateCache(Id, portname, map, context.Cluster);
         }
         #endregion
 
@@ -1224,7 +1223,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                 _gizmoAllowed = value;
                 // Changing the flag re-raises node selection so listeners can show or hide the
                 // gizmo.
-                EngineSession.RaiseNodeSelected(this);
+                NodeGraphHub.RaiseNodeSelected(this);
             }
         }
 
@@ -1326,7 +1325,7 @@ namespace DalsaTec.Gaea.Engine.Fx
         {
             // During a build, a node that is not exporting lets the session purge unused nodes
             // from the build cache when the offload preference is on.
-            if (EngineSession.AppMode == AppMode.Build && PluginRegistry.Preferences.Cache.OffloadBuildCache && ExportState == ExportState.None)
+            if (EngineSession.AppMode == ApplicationMode.Build && PluginRegistry.Preferences.Cache.OffloadBuildCache && ExportState == ExportState.None)
                 EngineSession.PurgeUnusedNodes(CacheClusters.Build);
             // Restores the context resolution from the saved X extent and clears the marker, so
             // the next node builds at the run resolution.
@@ -1363,14 +1362,14 @@ namespace DalsaTec.Gaea.Engine.Fx
                 string delimiter = port.Name == PortBuild.OUT ? EngineSession.CurrentBuildDefinition.Output.RemovePrimaryPortName ? string.Empty : PluginRegistry.Preferences.Defaults.FilenameDelimiter + port.Name : PluginRegistry.Preferences.Defaults.FilenameDelimiter + port.Name;
                 // Single-map output and tiling layouts write one file per port here; any other
                 // layout cuts the map into tiles below.
-                if (EngineSession.CurrentBuildDefinition.Output.Type == ExportType.Map || EngineSession.CurrentBuildDefinition.Mode.Type == LayoutMode.Tiling)
+                if (EngineSession.CurrentBuildDefinition.Output.Type == OutputType.SingleImage || EngineSession.CurrentBuildDefinition.Mode.Type == BuildType.Tiled)
                 {
                     // The suffix is passed as the port-name argument, so it becomes the
                     // distinguishing part of the file name.
                     var filename = GetExportFilename(delimiter);
 
                     // Fetch the resulting map to export
-                    var source = EngineSession.FindActiveCache(Id, port.Name)?.Data?.Copy();
+                    var source = EngineSession.FindCache(Id, BuildOrchestrator.CurrentContext.Cluster, port.Name)?.Data?.Copy();
                     // A missing cache entry ends the whole method at once, so later ports are not
                     // exported and ExportState is not set to Finished.
                     if (source == null) return; // If the source is null, there was an error we're already capturing before we step into export here
@@ -1391,7 +1390,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     Directory.CreateDirectory(BuildOrchestrator.OutputFolder);
 
                     // Fetch the resulting map to export
-                    var source = EngineSession.FindActiveCache(Id, port.Name)?.Data?.Copy();
+                    var source = EngineSession.FindCache(Id, BuildOrchestrator.CurrentContext.Cluster, port.Name)?.Data?.Copy();
                     if (source == null)
                     {
                         BuildOrchestrator.OutputFolder = previousExportTarget;
@@ -1402,7 +1401,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     // Under tiling the grid side is source width over tile width, such as 4096 /
                     // 1024 = 4 for a 4 × 4 grid; otherwise the build definition's count per axis
                     // is used.
-                    var gridSize = EngineSession.CurrentBuildDefinition.Mode.Type == LayoutMode.Tiling ? source.Resolution.X / resolution : EngineSession.CurrentBuildDefinition.Tiles.CountPerAxis;
+                    var gridSize = EngineSession.CurrentBuildDefinition.Mode.Type == BuildType.Tiled ? source.Resolution.X / resolution : EngineSession.CurrentBuildDefinition.Tiles.CountPerAxis;
                     // One Tile instance is reused; only its Position changes between iterations.
                     var tile = new Tile();
 
@@ -1502,7 +1501,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                 // Only ports marked for export produce bucket files; a port without a cached map
                 // is skipped silently.
                 if (port.IsExporting == false) continue;
-                var map = EngineSession.FindActiveCache(Id, port.Name)?.Data.Copy();
+                var map = EngineSession.FindCache(Id, BuildOrchestrator.CurrentContext.Cluster, port.Name)?.Data.Copy();
                 if (map == null)
                 {
                     continue;
@@ -1510,7 +1509,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                 // NaNs are removed and the map copied before saving; the copy is disposed after
                 // the raw write.
                 map = MapFlip.RemoveNans(map);
-                map = BuildOrchestrator.CopyMap(map);
+                map = map.Copy();
                 // The name joins id, node name, port, then the bucket's Y and X, such as
                 // "12-Erosion-Out-0-1" for row 0, column 1. It is written under the orchestrator's
                 // temp directory.
@@ -1527,7 +1526,7 @@ namespace DalsaTec.Gaea.Engine.Fx
         {
             // Create new map so we do not manipulate reference
             map = MapFlip.RemoveNans(map);
-            map = BuildOrchestrator.CopyMap(map);
+            map = map.Copy();
             // The output path is resolved from the file name before saving, and the node's own
             // save definition controls how the file is written.
             BuildOrchestrator.SaveExport(SaveDefinition, FileUtils.ResolveOutputPath(filename, null), map);

@@ -8,5 +8,11 @@ public enum NodeCacheStatus
     None,
     Cached,
     Offloaded,
-    Locked
+    Locked,
+    Baked,
+    Clean,
+    Complete,
+    Dirty,
+    Loaded,
+    Pending,
 }

@@ -8,5 +8,11 @@ public enum NodeSize
     Default,
     Standard,
     Compact,
-    Small
+    Small,
+    Full,
+    Medium,
+    Normal,
+    Micro,
+    Mini,
+    SmallCompact,
 }

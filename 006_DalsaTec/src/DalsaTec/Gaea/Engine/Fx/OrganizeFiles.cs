@@ -7,5 +7,6 @@ public enum OrganizeFiles
 {
     None,
     NodeSubFolder,
-    NodeAndPortSubFolder
+    NodeAndPortSubFolder,
+    DoNotOrganize,
 }

@@ -6,5 +6,9 @@ namespace DalsaTec.Gaea.Engine.Fx;
 public enum OutputType
 {
     SingleImage,
-    CroppedTiles
+    CroppedTiles,
+    Tiled,
+    EXR,
+    Single,
+    Tiles,
 }

@@ -8,7 +8,9 @@ public enum ParameterLayoutKind
     Dock = 0,
     UniformGrid = 1,
     Grid = 2,
-    Horizontal = 3
+    Horizontal = 3,
+    Row,
+    Uniform,
 }
 
 public interface IParameterLayoutProvider

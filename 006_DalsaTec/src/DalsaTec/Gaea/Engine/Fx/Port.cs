@@ -12,7 +12,6 @@ using System.Linq;
 using static DalsaTec.Gaea.Engine.Fx.PortalState;
 using static DalsaTec.Gaea.Engine.Fx.PortType;
 using Newtonsoft.Json;
-using DalsaTec.Gaea.Engine.Fx.Interface;
 using DalsaTec.Gaea.Engine.Utilities;
 
 namespace DalsaTec.Gaea.Engine.Fx
@@ -172,7 +171,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 		{
 			// Type is a flags value, so this is true whenever the Required bit is set, whatever
 			// other bits are combined with it.
-			get => Type.HasFlag(Required);
+			get => Type.HasFlag(PortType.Required);
         }
 
 		/// <summary>
@@ -223,7 +222,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 				// GraphNodes.Nodes has a Connection whose Target is this exact instance; reference
 				// equality means an equal-looking copy does not count, and the cost grows with the
 				// total number of inputs in the graph.
-				return GraphNodes.Nodes.Any(x => x.Ins.Any(y => ReferenceEquals(y.Connection?.Target, this)));
+				return GraphNodes.All.Any(x => x.Ins.Any(y => ReferenceEquals(y.Connection?.Target, this)));
             }
         }
 

@@ -60,5 +60,41 @@ public enum PortType
     /// <summary>
     /// 64 | 4 | 2 = 70 (0x46), so unlike PrimaryIn this also sets PostProcess.
     /// </summary>
-    PrimaryOut = PostProcess | Primary | Out, // 0x00000046
+    PrimaryOut = PostProcess | Primary | Out, // 0x00000046,
+    Default = 0,
+    External = 128,
+    Hide = 256,
+    Underlay = 512,
+    Mask = 1024,
+    // Port roles the nodes name (single bits)
+    Fixed = 0x800,
+    Optional = 0x1000,
+    BitMask = 0x2000,
+    Source = 0x4000,
+    Low = 0x8000,
+    Single = 0x10000,
+    Secondary = 0x20000,
+    Any = 0x40000,
+    Readonly = 0x80000,
+    Macro = 0x100000,
+    Special = 0x200000,
+    Multi = 0x400000,
+    Extra = 0x800000,
+    ColorInputs = 0x1000000,
+    // Port data kinds the nodes name (a number in bits 25-28)
+    Map = 1 << 25,
+    Image = 2 << 25,
+    Terrain = 3 << 25,
+    Surface = 4 << 25,
+    Heightfield = 5 << 25,
+    Fragment = 6 << 25,
+    Float3 = 7 << 25,
+    Data = 8 << 25,
+    Name = 9 << 25,
+    Float1 = 10 << 25,
+    Array = 11 << 25,
+    StoneMap = 12 << 25,
+    LayeredMap = 13 << 25,
+    Hashmap = 14 << 25,
+    Color = 15 << 25,
 }

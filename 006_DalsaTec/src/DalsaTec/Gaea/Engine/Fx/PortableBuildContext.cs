@@ -5,6 +5,7 @@
  * disposes every cache and empties the store.
  */
 using System.Collections.Generic;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Fx
 {

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic; 
 using Newtonsoft.Json;
-using DalsaTec.Gaea.Engine.Models;
 using DalsaTec.Gaea.Engine.Services.Export;
 
 namespace DalsaTec.Gaea.Engine.Fx;

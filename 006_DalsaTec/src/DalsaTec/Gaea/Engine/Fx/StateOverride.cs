@@ -17,5 +17,25 @@ public enum StateOverride
 	/// <summary>
 	/// Pinned to 2 like its siblings, so the values stay stable.
 	/// </summary>
-	Baked = 2
+	Baked = 2,
+	Bypass,
+	Constant,
+	Disabled,
+	Enabled,
+	ExecuteOnBuild,
+	Frozen,
+	Passthrough,
+	UserBypass,
+	UserMute,
+	BypassOn,
+	StubOn,
+	Locked,
+	Bake,
+	Executed,
+	HasState,
+	NoOutput,
+	Queued,
+	Running,
+	Stub,
+	Unset,
 }

@@ -5,7 +5,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
-using DalsaTec.Gaea.Engine.Builders.Regions;
 using DalsaTec.Gaea.Engine.Builders; 
 
 namespace DalsaTec.Gaea.Engine.Fx;

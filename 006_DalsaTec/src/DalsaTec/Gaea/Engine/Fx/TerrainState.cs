@@ -4,6 +4,7 @@
  */
 using System.Collections.Generic;
 using DalsaTec.Gaea.Engine.Builders;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Fx;
 

@@ -9,5 +9,12 @@ public enum TickType
     Curve,
     TerrainMarks,
     Degrees90,
-    Degrees360
+    Degrees360,
+    // Members the nodes name
+    LargeA,
+    SliderY,
+    Hundreds,
+    Thirties,
+    Tenths,
+    Cardinal
 }

@@ -4,9 +4,7 @@
  */
 using System;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Models;
 using DalsaTec.Gaea.Engine.Services;
-using DalsaTec.Gaea.Engine.Services.Build.Hybrid; 
 
 namespace DalsaTec.Gaea.Engine.Fx;
 
@@ -18,6 +16,11 @@ public sealed class TileNamingSettings
 	private bool fky = false;
 
 	private string fkz = "%X_%Y";
+
+	/// <summary>
+	/// Tile numbers are expanded for a grid four times finer (read when tile names are built).
+	/// </summary>
+	public bool OptimizeX4 { get; set; }
 
 	public bool PadDigits
 	{

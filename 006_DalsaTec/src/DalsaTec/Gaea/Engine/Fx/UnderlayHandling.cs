@@ -18,5 +18,6 @@ public enum UnderlayHandling
 	/// <summary>
 	/// Does not use an underlay no matter what
 	/// </summary>
-	Never = 2
+	Never = 2,
+	None,
 }

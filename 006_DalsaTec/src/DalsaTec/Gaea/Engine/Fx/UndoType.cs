@@ -65,5 +65,19 @@ public enum UndoType
 	/// <summary>
 	/// Superficial info
 	/// </summary>
-	GraphSuperficial
+	GraphSuperficial,
+	Graph,
+	Modifiers,
+	CutGroup,
+	NodeConnect,
+	NodeConvert,
+	NodeCreate,
+	NodeDelete,
+	NodeDeleteAll,
+	NodeDisconnect,
+	NodeGlobalInterested,
+	NodeMove,
+	NodeSeed,
+	PasteGroup,
+	UndoGroup,
 }

@@ -3,7 +3,6 @@
  * ReferenceObjectType, each left at its default until assigned.
  */
 using System;
-using DalsaTec.Gaea.Engine.Messaging.Viewport;
 
 namespace DalsaTec.Gaea.Engine.Fx;
 

@@ -8,6 +8,8 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using Transformer = DalsaTec.Gaea.Engine.Utilities.Transformer;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 namespace DalsaTec.Gaea.Engine.IO;
 

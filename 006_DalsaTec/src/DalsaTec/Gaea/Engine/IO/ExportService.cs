@@ -7,10 +7,12 @@ using System.Threading.Tasks;
 using BitMiracle.LibTiff.Classic;
 using ImageMagick;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Processing.Native;
+using static DalsaTec.Gaea.Engine.Processing.Native;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;
 using TinyEXR;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 
 namespace DalsaTec.Gaea.Engine.IO; 

@@ -17,9 +17,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using Utilities;
-using SharedModel;
 using Serilog;
 using Nodes;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 internal static class FileService
 {

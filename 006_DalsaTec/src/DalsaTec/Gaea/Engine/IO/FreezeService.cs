@@ -3,6 +3,7 @@ using System.Linq;
 using System.IO;
 using System;
 using DalsaTec.Gaea.Engine.Fx;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.IO
 {

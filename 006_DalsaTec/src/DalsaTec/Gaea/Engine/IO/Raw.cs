@@ -4,6 +4,7 @@ using System.IO;
 using System;
 using System.Collections.Generic;
 using DalsaTec.Gaea.Engine.Fx.Structure.Logic;
+using Build = global::BuildOrchestrator;
 namespace DalsaTec.Gaea.Engine.IO
 {
     internal static class Raw

@@ -23,5 +23,12 @@ internal enum LicenseReleaseStatus
     /// <summary>
     /// The lifetime limit was not reached, or the unlocking succeeded, and we had to remove the license from this device.
     /// </summary>
-    SucceededAndRemoved
+    SucceededAndRemoved,
+    Error,
+    InUse,
+    Invalid,
+    NotFound,
+    Released,
+    Success,
+    Timeout,
 }

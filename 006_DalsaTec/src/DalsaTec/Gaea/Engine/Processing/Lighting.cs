@@ -4,6 +4,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Processing;
 

@@ -8,6 +8,8 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using Serilog;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 class Lighting2
 {
@@ -599,10 +601,10 @@ class Lighting2
             }
         }
 
-        var d = Sycl.GetFirstActiveDevice(new[] { Sycl.DeviceType.GPU, Sycl.DeviceType.CPU });
+        var d = Sycl.GetFirstActiveDevice(new[] { Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.Cpu });
         // Raytraced AO with many octaves on small maps runs on the CPU path even when a GPU is
         // available.
-        if (d.DeviceType == Sycl.DeviceType.CPU
+        if (d.DeviceType == Sycl.DeviceType.Cpu
             || (AOModel == LightingAmbientOcclusionModel.ambientOcclusionRaytraced
               && ((HybridAOOctaves >= 4 && heightmap.Resolution.X <= 128)
                   || (HybridAOOctaves >= 3 && heightmap.Resolution.X <= 512))))
@@ -624,7 +626,7 @@ class Lighting2
         }
         else
         {
-            var toList = Sycl.GetDeviceIdsByTypes(new[] { Sycl.DeviceType.GPU });
+            var toList = Sycl.GetDeviceIdsByTypes(new[] { Sycl.DeviceType.GpuDiscrete });
             var err = Sycl.Functions.Shade!.Invoke(toList,
                 heightmap.Data,
                 DiffuseLight.Data,
@@ -643,7 +645,7 @@ class Lighting2
             if (err == NativeResult.ERR_INVALID_RESOURCE
                 || err == NativeResult.ERR_CPP_CORE_UNHANDLED_EXCEPTION)
             {
-                Log.Information($"Insufficient GPU resources to render {Build.node.Resolution
+                Log.Information($"Insufficient GPU resources to render {Build.nodeUnderConstruction.Resolution
                   }. Falling back to CPU {Sycl.FallbackDeviceInfo.DeviceName} ({Sycl.FallbackDeviceInfo.BackendName}).");
                 ShadeIspc(p,
                   heightmap.Data,

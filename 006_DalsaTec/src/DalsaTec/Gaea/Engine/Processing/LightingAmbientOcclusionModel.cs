@@ -7,5 +7,11 @@ public enum LightingAmbientOcclusionModel
 {
     Raytraced,
     Hybrid,
-    Local
+    Local,
+    EncodeAmbientOcclusionInVertices,
+    Gaea,
+    RaytracedHybrid,
+    ambientOcclusionRaytraced,
+    Horizon,
+    Soft,
 }

@@ -11,6 +11,8 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing;
 using System.Linq.Expressions;
 using ErosionParameters = DalsaTec.Gaea.Engine.SyclFunctions.ParallelErosion.Parameters;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 namespace DalsaTec.Gaea.Engine.Processing;
 
@@ -85,7 +87,7 @@ internal static class Native
         /// </summary>
         internal static float[] Process(float[] map0, Resolution resolution, float radius, int iterations)
         {
-            var outMap0 = BasicFunctions.Fork(map0);
+            var outMap0 = map0.Copy();
             Native.FastBlur.Parameters parameters = new()
             {
                 Resolution = resolution,
@@ -102,7 +104,7 @@ internal static class Native
         /// </summary>
         internal static float[] Process4(float[] map0, Resolution resolution, float radius)
         {
-            var outMap0 = BasicFunctions.Fork(map0);
+            var outMap0 = map0.Copy();
             Native.FastBlur.Parameters parameters = new()
             {
                 Resolution = resolution,
@@ -515,9 +517,9 @@ internal static class Native
         internal static string BuildVariables()
         {
             string variables = "";
-            variables += "int MAPRESOLUTION = " + $"{Build.Terrain.Resolution.X};\n";
-            variables = variables + "float MAPEDGESCALE = " + (1f / Build.Terrain.Resolution.X).ToString(CultureInfo.InvariantCulture) + ";\n";
-            foreach (KeyValuePair<string, Variable> v in Project.Variables)
+            variables += "int MAPRESOLUTION = " + $"{Build.CurrentContext.Resolution.X};\n";
+            variables = variables + "float MAPEDGESCALE = " + (1f / Build.CurrentContext.Resolution.X).ToString(CultureInfo.InvariantCulture) + ";\n";
+            foreach (KeyValuePair<string, Variable> v in VariableStore.Variables)
             {
                 try
                 {

@@ -3,6 +3,7 @@ using System.Numerics;
 namespace DalsaTec.Gaea.Engine.Processing;
 
 using System.Threading.Tasks;
+using Build = global::BuildOrchestrator;
 
 internal class ShaperCore
 {
@@ -11,7 +12,7 @@ internal class ShaperCore
         // The result has the length of data1; data2 must be at least as long.
         float[] result = new float[data1.Length];
         int vectorSize = Vector<float>.Count;
-        Parallel.For(0, resolution, Build.Parallel.yr(-1), i =>
+        Parallel.For(0, resolution, new ParallelOptions { MaxDegreeOfParallelism = -1 }, i =>
         {
             // Each row is handled in Vector<float>.Count steps, so resolution must be a multiple
             // of that count or the last vector reads and writes past the row, and past the array
@@ -31,7 +32,7 @@ internal class ShaperCore
     {
         float[] result = new float[data1.Length];
         int vectorSize = Vector<float>.Count;
-        Parallel.For(0, resolution, Build.Parallel.yr(-1), i =>
+        Parallel.For(0, resolution, new ParallelOptions { MaxDegreeOfParallelism = -1 }, i =>
         {
             for (int j = 0; j < resolution; j += vectorSize)
             {
@@ -47,7 +48,7 @@ internal class ShaperCore
 
     internal void Exponental(float[] data, float shape, int resolution)
     {
-        Adjustments.MM(data, resolution, out float max, out float min);
+        Adjustments.CalculateFastMinMax(data, resolution, out float max, out float min);
 
         // run the exponential smoothening
 

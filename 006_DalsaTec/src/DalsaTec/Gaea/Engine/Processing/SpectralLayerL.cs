@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Numerics;
 using System.Threading.Tasks;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Processing
 {

@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea.Engine.Processing
             }
 
             this.resolution = resolution;
-            this.h0_ = ToDoubleArray(origin);
+            this.h0_ = Array.ConvertAll(origin, x => (double)x);
             this.h1 = new float[resolution * resolution];
 
             BuildSummedAreaTable(this.h0_);
@@ -108,7 +108,7 @@ namespace DalsaTec.Gaea.Engine.Processing
         public float[] BoxBlur(float[] h, float[] radius, int resolution, float radiusMultiplier = 1.0f, int integral = 5)
         {
             this.resolution = resolution;
-            this.h0_ = ToDoubleArray(h);
+            this.h0_ = Array.ConvertAll(h, x => (double)x);
             this.h1 = new float[resolution * resolution];
 
             for (int iteration = 0; iteration < integral; iteration++)

@@ -1,3 +1,4 @@
+using EngineSession = global::ProjectSession;
 /*
  * An expired session always yields Off. Otherwise the licence status string gives Enhanced for one
  * table entry, Basic for two others and Off for any other value.

@@ -9,7 +9,8 @@ public static class MedianFilter
     {
         Low,
         Medium,
-        High
+        High,
+        HighQuality = High
     }
 
     public struct Parameters
@@ -22,5 +23,16 @@ public static class MedianFilter
         /// </summary>
         [MarshalAs(UnmanagedType.I1)]
         public bool Smooth;
+    }
+
+    /// <summary>
+    /// Runs the MedianFilter kernel on a copy of the map with the given radius.
+    /// </summary>
+    public static Map ResolutionIndependent(Map map, int radius, MedianQuality quality, bool useCache)
+    {
+        var output = map.Copy();
+        var parameters = new Parameters { Resolution = map.Resolution, Radius = radius, Smooth = quality == MedianQuality.High };
+        SyclResult.Check(Sycl.Functions.MedianFilter!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), output.Data, parameters, InteropBridge.defaultInteropBridge), "MedianFilter");
+        return output;
     }
 }

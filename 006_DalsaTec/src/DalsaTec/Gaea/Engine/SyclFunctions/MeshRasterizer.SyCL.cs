@@ -1,7 +1,6 @@
-using DalsaTec.Gaea.Engine.InteropHelpers;
 using System.Numerics;
 using System.Runtime.InteropServices;
-using Map = DalsaTec.Gaea.Map;
+using Map = DalsaTec.Gaea.Engine.Map;
 
 namespace DalsaTec.Gaea.Engine.SyclFunctions;
 
@@ -49,6 +48,12 @@ public static class MeshRasterizer
 		internal bool UseSmoothNormals;
 		[MarshalAs(UnmanagedType.I1)]
 		internal bool forceLinebuffer;
+
+		// Fields the nodes set.
+		public Resolution Resolution;
+		public float OffsetX, OffsetY, OffsetZ, Pitch, Yaw, Roll, HeightMultiplier, AspectRatio, ScaleY, Horizontal, SlopeCompensate;
+		public float XOffset, YOffset, ZOffset, XStrength, YStrength, ZStrength;
+		[MarshalAs(UnmanagedType.I1)] public bool DropToFloor, Antialiasing, InvertX;
 	}
 
 	/// <summary>
@@ -91,7 +96,7 @@ public static class MeshRasterizer
 		map.Clear();
 
 		// Get devices, prioritizing GPUs then falling back to CPU
-		var deviceTypes = new[] { Sycl.DeviceType.GPU, Sycl.DeviceType.CPU };
+		var deviceTypes = new[] { Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated, Sycl.DeviceType.Cpu };
 		// Array order sets the preference: GPU devices come before CPU.
 		var devices = Sycl.GetDeviceIdsByTypes(deviceTypes);
 		return Sycl.Functions.MeshRasterizer_RenderMeshWithTriplanarDisplacement.Invoke(
@@ -103,5 +108,29 @@ public static class MeshRasterizer
 			textures.textures.Data,
 			parameters,
 			InteropBridge.defaultInteropBridge);
+	}
+
+	/// <summary>
+	/// Renders the mesh displaced by the three maps at the node's resolution; a device failure
+	/// fails the calling node.
+	/// </summary>
+	internal static void Rasterize(Parameters parameters, NativeBindings.MeshPort.MeshHandle meshHandle, in (Map, Map, Map) maps, out Map output)
+	{
+		if (parameters.TargetResolution.X == 0)
+			parameters.TargetResolution = parameters.Resolution;
+		SyclResult.Check(RenderDisplacedMesh(parameters, meshHandle, maps, out output), "MeshRasterizer_RenderMeshWithTriplanarDisplacement");
+	}
+
+	/// <summary>
+	/// Renders a point cloud into a height map and a hash map, textured by the control map when
+	/// one is given; a device failure fails the calling node.
+	/// </summary>
+	internal static void RasterizePointCloud(Parameters parameters, Vector3[] points, ref (Map Height, Map Normal) outputs, Map control)
+	{
+		var height = new Map(parameters.Resolution, 1);
+		var hash = new Map(parameters.Resolution, 1);
+		SyclResult.Check(Sycl.Functions.MeshRasterizer_RenderPointCloud!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), points, height.Data, hash.Data,
+			control?[0].Data, control?[1 % control.NumberOfChannels].Data, control?[2 % control.NumberOfChannels].Data, parameters, InteropBridge.defaultInteropBridge), "MeshRasterizer_RenderPointCloud");
+		outputs = (height, hash);
 	}
 }

@@ -24,4 +24,19 @@ public static class Thermal2
         [MarshalAs(UnmanagedType.I1)]
         public bool UseSedimentRemovalMask;
     }
+
+    /// <summary>
+    /// Runs the ThermalSimulation kernel on the height map with the optional area and sediment
+    /// removal masks; outMaps holds height, deposition and wear. False when the device failed.
+    /// </summary>
+    public static bool ThermalSimulation(Parameters parameters, ref (Map, Map, Map) inputs, ref (Map, Map, Map) outMaps)
+    {
+        var height = inputs.Item1.Copy();
+        var deposition = new Map(height.Resolution);
+        var wear = new Map(height.Resolution);
+        var r = Sycl.Functions.ThermalSimulation!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), height.Data, deposition.Data, wear.Data,
+            (inputs.Item2 ?? new Map(height.Resolution)).Data, (inputs.Item3 ?? new Map(height.Resolution)).Data, parameters, InteropBridge.defaultInteropBridge);
+        outMaps = (height, deposition, wear);
+        return SyclResult.Succeeded(r);
+    }
 }

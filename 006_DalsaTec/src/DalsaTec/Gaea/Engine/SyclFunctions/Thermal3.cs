@@ -47,4 +47,20 @@ public static class Thermal3
         Alpine,
         Preserving
     }
+
+    /// <summary>
+    /// Runs the ThermalSimulation3 kernel on the height map with the optional loose-material input
+    /// and masks; outMaps holds height, loose, wear and debris hash. False when the device failed.
+    /// </summary>
+    public static bool ThermalSimulation(Parameters parameters, ref (Map, Map, Map, Map) inputs, ref (Map, Map, Map, Map) outMaps, bool computeDebrisHash)
+    {
+        var height = inputs.Item1.Copy();
+        var loose = new Map(height.Resolution);
+        var wear = new Map(height.Resolution);
+        var hash = new Map(height.Resolution);
+        var r = Sycl.Functions.ThermalSimulation3!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), height.Data, loose.Data, wear.Data, computeDebrisHash ? hash.Data : null, inputs.Item2?.Data,
+            (inputs.Item3 ?? new Map(height.Resolution)).Data, (inputs.Item4 ?? new Map(height.Resolution)).Data, parameters, InteropBridge.defaultInteropBridge);
+        outMaps = (height, loose, wear, hash);
+        return SyclResult.Succeeded(r);
+    }
 }

@@ -6,6 +6,8 @@ using ImageMagick;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Fx.Containers;
 using DalsaTec.Gaea.Engine.IO;
+using Session = global::ProjectSession;
+using Build = global::BuildOrchestrator;
 
 
 namespace DalsaTec.Gaea.Engine.Utilities;

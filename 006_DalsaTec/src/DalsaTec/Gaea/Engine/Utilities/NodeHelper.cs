@@ -5,8 +5,7 @@ using System.Reflection;
 using Newtonsoft.Json;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.IO;
-using DalsaTec.Gaea.Engine.Jobs.Node;
-using DalsaTec.Gaea.Engine.Jobs.Node.Task;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Utilities;
 

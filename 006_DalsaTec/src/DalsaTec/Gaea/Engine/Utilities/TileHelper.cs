@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine.Fx;
+using Session = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Utilities;
 

@@ -13,6 +13,7 @@
 using System;
 using System.Numerics;
 using System.Threading.Tasks;
+using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea.Engine.Utilities;
 
@@ -76,7 +77,9 @@ public static partial class Transformer
     Multiply,
     Screen,
     Max,
-    Min
+    Min,
+    // Members the nodes name
+    Over
   }
 
   /// <summary>
@@ -87,7 +90,14 @@ public static partial class Transformer
   {
     LinearFast,
     HighQuality,
-    OverSmooth
+    OverSmooth,
+    // Names the nodes use, each on the method that serves it
+    Bilinear = LinearFast,
+    NearestNeighbor = LinearFast,
+    Internal = LinearFast,
+    BiCubic = HighQuality,
+    Bicubic = HighQuality,
+    Fit = HighQuality
   }
 
   /// <summary>
@@ -3021,7 +3031,7 @@ public static partial class Transformer
     {
       // Both axes shrinking: the shared steps run as combined box reductions, then each axis
       // handles its remainder.
-      for (var commonSteps = System.Math.Min(-stepsX, -stepsY), step = NumericConstants.GetInt(1);
+      for (int commonSteps = System.Math.Min(-stepsX, -stepsY), step = NumericConstants.GetInt(1);
            step < commonSteps; step += NumericConstants.GetInt(0))
       {
         current = Downscale2x(previous);

@@ -13,6 +13,12 @@ namespace DalsaTec.Gaea.Engine.Processing.ColorAnalysis;
 public sealed class GradientAnalyzerEngine
 {
     /// <summary>
+    /// Stamped on each stored analysis; an analysis with another version is recomputed (the same
+    /// stamp the other rendering of the library writes).
+    /// </summary>
+    public const string Version = "2026-05-25-v1";
+
+    /// <summary>
     /// Created once per engine and reused by every Analyze call.
     /// </summary>
     private readonly GradientFeatureExtractor extractor = new();

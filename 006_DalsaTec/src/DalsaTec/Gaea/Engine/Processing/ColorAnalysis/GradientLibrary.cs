@@ -270,7 +270,7 @@ public sealed class GradientLibrary
         if (g.Analysis != null &&
             string.Equals(g.ContentHash, hash, StringComparison.OrdinalIgnoreCase) &&
             g.AnalyzerVersion == GradientAnalyzerEngine.Version &&
-            g.Analysis.Samples?.Count == GradientAnalysis.SampleCount)
+            g.Analysis.Samples?.Count == GradientFeatureExtractor.SimilaritySampleCount)
             return;
         g.Analysis = this._analyzerEngine.Analyze(Unpack(g.Colors));
         g.ContentHash = hash;

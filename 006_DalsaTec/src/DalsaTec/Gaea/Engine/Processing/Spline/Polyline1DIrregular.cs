@@ -221,6 +221,14 @@ public partial class Polyline1DIrregular : IInterpolator1DIrregular
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    /// <summary>The scalar search applied to each lane.</summary>
+    private Vector<float> Binary(Vector<float> p)
+    {
+        Span<float> lanes = stackalloc float[Vector<float>.Count];
+        for (int i = 0; i < lanes.Length; i++) lanes[i] = Binary(p[i]);
+        return new Vector<float>(lanes);
+    }
+
     private float Binary(float p)
     {
         // The invariant is nodes[i].X <= p < nodes[j].X. The loop stops once i and j are

@@ -272,6 +272,14 @@ public partial class Spline1DIrregular : IInterpolator1DIrregular
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    /// <summary>The scalar search applied to each lane.</summary>
+    private Vector<float> Binary(Vector<float> p)
+    {
+        Span<float> lanes = stackalloc float[Vector<float>.Count];
+        for (int i = 0; i < lanes.Length; i++) lanes[i] = Binary(p[i]);
+        return new Vector<float>(lanes);
+    }
+
     private float Binary(float p)
     {
         int i = 0;

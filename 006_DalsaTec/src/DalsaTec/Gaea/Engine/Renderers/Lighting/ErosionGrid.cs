@@ -10,6 +10,7 @@ using System;
 using System.Numerics;
 using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine.Processing;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Renderers.Lighting
 {

@@ -14,12 +14,13 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Threading;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.SyclFunctions.NativeLighting;
-using DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX;
+using static DalsaTec.Gaea.Engine.SyclFunctions.NativeLighting;
+using static DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX;
 using DalsaTec.Gaea.Engine.Utilities;
 using Serilog;
 using Parameters = DalsaTec.Gaea.Engine.SyclFunctions.NativeLighting.Parameters;
 using ParametersX = DalsaTec.Gaea.Engine.SyclFunctions.NativeLightingX.Parameters;
+using EngineSession = global::ProjectSession;
 
 namespace DalsaTec.Gaea.Engine.Renderers.Lighting
 {
@@ -648,19 +649,19 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
           if (!this.UseDirectLighting)
             this.DirectLightMap.Clear();
         }
-        Sycl.DeviceInfo activeDevice = Sycl.GetFirstActiveDevice(new Sycl.DeviceType[] { Sycl.DeviceType.GPU, Sycl.DeviceType.CPU });
+        Sycl.DeviceInfo activeDevice = Sycl.GetFirstActiveDevice(new Sycl.DeviceType[] { Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.Cpu });
         // && binds tighter than ||, so a CPU device always takes the ISPC path, even with GI on.
         // On a GPU, ISPC is used only for RaytracedHybrid occlusion with GI off and either
         // HybridAoOctaves at least NumericConstants.gnd(3) with width up to 720, or at least 3
         // with width up to 200. Example: GPU, RaytracedHybrid, 3 octaves, width 150, GI off takes
         // ISPC.
-        if (activeDevice.DeviceType == Sycl.DeviceType.CPU || this.AOModel == LightingAmbientOcclusionModel.RaytracedHybrid && (this.HybridAoOctaves >= NumericConstants.gnd(3) && this.heightMap.Resolution.X <= 720 || this.HybridAoOctaves >= 3 && this.heightMap.Resolution.X <= 200) && !this.UseGI)
+        if (activeDevice.DeviceType == Sycl.DeviceType.Cpu || this.AOModel == LightingAmbientOcclusionModel.RaytracedHybrid && (this.HybridAoOctaves >= NumericConstants.gnd(3) && this.heightMap.Resolution.X <= 720 || this.HybridAoOctaves >= 3 && this.heightMap.Resolution.X <= 200) && !this.UseGI)
         {
           LightingSolver.ShadeIspc(p0, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, b?.R.Data, b?.G.Data, b?.B.Data, InteropBridge.defaultInteropBridge);
         }
         else
         {
-          List<string> deviceIdsByTypes = Sycl.GetDeviceIdsByTypes(new Sycl.DeviceType[] { Sycl.DeviceType.GPU });
+          List<string> deviceIdsByTypes = Sycl.GetDeviceIdsByTypes(new Sycl.DeviceType[] { Sycl.DeviceType.GpuDiscrete });
           // ShadeX takes the GPU device list and the same arrays as ShadeIspc, with the settings
           // record after the arrays.
           NativeResult result = Sycl.Functions.ShadeX.Invoke(deviceIdsByTypes, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, b?.R.Data, b?.G.Data, b?.B.Data, p0, InteropBridge.defaultInteropBridge);

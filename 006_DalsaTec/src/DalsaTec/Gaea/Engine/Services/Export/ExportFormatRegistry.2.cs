@@ -120,7 +120,7 @@ public static class ExportFormatRegistry
 
 		// Input beginning with a period is treated as a bare extension and passed through
 		// unchanged.
-		if (!filenameOrExtension.StartsWith(SpecialCharacters.Period))
+		if (!filenameOrExtension.StartsWith("."))
 		{
 			return Path.GetExtension(filenameOrExtension);
 		}

@@ -52,7 +52,36 @@ public enum FileFormats
     TIFF32,
     
     [Description("OpenEXR 32-bit (.exr)")]
-    EXR
+    EXR,
+    CR2,
+    CR3,
+    CR3Float,
+    CR3Half,
+    Exr,
+    PNG,
+    R16,
+    R32,
+    RAW,
+    RAWMutant,
+    RAWMutant32,
+    TGA,
+    TIF,
+    TIF16,
+    TIF24,
+    exr,
+    ply,
+    ply_ascii,
+    ply_binbig,
+    raw_half,
+    raw_single,
+    raw_single_flipxy,
+    raw_single_inverted,
+    raw_word,
+    raw_word_Inverted,
+    tiff16,
+    tiff32,
+    tiff32_flipy,
+    tiff8,
 }
 
 // Export Enums
@@ -71,7 +100,13 @@ public enum PointCloudFormats
     XYZ,
 
     [Description("Unreal CSV (.csv)")]
-    CSV
+    CSV,
+    LAS,
+    LAZ,
+    None,
+    PLY_ASCII,
+    PLY_Binary,
+    PLY_Raw,
 }
 
 /// <summary>
@@ -83,13 +118,22 @@ public enum MesherFormats
     FBX,
     DAE,
     GLTF,
-    GLB
+    GLB,
+    GaeaScene,
+    None,
+    PLY,
+    PLY_ASCII,
+    PLY_Binary,
+    STL,
+    Unreal_ASE,
 }
 
 public enum MeshTopology
 {
     Triangles,
-    Quads
+    Quads,
+    Adaptive,
+    Grid,
 }
 
 /// <summary>
@@ -116,7 +160,15 @@ public enum TextureCoordinateMode
     /// <summary>UVs are continuous across all tiles as one virtual surface.</summary>
     Global,
     /// <summary>Tile layout stored in FBX metadata for UDIM remapping in Unreal.</summary>
-    UDIM
+    UDIM,
+    TerrainBounds,
+    Tile,
+    Udim,
+    // Members the nodes name
+    Gaea,
+    SquareUV,
+    TileConnectivity,
+    TileMap,
 }
 
 /// <summary>
@@ -127,5 +179,6 @@ public enum TextureVOrigin
     /// <summary>V=0 at the bottom row (standard OpenGL / Blender convention).</summary>
     BottomLeft,
     /// <summary>V=0 at the top row (DirectX / UDIM / Unreal convention).</summary>
-    TopLeft
+    TopLeft,
+    South,
 }

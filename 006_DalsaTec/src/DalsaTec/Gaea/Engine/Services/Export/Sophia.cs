@@ -568,7 +568,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                 (options.CenterMesh ? -gridSize * depthScale * 0.5f : 0f) + options.WorldOffset.Y;
 
             var vertexList = new List<Vector3>(numberOfVertices);
-            var textureList = new List<Vector2>(options.UVMode == TerrainUVMode.None ? 0 : numberOfVertices);
+            var textureList = new List<Vector2>(options.UVMode == TextureCoordinateMode.None ? 0 : numberOfVertices);
             var normalList = new List<Vector3>(options.GenerateNormals ? numberOfVertices : 0);
             // Surface triangles come first and refer to vertex positions 0 to n - 1, which the
             // first vertex loop fills in the same order as indices.
@@ -580,7 +580,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                 height ?? Terrain[y * length + x] * verticalOffset + options.HeightOffset);
 
             var CalculateUV = (int x, int y) => {
-                if (options.UVMode == TerrainUVMode.None)
+                if (options.UVMode == TextureCoordinateMode.None)
                 {
                     return Vector2.Zero;
                 }
@@ -589,13 +589,13 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                 var v = 1f - (float)y / gridSize;
                 // Example with 4 tiles per axis and tile (1, 0): u runs from 0.25 to 0.5 and v
                 // from 0.75 to 1, so tile row 0 is the top row of the atlas.
-                if (options.ExternalTileMap && options.UVMode == TerrainUVMode.TileConnectivity)
+                if (options.ExternalTileMap && options.UVMode == TextureCoordinateMode.TileConnectivity)
                 {
                     var tileCountPerAxis = options.ExternalTilesPerAxis;
                     u = (options.ExternalTileX + u) / tileCountPerAxis;
                     v = (tileCountPerAxis - 1 - options.ExternalTileY + v) / tileCountPerAxis;
                 }
-                if (options.UVMode == TerrainUVMode.TileMap)
+                if (options.UVMode == TextureCoordinateMode.TileMap)
                 {
                     // The tile number shifts u by its remainder modulo 10 and v by a tenth of it,
                     // using float division; tile 13 adds 3 to u and 1.3 to v.
@@ -627,7 +627,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
             var AddVertex = (Vector3 vertex, Vector2 texIndex, Vector3 normal) =>
             {
                 vertexList.Add(vertex);
-                if (options.UVMode != TerrainUVMode.None)
+                if (options.UVMode != TextureCoordinateMode.None)
                 {
                     textureList.Add(texIndex);
                 }

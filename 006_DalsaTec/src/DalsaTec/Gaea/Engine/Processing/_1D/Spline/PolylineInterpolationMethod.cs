@@ -7,5 +7,6 @@ public enum PolylineInterpolationMethod
 {
     Nearest,
     Linear,
-    Hermite
+    Hermite,
+    MonotoneCubic,
 }

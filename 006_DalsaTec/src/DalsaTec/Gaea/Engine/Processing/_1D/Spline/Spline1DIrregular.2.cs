@@ -272,6 +272,14 @@ public partial class Polyline1DIrregular : IInterpolator1DIrregular
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    /// <summary>The scalar search applied to each lane.</summary>
+    private Vector<float> InterpolateBinarySearch(Vector<float> p)
+    {
+        Span<float> lanes = stackalloc float[Vector<float>.Count];
+        for (int i = 0; i < lanes.Length; i++) lanes[i] = InterpolateBinarySearch(p[i]);
+        return new Vector<float>(lanes);
+    }
+
     private float InterpolateBinarySearch(float p)
     {
         int low = ResourceArrays.GetInt32(1);
@@ -712,6 +720,14 @@ public partial class Spline1DIrregular : IInterpolator1DIrregular
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    /// <summary>The scalar search applied to each lane.</summary>
+    private Vector<float> InterpolateBinarySearch(Vector<float> p)
+    {
+        Span<float> lanes = stackalloc float[Vector<float>.Count];
+        for (int i = 0; i < lanes.Length; i++) lanes[i] = InterpolateBinarySearch(p[i]);
+        return new Vector<float>(lanes);
+    }
+
     private float InterpolateBinarySearch(float p)
     {
         int low = ResourceArrays.GetInt32(1);

@@ -24,5 +24,5 @@ public sealed class GLTF : FileFormat
 	/// <inheritdoc/>
 	/// </summary>
 	public override void WriteMesh(string filename, Map map, Topology topology, MeshExportOptions options)
-		=> MeshExporter.WriteMeshFiles(filename, map, topology, options);
+		=> MeshExporter.ExportLods(filename, map, topology, options);
 }

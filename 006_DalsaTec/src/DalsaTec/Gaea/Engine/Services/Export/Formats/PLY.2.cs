@@ -40,7 +40,7 @@ public sealed class PLY : FileFormat
         // Converts the chosen mesh scale into a multiplier; a normalized scale gives 1.
         float scale = MeshExporter.GetScale(options.Scale);
         // Reports the file being written as a message on the current build node.
-        BuildOrchestrator.RaiseNodeMessage(BuildOrchestrator.CurrentBuildNode, filename);
+        BuildOrchestrator.RaiseNodeMessage(BuildOrchestrator.nodeUnderConstruction, filename);
         NativeBindings.MeshPort.SavePointCloud(filename, points, scale, options.Centered, BinaryFormat, options.TopLeft, options.BottomRight);
     }
 }

@@ -77,7 +77,7 @@ public sealed class RAW : FileFormat
     /// <param name="map">The map to write.</param>
     public override void WriteMap(string filename, Map map)
     {
-        float[] data = MapConversions.ToFloatArray(map);
+        float[] data = MapExtensions.ToFloatArray(map);
 
         // UInt16 and Float16 return early, and every other sample type falls through to 32-bit
         // float output.

@@ -12,5 +12,6 @@ public enum RawSampleType
     /// </summary>
     Float32,
     UInt16,
-    Float16
+    Float16,
+    UInt16LittleEndian,
 }

@@ -1,0 +1,12 @@
+namespace DalsaTec.Gaea.Engine.Fx;
+
+public sealed partial class AnnotationController
+{
+    /// <summary>Makes <paramref name="id"/> the selection and tells listeners when it changes.</summary>
+    public void Select(Guid? id)
+    {
+        if (SelectedId == id) return;
+        SelectedId = id;
+        SelectionChanged?.Invoke(id);
+    }
+}

@@ -1,0 +1,10 @@
+/// <summary>
+/// How a licence was obtained.
+/// </summary>
+internal enum LicenseKind
+{
+    Activated,
+    Offline,
+    Floating,
+    FloatingEngine,
+}
