@@ -107,9 +107,7 @@ public class RenderTests
     public void GridMeshFromAHeightmapHasTwoTrianglesPerCell()
     {
         var device = new OpenTKRenderDevice();
-        using var heightmap = new Map(new Resolution(64, 32), 1, new float[1]);
-
-        Assert.Equal(63 * 31 * 6, ((GridMesh)device.CreateGridMesh(heightmap.Resolution)).IndexCount);
+        Assert.Equal(63 * 31 * 6, ((GridMesh)device.CreateGridMesh(new Resolution(64, 32))).IndexCount);
         Assert.Equal(6, ((GridMesh)device.CreateGridMesh(new Resolution(1, 1))).IndexCount);
     }
 
