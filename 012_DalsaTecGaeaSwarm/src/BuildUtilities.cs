@@ -23,8 +23,8 @@ internal static class BuildUtilities
                 SwarmProgressKind.Warning,
                 "The configured build path could not be created. Using the default Builds folder."));
 
-            BuildSession.CurrentProject.CurrentTerrain.Output.Destination = @"<Builds>\[Filename]\[+++]";
-            BuildEvents.BuildPath = BuildSession.CurrentProject.CurrentTerrain.Output.Destination;
+            BuildSession.CurrentProject.CurrentTerrain.BuildDefinition.Output.Destination = @"<Builds>\[Filename]\[+++]";
+            BuildEvents.BuildPath = BuildSession.CurrentProject.CurrentTerrain.BuildDefinition.Output.Destination;
 
             BuildEvents.CreateBuildPath();
         }
@@ -34,7 +34,7 @@ internal static class BuildUtilities
 
     public static void CopyTerrainIfRequested()
     {
-        if (!BuildSession.CurrentProject.CurrentTerrain.Runtime.CopyTerrain)
+        if (!BuildSession.CurrentProject.CurrentTerrain.BuildDefinition.Runtime.CopyTerrain)
         {
             return;
         }
@@ -51,7 +51,7 @@ internal static class BuildUtilities
 
     public static void MaintainPrimeFolderIfRequested()
     {
-        if (!BuildSession.CurrentProject.CurrentTerrain.Output.MaintainPrimeFolder || !BuildEvents.PrimeBuild)
+        if (!BuildSession.CurrentProject.CurrentTerrain.BuildDefinition.Output.MaintainPrimeFolder || !BuildEvents.PrimeBuild)
         {
             return;
         }
@@ -74,7 +74,7 @@ internal static class BuildUtilities
 
     public static void ExecutePostBuildScript(SwarmContext context)
     {
-        string script = BuildSession.CurrentProject.CurrentTerrain.Runtime.PostBuildScript;
+        string script = BuildSession.CurrentProject.CurrentTerrain.BuildDefinition.Runtime.PostBuildScript;
         if (string.IsNullOrWhiteSpace(script))
         {
             return;
@@ -101,7 +101,7 @@ internal static class BuildUtilities
 
         try
         {
-            if (report.Level == StatisticsLevel.Everything)
+            if (report.Level == StatisticsLevel.Enhanced)
             {
                 SwarmProduction.Write(Path.Combine(report.BuildPath, "report.json"), report);
             }
@@ -109,7 +109,7 @@ internal static class BuildUtilities
             string text =
                 $"Result: {report.Result}\nProject: {report.ProjectFile}\nBuild Path: {report.BuildPath}\nResolution: {report.Resolution}\nNodes: {report.NodeCount}\nStart: {report.StartTime:O}\nEnd: {report.EndTime:O}\nDuration: {report.Duration}";
 
-            if (report.Level >= StatisticsLevel.Timings)
+            if (report.Level >= StatisticsLevel.Enhanced)
             {
                 text += $"\nPeak sampled working set: {report.PeakSampledWorkingSetBytes} bytes\n"
                     + string.Join(

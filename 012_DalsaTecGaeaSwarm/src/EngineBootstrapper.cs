@@ -5,7 +5,6 @@ using ImageMagick;
 
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Fx.Plugin;
 using DalsaTec.Gaea.Nodes;
 
 using Serilog;
@@ -36,8 +35,8 @@ internal static class EngineBootstrapper
             context.Report(new SwarmProgress(SwarmProgressKind.Initializing, "Preparing Gaea engine..."));
 
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
-            BuildSession.ApplicationMode = ApplicationMode.LowLatency;
-            BuildSession.BuildMode = BuildMode.LowLatency;
+            BuildSession.ApplicationMode = ApplicationMode.Swarm;
+            BuildSession.BuildMode = BuildMode.Swarm;
             Serializer.LoadPaths();
 
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("en-US");
@@ -73,8 +72,8 @@ internal static class EngineBootstrapper
             context.Report(new SwarmProgress(SwarmProgressKind.Initializing, "Scanning compute devices..."));
             await LoadDevicesAsync(context);
 
-            SyclLoader.ConfirmNoAlienKernels();
-            SyclLoader.LoadPlugin(new Plugin());
+            NodeRegistry.LoadPlugins();
+            NodeRegistry.RegisterPlugin(new Plugin());
 
             MacroManager.LoadAllMetadata();
 

@@ -29,16 +29,21 @@ internal static class ProjectConfigurator
 
         ApplyRegion(request.Region);
 
+        if (!string.IsNullOrWhiteSpace(request.BuildPath))
+        {
+            BuildSession.CurrentFx.Output.Destination = request.BuildPath;
+        }
+
         if (request.Resolution is > 0)
         {
             BuildSession.CurrentFx.Sizing.Resolution = request.Resolution.Value;
         }
 
-        BuildSession.CurrentFx.PreviewResolution = BuildSession.CurrentFx.Sizing.Resolution;
+        ProjectSession.CurrentTerrainState.PreviewResolution = BuildSession.CurrentFx.Sizing.Resolution;
 
         if (request.Seed > 0 && !BuildSession.SafeMode)
         {
-            BuildSession.GetRandom().Override(request.Seed);
+            BuildSession.Seed = request.Seed;
         }
 
         context.BuildReport.ProjectFile = request.ProjectFile;
@@ -92,12 +97,12 @@ internal static class ProjectConfigurator
                 var name = pair.Key;
                 var value = pair.Value;
 
-                if (!BuildSession.CurrentProject.CurrentTerrain.Variables.ContainsKey(name))
+                if (!BuildSession.CurrentProject.CurrentTerrain.Automation.Variables.ContainsKey(name))
                 {
                     throw new InvalidOperationException($"Variable '{name}' was not found in the terrain.");
                 }
 
-                BuildSession.CurrentProject.CurrentTerrain.Variables[name].Value = value;
+                BuildSession.CurrentProject.CurrentTerrain.Automation.Variables[name].Value = value;
             }
 
             return;
@@ -105,13 +110,13 @@ internal static class ProjectConfigurator
 
         if (request.OrderedVariables is { Count: > 0 })
         {
-            if (request.OrderedVariables.Count != BuildSession.CurrentProject.CurrentTerrain.Variables.Count)
+            if (request.OrderedVariables.Count != BuildSession.CurrentProject.CurrentTerrain.Automation.Variables.Count)
             {
                 throw new InvalidOperationException("Ordered variable count must match the variables declared in the terrain.");
             }
 
             int index = 0;
-            foreach (var variable in BuildSession.CurrentProject.CurrentTerrain.Variables)
+            foreach (var variable in BuildSession.CurrentProject.CurrentTerrain.Automation.Variables)
             {
                 variable.Value.Value = request.OrderedVariables[index++];
             }
@@ -128,8 +133,8 @@ internal static class ProjectConfigurator
         {
             var json = Path.GetExtension(request.VariablesFile).ToLowerInvariant() switch
             {
-                ".json" => Variable.GetVariablesFromJson(File.ReadAllText(request.VariablesFile)),
-                ".txt" => Variable.GetVariablesFromVForm(request.VariablesFile),
+                ".json" => VariableStore.ParseJsonProperties(File.ReadAllText(request.VariablesFile)),
+                ".txt" => VariableStore.ReadKeyValueFile(request.VariablesFile),
                 _ => throw new InvalidOperationException("Variables file must be .json or .txt."),
             };
 
@@ -143,12 +148,12 @@ internal static class ProjectConfigurator
                 var name = pair.Key;
                 var value = pair.Value;
 
-                if (!BuildSession.CurrentProject.CurrentTerrain.Variables.ContainsKey(name))
+                if (!BuildSession.CurrentProject.CurrentTerrain.Automation.Variables.ContainsKey(name))
                 {
                     throw new InvalidOperationException($"Variable '{name}' was not found in the terrain.");
                 }
 
-                BuildSession.CurrentProject.CurrentTerrain.Variables[name].Value = value;
+                BuildSession.CurrentProject.CurrentTerrain.Automation.Variables[name].Value = value;
             }
         }
         catch (Exception ex)

@@ -2,8 +2,6 @@
  * Declares five positional records with value equality and init-only properties, so every sample,
  * stage and check stays fixed once constructed.
  */
-using Gaea.Engine;
-using Gaea.Nodes;
 
 namespace DalsaTec.Gaea.Swarm;
 

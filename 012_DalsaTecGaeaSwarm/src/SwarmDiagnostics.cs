@@ -18,7 +18,7 @@ internal sealed class SwarmDiagnostics:IDisposable {
  /// pair with their finishes last-in, first-out.
  /// </summary>
  readonly Timer timer; readonly TimeSpan cpu0; readonly long alloc0; bool disposed; bool limitWarn; readonly Dictionary<(int,int?),Stack<long>> nodeStarts=new(); readonly Dictionary<(int?,string,int?),Stack<long>> exportStarts=new();
- int? tile; bool Pro=>report.Level>=StatisticsLevel.Profile; bool Enterprise=>report.Level==StatisticsLevel.Memory;
+ int? tile; bool Pro=>report.Level>=StatisticsLevel.Enhanced; bool Enterprise=>report.Level==StatisticsLevel.Enhanced;
  /// <summary>
  /// Below Profile the constructor returns here, leaving process and timer null so no sampling ever
  /// runs.

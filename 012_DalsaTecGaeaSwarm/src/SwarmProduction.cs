@@ -21,7 +21,7 @@ internal static class SwarmProduction {
  internal static void Write(string path,SwarmBuildReport report){var p=Path.GetFullPath(path);var tmp=p+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(tmp,JsonSerializer.Serialize(report,JsonOptions));File.Move(tmp,p,true);}finally{if(File.Exists(tmp))File.Delete(tmp);}
   // Only Full-level reports also get an HTML page with the same name and an .html extension,
   // replaced the same way.
-  if(report.Level==StatisticsLevel.Full){var html=Path.ChangeExtension(p,".html");var ht=html+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(ht,SwarmHtmlReport.Render(report));File.Move(ht,html,true);}finally{if(File.Exists(ht))File.Delete(ht);}}}
+  if(report.Level==StatisticsLevel.Enhanced){var html=Path.ChangeExtension(p,".html");var ht=html+"."+Guid.NewGuid().ToString("N")+".tmp";try{File.WriteAllText(ht,SwarmHtmlReport.Render(report));File.Move(ht,html,true);}finally{if(File.Exists(ht))File.Delete(ht);}}}
  /// <summary>
  /// A file whose content is the JSON literal null deserializes to null and is rejected here instead
  /// of being returned.
@@ -33,10 +33,10 @@ internal static class SwarmProduction {
  /// </summary>
  private sealed class Budget{public int? TargetResolution{get;set;}public int? MaxNodeCount{get;set;}public long? MaxPeakMemoryBytes{get;set;}public long? MaxCacheBytes{get;set;}public double? MaxCumulativeNodeSeconds{get;set;}public bool RequireExports{get;set;}=true;public bool RequireNoErrors{get;set;}=true;}
  /// <summary>
- /// Full builds target only TargetNode, other modes target every node; only Standard builds get
+ /// HQ builds target only TargetNode, other modes target every node; only Standard builds get
  /// peak and summed estimates at the sizing resolution.
  /// </summary>
- internal static SwarmAnalysis Analyze(SwarmRequest request){var targets=request.Mode.Type==BuildType.Full?new[]{request.Graph.Nodes[request.TargetNode]}:request.Graph.Nodes.ToArray();if(targets.Length==0)return new(0,request.Graph.Nodes.Length,null,null,"No build targets.");if(request.Mode.Type!=BuildType.Standard)return new(targets.Length,request.Graph.Nodes.Length,null,null,"Memory estimation is supported for standard builds only; tile integration and region/HQ allocations are not modeled.");var p=StatisticsMemoryModel.Estimate(targets,request.Mode.Sizing.Resolution);return new(targets.Length,request.Graph.Nodes.Length,p.Peak,p.Sum,"Optimistic logical allocation model; not measured process RAM.");}
+ internal static SwarmAnalysis Analyze(SwarmRequest request){var targets=BuildSession.Mode.Type==BuildType.HQ?new[]{BuildSession.Terrain.Nodes[request.TargetNode]}:BuildSession.Graph;if(targets.Length==0)return new(0,BuildSession.Graph.Length,null,null,"No build targets.");if(BuildSession.Mode.Type!=BuildType.Standard)return new(targets.Length,BuildSession.Graph.Length,null,null,"Memory estimation is supported for standard builds only; tile integration and region/HQ allocations are not modeled.");var p=StatisticsMemoryModel.Estimate(targets,BuildSession.CurrentFx.Sizing.Resolution);return new(targets.Length,BuildSession.Graph.Length,p.PeakStageBytes,p.TotalAllocBytes,"Optimistic logical allocation model; not measured process RAM.");}
  /// <summary>
  /// Comparisons with null are false, so only limits that are present and zero or negative throw.
  /// </summary>
@@ -44,7 +44,7 @@ internal static class SwarmProduction {
   void C(string name,bool? pass,string detail){report.Checks.Add(new(name,pass==true?"Pass":pass==false?"Fail":"Unknown",detail));}
   // Unknown never counts as Pass, so a missing peak estimate or any cache or time limit makes the
   // result false.
-  if(b.TargetResolution!=null)C("Resolution",report.Resolution==b.TargetResolution,$"{report.Resolution} / {b.TargetResolution}");if(b.MaxNodeCount!=null)C("Node count",report.NodeCount<=b.MaxNodeCount,$"{report.NodeCount} / {b.MaxNodeCount}");if(b.MaxPeakMemoryBytes!=null)C("Estimated peak bytes",a.EstimatedPeakBytes==null?null:a.EstimatedPeakBytes<=b.MaxPeakMemoryBytes,$"{a.EstimatedPeakBytes} / {b.MaxPeakMemoryBytes}");if(b.RequireExports)C("Build targets",a.TargetCount>0,a.TargetCount.ToString());if(b.RequireNoErrors)C("Recorded node errors",!request().Graph.Nodes.Any(n=>n.State==NodeState.Error),"Current graph state only; does not validate future execution.");if(b.MaxCacheBytes!=null||b.MaxCumulativeNodeSeconds!=null)C("Runtime budget",null,"Cache and build-time budgets require an executed build.");return report.Checks.All(c=>c.Status=="Pass");SwarmRequest request()=>report.Request;}
+  if(b.TargetResolution!=null)C("Resolution",report.Resolution==b.TargetResolution,$"{report.Resolution} / {b.TargetResolution}");if(b.MaxNodeCount!=null)C("Node count",report.NodeCount<=b.MaxNodeCount,$"{report.NodeCount} / {b.MaxNodeCount}");if(b.MaxPeakMemoryBytes!=null)C("Estimated peak bytes",a.EstimatedPeakBytes==null?null:a.EstimatedPeakBytes<=b.MaxPeakMemoryBytes,$"{a.EstimatedPeakBytes} / {b.MaxPeakMemoryBytes}");if(b.RequireExports)C("Build targets",a.TargetCount>0,a.TargetCount.ToString());if(b.RequireNoErrors)C("Recorded node errors",!BuildSession.Graph.Any(n=>n.State==NodeState.Error),"Current graph state only; does not validate future execution.");if(b.MaxCacheBytes!=null||b.MaxCumulativeNodeSeconds!=null)C("Runtime budget",null,"Cache and build-time budgets require an executed build.");return report.Checks.All(c=>c.Status=="Pass");}
  /// <summary>
  /// A mismatch throws rather than returning false.
  /// </summary>

@@ -2,7 +2,6 @@
  * Describes one progress update: its kind, message, optional fractions, and the node or item it
  * concerns.
  */
-using DalsaTec.Gaea.Engine.Events;
 using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea.Swarm;

@@ -8,4 +8,8 @@ public enum SwarmResultStatus
     Success,
     Cancelled,
     Failed,
+    LicenseInsufficient,
+    InvalidSpecification,
+    GateFailed,
+    RegressionDetected,
 }

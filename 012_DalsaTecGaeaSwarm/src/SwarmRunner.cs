@@ -13,7 +13,6 @@ using System.Text.Json;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Statistics;
-using DalsaTec.Gaea.Engine.Variables;
 using Serilog;
 using Build = DalsaTec.Gaea.Swarm.Builders;
 
@@ -93,7 +92,7 @@ public sealed class SwarmRunner
             // Writes only after diagnostics went live, at Enterprise level, and when a report path
             // was given.
             if (diagnosticsActive &&
-                report.Level == StatisticsLevel.Enterprise &&
+                report.Level == StatisticsLevel.Enhanced &&
                 !string.IsNullOrWhiteSpace(request.ReportPath))
             {
                 SwarmProduction.Write(request.ReportPath, report);
@@ -123,7 +122,9 @@ public sealed class SwarmRunner
 
         try
         {
-            BuildSession.RuntimeMode = ApplicationMode.CLI;
+            // The engine starts once per process, before the run takes its mode and checks the licence.
+            await EngineBootstrapper.InitializeAsync(context);
+            BuildSession.RuntimeMode = ApplicationMode.SwarmAutomated;
             Report(new SwarmProgress(SwarmProgressKind.Stage, "Validating..."));
             await BuildSession.EstablishCLIMode();
             StatisticsLevel entitlement = StatisticsEntitlements.Current;
@@ -135,13 +136,13 @@ public sealed class SwarmRunner
                 !string.IsNullOrWhiteSpace(request.ReportPath);
             if (!diagnosticsRequested)
             {
-                report.Level = entitlement == StatisticsLevel.Disabled
-                    ? StatisticsLevel.Disabled
+                report.Level = entitlement == StatisticsLevel.Off
+                    ? StatisticsLevel.Off
                     : StatisticsLevel.Basic;
             }
             else
             {
-                if (entitlement != StatisticsLevel.Enterprise)
+                if (entitlement != StatisticsLevel.Enhanced)
                 {
                     // Early rejections return without Finish, so the result carries no report, but
                     // the finally block still releases the license and the lock.
@@ -152,7 +153,7 @@ public sealed class SwarmRunner
                         Duration = totalTimer.Elapsed,
                     };
                 }
-                report.Level = StatisticsLevel.Enterprise;
+                report.Level = StatisticsLevel.Enhanced;
             }
             report.Operation = request.Operation.ToString();
             // An undefined operation value is not Build, so it counts as a diagnostics request and
@@ -212,7 +213,7 @@ public sealed class SwarmRunner
             {
                 bool ignoreUntraceable = SwarmProduction.Compare(
                     report, request.BaselinePath, request.ComparisonPath);
-                return Finish(ignoreUntraceable ? SwarmResultStatus.Succeeded : SwarmResultStatus.RegressionDetected,
+                return Finish(ignoreUntraceable ? SwarmResultStatus.Success : SwarmResultStatus.RegressionDetected,
                     ignoreUntraceable
                     ? "Comparison passed."
                     : "Regression or missing measurement detected.");
@@ -221,10 +222,10 @@ public sealed class SwarmRunner
             // Opening the project comes before reading the node count and build mode, which depend
             // on it.
             ProjectConfigurator.OpenAndConfigure(context);
-            report.NodeCount = NodeRegistry.Nodes.Length;
+            report.NodeCount = BuildSession.Graph.Length;
             report.BuildType = BuildSession.Mode.Type.ToString();
             // Request settings are recorded in the report only at Enterprise level.
-            if (report.Level == StatisticsLevel.Enterprise)
+            if (report.Level == StatisticsLevel.Enhanced)
             {
                 report.Profile = request.Profile;
                 report.TargetNode = request.TargetNode;
@@ -238,7 +239,7 @@ public sealed class SwarmRunner
                 // Statistics always passes. Preflight passes only if the budget check does.
                 bool ok = request.Operation == SwarmOperation.Statistics ||
                           SwarmProduction.Preflight(report, request.BudgetPath);
-                return Finish(ok ? SwarmResultStatus.Succeeded : SwarmResultStatus.GateFailed,
+                return Finish(ok ? SwarmResultStatus.Success : SwarmResultStatus.GateFailed,
                     ok ? "Analysis completed." : "Preflight failed or could not be verified.");
             }
             // This is the last explicit cancellation check before device setup and the build.
@@ -256,15 +257,15 @@ public sealed class SwarmRunner
             }
             if (BuildSession.Mode.Type == BuildType.Region)
             {
-                BuildEvents.Scope = Scope.Portion;
+                BuildEvents.Scope = CurrentPortion.Region;
                 BuildGate.ValidateRegionalBuild(true);
             }
             // An unknown build type throws here and is reported through the general failure path.
             Build.BuildRunnerBase builder = BuildSession.Mode.Type switch
             {
-                BuildType.Common => new Build.StandardBuildRunner(context),
+                BuildType.Standard => new Build.StandardBuildRunner(context),
                 BuildType.Region => new Build.RegionBuildRunner(context),
-                BuildType.Tiled => new Build.TiledBuildRunner(context),
+                BuildType.Hybrid => new Build.TiledBuildRunner(context),
                 BuildType.HQ => new Build.HQRunner(context),
                 _ => throw new ArgumentOutOfRangeException(nameof(BuildSession.Mode.Type)),
             };
@@ -402,10 +403,10 @@ public sealed class SwarmRunner
         try
         {
             string fileName = $"CRASH_SWARM_{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.txt";
-            File.WriteAllText(Path.Combine(Paths.Logs, fileName), Logging.LogMessage.ToString());
+            File.WriteAllText(Path.Combine(Paths.Logs, fileName), Logging.Messages);
             if (!string.IsNullOrWhiteSpace(buildPath) && Directory.Exists(buildPath))
             {
-                File.WriteAllText(Path.Combine(buildPath, "CRASH_LOG.txt"), Logging.LogMessage.ToString());
+                File.WriteAllText(Path.Combine(buildPath, "CRASH_LOG.txt"), Logging.Messages);
             }
         }
         catch

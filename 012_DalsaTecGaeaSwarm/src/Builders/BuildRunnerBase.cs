@@ -8,9 +8,7 @@
  */
 using System.IO;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Components;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Packages;
 using Serilog;
 
 namespace DalsaTec.Gaea.Swarm.Builders;
@@ -35,27 +33,27 @@ internal abstract class BuildRunnerBase
     /// </summary>
     protected void SubscribeBuildEvents(bool includeAncestorFinished = false)
     {
-        Node.ProgressChanged += ProgressUpdated;
-        Node.BuildStarted += ObserveStarted;
-        Node.BuildFinished += ObserveFinished;
-        Node.ExportStarted += ObserveExportStarted;
-        Node.ExportFinished += ObserveExportFinished;
+        BuildOrchestrator.Progress += ProgressUpdated;
+        BuildOrchestrator.NodeStarted += ObserveStarted;
+        BuildOrchestrator.NodeFinished += ObserveFinished;
+        TerrainBuilder.ExportStarted += ObserveExportStarted;
+        TerrainBuilder.ExportFinished += ObserveExportFinished;
         if (includeAncestorFinished)
         {
-            Node.AncestorBuildFinished += ObserveFinished;
+            BuildOrchestrator.NodeCompleted += ObserveFinished;
         }
     }
 
     protected void UnsubscribeBuildEvents(bool includeAncestorFinished = false)
     {
-        Node.ProgressChanged -= ProgressUpdated;
-        Node.BuildStarted -= ObserveStarted;
-        Node.BuildFinished -= ObserveFinished;
-        Node.ExportStarted -= ObserveExportStarted;
-        Node.ExportFinished -= ObserveExportFinished;
+        BuildOrchestrator.Progress -= ProgressUpdated;
+        BuildOrchestrator.NodeStarted -= ObserveStarted;
+        BuildOrchestrator.NodeFinished -= ObserveFinished;
+        TerrainBuilder.ExportStarted -= ObserveExportStarted;
+        TerrainBuilder.ExportFinished -= ObserveExportFinished;
         if (includeAncestorFinished)
         {
-            Node.AncestorBuildFinished -= ObserveFinished;
+            BuildOrchestrator.NodeCompleted -= ObserveFinished;
         }
     }
 
@@ -101,13 +99,13 @@ internal abstract class BuildRunnerBase
 
         // Only Success, Cached and Skipped advance the completed-node counter; any other result
         // reports overall progress as 0.
-        var overall = result is BuildResult.Success or BuildResult.Cached or BuildResult.Skipped
+        var overall = result is BuildResult.Success or BuildResult.WasCached or BuildResult.Skipped
             ? Context.CompleteNode()
             : 0;
 
         Context.Report(new SwarmProgress(
             SwarmProgressKind.NodeFinished,
-            result == BuildResult.Fail
+            result == BuildResult.Failed
                 ? $"{node.Name} failed."
                 : $"{node.Name} complete.",
             Progress: 1,
@@ -120,7 +118,7 @@ internal abstract class BuildRunnerBase
         CheckCancellation();
 
         // Skipped nodes count as complete but start no export.
-        if (result is BuildResult.Success or BuildResult.Cached)
+        if (result is BuildResult.Success or BuildResult.WasCached)
         {
             node.StartExport();
         }
@@ -145,11 +143,11 @@ internal abstract class BuildRunnerBase
             NodeName: node?.Name));
     }
 
-    protected virtual void ProgressUpdated()
+    protected virtual void ProgressUpdated(int progress, int total)
     {
-        // Reads the engine's static progress and divides it by 100, clamped to 0–1. For example,
-        // 45 gives 0.45 and 130 gives 1. No node id is attached to this report.
-        var nodeProgress = Math.Clamp(Gaea.Node.Progress / 100d, 0, 1);
+        // The engine's progress step over its step count, clamped to 0–1. For example, 45 of 100
+        // gives 0.45 and 130 of 100 gives 1. No node id is attached to this report.
+        var nodeProgress = total > 0 ? Math.Clamp((double)progress / total, 0, 1) : 0;
         Context.Report(new SwarmProgress(
             SwarmProgressKind.NodeProgress,
             string.Empty,
@@ -164,7 +162,7 @@ internal abstract class BuildRunnerBase
     protected void CheckCancellation()
     {
         Context.ThrowIfCancellationRequested();
-        if (!Gaea.TerrainBuilder.Keep)
+        if (!TerrainBuilder.Keep)
         {
             throw new OperationCanceledException(Context.CancellationToken);
         }

@@ -7,9 +7,7 @@
  */
 using System.Diagnostics;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Components;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Renderers;
 using Serilog;
 
 namespace DalsaTec.Gaea.Swarm.Builders;
@@ -25,57 +23,57 @@ internal sealed class HQRunner : BuildRunnerBase
         {
             Context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing standard build..."));
 
-            Node.ClearMiniChart();
+            TerrainBuilder.ClearMiniChart();
             // IgnoreCache is static and set in both branches, so a previous run's setting never
             // carries over.
             if (Context.Request.IgnoreCache)
             {
-                Cache.FlushAll();
-                Node.IgnoreCache = true;
+                ProjectSession.ClearAllCaches(ProjectSession.GetAllClusters());
+                TerrainBuilder.IgnoreCache = true;
             }
             else
             {
-                Node.IgnoreCache = false;
+                TerrainBuilder.IgnoreCache = false;
             }
 
             // Buildable holds only the target, so TotalNodes is 1 while the report's NodeCount
             // covers the whole graph container.
-            Context.Buildable = [TerrainBuilder.Project.LatestVersion.Graph[Context.Request.TargetNode]];
+            Context.Buildable = [BuildSession.Terrain.Nodes[Context.Request.TargetNode]];
             Context.TotalNodes = Context.Buildable.Length;
             Context.ResetNodeProgress();
-            Context.BuildReport.NodeCount = TerrainBuilder.Project.GraphContainer.Count;
+            Context.BuildReport.NodeCount = BuildSession.Graph.Length;
 
             BuildUtilities.CreateBuildPathWithFallback(Context);
             BuildUtilities.CopyTerrainIfRequested();
 
-            TerrainBuilder.Project.LatestVersion.BuildMode = BuildMode.Render;
-            Node.ResetTempFilenames();
+            BuildSession.BuildMode = BuildMode.Production;
+            TerrainBuilder.ResetTempFilenames();
 
-            var buildContext = new BuildContext(TerrainBuilder.Project.LatestVersion.Bounds)
+            var buildContext = new BuildContext(ProjectSession.SizingResolution)
             {
-                Cluster = CacheClusters.Display
+                Cluster = CacheClusters.HQ
             };
 
-            var buildResult = BuildResult.Fail;
+            var buildResult = BuildResult.Failed;
 
             Context.Report(new SwarmProgress(SwarmProgressKind.BuildStarted, "Building terrain...", Progress: 0, OverallProgress: 0));
             foreach (var node in Context.Buildable)
             {
                 CheckCancellation();
                 Log.Information("Building {NodeName}", node.Name);
-                buildResult = Node.Build(node, buildContext);
+                buildResult = TerrainBuilder.Build(node, buildContext);
             }
 
-            if (buildResult == BuildResult.Fail)
+            if (buildResult == BuildResult.Failed)
             {
                 throw new InvalidOperationException("Build failed.");
             }
 
-            if (TerrainBuilder.Project.LatestVersion.Runtime.OpenFolder)
+            if (BuildSession.CurrentFx.Runtime.OpenFolder)
             {
                 // Reached only when the build did not throw, because this call sits inside the try
                 // rather than the finally. It opens Explorer on the last renderer's artifact path.
-                Process.Start("explorer.exe", Node.LastRenderer!.FormattedArtifactPath);
+                Process.Start("explorer.exe", BuildEvents.BuildPath);
             }
         }
         finally
@@ -86,14 +84,14 @@ internal sealed class HQRunner : BuildRunnerBase
 
     protected override void BuildFinished(Node node, BuildResult result, BuildContext buildContext)
     {
-        if (result is BuildResult.Success or BuildResult.Cached)
+        if (result is BuildResult.Success or BuildResult.WasCached)
         {
-            foreach (var cache in TerrainBuilder.Project.LatestVersion.GetCaches(node.Id, buildContext.Cluster))
+            foreach (var cache in ProjectSession.GetCacheCollection(node.Id, buildContext.Cluster))
             {
                 cache.Value.Flush();
             }
         }
 
-        TerrainBuilder.Project.LatestVersion.ClearCaches(CacheClusters.Display);
+        ProjectSession.ClearAllCaches(ProjectSession.GetClusterDictionary(CacheClusters.HQ));
     }
 }

@@ -7,9 +7,7 @@
  */
 using System.Diagnostics;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Components;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Renderers;
 using Serilog;
 
 namespace DalsaTec.Gaea.Swarm.Builders;
@@ -24,37 +22,37 @@ internal sealed class RegionBuildRunner : BuildRunnerBase
         try
         {
             Context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing region build..."));
-            Node.ClearMiniChart();
+            TerrainBuilder.ClearMiniChart();
 
             // Nodes further right come first. For example, X values 10, 40 and 25 build in the
             // order 40, 25, 10.
-            Context.Buildable = [.. TerrainBuilder.Project.LatestVersion.RegionGraph!.OrderByDescending(x => x.Position.X)];
+            Context.Buildable = [.. BuildSession.Graph.OrderByDescending(x => x.Position.X)];
             Context.TotalNodes = Context.Buildable.Length;
             Context.ResetNodeProgress();
-            Context.BuildReport.NodeCount = TerrainBuilder.Project.GraphContainer.Count;
+            Context.BuildReport.NodeCount = BuildSession.Graph.Length;
 
             BuildUtilities.CreateBuildPathWithFallback(Context);
             BuildUtilities.CopyTerrainIfRequested();
 
-            TerrainBuilder.Project.LatestVersion.BuildMode = BuildMode.Render;
-            foreach (var node in TerrainBuilder.Project.GraphContainer.Where(x => x.State != NodeState.Normal))
+            BuildSession.BuildMode = BuildMode.Production;
+            foreach (var node in BuildSession.Graph.Where(x => x.State != NodeState.Default))
             {
-                node.MarkNodeDirty(false);
+                node.IsDirty = true;
             }
 
-            Context.Buildable = [.. TerrainBuilder.Project.LatestVersion.RegionGraph!.OrderByDescending(x => x.Position.X)];
+            Context.Buildable = [.. BuildSession.Graph.OrderByDescending(x => x.Position.X)];
 
-            var buildContext = new BuildContext(new(TerrainBuilder.Project.LatestVersion.Bounds.X));
-            TerrainBuilder.Project.LatestVersion.BuildContext = buildContext;
+            var buildContext = new BuildContext(ProjectSession.SizingResolution);
+            BuildOrchestrator.CurrentContext = buildContext;
 
             Context.Report(new SwarmProgress(SwarmProgressKind.BuildStarted, "Building region...", Progress: 0, OverallProgress: 0));
             foreach (var node in Context.Buildable)
             {
                 CheckCancellation();
                 // Nodes in the Done state are passed over without a build call.
-                if (node.State != NodeState.Done)
+                if (node.State != NodeState.Built)
                 {
-                    Node.Build(node, buildContext);
+                    TerrainBuilder.Build(node, buildContext);
                 }
             }
         }
@@ -62,9 +60,9 @@ internal sealed class RegionBuildRunner : BuildRunnerBase
         {
             UnsubscribeBuildEvents();
 
-            if (TerrainBuilder.Project.LatestVersion.Runtime.OpenFolder)
+            if (BuildSession.CurrentFx.Runtime.OpenFolder)
             {
-                Process.Start("explorer.exe", Node.LastRenderer!.FormattedArtifactPath);
+                Process.Start("explorer.exe", BuildEvents.BuildPath);
             }
         }
     }

@@ -6,9 +6,7 @@
  */
 using System.Diagnostics;
 using DalsaTec.Gaea.Engine;
-using DalsaTec.Gaea.Engine.Components;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.Engine.Renderers;
 using Serilog;
 
 namespace DalsaTec.Gaea.Swarm.Builders;
@@ -24,45 +22,45 @@ internal sealed class StandardBuildRunner : BuildRunnerBase
         {
             Context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing standard build..."));
 
-            Node.ClearMiniChart();
+            TerrainBuilder.ClearMiniChart();
             if (Context.Request.IgnoreCache)
             {
-                Cache.FlushAll();
-                Node.IgnoreCache = true;
+                ProjectSession.ClearAllCaches(ProjectSession.GetAllClusters());
+                TerrainBuilder.IgnoreCache = true;
             }
             else
             {
-                Node.IgnoreCache = false;
+                TerrainBuilder.IgnoreCache = false;
             }
 
             // Uses the same right-to-left order as the region build: the node with the largest
             // Position.X is built first.
-            Context.Buildable = [.. TerrainBuilder.Project.LatestVersion.Graph.OrderByDescending(x => x.Position.X)];
+            Context.Buildable = [.. BuildSession.Graph.OrderByDescending(x => x.Position.X)];
             Context.TotalNodes = Context.Buildable.Length;
             Context.ResetNodeProgress();
-            Context.BuildReport.NodeCount = TerrainBuilder.Project.GraphContainer.Count;
+            Context.BuildReport.NodeCount = BuildSession.Graph.Length;
 
             BuildUtilities.CreateBuildPathWithFallback(Context);
             BuildUtilities.CopyTerrainIfRequested();
 
-            TerrainBuilder.Project.LatestVersion.BuildMode = BuildMode.Render;
-            Node.ResetTempFilenames();
+            BuildSession.BuildMode = BuildMode.Production;
+            TerrainBuilder.ResetTempFilenames();
 
-            var buildContext = new BuildContext(TerrainBuilder.Project.LatestVersion.Bounds);
+            var buildContext = new BuildContext(ProjectSession.SizingResolution);
 
-            var nodeBuildResult = BuildResult.Fail;
+            var nodeBuildResult = BuildResult.Failed;
 
             Context.Report(new SwarmProgress(SwarmProgressKind.BuildStarted, "Building terrain...", Progress: 0, OverallProgress: 0));
             foreach (var node in Context.Buildable)
             {
                 CheckCancellation();
                 Log.Information("Building {NodeName}", node.Name);
-                nodeBuildResult = Node.Build(node, buildContext);
+                nodeBuildResult = TerrainBuilder.Build(node, buildContext);
             }
 
             // Only the result of the last node built is tested. An empty Buildable leaves the
             // value at Fail and throws.
-            if (nodeBuildResult == BuildResult.Fail)
+            if (nodeBuildResult == BuildResult.Failed)
             {
                 throw new InvalidOperationException("Build failed.");
             }
@@ -73,9 +71,9 @@ internal sealed class StandardBuildRunner : BuildRunnerBase
 
             // Runs in finally, so Explorer opens on the last renderer's artifact path even after a
             // cancellation or failure.
-            if (TerrainBuilder.Project.LatestVersion.Runtime.OpenFolder)
+            if (BuildSession.CurrentFx.Runtime.OpenFolder)
             {
-                Process.Start("explorer.exe", Node.LastRenderer!.FormattedArtifactPath);
+                Process.Start("explorer.exe", BuildEvents.BuildPath);
             }
         }
     }

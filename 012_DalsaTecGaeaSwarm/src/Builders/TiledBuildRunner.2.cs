@@ -13,6 +13,7 @@ internal sealed class TiledBuildRunner : BuildRunnerBase {
     private int bucketBuildableCount;
     private int bucketFinishedCount;
     private string? buildRoot;
+    private int chunkCount;
 
     /// <summary>
     /// Initializes a new instance of the <see cref="TiledBuildRunner"/> class.
@@ -22,55 +23,54 @@ internal sealed class TiledBuildRunner : BuildRunnerBase {
 
     /// <inheritdoc />
     public override void Execute() {
-        SubscribeBuildEvents(setupCacheEvents: true);
+        SubscribeBuildEvents(includeAncestorFinished: true);
 
         try {
-            context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing tiled build..."));
-            Build.Config.Mode = BuildMode.Buckets;
-            Build.IsRegionBuild = true;
-            context.Buildable = context.Project.Nodes.OrderByDescending(x => x.Position.X).ToArray();
+            Context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing tiled build..."));
+            BuildSession.BuildMode = BuildMode.Production;
+            BuildEvents.Scope = CurrentPortion.Bucket;
+            Context.Buildable = BuildSession.Graph.OrderByDescending(x => x.Position.X).ToArray();
             // Tiles per axis come from whole-terrain resolution over tile resolution, for example
             // 4096 / 1024 gives 4.
-            Build.Config.Tiles.CountPerAxis = Build.Config.Sizing.Resolution / Build.Config.Tiles.Resolution;
+            BuildSession.CurrentFx.Tiles.CountPerAxis = BuildSession.CurrentFx.Sizing.Resolution / BuildSession.CurrentFx.Tiles.Resolution;
 
             PrepareBuild();
             BuildUtilities.CopyTerrainIfRequested();
 
             // Used as the divisor in every progress fraction; both fractions are guarded against
             // zero only in BuildFinished.
-            totalBuckets = Build.GetBucketCounts(Build.Config.Sizing.BucketCount);
-            context.BuildReport.NodeCount = context.Project.Nodes.Length;
+            totalBuckets = BuildOrchestrator.buckets.Length;
+            Context.BuildReport.NodeCount = BuildSession.Graph.Length;
             bucketIndex = 0;
 
-            foreach (var bucket in Build.Buckets) {
+            foreach (var bucket in BuildOrchestrator.buckets) {
                 CheckCancellation();
                 // Counting starts at 1, so a started bucket reports (bucketIndex - 1) /
                 // totalBuckets and a finished one bucketIndex / totalBuckets.
                 bucketIndex++;
-                context.Report(new SwarmProgress(
+                Context.Report(new SwarmProgress(
                     SwarmProgressKind.BucketStarted,
                     $"Building bucket {bucketIndex} of {totalBuckets}...",
                     0,
                     (double)(bucketIndex - 1) / totalBuckets,
-                    bucketIndex: bucketIndex,
-                    bucketCount: totalBuckets));
+                    ItemIndex: bucketIndex,
+                    ItemCount: totalBuckets));
 
-                Build.EnsureNodeCaches();
                 SetBucket(bucket);
 
                 // Cleaned once per bucket, after SetBucket, so each bucket starts without the
                 // previous bucket's cached results.
-                Cache.Clean(true);
+                ProjectSession.ClearAllCaches(ProjectSession.GetAllClusters());
 
                 PerformBuild();
 
-                context.Report(new SwarmProgress(
+                Context.Report(new SwarmProgress(
                     SwarmProgressKind.BucketFinished,
                     $"Bucket {bucketIndex} of {totalBuckets} complete.",
                     1,
                     (double)bucketIndex / totalBuckets,
-                    bucketIndex: bucketIndex,
-                    bucketCount: totalBuckets));
+                    ItemIndex: bucketIndex,
+                    ItemCount: totalBuckets));
             }
 
             FinishBuild();
@@ -80,38 +80,38 @@ internal sealed class TiledBuildRunner : BuildRunnerBase {
             if (buildRoot != null) {
                 // PerformBuild overwrites BuildContext per bucket, so the build root is put back
                 // before opening the folder.
-                Build.BuildContext = buildRoot;
+                BuildOrchestrator.OutputFolder = buildRoot;
             }
 
-            if (Build.Config.Runtime.OpenFolder) {
-                Process.Start("explorer.exe", Build.BuildContext);
+            if (BuildSession.CurrentFx.Runtime.OpenFolder) {
+                Process.Start("explorer.exe", BuildOrchestrator.OutputFolder);
             }
 
-            UnsubscribeBuildEvents(setupCacheEvents: true);
+            UnsubscribeBuildEvents(includeAncestorFinished: true);
         }
     }
 
     /// <inheritdoc />
     protected override void BuildStarted(Node node) {
-        context.Report(new SwarmProgress(
+        Context.Report(new SwarmProgress(
             SwarmProgressKind.NodeStarted,
             $"{node.Name} - bucket {bucketIndex} of {totalBuckets}",
             0,
             (double)(bucketIndex - 1) / totalBuckets,
-            nodeId: node.Id,
-            nodeName: node.Name,
-            bucketIndex: bucketIndex,
-            bucketCount: totalBuckets));
+            NodeId: node.Id,
+            NodeName: node.Name,
+            ItemIndex: bucketIndex,
+            ItemCount: totalBuckets));
     }
 
     /// <inheritdoc />
     protected override void BuildFinished(Node node, BuildResult result, BuildContext buildContext) {
         // Skipped nodes advance progress, but only Success or Cached nodes export a bucket below.
-        if (result == BuildResult.Success || result == BuildResult.Cached || result == BuildResult.Skipped) {
+        if (result == BuildResult.Success || result == BuildResult.WasCached || result == BuildResult.Skipped) {
             bucketFinishedCount++;
         }
 
-        if (result == BuildResult.Success || result == BuildResult.Cached) {
+        if (result == BuildResult.Success || result == BuildResult.WasCached) {
             node.ExportBucket();
         }
 
@@ -121,94 +121,94 @@ internal sealed class TiledBuildRunner : BuildRunnerBase {
         // (1 + 0.5) / 4 = 0.375.
         var bucketFraction = totalBuckets <= 0 ? 0d : (bucketIndex - 1 + nodeFraction) / totalBuckets;
 
-        context.Report(new SwarmProgress(
+        Context.Report(new SwarmProgress(
             SwarmProgressKind.NodeFinished,
             result == BuildResult.Failed ? $"{node.Name} failed." : $"{node.Name} complete.",
             1,
             bucketFraction,
-            nodeId: node.Id,
-            nodeName: node.Name,
-            bucketIndex: bucketIndex,
-            bucketCount: totalBuckets));
+            NodeId: node.Id,
+            NodeName: node.Name,
+            ItemIndex: bucketIndex,
+            ItemCount: totalBuckets));
     }
 
     private void PrepareBuild() {
-        Build.BuildContext = new BuildContext(new Resolution(Build.Config.Sizing.BucketSizeWithMargin));
+        BuildOrchestrator.CurrentContext = new BuildContext(GeneralExtensions.ToResolution(BuildSession.CurrentFx.Sizing.BucketSizeWithMargin));
         // For example a resolution of 8192 with buckets of 2048 gives 4 chunks.
-        Build.ChunkCount = Build.Config.Sizing.Resolution / Build.Config.Sizing.BucketResolution;
-#pragma warning disable CS0618 // Type or member is obsolete
-        Build.Buckets = Build.GetBucketCoordinates(Build.ChunkCount, Build.Config.Sizing.BucketResolution);
-#pragma warning restore CS0618 // Type or member is obsolete
-        BuildUtilities.CreateBuildPathWithFallback(context);
+        chunkCount = BuildSession.CurrentFx.Sizing.Resolution / BuildSession.CurrentFx.Sizing.BucketResolution;
+        BuildOrchestrator.buckets = GetBucketCoordinates(chunkCount, BuildSession.CurrentFx.Sizing.BucketResolution);
+        BuildUtilities.CreateBuildPathWithFallback(Context);
         // Saved right after the build path is created, before per-bucket contexts replace
         // BuildContext.
-        buildRoot = Build.BuildContext;
+        buildRoot = BuildOrchestrator.OutputFolder;
 
         // Artifacts - Temporary tile files to be saved, these will be combined later
-        Build.ArtifactPath = Path.Combine(Build.BuildContext, ".BuildArtifacts");
+        BuildOrchestrator.TempDirectory = Path.Combine(BuildOrchestrator.OutputFolder, ".BuildArtifacts");
         // Artifacts sit under the build root and are combined in FinishBuild.
-        Directory.CreateDirectory(Build.ArtifactPath);
+        Directory.CreateDirectory(BuildOrchestrator.TempDirectory);
     }
 
     private void PerformBuild() {
 
-        foreach (var node in Project.Nodes.Where(x => x.StateOverride != StateOverride.Cached)) {
-            Build.InitializeCacheFolder(node);
-        }
-
-        context.Buildable = context.Project.Nodes.OrderByDescending(x => x.Position.X).ToArray();
+        Context.Buildable = BuildSession.Graph.OrderByDescending(x => x.Position.X).ToArray();
         // Per-bucket progress counters are reset for each bucket, before any node of that bucket
         // finishes.
-        bucketBuildableCount = context.Buildable.Length;
+        bucketBuildableCount = Context.Buildable.Length;
         bucketFinishedCount = 0;
 
         // A single chunk has no neighbours to blend, so it is built without the margin.
-        var buildContext = new BuildContext(new Resolution(Build.ChunkCount == 1 ? Build.Config.Sizing.BucketResolution : Build.Config.Sizing.BucketSizeWithMargin));
-        Build.BuildContext = buildContext;
+        var buildContext = new BuildContext(GeneralExtensions.ToResolution(chunkCount == 1 ? BuildSession.CurrentFx.Sizing.BucketResolution : BuildSession.CurrentFx.Sizing.BucketSizeWithMargin));
+        BuildOrchestrator.CurrentContext = buildContext;
 
-        foreach (var node in context.Buildable) {
+        foreach (var node in Context.Buildable) {
             CheckCancellation();
-            Build.BuildNode(node, buildContext);
+            BuildOrchestrator.BuildNode(node, false, buildContext);
         }
     }
 
     private static void SetBucket(Bucket bucket) {
-#pragma warning disable CS0618 // Type or member is obsolete
         // Both the coordinates and the bucket are set, since engine code may read either one.
-        Build.BucketCoordinates = bucket.Position;
-#pragma warning restore CS0618 // Type or member is obsolete
-        Build.Bucket = bucket;
+        BuildOrchestrator.currentPosition = bucket.Position;
+        BuildOrchestrator.currentBucket = bucket;
     }
+
+    /// <summary>
+    /// Splits the terrain into chunkCount by chunkCount buckets of the bucket resolution, row by row.
+    /// </summary>
+    private static Bucket[] GetBucketCoordinates(int chunkCount, int bucketResolution) =>
+        [.. from y in Enumerable.Range(0, chunkCount)
+            from x in Enumerable.Range(0, chunkCount)
+            select new Bucket { Name = $"{y}-{x}", Position = new Int2(x, y), Width = bucketResolution }];
 
     private void FinishBuild() {
         CheckCancellation();
-        context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Blending bucket edges..."));
+        Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Blending bucket edges..."));
         // Bucket edges are blended before any cropping or writing, so the output uses the blended
         // data.
-        Build.BlendBuckets();
+        BuildOrchestrator.BlendBucketSeams();
 
-        // Output types other than GeoTiff and Image write nothing here but still reach the cache
+        // Output types other than cropped tiles and a single image write nothing here but still reach the cache
         // clean below.
-        switch (Build.Config.Output.Type) {
-            case OutputType.GeoTiff:
-                context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Cropping tiles..."));
-                var tiles = Build.CropBucketsToTiles();
+        switch (BuildSession.CurrentFx.Output.Type) {
+            case OutputType.CroppedTiles:
+                Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Cropping tiles..."));
+                var tiles = BuildOrchestrator.CollectTileExports();
 
-                context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Matching tile edges..."));
+                Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Matching tile edges..."));
                 // Edges are captured and matched before writing, so adjacent GeoTIFF tiles agree
                 // at their borders.
-                Build.CaptureEdgesAndMatch(tiles);
-                context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Writing tiles..."));
-                Build.CombineGeoTiffs(tiles);
+                BuildOrchestrator.ExpandOverlappingTiles(tiles);
+                Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Writing tiles..."));
+                BuildOrchestrator.WriteExportedFiles(tiles);
                 break;
 
-            case OutputType.Image:
-                context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Writing final image..."));
-                Build.CombineImages();
+            case OutputType.SingleImage:
+                Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Writing final image..."));
+                BuildOrchestrator.ExportBucketMaps();
                 break;
         }
 
-        context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Cleaning tiled cache..."));
-        Build.CleanTiledCache();
+        Context.Report(new SwarmProgress(SwarmProgressKind.Integrating, "Cleaning tiled cache..."));
+        BuildOrchestrator.ClearTempDirectory();
     }
 }

@@ -11,6 +11,7 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
+using DalsaTec.Gaea.Swarm;
 using System.IO.Compression;
 
 namespace DalsaTec.Gaea;
@@ -84,8 +85,8 @@ static class MacroManager
                     // MacroDefinition node makes the indexer throw KeyNotFoundException.
                     port.Connection = new()
                     {
-                        Target = NodeExtensions.GetPort(asset.Terrain.Nodes[port.Record.From], port.Record.FromPort),
-                        Parent = NodeExtensions.GetPort(asset.Terrain.Nodes[port.Record.To], port.Record.ToPort),
+                        Target = BuildSession.GetPort(asset.Terrain.Nodes[port.Record.From], port.Record.FromPort),
+                        Parent = BuildSession.GetPort(asset.Terrain.Nodes[port.Record.To], port.Record.ToPort),
                     };
                 }
             }
@@ -158,7 +159,7 @@ static class MacroManager
         // The previous engine state is saved so it can be put back after every listed macro has
         // been attempted.
         var later = State.Engine;
-        State.Engine = EngineState.Busy;
+        State.Engine = EngineState.Working;
         if (BuildSession.CurrentProject.Macros is null)
             BuildSession.CurrentProject.Macros = new();
 
@@ -193,7 +194,7 @@ static class MacroManager
                 throw new Exception("You cannot add a Macro to its own source project.");
 
             var gaeaVersion = asset.Metadata.GaeaVersionObject;
-            var macroVersion = Constants.Version;
+            var macroVersion = VersionInfo.Full;
             // Only major version 3 that is not newer than the running build is accepted: with 3.2
             // running, 3.1 loads, while 3.4 or 2.x throws.
             if (gaeaVersion.Major != 3 || gaeaVersion.CompareTo(macroVersion) > 0)
@@ -249,7 +250,7 @@ static class MacroManager
     public static (bool valid, string message) CanExport(MacroMetadata md)
     {
         // The checks run in order, and the first one that fails supplies the returned message.
-        var nodes = NodeRegistry.Nodes;
+        var nodes = BuildSession.Graph;
         //  Check for special ports
         var macroPorts = nodes.Where(x => x is MacroPort).Cast<MacroPort>().ToArray();
         if (!macroPorts.Any(x => x is not null && x.Name == "In" && x.Direction == TransferDirection.Input))
@@ -276,7 +277,7 @@ static class MacroManager
     internal static void ExportMacro(string filename, MacroMetadata metadata, bool installMacro)
     {
         // This stamps the running version that LoadMacro checks when the macro is imported.
-        metadata.GaeaVersion = Constants.VersionString;
+        metadata.GaeaVersion = VersionInfo.Full.ToString();
         var asset = new MacroAsset
         {
             Metadata = metadata,
@@ -285,7 +286,7 @@ static class MacroManager
         // project's graph as it was.
         asset.Terrain = Cloner.DeepClone(BuildSession.CurrentProject.CurrentAsset.Terrain) as Terrain;
         asset.Automation = BuildSession.CurrentProject.CurrentAsset.Automation;
-        asset.Type = AssetType.Macro;
+        asset.Type = AssetType.MacroTerrain;
 
         foreach (var item in asset.Automation.Variables)
         {

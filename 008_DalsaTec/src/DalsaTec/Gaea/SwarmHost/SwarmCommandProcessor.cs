@@ -1,21 +1,21 @@
-using DalsaTec.Gaea.Nodes;
+using DalsaTec.Gaea.Swarm;
 using Serilog;
 
 namespace DalsaTec.Gaea.SwarmHost;
 
 /// <summary>
-/// Runs already-parsed legacy build command arguments using the host's service-backed build pipeline.
+/// Runs already-parsed legacy build command arguments through the Swarm library's SwarmRunner.
 /// </summary>
 internal sealed class SwarmCommandProcessor
 {
     private readonly LegacyArgumentParser _parser;
-    private readonly BuildRunner _buildRunner;
+    private readonly SwarmRunner _buildRunner;
     /// <summary>
-    /// Allows one command at a time, because BuildRunner and the engine state are shared.
+    /// Allows one command at a time, because SwarmRunner and the engine state are shared.
     /// </summary>
     private readonly SemaphoreSlim _buildGate = new(1, 1);
 
-    public SwarmCommandProcessor(LegacyArgumentParser parser, BuildRunner buildRunner)
+    public SwarmCommandProcessor(LegacyArgumentParser parser, SwarmRunner buildRunner)
     {
         _parser = parser;
         _buildRunner = buildRunner;
@@ -57,21 +57,59 @@ internal sealed class SwarmCommandProcessor
                 return new SwarmCommandResult(2);
             }
 
-            BuildRunResult result = _buildRunner.Run(processArgs, output, cancellationToken);
-            if (result.Status != BuildRunStatus.Success && !string.IsNullOrWhiteSpace(result.Message))
+            void Progress(SwarmProgress progress)
+            {
+                if (!string.IsNullOrEmpty(progress.Message))
+                {
+                    output(progress.Message);
+                }
+            }
+
+            SwarmResult result;
+            _buildRunner.ProgressChanged += Progress;
+            try
+            {
+                result = await _buildRunner.RunAsync(ToRequest(processArgs, fileToLoad), cancellationToken);
+            }
+            finally
+            {
+                _buildRunner.ProgressChanged -= Progress;
+            }
+
+            if (!result.Success && !string.IsNullOrWhiteSpace(result.Message))
             {
                 output("ERROR! " + result.Message);
             }
 
             // Sent after every build, whether it succeeded or failed.
             output("Idle. Awaiting command...");
-            return new SwarmCommandResult(result.ExitCode);
+            return new SwarmCommandResult(result.Success ? 0 : 1);
         }
         finally
         {
             _buildGate.Release();
         }
     }
+
+    /// <summary>
+    /// Maps the legacy arguments onto a Swarm build request; an empty or unparsable resolution keeps
+    /// the project's own.
+    /// </summary>
+    private static DalsaTec.Gaea.Swarm.SwarmRequest ToRequest(Arguments a, string file) => new()
+    {
+        ProjectFile = Path.GetFullPath(file),
+        BuildPath = string.IsNullOrWhiteSpace(a.buildpath) ? null : a.buildpath,
+        VariablesFile = string.IsNullOrWhiteSpace(a.vars) ? null : a.vars,
+        Seed = a.seed,
+        Variables = a.v,
+        OrderedVariables = a.va,
+        Resolution = int.TryParse(a.resolution, out int resolution) ? resolution : null,
+        Region = a.region,
+        Profile = a.profile,
+        IgnoreCache = a.ignorecache,
+        SafeMode = a.safemode,
+        TargetNode = a.node,
+    };
 
     private static bool IsShutdownCommand(string[] args)
     {

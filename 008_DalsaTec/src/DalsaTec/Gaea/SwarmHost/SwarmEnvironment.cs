@@ -1,4 +1,6 @@
 using System.Globalization;
+using DalsaTec.Gaea.Engine;
+using Serilog;
 
 namespace DalsaTec.Gaea.SwarmHost
 {
@@ -22,7 +24,7 @@ namespace DalsaTec.Gaea.SwarmHost
          AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
          AppDomain.CurrentDomain.ProcessExit += CurrentDomain_ProcessExit;
 
-         Session.LicenseType = ApplicationMode.SwarmHost;
+         Session.LicenseType = ApplicationMode.Swarm;
          Preferences.DisableGpu = File.Exists(Paths.Data + "\\cpuonly.dat");
 
          Logging.Initialize(initialArgs.verbose, LoggingRole.SwarmHost);
@@ -131,11 +133,11 @@ namespace DalsaTec.Gaea.SwarmHost
          try
          {
             File.WriteAllText(Paths.Logs + "\\CRASH_SWARMHOST_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") +
-                              ".txt", Engine.Logging.Log.ToString());
+                              ".txt", Engine.Logging.Messages);
             // A non-blank console title is used as a folder path for a second copy of the log.
             if (!string.IsNullOrWhiteSpace(Console.Title))
             {
-               File.WriteAllText(Console.Title + "\\CRASH_LOG.txt", Engine.Logging.Log.ToString());
+               File.WriteAllText(Console.Title + "\\CRASH_LOG.txt", Engine.Logging.Messages);
             }
          }
          catch

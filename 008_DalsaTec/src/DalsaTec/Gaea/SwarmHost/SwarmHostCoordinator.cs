@@ -9,7 +9,11 @@ namespace DalsaTec.Gaea.SwarmHost;
 internal sealed class SwarmHostCoordinator : IDisposable
 {
     private readonly Mutex _mutex;
-    private readonly EventWaitHandle _readyEvent;
+    /// <summary>
+    /// Named events exist only on Windows; elsewhere readiness is a marker file in the temp folder.
+    /// </summary>
+    private readonly EventWaitHandle? _readyEvent;
+    private readonly string _readyFile;
     private readonly string _pipeName;
     private bool _ownsMutex;
 
@@ -25,14 +29,15 @@ internal sealed class SwarmHostCoordinator : IDisposable
         _pipeName = appId + ".Pipe";
 
         _mutex = new Mutex(false, mutexName);
-        _readyEvent = new EventWaitHandle(false, EventResetMode.ManualReset, readyName);
+        _readyEvent = OperatingSystem.IsWindows() ? new EventWaitHandle(false, EventResetMode.ManualReset, readyName) : null;
+        _readyFile = Path.Combine(Path.GetTempPath(), appId + ".Ready");
         _ownsMutex = TryAcquireMutex();
 
         if (_ownsMutex)
         {
             // A manual-reset event stays set after a previous primary; clearing it keeps later
             // copies waiting until MarkReady is called.
-            _readyEvent.Reset();
+            ResetReady();
         }
     }
 
@@ -43,7 +48,28 @@ internal sealed class SwarmHostCoordinator : IDisposable
             throw new InvalidOperationException("Only the primary SwarmHost can signal readiness.");
         }
 
-        _readyEvent.Set();
+        if (_readyEvent is null)
+        {
+            File.WriteAllText(_readyFile, Environment.ProcessId.ToString());
+        }
+        else
+        {
+            _readyEvent.Set();
+        }
+    }
+
+    private bool IsReady() => _readyEvent?.WaitOne(0) ?? File.Exists(_readyFile);
+
+    private void ResetReady()
+    {
+        if (_readyEvent is null)
+        {
+            File.Delete(_readyFile);
+        }
+        else
+        {
+            _readyEvent.Reset();
+        }
     }
 
     public async Task<ForwardResult> ForwardOrTakeOwnershipAsync(string[] args, CancellationToken cancellationToken)
@@ -57,13 +83,13 @@ internal sealed class SwarmHostCoordinator : IDisposable
             if (TryAcquireMutex())
             {
                 _ownsMutex = true;
-                _readyEvent.Reset();
+                ResetReady();
                 return ForwardResult.BecamePrimary;
             }
 
             // The ready event is checked before connecting so a secondary never dials a pipe whose
             // owner is still starting up; until then it polls every 250 ms.
-            if (!_readyEvent.WaitOne(0))
+            if (!IsReady())
             {
                 await Task.Delay(250, cancellationToken);
                 continue;
@@ -155,7 +181,7 @@ internal sealed class SwarmHostCoordinator : IDisposable
         {
             // Readiness is cleared before the mutex is released so waiting copies do not forward
             // to a closing pipe.
-            _readyEvent.Reset();
+            ResetReady();
 
             try
             {
@@ -166,9 +192,12 @@ internal sealed class SwarmHostCoordinator : IDisposable
             }
         }
 
-        _readyEvent.Dispose();
+        _readyEvent?.Dispose();
         _mutex.Dispose();
     }
 }
 
-internal readonly record struct SwarmCommandResult(int ExitCode, bool Shutdown = false);
+internal readonly record struct SwarmCommandResult(int ExitCode, bool ShouldExit = false)
+{
+    public static SwarmCommandResult Failed => new(1);
+}

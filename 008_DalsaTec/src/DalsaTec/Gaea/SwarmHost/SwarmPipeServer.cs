@@ -116,7 +116,7 @@ internal sealed class SwarmPipeServer : IAsyncDisposable
         // Completed is always the last frame the server attempts for a request.
         await SendAsync(SwarmMessage.Completed(exitCode.ExitCode), CancellationToken.None);
 
-        if (exitCode.ShutdownRequested)
+        if (exitCode.ShouldExit)
         {
             _requestShutdown();
         }

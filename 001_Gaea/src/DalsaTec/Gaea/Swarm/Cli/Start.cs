@@ -1,0 +1,112 @@
+/*
+ * The command line's start: parses Cli/Arguments, maps them onto one SwarmRequest and runs it through
+ * SwarmRunner. Ctrl+C cancels the run's token. Exit codes: 2 for argument errors (with usage on
+ * stderr), 1 for a failed run, 0 for success.
+ */
+using Ookii.CommandLine;
+
+namespace DalsaTec.Gaea.Swarm.Cli;
+
+internal static class Program
+{
+    public static async Task<int> Main(string[] args)
+    {
+        using var cancellation = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) =>
+        {
+            e.Cancel = true;
+            cancellation.Cancel();
+        };
+
+        var parser = new CommandLineParser<Arguments>();
+        Arguments? arguments;
+        SwarmRequest request;
+        try
+        {
+            arguments = parser.Parse(args);
+            if (arguments is null)
+            {
+                Console.WriteLine(parser.GetUsage());
+                return 0;
+            }
+            request = ToRequest(arguments);
+        }
+        catch (Exception ex) when (ex is CommandLineArgumentException or ArgumentException)
+        {
+            Console.Error.WriteLine("Error: " + ex.Message);
+            Console.Error.WriteLine();
+            Console.Error.WriteLine(parser.GetUsage());
+            return 2;
+        }
+
+        var runner = new SwarmRunner();
+        if (!arguments.Silent)
+        {
+            runner.ProgressChanged += p =>
+            {
+                if (!string.IsNullOrEmpty(p.Message))
+                {
+                    Console.WriteLine(p.Message);
+                }
+            };
+        }
+
+        try
+        {
+            SwarmResult result = await runner.RunAsync(request, cancellation.Token);
+            if (result.Success)
+            {
+                Console.WriteLine(result.Message);
+                return 0;
+            }
+            Console.Error.WriteLine($"Error: {result.Status}: {result.Message}");
+            if (result.Status != SwarmResultStatus.InvalidSpecification)
+            {
+                return 1;
+            }
+            Console.Error.WriteLine();
+            Console.Error.WriteLine(parser.GetUsage());
+            return 2;
+        }
+        catch (Exception ex)
+        {
+            Console.Error.WriteLine("Error: " + ex.Message);
+            return 1;
+        }
+    }
+
+    /// <summary>
+    /// Empty text options and zero numbers mean "not given". Paths are made absolute here, because
+    /// the engine's start moves the working directory to the program's folder.
+    /// </summary>
+    internal static SwarmRequest ToRequest(Arguments a)
+    {
+        if (!Enum.TryParse(a.Operation, true, out SwarmOperation operation))
+        {
+            throw new ArgumentException($"Unknown operation '{a.Operation}'.");
+        }
+        static string? Given(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
+        static string? FullPath(string? value) => Given(value) is { } path ? Path.GetFullPath(path) : null;
+        return new SwarmRequest
+        {
+            ProjectFile = FullPath(a.Filename) ?? "",
+            BuildPath = FullPath(a.BuildPath),
+            VariablesFile = FullPath(a.Vars),
+            Variables = a.V,
+            OrderedVariables = a.Va,
+            Seed = a.Seed,
+            Resolution = a.Resolution > 0 ? a.Resolution : null,
+            TargetNode = a.TargetNode,
+            Region = Given(a.Region),
+            Profile = Given(a.Profile),
+            IgnoreCache = a.IgnoreCache,
+            SafeMode = a.SafeMode,
+            Operation = operation,
+            ReportPath = FullPath(a.Report),
+            BudgetPath = FullPath(a.Budget),
+            BaselinePath = FullPath(a.Baseline),
+            ComparisonPath = FullPath(a.Current),
+            DetailedDiagnostics = a.DetailedDiagnostics,
+        };
+    }
+}

@@ -1,0 +1,87 @@
+using System.Text.Json;
+using DalsaTec.Gaea.Engine.Statistics;
+using DalsaTec.Gaea.Swarm;
+
+namespace Gaea.Tests.Swarm;
+
+public class SwarmCliTests
+{
+    private static Dictionary<string, string> Env(string dir) => new() { ["LOCALAPPDATA"] = dir, ["HOME"] = dir };
+
+    [Fact]
+    public void BadOptionExitsTwoWithUsage()
+    {
+        using var p = Run.Start("Gaea.Swarm.dll", Env(Run.TempDir()), "--bogus");
+        string err = p.StandardError.ReadToEnd();
+        Assert.True(p.WaitForExit(60_000));
+        Assert.Equal(2, p.ExitCode);
+        Assert.Contains("'--bogus'", err);
+        Assert.Contains("Usage:", err);
+    }
+
+    /// <summary>
+    /// Every operation starts the engine first; here that stops at the engine's hidden tables (not
+    /// shipped), ahead of the licence check, and is reported as a failed run, not a crash.
+    /// </summary>
+    [Theory]
+    [InlineData("-v", "height:0.5", "-Seed", "42", "-Resolution", "512")]
+    [InlineData("-Operation", "Statistics")]
+    [InlineData("-Operation", "Preflight", "-Budget", "budget.json")]
+    [InlineData("-Operation", "Profile", "-Report", "report.json")]
+    [InlineData("-Operation", "Compare", "-Baseline", "budget.json", "-Current", "budget.json")]
+    public void OperationsEndAtTheEngineStart(params string[] args)
+    {
+        var dir = Run.TempDir();
+        var project = Path.Combine(dir, "demo.terrain");
+        File.WriteAllText(project, "{}");
+        File.WriteAllText(Path.Combine(dir, "budget.json"), "{}");
+        using var p = Run.Start("Gaea.Swarm.dll", Env(dir), [project, .. args.Select(a => a.EndsWith(".json") ? Path.Combine(dir, a) : a)]);
+        string err = p.StandardError.ReadToEnd();
+        Assert.True(p.WaitForExit(60_000));
+        Assert.Equal(1, p.ExitCode);
+        Assert.Contains("Error: Failed", err);
+        Assert.False(File.Exists(Path.Combine(dir, "report.json")));
+    }
+
+    private static string Report(string dir, string name, double buildMs)
+    {
+        var report = new SwarmBuildReport { Operation = "Profile", Result = "Success", Version = "1", Resolution = 512, Level = StatisticsLevel.Enhanced, BuildExecutionMilliseconds = buildMs, Environment = new("os", "x64", 8, 1) };
+        var path = Path.Combine(dir, name);
+        SwarmProduction.Write(path, report);
+        return path;
+    }
+
+    [Fact]
+    public void ProfileReportIsWrittenAsJsonAndHtml()
+    {
+        var path = Report(Run.TempDir(), "profile.json", 200);
+        Assert.Equal(200, JsonDocument.Parse(File.ReadAllText(path)).RootElement.GetProperty("BuildExecutionMilliseconds").GetDouble());
+        Assert.Contains("\"BuildExecutionMilliseconds\": 200", File.ReadAllText(Path.ChangeExtension(path, ".html")));
+    }
+
+    [Fact]
+    public void CompareFailsOnlyARegressionOverTenPercent()
+    {
+        var dir = Run.TempDir();
+        string baseline = Report(dir, "a.json", 200), slower = Report(dir, "b.json", 230), steady = Report(dir, "c.json", 210);
+
+        var regressed = new SwarmBuildReport();
+        Assert.False(SwarmProduction.Compare(regressed, baseline, slower));
+        Assert.Equal("Fail", regressed.Checks.Single(c => c.Name == "Build execution milliseconds").Status);
+
+        var passed = new SwarmBuildReport();
+        SwarmProduction.Compare(passed, baseline, steady);
+        Assert.Equal("Pass", passed.Checks.Single(c => c.Name == "Build execution milliseconds").Status);
+    }
+
+    [Fact]
+    public void PreflightFailsAResolutionOutsideTheBudget()
+    {
+        var budget = Path.Combine(Run.TempDir(), "budget.json");
+        File.WriteAllText(budget, """{ "TargetResolution": 1024, "MaxNodeCount": 10, "RequireExports": false, "RequireNoErrors": false }""");
+        var report = new SwarmBuildReport { Resolution = 2048, NodeCount = 3, Analysis = new(3, 3, null, null, "") };
+
+        Assert.False(SwarmProduction.Preflight(report, budget));
+        Assert.Equal(new[] { "Fail", "Pass" }, report.Checks.Select(c => c.Status));
+    }
+}
