@@ -68,6 +68,22 @@ namespace DalsaTec.Gaea
 		public delegate void RenderCompletedHandler((Map map, PoolArray<byte> ldr) output, Node node);
 
 		public static event RenderCompletedHandler RenderCompleted;
+
+		/// <summary>Raised when the preview renderer is suspended or resumed.</summary>
+		internal static event Action EngineSuspended;
+		internal static event Action EngineResumed;
+
+		/// <summary>The total build time of the graph, for the status bar.</summary>
+		internal static string Elapsed => ProjectSession.TotalBuildTime;
+
+		/// <summary>Suspends (or resumes) the preview renderer.</summary>
+		internal static void SetSuspend(bool suspend = true)
+		{
+			if (Current != null) Current.IsSuspended = suspend;
+			(suspend ? EngineSuspended : EngineResumed)?.Invoke();
+		}
+
+		internal static void ToggleSuspend() => SetSuspend(!(Current?.IsSuspended ?? false));
 		
 		#endregion
 
@@ -410,7 +426,7 @@ namespace DalsaTec.Gaea
 				O.ViewportArea.ShowProgress();
 			}
 
-			Current.Render(node, Port == "Out" ? node.Out : node.GetPort(Port));
+			Current.Render(node, Port == "Out" ? node.Out : node.FindInputPort(Port));
 
 			if (node.IsHQ)
 			{

@@ -13,6 +13,15 @@ namespace DalsaTec.Gaea
 		/// </summary>
 		internal static bool EditorPreferDropdown { get; set; } = false;
 
+		/// <summary>Off by default: the colour picker opens in its compact form.</summary>
+		internal static bool ExpandedColorPicker { get; set; } = false;
+
+		/// <summary>Off by default: the graph is not autosaved on every change.</summary>
+		internal static bool AutosaveOnChange { get; set; } = false;
+
+		/// <summary>Off by default: node build metrics are not shown.</summary>
+		internal static bool ShowNodeMetrics { get; set; } = false;
+
 		/// <summary>
 		/// Will only mark new nodes as new to the current user. New nodes added in the most recent update will NOT show as new.
 		/// If disabled, it will show everyone what's new in every version since you've updated.

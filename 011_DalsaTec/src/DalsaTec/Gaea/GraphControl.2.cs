@@ -500,17 +500,17 @@ namespace DalsaTec.Gaea
             //if the two ports to connect are the same node and from port is an input, don't allow
             if (FromNode == ToNode)
             {
-                if (FromPort.Port.Type.HasFlag(PortType.Input) && ToPort.Port.Type.HasFlag(PortType.Output)) return false;
+                if (FromPort.Port.Type.HasFlag(PortType.In) && ToPort.Port.Type.HasFlag(PortType.Out)) return false;
             }
 
             //if the two ports to connect are the same node and from port is an output, don't allow
             if (FromNode == ToNode)
             {
-                if (FromPort.Port.Type.HasFlag(PortType.Output) && ToPort.Port.Type.HasFlag(PortType.Input)) return false;
+                if (FromPort.Port.Type.HasFlag(PortType.Out) && ToPort.Port.Type.HasFlag(PortType.In)) return false;
             }
 
             //don't allow outputs to connect to other outputs
-            if (FromPort != null && ToPort != null && FromPort.Port.Type.HasFlag(PortType.Output) && ToPort.Port.Type.HasFlag(PortType.Output)) return false;
+            if (FromPort != null && ToPort != null && FromPort.Port.Type.HasFlag(PortType.Out) && ToPort.Port.Type.HasFlag(PortType.Out)) return false;
 
             return true;
         }

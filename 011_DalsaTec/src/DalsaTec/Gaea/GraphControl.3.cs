@@ -818,7 +818,7 @@ namespace DalsaTec.Gaea
                 {
                     // Keys not found in the node metadata are ignored, so arbitrary dropped text
                     // creates no node.
-                    if (!Metadata.Metadata.ContainsKey(data))
+                    if (!PluginRegistry.Metadata.ContainsKey(data))
                     {
                         return;
                     }

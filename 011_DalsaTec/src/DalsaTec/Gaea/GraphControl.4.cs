@@ -691,15 +691,15 @@ public sealed partial class GraphControl : Control
 	{
 		if (Selection.Current is NodeElement nodeElement)
 		{
-			if (O.Project.NodeBookmarks.Contains(nodeElement.Id))
+			if (ProjectSession.CurrentTerrainState.NodeBookmarks.Contains(nodeElement.Id))
 			{
 				U.Add(U.GraphModified("Node " + nodeElement.Node.Name + " removed from bookmark"));
-				O.Project.NodeBookmarks.Remove(nodeElement.Id);
+				ProjectSession.CurrentTerrainState.NodeBookmarks.Remove(nodeElement.Id);
 			}
 			else
 			{
 				U.Add(U.GraphModified("Node " + nodeElement.Node.Name + " added to bookmark"));
-				O.Project.NodeBookmarks.Add(nodeElement.Id);
+				ProjectSession.CurrentTerrainState.NodeBookmarks.Add(nodeElement.Id);
 			}
 			O.Shell.UpdateBookmarkMenu();
 		}

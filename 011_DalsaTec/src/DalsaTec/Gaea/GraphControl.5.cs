@@ -63,7 +63,7 @@ namespace DalsaTec.Gaea
 		{
 			// The current zoom and location are stored on the active tab, so switching back to
 			// that tab can restore them.
-			var currentGraph = Terrain.GraphTabs.FirstOrDefault(x => x.Index == O.GraphArea.CurrentTabIndex);
+			var currentGraph = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == O.GraphArea.CurrentTabIndex);
 			if (currentGraph != null)
 			{
 				currentGraph.ZoomFactor = ViewportZoom;

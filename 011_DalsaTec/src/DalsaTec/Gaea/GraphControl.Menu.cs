@@ -101,6 +101,7 @@ namespace DalsaTec.Gaea
                 _miPinUnderlay.IsChecked = false;
                 MainWindow.SetUnderlay();
                 ne.IsUnderlay = false;
+                G.RaiseNodeUnunderlay(ne.Node);
                 // The workspace is not updated while a file is loading.
                 if (!O.IsLoading)
                 {
@@ -125,6 +126,7 @@ namespace DalsaTec.Gaea
                     MainWindow.Graph.UnderlayNode = ne.Id;
                     MainWindow.SetUnderlay();
                     ne.IsUnderlay = true;
+                    G.RaiseNodeUnderlay(ne.Node);
                     if (!O.IsLoading)
                     {
                         MainWindow.UpdateWorkspaceNodeUnderlay(ne.Node);
@@ -437,7 +439,7 @@ namespace DalsaTec.Gaea
                             PortElement child = ne.GetPort(port.Name);
                             if (child.Type != PortElementType.Collapsed)
                             {
-                                if (hidePrimary && child.Port.Type.HasFlag(PortType.Input | PortType.Additional))
+                                if (hidePrimary && child.Port.Type.HasFlag(PortType.In | PortType.Additional))
                                 {
                                     continue;
                                 }
@@ -490,7 +492,7 @@ namespace DalsaTec.Gaea
             {
                 if (menuItem.Tag is NodeElement nodeElement)
                 {
-                    nodeElement.Node.Ports.Add(new Port("Mask", PortType.Input) { Parent = nodeElement.Node , Order = 66});
+                    nodeElement.Node.Ports.Add(new Port("Mask", PortType.In) { Parent = nodeElement.Node , Order = 66});
                     nodeElement.SetMaskPort();
                     nodeElement.SetMaskPortVisibility();
 

@@ -306,7 +306,7 @@ public sealed partial class GraphControl : Control
 
     public NodeElement AddNode(string metadata, Float2 position = default, bool select = true)
     {
-        return AddNode(Metadata.Metadata[metadata].Create().Configure(enableUserDrivenEvents: false), position, select);
+        return AddNode(PluginRegistry.Metadata[metadata].Create().Configure(enableUserDrivenEvents: false), position, select);
     }
 
     public NodeElement AddNode(NodeMetadata metadata, Float2 position = default, bool select = true)
@@ -320,7 +320,7 @@ public sealed partial class GraphControl : Control
         {
             Id = node.Id,
             Position = position,
-            DisplayName = Metadata.Metadata[node.GetType().Name].Name,
+            DisplayName = PluginRegistry.Metadata[node.GetType().Name].Name,
             Graph = this,
             Node = node,
             DataContext = node
@@ -369,10 +369,10 @@ public sealed partial class GraphControl : Control
         // A key with a dot is looked up as a macro, any other key as a node type.
         if (!key.Contains("."))
         {
-            NodeMetadata nodeMetadata = Metadata.Metadata[key];
+            NodeMetadata nodeMetadata = PluginRegistry.Metadata[key];
             return AddNode(nodeMetadata, position);
         }
-        MacroMetadata macroMetadata = Metadata.MacroMetadata[key];
+        MacroMetadata macroMetadata = PluginRegistry.Macros[key];
         Macro node = new Macro
         {
             Name = macroMetadata.Name,
@@ -415,7 +415,7 @@ public sealed partial class GraphControl : Control
         {
             return Activator.CreateInstance(type) as Node;
         }
-        MacroMetadata macroMetadata = Metadata.MacroMetadata[item.Name];
+        MacroMetadata macroMetadata = PluginRegistry.Macros[item.Name];
         Macro node = new Macro
         {
             Name = macroMetadata.Name,

@@ -686,7 +686,7 @@ namespace DalsaTec.Gaea
                 ctxPortals.Items.Clear();
 
                 //only show portals if the where moving a link
-                if (Graph.FromPort.Port.Type.HasFlag(PortType.Input))
+                if (Graph.FromPort.Port.Type.HasFlag(PortType.In))
                 {
                     ctxPortals.Items.Add(new MenuItem() { Header = "Published portals.", IsEnabled = false });
 
@@ -1424,8 +1424,8 @@ namespace DalsaTec.Gaea
             // each node are used.
             for (int i = 0; i < nodes.Count - 1; i++)
             {
-                PortElement output = nodes[i].Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Output));
-                PortElement input = nodes[i + 1].Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Input));
+                PortElement output = nodes[i].Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Out));
+                PortElement input = nodes[i + 1].Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.In));
 
                 if (output is not null && input is not null)
                 {
@@ -1436,8 +1436,8 @@ namespace DalsaTec.Gaea
             NodeElement firstNode = nodes.First();
             NodeElement lastNode = nodes.Last();
 
-            PortElement firstInput = firstNode.Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Input));
-            PortElement lastOutput = lastNode.Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Output));
+            PortElement firstInput = firstNode.Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.In));
+            PortElement lastOutput = lastNode.Ports.FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Out));
 
             // Only links with both ends inside the stack count as inner links. Links that leave
             // the stack are handled by the entry and exit checks below.
@@ -1452,7 +1452,7 @@ namespace DalsaTec.Gaea
                 previousFirstNode.Id != firstNode.Id)
             {
                 PortElement oldInput = previousFirstNode.Ports
-                    .FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Input));
+                    .FirstOrDefault(p => p.Port.Type.HasFlag(PortType.In));
 
                 if (oldInput is not null)
                 {
@@ -1466,7 +1466,7 @@ namespace DalsaTec.Gaea
                 previousLastNode.Id != lastNode.Id)
             {
                 PortElement oldOutput = previousLastNode.Ports
-                    .FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Output));
+                    .FirstOrDefault(p => p.Port.Type.HasFlag(PortType.Out));
 
                 if (oldOutput is not null)
                 {
@@ -1640,7 +1640,7 @@ namespace DalsaTec.Gaea
                 return;
             }
 
-            PortElement inputPort = firstNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Input));
+            PortElement inputPort = firstNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.In));
             if (inputPort is null)
             {
                 return;
@@ -1669,8 +1669,8 @@ namespace DalsaTec.Gaea
             {
                 NodeElement fromNode = nodes[i];
                 NodeElement toNode = nodes[i + 1];
-                PortElement outputPort = fromNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Output));
-                PortElement inputPort = toNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Input));
+                PortElement outputPort = fromNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Out));
+                PortElement inputPort = toNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.In));
 
                 if (outputPort is not null && inputPort is not null)
                 {
@@ -1688,7 +1688,7 @@ namespace DalsaTec.Gaea
                 return;
             }
 
-            PortElement outputPort = lastNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Output));
+            PortElement outputPort = lastNode.Ports.FirstOrDefault(port => port.Port.Type.HasFlag(PortType.Out));
             if (outputPort is null)
             {
                 return;

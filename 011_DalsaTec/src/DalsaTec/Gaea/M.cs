@@ -23,13 +23,13 @@ namespace DalsaTec.Gaea
 		/// </summary>
 		internal static void AddToProject(string macroId)
 		{
-			if (!State.Project.Macros.Contains(macroId))
+			if (!ProjectSession.project.Macros.Contains(macroId))
 				AddToProject(LoadMacro($"{Paths.Macros}\\{macroId}.macro"));
 		}
 
 		internal static void AddToProject(MacroAsset asset)
 		{
-			MacroAsset project = State.Project.GetMacro(asset.Id);
+			MacroAsset project = ProjectSession.project.GetMacro(asset.Id);
 			// Same macro id at the same version is a no-op; a different version falls through and
 			// is added again.
 			if (project != null && project.Metadata.Id == asset.Metadata.Id)
@@ -40,7 +40,7 @@ namespace DalsaTec.Gaea
 
 
 			// Add an offset to all nodes in the asset, otherwise the nodes will be stepping all over this graph
-			int AssetIdJump = 1000 * (State.Project.Macros.Count + 1);
+			int AssetIdJump = 1000 * (ProjectSession.project.Macros.Count + 1);
 			Dictionary<int, Node> nodes = new Dictionary<int, Node>();
 			foreach ((int id, Node node) in asset.Terrain.Nodes)
 			{
@@ -90,7 +90,7 @@ namespace DalsaTec.Gaea
 			foreach (VarBinding binding in asset.Automation.Bindings)
 				binding.Node += AssetIdJump;
 
-			State.Project.AddMacro(asset);
+			ProjectSession.project.AddMacro(asset);
 		}
 
 		internal static void LoadAllMetadata()
@@ -154,9 +154,9 @@ namespace DalsaTec.Gaea
 			var currentState = State.Engine;
 
 			State.Engine = EngineState.Reset;
-			Project project = State.Project;
+			Project project = ProjectSession.project;
 			project.Macros ??= new List<string>();
-			foreach (string macroId in State.Project.Macros)
+			foreach (string macroId in ProjectSession.project.Macros)
 			{
 				try
 				{
@@ -186,7 +186,7 @@ namespace DalsaTec.Gaea
 			if (asset != null)
 			{
 				// Adding a macro into the project it was exported from is refused.
-				if (State.Project.Id == asset.Metadata.Source)
+				if (ProjectSession.project.Id == asset.Metadata.Source)
 					throw new Exception("You cannot add a Macro to its own source project.");
 
 				Version macroVer = asset.Metadata.GaeaVersionObject;
@@ -269,10 +269,10 @@ namespace DalsaTec.Gaea
 			{
 				Metadata = metadata,
 			};
-			asset.Terrain = State.Project.CurrentAsset.Terrain.Clone() as Terrain;
+			asset.Terrain = ProjectSession.project.CurrentAsset.Terrain.Clone() as Terrain;
 			// Automation is shared with the open project rather than cloned, so the defaults set
 			// below also change the project's variables.
-			asset.Automation = State.Project.CurrentAsset.Automation;
+			asset.Automation = ProjectSession.project.CurrentAsset.Automation;
 			asset.Type = AssetType.MacroAsset;
 
 			// defaults == current value

@@ -228,7 +228,7 @@ internal static class MRULocations
     internal static void Load()
     {
        if(File.Exists(file))
-            locations = Serialization.Deserialize<Dictionary<string, string>>(file, new Dictionary<string, string>()) as Dictionary<string, string>;
+            locations = FileUtils.DeserializeJsonOrDefault(file, new Dictionary<string, string>()) as Dictionary<string, string>;
         else
         {
             locations = new Dictionary<string, string>();
@@ -237,7 +237,7 @@ internal static class MRULocations
     }
     internal static void Save()
     {
-       Serialization.SerializeJson(file, locations);
+       FileUtils.WriteJsonFile(file, locations);
     }
     internal static string GetLocation(string key, string fallback = "")
     {

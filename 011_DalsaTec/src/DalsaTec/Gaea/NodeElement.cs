@@ -397,12 +397,12 @@ namespace DalsaTec.Gaea
 
         public PortElement[] GetIns()
         {
-            return Ins ??= Ports.Where(x => x.Port.Type == PortType.Input).ToArray();
+            return Ins ??= Ports.Where(x => x.Port.Type == PortType.In).ToArray();
         }
 
         public PortElement[] GetOuts()
         {
-            return Outs ??= Ports.Where(x => x.Port.Type == PortType.Output).ToArray();
+            return Outs ??= Ports.Where(x => x.Port.Type == PortType.Out).ToArray();
         }
 
         public PortElement GetPortUnderMouse()
@@ -422,7 +422,7 @@ namespace DalsaTec.Gaea
             // SetMaskPort's TryAdd allows for this earlier registration.
             if (Node.IsMasked)
             {
-                mask.Port = Node.GetMaskPort();
+                mask.Port = Node.FindInputPort("Mask");
                 _ports.Add("Mask", mask);
                 SetMaskPort();
             }
@@ -466,8 +466,8 @@ namespace DalsaTec.Gaea
             // The static and node events are unsubscribed and then subscribed, so re-templating
             // keeps one handler. BuildTimeUpdated is added without removal, so each template
             // application adds another handler.
-            GraphControl.AfterNodeConnected -= G_AfterNodeConnected;
-            GraphControl.AfterNodeConnected += G_AfterNodeConnected;
+            G.AfterNodeConnected -= G_AfterNodeConnected;
+            G.AfterNodeConnected += G_AfterNodeConnected;
             GraphControl.AfterNodeDisconnected -= G_AfterNodeDisconnected;
             GraphControl.AfterNodeDisconnected += G_AfterNodeDisconnected;
             Node.PortCountChanged -= Node_PortCountChanged;
@@ -481,8 +481,8 @@ namespace DalsaTec.Gaea
             BuildContext.BuildFinishedCancelled -= Build_BuildFinished;
             BuildContext.BuildFinishedCancelled += Build_BuildFinished;
             Node.BuildTimeUpdated += Node_BuildTimeUpdated;
-            GraphControl.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
-            GraphControl.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
+            G.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
+            G.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
             base.OnApplyTemplate();
         }
 
@@ -972,7 +972,7 @@ namespace DalsaTec.Gaea
                 return;
             }
 
-            if (portElement.Port.Type.HasFlag(PortType.Output))
+            if (portElement.Port.Type.HasFlag(PortType.Out))
             {
                 // look for existing
                 var connection = Graph.Connections
@@ -1036,7 +1036,7 @@ namespace DalsaTec.Gaea
                 return;
             }
 
-            if (portElement.Port.Type.HasFlag(PortType.Input))
+            if (portElement.Port.Type.HasFlag(PortType.In))
             {
                 // connect downstream
                 var connections = Graph.Connections.Where(x => x.Connection.Target.Parent.Id == Id).ToList();
@@ -1144,8 +1144,8 @@ namespace DalsaTec.Gaea
         {
             // The mask port is left out of the input count because it is drawn by the template's
             // own MaskPort element and not as a grid child.
-            ConfigurePortsBasedOnNodeSize(InPortsGrid, Node.Ins.Count(x => x.Name != "Mask"), ref collapsedInElement, PortType.Input);
-            ConfigurePortsBasedOnNodeSize(OutPortsGrid, Node.Outs.Length, ref collapsedOutElement, PortType.Output);
+            ConfigurePortsBasedOnNodeSize(InPortsGrid, Node.Ins.Count(x => x.Name != "Mask"), ref collapsedInElement, PortType.In);
+            ConfigurePortsBasedOnNodeSize(OutPortsGrid, Node.Outs.Length, ref collapsedOutElement, PortType.Out);
             // The connected-state refresh is queued at render priority so that it runs after the
             // collapsed placeholders created above exist.
             Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(IsMultiPortConnected));
@@ -1389,7 +1389,7 @@ namespace DalsaTec.Gaea
 
         public void SetMaskPort()
         {
-            mask.Port = Node.GetMaskPort();
+            mask.Port = Node.FindInputPort("Mask");
             // TryAdd is used because OnApplyTemplate may already have registered the mask under
             // the same key.
             _ports.TryAdd("Mask", mask);

@@ -22,6 +22,8 @@ namespace DalsaTec.Gaea
 	{
 		// Root UI controller (exposes areas and windows).
 		internal static Shell Shell { get; set; }
+		internal static Node SelectedNode { get => ProjectSession.SelectedNode; set => ProjectSession.SelectedNode = value; }
+		internal static Node ActiveNode => ProjectSession.ActiveNode;
 
 		/// <summary>
 		/// Area shortcuts return null until the Shell is set.

@@ -19,8 +19,8 @@ namespace DalsaTec.Gaea
 
             DarkNet.Instance.SetWindowThemeWpf(this, Theme.Dark);
             InitializeComponent();
-            UIScaler.ScaleX = Shell.UIScale;
-            UIScaler.ScaleY = Shell.UIScale;
+            UIScaler.ScaleX = O.UIScale;
+            UIScaler.ScaleY = O.UIScale;
             this.Loaded += RegionWindow_Loaded;
             Closing += RegionWindow_Closing;
         }
@@ -110,7 +110,7 @@ namespace DalsaTec.Gaea
         {
             Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
             Shell.RegionPreviewMenuVisibility();
-            Shell.BuildArea.Reload(false);
+            O.BuildArea.Reload(false);
             if(FxWindow.Selected != null)
             {
                 regions.LivePreview = true;

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -29,10 +30,10 @@ namespace DalsaTec.Gaea
             }
             // Single-line form built from VariableStore.ToCommandLine(), trimmed so that an empty
             // variable set leaves no trailing space. This is what finally reaches the clipboard.
-            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" -filename {Session.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
+            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" -filename {ProjectSession.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
             // Multi-line form shown in the dialog, with one "-v key=value" per line and values
             // quoted when needed. With no variables it is just the exe path and the filename.
-            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    -filename {Session.Filename.Surround()}{variable.ToString().TrimEnd()}";
+            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    -filename {ProjectSession.Filename.Surround()}{variable.ToString().TrimEnd()}";
             var save = QTaskDialogButton.Primary("copy", "Copy to Clipboard");
             var close = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary);
             var options = new QTaskDialogOptions
@@ -68,12 +69,12 @@ namespace DalsaTec.Gaea
         private void CommandBatchBuild()
         {
             Log.Verbose("action-FFD190");
-            if (!File.Exists(Session.Filename))
+            if (!File.Exists(ProjectSession.Filename))
             {
                 MboxService.MBox(this, "You must save the file before executing a Batch Build.", "Save File to Proceed", MessageBoxButton.OK, QTaskDialogIcon.Information);
                 return;
             }
-            if (Session.RefusesBatchBuilds())
+            if (ProjectSession.RefusesBatchBuilds())
             {
                 MboxService.MBox(this, "Batch Builds are not available in your edition.", "Gaea", MessageBoxButton.OK, QTaskDialogIcon.Information);
                 return;
@@ -103,7 +104,7 @@ namespace DalsaTec.Gaea
             var result = SavePrompt();
             switch (result)
             {
-                case SavePromptResult.Yes:
+                case SavePromptResult.Save:
                     SaveFile();
                     break;
                 case SavePromptResult.Cancel:
@@ -123,14 +124,14 @@ namespace DalsaTec.Gaea
             // and annotation setup.
             O.IsLoading = true;
             O.Graph.Selection.Clear(false);
-            Session.CreateNew();
+            ProjectSession.CreateNew();
             // The resolution carried over is capped at the default, never raised.
-            Session.State.Sizing.Resolution = Math.Min(Session.State.Sizing.Resolution, Session.GetDefaultResolution());
+            ProjectSession.State.Sizing.Resolution = Math.Min(ProjectSession.State.Sizing.Resolution, ProjectSession.GetDefaultResolution());
             B.ClearViewport();
             NodeViewer.ClearCache();
-            UpdateProjectName(Session.Filename);
+            UpdateProjectName(ProjectSession.Filename);
             BuildState.Metadata = null;
-            Session.CurrentPortion = CurrentPortion.Unknown;
+            ProjectSession.CurrentPortion = CurrentPortion.Unknown;
             ResetRegionPreviewMenu();
             GraphArea.Reset(false);
             O.Explorer.RecreateTree();
@@ -146,7 +147,7 @@ namespace DalsaTec.Gaea
             SetResolutionMenuItem();
             ClearAutoSaves();
             O.Shell.RegionPreviewMenuVisibility();
-            Session.LastTimeSaved = DateTime.Now;
+            ProjectSession.LastSaveTime = DateTime.Now;
 
         }
 
@@ -168,7 +169,7 @@ namespace DalsaTec.Gaea
         internal void ClearAutoSaves()
         {
             Log.Verbose("action-CC9FCC");
-            Session.AutoSaves.Clear();
+            ProjectSession.AutoSaves.Clear();
             RecreateAutosaveMenu();
         }
 
@@ -178,7 +179,7 @@ namespace DalsaTec.Gaea
             var result = SavePrompt();
             switch (result)
             {
-                case SavePromptResult.Yes:
+                case SavePromptResult.Save:
                     SaveFile();
                     break;
                 case SavePromptResult.Cancel:
@@ -194,9 +195,9 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-0C87BA");
             // Data is frozen to disk only when caching is requested and the cache is not already
             // frozen.
-            if (UserPrefs.Options.Cache.AlwaysSaveCache || Session.State.Runtime.PersistOnSave)
+            if (UserPrefs.Options.Cache.AlwaysSaveCache || ProjectSession.State.Runtime.PersistOnSave)
             {
-                if (!Session.IsDiskCacheFrozen)
+                if (!ProjectSession.IsDiskCacheFrozen)
                 {
                     // The progress dialog is shown for the duration of the freeze and closed when
                     // disposed at the end of this block.
@@ -220,14 +221,14 @@ namespace DalsaTec.Gaea
             ColorPickerRepository.ClearAllHistories();
             ChangeFilenameColor(false);
             B.ClearViewport();
-            Session.LastTimeSaved = DateTime.Now;
+            ProjectSession.LastSaveTime = DateTime.Now;
         }
 
         private void Session_FileOpenFailed(string filename, string reason)
         {
             Log.Verbose("action-DF8BBD");
             MboxService.MBox(this, $"Failed to open file: {Path.GetFileName(filename)}", $"Failed to open file.\n\n{reason}",MessageBoxButton.OK,QTaskDialogIcon.Error);
-            Session.CloseFile();
+            ProjectSession.CloseFile();
         }
 
         internal void SaveFile()
@@ -259,11 +260,11 @@ namespace DalsaTec.Gaea
                 Log.Error(ex.ToStringDemystified());
             }
             string backup;
-            backup = Session.Filename;
+            backup = ProjectSession.Filename;
             // Clearing the filename forces the save dialog below to open. The previous name is
             // kept in backup so the dialog can suggest its incremented name.
-            if(SaveAs) Session.Filename = null;
-            var fileName = Session.Filename;
+            if(SaveAs) ProjectSession.Filename = null;
+            var fileName = ProjectSession.Filename;
             // A name that is empty, "Untitled" or not ending in ".terrain" is treated as unsaved,
             // so the user must pick a file.
             if(string.IsNullOrEmpty(fileName) || fileName == "Untitled" || !fileName.EndsWith(".terrain"))
@@ -315,21 +316,21 @@ namespace DalsaTec.Gaea
             }
             MRULocations.SetLocation("save", Path.GetDirectoryName(fileName));
             // Session state is updated only after every rejection check has passed. If
-            // Factory.SaveProj then fails, Session.Filename already points at the new name.
-            Session.Filename = fileName;
-            Session.LastTimeSaved = DateTime.Now;
+            // Factory.SaveProj then fails, ProjectSession.Filename already points at the new name.
+            ProjectSession.Filename = fileName;
+            ProjectSession.LastSaveTime = DateTime.Now;
             txbFileName.Text = fileName;
             UpdateProjectName(fileName);
             // Nodes must flush their state before the project is serialised.
             foreach (var n in GraphDocument.Nodes)
                 n.OnSaving();
 
-            Session.Project.Metadata["ModifiedVersion"] = Assembly.VersionString;
-            Session.Project.Metadata["DateLastSaved"] = DateTime.Now.ToString("u");
+            ProjectSession.project.Metadata["ModifiedVersion"] = Assembly.VersionString;
+            ProjectSession.project.Metadata["DateLastSaved"] = DateTime.Now.ToString("u");
             var camera = O.Viewport.GetCamera();
             // Orbit packs yaw, distance and pitch into X, Y and Z. Settings carries the target
             // position.
-            Session.Project.CurrentTerrain.State.Viewport.Camera = new CameraPreset
+            ProjectSession.project.CurrentTerrain.State.Viewport.Camera = new CameraPreset
             {
                 Orbit = new Float3(camera.Yaw, camera.Distance, camera.Pitch),
                 Settings = new Float3(camera.Target.X, camera.Target.Y, camera.Target.Z)
@@ -337,12 +338,12 @@ namespace DalsaTec.Gaea
             // Bookmarks and node references are pruned before serialising, so the saved file holds
             // no IDs of deleted nodes.
             SanitizeStateObject();
-            Session.Project.CurrentAsset.Annotations = O.annotationHost.Save();
+            ProjectSession.project.CurrentAsset.Annotations = O.annotationHost.Save();
 
             try
             {
                 // attempt to save
-                Factory.SaveProj(fileName, Session.Project);
+                Factory.SaveProj(fileName, ProjectSession.project);
             }
             catch (Exception e)
             {
@@ -366,7 +367,7 @@ namespace DalsaTec.Gaea
                 Factory.DirectoryCloneFiles(oldCachePath, newCachePath);
                 oldCachePath = "";
             }
-            Session.SaveRecentFiles();
+            ProjectSession.SaveRecentFiles();
             User.MRU_TOR.AddItem(fileName, false);
             User.MRU_SUPER.AddItem(fileName, false);
             RecreateMRU();
@@ -391,7 +392,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-442A99");
             var orphans = GraphDocument.Nodes
-                .Where(x => Session.Terrain.GraphTabs.All(g => g.Index != x.GraphIndex)).ToArray();
+                .Where(x => ProjectSession.Terrain.GraphTabs.All(g => g.Index != x.GraphIndex)).ToArray();
             if (orphans.Any())
             {
                 var result = MboxService.MBox(this, "Gaea found orphan nodes in this file. Should it place them in new tabs for you to review? If you say NO, then the orphan nodes will be deleted.", "Review Orphan Nodes?", MessageBoxButton.YesNo, QTaskDialogIcon.Information);
@@ -406,11 +407,11 @@ namespace DalsaTec.Gaea
                     // the orphans reappear under it. Order is appended at the end.
                     foreach (var grp in orphans.Select(x => x.GraphIndex).Distinct().ToArray())
                     {
-                        Session.Terrain.GraphTabs.Add(new GraphTab
+                        ProjectSession.Terrain.GraphTabs.Add(new GraphTab
                         {
                             Name = $"Recovered Graph {grp}",
                             Index = grp,
-                            Order = Session.Terrain.GraphTabs.Count
+                            Order = ProjectSession.Terrain.GraphTabs.Count
                         });
                     }
                 }
@@ -425,11 +426,11 @@ namespace DalsaTec.Gaea
             {
                 // Iterates over a snapshot because entries are removed from the live collection
                 // inside the loop.
-                var ids = Session.State.NodeBookmarks.ToArray();
+                var ids = ProjectSession.State.NodeBookmarks.ToArray();
                 for (var i = 0; i < ids.Length; i++)
                 {
                     if(!GraphDocument.Nodes.ContainsKey(ids[i]))
-                        Session.State.NodeBookmarks.Remove(ids[i]);
+                        ProjectSession.State.NodeBookmarks.Remove(ids[i]);
                 }
             }
             catch (Exception)
@@ -438,12 +439,12 @@ namespace DalsaTec.Gaea
             }
 
             // check for existence of selected, locked, and underlay ID
-            if (!GraphDocument.Nodes.ContainsKey(Session.State.SelectedNode))
-                Session.State.SelectedNode = -1;
-            if (!GraphDocument.Nodes.ContainsKey(Session.State.LockedNode))
-                Session.State.LockedNode = 0;
-            if (!GraphDocument.Nodes.ContainsKey(Session.State.UnderlayNode))
-                Session.State.UnderlayNode = 0;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.SelectedNode))
+                ProjectSession.State.SelectedNode = -1;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.LockedNode))
+                ProjectSession.State.LockedNode = 0;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.UnderlayNode))
+                ProjectSession.State.UnderlayNode = 0;
         }
 
         /// <summary>
@@ -485,7 +486,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-688CB9");
             // With non-central storage the thumbnail sits beside the project as a .jpg of the same
             // name, and the argument is ignored.
-            if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.Central) return System.IO.Path.ChangeExtension(Session.Filename,".jpg");
+            if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.Central) return System.IO.Path.ChangeExtension(ProjectSession.Filename,".jpg");
             return $"{Paths.Thumbnails}\\" + Factory.SafeFilename(file) + ".jpg";
         }
 
@@ -497,8 +498,8 @@ namespace DalsaTec.Gaea
             oldCachePath = ProjectCache.CurrentPath;
             SaveAs = true;
             SaveFile();
-            if (Session.Filename != null)
-                UpdateProjectName(Session.Filename);
+            if (ProjectSession.Filename != null)
+                UpdateProjectName(ProjectSession.Filename);
             SaveAs = false;
         }
 
@@ -507,7 +508,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-4A5A38");
             // A file never written to disk has nothing to increment, so this falls back to a
             // normal save, which prompts for a name.
-            if (!File.Exists(Session.Filename))
+            if (!File.Exists(ProjectSession.Filename))
             {
                 SaveFile();
                 return;
@@ -515,7 +516,7 @@ namespace DalsaTec.Gaea
             oldCachePath = ProjectCache.CurrentPath;
             // Setting the incremented name first means SaveFile sees a valid .terrain name and
             // writes without a dialog.
-            Session.Filename = Increment(Session.Filename);
+            ProjectSession.Filename = Increment(ProjectSession.Filename);
             SaveFile();
         }
 
@@ -523,7 +524,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-EA9AAF");
             // An explicit name wins. Otherwise only the file part of the session path is used.
-            var tmpName = name ?? Path.GetFileName(Session.Filename);
+            var tmpName = name ?? Path.GetFileName(ProjectSession.Filename);
             txbFileName.Text = Path.GetFileNameWithoutExtension(tmpName);
             Title = $"Gaea {Assembly.Version} ({Assembly.Version.Revision}) - {tmpName}";
         }
@@ -546,7 +547,7 @@ namespace DalsaTec.Gaea
             import.Filename = file;
             // The import node is placed at the centre of the visible graph area of the current
             // tab.
-            var tab = Session.Terrain.GraphTabs[NodeViewer.CurrentIndex].ViewportLocation;
+            var tab = ProjectSession.Terrain.GraphTabs[NodeViewer.CurrentIndex].ViewportLocation;
             // Offset by half the graph control's size from the tab's viewport location.
             tab.X += (float)O.Graph.ActualWidth / 2;
             tab.Y += (float)O.Graph.ActualHeight / 2;

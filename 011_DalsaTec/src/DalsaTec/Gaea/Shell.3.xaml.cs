@@ -48,7 +48,7 @@ namespace DalsaTec.Gaea
             Terrain.State = ExecutionContext.Import;
 
             // local hashset of taken tab indexes
-            var tabIndexes = Terrain.GraphTabs.Select(x => x.Index).ToHashSet();
+            var tabIndexes = ProjectSession.Terrain.GraphTabs.Select(x => x.Index).ToHashSet();
 
             // a dictionary mapping original tab index to new tab index
             var mapping = new Dictionary<int, int>();
@@ -83,7 +83,7 @@ namespace DalsaTec.Gaea
                 }
 
                 // add graph tab
-                Terrain.GraphTabs.Add(importedTab);
+                ProjectSession.Terrain.GraphTabs.Add(importedTab);
 
                 // track we added this tab
                 tabIndexes.Add(value);
@@ -362,7 +362,7 @@ namespace DalsaTec.Gaea
             // newest imported tab.
             ImportTerrain(terrain, file);
 
-            var tab = Terrain.GraphTabs.Last();
+            var tab = ProjectSession.Terrain.GraphTabs.Last();
 
             EntryPoint.GraphArea.SelectGraphTab(tab.Index);
             EntryPoint.Graph.ZoomExtents();

@@ -31,28 +31,28 @@ public partial class Shell : Window
     {
         Log.Verbose("action-E62A6C");
         O.Graph.Selection.Clear(false);
-        Session.HideTerminalForNewProject();
+        ProjectSession.HideTerminalForNewProject();
         ClearAutoSaves();
-        Session.Open(fileName, false);
+        ProjectSession.Open(fileName, false);
     }
 
     private void Session_FileOpening(string filename)
     {
         Log.Verbose("action-2EC51D");
         CloseFile();
-        Session.SaveStartupProject();
+        ProjectSession.SaveStartupProject();
         SetupNewFile();
-        UpdateProjectName(Session.ProjectName);
+        UpdateProjectName(ProjectSession.ProjectName);
     }
 
     private void RecreateGraphFromTerrain()
     {
         Log.Verbose("action-5986D8");
         O.IsLoading = true;
-        PropertiesView.LoadNodes(Session.Terrain);
-        PropertiesView.SelectedDocumentId = Session.Project.SelectedTab;
+        PropertiesView.LoadNodes(ProjectSession.Terrain);
+        PropertiesView.SelectedDocumentId = ProjectSession.project.SelectedTab;
         GraphArea.graph.Reconstruct();
-        GraphArea.SelectGraphTab(Session.Project.SelectedTab);
+        GraphArea.SelectGraphTab(ProjectSession.project.SelectedTab);
         O.Explorer.RecreateTree();
         O.IsLoading = false;
     }
@@ -62,7 +62,7 @@ public partial class Shell : Window
         Log.Verbose("action-9A4FB6");
         if (Keyboard.IsKeyDown(Key.LeftShift))
         {
-            foreach (KeyValuePair<int, CacheCollection> cc in Session.GetCacheCollections(CacheClusters.Default))
+            foreach (KeyValuePair<int, CacheCollection> cc in ProjectSession.GetCacheCollections(CacheClusters.Default))
             {
                 foreach (Cache cache in cc.Value.Values) cache.Offload();
             }
@@ -78,7 +78,7 @@ public partial class Shell : Window
                 ShowAlert("Cache", "Passive cache was not found.", AlertType.Warning);
             }
 
-            Session.TriggerCacheStatusChanged();
+            ProjectSession.TriggerCacheStatusChanged();
         }
     }
 
@@ -93,8 +93,8 @@ public partial class Shell : Window
         // throws on a duplicate node id.
         Node[] nodes = GraphNodes.Current.ToArray();
         Dictionary<int, Node> lookup = nodes.ToDictionary(x => x.Id);
-        MigrationReport report = Session.Startup;
-        string document = Session.Terrain.Id.ToString();
+        MigrationReport report = ProjectSession.Startup;
+        string document = ProjectSession.Terrain.Id.ToString();
         foreach (Node node in nodes)
         {
             List<Port> current = node.Metadata.Instance.Ports;
@@ -234,7 +234,7 @@ public partial class Shell : Window
             Destination = to,
             Record = record
         });
-        Session.Startup?.Add(Session.Terrain.Id.ToString(), node.Id,
+        ProjectSession.Startup?.Add(ProjectSession.Terrain.Id.ToString(), node.Id,
             node.Name, "Connection removed", detail, true);
         Log.Warning($"Connection removed: {detail}");
         port.Record = null;
@@ -280,7 +280,7 @@ public partial class Shell : Window
         catch (Exception ex)
         {
             string message = $"Could not preserve recovery metadata: {ex.Message}";
-            Session.Startup?.Add(Session.Terrain.Id.ToString(), node.Id,
+            ProjectSession.Startup?.Add(ProjectSession.Terrain.Id.ToString(), node.Id,
                 node.Name, "Recovery metadata unavailable", message, true);
             Log.Warning(message);
         }
@@ -317,8 +317,8 @@ public partial class Shell : Window
         {
             // A backup is made only when the stored Version parses and is older than the current
             // file format. A missing or unparsable version skips the copy without any error.
-            if (Session.Graph.Metadata.ContainsKey("Version") &&
-                System.Version.TryParse(Session.Graph.Metadata["Version"],
+            if (ProjectSession.project.Metadata.ContainsKey("Version") &&
+                System.Version.TryParse(ProjectSession.project.Metadata["Version"],
                     out System.Version savedVersion) &&
                 savedVersion < AppVersion.FileFormat)
             {
@@ -338,15 +338,15 @@ public partial class Shell : Window
         }
     }
 
-    private void Session_FileSaved(Session.SaveType saveType, string filename = "",
+    private void Session_FileSaved(ProjectSession.SaveMode saveType, string filename = "",
         string reason = "")
     {
         Log.Verbose("action-23B7D0");
-        if (saveType == Session.SaveType.Autosave)
+        if (saveType == ProjectSession.SaveMode.Autosave)
         {
             // AutosaveIndex only counts up during the session, so each menu label stays distinct
             // even when times repeat.
-            Session.MruAutosaves.Add($"Autosave {AutosaveIndex} @ {DateTime.Now:HH:mm:ss}", filename);
+            ProjectSession.MruAutosaves.Add($"Autosave {AutosaveIndex} @ {DateTime.Now:HH:mm:ss}", filename);
             AutosaveIndex++;
         }
 
@@ -362,7 +362,7 @@ public partial class Shell : Window
             return;
         }
 
-        ExecutionContext context = Session.GraphContext;
+        ExecutionContext context = ProjectSession.GraphContext;
         // Presets apply only to nodes the user adds. Nodes created during a recompute or preview
         // keep their current settings.
         if (context != ExecutionContext.Recompute && context != ExecutionContext.Preview)
@@ -424,7 +424,7 @@ public partial class Shell : Window
         Log.Verbose("action-D9B94A");
         // Needs a render context and a last render, because flat view is built from
         // LastRender.Bytes.
-        if (Session.Context is null || LastRender.Bytes is null)
+        if (ProjectSession.Context is null || LastRender.Bytes is null)
         {
             return;
         }
@@ -439,7 +439,7 @@ public partial class Shell : Window
             }
             else
             {
-                B.Render(Session.Context, "Out");
+                B.Render(ProjectSession.Context, "Out");
             }
         }
         catch (Exception ex)
@@ -522,7 +522,7 @@ public partial class Shell : Window
 
     private void MiReload_OnClick(object sender, RoutedEventArgs e)
     {
-        Session.Reload();
+        ProjectSession.Reload();
     }
 
     private void Graph_SelectionChanged(object sender)
@@ -589,7 +589,7 @@ public partial class Shell : Window
             {
                 // A node editor is open, so its properties are closed before a connection is
                 // shown.
-                if (Session.Context is not null)
+                if (ProjectSession.Context is not null)
                 {
                     HandleNoSingleSelection();
                 }
@@ -607,7 +607,7 @@ public partial class Shell : Window
             }
             else
             {
-                if (Session.Context is not null)
+                if (ProjectSession.Context is not null)
                 {
                     HandleNoSingleSelection();
                 }
@@ -650,7 +650,7 @@ public partial class Shell : Window
                 break;
 
             case ConnectionElement ce:
-                if (Session.Context is not null)
+                if (ProjectSession.Context is not null)
                 {
                     HandleNoSingleSelection(true);
                 }
@@ -689,23 +689,23 @@ public partial class Shell : Window
         Log.Verbose("action-9D8925");
         if (!skipCheck)
         {
-            if (O.Graph.Selection.IsNone && Session.Context == null &&
+            if (O.Graph.Selection.IsNone && ProjectSession.Context == null &&
                 PropertiesView.Connection is null && PropertiesView.Group is null)
             {
                 return;
             }
 
-            if (O.Graph.Selection.Current is ConnectionElement && Session.Context == null)
+            if (O.Graph.Selection.Current is ConnectionElement && ProjectSession.Context == null)
             {
                 return;
             }
 
-            if (O.Graph.Selection.Current is GroupElement && Session.Context == null)
+            if (O.Graph.Selection.Current is GroupElement && ProjectSession.Context == null)
             {
                 return;
             }
 
-            if (Session.Context == null && PropertiesView.Connection is null && PropertiesView.Group is null)
+            if (ProjectSession.Context == null && PropertiesView.Connection is null && PropertiesView.Group is null)
             {
                 PropertiesView.ClearSelections();
                 O.Graph.PreviousElement = null;
@@ -714,7 +714,7 @@ public partial class Shell : Window
             }
         }
 
-        if (Session.Context != null)
+        if (ProjectSession.Context != null)
         {
             PropertiesView.ClearSelections();
         }

@@ -97,20 +97,20 @@ public partial class Shell : global::System.Windows.Window
 		KeyUp += Shell_KeyUp;
 		StateChanged += OnStateChanged;
 		Drop += Shell_Drop;
-		Session.FileOpening += Session_FileOpening;
-		Session.FileOpened += Session_FileOpened;
-		Session.FileOpenFailed += Session_FileOpenFailed;
-		Session.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
-		Session.RaiseLicenseLost += Session_RaiseLicenseLost;
-		Session.LicenseStatusUpdated += Session_LicenseStatusUpdated;
-		Session.FileNewInitialized += Session_FileNewInitialized;
+		ProjectSession.FileOpening += Session_FileOpening;
+		ProjectSession.FileOpened += Session_FileOpened;
+		ProjectSession.FileOpenFailed += Session_FileOpenFailed;
+		ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
+		ProjectSession.RaiseLicenseLost += Session_RaiseLicenseLost;
+		ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
+		ProjectSession.FileNewInitialized += Session_FileNewInitialized;
 		Activated += Shell_Activated;
 		Deactivated += Shell_Deactivated;
-		Session.SuspendRenderer += Session_SuspendRenderer;
-		Session.ResumeRenderer += Session_ResumeRenderer;
-		Session.DirtyStateChanged += Session_DirtyStateChanged;
-		Engine.Build.EngineSuspended += Build_EngineSuspended;
-		Engine.Build.EngineResumed += Build_EngineResumed;
+		ProjectSession.SuspendRenderer += Session_SuspendRenderer;
+		ProjectSession.ResumeRenderer += Session_ResumeRenderer;
+		ProjectSession.DirtyStateChanged += Session_DirtyStateChanged;
+		B.EngineSuspended += Build_EngineSuspended;
+		B.EngineResumed += Build_EngineResumed;
 		Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;
 		UndoHandlers();
 		btnCPU.Visibility = WPF.ToVisibility(User.ShowCpuButton);
@@ -201,7 +201,7 @@ public partial class Shell : global::System.Windows.Window
 	private void Session_FileNewInitialized(object sender)
 	{
 		Serilog.Log.Verbose("action-5DD5D0");
-		Session.StartTime = DateTime.Now;
+		ProjectSession.StartTime = DateTime.Now;
 	}
 
 	private static void Session_ResumeRenderer()
@@ -288,7 +288,7 @@ public partial class Shell : global::System.Windows.Window
 		{
 			return;
 		}
-		if (promptResult == SavePromptResult.Yes)
+		if (promptResult == SavePromptResult.Save)
 		{
 			SaveFile();
 		}
@@ -385,8 +385,8 @@ public partial class Shell : global::System.Windows.Window
 		// once across repeated setup.
 		GraphArea.graph.SelectionChanged -= Graph_SelectionChanged;
 		GraphArea.graph.SelectionChanged += Graph_SelectionChanged;
-		Engine.Build.BuildFinished -= Build_BuildFinished;
-		Engine.Build.BuildFinished += Build_BuildFinished;
+		BuildOrchestrator.NodeFinished -= Build_BuildFinished;
+		BuildOrchestrator.NodeFinished += Build_BuildFinished;
 		GraphArea.CreateGraphTabs();
 		GraphArea.graph.Focus();
 		O.Graph.PreviewKeyDown -= Graph_PreviewKeyDown;
@@ -420,25 +420,25 @@ public partial class Shell : global::System.Windows.Window
 		}
 		// The build manager is started as a separate process in manager mode with the saved file
 		// path, so the file must already exist on disk, which VerifyNetworkBuild checks.
-		global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo("Gaea.BuildManager.exe", new[] { "manager", "-filename", Session.FileName }));
+		global::System.Diagnostics.Process.Start(new global::System.Diagnostics.ProcessStartInfo("Gaea.BuildManager.exe", new[] { "manager", "-filename", ProjectSession.FileName }));
 	}
 
 	private bool VerifyNetworkBuild()
 	{
 		Serilog.Log.Verbose("action-120C70");
-		if (!File.Exists(Session.FileName))
+		if (!File.Exists(ProjectSession.FileName))
 		{
 			MboxService.MBox(this, "You must save the file before running a Network Build.", "File not found");
 			return false;
 		}
-		if (Session.CurrentFile.Mode.HybridSubdivision == HybridSubdivision.None)
+		if (ProjectSession.CurrentFile.Mode.HybridSubdivision == HybridSubdivision.None)
 		{
 			MboxService.MBox(this, "Subdivision is set to none in build settings. For Network Build to work, Subdivision should be set to either Faster, Better or Slower.", "Subdivision is set to None");
 			return false;
 		}
 		// Nodes whose metadata requires baking must carry the Baked override, because workers do
 		// not evaluate such generators themselves.
-		if (Session.CurrentFile.Nodes.Any((Node x) => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked))
+		if (ProjectSession.CurrentFile.Nodes.Any((Node x) => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked))
 		{
 			MboxService.MBox(this, "There are unbaked generator nodes in the graph. They must be baked before a Network Build can be executed.", "Unbaked generator nodes found");
 			return false;

@@ -68,7 +68,7 @@ namespace DalsaTec.Gaea
 
 			internal bool HasNoGraphTab(DalsaTec.Gaea.Engine.Fx.Node x)
 			{
-				return global::System.Linq.Enumerable.All(Session.Terrain.GraphTabs, (DalsaTec.Gaea.Engine.Fx.GraphTab g) => g.Index != x.GraphIndex);
+				return global::System.Linq.Enumerable.All(ProjectSession.Terrain.GraphTabs, (DalsaTec.Gaea.Engine.Fx.GraphTab g) => g.Index != x.GraphIndex);
 			}
 
 			internal int NodeId(DalsaTec.Gaea.Engine.Fx.Node x)
@@ -101,9 +101,9 @@ namespace DalsaTec.Gaea
 			/// </summary>
 			internal void RestoreCamera()
 			{
-				if (Session.Document.CurrentTerrain.State.Viewport.Camera.Orbit != Float3.Zero)
+				if (ProjectSession.Document.CurrentTerrain.State.Viewport.Camera.Orbit != Float3.Zero)
 				{
-					CameraPreset camera = Session.Document.CurrentAsset.State.Viewport.Camera;
+					CameraPreset camera = ProjectSession.Document.CurrentAsset.State.Viewport.Camera;
 					// The orbit is passed in Y, X, Z order.
 					O.Viewport?.SetCamera(new CameraPosition(camera.Orbit.Y, camera.Orbit.X, camera.Orbit.Z, camera.Settings));
 				}
@@ -228,7 +228,7 @@ namespace DalsaTec.Gaea
 
 			internal async Task RunPendingAsync()
 			{
-				await Session.RunPendingAsync();
+				await ProjectSession.RunPendingAsync();
 			}
 
 			internal decimal MemoryCapacity(Memory x)
@@ -276,12 +276,12 @@ namespace DalsaTec.Gaea
 
 			internal bool IsGpu(DeviceInfo x)
 			{
-				return x.DeviceType == DeviceType.GPU;
+				return x.DeviceType == DeviceType.GpuDiscrete;
 			}
 
 			internal void UpdateAboutButton()
 			{
-				O.Shell.bAbout.Content = $"Gaea {VersionInfo.Version} ({VersionInfo.Version.Revision}) {Session.FormatLicense(Session.GetLicense())}";
+				O.Shell.bAbout.Content = $"Gaea {VersionInfo.Version} ({VersionInfo.Version.Revision}) {ProjectSession.FormatLicense(ProjectSession.GetLicense())}";
 			}
 
 			internal bool IsActiveBakingNode(DalsaTec.Gaea.Engine.Fx.Node x)
@@ -454,7 +454,7 @@ namespace DalsaTec.Gaea
 			{
 				if (x.Name == record.FromPort)
 				{
-					return x.Type.HasFlag(PortType.Output);
+					return x.Type.HasFlag(PortType.Out);
 				}
 				return false;
 			}
@@ -463,7 +463,7 @@ namespace DalsaTec.Gaea
 			{
 				if (x.Name == record.ToPort)
 				{
-					return x.Type.HasFlag(PortType.Input);
+					return x.Type.HasFlag(PortType.In);
 				}
 				return false;
 			}
@@ -564,7 +564,7 @@ namespace DalsaTec.Gaea
 				{
 					try
 					{
-						await Session.ReleaseLicenseAsync(false);
+						await ProjectSession.ReleaseLicenseAsync(false);
 					}
 					catch (Exception ex)
 					{
@@ -698,7 +698,7 @@ namespace DalsaTec.Gaea
 					}
 					// Nodes with no "Out" output are forced to Ready so the build runs them. Their
 					// earlier state is saved first so Build can put it back.
-					if (Session.GetOutput(node.Id, "Out") == null)
+					if (ProjectSession.GetOutput(node.Id, "Out") == null)
 					{
 						shell.oldStates.Add(node, node.State);
 						node.State = NodeState.Ready;
@@ -709,12 +709,12 @@ namespace DalsaTec.Gaea
 			internal void Build()
 			{
 				// States are restored and IsHQ set only when the build returns OK.
-				if (GraphBuilder.Build(Session.ActiveGraph, GraphBuilder.Context) == BuildResult.OK)
+				if (GraphBuilder.Build(ProjectSession.ActiveGraph, GraphBuilder.Context) == BuildResult.OK)
 				{
 					DalsaTec.Gaea.Engine.Fx.Node[] array = tree;
 					foreach (DalsaTec.Gaea.Engine.Fx.Node node in array)
 					{
-						if (Session.GetOutput(node.Id, "Out") != null)
+						if (ProjectSession.GetOutput(node.Id, "Out") != null)
 						{
 							node.IsHQ = true;
 						}
@@ -785,9 +785,9 @@ namespace DalsaTec.Gaea
 			{
 				// The session file name is swapped so SaveFile writes the copy to f. The old name
 				// is then put back, and the title is refreshed to match.
-				Session.FileName = f;
+				ProjectSession.FileName = f;
 				shell.SaveFile();
-				Session.FileName = old;
+				ProjectSession.FileName = old;
 				shell.UpdateProjectName(null);
 			}
 		}

@@ -136,7 +136,7 @@ namespace DalsaTec.Gaea
             {
                 Log.Verbose("action-0965BA");
                 Sycl.DeviceInfo[] discreteGpus = Sycl.GetAvailableDevices(false)
-                                                     .Where(x => x.DeviceType == Sycl.DeviceType.DiscreteGpu)
+                                                     .Where(x => x.DeviceType == Sycl.DeviceType.GpuDiscrete)
                                                      .ToArray();
                 bool anyActive = discreteGpus.Any(x => devices.Any(d => d.Name == x.Name));
                 await Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>

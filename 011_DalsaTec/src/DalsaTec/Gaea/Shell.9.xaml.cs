@@ -52,7 +52,7 @@ public partial class Shell : Window
                     GraphArea.Reset(true);
                     // The preview resolution is reset to 512 only for a normal open of a session
                     // or project. Recovery keeps the resolution that was stored.
-                    if (!EngineConstants.IsRecovering && EngineConstants.LoadingType == LoadingMechanism.OpenSessionOrProject)
+                    if (!EngineConstants.IsRecovering && ProjectSession.loadingMode == LoadingMechanism.OpenSessionOrProject)
                     {
                         O.Session.Settings.PreviewResolution = 512;
                     }
@@ -163,13 +163,13 @@ public partial class Shell : Window
                     O.annotationHost.Load(O.Session.CurrentAsset.Annotations);
                     // Asset loads drop their baked caches and, by the condition below, never build
                     // the selected node.
-                    if (EngineConstants.LoadingType == LoadingMechanism.Asset)
+                    if (ProjectSession.loadingMode == LoadingMechanism.Asset)
                     {
                         O.Session.ClearBakedCaches();
                     }
                     // The selected node is built only when persisted data is not kept on save,
                     // because otherwise the loaded cache already holds its result.
-                    if (!O.Session.Settings.Runtime.PersistOnSave && O.SelectedNode != null && EngineConstants.LoadingType != LoadingMechanism.Asset)
+                    if (!O.Session.Settings.Runtime.PersistOnSave && O.SelectedNode != null && ProjectSession.loadingMode != LoadingMechanism.Asset)
                     {
                         B.SafelyBuildNode(O.SelectedNode, false, false);
                     }
@@ -183,7 +183,7 @@ public partial class Shell : Window
                     if (!EngineConstants.IsRecovering)
                     {
                         // Templates and safe mode are never added to the recent-file lists.
-                        if (EngineConstants.LoadingType != LoadingMechanism.Template && !CommandLine.SafeMode)
+                        if (ProjectSession.loadingMode != LoadingMechanism.Template && !CommandLine.SafeMode)
                         {
                             User.MRU_TOR.AddItem(filename, false);
                             User.MRU_SUPER.AddItem(filename, false);
@@ -204,18 +204,18 @@ public partial class Shell : Window
                         EngineConstants.EndRecovery();
                         EngineConstants.IsRecovering = false;
                     }
-                    if (EngineConstants.LoadingType == LoadingMechanism.Template)
+                    if (ProjectSession.loadingMode == LoadingMechanism.Template)
                     {
                         // A template opens as "Untitled" so that saving does not write over the
                         // template file.
-                        O.Session.Filename = "Untitled";
-                        UpdateProjectName(O.Session.Filename);
+                        ProjectSession.Filename = "Untitled";
+                        UpdateProjectName(ProjectSession.Filename);
                     }
                     O.Explorer.RecreateVariables();
                     UpdateBookmarkMenu();
                     // Resetting the loading type last keeps the checks above seeing the mechanism
                     // that was in use.
-                    EngineConstants.LoadingType = LoadingMechanism.None;
+                    ProjectSession.loadingMode = LoadingMechanism.None;
                 }
             }
             catch (Exception ex)
@@ -226,7 +226,7 @@ public partial class Shell : Window
                 User.RecordFailedFile(filename, ex.Message);
                 // On failure the file is recorded, the loading type is cleared, and a new empty
                 // file is set up, so the finally block still finds a session.
-                EngineConstants.LoadingType = LoadingMechanism.None;
+                ProjectSession.loadingMode = LoadingMechanism.None;
                 SetupNewFile();
             }
         }
@@ -240,21 +240,21 @@ public partial class Shell : Window
                 if (O.Session == null)
                 {
                     Mouse.OverrideCursor = null;
-                    EngineConstants.LoadingType = LoadingMechanism.None;
+                    ProjectSession.loadingMode = LoadingMechanism.None;
                 }
             });
             // A pending save keeps only the bare name without extension, so the next save has to
             // ask for a location rather than overwrite the file that was opened.
             if (O.Session.PendSave)
             {
-                O.Session.Filename = Path.GetFileNameWithoutExtension(O.Session.Filename);
+                ProjectSession.Filename = Path.GetFileNameWithoutExtension(ProjectSession.Filename);
                 O.Session.PendSave = false;
-                UpdateProjectName(O.Session.Filename);
+                UpdateProjectName(ProjectSession.Filename);
             }
             MigrationReport report = O.Session.MigrationReport;
             if (report != null && (report.HasChanges || report.HasWarnings))
             {
-                string sessionFile = O.Session.Filename;
+                string sessionFile = ProjectSession.Filename;
                 try
                 {
                     // The report is written beside the session file before the filename is
@@ -275,7 +275,7 @@ public partial class Shell : Window
                 string name = Path.GetFileName(sessionFile);
                 if (!name.StartsWith("Migrated_", StringComparison.OrdinalIgnoreCase))
                 {
-                    O.Session.Filename = Path.Combine(directory, "Migrated_" + name);
+                    ProjectSession.Filename = Path.Combine(directory, "Migrated_" + name);
                 }
                 UpdateProjectName(null);
                 ShowMigrationReport();

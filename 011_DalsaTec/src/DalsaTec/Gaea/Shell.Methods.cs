@@ -4,6 +4,10 @@ using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Resources.Localization;
 using static DalsaTec.Gaea.Debug;
 using System.IO;
+using System.Windows;
+using Serilog;
+using System.Windows.Input;
+using Mouse = System.Windows.Input.Mouse;
 
 namespace DalsaTec.Gaea;
 

@@ -238,7 +238,7 @@ public partial class Shell
         m.IsEnabled = true;
         m.Items.Clear();
 
-        foreach (var gt in Terrain.GraphTabs)
+        foreach (var gt in ProjectSession.Terrain.GraphTabs)
         {
             // The current tab is skipped because items cannot be moved to the tab they are already
             // in.
@@ -248,7 +248,7 @@ public partial class Shell
             m.Items.Add(miGraph);
         }
 
-        if (Terrain.GraphTabs.Count > 1) m.Items.Add(new Separator());
+        if (ProjectSession.Terrain.GraphTabs.Count > 1) m.Items.Add(new Separator());
         
         var miNewGraph = new MenuItem { Header = "New Graph" };
         miNewGraph.Click += MoveSelectedItemClicked;
@@ -270,7 +270,7 @@ public partial class Shell
             // The new tab is assumed to be appended last, so its index is taken from the final
             // entry of GraphTabs.
             O.GraphArea.CreateNewTab("", false);
-            newGraphIndex = Terrain.GraphTabs.Last().Index;
+            newGraphIndex = ProjectSession.Terrain.GraphTabs.Last().Index;
         }        
         else newGraphIndex = (int)m.Tag;
 

@@ -48,7 +48,7 @@ public partial class SwarmBuilder : Window
         Height *= scale;
         // This sets a process-wide engine mode, and nothing in this window sets it back.
         EngineFacade.BuildMode = BuildMode.Swarm;
-        Title = $"Gaea - Swarm Build Runner - {AboutStrings.VersionNumber}";
+        Title = $"Gaea - Swarm Build Runner - {App.GaeaVersion}";
         _runner.ProgressChanged += Runner_ProgressChanged;
         _timer.Tick += (_, _) =>
         {

@@ -337,10 +337,10 @@ internal static class UpdateService
     {
         var handler = new HttpClientHandler
         {
-            UseProxy = Licensing.Locations.UseProxy
+            UseProxy = PluginRegistry.Preferences.Locations.UseProxy
         };
-        if (handler.UseProxy && !string.IsNullOrWhiteSpace(Licensing.Locations.Proxy))
-            handler.Proxy = new System.Net.WebProxy(Licensing.Locations.Proxy);
+        if (handler.UseProxy && !string.IsNullOrWhiteSpace(PluginRegistry.Preferences.Locations.Proxy))
+            handler.Proxy = new System.Net.WebProxy(PluginRegistry.Preferences.Locations.Proxy);
         return new HttpClient(handler)
         {
             Timeout = timeout

@@ -25,6 +25,11 @@ namespace DalsaTec.Gaea
     {
         public static Options.Options Options { get; set; } = new();
 
+        /// <summary>The engine's user preferences (locations, network, backups).</summary>
+        internal static Preferences Current => PluginRegistry.Preferences;
+
+        internal static bool IsLicensed() => ProjectSession.IsLicensed();
+
         public static MRUList MRU_TOR { get; set; } = new(Paths.Settings + "\\gaea-tor.mru", 9);
         public static MRUList MRU_SUPER { get; set; } = new(Paths.Settings + "\\gaea-super.mru", 5000);
 
@@ -71,10 +76,10 @@ namespace DalsaTec.Gaea
                 // Custom places come one per line. Blank lines are dropped, entries are trimmed,
                 // and folders that do not exist are skipped. Paths.Projects is always the first
                 // place.
-                if (!string.IsNullOrEmpty(App.Settings.Locations.Custom))
+                if (!string.IsNullOrEmpty(Current.Locations.Custom))
                 {
                     string[] onePerLine =
-                        App.Settings.Locations.Custom.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                        Current.Locations.Custom.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
                     foreach (var location in onePerLine)
                     {
                         if (Directory.Exists(location))
@@ -85,7 +90,7 @@ namespace DalsaTec.Gaea
                 }
 
                 // With ShowCustomOnly set, the dialog opens rooted at the projects folder.
-                if (App.Settings.Locations.ShowCustomOnly)
+                if (Current.Locations.ShowCustomOnly)
                 {
                     dlg.RootDirectory = Paths.Projects;
                 }
@@ -105,7 +110,7 @@ namespace DalsaTec.Gaea
             if (File.Exists(Path.Combine(Paths.Settings, "User.options")))
             {
                 Serilog.Log.Information("Loading options");
-                Options = Extensions.Utilities.Utilities.ReadSettingsFile(Path.Combine(Paths.Settings, "User.options"), new Options.Options()) as Options.Options;
+                Options = FileUtils.DeserializeJsonOrDefault(Path.Combine(Paths.Settings, "User.options"), new Options.Options()) as Options.Options;
             }
             var viewopts = Options.Viewport;
             // A loaded file may lack these sections. Null is replaced with defaults so later code
@@ -153,7 +158,7 @@ namespace DalsaTec.Gaea
             // Stamps the options with the version a freshly constructed Options carries, so a
             // loaded file is always saved under the current version.
             Options.OptionsVersion = new Options.Options().OptionsVersion;
-            Extensions.Utilities.Utilities.WriteSettingsFile(Path.Combine(Paths.Settings, "User.options"), Options);
+            FileUtils.SaveJsonAtomic(Path.Combine(Paths.Settings, "User.options"), Options);
             MRU_SUPER.Save();
             MRU_TOR.Save();
         }

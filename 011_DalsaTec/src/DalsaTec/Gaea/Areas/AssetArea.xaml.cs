@@ -20,7 +20,7 @@ namespace DalsaTec.Gaea.Areas
 
             Loaded += AssetArea_Loaded;
             // This handler is attached for the lifetime of the session and is never detached here.
-            Session.ExportableAssetChanged += Session_ExportableAssetChanged;
+            ProjectSession.ExportableAssetChanged += Session_ExportableAssetChanged;
         }
 
         private void AssetArea_Loaded(object sender, RoutedEventArgs e)
@@ -145,7 +145,7 @@ namespace DalsaTec.Gaea.Areas
                     // time.
                     btn.Click += (s, e) =>
                     {
-                        Session.InvokeExportAssetChanged();
+                        ProjectSession.InvokeExportAssetChanged();
                         RecreateExportView();
                     };
 

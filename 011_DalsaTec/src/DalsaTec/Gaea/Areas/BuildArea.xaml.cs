@@ -62,8 +62,8 @@ public partial class BuildArea
         RoutedEventArgs e)
     {
         // The toolbar and the terrain size editor are shown only in the standard build mode.
-        BuildAreaToolbar.Visibility = EngineFacade.BuildMode == BuildMode.Standard ? Visibility.Visible : Visibility.Collapsed;
-        expanderTerrainDefinition.Visibility = EngineFacade.BuildMode == BuildMode.Standard ? Visibility.Visible : Visibility.Collapsed;
+        BuildAreaToolbar.Visibility = EngineFacade.BuildMode != BuildMode.Swarm ? Visibility.Visible : Visibility.Collapsed;
+        expanderTerrainDefinition.Visibility = EngineFacade.BuildMode != BuildMode.Swarm ? Visibility.Visible : Visibility.Collapsed;
 
         LoadLocationPresets();
         LoadTilePatternPresets();

@@ -71,8 +71,8 @@ public partial class GraphArea : Area
         editablePopup.EditSuccess += EditablePopup_EditSuccess;
         Progress.ProgressUpdated += Progress_ProgressUpdated;
         Progress.ProgressTextChanged += Progress_ProgressTextChanged;
-        B.BuildStarted +=  Build_BuildStarted;
-        B.BuildFinished += Build_BuildFinished;
+        BuildOrchestrator.NodeStarted +=  Build_BuildStarted;
+        BuildOrchestrator.NodeFinished += Build_BuildFinished;
         B.TreeNodeBuildFinished += Build_TreeNodeBuildFinished;
 
         B.EngineSuspended += Build_EngineSuspended;
@@ -144,7 +144,7 @@ public partial class GraphArea : Area
 
     internal void ShowHideGraphTabs()
     {
-        if (Features.HideGraphTabs && Terrain.GraphTabs.Count == 1) GraphTabsGrid.Collapse();
+        if (Features.HideGraphTabs && ProjectSession.Terrain.GraphTabs.Count == 1) GraphTabsGrid.Collapse();
         else GraphTabsGrid.Visible();
     }
 
@@ -493,7 +493,7 @@ public partial class GraphArea : Area
         G.SetPreviewGraphIndex(GraphTabsListBox.SelectedItem as GraphTab);
         // An unknown G.GraphTabIndex falls back to the first tab in the list, so at least one tab
         // must always exist.
-        var gTab = Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex) ?? Terrain.GraphTabs[0];
+        var gTab = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex) ?? ProjectSession.Terrain.GraphTabs[0];
         Terrain.GraphTab.SelectedTab = gTab.Index;
 
         graph.ViewportZoom = gTab.ZoomFactor;
@@ -534,13 +534,13 @@ public partial class GraphArea : Area
 
         // wpf ignores a simple update sometimes... sometimes only works with an empty source
         GraphTabsListBox.ItemsSource = null;
-        GraphTabsListBox.ItemsSource = Terrain.GraphTabs;
+        GraphTabsListBox.ItemsSource = ProjectSession.Terrain.GraphTabs;
 
         // Removing before adding keeps a single subscription across repeated rebuilds.
         GraphTabsListBox.ItemContainerGenerator.StatusChanged -= ItemContainerGenerator_StatusChanged;
         GraphTabsListBox.ItemContainerGenerator.StatusChanged += ItemContainerGenerator_StatusChanged;
 
-        GraphTabsListBox.SelectedItem = Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex);
+        GraphTabsListBox.SelectedItem = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex);
 
         if (GraphTabsListBox != null) GraphTabsListBox.SelectionChanged += GraphTabsListBox_SelectionChanged;
 
@@ -636,7 +636,7 @@ public partial class GraphArea : Area
         // is rebuilt on every opening so it lists the current tabs and leaves out this tab.
         var rename = (MenuItem)contextMenu.Items[0];
         rename.Items.Clear();
-        foreach (var tab in Terrain.GraphTabs)
+        foreach (var tab in ProjectSession.Terrain.GraphTabs)
         {
             if (gTab.Index == tab.Index) continue;
             var tabItem = new MenuItem() { Header = tab.Name, Tag = tab.Index };
@@ -645,7 +645,7 @@ public partial class GraphArea : Area
         }
 
         // The separator only appears when at least one other tab is listed above "New Graph".
-        if (Terrain.GraphTabs.Count > 1)
+        if (ProjectSession.Terrain.GraphTabs.Count > 1)
             rename.Items.Add(new Separator());
 
         var memi = new MenuItem() { Header = "New Graph" };
@@ -708,7 +708,7 @@ public partial class GraphArea : Area
         if (ctx is GraphTab gd)
         {
             // First throws if the tab was deleted while the popup was open.
-            var temp = Terrain.GraphTabs.First(g => g.Index == gd.Index);
+            var temp = ProjectSession.Terrain.GraphTabs.First(g => g.Index == gd.Index);
             temp.Name = text;
             CreateGraphTabs();
         }
@@ -716,7 +716,7 @@ public partial class GraphArea : Area
 
     private void MiDeleteGraphTab_Click(object sender, RoutedEventArgs e)
     {
-        if (Terrain.GraphTabs.Count == 1)
+        if (ProjectSession.Terrain.GraphTabs.Count == 1)
         {
             this.MBox("You must have at least one graph tab in your project. You cannot delete this tab until you create another one.", "Cannot delete tab", MessageBoxButton.OK, QTaskDialogIcon.Warning);
             return;
@@ -740,16 +740,16 @@ public partial class GraphArea : Area
         string n = null;
         // The default name counts the existing tabs, so after deletions it can repeat the name of
         // a tab that still exists.
-        n = string.IsNullOrEmpty(name) ? $"Graph {Terrain.GraphTabs.Count + 1}" : name;
+        n = string.IsNullOrEmpty(name) ? $"Graph {ProjectSession.Terrain.GraphTabs.Count + 1}" : name;
         if (!skipUndo) U.Add(U.GraphModified($"New graph tab ({n}) added"));
 
         // New indexes are one past the current maximum, so an index freed by a deletion is never
         // reused while a higher one exists.
-        var i = Terrain.GraphTabs.Max(x => x.Index) + 1;
+        var i = ProjectSession.Terrain.GraphTabs.Max(x => x.Index) + 1;
 
         var gTab = new GraphTab
             { Name = n, Index = i, Color = ElementHelper.Swatches[i % ElementHelper.Swatches.Length], ViewportLocation = new Float2((float)graph.StartPoint) };
-        Terrain.GraphTabs.Add(gTab);
+        ProjectSession.Terrain.GraphTabs.Add(gTab);
 
         CreateGraphTabs();
         G.GraphTabIndex = gTab.Index;
@@ -791,13 +791,13 @@ public partial class GraphArea : Area
         // the SelectedIndex change below from running a tab switch against a half-updated tab
         // list.
         isDeleting = true;
-        var temp = Terrain.GraphTabs.FirstOrDefault(x => x.Index == index);
+        var temp = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == index);
         if (temp != null)
-            Terrain.GraphTabs.Remove(temp);
+            ProjectSession.Terrain.GraphTabs.Remove(temp);
 
         // Min throws on an empty list, so this depends on MiDeleteGraphTab_Click refusing to
         // delete the last remaining tab.
-        var newIndex = Terrain.GraphTabs.Min(x => x.Index);
+        var newIndex = ProjectSession.Terrain.GraphTabs.Min(x => x.Index);
 
         if (GraphTabsListBox.Items.Count > 0)
         {
@@ -805,7 +805,7 @@ public partial class GraphArea : Area
             // index when that index no longer exists. Deleting index 3 from {0,2,3} selects 2, and
             // deleting 0 from {0,4} selects 4.
             var newIndex1 = Math.Max(newIndex, index - 1);
-            G.GraphTabIndex = Terrain.GraphTabs.Any(x => x.Index == newIndex1) ? newIndex1 : newIndex;
+            G.GraphTabIndex = ProjectSession.Terrain.GraphTabs.Any(x => x.Index == newIndex1) ? newIndex1 : newIndex;
             // The tab Index is used as a list position here, which matches the intended tab only
             // while indexes run contiguously from 0.
             GraphTabsListBox.SelectedIndex = G.GraphTabIndex;
@@ -1029,7 +1029,7 @@ public partial class GraphArea : Area
     private void MoveTabItemsToGroup(object sender, RoutedEventArgs e)
     {
         if (sender is not MenuItem mi) return;
-        var currentGraph = Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex)?.Name;
+        var currentGraph = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex)?.Name;
         var result = this.MBox(DalsaTec.Gaea.Resources.Localization.Messages.GraphArea_MoveTabItemsToGroup_Msg,
             string.Format(DalsaTec.Gaea.Resources.Localization.Messages.GraphArea_MoveTabItemsToGroup_Title, currentGraph), MessageBoxButton.YesNo,
             QTaskDialogIcon.Warning);

@@ -261,11 +261,11 @@ public partial class PropertyArea
                 return;
 
             node.ApplyModifiers();
-            Session.UpdateLastLookup(node.Thumbprint);
+            ProjectSession.UpdateLastLookup(node.Thumbprint);
             // When the session's selected node differs from the edited one, only that selected
             // node is rebuilt. Otherwise the whole view is re-rendered.
-            if (Session.LastSelectedNodeId != 0 && Session.LastSelectedNodeId != node.Id)
-                B.SafelyBuildNode(Session.Nodes[Session.LastSelectedNodeId], true);
+            if (ProjectSession.LastSelectedNodeId != 0 && ProjectSession.LastSelectedNodeId != node.Id)
+                B.SafelyBuildNode(ProjectSession.Nodes[ProjectSession.LastSelectedNodeId], true);
             else
                 B.Rerender();
         }
@@ -353,7 +353,7 @@ public partial class PropertyArea
         {
             var mt = mi.DataContext as NodeMetadata;
             // Choosing the node's own type does nothing.
-            if (Session.LastSelectedNode.Metadata.Name == mt?.Name)
+            if (ProjectSession.LastSelectedNode.Metadata.Name == mt?.Name)
                 return;
             O.Graph.ReplaceNode(mt?.Name);
         }

@@ -29,7 +29,7 @@ public partial class PropertyArea
                 G.CopyNodeParameters(initialState, sender);
                 // Modifiers are cloned through JSON so the snapshot does not share modifier
                 // objects with the live node.
-                initialState.Modifiers = ObjectCloner.CloneViaJson(sender.Modifiers) as List<Modifier>;
+                initialState.Modifiers = NodeExtensions.CloneObjectThroughJson(sender.Modifiers) as List<Modifier>;
             }
         }
         catch (Exception ex)
@@ -43,7 +43,7 @@ public partial class PropertyArea
         var copy = G.CloneNode(node);
         if (copy == null) return null;
         G.CopyNodeParameters(copy, node);
-        copy.Modifiers = ObjectCloner.CloneViaJson(node.Modifiers) as List<Modifier>;
+        copy.Modifiers = NodeExtensions.CloneObjectThroughJson(node.Modifiers) as List<Modifier>;
         return copy;
     }
 

@@ -56,12 +56,12 @@ public partial class PropertyArea : Area
 
         PresetService.NodePresetApplied += PresetService_NodePresetApplied;
 
-        Build.BuildStarted += Build_BuildStarted;
-        Build.BuildFinished += Build_BuildFinished;
-        Session.GizmoAllowedChanged += Session_GizmoAllowedChanged;
+        BuildOrchestrator.NodeStarted += Build_BuildStarted;
+        BuildOrchestrator.NodeFinished += Build_BuildFinished;
+        ProjectSession.GizmoAllowedChanged += Session_GizmoAllowedChanged;
         G.AfterNodeRenderIntentChanged += G_AfterNodeRenderIntentChanged;
         V.VariableChanged += A_VariableChanged;
-        V.VariablesUpdated += A_VariablesUpdated;
+        V.VariablesRefreshed += A_VariablesUpdated;
         G.AfterNodeDeleted += G_AfterNodeDeleted;
         G.AfterGroupDeleted += G_AfterGroupDeleted;
         SizeChanged += PropertyArea_SizeChanged;
@@ -107,8 +107,8 @@ public partial class PropertyArea : Area
     /// </summary>
     private void G_BeforeNodeChanged(Node sender)
     {
-        if (Session.LastSelectedNode != null)
-            StoreMemories(Session.LastSelectedNode);
+        if (ProjectSession.LastSelectedNode != null)
+            StoreMemories(ProjectSession.LastSelectedNode);
     }
 
     private void G_AfterNodeDeleted(Node sender)
@@ -127,9 +127,9 @@ public partial class PropertyArea : Area
     /// </summary>
     private void MemNode_DotStored(object sender, MemoryDotEventArgs e)
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
-        e.Dot.Data = CreateNodeCopy(Session.LastSelectedNode);
+        e.Dot.Data = CreateNodeCopy(ProjectSession.LastSelectedNode);
         e.Dot.Label = DateTime.Now.ToString();
 
         memNode.Refresh();
@@ -143,8 +143,8 @@ public partial class PropertyArea : Area
     {
         if (e.Dot.Data is Node node)
         {
-            G.CopyNodeParameters(Session.LastSelectedNode, node);
-            Session.LastSelectedNode.Modifiers = ObjectCloner.CloneViaJson(node.Modifiers) as List<Modifier>;
+            G.CopyNodeParameters(ProjectSession.LastSelectedNode, node);
+            ProjectSession.LastSelectedNode.Modifiers = NodeExtensions.CloneObjectThroughJson(node.Modifiers) as List<Modifier>;
             RefreshNode();
             RefreshModifierUI();
         }
@@ -203,7 +203,7 @@ public partial class PropertyArea : Area
                 if (v != null)
                     foreach (var binding in v.Bindings)
                     {
-                        var n = Session.FindNode(binding.Node);
+                        var n = ProjectSession.FindNode(binding.Node);
                         Build.SafelySetRedraw(n);
                         G.DetectWipAttributes(n);
                     }
@@ -220,7 +220,7 @@ public partial class PropertyArea : Area
     private void Build_BuildFinished(Node node, BuildResult result, BuildContext buildContext)
     {
         
-        if (Session.IsInteractiveSession)
+        if (ProjectSession.IsInteractiveSession)
         {
             if (node.IsJobFinished)
                 node.ClearJobs();
@@ -340,7 +340,7 @@ public partial class PropertyArea : Area
         if (O.ViewportArea.OSD)
             O.ViewportArea.ebase.RefreshProperty(pi.Name);
 
-        Session.SetDirty();
+        ProjectSession.SetDirty();
     }
 
     /// <summary>
@@ -395,7 +395,7 @@ public partial class PropertyArea : Area
     internal void ChangeTarget(IPropable? target)
     {
         // If target is null, then we should clear the viewport
-        if (target is not Node && Session.LastSelectedNodeId == 0)
+        if (target is not Node && ProjectSession.LastSelectedNodeId == 0)
         {
             if (User.Options.Viewport.ClearOnDeselect)
                 B.ClearViewport();
@@ -435,7 +435,7 @@ public partial class PropertyArea : Area
             IsTiledPreview = false;
 
         // With several nodes selected no editor is created. The command toolbar still reflects
-        // Session.LastSelectedNode.
+        // ProjectSession.LastSelectedNode.
         if (target == null || (target is Node && O.Graph.Selection.All.Count > 1))
         {
             // do not show an editor if properties are missing
@@ -555,7 +555,7 @@ public partial class PropertyArea : Area
     {
         CommandStack.Children.Clear();
 
-        var node = Session.LastSelectedNode;
+        var node = ProjectSession.LastSelectedNode;
 
         if (node == null) return;
 
@@ -618,14 +618,14 @@ public partial class PropertyArea : Area
 
     private void DescendantWarning()
     {
-        if (Session.LastSelectedNode != null)
+        if (ProjectSession.LastSelectedNode != null)
         {
             // The alert applies only when the selected id differs from the last selected node's id
             // and a locked preview entry exists for that node. It is hidden, not collapsed, when
             // the node is not a descendant.
-            if (Session.LastSelectedNodeId != Session.LastSelectedNode?.Id && Session.Render.PreviewMap.ContainsKey(Session.LastSelectedNode))
+            if (ProjectSession.LastSelectedNodeId != ProjectSession.LastSelectedNode?.Id && ProjectSession.Render.PreviewMap.ContainsKey(ProjectSession.LastSelectedNode))
             {
-                var exists = ((Node)Session.Render.PreviewMap[Session.LastSelectedNode]).Descendants().Contains(Session.LastSelectedNode);
+                var exists = ((Node)ProjectSession.Render.PreviewMap[ProjectSession.LastSelectedNode]).Descendants().Contains(ProjectSession.LastSelectedNode);
 
                 DescendantAlert.Visibility = exists ? Visibility.Visible : Visibility.Hidden;
                 return;
@@ -637,16 +637,16 @@ public partial class PropertyArea : Area
 
     private void RefreshRenderIntentMenu()
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
         // Color nodes can only use the default intent, so the heightfield and mask options are
         // disabled for them.
-        mnuIntentHeightfield.IsEnabled = !Session.LastSelectedNode.IsColor;
-        mnuIntentMask.IsEnabled = !Session.LastSelectedNode.IsColor;
+        mnuIntentHeightfield.IsEnabled = !ProjectSession.LastSelectedNode.IsColor;
+        mnuIntentMask.IsEnabled = !ProjectSession.LastSelectedNode.IsColor;
 
-        mnuIntentDefault.IsChecked = Session.LastSelectedNode.RenderIntentOverride is null;
-        mnuIntentHeightfield.IsChecked = Session.LastSelectedNode.RenderIntentOverride is RenderIntent.Heightfield;
-        mnuIntentMask.IsChecked = Session.LastSelectedNode.RenderIntentOverride is RenderIntent.Mask;
+        mnuIntentDefault.IsChecked = ProjectSession.LastSelectedNode.RenderIntentOverride is null;
+        mnuIntentHeightfield.IsChecked = ProjectSession.LastSelectedNode.RenderIntentOverride is RenderIntent.Heightfield;
+        mnuIntentMask.IsChecked = ProjectSession.LastSelectedNode.RenderIntentOverride is RenderIntent.Mask;
     }
 
     #region Gizmo
@@ -689,16 +689,16 @@ public partial class PropertyArea : Area
 
     private void GizmoActivate(object sender, RoutedEventArgs e)
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
-        ToggleGizmo(Session.LastSelectedNode, Session.LastSelectedNode.Metadata.GizmoType, true);
+        ToggleGizmo(ProjectSession.LastSelectedNode, ProjectSession.LastSelectedNode.Metadata.GizmoType, true);
     }
 
     private void GizmoDectivate(object sender, RoutedEventArgs e)
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
-        ToggleGizmo(Session.LastSelectedNode, LastGizmo ?? GizmoType.None, false);
+        ToggleGizmo(ProjectSession.LastSelectedNode, LastGizmo ?? GizmoType.None, false);
     }
 
     #endregion
@@ -707,7 +707,7 @@ public partial class PropertyArea : Area
 
     private void CommandExecute(object sender, RoutedEventArgs e)
     {
-        Editor_CommandExecuted(Session.LastSelectedNode, (sender as FrameworkElement).DataContext as PropertyInfo, "");
+        Editor_CommandExecuted(ProjectSession.LastSelectedNode, (sender as FrameworkElement).DataContext as PropertyInfo, "");
     }
 
     /// <summary>
@@ -743,12 +743,12 @@ public partial class PropertyArea : Area
                 if (result == QTaskDialogButtonResult.Cancel || result == QTaskDialogButtonResult.No)
                     return;
 
-                Session.UnBake(node);
+                ProjectSession.UnBake(node);
                 editor?.GenerateControls();
                 return;
 
             case "LoadCache":
-                Session.LoadCacheFile(node);
+                ProjectSession.LoadCacheFile(node);
                 editor?.GenerateControls();
                 B.Render(node, "Out");
                 return;
@@ -765,7 +765,7 @@ public partial class PropertyArea : Area
                 var label = node.Name;
                 // Variable names must be unique. On a clash the node id is appended, for example
                 // "Import" becomes "Import_12".
-                if (Session.Variables.ContainsKey(label))
+                if (ProjectSession.Variables.ContainsKey(label))
                     label = $"{label}_{node.Id}";
 
                 // The ExtraData codes are the ones BindProperties sets: "1" for an import filename
@@ -795,12 +795,12 @@ public partial class PropertyArea : Area
 
                 // TryAdd keeps an existing variable with that label. The ExtraData assignment that
                 // follows therefore overwrites the code on a reused variable.
-                Session.Variables.TryAdd(label, V.CreateVariable(label, G.GetPropertyInfo(node, "Filename"), ""));
-                Session.Variables[label].ExtraData = extraData;
-                Session.Variables.Add(newItem);
+                ProjectSession.Variables.TryAdd(label, V.CreateVariableFromProperty(label, G.GetPropertyInfo(node, "Filename"), ""));
+                ProjectSession.Variables[label].ExtraData = extraData;
+                V.Bindings.Add(newItem);
 
                 HoudiniCheck();
-                Session.UpdateVariables();
+                ProjectSession.UpdateVariables();
                 break;
             }
 
@@ -823,7 +823,7 @@ public partial class PropertyArea : Area
                     label = "Out" + (string.IsNullOrEmpty(inputName) ? "_Undefined" : inputName);
                 }
 
-                if (Session.Variables.ContainsKey(label))
+                if (ProjectSession.Variables.ContainsKey(label))
                     label = $"{label}_{node.Id}";
 
                 var extraData = "2";
@@ -847,12 +847,12 @@ public partial class PropertyArea : Area
                     Variable = label
                 };
 
-                Session.Variables.TryAdd(label, V.CreateVariable(label, G.GetPropertyInfo(node, "OutputPath"), ""));
-                Session.Variables[label].ExtraData = extraData;
-                Session.Variables.Add(newItem);
+                ProjectSession.Variables.TryAdd(label, V.CreateVariableFromProperty(label, G.GetPropertyInfo(node, "OutputPath"), ""));
+                ProjectSession.Variables[label].ExtraData = extraData;
+                V.Bindings.Add(newItem);
 
                 HoudiniCheck();
-                Session.UpdateVariables();
+                ProjectSession.UpdateVariables();
                 break;
             }
 
@@ -936,7 +936,7 @@ public partial class PropertyArea : Area
                 break;
 
             case "PurgeCache":
-                Session.Remove(CacheClusters.Cache)?[node.Id]?.Remove("File");
+                ProjectSession.Remove(CacheClusters.Cache)?[node.Id]?.Remove("File");
                 B.SafelyBuildNode(node, true);
                 break;
         }
@@ -945,7 +945,7 @@ public partial class PropertyArea : Area
         // whichever command or property triggered it.
         if (node is TileInput)
         {
-            Session.Remove(CacheClusters.Cache)?[node.Id]?.Remove("TileInput");
+            ProjectSession.Remove(CacheClusters.Cache)?[node.Id]?.Remove("TileInput");
             B.SafelyBuildNode(node, true);
             return;
         }
@@ -1046,7 +1046,7 @@ public partial class PropertyArea : Area
         try
         {
             // Find a mountain to connect to this node and display info
-            var n = Session.LastSelectedNode;
+            var n = ProjectSession.LastSelectedNode;
             // The button only works on a node that has a "Height" input. Any failure is logged and
             // reported in a dialog rather than thrown.
             if (n != null && n.Inputs["Height"] != null)
@@ -1085,9 +1085,9 @@ public partial class PropertyArea : Area
     {
         if (initialState != null)
         {
-            G.CopyNodeParameters(Session.LastSelectedNode, initialState);
-            Session.LastSelectedNode.Modifiers =
-                ObjectCloner.CloneViaJson(initialState.Modifiers) as List<Modifier>;
+            G.CopyNodeParameters(ProjectSession.LastSelectedNode, initialState);
+            ProjectSession.LastSelectedNode.Modifiers =
+                NodeExtensions.CloneObjectThroughJson(initialState.Modifiers) as List<Modifier>;
             RefreshNode();
             RefreshModifierUI();
         }
@@ -1095,7 +1095,7 @@ public partial class PropertyArea : Area
 
     private void ResetNode_OnClick(object sender, RoutedEventArgs e)
     {
-        G.ResetNode(Session.LastSelectedNode);
+        G.ResetNode(ProjectSession.LastSelectedNode);
 
         RefreshNode();
         RefreshModifierUI();
@@ -1116,7 +1116,7 @@ public partial class PropertyArea : Area
         {
             savedState = G.CloneNode(editor.Node);
             G.CopyNodeParameters(savedState, editor.Node);
-            savedState.Modifiers = ObjectCloner.CloneViaJson(editor.Node.Modifiers) as List<Modifier>;
+            savedState.Modifiers = NodeExtensions.CloneObjectThroughJson(editor.Node.Modifiers) as List<Modifier>;
             RefreshNode();
             RefreshModifierUI();
             mnuState2.Icon = mnuState1.Icon = "arrow-bar-to-up";
@@ -1129,7 +1129,7 @@ public partial class PropertyArea : Area
         if (savedState != null)
         {
             G.CopyNodeParameters(editor.Node, savedState);
-            editor.Node.Modifiers = ObjectCloner.CloneViaJson(savedState.Modifiers) as List<Modifier>;
+            editor.Node.Modifiers = NodeExtensions.CloneObjectThroughJson(savedState.Modifiers) as List<Modifier>;
             savedState = null;
             RefreshNode();
             RefreshModifierUI();
@@ -1140,23 +1140,23 @@ public partial class PropertyArea : Area
 
     private void RefreshNode()
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
-        B.SafelyBuildNodeAsync(Session.LastSelectedNode, true);
+        B.SafelyBuildNodeAsync(ProjectSession.LastSelectedNode, true);
         editor.GenerateControls();
     }
 
     private void MnuIntentDefault_OnClick(object sender, RoutedEventArgs e)
     {
-        Session.LastSelectedNode.RenderIntentOverride = null;
+        ProjectSession.LastSelectedNode.RenderIntentOverride = null;
         RefreshRenderIntentMenu();
 
         // Clear underlay
-        if (Session.UnderlayNodeId == Session.LastSelectedNode.Id)
+        if (ProjectSession.UnderlayNodeId == ProjectSession.LastSelectedNode.Id)
         {
-            Session.UnderlayNodeId = 0;
-            Session.LastSelectedNode.UnderlayNode = 0;
-            Session.OnUnderlayNodeIdChanged();
+            ProjectSession.UnderlayNodeId = 0;
+            ProjectSession.LastSelectedNode.UnderlayNode = 0;
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();
@@ -1164,18 +1164,18 @@ public partial class PropertyArea : Area
 
     private void MnuIntentHeightfield_OnClick(object sender, RoutedEventArgs e)
     {
-        if (Session.LastSelectedNode.IsColor) return;
+        if (ProjectSession.LastSelectedNode.IsColor) return;
 
-        Session.LastSelectedNode.RenderIntentOverride = RenderIntent.Heightfield;
+        ProjectSession.LastSelectedNode.RenderIntentOverride = RenderIntent.Heightfield;
 
         RefreshRenderIntentMenu();
 
         // Clear underlay
-        if (Session.UnderlayNodeId == Session.LastSelectedNode.Id)
+        if (ProjectSession.UnderlayNodeId == ProjectSession.LastSelectedNode.Id)
         {
-            Session.UnderlayNodeId = 0;
-            Session.LastSelectedNode.UnderlayNode = 0;
-            Session.OnUnderlayNodeIdChanged();
+            ProjectSession.UnderlayNodeId = 0;
+            ProjectSession.LastSelectedNode.UnderlayNode = 0;
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();
@@ -1183,15 +1183,15 @@ public partial class PropertyArea : Area
 
     private void MnuIntentMask_OnClick(object sender, RoutedEventArgs e)
     {
-        if (Session.LastSelectedNode.IsColor) return;
+        if (ProjectSession.LastSelectedNode.IsColor) return;
 
-        Session.LastSelectedNode.RenderIntentOverride = RenderIntent.Mask;
+        ProjectSession.LastSelectedNode.RenderIntentOverride = RenderIntent.Mask;
         RefreshRenderIntentMenu();
-        if (Session.UnderlayNodeId == Session.LastSelectedNode.Id)
+        if (ProjectSession.UnderlayNodeId == ProjectSession.LastSelectedNode.Id)
         {
-            Session.UnderlayNodeId = 0;
-            Session.LastSelectedNode.UnderlayNode = 0;
-            Session.OnUnderlayNodeIdChanged();
+            ProjectSession.UnderlayNodeId = 0;
+            ProjectSession.LastSelectedNode.UnderlayNode = 0;
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();
@@ -1218,13 +1218,13 @@ public partial class PropertyArea : Area
             if (regenerate)
                 editor.GenerateControls();
 
-        if (Session.LastSelectedNode != null)
+        if (ProjectSession.LastSelectedNode != null)
         {
-            B.SafelyBuildNode(Session.LastSelectedNode, true);
-            Session.Instance.IsDirty = true;
+            B.SafelyBuildNode(ProjectSession.LastSelectedNode, true);
+            ProjectSession.Instance.IsDirty = true;
         }
 
-        Session.SetDirty();
+        ProjectSession.SetDirty();
     }
 
     #endregion
@@ -1269,7 +1269,7 @@ public partial class PropertyArea : Area
 
             foreach (var (_, metadata) in family)
             {
-                if (metadata.Toolbox == Session.LastSelectedNode.Metadata.Toolbox)
+                if (metadata.Toolbox == ProjectSession.LastSelectedNode.Metadata.Toolbox)
                 {
                     var item = CreateItem(metadata);
                     item.Click += M_Click;
@@ -1294,9 +1294,9 @@ public partial class PropertyArea : Area
 
     private void MiHelp_OnClick(object sender, RoutedEventArgs e)
     {
-        if (Session.LastSelectedNode == null) return;
+        if (ProjectSession.LastSelectedNode == null) return;
 
-        var metadata = Session.LastSelectedNode.Metadata;
+        var metadata = ProjectSession.LastSelectedNode.Metadata;
         Log.Information("Open help for " + metadata.Name);
         var topic = "Gaea Help";
         // The whole URL is lower-cased, including the toolbox and node name segments.
@@ -1311,7 +1311,7 @@ public partial class PropertyArea : Area
         if (O.Graph.Selection.All.Count > 1)
             return;
 
-        var node = Session.LastSelectedNode;
+        var node = ProjectSession.LastSelectedNode;
 
         if (node == null) return;
 
@@ -1328,7 +1328,7 @@ public partial class PropertyArea : Area
         {
             // Skips properties that are already bound for this node, so running the command again
             // adds only new bindings.
-            if (!Session.Variables.Any(x => x.Node == node.Id && x.Property == property.Name))
+            if (!V.Bindings.Any(x => x.Node == node.Id && x.Property == property.Name))
             {
                 var label = property.Name;
 
@@ -1345,7 +1345,7 @@ public partial class PropertyArea : Area
                 {
                     // Variable names have to be unique. This will cause issues it will create two actual variables names with different case, but names not unique.
                     // Not something we can fix unless we generate the name randomly or otherwise namespace it.
-                    if (Session.Variables.ContainsKey(label))
+                    if (ProjectSession.Variables.ContainsKey(label))
                         label = $"{label}_{node.Id}";
 
                     var newItem = new VarBinding
@@ -1355,20 +1355,20 @@ public partial class PropertyArea : Area
                         Variable = label
                     };
 
-                    Session.Variables.TryAdd(label, V.CreateVariable(label, property, property.GetValue(node)));
+                    ProjectSession.Variables.TryAdd(label, V.CreateVariableFromProperty(label, property, property.GetValue(node)));
 
                     if (property.Name == "Filename" && node is Import)
-                        Session.Variables[label].ExtraData = "1";
+                        ProjectSession.Variables[label].ExtraData = "1";
 
                     if (property.Name == "OutputPath" && node is Export)
-                        Session.Variables[label].ExtraData = "2";
+                        ProjectSession.Variables[label].ExtraData = "2";
 
-                    Session.Variables.Add(newItem);
+                    V.Bindings.Add(newItem);
                 }
             }
         }
 
-        Session.UpdateVariables();
+        ProjectSession.UpdateVariables();
     }
 
     private void Border_OnMouseUp(object sender, MouseButtonEventArgs e)

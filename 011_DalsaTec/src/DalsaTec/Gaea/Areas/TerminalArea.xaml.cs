@@ -103,7 +103,7 @@ public partial class TerminalArea : Area
         terminal.RegisterCommand("welcome", "Shows a welcome message", (_) => $"Gaea {ThisVersion.Version}\n{Greeter.WriteWelcome()}");
         terminal.RegisterAsyncCommand("devices", "Shows device information", _ => ShowDeviceInfo());
         terminal.RegisterCommand("license", "Shows license information", _ => ShowLicenseInfo());
-        terminal.RegisterCommand("estimate", "Shows build estimate", _ => ShowBuildEstimate(O.Document2!.Sizing.Resolution));
+        terminal.RegisterCommand("estimate", "Shows build estimate", _ => ShowBuildEstimate(ProjectSession.CurrentBuildDefinition.Sizing.Resolution));
         terminal.RegisterCommand("estimate8k", "Shows build estimate", _ => ShowBuildEstimate(8192));
         terminal.RegisterCommand("estimate16k", "Shows build estimate", _ => ShowBuildEstimate(16384));
         terminal.RegisterCommand("detectmodules", "Shows debug info", _ => DetectModules());
@@ -136,7 +136,7 @@ public partial class TerminalArea : Area
         var sb = new StringBuilder();
 
         Node[] nodes = I.ThisHost.Nodes;
-        var resolution = O.Document2!.Sizing.Resolution;
+        var resolution = ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
         // The result is expected in the order BAKES, CACHES, TEMP, matching clusterNames below by
         // index.
         var caches = I.GetNodesToCacheByType(); // [BAKES, CACHES, TEMP]
@@ -198,7 +198,7 @@ public partial class TerminalArea : Area
         // Multiplies the normalised value by the terrain height, e.g. 0.2500 with a 2000 m terrain
         // prints 500.0 m.
         static string FormatHeight(float value)
-            => $"{value:0.0000}  ({value * O.Terrain.Height:N1} m)";
+            => $"{value:0.0000}  ({value * ProjectSession.Terrain.Height:N1} m)";
 
         // ── Summary ──────────────────────────────────────────────────────────────
 

@@ -35,7 +35,7 @@ public partial class VariablesArea
         LastDropIndex = -1;
         InitializeComponent();
 
-        V.VariablesUpdated += A_VariablesUpdated;
+        V.VariablesRefreshed += A_VariablesUpdated;
         G.AfterNodeDeleted += G_AfterNodeDeleted;
     }
 
@@ -262,7 +262,7 @@ public partial class VariablesArea
                     // Passing null notifies with no single variable. The VariablesUpdated handler
                     // rebuilds the panel, and the editor whose Order matches LastDropIndex fades
                     // in.
-                    V.NotifyVariablesUpdated(null);
+                    V.RaiseVariablesRefreshed(null);
                 }
             }
         }
@@ -388,7 +388,7 @@ public partial class VariablesArea
         // Called after the type-specific defaults are set, so RecastToType sees the final Value.
         v.RecastToType();
         V.Variables.Add(varName, v);
-        V.NotifyVariablesUpdated(V.Variables[varName]);
+        V.RaiseVariablesRefreshed(V.Variables[varName]);
 
         // auto-invoke
         var dlg = new EditVariableDialog { Variable = varName };
@@ -420,7 +420,7 @@ public partial class VariablesArea
         U.Add(U.GraphModified("All variables deleted"));
         foreach (var (key, _) in V.Variables)
         {
-            V.DeleteVariable(key, true);
+            V.RemoveVariable(key, true);
         }
 
         RecreateVariables();
@@ -470,7 +470,7 @@ public partial class VariablesArea
             },
             new Action<string>((file) =>
             {
-                var data = V.LoadJSON(File.ReadAllText(file));
+                var data = V.ParseJsonPairs(File.ReadAllText(file));
                 // Only variables already in the project take values from the file. Keys present
                 // only in the file are ignored.
                 foreach (var kv in V.Variables) {

@@ -170,10 +170,10 @@ namespace DalsaTec.Gaea.Areas
             // Detach-then-attach keeps Launch idempotent with respect to handlers.
             Viewport.ViewportLoaded -= Viewport_ViewportLoaded;
             Viewport.ViewportLoaded += Viewport_ViewportLoaded;
-            B.BuildStarted -= Build_BuildStarted;
-            B.BuildStarted += Build_BuildStarted;
-            B.BuildFinished -= Build_BuildFinished;
-            B.BuildFinished += Build_BuildFinished;
+            BuildOrchestrator.NodeStarted -= Build_BuildStarted;
+            BuildOrchestrator.NodeStarted += Build_BuildStarted;
+            BuildOrchestrator.NodeFinished -= Build_BuildFinished;
+            BuildOrchestrator.NodeFinished += Build_BuildFinished;
             host.Child = Viewport;
             ApplyScalingToViewport(O.UIScale);
             System.Windows.Media.RenderOptions.SetBitmapScalingMode(host, System.Windows.Media.BitmapScalingMode.NearestNeighbor);
@@ -242,7 +242,7 @@ namespace DalsaTec.Gaea.Areas
 
         internal void SetRenderRaw()
         {
-            O.Project.Viewport.Settings.RenderMode = RenderMode.Raw;
+            ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Raw;
             B.InitializeRenderer(new RawRenderer());
             Global.RenderFoliageInstances();
             B.Rerender();
@@ -250,7 +250,7 @@ namespace DalsaTec.Gaea.Areas
 
         internal void SetRenderClay()
         {
-            O.Project.Viewport.Settings.RenderMode = RenderMode.Clay;
+            ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Clay;
             B.InitializeRenderer(new ClayRenderer());
             Global.RenderFoliageInstances();
             B.Rerender();
@@ -258,7 +258,7 @@ namespace DalsaTec.Gaea.Areas
 
         internal void SetRenderRealistic()
         {
-            O.Project.Viewport.Settings.RenderMode = RenderMode.Realistic;
+            ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Realistic;
             B.InitializeRenderer(new RealisticRenderer());
             Global.RenderFoliageInstances();
             B.Rerender();
@@ -266,7 +266,7 @@ namespace DalsaTec.Gaea.Areas
 
         internal void SetRenderMesh()
         {
-            O.Project.Viewport.Settings.RenderMode = RenderMode.Realistic;
+            ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Realistic;
             B.InitializeRenderer(new RealisticRenderer());
             Global.RenderFoliageInstances();
             B.Rerender();

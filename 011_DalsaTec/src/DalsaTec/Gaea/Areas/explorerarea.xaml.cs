@@ -72,13 +72,13 @@ public partial class ExplorerArea : Area
     }
 
     eventsAttached = true;
-    GaeaEventGraph.AfterGraphModified += Graph_AfterGraphModified;
-    GaeaEventGraph.AfterNodeAdded += NodeModified;
-    GaeaEventGraph.AfterNodeRemoved += NodeModified;
+    G.AfterGraphModified += Graph_AfterGraphModified;
+    G.AfterNodeAdded += NodeModified;
+    G.AfterNodeRemoved += NodeModified;
 
-    GaeaEventGraph.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
-    GaeaEventGraph.AfterNodeUnderlay += G_AfterNodeUnderlay;
-    GaeaEventGraph.AfterNodeUnunderlay += G_AfterNodeUnUnderlay;
+    G.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
+    G.AfterNodeUnderlay += G_AfterNodeUnderlay;
+    G.AfterNodeUnunderlay += G_AfterNodeUnUnderlay;
     E.BuildFinished += OnBuildFinished;
     E.NodeFinished += OnBuildFinished;
 
@@ -93,13 +93,13 @@ public partial class ExplorerArea : Area
     }
 
     eventsAttached = false;
-    GaeaEventGraph.AfterGraphModified -= Graph_AfterGraphModified;
-    GaeaEventGraph.AfterNodeAdded -= NodeModified;
-    GaeaEventGraph.AfterNodeRemoved -= NodeModified;
+    G.AfterGraphModified -= Graph_AfterGraphModified;
+    G.AfterNodeAdded -= NodeModified;
+    G.AfterNodeRemoved -= NodeModified;
 
-    GaeaEventGraph.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
-    GaeaEventGraph.AfterNodeUnderlay -= G_AfterNodeUnderlay;
-    GaeaEventGraph.AfterNodeUnunderlay -= G_AfterNodeUnUnderlay;
+    G.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
+    G.AfterNodeUnderlay -= G_AfterNodeUnderlay;
+    G.AfterNodeUnunderlay -= G_AfterNodeUnUnderlay;
     E.BuildFinished -= OnBuildFinished;
     E.NodeFinished -= OnBuildFinished;
 

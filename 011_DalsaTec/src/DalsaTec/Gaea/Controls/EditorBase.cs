@@ -162,9 +162,9 @@ public partial class EditorBase : DockPanel, IDropTarget
                 // First removal happens in case we've fired these early, otherwise EditorBase
                 // starts doubling up and causing problems. I don't understand why this works,
                 // other than maybe clearing it helps with garbage collection.
-                Build.Finished -= Build_Finished;
+                BuildOrchestrator.NodeFinished -= Build_Finished;
                 Macros.Build.Finished -= Build_Finished;
-                Build.Finished += Build_Finished;
+                BuildOrchestrator.NodeFinished += Build_Finished;
                 Macros.Build.Finished += Build_Finished;
             }
             PreviewMouseWheel -= EditorBase_PreviewMouseWheel;

@@ -212,7 +212,7 @@ public static class EditorControlFactory {
   private static string NewControlName() => $"_{8.RandomString()}";
 
   private static VarBinding? GetVariableBinding(Node node, PropertyInfo prop) =>
-    O.Variables.FirstOrDefault(x => x.Node == node.Id && x.Property == prop.Name);
+    V.Bindings.FirstOrDefault(x => x.Node == node.Id && x.Property == prop.Name);
 
   private static IEditorControl CreateVariableEditor(Node node, PropertyInfo prop, VarBinding binding) {
     return new VariableEditor {
@@ -220,7 +220,7 @@ public static class EditorControlFactory {
       Property = prop,
       Binding  = binding,
       ToolTip  = $"{binding.Property.Humanize()} bound to the variable [{binding.Variable}]",
-      Content  = O.Variables[binding.Variable],
+      Content  = V.Variables[binding.Variable],
       Variable = binding.Variable
     };
   }
@@ -285,7 +285,7 @@ public static class EditorControlFactory {
       Name                    = NewControlName(),
       BorderBrush             = brush,
       TickType                = ticks?.TickType ?? TickType.None,
-      AllowValuesBeyondRange  = Features.AllowSliderValuesBeyondRange
+      AllowValuesBeyondRange  = PluginRegistry.Preferences.AllowSliderValuesBeyondRange
     };
   }
 

@@ -276,7 +276,7 @@ internal class EditorMenu : Button
 
     // The undo entry is added before any change so the removal and the new binding are recorded
     // together.
-    Gaea.Engine.U.Add(Gaea.Engine.U.GraphModified($"Property {Property.Name} bound to variable {name}"));
+    U.Add(U.GraphModified($"Property {Property.Name} bound to variable {name}"));
 
     // A property holds at most one binding; the old one is dropped first.
     RemoveBinding();
@@ -316,7 +316,7 @@ internal class EditorMenu : Button
     if (result != 0 && result != 1)
       return;
 
-    Gaea.Engine.U.Add(Gaea.Engine.U.GraphModified(result == 0
+    U.Add(U.GraphModified(result == 0
       ? $"Variable for property {Property.Name} unbound"
       : $"Variable for property {Property.Name} unbound and deleted"));
 

@@ -46,7 +46,7 @@ public class FoundItem
         }
 
         // A preset shows the usage count of the node type it applies to.
-        Usage = NodeLibrary.Metadata[Preset!.ApplicableType].Usage;
+        Usage = PluginRegistry.Metadata[Preset!.ApplicableType].Usage;
     }
 
     public FoundItem(MacroMetadata macroMetadata)
@@ -55,7 +55,7 @@ public class FoundItem
         Name = macroMetadata.Name;
         // Macros share the generic "Macro" metadata, with the macro id kept in ExtraData and the
         // author added to the search words.
-        Metadata = NodeLibrary.Metadata["Macro"];
+        Metadata = PluginRegistry.Metadata["Macro"];
         ExtraData = macroMetadata.Id;
         SearchWords = [macroMetadata.Name, macroMetadata.Author];
     }

@@ -41,14 +41,14 @@ public sealed class GradientCatalogFilter
             _view.SortDescriptions.Clear();
             var property = sort switch
             {
-                GradientSort.Index => "Index",
-                GradientSort.Match => "MatchScore",
-                GradientSort.Warm => "Analysis.Properties.Warm",
-                GradientSort.Cool => "Analysis.Properties.Cool",
-                GradientSort.DarkestFirst => "Analysis.Properties.Brightness",
-                GradientSort.LightestFirst => "Analysis.Properties.Brightness",
+                GradientSort.Original => "Index",
+                GradientSort.BestMatch => "MatchScore",
+                GradientSort.Warmest => "Analysis.Properties.Warm",
+                GradientSort.Coolest => "Analysis.Properties.Cool",
+                GradientSort.Darkest => "Analysis.Properties.Brightness",
+                GradientSort.Lightest => "Analysis.Properties.Brightness",
                 GradientSort.HighestContrast => "Analysis.Properties.Contrast",
-                GradientSort.HighestSaturation => "Analysis.Properties.Saturation",
+                GradientSort.MostSaturated => "Analysis.Properties.Saturation",
                 GradientSort.MostNeutral => "Analysis.Properties.NeutralCoverage",
                 GradientSort.MostVegetation => "Analysis.Presence.Vegetation",
                 GradientSort.MostWater => "Analysis.Presence.Water",
@@ -57,10 +57,10 @@ public sealed class GradientCatalogFilter
             };
             // Darkest-first is the only ascending property sort; Lightest-first shares the
             // Brightness property but sorts descending.
-            var direction = sort is GradientSort.Index or GradientSort.DarkestFirst ? ListSortDirection.Ascending : ListSortDirection.Descending;
+            var direction = sort is GradientSort.Original or GradientSort.Darkest ? ListSortDirection.Ascending : ListSortDirection.Descending;
             _view.SortDescriptions.Add(new SortDescription(property, direction));
             // Index is added as a tiebreaker so equal scores keep a stable catalog order.
-            if (sort != GradientSort.Index) _view.SortDescriptions.Add(new SortDescription("Index", ListSortDirection.Ascending));
+            if (sort != GradientSort.Original) _view.SortDescriptions.Add(new SortDescription("Index", ListSortDirection.Ascending));
         }
     }
 

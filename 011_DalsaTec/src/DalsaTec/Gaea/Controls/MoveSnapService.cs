@@ -170,7 +170,7 @@ internal sealed class MoveSnapService
 
             // Edge mode tries all four pairings per axis: left/right of the dragged item against
             // left/right of the target, and likewise top/bottom.
-            if (Mode is SnapToItemMode.BoundsOnly or SnapToItemMode.Both)
+            if (Mode is SnapToItemMode.EdgeOnly or SnapToItemMode.EdgeAndCenter)
             {
                 AddCandidate(
                     ref bestX,
@@ -247,7 +247,7 @@ internal sealed class MoveSnapService
 
             // Centre mode compares only centre to centre. Both modes can feed the same best
             // candidate per axis.
-            if (Mode is SnapToItemMode.CenterOnly or SnapToItemMode.Both)
+            if (Mode is SnapToItemMode.CenterOnly or SnapToItemMode.EdgeAndCenter)
             {
                 var draggedCenterX =
                     draggedBounds.Left + draggedBounds.Width / 2;

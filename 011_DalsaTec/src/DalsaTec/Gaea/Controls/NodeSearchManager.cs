@@ -21,7 +21,7 @@ namespace DalsaTec.Gaea.Controls
 
 		internal void RebuildIndex()
 		{
-			metadata = Common.Metadata.Values.Where(x => !x.IsHidden).ToArray();
+			metadata = PluginRegistry.Metadata.Values.Where(x => !x.IsHidden).ToArray();
 			// The community edition searches this array, which leaves out Deprecated nodes.
 			metadataCommunity = metadata
 				.Where(x => x.Toolbox != NodeCategory.Deprecated)
@@ -36,23 +36,23 @@ namespace DalsaTec.Gaea.Controls
 				  ? [.. UsageTracker.Favorites.NodeUsage
 						.OrderByDescending(x => x.Value)
 						.Take(10)
-						.Where(x => Common.Metadata.ContainsKey(x.Key))
-						.Select(x => Common.Metadata[x.Key])
+						.Where(x => PluginRegistry.Metadata.ContainsKey(x.Key))
+						.Select(x => PluginRegistry.Metadata[x.Key])
 						.Where(x => !x.IsHidden)
 						.Distinct()]
 				  : [.. User.Options.Toolbox.Favorites
-						.Where(Common.Metadata.ContainsKey)
-						.Select(favorite => Common.Metadata[favorite])
+						.Where(PluginRegistry.Metadata.ContainsKey)
+						.Select(favorite => PluginRegistry.Metadata[favorite])
 						.Where(x => !x.IsHidden)
 						.Distinct()];
 			}
 			catch (Exception)
 			{
 				// If reading usage or favorites throws, this fixed set of common nodes is used.
-				// Names missing from Common.Metadata are skipped.
+				// Names missing from PluginRegistry.Metadata are skipped.
 				topUsedNodes = [..new[] { "Mountain", "Ridge", "Perlin", "Erosion2", "Adjust", "Combine" }
-					.Where(Common.Metadata.ContainsKey)
-					.Select(favorite => Common.Metadata[favorite])
+					.Where(PluginRegistry.Metadata.ContainsKey)
+					.Select(favorite => PluginRegistry.Metadata[favorite])
 					.Distinct()];
 			}
 		}
@@ -154,8 +154,8 @@ namespace DalsaTec.Gaea.Controls
 				{
 					var toList = UsageTracker.GetSuggestions(context.Graph.FromNode.Node.Name, ((FrameworkElement)context.Graph.FromPort).Name, 5);
 					var items = toList
-						.Where(Common.Metadata.ContainsKey)
-						.Select(x => Common.Metadata[x])
+						.Where(PluginRegistry.Metadata.ContainsKey)
+						.Select(x => PluginRegistry.Metadata[x])
 						.Where(x => !x.IsHidden)
 						.Where(x => !Edition.IsCommunity() || x.Toolbox != NodeCategory.Deprecated)
 						.Select(x => new FoundItem(x)).ToArray();
@@ -223,9 +223,9 @@ namespace DalsaTec.Gaea.Controls
 			{
 				var token = part.Trim();
 				// lookup node or preset & rebuild FoundItem
-				if (Common.Metadata.ContainsKey(token))
+				if (PluginRegistry.Metadata.ContainsKey(token))
 				{
-					foundItems.Add(new FoundItem(Common.Metadata[token]));
+					foundItems.Add(new FoundItem(PluginRegistry.Metadata[token]));
 				}
 				else {
 					var metadata = PresetService.GetPresetByName(token);

@@ -18,9 +18,9 @@ public sealed class PortalSearchManager : SearchManager
         var filter = (criteria ?? string.Empty).Trim();
         List<FoundItem> list = [];
         // Results are grouped by graph tab order, then by node order within each tab.
-        foreach (var graphTab in Terrain.GraphTabs)
+        foreach (var graphTab in ProjectSession.Terrain.GraphTabs)
         {
-            foreach (var node in Terrain.Nodes.Values.Where(x => x.GraphIndex == graphTab.Index))
+            foreach (var node in ProjectSession.Terrain.Nodes.Values.Where(x => x.GraphIndex == graphTab.Index))
             {
                 if (!node.Outs.Any(x => x.IsPublishing))
                 {

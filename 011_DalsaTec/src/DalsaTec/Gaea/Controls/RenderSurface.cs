@@ -53,7 +53,7 @@ internal sealed class RenderSurface : Image {
 	}
 
 	private void OnUnloaded(object sender, RoutedEventArgs e) {
-		Build.BuildFinished -= Build_BuildFinished;
+		BuildOrchestrator.NodeFinished -= Build_BuildFinished;
 		B.RenderCompleted -= B_RenderCompleted;
 		IsPreviewOverride = false;
 	}
@@ -62,13 +62,13 @@ internal sealed class RenderSurface : Image {
 		// Both events are dropped first, so at most one stays subscribed for the current mode, and
 		// none while unloaded.
 		B.RenderCompleted -= B_RenderCompleted;
-		Build.BuildFinished -= Build_BuildFinished;
+		BuildOrchestrator.NodeFinished -= Build_BuildFinished;
 
 		if (!IsLoaded)
 			return;
 
 		if (Mode == RenderSurfaceMode.SelectedNode)
-			Build.BuildFinished += Build_BuildFinished;
+			BuildOrchestrator.NodeFinished += Build_BuildFinished;
 
 		if (Mode == RenderSurfaceMode.LastRender)
 			B.RenderCompleted += B_RenderCompleted;
@@ -132,7 +132,7 @@ internal sealed class RenderSurface : Image {
 				// Nothing is drawn when the selected node id is no longer in the map.
 				if (!Map.Instance.Nodes.TryGetValue(Node, out Node? selected) || selected is null)
 					return;
-				(Map map, PoolArray<byte> bytes) = B.Current.GetRender(selected, selected.GetPort(Port));
+				(Map map, PoolArray<byte> bytes) = B.Current.GetRender(selected, selected.FindInputPort(Port));
 				DrawFromBytes(bytes, map.Resolution);
 				break;
 

@@ -39,8 +39,8 @@ namespace DalsaTec.Gaea.Controls
       try
       {
         Node node = Target as Node;
-        Byte3[] colors = SatMap.Colors(SatMap.CreateDefault((Guid)node.GetProp("CLUT")));
-        var reverse = node.GetProp("Reverse");
+        Byte3[] colors = SatMap.Colors(SatMap.CreateDefault((Guid)node.GetPropertyValue("CLUT")));
+        var reverse = node.GetPropertyValue("Reverse");
         // Only a boxed true flips the gradient; a missing or non-bool value keeps the original
         // order.
         if ((reverse is bool rv) && rv) colors = colors.Reverse().ToArray();

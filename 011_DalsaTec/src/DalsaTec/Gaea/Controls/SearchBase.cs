@@ -201,7 +201,7 @@ public class SearchBase : ContextMenu
 		// Headers appear only when there is more than one graph tab and more than one hit. The
 		// first header is for graph 0, so it is added even when the first portal belongs to
 		// another graph; a second header then follows.
-		var showGraphHeaders = Terrain.GraphTabs.Count > 1 && found.Length > 1;
+		var showGraphHeaders = ProjectSession.Terrain.GraphTabs.Count > 1 && found.Length > 1;
 		if (showGraphHeaders) AddGraphHeader(currentGraphIndex);
 		foreach (var item in found)
 		{
@@ -222,7 +222,7 @@ public class SearchBase : ContextMenu
 
 	private void AddGraphHeader(int graphIndex)
 	{
-		var tab = Terrain.GraphTabs.FirstOrDefault(x => x.Index == graphIndex);
+		var tab = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == graphIndex);
 		// A graph index with no matching tab simply gets no header.
 		if (tab == null) return;
 		

@@ -67,9 +67,9 @@ public class SliderEditor : SliderX, IEditorControl
                 ? $"{node.Id}_{Property.Name}"
                 : Property.Name;
 
-        DisplayName = GaeaHelpers.GetDisplayName(Property);
+        DisplayName = Property.GetDisplayName();
 
-        if (GaeaHelpers.GetAttribute(Property, typeof(ParameterAttribute)) is ParameterAttribute parameter)
+        if (Property.FindAttribute(typeof(ParameterAttribute)) is ParameterAttribute parameter)
         {
             Min = parameter.Min;
             Max = parameter.Max;
@@ -77,7 +77,7 @@ public class SliderEditor : SliderX, IEditorControl
             DefaultValue = Convert.ToSingle(parameter.Default);
         }
 
-        if (GaeaHelpers.GetAttribute(Property, typeof(CurveAttribute)) is CurveAttribute curve)
+        if (Property.FindAttribute(typeof(CurveAttribute)) is CurveAttribute curve)
         {
             Curve = curve.Curve;
         }

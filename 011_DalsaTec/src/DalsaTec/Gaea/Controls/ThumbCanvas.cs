@@ -118,7 +118,7 @@ internal sealed class ThumbCanvas : Canvas
 
 		// Example: a click at x = 150 on a 300-pixel-wide canvas gives position 0.5, and the new
 		// stop takes the gradient's colour at 0.5.
-		var position = ScalarMath.Clamp01(e.GetPosition(this).X / ActualWidth);
+		var position = Math.Clamp(e.GetPosition(this).X / ActualWidth, 0d, 1d);
 		var thumb = AddThumb(SampleGradient(position), position);
 		SelectThumb(thumb);
 		RequestRedraw(true);
@@ -213,13 +213,13 @@ internal sealed class ThumbCanvas : Canvas
 			case Key.Left:
 				// Keyboard moves are clamped to [0,1], so the arrow keys can never push a stop off
 				// the gradient. Each press moves it 1% of the width.
-				thumb.Position = ScalarMath.Clamp01(thumb.Position - 0.01);
+				thumb.Position = Math.Clamp(thumb.Position - 0.01, 0d, 1d);
 				UpdateThumbPosition(thumb);
 				RequestRedraw(true);
 				e.Handled = true;
 				break;
 			case Key.Right:
-				thumb.Position = ScalarMath.Clamp01(thumb.Position + 0.01);
+				thumb.Position = Math.Clamp(thumb.Position + 0.01, 0d, 1d);
 				UpdateThumbPosition(thumb);
 				RequestRedraw(true);
 				e.Handled = true;
@@ -252,7 +252,7 @@ internal sealed class ThumbCanvas : Canvas
 		}
 		else
 		{
-			thumb.Position = ScalarMath.Clamp01(thumb.Position);
+			thumb.Position = Math.Clamp(thumb.Position, 0d, 1d);
 			UpdateThumbPosition(thumb);
 			RequestRedraw(true);
 		}
@@ -287,7 +287,7 @@ internal sealed class ThumbCanvas : Canvas
 		// The pixel change is turned into a fraction of the width: 30 px on a 300-pixel canvas
 		// moves the thumb by 0.1.
 		thumb.Position += e.HorizontalChange / ActualWidth;
-		thumb.Position = ScalarMath.Clamp(thumb.Position, MinimumPosition, MaximumPosition);
+		thumb.Position = Math.Clamp(thumb.Position, MinimumPosition, MaximumPosition);
 		UpdateThumbPosition(thumb);
 		var position = thumb.Position;
 		// While the thumb is outside [0,1] the preview is redrawn without it, but no `Updated` is
@@ -305,7 +305,7 @@ internal sealed class ThumbCanvas : Canvas
 
 	private void UpdateThumbPosition(ColorThumb thumb)
 	{
-		thumb.Position = ScalarMath.Clamp(thumb.Position, MinimumPosition, MaximumPosition);
+		thumb.Position = Math.Clamp(thumb.Position, MinimumPosition, MaximumPosition);
 
 		// Thumbs sit below the canvas's visible area, shifted left by
 		// `GeometryMath.Half(ThumbSize)` so their centre lines up with their position.
@@ -472,7 +472,7 @@ internal sealed class ThumbCanvas : Canvas
 	private Color SampleGradient(double position)
 	{
 		// Reads the splines as last rebuilt by `RenderGradient`, not the current thumbs.
-		var color = (float)ScalarMath.Clamp01(position);
+		var color = (float)Math.Clamp(position, 0d, 1d);
 		return new Color(
 			_gradient[0].Interpolate(color),
 			_gradient[1].Interpolate(color),

@@ -109,9 +109,9 @@ namespace DalsaTec.Gaea.Controls
         {
             // An unknown key leaves the content, icon and decoration flag as they were; the popup
             // handler is still attached.
-            if (O.Doc.Variables.ContainsKey(VariableKey))
+            if (V.Variables.ContainsKey(VariableKey))
             {
-                var vr = O.Doc.Variables[VariableKey];
+                var vr = V.Variables[VariableKey];
                 SetContentFromVariable();
 
                 IsDecoration = vr.Type == VarType.Decoration;
@@ -146,7 +146,7 @@ namespace DalsaTec.Gaea.Controls
             // popup opens; it decides whether the text becomes the value or the display name.
             if (IsEditingVariable == true)
             {
-                O.Doc.SetVariable(VariableKey, text);
+                V.SetVariableValue(VariableKey, text);
                 SetContentFromVariable();
             }
             else
@@ -157,7 +157,7 @@ namespace DalsaTec.Gaea.Controls
 
         private void SetContentFromVariable()
         {
-            var vr = O.Doc.Variables[VariableKey];
+            var vr = V.Variables[VariableKey];
 
             // Floats are shown to two decimals, so 3.14159 shows as "3.14"; every other value uses
             // its own ToString and null shows nothing.
@@ -206,7 +206,7 @@ namespace DalsaTec.Gaea.Controls
                 // 400-pixel button gets a 272-pixel popup.
                 editablePopup.Width = ActualWidth - 128;
                 editablePopup.HorizontalOffset = 112;
-                editablePopup.ShowPopup(O.Doc.Variables[VariableKey]?.Value?.ToString() ?? "");
+                editablePopup.ShowPopup(V.Variables[VariableKey]?.Value?.ToString() ?? "");
             }
         }
     }

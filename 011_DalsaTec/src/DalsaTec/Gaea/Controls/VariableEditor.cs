@@ -96,7 +96,7 @@ namespace DalsaTec.Gaea.Controls
             editablePopup.HorizontalOffset = 112;
             editablePopup.TextBox.FontSize = 16;
             editablePopup.TextBox.FontFamily = FontFamily;
-            editablePopup.ShowPopup(O.Doc.Variables[Binding.Variable]?.Value?.ToString() ?? "");
+            editablePopup.ShowPopup(V.Variables[Binding.Variable]?.Value?.ToString() ?? "");
         }
 
         public void RaiseChanged()

@@ -171,7 +171,7 @@ public partial class ToolboxMenu : ToolboxBase
     {
         var brush = FindResource("FadedBrush") as Brush;
 
-        foreach (var (family, familyItems) in Nodes.NodesByFamily.OrderBy(x => x.Key))
+        foreach (var (family, familyItems) in PluginRegistry.MetadataByFamily.OrderBy(x => x.Key))
         {
             // A family is skipped when nothing in it is visible for this category, or when it was
             // already added.

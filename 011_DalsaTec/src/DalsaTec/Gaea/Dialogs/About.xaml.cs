@@ -25,7 +25,7 @@ public partial class About : Window
         this.Width *= AppGlobals.Shell.UIScale;
         this.Height *= AppGlobals.Shell.UIScale;
 
-        Title = $"About DalsaTec Gaea {AboutStrings.Version}";
+        Title = $"About DalsaTec Gaea {App.GaeaVersion}";
     }
  
     private void Close_Click(object sender, RoutedEventArgs e)

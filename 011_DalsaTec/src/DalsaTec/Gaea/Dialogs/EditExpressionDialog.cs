@@ -19,15 +19,15 @@ public partial class EditExpressionDialog
 
 	private void EditExpressionDialog_Loaded(object sender, RoutedEventArgs e)
 	{
-		if (Main.Graph.Expressions.ContainsKey(Expression))
+		if (V.Expressions.ContainsKey(Expression))
 		{
-			txtExpression.Text = Main.Graph.Expressions[Expression];
+			txtExpression.Text = V.Expressions[Expression];
 		}
 
 	}
 
 	/// <summary>
-	/// Key into Main.Graph.Expressions, e.g. Node 12 and Property "Scale" give "12_Scale".
+	/// Key into V.Expressions, e.g. Node 12 and Property "Scale" give "12_Scale".
 	/// </summary>
 	public string Expression => $"{Node}_{Property}";
 
@@ -37,7 +37,7 @@ public partial class EditExpressionDialog
 	private void BtnOK_OnClick(object sender, RoutedEventArgs e)
 	{
 		// Blank text on an existing key means delete, after a Yes/No confirmation.
-		if (string.IsNullOrEmpty(txtExpression.Text.Trim()) && Main.Graph.Expressions.ContainsKey(Expression))
+		if (string.IsNullOrEmpty(txtExpression.Text.Trim()) && V.Expressions.ContainsKey(Expression))
 		{
 			var dr = TD.YesNo("Delete Expression", "Are you sure you want to delete this expression?", "", "", QTaskDialogIcon.Warning);
 			if (dr.Result == QTaskDialogButtonResult.No)
@@ -45,7 +45,7 @@ public partial class EditExpressionDialog
 				return;
 			}
 
-			Main.Graph.Expressions.Remove(Expression);
+			V.Expressions.Remove(Expression);
 			O.PropertyArea.ApplyAndRegenerateControls(true);
 		}
 		else
@@ -58,14 +58,14 @@ public partial class EditExpressionDialog
 				return;
 			}
 
-			if (Main.Graph.Expressions.ContainsKey(Expression))
+			if (V.Expressions.ContainsKey(Expression))
 			{
 				// Stores the untrimmed text even though the blank check trimmed it.
-				Main.Graph.Expressions[Expression] = txtExpression.Text;
+				V.Expressions[Expression] = txtExpression.Text;
 			}
 			else
 			{
-				Main.Graph.Expressions.Add(Expression, txtExpression.Text);
+				V.Expressions.Add(Expression, txtExpression.Text);
 			}
 		}
 
@@ -79,7 +79,7 @@ public partial class EditExpressionDialog
 	{
 		// Closing with blank text also offers to delete the stored expression; No keeps the dialog
 		// open.
-		if (string.IsNullOrEmpty(txtExpression.Text.Trim()) && Main.Graph.Expressions.ContainsKey(Expression))
+		if (string.IsNullOrEmpty(txtExpression.Text.Trim()) && V.Expressions.ContainsKey(Expression))
 		{
 			var dr = TD.YesNo("Delete Expression", "Are you sure you want to delete this expression?", "", "", QTaskDialogIcon.Warning);
 			if (dr.Result == QTaskDialogButtonResult.No)
@@ -87,7 +87,7 @@ public partial class EditExpressionDialog
 				return;
 			}
 
-			Main.Graph.Expressions.Remove(Expression);
+			V.Expressions.Remove(Expression);
 			O.PropertyArea.ApplyAndRegenerateControls(true);
 		}
 
@@ -105,7 +105,7 @@ public partial class EditExpressionDialog
 
 		// Removing a key that is absent is harmless for a dictionary, so Delete needs no existence
 		// check.
-		Main.Graph.Expressions.Remove(Expression);
+		V.Expressions.Remove(Expression);
 		O.PropertyArea.ApplyAndRegenerateControls(true);
 		Close();
 	}

@@ -66,7 +66,7 @@ public partial class LicenseWindow : Window
     private void RefreshDisplay()
     {
         var status = LicenseService.Status;
-        version.Text = $"Gaea {AppGlobals.Version}";
+        version.Text = $"Gaea {App.GaeaVersion}";
         // When the service provides a hint, it prefixes the label, otherwise the generic "License
         // Key" is used.
         licenseKeyLabel.Text = string.IsNullOrWhiteSpace(LicenseService.LicenseHint)

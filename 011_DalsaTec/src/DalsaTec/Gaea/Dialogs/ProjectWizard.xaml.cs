@@ -19,7 +19,7 @@ public partial class ProjectWizard : Window
     /// </summary>
     private void ProjectWizard_Loaded(object sender, RoutedEventArgs e)
     {
-        title.Text = $"What's new in Gaea {AppHelper.ApplicationVersion}?";
+        title.Text = $"What's new in Gaea {App.GaeaVersion.ToString()}?";
     }
 
     private void Button_Click(object sender, RoutedEventArgs e)

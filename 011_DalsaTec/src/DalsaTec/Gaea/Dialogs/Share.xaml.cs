@@ -56,7 +56,7 @@ namespace DalsaTec.Gaea.Dialogs
         public string License =>
             (cmbLicense.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "CC0-1.0";
 
-        public string MinimumGaeaVersion => AppHelper.ApplicationVersion;
+        public string MinimumGaeaVersion => App.GaeaVersion.ToString();
 
         private void txtName_TextChanged(object sender, TextChangedEventArgs e)
         {

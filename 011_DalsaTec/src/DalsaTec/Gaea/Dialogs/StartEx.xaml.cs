@@ -40,8 +40,8 @@ namespace DalsaTec.Gaea.Dialogs
 
             Loaded += StartEx_Loaded;
             Closing += StartEx_Closing;
-            Session.LicenseStatusUpdated += Session_LicenseStatusUpdated;
-            Session.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
+            ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
+            ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
 
             // If scaling fails, the error is logged and the window keeps its unscaled 900x600
             // size.
@@ -67,7 +67,7 @@ namespace DalsaTec.Gaea.Dialogs
             authform.ShowDialog();
             // The license button is hidden after the dialog closes only if a license is now
             // present.
-            if (Session.CurrentLicense is not null)
+            if (ProjectSession.License is not null)
             {
                 WPF.Collapse(btnLicense);
             }
@@ -110,7 +110,7 @@ namespace DalsaTec.Gaea.Dialogs
                 // The loading mechanism is set before opening, and the engine is put back to Run
                 // after Close, whose handler also sets it. The file is opened last, with the
                 // welcome window already gone.
-                Session.LoadingMechanism = LoadingMechanism.Normal;
+                ProjectSession.loadingMode = LoadingMechanism.Normal;
                 Close();
                 Engine.State.Engine = EngineState.Run;
                 O.Shell.OpenFile(argument.Path);
@@ -128,7 +128,7 @@ namespace DalsaTec.Gaea.Dialogs
 
             CreateMRUContextMenu();
 
-            if (Session.CurrentLicense is not null)
+            if (ProjectSession.License is not null)
             {
                 WPF.Collapse(btnLicense);
             }
@@ -137,7 +137,7 @@ namespace DalsaTec.Gaea.Dialogs
             ShowWhatsNewOnVersionFirstRun();
 
             txtVersion.Text = Product.AssemblyVersion + $" (Build {Product.AssemblyInformationalVersion.Revision})";
-            txtEdition.Text = Session.GetLicenseEdition().ToUpper();
+            txtEdition.Text = ProjectSession.GetLicenseEdition().ToUpper();
 
             // Not awaited: the window finishes loading without waiting for the update check. A
             // null token means no update information, and the button stays hidden.
@@ -341,7 +341,7 @@ namespace DalsaTec.Gaea.Dialogs
         {
             if (lstMRU.SelectedItem is MRUItem mru)
             {
-                Session.LoadingMechanism = LoadingMechanism.SuspendEngine;
+                ProjectSession.loadingMode = LoadingMechanism.SuspendEngine;
                 Close();
                 O.Shell.OpenFile(mru.FullFilename);
             }
@@ -351,7 +351,7 @@ namespace DalsaTec.Gaea.Dialogs
         {
             if (lstMRU.SelectedItem is MRUItem mru)
             {
-                Session.LoadingMechanism = LoadingMechanism.ForceLowResolution;
+                ProjectSession.loadingMode = LoadingMechanism.ForceLowResolution;
                 Close();
                 O.Shell.OpenFile(mru.FullFilename);
             }

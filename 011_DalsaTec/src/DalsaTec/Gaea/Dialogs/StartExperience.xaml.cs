@@ -36,8 +36,8 @@ public partial class StartExperience
         Loaded += StartExperience_Loaded;
         TextBoxFocusHelper.RegisterFocus(txtSearch);
         Closing += StartExperience_Closing;
-        Session.LicenseStatusUpdated += Session_LicenseStatusUpdated;
-        Session.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
+        ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
+        ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
         // These controls start transparent and are faded in by StartAnimations. In high-contrast
         // mode the fades are skipped.
         btnNew.Opacity = 0;
@@ -99,7 +99,7 @@ public partial class StartExperience
         // waiting for it. The two can finish in either order.
         Dispatcher.BeginInvoke(DispatcherPriority.Loaded, new Action(() =>
         {
-            if (Session.IsHighContrast)
+            if (ProjectSession.IsHighContrast)
             {
                 btnOpen.Style = (Style)Resources["OpenButtonHC"];
                 btnNew.Style = (Style)Resources["NewButtonHC"];

@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea.Editors
             PreviewKeyDown += Painter_KeyDown;
             PreviewKeyUp += Painter_KeyUp;
             StateChanged += Painter_StateChanged;
-            Build.BuildFinished += Build_BuildFinished;
+            BuildOrchestrator.NodeFinished += Build_BuildFinished;
 
             LoadSettings();
 
@@ -162,7 +162,7 @@ namespace DalsaTec.Gaea.Editors
 
             ResetPreview();
             _draw?.OnSaving();
-            Build.BuildFinished -= Build_BuildFinished;
+            BuildOrchestrator.NodeFinished -= Build_BuildFinished;
             // A window closed mid-stroke could leave these as set when the press began, so they
             // are restored here.
             B.Current.IsSuspended = false;
@@ -506,14 +506,14 @@ namespace DalsaTec.Gaea.Editors
 
         private BrushParams GetEffectiveBrush()
         {
-            // Erase always sends an amount of 0 in Clear mode, whatever the intensity. Otherwise
-            // the Additive radio picks Add or Blend.
+            // Erase always sends an amount of 0 in Erase mode, whatever the intensity. Otherwise
+            // the Additive radio picks Additive or Absolute.
             return new BrushParams
             {
                 Hardness = (float)Convert.ToDouble(PART_Hardness.Value),
                 Amount = _eraseMode ? 0 : (float)Convert.ToDouble(PART_Height.Value),
                 Radius = (float)(Convert.ToDouble(PART_Size.Value) * 0.1),
-                Mode = _eraseMode ? BrushMode.Clear : (PART_Additive.IsChecked.GetValueOrDefault() ? BrushMode.Add : BrushMode.Blend)
+                Mode = _eraseMode ? BrushMode.Erase : (PART_Additive.IsChecked.GetValueOrDefault() ? BrushMode.Additive : BrushMode.Absolute)
             };
         }
 

@@ -1,3 +1,4 @@
+using static PluginRegistry;
 using System.Windows;
 using System.Windows.Controls;
 using DalsaTec.Gaea.Controls;

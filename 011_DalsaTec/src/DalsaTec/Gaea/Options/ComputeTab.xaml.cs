@@ -134,7 +134,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
                 // CPU entries sort first, so the CPU device heads the list; Distinct then keeps
                 // one entry per device name, in that order, and each name later gathers all of its
                 // backends.
-                var devices = supportedBackends.OrderByDescending(x=>x.DeviceType == DeviceType.CPU).Select(x => x.DeviceName).Distinct();
+                var devices = supportedBackends.OrderByDescending(x=>x.DeviceType == DeviceType.Cpu).Select(x => x.DeviceName).Distinct();
 
             
                 // Device scanning runs on a worker thread; the controls are rebuilt only here on
@@ -189,7 +189,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
                             // The CPU backend is always shown checked and cannot be toggled,
                             // whatever the active list says, and it gets no Checked/Unchecked
                             // handlers, so it is never deactivated from this tab.
-                            if (backend.DeviceType == DeviceType.CPU)
+                            if (backend.DeviceType == DeviceType.Cpu)
                             {
                                 cb.IsEnabled = false;
                                 cb.IsChecked = true;
@@ -277,10 +277,10 @@ public partial class ComputeTab : UserControl, IOptionsTab
         // colour.
         var bgb = backend.DeviceType switch
         {
-            DeviceType.CPU => "ParamsA-Color1",
-            DeviceType.GPU => "ParamsA-Color2",
-            DeviceType.GPUIntegrated => "ParamsA-Color3",
-            DeviceType.FPGA => "ParamsA-Color4",
+            DeviceType.Cpu => "ParamsA-Color1",
+            DeviceType.CpuAccelerated => "ParamsA-Color2",
+            DeviceType.GpuIntegrated => "ParamsA-Color3",
+            DeviceType.GpuDiscrete => "ParamsA-Color4",
             DeviceType.Accelerator => "ParamsA-Color1",
             _ => "ParamsA-Color4",
         };
@@ -292,10 +292,10 @@ public partial class ComputeTab : UserControl, IOptionsTab
         return deviceType switch
         {
             DeviceType.Unknown => "Unknown",
-            DeviceType.GPU => "CPU",
-            DeviceType.CPU => "CPU",
-            DeviceType.GPUIntegrated => "Integrated GPU",
-            DeviceType.FPGA => "Discrete GPU",
+            DeviceType.CpuAccelerated => "CPU",
+            DeviceType.Cpu => "CPU",
+            DeviceType.GpuIntegrated => "Integrated GPU",
+            DeviceType.GpuDiscrete => "Discrete GPU",
             DeviceType.Accelerator => "Accelerator",
             _ => "Uknown"
         };

@@ -14,7 +14,8 @@ public enum IconState
 {
     Color,
     Muted,
-    Hide
+    Hide,
+    Default
 }
 
 /// <summary>

@@ -17,22 +17,22 @@ public partial class ExperimentalTab : UserControl, IOptionsTab
 	#endregion
 
 	/// <summary>
-	/// Two of these flags are held in Globals.Settings and two in User.Options, so each one has to
+	/// Two of these flags are held in PluginRegistry.Preferences and two in User.Options, so each one has to
 	/// be read from and written to the same store.
 	/// </summary>
 	public void LoadSettings()
 	{
 		chkNewAutolayout.IsChecked = User.Options.Graph.NewAutolayout;
-		chkAllowValuesBeyondRange.IsChecked = Globals.Settings.AllowSliderValuesBeyondRange;
-		chkAllowHeightfieldValuesBeyondRange.IsChecked = Globals.Settings.AllowHeightfieldValuesBeyondRange;
+		chkAllowValuesBeyondRange.IsChecked = PluginRegistry.Preferences.AllowSliderValuesBeyondRange;
+		chkAllowHeightfieldValuesBeyondRange.IsChecked = PluginRegistry.Preferences.AllowHeightfieldValuesBeyondRange;
 		chkRankedSearch.IsChecked = User.Options.Toolbox.RankedSearch;
 	}
 	public void SaveSettings()
 	{
 		User.Options.Graph.NewAutolayout = chkNewAutolayout.IsChecked();
 		User.Options.Toolbox.RankedSearch = chkRankedSearch.IsChecked();
-		Globals.Settings.AllowSliderValuesBeyondRange = chkAllowValuesBeyondRange.IsChecked();
-		Globals.Settings.AllowHeightfieldValuesBeyondRange = chkAllowHeightfieldValuesBeyondRange.IsChecked();
+		PluginRegistry.Preferences.AllowSliderValuesBeyondRange = chkAllowValuesBeyondRange.IsChecked();
+		PluginRegistry.Preferences.AllowHeightfieldValuesBeyondRange = chkAllowHeightfieldValuesBeyondRange.IsChecked();
 	}
 	public void ResetDefaults()
 	{

@@ -1,4 +1,5 @@
 using IOFile = System.IO.File;  // alias the System.IO.File class name so we don't have conflict with DalsaTec.Gaea.Engine namespace
+using Serilog;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -19,20 +20,20 @@ public partial class GeneralTab : UserControl, IOptionsTab
 
 	public void LoadSettings()
 	{
-		chkReportStats.IsChecked = Globals.Settings.SendUsage;
-		chkReportCrashes.IsChecked = Globals.Settings.SendExceptionReports;
-		chkProxy.IsChecked = Globals.Settings.Locations.UseProxy;
+		chkReportStats.IsChecked = PluginRegistry.Preferences.SendUsage;
+		chkReportCrashes.IsChecked = PluginRegistry.Preferences.SendExceptionReports;
+		chkProxy.IsChecked = PluginRegistry.Preferences.Locations.UseProxy;
 		// Verbose mode is not an option value. It is on whenever the marker file Verbose.dat
 		// exists in the settings folder.
 		chkVerbose.IsChecked = IOFile.Exists(Paths.Settings + "\\Verbose.dat");
-		chkShowOrphanVariableMessage.IsChecked = Globals.Settings.ShowOrphanVariableWarning;
+		chkShowOrphanVariableMessage.IsChecked = PluginRegistry.Preferences.ShowOrphanVariableWarning;
 		chkAdaptiveDebounce.IsChecked = User.Options.Build.AdaptiveDebounce;
 		chkRememberLayout.IsChecked = User.Options.Application.RememberLayout;
 		chkPopulateMRUOnStart.IsChecked = User.Options.Application.PopulateMRUOnStart;
 		numAutosaveInterval.Value = User.Options.Application.AutosaveInterval;
 
-		txtProxy.Text = Globals.Settings.Locations.Proxy;
-		txtLicenseServer.Text = Globals.Settings.Locations.LicenseServer;
+		txtProxy.Text = PluginRegistry.Preferences.Locations.Proxy;
+		txtLicenseServer.Text = PluginRegistry.Preferences.Locations.LicenseServer;
 
 		lstMonitor.Items.Clear();
 		try
@@ -59,27 +60,27 @@ public partial class GeneralTab : UserControl, IOptionsTab
 	}
 	public void SaveSettings()
 	{
-		Globals.Settings.SendUsage = chkReportStats.IsChecked();
-		Globals.Settings.SendExceptionReports = chkReportCrashes.IsChecked();
-		Globals.Settings.ShowOrphanVariableWarning = chkShowOrphanVariableMessage.IsChecked();
+		PluginRegistry.Preferences.SendUsage = chkReportStats.IsChecked();
+		PluginRegistry.Preferences.SendExceptionReports = chkReportCrashes.IsChecked();
+		PluginRegistry.Preferences.ShowOrphanVariableWarning = chkShowOrphanVariableMessage.IsChecked();
 		User.Options.Build.AdaptiveDebounce = chkAdaptiveDebounce.IsChecked();
 		User.Options.Application.Monitor = lstMonitor.SelectedIndex;
 		User.Options.Application.RememberLayout = chkRememberLayout.IsChecked();
 		User.Options.Application.PopulateMRUOnStart = chkPopulateMRUOnStart.IsChecked();
 		User.Options.Application.AutosaveInterval = numAutosaveInterval.Value;
 
-		Globals.Settings.Locations.Proxy = txtProxy.Text;
-		Globals.Settings.Locations.UseProxy = chkProxy.IsChecked();
+		PluginRegistry.Preferences.Locations.Proxy = txtProxy.Text;
+		PluginRegistry.Preferences.Locations.UseProxy = chkProxy.IsChecked();
 		// Trailing slashes are trimmed, so "host/" and "host" count as the same server and do not
 		// cause a restart prompt.
 		var server = txtLicenseServer.Text.TrimEnd('/');
-		if (Globals.Settings.Locations.LicenseServer != server)
+		if (PluginRegistry.Preferences.Locations.LicenseServer != server)
 		{
 			// The user is told to restart only when the address has actually changed, and the new
 			// value is stored regardless.
 			this.MBox(Messages.License_RestartGaeaForLicenseServer_Msg, "Gaea");
 		}
-		Globals.Settings.Locations.LicenseServer = server;
+		PluginRegistry.Preferences.Locations.LicenseServer = server;
 
 		if (chkVerbose.IsChecked == true)
 		{

@@ -90,7 +90,7 @@ namespace DalsaTec.Gaea.Options
 
             // Copies the saved values into the globals the rest of the program reads; gizmo index
             // 1 is the 3D entry.
-            Defaults.ShowRegionReferenceImage = User.Options.Viewport.ShowRegionReferenceImage;
+            PluginRegistry.Preferences.Defaults.ShowRegionReferenceImage = User.Options.Viewport.ShowRegionReferenceImage;
             Features.Use3DGizmo = User.Options.Viewport.GizmoType == 1;
         }
 

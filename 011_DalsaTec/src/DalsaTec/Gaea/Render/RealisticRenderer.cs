@@ -17,7 +17,7 @@ public partial class RealisticRenderer : RendererBase
   /// </summary>
   internal override void RefreshLighting(Resolution resolution, float azimuth = -33, float altitude = 25)
   {
-    var viewportSettings = Viewport.Settings;
+    var viewportSettings = ProjectSession.CurrentViewport.Settings;
     this.lighting = new Lighting(resolution)
     {
       AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft,
@@ -79,7 +79,7 @@ public partial class RealisticRenderer : RendererBase
     // The lighting is built lazily and rebuilt whenever the resolution changes, because its
     // buffers are sized to one resolution.
     if (lighting == null || this.lighting.Resolution != heightfield.Resolution)
-      RefreshLighting(heightfield.Resolution, Viewport.Settings.SunAzimuth, Viewport.Settings.SunAltitude);
+      RefreshLighting(heightfield.Resolution, ProjectSession.CurrentViewport.Settings.SunAzimuth, ProjectSession.CurrentViewport.Settings.SunAltitude);
 
     // Each quality level overwrites flags on the shared lighting object. The GI cases never turn
     // GIEnable off, so a value set by an earlier GI render stays in place for the lower levels.

@@ -37,23 +37,23 @@ public partial class NodeToolbar : UserControl
         O.Selection.SelectionChanged -= ChangeToolbarVisibility;
         O.Selection.SelectionChanged += ChangeToolbarVisibility;
 
-        O.Graph.AfterNodeSelected -= ChangeToolbarVisibility;
-        O.Graph.AfterNodeSelected += ChangeToolbarVisibility;
+        G.AfterNodeSelected -= ChangeToolbarVisibility;
+        G.AfterNodeSelected += ChangeToolbarVisibility;
 
         O.Graph.AfterConnectionSelected -= ChangeToolbarVisibility;
         O.Graph.AfterConnectionSelected += ChangeToolbarVisibility;
 
-        O.Graph.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
-        O.Graph.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
+        G.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
+        G.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
 
-        O.Graph.AfterNodeConnected -= G_AfterNodeConnected;
-        O.Graph.AfterNodeConnected += G_AfterNodeConnected;
+        G.AfterNodeConnected -= G_AfterNodeConnected;
+        G.AfterNodeConnected += G_AfterNodeConnected;
 
-        O.Graph.AfterNodeDeleted -= G_AfterNodeDeleted;
-        O.Graph.AfterNodeDeleted += G_AfterNodeDeleted;
+        G.AfterNodeDeleted -= G_AfterNodeDeleted;
+        G.AfterNodeDeleted += G_AfterNodeDeleted;
 
-        O.Graph.AfterGroupDeleted -= G_AfterGroupDeleted;
-        O.Graph.AfterGroupDeleted += G_AfterGroupDeleted;
+        G.AfterGroupDeleted -= G_AfterGroupDeleted;
+        G.AfterGroupDeleted += G_AfterGroupDeleted;
 
         initialized = true;
         // Brings the toolbar in line with whatever is already selected, since no selection event
@@ -283,7 +283,7 @@ public partial class NodeToolbar : UserControl
         // Colour nodes keep their intent; the menu item is also disabled for them in
         // RefreshRenderIntentMenu.
         if (O.SelectedNode.IsColor) return;
-        O.SelectedNode.RenderIntentOverride = Engine.RenderIntent.Heightfield;
+        O.SelectedNode.RenderIntentOverride = Engine.Fx.RenderIntent.Heightfield;
         RefreshRenderIntentMenu();
         if (ViewportNodeStates.UnderlayNodeId == O.SelectedNode.Id)
         {
@@ -298,7 +298,7 @@ public partial class NodeToolbar : UserControl
     private void MnuIntentMask_OnClick(object sender, System.Windows.RoutedEventArgs e)
     {
         if (O.SelectedNode.IsColor) return;
-        O.SelectedNode.RenderIntentOverride = Engine.RenderIntent.Mask;
+        O.SelectedNode.RenderIntentOverride = Engine.Fx.RenderIntent.Mask;
         RefreshRenderIntentMenu();
         if (ViewportNodeStates.UnderlayNodeId == O.SelectedNode.Id)
         {
@@ -319,7 +319,7 @@ public partial class NodeToolbar : UserControl
 
         // A null override means the default intent, so exactly one of the three items is checked.
         mnuIntentDefault.IsChecked = O.SelectedNode.RenderIntentOverride == null;
-        mnuIntentHeightfield.IsChecked = O.SelectedNode.RenderIntentOverride == Engine.RenderIntent.Heightfield;
-        mnuIntentMask.IsChecked = O.SelectedNode.RenderIntentOverride == Engine.RenderIntent.Mask;
+        mnuIntentHeightfield.IsChecked = O.SelectedNode.RenderIntentOverride == Engine.Fx.RenderIntent.Heightfield;
+        mnuIntentMask.IsChecked = O.SelectedNode.RenderIntentOverride == Engine.Fx.RenderIntent.Mask;
     }
 }

@@ -47,7 +47,7 @@ namespace DalsaTec.Gaea.Toolbars
 
         private void ViewportToolbar_Unloaded(object sender, RoutedEventArgs e)
         {
-            Session.PreviewResolutionChanged -= Session_PreviewResolutionChanged;
+            ProjectSession.PreviewResolutionChanged -= Session_PreviewResolutionChanged;
             debounceTimer?.Stop();
         }
 
@@ -62,7 +62,7 @@ namespace DalsaTec.Gaea.Toolbars
 
             debounceTimer.Stop();
 
-            Session.PreviewResolutionChanged += Session_PreviewResolutionChanged;
+            ProjectSession.PreviewResolutionChanged += Session_PreviewResolutionChanged;
 
             AddClutPreviews();
             ReloadSettings();
@@ -157,7 +157,7 @@ namespace DalsaTec.Gaea.Toolbars
                     .ToArray();
 
                 qpQuality.ItemsSource = qualities;
-                var s = Session.TerrainState?.Viewport?.Settings;
+                var s = ProjectSession.TerrainState?.Viewport?.Settings;
                 if (s != null)
                 {
                     qpAz.Value = s.SunAzimuth;
@@ -201,22 +201,22 @@ namespace DalsaTec.Gaea.Toolbars
         {
             if (O.Viewport?.IsReady == false) return;
             
-            qpAz.Value   = Session.TerrainState.Viewport.Settings.SunAzimuth;
-            qpAlt.Value  = Session.TerrainState.Viewport.Settings.SunAltitude;
-            qpSun.Value  = Session.TerrainState.Viewport.Settings.SunIntensity;
-            qpAmb.Value  = Session.TerrainState.Viewport.Settings.AmbientIntensity;
-            qpExp.Value  = Session.TerrainState.Viewport.Settings.Exposure;
-            qpAir.Value  = Session.TerrainState.Viewport.Settings.AirDensity;
-            qpHaze.Value = Session.TerrainState.Viewport.Settings.Haze;
-            qpOz.Value   = Session.TerrainState.Viewport.Settings.Ozone;
-            qpGrnd.Value = Session.TerrainState.Viewport.Settings.GroundBrightness;
-            qpFg.Value   = Session.TerrainState.Viewport.Settings.FogDensity; 
-            qpAtmo.SelectedIndex  = Session.TerrainState.Viewport.Settings.FogMode;
+            qpAz.Value   = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth;
+            qpAlt.Value  = ProjectSession.TerrainState.Viewport.Settings.SunAltitude;
+            qpSun.Value  = ProjectSession.TerrainState.Viewport.Settings.SunIntensity;
+            qpAmb.Value  = ProjectSession.TerrainState.Viewport.Settings.AmbientIntensity;
+            qpExp.Value  = ProjectSession.TerrainState.Viewport.Settings.Exposure;
+            qpAir.Value  = ProjectSession.TerrainState.Viewport.Settings.AirDensity;
+            qpHaze.Value = ProjectSession.TerrainState.Viewport.Settings.Haze;
+            qpOz.Value   = ProjectSession.TerrainState.Viewport.Settings.Ozone;
+            qpGrnd.Value = ProjectSession.TerrainState.Viewport.Settings.GroundBrightness;
+            qpFg.Value   = ProjectSession.TerrainState.Viewport.Settings.FogDensity; 
+            qpAtmo.SelectedIndex  = ProjectSession.TerrainState.Viewport.Settings.FogMode;
 
-            sun.Azimuth  = Session.TerrainState.Settings.SunAzimuth;
-            sun.Altitude = Session.TerrainState.Settings.SunAltitude;
+            sun.Azimuth  = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth;
+            sun.Altitude = ProjectSession.TerrainState.Viewport.Settings.SunAltitude;
             
-            qpQuality.SelectedIndex = Session.TerrainState.Viewport.Settings.Quality;
+            qpQuality.SelectedIndex = ProjectSession.TerrainState.Viewport.Settings.Quality;
             
             // push into the live viewport:
             UpdateSky();
@@ -224,7 +224,7 @@ namespace DalsaTec.Gaea.Toolbars
 
         internal void UpdateSky()
         {
-            Session.SetMaterial();
+            ProjectSession.SetMaterial();
             ApplySky();
         }
         
@@ -238,37 +238,37 @@ namespace DalsaTec.Gaea.Toolbars
                     switch (fp.Name)
                     {
                         case nameof(qpAz):
-                            Session.TerrainState.Settings.SunAzimuth = (float)fp.Value;
-                            sun.Azimuth = Session.TerrainState.Settings.SunAzimuth;
+                            ProjectSession.TerrainState.Viewport.Settings.SunAzimuth = (float)fp.Value;
+                            sun.Azimuth = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth;
                             break;
                         case nameof(qpAlt):
-                            Session.TerrainState.Settings.SunAltitude = (float)fp.Value;
-                            sun.Altitude = Session.TerrainState.Settings.SunAltitude;
+                            ProjectSession.TerrainState.Viewport.Settings.SunAltitude = (float)fp.Value;
+                            sun.Altitude = ProjectSession.TerrainState.Viewport.Settings.SunAltitude;
                             break;
                         case nameof(qpExp):
-                            Session.TerrainState.Settings.Exposure = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.Exposure = (float)fp.Value;
                             break;
                         case nameof(qpGrnd):
-                            Session.TerrainState.Settings.GroundBrightness = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.GroundBrightness = (float)fp.Value;
                             break;
                         case nameof(qpSun):
-                            Session.TerrainState.Settings.SunIntensity = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.SunIntensity = (float)fp.Value;
                             break;
                         case nameof(qpAmb):
-                            Session.TerrainState.Settings.AmbientIntensity = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.AmbientIntensity = (float)fp.Value;
                             break;
                         case nameof(qpAir):
-                            Session.TerrainState.Settings.AirDensity = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.AirDensity = (float)fp.Value;
                             break;
                         case nameof(qpHaze):
-                            Session.TerrainState.Settings.Haze = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.Haze = (float)fp.Value;
                             break;
                         case nameof(qpOz):
-                            Session.TerrainState.Settings.Ozone = (float)fp.Value;
+                            ProjectSession.TerrainState.Viewport.Settings.Ozone = (float)fp.Value;
                             break;
                         case nameof(qpFg):
-                            Session.TerrainState.Settings.FogDensity = (float)fp.Value;
-                            O.Viewport.FogDensity = Session.TerrainState.Settings.FogDensity;
+                            ProjectSession.TerrainState.Viewport.Settings.FogDensity = (float)fp.Value;
+                            O.Viewport.FogDensity = ProjectSession.TerrainState.Viewport.Settings.FogDensity;
                             break;
                     }
                     break;
@@ -277,12 +277,12 @@ namespace DalsaTec.Gaea.Toolbars
                     switch (ep.Name)
                     {
                         case nameof(qpAtmo):
-                            Session.TerrainState.Settings.FogMode = ep.SelectedIndex;
-                            O.Viewport.EnableFog = Session.TerrainState.Settings.FogMode > 0;
-                            O.Viewport.FogMode = (FogMode) Session.TerrainState.Settings.FogMode;
+                            ProjectSession.TerrainState.Viewport.Settings.FogMode = ep.SelectedIndex;
+                            O.Viewport.EnableFog = ProjectSession.TerrainState.Viewport.Settings.FogMode > 0;
+                            O.Viewport.FogMode = (FogMode) ProjectSession.TerrainState.Viewport.Settings.FogMode;
                             break;
                         case nameof(qpQuality):
-                            Session.TerrainState.Settings.Quality = ep.SelectedIndex;
+                            ProjectSession.TerrainState.Viewport.Settings.Quality = ep.SelectedIndex;
                             break;
                     }
                     break;
@@ -368,18 +368,18 @@ namespace DalsaTec.Gaea.Toolbars
 
         internal void LoadOverlayFromState()
         {
-            OverlayChoice = (OverlayImage)Session.TerrainState.Viewport.OverlayImage;
-            OverlayOpacity = (OverlayOpacity)Session.TerrainState.Viewport.OverlayOpacity;
-            OverlayFilename = Session.TerrainState.Viewport.CustomOverlayFile;
+            OverlayChoice = (OverlayImage)ProjectSession.TerrainState.Viewport.OverlayImage;
+            OverlayOpacity = (OverlayOpacity)ProjectSession.TerrainState.Viewport.OverlayOpacity;
+            OverlayFilename = ProjectSession.TerrainState.Viewport.CustomOverlayFile;
             SetMenuSelection(mnuOpacity, (int) OverlayOpacity);
             SetMenuSelection(mnuOverlay, (int) OverlayChoice);
             B.OverlayOpacity = GetFloatFromOverlayOpacity(OverlayOpacity);
         }
         internal void SetOverlayToState()
         {
-            Session.TerrainState?.Viewport?.OverlayImage = (int)OverlayChoice;
-            Session.TerrainState?.Viewport?.OverlayOpacity = (int)OverlayOpacity;
-            Session.TerrainState?.Viewport?.CustomOverlayFile = OverlayFilename;
+            ProjectSession.TerrainState?.Viewport?.OverlayImage = (int)OverlayChoice;
+            ProjectSession.TerrainState?.Viewport?.OverlayOpacity = (int)OverlayOpacity;
+            ProjectSession.TerrainState?.Viewport?.CustomOverlayFile = OverlayFilename;
         }
 
         private void MemCam_DotStored(object sender, MemoryDotEventArgs e)
@@ -393,7 +393,7 @@ namespace DalsaTec.Gaea.Toolbars
 
         private void Session_PreviewResolutionChanged(int newResolution)
         {
-            Session.SetMaterial();
+            ProjectSession.SetMaterial();
             // reload overlay if used
             if (!string.IsNullOrEmpty(currentOverlay) && File.Exists(currentOverlay))
             {
@@ -471,7 +471,7 @@ namespace DalsaTec.Gaea.Toolbars
             FileDialogs.Load(FileDialogOptions.Camera with
             {
                 Title = "Load Camera settings...",
-                InitialDirectory = Session.Cameras
+                InitialDirectory = ProjectSession.Cameras
             }, fileName =>
             {
                 var cp = JsonFile.Load<CameraPosition>(fileName, default);
@@ -496,7 +496,7 @@ namespace DalsaTec.Gaea.Toolbars
             FileDialogs.Save(FileDialogOptions.Camera with
             {
                 Title = "Save Camera settings as...",
-                InitialDirectory = Session.Cameras
+                InitialDirectory = ProjectSession.Cameras
             }, fileName =>
             {
                 JsonFile.Save(fileName, cp);
@@ -511,7 +511,7 @@ namespace DalsaTec.Gaea.Toolbars
             mnuOSD.IsChecked = O.ViewportArea.OSD;
             User.Options.Interface.ShowOSD = O.ViewportArea.OSD;
             // update
-            O.ViewportArea.G_AfterNodeChanged(Session.TerrainState);
+            O.ViewportArea.G_AfterNodeChanged(ProjectSession.TerrainState);
         }
 
         // Mask Gradient
@@ -628,15 +628,15 @@ namespace DalsaTec.Gaea.Toolbars
 
         private void QpReset_OnCommandExecuted(object sender, EventArgs e)
         {
-            Session.TerrainState.Settings = new ViewportRenderSettings();
+            ProjectSession.TerrainState.Viewport.Settings = new ViewportRenderSettings();
             SetupSkyEditor();
         }
 
         private void SunDial_PositionChanged(object sender, SunPositionChangedEventArgs e)
         {
             if (_isLoading) return;
-            qpAz.Value  = Session.TerrainState.Settings.SunAzimuth  = e.Azimuth;
-            qpAlt.Value = Session.TerrainState.Settings.SunAltitude = e.Altitude;
+            qpAz.Value  = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth  = e.Azimuth;
+            qpAlt.Value = ProjectSession.TerrainState.Viewport.Settings.SunAltitude = e.Altitude;
             UpdateSky();
         }
 
@@ -719,7 +719,7 @@ namespace DalsaTec.Gaea.Toolbars
                 .Select(clut => Cluter.MapCluts(gradient, clut))
                 .ToList();
 
-            var ground = Session.TerrainState.Viewport.Settings.GroundBrightness;
+            var ground = ProjectSession.TerrainState.Viewport.Settings.GroundBrightness;
             var presets = new List<BitmapDropDownItem>
             {
                 new()
@@ -848,7 +848,7 @@ namespace DalsaTec.Gaea.Toolbars
             // apply to model / UI
             User.Options.Viewport.HeightClut = choice;
             User.GetClutMap();
-            if (Session.TerrainState is null)
+            if (ProjectSession.TerrainState is null)
             {
                 B.ClearViewport();
                 return;

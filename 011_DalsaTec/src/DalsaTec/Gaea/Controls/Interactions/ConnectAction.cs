@@ -223,7 +223,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
         /// </summary>
         private void HandleDroppedConnection(ConnectionElement connection)
         {
-            if (FromPort.Port.Type.HasFlag(PortType.Input))
+            if (FromPort.Port.Type.HasFlag(PortType.In))
             {
                 var remoteOutputPort = connection.Pairing.ToPort;
                 if (remoteOutputPort != null)
@@ -231,7 +231,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                     Parent.HandleConnection(FromPort, remoteOutputPort);
                 }
             }
-            else if (FromPort.Port.Type.HasFlag(PortType.Output))
+            else if (FromPort.Port.Type.HasFlag(PortType.Out))
             {
                 var remoteInputPort = connection.Pairing.FromPort;
                 if (remoteInputPort != null)

@@ -57,7 +57,7 @@ internal sealed class ConstructionBoundaryOverlay : FrameworkElement
 
 	public void Refresh(bool committed = false)
 	{
-		if (_mode == ConstructionBoundaryMode.Off) return;
+		if (_mode == ConstructionBoundaryMode.None) return;
 		if (committed && _mode == ConstructionBoundaryMode.Mask)
 		{
 			// A committed edit may have rewritten a source map in place, so every mask built from
@@ -99,7 +99,7 @@ internal sealed class ConstructionBoundaryOverlay : FrameworkElement
 	protected override void OnRender(DrawingContext dc)
 	{
 		base.OnRender(dc);
-		if (_mode == ConstructionBoundaryMode.Off || _layer.Node is not { } node || ActualWidth <= 0 || ActualHeight <= 0)
+		if (_mode == ConstructionBoundaryMode.None || _layer.Node is not { } node || ActualWidth <= 0 || ActualHeight <= 0)
 			return;
 		try
 		{

@@ -195,7 +195,7 @@ public partial class wpfConsole : UserControl
 
         if (ShowSplash)
         {
-            AppendLine(SplashText + Consts.NewLine);
+            AppendLine(SplashText + Environment.NewLine);
         }
 
         // When hit testing is off, the log takes no mouse input, so the user cannot select text.
@@ -653,7 +653,7 @@ public partial class wpfConsole : UserControl
     public static readonly DependencyProperty ShowExecutedCommandProperty =
         DependencyProperty.Register(nameof(ShowExecutedCommand), typeof(bool), typeof(wpfConsole), new PropertyMetadata(true));
     public static readonly DependencyProperty SplashTextProperty =
-        DependencyProperty.Register(nameof(SplashText), typeof(string), typeof(wpfConsole), new PropertyMetadata("Gaea " + Consts.Version + Environment.NewLine + "Â© " + DateTime.Now.Year + " DalsaTec, LLC." + Environment.NewLine));
+        DependencyProperty.Register(nameof(SplashText), typeof(string), typeof(wpfConsole), new PropertyMetadata("Gaea " + App.GaeaVersion + Environment.NewLine + "Â© " + DateTime.Now.Year + " DalsaTec, LLC." + Environment.NewLine));
     public static readonly DependencyProperty ReturnPrefixProperty =
         DependencyProperty.Register(nameof(ReturnPrefix), typeof(string), typeof(wpfConsole), new PropertyMetadata("$ "));
     public static readonly DependencyProperty InvalidCommandProperty =
