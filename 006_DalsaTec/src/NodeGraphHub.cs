@@ -13,6 +13,8 @@ using Map = DalsaTec.Gaea.Engine.Map;
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.Nodes")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DalsaTec.Gaea.Swarm")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.SwarmHost")]
 
 static class NodeGraphHub
 {

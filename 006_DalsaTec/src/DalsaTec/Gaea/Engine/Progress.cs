@@ -73,6 +73,9 @@ internal static class Progress
         SetAmount((float)amount);
     }
 
+    /// <summary>The name the nodes use for SetAmount.</summary>
+    internal static void Report(float amount) => SetAmount(amount);
+
     internal static void Step(int count = 1)
     {
         StepCount += count;

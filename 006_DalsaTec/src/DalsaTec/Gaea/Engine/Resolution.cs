@@ -115,6 +115,9 @@ public struct Resolution
         return new Vector2(resolution.X, resolution.Y);
     }
 
+    /// <summary>A square resolution of the given size (nodes write a size where a resolution is taken).</summary>
+    public static implicit operator Resolution(int size) => new Resolution(size);
+
     public override string ToString()
     {
         // If either dimension passes the threshold, both are printed with the large format, so the

@@ -34,9 +34,6 @@ namespace DalsaTec.Gaea.Engine.Fx
     public class Node : IPropable
     {
         internal const float NONZEROMIN = 0.0001f;
-
-        /// <summary>A display text of the node (names, ports, parameters); shown as written.</summary>
-        protected internal static string _(string text) => text;
         private int _id;
         private int _version;
         private string _name;
@@ -355,6 +352,15 @@ namespace DalsaTec.Gaea.Engine.Fx
         [JsonIgnore]
         [Browsable(false)]
         internal Port[] Outs => Ports.Where(x => x.Type.HasFlag(PortType.Out)).ToArray();
+
+        /// <summary>
+        ///     The port of the given name (null if none), and the map connected to a port
+        /// </summary>
+        internal Port GetPort(string name) => Ports.FirstOrDefault(x => x.Name == name);
+
+        internal Map GetMap(Port port) => port?.GetMap();
+
+        internal Map GetMap(string portName) => GetPort(portName)?.GetMap();
 
         /// <summary>
         ///     Returns all active exports

@@ -22,6 +22,11 @@ namespace DalsaTec.Gaea.Engine.Fx
 	public class Port
 	{
 		/// <summary>
+		/// The map connected to the port (null if none): nodes write a port where they take its input map.
+		/// </summary>
+		public static implicit operator Map(Port port) => port?.GetMap();
+
+		/// <summary>
 		/// Port's name
 		/// </summary>
 		private string _name;

@@ -14,4 +14,7 @@ public enum LightingAmbientOcclusionModel
     ambientOcclusionRaytraced,
     Horizon,
     Soft,
+    // Names the render nodes use
+    GTAO = Horizon,
+    BruteForce = Raytraced,
 }

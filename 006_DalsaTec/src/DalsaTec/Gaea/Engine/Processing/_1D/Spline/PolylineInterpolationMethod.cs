@@ -9,4 +9,7 @@ public enum PolylineInterpolationMethod
     Linear,
     Hermite,
     MonotoneCubic,
+    // Names the nodes use for the cubic (Hermite) curve
+    Cubic = Hermite,
+    CatmullRom = Hermite,
 }
