@@ -110,7 +110,7 @@ namespace DalsaTec.Gaea.Nodes
 
             var result = Bomb(context.Resolution.X, stamps, Distribution, Density, GlobalScale, OffsetX, OffsetY,
                 Jitter, Seed, VariableHeight, Height, Size, SizeDistribution, coefficient, MaintainProportions,
-                Rotation, BlendMode, Quality, transformMask);
+                Rotation, BlendMode == BombBlendMode.Add ? Transformer.BlendMode.Add : Transformer.BlendMode.Max, (Transformer.TransformQuality)Quality, transformMask);
 
             // The scattered result is added onto the base height rather than replacing it.
             if (base1 != null)

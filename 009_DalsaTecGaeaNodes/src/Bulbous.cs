@@ -1,5 +1,6 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using static DalsaTec.Gaea.Nodes.NodeInputs;
 
 namespace DalsaTec.Gaea.Nodes
 {

@@ -3,6 +3,7 @@ using System.IO;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Processing.OCIO;
+using TinyEXR;
 
 namespace DalsaTec.Gaea.Nodes
 {

@@ -207,7 +207,7 @@ public class Construction : Node
         {
             Map output = constructionCompositor.BuildFinal(map, Placements, new ConstructionBuildOptions
             {
-                Quality = Quality
+                Quality = (DalsaTec.Gaea.Engine.Utilities.Transformer.TransformQuality)Quality
             }, null, 0);
             // The compositor is disposed after Commit, which is why the commit sits inside the
             // using block.

@@ -241,7 +241,7 @@ public class Debris : Node
         gw.hc processData = new()
         {
             csi = (int)(DebrisAmount * AmountMultiplier), csj=Seed, csk=Friction, csr=Restitution,
-            css = 1, csl = Terrain.Width / Scale, csm = Terrain.Height / Scale, csn =Size.Y, cso=Size.X,
+            css = 1, csl = Session.Terrain.Width / Scale, csm = Session.Terrain.Height / Scale, csn =Size.Y, cso=Size.X,
             csp = (int)Distribution, csq=RenderStillRocks
             , cst = 0, csu=Height
         };

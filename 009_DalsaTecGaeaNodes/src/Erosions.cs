@@ -138,8 +138,8 @@ internal static class Erosions
         var p = new ParallelErosion.Parameters
         {
             resolution = map.Resolution,
-            heightmapSize = Gaea.Terrain.Width,
-            heightmapHeight = Gaea.Terrain.Height,
+            heightmapSize = Session.Terrain.Width,
+            heightmapHeight = Session.Terrain.Height,
             duration = Duration,
             downcutting = Downcutting,
             downcuttingType = DowncuttingType,
@@ -185,7 +185,7 @@ internal static class Erosions
                 default:
                     success = false;
                     cpuFallback = true;
-                    Serilog.Log.Information($"Unsupported resolution for GPU simulation {Gaea.Terrain.Resolution}. Falling back to CPU using {Sycl.FallbackDeviceInfo.DeviceName} with backend {Sycl.FallbackDeviceInfo.BackendName}.");
+                    Serilog.Log.Information($"Unsupported resolution for GPU simulation {Session.Terrain.Resolution}. Falling back to CPU using {Sycl.FallbackDeviceInfo.DeviceName} with backend {Sycl.FallbackDeviceInfo.BackendName}.");
                     break;
             }
         }
@@ -235,8 +235,8 @@ internal static class Erosions
             Anisotropy = Anisotropy,
             TalusAngle = Angle,
             ErosionScale = FeatureScale,
-            HeightmapSize = Gaea.Terrain.Width,
-            HeightmapHeight = Gaea.Terrain.Height,   
+            HeightmapSize = Session.Terrain.Width,
+            HeightmapHeight = Session.Terrain.Height,   
             SedimentRemoval = SedimentRemoval,
             UseAreaMask = UseAreaMask && area != null,
             UseSedimentRemovalMask = UseRemovalMask && sedimentRemoval != null,
@@ -266,8 +266,8 @@ internal static class Erosions
             NoErosion = noErosion,
             TalusAngle = angle,
             ErosionScale = featureScale,
-            HeightmapSize = Gaea.Terrain.Width,
-            HeightmapHeight = Gaea.Terrain.Height,   
+            HeightmapSize = Session.Terrain.Width,
+            HeightmapHeight = Session.Terrain.Height,   
             SedimentRemoval = sedimentRemovalAmount,
             TalusRunout = talusRunout,
             TalusProduction = talusProduction,

@@ -7,6 +7,7 @@ using DalsaTec.Gaea.Engine.Processing;
 using DalsaTec.Gaea.Engine.Processing.OCIO;
 using DalsaTec.Gaea.Engine.Services;
 using DalsaTec.Gaea.Engine.Services.Export;
+using TinyEXR;
 
 namespace DalsaTec.Gaea.Nodes;
 

@@ -38,6 +38,8 @@ namespace DalsaTec.Gaea.Nodes
         Random,
         Average,
         Solid,
+        // Members the nodes name
+        Colors
     }
     public enum DunesSandInMode
     {
@@ -354,7 +356,9 @@ namespace DalsaTec.Gaea.Nodes
         Simple,
         Complex,
         // Members the nodes name
-        Off
+        Off,
+        Displacement,
+        AnisotropicAreaWarp
     }
     public enum PrimitiveBlendMode
     {
@@ -502,6 +506,8 @@ namespace DalsaTec.Gaea.Nodes
     {
         Global,
         Surrounding,
+        // Members the nodes name
+        Std
     }
     public enum Sedimentation
     {

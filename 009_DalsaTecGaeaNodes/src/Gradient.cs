@@ -3,6 +3,7 @@ using System.Numerics;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using static DalsaTec.Gaea.Engine.Global;
+using static DalsaTec.Gaea.Nodes.MapFunctions;
 
 namespace DalsaTec.Gaea.Nodes
 {

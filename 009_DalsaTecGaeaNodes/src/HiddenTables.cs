@@ -76,7 +76,7 @@ internal sealed class kl : IDisposable
 
     internal sealed class kr
     {
-        internal kr(float[] positions, int resolution, int a, int b, int c) => throw NodeHiddenTable.Missing(nameof(kl), resolution);
+        internal kr(System.Numerics.Vector3[] positions, int resolution, int a, int b, int c) => throw NodeHiddenTable.Missing(nameof(kl), resolution);
     }
 
     internal kl(int seed) => throw NodeHiddenTable.Missing(nameof(kl), seed);
@@ -100,4 +100,32 @@ internal sealed class kl : IDisposable
     internal void dhx(float[] values, kr vectors, float x, float y, float z) { }
     internal void dhu(float[] output, int a, int b, int c, int d, int e, int f, float g) { }
     public void Dispose() { }
+}
+
+/// <summary>The erosion nodes' hidden string table (port and node names).</summary>
+internal static class Nv
+{
+    internal static string Erosion10__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 0);
+    internal static string Erosion11__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 1);
+    internal static string Erosion12__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 2);
+    internal static string Erosion2__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 3);
+    internal static string Erosion30__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 4);
+    internal static string Erosion31__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 5);
+    internal static string Erosion32__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 6);
+    internal static string Erosion33__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 7);
+    internal static string Erosion34__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 8);
+    internal static string Erosion36__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Nv), 9);
+    internal static string Erosion39__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Nv), 10);
+    internal static string Erosion3__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 11);
+    internal static string Erosion40__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Nv), 12);
+    internal static string Erosion41__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Nv), 13);
+    internal static string Erosion4__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 14);
+    internal static string Erosion5__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 15);
+    internal static string Erosion6__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 16);
+    internal static string Erosion7__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 17);
+    internal static string Erosion8__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 18);
+    internal static string Erosion8__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 19);
+    internal static string Erosion9__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 20);
+    internal static string ErosionFeatureScale__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 21);
+    internal static string ErosionName__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 22);
 }

@@ -89,11 +89,11 @@ namespace DalsaTec.Gaea.Nodes
                 // Alpine skips this warp and goes to its own erosion settings with the unwarped
                 // shape.
                 yao_eja = Core.gr.cqi(yao_eja, Warps.FractalWarp(
-                    yao_eja.Copy(), ratio: 0, stretch: 0.2f, strech_wrap: false, ridge: 0,
-                    WarpNoiseType.Worms, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 1,
+                    yao_eja.Copy(), 0, 0.2f, false, 0,
+                    WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 1,
                     IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, 
                     seed: Seed + 75,
-                    dom: null, dip: 0, xd: 100, yd: 0));
+                    null, 0, 100, 0));
             }
 
             // Height scales the shape before erosion, so it also changes how strongly the erosion
@@ -213,11 +213,11 @@ namespace DalsaTec.Gaea.Nodes
             if (Style != MountainRangeStyle.Alpine)
             {
                 pid = Core.gr.cqi(pid.Copy(), Warps.FractalWarp(
-                    pid.Copy(), ratio: 0, stretch: 0.3f, strech_wrap: false, ridge: 0,
-                    WarpNoiseType.Worms, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 1,
+                    pid.Copy(), 0, 0.3f, false, 0,
+                    WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 1,
                     IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap,
                     seed: Seed + 75,
-                    dom: null, dip: 0, xd: 100, yd: 0));
+                    null, 0, 100, 0));
             }
 
             Map dil;
@@ -358,10 +358,10 @@ namespace DalsaTec.Gaea.Nodes
             Map flaff = Noises.Perlin(resolution, 0.3f, PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, Seed + 1, NoiseWarpType.None, 0, 0, PerlinRidge.Off, 1, 1);
             Map bop = Profiles.Terrace(flaff, 1f, 0.5f, 0.2f, 0, Seed + 3, false);
 
-            bop = Core.gr.cqh(bop, Warps.FractalWarp(bop, ratio: 0.75f - (Definition * 0.5f), stretch: 1.0f, strech_wrap: false, ridge: 0,
-                                         WarpNoiseType.Worms, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 2,
+            bop = Core.gr.cqh(bop, Warps.FractalWarp(bop, 0.75f - (Definition * 0.5f), 1.0f, false, 0,
+                                         WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 2,
                                          IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, seed: Seed + 2,
-                                         dom: null, dip: 0, xd: 100, yd: 0));
+                                         null, 0, 100, 0));
 
             Resolution halfRes = resolution.Halve();
             float[][] chan0 = new float[1][];
@@ -374,9 +374,9 @@ namespace DalsaTec.Gaea.Nodes
             // at halfRes.
             Map bip = new Map(halfRes, chan0);
 
-            Map bug = Warps.FractalWarp(bip, ratio: Scale / 0.3f, stretch: 0.4f, strech_wrap: false, ridge: 0,
-                                        WarpNoiseType.Worms, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 2,
-                                        IterativeWarpMode.SplitIterations, EdgeBehaviour.Repeat, seed: Seed + 5, dom: null, dip: 0, xd: 100, yd: 0);
+            Map bug = Warps.FractalWarp(bip, Scale / 0.3f, 0.4f, false, 0,
+                                        WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 2,
+                                        IterativeWarpMode.SplitIterations, EdgeBehaviour.Repeat, seed: Seed + 5, null, 0, 100, 0);
 
             // Clamping at 0 before inverting keeps the inverted result from going above 1 once it
             // is scaled by Height.
@@ -532,10 +532,10 @@ namespace DalsaTec.Gaea.Nodes
             // The warp ratio is 0.54 minus the Warp term from ErdtreeClamp(3, 2), while the
             // stretch is ErdtreeClamp(3) of Warp. Clamping at 0 before the invert bounds the
             // output.
-            return (Warps.FractalWarp(fag, ratio: 0.54f - Warp.ErdtreeClamp(3, 2), stretch: half, strech_wrap: false, ridge: 0,
-                                        WarpNoiseType.Worms, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 4,
+            return (Warps.FractalWarp(fag, 0.54f - Warp.ErdtreeClamp(3, 2), half, false, 0,
+                                        WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 4,
                                         IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, seed: Seed, 
-                                        dom: null, dip: 0, xd: 100, yd: 0)).MinAll(0).Invert();
+                                        null, 0, 100, 0)).MinAll(0).Invert();
         }
 
         // Design sub-node
@@ -590,8 +590,8 @@ namespace DalsaTec.Gaea.Nodes
 
             Map flaff3 = flaff + flaff2 * 0.2f;
 
-            Map c1 = Warps.FractalWarp(flaff3, ratio: 2, stretch: 0.5f, strech_wrap: false, ridge: 0,
-                wn, warpX: 0.5f, octave: 13, warpXX: 0.5f, abs: false, iterations: 2,
+            Map c1 = Warps.FractalWarp(flaff3, 2, 0.5f, false, 0,
+                wn, 0.5f, 13, 0.5f, false, iterations: 2,
                 IterativeWarpMode.SplitIterations, EdgeBehaviour.Repeat, seed: city + 1);
 
             return (Core.gr.cqi(flaff3, c1)).MixScale(0.5f, 0.5f);

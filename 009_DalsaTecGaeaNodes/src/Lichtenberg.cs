@@ -1,6 +1,7 @@
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
+using static DalsaTec.Gaea.Nodes.DisplayText;
 
 namespace DalsaTec.Gaea.Nodes
 {

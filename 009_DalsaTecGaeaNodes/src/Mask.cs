@@ -10,6 +10,7 @@ using System.Runtime.Intrinsics;
 using System.Runtime.Intrinsics.X86;
 using System.Runtime.Intrinsics.Arm;
 using DalsaTec.Gaea.Engine.Utilities;
+using static DalsaTec.Gaea.Nodes.DisplayText;
 
 namespace DalsaTec.Gaea.Nodes
 {

@@ -38,7 +38,7 @@ public class Match : Node
 	{
 		Port port = base.In;
 		Map map = ((port != null) ? port.GetMap()?.Copy() : null);
-		Map map2 = Ins[1]?.Map()?.Copy();
+		Map map2 = Ins[1]?.Map?.Copy();
 		if (map == null || map2 == null)
 		{
 			throw ExHelper.RequiredNotConnected("Reference");

@@ -360,7 +360,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             // Adaptive topology needs a power-of-2 terrain width. The same check is repeated in
             // ExportMap because export can be reached without Build.
-            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Terrain.Width, false))
+            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Session.Terrain.Width, false))
             {
                 throw ExHelper.NodeFailed("Adaptive topology currently requires a power-of-2 map size");
             }
@@ -419,7 +419,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             ArgumentNullException.ThrowIfNull(map, "map");
 
-            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Terrain.Width, false))
+            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Session.Terrain.Width, false))
             {
                 throw ExHelper.NodeFailed("Adaptive topology export currently requires a power-of-2 map size");
             }
@@ -502,9 +502,9 @@ namespace DalsaTec.Gaea.Nodes
             var opt = new TerrainMeshOptions
             {
                 TerrainSize = new Vector3(
-                    Terrain.Width * scale,
-                    Terrain.Width * scale,
-                    Terrain.Height * scale),
+                    Session.Terrain.Width * scale,
+                    Session.Terrain.Width * scale,
+                    Session.Terrain.Height * scale),
                 UseWorldScale = useWorldScale,
                 CenterMesh = CenterPivot,
                 Topology = MeshTopology.Structured,

@@ -132,7 +132,7 @@ internal static class Migrated
         // the same pockmarks.
         for (int i = 0; i < 5; i++)
         {
-            list.Add(map2.FractalWarp(rng.Range(Scale.Half(), Scale), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, reverseWarp: false, 1, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + i) * (Height * 93f));
+            list.Add(map2.FractalWarp(rng.Range(Scale.Half(), Scale), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 1, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + i) * (Height * 93f));
         }
 
         Map map3 = new Map(w.ToPixels(), 1);
@@ -392,7 +392,7 @@ internal static class Migrated
         map = map.Rescale(0f, 76f);
         // The two warps use different seeds (Seed + 1 and Seed + 2) so their distortions do not
         // line up.
-        map = map.FractalWarp(Chaos.Map(0.83f, 1f), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, reverseWarp: false, 3, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 1);
+        map = map.FractalWarp(Chaos.Map(0.83f, 1f), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 3, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 1);
         map = map.FractalWarp(0.3f, 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 8, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + 2);
         // After warping, the sigmoid and rescale are applied again to restore the same profile and
         // range as before.

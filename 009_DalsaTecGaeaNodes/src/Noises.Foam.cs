@@ -23,7 +23,7 @@ internal static partial class Noises
         float[] shine = new float[data.Length];
         // The normal scale takes the terrain's extents and its per-pixel width into account, so
         // slopes read the same at any resolution.
-        Vector3 normalCoeff = new Vector3(-Terrain.Height, Terrain.Height, Terrain.Width / _resolution);
+        Vector3 normalCoeff = new Vector3(-Session.Terrain.Height, Session.Terrain.Height, Session.Terrain.Width / _resolution);
         Vector3 bisectorVector = System.Numerics.Vector3.Normalize(v0 + v0_1);
 
         Parallel.For(0, _resolution, row => ShineRow(row, data, _resolution, normalCoeff, bisectorVector, _Brightness, shine));

@@ -62,7 +62,7 @@ internal static partial class Noises
         simplexNoise.SetDrift(NumberTable.Float(5), NumberTable.Float(5), NumberTable.Float(120) * AnimationSpeed * num);
         // The amplitude is scaled by the terrain's width to height ratio, and further divided
         // below by a factor that grows with the octave count, because each octave doubles amp.
-        float amp = NumberTable.Float(2) * Amplitude * num / resolution * Terrain.Width / Terrain.Height;
+        float amp = NumberTable.Float(2) * Amplitude * num / resolution * Session.Terrain.Width / Session.Terrain.Height;
         float scale = NumberTable.Float(5) / num;
         int vectorSize = Vector<float>.Count;
         int frame = Frame;
@@ -285,7 +285,7 @@ internal static partial class Noises
                 ScatterInstance item = new ScatterInstance
                 {
                     Position = new Vector2((j + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / num, (i + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / num),
-                    Hash = xorShift64Star.Next(),
+                    Hash = xorShift64Star.NextInt(),
                     ScaleMultipler = new Vector2(NumberTable.Float(5), NumberTable.Float(5))
                 };
                 list.Add(item);
@@ -341,7 +341,7 @@ internal static partial class Noises
                     ScatterInstance item = new ScatterInstance
                     {
                         Position = vector2,
-                        Hash = xorShift64Star.Next(),
+                        Hash = xorShift64Star.NextInt(),
                         ScaleMultipler = new Vector2(scale) / (bottomRight - topLeft)
                     };
                     // Points are kept up to one maximum object size beyond the window, so objects

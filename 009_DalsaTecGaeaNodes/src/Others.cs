@@ -9,6 +9,11 @@ namespace DalsaTec.Gaea.Nodes;
 /// </summary>
 internal static class Others
 {
+    /// <summary>
+    /// A constant fill-in channel at the build resolution: cleared to zero when value is set.
+    /// </summary>
+    internal static Map Constant(bool value) => MapFactory.CreateEmpty(value);
+
     internal static Map ApplyOilPaintEffect(Map heightfield, int brushSize, int coarseness)
     {
         Map result = new(heightfield.Resolution);

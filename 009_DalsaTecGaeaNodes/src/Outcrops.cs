@@ -137,7 +137,7 @@ public class Outcrops : Node
                     {
                         Globals.PrintInfo($"[{i + 1}/{variations}] Creating Outcrop Stamp");
                         int variationSeed = seed + i;
-                        using (Map warped = Warps.FractalWarp(hemisphere, 0.5f, 0.1f, isLocal: true, 1f, WarpNoiseType.Original, 1f, 13, 1f, seamless: false, random.Range(1, 5), IterativeWarpMode.Iterative, EdgeBehaviour.None, variationSeed, null, 0f, 0.7f, 0.85f))
+                        using (Map warped = Warps.FractalWarp(hemisphere, 0.5f, 0.1f, true, 1f, WarpNoiseType.Original, 1f, 13, 1f, false, random.Range(1, 5), IterativeWarpMode.Iterative, EdgeBehaviour.None, variationSeed, null, 0f, 0.7f, 0.85f))
                         {
                             // The terrace amount is drawn from [strata, 2 × strata], so Strata 0.1
                             // gives a value between 0.1 and 0.2. Only the first map returned by

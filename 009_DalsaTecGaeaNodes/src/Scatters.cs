@@ -228,10 +228,10 @@ namespace DalsaTec.Gaea.Nodes
                 top = pivot;
             }
 
-            float one_px = Terrain.Width / heightmap.Resolution.X;
+            float one_px = Session.Terrain.Width / heightmap.Resolution.X;
             // sg is a per-pixel slope scale tied to the terrain dimensions. It also keeps d above
             // 0 when l1 is 0.
-            float sg = 1f / 128f / Terrain.Height / one_px;
+            float sg = 1f / 128f / Session.Terrain.Height / one_px;
             float d = MathF.Sqrt(l1 * l1 + sg * sg);
 
 

@@ -2,6 +2,7 @@ using System;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
+using static DalsaTec.Gaea.Nodes.NodeInputs;
 
 namespace DalsaTec.Gaea.Nodes
 {

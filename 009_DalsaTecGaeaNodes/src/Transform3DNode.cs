@@ -20,6 +20,9 @@ namespace DalsaTec.Gaea.Nodes;
 [Gizmo(GizmoType.Position)]
 public partial class Transform3D : Node
 {
+    // The mesh of the last build, disposed when the next replaces it.
+    private NativeBindings.MeshPort.MeshHandle mesh;
+
     #region Parameters
 
     /// <summary>

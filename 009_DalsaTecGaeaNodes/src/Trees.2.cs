@@ -5,6 +5,7 @@ using DalsaTec.Gaea.Nodes.Core;
 using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using static DalsaTec.Gaea.Nodes.MapFunctions;
 
 namespace DalsaTec.Gaea.Nodes;
 

@@ -23,6 +23,8 @@ namespace DalsaTec.Gaea.Nodes;
 [Gizmo(GizmoType.Type2)]
 public partial class TriplanarDisplacement : Node
 {
+    // The rasterizer mesh, kept between builds while the input and parameters stay the same.
+    private NativeBindings.MeshPort.MeshHandle mesh;
     private const string PORT_X = "X";
     private const string PORT_Y = "Y";
     private const string PORT_Z = "Z";
@@ -136,7 +138,7 @@ public partial class TriplanarDisplacement : Node
         {
             Resolution = context.Resolution,
             InvertX = highQuality,
-            ScaleY = Gaea.Terrain.Height / Gaea.Terrain.Width,
+            ScaleY = Session.Terrain.Height / Session.Terrain.Width,
             Strength = Strength,
             Offset = Offset,
             Horizontal = Horizontal,
@@ -185,7 +187,7 @@ public partial class TriplanarDisplacement : Node
             out Map output);
 
         // Outside Normal mode the mesh is not kept, so the next build creates it again.
-        if (Gaea.Mode != ApplicationMode.Normal)
+        if (Session.Mode != ApplicationMode.Normal)
         {
             mesh?.Dispose();
             mesh = null;

@@ -212,7 +212,7 @@ public class Voronoi : Node {
 		// Generate Voronoi
 		var output = Noises.Voronoi(context.Resolution.X, Scale, Function, Form,
 		    Gain, (int)WarpType, Frequency, Amplitude, WarpOctaves,
-		    Seed, (float)(global::oa.edt(5) - X), Y, ScaleX, ScaleY, Jitter).ToMap().Normalize();
+		    Seed, (float)(global::oa.edt(5) - X), Y, ScaleX, ScaleY, Jitter).Normalize();
 
 		// Clamp
 		if (Clamp < global::oa.edt(5)) {

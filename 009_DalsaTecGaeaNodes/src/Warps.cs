@@ -48,9 +48,9 @@ namespace DalsaTec.Gaea.Nodes
             // 1/512.
             var frequency = 1.0f / (resolution * size);
             // Height is scaled into the noise sampling space as (zCoeff * resolution /
-            // Terrain.Width) * Terrain.Height. With zCoeff 0 the noise is sampled on a flat plane
+            // Session.Terrain.Width) * Session.Terrain.Height. With zCoeff 0 the noise is sampled on a flat plane
             // and heights do not bend the warp.
-            zCoeff = zCoeff * resolution / Terrain.Width * Terrain.Height;
+            zCoeff = zCoeff * resolution / Session.Terrain.Width * Session.Terrain.Height;
 
             // Both generators start from the same constructor seed. They are reseeded every pass
             // with consecutive values, so x and y never share a seed.
@@ -577,7 +577,7 @@ namespace DalsaTec.Gaea.Nodes
             // pixels per unit gradient.
             var zWarp = strength * resolution * (persistStrength ? size : 1.0f);
             var frequency = 1.0f / (resolution * size);
-            zCoeff = zCoeff * resolution / Terrain.Width * Terrain.Height;
+            zCoeff = zCoeff * resolution / Session.Terrain.Width * Session.Terrain.Height;
 
             var nx = new FastNoiseLite(1413);
             var ny = new FastNoiseLite(1413);
@@ -979,17 +979,17 @@ namespace DalsaTec.Gaea.Nodes
 
 
         /// <summary>
-        /// The x component comes from the generator's gradient times -Terrain.Height. The y
-        /// component is always zero, and z is Terrain.Width / resolution, before normalising.
+        /// The x component comes from the generator's gradient times -Session.Terrain.Height. The y
+        /// component is always zero, and z is Session.Terrain.Width / resolution, before normalising.
         /// </summary>
         private static Vector3[] ComputeTerrainNormals(float[] data, int resolution)
         {
             // normalCoeff: x = -(terrainHeight), y = (terrainHeight), z = (terrainWidth / resolution)
             var normals = new Vector3[data.Length];
             var normalCoeff = new Vector3(
-                -(Terrain.Height),
-                (Terrain.Height),
-                (Terrain.Width / resolution)
+                -(Session.Terrain.Height),
+                (Session.Terrain.Height),
+                (Session.Terrain.Width / resolution)
             );
 
             Parallel.For(0, resolution, row =>

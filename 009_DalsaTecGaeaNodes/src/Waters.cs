@@ -56,7 +56,7 @@ namespace DalsaTec.Gaea.Nodes
                 precipitation = new float[h.Resolution.Area];
             }
             // Water floor is passed only when flood control is on and is zero otherwise.
-            erosion.SetVars(h.Resolution.X, Precipitation, FloodControl ? WaterFloor : 0, SmallLakes, ShoreSize, AltitudeBias, SizeBias, defaultPrecipitation, Terrain.Width, Terrain.Height);
+            erosion.SetVars(h.Resolution.X, Precipitation, FloodControl ? WaterFloor : 0, SmallLakes, ShoreSize, AltitudeBias, SizeBias, defaultPrecipitation, Session.Terrain.Width, Session.Terrain.Height);
 
             float[] heightmap = h.ToArray();
 
@@ -89,7 +89,7 @@ namespace DalsaTec.Gaea.Nodes
 
             erosion.SetEvent(evt);
             int resolution = h.Resolution.X;
-            erosion.SetVars(resolution, 0, 0, 0, ShoreSize, 0, 0, false, Terrain.Width, Terrain.Height);
+            erosion.SetVars(resolution, 0, 0, 0, ShoreSize, 0, 0, false, Session.Terrain.Width, Session.Terrain.Height);
 
             float[] d = h.ToArray();
             Blur blur = new Blur();

@@ -85,7 +85,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 				this.resolution = (Fixed)resolution.X;
 				// Converts a height difference into the step along Z per pixel, so ray height and
 				// terrain height use one scale.
-				stepZ = Terrain.Width / (Terrain.Height * resolution.X);
+				stepZ = Session.Terrain.Width / (Session.Terrain.Height * resolution.X);
 				epsilon = NextAfterF(resolution.X - 1, 0);
 			}
 

@@ -20,9 +20,9 @@ public class GaussianNoiseGenerator
 
     private float NextGaussian()
     {
-        // NextU64 is converted to float here. u1 must be positive, or Log would give infinity.
-        var u1 = 1.0f - random.NextU64();
-        var u2 = 1.0f - random.NextU64();
+        // Next gives a 0..1 sample. u1 must be positive, or Log would give infinity.
+        var u1 = 1.0f - random.Next();
+        var u2 = 1.0f - random.Next();
         // Box–Muller transform: a standard-normal sample is built from two uniforms and then
         // scaled by stdDev and shifted by mean.
         var standard = MathF.Sqrt((float)(-2.0 * Math.Log(u1)))

@@ -105,11 +105,11 @@ public struct FacetedRock
     public FacetedRock(int seed)
     {
         var xorShift64Star = new XorShift64Star(seed - 114);
-        var num = (int)(xorShift64Star.Next() & 0x82);
-        var vec = new Vector3(offsetArray[num + (int)(xorShift64Star.Next() & 8) & 0x82], 0f);
-        var vec2 = new Vector3(offsetArray[num + 9 + (int)(xorShift64Star.Next() & 8) & 0x82], 0f);
-        var vec3 = new Vector3(offsetArray[num + 17 + (int)(xorShift64Star.Next() & 8) & 0x82], 0f);
-        var vec4 = new Vector3(offsetArray[num + 22 + (int)(xorShift64Star.Next() & 8) & 0x82], 0f);
+        var num = (int)(xorShift64Star.NextInt() & 0x82);
+        var vec = new Vector3(offsetArray[num + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var vec2 = new Vector3(offsetArray[num + 9 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var vec3 = new Vector3(offsetArray[num + 17 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var vec4 = new Vector3(offsetArray[num + 22 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
         var f = xorShift64Star.NextFloat() * 20f + 4f;
         var f2 = xorShift64Star.NextFloat() * 20f + 4f;
         var normal = (vec * f + vec2 * (1f - f)) * f2 + (1f - f2) * (vec3 * f + vec4 * (1f - f));
@@ -117,7 +117,7 @@ public struct FacetedRock
         float item;
         float item2;
         float item3;
-        if ((xorShift64Star.Next() & 1u) == 0)
+        if ((xorShift64Star.NextInt() & 1u) == 0)
         {
             item = xorShift64Star.NextFloat();
             item2 = xorShift64Star.NextFloat();
@@ -133,7 +133,7 @@ public struct FacetedRock
         Vector3 a;
         Vector3 b;
         Vector3 c;
-        if ((xorShift64Star.Next() & 1u) == 0)
+        if ((xorShift64Star.NextInt() & 1u) == 0)
         {
             a = new Vector3(0f, 0f, item);
             b = new Vector3(0.01f, 0.01f, item2);

@@ -3,6 +3,7 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
 using Float2 = DalsaTec.Gaea.Engine.Fx.Float2;
+using static DalsaTec.Gaea.Nodes.Modifiers.Utils;
 
 namespace DalsaTec.Gaea.Nodes.Modifiers
 {

@@ -2,6 +2,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Nodes.Core;
+using static DalsaTec.Gaea.Nodes.Modifiers.Utils;
 
 namespace DalsaTec.Gaea.Nodes.Modifiers
 {

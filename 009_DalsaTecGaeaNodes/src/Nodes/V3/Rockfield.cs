@@ -126,7 +126,7 @@ public class Rockfield : Node
         
         // With no input, the rocks alone are committed; otherwise they are added at full strength
         // to the input.
-        var inputMap = In?.Map();
+        var inputMap = In?.Map;
         if (inputMap != null)
         {
             var result = Blends.Add(inputMap, control, 1f);
