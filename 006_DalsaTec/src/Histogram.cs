@@ -8,8 +8,7 @@
 using System.Collections.Concurrent;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
-using DalsaTec.Gaea.Engine.Processing._1D;
-using DalsaTec.Gaea.Engine.Processing._1D.Spline;
+using DalsaTec.Gaea.Engine.Processing.Spline;
 
 /// <summary>
 /// Represents a distribution histogram using 32-bit floating-point precision for its data and interpolation.
@@ -143,7 +142,7 @@ internal class Histogram
     {
         // Input values in [0, 1] are scaled to bin indices, so each value maps to the share of
         // mass at or below it.
-        var spline = new Spline1DRegular(SplineType.Cubic);
+        var spline = new Spline1DRegular(SplineType.CatmullRom);
         spline.Rebuild(CumulativeHeights);
 
         return Map.Generate(input, v => spline.Interpolate(v * (SizeX - 1)));
@@ -242,7 +241,7 @@ internal class Histogram
             }
         }
 
-        var splineLut = new Spline1DRegular(SplineType.Cubic);
+        var splineLut = new Spline1DRegular(SplineType.CatmullRom);
         splineLut.Rebuild(lookup);
 
         // Dividing the target bin index by the target's last index returns the value to [0, 1].

@@ -231,14 +231,14 @@ internal static partial class LicenseService
 			string username = (await File.ReadAllTextAsync(UserKeyFilePath).ConfigureAwait(false)).Trim();
 			if (username.Length > 0)
 			{
-				return await ActivateAsync(username).ConfigureAwait(false);
+				return await ActivateKeyAsync(username).ConfigureAwait(false);
 			}
 		}
 
 		return null;
 	}
 
-	private static async Task<string> ActivateAsync(string userKey)
+	private static async Task<string> ActivateKeyAsync(string userKey)
 	{
 		userKey = userKey?.Trim();
 		if (string.IsNullOrWhiteSpace(userKey))

@@ -34,7 +34,7 @@ internal static class NodeCacheBaker
 			ProjectSession.ClearThumbprintBuffers();
 
 			var nodes = BuildOrchestrator
-				.CollectNodeDependencies(node)
+				.CollectInputNodes(node)
 				.Where(x => x.CacheStatus != NodeCacheStatus.Pending)
 				.ToList();
 
@@ -91,22 +91,22 @@ internal static class NodeCacheBaker
 			// the handler attached.
 			BuildOrchestrator.NodeFinished -= bakeEvent;
 			BuildOrchestrator.NodeFinished += bakeEvent;
-			BuildOrchestrator.NodeBuilt    -= bakeEvent;
-			BuildOrchestrator.NodeBuilt    += bakeEvent;
+			BuildOrchestrator.NodeCompleted    -= bakeEvent;
+			BuildOrchestrator.NodeCompleted    += bakeEvent;
 
-			BuildOrchestrator.DispatchNodeBuild(node, buildContext);
+			BuildOrchestrator.BuildNode(node, false, buildContext);
 
 			// Any collected node left unclean and not bypassed means the build did not reach it,
 			// so the bake is abandoned and the graph is reset.
 			if (nodes.Any(x => x.State != NodeState.Clean && x.StateOverride == StateOverride.None))
 			{
-				BuildOrchestrator.ResetUpstreamNodes(node);
+				BuildOrchestrator.BuildDependencies(node);
 				NodeGraphHub.InvalidateNode(node);
 				// The catch below logs this and detaches the handlers.
 				throw new Exception("Failed to bake.");
 			}
 
-			BuildOrchestrator.NodeBuilt    -= bakeEvent;
+			BuildOrchestrator.NodeCompleted    -= bakeEvent;
 			BuildOrchestrator.NodeFinished -= bakeEvent;
 
 			ProjectSession.ClearPurgeFlags(CacheClusters.A);
@@ -127,7 +127,7 @@ internal static class NodeCacheBaker
 			Log.Error("can't bake");
 			Log.Error(StringExtensions.Sanitize(e.ToString()));
 
-			BuildOrchestrator.NodeBuilt    -= bakeEvent;
+			BuildOrchestrator.NodeCompleted    -= bakeEvent;
 			BuildOrchestrator.NodeFinished -= bakeEvent;
 		}
 	}
@@ -152,7 +152,7 @@ internal static class NodeCacheBaker
 	internal static void ReleaseNodeTree(Node node)
 	{
 		var caches = ProjectSession.GetClusterDictionary(CacheClusters.A);
-		var nodes  = BuildOrchestrator.GetDownstreamNodes(node);
+		var nodes  = BuildOrchestrator.GetDependencyNodes(node);
 
 		// The root is released before its downstream nodes.
 		releaseNode(node, caches);
@@ -174,7 +174,7 @@ internal static class NodeCacheBaker
 
 	internal static void OffloadSubtree(Node node)
 	{
-		var nodes = BuildOrchestrator.GetDownstreamNodes(node);
+		var nodes = BuildOrchestrator.GetDependencyNodes(node);
 
 		ProcessNode(node);
 
@@ -488,7 +488,7 @@ internal static class NodeCacheBaker
 			// it.
 			data.Info = info;
 			ProjectSession.CreateCache(node.Id, port.Name, data, CacheClusters.B);
-			BuildOrchestrator.ResetUpstreamNodes(node);
+			BuildOrchestrator.BuildDependencies(node);
 		}
 
 		node.Touch();
@@ -497,7 +497,7 @@ internal static class NodeCacheBaker
 
     public static (int nodeCount, long resolutionLength) CountAndSize(Node node, Resolution resolution)
     {
-	    var nodes = BuildOrchestrator.CollectNodeDependencies(node);
+	    var nodes = BuildOrchestrator.CollectInputNodes(node);
 
 	    // The render cost sum is converted from bytes to megabytes, e.g. 3,145,728 becomes 3;
 	    // integer division drops any remainder.

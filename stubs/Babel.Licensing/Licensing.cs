@@ -24,6 +24,14 @@ public interface ILicense
 {
     string Id { get; }
     string LicenseKey { get; }
+    string Type { get; }
+    Licensee Licensee { get; }
+    DateTime? ExpireDate { get; }
+}
+
+public class Licensee
+{
+    public string Name { get; set; }
 }
 
 public interface ISignatureProvider { }

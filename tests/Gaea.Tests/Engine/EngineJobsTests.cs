@@ -56,6 +56,13 @@ public class EngineJobsTests
         Assert.StartsWith("StringTable:", StopsAt(() => Sycl.GetAvailableDevices()));
 
     [Fact]
+    public void ActivatingALicenceIsRefusedThenStopsInTheSession()
+    {
+        Assert.StartsWith("NumericConstants:", StopsAt(() => LicenseService.ActivateAsync("ABCDE-12345").GetAwaiter().GetResult()));
+        Assert.Null(LicenseService.ActiveLicense);
+    }
+
+    [Fact]
     public void AFloat2VariableReadsBackFromItsJsonForm()
     {
         var json = Newtonsoft.Json.JsonConvert.SerializeObject(new Float2(1.5f, -2f));

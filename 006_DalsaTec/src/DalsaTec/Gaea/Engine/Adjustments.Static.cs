@@ -16,8 +16,8 @@ internal static class Adjustments
     internal static Map BoxBlur(Map map, float size, int iterations)
     {
         var bgBlurI64 = new DalsaTec.Gaea.Engine.Processing.BGBlurI64();
-        var bgBlurI64Data = bgBlurI64.BoxBlur(map.Data, map.Resolution.X, size, iterations);
-        var result = DalsaTec.Gaea.Engine.Utilities.MapHelper.MakeMapUnpadded(bgBlurI64Data);
+        var bgBlurI64Data = bgBlurI64.Blur(map.Data, map.Resolution.X, size, iterations);
+        var result = MapExtensions.ToMapSquare(bgBlurI64Data);
         return result;
     }
     internal static Map Blur(this Map map, float size)
@@ -26,11 +26,11 @@ internal static class Adjustments
         float num = 22f;
         float num2 = size / num;
         float scale = map2.Resolution.X * num2;
-        return DalsaTec.Gaea.Engine.Processing.Native.FastBlur.Blur(map2, scale);
+        return DalsaTec.Gaea.Engine.Processing.Native.FastBlur.Process4(map2, scale);
     }
     internal static Map BlurRadius(Map map, float size)
     {
-        return FastBlur.Blur(map, size);
+        return FastBlur.Process4(map, size);
     }
     internal static void CheckClamp(this Map map)
     {
@@ -53,7 +53,7 @@ internal static class Adjustments
     }
     internal static float[] ClampFlatArray(float[] flat, float minValue = 0f, float maxValue = 1f)
     {
-        var res = BasicFunctions.CopyArray(flat);
+        var res = BasicFunctions.Copy(flat);
         // The default bounds take a pure clamp to [0, 1] with no rescaling.
         if (minValue == 0f && maxValue == 1f)
         {
@@ -102,6 +102,11 @@ internal static class Adjustments
         });
         return result;
     }
+    /// <summary>A new map holding 1 where a value lies above level and 0 elsewhere.</summary>
+    internal static Map Threshold(Map map, float level)
+    {
+        return Map.Generate(map, v => Vector.ConditionalSelect(Vector.GreaterThan(v, new Vector<float>(level)), Vector<float>.One, Vector<float>.Zero));
+    }
     internal static Map Invert(this Map map)
     {
         Map map2 = map;
@@ -114,8 +119,8 @@ internal static class Adjustments
     internal static float[] SubtractMinimum(float[] data, int resolution)
     {
         // The minimum is taken from a copy and then subtracted, so the input array is not altered.
-        CalculateFastMinMax(BasicFunctions.CopyArray(data), resolution, out _, out var min);
-        return ContrastMinMax(BasicFunctions.CopyArray(data), min, 1f);
+        CalculateFastMinMax(BasicFunctions.Copy(data), resolution, out _, out var min);
+        return ContrastMinMax(BasicFunctions.Copy(data), min, 1f);
     }
     internal static Map CheckNegative(this Map map)
     {
@@ -225,7 +230,7 @@ internal static class Adjustments
         float multiplier = (compressHigh - compressLow) / (max - min);
         Vector<float> multiVector = new Vector<float>(compressLow) - new Vector<float>(min) * multiplier;
 
-        System.Threading.Tasks.Parallel.For(0, resolution, Build.Parallel.CreateOptions(-1), delegate(int y)
+        System.Threading.Tasks.Parallel.For(0, resolution, Build.ParallelSettings.CreateParallelOptions(-1), delegate(int y)
         {
             int num = y * resolution;
             for (int j = 0; j < resolution; j += vectorSize)
@@ -255,13 +260,13 @@ internal static class Adjustments
     {
         if (highLevel != 0f)
         {
-            // The level is doubled before it reaches NormalizedAdd; zero skips the work and
+            // The level is doubled before it reaches Exponental; zero skips the work and
             // returns the map unchanged.
             highLevel *= 2f;
             var shaperCore = new DalsaTec.Gaea.Engine.Processing.ShaperCore();
             for (int i = 0; i < map.NumberOfChannels; i++)
             {
-                shaperCore.NormalizedAdd(map[i].Data, highLevel, map.Resolution.X);
+                shaperCore.Exponental(map[i].Data, highLevel, map.Resolution.X);
             }
         }
 
@@ -330,13 +335,13 @@ internal static class Adjustments
     }
     internal static Map ContrastMinMax(Map map, float minValue = 0f, float maxValue = 1f)
     {
-        return MapHelper.MakeMapUnpadded(ContrastMinMax(map.ToArray(), minValue, maxValue));
+        return MapExtensions.ToMapSquare(ContrastMinMax(map.ToArray(), minValue, maxValue));
     }
     internal static float[] ContrastMinMax(float[] flat, float minValue = 0f, float maxValue = 1f)
     {
         // Values above maxValue are pinned to maxValue - minValue before the final clamp to [0,
         // 1]; with min 0.2 and max 0.7, 0.9 becomes 0.5 and 0.1 becomes 0.
-        var res = BasicFunctions.CopyArray(flat);
+        var res = BasicFunctions.Copy(flat);
         System.Threading.Tasks.Parallel.For(0, flat.Length, delegate(int i)
         {
             res[i] = res[i] - minValue;
@@ -375,7 +380,7 @@ internal static class Adjustments
     }
     internal static Map SoftClip(Map map, int resolution, bool clipAboveThreshold, float threshold, float softness = 0f, float clipping = 0f)
     {
-        return MapHelper.MakeMapUnpadded(SoftClip(BasicFunctions.CopyArray(map.Data), resolution, clipAboveThreshold, threshold, softness, clipping, null));
+        return MapExtensions.ToMapSquare(SoftClip(BasicFunctions.Copy(map.Data), resolution, clipAboveThreshold, threshold, softness, clipping, null));
     }
     internal static float[] SoftClip(float[] data, int resolution, bool clipAboveThreshold, float threshold, float softness = 0f, float clipping = 0f, float[] thresholdData = null)
     {
@@ -504,13 +509,13 @@ internal static class Adjustments
         // The histogram is built on a copy normalized to [0, 1], and the fixed map stays in that
         // range.
         var mapCompressed = map.CompressHdr();
-        var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Create(mapCompressed, bucketSize);
-        return histSelf.FixHistogram(mapCompressed);
+        var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Of(mapCompressed, bucketSize);
+        return histSelf.Equalize(mapCompressed);
     }
     internal static Map HistogramMatching(Map src, Map dest, int bucketSize = 65536)
     {
         var mapCompressed = src.CompressHdr();
-        var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Create(mapCompressed, bucketSize);
+        var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Of(mapCompressed, bucketSize);
 
         // The target is normalized on a copy so both histograms share [0, 1]; afterwards the match
         // is stretched back to the target's original min and max.
@@ -518,9 +523,9 @@ internal static class Adjustments
         var destPostCompress = dest.Copy();
         Compress(destPostCompress, maxParent, minParent, 1f, 0f);
 
-        var histTarget = DalsaTec.Gaea.Engine.Processing.Histogram.Create(destPostCompress, bucketSize);
+        var histTarget = DalsaTec.Gaea.Engine.Processing.Histogram.Of(destPostCompress, bucketSize);
 
-        var matched = DalsaTec.Gaea.Engine.Processing.Histogram.Transform(mapCompressed, histSelf, histTarget);
+        var matched = DalsaTec.Gaea.Engine.Processing.Histogram.HistogramMatch(mapCompressed, histSelf, histTarget);
 
         Compress(matched, 1f, 0f, maxParent, minParent);
 

@@ -10,5 +10,6 @@ public enum GrayscaleConversion
     BT709 = 2,
     RedChannel = 3,
     // Members the nodes name
-    None = 4
+    None = 4,
+    Luminance = BT709
 }

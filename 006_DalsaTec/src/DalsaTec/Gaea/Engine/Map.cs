@@ -111,6 +111,14 @@ public class Map : IDisposable
     }
 
     /// <summary>
+    /// Every channel filled with one value.
+    /// </summary>
+    public Map(Resolution resolution, int numberOfChannels, float initValue)
+        : this(resolution, numberOfChannels, new[] { initValue })
+    {
+    }
+
+    /// <summary>
     /// The finalizer routes to the same release path as Dispose.
     /// </summary>
     ~Map() => this.Dispose(true);

@@ -6,5 +6,7 @@ namespace DalsaTec.Gaea.Engine;
 public enum OverwriteMode
 {
     Overwrite,
-    Increment
+    Increment,
+    // The name the export node uses
+    AutoNumber = Increment
 }

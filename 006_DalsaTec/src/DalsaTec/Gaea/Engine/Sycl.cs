@@ -2192,7 +2192,10 @@ public static partial class Sycl {
     /// A native value outside the defined range still lands in the enum field unchanged, but it
     /// matches none of the named types requested by callers.
     /// </summary>
-    Accelerator = 5
+    Accelerator = 5,
+    // Members the nodes name
+    Nvidia = 6,
+    AMD = 7
   }
 
   /// <summary>

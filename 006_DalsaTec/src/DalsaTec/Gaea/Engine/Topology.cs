@@ -17,5 +17,6 @@ public enum Topology
     Triangular,
     TriStrip,
     // Members the nodes name
-    Structured
+    Structured,
+    Legacy
 }

@@ -42,4 +42,8 @@ public enum CacheClusters
     Performance,
     Proxy,
     Viewport,
+    // Names the nodes use for their own intermediate maps, held in the temporary cluster
+    Imports = Temporary,
+    Internal = Temporary,
+    Items = Temporary,
 }

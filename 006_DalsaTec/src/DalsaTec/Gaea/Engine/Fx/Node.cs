@@ -363,6 +363,11 @@ namespace DalsaTec.Gaea.Engine.Fx
         internal Map GetMap(string portName) => GetPort(portName)?.GetMap();
 
         /// <summary>
+        ///     The cached output of a node (by id) on the given port, from the last build
+        /// </summary>
+        internal Cache Snapshot(int nodeId, string port) => ProjectSession.FindOutputCache(nodeId, port);
+
+        /// <summary>
         ///     Returns all active exports
         /// </summary>
         [JsonIgnore]

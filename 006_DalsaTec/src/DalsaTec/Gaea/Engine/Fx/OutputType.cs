@@ -11,4 +11,6 @@ public enum OutputType
     EXR,
     Single,
     Tiles,
+    // The name the export nodes use for one whole-terrain image
+    Landscape = SingleImage,
 }

@@ -611,6 +611,15 @@ public static class Cluter
         clutDustveil,
     ];
 
+    // The names the nodes use for the colour ramp.
+    internal static Map Colorize(Map map, Color[] colors) => ApplyColorRamp(map, colors);
+
+    internal static Map Cluster(Map map, Color[] colors) => ApplyColorRamp(map, colors);
+
+    internal static Map Execute(Map map, params Color[] colors) => ApplyColorRamp(map, colors);
+
+    internal static Map ApplyClusterGradient(Map map, Float4[] gradientData) => ApplyGradient(map, gradientData);
+
     /// <summary>
     /// Places the given colours at evenly spaced positions from 0 to 1 and delegates the per-pixel
     /// work to ApplyGradient. Callers therefore only supply colours, never positions.

@@ -144,7 +144,7 @@ namespace DalsaTec.Gaea.Engine.Processing
         {
             // Get the CDF spline.
             // Rebuild on every update
-            var cdfSpline = new Spline1DRegular(SplineType.Cubic);
+            var cdfSpline = new Spline1DRegular(SplineType.CatmullRom);
             // Each call rebuilds the spline from the current Cdf, so Compute must run before
             // Equalize.
             cdfSpline.Rebuild(Cdf);
@@ -246,7 +246,7 @@ namespace DalsaTec.Gaea.Engine.Processing
                 }
             }
 
-            var matchSpline = new Spline1DRegular(SplineType.Cubic);
+            var matchSpline = new Spline1DRegular(SplineType.CatmullRom);
             matchSpline.Rebuild(match);
             // The source value is scaled to a bin position, the matched bin index is interpolated,
             // and the result is divided by the reference bin count - 1 to bring it back to [0, 1].

@@ -10,7 +10,10 @@ public static class MedianFilter
         Low,
         Medium,
         High,
-        HighQuality = High
+        HighQuality = High,
+        // Names the nodes use
+        Fast = Low,
+        Ultra = High
     }
 
     public struct Parameters

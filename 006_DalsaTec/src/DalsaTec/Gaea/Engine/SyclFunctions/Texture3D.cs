@@ -5,7 +5,10 @@ public static class Texture3D
     public enum DisplayMode
     {
         Texture,
-        GeologicalSlice
+        GeologicalSlice,
+        // Names the nodes use
+        Default = Texture,
+        Volume = GeologicalSlice
     }
 
     public struct Parameters

@@ -13,5 +13,8 @@ public enum OcioOutputBitDepth
     UInt8,
     UInt16,
     Half,
-    Float
+    Float,
+    // Names the export nodes use
+    Float16 = Half,
+    Float32 = Float
 }

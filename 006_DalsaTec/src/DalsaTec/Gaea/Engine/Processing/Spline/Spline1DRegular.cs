@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Numerics;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
 using System.Text.Json.Serialization;
@@ -74,6 +75,13 @@ public class Spline1DRegular
         int i = (int)(Math.Max(Math.Min(p, segmentCount - 2), 0));
         p -= (i);
         return (segments[i].Evaluate(p));
+    }
+    /// <summary>Evaluates the curve lane by lane, as the scalar Interpolate does.</summary>
+    public Vector<float> Interpolate(Vector<float> p)
+    {
+        Span<float> lanes = stackalloc float[Vector<float>.Count];
+        for (int k = 0; k < lanes.Length; k++) lanes[k] = Interpolate(p[k]);
+        return new Vector<float>(lanes);
     }
     private float EvaluateDerivative(float p)
     {

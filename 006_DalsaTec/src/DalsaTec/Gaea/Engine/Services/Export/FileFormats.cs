@@ -169,6 +169,7 @@ public enum TextureCoordinateMode
     SquareUV,
     TileConnectivity,
     TileMap,
+    UdimUV
 }
 
 /// <summary>
