@@ -15,6 +15,7 @@ using Map = DalsaTec.Gaea.Engine.Map;
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("DalsaTec.Gaea.Swarm")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.SwarmHost")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea.BuildManager")]
 
 static class NodeGraphHub
 {

@@ -58,7 +58,7 @@ public static class ManagerApp
                     {
                         if (value.State == WorkerState.Working )
                         {
-                            tasks[key].Value = value.Progress;
+                            tasks[key].Value = value.CurrentProgress;
                             tasks[key].IsIndeterminate = false;
                         }
                         else if (value.State == WorkerState.Finished)

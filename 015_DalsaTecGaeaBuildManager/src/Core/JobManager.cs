@@ -6,8 +6,6 @@ using DalsaTec.Gaea.BuildManager.Utils;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.IO;
-using DalsaTec.Gaea.Engine.Rendering;
-using DalsaTec.Gaea.Engine.Utility;
 
 namespace DalsaTec.Gaea.BuildManager.Core;
 
@@ -33,7 +31,7 @@ public static class JobManager
     
     public static void LoadWorkers()
     {
-        var knownWorkers = Q.Options.Network.KnownWorkers.ToArray();
+        var knownWorkers = NodeRegistry.Preferences.Network.KnownWorkers.ToArray();
         var validAddresses = new List<(IPAddress Address, int Port)>();
 
         foreach (var item in knownWorkers)
@@ -66,24 +64,24 @@ public static class JobManager
     {
         try
         {
-            Q.LoadPreferences();
+            NodeRegistry.LoadPreferences();
         }
         catch (Exception)
         {
             throw new Exception("Failed to load preferences.");
         }
-        var project = FileService.FromJson<Project>(File.ReadAllText(filename)) as Project;
+        var project = IoHelpers.LoadJsonOrDefault<Project>(File.ReadAllText(filename), null) as Project;
         if (project != null)
         {
             project.CurrentAsset = project.CurrentTerrain;
-            Session.File = filename;
-            Session.Project = project;
+            ProjectSession.ProjectPath = filename;
+            ProjectSession.project = project;
             Job = new Job
             {
-                Id = Engine.Utils.GetGuid(8),
+                Id = Engine.Utils.RandomId(8),
                 Name = Path.GetFileNameWithoutExtension(filename),
-                TotalBuckets = BasicFunctions.Square(project.CurrentTerrain.BuildDefinition.BucketCount),
-                Buckets = [ ..Enumerable.Range(0, BasicFunctions.Square(project.CurrentTerrain.BuildDefinition.BucketCount)).Select(i => new Bucket { Index = i }) ],
+                TotalBuckets = GeneralExtensions.Square(project.CurrentTerrain.BuildDefinition.Sizing.BucketCount),
+                Buckets = [ ..Enumerable.Range(0, GeneralExtensions.Square(project.CurrentTerrain.BuildDefinition.Sizing.BucketCount)).Select(i => new Bucket { Index = i }) ],
                 State = JobState.Idle
             };
 
@@ -96,19 +94,19 @@ public static class JobManager
             table.AddColumn(new TableColumn("").LeftAligned());
             table.HideHeaders();
             table.AddRow(new Markup("[dim]Filename: [/]"), new Markup(Program.Args.filename));
-            table.AddRow(new Markup("[dim]Output: [/]"), new Markup($"[cyan]{Paths.NetworkJobs}\\{FileService.StripExt(filename)}_{Job.Id}[/]"));
-            table.AddRow(new Markup("[dim]Resolution: [/]"), new Markup($"[cyan1]{Session.BuildDefinition.Resolution.ToResolution()}[/]"));
-            table.AddRow(new Markup("[dim]Total buckets: [/]"), new Markup($"{BasicFunctions.Square(Session.BuildDefinition.BucketCount)}"));
+            table.AddRow(new Markup("[dim]Output: [/]"), new Markup($"[cyan]{Path.Combine(Paths.NetworkJobs, $"{IoHelpers.GetFileStem(filename)}_{Job.Id}")}[/]"));
+            table.AddRow(new Markup("[dim]Resolution: [/]"), new Markup($"[cyan1]{ProjectSession.CurrentBuildDefinition.Sizing.Resolution.ToResolution()}[/]"));
+            table.AddRow(new Markup("[dim]Total buckets: [/]"), new Markup($"{GeneralExtensions.Square(ProjectSession.CurrentBuildDefinition.Sizing.BucketCount)}"));
             AnsiConsole.Write(table);
 
-            var nodes = BakeService.GetCrucialNodes();
+            var nodes = NodeCacheBaker.GetBakeableNodes();
             if ( nodes is { Count: > 0 } )
             {
-                Session.Mode = ApplicationMode.Lite;
-                var tempCachePath = $"{Session.GetCachePath(CacheClusters.User)}\\{FileService.StripExt(filename)}_{project.Id}\\";
-                var networkPath = $"{Paths.NetworkJobs}\\Cache\\{FileService.StripExt(filename)}_{Job.Id}_{project.Id}\\";
-                Session.Project = project;
-                Session.Mode = ApplicationMode.Networked;
+                ProjectSession.AppMode = ApplicationMode.Editor;
+                var tempCachePath = Path.Combine(ProjectSession.GetClusterPath(CacheClusters.Bakes), $"{IoHelpers.GetFileStem(filename)}_{project.Id}");
+                var networkPath = Path.Combine(Paths.NetworkJobs, "Cache", $"{IoHelpers.GetFileStem(filename)}_{Job.Id}_{project.Id}");
+                ProjectSession.project = project;
+                ProjectSession.AppMode = ApplicationMode.Worker;
                 if (!Directory.Exists(networkPath))
                     Directory.CreateDirectory(networkPath);
                 
@@ -117,8 +115,8 @@ public static class JobManager
                     foreach (var port in node.Outs)
                     {
                         var id = $"{node.Id}_{port.Name}";
-                        var sourceBinary = tempCachePath + "\\" + id;
-                        var destinationBinary = networkPath + "\\" + id;
+                        var sourceBinary = Path.Combine(tempCachePath, id);
+                        var destinationBinary = Path.Combine(networkPath, id);
                         File.Copy(sourceBinary + ".bin", destinationBinary + ".bin", true);
                         File.Copy(sourceBinary + ".meta", destinationBinary + ".meta", true);
                     }
@@ -126,7 +124,7 @@ public static class JobManager
             }
         }
 
-        File.Copy(filename, $"{Paths.NetworkJobs}\\{Job.Name}_{Job.Id}.terrain", true);
+        File.Copy(filename, Path.Combine(Paths.NetworkJobs, $"{Job.Name}_{Job.Id}.terrain"), true);
     }
 
     public static void AssignWork()
@@ -190,7 +188,15 @@ public static class JobManager
 
             for (var j = 0; j < bucketCount && index < total; j++)
             {
-                worker.Buckets.Add(buckets[index++]);
+                var bucketIndex = buckets[index++];
+                worker.Buckets.Add(bucketIndex);
+                // The job's record follows the bucket, so RefreshStatus credits the new worker.
+                var bucket = job.Buckets.FirstOrDefault(b => b.Index == bucketIndex);
+                if (bucket != null)
+                {
+                    bucket.AssignedTo = worker.Id;
+                    bucket.AssignedAt = DateTime.UtcNow;
+                }
             }
 
             if (worker.Buckets.Count == 0)
@@ -367,8 +373,8 @@ public static class JobManager
             {
                 StartInfo = new ProcessStartInfo
                 {
-                    FileName = "Gaea.Swarm.exe",
-                    Arguments = $"-filename \"{Paths.NetworkJobs}\\{Job.Name}_{Job.Id}.terrain\" --networkbuild --merge",
+                    FileName = Worker.SwarmExecutable,
+                    Arguments = $"-filename \"{Path.Combine(Paths.NetworkJobs, $"{Job.Name}_{Job.Id}.terrain")}\" --networkbuild --merge",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
@@ -397,7 +403,7 @@ public static class JobManager
 
             await process.WaitForExitAsync();
 
-            Job.State = process.ExitCode == 0 ? JobState.Completed : JobState.Error;
+            Job.State = process.ExitCode == 0 ? JobState.Finished : JobState.Error;
             Console.WriteLine(process.ExitCode == 0
                 ? "Completed successfully."
                 : $"Exited with code {process.ExitCode}");
@@ -426,7 +432,9 @@ public static class JobManager
     {
         var unfinished = GetUnfinishedBuckets();
         var workers = IdleWorkers;
+        if (workers.Count == 0 || unfinished.Count == 0) return Task.CompletedTask;
         DistributeBuckets(Job, workers, unfinished);
-        return Task.CompletedTask;
+        // Sends the reassigned buckets to the idle workers that received them.
+        return Start();
     }
 }

@@ -20,7 +20,7 @@ public class WorkerServer
         }
         else
         {
-            _listener.Prefixes.Add($"http://+:{Q.Options.Network.Port}/");
+            _listener.Prefixes.Add($"http://+:{NodeRegistry.Preferences.Network.Port}/");
         }
     }
 
