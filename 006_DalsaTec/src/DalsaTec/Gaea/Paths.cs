@@ -54,9 +54,9 @@ public static class Paths
 	/// </summary>
 	public static string Local => Path.Combine(localAppData, "DalsaTec", "Gaea", "3.0");
 
-	public static string Resources => Path.Combine(Root, "Assets");
+	public static string Resources => Path.Combine(Root, "Assets") + Path.DirectorySeparatorChar;
 
-	public static string Settings => Path.Combine(Data, "Settings");
+	public static string Settings => Path.Combine(Data, "Settings") + Path.DirectorySeparatorChar;
 
 	public static string Macros => Path.Combine(Data, "Macros");
 
