@@ -69,6 +69,20 @@ internal static class G
     internal static Task ReleaseLicense(bool notify) => ProjectSession.RefreshLicenseAsync(notify);
     internal static void RefreshState() => ProjectSession.MarkModified();
 
+    /// <summary>Puts the node's visible parameters back to their defaults and tells the property panel.</summary>
+    internal static void ResetNode(Node node)
+    {
+        node.ResetVisibleParameters();
+        AfterNodeReset?.Invoke(node);
+    }
+
+    internal static IEnumerable<KeyValuePair<int, Group>> GetGraphGroups(int graphIndex) =>
+        ProjectSession.Terrain?.Groups.Where(x => x.Value.GraphIndex == graphIndex) ?? [];
+
+    /// <summary>The shown graph tab changed: the engine's hub tells its listeners (and G.GraphChanged).</summary>
+    internal static void GraphTabChanged() =>
+        NodeGraphHub.RaiseGraphTabChanged(ProjectSession.Terrain?.GraphTabs.FirstOrDefault(x => x.Index == GraphTabIndex));
+
     internal sealed class GraphContext : Dictionary<string, object>
     {
         internal Node SelectedNode => ProjectSession.SelectedNode;

@@ -50,10 +50,10 @@ namespace DalsaTec.Gaea
 
             // Only items belonging to the graph currently shown in the project are rebuilt; items
             // of other graphs stay in the sources but are not drawn.
-            Elements.AddRange(Source.Values.Where(x => x.GraphIndex == CurrentProject.CurrentGraphIndex));
-            Elements.AddRange(Groups.Where(x => x.GraphIndex == CurrentProject.CurrentGraphIndex));
-            Elements.AddRange(Connections.Where(x => x.GraphIndex == CurrentProject.CurrentGraphIndex));
-            Elements.AddRange(Notes.Where(x => x.GraphIndex == CurrentProject.CurrentGraphIndex));
+            Elements.AddRange(Source.Values.Where(x => x.GraphIndex == G.GraphTabIndex));
+            Elements.AddRange(Groups.Where(x => x.GraphIndex == G.GraphTabIndex));
+            Elements.AddRange(Connections.Where(x => x.GraphIndex == G.GraphTabIndex));
+            Elements.AddRange(Notes.Where(x => x.GraphIndex == G.GraphTabIndex));
 
             RecreateInteractionRectangles();
 

@@ -102,12 +102,12 @@ public sealed partial class GraphControl : Control
 		g.SizeChanged        += GroupElement_OnSizeChanged;
 
 		Groups.Add(g);
-		g.SetGraphIndex(Graph.GraphIndex);
+		g.SetGraphIndex(G.GraphTabIndex);
 		AddToGraph(g);
 		Selection.Clear(false);
 		ClearAllSelection();
 		g.IsSelected = true;
-		Graph.OnSourceUpdated();
+		OnSourceUpdated();
 		// The model is written after the element is added and laid out, so it matches the final
 		// position and size.
 		g.Group.Position = g.Position;
@@ -116,7 +116,7 @@ public sealed partial class GraphControl : Control
 		// Tags every connection whose target or source node belongs to any group on this graph.
 		// Group marks the target side and Group2 the source side. It scans every group rather than
 		// only the new one, so the tags stay consistent after membership changes.
-		foreach (var groupElement in Groups.Where(x => x.Group.GraphIndex == Graph.GraphIndex))
+		foreach (var groupElement in Groups.Where(x => x.Group.GraphIndex == G.GraphTabIndex))
 		{
 			if (groupElement.DataContext is not Group group1)
 			{
@@ -302,7 +302,7 @@ public sealed partial class GraphControl : Control
 			}
 		}
 
-		Graph.OnSourceUpdated();
+		OnSourceUpdated();
 	}
 
 
@@ -613,7 +613,7 @@ public sealed partial class GraphControl : Control
 			// The pasted nodes are the new selection and get offset from the originals.
 			PushNodes(nodes, 20f, 50f);
 
-			Graph.OnSourceUpdated();
+			OnSourceUpdated();
 		}
 		catch (Exception ex)
 		{

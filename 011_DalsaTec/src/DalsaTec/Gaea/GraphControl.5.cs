@@ -421,7 +421,7 @@ namespace DalsaTec.Gaea
 						var node = GetNodeFromFoundItem(item);
 						if (node != null)
 						{
-							PresetService.ApplyPreset(node, item.Preset, surpressLogging: false);
+							PresetService.ApplyPreset(node, item.Preset);
 						}
 					}
 				}
@@ -468,7 +468,7 @@ namespace DalsaTec.Gaea
 
 					if (item.Type == SearchItemType.Presets)
 					{
-						PresetService.ApplyPreset(node, item.Preset, surpressLogging: false);
+						PresetService.ApplyPreset(node, item.Preset);
 					}
 				}
 
@@ -595,7 +595,7 @@ namespace DalsaTec.Gaea
 					}
 					catch (Exception ex)
 					{
-						Logging.RaiseNotifyUser(ex.Message, log: false);
+						Logging.RaiseNotifyUser(ex.Message);
 						break;
 					}
 
@@ -769,7 +769,7 @@ namespace DalsaTec.Gaea
 					}
 					catch (Exception e)
 					{
-						Logging.RaiseNotifyUser(e.Message, log: false);
+						Logging.RaiseNotifyUser(e.Message);
 						// Returning here skips the O.EnableEvents call at the end, so events stay
 						// disabled after a failed macro add.
 						return;

@@ -507,23 +507,23 @@ public sealed partial class GraphControl
 
         // The selection, lock, preview, underlay and bookmark entries that pointed at the deleted
         // id are reset, so none of them refers to a node that is gone.
-        if (_O._O.Node.SelectedNode == nodeElement.Id)
+        if (ProjectSession.CurrentTerrainState.SelectedNode == nodeElement.Id)
         {
-            _O._O.Node.SelectedNode = 0;
-            _O._O.Node.LockedNode = 0;
+            ProjectSession.CurrentTerrainState.SelectedNode = 0;
+            ProjectSession.CurrentTerrainState.LockedNode = 0;
             O.Explorer.CollapseNodeLockedButton();
         }
 
-        if (_O._O.Node.PreviewNode == nodeElement.Id)
+        if (ProjectSession.CurrentTerrainState.PreviewNode == nodeElement.Id)
         {
-            _O._O.Node.PreviewNode = 0;
-            _O._O.Node.UnderlayNode = 0;
+            ProjectSession.CurrentTerrainState.PreviewNode = 0;
+            ProjectSession.CurrentTerrainState.UnderlayNode = 0;
             O.Explorer.CollapseUnderlayButton();
         }
 
-        if (_O._O.Node.NodeBookmarks.Contains(nodeElement.Id))
+        if (ProjectSession.CurrentTerrainState.NodeBookmarks.Contains(nodeElement.Id))
         {
-            _O._O.Node.NodeBookmarks.Remove(nodeElement.Id);
+            ProjectSession.CurrentTerrainState.NodeBookmarks.Remove(nodeElement.Id);
             O.Shell.UpdateBookmarkMenu();
         }
 

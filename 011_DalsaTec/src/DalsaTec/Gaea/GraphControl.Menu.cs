@@ -653,7 +653,7 @@ namespace DalsaTec.Gaea
             {
                 // The node may be in another graph tab, so that tab is selected before the node is
                 // selected and zoomed to.
-                if (MainWindow.CurrentGraphIndex != nodeElm.GraphIndex)
+                if (G.GraphTabIndex != nodeElm.GraphIndex)
                 {
                     O.GraphArea.SelectGraphTab(nodeElm.GraphIndex);
                 }

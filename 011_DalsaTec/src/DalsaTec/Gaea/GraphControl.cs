@@ -386,7 +386,7 @@ public sealed partial class GraphControl : Control
         }
         catch (Exception ex)
         {
-            Logging.RaiseNotifyUser(ex.Message, isVerbose: false);
+            Logging.RaiseNotifyUser(ex.Message);
             return null;
         }
         node.Configure(enableUserDrivenEvents: false);
@@ -427,7 +427,7 @@ public sealed partial class GraphControl : Control
         }
         catch (Exception ex)
         {
-            Logging.RaiseNotifyUser(ex.Message, isVerbose: false);
+            Logging.RaiseNotifyUser(ex.Message);
             return null;
         }
         return node;

@@ -783,7 +783,7 @@ namespace DalsaTec.Gaea
         /// happens while the group is locked. In stack mode the new nodes are also laid out and
         /// wired into the chain.
         /// </summary>
-        internal void AddChildren(IEnumerable<Element> children)
+        internal void AddChildren(params IEnumerable<Element> children)
         {
             if (IsLocked)
             {
@@ -886,7 +886,7 @@ namespace DalsaTec.Gaea
         /// Mirror of AddChildren: clears group membership and untags each end of a connection whose
         /// node is no longer a child. Nothing happens while the group is locked.
         /// </summary>
-        internal void RemoveChildren(IEnumerable<Element> children)
+        internal void RemoveChildren(params IEnumerable<Element> children)
         {
             if (IsLocked)
             {

@@ -117,13 +117,13 @@ namespace DalsaTec.Gaea
 
 			// A file with no metadata, or with an id already cataloged, is skipped; the first file
 			// found for an id wins.
-			if (metadata == null || Macros.ContainsKey(metadata.Id))
+			if (metadata == null || PluginRegistry.Macros.ContainsKey(metadata.Id))
 				return;
 
 			// Unnamed macros are not cataloged and get no toolbox node.
 			if (WPF.NotEmpty(metadata.Name))
 			{
-				Macros.Add(metadata.Id, metadata);
+				PluginRegistry.Macros.Add(metadata.Id, metadata);
 
 				Node node = new Macro()
 				{
@@ -218,7 +218,7 @@ namespace DalsaTec.Gaea
 				{
 					// A dependency missing from the catalog aborts the whole load, while one that
 					// fails to load is only reported and skipped.
-					if (Macros.ContainsKey(dependentId))
+					if (PluginRegistry.Macros.ContainsKey(dependentId))
 					{
 						try
 						{

@@ -30,6 +30,9 @@ namespace DalsaTec.Gaea
 		/// </summary>
 		internal static ViewportArea ViewportArea => Shell?.ViewportArea;
 		internal static Viewport2DArea View2D => Shell?.Viewport2DArea;
+		internal static Viewport2DArea Viewport2DArea => Shell?.Viewport2DArea;
+		internal static ViewportArea Viewport3DArea => Shell?.ViewportArea;
+		internal static event Action<Node> AfterNodeChanged { add => G.AfterNodeChanged += value; remove => G.AfterNodeChanged -= value; }
 		internal static BuildArea BuildArea => Shell?.BuildArea;
 		internal static AssetArea AssetArea => Shell?.AssetArea;
 		internal static ToolboxArea ToolboxArea => Shell?.ToolboxArea;

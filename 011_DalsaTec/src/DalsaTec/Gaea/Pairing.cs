@@ -14,5 +14,5 @@ public readonly struct Pairing(in PortElement fromPort, in NodeElement fromNode,
 	/// <summary>
 	/// Counts as in the current graph if either end is in it.
 	/// </summary>
-	public bool InCurrentGraph => FromNode.Node.GraphIndex == Graph.Index || ToNode.Node.GraphIndex == Graph.Index;
+	public bool InCurrentGraph => FromNode.Node.GraphIndex == G.GraphTabIndex || ToNode.Node.GraphIndex == G.GraphTabIndex;
 }    

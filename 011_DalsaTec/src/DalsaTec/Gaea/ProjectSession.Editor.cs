@@ -22,5 +22,25 @@ internal static class SessionEditorMembers
         internal static Shell Shell => O.Shell;
         internal static Dictionary<string, Variable> Variables => AssetAutomation.Variables;
         internal static int UnderlayNodeId { get => underlayNodeId; set => underlayNodeId = value; }
+        internal static int UnderlayId { get => underlayNodeId; set => underlayNodeId = value; }
+        internal static Node CurrentNode => ProjectSession.SelectedNode;
+        internal static int BuildNodeId => Build.nodeBeingBuilt?.Id ?? 0;
+        internal static string BuildDirectory => Build.ExportFolder;
+        internal static void InvalidateRenderTree(Node node) => Build.InvalidateDescendants(node);
+        internal static void CleanBuildcache(Node node) => ProjectSession.ClearNodeCaches(node.Id);
+        internal static void SetDirty() => ProjectSession.MarkModified();
+        internal static void Reload() => ProjectSession.RequestReload();
+        internal static Cache GetOutput(int node, string port) => ProjectSession.FindOutputCache(node, port);
+        internal static Node FindNode(int id) => ProjectSession.Terrain?.Nodes.GetValueOrDefault(id);
+        internal static Node Selected => ProjectSession.SelectedNode;
+        internal static Asset CurrentTerrain => ProjectSession.project?.CurrentTerrain;
+        internal static bool IsBookmarked(Node node) => ProjectSession.CurrentTerrainState.NodeBookmarks.Contains(node.Id);
+        internal static Project This => ProjectSession.project;
+        internal static Node FindNodeById(int id) => ProjectSession.Terrain?.Nodes.GetValueOrDefault(id);
+        internal static long CacheGetFromRamCached(int node, CacheClusters cluster) => ProjectSession.GetCacheSize(node, cluster);
+        internal static Cache FindCacheByNodeIdAndName(int node, string port) => ProjectSession.FindPrimaryCache(node, port);
+        internal static string GetLicenseEdition() => LicenseService.GetActiveEdition();
+        /// <summary>Gives the floating licence seat back (on exit); <paramref name="notify"/> is not used by the release.</summary>
+        internal static Task ReleaseLicenseAsync(bool notify) => LicenseService.ReleaseSeatAsync();
     }
 }

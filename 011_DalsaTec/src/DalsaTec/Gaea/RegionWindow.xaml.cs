@@ -32,9 +32,9 @@ namespace DalsaTec.Gaea
             regions.RegionSourceUpdated += Regions_RegionSourceUpdated;
             // Removing before adding keeps a single subscription if Loaded fires more than once,
             // so the handler never runs twice per selection change.
-            Shell.RegionSelectionChanged -= Shell_RegionSelectionChanged;
-            Shell.RegionSelectionChanged += Shell_RegionSelectionChanged;
-            Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
+            O.Shell.RegionSelectionChanged -= Shell_RegionSelectionChanged;
+            O.Shell.RegionSelectionChanged += Shell_RegionSelectionChanged;
+            O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
             // No selection means the whole terrain is the build target, shown unchecked.
             if (FxWindow.Selected == null)
             {
@@ -76,7 +76,7 @@ namespace DalsaTec.Gaea
             // properties.
             if (FxWindow.Selected != null && Project.Current == CurrentPortion.Fx)
             {
-                Shell.UpdateRegionPreview(FxWindow.Selected as Region);
+                O.Shell.UpdateRegionPreview(FxWindow.Selected as Region);
             }
             else if (FxWindow.Selected != null && Project.Current == CurrentPortion.World)
             {
@@ -98,7 +98,7 @@ namespace DalsaTec.Gaea
             // leave the preview untouched.
             if (FxWindow.Selected == region)
             {
-                Shell.UpdateRegionPreview(region);
+                O.Shell.UpdateRegionPreview(region);
             }
         }
 
@@ -108,8 +108,8 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void Regions_RegionSourceUpdated()
         {
-            Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
-            Shell.RegionPreviewMenuVisibility();
+            O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
+            O.Shell.RegionPreviewMenuVisibility();
             O.BuildArea.Reload(false);
             if(FxWindow.Selected != null)
             {
@@ -124,7 +124,7 @@ namespace DalsaTec.Gaea
             // The handler is only wired to menu items in XAML, so the sender is treated as a
             // MenuItem.
             var menu = sender as System.Windows.Controls.MenuItem;
-            Shell.PopulateRegionsMenu(menu, false);
+            O.Shell.PopulateRegionsMenu(menu, false);
         }
     }
 }

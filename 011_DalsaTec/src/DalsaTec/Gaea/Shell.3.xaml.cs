@@ -614,7 +614,7 @@ namespace DalsaTec.Gaea
             var result = SavePromptResult.Discard;
 
             // The cache note appears in the prompt only when previews are set to persist on save.
-            var cacheInfo = Settings.Default.Cache.AlwaysSaveCache || Terrain.Runtime.PersistOnSave
+            var cacheInfo = User.Current.Cache.AlwaysSaveCache || Terrain.Runtime.PersistOnSave
                 ? "Current previews have NOT been cached. You should save unless you want previews to be rebuilt next time."
                 : null;
 
@@ -772,7 +772,7 @@ namespace DalsaTec.Gaea
 
             try
             {
-                var data = Macros.LoadMacro(initialFile);
+                var data = M.LoadMacro(initialFile);
 
                 // The prompt shows when the macro needs a newer version than the running one, or a
                 // major version other than 2.
@@ -835,7 +835,7 @@ namespace DalsaTec.Gaea
             // always recopy
             File.Copy(initialFile, localFile);
 
-            Macros.LoadAllMetadata();
+            M.LoadAllMetadata();
         }
 
         /// <summary>
@@ -929,7 +929,7 @@ namespace DalsaTec.Gaea
             dialog.DefaultDirectory = Paths.Projects;
 
             // windows API changed condition
-            if (!string.IsNullOrEmpty(Settings.Default.Locations.Custom))
+            if (!string.IsNullOrEmpty(User.Current.Locations.Custom))
             {
                 User.AssignCustomLocations(dialog);
             }

@@ -100,8 +100,8 @@ public partial class Shell : global::System.Windows.Window
 		ProjectSession.FileOpening += Session_FileOpening;
 		ProjectSession.FileOpened += Session_FileOpened;
 		ProjectSession.FileOpenFailed += Session_FileOpenFailed;
-		ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
-		ProjectSession.RaiseLicenseLost += Session_RaiseLicenseLost;
+		LicenseService.LicenseAcquired += Session_RaiseLicenseAcquired;
+		LicenseService.LicenseLost += Session_RaiseLicenseLost;
 		ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
 		ProjectSession.FileNewInitialized += Session_FileNewInitialized;
 		Activated += Shell_Activated;

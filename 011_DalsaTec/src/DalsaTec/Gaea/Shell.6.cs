@@ -489,7 +489,7 @@ namespace DalsaTec.Gaea
 
 			internal void ShowError()
 			{
-				shell.ShowAlert("Error!", ex.Message, AlertType.Error, isPersistent: true);
+				shell.ShowAlert("Error!", ex.Message, AlertType.Error, autoDismiss: false);
 			}
 		}
 
@@ -657,7 +657,7 @@ namespace DalsaTec.Gaea
 
 			internal void ShowError()
 			{
-				shell.ShowAlert("Error!", ex.Message, AlertType.Error, isPersistent: true);
+				shell.ShowAlert("Error!", ex.Message, AlertType.Error, autoDismiss: false);
 			}
 		}
 
@@ -771,7 +771,7 @@ namespace DalsaTec.Gaea
 				// 1,200,000,000 − 900,000,000 gives 300,000,000 bytes, shown in humanized form. A
 				// gain of 5000 bytes or less, or a growth, shows the negative message.
 				long num2 = memAll - num;
-				shell.ShowAlert("Cache", (num2 > 5000) ? string.Format(Messages.Shell_ClearCache_ResultPositive, num2.Bytes().Humanize()) : Messages.Shell_ClearCache_ResultNegative, AlertType.Information, isPersistent: true);
+				shell.ShowAlert("Cache", (num2 > 5000) ? string.Format(Messages.Shell_ClearCache_ResultPositive, num2.Bytes().Humanize()) : Messages.Shell_ClearCache_ResultNegative, AlertType.Information, autoDismiss: false);
 			}
 		}
 

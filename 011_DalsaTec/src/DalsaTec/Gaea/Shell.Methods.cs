@@ -1,3 +1,6 @@
+using System.Windows.Threading;
+using System.Diagnostics;
+using System.Reflection;
 using Hardware.Info;
 using Humanizer;
 using DalsaTec.Gaea.Dialogs;
@@ -77,7 +80,7 @@ public partial class Shell
 		ShowAlert(
 			"Please wait...",
 			$"Baking at {((Resolution)O.ActiveNode.BakeResolution).GetDimension()} may take some time depending on the number of nodes.",
-			nonPersistent: true);
+			autoDismiss: true);
 
 		using ProgressDialog dialog =
 			new("Baking", $"{O.ActiveNode.Name} is being baked. Please wait...", allowCancellation: false);
@@ -96,7 +99,7 @@ public partial class Shell
 				IL($"{"action-A09A46"}: {ex}");
 
 				Dispatcher.BeginInvoke(DispatcherPriority.Render,
-					new Action(() => ShowAlert("Error!", ex.Message, AlertType.Error, true, nonPersistent: true)));
+					new Action(() => ShowAlert("Error!", ex.Message, AlertType.Error, true)));
 
 				return;
 			}
@@ -108,7 +111,7 @@ public partial class Shell
 
 				ShowAlert(
 					"Success!", "Baking finished successfully", AlertType.Success, true,
-					nonPersistent: true);
+					autoDismiss: true);
 
 				// Raise event
 				O.ActiveNode.RaiseNodeBakeCompleted(EventArgs.Empty);

@@ -47,6 +47,13 @@ namespace DalsaTec.Gaea
         /// </summary>
         private ShortcutRouter shortcutRouter;
 
+        /// <summary>Autosave interval in seconds, and when the last (auto)save ran.</summary>
+        private int _autosaveInterval = 300;
+        private DateTime _lastSaveTime = DateTime.Now;
+
+        /// <summary>The file the project was last saved to or opened from.</summary>
+        private string _lastFileName => ProjectSession.ProjectPath;
+
         /// <summary>
         /// Cached copied node properties.
         /// </summary>
@@ -304,7 +311,7 @@ namespace DalsaTec.Gaea
             UIScale = scale;
             // save: false applies the scale only for this session without writing it to
             // preferences.
-            UpdateUIScale(scale, save: false);
+            UpdateUIScale(scale);
             RefreshUiScaleCommandUi();
         }
         internal void CommandCancelOrReset()

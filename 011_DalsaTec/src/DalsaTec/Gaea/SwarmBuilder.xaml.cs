@@ -137,13 +137,13 @@ public partial class SwarmBuilder : Window
         // Engine initialization runs on a worker thread so the window keeps repainting; preferred
         // backends load only for a non-build client with at least one configured backend.
         await Task.Run(Sycl.Initialize);
-        if (!Storage.IsBuildClient && Storage.Preferences.Compute?.Backends != null &&
-            Storage.Preferences.Compute?.Backends.Count > 0)
+        if (!Storage.IsBuildClient && User.Current.Compute?.Backends != null &&
+            User.Current.Compute?.Backends.Count > 0)
         {
             StatusText.Text = "Initializing hardware...";
             ActivityList.WriteLine("Loading user preferred devices...");
             Log.Information("Loading user preferred devices.");
-            await SyclLoader.LoadBackendsAsync(Storage.Preferences.Compute.Backends);
+            await SyclLoader.LoadBackendsAsync(User.Current.Compute.Backends);
             ActivityList.WriteLine("Preferred devices loaded.");
         }
         

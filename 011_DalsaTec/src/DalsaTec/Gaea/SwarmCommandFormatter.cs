@@ -79,4 +79,11 @@ internal static class SwarmCommandFormatter
         if (args.Any(s => s.Contains('"') || s.Contains('%') || s.Contains('!'))) throw new InvalidOperationException("Use PowerShell export for arguments containing quotes, percent signs or exclamation marks.");
         return string.Join(" ", args.Select(Quote));
     }
+    /// <summary>The Swarm command line beside Gaea, as BatchBuildWindow runs it.</summary>
+    private static string Exe => System.IO.Path.Combine(Paths.Root, "Gaea.Swarm.exe");
+    /// <summary>The job's command line for showing and copying: every token quoted as on a command prompt.</summary>
+    public static string Display(SwarmJob j) => string.Join(" ", new[] { Exe }.Concat(Arguments(j)).Select(Quote));
+    /// <summary>One command line per job, as a PowerShell script or a batch file.</summary>
+    public static string Script(IEnumerable<SwarmJob> jobs, bool powerShell) =>
+        string.Join(Environment.NewLine, jobs.Select(j => powerShell ? PowerShell(Exe, j) : Batch(Exe, j))) + Environment.NewLine;
 }

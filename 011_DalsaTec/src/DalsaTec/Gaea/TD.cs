@@ -36,7 +36,7 @@ namespace DalsaTec.Gaea
             return buttonList.FirstOrDefault(b => b.Id == result.ButtonId) ?? QTaskDialogButton.Normal(result.ButtonId, result.ButtonId);
         }
 
-        internal static QTaskDialogButton YesNo(string caption, string heading, string text, string footnote, QTaskDialogIcon icon, QTaskDialogButton defaultButton = null)
+        internal static QTaskDialogButton YesNo(string caption, string heading, string text, string footnote = "", QTaskDialogIcon icon = QTaskDialogIcon.Information, QTaskDialogButton defaultButton = null)
         {
             return Show(caption, heading, text, footnote, icon, defaultButton, QTaskDialogButton.YesNo());
         }

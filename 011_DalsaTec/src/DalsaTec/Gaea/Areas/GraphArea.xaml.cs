@@ -1232,7 +1232,7 @@ public partial class GraphArea : Area
                 {
                     // The name gets the node prefix when any macro port in the graph already uses
                     // the bare port name.
-                    cp.Name = (Graph.Nodes.Values.Any(x => x is MacroPort m && m.Name == port.Name) || nodes.Length > 1)
+                    cp.Name = (G.Graph.Nodes.Values.Any(x => x is MacroPort m && m.Name == port.Name) || nodes.Length > 1)
                         ? $"{node.Name}_{port.Name}"
                         : port.Name;
 
@@ -1258,7 +1258,7 @@ public partial class GraphArea : Area
 
                 if (newNode.Node is MacroPort dw)
                 {
-                    dw.Name = (Graph.Nodes.Values.Any(x => x is MacroPort m && m.Name == port.Name) || nodes.Length > 1)
+                    dw.Name = (G.Graph.Nodes.Values.Any(x => x is MacroPort m && m.Name == port.Name) || nodes.Length > 1)
                         ? $"{node.Name}_{port.Name}"
                         : port.Name;
                     dw.Direction = TransferDirection.Output;

@@ -73,7 +73,7 @@ public partial class VariablesArea
 
     internal void CheckForOrphanVariables()
     {
-        if (!Registry.ShowOrphanVariableWarning) return;
+        if (!User.Current.ShowOrphanVariableWarning) return;
 
         // A variable counts as orphaned when no binding names it. Groups and separators are
         // excluded because they are layout entries.

@@ -319,7 +319,7 @@ namespace DalsaTec.Gaea.Controls
         /// Does nothing without an open session, so a stray release cannot raise EndEdit. State is
         /// cleared after the event, so handlers still see the session as active.
         /// </summary>
-        protected void EndInteraction(object? newValue, bool cancelled)
+        protected void EndInteraction(object? newValue, bool cancelled = false)
         {
             if (!_interactionActive)
             {

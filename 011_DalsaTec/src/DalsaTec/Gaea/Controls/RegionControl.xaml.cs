@@ -329,7 +329,7 @@ namespace DalsaTec.Gaea.Controls
             // ProportionateRegionsGridUnit. With the default 512, a side of 700 becomes 512 and
             // one of 1000 becomes 512. A side under 512 becomes 0, because this runs after the
             // minimum-size step.
-            if (GraphControl.SnapToGrid)
+            if (O.Graph.SnapToGrid)
             {
                 newSize = Math.Round(newSize / ProportionateRegionsGridUnit, MidpointRounding.ToZero) * ProportionateRegionsGridUnit;
             }

@@ -40,11 +40,11 @@ namespace DalsaTec.Gaea.Dialogs
 
 		private void ExportMacroDialog_Loaded(object sender, RoutedEventArgs e)
 		{
-			FriendlyName = Settings.Get("_LastFriendlyName", "MacroName");
-			Author = Settings.Get("_LastAuthor", "YourName");
-			Description = Settings.Get("_LastDescription", "Describe your macro here. It will show up in the Toolbox tooltip.");
-			Version = Settings.Get("_LastVersion", "1.0");
-			URL = Settings.Get("_LastURL", "https://dalsatec.com");
+			FriendlyName = ProjectSession.GetMetadataValue("_LastFriendlyName", "MacroName");
+			Author = ProjectSession.GetMetadataValue("_LastAuthor", "YourName");
+			Description = ProjectSession.GetMetadataValue("_LastDescription", "Describe your macro here. It will show up in the Toolbox tooltip.");
+			Version = ProjectSession.GetMetadataValue("_LastVersion", "1.0");
+			URL = ProjectSession.GetMetadataValue("_LastURL", "https://dalsatec.com");
 
 
 			txtMacro.Text = FriendlyName;
@@ -62,7 +62,7 @@ namespace DalsaTec.Gaea.Dialogs
 
 		private void ExportMacroDialog_Closing(object? sender, CancelEventArgs e)
 		{
-			// Values are read back through Settings.Get with the same "_Last..." keys on the next
+			// Values are read back through ProjectSession.GetMetadataValue with the same "_Last..." keys on the next
 			// open, so a rename here breaks that restore.
 			I.This.Metadata["_LastFriendlyName"] = FriendlyName;
 			I.This.Metadata["_LastAuthor"] = Author;

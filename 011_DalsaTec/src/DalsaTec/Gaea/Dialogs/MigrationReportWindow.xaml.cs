@@ -98,7 +98,7 @@ namespace DalsaTec.Gaea.Dialogs {
             try {
                 // Ids are compared as strings, case-insensitively, because the report stores them
                 // as text.
-                if (Project.Current == null || Project.Terrain == null || !string.Equals(Convert.ToString(Project.Current.Id), report.ProjectId, StringComparison.OrdinalIgnoreCase) || !string.Equals(Convert.ToString(Project.Terrain.Id), terrainId, StringComparison.OrdinalIgnoreCase)) {
+                if (ProjectSession.project == null || ProjectSession.Terrain == null || !string.Equals(Convert.ToString(ProjectSession.project.Id), report.ProjectId, StringComparison.OrdinalIgnoreCase) || !string.Equals(Convert.ToString(ProjectSession.Terrain.Id), terrainId, StringComparison.OrdinalIgnoreCase)) {
                     StatusText.Text = "Open the matching project and terrain to locate this node."; return;
                 }
                 Engine.Fx.Node target = CurrentGraph.Nodes.FirstOrDefault(n => n.Id == id);

@@ -36,7 +36,7 @@ namespace DalsaTec.Gaea.Dialogs
             Note.NoteText = inXaml.Text;
             Note.Note.Markdown = inXaml.Text;
             Note.Refresh();
-            Project.SetDirty();
+            ProjectSession.MarkModified();
             // Marks the project dirty and refreshes note tabs so the change is saved and shown
             // elsewhere.
             Tabs.ForceNoteUpdate();

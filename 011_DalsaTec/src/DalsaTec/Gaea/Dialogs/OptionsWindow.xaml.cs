@@ -58,7 +58,7 @@ namespace DalsaTec.Gaea.Dialogs
                 try
                 {
                     // Restores the tab last used in this session, defaulting to the first.
-                    tabs.SelectedIndex = Project.Session.ContainsKey(lastTab) ? (int)Project.Session[lastTab] : 0;
+                    tabs.SelectedIndex = ProjectSession.SessionData.ContainsKey(lastTab) ? (int)ProjectSession.SessionData[lastTab] : 0;
 
                     foreach (IOptionsTab uc in pages)
                     {
@@ -77,7 +77,7 @@ namespace DalsaTec.Gaea.Dialogs
                         }
                     }
 
-                    AppPreferences.Current.Locations.Load();
+                    PluginRegistry.Preferences.Locations.Load();
                     break;
                 }
                 catch (Exception ex)
@@ -93,7 +93,7 @@ namespace DalsaTec.Gaea.Dialogs
                         // Gaea2_SettingsBackup_2024-01-31_14-05-09.zip.
                         string fileName = Paths.Data + "\\Gaea2_SettingsBackup_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip";
                         ZipFile.CreateFromDirectory(Paths.Settings ?? "", fileName, CompressionLevel.SmallestSize, false);
-                        AppPreferences.Current = new Preferences();
+                        PluginRegistry.Preferences = new Preferences();
                         User.Options = new Options.Options();
                         AppPreferences.Save();
                         User.SaveOptions();
@@ -138,7 +138,7 @@ namespace DalsaTec.Gaea.Dialogs
             // Runs on a background thread so the dialog can close without waiting for the device
             // check.
             Task.Run(O.Shell.IsFastestDeviceActive);
-            Project.Session[lastTab] = tabs.SelectedIndex;
+            ProjectSession.SessionData[lastTab] = tabs.SelectedIndex;
             Close();
         }
 
@@ -150,7 +150,7 @@ namespace DalsaTec.Gaea.Dialogs
                 uc.Cancel();
             }
 
-            Project.Session[lastTab] = tabs.SelectedIndex;
+            ProjectSession.SessionData[lastTab] = tabs.SelectedIndex;
             Close();
         }
 

@@ -94,10 +94,10 @@ public partial class ProgressDialog : Window, IDisposable
     {
         try
         {
-            if (!double.IsInfinity(AppTaskQueue.Progress) || 
-                !float.IsInfinity(AppTaskQueue.Progress))
+            if (!double.IsInfinity(AppTaskQueue.Amount) || 
+                !float.IsInfinity(AppTaskQueue.Amount))
             {
-                p.Value = AppTaskQueue.Progress;
+                p.Value = AppTaskQueue.Amount;
             }
         }
         catch (Exception)

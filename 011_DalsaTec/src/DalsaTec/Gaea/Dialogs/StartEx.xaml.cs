@@ -41,7 +41,7 @@ namespace DalsaTec.Gaea.Dialogs
             Loaded += StartEx_Loaded;
             Closing += StartEx_Closing;
             ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
-            ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
+            LicenseService.LicenseAcquired += Session_RaiseLicenseAcquired;
 
             // If scaling fails, the error is logged and the window keeps its unscaled 900x600
             // size.

@@ -1,3 +1,4 @@
+using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Controls;
 using System;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ public partial class StartExperience
         TextBoxFocusHelper.RegisterFocus(txtSearch);
         Closing += StartExperience_Closing;
         ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
-        ProjectSession.RaiseLicenseAcquired += Session_RaiseLicenseAcquired;
+        LicenseService.LicenseAcquired += Session_RaiseLicenseAcquired;
         // These controls start transparent and are faded in by StartAnimations. In high-contrast
         // mode the fades are skipped.
         btnNew.Opacity = 0;

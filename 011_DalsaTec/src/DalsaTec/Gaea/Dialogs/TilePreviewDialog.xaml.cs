@@ -1,3 +1,4 @@
+using DalsaTec.Gaea.Engine.Swarm;
 using System;
 using System.IO;
 using System.Linq;

@@ -328,10 +328,10 @@ public partial class ComputeTab : UserControl, IOptionsTab
 
     private static void SaveBackends()
     {
-        GL.Preferences.Compute ??= new Compute();
+        User.Current.Compute ??= new Compute();
         // The saved list mirrors the devices active right now, since each checkbox click activates
         // or deactivates its backend immediately.
-        GL.Preferences.Compute.Backends = Device.GetActiveDevices().Select(x => x.Id).ToList();
+        User.Current.Compute.Backends = Device.GetActiveDevices().Select(x => x.Id).ToList();
     }
 
     private void BtnBenchmark_OnClick(object sender, RoutedEventArgs e)

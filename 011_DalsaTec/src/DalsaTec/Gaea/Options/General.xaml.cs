@@ -1,4 +1,6 @@
 using IOFile = System.IO.File;  // alias the System.IO.File class name so we don't have conflict with DalsaTec.Gaea.Engine namespace
+using DalsaTec.Gaea.Resources.Localization;
+using System.Diagnostics;
 using Serilog;
 using System.Windows;
 using System.Windows.Controls;

@@ -54,7 +54,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                     Mouse.OverrideCursor = Cursors.Hand;
                     // A middle press switches straight to Pan, using this press's position as the
                     // start.
-                    Parent.ChangeAction(Actions.Pan, capture: true, updateCursor: true, start: position);
+                    Parent.ChangeAction(Actions.Pan, mouseDown: true, setActive: true, startingPoint: position);
                 }
                 return;
             }
@@ -94,7 +94,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                             return;
                         }
 
-                        Parent.ChangeAction(Actions.StackMoveAction, capture: true, updateCursor: true, start: MouseStart);
+                        Parent.ChangeAction(Actions.StackMoveAction, mouseDown: true, setActive: true, startingPoint: MouseStart);
                         return;
                     }
                 }
@@ -112,7 +112,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
 
                 // MouseStart is passed on so MoveAction measures its delta from the original
                 // press.
-                Parent.ChangeAction(Actions.Move, capture: true, updateCursor: true, start: MouseStart);
+                Parent.ChangeAction(Actions.Move, mouseDown: true, setActive: true, startingPoint: MouseStart);
             }
             else
             {
@@ -241,7 +241,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                     // ConnectAction uses when snapping.
                     var xOffset = port.Direction == PortDirection.Input ? -5 : 6;
                     portPosition = new Point(portPosition.X + xOffset, portPosition.Y);
-                    Parent.ChangeAction(Actions.Connect, capture: true, updateCursor: true, start: portPosition);
+                    Parent.ChangeAction(Actions.Connect, mouseDown: true, setActive: true, startingPoint: portPosition);
                     // FromPort is set after the switch, since ChangeAction makes or resets the
                     // ConnectAction instance.
                     if (Parent.Action is ConnectAction connectAction)
@@ -261,7 +261,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
             // Ctrl+Shift on empty canvas arranges items; it doesn't box-select.
             if (isCtrl && isShift)
             {
-                Parent.ChangeAction(Actions.DragArrange, capture: true, updateCursor: true, start: MouseStart);
+                Parent.ChangeAction(Actions.DragArrange, mouseDown: true, setActive: true, startingPoint: MouseStart);
                 return;
             }
 

@@ -112,8 +112,8 @@ namespace DalsaTec.Gaea.Controls.Measurement
                 // X and Y are both scaled by Terrain.Width, so the map is treated as square. With
                 // Width 5000 and X 0.25 the readout is 1,250.0 m. With Terrain.Height 2600 and
                 // height 0.5 it is 1,300.0 m.
-                var w = (float)Terrain.Width;
-                var h = normalizedHeight * Terrain.Height;
+                var w = (float)ProjectSession.Terrain.Width;
+                var h = normalizedHeight * ProjectSession.Terrain.Height;
 
                 status.Text =   $"X  {p.X * w:###,###,##0.0} m\n" +
                                 $"Y  {p.Y * w:###,###,##0.0} m\n" +
@@ -137,9 +137,9 @@ namespace DalsaTec.Gaea.Controls.Measurement
 
             if (Metric)
             {
-                var w = (float)Terrain.Width;
-                var h1 = fr1 * Terrain.Height;
-                var h2 = fr2 * Terrain.Height;
+                var w = (float)ProjectSession.Terrain.Width;
+                var h1 = fr1 * ProjectSession.Terrain.Height;
+                var h2 = fr2 * ProjectSession.Terrain.Height;
 
                 var wdx = dx * w;
                 var wdy = dy * w;

@@ -523,5 +523,83 @@ namespace DalsaTec.Gaea.Resources.Localization {
                 return ResourceManager.GetString("Viewport2D_SaveRestriction_Title", resourceCulture);
             }
         }
+        
+        public static string Authorize_Drop_Content {
+            get {
+                return ResourceManager.GetString("Authorize_Drop_Content", resourceCulture);
+            }
+        }
+        
+        public static string Authorize_Drop_Title {
+            get {
+                return ResourceManager.GetString("Authorize_Drop_Title", resourceCulture);
+            }
+        }
+        
+        public static string Shell_Build_HighRamOperation_ContinueQ {
+            get {
+                return ResourceManager.GetString("Shell_Build_HighRamOperation_ContinueQ", resourceCulture);
+            }
+        }
+        
+        public static string Shell_Build_HighRamOperation_Title {
+            get {
+                return ResourceManager.GetString("Shell_Build_HighRamOperation_Title", resourceCulture);
+            }
+        }
+        
+        public static string Shell_ClearCache_Result {
+            get {
+                return ResourceManager.GetString("Shell_ClearCache_Result", resourceCulture);
+            }
+        }
+        
+        public static string Shell_ClearCache_ResultPart1 {
+            get {
+                return ResourceManager.GetString("Shell_ClearCache_ResultPart1", resourceCulture);
+            }
+        }
+        
+        public static string Shell_ClearCache_ResultPart2 {
+            get {
+                return ResourceManager.GetString("Shell_ClearCache_ResultPart2", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandBakeGates_CreatingBakes_Desc {
+            get {
+                return ResourceManager.GetString("Shell_CommandBakeGates_CreatingBakes_Desc", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandBakeGates_CreatingBakes_Title {
+            get {
+                return ResourceManager.GetString("Shell_CommandBakeGates_CreatingBakes_Title", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandBakeGates_Save_Msg {
+            get {
+                return ResourceManager.GetString("Shell_CommandBakeGates_Save_Msg", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandBakeGates_Save_Title {
+            get {
+                return ResourceManager.GetString("Shell_CommandBakeGates_Save_Title", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandSetBakeResolution_Msg {
+            get {
+                return ResourceManager.GetString("Shell_CommandSetBakeResolution_Msg", resourceCulture);
+            }
+        }
+        
+        public static string Shell_CommandSetBakeResolution_Title {
+            get {
+                return ResourceManager.GetString("Shell_CommandSetBakeResolution_Title", resourceCulture);
+            }
+        }
     }
 }

@@ -199,5 +199,35 @@ namespace DalsaTec.Gaea.Resources.Localization {
                 return ResourceManager.GetString("Undo_NodesMutated", resourceCulture);
             }
         }
+        
+        public static string License_Expired {
+            get {
+                return ResourceManager.GetString("License_Expired", resourceCulture);
+            }
+        }
+        
+        public static string License_Valid_Forever {
+            get {
+                return ResourceManager.GetString("License_Valid_Forever", resourceCulture);
+            }
+        }
+        
+        public static string Undo_ANodeWasReset {
+            get {
+                return ResourceManager.GetString("Undo_ANodeWasReset", resourceCulture);
+            }
+        }
+        
+        public static string Undo_NodeDuplicated {
+            get {
+                return ResourceManager.GetString("Undo_NodeDuplicated", resourceCulture);
+            }
+        }
+        
+        public static string Undo_NodesWereReset {
+            get {
+                return ResourceManager.GetString("Undo_NodesWereReset", resourceCulture);
+            }
+        }
     }
 }

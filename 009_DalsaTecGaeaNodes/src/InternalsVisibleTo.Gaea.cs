@@ -1,0 +1,1 @@
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Gaea")] // the editor uses node internals (TileInput, Gradients)
