@@ -111,7 +111,7 @@ public class Adjust : Node
             if (!map.IsColor())
                 items = [map];
             else
-                items = [map.R, map.G, map.B];
+                items = [map.R.AsHeightMap(), map.G.AsHeightMap(), map.B.AsHeightMap()];
 
             // Each channel runs the same steps in the same order: equalize, clamp, power, shaper,
             // strong, multiply. Reordering changes the result, since each step works on the

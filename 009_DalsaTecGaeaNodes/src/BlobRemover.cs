@@ -68,6 +68,6 @@ public class BlobRemover : Node
         live.Grayscale();
         live.Settings.ColorType = ColorType.Grayscale;
 
-        Commit(live.ToGaeaMap(true), true, true);
+        Commit(live.ToMap(true), true, true);
     }
 }

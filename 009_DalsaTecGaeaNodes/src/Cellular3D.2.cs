@@ -231,8 +231,8 @@ public class Cellular3D : Node
 		input.JitterY = JitterY;
 		input.JitterZ = JitterZ;
 		input.Seed = (uint)Seed;
-		input.OffsetX = global::Global.Mouse.Terrain.Width;
-		input.OffsetY = global::Global.Mouse.Terrain.Height;
+		input.OffsetX = Session.Terrain.Width;
+		input.OffsetY = Session.Terrain.Height;
 		input.Export = 1;
 		(Map, Map) maps = (map, map2);
 		(Map, Map) result = default;
@@ -275,8 +275,8 @@ public class Cellular3D : Node
 		input.JitterY = jitterY;
 		input.JitterZ = jitterZ;
 		input.Seed = (uint)seed;
-		input.OffsetX = global::Global.Mouse.Terrain.Width;
-		input.OffsetY = global::Global.Mouse.Terrain.Height;
+		input.OffsetX = Session.Terrain.Width;
+		input.OffsetY = Session.Terrain.Height;
 		input.Export = 1;
 		(Map, Map) maps = (map, gapMap);
 		(Map, Map) result = default;

@@ -45,8 +45,8 @@ public class ColorThreshold : Node {
 		// Falloff includes a wider band of colours.
 		input.Alpha((AlphaAction)global::oa.edr(14));
 		input.ColorFuzz = new Percentage(Falloff * global::oa.edt(92));
-		input.Transparent(new MagickColor(red * global::oa.edt(159), green * global::oa.edt(159),
-		    blue * global::oa.edt(159)));
+		input.Transparent(new MagickColor((byte)(red * global::oa.edt(159)), (byte)(green * global::oa.edt(159)),
+		    (byte)(blue * global::oa.edt(159))));
 
 		// A single channel is taken and negated, so the matched colours end up as the bright part
 		// of the mask.

@@ -19,6 +19,8 @@ namespace DalsaTec.Gaea.Nodes;
 [New(NewNodeType.Instant)]
 public class Combine : Node
 {
+    internal static Map Maximum(Map a, Map b) => Blends.Max(a, b);
+
     private BlendMechanism _mechanism;
 
     private BlendMode _blendMode;

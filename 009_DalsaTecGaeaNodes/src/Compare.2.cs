@@ -174,7 +174,7 @@ namespace DalsaTec.Gaea.Nodes{
 			                // The mask is committed under its own name before the main output.
 			                this.Commit(global::nv.edl(12891), map2);
 			                // The mask picks, per pixel, which of the two inputs shows through.
-			                this.Commit(BlendService.Blend(map, sourceMap, map2), global::oa.edr(1) != 0, global::oa.edr(1) != 0);
+			                this.Commit(Blends.Blend(map, sourceMap, map2), global::oa.edr(1) != 0, global::oa.edr(1) != 0);
                 }
         }
 }

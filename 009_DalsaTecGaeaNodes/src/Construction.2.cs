@@ -179,7 +179,7 @@ public class Construction : Node
             }
             // SourceIndex plus one skips the base input at Ins[0].
             Port port = base.Ins[placement.SourceIndex + 1];
-            Node node = port?.Connected?.Node;
+            Node node = port?.GetConnectedNode();
             if (node != null)
             {
                 if (node.CustomColor == 0)

@@ -104,7 +104,7 @@ public class Curve : Node
 		// Works on a copy so fitting never alters the connected input map.
 		var input = In.AsHeightMap()?.Copy();
 		if ( input == null ) return;
-		if ( input.IsColor )
+		if ( input.IsColor() )
 		{
 			var inputArray = new Map[3];
 			inputArray[ 0 ] = input.R!.AsHeightMap();
@@ -155,7 +155,7 @@ public class Curve : Node
 		// The In port is required; Build fails instead of producing an empty result.
 		if ( input == null )
 			throw ExHelper.RequiredNotConnected( "In" );
-		if ( input.IsColor )
+		if ( input.IsColor() )
 		{
 			RenderAsColor( true );
 			var inputArray = new Map[ 3 ];

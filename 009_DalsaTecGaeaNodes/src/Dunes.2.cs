@@ -199,11 +199,11 @@ namespace DalsaTec.Gaea.Nodes
 				ProfileAsymmetry = this.ProfileAsymmetry,
 				WindAzimuth = this.WindAzimuth,
 				ReposeAngle = this.ReposeAngle,
-				HeightmapSize = Global.Terrain.Width,
-				HeightmapHeight = Global.Terrain.Height,
+				HeightmapSize = Session.Terrain.Width,
+				HeightmapHeight = Session.Terrain.Height,
 				Emission = this.Emission,
 				Removal = this.Removal,
-				SandInMode = this.SandInMode
+				SandInMode = (Arrakis.SandInMode)this.SandInMode
 			};
 			(Map, Map, Map, Map) inputs = (map, map4, map2, map3);
 			(Map, Map, Map) tuple = default;

@@ -123,11 +123,11 @@ public class Erosion : Node
 
     internal override void Build()
     {
-            var heightMap = map(In);
+            var heightMap = In.GetMap();
             // A missing port yields null, which Classic receives as "no map" rather than an empty
             // map.
-            var underTerrainMap = Ins[2] is not null ? map(Ins[2]) : null;
-            var aeMask = Ins[1] is not null ? map(Ins[1]) : null;
+            var underTerrainMap = Ins[2] is not null ? Ins[2].GetMap() : null;
+            var aeMask = Ins[1] is not null ? Ins[1].GetMap() : null;
             var maps = Erosions.Classic(
                 heightMap, 
                 Duration, 

@@ -244,7 +244,7 @@ public class Erosion2 : Node
     internal override void Build()
     {
         // Get input map
-        var baseMap = map(In)?.Copy();
+        var baseMap = In.GetMap()?.Copy();
         
         // Without a height input there is nothing to erode, so the build stops with a
         // required-input error.
@@ -260,7 +260,7 @@ public class Erosion2 : Node
         using var inhibitionMap = BuildInhibitors(baseMap);
 
         // The Length check guards graphs whose port list is shorter than the constructor sets up.
-        var softMap = Ins.Length > 1 && Ins[1] is not null ? map(Ins[1]) : null;
+        var softMap = Ins.Length > 1 && Ins[1] is not null ? Ins[1].GetMap() : null;
 
         // Whichever mask exists is used alone; when both exist they are multiplied so each one can
         // only reduce the other.

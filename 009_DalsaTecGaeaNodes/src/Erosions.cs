@@ -63,7 +63,7 @@ internal static class Erosions
                 {
                     // Reversing the bias swaps which end of the range is selected; with Bias 0.7
                     // the ranges are 0.3 to 1 reversed and 0 to 0.3 otherwise.
-                    Map map4 = (ReverseBias ? Normal.H(map, 1f - Bias, 1f, 0.1f) : Normal.H(map, 0.0f, 1f - Bias, 0.1f));
+                    Map map4 = (ReverseBias ? Core.gb.cnq(map, 1f - Bias, 1f, 0.1f) : Core.gb.cnq(map, 0.0f, 1f - Bias, 0.1f));
                     map2 = map4;
                     break;
                 }
@@ -255,12 +255,12 @@ internal static class Erosions
         float duration, ThermalErosionWearMode wearMode, float strength, float convexityBias, float angle, 
         float talusRunout, float talusProduction, bool talusDetail, float debrisSize, float featureScale,
         float sedimentRemovalAmount, ThermalErosionLooseInMode looseInMode,
-        out (Map, Map, Map, Map) outMaps, bool noErosion = false, bool computeDebrisHash = true, bool fastMode = false)
+        out (Map HeightOut, Map LooseOut, Map DepositionOut, Map DebrisHashOut) outMaps, bool noErosion = false, bool computeDebrisHash = true, bool fastMode = false)
     {
         Engine.SyclFunctions.Thermal3.Parameters p = new()
         {
             Duration = duration,
-            WearMode = wearMode,
+            WearMode = (Engine.SyclFunctions.Thermal3.WearMode)wearMode,
             Strength = strength,
             ConvexityBias = convexityBias,
             NoErosion = noErosion,
@@ -274,7 +274,7 @@ internal static class Erosions
             TalusDetail = talusDetail,
             DebrisSize = debrisSize,
             FastMode = fastMode,
-            LooseInMode = looseInMode
+            LooseInMode = (Engine.SyclFunctions.Thermal3.LooseInMode)looseInMode
         };
         
         outMaps = default;
@@ -292,7 +292,7 @@ internal static class Erosions
             case ABCD.A:
                 // Fewer octaves are used as complexity rises; complexity 2 gives 4 minus 2, which
                 // is 2 octaves.
-                map4 = Noises.Perlin(map.Resolution.X, scale.Remap(50f, 202f), 4 - complexity, 2.0f, PerlinNoiseType.Simple, seed, NoiseWarpType.None, 0.1f, 2.0f, false, 1f, 1f, 0.0f, 0f);
+                map4 = Noises.Perlin(map.Resolution.X, scale.Remap(50f, 202f), 4 - complexity, 2.0f, PerlinNoiseType.Simple, seed, NoiseWarpType.None, 0.1f, 2.0f, 0, 1f, 1f, 0.0f, 0f);
                 break;
             
             case ABCD.B:
@@ -300,7 +300,7 @@ internal static class Erosions
                 break;
             
             case ABCD.C:
-                map4 = Landscapes.Slump(map.Resolution.X, scale.Remap(4f, 202f), TerrainTools.ABC.A, TerrainTools.ABC.A, seed);
+                map4 = Landscapes.Slump(map.Resolution.X, scale.Remap(4f, 202f), ABC.A, ABC.A, seed);
                 break;
             
             case ABCD.D:
@@ -320,7 +320,7 @@ internal static class Erosions
             map2 = Texturize.Brush(map2, bias);
         }
         // The crack pattern is subtracted from the input after being scaled by the reversed depth.
-        map3 = map - map2 * RemapHelper.Reverse(depth);
+        map3 = map - map2 * (1f - depth);
         if (expand > 0f)
         {
             map3 = Morph.DistanceRT(map3, DistanceRTStyle.Round, 90, 0f, 0f, 0f, expand.Remap(0f, 40f), 0f, reverse: false, roundDistance: false, seed);
@@ -336,7 +336,7 @@ internal static class Erosions
         if (Creep == HillCoverage.Flat)
         {
             float num = 1f - Coverage;
-            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, num, RemapHelper.Reverse(num), 1f, 0f, 0f, 0f, 0f));
+            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, num, (1f - num), 1f, 0f, 0f, 0f, 0f));
         }
         else
         {

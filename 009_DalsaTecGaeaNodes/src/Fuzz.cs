@@ -76,7 +76,7 @@ namespace DalsaTec.Gaea.Nodes
             var maps = new Map[input.NumberOfChannels];
             for (var i = 0; i < input.NumberOfChannels; i++)
             {
-                maps[i] = input[i].Data.Clone();
+                maps[i] = input[i].AsHeightMap();
             }
             
             // The seed per call is Seed + j + i, so channel 1 on pass 0 and channel 0 on pass 1
@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea.Nodes
                     // Each call gets a fresh clone of the channel's current map, and the result
                     // replaces maps[j] for the next pass.
                     maps[j] = Warps.FractalWarp(
-                        maps[j].Data.Clone(),
+                        maps[j].Copy(),
                         1.4f,
                         0.2f + 0.82f * Size,
                         true,

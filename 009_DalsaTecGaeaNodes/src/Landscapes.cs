@@ -201,12 +201,12 @@ namespace DalsaTec.Gaea.Nodes
 
             // The three ridges draw from the range (0.3, Scale), then (0.25, 1.15 + Scale), then
             // (0.35, 1.25 + Scale), so a larger Scale widens all three.
-            Map yah = Ridge(resolution.X, rand.__nf787c247ac9a7b959d7bee4a(0.3f, Scale), seed: Seed, ratio: 1f);
+            Map yah = Ridge(resolution.X, rand.__nf787c247ac9a7b959d7bee4a(0.3f, Scale), Seed: Seed);
             Map yai = Ridge(resolution.X,
-                rand.__nf787c247ac9a7b959d7bee4a(0.25f, 1.15f + Scale), seed: Seed + 1, ratio: 1f);
+                rand.__nf787c247ac9a7b959d7bee4a(0.25f, 1.15f + Scale), Seed: Seed + 1);
             yai = Profiles.ThermalShaper(yai, 2, 0.75f);
             Map yaj = Ridge(resolution.X,
-                rand.__nf787c247ac9a7b959d7bee4a(0.35f, 1.25f + Scale), seed: Seed + 3, ratio: 1f);
+                rand.__nf787c247ac9a7b959d7bee4a(0.35f, 1.25f + Scale), Seed: Seed + 3);
 
             Map pid = yah + yai + yaj;
 

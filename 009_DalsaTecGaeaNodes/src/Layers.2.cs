@@ -177,13 +177,13 @@ namespace DalsaTec.Gaea.Nodes
                 // A layer port and its mask port share the same number, and Build pairs them by
                 // that number.
                 int num = this.PortCount / global::oa.edr(3) + global::oa.edr(1);
-                Port port = new Port(this, $"{global::nv.edl(12837)}{num}")
+                Port port = new Port(this, $"{(global::nv.edl(12837))}{num}")
                 {
                     Type = (PortType)global::oa.edr(1)
                 };
                 base.Ports.Add(port);
                 this.PortCount += global::oa.edr(1);
-                base.Ports.Add(new Port(this, $"{global::nv.edl(12861)}{num}")
+                base.Ports.Add(new Port(this, $"{(global::nv.edl(12861))}{num}")
                 {
                     Type = (PortType)global::oa.edr(1)
                 });
@@ -223,7 +223,7 @@ namespace DalsaTec.Gaea.Nodes
                     {
                         // The mask is scaled by the layer's slider, which sets how strongly that
                         // layer shows through.
-                        map = BlendService.Blend(map, ins, srcMap * ints[i - global::oa.edr(1)]);
+                        map = Blends.Blend(map, ins, srcMap * ints[i - global::oa.edr(1)]);
                         continue;
                     }
                     // Without a mask, the layer is added outright, so values can leave the input

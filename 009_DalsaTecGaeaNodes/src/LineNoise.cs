@@ -129,7 +129,7 @@ namespace DalsaTec.Gaea.Nodes
             // Rotation runs only for a non-zero Direction, so the default output is not resampled.
             if (Direction != 0)
             {
-                result = Transformer.Rotate(result, Direction);
+                result = Transformer.Rotate(result, Direction, false);
             }
 
             if (In.IsConnected)

@@ -94,7 +94,7 @@ namespace DalsaTec.Gaea.Nodes
          {
             // Setup reruns only when the stored version differs from the asset's, so a reloaded
             // node with matching version keeps its ports and variable values.
-            if (Version.Parse(MacroVersion) != asset.Metadata.VersionObject)
+            if (System.Version.Parse(MacroVersion) != asset.Metadata.VersionObject)
             {
                MacroVersion = asset.Metadata.Version;
                SetupMacro();

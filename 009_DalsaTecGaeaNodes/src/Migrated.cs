@@ -16,6 +16,7 @@ using Map = DalsaTec.Gaea.Engine.Map;
 using Vector2 = System.Numerics.Vector2;
 using Vector4 = System.Numerics.Vector4;
 using Transformer = DalsaTec.Gaea.Engine.Utilities.Transformer;
+using ColorSpace = ImageMagick.ColorSpace;
 namespace DalsaTec.Gaea.Nodes;
 
 internal static class Migrated
@@ -192,7 +193,7 @@ internal static class Migrated
         }
 
         map3 = map3.Sigc(Width);
-        return map.Add(map3, modifier * 71f);
+        return Blends.Add(map, map3, modifier * 71f);
     }
 
     internal static Map OrigamiProcess(Map map, int Seed, float Amount = 0.25f)
@@ -377,7 +378,7 @@ internal static class Migrated
             // generator, so the same Seed repeats the same layers.
             PerlinNoiseType type = (PerlinNoiseType)xorShift64Star.Range(0, 2);
             using Map map2 = Noises.Perlin(Res, Scale + xorShift64Star.Range().Eased(), xorShift64Star.Range(1, 5), 2f, type, Seed + 1 + i);
-            map = map.Subtract(map2);
+            map = map - map2;
         }
 
         return map.Copy();

@@ -22,6 +22,11 @@ namespace DalsaTec.Gaea.Nodes
     [ShortCode("mx")]
     public class Mixer : Node
     {
+        /// <summary>Blends b over a by mode at the given influence.</summary>
+        internal static Map Mix(BlendMode mode, float influence, Map a, Map b) => MapMath.Fx(mode, influence, a, b);
+        internal static Map AddWeighted(Map a, Map b, float weight) => Blends.Add(a, b, weight);
+        internal static Map Mask(Map map, Map mask) => map * mask;
+
         private int _portCount;
 
         /// <summary>

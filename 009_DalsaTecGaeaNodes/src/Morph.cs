@@ -40,7 +40,7 @@ internal static class Morph
                 // to the next.
                 angle += step;
             }
-            DalsaTec.Gaea.Engine.Map result = Core.DistanceField.DistanceRT(map, directions, (Core.DistanceField.DistanceRTMode)Mode);
+            DalsaTec.Gaea.Engine.Map result = Core.DistanceRTProcessor.DistanceRT(map, directions, (Core.DistanceRTProcessor.DistanceRTMode)Mode);
             // The field is flipped unless InvertOutput is set, so the default output is one minus
             // the distance.
             if (!InvertOutput)

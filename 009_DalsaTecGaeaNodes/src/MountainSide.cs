@@ -138,7 +138,7 @@ public class MountainSide : Node
 		{
 			// Scale in its range 0.0001 to 0.9999 is remapped through Global.Lerp with the bounds
 			// 0.3 and 10 before it goes into the noise.
-			Map map = Noises.Perlin(this.context.Resolution.X, Global.Lerp(this.Scale, 0.3f, 10f), 6, 2.7f, default(PerlinNoiseType), this.Seed, NoiseWarpType.Complex, 0.75f, 0.5f, 10, 1f, 1f, 0f, 0f);
+			Map map = Noises.Perlin(this.context.Resolution.X, this.Scale.Remap(0.3f, 10f), 6, 2.7f, default(PerlinNoiseType), this.Seed, NoiseWarpType.Complex, 0.75f, 0.5f, 10, 1f, 1f, 0f, 0f);
 			switch (this.Style)
 			{
 			case MountainStyle.Basic:

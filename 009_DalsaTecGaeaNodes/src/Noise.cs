@@ -157,7 +157,7 @@ public class Noise : Node
 			}
 			// Saturate only runs after blending, so a node with no input commits the raw generator
 			// output.
-			map = Map.Saturate(map);
+			map = map.Saturate();
 		}
 		Commit(map, true, true);
 	}

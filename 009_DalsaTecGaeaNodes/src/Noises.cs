@@ -203,7 +203,7 @@ internal static partial class Noises
         map = MapOps.Normalize(MapOps.Clamp(map, NumberTable.Float(5) - NumberTable.Float(83) * (MathUtil.Clamp(depth, 0f, NumberTable.Float(1)) / octaves), NumberTable.Float(5)));
         if ((int)style == 0)
         {
-            Map map3 = Core.Adjust.Power(map.Copy(), NumberTable.Float(2));
+            Map map3 = MapTools.Power(map.Copy(), NumberTable.Float(2));
             // The map is disposed here because it is replaced by the filtered result, while map3
             // holds the powered copy that gets filtered.
             map.Dispose();
@@ -212,7 +212,7 @@ internal static partial class Noises
         }
         else if ((int)style == 1)
         {
-            map = Core.Adjust.Power(map.Copy(), NumberTable.Float(2));
+            map = MapTools.Power(map.Copy(), NumberTable.Float(2));
         }
         return map;
     }

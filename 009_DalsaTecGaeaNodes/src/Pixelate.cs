@@ -79,6 +79,6 @@ public class Pixelate : Node
 		// With Autosize on, a size of 0 goes to the pixel conversion whatever Size holds. With it
 		// off, the slider value is used.
 		float val = (Autosize ? 0f : Size);
-		Commit(Others.PixelateHeightfield(base.In.GetRawHeightMap(), Sizing.ToPixels(val), Antialias));
+		Commit(Others.PixelateHeightfield(base.In.GetRawHeightMap(), MapTools.ToPixels(val), Antialias));
 	}
 }

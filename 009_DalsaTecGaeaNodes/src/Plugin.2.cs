@@ -65,8 +65,8 @@ namespace DalsaTec.Gaea.Nodes
                 new NodeMetadata(new Contours()),
                 new NodeMetadata(new Cracks()),
                 new NodeMetadata(new Craggy()),
-                new NodeMetadata(new Crater()), 
-                new NodeMetadata(new CraterField()),
+                // new NodeMetadata(new Crater()), -- no current node class (only the left-out old engine layer in 006_DalsaTec/src/Gaea/Layers)
+                // new NodeMetadata(new CraterField()), -- no current node class (only the left-out old engine layer in 006_DalsaTec/src/Gaea/Layers)
                 new NodeMetadata(new Crumble()),
                 new NodeMetadata(new Curvature()),
                 new NodeMetadata(new Curve()),
@@ -76,7 +76,7 @@ namespace DalsaTec.Gaea.Nodes
                 new NodeMetadata(new Denoise()),
                 new NodeMetadata(new DirectionalWarp()),
                 new NodeMetadata(new Distance()),
-                new NodeMetadata(new DotNoise()),
+                // new NodeMetadata(new DotNoise()), -- no node class of this name exists anywhere in the tree
                 new NodeMetadata(new Draw()),
                 new NodeMetadata(new DriftNoise()),
                 new NodeMetadata(new Dusting()),
@@ -190,7 +190,7 @@ namespace DalsaTec.Gaea.Nodes
                 new NodeMetadata(new Pattern()),
                 new NodeMetadata(new Shape()),
                 new NodeMetadata(new BlobRemover()),
-                new NodeMetadata(new Distress()),
+                // new NodeMetadata(new Distress()), -- no node class of this name exists anywhere in the tree
                 new NodeMetadata(new Snowfield()),
                 new NodeMetadata(new IceFloe()),
                 new NodeMetadata(new Scree()),

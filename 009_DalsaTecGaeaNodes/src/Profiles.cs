@@ -529,13 +529,13 @@ internal static class Profiles
         {
             // This must subtract the same instance that was added above, or the base surface
             // shifts.
-            mapDataOutput = mapDataOutput.Subtract(modulatordata);
+            mapDataOutput = mapDataOutput - modulatordata;
         }
 
         // TILT
         if (tilt)
         {
-            mapDataOutput = mapDataOutput.Subtract(tiltData);
+            mapDataOutput = mapDataOutput - tiltData;
         }
         // Protect Range / Output
         if (protectRange)
@@ -643,23 +643,23 @@ internal static class Profiles
         // The tilt amount gets a random boost of 0.05 to 0.6 on each pass, so the three layers
         // tilt differently.
         var iterr = Profiles.FractalTerrace(map, null, Spacing, Octaves, Intensity, Shape,
-                Seed, false, 6, 0, 0, 0, 0, 0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextFloat(), dir, 0.33f, 0.33f);
+                Seed, false, 6, 0, 0, 0, 0, 0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextInt(0, 10000), dir, 0.33f, 0.33f);
         map.Dispose();
-        dir += rng.NextFloat(6, 18);
+        dir += rng.NextInt(6, 18);
 
         var iterr2 = Profiles.FractalTerrace(iterr[0], null, Spacing + (Spacing * rng.NextFloat(0.35f, 0.65f)),
             Octaves, Intensity, Shape, Seed, false, 6, 0, 0, 0, 0,
-            0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextFloat(),
+            0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextInt(0, 10000),
             dir, 0.33f, 0.33f);
 
         var mData0 = iterr[0].Combine(iterr2[0]);
         var mData1 = iterr[1].Combine(iterr2[1]);
 
-        dir += rng.NextFloat(24, 42);
+        dir += rng.NextInt(24, 42);
 
         var iterr3 = Profiles.FractalTerrace(mData0, null, Spacing + (Spacing * rng.NextFloat(0.35f, 0.65f)),
             Octaves, Intensity, Shape, Seed, false, 6, 0, 0, 0, 0,
-            0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextFloat(),
+            0.6f, false, false, true, TiltAmount + rng.NextFloat(0.05f, 0.6f), rng.NextInt(0, 10000),
             dir, 0.33f, 0.33f);
 
         var mData2 = mData0.Combine(iterr3[0]);
@@ -691,23 +691,23 @@ internal static class Profiles
     {
         var rng = new XorShift64Star(Seed);
         var dir = Direction;
-        var tect = true.NewMap();
+        var tect = Singleton.Black();
 
         for (var i = 0; i < iterations; i++)
         {
             var newLayer = Profiles.FractalTerrace(map.Copy(), null, Spacing.IntoRange(),
             Octaves, Intensity.IntoRange() + (Intensity.IntoRange() * rng.NextFloat()), Shape + rng.NextFloat(-0.25f, 0.25f),
             Seed, false, 6, 0, 0, 0, 0,
-            0.6f, true, false, true, TiltAmount, rng.NextFloat(), dir, 0.33f, 0.33f);
+            0.6f, true, false, true, TiltAmount, rng.NextInt(0, 10000), dir, 0.33f, 0.33f);
 
-            dir += rng.NextFloat(-42, 42);
+            dir += rng.NextInt(-42, 42);
 
             map = map.Combine(newLayer[0]);
             tect = tect.Combine(newLayer[1]);
 
             Logger.SetProgress($"Iteration number {i} / {iterations}");
         }
-        map = map.IRNormaliser();
+        map = MapOps.Normalize(map);
         Map[] output = new Map[2];
         output[0] = map;
         output[1] = tect;
@@ -720,7 +720,7 @@ internal static class Profiles
     {
         var rng = new XorShift64Star(Seed);
         var dir = Direction;
-        var tect = true.NewMap();
+        var tect = Singleton.Black();
         // Chaos maps to an integer spread. With the default 0.15, (int)13.8 gives 13, so the
         // direction drifts by up to ±13 per iteration.
         var intChaos = (int)(92 * Chaos);
@@ -730,9 +730,9 @@ internal static class Profiles
             Octaves, Intensity.IntoRange() + (Intensity.IntoRange() * rng.NextFloat()),
             Shape + rng.NextFloat(15f / intChaos, 1f / intChaos),
             Seed, false, 6, 0, 0, 0, 0,
-            0.6f, false, false, true, TiltAmount, rng.NextFloat(), dir, 0.33f, 0.33f);
+            0.6f, false, false, true, TiltAmount, rng.NextInt(0, 10000), dir, 0.33f, 0.33f);
 
-            dir += rng.NextFloat(-intChaos, intChaos);
+            dir += rng.NextInt(-intChaos, intChaos);
 
             map = map.Combine(newLayer[0]);
             tect = tect.Combine(newLayer[1]);

@@ -88,7 +88,7 @@ public class Recurve : Node
 	{
 		// The input is copied before processing so the upstream map is not changed. A Style value
 		// of 1 selects the alternate direction, and the curve flag is always true here.
-		Map map = Profiles.Recurve(In.AsHeightfield().Copy(), Power, Iterations, (int)Style == 1, curve: true, Scale);
+		Map map = Profiles.Recurve(In.AsHeightfield().Copy(), Power, Iterations, (int)Style == 1, preserve: true, Scale);
 		Commit(map);
 	}
 }

@@ -82,7 +82,7 @@ public class Repeat : Node
 
 	internal override Map? GetCustomColorMap()
 	{
-		return Global.LoadLookup(base.Id, "custom")?.Data?.Copy();
+		return NodeCache.Get(base.Id, "custom")?.Data?.Copy();
 	}
 
 	internal override void Build()
@@ -91,7 +91,7 @@ public class Repeat : Node
 		// Compensation scales by the tile count, e.g. 4 tiles gives 0.25; otherwise Height is used
 		// directly.
 		float seamlessness = (CompensateHeight ? (1f / (float)Tiles) : Height);
-		Map data = map.Copy().ToGrayscale(GrayscaleConversion.Luminance).SeamlessAssimilate(Tiles, seamlessness);
+		Map data = MapConversions.ToGrayscale(map.Copy(), GrayscaleConversion.Luminance).SeamlessAssimilate(Tiles, seamlessness);
 		Commit(data);
 		Port port = base.Ins[1];
 		// The colour output is produced only when a map arrives on the second input.

@@ -101,7 +101,7 @@ public class Seamless : Node
 		Map? map2 = ((port != null) ? port.AsHeightfield() : null);
 		// SeamlessProcess returns the height result at index 0 and, when a colour mask is given,
 		// the colour result at index 1.
-		Map[] array = map.SeamlessProcess(map2, Edge, ShiftX, ShiftY);
+		Map[] array = SeamlessHeightmap.SeamlessHeightmapFunc(map, map2, Edge, ShiftX, ShiftY);
 		Commit(array[0]);
 		// array[1] is read only when a colour mask was supplied.
 		if (map2 != null)
@@ -113,6 +113,6 @@ public class Seamless : Node
 	internal override Map? GetCustomColorMap()
 	{
 		// Reads the colour output committed by Build under the "color-output" key.
-		return Global.LoadLookup(base.Id, "color-output")?.Data?.Copy();
+		return NodeCache.Get(base.Id, "color-output")?.Data?.Copy();
 	}
 }

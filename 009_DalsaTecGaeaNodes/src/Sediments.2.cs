@@ -148,7 +148,7 @@ public class Sediments : Node
 		{
 			// The thermal pass runs 128 iterations per pass, e.g. 3 passes gives 384. If it
 			// returns false, nothing is committed.
-			if (!Erosions.Thermal2(map, null, null, Scale, 0.4f, 0.8f, Angle, 128 * Passes, 0f, fast_mode: false, set_material: false, out var outputs))
+			if (!Erosions.Thermal2(map, null, null, Scale, 0.4f, 0.8f, Angle, 128 * Passes, 0f, false, false, out var outputs))
 			{
 				return;
 			}

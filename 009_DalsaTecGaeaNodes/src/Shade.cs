@@ -123,7 +123,7 @@ namespace DalsaTec.Gaea.Nodes
                 throw ExHelper.RequiredNotConnected("In");
 
             if (shades == null)
-                shades = In.Copy(true);
+                shades = In.Copy();
 
             if (shades == null)
                 throw ExHelper.RequiredNotConnected("Mask");

@@ -196,7 +196,7 @@ internal static class Surfacer
         var numerator = (1 + zy2) * zxx - 2 * zxy * zx * zy + (1 + zx2) * zyy;
         // The denominator is at least 2, since (|∇z|² + 1)^1.5 is at least 1.
         var denominator = 2 * MathF.Pow(zxy1 + 1, 1.5f);
-        return SafeMath.Divide(numerator, denominator);
+        return SafeMath.Div(numerator, denominator);
     }
 
     private static float GaussianCurvature(float zx, float zy, float zxx, float zyy, float zxy)
@@ -207,7 +207,7 @@ internal static class Surfacer
 
         var numerator = zxx * zyy - zxy * zxy;
         var denominator = MathF.Pow(zxy1 + 1, 2);
-        return SafeMath.Divide(numerator, denominator);
+        return SafeMath.Div(numerator, denominator);
     }
 
     private static float MinimalCurvature(float zx, float zy, float zxx, float zyy, float zxy)

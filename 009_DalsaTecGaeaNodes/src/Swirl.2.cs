@@ -209,7 +209,7 @@ namespace DalsaTec.Gaea.Nodes
 				}
 
 				manipulate.Distort(DistortMethod.Shepards, c.ToArray());
-				Commit(manipulate.Copy(true), true, true);
+				Commit(manipulate.Copy(), true, true);
 			}
 		}
 	}

@@ -91,7 +91,7 @@ public class Thermal : Node
                 {
                     // FeatureScale is rounded to the nearest whole number because this version
                     // takes an integer scale.
-                    Map[] res = Simulations.Thermal(input, area, erosionMask: erosionMask, Duration, Strength, Anisotropy, Angle, Settling, SedimentRemoval, RealScale, (int)Math.Round(FeatureScale), TerrainScale, Verticality, Seed);
+                    Map[] res = Simulations.Thermal(input, area, erosionMask, Duration, Strength, Anisotropy, Angle, Settling, SedimentRemoval, RealScale, (int)Math.Round(FeatureScale), TerrainScale, Verticality, Seed);
                     Commit(res[0]);
                     Commit("Deposition", res[1]);
                     Commit("DebrisHash", res[3]);

@@ -132,14 +132,14 @@ internal class TileInput : Node
         if (Path.IsPathFullyQualified(Filename) && RelativePath)
         {
             // This makes sure that if node will use full path and someone removes the Relative Path, the node won't break
-            Filename = FileHelper.ToRelativePath(Filename);
+            Filename = IoHelpers.ToRelativePath(Filename);
         }
         // Filename keeps its relative form, while path holds the absolute form that every later
         // file check and search uses.
         var path = Filename;
         if (RelativePath)
         {
-            path = FileHelper.ToAbsolutePath(Filename, true);
+            path = IoHelpers.ResolveProjectPath(Filename, true);
         }
         if (!File.Exists(path))
         {

@@ -279,7 +279,7 @@ public class Transform : Node
                 // gives an X factor of 1.
                 Transformer.MultiTransform(s, b,
                     new Vector2((OffsetX + 0.5f).Unsnap(), (OffsetY + 0.5f).Unsnap()), Uniform ? new Vector2(Scale) : Scale * new Vector2(ScaleX, ScaleY),
-                    Rotate, 0.0f, BlendMode, Quality);
+                    Rotate, 0.0f, BlendMode, (Transformer.TransformQuality)Quality);
 
                 res.Add(b);
             }
@@ -313,7 +313,7 @@ public class Transform : Node
         Transformer.MultiTransform(source, background,
             new Vector2((OffsetX + 0.5f).Unsnap(), (OffsetY + 0.5f).Unsnap()),
             Uniform ? new Vector2(Scale) : Scale * new Vector2(ScaleX, ScaleY),
-            Rotate, 0.0f, BlendMode, Quality);
+            Rotate, 0.0f, BlendMode, (Transformer.TransformQuality)Quality);
 
         // The background now holds the blended result, so it is what gets committed.
         Commit(background);

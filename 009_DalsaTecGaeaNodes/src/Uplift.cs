@@ -101,7 +101,7 @@ public class Uplift : Node
             {
                 // The extra maps are combined one at a time into the running map and disposed
                 // afterwards. The running map is not disposed because it is committed.
-                map = MapCombine.Combine(map, m);
+                map = Blends.Combine(map, m);
             }
             maps.ForEach(x => x.Dispose());
         }

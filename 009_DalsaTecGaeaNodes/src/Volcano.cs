@@ -97,7 +97,7 @@ public class Volcano : Node
         // = 0.5 the centre is at pixel 512.
         var res = context.Resolution.X;
         
-        var radialGradient = Gradients.RadialGradient(res, res * X, res * Y, res * Curves.Ease(Scale), Height);
+        var radialGradient = Gradients.RadialGradient(res, res * X, res * Y, res * MapTools.Ease(Scale), Height);
         
         var n1 = Profiles.Triangle(radialGradient, null, 
             ProfileShape.Create(Mouth, nv.ebr(82), nv.ebr(72)), false);
@@ -111,7 +111,7 @@ public class Volcano : Node
         {
             var fw = Warps.FractalWarp(n2, nv.ebr(93), nv.ebr(2), true, nv.ebr(0), WarpNoiseType.Billow, nv.ebr(2), nv.ebp(13), nv.ebr(2), false, 1,
                             IterativeWarpMode.Serial, EdgeBehaviour.Wrap, Seed, null, nv.ebr(0), nv.ebr(88), nv.ebr(106));
-            var merged1 = MapCombine.Blend(n2, fw);
+            var merged1 = MapMath.Blend(n2, fw);
             // Only the first map that PE returns is kept.
             var pe = Erosions.PE(merged1, null, nv.ebr(81), nv.ebr(76), nv.ebr(0), nv.ebr(87), nv.ebr(5), 
                 nv.ebr(79), nv.ebr(2), nv.ebr(80), nv.ebr(0), nv.ebr(81), nv.ebr(82), nv.ebr(72), nv.ebr(19), Seed, nv.ebr(0), nv.ebr(0), false).First().Copy();

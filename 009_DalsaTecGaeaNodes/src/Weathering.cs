@@ -315,13 +315,13 @@ public class Weathering : Node
             heightSharp = heightSharp.Power(Darker ? -Dirt : oa.edt(5) - Dirt);
             // The incoming colour is multiplied by the occlusion term before blending, so dirt
             // only tints the base colour and the streaks are mixed over it at Amount.
-            at = Core.ColorBlend.Mix(i * heightSharp, f, Amount);
+            at = Blends.Mix(i * heightSharp, f, Amount);
             // The occlusion map is released straight after the mix because nothing later reads it.
             heightSharp.Dispose();
         }
         else
         {
-            at = Core.ColorBlend.Mix(i, f, Amount);
+            at = Blends.Mix(i, f, Amount);
         }
 
         // Hue, Saturation, and Lightness adjustments

@@ -1009,7 +1009,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 
             var denominator = 2f * MathF.Pow(gradientSq + 1f, 1.5f);
 
-            return hs.cuz(numerator, denominator, 1E-06f);
+            return SafeMath.Div(numerator, denominator, 1E-06f);
         }
 
         /// <summary>
@@ -1025,7 +1025,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 
             var denominator = MathF.Pow(gradientSq + 1f, 2f);
 
-            return hs.cuz(numerator, denominator, 1E-06f);
+            return SafeMath.Div(numerator, denominator, 1E-06f);
         }
 
         /// <summary>
@@ -1040,7 +1040,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 
             var discriminant = mean * mean - gaussian;
 
-            var root = hs.cuu(discriminant);
+            var root = SafeMath.Sqrt(discriminant);
 
             return mean - root;
         }

@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Families;
 
 namespace DalsaTec.Gaea.Nodes.Modifiers;
 

@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Families;
 
 namespace DalsaTec.Gaea.Nodes.Nodes.Processor;
 
@@ -128,7 +127,7 @@ public class Pattern : Node
         // a fraction of the resolution width.
         if (PixelSize > 1)
         {
-            map = Morphology.Dilate(map, KernalType.Rounded, 1f / context.Resolution.X * PixelSize, 1, 0f);
+            map = MorphologyFilter.Dilate(map, KernalType.Rounded, 1f / context.Resolution.X * PixelSize, 1, 0f);
         }
 
         RenderAsMask(true);

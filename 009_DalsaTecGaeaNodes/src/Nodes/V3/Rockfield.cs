@@ -2,7 +2,6 @@ using JetBrains.Annotations;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Families;
 using DalsaTec.Gaea.Nodes.Modifiers;
 
 // ReSharper disable InconsistentNaming
