@@ -360,6 +360,21 @@ internal static class MapExtensions
     /// them through LightingProcessor: DecodeMapFromBytes for one channel, EncodeMapToBytes
     /// otherwise. The returned PoolArray belongs to the caller.
     /// </summary>
+    // Names the editor's renderers use for the engine's map operations
+    internal static PoolArray<byte> ToPoolArray(this Map map) => ToPoolBytes(map);
+
+    internal static Map ToRgb(this Map map) => new Map(map.Resolution, map.ToArray(), map.ToArray(), map.ToArray());
+
+    internal static Map Equalize(this Map map) => map.HistogramFixing();
+
+    internal static Map Normalize(this Map map) => MapFlip.AutoLevels(map);
+
+    internal static Map Clut(this Map map, Color[] colors) => DalsaTec.Gaea.Engine.Processing.Cluter.ApplyColorRamp(map, colors);
+
+    internal static Map Clut(this Map map, Vector3[] palette) => DalsaTec.Gaea.Engine.Processing.Cluter.ApplyPaletteMap(map, palette);
+
+    internal static void Minimum(this Map map, out float min, out float max) => MapFlip.GetExtents(map, out max, out min);
+
     internal static PoolArray<byte> ToPoolBytes(this Map map)
     {
         if (map == null) return null;

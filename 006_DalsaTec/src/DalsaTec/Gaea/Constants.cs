@@ -113,6 +113,30 @@ public static class Constants
 
 	internal const string LabelPrefix = "L:";
 
+	/// <summary>
+	/// Set by the examples window before it opens an example, with the mechanism to open it by.
+	/// </summary>
+	public static bool ForceExampleOpen { get; set; }
+
+	public static global::DalsaTec.Gaea.Engine.LoadingMechanism ExampleOpenMethod { get; set; }
+
+	/// <summary>
+	/// Where the update check looks (a setting; no outside address by default).
+	/// </summary>
+	public static string UpdateManifestUrl { get; set; } = "http://127.0.0.1/gaea3/update.json";
+
+	/// <summary>
+	/// Names the expression evaluator defines itself, so a user variable may not take them.
+	/// </summary>
+	public static readonly string[] ReservedVariables = { global::DalsaTec.Gaea.Engine.Strings.TerrainResolution, global::DalsaTec.Gaea.Engine.Strings.PixelWidth };
+
+	/// <summary>
+	/// Appended to a recent file's path to name its thumbnail image.
+	/// </summary>
+	public const string RecentFileThumbSuffix = ".jpg";
+
+	public static bool IsAppShuttingDown { get; set; }
+
 	public static class Formats
 	{
 		/// <summary>

@@ -16,4 +16,9 @@ public static class Global
 	/// Shared random generator, seeded from the tick count.
 	/// </summary>
 	public static XorShift64Star Random = new XorShift64Star(Environment.TickCount / 1000);
+
+	/// <summary>
+	/// The current terrain's nodes by id.
+	/// </summary>
+	public static Dictionary<int, DalsaTec.Gaea.Engine.Fx.Node> GlobalNodes => NodeQueries.NodeMap;
 }

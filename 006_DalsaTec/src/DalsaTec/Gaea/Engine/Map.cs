@@ -180,6 +180,9 @@ public class Map : IDisposable
     /// </summary>
     public Map Copy() => new Map(this);
 
+    /// <summary>The highest and lowest value of a map.</summary>
+    public static void StatsMinMax(Map map, out float max, out float min) => MapFlip.GetExtents(map, out max, out min);
+
     /// <summary>
     /// Caches the channel arrays so indexers and RGB avoid a lookup per access. These caches must
     /// be rebuilt whenever _channels is replaced, and they are all cleared on Dispose.

@@ -208,6 +208,22 @@ public static class UndoManager {
     /// </summary>
     public static List<Undo> UndoList;
 
+    /// <summary>
+    ///     The current terrain's nodes, and its caches in the active build's cluster, as the editor reads them
+    /// </summary>
+    public static IEnumerable<Node> Nodes => NodeQueries.NodeMap?.Values ?? Enumerable.Empty<Node>();
+
+    public static Fx.Cache Cache(int node, string port) => ProjectSession.FindPrimaryCache(node, port);
+
+    public static Fx.Cache CacheSet(int node, string port, Map map, CacheClusters cluster) => ProjectSession.CreateCache(node, port, map, cluster);
+
+    public static Dictionary<int, CacheCollection> CacheDictionary(CacheClusters cluster) => ProjectSession.GetClusterDictionary(cluster);
+
+    /// <summary>
+    ///     Nodes whose graph index names no tab of the terrain
+    /// </summary>
+    public static Node[] GetOrphans() => Nodes.Where(x => ProjectSession.Terrain.GraphTabs.All(g => g.Index != x.GraphIndex)).ToArray();
+
     static UndoManager() {
         isRecording = ResourceArrays.GetInt32(0) != 0;
         UndoList = new List<Undo>(ResourceArrays.GetInt32(70));

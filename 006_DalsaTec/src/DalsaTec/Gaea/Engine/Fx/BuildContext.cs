@@ -12,6 +12,21 @@ namespace DalsaTec.Gaea.Engine.Fx
 	/// </summary>
 	public class BuildContext
 	{
+		/// <summary>
+		/// A node's build starting and finishing, as the editor subscribes to them.
+		/// </summary>
+		internal static event global::BuildOrchestrator.NodeStartedHandler BuildStarted
+		{
+			add => global::BuildOrchestrator.NodeStarted += value;
+			remove => global::BuildOrchestrator.NodeStarted -= value;
+		}
+
+		internal static event global::BuildOrchestrator.NodeFinishedHandler BuildFinishedNode
+		{
+			add => global::BuildOrchestrator.NodeFinished += value;
+			remove => global::BuildOrchestrator.NodeFinished -= value;
+		}
+
 		private BuildContextType type;
 		private Resolution resolution;
 		private CacheClusters clusters;

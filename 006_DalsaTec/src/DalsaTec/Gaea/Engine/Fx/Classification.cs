@@ -92,4 +92,7 @@ public enum Classification
     Stylize,
     Utility,
     RenderOutput,
+    // Classes the editor names
+    Resource,
+    Variable,
 }

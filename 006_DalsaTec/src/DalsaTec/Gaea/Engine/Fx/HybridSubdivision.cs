@@ -9,5 +9,8 @@ public enum HybridSubdivision
     Faster = 1,
     Balanced = 2,
     Slower = 3,
-   
+    // Tile counts the editor offers (1, 4 or 16 tiles)
+    Single = 4,
+    Quarter = 5,
+    Sixteenth = 6,
 }

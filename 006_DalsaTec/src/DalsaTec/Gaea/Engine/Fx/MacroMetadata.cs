@@ -55,6 +55,20 @@ namespace DalsaTec.Gaea.Engine.Fx
 		}
 
 		/// <summary>
+		/// Keys of the dictionary the second constructor reads
+		/// </summary>
+		public const string MetadataDescription = "Description";
+		public const string MetadataAuthor = "Author";
+		public const string MetadataURL = "URL";
+		public const string MetadataVersion = "Version";
+		public const string MetadataSource = "Source";
+
+		/// <summary>
+		/// Writes this metadata to a JSON file
+		/// </summary>
+		public void ToJson(string path) => FileUtils.WriteJsonFile(path, this);
+
+		/// <summary>
 		/// Id
 		/// </summary>
 		public string Id {

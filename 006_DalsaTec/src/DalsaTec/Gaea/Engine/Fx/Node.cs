@@ -1568,5 +1568,53 @@ namespace DalsaTec.Gaea.Engine.Fx
             script += ")";
             return script;
         }
+
+        // The graph operations the editor calls on nodes, under its names
+        internal static int InternalGraphIndex => NodeGraphHub.graphIndex;
+
+        internal static Node CreateFrom(Node node) => NodeExtensions.CreateNodeCopy(node);
+
+        internal static void ToggleExport(Node node) => node.ToggleSaveDefinition();
+
+        internal static void MarkForExport(Node node) => node.EnableSaveDefinition();
+
+        internal static void UnmarkForExport(Node node) => node.DisableSaveDefinition();
+
+        internal static void LockPreview(Node node, bool locked) => node.SetNodeLocked(locked);
+
+        internal static bool IsNodeBookmarked(Node node) => node.IsBookmarked();
+
+        internal static void ChangeState(Port port, PortalState state) => port.SetPortalState(state);
+
+        internal static void RemoveConnection(Port port) => port.DisconnectPort();
+
+        internal static void UpdateNodeSize(Node node, NodeSize size) => node.SetNodeSize(size);
+
+        internal static void Release(Guid thumbprint) => EngineSession.RemoveThumbprintBuffer(thumbprint);
+
+        internal Node Duplicate() => NodeGraphHub.CloneNode(this);
+
+        internal void Rename(string name) => this.RenameNode(name);
+
+        internal void SetSelected() => this.SelectNode();
+
+        internal Connection BindTo(Node to, Port fromPort, Port toPort) => this.ConnectPorts(to, fromPort, toPort);
+
+        internal object GetProperty(string name) => this.GetPropertyValue(name);
+
+        public event EventHandler NodeBakeCompleted;
+
+        internal void RaiseNodeBakeCompleted(EventArgs e) => NodeBakeCompleted?.Invoke(this, e);
+
+        internal void SetPropertyValue(string name, object value) => this.FindProperty(name)?.SetValue(this, value);
+
+        internal PropertyInfo[] GetProperties() => NodeOps.GetProperties(this);
+
+        internal T GetAttribute<T>() where T : Attribute => AttributeHelper.GetAttribute(this, typeof(T)) as T;
+
+        /// <summary>
+        /// The ids of this node and of every node upstream of it
+        /// </summary>
+        internal IEnumerable<int> GetBranch() => BuildOrchestrator.GetBuildOrder(this).Select(n => n.Id);
     }
 }

@@ -9,7 +9,7 @@ namespace DalsaTec.Gaea.Engine.Fx;
 /// </summary>
 [Flags]
 [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
-public enum PortType
+public enum PortType : long
 {
     /// <summary>
     /// This node accepts input.
@@ -97,4 +97,14 @@ public enum PortType
     LayeredMap = 13 << 25,
     Hashmap = 14 << 25,
     Color = 15 << 25,
+    // Port roles the editor names (single bits above the 32 bits of the rest)
+    Additional = 1L << 32,
+    Either = 1L << 33,
+    Flow = 1L << 34,
+    Material = 1L << 35,
+    Normals = 1L << 36,
+    Pool = 1L << 37,
+    Portal = 1L << 38,
+    Promoted = 1L << 39,
+    Transport = 1L << 40,
 }

@@ -28,5 +28,17 @@ public enum PortalState
 	/// <summary>
 	/// It's any type of a portal
 	/// </summary>
-	Portal = 6
+	Portal = 6,
+	// Further port states the editor sets
+	Entry = 8,
+	Exit = 16,
+	Error = 32,
+	Free = 64,
+	InActive = 128,
+	OutActive = 256,
+	Inputs = 512,
+	Linked = 1024,
+	NetSelectable = 2048,
+	SetByUser = 4096,
+	WriteTarget = 8192
 }

@@ -16,5 +16,9 @@ public enum TickType
     Hundreds,
     Thirties,
     Tenths,
-    Cardinal
+    Cardinal,
+    // Tick kinds the editor names
+    Logarithmic,
+    Psg,
+    Radian
 }

@@ -46,6 +46,7 @@ public struct Float2 : IEquatable<Float2>
 
     public Float2(float v) : this(v, v) { }
     public Float2(float x, float y) { X = x; Y = y; }
+    public Float2(double x, double y) : this((float)x, (float)y) { }
     public Float2(string s) { var v = VectorText.Parse(s, 2); X = v[0]; Y = v[1]; }
 
     public static Float2 Zero => new(0, 0);

@@ -620,6 +620,9 @@ public static class Cluter
 
     internal static Map ApplyClusterGradient(Map map, Float4[] gradientData) => ApplyGradient(map, gradientData);
 
+    // The name the editor uses for the palette lookup of its gradient previews.
+    internal static Map MapCluts(Map map, Vector3[] palette) => ApplyPaletteMap(map, palette);
+
     /// <summary>
     /// Places the given colours at evenly spaced positions from 0 to 1 and delegates the per-pixel
     /// work to ApplyGradient. Callers therefore only supply colours, never positions.

@@ -31,4 +31,16 @@ public static class Texture3D
         public Texture3D.DisplayMode DisplayMode;
         public float SliceY;
     }
+
+    /// <summary>
+    /// Runs the Texture3D_Generate kernel on the height map; output receives the texture.
+    /// </summary>
+    public static void Generate(Parameters parameters, ref Map input, ref Map output)
+    {
+        var height = input.Copy();
+        parameters._resolution = height.Resolution;
+        var texture = new Map(height.Resolution);
+        SyclResult.Check(Sycl.Functions.Texture3D_Generate!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), height.Data, texture.Data, parameters, InteropBridge.defaultInteropBridge), "Texture3D_Generate");
+        output = texture;
+    }
 }

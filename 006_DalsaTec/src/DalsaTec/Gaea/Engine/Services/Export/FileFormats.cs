@@ -82,6 +82,10 @@ public enum FileFormats
     tiff32,
     tiff32_flipy,
     tiff8,
+    // Formats the editor names
+    Bmp,
+    Gif,
+    Qoi,
 }
 
 // Export Enums
