@@ -103,7 +103,7 @@ namespace DalsaTec.Gaea
 					return;
 				}
 
-				O.ViewportArea.ShowProgress(false);
+				O.ViewportArea.HideProgress();
 				// A cached export is offered only for the file node with EXR output at or below
 				// 8192, and only when every node has already exported or failed.
 				if (PGraph.CurrentNode == PGraph.Filename && PGraph.CurrentNode.Output.Type == OutputType.EXR && PGraph.CurrentNode.Sizing.Resolution <= 8192 &&
@@ -512,7 +512,7 @@ namespace DalsaTec.Gaea
 			if (node == null) return Task.CompletedTask;
 
 			// only force rendering for latest
-			if (PGraph.Nodes.TryGetValue(PGraph.CurrentNode, out var activeNodeAtSubmitTime) &&
+			if (PGraph.Nodes.TryGetValue(PGraph.LastSelectedNodeId, out var activeNodeAtSubmitTime) &&
 			    node.Id != activeNodeAtSubmitTime.Id)
 			{
 				if (invalidate)

@@ -55,7 +55,7 @@ static class ElementHelper
 
 	internal static NodeElement Connect(this NodeElement from, NodeElement to)
 	{
-		O.Graph.CreateConnection(from, to, isNew:false);
+		O.Graph.CreateConnection(from, to, userInitiated:false);
 		return from;
 	}
 

@@ -61,6 +61,7 @@ internal static class G
     internal static bool QuitApp { get; set; }
 
     internal static Cache Cache(Node node, string port = "Out") => node?.GetCache(port);
+    internal static Cache Cache(int node, string port = "Out") => ProjectSession.FindPrimaryCache(node, port);
     internal static Node CloneNode(Node node) => NodeGraphHub.CloneNode(node);
     internal static void CopyNodeParameters(Node target, Node source) => target.CopyNodeParameters(source);
     internal static PropertyInfo[] GetProperties(Node node) => node.GetAttributedProperties();
@@ -68,6 +69,7 @@ internal static class G
     internal static Group AddGroup(Group group) => group.AddGroup();
     internal static Task ReleaseLicense(bool notify) => ProjectSession.RefreshLicenseAsync(notify);
     internal static void RefreshState() => ProjectSession.MarkModified();
+    internal static void RaiseSelectedNodeChanged() => NodeGraphHub.RaiseNodeSelected(ProjectSession.SelectedNode);
 
     /// <summary>Puts the node's visible parameters back to their defaults and tells the property panel.</summary>
     internal static void ResetNode(Node node)

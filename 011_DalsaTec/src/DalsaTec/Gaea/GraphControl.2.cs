@@ -52,6 +52,9 @@ namespace DalsaTec.Gaea
 
         public Dictionary<int, NodeElement> Source { get; set; }
 
+        /// <summary>The nodes the graph shows.</summary>
+        internal Node[] Nodes => Source.Values.Select(x => x.Node).ToArray();
+
         internal List<GroupElement> Groups { get; set; }
 
         public List<NoteElement> Notes { get; set; }
@@ -127,6 +130,9 @@ namespace DalsaTec.Gaea
         }
 
         public double GridUnitHalf { get; set; }
+
+        /// <summary>The grid the graph snaps to, which region editing snaps to as well.</summary>
+        internal static double SnapGridSize => O.Graph.GridUnit;
 
         public double CanvasExtents
         {

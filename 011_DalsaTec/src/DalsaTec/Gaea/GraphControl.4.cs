@@ -246,7 +246,7 @@ public sealed partial class GraphControl : Control
 	private void GroupUnCollapsed(GroupElement groupElement)
 	{
 		ShowGroupItems(groupElement);
-		Dispatcher.BeginInvoke(DispatcherPriority.Render, RedrawConnections);
+		Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)RedrawConnections);
 	}
 	
 	private void ShowGroupItems(GroupElement groupElement)

@@ -502,7 +502,7 @@ namespace DalsaTec.Gaea
                     if (ToPort != null)
                     {
                         ToNode = ToPort.ParentNode;
-                        CreateConnection(dragged: false);
+                        CreateConnection(userInitiated: false);
                         B.SafelyBuildNode(nodeElement.Node, true, false);
                     }
                     
@@ -528,7 +528,7 @@ namespace DalsaTec.Gaea
                         if (ToPort != null)
                         {
                             ToNode = ToPort.ParentNode;
-                            CreateConnection(dragged: false);
+                            CreateConnection(userInitiated: false);
                             nodeElement?.Select();
                         }
                     }
@@ -555,7 +555,7 @@ namespace DalsaTec.Gaea
             if (ToPort != null)
             {
                 ToNode = ToPort.ParentNode;
-                CreateConnection(dragged: true);
+                CreateConnection(userInitiated: true);
             }
         }
 
@@ -569,7 +569,7 @@ namespace DalsaTec.Gaea
             if (ToPort != null)
             {
                 ToNode = ToPort.ParentNode;
-                CreateConnection(dragged: true);
+                CreateConnection(userInitiated: true);
             }
         }
 
@@ -674,7 +674,7 @@ namespace DalsaTec.Gaea
                 var ctrl = new CreateConnectionWindow() { graph = this };
                 if (ctrl.ShowDialog() ?? false)
                 {
-                    CreateConnection(dragged: true);
+                    CreateConnection(userInitiated: true);
                 }
                 else
                 {

@@ -447,7 +447,7 @@ namespace DalsaTec.Gaea
             // may use Medium size.
             IsBigNode = Node.Ins.Length > 2 || Node.Outs.Length > 2;
 
-            IsUnderlay = GraphControl.UnderlayElementId == Id;
+            IsUnderlay = ProjectSession.CurrentTerrainState.UnderlayNode == Id;
             IsInPortMulti = Node.Ins.Length >= 2;
             IsOutPortMulti = Node.Outs.Length >= 2;
             CustomColor = Node.CustomColor;
@@ -468,8 +468,8 @@ namespace DalsaTec.Gaea
             // application adds another handler.
             G.AfterNodeConnected -= G_AfterNodeConnected;
             G.AfterNodeConnected += G_AfterNodeConnected;
-            GraphControl.AfterNodeDisconnected -= G_AfterNodeDisconnected;
-            GraphControl.AfterNodeDisconnected += G_AfterNodeDisconnected;
+            NodeGraphHub.PortDisconnecting -= G_AfterNodeDisconnected;
+            NodeGraphHub.PortDisconnecting += G_AfterNodeDisconnected;
             Node.PortCountChanged -= Node_PortCountChanged;
             Node.PortCountChanged += Node_PortCountChanged;
             BuildContext.BuildStarted -= Build_BuildStarted;

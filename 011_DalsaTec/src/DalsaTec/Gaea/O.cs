@@ -24,6 +24,7 @@ namespace DalsaTec.Gaea
 		internal static Shell Shell { get; set; }
 		internal static Node SelectedNode { get => ProjectSession.SelectedNode; set => ProjectSession.SelectedNode = value; }
 		internal static Node ActiveNode => ProjectSession.ActiveNode;
+		internal static Dictionary<int, Node> Nodes => ProjectSession.Terrain?.Nodes;
 
 		/// <summary>
 		/// Area shortcuts return null until the Shell is set.

@@ -24,9 +24,9 @@ internal static class SessionEditorMembers
         internal static int UnderlayNodeId { get => underlayNodeId; set => underlayNodeId = value; }
         internal static int UnderlayId { get => underlayNodeId; set => underlayNodeId = value; }
         internal static Node CurrentNode => ProjectSession.SelectedNode;
-        internal static int BuildNodeId => Build.nodeBeingBuilt?.Id ?? 0;
-        internal static string BuildDirectory => Build.ExportFolder;
-        internal static void InvalidateRenderTree(Node node) => Build.InvalidateDescendants(node);
+        internal static int BuildNodeId => ProjectSession.CurrentNodeId;
+        internal static string BuildDirectory => BuildOrchestrator.OutputFolder;
+        internal static void InvalidateRenderTree(Node node) => node.InvalidateNode();
         internal static void CleanBuildcache(Node node) => ProjectSession.ClearNodeCaches(node.Id);
         internal static void SetDirty() => ProjectSession.MarkModified();
         internal static void Reload() => ProjectSession.RequestReload();

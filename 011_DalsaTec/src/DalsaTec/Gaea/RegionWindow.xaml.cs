@@ -36,7 +36,7 @@ namespace DalsaTec.Gaea
             O.Shell.RegionSelectionChanged += Shell_RegionSelectionChanged;
             O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
             // No selection means the whole terrain is the build target, shown unchecked.
-            if (FxWindow.Selected == null)
+            if (EngineFacade.BuildDefinition.Scope.Portion == null)
             {
                 miBuildSettingsRegionsMenu.Header = "Whole Terrain";
                 miBuildSettingsRegionsMenu.IsChecked = false;
@@ -46,7 +46,7 @@ namespace DalsaTec.Gaea
             {
                 // A selection that is not a Region gives a null header while the item still shows
                 // checked.
-                miBuildSettingsRegionsMenu.Header = (FxWindow.Selected as Region)?.Name;
+                miBuildSettingsRegionsMenu.Header = (EngineFacade.BuildDefinition.Scope.Portion as Region)?.Name;
                 miBuildSettingsRegionsMenu.IsChecked = true;
             }
             regions.UpdateRegions();
@@ -74,11 +74,11 @@ namespace DalsaTec.Gaea
             // A selected region triggers different work per project portion: Fx refreshes that
             // region's preview, World clears processed engine state and reselects the project's
             // properties.
-            if (FxWindow.Selected != null && Project.Current == CurrentPortion.Fx)
+            if (EngineFacade.BuildDefinition.Scope.Portion != null && Project.Current == CurrentPortion.Fx)
             {
-                O.Shell.UpdateRegionPreview(FxWindow.Selected as Region);
+                O.Shell.UpdateRegionPreview(EngineFacade.BuildDefinition.Scope.Portion as Region);
             }
-            else if (FxWindow.Selected != null && Project.Current == CurrentPortion.World)
+            else if (EngineFacade.BuildDefinition.Scope.Portion != null && Project.Current == CurrentPortion.World)
             {
                 EngineUpdate.ClearProcessed();
                 // Project.Current has already been compared to World above, so this check only
@@ -96,7 +96,7 @@ namespace DalsaTec.Gaea
         {
             // Only the currently selected region's preview is refreshed; edits to other regions
             // leave the preview untouched.
-            if (FxWindow.Selected == region)
+            if (EngineFacade.BuildDefinition.Scope.Portion == region)
             {
                 O.Shell.UpdateRegionPreview(region);
             }
@@ -111,7 +111,7 @@ namespace DalsaTec.Gaea
             O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
             O.Shell.RegionPreviewMenuVisibility();
             O.BuildArea.Reload(false);
-            if(FxWindow.Selected != null)
+            if(EngineFacade.BuildDefinition.Scope.Portion != null)
             {
                 regions.LivePreview = true;
                 return;

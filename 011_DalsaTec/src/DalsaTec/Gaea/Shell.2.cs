@@ -182,7 +182,7 @@ public partial class Shell
         {
             if (await Project.BakeGates())
             {
-                CommandSave();
+                SaveFile();
                 return;
             }
         }
@@ -190,7 +190,7 @@ public partial class Shell
         {
             var result = MboxService.MBox(this, Messages.Shell_CommandBakeGates_Save_Msg, Messages.Shell_CommandBakeGates_Save_Title,
                 MessageBoxButton.YesNoCancel, QTaskDialogIcon.Exclamation).Result;
-            if (result == QTaskDialogButtonResult.Yes) CommandSave();
+            if (result == QTaskDialogButtonResult.Yes) SaveFile();
         }
     }
 

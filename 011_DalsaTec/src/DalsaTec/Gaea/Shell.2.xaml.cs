@@ -427,11 +427,11 @@ namespace DalsaTec.Gaea
             {
                 // Iterates over a snapshot because entries are removed from the live collection
                 // inside the loop.
-                var ids = ProjectSession.State.NodeBookmarks.ToArray();
+                var ids = ProjectSession.TerrainState.NodeBookmarks.ToArray();
                 for (var i = 0; i < ids.Length; i++)
                 {
                     if(!GraphDocument.Nodes.ContainsKey(ids[i]))
-                        ProjectSession.State.NodeBookmarks.Remove(ids[i]);
+                        ProjectSession.TerrainState.NodeBookmarks.Remove(ids[i]);
                 }
             }
             catch (Exception)
@@ -440,12 +440,12 @@ namespace DalsaTec.Gaea
             }
 
             // check for existence of selected, locked, and underlay ID
-            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.SelectedNode))
-                ProjectSession.State.SelectedNode = -1;
-            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.LockedNode))
-                ProjectSession.State.LockedNode = 0;
-            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.State.UnderlayNode))
-                ProjectSession.State.UnderlayNode = 0;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.TerrainState.SelectedNode))
+                ProjectSession.TerrainState.SelectedNode = -1;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.TerrainState.LockedNode))
+                ProjectSession.TerrainState.LockedNode = 0;
+            if (!GraphDocument.Nodes.ContainsKey(ProjectSession.TerrainState.UnderlayNode))
+                ProjectSession.TerrainState.UnderlayNode = 0;
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ public partial class Shell : Window
         O.Graph.Selection.Clear(false);
         ProjectSession.HideTerminalForNewProject();
         ClearAutoSaves();
-        ProjectSession.Open(fileName, false);
+        ProjectSession.OpenProject(fileName, false);
     }
 
     private void Session_FileOpening(string filename)

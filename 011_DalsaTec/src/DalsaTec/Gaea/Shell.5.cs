@@ -108,7 +108,7 @@ public partial class Shell : global::System.Windows.Window
 		Deactivated += Shell_Deactivated;
 		ProjectSession.SuspendRenderer += Session_SuspendRenderer;
 		ProjectSession.ResumeRenderer += Session_ResumeRenderer;
-		ProjectSession.DirtyStateChanged += Session_DirtyStateChanged;
+		ProjectSession.ModifiedChanged += Session_DirtyStateChanged;
 		B.EngineSuspended += Build_EngineSuspended;
 		B.EngineResumed += Build_EngineResumed;
 		Microsoft.Win32.SystemEvents.PowerModeChanged += SystemEvents_PowerModeChanged;

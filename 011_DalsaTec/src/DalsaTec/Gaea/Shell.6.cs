@@ -515,12 +515,12 @@ namespace DalsaTec.Gaea
 
 			internal void Open()
 			{
-				shell.BookmarkClicked(bookmark, replace: false);
+				shell.BookmarkClicked(bookmark, remove: false);
 			}
 
 			internal void Replace()
 			{
-				shell.BookmarkClicked(bookmark, replace: true);
+				shell.BookmarkClicked(bookmark, remove: true);
 			}
 		}
 

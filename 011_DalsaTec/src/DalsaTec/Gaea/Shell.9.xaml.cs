@@ -85,7 +85,7 @@ public partial class Shell : Window
                     RecoverSaveDefinitions();
                     RecoverPorts();
                     RecoverOrphans();
-                    ChangeFilenameColor(gray: false);
+                    ChangeFilenameColor(makeRed: false);
                     RecreateGraphFromTerrain();
                     O.GraphArea.GraphTabSelectionChanged(forceRun: true);
                     miBakePersistData.IsChecked = O.Session.Settings.Runtime.PersistOnSave;

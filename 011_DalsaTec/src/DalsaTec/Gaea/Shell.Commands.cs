@@ -225,7 +225,7 @@ public partial class Shell
          }
          else
          {
-            O.Graph.ShowNodeSearch (searchType: SearchType.NodeSearch);
+            O.Graph.ShowNodeSearch (type: SearchType.NodeSearch);
          }
       }));
    }

@@ -21,7 +21,7 @@ public partial class Shell
 	/// <summary>
 	/// Bakes current node
 	/// </summary>
-	private async Task BakeNode()
+	internal async Task BakeSelectedNode()
 	{
 		IL("action-A070F2");
 

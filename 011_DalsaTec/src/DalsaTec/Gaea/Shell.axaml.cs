@@ -392,7 +392,7 @@ namespace DalsaTec.Gaea
             R("node.refresh", "Refresh", "Node", RefreshNode, Key.F5);
             R("node.mutate", "Mutate", "Node", MutateNode);
             R("node.mutate-all", "Mutate All", "Node", CommandMutateAll);
-            R("node.refresh-all", "Refresh All", "Node", CommandRefreshAll);
+            R("node.refresh-all", "Refresh All", "Node", RefreshAllNodes);
             R("node.add-modifier-menu", "Add Modifier Menu", "Node", CommandOpenAddModifierMenu, Key.M);
             R("node.search", "Node Search", "Node", CommandShowNodeSearch, Key.Tab);
             R("node.replace", "Replace", "Node", CommandReplaceNode, Key.Q, ModifierKeys.Control);

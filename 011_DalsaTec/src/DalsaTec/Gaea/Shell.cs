@@ -249,7 +249,7 @@ namespace DalsaTec.Gaea
             R("shell.shortcuts", "Shortcuts", "Help", ShowShortcuts);
             R("shell.whats-new", "What's New", "Help", ShowWhatsNew);
             R("shell.upgrade-guide", "Upgrade Guide", "Help", ShowUpgradeGuide);
-            R("shell.check-updates", "Check For Updates", "Help", CommandCheckForUpdates);
+            R("shell.check-updates", "Check For Updates", "Help", CheckForUpdatesInternal);
             R("shell.license-manager", "License Manager", "Help", ShowLicenseManager);
 
             R("window.minimize", "Minimize Window", "Window", CommandMinimizeWindow);

@@ -99,7 +99,7 @@ public partial class BuildArea
         {
             var profileName = build.Key;
             var profile = new RemovableMenuItem(
-                clickAction: () =>
+                onClick: () =>
                 {
                     // Picking a profile loads it into the definition and controls, moves the check
                     // icon to it and notifies the engine.
@@ -108,7 +108,7 @@ public partial class BuildArea
                     UpdateProfileSelection(miBuildProfiles);
                     EngineFacade.RaiseChangedIfLoaded();
                 },
-                removeAction: () => RemoveProfile(profileName))
+                onRemove: () => RemoveProfile(profileName))
             {
                 Header = profileName,
                 Tag = profileName,

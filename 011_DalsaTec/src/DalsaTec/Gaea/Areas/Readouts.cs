@@ -100,8 +100,7 @@ public partial class Readouts : Area
         if (!_subscribed)
         {
             G.AfterNodeChanged += G_AfterNodeChanged;
-            BuildNotifier.BuildFinished += Build_BuildFinished;
-            BuildNotifier.AncestorBuildFinished += Build_AncestorBuildFinished;
+            BuildNotifier.NodeFinished += Build_BuildFinished;
             _subscribed = true;
         }
 
@@ -121,8 +120,7 @@ public partial class Readouts : Area
         if (_subscribed)
         {
             G.AfterNodeChanged -= G_AfterNodeChanged;
-            BuildNotifier.BuildFinished -= Build_BuildFinished;
-            BuildNotifier.AncestorBuildFinished -= Build_AncestorBuildFinished;
+            BuildNotifier.NodeFinished -= Build_BuildFinished;
             _subscribed = false;
         }
 

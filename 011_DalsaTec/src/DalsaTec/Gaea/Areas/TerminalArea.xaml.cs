@@ -76,7 +76,7 @@ public partial class TerminalArea : Area
         {
             var sb = new StringBuilder();
 
-            sb.AppendLine($"Gaea Version {ThisVersion.GaeaVersion}");
+            sb.AppendLine($"Gaea Version {App.GaeaVersion}");
             sb.AppendLine("Build ID: 3000");
             sb.AppendLine($"Build Expires: {ThisVersion.LicenseValidUntilHumanString}");
 
@@ -100,7 +100,7 @@ public partial class TerminalArea : Area
             return sb.ToString();
         });
 
-        terminal.RegisterCommand("welcome", "Shows a welcome message", (_) => $"Gaea {ThisVersion.Version}\n{Greeter.WriteWelcome()}");
+        terminal.RegisterCommand("welcome", "Shows a welcome message", (_) => $"Gaea {App.GaeaVersion}\n{Greeter.WriteWelcome()}");
         terminal.RegisterAsyncCommand("devices", "Shows device information", _ => ShowDeviceInfo());
         terminal.RegisterCommand("license", "Shows license information", _ => ShowLicenseInfo());
         terminal.RegisterCommand("estimate", "Shows build estimate", _ => ShowBuildEstimate(ProjectSession.CurrentBuildDefinition.Sizing.Resolution));
@@ -115,7 +115,7 @@ public partial class TerminalArea : Area
         // Autocomplete also offers every registered action id, not just terminal commands.
         terminal.AdditionalAutocompleteSource = () => QActions.Registry.All.Select(x => x.Id);
 
-        terminal.WriteLine($"Gaea {ThisVersion.Version}\n{Greeter.WriteWelcome()}", newLine: true);
+        terminal.WriteLine($"Gaea {App.GaeaVersion}\n{Greeter.WriteWelcome()}", newLine: true);
 
         // Called last so additional commands register after the built-in ones on the first load
         // only.

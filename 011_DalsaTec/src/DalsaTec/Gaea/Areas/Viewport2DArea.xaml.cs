@@ -220,7 +220,7 @@ namespace DalsaTec.Gaea.Areas
         /// <param name="e">Event arguments</param>
         void BtnSave_OnClick(object sender, RoutedEventArgs e)
         {
-            int maxResolution = O.Shell.GetMaximumResolution();
+            int maxResolution = ProjectSession.GetMaxResolution();
             // Renders wider than the allowed maximum resolution are not saved; the user gets an
             // informational message instead.
             if (LastRender.Width > maxResolution)

@@ -79,8 +79,7 @@ public partial class ExplorerArea : Area
     G.AfterNodePreviewLocked += G_AfterNodePreviewLocked;
     G.AfterNodeUnderlay += G_AfterNodeUnderlay;
     G.AfterNodeUnunderlay += G_AfterNodeUnUnderlay;
-    E.BuildFinished += OnBuildFinished;
-    E.NodeFinished += OnBuildFinished;
+    BuildOrchestrator.NodeFinished += OnBuildFinished;
 
     refreshDataViewTimer.Elapsed += RefreshDataViewTimer_Elapsed;
   }
@@ -100,8 +99,7 @@ public partial class ExplorerArea : Area
     G.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
     G.AfterNodeUnderlay -= G_AfterNodeUnderlay;
     G.AfterNodeUnunderlay -= G_AfterNodeUnUnderlay;
-    E.BuildFinished -= OnBuildFinished;
-    E.NodeFinished -= OnBuildFinished;
+    BuildOrchestrator.NodeFinished -= OnBuildFinished;
 
     refreshDataViewTimer.Elapsed -= RefreshDataViewTimer_Elapsed;
   }

@@ -35,7 +35,7 @@ namespace DalsaTec.Gaea.Controls
             {
                 // None clears highlighting: every item is marked as matching with the filter
                 // switched off.
-                foreach (TVINode item in items) item.SetFilterMatch(nodeMatches: true, applyFilter: false);
+                foreach (TVINode item in items) item.SetFilterMatch(matches: true, filterActive: false);
                 return;
             }
             // Built once per Apply rather than per item. It covers every node in the global graph,
@@ -44,7 +44,7 @@ namespace DalsaTec.Gaea.Controls
             foreach (TVINode item in items)
             {
                 bool nodeMatches = Matches(item, criteria, context);
-                item.SetFilterMatch(nodeMatches, applyFilter: true);
+                item.SetFilterMatch(nodeMatches, filterActive: true);
             }
         }
 

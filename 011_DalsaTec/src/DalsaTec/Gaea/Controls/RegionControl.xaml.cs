@@ -194,7 +194,7 @@ namespace DalsaTec.Gaea.Controls
                 _ = MboxService.MBox(this,
                     "A region with this name already exists. Please choose a different name.",
                     "Duplicate Name",
-                    icon: QTaskDialogIcon.Warning);
+                    tdi: QTaskDialogIcon.Warning);
 
                 // Re-open popup so user can correct
                 Dispatcher.BeginInvoke(new Action(() =>
@@ -538,7 +538,7 @@ namespace DalsaTec.Gaea.Controls
                     MathF.Round((float)(left / ActualWidth), 2, MidpointRounding.ToZero));
 
                 // The graph is marked dirty so the moved position counts as an unsaved change.
-                GraphControl.MarkAsDirty();
+                ProjectSession.MarkModified();
                 UpdateLabels();
             }
         }

@@ -41,7 +41,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         set => SetValue(PreviewItemSizeProperty, value);
     }
 
-    public static GradientLibrary Library => O.ColorAnalysisService.Library;
+    public static GradientLibrary Library => PluginRegistry.Gradients;
 
     public IPropable? Target { get; set; }
     public PropertyInfo? Property { get; set; }
@@ -317,7 +317,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         if (SelectedItem is not SatMapPreview previewItem)
             return;
 
-        var dlg = new GradientMetadataDialog(previewItem)
+        var dlg = new GradientMetadataDialog(previewItem.Id)
         {
             Owner = O.Shell
         };

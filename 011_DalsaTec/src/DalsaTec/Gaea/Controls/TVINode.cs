@@ -28,14 +28,14 @@ internal sealed class TVINode : TreeViewItemX {
 
     private void TVINode_Loaded(object sender, RoutedEventArgs e) {
         // ensure only 1 subscription.
-        Graph.NodeChange -= OnNodeChanged;
-        Graph.NodeChange += OnNodeChanged;
+        NodeGraphHub.NodeSelected -= OnNodeChanged;
+        NodeGraphHub.NodeSelected += OnNodeChanged;
     }
 
     public NodeElement Node => Element as NodeElement;
 
 
-    protected override void DisposeEvents() => Graph.NodeChange -= OnNodeChanged;
+    protected override void DisposeEvents() => NodeGraphHub.NodeSelected -= OnNodeChanged;
 
     internal void SetFilterMatch(bool matches, bool filterActive) {
         MatchesCriteria = matches;

@@ -168,7 +168,7 @@ public partial class TerminalControl : UserControl
             name,
             description,
             args => Task.FromResult(handler(args)),
-            isHidden: isHidden);
+            false, isHidden);
 
         InvalidateAutocompleteCache();
     }
@@ -178,7 +178,7 @@ public partial class TerminalControl : UserControl
         ArgumentException.ThrowIfNullOrWhiteSpace(name);
         ArgumentNullException.ThrowIfNull(handler);
 
-        _commands[name] = new ConsoleCommand(name, description, handler, isAsync: true, isHidden: isHidden);
+        _commands[name] = new ConsoleCommand(name, description, handler, IsAsync: true, IsHidden: isHidden);
         InvalidateAutocompleteCache();
     }
 

@@ -112,7 +112,7 @@ namespace DalsaTec.Gaea.Controls
         }
 
         /// <summary>
-        /// Unsubscribes static AppEvents handlers so items removed from the tree are not kept alive
+        /// Unsubscribes static NodeGraphHub handlers so items removed from the tree are not kept alive
         /// or updated.
         /// </summary>
         private void OnUnloaded(object sender, RoutedEventArgs e)
@@ -151,14 +151,14 @@ namespace DalsaTec.Gaea.Controls
         public TVIGroup()
         {
             ItemType = TreeViewItemXType.Group;
-            AppEvents.GroupSelected += OnGroupSelected;
+            NodeGraphHub.GroupSelected += OnGroupSelected;
         }
 
         public GroupElement Group => Element as GroupElement;
 
         protected override void DisposeEvents()
         {
-            AppEvents.GroupSelected -= OnGroupSelected;
+            NodeGraphHub.GroupSelected -= OnGroupSelected;
         }
 
         private void OnGroupSelected(Group sender)
@@ -216,7 +216,7 @@ namespace DalsaTec.Gaea.Controls
         public TVIGraph()
         {
             ItemType = TreeViewItemXType.Graph;
-            AppEvents.GraphTabSelected += OnGraphSelected;
+            NodeGraphHub.GraphTabChanged += OnGraphSelected;
         }
 
         public GraphTab GraphTab { get; set; }
@@ -229,7 +229,7 @@ namespace DalsaTec.Gaea.Controls
 
         protected override void DisposeEvents()
         {
-            AppEvents.GraphTabSelected -= OnGraphSelected;
+            NodeGraphHub.GraphTabChanged -= OnGraphSelected;
         }
 
         private void OnGraphSelected(GraphTab sender)

@@ -17,7 +17,7 @@ public partial class GradientMetadataDialog
     private System.Windows.Media.FontFamily mono;
 
     /// <summary>Creates the dialog for a gradient of the shared library.</summary>
-    public GradientMetadataDialog(Guid id) : this(id, ColorPresetLibrary.Instance
+    public GradientMetadataDialog(Guid id) : this(id, PluginRegistry.Gradients
         ?? throw new InvalidOperationException("CLUT library is not loaded."))
     {
         // The chained constructor already applied the dark theme before InitializeComponent.

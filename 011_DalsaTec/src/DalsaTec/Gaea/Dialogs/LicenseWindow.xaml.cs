@@ -238,7 +238,7 @@ public partial class LicenseWindow : Window
     private void LicenseKey_OnMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
     {
         MboxService.MBox(this, LicenseService.DisplayKey + "\r\nClick to copy to clipboard.", "License Key",
-            null, QTaskDialogIcon.Information);
+            MessageBoxButton.OK, QTaskDialogIcon.Information);
     }
 
     private void btnDiagnoseLicense_OnClick(object sender, RoutedEventArgs e)

@@ -117,7 +117,7 @@ namespace DalsaTec.Gaea.Dialogs
                 return;
             }
 
-            Title = "Welcome to Gaea " + Product.AssemblyInformationalVersion;
+            Title = "Welcome to Gaea " + App.GaeaVersion;
 
             txtSearch.TextChanged += TxtSearch_TextChanged;
             txtSearch.KeyUp += TxtSearch_KeyUp;
@@ -136,7 +136,7 @@ namespace DalsaTec.Gaea.Dialogs
             ///Show Updated version guide if not shown before.
             ShowWhatsNewOnVersionFirstRun();
 
-            txtVersion.Text = Product.AssemblyVersion + $" (Build {Product.AssemblyInformationalVersion.Revision})";
+            txtVersion.Text = App.GaeaVersion + $" (Build {App.GaeaVersion.Revision})";
             txtEdition.Text = ProjectSession.GetLicenseEdition().ToUpper();
 
             // Not awaited: the window finishes loading without waiting for the update check. A
@@ -154,7 +154,7 @@ namespace DalsaTec.Gaea.Dialogs
 
             // The update button appears only when the published version is strictly newer than the
             // running one.
-            if (token.Version > Product.AssemblyInformationalVersion)
+            if (token.Version > App.GaeaVersion)
             {
                 WPF.Visible(btnUpdate);
             }
@@ -233,7 +233,7 @@ namespace DalsaTec.Gaea.Dialogs
             try
             {
                 var path = Path.Combine(Paths.Settings, "whatsnew.dat");
-                var version = Product.AssemblyInformationalVersion.ToString();
+                var version = App.GaeaVersion.ToString();
                 // whatsnew.dat holds the last version the guide was shown for. A missing file or a
                 // different version shows the guide once and then records the current version. Any
                 // IO failure is logged and the window continues.

@@ -1331,6 +1331,32 @@ public partial class SplineEditor : UserControl
         SetTangentMode(mode);
     }
 
+    /// <summary>
+    /// Sets the toolbar from the spline, its primary selected point and the view settings;
+    /// _updatingToolbar keeps the toolbar's handlers from acting meanwhile.
+    /// </summary>
+    private void SyncToolbar()
+    {
+        _updatingToolbar = true;
+        try
+        {
+            PART_Closed.IsChecked = Spline?.Closed == true;
+            if (Spline is not null)
+                PART_Interpolation.SelectedIndex = Array.IndexOf((Array)PART_Interpolation.ItemsSource, Spline.Interpolation);
+            PART_TangentMode.IsEnabled = Spline?.Interpolation == SplineInterpolation.Bezier && _selection.Count > 0;
+            if (Spline is not null && PrimarySelectedIndex >= 0 && PrimarySelectedIndex < Spline.Count)
+                PART_TangentMode.SelectedIndex = Array.IndexOf((Array)PART_TangentMode.ItemsSource, Spline[PrimarySelectedIndex].TangentMode);
+            PART_Grid.IsChecked = ShowGrid;
+            PART_Terrain.IsChecked = ShowTerrain;
+            PART_Snap.IsChecked = SnapToGrid;
+            PART_ShowGuide.IsChecked = ShowControlPolygon;
+        }
+        finally
+        {
+            _updatingToolbar = false;
+        }
+    }
+
     private void Undo_Click(object sender, RoutedEventArgs e) => Undo();
     private void Redo_Click(object sender, RoutedEventArgs e) => Redo();
     private void Delete_Click(object sender, RoutedEventArgs e) => DeleteSelected();

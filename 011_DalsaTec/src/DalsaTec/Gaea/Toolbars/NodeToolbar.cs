@@ -40,8 +40,8 @@ public partial class NodeToolbar : UserControl
         G.AfterNodeSelected -= ChangeToolbarVisibility;
         G.AfterNodeSelected += ChangeToolbarVisibility;
 
-        O.Graph.AfterConnectionSelected -= ChangeToolbarVisibility;
-        O.Graph.AfterConnectionSelected += ChangeToolbarVisibility;
+        NodeGraphHub.ConnectionSelected -= ChangeToolbarVisibility;
+        NodeGraphHub.ConnectionSelected += ChangeToolbarVisibility;
 
         G.AfterNodePreviewLocked -= G_AfterNodePreviewLocked;
         G.AfterNodePreviewLocked += G_AfterNodePreviewLocked;

@@ -492,9 +492,9 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       // The wait cursor stays up while the gradient library reinitialises; an exception there
       // would leave it set.
       Mouse.OverrideCursor = Cursors.Wait;
-      var id = G.Gradients.Add(String.Empty,buffer);
+      var id = PluginRegistry.Gradients.Add(String.Empty,buffer);
       O.Shell.ShowAlert("Custom Gradient saved",$"Entry {id:D}  created.",AlertType.Success);
-      await G.Init(true);
+      await PluginRegistry.LoadGradientsAsync(true);
 
       O.PropertyArea.ApplyAndRegenerateControls(true);
       Mouse.OverrideCursor=null;
