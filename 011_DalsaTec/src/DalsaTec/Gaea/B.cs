@@ -106,7 +106,7 @@ namespace DalsaTec.Gaea
 				O.ViewportArea.HideProgress();
 				// A cached export is offered only for the file node with EXR output at or below
 				// 8192, and only when every node has already exported or failed.
-				if (PGraph.CurrentNode == PGraph.Filename && PGraph.CurrentNode.Output.Type == OutputType.EXR && PGraph.CurrentNode.Sizing.Resolution <= 8192 &&
+				if (PGraph.CurrentNode == PGraph.Filename && EngineFacade.BuildDefinition.Output.Type == OutputType.EXR && EngineFacade.BuildDefinition.Sizing.Resolution <= 8192 &&
 				    Katon.Nodes.All(x => x.State is NodeState.Exported or NodeState.Error))
 				{
 					var saveCachedResult = await O.Shell.Dispatcher.InvokeAsync(() =>
@@ -208,7 +208,7 @@ namespace DalsaTec.Gaea
 		{
 			PGraph.AssignBuildOrder();
 			
-			if (PGraph.CurrentNode.Runtime.CopyTerrain)
+			if (EngineFacade.BuildDefinition.Runtime.CopyTerrain)
 			{
 				// copy project file
 				try
@@ -239,7 +239,7 @@ namespace DalsaTec.Gaea
 			
 			O.UpdateStatus(Statuses.Status_BuildExported, false);
 			// open output folder if option is set
-			if (PGraph.CurrentNode.Runtime.OpenFolder)
+			if (EngineFacade.BuildDefinition.Runtime.OpenFolder)
 			{
 				Process.Start("explorer.exe", PGraph.BuildDirectory);
 			}

@@ -440,8 +440,8 @@ namespace DalsaTec.Gaea
             // Turning a link into a portal sets its source and target ports to portal states. The
             // connection visual is then removed from the canvas; the Pairing link itself is not
             // deleted here.
-            con.Pairing.FromPort.SetPortalState(PortalState.SourcePortal);
-            con.Pairing.ToPort.SetPortalState(PortalState.TargetPortal);
+            con.Pairing.FromPort.SetPortalState(PortalState.Publishing);
+            con.Pairing.ToPort.SetPortalState(PortalState.Consuming);
         }
 
         #region Dispatches
@@ -563,7 +563,7 @@ namespace DalsaTec.Gaea
             return false;
         }
 
-        private static string GetEnumDescription<TEnum>(TEnum value)
+        internal static string GetEnumDescription<TEnum>(TEnum value)
         {
             // Reads the Description attribute on the enum field and falls back to the member name
             // when there is none.

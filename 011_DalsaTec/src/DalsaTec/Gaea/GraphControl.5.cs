@@ -529,7 +529,7 @@ namespace DalsaTec.Gaea
 
 						if (item.Type == SearchItemType.Presets)
 						{
-							PresetService.ApplyPreset(Terrain.CurrentNode, item.Preset);
+							PresetService.ApplyPreset(PGraph.SelectedNode, item.Preset);
 						}
 
 						break;
@@ -560,7 +560,7 @@ namespace DalsaTec.Gaea
 						this.IsReplaceMode = false;
 						if (item.Type == SearchItemType.Presets)
 						{
-							PresetService.ApplyPreset(Terrain.CurrentNode, item.Preset);
+							PresetService.ApplyPreset(PGraph.SelectedNode, item.Preset);
 						}
 
 						break;
@@ -569,7 +569,7 @@ namespace DalsaTec.Gaea
 				case SearchItemType.Presets:
 					var searchedNode = GetNodeFromFoundItem(item);
 					CreateOrConnectNode(searchedNode, item);
-					PresetService.ApplyPreset(Terrain.CurrentNode, item.Preset);
+					PresetService.ApplyPreset(PGraph.SelectedNode, item.Preset);
 					break;
 
 				case SearchItemType.Portals:
@@ -599,7 +599,7 @@ namespace DalsaTec.Gaea
 						break;
 					}
 
-					var _node = Terrain.GetNodeInstance(Terrain.Metadata["Macro"].Instance);
+					var _node = Terrain.GetNodeInstance(NodeRegistry.Metadata["Macro"].Instance);
 
 					if (_node is Macro macro)
 					{
@@ -626,7 +626,7 @@ namespace DalsaTec.Gaea
 
 					if (item.Type == SearchItemType.Presets)
 					{
-						PresetService.ApplyPreset(Terrain.CurrentNode, item.Preset);
+						PresetService.ApplyPreset(PGraph.SelectedNode, item.Preset);
 					}
 
 					break;
@@ -646,7 +646,7 @@ namespace DalsaTec.Gaea
 			return item.Type switch
 			{
 				SearchItemType.Nodes => item.Metadata.Instance,
-				SearchItemType.Presets => Terrain.Metadata[item.Preset.ApplicableType].Instance,
+				SearchItemType.Presets => NodeRegistry.Metadata[item.Preset.ApplicableType].Instance,
 				_ => null,
 			};
 		}
@@ -752,7 +752,7 @@ namespace DalsaTec.Gaea
 				Node newNode = null;
 				if (!macro)
 				{
-					newNode = Terrain.Metadata[type ?? name].Create();
+					newNode = NodeRegistry.Metadata[type ?? name].Create();
 				}
 				else
 				{
@@ -799,9 +799,9 @@ namespace DalsaTec.Gaea
 
 				// References to the old node's Id (current, locked, underlay) are redirected to
 				// the new Id, so the terrain never points at a deleted node.
-				if (Terrain.CurrentNode == node.Id)
+				if (PGraph.CurrentNodeId == node.Id)
 				{
-					Terrain.CurrentNode = newNode.Id;
+					PGraph.CurrentNodeId = newNode.Id;
 					Terrain.CurrentTerrain.State.LockedNode = newNode.Id;
 				}
 
@@ -831,9 +831,9 @@ namespace DalsaTec.Gaea
 					}
 				}
 
-				if (Terrain.UnderlayNode == node.Id)
+				if (PGraph.UnderlayNodeId == node.Id)
 				{
-					Terrain.UnderlayNode = newNode.Id;
+					PGraph.UnderlayNodeId = newNode.Id;
 					Terrain.CurrentTerrain.UnderlayNode = newNode.Id;
 				}
 

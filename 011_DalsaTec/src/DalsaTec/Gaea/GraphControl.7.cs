@@ -40,7 +40,7 @@ public sealed partial class GraphControl : Control
         O.AreEventsDisabled = true;
         
         int graphIndex;
-        foreach (var node in Project.Nodes)
+        foreach (var node in GaeaNodes.All)
         {
             graphIndex = node.GraphIndex;
             var nodeElement = AddNode(node, node.Position, false);
@@ -171,7 +171,7 @@ public sealed partial class GraphControl : Control
     {
         // Each connection is built only from the input port that holds it, so a link is added
         // once, not once from each end.
-        foreach (var node in Project.Nodes)
+        foreach (var node in GaeaNodes.All)
         {
             foreach (var nodePort in node.Ins)
             {

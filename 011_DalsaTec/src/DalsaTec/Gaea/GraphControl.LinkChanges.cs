@@ -455,7 +455,7 @@ public sealed partial class GraphControl
         if (!delete) return;
 
         // CHOKEPOINT/SWASTIKA FIX
-        var inputPort = nodeElement.Node.Ports.FirstOrDefault(x => x.Type.HasFlag(PortType.Both));
+        var inputPort = nodeElement.Node.Ports.FirstOrDefault(x => x.Type.HasFlag((PortType.In | PortType.Out)));
         Node newTarget = null;
         if (inputPort != null && inputPort.IsConnected && inputPort.Connection.Target != null)
         {
@@ -592,11 +592,11 @@ public sealed partial class GraphControl
             // AffectedConnections for the refresh.
             if (item.Pairing.FromPort == portElement && item.Pairing.ToPort.IsPortal == true)
             {
-                item.Pairing.ToPort.SetPortalState(PortalState.Normal);
+                item.Pairing.ToPort.SetPortalState(PortalState.None);
                 AffectedConnections.Add(item);
             }
         }
-        portElement.SetPortalState(PortalState.Normal);
+        portElement.SetPortalState(PortalState.None);
         Refresh();
     }
 
@@ -604,7 +604,7 @@ public sealed partial class GraphControl
     internal void RemovePortal(Port port)
     {
         var con = Connections.FirstOrDefault(x => x.Connection.Target == port);
-        port.SetPortalState(PortalState.Normal);
+        port.SetPortalState(PortalState.None);
 
         // The connection is put back on the canvas if a portal had taken it off.
         if (!GraphCanvas.Children.Contains(con) && con != null)
@@ -636,7 +636,7 @@ public sealed partial class GraphControl
         // Setting the FromPort.IsPortal flag appears insufficient, it
         // works only partially (connection colors etc. don't update).
 
-        p.SetPortalState(PortalState.PortalInput);
+        p.SetPortalState(PortalState.Publishing);
 
         // With Properties page on graph elements, this is actually comparatively easy.
         // Take the output port and its parent out of the collection:

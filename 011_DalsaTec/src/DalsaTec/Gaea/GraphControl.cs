@@ -687,7 +687,7 @@ public sealed partial class GraphControl : Control
             // 70 here and below matches nodeGap. Each child goes right of ne, or right of its
             // primary-input source when that source lies further right.
             float num2 = (float)(ne.Position.X + ne.ActualWidth + 70.0);
-            Connection connection = item.Node.Ins.FirstOrDefault((Port x) => x.Type.HasFlag(PortType.InPrimary))?.Connection;
+            Connection connection = item.Node.Ins.FirstOrDefault((Port x) => x.Type.HasFlag(PortType.PrimaryIn))?.Connection;
             if (connection != null)
             {
                 NodeElement nodeElement = Source[connection.Target.Parent.Id];

@@ -278,7 +278,7 @@ namespace DalsaTec.Gaea
 
             SetBackgroundColor();
 
-            var icon = WPF.GetEnumDescription(Group.GroupIcon);
+            var icon = GraphControl.GetEnumDescription(Group.GroupIcon);
 
             TxbGroupIcon?.Icon = icon;
             TxbHeaderGroupIcon?.Icon = icon;
@@ -316,7 +316,7 @@ namespace DalsaTec.Gaea
 
                     DisplayName = Group.Name;
                     SetBackgroundColor();
-                    var icon = WPF.GetEnumDescription(Group.GroupIcon);
+                    var icon = GraphControl.GetEnumDescription(Group.GroupIcon);
 
                     TxbGroupIcon?.Icon = icon;
                     TxbHeaderGroupIcon?.Icon = icon;

@@ -599,7 +599,7 @@ public partial class Shell : Window
                                 {
                                     Header = "Load from file...",
                                 };
-        mniLoadLayout.SetActionId("window.layout.load");
+        QA.SetActionId(mniLoadLayout, "window.layout.load");
         mniLoadLayout.Click += Execute;
         mnuLayouts.Items.Add(mniLoadLayout);
     }

@@ -44,7 +44,7 @@ namespace DalsaTec.Gaea{
 
         public static readonly DependencyProperty GraphProperty = DependencyProperty.Register("Graph", typeof(GraphControl), typeof(NoteElement), new PropertyMetadata(null));
         public static readonly DependencyProperty NoteProperty = DependencyProperty.Register("Note", typeof(Note), typeof(NoteElement), new PropertyMetadata(null));
-        public static readonly DependencyProperty NoteTypeProperty = DependencyProperty.Register("NoteType", typeof(NoteType), typeof(NoteElement), new PropertyMetadata(NoteType.Minimalistic));
+        public static readonly DependencyProperty NoteTypeProperty = DependencyProperty.Register("NoteType", typeof(NoteType), typeof(NoteElement), new PropertyMetadata(NoteType.Icon));
         public static readonly DependencyProperty NoteTextProperty = DependencyProperty.Register("NoteText", typeof(string), typeof(NoteElement), new PropertyMetadata(null));
         public static readonly DependencyProperty NoteNameProperty = DependencyProperty.Register("NoteName", typeof(string), typeof(NoteElement), new PropertyMetadata(null));
 
@@ -161,7 +161,7 @@ namespace DalsaTec.Gaea{
         /// hover so that edits made since loading appear.
         /// </summary>
         private void NoteElement_MouseEnter( object sender,MouseEventArgs e ){
-            if( Note .Type != NoteType .Minimalistic )
+            if( Note .Type != NoteType .Icon )
                 return;
             // if its in minimalistic mode, update the Markdown in case the user updated the markdown/comment
             if( NoteTooltipBorder == null )
@@ -175,13 +175,13 @@ namespace DalsaTec.Gaea{
         private void NoteElement_MouseDoubleClick( object sender,MouseButtonEventArgs e ){
             // Note.Type and the NoteType dependency property are kept in step. ChangeNoteType sets
             // both again and then applies the size.
-            if( Note .Type == NoteType .Minimalistic ){
-                Note .Type = NoteType .Regular;
-                NoteType = NoteType .Regular;
+            if( Note .Type == NoteType .Icon ){
+                Note .Type = NoteType .OnlyText;
+                NoteType = NoteType .OnlyText;
             }
             else{
-                Note .Type = NoteType .Minimalistic;
-                NoteType = NoteType .Minimalistic;
+                Note .Type = NoteType .Icon;
+                NoteType = NoteType .Icon;
             }
             ChangeNoteType( NoteType );
         }
@@ -411,14 +411,14 @@ namespace DalsaTec.Gaea{
 
         internal void SetNoteType( NoteType noteType ){
             switch( noteType ){
-                case NoteType.Minimalistic:
+                case NoteType.Icon:
                     // The flag is cleared before Width and Height are assigned, so the SizeChanged
                     // that follows does not write the compact size back into Note.Size.
                     IsSizeChanged = false;
                     Width = 60;
                     Height = 35;
                     break;
-                case NoteType.Regular:
+                case NoteType.OnlyText:
                     IsSizeChanged = false;
                     // The expanded layout restores the size last saved by a drag, or the size
                     // loaded from Note.

@@ -321,13 +321,13 @@ namespace DalsaTec.Gaea {
         public void SetPortalState(PortalState portalState) {
             Port.SetPortalState(portalState);
             switch (portalState) {
-                case PortalState.OutPortal:
+                case PortalState.Publishing:
                     IsPortal = true;
                     break;
-                case PortalState.InPortal:
+                case PortalState.Consuming:
                     IsPortal = true;
                     break;
-                case PortalState.NotPortal:
+                case PortalState.None:
                     IsPortal = false;
                     break;
                 default:
@@ -344,7 +344,7 @@ namespace DalsaTec.Gaea {
         public void SetFriendlyName() {
             NodeElement node = null;
             switch (Port.PortalState) {
-                case PortalState.InPortal:
+                case PortalState.Consuming:
                     // With no nodes in the graph or no connection, there is nothing to name, and
                     // FriendlyName keeps its previous value.
                     if (Graph.Source.Count < 1 || Port.Connection == null) break;
@@ -364,7 +364,7 @@ namespace DalsaTec.Gaea {
                         : node.DisplayName + " | " + name;
                     break;
 
-                case PortalState.OutPortal:
+                case PortalState.Publishing:
                     // An out portal is labelled with its own element name.
                     FriendlyName = Name;
                     break;

@@ -464,17 +464,17 @@ public partial class RegionManager
 	internal void CalculateStats()
 	{
 		// Proportionate resolution is the unit/ grid size at any resolution
-		_resolutionProportionate = (float) ProportionateRegionsGridUnit / Glb.Terrain.Sizing.Resolution;
+		_resolutionProportionate = (float) ProportionateRegionsGridUnit / Glb.State.Sizing.Resolution;
 
 		//Calculate size of a single resolution unit in the canvas
 		gridSize = RegionCanvas.ActualWidth * _resolutionProportionate;
 
 		// If the resolution is 1024 and the grid/ unit is still 512, it would mean the wits are twice as big
-		float units = (float) Glb.Terrain.Sizing.Resolution / ProportionateRegionsGridUnit;
+		float units = (float) Glb.State.Sizing.Resolution / ProportionateRegionsGridUnit;
 
 		gridTiles.Opacity = .3;
 		grid.CellCount = (int) units;
-		gridTiles.CellCount = (int) Glb.Terrain.Tiles.CountPerAxis;
+		gridTiles.CellCount = (int) Glb.State.Tiles.CountPerAxis;
 
 		grid.InvalidateVisual();
 		gridTiles.InvalidateVisual();
@@ -618,12 +618,12 @@ public partial class RegionManager
 		int y = region.Position.Y;
 
 		// A tile coordinate past the tile count on an axis is reset to 0 on that axis only.
-		if (x >= Glb.Terrain.Tiles.CountPerAxis)
+		if (x >= Glb.State.Tiles.CountPerAxis)
 		{
 			x = 0;
 		}
 
-		if (y >= Glb.Terrain.Tiles.CountPerAxis)
+		if (y >= Glb.State.Tiles.CountPerAxis)
 		{
 			y = 0;
 		}

@@ -35,7 +35,7 @@ public partial class Shell
 
         // Changing resolution only needs confirmation and unbaking when some node is baked and the
         // resolution really differs; the same resolution is applied without asking.
-        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && Project.BakeResolution != res)
+        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
         {
             var result = MboxService.MBox(this, "Are you sure you want to continue?", "Changing baking resolution will unbake any baked nodes!",
                 MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;
@@ -50,7 +50,7 @@ public partial class Shell
             }
         }
         // Set the new bake resolution.
-        Project.Sizing.BakeResolution = res;
+        EngineFacade.BuildDefinition.Sizing.BakeResolution = res;
         RefreshBakeCommandUi();
         Project.RefreshMessages();
     }
@@ -125,7 +125,7 @@ public partial class Shell
         if (ShowRegionUnbakeWarning(null))
             return;
 
-        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && Project.BakeResolution != res)
+        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
         {
             var result = MboxService.MBox(this, "Are you sure you want to continue?", "Changing baking resolution will unbake any baked nodes!",
                 MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;
@@ -144,7 +144,7 @@ public partial class Shell
             }
         }
         // Set the new bake resolution.
-        Project.Sizing.BakeResolution = res;
+        EngineFacade.BuildDefinition.Sizing.BakeResolution = res;
         // Checks the clicked item and updates both the main menu and the node toolbar copies, so
         // the two menus stay in step.
         WPF.Check(mi, miBakeResolution1, miBakeResolution2, miBakeResolution3, miBakeResolution4, miBakeResolution5);
@@ -331,7 +331,7 @@ public partial class Shell
     {
         var windowInfo = new WindowInformation
         {
-            Folder = Project.Output.Destination,
+            Folder = EngineFacade.BuildDefinition.Output.Destination,
             Port = UserInterface.Port,
             File = Project.CurrentFile,
         };

@@ -528,7 +528,7 @@ namespace DalsaTec.Gaea
                 return;
             }
 
-            item.Path.OpenInExplorer();
+            FileUtils.OpenInExplorer(item.Path);
         }
 
         /// <summary>

@@ -42,7 +42,7 @@ public partial class Shell : Window
         CloseFile();
         ProjectSession.SaveStartupProject();
         SetupNewFile();
-        UpdateProjectName(ProjectSession.ProjectName);
+        UpdateProjectName(ProjectSession.Filename);
     }
 
     private void RecreateGraphFromTerrain()
@@ -50,9 +50,9 @@ public partial class Shell : Window
         Log.Verbose("action-5986D8");
         O.IsLoading = true;
         PropertiesView.LoadNodes(ProjectSession.Terrain);
-        PropertiesView.SelectedDocumentId = ProjectSession.project.SelectedTab;
+        PropertiesView.SelectedDocumentId = ProjectSession.CurrentTerrainState.SelectedTab;
         GraphArea.graph.Reconstruct();
-        GraphArea.SelectGraphTab(ProjectSession.project.SelectedTab);
+        GraphArea.SelectGraphTab(ProjectSession.CurrentTerrainState.SelectedTab);
         O.Explorer.RecreateTree();
         O.IsLoading = false;
     }

@@ -149,7 +149,7 @@ namespace DalsaTec.Gaea
 		{
    		// Macro nodes cannot be baked at all. Anything else is checked through its dependency
    		// chain.
-   		Serilog.Log.Verbose("action-ECFAE2");        if (Project.SelectedNode == null) { return false; } if (Project.SelectedNode is Macro) { MboxService.MBox(ProjectSession.Shell, "Selected node is a Macro and cannot be baked.", "Cannot bake macro node", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); return false; } return ValidateBakeChain(new Node[1] { Project.SelectedNode });
+   		Serilog.Log.Verbose("action-ECFAE2");        if (ProjectSession.SelectedNode == null) { return false; } if (ProjectSession.SelectedNode is Macro) { MboxService.MBox(ProjectSession.Shell, "Selected node is a Macro and cannot be baked.", "Cannot bake macro node", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); return false; } return ValidateBakeChain(new Node[1] { ProjectSession.SelectedNode });
 		}
 
 		private bool ValidateRequiredBakeNodes()

@@ -431,14 +431,14 @@ public partial class Shell : global::System.Windows.Window
 			MboxService.MBox(this, "You must save the file before running a Network Build.", "File not found");
 			return false;
 		}
-		if (ProjectSession.CurrentFile.Mode.HybridSubdivision == HybridSubdivision.None)
+		if (EngineFacade.BuildDefinition.Mode.HybridSubdivision == HybridSubdivision.None)
 		{
 			MboxService.MBox(this, "Subdivision is set to none in build settings. For Network Build to work, Subdivision should be set to either Faster, Better or Slower.", "Subdivision is set to None");
 			return false;
 		}
 		// Nodes whose metadata requires baking must carry the Baked override, because workers do
 		// not evaluate such generators themselves.
-		if (ProjectSession.CurrentFile.Nodes.Any((Node x) => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked))
+		if (GaeaNodes.All.Any((Node x) => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked))
 		{
 			MboxService.MBox(this, "There are unbaked generator nodes in the graph. They must be baked before a Network Build can be executed.", "Unbaked generator nodes found");
 			return false;

@@ -444,7 +444,7 @@ namespace DalsaTec.Gaea
 
 			m.Items.Add(addBookmark);
 
-			var bookmarks = S.Explorer.CurrentTerrain.State.NodeBookmarks;
+			var bookmarks = S.CurrentTerrainState.NodeBookmarks;
 
 			// The separator is only added when there is at least one bookmark to list below "Add
 			// bookmark".

@@ -592,7 +592,7 @@ namespace DalsaTec.Gaea
         #endregion
         private void CommandSetBakePersistData(bool enabled)
         {
-            Project.Runtime.PersistOnSave = enabled;
+            EngineFacade.BuildDefinition.Runtime.PersistOnSave = enabled;
             ReTouch();
             // Turning off persistence also drops the passive bake cache. Turning it on keeps any
             // existing cache.

@@ -219,7 +219,7 @@ namespace DalsaTec.Gaea
 
         private void MiEdit_OnSubmenuOpened(object sender, RoutedEventArgs e)
         {
-            if (Terrain.SelectedNode != null)
+            if (PGraph.SelectedNode != null)
             {
                 miRefresh.IsEnabled = true;
                 miRename.IsEnabled = true;
@@ -233,7 +233,7 @@ namespace DalsaTec.Gaea
                 // Pasting properties needs a copied source node of exactly the same runtime type
                 // as the selection; a subclass or base class does not count.
                 if (SourceNode != null && 
-                    SourceNode.GetType() == Terrain.SelectedNode.GetType())
+                    SourceNode.GetType() == PGraph.SelectedNode.GetType())
                 {
                     miPasteProperties.IsEnabled = true;
                 }
@@ -277,7 +277,7 @@ namespace DalsaTec.Gaea
 
         private void MiNode_SubmenuOpened(object sender, RoutedEventArgs e)
         {
-            var flag = Terrain.SelectedNode != null;
+            var flag = PGraph.SelectedNode != null;
             miRefresh.IsEnabled = flag;
             miRename.IsEnabled = flag;
             miRenameNode.IsEnabled = flag;
@@ -320,7 +320,7 @@ namespace DalsaTec.Gaea
                 miExport.IsChecked = ne.Node.SaveDefinition != null;
                 miBookmark.IsChecked = N.IsBookmarked(ne.Node);
                 // Zero means no underlay node, so a node id of zero never shows as pinned.
-                miPinUnderlay.IsChecked = Terrain.UnderlayNode != 0 && Terrain.UnderlayNode == ne.Id;
+                miPinUnderlay.IsChecked = PGraph.UnderlayNodeId != 0 && PGraph.UnderlayNodeId == ne.Id;
                 miIgnoreUnderlay.IsChecked = ne.Node.IgnoreUnderlay;
             }
 
@@ -389,7 +389,7 @@ namespace DalsaTec.Gaea
                 try
                 {
                     miOverrideResolution.IsChecked =
-                        Terrain.SelectedNode != null && Terrain.SelectedNode.StateOverride != StateOverride.None;
+                        PGraph.SelectedNode != null && PGraph.SelectedNode.StateOverride != StateOverride.None;
                 }
                 catch
                 {
@@ -513,10 +513,10 @@ namespace DalsaTec.Gaea
         internal void SaveCurrentNodePreview()
         {
             Log.Verbose("action-59784C");
-            if (Terrain.SelectedNode == null)
+            if (PGraph.SelectedNode == null)
                 return;
             // Nothing is written when no node is selected or the render has no first element.
-            var result = B.Current.GetRender(Terrain.SelectedNode, Terrain.SelectedNode.Out);
+            var result = B.Current.GetRender(PGraph.SelectedNode, PGraph.SelectedNode.Out);
             if (result.Item1 == null)
                 return;
             // The image is resized to 1024 and drawn as a square of its X resolution; each row is

@@ -31,7 +31,7 @@ public class UpdateToken
 
 internal static class UpdateService
 {
-    private const string ManifestUrl = "http://updates.example/gaea3/update.json";
+    private static string ManifestUrl => Constants.UpdateManifestUrl;
     private static readonly TimeSpan ManifestTimeout = TimeSpan.FromSeconds(15);
     private static readonly TimeSpan DownloadTimeout = TimeSpan.FromMinutes(30);
 

@@ -181,7 +181,7 @@ internal static class WPF
     public static MenuItem MenuAction(ref MenuItem menuItem, string id)
     {
         menuItem = new MenuItem();
-        menuItem.SetActionId(id);
+        QA.SetActionId(menuItem, id);
         return menuItem;
     }
 
@@ -198,7 +198,7 @@ internal static class WPF
         {
             Header = Resources.Localization.Commands.ResourceManager.GetString(id) ?? header
         };
-        menuItem.SetActionId(id);
+        QA.SetActionId(menuItem, id);
         return menuItem;
     }
 

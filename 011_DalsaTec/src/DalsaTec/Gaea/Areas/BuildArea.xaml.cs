@@ -216,19 +216,19 @@ public partial class BuildArea
             EngineFacade.BuildDefinition.Scope.Portion = null;
             if(lstOutput.SelectedIndex == 0)
             {
-                EngineFacade.BuildDefinition.Mode.Type = EngineFacade.BuildDefinition.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Heightmap : BuildType.Hybrid;
+                EngineFacade.BuildDefinition.Mode.Type = EngineFacade.BuildDefinition.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Standard : BuildType.Hybrid;
                 EngineFacade.BuildDefinition.Output.Type = OutputType.Single;
             }
             else
             {
-                EngineFacade.BuildDefinition.Mode.Type = EngineFacade.BuildDefinition.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Heightmap : BuildType.Hybrid;
+                EngineFacade.BuildDefinition.Mode.Type = EngineFacade.BuildDefinition.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Standard : BuildType.Hybrid;
                 EngineFacade.BuildDefinition.Output.Type = OutputType.Tiles;
             }
             
         }
         else
         {
-            EngineFacade.BuildDefinition.Mode.Type = BuildType.TilingRegion;
+            EngineFacade.BuildDefinition.Mode.Type = BuildType.Region;
             EngineFacade.BuildDefinition.Scope.Portion = GetSelectedRegion();
             EngineFacade.BuildDefinition.Output.Type = OutputType.Single;
         }
@@ -253,7 +253,7 @@ public partial class BuildArea
         if (EngineFacade.IsRiskyBuild())
         {
             EngineFacade.BuildDefinition.Mode.HybridSubdivision = HybridSubdivision.None;
-            EngineFacade.BuildDefinition.Mode.Type = BuildType.Heightmap;
+            EngineFacade.BuildDefinition.Mode.Type = BuildType.Standard;
             EngineFacade.BuildDefinition.Scope.Portion = null;
         }
 
@@ -661,7 +661,7 @@ public partial class BuildArea
 
         return definition.Mode.Type switch
         {
-            BuildType.Heightmap => 1,
+            BuildType.Standard => 1,
             BuildType.Hybrid => definition.Mode.HybridSubdivision switch
             {
                 HybridSubdivision.Single => 2,
@@ -681,10 +681,10 @@ public partial class BuildArea
     {
         return plan.ExecutionMode switch
         {
-            ExportExecutionMode.SingleImage => BuildType.Heightmap,
-            ExportExecutionMode.SliceAfterExport => BuildType.Heightmap,
+            ExportExecutionMode.SingleImage => BuildType.Standard,
+            ExportExecutionMode.SliceAfterExport => BuildType.Standard,
             ExportExecutionMode.TiledProcessing => BuildType.Hybrid,
-            _ => BuildType.Heightmap
+            _ => BuildType.Standard
         };
     }
 

@@ -123,7 +123,7 @@ public partial class GraphArea : Area
             NodeProgress.Value = G.Nodes.Count(x => x.State == NodeState.Ok);
         }));
         
-        if (node.Id == B.LastSelectedNodeId) B.EmitEnginLastRunTime();
+        if (node.Id == PGraph.LastSelectedNodeId) B.EmitEnginLastRunTime();
     }
 
     private static void G_AfterNodePreviewLocked(Node sender, bool state)
@@ -305,7 +305,7 @@ public partial class GraphArea : Area
         EngineRect.FadeOutAndCollapse(0.5, 0);
         ResetStateIcon();
         // auto display
-        if (B.LastSelectedNodeId is not null) B.SafelyBuildNode(B.LastSelectedNodeId, true);
+        if (PGraph.LastSelectedNode is not null) B.SafelyBuildNode(PGraph.LastSelectedNode, true);
     }
 
     private void ResetStateIcon()
@@ -382,7 +382,7 @@ public partial class GraphArea : Area
 
             NodeProgress.Value = G.Nodes.Count(x => x.State == NodeState.Ok);
         }));
-        if (node.Id == B.LastSelectedNodeId) B.EmitEnginLastRunTime();
+        if (node.Id == PGraph.LastSelectedNodeId) B.EmitEnginLastRunTime();
     }
 
     private void Progress_ProgressUpdated()
@@ -494,7 +494,7 @@ public partial class GraphArea : Area
         // An unknown G.GraphTabIndex falls back to the first tab in the list, so at least one tab
         // must always exist.
         var gTab = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex) ?? ProjectSession.Terrain.GraphTabs[0];
-        Terrain.GraphTab.SelectedTab = gTab.Index;
+        ProjectSession.CurrentTerrainState.SelectedTab = gTab.Index;
 
         graph.ViewportZoom = gTab.ZoomFactor;
         graph.ViewportLocation = gTab.ViewportLocation.ToPoint();
@@ -766,7 +766,7 @@ public partial class GraphArea : Area
             GraphTabsListBox.SelectedItem = GraphTabsListBox.Items[i];
             break;
         }
-        Terrain.GraphTab.SelectedTab = index;
+        ProjectSession.CurrentTerrainState.SelectedTab = index;
     }
 
     internal void DeleteGraphTab(int index)

@@ -1221,7 +1221,7 @@ public partial class PropertyArea : Area
         if (ProjectSession.LastSelectedNode != null)
         {
             B.SafelyBuildNode(ProjectSession.LastSelectedNode, true);
-            ProjectSession.Instance.IsDirty = true;
+            ProjectSession.MarkModified();
         }
 
         ProjectSession.SetDirty();

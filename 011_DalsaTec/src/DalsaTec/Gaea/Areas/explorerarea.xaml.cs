@@ -121,7 +121,7 @@ public partial class ExplorerArea : Area
   private static void BtnUnderlay_Click(object sender, RoutedEventArgs e)
   {
     // if node underlay is 0 then Nothing is assigned
-    if (N.Previews.Underlay == 0 && N.Selected != null)
+    if (N.UnderlayNodeId == 0 && N.Selected != null)
     {
       if (O.Graph.Source.TryGetValue(N.Selected.Id, out var value))
       {
@@ -131,7 +131,7 @@ public partial class ExplorerArea : Area
     else
     {
       // Underlay has a value, so just select it
-      if (!O.Graph.Source.TryGetValue(N.Previews.Underlay, out var value)) return;
+      if (!O.Graph.Source.TryGetValue(N.UnderlayNodeId, out var value)) return;
       O.Graph.PanToElementLocation(value);
       value.Select();
     }
@@ -529,7 +529,7 @@ public partial class ExplorerArea : Area
     tviNode.SaveIcon = node.Node.SaveDefinition != null;
     tviNode.LockIcon = node.Node.IsPreviewLocked;
     tviNode.CustomColor = node.Node.CustomColor;
-    tviNode.UnderlayIcon = N.Previews.Underlay == node.Node.Id;
+    tviNode.UnderlayIcon = N.UnderlayNodeId == node.Node.Id;
     ApplyNodeIconState(tviNode, node);
 
     if (add)

@@ -73,15 +73,11 @@ public partial class LayerListItem : UserControl, IEditorControl
         toggle.Checked += Toggle_Checked;
         toggle.Unchecked += Toggle_Unchecked;
 
-        color.mcp.SetColor(WPF.ToWPFColor(blendLayer.Color, 1), true);
+        color.SetColor(WPF.ToWPFColor(blendLayer.Color, 1), true);
 
         color.ValueChanged -= Color_ValueChanged;
 
         color.ValueChanged += Color_ValueChanged;
-
-        color.mcp.OnColorUpdate -= LayerListItem_OnColorUpdate;
-
-        color.mcp.OnColorUpdate += LayerListItem_OnColorUpdate;
 
         // Unlike the other handlers this one is not removed before adding, so each Loaded adds one
         // more.

@@ -39,7 +39,7 @@ public partial class MapViewer
     /// </summary>
     public void SetNode(int id, string port = "Out")
     {
-        if (!Map.Nodes.TryGetValue(id, out var node))
+        if (!O.Nodes.TryGetValue(id, out var node))
         {
             return;
         }
@@ -85,7 +85,7 @@ public partial class MapViewer
 
     private void GenerateContextMenu()
     {
-        if (_nodeId < 0 || !Map.Nodes.TryGetValue(_nodeId, out var node))
+        if (_nodeId < 0 || !O.Nodes.TryGetValue(_nodeId, out var node))
         {
             surface.ContextMenu = null;
             return;
@@ -170,7 +170,7 @@ public partial class MapViewer
             return;
         }
 
-        if (_nodeId < 0 || !Map.Nodes.TryGetValue(_nodeId, out var node))
+        if (_nodeId < 0 || !O.Nodes.TryGetValue(_nodeId, out var node))
         {
             return;
         }

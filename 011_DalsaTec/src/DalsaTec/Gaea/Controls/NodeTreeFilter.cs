@@ -85,14 +85,14 @@ namespace DalsaTec.Gaea.Controls
             return criteria switch
             {
                 FilterCriteria.None => true,
-                FilterCriteria.MarkedForExport => node.Metadata.Classification == DalsaTec.Gaea.Engine.Fx.Classification.Terminator || node.SaveDefinition?.IsEnabled == true,
+                FilterCriteria.MarkedForExport => node.Metadata.Classification == DalsaTec.Gaea.Engine.Fx.Classification.Export || node.SaveDefinition?.IsEnabled == true,
                 FilterCriteria.Generators => node.Metadata.Classification == DalsaTec.Gaea.Engine.Fx.Classification.Generator,
                 FilterCriteria.Simulations => node.Metadata.Toolbox == DalsaTec.Gaea.Engine.Fx.NodeCategory.Simulate,
-                FilterCriteria.Colorizors => node.Metadata.Classification == DalsaTec.Gaea.Engine.Fx.Classification.Colorizor,
+                FilterCriteria.Colorizors => node.Metadata.Classification == DalsaTec.Gaea.Engine.Fx.Classification.Colorizer,
                 FilterCriteria.Exportable => node.Exportables.Length > 1,
                 FilterCriteria.Logic => node.Metadata.Family == "Routing",
                 FilterCriteria.Heavy => node.BuildTime > context.AverageBuildTime,
-                FilterCriteria.Orphans => !context.ConnectedNodeIds.Contains(node.Id) && node.Metadata.Classification != DalsaTec.Gaea.Engine.Fx.Classification.Terminator && node.SaveDefinition?.IsEnabled != true,
+                FilterCriteria.Orphans => !context.ConnectedNodeIds.Contains(node.Id) && node.Metadata.Classification != DalsaTec.Gaea.Engine.Fx.Classification.Export && node.SaveDefinition?.IsEnabled != true,
                 FilterCriteria.Errors => node.State == DalsaTec.Gaea.Engine.Fx.NodeState.Failed,
                 FilterCriteria.RequiresBaking => node.Metadata.RequiresBaking,
                 FilterCriteria.Bypassed => node.StateOverride == DalsaTec.Gaea.Engine.Fx.StateOverride.Bypass,

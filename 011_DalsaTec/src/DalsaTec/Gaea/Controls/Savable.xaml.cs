@@ -79,8 +79,8 @@ namespace DalsaTec.Gaea.Controls
             UpdatePortsMenuEnabledState();
             // Null for exportable nodes, since PopulatePorts returns before creating this item.
             if (mnuIgnoreColorSpace != null)
-                mnuIgnoreColorSpace.IsEnabled = node.SaveDefinition.Format is FileFormats.Png or FileFormats.Bmp
-                    or FileFormats.Jpg or FileFormats.Tga or FileFormats.Gif or FileFormats.Qoi;
+                mnuIgnoreColorSpace.IsEnabled = node.SaveDefinition.Format is FileFormats.PNG or FileFormats.Bmp
+                    or FileFormats.JPEG or FileFormats.TGA or FileFormats.Gif or FileFormats.Qoi;
         }
 
         private void DisplayLabel_GotFocus(object sender, RoutedEventArgs e)
@@ -432,8 +432,8 @@ namespace DalsaTec.Gaea.Controls
 
             // Accessed without a null check; the combo box shows only for non-exportable nodes,
             // where this item exists.
-            mnuIgnoreColorSpace.IsEnabled = node.SaveDefinition.Format is FileFormats.Png or FileFormats.Bmp
-                or FileFormats.Jpg or FileFormats.Tga or FileFormats.Gif or FileFormats.Qoi;
+            mnuIgnoreColorSpace.IsEnabled = node.SaveDefinition.Format is FileFormats.PNG or FileFormats.Bmp
+                or FileFormats.JPEG or FileFormats.TGA or FileFormats.Gif or FileFormats.Qoi;
         }
     }
 }

@@ -314,7 +314,7 @@ public class SearchBase : ContextMenu
 		// Non-portal items return null and are skipped by the caller.
 		if (item is not FoundItemPortal portalItem) return null;
 		// In/out ports get no port name suffix; other ports are shown as "Node - Port".
-		var portalLabel = portalItem.Port.Type.HasFlag(PortType.InOut) ? string.Empty : $" - {portalItem.Port.Name}";
+		var portalLabel = portalItem.Port.Type.HasFlag((PortType.In | PortType.Out)) ? string.Empty : $" - {portalItem.Port.Name}";
 		var parentNode = portalItem.Port.Parent;
 		var mi = new MenuItem { Header = $"{parentNode.Name} {portalLabel}" };
 		mi.DataContext = item;

@@ -261,7 +261,7 @@ public partial class SliderX
                 _slider.Ticks = new DoubleCollection([0, 30, 45, 60, 90]);
                 _slider.TickPlacement = TickPlacement.BottomRight;
                 break;
-            case TickType.Default:
+            case TickType.None:
             default:
                 ConfigureDefaultTicks();
                 break;

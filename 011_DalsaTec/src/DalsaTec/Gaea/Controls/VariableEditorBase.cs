@@ -324,7 +324,7 @@ public class VariableEditorBase : StackPanel
             case VarType.Color:
                 Engine.Color color = (Engine.Color)var.Value;
                 ColorPicker cp = new() { Content = var.Name };
-                cp.mcp.SetColor(WPF.ToWPFColor(color), true);
+                cp.SetColor(WPF.ToWPFColor(color), true);
                 cp.ValueChanged += Cp_ValueChanged;
                 control = cp;// For some reason DO NOT use AttachedProperties when creating ColorPickers in code behind
                 break;

@@ -111,7 +111,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
                 var supportedBackends = Device.GetAvailableDevices(out problems);
                 // Keyed by Id so each backend's checkbox can look up whether it is currently
                 // active.
-                var activeBackends = Device.GetActiveDevices().ToDictionary(x => x.Id);
+                var activeBackends = GetActiveDevices().ToDictionary(x => x.Id);
                 var scores = new Dictionary<string,double>();
                 if (!string.IsNullOrEmpty(problems))
                 {
@@ -331,7 +331,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
         User.Current.Compute ??= new Compute();
         // The saved list mirrors the devices active right now, since each checkbox click activates
         // or deactivates its backend immediately.
-        User.Current.Compute.Backends = Device.GetActiveDevices().Select(x => x.Id).ToList();
+        User.Current.Compute.Backends = GetActiveDevices().Select(x => x.Id).ToList();
     }
 
     private void BtnBenchmark_OnClick(object sender, RoutedEventArgs e)

@@ -44,7 +44,7 @@ public partial class NodeTab : UserControl, IOptionsTab
         chkAcceptOnLostFocus.IsChecked = User.Options.Interface.AcceptOnLostFocus;
 
         // Graph.
-        chkAllowPartialNodeSelection.IsChecked = User.Options.Graph.DragSelectionMode == SelectionMode.Partial;
+        chkAllowPartialNodeSelection.IsChecked = User.Options.Graph.DragSelectionMode == GraphControl.SelectionMode.Partial;
         lstDataViewIcons.SelectedIndex = (int) User.Options.Nodes.DataViewIcons;
 
         // Shortcuts.
@@ -74,8 +74,8 @@ public partial class NodeTab : UserControl, IOptionsTab
 
         // Graph.
         User.Options.Graph.DragSelectionMode = chkAllowPartialNodeSelection.IsChecked.GetValueOrDefault()
-            ? SelectionMode.Partial
-            : SelectionMode.Contained;
+            ? GraphControl.SelectionMode.Partial
+            : GraphControl.SelectionMode.Full;
         User.Options.Nodes.DataViewIcons = (IconState) lstDataViewIcons.SelectedIndex;
 
         // Shortcuts.
@@ -122,7 +122,7 @@ public partial class NodeTab : UserControl, IOptionsTab
         chkAcceptOnLostFocus.IsChecked = defaultOptions.Interface.AcceptOnLostFocus;
 
         // Graph.
-        chkAllowPartialNodeSelection.IsChecked = defaultOptions.Graph.DragSelectionMode == SelectionMode.Partial;
+        chkAllowPartialNodeSelection.IsChecked = defaultOptions.Graph.DragSelectionMode == GraphControl.SelectionMode.Partial;
         lstDataViewIcons.SelectedIndex = (int) defaultOptions.Nodes.DataViewIcons;
     }
 }

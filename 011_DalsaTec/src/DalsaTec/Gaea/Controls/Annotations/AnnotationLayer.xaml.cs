@@ -187,9 +187,9 @@ public partial class AnnotationLayer : UserControl, IDisposable
         }
         string symbol = note.Kind switch
         {
-            AnnotationKind.Camera => "▣",
+            AnnotationKind.CameraShot => "▣",
             AnnotationKind.Note => "✎",
-            AnnotationKind.Issue => "⚑",
+            AnnotationKind.Flag => "⚑",
             _ => "●"
         };
         return new TextBlock
@@ -349,7 +349,7 @@ public partial class AnnotationLayer : UserControl, IDisposable
         AddMenu(menu, "Go To / Restore Camera", () => controller.Activate(id));
         AddMenu(menu, "Edit...", () => EditRequested?.Invoke(id));
         // Only camera markers get the option to take the current camera.
-        if (controller.Store.Find(id)?.Kind == AnnotationKind.Camera)
+        if (controller.Store.Find(id)?.Kind == AnnotationKind.CameraShot)
         {
             AddMenu(menu, "Update from Current Camera", () => controller.UpdateCamera(id));
         }

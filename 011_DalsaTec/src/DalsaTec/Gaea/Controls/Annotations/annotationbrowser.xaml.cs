@@ -104,7 +104,7 @@ namespace DalsaTec.Gaea.Controls.Annotations
 
         void AddMarkerClick(object sender, RoutedEventArgs e)
         {
-            Create(AnnotationKind.Marker);
+            Create(AnnotationKind.Pin);
         }
 
         void AddNoteClick(object sender, RoutedEventArgs e)
@@ -114,7 +114,7 @@ namespace DalsaTec.Gaea.Controls.Annotations
 
         void AddCameraClick(object sender, RoutedEventArgs e)
         {
-            Create(AnnotationKind.Camera);
+            Create(AnnotationKind.CameraShot);
         }
 
         void Create(AnnotationKind kind)

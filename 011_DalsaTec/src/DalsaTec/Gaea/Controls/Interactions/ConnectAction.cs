@@ -95,7 +95,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                     var snapPosition = snapPort.GetGlobalPosition();
                     // Same edge offsets as TryStartConnect: 5 left of input ports, 6 right of
                     // output ports. Both ends meet the port graphic.
-                    var xOffset = snapPort.Direction == PortDirection.Input ? -5 : 6;
+                    var xOffset = snapPort.Direction == PortDirection.In ? -5 : 6;
                     Parent.Visual.X2 = snapPosition.X + xOffset;
                     Parent.Visual.Y2 = snapPosition.Y;
                     Parent.SetConnectionSolid();

@@ -239,7 +239,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
                     var portPosition = port.GetGlobalPosition();
                     // The line starts at the port's outer edge, with the same offsets
                     // ConnectAction uses when snapping.
-                    var xOffset = port.Direction == PortDirection.Input ? -5 : 6;
+                    var xOffset = port.Direction == PortDirection.In ? -5 : 6;
                     portPosition = new Point(portPosition.X + xOffset, portPosition.Y);
                     Parent.ChangeAction(Actions.Connect, mouseDown: true, setActive: true, startingPoint: portPosition);
                     // FromPort is set after the switch, since ChangeAction makes or resets the
