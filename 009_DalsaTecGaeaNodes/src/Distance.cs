@@ -213,16 +213,16 @@ public class Distance : Node
         {
             // The flat input is kept so that MultiplyByInput can reuse it after processing.
             float[] data = In.ToArray();
-            ig doProcessor = new();
+            MorphologyFilter doProcessor = new();
             // The falloff is turned into pixels, e.g. 1024 × 0.5 = 512. The flag passed is the
             // negation of InvertInput, and InvertOutput is passed as given.
-            var processedData = doProcessor.cxf(data, context.Resolution.X, context.Resolution.X * Falloff, Threshold, InvertInput == false, InvertOutput, true);
-            result = new(processedData);
+            var processedData = doProcessor.DistanceTransform(data, context.Resolution.X, context.Resolution.X * Falloff, Threshold, InvertInput == false, InvertOutput, true);
+            result = processedData.ToMap();
             if (MultiplyByInput)
             {
                 // Multiplies by the original input, or by one minus the input when InvertInput is
                 // set: a result of 0.8 over an input of 0.25 gives 0.2, or 0.6 when inverted.
-                result = new(Multiply(result.ToArray(), data, context.Resolution.X, InvertInput));
+                result = Multiply(result.ToArray(), data, context.Resolution.X, InvertInput).ToMap();
             }
         }
         else

@@ -299,8 +299,8 @@ public class Erosion2 : Node
             NoErosion ? 0f : ShapeSharpness,
             NoErosion ? 0f : ShapeDetailScale,
             Seed,
-            float1(DepositionBoost * 2f),
-            float1((DepositionBoost - 0.5f) * 2f),
+            (DepositionBoost * 2f).Saturate(),
+            ((DepositionBoost - 0.5f) * 2f).Saturate(),
             NoErosion);
 
         // A null result leaves all outputs uncommitted.

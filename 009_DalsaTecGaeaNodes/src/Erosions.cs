@@ -170,7 +170,7 @@ internal static class Erosions
             var r = ParallelErosion.Simulation(p, ref inputs, ref result);
             switch (r)
             {
-                case NativeResult.NativeOk:
+                case NativeResult.Success:
                     success = true;
                     cpuFallback = false;
                     break;

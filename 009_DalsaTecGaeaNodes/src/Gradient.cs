@@ -164,7 +164,7 @@ namespace DalsaTec.Gaea.Nodes
                 default:
                     // An unknown type gives a copy of the empty map, so the shared empty map is
                     // not altered by the mask below.
-                    result = EmptyMap(false, true).Copy();
+                    result = Map.Empty(true).Copy();
                     break;
             }
             

@@ -287,7 +287,7 @@ public class Import : Node
         if (string.IsNullOrWhiteSpace(Filename))
         {
             RenderAsHeightfield(true);
-            Commit(EmptyMap.Create(true), true, true);
+            Commit(Map.Empty(true), true, true);
             return;
         }
 

@@ -57,7 +57,7 @@ namespace DalsaTec.Gaea.Nodes
                     0.9f - Scale.Clamp(0, 0.03f),
                     Height + 0.4f,
                     0.3f, Seed, 5, 5).MixScale(0.2f, 5)
-                    , 2, 0.15f, Height, 0.3f, Direction + 90, Octaves, Seed + 4))[0];
+                    , 2, 0.15f, Height, 0.3f, Direction + 90, Octaves, Seed + 4)[0])[0];
         }
 
         internal static Map Mountain(Resolution resolution, float Scale = 0.5f, float Height = 1f, bool reduceDetail = false, // limits ranges etc.
@@ -356,7 +356,7 @@ namespace DalsaTec.Gaea.Nodes
                                         VoronoiProcedural.Off, 1, 0, 0, Seed, 0, 0, ScaleX, ScaleY);
 
             Map flaff = Noises.Perlin(resolution, 0.3f, PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, Seed + 1, NoiseWarpType.None, 0, 0, PerlinRidge.Off, 1, 1);
-            Map bop = Profiles.Terrace(flaff, 1f, 0.5f, 0.2f, 0, Seed + 3, false);
+            Map bop = Profiles.Terrace(flaff, 1, 0.5f, 0.2f, 0, Seed + 3, false);
 
             bop = Core.gr.cqh(bop, Warps.FractalWarp(bop, 0.75f - (Definition * 0.5f), 1.0f, false, 0,
                                          WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 2,

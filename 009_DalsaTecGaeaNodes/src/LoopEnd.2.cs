@@ -138,7 +138,7 @@ namespace DalsaTec.Gaea.Nodes
                      throw ExHelper.NodeCancelled("Node execution");
                   }
 
-                  var parent2 = Ins[1].Connections[0];
+                  var parent2 = Ins[1].Connections[0].TargetNode();
 
                   // For a Combine, each of its connected inputs is rebuilt in turn rather than the
                   // Combine itself.
@@ -148,7 +148,7 @@ namespace DalsaTec.Gaea.Nodes
 
                      for (var k = 0; k < ins.Length; k++)
                      {
-                        var p = ins[k].Connections[0];
+                        var p = ins[k].Connections[0].TargetNode();
                         p?.Build();
                      }
                   }

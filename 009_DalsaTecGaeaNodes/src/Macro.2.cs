@@ -71,7 +71,7 @@ namespace DalsaTec.Gaea.Nodes
          if (Asset == null)
          {
             // Clearing the version forces LoadMacro to run full setup for a freshly fetched asset.
-            var a = Macros.GetMacro(MacroId);
+            var a = Session.Project.GetMacro(MacroId);
 
             if (a != null)
             {
@@ -121,7 +121,7 @@ namespace DalsaTec.Gaea.Nodes
             if (Ports.Any(x => x.Name == io.Name)) continue;
 
             var portType = PortType.In;
-            if (io.Direction == 1) portType = PortType.Out;
+            if (io.Direction == TransferDirection.Output) portType = PortType.Out;
             if (!io.IsOptional) portType |= PortType.Required;
 
             Ports.Add(new Port(io.Name, portType));
@@ -209,16 +209,16 @@ namespace DalsaTec.Gaea.Nodes
 
             // The macro asset becomes current while running, with the previous asset kept in slot
             // 0; the finally block always restores the current terrain and pops the head.
-            Project.PushAssetsHead();
-            var cur = Project.CurrentAsset;
-            Project.CurrentAsset = (Asset)Asset;
-            Project.Assets[0] = cur;
+            Session.Project.PushAssetsHead();
+            var cur = Session.Project.CurrentAsset;
+            Session.Project.CurrentAsset = (Asset)Asset;
+            Session.Project.Assets[0] = cur;
 
             // Node variable values override the shared variable table before the graph runs.
-            foreach (var v in Variables) Variables_.Vars[v.Key] = v.Value;
+            foreach (var v in Variables) AssetAutomation.Variables[v.Key] = v.Value;
 
             var outs = Asset.Terrain.Nodes.Values.Where(x => x is MacroPort)
-               .Cast<MacroPort>().Where(x => x.Direction == 1).ToArray();
+               .Cast<MacroPort>().Where(x => x.Direction == TransferDirection.Output).ToArray();
 
             var ios = Asset.Terrain.Nodes.Values.Where(x => x is MacroPort)
                .Cast<MacroPort>().Where(x => x.Direction == 0).ToArray();
@@ -271,8 +271,8 @@ namespace DalsaTec.Gaea.Nodes
 
          finally
          {
-            Project.CurrentAsset = Project.CurrentTerrain;
-            Project.PopAssetsHead();
+            Session.Project.CurrentAsset = Session.Project.CurrentTerrain;
+            Session.Project.PopAssetsHead();
          }
       }
    }

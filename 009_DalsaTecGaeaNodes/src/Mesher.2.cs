@@ -360,7 +360,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             // Adaptive topology needs a power-of-2 terrain width. The same check is repeated in
             // ExportMap because export can be reached without Build.
-            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Session.Terrain.Width, false))
+            if (Topology == Topology.Adaptive && !System.Numerics.BitOperations.IsPow2((int)Session.Terrain.Width))
             {
                 throw ExHelper.NodeFailed("Adaptive topology currently requires a power-of-2 map size");
             }
@@ -419,7 +419,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             ArgumentNullException.ThrowIfNull(map, "map");
 
-            if (Topology == Topology.Adaptive && !Engine.Math.IsPowerOf2((int)Session.Terrain.Width, false))
+            if (Topology == Topology.Adaptive && !System.Numerics.BitOperations.IsPow2((int)Session.Terrain.Width))
             {
                 throw ExHelper.NodeFailed("Adaptive topology export currently requires a power-of-2 map size");
             }

@@ -51,7 +51,7 @@ public class Meshify : Node
     public Meshify()
     {
         Name = "Meshify";
-        Ports.Add(new Port(PortGuids.In, PortType.Image) { RenderIntent = RenderIntent.Color });
+        Ports.Add(new Port("In", PortType.Image) { RenderIntent = RenderIntent.Color });
         Ports.Add(new Port("heightOut", PortType.Data) { RenderIntent = RenderIntent.Color });
         Ports.Add(new Port("control", PortType.Data) { RenderIntent = RenderIntent.Height });
         Version = 1;

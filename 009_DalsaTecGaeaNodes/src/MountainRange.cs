@@ -1,6 +1,8 @@
 using System;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Utilities;
+using static DalsaTec.Gaea.Engine.Utilities.Transformer;
 using DalsaTec.Gaea.Nodes.Core;
 using static DalsaTec.Gaea.Nodes.DisplayText;
 
@@ -207,7 +209,7 @@ namespace DalsaTec.Gaea.Nodes
                 // The kept map is copied before DisposeAll, because disposing the array would
                 // otherwise release the map still in use.
                 mfe = mfes[0].Copy();
-                Erosions.DisposeAll(mfes);
+                mfes.DisposeAll();
                 // Scaling back to context.Resolution puts the final map on the output resolution,
                 // so the second erosion works at full detail.
                 mfe = Transformer.Resize(mfe, context.Resolution, ResizeMethod.BSpline);
@@ -217,7 +219,7 @@ namespace DalsaTec.Gaea.Nodes
                 Map[] sfs = Erosions.PE(mfe, null, 3f, 75, 0, 0.31f, 0, 0.02f, 0, 0.025f, 0, 0.25f, 0.2f, 0.1f, 0.25f, Seed + 4, 0.4f, 0, false);
                 // Same copy-then-dispose rule as the first pass.
                 mfe = sfs[0].Copy();
-                Erosions.DisposeAll(sfs);
+                sfs.DisposeAll();
 
                 Commit(mfe);
                 // Returning here keeps the New type from also running the range generator below,

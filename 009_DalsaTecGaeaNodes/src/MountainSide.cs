@@ -166,7 +166,7 @@ public class MountainSide : Node
 			// committed unmasked.
 			if (this.In.IsConnected)
 			{
-				map *= gr.cqh(this.In);
+				map *= this.In.GetMap();
 			}
 			this.Commit(map, true, true);
 			// The return keeps the Perlin result from running on into the slope path below.
@@ -230,7 +230,7 @@ public class MountainSide : Node
 		}
 		if (this.In.IsConnected)
 		{
-			slope *= gr.cqh(this.In);
+			slope *= this.In.GetMap();
 		}
 		this.Commit(slope, true, true);
 	}

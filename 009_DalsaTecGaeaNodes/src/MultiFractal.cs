@@ -461,7 +461,7 @@ public class MultiFractal : Node
 		{
 			// A connected input multiplies the noise and so masks it; otherwise the raw noise is
 			// committed.
-			val = val * gr.cqh(this.In);
+			val = val * this.In.GetMap();
 		}
 		// Commit starts a render with the full effects chain, the same flags that MountainSide
 		// passes.

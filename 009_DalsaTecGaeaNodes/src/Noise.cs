@@ -134,7 +134,7 @@ public class Noise : Node
 			ConstantNoiseType.Perlin => RandomNoises.Perlin(base.context.Resolution, Height, Seed), 
 			ConstantNoiseType.Gaussian => RandomNoises.Gaussian(base.context.Resolution, Seed, 0f, Height), 
 			ConstantNoiseType.Fixed => RandomNoises.Fixed(base.context.Resolution, (int)(247f * Density), RelativeDensity, 0f, Height, Seed), 
-			ConstantNoiseType.Micro => NoiseBlends.Micro(input, Warps.FractalWarp(input, 163f, Density * 81f, true, 0f, WarpNoiseType.Perlin, 0.5f, 2, 1f, false, 1u, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed, null, 0f, 88f, 106f), Height), 
+			ConstantNoiseType.Micro => NoiseBlends.Micro(input, Warps.FractalWarp(input, 163f, Density * 81f, true, 0f, WarpNoiseType.Perlin, 0.5f, 2, 1f, false, 1, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed, null, 0f, 88f, 106f), Height), 
 			_ => RandomNoises.Random(base.context.Resolution, 0f, Height, Seed), 
 		};
 		if (input != null)

@@ -104,11 +104,11 @@ namespace DalsaTec.Gaea.Nodes
             // Pattern matching on the upstream node: a Debris with ExportPointCloud set supplies
             // its points as an array, and a Rivers with ExportHeadwaters set supplies
             // pointCloud.Data, or null when its point cloud is absent.
-            if (In is Debris debris && debris.ExportPointCloud)
+            if (In.GetConnectedNode() is Debris debris && debris.ExportPointCloud)
             {
                 pointCloud = debris.pointCloud.ToArray();
             }
-            else if (In is Rivers rivers && rivers.ExportHeadwaters)
+            else if (In.GetConnectedNode() is Rivers rivers && rivers.ExportHeadwaters)
             {
                 pointCloud = rivers.pointCloud?.Data;
             }

@@ -748,7 +748,7 @@ internal static class Profiles
 
     internal static Map Filter(this Map map, float frequency, float gain, float q, FilterMode a, bool keepDC)
     {
-        return HeightFilter.OnFilter(map, frequency, gain, q, a, keepDC);
+        return FrequencyFilter.Run(map, frequency, gain, q, a, keepDC);
     }
 
     /// <summary>

@@ -185,7 +185,7 @@ public class Road : Node
         if(file == null || TexturePreset == RoadPreset.None){ roadTex = null; return; }
         
         using MagickImage mi = new(Paths.Resources + "/RoadTextures/" + file);
-        roadTex = new Map(mi);
+        roadTex = mi.ToMap(false);
     }
     
     /// <summary>

@@ -123,7 +123,7 @@ namespace DalsaTec.Gaea.Nodes
 
                 // Rotation inputs are fractions of a full turn: 0..1 maps to 0..360 degrees.
                 Transformer.MultiTransform(stamp, target, pos, new Vector2(size), 360f * rnd.NextFloat(minmax_rot.X, minmax_rot.Y), height,
-                    mode, (Transformer.TransformQuality)Quality, falloff, true); // true for FadeResults
+                    mode == BombBlendMode.Add ? Transformer.BlendMode.Add : Transformer.BlendMode.Max, (Transformer.TransformQuality)Quality, falloff, true); // true for FadeResults
 
             }
 

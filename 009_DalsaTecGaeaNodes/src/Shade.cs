@@ -116,8 +116,8 @@ namespace DalsaTec.Gaea.Nodes
         {
             // baseLayer is the colour that gets shaded, and shades is the height source handed to
             // the renderer as the surface to light.
-            var baseLayer = Ins["In"]?.Copy();
-            var shades = Ins["Mask"]?.Copy();
+            var baseLayer = GetPort("In")?.Copy();
+            var shades = GetPort("Mask")?.Copy();
 
             if (baseLayer == null)
                 throw ExHelper.RequiredNotConnected("In");

@@ -128,7 +128,7 @@ internal static class Texturize
                 throw new ArgumentOutOfRangeException(nameof(type), type, null);
         }
 
-        var nodes = FxMan.Nodes.Where(x =>
+        var nodes = ProjectSession.Terrain.Nodes.Values.Where(x =>
         {
             // Only nodes that have finished simulating or baking contribute; nodes without
             // accumulation metadata are skipped.

@@ -72,8 +72,8 @@ public class ThermalShaper : Node
     var parameters = new ThermalShaperFunction.Parameters
     {
       Resolution = map1.Resolution,
-      Width = Workspace.Terrain.Width,
-      Height = Workspace.Terrain.Height,
+      Width = ProjectSession.Terrain.Width,
+      Height = ProjectSession.Terrain.Height,
       Scale = Scale,
       Influence = Influence,
       Shape = Shape,

@@ -138,7 +138,7 @@ public partial class Transform3D : Node
         var parameters = new MeshRasterizer.Parameters
         {
             Resolution = context.Resolution,
-            HeightMultiplier = App.Workspace.Project.Terrain.Height / App.Workspace.Project.Terrain.Width,
+            HeightMultiplier = ProjectSession.Terrain.Height / ProjectSession.Terrain.Width,
             Pitch = Pitch,
             Roll = Roll,
             Yaw = Yaw,

@@ -667,7 +667,7 @@ public partial class Trees : Node
         if (ExclusionTrim > 0f)
             custom = Remap(custom, ExclusionTrim, 1f);
         if (ExclusionExpansion > 0f)
-            custom = ig.Dilate(custom, KernalType.Circle, 0.081f * ExclusionExpansion, 1, 0f);
+            custom = MorphologyFilter.Dilate(custom, KernalType.Circle, 0.081f * ExclusionExpansion, 1, 0f);
         Clamp01(custom);
         return custom;
     }

@@ -205,7 +205,7 @@ public class Unreal : Node
         }
 
         // Create export definition.
-        SaveDefinition ??= new(Id, Name, FileFormats.Png16);
+        SaveDefinition ??= new(Id, Name, FileFormats.PNG16);
     }
 
     /// <summary>
@@ -222,7 +222,7 @@ public class Unreal : Node
 
         // if we are in the editor, create a export definition
         if (context.ApplicationMode != ApplicationMode.Bake)
-            SaveDefinition = new(Id, "", FileFormats.Png16) { Filename = "" };
+            SaveDefinition = new(Id, "", FileFormats.PNG16) { Filename = "" };
 
         // output
         var idx = 0;
@@ -354,7 +354,7 @@ public class Unreal : Node
         // to one.
         var idx = Outs.ToList().IndexOf(port);
         var prefix = UnrealFriendlyNaming ? GetPrefix(idx) : "";
-        var suffix = CommonUtilities.FileFormatExtensions[FileFormats.Png16];
+        var suffix = IoHelpers.FileFormatExtensions[FileFormats.PNG16];
 
         if (map != null)
         {

@@ -242,7 +242,7 @@ public class Warp : Node
         {
             // Each channel's data is copied into a standalone map before warping, so the input
             // itself is left untouched.
-            result[i] = Warps.FractalWarp(source[i].Data.ToMap(), Size, Strength, false, ZScale, NoiseType, Perturbation, Complexity, Roughness, Normalized,
+            result[i] = Warps.FractalWarp(source.GetMap()[i].Data.ToMap(), Size, Strength, false, ZScale, NoiseType, Perturbation, Complexity, Roughness, Normalized,
                 Iterations,
                 (IterativeWarpMode)Mode, EdgeBehaviour, Seed, Ins[1], Modulation,
                 ModulationDirection, 100f);

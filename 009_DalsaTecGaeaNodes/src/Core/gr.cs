@@ -316,7 +316,7 @@ namespace DalsaTec.Gaea.Nodes.Core
             a.GetMinMax(out float clip, out float mask);
             // Maps the new range [clip, mask] back to the original [source, result], so the offset
             // changes shape rather than the overall height range.
-            a = a.Curve(clip, mask, source, result);
+            a = a.Remap(clip, mask, source, result);
             return a;
         }
         

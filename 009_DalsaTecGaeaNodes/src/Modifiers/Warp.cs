@@ -20,7 +20,7 @@ namespace DalsaTec.Gaea.Nodes.Modifiers
             {
                 // The same seed and the parent's id are used for every channel, so the channels
                 // are warped alike; edges clamp rather than wrap.
-                maps[i] = map[i].Data.ResolutionIndependent(true).FractalWarp(
+                maps[i] = map[i].Data.ToMap().FractalWarp(
                     Size, Strength, true, 0f, WarpNoiseType.Simplex, 0.5f, 213, 0.5f,
                     false, 1, IterativeWarpMode.Streaming, EdgeBehaviour.Clamp, Parent.Id
                 );

@@ -398,7 +398,7 @@ public class Vector : Node
 		// the build stops. The generators below therefore always get at least three points.
 		if (Spline == null || Spline.Count < 3)
 		{
-			Commit(EmptyField.Create(true), true, true);
+			Commit(Engine.Map.Empty(true), true, true);
 			return;
 		}
 		// Settings reach the generators only through this profile. A parameter that is not copied

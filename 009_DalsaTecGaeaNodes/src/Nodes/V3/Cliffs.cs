@@ -154,7 +154,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3 {
         /// a series of operations to simulate different cliff formations. The resulting map is committed to the
         /// context.</remarks>
         internal override void Build() {
-            Map source = InputHelper.Prepare(In);
+            Map source = In.GetCopy();
 
             // Igneous
             if ((int)Type == ConstantPool.Int(3))
@@ -334,7 +334,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3 {
             {
                 // Item1 of the Rivers result is copied, so this branch holds its own map
                 // independent of the returned tuple.
-                Map sandstoneMap = Waters.Rivers(InputHelper.Prepare(In),
+                Map sandstoneMap = Waters.Rivers(In.GetCopy(),
                                                                null, 
                                                                ConstantPool.Int(88),
                                                                ConstantPool.Float(2),
