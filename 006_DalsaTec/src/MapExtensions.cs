@@ -369,6 +369,8 @@ internal static class MapExtensions
 
     internal static Map Normalize(this Map map) => MapFlip.AutoLevels(map);
 
+    internal static Map FlipVertical(Map map) => Adjustments.FlipY(map);
+
     internal static Map Clut(this Map map, Color[] colors) => DalsaTec.Gaea.Engine.Processing.Cluter.ApplyColorRamp(map, colors);
 
     internal static Map Clut(this Map map, Vector3[] palette) => DalsaTec.Gaea.Engine.Processing.Cluter.ApplyPaletteMap(map, palette);

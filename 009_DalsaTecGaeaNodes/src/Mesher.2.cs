@@ -507,7 +507,7 @@ namespace DalsaTec.Gaea.Nodes
                     Session.Terrain.Height * scale),
                 UseWorldScale = useWorldScale,
                 CenterMesh = CenterPivot,
-                Topology = MeshTopology.Structured,
+                Topology = MeshTopology.Grid,
                 UVMode = UVMode,
                 FlipV = FlipV,
                 VOrigin = UVOrigin,

@@ -173,7 +173,7 @@ public class Unreal : Node
         VisibilityTable[nameof(Map10)] = UnrealFriendlyNaming ? Ins.Length > 9 : false;
 
         // Set the lod information.
-        var res = context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution;
+        var res = (Resolutions)(context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution);
         if (AutomaticSize == false)
         {
             // In manual sizing the label reports the project resolution, not TargetSize; any
@@ -215,7 +215,7 @@ public class Unreal : Node
     {
         // error-handling
         if (In.IsConnected == false) return;
-        var res = context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution;
+        var res = (Resolutions)(context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution);
         // Resolutions are compared by enum order, so this relies on every value above x8129 being
         // declared after it.
         if (res > Resolutions.x8129) throw ExHelper.NodeFailed("Target Unreal resolution is too high. Max is 8129.");
@@ -330,7 +330,7 @@ public class Unreal : Node
     {
         if (AutomaticSize)
         {
-            var res = context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution;
+            var res = (Resolutions)(context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution);
             // Unlike the label in UpdateUI, this lookup has no fallback: a resolution missing from
             // UELookup throws here during build and export.
             return UELookup[(int)res];

@@ -57,6 +57,9 @@ public class Var : Node
     }
 
 
+    /// <summary>The variables of the asset being built.</summary>
+    private static Dictionary<string, Variable> GraphVariables => AssetAutomation.Variables;
+
     internal override void Build()
     {
         // An empty map is still committed so downstream nodes receive an output even though this

@@ -15,6 +15,18 @@ namespace DalsaTec.Gaea.Nodes
         internal static void Remove(int node) => ProjectSession.ClearCacheCollection(node, CacheClusters.Primary);
     }
 
+    /// <summary>The user preferences, called by export nodes under this name.</summary>
+    internal static class Garden
+    {
+        internal static Preferences Preferences => NodeRegistry.Preferences;
+    }
+
+    /// <summary>Copies a buffer read back from the native erosion core into a managed array.</summary>
+    internal static class PoolArray
+    {
+        internal static float[] ToFloat(float[] data) => (float[])data.Clone();
+    }
+
     internal static class JoinedHelpersA
     {
         /// <summary>Keeps the current first asset in a new slot 0 while a macro runs; PopAssetsHead drops it again.</summary>

@@ -10,3 +10,36 @@ namespace DalsaTec.Gaea.Nodes
         internal static Map Copy(this Port port) => port.GetConnectedMap()?.Copy();
     }
 }
+
+namespace DalsaTec.Gaea.Nodes
+{
+    internal static class PortThumbprints
+    {
+        extension(Port port)
+        {
+            /// <summary>The thumbprint of the node feeding this port; empty when nothing is connected.</summary>
+            internal Guid Thumbprint => port.GetConnectedNode()?.Thumbprint ?? Guid.Empty;
+        }
+    }
+
+    internal static class CurrentPreferences
+    {
+        extension(DalsaTec.Gaea.Engine.Preferences)
+        {
+            /// <summary>The preferences the plugin registry loaded.</summary>
+            internal static DalsaTec.Gaea.Engine.Preferences Current => global::PluginRegistry.Preferences;
+        }
+    }
+}
+
+namespace DalsaTec.Gaea.Nodes
+{
+    internal static class MathXExpressions
+    {
+        extension(MathX)
+        {
+            /// <summary>The engine's automation expression: x in the expression stands for the value.</summary>
+            internal static float EvaluateExpression(string expression, float value) => global::AssetAutomation.EvaluateExpression(expression, value);
+        }
+    }
+}

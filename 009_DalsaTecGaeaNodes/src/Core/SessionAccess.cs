@@ -41,6 +41,9 @@ internal static class NodeIds
 internal static class Application
 {
     internal static ApplicationMode Mode => ProjectSession.AppMode;
+
+    /// <summary>Drops the thumbnail buffer held under this thumbprint, so the node's thumbnail is drawn afresh.</summary>
+    internal static void QueueForRebuild(Guid thumbprint) => ProjectSession.RemoveThumbprintBuffer(thumbprint);
 }
 
 internal static class constants

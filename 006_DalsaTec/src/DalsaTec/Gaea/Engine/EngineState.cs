@@ -33,4 +33,6 @@ public enum EngineState
     Run,
     Standby,
     Started,
+    Loop,
+    Session,
 }

@@ -16,4 +16,5 @@ public enum NativeResult
     ERR_CPP_CORE_UNHANDLED_EXCEPTION,
     ERR_INVALID_RESOURCE,
     WARNING_VALIDATION_CPU_FALLBACK_USED,
+    UnsupportedResolution,
 }

@@ -35,6 +35,9 @@ public enum VarType
     Selector,
     Sfe,
     String,
+    // Set by the Var node from its expression: Increment as float, Delta as int
+    Increment,
+    Delta,
 }
 
 public enum VarUIDecoration

@@ -49,4 +49,5 @@ public enum NodeState
     Red,
     Script,
     Yellow,
+    Simulated,
 }

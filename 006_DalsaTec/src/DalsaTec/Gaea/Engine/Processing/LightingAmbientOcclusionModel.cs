@@ -14,6 +14,8 @@ public enum LightingAmbientOcclusionModel
     ambientOcclusionRaytraced,
     Horizon,
     Soft,
+    Accumulation,
+    Directional,
     // Names the render nodes use
     GTAO = Horizon,
     BruteForce = Raytraced,

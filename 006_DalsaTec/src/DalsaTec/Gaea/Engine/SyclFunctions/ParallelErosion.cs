@@ -31,4 +31,18 @@ public static class ParallelErosion
         [MarshalAs(UnmanagedType.I1)]
         public bool noErosion;
     }
+
+    /// <summary>
+    /// Runs the ParallelErosionSimulation kernel on a copy of the first map; the optional second
+    /// map is the precipitation mask. result holds height, flow, deposition, second deposition
+    /// and wear, in the kernel's order.
+    /// </summary>
+    public static NativeResult Simulation(Parameters parameters, ref (Map, Map) maps, ref (Map, Map, Map, Map, Map) result)
+    {
+        var height = maps.Item1.Copy();
+        Map flow = new(height.Resolution), deposition = new(height.Resolution), deposition2 = new(height.Resolution), wear = new(height.Resolution);
+        var r = Sycl.Functions.ParallelErosionSimulation!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), height.Data, maps.Item2?.Data, flow.Data, deposition.Data, deposition2.Data, wear.Data, parameters, InteropBridge.defaultInteropBridge);
+        result = (height, flow, deposition, deposition2, wear);
+        return r;
+    }
 }

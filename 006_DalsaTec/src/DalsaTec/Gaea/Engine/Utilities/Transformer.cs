@@ -97,7 +97,9 @@ public static partial class Transformer
     Internal = LinearFast,
     BiCubic = HighQuality,
     Bicubic = HighQuality,
-    Fit = HighQuality
+    Fit = HighQuality,
+    MidPoint = HighQuality, // ResizeMultiStep halves step by step
+    BSpline = OverSmooth // ResizeSoft filters with a cubic B-spline
   }
 
   /// <summary>
@@ -2129,6 +2131,9 @@ public static partial class Transformer
 
     return worker.result;
   }
+
+  /// <summary>The name the nodes call ExtractRegion by.</summary>
+  internal static Map Crop(Map source, int offsetX, int offsetY, Resolution size) => ExtractRegion(source, offsetX, offsetY, size);
 
   /// <summary>
   /// Copies size pixels, starting at (offsetX, offsetY), into a new map channel by channel. The

@@ -86,6 +86,7 @@ public enum FileFormats
     Bmp,
     Gif,
     Qoi,
+    PointCloud,
 }
 
 // Export Enums
