@@ -246,7 +246,7 @@ public sealed partial class GraphControl : Control
 	private void GroupUnCollapsed(GroupElement groupElement)
 	{
 		ShowGroupItems(groupElement);
-		Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)RedrawConnections);
+		Dispatcher.BeginInvoke(DispatcherPriority.Render, (System.Action)RedrawConnections);
 	}
 	
 	private void ShowGroupItems(GroupElement groupElement)

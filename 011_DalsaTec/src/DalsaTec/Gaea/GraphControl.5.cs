@@ -834,7 +834,7 @@ namespace DalsaTec.Gaea
 				if (PGraph.UnderlayNodeId == node.Id)
 				{
 					PGraph.UnderlayNodeId = newNode.Id;
-					Terrain.CurrentTerrain.UnderlayNode = newNode.Id;
+					Terrain.CurrentTerrain.State.UnderlayNode = newNode.Id;
 				}
 
 				// The old node is removed from the model before the new element is added. The old

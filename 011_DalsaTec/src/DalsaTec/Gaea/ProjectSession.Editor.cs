@@ -6,8 +6,6 @@ namespace DalsaTec.Gaea;
 
 internal static class SessionEditorMembers
 {
-    private static int underlayNodeId;
-
     extension(ProjectSession)
     {
         internal static Node LastSelectedNode { get => ProjectSession.SelectedNode; set => ProjectSession.SelectedNode = value; }
@@ -21,8 +19,19 @@ internal static class SessionEditorMembers
         internal static string FileName { get => ProjectSession.ProjectPath; set => ProjectSession.ProjectPath = value; }
         internal static Shell Shell => O.Shell;
         internal static Dictionary<string, Variable> Variables => AssetAutomation.Variables;
-        internal static int UnderlayNodeId { get => underlayNodeId; set => underlayNodeId = value; }
-        internal static int UnderlayId { get => underlayNodeId; set => underlayNodeId = value; }
+        internal static int UnderlayNodeId { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }
+        internal static int UnderlayId { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }
+        /// <summary>Tells the views the underlay moved: to the node now set, or off the selected node when none is.</summary>
+        internal static void OnUnderlayNodeIdChanged()
+        {
+            if (ProjectSession.Terrain?.Nodes.GetValueOrDefault(ProjectSession.CurrentTerrainState.UnderlayNode) is { } node) G.RaiseNodeUnderlay(node);
+            else G.RaiseNodeUnunderlay(ProjectSession.SelectedNode);
+        }
+        /// <summary>The migration report of the project last opened (null when nothing was migrated).</summary>
+        internal static Engine.Services.IO.MigrationReport Startup => ProjectSession.LastMigration;
+        /// <summary>The variables changed: the variable views refresh.</summary>
+        internal static void UpdateVariables() => AssetAutomation.RaiseVariablesRefreshed();
+        internal static CurrentPortion CurrentPortion { get => ProjectSession.Portion; set => ProjectSession.Portion = value; }
         internal static Node CurrentNode => ProjectSession.SelectedNode;
         internal static int BuildNodeId => ProjectSession.CurrentNodeId;
         internal static string BuildDirectory => BuildOrchestrator.OutputFolder;

@@ -527,7 +527,7 @@ namespace DalsaTec.Gaea
             // An explicit name wins. Otherwise only the file part of the session path is used.
             var tmpName = name ?? Path.GetFileName(ProjectSession.Filename);
             txbFileName.Text = Path.GetFileNameWithoutExtension(tmpName);
-            Title = $"Gaea {Assembly.Version} ({Assembly.Version.Revision}) - {tmpName}";
+            Title = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) - {tmpName}";
         }
 
         private void CommandImportImage()

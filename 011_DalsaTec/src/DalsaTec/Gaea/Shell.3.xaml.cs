@@ -43,9 +43,9 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-0B93D2");
 
-            // Import state is held for the whole method and put back to Success only at the end.
-            // If an exception escapes on the way, the terrain stays in Import.
-            Terrain.State = ExecutionContext.Import;
+            // Import state is held for the whole method and put back to Unknown (the engine's reset value) only at the end.
+            // If an exception escapes on the way, the terrain stays in Importing.
+            Terrain.State = ExecutionContext.Importing;
 
             // local hashset of taken tab indexes
             var tabIndexes = ProjectSession.Terrain.GraphTabs.Select(x => x.Index).ToHashSet();
@@ -323,7 +323,7 @@ namespace DalsaTec.Gaea
             EntryPoint.GraphArea.SelectGraphTab(value);
 
             // restore state
-            Terrain.State = ExecutionContext.Success;
+            Terrain.State = ExecutionContext.Unknown;
         }
 
         /// <summary>
@@ -620,7 +620,7 @@ namespace DalsaTec.Gaea
 
             if (HasUnsavedChanges)
             {
-                var response = MboxService.MBox(this, Messages.Shell_SaveUnsavedChanges_Msg, Messages.Shell_SaveUnsavedChanges_Title, MessageBoxButton.YesNoCancel, icon: QTaskDialogIcon.Question, additionalInfo: cacheInfo, overflowImage: QTaskDialogIcon.Information).Result;
+                var response = MboxService.MBox(this, Messages.Shell_SaveUnsavedChanges_Msg, Messages.Shell_SaveUnsavedChanges_Title, MessageBoxButton.YesNoCancel, tdi: QTaskDialogIcon.Question, footer: cacheInfo, icon: QTaskDialogIcon.Information).Result;
 
                 result = response switch
                 {
@@ -801,7 +801,7 @@ namespace DalsaTec.Gaea
                     details.AppendLine("These must be installed as well or this macro will not function.");
                 }
 
-                var result2 = MboxService.MBox(this, details.ToString(), $"Install Macro {data.Metadata.Name}?", MessageBoxButton.YesNo, icon: QTaskDialogIcon.Shield, additionalInfo: "WARNING: Do not install macros from sources you do not trust.", overflowImage: QTaskDialogIcon.Warning).Result;
+                var result2 = MboxService.MBox(this, details.ToString(), $"Install Macro {data.Metadata.Name}?", MessageBoxButton.YesNo, tdi: QTaskDialogIcon.Shield, footer: "WARNING: Do not install macros from sources you do not trust.", icon: QTaskDialogIcon.Warning).Result;
 
                 if (result2 == QTaskDialogButtonResult.Cancel || result2 == QTaskDialogButtonResult.No)
                 {

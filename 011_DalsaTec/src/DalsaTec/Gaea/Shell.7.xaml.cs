@@ -39,7 +39,7 @@ public partial class Shell
 		var tree = Graph.Get(O.ActiveNode)
 						.ToArray();
 
-		using ProgressDialog dialog = new("Preparing caches 8K Preview", "Please wait", allowCancellation: true);
+		using ProgressDialog dialog = new("Preparing caches 8K Preview", "Please wait");
 
 		// Caches are built off the UI thread first; rendering starts only after they are ready.
 		await Task.Run(() => BuildManager.Build(ctx, tree));
@@ -48,7 +48,7 @@ public partial class Shell
 
 		// The render dialog is created once and reused on later calls.
 		if (_px == null)
-			_px = new("Rendering 8K Preview", "Please wait", allowCancellation: true);
+			_px = new("Rendering 8K Preview", "Please wait");
 
 		await Task.Run(() => BuildManager.Render());
 	}
@@ -61,7 +61,7 @@ public partial class Shell
 	{
 		if (O.ActiveNode != null)
 		{
-			using ProgressDialog dialog = new($"Rendering at {resolution} x {resolution}", "Please wait", allowCancellation: true);
+			using ProgressDialog dialog = new($"Rendering at {resolution} x {resolution}", "Please wait");
 			// A resolution of 0 clears the override so the node falls back to its normal
 			// resolution.
 			O.ActiveNode.OverrideResolution = resolution == 0

@@ -87,7 +87,7 @@ public partial class Shell : Window
                     RecoverOrphans();
                     ChangeFilenameColor(makeRed: false);
                     RecreateGraphFromTerrain();
-                    O.GraphArea.GraphTabSelectionChanged(forceRun: true);
+                    O.GraphArea.GraphTabSelectionChanged();
                     miBakePersistData.IsChecked = O.Session.Settings.Runtime.PersistOnSave;
                     switch (O.Session.Settings.Viewport.Settings.RenderMode)
                     {

@@ -83,7 +83,7 @@ public partial class Shell
 			autoDismiss: true);
 
 		using ProgressDialog dialog =
-			new("Baking", $"{O.ActiveNode.Name} is being baked. Please wait...", allowCancellation: false);
+			new("Baking", $"{O.ActiveNode.Name} is being baked. Please wait...");
 
 		// Bake root node
 		await Task.Run(() =>

@@ -177,10 +177,10 @@ namespace DalsaTec.Gaea
             regionMenuItem.Items.Add(standard);
             regionMenuItem.Items.Add(new Separator());
             regionMenuItem.Items.Add(new MenuItem() { Header ="Regions", IsEnabled = false });
-            if (Terrain is not { Terrain.Regions: not null })
+            if (ProjectSession.Terrain is not { Regions: not null })
                 return;
 
-            foreach (var region in Terrain.Terrain.Regions)
+            foreach (var region in ProjectSession.Terrain.Regions)
             {
                 var mi = new MenuItem
                 {
@@ -411,7 +411,7 @@ namespace DalsaTec.Gaea
             var visibility = Visibility.Collapsed;
             // The region entries and their separator are shown only for a non-empty terrain with
             // at least one region, and the region menu is filled only then.
-            if (!Terrain.EmptyTerrain && Terrain.Terrain.Regions != null && Terrain.Terrain.Regions.Count >= 1)
+            if (!Terrain.EmptyTerrain && ProjectSession.Terrain.Regions != null && ProjectSession.Terrain.Regions.Count >= 1)
             {
                 visibility = Visibility.Visible;
                 PopulateRegionsMenu(miRegions, true);
@@ -560,7 +560,7 @@ namespace DalsaTec.Gaea
             Terrain.Update();
             if (Terrain.CurrentPortion != null)
             {
-                Terrain.Terrain.SetAsCurrent((CurrentPortion)Terrain.CurrentPortion);
+                ProjectSession.Terrain.SetAsCurrent((CurrentPortion)Terrain.CurrentPortion);
             }
 
             Terrain.CurrentTerrainChanged();
@@ -603,7 +603,7 @@ namespace DalsaTec.Gaea
 
             if (Terrain.CurrentPortion != null)
             {
-                Terrain.Terrain.SetAsCurrent((CurrentPortion)Terrain.CurrentPortion);
+                ProjectSession.Terrain.SetAsCurrent((CurrentPortion)Terrain.CurrentPortion);
             }
             
             if (O.AllowCursorOverride)

@@ -115,7 +115,7 @@ public partial class TerminalArea : Area
         // Autocomplete also offers every registered action id, not just terminal commands.
         terminal.AdditionalAutocompleteSource = () => QActions.Registry.All.Select(x => x.Id);
 
-        terminal.WriteLine($"Gaea {App.GaeaVersion}\n{Greeter.WriteWelcome()}", newLine: true);
+        terminal.WriteLine($"Gaea {App.GaeaVersion}\n{Greeter.WriteWelcome()}");
 
         // Called last so additional commands register after the built-in ones on the first load
         // only.

@@ -436,7 +436,7 @@ public partial class VariablesArea
         var o = target == "Out" || target == "All";
 
         // Works on the nodes currently selected in the graph.
-        O.GraphArea.CreateBridgeNodes([.. O.Graph.Selection.Nodes.Select(x => x.Node)], i, o);
+        O.GraphArea.CreateBridgeNodes([.. O.Graph.Selection.Nodes.Select(x => x.Node)], i, o, false);
     }
 
     private void BtnCreateMacroPorts_OnClick(object sender, RoutedEventArgs e)
@@ -445,7 +445,7 @@ public partial class VariablesArea
         var i = target == "In" || target == "All";
         var o = target == "Out" || target == "All";
 
-        O.GraphArea.CreateMacroPorts([.. O.Graph.Selection.Nodes.Select(x => x.Node)], i, o);
+        O.GraphArea.CreateMacroPorts([.. O.Graph.Selection.Nodes.Select(x => x.Node)], i, o, false);
     }
 
     private void SaveJSONSchema(object sender, RoutedEventArgs e)

@@ -1,0 +1,59 @@
+// Members the editor reads on Terrain, Project and State as the open project's current terrain, region and portion.
+using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Fx;
+
+namespace DalsaTec.Gaea;
+
+internal static class TerrainEditorMembers
+{
+    private static WorldPortion region;
+
+    extension(Terrain)
+    {
+        internal static Asset CurrentTerrain => ProjectSession.project?.CurrentTerrain;
+        internal static Engine.ExecutionContext State { get => ProjectSession.CurrentExecutionContext; set => ProjectSession.CurrentExecutionContext = value; }
+        internal static bool EmptyTerrain => ProjectSession.Terrain == null;
+        internal static Engine.CurrentPortion? CurrentPortion { get => ProjectSession.Portion; set => ProjectSession.Portion = value ?? Engine.CurrentPortion.Whole; }
+        /// <summary>The region the previews are cut to (null: the whole terrain).</summary>
+        internal static WorldPortion Region { get => region; set => region = value; }
+    }
+
+}
+
+internal static class ProjectEditorMembers
+{
+    extension(Project)
+    {
+        internal static Terrain Terrain => ProjectSession.Terrain;
+        internal static int GraphIndex => NodeGraphHub.graphIndex;
+        internal static Dictionary<int, Group> Groups => ProjectSession.Terrain?.Groups ?? [];
+        internal static Dictionary<int, Note> Notes => ProjectSession.Terrain?.Notes ?? [];
+        internal static string CurrentFile => ProjectSession.ProjectPath;
+    }
+
+    extension(Project project)
+    {
+        internal string FilePath => ProjectSession.ProjectPath;
+    }
+
+}
+
+internal static class StateEditorMembers
+{
+    extension(State)
+    {
+        internal static Terrain Terrain => ProjectSession.Terrain;
+    }
+
+    extension(Terrain terrain)
+    {
+        internal int ActiveNodeGraphIndex => NodeGraphHub.graphIndex;
+        internal void SetDirty() => ProjectSession.MarkModified();
+    }
+
+    extension(Node node)
+    {
+        /// <summary>The id of the terrain's underlay node (0: none).</summary>
+        internal int UnderlayNode { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }
+    }
+}
