@@ -313,9 +313,9 @@ public class Unreal : Node
                     "<~~~>" +
                     port.Name.Replace("Primary", "H_" + Name) +
                     "<~~~>node<~~~>" +
-                    NodePosition.Y +
+                    Position.Y +
                     "<~~~>" +
-                    NodePosition.X +
+                    Position.X +
                     " ]\r";
                 addendum = Exports.LogCacheFileName + addendum;
                 File.ExportMap(addendum, map);

@@ -123,7 +123,7 @@ namespace DalsaTec.Gaea
             var defaults = new Dictionary<string, string>(StringComparer.Ordinal);
             // Hidden nodes get no default entry, but ApplyToMetadata below still resets their
             // short codes.
-            foreach (var (name, metadata) in DalsaTec.Gaea.Engine.Compiler.GSDCompiler.Metadata.Where(static x => !x.Value.IsHidden))
+            foreach (var (name, metadata) in PluginRegistry.Metadata.Where(static x => !x.Value.IsHidden))
                 defaults.Add(name, metadata.OriginalShortcode);
 
             // Metadata is updated before the properties change, so readers of Overrides see values
@@ -146,7 +146,7 @@ namespace DalsaTec.Gaea
 
         private static void ApplyToMetadata(IReadOnlyDictionary<string, string> overrides)
         {
-            foreach (var (name, metadata) in DalsaTec.Gaea.Engine.Compiler.GSDCompiler.Metadata)
+            foreach (var (name, metadata) in PluginRegistry.Metadata)
                 metadata.ShortCode = overrides.TryGetValue(name, out var shortcode) ? shortcode : metadata.OriginalShortcode;
 
             // Presets are reloaded after every change so they pick up the new short codes.
@@ -164,7 +164,7 @@ namespace DalsaTec.Gaea
                 var cleanShortcode = shortcode.Trim();
                 // An override is kept only when it differs from the original ignoring case, or
                 // when its node name is unknown; unknown names are kept so they are not lost.
-                if (!DalsaTec.Gaea.Engine.Compiler.GSDCompiler.Metadata.TryGetValue(name, out var metadata) ||
+                if (!PluginRegistry.Metadata.TryGetValue(name, out var metadata) ||
                     !string.Equals(cleanShortcode, metadata.OriginalShortcode, StringComparison.OrdinalIgnoreCase))
                     normalized.Add(name, cleanShortcode);
             }

@@ -93,8 +93,8 @@ public static class PresetService
         {
             var preset = FileHelpers.LoadFromFile<Preset>(file);
             if (preset == null) continue;
-            var keys = Engine.Extensions.EnumerableExtensions
-                .AsEnumerable(GaeaGlobals.Metadata.Keys);
+            var keys = Enumerable
+                .AsEnumerable(PluginRegistry.Metadata.Keys);
             if (keys.Any(p => p == preset.ApplicableType)) 
                 newer.Add(preset);
         }
@@ -201,7 +201,7 @@ public static class PresetService
             CreatePreset("Whorl", new Swirl {Mode = SwirlType.BlackHole}, "wh"),
         });
 
-        foreach (var (_, md) in GaeaGlobals.Metadata)
+        foreach (var (_, md) in PluginRegistry.Metadata)
         {
             var item = md.Instance.GetEnumProperty();
             if (item?.property == null) continue;

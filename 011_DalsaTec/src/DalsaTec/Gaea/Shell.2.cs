@@ -160,7 +160,7 @@ public partial class Shell
         // to the plain label.
         if (miBakeSelected.IsEnabled)
         {
-            (int, long) result = DependencyTracker.EstimateBakeSize(Project, Gaea.Tools.ToRes(Project.BakeResolution));
+            (int, long) result = DependencyTracker.EstimateBakeSize(Project, TextExtensions.ToRes(Project.BakeResolution));
             (var nodeCount, var bakeSize) = result;
             miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";
             O.GraphArea.NodeToolbar.miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";

@@ -55,7 +55,7 @@ public partial class Shell
 		// resolution.
 		var (nodeCount, estimatedMemory) = BakingEngine.EstimateMemoryRequirement(
 			O.ActiveNode!,
-			((Resolution)O.ActiveNode!.BakeResolution).GetDimension());
+			((Engine.Resolution)O.ActiveNode!.BakeResolution).GetDimension());
 		var machineSpecs = new HardwareInfo();
 		machineSpecs.RefreshMemoryList();
 		// Installed RAM is summed as decimal so the byte total cannot overflow, then divided twice
@@ -79,7 +79,7 @@ public partial class Shell
 
 		ShowAlert(
 			"Please wait...",
-			$"Baking at {((Resolution)O.ActiveNode.BakeResolution).GetDimension()} may take some time depending on the number of nodes.",
+			$"Baking at {((Engine.Resolution)O.ActiveNode.BakeResolution).GetDimension()} may take some time depending on the number of nodes.",
 			autoDismiss: true);
 
 		using ProgressDialog dialog =
@@ -173,7 +173,7 @@ public partial class Shell
 		{
 			var (count, mem) = BakingEngine.EstimateMemoryRequirement(
 				O.ActiveNode,
-				((Resolution)O.ActiveNode.BakeResolution).GetDimension());
+				((Engine.Resolution)O.ActiveNode.BakeResolution).GetDimension());
 
 			var hardwareInfo = new HardwareInfo();
 			hardwareInfo.RefreshMemoryList();

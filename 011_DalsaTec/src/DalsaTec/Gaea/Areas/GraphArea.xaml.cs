@@ -348,7 +348,7 @@ public partial class GraphArea : Area
         // up again. When none is found the id is stored as 0.
         if ((toNode.Metadata.Classification is Classification.Output or Classification.Utility) && !toNode.UpdateParity())
         {
-            toNode.NearestHeightfield = Nodes.Common.B.FindNearestHeightfield(ref toNode)?.Id ?? 0;
+            toNode.NearestHeightfield = Gaea.B.FindNearestHeightfield(ref toNode)?.Id ?? 0;
         }
 
         R.NodeConnected(toNode);

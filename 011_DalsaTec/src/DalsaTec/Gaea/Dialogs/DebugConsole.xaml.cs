@@ -105,7 +105,7 @@ namespace DalsaTec.Gaea.Dialogs
                         con.AnimationEnabled = true;
                         break;
                     case "engine.animation.enable":
-                        UI.Animator.Start();
+                        Controls.Animator.Start();
                         break;
                     case "engine.animation.disable":
                         UI.Helpers.Animations.Abort(con.txtLog);
