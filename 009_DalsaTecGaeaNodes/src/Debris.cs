@@ -224,9 +224,9 @@ public class Debris : Node
 
         // Reads back the map that Build committed under "Custom", which is the colorIndex that the
         // rock callback painted.
-        Map debris = Compute(Id, "Custom").Data;
+        Map debris = ProjectSession.FindCache(Id, context.Cluster, "Custom").Data;
         Map clustered = Cluter.Cluster(debris, new[] { new Color(0), new Color(1) });
-        return hy.cwh(maskData, clustered, Compute(Id, "Custom").Data);
+        return hy.cwh(maskData, clustered, ProjectSession.FindCache(Id, context.Cluster, "Custom").Data);
     }
 
     internal override void Build()

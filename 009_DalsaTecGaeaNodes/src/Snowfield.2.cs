@@ -170,11 +170,11 @@ public class Snowfield : Node
         var input = CustomColorizationParameters?.Invoke(In.GetNormalized());
         if (input == null)
         {
-            var d = Cache(Id, "Texture");
+            var d = ProjectSession.FindCache(Id, context.Cluster, "Texture");
             if (d == null) return null;
             var c = d.Data?.Copy();
             return c == null ? null : Levels.Gamma(c, 0.5f, 1);
         }
-        return Combine.Maximum(input, Cache(Id, "Texture")?.Data);
+        return Combine.Maximum(input, ProjectSession.FindCache(Id, context.Cluster, "Texture")?.Data);
     }
 }

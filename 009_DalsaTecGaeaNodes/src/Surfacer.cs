@@ -91,7 +91,7 @@ internal static class Surfacer
         });
 
         // A smoothing radius of 0.7% of the width, for example about 7 at a resolution of 1024.
-        return Blends.Blend(curveMap, MapExtensions.Smooth(curveMap, 0.007f*curveMap.Resolution.X), 2);
+        return Blends.Blend(curveMap, MapTools2.Smooth(curveMap, 0.007f*curveMap.Resolution.X), 2);
     }
 
     private static float Horizontal(float dx, float dy, float dxx, float dyy, float dxy)
