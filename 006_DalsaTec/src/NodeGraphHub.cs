@@ -1249,6 +1249,12 @@ static class NodeGraphHub
     internal static Map GetRawHeightMap(this Port port) => port.GetConnectedMap();
     internal static Map GetSingleMap(this Port port) => port.GetConnectedMap();
     internal static Map Get(this Port port) => port.GetConnectedMap();
+
+    /// <summary>Drops the cached maps of the node feeding this port, so an unused branch holds no memory.</summary>
+    internal static void ReleaseInput(this Port port)
+    {
+        if (port.GetConnectedNode() is { } node) ProjectSession.ClearNodeCaches(node.Id);
+    }
     internal static Map TempMap(this Port port) => port.GetConnectedMap();
     internal static Map Connected(this Port port) => port.GetConnectedMap();
     internal static Map edq(this Port port) => port.GetConnectedMap();

@@ -56,7 +56,7 @@ public class Aperture : Node
         // any resolution. For example, 0.097 at 1024 pixels gives a kernel of about 99.3 pixels.
         var kernelSize = context.Resolution.X * Size;
 
-        var map = ApertureCore.Apply(In.Map, kernelSize, Shape, Mode, VerticesCount, Antialiased, Direction, CornerAngle);
+        var map = ApertureMorphology.Apply(In.Map, kernelSize, Shape, Mode, VerticesCount, Antialiased, Direction, CornerAngle);
 
         Commit(map, true, true);
     }

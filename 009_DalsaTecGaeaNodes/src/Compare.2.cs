@@ -106,7 +106,7 @@ namespace DalsaTec.Gaea.Nodes{
 			                if(Colorized){
 				                // Reads the map this node stored in the buffer cache under its own
 				                // Id, so it shows nothing new until Build has run.
-				                Map map7 = BufferCache.GetBuffer(this.Id, global::nv.edl(12643)).Data;
+				                Map map7 = NodeCache.Get(this.Id, global::nv.edl(12643)).Data;
 				                Color[] colors = new Color[global::oa.edr(3)];
 				                colors[global::oa.edr(0)] = new Color(global::oa.edt(19));
 				                colors[global::oa.edr(1)] = new Color(global::oa.edt(72), global::oa.edt(82), global::oa.edt(82));

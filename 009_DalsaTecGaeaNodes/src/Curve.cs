@@ -176,6 +176,9 @@ public class Curve : Node
 		Commit( result );
 	}
 	
+	// The input's extents, highest first: the height the fitted curve rises to, and the floor.
+	private static void Fit( Map map, out float height, out float floor ) => MapFlip.GetExtents( map, out height, out floor );
+
 	/// <summary>
 	/// Replaces the contents of the passed list in place, so the caller's spline object keeps its
 	/// identity.

@@ -389,14 +389,14 @@ namespace DalsaTec.Gaea.Nodes
 
 
         /// <summary>
-        /// The file goes to the streaming assets folder with the node's name and id, so two nodes
-        /// named alike do not collide. Paste runs in finally, so it happens even when the export
-        /// throws.
+        /// The file goes to the build's output folder with the node's name and id, so two nodes
+        /// named alike do not collide. The finishing message runs in finally, so it is raised even
+        /// when the export throws.
         /// </summary>
         internal override void StartExport()
         {
-            string file = Path.Combine(Site.StreamingAssets, Name + _Guid + Extension);
-            Copper(file);
+            string file = BuildOrchestrator.BuildFileName(this, "_" + Id, string.Empty, Extension);
+            BuildOrchestrator.RaiseNodeMessage(this, file);
 
             try
             {
@@ -411,7 +411,7 @@ namespace DalsaTec.Gaea.Nodes
             }
             finally
             {
-                Paste(file);
+                BuildOrchestrator.RaiseNodeWarning(this, file);
             }
         }
 		
@@ -781,7 +781,7 @@ namespace DalsaTec.Gaea.Nodes
             // The UV origin is carried across enum types by member name, so both enums must keep
             // the same names or Enum.Parse throws.
             options.UVOrigin = ParseEnum(options.UVOrigin, UVOrigin.ToString());
-            Write(filename, map, Topology, options);
+            MeshExporter.ExportLods(filename, map, Topology, options);
         }
     }
 }

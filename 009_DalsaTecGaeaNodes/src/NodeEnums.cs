@@ -57,7 +57,7 @@ public enum ConstantType { Height, Color }
 
 public enum CrackStyle { Standard, Normal }
 
-public enum CurvatureType { Convex }
+public enum CurvatureType { Convex, Profile, Mean }
 
 public enum DataExtraction { ModifierMask, Difference, Boundary, MixerMask }
 

@@ -264,5 +264,8 @@ namespace DalsaTec.Gaea.Nodes
 
             Commit(map, true, true);
         }
+
+        // The port's height map, or a map of ones at the build resolution when it yields none.
+        private Map GetHeightInputOrOne(Port port) => port.GetMap() ?? new Map(context.Resolution, 1, 1f);
     }
 }

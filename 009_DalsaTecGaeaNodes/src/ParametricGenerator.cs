@@ -1,4 +1,5 @@
 using System.Numerics;
+using DalsaTec.Gaea.Engine;
 
 namespace DalsaTec.Gaea.Nodes;
 
@@ -151,6 +152,31 @@ internal static class ParametricGenerator
     }
 
     #endregion
+
+    /// <summary>
+    /// Evaluates the shape over the map: pixel coordinates run −1..1 around (CenterX, CenterY),
+    /// turned by Rotation and divided by Scale (x also by AspectRatio); Height, Invert and Clamp
+    /// apply to the result.
+    /// </summary>
+    internal static Map Generate(Resolution resolution, ParametricSettings s)
+    {
+        var map = new Map(resolution, 1);
+        var pc = new ProfileConstants(s);
+        float cos = MathF.Cos(s.Rotation * PI / 180f), sin = MathF.Sin(s.Rotation * PI / 180f);
+        Parallel.For(0, resolution.Y, py =>
+        {
+            for (int px = 0; px < resolution.X; px++)
+            {
+                float u = (px + 0.5f) / resolution.X * 2f - 2f * s.CenterX, v = (py + 0.5f) / resolution.Y * 2f - 2f * s.CenterY;
+                float x = (u * cos - v * sin) / (s.Scale * s.AspectRatio), y = (u * sin + v * cos) / s.Scale;
+                float value = EvaluateScalar(x, y, s, pc);
+                if (s.Invert) value = 1f - value;
+                value *= s.Height;
+                map[px, py] = s.Clamp ? Math.Clamp(value, 0f, 1f) : value;
+            }
+        });
+        return map;
+    }
 
     #region Scalar Path
 

@@ -341,7 +341,7 @@ namespace DalsaTec.Gaea.Nodes
         /// </summary>
         public Render()
         {
-            this.Name = Loc.GetString("Render");
+            this.Name = DisplayText._("Render");
             this.Ports.Add(new Port(PORT_Texture, PortType.Float1));
             this.Ports.Add(new Port(PORT_Diffuse, PortType.Float3) { RenderIntent = RenderIntent.None });
             this.Ports.Add(new Port(PORT_Shadow, PortType.Float3) { RenderIntent = RenderIntent.None });

@@ -179,7 +179,7 @@ public class Sea : Node
         var heightmap = this.Cache["Ocean"].Data;
         // If every sample of the cached Ocean map lies below Gaea.SeaLevel, the preview returns
         // the Arctic colour map and skips all layering.
-        if (heightmap.Data.All(x => x < 1f * Gaea.SeaLevel))
+        if (heightmap.Data.All(x => x < 1f * Session.Terrain.SeaLevel))
         {
             return ColorMaps.Arctic();
         }
@@ -187,7 +187,7 @@ public class Sea : Node
         // Working on a copy keeps the cached Ocean map out of the Multiply call. Doubling
         // brightens the land layer, e.g. a height of 0.4 becomes 0.8.
         var snow = heightmap.Copy();
-        snow = Multiply.Execute(snow, 2);
+        snow = snow.Multiply(2f);
 
         var rockLayers = mask ?? Cluter.Execute(this.Cache["Ocean"].Data, new Color(), new Color(76, 3, 77));
         var landLayers = Cluter.Execute(snow, new Color(229, 230, 230), new Color(230, 229, 230));

@@ -111,6 +111,7 @@ namespace AvalonDock.Layout
         public bool CanClose { get; set; } = true;
         public bool CanFloat { get; set; } = true;
         public bool IsFloating { get; internal set; }
+        public double FloatingHeight { get; set; }
 
         /// <summary>Takes the content out of the layout.</summary>
         public void Close()

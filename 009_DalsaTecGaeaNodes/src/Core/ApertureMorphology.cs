@@ -223,7 +223,7 @@ internal static class ApertureMorphology
             this.resolution = resolution;
             wrap = (Fixed)this.resolution;
             // aspect and maxCoordinate are not read by any of the methods here.
-            aspect = Sankey.Terrain.Width / (Sankey.Terrain.Height * this.resolution);
+            aspect = Session.Terrain.Width / (Session.Terrain.Height * this.resolution);
             // This is the largest float below resolution - 1.
             maxCoordinate = NextAfterF(this.resolution - 1, 0f);
         }

@@ -6,7 +6,7 @@ using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea.Nodes;
 
-internal static class MapTools
+internal static partial class MapTools
 {
     // Applies f to every value of every channel (the first Width*Height values of each array).
     internal static Map Each(this Map map, Func<float, float> f)

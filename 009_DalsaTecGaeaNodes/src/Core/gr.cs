@@ -295,7 +295,8 @@ namespace DalsaTec.Gaea.Nodes.Core
         internal static Map cpx(Map a, Map b, float c, float d, float e, float f)
         {
             float f1 = f * 0.7f;
-            Map mask = hp.cwU(gb.cnu(b, d), f1);
+            // The thresholded mask is softened by a blur of f1 percent of the map width.
+            Map mask = gb.cnu(b, d).GaussianBlur(f1 * b.Width / 100f);
             Map eq = Profiles.GraphicEQ(a, 1f, 1f, 1f - e, 1f - e, 1f - e, 1f - e, 1f - e);
             eq  = hy.cwk(a, eq, mask);
             // The mask is released once the masked EQ result has been built from it.
@@ -311,7 +312,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         internal static Map cpy(Map a, Map b, float offset)
         {
             a.GetMinMax(out float source, out float result);
-                b = hj.ctt(b, 0.69f, 0f, 0f, FilterMode.Gaussian, true).Copy();
+                b = Profiles.Filter(b, 0.69f, 0f, 0f, FilterMode.Gaussian, true).Copy();
                 a = cqk(a, b, offset);
             a.GetMinMax(out float clip, out float mask);
             // Maps the new range [clip, mask] back to the original [source, result], so the offset

@@ -78,12 +78,12 @@ public partial class App : Application
         O.Shell.Show();
 
         // The licence check raises Session's licence events, which the Shell handles.
-        _ = EngineSession.ValidateLicenseAsync();
+        _ = ProjectSession.LoadLicenseAsync();
 
         Sycl.Initialize();
-        if (!O.Arguments.CPUOnly && User.Options.Compute?.Backends is { Count: > 0 })
+        if (!O.Arguments.CPUOnly && User.Current.Compute?.Backends is { Count: > 0 })
         {
-            await SyclLoader.LoadBackendsAsync(User.Options.Compute.Backends);
+            await SyclLoader.LoadBackendsAsync(User.Current.Compute.Backends);
         }
 
         Initiated = true;

@@ -87,6 +87,9 @@ internal class MetaGrid
 		}
 	}
 
+	/// <summary>Half of a block size: the offset from a block's edge to its centre.</summary>
+	private static float Half(float size) => size / 2f;
+
 	internal int GetChildColumn(Int2 position)
 	{
 		return (position.X + 1);
@@ -103,7 +106,7 @@ internal class MetaGrid
 	{
 		foreach (var item in OrganizedNodes)
 		{
-			Node node = Protogen.Order[item.Key];
+			Node node = O.Nodes[item.Key];
 			NodeElement ele = O.Graph.Source[node.Id];
 
 			double actualWidth = ele.ActualWidth / 2;
@@ -137,11 +140,11 @@ internal class MetaGrid
 	{
 		// Nodes with no connected inputs, other than the root, go one column left of the topmost
 		// node that consumes their output, and only if that consumer was already laid out.
-		var nodez = Protogen.Order.Where((x) => x.Ins.All((p) => !p.IsConnected) && x.Id != node.Id);
+		var nodez = O.Nodes.Values.Where((x) => x.Ins.All((p) => !p.IsConnected) && x.Id != node.Id);
 		foreach (Node item in nodez)
 		{
 			var o = item.Out;
-			Node node2 = (from x in Protogen.Order
+			Node node2 = (from x in O.Nodes.Values
 						  where x.Ins.Any((p) => p.Connection?.Target == o)
 						  orderby x.Position.Y
 						  select x).FirstOrDefault();
@@ -177,7 +180,7 @@ internal class MetaGrid
 		for (int i = 0; i < outs.Length; i++)
 		{
 			Port port = outs[i];
-			Node[] array = [.. (from n in Protogen.Order
+			Node[] array = [.. (from n in O.Nodes.Values
 							 where n.In.Connection != null && n.In.Connection.Target == port
 							 select n)];
 			childNodes.AddRange(array);

@@ -552,7 +552,7 @@ namespace DalsaTec.Gaea
 		/// Blocks the calling thread when wait is true; calling this with wait on a thread the
 		/// build needs would stall.
 		/// </summary>
-		internal static void SafelyBuildNode(Node node, bool invalidate = true, bool wait = false)
+		internal static void SafelyBuildNode(this Node node, bool invalidate = true, bool wait = false)
 		{
 			var task = SafelyBuildNodeAsync(node, invalidate, wait);
 			if (wait)

@@ -20,7 +20,7 @@ namespace DalsaTec.Gaea
             List<Flub> list = new List<Flub>();
             foreach (PropertyInfo p in properties)
             {
-                string displayName = p.FindDisplayName();
+                string displayName = p.GetDisplayName();
                 // Earlier entries are matched by display name ignoring case, so descriptions
                 // written before survive a rebuild; with no earlier entries every description
                 // comes out empty.

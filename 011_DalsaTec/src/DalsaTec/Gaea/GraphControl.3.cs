@@ -906,7 +906,7 @@ namespace DalsaTec.Gaea
             catch (Exception ex)
             {
                 // The exception text is masked before it is logged.
-                Log.Error(ex.ToString().Mask());
+                Log.Error(ex.ToString().Sanitize());
             }
         }
     }

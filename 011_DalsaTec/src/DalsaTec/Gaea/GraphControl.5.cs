@@ -63,7 +63,7 @@ namespace DalsaTec.Gaea
 		{
 			// The current zoom and location are stored on the active tab, so switching back to
 			// that tab can restore them.
-			var currentGraph = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == O.GraphArea.CurrentTabIndex);
+			var currentGraph = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex);
 			if (currentGraph != null)
 			{
 				currentGraph.ZoomFactor = ViewportZoom;
@@ -410,7 +410,7 @@ namespace DalsaTec.Gaea
 				U.Add(U.GraphModified("Multiple nodes inserted in connection."));
 				U.IsRecording = false;
 
-				this.CreateInterjectedNodes(nodeItems, true, reserveForFurther: false);
+				this.CreateInterjectedNodes(nodeItems, true);
 				
 				// The interjected items were filtered to Nodes, so the Presets branch here never
 				// matches.

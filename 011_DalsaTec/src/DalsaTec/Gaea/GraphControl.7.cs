@@ -284,7 +284,7 @@ public sealed partial class GraphControl : Control
 
     public void Rename(GroupElement groupElement, string newName)
     {
-        groupElement.Group.Rename(newName);
+        groupElement.RenameGroup(newName);
         groupElement.Refresh();
     }
 
@@ -297,7 +297,7 @@ public sealed partial class GraphControl : Control
             if (element is NodeElement nodeElement && nodeElement.IsInStack == false)
             {
                 nodeElement.CycleNodeSizes();
-                Settings.Save();
+                User.SaveOptions();
             }
         }
     }

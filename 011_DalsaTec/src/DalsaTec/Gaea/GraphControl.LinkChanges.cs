@@ -73,7 +73,7 @@ public sealed partial class GraphControl
         Mouse.OverrideCursor = Cursors.Cross;
 
         // Set the picker cursor and listen for mouse clicks
-        ChangeAction(Action.PickPort);
+        ChangeAction(Actions.PickPort);
     }
 
     internal void ConnectPickedPort(PortElement port)
@@ -160,7 +160,7 @@ public sealed partial class GraphControl
         // Before a mass delete, the user confirms if any selected element belongs to a graph tab
         // other than the current one. No, or a dismissed dialog, aborts the delete before anything
         // changes.
-        if (Selection.All.Any(x => x.GraphIndex != O._O.SolutionTabId))
+        if (Selection.All.Any(x => x.GraphIndex != G.GraphTabIndex))
         {
             var msgBoxResult = O.Shell.MBox(Messages.Graph_Delete_OtherElements_Msg, Messages.Graph_DeleteConfirm_Title,
                  MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;

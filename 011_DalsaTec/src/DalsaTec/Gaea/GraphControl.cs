@@ -82,7 +82,10 @@ public sealed partial class GraphControl : Control
 
     public static readonly DependencyProperty GridUnitProperty = DependencyProperty.Register("GridUnit", typeof(double), typeof(GraphControl), new PropertyMetadata(13.0));
 
-    public static readonly DependencyProperty CanvasExtentsProperty = DependencyProperty.Register("CanvasExtents", typeof(Size), typeof(GraphControl), new FrameworkPropertyMetadata(new Size(1000.0, 1000.0), GridUnitPropertyChanged));
+    public static readonly DependencyProperty CanvasExtentsProperty = DependencyProperty.Register("CanvasExtents", typeof(double), typeof(GraphControl), new FrameworkPropertyMetadata(1000.0, GridUnitPropertyChanged));
+
+    /// <summary>The canvas size changed: the control draws itself again.</summary>
+    private static void GridUnitPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) => ((GraphControl)d).InvalidateVisual();
 
     public static readonly DependencyProperty ShowGridProperty = DependencyProperty.Register("ShowGrid", typeof(bool), typeof(GraphControl), new PropertyMetadata(true));
 
@@ -120,7 +123,7 @@ public sealed partial class GraphControl : Control
 
     internal Dictionary<int, NodeElement> SourceNodes;
 
-    internal CopyMode NodeCopyMode = CopyMode.Grouped;
+    internal CopyMode NodeCopyMode = CopyMode.Copy;
 
     internal bool IsPasteActive;
 
@@ -331,7 +334,7 @@ public sealed partial class GraphControl : Control
         nodeElement.MoveCompleted -= NodeElement_MoveCompleted;
         nodeElement.MoveCompleted += NodeElement_MoveCompleted;
         Source.Add(node.Id, nodeElement);
-        nodeElement.SetGraphIndex(++GraphIndex);
+        nodeElement.SetGraphIndex(G.GraphTabIndex);
         AddToGraph(nodeElement);
         // Only the first group whose box contains the node's top-left corner adopts it; when
         // groups overlap, the order of Groups decides.
@@ -359,7 +362,7 @@ public sealed partial class GraphControl : Control
         if (IsSimplified)
         {
             nodeElement.IsSimplified = true;
-            nodeElement.Simplify(initialize: true);
+            nodeElement.Simplify(true);
         }
         return nodeElement;
     }
@@ -491,7 +494,7 @@ public sealed partial class GraphControl : Control
             // Cleared after one use so that later Loaded events do not connect again.
             ConnectNode = false;
         }
-        this.NodeAdded?.Invoke(nodeElement);
+        this.NodeAdded?.Invoke(nodeElement, nodeElement.Position);
     }
 
     internal void AddNoteElement(System.Windows.Point point = default)
@@ -523,7 +526,7 @@ public sealed partial class GraphControl : Control
         noteElement.MoveCompleted -= NoteElement_MoveCompleted;
         noteElement.MoveCompleted += NoteElement_MoveCompleted;
         Notes.Add(noteElement);
-        noteElement.SetGraphIndex(++GraphIndex);
+        noteElement.SetGraphIndex(G.GraphTabIndex);
         AddToGraph(noteElement);
         OnSourceUpdated();
         noteElement.Select();
@@ -614,7 +617,7 @@ public sealed partial class GraphControl : Control
             {
                 if (User.Options.Graph.NewAutolayout)
                 {
-                    new MetaGrid().StartLayout(CurrentGraph.Nodes.MinBy((Node x) => x.Position.X));
+                    new MetaGrid().StartLayout(O.Nodes.Values.MinBy((Node x) => x.Position.X));
                 }
                 else
                 {
@@ -855,7 +858,7 @@ public sealed partial class GraphControl : Control
         {
             Graph = this
         };
-        connectionElement.SetGraphIndex(++GraphIndex);
+        connectionElement.SetGraphIndex(G.GraphTabIndex);
         // BindTo creates the model connection first; RemoveExistingConnections then receives it so
         // that older connections tied to it can be cleared before the new element is registered.
         Connection connection = FromNode.Node.BindTo(ToNode.Node, FromPort.Port, ToPort.Port);

@@ -37,7 +37,7 @@ public sealed partial class GraphControl : Control
         // for export yet. Answering No or Cancel aborts the change.
         if (nodes.All(x => x.Node.SaveDefinition == null))
         {
-            if (VariableManager.Source.Values.Any(x => x is { ExtraData: "2" and string, Type: VarType.Node }))
+            if (V.Variables.Values.Any(x => x is { ExtraData: "2" and string, Type: VarType.Node }))
             {
                 QTaskDialogButtonResult result = MboxService.MBox(O.Shell, Messages.Graph_ExportConflict_PluginNodes_Msg,
                     Messages.Graph_ExportConflict_PluginNodes_Title, MessageBoxButton.YesNo,
@@ -753,6 +753,21 @@ public sealed partial class GraphControl : Control
         _ctxNodeMenu.Items.Add(miSetColor);
 
         _ctxNodeMenu.Opened += _ctxNodeMenu_Opened;
+    }
+
+    /// <summary>A color entry of the node menu: it sets the selected nodes' custom color (0 clears it).</summary>
+    private MenuItem GenerateColorItem(int color, string header)
+    {
+        MenuItem item = new MenuItem { Header = header, Tag = color };
+        item.Click += (_, _) =>
+        {
+            U.Add(U.GraphModified("Node color changed"));
+            foreach (NodeElement ne in Selection.Nodes)
+            {
+                ne.Node.CustomColor = color;
+            }
+        };
+        return item;
     }
 
     private static void AddAction(ItemsControl target, ref MenuItem? menuItem, string id)

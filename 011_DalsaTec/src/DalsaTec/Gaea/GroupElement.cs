@@ -132,6 +132,9 @@ namespace DalsaTec.Gaea
 
         internal Boolean IsStackMode => Mode == GroupMode.Stack;
         internal bool IsGroupMode => Mode == GroupMode.Group;
+
+        /// <summary>True when this is a stack that holds the node.</summary>
+        internal bool IsInStack(NodeElement ne) => IsStackMode && Group.Children.Contains(ne.Id);
         internal double StackLeftPadding => this.NodeStackPadding == NodeStackPadding.Compact ? 15 : 20;
         internal double StackTopPadding => this.NodeStackPadding == NodeStackPadding.Compact ? 4 : 40;
         internal ContextMenu ctxPortals = new ContextMenu();
@@ -694,7 +697,7 @@ namespace DalsaTec.Gaea
                     foreach (var child in Group.Children)
                     {
                         //test if any of the group nodes are publishing
-                        var node = Graph.Engine.mCore.Model.Nodes.FirstOrDefault(x => x.Value.Id == child).Value;
+                        var node = O.Nodes.FirstOrDefault(x => x.Value.Id == child).Value;
                         if (node is not null)
                         {
                             if (node.Outs.Any(x => x.IsPublishing))

@@ -80,8 +80,8 @@ namespace DalsaTec.Gaea
 					// KeyNotFoundException here.
 					port.Connection = new Connection()
 					{
-						Target = asset.Terrain.Nodes[port.Record.From][port.Record.FromPort],
-						Parent = asset.Terrain.Nodes[port.Record.To][port.Record.ToPort],
+						Target = asset.Terrain.Nodes[port.Record.From].GetPort(port.Record.FromPort),
+						Parent = asset.Terrain.Nodes[port.Record.To].GetPort(port.Record.ToPort),
 					};
 				}
 			}
@@ -112,7 +112,7 @@ namespace DalsaTec.Gaea
 			if (metadataEntry != null)
 			{
 				using (StreamReader metadataStream = new StreamReader(metadataEntry.Open()))
-					metadata = metadataStream.ReadToEnd().FromJson<MacroMetadata>();
+					metadata = IoHelpers.DeserializeJsonAs<MacroMetadata>(metadataStream.ReadToEnd());
 			}
 
 			// A file with no metadata, or with an id already cataloged, is skipped; the first file
@@ -134,14 +134,14 @@ namespace DalsaTec.Gaea
 				// Random two-hex-character short code, redrawn until unique among all node
 				// metadata. With only 256 values, this loop never ends once every code is taken.
 				string code = Guid.NewGuid().ToString("N").Substring(0, 2);
-				while (Metadata.Any(x => x.Value.ShortCode == code))
+				while (PluginRegistry.Metadata.Any(x => x.Value.ShortCode == code))
 					code = Guid.NewGuid().ToString("N").Substring(0, 2);
 
 				NodeMetadata c = new NodeMetadata(node, metadata, code);
-				Metadata.Add(metadata.Id, c);
-				if (!MetadataFamily.ContainsKey(c.Family))
-					MetadataFamily.Add(c.Family, new Dictionary<string, NodeMetadata>());
-				MetadataFamily[c.Family].Add(metadata.Id, c);
+				PluginRegistry.Metadata.Add(metadata.Id, c);
+				if (!PluginRegistry.MetadataByFamily.ContainsKey(c.Family))
+					PluginRegistry.MetadataByFamily.Add(c.Family, new Dictionary<string, NodeMetadata>());
+				PluginRegistry.MetadataByFamily[c.Family].Add(metadata.Id, c);
 			}
 		}
 
@@ -180,7 +180,7 @@ namespace DalsaTec.Gaea
 			if (dataEntry != null)
 			{
 				using (StreamReader dataStream = new StreamReader(dataEntry.Open()))
-					asset = dataStream.ReadToEnd().Decompress().FromJson<MacroAsset>();
+					asset = IoHelpers.DeserializeJsonAs<MacroAsset>(IoHelpers.DecompressFromBase64(dataStream.ReadToEnd()));
 			}
 
 			if (asset != null)
@@ -190,7 +190,7 @@ namespace DalsaTec.Gaea
 					throw new Exception("You cannot add a Macro to its own source project.");
 
 				Version macroVer = asset.Metadata.GaeaVersionObject;
-				Version currentVer = State.VersionObject;
+				Version currentVer = BuildInfo.Version;
 				// Only Gaea 3 macros exported by this version or an earlier one are accepted.
 				if (macroVer.Major != 3 || macroVer.CompareTo(currentVer) > 0)
 					throw new Exception("This macro is not meant to be used with this version of Gaea.");
@@ -239,7 +239,7 @@ namespace DalsaTec.Gaea
 
 		public static (bool Ready, string Message) CanExport(MacroMetadata md)
 		{
-			Node[] nodes = State.Graph.Nodes;
+			Node[] nodes = G.Nodes.ToArray();
 			MacroPort[] nodePorts = nodes.Where(x => x is MacroPort).Cast<MacroPort>().ToArray();
 			if (!nodePorts.Any(x => x != null && x.Name == "In" && x.Direction == TransferDirection.Input))
 				return (false, "You must have at least one MacroPort node named \"In\" and set to Input mode.");
@@ -263,7 +263,7 @@ namespace DalsaTec.Gaea
 		internal static void ExportMacro(string filename, MacroMetadata metadata, bool installMacro)
 		{
 			// Stamp the running version; LoadMacro refuses macros newer than the loading app.
-			metadata.GaeaVersion = State.Version;
+			metadata.GaeaVersion = BuildInfo.VersionBuild;
 
 			MacroAsset asset = new MacroAsset()
 			{
@@ -273,7 +273,7 @@ namespace DalsaTec.Gaea
 			// Automation is shared with the open project rather than cloned, so the defaults set
 			// below also change the project's variables.
 			asset.Automation = ProjectSession.project.CurrentAsset.Automation;
-			asset.Type = AssetType.MacroAsset;
+			asset.Type = AssetType.MacroTerrain;
 
 			// defaults == current value
 			foreach ((string name, Variable variable) in asset.Automation.Variables)
@@ -311,7 +311,7 @@ namespace DalsaTec.Gaea
 				asset.Metadata.ToJson(Path.Combine(tempDirectory, "metadata.json"));
 
 				// write data.bin
-				string json = asset.ToJson().Compress();
+				string json = IoHelpers.CompressToBase64(IoHelpers.SerializeToJson(asset));
 				File.WriteAllText(Path.Combine(tempDirectory, "data.bin"), json);
 
 				// Remove any existing file, because CreateFromDirectory fails if the target
@@ -333,7 +333,7 @@ namespace DalsaTec.Gaea
 			{
 				// Failures are logged, not rethrown, so callers cannot tell whether the export
 				// succeeded.
-				e.TryLoggingException("Failed to export Macro.");
+				e.LogError("Failed to export Macro.");
 			}
 			finally
 			{
@@ -344,7 +344,7 @@ namespace DalsaTec.Gaea
 				}
 				catch (Exception e)
 				{
-					e.TryLoggingException("Failed to clear temp directory after macro export.");
+					e.LogError("Failed to clear temp directory after macro export.");
 				}
 			}
 		}

@@ -741,7 +741,7 @@ namespace DalsaTec.Gaea
                 // check for session based override
                 if (User.Options.Nodes.Display.ContainsKey(Node.Name))
                 {
-                    Node.SetNodeSizeWithoutCosmetic(User.Options.Nodes.Display[Node.Name]);
+                    Node.NodeSize = User.Options.Nodes.Display[Node.Name];
                     // SetScale is used here, and not ApplyScale, so that a Medium size stored for
                     // a node that is not big is reverted.
                     SetScale();
@@ -940,8 +940,8 @@ namespace DalsaTec.Gaea
 
         internal void Reset()
         {
-            Node.ClearFunctionCache();
-            Node.SafelyBuildNodeAsync();
+            ProjectSession.ClearNodeCaches(Node.Id);
+            B.SafelyBuildNodeAsync(Node);
         }
 
         internal void Construct()

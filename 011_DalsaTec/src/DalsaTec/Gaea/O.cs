@@ -114,6 +114,41 @@ namespace DalsaTec.Gaea
 			});
 		}
 
+		/// <summary>
+		/// The project's variables as the variable editors create, rename and delete them.
+		/// </summary>
+		internal static class Doc
+		{
+			/// <summary>Sets the named variable to the value, creating it when missing; returns the value.</summary>
+			internal static T CreateVariable<T>(string name, T value)
+			{
+				if (V.Variables.ContainsKey(name))
+				{
+					V.SetVariableValue(name, Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+				}
+				else
+				{
+					V.AddOrUpdateVariable(name, new Variable { Name = name, Value = value, Type = value is string ? VarType.Text : VarType.Float });
+				}
+				return value;
+			}
+
+			/// <summary>Removes the variable and its bindings; false when there was none.</summary>
+			internal static bool DeleteVariable(string name)
+			{
+				if (!V.Variables.ContainsKey(name)) return false;
+				V.RemoveVariable(name);
+				return true;
+			}
+
+			/// <summary>Changes the name the variable shows; its key stays.</summary>
+			internal static void RenameVariableDisplayName(string name, string displayName)
+			{
+				V.Variables[name].Name = displayName;
+				V.RaiseVariablesRefreshed(V.Variables[name]);
+			}
+		}
+
 		private static void RaiseInterfaceScaleChanged(double scale)
 		{
 			InterfaceScaleChanged?.Invoke(scale);

@@ -171,7 +171,7 @@ public static class PresetService
     public static void ApplyPreset(Node node, Preset preset, bool skipEvent = false)
     {
         var q = GetProperties(preset.Json, node);
-        node.ApplyProperties(q);
+        node.ApplyParameterValues(q);
 
         if (!skipEvent)
             OnNodePresetApplied();
@@ -185,33 +185,33 @@ public static class PresetService
     {
         var betterPresets = new List<Preset>(new[]
         {
-            CreatePreset("LinearGradient", new Gradient {Type = GradientType.Horizontal}, "lg"),
+            CreatePreset("LinearGradient", new Gradient {Type = GradientType.Linear}, "lg"),
             CreatePreset("RadialGradient", new Gradient {Type = GradientType.Radial}, "rg"),
             CreatePreset("Cone", new Gradient {Type = GradientType.Cone}, "con"),
             CreatePreset("Hemisphere", new Gradient {Type = GradientType.Hemisphere}, "do"),
             CreatePreset("RGBSplit", new RGB {Mode = RGBOperation.Split}, "rsp"),
             CreatePreset("RGBMerge", new RGB {Mode = RGBOperation.Merge}, "rm"),
-            CreatePreset("Splat", new RGB {Mode = RGBOperation.ColorClassification}, "spl"),
+            CreatePreset("Splat", new RGB {Mode = RGBOperation.Splat}, "spl"),
             CreatePreset("Transpose", new Combine {Mechanism = BlendMechanism.Transpose}, "tx"),
-            CreatePreset("Wizard1", new Wizard {Type = WizardType.Site}, "z1"),
-            CreatePreset("Wizard2", new Wizard {Type = WizardType.Site2}, "z2"),
+            CreatePreset("Wizard1", new Wizard {Type = WizardType.Erosion1}, "z1"),
+            CreatePreset("Wizard2", new Wizard {Type = WizardType.Erosion2}, "z2"),
             CreatePreset("EasyErosion", new Wizard {Type = WizardType.EasyErosion}, "ee"),
             CreatePreset("Anastamosis", new Glaciation {Mode = GlaciationMode.Anastamosis}, "nas"),
             CreatePreset("Crumble", new Glaciation {Mode = GlaciationMode.Crumble}, "cru"),
-            CreatePreset("Whorl", new Swirl {Mode = SwirlType.BlackHole}, "wh"),
+            CreatePreset("Whorl", new Swirl {Mode = SwirlType.Whorl}, "wh"),
         });
 
         foreach (var (_, md) in PluginRegistry.Metadata)
         {
-            var item = md.Instance.GetEnumProperty();
-            if (item?.property == null) continue;
+            var item = md.Instance.GetEnumOptionsWithProperty();
+            if (item?.Property == null) continue;
             var index = 1;
-            foreach (var s in item.Value.names)
+            foreach (var s in item.Value.Options)
             {
                 var name = $"{md.Name} {s}";
                 var shortcode = $"{md.ShortCode}{index}";
                 var node = md.Create();
-                item.Value.property.SetValue(node, index - 1);
+                item.Value.Property.SetValue(node, index - 1);
                 var prime = CreatePreset(name, node, shortcode);
                 prime.Type = PresetType.NodePrime;
                 betterPresets.Add(prime);

@@ -28,7 +28,7 @@ internal static class SessionEditorMembers
             else G.RaiseNodeUnunderlay(ProjectSession.SelectedNode);
         }
         /// <summary>The migration report of the project last opened (null when nothing was migrated).</summary>
-        internal static Engine.Services.IO.MigrationReport Startup => ProjectSession.LastMigration;
+        internal static Engine.Services.IO.MigrationReport Startup => ProjectSession.LastMigrationReport;
         /// <summary>The variables changed: the variable views refresh.</summary>
         internal static void UpdateVariables() => AssetAutomation.RaiseVariablesRefreshed();
         internal static CurrentPortion CurrentPortion { get => ProjectSession.Portion; set => ProjectSession.Portion = value; }

@@ -522,7 +522,7 @@ public partial class RegionManager
 					break; // this shouldnt happen
 				}
 
-				newRegion.Name = newRegion.Name.IncrementString() ?? "";
+				newRegion.Name = Shell.Increment(newRegion.Name) ?? "";
 			}
 
 			// Lets automatically add the new region to the list (we dont have to add it)

@@ -37,6 +37,23 @@ public partial class ScreenMonitorInfo
         }
         return results;
     }
+    // WmiMonitorID lists each connected monitor with its EDID names as ushort arrays.
+    private static List<WmiMonitor> GetWmiMonitors()
+    {
+        var list = new List<WmiMonitor>();
+        using var searcher = new ManagementObjectSearcher(@"root\WMI", "SELECT InstanceName, ManufacturerName, UserFriendlyName FROM WmiMonitorID");
+        foreach (var monitor in searcher.Get())
+        {
+            list.Add(new WmiMonitor
+            {
+                InstanceName = monitor["InstanceName"] as string,
+                ManufacturerName = DecodeWmiString(monitor["ManufacturerName"]),
+                UserFriendlyName = DecodeWmiString(monitor["UserFriendlyName"])
+            });
+        }
+        return list;
+    }
+
     private static string DecodeWmiString(object value)
     {
         // Anything other than a ushort array gives "Unknown" instead of throwing.

@@ -76,6 +76,28 @@ public partial class Shell
         }
     }
 
+    /// <summary>
+    /// Releases every baked node back to a normal one; false when the release failed.
+    /// </summary>
+    private bool CommandUnbakeAll()
+    {
+        try
+        {
+            NodeCacheBaker.BakeAllNodes();
+            return true;
+        }
+        catch (Exception e)
+        {
+            Log.Error(e.ToString().Scrub());
+            return false;
+        }
+    }
+
+    /// <summary>
+    /// Releases the node and the baked nodes downstream of it.
+    /// </summary>
+    private static void CommandUnbake(Node node) => NodeCacheBaker.ReleaseNodeTree(node);
+
     private void CommandBakeSelected()
     {
         BakeSelectedNode();
@@ -83,7 +105,7 @@ public partial class Shell
 
     private void CommandBakeUnbakeSelected()
     {
-        if (ShowRegionUnbakeWarning(Project.RootNode))
+        if (ShowRegionUnbakeWarning(O.SelectedNode))
             return;
 
         // Unbaking the root also unbakes baked child nodes, and the file is saved afterwards.
@@ -93,7 +115,7 @@ public partial class Shell
             return;
 
         // Unbake the node.
-        CommandUnbake(Project.RootNode);
+        CommandUnbake(O.SelectedNode);
         SaveFile();
         Project.RefreshMessages();
     }
@@ -209,22 +231,29 @@ public partial class Shell
         R("build.migration-report", "Show Migration Report", "Build", ShowMigrationReport);
     }
 
+    /// <summary>Shows the window as a dialog over the shell.</summary>
+    private void ShowModal(Window window)
+    {
+        window.Owner = this;
+        window.ShowDialog();
+    }
+
     public void ShowMigrationReport()
     {
         // An in-memory report is shown only when it has changes or warnings; otherwise the report
         // file next to the project is searched.
-        if (Project is { MigrationReport: { } report } &&
+        if (ProjectSession.LastMigrationReport is { } report &&
             (report.HasChanges || report.HasWarnings))
         {
             ShowModal(new MigrationReportWindow(report));
             return;
         }
 
-        if (string.IsNullOrWhiteSpace(CurrentGaeaFile))
+        if (string.IsNullOrWhiteSpace(ProjectSession.ProjectPath))
             return;
 
-        var folder = Path.GetDirectoryName(Path.GetFullPath(CurrentGaeaFile))!;
-        var stem = Path.GetFileNameWithoutExtension(CurrentGaeaFile);
+        var folder = Path.GetDirectoryName(Path.GetFullPath(ProjectSession.ProjectPath))!;
+        var stem = Path.GetFileNameWithoutExtension(ProjectSession.ProjectPath);
         var candidates = new System.Collections.Generic.List<string> { stem };
         // A file migrated more than once carries the prefix several times, e.g.
         // "Migrated_Migrated_Island" gives candidates "Migrated_Migrated_Island",

@@ -125,7 +125,7 @@ namespace DalsaTec.Gaea
             // and annotation setup.
             O.IsLoading = true;
             O.Graph.Selection.Clear(false);
-            ProjectSession.CreateNew();
+            ProjectSession.NewProject();
             // The resolution carried over is capped at the default, never raised.
             ProjectSession.State.Sizing.Resolution = Math.Min(ProjectSession.State.Sizing.Resolution, ProjectSession.GetDefaultResolution());
             B.ClearViewport();
@@ -196,7 +196,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-0C87BA");
             // Data is frozen to disk only when caching is requested and the cache is not already
             // frozen.
-            if (UserPrefs.Options.Cache.AlwaysSaveCache || ProjectSession.State.Runtime.PersistOnSave)
+            if (NodeRegistry.Preferences.Cache.AlwaysSaveCache || ProjectSession.State.Runtime.PersistOnSave)
             {
                 if (!ProjectSession.IsDiskCacheFrozen)
                 {
@@ -277,7 +277,7 @@ namespace DalsaTec.Gaea
                     //save
 					FileDialogs.Save(new FileDialogOptions
 					{
-						Filter = Factory.ProjectFilter,
+						Filter = FileDialogs.Filters.Terrains,
 						InitialDirectory = MRULocations.GetLocation("save", ""),
 						Title = "Save Terrain",
 						FileName = Path.GetFileName(Increment(backup))
@@ -285,11 +285,11 @@ namespace DalsaTec.Gaea
 				}catch(Exception e)
 				{
 					Log.Verbose($"action-705240-2: {e}");
-					e.HandleException("Save File");
+					e.Log("Save File");
 					//save
 					FileDialogs.Save(new FileDialogOptions
 					{
-						Filter = Factory.ProjectFilter,
+						Filter = FileDialogs.Filters.Terrains,
 						Title = "Save Terrain"
 					}, f => fileName = f);
 				}
@@ -317,13 +317,13 @@ namespace DalsaTec.Gaea
             }
             MRULocations.SetLocation("save", Path.GetDirectoryName(fileName));
             // Session state is updated only after every rejection check has passed. If
-            // Factory.SaveProj then fails, ProjectSession.Filename already points at the new name.
+            // the write then fails, ProjectSession.Filename already points at the new name.
             ProjectSession.Filename = fileName;
             ProjectSession.LastSaveTime = DateTime.Now;
             txbFileName.Text = fileName;
             UpdateProjectName(fileName);
             // Nodes must flush their state before the project is serialised.
-            foreach (var n in GraphDocument.Nodes)
+            foreach (var n in GraphDocument.Nodes.Values)
                 n.OnSaving();
 
             ProjectSession.project.Metadata["ModifiedVersion"] = Assembly.VersionString;
@@ -344,7 +344,7 @@ namespace DalsaTec.Gaea
             try
             {
                 // attempt to save
-                Factory.SaveProj(fileName, ProjectSession.project);
+                IoHelpers.WriteJsonAtomically(fileName, ProjectSession.project);
             }
             catch (Exception e)
             {
@@ -363,9 +363,9 @@ namespace DalsaTec.Gaea
             if (Directory.Exists(oldCachePath))
             {
                 using var dialog = new Dialogs.ProgressDialog("Cloning baked data for new file...", "Please wait, this may take some time...", true);
-                var newCachePath = ProjectCache.CurrentPath;
+                var newCachePath = ProjectSession.BuildCacheKey();
                 Directory.CreateDirectory(newCachePath);
-                Factory.DirectoryCloneFiles(oldCachePath, newCachePath);
+                IoHelpers.CopyDirectoryTree(oldCachePath, newCachePath);
                 oldCachePath = "";
             }
             ProjectSession.SaveRecentFiles();
@@ -392,7 +392,7 @@ namespace DalsaTec.Gaea
         private void RecoverOrphans()
         {
             Log.Verbose("action-442A99");
-            var orphans = GraphDocument.Nodes
+            var orphans = GraphDocument.Nodes.Values
                 .Where(x => ProjectSession.Terrain.GraphTabs.All(g => g.Index != x.GraphIndex)).ToArray();
             if (orphans.Any())
             {
@@ -457,7 +457,7 @@ namespace DalsaTec.Gaea
             try
             {
                 // Pixel scale is capped at 1 so high-DPI screens do not enlarge the thumbnail.
-                var prev = O.ViewportArea.GetViewportScreenshot(200, null, (float)Math.Min(O.ViewportArea.Viewport.PixelScale, 1f));
+                var prev = O.ViewportArea.GetViewportScreenshot(200, null, (float)Math.Min(O.ViewportArea.Viewport.DpiScaleX, 1f));
                 var filename = GetScreenshotFilename(Assembly.FilenameTitle);
                 if (filename != null)
                 {
@@ -496,7 +496,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-479903");
             // Captured before SaveFile changes the filename, so the old cache can be cloned into
             // the new one.
-            oldCachePath = ProjectCache.CurrentPath;
+            oldCachePath = ProjectSession.BuildCacheKey();
             SaveAs = true;
             SaveFile();
             if (ProjectSession.Filename != null)
@@ -514,7 +514,7 @@ namespace DalsaTec.Gaea
                 SaveFile();
                 return;
             }
-            oldCachePath = ProjectCache.CurrentPath;
+            oldCachePath = ProjectSession.BuildCacheKey();
             // Setting the incremented name first means SaveFile sees a valid .terrain name and
             // writes without a dialog.
             ProjectSession.Filename = Increment(ProjectSession.Filename);
@@ -568,7 +568,7 @@ namespace DalsaTec.Gaea
             if (!File.Exists(file)) return;
             // Only the current terrain of the loaded project is imported. A load that does not
             // yield a Project is ignored.
-            if (Factory.LoadProj<Project>(file, null) is Project p)
+            if (IoHelpers.LoadJsonOrDefault<Project>(file, null) is Project p)
             {
                 var terrain = p.CurrentTerrain.Terrain;
                 ImportTerrain(terrain, file, false);

@@ -351,7 +351,7 @@ namespace DalsaTec.Gaea
 
             MRULocations.SetLocation("open", Path.GetDirectoryName(file));
 
-            var terrain = SerializationExt.Import<Terrain>(file, null) as Terrain;
+            var terrain = IoHelpers.TryLoadJson<Terrain>(file, null) as Terrain;
 
             if (terrain is null)
             {
@@ -382,7 +382,7 @@ namespace DalsaTec.Gaea
             // exported file holds a single tab with index 0.
             foreach (var node in EntryPoint.Graph.Source.Values)
             {
-                if (node.GraphIndex != EntryPoint.Graph.Index)
+                if (node.GraphIndex != G.GraphTabIndex)
                 {
                     continue;
                 }
@@ -395,7 +395,7 @@ namespace DalsaTec.Gaea
 
             foreach (var groupElement in EntryPoint.Graph.Groups)
             {
-                if (groupElement.GraphIndex != EntryPoint.Graph.Index)
+                if (groupElement.GraphIndex != G.GraphTabIndex)
                 {
                     continue;
                 }
@@ -406,7 +406,7 @@ namespace DalsaTec.Gaea
 
             foreach (var noteElement in EntryPoint.Graph.Notes)
             {
-                if (noteElement.GraphIndex != EntryPoint.Graph.Index)
+                if (noteElement.GraphIndex != G.GraphTabIndex)
                 {
                     continue;
                 }
@@ -430,7 +430,7 @@ namespace DalsaTec.Gaea
 
             MRULocations.SetLocation("save", Path.GetDirectoryName(file));
 
-            SerializationExt.Export(file, terrain);
+            IoHelpers.WriteJsonAtomically(file, terrain);
         }
 
         /// <summary>
@@ -691,7 +691,7 @@ namespace DalsaTec.Gaea
                 var file = dialog.FileName;
                 // An empty FileName on cancel makes ReadAllText throw. The exception is caught
                 // below and reported as a failed repair.
-                var project = SerializationExt.Import<Project>(File.ReadAllText(file), null) as Project;
+                var project = IoHelpers.TryLoadJson<Project>(File.ReadAllText(file), null) as Project;
 
                 if (project is null)
                 {
@@ -830,7 +830,7 @@ namespace DalsaTec.Gaea
             var localFile = $@"{Paths.Macros}\{Path.GetFileName(initialFile)}";
 
             // remove if exists
-            localFile.EnsureDeleted();
+            IoHelpers.DeleteFileIfExists(localFile);
 
             // always recopy
             File.Copy(initialFile, localFile);

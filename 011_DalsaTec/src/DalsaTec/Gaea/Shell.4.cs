@@ -377,7 +377,7 @@ public partial class Shell : Window
     {
         // Typing in a text box must not fire shortcuts. The terminal is a text box but still lets
         // shortcuts through.
-        if (Keyboard.FocusedElement is TextBox and not TerminalControl)
+        if (Keyboard.FocusedElement is TextBox box && O.TerminalArea?.terminal?.IsAncestorOf(box) != true)
         {
             return;
         }

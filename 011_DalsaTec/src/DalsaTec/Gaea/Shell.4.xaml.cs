@@ -81,7 +81,7 @@ namespace DalsaTec.Gaea
 
 		private static Preset CreatePreset(NodeElement nodeElement)
 		{
-   		return PresetService.CreatePreset(nodeElement.Node, NodeExtensions.GetImage(nodeElement.Node), "");
+   		return PresetService.CreatePreset(nodeElement.Node, nodeElement.Node.GetProperties(), "");
 		}
 
 		private void AutoScreenshot()
@@ -96,7 +96,7 @@ namespace DalsaTec.Gaea
 			// The passive timer fires right away and then every five seconds on a thread-pool
 			// thread, not on the UI thread.
 			passiveTimer = new Timer(PassiveTimer_Pulsed, null, 0, 5000);
-			Project.FileSaved += new Project.FilePathChanged(Session_FileSaved);
+			ProjectSession.SaveCompleted += new ProjectSession.SaveCompletedHandler(Session_FileSaved);
 		}
 
 		private void RecordLoadedModules()

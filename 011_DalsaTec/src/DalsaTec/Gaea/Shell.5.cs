@@ -97,13 +97,13 @@ public partial class Shell : global::System.Windows.Window
 		KeyUp += Shell_KeyUp;
 		StateChanged += OnStateChanged;
 		Drop += Shell_Drop;
-		ProjectSession.FileOpening += Session_FileOpening;
-		ProjectSession.FileOpened += Session_FileOpened;
-		ProjectSession.FileOpenFailed += Session_FileOpenFailed;
+		ProjectSession.StatusMessage += Session_FileOpening;
+		ProjectSession.ErrorRaised += LoadFile;
+		ProjectSession.KeyValueChanged += Session_FileOpenFailed;
 		LicenseService.LicenseAcquired += Session_RaiseLicenseAcquired;
 		LicenseService.LicenseLost += Session_RaiseLicenseLost;
 		ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
-		ProjectSession.FileNewInitialized += Session_FileNewInitialized;
+		ProjectSession.ProjectOpened += Session_FileNewInitialized;
 		Activated += Shell_Activated;
 		Deactivated += Shell_Deactivated;
 		ProjectSession.SuspendRenderer += Session_SuspendRenderer;

@@ -105,7 +105,7 @@ namespace DalsaTec.Gaea
 				{
 					CameraPreset camera = ProjectSession.Document.CurrentAsset.State.Viewport.Camera;
 					// The orbit is passed in Y, X, Z order.
-					O.Viewport?.SetCamera(new CameraPosition(camera.Orbit.Y, camera.Orbit.X, camera.Orbit.Z, camera.Settings));
+					O.Viewport?.SetCamera(new CameraPosition(camera.Orbit.Y, camera.Orbit.X, camera.Orbit.Z, new System.Numerics.Vector3(camera.Settings.X, camera.Settings.Y, camera.Settings.Z)));
 				}
 			}
 

@@ -61,7 +61,7 @@ namespace DalsaTec.Gaea
                     }
                     // Each build runs off the UI thread, and the awaits keep the builds strictly
                     // one after another.
-                    await Task.Run(() => Node.Build(lastNode, false, null));
+                    await Task.Run(() => BuildOrchestrator.BuildNode(lastNode, false, null));
                 }
             }
             catch (OperationCanceledException)
@@ -117,7 +117,7 @@ namespace DalsaTec.Gaea
                 string bestDevice = scores.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
                 // A device key may hold several '='-separated parts. The CPU button is shown only
                 // when no active device name contains any of them.
-                if (devices.All(x => bestDevice.Split('=', StringSplitOptions.None).All(y => !x.Name.Contains(y))))
+                if (devices.All(x => bestDevice.Split('=', StringSplitOptions.None).All(y => !x.DeviceName.Contains(y))))
                 {
                     await Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() => btnCPU.Visibility = Visibility.Visible));
                 }
@@ -138,7 +138,7 @@ namespace DalsaTec.Gaea
                 Sycl.DeviceInfo[] discreteGpus = Sycl.GetAvailableDevices(false)
                                                      .Where(x => x.DeviceType == Sycl.DeviceType.GpuDiscrete)
                                                      .ToArray();
-                bool anyActive = discreteGpus.Any(x => devices.Any(d => d.Name == x.Name));
+                bool anyActive = discreteGpus.Any(x => devices.Any(d => d.DeviceName == x.DeviceName));
                 await Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() =>
                 {
                     // The CPU button is visible only if a discrete GPU exists but none of them is
@@ -169,11 +169,11 @@ namespace DalsaTec.Gaea
                 // thumbnail is not left behind.
                 if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.Local)
                 {
-                    File.Delete(Path.ChangeExtension(O.Nodes.RootNode.FullPath, ".jpg"));
+                    File.Delete(Path.ChangeExtension(ProjectSession.ProjectPath, ".jpg"));
                 }
                 if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.None)
                 {
-                    string filename = GetScreenshotFilename(O.Nodes.RootNode.FullPath);
+                    string filename = GetScreenshotFilename(ProjectSession.ProjectPath);
                     PoolArray<byte> rgb;
                     Resolution resolution;
                     (rgb, resolution) = await O.Viewport.CaptureScreenshotAsync();

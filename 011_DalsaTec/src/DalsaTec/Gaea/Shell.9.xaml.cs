@@ -54,14 +54,14 @@ public partial class Shell : Window
                     // or project. Recovery keeps the resolution that was stored.
                     if (!EngineConstants.IsRecovering && ProjectSession.loadingMode == LoadingMechanism.OpenSessionOrProject)
                     {
-                        O.Session.Settings.PreviewResolution = 512;
+                        ProjectSession.SetPreviewResolution(512);
                     }
                     // The migration copy is saved before any graph repair below changes the loaded
                     // data.
                     SaveMigrationCopy(filename);
                     SetResolutionMenuItem();
                     M.EnsureMacros();
-                    foreach (Node node in O.Session.Graph.Nodes.Values)
+                    foreach (Node node in O.Nodes.Values)
                     {
                         // A null modifier list becomes empty so that the parent wiring and pruning
                         // below can run on every node.
@@ -88,8 +88,8 @@ public partial class Shell : Window
                     ChangeFilenameColor(makeRed: false);
                     RecreateGraphFromTerrain();
                     O.GraphArea.GraphTabSelectionChanged();
-                    miBakePersistData.IsChecked = O.Session.Settings.Runtime.PersistOnSave;
-                    switch (O.Session.Settings.Viewport.Settings.RenderMode)
+                    miBakePersistData.IsChecked = ProjectSession.CurrentBuildDefinition.Runtime.PersistOnSave;
+                    switch (ProjectSession.CurrentViewport.Settings.RenderMode)
                     {
                     case RenderMode.Raw:
                         ViewportArea.SetRenderRaw();
@@ -138,17 +138,17 @@ public partial class Shell : Window
                     }
                     // Zero means no underlay. The id must also still exist in the graph before it
                     // is used.
-                    if (O.Session.Graph.UnderlayNode != 0 && O.Session.Graph.Nodes.ContainsKey(O.Session.Graph.UnderlayNode))
+                    if (ProjectSession.CurrentTerrainState.UnderlayNode != 0 && O.Nodes.ContainsKey(ProjectSession.CurrentTerrainState.UnderlayNode))
                     {
-                        O.Graph.SetUnderlay(O.Graph.Source[O.Session.Graph.UnderlayNode]);
+                        O.Graph.SetUnderlay(O.Graph.Source[ProjectSession.CurrentTerrainState.UnderlayNode]);
                     }
                     // -1 means nothing is selected. A stored id with no matching element also
                     // clears the selection, and a failed Select is only logged.
-                    if (O.Session.Graph.SelectedNode != -1 && O.Graph.Source.ContainsKey(O.Session.Graph.SelectedNode))
+                    if (ProjectSession.CurrentTerrainState.SelectedNode != -1 && O.Graph.Source.ContainsKey(ProjectSession.CurrentTerrainState.SelectedNode))
                     {
                         try
                         {
-                            O.Graph.Source[O.Session.Graph.SelectedNode].Select();
+                            O.Graph.Source[ProjectSession.CurrentTerrainState.SelectedNode].Select();
                         }
                         catch (Exception)
                         {
@@ -160,16 +160,16 @@ public partial class Shell : Window
                         O.SelectedNode = null;
                     }
                     O.ViewportArea.ViewportToolbar.SetupSkyEditor();
-                    O.annotationHost.Load(O.Session.CurrentAsset.Annotations);
+                    O.annotationHost.Load(ProjectSession.project.CurrentAsset.Annotations);
                     // Asset loads drop their baked caches and, by the condition below, never build
                     // the selected node.
                     if (ProjectSession.loadingMode == LoadingMechanism.Asset)
                     {
-                        O.Session.ClearBakedCaches();
+                        ProjectSession.DisposeCaches(ProjectSession.GetClusterDictionary(CacheClusters.Bakes));
                     }
                     // The selected node is built only when persisted data is not kept on save,
                     // because otherwise the loaded cache already holds its result.
-                    if (!O.Session.Settings.Runtime.PersistOnSave && O.SelectedNode != null && ProjectSession.loadingMode != LoadingMechanism.Asset)
+                    if (!ProjectSession.CurrentBuildDefinition.Runtime.PersistOnSave && O.SelectedNode != null && ProjectSession.loadingMode != LoadingMechanism.Asset)
                     {
                         B.SafelyBuildNode(O.SelectedNode, false, false);
                     }
@@ -183,12 +183,12 @@ public partial class Shell : Window
                     if (!EngineConstants.IsRecovering)
                     {
                         // Templates and safe mode are never added to the recent-file lists.
-                        if (ProjectSession.loadingMode != LoadingMechanism.Template && !CommandLine.SafeMode)
+                        if (ProjectSession.loadingMode != LoadingMechanism.Template && O.Arguments?.SafeMode != true)
                         {
                             User.MRU_TOR.AddItem(filename, false);
                             User.MRU_SUPER.AddItem(filename, false);
                         }
-                        O.BuildArea.Reload(asyncEval: true);
+                        O.BuildArea.Reload();
                         O.AssetArea.RecreateExportView();
                         RecreateMRU();
                         ToolbarLoaded();
@@ -233,11 +233,11 @@ public partial class Shell : Window
         finally
         {
             // Runs at Render priority and is awaited, so the cursor and loading type are cleared
-            // only when no session exists. Lines after this dereference O.Session and assume one
+            // only when no project exists. Lines after this dereference the project and assume one
             // is present.
             await Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)delegate
             {
-                if (O.Session == null)
+                if (ProjectSession.project == null)
                 {
                     Mouse.OverrideCursor = null;
                     ProjectSession.loadingMode = LoadingMechanism.None;
@@ -251,7 +251,7 @@ public partial class Shell : Window
                 O.Session.PendSave = false;
                 UpdateProjectName(ProjectSession.Filename);
             }
-            MigrationReport report = O.Session.MigrationReport;
+            MigrationReport report = ProjectSession.LastMigrationReport;
             if (report != null && (report.HasChanges || report.HasWarnings))
             {
                 string sessionFile = ProjectSession.Filename;

@@ -288,7 +288,7 @@ public partial class Shell
       // A selection made only of nodes, portals and notes gets grouped, and this also holds for an
       // empty selection since All returns true on no items. A single selected group is ungrouped
       // instead.
-      if (O.Graph.Selection.All.All (x => x.Type is ElementType.Node or ElementType.Portal || x is NoteElement))
+      if (O.Graph.Selection.All.All (x => x.Type is ElementType.Object || x is NoteElement))
       {
          O.GraphArea.CreateGroup ();
       }
@@ -302,7 +302,7 @@ public partial class Shell
    {
       // The same selection rule as GroupUngroup, but it builds or removes a stack rather than a
       // plain group.
-      if (O.Graph.Selection.All.All (x => x.Type is ElementType.Node or ElementType.Portal || x is NoteElement))
+      if (O.Graph.Selection.All.All (x => x.Type is ElementType.Object || x is NoteElement))
       {
          O.GraphArea.CreateStack ();
       }

@@ -110,7 +110,7 @@ public partial class Shell
 				SaveFile();
 
 				ShowAlert(
-					"Success!", "Baking finished successfully", AlertType.Success, true,
+					"Success!", "Baking finished successfully", AlertType.Success,
 					autoDismiss: true);
 
 				// Raise event

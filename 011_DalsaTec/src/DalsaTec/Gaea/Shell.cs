@@ -111,6 +111,9 @@ namespace DalsaTec.Gaea
         public const string Connections = "Explorer.Connections";
         #endregion
 
+        // The image files that can be dropped on the graph or picked as import (the formats the UI/ graph copy accepts).
+        internal static readonly string[] SupportedFileFormats = { ".exr", ".hdr", ".png", ".bmp", ".jpg", ".jpeg", ".tga", ".bt3", ".bt2", ".raw", ".tif", ".tiff" };
+
         internal static string Increment(string name)
         {
             return Rename.Increment(name, true);
@@ -319,7 +322,7 @@ namespace DalsaTec.Gaea
             // During a build, Escape resets the engine cancellation. Otherwise it clears B's
             // waiting state. In both cases the graph interaction and cursor are reset below.
             if (Engine.State.Engine == EngineState.Building)
-                DalsaTec.Gaea.Engine.Engine.ManualReset();
+                Cancellation.Restart();
             else
                 B.IsWaiting = false;
 
@@ -333,7 +336,7 @@ namespace DalsaTec.Gaea
         private static void CommandManualCancellationReset()
         {
             Log.Information("Manual reset of Cancellation Token.");
-            DalsaTec.Gaea.Engine.Engine.ManualReset();
+            Cancellation.Restart();
         }
 
         private void CommandCloseWindow()

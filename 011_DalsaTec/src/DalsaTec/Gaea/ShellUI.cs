@@ -54,7 +54,7 @@ public partial class Shell
                 // remaining bookmarks still appear.
                 try
                 {
-                    var bmNode = Nodes.NodeById(bookmark);
+                    var bmNode = ProjectSession.FindNodeById(bookmark);
                     var mi = new RemovableMenuItem(() => BookmarkClicked(bookmark),
                         () => BookmarkClicked(bookmark, true))
                     {
@@ -86,7 +86,7 @@ public partial class Shell
             {
                 try
                 {
-                    var bmNode = Nodes.NodeById(bookmark);
+                    var bmNode = ProjectSession.FindNodeById(bookmark);
                     var b = new Button
                     {
                         Background = WPF.GetToolboxBrush(bmNode.Metadata.Toolbox),
@@ -379,13 +379,13 @@ public partial class Shell
         switch (undo.Type)
         {
             case UndoType.NodeGlobalInterested:
-                var node = Nodes.NodeById(undo.ElementId);
+                var node = ProjectSession.FindNodeById(undo.ElementId);
                 O.Graph.Source[node.Id].Select();
                 O.PropertyArea.RefreshModifierUI();
                 O.PropertyArea.RefreshModifiers();
                 break;
             case UndoType.NodeSeed:
-                node = Nodes.NodeById(undo.ElementId);
+                node = ProjectSession.FindNodeById(undo.ElementId);
                 O.Graph.Source[node.Id].Select();
                 O.PropertyArea.editor?.GenerateControls();
                 B.SafelyBuildNode(node);
@@ -527,7 +527,7 @@ public partial class Shell
             SaveLayout(LastLayoutFile);
         }
 
-        GlobData.Glob.DeleteFile($@"{Paths.Cache}\temp.layout");
+        IoHelpers.DeleteFileIfExists($@"{Paths.Cache}\temp.layout");
 
         // Closing a window can throw when it is a dependent or dialog already closed by its owner;
         // each failure is logged and the loop carries on with the rest.

@@ -115,9 +115,9 @@ public partial class SwarmBuilder : Window
     private void PopulateValues()
     {
         txtProjectFile.Text = EngineFacade.LoadedFilePath;
-        var exportTotal = NodeCatalog.Outputs.Length;
+        var exportTotal = NodeQueries.SaveEnabledNodes.Length;
         ExportProgressBar.Maximum = exportTotal;
-        var overallTotal = NodeCatalog.Nodes.Count;
+        var overallTotal = GraphNodes.Nodes.Count;
         OverallProgressBar.Maximum = overallTotal;
     }
 
@@ -265,14 +265,14 @@ public partial class SwarmBuilder : Window
     /// </summary>
     private void UpdateTotalProgress()
     {
-        var exportsTotal   = NodeCatalog.Outputs.Length;
-        var exportsDone    = NodeCatalog.Outputs.Count(x => x.State == NodeState.Complete);
+        var exportsTotal   = NodeQueries.SaveEnabledNodes.Length;
+        var exportsDone    = NodeQueries.SaveEnabledNodes.Count(x => x.State == NodeState.Complete);
         ExportProgressText.Text = $"Exported {exportsDone} of {exportsTotal}";
         ExportProgressBar.Value     = exportsDone;
         ExportProgressBar.Maximum   = exportsTotal;
 
-        var overallTotal = NodeCatalog.Nodes.Values.Count;
-        var overallDone  = NodeCatalog.Nodes.Values.Count(x => x.State == NodeState.Complete);
+        var overallTotal = GraphNodes.Nodes.Values.Count;
+        var overallDone  = GraphNodes.Nodes.Values.Count(x => x.State == NodeState.Complete);
         OverallProgressText.Text = $"Building {overallDone} of {overallTotal}";
         OverallProgressBar.Value     = overallDone;
         OverallProgressBar.Maximum   = overallTotal;

@@ -20,6 +20,9 @@ internal static class TextExtensions
     /// <summary>The text in double quotes, as one command-line argument.</summary>
     internal static string Surround(this string text) => $"\"{text}\"";
 
+    /// <summary>The text in double quotes when it holds white space, else as it is.</summary>
+    internal static string QuoteIfNeeded(this string text) => text.Any(char.IsWhiteSpace) ? text.Surround() : text;
+
     /// <summary>A run of random lowercase letters and digits of the given length.</summary>
     internal static string RandomChars(this int length)
     {

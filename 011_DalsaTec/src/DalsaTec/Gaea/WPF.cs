@@ -313,7 +313,7 @@ internal static class WPF
             image.Resize(new MagickGeometry((uint)count, 1) { IgnoreAspectRatio = true });
             var colors = new SolidColorBrush[count];
 
-            using (IPixelCollection<float> pixels = image.GetPixels())
+            using (IPixelCollection<byte> pixels = image.GetPixels())
             {
                 for (var i = 0; i < count; i++)
                 {
@@ -533,6 +533,20 @@ internal static class WPF
         return bitmap;
     }
 
+
+    // Writes the first three channels as interleaved Rgb24 bytes, each value clamped to 0..1.
+    private static void ExportColorBytes(this Map map, PoolArray<byte> pixels)
+    {
+        var r = map[0].Data;
+        var g = map[1].Data;
+        var b = map[2].Data;
+        for (var i = 0; i < map.Resolution.Area; i++)
+        {
+            pixels.Data[i * 3] = (byte)(Math.Clamp(r[i], 0f, 1f) * 255f);
+            pixels.Data[i * 3 + 1] = (byte)(Math.Clamp(g[i], 0f, 1f) * 255f);
+            pixels.Data[i * 3 + 2] = (byte)(Math.Clamp(b[i], 0f, 1f) * 255f);
+        }
+    }
 
     internal static void UpdateFromMap(this WriteableBitmap Bitmap, Map map, int size = 0)
     {
@@ -1068,7 +1082,7 @@ internal static class WPF
         var right = screenPoint.X + width / 2;
         var bottom = screenPoint.Y + height / 2;
 
-        global::Gaea.Win32.SetCursorPos((int)right, (int)bottom);
+        Controls.NativeMethods.SetCursorScreen(new Point(right, bottom));
     }
 
     [MethodImpl(MethodImplOptions.AggressiveInlining)]

@@ -38,6 +38,9 @@ public enum VarType
     // Set by the Var node from its expression: Increment as float, Delta as int
     Increment,
     Delta,
+    // The editor's unbound input variables and node-valued variables
+    Input,
+    Node,
 }
 
 public enum VarUIDecoration

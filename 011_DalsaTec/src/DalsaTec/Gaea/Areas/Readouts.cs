@@ -301,7 +301,7 @@ public partial class Readouts : Area
         catch (Exception ex)
         {
             Log.Fatal(ex.Message);
-            Log.Fatal(ExceptionText.Sanitize(ex.ToString()));
+            Log.Fatal(StringExtensions.Sanitize(ex.ToString()));
             // Rows written before the exception are removed, so the table holds only the error row
             // and never a half-drawn readout.
             ReadoutRows.Rows.Clear();
@@ -332,9 +332,9 @@ public partial class Readouts : Area
         Add("Managed Heap", Size(GC.GetTotalMemory(false)));
 
         Section("GAEA POOLS");
-        Add("Rented", Size((long)PoolStatistics.RentedBytes));
-        Add("Pooled", Size((long)PoolStatistics.PooledBytes));
-        Add("Dead", Size((long)PoolStatistics.DeadBytes));
+        Add("Rented", Size((long)PoolManager.TotalRentedBytes));
+        Add("Pooled", Size((long)PoolManager.TotalPooledBytes));
+        Add("Dead", Size((long)PoolManager.TotalDeadBytes));
 
         Section("ALLOCATIONS");
         Add("GC Allocated", Size(GC.GetTotalAllocatedBytes(false)));
@@ -343,7 +343,7 @@ public partial class Readouts : Area
 
     private void ReadOut_None()
     {
-        IEnumerable<Node> nodes = NodeCatalog.Nodes;
+        IEnumerable<Node> nodes = G.Nodes;
         bool filtered = AppGlobals.Explorer.FilterCriteria != FilterCriteria.All;
         // With a filter active, totals cover only the explorer tree nodes that match it, and the
         // section heading names the filter.
@@ -437,7 +437,7 @@ public partial class Readouts : Area
             // the same output skip scanning it.
             if (!_hasMeasurement || !ReferenceEquals(measurementMap, _measuredMap))
             {
-                RangeMeasurer.MinMax(measurementMap, out _measuredMax, out _measuredMin);
+                MapFlip.GetExtents(measurementMap, out _measuredMax, out _measuredMin);
                 _measuredMap = measurementMap;
                 _hasMeasurement = true;
             }

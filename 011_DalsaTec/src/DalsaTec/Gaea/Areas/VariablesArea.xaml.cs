@@ -56,7 +56,7 @@ public partial class VariablesArea
 
     private void TglGroupNodes_OnClick(object sender, RoutedEventArgs e)
     {
-        CVT.State.GroupVariablesByNodes = WPF.IsChecked(tglGroupNodes);
+        ProjectSession.CurrentTerrainState.GroupVariablesByNodes = WPF.IsChecked(tglGroupNodes);
         RecreateVariables();
     }
 
@@ -96,7 +96,7 @@ public partial class VariablesArea
     internal void RecreateVariables()
     {
         // The toggle is synced from state even when the rebuild below is skipped.
-        tglGroupNodes.IsChecked = CVT.State.GroupVariablesByNodes;
+        tglGroupNodes.IsChecked = ProjectSession.CurrentTerrainState.GroupVariablesByNodes;
 
         // While values are being set programmatically the panel is not rebuilt, so editors are not
         // torn down mid-update.
@@ -121,7 +121,7 @@ public partial class VariablesArea
         if (!WPF.IsChecked(tglDesignTime))
         {
             var varEditors = new VariableEditorBase
-                { GroupByNode = CVT.State.GroupVariablesByNodes };
+                { GroupByNode = ProjectSession.CurrentTerrainState.GroupVariablesByNodes };
             stackVars.Children.Add(varEditors);
             varEditors.GenerateControls();
         }

@@ -60,7 +60,7 @@ namespace DalsaTec.Gaea.Areas
         /// </summary>
         private void DebouncedEvent(object state)
         {
-            B.SafelyBuildNode(O.Project.Selected, true, false);
+            B.SafelyBuildNode(O.SelectedNode, true, false);
         }
 
         [DebuggerNonUserCode]

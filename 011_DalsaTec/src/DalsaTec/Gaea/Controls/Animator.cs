@@ -73,7 +73,7 @@ internal static class Animator
                 await await dispatcher.InvokeAsync<Task>(async () =>
                 {
                     // 1) Rotation
-                    float angleRadians = MathHelper.DegreesToRadians(360f * currentFrame / totalFrames);
+                    float angleRadians = (float)MathHelper.DegreesToRadians(360f * currentFrame / totalFrames);
                     // Rotation is applied to the starting rotation each frame, not added to the
                     // previous frame, so no rounding builds up. Example: 360 frames gives 1 degree
                     // per frame, and frame 90 is 90 degrees about Z.
@@ -128,7 +128,7 @@ internal static class Animator
                 await await dispatcher.InvokeAsync<Task>(async () =>
                 {
                     // 1) Rotation
-                    float radians = MathHelper.DegreesToRadians(360f * index / totalFrames);
+                    float radians = (float)MathHelper.DegreesToRadians(360f * index / totalFrames);
                     O.Viewport.TerrainObject.Transform.Rotation = Quaternion.CreateFromAxisAngle(Vector3.UnitZ, radians) * startRotation;
 
                     // 2) UI refresh

@@ -101,7 +101,7 @@ namespace DalsaTec.Gaea.Controls
 			        {
 				            // Errors are only logged, so on failure the label keeps its previous
 				            // text, which is "Calculating..." after a delete.
-				            Serilog.Log.Error(ex.FullMessage());
+				            Serilog.Log.Error(ex.ToString());
 				        }
 
 			        try
@@ -117,7 +117,7 @@ namespace DalsaTec.Gaea.Controls
             }
 			        catch (Exception ex)
 			        {
-				            Serilog.Log.Error(ex.FullMessage());
+				            Serilog.Log.Error(ex.ToString());
 				        }
 			    }
 

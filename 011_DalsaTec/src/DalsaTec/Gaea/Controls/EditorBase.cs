@@ -27,6 +27,16 @@ public partial class EditorBase : DockPanel, IDropTarget
     private const int FORCE_LAST_ORDER = 66;
     public IPropable Target { get; set; }
 
+    public EditorBase()
+    {
+        colorCycle = new(this);
+    }
+
+    public EditorBase(IPropable target) : this()
+    {
+        Target = target;
+    }
+
     public Node Node
     {
         get => Target as Node;
@@ -53,7 +63,7 @@ public partial class EditorBase : DockPanel, IDropTarget
     private const string MENU_ICON = "dots-vertical";
     private Panel currentPanel;
     private Panel currentExpanderHolder;
-    private readonly EditorColorCycle colorCycle = new();
+    private readonly EditorColorCycle colorCycle;
     private IEditorControl temp = null;
     private ListBox modList;
     private readonly List<IEditorControl> currentControls = [];

@@ -149,7 +149,7 @@ public static class EditorControlFactory {
     // member.
     var vals = Enum.GetValues(prop.PropertyType)
       .Cast<Enum>()
-      .Select(static enumValue => enumValue.ToFriendlyText())
+      .Select(static enumValue => enumValue.ToString().Humanize())
       .ToArray();
     return new QEnumParamEditor {
       Label        = prop.LabelText(),
@@ -209,7 +209,10 @@ public static class EditorControlFactory {
   /// A leading underscore keeps the random string valid as a WPF element name even when it starts
   /// with a digit.
   /// </summary>
-  private static string NewControlName() => $"_{8.RandomString()}";
+  /// <summary>The label a parameter shows: its Name attribute, else its property name humanized.</summary>
+  private static string LabelText(this PropertyInfo prop) => prop.GetCustomAttribute<NameAttribute>()?.Name ?? prop.Name.Humanize();
+
+  private static string NewControlName() => $"_{8.RandomChars()}";
 
   private static VarBinding? GetVariableBinding(Node node, PropertyInfo prop) =>
     V.Bindings.FirstOrDefault(x => x.Node == node.Id && x.Property == prop.Name);
@@ -237,7 +240,7 @@ public static class EditorControlFactory {
     // have a parameterless constructor.
     if (type == typeof(CurveEditor)) { return new CurveEditor(target, prop); }
     if (type == typeof(QuickMaskControl)) { return new QuickMaskControl(target, prop); }
-    if (type == typeof(SatMapListBox)) { return new SatMapListBox(target, prop); }
+    if (type == typeof(SatMapListBox)) { return new SatMapListBox { Target = target, Property = prop }; }
     if (type == typeof(ConstructionEditor)) { return new ConstructionEditor(target, prop); }
 
     if (type == typeof(LayerEditorPanel)) { return new LayerEditorPanel { Target = target, Property = prop }; }
@@ -272,7 +275,7 @@ public static class EditorControlFactory {
   }
 
   private static IEditorControl CreateDescriptionLabel(IPropable target, PropertyInfo prop) {
-    return new EditorLabel(target, prop) {
+    return new EditorLabel { Target = target, Property = prop,
       TextWrapping = TextWrapping.Wrap,
       Margin       = new Thickness(22, 8, 8, 8),
       Text         = prop.GetCustomAttribute<DescriptionAttribute>()?.Description
@@ -379,14 +382,14 @@ public static class EditorControlFactory {
       Parameters.ComputedString => CreateComputedStringLabel(target, prop),
       Parameters.Text => new TextEditor { Target = target, Property = prop, Content = prop.GetValue(target) },
       _ => new FileBrowser(target, prop) {
-        Mode   = pat.ParameterType == Parameters.File ? BrowserMode.Files : BrowserMode.Folders,
+        Mode   = pat.ParameterType == Parameters.File ? BrowserMode.FileBrowser : BrowserMode.FolderBrowser,
         Header = prop.Name
       }
     };
   }
 
   private static IEditorControl CreateComputedStringLabel(IPropable target, PropertyInfo prop) {
-    var value = new EditorLabel(target, prop) {
+    var value = new EditorLabel { Target = target, Property = prop,
       TextWrapping = TextWrapping.Wrap,
       Margin       = new Thickness(22, 16, 22, 16),
       Text         = prop.GetValue(target) as string

@@ -47,7 +47,7 @@ namespace DalsaTec.Gaea.Controls
                 }
                 catch (Exception ex)
                 {
-                    ex.HandleAndDisplay("Editor failed to update label.");
+                    ex.Log("Editor failed to update label.");
                 }
             }
         }
@@ -78,7 +78,7 @@ namespace DalsaTec.Gaea.Controls
             }
             catch (Exception ex)
             {
-                ex.HandleAndDisplay("EditorLabel_RaiseChanged");
+                ex.Log("EditorLabel_RaiseChanged");
             }
         }
 

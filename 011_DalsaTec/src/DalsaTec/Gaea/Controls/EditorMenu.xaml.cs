@@ -283,7 +283,7 @@ internal class EditorMenu : Button
 
     // A new variable takes its initial value from the property's current value.
     if (!Variables.All.ContainsKey(name))
-      Variables.Add(name, new Variable(name, Property, Property.GetValue(Node)));
+      Variables.All.Add(name, Variables.CreateVariableFromProperty(name, Property, Property.GetValue(Node)));
 
     // Import filenames and Export output paths mark their variable with ExtraData "1" or "2".
     if (Property.Name == "Filename" && Node is Import)
@@ -327,7 +327,7 @@ internal class EditorMenu : Button
 
     // Deleting the variable also unbinds every other property bound to it.
     if (result == 1)
-      Variables.Remove(variable, true);
+      Variables.RemoveVariable(variable, true);
 
     RefreshState();
   }
@@ -359,7 +359,7 @@ internal class EditorMenu : Button
       return;
 
     // Writes the node type's default for this property.
-    Property.SetValue(Node, Node.Metadata.Instance.FindDefaultValue(Property.Name));
+    Property.SetValue(Node, Node.Metadata.Instance.GetProperty(Property.Name));
     RaisePropertyReset();
   }
 

@@ -254,7 +254,7 @@ namespace DalsaTec.Gaea.Controls
 
                     // On a parse failure the editor stays open with its text selected so the user
                     // can retype. Escape or losing focus discards it.
-                    if (DalsaTec.Gaea.Engine.Color.TryParse(ColorTextEditor.Text.Trim(), out DalsaTec.Gaea.Engine.Color gaeaColor))
+                    if (ColorParser.TryParseColor(ColorTextEditor.Text.Trim(), out DalsaTec.Gaea.Engine.Color gaeaColor))
                     {
                         ColorTextEditor.Visibility = System.Windows.Visibility.Hidden;
                         SelectColor(WPF.ToWPFColor(gaeaColor));

@@ -52,7 +52,7 @@ namespace DalsaTec.Gaea.Controls
 
         private static FilterContext CreateContext()
         {
-            DalsaTec.Gaea.Engine.Fx.Node[] items = [.. Global.GaeaGraph.Nodes];
+            DalsaTec.Gaea.Engine.Fx.Node[] items = [.. O.Nodes.Values];
             // An empty graph gives 0 instead of letting Average throw. For build times 2, 4 and 9
             // the average is 5, so only 9 counts as Heavy.
             float averageBuildTime = items.Length > 0 ? items.Average(x => x.BuildTime) : 0;

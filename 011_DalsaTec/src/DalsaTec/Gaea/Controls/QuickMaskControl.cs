@@ -10,7 +10,7 @@ using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Nodes.Nodes.V3;
 using Control = System.Windows.Controls.Control;
 using Orientation = System.Windows.Controls.Orientation;
-using GaeaBlendMode = DalsaTec.Gaea.Engine.Utilities.Transformer.BlendMode;
+using GaeaBlendMode = DalsaTec.Gaea.Nodes.BlendMode;
 using Grid = System.Windows.Controls.Grid;
 
 namespace DalsaTec.Gaea.Controls;

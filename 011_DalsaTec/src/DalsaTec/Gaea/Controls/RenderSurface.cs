@@ -160,7 +160,7 @@ internal sealed class RenderSurface : Image {
 			WritePixels(bytes.Data, width, height, channels);
 		}
 		catch (Exception ex) {
-			ex.Page("Map redraw failed.");
+			ex.Log("Map redraw failed.");
 		}
 	}
 
@@ -177,7 +177,7 @@ internal sealed class RenderSurface : Image {
 			WritePixels(pixels.Data, width, height, 3);
 		}
 		catch (Exception ex) {
-			ex.Page("Last render redraw failed.");
+			ex.Log("Last render redraw failed.");
 		}
 	}
 

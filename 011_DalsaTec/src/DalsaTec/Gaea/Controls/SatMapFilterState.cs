@@ -22,7 +22,7 @@ public sealed class SatMapFilterState
     public SaturationFilter Saturation { get; set; } = SaturationFilter.Any;
     public FilterLevel Contrast { get; set; } = FilterLevel.Any;
     public GradientFlow Flow { get; set; } = GradientFlow.Any;
-    public GradientSort Sort { get; set; } = GradientSort.Popularity;
+    public GradientSort Sort { get; set; } = GradientSort.Original;
 
     /// <summary>
     /// Analysis of the gradient to match against; null turns similarity filtering off.
@@ -67,7 +67,7 @@ public sealed class SatMapFilterState
         Saturation = SaturationFilter.Any;
         Contrast = FilterLevel.Any;
         Flow = GradientFlow.Any;
-        Sort = GradientSort.Popularity;
+        Sort = GradientSort.Original;
 
         SimilarityTarget = null;
         Fuzziness = FilterFuzziness.Balanced;

@@ -668,9 +668,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         }
         else if (Target is Node node)
         {
-            node.Metadata
-                .Properties["Data"]?
-                .SetValue(Target, null);
+            node.SetPropertyValue("Data", null);
         }
 
         Property.SetValue(Target, item.Id);

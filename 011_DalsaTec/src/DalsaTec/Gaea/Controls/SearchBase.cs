@@ -332,8 +332,8 @@ public class SearchBase : ContextMenu
 	{
 		// Presets whose applicable node type has no metadata return null and are left out of the
 		// list.
-		if (!Metadata.ContainsKey(item.Preset.ApplicableType)) return null;
-		var applicableMetadata = Metadata[item.Preset.ApplicableType];
+		if (!PluginRegistry.Metadata.ContainsKey(item.Preset.ApplicableType)) return null;
+		var applicableMetadata = PluginRegistry.Metadata[item.Preset.ApplicableType];
 		var panel = new DockPanel();
 		var textBlock = new TextBlock { FontSize = 12.0, Text = item.Name, Foreground = FindResource("Label-Emphasis") as Brush };
 		var textBlock2 = new TextBlock
@@ -435,7 +435,7 @@ public class SearchBase : ContextMenu
 	private MenuItem CreateMacroMenuItem(FoundItem item)
 	{
 		var metadata = item.Metadata;
-		var metadata2 = Core.Macros[item.ExtraData];
+		var metadata2 = PluginRegistry.Macros[item.ExtraData];
 		var panel = new DockPanel();
 		var textBlock = new TextBlock { FontSize = 12.0, Text = metadata2.Name, Foreground = FindResource("Label-Emphasis") as Brush };
 		var textBlock2 = new TextBlock

@@ -112,7 +112,7 @@ public partial class SunControl
     private static SolidColorBrush Vec3ToColor(System.Numerics.Vector3 v)
     {
         return new SolidColorBrush(
-            Color.FromScRgb(
+            System.Windows.Media.Color.FromScRgb(
                 1.0f,
                 v.X,
                 v.Y,

@@ -308,11 +308,11 @@ internal sealed class ThumbCanvas : Canvas
 		thumb.Position = Math.Clamp(thumb.Position, MinimumPosition, MaximumPosition);
 
 		// Thumbs sit below the canvas's visible area, shifted left by
-		// `GeometryMath.Half(ThumbSize)` so their centre lines up with their position.
+		// half the thumb size so their centre lines up with their position.
 		thumb.SetCanvasPosition(
-			-GeometryMath.Half(ThumbSize) +
+			-ThumbSize / 2 +
 			thumb.Position * ActualWidth,
-			ActualHeight + GeometryMath.Half(ThumbSize));
+			ActualHeight + ThumbSize / 2);
 
 		// The tag is "Delete" exactly while the thumb lies outside [0,1], which is when releasing
 		// it will remove it.

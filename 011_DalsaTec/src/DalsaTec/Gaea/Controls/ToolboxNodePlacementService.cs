@@ -46,7 +46,7 @@ internal sealed class ToolboxNodePlacementService
 
     private static Float2 GetViewportCenter(GraphControl graph)
     {
-        var terrainTab = Gem.Document.Terrain.GraphTabs.FirstOrDefault(x => x.Index == Gem.Document.Terrain.TabIndex);
+        var terrainTab = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == G.GraphTabIndex);
         if (terrainTab != null)
         {
             var viewportLocation = terrainTab.ViewportLocation;

@@ -39,7 +39,7 @@ public class VariableEditorBase : StackPanel
 
     internal void GenerateControls()
     {
-        VarSource ??= EditorCore.VarSource;
+        VarSource ??= V.Variables;
         ExpanderStyle = (Style)FindResource("Expander-Variable");
         Children.Clear();
 
@@ -64,7 +64,7 @@ public class VariableEditorBase : StackPanel
         // Only variables bound to exactly one node are grouped here. Multi-bound and unbound
         // variables are added afterwards in their own expanders.
         var filter = VarSource.Values.Where(x => x.Bindings.Count() == 1);
-        var keyValuePairs = OrderByPosition ? filter.OrderBy(x => GraphCore.Lookup[x.Bindings.First().Node].Position.X) : filter.OrderBy(x => GraphCore.Lookup[x.Bindings.First().Node].Name);
+        var keyValuePairs = OrderByPosition ? filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Position.X) : filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Name);
 
         foreach (Variable kv in keyValuePairs)
         {
@@ -75,7 +75,7 @@ public class VariableEditorBase : StackPanel
             if (currentNode != prevNode)
             {
                 prevNode = currentNode;
-                CreateExpander(GraphCore.Lookup[prevNode].Name);
+                CreateExpander(O.Nodes[prevNode].Name);
             }
 
             AddControl(kv);
@@ -367,7 +367,7 @@ public class VariableEditorBase : StackPanel
     {
         // The timer callback runs on a thread-pool thread, so raising the event is marshalled back
         // to the UI dispatcher.
-        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() => EditorCore.RaiseVariableValueChangedEvent(LastVariable)));
+        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() => V.RaiseVariableChanged(LastVariable)));
     }
 
     public Variable LastVariable { get; set; }

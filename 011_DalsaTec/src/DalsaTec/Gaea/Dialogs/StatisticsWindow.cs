@@ -331,9 +331,9 @@ public partial class StatisticsWindow : Window
 
         // The Process object is disposed at the end of the method, which releases its handle.
         using var process = Process.GetCurrentProcess();
-        long gen0 = MemoryMonitor.Gen0Collections;
-        long gen1 = MemoryMonitor.Gen1Collections;
-        long gen2 = MemoryMonitor.Gen2Collections;
+        long gen0 = GC.CollectionCount(0);
+        long gen1 = GC.CollectionCount(1);
+        long gen2 = GC.CollectionCount(2);
         return new
         {
             capturedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),

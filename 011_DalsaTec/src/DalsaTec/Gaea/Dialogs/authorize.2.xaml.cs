@@ -94,7 +94,7 @@ public partial class Authorize : Window
         Mouse.OverrideCursor = Cursors.Wait;
         try
         {
-            var res = await global::DalsaTec.Gaea.LiveLicense.ActivateLicense(txt);
+            var res = await LicenseService.ActivateAsync(txt);
             // ActivateLicense returns null on success and a message text on failure.
             if(res is not null)
             {
@@ -118,7 +118,7 @@ public partial class Authorize : Window
             Serilog.Log.Fatal("License error handling failed.");
             // The exception text is scrubbed before logging. The Message line below is logged
             // without scrubbing.
-            Serilog.Log.Fatal(LogSanitizer.Scrub(ex.ToString()));
+            Serilog.Log.Fatal(ExceptionFormatter.Format(ex));
             Serilog.Log.Fatal(ex.Message);
             DialogResult = false;
             // An exception mentioning userKey is shown as a server failure. Any other exception

@@ -84,7 +84,7 @@ public partial class EditMath : Window
         var node = Node;
         // Validate writes the text to the node, so Cancel is needed to undo it.
         node.Expression = txtExpression.Text;
-        node.SafelyBuildNode(verbose: true);
+        node.SafelyBuildNode();
     }
 
     private void RunValidation()

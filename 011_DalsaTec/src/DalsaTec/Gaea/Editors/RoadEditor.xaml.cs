@@ -111,7 +111,7 @@ public partial class RoadEditor : Window
 		_renderDebounceTimer.Stop();
 		// Copy the points back before building, since the build reads the node's own RoadNodes.
 		Node.RoadNodes = road.Points;
-		B.SafelyBuildNode(Node, renderAndFlipOnSuccess: true);
+		B.SafelyBuildNode(Node);
 	}
 
 	private void Undo_Click(object sender, RoutedEventArgs e)

@@ -34,8 +34,8 @@ public partial class NodeToolbar : UserControl
 
         // Removing before adding keeps a handler from being registered twice, which would run
         // every refresh twice per event.
-        O.Selection.SelectionChanged -= ChangeToolbarVisibility;
-        O.Selection.SelectionChanged += ChangeToolbarVisibility;
+        O.Graph.Selection.SelectionChanged -= ChangeToolbarVisibility;
+        O.Graph.Selection.SelectionChanged += ChangeToolbarVisibility;
 
         G.AfterNodeSelected -= ChangeToolbarVisibility;
         G.AfterNodeSelected += ChangeToolbarVisibility;
@@ -86,6 +86,11 @@ public partial class NodeToolbar : UserControl
     private void G_AfterNodePreviewLocked(Engine.Fx.Node sender, bool state)
     {
         tglPreviewLock.IsChecked = state;
+    }
+
+    private void ChangeToolbarVisibility(object sender)
+    {
+        ChangeToolbarVisibility();
     }
 
     private void ChangeToolbarVisibility(Engine.Fx.Group sender)

@@ -474,7 +474,7 @@ namespace DalsaTec.Gaea.Toolbars
                 InitialDirectory = ProjectSession.Cameras
             }, fileName =>
             {
-                var cp = JsonFile.Load<CameraPosition>(fileName, default);
+                var cp = FileHelpers.LoadFromFile<CameraPosition>(fileName);
 
                 LoadCamera(cp);
             });
@@ -499,7 +499,7 @@ namespace DalsaTec.Gaea.Toolbars
                 InitialDirectory = ProjectSession.Cameras
             }, fileName =>
             {
-                JsonFile.Save(fileName, cp);
+                FileHelpers.SaveToFile(fileName, cp);
             });
         }
 

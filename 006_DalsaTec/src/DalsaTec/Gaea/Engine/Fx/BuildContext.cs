@@ -27,6 +27,15 @@ namespace DalsaTec.Gaea.Engine.Fx
 			remove => global::BuildOrchestrator.NodeFinished -= value;
 		}
 
+		/// <summary>
+		/// The nodes built on the way to the requested one, cancelled ones included (result Quit).
+		/// </summary>
+		internal static event global::BuildOrchestrator.NodeCompletedHandler BuildFinishedCancelled
+		{
+			add => global::BuildOrchestrator.NodeCompleted += value;
+			remove => global::BuildOrchestrator.NodeCompleted -= value;
+		}
+
 		private BuildContextType type;
 		private Resolution resolution;
 		private CacheClusters clusters;

@@ -239,6 +239,22 @@ namespace DalsaTec.Gaea.Engine.Fx
             }
         }
 
+        /// <summary>The node takes part in builds: it is not disabled, muted or bypassed by the user.</summary>
+        [JsonIgnore]
+        public bool Enabled => StateOverride is not (StateOverride.Disabled or StateOverride.UserMute or StateOverride.UserBypass);
+
+        /// <summary>The node also runs in previews: an ExecuteOnBuild node runs only in builds.</summary>
+        [JsonIgnore]
+        public bool EnabledForPreview => Enabled && StateOverride != StateOverride.ExecuteOnBuild;
+
+        /// <summary>The node's cached maps in the current build cluster, by port name.</summary>
+        [JsonIgnore]
+        internal CacheCollection Cache => EngineSession.GetCacheCollection(Id, context.Cluster) ?? new CacheCollection();
+
+        /// <summary>An optional preview colouring a host sets on the node; while unset the node colours its preview itself.</summary>
+        [JsonIgnore]
+        public Func<Map, Map>? Custom { get; set; }
+
         /// <summary>
         ///     Node is expanded
         /// </summary>
@@ -1589,6 +1605,15 @@ namespace DalsaTec.Gaea.Engine.Fx
         internal static void RemoveConnection(Port port) => port.DisconnectPort();
 
         internal static void UpdateNodeSize(Node node, NodeSize size) => node.SetNodeSize(size);
+
+        /// <summary>A copy keeps its source's graph tab until it is pasted onto the current one.</summary>
+        internal static void SetTempGraphIndex(Node copy, Node source) => copy.GraphIndex = source.GraphIndex;
+
+        /// <summary>Bypasses the node (the Disabled override) unless it already is.</summary>
+        internal static void SetBypassed(Node node)
+        {
+            if (node.StateOverride != StateOverride.Disabled) node.ToggleNodeBypass();
+        }
 
         internal static void Release(Guid thumbprint) => EngineSession.RemoveThumbprintBuffer(thumbprint);
 

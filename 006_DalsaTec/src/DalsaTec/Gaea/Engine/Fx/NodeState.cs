@@ -50,4 +50,7 @@ public enum NodeState
     Script,
     Yellow,
     Simulated,
+    Running,
+    Queued,
+    QueuedDirty,
 }

@@ -196,10 +196,10 @@ namespace DalsaTec.Gaea.Controls.Connection
                 case null:
                     Disconnect();
                     break;
-                case Port when cr.Type == ConnectionReferenceType.Portal:
+                case global::DalsaTec.Gaea.Engine.Fx.Port when cr.Type == ConnectionReferenceType.Portal:
                     ConnectPortal(cr.Reference as Port);
                     break;
-                case Node:
+                case global::DalsaTec.Gaea.Engine.Fx.Node:
                     // Ports are filled first so ReassignConnection finds the default first output
                     // selected.
                     PopulatePorts();

@@ -11,15 +11,15 @@ namespace DalsaTec.Gaea.Controls.Gizmos
         {
             GizmoType.XY => GizmoCapabilities.TranslateXY,
             GizmoType.XYZ => GizmoCapabilities.TranslateXYZ,
-            GizmoType.RS => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale,
-            GizmoType.RSR => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale | GizmoCapabilities.Rotate,
-            GizmoType.H => GizmoCapabilities.TranslateY,
+            GizmoType.TS => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale,
+            GizmoType.SRT => GizmoCapabilities.TranslateX | GizmoCapabilities.TranslateY | GizmoCapabilities.Scale | GizmoCapabilities.Rotate,
+            GizmoType.Y1 => GizmoCapabilities.TranslateY,
             _ => GizmoCapabilities.None
         };
 
         /// <summary>
-        /// Only the height type H uses the horizontal axis guide instead of the transform control.
+        /// Only the height type Y1 uses the horizontal axis guide instead of the transform control.
         /// </summary>
-        public static bool UsesAxisGuide( this GizmoType type ) => type == GizmoType.H;
+        public static bool UsesAxisGuide( this GizmoType type ) => type == GizmoType.Y1;
     }
 }

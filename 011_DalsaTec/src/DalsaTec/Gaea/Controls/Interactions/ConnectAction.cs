@@ -152,7 +152,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
             }
 
             // Always hands control back to Select, keeping the original drag start point.
-            Parent.ChangeAction(Actions.Select, updateCursor: true, start: MouseStart);
+            Parent.ChangeAction(Actions.Select, startingPoint: MouseStart);
         }
 
         /// <summary>

@@ -144,7 +144,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
             // previous one, sends no event.
             if (All.Count == 1 && O.Graph.PreviousElement != null && Current != null && O.Graph.PreviousElement == Current)
             {
-                if (Current is NodeElement node && node.Node == Node.PreviewFocusNode)
+                if (Current is NodeElement node && node.Node.Id == ProjectSession.FocusedNodeId)
                 {
                     return;
                 }
@@ -249,8 +249,9 @@ namespace DalsaTec.Gaea.Controls.Interactions
 
         /// <summary>
         /// By default no event is raised, so callers can clear and refill with one notification.
+        /// With clearCurrent false, Current is kept.
         /// </summary>
-        public void Clear(bool raiseEvent=false)
+        public void Clear(bool raiseEvent=false, bool clearCurrent=true)
         {
             All.ForEach(x =>
             {
@@ -267,7 +268,10 @@ namespace DalsaTec.Gaea.Controls.Interactions
                 O.Graph.ClearAllSelection();
             }
 
-            Current = null;
+            if (clearCurrent)
+            {
+                Current = null;
+            }
 
             if (raiseEvent && O.AreEventsDisabled == false)
             {

@@ -195,7 +195,7 @@ public sealed class ConstructionPreview : IDisposable
     {
         return new ConstructionBuildOptions
         {
-            Quality = Transformer.TransformQuality.Best,
+            Quality = Transformer.TransformQuality.High,
             CacheIntermediates = true,
             FastInteraction = fastInteraction
         };

@@ -90,14 +90,19 @@ public class Preset
         }
     }
 
+    private string shortCode;
+
     /// <summary>
     /// Joins the uppercase letters of Name, so "Mountain Range" gives "MR". A null Name makes Where
     /// throw, and that case returns an empty string.
     /// </summary>
     public string ShortCode
     {
+        // A short code given when the preset is made (the built-in presets' "lg", "rg" ...) is kept as given.
+        set => shortCode = value;
         get
         {
+            if (!string.IsNullOrEmpty(shortCode)) return shortCode;
             try
             {
                 return Name.Where(char.IsUpper).Aggregate("", (string current, char c) => current + c);
