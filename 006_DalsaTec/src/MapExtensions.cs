@@ -367,6 +367,26 @@ internal static class MapExtensions
 
     internal static Map Equalize(this Map map) => map.HistogramFixing();
 
+    // Thickens a sparse mask: each value becomes the largest of its own and its 8 neighbours' values times density, at most 1.
+    internal static Map Densify(Map map, float density)
+    {
+        var result = map.Copy();
+        int w = map.Resolution.X, h = map.Resolution.Y;
+        float[] src = map.Data, dst = result.Data;
+        Parallel.For(0, h, y =>
+        {
+            for (int x = 0; x < w; x++)
+            {
+                float m = src[y * w + x];
+                for (int j = Math.Max(0, y - 1); j <= Math.Min(h - 1, y + 1); j++)
+                    for (int i = Math.Max(0, x - 1); i <= Math.Min(w - 1, x + 1); i++)
+                        m = MathF.Max(m, src[j * w + i] * density);
+                dst[y * w + x] = MathF.Min(1f, m);
+            }
+        });
+        return result;
+    }
+
     internal static Map Normalize(this Map map) => MapFlip.AutoLevels(map);
 
     internal static Map FlipVertical(Map map) => Adjustments.FlipY(map);

@@ -260,7 +260,7 @@ public class Dusting : Node
 			{
 				// The earlier Snow or Snowfield output is found in the cluster caches by node id
 				// and the name "Output -- Snow". If no cache matches, nothing is added.
-				Cache val = context.Cluster.Items.ToSafeList().SelectMany(x => x.Caches).FirstOrDefault(x => x.Uid == node.Id && x.Name == "Output -- Snow");
+				Cache val = ProjectSession.GetClusterDictionary(context.Cluster).Values.SelectMany(x => x.Values).FirstOrDefault(x => x.Node == node.Id && x.Port == "Output -- Snow");
 				if (val != null)
 				{
 					map3 += val.Data;

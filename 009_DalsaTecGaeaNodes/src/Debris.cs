@@ -218,7 +218,7 @@ public class Debris : Node
 
         if (input == null)
         {
-            maskData = new(context.Resolution, (byte)PixelFormat.Float);
+            maskData = new(context.Resolution);
             maskData.Clear(0f);
         }
 
@@ -253,14 +253,14 @@ public class Debris : Node
         Scatters.warpfield = new(Seed, (int)sharedShape);
         // Cleared byte map that the callback writes rock colors into; it is committed below under
         // "Custom".
-        Map colorIndex = new(context.Resolution, (byte)PixelFormat.Byte);
+        Map colorIndex = new(context.Resolution);
         colorIndex.Clear();
         SetIntent(RenderIntent.Value);
         gw gw = new(input, scatter, scatter2, processData, (map3d, map3d2) =>
         {
             Scatters.RenderRockColored(map3d, map3d2, colorIndex, Height, (int)sharedShape);
         });
-        if (ExportPointCloud && Terrain.Information.nz != ApplicationMode.FullWithoutAssetFolder)
+        if (ExportPointCloud && Session.Mode != ApplicationMode.FullWithoutAssetFolder)
         {
             // Capacity is preset to the requested debris count from csi.
             pointCloud = new(processData.csi);

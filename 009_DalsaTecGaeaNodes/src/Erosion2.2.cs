@@ -313,6 +313,11 @@ public class Erosion2 : Node
         Commit(Nv.Erosion41__n9218c117f748d16694becb23, maps[3]);
     }
 
+    private ShadowLighting? lighting;
+
+    // The directional light the rain shadow is cast with, made once per node.
+    private void CreateLighting() => lighting ??= new ShadowLighting();
+
     // Orographic influence map
     private Map? BuildInhibitors(Map map)
     {

@@ -93,13 +93,13 @@ namespace DalsaTec.Gaea.Nodes
 
         /// <summary>
         /// Frequency and Q have no range in their Parameter attributes, so values reach
-        /// FilterProcess as entered.
+        /// Profiles.Filter as entered.
         /// </summary>
         internal override void Build()
         {
             var map = In.ReadMap();
 
-            Commit(map.FilterProcess(Frequency, Gain, Q, Mode, KeepDC));
+            Commit(map.Filter(Frequency, Gain, Q, Mode, KeepDC));
         }
     }
 }

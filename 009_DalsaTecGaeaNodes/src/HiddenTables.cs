@@ -129,3 +129,10 @@ internal static class Nv
     internal static string ErosionFeatureScale__d8cdefd3e8a19037ebb5be4d => throw NodeHiddenTable.Missing(nameof(Nv), 21);
     internal static string ErosionName__n5824dc47d4d663a36797cfac => throw NodeHiddenTable.Missing(nameof(Nv), 22);
 }
+
+/// <summary>The erosion nodes' hidden number table (rain-shadow lighting settings).</summary>
+internal static class Dc
+{
+    internal static float ErosionDescriptionacoarsesediments__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Dc), 0);
+    internal static float ErosionHornconcentration__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Dc), 1);
+}

@@ -122,11 +122,8 @@ namespace DalsaTec.Gaea.Nodes
 
                 case MountainStyle.Old:
 
-                    Map[] aruq = Erosions.PE(yao_eja, detail: 0.4f, resistance: 0.3f, 0, duration: 0.04f,
-                                               hardness: 0.2f, convergence: 0.5f, pit: 0, evenness: 0.4f, scree: 0.2f,
-                        strataEffect: 0.4f, straength: 0.3f, size: 0.4f,
-                        downcutting: reduceDetail ? 0.3f : 0.35f, inhibition: reduceDetail ? 0.25f : 0.5f,
-                        Seed);
+                    Map[] aruq = Erosions.PE(yao_eja, Duration: 0.04f,
+                        Downcutting: reduceDetail ? 0.3f : 0.35f, Seed: Seed);
 
                     pif = aruq[0].Copy();
 
@@ -140,9 +137,7 @@ namespace DalsaTec.Gaea.Nodes
                 case MountainStyle.Alpine:
                 case MountainStyle.Strata:
 
-                    Map[] rook = Erosions.PE(yao_eja, detail: 0.7f, resistance: 0.4f, 0,
-                                               duration: 0.2f, hardness: 0.4f, convergence: 0.5f, pit: 0.4f, evenness: 0.9f,
-                        scree: 0.1f, strataEffect: 0.4f, 0.33f, 0, size: 0.5f, seed: Seed);
+                    Map[] rook = Erosions.PE(yao_eja, Duration: 0.2f, Seed: Seed);
 
                     pif = rook[0].Copy();
                     // The Alpine and Strata result is doubled after erosion, which no other style
@@ -153,7 +148,7 @@ namespace DalsaTec.Gaea.Nodes
                     {
                         // Strata blends the eroded shape with a terraced copy, weighting the mix
                         // through the mask made by cnq.
-                        Map cam = Core.gr.cqi(pif.Copy(), 2, 0.25f, false)[0];
+                        Map cam = Profiles.Iterracions(pif.Copy(), 2, 0.25f)[0];
                         pif = Core.hy.cwk(pif.Copy(), cam, Core.gb.cnq(pif, 2.0f, 0.3f, 0.4f));
                     }
                         
@@ -228,11 +223,8 @@ namespace DalsaTec.Gaea.Nodes
 
                     Map[] temp0;
 
-                    temp0 = Erosions.PE(pid.Copy(), detail: 0.7f, resistance: 0.3f, 0, duration: 0.5f, hardness: 0.5f,
-                        convergence: 0.5f, pit: 0.5f, evenness: 0.25f, scree: 0.5f, strataEffect: 0.5f,
-                        straength: 0.3f, size: 0.45f,
-                        downcutting: 0.35f, inhibition: 0.25f,
-                        Seed);
+                    temp0 = Erosions.PE(pid.Copy(), Duration: 0.5f,
+                        Downcutting: 0.35f, Seed: Seed);
 
                     dil = temp0[0];
 
@@ -244,11 +236,8 @@ namespace DalsaTec.Gaea.Nodes
 
                 case MountainRangeStyle.Stratified:
 
-                    Map[] temp1 = Erosions.PE(pid.Copy(), detail: 0.7f, resistance: 0.3f, 0, duration: 0.5f, hardness: 0.4f,
-                        convergence: 0.5f, pit: 0.4f, evenness: 0.25f, scree: 0.4f, strataEffect: 0.4f,
-                        straength: 0.33f, size: 0.4f,
-                        downcutting: 0.35f, inhibition: 0.5f,
-                        Seed);
+                    Map[] temp1 = Erosions.PE(pid.Copy(), Duration: 0.5f,
+                        Downcutting: 0.35f, Seed: Seed);
 
                     dil = temp1[0];
 
@@ -259,20 +248,12 @@ namespace DalsaTec.Gaea.Nodes
                     // The eroded result is kept here as the base that the terraced layers are
                     // blended back onto at the end of this case.
                     Map s0 = dil.Copy();
-                    Map s1f = Profiles.FractalTerrace(dil, null, 0.65f, iterations: 12, slope: 0.2f,
-                                    high: 0, seed: Seed + 1, on: true, shape: 6,
-                                    terracing: 0, thickness: 0, grain: 0,
-                                    thresholds: 0, strength: 0.5f,
-                                    skirt: false,
-                                    add: false, normalise: true, variation: 0.2f, altMax: -1, dir: 0)[0];
+                    Map s1f = Profiles.FractalTerrace(dil, null, 0.65f, octaves: 12,
+                                    seed: Seed + 1, shape: 6, intensity: 0.5f, direction: 0)[0];
                     // The second terrace pass runs on the eroded map plus the first terrace layer,
                     // so it refines the first rather than running independently of it.
-                    Map s1p = Profiles.FractalTerrace(dil.Copy() + s1f, null, 0.4f, iterations: 8, slope: 0.2f,
-                                    high: 0, seed: Seed + 3, on: true, shape: 6,
-                                    terracing: 0, thickness: 0, grain: 0,
-                                    thresholds: 0, strength: 0.5f,
-                                    skirt: false,
-                                    add: false, normalise: true, variation: 0.36f, altMax: -1, dir: 22)[0];
+                    Map s1p = Profiles.FractalTerrace(dil.Copy() + s1f, null, 0.4f, octaves: 8,
+                                    seed: Seed + 3, shape: 6, intensity: 0.5f, direction: 22)[0];
 
                     dil = s1f + s1p;
                     s1f.Dispose();
@@ -281,11 +262,8 @@ namespace DalsaTec.Gaea.Nodes
                     // The second erosion starts again from the unwarped-by-terrace sum pid, not
                     // from the terraced result, and uses seed Seed + 6. Its output is then added
                     // onto the terraces.
-                    Map[] temp2 = Erosions.PE(pid.Copy(), detail: 0.7f, resistance: 0.25f, 0, duration: 0.6f, hardness: 0.35f,
-                        convergence: 0.5f, pit: 0.4f, evenness: 0.5f, scree: 0.4f, strataEffect: 0.25f,
-                        straength: 0.3f, size: 0.5f,
-                        downcutting: 0.85f, inhibition: 0.5f,
-                        Seed + 6);
+                    Map[] temp2 = Erosions.PE(pid.Copy(), Duration: 0.6f,
+                        Downcutting: 0.85f, Seed: Seed + 6);
 
                     dil = dil + temp2[0];
 
@@ -301,9 +279,7 @@ namespace DalsaTec.Gaea.Nodes
 
                 case MountainRangeStyle.Alpine:
 
-                    Map[] temp3 = Erosions.PE(pid.Copy(), detail: 0.8f, resistance: 0.63f, 0, duration: 0.6f,
-                                               hardness: 0.4f, convergence: 0.5f, pit: 0.4f, evenness: 0.9f,
-                        scree: 0.1f, strataEffect: 0.4f, 0.33f, 0, size: 0.5f, seed: Seed + 3);
+                    Map[] temp3 = Erosions.PE(pid.Copy(), Duration: 0.6f, Seed: Seed + 3);
 
                     dil = temp3[0];
 
@@ -353,9 +329,9 @@ namespace DalsaTec.Gaea.Nodes
             // The Voronoi frequency is 1 - Scale / 4, so Scale 0.75 gives 0.8125, and a larger
             // Scale gives bigger cells.
             Map fac = Noises.Voronoi(resolution, 1 - (Scale * 0.25f), VoronoiFunction.Squared, VoronoiForm.Flat, 4, 0, 1, 1, 100,
-                                        VoronoiProcedural.Off, 1, 0, 0, Seed, 0, 0, ScaleX, ScaleY);
+                                        Seed: Seed, W: ScaleX, Z: ScaleY);
 
-            Map flaff = Noises.Perlin(resolution, 0.3f, PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, Seed + 1, NoiseWarpType.None, 0, 0, PerlinRidge.Off, 1, 1);
+            Map flaff = Noises.Perlin(resolution, 0.3f, (int)PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, Seed + 1, NoiseWarpType.None, 0, 0, ScaleX: 1, ScaleY: 1);
             Map bop = Profiles.Terrace(flaff, 1, 0.5f, 0.2f, 0, Seed + 3, false);
 
             bop = Core.gr.cqh(bop, Warps.FractalWarp(bop, 0.75f - (Definition * 0.5f), 1.0f, false, 0,
@@ -395,14 +371,14 @@ namespace DalsaTec.Gaea.Nodes
             if (aniso != null)
             {
                 elk = ((Map) aniso).Copy();
-                elk = elk.adf(0.4f);
+                elk = elk.Blend(0f, 0.4f);
             }
 
             // The Gabor frequency is Scale * 0.014 and the chaos is Chaos * 0.018. The final
             // product means Softness scales the whole dune height, so a Softness of 0 flattens the
             // result.
             return
-                        (Profiles.ThermalShaper(Noises.Gabor(resolution, Scale * 0.014f, Chaos * 0.018f - 0, 0.05f, Direction, Seed, elk), 2, 0.45f).adf(Height)) * (0.05f * Softness);
+                        (Profiles.ThermalShaper(Noises.Gabor(resolution, Scale * 0.014f, Chaos * 0.018f - 0, 0.05f, Direction, Seed, elk), 2, 0.45f).Blend(0f, Height)) * (0.05f * Softness);
         }
 
         internal static Map[] Canyon(Resolution resolution, CanyonStyle Style = CanyonStyle.Eroded, float Scale = 0.35f, int Direction = 0, float Slot = 0.2f, float Valley = 0.4f, float Surrounding = 0.6f, float Depth = 0.5f,
@@ -442,7 +418,7 @@ namespace DalsaTec.Gaea.Nodes
 
                 if (Style == CanyonStyle.Eroded || Style == CanyonStyle.StratifiedEroded)
                 {
-                    Map[] rip = Erosions.PE(yej.Copy(), 1, 0.5f, 0, 0.2f, 0.2f, 0.25f, 1f, 0, 0.5f, 0, 1, 0.25f, 0.25f, 0.25f, Seed);
+                    Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.2f, Downcutting: 0.25f, Seed: Seed);
 
                     yej = Core.gr.cqi(yej.Copy(), rip[0].Copy());
                     
@@ -454,8 +430,7 @@ namespace DalsaTec.Gaea.Nodes
 
                 if (Style == CanyonStyle.EroscatteredAlternative)
                 {
-                    Map[] rip = Erosions.PE(yej.Copy(), 0.7f, 0.5f, 0, 0.23f, 0.2f, 0.25f, 1f, 0, 0.5f, 0.2f, 1, 0.25f, 0.25f, 0.25f,
-                                                Seed + 6, 0.5f, 0.5f);
+                    Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.23f, Downcutting: 0.25f, Seed: Seed + 6);
 
                     yej = Core.gr.cqi(yej.Copy(), rip[0].Copy());
 
@@ -470,11 +445,11 @@ namespace DalsaTec.Gaea.Nodes
                     Map source = yej.Copy();
 
                     Map pim = Profiles.FractalTerrace(yej.Copy(), null, 0.3f, 13, 0.5f, 0f, Seed + 1, false, 10, 0, 0, 0, 0, 0.25f,
-                        true, true, true, 0.3f, -1, 0.46f, 0.25f, 0.25f, 0)[0];
+                        true, true, true, 0.3f, -1, (int)0.46f, 0.25f, 0.25f, 0)[0];
                     // The second terrace runs on the first terrace blended into the canyon, so its
                     // bands follow the first set.
                     Map pin = Profiles.FractalTerrace(Core.gr.cqi(yej, pim), null, 0.7f, 13, 0.5f, 0f, Seed + 3, false, 10, 0, 0, 0, 0, 0.25f,
-                        true, true, true, 0.2f, -1, 0.03f, 0.25f, 0.25f, 0)[0];
+                        true, true, true, 0.2f, -1, (int)0.03f, 0.25f, 0.25f, 0)[0];
 
                     
                     yej = Core.gr.cqi(pim, pin);
@@ -482,7 +457,7 @@ namespace DalsaTec.Gaea.Nodes
                     pim.Dispose();
                     pin.Dispose();
 
-                    Map[] rip = Erosions.PE(yej.Copy(), 0.5f, 0.5f, 0, 0.2f, 0.2f, 0.25f, 1f, 0, 0.5f, 0, 1, 0.25f, 0.25f, 0.25f, Seed, 0f);
+                    Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.2f, Downcutting: 0.25f, Seed: Seed);
 
                     yej = Core.gr.cqi(yej, rip[0].Copy());
 
@@ -515,13 +490,11 @@ namespace DalsaTec.Gaea.Nodes
 
         internal static Map Plates(int resolution, float Scale = 0.5f, float Range = 0.5f, float Falloff = 0.5f, float Warp = 0.5f, float Angle = 0, int Seed = 0)
         {
-            Map fee = Noises.Perlin(resolution, Scale, PerlinComplexity.HIGH, 100, PerlinNoiseType.Standard, Seed, NoiseWarpType.LessRidgey);
+            Map fee = Noises.Perlin(resolution, Scale, (int)PerlinComplexity.HIGH, 100, PerlinNoiseType.Standard, Seed, NoiseWarpType.LessRidgey);
 
-            Map fef = Noises.MultiFractal(resolution.Halve(), MultifractalNoiseType.StandardPerlin, true, HybridMultifractalComplexity.HIGH, 
-                amplitude: Scale, persistence: Scale * 1.6f, lacunarity: 1.8f, octaves: 2, seed: Seed, 
-                variation: VariationType.Off, blend: 0.75f, frequency: 0.7f, warpScale: 0.4f, 
-                perturb: Perturb.Off, octaveScaling: 0.5f, octaveOffset: 0.25f, controlPoints: 3, spread: 0.5f,
-                evenness: 0.25f, controlPointHeight: 0.28f, controlPointOrder: 0, swirl: 0.6f);
+            Map fef = Noises.MultiFractal(resolution.Halve(), MultifractalNoiseType.StandardPerlin, true,
+                FractalGain: Scale * 1.6f, Octaves: 2, Seed: Seed,
+                VariationType: VariationType.Off, Perturb: Perturb.Off);
 
             // The Perlin base gets half of the multifractal layer added before the distance
             // transform, and Range is passed through ErdtreeClamp(5).
@@ -586,7 +559,7 @@ namespace DalsaTec.Gaea.Nodes
             Map flaff = Noises.Perlin(resolution, Scale.ErdtreeClamp(2), nB, 2, PerlinNoiseType.Standard, city, NoiseWarpType.LessRidgey);
             // The second Perlin layer, seeded city + 3, is added at 0.2 weight as fine detail on
             // the main slump noise.
-            Map flaff2 = Noises.Perlin(resolution, 2, PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, city + 3, NoiseWarpType.LessRidgey);
+            Map flaff2 = Noises.Perlin(resolution, 2, (int)PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, city + 3, NoiseWarpType.LessRidgey);
 
             Map flaff3 = flaff + flaff2 * 0.2f;
 

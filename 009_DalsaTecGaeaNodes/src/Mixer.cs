@@ -16,7 +16,8 @@ namespace DalsaTec.Gaea.Nodes
     [Family("Routing")]
     [Toolbox(NodeCategory.RoutingGeneratorsProcessors)]
     [Classification(Classification.Predictable | Classification.CustomBlending)]
-    [CanCreatePorts(Map.SingleChannel | Map.Color16 | Map.RGB)]
+    // The port cap AddNewPort enforces; the format flags written here (Map.SingleChannel | Map.Color16 | Map.RGB) are no constants anywhere.
+    [CanCreatePorts(32 * 3)]
     [CustomUnderlay]
     [OrderedPorts]
     [ShortCode("mx")]
@@ -26,6 +27,8 @@ namespace DalsaTec.Gaea.Nodes
         internal static Map Mix(BlendMode mode, float influence, Map a, Map b) => MapMath.Fx(mode, influence, a, b);
         internal static Map AddWeighted(Map a, Map b, float weight) => Blends.Add(a, b, weight);
         internal static Map Mask(Map map, Map mask) => map * mask;
+
+        private const string ReferencePortName = "Reference";
 
         private int _portCount;
 

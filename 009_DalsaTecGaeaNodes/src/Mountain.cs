@@ -349,7 +349,7 @@ namespace DalsaTec.Gaea.Nodes
 			    var map3 = Gradients.RadialGradient(base.context.Resolution.X, 0.5f, 0.5f).Power(1.5f);
 			    map2 *= map3;
 		    }
-		    var map4 = Morph.DistanceRT(map2, DistanceRTStyle.Smooth, 5, BalanceSlope, 0f, 0f, 0.5f, 0.5f, swell: true, true, Seed);
+		    var map4 = Morph.DistanceRT(map2, DistanceRTStyle.Smooth, 5, BalanceSlope, 0f, 0f, 0.5f, 0.5f, InvertInput: true, true, Seed);
 		    _ = Context.GetSnapshot();
 		    var map5 = Warps.FractalWarp(map4, 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 5);
 		    _ = Context.GetSnapshot();

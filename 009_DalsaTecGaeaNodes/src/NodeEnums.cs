@@ -141,5 +141,12 @@ public enum NoiseWarpType { Complex, None, Canonical, LessRidgey, Magnitude, Sim
 
 public enum NormalMapType { Object, Tangent }
 
+// Octave counts of the Perlin call's complexity slot (Landscapes.Slump passes 5, 9 or 11 there).
+public enum PerlinComplexity { LOW = 5, HIGH = 11 }
+
 public enum RidgeType { SharpRidge }
+
+public enum RGBAChannels { R, G, B, A }
+
+public enum EqLogPixelCombine { Max }
 

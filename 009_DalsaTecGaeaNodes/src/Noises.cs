@@ -325,7 +325,7 @@ internal static partial class Noises
         {
             for (int j = num - 1; j <= num3 + 1; j++)
             {
-                uint num5 = Hashing.Hash(j, i, seed);
+                uint num5 = Hashing.HashFunctions.Hash(j, i, seed);
                 // The generator is seeded by the cell hash, which makes each cell's points depend
                 // only on the cell and the seed.
                 XorShift64Star xorShift64Star = new XorShift64Star((int)num5);

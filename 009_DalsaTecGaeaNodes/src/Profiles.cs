@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 
 namespace DalsaTec.Gaea.Nodes;
 
-internal static class Profiles
+internal static partial class Profiles
 {
     /// <summary>
     /// Re-profiles the heightfield through RecurveInternal. With preserve set, the pass runs on a

@@ -93,6 +93,8 @@ namespace DalsaTec.Gaea.Nodes
             }
         }
 
+        internal Vector3 SunVector => LightingSettings.SunDirection(this.sunAzimuth, this.sunElevation);
+
         [Parameter(0.5, 0, 20f)]
         public float AngularDiameter
         {

@@ -226,7 +226,7 @@ namespace DalsaTec.Gaea.Nodes
 
         internal override void Build()
         {
-            // Stratification.Sandstone may edit the map it receives, so a copy keeps the upstream
+            // Layering.Stratify may edit the map it receives, so a copy keeps the upstream
             // node's cached result untouched.
             Map ing = In.FastRead().Copy(); //The code can edit this input so copy it
 
@@ -238,7 +238,7 @@ namespace DalsaTec.Gaea.Nodes
             Global.NodeID = 0;
 
             // The returned array holds the terraced terrain first and the layers map second.
-            Map[] lays = Core.Stratification.Sandstone(ing, Passes, Iterations, Spacing, Intensity, Convexity, Tilt, Direction, Chaos, Seed, Chipped, Chipping);
+            Map[] lays = Core.Layering.Stratify(ing, Passes, Iterations, Spacing, Intensity, Convexity, Tilt, Direction, Chaos, Seed, Chipped, Chipping);
 
             // Index 0 goes to the main output.
             Commit(lays[0]);

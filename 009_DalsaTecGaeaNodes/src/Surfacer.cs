@@ -143,7 +143,7 @@ internal static class Surfacer
     /// `falloff` on either side. A falloff of 0 makes minFactor zero, but those branches then never
     /// match.
     /// </summary>
-    internal static Map Rocky(this Map heights, float falloff, float density = 0.0f)
+    internal static Map Rocky(this Map heights, float falloff = 5f, float density = 0.0f)
     {
         // Heights are scaled by the session terrain height before differencing. This static field
         // is shared, so concurrent calls with different terrains interfere.

@@ -43,17 +43,13 @@ internal static class Surfaces
         var p1 = Landscapes.Slump(resolution, 1 * modScale * 19, 0, 0, Seed + 300);
         var p2 = Landscapes.Slump(resolution, 1 * modScale * 185, 0, 0, Seed + 200);
 
-        var m3 = Blends.Combine(
-            Blends.Mix(
-                Profiles.GraphicEQ(basemap - neg + (p1 - p2), 0, m: 5, f: 5, m2: 50, f2: 50, m3: 5, f3: 5), 
-                Blends.Combine(
-                    Blends.Combine(basemap*2, p1),
-                    0.02f), 
-            0.5f, 
-            0));
+        var m3 = Blends.Mix(
+                Profiles.GraphicEQ(basemap - neg + (p1 - p2), 0), 
+                Blends.Combine(basemap*2, p1),
+            0.5f);
 
         // Terraces m3 and keeps only the first output of FractalTerrace, combined back over m3.
-        var m4 = Blends.Combine(m3, Profiles.FractalTerrace(m3, null, 0.05f, spires: 13, lengthScale: 6, fe: 0, seed: Seed + 300, useLocalSlits: true, auv2: -1, refineSlits: false, style: 1, aun: 0, seed2: 0, r: 0.95f, g: 0.95f, b: 0.95f, tanAngle: -1, boundSlope: 26, bridgeWidths: false, preserveCoast: false, attachToSea: false, displacement: 0.25f, palletAngle: -1, highbanksCap: 0.25f, ExtraPallets2: 0.25f)[0]); 
+        var m4 = Blends.Combine(m3, Profiles.FractalTerrace(m3, null, 0.05f, seed: Seed + 300)[0]); 
         return Blends.Mix(m4, Profiles.Rock(50, resolution, 0.25f, SharpScale: 0.25f, ClusterScale: 0.25f, Anisotropy: 0.25f, height: 0.25f, relief: 0, final: 0, frequency: 0.25f, vh2: Seed + 50), 0.02f);
     }
 
@@ -74,7 +70,7 @@ internal static class Surfaces
         // coarser ridge, doubled, is added on top.
         var d = Blends.Combine(b, Warps.DirectionWarp(b, Landscapes.Ridge(resolution, modScale * (5000f / 48f), 0.05f, 0.95f, Seed + 400, 0.75f, 0.75f), 0.75f, rnd.NextInt(0, 52), EdgeBehaviour.Wrap)) + Landscapes.Ridge(resolution, modScale*1, 0.1f, 0.95f, Seed + 500, 0.75f, 0.75f)*2;
         // Only the first erosion output is combined back over d.
-        return Blends.Combine(d, Erosions.PE(d, null, 0.01f, 50f/48f, 0, 0.05f, 0.75f, 0.1f, 0.875f, 0.131f, 0.775f, 0.141f, 0.15f, 0.75f, 1.1f, 0, 0, 0, 0.5f)[0]);
+        return Blends.Combine(d, Erosions.PE(d, null, 0.01f, 50f/48f, 0, 0.05f, 0.75f, 0.1f, 0.875f, 0.131f, 0.775f, 0.141f, 0.15f, 0.75f, 1.1f, 0, 0, 0)[0]);
     }
 
     internal static Map M5(int resolution, float Scale, int Seed = 0)
@@ -85,7 +81,7 @@ internal static class Surfaces
         var p2 = Landscapes.Slump(resolution, 1 * modScale * 19, 0, 0, Seed + 300);
         var p3 = Landscapes.Slump(resolution, 1 * modScale * 185, 0, 0, Seed + 200);
 
-        var m2 = Profiles.GraphicEQ(p1 - neg + (p2*2 + p3*2), 0, m: 5, f: 5, m2: 50, f2: 50, m3: 5, f3: 5);
+        var m2 = Profiles.GraphicEQ(p1 - neg + (p2*2 + p3*2), 0);
         // A fresh generator seeded with Seed picks the terrace parameter, so the result stays
         // reproducible per seed.
         return Profiles.Iterracions(MapExtensions.Normalize(m2), 7, 0.7f, 0.875f, 1.2f, 2f, new XorShift64Star(Seed).NextInt(0, 52))[0];

@@ -172,7 +172,7 @@ namespace DalsaTec.Gaea.Nodes
 
 			if (Mode == SwirlType.Whorl)
 			{
-				var manipulate = incoming.Copy();
+				var manipulate = incoming.ToMagickImage();
 				// Mirrored virtual pixels keep the distortion from pulling in blank values at the
 				// edges.
 				manipulate.VirtualPixelMethod = VirtualPixelMethod.Mirror;
@@ -209,7 +209,7 @@ namespace DalsaTec.Gaea.Nodes
 				}
 
 				manipulate.Distort(DistortMethod.Shepards, c.ToArray());
-				Commit(manipulate.Copy(), true, true);
+				Commit(manipulate.ToMap(), true, true);
 			}
 		}
 	}

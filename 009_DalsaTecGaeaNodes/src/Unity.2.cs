@@ -116,7 +116,7 @@ namespace DalsaTec.Gaea.Nodes
         internal override Port AddNewPort()
         {
             // If we havent reached the port cap
-            if (PortCount < MaxPorts)
+            if (PortCount < Metadata.MaxPorts)
             {
                 // Create two new ports, an input port and its matching name port
                 Port p = new(this, "In_" + ((PortCount / 3) + 1))
@@ -149,7 +149,7 @@ namespace DalsaTec.Gaea.Nodes
         /// The header is always written as header.definition in the export base folder, joined with
         /// a backslash.
         /// </summary>
-        internal string DefinitionFile => ExportBaseFolder + "\\header.definition";
+        internal string DefinitionFile => BuildOrchestrator.OutputFolder + "\\header.definition";
 
         internal override void ExportBucket()
         {
@@ -163,7 +163,7 @@ namespace DalsaTec.Gaea.Nodes
                 Map inMap = p.Input?.Copy() ?? throw ExHelper.NodeFailed("No input connected");
                 // Each record is "Id:Name:port:Y:X", taken from the terrain bucket position, and
                 // is added after the bucket manifest.
-                string b64input = $"{Id}:{Name}:{p.Name.Replace("Color_", "")}:{ExportBuckets[Bucket.Terrain].Position.Y}:{ExportBuckets[Bucket.Terrain].Position.X}";
+                string b64input = $"{Id}:{Name}:{p.Name.Replace("Color_", "")}:{BuildOrchestrator.currentBucket.Position.Y}:{BuildOrchestrator.currentBucket.Position.X}";
                 b64input = $"{ExportBucketManifest}\n{b64input}";
                 Map.ExportMap<float>(b64input, inMap);
             }

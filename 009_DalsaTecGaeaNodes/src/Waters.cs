@@ -92,7 +92,7 @@ namespace DalsaTec.Gaea.Nodes
             erosion.SetVars(resolution, 0, 0, 0, ShoreSize, 0, 0, false, Session.Terrain.Width, Session.Terrain.Height);
 
             float[] d = h.ToArray();
-            Blur blur = new Blur();
+            var blur = new Filters.BoxBlur();
 
             float[] sea = new float[resolution * resolution];
             float level = Level;
@@ -104,7 +104,7 @@ namespace DalsaTec.Gaea.Nodes
             float radius = resolution * 0.00276f * Math.Min(ShoreSize, ShoreHeight);
             // Without coastal erosion the sea is measured against the raw heightmap, so smooth and
             // d are the same array.
-            float[] smooth = coastalErosion ? blur.Blur3(d, resolution, radius, 2) : d;
+            float[] smooth = coastalErosion ? blur.Blur(d, resolution, radius, 2) : d;
             // Standard arrangement floods every cell below a flat level; the other branch lets the
             // erosion library fill from the edges using the optional edge map.
             if (SeaArrangement == SeaArrangement.Std)
@@ -168,18 +168,18 @@ namespace DalsaTec.Gaea.Nodes
             float[] result = new float[resolution * resolution];
             float[] shore = new float[resolution * resolution];
             float[] depth = new float[resolution * resolution];
-            Distance distance = new Distance();
+            var distance = new CrackFilter();
             // Land distance reaches twice as far as sea distance, so cliff blending spreads
             // further inland than out to sea.
-            float[] landDistance = distance.GenEdt(mask, resolution, resolution * shoreSize * 2, 2, false, false, true);
-            float[] seaDistance = distance.GenEdt(mask, resolution, resolution * shoreSize, 2, true, false, false);
+            float[] landDistance = distance.Apply(mask, resolution, resolution * shoreSize * 2, 2, false, false, true);
+            float[] seaDistance = distance.Apply(mask, resolution, resolution * shoreSize, 2, true, false, false);
 
-            Blur blur = new Blur();
+            var blur = new Filters.BoxBlur();
             float radius = resolution * 0.00276f * MathF.Min(shoreSize, shoreHeight);
 
-            landDistance = blur.Blur3(landDistance, resolution, radius, 2);
-            seaDistance = blur.Blur3(seaDistance, resolution, radius, 2);
-            float[] analysis = blur.Blur3(heightmap, resolution, radius * 1.5f, 2);
+            landDistance = blur.Blur(landDistance, resolution, radius, 2);
+            seaDistance = blur.Blur(seaDistance, resolution, radius, 2);
+            float[] analysis = blur.Blur(heightmap, resolution, radius * 1.5f, 2);
 
             Noise n = null;
             // Noise is built once before the parallel loop and only read inside it; the octave
@@ -369,5 +369,54 @@ namespace DalsaTec.Gaea.Nodes
             return MathF.Max(a, b) + h * h * h * k * (1f / 6f);
         }
 
+        /// <summary>
+        /// The fractal noise the coastline's cliff detail reads: gradient noise octaves (gain 0.5,
+        /// lacunarity 2) summed as fBm or, for Billow, as 2|n| - 1; weighted strength lets each
+        /// octave's amplitude follow the previous octave's value. Values are about -1 .. 1.
+        /// </summary>
+        private sealed class Noise
+        {
+            internal enum FractalType { FBm, Billow }
+
+            private readonly int seed;
+            private float frequency = 0.01f;
+            private FractalType fractal = FractalType.FBm;
+            private int octaves = 3;
+            private float weightedStrength;
+
+            internal Noise(int seed) => this.seed = seed;
+
+            internal void SetFrequency(float value) => frequency = value;
+            internal void SetFractalType(FractalType value) => fractal = value;
+            internal void SetFractalOctaves(int value) => octaves = Math.Max(1, value);
+            internal void SetFractalWeightedStrength(float value) => weightedStrength = value;
+
+            // Fills output with the noise of the xSize by ySize by zSize block starting at (xStart, yStart, zStart), z shifting both axes.
+            internal void GenerateHeightArray(float[] output, int xStart, int yStart, int zStart, int xSize, int ySize, int zSize, float scale)
+            {
+                var layers = new FastNoiseLite[octaves];
+                for (int o = 0; o < octaves; o++) { layers[o] = new FastNoiseLite(seed + o); layers[o].SetFrequency(1f); }
+                int i = 0;
+                for (int z = zStart; z < zStart + zSize; z++)
+                    for (int y = yStart; y < yStart + ySize; y++)
+                        for (int x = xStart; x < xStart + xSize; x++)
+                            output[i++] = At(layers, (x + z) * scale * frequency, (y + z) * scale * frequency);
+            }
+
+            private float At(FastNoiseLite[] layers, float x, float y)
+            {
+                float sum = 0f, amp = 1f, bound = 0f;
+                foreach (var layer in layers)
+                {
+                    float n = layer.GetNoise(x, y);
+                    if (fractal == FractalType.Billow) n = MathF.Abs(n) * 2f - 1f;
+                    sum += n * amp;
+                    bound += amp;
+                    amp *= 0.5f * (1f + (MathF.Min(n + 1f, 2f) * 0.5f - 1f) * weightedStrength);
+                    x *= 2f; y *= 2f;
+                }
+                return sum / bound;
+            }
+        }
     }
 }

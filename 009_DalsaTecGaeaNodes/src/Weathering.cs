@@ -214,7 +214,7 @@ public class Weathering : Node
 
     internal override void Build()
     {
-        PaletteLibrary.LoadAsync(false).Wait();
+        PluginRegistry.LoadGradientsAsync(false).Wait();
 
         RenderAsColor(true);
 
@@ -227,7 +227,7 @@ public class Weathering : Node
         {
             // When the second port is unconnected the node falls back to its own source, and
             // building stops with an error only if that is also missing.
-            c = Get.Source(this).Copy();
+            c = Get.Source(this)?.Copy();
             if (c == null)
             {
                 throw ExHelper.RequiredNotConnected(nv.edl(994));
@@ -241,7 +241,7 @@ public class Weathering : Node
             c = c.Invert();
         }
 
-        var palColors = PaletteLibrary.Current.GetColors(Guid.Parse(nv.edl(1004)));
+        var palColors = PluginRegistry.Gradients.GetColors(Guid.Parse(nv.edl(1004)));
         // An empty palette gives a count of zero, the loop adds no points and the ramp is rebuilt
         // from an empty list.
         float pgc = palColors.Length;

@@ -72,8 +72,13 @@ internal static class EngineBootstrapper
             context.Report(new SwarmProgress(SwarmProgressKind.Initializing, "Scanning compute devices..."));
             await LoadDevicesAsync(context);
 
-            NodeRegistry.LoadPlugins();
-            NodeRegistry.RegisterPlugin(new Plugin());
+            // The host (008) registers the nodes in its own start; the registry takes them once per process.
+            if (PluginRegistry.ToolboxFamilies.Count == 0)
+            {
+                PluginRegistry.InitCategories();
+                PluginRegistry.LoadPlugins();
+                PluginRegistry.RegisterPlugin(new Plugin());
+            }
 
             MacroManager.LoadAllMetadata();
 

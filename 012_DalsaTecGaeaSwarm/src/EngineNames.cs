@@ -1,7 +1,8 @@
 /*
  * The engine's classes under the names this library calls them by. Each member points at the engine
  * class that does the job: ProjectSession (the open project, modes, licence), BuildOrchestrator
- * (node builds, build events, output folder), NodeRegistry (plugins, preferences, node metadata),
+ * (node builds, build events, output folder), PluginRegistry (plugins, preferences, node metadata: the registry
+ * that nodes and builds read),
  * Paths, FileUtils and SpawningPool. Where the engine has no such member, the member is filled from
  * its callers here.
  */
@@ -81,11 +82,11 @@ namespace DalsaTec.Gaea.Swarm
 
         public static Preferences Preferences
         {
-            get => NodeRegistry.Preferences;
-            set => NodeRegistry.Preferences = value;
+            get => PluginRegistry.Preferences;
+            set => PluginRegistry.Preferences = value;
         }
 
-        public static void LoadAppPreferences() => NodeRegistry.LoadPreferences();
+        public static void LoadAppPreferences() => PluginRegistry.LoadPreferences();
     }
 
     internal static class ApplicationContext
@@ -140,9 +141,9 @@ namespace DalsaTec.Gaea.Swarm
     /// <summary>The node and macro tables of the plugin registry.</summary>
     internal static class NodeLibrary
     {
-        public static Dictionary<string, NodeMetadata> Metadata => NodeRegistry.Metadata;
-        public static Dictionary<string, MacroMetadata> Macros => NodeRegistry.Macros;
-        public static Dictionary<string, Dictionary<string, NodeMetadata>> Families => NodeRegistry.NodesByFamily;
+        public static Dictionary<string, NodeMetadata> Metadata => PluginRegistry.Metadata;
+        public static Dictionary<string, MacroMetadata> Macros => PluginRegistry.Macros;
+        public static Dictionary<string, Dictionary<string, NodeMetadata>> Families => PluginRegistry.MetadataByFamily;
     }
 
     /// <summary>Files and folders.</summary>
@@ -181,7 +182,7 @@ namespace DalsaTec.Gaea.Swarm
     internal static class Helpers
     {
         /// <summary>A macro may take a name no node type already has.</summary>
-        public static bool IsNameAvailable(string name) => !NodeRegistry.Metadata.Values.Any(m => m.Name == name);
+        public static bool IsNameAvailable(string name) => !PluginRegistry.Metadata.Values.Any(m => m.Name == name);
 
         public static void ShowMessageOnError(Exception ex, string message) => Serilog.Log.Error(ex, message);
     }

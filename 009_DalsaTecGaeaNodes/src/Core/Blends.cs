@@ -258,6 +258,8 @@ internal static class MaskBlend
 internal static class Maps
 {
     internal static Map Empty(bool clear) => MapFactory.CreateEmpty(clear);
+
+    internal static Map HillShade(Map map, float strength, int octaves) => MapTools.HillShade(map, strength, octaves);
 }
 
 internal static class NullMap

@@ -51,3 +51,17 @@ internal static class StrokeEasing
         return t * t * (3f - 2f * t);
     }
 }
+
+// Dusting's snow-term steps: blank and smoothed maps (gn), clamping, offset and the project's underlay node (gc).
+internal static class gn
+{
+    internal static Map cpn(bool color, bool clear) => NullMap.New(color, clear);
+    internal static Map cqe(Map map, float radius) => Blurs.Fast(map, radius);
+}
+
+internal static class gc
+{
+    internal static int underlay => ProjectSession.CurrentTerrainState.UnderlayNode;
+    internal static Map cqi(Map map) => MapTools.Clamp(map);
+    internal static Map cql(Map map, float offset) => MapTools.Brightness(map, offset);
+}

@@ -15,6 +15,7 @@ internal static class Session
     internal static Terrain Terrain => ProjectSession.Terrain;
     internal static ApplicationMode Mode => ProjectSession.AppMode;
     internal static Project Project => ProjectSession.project;
+    internal static BuildDefinition Settings => ProjectSession.CurrentBuildDefinition;
 
     internal static Cache GetCache(int node, string key) => NodeCache.Get(node, key);
 

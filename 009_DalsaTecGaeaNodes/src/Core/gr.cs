@@ -436,6 +436,17 @@ namespace DalsaTec.Gaea.Nodes.Core
         {
             return cpv(BlendMode.Add, info, clip, mask);
         }
+        /// <summary>
+        /// Combines the channels of each pixel into a one-channel map (Max keeps the largest).
+        /// </summary>
+        internal static Map cqk(this Map map, EqLogPixelCombine mode)
+        {
+            var result = new Map(map.Resolution, 1);
+            result.Clear(float.MinValue);
+            for (int c = 0; c < map.NumberOfChannels; c++)
+                result = result.Zip(map.ChannelCopy((RGBAChannels)Math.Min(c, 3)), MathF.Max);
+            return result;
+        }
         internal static Map cql(Map clip, Map mask, float info)
         {
             return cpv(BlendMode.Screen, info, clip, mask);

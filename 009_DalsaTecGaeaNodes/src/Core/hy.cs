@@ -8,6 +8,20 @@ namespace DalsaTec.Gaea.Nodes.Core;
 
 internal static class hy
 {
+    // Colours b where c is set (blended by c) over the first channel of a elsewhere; as many channels as b.
+    internal static Map cwh(Map a, Map b, Map c)
+    {
+        var result = b.Copy();
+        var a0 = a[0].Data;
+        var m = c[0].Data;
+        for (int ch = 0; ch < result.NumberOfChannels; ch++)
+        {
+            var d = result[ch].Data;
+            for (int i = 0; i < d.Length && i < a0.Length && i < m.Length; i++) d[i] = a0[i] + (d[i] - a0[i]) * Math.Clamp(m[i], 0f, 1f);
+        }
+        return result;
+    }
+
     internal static Map cwk(Map a, Map b, Map c)
     {
         // Linear blend: c=0 gives a, c=1 gives b. Values of c outside 0..1 extrapolate.

@@ -93,7 +93,7 @@ public sealed partial class ConstructionCompositor : IDisposable
     {
         CheckDisposed();
         // Forces the cached layers to be composited without fast interaction mode.
-        options.FastInteraction = false;
+        options = options with { FastInteraction = false };
         ArgumentNullException.ThrowIfNull(baseMap);
         ArgumentNullException.ThrowIfNull(placements);
         options.CancellationToken.ThrowIfCancellationRequested();
@@ -344,6 +344,37 @@ public sealed partial class ConstructionCompositor : IDisposable
         // When the range is empty, this is the only cancellation check. Otherwise it also catches
         // cancellation raised during the last layer.
         options.CancellationToken.ThrowIfCancellationRequested();
+    }
+
+    /// <summary>
+    /// Composites one visible placement into result in place: the prepared source and its mask
+    /// come from the compositor's caches, and the integration places them at the transformed
+    /// centre with the composition's blend.
+    /// </summary>
+    private void CompositePlacement(
+        Map result,
+        ConstructionPlacement placement,
+        ConstructionBuildOptions options)
+    {
+        var t = placement.Transform;
+        var c = placement.Composition;
+        Validate(t, c);
+
+        var source = _sourceProvider(placement.SourceIndex);
+        var prepared = GetCached(
+            _prepared,
+            new PreparedKey(placement.SourceIndex, source, t.Shape, t.HeightScale, t.HeightOffset, t.InvertHeight),
+            () => PrepareSource(source, t));
+
+        var fromHeights = c.UseThreshold || c.InvertMask;
+        var mask = GetCached(
+            _masks,
+            new MaskKey(prepared.Resolution, c.Mask, c.MaskBias, fromHeights ? prepared : null, c.Threshold, c.ThresholdFeather, c.InvertMask),
+            () => fromHeights ? CreateMask(prepared, c) : CreateMask(prepared.Resolution, c));
+
+        var scale = GetSignedScale(t);
+        var center = GetCenterPosition(t, scale.X, scale.Y, prepared.Resolution, result.Resolution);
+        ConstructionIntegration.Apply(prepared, result, mask, t, c, center, scale, GetBlend(c), options);
     }
 
     /// <summary>

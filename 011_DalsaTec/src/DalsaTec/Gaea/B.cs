@@ -107,7 +107,7 @@ namespace DalsaTec.Gaea
 				// A cached export is offered only for the file node with EXR output at or below
 				// 8192, and only when every node has already exported or failed.
 				if (PGraph.CurrentNode == PGraph.Filename && EngineFacade.BuildDefinition.Output.Type == OutputType.EXR && EngineFacade.BuildDefinition.Sizing.Resolution <= 8192 &&
-				    Katon.Nodes.All(x => x.State is NodeState.Exported or NodeState.Error))
+				    G.Nodes.All(x => x.State is NodeState.Exported or NodeState.Error))
 				{
 					var saveCachedResult = await O.Shell.Dispatcher.InvokeAsync(() =>
 						MboxService.MBox(O.Shell, Messages.B_SaveCachedBuild_Msg, Messages.B_SaveCachedBuild_Title,
@@ -206,7 +206,7 @@ namespace DalsaTec.Gaea
 		// Exports the current build
 		static async Task ExportCurrentBuild()
 		{
-			PGraph.AssignBuildOrder();
+			AssignBuildOrder();
 			
 			if (EngineFacade.BuildDefinition.Runtime.CopyTerrain)
 			{
@@ -224,7 +224,7 @@ namespace DalsaTec.Gaea
 				}
 			}
 
-			var allNodes = Katon.Nodes.ToArray();
+			var allNodes = G.Nodes.ToArray();
 			var index = 1;
 			
 			foreach (var node in allNodes)
@@ -282,7 +282,7 @@ namespace DalsaTec.Gaea
 		public static Float2 GetTerrainRange()
 		{
 			if (PGraph.CurrentNode == null) return Float2.Zero;
-			var map = Katon.GetCached(PGraph.CurrentNode);
+			var map = EngineFacade.GetCache(PGraph.CurrentNode.Id)?.Data;
 			if (map == null) return Float2.Zero;
 			
 			return GetTerrainRange(map);
@@ -300,7 +300,7 @@ namespace DalsaTec.Gaea
 			if (Current == null) return;
 			// A flat map at 0.001 for the root resolution replaces the terrain, clearing the 3D
 			// view.
-			var map = new Map(Katon.Root.Resolution, 1, value: 0.001f);
+			var map = new Map(ProjectSession.PreviewResolution, 1, 0.001f);
 			var (_, ldr) = Current.GetRender(ref map, null, RenderIntent.SplinePreview);
 			
 			TransmitTerrain(map, ldr);
@@ -483,7 +483,7 @@ namespace DalsaTec.Gaea
 
 			// The node itself is removed so only upstream nodes count; the last finished
 			// heightfield in ancestor order is chosen.
-			var ancestors = Katon.GetAncestors(node);
+			var ancestors = BuildOrchestrator.GetBuildOrder(node);
 			if (ancestors.Contains(node))
 			{
 				ancestors.Remove(node);
@@ -618,7 +618,7 @@ namespace DalsaTec.Gaea
 							continue;
 						}
 						Katon.DumpLog();
-						Katon.Build(request.Node, request.Invalidate);
+						BuildOrchestrator.BuildNode(request.Node, request.Invalidate);
 						request.Completion?.TrySetResult();
 					}
 					catch (OperationCanceledException)
@@ -665,7 +665,7 @@ namespace DalsaTec.Gaea
 			var x = 0;
 			foreach (var node in roots)
 			{
-				var comprehensive = Katon.GetRenderChain(node).ToArray();
+				var comprehensive = BuildOrchestrator.GetBuildOrder(node).ToArray();
 				foreach (var n in comprehensive)
 				{
 					n.BuildOrder = x;

@@ -39,7 +39,7 @@ public sealed partial class GraphControl : Control
             // The counter only grows in multi-select mode, so single placements always land at the
             // mouse position.
             if (SearchX.IsMultiSelect) ConnectedNodeCount++;
-            newNode = AddNode(newNodeInstance.AddTo(Graph.Current, false), position, !suppressAddSelection);
+            newNode = AddNode(newNodeInstance.AddNode(), position, !suppressAddSelection);
             // When the regular selection is suppressed, the new node is only highlighted visually
             // so the existing selection is kept.
             if (select & suppressAddSelection) newNode.SelectVisualOnly();
@@ -298,8 +298,8 @@ public sealed partial class GraphControl : Control
         {
             // Downstream nodes are found by scanning every input in the graph for a connection
             // whose source is this output.
-            foreach (var target in Sources.Graph.Nodes.SelectMany(n => n.Ins)
-                         .Where(p => p.Connection != null && p.Connection.Source == outPort))
+            foreach (var target in O.Nodes.Values.SelectMany(n => n.Ins)
+                         .Where(p => p.Connection != null && p.Connection.Target == outPort))
             {
                 if (target.Parent != null)
                     SelectDescendants(target.Parent, visited);

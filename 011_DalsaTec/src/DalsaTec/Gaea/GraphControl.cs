@@ -304,17 +304,17 @@ public sealed partial class GraphControl : Control
         {
             return null;
         }
-        return AddNode(node.Configure(enableUserDrivenEvents: false), position, select);
+        return AddNode(node.AddNode(skipEvent: true), position, select);
     }
 
     public NodeElement AddNode(string metadata, Float2 position = default, bool select = true)
     {
-        return AddNode(PluginRegistry.Metadata[metadata].Create().Configure(enableUserDrivenEvents: false), position, select);
+        return AddNode(PluginRegistry.Metadata[metadata].Create().AddNode(skipEvent: true), position, select);
     }
 
     public NodeElement AddNode(NodeMetadata metadata, Float2 position = default, bool select = true)
     {
-        return AddNode(metadata.Create().Configure(enableUserDrivenEvents: false), position, select);
+        return AddNode(metadata.Create().AddNode(skipEvent: true), position, select);
     }
 
     public NodeElement AddNode(Node node, Float2 position = default, bool select = true)
@@ -392,7 +392,7 @@ public sealed partial class GraphControl : Control
             Logging.RaiseNotifyUser(ex.Message);
             return null;
         }
-        node.Configure(enableUserDrivenEvents: false);
+        node.AddNode(skipEvent: true);
         return AddNode(node, position);
     }
 
@@ -506,7 +506,7 @@ public sealed partial class GraphControl : Control
         }
         point = ElementAddLocation(point);
         Note note = new Note();
-        AddNote(note.Configure(), new Float2((float)point.X, (float)point.Y));
+        AddNote(note.AddNote(), new Float2((float)point.X, (float)point.Y));
         GraphState = GraphStateType.Normal;
     }
 

@@ -79,7 +79,7 @@ public partial class Shell
     /// <summary>
     /// Releases every baked node back to a normal one; false when the release failed.
     /// </summary>
-    private bool CommandUnbakeAll()
+    private static bool CommandUnbakeAll()
     {
         try
         {
@@ -182,7 +182,7 @@ public partial class Shell
         // to the plain label.
         if (miBakeSelected.IsEnabled)
         {
-            (int, long) result = DependencyTracker.EstimateBakeSize(Project, TextExtensions.ToRes(Project.BakeResolution));
+            (int, long) result = NodeCacheBaker.CountAndSize(O.SelectedNode, TextExtensions.ToRes(EngineFacade.BuildDefinition.Sizing.BakeResolution));
             (var nodeCount, var bakeSize) = result;
             miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";
             O.GraphArea.NodeToolbar.miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";
@@ -208,10 +208,10 @@ public partial class Shell
                 return;
             }
         }
-        if (!Project.IsSaved)
+        if (ProjectSession.IsModified)
         {
             var result = MboxService.MBox(this, Messages.Shell_CommandBakeGates_Save_Msg, Messages.Shell_CommandBakeGates_Save_Title,
-                MessageBoxButton.YesNoCancel, QTaskDialogIcon.Exclamation).Result;
+                MessageBoxButton.YesNoCancel, QTaskDialogIcon.Warning).Result;
             if (result == QTaskDialogButtonResult.Yes) SaveFile();
         }
     }
@@ -562,9 +562,9 @@ public partial class Shell
 
     private static void MemoryOptimizationDumpCache()
     {
-        foreach (var node in U.Nodes) GaeaCore.ForgetCaches(node);
+        foreach (var node in U.Nodes) ProjectSession.ClearNodeCaches(node.Id);
         // Only the viewport cluster is swept here, after every node's caches have been released.
-        SweepProjectCache(new[] { U.CacheDictionary(CacheClusters.Viewport) });
+        ProjectSession.DisposeCaches(new[] { U.CacheDictionary(CacheClusters.Viewport) });
         ClearShellViewportCache();
         O.Viewport.Clear(0);
         ForcedGC();
@@ -594,7 +594,7 @@ public partial class Shell
             return;
 
         var memAll = Process.GetCurrentProcess().WorkingSet64;
-        SweepProjectCache(new Dictionary<int, CacheCollection>[] { U.CacheDictionary(CacheClusters.Viewport) });
+        ProjectSession.DisposeCaches(new Dictionary<int, CacheCollection>[] { U.CacheDictionary(CacheClusters.Viewport) });
         ClearShellViewportCache();
         // CompactOnce makes the next blocking collection compact the large object heap, then the
         // setting resets by itself; it must be set before the GC.Collect below to have an effect.

@@ -62,7 +62,7 @@ public partial class Shell : Window
         Log.Verbose("action-9A4FB6");
         if (Keyboard.IsKeyDown(Key.LeftShift))
         {
-            foreach (KeyValuePair<int, CacheCollection> cc in ProjectSession.GetCacheCollections(CacheClusters.Default))
+            foreach (KeyValuePair<int, CacheCollection> cc in ProjectSession.GetClusterDictionary(CacheClusters.Default))
             {
                 foreach (Cache cache in cc.Value.Values) cache.Offload();
             }
@@ -85,13 +85,13 @@ public partial class Shell : Window
     /// <summary>
     /// Brings every node's ports in line with its metadata instance, then drops connection records
     /// whose endpoints no longer resolve. Both passes share one id lookup built before any change,
-    /// so a node missing from GraphNodes.Current counts as unavailable.
+    /// so a node missing from the graph counts as unavailable.
     /// </summary>
     private static void RecoverPorts()
     {
         // Snapshot the nodes so the id lookup and both passes see the same set. ToDictionary
         // throws on a duplicate node id.
-        Node[] nodes = GraphNodes.Current.ToArray();
+        Node[] nodes = O.Nodes.Values.ToArray();
         Dictionary<int, Node> lookup = nodes.ToDictionary(x => x.Id);
         MigrationReport report = ProjectSession.Startup;
         string document = ProjectSession.Terrain.Id.ToString();
@@ -299,7 +299,7 @@ public partial class Shell : Window
                 if (node.SaveDefinition is not null &&
                     node.SaveDefinition.Node != node.Id)
                 {
-                    node.SaveDefinition = ObjectCloner.Clone(node.SaveDefinition) as SaveDefinition;
+                    node.SaveDefinition = node.SaveDefinition.CloneObjectThroughJson() as SaveDefinition;
                     node.SaveDefinition.Node = node.Id;
                 }
             }
@@ -362,7 +362,7 @@ public partial class Shell : Window
             return;
         }
 
-        ExecutionContext context = ProjectSession.GraphContext;
+        ExecutionContext context = ProjectSession.CurrentExecutionContext;
         // Presets apply only to nodes the user adds. Nodes created during a recompute or preview
         // keep their current settings.
         if (context != ExecutionContext.Recompute && context != ExecutionContext.Preview)

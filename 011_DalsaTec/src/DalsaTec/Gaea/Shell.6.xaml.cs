@@ -89,7 +89,7 @@ namespace DalsaTec.Gaea
 				var orphans = U.GetOrphans();
 
 				// Iterate over all nodes in the graph and execute
-				var nodes = S.Nodes.Where(x => x.StateOverride == StateOverride.Executed).ToArray();
+				var nodes = S.Nodes.Values.Where(x => x.StateOverride == StateOverride.Executed).ToArray();
 				foreach (var node in nodes)
 				{
 					node.Execute();
@@ -536,7 +536,7 @@ namespace DalsaTec.Gaea
         void UpdateLicense()
         {
 			// Any license other than FloatingLicense.Local is shown as Cloud.
-			LicenseText.Text = S.License == FloatingLicense.Local ? $"License Acquired (Local)" : $"License Acquired (Cloud)";
+			LicenseText.Text = S.FloatingLicenseState == FloatingLicense.Local ? $"License Acquired (Local)" : $"License Acquired (Cloud)";
         }
         #endregion
     }

@@ -663,7 +663,7 @@ public partial class Shell
       SetEnabled (miBakeLoadCache, anyCached);
 
       SetChecked (miPassiveBakingWhenIdle, User.Options.Bake.Passive);
-      SetChecked (miBakePersistData, O.SelectedNode?.Runtime.PersistOnSave == true);
+      SetChecked (miBakePersistData, EngineFacade.BuildDefinition.Runtime.PersistOnSave);
 
       EstimateBakeSizeForMenu ();
       SetBakeResolutionMenuItem ();
@@ -808,7 +808,7 @@ public partial class Shell
                         f => WPF.Screenshot (f, O.Graph));
    }
 
-   private static void CommandOpenScreenshotsFolder () => IO.OpenFolder (Paths.Screenshots);
+   private static void CommandOpenScreenshotsFolder () => FileUtils.OpenInExplorer (Paths.Screenshots);
 
    private void CommandSetScreenshotSupersample (int value) => SetScreenshotSupersample (value);
 
@@ -875,7 +875,7 @@ public partial class Shell
       // once per node.
       O.Graph.QueueRenderer (false);
 
-      foreach ((string? key, NodeMetadata? value) in Registry.Default.Metadata)
+      foreach ((string? key, NodeMetadata? value) in PluginRegistry.Metadata)
       {
          y += 200;
          O.Graph.AddNode (value, new Float2 (x, y));

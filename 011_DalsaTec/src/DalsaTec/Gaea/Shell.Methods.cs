@@ -43,7 +43,7 @@ public partial class Shell
 		SaveFile();
 
 		// Check if file exists
-		if (!File.Exists(O.GraphFileName.Text))
+		if (!File.Exists(txbFileName.Text))
 		{
 			MboxService.MBox(
 				this, "You must save this file to bake it.", "The file must be saved before baking.", MessageBoxButton.OK,
@@ -53,9 +53,9 @@ public partial class Shell
 
 		// The estimate covers the active node and everything it pulls in, at the node's bake
 		// resolution.
-		var (nodeCount, estimatedMemory) = BakingEngine.EstimateMemoryRequirement(
+		var (nodeCount, estimatedMemory) = NodeCacheBaker.CountAndSize(
 			O.ActiveNode!,
-			((Engine.Resolution)O.ActiveNode!.BakeResolution).GetDimension());
+			ProjectSession.CurrentTerrainState.BakeResolution);
 		var machineSpecs = new HardwareInfo();
 		machineSpecs.RefreshMemoryList();
 		// Installed RAM is summed as decimal so the byte total cannot overflow, then divided twice
@@ -79,7 +79,7 @@ public partial class Shell
 
 		ShowAlert(
 			"Please wait...",
-			$"Baking at {((Engine.Resolution)O.ActiveNode.BakeResolution).GetDimension()} may take some time depending on the number of nodes.",
+			$"Baking at {ProjectSession.CurrentTerrainState.BakeResolution} may take some time depending on the number of nodes.",
 			autoDismiss: true);
 
 		using ProgressDialog dialog =
@@ -92,7 +92,7 @@ public partial class Shell
 			// success alert or completion event follows.
 			try
 			{
-				BakingEngine.Bake(O.ActiveNode);
+				NodeCacheBaker.BakeNode(O.ActiveNode);
 			}
 			catch (Exception ex)
 			{
@@ -161,7 +161,7 @@ public partial class Shell
 		SaveFile();
 
 		// Check if file exists
-		if (!File.Exists(O.GraphFileName.Text))
+		if (!File.Exists(txbFileName.Text))
 		{
 			MboxService.MBox(
 				this, "You must save this file to bake it.", "The file must be saved before baking.", MessageBoxButton.OK,
@@ -171,9 +171,9 @@ public partial class Shell
 
 		if (O.ActiveNode != null)
 		{
-			var (count, mem) = BakingEngine.EstimateMemoryRequirement(
+			var (count, mem) = NodeCacheBaker.CountAndSize(
 				O.ActiveNode,
-				((Engine.Resolution)O.ActiveNode.BakeResolution).GetDimension());
+				ProjectSession.CurrentTerrainState.BakeResolution);
 
 			var hardwareInfo = new HardwareInfo();
 			hardwareInfo.RefreshMemoryList();
@@ -198,7 +198,7 @@ public partial class Shell
 		Mouse.OverrideCursor = Cursors.Wait;
 
 		// Bake required node tree
-		await Task.Run(BakingEngine.BakeRequiredNodes);
+		await Task.Run(() => NodeCacheBaker.RunBake());
 
 		Mouse.OverrideCursor = null;
 

@@ -571,7 +571,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-FF5A6D");
             // Any node whose metadata requires baking but which is not overridden to bake blocks
             // every region; the user is told and the selection is left unchanged.
-            if (Terrain.AllNodes.Where(x => x.Metadata.RequiresBaking).Any(x => x.StateOverride != StateOverride.Bake))
+            if (O.Nodes.Values.Where(x => x.Metadata.RequiresBaking).Any(x => x.StateOverride != StateOverride.Bake))
             {
                 MboxService.MBox(this,
                     "There are nodes which must be baked before Regions can be activated. See the Data View filter \"Requires Baking\" for details.",

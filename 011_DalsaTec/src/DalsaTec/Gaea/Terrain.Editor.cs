@@ -55,5 +55,14 @@ internal static class StateEditorMembers
     {
         /// <summary>The id of the terrain's underlay node (0: none).</summary>
         internal int UnderlayNode { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }
+
+        /// <summary>Gives the target copies of this node's modifiers, parented to it; returns the copies.</summary>
+        internal List<Modifier> CopyModifiersTo(Node target)
+        {
+            List<Modifier> copies = node.CloneModifiers();
+            copies.ForEach(x => x.Parent = target);
+            target.Modifiers = copies;
+            return copies;
+        }
     }
 }

@@ -1085,6 +1085,22 @@ internal static class WPF
         Controls.NativeMethods.SetCursorScreen(new Point(right, bottom));
     }
 
+    // Writes the bitmap to the file as PNG.
+    internal static void Save(this BitmapSource bitmap, string filename)
+    {
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
+        using var stream = File.Create(filename);
+        encoder.Save(stream);
+    }
+
+    // Runs the action on the item and hands the item on, for set-up inside an initializer.
+    internal static T AndAlso<T>(this T item, Action<T> action)
+    {
+        action(item);
+        return item;
+    }
+
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static void Visible(this FrameworkElement f) => f.Visibility = Visibility.Visible;
     

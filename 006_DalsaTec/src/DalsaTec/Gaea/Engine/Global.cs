@@ -21,4 +21,9 @@ public static class Global
 	/// The current terrain's nodes by id.
 	/// </summary>
 	public static Dictionary<int, DalsaTec.Gaea.Engine.Fx.Node> GlobalNodes => NodeQueries.NodeMap;
+
+	/// <summary>
+	/// Steps of the running stratification (the node sets them right before the run) and the steps done so far.
+	/// </summary>
+	public static int PassTweaks, NodeID;
 }

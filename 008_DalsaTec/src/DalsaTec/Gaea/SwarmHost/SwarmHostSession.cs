@@ -1,6 +1,6 @@
 /*
  * The engine's session and preferences under the names SwarmEnvironment calls them by: the licence
- * (ProjectSession, StatisticsEntitlements), plugins and preferences (NodeRegistry).
+ * (ProjectSession, StatisticsEntitlements), plugins and preferences (PluginRegistry, which the builds read).
  */
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx.Plugin;
@@ -31,9 +31,13 @@ internal static class Session
     /// <summary>Hosting builds takes the edition whose statistics entitlement is the highest.</summary>
     public static bool CanRunWhiteAntHost() => StatisticsEntitlements.Current == StatisticsLevel.Enhanced;
 
-    public static void LoadLocalModules() => NodeRegistry.LoadPlugins();
+    public static void LoadLocalModules()
+    {
+        PluginRegistry.InitCategories();
+        PluginRegistry.LoadPlugins();
+    }
 
-    public static void LoadPlugin(IPlugin plugin) => NodeRegistry.RegisterPlugin(plugin);
+    public static void LoadPlugin(IPlugin plugin) => PluginRegistry.RegisterPlugin(plugin);
 
     public static Task ReleaseFloatingLicenseAsync(bool checkedOut) => ProjectSession.RefreshLicenseAsync(checkedOut);
 }
@@ -43,18 +47,18 @@ internal static class Preferences
     /// <summary>Set when the cpuonly.dat marker exists: only the CPU device is used.</summary>
     public static bool DisableGpu { get; set; }
 
-    public static Engine.Preferences SwarmHostPreferences => NodeRegistry.Preferences;
+    public static Engine.Preferences SwarmHostPreferences => PluginRegistry.Preferences;
 
     /// <summary>Reads the saved preferences; with force, starts from the defaults instead.</summary>
     public static void Load(bool force = false)
     {
         if (force)
         {
-            NodeRegistry.Preferences = new Engine.Preferences();
+            PluginRegistry.Preferences = new Engine.Preferences();
         }
         else
         {
-            NodeRegistry.LoadPreferences();
+            PluginRegistry.LoadPreferences();
         }
     }
 }

@@ -84,7 +84,7 @@ namespace DalsaTec.Gaea.Areas
                     var exp = new Expander() { Header = tab.Name, IsExpanded = true, Padding = new Thickness(1) };
                     var panel = new StackPanel() { Margin = new Thickness(0, 0, 0, 8) };
 
-                    foreach (var node in ProjectState.Graph.Where(x => x.Value.GraphIndex == tab.Index))
+                    foreach (var node in GraphNodes.Nodes.Where(x => x.Value.GraphIndex == tab.Index))
                     {
                         if (node.Value.SaveDefinition != null)
                         {
@@ -112,7 +112,7 @@ namespace DalsaTec.Gaea.Areas
 
                 // All returns true on an empty graph, so a project with no nodes also shows the
                 // hint and hides the format menu.
-                if (ProjectState.Graph.All(x => x.Value.SaveDefinition == null))
+                if (GraphNodes.Nodes.All(x => x.Value.SaveDefinition == null))
                 {
                     stack.Children.Add(new TextBlock
                     {
@@ -164,7 +164,7 @@ namespace DalsaTec.Gaea.Areas
 
                 if (format != null)
                 {
-                    foreach (var node in ProjectState.Graph)
+                    foreach (var node in GraphNodes.Nodes)
                     {
                         if (node.Value.SaveDefinition != null)
                         {

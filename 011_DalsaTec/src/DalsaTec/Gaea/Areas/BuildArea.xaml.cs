@@ -152,7 +152,7 @@ public partial class BuildArea
         if (inputBox.ShowDialog() != true)
             return null;
 
-        return EngineFacade.Settings["InputBox"].ToString();
+        return inputBox.InputText;
     }
 
     /// <summary>
@@ -681,7 +681,7 @@ public partial class BuildArea
     {
         return plan.ExecutionMode switch
         {
-            ExportExecutionMode.SingleImage => BuildType.Standard,
+            ExportExecutionMode.DirectSingleImage => BuildType.Standard,
             ExportExecutionMode.SliceAfterExport => BuildType.Standard,
             ExportExecutionMode.TiledProcessing => BuildType.Hybrid,
             _ => BuildType.Standard
@@ -1201,7 +1201,7 @@ public partial class BuildArea
     {
         return mode switch
         {
-            ExportExecutionMode.SingleImage => "Direct processing",
+            ExportExecutionMode.DirectSingleImage => "Direct processing",
             ExportExecutionMode.SliceAfterExport => "Slice after export",
             ExportExecutionMode.TiledProcessing => "Tiled processing",
             _ => "Unknown"

@@ -69,11 +69,11 @@ public partial class GraphArea : Area
         graph.ConvertGroupToTab += Graph_ConvertGroupToTab;
         Toolbox.Graph = graph;
         editablePopup.EditSuccess += EditablePopup_EditSuccess;
-        Progress.ProgressUpdated += Progress_ProgressUpdated;
-        Progress.ProgressTextChanged += Progress_ProgressTextChanged;
+        Engine.Progress.ProgressUpdated += Progress_ProgressUpdated;
+        Engine.Progress.ProgressTextChanged += Progress_ProgressTextChanged;
         BuildOrchestrator.NodeStarted +=  Build_BuildStarted;
         BuildOrchestrator.NodeFinished += Build_BuildFinished;
-        B.TreeNodeBuildFinished += Build_TreeNodeBuildFinished;
+        BuildOrchestrator.NodeCompleted += Build_TreeNodeBuildFinished;
 
         B.EngineSuspended += Build_EngineSuspended;
         B.EngineResumed += Build_EngineResumed;
@@ -411,7 +411,7 @@ public partial class GraphArea : Area
 
             NodeMetadata? nm = null;
 
-            if (M.Metadata.TryGetValue(tag, out var value))
+            if (PluginRegistry.Metadata.TryGetValue(tag, out var value))
             {
                 nm = value;
             }
@@ -1104,8 +1104,8 @@ public partial class GraphArea : Area
         if (elements.Count <= 0) return default;
 
         var first = elements[0];
-        var x1 = first.Position.X;
-        var y1 = first.Position.Y;
+        double x1 = first.Position.X;
+        double y1 = first.Position.Y;
         var x2 = first.Position.X + first.ActualWidth;
         var y2 = first.Position.Y + first.ActualHeight;
 
@@ -1176,7 +1176,7 @@ public partial class GraphArea : Area
                 // With more than one source node, names are prefixed with the node name so the
                 // bridge names do not clash.
                 f.Name = nodes.Length > 1 ? $"{node.Name}_{port.Name}" : port.Name;
-                O.PropertyArea.Editor_CommandExecuted(f, new HoudiniIn(f, "In"), "HoudiniIn");
+                O.PropertyArea.Editor_CommandExecuted(f, typeof(Import).GetProperty(nameof(Import.HoudiniIn)), "HoudiniIn");
 
                 newNode.UpdateNodeName();
                 oy += 100;
@@ -1195,7 +1195,7 @@ public partial class GraphArea : Area
                 graph.CreateConnection(parent, parent.GetPort(port.Name), newNode, newNode.GetPort("In"));
                 var f = newNode.Node as Export;
                 f.Name = nodes.Length > 1 ? $"{node.Name}_{port.Name}" : port.Name;
-                O.PropertyArea.Editor_CommandExecuted(f, new PrepBridge(f, "Bridge"), "PrepBridge");
+                O.PropertyArea.Editor_CommandExecuted(f, typeof(Export).GetProperty(nameof(Export.PrepBridge)), "PrepBridge");
                 newNode.UpdateNodeName();
                 oy += 100;
             }

@@ -135,7 +135,7 @@ public partial class TerminalArea : Area
     {
         var sb = new StringBuilder();
 
-        Node[] nodes = I.ThisHost.Nodes;
+        Node[] nodes = NodeQueries.NodeArray;
         var resolution = ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
         // The result is expected in the order BAKES, CACHES, TEMP, matching clusterNames below by
         // index.
@@ -231,7 +231,7 @@ public partial class TerminalArea : Area
             {
                 // A cluster can reference a node id that the host no longer holds; it is listed
                 // instead of failing the whole report.
-                if (!I.ThisHost.Nodes.TryGetValue(nodeId, out var node))
+                if (!GraphNodes.Nodes.TryGetValue(nodeId, out var node))
                 {
                     sb.AppendLine($"  [Missing node: {nodeId}]");
                     continue;
@@ -434,7 +434,7 @@ public partial class TerminalArea : Area
     /// </summary>
     private static string ShowBuildEstimate(int resolution = 8192)
     {
-        var ngon = I.ThisHost.Nodes;
+        var ngon = NodeQueries.NodeArray;
 
         // With no nodes the user gets a message box and the command prints nothing.
         if (ngon.Length == 0)
@@ -597,9 +597,9 @@ public partial class TerminalArea : Area
         {
             DeviceType.Unknown => "Unknown",
             DeviceType.Cpu => "CPU",
-            DeviceType.Gpu => "GPU",
-            DeviceType.IntegratedGpu => "Integrated GPU",
-            DeviceType.DedicatedGpu => "Discrete GPU",
+            DeviceType.Nvidia or DeviceType.AMD => "GPU",
+            DeviceType.GpuIntegrated => "Integrated GPU",
+            DeviceType.GpuDiscrete => "Discrete GPU",
             DeviceType.Accelerator => "Accelerator",
             _ => "Uknown",
         };

@@ -226,8 +226,8 @@ namespace DalsaTec.Gaea.Areas
             if (LastRender.Width > maxResolution)
             {
                 string overrideMsg = string.Format(Messages.Viewport2D_SaveRestriction_Msg, maxResolution, maxResolution);
-                string overrideTitle = string.Format(Messages.Viewport2D_SaveRestriction_Title, G.GetNodeTitle(G.CurrentGraph));
-                QDialogs.MBox(O.Shell, overrideMsg, overrideTitle, MessageBoxButton.OK, QTaskDialogIcon.Information);
+                string overrideTitle = string.Format(Messages.Viewport2D_SaveRestriction_Title, G.CurrentGraph?.Name);
+                MboxService.MBox(O.Shell, overrideMsg, overrideTitle, MessageBoxButton.OK, QTaskDialogIcon.Information);
             }
             else
             {
@@ -263,7 +263,7 @@ namespace DalsaTec.Gaea.Areas
             ProcessInput pp = B.Current?.PostProcess ?? ProcessInput.None;
             mnuEnhanceNone.IsChecked = (pp == ProcessInput.None);
             mnuEnhanceLevel.IsChecked = (pp == ProcessInput.Equalize);
-            mnuEnhanceEqualize.IsChecked = (pp == ProcessInput.Auto);
+            mnuEnhanceEqualize.IsChecked = (pp == ProcessInput.Autolevel);
         }
 
         /// <summary>
@@ -339,7 +339,7 @@ namespace DalsaTec.Gaea.Areas
             {
                 // A missing or disposed input heightmap cannot feed the preview, so it is torn
                 // down.
-                Map? source = layer.Node.In?.HeightMap();
+                Map? source = layer.Node.In?.GetConnectedMap();
                 if (source == null || source.IsDisposed)
                 {
                     EndConstructionPreview();

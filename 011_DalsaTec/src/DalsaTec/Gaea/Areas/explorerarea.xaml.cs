@@ -139,7 +139,7 @@ public partial class ExplorerArea : Area
 
   private static void BtnLocked_Click(object sender, RoutedEventArgs e)
   {
-    if (N.Selected.PreviewLocked == 0 && N.Selected != null)
+    if (ProjectSession.LockedNodeId == 0 && N.Selected != null)
     {
       if (O.Graph.Source.TryGetValue(N.Selected.Id, out var value))
       {
@@ -149,7 +149,7 @@ public partial class ExplorerArea : Area
     }
     else
     {
-      if (!O.Graph.Source.TryGetValue(N.Selected.PreviewLocked, out var value)) return;
+      if (!O.Graph.Source.TryGetValue(ProjectSession.LockedNodeId, out var value)) return;
       O.Graph.PanToElementLocation(value);
       value.Select();
     }
@@ -426,7 +426,7 @@ public partial class ExplorerArea : Area
       Element = groupElement,
       IsSelected = group.Id == lastId,
       Foreground = mutedText,
-      Icon = group.GroupIcon.GetIcon()
+      Icon = GraphControl.GetEnumDescription(group.GroupIcon)
     };
 
     ApplyGroupIconState(groupItem, brush);

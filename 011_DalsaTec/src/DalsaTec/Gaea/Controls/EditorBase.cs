@@ -562,7 +562,8 @@ public partial class EditorBase : DockPanel, IDropTarget
                     StackPanel panel = new();
                     Panel nowPanel = panel;
 
-                    var attributes = modifier.GetParameterInfos();
+                    var attributes = modifier.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
+                        .Where(x => x.GetCustomAttribute<ParameterAttribute>() != null).ToArray();
                     // A modifier with exactly three parameters shows the first one full width and
                     // the other two side by side.
                     bool useUniformGrid = attributes.Length == 3;
@@ -1194,14 +1195,14 @@ public partial class EditorBase : DockPanel, IDropTarget
     {
         var descriptors = new List<ParameterDescriptor>();
         NodeHelp nodeHelp = null;
-        if (CurrentNode != null) Build.Help.TryGetValue(CurrentNode.Metadata.Name, out nodeHelp);
+        if (CurrentNode != null) NodeRegistry.NodeHelpByName.TryGetValue(CurrentNode.Metadata.Name, out nodeHelp);
         // With no node, only public instance properties carrying ParameterAttribute are editable;
-        // a node supplies its own list through VariableAccess, whose order becomes the on-screen
+        // a node supplies its own list through GetProperties, whose order becomes the on-screen
         // order.
         PropertyInfo[] properties = CurrentNode == null
             ? Target.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
                 .Where(x => x.GetCustomAttribute<ParameterAttribute>() != null).ToArray()
-            : CurrentNode.VariableAccess();
+            : CurrentNode.GetProperties();
         string lastName = null, lastSuperGroup = null;
         int groupIndex = 0;
         foreach (var property in properties)
@@ -1452,7 +1453,7 @@ public partial class EditorBase : DockPanel, IDropTarget
 
         private static Panel CreateCustomPanel(ParameterLayoutGroup layout) => layout.Kind switch
         {
-            ParameterLayoutKind.DockPanel => new DockPanel { LastChildFill = true, Margin = new Thickness(22, 4, 16, 4) },
+            ParameterLayoutKind.Dock => new DockPanel { LastChildFill = true, Margin = new Thickness(22, 4, 16, 4) },
             ParameterLayoutKind.UniformGrid => new UniformGrid { Columns = Math.Max(1, layout.Columns), Margin = new Thickness(22, 4, 16, 4) },
             ParameterLayoutKind.Grid => new Grid { Margin = new Thickness(22, 4, 16, 4) },
             _ => new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(22, 4, 16, 4) },
@@ -1460,7 +1461,7 @@ public partial class EditorBase : DockPanel, IDropTarget
 
         private static void PlaceCustom(Panel panel, FrameworkElement element, ParameterLayoutChild slot, ParameterLayoutKind kind)
         {
-            if (kind == ParameterLayoutKind.DockPanel)
+            if (kind == ParameterLayoutKind.Dock)
             {
                 DockPanel.SetDock(element, slot.Dock);
                 element.Margin = new Thickness(4);

@@ -351,7 +351,7 @@ public partial class SliderX
         // clears the flag.
         if (_terrainMarksSubscribed) return;
 
-        Node.BuildFinished += Build_BuildFinished;
+        BuildContext.BuildFinishedNode += Build_BuildFinished;
         _terrainMarksSubscribed = true;
     }
 
@@ -398,7 +398,7 @@ public partial class SliderX
         // Terrain marks
         if (_terrainMarksSubscribed)
         {
-            Node.BuildFinished -= Build_BuildFinished;
+            BuildContext.BuildFinishedNode -= Build_BuildFinished;
             _terrainMarksSubscribed = false;
         }
     }

@@ -35,7 +35,7 @@ public partial class About : Window
 
     private void LicenseManager_OnClick(object sender, RoutedEventArgs e)
     {
-        var license = new LicenseManager() { Owner = this }; 
+        var license = new LicenseWindow() { Owner = this }; 
         license.ShowDialog();
     }
 

@@ -125,7 +125,7 @@ namespace DalsaTec.Gaea.Dialogs
 			}
 
 			// Check if we're about to overwrite a macro already installed
-			if (M.GetAvailableMacros().ContainsKey(MacroId))
+			if (PluginRegistry.Macros.ContainsKey(MacroId))
 			{
 				var result = mbox.MBox(this,
 					"A macro with the same ID exists in your current installation. Would you like to overwrite it?",

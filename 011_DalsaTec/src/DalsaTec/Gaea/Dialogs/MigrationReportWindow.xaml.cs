@@ -101,7 +101,7 @@ namespace DalsaTec.Gaea.Dialogs {
                 if (ProjectSession.project == null || ProjectSession.Terrain == null || !string.Equals(Convert.ToString(ProjectSession.project.Id), report.ProjectId, StringComparison.OrdinalIgnoreCase) || !string.Equals(Convert.ToString(ProjectSession.Terrain.Id), terrainId, StringComparison.OrdinalIgnoreCase)) {
                     StatusText.Text = "Open the matching project and terrain to locate this node."; return;
                 }
-                Engine.Fx.Node target = CurrentGraph.Nodes.FirstOrDefault(n => n.Id == id);
+                Engine.Fx.Node target = G.Nodes.FirstOrDefault(n => n.Id == id);
                 NodeElement element = target == null ? null : ElementHelper.NodeElement(target);
                 if (element == null) { StatusText.Text = $"Node #{id} is no longer available in the current graph."; return; }
                 // Owner is activated so the located node is visible in the main window rather than

@@ -77,7 +77,7 @@ namespace DalsaTec.Gaea.Dialogs
                         }
                     }
 
-                    PluginRegistry.Preferences.Locations.Load();
+                    PluginRegistry.Preferences.Locations.FillMissingPaths();
                     break;
                 }
                 catch (Exception ex)
@@ -95,7 +95,7 @@ namespace DalsaTec.Gaea.Dialogs
                         ZipFile.CreateFromDirectory(Paths.Settings ?? "", fileName, CompressionLevel.SmallestSize, false);
                         PluginRegistry.Preferences = new Preferences();
                         User.Options = new Options.Options();
-                        AppPreferences.Save();
+                        PluginRegistry.SavePreferences();
                         User.SaveOptions();
                         // Defaults are saved before retrying, so the next pass reads valid
                         // settings.
@@ -116,7 +116,7 @@ namespace DalsaTec.Gaea.Dialogs
             }
 
             User.SaveOptions();
-            AppPreferences.Save();
+            PluginRegistry.SavePreferences();
             User.SetFeatureFlags();
             User.SetInput();
             O.Explorer.RecreateTree();

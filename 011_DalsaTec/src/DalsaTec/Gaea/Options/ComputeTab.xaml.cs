@@ -41,7 +41,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
     {
         // In CPU-only mode no device list was built, so saving would overwrite the stored backend
         // choice with the CPU-only active set.
-        if (GL.CC)
+        if (O.Arguments.CPUOnly)
         {
             return;
         }
@@ -62,7 +62,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
         });
         // In CPU-only mode the tab shows only an explanation and a button to leave the mode; no
         // devices are scanned and the benchmark button and console are hidden.
-        if (GL.CC)
+        if (O.Arguments.CPUOnly)
         {
             
             backends.Children.Add(new StackPanel()
@@ -108,7 +108,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
             Task.Run(() =>
             {
                 string problems;
-                var supportedBackends = Device.GetAvailableDevices(out problems);
+                var supportedBackends = GetAvailableDevices(out problems);
                 // Keyed by Id so each backend's checkbox can look up whether it is currently
                 // active.
                 var activeBackends = GetActiveDevices().ToDictionary(x => x.Id);
@@ -346,7 +346,7 @@ public partial class ComputeTab : UserControl, IOptionsTab
         }
         catch (Exception ex)
         {
-            ex.Error("Diagnostics could not be run when benchmarking.");
+            ex.LogError("Diagnostics could not be run when benchmarking.");
             consoleXPU.AppendText("Benchmark failed.");
         }
 

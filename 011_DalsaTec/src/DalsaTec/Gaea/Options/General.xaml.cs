@@ -91,7 +91,7 @@ public partial class GeneralTab : UserControl, IOptionsTab
 		else
 		{
 			// Unchecking deletes the marker file, which turns verbose mode off.
-			Paths.Settings.CombinePath("Verbose.dat").GetFile().Delete();
+			(Paths.Settings + "\\Verbose.dat").DeleteFile();
 		}
 	}
 	/// <summary>
@@ -132,7 +132,7 @@ public partial class GeneralTab : UserControl, IOptionsTab
 		// Diagnostics.exe is started without waiting, then the dialog and the shell close so the
 		// reset can run while the application is down.
 		Process.Start("Diagnostics.exe");
-		this.GetWindow().Close();
+		Window.GetWindow(this).Close();
 		O.Shell.Close();
 
 	}

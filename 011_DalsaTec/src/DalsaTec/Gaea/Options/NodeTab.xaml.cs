@@ -87,7 +87,7 @@ public partial class NodeTab : UserControl, IOptionsTab
             NodeShortcodeManager.Save(overrides);
             // The search index is rebuilt only when the graph uses a NodeSearchManager, so that
             // searches pick up the new shortcuts.
-            if (Shell.Graph.SearchX.Manager is NodeSearchManager manager)
+            if (O.Graph.SearchX.Manager is NodeSearchManager manager)
             {
                 manager.RebuildIndex();
             }

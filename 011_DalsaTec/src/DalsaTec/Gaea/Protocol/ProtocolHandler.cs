@@ -65,7 +65,7 @@ internal static class ProtocolHandler
 
     private static void HandleActivation(string serial)
     {
-        global::Gaea.Pro.Services.ActivationService.LoadKeyFromClipboard(serial);
+        _ = LicenseService.ActivateAsync(serial);
     }
 
     private static void HandleCommand(string command)

@@ -99,13 +99,13 @@ public class RendererBase
     {
       if (node.RenderIntentOverride != RenderIntent.Height)
       {
-        map = GetProducts(node.Id, port.Name)?.Data?.Copy();
+        map = EngineFacade.GetCache(node.Id, port.Name)?.Data?.Copy();
         if (Intent == RenderIntent.Color)
         {
           map = PostProcess switch
           {
             ProcessInput.Equalize => map.Equalize(),
-            ProcessInput.Normalize => map.Normalize(),
+            ProcessInput.Autolevel => map.Normalize(),
             _ => map,
           };
           map = Clut(map, B.MaskClut);
@@ -128,12 +128,12 @@ public class RendererBase
     // A custom underlay takes precedence over the node's own height output.
     if (node.Metadata.HasCustomUnderlay)
     {
-      map = GetProducts(node.GetCustomUnderlay(), "Out")?.Data?.Copy();
+      map = EngineFacade.GetCache(node.GetCustomUnderlay(), "Out")?.Data?.Copy();
     }
 
     if (map == null && Intent == RenderIntent.Height)
     {
-      map = GetProducts(node.Id, port.Name)?.Data?.Copy();
+      map = EngineFacade.GetCache(node.Id, port.Name)?.Data?.Copy();
     }
 
     // A secondary port on a node whose main output is height is shaded over the "Out" heightfield
@@ -141,12 +141,12 @@ public class RendererBase
     if (port.Name != "Out" && node.Out.RenderIntent == RenderIntent.Height)
     {
       if (node.RenderIntentOverride == null)
-        return GetProducts(node.Id, "Out")?.Data?.Copy();
+        return EngineFacade.GetCache(node.Id, "Out")?.Data?.Copy();
     }
 
     // The fallback order is underlay, own output, primary input, then a generated fill, so a map
     // is still returned when nothing else is available.
-    map ??= Glue.GetPrimaryInput(node)?.Copy();
+    map ??= node.In?.GetConnectedMap()?.Copy();
     map ??= GradientHelper.Fill(resolution: true);
     return map;
   }
@@ -228,7 +228,7 @@ public class RendererBase
       (Map, Map, Map, Map) opt = (heightfield, cluttedMap, null, null);
 
       // The simulation output replaces the clutted map.
-      ColorTransport.Simulation(p, ref opt, out map);
+      ColorTransport.Simulation(p, ref opt, ref map);
       cluttedMap = map;
     }
 

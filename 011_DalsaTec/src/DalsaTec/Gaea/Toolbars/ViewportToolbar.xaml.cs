@@ -121,7 +121,7 @@ namespace DalsaTec.Gaea.Toolbars
                 }
 
                 LoadOverlayFromState();
-                B.ShowOverlay = OverlayChoice != OverlayImage.None;
+                B.ShowOverlay = OverlayChoice != OverlayImage.none;
                 if (B.ShowOverlay)
                 {
                     AssignOverlayFile();
@@ -153,7 +153,7 @@ namespace DalsaTec.Gaea.Toolbars
                 ApplyToolbarLayout(User.Options.Viewport.Toolbar);
 
                 var qualities = Enum.GetValues<RendererQuality>()
-                    .Select(value => value.GetName() ?? value.ToString().Humanize(LetterCasing.Title))
+                    .Select(value => GraphControl.GetEnumDescription(value) ?? value.ToString().Humanize(LetterCasing.Title))
                     .ToArray();
 
                 qpQuality.ItemsSource = qualities;
@@ -511,7 +511,7 @@ namespace DalsaTec.Gaea.Toolbars
             mnuOSD.IsChecked = O.ViewportArea.OSD;
             User.Options.Interface.ShowOSD = O.ViewportArea.OSD;
             // update
-            O.ViewportArea.G_AfterNodeChanged(ProjectSession.TerrainState);
+            O.ViewportArea.G_AfterNodeChanged(O.SelectedNode);
         }
 
         // Mask Gradient
@@ -569,7 +569,7 @@ namespace DalsaTec.Gaea.Toolbars
             OverlayFilename = filename;
             
 
-            B.ShowOverlay = choice != OverlayImage.None;
+            B.ShowOverlay = choice != OverlayImage.none;
             if (B.ShowOverlay)
             {
                 AssignOverlayFile();
@@ -635,8 +635,8 @@ namespace DalsaTec.Gaea.Toolbars
         private void SunDial_PositionChanged(object sender, SunPositionChangedEventArgs e)
         {
             if (_isLoading) return;
-            qpAz.Value  = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth  = e.Azimuth;
-            qpAlt.Value = ProjectSession.TerrainState.Viewport.Settings.SunAltitude = e.Altitude;
+            qpAz.Value  = ProjectSession.TerrainState.Viewport.Settings.SunAzimuth  = (float)e.Azimuth;
+            qpAlt.Value = ProjectSession.TerrainState.Viewport.Settings.SunAltitude = (float)e.Altitude;
             UpdateSky();
         }
 

@@ -154,7 +154,7 @@ namespace DalsaTec.Gaea.Controls.Gizmos
 
             // No build during app shutdown.
             if ( BuildNode && !Constants.IsAppShuttingDown )
-                B.SafelyBuildNode( Selection.CurrentNode, true, false );
+                B.SafelyBuildNode( O.SelectedNode, true, false );
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace DalsaTec.Gaea.Controls.Gizmos
             O.PropertyArea.editor?.GenerateControls();
 
             if ( BuildNode )
-                B.SafelyBuildNode( Selection.CurrentNode, true, false );
+                B.SafelyBuildNode( O.SelectedNode, true, false );
         }
 
         void UpdateControlVisual()

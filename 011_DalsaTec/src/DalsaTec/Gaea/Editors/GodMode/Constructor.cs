@@ -506,7 +506,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 			ConstructionPlacement? constructionPlacement = FindPlacement(id);
 			if (constructionPlacement != null)
 			{
-				_interactionSnapshot = constructionPlacement.Clone(includeHistory: false);
+				_interactionSnapshot = constructionPlacement.Clone();
 			}
 		}
 	}
@@ -580,7 +580,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 				{
 					// A failed preview is reported and swallowed, so the dialog stays usable and
 					// keeps its last image.
-					exception.CatchSlim("Construction preview failed.");
+					exception.LogError("Construction preview failed.");
 				}
 			}
 		}

@@ -301,7 +301,7 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
         return;
       XorShift64Star xorShift64Star = new(Environment.TickCount);
       for (int index = 0; index < 10; ++index)
-        this._samples.RemoveAt(xorShift64Star.NextInt32(0,this._samples.Count - 1));
+        this._samples.RemoveAt(xorShift64Star.NextInt(0,this._samples.Count - 1));
       this.UpdateGradientPreview();
     }
 
