@@ -1,6 +1,7 @@
 /*
- * Stretches the input heightmap over the range given by Value, passing its X and Y to
- * Migrated.Extend and committing the result.
+ * Extends the input heightmap over the range given by Value, passing its X and Y to
+ * Adjustments.ClampToRange (the engine's Extend: values above Y go to 1, below X to 0) and
+ * committing the result.
  */
 #region Using Directives
 
@@ -48,5 +49,5 @@ public class Extend : Node
     /// parameter range.
     /// </summary>
     internal override void Build() =>
-        Commit(Migrated.Extend(In.Copy(), Value.X, Value.Y));
+        Commit(Adjustments.ClampToRange(In.Copy(), Value.X, Value.Y));
 }

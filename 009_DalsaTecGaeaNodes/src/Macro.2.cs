@@ -227,9 +227,9 @@ namespace DalsaTec.Gaea.Nodes
             foreach (var n in ios)
             {
                // Every input MacroPort is reset and its stored data cached, so unconnected inputs
-               // use their defaults.
+               // use their defaults (a Null fallback has none).
                Spinners.Get(n.Id).Reset();
-               Memcache.AddOrUpdate(n.Id, n.Store.Copy());
+               Memcache.AddOrUpdate(n.Id, n.Store?.Copy());
             }
 
             foreach (var n in ios)

@@ -225,6 +225,17 @@ public class MacroPort : Node
     }
 
     /// <summary>
+    /// The map this port stands for when nothing is passed in: the Fallback map Build commits (null for Null)
+    /// </summary>
+    internal Map Store => Fallback switch
+    {
+        FallbackMap.Black => Singleton.Black(),
+        FallbackMap.White => Singleton.White(),
+        FallbackMap.Grey => Singleton.White(true),
+        _ => null
+    };
+
+    /// <summary>
     /// Converts DisplayIntent to RenderIntent
     /// </summary>
     /// <param name="intent"></param>

@@ -1,10 +1,9 @@
 /*
  * The engine's classes under the names this library calls them by. Each member points at the engine
  * class that does the job: ProjectSession (the open project, modes, licence), BuildOrchestrator
- * (node builds, build events, output folder), PluginRegistry (plugins, preferences, node metadata: the registry
- * that nodes and builds read),
- * Paths, FileUtils and SpawningPool. Where the engine has no such member, the member is filled from
- * its callers here.
+ * (node builds, build events, output folder), PluginRegistry (plugins and node metadata: the registry
+ * nodes read theirs from), NodeRegistry (preferences), Paths, FileUtils and SpawningPool. Where the
+ * engine has no such member, the member is filled from its callers here.
  */
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Core;
@@ -82,11 +81,11 @@ namespace DalsaTec.Gaea.Swarm
 
         public static Preferences Preferences
         {
-            get => PluginRegistry.Preferences;
-            set => PluginRegistry.Preferences = value;
+            get => NodeRegistry.Preferences;
+            set => NodeRegistry.Preferences = value;
         }
 
-        public static void LoadAppPreferences() => PluginRegistry.LoadPreferences();
+        public static void LoadAppPreferences() => NodeRegistry.LoadPreferences();
     }
 
     internal static class ApplicationContext

@@ -15,6 +15,24 @@ namespace DalsaTec.Gaea.Nodes
         internal static void Remove(int node) => ProjectSession.ClearCacheCollection(node, CacheClusters.Primary);
     }
 
+    /// <summary>A node's build state by id, called by loops and macros under this name.</summary>
+    internal static class Spinners
+    {
+        internal static Spinner Get(int node) => new(node);
+    }
+
+    internal readonly record struct Spinner(int Node)
+    {
+        /// <summary>Sends the node back to Ready with its caches stale, so it builds again.</summary>
+        internal void Reset() => ProjectSession.MarkNodeCachesStale(Node);
+    }
+
+    /// <summary>The running build's context, called by nodes under this name.</summary>
+    internal static class Context
+    {
+        internal static BuildContext GetSnapshot() => BuildOrchestrator.CurrentContext.GetSnapshot();
+    }
+
     /// <summary>The user preferences, called by export nodes under this name.</summary>
     internal static class Garden
     {

@@ -5,7 +5,9 @@ using DalsaTec.Gaea.Nodes;
 // Pixel sizes: an int as a resolution, half a value; a copy of an array.
 internal static class __nbadf7074c44790bd13a94527
 {
-    internal static Resolution __n902674e8fbccfbccb2709864(this int size) => MapTools.ToPixels(size);
+    // The int itself: a count where one is wanted, a resolution (through Resolution's implicit conversion) where that is.
+    internal static int __n902674e8fbccfbccb2709864(this int size) => size;
+    internal static float __n902674e8fbccfbccb2709864(this float value) => value;
     internal static float[] __n902674e8fbccfbccb2709864(this float[] data) => (float[])data.Clone();
     internal static float __nf9c262a034f920a469cc5346(this float value) => MapTools.Half(value);
 }
@@ -31,6 +33,18 @@ internal static class __n504534c7c4a83f3e22b2b4d5
 internal static class __nd82b54c24d40aa09bdf5c4a5
 {
     internal static Map __n017d47e073d259a479e3b242(this float[] data) => MapTools.FromFloat(data);
+    internal static Map __n017d47e073d259a479e3b242(this bool clear) => MapFactory.CreateEmpty(clear);
+}
+
+// Box blurs of a flat square array (ks.cs and jn.cs smooth with them): the engine's fractional-radius blur.
+internal sealed class __n1721288e032b9ad7100122a4
+{
+    internal float[] __nc27bc89ffe5c8eab648145b2(float[] data, int resolution, float radius, int passes) => new DalsaTec.Gaea.Engine.Processing.BGBlur().Blur(data, resolution, radius, passes);
+}
+
+internal sealed class __n664ff020c76f10924911311a
+{
+    internal float[] __nffcb85cda641ddaab771c744(float[] data, int resolution, float radius, int passes) => new DalsaTec.Gaea.Engine.Processing.BGBlur().Blur(data, resolution, radius, passes);
 }
 
 // Progress and status lines of long simulations.

@@ -512,10 +512,10 @@ internal static partial class ku
                 {
                     int sx = column << 1;
                     int sy = row << 1;
-                    float value = 1f * dky(source, dkf << 1, sx - 1, sy - 1);
+                    float value = -0.09f * dky(source, dkf << 1, sx - 1, sy - 1);
                     value += 0.15f * dky(source, dkf << 1, sx, sy - 1);
                     value += 0.15f * dky(source, dkf << 1, sx + 1, sy - 1);
-                    value += 1f * dky(source, dkf << 1, sx + 2, sy - 1);
+                    value += -0.09f * dky(source, dkf << 1, sx + 2, sy - 1);
                     value += 0.15f * dky(source, dkf << 1, sx - 1, sy);
                     value += 0.22f * dky(source, dkf << 1, sx, sy);
                     value += 0.22f * dky(source, dkf << 1, sx + 1, sy);
@@ -524,10 +524,10 @@ internal static partial class ku
                     value += 0.22f * dky(source, dkf << 1, sx, sy + 1);
                     value += 0.22f * dky(source, dkf << 1, sx + 1, sy + 1);
                     value += 0.15f * dky(source, dkf << 1, sx + 2, sy + 1);
-                    value += 1f * dky(source, dkf << 1, sx - 1, sy + 2);
+                    value += -0.09f * dky(source, dkf << 1, sx - 1, sy + 2);
                     value += 0.15f * dky(source, dkf << 1, sx, sy + 2);
                     value += 0.15f * dky(source, dkf << 1, sx + 1, sy + 2);
-                    value += 1f * dky(source, dkf << 1, sx + 2, sy + 2);
+                    value += -0.09f * dky(source, dkf << 1, sx + 2, sy + 2);
                     value /= 1.72f;
                     destination[row * dkf + column] = value;
                 }
@@ -590,6 +590,17 @@ internal static partial class ku
             return values[y * size + x];
         }
 
+        /// <summary>
+        /// Central-difference gradient of `values` (size by size, edges clamped) at (x, y), in
+        /// height per map width, turned by the angle whose sine and cosine are given.
+        /// </summary>
+        private static Vector2 RotatedGradient(float[] values, int size, int x, int y, float sin, float cos)
+        {
+            float gx = (values[y * size + Math.Min(x + 1, size - 1)] - values[y * size + Math.Max(x - 1, 0)]) * 0.5f * size;
+            float gy = (values[Math.Min(y + 1, size - 1) * size + x] - values[Math.Max(y - 1, 0) * size + x]) * 0.5f * size;
+            return new Vector2(gx * cos - gy * sin, gx * sin + gy * cos);
+        }
+
         internal sealed partial class ky
         {
             public kw dlb;
@@ -597,6 +608,15 @@ internal static partial class ku
             public float cos;
 
             public float sin;
+
+            /// <summary>One row of the level's direction field, from the level's guide values.</summary>
+            internal void dlc(int row)
+            {
+                for (int x = 0; x < dlb.dkf; x++)
+                {
+                    dlb.dki[row * dlb.dkf + x] = RotatedGradient(dlb.dkh, dlb.dkf, x, row, sin, cos);
+                }
+            }
         }
 
         internal sealed partial class kz
@@ -604,6 +624,20 @@ internal static partial class ku
             public kw dld;
 
             public Vector2[] gradientNew;
+
+            /// <summary>One row of the new direction field: the 3x3 mean of the current one, edges clamped.</summary>
+            internal void dle(int row)
+            {
+                int size = dld.dkf;
+                for (int x = 0; x < size; x++)
+                {
+                    Vector2 sum = Vector2.Zero;
+                    for (int dy = -1; dy <= 1; dy++)
+                        for (int dx = -1; dx <= 1; dx++)
+                            sum += dld.dki[Math.Clamp(row + dy, 0, size - 1) * size + Math.Clamp(x + dx, 0, size - 1)];
+                    gradientNew[row * size + x] = sum / 9f;
+                }
+            }
         }
     }
 
@@ -1484,5 +1518,21 @@ internal static partial class ku
         public float sin;
 
         public Vector2[] gradient;
+
+        /// <summary>
+        /// One row of the full-resolution direction field: the guide's turned gradient at unit
+        /// length (zero stays zero), since `le` steps one pixel along it per sample.
+        /// </summary>
+        internal void dlk(int row)
+        {
+            for (int x = 0; x < resolution; x++)
+            {
+                float gx = (data[row * resolution + Math.Min(x + 1, resolution - 1)] - data[row * resolution + Math.Max(x - 1, 0)]) * 0.5f;
+                float gy = (data[Math.Min(row + 1, resolution - 1) * resolution + x] - data[Math.Max(row - 1, 0) * resolution + x]) * 0.5f;
+                Vector2 direction = new Vector2(gx * cos - gy * sin, gx * sin + gy * cos);
+                float length = direction.Length();
+                gradient[row * resolution + x] = length > 0f ? direction / length : Vector2.Zero;
+            }
+        }
     }
 }

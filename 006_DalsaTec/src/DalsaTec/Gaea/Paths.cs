@@ -58,6 +58,9 @@ public static class Paths
 
 	public static string Settings => Path.Combine(Data, "Settings") + Path.DirectorySeparatorChar;
 
+	/// <summary>The path of a named file in the user data folder.</summary>
+	public static string Fetch(string name) => Path.Combine(Data, name);
+
 	public static string Macros => Path.Combine(Data, "Macros");
 
 	public static string Logs => Path.Combine(Data, "Logs");

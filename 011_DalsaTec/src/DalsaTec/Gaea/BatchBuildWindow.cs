@@ -72,7 +72,7 @@ public partial class BatchBuildWindow : Window
 	{
 		_initial = initial;
 		InitializeComponent();
-		_ = DarkNet.Instance.SetWindowThemeWpf(this, Theme.Dark);
+		DarkNet.Instance.SetWindowThemeWpf(this, Theme.Dark);
 		// Setup waits for Loaded so the named controls exist; Guard shows a failure, such as a
 		// missing profiles file, in Status instead of throwing.
 		Loaded += (_, _) => Guard(() =>
@@ -172,17 +172,10 @@ public partial class BatchBuildWindow : Window
 		_acknowledged = false;
 		SetDraft(new SwarmJob
 		{
-			Load = string.Empty,
-			LoadFrameViewName = string.Empty,
-			LoadRenderViewName = string.Empty,
-			File = Paths.Fetch("swarm.json"),
-			Save = null,
-			Mutate = null,
-			StartSeed = 0,
+			Filename = ProjectSession.Filename ?? string.Empty,
+			Seed = 0,
 			MutationCount = 0,
-			SeedStep = 1,
-			Shared = "batchgaeasiede",
-			SyncCook = true
+			SeedStep = 1
 		});
 	}
 
@@ -329,19 +322,13 @@ public partial class BatchBuildWindow : Window
 	{
 		var basis = Snapshot();
 		var bases = new[] { basis };
-		IEnumerable<string?> profiles = allProfiles ? ProfileNames() : [basis.MutateProfiles];
+		IEnumerable<string?> profiles = allProfiles ? ProfileNames() : [basis.Profile];
 		// A count of zero or less still yields the start seed alone.
-		var mutationSeeds = mutations ? Enumerable.Range(0, basis.MutationCount <= 0 ? 1 : basis.MutationCount).Select(i => basis.StartSeed + (basis.SeedStep * i)).ToArray() : [basis.StartSeed];
+		var mutationSeeds = mutations ? Enumerable.Range(0, basis.MutationCount <= 0 ? 1 : basis.MutationCount).Select(i => basis.Seed + (basis.SeedStep * i)).ToArray() : [basis.Seed];
 		var expanded = from bj in bases
 						from p in profiles
 						from seed in mutationSeeds
-						select SwarmJobSerializer.Copy(bj) with
-						{
-							MutateProfiles = string.IsNullOrWhiteSpace(p) ? bj.MutateProfiles : p,
-							StartSeed = seed,
-							MutationCount = 0,
-							SeedStep = 0
-						};
+						select Fixed(SwarmJobSerializer.Copy(bj), string.IsNullOrWhiteSpace(p) ? bj.Profile : p, seed);
 
 		var list = expanded.ToArray();
 		if (list.Length == 0)
@@ -357,6 +344,16 @@ public partial class BatchBuildWindow : Window
 
 		RefreshPreview();
 		Status.Text = $"Expanded into {list.Length} ordered builds.";
+
+		// Each copy runs as one fixed build with its own profile and seed.
+		static SwarmJob Fixed(SwarmJob c, string? profile, int seed)
+		{
+			c.Profile = profile ?? string.Empty;
+			c.Seed = seed;
+			c.MutationCount = 0;
+			c.SeedStep = 0;
+			return c;
+		}
 	}
 
 	private void Up_Click(object s, RoutedEventArgs e) => Guard(() => Move(-1));
@@ -424,13 +421,13 @@ public partial class BatchBuildWindow : Window
 		var combined = _jobs.ToList();
 		// With no row selected, the editor draft becomes the first job, as long as it has an input
 		// file.
-		if (Queue.SelectedItem is null && !string.IsNullOrWhiteSpace(_draft.File))
+		if (Queue.SelectedItem is null && !string.IsNullOrWhiteSpace(_draft.Filename))
 		{
 			combined.Insert(0, SwarmJobSerializer.Copy(_draft));
 		}
 
 		// A single job without an input file rejects the whole list.
-		if (combined.Count == 0 || combined.Any(x => string.IsNullOrWhiteSpace(x.File)))
+		if (combined.Count == 0 || combined.Any(x => string.IsNullOrWhiteSpace(x.Filename)))
 		{
 			throw new InvalidOperationException("Add at least one job with an input file.");
 		}
@@ -444,7 +441,7 @@ public partial class BatchBuildWindow : Window
 		// names at most five distinct sources and shows at most six commands.
 		var builds = jobs.Where(j => j.RenderId <= 0).ToArray();
 		var torque = builds.Sum(j => j.Torque ? 1 : 0);
-		var sources = builds.Select(j => string.IsNullOrWhiteSpace(j.Load) ? $"N{j.ProtoID}" : $"{j.Load} / N{j.ProtoID}").Distinct().Take(5).ToArray();
+		var sources = builds.Select(j => string.IsNullOrWhiteSpace(j.Filename) ? $"N{j.TargetNode}" : $"{j.Filename} / N{j.TargetNode}").Distinct().Take(5).ToArray();
 		var message = $"{builds.Length} queued build(s), {jobs.Length - builds.Length} completed render metadata item(s), {torque} build(s) require torque preview IDs.\r\nSources may rebuild or activate torque: {string.Join(", ", sources)}\r\nGenerated executables: {string.Join(" ; ", builds.Take(6).Select(SwarmCommandFormatter.Display))}\r\nRun them sequentially with the selected StopOnError policy?";
 		return System.Windows.MessageBox.Show(this, message, "Run Swarm Queue", MessageBoxButton.OKCancel, MessageBoxImage.Warning) == MessageBoxResult.OK;
 	}

@@ -46,6 +46,10 @@ internal static class G
 
     internal static void RaiseNodeUnderlay(Node node) => AfterNodeUnderlay?.Invoke(node);
     internal static void RaiseNodeUnunderlay(Node node) => AfterNodeUnunderlay?.Invoke(node);
+    /// <summary>A tree item asks for the graph tab holding its element: the graph views switch to it (as GraphChanged).</summary>
+    internal static Action<int> ElementSelected => index => GraphChanged?.Invoke(index);
+    internal static event Action<Note> NoteSelected;
+    internal static void RaiseNoteSelected(Note note) => NoteSelected?.Invoke(note);
 
     /// <summary>Editor values kept for the session (painter settings …) and the selected node.</summary>
     internal static GraphContext Current { get; } = new();

@@ -715,6 +715,18 @@ public sealed partial class GraphControl : Control
 	}
 
 
+	/// <summary>Renders the node the previews show again (its maps as they are).</summary>
+	internal void Preview()
+	{
+		if (O.ActiveNode is { } node) B.Render(node);
+	}
+
+	/// <summary>Builds the node the previews show again; the build renders it when done.</summary>
+	internal void PreviewFull()
+	{
+		if (O.ActiveNode is { } node) _ = B.SafelyBuildNodeAsync(node);
+	}
+
 	internal void IgnoreUnderlay()
 	{
 		if (Selection.Current is NodeElement nodeElement)
@@ -741,7 +753,7 @@ public sealed partial class GraphControl : Control
 				node.NodeState = NodeState.Normal;
 			}
 			PreviewFull();
-			Graph.OnSourceUpdated(node.Node);
+			OnSourceUpdated();
 		}
 	}
 

@@ -514,9 +514,8 @@ public sealed partial class GraphControl
             O.Explorer.CollapseNodeLockedButton();
         }
 
-        if (ProjectSession.CurrentTerrainState.PreviewNode == nodeElement.Id)
+        if (ProjectSession.CurrentTerrainState.UnderlayNode == nodeElement.Id)
         {
-            ProjectSession.CurrentTerrainState.PreviewNode = 0;
             ProjectSession.CurrentTerrainState.UnderlayNode = 0;
             O.Explorer.CollapseUnderlayButton();
         }

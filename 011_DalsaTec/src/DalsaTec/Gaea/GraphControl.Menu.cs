@@ -88,24 +88,24 @@ namespace DalsaTec.Gaea
 
         /// <summary>
         /// Toggles the underlay. Picking the node that is already the underlay clears it, and
-        /// picking another node moves the underlay there. The id is stored on both MainWindow and
+        /// picking another node moves the underlay there. The id is stored on both the session and
         /// the graph, so both must change together.
         /// </summary>
         internal void SetUnderlay(NodeElement ne)
         {
-            if (MainWindow.UnderlayNode == ne.Id)
+            if (ProjectSession.UnderlayNodeId == ne.Id)
             {
                 // Zero means no underlay node.
-                MainWindow.UnderlayNode = 0;
-                MainWindow.Graph.UnderlayNode = 0;
+                ProjectSession.UnderlayNodeId = 0;
+                ProjectSession.TerrainState.UnderlayNode = 0;
                 _miPinUnderlay.IsChecked = false;
-                MainWindow.SetUnderlay();
+                ProjectSession.OnUnderlayNodeIdChanged();
                 ne.IsUnderlay = false;
                 G.RaiseNodeUnunderlay(ne.Node);
                 // The workspace is not updated while a file is loading.
                 if (!O.IsLoading)
                 {
-                    MainWindow.UpdateUnderlayInWorkspace(ne.Node);
+                    O.Explorer?.RecreateTree();
                 }
             }
             else
@@ -122,14 +122,14 @@ namespace DalsaTec.Gaea
                 if (!ne.Node.IsColor)
                 {
                     _miPinUnderlay.IsChecked = true;
-                    MainWindow.UnderlayNode = ne.Id;
-                    MainWindow.Graph.UnderlayNode = ne.Id;
-                    MainWindow.SetUnderlay();
+                    ProjectSession.UnderlayNodeId = ne.Id;
+                    ProjectSession.TerrainState.UnderlayNode = ne.Id;
+                    ProjectSession.OnUnderlayNodeIdChanged();
                     ne.IsUnderlay = true;
                     G.RaiseNodeUnderlay(ne.Node);
                     if (!O.IsLoading)
                     {
-                        MainWindow.UpdateWorkspaceNodeUnderlay(ne.Node);
+                        O.Explorer?.RecreateTree();
                     }
                 }
                 else
@@ -235,28 +235,29 @@ namespace DalsaTec.Gaea
 
                 // The variable rename is offered only when exactly one parameter has a bound
                 // value. With zero bindings or with several, nothing is offered.
-                if (MainWindow.Parameters.Count(x => x.Value != null) == 1)
+                VarBinding[] bindings = V.Bindings.Where(x => x.Node == nodeElement.Id).ToArray();
+                if (bindings.Length == 1)
                 {
-                    VarBinding var = MainWindow.Parameters.First(x => x.Value != null);
+                    VarBinding var = bindings[0];
 
                     string newName = nodeElement.Node.Name;
                     // If a variable with the new name already exists, the node id is appended to
                     // avoid a clash. For example, node 12 named "Height" becomes "Height_12".
-                    if (MainWindow.Vars.ContainsKey(newName))
+                    if (V.Variables.ContainsKey(newName))
                     {
                         newName = $"{nodeElement.Node.Name}_{nodeElement.Id}";
                     }
                     if (MboxService.MBox(O.Shell, string.Format(Messages.Graph_RenameNode_RenameVariable_Msg, var.Variable, newName), Messages.Graph_RenameNode_RenameVariable_Title, MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result == QTaskDialogButtonResult.Yes)
                     {
-                        VariableBinding.RenameVariable(var.Variable, newName);
+                        V.RenameVariable(var.Variable, newName);
                     }
                 }
 
                 // The bookmark menu, workspace and variable bindings show node names, so they are
                 // refreshed last, after all renames are done.
                 O.Shell.UpdateBookmarkMenu();
-                MainWindow.UpdateWorkspace();
-                MainWindow.UpdateVariableBinding();
+                O.Explorer?.RecreateTree();
+                V.RaiseVariablesRefreshed();
             }
             else if (Selection.Current is GroupElement)
             {
@@ -268,8 +269,8 @@ namespace DalsaTec.Gaea
                 group.Refresh();
                 Selection.Current.Focus();
 
-                MainWindow.UpdateWorkspace();
-                MainWindow.UpdateVariableBinding();
+                O.Explorer?.RecreateTree();
+                V.RaiseVariablesRefreshed();
             }
         }
 

@@ -103,6 +103,13 @@ namespace DalsaTec.Gaea
         public static double AutoPanningTickRate { get; set; }
 
         /// <summary>
+        /// Zoomed out below half size, the graph's bitmaps scale at low quality, which keeps panning
+        /// a large graph smooth; closer in they scale at high quality.
+        /// </summary>
+        private void ApplyRenderingOptimizations() =>
+            RenderOptions.SetBitmapScalingMode(this, this.ViewportZoom < 0.5 ? BitmapScalingMode.LowQuality : BitmapScalingMode.HighQuality);
+
+        /// <summary>
         /// Scale is applied before translation, so the offset is the canvas location multiplied by
         /// zoom. For example, location (100, 50) at zoom 2 translates by (-200, -100).
         /// </summary>

@@ -635,7 +635,7 @@ public sealed partial class GraphControl : Control
 
         // Pasting properties is allowed only when the copied node has the same runtime type as the
         // node it came from.
-        if (O.Shell.SourceNode is not null && SessionManager.Copy is not null && O.Shell.SourceNode.GetType() == SessionManager.Copy.GetType())
+        if (O.Shell.SourceNode is not null && Selection.Current is NodeElement { Node: { } target } && O.Shell.SourceNode.GetType() == target.GetType())
         {
             _miPaste.IsEnabled = true;
         }

@@ -23,7 +23,11 @@ internal static class GraphHubEditorMembers
         internal static Node WrapElement(Node node, bool skipEvent) => node.AddNode(skipEvent);
         internal static void EditConnection(Connection connection) => NodeGraphHub.SelectConnection(connection);
         internal static void EditGroup(Group group) => NodeGraphHub.SelectGroup(group);
-        internal static void EditNote(Note note) => NodeGraphHub.OnNoteClicked(note);
+        internal static void EditNote(Note note)
+        {
+            NodeGraphHub.OnNoteClicked(note);
+            G.RaiseNoteSelected(note);
+        }
         internal static void ClearSelections() => NodeGraphHub.ClearNodeSelection();
         internal static void ClearConnection() => NodeGraphHub.ClearConnectionSelection();
         internal static void ClearGroup() => NodeGraphHub.ClearGroupSelection();

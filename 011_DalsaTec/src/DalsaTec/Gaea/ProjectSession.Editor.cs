@@ -6,6 +6,9 @@ namespace DalsaTec.Gaea;
 
 internal static class SessionEditorMembers
 {
+    private static readonly Dictionary<string, string> autosaves = new();
+    private static DateTime startTime;
+
     extension(ProjectSession)
     {
         internal static Node LastSelectedNode { get => ProjectSession.SelectedNode; set => ProjectSession.SelectedNode = value; }
@@ -18,6 +21,12 @@ internal static class SessionEditorMembers
         internal static string Filename { get => ProjectSession.ProjectPath; set => ProjectSession.ProjectPath = value; }
         internal static string FileName { get => ProjectSession.ProjectPath; set => ProjectSession.ProjectPath = value; }
         internal static Shell Shell => O.Shell;
+        /// <summary>The autosaves of this session, oldest first: menu title to file.</summary>
+        internal static Dictionary<string, string> MruAutosaves => autosaves;
+        /// <summary>When the open project was started or opened.</summary>
+        internal static DateTime StartTime { get => startTime; set => startTime = value; }
+        /// <summary>The progress window that long editor jobs report to.</summary>
+        internal static SplashScreen SplashScreen => SplashScreen.Current;
         internal static Dictionary<string, Variable> Variables => AssetAutomation.Variables;
         internal static int UnderlayNodeId { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }
         internal static int UnderlayId { get => ProjectSession.CurrentTerrainState.UnderlayNode; set => ProjectSession.CurrentTerrainState.UnderlayNode = value; }

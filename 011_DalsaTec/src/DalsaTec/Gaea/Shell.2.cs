@@ -331,7 +331,7 @@ public partial class Shell
             {
                 // Unloaded caches are not reloaded, so only caches already in memory are brought
                 // back before copying.
-                if (cache.State != CacheState.Unloaded) cache.Reload();
+                if (cache.State != CacheState.Offloaded) cache.Reload();
                 var map = cache?.Data?.Copy();
 
                 if (map != null)
@@ -384,7 +384,7 @@ public partial class Shell
         // to Builds itself.
         if (string.IsNullOrEmpty(build))
         {
-            var name = Path.Combine(Paths.Builds, Project.CurrentFile.GetFileNameNaked());
+            var name = Path.Combine(Paths.Builds, Path.GetFileNameWithoutExtension(Project.CurrentFile));
             build = Directory.Exists(name) ? name : Paths.Builds;
         }
 
@@ -451,7 +451,7 @@ public partial class Shell
             SourceNode = element.Node;
             // Only properties flagged to show in the property area are recorded, together with the
             // source node used by paste.
-            CopiedProperties = ObjectHelpers.GetMatchingProperties(element.Node, PropertyAreaUIFlags.Show);
+            CopiedProperties = element.Node.GetAttributedProperties();
         }
     }
 
@@ -460,7 +460,7 @@ public partial class Shell
         if (O.Graph.SelectedItem is NodeElement element)
         {
             // paste
-            ObjectHelpers.GetMatchingProperties(element.Node, SourceNode);
+            element.Node.CopyNodeParameters(SourceNode);
 
             // update UI
             element.DataContext = null;
@@ -550,6 +550,17 @@ public partial class Shell
             ShowAlert("Memory", memDifStr);
             UpdateMemoryUsage();
         }, 1500);
+    }
+
+    /// <summary>Frees the project's viewport cache cluster.</summary>
+    private static void ClearProjectViewportCache() =>
+        ProjectSession.DisposeCaches(ProjectSession.GetClusterDictionary(CacheClusters.Viewport));
+
+    /// <summary>Frees the pixels the editor keeps of the last viewport render.</summary>
+    private static void ClearShellViewportCache()
+    {
+        LastRender.Bytes?.Dispose();
+        LastRender.Bytes = null;
     }
 
     private static void MemoryOptimizationDumpViewportCache()

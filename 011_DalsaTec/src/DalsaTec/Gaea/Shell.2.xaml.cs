@@ -75,7 +75,7 @@ namespace DalsaTec.Gaea
                 MboxService.MBox(this, "You must save the file before executing a Batch Build.", "Save File to Proceed", MessageBoxButton.OK, QTaskDialogIcon.Information);
                 return;
             }
-            if (ProjectSession.RefusesBatchBuilds())
+            if (Edition.IsCommunity())
             {
                 MboxService.MBox(this, "Batch Builds are not available in your edition.", "Gaea", MessageBoxButton.OK, QTaskDialogIcon.Information);
                 return;
@@ -127,7 +127,7 @@ namespace DalsaTec.Gaea
             O.Graph.Selection.Clear(false);
             ProjectSession.NewProject();
             // The resolution carried over is capped at the default, never raised.
-            ProjectSession.State.Sizing.Resolution = Math.Min(ProjectSession.State.Sizing.Resolution, ProjectSession.GetDefaultResolution());
+            ProjectSession.State.Sizing.Resolution = Math.Min(ProjectSession.State.Sizing.Resolution, ProjectSession.defaultResolution.X);
             B.ClearViewport();
             NodeViewer.ClearCache();
             UpdateProjectName(ProjectSession.Filename);
@@ -170,7 +170,7 @@ namespace DalsaTec.Gaea
         internal void ClearAutoSaves()
         {
             Log.Verbose("action-CC9FCC");
-            ProjectSession.AutoSaves.Clear();
+            ProjectSession.MruAutosaves.Clear();
             RecreateAutosaveMenu();
         }
 
@@ -326,7 +326,7 @@ namespace DalsaTec.Gaea
             foreach (var n in GraphDocument.Nodes.Values)
                 n.OnSaving();
 
-            ProjectSession.project.Metadata["ModifiedVersion"] = Assembly.VersionString;
+            ProjectSession.project.Metadata["ModifiedVersion"] = App.GaeaVersion.ToString();
             ProjectSession.project.Metadata["DateLastSaved"] = DateTime.Now.ToString("u");
             var camera = O.Viewport.GetCamera();
             // Orbit packs yaw, distance and pitch into X, Y and Z. Settings carries the target
@@ -458,7 +458,7 @@ namespace DalsaTec.Gaea
             {
                 // Pixel scale is capped at 1 so high-DPI screens do not enlarge the thumbnail.
                 var prev = O.ViewportArea.GetViewportScreenshot(200, null, (float)Math.Min(O.ViewportArea.Viewport.DpiScaleX, 1f));
-                var filename = GetScreenshotFilename(Assembly.FilenameTitle);
+                var filename = GetScreenshotFilename(PathHelper.GetFileTitle(ProjectSession.ProjectPath));
                 if (filename != null)
                 {
                     var f = prev;
@@ -488,7 +488,7 @@ namespace DalsaTec.Gaea
             // With non-central storage the thumbnail sits beside the project as a .jpg of the same
             // name, and the argument is ignored.
             if (User.Options.Build.ThumbnailStorage != ThumbnailStorage.Central) return System.IO.Path.ChangeExtension(ProjectSession.Filename,".jpg");
-            return $"{Paths.Thumbnails}\\" + Factory.SafeFilename(file) + ".jpg";
+            return $"{Paths.Thumbnails}\\" + file.SafeString() + ".jpg";
         }
 
         public void SaveFileAs()

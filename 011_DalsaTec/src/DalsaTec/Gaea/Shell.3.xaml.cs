@@ -558,7 +558,7 @@ namespace DalsaTec.Gaea
             
             // The loading mechanism is set on the static Terrain before OpenFile so the file opens
             // under that mode.
-            Terrain.EngineLoadingMechanism = LoadingMechanism.SuspendEngine;
+            ProjectSession.loadingMode = LoadingMechanism.SuspendEngine;
 
             this.OpenFile(item.FullFilename);
         }
@@ -570,7 +570,7 @@ namespace DalsaTec.Gaea
                 return;
             }
             
-            Terrain.EngineLoadingMechanism = LoadingMechanism.LowResolution;
+            ProjectSession.loadingMode = LoadingMechanism.LowResolution;
 
             this.OpenFile(item.FullFilename);
         }
@@ -618,7 +618,7 @@ namespace DalsaTec.Gaea
                 ? "Current previews have NOT been cached. You should save unless you want previews to be rebuilt next time."
                 : null;
 
-            if (HasUnsavedChanges)
+            if (ProjectSession.IsModified)
             {
                 var response = MboxService.MBox(this, Messages.Shell_SaveUnsavedChanges_Msg, Messages.Shell_SaveUnsavedChanges_Title, MessageBoxButton.YesNoCancel, tdi: QTaskDialogIcon.Question, footer: cacheInfo, icon: QTaskDialogIcon.Information).Result;
 
@@ -776,7 +776,7 @@ namespace DalsaTec.Gaea
 
                 // The prompt shows when the macro needs a newer version than the running one, or a
                 // major version other than 2.
-                if (data.Metadata.GaeaVersionObject > VersionInfo.VersionObject ||
+                if (data.Metadata.GaeaVersionObject > App.GaeaVersion ||
                     data.Metadata.GaeaVersionObject.Major != 2)
                 {
                     var result = MboxService.MBox(this, $"This specific macro requires Gaea Version {data.Metadata.GaeaVersion} or higher.\n\nAre you sure you want to continue?", "Version Mismatch", MessageBoxButton.YesNo, icon: QTaskDialogIcon.Information).Result;
@@ -920,7 +920,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("B1D9D08574BA2920C0D301FC024E9DC70262F2A88912ADDEE7E099BE0C0EEAA0");
 
-            var dialog = new OpenFileDialog { Filter = TorFilter };
+            var dialog = new OpenFileDialog { Filter = FileDialogs.Filters.Terrains };
 
             // inherit last location on the system or default to Gaea 5 Projects folder
             dialog.InitialDirectory = location ?? MRULocations.GetLocation("open");

@@ -326,7 +326,7 @@ public partial class Shell : Window
                     $"File was last saved with {savedVersion.ToString(4)}. Migrating to updated format, and saving migration backup to Autosave folder.");
                 // The timestamp in the name keeps repeated migrations of the same file apart, and
                 // the true argument overwrites a copy that has the same stamp.
-                string path = $@"{Paths.Autosaves}\Migration_{Path.GetFileNameWithoutExtension(filename)}_{DateUtils.StampFilename()}.terrain";
+                string path = $@"{Paths.Autosaves}\Migration_{Path.GetFileNameWithoutExtension(filename)}_{PathHelper.Timestamp()}.terrain";
                 File.Copy(filename, path, true);
             }
         }

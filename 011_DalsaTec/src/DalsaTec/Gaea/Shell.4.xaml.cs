@@ -107,11 +107,11 @@ namespace DalsaTec.Gaea
    				// folder and the runtime directory are logged. A failure on one module is logged
    				// and the loop goes on, and unreadable version info leaves the company, product
    				// and version fields empty.
-   				using (Process currentProcess = Process.GetCurrentProcess()) { string[] trustedRoots = new string[] { AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.System), Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\dotnet", RuntimeEnvironment.GetRuntimeDirectory() }; foreach (ProcessModule module in currentProcess.Modules) { try { string text = module.FileName ?? string.Empty; if (string.IsNullOrWhiteSpace(text) || PathHelper.PathHasRoot(text, trustedRoots)) { continue; } FileVersionInfo fileVersionInfo = null; try { fileVersionInfo = FileVersionInfo.GetVersionInfo(text); } catch { } Log.Information("External module: {Module} | Path: {Path} | Company: {Company} | Product: {Product} | Version: {Version}", module.ModuleName, text, fileVersionInfo?.CompanyName ?? "", fileVersionInfo?.ProductName ?? "", fileVersionInfo?.FileVersion ?? ""); } catch (Exception ex) { ErrorService.LogGeneral(ex, "Module logging error: " + module.ModuleName); } } }
+   				using (Process currentProcess = Process.GetCurrentProcess()) { string[] trustedRoots = new string[] { AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.System), Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\dotnet", RuntimeEnvironment.GetRuntimeDirectory() }; foreach (ProcessModule module in currentProcess.Modules) { try { string text = module.FileName ?? string.Empty; if (string.IsNullOrWhiteSpace(text) || PathHelper.PathHasRoot(text, trustedRoots)) { continue; } FileVersionInfo fileVersionInfo = null; try { fileVersionInfo = FileVersionInfo.GetVersionInfo(text); } catch { } Log.Information("External module: {Module} | Path: {Path} | Company: {Company} | Product: {Product} | Version: {Version}", module.ModuleName, text, fileVersionInfo?.CompanyName ?? "", fileVersionInfo?.ProductName ?? "", fileVersionInfo?.FileVersion ?? ""); } catch (Exception ex) { Log.Error(ex, "Module logging error: " + module.ModuleName); } } }
 			}
 			catch (Exception ex2)
 			{
-				ErrorService.LogGeneral(ex2, "Module logging failed.");
+				Log.Error(ex2, "Module logging failed.");
 			}
 		}
 
@@ -125,14 +125,14 @@ namespace DalsaTec.Gaea
    		// Each item's command parameter is parsed as the resolution X it stands for. With no
    		// override set, every item is cleared and mnuOverride0 is checked. A parameter that is not
    		// an integer makes int.Parse throw.
-   		MenuItem[] source = new MenuItem[] { mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6 }; Resolution? overrideResolution = Project.Current?.OverrideResolution; foreach (MenuItem item in source) { if (!overrideResolution.HasValue) { item.IsChecked = false; } else { MenuItem menuItem = item; MenuItem sender = item; int? num = overrideResolution?.X; int? num2 = int.Parse(DalsaTec.Gaea.Commands.QA.GetParameter(sender).ToString()); menuItem.IsChecked = (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue); } } if (!overrideResolution.HasValue) { mnuOverride0.IsChecked = true; }
+   		MenuItem[] source = new MenuItem[] { mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6 }; Resolution? overrideResolution = O.ActiveNode?.OverrideResolution; foreach (MenuItem item in source) { if (!overrideResolution.HasValue) { item.IsChecked = false; } else { MenuItem menuItem = item; MenuItem sender = item; int? num = overrideResolution?.X; int? num2 = int.Parse(DalsaTec.Gaea.Commands.QA.GetParameter(sender).ToString()); menuItem.IsChecked = (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue); } } if (!overrideResolution.HasValue) { mnuOverride0.IsChecked = true; }
 		}
 
 		internal void SetBakeResolutionMenuItem()
 		{
    		// The update is queued at Render priority, so the menu is refreshed after the current
    		// layout work and not at once.
-   		Serilog.Log.Verbose("action-779D21");        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(UpdateBakeResolutionMenuItem));
+   		Serilog.Log.Verbose("action-779D21");        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(SetBakeResolutionMenuItem));
 		}
 
 		private void Build_EngineResumed()

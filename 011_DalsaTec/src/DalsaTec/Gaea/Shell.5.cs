@@ -134,7 +134,7 @@ public partial class Shell : global::System.Windows.Window
 			await Task.Delay(10000);
 			await IsFastestDeviceActive();
 		});
-		SerializationRecovery.LogAction = (string message) =>
+		JsonRecovery.MessageSink = (string message) =>
 		{
 			Serilog.Log.Debug("[Serialization Recovery] " + message);
 		};

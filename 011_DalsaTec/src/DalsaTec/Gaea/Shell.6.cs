@@ -281,7 +281,7 @@ namespace DalsaTec.Gaea
 
 			internal void UpdateAboutButton()
 			{
-				O.Shell.bAbout.Content = $"Gaea {VersionInfo.Version} ({VersionInfo.Version.Revision}) {ProjectSession.FormatLicense(ProjectSession.GetLicense())}";
+				O.Shell.bAbout.Content = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) {ProjectSession.FormatLicense(ProjectSession.GetLicense())}";
 			}
 
 			internal bool IsActiveBakingNode(DalsaTec.Gaea.Engine.Fx.Node x)

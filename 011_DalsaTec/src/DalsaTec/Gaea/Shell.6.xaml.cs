@@ -117,9 +117,9 @@ namespace DalsaTec.Gaea
 		private void UpdateRestoreEntries()
 		{
 
-			// UndoMap is reversed so the newest entries land in the first slot; Take never yields
+			// The autosave list is reversed so the newest entries land in the first slot; Take never yields
 			// more than five, which matches the five menu items below.
-			var recentEntries = U.UndoMap.Reverse().Take(Math.Min(U.UndoMap.Count, 5));
+			var recentEntries = ProjectSession.MruAutosaves.Reverse().Take(Math.Min(ProjectSession.MruAutosaves.Count, 5));
 			// All five slots are reset before refilling, so a history shorter than five leaves the
 			// unused slots disabled with the placeholder header and a null Tag instead of showing
 			// stale entries.

@@ -39,7 +39,7 @@ namespace DalsaTec.Gaea
         {
             // The cache is cleared first so every end node is rebuilt from scratch instead of
             // reusing earlier results.
-            Node.ClearCache();
+            ProjectSession.DisposeCaches(ProjectSession.GetAllClusters());
             // Only nodes with no connected outputs are built; building each end node pulls in its
             // upstream graph, so intermediate nodes are not built directly.
             Node[] readyNodes = O.Nodes.Values.Where(x => x.Outs.All(y => !y.IsConnected)).ToArray();
@@ -52,11 +52,11 @@ namespace DalsaTec.Gaea
                     Node lastNode = nodeArray[i];
                     // Cancellation is checked between nodes only, so a node already building runs
                     // to completion before the loop stops.
-                    if (O.IsCancelRequested)
+                    if (Cancellation.IsCancelled)
                     {
                         // The flag is reset before throwing so the next refresh does not start out
                         // already cancelled.
-                        O.ResetCancel();
+                        Cancellation.Restart();
                         throw new OperationCanceledException();
                     }
                     // Each build runs off the UI thread, and the awaits keep the builds strictly
@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea
             (buffer, res) = await O.Viewport.CaptureScreenshotAsync();
             // The captured buffer is turned into an image with 3 channels per pixel before it is
             // put on the clipboard.
-            System.Windows.Clipboard.SetImage((BitmapSource)buffer.ToBitmapSource(res, 3));
+            System.Windows.Clipboard.SetImage(ImageUtils.ToImage(buffer, res, 3));
             ShowAlert("Screenshot copied to clipboard", "", AlertType.Information, true, null, null, null, true, null);
         }
 

@@ -118,7 +118,7 @@ public partial class Shell : Window
                         catch (Exception ex)
                         {
                             Log.Verbose($"{"action-B41334"}: {ex}");
-                            Log.Error(Logger.Sanitize(ex.ToString()));
+                            Log.Error(StringExtensions.Sanitize(ex.ToString()));
                             await Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)delegate
                             {
                                 // Errors whose message mentions System.Drawing also force the log
@@ -222,7 +222,7 @@ public partial class Shell : Window
             {
                 Log.Verbose($"{"action-B41334-1"}: {ex}");
                 Log.Fatal("File open failed");
-                Log.Fatal(Logger.Sanitize(ex.ToString()));
+                Log.Fatal(StringExtensions.Sanitize(ex.ToString()));
                 User.RecordFailedFile(filename, ex.Message);
                 // On failure the file is recorded, the loading type is cleared, and a new empty
                 // file is set up, so the finally block still finds a session.
@@ -315,6 +315,9 @@ public partial class Shell : Window
             new BrowserWindow("Gaea Early Access Feedback Form", new Uri("https://feedback.example/@public/forms/FORM_ID?log+code=" + logCode, UriKind.Absolute), BrowserWindowMode.Normal, this, null, BrowserCssMode.Append).ShowDialog();
         }
     }
+
+    /// <summary>Saves the viewport as a PNG; the viewport is captured at its own size, whatever the supersample asked.</summary>
+    internal static Task TakeScreenshot(string filename, int supersample) => O.Shell.SaveScreenshotAsync(filename);
 
     private async Task SaveScreenshotAsync(string filename)
     {

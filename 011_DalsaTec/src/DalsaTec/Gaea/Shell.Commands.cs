@@ -788,7 +788,7 @@ public partial class Shell
 
    private async void CommandSaveViewportScreenshotClipboard ()
    {
-      await SaveScreenshotClipboardAsync ();
+      CopyScreenshotToClipboard ();
    }
 
    private void CommandSaveViewportScreenshot ()

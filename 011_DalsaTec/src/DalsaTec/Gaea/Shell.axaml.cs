@@ -84,24 +84,24 @@ namespace DalsaTec.Gaea
 
         private void CommandExportTemplate()
         {
-            var last = Globals.CurrentTorFileLocation;
+            var last = ProjectSession.ProjectPath;
 
             // Exports a template by pointing the current-file location at the chosen path, saving,
             // then restoring the previous location, so the open project keeps its own path.
             FileDialogs.Save(
                 new FileDialogOptions
                 {
-                    Filter = Files.Torset.For(Extension.tor).All(),
+                    Filter = FileDialogs.Filters.Terrains,
                     Title = "Save Terrain Template",
                     InitialDirectory = Paths.Templates
                 },
                 f =>
                 {
-                    // The order matters here: SaveFile writes to Globals.CurrentTorFileLocation,
+                    // The order matters here: SaveFile writes to ProjectSession.ProjectPath,
                     // so the path must be swapped in first and restored straight after.
-                    Globals.CurrentTorFileLocation = f;
+                    ProjectSession.ProjectPath = f;
                     SaveFile();
-                    Globals.CurrentTorFileLocation = last;
+                    ProjectSession.ProjectPath = last;
                     // Refreshes the displayed project name after the location is restored, so the
                     // title shows the project rather than the template.
                     UpdateProjectName();

@@ -494,7 +494,7 @@ namespace DalsaTec.Gaea
             if (!(totalSeconds > _autosaveInterval))
                 return;
 
-            DoSave("Safety Autosave");
+            ProjectSession.AutoSaveProject("Safety Autosave");
 
             // The save above has already run. This guard only decides whether the filename is
             // recolored to mark the autosave.

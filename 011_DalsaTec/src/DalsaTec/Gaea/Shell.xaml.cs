@@ -114,7 +114,7 @@ namespace DalsaTec.Gaea
                     {
                         Log.Verbose("action-F63CEE");
                         var id = (string)((MenuItem)o!).Tag;
-                        QU.Undo(undo);
+                        U.Undo(undo.Id);
 
                         // Terrain size and elevation undos skip the graph animation; every other
                         // undo animates before the terrain and selection are re-announced.

@@ -421,6 +421,12 @@ public sealed class SwarmJob
     public bool IgnoreCache { get; set; }
     public bool SafeMode { get; set; }
     public bool DetailedDiagnostics { get; set; }
+    /// <summary>Seeds the batch queue expands this job into: Seed, Seed + SeedStep, … (MutationCount of them).</summary>
+    public int MutationCount { get; set; }
+    public int SeedStep { get; set; }
+    /// <summary>Positive for a completed render kept in the queue as metadata rather than a build.</summary>
+    public int RenderId { get; set; }
+    public bool Torque { get; set; }
     
     [JsonIgnore] public string Status { get; set; } = "Ready";
     
@@ -449,4 +455,35 @@ public sealed class SwarmQueueDocument
     public int SchemaVersion { get; set; } = 1;
     public bool StopOnError { get; set; } = true;
     public List<SwarmJob> Jobs { get; set; } = new();
+}
+
+/// <summary>Copies queue jobs through JSON, so a copy shares nothing with its source and starts as "Ready".</summary>
+internal static class SwarmJobSerializer
+{
+    public static SwarmJob Copy(SwarmJob job) => JsonSerializer.Deserialize<SwarmJob>(JsonSerializer.Serialize(job))!;
+}
+
+/// <summary>A hash of a job's settings that stays the same for the same settings.</summary>
+internal static class Stable
+{
+    public static string Hash(SwarmJob job) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(job)));
+}
+
+/// <summary>The stored definition the queued jobs build: the open project file.</summary>
+internal static class SwarmStorage
+{
+    public static string LoadDraft() => File.Exists(ProjectSession.Filename) ? File.ReadAllText(ProjectSession.Filename) : string.Empty;
+
+    public static void SaveDraft() => O.Shell.SaveFile();
+}
+
+/// <summary>Recent Swarm jobs: the last saved draft is kept as swarm.json in the user data folder.</summary>
+internal static class SwarmRecents
+{
+    public static string Remember(SwarmJob job)
+    {
+        var path = Paths.Fetch("swarm.json");
+        File.WriteAllText(path, JsonSerializer.Serialize(job));
+        return path;
+    }
 }

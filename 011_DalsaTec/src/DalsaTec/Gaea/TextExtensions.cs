@@ -17,6 +17,10 @@ internal static class TextExtensions
 
     internal static string HideUsernameInPath(this string path) => path.Scrub();
 
+    /// <summary>The text without its web links (http and https addresses), for the log.</summary>
+    internal static string RemoveHyperlinks(this string text) =>
+        System.Text.RegularExpressions.Regex.Replace(text, @"https?://\S+", string.Empty);
+
     /// <summary>The text in double quotes, as one command-line argument.</summary>
     internal static string Surround(this string text) => $"\"{text}\"";
 

@@ -28,6 +28,13 @@ public class Map : IDisposable
     private int _resolutionY;
     private Map.RgbView _rgb;
 
+    /// <summary>Options of an expression evaluated over maps: the output resolution and whether x and y run over 0..1.</summary>
+    public class Opt
+    {
+        public Resolution ForceResolution { get; set; }
+        public bool NormalizedCoordinates { get; set; }
+    }
+
     /// <summary>
     /// Each channel gets its own zero-length-checked allocation of X*Y floats. Its contents are
     /// whatever the allocator returns until cleared or written.

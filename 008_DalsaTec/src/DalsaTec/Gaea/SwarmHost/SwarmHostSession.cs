@@ -1,6 +1,7 @@
 /*
  * The engine's session and preferences under the names SwarmEnvironment calls them by: the licence
- * (ProjectSession, StatisticsEntitlements), plugins and preferences (PluginRegistry, which the builds read).
+ * (ProjectSession, StatisticsEntitlements), plugins (PluginRegistry, which nodes read their metadata
+ * from) and preferences (NodeRegistry).
  */
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx.Plugin;
@@ -47,18 +48,18 @@ internal static class Preferences
     /// <summary>Set when the cpuonly.dat marker exists: only the CPU device is used.</summary>
     public static bool DisableGpu { get; set; }
 
-    public static Engine.Preferences SwarmHostPreferences => PluginRegistry.Preferences;
+    public static Engine.Preferences SwarmHostPreferences => NodeRegistry.Preferences;
 
     /// <summary>Reads the saved preferences; with force, starts from the defaults instead.</summary>
     public static void Load(bool force = false)
     {
         if (force)
         {
-            PluginRegistry.Preferences = new Engine.Preferences();
+            NodeRegistry.Preferences = new Engine.Preferences();
         }
         else
         {
-            PluginRegistry.LoadPreferences();
+            NodeRegistry.LoadPreferences();
         }
     }
 }

@@ -432,6 +432,9 @@ public partial class TerminalArea : Area
     /// Simulates build memory for the current graph at the given square resolution and prints a
     /// per-step table plus peak and final totals.
     /// </summary>
+    // The licence in force as the licence service reports it (edition and the masked key).
+    private static string ShowLicenseInfo() => $"Edition: {LicenseService.GetActiveEdition()}\nLicense key: {LicenseService.DisplayKey}";
+
     private static string ShowBuildEstimate(int resolution = 8192)
     {
         var ngon = NodeQueries.NodeArray;

@@ -44,7 +44,7 @@ internal static class Animator
         CurrentFrame = 0;
 
         // Resets the expression to the first frame so each run starts from Transition 0.
-        S.Parser.SetValueExpression("Transition", 0f.ToString());
+        V.SetVariableValue("Transition", 0f.ToString());
     }
 
 
@@ -186,7 +186,7 @@ internal static class Animator
                 float newValue = start + (i * step);
 
                 Property.SetValue(Node, newValue);
-                UI.RefreshNode(Node);
+                Node.InvalidateNode();
 
                 Node.Build();
                 B.Render(Node, "Out");
@@ -207,7 +207,7 @@ internal static class Animator
 
         List<Node> capturedNodes = new();
 
-        string location = $"{Paths.Screenshots}\\Sequence_{Path.GetFileNameWithoutExtension(S.Document.FilePath)}_{O.BuildValue(8)}\\";
+        string location = $"{Paths.Screenshots}\\Sequence_{Path.GetFileNameWithoutExtension(S.Document.FilePath)}_{8.RandomChars()}\\";
         Directory.CreateDirectory(location);
 
         B.Current.RenderCompleted -= SaveNodeForCaptureAll;
@@ -282,6 +282,6 @@ internal static class Animator
         // last frame.
         var transitionX = (1f / Frames) * CurrentFrame;
 
-        S.Parser.SetValueExpression("Transition", transitionX.ToString());
+        V.SetVariableValue("Transition", transitionX.ToString());
     }
 }

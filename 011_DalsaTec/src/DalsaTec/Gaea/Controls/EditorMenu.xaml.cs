@@ -94,7 +94,7 @@ internal class EditorMenu : Button
       if (Node == null || Property == null || !Property.CanRead)
         return;
 
-      Clipboard.SetText(Node.PropString(Property.Name));
+      Clipboard.SetText(Convert.ToString(Node.GetPropertyValue(Property.Name), System.Globalization.CultureInfo.InvariantCulture));
     }
     catch (Exception ex)
     {

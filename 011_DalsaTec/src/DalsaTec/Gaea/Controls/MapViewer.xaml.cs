@@ -129,7 +129,7 @@ public partial class MapViewer
 
     private void OnSaveImageClick(object sender, RoutedEventArgs e)
     {
-        var restriction = Viewport2D.MaxSaveImageSize;
+        var restriction = ProjectSession.GetMaxResolution();
 
         // Only the width of the last render is checked against the limit.
         if (LastRender.Width > restriction)
@@ -137,7 +137,7 @@ public partial class MapViewer
             MboxService.MBox(
                 O.Shell,
                 string.Format(Messages.Viewport2D_SaveRestriction_Msg, restriction, restriction),
-                string.Format(Messages.Viewport2D_SaveRestriction_Title, Viewport2D.MaxMegaPixelSize),
+                string.Format(Messages.Viewport2D_SaveRestriction_Title, (long)restriction * restriction / 1_000_000),
                 MessageBoxButton.OK,
                 QTaskDialogIcon.Information,
                 "",

@@ -360,7 +360,7 @@ namespace DalsaTec.Gaea.Controls
             if (sender is not Thumb thumb)
                 return;
 
-            var rControl = thumb.GetVisualParent<RegionControl>();
+            var rControl = GraphControl.GetVisualParent<RegionControl>(thumb);
             if (rControl == null)
                 return;
             UpdateLabels();

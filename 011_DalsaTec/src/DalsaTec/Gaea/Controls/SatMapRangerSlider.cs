@@ -45,7 +45,7 @@ namespace DalsaTec.Gaea.Controls
         // order.
         if ((reverse is bool rv) && rv) colors = colors.Reverse().ToArray();
         // The whole colour array becomes the track background.
-        Background = new ImageBrush(colors.CreateBitmapSource());
+        Background = new ImageBrush(Byte3BitmapHelper.CreateBitmapSource(colors));
       }
       catch (IndexOutOfRangeException) { }
     }

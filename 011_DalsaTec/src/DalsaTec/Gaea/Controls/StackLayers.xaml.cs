@@ -179,7 +179,7 @@ public partial class StackLayers : UserControl, IEditorControl
 		var ns = Children.OrderBy(x => x.Position.X).ToArray();
 		foreach (var n in ns)
 		{
-			NodeCommands.RefreshNode(n);
+			n.InvalidateNode();
 		}
 
 		B.SafelyBuildNode(ns.Last(), true);

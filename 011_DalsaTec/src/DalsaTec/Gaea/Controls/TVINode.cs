@@ -61,7 +61,7 @@ internal sealed class TVINode : TreeViewItemX {
         }
         // Double click jumps to the node, then raises ElementSelected with its graph index.
         Node.GoToLocation();
-        Graph.ElementSelected?.Invoke(Node.GraphIndex);
+        G.ElementSelected?.Invoke(Node.GraphIndex);
         base.OnMouseDoubleClick(e);
     }
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) {
@@ -79,7 +79,7 @@ internal sealed class TVINode : TreeViewItemX {
 
         // Marked handled before the selection calls, then again after opening the menu.
         e.Handled = true;
-        Graph.ElementSelected?.Invoke(Node.GraphIndex);
+        G.ElementSelected?.Invoke(Node.GraphIndex);
         Node.Select();
         OpenContextMenu(Node.Graph._ctxNodeMenu);
         e.Handled = true;

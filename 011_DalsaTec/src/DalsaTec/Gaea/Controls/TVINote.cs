@@ -12,13 +12,13 @@ namespace DalsaTec.Gaea.Controls;
 internal sealed class TVINote : TreeViewItemX {
     public TVINote() {
         ItemType = TreeViewItemXType.Item;
-        Graph.NoteSelected += OnNoteSelected;
+        G.NoteSelected += OnNoteSelected;
     }
 
     public NoteElement NoteElement => Element as NoteElement;
 
 
-    protected override void DisposeEvents() => Graph.NoteSelected -= OnNoteSelected;
+    protected override void DisposeEvents() => G.NoteSelected -= OnNoteSelected;
 
     private void OnNoteSelected(Note sender) {
         // Null-conditional ids mean a null sender matches an entry with no note, so it is selected
@@ -37,7 +37,7 @@ internal sealed class TVINote : TreeViewItemX {
             return;
         }
         NoteElement.GoToLocation();
-        Graph.ElementSelected?.Invoke(NoteElement.GraphIndex);
+        G.ElementSelected?.Invoke(NoteElement.GraphIndex);
         base.OnMouseDoubleClick(e);
     }
     protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e) {
@@ -54,7 +54,7 @@ internal sealed class TVINote : TreeViewItemX {
             return;
         }
 
-        Graph.ElementSelected?.Invoke(NoteElement.GraphIndex);
+        G.ElementSelected?.Invoke(NoteElement.GraphIndex);
         NoteElement.Select();
         OpenContextMenu(NoteElement.ContextMenu);
         e.Handled = true;

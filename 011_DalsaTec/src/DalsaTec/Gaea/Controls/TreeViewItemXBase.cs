@@ -181,7 +181,7 @@ namespace DalsaTec.Gaea.Controls
                 return;
             }
             Group.GoToLocation();
-            AppEvents.RaiseGroupNavigated(Group.GraphIndex);
+            G.ElementSelected?.Invoke(Group.GraphIndex);
             base.OnMouseDoubleClick(e);
         }
 
@@ -270,8 +270,8 @@ namespace DalsaTec.Gaea.Controls
         private void SetExpandedState(bool isExpanded)
         {
             if (GraphTab == null) return;
-            // Saves the expanded state in the runtime settings under this tab's key.
-            Global.Settings.Get().EnsureRuntimeState()[ExpandedStateKey] = isExpanded;
+            // Saves the expanded state in the session's data under this tab's key.
+            ProjectSession.SessionData[ExpandedStateKey] = isExpanded;
         }
     }
 }

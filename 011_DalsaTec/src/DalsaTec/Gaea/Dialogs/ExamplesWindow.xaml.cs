@@ -140,7 +140,7 @@ public partial class ExamplesWindow : Window
         // The window is closed before the import so the shell works without this dialog on top.
         Close();
         var path = b.Tag.ToString();
-        if (Serializer.Load<Project>(path!, null) is Project p)
+        if (IoHelpers.TryLoadJson<Project>(path!, null) is Project p)
         {
           var t = p.CurrentTerrain.Terrain;
           O.Shell.ImportTerrain(t, path!);

@@ -100,6 +100,13 @@ namespace DalsaTec.Gaea.Dialogs
             }
         }
 
+        /// <summary>Writes the interactive report as report.html into the folder the migration window serves.</summary>
+        public static void Write(MigrationReport report, string folder)
+        {
+            CaptureToolboxCategories(report);
+            File.WriteAllText(Path.Combine(folder, "report.html"), ToHtml(report, true), new UTF8Encoding(false));
+        }
+
         /// <summary>Writes a report next to the opened file and returns its path.</summary>
         public static string SaveNextTo(MigrationReport report, string originalFile)
         {

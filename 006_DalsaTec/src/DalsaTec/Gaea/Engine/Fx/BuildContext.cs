@@ -152,5 +152,8 @@ namespace DalsaTec.Gaea.Engine.Fx
 
 		/// <summary>The terrain of the session's current asset.</summary>
 		public Terrain Terrain => EngineSession.Terrain;
+
+		/// <summary>A copy of this context's settings as they stand now; making it does not change Current.</summary>
+		public BuildContext GetSnapshot() => (BuildContext)MemberwiseClone();
 	}
 }

@@ -98,6 +98,14 @@ namespace DalsaTec.Gaea.Engine.Fx
         [JsonIgnore]
         internal List<int> SeedMemory = [];
 
+        /// <summary>Gives every seed parameter of the node a new random seed.</summary>
+        internal void GenerateNewSeed()
+        {
+            foreach (var property in GetType().GetProperties())
+                if (property.CanWrite && (Attribute.GetCustomAttribute(property, typeof(ParameterAttribute)) as ParameterAttribute)?.ParameterType == Parameters.Seed)
+                    property.SetValue(this, Global.GetRandomSeed());
+        }
+
         /// <summary>
         ///     Constructor
         /// </summary>
@@ -1516,6 +1524,9 @@ namespace DalsaTec.Gaea.Engine.Fx
             if (PluginRegistry.Preferences.Cache.OffloadBuildCache)
                 EngineSession.PurgeUnusedNodes(CacheClusters.Build);
         }
+
+        /// <summary>The file in the build's temp directory that lists the bucket maps nodes export, one record a line.</summary>
+        internal static string ExportBucketManifest => BuildOrchestrator.TempDirectory + "buckets.manifest";
 
         /// <summary>
         ///     Performs a bucket export

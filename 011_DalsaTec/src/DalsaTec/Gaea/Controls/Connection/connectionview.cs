@@ -160,7 +160,7 @@ namespace DalsaTec.Gaea.Controls.Connection
         private static void Q_Click(object sender, RoutedEventArgs e)
         {
             // Jumps to the node owning the linking port, not the sender, then zooms to it.
-            O.Graph.Source[(sender as QButton).DataContext.As<Port>().Parent.Id].Select();
+            O.Graph.Source[((Port)(sender as QButton).DataContext).Parent.Id].Select();
             O.Graph.ZoomSelection();
             pop.IsOpen = false;
         }

@@ -342,7 +342,7 @@ namespace DalsaTec.Gaea.Controls.Measurement
             }
             catch (Exception ex)
             {
-                Engine.Internal.ErrorHandler.Error(ex, "Sample Reference");
+                Serilog.Log.Error(ex, "Sample Reference");
                 return 0f;
             }
         }

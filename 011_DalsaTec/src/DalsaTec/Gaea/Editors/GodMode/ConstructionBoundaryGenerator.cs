@@ -73,7 +73,7 @@ internal static class ConstructionBoundaryGenerator {
 				placements.Add(clone);
 			}
 			using ConstructionCompositor compositor = new(SourceFor);
-			using Map finalMap = compositor.BuildFinal(full, placements, new ConstructionBuildOptions { Quality = node.Quality, CacheIntermediates = false, FastInteraction = false }, Collect, 0);
+			using Map finalMap = compositor.BuildFinal(full, placements, new ConstructionBuildOptions { Quality = (DalsaTec.Gaea.Engine.Utilities.Transformer.TransformQuality)node.Quality, CacheIntermediates = false, FastInteraction = false }, Collect, 0);
 		} finally {
 			// Converted sources are owned here and released even if compositing throws.
 			foreach (Map converted in sources.Values) converted.Dispose();

@@ -105,7 +105,7 @@ internal sealed class ConstructionBoundaryOverlay : FrameworkElement
 		{
 			// Contribution geometry is already normalised to the viewport, so it needs no
 			// foundation map.
-			var foundation = _mode == ConstructionBoundaryMode.Contribution ? null : node.In[0].GetMap();
+			var foundation = _mode == ConstructionBoundaryMode.Contribution ? null : node.In.GetMap();
 			if (_mode != ConstructionBoundaryMode.Contribution && !ConstructionBoundaryGenerator.Valid(foundation)) return;
 
 			// Masks for placements that no longer exist are pruned here, so the cache tracks the
