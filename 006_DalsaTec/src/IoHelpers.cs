@@ -803,7 +803,7 @@ internal static class IoHelpers
                 stream.Flush(true);
             }
 
-            var backupPath = NodeRegistry.Preferences.SaveJSONBackup ? fullPath + ".bak" : null;
+            var backupPath = PluginRegistry.Preferences.SaveJSONBackup ? fullPath + ".bak" : null;
             if (File.Exists(fullPath))
             {
                 File.Replace(tempPath, fullPath, backupPath, false);

@@ -256,7 +256,7 @@ static class NodeGraphHub
         // A new save definition is named after the node and uses the preferred heightfield format.
         // Its outputs stop exporting individually while it exists.
         node.SaveDefinition = new SaveDefinition(node.Id, node.Name,
-            NodeRegistry.Preferences.Defaults.HeightfieldFormat, false, true);
+            PluginRegistry.Preferences.Defaults.HeightfieldFormat, false, true);
         if (node.Directives.Contains("ignores-colorspace"))
             node.SaveDefinition.IgnoreColorSpace = false;
         foreach (var port in node.Outs)

@@ -132,21 +132,21 @@ internal static partial class ProjectSession
             return Paths.NetworkJobs + "/uuid--date/0";
         }
 
-        var buildDir = NodeRegistry.Preferences.Locations.Cache + ResourceStrings.LookupString(26721);
+        var buildDir = PluginRegistry.Preferences.Locations.Cache + ResourceStrings.LookupString(26721);
         // Each cluster uses the project folder unless its centralize preference is on, in which
         // case the shared cache folder is used. Temporary and Mixed have no path and return null.
         switch (cluster)
         {
             case CacheClusters.Primary:
-                return NodeRegistry.Preferences.Locations.CentralizeCacheFreeze == false
+                return PluginRegistry.Preferences.Locations.CentralizeCacheFreeze == false
                     ? $@"{ProjectDirectory}\{cluster}"
                     : buildDir;
             case CacheClusters.Bakes:
-                return NodeRegistry.Preferences.Locations.CentralizeCacheBake == false
+                return PluginRegistry.Preferences.Locations.CentralizeCacheBake == false
                     ? $@"{ProjectDirectory}\{cluster}"
                     : buildDir;
             case CacheClusters.HQ:
-                return NodeRegistry.Preferences.Locations.CentralizeCacheHD == false
+                return PluginRegistry.Preferences.Locations.CentralizeCacheHD == false
                     ? $@"{ProjectDirectory}\{cluster}"
                     : buildDir;
             default:
@@ -485,7 +485,7 @@ internal static partial class ProjectSession
         var target = GetClusterDictionary(cluster);
         // The cut-off is now minus the idle threshold in seconds. With a threshold of 300, caches
         // last touched more than five minutes ago count as idle.
-        var threshold = DateTime.Now.AddSeconds(-NodeRegistry.Preferences.Cache.NodeIdleThreshold);
+        var threshold = DateTime.Now.AddSeconds(-PluginRegistry.Preferences.Cache.NodeIdleThreshold);
         var result = new List<Cache>(ResourceArrays.GetInt32(28));
         foreach (var collection in target.Values)
         {
@@ -934,7 +934,7 @@ internal static partial class ProjectSession
     /// The idle threshold is divided by a configured factor. Integer division truncates, so a
     /// threshold smaller than the factor gives 0.
     /// </summary>
-    internal static int CacheIdleInterval => NodeRegistry.Preferences.Cache.NodeIdleThreshold / ResourceArrays.GetInt32(34);
+    internal static int CacheIdleInterval => PluginRegistry.Preferences.Cache.NodeIdleThreshold / ResourceArrays.GetInt32(34);
 
     internal static Resolution PreviewResolution => GeneralExtensions.ToResolution(CurrentTerrainState.PreviewResolution);
 
@@ -1386,7 +1386,7 @@ internal static partial class ProjectSession
             // project stays active.
             foreach (var macro in loaded.Macros)
             {
-                if (!NodeRegistry.Macros.ContainsKey(macro))
+                if (!PluginRegistry.Macros.ContainsKey(macro))
                 {
                     RaiseKeyValueChanged(path, $"{ResourceStrings.LookupString(20159)}{macro}{ResourceStrings.LookupString(19992)}{ResourceStrings.LookupString(20077)}{ResourceStrings.LookupString(20428)}{macro}{ResourceStrings.LookupString(21696)}");
                     return;
@@ -2075,10 +2075,10 @@ internal static partial class ProjectSession
         // proxy address is set, and UseProxy still decides whether it is used.
         options.HttpHandler = new GrpcWebHandler(new HttpClientHandler
         {
-            Proxy = string.IsNullOrEmpty(NodeRegistry.Preferences.Locations.Proxy)
+            Proxy = string.IsNullOrEmpty(PluginRegistry.Preferences.Locations.Proxy)
                 ? null
-                : new WebProxy(NodeRegistry.Preferences.Locations.Proxy),
-            UseProxy = NodeRegistry.Preferences.Locations.UseProxy,
+                : new WebProxy(PluginRegistry.Preferences.Locations.Proxy),
+            UseProxy = PluginRegistry.Preferences.Locations.UseProxy,
             SslProtocols = (SslProtocols)ResourceArrays.GetInt32(67)
         });
     }

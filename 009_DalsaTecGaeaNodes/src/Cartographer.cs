@@ -127,34 +127,34 @@ namespace DalsaTec.Gaea.Nodes
         {
             // The second argument works out to accuracy / 2, so the default 0.7 passes 0.35 and
             // accuracy 1 passes 0.5.
-            map = Transformer.Normalize(map, 1 - .5f * (2 - accuracy));
+            map = map.Normalize(0f, 1 - .5f * (2 - accuracy));
             // The fine levels come first, with count * subdiv steps; count 4 and subdiv 5 give 20
             // steps.
-            Map subTerraces = Profiles.Terrace(map, count * subdiv);
-            Map subLines = Core.Curvature.GetCurvature(subTerraces) * subIntensity;
+            Map subTerraces = Profiles.Terrace(map, count * subdiv, 1f, 1f, 1f, 0);
+            Map subLines = CurvatureTools.GetCurvature(subTerraces, 0f, 1f, 1f, CurvatureType.Convex) * subIntensity;
             // Terracing the already-stepped map, rather than the source, keeps every main step on
             // a sub step, so the main lines fall on sub lines.
-            Map terraces = Profiles.Terrace(subTerraces, count);
-            Map lines = Core.Curvature.GetCurvature(terraces) * lineIntensity;
+            Map terraces = Profiles.Terrace(subTerraces, count, 1f, 1f, 1f, 0);
+            Map lines = CurvatureTools.GetCurvature(terraces, 0f, 1f, 1f, CurvatureType.Convex) * lineIntensity;
             // Taking the maximum lets a main line win where it overlaps a sub line, instead of the
             // two intensities adding up.
             lines = Core.Blend.Max(lines, subLines);
             
             // Posterizing after dilation turns the widened soft edges back into solid lines.
-            lines = Functions.Posterize(new Core.Dilator().Dilate(lines.Data, map.Resolution.X, thickness));
+            lines = Functions.Posterize(new Core.MorphologyFilter().RectangleDilate(lines.Data, map.Resolution.X, thickness, thickness));
 
             return (lines, terraces, subTerraces);
         }
 
         internal static Map Outline(Map map, float intensity = 1, int thickness = 1)
         {
-            Map output = Core.Curvature.GetCurvature(map) * intensity;
+            Map output = CurvatureTools.GetCurvature(map, 0f, 1f, 1f, CurvatureType.Convex) * intensity;
             // With thickness 1 both dilation and posterizing are skipped, so the curvature values
             // stay continuous.
             if (thickness > 1)
             {
-                var dialte = new Core.Dilator();
-                output = Functions.Posterize(dialte.Dilate(output.Data, map.Resolution.X, thickness));
+                var dialte = new Core.MorphologyFilter();
+                output = Functions.Posterize(dialte.RectangleDilate(output.Data, map.Resolution.X, thickness, thickness));
             }
             return output;
         }
@@ -228,8 +228,8 @@ namespace DalsaTec.Gaea.Nodes
 
             if (thickness > 1)
             {
-                var dilate = new Core.Dilator();
-                output = Functions.Posterize(dilate.Dilate(output.Data, map.Resolution.X, thickness));
+                var dilate = new Core.MorphologyFilter();
+                output = Functions.Posterize(dilate.RectangleDilate(output.Data, map.Resolution.X, thickness, thickness));
             }
 
             return output;

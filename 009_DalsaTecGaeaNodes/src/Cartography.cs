@@ -188,7 +188,7 @@ public class Cartography : Node
         var doWater = Ins[1].IsConnected;
         // Kept unmodified because it is both the Smooth gradient source and the flow input for the
         // erosion simulation.
-        var hillshade = In.Map.Copy().ApplyMap();
+        var hillshade = In.Map.Copy().Sanitize();
         RenderAsMask(false);
 
         Map water = null;
@@ -204,7 +204,7 @@ public class Cartography : Node
         var (land, largeContours, allContours) = Cartographer.Contours(hillshade, LandContours, 5, Accuracy, LandContourIntenstity.Y, LandContourIntenstity.X, ContourThickness);
         if (doWater)
         {
-            water = Ins[1].Map?.Copy().ApplyMap();
+            water = Ins[1].Map?.Copy().Sanitize();
             l1 = Cartographer.Contours(water, WaterContours, 5, Accuracy, WaterContourIntenstity.Y, WaterContourIntenstity.X, ContourThickness).Item1;
             // For example, Trim .5 gives a threshold of .01 + .05 = .06.
             waterMask = water.Threshold(.01f + Trim * .1f);
@@ -349,9 +349,9 @@ public class Cartography : Node
         var node = inPort.Source.Parent;
         switch (node)
         {
-            case Colorize c when c.Mode == ColorizeMode.ColorMap:
+            case Colorize c when c.Mode == ColorMode.Gradient:
                 return c.GradientData.ToArray();
-            case Colorize c when c.Mode == ColorizeMode.Data:
+            case Colorize c when c.Mode == ColorMode.SatMap:
                 return c.Data.ToArray();
             default:
                 return null;

@@ -185,7 +185,7 @@ internal static class Erosions
                 default:
                     success = false;
                     cpuFallback = true;
-                    Serilog.Log.Information($"Unsupported resolution for GPU simulation {Session.Terrain.Resolution}. Falling back to CPU using {Sycl.FallbackDeviceInfo.DeviceName} with backend {Sycl.FallbackDeviceInfo.BackendName}.");
+                    Serilog.Log.Information($"Unsupported resolution for GPU simulation {map.Resolution}. Falling back to CPU using {Sycl.FallbackDeviceInfo.DeviceName} with backend {Sycl.FallbackDeviceInfo.BackendName}.");
                     break;
             }
         }
@@ -323,7 +323,7 @@ internal static class Erosions
         map3 = map - map2 * (1f - depth);
         if (expand > 0f)
         {
-            map3 = Morph.DistanceRT(map3, DistanceRTStyle.Round, 90, 0f, 0f, 0f, expand.Remap(0f, 40f), 0f, reverse: false, roundDistance: false, seed);
+            map3 = Morph.DistanceRT(map3, DistanceRTStyle.Round, 90, 0f, 0f, 0f, expand.Remap(0f, 40f), 0f, false, false, seed);
         }
         return map3;
     }

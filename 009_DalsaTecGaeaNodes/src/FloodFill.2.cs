@@ -221,7 +221,7 @@ public class FloodFill : Node
 				colorSettings.Seed = (uint)Seed;
 				Kernels.FloodFillColor.Run(colorSettings,
 					new System.ValueTuple<Map, Map>(imp, Ins[3]?.GetMap()), out var mapOut2);
-				Commit(mapOut2, render: true, draft: true);
+				Commit(mapOut2, true, true);
 				// This branch sets the colour render mode after committing. It then switches the
 				// mask render to false.
 				RenderAsColor();
@@ -238,7 +238,7 @@ public class FloodFill : Node
 				maskSettings.Seed = Seed;
 				Kernels.FloodFillMask.Run(maskSettings,
 					imp, out var mapOut3);
-				Commit((Gain < 1) ? (mapOut3 * Gain) : mapOut3, render: true, draft: true);
+				Commit((Gain < 1) ? (mapOut3 * Gain) : mapOut3, true, true);
 				Commit("Mask", mapOut3);
 				break;
 		}

@@ -81,11 +81,11 @@ namespace DalsaTec.Gaea.Swarm
 
         public static Preferences Preferences
         {
-            get => NodeRegistry.Preferences;
-            set => NodeRegistry.Preferences = value;
+            get => PluginRegistry.Preferences;
+            set => PluginRegistry.Preferences = value;
         }
 
-        public static void LoadAppPreferences() => NodeRegistry.LoadPreferences();
+        public static void LoadAppPreferences() => PluginRegistry.LoadPreferences();
     }
 
     internal static class ApplicationContext

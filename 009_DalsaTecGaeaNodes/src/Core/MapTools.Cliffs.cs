@@ -208,8 +208,13 @@ internal static class Kernels
                 h = ((h + (MapTools.RegionRandom(seed, r, 4) - 0.5f) * 360f * s.Hue) % 360f + 360f) % 360f;
                 sat = Math.Clamp(sat + (MapTools.RegionRandom(seed, r, 5) - 0.5f) * s.Saturation, 0f, 1f);
                 float v = Math.Clamp(max + (MapTools.RegionRandom(seed, r, 6) - 0.5f) * s.Value, 0f, 1f);
-                var (cr, cg, cb) = ColorParser.HsvToRgb(h, sat, v);
-                return new Vector3(cr, cg, cb);
+                return new Vector3(Channel(5f), Channel(3f), Channel(1f));
+
+                float Channel(float n)
+                {
+                    float k = (n + h / 60f) % 6f;
+                    return v - v * sat * Math.Clamp(MathF.Min(k, 4f - k), 0f, 1f);
+                }
             }
         }
     }

@@ -40,13 +40,13 @@ public static class Paths
 		}
 	}
 
-	public static string Docs => NodeRegistry.Preferences.Locations.Documents;
+	public static string Docs => PluginRegistry.Preferences.Locations.Documents;
 
-	public static string Projects => NodeRegistry.Preferences.Locations.Projects;
+	public static string Projects => PluginRegistry.Preferences.Locations.Projects;
 
-	public static string Builds => NodeRegistry.Preferences.Locations.Builds;
+	public static string Builds => PluginRegistry.Preferences.Locations.Builds;
 
-	public static string NetworkJobs => NodeRegistry.Preferences.Locations.NetworkJobs;
+	public static string NetworkJobs => PluginRegistry.Preferences.Locations.NetworkJobs;
 
 	/// <summary>
 	/// Per-user location independent of the install folder, for example

@@ -106,7 +106,7 @@ internal static class ConstructionIntegration
         }
 
         using var distal = new Map(cr, 1);
-        var union = c.Operation == ConstructionOperation.Additive;
+        var union = c.Operation == ConstructionBlendOperation.Union;
         var aa = obstruction.Data; var bb = transformed.Data; var cc = support.Data; var ww = distal.Data;
         var half = new Vector<float>(0.5f); var tie = new Vector<float>(120f);
         Rows(rw, rh, po, y =>

@@ -76,7 +76,7 @@ namespace DalsaTec.Gaea
             // CheckBox needs a bool property, or the cast throws. A TextBox gets ToString. A
             // ComboBox gets SelectedValue. Other element types are left unchanged. If no property
             // matches the name, propertyInfo is null and GetValue throws.
-            var options = central ? NodeRegistry.Preferences : (object)User.Options;
+            var options = central ? PluginRegistry.Preferences : (object)User.Options;
 
             // Get our Options property.
 
@@ -97,7 +97,7 @@ namespace DalsaTec.Gaea
         {
             // This also copies from the options object into the control, with the same cast and
             // missing-property rules as SetOption.
-            var options = central ? NodeRegistry.Preferences : (object)User.Options;
+            var options = central ? PluginRegistry.Preferences : (object)User.Options;
 
             // Get our Options property.
 

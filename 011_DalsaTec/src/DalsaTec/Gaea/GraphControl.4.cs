@@ -741,7 +741,7 @@ public sealed partial class GraphControl : Control
 	{
 		foreach (var node in Selection.Nodes.ToArray())
 		{
-			node.Node.Bypass();
+			node.Node.ToggleNodeBypass();
 			// Bypass toggles the node, and the visual state is then read back from the override it
 			// produced.
 			if (node.Node.StateOverride == StateOverride.Bypassed)
@@ -809,7 +809,7 @@ public sealed partial class GraphControl : Control
 		for (var i = 0; i < nodes.Length; i++)
 		{
 			var node = nodes[i];
-			node.Node.Mutate();
+			node.Node.GenerateNewSeed();
 			OnNodeMutate();
 			// Builds are started without awaiting, so the next node starts before this one
 			// finishes.

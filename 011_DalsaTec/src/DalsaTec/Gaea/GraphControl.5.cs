@@ -599,7 +599,7 @@ namespace DalsaTec.Gaea
 						break;
 					}
 
-					var _node = Terrain.GetNodeInstance(NodeRegistry.Metadata["Macro"].Instance);
+					var _node = Terrain.GetNodeInstance(PluginRegistry.Metadata["Macro"].Instance);
 
 					if (_node is Macro macro)
 					{
@@ -646,7 +646,7 @@ namespace DalsaTec.Gaea
 			return item.Type switch
 			{
 				SearchItemType.Nodes => item.Metadata.Instance,
-				SearchItemType.Presets => NodeRegistry.Metadata[item.Preset.ApplicableType].Instance,
+				SearchItemType.Presets => PluginRegistry.Metadata[item.Preset.ApplicableType].Instance,
 				_ => null,
 			};
 		}
@@ -752,7 +752,7 @@ namespace DalsaTec.Gaea
 				Node newNode = null;
 				if (!macro)
 				{
-					newNode = NodeRegistry.Metadata[type ?? name].Create();
+					newNode = PluginRegistry.Metadata[type ?? name].Create();
 				}
 				else
 				{

@@ -161,10 +161,10 @@ public sealed partial class GraphControl : Control
         {
             Node copy = Node.CreateFrom(ne.Node);
             // Ids are regenerated until they clash with no existing node and no copy earlier in
-            // this batch. The assigned set is also passed to RegenerateIds.
+            // this batch. The assigned set is also passed to AssignNodeId.
             while (SessionManager.Terrain.Nodes.ContainsKey(copy.Id) || assigned.Contains(copy.Id))
             {
-                copy.RegenerateIds(assigned);
+                copy.AssignNodeId(assigned);
             }
 
             assigned.Add(copy.Id);
@@ -263,7 +263,7 @@ public sealed partial class GraphControl : Control
             // out in this batch. CopyNodes checks only nodes and the batch.
             while (SessionManager.Terrain.Nodes.ContainsKey(copy.Id) || SessionManager.Terrain.Groups.ContainsKey(copy.Id) || SessionManager.Terrain.Notes.ContainsKey(copy.Id) || assigned.Contains(copy.Id))
             {
-                copy.RegenerateIds(assigned);
+                copy.AssignNodeId(assigned);
             }
 
             assigned.Add(copy.Id);

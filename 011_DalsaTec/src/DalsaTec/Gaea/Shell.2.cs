@@ -480,7 +480,7 @@ public partial class Shell
 
     private void CommandToggleEngine() // ? Toggle Engine (from Shell)
     {
-        ToggleEngine();
+        BuildOrchestrator.UpdateEngineState();
         RefreshEngineCommandUi();
     }
 

@@ -196,7 +196,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-0C87BA");
             // Data is frozen to disk only when caching is requested and the cache is not already
             // frozen.
-            if (NodeRegistry.Preferences.Cache.AlwaysSaveCache || ProjectSession.State.Runtime.PersistOnSave)
+            if (PluginRegistry.Preferences.Cache.AlwaysSaveCache || ProjectSession.State.Runtime.PersistOnSave)
             {
                 if (!ProjectSession.IsDiskCacheFrozen)
                 {
@@ -229,7 +229,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-DF8BBD");
             MboxService.MBox(this, $"Failed to open file: {Path.GetFileName(filename)}", $"Failed to open file.\n\n{reason}",MessageBoxButton.OK,QTaskDialogIcon.Error);
-            ProjectSession.CloseFile();
+            CloseFile();
         }
 
         internal void SaveFile()

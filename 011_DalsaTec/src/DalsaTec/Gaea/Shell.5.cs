@@ -224,10 +224,10 @@ public partial class Shell : global::System.Windows.Window
 		{
 			return;
 		}
-		if (await TD.YesNo("Fastest Device Active", "Your machine is using the fastest device setting. This can cause display issues in Gaea.", "If Gaea is not working correctly for you, do you want to disable the fastest device option now?\n\nYou can also do this manually using Device Manager.", "", QTaskDialogIcon.Warning, null) == QTaskDialogButtonResult.Yes)
+		if (TD.YesNo("Fastest Device Active", "Your machine is using the fastest device setting. This can cause display issues in Gaea.", "If Gaea is not working correctly for you, do you want to disable the fastest device option now?\n\nYou can also do this manually using Device Manager.", "", QTaskDialogIcon.Warning, null).Result == QTaskDialogButtonResult.Yes)
 		{
 			Device.DisableDevice(problemDevice);
-			TD.Success("Device Adjusted", "Display output device has been adjusted successfully.\n\nAs this is an important change, we recommend that you restart and see if the issues are resolved.", "", "", QTaskDialogIcon.Clapping, null);
+			TD.Success("Device Adjusted", "Display output device has been adjusted successfully.\n\nAs this is an important change, we recommend that you restart and see if the issues are resolved.", "", "", QTaskDialogIcon.Success, null);
 		}
 	}
 
@@ -263,6 +263,19 @@ public partial class Shell : global::System.Windows.Window
 	{
 		Serilog.Log.Verbose("action-C97A27");
 		Dispatcher.BeginInvoke(DispatcherPriority.Render, (System.Action)ApplyEditionTitle);
+	}
+
+	/// <summary>Shows the licence in force (edition, state, licensee, expiry) in the status text.</summary>
+	private void ShowLicenseInformation()
+	{
+		LicenseText.Text = $"{LicenseService.GetActiveEdition()} - {LicenseService.StatusText}";
+		LicenseText.ToolTip = $"{LicenseService.User} {LicenseService.ValidDisplay}".Trim();
+	}
+
+	/// <summary>Puts the licensed edition into the window title, before the project name.</summary>
+	private void ApplyEditionTitle()
+	{
+		Title = $"Gaea {LicenseService.GetActiveEdition()} {App.GaeaVersion} ({App.GaeaVersion.Revision}) - {System.IO.Path.GetFileName(ProjectSession.Filename)}";
 	}
 
 	private void Shell_Drop(object sender, DragEventArgs e)

@@ -300,7 +300,7 @@ namespace DalsaTec.Gaea
 
 			internal BuildResult Build()
 			{
-				return GraphBuilder.BuildNode(lastNode, false, null);
+				return BuildOrchestrator.BuildNode(lastNode, false, null);
 			}
 		}
 
@@ -709,7 +709,7 @@ namespace DalsaTec.Gaea
 			internal void Build()
 			{
 				// States are restored and IsHQ set only when the build returns OK.
-				if (GraphBuilder.Build(ProjectSession.ActiveGraph, GraphBuilder.Context) == BuildResult.OK)
+				if (BuildOrchestrator.RunBuild(ProjectSession.ActiveNode, BuildOrchestrator.CurrentContext) == BuildResult.OK)
 				{
 					DalsaTec.Gaea.Engine.Fx.Node[] array = tree;
 					foreach (DalsaTec.Gaea.Engine.Fx.Node node in array)
@@ -745,7 +745,7 @@ namespace DalsaTec.Gaea
 				}
 				NodeUtility.RefreshNodes();
 				// A fresh context keeps this build's state out of the next one.
-				GraphBuilder.Context = new BuildContext();
+				BuildOrchestrator.CurrentContext = new BuildContext();
 			}
 		}
 

@@ -178,7 +178,7 @@ namespace DalsaTec.Gaea
                     Resolution resolution;
                     (rgb, resolution) = await O.Viewport.CaptureScreenshotAsync();
                     // Saving is fire-and-forget, so its errors never reach the empty catch below.
-                    _ = Task.Run(() => SaveThumbnailAsync(filename, rgb, resolution));
+                    _ = Task.Run(() => new ThumbnailScope { filename = filename, rgb = rgb, resolution = resolution }.SaveThumbnailAsync());
                 }
             }
             catch (Exception)

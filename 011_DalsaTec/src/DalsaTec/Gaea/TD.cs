@@ -52,6 +52,12 @@ namespace DalsaTec.Gaea
             return Show(caption, heading, text, footnote, QTaskDialogIcon.Information, QTaskDialogButton.Close(), new[] { QTaskDialogButton.Close() });
         }
 
+        /// <summary>A one-button (Close) notice that something went well.</summary>
+        internal static QTaskDialogButton Success(string caption, string heading, string text, string footnote = "", QTaskDialogIcon icon = QTaskDialogIcon.Success, QTaskDialogButton defaultButton = null)
+        {
+            return Show(caption, heading, text, footnote, icon, defaultButton ?? QTaskDialogButton.Close(), new[] { QTaskDialogButton.Close() });
+        }
+
         private static QTaskDialogResult ShowResult(string caption, string heading, string text, string footnote, QTaskDialogIcon icon, QTaskDialogButton defaultButton, List<QTaskDialogButton> buttons)
         {
             // An empty list gets an OK button, so the dialog can always be dismissed. The list is

@@ -29,6 +29,19 @@ internal static class ProjectEditorMembers
         internal static Dictionary<int, Group> Groups => ProjectSession.Terrain?.Groups ?? [];
         internal static Dictionary<int, Note> Notes => ProjectSession.Terrain?.Notes ?? [];
         internal static string CurrentFile => ProjectSession.ProjectPath;
+        internal static BuildScopeSettings Scope => ProjectSession.CurrentBuildDefinition?.Scope;
+        /// <summary>The project's build (sizing) resolution.</summary>
+        internal static Resolution Resolution => ProjectSession.SizingResolution;
+        /// <summary>The full build output folder for the current settings.</summary>
+        internal static string CompleteOutput => BuildOrchestrator.ComputeOutputFolder();
+
+        /// <summary>Bakes the nodes that require baking (the gates); false when none can be baked.</summary>
+        internal static async Task<bool> BakeGates()
+        {
+            if (NodeCacheBaker.GetBakeableNodes().Count == 0) return false;
+            await Task.Run(() => NodeCacheBaker.RunBake());
+            return true;
+        }
     }
 
     extension(Project project)

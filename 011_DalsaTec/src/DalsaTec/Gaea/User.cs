@@ -236,4 +236,14 @@ namespace DalsaTec.Gaea
             }
         }
     }
+
+    /// <summary>The mask colour gradients, in the order of User.Options.Nodes.MaskGradient.</summary>
+    public enum MaskGradient
+    {
+        GrayScale,
+        BlueGrayDark,
+        GreenGray,
+        OrangeMasterpiece,
+        RedGreen
+    }
 }

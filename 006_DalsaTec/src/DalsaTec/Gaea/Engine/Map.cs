@@ -375,6 +375,9 @@ public class Map : IDisposable
 
     public static Map operator -(float scalar, Map map) => Map.Subtract(scalar, map);
 
+    /// <summary>The inverted map: one minus each value.</summary>
+    public static Map operator ~(Map map) => Map.Subtract(1f, map);
+
     public static Map operator /(Map mapA, Map mapB) => Map.Divide(mapA, mapB);
 
     public static Map operator /(Map map, float scalar) => Map.Divide(map, scalar);

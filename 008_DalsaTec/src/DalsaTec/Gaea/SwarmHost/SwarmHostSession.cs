@@ -48,18 +48,18 @@ internal static class Preferences
     /// <summary>Set when the cpuonly.dat marker exists: only the CPU device is used.</summary>
     public static bool DisableGpu { get; set; }
 
-    public static Engine.Preferences SwarmHostPreferences => NodeRegistry.Preferences;
+    public static Engine.Preferences SwarmHostPreferences => PluginRegistry.Preferences;
 
     /// <summary>Reads the saved preferences; with force, starts from the defaults instead.</summary>
     public static void Load(bool force = false)
     {
         if (force)
         {
-            NodeRegistry.Preferences = new Engine.Preferences();
+            PluginRegistry.Preferences = new Engine.Preferences();
         }
         else
         {
-            NodeRegistry.LoadPreferences();
+            PluginRegistry.LoadPreferences();
         }
     }
 }

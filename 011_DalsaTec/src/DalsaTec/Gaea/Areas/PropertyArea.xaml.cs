@@ -1263,7 +1263,7 @@ public partial class PropertyArea : Area
             var typeName = node.GetType().Name;
             // The indexers throw when the type or family is unknown. The surrounding catch then
             // leaves the family menu empty.
-            var family = NodeRegistry.NodesByFamily[NodeRegistry.Metadata[typeName].Family];
+            var family = PluginRegistry.MetadataByFamily[PluginRegistry.Metadata[typeName].Family];
 
             if (family == null) return;
 

@@ -1195,7 +1195,7 @@ public partial class EditorBase : DockPanel, IDropTarget
     {
         var descriptors = new List<ParameterDescriptor>();
         NodeHelp nodeHelp = null;
-        if (CurrentNode != null) NodeRegistry.NodeHelpByName.TryGetValue(CurrentNode.Metadata.Name, out nodeHelp);
+        if (CurrentNode != null) PluginRegistry.NodeHelps.TryGetValue(CurrentNode.Metadata.Name, out nodeHelp);
         // With no node, only public instance properties carrying ParameterAttribute are editable;
         // a node supplies its own list through GetProperties, whose order becomes the on-screen
         // order.

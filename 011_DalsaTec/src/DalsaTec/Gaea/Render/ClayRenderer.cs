@@ -14,6 +14,8 @@ namespace DalsaTec.Gaea.Render
         /// Never read or written in this class.
         /// </summary>
         internal static Guid aoThumbprint = Guid.Empty;
+
+        private static Lighting2 aol;
         public ClayRenderer() => Mode = RenderMode.Heightfield;
 
         public override Map Render(ref Map heightfield, Map colorfield)
@@ -24,27 +26,20 @@ namespace DalsaTec.Gaea.Render
             // the heightfield resolution changes; the fixed setup below runs only on rebuild.
             if (aol == null || aol.Resolution != heightfield?.Resolution)
             {
-                aol = new LightingAmbientOcclusion(heightfield?.Resolution ?? CompareValue.Resolution) { AllowPrecompute = true };
-                aol.Iterations = 1;
-                aol.Samples = 1;
-                aol.MinAmbient = 0.2f;
-                aol.BiasMapping = false;
-                aol.Directional = false;
-                aol.Inverted = true;
-                aol.Normalize = true;
-                aol.Concave = false;
-                aol.HighQuality = false;
-                aol.Model = LightingAmbientOcclusionModel.Horizon;
+                aol = new Lighting2(heightfield.Resolution)
+                {
+                    AOModel = LightingAmbientOcclusionModel.Horizon,
+                    useAmbientOcclusion = true,
+                    useDirectLighting = false,
+                    useAmbientLighting = false,
+                    useShadows = false
+                };
             }
 
-            // Quality and Sensitivity are set again on every call, so a change made elsewhere to
-            // the shared node is overwritten before each run.
-            aol.Quality = 33;
-            aol.Sensitivity = 90;
-            aol.Execute(heightfield, null);
+            aol.Render(heightfield, null);
             // Shifts the occlusion result by -0.75 and inverts it. The result is copied first so
             // the node's own Result is not changed.
-            var ao = (~(aol.Result.Copy() + -0.75f)).ToGrayscale();
+            var ao = (~(aol.AmbientOcclusion.Copy() + -0.75f)).ToGrayscale();
 
             if (colorfield != null)
             {

@@ -18,29 +18,18 @@ public partial class RealisticRenderer : RendererBase
   internal override void RefreshLighting(Resolution resolution, float azimuth = -33, float altitude = 25)
   {
     var viewportSettings = ProjectSession.CurrentViewport.Settings;
-    this.lighting = new Lighting(resolution)
+    this.lighting = new Lighting2(resolution)
     {
-      AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft,
+      AOModel = LightingAmbientOcclusionModel.Soft,
       SunIntensity = viewportSettings.SunIntensity,
       AmbientIntensity = viewportSettings.AmbientIntensity,
       Exposure = viewportSettings.Exposure,
-      GroundBrightness = viewportSettings.GroundBrightness,
-      GlobalIlluminationIntensity = viewportSettings.AirDensity * 0.01f,
-      Scattering = viewportSettings.Haze * 0.05f,
-      ShadowTint = viewportSettings.Ozone * 0.0025f,
-      SoftSteps = 4,
-      Sharpness = 4,
-      ShadowTintSteps = 4,
-      EnableShadow = true,
-      AOIntensity = 0f,
-      AOEnable = true,
-      GIEnable = true,
-      FlipRay = false,
-      EnablePrecalculatedFocalSoftship = false,
-      MultiScattering = viewportSettings.Quality > 4,
-      GIQuality = viewportSettings.GIQuality,
-      GIReceiveAOInBounce = 4,
-      ShadowTintRadiance = 0.45f,
+      DefaultColor = viewportSettings.GroundBrightness,
+      MolecularDensity = viewportSettings.AirDensity * 0.01f,
+      HazeDensity = viewportSettings.Haze * 0.05f,
+      useShadows = true,
+      useAmbientOcclusion = true,
+      useAmbientLighting = true,
     };
     // A real sun angle of exactly 0 can't be passed through this method, because 0 is read as "use
     // the stored setting".
@@ -54,9 +43,11 @@ public partial class RealisticRenderer : RendererBase
     }
     // The relight vector has to be set after the angles are resolved, and the viewport is
     // refreshed so that the new lighting shows.
-    lighting.RefreshRelightVector(azimuth, altitude);
-    GaeaGlobal.RefreshViewport();
+    lighting.ComputeSunPosition(azimuth, altitude);
+    ProjectSession.RequestRefresh();
   }
+
+  private Lighting2 lighting;
 
   private Stopwatch stopwatch = new();
 
@@ -82,63 +73,49 @@ public partial class RealisticRenderer : RendererBase
       RefreshLighting(heightfield.Resolution, ProjectSession.CurrentViewport.Settings.SunAzimuth, ProjectSession.CurrentViewport.Settings.SunAltitude);
 
     // Each quality level overwrites flags on the shared lighting object. The GI cases never turn
-    // GIEnable off, so a value set by an earlier GI render stays in place for the lower levels.
+    // ambient lighting off, so a value set by an earlier GI render stays in place for the lower levels.
     switch (Quality)
     {
       case RendererQuality.FastestNoAOShadow:
-        lighting.AOEnable = false;
-        lighting.EnableShadow = false;
+        lighting.useAmbientOcclusion = false;
+        lighting.useShadows = false;
         break;
       case RendererQuality.FastestNoAO:
-        lighting.AOEnable = false;
-        // A negative Sharpness is used here in place of the positive default that RefreshLighting
-        // sets.
-        lighting.Sharpness = -1;
-        lighting.EnableShadow = true;
+        lighting.useAmbientOcclusion = false;
+        lighting.useShadows = true;
         break;
       case RendererQuality.FastAO:
-        lighting.AOEnable = true;
-        lighting.AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft;
-        lighting.Sharpness = -1;
-        lighting.EnableShadow = true;
+        lighting.useAmbientOcclusion = true;
+        lighting.AOModel = LightingAmbientOcclusionModel.Soft;
+        lighting.useShadows = true;
         break;
       case RendererQuality.Normal:
-        lighting.AOEnable = true;
-        lighting.Sharpness = -4;
-        lighting.AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft;
-        lighting.EnableShadow = true;
+        lighting.useAmbientOcclusion = true;
+        lighting.AOModel = LightingAmbientOcclusionModel.Soft;
+        lighting.useShadows = true;
         break;
       case RendererQuality.GI:
-        lighting.AOEnable = true;
-        lighting.Sharpness = -4;
-        lighting.AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft;
-        lighting.EnableShadow = true;
-        lighting.GIEnable = true;
-        lighting.GISampleCount = 24;
-        lighting.GIRayPointCount = 8;
+        lighting.useAmbientOcclusion = true;
+        lighting.AOModel = LightingAmbientOcclusionModel.Soft;
+        lighting.useShadows = true;
+        lighting.useAmbientLighting = true;
         break;
       case RendererQuality.GIMedium:
-        lighting.AOEnable = true;
-        lighting.Sharpness = -4;
-        lighting.AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft;
-        lighting.EnableShadow = true;
-        lighting.GIEnable = true;
-        lighting.GISampleCount = 64;
-        lighting.GIRayPointCount = 16;
+        lighting.useAmbientOcclusion = true;
+        lighting.AOModel = LightingAmbientOcclusionModel.Soft;
+        lighting.useShadows = true;
+        lighting.useAmbientLighting = true;
         break;
       case RendererQuality.GIHigh:
-        lighting.AOEnable = true;
-        lighting.Sharpness = -4;
-        lighting.AmbientOcclusionModel = LightingAmbientOcclusionModel.Soft;
-        lighting.EnableShadow = true;
-        lighting.GIEnable = true;
-        lighting.GISampleCount = 64;
-        lighting.GIRayPointCount = 32;
+        lighting.useAmbientOcclusion = true;
+        lighting.AOModel = LightingAmbientOcclusionModel.Soft;
+        lighting.useShadows = true;
+        lighting.useAmbientLighting = true;
         break;
     }
-    lighting.GetRelighted(heightfield, colorfield);
+    lighting.Render(heightfield, colorfield);
     IsRendering = false;
 
-    return lighting.Relighted?.Copy();
+    return lighting.Light?.Copy();
   }
 }

@@ -9,4 +9,10 @@ public sealed partial class AnnotationController
         SelectedId = id;
         SelectionChanged?.Invoke(id);
     }
+
+    /// <summary>Removes <paramref name="id"/> from the store; a deleted selection is cleared.</summary>
+    public void Delete(Guid id)
+    {
+        if (Store.Remove(id) && SelectedId == id) Select(null);
+    }
 }

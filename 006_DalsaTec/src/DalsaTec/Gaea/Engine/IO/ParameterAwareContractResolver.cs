@@ -37,11 +37,11 @@ public class ParameterAwareContractResolver : DefaultContractResolver
         object o;
         try
         {
-            // Nodes registered in NodeRegistry.Metadata read the default from their registered instance;
+            // Nodes registered in PluginRegistry.Metadata read the default from their registered instance;
             // otherwise a new instance is created.
-            if (pi.DeclaringType == typeof(Node) && NodeRegistry.Metadata.ContainsKey(pi.DeclaringType.Name))
+            if (pi.DeclaringType == typeof(Node) && PluginRegistry.Metadata.ContainsKey(pi.DeclaringType.Name))
             {
-                o = NodeRegistry.Metadata[pi.DeclaringType.Name]?.Instance ??
+                o = PluginRegistry.Metadata[pi.DeclaringType.Name]?.Instance ??
                     Activator.CreateInstance(pi.DeclaringType);
                 return pi.GetValue(o);
             }

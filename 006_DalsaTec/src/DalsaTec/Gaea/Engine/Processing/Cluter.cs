@@ -22,6 +22,15 @@ namespace DalsaTec.Gaea.Engine.Processing;
 /// </summary>
 public static class Cluter
 {
+    // The five mask gradients' colours are not shipped: each is a plain grey ramp.
+    public static Color[] GrayScale => MaskRamp();
+    public static Color[] BlueGrayDark => MaskRamp();
+    public static Color[] GreenGray => MaskRamp();
+    public static Color[] OrangeMasterpiece => MaskRamp();
+    public static Color[] RedGreen => MaskRamp();
+
+    private static Color[] MaskRamp() => Enumerable.Range(0, 256).Select(i => new Color(i / 255f)).ToArray();
+
     /// <summary>
     /// Holds seven entries, each converted through ToVector3(true). The first two take components
     /// from NumericConstants.hqi, and the rest are built from plain 0 and 1 components, apart from

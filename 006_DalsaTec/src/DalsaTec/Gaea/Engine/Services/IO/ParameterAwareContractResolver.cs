@@ -53,9 +53,9 @@ public class ParameterAwareContractResolver : DefaultContractResolver
             {
                 // The registry is keyed by the type's short name. A registered template instance
                 // supplies the default; otherwise a fresh instance is built.
-                if (NodeRegistry.Metadata.ContainsKey(property.DeclaringType.Name))
+                if (PluginRegistry.Metadata.ContainsKey(property.DeclaringType.Name))
                 {
-                    var metadata = NodeRegistry.Metadata[property.DeclaringType.Name];
+                    var metadata = PluginRegistry.Metadata[property.DeclaringType.Name];
                     var instance = metadata?.Instance ?? Activator.CreateInstance(property.DeclaringType);
                     return property.GetValue(instance);
                 }
