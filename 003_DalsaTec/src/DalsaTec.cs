@@ -91,6 +91,9 @@ public class ErosionWrapperS
     {
         ev = e;
     }
+    /// <summary>Runs the native snow erosion core; it is C++ that is not shipped, so the call fails as on a machine without it.</summary>
+    public void ErodeTerrain(ref float[] heightmap, ref float[] snowmask, ref float[] meltmask, bool @fixed) =>
+        throw new System.DllNotFoundException("The native erosion core (Erosion) is not shipped with this build.");
     /// <summary>
     /// Each bool is marshalled as one byte to match the native layout. use_snowfall_area and
     /// use_melt_area are stored in m_snowfall_mask and m_melt_mask.

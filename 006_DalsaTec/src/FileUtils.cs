@@ -482,6 +482,11 @@ internal static class FileUtils
     }
 
     /// <summary>
+    ///     Specifies whether a path has a character beyond basic Latin letters, digits, space, '-', '_' and '.' in any of its parts.
+    /// </summary>
+    public static bool ContainsSpecialCharacters(string path) => path.Split('\\', '/', ':').Where(s => s.Length > 0).Any(IsSafeFileName);
+
+    /// <summary>
     ///     Returns the absolute path from a path relative to the project directory.
     /// </summary>
     /// <param name="source"> The source relative path. </param>

@@ -924,6 +924,18 @@ internal static partial class ProjectSession
         set => isRendering = value;
     }
 
+    /// <summary>
+    /// Raised by SuspendRendering/ResumeRendering around non-render work that must pause the
+    /// progressive renderer.
+    /// </summary>
+    internal static event Action SuspendRenderer;
+
+    internal static event Action ResumeRenderer;
+
+    internal static void SuspendRendering() => SuspendRenderer?.Invoke();
+
+    internal static void ResumeRendering() => ResumeRenderer?.Invoke();
+
     internal static int ThreadCount
     {
         get => threadCount;

@@ -8,5 +8,9 @@ namespace DalsaTec
         /// </summary>
         public float[] ErodeTerrain(ref float[] heightmap, ref float[] mask, ref float[] normalmap, bool @fixed) =>
             throw new DllNotFoundException("The native erosion core (Erosion) is not shipped with this build.");
+
+        /// <summary>Settles soil over the height map within the radius (native erosion core, not shipped).</summary>
+        public DalsaTec.Gaea.Engine.Map SedimentDeposition(float[] heightmap, float[] soil, int resolution, double radius, int iterations) =>
+            throw new DllNotFoundException("The native erosion core (Erosion) is not shipped with this build.");
     }
 }

@@ -42,7 +42,7 @@ public class BlobRemover : Node
         // one component. It runs on a copy, leaving the input intact.
         if (EnforceQuantization)
             live = In.Map.Copy()
-                .Terrace(Quantization, 1f, 1f, 1f, ColorReadHint.Accurately, false)
+                .Terrace(Quantization, 1f, 1f, 1f, 0, false)
                 .ToMagickImage();
         else
             live = In.Map.ToMagickImage();
@@ -52,7 +52,7 @@ public class BlobRemover : Node
             var ccs = new ConnectedComponentsSettings
             {
                 Connectivity = (uint)Connectivity,
-                AreaThreshold = new Threshold(context.Resolution.X * Range),
+                AreaThreshold = new ImageMagick.Threshold(context.Resolution.X * Range),
                 MeanColor = true
             };
             live.ConnectedComponents(ccs);

@@ -69,11 +69,11 @@ internal class DataExtractor : Node {
 				}
 
 				// The result starts blank, and each matching modifier adds its own mask on top.
-				var mapData = MapExtensions.CreateBlank(global::oa.edr(1) != 0);
+				var mapData = MapFactory.CreateBlank(global::oa.edr(1) != 0, true);
 				// When the upstream node has no input, the masks are computed on a blank map.
-				var map = previousNode.In.Get()?.Copy() ?? MapExtensions.CreateBlank(global::oa.edr(1) != 0);
+				var map = previousNode.In.Get()?.Copy() ?? MapFactory.CreateBlank(global::oa.edr(1) != 0, true);
 				// Only the first Height modifier is used. Any later Height modifiers are ignored.
-				var bestHeightMatch = previousNode.Modifiers.FirstOrDefault(x => x is Height) as Height;
+				var bestHeightMatch = previousNode.Modifiers.FirstOrDefault(x => x is Modifiers.Height) as Modifiers.Height;
 
 				if (bestHeightMatch != null) {
 					var heightMap = MaskFunctions.HeightMask(map, bestHeightMatch.Range.X, bestHeightMatch.Range.Y,
@@ -92,7 +92,7 @@ internal class DataExtractor : Node {
 
 				// Only the first Slope modifier is used. Its mask is added to the Height mask, so
 				// overlapping areas sum together.
-				var bestSlopeMatch = previousNode.Modifiers.FirstOrDefault(x => x is Slope) as Slope;
+				var bestSlopeMatch = previousNode.Modifiers.FirstOrDefault(x => x is Modifiers.Slope) as Modifiers.Slope;
 
 				if (bestSlopeMatch != null) {
 					mapData += MaskFunctions.SlopeMask(map, bestSlopeMatch.Range.X, bestSlopeMatch.Range.Y,
@@ -131,7 +131,7 @@ internal class DataExtractor : Node {
 
 					var layerId = previousNode.Id;
 					var subMap =
-		                StackCache.GetStackRoot(layerId, $"{nv.edl(11343)}{Layer}")?.Data.Copy();
+		                ProjectSession.FindCache(layerId, context.Cluster, $"{nv.edl(11343)}{Layer}")?.Data.Copy();
 
 					// A missing cache entry for the chosen Layer also fails the node instead of
 					// producing an empty mask.

@@ -105,7 +105,7 @@ internal static class Erosions
 
     private static void Ev_E(double A_0)
     {
-        NodeEventNotifier.Invoke((float)A_0);
+        ProgressTracker.SetProgress((float)A_0);
     }
 
     internal static Map[] PE(Map map, 

@@ -453,10 +453,10 @@ public class Glaciation : Node
 		polynomialMask.PolynomialGradient(map, 5, 50, 80f, 160f + (float)num2);
 		// The inverted polynomial gradient, clamped twice, becomes the mask passed to the snow
 		// simulation.
-		Map mask = Map.Invert(polynomialMask.Result).Clamp(0.71f).Clamp();
+		Map mask = MapFlip.Invert(polynomialMask.Result).Clamp(0.71f).Clamp();
 		// Only entries 1 and 2 of the snow result are used, as the second and third map slots of
 		// the dune simulation.
-		Map[] array = Simulations.Snow(map, num, num * 0.5f, 0.75f, 0f, 0f, wrapEdges: true, 100f, 170f, 0f, 0f, 20f, null, mask);
+		Map[] array = Simulations.Snow(map, num, num * 0.5f, 0.75f, 0f, 0f, RealScale: true, 100f, 170f, 0f, 0f, 20f, null, mask);
 		// Emission grows with Scale (labelled Width) up to 15, and Removal is fixed at 0.
 		Arrakis.Parameters parameters = new Arrakis.Parameters
 		{

@@ -136,3 +136,10 @@ internal static class Dc
     internal static float ErosionDescriptionacoarsesediments__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Dc), 0);
     internal static float ErosionHornconcentration__n9218c117f748d16694becb23 => throw NodeHiddenTable.Missing(nameof(Dc), 1);
 }
+
+internal static class AriaSV
+{
+    internal static float Talus => throw NodeHiddenTable.Missing(nameof(AriaSV), 0);
+    internal static float Clamp => throw NodeHiddenTable.Missing(nameof(AriaSV), 1);
+    internal static float CatchmentArea => throw NodeHiddenTable.Missing(nameof(AriaSV), 2);
+}

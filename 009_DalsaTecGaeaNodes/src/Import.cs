@@ -259,7 +259,7 @@ public class Import : Node
         // mesh options its inverse. The bridge pair hides once a binding for this node's own
         // property exists, and one entry also requires NeverCache to be off.
         bool isImage = Type == ImportMode.Image;
-        bool showBridge = isImage && !VariableBindings.Items.Any(IsOwnBinding);
+        bool showBridge = isImage && !AssetAutomation.Bindings.Any(IsOwnBinding);
 
         VisibilityTable[""] = isImage;
         VisibilityTable[""] = isImage;
@@ -427,7 +427,7 @@ public class Import : Node
         {
             // The native mesh handle is disposed right after rasterization, including when
             // Rasterize throws.
-            using (ObjReader.NativeMethods.MeshHandle mesh = ObjReader.NativeMethods.Load(path))
+            using (NativeBindings.MeshPort.MeshHandle mesh = NativeBindings.MeshPort.Load(path))
             {
                 MeshRasterizer.Rasterize(parameters, mesh, out map);
             }

@@ -167,7 +167,7 @@ namespace DalsaTec.Gaea.Nodes {
                 var lakeLayer = Cluter.Colorize(lakeCanvas, new[] { lightBlue, darkBlue, darkBlue, darkBlue, darkBlue, darkBlue, darkBlue });
                 // Wave shine noise is added over the water colour at the map's X resolution. The
                 // simple branch uses the same arguments, so both modes share the look.
-                lakeLayer += Noises.WaveShine(lakeCanvas.Resolution.X, CurvesShape.Smooth, 4, CurvesShape.Smooth, 1f, 119f, 0.5f, 0f, 0.1f, 0.1f, 1f, 122f, 0.1f, 1f, 236f, 122f);
+                lakeLayer += Noises.WaveShine(lakeCanvas.Resolution.X, 0, 4, 0, 1f, 119f, 0.5f, 0f, 0.1f, 0.1f, 1f, 122f, 0.1f, 1f, 236f, 122f);
                 var fin = lakeLayer;
                 // The water layer is combined with the base layer through the Lakes mask.
                 return baseLayer.WithBitMask(fin, lakeMap);
@@ -180,7 +180,7 @@ namespace DalsaTec.Gaea.Nodes {
             var oceanTest = colors ?? MapFactory.CreateBlank(true, true);
             var layer = Cluter.Colorize(oceansMap, new[] { lightBlue, darkBlue, darkBlue, darkBlue, darkBlue, darkBlue, darkBlue });
 
-            layer += Noises.WaveShine(oceansMap.Resolution.X, CurvesShape.Smooth, 4, CurvesShape.Smooth, 1f, 119f, 0.5f, 0f, 0.1f, 0.1f, 1f, 122f, 0.1f, 1f, 236f, 122f);
+            layer += Noises.WaveShine(oceansMap.Resolution.X, 0, 4, 0, 1f, 119f, 0.5f, 0f, 0.1f, 0.1f, 1f, 122f, 0.1f, 1f, 236f, 122f);
 
             return oceanTest.WithBitMask(layer, lakeBitmask);
         }

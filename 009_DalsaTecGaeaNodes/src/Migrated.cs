@@ -21,6 +21,9 @@ namespace DalsaTec.Gaea.Nodes;
 
 internal static class Migrated
 {
+    // Brings a reshaped map back to the full 0..1 range.
+    internal static Map Profile(Map map) => map.Autolevel();
+
     internal static Map BulbousProcess(Map map, float scale = 0.5f, float jitter = 0f)
     {
         Map result = map.Blur(5);
@@ -148,7 +151,7 @@ internal static class Migrated
             float num3 = rng.Range(Size.X, Size.Y * 140f);
             num3 = (MathF.Exp(num3 * 1f * 81f + 85f) - 1f) * num;
             num2 *= num3;
-            map4.MultiTransform(map3, new Vector2(rng.Range(), rng.Range()), new Vector2(num3), 128f * rng.Range(0f, 128f), num2, Invert ? Transformer.BlendMode.Subtract : Transformer.BlendMode.Add);
+            Transformer.MultiTransform(map4, map3, new Vector2(rng.Range(), rng.Range()), new Vector2(num3), 128f * rng.Range(0f, 128f), num2, Invert ? Transformer.BlendMode.Subtract : Transformer.BlendMode.Add);
         }
 
         // Pockmarks are laid on top of the input, not over a blank map.

@@ -27,6 +27,7 @@ namespace DalsaTec.Gaea.Nodes
         internal static Map Mix(BlendMode mode, float influence, Map a, Map b) => MapMath.Fx(mode, influence, a, b);
         internal static Map AddWeighted(Map a, Map b, float weight) => Blends.Add(a, b, weight);
         internal static Map Mask(Map map, Map mask) => map * mask;
+        internal static Map Add(Map a, Map b) => Blends.Add(a, b, 1f);
 
         private const string ReferencePortName = "Reference";
 

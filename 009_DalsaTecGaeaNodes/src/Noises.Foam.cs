@@ -30,4 +30,16 @@ internal static partial class Noises
 
         return shine;
     }
+    // Blinn shine of one row: the normal from central differences (scaled by normalCoeff) dotted with the bisector, times brightness.
+    private static void ShineRow(int row, float[] data, int res, Vector3 normalCoeff, Vector3 bisector, float brightness, float[] shine)
+    {
+        int ym = Math.Max(row - 1, 0), yp = Math.Min(row + 1, res - 1);
+        for (int x = 0; x < res; x++)
+        {
+            float dx = data[row * res + Math.Min(x + 1, res - 1)] - data[row * res + Math.Max(x - 1, 0)];
+            float dy = data[yp * res + x] - data[ym * res + x];
+            var n = Vector3.Normalize(new Vector3(normalCoeff.X * dx, normalCoeff.Y * dy, normalCoeff.Z));
+            shine[row * res + x] = brightness * MathF.Max(0f, Vector3.Dot(n, bisector));
+        }
+    }
 }

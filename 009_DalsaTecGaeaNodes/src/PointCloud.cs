@@ -90,7 +90,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             // Any format other than PLY, including CSV and LAS, is named with the .xyz extension.
             string ext = Format == Engine.Services.Export.PointCloudFormats.PLY ? ".ply" : ".xyz";
-            return base.GetExportFilename(portName, suffix, ext);
+            return BuildOrchestrator.BuildFileName(this, portName, suffix, ext);
         }
 
         /// <summary>
@@ -135,12 +135,12 @@ namespace DalsaTec.Gaea.Nodes
             else
             {
                 // Need to deal with larger than allowed exports using point cloud.
-                int maxSize = LicenseInfo.GetMaximumUntiledSize();
+                int maxSize = ProjectSession.GetMaxResolution();
                 // Trimming applies only when the map is wider than the untiled maximum and the
                 // license is FloatingLicense.None. For example, with a maximum of 1024 and a
                 // 2048-wide map, the points are cut to the first 1024 and the map is resized
                 // bicubically to Resolution(1024).
-                if (map.Resolution.X > maxSize && LicenseInfo.License == FloatingLicense.None)
+                if (map.Resolution.X > maxSize && ProjectSession.FloatingLicenseState == FloatingLicense.None)
                 {
                     if (pointCloud.Length >= maxSize)
                         pointCloud = pointCloud.Take(maxSize).ToArray();
@@ -148,17 +148,16 @@ namespace DalsaTec.Gaea.Nodes
                 }
             }
 
-            // PLY also passes the map's area as the vertex count. XYZ receives a final flag that
-            // is true for LAS, so LAS output goes through XyzExporter, and neither branch runs for
-            // CSV. The exporters' return values are discarded.
+            // PLY also passes the map's area as the vertex count. LAS output is written by the XYZ
+            // writer (there is no LAS writer), and neither branch runs for CSV.
             if (Format == Engine.Services.Export.PointCloudFormats.PLY)
             {
-                _ = Engine.Services.Export.PointCloudExporter.Export(filename, pointCloud.ToArray(), new Engine.Services.Export.MeshExportOptions { Scale = Scale, Centered = CenterPivot, Vertices = map.Resolution.Area });
+                MapExport.SavePointCloudPly(filename, pointCloud.ToArray(), new Engine.Services.Export.MeshExportOptions { Scale = Scale, Centered = CenterPivot, Vertices = map.Resolution.Area });
             }
             else if (Format != Engine.Services.Export.PointCloudFormats.CSV)
             {
                 // Export an XYZ file.
-                _ = Engine.Services.Export.XyzExporter.Export(filename, pointCloud.ToArray(), new Engine.Services.Export.MeshExportOptions { Scale = this.Scale, Centered = CenterPivot }, Format == Engine.Services.Export.PointCloudFormats.LAS);
+                new Engine.Services.Export.Formats.XYZ().WritePointCloud(filename, pointCloud.ToArray(), new Engine.Services.Export.MeshExportOptions { Scale = this.Scale, Centered = CenterPivot });
             }
         }
         #endregion

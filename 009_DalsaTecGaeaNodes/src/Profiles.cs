@@ -413,7 +413,7 @@ internal static partial class Profiles
         var data0 = map.ToArray();
 
         var _methods = new MathMethods();
-        var _erode = new Erosions();
+        var _erode = new BGBlur();
 
         var temp = Array.Empty<float>();
 
@@ -430,7 +430,7 @@ internal static partial class Profiles
         {
             // The blurred map becomes the working base. The removed high frequencies are kept in
             // temp and added back after shaping, so fine detail is not scaled.
-            var fineDetailMap = _erode.BoxBlur(data0, resX, resX * (1 + (detailSize * 0.25f)), 6);
+            var fineDetailMap = _erode.Blur(data0, resX, resX * (1 + (detailSize * 0.25f)), 6);
             temp = _methods.Lerp(data0, fineDetailMap, resX);
             data0 = fineDetailMap;
         }
@@ -439,7 +439,7 @@ internal static partial class Profiles
         {
             // Local mode scales only the difference from a wide blur and adds it back onto the
             // blur. Broad elevation is kept while local relief changes.
-            var localMap = _erode.BoxBlur(data0, resX, resX * 4f * (localArea + 0.25f), 6);
+            var localMap = _erode.Blur(data0, resX, resX * 4f * (localArea + 0.25f), 6);
             var delta_1 = _methods.Lerp(data0, localMap, resX);
 
             _methods.Multiply(delta_1, shape, resX);

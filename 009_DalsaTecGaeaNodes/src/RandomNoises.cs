@@ -4,7 +4,7 @@ using DalsaTec.Gaea.Nodes.Core;
 
 namespace DalsaTec.Gaea.Nodes;
 
-internal static class RandomNoises
+internal static partial class RandomNoises
 {
 	internal static Map Gaussian(Resolution resolution, int seed, float mean = 0.0f, float stdDev = 1f)
 	{

@@ -38,7 +38,7 @@ namespace DalsaTec.Gaea.Nodes
             // The input is read first because it may shape the sand itself.
             Map source = In.Connected();
             // Height is passed through Scale() rather than raw.
-            Map map = Landscapes.Sand(context.Resolution, Scale, Chaos, Height.Scale(),
+            Map map = Landscapes.Sand(context.Resolution, Scale, Chaos, Height.ScaleFloat(),
                 Softness, Direction, Seed, WarpByTerrain ? source : null);
             // When warping by terrain, the input has already shaped the sand and is not blended in
             // again; otherwise it is blended at weights 1 and 0.

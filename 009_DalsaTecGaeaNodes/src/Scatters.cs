@@ -14,6 +14,9 @@ namespace DalsaTec.Gaea.Nodes
     {
         internal static Warpfield warpfield;
 
+        // A map of ones faded to zero over width (fraction of the map) at the borders.
+        private static Map FalloffMap(Resolution resolution, float width) => new Map(resolution, 1, 1f).Falloff(width);
+
         internal static Map Bomb(Map data, List<Map> stamps, Map inhibit = null, int Iterations = 50, float Multiplier = 1f, float SizeMin = 0.2f, float SizeMax = 0.6f, float SizeDistribution = 0.0f, float RotationMin = 0f, float RotationMax = 1f, bool MaintainProportions = true, bool VariableHeight = false, float HeightMin = 0.8f, float HeightMax = 1f, bool FadeEdges = false, int Seed = 0, float Density = 0.5f, float Jitter = 0.0f, BombDistribution Distribution = BombDistribution.Random, BombBlendMode BlendMode = BombBlendMode.Max, ResizeQuality Quality = ResizeQuality.Medium)
         {
             var minmax_size = new Float2(SizeMin, SizeMax);
@@ -270,8 +273,8 @@ namespace DalsaTec.Gaea.Nodes
             FacetedRock cube1, cube2;
             if (shape == 1)
             {
-                cube1 = new FacetedRock(rand.NextFloat());
-                cube2 = new FacetedRock(rand.NextFloat());
+                cube1 = new FacetedRock(rand.NextInt());
+                cube2 = new FacetedRock(rand.NextInt());
             }
             else
             {

@@ -26,6 +26,7 @@ namespace DalsaTec.Gaea.Nodes
         private float sunlight;
         private float shadeBias;
         private float softShadow;
+        private const float ReliefDegToRad = SafeMath.kDegToRad;
         private bool reflectedLight;
         private bool hq;
 

@@ -87,8 +87,8 @@ internal static class Simulations
 		// verticality.
 		if (RealScale)
 		{
-			scale = (int)global::__n5789391c9199fcc3a3d8c95f.Terrain.Width;
-			verticality = (int)global::__n5789391c9199fcc3a3d8c95f.Terrain.Height;
+			scale = (int)ProjectSession.Terrain.Width;
+			verticality = (int)ProjectSession.Terrain.Height;
 		}
 		else
 		{

@@ -5,7 +5,7 @@ using DalsaTec.Gaea.Nodes.Core;
 namespace DalsaTec.Gaea.Nodes;
 
 [Family("Aspect"), Name("Slope"), Classification(Classification.Prolific), Toolbox(NodeCategory.Derive), ShortCode("sl")]
-public class Slope : Node
+public partial class Slope : Node
 {
     private SlopeMapType m_Type;
 

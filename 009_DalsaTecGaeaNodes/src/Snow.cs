@@ -10,6 +10,7 @@ namespace DalsaTec.Gaea.Nodes;
 
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
+using DalsaTec.Gaea.Engine.Fx.Animation;
 using DalsaTec.Gaea.Engine.Processing;
 using System.Linq;
 using System.Numerics;

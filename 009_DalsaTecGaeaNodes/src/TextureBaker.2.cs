@@ -7,6 +7,7 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Services.Export;
 using DalsaTec.Gaea.Engine.SyclFunctions;
 using DalsaTec.Gaea.Engine.Utilities;
+using SyclMesh = NativeBindings.MeshPort.MeshHandle;
 
 namespace DalsaTec.Gaea.Nodes
 {
@@ -113,7 +114,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
 
             if (SaveDefinition == null)
             {
-                CreateSaveDefinition();
+                this.EnableSaveDefinition();
             }
 
             foreach (Port p in Exportables)
@@ -150,7 +151,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
 
                 // The file is named after the node feeding the matching port, found by dropping
                 // "Color_" from the port name.
-                string filename = GetConnectedNode(p.Name.Replace("Color_", "")).Connection.Target.Parent.Name + FileUtilities.ExportFormatNames[SaveDefinition.Format];
+                string filename = this.FindInputPort(p.Name.Replace("Color_", "")).Connection.Target.Parent.Name + FileUtilities.ExportFormatNames[SaveDefinition.Format];
                 string ext = Path.GetExtension(filename);
 
                 for (int lod = 0; lod < lodCount; lod++)
@@ -181,7 +182,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
         internal override Port AddNewPort()
         {
             // If we havent reached the port cap
-            if (PortCount < MaxPorts)
+            if (PortCount < Metadata.MaxPorts)
             {
                 // Create two new ports, a color port and its matching name port
                 Port p = new(this, $"Color_{PortCount / 3}")
@@ -336,7 +337,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
 
             // The name port is used here ("Color_" becomes "Name_"), while UpdateUI looks up the
             // Color port, so the two lists can differ.
-            filename = GetConnectedNode(port.Name.Replace("Color_", "Name_")).Connection.Target.Parent.Name + FileUtilities.ExportFormatNames[SaveDefinition.Format];
+            filename = this.FindInputPort(port.Name.Replace("Color_", "Name_")).Connection.Target.Parent.Name + FileUtilities.ExportFormatNames[SaveDefinition.Format];
             string e = Path.GetExtension(filename);
 
             for (int i = 0; i < lods.Count; i++)

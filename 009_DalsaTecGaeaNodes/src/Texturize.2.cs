@@ -7,7 +7,7 @@ using Map = DalsaTec.Gaea.Engine.Map;
 
 namespace DalsaTec.Gaea.Nodes;
 
-internal static class Texturize
+internal static partial class Texturize
 {
     /// <summary>
     /// Builds a texture base from slope, flow, warped Perlin patterns and an EQ-shaped soil

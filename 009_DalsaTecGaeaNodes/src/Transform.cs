@@ -243,7 +243,7 @@ public class Transform : Node
             // alongside the colour source.
             if (background.NumberOfChannels == 1)
             {
-                background = background.ToMap();
+                background = background.ToRgb();
             }
 
             var res = new List<Map>();

@@ -878,6 +878,46 @@ public partial class Trees : Node
         return composite;
     }
 
+    /// <summary>
+    /// Snow above the snowline, scree on slopes steeper than the slope band (spread by the flow
+    /// expansion), and the slope/altitude suitability with the ridge term.
+    /// </summary>
+    private (Map Snow, Map Degrade, Map Suitability) BuildHabitat(Map terrain)
+    {
+        Map snow = SimulateSnow ? gb.cnq(terrain.Copy(), 1 - Snowline, 1, 0.05f) * (0.5f + 0.5f * SnowAmount) : new Map(terrain.Resolution, 1, 0);
+        Map scree = SimulateScree ? gb.cnz(terrain.Copy(), Slope.Y, 90, SlopeFalloff) * ScreeFlows : new Map(terrain.Resolution, 1, 0);
+        if (SimulateScree && ScreeFlowExpansion > 0) scree = scree.Blur(ScreeFlowExpansion * 16f);
+        Map suitability = gb.coa(terrain.Copy(), Ridges, Slope.X, Slope.Y, SlopeFalloff) *
+            gb.cnq(terrain.Copy(), Altitude.X, Altitude.Y, AltitudeFalloff * 0.1f);
+        return (snow, scree, suitability);
+    }
+
+    /// <summary>
+    /// Rain shadow: how far each cell lies below the highest terrain upwind of it (Direction in
+    /// degrees), scaled by RainShadow and softened by RainShadowVariance.
+    /// </summary>
+    private Map BuildOrographic(Map terrain)
+    {
+        int w = terrain.Resolution.X, h = terrain.Resolution.Y, reach = Math.Max(1, w / 8);
+        float dx = MathF.Cos(Direction * MathF.PI / 180f), dy = MathF.Sin(Direction * MathF.PI / 180f);
+        var shadow = new Map(terrain.Resolution, 1, 0);
+        Parallel.For(0, h, y =>
+        {
+            for (int x = 0; x < w; x++)
+            {
+                float top = terrain[x, y];
+                for (int s = 1; s <= reach; s++)
+                {
+                    int ux = (int)(x - dx * s), uy = (int)(y - dy * s);
+                    if (ux < 0 || uy < 0 || ux >= w || uy >= h) break;
+                    top = MathF.Max(top, terrain[ux, uy]);
+                }
+                shadow[x, y] = Math.Clamp((top - terrain[x, y]) * 4f * RainShadow, 0f, 1f);
+            }
+        });
+        return RainShadowVariance > 0 ? shadow.Blur(RainShadowVariance * 16f) : shadow;
+    }
+
     private static void Blend(ref float r, ref float g, ref float b, float tr, float tg, float tb, float weight)
     {
         r += (tr - r) * weight;

@@ -252,7 +252,7 @@ public class Unreal : Node
             output.GetMinMax(out var level, out _);
 
             // Create and write definition.
-            var definition = Terrain.Definition.Create(context.Terrain.Id.ToString("B"), GetResampleSize(), context.Terrain.Width, level * context.Terrain.Height, context.Terrain.Height);
+            var definition = DefinitionHelper.MeshProcessor.MeshSettingsTextTemplate(context.Terrain.Id.ToString("B"), GetResampleSize(), context.Terrain.Width, level * context.Terrain.Height, context.Terrain.Height);
             // The file is written to the export path in the editor only, and any existing
             // definition there is overwritten.
             System.IO.File.WriteAllText(DefinitionFile, definition);
@@ -286,7 +286,7 @@ public class Unreal : Node
     /// <summary>
     /// The definition file.
     /// </summary>
-    internal string DefinitionFile => File.GetExportPath() + "\\Terrain.definition";
+    internal string DefinitionFile => BuildOrchestrator.OutputFolder + "\\Terrain.definition";
 
     /// <summary>
     /// Run when a bucket exports.
@@ -317,8 +317,8 @@ public class Unreal : Node
                     "<~~~>" +
                     Position.X +
                     " ]\r";
-                addendum = Exports.LogCacheFileName + addendum;
-                File.ExportMap(addendum, map);
+                addendum = ExportBucketManifest + "\n" + addendum;
+                Map.ExportMap<float>(addendum, map);
             }
         }
     }
@@ -378,7 +378,7 @@ public class Unreal : Node
 
             // The final name is the map-type prefix, then the input map's name, then the port
             // suffix, then the filename passed in, then the PNG16 extension.
-            File.ExportMap(prefix + currentPort.GetInMap().Name + customName + filename + suffix, map);
+            base.ExportMap(map, prefix + currentPort.GetSourceNode().Name + customName + filename + suffix, port);
         }
     }
 

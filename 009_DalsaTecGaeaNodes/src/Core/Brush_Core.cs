@@ -236,6 +236,50 @@ namespace DalsaTec.Gaea.Nodes.Core
 
 #pragma warning restore IDE1006
 
+            // Draws the segment from point i-1 to point i (a dot for the first) over rows minY..maxY; mask mode paints the scratch rows instead.
+            private void ProcessCore(int i, bool isFirst, Map map, int minY, int maxY, Vector2 tl, Vector2 br, float[][] scratch, int startY)
+            {
+                int w = map.Width, n = System.Numerics.Vector<float>.Count;
+                var size = new Vector2(w, map.Height);
+                var prev = _brushModes[Math.Max(i - 1, 0)];
+                var cur = _brushModes[i];
+                var a = WorldToUV(_points[Math.Max(i - 1, 0)], tl, br) * size;
+                var d = WorldToUV(_points[i], tl, br) * size - a;
+                float len = d.Length();
+                var dir = len > 0f ? d / len : Vector2.Zero;
+                var v = new GalleryStrokeVectors
+                {
+                    ax = new(a.X), ay = new(a.Y), abx = new(dir.X), aby = new(dir.Y), abLenSq = new(len),
+                    startWidth = new(prev.size), endWidth = new(cur.size), startHardness = new(prev.hardness), endHardness = new(cur.hardness),
+                    startOpacity = new(prev.opacity), endOpacity = new(cur.opacity),
+                    pressureDelta = new(len > 0f ? 1f / len : 0f), widthScale = new(w / MathF.Max(br.X - tl.X, 1e-6f)),
+                };
+                var lanes = new float[n];
+                for (int k = 0; k < n; k++) lanes[k] = k;
+                var laneX = new System.Numerics.Vector<float>(lanes);
+                var tmp = new float[n];
+                var data = map.Data;
+                var ctx = default(Map.ProcessContext);
+                for (int y = Math.Max(minY, 0); y <= Math.Min(maxY, map.Height - 1); y++)
+                {
+                    ctx.Y = new(y);
+                    var maskRow = maskMode == BrushMode.Mask && scratch != null ? EnsureRow(scratch, y - startY, w) : Span<float>.Empty;
+                    for (int x = 0; x < w; x += n)
+                    {
+                        int m = Math.Min(n, w - x);
+                        ctx.X = laneX + new System.Numerics.Vector<float>(x);
+                        var src = maskRow.IsEmpty ? data.AsSpan(y * w + x, m) : maskRow.Slice(x, m);
+                        Array.Clear(tmp);
+                        src.CopyTo(tmp);
+                        var h = new System.Numerics.Vector<float>(tmp);
+                        var r = !maskRow.IsEmpty ? System.Numerics.Vector.Max(h, GhostMaskFxV(v, ctx))
+                            : isFirst ? MultiplyFxV(h, v, ctx) : GalleryStrokeFxV(h, v, ctx);
+                        r.CopyTo(tmp);
+                        tmp.AsSpan(0, m).CopyTo(src);
+                    }
+                }
+            }
+
             [MethodImpl(MethodImplOptions.AggressiveInlining)]
             private Vector2 WorldToUV(Vector2 p0, Vector2 viewPortTopLeft, Vector2 _viewPortBottomRight)
                 => (p0 - viewPortTopLeft) / (_viewPortBottomRight - viewPortTopLeft);

@@ -477,6 +477,9 @@ internal static class MapTools2
 // The same operations as plain functions, for files that call them unqualified (using static).
 internal static class MapFunctions
 {
+    // The upper bound for values without a finite limit (gizmo scales).
+    internal const float InfinityLimit = float.PositiveInfinity;
+
     internal static Map Clamp01(Map map) => map.Clamp01();
 
     internal static Map Clamp01(Map map, float max) => map.Clamp(0f, Math.Min(1f, max));

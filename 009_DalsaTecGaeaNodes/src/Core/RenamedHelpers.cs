@@ -23,6 +23,14 @@ internal static class __n1a2c3890809be7ac33e95ffc
     internal static Map __na3daba0235437da6e8c925c0(this Map map, float width) => MapTools2.ModifyWidth(map, width);
     internal static Map __na3daba0235437da6e8c925c0(this Map map, float radius, float passes) => MapTools.Blur(map, radius, passes);
     internal static Map __ncfbc42d17fe8f83b51a5c9b4(this Map map) => MapTools2.Save(map);
+    internal static float[] __ncff557f06abf793b715fb7e7(this float[] data, float min, float max) => DalsaTec.Gaea.Engine.Adjustments.ClampFlatArray(data, min, max);
+}
+
+// The directional slope mask (Glaciation.cs names it PolynomialMask / PolynomialGradient / Result).
+internal sealed class __nc55d9260207bf2000c506181(Resolution resolution) : PolynomialMask(resolution)
+{
+    internal void __nd6afa3aa8672972094608841(Map map, int degree, int radius, float strength, float angle) => PolynomialGradient(map, degree, radius, strength, angle);
+    internal Map __nf6823f734d80bd05bb9d2b1f => Result;
 }
 
 internal static class __n504534c7c4a83f3e22b2b4d5
@@ -63,6 +71,12 @@ internal static class StrokeEasing
     {
         t = Math.Clamp(t, 0f, 1f);
         return t * t * (3f - 2f * t);
+    }
+
+    internal static System.Numerics.Vector<float> Ease(System.Numerics.Vector<float> t)
+    {
+        t = System.Numerics.Vector.Min(System.Numerics.Vector.Max(t, System.Numerics.Vector<float>.Zero), System.Numerics.Vector<float>.One);
+        return t * t * (new System.Numerics.Vector<float>(3f) - new System.Numerics.Vector<float>(2f) * t);
     }
 }
 

@@ -280,6 +280,12 @@ namespace DalsaTec.Gaea.Nodes.Core
             return aspectMap;
         }
 
+        // Slope mask from b degrees upward, fading in over c degrees below b.
+        internal static Map cnz(Map a, float b, float c) => cnz(a, b, 90f, c);
+
+        // The value a held within [b, c].
+        internal static float cnz(float a, float b, float c) => Math.Clamp(a, b, c);
+
         /// <summary>
         /// Slope mask in degrees: 1 for slopes in [b, c], with a fade of width d degrees on each
         /// side when d &gt; 0.

@@ -11,6 +11,8 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Blends map d over base map c by mode a at strength b, where 0 keeps c and 1 gives the
         /// full blend. An unlisted mode returns c itself, not a copy, so the caller then shares it.
         /// </summary>
+        internal static Map CombineLighting(BlendMode mode, Map a, Map b) => cpv(mode, 1f, a, b);
+
         internal static Map cpv(BlendMode a, float b, Map c, Map d)
         {
             float ratio = b;

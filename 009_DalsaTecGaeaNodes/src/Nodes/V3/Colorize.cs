@@ -749,7 +749,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             if (this.Style != ColorApplicationMode.Default && height == null)
                 throw ExHelper.RequiredNotConnected("Height");
             // If the chosen CLUT id is not in the library, the first built-in gradient is used.
-            Byte3[] byte3Array = SatMaps.Instance.Get(this.CLUT) != null ? SatMaps.Instance.GetColors(this.CLUT).ToArray() : SatMaps.Instance.Gradients.First().Colors.ToColors();
+            Byte3[] byte3Array = SatMaps.Instance.Get(this.CLUT) != null ? SatMaps.Instance.GetColors(this.CLUT).ToArray() : SatMaps.Instance.Gradients.First().Colors.ToByte3();
             int length = byte3Array.Length;
             // Range picks a slice of the palette. For example, 256 colors with Range (0.25, 0.75)
             // gives a start of 64 and a count of 128 - 64 = 64. If Range.Y is below Range.X the

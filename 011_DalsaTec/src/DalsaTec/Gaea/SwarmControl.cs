@@ -4,7 +4,7 @@ using System.Globalization;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
-using Newtonsoft.Json;
+using System.Text.Json.Serialization;
 
 namespace DalsaTec.Gaea;
 

@@ -922,7 +922,7 @@ public partial class BuildArea
         txtPathPreview.Text = dir;
 
         // More than one colon is rejected, leaving room only for the drive letter colon.
-        if (!FileUtils.IsValidPath(dir) || dir.Count(x => x == ':') > 1)
+        if (!FileUtils.HasInvalidPathChars(dir) || dir.Count(x => x == ':') > 1)
         {
             txtPathPreview.Text = "INVALID PATH. Check the path for illegal characters.";
         }

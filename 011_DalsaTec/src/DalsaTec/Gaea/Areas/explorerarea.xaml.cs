@@ -385,7 +385,7 @@ public partial class ExplorerArea : Area
       GraphTab = tab,
       Id = tab.Index,
       IsSelected = tab.Index == lastId,
-      IsExpanded = !N.S.ContainsKey(expandedKey) || (bool)N.S[expandedKey],
+      IsExpanded = !N.SessionData.ContainsKey(expandedKey) || (bool)N.SessionData[expandedKey],
       GraphTabItem = (ListBoxItem)O.GraphArea.GraphTabsListBox.ItemContainerGenerator.ContainerFromItem(tab),
       Foreground = mutedText,
       ToolTip = tab.Name

@@ -32,8 +32,8 @@ namespace DalsaTec.Gaea.Controls
 				// Usage stats are only trusted once more than 10 nodes have been tracked. Take(10)
 				// runs before unknown and hidden names are filtered out, so the list can hold
 				// fewer than 10 entries. Otherwise the user's toolbox favorites are used.
-				topUsedNodes = UsageTracker.Favorites?.NodeUsage?.Count > 10
-				  ? [.. UsageTracker.Favorites.NodeUsage
+				topUsedNodes = UsageStatistics.Statistics?.NodeUsage?.Count > 10
+				  ? [.. UsageStatistics.Statistics.NodeUsage
 						.OrderByDescending(x => x.Value)
 						.Take(10)
 						.Where(x => PluginRegistry.Metadata.ContainsKey(x.Key))
@@ -152,7 +152,7 @@ namespace DalsaTec.Gaea.Controls
 			{
 				try
 				{
-					var toList = UsageTracker.GetSuggestions(context.Graph.FromNode.Node.Name, ((FrameworkElement)context.Graph.FromPort).Name, 5);
+					var toList = UsageStatistics.GetTopConnectionTargets(context.Graph.FromNode.Node.Name, ((FrameworkElement)context.Graph.FromPort).Name, 5);
 					var items = toList
 						.Where(PluginRegistry.Metadata.ContainsKey)
 						.Select(x => PluginRegistry.Metadata[x])

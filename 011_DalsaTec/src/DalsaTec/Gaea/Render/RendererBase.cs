@@ -24,6 +24,9 @@ public class RendererBase
 
   public RendererQuality Quality { get; set; }
 
+  /// <summary>The region the previews are cut to (null: the whole terrain).</summary>
+  public WorldPortion Actor => Terrain.Region;
+
   internal virtual void RefreshLighting(Resolution resolution, float azimuth = -33, float altitude = 25)
   {
   }

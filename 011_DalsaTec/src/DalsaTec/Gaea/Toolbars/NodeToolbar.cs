@@ -277,7 +277,7 @@ public partial class NodeToolbar : UserControl
         {
             ViewportNodeStates.UnderlayNodeId = 0;
             O.SelectedNode.UnderlayNode = 0;
-            B.RefreshViewportCombos();
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();
@@ -294,7 +294,7 @@ public partial class NodeToolbar : UserControl
         {
             ViewportNodeStates.UnderlayNodeId = 0;
             O.SelectedNode.UnderlayNode = 0;
-            B.RefreshViewportCombos();
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();
@@ -309,7 +309,7 @@ public partial class NodeToolbar : UserControl
         {
             ViewportNodeStates.UnderlayNodeId = 0;
             O.SelectedNode.UnderlayNode = 0;
-            B.RefreshViewportCombos();
+            ProjectSession.OnUnderlayNodeIdChanged();
         }
 
         B.Rerender();

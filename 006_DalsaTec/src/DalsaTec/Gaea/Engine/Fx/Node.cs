@@ -1569,6 +1569,16 @@ namespace DalsaTec.Gaea.Engine.Fx
             // save definition controls how the file is written.
             BuildOrchestrator.SaveExport(SaveDefinition, FileUtils.ResolveOutputPath(filename, null), map);
         }
+
+        // Marks the node as exporting while the named file is written.
+        internal void BeginFileExport(string filename) => ExportState = ExportState.Pending;
+
+        // Marks the named file as written and reports it, as the build's export loop does after ExportMap.
+        internal void EndFileExport(string filename)
+        {
+            ExportState = ExportState.HasExported;
+            BuildOrchestrator.RaiseNodeWarning(this, filename);
+        }
         #endregion
 
         internal virtual string ToScript()

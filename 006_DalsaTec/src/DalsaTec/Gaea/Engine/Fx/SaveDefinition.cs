@@ -136,4 +136,7 @@ public class SaveDefinition
 		fmf = ignoreColorSpace;
 		fmg = new List<string>();
 	}
+
+	// Writes the map to the file, resolved against the build's output folder, in the format its extension names.
+	internal void SaveMap(string filename, Map map) => BuildOrchestrator.SaveExport(this, FileUtils.ResolveOutputPath(filename, null), map);
 }

@@ -79,6 +79,28 @@ public static class MeshRasterizer
 		return result;
 	}
 
+	// Renders the mesh top-down at the map's resolution on the device; fills textureCoords (when unset) with the input-map pixel each rendered pixel hit, from the hit vertex index of the mesh's square grid.
+	internal static Map Rasterize(Map map, ref Map<Vector2> textureCoords, NativeBindings.MeshPort.MeshHandle mesh)
+	{
+		var parameters = new Parameters { TargetResolution = map.Resolution, Resolution = map.Resolution };
+		var output = new Map(map.Resolution, 1);
+		var hits = new Map(map.Resolution, 1);
+		var devices = Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated, Sycl.DeviceType.Cpu);
+		SyclResult.Check(Sycl.Functions.MeshRasterizer_RenderMesh.Invoke(devices, mesh.DangerousGetHandle(), output.Data, hits.Data, parameters, InteropBridge.defaultInteropBridge), "MeshRasterizer_RenderMesh");
+		if (textureCoords == null)
+		{
+			int w = map.Resolution.X, h = map.Resolution.Y, n = Math.Max(1, (int)MathF.Sqrt(hits.Data.Max() + 1));
+			textureCoords = new Map<Vector2>(map.Resolution);
+			for (int y = 0; y < h; y++)
+				for (int x = 0; x < w; x++)
+				{
+					int i = (int)hits[x, y];
+					textureCoords[x, y] = new Vector2((i % n + 0.5f) / n * w, (i / n + 0.5f) / n * h);
+				}
+		}
+		return output;
+	}
+
 	/// <summary>
 	/// Render a mesh with triplanar displacement into a new output map.
 	/// </summary>
@@ -103,9 +125,9 @@ public static class MeshRasterizer
 			devices,
 			meshHandle.DangerousGetHandle(),
 			map.Data,
-			textures.indices.Data,
-			textures.positions.Data,
-			textures.textures.Data,
+			textures.indices?.Data,
+			textures.positions?.Data,
+			textures.textures?.Data,
 			parameters,
 			InteropBridge.defaultInteropBridge);
 	}
@@ -120,6 +142,11 @@ public static class MeshRasterizer
 			parameters.TargetResolution = parameters.Resolution;
 		SyclResult.Check(RenderDisplacedMesh(parameters, meshHandle, maps, out output), "MeshRasterizer_RenderMeshWithTriplanarDisplacement");
 	}
+
+	/// <summary>
+	/// Renders the mesh without displacement maps.
+	/// </summary>
+	internal static void Rasterize(Parameters parameters, NativeBindings.MeshPort.MeshHandle meshHandle, out Map output) => Rasterize(parameters, meshHandle, default, out output);
 
 	/// <summary>
 	/// Renders a point cloud into a height map and a hash map, textured by the control map when

@@ -10,5 +10,6 @@ public enum Easing
     Linear,
     EaseIn,
     EaseOut,
-    EaseInOut
+    EaseInOut,
+    QuarticInOut
 }
