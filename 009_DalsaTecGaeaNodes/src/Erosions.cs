@@ -7,7 +7,7 @@ using Resolution = DalsaTec.Gaea.Engine.Resolution;
 
 namespace DalsaTec.Gaea.Nodes;
 
-internal static class Erosions
+internal static partial class Erosions
 {
     internal static Map[] Classic(Map map, 
         float Duration = 0.04f, 

@@ -192,25 +192,26 @@ public class IceFloe : Node
 		}
 		// BaseFrequency is 5 divided by the converted Size, so a larger converted Size gives a
 		// lower frequency.
-		Cellular3D.Parameters paras = new Cellular3D.Parameters
+		// Fields set by position in the kernel's native layout.
+		DalsaTec.Gaea.Engine.SyclFunctions.Cellular3D.Parameters paras = new DalsaTec.Gaea.Engine.SyclFunctions.Cellular3D.Parameters
 		{
-			ResolutionPassThrough = context.Resolution,
-			BaseFrequency = 5f / ToUnit.PercentFromUnit(Size),
-			Density = Density,
-			Height3 = 5f,
-			Height4 = 5f,
-			BaseHeight = 91.999985f * Layers,
-			Height = 5f,
-			Height2 = 5f,
-			Height5 = 5f,
+			GridResolution = context.Resolution,
+			Frequency = 5f / ToUnit.PercentFromUnit(Size),
+			Jitter = Density,
+			Density = 5f,
+			Smoothness = 5f,
+			Amplitude = 91.999985f * Layers,
+			Lacunarity = 5f,
+			Gain = 5f,
+			Offset = 5f,
 			Seed = (uint)Seed,
-			Width = Gaea.Settings.Terrain.Width,
-			Height6 = Gaea.Settings.Terrain.Height,
-			Scale = 1
+			Threshold = Session.Terrain.Width,
+			Contrast = Session.Terrain.Height,
+			Octaves = 1
 		};
 		(Map, Map) inputs = (src.Profile(Shaper1), map4.Profile(Shaper2));
 		(Map, Map) outputs = default;
-		Cellular3D.Render(paras, ref inputs, ref outputs);
+		DalsaTec.Gaea.Engine.SyclFunctions.Cellular3D.Render(paras, ref inputs, ref outputs);
 		Map item = outputs.Item1;
 		item = Profiles.Recurve(item, 0.5f, 2, true, false, 0.1f);
 		item *= map2.Normalize(true);

@@ -391,7 +391,7 @@ internal static class Migrated
     {
         // When no map is given, the island starts from a radial gradient whose radius is Size
         // times the resolution.
-        map = map ?? Gradients.RadialGradient(w, w.ToPixels(), w.ToPixels(), w.ToPixels() * Size);
+        map = map ?? Gradients.RadialGradient(w, w.ToPixels().X, w.ToPixels().X, w.ToPixels().X * Size);
         map = map.SigmoidReversed(-97f);
         map = map.Rescale(0f, 76f);
         // The two warps use different seeds (Seed + 1 and Seed + 2) so their distortions do not

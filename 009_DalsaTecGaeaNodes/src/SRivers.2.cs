@@ -217,18 +217,19 @@ public class SRivers : Node
             return;
         }
 
-        var parameters = new Rivers.Parameters
+        // The node's settings, set on the kernel's fields by meaning.
+        var parameters = new DalsaTec.Gaea.Engine.SyclFunctions.Rivers.Parameters
         {
-            meandering = MeanderWavelength,
-            iterations = MeanderingIterations,
-            channelWidth = ChannelWidth,
-            channelDepth = ChannelDepth,
-            waterLevel = WaterLevel,
+            Meander = MeanderWavelength,
+            Segments = MeanderingIterations,
+            Width = ChannelWidth,
+            Depth = ChannelDepth,
+            Elevation = WaterLevel,
             RenderWaterSurface = RenderWaterSurface,
-            profileDowncutting = ProfileDowncutting,
-            uniformDowncutting = UniformDowncutting,
-            valleyRenderingMethod = ValleyRenderingMethod,
-            valleyWidth = ValleyWidth
+            Slope = ProfileDowncutting,
+            Depression = UniformDowncutting,
+            ValleyMethod = (DalsaTec.Gaea.Engine.SyclFunctions.Rivers.ValleyRenderingMethod)ValleyRenderingMethod,
+            Bank = ValleyWidth
         };
         
         (Map, Map, Map, Map, Map) outT = default;
@@ -236,7 +237,7 @@ public class SRivers : Node
         
         // The second input slot is always null here. RiverNodes is copied to an array for the
         // render.
-        Rivers.Render(parameters, ref inputs, RiverNodes.ToArray(), ref outT);
+        DalsaTec.Gaea.Engine.SyclFunctions.Rivers.Render(parameters, ref inputs, RiverNodes.ToArray(), ref outT);
 
         // Item1 is the carved terrain on the main output. Items 2 to 5 go to the named outputs
         // that GetCustomColorMap reads back.

@@ -161,6 +161,12 @@ public class Snowfield : Node
         return r.NextSingle(fmin, fmax);
     }
 
+    // Logs the cascade step, as Snowfield.cs does.
+    private static void Control(string step) => Serilog.Log.Information(step);
+
+    /// <summary>The editor's custom colorization of the input, when it sets one.</summary>
+    internal Func<Map, Map> CustomColorizationParameters { get; set; }
+
     /// <summary>
     /// With no colorization parameters, falls back to the cached texture brightened by gamma 0.5,
     /// or null when nothing is cached.

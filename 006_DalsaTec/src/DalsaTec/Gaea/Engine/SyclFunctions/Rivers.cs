@@ -32,6 +32,22 @@ public static class Rivers
     }
 
     /// <summary>
+    /// Runs the SplineTools_Rivers_Render kernel along the nodes: result holds the carved height,
+    /// depth, deposition, migration and channel maps.
+    /// </summary>
+    public static void Render(Parameters parameters, ref (Map, Map) maps, System.Numerics.Vector2[] nodes, ref (Map, Map, Map, Map, Map) result)
+    {
+        var height = maps.Item1.Copy();
+        var reference = maps.Item2?.Copy() ?? height.Copy();
+        var depth = new Map(height.Resolution);
+        var deposition = new Map(height.Resolution);
+        var migration = new Map(height.Resolution);
+        var channel = new Map(height.Resolution);
+        SyclResult.Check(Sycl.Functions.SplineTools_Rivers_Render!.Invoke(Sycl.GetDeviceIdsByTypes(Sycl.DeviceType.Cpu, Sycl.DeviceType.GpuDiscrete, Sycl.DeviceType.GpuIntegrated), height.Data, reference.Data, depth.Data, deposition.Data, migration.Data, channel.Data, nodes, parameters, InteropBridge.defaultInteropBridge), "SplineTools_Rivers_Render");
+        result = (height, depth, deposition, migration, channel);
+    }
+
+    /// <summary>
     /// ValleyMethod is sent as a 4-byte int, with RiverEmbedding as 0.
     /// </summary>
     public enum ValleyRenderingMethod
