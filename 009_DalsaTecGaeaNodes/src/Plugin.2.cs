@@ -18,6 +18,8 @@ namespace DalsaTec.Gaea.Nodes
     public class Plugin : IPlugin
     {
         public string Name => "Official Nodes";
+        /// <summary>Set by the host: the coloured thumbnail of a node's input map, for previews.</summary>
+        public static Func<DalsaTec.Gaea.Engine.Map, DalsaTec.Gaea.Engine.Map> GetNodeThumbnail { get; set; }
         /// <summary>
         /// A new Version object is created on each read, so comparisons against it should use value
         /// equality rather than reference equality.

@@ -164,7 +164,7 @@ public class SRivers : Node
         if (RiverNodes.Count < 3) return null;
         if (State == NodeState.None) return null;
         
-        Map inMap = Plugin.GetNodeThumbnail?.Invoke(In.Map) ?? Colorize.Grayscale();
+        Map inMap = Plugin.GetNodeThumbnail?.Invoke(In.Map) ?? Colorize.Apply(In.Map ?? new Map(context.Resolution, 1), Colorize.Grayscale);
         
         // The depth data is copied because this map is disposed at the end, and the committed
         // output must stay untouched.

@@ -25,7 +25,8 @@ namespace DalsaTec.Gaea.Nodes
             Map modmap = null,
             float modulation = 0.0f,
             float direction = 45.0f,
-            float jitter = 0.45f)
+            float jitter = 0.45f,
+            float detailsStrength = 0.5f)
         {
             // Produce some noise!
             var resolution = map.Resolution.X;
@@ -66,11 +67,13 @@ namespace DalsaTec.Gaea.Nodes
             nx.SetFractalOctaves(octaves);
             nx.SetFrequency(frequency);
             nx.SetFractalLacunarity(roughness);
+            nx.SetFractalGain(detailsStrength);
 
             ny.SetNoiseType(FastNoiseLite.NoiseType.Cellular);
             ny.SetCellularReturnType(FastNoiseLite.CellularReturnType.Distance2Sub);
             ny.SetFractalOctaves(octaves);
             ny.SetFractalLacunarity(roughness);
+            ny.SetFractalGain(detailsStrength);
             ny.SetFrequency(frequency);
 
             switch (noiseType)

@@ -27,6 +27,7 @@ public class FastNoiseLite
     private CellularReturnType _cellularReturn = CellularReturnType.Distance;
     private int _octaves = 3;
     private float _lacunarity = 2f;
+    private float _gain = 0.5f;
     private float _jitter = 1f;
 
     public FastNoiseLite(int seed = 1337) => _seed = seed;
@@ -38,6 +39,7 @@ public class FastNoiseLite
     public void SetCellularReturnType(CellularReturnType type) => _cellularReturn = type;
     public void SetFractalOctaves(int octaves) => _octaves = Math.Max(1, octaves);
     public void SetFractalLacunarity(float lacunarity) => _lacunarity = lacunarity;
+    public void SetFractalGain(float gain) => _gain = gain;
     public void SetJitter(float jitter) => _jitter = jitter;
 
     /// <summary>Writes the noise value of each point of the collection into output.</summary>
@@ -62,7 +64,7 @@ public class FastNoiseLite
         {
             sum += Single(seed++, x, y) * amp;
             norm += amp;
-            amp *= 0.5f;
+            amp *= _gain;
             x *= _lacunarity; y *= _lacunarity;
         }
         return sum / norm;

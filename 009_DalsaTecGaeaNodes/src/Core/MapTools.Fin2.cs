@@ -28,3 +28,9 @@ internal static class Norms
     // Deposits the buildup over the terrain where the mask allows.
     internal static Map GlacialDeposition(Map terrain, Map buildup, Map mask) => Blends.Blend(terrain, buildup, mask);
 }
+
+internal static class Utilities
+{
+    // Levels a map for a node's preview (SRivers.cs autolevels its depth the same way).
+    internal static Map Thumbnail(Map map) => map?.Autolevel();
+}

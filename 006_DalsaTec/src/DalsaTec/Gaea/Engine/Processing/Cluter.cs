@@ -625,6 +625,8 @@ public static class Cluter
 
     internal static Map Cluster(Map map, Color[] colors) => ApplyColorRamp(map, colors);
 
+    internal static Map Cluster(Map map, Vector3[] colors) => ApplyColorRamp(map, colors.Select(c => new Color(c.X, c.Y, c.Z)).ToArray());
+
     internal static Map Execute(Map map, params Color[] colors) => ApplyColorRamp(map, colors);
 
     internal static Map ApplyClusterGradient(Map map, Float4[] gradientData) => ApplyGradient(map, gradientData);
