@@ -731,7 +731,7 @@ public partial class Trees : Node
     /// One-dimensional lower envelope of parabolas. Infinite inputs are not sites. If there are no
     /// finite inputs the output stays infinite.
     /// </summary>
-    private static void DistanceTransform(DistanceScratch scratch, int length)
+    internal static void DistanceTransform(DistanceScratch scratch, int length)
     {
         float[] input = scratch.Input;
         float[] output = scratch.Output;
@@ -925,7 +925,7 @@ public partial class Trees : Node
         b += (tb - b) * weight;
     }
 
-    private sealed class DistanceScratch
+    internal sealed class DistanceScratch
     {
         public readonly float[] Input;
         public readonly float[] Output;

@@ -69,19 +69,8 @@ internal static partial class MapTools
     internal static NativeBindings.MeshPort.MeshHandle ToMesh(this Map map) => NativeBindings.MeshPort.HeightmapToMesh(map);
 
     // Moves each value (taken in 0..1) toward its eased value by amount (0 keeps the map, 1 applies the curve fully), in place.
-    internal static Map ApplyEasing(this Map map, Easing easing, float amount) => map.Each(v =>
-    {
-        float t = Math.Clamp(v, 0f, 1f);
-        float e = easing switch
-        {
-            Easing.EaseIn => t * t,
-            Easing.EaseOut => 1 - (1 - t) * (1 - t),
-            Easing.EaseInOut => t < 0.5f ? 2 * t * t : 1 - 2 * (1 - t) * (1 - t),
-            Easing.QuarticInOut => t < 0.5f ? 8 * t * t * t * t : 1 - 8 * MathF.Pow(1 - t, 4),
-            _ => t,
-        };
-        return v + (e - v) * amount;
-    });
+    internal static Map ApplyEasing(this Map map, Easing easing, float amount) =>
+        map.Each(v => v + (EasingFunctions.Apply(easing, Math.Clamp(v, 0f, 1f)) - v) * amount);
 
     // Colours the mask with the positive values of `positive` laid over it toward white; the mask alone when there are none.
     internal static Map ColorMapPositive(this Map mask, Map positive) =>

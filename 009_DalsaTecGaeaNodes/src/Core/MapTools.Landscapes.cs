@@ -97,14 +97,8 @@ internal static partial class MapTools
     {
         int w = map.Width, h = map.Height;
         var d = map[0].Data;
-        var slope = new float[w * h];
-        for (int y = 0; y < h; y++)
-            for (int x = 0; x < w; x++)
-            {
-                float dx = d[y * w + Math.Min(x + 1, w - 1)] - d[y * w + Math.Max(x - 1, 0)];
-                float dy = d[Math.Min(y + 1, h - 1) * w + x] - d[Math.Max(y - 1, 0) * w + x];
-                slope[y * w + x] = MathF.Sqrt(dx * dx + dy * dy) * w * 0.5f;
-            }
+        var slope = SlopeOf(d, w, h);
+        for (int i = 0; i < slope.Length; i++) slope[i] = slope[i] * w * 0.5f;
         var sorted = (float[])slope.Clone();
         Array.Sort(sorted);
         float threshold = sorted[(int)((1f - Math.Clamp(coverage, 0f, 1f)) * (sorted.Length - 1))];

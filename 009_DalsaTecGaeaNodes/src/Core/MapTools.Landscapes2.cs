@@ -12,14 +12,7 @@ internal static partial class MapTools
         for (int c = 0; c < map.NumberOfChannels; c++)
         {
             var d = map[c].Data;
-            var slope = new float[w * h];
-            for (int y = 0; y < h; y++)
-                for (int x = 0; x < w; x++)
-                {
-                    float dx = d[y * w + Math.Min(x + 1, w - 1)] - d[y * w + Math.Max(x - 1, 0)];
-                    float dy = d[Math.Min(y + 1, h - 1) * w + x] - d[Math.Max(y - 1, 0) * w + x];
-                    slope[y * w + x] = MathF.Sqrt(dx * dx + dy * dy);
-                }
+            var slope = SlopeOf(d, w, h);
             float max = MathF.Max(slope.Max(), 1e-6f);
             for (int i = 0; i < slope.Length; i++) d[i] = 1f - slope[i] / max;
         }

@@ -30,11 +30,9 @@ internal static partial class MapTools
         return map;
     }
 
-    // Slope magnitude (central differences) of the first channel, per pixel.
-    private static float[] SlopeOf(Map map)
+    // Slope magnitude (central differences, edges clamped) of one channel's values, per pixel.
+    internal static float[] SlopeOf(float[] d, int w, int h)
     {
-        int w = map.Width, h = map.Height;
-        var d = map[0].Data;
         var s = new float[w * h];
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
@@ -49,7 +47,7 @@ internal static partial class MapTools
     // Keeps the heights where the terrain is flat: each value times one minus its slope relative to the steepest.
     internal static Map LowSlope(this Map map)
     {
-        var s = SlopeOf(map);
+        var s = SlopeOf(map[0].Data, map.Width, map.Height);
         float max = s.Length > 0 ? s.Max() : 0f;
         if (max <= 0f) return map;
         for (int c = 0; c < map.NumberOfChannels; c++)

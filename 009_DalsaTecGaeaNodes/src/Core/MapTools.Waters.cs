@@ -35,27 +35,13 @@ internal sealed class CrackFilter
         return result;
     }
 
-    // One 1D pass of the lower envelope of parabolas over count values spaced stride apart.
+    // One 1D pass of the lower envelope of parabolas over count values spaced stride apart (the Trees node's transform).
     private static void Lower(float[] f, int start, int stride, int count)
     {
-        var g = new float[count];
-        var v = new int[count];
-        var z = new float[count + 1];
-        for (int i = 0; i < count; i++) g[i] = f[start + i * stride];
-        int k = 0;
-        v[0] = 0; z[0] = float.NegativeInfinity; z[1] = float.PositiveInfinity;
-        for (int q = 1; q < count; q++)
-        {
-            float s;
-            while ((s = ((g[q] + q * q) - (g[v[k]] + v[k] * v[k])) / (2f * (q - v[k]))) <= z[k]) k--;
-            k++; v[k] = q; z[k] = s; z[k + 1] = float.PositiveInfinity;
-        }
-        k = 0;
-        for (int q = 0; q < count; q++)
-        {
-            while (z[k + 1] < q) k++;
-            f[start + q * stride] = (q - v[k]) * (q - v[k]) + g[v[k]];
-        }
+        var scratch = new Trees.DistanceScratch(count);
+        for (int i = 0; i < count; i++) scratch.Input[i] = f[start + i * stride];
+        Trees.DistanceTransform(scratch, count);
+        for (int i = 0; i < count; i++) f[start + i * stride] = scratch.Output[i];
     }
 }
 }

@@ -48,6 +48,7 @@ namespace DalsaTec.Gaea.Engine.Fx.Animation
                 Easing.EaseInOut => t < 0.5f
                     ? 2f * t * t
                     : 1f - 2f * (1f - t) * (1f - t),
+                Easing.QuarticInOut => t < 0.5f ? 8f * t * t * t * t : 1f - 8f * MathF.Pow(1f - t, 4),
                 _ => t
             };
         }
