@@ -13,9 +13,11 @@ public class NodesTests
 {
     // What stops a node here: a hidden table (MissingManifestResourceException), the native compute
     // core (DllNotFoundException), a compute kernel answered by the stand-in device (NodeFailedException).
-    static bool IsStop(Exception e) =>
-        (e is TypeInitializationException or System.Reflection.TargetInvocationException ? e.InnerException : e)
-        is MissingManifestResourceException or DllNotFoundException or EntryPointNotFoundException or NodeFailedException;
+    static bool IsStop(Exception e) => e is NodeFailedException
+        || e.GetBaseException() is MissingManifestResourceException or DllNotFoundException or EntryPointNotFoundException;
+
+    // The engine keeps its settings under LOCALAPPDATA, which Linux does not set.
+    static NodesTests() => Environment.SetEnvironmentVariable("LOCALAPPDATA", Run.TempDir());
 
     [Fact]
     public void TheProgramsRegisterTheNodeLibraryUntilItsNodeListReadsAHiddenTable()
