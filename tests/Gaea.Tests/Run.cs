@@ -21,6 +21,10 @@ internal static class Run
         return p.ExitCode;
     }
 
+    // The engine keeps its settings under LOCALAPPDATA, which Linux does not set.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void SetLocalAppData() => Environment.SetEnvironmentVariable("LOCALAPPDATA", Environment.GetEnvironmentVariable("LOCALAPPDATA") ?? TempDir());
+
     public static string TempDir()
     {
         var dir = Path.Combine(Path.GetTempPath(), "gaea-tests", Guid.NewGuid().ToString("N"));

@@ -16,9 +16,6 @@ public class NodesTests
     static bool IsStop(Exception e) => e is NodeFailedException
         || e.GetBaseException() is MissingManifestResourceException or DllNotFoundException or EntryPointNotFoundException;
 
-    // The engine keeps its settings under LOCALAPPDATA, which Linux does not set.
-    static NodesTests() => Environment.SetEnvironmentVariable("LOCALAPPDATA", Run.TempDir());
-
     [Fact]
     public void TheProgramsRegisterTheNodeLibraryUntilItsNodeListReadsAHiddenTable()
     {
