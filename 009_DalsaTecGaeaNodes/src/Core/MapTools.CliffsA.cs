@@ -12,8 +12,7 @@ namespace DalsaTec.Gaea.Nodes
         // Unit surface normal of a height array at (x, y); z scales height units to pixels.
         internal static Vector3 NormalAt(float[] h, int w, int ht, int x, int y, float z)
         {
-            float dx = h[y * w + Math.Min(x + 1, w - 1)] - h[y * w + Math.Max(x - 1, 0)];
-            float dy = h[Math.Min(y + 1, ht - 1) * w + x] - h[Math.Max(y - 1, 0) * w + x];
+            var (dx, dy) = Diff(h, w, ht, x, y);
             return Vector3.Normalize(new Vector3(-dx * 0.5f * z, -dy * 0.5f * z, 1f));
         }
 

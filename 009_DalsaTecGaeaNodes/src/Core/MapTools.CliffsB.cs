@@ -104,13 +104,14 @@ internal sealed class Directional
         float gain = w / Math.Max(falloff * 10f, 1e-3f);
         result = new Map(resolution);
         var d = result.Data;
+        var hd = h[0].Data;
         Parallel.For(0, ht, y =>
         {
             for (int x = 0; x < w; x++)
             {
-                int x0 = Math.Clamp(x - 1, 0, w - 1), x1 = Math.Clamp(x + 1, 0, w - 1);
-                int y0 = Math.Clamp(y - 1, 0, ht - 1), y1 = Math.Clamp(y + 1, 0, ht - 1);
-                float gx = (h[x1, y] - h[x0, y]) * 0.5f, gy = (h[x, y1] - h[x, y0]) * 0.5f;
+                var (gx, gy) = MapTools.Diff(hd, w, ht, x, y);
+                gx *= 0.5f;
+                gy *= 0.5f;
                 // A slope rising against the wind (gradient opposite to the wind's travel) faces it.
                 float facing = -(gx * dx + gy * dy) * gain;
                 float v = 0.5f + 0.5f * MathF.Tanh(facing);

@@ -30,6 +30,10 @@ internal static partial class MapTools
         return map;
     }
 
+    // Central differences of row-major values at (x, y), edges clamped: the change across two pixels in x and in y.
+    internal static (float dx, float dy) Diff(float[] d, int w, int h, int x, int y) =>
+        (d[y * w + Math.Min(x + 1, w - 1)] - d[y * w + Math.Max(x - 1, 0)], d[Math.Min(y + 1, h - 1) * w + x] - d[Math.Max(y - 1, 0) * w + x]);
+
     // Slope magnitude (central differences, edges clamped) of one channel's values, per pixel.
     internal static float[] SlopeOf(float[] d, int w, int h)
     {
@@ -37,8 +41,7 @@ internal static partial class MapTools
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                float dx = d[y * w + Math.Min(x + 1, w - 1)] - d[y * w + Math.Max(x - 1, 0)];
-                float dy = d[Math.Min(y + 1, h - 1) * w + x] - d[Math.Max(y - 1, 0) * w + x];
+                var (dx, dy) = Diff(d, w, h, x, y);
                 s[y * w + x] = MathF.Sqrt(dx * dx + dy * dy);
             }
         return s;
@@ -102,8 +105,7 @@ internal static partial class MapTools
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                float dx = d[y * w + Math.Min(x + 1, w - 1)] - d[y * w + Math.Max(x - 1, 0)];
-                float dy = d[Math.Min(y + 1, h - 1) * w + x] - d[Math.Max(y - 1, 0) * w + x];
+                var (dx, dy) = Diff(d, w, h, x, y);
                 var n = Vector3.Normalize(new Vector3(-dx * height, -dy * height, step));
                 if (handedness == Handedness.Left) n.Y = -n.Y;
                 if (upAxis == UpAxis.YUp) n = new Vector3(n.X, n.Z, n.Y);

@@ -66,9 +66,8 @@ internal static partial class MapTools
             {
                 for (int x = 0; x < w; x++)
                 {
-                    float dx = (d[y * w + Math.Min(w - 1, x + 1)] - d[y * w + Math.Max(0, x - 1)]) * 0.5f * strength * w;
-                    float dy = (d[Math.Min(h - 1, y + 1) * w + x] - d[Math.Max(0, y - 1) * w + x]) * 0.5f * strength * h;
-                    r[y * w + x] += MathF.Max(0f, Vector3.Dot(Vector3.Normalize(new Vector3(-dx, -dy, 1f)), light)) / n;
+                    var (dx, dy) = Diff(d, w, h, x, y);
+                    r[y * w + x] += MathF.Max(0f, Vector3.Dot(Vector3.Normalize(new Vector3(-dx * 0.5f * strength * w, -dy * 0.5f * strength * h, 1f)), light)) / n;
                 }
             });
         }

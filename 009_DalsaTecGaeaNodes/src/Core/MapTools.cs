@@ -435,11 +435,13 @@ internal static class MapTools2
     {
         int w = map.Width, h = map.Height;
         var result = new Map(map.Resolution);
+        var d = map[0].Data;
         for (int y = 0; y < h; y++)
             for (int x = 0; x < w; x++)
             {
-                float dx = (map[Math.Min(w - 1, x + 1), y] - map[Math.Max(0, x - 1), y]) * w * 0.5f;
-                float dy = (map[x, Math.Min(h - 1, y + 1)] - map[x, Math.Max(0, y - 1)]) * h * 0.5f;
+                var (dx, dy) = MapTools.Diff(d, w, h, x, y);
+                dx *= w * 0.5f;
+                dy *= h * 0.5f;
                 result[x, y] = Band(MathF.Atan(MathF.Sqrt(dx * dx + dy * dy)) / (MathF.PI / 2f), min, max, falloff);
             }
         return result;
