@@ -1515,7 +1515,7 @@ internal static partial class ProjectSession
     internal static void AutoSaveProject(string note = "", string path = null)
     {
         Log.Information(ResourceStrings.LookupString(24397) + path);
-        OnSaveStateChanged(SaveMode.Manual);
+        OnSaveStateChanged(SaveMode.Autosave);
         try
         {
             if (string.IsNullOrEmpty(path))
@@ -1535,7 +1535,7 @@ internal static partial class ProjectSession
             // LastSaveTime and the completion event are updated only after a successful write.
             // Failures are logged and not raised to the caller.
             LastSaveTime = DateTime.Now;
-            OnSaveCompleted(SaveMode.Manual, path, note);
+            OnSaveCompleted(SaveMode.Autosave, path, note);
         }
         catch (Exception ex)
         {

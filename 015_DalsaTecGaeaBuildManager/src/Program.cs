@@ -26,7 +26,7 @@ public static class Program
         try
         {
             // Both roles read the network settings (port, known workers) from the preferences.
-            NodeRegistry.LoadPreferences();
+            PluginRegistry.LoadPreferences();
             if (Args.worker)
                 await WorkerApp.RunAsync();
             else

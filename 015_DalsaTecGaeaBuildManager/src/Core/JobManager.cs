@@ -31,7 +31,7 @@ public static class JobManager
     
     public static void LoadWorkers()
     {
-        var knownWorkers = NodeRegistry.Preferences.Network.KnownWorkers.ToArray();
+        var knownWorkers = PluginRegistry.Preferences.Network.KnownWorkers.ToArray();
         var validAddresses = new List<(IPAddress Address, int Port)>();
 
         foreach (var item in knownWorkers)
@@ -64,7 +64,7 @@ public static class JobManager
     {
         try
         {
-            NodeRegistry.LoadPreferences();
+            PluginRegistry.LoadPreferences();
         }
         catch (Exception)
         {

@@ -20,7 +20,7 @@ public class WorkerServer
         }
         else
         {
-            _listener.Prefixes.Add($"http://+:{NodeRegistry.Preferences.Network.Port}/");
+            _listener.Prefixes.Add($"http://+:{PluginRegistry.Preferences.Network.Port}/");
         }
     }
 
