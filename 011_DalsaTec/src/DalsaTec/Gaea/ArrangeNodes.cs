@@ -164,11 +164,11 @@ internal class MetaGrid
 		Int2 firstChildPosition = GetFirstChildPosition(parentPos);
 		int x = firstChildPosition.X;
 
-		// Raises the start column to that of any already-placed node resolved from the inputs, so
-		// children never start left of it.
+		// Raises the start column to that of any already-placed node feeding the inputs (the
+		// connection's upstream node), so children never start left of it.
 		foreach (Port port in node.Ins)
 		{
-			var n = port.Connections.Count > 0 && port.Parent is VariableNode v ? v.Targets[0].Parent : port.Parent;
+			var n = port.Connection?.Target?.Parent ?? port.Parent;
 			if(n is not null && OrganizedNodes.ContainsKey(n.Id))
 			{
 				x = Math.Max(x, OrganizedNodes[n.Id].X);

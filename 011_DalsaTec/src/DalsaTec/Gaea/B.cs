@@ -26,7 +26,7 @@ namespace DalsaTec.Gaea
 	// Build Engine
 	
 	// ReSharper disable once InconsistentNaming
-	internal static class B
+	internal static partial class B
 	{
 		#region Fields
 
@@ -55,7 +55,7 @@ namespace DalsaTec.Gaea
 			set
 			{
 				_showOverlay = value;
-				O.View3D.OverlayView.ReloadCurrent();
+				Task.Run(Rerender);
 			}
 		}
 		
@@ -106,7 +106,7 @@ namespace DalsaTec.Gaea
 				O.ViewportArea.HideProgress();
 				// A cached export is offered only for the file node with EXR output at or below
 				// 8192, and only when every node has already exported or failed.
-				if (PGraph.CurrentNode == PGraph.Filename && EngineFacade.BuildDefinition.Output.Type == OutputType.EXR && EngineFacade.BuildDefinition.Sizing.Resolution <= 8192 &&
+				if (PGraph.CurrentNode?.Id == PGraph.BuildNodeId && EngineFacade.BuildDefinition.Output.Type == OutputType.EXR && EngineFacade.BuildDefinition.Sizing.Resolution <= 8192 &&
 				    G.Nodes.All(x => x.State is NodeState.Exported or NodeState.Error))
 				{
 					var saveCachedResult = await O.Shell.Dispatcher.InvokeAsync(() =>
@@ -247,9 +247,9 @@ namespace DalsaTec.Gaea
 		
 		internal static void LoadOverlay(string filename)
 		{
-			OverlayMap = ImageService.LoadOverlayMap(filename);
-			OverlayMap = Transformer.Resize(OverlayMap, O.Viewport3DArea.GetActual());
-			O.View3D.OverlayView.ReloadCurrent();
+			OverlayMap = FileUtils.LoadHeightmap(filename, true, true);
+			OverlayMap = Transformer.Resize(OverlayMap, O.Viewport3DArea.GetActual(false).Resolution);
+			Task.Run(Rerender);
 		}
 
 		internal static Map ApplyOverlay(Map hdrRender)
@@ -257,9 +257,9 @@ namespace DalsaTec.Gaea
 			PreviewOverlayMap = OverlayMap;
 			// In region view the overlay is cropped to the viewed region and resized to the
 			// viewport's resolution so it lines up pixel for pixel with the render.
-			if (O.Viewport2DArea.CurrentResolution == CurrentPortion.Region)
+			if (PGraph.CurrentPortion == CurrentPortion.Region)
 			{
-				PreviewOverlayMap = OverlayMap.Sample(O.Viewport2DArea.Viewport.Region);
+				PreviewOverlayMap = TileMapper.CropRegionMap(OverlayMap, (Region)Terrain.Region);
 				if (PreviewOverlayMap.Resolution != O.Viewport2DArea.CurrentResolution)
 				{
 					PreviewOverlayMap = Transformer.Resize(PreviewOverlayMap, O.Viewport2DArea.CurrentResolution);
@@ -385,7 +385,6 @@ namespace DalsaTec.Gaea
 			}
 			B.Current = renderer;
 			
-			Viewport3D.ViewerTessellation.LightingCallback = Current.GetCluttedMap;
 			var map = O.Viewport3DArea.GetActual(false).Copy();
 			Current.Render(ref map, null);
 			
@@ -439,12 +438,10 @@ namespace DalsaTec.Gaea
 			if (PGraph.CurrentNode == null) return;
 			if (IsWaiting || O.IsLoading ) return;
 			
-			var tmpNode = PGraph.CurrentNode == PGraph.Filename
-				? PGraph.CurrentNode
-				: Katon.GetNode(PGraph.CurrentNode);
+			var tmpNode = PGraph.CurrentNode;
 				
 			if (tmpNode == null) return;
-			PGraph.SynchronizeState(tmpNode.Thumbprint);
+			PGraph.RefreshNodeStates();
 			Current.Render(tmpNode,
 				tmpNode?.GetPort(O.Shell.Viewport2DArea?.CurrentPort) ?? tmpNode?.Out);
 		}
@@ -587,14 +584,14 @@ namespace DalsaTec.Gaea
 							continue;
 						}
 
-						if (!Katon.CacheDrained)
+						if (BuildOrchestrator.IsBuildPending)
 						{
-							Katon.CleanupPipeline();
+							Cancellation.RequestCancel();
 						}
 
-						// Polls about every 16 ms until the pipeline cache is drained; there is no
-						// timeout, so the loop waits as long as draining takes.
-						while (!Katon.CacheDrained)
+						// Polls about every 16 ms until the running build has ended; there is no
+						// timeout, so the loop waits as long as the build takes.
+						while (BuildOrchestrator.IsBuildPending)
 						{
 							await Task.Delay(16).ConfigureAwait(false);
 						}
@@ -617,7 +614,7 @@ namespace DalsaTec.Gaea
 							request.Completion?.TrySetResult();
 							continue;
 						}
-						Katon.DumpLog();
+						Cancellation.Restart();
 						BuildOrchestrator.BuildNode(request.Node, request.Invalidate);
 						request.Completion?.TrySetResult();
 					}
@@ -632,7 +629,6 @@ namespace DalsaTec.Gaea
 					catch (Exception e)
 					{
 						Log.Error(e, $"{request.Node.Name} {request.Node.Id} >> ");
-						Katon.DumpLog();
 						request.Completion?.TrySetException(e);
 					}
 				}

@@ -4,7 +4,7 @@ using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea;
 
-internal static class EngineFacade
+internal static partial class EngineFacade
 {
     internal static Project Project => ProjectSession.project;
     internal static Terrain Terrain => ProjectSession.Terrain;

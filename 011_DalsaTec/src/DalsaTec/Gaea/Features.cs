@@ -6,7 +6,7 @@ namespace DalsaTec.Gaea
 	/// Process-wide feature switches read by the editor; each holds its default until something
 	/// sets it at runtime.
 	/// </summary>
-	public static class Features
+	public static partial class Features
 	{
 		/// <summary>
 		/// Off by default, so the editor uses its standard control instead of a dropdown.

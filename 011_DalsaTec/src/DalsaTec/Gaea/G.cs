@@ -5,7 +5,7 @@ using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea;
 
-internal static class G
+internal static partial class G
 {
     static G()
     {

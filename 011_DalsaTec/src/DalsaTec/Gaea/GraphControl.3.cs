@@ -69,18 +69,15 @@ namespace DalsaTec.Gaea
             #endregion
 
             SourceUpdated?.Invoke(this);
-
-            CurrentProject.Git.UpdateGitPanel();
         }
 
         internal void CycleRenderIntent()
         {
-            // Takes a snapshot of the selection with ToArray, because switching intent and marking
-            // nodes stale could change the selection while it is being iterated.
+            // Takes a snapshot of the selection with ToArray, because switching intent could change
+            // the selection while it is being iterated.
             foreach (var node in Selection.Nodes.ToArray())
             {
                 SwitchRenderIntent(node.Node);
-                O.Project.Git.MarkNodeStale(node.Node);
             }
         }
 
@@ -476,6 +473,9 @@ namespace DalsaTec.Gaea
         #endregion
 
         #region File Dropping
+        /// <summary>Dropped files of these extensions become Import nodes of the matching mode (meshes).</summary>
+        private static readonly Dictionary<ImportMode, string> SupportedImportTypes = new() { [ImportMode.Object] = ".obj" };
+
         internal void DropFiles(DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
@@ -483,9 +483,9 @@ namespace DalsaTec.Gaea
                 string[]? files = (string[]?)e.Data.GetData(DataFormats.FileDrop);
                 if (files != null)
                 {
-                    // Two or more files recognised as a material set become one TileInput named
+                    // Two or more files recognised as one tile set become one TileInput named
                     // after the first file, and no per-file import is done.
-                    if (files.Length >= 2 && SubstanceSet.IsSubstanceSetMaterial(files))
+                    if (files.Length >= 2 && TilingHelpers.AreFilesSameSet(files))
                     {
                         TileInput tile = new TileInput
                         {
@@ -503,7 +503,7 @@ namespace DalsaTec.Gaea
                     {
                         string ext = System.IO.Path.GetExtension(dragFile);
 
-                        if (SupportedFormats.Contains(ext))
+                        if (Shell.SupportedFileFormats.Contains(ext))
                         {
                             Import impNode = new Import
                             {
@@ -879,6 +879,7 @@ namespace DalsaTec.Gaea
             base.OnApplyTemplate();
             GraphCanvas = (Canvas)Template.FindName("PART_Graph", this);
             Viewport = (Canvas)Template.FindName("PART_Viewport", this);
+            GraphCanvas.RenderTransform = Transform;
 
             MouseWheel += Graph_MouseWheel;
 

@@ -676,7 +676,6 @@ public sealed partial class GraphControl : Control
 		target.PortalState = source.PortalState;
 		target.Name        = source.Name;
 		target.Type        = source.Type;
-		target.SetPortType();
 		return target;
 	}
 	internal Connection CopyConnection(Connection con) => new() { Parent = con.Parent == null ? null : CopyPort(con.Parent), Target = con.Target == null ? null : CopyPort(con.Target) };

@@ -406,7 +406,6 @@ namespace DalsaTec.Gaea
 				// A single undo entry is recorded for the whole batch. Recording is then paused so
 				// each node added does not push its own entry. The finally block always resumes
 				// recording, even when creation throws.
-				U.ResetIndex();
 				U.Add(U.GraphModified("Multiple nodes inserted in connection."));
 				U.IsRecording = false;
 
@@ -428,7 +427,6 @@ namespace DalsaTec.Gaea
 			}
 			finally
 			{
-				U.EnableIndex();
 				U.IsRecording = true;
 				this.IsInterjectMode = false;
 				this.ConnectNodes = false;
@@ -438,7 +436,6 @@ namespace DalsaTec.Gaea
 		private void HandleMultipleConnectedItems(FoundItem[] items)
 		{
 
-			U.ResetIndex();
 			U.Add(U.GraphModified($"Multiple nodes added."));
 			U.IsRecording = false;
 
@@ -483,8 +480,6 @@ namespace DalsaTec.Gaea
 			}
 			finally
 			{
-				U.EnableIndex();
-
 				O.EnableEvents();
 
 				if (lastCreatedNode != null)
@@ -599,7 +594,7 @@ namespace DalsaTec.Gaea
 						break;
 					}
 
-					var _node = Terrain.GetNodeInstance(PluginRegistry.Metadata["Macro"].Instance);
+					var _node = PluginRegistry.Metadata["Macro"].Create();
 
 					if (_node is Macro macro)
 					{
@@ -756,7 +751,7 @@ namespace DalsaTec.Gaea
 				}
 				else
 				{
-					var metadata = Terrain.MacroMetadata[name];
+					var metadata = PluginRegistry.Macros[name];
 					newNode = new Macro
 					{
 						Name = metadata.Name,
@@ -776,7 +771,7 @@ namespace DalsaTec.Gaea
 					}
 				}
 
-				Terrain.SetupNodePorts(newNode, autoID: true);
+				newNode.AddNode();
 				// need to transfer the mask visual state and the mask port state
 				// delete and create a new port
 				if (node.IsMaskable && node.IsMasked)
@@ -840,9 +835,8 @@ namespace DalsaTec.Gaea
 				// The old node is removed from the model before the new element is added. The old
 				// element is deleted only after the connections have been rebuilt onto the new
 				// one.
-				Util.RemoveNode(node);
-				Terrain.RemoveFromGroup(node);
-				Terrain.RemoveNode(node);
+				if (IsPartOfAnyGroup(node)) GetElementGroup(el)?.Group.Children.Remove(node.Id);
+				node.RemoveNode();
 
 				var pos = el.Position;
 				// Adding without selecting.
@@ -873,7 +867,7 @@ namespace DalsaTec.Gaea
 
 			this.ClearConnectionReferences();
 			O.EnableEvents();
-			Terrain.Refresh();
+			ProjectSession.RequestRefresh();
 		}
 		private void RecreateConnectionsElements(Node node, List<ConnectionElement> outCons)
 		{
@@ -937,7 +931,7 @@ namespace DalsaTec.Gaea
 				return;
 			}
 
-			var nodeElement = this.AddNode(Terrain.SetupNodePorts(node), new Float2((float)this.MousePos.X, (float)this.MousePos.Y));
+			var nodeElement = this.AddNode(node.AddNode(), new Float2((float)this.MousePos.X, (float)this.MousePos.Y));
 			this.PanToNodeIfRequired(nodeElement);
 			RemoveDraggedConnection();
 			RemoveConnectionVisual();

@@ -51,10 +51,9 @@ public sealed partial class GraphControl : Control
         if (FromNode != null && FromPort != null)
         {
             ToNode = newNode;
-            // A node whose type carries the Out flag is wired through its first input; otherwise
-            // through its first output, so the dragged connection lands on the side that can
-            // accept it.
-            ToPort = ToNode?.Node.Type.HasFlag(PortType.Out) == true ? newNode?.InPort(0) : newNode?.OutPort(0);
+            // A drag from an Out port is wired to the new node's first input; a drag from an input
+            // to its first output, so the dragged connection lands on the side that can accept it.
+            ToPort = FromPort.IsOut() ? newNode?.InPort(0) : newNode?.OutPort(0);
             O.EnableEvents();
             CreateConnection(false);
         }

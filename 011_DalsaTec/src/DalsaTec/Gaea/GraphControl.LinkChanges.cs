@@ -124,7 +124,7 @@ public sealed partial class GraphControl
         {
             case NodeElement nodeElement:
                 {
-                    O._O.SaveVia(nodeElement.Node);
+                    ProjectSession.MarkModified();
                     DeleteNodeElement(nodeElement);
                     break;
                 }
@@ -132,7 +132,7 @@ public sealed partial class GraphControl
                 {
                     // Issues with delete via connection, need to rebuild with 
                     // All nodes in the stack if connection was in a stack
-                    O._O.SaveVia(connectionElement.Connection.Parent.Parent);
+                    ProjectSession.MarkModified();
                     DeleteConnection(connectionElement, true);
                     break;
                 }
@@ -195,7 +195,7 @@ public sealed partial class GraphControl
                             // ClearConnections looks nodes up by their id.
                             ClearConnections(nodeElement);
 
-                            O._O.SaveVia(nodeElement.Node);
+                            ProjectSession.MarkModified();
 
                             // Read before removal, because stack membership is resolved from the
                             // element afterwards.
@@ -225,7 +225,7 @@ public sealed partial class GraphControl
                                 var inNode = connectionElement.Connection?.Parent?.Parent;
                                 if (targetNode != null && inNode != null)
                                 {
-                                    O._O.SaveVia(connectionElement.Connection?.Parent?.Parent);
+                                    ProjectSession.MarkModified();
                                 }
                             }
                             catch (Exception)
@@ -582,6 +582,16 @@ public sealed partial class GraphControl
 
 
     #region Portal
+    /// <summary>The publishing portal outputs of every graph tab (what an input can link to as a portal).</summary>
+    internal Port[] GetPortals() => [.. ProjectSession.Terrain.Nodes.Values.SelectMany(n => n.Outs.Where(p => p.IsPublishing))];
+
+    /// <summary>
+    /// The nodes of this graph that can feed an input of <paramref name="node"/>: every other node
+    /// with an output whose branch (itself and its upstream) does not hold node, so no cycle forms.
+    /// </summary>
+    internal Node[] GetViableConnections(Node node) =>
+        node == null ? [] : [.. Nodes.Where(n => n.Id != node.Id && n.Outs.Length > 0 && !n.GetBranch().Contains(node.Id))];
+
     public void RemovePortal(PortElement portElement)
     {
         // Get all connections where output matches provided input
@@ -682,9 +692,6 @@ public sealed partial class GraphControl
         {
             NodeSize = NodeSize.Compact
         };
-        MemoryLink.GraphAdd(chokepoint);
-
-
         // Create and connect the proxy node
         var xform = O.Graph.AddNode(MemoryLink.NodeAdd(chokepoint), graphPosition, true);
         xform.Node.Name = p.Name;

@@ -194,6 +194,57 @@ public sealed partial class GraphControl : Control
     private readonly TranslateTransform TranslateTransform;
     private readonly ScaleTransform     ScaleTransform;
 
+    /// <summary>
+    /// Builds what the rest of the control reads before its template applies: the element lists,
+    /// the selection, the view transform (scale, then translate, at zoom 1), the grid options, the
+    /// snap guides, the node search, the rename popup and the select action that takes the mouse.
+    /// </summary>
+    public GraphControl()
+    {
+        Source = new(500);
+        Groups = new(50);
+        Connections = new(500);
+        Notes = new(4);
+        Elements = new(500);
+        AffectedConnections = [];
+        CopiedNodes = [];
+        SourceNodes = [];
+        RelativePos = [];
+        StackedNodes = [];
+        Selection = new Controls.Interactions.Selection();
+        Selection.SelectionChanged += Selection_SelectionChanged;
+
+        ScaleTransform = new ScaleTransform();
+        TranslateTransform = new TranslateTransform();
+        Transform = new TransformGroup { Children = { ScaleTransform, TranslateTransform } };
+        ViewportZoom = 1;
+        sx.Completed += Sx_Completed;
+
+        GridUnit = User.Options.Graph.GridSize;
+        ShowGrid = User.Options.Graph.ShowGrid;
+        SnapToGrid = User.Options.Graph.SnapToGrid;
+        SnapToItems = User.Options.Graph.SnapToItems;
+        CursorPush = Cursors.ScrollWE;
+        SnapLine1 = new System.Windows.Shapes.Line();
+        SnapLine2 = new System.Windows.Shapes.Line();
+
+        SearchX = new SearchBase(this);
+        SearchX.Closed += SearchX_Closed;
+        // The stacks' own node search, so their handler does not share the graph's.
+        ReusableSearchX = new SearchBase(this);
+        editablePopup = new EditablePopup();
+        editablePopup.EditSuccess += EditablePopup_EditSuccess;
+        ChangeAction(Controls.Interactions.Actions.Select);
+
+        // A button released outside the graph still ends a box selection.
+        Loaded += (_, _) =>
+        {
+            if (Window.GetWindow(this) is not { } window) return;
+            window.PreviewMouseUp -= GlobalMouseUp;
+            window.PreviewMouseUp += GlobalMouseUp;
+        };
+    }
+
     public static readonly DependencyProperty IsZoomedOutProperty =
         DependencyProperty.Register(
             nameof(IsZoomedOut),
@@ -351,8 +402,8 @@ public sealed partial class GraphControl : Control
         IsAddingNode = true;
         nodeElement.Loaded += NodeElement_Loaded;
         IsAddingNode = false;
-        // Load runs after the element is in the graph and registered in Source.
-        node.Load();
+        // Reconstruct runs after the element is in the graph and registered in Source.
+        node.Reconstruct();
         if (select)
         {
             nodeElement.Select();
@@ -875,12 +926,12 @@ public sealed partial class GraphControl : Control
         AffectedConnections.Add(connectionElement);
         ConveyRenderIntent();
         OnSourceUpdated();
-        Analytics.TrackConnection(FromNode.Node.Name, FromPort.Port.Name, ToNode.Node.Name);
-        // The bind request goes to the service only while events are enabled; the visual
-        // connection and the undo step are recorded either way.
+        UsageStatistics.RecordConnection(FromNode.Node.Name, FromPort.Port.Name, ToNode.Node.Name);
+        // The link is announced to the graph hub (G.AfterNodeConnected) only while events are
+        // enabled; the visual connection and the undo step are recorded either way.
         if (!O.AreEventsDisabled)
         {
-            Service.OnBindRequested(FromNode.Node, FromPort.Port, ToNode.Node, ToPort.Port);
+            NodeGraphHub.RaiseConnectionLinked(FromNode.Node, FromPort.Port, ToNode.Node, ToPort.Port);
         }
         // Selects the target only for user-initiated connections, so a connection made while
         // adding a node does not take the selection from that node.

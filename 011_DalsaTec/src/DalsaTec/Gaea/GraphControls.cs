@@ -371,9 +371,10 @@ public sealed partial class GraphControl : Control
                 ne.UpdatePorts();
             }
 
+            // Each pasted node gets a new thumbprint id, so it is not taken for its source.
             foreach (Node n in CopiedNodes)
             {
-                Node.SelectNewIDs(n);
+                n.Touch();
             }
 
             // A cut is pasted only once; clearing CopiedNodes here makes any later paste return
@@ -464,7 +465,7 @@ public sealed partial class GraphControl : Control
                     parent.Construct();
                     PortElement pe = target.GetPort(t.Name);
                     PortElement peParent = parent.GetPort(p.Name);
-                    Node.AddPrecedingConnection(peParent.Port);
+                    peParent.Port.UpdateConnectionRecord();
                     ce.Pairing = new Pairing(in pe, in target, in parent, in peParent);
 
                     ce.ApplyTemplate();

@@ -237,7 +237,7 @@ namespace DalsaTec.Gaea
                 Group.IsLocked = IsLocked = true;
             }
 
-            O.Main.SetI_O();
+            ProjectSession.MarkModified();
             RaiseGroupPropertiesChanged("IsLocked");
         }
 
@@ -881,7 +881,7 @@ namespace DalsaTec.Gaea
                 UpdateStackEntryPoint();
             }
 
-            O.Main.SetI_O();
+            ProjectSession.MarkModified();
         }
 
 
@@ -947,7 +947,7 @@ namespace DalsaTec.Gaea
 
             UpdateStackEntryPoint();
 
-            O.Main.SetI_O();
+            ProjectSession.MarkModified();
         }
 
         public override bool Locked => Group.IsLocked;
@@ -1013,7 +1013,7 @@ namespace DalsaTec.Gaea
                 // Create the node and add it next to the current last node before
                 // the stack bounds are resized.
                 Node cloned = O.Graph.CreateNodeInstance(O.Graph.GetNodeFromFoundItem(item), item)
-                    .CloneForStackPlacement(true);
+                    .AddNode();
                 var ne = O.Graph.AddNode(cloned);
                 nodesToStack.Add(ne);
             }
@@ -1290,7 +1290,7 @@ namespace DalsaTec.Gaea
             }
 
             Graph.RedrawConnections();
-            O.Main.SetI_O();
+            ProjectSession.MarkModified();
         }
 
         internal float GetMaxNodeHeight()
@@ -1511,12 +1511,12 @@ namespace DalsaTec.Gaea
 
             NodeElement firstAfter = GetOrderedStackNodes().First();
 
-            // When the head of the stack changes, the new first node has outputs disabled and is
-            // cooked again so it picks up its new upstream input.
+            // When the head of the stack changes, the new first node has its outputs invalidated and
+            // is built again so it picks up its new upstream input.
             if (previousFirstNode is not null && previousFirstNode.Id != firstAfter.Id)
             {
-                O.Graph.Engine.DisableOutputs(firstAfter.Node);
-                O.Graph.Engine.Cook(firstAfter.Node);
+                firstAfter.Node.InvalidateNode();
+                firstAfter.Node.SafelyBuildNode();
             }
         }
 

@@ -269,7 +269,7 @@ namespace DalsaTec.Gaea
 			{
 				Metadata = metadata,
 			};
-			asset.Terrain = ProjectSession.project.CurrentAsset.Terrain.Clone() as Terrain;
+			asset.Terrain = ProjectSession.project.CurrentAsset.Terrain.CloneObjectThroughJson() as Terrain;
 			// Automation is shared with the open project rather than cloned, so the defaults set
 			// below also change the project's variables.
 			asset.Automation = ProjectSession.project.CurrentAsset.Automation;

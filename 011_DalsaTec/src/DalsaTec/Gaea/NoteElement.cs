@@ -358,6 +358,11 @@ namespace DalsaTec.Gaea{
 
             MiDeleteNote.Click += MiDeleteNote_Click;
             ctxNote.Items.Add(MiDeleteNote);
+
+            // miLock: sets the note's lock flag (Note.IsLocked).
+            miLock = new MenuItem { Header = "Lock", IsCheckable = true, IsChecked = Note.IsLocked };
+            miLock.Click += MiLock_Click;
+            ctxNote.Items.Add(miLock);
             ctxNote.Items.Add(new Separator());
 
             ContextMenu                 = ctxNote;
@@ -365,8 +370,8 @@ namespace DalsaTec.Gaea{
 
         private void MiDeleteNote_Click(object sender,RoutedEventArgs e){
             Graph .ExecuteDelete();
-            App .InvalidateCache();
-            SelectedElement .UpdateChanges();
+            ProjectSession.MarkModified();
+            NodeGraphHub.RaiseNoteChanged(Note);
         }
 
         private void MiEditNote_Click( object sender,RoutedEventArgs e ){
@@ -388,10 +393,10 @@ namespace DalsaTec.Gaea{
             Note .Color = swatchName ;
             var swatch  = ElementHelper .GetSwatch( Note .Color );
             Background = swatch;
-            // Color changes and deletes both clear the app cache and push changes to
-            // SelectedElement, so other views pick them up.
-            App .InvalidateCache();
-            SelectedElement .UpdateChanges();
+            // Color changes and deletes both mark the project modified and announce the note
+            // change, so other views pick them up.
+            ProjectSession.MarkModified();
+            NodeGraphHub.RaiseNoteChanged(Note);
         }
 
         private void CtxNote_Opened( object sender,RoutedEventArgs e )
@@ -445,7 +450,7 @@ namespace DalsaTec.Gaea{
             Graph.Selection.Clear(clearCurrent: false);
             Graph.Selection.Add(this);
             Focus();
-            SelectedElement.Note = Note;
+            PropertiesView.EditNote(Note);
         }
 
         internal void GoToLocation(){

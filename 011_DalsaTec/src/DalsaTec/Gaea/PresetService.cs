@@ -195,8 +195,6 @@ public static class PresetService
             CreatePreset("Transpose", new Combine {Mechanism = BlendMechanism.Transpose}, "tx"),
             CreatePreset("Wizard1", new Wizard {Type = WizardType.Erosion1}, "z1"),
             CreatePreset("Wizard2", new Wizard {Type = WizardType.Erosion2}, "z2"),
-            CreatePreset("EasyErosion", new Wizard {Type = WizardType.EasyErosion}, "ee"),
-            CreatePreset("Anastamosis", new Glaciation {Mode = GlaciationMode.Anastamosis}, "nas"),
             CreatePreset("Crumble", new Glaciation {Mode = GlaciationMode.Crumble}, "cru"),
             CreatePreset("Whorl", new Swirl {Mode = SwirlType.Whorl}, "wh"),
         });

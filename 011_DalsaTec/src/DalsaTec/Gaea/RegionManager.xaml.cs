@@ -411,7 +411,7 @@ public partial class RegionManager
 					}
 
 					// Lets update the node in case changes were made
-					C.UpdateCurrentNode();
+					B.SafelyBuildNode(Glb.SelectedNode);
 				}
 			}
 			catch (Exception)
@@ -536,7 +536,7 @@ public partial class RegionManager
 		// Lets notify that the region's source had a change (the size or list changed)
 		OnRegionSourceUpdated();
 
-		C.UpdateCurrentNode();
+		B.SafelyBuildNode(Glb.SelectedNode);
 	}
 
 	// Function to update all regions (i.e. those in the list)
@@ -609,7 +609,7 @@ public partial class RegionManager
 		// Lets notify that the region's source had a change (the size or list changed)
 		OnRegionSourceUpdated();
 
-		C.UpdateCurrentNode();
+		B.SafelyBuildNode(Glb.SelectedNode);
 	}
 
 	private static void EnsurePositionBounds(Region region)
@@ -662,7 +662,7 @@ public partial class RegionManager
 
 		UpdateRegions();
 
-		C.UpdateCurrentNode();
+		B.SafelyBuildNode(Glb.SelectedNode);
 	}
 
 	// Event trigger
@@ -743,7 +743,7 @@ public partial class RegionManager
 			// Lets enter the render cache
 			BitmapSource bs = await Task.Run(() =>
 			{
-				var renderOutcome = B.Current.GetRender(Glb.Terrain, Glb.Terrain.Out);
+				var renderOutcome = B.Current.GetRender(Glb.ActiveNode, Glb.ActiveNode.Out);
 
 				// When there is no render, the method returns null and the brush is built with no
 				// image.
@@ -755,7 +755,7 @@ public partial class RegionManager
 				// The render is resized to 1024 before the bitmap is sized from its resolution.
 				// The resolution is therefore read after the resize.
 				Transformer.Resize(renderOutcome.Item1, new Resolution(1024),
-					Transformer.ResizeMethod.Gaea);
+					Transformer.ResizeMethod.HighQuality);
 
 				// unpack image bytes
 				int mapRes = renderOutcome.Item1.Resolution.X;

@@ -73,19 +73,17 @@ namespace DalsaTec.Gaea
         {
             // A selected region triggers different work per project portion: Fx refreshes that
             // region's preview, World clears processed engine state and reselects the project's
-            // properties.
-            if (EngineFacade.BuildDefinition.Scope.Portion != null && Project.Current == CurrentPortion.Fx)
+            // properties (the selected node's).
+            if (EngineFacade.BuildDefinition.Scope.Portion != null && PGraph.CurrentPortion == CurrentPortion.Fx)
             {
                 O.Shell.UpdateRegionPreview(EngineFacade.BuildDefinition.Scope.Portion as Region);
             }
-            else if (EngineFacade.BuildDefinition.Scope.Portion != null && Project.Current == CurrentPortion.World)
+            else if (EngineFacade.BuildDefinition.Scope.Portion != null && PGraph.CurrentPortion == CurrentPortion.World)
             {
-                EngineUpdate.ClearProcessed();
-                // Project.Current has already been compared to World above, so this check only
-                // guards the call against null.
-                if (Project.Current != null)
+                BuildOrchestrator.ResetAllNodes();
+                if (PGraph.SelectedNode != null)
                 {
-                    FxWindow.SelectProperties(Project.Current, true);
+                    O.PropertyArea.ChangeTarget(PGraph.SelectedNode);
                 }
             }
 

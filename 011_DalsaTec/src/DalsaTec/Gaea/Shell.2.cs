@@ -62,7 +62,7 @@ public partial class Shell
             try
             {
                 // Load the baked cache.
-                CommandLoadBakeCache(true);
+                LoadBakedCache(true);
                 Project.RefreshMessages();
             }
             catch (Exception e)
@@ -289,26 +289,26 @@ public partial class Shell
     internal async void CommandBuildHQ()
     {
         // build node HQ scripts
-        Recreate8KPreview(Project.RootNode);
+        Recreate8KPreview(O.ActiveNode);
         Project.RefreshMessages();
 
-        // Start build.
-        O.BuildManager.StartBuild();
+        // Start build (the 8K build of the active node).
+        BuildNode(null);
     }
 
     internal async void CommandBuildSpecResolution(int resolution)
     {
         // build node HQ scripts
-        Recreate8KPreview(Project.RootNode);
+        Recreate8KPreview(O.ActiveNode);
         Project.RefreshMessages();
 
         // Calculate the progress amount needed.
         var res   = resolution.ToRes();
         // The estimate at the requested resolution decides whether the RAM check warns; anything
         // but Yes cancels the build.
-        var capacity = DependencyTracker.EstimateBakeSize(Project, res);
+        var capacity = NodeCacheBaker.CountAndSize(O.ActiveNode, res);
 
-        if (!Ram.Check(capacity.Memory))
+        if (!HasRamFor(capacity.resolutionLength))
         {
             var result = MboxService.MBox(this, Messages.Shell_Build_HighRamOperation_ContinueQ, Messages.Shell_Build_HighRamOperation_Title,
                 MessageBoxButton.YesNoCancel, QTaskDialogIcon.Warning).Result;
@@ -316,14 +316,12 @@ public partial class Shell
                 return;
         }
 
-        O.BuildManager.StartBuild(res);
+        BuildNodeBakeQuality(resolution);
     }
 
     internal static void Recreate8KPreview(Node node)
     {
         var res8K = 8192.ToRes();
-        // A node holding only a preview cache is flushed before its outputs are rebuilt.
-        if (node.CacheStatus == NodeCacheStatus.Preview) node.FlushCache();
         foreach (var p in node.Outs)
         {
             var cache = U.Cache(node.Id, p.Name);
@@ -358,19 +356,7 @@ public partial class Shell
 
     private static void CommandOpenBuildFolder()
     {
-        var windowInfo = new WindowInformation
-        {
-            Folder = EngineFacade.BuildDefinition.Output.Destination,
-            Port = UserInterface.Port,
-            File = Project.CurrentFile,
-        };
-
-        // Only the last assignment, Scope.Portion, is left in Destination when the path is built.
-        windowInfo.Destination = Project.CompleteOutput;
-        windowInfo.Destination = Project.CurrentFile;
-        windowInfo.Destination = Project.Scope.Portion;
-
-        var build = new WindowPath(windowInfo).GetBuildOutputPath();
+        var build = Project.CompleteOutput;
         // Walks up the parent folders until one exists, so Explorer opens the nearest existing
         // ancestor of the build output. GetDirectoryName returns null at the root, which ends the
         // loop.
@@ -429,8 +415,6 @@ public partial class Shell
         if (!U.UndoList.Any())
             return;
 
-        // Resource usage tracking is suspended before the undo runs.
-        ResourceUsageScope.Suspend();
         var items = U.UndoList;
         U.Undo(items[^1].Id);
         O.Graph.RedrawConnections();

@@ -65,6 +65,7 @@ namespace DalsaTec.Gaea
         private void CommandToggleTilePreview()
         {
             Log.Verbose("action-CD65A0");
+            new Dialogs.TilePreviewDialog { Owner = this }.ShowDialog();
         }
 
         private void CommandBatchBuild()
@@ -129,9 +130,9 @@ namespace DalsaTec.Gaea
             // The resolution carried over is capped at the default, never raised.
             ProjectSession.State.Sizing.Resolution = Math.Min(ProjectSession.State.Sizing.Resolution, ProjectSession.defaultResolution.X);
             B.ClearViewport();
-            NodeViewer.ClearCache();
+            ProjectSession.ClearThumbprintBuffers();
             UpdateProjectName(ProjectSession.Filename);
-            BuildState.Metadata = null;
+            ProjectSession.projectMetadata.Clear();
             ProjectSession.CurrentPortion = CurrentPortion.Unknown;
             ResetRegionPreviewMenu();
             GraphArea.Reset(false);
@@ -155,7 +156,7 @@ namespace DalsaTec.Gaea
         private bool PreventCloseWhileBuilding()
         {
             Log.Verbose("action-911C35");
-            if(BuildState.IsBuilding && MboxService.MBox(this, "Nodes are building, are you sure you want close the existing project?", "Nodes are building?", MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result== QTaskDialogButtonResult.Yes)
+            if(BuildOrchestrator.IsBuildPending && MboxService.MBox(this, "Nodes are building, are you sure you want close the existing project?", "Nodes are building?", MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result== QTaskDialogButtonResult.Yes)
                 return true;
             return false;
         }
@@ -203,7 +204,7 @@ namespace DalsaTec.Gaea
                     // The progress dialog is shown for the duration of the freeze and closed when
                     // disposed at the end of this block.
                     using var dialog = new Dialogs.ProgressDialog("Freezing Cached Data to Disk", "Please wait, this may take some time...", false);
-                    DiskCache.Freeze();
+                    NodeCacheManager.OffloadCompletedNodes();
                 }
             }
 
@@ -355,7 +356,8 @@ namespace DalsaTec.Gaea
                 // is never recorded as recent.
                 return;
             }
-            NodeViewer.CloseAllPreviews();
+            ProjectSession.MarkUnmodified();
+            ProjectSession.PruneThumbprintBuffers();
             SaveThumbnail();
             ChangeFilenameColor(false);
             Shine();
@@ -368,7 +370,7 @@ namespace DalsaTec.Gaea
                 IoHelpers.CopyDirectoryTree(oldCachePath, newCachePath);
                 oldCachePath = "";
             }
-            ProjectSession.SaveRecentFiles();
+            MRULocations.Save();
             User.MRU_TOR.AddItem(fileName, false);
             User.MRU_SUPER.AddItem(fileName, false);
             RecreateMRU();
@@ -456,18 +458,17 @@ namespace DalsaTec.Gaea
         {
             try
             {
-                // Pixel scale is capped at 1 so high-DPI screens do not enlarge the thumbnail.
-                var prev = O.ViewportArea.GetViewportScreenshot(200, null, (float)Math.Min(O.ViewportArea.Viewport.DpiScaleX, 1f));
+                // The viewport is captured at its own size; the thumbnail is fitted to 1024 when written.
+                var prev = await O.Viewport.CaptureScreenshotAsync();
                 var filename = GetScreenshotFilename(PathHelper.GetFileTitle(ProjectSession.ProjectPath));
                 if (filename != null)
                 {
                     var f = prev;
                     try
                     {
-                        await IOHelpers.WriteJpg(System.IO.Path.ChangeExtension(filename, "jpg"), f, 90);
-                        // Disposed only after a successful write. If WriteJpg throws, the
-                        // screenshot is not disposed.
-                        f.Dispose();
+                        await new ThumbnailScope { filename = System.IO.Path.ChangeExtension(filename, "jpg"), rgb = f.Item1, resolution = f.Item2 }.SaveThumbnailAsync();
+                        // Disposed once the write has finished (a failed write is swallowed by it).
+                        f.Item1.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -544,11 +545,11 @@ namespace DalsaTec.Gaea
             var file = d.FileName;
             if (!File.Exists(file)) return;
             var import = new Nodes.Import { Id = O.Graph.GetNextId(), Filename = file };
-            NodeViewer.SelectNode(import, false);
+            PropertiesView.WrapElement(import, false);
             import.Filename = file;
             // The import node is placed at the centre of the visible graph area of the current
             // tab.
-            var tab = ProjectSession.Terrain.GraphTabs[NodeViewer.CurrentIndex].ViewportLocation;
+            var tab = ProjectSession.Terrain.GraphTabs[PropertiesView.SelectedDocumentId].ViewportLocation;
             // Offset by half the graph control's size from the tab's viewport location.
             tab.X += (float)O.Graph.ActualWidth / 2;
             tab.Y += (float)O.Graph.ActualHeight / 2;

@@ -227,7 +227,7 @@ namespace DalsaTec.Gaea
 
                 // The group is resized to fit its contents before AddGroup takes its Position and
                 // Size.
-                group.AutomaticResize();
+                group.AutomaticResize(importedTerrain);
 
                 var newGroup = EntryPoint.Graph.AddGroup(group, group.Position, group.Size, GroupMode.Group);
                 groupIdRemapping.Add(originalId, newGroup.Id);
@@ -614,7 +614,7 @@ namespace DalsaTec.Gaea
             var result = SavePromptResult.Discard;
 
             // The cache note appears in the prompt only when previews are set to persist on save.
-            var cacheInfo = User.Current.Cache.AlwaysSaveCache || Terrain.Runtime.PersistOnSave
+            var cacheInfo = User.Current.Cache.AlwaysSaveCache || EngineFacade.BuildDefinition.Runtime.PersistOnSave
                 ? "Current previews have NOT been cached. You should save unless you want previews to be rebuilt next time."
                 : null;
 

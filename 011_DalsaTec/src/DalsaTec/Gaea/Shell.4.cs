@@ -31,7 +31,7 @@ public partial class Shell : Window
     {
         Log.Verbose("action-E62A6C");
         O.Graph.Selection.Clear(false);
-        ProjectSession.HideTerminalForNewProject();
+        HidePanel(Terminal);
         ClearAutoSaves();
         ProjectSession.OpenProject(fileName, false);
     }
@@ -69,7 +69,7 @@ public partial class Shell : Window
         }
         else
         {
-            if (PassiveCache.Delete())
+            if (NodeCacheManager.ClearOffloadedCaches())
             {
                 ShowAlert("Cache", "Passive cache deleted.", AlertType.Information);
             }
@@ -320,7 +320,7 @@ public partial class Shell : Window
             if (ProjectSession.project.Metadata.ContainsKey("Version") &&
                 System.Version.TryParse(ProjectSession.project.Metadata["Version"],
                     out System.Version savedVersion) &&
-                savedVersion < AppVersion.FileFormat)
+                savedVersion < App.GaeaVersion)
             {
                 Log.Information(
                     $"File was last saved with {savedVersion.ToString(4)}. Migrating to updated format, and saving migration backup to Autosave folder.");
@@ -365,7 +365,7 @@ public partial class Shell : Window
         ExecutionContext context = ProjectSession.CurrentExecutionContext;
         // Presets apply only to nodes the user adds. Nodes created during a recompute or preview
         // keep their current settings.
-        if (context != ExecutionContext.Recompute && context != ExecutionContext.Preview)
+        if (context != ExecutionContext.Building && context != ExecutionContext.Preview)
         {
             ApplyDefaultPresetOnNodeCreate(sender);
         }
@@ -434,7 +434,7 @@ public partial class Shell : Window
             isFlat = !isFlat;
             if (isFlat)
             {
-                B.TransmitTerrain(PrimaryOutput.Compute(false).Copy(),
+                B.TransmitTerrain(ProjectSession.Context.GetCache("Out").Data.Copy(),
                     ImageConversion.ToGray16(LastRender.Bytes));
             }
             else
@@ -490,9 +490,9 @@ public partial class Shell : Window
 
             self.Refresh();
             memset = self.WorkingSet64;
-            rented = (long)CacheContext.CurrentSize;
-            pooled = (long)CacheContext.CurrentPooledSize;
-            dead = (long)CacheContext.CurrentDeadSize;
+            rented = (long)PoolManager.TotalRentedBytes;
+            pooled = (long)PoolManager.TotalPooledBytes;
+            dead = (long)PoolManager.TotalDeadBytes;
             // Working set minus cache use. For example, 8 GB working set with 3 GB rented, 1 GB
             // pooled and 0.5 GB dead gives 3.5 GB for other uses.
             remains = memset - (rented + pooled + dead);

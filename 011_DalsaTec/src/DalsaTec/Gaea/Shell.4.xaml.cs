@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea
    		// The warning shows only when a session state exists and either some node in the graph is
    		// forced to Bake and needs baking, or the given node itself needs baking. The return value
    		// tells the caller whether the warning was shown.
-   		Serilog.Log.Verbose("action-90CA36");        bool result = (SessionState.Current != null && Enumerable.Any<Node>(GraphNodes.All, (Node x) => x.StateOverride == StateOverride.Bake && x.Metadata.RequiresBaking)) || (node != null && node.Metadata.RequiresBaking && SessionState.Current != null); if (result) { MboxService.MBox(this, Messages.Region_UnbakeWarning_Msg, Messages.Region_UnbakeWarning_Title, MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); } return result;
+   		Serilog.Log.Verbose("action-90CA36");        bool result = (ProjectSession.project?.CurrentTerrain?.State != null && Enumerable.Any<Node>(GraphNodes.All, (Node x) => x.StateOverride == StateOverride.Bake && x.Metadata.RequiresBaking)) || (node != null && node.Metadata.RequiresBaking && ProjectSession.project?.CurrentTerrain?.State != null); if (result) { MboxService.MBox(this, Messages.Region_UnbakeWarning_Msg, Messages.Region_UnbakeWarning_Title, MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); } return result;
 		}
 
 		internal void LoadNodePresets(MenuItem PresetMenuItem, string Type)
@@ -155,7 +155,7 @@ namespace DalsaTec.Gaea
 		private bool ValidateRequiredBakeNodes()
 		{
    		// Orphaned nodes are left out, so only connected nodes that need baking are checked.
-   		Serilog.Log.Verbose("action-490A60");        var incompatibleNodesResult = SessionState.GetOrphanedNodes(); return ValidateBakeChain(Enumerable.ToArray(Enumerable.Where(GraphNodes.All, (Node x) => x.Metadata.RequiresBaking && Enumerable.All(incompatibleNodesResult, (Node y) => y.Id != x.Id))));
+   		Serilog.Log.Verbose("action-490A60");        var incompatibleNodesResult = U.GetOrphans(); return ValidateBakeChain(Enumerable.ToArray(Enumerable.Where(GraphNodes.All, (Node x) => x.Metadata.RequiresBaking && Enumerable.All(incompatibleNodesResult, (Node y) => y.Id != x.Id))));
 		}
 
 		private static bool ValidateBakeChain(IEnumerable<Node> nodesToValidate)

@@ -216,17 +216,17 @@ public partial class Shell : global::System.Windows.Window
 
 	internal async Task IsFastestDeviceActive()
 	{
-		if (O.Options.Gaea.IgnoreFastestDevicesActivation)
+		if (User.Options.Application.IgnoreFastestDevicesActivation)
 		{
 			return;
 		}
-		if (!Device.HasFastestDeviceActive(out var problemDevice))
+		if (!Sycl.Device.HasFastestDeviceActive(out var problemDevice))
 		{
 			return;
 		}
 		if (TD.YesNo("Fastest Device Active", "Your machine is using the fastest device setting. This can cause display issues in Gaea.", "If Gaea is not working correctly for you, do you want to disable the fastest device option now?\n\nYou can also do this manually using Device Manager.", "", QTaskDialogIcon.Warning, null).Result == QTaskDialogButtonResult.Yes)
 		{
-			Device.DisableDevice(problemDevice);
+			Sycl.Device.DisableDevice(problemDevice);
 			TD.Success("Device Adjusted", "Display output device has been adjusted successfully.\n\nAs this is an important change, we recommend that you restart and see if the issues are resolved.", "", "", QTaskDialogIcon.Success, null);
 		}
 	}
@@ -336,7 +336,7 @@ public partial class Shell : global::System.Windows.Window
 		Serilog.Log.Verbose("action-42C91B");
 	}
 
-	private void SetupInitialState()
+	internal void SetupInitialState()
 	{
 		Serilog.Log.Verbose("action-740052");
 		RecoverOldFile();
@@ -388,6 +388,7 @@ public partial class Shell : global::System.Windows.Window
 	{
 		Serilog.Log.Verbose("action-E5265B");
 		PresetService.Initialize(Paths.Presets);
+		M.LoadAllMetadata();
 		NodeShortcodeManager.Load();
 	}
 
@@ -457,7 +458,7 @@ public partial class Shell : global::System.Windows.Window
 			return false;
 		}
 		// A null Network section or a null or empty worker list both block the build.
-		if (User.Options.Network?.KnownWorkers == null || User.Options.Network?.KnownWorkers.Count < 1)
+		if (User.Current.Network?.KnownWorkers == null || User.Current.Network?.KnownWorkers.Count < 1)
 		{
 			MboxService.MBox(this, "No workers list set.You must set the worker IP address and port in Options dialog under network build.", "Workers list not set", MessageBoxButton.OK, QTaskDialogIcon.Warning);
 			return false;

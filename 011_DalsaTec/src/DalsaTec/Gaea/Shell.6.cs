@@ -146,7 +146,7 @@ namespace DalsaTec.Gaea
 
 			internal bool IsCurrentGraph(DalsaTec.Gaea.Controls.TVIGraph x)
 			{
-				return x.Id == GraphNavigator.CurrentGraphId;
+				return x.Id == PropertiesView.SelectedDocumentId;
 			}
 
 			/// <summary>
@@ -228,7 +228,7 @@ namespace DalsaTec.Gaea
 
 			internal async Task RunPendingAsync()
 			{
-				await ProjectSession.RunPendingAsync();
+				await B.SafelyBuildNodeAsync(ProjectSession.ActiveNode, false, true);
 			}
 
 			internal decimal MemoryCapacity(Memory x)
@@ -238,7 +238,7 @@ namespace DalsaTec.Gaea
 
 			internal bool IsNotStubCached(DalsaTec.Gaea.Engine.Fx.Node x)
 			{
-				return x.CacheStatus != NodeCacheStatus.Stub;
+				return x.State != NodeState.Stubbed;
 			}
 
 			internal bool IsStubNode(DalsaTec.Gaea.Engine.Fx.Node x)
@@ -281,7 +281,7 @@ namespace DalsaTec.Gaea
 
 			internal void UpdateAboutButton()
 			{
-				O.Shell.bAbout.Content = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) {ProjectSession.FormatLicense(ProjectSession.GetLicense())}";
+				O.Shell.bAbout.Content = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) {ProjectSession.GetLicenseEdition()}";
 			}
 
 			internal bool IsActiveBakingNode(DalsaTec.Gaea.Engine.Fx.Node x)

@@ -92,7 +92,7 @@ namespace DalsaTec.Gaea
 				var nodes = S.Nodes.Values.Where(x => x.StateOverride == StateOverride.Executed).ToArray();
 				foreach (var node in nodes)
 				{
-					node.Execute();
+					BuildOrchestrator.BuildNode(node);
 				}
 
 				Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, new Action(SaveFile));
@@ -180,7 +180,7 @@ namespace DalsaTec.Gaea
 
 			// A memento of the current state is recorded before jumping back, so the restore
 			// itself can be undone.
-			S.CreateMementoEntity(false, true);
+			U.GraphModified("Restore point").Add();
 
 			// The Tag holds the Guid stored by UpdateRestoreEntries; a disabled slot has a null
 			// Tag, and unboxing null to Guid would throw.
@@ -306,20 +306,20 @@ namespace DalsaTec.Gaea
 		{
 			// Smart caching only runs when it is enabled, the session resolution is above 1024,
 			// and the terrain has already been saved to a path that still exists.
-			if (S.CurrentTerrain.State.Cache.SmartCache && S.Session.Resolution.X > 1024 && File.Exists(S.CurrentTerrain.State.LastSessionPath))
+			if (User.Current.Cache.SmartCache && S.PreviewResolution.X > 1024 && File.Exists(S.ProjectPath))
 			{
-				S.SafeCache(CacheClusters.Performance);
+				NodeCacheManager.OffloadOutdatedNodes();
 			}
 
             // touch counts calls and resets after the call on which it equals 5, so the
-            // Performance cluster scan runs on every sixth call.
+            // cache scan runs on every sixth call.
             if (touch == 5)
             {
-                var nodes = S.GetNodes(CacheClusters.Performance);
+                var nodes = S.GetAllCaches();
 
                 foreach (var node in nodes)
                 {
-                    if (node.State == CacheState.Unsafe)
+                    if (node.State == CacheState.Dirty)
                     {
                         touch = 0;
                     }
@@ -380,7 +380,7 @@ namespace DalsaTec.Gaea
 		{
 			try
 			{
-				S.CurrentTerrain.Pipeline.Execute();
+				NodeCacheBaker.RunBake();
 			}
 			catch (Exception ex)
 			{

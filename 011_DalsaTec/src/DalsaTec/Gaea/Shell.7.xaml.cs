@@ -17,7 +17,7 @@ public partial class Shell
 	/// <param name="resolution">Resolution (Control, Thumbnail or Preview)</param>
 	private async void BuildNode(Resolution? resolution, bool suppressModal = false)
 	{
-		if (BuildManager.Busy || Engine.State.Engine == EngineState.Building || O.IsLoading)
+		if (BuildOrchestrator.IsBuildPending || Engine.State.Engine == EngineState.Building || O.IsLoading)
 			return;
 
 		if (O.ActiveNode == null)
@@ -32,17 +32,19 @@ public partial class Shell
 		BuildContext ctx = new(new Resolution(8192))
 						   {
 							   Cluster = CacheClusters.Proxy | CacheClusters.Preview,
-							   Type = BuildContextType.HqBuild
+							   Type = BuildContextType.Preview
 						   };
 
 		// Prepare and execute on another thread
-		var tree = Graph.Get(O.ActiveNode)
+		var tree = BuildOrchestrator.CollectUpstreamNodes(O.ActiveNode)
 						.ToArray();
+		HQBuildScope scope = new() { tree = tree, shell = this };
+		BuildOrchestrator.CurrentContext = ctx;
 
 		using ProgressDialog dialog = new("Preparing caches 8K Preview", "Please wait");
 
 		// Caches are built off the UI thread first; rendering starts only after they are ready.
-		await Task.Run(() => BuildManager.Build(ctx, tree));
+		await Task.Run(scope.Prepare);
 
 		dialog.Close();
 
@@ -50,7 +52,7 @@ public partial class Shell
 		if (_px == null)
 			_px = new("Rendering 8K Preview", "Please wait");
 
-		await Task.Run(() => BuildManager.Render());
+		await Task.Run(scope.Build);
 	}
 
 	/// <summary>
@@ -76,22 +78,22 @@ public partial class Shell
 					// upstream results exist first.
 					if (O.Graph.Selection.NodeCount > 1)
 					{
-						BuildManager.Reset();
+						BuildOrchestrator.CurrentContext = new BuildContext();
 						foreach (var node in O.Graph.Selection.Nodes)
 						{
-							BuildManager.SetResolution(node.Node);
-							Graph.ResetCacheChain(node.Node);
+							node.Node.OverrideResolution = O.ActiveNode.OverrideResolution;
+							ProjectSession.ClearNodeCaches(node.Node.Id);
 						}
 
-						BuildManager.SaveStates();
+						oldStates = O.Graph.Selection.Nodes.ToDictionary(x => x.Node, x => x.Node.State);
 						foreach (var node in O.Graph.Selection.Nodes.OrderBy(x => x.Node.BuildOrder))
 						{
-							BuildManager.Build(node.Node, false);
+							BuildOrchestrator.BuildNode(node.Node, false);
 						}
 					}
 					else
 					{
-						BuildManager.Build(O.ActiveNode, true);
+						BuildOrchestrator.BuildNode(O.ActiveNode, true);
 					}
 				});
 			dialog.Close();

@@ -96,7 +96,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-A924FB");
             // In CPU render mode no device checks or warnings run at all.
-            if (User.Options.Build.RenderMode == RenderMode.Cpu)
+            if (ProjectSession.CurrentViewport.Settings.RenderMode == RenderMode.Cpu)
             {
                 return;
             }

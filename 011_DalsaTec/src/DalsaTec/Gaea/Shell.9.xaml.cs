@@ -106,7 +106,7 @@ public partial class Shell : Window
                         UpdateProjectName(filename);
                         try
                         {
-                            ProgressDialog.SetProgressMessage(Statuses.Progress_LoadingBakedCache);
+                            AppTaskQueue.AddOuterText(Statuses.Progress_LoadingBakedCache);
                             // The baked cache is loaded on a worker thread. A failure replaces the
                             // project with a new file and reports it on the UI thread. Loading
                             // still carries on with the output reload below.
@@ -133,7 +133,7 @@ public partial class Shell : Window
                         }
                         await Task.Run(delegate
                         {
-                            OutputNode.Reload(force: false);
+                            ProjectSession.ReloadCaches();
                         });
                     }
                     // Zero means no underlay. The id must also still exist in the graph before it
@@ -245,10 +245,10 @@ public partial class Shell : Window
             });
             // A pending save keeps only the bare name without extension, so the next save has to
             // ask for a location rather than overwrite the file that was opened.
-            if (O.Session.PendSave)
+            if (ProjectSession.PendSave)
             {
                 ProjectSession.Filename = Path.GetFileNameWithoutExtension(ProjectSession.Filename);
-                O.Session.PendSave = false;
+                ProjectSession.PendSave = false;
                 UpdateProjectName(ProjectSession.Filename);
             }
             MigrationReport report = ProjectSession.LastMigrationReport;

@@ -59,7 +59,7 @@ public partial class Shell
                return;
             }
 
-            O.Processing.RemoveLinks (node);
+            node.ClearNodePorts ();
          }
       }
 
@@ -69,7 +69,7 @@ public partial class Shell
 
       if (element != null)
       {
-         User.FavoriteManager.Touch (element.Node);
+         element.Node.Touch ();
          O.Graph.ClearConnections (element);
       }
 
@@ -383,11 +383,9 @@ public partial class Shell
    {
       // Work happens only when the value differs, so picking the current resolution again just
       // refreshes the menu check marks.
-      if (O.SelectedNode!.X != resolution)
+      if (ProjectSession.CurrentTerrainState.PreviewResolution != resolution)
       {
-         O.Graph.SetProcessingResolution (resolution);
-
-         O.SelectedNode.PreviewResolution = resolution;
+         ProjectSession.SetPreviewResolution (resolution);
 
          O.Shell.SetResolutionMenuItem ();
 
@@ -395,11 +393,11 @@ public partial class Shell
          // built at the old resolution stays in use.
          foreach (Node node in O.Graph.Nodes)
          {
-            O.Processing.Clear (node);
+            ProjectSession.ClearNodeCaches (node.Id);
          }
 
          // Get rid of binary cache too, so every build's binary cache is at the right resolution
-         O.Graph.DeleteCache ([O.Graph.GetCaches ()]);
+         NodeCacheManager.ClearOffloadedCaches ();
 
          using ProgressDialog progressDialog = new ();
          progressDialog.SetTitle ("Resolution changed");
@@ -409,7 +407,7 @@ public partial class Shell
          // is disposed at the end of the block.
          progressDialog.Show ();
          Thread.Sleep (100);
-         B.SafelyBuildNode (O.EntryNode, allowBaking: false);
+         B.SafelyBuildNode (O.ActiveNode, wait: true);
          progressDialog.Close ();
       }
 
@@ -662,7 +660,7 @@ public partial class Shell
       SetEnabled (O.GraphArea.NodeToolbar.miBakeLoadCache, anyCached);
       SetEnabled (miBakeLoadCache, anyCached);
 
-      SetChecked (miPassiveBakingWhenIdle, User.Options.Bake.Passive);
+      SetChecked (miPassiveBakingWhenIdle, PassiveBaking.IsEnabled);
       SetChecked (miBakePersistData, EngineFacade.BuildDefinition.Runtime.PersistOnSave);
 
       EstimateBakeSizeForMenu ();
@@ -676,7 +674,7 @@ public partial class Shell
    {
       // The interval is divided by 60 to get minutes; for example 600 becomes 10 and checks the
       // 10-minute item. The value 999 matches the "99" item.
-      int t = AutosaveTimer.Interval / 60;
+      int t = _autosaveInterval / 60;
 
       SetChecked (mnuSaveTime5, t == 5);
       SetChecked (mnuSaveTime10, t == 10);
@@ -873,7 +871,7 @@ public partial class Shell
 
       // Rendering is paused while many nodes are added and resumed once at the end, rather than
       // once per node.
-      O.Graph.QueueRenderer (false);
+      ProjectSession.SuspendRendering ();
 
       foreach ((string? key, NodeMetadata? value) in PluginRegistry.Metadata)
       {
@@ -891,7 +889,7 @@ public partial class Shell
          }
       }
 
-      O.Graph.ResumeRenderer (true, false);
+      ProjectSession.ResumeRendering ();
    }
 
    private void CommandCaptureAllNodes ()
@@ -918,9 +916,10 @@ public partial class Shell
 
    private static void PruneSelected ()
    {
-      if (O.SelectedNode is not null)
+      // The node's maps are dropped when nothing downstream still needs them.
+      if (O.SelectedNode is not null && O.SelectedNode.IsPurgeable ())
       {
-         Processor.Prune (O.SelectedNode);
+         ProjectSession.RemoveNodeCaches (O.SelectedNode.Id, ProjectSession.GetClusterDictionary (CacheClusters.Primary));
       }
    }
 

@@ -35,8 +35,10 @@ public partial class Shell
 		var edit = Submenu("Edit", miUndo, miCut, miCopy, miPaste, miCopyProperties, miPasteProperties, miRename, miDuplicate, miDelete);
 		edit.SubmenuOpened += MiEdit_OnSubmenuOpened;
 		menu.Items.Add(edit);
-		menu.Items.Add(Submenu("Graph", miZoomSelection2, miShowGrid2, miSnapToGrid2, miSnapToItems2, miSelectAncestors, miSelectDescendants,
-			miGroupUnGroup2, miStackUnStack, miCombineNodes2, MiMoveSelected2));
+		var graph = Submenu("Graph", miZoomSelection2, miShowGrid2, miSnapToGrid2, miSnapToItems2, miSelectAncestors, miSelectDescendants,
+			miGroupUnGroup2, miStackUnStack, miCombineNodes2, MiMoveSelected2);
+		graph.SubmenuOpened += MiGraph_OnSubmenuOpened;
+		menu.Items.Add(graph);
 		AddItems(miNode, miRefresh, miRenameNode, miReset, miDuplicateNode, miBypass, miBookmark, miPin, miPinUnderlay, miIgnoreUnderlay, miExport,
 			MiReplaceNode, miInsertChokepoint, miPortals, miDeleteNode, miCopyNodeProperties, miPasteNodeProperties, miNodeViewport, miMutate,
 			miSetNodeColor, AddItems(miOverrideResolution, mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6),

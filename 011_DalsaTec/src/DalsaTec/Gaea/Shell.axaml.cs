@@ -35,6 +35,7 @@ using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.IO;
 using DalsaTec.Gaea.Nodes;
 using DalsaTec.Gaea.Nodes.Nodes.V3;
+using Humanizer;
 using Serilog;
 using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.MessageBox;
@@ -283,7 +284,7 @@ namespace DalsaTec.Gaea
 
         private void CommandMutateAll()
         {
-            O.Graph.MutateAll(Global.GetRandomSeed());
+            NodeGraphHub.RefreshNodeScale(Global.GetRandomSeed());
         }
 
         private void CommandInterjectNode()
@@ -298,7 +299,7 @@ namespace DalsaTec.Gaea
 
         private void CommandToggleEngineButton()
         {
-            O.Menu.ToggleEngineMode();
+            B.ToggleSuspend();
         }
 
         private static void NudgeNodeUp()
@@ -508,17 +509,12 @@ namespace DalsaTec.Gaea
 
             var average = times.Length > 0 ? times.Average() : 0;
 
-            // Build instructions are grouped by the Size of their lazy node, and only the first in
-            // each group is kept. Nodes that share a size therefore report under one entry, keyed
-            // by that entry's Data.
-            var memoryMaps = O.Tab.Current.Graph.BuildInstructions
-                .GroupBy(node => Tor.LazyNodes[node].Size)
-                .Select(group => group.First())
-                .ToDictionary(x => x.Data, x => (x.DataSize(), x.DataSizeOnGpu()));
+            // Each node that holds maps reports their bytes in memory and in its baked copy (NodeMemory).
+            var memoryMaps = NodeMemory();
             
-            // The IDs of nodes returned by PurgeOrphanedNodes are collected so each orphan can be
+            // The IDs of the orphans (nodes on no graph tab) are collected so each one can be
             // flagged below.
-            var removableNodeIDs = Global.PurgeOrphanedNodes().Select(x => x.Id).ToHashSet();
+            var removableNodeIDs = U.GetOrphans().Select(x => x.Id).ToHashSet();
             
             foreach (var nodeElement in O.Graph.Source.Values)
             {
@@ -564,16 +560,12 @@ namespace DalsaTec.Gaea
         /// </summary>
         private static void CalculateNodeMetrics()
         {
-            var graph = O.Tab.Current.Graph;
-            var memoryMaps = graph.BuildInstructions
-                .GroupBy(node => Tor.LazyNodes[node].Size)
-                .Select(group => group.First())
-                .ToDictionary(x => x.Data, x => (x.DataSize(), x.DataSizeOnGpu()));
+            var memoryMaps = NodeMemory();
 
             foreach (var map in memoryMaps)
             {
                 // The dictionary key is cast to int to look up the graph element for that node.
-                var element = Gaea.Elements.ElementHelper.NodeElement((int)map.Key);
+                var element = O.Graph.GetNodeElement((int)map.Key);
                 element.MetricsText = $"{map.Value.Item1.Bytes()}/{map.Value.Item2.Bytes()}".Replace(" ", "");
                 element.ShowMetrics = true;
             }

@@ -116,7 +116,7 @@ namespace DalsaTec.Gaea
 
         internal static string Increment(string name)
         {
-            return Rename.Increment(name, true);
+            return IncrementName(name);
         }
 
         private bool isFullscreen = false;
@@ -277,31 +277,8 @@ namespace DalsaTec.Gaea
             { Topmost = true };
             bw.Show();
         }
-        private async void ShowFeedbackWindow()
+        private void ShowFeedbackWindow()
         {
-            DalsaTec.Gaea.Features.UserFeedbackFeature.Instance.IsEnabled = true;
-
-            // When the view model can submit, the feedback is sent without a window. The window is
-            // then shown only if submission throws or the feature is still enabled afterwards.
-            if (DalsaTec.Gaea.Features.UserFeedbackFeature.Instance.ViewModel.CanSubmit)
-            {
-                try
-                {
-                    var result = await DalsaTec.Gaea.Features.UserFeedbackFeature.Instance.SubmitFeedback();
-                    DalsaTec.Gaea.Features.UserFeedbackFeature.Instance.ViewModel.FeedbackSubmittedSuccessfully = result.Success;
-
-                    if (!DalsaTec.Gaea.Features.UserFeedbackFeature.Instance.IsEnabled)
-                        return;
-                }
-                catch (Exception ex)
-                {
-                    // A failed submission is logged and execution falls through to showing the
-                    // feedback window.
-                    Serilog.Log.Error($"Failed to show feedback form: " + ex);
-                }
-            }
-
-
             var window = new FeedbackWindow();
             window.ShowDialog();
         }

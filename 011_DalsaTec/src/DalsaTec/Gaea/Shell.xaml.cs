@@ -130,13 +130,11 @@ namespace DalsaTec.Gaea
                         {
                             RaiseSettingPropertyChanged();
                         }
-                        // Autosave after undo runs only when the feature is on, the project has a
-                        // file and a path, and an autosave file already exists; the name is the
-                        // project path, a separator, then the project file name without extension,
-                        // the current autosave version and ".gaea".
-                        if (Features.AutosaveOnChange && Terrain.ProjectFile != null && AutosaveFile.Exists && ProjectInfo.Path != null)
+                        // Autosave after undo runs only when the feature is on and the project has a
+                        // file; the engine names the autosave in the autosave folder.
+                        if (Features.AutosaveOnChange && File.Exists(ProjectSession.ProjectPath))
                         {
-                            B.AutoSave(Terrain,$"{ProjectInfo.Path}{Path.DirectorySeparatorChar}{$"{Path.GetFileNameWithoutExtension(ProjectInfo.Path)}.{AutosaveFile.CurrentVersion}.gaea"}", true);
+                            ProjectSession.AutoSaveProject("Undo");
                         }
                         // Node refresh runs last, after the terrain, selection and settings change
                         // notices and any autosave.
@@ -472,7 +470,7 @@ namespace DalsaTec.Gaea
             if (result == BuildResult.Success || result == BuildResult.Cancelled || result == BuildResult.Failed)
                 B.Render(node, "Out");
             
-            SystemMonitor.VramUsage();
+            UpdateMemoryUsage();
 
             if (Features.ShowNodeMetrics)
             {
@@ -508,7 +506,7 @@ namespace DalsaTec.Gaea
             win.ShowDialog();
         }
 
-        internal string RegionPreviewFile => $"{ProjectInfo.RegionPreview}.jpg";
+        internal string RegionPreviewFile => $"{Path.ChangeExtension(ProjectSession.ProjectPath ?? $"{Paths.Cache}\\Untitled", null)}.region.jpg";
 
         internal void SaveCurrentNodePreview()
         {

@@ -464,7 +464,7 @@ public partial class Shell
         // and pushing a nested DispatcherFrame keeps the UI thread pumping messages while the
         // release runs, and the frame ends only in the finally block, so a failed release still
         // lets shutdown continue.
-        if (LicenseContext.LicenseType == LicenseType.NetworkClient)
+        if (LicenseService.Kind == LicenseKind.Floating)
         {
             e.Cancel = true;
             var frame = new DispatcherFrame();
@@ -472,7 +472,7 @@ public partial class Shell
             {
                 try
                 {
-                    await G.ReleaseLicense(false);
+                    await ProjectSession.ReleaseLicenseAsync(false);
                 }
                 catch (Exception ex)
                 {
@@ -516,8 +516,9 @@ public partial class Shell
     private void PreCloseSanitization()
     {
         Log.Verbose($"{L()}");
-        Nodes.Clear();
+        O.Graph?.ClearGraph();
         User.SaveOptions();
+        UsageStatistics.SaveStatistics();
 
         if (User.Options.Application.RememberLayout)
         {
@@ -552,7 +553,7 @@ public partial class Shell
         Log.Verbose($"{L()}");
         Log.Information($"Clean exit.");
         await Log.CloseAndFlushAsync();
-        if (ConsoleManager.HasConsole) ConsoleManager.Hide();
+        if (ConsoleWindow.HasConsole) ConsoleWindow.Hide();
     }
 
     private void Shell_MouseDoubleClick(object sender, MouseButtonEventArgs e)

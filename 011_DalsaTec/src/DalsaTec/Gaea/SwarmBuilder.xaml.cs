@@ -128,16 +128,13 @@ public partial class SwarmBuilder : Window
         Mouse.OverrideCursor = Cursors.Wait;
         
         ActivityList.Clear();
-        // The loaded project's SHA-256 must already be set, since the null-forgiving operator
-        // passes it straight through.
-        PathResolver.SetBuildFileHash(EngineFacade.LoadedFilePath, EngineFacade.SHA256!);
         StatusText.Text = "Initializing engine...";
         ActivityList.WriteLine("Loading engine...");
         
         // Engine initialization runs on a worker thread so the window keeps repainting; preferred
         // backends load only for a non-build client with at least one configured backend.
         await Task.Run(Sycl.Initialize);
-        if (!Storage.IsBuildClient && User.Current.Compute?.Backends != null &&
+        if (!ProjectSession.isHeadless && User.Current.Compute?.Backends != null &&
             User.Current.Compute?.Backends.Count > 0)
         {
             StatusText.Text = "Initializing hardware...";
@@ -235,12 +232,12 @@ public partial class SwarmBuilder : Window
 
     private void ApplyProgress(SwarmProgress progress)
     {
-        // Diagnostic messages replace the status line but are kept out of the activity log.
+        // Node progress messages replace the status line but are kept out of the activity log.
         if (!string.IsNullOrWhiteSpace(progress.Message))
         {
             StatusText.Text = progress.Message;
 
-            if (progress.Kind != SwarmProgressKind.Diagnostic)
+            if (progress.Kind != SwarmProgressKind.NodeProgress)
             {
                 ActivityList.WriteLine(progress.Message);
             }
@@ -329,19 +326,9 @@ public partial class SwarmBuilder : Window
     
     private void OpenFolder_OnClick(object sender, RoutedEventArgs e)
     {
-        var context = new FileResolverContext
-        {
-            BuildPath = EngineFacade.Settings.Output.Destination,
-            Region = EngineFacade.Region,
-            FilePath = EngineFacade.LoadedFilePath,
-            OutputRoot = EngineFacade.OutputRoot,
-            ZWarehouse = EngineFacade.LoadedFilePath,
-            Scope = EngineFacade.Settings.Scope.Portion
-        };
-        var resolver = new FileResolver(context);
-        // An existing BuildNotifier.BuildPath is preferred, otherwise the resolver's standard
-        // build path is used.
-        var folder = Directory.Exists(BuildNotifier.BuildPath) ? BuildNotifier.BuildPath : resolver.GetStandardBuildPath();
+        // An existing BuildNotifier.BuildPath is preferred, otherwise the destination resolved
+        // from the build settings is used.
+        var folder = Directory.Exists(BuildNotifier.BuildPath) ? BuildNotifier.BuildPath : BuildOrchestrator.ComputeOutputFolder();
         // Walks up to the nearest existing ancestor, so a missing C:\Builds\Proj\Run1 opens
         // C:\Builds\Proj; at a root GetDirectoryName returns null, which ends the loop.
         while (!string.IsNullOrEmpty(folder) && !Directory.Exists(folder))
@@ -353,7 +340,7 @@ public partial class SwarmBuilder : Window
         // Paths.Builds itself if that folder is missing too.
         if (string.IsNullOrEmpty(folder))
         {
-            var projectFolder = Path.Combine( Paths.Builds, PathResolver.GetPathForFile(EngineFacade.LoadedFilePath) );
+            var projectFolder = Path.Combine( Paths.Builds, Path.GetFileNameWithoutExtension(EngineFacade.LoadedFilePath) );
             folder = Directory.Exists( projectFolder ) ? projectFolder : Paths.Builds;
         }
 

@@ -21,7 +21,7 @@ using DalsaTec.Gaea.Toolbars;
 
 namespace DalsaTec.Gaea
 {
-    internal static class User
+    internal static partial class User
     {
         public static Options.Options Options { get; set; } = new();
 

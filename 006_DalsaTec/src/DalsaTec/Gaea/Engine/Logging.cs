@@ -90,6 +90,7 @@ public static class Logging
             .Enrich.WithProperty("Role", role)
             .WriteTo.Async(x => x.File(logPath, level, VerboseFileOutputTemplate, null, 25 * byte.MaxValue * byte.MaxValue, null, true, false, TimeSpan.Zero))
             .WriteTo.Async(x => x.TextWriter( messages, LogEventLevel.Verbose, PlainTextLogTemplate,null,null))
+            .WriteTo.WriteToTextTarget()
             .WriteTo.Logger(x =>
             {
                 // Only events carrying SourceContext "License" reach the licensing writer.

@@ -187,10 +187,9 @@ public partial class BuildArea
         // on screen.
         SaveBuildDefinition();
 
-        // The entry stored is the result of BuildCostCalculator.Clone applied to the live
-        // definition, keyed by name, so a repeated name replaces the earlier entry.
-        EngineFacade.Project.CurrentTerrain.BuildProfiles[name] = (BuildDefinition)BuildCostCalculator.Clone(
-            EngineFacade.BuildDefinition);
+        // The entry stored is a deep copy (through JSON) of the live definition, keyed by
+        // name, so a repeated name replaces the earlier entry.
+        EngineFacade.Project.CurrentTerrain.BuildProfiles[name] = (BuildDefinition)EngineFacade.BuildDefinition.CloneObjectThroughJson();
 
         LoadBuildProfiles();
     }
@@ -267,7 +266,7 @@ public partial class BuildArea
     /// </summary>
     private void ShowProfile(string profileName)
     {
-        EngineFacade.Project.CurrentTerrain.BuildDefinition = (BuildDefinition)BuildCostCalculator.Clone(EngineFacade.Project.CurrentTerrain.BuildProfiles[profileName]);
+        EngineFacade.Project.CurrentTerrain.BuildDefinition = (BuildDefinition)EngineFacade.Project.CurrentTerrain.BuildProfiles[profileName].CloneObjectThroughJson();
         EngineFacade.BuildDefinition.Scope.Portion = EngineFacade.Project.CurrentTerrain.BuildDefinition.Scope.Portion;
 
         UpdateExportUi();
@@ -830,9 +829,9 @@ public partial class BuildArea
     /// </summary>
     private static void UpdateCurrentNodePreview()
     {
-        EngineFacade.ScheduleAllBuildDefinitionUpdate();
+        BuildOrchestrator.ResetAllNodes();
         if (EngineFacade.BuildDefinition != null)
-            B.SafelyBuildNode(EngineFacade.BuildDefinition, false, false);
+            B.SafelyBuildNode(EngineFacade.Selected, false, false);
     }
 
     private void UpdateMetricsLabel()
@@ -843,7 +842,7 @@ public partial class BuildArea
         // A scale below 1 shows without a leading zero, such as .5, since ##.### has no required
         // integer digit; 00.00 pads the ratio, so 0.5 shows as 00.50.
         txtMetrics.Text =
-            $"Real scale {EngineFacade.Terrain.Width / EngineFacade.Scale.X:##.###}m/px\nHeight-Scale Ratio: {EngineFacade.Terrain.Height / EngineFacade.Terrain.Width:00.00}";
+            $"Real scale {EngineFacade.Terrain.Width / ProjectSession.SizingResolution.X:##.###}m/px\nHeight-Scale Ratio: {EngineFacade.Terrain.Height / EngineFacade.Terrain.Width:00.00}";
     }
 
     /// <summary>
@@ -909,16 +908,18 @@ public partial class BuildArea
             return;
         }
 
-        var pathReq = new PathImplementationRequest();
-        pathReq.RawPath = raw;
-        pathReq.FileName = EngineFacade.Filename;
-        pathReq.Scale = EngineFacade.Scale;
-        pathReq.Terrain = EngineFacade.TerrainDefinition;
-        pathReq.Resolution = GeometryMath.ToSize(GetResolution());
-        pathReq.Portion = EngineFacade.BuildDefinition.Scope.Portion;
+        var pathReq = new ExportContext
+        {
+            OutputName = raw,
+            SourceFilePath = EngineFacade.Filename,
+            BuildsDirectory = ProjectSession.ProjectDirectory,
+            Seed = ProjectSession.RandomSeed,
+            TargetResolution = GetResolution().ToResolution(),
+            Portion = EngineFacade.BuildDefinition.Scope.Portion
+        };
 
-        var impl = new PathImplementation(pathReq);
-        var dir = impl.GeneratePath();
+        var impl = new OutputPathResolver(pathReq);
+        var dir = impl.ResolveOutputFolder();
         txtPathPreview.Text = dir;
 
         // More than one colon is rejected, leaving room only for the drive letter colon.
@@ -956,7 +957,7 @@ public partial class BuildArea
         };
         contextMenu.Items.Add(header);
 
-        foreach (var preset in PathImplementation.PathPresets)
+        foreach (var preset in PathPresets)
         {
             var item = new MenuItem()
             {
@@ -1427,14 +1428,14 @@ public partial class BuildArea
         var buildingpt = new Point(0, 0);
         var zeroIndex = chkTileZeroIndex.IsChecked();
         var padDigits = chkTilePadDigits.IsChecked() == true ? 2 : 1;
-        var suffix = FilenameGeneration.Build((int)buildingpt.X, (int)buildingpt.Y,
+        var suffix = TilingHelpers.ExpandTilePattern((int)buildingpt.X, (int)buildingpt.Y,
             EngineFacade.BuildDefinition.Tiles.Naming.Pattern, zeroIndex,
             padDigits, EngineFacade.BuildDefinition.Sizing.BucketCount, true);
         txtSuffixPreview.Text = $"FileName{suffix}.ext";
     }
 
     /// <summary>
-    /// Same menu layout as the location presets, built from FilenameGeneration.NamingPresets.
+    /// Same menu layout as the location presets, built from NamingPresets.
     /// </summary>
     internal void LoadTilePatternPresets()
     {
@@ -1449,7 +1450,7 @@ public partial class BuildArea
         };
         contextMenu.Items.Add(header);
 
-        foreach (var preset in FilenameGeneration.NamingPresets)
+        foreach (var preset in NamingPresets)
         {
             var item = new MenuItem()
             {

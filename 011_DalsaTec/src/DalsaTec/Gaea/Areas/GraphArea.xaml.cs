@@ -351,8 +351,7 @@ public partial class GraphArea : Area
             toNode.NearestHeightfield = Gaea.B.FindNearestHeightfield(ref toNode)?.Id ?? 0;
         }
 
-        R.NodeConnected(toNode);
-        G.GetPrimitiveUniforms(toNode);
+        B.SafelyBuildNode(toNode);
     }
 
     private void Build_BuildStarted(Node node)
@@ -387,7 +386,7 @@ public partial class GraphArea : Area
 
     private void Progress_ProgressUpdated()
     {
-        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() => { Progress.Value = O.ProgressPercent; }));
+        Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(() => { Progress.Value = Engine.Progress.Amount; }));
     }
 
     private void Graph_SourceUpdated(object sender)
@@ -395,7 +394,7 @@ public partial class GraphArea : Area
         // The dot count never drops below 1, even for an empty graph.
         NodeProgress.DotsCount = Math.Max(1, G.Nodes.Count);
         NodeProgress.LoadControl();
-        Terrain.RefreshPreviewRenderOrder();
+        B.AssignBuildOrder();
     }
 
     /// <summary>

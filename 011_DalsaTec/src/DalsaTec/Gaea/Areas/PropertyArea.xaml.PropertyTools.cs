@@ -261,7 +261,7 @@ public partial class PropertyArea
                 return;
 
             node.ApplyModifiers();
-            ProjectSession.UpdateLastLookup(node.Thumbprint);
+            ProjectSession.RemoveThumbprintBuffer(node.Thumbprint);
             // When the session's selected node differs from the edited one, only that selected
             // node is rebuilt. Otherwise the whole view is re-rendered.
             if (ProjectSession.LastSelectedNodeId != 0 && ProjectSession.LastSelectedNodeId != node.Id)

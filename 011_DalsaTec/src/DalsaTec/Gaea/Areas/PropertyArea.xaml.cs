@@ -58,7 +58,7 @@ public partial class PropertyArea : Area
 
         BuildOrchestrator.NodeStarted += Build_BuildStarted;
         BuildOrchestrator.NodeFinished += Build_BuildFinished;
-        ProjectSession.GizmoAllowedChanged += Session_GizmoAllowedChanged;
+        NodeGraphHub.NodeSelected += Session_GizmoAllowedChanged;
         G.AfterNodeRenderIntentChanged += G_AfterNodeRenderIntentChanged;
         V.VariableChanged += A_VariableChanged;
         V.VariablesRefreshed += A_VariablesUpdated;
@@ -118,7 +118,7 @@ public partial class PropertyArea : Area
 
     private void Session_GizmoAllowedChanged(Node node)
     {
-        tglGizmo.IsEnabled = node.GizmoAllowed;
+        tglGizmo.IsEnabled = node?.GizmoAllowed ?? false;
     }
 
     /// <summary>
@@ -204,8 +204,7 @@ public partial class PropertyArea : Area
                     foreach (var binding in v.Bindings)
                     {
                         var n = ProjectSession.FindNode(binding.Node);
-                        Build.SafelySetRedraw(n);
-                        G.DetectWipAttributes(n);
+                        B.SafelyBuildNode(n);
                     }
 
                 ApplyAndRegenerateControls();
@@ -220,7 +219,7 @@ public partial class PropertyArea : Area
     private void Build_BuildFinished(Node node, BuildResult result, BuildContext buildContext)
     {
         
-        if (ProjectSession.IsInteractiveSession)
+        if (!ProjectSession.IsNonInteractiveBuild())
         {
             if (node.IsJobFinished)
                 node.ClearJobs();
@@ -245,9 +244,9 @@ public partial class PropertyArea : Area
 
                     try
                     {
-                        // The banner is shown only for InsufficientInputs. Other failures set the
-                        // text but keep the border collapsed.
-                        WarningBorder.Visibility = WPF.ToVisibility(result == BuildResult.InsufficientInputs);
+                        // The banner is shown only for a failed build (what the engine reports for
+                        // missing inputs). Other results set the text but keep the border collapsed.
+                        WarningBorder.Visibility = WPF.ToVisibility(result == BuildResult.Failed);
                         warningText.Text = node.LastError?.TrimEnd('\n');
                     }
                     catch (NullReferenceException)
@@ -620,12 +619,11 @@ public partial class PropertyArea : Area
     {
         if (ProjectSession.LastSelectedNode != null)
         {
-            // The alert applies only when the selected id differs from the last selected node's id
-            // and a locked preview entry exists for that node. It is hidden, not collapsed, when
-            // the node is not a descendant.
-            if (ProjectSession.LastSelectedNodeId != ProjectSession.LastSelectedNode?.Id && ProjectSession.Render.PreviewMap.ContainsKey(ProjectSession.LastSelectedNode))
+            // The alert applies only when a node's preview is locked and the selected node is
+            // another one. It is hidden, not collapsed, when the node is not a descendant.
+            if (ProjectSession.LockedNodeId != 0 && ProjectSession.LockedNodeId != ProjectSession.LastSelectedNode.Id)
             {
-                var exists = ((Node)ProjectSession.Render.PreviewMap[ProjectSession.LastSelectedNode]).Descendants().Contains(ProjectSession.LastSelectedNode);
+                var exists = BuildOrchestrator.GetDependencyNodes(ProjectSession.ActiveNode).Contains(ProjectSession.LastSelectedNode);
 
                 DescendantAlert.Visibility = exists ? Visibility.Visible : Visibility.Hidden;
                 return;
@@ -743,12 +741,12 @@ public partial class PropertyArea : Area
                 if (result == QTaskDialogButtonResult.Cancel || result == QTaskDialogButtonResult.No)
                     return;
 
-                ProjectSession.UnBake(node);
+                NodeCacheBaker.ReleaseNodeTree(node);
                 editor?.GenerateControls();
                 return;
 
             case "LoadCache":
-                ProjectSession.LoadCacheFile(node);
+                NodeCacheBaker.OffloadSubtree(node);
                 editor?.GenerateControls();
                 B.Render(node, "Out");
                 return;
@@ -936,7 +934,7 @@ public partial class PropertyArea : Area
                 break;
 
             case "PurgeCache":
-                ProjectSession.Remove(CacheClusters.Cache)?[node.Id]?.Remove("File");
+                ProjectSession.GetCacheCollection(node.Id, CacheClusters.Primary)?.Remove("File");
                 B.SafelyBuildNode(node, true);
                 break;
         }
@@ -945,7 +943,7 @@ public partial class PropertyArea : Area
         // whichever command or property triggered it.
         if (node is TileInput)
         {
-            ProjectSession.Remove(CacheClusters.Cache)?[node.Id]?.Remove("TileInput");
+            ProjectSession.GetCacheCollection(node.Id, CacheClusters.Primary)?.Remove("TileInput");
             B.SafelyBuildNode(node, true);
             return;
         }
@@ -962,7 +960,7 @@ public partial class PropertyArea : Area
     /// </summary>
     private static void HoudiniCheck()
     {
-        if (!O.Graph.Source.Selection.All(x => x is Export))
+        if (!O.Graph.Selection.Nodes.All(x => x.Node is Export))
             MboxService.MBox(O.Shell,
                 Messages.PropertyArea_HoudiniCheck_Msg, Messages.PropertyArea_HoudiniCheck_Title,
                 MessageBoxButton.OK, QTaskDialogIcon.Warning, "",
@@ -1012,8 +1010,8 @@ public partial class PropertyArea : Area
         c.Ins[1].Connection = xe;
 
         // Switch records
-        xp.Record = ye.ToRecord();
-        yp.Record = xe.ToRecord();
+        xp.Record = ye.ToConnectionRecord();
+        yp.Record = xe.ToConnectionRecord();
 
         // Redraw
         Dispatcher.BeginInvoke(
@@ -1049,7 +1047,7 @@ public partial class PropertyArea : Area
             var n = ProjectSession.LastSelectedNode;
             // The button only works on a node that has a "Height" input. Any failure is logged and
             // reported in a dialog rather than thrown.
-            if (n != null && n.Inputs["Height"] != null)
+            if (n != null && n.FindInputPort("Height") != null)
             {
                 // n is passed by ref, so the lookup may replace which node gets connected.
                 var p = B.FindNearestHeightfield(ref n);

@@ -344,7 +344,7 @@ public partial class Readouts : Area
     private void ReadOut_None()
     {
         IEnumerable<Node> nodes = G.Nodes;
-        bool filtered = AppGlobals.Explorer.FilterCriteria != FilterCriteria.All;
+        bool filtered = AppGlobals.Explorer.FilterCriteria != FilterCriteria.None;
         // With a filter active, totals cover only the explorer tree nodes that match it, and the
         // section heading names the filter.
         if (filtered)
@@ -355,7 +355,7 @@ public partial class Readouts : Area
         }
 
         Node[] graphNodes = nodes.ToArray();
-        int currentResolution = EngineFacade.Selected.Sizing.Resolution;
+        int currentResolution = EngineFacade.BuildDefinition.Sizing.Resolution;
         // Only nodes with a save definition count as export sources; their exportables are split
         // into color and all other render intents.
         Node[] savable = graphNodes.Where(x => x.SaveDefinition is not null).ToArray();
@@ -374,9 +374,9 @@ public partial class Readouts : Area
 
         Section("MEMORY");
         Add("Cache", Size(graphNodes.Sum(n => EngineFacade.CacheSizeEstimation(n.Id))));
-        // Estimated data size uses the rule resolution derived from the current resolution, summed
-        // over the listed nodes.
-        Add("Est. Data Size", Size(graphNodes.Sum(n => BuildCostCalculator.EstimatedContentSizeBytes(n, GeometryMath.RuleResolution(currentResolution), true))));
+        // Estimated data size is the export cost at the current resolution, summed over the listed
+        // nodes.
+        Add("Est. Data Size", Size(graphNodes.Sum(n => n.EstimateRenderCost(currentResolution.ToRes(), true))));
     }
 
     private void ReadOut_SingleNode()

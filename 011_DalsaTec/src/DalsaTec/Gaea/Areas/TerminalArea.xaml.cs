@@ -67,6 +67,9 @@ public partial class TerminalArea : Area
 
     private void ConsoleArea_Loaded(object sender, RoutedEventArgs e)
     {
+        // Unloaded detaches the terminal from the log hub, so each load attaches it again.
+        RegisterConsoleLogging();
+
         // Loaded fires again each time the area is re-shown, so this guard keeps commands from
         // being registered twice and the welcome banner from repeating.
         if (_loaded)
@@ -78,7 +81,7 @@ public partial class TerminalArea : Area
 
             sb.AppendLine($"Gaea Version {App.GaeaVersion}");
             sb.AppendLine("Build ID: 3000");
-            sb.AppendLine($"Build Expires: {ThisVersion.LicenseValidUntilHumanString}");
+            sb.AppendLine($"Build Expires: {LicenseService.ValidDisplay}");
 
             try
             {
@@ -116,10 +119,6 @@ public partial class TerminalArea : Area
         terminal.AdditionalAutocompleteSource = () => QActions.Registry.All.Select(x => x.Id);
 
         terminal.WriteLine($"Gaea {App.GaeaVersion}\n{Greeter.WriteWelcome()}");
-
-        // Called last so additional commands register after the built-in ones on the first load
-        // only.
-        RegisterConsoleCommands(terminal);
         _loaded = true;
     }
 
@@ -139,7 +138,7 @@ public partial class TerminalArea : Area
         var resolution = ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
         // The result is expected in the order BAKES, CACHES, TEMP, matching clusterNames below by
         // index.
-        var caches = I.GetNodesToCacheByType(); // [BAKES, CACHES, TEMP]
+        var caches = new[] { I.GetClusterDictionary(CacheClusters.Bakes), I.GetClusterDictionary(CacheClusters.Primary), I.GetClusterDictionary(CacheClusters.Temporary) }; // [BAKES, CACHES, TEMP]
 
         string[] clusterNames = { "BAKES", "CACHES", "TEMP" };
 
@@ -150,7 +149,7 @@ public partial class TerminalArea : Area
         long totalMemory = nodes.Sum(n => I.CacheGetFromRamCached(n.Id, CacheClusters.None));
         // The estimate uses the document resolution, so it can differ from Cache Memory, which
         // reflects what is actually held in RAM.
-        long totalEstimated = nodes.Sum(_ => I.CalculateMemoryUse(I.FindNodeById(_.Id)!, resolution));
+        long totalEstimated = nodes.Sum(_ => I.FindNodeById(_.Id)!.EstimateRenderCost(resolution.ToResolution()));
 
         var saveableNodes = nodes.Where(n => n.SaveDefinition != null).ToArray();
         int totalFiles = saveableNodes.Sum(n => n.Exportables.Length);
@@ -339,12 +338,12 @@ public partial class TerminalArea : Area
     }
 
     /// <summary>
-    /// Reads whatever text is on the clipboard and hands it to ZipMap; the returned string becomes
+    /// Reads whatever text is on the clipboard and inflates it (base64 GZip); the returned string becomes
     /// the command output.
     /// </summary>
     private string Unzip()
     {
-        return ZipMap.Unzip(Clipboard.GetText());
+        return FileUtils.DecompressFromBase64(Clipboard.GetText());
     }
 
     /// <summary>
@@ -383,7 +382,7 @@ public partial class TerminalArea : Area
                     if (string.IsNullOrWhiteSpace(filePath))
                         continue;
 
-                    if (ZipMap.IsInExcludedPath(filePath, excludedPaths))
+                    if (excludedPaths.Any(p => filePath.StartsWith(p, StringComparison.OrdinalIgnoreCase)))
                         continue;
 
                     FileVersionInfo? versionInfo = null;
@@ -446,13 +445,13 @@ public partial class TerminalArea : Area
             return String.Empty;
         }
 
-        var estimates = BuildGraphEstimator.Estimate(ngon, resolution);
+        var estimates = NodeScheduler.ScheduleNodes(ngon, resolution.ToResolution());
 
         var sb = new StringBuilder();
 
         // Guards Max, which throws on an empty sequence; Sum already yields zero there.
-        var peak = estimates.Count > 0 ? estimates.Max(x => x.PeakAllocatedUse) : 0;
-        var total = estimates.Sum(x => x.AllocatedUse);
+        var peak = estimates.Count > 0 ? estimates.Max(x => x.Finish) : 0;
+        var total = estimates.Sum(x => x.Cost);
 
         sb.AppendLine($"Build Estimate - {resolution:N0} x {resolution:N0}");
         sb.AppendLine($"Nodes: {estimates.Count:N0}    Peak RAM: {peak.Bytes()}    Total Allocated: {total.Bytes()}");
@@ -465,17 +464,17 @@ public partial class TerminalArea : Area
         {
             var item = estimates[i];
 
-            var name = item.Node.Name ?? "(unnamed)";
+            var name = item.Target.Name ?? "(unnamed)";
             // Keeps names within the 18-character column: 17 characters plus an ellipsis.
             if (name.Length > 18)
                 name = name[..17] + "…";
 
             sb.AppendLine(
                 $"{i + 1,4}  {name,-18}  " +
-                $"{item.AllocatedUse.Bytes(),12}  " +
-                $"{item.ReleasedUse.Bytes(),12}  " +
-                $"{item.ActiveUse.Bytes(),12}  " +
-                $"{item.PeakAllocatedUse.Bytes(),12}"
+                $"{item.Cost.Bytes(),12}  " +
+                $"{item.Delay.Bytes(),12}  " +
+                $"{item.Total.Bytes(),12}  " +
+                $"{item.Finish.Bytes(),12}"
             );
         }
 
@@ -483,7 +482,7 @@ public partial class TerminalArea : Area
         sb.AppendLine($"Peak estimated RAM  : {peak.Bytes()}");
         // The last step's active use is what stays allocated after the build; zero when there are
         // no steps.
-        sb.AppendLine($"Final active RAM    : {(estimates.Count > 0 ? estimates[^1].ActiveUse : 0L).Bytes()}");
+        sb.AppendLine($"Final active RAM    : {(estimates.Count > 0 ? estimates[^1].Total : 0L).Bytes()}");
         sb.AppendLine($"Build steps         : {estimates.Count:N0}");
         sb.AppendLine();
         sb.AppendLine("NOTE: The estimate shows the minimum amount of allocations. Actual numbers may be higher.");

@@ -100,7 +100,7 @@ public partial class VariablesArea
 
         // While values are being set programmatically the panel is not rebuilt, so editors are not
         // torn down mid-update.
-        if (CVT.ProgrammaticUpdating) return;
+        if (O.AreEventsDisabled) return;
 
         stackVars.Children.Clear();
 
@@ -363,7 +363,7 @@ public partial class VariablesArea
                 }
                 else
                 {
-                    v.Value = VarUIDecoration.Group;
+                    v.Value = VarUIDecoration.StartGroup;
                     varName = $"Group_{3.RandomChars()}";
                 }
                 // Name is reassigned before insertion, because the dictionary key must match the
@@ -425,7 +425,7 @@ public partial class VariablesArea
 
         RecreateVariables();
         // Bindings are refreshed after deletion so nodes stop referring to removed variables.
-        CVT.UpdateGraphBindings();
+        V.RaiseVariablesRefreshed();
     }
 
     private void BtnCreateBridgeNodes_OnClick(object sender, RoutedEventArgs e)
@@ -457,7 +457,7 @@ public partial class VariablesArea
             },
             new Action<string>((file) =>
             {
-                File.WriteAllText(file, V.Variables.ToJsonString());
+                File.WriteAllText(file, FileUtils.SerializeJsonIndented(V.Variables));
             }));
     }
 

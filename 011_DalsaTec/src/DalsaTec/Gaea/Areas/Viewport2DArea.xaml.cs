@@ -105,7 +105,7 @@ namespace DalsaTec.Gaea.Areas
             {
                 // When no node is selected, the measure surface falls back to a default
                 // displacement map.
-                measureSurface.Reference = sender != null ? G.Cache(image.Node, CurrentPort)?.Data?.Copy() : MapHelper.DefaultDisplacement();
+                measureSurface.Reference = sender != null ? G.Cache(image.Node, CurrentPort)?.Data?.Copy() : MapExtensions.GetCachedSecondaryMap(true);
                 measureSurface.Refresh();
             }
             Toolbar.IsEnabled = G.CurrentGraph != null;
@@ -258,6 +258,12 @@ namespace DalsaTec.Gaea.Areas
         }
 
         public String? CurrentPort { get; set; } = "Out";
+
+        /// <summary>The map the 2D view shows: the shown node's cache on the chosen port (null when unbuilt).</summary>
+        internal Map GetActual() => G.Cache(image.Node, CurrentPort)?.Data;
+
+        /// <summary>The resolution of the map the 2D view shows (the preview resolution while nothing is built).</summary>
+        internal Resolution CurrentResolution => GetActual()?.Resolution ?? ProjectSession.PreviewResolution;
         void UpdateEnhancementMenu()
         {
             ProcessInput pp = B.Current?.PostProcess ?? ProcessInput.None;

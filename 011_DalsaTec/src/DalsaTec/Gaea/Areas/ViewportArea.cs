@@ -84,6 +84,41 @@ namespace DalsaTec.Gaea.Areas
             if (e.Key == Key.Space) QActions.Execute("viewport.reset-position");
         }
 
+        /// <summary>
+        /// The heightfield the 3D viewport shows (null before any terrain is set); a copy unless
+        /// <paramref name="copy"/> is false.
+        /// </summary>
+        internal Map GetActual(bool copy = true)
+        {
+            var map = Viewport?.Scene?.Terrain?.Heightmap;
+            return copy ? map?.Copy() : map;
+        }
+
+        private ProgressReport viewportProgress;
+
+        /// <summary>A measured progress (0 to 100) on the bar at the viewport's top edge.</summary>
+        internal ProgressReport ViewportProgress => viewportProgress ??= new ProgressReport(this);
+
+        internal sealed class ProgressReport(ViewportArea area)
+        {
+            /// <summary>Shows the bar at this percentage; at 100 it is hidden and back to its running state.</summary>
+            internal float Progress
+            {
+                set => area.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () =>
+                {
+                    area.p.IsIndeterminate = value >= 100f;
+                    area.p.Value = value;
+                    area.p.Visibility = value >= 100f ? Visibility.Collapsed : Visibility.Visible;
+                });
+            }
+
+            /// <summary>The text of the step in progress, shown as the bar's tooltip.</summary>
+            internal string ProgressCompleteText
+            {
+                set => area.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () => area.p.ToolTip = value);
+            }
+        }
+
         public void ShowProgress()
         {
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Render, () =>
@@ -244,7 +279,6 @@ namespace DalsaTec.Gaea.Areas
         {
             ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Raw;
             B.InitializeRenderer(new RawRenderer());
-            Global.RenderFoliageInstances();
             B.Rerender();
         }
 
@@ -252,7 +286,6 @@ namespace DalsaTec.Gaea.Areas
         {
             ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Clay;
             B.InitializeRenderer(new ClayRenderer());
-            Global.RenderFoliageInstances();
             B.Rerender();
         }
 
@@ -260,7 +293,6 @@ namespace DalsaTec.Gaea.Areas
         {
             ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Realistic;
             B.InitializeRenderer(new RealisticRenderer());
-            Global.RenderFoliageInstances();
             B.Rerender();
         }
 
@@ -268,7 +300,6 @@ namespace DalsaTec.Gaea.Areas
         {
             ProjectSession.CurrentTerrainState.Viewport.Settings.RenderMode = RenderMode.Realistic;
             B.InitializeRenderer(new RealisticRenderer());
-            Global.RenderFoliageInstances();
             B.Rerender();
         }
 

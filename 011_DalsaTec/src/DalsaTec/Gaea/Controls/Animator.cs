@@ -199,11 +199,11 @@ internal static class Animator
 
     internal static void CaptureAllNodes()
     {
-        Node[] graph = S.Graph.Nodes;
+        Node[] graph = NodeQueries.NodeArray;
 
-        // A graph with no nodes falls back to the current terrain so at least one capture is
+        // A graph with no nodes falls back to the selected node so at least one capture is
         // attempted.
-        if (graph.Length == 0) graph = [S.Graph.GetCurrentTerrain()];
+        if (graph.Length == 0) graph = [ProjectSession.SelectedNode];
 
         List<Node> capturedNodes = new();
 
@@ -220,13 +220,13 @@ internal static class Animator
 
         foreach (Node outputNode in graph)
         {
-            foreach (Node node in S.Graph.LookDownstream(outputNode))
+            foreach (Node node in (Node[])[outputNode, .. outputNode.GetDownstreamNodes()])
             {
                 // Nodes shared by more than one downstream walk are captured only once, which
                 // keeps the numbering in sequence.md free of duplicates.
                 if (!capturedNodes.Contains(node))
                 {
-                    string cmd = S.Graph.ConnectNodes(node, true);
+                    string cmd = NodeExtensions.DescribeNode(node, true);
                      // The field f is read by SaveNodeForCaptureAll when the render completes, so
                      // it holds the path of the node being captured at that moment.
                      f = $"{location}_{i:000}_{node.Name}.png";
@@ -258,12 +258,12 @@ internal static class Animator
 
     private static void SaveNodeForCaptureAll((Map, PoolArray<byte>) output, Node node)
     {
-        output.Item2.Grayscale(output.Item1.Resolution, 3).Save(f);
+        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(f);
     }
 
     private static void Current_RenderCompleted1((Map, PoolArray<byte>) output, Node node)
     {
-        output.Item2.Grayscale(output.Item1.Resolution, 3).Save(f);
+        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(f);
     }
 
     private static void Current_RenderCompleted((Map, PoolArray<byte>) output, Node node)
@@ -275,7 +275,7 @@ internal static class Animator
         if (CurrentFrame == Frames) return;
 
         Thread.Sleep(200);
-        ((Noise)S.Graph.Map[440]).Seed += 1;
+        ((Noise)NodeQueries.NodeMap[440]).Seed += 1;
         CurrentFrame++;
 
         // Example: with Frames = 360 and CurrentFrame = 90, Transition is 0.25, reaching 1 on the

@@ -252,7 +252,7 @@ namespace DalsaTec.Gaea.Controls
 				}
 			}
 
-			SatMapRegistry.Items.Add("", rgb);
+			SatMapListBox.Library.Add("", rgb);
 		}
 
 		private static byte LerpByte(byte a, byte b, double amount)
@@ -267,7 +267,7 @@ namespace DalsaTec.Gaea.Controls
             var serverUrl = "http://localhost:7071/";
 
 			var client = new GaeaShareClient(serverUrl);
-			var json = global::DalsaTec.Gaea.PropertySerializer.Serialize(Property.GetValue(Target));
+			var json = Newtonsoft.Json.JsonConvert.SerializeObject(Property.GetValue(Target));
 
 			PublishResourceRequest request = new ()
 			{
@@ -276,7 +276,7 @@ namespace DalsaTec.Gaea.Controls
                 DisplayName = "Gradient.Test",
                 Description = "Gradient Test",
 				License = "MIT",
-				MinimumGaeaVersion = ProgramSettings.Version,
+				MinimumGaeaVersion = App.GaeaVersion.ToString(),
 				Type = "Gradient"
 			};
 
@@ -311,7 +311,7 @@ namespace DalsaTec.Gaea.Controls
 				}
 
 				var value = Property.GetValue(Target);
-				var json = global::DalsaTec.Gaea.PropertySerializer.Serialize(value);
+				var json = Newtonsoft.Json.JsonConvert.SerializeObject(value);
 
 				Clipboard.SetText(json);
 			}

@@ -140,7 +140,7 @@ namespace DalsaTec.Gaea.Controls
 		{
 			e.Handled = true;
 			// A null result from the screen sampler ends the handler without any change.
-			if (await ScreenColorPicker.PickAsync(Window.GetWindow(this)) is not { } sampled)
+			if (await new ScreenColorPickerWindow(Window.GetWindow(this)).ShowPickerAsync(default) is not { } sampled)
 				return;
 
 			sampled = Normalize(sampled);

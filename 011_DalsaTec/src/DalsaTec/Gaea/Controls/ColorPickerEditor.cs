@@ -94,7 +94,7 @@ namespace DalsaTec.Gaea.Controls
 		public override void OnApplyTemplate()
 		{
 			base.OnApplyTemplate();
-			Content = ReflectionHelpers.GetAttributeFromEnum<ColorPickerVariants, DescriptionAttribute>((ColorPickerVariants)Property.GetCustomAttribute(typeof(ColorPickerVariants))!)!.Description;
+			Content = Property.LabelText();
 			// Joining the node Id and the property name gives each property of each node its own
 			// recent-color history. Targets that are not a Node share "Default".
 			HistoryKey = Target is Node node ? $"{node.Id}{Property.Name}" : "Default";

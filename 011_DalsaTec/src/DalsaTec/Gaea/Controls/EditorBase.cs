@@ -173,9 +173,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                 // starts doubling up and causing problems. I don't understand why this works,
                 // other than maybe clearing it helps with garbage collection.
                 BuildOrchestrator.NodeFinished -= Build_Finished;
-                Macros.Build.Finished -= Build_Finished;
                 BuildOrchestrator.NodeFinished += Build_Finished;
-                Macros.Build.Finished += Build_Finished;
             }
             PreviewMouseWheel -= EditorBase_PreviewMouseWheel;
             PreviewMouseWheel += EditorBase_PreviewMouseWheel;
@@ -1302,7 +1300,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                 // A group toggle becomes the expander's header, acting as both disclosure and enable switch.
                 if (!Compact && descriptor.GroupToggle && descriptor.Control is not VariableEditor && expander != null)
                 {
-                    descriptor.Control.Style = (Style)Application.Current.FindResource("Header-ToggleX");
+                    descriptor.Control.Style = (Style)System.Windows.Application.Current.FindResource("Header-ToggleX");
                     descriptor.Control.HorizontalAlignment = HorizontalAlignment.Stretch;
                     descriptor.Control.Margin = new Thickness(0);
                     expander.Header = descriptor.Control;

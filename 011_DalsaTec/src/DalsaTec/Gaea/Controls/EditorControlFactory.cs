@@ -36,7 +36,7 @@ public static class EditorControlFactory {
   private static FontFamily MonoFont         => _monoFont              ??= FindResource<FontFamily>("Font-Monospace");
 
   private static T? FindResource<T>(string key) where T : class
-    => Application.Current.FindResource(key) as T;
+    => System.Windows.Application.Current.FindResource(key) as T;
 
   public static IEditorControl? GetControl(IPropable target, PropertyInfo? prop, Brush? brush = null,
                                            bool useParams = false) {
@@ -210,7 +210,7 @@ public static class EditorControlFactory {
   /// with a digit.
   /// </summary>
   /// <summary>The label a parameter shows: its Name attribute, else its property name humanized.</summary>
-  private static string LabelText(this PropertyInfo prop) => prop.GetCustomAttribute<NameAttribute>()?.Name ?? prop.Name.Humanize();
+  internal static string LabelText(this PropertyInfo prop) => prop.GetCustomAttribute<NameAttribute>()?.Name ?? prop.Name.Humanize();
 
   private static string NewControlName() => $"_{8.RandomChars()}";
 

@@ -49,6 +49,9 @@ internal class EditorMenu : Button
     _menu.Items.Add(_resetItem);
     _menu.Items.Add(new Separator());
     _menu.Items.Add(_expressionItem);
+    var animateItem = new MenuItem { Header = "_Animate" };
+    animateItem.Click += (_, _) => AnimateProperty();
+    _menu.Items.Add(animateItem);
     _menu.Items.Add(new Separator());
     var command = new MenuItem { Header = "_Help with Automation" };
     command.Click += (_, _) => WPF.OpenShortlink("docs-property-automation");
@@ -117,7 +120,7 @@ internal class EditorMenu : Button
         return;
 
       var propertyType = Property.PropertyType;
-      var value = text.FromText(propertyType);
+      var value = propertyType.IsEnum ? Enum.Parse(propertyType, text) : Convert.ChangeType(text, propertyType, System.Globalization.CultureInfo.InvariantCulture);
 
       // A null result for a non-nullable value type cannot be assigned, so the paste is dropped.
       if (value == null && propertyType.IsValueType && Nullable.GetUnderlyingType(propertyType) == null)
@@ -155,7 +158,7 @@ internal class EditorMenu : Button
 
       var attr = Property.GetCustomAttribute<ParameterAttribute>();
       // Unbindable parameters and anything inside a network cannot be bound.
-      return attr?.IsUnbindable() != true && !API.IsInNetwork;
+      return attr?.IsUnbindable() != true && !ProjectSession.IsInNetwork;
     }
   }
 
@@ -187,7 +190,7 @@ internal class EditorMenu : Button
   {
     RefreshState();
     _bindMenu.IsEnabled = CanBind;
-    _bindMenu.Visibility = API.IsInNetwork ? Visibility.Collapsed : Visibility.Visible;
+    _bindMenu.Visibility = ProjectSession.IsInNetwork ? Visibility.Collapsed : Visibility.Visible;
     _resetItem.IsEnabled = HasTarget && Property.CanWrite;
     _expressionItem.IsChecked = HasExpression;
     // Expressions apply only to float properties.
@@ -295,7 +298,8 @@ internal class EditorMenu : Button
     Serilog.Log.Debug<Node, PropertyInfo>("Bind Var {0} {1}", Node, Property);
     RaiseBindVariable();
     // Pushes the variable's value to every bound property before the menu state is refreshed.
-    Nodes.UpdateProperty(Variables.All[name]);
+    foreach (var b in Variables.Bindings.Where(x => x.Variable == name).ToArray())
+      if (ProjectSession.FindNode(b.Node) is { } bound) BuildOrchestrator.ApplyVariableBindings(bound);
     RefreshState();
   }
 

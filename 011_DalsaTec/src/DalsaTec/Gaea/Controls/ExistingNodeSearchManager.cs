@@ -38,12 +38,12 @@ public sealed class ExistingNodeSearchManager : SearchManager
                 .Select(x => new FoundItem(x)));
         
         // Ranking: name match first, then id match, then name prefix, with ties broken by
-        // horizontal position; this assumes AllNodes can be indexed by node id.
+        // horizontal position.
         return results
             .OrderByDescending(x => x.Name.IsSearchMatch(searchText))
             .ThenByDescending(x => x.NodeId.ToString().IsSearchMatch(searchText))
             .ThenByDescending(x => x.Name.StartsWith(searchText, StringComparison.OrdinalIgnoreCase))
-            .ThenBy(x => nodes[x.NodeId].Position.X)
+            .ThenBy(x => context.Graph.Source[x.NodeId].Node.Position.X)
             .ToArray();
     }
 }

@@ -11,6 +11,10 @@ namespace DalsaTec.Gaea.Controls
 {
     public class FileBrowser : QFileBrowser, IEditorControl
     {
+        /// <summary>Every file extension the engine reads or writes: maps, meshes and point clouds.</summary>
+        private static IEnumerable<string> AllExtensions => FileUtils.FileExtensionsByFormat.Values
+            .Concat(FileUtils.MesherExtensionsByFormat.Values).Concat(FileUtils.PointCloudExtensionsByFormat.Values).Where(x => x.StartsWith('.'));
+
 
         public FileBrowser(IPropable node, PropertyInfo property)
         {
@@ -31,9 +35,9 @@ namespace DalsaTec.Gaea.Controls
             // every other node gets all extensions.
             IEnumerable<string> extensions = node is Import import
                 ? import.Type != default(ImportMode)
-                    ? FileIO.ReadableExtensions.Values
-                    : FileIO.AllExtensions
-                : FileIO.AllExtensions;
+                    ? FileUtils.FileExtensionsByFormat.Values
+                    : AllExtensions
+                : AllExtensions;
 
             // Normalises entries like "*.PNG", ".png" or "png" into one ".png", drops blanks, and
             // removes case-only duplicates before sorting.

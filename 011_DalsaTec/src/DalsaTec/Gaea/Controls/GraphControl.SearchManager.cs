@@ -6,6 +6,8 @@ public sealed class SearchContext {
     public required GraphControl      Graph    { get; init; }
     public required SearchItemType    ItemType { get; init; }
     public required SearchType        SearchType { get; init; }
+    /// <summary>The nodes of the graph being searched.</summary>
+    public Engine.Fx.Node[] AllNodes => Graph.Nodes;
 }
 
 public abstract class SearchManager {

@@ -102,25 +102,25 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         base.OnInitialized(e);
 
         // Every property typed BlendLayer is a candidate layer, whether or not it has a port yet.
-        var props = Node.Props().Where(x => x.PropertyType == typeof(BlendLayer));
+        var props = Node.GetProperties().Where(x => x.PropertyType == typeof(BlendLayer));
         mixer = Node as Mixer;
 
         foreach (var pp in props)
         {
             // Properties without a port are skipped so they never show up in the list.
-            if (Node.Port(pp.Name) != null)
+            if (Node.GetPort(pp.Name) != null)
             {
                 blendLayers.Add(pp.Name, pp.GetValue(Node) as BlendLayer);
             }
         }
 
-        brushes.WriteableBitmapSwatch(Node.Id);
+        brushes.Shuffle(Node.Id);
 
         RegenerateEditors();
 
         // Subscribed to both build events so previews refresh whichever one fires for this node.
-        TreeNode.BuildFinished += Build_TreeNodeBuildFinished;
-        TreeNode.BuildFinishedInternal += Build_TreeNodeBuildFinished;
+        BuildContext.BuildFinishedNode += Build_TreeNodeBuildFinished;
+        BuildContext.BuildFinishedCancelled += Build_TreeNodeBuildFinished;
 
         Children.Add(list);
         Children.Add(editorPanel);
@@ -160,7 +160,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                 // A black color means unset, so the color comes from the palette by the layer's
                 // own Index.
                 var brush = (layer.Color.IsBlack() ? WPF.ToWPFColor(brushes[layer.Index], 1) : WPF.ToWPFColor(layer.Color, 1)).ToSolidColorBrush();
-                var port = Node.Port(name);
+                var port = Node.GetPort(name);
                 var wsrc = port.GetMap()?.ToWriteableBitmap(64);
 
                 var editor = new LayerEditor
@@ -236,7 +236,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
 
         foreach (var (name, layer) in sortedLayers)
         {
-            var port = Node.Port(name);
+            var port = Node.GetPort(name);
             var map = port.GetMap();
 
 
@@ -248,7 +248,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
             {
                 // Placeholder map filled with the layer color so the row still has a preview
                 // before the port is built.
-                map = new Map(64.WriteableBitmapSwatch(), 3);
+                map = new Map(64, 3);
                 var layerColor = layer.Color;
                 map.Clear(new float[] { layerColor.R, layerColor.G, layerColor.B });
             }
@@ -298,7 +298,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
             // adorner layer may exist and the method returns without adding the drag handle.
             Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
             {
-                editor.color?.mcp?.SetColor(WPF.ToWPFColor(imgColor, 1), true);
+                editor.color?.SetColor(WPF.ToWPFColor(imgColor, 1), true);
 
                 var adornerLayer = AdornerLayer.GetAdornerLayer(lb);
                 if (adornerLayer == null)
@@ -336,7 +336,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                     Child = new Image
                     {
                         Source = wbmp2,
-                        Stretch = Stretch.UniformToFill,
+                        Stretch = System.Windows.Media.Stretch.UniformToFill,
                     }
                 },
                 new TextBlock
@@ -396,7 +396,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
     {
         foreach (var layer in blendLayers)
         {
-            Node.Prop(layer.Key).SetValue(Node, layer.Value);
+            Node.FindProperty(layer.Key).SetValue(Node, layer.Value);
         }
 
 

@@ -32,7 +32,7 @@ public sealed class PortalSearchManager : SearchManager
                     // A port matches when either the node name or the port name contains the
                     // filter, ignoring case. Nodes tagged HasNoPdviews are always skipped, even
                     // without a filter.
-                    if ((!string.IsNullOrWhiteSpace(filter) && !node.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) && !port.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)) || node.NodeTagKey().Contains(TagKeys.HasNoPdviews))
+                    if ((!string.IsNullOrWhiteSpace(filter) && !node.Name.Contains(filter, StringComparison.OrdinalIgnoreCase) && !port.Name.Contains(filter, StringComparison.OrdinalIgnoreCase)) || node.Metadata.Directives.Contains("HasNoPdviews"))
                     {
                         continue;
                     }

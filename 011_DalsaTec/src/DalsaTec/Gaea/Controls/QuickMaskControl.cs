@@ -228,7 +228,7 @@ public sealed class QuickMaskControl : ContentControl, IEditorControl
         // The lookup tries the shell first, then the application, and ends with a transparent
         // brush, so a missing key never returns null.
         return O.Shell.TryFindResource(resourceKey) as Brush
-            ?? Application.Current?.TryFindResource(resourceKey) as Brush
+            ?? System.Windows.Application.Current?.TryFindResource(resourceKey) as Brush
             ?? Brushes.Transparent;
     }
 

@@ -184,9 +184,9 @@ namespace DalsaTec.Gaea.Controls
             if (newName == Region.Name)
                 return;
 
-            // The duplicate check ignores case and skips this region itself. With no editing item
+            // The duplicate check ignores case and skips this region itself. With no terrain
             // loaded, nothing counts as a duplicate.
-            bool nameExists = GraphControl.editingItem?.Regions?.Any(x =>
+            bool nameExists = ProjectSession.Terrain?.Regions?.Any(x =>
                 x != Region && x.Name.Equals(newName, StringComparison.OrdinalIgnoreCase)) ?? false;
 
             if (nameExists)

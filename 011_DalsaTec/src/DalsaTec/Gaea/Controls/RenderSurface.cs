@@ -130,7 +130,7 @@ internal sealed class RenderSurface : Image {
 		switch (Mode) {
 			case RenderSurfaceMode.SelectedNode:
 				// Nothing is drawn when the selected node id is no longer in the map.
-				if (!Map.Instance.Nodes.TryGetValue(Node, out Node? selected) || selected is null)
+				if (ProjectSession.Terrain?.Nodes.TryGetValue(Node, out Node? selected) != true || selected is null)
 					return;
 				(Map map, PoolArray<byte> bytes) = B.Current.GetRender(selected, selected.FindInputPort(Port));
 				DrawFromBytes(bytes, map.Resolution);

@@ -380,7 +380,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         cm.GradientData.Clear();
         cm.GradientData.AddRange(cm.Data);
 
-        cm.Mode = ColorMode.Edit;
+        cm.Mode = Nodes.ColorMode.Gradient;
 
         O.PropertyArea.ApplyAndRegenerateControls(true);
     }

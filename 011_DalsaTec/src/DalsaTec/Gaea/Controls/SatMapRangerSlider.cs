@@ -39,7 +39,8 @@ namespace DalsaTec.Gaea.Controls
       try
       {
         Node node = Target as Node;
-        Byte3[] colors = SatMap.Colors(SatMap.CreateDefault((Guid)node.GetPropertyValue("CLUT")));
+        // A gradient the library no longer holds leaves the track as it is.
+        if (SatMapListBox.Library.GetColors((Guid)node.GetPropertyValue("CLUT")) is not { } colors) return;
         var reverse = node.GetPropertyValue("Reverse");
         // Only a boxed true flips the gradient; a missing or non-bool value keeps the original
         // order.

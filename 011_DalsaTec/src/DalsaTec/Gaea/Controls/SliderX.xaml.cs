@@ -143,7 +143,7 @@ public partial class SliderX
 
     private void EditablePopup_EditSuccess(object? sender, string text)
     {
-        var value = Parser.GetValue(text);
+        var value = ExpressionEvaluator.TryCalculate(text);
         if (value is null)
             return;
 

@@ -238,7 +238,7 @@ public partial class StackLayers : UserControl, IEditorControl
 	{
 		if (list.SelectedItem is Node n)
 		{
-			n.Metadata.TryLaunch(true);
+			O.Graph.Source[n.Id].Select();
 		}
 	}
 }

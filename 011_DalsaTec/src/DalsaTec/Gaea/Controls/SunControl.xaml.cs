@@ -23,15 +23,15 @@ public partial class SunControl
         thumb.DragDelta += Thumb_DragDelta;
         canvas.MouseDown += Thumb_MouseDown;
         Loaded += SunControl_Loaded;
-        lighting = new ColorTTL3(new Resolution(32))
+        // The viewport's sun and sky model (the renderer's Lighting2) gives the colours for the
+        // angles; it always normalizes its colours and has no gamma of its own.
+        lighting = new Engine.Processing.Lighting2(new Resolution(32))
                                  {
-                                     Normalize = true,
                                      Exposure = 1.80f,
-                                     Gamma = 1.80f,
-                                     UseShadows = false,
-                                     Haze = 0.01f,
-                                     Scattering = 0.05f,
-                                     Density = 0.0025f
+                                     useShadows = false,
+                                     HazeDensity = 0.01f,
+                                     FogDensity = 0.05f,
+                                     MolecularDensity = 0.0025f
                                  };
 
         var mnuGet = new MenuItem
@@ -55,6 +55,7 @@ public partial class SunControl
     /// MoveControls stores whatever it is given.
     /// </summary>
     public float _az, _el;
+    private readonly Engine.Processing.Lighting2 lighting;
     private double MoveFactor;
 
     // this allows us to sync from another control
@@ -103,10 +104,10 @@ public partial class SunControl
 
     internal void UpdateColors()
     {
-        lighting.GetColors(_az, _el);
-        thumb.Background = Vec3ToColor(lighting.Ambient);
-        ambient.Fill = Vec3ToColor(lighting.ColorAmbient);
-        background.Stroke = Vec3ToColor(lighting.Ambient);
+        lighting.ComputeSunPosition(_az, _el);
+        thumb.Background = Vec3ToColor(lighting.sunColor);
+        ambient.Fill = Vec3ToColor(lighting.ambientColor);
+        background.Stroke = Vec3ToColor(lighting.sunColor);
     }
 
     private static SolidColorBrush Vec3ToColor(System.Numerics.Vector3 v)

@@ -50,7 +50,7 @@ public class ToolboxBase : UserControl
     protected bool IsCategoryVisible(NodeCategory category)
     {
         // The Data category is always hidden in creative mode, whatever nodes it holds.
-        if (VisibilityUtil.IsCreativeMode() && category == NodeCategory.Data)
+        if (Features.CreativeMode && category == NodeCategory.Data)
         {
             return false;
         }

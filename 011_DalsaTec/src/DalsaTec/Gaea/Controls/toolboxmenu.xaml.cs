@@ -214,7 +214,7 @@ public partial class ToolboxMenu : ToolboxBase
         // Resources are looked up once and cached for all later rebuilds.
         _iconDark ??= FindResource("Icon-Darkish") as Brush;
 
-        _monoFamily ??= Application.Current.FindResource("Font-Monospace") as FontFamily;
+        _monoFamily ??= System.Windows.Application.Current.FindResource("Font-Monospace") as FontFamily;
 
         foreach (var (key, metadata) in GetVisibleNodes(category, family))
         {

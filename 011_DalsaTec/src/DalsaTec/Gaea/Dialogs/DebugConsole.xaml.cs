@@ -22,14 +22,17 @@ namespace DalsaTec.Gaea.Dialogs
         {
             InitializeComponent();
 
-            con.SplashText = $"{EngineInfo.Name} {EngineInfo.Version.ToString(3)}.{EngineInfo.Build}";
+            con.SplashText = $"Gaea {App.GaeaVersion}";
             con.SplashText += " Debug Console";
             
             con.Commands.Add(new Command() { CommandString = "help" });
+            foreach (var command in new[] { "make.json", "make.docs", "make.satmaps", "engine.save", "engine.load", "shout", "engine.animation.enable", "engine.animation.disable" })
+                con.Commands.Add(new Command { CommandString = command });
+            con.Commands.Add(new Command { CommandString = "make.satmaps.path", ArgumentsRequired = true });
 
             this.Loaded += Console_Loaded;
             
-            con.AnimationEnabled = Settings.UI.EnableAnimation == 1;
+            con.AnimationEnabled = !Features.DisableAnimations;
         }
 
         /// <summary>
@@ -42,11 +45,10 @@ namespace DalsaTec.Gaea.Dialogs
         }
 
         /// <summary>
-        /// Async void is required for an event handler. Every command, including the awaited input
-        /// prompt, runs inside the try, so a failure is printed to the log instead of escaping the
-        /// handler.
+        /// Every command runs inside the try, so a failure is printed to the log instead of escaping
+        /// the handler.
         /// </summary>
-        private async void Con_CommandExecuted(object sender, CommandExecutionArgs e)
+        private void Con_CommandExecuted(object sender, CommandExecutionArgs e)
         {
             try
             {
@@ -63,52 +65,29 @@ namespace DalsaTec.Gaea.Dialogs
                         MakeDocs();
                         break;
                     case "make.satmaps":
-                        Clipboard.SetText(con.Text);
+                        Clipboard.SetText(con.txtLog.Text);
                         con.AppendLine("Content copied to clipboard!", false);
                         break;
                     case "make.satmaps.path":
-                        var str = await con.GetUserInput("Enter Satellite Imagery MRef:");
+                        var str = string.Join(con.Delimiter, e.Arguments);
                         con.AppendLine(str, false);
                         break;
-                    case "make.errors":
-                        // The AddNodeStyle setting decides whether a fully created node or a node
-                        // bag is added to the graph.
-                        O.Graph.AddNode(Settings.UI.AddNodeStyle == AddNodeType.Created ? Nodes.NB_Error.Metadata.CreateNode() : Nodes.NB_Error.Metadata.ToNodeBag());
-                        break;
                     case "engine.save":
-                        O.Graph.FxGraph.Save("Graph");
+                        IoHelpers.WriteJsonAtomically("Graph", ProjectSession.project);
                         break;
                     case "engine.load":
-                        O.Graph.FxGraph.Load("Graph");
+                        ProjectSession.OpenProject("Graph");
                         break;
                     case "shout":
-                        {
-                            // The new node is placed at one tenth of the graph's current
-                            // translation on each axis.
-                            var node = O.Graph.AddNode(Nodes.NB_Info.Metadata.CreateNode(), new Float2((float)O.Graph.Translation.X / 10, (float)O.Graph.Translation.Y / 10));
-                            node.Node.SetPropertyValue("Text", "Shout!");
-                            // This must come after setting Text so that the display name reflects
-                            // the updated title.
-                            node.DisplayName = node.Node.Title();
-                            break;
-                        }
-                    case "engine.surface.update":
-                        // Animation is switched off so the whole surface report is appended in one
-                        // go. It is switched on again afterwards.
-                        con.AnimationEnabled = false;
-                        con.Append(UI.Views.MainWindow.UpdateContextualSurface());
-                        con.AnimationEnabled = true;
-                        break;
-                    case "engine.surface.update.reset":
-                        con.AnimationEnabled = false;
-                        con.Append(UI.Views.MainWindow.ResetContextualSurface());
-                        con.AnimationEnabled = true;
+                        // The new note is placed at one tenth of the graph's current
+                        // translation on each axis.
+                        O.Graph.AddNote(new Note { Markdown = "Shout!" }.AddNote(), new Float2((float)O.Graph.Transform.Value.OffsetX / 10, (float)O.Graph.Transform.Value.OffsetY / 10));
                         break;
                     case "engine.animation.enable":
                         Controls.Animator.Start();
                         break;
                     case "engine.animation.disable":
-                        UI.Helpers.Animations.Abort(con.txtLog);
+                        con.AnimationEnabled = false;
                         break;
                     default:
                         con.AppendLine($"\"{e.ExecutedCommand.CommandString}\" is not recognized as a command. Enter \"help\" for a list of commands.", false);

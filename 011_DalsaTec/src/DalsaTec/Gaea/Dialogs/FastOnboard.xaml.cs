@@ -37,7 +37,7 @@ namespace DalsaTec.Gaea.Dialogs
 		{
 			// Saving options enables all compute devices, so the user need not open Options first.
 			User.SaveOptions();		// Enables all devices
-			O.Shell.InitialSetup();
+			O.Shell.SetupInitialState();
 
 			// The file's content is irrelevant; only its existence marks that this setup step is
 			// finished.

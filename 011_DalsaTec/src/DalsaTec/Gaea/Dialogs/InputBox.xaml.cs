@@ -69,8 +69,6 @@ public partial class InputBox
                 return;
             }
             InputText = this.txbName.Text;
-            // The accepted name is also stored in the shared dictionary under the key "InputBox".
-            global::Gaea.Dic[nameof(InputBox)] = InputText;
             this.DialogResult = true;
             this.Close();
         }

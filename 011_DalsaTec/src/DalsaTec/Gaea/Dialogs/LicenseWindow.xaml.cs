@@ -32,8 +32,6 @@ public partial class LicenseWindow : Window
     /// Track whether the folder source and the floating source have been set up during this
     /// window's lifetime, so LoadLicense_Click can tell which dialogs still need to be shown.
     /// </summary>
-    private bool configured;
-    private bool floatingConfigured;
 
     public LicenseWindow()
     {
@@ -217,22 +215,8 @@ public partial class LicenseWindow : Window
 
     private void LoadLicense_Click(object sender, RoutedEventArgs e)
     {
-        // When both sources are already set, one is reset so that a click always reopens a dialog:
-        // the folder dialog if a folder exists, otherwise the floating configuration.
-        if (configured && floatingConfigured)
-        {
-            if (Activation.LicenseEnvironment.HasFolder)
-                configured = false;
-            else
-                floatingConfigured = false;
-        }
-
-        if (!configured)
-            configured = Activation.LicenseEnvironment.ConfigureFolder(this, out _) &&
-                         Activation.LicenseEnvironment.HasFileConfiguration;
-
-        if (!floatingConfigured)
-            floatingConfigured = LicenseConfig.Show(this, out _);
+        // The licence source is a licence file, which the engine's licence service validates and loads.
+        FileDialogs.Load("License files (*.lic)|*.lic", async path => await RunOperation(() => LicenseService.ActivateFromFileAsync(path)));
     }
 
     private void LicenseKey_OnMouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)

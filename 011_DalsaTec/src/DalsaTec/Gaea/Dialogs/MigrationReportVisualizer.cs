@@ -49,15 +49,14 @@ namespace DalsaTec.Gaea.Dialogs
         public static void CaptureToolboxCategories(MigrationReport report)
         {
             ArgumentNullException.ThrowIfNull(report);
-            var (project, terrain) = Hub.Main is { } main
-                ? (main.CurrentProject, main.Terrain) : (null, null);
+            var (project, terrain) = (ProjectSession.project, ProjectSession.Terrain);
             // The open project's node categories apply only when it is the project this report
             // describes, compared case-insensitively by id.
             bool current = project is not null && terrain is not null
                 && string.Equals(Convert.ToString(project.Id), report.ProjectId, StringComparison.OrdinalIgnoreCase);
             string? terrainId = current ? Convert.ToString(terrain!.Id) : null;
             var currentCategories = current
-                ? project!.Nodes.ToDictionary(n => n.Id, n => n.Metadata.Toolbox.ToString())
+                ? terrain!.Nodes.Values.ToDictionary(n => n.Id, n => n.Metadata.Toolbox.ToString())
                 : new Dictionary<int, string?>();
             // Keyed by terrain and node id, because node ids repeat across terrains.
             var dummies = new Dictionary<(string Terrain, int Id), string>();

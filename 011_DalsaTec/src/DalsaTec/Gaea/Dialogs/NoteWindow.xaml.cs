@@ -39,7 +39,7 @@ namespace DalsaTec.Gaea.Dialogs
             ProjectSession.MarkModified();
             // Marks the project dirty and refreshes note tabs so the change is saved and shown
             // elsewhere.
-            Tabs.ForceNoteUpdate();
+            NodeGraphHub.RaiseNoteChanged(Note.Note);
             Close();
         }
     }

@@ -109,7 +109,7 @@ namespace DalsaTec.Gaea.Dialogs
                     License = License,
                     MinimumGaeaVersion = MinimumGaeaVersion,
                     Type = ResourceType,
-                    Content = await File.ReadAllTextAsync(AppPaths.ShareData)
+                    Content = _data
                 };
 
                 btnPublish.IsEnabled = false;

@@ -35,12 +35,11 @@ public partial class StatisticsWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
-        // The shared WebView2 environment is awaited before EnsureCoreWebView2Async so that this
-        // control uses it.
-        await DalsaTec.Gaea.UI.Controls.WebView2Theme.GetSharedEnvironmentAsync();
-        var dir = MarkdownHelp.GetWebViewDataFolder();
+        // The environment is created over the WebView2 data folder before EnsureCoreWebView2Async
+        // so that this control uses it.
+        var dir = Path.Combine(Paths.Local, "WebView2");
         Directory.CreateDirectory(dir);
-        await Browser.EnsureCoreWebView2Async();
+        await Browser.EnsureCoreWebView2Async(await CoreWebView2Environment.CreateAsync(null, dir));
         var web = Browser.CoreWebView2;
         if (web == null) throw new InvalidOperationException("CoreWebView2 did not initialize.");
 
@@ -249,13 +248,13 @@ public partial class StatisticsWindow : Window
 
     private object CollectSnapshot()
     {
-        var nodes = GaeaNodes.All.ToArray();
-        var resolution = GaeaSettings.Current.Sizing.Resolution;
+        var nodes = StatisticsStore.GetNodesByBuildTimeDesc();
+        var resolution = ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
         var nodeRows = new List<object>(nodes.Length);
         var clusters = new List<object>();
         long totalKnown = 0;
         double buildTime = 0;
-        var allCollections = GaeaSettings.GetCaches().ToArray();
+        var allCollections = ProjectSession.GetAllClusters();
         var byNode = new Dictionary<int, long>();
         long totalCacheBytes = 0;
         foreach (var clusterCaches in allCollections)
@@ -275,7 +274,7 @@ public partial class StatisticsWindow : Window
             var cacheBytes = byNode.GetValueOrDefault(n.Id);
             // Uncached output is estimated at the project's current resolution, not at
             // _estimateResolution.
-            var uncachedBytes = NodeMemoryEstimator.GetUncachedNodeBytes(n, ResolutionConfigurator.GetResolution(resolution), true);
+            var uncachedBytes = n.EstimateRenderCost(new Resolution(resolution));
             totalKnown += uncachedBytes;
             buildTime += n.BuildTime;
             nodeRows.Add(new
@@ -314,7 +313,7 @@ public partial class StatisticsWindow : Window
                     // the product cannot overflow int. For example, 8192 × 8192 with 4 channels is
                     // 67,108,864 × 16 = 1,073,741,824 bytes (1 GiB). Invalid caches and null maps
                     // count as 0, the same rule GetCollectionSize applies.
-                    var bytes = cache?.State != CacheState.Invalid && map != null
+                    var bytes = cache?.State != CacheState.Requested && map != null
                         ? (long)map.Resolution.Area * map.NumberOfChannels * sizeof
                         (float)
                         : 0;
@@ -370,7 +369,7 @@ public partial class StatisticsWindow : Window
     /// </summary>
     private static long GetCollectionSize(CacheCollection collection)
         => collection.Values
-            .Where(cache => cache?.State != CacheState.Invalid)
+            .Where(cache => cache?.State != CacheState.Requested)
             .Select(cache => cache?.Data)
             .Where(map => map != null)
             .Sum(map => (long)map!.Resolution.Area * map.NumberOfChannels * sizeof(float));
@@ -387,14 +386,14 @@ public partial class StatisticsWindow : Window
                 Send("estimate", new { resolution = _estimateResolution, nodes = Array.Empty<object>(), peak = 0L, total = 0L, releasableBytes = 0L, errorMessage = "Set at least one node for export to calculate a build estimate." });
                 return Task.CompletedTask;
             }
-            var estimates = BuildEstimatorService.CreateExportQueue(nodes, ResolutionConfigurator.GetResolution(_estimateResolution));
+            var estimates = NodeScheduler.ScheduleNodes(nodes, new Resolution(_estimateResolution));
             Send("estimate", new
             {
                 resolution = _estimateResolution,
-                nodes = estimates.Select((s, i) => new { index = i + 1, nodeId = s.NodeItem.Id, name = s.NodeItem.Name ?? "(unnamed)", outputBytes = s.RequiredBytes, residentBytes = s.ResidentBytes, runningBytes = s.PostCompletionBytes, peakBytes = s.PeakBytes }).ToArray(),
-                peak = estimates.Count > 0 ? estimates.Max(s => s.PeakBytes) : 0L,
-                total = estimates.Sum(s => s.RequiredBytes),
-                releasableBytes = estimates.Count > 0 ? estimates[^1].PostCompletionBytes : 0L,
+                nodes = estimates.Select((s, i) => new { index = i + 1, nodeId = s.Target.Id, name = s.Target.Name ?? "(unnamed)", outputBytes = s.Cost, residentBytes = s.Finish - s.Cost, runningBytes = s.Total, peakBytes = s.Finish }).ToArray(),
+                peak = estimates.Count > 0 ? estimates.Max(s => s.Finish) : 0L,
+                total = estimates.Sum(s => s.Cost),
+                releasableBytes = estimates.Count > 0 ? estimates[^1].Total : 0L,
                 errorMessage = "Minimum allocation estimate. Releases are optimistic; actual memory demand may be higher."
             });
         }
@@ -423,12 +422,12 @@ public partial class StatisticsWindow : Window
                 // others.
                 if (buildable.Length == 0)
                     return new { resolution, peak = (long)0, total = (long)0, error = "No export nodes selected" };
-                var estimates = BuildEstimatorService.CreateExportQueue(buildable, ResolutionConfigurator.GetResolution(resolution));
+                var estimates = NodeScheduler.ScheduleNodes(buildable, new Resolution(resolution));
                 return new
                 {
                     resolution,
-                    peak = estimates.Count > 0 ? estimates.Max(x => x.PeakBytes) : 0L,
-                    total = estimates.Sum(x => x.RequiredBytes),
+                    peak = estimates.Count > 0 ? estimates.Max(x => x.Finish) : 0L,
+                    total = estimates.Sum(x => x.Cost),
                     error = (string?)null
                 };
             }
@@ -443,14 +442,14 @@ public partial class StatisticsWindow : Window
         var nodes = GaeaNodes.Exportables;
         if (nodes.Length == 0)
             return new { resolution = _estimateResolution, errorMessage = "No export nodes selected", nodes = Array.Empty<object>() };
-        var estimates = BuildEstimatorService.CreateExportQueue(nodes, ResolutionConfigurator.GetResolution(_estimateResolution));
+        var estimates = NodeScheduler.ScheduleNodes(nodes, new Resolution(_estimateResolution));
         return new
         {
             resolution = _estimateResolution,
-            peak = estimates.Count > 0 ? estimates.Max(x => x.PeakBytes) : 0L,
-            total = estimates.Sum(x => x.RequiredBytes),
-            releasableBytes = estimates.Count > 0 ? estimates[^1].PostCompletionBytes : 0L,
-            nodes = estimates.Select((x, i) => new { index = i + 1, nodeId = x.NodeItem.Id, name = x.NodeItem.Name, outputBytes = x.RequiredBytes, residentBytes = x.ResidentBytes, runningBytes = x.PostCompletionBytes, peakBytes = x.PeakBytes }).ToArray()
+            peak = estimates.Count > 0 ? estimates.Max(x => x.Finish) : 0L,
+            total = estimates.Sum(x => x.Cost),
+            releasableBytes = estimates.Count > 0 ? estimates[^1].Total : 0L,
+            nodes = estimates.Select((x, i) => new { index = i + 1, nodeId = x.Target.Id, name = x.Target.Name, outputBytes = x.Cost, residentBytes = x.Finish - x.Cost, runningBytes = x.Total, peakBytes = x.Finish }).ToArray()
         };
     }
 

@@ -18,7 +18,7 @@ public partial class TilePreviewDialog : Window
 
     internal ImageBrush referenceImageBrush;
 
-    internal string previewFile = Constants.ReferenceImageName + ".jpg";
+    internal string previewFile = O.Shell.RegionPreviewFile;
 
     internal float refernceImageOpacity = 0.25f;
 
@@ -55,7 +55,7 @@ public partial class TilePreviewDialog : Window
 
     private void TglPreviewTiles_Unchecked(object sender, RoutedEventArgs e)
     {
-        Gaea.PortionMode = CurrentPortion.Full;
+        ProjectSession.Portion = CurrentPortion.Full;
         ugTiles.Visibility = Visibility.Hidden;
     }
 
@@ -63,7 +63,7 @@ public partial class TilePreviewDialog : Window
     {
         // The bake check only runs when switching into tiled mode; if the build is already tiled,
         // the toggle goes straight through.
-        if (Gaea.PortionMode.Mode.Type != BuildType.Tiled)
+        if (ProjectSession.CurrentBuildDefinition.Mode.Type != BuildType.Tiled)
         {
             // Bypassed nodes are left out of the check. Unchecking the toggle here fires the
             // Unchecked handler, which resets the portion to Full and hides the grid.
@@ -80,17 +80,17 @@ public partial class TilePreviewDialog : Window
 
     private void TurnOnTilesPreview()
     {
-        Gaea.PortionMode = CurrentPortion.Tiled;
+        ProjectSession.Portion = CurrentPortion.Bucket;
         PrepareTilesGrid();
 
         // Tiles is rebuilt just above, so the first tile is always present here unless the bucket
         // list comes back empty; an existing selection is kept.
-        Gaea.Instance.SelectedTile ??= Gaea.Instance.Tiles[0];
+        BuildOrchestrator.currentBucket ??= BuildOrchestrator.buckets[0];
     }
 
     private void TilePreviewDialog_Loaded(object sender, RoutedEventArgs e)
     {
-        tglPreviewTiles.IsChecked = Gaea.PortionMode == CurrentPortion.Tiled;
+        tglPreviewTiles.IsChecked = ProjectSession.Portion == CurrentPortion.Bucket;
 
         // A stored opacity of zero is treated as unset and replaced by the default, so a fully
         // transparent reference image cannot be kept.
@@ -114,7 +114,7 @@ public partial class TilePreviewDialog : Window
 
     internal void PrepareTilesGrid()
     {
-        if (Gaea.PortionMode != CurrentPortion.Tiled)
+        if (ProjectSession.Portion != CurrentPortion.Bucket)
         {
             return;
         }
@@ -128,11 +128,10 @@ public partial class TilePreviewDialog : Window
 
             // Tile count is per side, not total: a 4096 resolution with 1024 buckets gives 4, so
             // the grid below is 4 by 4 and holds 16 buttons.
-            Gaea.Instance.TileCount = Gaea.PortionMode.Sizing.Resolution / Gaea.PortionMode.Sizing.BucketResolution;
-            Gaea.Instance.Tiles = Builder.BakeBuckets(Gaea.Instance.TileCount, Gaea.PortionMode.Sizing.BucketResolution, null);
+            var tileSize = ProjectSession.CurrentBuildDefinition.Sizing.Resolution / ProjectSession.CurrentBuildDefinition.Sizing.BucketResolution;
+            BuildOrchestrator.buckets = TilingHelpers.CreateTileGrid(tileSize, ProjectSession.CurrentBuildDefinition.Sizing.BucketResolution, null);
 
-            var tileSize = Gaea.Instance.TileCount;
-            var tiles = Gaea.Instance.Tiles;
+            var tiles = BuildOrchestrator.buckets;
 
             var style = FindResource("TileRadioButton") as Style;
 
@@ -157,11 +156,11 @@ public partial class TilePreviewDialog : Window
 
                     // Re-checks the button matching the stored selection by position, because the
                     // buttons are new objects after every rebuild.
-                    if (Gaea.Instance?.SelectedTile != null)
+                    if (BuildOrchestrator.currentBucket != null)
                     {
-                        if (Gaea.Instance.SelectedTile.Position.X == x)
+                        if (BuildOrchestrator.currentBucket.Position.X == x)
                         {
-                            if (Gaea.Instance.SelectedTile.Position.Y == y)
+                            if (BuildOrchestrator.currentBucket.Position.Y == y)
                             {
                                 radio.IsChecked = true;
                             }
@@ -177,24 +176,23 @@ public partial class TilePreviewDialog : Window
 
     private void TileRadio_Click(object sender, RoutedEventArgs e)
     {
-        Gaea.PortionMode = CurrentPortion.Tiled;
+        ProjectSession.Portion = CurrentPortion.Bucket;
 
         var bucket = (sender as RadioButton)?.Tag as Bucket;
 
         if (bucket != null)
         {
-            Gaea.Instance.SelectedTile = bucket;
+            BuildOrchestrator.currentBucket = bucket;
         }
     }
 
     private static void UpdateTilePreview()
     {
-        Gaea.Instance.ClearPreviewCache();
-
-        if (Gaea.PortionMode != null)
-        {
-            Gaea.Instance.PreviewPortion(Gaea.PortionMode, true);
-        }
+        // The previews go stale, the baked outputs are cut again to the portion (the selected
+        // bucket when tiled) and the views reload.
+        Terrain.Update();
+        NodeCacheBaker.RefreshDirtyNodes();
+        Terrain.CurrentTerrainChanged();
     }
 
     private void ShowReferenceImage()

@@ -31,30 +31,30 @@ public partial class TurntableWindow : Window
 
     private void TurntableWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
     {
-        Gaea.LastSession["TurntablePath"] = fbcTarget.SelectedItem;
-        Gaea.LastSession["TurntableFrames"] = txtFrames.Text;
+        ProjectSession.SessionData["TurntablePath"] = fbcTarget.SelectedItem;
+        ProjectSession.SessionData["TurntableFrames"] = txtFrames.Text;
     }
 
     private void TurntableWindow_Loaded(object sender, RoutedEventArgs e)
     {
-        if (Gaea.LastSession.ContainsKey("TurntableFrames"))
+        if (ProjectSession.SessionData.ContainsKey("TurntableFrames"))
         {
-            if (Gaea.LastSession["TurntableFrames"] is string frames)
+            if (ProjectSession.SessionData["TurntableFrames"] is string frames)
             {
                 txtFrames.Text = frames;
             }
         }
 
-        if (Gaea.LastSession.ContainsKey("TurntablePath"))
+        if (ProjectSession.SessionData.ContainsKey("TurntablePath"))
         {
-            if (Gaea.LastSession["TurntablePath"] is string path)
+            if (ProjectSession.SessionData["TurntablePath"] is string path)
             {
                 fbcTarget.SelectedItem = path;
             }
         }
         else
         {
-            fbcTarget.SelectedItem = $"{Paths.Screenshots}\\{ConvX.ToFileName(Gaea.Instance.FileName)}\\{ConvX.ToFileName(Gaea.Instance.FileName)}-{Gaea.Instance.NewSeed(4)}-Turntable.png";
+            fbcTarget.SelectedItem = $"{Paths.Screenshots}\\{PathHelper.GetFileTitle(ProjectSession.FileName)}\\{PathHelper.GetFileTitle(ProjectSession.FileName)}-{4.RandomChars()}-Turntable.png";
         }
 
         UpdatePathPreview();

@@ -79,10 +79,6 @@ namespace DalsaTec.Gaea.Editors
 
         private Node ResolveTargetNode()
         {
-            if (G.Current.SelectedNode is NodeEditor)
-            {
-                return NodeEditor.GetContainerNode(G.Current.SelectedNode);
-            }
             return G.Current.SelectedNode;
         }
 
@@ -504,16 +500,16 @@ namespace DalsaTec.Gaea.Editors
             ApplyEffectiveBrush();
         }
 
-        private BrushParams GetEffectiveBrush()
+        private Nodes.Core.Brush_Core.Stroke.StrokeBrush GetEffectiveBrush()
         {
             // Erase always sends an amount of 0 in Erase mode, whatever the intensity. Otherwise
             // the Additive radio picks Additive or Absolute.
-            return new BrushParams
+            return new Nodes.Core.Brush_Core.Stroke.StrokeBrush
             {
-                Hardness = (float)Convert.ToDouble(PART_Hardness.Value),
-                Amount = _eraseMode ? 0 : (float)Convert.ToDouble(PART_Height.Value),
-                Radius = (float)(Convert.ToDouble(PART_Size.Value) * 0.1),
-                Mode = _eraseMode ? BrushMode.Erase : (PART_Additive.IsChecked.GetValueOrDefault() ? BrushMode.Additive : BrushMode.Absolute)
+                hardness = (float)Convert.ToDouble(PART_Hardness.Value),
+                opacity = _eraseMode ? 0 : (float)Convert.ToDouble(PART_Height.Value),
+                size = (float)(Convert.ToDouble(PART_Size.Value) * 0.1),
+                mode = _eraseMode ? BrushMode.Erase : (PART_Additive.IsChecked.GetValueOrDefault() ? BrushMode.Additive : BrushMode.Absolute)
             };
         }
 
@@ -601,8 +597,7 @@ namespace DalsaTec.Gaea.Editors
 
             // The node's own strokes change, so the graph gets a real build.
             G.Current.TrackNodes();
-            Build.QueueNode(_target);
-            Build.QueueNode(_target, false, null);
+            B.SafelyBuildNode(_target);
         }
 
         /// <summary>

@@ -29,7 +29,7 @@ namespace DalsaTec.Gaea.Options {
     /// <summary>
     /// Holds options that affect the application
     /// </summary>
-    internal sealed class ApplicationOptions {
+    internal sealed partial class ApplicationOptions {
         /// <summary>
         /// Gets or sets whether old build data should be pruned
         /// </summary>

@@ -39,7 +39,7 @@ namespace DalsaTec.Gaea.Render
             aol.Render(heightfield, null);
             // Shifts the occlusion result by -0.75 and inverts it. The result is copied first so
             // the node's own Result is not changed.
-            var ao = (~(aol.AmbientOcclusion.Copy() + -0.75f)).ToGrayscale();
+            var ao = MapExtensions.ToGrayscale(~(aol.AmbientOcclusion.Copy() + -0.75f));
 
             if (colorfield != null)
             {

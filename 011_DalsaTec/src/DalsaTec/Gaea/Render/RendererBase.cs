@@ -50,9 +50,9 @@ public class RendererBase
     // with a fresh context at the end, but only if nothing throws before that point.
     if (node.IsHQ)
     {
-      Glue._buildContext = new(Memory(8192))
+      BuildOrchestrator.CurrentContext = new(new Resolution(8192))
       {
-        Cluster = CacheClusters.PrimaryStaging
+        Cluster = CacheClusters.HQ
       };
     }
 
@@ -69,7 +69,7 @@ public class RendererBase
     // all colour work and lighting.
     if (port.Name == "Out")
     {
-      var image = GetPixels(node.Thumbprint);
+      var image = ProjectSession.GetThumbprintBuffer(node.Thumbprint);
       if (image != null)
       {
         output.Item1 = heightfield;
@@ -87,7 +87,7 @@ public class RendererBase
 
     if (node.IsHQ)
     {
-      Glue._buildContext = new BuildContext();
+      BuildOrchestrator.CurrentContext = new BuildContext();
     }
     return output;
   }
@@ -150,23 +150,23 @@ public class RendererBase
     // The fallback order is underlay, own output, primary input, then a generated fill, so a map
     // is still returned when nothing else is available.
     map ??= node.In?.GetConnectedMap()?.Copy();
-    map ??= GradientHelper.Fill(resolution: true);
+    map ??= MapFactory.CreateEmpty(true);
     return map;
   }
 
   public (Map, PoolArray<byte>) GetRender(ref Map heightfield, Map colorfield, RenderIntent intent)
   {
-    // Colour and moisture skip lighting and return the raw colours. Single-channel maps go through
-    // a 32-bit float image first.
+    // Colour and moisture skip lighting and return the raw colours. Single-channel maps are made
+    // RGB first.
     if (intent == RenderIntent.Color || intent == RenderIntent.Moisture)
     {
       if (colorfield.NumberOfChannels == 1)
       {
-        var bytes = colorfield.Image().Image32F();
-        var pixels = bytes.GetPixels(32, true);
+        var bytes = colorfield.ToRgb();
+        var pixels = bytes.ToPoolArray();
         return (heightfield, pixels);
       }
-      return (heightfield, colorfield.GetPixels(pixelStride: 32, true));
+      return (heightfield, colorfield.ToPoolArray());
     }
     else if (colorfield?.NumberOfChannels == 1) //convert mono to color because Render requires color
     {
@@ -186,7 +186,7 @@ public class RendererBase
       image = B.ApplyOverlay(image);
     }
 
-    return (heightfield, image.GetPixels());
+    return (heightfield, image.ToPoolArray());
   }
 
   internal Map GetCluttedMap(Map heightfield)
@@ -199,10 +199,10 @@ public class RendererBase
     // heightfield itself unless it is inverted.
     var cluttedMap = B.UseFullRange
       ? (B.Invert
-          ? heightfield.Copy().Invert().Equalize()
+          ? MapFlip.Invert(heightfield.Copy()).Equalize()
           : heightfield.Copy().Equalize()).Clut(B.HeightfieldClut)
       : (B.Invert
-          ? heightfield.Copy().Invert()
+          ? MapFlip.Invert(heightfield.Copy())
           : heightfield)
       .Clut(B.HeightfieldClut);
 

@@ -227,6 +227,21 @@ namespace DalsaTec.Gaea.Toolbars
             ProjectSession.SetMaterial();
             ApplySky();
         }
+
+        /// <summary>
+        /// Pushes the sky settings into the live 3D viewport: the sun direction from azimuth and
+        /// altitude (Z up, as the engine's lighting computes it) and the sun and ambient light
+        /// scaled by their intensities.
+        /// </summary>
+        private void ApplySky()
+        {
+            var s = ProjectSession.TerrainState?.Viewport?.Settings;
+            if (s == null || O.Viewport?.IsReady != true) return;
+            float az = s.SunAzimuth * MathF.PI / 180f, alt = s.SunAltitude * MathF.PI / 180f;
+            var sun = new Vector3(MathF.Cos(alt) * MathF.Sin(az), -MathF.Cos(alt) * MathF.Cos(az), MathF.Sin(alt));
+            O.Viewport.SetLight(sun, new Vector3(1f, 0.93f, 0.8f) * s.SunIntensity, new Vector3(0.7f, 0.8f, 0.9f) * s.AmbientIntensity);
+            O.Viewport.InvalidateVisual();
+        }
         
         private void Sky_ValueChanged(object sender)
         {
@@ -726,7 +741,7 @@ namespace DalsaTec.Gaea.Toolbars
                 {
                     Name = "None",
                     IsChecked = User.Options.Viewport.HeightClut == 0,
-                    Bitmap = new Map(new Resolution(128), 3, ground, ground, ground).ToWriteableBitmap()
+                    Bitmap = new Map(new Resolution(128), 3, [ground, ground, ground]).ToWriteableBitmap()
                 }
             };
 

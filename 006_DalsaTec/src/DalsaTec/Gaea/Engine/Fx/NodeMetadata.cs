@@ -344,7 +344,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 			_classification = (AttributeHelper.GetAttribute(node, typeof(ClassificationAttribute)) as ClassificationAttribute).Classification;
 			// Usage statistics are looked up only for nodes that have a shortcode; all others get
 			// 0.
-			Usage = ((!string.IsNullOrEmpty(ShortCode)) ? StatisticsStore.GetNodeUsage(Name) : 0);
+			Usage = ((!string.IsNullOrEmpty(ShortCode)) ? UsageStatistics.GetNodeUsage(Name) : 0);
 			FamilyIcon = (AttributeHelper.GetAttribute(node, typeof(IconAttribute)) as IconAttribute)?.Icon;
 			if (FamilyIcon == null)
 			{
@@ -399,7 +399,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 			_toolbox = NodeCategory.Macros;
 			_classification = Classification.Macro;
 			// Unlike the node constructor, this looks up usage even when the shortcode is empty.
-			Usage = StatisticsStore.GetNodeUsage(Name);
+			Usage = UsageStatistics.GetNodeUsage(Name);
 			_instance = node;
 			FamilyIcon = "images/families/operation";
 			_hasCustomColorization = false;

@@ -137,8 +137,8 @@ namespace DalsaTec.Gaea.Controls.Connection
                 return;
             }
 
-            // Unfavourites the node at the connection's far side before it is cut.
-            element.Connection.Parent.Parent.ToggleFavorite(false);
+            // Unbookmarks the node at the connection's far side before it is cut.
+            ProjectSession.CurrentTerrainState.NodeBookmarks.Remove(element.Connection.Parent.Parent.Id);
 
             if (element.Connection.Parent.IsPortal)
             {
@@ -304,7 +304,7 @@ namespace DalsaTec.Gaea.Controls.Connection
                 ApplicationHelper.O.Graph.GetPortals().Select(x => new ConnectionReference(x)));
 
             connectionDropdownSource.AddRange(
-                ApplicationHelper.O.Guide.GetViableConnections(Node).Select(x => new ConnectionReference(x)));
+                ApplicationHelper.O.Graph.GetViableConnections(Node).Select(x => new ConnectionReference(x)));
 
             List<ConnectionReference> source = connectionDropdownSource;
 

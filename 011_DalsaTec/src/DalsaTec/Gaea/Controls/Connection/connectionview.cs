@@ -149,10 +149,10 @@ namespace DalsaTec.Gaea.Controls.Connection
             if (cont is Port port)
             {
                 // The graph entry is looked up by matching connection; the port's owner is then
-                // flagged and dumped so its inputs reflect the removal before the popup closes.
+                // flagged dirty and invalidated so its inputs reflect the removal before the popup closes.
                 O.Graph.DeleteConnection(O.Graph.Connections.FirstOrDefault(x => x.Connection == port.Connection));
-                port.Parent.ConnectionsChangedFlag();
-                port.Parent.Dump();
+                port.Parent.IsDirty = true;
+                port.Parent.InvalidateNode();
                 pop.IsOpen = false;
             }
         }

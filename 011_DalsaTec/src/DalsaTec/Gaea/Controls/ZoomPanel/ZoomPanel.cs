@@ -23,6 +23,37 @@ public class ZoomPanel : ContentControl
         HorizontalContentAlignment = HorizontalAlignment.Left;
         VerticalContentAlignment = VerticalAlignment.Top;
         SizeChanged += (_, _) => { if (InitialPosition == ZoomPanelInitialPosition.FitScreen) Fit(); };
+        scale.Changed += (_, _) => inverse.ScaleX = inverse.ScaleY = 1 / scale.ScaleX;
+    }
+
+    /// <summary>The reverse of the zoom, given to the FixedSize elements.</summary>
+    private readonly ScaleTransform inverse = new();
+
+    /// <summary>An element marked FixedSize keeps its size on screen whatever the zoom (gizmos, handles).</summary>
+    public static readonly DependencyProperty FixedSizeProperty = DependencyProperty.RegisterAttached(
+        "FixedSize", typeof(bool), typeof(ZoomPanel), new PropertyMetadata(false, OnFixedSizeChanged));
+
+    public static bool GetFixedSize(DependencyObject element) => (bool)element.GetValue(FixedSizeProperty);
+
+    public static void SetFixedSize(DependencyObject element, bool value) => element.SetValue(FixedSizeProperty, value);
+
+    private static void OnFixedSizeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+    {
+        if (d is not FrameworkElement element) return;
+        element.Loaded -= ApplyFixedSize;
+        element.RenderTransform = Transform.Identity;
+        if (!(bool)e.NewValue) return;
+        element.RenderTransformOrigin = new Point(0.5, 0.5);
+        element.Loaded += ApplyFixedSize;
+        if (element.IsLoaded) ApplyFixedSize(element, null);
+    }
+
+    /// <summary>Gives the element the reverse zoom of the ZoomPanel it sits in.</summary>
+    private static void ApplyFixedSize(object sender, RoutedEventArgs e)
+    {
+        DependencyObject parent = (DependencyObject)sender;
+        while (parent is not null and not ZoomPanel) parent = VisualTreeHelper.GetParent(parent);
+        if (parent is ZoomPanel panel) ((UIElement)sender).RenderTransform = panel.inverse;
     }
 
     public ZoomPanelInitialPosition InitialPosition { get; set; } = ZoomPanelInitialPosition.FitScreen;

@@ -317,10 +317,10 @@ public partial class ConstructionPlacementEditor : UserControl, IEditorControl
         // The null-forgiving read depends on both callers, which return first when there is no
         // placement.
         var mode = _placement!.Composition.BlendMode;
-        var blendGroup = mode is TerrainBlendMode.Blend or TerrainBlendMode.Integration;
-        var smoothGroup = mode is TerrainBlendMode.Union or TerrainBlendMode.Smooth;
-        // Full has no action boundary or bias.
-        qpMaskBias.Visibility = Show(_placement.Composition.Mask != TerrainBlendMask.Full); // Full has no action boundary or bias
+        var blendGroup = mode is TerrainBlendMode.Contraharmonic or TerrainBlendMode.Harmonic;
+        var smoothGroup = mode is TerrainBlendMode.Glue or TerrainBlendMode.Smooth;
+        // No mask (the full footprint) has no action boundary or bias.
+        qpMaskBias.Visibility = Show(_placement.Composition.Mask != TerrainBlendMask.None);
         // The threshold value, feather and invert-mask controls appear only while the threshold is
         // in use.
         qpThreshold.Visibility = qpThresholdFeather.Visibility = qpInvertMask.Visibility = Show(_placement.Composition.UseThreshold);
@@ -328,7 +328,7 @@ public partial class ConstructionPlacementEditor : UserControl, IEditorControl
         // Smooth and blend modes expose the operation; only blend modes expose transition and detail.
         qpOperation.Visibility = Show(smoothGroup || blendGroup);
         qpTransition.Visibility = qpDetail.Visibility = Show(blendGroup);
-        qpIntegration.Visibility = Show(mode == TerrainBlendMode.Integration);
+        qpIntegration.Visibility = Show(mode == TerrainBlendMode.Harmonic);
         qpGroundingStrength.Visibility = Show(_placement.Transform.Grounding != ConstructionGrounding.None);
     }
     #endregion

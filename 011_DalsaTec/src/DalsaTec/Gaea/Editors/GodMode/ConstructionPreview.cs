@@ -157,7 +157,7 @@ public sealed class ConstructionPreview : IDisposable
             }
 
             visibleIndex++;
-            using var changedMask = before.Difference(after);
+            using var changedMask = Blends.Difference(before, after);
             using var softenedMask = changedMask.Blur(0.01f);
             // Later visible layers get higher values so each maps to its own colour: with 4
             // visible placements the masks are scaled by 0.25, 0.5, 0.75 and 1.

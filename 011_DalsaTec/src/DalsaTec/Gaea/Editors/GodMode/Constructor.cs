@@ -40,7 +40,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 			}
 		}
 
-		public System.Windows.Media.Brush? Swatch => Placement?.Color.ToWPFColor().ToSolidColorBrush();
+		public System.Windows.Media.Brush? Swatch => Placement is null ? null : MarkColors.Random(Placement.Color - 1).ToWPFColor().ToSolidColorBrush();
 
 		public string BlendMode => Placement?.Composition.BlendMode.ToString() ?? string.Empty;
 
@@ -127,7 +127,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 	private void ApplyRendererQuality()
 	{
 		// One quality setting drives both renderers, taken from the Fast Lighting menu item.
-		RendererQuality quality = (tglFastLighting.IsChecked == true) ? RendererQuality.High : RendererQuality.Fast;
+		RendererQuality quality = (tglFastLighting.IsChecked == true) ? RendererQuality.Normal : RendererQuality.FastAO;
 		_fastRenderer.Quality = quality;
 		_finalRenderer.Quality = quality;
 	}
@@ -155,7 +155,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 			// missing port, missing data or an exception falls back to a 1-based "Terrain n"
 			// label.
 			Engine.Fx.Port port = Node.Ins[index];
-			string text = port.GetData<Engine.Map>()?.Name;
+			string text = port.GetConnectedNode()?.Name;
 			if (text == null)
 			{
 				return $"Terrain {placement.SourceIndex + 1}";
@@ -178,11 +178,12 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 		for (int i = 0; i < Node.Placements.Count; i++)
 		{
 			ConstructionPlacement placement = Node.Placements[i];
-			// A black color counts as unassigned. Such a placement gets a palette color by its
-			// list position, and that color is written back into the placement.
-			if (placement.Color.IsBlack())
+			// Colour 0 counts as unassigned. Such a placement gets a MarkColors colour by its list
+			// position (colour k shows MarkColors entry k - 1, so the black first entry is never
+			// given), and that colour is written back into the placement.
+			if (placement.Color == 0)
 			{
-				placement.Color = Construction.GetPlacementColor(i);
+				placement.Color = 2 + i % (MarkColors.randoms.Length - 1);
 			}
 			list.Items.Add(new PlacementListItem
 			{
@@ -273,7 +274,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 		{
 			Placement = placement,
 			Margin = new Thickness(16.0),
-			BorderBrush = placement.Color.ToWPFColor().ToSolidColorBrush()
+			BorderBrush = MarkColors.Random(placement.Color - 1).ToWPFColor().ToSolidColorBrush()
 		};
 		_placementEditor.Changed += PlacementEditorChanged;
 		_placementEditor.EditStarted += PlacementEditorEditStarted;
@@ -364,7 +365,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 				FlipX = transform.FlipX,
 				FlipY = transform.FlipY,
 				Pivot = transform.Pivot,
-				Color = placement.Color.ToWPFColor().ToSolidColorBrush(),
+				Color = MarkColors.Random(placement.Color - 1).ToWPFColor().ToSolidColorBrush(),
 				Tag = placement.Id,
 				IsActive = (placement.Id == _selectedPlacementId),
 				Visibility = (placement.IsVisible ? Visibility.Visible : Visibility.Collapsed)
@@ -481,7 +482,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 			if (gizmoConstruction != null)
 			{
 				ConstructionTransform transform = constructionPlacement.Transform;
-				gizmoConstruction.Color = constructionPlacement.Color.ToWPFColor().ToSolidColorBrush();
+				gizmoConstruction.Color = MarkColors.Random(constructionPlacement.Color - 1).ToWPFColor().ToSolidColorBrush();
 				// Pushes the placement's values, and its color, back into the gizmo after an edit
 				// from the panel, so the handles match the numbers.
 				gizmoConstruction.SetPose(new GizmoConstruction.Pose(transform.X, transform.Y, transform.HeightScale, transform.Rotation, transform.ScaleX, transform.ScaleY, transform.HeightOffset, transform.Shape, constructionPlacement.Composition.MaskBias, transform.FlipX, transform.FlipY, transform.Pivot));
@@ -573,7 +574,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 				{
 					using ConstructionPreviewFrame constructionPreviewFrame = ((preview.Colorize || !_selectedPlacementId.HasValue) ? preview.BuildFull(data, Node.Placements) : preview.BuildInteractive(Node.Placements));
 					Map terrain = constructionPreviewFrame.Terrain;
-					using PoolArray<byte> poolArray = renderer.Render(ref terrain, constructionPreviewFrame.Overlay);
+					using PoolArray<byte> poolArray = renderer.Render(ref terrain, constructionPreviewFrame.Overlay).ToPoolArray();
 					surface.DrawFromBytes(poolArray, terrain.Resolution);
 				}
 				catch (Exception exception)

@@ -180,7 +180,7 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
     {
       try
       {
-        BitmapSource bitmap = MagickConverter.ToBitmapImage(new MagickImage(path));
+        BitmapSource bitmap = MapExtensions.ToBitmapImage(new MagickImage(path));
         this._bitmap = GradientCaptureWindow.EnsureBgra32(bitmap);
         this.SourceImage.Source = _bitmap;
         this.DropHint.Visibility = Visibility.Collapsed;
@@ -515,7 +515,7 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       if(this.Node is Colorize node)
       {
         node.GradientData=data;
-        node.Mode = ColorMode.Input;
+        node.Mode = Nodes.ColorMode.Gradient;
       }
       O.PropertyArea.ApplyAndRegenerateControls(true);
     }

@@ -3,7 +3,7 @@ namespace DalsaTec.Gaea.Share.Contract;
 /// <summary>
 /// A published resource as the share service returns it.
 /// </summary>
-public sealed record ResourceInfo
+public sealed partial record ResourceInfo
 {
     public string Name { get; init; } = string.Empty;
 
