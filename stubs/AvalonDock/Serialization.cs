@@ -34,7 +34,9 @@ namespace AvalonDock.Layout.Serialization
         static XDocument Write(LayoutRoot root)
         {
             var hidden = new XElement("Hidden", root.Hidden.Select(Element));
-            return new XDocument(new XElement("LayoutRoot", root.RootPanel == null ? null : Element(root.RootPanel), hidden));
+            // The root panel is written as RootPanel, the name the editor's built-in layouts use.
+            var panel = root.RootPanel == null ? null : Element(root.RootPanel);
+            return new XDocument(new XElement("LayoutRoot", panel == null ? null : new XElement("RootPanel", panel.Attributes(), panel.Elements()), hidden));
         }
 
         static XElement Element(ILayoutElement e) => e switch
@@ -55,7 +57,7 @@ namespace AvalonDock.Layout.Serialization
         void Read(XDocument doc)
         {
             var root = new LayoutRoot();
-            var panelElement = doc.Root?.Element("LayoutPanel");
+            var panelElement = doc.Root?.Element("RootPanel");
             if (panelElement != null) root.RootPanel = (LayoutPanel)Build(panelElement);
             foreach (var a in doc.Root?.Element("Hidden")?.Elements("LayoutAnchorable") ?? [])
                 if (Anchorable(a) is { } anchorable) root.Hidden.Add(anchorable);
@@ -73,7 +75,7 @@ namespace AvalonDock.Layout.Serialization
         {
             switch (x.Name.LocalName)
             {
-                case "LayoutPanel":
+                case "LayoutPanel" or "RootPanel":
                     var panel = new LayoutPanel();
                     Sizes(panel, x);
                     foreach (var c in x.Elements()) if (Build(c) is ILayoutPanelElement pe) panel.Children.Add(pe);
