@@ -47,7 +47,7 @@ internal static class Fields
                 }
             });
         }
-        if (blurRadius > 0) result = BoxBlur(result, res, blurRadius);
+        if (blurRadius > 0) MapTools.BoxBlur(result, res, res, blurRadius);
         if (keepRange) Rescale(result, height.Min(), height.Max());
         return result;
     }
@@ -60,7 +60,12 @@ internal static class Fields
     internal static float[] ApplyMultipleFields(float[] height, float[] field, float[]? mask, int res, float strength, int count, float shape,
         bool fallback, int passes, int seed, int radius)
     {
-        float[] f = radius > 0 ? BoxBlur(field, res, radius) : field;
+        float[] f = field;
+        if (radius > 0)
+        {
+            f = (float[])field.Clone();
+            MapTools.BoxBlur(f, res, res, radius);
+        }
         float[] result = (float[])height.Clone();
         float weight = strength / Math.Max(1f, shape);
         for (int p = 0; p < Math.Max(1, passes); p++)
@@ -93,15 +98,6 @@ internal static class Fields
         uint h = (uint)(x * 374761393 + y * 668265263 + seed * 1442695041);
         h = (h ^ (h >> 13)) * 1274126177;
         return ((h ^ (h >> 16)) & 0xFFFFFF) / (float)0xFFFFFF;
-    }
-
-    private static float[] BoxBlur(float[] data, int res, int r)
-    {
-        var tmp = new float[data.Length];
-        var outp = new float[data.Length];
-        Parallel.For(0, res, y => { for (int x = 0; x < res; x++) { float s = 0; for (int i = -r; i <= r; i++) s += data[y * res + Math.Clamp(x + i, 0, res - 1)]; tmp[y * res + x] = s / (2 * r + 1); } });
-        Parallel.For(0, res, y => { for (int x = 0; x < res; x++) { float s = 0; for (int i = -r; i <= r; i++) s += tmp[Math.Clamp(y + i, 0, res - 1) * res + x]; outp[y * res + x] = s / (2 * r + 1); } });
-        return outp;
     }
 
     private static void Rescale(float[] data, float lo, float hi)

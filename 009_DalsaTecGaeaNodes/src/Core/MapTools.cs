@@ -204,7 +204,8 @@ internal static partial class MapTools
 
     internal static Map BlurGaussianFast(this Map map, float radius) => map.Blur(MathF.Max(1f, radius / 2f), 3);
 
-    private static void BoxBlur(float[] d, int w, int h, int r)
+    // Box blur of row-major values in place, rows then columns; at the borders only the values inside are averaged.
+    internal static void BoxBlur(float[] d, int w, int h, int r)
     {
         var tmp = new float[w * h];
         for (int y = 0; y < h; y++)
