@@ -9,6 +9,11 @@ namespace Gaea.Formats
 
         public Exception Error { get; set; }
 
+        /// <summary>
+        /// Address of the release feed, set by the GAEA_UPDATE_FEED environment variable.
+        /// </summary>
+        public static string FeedAddress => Environment.GetEnvironmentVariable("GAEA_UPDATE_FEED") ?? "https://updates.example/feed.json";
+
         #endregion Properties
 
         #region Methods
@@ -22,7 +27,7 @@ namespace Gaea.Formats
             WebClient wc = new WebClient();
 
             wc.DownloadStringCompleted += Client_DownloadStringCompleted;
-            wc.DownloadStringAsync(new Uri("https://updates.example/feed.json"));
+            wc.DownloadStringAsync(new Uri(FeedAddress));
 
             wc.Dispose();
         }

@@ -1,0 +1,7 @@
+// Example: read a Houdini input description with Gaea.HoudiniServer (013) and write it back.
+#:project ../013_Gaea/Gaea.HoudiniServer.csproj
+using Gaea2HoudiniServer.JSON;
+
+var input = HoudiniInput.FromJson(File.ReadAllText(args[0]));
+Console.WriteLine($"{input.Label}: {input.Parms?.Length ?? 0} parameters");
+Console.WriteLine(input.ToJson());
