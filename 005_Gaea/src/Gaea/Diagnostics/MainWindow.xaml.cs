@@ -462,17 +462,17 @@ public partial class MainWindow : Window
             File.WriteAllText(path, "");
         }
 
-        // Launches Armory.exe after the marker changes, so the new instance starts in the new
+        // Launches Diagnostics.exe after the marker changes, so the new instance starts in the new
         // mode.
-        Process.Start(new ProcessStartInfo("Armory.exe"));
+        Process.Start(new ProcessStartInfo("Diagnostics.exe"));
         Cursor = null;
     }
 
     private void Verbose()
     {
         Cursor = Cursors.Wait;
-        // Starts Armory.exe with -v; nothing in this window changes state.
-        Process.Start(new ProcessStartInfo("Armory.exe", "-v"));
+        // Starts Diagnostics.exe with -v; nothing in this window changes state.
+        Process.Start(new ProcessStartInfo("Diagnostics.exe", "-v"));
         Cursor = null;
     }
 

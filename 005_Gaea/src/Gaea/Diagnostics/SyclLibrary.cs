@@ -58,20 +58,20 @@ public static partial class Sycl
                 {
                     _SyclFunctionsInternal = new SyclFunctionsInternal()
                     {
-                        ThermalBenchmarkWithTransferNative = GetFunction<ThermalBenchmarkWithTransferInternalDelegate>(libraryHandle, nameof(ThermalBenchmarkWithTransferInternalDelegate.Invoke))
+                        ThermalBenchmarkWithTransferNative = GetFunction<ThermalBenchmarkWithTransferInternalDelegate>(libraryHandle, "ThermalBenchmarkWithTransfer")
                     };
 
                     _SyclUtilityFunctions = new SyclUtilityFunctions()
                     {
-                        CreateQueue = GetFunction<CreateSyclQueueDelegate>(libraryHandle, nameof(CreateSyclQueueDelegate.Invoke)),
-                        DestroyQueue = GetFunction<DestroySyclQueueDelegate>(libraryHandle, nameof(DestroySyclQueueDelegate.Invoke)),
-                        GetDevices = GetFunction<GetDevicesDelegate>(libraryHandle, nameof(GetDevicesDelegate.Invoke)),
-                        FreeDevices = GetFunction<FreeDevicesDelegate>(libraryHandle, nameof(FreeDevicesDelegate.Invoke)),
-                        GetDeviceInfo = GetFunction<GetDeviceInfoDelegate>(libraryHandle, nameof(GetDeviceInfoDelegate.Invoke)),
-                        FreeDeviceInfo = GetFunction<FreeDeviceInfoDelegate>(libraryHandle, nameof(FreeDeviceInfoDelegate.Invoke)),
-                        FreeString = GetFunction<FreeStringDelegate>(libraryHandle, nameof(FreeStringDelegate.Invoke)),
-                        GetAvailableMemory2 = GetFunction<GetAvailableDeviceMemoryDelegate>(libraryHandle, nameof(GetAvailableDeviceMemoryDelegate.Invoke)),
-                        GetAvailableMemoryRelaxed = GetFunction<GetAvailableDeviceMemoryRelaxedDelegate>(libraryHandle, nameof(GetAvailableDeviceMemoryRelaxedDelegate.Invoke))
+                        CreateQueue = GetFunction<CreateSyclQueueDelegate>(libraryHandle, "CreateSyclQueue"),
+                        DestroyQueue = GetFunction<DestroySyclQueueDelegate>(libraryHandle, "DestroySyclQueue"),
+                        GetDevices = GetFunction<GetDevicesDelegate>(libraryHandle, "GetDevices"),
+                        FreeDevices = GetFunction<FreeDevicesDelegate>(libraryHandle, "FreeDevices"),
+                        GetDeviceInfo = GetFunction<GetDeviceInfoDelegate>(libraryHandle, "GetDeviceInfo"),
+                        FreeDeviceInfo = GetFunction<FreeDeviceInfoDelegate>(libraryHandle, "FreeDeviceInfo"),
+                        FreeString = GetFunction<FreeStringDelegate>(libraryHandle, "FreeString"),
+                        GetAvailableMemory2 = GetFunction<GetAvailableDeviceMemoryDelegate>(libraryHandle, "GetAvailableDeviceMemory"),
+                        GetAvailableMemoryRelaxed = GetFunction<GetAvailableDeviceMemoryRelaxedDelegate>(libraryHandle, "GetAvailableDeviceMemoryRelaxed")
                     };
                 }
 
