@@ -430,5 +430,21 @@ public sealed partial class GraphControl : Control
         return child2;
     }
 
+    /// <summary>The node colour entries of a menu: "Clear Color", then the 16 mark brushes.</summary>
+    internal static void AddColorMenuItems(ItemsControl target)
+    {
+        target.Items.Add(CreateColorMenuItem(0, "Clear Color"));
+        target.Items.Add(new Separator());
+
+        // Color entries 1 to 16 map to brush indexes 0 to 15. Entry 0 clears the color.
+        for (int i = 1; i <= 16; i++)
+        {
+            MenuItem color = CreateColorMenuItem(i, WPF.MarkBrushNames[i - 1]);
+            color.BorderBrush = WPF.GetBrush((MarkBrushes)(i - 1));
+
+            target.Items.Add(color);
+        }
+    }
+
     #endregion
 }

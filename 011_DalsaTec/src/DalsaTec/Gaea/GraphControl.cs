@@ -234,6 +234,9 @@ public sealed partial class GraphControl : Control
         ReusableSearchX = new SearchBase(this);
         editablePopup = new EditablePopup();
         editablePopup.EditSuccess += EditablePopup_EditSuccess;
+        // The separators around the node menu's copy and paste entries (PrepareNodeMenu).
+        _separator1CopyPaste = new Separator();
+        _separator2CopyPaste = new Separator();
         ChangeAction(Controls.Interactions.Actions.Select);
 
         // A button released outside the graph still ends a box selection.

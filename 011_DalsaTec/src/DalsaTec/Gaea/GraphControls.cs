@@ -739,36 +739,11 @@ public sealed partial class GraphControl : Control
 
         MenuItem miSetColor = new MenuItem { Name = "miSetNodeColor", Header = "Set Node Color", Icon = "generic-stripes" };
 
-        miSetColor.Items.Add(GenerateColorItem(0, "Clear Color"));
-        miSetColor.Items.Add(new Separator());
-
-        // Color entries 1 to 16 map to brush indexes 0 to 15. Entry 0 clears the color.
-        for (int i = 1; i <= 16; i++)
-        {
-            MenuItem color = GenerateColorItem(i, WPF.MarkBrushNames[i - 1]);
-            color.BorderBrush = WPF.GetBrush((MarkBrushes)(i - 1));
-
-            miSetColor.Items.Add(color);
-        }
+        AddColorMenuItems(miSetColor);
 
         _ctxNodeMenu.Items.Add(miSetColor);
 
         _ctxNodeMenu.Opened += _ctxNodeMenu_Opened;
-    }
-
-    /// <summary>A color entry of the node menu: it sets the selected nodes' custom color (0 clears it).</summary>
-    private MenuItem GenerateColorItem(int color, string header)
-    {
-        MenuItem item = new MenuItem { Header = header, Tag = color };
-        item.Click += (_, _) =>
-        {
-            U.Add(U.GraphModified("Node color changed"));
-            foreach (NodeElement ne in Selection.Nodes)
-            {
-                ne.Node.CustomColor = color;
-            }
-        };
-        return item;
     }
 
     private static void AddAction(ItemsControl target, ref MenuItem? menuItem, string id)
