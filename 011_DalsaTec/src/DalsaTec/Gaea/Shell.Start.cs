@@ -173,6 +173,38 @@ public partial class Shell
 		{
 			ActWith("autosave.set-interval-minutes", item, minutes);
 		}
+		// Preview resolutions 512 to 8192, as UpdateResolutions checks them, in the menu and the viewport set.
+		var previews = new[] { (miResolution0K, miVResolution0K1), (miResolution1K, miVResolution1K1), (miResolution2K, miVResolution2K1),
+			(miResolution4K, miVResolution4K1), (miResolution8K, miVResolution8K1) };
+		for (int i = 0; i < previews.Length; i++)
+		{
+			foreach (var item in new[] { previews[i].Item1, previews[i].Item2 })
+			{
+				item.Header = DalsaTec.Gaea.Resources.Localization.Commands.ResourceManager.GetString($"preview.resolution-{512 << i}");
+				ActWith("preview.set-resolution", item, 512 << i);
+			}
+		}
+		// Override resolutions: 0 clears the override (BuildNodeBakeQuality), then the build sizes 512 to 16384.
+		var overrides = new[] { mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6 };
+		for (int i = 0; i < overrides.Length; i++)
+		{
+			int resolution = i == 0 ? 0 : 256 << i;
+			overrides[i].Header = i == 0 ? "None" : $"{resolution} x {resolution}";
+			ActWith("build.spec", overrides[i], resolution);
+		}
+		// The node menu's combine entries, and its colours (0 clears the colour, 1 to 16 are the mark brushes).
+		MenuItem? combine = null;
+		WPF.AddSubmenu(miCombineNodes2, ref combine, "node.combine-inputs", "Combine as Inputs", Execute);
+		WPF.AddSubmenu(miCombineNodes2, ref combine, "node.combine-mixer", "Mixer as Color Layers", Execute);
+		WPF.AddSubmenu(miCombineNodes2, ref combine, "node.combine-layers", "Layers as Normal Layers", Execute);
+		GraphControl.AddColorMenuItems(miSetNodeColor);
+		// Title bar and graph toolbar buttons (btnMax and tglEngine already click through Execute).
+		QA.SetActionId(btnMax, "window.maximize");
+		QA.SetActionId(tglEngine, "engine.toggle");
+		QA.SetActionId(bUpdate, "shell.check-updates");
+		bUpdate.Click += Execute;
+		QA.SetActionId(bAbout, "shell.about");
+		bAbout.Click += Execute;
 
 		// The areas made above are the ones the layout shows (GetOrCreateDockContent reuses them).
 		DockContent[Viewport] = ViewportArea;
@@ -259,6 +291,11 @@ public partial class Shell
 				CommandShowStartPage();
 			}
 			StartAnimations();
+			// WPF raises SubmenuOpened only on an item that has children, so the undo, region
+			// preview and layouts menus are filled once here; their handlers refill them on opening.
+			GenerateUndoMenuItems();
+			PopulateRegionsMenu(miRegionsPreview, true);
+			MnuLayouts_OnSubmenuOpened(null, null);
 		}
 		catch (Exception ex)
 		{

@@ -105,9 +105,10 @@ public sealed class ActionRegistry
       ParameterInfo[] parameters = handler.Method.GetParameters();
       if (parameters.Length != args.Length)
       {
-         // When the count does not match, args pass through untouched and DynamicInvoke reports
-         // the mismatch.
-         return args;
+         // A handler without parameters runs without them: a toggle button bound to a plain
+         // action (the engine toggle) hands over its checked state too. Any other mismatch passes
+         // through untouched and DynamicInvoke reports it.
+         return parameters.Length == 0 ? [] : args;
       }
 
       var coerced = new object[args.Length];
