@@ -229,7 +229,7 @@ namespace DalsaTec.Gaea.Nodes
 				}
 				// The result is always treated as four-channel RGBA, whatever the channel count of
 				// the input.
-				Map map2 = out_rgba.ToMap(width, 4);
+				Map map2 = out_rgba.AsMap(width, 4);
 				// The output is color, so the render intent is switched before committing.
 				base.SetIntent(RenderIntent.Color, true);
 				base.Commit(map2, true, true);
@@ -237,6 +237,11 @@ namespace DalsaTec.Gaea.Nodes
 			catch (OcioException ex)
 			{
 				ExHelper.NodeFailed(ex.Message);
+			}
+			finally
+			{
+				TryDelete(text2);
+				TryDelete(text3);
 			}
 		}
 

@@ -96,7 +96,7 @@ Name = global::nv.edl(9232);
 		}
 		if (string.IsNullOrEmpty(Folder))
 		{
-			Commit(Noises.Constant(global::oa.edr(1) != 0));
+			Commit(Others.Constant(global::oa.edr(1) != 0));
 			return;
 		}
 		string[] files = Directory.GetFiles(Folder);
@@ -115,7 +115,7 @@ Name = global::nv.edl(9232);
 				}
 				try
 				{
-					inMap = new Map(file, IsRGB, global::oa.edr(0) != 0);
+					inMap = FileIO.ReadMap(file, IsRGB, global::oa.edr(0) != 0);
 					if ((int)inMap.Info.RenderIntent == global::oa.edr(3))
 					{
 						RenderAsColor(global::oa.edr(1) != 0);

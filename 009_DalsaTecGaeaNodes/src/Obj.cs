@@ -242,18 +242,18 @@ public class Obj : Node
 
     internal override void StartExport()
     {
-        string file = Path.Combine(ExportHelper.StartExportFolder, Name + ExportHelper.GetFilenameExtraFromBucket(null) + ".obj");
-        ExportHelper.CreateStartExport(this, file);
+        string file = BuildOrchestrator.BuildFileName(this, string.Empty, string.Empty, ".obj");
+        BuildOrchestrator.RaiseNodeMessage(this, file);
         try
         {
-            // Reading inside the try makes FinishStartExport run even when the input is not
+            // Reading inside the try makes the finishing message run even when the input is not
             // connected.
             Map source = In.ReadMap()?.Copy() ?? throw ExHelper.RequiredNotConnected("Input");
             ExportMap(source, file);
         }
         finally
         {
-            ExportHelper.FinishStartExport(this, file);
+            BuildOrchestrator.RaiseNodeWarning(this, file);
         }
     }
 
@@ -305,7 +305,7 @@ public class Obj : Node
         }
         // Work on a sanitized copy so the caller's map and the input port's data are never changed
         // by export preparation.
-        map = ExportHelper.PrepareForExport(map.Copy().Sanitize());
+        map = map.Copy().Sanitize().TransformStructuredColor().Channels();
         // Kilometers scale the project size by 0.001; meters and unitless keep it as is.
         float scale = Scale switch
         {

@@ -29,7 +29,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             if (Direction == TransferDirection.Input)
             {
-                var (map, meta) = DalsaTec.Gaea.Engine.IO.Raw.Read(GetWormFile());
+                var (map, meta) = MapFileIo.LoadMap(GetWormFile());
 
                 // Maps with more than one channel are shown in color.
                 if(map.NumberOfChannels > 1)
@@ -42,7 +42,7 @@ namespace DalsaTec.Gaea.Nodes
                 // The clone is what gets written and committed, so the upstream map is never
                 // handed on itself.
                 var map = In.Clone();
-                DalsaTec.Gaea.Engine.IO.Raw.Write(GetWormFile(), map);
+                MapFileIo.SaveMap(GetWormFile(), map);
                 Commit(map);
             }
         }

@@ -18,7 +18,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 		{
 			// The scale is capped, which limits how many cells the grid allocates.
 			scale = Math.Min(scale, oa.edt(142));
-			this.pixelToCell = new Vector3(scale / (float)resolution * scaleX, scale / (float)resolution * scaleY, scale * Graph.jk.Ih() / Graph.jk.Ig() * scaleZ);
+			this.pixelToCell = new Vector3(scale / (float)resolution * scaleX, scale / (float)resolution * scaleY, scale * Session.Terrain.Height / Session.Terrain.Width * scaleZ);
 			this.cellToPixel = Vector3.One / this.pixelToCell;
 			this.pixelToCell2D = new Vector2(scale / (float)resolution * scaleX, scale / (float)resolution * scaleY);
 			this.cellToPixel2D = Vector2.One / this.pixelToCell2D;
@@ -52,9 +52,9 @@ namespace DalsaTec.Gaea.Nodes.Core
 
 		internal ValueTuple<float[], float[]> Generate(float[] heightmap)
 		{
-			// Fill overwrites every pixel of this array. The array returned is the one from dh(),
-			// not the caller's.
-			heightmap = heightmap.dh();
+			// Fill overwrites every pixel of this array. The array returned is the copy, not the
+			// caller's.
+			heightmap = heightmap.CopyFloats();
 			float[] hashmap = new float[heightmap.Length];
 			this.Fill(heightmap, hashmap);
 			ValueTuple<float[], float[]> result = new ValueTuple<float[], float[]>(heightmap, hashmap);

@@ -41,8 +41,8 @@ namespace DalsaTec.Gaea.Nodes.Core
 				// copy.
 				if (band < bands - 1)
 				{
-					bandData0 = bandData0.cff(fc);
-					bandData1 = bandData1.cff(fc);
+					bandData0 = bandData0.BoxBlur(fc);
+					bandData1 = bandData1.BoxBlur(fc);
 				}
 				// Each row writes only its own pixels, so the parallel rows never write to the
 				// same cell.
@@ -113,7 +113,7 @@ namespace DalsaTec.Gaea.Nodes.Core
 				float fc = (float)resolution / cutoff;
 				if (band < 7)
 				{
-					bandData0 = bandData0.cff(fc);
+					bandData0 = bandData0.BoxBlur(fc);
 				}
 				Parallel.For(0, resolution, y =>
 				{

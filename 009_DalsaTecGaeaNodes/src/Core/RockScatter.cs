@@ -99,11 +99,11 @@ internal class RockScatter
         var FC = this.settings.MinSize / this.settings.MaxSize;
         for (var I = 0; I < this.settings.Count; I += 1)
         {
-            if (CancellationState.IsCancelled)
+            if (Cancellation.IsCancelled)
             {
                 break;
             }
-            ProgressReporter.Report(I / (float)this.settings.Count);
+            Progress.Report(I / (float)this.settings.Count);
             Vector2 P;
             if (this.maskMap != null)
             {
@@ -327,7 +327,7 @@ internal class RockScatter
                 points.Add(new Vector3(P.X, P.Y, B0 + (3f - F * 3f) * E / this.settings.TerrainHeight * this.settings.LiftFactor * 1.5f) * B2);
             }
         }
-        return CancellationState.IsCancelled;
+        return Cancellation.IsCancelled;
     }
 
     /// <summary>
@@ -347,7 +347,7 @@ internal class RockScatter
         var FC = this.settings.MinSize / this.settings.MaxSize;
         for (var I = 0; I < this.settings.Count; I += 1)
         {
-            ProgressReporter.Report(I / (float)this.settings.Count);
+            Progress.Report(I / (float)this.settings.Count);
             Vector2 P;
             if (this.maskMap != null)
             {

@@ -1,10 +1,12 @@
 using DalsaTec.Gaea.Nodes.Core;
-using DalsaTec.Gaea.Nodes.Modifiers;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Utilities;
 using DalsaTec.Gaea.Engine.Fx;
 
 namespace DalsaTec.Gaea.Nodes.Fx.Colors;
+
+// Inside the namespace, so Slope, Height and Warp are these modifiers rather than the nodes of the same names.
+using DalsaTec.Gaea.Nodes.Modifiers;
 
 public class MaskSource : IPropable
 {
@@ -54,6 +56,6 @@ public class MaskSource : IPropable
 
         // The blended result is mixed back over b by the mask, so where the mask is zero the
         // output equals b.
-        return (Surface.Blend(Composite.BlendSurfaces(BlendMode, Influence, a, b), b, mask), mask);
+        return (MaskBlend.Process(b, Blend.Process(BlendMode, Influence, a, b), mask), mask);
     }
 }
