@@ -150,21 +150,33 @@ namespace Ookii.CommandLine
             for (int i = 0; i < tokens.Length; i++)
             {
                 string token = tokens[i];
-                if (TryGetName(token, out string name, out string? inlineValue))
+                if (TryGetName(token, out string name, out string? inlineValue, out bool isShort))
                 {
                     if (Options.AutoHelpArgument != false && name is "?" or "h" or "help" or "Help")
                     {
                         HelpRequested = true;
                         return null;
                     }
-                    if (Options.AutoVersionArgument != false && name.Equals("version", StringComparison.OrdinalIgnoreCase) && Find(name) == null)
+                    if (Options.AutoVersionArgument != false && name.Equals("version", StringComparison.OrdinalIgnoreCase) && Find(name, isShort) == null)
                     {
                         var entry = Assembly.GetEntryAssembly()?.GetName();
                         Console.WriteLine($"{entry?.Name} {entry?.Version}");
                         HelpRequested = true;
                         return null;
                     }
-                    var argument = Find(name);
+                    if (isShort && name.Length > 1)
+                    {
+                        // Long/short mode: -abc stands for the switches -a -b -c.
+                        var switches = name.Select(c => Find(c.ToString(), true)).ToList();
+                        if (inlineValue != null || switches.Any(s => s is not { IsSwitch: true }))
+                        {
+                            OnUnknown(token);
+                            continue;
+                        }
+                        switches.ForEach(s => Add(values, s!, "true"));
+                        continue;
+                    }
+                    var argument = Find(name, isShort);
                     if (argument == null)
                     {
                         OnUnknown(token);
@@ -283,10 +295,12 @@ namespace Ookii.CommandLine
             return text.ToString();
         }
 
-        private bool TryGetName(string token, out string name, out string? value)
+        /// <summary>In long/short mode "--" prefixes a long name and "-" a short one.</summary>
+        private bool TryGetName(string token, out string name, out string? value, out bool isShort)
         {
             name = "";
             value = null;
+            isShort = LongShort && !token.StartsWith("--");
             string? body = token.StartsWith("--") ? token[2..]
                 : token.StartsWith('-') && token.Length > 1 && !char.IsDigit(token[1]) && token[1] != '.' ? token[1..]
                 : OperatingSystem.IsWindows() && !LongShort && token.StartsWith('/') && token.Length > 1 ? token[1..]
@@ -306,9 +320,9 @@ namespace Ookii.CommandLine
             return true;
         }
 
-        private CommandLineArgument? Find(string name)
-            => arguments.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-            ?? (name.Length == 1 ? arguments.FirstOrDefault(a => a.ShortName is { } s && char.ToLowerInvariant(s) == char.ToLowerInvariant(name[0])) : null);
+        private CommandLineArgument? Find(string name, bool isShort)
+            => (isShort ? null : arguments.FirstOrDefault(a => a.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
+            ?? (name.Length == 1 && (isShort || !LongShort) ? arguments.FirstOrDefault(a => a.ShortName is { } s && char.ToLowerInvariant(s) == char.ToLowerInvariant(name[0])) : null);
 
         private void OnUnknown(string token)
         {

@@ -55,7 +55,7 @@ public class Worker
                     StartInfo = new ProcessStartInfo
                     {
                         FileName = SwarmExecutable,
-                        Arguments = $"-filename \"{file}\" --networkbuild --buckets {bucket}",
+                        Arguments = $"--filename \"{file}\" --networkbuild --buckets {bucket}",
                         UseShellExecute = false,
                         RedirectStandardOutput = true,
                         RedirectStandardError = true,
@@ -71,7 +71,7 @@ public class Worker
                 if (process.ExitCode != 0)
                 {
                     State = WorkerState.Error;
-                    LastStatus = $"Bucket {bucket} failed (exit code {process.ExitCode})";
+                    LastStatus = $"Bucket {bucket} failed (exit code {process.ExitCode}): {LastStatus}";
                     return;
                 }
             }

@@ -21,25 +21,26 @@ public class SwarmCliTests
 
     /// <summary>
     /// Every operation starts the engine first; here that stops at the engine's hidden tables (not
-    /// shipped), ahead of the licence check, and is reported as a failed run, not a crash.
+    /// shipped), ahead of the licence check, and is reported as a failed run, not a crash. The
+    /// options are written as the editor writes them: its batch builds (SwarmCommandFormatter) as in
+    /// the first line, its CLI runner with the file alone in front.
     /// </summary>
     [Theory]
-    [InlineData("-v", "height:0.5", "-Seed", "42", "-Resolution", "512")]
-    [InlineData("-Operation", "Statistics")]
-    [InlineData("-Operation", "Preflight", "-Budget", "budget.json")]
-    [InlineData("-Operation", "Profile", "-Report", "report.json")]
-    [InlineData("-Operation", "Compare", "-Baseline", "budget.json", "-Current", "budget.json")]
+    [InlineData("-f", "demo.terrain", "--Operation", "Statistics", "-r", "North", "--Resolution", "512")]
+    [InlineData("demo.terrain", "-v", "height:0.5", "--Seed", "42")]
+    [InlineData("-f", "demo.terrain", "--Operation", "Preflight", "--Budget", "budget.json")]
+    [InlineData("-f", "demo.terrain", "--Operation", "Profile", "--Report", "report.json")]
+    [InlineData("--Operation", "Compare", "--Baseline", "budget.json", "--Current", "budget.json")]
     public void OperationsEndAtTheEngineStart(params string[] args)
     {
         var dir = Run.TempDir();
-        var project = Path.Combine(dir, "demo.terrain");
-        File.WriteAllText(project, "{}");
+        File.WriteAllText(Path.Combine(dir, "demo.terrain"), "{}");
         File.WriteAllText(Path.Combine(dir, "budget.json"), "{}");
-        using var p = Run.Start("Gaea.Swarm.dll", Env(dir), [project, .. args.Select(a => a.EndsWith(".json") ? Path.Combine(dir, a) : a)]);
+        using var p = Run.Start("Gaea.Swarm.dll", Env(dir), [.. args.Select(a => a.EndsWith(".json") || a.EndsWith(".terrain") ? Path.Combine(dir, a) : a)]);
         string err = p.StandardError.ReadToEnd();
         Assert.True(p.WaitForExit(60_000));
         Assert.Equal(1, p.ExitCode);
-        Assert.Contains("Error: Failed", err);
+        Assert.Contains("Error: Failed: The type initializer for 'ProjectSession' threw an exception.", err);
         Assert.False(File.Exists(Path.Combine(dir, "report.json")));
     }
 

@@ -13,10 +13,10 @@ namespace DalsaTec.Gaea.Swarm.Cli;
 public partial class Arguments
 {
     /// <summary>
-    /// Position 0 lets the terrain file be given bare as the first argument as well as by name. The
-    /// empty default keeps it non-null when omitted.
+    /// Position 0 lets the terrain file be given bare as the first argument as well as by name (or
+    /// -f, as the editor's batch builds write it). The empty default keeps it non-null when omitted.
     /// </summary>
-    [CommandLineArgument(DefaultValue = "", Position = 0)]
+    [CommandLineArgument(IsShort = true, DefaultValue = "", Position = 0)]
     [Description("Terrain file to build.")]
     public string Filename { get; set; }
 
@@ -102,4 +102,18 @@ public partial class Arguments
     [CommandLineArgument(IsShort = false, DefaultValue = false)]
     [Description("Include detailed diagnostic and performance data in the build report.")]
     public bool DetailedDiagnostics { get; set; }
+
+    /// <summary>
+    /// Hidden: the network build's options, as the build manager passes them (--networkbuild with
+    /// --buckets on a worker, or --merge). Declared as the older Swarm/Arguments.cs declared them.
+    /// </summary>
+    [CommandLineArgument(DefaultValue = null, IsHidden = true, ShortName = 'b')]
+    [MultiValueSeparator(",")]
+    public string[] Buckets { get; set; }
+
+    [CommandLineArgument(DefaultValue = false, IsHidden = true)]
+    public bool NetworkBuild { get; set; }
+
+    [CommandLineArgument(DefaultValue = false, IsHidden = true)]
+    public bool Merge { get; set; }
 }

@@ -1,7 +1,8 @@
 /*
- * The command line's start: parses Cli/Arguments, maps them onto one SwarmRequest and runs it through
- * SwarmRunner. Ctrl+C cancels the run's token. Exit codes: 2 for argument errors (with usage on
- * stderr), 1 for a failed run, 0 for success.
+ * The command line's start: parses Cli/Arguments in long/short mode (--Operation, -f), as the editor
+ * and the build manager write them and as SwarmHost parses the same options, maps them onto one
+ * SwarmRequest and runs it through SwarmRunner. Ctrl+C cancels the run's token. Exit codes: 2 for
+ * argument errors (with usage on stderr), 1 for a failed run, 0 for success.
  */
 using Ookii.CommandLine;
 
@@ -18,7 +19,7 @@ internal static class Program
             cancellation.Cancel();
         };
 
-        var parser = new CommandLineParser<Arguments>();
+        var parser = new CommandLineParser<Arguments>(new ParseOptions { Mode = ParsingMode.LongShort });
         Arguments? arguments;
         SwarmRequest request;
         try
@@ -77,7 +78,8 @@ internal static class Program
 
     /// <summary>
     /// Empty text options and zero numbers mean "not given". Paths are made absolute here, because
-    /// the engine's start moves the working directory to the program's folder.
+    /// the engine's start moves the working directory to the program's folder. The network build's
+    /// options (Buckets, NetworkBuild, Merge) have no place on SwarmRequest, so they go no further.
     /// </summary>
     internal static SwarmRequest ToRequest(Arguments a)
     {
