@@ -70,7 +70,7 @@ public static class JobManager
         {
             throw new Exception("Failed to load preferences.");
         }
-        var project = IoHelpers.LoadJsonOrDefault<Project>(File.ReadAllText(filename), null) as Project;
+        var project = FileUtils.DeserializeJsonAs<Project>(File.ReadAllText(filename));
         if (project != null)
         {
             project.CurrentAsset = project.CurrentTerrain;
