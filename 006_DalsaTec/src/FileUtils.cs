@@ -942,8 +942,6 @@ internal static class FileUtils
         var trimmed = text.TrimStart();
         return trimmed.StartsWith(value: "{") ||
                trimmed.StartsWith(value: "[") ||
-               trimmed.StartsWith(value: "") ||
-               trimmed.StartsWith(value: "") ||
                char.IsDigit(c: trimmed[index: 0]) ||
                trimmed.StartsWith(value: "ÿþ{") ||
                trimmed.StartsWith(value: "ÿþ[") ||

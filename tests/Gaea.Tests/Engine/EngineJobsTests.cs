@@ -1,4 +1,5 @@
 using System.Resources;
+using DalsaTec.Gaea;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 
@@ -37,15 +38,32 @@ public class EngineJobsTests
     public void TheFirstMapANodeBuildAllocatesStopsInThePoolMonitor() =>
         Assert.StartsWith("NumericConstants:", StopsAt(() => new Map(new Resolution(8, 8), 1)));
 
-    [Theory]
-    [InlineData("png")]
-    [InlineData("raw")]
-    public void ExportingAMapStopsAtTheResourceArrays(string format) =>
-        Assert.StartsWith("ResourceArrays:", StopsAt(() =>
-        {
-            if (format == "png") MapExport.SavePng(Path.GetTempFileName(), null);
-            else MapExport.SaveRawFloat(Path.GetTempFileName(), null);
-        }));
+    [Fact]
+    public void ExportingANodesOutputStopsInTheSession()
+    {
+        // As a project holds it: the Export node's output marked for export; the build runners call
+        // StartExport once the node is built.
+        var node = new DalsaTec.Gaea.Nodes.Export { Id = 9003 };
+        foreach (var port in node.Outs) port.IsExporting = true;
+        Assert.StartsWith("NumericConstants:", StopsAt(node.StartExport));
+    }
+
+    [Fact]
+    public void ReadingThePreferencesReadsTheSettingsFileUpToTheResourceStrings()
+    {
+        var settings = Paths.Settings + "Settings.terrain";
+        Directory.CreateDirectory(Paths.Settings);
+        File.WriteAllText(settings, """{ "Network": { "KnownWorkers": [ "127.0.0.1:5001" ] } }""");
+        Logging.Initialize();
+        PluginRegistry.LoadPreferences();
+        Logging.Shutdown();
+        // The reader logs its source, then its failure compressed: the file's text reached the
+        // migration, which reads the hidden strings.
+        var lines = Logging.Messages.Split('\n');
+        var read = Array.FindLastIndex(lines, l => l.Contains("DES " + settings[..Math.Min(settings.Length, 66)]));
+        var failure = lines.Skip(read + 1).First(l => l.Contains(" ERR] "));
+        Assert.Contains("MissingManifestResourceException: ResourceStrings:", FileUtils.DecompressFromBase64(failure[(failure.IndexOf(" ERR] ") + 6)..].Trim()));
+    }
 
     [Fact]
     public void EvaluatingAVariableExpressionStopsInTheSession() =>
