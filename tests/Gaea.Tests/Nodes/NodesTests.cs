@@ -27,15 +27,31 @@ public class NodesTests
     }
 
     [Fact]
-    public void ANodeBuildTurnsItsInputIntoAnOutputOrStopsAtItsFirstMap()
+    public void ANodeBuildTurnsItsInputIntoAnOutputOrStopsInTheSession()
     {
         var node = new Constant { Id = 9002 };
-        try
+        var stop = Record.Exception(() =>
         {
             BuildOrchestrator.CurrentContext = new BuildContext(new Resolution(64, 64));
             node.Build();
+        });
+        if (stop == null)
             Assert.NotNull(ProjectSession.FindCache(node.Id, BuildOrchestrator.CurrentContext.Cluster)?.Data);
-        }
-        catch (Exception e) when (IsStop(e)) { }
+        else
+            Assert.StartsWith("NumericConstants:", Assert.IsType<MissingManifestResourceException>(stop.GetBaseException()).Message);
+    }
+
+    // These nodes take their names from the library's Lang resource; made as NodeMetadata.Create
+    // makes them, they build up to the session's hidden table.
+    [Theory]
+    [InlineData(typeof(DalsaTec.Gaea.Nodes.Nodes.Processor.Pattern), "Pattern")]
+    [InlineData(typeof(DalsaTec.Gaea.Nodes.Nodes.V3.Fracture), "Fracture")]
+    [InlineData(typeof(DalsaTec.Gaea.Nodes.Nodes.V3.Rockfield), "Rockfield")]
+    public void NodesNamedFromTheLangResourceAreMadeAndBuildUpToTheSession(Type type, string name)
+    {
+        var node = (Node)Activator.CreateInstance(type)!;
+        Assert.Equal(name, node.Name);
+        var stop = Record.Exception(node.Build);
+        Assert.StartsWith("NumericConstants:", Assert.IsType<MissingManifestResourceException>(stop?.GetBaseException()).Message);
     }
 }
