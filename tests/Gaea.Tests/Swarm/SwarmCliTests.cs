@@ -39,7 +39,7 @@ public class SwarmCliTests
         string err = p.StandardError.ReadToEnd();
         Assert.True(p.WaitForExit(60_000));
         Assert.Equal(1, p.ExitCode);
-        Assert.Contains("Error: Failed", err);
+        Assert.Contains("Error: Failed: The type initializer for 'ProjectSession' threw an exception.", err);
         Assert.False(File.Exists(Path.Combine(dir, "report.json")));
     }
 

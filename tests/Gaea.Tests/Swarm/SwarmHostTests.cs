@@ -14,7 +14,7 @@ public class SwarmHostTests
         string err = p.StandardError.ReadToEnd();
         Assert.True(p.WaitForExit(60_000));
         Assert.Equal(1, p.ExitCode);
-        Assert.StartsWith("ERROR!", err);
+        Assert.StartsWith("ERROR! The type initializer for 'ProjectSession' threw an exception.", err);
     }
 
     /// <summary>
