@@ -374,7 +374,7 @@ public static class JobManager
                 StartInfo = new ProcessStartInfo
                 {
                     FileName = Worker.SwarmExecutable,
-                    Arguments = $"-filename \"{Path.Combine(Paths.NetworkJobs, $"{Job.Name}_{Job.Id}.terrain")}\" --networkbuild --merge",
+                    Arguments = $"--filename \"{Path.Combine(Paths.NetworkJobs, $"{Job.Name}_{Job.Id}.terrain")}\" --networkbuild --merge",
                     UseShellExecute = false,
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,

@@ -31,10 +31,10 @@ namespace DalsaTec.Gaea
             }
             // Single-line form built from VariableStore.ToCommandLine(), trimmed so that an empty
             // variable set leaves no trailing space. This is what finally reaches the clipboard.
-            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" -filename {ProjectSession.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
+            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" --filename {ProjectSession.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
             // Multi-line form shown in the dialog, with one "-v key=value" per line and values
             // quoted when needed. With no variables it is just the exe path and the filename.
-            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    -filename {ProjectSession.Filename.Surround()}{variable.ToString().TrimEnd()}";
+            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    --filename {ProjectSession.Filename.Surround()}{variable.ToString().TrimEnd()}";
             var save = QTaskDialogButton.Primary("copy", "Copy to Clipboard");
             var close = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary);
             var options = new QTaskDialogOptions
