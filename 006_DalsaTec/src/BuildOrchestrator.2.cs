@@ -96,7 +96,7 @@ internal static class BuildOrchestrator
         {
             // A bypassed node is reported with the IsBuilding result and marked Bypassed without
             // being built.
-            case StateOverride.Bypass:
+            case StateOverride.Bypassed:
             {
                 OnNodeBuilding(node);
                 result = BuildResult.IsBuilding;
@@ -1462,7 +1462,7 @@ internal static class BuildOrchestrator
         {
             IsBuilding = true;
             StateOverride stateOverride = n.StateOverride;
-            if (stateOverride == StateOverride.Bypass)
+            if (stateOverride == StateOverride.Bypassed)
             {
                 buildResult = BuildResult.IsBuilding;
                 n.State = NodeState.Bypassed;

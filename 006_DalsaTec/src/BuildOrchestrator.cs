@@ -154,13 +154,13 @@ internal static class BuildOrchestrator
 
         switch (node.StateOverride)
         {
-            case StateOverride.StubOn:
+            case StateOverride.Bypassed:
                 RaiseNodeStarted(node);
                 result = BuildResult.CantBuild;
                 node.State = NodeState.Stubbed;
                 RaiseNodeFinished(node, result, context);
                 return result;
-            case StateOverride.BypassOn:
+            case StateOverride.Baked:
                 if (EngineSession.CurrentBuildMode != BuildMode.Preview)
                 {
                     RaiseNodeStarted(node);
@@ -357,10 +357,10 @@ internal static class BuildOrchestrator
             ReportOrThrow(StringTable.Lookup(26693), preClean);
 
         // Only Export builds are checked here: any node whose metadata requires baking and that is
-        // not bypassed blocks the export.
+        // not baked blocks the export.
         if (definition.Mode.Type != BuildType.Process)
         {
-            if (GraphNodes.hbz.Any(x => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.BypassOn)
+            if (GraphNodes.hbz.Any(x => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked)
                 && definition.Mode.Type == BuildType.Export)
             {
                 ReportOrThrow(StringTable.Lookup(28625), preClean);
@@ -1434,13 +1434,13 @@ internal static class BuildOrchestrator
 
             switch (n.StateOverride)
             {
-                case StateOverride.StubOn:
+                case StateOverride.Bypassed:
                     result = BuildResult.CantBuild;
                     node.State = NodeState.Stubbed;
                     continue;
                 // Matches only when SkipFailedBuilds is false. Only Preview builds raise
                 // NodeFinished here; other modes move on silently.
-                case StateOverride.BypassOn when !SkipFailedBuilds:
+                case StateOverride.Baked when !SkipFailedBuilds:
                     result = BuildResult.Bypassed;
                     node.State = NodeState.Bypassed;
                     if (EngineSession.CurrentBuildMode != BuildMode.Preview)

@@ -128,8 +128,8 @@ internal static class CacheMaintenance
         for (int i = 0; i < GraphNodes.hbz.Length; i++)
         {
             Node node = GraphNodes.hbz[i];
-            // Disabled nodes are skipped, but progress still advances for them.
-            if (node.StateOverride != StateOverride.Disabled)
+            // Baked nodes are skipped, but progress still advances for them.
+            if (node.StateOverride != StateOverride.Baked)
             {
                 ReloadNode(node);
             }
@@ -140,7 +140,7 @@ internal static class CacheMaintenance
 
     private static void ReloadNode(Node node)
     {
-        if (node.StateOverride == StateOverride.Disabled)
+        if (node.StateOverride == StateOverride.Baked)
         {
             return;
         }

@@ -230,7 +230,7 @@ internal class GraphBuilder
                 node.State = NodeState.Cached;
                 return true;
             // Quick fix for override at root node
-            case StateOverride.Bypass:
+            case StateOverride.Bypassed:
                 buildResult = BuildResult.Skip;
                 node.State = NodeState.Skip;
                 return true;

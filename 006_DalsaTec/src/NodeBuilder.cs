@@ -249,7 +249,7 @@ internal class NodeBuilder
         // the caller skips building n.
         switch (n.StateOverride)
         {
-            case StateOverride.UserBypass:
+            case StateOverride.Bypassed:
                 result = BuildResult.Success; //  Stop building downstream nodes
                 node.State = NodeState.ReadyBypass;
                 return true;

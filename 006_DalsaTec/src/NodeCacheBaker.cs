@@ -76,7 +76,7 @@ internal static class NodeCacheBaker
 						     }
 
 						     n.CacheStatus       = NodeCacheStatus.Clean;
-						     n.StateOverride     = StateOverride.Bypass;
+						     n.StateOverride     = StateOverride.Baked;
 
 					     }
 				     );
@@ -140,7 +140,7 @@ internal static class NodeCacheBaker
 	{
 		if (buildResult == BuildResult.Done || buildResult == BuildResult.Cancelled)
 		{
-			node.StateOverride = StateOverride.Bypass;
+			node.StateOverride = StateOverride.Baked;
 			node.State         = NodeState.Baked;
 			return;
 		}
@@ -180,7 +180,7 @@ internal static class NodeCacheBaker
 
 		foreach (var _node in nodes)
 		{
-			if (_node.StateOverride == StateOverride.Bypass)
+			if (_node.StateOverride == StateOverride.Baked)
 				ProcessNode(_node);
 		}
 	}
@@ -218,7 +218,7 @@ internal static class NodeCacheBaker
 	public static void BakeAllNodes()
 	{
 		var caches = ProjectSession.GetClusterDictionary(CacheClusters.A);
-		var nodes  = NodeQueries.NodeArray.Where(x => x.StateOverride == StateOverride.Bypass).ToArray();
+		var nodes  = NodeQueries.NodeArray.Where(x => x.StateOverride == StateOverride.Baked).ToArray();
 		var count = nodes.Length;
 		var current = 1;
 
@@ -242,12 +242,12 @@ internal static class NodeCacheBaker
 
 		// The count includes deferred nodes, so progress can stop short of 100 when some are
 		// deferred.
-		var count = NodeQueries.NodeArray.Count(x => x.StateOverride == StateOverride.Bypass);
+		var count = NodeQueries.NodeArray.Count(x => x.StateOverride == StateOverride.Baked);
 		var current = 0;
 
 		foreach (var node in NodeQueries.NodeArray)
 		{
-			if (node.StateOverride != StateOverride.Bypass) continue;
+			if (node.StateOverride != StateOverride.Baked) continue;
 
 			current += 1;
 			ProgressTracker.Log($"Baking {current} of {count}...");
@@ -258,7 +258,7 @@ internal static class NodeCacheBaker
 			{
 				Log.Debug($"Deferring node {node.Id}: {node.Name}");
 				node.CacheStatus   = NodeCacheStatus.Pending;
-				node.StateOverride = StateOverride.Bypass;
+				node.StateOverride = StateOverride.Baked;
 				continue;
 			}
 
@@ -295,7 +295,7 @@ internal static class NodeCacheBaker
 		{
 			// A failure in one node reverts every bypassed node and drops its A caches, so no
 			// partial bake remains.
-			foreach (var _node in NodeQueries.NodeArray.Where(x => x.StateOverride == StateOverride.Bypass))
+			foreach (var _node in NodeQueries.NodeArray.Where(x => x.StateOverride == StateOverride.Baked))
 			{
 				_node.StateOverride = StateOverride.None;
 				_node.State         = NodeState.Dirty;
@@ -396,7 +396,7 @@ internal static class NodeCacheBaker
 
 		foreach (var node in NodeQueries.NodeArray)
 		{
-			if (node.StateOverride != StateOverride.Bypass && NodeExtensions.HasConnectionTo(node, bakedNode))
+			if (node.StateOverride != StateOverride.Baked && NodeExtensions.HasConnectionTo(node, bakedNode))
 			{
 				result = true;
 				break;
@@ -417,7 +417,7 @@ internal static class NodeCacheBaker
 	{
 		foreach (var node in NodeQueries.NodeArray)
 		{
-			if (node.StateOverride == StateOverride.Bypass && node.CacheStatus != NodeCacheStatus.Pending)
+			if (node.StateOverride == StateOverride.Baked && node.CacheStatus != NodeCacheStatus.Pending)
 				ResizeOutputs(node);
 		}
 

@@ -120,7 +120,7 @@ internal static class NodeCacheManager
 		for (int i = 0; i < NodeQueries.NodeArray.Length; i++)
 		{
 			Node node = NodeQueries.NodeArray[i];
-			if (node.StateOverride != StateOverride.Bypass)
+			if (node.StateOverride != StateOverride.Baked)
 			{
 				RefreshNode(node);
 			}
@@ -130,7 +130,7 @@ internal static class NodeCacheManager
 
 	private static void RefreshNode(Node node)
 	{
-		if (node.StateOverride == StateOverride.Bypass)
+		if (node.StateOverride == StateOverride.Baked)
 		{
 			return;
 		}

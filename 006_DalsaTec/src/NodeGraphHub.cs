@@ -172,19 +172,19 @@ static class NodeGraphHub
     {
         RaiseNodeStateChanging(node);
 
-        // Can't disable constant nodes
-        if (node.StateOverride != StateOverride.Constant)
+        // Can't bypass baked nodes
+        if (node.StateOverride != StateOverride.Baked)
         {
-            // Disabled turns back to Enabled and the node is invalidated so it rebuilds. Any other
-            // override, including Enabled, becomes Disabled.
-            if (node.StateOverride == StateOverride.Disabled)
+            // Bypassed turns back to None and the node is invalidated so it rebuilds. Any other
+            // override, including None, becomes Bypassed.
+            if (node.StateOverride == StateOverride.Bypassed)
             {
-                node.StateOverride = StateOverride.Enabled;
+                node.StateOverride = StateOverride.None;
                 node.State = NodeState.Invalidated;
             }
             else
             {
-                node.StateOverride = StateOverride.Disabled;
+                node.StateOverride = StateOverride.Bypassed;
                 node.State = NodeState.Disabled;
             }
         }
@@ -282,9 +282,9 @@ static class NodeGraphHub
         if (node == null) return;
 
         RaiseNodeValidating(node);
-        // Constant nodes keep their cached results. NodeValidating has already fired, but
+        // Baked nodes keep their cached results. NodeValidating has already fired, but
         // NodeUpdated does not.
-        if (node.StateOverride == StateOverride.Constant) return;
+        if (node.StateOverride == StateOverride.Baked) return;
 
         // The node is marked for a high-quality rebuild, its caches are marked stale and its
         // thumbprint buffer is dropped. Timing and error state are reset and the update time is
@@ -303,7 +303,7 @@ static class NodeGraphHub
     {
         RaiseNodeInvalidating(node);
         // Don't run processes / queue a node that isn't enabled
-        if (node.StateOverride != StateOverride.Enabled) return;
+        if (node.StateOverride != StateOverride.None) return;
 
         node.ClearModifiers();
         RaiseNodeCompiled(node);
@@ -877,14 +877,14 @@ static class NodeGraphHub
     }
     internal static Cache GetCache(this Node node, string portName = "Out")
     {
-        // A disabled node passes data through. It returns the cache of whatever node feeds its
+        // A bypassed node passes data through. It returns the cache of whatever node feeds its
         // "Disabled Thru" port, or null when that port is missing or unconnected.
-        if (node.StateOverride == StateOverride.Disabled)
+        if (node.StateOverride == StateOverride.Bypassed)
         {
             var connected = node.FindInputPort("Disabled Thru")?.GetConnectedNode();
             return connected?.GetCache();
         }
-        // This is only reached for nodes that are not Disabled. The primary cache is looked up by
+        // This is only reached for nodes that are not Bypassed. The primary cache is looked up by
         // node id and port name, with "Out" as the default.
         return ProjectSession.FindPrimaryCache(node.Id, portName);
     }

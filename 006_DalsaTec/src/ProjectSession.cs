@@ -342,9 +342,9 @@ internal static partial class ProjectSession
         }
 
         var n = NodeQueries.NodeMap[node];
-        // A disabled node keeps its state. Every other node goes back to Ready so that it gets
+        // A baked node keeps its state. Every other node goes back to Ready so that it gets
         // rebuilt.
-        if (n.StateOverride != StateOverride.Disabled)
+        if (n.StateOverride != StateOverride.Baked)
         {
             n.State = NodeState.Ready;
         }
@@ -1453,11 +1453,11 @@ internal static partial class ProjectSession
         {
             MigrateNode(node);
             node.Reconstruct();
-            // A Disabled or Bypassed override forces the matching state. Otherwise the loaded
+            // A Baked or Bypassed override forces the matching state. Otherwise the loaded
             // state is kept.
             node.State = node.StateOverride switch
             {
-                StateOverride.Disabled => NodeState.Disabled,
+                StateOverride.Baked => NodeState.Disabled,
                 StateOverride.Bypassed => NodeState.Bypassed,
                 _ => node.State
             };

@@ -332,9 +332,9 @@ internal static class Migrated
         List<float4> list = [Start.ToFloat4(0f), End.ToFloat4(5f)];
         List<Polyline1DIrregular> list2 =
         [
-            new Polyline1DIrregular(PolylineInterpolationMethod.Cubic),
-            new Polyline1DIrregular(PolylineInterpolationMethod.Cubic),
-            new Polyline1DIrregular(PolylineInterpolationMethod.Cubic)
+            new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
+            new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
+            new Polyline1DIrregular(PolylineInterpolationMethod.Hermite)
         ];
         return CluterProcess(heightmap, list, list2, false, Reverse, Bias, Hue, Saturation, Lightness);
     }

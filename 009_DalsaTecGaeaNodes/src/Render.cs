@@ -384,7 +384,7 @@ namespace DalsaTec.Gaea.Nodes
                 AngularDiameter = this.AngularDiameter,
                 SunVector = this.SunVector,
                 AmbientLightColor = ColorToVector3(this.AmbientColor),
-                AmbientOcclusionModel = LightingAmbientOcclusionModel.GTAO,
+                AmbientOcclusionModel = LightingAmbientOcclusionModel.Horizon,
                 Exposure = this.Exposure,
                 GatherSkyLight = this.AmbientLight,
                 GI = this.GI,
@@ -411,23 +411,23 @@ namespace DalsaTec.Gaea.Nodes
             switch (this.Quality)
             {
                     case AOQuality.Ultra:
-                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.BruteForce;
+                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.Raytraced;
                     break;
 
                     case AOQuality.High:
-                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.GTAO;
+                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.Horizon;
                     settings.AOSettings.Bounces = 5;
                     settings.AOSettings.Rings = 3;
                     break;
 
                     case AOQuality.Medium:
-                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.GTAO;
+                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.Horizon;
                     settings.AOSettings.Bounces = 2;
                     settings.AOSettings.Rings = 2;
                     break;
 
                     case AOQuality.Low:
-                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.GTAO;
+                    settings.AOSettings.AOModel = LightingAmbientOcclusionModel.Horizon;
                     settings.AOSettings.Bounces = 2;
                     settings.AOSettings.Rings = 5;
                     break;

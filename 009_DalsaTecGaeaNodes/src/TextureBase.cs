@@ -135,7 +135,7 @@ namespace DalsaTec.Gaea.Nodes
                 Output += cv * 0.5f;
                 break;
             case AccentuateType.Hill:
-				Polyline1DIrregular _pid = new Polyline1DIrregular(PolylineInterpolationMethod.CatmullRom);
+				Polyline1DIrregular _pid = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
 				// The colour list is fetched by a fixed id and turned into a curve keyed by
 				// position: with 4 colours the keys are 0, 0.25, 0.5 and 0.75, and only the red
 				// channel is used as the curve value.

@@ -30,7 +30,7 @@ public class Weathering : Node
     float _hue;
     float _sat;
     float _lightness;
-    private readonly Polyline1DIrregular lineR = new Polyline1DIrregular(PolylineInterpolationMethod.CatmullRom);
+    private readonly Polyline1DIrregular lineR = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
 
     #endregion
 

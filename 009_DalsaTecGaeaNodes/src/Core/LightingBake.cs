@@ -9,7 +9,7 @@ internal sealed class LightingSettings(Resolution resolution)
 {
     internal sealed class AmbientOcclusionSettings
     {
-        internal LightingAmbientOcclusionModel AOModel = LightingAmbientOcclusionModel.GTAO;
+        internal LightingAmbientOcclusionModel AOModel = LightingAmbientOcclusionModel.Horizon;
         internal int Bounces = 2, Rings = 2;
     }
 

@@ -102,14 +102,14 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
 
         public Colorize()
         {
-            this.lineR = new Polyline1DIrregular(PolylineInterpolationMethod.Cubic);
-            this.lineG = new Polyline1DIrregular(PolylineInterpolationMethod.Cubic);
-            this.lineB = new Polyline1DIrregular(PolylineInterpolationMethod.Cubic);
+            this.lineR = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
+            this.lineG = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
+            this.lineB = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
             this.gradient = new List<Polyline1DIrregular>(3)
             {
-                new Polyline1DIrregular(PolylineInterpolationMethod.Cubic),
-                new Polyline1DIrregular(PolylineInterpolationMethod.Cubic),
-                new Polyline1DIrregular(PolylineInterpolationMethod.Cubic)
+                new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
+                new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
+                new Polyline1DIrregular(PolylineInterpolationMethod.Hermite)
             };
             // The four ports added below become Ins[1], Ins[2] and Ins[3] plus the data output.
             // Build and ProcessMask read the heightfield inputs by these positions, so their order

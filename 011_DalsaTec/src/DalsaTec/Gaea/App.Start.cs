@@ -1,9 +1,11 @@
 /*
- * The editor's start. Main parses the command line, moves to the program folder, prepares the
- * folders and the log, then runs the application. OnStartup merges the theme, loads the user
- * options (which apply the size dictionary), loads the node plugins and the compute devices,
- * marks Gaea as running for gaea:// links and shows the main window: Shell, or the Swarm build
- * runner when started with -build (as B.LaunchBuild does).
+ * The editor's start. Main parses the command line, makes a relative [file] or -build FILE
+ * absolute, moves to the program folder, prepares the folders and the log, then runs the
+ * application. OnStartup merges the theme, loads the user options (which apply the size
+ * dictionary), loads the node plugins and the compute devices, marks Gaea as running for gaea://
+ * links and shows the main window: Shell, or the Swarm build runner when started with -build (as
+ * B.LaunchBuild does). The project named on the command line opens from the start page, or with
+ * -NoStart once the Shell has loaded.
  */
 using System.IO;
 using System.Windows;
@@ -23,6 +25,13 @@ public partial class App : Application
     /// </summary>
     internal static bool Initiated { get; private set; }
 
+    /// <summary>
+    /// The project named on the command line when that file exists and has a .terrain extension
+    /// (any case); otherwise null.
+    /// </summary>
+    internal static string? StartFile =>
+        O.Arguments?.Path is { } path && File.Exists(path) && Path.GetExtension(path).ToLower() == ".terrain" ? path : null;
+
     [STAThread]
     public static int Main(string[] args)
     {
@@ -35,6 +44,16 @@ public partial class App : Application
 
         O.Arguments = arguments;
         O.Verbose = arguments.Verbose;
+
+        // A relative [file] or -build FILE names a file from the folder Gaea was started in.
+        if (!string.IsNullOrWhiteSpace(arguments.Path))
+        {
+            arguments.Path = Path.GetFullPath(arguments.Path);
+        }
+        if (!string.IsNullOrWhiteSpace(arguments.Build))
+        {
+            arguments.Build = Path.GetFullPath(arguments.Build);
+        }
 
         // Relative paths of the engine (plugins, resources) resolve from the program folder.
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
@@ -68,12 +87,22 @@ public partial class App : Application
         if (!string.IsNullOrWhiteSpace(O.Arguments.Build))
         {
             // The build runner initialises the devices itself when its build starts.
-            MainWindow = new SwarmBuilder { FilePath = Path.GetFullPath(O.Arguments.Build) };
+            MainWindow = new SwarmBuilder { FilePath = O.Arguments.Build };
             MainWindow.Show();
             return;
         }
 
         O.Shell = new Shell();
+        // The start page opens the project named on the command line; without it, the project
+        // opens once the Shell has loaded (this handler runs after Shell_Loaded).
+        if (O.Arguments.NoStart && StartFile is { } file)
+        {
+            O.Shell.Loaded += (_, _) =>
+            {
+                ProjectSession.loadingMode = LoadingMechanism.Normal;
+                O.Shell.OpenFile(file);
+            };
+        }
         MainWindow = O.Shell;
         O.Shell.Show();
 

@@ -35,7 +35,7 @@ public partial class Shell
 
         // Changing resolution only needs confirmation and unbaking when some node is baked and the
         // resolution really differs; the same resolution is applied without asking.
-        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
+        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Baked) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
         {
             var result = MboxService.MBox(this, "Are you sure you want to continue?", "Changing baking resolution will unbake any baked nodes!",
                 MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;
@@ -147,7 +147,7 @@ public partial class Shell
         if (ShowRegionUnbakeWarning(null))
             return;
 
-        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Bake) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
+        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Baked) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
         {
             var result = MboxService.MBox(this, "Are you sure you want to continue?", "Changing baking resolution will unbake any baked nodes!",
                 MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;

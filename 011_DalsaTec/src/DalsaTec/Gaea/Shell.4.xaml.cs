@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea
    		// The warning shows only when a session state exists and either some node in the graph is
    		// forced to Bake and needs baking, or the given node itself needs baking. The return value
    		// tells the caller whether the warning was shown.
-   		Serilog.Log.Verbose("action-90CA36");        bool result = (ProjectSession.project?.CurrentTerrain?.State != null && Enumerable.Any<Node>(GraphNodes.All, (Node x) => x.StateOverride == StateOverride.Bake && x.Metadata.RequiresBaking)) || (node != null && node.Metadata.RequiresBaking && ProjectSession.project?.CurrentTerrain?.State != null); if (result) { MboxService.MBox(this, Messages.Region_UnbakeWarning_Msg, Messages.Region_UnbakeWarning_Title, MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); } return result;
+   		Serilog.Log.Verbose("action-90CA36");        bool result = (ProjectSession.project?.CurrentTerrain?.State != null && Enumerable.Any<Node>(GraphNodes.All, (Node x) => x.StateOverride == StateOverride.Baked && x.Metadata.RequiresBaking)) || (node != null && node.Metadata.RequiresBaking && ProjectSession.project?.CurrentTerrain?.State != null); if (result) { MboxService.MBox(this, Messages.Region_UnbakeWarning_Msg, Messages.Region_UnbakeWarning_Title, MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); } return result;
 		}
 
 		internal void LoadNodePresets(MenuItem PresetMenuItem, string Type)
@@ -165,7 +165,7 @@ namespace DalsaTec.Gaea
 				// Dependencies that are already baked are ignored, so a bypassed or Macro node
 				// behind a baked node does not block baking.
 				Node[] array = Enumerable.ToArray(Enumerable.Where(BuildOrchestrator.CollectInputNodes(item), (Node x) => x.CacheStatus != NodeCacheStatus.Baked));
-				if (Enumerable.FirstOrDefault(array, (Node x) => x.StateOverride == StateOverride.Bypass) != null)
+				if (Enumerable.FirstOrDefault(array, (Node x) => x.StateOverride == StateOverride.Bypassed) != null)
 				{
 					QTaskDialogButton qTaskDialogButton = QTaskDialogButton.Primary("filterBypassed", "Filter Bypassed nodes", null, null);
 					QTaskDialogButton qTaskDialogButton2 = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary, null);

@@ -48,7 +48,7 @@ namespace DalsaTec.Gaea
 				{
 					return false;
 				}
-				return nodeElement.Node.StateOverride == StateOverride.Stub;
+				return nodeElement.Node.StateOverride == StateOverride.Bypassed;
 			}
 
 			internal void ResetCursor()
@@ -243,7 +243,7 @@ namespace DalsaTec.Gaea
 
 			internal bool IsStubNode(DalsaTec.Gaea.Engine.Fx.Node x)
 			{
-				return x.StateOverride == StateOverride.Stub;
+				return x.StateOverride == StateOverride.Bypassed;
 			}
 
 			internal bool IsMacro(DalsaTec.Gaea.Engine.Fx.Node x)

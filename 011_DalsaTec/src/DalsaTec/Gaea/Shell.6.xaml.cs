@@ -89,7 +89,7 @@ namespace DalsaTec.Gaea
 				var orphans = U.GetOrphans();
 
 				// Iterate over all nodes in the graph and execute
-				var nodes = S.Nodes.Values.Where(x => x.StateOverride == StateOverride.Executed).ToArray();
+				var nodes = S.Nodes.Values.Where(x => x.StateOverride == StateOverride.None).ToArray();
 				foreach (var node in nodes)
 				{
 					BuildOrchestrator.BuildNode(node);

@@ -643,10 +643,10 @@ public partial class Shell
    private void RefreshBakeCommandUiCore ()
    {
       bool hasSelectedNode = O.SelectedNode != null;
-      // Cached here means the node's state override is Bake; bake and unbake are enabled so only
+      // Cached here means the node's state override is Baked; bake and unbake are enabled so only
       // one of them applies to the selected node at a time.
-      bool selectedCached = O.SelectedNode?.StateOverride == StateOverride.Bake;
-      bool anyCached = O.Graph.Nodes.Any (x => x.StateOverride == StateOverride.Bake);
+      bool selectedCached = O.SelectedNode?.StateOverride == StateOverride.Baked;
+      bool anyCached = O.Graph.Nodes.Any (x => x.StateOverride == StateOverride.Baked);
 
       SetEnabled (O.GraphArea.NodeToolbar.miBakeSelected, hasSelectedNode && !selectedCached);
       SetEnabled (miBakeSelected, hasSelectedNode && !selectedCached);

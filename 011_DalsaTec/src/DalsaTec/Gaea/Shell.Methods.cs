@@ -43,7 +43,7 @@ public partial class Shell
 		SaveFile();
 
 		// Check if file exists
-		if (!File.Exists(txbFileName.Text))
+		if (!File.Exists(ProjectSession.Filename))
 		{
 			MboxService.MBox(
 				this, "You must save this file to bake it.", "The file must be saved before baking.", MessageBoxButton.OK,
@@ -161,7 +161,7 @@ public partial class Shell
 		SaveFile();
 
 		// Check if file exists
-		if (!File.Exists(txbFileName.Text))
+		if (!File.Exists(ProjectSession.Filename))
 		{
 			MboxService.MBox(
 				this, "You must save this file to bake it.", "The file must be saved before baking.", MessageBoxButton.OK,

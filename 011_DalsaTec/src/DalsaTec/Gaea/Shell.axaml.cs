@@ -535,8 +535,8 @@ namespace DalsaTec.Gaea
                     state.Add("Orphan");
 
                 // A node is flagged as needing baking only when its metadata requires baking and
-                // its state override is not HasState.
-                if (node.Metadata.RequiresBaking && node.StateOverride != StateOverride.HasState)
+                // its state override is not Baked.
+                if (node.Metadata.RequiresBaking && node.StateOverride != StateOverride.Baked)
                     state.Add("Needs Baking");
 
                 if (state.Count > 0)

@@ -472,6 +472,8 @@ namespace DalsaTec.Gaea
                 return;
 
             ProjectSession.AutoSaveProject("Safety Autosave");
+            // The countdown restarts, so the next autosave comes one interval later.
+            _lastSaveTime = DateTime.Now;
 
             // The save above has already run. This guard only decides whether the filename is
             // recolored to mark the autosave.

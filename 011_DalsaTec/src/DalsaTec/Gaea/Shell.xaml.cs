@@ -67,11 +67,11 @@ namespace DalsaTec.Gaea
 
         private void RecreateAutosaveMenu()
         {
-            // Deferred to render priority so the layouts menu is rebuilt after the current work on
-            // the UI thread, with null sender and arguments.
+            // Deferred to render priority so the autosave entries are refilled after the current
+            // work on the UI thread (saves may complete off it).
             Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
             {
-                MnuLayouts_OnSubmenuOpened(null, null);
+                UpdateRestoreEntries();
             });
         }
 
@@ -569,7 +569,7 @@ namespace DalsaTec.Gaea
             Log.Verbose("action-FF5A6D");
             // Any node whose metadata requires baking but which is not overridden to bake blocks
             // every region; the user is told and the selection is left unchanged.
-            if (O.Nodes.Values.Where(x => x.Metadata.RequiresBaking).Any(x => x.StateOverride != StateOverride.Bake))
+            if (O.Nodes.Values.Where(x => x.Metadata.RequiresBaking).Any(x => x.StateOverride != StateOverride.Baked))
             {
                 MboxService.MBox(this,
                     "There are nodes which must be baked before Regions can be activated. See the Data View filter \"Requires Baking\" for details.",

@@ -1392,12 +1392,12 @@ In order to properly load your project please add the macro '{macro}' into your 
             UpgradeNode(node);
             node.Reconstruct();
 
-            // ExecuteOnBuild nodes start as Unbaked and Frozen nodes as Frozen. Nodes with any
+            // ExecuteOnBuild nodes start as Unbaked and Baked nodes as Frozen. Nodes with any
             // other override keep the state they were loaded with.
             node.State = node.StateOverride switch
             {
                 Fx.StateOverride.ExecuteOnBuild => Fx.NodeState.Unbaked,
-                Fx.StateOverride.Frozen => Fx.NodeState.Frozen,
+                Fx.StateOverride.Baked => Fx.NodeState.Frozen,
                 _ => node.State
             };
 

@@ -50,9 +50,9 @@ internal static class NodeQueries {
     internal static Node[] SaveEnabledNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.SaveDefinition?.IsEnabled == true || n.Metadata.Classification == Classification.Source).ToArray();
 
     /// <summary>
-    ///     Access nodes with an overridden state
+    ///     Access nodes with the Baked override
     /// </summary>
-    internal static Node[] OverriddenNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.StateOverride == StateOverride.Locked).ToArray();
+    internal static Node[] OverriddenNodes => ProjectSession.Terrain?.Nodes.Values.Where(n => n.StateOverride == StateOverride.Baked).ToArray();
 
     /// <summary>
     ///     Access Groups

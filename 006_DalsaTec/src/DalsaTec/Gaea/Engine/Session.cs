@@ -244,7 +244,7 @@ internal static partial class Session
         if (!T.ego.ContainsKey(node))
             return;
         var n = T.ego[node];
-        if (n.StateOverride != StateOverride.Frozen)
+        if (n.StateOverride != StateOverride.Baked)
             n.State = NodeState.Stale;
 
         foreach (var s in dictionaries)
@@ -1090,12 +1090,12 @@ internal static partial class Session
             var node = nodes[i];
             MigrateNode(node);
             node.Reconstruct();
-            // Frozen and passthrough overrides decide the loaded state. Otherwise the node keeps
+            // Baked and bypassed overrides decide the loaded state. Otherwise the node keeps
             // its saved state.
             node.State = node.StateOverride switch
             {
-                StateOverride.Frozen => NodeState.Frozen,
-                StateOverride.Passthrough => NodeState.Passthrough,
+                StateOverride.Baked => NodeState.Frozen,
+                StateOverride.Bypassed => NodeState.Passthrough,
                 _ => node.State
             };
 

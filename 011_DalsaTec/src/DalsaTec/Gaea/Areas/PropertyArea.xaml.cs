@@ -501,7 +501,7 @@ public partial class PropertyArea : Area
         if (targetNode != null && !targetNode.IsColor)
             WPF.Visible(InfoHeightRef);
 
-        if (node.State == NodeState.Bypass || node.StateOverride == StateOverride.Bypass)
+        if (node.State == NodeState.Bypass || node.StateOverride == StateOverride.Bypassed)
             WPF.Visible(BypassNotice);
         else
             WPF.Collapse(BypassNotice);

@@ -392,8 +392,8 @@ public partial class Readouts : Area
 
         Section(single.Name?.ToUpperInvariant() ?? "NODE");
         Add("ID / Type", $"{single.Id} · {single.Metadata.Instance.Name}");
-        // Locked nodes show their cache status next to their state.
-        Add("State", single.StateOverride == StateOverride.Locked ? $"{single.State} · {single.CacheStatus}" : single.State.ToString(), single.State == NodeState.Error ? ErrorBrush : null);
+        // Baked nodes show their cache status next to their state.
+        Add("State", single.StateOverride == StateOverride.Baked ? $"{single.State} · {single.CacheStatus}" : single.State.ToString(), single.State == NodeState.Error ? ErrorBrush : null);
 
         Section("PERFORMANCE");
         Add("Build Time", Duration(single.BuildTime));

@@ -367,8 +367,8 @@ namespace DalsaTec.Gaea.Areas
             }
             Section(node.Name?.ToUpperInvariant() ?? "NODE");
             Add("ID / Type", $"{node.Id} · {node.Metadata.Instance.Name}");
-            // The cache status is shown only for nodes whose state override is Enabled.
-            Add("State", node.StateOverride == StateOverride.Enabled ? $"{node.State} · {node.CacheStatus}" : node.State.ToString(),
+            // The cache status is shown only for nodes whose state override is None.
+            Add("State", node.StateOverride == StateOverride.None ? $"{node.State} · {node.CacheStatus}" : node.State.ToString(),
                 node.State == NodeState.Errored ? ErrorBrush : null);
 
             Section("PERFORMANCE");

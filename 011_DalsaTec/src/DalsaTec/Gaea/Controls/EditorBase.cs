@@ -148,7 +148,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                     }
 
                     // Bake overrides the node's UI to present the unbake controls.
-                    if (CurrentNode.StateOverride == StateOverride.Bake)
+                    if (CurrentNode.StateOverride == StateOverride.Baked)
                     {
                         // Returning here also skips creating the timers. If a baked node is shown
                         // first, the timers are null, and UpdateEventFired or
@@ -284,7 +284,7 @@ public partial class EditorBase : DockPanel, IDropTarget
         // GenerateControls sends a Gate here before it checks for the bake state.
         switch (status)
         {
-            case StateOverride.Unset:
+            case StateOverride.None:
                 Button button = new()
                 {
                     Content = "Bake Node",
@@ -297,7 +297,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                 };
                 panel.Children.Add(button);
                 break;
-            case StateOverride.Bake:
+            case StateOverride.Baked:
                 Button button2 = new()
                 {
                     Content = "Unbake Node",

@@ -95,7 +95,7 @@ namespace DalsaTec.Gaea.Controls
                 FilterCriteria.Orphans => !context.ConnectedNodeIds.Contains(node.Id) && node.Metadata.Classification != DalsaTec.Gaea.Engine.Fx.Classification.Export && node.SaveDefinition?.IsEnabled != true,
                 FilterCriteria.Errors => node.State == DalsaTec.Gaea.Engine.Fx.NodeState.Failed,
                 FilterCriteria.RequiresBaking => node.Metadata.RequiresBaking,
-                FilterCriteria.Bypassed => node.StateOverride == DalsaTec.Gaea.Engine.Fx.StateOverride.Bypass,
+                FilterCriteria.Bypassed => node.StateOverride == DalsaTec.Gaea.Engine.Fx.StateOverride.Bypassed,
                 FilterCriteria.HasModifiers => node.Modifiers.Count > 0,
                 _ => true
             };

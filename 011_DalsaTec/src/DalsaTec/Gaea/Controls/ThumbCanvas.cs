@@ -78,7 +78,7 @@ internal sealed class ThumbCanvas : Canvas
 		CollectionsMarshal.SetCount(spans, channels);
 		var spanArray = CollectionsMarshal.AsSpan(spans);
 		for (var channel = 0; channel < channels; ++channel)
-			spanArray[channel] = new Polyline1DIrregular(PolylineInterpolationMethod.Cubic);
+			spanArray[channel] = new Polyline1DIrregular(PolylineInterpolationMethod.Hermite);
 
 		_gradient = spans;
 		_gradientPixels = new byte[GradientStride];

@@ -103,9 +103,8 @@ namespace DalsaTec.Gaea.Dialogs
         {
             // A path argument is acted on only when the file exists and has a .terrain extension
             // (any case). Otherwise the welcome window shows as usual.
-            var argument = Arguments.Parse();
             // Directly opens if file if parameter is present. This basically acts as a file association ++.
-            if (argument.Path is not null && File.Exists(argument.Path) && Path.GetExtension(argument.Path).ToLower() == ".terrain")
+            if (App.StartFile is { } file)
             {
                 // The loading mechanism is set before opening, and the engine is put back to Run
                 // after Close, whose handler also sets it. The file is opened last, with the
@@ -113,7 +112,7 @@ namespace DalsaTec.Gaea.Dialogs
                 ProjectSession.loadingMode = LoadingMechanism.Normal;
                 Close();
                 Engine.State.Engine = EngineState.Run;
-                O.Shell.OpenFile(argument.Path);
+                O.Shell.OpenFile(file);
                 return;
             }
 

@@ -67,7 +67,7 @@ public partial class TilePreviewDialog : Window
         {
             // Bypassed nodes are left out of the check. Unchecking the toggle here fires the
             // Unchecked handler, which resets the portion to Full and hides the grid.
-            if (O.Graph.Nodes.Any(x => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Bypass))
+            if (O.Graph.Nodes.Any(x => x.Metadata.RequiresBaking && x.StateOverride != StateOverride.Baked))
             {
                 MboxService.MBox(this, "There are unbaked generator nodes in the graph. They must be baked before a Tiled Build can be executed.", "Gaea", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information);
                 tglPreviewTiles.IsChecked = false;

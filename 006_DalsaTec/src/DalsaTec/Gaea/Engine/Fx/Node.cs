@@ -247,9 +247,9 @@ namespace DalsaTec.Gaea.Engine.Fx
             }
         }
 
-        /// <summary>The node takes part in builds: it is not disabled, muted or bypassed by the user.</summary>
+        /// <summary>The node takes part in builds: it is not muted or bypassed by the user.</summary>
         [JsonIgnore]
-        public bool Enabled => StateOverride is not (StateOverride.Disabled or StateOverride.UserMute or StateOverride.UserBypass);
+        public bool Enabled => StateOverride is not (StateOverride.Bypassed or StateOverride.UserMute);
 
         /// <summary>The node also runs in previews: an ExecuteOnBuild node runs only in builds.</summary>
         [JsonIgnore]
@@ -1630,10 +1630,10 @@ namespace DalsaTec.Gaea.Engine.Fx
         /// <summary>A copy keeps its source's graph tab until it is pasted onto the current one.</summary>
         internal static void SetTempGraphIndex(Node copy, Node source) => copy.GraphIndex = source.GraphIndex;
 
-        /// <summary>Bypasses the node (the Disabled override) unless it already is.</summary>
+        /// <summary>Bypasses the node (the Bypassed override) unless it already is.</summary>
         internal static void SetBypassed(Node node)
         {
-            if (node.StateOverride != StateOverride.Disabled) node.ToggleNodeBypass();
+            if (node.StateOverride != StateOverride.Bypassed) node.ToggleNodeBypass();
         }
 
         internal static void Release(Guid thumbprint) => EngineSession.RemoveThumbprintBuffer(thumbprint);

@@ -18,24 +18,10 @@ public enum StateOverride
 	/// Pinned to 2 like its siblings, so the values stay stable.
 	/// </summary>
 	Baked = 2,
-	Bypass,
-	Constant,
-	Disabled,
-	Enabled,
+	// Names other versions' callers test that no state of this enum stands for.
 	ExecuteOnBuild,
-	Frozen,
-	Passthrough,
-	UserBypass,
 	UserMute,
-	BypassOn,
-	StubOn,
-	Locked,
-	Bake,
-	Executed,
-	HasState,
 	NoOutput,
 	Queued,
 	Running,
-	Stub,
-	Unset,
 }

@@ -61,7 +61,7 @@ internal static class BakeService
                     }
 
                     n.CacheStatus = NodeCacheStatus.Dirty;
-                    n.StateOverride = StateOverride.Disabled;
+                    n.StateOverride = StateOverride.Baked;
                 });
             }
             else
@@ -127,7 +127,7 @@ internal static class BakeService
             {
                 case BuildResult.OK:
                 case BuildResult.Warning:
-                    n.StateOverride = StateOverride.Disabled;
+                    n.StateOverride = StateOverride.Baked;
                     n.State = NodeState.Baked;
                     break;
                 default:
@@ -162,7 +162,7 @@ internal static class BakeService
         UpdatePreviews(node);
         foreach (var n in nodes)
         {
-            if (n.StateOverride == StateOverride.Disabled)
+            if (n.StateOverride == StateOverride.Baked)
             {
                 UpdatePreviews(n);
             }
@@ -194,7 +194,7 @@ internal static class BakeService
     public static void DeBakeAllNodes()
     {
         var cache = Session.GetCacheCluster();
-        var nodes = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Disabled).ToArray();
+        var nodes = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Baked).ToArray();
 
         var total = nodes.Length;
         var count = 1;
@@ -218,9 +218,9 @@ internal static class BakeService
 
         Log.Information("Purging preview cache now...");
 
-        var total = Graph.Nodes.Count(n => n.StateOverride == StateOverride.Disabled);
+        var total = Graph.Nodes.Count(n => n.StateOverride == StateOverride.Baked);
         var count = 0;
-        foreach (var node in Graph.Nodes.Where(n => n.StateOverride == StateOverride.Disabled))
+        foreach (var node in Graph.Nodes.Where(n => n.StateOverride == StateOverride.Baked))
         {
             count += 1;
             Progress.Info($"Loading previews for node {count} of {total}...");
@@ -233,7 +233,7 @@ internal static class BakeService
                 {
                     Log.Debug($"Marking node ID #{node.Id} {node.Name}");
                     node.CacheStatus = NodeCacheStatus.Complete;
-                    node.StateOverride = StateOverride.Disabled;
+                    node.StateOverride = StateOverride.Baked;
                     continue;
                 }
             }
@@ -268,7 +268,7 @@ internal static class BakeService
         catch (Exception ex)
         {
             //if error, break cache so it's now considered errored
-            var nodes = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Disabled);
+            var nodes = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Baked);
             foreach (var n in nodes)
             {
                 n.StateOverride = StateOverride.None;
@@ -364,7 +364,7 @@ internal static class BakeService
 
         foreach (var n in Graph.Nodes)
         {
-            if (n.StateOverride == StateOverride.Disabled)
+            if (n.StateOverride == StateOverride.Baked)
             {
                 continue;
             }
@@ -393,7 +393,7 @@ internal static class BakeService
     {
         // A locked node whose cache is not complete is baked but has no loaded preview, so its
         // preview is rebuilt from the stored data.
-        var lost = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Disabled && n.CacheStatus != NodeCacheStatus.Complete);
+        var lost = Graph.Nodes.Where(n => n.StateOverride == StateOverride.Baked && n.CacheStatus != NodeCacheStatus.Complete);
         foreach (var node in lost)
         {
             PopulatePreviewCache(node);

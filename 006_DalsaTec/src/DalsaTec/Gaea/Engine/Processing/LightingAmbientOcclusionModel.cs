@@ -16,7 +16,4 @@ public enum LightingAmbientOcclusionModel
     Soft,
     Accumulation,
     Directional,
-    // Names the render nodes use
-    GTAO = Horizon,
-    BruteForce = Raytraced,
 }

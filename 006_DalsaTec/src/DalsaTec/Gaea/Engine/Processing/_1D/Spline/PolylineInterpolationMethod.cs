@@ -9,7 +9,4 @@ public enum PolylineInterpolationMethod
     Linear,
     Hermite,
     MonotoneCubic,
-    // Names the nodes use for the cubic (Hermite) curve
-    Cubic = Hermite,
-    CatmullRom = Hermite,
 }
