@@ -459,11 +459,13 @@ namespace DalsaTec.Gaea
 				O.Viewport.Resolution = fallbackMap.Resolution;
 				O.ViewportArea.Viewport.SetTerrain(fallbackMap, ldr, 
 					new TerrainDefinition(PGraph.Document.CurrentTerrain.Terrain.Width, PGraph.Document.CurrentTerrain.Terrain.Height), true);
+				O.annotationHost.OnTerrainRegenerated();
 				return;
 			}
 			O.Viewport.Resolution = map.Resolution;
 			O.ViewportArea.Viewport.SetTerrain(map, ldr, 
 				new TerrainDefinition(PGraph.Document.CurrentTerrain.Terrain.Width, PGraph.Document.CurrentTerrain.Terrain.Height), true);
+			O.annotationHost.OnTerrainRegenerated();
 		}
 
 		// Finds the build node if it is done, otherwise the last finished heightfield upstream of the node

@@ -143,7 +143,8 @@ namespace DalsaTec.Gaea
             O.PropertyArea.HidePropertyToolbar();
             O.IsLoading = false;
             ToolbarLoaded();
-            O.annotationHost = new AnnotationHost();
+            // The views stay attached to the editor's one host; a new project empties its store.
+            O.annotationHost.Load(null);
             O.BuildArea.Reload(true);
             O.ViewportArea.SetRenderRealistic();
             SetResolutionMenuItem();

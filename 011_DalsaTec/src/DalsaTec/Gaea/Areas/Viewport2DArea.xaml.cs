@@ -55,7 +55,23 @@ namespace DalsaTec.Gaea.Areas
             SizeChanged += Viewport2DArea_SizeChanged;
 
             measureHud.CloseControl += MeasureHud_CloseControl;
+
+            // The markers lie over the image, and the browser places new annotations at the centre
+            // of the visible part of the map.
+            O.annotationHost.Attach2D(AnnotationOverlay, uv => UVToPoint(uv, AnnotationOverlay), p => PointToUV(p, AnnotationOverlay));
+            O.annotationHost.AttachBrowser(AnnotationList, () => PointToUV(new Point(mainGrid.ActualWidth / 2, mainGrid.ActualHeight / 2), mainGrid));
         }     
+
+        /// <summary>The point of the image at a UV (0 to 1 across the map), in the coordinates of <paramref name="target"/>.</summary>
+        private Point UVToPoint(System.Numerics.Vector2 uv, UIElement target) =>
+            image.TranslatePoint(new Point(uv.X * image.ActualWidth, uv.Y * image.ActualHeight), target);
+
+        /// <summary>The UV of the image under a point given in the coordinates of <paramref name="source"/>.</summary>
+        private System.Numerics.Vector2 PointToUV(Point point, UIElement source)
+        {
+            Point onImage = source.TranslatePoint(point, image);
+            return new System.Numerics.Vector2((float)(onImage.X / image.ActualWidth), (float)(onImage.Y / image.ActualHeight));
+        }
 
         #endregion
 

@@ -24,9 +24,12 @@ namespace DalsaTec.Gaea.Areas
     /// <summary>
     /// Interaction logic for ViewportArea.xaml
     /// </summary>
-    public partial class ViewportArea : Area
+    public partial class ViewportArea : Area, IAnnotationScene
     {
         public ViewportControl Viewport;
+
+        /// <summary>The scene the annotation markers are drawn in, once the viewport has built it.</summary>
+        public RenderEngine.Core.SceneModel? Scene => Viewport is { IsReady: true } ? Viewport.Scene : null;
         public bool Recording { get; set; } = false;
         // ===== Mode + Grid state =====
         public bool OSD { get; set; } = false;
@@ -240,6 +243,8 @@ namespace DalsaTec.Gaea.Areas
             if (O.Viewport != null) O.Viewport.bgColor = new Float3(c.R, c.G, c.B);
             B.InitializeRenderer(new RealisticRenderer());
             User.SetInput();
+            // The annotations show as markers on the terrain of this scene.
+            O.annotationHost.Attach3D(this);
             // Deferred so overlay detection and alerts run after the viewport has finished
             // loading.
             Dispatcher.BeginInvoke(() =>

@@ -204,7 +204,7 @@ public partial class AnnotationLayer : UserControl, IDisposable
         };
     }
 
-    private static Brush SafeBrush(string color)
+    internal static Brush SafeBrush(string color)
     {
         // An unparsable colour string falls back to white instead of throwing while a marker is
         // being built.
