@@ -66,23 +66,14 @@ public sealed class AnnotationManager3D : IDisposable
 
     private void OnStoreChanged(AnnotationChange change)
     {
-        switch (change.Kind)
+        // An edit or a move changes one marker; an add, a removal or a reload lays them out again.
+        if (change.Kind == AnnotationChangeKind.Updated)
         {
-            case AnnotationChangeKind.Added:
-                AddMarker(change.Id);
-                break;
-            case AnnotationChangeKind.Updated:
-                UpdateMarker(change.Id);
-                break;
-            case AnnotationChangeKind.Removed:
-                if (markers.Remove(change.Id, out HexGizmo25? marker))
-                {
-                    markerScene?.RemoveObject(marker);
-                }
-                break;
-            default:
-                Rebuild();
-                break;
+            UpdateMarker(change.Id);
+        }
+        else
+        {
+            Rebuild();
         }
     }
 
@@ -108,15 +99,16 @@ public sealed class AnnotationManager3D : IDisposable
     private void AddMarker(Guid id)
     {
         Annotation? note = Controller.Store.Find(id);
-        if (markerScene is null || note is null || markers.ContainsKey(id))
+        if (markerScene is null || note is null)
         {
             return;
         }
         // Not pickable: a drag in 3D would move the marker away from the annotation's UV.
         var marker = new HexGizmo25(note.Name) { IsPickable = false };
         markers.Add(id, marker);
-        UpdateMarker(id);
+        // Placed after AddObject, whose snap to the terrain would drop the height offset.
         markerScene.AddObject(marker);
+        UpdateMarker(id);
     }
 
     private void UpdateMarker(Guid id)
