@@ -79,7 +79,7 @@ namespace A
 
             // A one-row image with one pixel per wet entry. wet, source and bias must be at least
             // as long as wet, or indexing throws.
-            MagickImage primary = new MagickImage(colors[index], wet.Length, 1);
+            MagickImage primary = new MagickImage(colors[index], (uint)wet.Length, 1);
 
             int smoother = 0;
 
@@ -315,6 +315,20 @@ namespace A
                 n = Math.Min(Math.Abs(n), int.MaxValue) / int.MaxValue;
                 return (float)(n * u);
             }
+        }
+    }
+    /// <summary>
+    /// The SetPixels overload HumidityColors calls, which no Magick.NET version has: paints every
+    /// pixel with the colour given for its x, y (the colour's first ChannelCount bytes, RGBA order).
+    /// </summary>
+    internal static class HumidityColorsImageExtensions
+    {
+        internal static void SetPixels(this MagickImage image, Func<int, int, MagickColor> color)
+        {
+            using IPixelCollection<byte> pixels = image.GetPixels();
+            for (int y = 0; y < image.Height; y++)
+                for (int x = 0; x < image.Width; x++)
+                    pixels.SetPixel(x, y, color(x, y).ToByteArray().AsSpan(0, (int)image.ChannelCount));
         }
     }
 }

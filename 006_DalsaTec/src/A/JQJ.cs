@@ -39,7 +39,7 @@ namespace A
             vertices = new int[J * J];
             boundaries = new float[(J + 1) * J];
             // work is a copy, so the caller's array N is never changed.
-            work = PCZ.VY(N);
+            work = N.CopyFloats();
 
             output = new float[J * J];
 
@@ -58,7 +58,7 @@ namespace A
             //Init internal vars
             vertices = new int[J * J];
             boundaries = new float[(J + 1) * J];
-            work = PCZ.VY(N);
+            work = N.CopyFloats();
             output = new float[J * J];
 
             // First pass runs along rows with half-width O and writes transposed; the swap then
@@ -88,7 +88,7 @@ namespace A
             //Init internal vars
             vertices = new int[J * J];
             boundaries = new float[(J + 1) * J];
-            work = PCZ.VY(N);
+            work = N.CopyFloats();
             output = new float[J * J];
 
             // The capture pass stores a transposed copy of work into a fresh array, so the second
@@ -160,7 +160,7 @@ namespace A
 
             //Init
             source = N;
-            work = PCZ.VY(N);
+            work = N.CopyFloats();
             output = new float[job.Side * job.Side];
 
             //First Pass
@@ -201,7 +201,7 @@ namespace A
             job.Owner = this;
             job.Side = J;
             source = N;
-            work = PCZ.VY(N);
+            work = N.CopyFloats();
             output = new float[job.Side * job.Side];
 
             Parallel.For(0, job.Side, new Action<int>(job.PrepareRow));
@@ -257,7 +257,7 @@ namespace A
         {
             source = N;
 
-            output = PCZ.VY(N);
+            output = N.CopyFloats();
             work = new float[J * J];
             offsets = new int[J * J];
             spareOffsets = new int[J * J];

@@ -382,7 +382,7 @@ namespace A
             // order, so only the count is meaningful.
             int progress = 0;
             // Progress starts at 0 before any row runs.
-            JAJ.MY(0d);
+            ProgressTracker.SetProgress(0d);
             lag = lag * 0.5f + 0.5f;
             Parallel.For(0, size, i =>
             {
@@ -605,7 +605,7 @@ namespace A
                 }
                 // Called once per finished row with the count done and the total, from whichever
                 // thread finished it.
-                JAJ.MY(Interlocked.Increment(ref progress), size);
+                BuildOrchestrator.RaiseProgress(Interlocked.Increment(ref progress), size);
             });
             return result;
         }
@@ -965,7 +965,7 @@ namespace A
             Vector2[] dots = SampleVecs(index);
             float psqrt2 = 1f / dots.Length;
             int progress = 0;
-            JAJ.MY(0d);
+            ProgressTracker.SetProgress(0d);
             Parallel.For(0, size, i =>
             {
                 for (int j = 0; j < size; j++)
@@ -1036,7 +1036,7 @@ namespace A
                     }
                     result[i * size + j] = sumval;
                 }
-                JAJ.MY(Interlocked.Increment(ref progress), size);
+                BuildOrchestrator.RaiseProgress(Interlocked.Increment(ref progress), size);
             });
             return result;
         }

@@ -93,7 +93,7 @@ Q += "0";
 }
 return Q;
 }
-public static System.Drawing.Color ToColor<TQuantumType>(this IMagickColor<TQuantumType> self) where TQuantumType : struct
+public static System.Drawing.Color ToColor<TQuantumType>(this IMagickColor<TQuantumType> self) where TQuantumType : unmanaged
 {
 if (self == null) return default(System.Drawing.Color);
 // Non-CMYK bytes are read as R, G, B, alpha; CMYK bytes as C, M, Y, K, alpha.

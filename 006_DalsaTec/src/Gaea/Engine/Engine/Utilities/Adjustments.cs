@@ -1,4 +1,3 @@
-using Gaea.Engine.Nodes;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
