@@ -53,7 +53,7 @@ internal class ArrayBlender
 
     internal void ScaleExpInPlace(float[] input, float exp, int size)
     {
-        MapFlip.byr(input, size, out float max, out float min);
+        DalsaTec.Gaea.Engine.Adjustments.CalculateFastMinMax(input, size, out float max, out float min);
 
         // Normalized t maps to (e^(t·exp) - 1)/(e^exp - 1), which keeps 0 and 1 fixed. With exp =
         // 1, t = 0.5 becomes about 0.38.

@@ -15,6 +15,7 @@ internal static class GraphNodes
     internal static Node[] AllNodesInTheUniverse => NodeQueries.NodeArray;
     internal static Node[] hbz => NodeQueries.NodeArray;
     internal static Node[] hcb => NodeQueries.NodeArray;
+    internal static Dictionary<int, Group> Groups => ProjectSession.Terrain.Groups;
 }
 
 /// <summary>

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Processing;
 
-internal static class MapExtensions
+internal static partial class MapExtensions
 {
     internal static void EnsureUnitRange(this Map map)
     {
@@ -34,7 +34,7 @@ internal static class MapExtensions
 
     internal static float[] RescaleValues(float[] map, float offset = 0, float scale = 1)
     {
-        var returnValue = GeneralExtensions.CloneArray(map);
+        var returnValue = GeneralExtensions.CopyFloats(map);
 
         // When the offset is 0 and the scale is 1, the values are only clamped to [0,1], and the
         // input array is left unchanged.
@@ -112,8 +112,8 @@ internal static class MapExtensions
     {
         // The max is discarded. Values are shifted down by the minimum and capped at 1, so the
         // output is in [0,1] but is not stretched.
-        ComputeRangeByRows(GeneralExtensions.CloneArray(values), stepSize, out _, out var min);
-        return ShiftAndCapValues(GeneralExtensions.CloneArray(values), min, 1f);
+        ComputeRangeByRows(GeneralExtensions.CopyFloats(values), stepSize, out _, out var min);
+        return ShiftAndCapValues(GeneralExtensions.CopyFloats(values), min, 1f);
     }
 
     internal static Map EnsureNonNegative(this Map map)
@@ -268,7 +268,7 @@ internal static class MapExtensions
 
         // The array is treated as counterSize rows of counterSize values. It is changed in place,
         // one row per iteration.
-        Parallel.For(0, counterSize, BuildOrchestrator.ParallelismSettings.CreateParallelOptions(-1), i =>
+        Parallel.For(0, counterSize, BuildOrchestrator.ParallelSettings.CreateParallelOptions(-1), i =>
         {
             var vIndex = i * counterSize;
 
@@ -310,11 +310,11 @@ internal static class MapExtensions
         {
             strength *= ResourceArrays.GetSingle(27);
 
-            var ops = new VectorOps();
+            var ops = new ArrayBlender();
 
             for (var channel = 0; channel < map.NumberOfChannels; channel += 1)
             {
-                ops.ApplySigmoid(map[channel].Data, strength, map.Resolution.X);
+                ops.ScaleExpInPlace(map[channel].Data, strength, map.Resolution.X);
             }
         }
 
@@ -421,7 +421,7 @@ internal static class MapExtensions
 
     internal static float[] ShiftAndCapValues(float[] data, float min = 0f, float max = 1f)
     {
-        var result = GeneralExtensions.CloneArray(data);
+        var result = GeneralExtensions.CopyFloats(data);
 
         Parallel.For(0, data.Length, i =>
         {
@@ -499,7 +499,7 @@ internal static class MapExtensions
         float width = 0f, float softness = 0f)
     {
         return MapConversions.FromArray(
-            SoftClipArray(GeneralExtensions.CloneArray(map.Data), length, greater, offset, width, softness, null));
+            SoftClipArray(GeneralExtensions.CopyFloats(map.Data), length, greater, offset, width, softness, null));
     }
 
     internal static float[] SoftClipArray(float[] data, int length, bool greater, float offset,
@@ -653,13 +653,13 @@ internal static class MapExtensions
 
         // The map is normalized in place before the cumulative distribution is built, so the
         // caller's map is changed too.
-        return CumulativeDistribution.Create(tempMap, increments).ApplyDistribution(tempMap);
+        return Histogram.FromMap(tempMap, increments).RemapMap(tempMap);
     }
 
     internal static Map ApplyReferenceFilter(Map map, Map reference, int maxLength = 65536)
     {
         Map normalized = NormalizeChannels(map);
-        CumulativeDistribution sourceDistribution = CumulativeDistribution.Create(normalized, maxLength);
+        Histogram sourceDistribution = Histogram.FromMap(normalized, maxLength);
 
         // The reference range is recorded before normalizing a copy. The matched result is then
         // mapped back into that range, so the output takes on the reference's min and max.
@@ -668,8 +668,8 @@ internal static class MapExtensions
         Map referenceCopy = reference.Copy();
         RemapValueRange(referenceCopy, max, min, 1f, 0f);
 
-        CumulativeDistribution referenceDistribution = CumulativeDistribution.Create(referenceCopy, maxLength);
-        Map result = CumulativeDistribution.MatchHistogram(normalized, sourceDistribution, referenceDistribution);
+        Histogram referenceDistribution = Histogram.FromMap(referenceCopy, maxLength);
+        Map result = Histogram.Remap(normalized, sourceDistribution, referenceDistribution);
 
         RemapValueRange(result, 1f, 0f, max, min);
 

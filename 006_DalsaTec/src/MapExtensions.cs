@@ -17,7 +17,7 @@ using PixelFormat = System.Windows.Media.PixelFormat;
 using PixelFormats = System.Windows.Media.PixelFormats;
 using EngineSession = global::ProjectSession;
 
-internal static class MapExtensions
+internal static partial class MapExtensions
 {
     #region Static Maps
 

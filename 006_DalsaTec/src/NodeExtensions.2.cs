@@ -9,7 +9,7 @@ using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Utilities;
 
-internal static class NodeExtensions
+internal static partial class NodeExtensions
 {
     internal static JsonSerializerSettings SerializerSettings = new JsonSerializerSettings
     {
