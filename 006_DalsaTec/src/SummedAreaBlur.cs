@@ -244,4 +244,10 @@ internal partial class SummedAreaBlur
 			ImgMap[y * dimension + x] = acc;
 		}
 	}
+
+	/// <summary>
+	/// The input as doubles, for the summed-area table (the class's other piece, which held this,
+	/// is in no file).
+	/// </summary>
+	private double[] BitmapToArray(float[] input) => Array.ConvertAll(input, v => (double)v);
 }
