@@ -317,6 +317,7 @@ namespace A
             }
         }
     }
+
     /// <summary>
     /// The SetPixels overload HumidityColors calls, which no Magick.NET version has: paints every
     /// pixel with the colour given for its x, y (the colour's first ChannelCount bytes, RGBA order).
