@@ -158,8 +158,8 @@ public class Pond : Node
 		RenderAsMask(false);
 		// The radius stays 4 cells smaller than the map width, for example size 1024 at full scale
 		// gives a 1020 multiplier.
-		Map lake = Gradients.HemisphereFlattened(Map.Zero(size), (float)size * X, (float)size * Y, (float)(size - 4) * Map.UnLerpPow(Scale), Map.TightPow(Depth));
-		lake = Warps.FractalWarp(lake, 93f, Warp, true, 0f, WarpNoiseType.Simplex, 0.5f, 13, 0.5f, false, 1u, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed, null, 0f, 88f, 106f);
+		Map lake = Gradients.HemisphereFlattened(size, (float)size * X, (float)size * Y, (float)(size - 4) * Map.UnLerpPow(Scale), Map.TightPow(Depth));
+		lake = Warps.FractalWarp(lake, 93f, Warp, true, 0f, WarpNoiseType.Simplex, 0.5f, 13, 0.5f, false, 1, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed, null, 0f, 88f, 106f);
 		// A flat single-channel map at 0.5 sets the level the lake is subtracted from, which forms
 		// the basin.
 		Map level = new Map(base.context.Resolution, 1);
@@ -167,7 +167,7 @@ public class Pond : Node
 		Map basin = level - lake;
 		// The erosion result is warped again with Seed + 2 so its noise differs from the first
 		// warp, then clamped and normalized to the 0..1 range.
-		Map water = Map.Normalize(Map.Clamp(Warps.FractalWarp(Erosions.PE(basin, null, 0.02f, 0.07f, 0f, 1.5f, 0f, 0.02f, 1f, 2.5f, 1f, 81f, 0.006f, Spread, 0.01f, Seed, 0f, 0f, false)[0], 0.5f, Warp, true, 0f, WarpNoiseType.Perlin, 0.5f, 13, 0.5f, false, 1u, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed + 2, null, 0f, 88f, 106f)));
+		Map water = Map.Normalize(Map.Clamp(Warps.FractalWarp(Erosions.PE(basin, null, 0.02f, 0.07f, 0f, 1.5f, 0f, 0.02f, 1f, 2.5f, 1f, 81f, 0.006f, Spread, 0.01f, Seed, 0f, 0f, false)[0], 0.5f, Warp, true, 0f, WarpNoiseType.Perlin, 0.5f, 13, 0.5f, false, 1, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed + 2, null, 0f, 88f, 106f)));
 		// The input is read without a connection check, and subtracting the normalized water
 		// lowers the terrain by up to 1.
 		Map result = base.In.GetMap() - water;

@@ -55,4 +55,5 @@ public enum RenderIntent : Int32
     Locked,
     Moisture,
     SplinePreview,
+    Input,
 }
