@@ -57,6 +57,10 @@ namespace DalsaTec.Gaea.Nodes
             });
         }
 
+        /// <summary>The flattened hemisphere at the given map's resolution (Pond passes a blank map).</summary>
+        internal static Map HemisphereFlattened(Map map, float CenterX, float CenterY, float radius, float height = 1) =>
+            HemisphereFlattened(map.Resolution, CenterX, CenterY, radius, height);
+
         internal static Map RadialGradient(int resolution, float radius, float height = 1)
         {
             // Here radius is a fraction of the full map width; halving it makes 1.0 reach the edge

@@ -158,7 +158,7 @@ public class Pond : Node
 		RenderAsMask(false);
 		// The radius stays 4 cells smaller than the map width, for example size 1024 at full scale
 		// gives a 1020 multiplier.
-		Map lake = Gradients.HemisphereFlattened(size, (float)size * X, (float)size * Y, (float)(size - 4) * Map.UnLerpPow(Scale), Map.TightPow(Depth));
+		Map lake = Gradients.HemisphereFlattened(Map.Zero(size), (float)size * X, (float)size * Y, (float)(size - 4) * Map.UnLerpPow(Scale), Map.TightPow(Depth));
 		lake = Warps.FractalWarp(lake, 93f, Warp, true, 0f, WarpNoiseType.Simplex, 0.5f, 13, 0.5f, false, 1, IterativeWarpMode.Horizontal, EdgeBehaviour.Wrap, Seed, null, 0f, 88f, 106f);
 		// A flat single-channel map at 0.5 sets the level the lake is subtracted from, which forms
 		// the basin.
