@@ -55,6 +55,10 @@ public class ConnectionElement : Element
 
 	public Connection Connection { get; set; }
 
+	// The positions of the dots placed on the link, by dot id, and the flag DotNode sets for each once placed.
+	public List<Float2> Dots { get; } = [];
+	public List<bool> DotNodeState { get; } = [];
+
 	public bool IsConnectionInitialized { get; set; }
 
 	public System.Windows.Point StartPoint { get; set; }

@@ -39,7 +39,7 @@ public static class ShrunkenMonitor
             "State",
             typeof(Shrunken),
             typeof(ShrunkenMonitor),
-            new PropertyMetadata(Shrunken.Neither));
+            new PropertyMetadata(Shrunken.None));
 
     public static readonly DependencyProperty StateProperty = StatePropertyKey.DependencyProperty;
 
@@ -142,7 +142,7 @@ public static class ShrunkenMonitor
         else if (actualWidth < littleThreshold)
             newState = Shrunken.Little;
         else
-            newState = Shrunken.Neither;
+            newState = Shrunken.None;
 
         fe.SetValue(StatePropertyKey, newState);
     }

@@ -21,6 +21,11 @@ namespace DalsaTec.Gaea.Engine.Fx
         public Port Parent { get; set; }
 
         /// <summary>
+        /// Gets or sets the positions of the dots the editor places on the connection.
+        /// </summary>
+        public List<Float2> Dots { get; set; }
+
+        /// <summary>
         /// Gets the grandparent node of the connection.
         /// </summary>
         public Node GrandParent => Parent.Parent;

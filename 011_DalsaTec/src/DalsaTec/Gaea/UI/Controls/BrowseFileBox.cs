@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Animation;
 using Microsoft.Win32;
-using DalsaTec.Gaea.Logic;
 
 
 namespace DalsaTec.Gaea.UI.Controls

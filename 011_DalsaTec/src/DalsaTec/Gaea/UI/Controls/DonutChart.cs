@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Humanizer;
-using Humanizer.Localisation;
 using DalsaTec.Gaea;
 
 namespace DalsaTec.Gaea.UI.Controls
@@ -116,7 +115,7 @@ namespace DalsaTec.Gaea.UI.Controls
 
                 // Standard mode reads the value as milliseconds, and both unit limits keep it in
                 // one unit, so 1500 reads as 1500 milliseconds.
-                var text = Mode == ChartMode.Standard ? $"{TimeSpan.FromMilliseconds(item.Item2).Humanize(1, maxUnit: TimeUnit.Millisecond, minUnit: TimeUnit.Millisecond)}" : $"{ Formatter.ToBytes((long)item.Item2) }";
+                var text = Mode == ChartMode.Time ? $"{TimeSpan.FromMilliseconds(item.Item2).Humanize(1, maxUnit: TimeUnit.Millisecond, minUnit: TimeUnit.Millisecond)}" : $"{ ((long)item.Item2).Bytes().Humanize() }";
                 var path = new Path();
                 // The handlers map the tuple back with IndexOf, and tuples compare by value, so
                 // duplicate entries report the first index.

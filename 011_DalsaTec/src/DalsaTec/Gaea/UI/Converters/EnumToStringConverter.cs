@@ -13,7 +13,7 @@ public class EnumToStringConverter : IValueConverter
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
     {
         // A value that is not an Enum becomes null before Humanize is called.
-        return (value as Enum).Humanize(Humanizer.LetterCasing.Title);
+        return (value as Enum).ToString().Humanize(Humanizer.LetterCasing.Title);
     }
 
     public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

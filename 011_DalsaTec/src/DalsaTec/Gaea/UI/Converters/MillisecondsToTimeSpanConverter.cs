@@ -20,7 +20,7 @@ public class MillisecondsToTimeSpanConverter : IValueConverter
             // One unit of precision between milliseconds and minutes, so 90500 ms reads as one
             // minute, dropping the seconds.
             string humanizedString = timeSpan.Humanize(precision: 1, culture: null,
-                minUnit: Humanizer.Localisation.TimeUnit.Millisecond, maxUnit: Humanizer.Localisation.TimeUnit.Minute,
+                minUnit: Humanizer.TimeUnit.Millisecond, maxUnit: Humanizer.TimeUnit.Minute,
                 toWords: false);
             
             return humanizedString;

@@ -34,8 +34,8 @@ namespace DalsaTec.Gaea.UI.Editor
             var position = (Point)e.NewValue;
             // X and Y are placed separately; Position itself is never clamped here, so callers
             // keep it inside the canvas.
-            cpt.SetCanvasPositionX(position.X);
-            cpt.SetCanvasPositionY(position.Y);
+            Canvas.SetLeft(cpt, position.X);
+            Canvas.SetTop(cpt, position.Y);
         }
 
         [System.ComponentModel.Description("Terminal point")]

@@ -5,13 +5,14 @@ using System.Windows;
 namespace DalsaTec.Gaea.UI.Graph.Elements
 {
 	/// <summary>
-	/// The broad kind of a graph element: an object, a link between objects, or a container.
+	/// The broad kind of a graph element: an object, a link between objects, a container, or a dot on a link.
 	/// </summary>
 	public enum ElementType
 	{
 		Object,
 		Connection,
-		Container
+		Container,
+		DotNode
 	}
 
 	public enum GroupState
