@@ -1,7 +1,3 @@
-using Gaea.Engine.Attributes;
-using Gaea.Engine.Core.Parameters;
-using Gaea.Properties;
-
 namespace Gaea.Internals.UndoSystem
 {
     /// <summary>

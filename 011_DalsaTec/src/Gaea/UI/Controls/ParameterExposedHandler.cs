@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using Gaea.Engine.Core.Parameters;
+using System.Reflection;
 
 namespace Gaea.UI.Controls
 {
@@ -8,5 +8,5 @@ namespace Gaea.UI.Controls
 	/// Callers that omit active pass true, so invoking with only the parameter means it is being
 	/// exposed.
 	/// </summary>
-	public delegate void ParameterExposedHandler(Parameter p, bool active = true);
+	public delegate void ParameterExposedHandler(PropertyInfo p, bool active = true);
 }

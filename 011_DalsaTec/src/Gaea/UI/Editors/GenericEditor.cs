@@ -1,4 +1,4 @@
-using Gaea.Engine.Core.Parameters;
+using DalsaTec.Gaea.Controls;
 using System.Windows;
 using System.Windows.Controls;
 using Gaea.UI.Controls;

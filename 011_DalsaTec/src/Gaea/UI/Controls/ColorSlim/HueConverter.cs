@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
+using Serilog;
 
 namespace Gaea.UI.Controls.ColorSlim
 {
@@ -95,7 +96,7 @@ namespace Gaea.UI.Controls.ColorSlim
             {
                 // The intermediate range and channel values are logged to show how far the
                 // conversion got before failing.
-                Log.Here().Error(Log.Exception(ex), this, value, targetType, parameter, culture, range, r, g, b);
+                Log.Error(ex, "{Converter}.Convert({Value}, {TargetType}, {Parameter}, {Culture}): range {Range}, rgb {R} {G} {B}", this, value, targetType, parameter, culture, range, r, g, b);
                 throw;
             }
 
@@ -113,7 +114,7 @@ namespace Gaea.UI.Controls.ColorSlim
             }
             catch (Exception ex)
             {
-                Log.Here().Error(Log.Exception(ex), this, value, targetType, parameter, culture);
+                Log.Error(ex, "{Converter}.ConvertBack({Value}, {TargetType}, {Parameter}, {Culture})", this, value, targetType, parameter, culture);
                 throw;
             }
         }

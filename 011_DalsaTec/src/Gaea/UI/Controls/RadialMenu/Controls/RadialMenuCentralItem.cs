@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using System.Windows;
-using A;
 
 namespace Gaea.UI.Controls.RadialMenu.Controls
 {
