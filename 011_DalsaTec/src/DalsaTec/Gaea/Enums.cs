@@ -198,7 +198,11 @@ public enum BrushName
     Bright,
     Yellow,
     Teal,
-    Orange
+    Orange,
+    OrangeSelected,
+    PurpleSelected,
+    PinkSelected,
+    BlueSelected
 }
 
 /// <summary>
@@ -209,5 +213,7 @@ public enum BrushSet
     Standard,
     Muted,
     Strong,
-    Transparent
+    Transparent,
+    Main,
+    Darker
 }

@@ -94,7 +94,7 @@ namespace DalsaTec.Gaea.Dialogs
                         string fileName = Paths.Data + "\\Gaea2_SettingsBackup_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".zip";
                         ZipFile.CreateFromDirectory(Paths.Settings ?? "", fileName, CompressionLevel.SmallestSize, false);
                         PluginRegistry.Preferences = new Preferences();
-                        User.Options = new Options.Options();
+                        User.Options = new Gaea.Options.Options();
                         PluginRegistry.SavePreferences();
                         User.SaveOptions();
                         // Defaults are saved before retrying, so the next pass reads valid

@@ -64,5 +64,18 @@ namespace DalsaTec.Gaea.Options {
         /// </summary>
         [DefaultValue(false)]
         public bool ExpanderSoloMode { get; set; }
+
+        /// <summary>
+        /// Gets or sets the lazy level (the LazyTab list index) of each panel
+        /// </summary>
+        [DefaultValue(2)] public int LazyViewport { get; set; } = 2;
+        [DefaultValue(2)] public int LazyLighting { get; set; } = 2;
+        [DefaultValue(2)] public int LazyGraph { get; set; } = 2;
+        [DefaultValue(2)] public int LazyProperties { get; set; } = 2;
+        [DefaultValue(2)] public int LazyModifiers { get; set; } = 2;
+        [DefaultValue(2)] public int LazyTree { get; set; } = 2;
+        [DefaultValue(2)] public int LazyVariables { get; set; } = 2;
+        [DefaultValue(2)] public int LazyBuild { get; set; } = 2;
+        [DefaultValue(2)] public int LazySettings { get; set; } = 2;
     }
 }

@@ -60,5 +60,11 @@ namespace DalsaTec.Gaea.Options {
         /// </summary>
         [DefaultValue(true)]
         public bool ShowToolbar { get; set; } = true;
+
+        /// <summary>
+        /// Gets or sets whether the data view starts expanded
+        /// </summary>
+        [DefaultValue(true)]
+        public bool ExpandDataView { get; set; } = true;
     }
 }

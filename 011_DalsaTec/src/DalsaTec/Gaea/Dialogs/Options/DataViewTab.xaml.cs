@@ -1,8 +1,6 @@
 using System.Windows.Controls;
 
-using DalsaTec.Gaea.UI.Helpers;
-using DalsaTec.Gaea.UI.Options;
-using DalsaTec.Gaea.UI.User;
+using DalsaTec.Gaea.Options;
 
 namespace DalsaTec.Gaea.Dialogs.Options
 {
@@ -20,21 +18,21 @@ namespace DalsaTec.Gaea.Dialogs.Options
         {
             // The list index is taken to be the IconState value, so the list items must stay in
             // enum order.
-            lstDataViewIcons.SelectedIndex = (int)DalsaTec.Gaea.UI.User.Options.DataViewIcons;
-            chkShowDataView.IsChecked = DalsaTec.Gaea.UI.User.Options.ExpandDataView;
+            lstDataViewIcons.SelectedIndex = (int)User.Options.Nodes.DataViewIcons;
+            chkShowDataView.IsChecked = User.Options.Nodes.ExpandDataView;
         }
 
         public void SaveSettings()
         {
-            DalsaTec.Gaea.UI.User.Options.DataViewIcons = (IconState)lstDataViewIcons.SelectedIndex;
-            DalsaTec.Gaea.UI.User.Options.ExpandDataView = WPF.IsChecked(chkShowDataView);
+            User.Options.Nodes.DataViewIcons = (IconState)lstDataViewIcons.SelectedIndex;
+            User.Options.Nodes.ExpandDataView = WPF.IsChecked(chkShowDataView);
         }
 
         public void ResetDefaults()
         {
             // A new Options instance supplies defaults; the values are only shown and take effect
             // when SaveSettings runs.
-            var defaults = new DalsaTec.Gaea.UI.Options.Options();
+            var defaults = new NodeOptions();
 
             lstDataViewIcons.SelectedIndex = (int)defaults.DataViewIcons;
             chkShowDataView.IsChecked = defaults.ExpandDataView;

@@ -5,33 +5,31 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Markup;
 using DalsaTec.Gaea.UI;
-using DalsaTec.Gaea.UI.CSharp;
-using DalsaTec.Gaea.UI.Options;
-using DalsaTec.Gaea.UI.User;
+using DalsaTec.Gaea.Options;
 
 namespace DalsaTec.Gaea.Dialogs.Options;
 
-using Options = DalsaTec.Gaea.UI.User.Options;
-
 public class LazyTab : UserControl, IOptionsTab, IComponentConnector
 {
-	internal UI.Controls.IconX iconLazyViewport;
+	private static InterfaceOptions Options => User.Options.Interface;
 
-	internal UI.Controls.IconX iconLazyLighting;
+	internal Controls.QIcon iconLazyViewport;
 
-	internal UI.Controls.IconX iconLazyGraph;
+	internal Controls.QIcon iconLazyLighting;
 
-	internal UI.Controls.IconX iconLazyProperties;
+	internal Controls.QIcon iconLazyGraph;
 
-	internal UI.Controls.IconX iconLazyModifiers;
+	internal Controls.QIcon iconLazyProperties;
 
-	internal UI.Controls.IconX iconLazyTree;
+	internal Controls.QIcon iconLazyModifiers;
 
-	internal UI.Controls.IconX iconLazyVariables;
+	internal Controls.QIcon iconLazyTree;
 
-	internal UI.Controls.IconX iconLazyBuild;
+	internal Controls.QIcon iconLazyVariables;
 
-	internal UI.Controls.IconX iconLazySettings;
+	internal Controls.QIcon iconLazyBuild;
+
+	internal Controls.QIcon iconLazySettings;
 
 	internal ListBox lstLazyViewport;
 
@@ -95,7 +93,7 @@ public class LazyTab : UserControl, IOptionsTab, IComponentConnector
 
 	public void ResetDefaults()
 	{
-		DalsaTec.Gaea.UI.Options.Options options = new DalsaTec.Gaea.UI.Options.Options();
+		InterfaceOptions options = new InterfaceOptions();
 		lstLazySettings.SelectedIndex = options.LazySettings;
 		lstLazyGraph.SelectedIndex = options.LazyGraph;
 		lstLazyTree.SelectedIndex = options.LazyTree;
@@ -107,7 +105,7 @@ public class LazyTab : UserControl, IOptionsTab, IComponentConnector
 		lstLazyViewport.SelectedIndex = options.LazyViewport;
 	}
 
-	private static void BindListToButton(ListBox lst, UI.Controls.IconX btn, BrushName brushname)
+	private static void BindListToButton(ListBox lst, Controls.QIcon btn, BrushName brushname)
 	{
 		lst.SelectionChanged += delegate
 		{
@@ -153,31 +151,31 @@ public class LazyTab : UserControl, IOptionsTab, IComponentConnector
 		switch (connectionId)
 		{
 		case 1:
-			iconLazyViewport = (UI.Controls.IconX)target;
+			iconLazyViewport = (Controls.QIcon)target;
 			break;
 		case 2:
-			iconLazyLighting = (UI.Controls.IconX)target;
+			iconLazyLighting = (Controls.QIcon)target;
 			break;
 		case 3:
-			iconLazyGraph = (UI.Controls.IconX)target;
+			iconLazyGraph = (Controls.QIcon)target;
 			break;
 		case 4:
-			iconLazyProperties = (UI.Controls.IconX)target;
+			iconLazyProperties = (Controls.QIcon)target;
 			break;
 		case 5:
-			iconLazyModifiers = (UI.Controls.IconX)target;
+			iconLazyModifiers = (Controls.QIcon)target;
 			break;
 		case 6:
-			iconLazyTree = (UI.Controls.IconX)target;
+			iconLazyTree = (Controls.QIcon)target;
 			break;
 		case 7:
-			iconLazyVariables = (UI.Controls.IconX)target;
+			iconLazyVariables = (Controls.QIcon)target;
 			break;
 		case 8:
-			iconLazyBuild = (UI.Controls.IconX)target;
+			iconLazyBuild = (Controls.QIcon)target;
 			break;
 		case 9:
-			iconLazySettings = (UI.Controls.IconX)target;
+			iconLazySettings = (Controls.QIcon)target;
 			break;
 		case 10:
 			lstLazyViewport = (ListBox)target;
