@@ -14,7 +14,7 @@ using Microsoft.Win32;
 using DalsaTec.Gaea;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.UI.Editor;
+using DalsaTec.Gaea.Controls;
 
 // ReSharper disable CompareOfFloatsByEqualityOperator
 // ReSharper disable UnusedMember.Local

@@ -1,8 +1,6 @@
 using Microsoft.Win32;
 using DalsaTec.Gaea.Dialogs;
-using DalsaTec.Gaea.Extensions;
 using DalsaTec.Gaea.UI;
-using DalsaTec.Gaea.UI.Options;
 using System;
 using System.IO;
 using System.Linq;
@@ -11,15 +9,10 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.UI.Graph.Elements;
-using Gaea.Project;
-using DalsaTec.Gaea.Logic;
-using DalsaTec.Gaea.UI.Controls;
-using DalsaTec.Gaea.UI.Controls.Display;
-using DalsaTec.Gaea.UI.Events;
-using DalsaTec.Gaea.UserControls;
+using DalsaTec.Gaea.Controls;
 using Button = System.Windows.Controls.Button;
 using Region = DalsaTec.Gaea.Engine.Fx.Region;
-using UserOptions = DalsaTec.Gaea.UI.User.Options;
+using DalsaTec.Gaea.Options;
 
 namespace DalsaTec.Gaea.Areas
 {

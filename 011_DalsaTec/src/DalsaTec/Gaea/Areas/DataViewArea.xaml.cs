@@ -9,33 +9,23 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using DalsaTec.Gaea.Engine.Fx;
-using DalsaTec.Gaea.UI.Controls;
+using DalsaTec.Gaea.Controls;
 using DalsaTec.Gaea.UI.Editor;
 using DalsaTec.Gaea.UI.Graph.Elements;
-using DalsaTec.Gaea.UI.Options;
 using ActiproSoftware.Windows.Controls.Grids;
 using Microsoft.Win32;
 using DalsaTec.Gaea.Dialogs;
-using DalsaTec.Gaea.Extensions;
 using DalsaTec.Gaea.UI;
 using Button = System.Windows.Controls.Button;
-using Color = DalsaTec.Gaea.Engine.Fx.Color;
+
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Node = DalsaTec.Gaea.Engine.Fx.Node;
 using Region = DalsaTec.Gaea.Engine.Fx.Region;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using Gaea.Project;
-using DalsaTec.Gaea.Logic;
-using DalsaTec.Gaea.Worker;
 using DalsaTec.Gaea.UI.Graph;
-using DalsaTec.Gaea.UI.User;
-using DalsaTec.Gaea.UI.Events;
-using DalsaTec.Gaea.UI.Controls.Display;
-using DalsaTec.Gaea.UI.Dialogs;
-using DalsaTec.Gaea.UserControls;
-using UserOptions = DalsaTec.Gaea.UI.User.Options;
+using DalsaTec.Gaea.Options;
 
 namespace DalsaTec.Gaea.Areas
 {
