@@ -13,6 +13,7 @@ using Humanizer;
 using Microsoft.Win32;
 using DalsaTec.Gaea;
 using DalsaTec.Gaea.Dialogs;
+using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Controls;
 
@@ -32,10 +33,10 @@ namespace DalsaTec.Gaea
         private bool resChanged = false;
 
         /// <summary>
-        /// Every read and write here goes to whatever O.BuildDefinition is at that moment, so after
+        /// Every read and write here goes to whatever EngineFacade.BuildDefinition is at that moment, so after
         /// a profile load replaces it, later edits land on the loaded copy.
         /// </summary>
-        private static BuildDefinition def => O.BuildDefinition;
+        private static BuildDefinition def => EngineFacade.BuildDefinition;
 
         /// <summary>
         /// Rebuilds the bucket choices for the current resolution. The first item's tag is the
@@ -98,26 +99,26 @@ namespace DalsaTec.Gaea
             }
 
             // ensure bucket selection is valid
-            if ((def.HybridSubdivision == HybridSubdivision.Buckets19 && resolution < 4096) || (def.HybridSubdivision == HybridSubdivision.Buckets5 && resolution < 2048) || (def.HybridSubdivision == HybridSubdivision.Buckets2 && resolution < 1024))
+            if ((def.Mode.HybridSubdivision == HybridSubdivision.Slower && resolution < 4096) || (def.Mode.HybridSubdivision == HybridSubdivision.Balanced && resolution < 2048) || (def.Mode.HybridSubdivision == HybridSubdivision.Faster && resolution < 1024))
             {
-                // The minimums tested here are inclusive (4096 still keeps Buckets19), while the
+                // The minimums tested here are inclusive (4096 still keeps Slower), while the
                 // enable rules above are strict, so a kept selection can still land on a disabled
                 // item. The step after the switch handles that case.
-                def.HybridSubdivision = HybridSubdivision.None;
+                def.Mode.HybridSubdivision = HybridSubdivision.None;
             }
 
-            switch (def.HybridSubdivision)
+            switch (def.Mode.HybridSubdivision)
             {
                 case HybridSubdivision.None:
                     cboBucket.SelectedIndex = 0;
                     break;
-                case HybridSubdivision.Buckets2:
+                case HybridSubdivision.Faster:
                     cboBucket.SelectedIndex = 1;
                     break;
-                case HybridSubdivision.Buckets5:
+                case HybridSubdivision.Balanced:
                     cboBucket.SelectedIndex = 2;
                     break;
-                case HybridSubdivision.Buckets19:
+                case HybridSubdivision.Slower:
                     cboBucket.SelectedIndex = 3;
                     break;
                 default:
@@ -131,7 +132,7 @@ namespace DalsaTec.Gaea
             if (cboBucket.SelectedItem == null)
                 cboBucket.SelectedIndex = 0;
             // The limited edition always builds in memory, whatever the stored subdivision is.
-            if (B.IsLimitedEdition)
+            if (LicenseInfo.IsCommunityEdition)
             {
                 cboBucket.SelectedIndex = 0;
                 return;
@@ -143,7 +144,7 @@ namespace DalsaTec.Gaea
                 // in range while the disabled item is not the last one. It also does not check
                 // that the next item is enabled.
                 cboBucket.SelectedIndex = cboBucket.SelectedIndex + 1; // pick the next bucket
-                def.HybridSubdivision = (HybridSubdivision)cboBucket.SelectedIndex;
+                def.Mode.HybridSubdivision = (HybridSubdivision)cboBucket.SelectedIndex;
             }
         }
 
@@ -158,9 +159,9 @@ namespace DalsaTec.Gaea
             cboTile.Items.Clear();
             var res = GetLInt(cboBucket);
 
-            // The first item's tag is compared with def.Resolution, not with the combo value. For
+            // The first item's tag is compared with def.Sizing.Resolution, not with the combo value. For
             // a region build the two can differ, and then no halving happens.
-            if (res == def.Resolution)
+            if (res == def.Sizing.Resolution)
                 res = res / 2;
 
             while (res > 512)
@@ -174,13 +175,13 @@ namespace DalsaTec.Gaea
 
             foreach (ComboBoxItem cboItem in cboTile.Items)
             {
-                var tag = def.TileCount;
+                var tag = def.Tiles.Resolution;
                 var itemTag = cboItem.Tag.ToString();
                 if (itemTag == null)
                     itemTag = string.Empty;
-                // TileCount holds a tile edge length in pixels, not a count of tiles. Matching on
+                // Tiles.Resolution holds a tile edge length in pixels, not a count of tiles. Matching on
                 // it restores the saved tile size.
-                if (tag == itemTag.GetInt())
+                if (tag == int.Parse(itemTag))
 				{
 					cboItem.IsSelected = true;
 					break;
@@ -241,13 +242,13 @@ namespace DalsaTec.Gaea
         private static int GetInt(DropdownX d)
         {
             var resStr = (d.SelectedItem as ComboBoxItem).Tag.ToString();
-            return resStr.GetInt();
+            return int.Parse(resStr);
         }
 
         private static int GetLInt(ListBox d)
         {
             var resStr = (d.SelectedItem as ListBoxItem).Tag.ToString();
-            return resStr.GetInt();
+            return int.Parse(resStr);
         }
 
         /// <summary>
@@ -259,11 +260,11 @@ namespace DalsaTec.Gaea
         {
             if (IsInitialized == false || (cboBucket?.SelectedItem == null)) return;
             if (resChanged == false)
-                originalGridCount = def.Resolution / regions.ProportionateRegionsGridUnit;
-            def.BucketSize = GetLInt(cboBucket);
+                originalGridCount = def.Sizing.Resolution / regions.ProportionateRegionsGridUnit;
+            def.Sizing.BucketResolution = GetLInt(cboBucket);
             // Setting the enum from the list index depends on the bucket items being added in enum
             // order (see GenerateBuckets).
-            def.HybridSubdivision = (HybridSubdivision)cboBucket.SelectedIndex;
+            def.Mode.HybridSubdivision = (HybridSubdivision)cboBucket.SelectedIndex;
             GenerateTiles();
             UpdateMetricsLabel();
             UpdateTileLabels();
@@ -276,10 +277,10 @@ namespace DalsaTec.Gaea
         {
             if (IsInitialized == false || (cboTile?.SelectedItem == null)) return;
             // Splits per side equal resolution divided by tile size. For example, 8192 / 2048
-            // gives 4, which is 16 tiles. A TileCount of zero would throw here.
-            def.TileCount = GetInt(cboTile);
+            // gives 4, which is 16 tiles. A Tiles.Resolution of zero would throw here.
+            def.Tiles.Resolution = GetInt(cboTile);
             // how many regions should we have?
-            def.RegionSplits = def.Resolution / def.TileCount;
+            def.Tiles.CountPerAxis = def.Sizing.Resolution / def.Tiles.Resolution;
             UpdateMetricsLabel();
             UpdateTileLabels();
         }
@@ -287,9 +288,9 @@ namespace DalsaTec.Gaea
         private void ReloadProfiles()
         {
             lstProfiles.Items.Clear();
-            if (O.ActiveAsset.BuildDefinitions != null)
+            if (EngineFacade.Project.CurrentTerrain.BuildProfiles != null)
             {
-                foreach (var buildDefinition in O.ActiveAsset.BuildDefinitions)
+                foreach (var buildDefinition in EngineFacade.Project.CurrentTerrain.BuildProfiles)
                 {
                     var li = new ListBoxItem();
                     li.Content = buildDefinition.Key;
@@ -329,13 +330,13 @@ namespace DalsaTec.Gaea
             if (name == null) return;
 
             // ensure there is a profile collection
-            if (O.ActiveAsset.BuildDefinitions == null)
-                O.ActiveAsset.BuildDefinitions = new Dictionary<string, BuildDefinition>();
+            if (EngineFacade.Project.CurrentTerrain.BuildProfiles == null)
+                EngineFacade.Project.CurrentTerrain.BuildProfiles = new Dictionary<string, BuildDefinition>();
 
-            if (O.ActiveAsset.BuildDefinitions.ContainsKey(name))
+            if (EngineFacade.Project.CurrentTerrain.BuildProfiles.ContainsKey(name))
             {
-                var answer = MboxService.MBox(this, "Profile Exists", string.Format("A profile named '{0}' already exists, overwrite?", name), MessageBoxButton.YesNo, TaskDialogIcon.Warning, "", TaskDialogIcon.Warning);
-                if (answer.ButtonType == ButtonType.No)
+                var answer = MboxService.MBox(this, "Profile Exists", string.Format("A profile named '{0}' already exists, overwrite?", name), MessageBoxButton.YesNo, QTaskDialogIcon.Warning, "", QTaskDialogIcon.Warning);
+                if (answer.Result == QTaskDialogButtonResult.No)
                 {
                     return;
                 }
@@ -345,7 +346,7 @@ namespace DalsaTec.Gaea
             SaveBuildDefinition();
             // A clone is stored, so later edits in the dialog do not change the saved profile
             // until it is saved again.
-            O.ActiveAsset.BuildDefinitions[name] = (BuildDefinition)def.Clone();
+            EngineFacade.Project.CurrentTerrain.BuildProfiles[name] = (BuildDefinition)def.CloneObjectThroughJson();
             ReloadProfiles();
 
         }
@@ -354,18 +355,18 @@ namespace DalsaTec.Gaea
         {
             // The active definition is replaced with a clone so the stored profile stays
             // untouched. After this, def refers to the new object.
-            O.ActiveAsset.BuildDefinition = (BuildDefinition)O.ActiveAsset.BuildDefinitions[GetSelectedProfile()].Clone();
+            EngineFacade.Project.CurrentTerrain.BuildDefinition = (BuildDefinition)EngineFacade.Project.CurrentTerrain.BuildProfiles[GetSelectedProfile()].CloneObjectThroughJson();
             // def already points at the replacement after the line above, so this assigns the
             // region to itself.
-            def.Region = O.ActiveAsset.BuildDefinition.Region;
-            if (def.Region != null)
+            def.Scope.Portion = EngineFacade.Project.CurrentTerrain.BuildDefinition.Scope.Portion;
+            if (def.Scope.Portion != null)
             {
-                var region = O.ActiveAsset.Regions.FirstOrDefault(x => x.Name == def.Region.Name);
+                var region = EngineFacade.Terrain.Regions.FirstOrDefault(x => x.Name == def.Scope.Portion.Name);
                 if (region != null)
                 {
                     // Copies the profile's region resolution back onto the project's region with
                     // the same name. Regions are matched by name, not by reference.
-                    region.Resolution = def.Region.Resolution;
+                    region.Size = ((Region)def.Scope.Portion).Size;
                 }
             }
             // Refreshes all controls from the newly loaded definition.
@@ -378,21 +379,21 @@ namespace DalsaTec.Gaea
             SaveBuildDefinition();
             // Overwrites the selected profile. If no profile were selected, the name would be null
             // and the dictionary indexer would throw.
-            O.ActiveAsset.BuildDefinitions[name] = (BuildDefinition)def.Clone();
+            EngineFacade.Project.CurrentTerrain.BuildProfiles[name] = (BuildDefinition)def.CloneObjectThroughJson();
             ShowProfile();
         }
 
         private void btnProfileDelete_Click(object sender, RoutedEventArgs e)
         {
             var name = GetSelectedProfile();
-            var answer = MboxService.MBox(this, "Delete Profile", string.Format("Do you want to delete profile '{0}'?", name), MessageBoxButton.YesNo, TaskDialogIcon.Warning, "", TaskDialogIcon.Warning);
-            if (answer.ButtonType == ButtonType.No)
+            var answer = MboxService.MBox(this, "Delete Profile", string.Format("Do you want to delete profile '{0}'?", name), MessageBoxButton.YesNo, QTaskDialogIcon.Warning, "", QTaskDialogIcon.Warning);
+            if (answer.Result == QTaskDialogButtonResult.No)
             {
                 return;
             }
             // Remove on a missing name just returns false, so deleting an already-removed profile
             // is harmless.
-            O.ActiveAsset.BuildDefinitions.Remove(name);
+            EngineFacade.Project.CurrentTerrain.BuildProfiles.Remove(name);
             ReloadProfiles();
         }
 
@@ -416,63 +417,63 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void ShowProfile()
         {
-            var bd = O.ActiveAsset.BuildDefinitions[GetSelectedProfile()];
+            var bd = EngineFacade.Project.CurrentTerrain.BuildProfiles[GetSelectedProfile()];
             var sb = new StringBuilder();
             // figure out resolution
-            int resSize = bd.BuildType == BuildType.Regional
-                ? bd.Region.Resolution
-                : bd.Resolution;
+            int resSize = bd.Mode.Type == BuildType.Region
+                ? ((Region)bd.Scope.Portion).Size
+                : bd.Sizing.Resolution;
             sb.AppendLine($"Resolution: {resSize}");
 
-            switch (bd.BuildType)
+            switch (bd.Mode.Type)
             {
-                case BuildType.Terrain:
+                case BuildType.Standard:
                     sb.AppendLine("Build type: Terrain");
                     break;
-                case BuildType.TerrainFromEmbedded:
+                case BuildType.Hybrid:
                     sb.AppendLine("Build type: One file per object");
                     break;
-                case BuildType.ObjectFromEmbedded:
+                case BuildType.Tiled:
                     sb.AppendLine("Build type: One file per grid cell");
                     break;
-                case BuildType.Regional:
+                case BuildType.Region:
                     sb.AppendLine("Build type: One file per Region");
-                    sb.AppendLine($"{bd.Region.Name}");
+                    sb.AppendLine($"{bd.Scope.Portion.Name}");
                     break;
             }
 
-            // Any value other than None, Buckets2 or Buckets5 is shown as 19 buckets.
-            var method = bd.HybridSubdivision == HybridSubdivision.None ? "In Memory" : bd.HybridSubdivision == HybridSubdivision.Buckets2 ? "Hybrid - 2 buckets" : bd.HybridSubdivision == HybridSubdivision.Buckets5 ? "Hybrid - 5 buckets" : "Hybrid - 19 buckets";
+            // Any value other than None, Faster or Balanced is shown as 19 buckets.
+            var method = bd.Mode.HybridSubdivision == HybridSubdivision.None ? "In Memory" : bd.Mode.HybridSubdivision == HybridSubdivision.Faster ? "Hybrid - 2 buckets" : bd.Mode.HybridSubdivision == HybridSubdivision.Balanced ? "Hybrid - 5 buckets" : "Hybrid - 19 buckets";
             sb.AppendLine($"Build method: {method}");
 
-            sb.AppendLine($"Output type: {bd.OutputType}");
+            sb.AppendLine($"Output type: {bd.Output.Type}");
             sb.AppendLine("");
-            if (bd.OutputType == OutputType.Tiled)
+            if (bd.Output.Type == OutputType.Tiled)
             {
-                sb.AppendLine($"Tile size: {bd.TileCount}");
-                sb.AppendLine($"Edge blend: {bd.Elevation}");
-                sb.AppendLine($"Tile count: {bd.RegionSplits} ({bd.RegionSplits * bd.RegionSplits} tiles)");
-                sb.AppendLine($"Overlap pixels: {bd.TileOverlap}");
-                sb.AppendLine($"Pad digits: {bd.ChunkPadDigits}");
-                // The line is labelled "one based" but prints ChunkZeroBasedIndex directly. That
+                sb.AppendLine($"Tile size: {bd.Tiles.Resolution}");
+                sb.AppendLine($"Edge blend: {bd.Sizing.EdgeBlending}");
+                sb.AppendLine($"Tile count: {bd.Tiles.CountPerAxis} ({bd.Tiles.CountPerAxis * bd.Tiles.CountPerAxis} tiles)");
+                sb.AppendLine($"Overlap pixels: {bd.Tiles.OverlappingPixels}");
+                sb.AppendLine($"Pad digits: {bd.Tiles.Naming.PadDigits}");
+                // The line is labelled "one based" but prints Tiles.Naming.ZeroIndex directly. That
                 // field is stored as the inverse of the "One based" checkbox (see
                 // SaveBuildDefinition).
-                sb.AppendLine($"One based slot numbering: {bd.ChunkZeroBasedIndex}");
-                sb.AppendLine($"Invert output Y direction: {bd.TileFlipY}");
-                sb.AppendLine($"Tile filename naming pattern: {bd.TileFileNamePattern}");
+                sb.AppendLine($"One based slot numbering: {bd.Tiles.Naming.ZeroIndex}");
+                sb.AppendLine($"Invert output Y direction: {bd.Tiles.FlipY}");
+                sb.AppendLine($"Tile filename naming pattern: {bd.Tiles.Naming.Pattern}");
                 sb.AppendLine("");
             }
 
-            sb.AppendLine($"File organization: {bd.TileOrganization}");            
-            sb.AppendLine($"Save node caches: {bd.PreserveNodeCaches}");            
-            sb.AppendLine($"Delete descriptivechunky prefix: {bd.TileRemovePrimaryPortName}");            
-            sb.AppendLine($"Prime copy: {bd.IsPrimedCopy}");
-            sb.AppendLine($"Open results folder: {bd.OpenResultsFolder}");
-            sb.AppendLine($"Copy terrain export asset: {bd.CopyTerrain}");                        
-            if (!string.IsNullOrWhiteSpace(bd.PostBuildCommand))
-                sb.AppendLine($"Post build command: {bd.PostBuildCommand}");            
-            sb.AppendLine($"Export location: {bd.ExportLocation}");            
-            sb.AppendLine($"Overwrite mode: {bd.OverwriteFiles}");
+            sb.AppendLine($"File organization: {bd.Output.OrganizeFiles}");            
+            sb.AppendLine($"Save node caches: {bd.Runtime.PreserveTiledCache}");            
+            sb.AppendLine($"Delete descriptivechunky prefix: {bd.Output.RemovePrimaryPortName}");            
+            sb.AppendLine($"Prime copy: {bd.Output.MaintainPrimeFolder}");
+            sb.AppendLine($"Open results folder: {bd.Runtime.OpenFolder}");
+            sb.AppendLine($"Copy terrain export asset: {bd.Runtime.CopyTerrain}");                        
+            if (!string.IsNullOrWhiteSpace(bd.Runtime.PostBuildScript))
+                sb.AppendLine($"Post build command: {bd.Runtime.PostBuildScript}");            
+            sb.AppendLine($"Export location: {bd.Output.Destination}");            
+            sb.AppendLine($"Overwrite mode: {bd.Output.OverwriteMode}");
             txtBuildProfile.Text = sb.ToString();
         }
         #endregion
@@ -492,14 +493,14 @@ namespace DalsaTec.Gaea
 
         private void BuildSettingsWindow_Loaded(object sender, RoutedEventArgs e)
         {
-            tabRegions.IsEnabled = B.tabRegions;
+            tabRegions.IsEnabled = Features.Regions;
             regions.RegionUpdated += Regions_RegionUpdated;
             regions.RegionSourceUpdated += Regions_RegionSourceUpdated;
             // Unsubscribes before subscribing so a repeated Loaded event cannot attach the handler
             // twice.
             O.Shell.RegionSelectionChanged -= Shell_RegionSelectionChanged;
             O.Shell.RegionSelectionChanged += Shell_RegionSelectionChanged;
-            txtTokens.Text = DataViewArea.PatternMsg;
+            txtTokens.Text = O.BuildArea?.txtTokens.Text;
             ReloadProfiles();
             // The text and value change handlers are attached only after the initial fill. This
             // stops the fill itself from writing values back into def and the asset or triggering
@@ -518,7 +519,7 @@ namespace DalsaTec.Gaea
             if (region != null)
             {
                 regions.LivePreview = true;
-                miBuildSettingsRegionsMenu.Header = region.DisplayName ?? string.Empty;
+                miBuildSettingsRegionsMenu.Header = region.Name ?? string.Empty;
                 miBuildSettingsRegionsMenu.IsEnabled = true;
             }
             else
@@ -536,9 +537,9 @@ namespace DalsaTec.Gaea
                 regions.ShowRefImage = true;
                 regions.UpdateRegions();
                 O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
-                if (O.ActiveRegion != null)
+                if (Terrain.Region != null)
                 {
-                    miBuildSettingsRegionsMenu.Header = (O.ActiveRegion as Region)?.DisplayName;
+                    miBuildSettingsRegionsMenu.Header = (Terrain.Region as Region)?.Name;
                     miBuildSettingsRegionsMenu.IsEnabled = true;
                 }
                 else
@@ -556,46 +557,46 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void ReloadBuildDefinition()
         {
-            LoadProjectArea();
-            txtPostBuild.Text = def.PostBuildCommand;
-            txtHeight.Value = (int)O.ActiveAsset.WorldHeight;
-            txtWidth.Value = (int)O.ActiveAsset.WorldWidth;
+            GenerateComboItems();
+            txtPostBuild.Text = def.Runtime.PostBuildScript;
+            txtHeight.Value = (int)EngineFacade.Terrain.Height;
+            txtWidth.Value = (int)EngineFacade.Terrain.Width;
             UpdateMetricsLabel();
 
             LoadLocationPresets();
             LoadTilePatternPresets();
-            if (!string.IsNullOrWhiteSpace(def.ExportLocation))
+            if (!string.IsNullOrWhiteSpace(def.Output.Destination))
             {
-                txtLocation.Text = def.ExportLocation;
+                txtLocation.Text = def.Output.Destination;
             }
             else
             {
                 txtLocation.Text = "Please choose or enter an export location";
                 // The prompt text is also written into def, so an unchanged prompt becomes the
                 // saved export location.
-                def.ExportLocation = txtLocation.Text;
+                def.Output.Destination = txtLocation.Text;
             }
             UpdateLocationPreview();
             // Tiled output is disabled when the largest usable heightmap is under 8192.
-            if (O.Shell.GetMaxUsableHeightmap() < 8192)
+            if (EngineFacade.GetMaxRenderableResolution() < 8192)
             {
                 liTiled.IsEnabled = false;
                 liSingle.IsSelected = true;
             }
 
-            if (B.IsLimitedEdition)
+            if (LicenseInfo.IsCommunityEdition)
                 cboBucket.SelectedIndex = 0;
             
-            if (!string.IsNullOrWhiteSpace(def.TileFileNamePattern))
+            if (!string.IsNullOrWhiteSpace(def.Tiles.Naming.Pattern))
             {
-                txtTilePattern.Text = def.TileFileNamePattern;
+                txtTilePattern.Text = def.Tiles.Naming.Pattern;
             }
             else
             {
                 txtTilePattern.Text = "Please choose or enter a tile filename naming pattern";
                 // As with the export location, the placeholder becomes the stored pattern if left
                 // unchanged.
-                def.TileFileNamePattern = txtTilePattern.Text;
+                def.Tiles.Naming.Pattern = txtTilePattern.Text;
             }
             UpdateTilePatternPreview();
 
@@ -609,12 +610,12 @@ namespace DalsaTec.Gaea
                 li.Content = space.ToString();
                 cboColorSpace.Items.Add(li);
             }
-            cboColorSpace.SelectedIndex = (int)def.Colorspace;
+            cboColorSpace.SelectedIndex = (int)def.Output.ColorSpace;
 
-            chkPrimeCopy.IsChecked = def.IsPrimedCopy;
-            chkOpenFolder.IsChecked = def.OpenResultsFolder;
-            chkCopyTerrain.IsChecked = def.CopyTerrain;
-            cboOutput.SelectedIndex = (int)def.OutputType;
+            chkPrimeCopy.IsChecked = def.Output.MaintainPrimeFolder;
+            chkOpenFolder.IsChecked = def.Runtime.OpenFolder;
+            chkCopyTerrain.IsChecked = def.Runtime.CopyTerrain;
+            cboOutput.SelectedIndex = (int)def.Output.Type;
         }
 
         /// <summary>
@@ -624,18 +625,18 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void BuildSettingsWindow_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            if (O.ActiveRegion != null && GenericProjectRenderer.Mode == RenderMode.Region)
+            if (Terrain.Region != null && Terrain.CurrentPortion == CurrentPortion.Region)
             {
-                O.Shell.UpdateRegionPreview(O.ActiveRegion);
+                O.Shell.UpdateRegionPreview(Terrain.Region);
             }
-            else if (O.ActiveRegion != null && GenericProjectRenderer.Mode == RenderMode.Node)
+            else if (Terrain.Region != null && Terrain.CurrentPortion == CurrentPortion.Standard)
             {
-                GenericProjectRenderer.ClearRegionPreview();
+                O.Shell.StandardPreview();
                 if (O.ActiveNode != null)
-                    O.ActiveNode.MarkDirty(true);
+                    O.ActiveNode.SafelyBuildNode(true);
             }
             SaveBuildDefinition();
-            O.DataViewArea.ReloadBuildSettings();
+            O.BuildArea.Reload();
         }
 
         /// <summary>
@@ -643,67 +644,67 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void SaveBuildDefinition()
         {
-            def.PostBuildCommand = txtPostBuild.Text;
-            def.OpenResultsFolder = WPF.IsChecked(chkOpenFolder);
-            def.CopyTerrain = WPF.IsChecked(chkCopyTerrain);
-            def.IsPrimedCopy = WPF.IsChecked(chkPrimeCopy);
-            def.Colorspace = (Colorspace)cboColorSpace.SelectedIndex;
+            def.Runtime.PostBuildScript = txtPostBuild.Text;
+            def.Runtime.OpenFolder = WPF.IsChecked(chkOpenFolder);
+            def.Runtime.CopyTerrain = WPF.IsChecked(chkCopyTerrain);
+            def.Output.MaintainPrimeFolder = WPF.IsChecked(chkPrimeCopy);
+            def.Output.ColorSpace = (Colorspace)cboColorSpace.SelectedIndex;
 
             // block base terrain build types for Region exports
             if (cboRegionSelector.SelectedIndex == 0)
             {
                 if (cboOutput.SelectedIndex == 0)
                 {
-                    // In-memory builds are always BuildType.Terrain. Bucketed builds pick the
-                    // embedded variant by output: single file gives TerrainFromEmbedded, tiled
-                    // gives ObjectFromEmbedded.
-                    def.BuildType = def.HybridSubdivision == HybridSubdivision.None ? BuildType.Terrain : BuildType.TerrainFromEmbedded;
-                    def.OutputType = OutputType.Single;
+                    // In-memory builds are always BuildType.Standard. Bucketed builds pick the
+                    // embedded variant by output: single file gives Hybrid, tiled
+                    // gives Tiled.
+                    def.Mode.Type = def.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Standard : BuildType.Hybrid;
+                    def.Output.Type = OutputType.Single;
                 }
                 else
                 {
-                    def.BuildType = def.HybridSubdivision == HybridSubdivision.None ? BuildType.Terrain : BuildType.ObjectFromEmbedded;
-                    def.OutputType = OutputType.Tiled;
+                    def.Mode.Type = def.Mode.HybridSubdivision == HybridSubdivision.None ? BuildType.Standard : BuildType.Tiled;
+                    def.Output.Type = OutputType.Tiled;
                 }
             }
             else
             {
                 // is a region export
-                def.BuildType = BuildType.Regional;
-                def.Region = (cboRegionSelector.SelectedItem as ComboBoxItem)?.Tag as Region;
-                // A region export is forced to single output here, but OutputType is reassigned
+                def.Mode.Type = BuildType.Region;
+                def.Scope.Portion = (cboRegionSelector.SelectedItem as ComboBoxItem)?.Tag as Region;
+                // A region export is forced to single output here, but Output.Type is reassigned
                 // from cboOutput a few lines below, and that later write is what remains.
-                def.OutputType = OutputType.Single;
+                def.Output.Type = OutputType.Single;
             }
 
-            def.ChunkPadDigits = WPF.IsChecked(chkTilePadDigits);
+            def.Tiles.Naming.PadDigits = WPF.IsChecked(chkTilePadDigits);
             // The checkbox means one-based numbering, so the stored zero-based flag is its
             // inverse. An indeterminate (null) state counts as zero-based.
-            def.ChunkZeroBasedIndex = chkTileZeroIndex.IsChecked == false;
-            def.TileFlipY = WPF.IsChecked(chkTileFlipY);
-            def.TileOrganization = (OrganizeFiles)cboTileOrganization.SelectedIndex;
-            def.PreserveNodeCaches = WPF.IsChecked(chkTilePreserveCache);
+            def.Tiles.Naming.ZeroIndex = chkTileZeroIndex.IsChecked == false;
+            def.Tiles.FlipY = WPF.IsChecked(chkTileFlipY);
+            def.Output.OrganizeFiles = (OrganizeFiles)cboTileOrganization.SelectedIndex;
+            def.Runtime.PreserveTiledCache = WPF.IsChecked(chkTilePreserveCache);
             // The overlap in pixels equals the selected index, because the items are 0 through 4
             // in order.
-            def.TileOverlap = cboOverlapingPixels.SelectedIndex;
-            def.OutputType = (OutputType)cboOutput.SelectedIndex;
-            def.TileRemovePrimaryPortName = WPF.IsChecked(chkRemovePrimaryPortName);
+            def.Tiles.OverlappingPixels = cboOverlapingPixels.SelectedIndex;
+            def.Output.Type = (OutputType)cboOutput.SelectedIndex;
+            def.Output.RemovePrimaryPortName = WPF.IsChecked(chkRemovePrimaryPortName);
             // how many regions should we have?
-            def.RegionSplits = def.Resolution / def.TileCount;
+            def.Tiles.CountPerAxis = def.Sizing.Resolution / def.Tiles.Resolution;
 
             // Applied last so the limited edition overrides anything chosen above.
-            if (B.IsLimitedEdition)
+            if (LicenseInfo.IsCommunityEdition)
             {
-                def.HybridSubdivision = HybridSubdivision.None;
-                def.BuildType = BuildType.Terrain;
-                def.Region = null;
+                def.Mode.HybridSubdivision = HybridSubdivision.None;
+                def.Mode.Type = BuildType.Standard;
+                def.Scope.Portion = null;
             }
             B.DisableGPUWhenExitingBuild = true;
         }
 
         private void TxtHeightOnTextChanged(object sender)
         {
-            O.ActiveAsset.WorldHeight = txtHeight.Value;
+            EngineFacade.Terrain.Height = txtHeight.Value;
             UpdateMetricsLabel();
             UpdateCurrentNodePreview();
         }
@@ -714,14 +715,14 @@ namespace DalsaTec.Gaea
         /// </summary>
         private static void UpdateCurrentNodePreview()
         {
-            GenericProjectRenderer.Refresh();
+            BuildOrchestrator.ResetAllNodes();
             if (O.ActiveNode != null)
                 B.SafelyBuildNode(O.ActiveNode, true, false);
         }
 
         private void TxtWidthOnTextChanged(object sender)
         {
-            O.ActiveAsset.WorldWidth = txtWidth.Value;
+            EngineFacade.Terrain.Width = txtWidth.Value;
             UpdateMetricsLabel();
             UpdateCurrentNodePreview();
         }
@@ -731,7 +732,7 @@ namespace DalsaTec.Gaea
             // The first figure is metres per pixel across. For example, 8000 m over 4096 pixels
             // gives 1.95 m. The second figure divides height by width, so it is a ratio, not
             // metres.
-            txtMetrics.Text = $"Pixel width: {(O.ActiveAsset.WorldWidth / GenericProjectRenderer.Resolution.X):N2}m | Pixel height: {(O.ActiveAsset.WorldHeight / O.ActiveAsset.WorldWidth):N2}";
+            txtMetrics.Text = $"Pixel width: {(EngineFacade.Terrain.Width / ProjectSession.SizingResolution.X):N2}m | Pixel height: {(EngineFacade.Terrain.Height / EngineFacade.Terrain.Width):N2}";
         }
 
         private void TxtTilePattern_TextChanged(object sender, TextChangedEventArgs e)
@@ -741,16 +742,16 @@ namespace DalsaTec.Gaea
 
         /// <summary>
         /// Previews the name of a sample tile at slot (3, 3) using the current options. With
-        /// padding on, the digits are padded to 2. TileFileNamePattern is updated on every
+        /// padding on, the digits are padded to 2. Tiles.Naming.Pattern is updated on every
         /// keystroke.
         /// </summary>
         private void UpdateTilePatternPreview()
         {
-            def.TileFileNamePattern = txtTilePattern.Text;
+            def.Tiles.Naming.Pattern = txtTilePattern.Text;
             var screen = new System.Windows.Point(3, 3);
             var zb = WPF.IsChecked(chkTileZeroIndex);
             int padCount = (chkTilePadDigits.IsChecked == true) ? 2 : 1;
-            string suffix = ExportAreaStats.GetTileNaming((int)screen.X, (int)screen.Y, def.TileFileNamePattern, zb, padCount, def.TileRemovePrimaryPortName, true);
+            string suffix = TilingHelpers.ExpandTilePattern((int)screen.X, (int)screen.Y, def.Tiles.Naming.Pattern, zb, padCount, def.Tiles.CountPerAxis, true);
             this.txtSuffixPreview.Text = $"{suffix}[.tif,.png]";
         }
 
@@ -799,7 +800,7 @@ namespace DalsaTec.Gaea
             if (s != null)
             {
                 txtTilePattern.Text = s;
-                def.TileFileNamePattern = s;
+                def.Tiles.Naming.Pattern = s;
             }
         }
 
@@ -820,11 +821,11 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void UpdateLocationPreview()
         {
-            def.ExportLocation = txtLocation.Text;
+            def.Output.Destination = txtLocation.Text;
 
             // TextChanged can fire while the XAML is still loading, before txtPathPreview exists.
             if (txtPathPreview == null) return;
-            var path = ExportAreaStats.GetFullPath();
+            var path = BuildOrchestrator.ComputeOutputFolder();
             this.txtPathPreview.Text = path;
 
             if (System.IO.Path.IsPathRooted(path))
@@ -879,7 +880,7 @@ namespace DalsaTec.Gaea
             if (s != null)
             {
                 txtLocation.Text = s;
-                def.ExportLocation = s;
+                def.Output.Destination = s;
             }
         }
 
@@ -916,13 +917,13 @@ namespace DalsaTec.Gaea
             if (dlg.FolderName != null)
             {
                 txtLocation.Text = dlg.FolderName;
-                def.ExportLocation = dlg.FolderName;
+                def.Output.Destination = dlg.FolderName;
             }
         }
 
         private void Regions_RegionUpdated(Region region)
         {
-            if (O.ActiveRegion == region)
+            if (Terrain.Region == region)
                 O.Shell.UpdateRegionPreview(region);
         }
 
@@ -932,24 +933,24 @@ namespace DalsaTec.Gaea
         /// </summary>
         private void Regions_RegionSourceUpdated()
         {
-            LoadProjectArea();
+            GenerateComboItems();
             O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
             O.Shell.RegionPreviewMenuVisibility();
-            if (O.ActiveRegion != null)
+            if (Terrain.Region != null)
             {
                 regions.LivePreview = true;
-                var r = O.ActiveRegion as Region;
-                miBuildSettingsRegionsMenu.Header = O.DataViewArea.miDataViewRegionsPreview.Header =
-                    O.Shell.miRegionsPreview.Header = r?.DisplayName ?? "";
-                this.miBuildSettingsRegionsMenu.IsEnabled = O.DataViewArea.miDataViewRegionsPreview.IsEnabled =
+                var r = Terrain.Region as Region;
+                miBuildSettingsRegionsMenu.Header = O.BuildArea.miDataViewRegionsPreview.Header =
+                    O.Shell.miRegionsPreview.Header = r?.Name ?? "";
+                this.miBuildSettingsRegionsMenu.IsEnabled = O.BuildArea.miDataViewRegionsPreview.IsEnabled =
                     O.Shell.miRegionsPreview.IsEnabled = true;
             }
             else
             {
                 regions.LivePreview = false;
-                miBuildSettingsRegionsMenu.Header = O.DataViewArea.miDataViewRegionsPreview.Header =
+                miBuildSettingsRegionsMenu.Header = O.BuildArea.miDataViewRegionsPreview.Header =
                     O.Shell.miRegionsPreview.Header = "(Select a region)";
-                this.miBuildSettingsRegionsMenu.IsEnabled = O.DataViewArea.miDataViewRegionsPreview.IsEnabled =
+                this.miBuildSettingsRegionsMenu.IsEnabled = O.BuildArea.miDataViewRegionsPreview.IsEnabled =
                     O.Shell.miRegionsPreview.IsEnabled = false;
             }
         }
@@ -957,24 +958,24 @@ namespace DalsaTec.Gaea
         //Add combo box properties
         private void GenerateComboItems()
         {
-            var maxres = O.Shell.GetMaxUsableHeightmap();
+            var maxres = EngineFacade.GetMaxRenderableResolution();
             int res;
-            if (def.Region is Region region2)
+            if (def.Scope.Portion is Region region2)
             {
-                res = region2.BuildResolution;
+                res = region2.Size;
             }
             else
             {
                 // A region build shows the region's build resolution. Otherwise the resolution is
                 // clamped to the usable maximum, and if the clamped value is not a listed item, no
                 // item is selected.
-                res = Math.Min(maxres, def.Resolution);
+                res = Math.Min(maxres, def.Sizing.Resolution);
             }
 
             for(int i = 0; i < cboResolution.Items.Count; ++i) // disable resolutions above the usable maximum
             {
                 var li = cboResolution.Items[i] as ComboBoxItem;
-                var presetRes = li.Tag.ToString().GetInt();
+                var presetRes = int.Parse(li.Tag.ToString());
 
                 if (presetRes > maxres)
                     li.IsEnabled = false;
@@ -989,7 +990,7 @@ namespace DalsaTec.Gaea
                 {
                     // Exact float comparison works because both sides are parsed from the same
                     // small set of literal tags.
-                    if (val == def.Elevation)
+                    if (val == def.Sizing.EdgeBlending)
                     {
                         cboBlend.SelectedItem = item;
                         break;
@@ -1006,24 +1007,24 @@ namespace DalsaTec.Gaea
             li2.Content = "No Region - Based on build settings";
             cboRegionSelector.Items.Add(li2);
                        
-            if (!B.IsLimitedEdition && O.ActiveAsset.Regions != null)
+            if (!LicenseInfo.IsCommunityEdition && EngineFacade.Terrain.Regions != null)
             {
                 cboRegionSelector.SelectionChanged -= cboRegionSelector_SelectionChanged;
-                foreach (Region r in O.ActiveAsset.Regions)
+                foreach (Region r in EngineFacade.Terrain.Regions)
                 {
                     var li = new ComboBoxItem();
                     li.Content = r.Name;
                     li.Tag = r;
                     cboRegionSelector.Items.Add(li);
-                    if (def.Region != null)
+                    if (def.Scope.Portion != null)
                     {
-                        if (r.Name == def.Region.Name)
+                        if (r.Name == def.Scope.Portion.Name)
                             cboRegionSelector.SelectedItem = li;
                     }
                 }
             }
             // ensure the select is always a valid enum
-            if (def.Region == null || cboRegionSelector.SelectedIndex == -1)
+            if (def.Scope.Portion == null || cboRegionSelector.SelectedIndex == -1)
                 cboRegionSelector.SelectedIndex = 0;
         }
 
@@ -1040,20 +1041,20 @@ namespace DalsaTec.Gaea
         {
             if (cboRegionSelector.SelectedIndex == 0)
             {
-                def.Region = null;
+                def.Scope.Portion = null;
                 IsRegionSelected = false;
                 // restore base terrain properties
                 cboResolution.SelectedIndex =
-                    B.GetIndexFromFullResolutionSet(def.Resolution);
+                    B.GetIndexFromFullResolutionSet(def.Sizing.Resolution);
                 grdHybrid.Visibility = Visibility.Visible;
                 grdOutput.Visibility = Visibility.Visible;
             }
             else
             {
-                def.Region = (cboRegionSelector.SelectedItem as ComboBoxItem)?.Tag as Region;
+                def.Scope.Portion = (cboRegionSelector.SelectedItem as ComboBoxItem)?.Tag as Region;
                 IsRegionSelected = true;
                 cboResolution.SelectedIndex =
-                    B.GetIndexFromResolution(def.Region.Resolution);
+                    B.GetIndexFromResolution(((Region)def.Scope.Portion).Size);
                 grdHybrid.Visibility = Visibility.Collapsed;
                 grdOutput.Visibility = Visibility.Collapsed;
             }
@@ -1081,7 +1082,7 @@ namespace DalsaTec.Gaea
                 float val;
                 if (float.TryParse(li.Tag.ToString(), out val))
                 {
-                    def.Elevation = val;
+                    def.Sizing.EdgeBlending = val;
                 }
             }
         }
@@ -1089,7 +1090,7 @@ namespace DalsaTec.Gaea
         private void CboOutputOnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             TileControlsVisibility();
-            def.OutputType = (OutputType)cboOutput.SelectedIndex;
+            def.Output.Type = (OutputType)cboOutput.SelectedIndex;
             regions.CalculateStats();
             // update chunk count
             UpdateTileLabels();
@@ -1118,7 +1119,7 @@ namespace DalsaTec.Gaea
         {
             // The overwrite mode equals the list index, so the item order must match
             // OverwriteMode.
-            def.OverwriteFiles = (OverwriteMode) lstOverwriteMode.SelectedIndex;
+            def.Output.OverwriteMode = (OverwriteMode) lstOverwriteMode.SelectedIndex;
         }
 
         /// <summary>
@@ -1128,18 +1129,18 @@ namespace DalsaTec.Gaea
         private void cboResolution_OnSelectionChanged(object sender,SelectionChangedEventArgs e)
         {
             resChanged = true;
-            // With a region selected, only the region's resolution changes and def.Resolution is
+            // With a region selected, only the region's resolution changes and def.Sizing.Resolution is
             // left as it was.
-            if (def.Region is Region region)
+            if (def.Scope.Portion is Region region)
             {
-                region.Resolution = GetInt(cboResolution);
+                region.Size = GetInt(cboResolution);
                 regions.UpdateRegions();
                 regions.UpdateRegionLabel(region);
             }
             else
             {
-                originalGridCount = def.Resolution / regions.ProportionateRegionsGridUnit;
-                def.Resolution = GetInt(cboResolution);
+                originalGridCount = def.Sizing.Resolution / regions.ProportionateRegionsGridUnit;
+                def.Sizing.Resolution = GetInt(cboResolution);
             }
 
             // Buckets are rebuilt first because tiles, labels and warnings all read from the
@@ -1157,7 +1158,7 @@ namespace DalsaTec.Gaea
         private void CheckResolutionWarning()
         {
             // The warning appears only for an exact 16384 build held in memory.
-            txt16K.Visibility = (def.Resolution == 16384 && def.HybridSubdivision == HybridSubdivision.None)
+            txt16K.Visibility = (def.Sizing.Resolution == 16384 && def.Mode.HybridSubdivision == HybridSubdivision.None)
                 ? Visibility.Visible
                 : Visibility.Collapsed;
         }
@@ -1183,7 +1184,7 @@ namespace DalsaTec.Gaea
         
         private void ExportArea_Loaded(object sender, RoutedEventArgs e)
         {
-            ExportArea.RecreateExportView();
+            O.AssetArea?.RecreateExportView();
         }
 
         private void BtnCLI_OnClick(object sender, RoutedEventArgs e)
@@ -1202,9 +1203,9 @@ namespace DalsaTec.Gaea
             // this number.
             this.ChangeTab(7);
             O.Shell.PopulateRegionsMenu(miBuildSettingsRegionsMenu, false);
-            if (O.ActiveRegion != null)
+            if (Terrain.Region != null)
             {
-                miBuildSettingsRegionsMenu.Header = (O.ActiveRegion as Region)?.DisplayName;
+                miBuildSettingsRegionsMenu.Header = (Terrain.Region as Region)?.Name;
                 miBuildSettingsRegionsMenu.IsEnabled = true;
             }
             else
@@ -1224,12 +1225,12 @@ namespace DalsaTec.Gaea
         private void CheckRegionWarning()
         {
             this.txtRegionWarning.Visibility =
-                def.Resolution <= 2048 ? Visibility.Visible : Visibility.Collapsed;
+                def.Sizing.Resolution <= 2048 ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void  CheckRegionSelectBuildDefWarning()
         {
-            if (cboRegionSelector.SelectedIndex != 0 && def.Resolution <= 2048)
+            if (cboRegionSelector.SelectedIndex != 0 && def.Sizing.Resolution <= 2048)
             {
                 txtRegionWarningBuildRes.Visibility = Visibility.Visible;
             }
