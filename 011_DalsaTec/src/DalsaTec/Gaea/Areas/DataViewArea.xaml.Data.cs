@@ -26,17 +26,17 @@ namespace DalsaTec.Gaea.Areas
                     // The engine's maximum output size caps the resolution. A stored size above it
                     // shows as the maximum; with a max of 4096 and a stored 8192, 4096 is
                     // selected.
-                    int maxSize = EngineLink.GetMaxOutputSize();
-                    Region rs = O.Project.Outputs.Background as Region;
+                    int maxSize = EngineFacade.GetMaxRenderableResolution();
+                    Region rs = EngineFacade.BuildDefinition.Scope.Portion as Region;
                     // When the background is a Region, that region's own resolution is shown
                     // instead of the project output size.
                     int curRes = rs == null
-                        ? Math.Min(maxSize, O.Project.Outputs.OutputSize)
-                        : rs.Resolution;
+                        ? Math.Min(maxSize, EngineFacade.BuildDefinition.Sizing.Resolution)
+                        : rs.Size;
                     for (int index = 0; index < cboResolution.Items.Count; ++index)
                     {
                         var cbi = cboResolution.Items.GetItemAt(index) as ComboBoxItem;
-                        var i = Int32.Parse(cbi.GetTag().ToString());
+                        var i = Int32.Parse(cbi.Tag.ToString());
                         // Sizes above the maximum are disabled but kept in the list, so indexes
                         // stay aligned with the items.
                         if (i > maxSize)
@@ -48,13 +48,13 @@ namespace DalsaTec.Gaea.Areas
 
                     // An empty output path is filled from the engine build config and written back
                     // to the project.
-                    if (O.Project.Outputs.Path.IsNullOrWhiteSpace())
+                    if (string.IsNullOrWhiteSpace(EngineFacade.BuildDefinition.Output.Destination))
                     {
-                        txtLocation.Text = EngineLink.CurrentBuildConfig.OutputFolder;
-                        O.Project.Outputs.Path = txtLocation.Text;
+                        txtLocation.Text = BuildOrchestrator.OutputFolder;
+                        EngineFacade.BuildDefinition.Output.Destination = txtLocation.Text;
                     }
                     else
-                        txtLocation.Text = O.Project.Outputs.Path;
+                        txtLocation.Text = EngineFacade.BuildDefinition.Output.Destination;
 
                     UpdateLocationPreview();
             }));
@@ -64,19 +64,19 @@ namespace DalsaTec.Gaea.Areas
         /// Every resolution item carries its size as an integer Tag; the selection must not be null
         /// when this is called.
         /// </summary>
-        private static int GetInt(DropdownX d) => ((d.SelectedItem as ComboBoxItem).GetTag()).ToString().To<int>();
+        private static int GetInt(DropdownX d) => int.Parse(((d.SelectedItem as ComboBoxItem).Tag).ToString());
 
         void CboResolution_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (O.Project.Outputs.Background is Engine.Fx.Region region)
+            if (EngineFacade.BuildDefinition.Scope.Portion is Engine.Fx.Region region)
             {
-                region.Resolution = GetInt(cboResolution);
-                // The region is assigned back so that the Outputs setter runs for the change.
-                O.Project.Outputs.Background = region;
+                region.Size = GetInt(cboResolution);
+                // The region is assigned back so that the Scope setter runs for the change.
+                EngineFacade.BuildDefinition.Scope.Portion = region;
             }
-            else O.Project.Outputs.OutputSize = GetInt(cboResolution);
+            else EngineFacade.BuildDefinition.Sizing.Resolution = GetInt(cboResolution);
 
-            ByteWork.IsDirty = true;
+            ProjectSession.SetDirty();
         }
 
         void UpdateLocationPreview()
@@ -84,21 +84,21 @@ namespace DalsaTec.Gaea.Areas
             // Text typed in the box is written to the project on every keystroke. This runs before
             // the null check because TextChanged can fire during InitializeComponent, before
             // txtPathPreview exists.
-            O.Project.Outputs.Path = txtLocation.Text;
+            EngineFacade.BuildDefinition.Output.Destination = txtLocation.Text;
 
             if (txtPathPreview == null)
                 return;
             
-            string path = O.Project.Outputs.ResolvePath();
+            string path = BuildOrchestrator.ComputeOutputFolder();
             txtPathPreview.Text = path;
             // A relative path, or one with more than one colon, shows the invalid-path hint in
             // place of the path.
             if (!Path.IsPathRooted(path) || path.Count(x => x == ':') > 1)
-                txtPathPreview.Text = i18n.Phrase.AlertInvalidPathHint;
+                txtPathPreview.Text = "INVALID PATH. Check the path for illegal characters.";
 
             // A UNC path gets the network hint, which overrides the invalid hint.
             if (path.StartsWith(@"\\"))
-                txtPathPreview.Text = i18n.Phrase.AlertPathNetworkHint;
+                txtPathPreview.Text = "UNC PATHS ARE NOT SUPPORTED.";
             txtPathPreview.ToolTip = txtPathPreview.Text;
         }
 
@@ -106,19 +106,19 @@ namespace DalsaTec.Gaea.Areas
         {
             // With no underlay set, the click makes the property node the underlay. Once an
             // underlay exists, the click pans to it and selects it instead.
-            if (Node.Underlay == 0 && O.PropertyNode != null)
+            if (N.UnderlayNodeId == 0 && N.Selected != null)
             {
-                if (!O.Graph.Source.Nodes.ContainsKey(O.PropertyNode.Id))
+                if (!O.Graph.Source.ContainsKey(N.Selected.Id))
                     return;
 
-                O.Graph.SetUnderlay(O.Graph.Source.NodeElement(O.PropertyNode.Id));
+                O.Graph.SetUnderlay(O.Graph.Source[N.Selected.Id]);
                 return;
             }
 
-            if (!O.Graph.Source.Nodes.ContainsKey(Node.Underlay))
+            if (!O.Graph.Source.ContainsKey(N.UnderlayNodeId))
                 return;
-            O.Graph.PanToElementLocation(O.Graph.Source.NodeElement(Node.Underlay));
-            O.Graph.Source.NodeElement(Node.Underlay).Select(false);
+            O.Graph.PanToElementLocation(O.Graph.Source[N.UnderlayNodeId]);
+            O.Graph.Source[N.UnderlayNodeId].Select();
         }
 
         private void BtnBrowse_OnClick(object sender, RoutedEventArgs e)
@@ -132,7 +132,7 @@ namespace DalsaTec.Gaea.Areas
             var dialog = new OpenFolderDialog();
             dialog.InitialDirectory = selectedFolder;
             dialog.DefaultDirectory = selectedFolder;
-            dialog.Title = i18n.Phrase.SelectBuildOutputFolder;
+            dialog.Title = "Select the folder under which multiple build folders will be stored and organized.";
             
             // This guard clears the default directory when selectedFolder was left null because
             // the text was empty or the folder did not exist.
@@ -145,31 +145,31 @@ namespace DalsaTec.Gaea.Areas
             if (dialog.FolderName != null)
             {
                 txtLocation.Text = dialog.FolderName;
-                O.Project.Outputs.Path = dialog.FolderName;
+                EngineFacade.BuildDefinition.Output.Destination = dialog.FolderName;
             }
         }
 
         private static void BtnLocked_Click(object sender, RoutedEventArgs e)
         {
             // Same two-step behaviour as the underlay button, but for the locked previewer node.
-            if (Node.Previewer == 0 && O.PropertyNode != null)
+            if (ProjectSession.LockedNodeId == 0 && N.Selected != null)
             {
-                if (!O.Graph.Source.Nodes.ContainsKey(O.PropertyNode.Id))
+                if (!O.Graph.Source.ContainsKey(N.Selected.Id))
                     return;
 
-                O.Graph.LockPreview(O.Graph.Source.NodeElement(O.PropertyNode.Id), false);
+                O.Graph.ToggleLockPreview(O.Graph.Source[N.Selected.Id], false);
                 return;
             }
 
-            if (!O.Graph.Source.Nodes.ContainsKey(Node.Previewer))
+            if (!O.Graph.Source.ContainsKey(ProjectSession.LockedNodeId))
                 return;
-            O.Graph.PanToElementLocation(O.Graph.Source.NodeElement(Node.Previewer));
-            O.Graph.Source.NodeElement(Node.Previewer).Select(false);
+            O.Graph.PanToElementLocation(O.Graph.Source[ProjectSession.LockedNodeId]);
+            O.Graph.Source[ProjectSession.LockedNodeId].Select();
         }
 
         private void G_AfterNodeLocked(Engine.Fx.Node sender)
         {
-            btnLocked.ToolTip = i18n.Format(i18n.Phrase.UI_LockedNodeButton, sender.Name);
+            btnLocked.ToolTip = $"Go to {sender.Name} (Preview Locked)";
             btnLocked.Visible();
             btnLocked.Opacity = 1.0;
         }
@@ -183,12 +183,12 @@ namespace DalsaTec.Gaea.Areas
         {
             btnLocked.Collapse();
             btnLocked.Opacity = 0.8;
-            btnLocked.ToolTip = i18n.Phrase.UI_LockedNodeAlertHint;
+            btnLocked.ToolTip = "Click to lock preview to current node";
         }
 
         private void G_AfterNodeUnderlay(Engine.Fx.Node sender)
         {
-            btnUnderlay.ToolTip = i18n.Format(i18n.Phrase.UI_UnderlayNodeButton, sender.Name);
+            btnUnderlay.ToolTip = $"Go to {sender.Name} (Underlay / Height Reference)";
             btnUnderlay.Visible();
             btnUnderlay.Opacity = 1.0;
 
@@ -206,7 +206,7 @@ namespace DalsaTec.Gaea.Areas
         {
             btnUnderlay.Collapse();
             btnUnderlay.Opacity = 0.8;
-            btnUnderlay.ToolTip = i18n.Phrase.UI_UnderlayNodeAlertHint;
+            btnUnderlay.ToolTip = "Click to set current node as Underlay / Height Reference";
         }
 
 
@@ -220,7 +220,7 @@ namespace DalsaTec.Gaea.Areas
             TVINode f = TreeNodes.FirstOrDefault(x => x.Node.Id == sender.Id);
             if (f != null)
             {
-                CreateNodeTreeItem(O.Graph.Source.NodeElement(sender.Id), f);
+                CreateNodeTreeItem(O.Graph.Source[sender.Id], f);
             }
 
             if (FilterCriteria != FilterCriteria.None)
@@ -244,7 +244,7 @@ namespace DalsaTec.Gaea.Areas
             RecreateVariables();
             ReloadBuildSettings();
 
-            if (UserOptions.ExpandDataView)
+            if (User.Options.Nodes.ExpandDataView)
             {
                 // IsExpanded is forced to false so that the toggle below flips it to true and
                 // applies the whole expanded layout.

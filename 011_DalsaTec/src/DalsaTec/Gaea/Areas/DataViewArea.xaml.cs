@@ -17,7 +17,7 @@ using Microsoft.Win32;
 using DalsaTec.Gaea.Dialogs;
 using DalsaTec.Gaea.UI;
 using Button = System.Windows.Controls.Button;
-
+using Color = DalsaTec.Gaea.Engine.Color;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using MenuItem = System.Windows.Controls.MenuItem;
 using Node = DalsaTec.Gaea.Engine.Fx.Node;
@@ -26,6 +26,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using DalsaTec.Gaea.UI.Graph;
 using DalsaTec.Gaea.Options;
+using DalsaTec.Gaea.Engine;
+using Serilog;
 
 namespace DalsaTec.Gaea.Areas
 {
@@ -39,10 +41,10 @@ namespace DalsaTec.Gaea.Areas
         internal List<TVINode> TreeNodes;
         internal List<TVIGraph> TreeGraphs;
 
-        System.Windows.Media.Brush mutedText = WPF.GetBrush(BrushName.LayerDefaultForeground, BrushSet.Muted);
-        System.Windows.Media.Brush mutedIcon = WPF.GetBrush(BrushName.LayerDefaultForeground, BrushSet.Faint);
+        System.Windows.Media.Brush mutedText = (System.Windows.Media.Brush)Application.Current.FindResource("DataView-Foreground");
+        System.Windows.Media.Brush mutedIcon = (System.Windows.Media.Brush)Application.Current.FindResource("DataView-Icon");
 
-        IconState iconState = UserOptions.NodeIconState;
+        IconState iconState = User.Options.Nodes.DataViewIcons;
 
         private UIElement _lastHoveredElement = null; // To track the last hovered element
         private Point _mouseDownPosition;
@@ -68,22 +70,20 @@ namespace DalsaTec.Gaea.Areas
             InitializeComponent();
 
             Loaded += DataViewArea_Loaded;
-            Graph.AfterNodeChanged += Graph_AfterNodeChanged;
-            Graph.AfterGraphModified += Graph_AfterGraphModified;
-            G.AfterNodeModified += NodeModified;
-            G.AfterNodeRenamed += NodeModified;
-            G.AfterNodeLocked += NodeModified;
-            G.AfterNodeUnlocked += NodeModified;
-            G.AfterNodeLocked += G_AfterNodeLocked;
-            G.AfterNodeUnlocked += G_AfterNodeUnlocked;
+            G.AfterNodeChanged += Graph_AfterNodeChanged;
+            G.AfterGraphModified += Graph_AfterGraphModified;
+            NodeGraphHub.NodeUpdated += NodeModified;
+            NodeGraphHub.NodeRenamed += (n, _) => NodeModified(n);
+            G.AfterNodePreviewLocked += (n, _) => NodeModified(n);
+            G.AfterNodePreviewLocked += (n, locked) => { if (locked) G_AfterNodeLocked(n); else G_AfterNodeUnlocked(n); };
             G.AfterNodeUnderlay += G_AfterNodeUnderlay;
-            G.AfterNodeUnUnderlay += G_AfterNodeUnUnderlay;
+            G.AfterNodeUnunderlay += G_AfterNodeUnUnderlay;
             Tree.SelectedItemChanged += Tree_SelectedItemChanged;
             G.AfterNodeDeleted += G_AfterNodeDeleted;
 
             btnLocked.Click += BtnLocked_Click;
             btnUnderlay.Click += BtnUnderlay_Click;
-            A.VariablesUpdated += A_VariablesUpdated;
+            V.VariablesRefreshed += A_VariablesUpdated;
             cboResolution.SelectionChanged += CboResolution_SelectionChanged;
             txtLocation.TextChanged += (_, _) => UpdateLocationPreview();
 
@@ -114,53 +114,53 @@ namespace DalsaTec.Gaea.Areas
             // Each tag selects two flags: Gather and GatherFull set gather, while GatherFull and
             // OutputFull set full. OutputFull gives gather=false with full=true, and plain Gather
             // gives gather=true with full=false.
-            string tag = (sender as FrameworkElement).GetTag().ToString();
+            string tag = (sender as FrameworkElement).Tag.ToString();
 
             bool gather = false, full = false;
             switch (tag)
             {
-                case TagNames.Gather:
-                case TagNames.GatherFull:
+                case "Gather":
+                case "GatherFull":
                     gather = true;
                     break;
             }
 
             switch (tag)
             {
-                case TagNames.GatherFull:
-                case TagNames.OutputFull:
+                case "GatherFull":
+                case "OutputFull":
                     full = true;
                     break;
             }
 
             // Only node elements in the current graph selection are passed; other selected items
             // are ignored, and an empty selection passes an empty array.
-            O.GraphArea.CreateBridgeNodes((from x in O.Graph.SelectedItems.OfType<NodeElement>() select x.Node).ToArray(),
+            O.GraphArea.CreateBridgeNodes((from x in O.Graph.Selection.Nodes select x.Node).ToArray(),
                 gather, full, false);
         }
 
         private void BtnCreateMacroPorts_OnClick(object sender, RoutedEventArgs e)
         {
-            string tag = (sender as FrameworkElement).GetTag().ToString();
+            string tag = (sender as FrameworkElement).Tag.ToString();
 
             bool gather = false, full = false;
             switch (tag)
             {
-                case TagNames.Gather:
-                case TagNames.GatherFull:
+                case "Gather":
+                case "GatherFull":
                     gather = true;
                     break;
             }
 
             switch (tag)
             {
-                case TagNames.GatherFull:
-                case TagNames.OutputFull:
+                case "GatherFull":
+                case "OutputFull":
                     full = true;
                     break;
             }
 
-            O.GraphArea.CreateMacroPorts((from x in O.Graph.SelectedItems.OfType<NodeElement>() select x.Node).ToArray(),
+            O.GraphArea.CreateMacroPorts((from x in O.Graph.Selection.Nodes select x.Node).ToArray(),
                 gather, full, false);
         }
 
@@ -184,14 +184,12 @@ namespace DalsaTec.Gaea.Areas
 
         private void ShowBuildFolder(object sender, RoutedEventArgs e)
         {
-            Shell.OpenBuildFolder();
+            Commands.QActions.Execute(Commands.ID.BuildOpenFolder);
         }
 
         private void ShowBuildSettings(object sender, RoutedEventArgs e)
         {
-            var dlg = new BuildSettingsWindow();
-            dlg.Owner = Window.GetWindow(this);
-            dlg.Show();
+            Commands.QActions.Execute(Commands.ID.BuildSettings);
         }
 
         private void ShowBuildRegions(object sender, RoutedEventArgs e)
@@ -230,16 +228,16 @@ namespace DalsaTec.Gaea.Areas
             // Reselection is keyed on the id, so it survives the tree being rebuilt from scratch.
             tviNode.IsSelected = node.Id == lastId;
             tviNode.Foreground = mutedText;
-            tviNode.Icon = node.Node.Icon();
+            tviNode.Icon = node.Node.Metadata.FamilyIcon;
 
             switch (iconState)
             {
                 case IconState.Color:
                 default:
-                    tviNode.IconBrush = node.NodeIconBrush;
+                    tviNode.BorderBrush = node.BorderBrush;
                     break;
                 case IconState.Muted:
-                    tviNode.IconBrush = mutedIcon;
+                    tviNode.BorderBrush = mutedIcon;
                     break;
                 case IconState.Hide:
                     // Hide clears the icon, leaving IconBrush as it was on the item.
@@ -247,17 +245,40 @@ namespace DalsaTec.Gaea.Areas
                     break;
             }
 
-            if (Graph.Source.Descriptor.Annotations.CheckMark.Contains(node.Id))
-                tviNode.Foreground = WPF.GetBrush(BrushName.LayerDefaultChevron, BrushSet.Muted);
+            if (N.CurrentTerrain.State.NodeBookmarks.Contains(node.Id))
+                tviNode.Foreground = WPF.GetBrush(BrushName.Bright);
 
-            tviNode.SaveIcon = node.Node.condition != null;
-            tviNode.LockIcon = node.Node.IsPreviewLocked();
-            tviNode.UnderlayIcon = Node.Underlay == node.Node.Id;
+            tviNode.SaveIcon = node.Node.SaveDefinition != null;
+            tviNode.LockIcon = node.Node.IsPreviewLocked;
+            tviNode.UnderlayIcon = N.UnderlayNodeId == node.Node.Id;
 
             // Every call appends to TreeNodes, including refreshes of an existing item passed in
             // as tviNode, so the same item can appear in the list more than once.
             TreeNodes.Add(tviNode);
             return tviNode;
+        }
+
+        /// <summary>
+        /// Rebuilds the tree: one item per graph tab, holding that tab's nodes from left to right.
+        /// </summary>
+        internal void RecreateTree()
+        {
+            Tree.Items.Clear();
+            TreeNodes.Clear();
+            TreeGraphs.Clear();
+
+            foreach (var tab in N.Terrain.GraphTabs)
+            {
+                var graphItem = new TVIGraph { Header = tab.Name, GraphTab = tab, Id = tab.Index, IsSelected = tab.Index == lastId, Foreground = mutedText };
+                foreach (var (_, element) in O.Graph.Source.Where(x => x.Value.Node.GraphIndex == tab.Index).OrderBy(x => x.Value.Position.X))
+                    graphItem.Items.Add(CreateNodeTreeItem(element));
+
+                Tree.Items.Add(graphItem);
+                TreeGraphs.Add(graphItem);
+            }
+
+            if (FilterCriteria != FilterCriteria.None)
+                ApplyFilterCriteria();
         }
 
         void A_VariablesUpdated(Variable v)
@@ -267,7 +288,7 @@ namespace DalsaTec.Gaea.Areas
 
         private void TglGroupNodes_OnClick(object sender, RoutedEventArgs e)
         {
-            Graph.Source.Descriptor.Annotations.AutomationGroupByNode = tglGroupNodes.IsChecked();
+            ProjectSession.CurrentTerrainState.GroupVariablesByNodes = WPF.IsChecked(tglGroupNodes);
             RecreateVariables();
         }
 
@@ -286,16 +307,16 @@ namespace DalsaTec.Gaea.Areas
 
         internal void CheckForOrphanVariables()
         {
-            if (!O.Project.VarsInGraph)
+            if (!User.Current.ShowOrphanVariableWarning)
                 return;
 
             // Find variables that don't have any links
-            var vars = Variables.ToArray();
+            var vars = V.Variables.ToArray();
             
             // A variable counts as an orphan when no binding uses its key. Rewrite variables,
             // which are the Split and Header decorations, never bind to nodes and are therefore
             // excluded.
-            vars = vars.Where(x => VarBindings.All(y => y.VarName != x.Key) && x.Value.Type != VarType.Rewrite).ToArray();
+            vars = vars.Where(x => V.Bindings.All(y => y.Variable != x.Key) && x.Value.Type != VarType.GroupOrSeparator).ToArray();
 
             if (vars.Any())
             {
@@ -304,9 +325,9 @@ namespace DalsaTec.Gaea.Areas
                 {
                     sb.Append($"{pair.Key}\n");    
                 }
-                O.Shell.ShowAlert(i18n.Phrase.WarnUnusedVariablesTitle,
-                    sb.ToString().TrimEnd('\n') + i18n.Phrase.WarnUnusedVariablesHint, 
-                    AlertType.Warn, true);
+                O.Shell.ShowAlert("Orphan Variables Detected",
+                    sb.ToString().TrimEnd('\n') + "\nYou can disable this check in Options.", 
+                    AlertType.Warning, true);
             }
         }
 
@@ -409,7 +430,7 @@ namespace DalsaTec.Gaea.Areas
                     if (src == dst)
                         return;
 
-                    Log.Message("v from=");
+                    Log.Information("v from=");
 
                     // Move logic
                     UIElement movedElement = stackPanel.Children[src];
@@ -426,27 +447,22 @@ namespace DalsaTec.Gaea.Areas
 
                     // And just be sure they all have the right index for good measure:
                     for (int i = 0; i < stackPanel.Children.Count; i++)
-                        Variables[((UnboundVariableEditor)stackPanel.Children[i]).VariableKey].VariableOrder = i;
+                        V.Variables[((UnboundVariableEditor)stackPanel.Children[i]).VariableKey].Order = i;
 
                     // Passing null raises the update without naming one variable;
                     // A_VariablesUpdated ignores the argument and rebuilds the whole list.
-                    A.OnVariablesUpdated(null);
+                    V.RaiseVariablesRefreshed(null);
                 }
             }
             catch (Exception ex)
             {
-                Log.Warn("Error adding variable.");
-                Log.Warn(ex.CallStack());
+                Log.Warning("Error adding variable.");
+                Log.Warning(ex.ToString().Sanitize());
             }
         }
 
         static int GetInsertIndex(StackPanel stackPanel, Point dropPosition)
         {
-            // The pointer is shifted up by a tenth of a variable's height so that the drop lands
-            // on a slot slightly before the visual midpoint. For example, with a height of 50 the
-            // pointer moves up 5 units.
-            dropPosition.Y -= UserOptions.VariableHeight / 10;
-
             for (int i = 0; i < stackPanel.Children.Count; i++)
             {
                 var child = stackPanel.Children[i];
@@ -477,22 +493,22 @@ namespace DalsaTec.Gaea.Areas
                 "AddVarF" => VarType.Float,
                 "AddVarI" => VarType.Int,
                 "AddVarB" => VarType.Boolean,
-                "AddVarF2" => VarType.Vector,
+                "AddVarF2" => VarType.Range,
                 "AddVarColor" => VarType.Color,
-                "AddVarRef" => VarType.Reference,
-                "AddVarSplit" or "AddVarHeader" => VarType.Rewrite,
+                "AddVarRef" => VarType.Choice,
+                "AddVarSplit" or "AddVarHeader" => VarType.GroupOrSeparator,
                 _ => VarType.String
             };
 
-            string text = "Variable_" + Utils.RandomString(3);
+            string text = "Variable_" + 3.RandomChars();
             string displayName = vName == "AddVarSplit" ? "Split"
                 : vName == "AddVarHeader" ? "Header"
                 : "Variable " + text;
 
-            Log.Message("Adding " + displayName + ".");
+            Log.Information("Adding " + displayName + ".");
 
             Variable variable = new Variable();
-            variable.Alias = text;
+            variable.Name = text;
             variable.Type = type;
             switch (variable.Type)
             {
@@ -500,23 +516,23 @@ namespace DalsaTec.Gaea.Areas
                     variable.Value = "";
                     break;
                 case VarType.Float:
-                    variable.MinValue = 0f;
-                    variable.MaxValue = 1f;
+                    variable.Min = 0f;
+                    variable.Max = 1f;
                     variable.Value = 0f;
                     break;
                 case VarType.Int:
-                    variable.MinValue = 0;
-                    variable.MaxValue = 1;
+                    variable.Min = 0;
+                    variable.Max = 1;
                     variable.Value = 0;
                     break;
-                case VarType.Vector:
-                    variable.MinValue = 0f;
-                    variable.MaxValue = 1f;
+                case VarType.Range:
+                    variable.Min = 0f;
+                    variable.Max = 1f;
                     variable.Value = new Float2(0f, 1f);
                     break;
-                case VarType.Reference:
+                case VarType.Choice:
                     variable.Value = 0;
-                    variable.DecorationStrings = new() { "Node", "Graph", "Group" };
+                    variable.ExtraData = new List<string> { "Node", "Graph", "Group" };
                     break;
                 case VarType.Boolean:
                     variable.Value = false;
@@ -524,32 +540,60 @@ namespace DalsaTec.Gaea.Areas
                 case VarType.Color:
                     variable.Value = new Color(0f);
                     break;
-                case VarType.Rewrite:
+                case VarType.GroupOrSeparator:
                     if (vName == "AddVarSplit")
                     {
-                        variable.Value = VarUIDecoration.Split;
-                        // Split and Header get their own key prefixes. Alias is reassigned below
-                        // so that the key and the alias stay identical for every type.
-                        text = "Split_" + Utils.RandomString(3);
+                        variable.Value = VarUIDecoration.Separator;
+                        // Split and Header get their own key prefixes. Name is reassigned below
+                        // so that the key and the name stay identical for every type.
+                        text = "Split_" + 3.RandomChars();
                     }
                     else
                     {
                         variable.Value = VarUIDecoration.Header;
-                        text = "Header_" + Utils.RandomString(3);
+                        text = "Header_" + 3.RandomChars();
                     }
 
-                    variable.Alias = text;
+                    variable.Name = text;
                     break;
             }
 
             // A new variable is appended after the existing ones; with 4 variables it gets order
             // 4.
-            variable.VariableOrder = Variables.Count;
-            variable.Validate();
+            variable.Order = V.Variables.Count;
+            variable.RecastToType();
             // Dictionary.Add throws if the random key already exists.
-            Variables.Add(text, variable);
-            A.OnVariablesUpdated(Variables[text]);
+            V.Variables.Add(text, variable);
+            V.RaiseVariablesRefreshed(V.Variables[text]);
             new EditVariableDialog { Variable = text }.Show();
+        }
+
+        /// <summary>
+        /// Shows the variables' editors; in design time one draggable editor per variable, in order,
+        /// the one just dropped fading in.
+        /// </summary>
+        internal void RecreateVariables()
+        {
+            tglGroupNodes.IsChecked = ProjectSession.CurrentTerrainState.GroupVariablesByNodes;
+            stackVars.Children.Clear();
+
+            if (!WPF.IsChecked(tglDesignTime))
+            {
+                var editors = new VariableEditorBase { GroupByNode = ProjectSession.CurrentTerrainState.GroupVariablesByNodes };
+                stackVars.Children.Add(editors);
+                editors.GenerateControls();
+                return;
+            }
+
+            foreach (var (key, variable) in V.Variables.OrderBy(x => x.Value.Order))
+            {
+                var editor = new UnboundVariableEditor(key);
+                editor.PreviewMouseDown += UserControl_PreviewMouseDown;
+                editor.PreviewMouseMove += UserControl_PreviewMouseMove;
+                stackVars.Children.Add(editor);
+                if (variable.Order == LastDropIndex)
+                    editor.FadeIn();
+            }
         }
 
         void TglDesignTime_OnClick(object sender, RoutedEventArgs e)
@@ -568,45 +612,45 @@ namespace DalsaTec.Gaea.Areas
         {
             // These debug variables are created only once; if Variable_0 already exists, the whole
             // batch is skipped.
-            if (Variables.ContainsKey("Variable_0"))
+            if (V.Variables.ContainsKey("Variable_0"))
                 return;
 
             for (int index = 0; index < 13; ++index)
             {
                 var v = new Variable()
                 {
-                    Alias = $"Variable_{index}",
-                    VariableOrder = index,
-                    MinValue = 0f,
-                    MaxValue = 1f,
+                    Name = $"Variable_{index}",
+                    Order = index,
+                    Min = 0f,
+                    Max = 1f,
                     Value = 0f,
                     Type = VarType.Float
                 };
-                Variables.Add($"Variable_{index}", v);
+                V.Variables.Add($"Variable_{index}", v);
             }
         }
 
 
         void BtnDeleteAllVariables_OnClick(object sender, RoutedEventArgs e)
         {
-            if (Variables.Count == 0) return;
+            if (V.Variables.Count == 0) return;
 
-            if (TD.YesNo(i18n.Phrase.ConfirmDeleteAllVars, i18n.Phrase.ConfirmDeleteAllVarsHint, null, "", 
-                    System.Windows.Forms.TaskDialogIcon.ShieldWarningYellowBar, System.Windows.Forms.TaskDialogButton.Yes) 
-                == System.Windows.Forms.TaskDialogButton.No)
+            if (TD.YesNo("Delete all variables?", "Are you sure you want to delete all variables?", null, "", 
+                    QTaskDialogIcon.Warning, QTaskDialogButton.Yes()).Result 
+                == QTaskDialogButtonResult.No)
                 return;
 
-            Log.Message(i18n.Phrase.InfoClearVars);
-            // The dictionary is enumerated while RemoveVar is called on each key; if RemoveVar
-            // removes entries from Variables, enumeration will throw on the next step.
-            foreach (KeyValuePair<string, Variable> kv in Variables)
+            Log.Information("All variables deleted");
+            // The dictionary is enumerated while RemoveVariable is called on each key; if it
+            // removes entries from V.Variables, enumeration will throw on the next step.
+            foreach (KeyValuePair<string, Variable> kv in V.Variables)
             {
                 kv.Deconstruct(out var key, out var _);
-                RemoveVar(key, true);
+                V.RemoveVariable(key, true);
             }
             RecreateVariables();
         
-            ByteWork.IsDirty = true;
+            ProjectSession.SetDirty();
         }
 
         /// <summary>
@@ -614,12 +658,11 @@ namespace DalsaTec.Gaea.Areas
         /// </summary>
         private void PgAuto_PropertyValueChanged(object sender, PropertyModelValueChangeEventArgs e)
         {
-            // Each bound node is refreshed, looked up by id in Graph.Nodes.
-            VarBindings.ForEach(x => Graph.Nodes[x.NodeId].Refresh());
-            Engine.Fx.Node n = O.PropertyNode;
-            // Only standard nodes are rebuilt; other node types just get the refresh above.
-            if (n is not null && n.Type == NodeType.Standard)
-                B.SafelyBuildNode(O.PropertyNode, true, false);
+            // Each bound node is refreshed, looked up by id in G.Graph.Nodes.
+            V.Bindings.ForEach(x => NodeGraphHub.RaiseNodeRefreshed(G.Graph.Nodes[x.Node]));
+            Engine.Fx.Node n = N.Selected;
+            if (n is not null)
+                B.SafelyBuildNode(N.Selected, true, false);
         }
 
         /// <summary>
@@ -652,7 +695,8 @@ namespace DalsaTec.Gaea.Areas
                 
             // Queue this work to be done when idle to throttle the UI. In this case we are discarding
             // previous queued updates before processing.
-            RefreshDataViewTimer.StopAndStart();
+            RefreshDataViewTimer.Stop();
+            RefreshDataViewTimer.Start();
         }
 
         internal void ToggleCollapse()
@@ -673,18 +717,9 @@ namespace DalsaTec.Gaea.Areas
                     ? new Thickness(3, 10, 10, 10)
                     : new Thickness(10);
 
-                // When collapsed, the column keeps a 3-unit strip rather than going to zero width.
-                O.Shell.DataViewColumn.Width = IsExpanded ? new GridLength(70, GridUnitType.Star) : new GridLength(3);
-
-                O.Shell.DataViewColumn.MinWidth = IsExpanded
-                    ? DataViewAreaConstants.WIDTH_MAX_RIGHTSIDE
-                    : 0;
-                
-                O.Shell.btnExpandToggle.Text = IsExpanded ? "\xFA55" : "\xFA41";
-
                 // The expanded state is saved to user options; DataViewArea_Loaded reads it back
                 // at startup.
-                UserOptions.ExpandDataView = IsExpanded;
+                User.Options.Nodes.ExpandDataView = IsExpanded;
             }
         }
 
@@ -745,7 +780,17 @@ namespace DalsaTec.Gaea.Areas
         {
             using (Dispatcher.DisableProcessing())
             {
-                CriteriaChangedEvent.RaiseCriteriaChanged(FilterCriteria);
+                new NodeTreeFilter(() => TreeNodes).Apply(FilterCriteria);
+            }
+        }
+
+        private void CriteriaChanged(object sender, RoutedEventArgs e)
+        {
+            // Each filter item carries its FilterCriteria name as Tag; the chosen one is applied.
+            if (sender is MenuItem { Tag: string tag } && Enum.TryParse(tag, out FilterCriteria criteria))
+            {
+                FilterCriteria = criteria;
+                ApplyFilterCriteria();
             }
         }
     }
