@@ -358,9 +358,9 @@ internal static class Program
             }
         }
 
-        // This section prints for any operation whose result carries a Runtime part, and it has no
-        // JSON check of its own.
-        if (result.Runtime is not null)
+        // This section prints for any operation whose result carries a Runtime part, unless JSON
+        // output was requested.
+        if (!argumentValues.Json && result.Runtime is not null)
         {
             Console.WriteLine("Runtime: " + result.Runtime.RuntimeProfile);
             // Summary lines are looked up by fixed check ids; only the first check with each id is
