@@ -238,7 +238,17 @@ internal sealed class ManagedAes : SymmetricAlgorithm
             // order.
             var written = 0;
             if (hasHeldBlock)
+            {
+                // Output runs one block ahead of input, so a shared buffer is read from a copy.
+                if (ReferenceEquals(inputBuffer, outputBuffer))
+                {
+                    var copy = new byte[inputCount];
+                    Buffer.BlockCopy(inputBuffer, inputOffset, copy, 0, inputCount);
+                    inputBuffer = copy;
+                    inputOffset = 0;
+                }
                 written += DecryptBlocks(heldBlock, 0, 16, outputBuffer, outputOffset);
+            }
             written += DecryptBlocks(inputBuffer, inputOffset, inputCount - 16, outputBuffer, outputOffset + written);
             Buffer.BlockCopy(inputBuffer, inputOffset + inputCount - 16, heldBlock, 0, 16);
             hasHeldBlock = true;
