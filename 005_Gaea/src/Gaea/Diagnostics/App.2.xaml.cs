@@ -32,7 +32,7 @@ public class App : Application
         DataPath = resolvedPath;
         SetVariable("SETTINGS_PATH", resolvedPath);
         SetVariable("LOG_PATH", @"%USERPROFILE%\Javelin");
-        SetVariable("ASSERTS_PATH", @"D:\Dev\DalsaTec\GaeaV2\Package");
+        SetVariable("ASSERTS_PATH", Path.Combine(AppContext.BaseDirectory, "Package"));
     }
     internal static bool IsShutdownRequested { get; set; }
 
