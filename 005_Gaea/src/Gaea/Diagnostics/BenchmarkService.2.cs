@@ -133,10 +133,9 @@ public sealed class BenchmarkService : OperationService
                     File.WriteAllText(path, Newtonsoft.Json.JsonConvert.SerializeObject(rawScores, Newtonsoft.Json.Formatting.Indented));
 
                     var csv = Sycollector.Flush(true);
-                    // These writes are started but not awaited, so they may still be running when
-                    // the method returns.
-                    File.WriteAllTextAsync(result, csv, token);
-                    File.WriteAllTextAsync(report, csv, token);
+                    // These writes complete before the method returns.
+                    File.WriteAllText(result, csv);
+                    File.WriteAllText(report, csv);
 
                     if (!automatic)
                     {
