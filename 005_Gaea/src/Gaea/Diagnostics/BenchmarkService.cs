@@ -177,10 +177,10 @@ public sealed class BenchmarkService : OperationService
 
             string deviceOutput     = Sycollector.Flush(true);
 
-            // These writes are not awaited, so they can still be running after the result is
-            // returned, and their errors are not seen here.
-            _ = File.WriteAllTextAsync(devicesPath, deviceOutput, token);
-            _ = File.WriteAllTextAsync(diagnosticsBackup, deviceOutput, token);
+            // These writes finish before the result is returned, and their errors propagate from
+            // here.
+            File.WriteAllText(devicesPath, deviceOutput);
+            File.WriteAllText(diagnosticsBackup, deviceOutput);
 
             if (!automatic)
             {
