@@ -232,6 +232,7 @@ namespace Gaea.Diagnostics
                         info.AppendLine($"{p.ProcessName}{ResourceStringTable.Lookup(44387)}{p.MainModule?.FileName}{ResourceStringTable.Lookup(44387)}{p.MainModule?.FileVersionInfo?.FileVersion ?? ResourceStringTable.Lookup(44301)}");
                     }
                     catch (Exception) { }
+                    finally { p.Dispose(); }
                 }
                 File.WriteAllText(DumpPath + ResourceStringTable.Lookup(44205), info.ToString());
             }
