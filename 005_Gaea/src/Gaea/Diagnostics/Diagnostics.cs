@@ -101,8 +101,8 @@ public static class HoudiniDetector
                 // tried when the earlier ones return null.
                 var path =
                     TryFromDisplayIcon(displayIcon) ??
-                    TryFromPathLikeString(uninstall) ??
-                    TryFromPathLikeString(installLocation);
+                    TryFromDisplayIcon(TryFromPathLikeString(uninstall) ?? "") ??
+                    (string.IsNullOrWhiteSpace(installLocation) ? null : installLocation);
 
                 if (string.IsNullOrWhiteSpace(path))
                     continue;
