@@ -340,11 +340,13 @@ public sealed partial class DiagnosticsService : OperationService
             Dictionary<string, string> programs = Diagnostics.GetInstalledPrograms();
             foreach (KeyValuePair<string, string> program in programs)
             {
-                manifest["InstalledProgram." + program.Value] = program.Value;
+                manifest["InstalledProgram." + program.Key] = program.Value;
             }
         }
-        catch (Exception)
+        catch (Exception failure)
         {
+            Log.Warning(failure, "Installed program lookup failed");
+            Write("FAILED: installed programs (see log)");
         }
 
         string settingsFile = Path.Combine(Paths.Settings, "settings.json");
@@ -354,10 +356,6 @@ public sealed partial class DiagnosticsService : OperationService
         manifest["SettingsCreated"] = Directory.Exists(Paths.Settings)
             ? new DirectoryInfo(Paths.Settings).CreationTime.ToString("yyyy-MM-dd HH:mm:ss")
             : "Unknown";
-        foreach (KeyValuePair<string, string> program in Diagnostics.GetInstalledPrograms())
-        {
-            manifest[program.Key] = program.Value;
-        }
 
         manifest["LayoutFile"] = File.Exists(Path.Combine(Paths.Settings, "layout.json")) ? "Yes" : "No";
         manifest["WorkspaceFile"] = File.Exists(Path.Combine(Paths.Settings, "workspace.json")) ? "Yes" : "Missing";

@@ -286,16 +286,19 @@ public sealed partial class DiagnosticsService : OperationService
         info["machine-cpu-avx2"] = System.Runtime.Intrinsics.X86.Avx2.IsSupported.ToString();
         info["machine-cpu-sse42"] = System.Runtime.Intrinsics.X86.Sse42.IsSupported.ToString();
 
-        // A failure here leaves out only the prefixed software entries; the later unprefixed copy
-        // calls the same method again outside any handler.
+        // A failure here is logged and leaves out the software entries, both the prefixed ones and
+        // the later unprefixed copy, which reuses this one lookup.
+        Dictionary<string, string> software = new();
         try
         {
-            Dictionary<string, string> software = Diagnostics.GetInstalledSoftware();
+            software = Diagnostics.GetInstalledSoftware();
             foreach (KeyValuePair<string, string> entry in software)
                 info["machine-hardware-" + entry.Key] = entry.Value;
         }
-        catch (Exception)
+        catch (Exception err)
         {
+            Log.Warning(err, "Installed software lookup failed");
+            Write("Installed software - FAILED: " + err.Message);
         }
 
         string pluginFile = Path.Combine(Paths.Settings, "setup.json");
@@ -304,7 +307,7 @@ public sealed partial class DiagnosticsService : OperationService
         info["sfhelper-plugin-install-time"] = File.Exists(pluginFile) ? File.GetLastWriteTime(pluginFile).ToString("s") : "unknown";
         info["sfhelper-plugin-creation-time"] = Directory.Exists(Paths.Settings) ? new DirectoryInfo(Paths.Settings).CreationTime.ToString("s") : "unknown";
 
-        foreach (KeyValuePair<string, string> pair in Diagnostics.GetInstalledSoftware())
+        foreach (KeyValuePair<string, string> pair in software)
             info[pair.Key] = pair.Value;
 
         info["sfhelper-setting-gaea-gfx-enabled"] = File.Exists(Path.Combine(Paths.Settings, "gaeaPlugin.json")) ? "enabled" : "default";
