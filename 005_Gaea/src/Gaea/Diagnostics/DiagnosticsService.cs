@@ -276,7 +276,7 @@ public sealed partial class DiagnosticsService : OperationService
         // ToString(4) writes all four version parts, for example 1.2.0.0.
         info["sfhelper-version"] = version?.ToString(4) ?? "unknown";
         info["sfhelper-os-arch"] = "x64";
-        info["sfhelper-build-program-files"] = ReadOptionalFile(Path.Combine(Paths.Data, "gfx"), "Building.txt");
+        info["sfhelper-build-program-files"] = ReadOptionalFile(Path.Combine(Paths.Data, "gfx", "Building.txt"));
         info["machine-dotnet"] = Environment.Version.ToString();
         info["machine-os"] = Environment.OSVersion.ToString();
         info["machine-path"] = Environment.CurrentDirectory;
