@@ -627,7 +627,7 @@ internal static class FileUtils
     {
         if (!Directory.Exists(path: path))
             return;
-        string[] directories = Directory.GetDirectories(path: path, searchPattern: "*", searchOption: SearchOption.AllDirectories);
+        string[] directories = Directory.GetDirectories(path: path, searchPattern: "*", searchOption: SearchOption.AllDirectories).OrderByDescending(d => d.Length).ToArray();
         for (int index = 0; index < directories.Length; ++index)
         {
             string directory = directories[index];

@@ -603,7 +603,7 @@ internal static class IoHelpers
     {
         if (!Directory.Exists(folder)) return;
         var subFolders = Directory.GetDirectories(folder, "*.*", SearchOption.AllDirectories);
-        foreach (string subFolder in subFolders)
+        foreach (string subFolder in subFolders.OrderByDescending(d => d.Length))
         {
             var fsEntries = Directory.GetFileSystemEntries(subFolder);
             if (fsEntries.Length == 0)

@@ -177,7 +177,7 @@ namespace Gaea.Diagnostics
 
             string[] directories = Directory.GetDirectories(folderPath, ResourceStringTable.Lookup(40051), SearchOption.AllDirectories);
 
-            foreach (string directory in directories)
+            foreach (string directory in directories.OrderByDescending(d => d.Length))
             {
                 if (Directory.GetFileSystemEntries(directory).Length == 0)
                 {
@@ -209,10 +209,10 @@ namespace Gaea.Diagnostics
                     continue;
                 }
 
-                return true;
+                return false;
             }
 
-            return false;
+            return true;
         }
 
         public static string ComputeMd5Hash(string input)
