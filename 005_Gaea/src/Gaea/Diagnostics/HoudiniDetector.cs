@@ -145,7 +145,7 @@ public static class HoudiniDetector
             )
             &&
             (
-                !registryKeyName.EndsWith("_Py3", StringComparison.OrdinalIgnoreCase) ||
+                !registryKeyName.EndsWith("_Py3", StringComparison.OrdinalIgnoreCase) &&
                 !displayName.EndsWith("_Py3", StringComparison.OrdinalIgnoreCase)
             );
     }
@@ -182,13 +182,17 @@ public static class HoudiniDetector
             return null;
 
         // Scans quoted segments from the last to the first and returns the first rooted one, so a
-        // trailing quoted path wins over the executable path.
+        // trailing quoted path wins over the executable path; an existing file, such as the
+        // uninstaller in bin, yields the install root as for the icon.
         for (int i = matches.Count - 1; i >= 0; i--)
         {
             string path = matches[i].Groups[1].Value.Trim();
 
             if (!Path.IsPathRooted(path))
                 continue;
+
+            if (File.Exists(path))
+                return NormalizeInstallPath(path);
 
             return path;
         }
