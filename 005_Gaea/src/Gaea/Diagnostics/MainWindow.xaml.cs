@@ -217,6 +217,7 @@ public partial class MainWindow : Window
         diagnostics.MessageReceived -= OnMessage;
         benchmark.ProgressChanged -= OnProgress;
         benchmark.MessageReceived -= OnMessage;
+        Gaea.Diagnostics.SYCL.Progress.ProgressUpdated -= OnRendererProgress;
         base.OnClosed(e);
     }
 
