@@ -107,8 +107,7 @@ public static class SideFxLabsDetector
             if (!File.Exists(jsonPath))
             {
                 // Used only when the exact manifest file is missing. It matches any SideFXLabs
-                // json file that shares the folder name's trailing digits, so a sibling package's
-                // manifest can be picked up.
+                // json file that contains the folder name's trailing version number, dots included.
                 string? fallback = FindCaseInsensitiveJsonFallback(packagesRoot, packageName);
                 if (fallback is not null)
                     jsonPath = fallback;
@@ -175,12 +174,12 @@ public static class SideFxLabsDetector
     }
 
     /// <summary>
-    /// Trailing digits only, e.g. "SideFXLabs20.5" gives "5" and "SideFXLabs205" gives "205"; a
-    /// name with no trailing digits gives null and disables the fallback.
+    /// Trailing version number with its dots, e.g. "SideFXLabs20.5" gives "20.5" and "SideFXLabs205"
+    /// gives "205"; a name with no trailing digits gives null and disables the fallback.
     /// </summary>
     private static string? ExtractVersionPrefix(string packageName)
     {
-        Match m = Regex.Match(packageName, @"\d+$");
+        Match m = Regex.Match(packageName, @"\d+(?:\.\d+)*$");
         return m.Success ? m.Value : null;
     }
 
