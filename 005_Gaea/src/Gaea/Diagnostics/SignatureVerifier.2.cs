@@ -76,7 +76,11 @@ namespace Gaea.Diagnostics
 
             ~WINTRUST_DATA()
             {
-                if (FileInfoPointer != IntPtr.Zero) Marshal.FreeCoTaskMem(FileInfoPointer);
+                if (FileInfoPointer != IntPtr.Zero)
+                {
+                    Marshal.DestroyStructure(FileInfoPointer, typeof(WINTRUST_FILE_INFO));
+                    Marshal.FreeCoTaskMem(FileInfoPointer);
+                }
             }
         }
 
