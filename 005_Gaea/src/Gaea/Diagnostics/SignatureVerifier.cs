@@ -71,7 +71,10 @@ public static class SignatureVerifier
 		~WINTRUST_DATA()
 		{
 			if (UnionFile != IntPtr.Zero)
+			{
+				Marshal.DestroyStructure<WINTRUST_FILE_INFO>(UnionFile);
 				Marshal.FreeCoTaskMem(UnionFile);
+			}
 		}
 	}
 	private static readonly Guid WINTRUST_ACTION_GENERIC_VERIFY_V2          = new Guid("{00AAC56B-CD44-11d0-8CC2-00C04FC295EE}");
