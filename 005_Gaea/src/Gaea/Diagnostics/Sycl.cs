@@ -564,6 +564,8 @@ namespace Gaea.Diagnostics
 			SyclQueueHandle syclQueue = null;
 			private SyclLibrary syclLibrary = null;
 
+			private string? requestedId;
+
 			private bool disposed = false;
 
 			private Device(DeviceInfo deviceInfo, SyclQueueHandle queue, SyclLibrary library)
@@ -626,18 +628,18 @@ namespace Gaea.Diagnostics
 							Log.Error($"Undefined error occurred with {device.DeviceInfo.DeviceName}+{device.DeviceInfo.BackendName}. Trying again.");
 							// For the cuda backend the device is disposed and activated again to
 							// rebuild its queue. The loop then moves on to the next id.
-							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(id); }
+							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(device.requestedId ?? id); }
 							break;
 						case NativeResult.InsufficientDeviceMemory:
 							Log.Warning($"SYCL kernel launch failed with {device.DeviceInfo.DeviceName}+{device.DeviceInfo.BackendName}, insufficient device memory. Trying the next device.");
 							break;
 						case NativeResult.DeviceMemoryAllocationFailed:
 							Log.Error($"Failed to allocate device memory for {device.DeviceInfo.DeviceName}+{device.DeviceInfo.BackendName}. Trying the next device.");
-							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(id); }
+							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(device.requestedId ?? id); }
 							break;
 						case NativeResult.BackendError:
 							Log.Error($"Backend error occurred with {device.DeviceInfo.DeviceName}+{device.DeviceInfo.BackendName}. Trying again.");
-							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(id); }
+							if (device.DeviceInfo.BackendName == "cuda") { TryDeactivate(id); TryActivate(device.requestedId ?? id); }
 							break;
 						case NativeResult.Success:
 						case NativeResult.Cancelled:
@@ -664,9 +666,9 @@ namespace Gaea.Diagnostics
 				// satisfies the request.
 				if (deviceId == "dll/AdaptiveCpp/cpu-no-cache" && activeDevices.Any(device => device.DeviceInfo.IsFallbackDevice)) { return true; }
 
-				// An already active id succeeds without creating a second queue. The lookups are
-				// null until the first device is added.
-				if ((devicesById is not null) && devicesById[deviceId].Any()) { return true; }
+				// An already active id, in its composite or its requested form, succeeds without
+				// creating a second queue. The lookups are null until the first device is added.
+				if (((devicesById is not null) && devicesById[deviceId].Any()) || activeDevices.Any(device => device.requestedId == deviceId)) { return true; }
 
 				string libraryPath;
 				if (deviceId == "dll/AdaptiveCpp/cpu-no-cache")
@@ -736,6 +738,7 @@ namespace Gaea.Diagnostics
 						// The Device takes ownership of the queue handle and holds a reference on
 						// the library until it is disposed.
 						Device device = new Device(adjustedInfo, queueHandle, lib);
+						device.requestedId = deviceId;
 						adddAsActive(device);
 						return true;
 					}
