@@ -732,7 +732,7 @@ namespace Gaea.Diagnostics
 							deviceName: tempInfo.DeviceName,
 							id: compositeId,
 							isFallbackDevice: isFallback,
-							requiresDriverUpdate: false
+							requiresDriverUpdate: tempInfo.RequiresDriverUpdate
 						);
 
 						// The Device takes ownership of the queue handle and holds a reference on

@@ -648,7 +648,7 @@ public static partial class Sycl
 
                     var isFallbackDevice = deviceId == FallbackCpuDeviceLibrary;
 
-                    var deviceInfo_managed = new DeviceInfo(libraryId, deviceInfo.DeviceType, deviceInfo.BackendName, deviceInfo.VendorName, deviceInfo.DeviceName, id, isFallbackDevice, false);
+                    var deviceInfo_managed = new DeviceInfo(libraryId, deviceInfo.DeviceType, deviceInfo.BackendName, deviceInfo.VendorName, deviceInfo.DeviceName, id, isFallbackDevice, deviceInfo.RequiresDriverUpdate);
                     
                     var device = new Device(deviceInfo_managed, syclQueue, syclLibrary);
 
