@@ -619,7 +619,7 @@ public static partial class Sycl
             // queue is disposed here because no Device takes ownership of it.
             bool TryCreateDevice(string libraryId, string pathOrLibraryName, string backendId)
             {
-                var syclLibrary = SyclLibrary.Load(pathOrLibraryName);
+                var syclLibrary = SyclLibrary.Load(pathOrLibraryName, forDevice: true);
                 
                 if(syclLibrary.isInvalid)
                 {
@@ -631,6 +631,9 @@ public static partial class Sycl
                 if ( syclQueue.IsInvalid)
                 {
                     syclQueue.Dispose();
+                    // No Device follows, so the Load's pending count is taken back here.
+                    syclLibrary.AddReference();
+                    syclLibrary.ReleaseReference();
                     return false;
                 }
 

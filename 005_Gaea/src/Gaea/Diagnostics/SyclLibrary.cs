@@ -21,6 +21,8 @@ public static partial class Sycl
         /// </summary>
         private static Dictionary<string, SyclLibrary> syclLibraries = new (20);
 
+        private static readonly object syclLibrariesLock = new ();
+
         #endregion
 
         #region  Library Related Fields
@@ -43,6 +45,12 @@ public static partial class Sycl
         /// Counts the live Device objects using this library; it is updated atomically.
         /// </summary>
         private int threadCount = 0;
+
+        /// <summary>
+        /// Counts Loads for a device that returned this library and whose AddReference has not yet
+        /// followed.
+        /// </summary>
+        private int pendingLoads = 0;
 
         private SyclLibrary(string pathOrDllNameString)
         {
@@ -85,42 +93,58 @@ public static partial class Sycl
             }
         }
 
-        public static SyclLibrary Load(string pathOrDllNameString)
+        public static SyclLibrary Load(string pathOrDllNameString, bool forDevice = false)
         {
-            if (!syclLibraries.TryGetValue(pathOrDllNameString, out var library))
+            lock (syclLibrariesLock)
             {
-                library = new SyclLibrary(pathOrDllNameString);
-
-                // Invalid libraries are returned but not cached, so each later Load of the same
-                // name retries the native load.
-                if (!library.isInvalid)
+                if (!syclLibraries.TryGetValue(pathOrDllNameString, out var library))
                 {
-                    syclLibraries.Add(pathOrDllNameString, library);
-                }
-            }
+                    library = new SyclLibrary(pathOrDllNameString);
 
-            return library;
+                    // Invalid libraries are returned but not cached, so each later Load of the same
+                    // name retries the native load.
+                    if (!library.isInvalid)
+                    {
+                        syclLibraries.Add(pathOrDllNameString, library);
+                    }
+                }
+
+                if (forDevice)
+                    library.pendingLoads++;
+
+                return library;
+            }
         }
 
         public void AddReference()
         {
-            Interlocked.Add(ref threadCount, 1);
+            lock (syclLibrariesLock)
+            {
+                if (pendingLoads > 0)
+                    pendingLoads--;
+
+                Interlocked.Add(ref threadCount, 1);
+            }
         }
         
         /// <summary>
-        /// Reaching zero frees the native library and removes the cache entry, so the next Load
+        /// Reaching zero while no Load awaits its AddReference frees the native library and
+        /// removes the cache entry, so the next Load
         /// builds a fresh instance. A library that never received a reference is never released
         /// here.
         /// </summary>
         public void ReleaseReference()
         {
-            var newValue = Interlocked.Add(ref threadCount, -1);
-
-            if (newValue == 0)
+            lock (syclLibrariesLock)
             {
-                Dispose();
-                
-                syclLibraries.Remove(pathOrDllNameString);
+                var newValue = Interlocked.Add(ref threadCount, -1);
+
+                if (newValue == 0 && pendingLoads == 0)
+                {
+                    Dispose();
+                    
+                    syclLibraries.Remove(pathOrDllNameString);
+                }
             }
         }
         
