@@ -127,9 +127,9 @@ public static class CrashCommentValidator
             return result;
         }
 
-        // Runs before the spam and entropy checks, so any text whose letters all fall outside
-        // ASCII a–z and A–Z returns 100 here, including Cyrillic spam phrases.
-        if (HasLetters(text) && HasNoLatinLetters(text))
+        // Skips spam and low-entropy text, so any other text whose letters all fall outside
+        // ASCII a–z and A–Z returns 100 here.
+        if (HasLetters(text) && HasNoLatinLetters(text) && !IsSpam(text) && !IsLowEntropyText(text))
         {
             result.Score = 100;
             result.Verdict = CommentVerdict.Accept;
@@ -137,10 +137,10 @@ public static class CrashCommentValidator
             return result;
         }
 
-        // Also runs before the spam check. A run of five identical characters, or two
+        // Also skips spam and low-entropy text. A run of five identical characters, or two
         // EmotionalNeighbors substrings, accepts the text. The substrings overlap, so the single
         // word "бля" already counts two hits ("бл" and "бля").
-        if (IsDirtyOrEmotionalContext(text))
+        if (!IsSpam(text) && !IsLowEntropyText(text) && IsDirtyOrEmotionalContext(text))
         {
             result.Score = 100;
             result.Verdict = CommentVerdict.Accept;
