@@ -161,6 +161,10 @@ public partial class MainWindow : Window
             // Exit code 0 means uploaded, 5 means cancelled or failed.
             Application.Current.Shutdown(uploaded ? 0 : 5);
          }
+         else if (uploaded)
+         {
+            Close();
+         }
       }
       else if (arguments.Contains("--benchmark", StringComparer.OrdinalIgnoreCase))
       {
@@ -528,7 +532,7 @@ public partial class MainWindow : Window
          // Zip up folder
          string settingsPath = Paths.Settings;
          // The timestamp is part of the file name, so each backup gets its own archive.
-         string backupPath = $"{Paths.Data}\\Settings-backup-{DateTime.Now:yyyy-MM-dd_hh-mm-ss}.zip";
+         string backupPath = $"{Paths.Data}\\Settings-backup-{DateTime.Now:yyyy-MM-dd_HH-mm-ss}.zip";
          // The backup is written before the delete, so if zipping throws the settings folder is
          // left untouched.
          ZipFile.CreateFromDirectory(settingsPath, backupPath, CompressionLevel.SmallestSize, false);
