@@ -74,7 +74,7 @@ namespace Gaea.Diagnostics
             Data = $"{Root}{ResourceStringTable.Lookup(33792)}";
             if (!IsWritableDirectory(Root))
             {
-                Data = Local;
+                Data = Local + Path.DirectorySeparatorChar;
             }
             Directory.CreateDirectory(Local);
             Directory.CreateDirectory(Data);

@@ -31,7 +31,7 @@ public static class Paths
         // below reads Data when it is accessed.
         if (IsDirectoryWritable(Root) == false)
         {
-            Data = Local;
+            Data = Local + @"\";
         }
         
         // Local is created even when Data stays under Root.
