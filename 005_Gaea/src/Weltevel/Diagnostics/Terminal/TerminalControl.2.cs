@@ -556,6 +556,10 @@ public partial class TerminalControl : UserControl
                 await ExecuteAsync(input).ConfigureAwait(true);
                 break;
 
+            case Key.LeftShift:
+            case Key.RightShift:
+                break;
+
             default:
                 // Any other key ends the current cycle, so the next Tab rebuilds candidates from
                 // the text as it is then.
@@ -655,7 +659,7 @@ public partial class TerminalControl : UserControl
         {
             // An exception from the extra source is swallowed and counts as no extra values, so
             // Tab never throws because of it.
-            extraValues = AdditionalAutocompleteSource?.Invoke() ?? [];
+            extraValues = AdditionalAutocompleteSource?.Invoke()?.ToArray() ?? [];
         }
         catch
         {
@@ -744,6 +748,11 @@ public partial class TerminalControl : UserControl
     private void ShowNextHistory()
     {
         if (history.Count == 0)
+        {
+            return;
+        }
+
+        if (historyIndex >= history.Count)
         {
             return;
         }

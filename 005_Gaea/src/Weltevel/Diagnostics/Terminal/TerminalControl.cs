@@ -815,7 +815,7 @@ public partial class TerminalControl : UserControl
         // A throwing provider only loses its own terms; command names are still offered.
         try
         {
-            additionalAutocompleteTerms = AdditionalAutocompleteSource?.Invoke() ?? [];
+            additionalAutocompleteTerms = AdditionalAutocompleteSource?.Invoke()?.ToArray() ?? [];
         }
         catch
         {
