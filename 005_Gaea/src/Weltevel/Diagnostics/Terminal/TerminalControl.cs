@@ -564,8 +564,8 @@ public partial class TerminalControl : UserControl
     }
 
     /// <summary>
-    /// Every branch resets the Tab cycle except Tab itself. Any edit or movement therefore starts a
-    /// fresh completion.
+    /// Every branch resets the Tab cycle except Tab and Shift. Any edit or movement therefore starts
+    /// a fresh completion.
     /// </summary>
     private async void CommandBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
@@ -607,6 +607,11 @@ public partial class TerminalControl : UserControl
                 CommandBox.Clear();
                 ResetAutocompleteState();
                 await ExecuteAsync(commandText);
+                break;
+
+            // Pressing Shift alone keeps the Tab cycle, so Shift+Tab can step back through it.
+            case Key.LeftShift:
+            case Key.RightShift:
                 break;
 
             default:
@@ -696,6 +701,11 @@ public partial class TerminalControl : UserControl
     private void NavigateHistory(int direction)
     {
         if (_commandHistory.Count == 0)
+        {
+            return;
+        }
+
+        if (direction > 0 && _historyIndex == _commandHistory.Count)
         {
             return;
         }
