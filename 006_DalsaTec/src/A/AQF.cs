@@ -620,7 +620,7 @@ namespace A {
                         best = 0f; 
                         int start = target - reach < 0 ? 0 : target - reach; 
                         end = target + reach < owner.size - 1 ? target + reach : owner.size - 1; 
-                        for(column = start; column < end; column += 1) { 
+                        for(column = start; column <= end; column += 1) { 
                             offset = owner.offsets[owner.size * row + column]; 
                             // Only offsets within the reach are followed, so `sourceRow` is taken
                             // from cells at most `reach` away.
