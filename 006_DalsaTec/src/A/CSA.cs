@@ -36,6 +36,7 @@ namespace A
 				magickImage2.Resize(1024, 1024);
 				CSA.SmallField = TVE.MS(magickImage2);
 			}
+			magickImage.Dispose();
 			if (QPE.J == Gaea.ApplicationMode.ErosionStudio)
 			{
 				CSA.M = new MagickImage("Resources\\Brushes\\b1.png", new MagickReadSettings(new PngReadDefines()));
