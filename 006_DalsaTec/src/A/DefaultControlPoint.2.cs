@@ -74,6 +74,7 @@ internal class DefaultControlPoint : UIElement{
 
         private void DefaultControlPoint_MouseLeave(object sender, MouseEventArgs e){
             isHovered = false;
+            InvalidateVisual();
         }
 
         private void DefaultControlPoint_MouseEnter(object sender, MouseEventArgs e){
@@ -81,6 +82,7 @@ internal class DefaultControlPoint : UIElement{
             // it.
             if (!isDragging)
                 isHovered = true;
+            InvalidateVisual();
         }
 
 
