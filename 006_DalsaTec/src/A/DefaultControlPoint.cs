@@ -101,22 +101,29 @@ namespace A
             NC();
             MouseEnter += DefaultControlPoint_MouseEnter;
             MouseLeave += DefaultControlPoint_MouseLeave;
+            MouseDown += (s, e) => { isMouseDown = true; InvalidateVisual(); };
+            MouseUp += (s, e) => { isMouseDown = false; InvalidateVisual(); };
         }
 
         /// <summary>
-        /// These handlers replace the resting brush and pen, so after the first hover the colours
-        /// set in NC are gone.
+        /// These handlers track the hover state; leaving restores the resting brush and pen set
+        /// in NC.
         /// </summary>
         private void DefaultControlPoint_MouseLeave(object sender, MouseEventArgs e)
         {
-            defaultControlPointFilledBrush = bc.ConvertFromString("#ff88aa55") as Brush;
-            defaultControlPointPen = new Pen(bc.ConvertFromString("#ff8868aa") as Brush, 1);
+            defaultControlPointFilledBrush = bc.ConvertFromString("#ff447700") as Brush;
+            defaultControlPointPen = new Pen(bc.ConvertFromString("#ff225500") as Brush, pointRadius);
+            isMouseOver = false;
+            isMouseDown = false;
+            InvalidateVisual();
         }
 
         private void DefaultControlPoint_MouseEnter(object sender, MouseEventArgs e)
         {
             defaultControlPointFilledBrush = bc.ConvertFromString("#ffdad5a0") as Brush;
             defaultControlPointPen = new Pen(bc.ConvertFromString("#ffb0bfa0") as Brush, 4);
+            isMouseOver = true;
+            InvalidateVisual();
         }
 
         internal Size ActualAreaSize { get; private set; }
@@ -175,8 +182,9 @@ namespace A
         /// </summary>
         internal void UpdatePointFromPosition()
         {
-            point.X = (float)Translate.X;
-            point.Y = (float)Translate.Y;
+            CurvePoint value = ControlValue;
+            point.X = value.X;
+            point.Y = value.Y;
         }
 
         /// <summary>
@@ -223,8 +231,8 @@ namespace A
         {
             // X takes off the render offset and divides by width - 1; Y is flipped so the bottom
             // of the area maps to 1. Example: area 101 x 101, point (47, 47), offset -3: X = 50 /
-            // 100 = 0.5, Y = (101 - 50) / 100 = 0.51. A width or height of 1 divides by zero.
-            return new CurvePoint((float)(((float)cp.X - RenderOffset.X) / (float)(area.Width - 1)), (float)(area.Height - (cp.Y - RenderOffset.Y)) / (float)(area.Height - 1));
+            // 100 = 0.5, Y = (100 - 50) / 100 = 0.5. A width or height of 1 divides by zero.
+            return new CurvePoint((float)(((float)cp.X - RenderOffset.X) / (float)(area.Width - 1)), (float)(area.Height - 1 - (cp.Y - RenderOffset.Y)) / (float)(area.Height - 1));
         }
 
         internal static Size WithPointSize(in Size cp)
