@@ -375,10 +375,9 @@ namespace A
                     {
                         for (var ii = 0; ii < heightmap.Width; ii++)
                         {
-                            // The source index is the row times the image height plus the column,
-                            // which equals the usual row-major offset only because heightmaps here
-                            // are square.
-                            pixels[ii, i] = centerPixels[i * heightmap.Height + ii];
+                            // The source index is the row times the image width plus the column,
+                            // which is the usual row-major offset.
+                            pixels[ii, i] = centerPixels[i * heightmap.Width + ii];
                         }
                     });
                 return pixels;
@@ -1037,9 +1036,8 @@ namespace A
                     {
                         for (var j = 0; j < image.Width; j++)
                         {
-                            // Values are written at i * height + j. This equals the row-major
-                            // offset only when the grid is square.
-                            data[i * image.Height + j] = grid[i, j];
+                            // Values are written at i * width + j, the row-major offset.
+                            data[i * image.Width + j] = grid[i, j];
                         }
                     });
 
@@ -1312,16 +1310,14 @@ namespace A
                 // mirror the rows horizontally
                 width = input.GetLength(0);
                 height = input.GetLength(1);
-                // Only even rows are rewritten. Reads come from the clone, so values already
+                // Every row is rewritten. Reads come from the clone, so values already
                 // overwritten in this pass are never read back.
-                for (y = 0; y < height; y += 2)
+                for (y = 0; y < height; y++)
                 for (x = 0; x < width; x++)
                     try
                     {
-                        // At x = 0 the source index equals width and throws. That exception is
-                        // swallowed, so column 0 keeps its value and the other cells take their
-                        // mirrored source.
-                        input[x, y] = backupInput[width - x, y];
+                        // Each cell takes its mirrored source from the clone.
+                        input[x, y] = backupInput[width - 1 - x, y];
                     }
                     catch (System.IndexOutOfRangeException)
                     {
@@ -1344,9 +1340,9 @@ namespace A
             try
             {
                 length = input.Length;
-                // The output is three times the input length. Only the first three values per
-                // input pixel of four are filled by the loop.
-                output = ArrayAllocator.Create(length * 3);
+                // The output holds three values for each input pixel of four, all filled by the
+                // loop.
+                output = ArrayAllocator.Create((length + 3) / 4 * 3);
                 o = 0;
                 i = 0;
                 // write input data to output with rgb
