@@ -36,7 +36,7 @@ namespace A
 
 		internal delegate void LayerProgressHandler(string layer, int p);
 
-		private readonly Lazy<EngineSession> instance = new Lazy<EngineSession>(() => new EngineSession());
+		private static readonly Lazy<EngineSession> instance = new Lazy<EngineSession>(() => new EngineSession());
 
 		private static Logger Log;
 
@@ -301,14 +301,13 @@ namespace A
 				if (QFU.D())
 				{
 					RSU.D("PROGRESS:" + progress);
-					lastProgress = DateTime.Now;
 				}
 				if (RNF.hs == EnumProgressType.Node)
 				{
-					// In Node mode, listeners get at most one update per 1000 ms, and the update
-					// carries the current layer's name, or null when no layer is current. The cast
-					// truncates, so 99.9 becomes 99 and -1 stays -1.
-					if ((timeSpan = (now = DateTime.Now).Subtract(lastProgress)).TotalMilliseconds > 1000)
+					// In Node mode, listeners get at most one update per 1000 ms, or a reset (-1) at
+					// once, and the update carries the current layer's name, or null when no layer is
+					// current. The cast truncates, so 99.9 becomes 99 and -1 stays -1.
+					if (progress == -1.0 || (timeSpan = (now = DateTime.Now).Subtract(lastProgress)).TotalMilliseconds > 1000)
 					{
 						LayerBase layer = UOU.D().mv;
 						OnLayerProgress((layer != null) ? WNU.O(layer) : null, (int)progress);
@@ -484,9 +483,9 @@ namespace A
 					XOU.D(YOU.D()).Insert(index + 1, layer);
 					try
 					{
-						if (link && XOU.D(YOU.D()).Count > index + 1)
+						if (link && XOU.D(YOU.D()).Count > index + 2)
 						{
-							item = XOU.D(YOU.D())[index + 1];
+							item = XOU.D(YOU.D())[index + 2];
 							if (KUU.D(item) != 0)
 							{
 								LinkMask(item, layer);
