@@ -212,8 +212,8 @@ namespace A
 
         /// <summary>
         /// b is an exposure multiplier applied after the blend. Channels at or below 0.5 keep their
-        /// value. Above 0.5, a channel becomes tanh((m - 0.5) / 0.5) * 0.5; for example, m = 1
-        /// gives tanh(1) * 0.5 ≈ 0.38.
+        /// value. Above 0.5, a channel becomes 0.5 + tanh((m - 0.5) / 0.5) * 0.5; for example, m = 1
+        /// gives 0.5 + tanh(1) * 0.5 ≈ 0.88.
         /// </summary>
         public static Vector3 U(Vector3 a, float b)
         {
@@ -231,15 +231,15 @@ namespace A
                 curve = mixed;
                 if (mixed.X > threshold)
                 {
-                    curve.X = (float)Math.Tanh((mixed.X - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
+                    curve.X = threshold + (float)Math.Tanh((mixed.X - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
                 }
                 if (mixed.Y > threshold)
                 {
-                    curve.Y = (float)Math.Tanh((mixed.Y - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
+                    curve.Y = threshold + (float)Math.Tanh((mixed.Y - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
                 }
                 if (mixed.Z > threshold)
                 {
-                    curve.Z = (float)Math.Tanh((mixed.Z - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
+                    curve.Z = threshold + (float)Math.Tanh((mixed.Z - threshold) / ((1.0f - threshold))) * ((1.0f - threshold));
                 }
                 // A channel that is zero after the blend divides zero by zero here.
                 curve /= mixed;
