@@ -127,7 +127,7 @@ namespace A
             try
             {
                 ret = stream.Read(buffer, offset, count);
-                for (i = 0; i < count; i++)
+                for (i = 0; i < ret; i++)
                     buffer[offset + i] = (byte)~buffer[offset + i];
                 return ret;
             }
@@ -169,9 +169,10 @@ namespace A
             int i = default;
             try
             {
+                byte[] inverted = new byte[count];
                 for (i = 0; i < count; i++)
-                    buffer[offset + i] = (byte)~buffer[offset + i];
-                stream.Write(buffer, offset, count);
+                    inverted[i] = (byte)~buffer[offset + i];
+                stream.Write(inverted, 0, count);
             }
             catch (Exception ex)
             {
