@@ -64,7 +64,7 @@ namespace A
 		internal byte[] TC()
 		{
 			byte[] modulusBytes = S.KE();
-			byte[] exponentBytes = E.KE();
+			byte[] exponentBytes = publicExponent.KE();
 			byte[] blob = new byte[7 + modulusBytes.Length + exponentBytes.Length];
 			blob[0] = 0;
 			byte[] length = BitConverter.GetBytes((short)q.LC);
@@ -79,8 +79,8 @@ namespace A
 		{
 			int offset = 3;
 			byte[] modulusBytes = OVA.SC(blob, ref offset);
-			byte[] publicExponentBytes = OVA.SC(blob, ref offset);
 			byte[] privateExponentBytes = OVA.SC(blob, ref offset);
+			byte[] publicExponentBytes = OVA.SC(blob, ref offset);
 			byte[] pBytes = OVA.SC(blob, ref offset);
 			byte[] qBytes = OVA.SC(blob, ref offset);
 			byte[] dPBytes = OVA.SC(blob, ref offset);
