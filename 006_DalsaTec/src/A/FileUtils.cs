@@ -72,13 +72,14 @@ namespace A
         {
             try
             {
-                using FileStream fs = new FileStream(fileName, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.ReadWrite);
+                using FileStream fs = new FileStream(fileName, FileMode.Create, FileAccess.ReadWrite, FileShare.ReadWrite);
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Serialize(fs, obList);
             }
             catch (Exception ex)
             {
                 logger.Error(ex.ToString);
+                throw;
             }
         }
         internal static string GetFreeFileName(string fileName)
@@ -86,8 +87,9 @@ namespace A
             if (File.Exists(fileName))
             {
                 string ext = Path.GetExtension(fileName);
-                int i;
-                if (int.TryParse(fileName.Substring(fileName.Length - 3), out i))
+                fileName = fileName.Substring(0, fileName.Length - ext.Length);
+                int i = 0;
+                if (fileName.Length >= 3 && int.TryParse(fileName.Substring(fileName.Length - 3), out i))
                 {
                     fileName = fileName.Substring(0, fileName.Length - 3);
                 }
@@ -97,7 +99,7 @@ namespace A
                     i++;
                     freeName = fileName + i.ToString("000");
                 }
-                return freeName;
+                return freeName + ext;
             }
             else
             {
@@ -222,6 +224,7 @@ namespace A
             catch (Exception ex)
             {
                 logger.Error(ex.ToString);
+                throw;
             }
         }
         internal static object ReadXML(Type type, string fileName, Type[] customTypes, bool gzip)
@@ -293,7 +296,7 @@ namespace A
 
         internal static object ReadBinary(Type type, string fileName)
         {
-            FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             XmlSerializer deserializer = new XmlSerializer(type);
             object o = deserializer.Deserialize(fs);
             fs.Close();
@@ -324,9 +327,9 @@ namespace A
             {
                 foreach (string d in Directory.GetDirectories(Dir, "*.*", so))
                 {
-                    if (Directory.GetFiles(d, "*.*", SearchOption.AllDirectories).Length == 0)
+                    if (Directory.Exists(d) && Directory.GetFiles(d, "*.*", SearchOption.AllDirectories).Length == 0)
                     {
-                        Directory.Delete(d);
+                        Directory.Delete(d, true);
                     }
                 }
             }
@@ -412,6 +415,7 @@ namespace A
             {
                 logger.Info("Cannot write file " + fullfilename);
                 logger.Error(ex);
+                throw;
             }
         }
         #endregion
@@ -464,7 +468,7 @@ namespace A
         }
         internal static float[] ReadData(string filename)
         {
-            using BinaryReader b = new BinaryReader(System.IO.File.Open(filename, FileMode.Open));
+            using BinaryReader b = new BinaryReader(System.IO.File.Open(filename, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
             float[] hm;
             if (filename.EndsWith(".r32"))
             {
