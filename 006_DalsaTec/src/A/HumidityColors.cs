@@ -266,13 +266,13 @@ namespace A
                     mHUt = a * -(mHUt * (1 - mHUt));
                     mHUt += 0.5f;
 
-                    if (mHUt > 0.95f)
-                    {
-                        primary.SetPixels((x, y) => TropicalSeasonalForest);
-                    }
-                    else if (mHUt == 1)
+                    if (mHUt == 1)
                     {
                         primary.SetPixels((x, y) => TropicalRainForest);
+                    }
+                    else if (mHUt > 0.95f)
+                    {
+                        primary.SetPixels((x, y) => TropicalSeasonalForest);
                     }
                     else
                     {
