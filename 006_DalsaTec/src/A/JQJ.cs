@@ -634,8 +634,8 @@ namespace A
                     {
                         end = x + Radius < Owner.side - 1 ? x + Radius : Owner.side - 1;
                         step = start;
-                        // The loop stops before end, so the cell at x + Radius is never sampled.
-                        for (; step < end; step++)
+                        // The loop includes end, so the cell at x + Radius is sampled.
+                        for (; step <= end; step++)
                         {
                             offset = Owner.offsets[Owner.side * row + step];
                             // Candidates whose stored row offset lies outside the radius are
