@@ -279,7 +279,7 @@ namespace A
                                 wsum += pixlstep * fade;
                                 last = p;
                                 float lastlen = si;
-                                si += pixscale * pixlstep / (flen * norm);
+                                si += pixscale * pixlstep / ((flen + 1f) * norm);
                                 if (si >= len)
                                 {
                                     // Same trimming as in the forward trace, written as 1 -
@@ -558,7 +558,7 @@ namespace A
                             }
                             n += (int)pp.Border;
                         }
-                        if (!outside)
+                        if (!outside && len > 0f)
                         {
                             float frac = (len - (n - (int)pp.Border)) / pp.Border;
                             float pixlstep = pp.Border;
