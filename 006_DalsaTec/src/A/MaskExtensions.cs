@@ -33,14 +33,15 @@ namespace A
 		{
 			MaskExtensions.UShortRowAllocator allocator = new MaskExtensions.UShortRowAllocator();
 			// The allocator receives the caller's array but replaces it with a new one of height
-			// rows; rows are then filled in parallel, one row per index, so the caller's array is
-			// never the one filled.
+			// rows; rows are then filled in parallel, one row per index, and copied back into the
+			// caller's array.
 			allocator.rows = rows;
 			allocator.width = width;
 			allocator.rows = QIB.D(height);
 			// Parallel.For runs AllocateRow once per row index; each call writes a distinct slot,
 			// so no locking is needed.
 			Parallel.For(KYU.D(84164), height, MOU.D(KYU.D(84168)), new Action<int>(allocator.AllocateRow));
+			Array.Copy(allocator.rows, rows, height);
 		}
 
 		internal static void AllocateRows(this bool[][] rows, int width, int height)
@@ -49,9 +50,10 @@ namespace A
 			allocator.rows = rows;
 			allocator.width = width;
 			// Same pattern as the ushort overload: a fresh array of height rows replaces the one
-			// passed in before the rows are filled.
+			// passed in before the rows are filled, then the rows are copied back.
 			allocator.rows = JIB.D(height);
 			Parallel.For(KYU.D(84172), height, MOU.D(KYU.D(84176)), new Action<int>(allocator.AllocateRow));
+			Array.Copy(allocator.rows, rows, height);
 		}
 
 		/// <summary>
