@@ -74,7 +74,7 @@ namespace A
                                 iLGenerator.Emit(OpCodes.Ldarg_S, (byte)index);
                         iLGenerator.Emit(field.IsFamilyOrAssembly ? OpCodes.Callvirt : OpCodes.Call, methodInfo);
                         iLGenerator.Emit(OpCodes.Ret);
-                        value = dynamicMethod.CreateDelegate(type);
+                        value = dynamicMethod.CreateDelegate(field.FieldType);
                     }
                     field.SetValue(null, value);
                 }
