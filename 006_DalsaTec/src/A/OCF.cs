@@ -617,8 +617,8 @@ namespace A
                     // brightness-weighted mean. For pixels 1 and 3 it is (1 + 9) / (1 + 3) = 2.5,
                     // not 2. The scale maps that mean to a fixed target. When glossy is off, both
                     // glossy sums stay zero.
-                    normalize.scale = (float)(KYU.dle(13388) / (sumSquares / sum));
-                    normalize.glossyScale = (float)(KYU.dle(13396) / (glossySumSquares / glossySum));
+                    normalize.scale = sum != 0 ? (float)(KYU.dle(13388) / (sumSquares / sum)) : 1f;
+                    normalize.glossyScale = glossySum != 0 ? (float)(KYU.dle(13396) / (glossySumSquares / glossySum)) : 1f;
 
                     Parallel.For(0, size, normalize.Row);
                 }
@@ -809,17 +809,17 @@ namespace A
                 down += KYU.D(13684);
             }
 
-            progress.AddTotal(MCU.D(KYU.D(13688)));
+            progress.Advance(MCU.D(KYU.D(13688)));
 
             job.step = new Fixed(step);
             heightMap = job.level.ym;
             normals = ComputeNormals(heightMap);
             fixedSize = MCU.D(size);
 
-            progress.AddTotal(MCU.D(KYU.D(13692)));
+            progress.Advance(MCU.D(KYU.D(13692)));
             Parallel.For(0, size, job.CopyNormalZ);
 
-            progress.AddTotal(MCU.D(KYU.D(13700)));
+            progress.Advance(MCU.D(KYU.D(13700)));
 
             SkyVisibility = IVB.D(size * size);
             heightScale = DNU.D(WDU.D(YOU.D())) / (QOU.D(WDU.D(YOU.D())) * size);
@@ -831,7 +831,7 @@ namespace A
             Parallel.For(0, count, job.Trace);
             Parallel.For(0, hits.Length, job.Normalize);
 
-            progress.AddTotal(MCU.D(KYU.D(13724)));
+            progress.Advance(MCU.D(KYU.D(13724)));
 
             // Both of the coarsest level's result slots are filled before expansion, because the
             // expansion reads them when joining the levels back up.
@@ -848,7 +848,7 @@ namespace A
                 up += KYU.D(13736);
             }
 
-            progress.AddTotal(MCU.D(KYU.D(13740)));
+            progress.Advance(MCU.D(KYU.D(13740)));
 
             heightMap = fullHeights;
             normals = fullNormals;

@@ -1685,9 +1685,9 @@ namespace A
 					}
 				}
 				// Exposure maps the luminance-weighted mean (Σl²/Σl) to 0.45. If every pixel is
-				// black this divides 0 by 0, and the scale becomes NaN.
-				exposureJob.Scale = (float)(0.45 / (luminanceSquares / luminanceSum));
-				exposureJob.SpecularScale = (float)(0.45 / (specularSquares / specularSum));
+				// black the sum is 0, and the scale stays 1.
+				exposureJob.Scale = luminanceSum != 0 ? (float)(0.45 / (luminanceSquares / luminanceSum)) : 1f;
+				exposureJob.SpecularScale = specularSum != 0 ? (float)(0.45 / (specularSquares / specularSum)) : 1f;
 				Parallel.For(0, IYQ.O(this), new Action<int>(exposureJob.ApplyRow));
 			}
 			progress.Finish();
