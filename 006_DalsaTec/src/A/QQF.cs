@@ -378,7 +378,7 @@ namespace A
                 }
                 else
                 {
-                    fraction = left.Position;
+                    fraction = KYU.dld(7852);
                 }
                 return settings.CellSize * (left.Height + (right.Height - left.Height) * fraction);
             }
