@@ -192,7 +192,7 @@ public class RQE
         Dictionary<int, string> dictionary2 = dictionary;
         // Replaces every "<number>.dds" reference with the named variant, keeping the ".dds"
         // extension.
-        foreach (KeyValuePair<int, string> item in dictionary2)
+        foreach (KeyValuePair<int, string> item in dictionary2.OrderByDescending(p => p.Key))
         {
             string text3 = item.Key.ToString();
             string textToFind = text3 + ".dds";
@@ -394,7 +394,7 @@ public class RQE
             {
                 // Only the 256 x 256 area at the top-left corner is read and processed.
                 float[] pixelsUnsafeInternal = pixels.GetArea(0, 0, 256, 256);
-                A.BV0.BW0IOC(pixelsUnsafeInternal);
+                pixels.SetArea(0, 0, 256, 256, A.BV0.BW0IOC(pixelsUnsafeInternal));
             }
     }
 
@@ -502,7 +502,7 @@ public class RQE
             {
                 for (int S2 = 0; S2 < num; S2++)
                 {
-                    array[C * num + S2] = S[C, S2];
+                    array[C * num + S2] = S[M ? num - 1 - C : C, S2];
                 }
             }
     }
