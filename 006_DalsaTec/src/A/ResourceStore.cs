@@ -189,7 +189,7 @@ namespace A
 					}
 					else
 					{
-						using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite))
+						using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
 						{
 							new BinaryFormatter().Serialize(fileStream, this.resources);
 							RGW.J(VMJ.J(), true);
