@@ -98,7 +98,14 @@ namespace A
 			while (position < data.Length)
 			{
 				int length = System.Math.Min(blockSize, data.Length - position);
-				output.AddRange(cipher.D(data, position, length));
+				byte[] block = cipher.D(data, position, length);
+				// Each block but the last held a whole block of plain data, so the zeros it began
+				// with are put back.
+				if (position + blockSize < data.Length && block.Length < cipher.I())
+				{
+					output.AddRange(new byte[cipher.I() - block.Length]);
+				}
+				output.AddRange(block);
 				position += blockSize;
 			}
 			return (byte[])output.ToArray(typeof(byte));

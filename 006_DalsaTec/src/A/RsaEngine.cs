@@ -105,7 +105,14 @@ namespace A
 			while (offset < data.Length)
 			{
 				int length = Math.Min(blockSize, (data.Length - offset));
-				output.AddRange(engine.ProcessBlock(data, offset, length));
+				byte[] block = engine.ProcessBlock(data, offset, length);
+				// Each block but the last held a whole block of plain data, so the zeros it began
+				// with are put back.
+				if (offset + blockSize < data.Length && block.Length < engine.GetOutputBlockSize())
+				{
+					output.AddRange(new byte[engine.GetOutputBlockSize() - block.Length]);
+				}
+				output.AddRange(block);
 				offset += blockSize;
 			}
 
