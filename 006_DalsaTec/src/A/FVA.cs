@@ -185,7 +185,7 @@ namespace A
 				position += halfLength;
 
 				var privateExponent = new byte[modulusLength];
-				if (position + modulusLength + offset <= blob.Length)
+				if (position + modulusLength <= blob.Length)
 				{
 					Buffer.BlockCopy(blob, position, privateExponent, 0, modulusLength);
 					Array.Reverse(privateExponent);

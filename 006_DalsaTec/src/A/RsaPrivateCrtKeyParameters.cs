@@ -53,7 +53,7 @@ namespace A
 		internal byte[] ToPublicBlob()
 		{
 			byte[] modulusBytes = modulus.BJ();
-			byte[] exponentBytes = exponent.BJ();
+			byte[] exponentBytes = publicExponent.BJ();
 
 			byte[] blob = new byte[3 + 2 + 2 + modulusBytes.Length + exponentBytes.Length];
 			blob[0] = 0;
@@ -69,14 +69,14 @@ namespace A
 		{
 			int index = 3;
 			byte[] modulus = RsaKeyParameters.ReadBlock(blob, ref index);
+			byte[] d = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] exponent = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] p = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] q = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] pExponent = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] qExponent = RsaKeyParameters.ReadBlock(blob, ref index);
 			byte[] inverseQ = RsaKeyParameters.ReadBlock(blob, ref index);
-			byte[] d = RsaKeyParameters.ReadBlock(blob, ref index);
-			return new RsaPrivateCrtKeyParameters(new AFJ(1, modulus), new AFJ(1, exponent), new AFJ(1, p), new AFJ(1, q), new AFJ(1, pExponent), new AFJ(1, qExponent), new AFJ(1, inverseQ), new AFJ(1, d));
+			return new RsaPrivateCrtKeyParameters(new AFJ(1, modulus), new AFJ(1, exponent), new AFJ(1, d), new AFJ(1, p), new AFJ(1, q), new AFJ(1, pExponent), new AFJ(1, qExponent), new AFJ(1, inverseQ));
 		}
 
 		private static int ToInt32(byte[] buffer, int offset)
@@ -167,7 +167,7 @@ namespace A
 				position += halfLength;
 
 				byte[] privateExponent = new byte[byteLength];
-				if ((position + byteLength + offset) <= blob.Length)
+				if ((position + byteLength) <= blob.Length)
 				{
 					Buffer.BlockCopy(blob, position, privateExponent, 0, byteLength);
 					Array.Reverse(privateExponent);
