@@ -80,13 +80,13 @@ namespace A
 			byte[] array = default(byte[]);
 			try
 			{
-				this.loaded = true;
 				array = this.store.VD();
 				// Null or empty stored data leaves the table as it is.
 				if (array != null && array.Length > 0)
 				{
 					this.Deserialize(array);
 				}
+				this.loaded = true;
 			}
 			catch (Exception ex)
 			{
@@ -229,7 +229,7 @@ namespace A
 					separator = text.IndexOf('`', position);
 					if (separator == -1)
 					{
-						value = text.Substring(position, text.Length - position);
+						value = text.Substring(start, text.Length - start);
 						value = OGF.E(value);
 						result.Add(value);
 						break;
