@@ -178,11 +178,12 @@ namespace A
 			{
 				return;
 			}
+			List<IResource> snapshot = new List<IResource>(this.resources);
 			Task.Run(delegate()
 			{
 				try
 				{
-					if (this.resources.Count == 0)
+					if (snapshot.Count == 0)
 					{
 						File.Delete(path);
 						RGW.J(VMJ.J(), false);
@@ -191,7 +192,7 @@ namespace A
 					{
 						using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
 						{
-							new BinaryFormatter().Serialize(fileStream, this.resources);
+							new BinaryFormatter().Serialize(fileStream, snapshot);
 							RGW.J(VMJ.J(), true);
 						}
 					}

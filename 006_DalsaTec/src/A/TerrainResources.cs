@@ -338,11 +338,12 @@ namespace A
 				{
 					return;
 				}
+				List<IResource> snapshot = new List<IResource>(this.Resources);
 				Task.Run((Action)delegate
 				{
 					try
 					{
-						if (this.Resources.Count == 0)
+						if (snapshot.Count == 0)
 						{
 							File.Delete(path);
 							AppManagerService.D(Services.Get).AutoSave();
@@ -351,7 +352,7 @@ namespace A
 						{
 							using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Write))
 							{
-								new BinaryFormatter().Serialize(fileStream, this.Resources);
+								new BinaryFormatter().Serialize(fileStream, snapshot);
 								AppManagerService.D(Services.Get).AutoSave();
 							}
 						}
