@@ -119,17 +119,17 @@ namespace A {
 			// only above it.
 			if (vector.X > shoulder)
 			{
-				// The tail above the shoulder is squeezed by tanh, so its output stays under 0.5.
-				// Example: 1.0 becomes tanh(1) × 0.5 ≈ 0.38.
-				vector2.X = (float)System.Math.Tanh((double)((vector.X - shoulder) / (1f - shoulder))) * (1f - shoulder);
+				// The tail above the shoulder is squeezed by tanh and added to the shoulder, so its
+				// output stays under 1. Example: 1.0 becomes 0.5 + tanh(1) × 0.5 ≈ 0.88.
+				vector2.X = shoulder + (float)System.Math.Tanh((double)((vector.X - shoulder) / (1f - shoulder))) * (1f - shoulder);
 			}
 			if (vector.Y > shoulder)
 			{
-				vector2.Y = (float)System.Math.Tanh((double)((vector.Y - shoulder) / (1f - shoulder))) * (1f - shoulder);
+				vector2.Y = shoulder + (float)System.Math.Tanh((double)((vector.Y - shoulder) / (1f - shoulder))) * (1f - shoulder);
 			}
 			if (vector.Z > shoulder)
 			{
-				vector2.Z = (float)System.Math.Tanh((double)((vector.Z - shoulder) / (1f - shoulder))) * (1f - shoulder);
+				vector2.Z = shoulder + (float)System.Math.Tanh((double)((vector.Z - shoulder) / (1f - shoulder))) * (1f - shoulder);
 			}
 			// A channel that is zero after exposure divides by zero here.
 			vector2 /= vector;
