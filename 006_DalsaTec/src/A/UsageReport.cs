@@ -208,7 +208,7 @@ namespace A
         private float ConvertVersionToFloat(Version ver)
         {
             float iVer = ver.Major;
-            if (ver.Minor <= 10)
+            if (ver.Minor < 10)
             {
                 iVer += (float)ver.Minor / 10.0f;
             }
@@ -423,7 +423,10 @@ namespace A
         public bool SendReport(Stream s)
         {
             var reportData = new byte[s.Length];
-            if (s.Read(reportData, 0, reportData.Length) == reportData.Length)
+            int total = 0, n;
+            while (total < reportData.Length && (n = s.Read(reportData, total, reportData.Length - total)) > 0)
+                total += n;
+            if (total == reportData.Length)
                 return PostReport(reportData);
             return false;
         }
@@ -438,12 +441,13 @@ namespace A
             var files = Directory.GetFiles(pendingDirectory, "*" + reportExtension);
             foreach (var file in files)
             {
-                iError++;
                 if (SendReport(file))
                 {
                     iSent++;
                     File.Delete(file);
                 }
+                else
+                    iError++;
             }
         }
 
