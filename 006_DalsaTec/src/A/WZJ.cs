@@ -1532,6 +1532,7 @@ namespace A
 				sky /= brightest;
 			}
 			sky *= (float)Math.Exp(-0.055f * (1f / (sine + 0.12f * (float)Math.Exp(-11.0 * (double)sine))) + 0.005f - aerosolFactor * EWQ.J(this) * 2f);
+			skyTint = sky;
 			if (physicalSky)
 			{
 				UWQ.J(this, sunTransmittance);
@@ -1820,14 +1821,14 @@ namespace A
 				job.Level.U();
 				weight *= 0.25f;
 			}
-			progress.AddWork(JGQ.J(3));
+			progress.Advance(JGQ.J(3));
 			job.Weight = new Fixed(weight);
 			heightMap = job.Level.W;
 			normals = ComputeNormals(heightMap);
 			gridSize = JGQ.J(IYQ.O(this));
-			progress.AddWork(JGQ.J(1));
+			progress.Advance(JGQ.J(1));
 			Parallel.For(0, IYQ.O(this), new Action<int>(job.CopyNormalZ));
-			progress.AddWork(JGQ.J(2));
+			progress.Advance(JGQ.J(2));
 			W = new float[IYQ.O(this) * IYQ.O(this)];
 			heightScale = WMJ.J(GMJ.J(VMJ.J())) / (RMJ.J(GMJ.J(VMJ.J())) * (float)IYQ.O(this));
 			maxCoordinate = FQ(IYQ.O(this) - 1, 0f);
@@ -1836,7 +1837,7 @@ namespace A
 			job.Scale = 1f / ((float)sampleCount * 65536f);
 			Parallel.For(0, directionCount, new Action<int>(job.TraceDirection));
 			Parallel.For(0, hitCounts.Length, new Action<int>(job.Normalize));
-			progress.AddWork(JGQ.J(2));
+			progress.Advance(JGQ.J(2));
 			job.Level.S = W;
 			job.Level.O = job.Level.W;
 			// Walks back up the pyramid, doubling the resolution at each level, until W is back at
@@ -1847,7 +1848,7 @@ namespace A
 				job.Level.QY();
 				job.Level = job.Level.J;
 			}
-			progress.AddWork(JGQ.J(2));
+			progress.Advance(JGQ.J(2));
 			// Restores the full-resolution heights and normals that were swapped out for the
 			// coarse level.
 			heightMap = originalHeights;
