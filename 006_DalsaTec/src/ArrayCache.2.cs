@@ -55,14 +55,15 @@ internal class ArrayCache<T>
     {
         _cts ??= new CancellationTokenSource();
         var token = _cts.Token;
-        // Both thresholds are 10, so the approach notification fires early; WaitForFullGCApproach
-        // blocks this pool thread until then.
+        // Both thresholds are 10, so the approach notification fires early. The registration is
+        // process-wide, so the wait times out every 500 ms and the loop exits once the token is
+        // cancelled.
         GC.RegisterForFullGCNotification(10, 10);
         _gcTask = Task.Run(async () =>
         {
             while (!token.IsCancellationRequested)
             {
-                var result = GC.WaitForFullGCApproach();
+                var result = GC.WaitForFullGCApproach(500);
                 switch (result)
                 {
                     case GCNotificationStatus.Succeeded:
@@ -165,8 +166,8 @@ internal class ArrayCache<T>
         ];
 
         /// <summary>
-        /// Indexed by _scale: first expiry keeps the /2 count, second keeps the /20 count. A third
-        /// expiry would read index 2, beyond this array.
+        /// Indexed by _scale: first expiry keeps the /2 count, and every later expiry keeps the /20
+        /// count.
         /// </summary>
         private readonly int[] sizes =
             [((int)(ram / (ulong)size / (ulong)Marshal.SizeOf<T>() / 2)), ((int)(ram / (ulong)size / (ulong)Marshal.SizeOf<T>() / 20))];
@@ -220,7 +221,7 @@ internal class ArrayCache<T>
             if (_stack.Count == 0) return;
             if (currentTime > expiryTime)
             {
-                TrimArray(sizes[_scale]);
+                TrimArray(sizes[Math.Min(_scale, sizes.Length - 1)]);
                 _scale++;
                 expiryTime = currentTime + timers[_scale];
             }
