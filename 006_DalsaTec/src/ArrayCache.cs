@@ -219,11 +219,10 @@ internal class ArrayCache<T> : ITrimmable
 		{
 			bool lockTaken = false;
 
-			_tierRentedBytes += (ulong)(_tierSize * Unsafe.SizeOf<TItem>());
-			
 			try
 			{
 				_mafiaContainment.Enter(ref lockTaken);
+				_tierRentedBytes += (ulong)(_tierSize * Unsafe.SizeOf<TItem>());
 				// Prefer gear that was returned last, its most likely to be in cache
 				if (_stalestGear.Count > 0)
 				{
@@ -262,6 +261,35 @@ internal class ArrayCache<T> : ITrimmable
 				_tierRentedBytes -= (ulong)(_tierSize * Unsafe.SizeOf<TItem>());
 				
 				_tierPooledBytes += (ulong)(_tierSize * Unsafe.SizeOf<TItem>());
+
+				// Any Return restarts the purge schedule from its first step.
+				_purgeIndex = 0;
+				_lastEvent = DateTime.UtcNow + _waitPeriods[_purgeIndex];
+			}
+			finally
+			{
+				if (lockTaken)
+				{
+					_mafiaContainment.Exit();
+				}
+			}
+		}
+
+		internal void TrimExpired(DateTime now)
+		{
+			int purgeCount;
+			bool lockTaken = false;
+			try
+			{
+				_mafiaContainment.Enter(ref lockTaken);
+				if (_stalestGear.Count == 0) return;
+				if (now <= _lastEvent) return;
+
+				// The step that trims to 0 empties the strong stack, so later calls stop at the
+				// early return until a Return resets the index.
+				purgeCount = _purgeCounts[_purgeIndex];
+				_purgeIndex++;
+				_lastEvent = now + _waitPeriods[_purgeIndex];
 			}
 			finally
 			{
@@ -271,23 +299,7 @@ internal class ArrayCache<T> : ITrimmable
 				}
 			}
 
-			// Any Return restarts the purge schedule from its first step.
-			_purgeIndex = 0;
-			_lastEvent = DateTime.UtcNow + _waitPeriods[_purgeIndex];
-		}
-
-		internal void TrimExpired(DateTime now)
-		{
-			if (_stalestGear.Count == 0) return;
-			
-			if (now > _lastEvent)
-			{
-				// The step that trims to 0 empties the strong stack, so later calls stop at the
-				// early return until a Return resets the index.
-				Trim(_purgeCounts[_purgeIndex]);
-				_purgeIndex++;
-				_lastEvent = now + _waitPeriods[_purgeIndex];
-			}
+			Trim(purgeCount);
 		}
 
 		internal void Trim(TrimLevel level)
