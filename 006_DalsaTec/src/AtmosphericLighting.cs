@@ -1082,6 +1082,7 @@ internal class AtmosphericLighting
         // Ambient brightness depends on elevation through an air-mass style term and falls as
         // Altitude rises.
         vector8 *= MathF.Exp(ResourceArrays.GetSingle(158) * (ResourceArrays.GetSingle(1) / (num2 + ResourceArrays.GetSingle(159) * MathF.Exp(ResourceArrays.GetSingle(160) * num2))) + ResourceArrays.GetSingle(22) - ResourceArrays.GetSingle(57) * Altitude * ResourceArrays.GetSingle(0));
+        atmosphericAmbientColor = vector8 * ResourceArrays.GetSingle(2);
         // Atmospheric colors are computed and stored even when the model is off. This lets the
         // AtmosphericEnabled setter switch to them later without recomputing.
         if (atmosphericEnabled)
