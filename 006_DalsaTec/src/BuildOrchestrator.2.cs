@@ -308,7 +308,7 @@ internal static class BuildOrchestrator
         }
 
         // IsSaveEnabled is the test applied to every node here, before the problem is reported.
-        if (NodeQueries.NodeArray.All(x => NodeExtensions.IsSaveEnabled(x)))
+        if (!NodeQueries.NodeArray.Any(x => NodeExtensions.IsSaveEnabled(x)))
         {
             ReportExportProblem(LookupString(27998), notify);
         }
@@ -924,13 +924,17 @@ internal static class BuildOrchestrator
                 {
                     string file = string.Concat(TempDirectory, LookupString(10466), entry.Filename, LookupString(11951));
                     Map map = MapConversions.FromString(file, 0);
+                    if (ProjectSession.CurrentBuildDefinition.Tiles.FlipY)
+                    {
+                        map = MapExtensions.FlipVertically(map);
+                    }
                     tiles.Add(new TileVertexBorder.Tile(entry.Position.X, entry.Position.Y, map, file));
                 }
 
                 foreach ((Map map, TileVertexBorder.Tile tile) in TileVertexBorder.Expand(tiles, ProjectSession.CurrentBuildDefinition.Tiles.CountPerAxis, overlap))
                 {
-                    // The tiles were flipped when they were written, and the map returned by
-                    // Expand is flipped again before it is saved.
+                    // The tiles were flipped when they were written and are flipped back on load,
+                    // and the map returned by Expand is flipped again before it is saved.
                     if (ProjectSession.CurrentBuildDefinition.Tiles.FlipY)
                     {
                         MapExport.SaveGraw(tile.filename, MapExtensions.FlipVertically(map));
@@ -1541,11 +1545,12 @@ internal static class BuildOrchestrator
                 n.State = NodeState.Built;
                 buildResult = BuildResult.Completed;
                 ProgressTracker.SetProgress(ResourceArrays.GetSingle(11));
-                // If the node was removed from the graph during its build, the method returns at
-                // once and skips the finally-style events that follow the loop.
+                // If the node was removed from the graph during its build, the loop ends at once
+                // and the events that follow the loop report an invalid result.
                 if (!NodeQueries.NodeMap.ContainsKey(n.Id))
                 {
-                    return BuildResult.Invalid;
+                    buildResult = BuildResult.Invalid;
+                    break;
                 }
             }
             catch (OperationCanceledException)
@@ -1586,6 +1591,7 @@ internal static class BuildOrchestrator
                 {
                     Log.Error($"{n.Id}: {n.Name} failed: {x.Message}");
                     n.State = NodeState.Error;
+                    buildResult = BuildResult.Invalid;
                 }
                 else
                 {
@@ -1635,8 +1641,9 @@ internal static class BuildOrchestrator
     /// </summary>
     private static void ProceedBatchBuildOptimization()
     {
-        if (CurrentBuildNode != null)
-            CurrentBuildNode.BuildTime = stopwatch.ElapsedMilliseconds;
+        Node current = CurrentBuildNode;
+        if (current != null)
+            current.BuildTime = stopwatch.ElapsedMilliseconds;
     }
 
     /// <summary>
@@ -1649,8 +1656,8 @@ internal static class BuildOrchestrator
         string[] errors = n.CheckValidity();
         if (errors.Length != 0)
         {
-            // The template names two properties but only the node name is passed.
-            Log.Information("Node {node} has validation issues: {issues}", n.Name);
+            // The template names the node and its validation issues.
+            Log.Information("Node {node} has validation issues: {issues}", n.Name, errors);
             foreach (string e in errors)
             {
                 Log.Information<string, string>($"{n}{LookupString(16083)}{e}", n.Name, e);

@@ -1506,10 +1506,13 @@ internal static class BuildOrchestrator
                     n.State = NodeState.Built;
                     result = BuildResult.Success;
                     ProgressReporter.SetProgress(1f);
-                    // A node removed from GraphNodes.hby during its own build ends the whole walk
-                    // with Failed, and no NodeFinished is raised; the finally block still runs.
+                    // A node removed from GraphNodes.hby during its own build ends the walk with
+                    // Failed; the finally block runs and the events after the loop still follow.
                     if (!GraphNodes.hby.ContainsKey(n.Id))
-                        return BuildResult.Failed;
+                    {
+                        result = BuildResult.Failed;
+                        break;
+                    }
                 }
                 catch (OperationCanceledException)
                 {
@@ -1588,8 +1591,9 @@ internal static class BuildOrchestrator
     /// </summary>
     private static void UpdateBuildTime()
     {
-        if (nodeUnderConstruction != null)
-            nodeUnderConstruction.BuildTime = buildStopwatch.ElapsedMilliseconds;
+        var current = nodeUnderConstruction;
+        if (current != null)
+            current.BuildTime = buildStopwatch.ElapsedMilliseconds;
     }
 
     /// <summary>
