@@ -353,7 +353,7 @@ internal static class BuildOrchestrator
                 node.EnableSaveDefinition();
         }
 
-        if (GraphNodes.hbz.All(x => NodeExtensions.IsSaveEnabled(x)))
+        if (!GraphNodes.hbz.Any(x => NodeExtensions.IsSaveEnabled(x)))
             ReportOrThrow(StringTable.Lookup(26693), preClean);
 
         // Only Export builds are checked here: any node whose metadata requires baking and that is
@@ -744,7 +744,7 @@ internal static class BuildOrchestrator
                     if (!isTopEdge)
                     {
                         var neighbour = MapExtensions.LoadMap(BucketPath(name, bucket.Position.Top(), ""), 0);
-                        map = BlendSeam(bucket, Side.Bottom, map, neighbour);
+                        map = BlendSeam(bucket, Side.Top, map, neighbour);
                     }
 
                     ExportHelpers.SaveGraw(path, map);
@@ -941,6 +941,10 @@ internal static class BuildOrchestrator
                 {
                     var path = string.Concat(TempDirectory, StringTable.Lookup(23488), tile.FileName, StringTable.Lookup(23546));
                     var map = MapExtensions.LoadMap(path, 0);
+                    // Tiles were flipped when they were written; they are flipped back so Expand
+                    // joins them as they lie, and each result is flipped again before it is saved.
+                    if (EngineSession.CurrentBuildDefinition.Tiles.FlipY)
+                        map = MapFlip.byy(map);
                     tileReferences.Add(new TileVertexBorder.Tile(tile.Position.X, tile.Position.Y, map, path));
                 }
 
@@ -968,9 +972,9 @@ internal static class BuildOrchestrator
     {
         var tilesPath = OutputFolder;
 
-        // The total sums the number of port entries across the export sets, one per port; it does
-        // not count individual tiles.
-        var total = exportSets.Sum(a => a.TileMapsByPort.Values.Count);
+        // The total sums the tile entries of every port across the export sets, one per tile,
+        // matching the progress raised per tile.
+        var total = exportSets.Sum(a => a.TileMapsByPort.Values.Sum(v => v.Length));
 
         var progress = 1;
 
@@ -1436,13 +1440,13 @@ internal static class BuildOrchestrator
             {
                 case StateOverride.Bypassed:
                     result = BuildResult.CantBuild;
-                    node.State = NodeState.Stubbed;
+                    n.State = NodeState.Stubbed;
                     continue;
                 // Matches only when SkipFailedBuilds is false. Only Preview builds raise
                 // NodeFinished here; other modes move on silently.
                 case StateOverride.Baked when !SkipFailedBuilds:
                     result = BuildResult.Bypassed;
-                    node.State = NodeState.Bypassed;
+                    n.State = NodeState.Bypassed;
                     if (EngineSession.CurrentBuildMode != BuildMode.Preview)
                         continue;
                     RaiseNodeFinished(n, result, CurrentContext);
@@ -1548,6 +1552,7 @@ internal static class BuildOrchestrator
                     {
                         Log.Error($"{n.Id}{StringTable.Lookup(9354)}{n.Name}{StringTable.Lookup(10170)}{ex.Message}");
                         n.State = NodeState.Error;
+                        result = BuildResult.Failed;
                     }
                     else
                         result = BuildResult.Failed;
