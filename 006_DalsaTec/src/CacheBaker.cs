@@ -269,7 +269,7 @@ internal static class CacheBaker
     internal static void RunBakeQueue(bool bakeAll = false)
     {
         ProgressReporter.SetStatus(StringTable.Lookup(11392));
-        Task.Delay(NumericConstants.gnd(8));
+        Task.Delay(NumericConstants.gnd(8)).Wait();
         Log.Information(StringTable.Lookup(11464));
 
         // The total is counted up front so the status shows a fixed total. current is incremented
@@ -500,7 +500,7 @@ internal static class CacheBaker
         {
             var cache = EngineSession.FindPrimaryCache(node.Id, port.Name);
 
-            if (cache.State != default)
+            if (cache != null && cache.State != default)
                 cache.Reload();
 
             // The copy is what gets cut and resized, so the cached baked map itself is not
