@@ -153,7 +153,7 @@ internal static class CacheMaintenance
                 // which Reload then fills.
                 Cache cache = EngineSession.CreateCache(node.Id, p.Name, new Map(GeneralExtensions.ToResolution(1024), 1), CacheClusters.ClusterA);
 
-                if (File.Exists(cache.Filename))
+                if (!File.Exists(cache.Filename))
                 {
                     Log.Debug("Preview cache for " + node.Name + " not found.");
                 }
