@@ -68,7 +68,7 @@ internal class CharCodec
 			if (part.StartsWith("0") && part.EndsWith("***"))
 			{
 				// Decode the character code between the markers
-				if (int.TryParse(part.Substring(1, part.Length - 2), out int code))
+				if (int.TryParse(part.Substring(1, part.Length - 4), out int code))
 					sb.Append((char)code);
 				continue;
 			}
