@@ -209,7 +209,7 @@ public static class ParamSpecParser
         // unquoted text as it is, so "1.5" comes back as "1.5".
         if (bool.TryParse(value, out _) ||
             int.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out _) ||
-            float.TryParse(value, NumberStyles.Float | NumberStyles.AllowThousands,
+            float.TryParse(value, NumberStyles.Float,
                 CultureInfo.InvariantCulture, out _))
         {
             return value;
@@ -222,8 +222,8 @@ public static class ParamSpecParser
     private static string FormatValue(object? value) => value switch
     {
         null => string.Empty,
-        float x => x.ToString("0.###", CultureInfo.InvariantCulture),
-        double x => x.ToString("0.###", CultureInfo.InvariantCulture),
+        float x => x.ToString("R", CultureInfo.InvariantCulture),
+        double x => x.ToString("R", CultureInfo.InvariantCulture),
         int x => x.ToString(CultureInfo.InvariantCulture),
         bool x => FormatValue(x),
         string x => FormatWrappedString(x),
@@ -235,7 +235,7 @@ public static class ParamSpecParser
 
     /// <summary>Formats color components.</summary>
     private static string FormatValue(float[] values) =>
-        string.Join(";", values.Select(value => value.ToString("0.###", CultureInfo.InvariantCulture)));
+        string.Join(", ", values.Select(value => value.ToString("0.###", CultureInfo.InvariantCulture)));
 
     /// <summary>Formats a <c>bool</c> value.</summary>
     private static string FormatValue(bool value) => value ? "true" : "false";
@@ -448,7 +448,9 @@ public static class ParamSpecParser
 
         var items = SplitTopLevel(trimmed[1..^1]);
         // Blank items, such as those left by a double comma, are dropped from the list.
-        return items.Select(item => item.Trim()).Where(item => item.Length > 0).ToArray();
+        return items.Select(item => item.Trim()).Where(item => item.Length > 0)
+            .Select(item => item.Length >= 2 && item[0] == '"' && item[^1] == '"' ? UnquoteString(item) : item)
+            .ToArray();
     }
 
     /// <summary>Splits comma-separated syntax ignoring quoted strings, parentheses and brackets.</summary>

@@ -190,9 +190,10 @@ public static class ParamSpecParser
 		return result;
 	}
 	/// <summary>
-	/// Blank items are dropped and quotes are kept, so "{A, 'B C'}" yields ["A", "'B C'"].
+	/// Blank items are dropped and quoted items are read through Text, so "{A, 'B C'}" yields
+	/// ["A", "B C"].
 	/// </summary>
-	private static string[] ParseEnum(string value) { value=value.Trim(); if(!value.StartsWith("{")||!value.EndsWith("}"))throw new FormatException("Enum values must be inside braces."); return SplitTopLevel(value[1..^1]).Select(x=>x.Trim()).Where(x=>x.Length>0).ToArray(); }
+	private static string[] ParseEnum(string value) { value=value.Trim(); if(!value.StartsWith("{")||!value.EndsWith("}"))throw new FormatException("Enum values must be inside braces."); return SplitTopLevel(value[1..^1]).Select(x=>x.Trim()).Where(x=>x.Length>0).Select(x=>x.Length>=2&&x[0]=='\''&&x[^1]=='\''?Text(x):x).ToArray(); }
 	private static List<string> SplitTopLevel(string text)
 	{
 		var result=new List<string>();var current=new StringBuilder();bool inString=false,escape=false;int parens=0,brackets=0;
