@@ -102,12 +102,12 @@ public static class ParamSpecParser
 		string current = Segment(spec.Current);
 		// The text that goes between the value segment and the metadata segment comes from
 		// StringTable.Lookup.
-		return $"{type}:{spec.Name};{value}{StringTable.Lookup(265)}{metadata}<{current}";
+		return $"{type}:{spec.Name}({value}{StringTable.Lookup(265)}{metadata}={current}";
 	}
 
 	/// <summary>
 	/// Float and int are written as default,min,max. Enum items are quoted only when QuoteIfNeeded
-	/// requires it. A colour default is cast to float[] and written space-separated.
+	/// requires it. A colour default is cast to float[] and written comma-separated.
 	/// </summary>
 	private static string Segment(this ParamSpec spec) => spec.Type switch
 	{
@@ -131,18 +131,18 @@ public static class ParamSpecParser
 	/// stays "0.125". Double arrays use a format without the forced decimal.
 	/// </summary>
 	private static string Segment(object? value) => value switch { float f => f.ToString("0.0########", CultureInfo.InvariantCulture), double d => d.ToString("0.0########", CultureInfo.InvariantCulture), int i => i.ToString(CultureInfo.InvariantCulture), bool b => Segment(b), string s => Quote(s), float[] fs => Segment(fs), double[] ds => string.Join(" ",ds.Select(x=>x.ToString("0.########",CultureInfo.InvariantCulture))), int[] ints => string.Join(" ",ints.Select(x=>x.ToString(CultureInfo.InvariantCulture))), _ => Convert.ToString(value,CultureInfo.InvariantCulture)??string.Empty };
-	private static string Segment(float[]? value) => string.Join(" ",value!.Select(x=>x.ToString("0.0########",CultureInfo.InvariantCulture)));
-	private static string Segment(bool value) => value ? "{True}" : "{False}";
+	private static string Segment(float[]? value) => string.Join(",",value!.Select(x=>x.ToString("0.0########",CultureInfo.InvariantCulture)));
+	private static string Segment(bool value) => value ? "True" : "False";
 	/// <summary>
 	/// Quoting is needed for whitespace, commas, quotes and brackets, because the scanners would
 	/// otherwise treat those characters as separators or structure.
 	/// </summary>
 	private static string QuoteIfNeeded(string value) => value.Any(char.IsWhiteSpace) || value.Contains(',') || value.Contains('\'') || value.Contains('[') || value.Contains(']') ? Quote(value) : value;
 	/// <summary>
-	/// Newlines become backslash-n and quotes become backslash-quote. Text reverses both
-	/// replacements.
+	/// Backslashes are doubled, newlines become backslash-n and quotes become backslash-quote. Text
+	/// reverses these replacements.
 	/// </summary>
-	private static string Quote(string value) => "'"+value.Replace("\n","\\n").Replace("'","\\'")+"'";
+	private static string Quote(string value) => "'"+value.Replace("\\","\\\\").Replace("\n","\\n").Replace("'","\\'")+"'";
 	private static ParamType ParseType(string value) => value.ToLowerInvariant() switch { "float"=>ParamType.Float,"int"=>ParamType.Int,"bool"=>ParamType.Bool,"enum"=>ParamType.Enum,"color"=>ParamType.Color,"string"=>ParamType.String,_=>throw new FormatException($"Unknown ParamSpec type: {value}.") };
 	/// <summary>
 	/// Scanning starts on the opening '(' itself, so depth becomes 1 straight away, and the match
@@ -220,7 +220,25 @@ public static class ParamSpecParser
 	private static bool Bool(string value) => bool.Parse(value.Trim());
 	/// <summary>
 	/// The value must be wrapped in single quotes. The result has the quotes removed and
-	/// backslash-n and backslash-quote turned back into a newline and a quote.
+	/// backslash-n, backslash-quote and a doubled backslash turned back into a newline, a quote
+	/// and a backslash.
 	/// </summary>
-	private static string Text(string value) { value=value.Trim(); if(value.Length<2||value[0]!='\''||value[^1]!='\'')throw new FormatException("String value must be quoted."); return value[1..^1].Replace("\\n","\n").Replace("\\'","'"); }
+	private static string Text(string value) { value=value.Trim(); if(value.Length<2||value[0]!='\''||value[^1]!='\'')throw new FormatException("String value must be quoted."); return Unescape(value[1..^1]); }
+	private static string Unescape(string value)
+	{
+		var sb=new StringBuilder();
+		for(int i=0;i<value.Length;i++)
+		{
+			char ch=value[i];
+			if(ch=='\\'&&i+1<value.Length)
+			{
+				char next=value[++i];
+				if(next=='n')sb.Append('\n');
+				else if(next=='\''||next=='\\')sb.Append(next);
+				else sb.Append('\\').Append(next);
+			}
+			else sb.Append(ch);
+		}
+		return sb.ToString();
+	}
 }
