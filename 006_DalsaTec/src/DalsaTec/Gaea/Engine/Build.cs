@@ -574,9 +574,9 @@ internal static partial class Build
     }
     else
     {
+      int num = lg.dvv(6);
       for (int index4 = startY; index4 < endY; index4 += lg.dvv(7))
       {
-        int num = lg.dvv(6);
         for (int index5 = lg.dvv(6); index5 < endX; index5 += lg.dvv(7))
           destination[index4 * endX + index5] = source[num * endY + index5];
         num += lg.dvv(7);
@@ -863,9 +863,9 @@ internal static partial class Build
           if (top.X >= lg.dvv(6) && top.Y >= lg.dvv(6))
           {
             CTile neighbor = default(CTile);
-            foreach (CTileData other in tileData)
+            foreach (CTileData other in tileData.Where<CTileData>(d => d.NodeId == ctileData.NodeId))
             {
-              // First throws if another node's tile data has no port with this name.
+              // First throws if the node's tile data has no port with this name.
               foreach (CTile candidate in other.Ports.First<KeyValuePair<string, CTile[]>>(n => n.Key == portName).Value)
               {
                 if (candidate.Position == top)
@@ -886,7 +886,7 @@ internal static partial class Build
           if (left.X >= lg.dvv(6) && left.Y >= lg.dvv(6))
           {
             CTile neighbor = default(CTile);
-            foreach (CTileData other in tileData)
+            foreach (CTileData other in tileData.Where<CTileData>(d => d.NodeId == ctileData.NodeId))
             {
               foreach (CTile candidate in other.Ports.First<KeyValuePair<string, CTile[]>>(n => n.Key == portName).Value)
               {
@@ -909,9 +909,8 @@ internal static partial class Build
   public static void ExportTiles(CTileData[] tileData)
   {
     string baseFolder = ExportFolder;
-    // The total counts ports, not tiles, so the processed count can pass the total when a port has
-    // more than one tile.
-    int total = tileData.Sum<CTileData>(d => d.Ports.Values.Count);
+    // The total counts every tile of every port.
+    int total = tileData.Sum<CTileData>(d => d.Ports.Values.Sum<CTile[]>(t => t.Length));
     int processed = lg.dvv(7);
     foreach (CTileData ctileData in tileData)
     {
@@ -1357,11 +1356,11 @@ internal static partial class Build
       IsBuilding = lg.dvv(7) != 0;
       StateOverride stateOverride = node.StateOverride;
       // A node forced by its override is skipped without building, and the state written here goes
-      // to the target rather than to the skipped node.
+      // to the skipped node.
       if ((int)stateOverride == lg.dvv(7))
       {
         buildResult = (BuildResult)lg.dvv(12);
-        target.State = (NodeState)lg.dvv(7);
+        node.State = (NodeState)lg.dvv(7);
         continue;
       }
       // PreventCaching makes this override path fall through to a real build, so the cached result
@@ -1369,7 +1368,7 @@ internal static partial class Build
       if ((int)stateOverride == lg.dvv(1) && !PreventCaching)
       {
         buildResult = (BuildResult)lg.dvv(3);
-        target.State = (NodeState)lg.dvv(12);
+        node.State = (NodeState)lg.dvv(12);
         if ((int)Session.egc == lg.dvv(7))
         {
           if (Session.asf())
@@ -1431,7 +1430,10 @@ internal static partial class Build
           // The build can remove the node from the graph; in that case the loop stops at once and
           // the remaining nodes are not built.
           if (!T.ego.ContainsKey(node.Id))
-            return (BuildResult)lg.dvv(7);
+          {
+            buildResult = (BuildResult)lg.dvv(7);
+            break;
+          }
           if ((int)Session.egc == lg.dvv(7))
           {
             if (Session.asf())
@@ -1476,6 +1478,7 @@ internal static partial class Build
           {
             Log.Error($"{node.Id}{ld.dvp(44828)}{node.Name}{ld.dvp(44800)}{ex.Message}");
             node.State = (NodeState)lg.dvv(1);
+            buildResult = (BuildResult)lg.dvv(7);
           }
           else
             buildResult = (BuildResult)lg.dvv(7);
@@ -1511,9 +1514,10 @@ internal static partial class Build
   /// </summary>
   private static void UpdateBuildTime()
   {
-    if (nodeBeingBuilt == null)
+    Node node = nodeBeingBuilt;
+    if (node == null)
       return;
-    nodeBeingBuilt.BuildTime = stopwatch.ElapsedMilliseconds;
+    node.BuildTime = stopwatch.ElapsedMilliseconds;
   }
 
   /// <summary>
