@@ -22,8 +22,8 @@ internal static class ExpressionEvaluator
 		// The final true marks these functions as idempotent for Jace; each one divides by the
 		// current terrain height.
 		javaParser.AddFunction(Strings.Function3, c => c / ProjectSession.Terrain.Height, true);
-		javaParser.AddFunction(Strings.Function4, c => c / (ProjectSession.Terrain.Height * 1000), true);
-		javaParser.AddFunction(Strings.Function5, c => c * 3.6 / ProjectSession.Terrain.Height, true);
+		javaParser.AddFunction(Strings.Function4, c => c * 1000 / ProjectSession.Terrain.Height, true);
+		javaParser.AddFunction(Strings.Function5, c => c * 1609.344 / ProjectSession.Terrain.Height, true);
 
 	}
 

@@ -30,8 +30,8 @@ namespace DalsaTec.Gaea.Engine
             // time they are called, so they follow the current terrain. A height of zero gives
             // infinity or NaN.
             engine.AddFunction("elevFromM", (elevation) => elevation / Session.Terrain.Height);
-            engine.AddFunction("elevFromKm", (elevation) => (elevation) / (Session.Terrain.Height * 1000));
-            engine.AddFunction("elevFromMi", (elevation) => elevation * 1.609344 / Session.Terrain.Height);
+            engine.AddFunction("elevFromKm", (elevation) => (elevation * 1000) / (Session.Terrain.Height));
+            engine.AddFunction("elevFromMi", (elevation) => elevation * 1609.344 / Session.Terrain.Height);
         }
 
         /// <summary>
