@@ -374,7 +374,7 @@ internal static partial class ColorParser
 		float num3 = num * (1f - MathF.Abs(num2 % 2f - 1f));
 		// Chooses the 60° sextant of the hue. For h below 360, as TryParseAngle gives, the (0,0,0)
 		// branch is never taken.
-		var (num4, num5, num6) = ((!(num2 < 1f)) ? ((num2 < 2f) ? ((num2 < 3f) ? ((num2 < 4f) ? ((num2 < 5f) ? ((!(num2 < 6f)) ? (0f, 0f, 0f) : (num, 0f, num3)) : (num3, 0f, num)) : (0f, num3, num)) : (0f, num, num3)) : (num3, num, 0f)) : (num, num3, 0f));
+		var (num4, num5, num6) = ((!(num2 < 1f)) ? ((!(num2 < 2f)) ? ((!(num2 < 3f)) ? ((!(num2 < 4f)) ? ((!(num2 < 5f)) ? ((!(num2 < 6f)) ? (0f, 0f, 0f) : (num, 0f, num3)) : (num3, 0f, num)) : (0f, num3, num)) : (0f, num, num3)) : (num3, num, 0f)) : (num, num3, 0f));
 		// Shifts all channels so the lightness is matched. For example hsl(0,100%,50%) gives
 		// (1,0,0).
 		float num7 = l - num / 2f;
@@ -386,7 +386,7 @@ internal static partial class ColorParser
 		float num = v * s;
 		float num2 = h / 60f;
 		float num3 = num * (1f - MathF.Abs(num2 % 2f - 1f));
-		var (num4, num5, num6) = ((!(num2 < 1f)) ? ((num2 < 2f) ? ((num2 < 3f) ? ((num2 < 4f) ? ((num2 < 5f) ? ((!(num2 < 6f)) ? (0f, 0f, 0f) : (num, 0f, num3)) : (num3, 0f, num)) : (0f, num3, num)) : (0f, num, num3)) : (num3, num, 0f)) : (num, num3, 0f));
+		var (num4, num5, num6) = ((!(num2 < 1f)) ? ((!(num2 < 2f)) ? ((!(num2 < 3f)) ? ((!(num2 < 4f)) ? ((!(num2 < 5f)) ? ((!(num2 < 6f)) ? (0f, 0f, 0f) : (num, 0f, num3)) : (num3, 0f, num)) : (0f, num3, num)) : (0f, num, num3)) : (num3, num, 0f)) : (num, num3, 0f));
 		// v - c lifts the minimum channel. For example hsv(120,50%,100%) gives (0.5,1,0.5).
 		float num7 = v - num;
 		return (r: num4 + num7, g: num5 + num7, b: num6 + num7);
