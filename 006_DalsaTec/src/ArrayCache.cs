@@ -20,7 +20,7 @@ internal class ArrayCache<T> : ITrimmable
 
 	/// <summary>
 	/// Bytes of arrays rented outside every tier; raised in Rent, lowered in Return, and added into
-	/// both RentedBytes and PooledBytes.
+	/// RentedBytes only.
 	/// </summary>
 	private ulong _maumBytes;
 
@@ -59,7 +59,7 @@ internal class ArrayCache<T> : ITrimmable
 	{
 		get
 		{
-			ulong mem = _maumBytes;
+			ulong mem = 0;
 			foreach (var tier in _tiers)
 			{
 				mem += tier.PooledBytes2;

@@ -46,7 +46,7 @@ internal class TieredArrayPool<T> : IManagedPool
     {
         get
         {
-            // Direct allocations outside the tiers are counted here as well as in PooledBytes.
+            // Direct allocations outside the tiers are counted here only, not in PooledBytes.
             var bytes = _oversized;
             var s = _stacks;
             for (var bucket = 0; bucket < s.Length; bucket++)
@@ -63,7 +63,7 @@ internal class TieredArrayPool<T> : IManagedPool
     {
         get
         {
-            var bytes = _oversized;
+            ulong bytes = 0;
             var s = _stacks;
             for (var bucket = 0; bucket < s.Length; bucket++)
             {
@@ -249,11 +249,10 @@ internal class TieredArrayPool<T> : IManagedPool
         internal TPool[] Rent()
         {
             bool gotLock = false;
-            // The byte count is taken before the lock, so it is not covered by it.
-            _rentedBytes += (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
             try
             {
                 _residualLock.Enter(ref gotLock);
+                _rentedBytes += (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
                 if (_stack.Count > 0)
                 {
                     _pooledBytes -= (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());

@@ -22,11 +22,11 @@ internal class DeadPool<T> : IDeadPool {
 	// Memory in bytes we're tracking.
 	ulong rentedNonBucketedBytes;
 	/// <summary>
-	/// Arrays too large for any bucket are counted in rentedNonBucketedBytes, which also goes into
-	/// PooledBytes.
+	/// Arrays too large for any bucket are counted in rentedNonBucketedBytes, which goes into
+	/// RentedBytes only.
 	/// </summary>
 	public ulong RentedBytes => rentedNonBucketedBytes + buckets.Aggregate(0ul, (b, _) => b + _.RentedBytes);
-	public ulong PooledBytes => rentedNonBucketedBytes + buckets.Aggregate(0ul, (b, _) => b + _.PooledBytesProperty);
+	public ulong PooledBytes => buckets.Aggregate(0ul, (b, _) => b + _.PooledBytesProperty);
 	public ulong DeadBytes => buckets.Aggregate(0ul, (b, _) => b + _.DeadBytes);
 
 	/// <summary>Creates a <b>pool</b> with the specified number of buckets.</summary>
@@ -192,12 +192,11 @@ internal class DeadPool<T> : IDeadPool {
 		/// <summary>Creates a rental array.</summary>
 		internal T[] Rent() {
 			var lockTaken = false;
-			// The rented count is raised before the lock and whatever the array's source,
-			// including a fresh allocation.
-			rentedBytes += (ulong) (size * Unsafe.SizeOf<T>());
-
 			try {
 				spinLock.Enter(ref lockTaken);
+				// The rented count is raised under the lock and whatever the array's source,
+				// including a fresh allocation.
+				rentedBytes += (ulong) (size * Unsafe.SizeOf<T>());
 
 				if (stack.Count > 0) {
 					pooledBytes -= (ulong) (size * Unsafe.SizeOf<T>());
