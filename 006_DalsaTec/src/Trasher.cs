@@ -112,7 +112,8 @@ internal static class CacheMonitor
 
 	internal static void Register(ITrimmable givePermission)
 	{
-		_trimmableThings.Add(givePermission);
+		lock (_trimmableThings)
+			_trimmableThings.Add(givePermission);
 	}
 
 	private sealed class TrimLoopRunner
@@ -123,9 +124,12 @@ internal static class CacheMonitor
 			while (!cancelToken.IsCancellationRequested)
 			{
 				await Task.Delay(_timeBetweenTrims);
-				foreach (var trimmable in _trimmableThings)
+				lock (_trimmableThings)
 				{
-					trimmable.TrimTime();
+					foreach (var trimmable in _trimmableThings)
+					{
+						trimmable.TrimTime();
+					}
 				}
 			}
 		}
@@ -142,9 +146,12 @@ internal static class CacheMonitor
 				var status = GC.WaitForFullGCApproach();
 				if (status == GCNotificationStatus.Succeeded)
 				{
-					foreach (var trimmable in _trimmableThings)
+					lock (_trimmableThings)
 					{
-						trimmable.Trim(TrimLevel.Soft);
+						foreach (var trimmable in _trimmableThings)
+						{
+							trimmable.Trim(TrimLevel.Soft);
+						}
 					}
 				}
 				else if(status == GCNotificationStatus.Timeout)

@@ -148,11 +148,14 @@ internal static class SpawningPool
             {
                 await Task.Delay(trimInterval);
 
-                // The deadpools list has no lock; registration of a new element type during this
-                // loop can throw, since List enumeration rejects changes.
-                foreach (var pool in deadpools)
+                // The deadpools list is locked here and during registration, since List enumeration
+                // rejects changes.
+                lock (deadpools)
                 {
-                    pool.TrimTime();
+                    foreach (var pool in deadpools)
+                    {
+                        pool.TrimTime();
+                    }
                 }
             }
         }, token);
@@ -183,9 +186,12 @@ internal static class SpawningPool
                 {
                     case GCNotificationStatus.Succeeded:
                     {
-                        foreach (var pool in deadpools)
+                        lock (deadpools)
                         {
-                            pool.Trim(ArrayPoolTrimLevel.Yellow);
+                            foreach (var pool in deadpools)
+                            {
+                                pool.Trim(ArrayPoolTrimLevel.Yellow);
+                            }
                         }
 
                         break;
@@ -222,7 +228,8 @@ internal static class SpawningPool
     /// <param name="pool">The instance of DeadPool to register.</param>
     internal static void RegisterForTrimming(IDeadPool pool)
     {
-        deadpools.Add(pool);
+        lock (deadpools)
+            deadpools.Add(pool);
     }
 }
 
