@@ -52,9 +52,9 @@ public static class Diagnostics
                 // Skips logs not written within the last 24 hours of local time.
                 if (new FileInfo(file).LastWriteTime <= DateTime.Now.Subtract(new TimeSpan(1, 0, 0, 0)))
                     continue;
-                // LocalDir is concatenated without a separator, so it must end with one; File.Copy
-                // throws if the target exists, which ends the loop through the catch.
-                File.Copy(file, LocalDir + Path.GetFileName(file));
+                // LocalDir is concatenated without a separator, so it must end with one; an existing
+                // target is overwritten.
+                File.Copy(file, LocalDir + Path.GetFileName(file), true);
             }
             Log.Information("DoFileWork END");
         }
@@ -105,25 +105,30 @@ public static class Diagnostics
     internal static List<string> ListInstalledPrograms()
     {
         List<string> subkeys = [];
-        // On 64-bit systems only the 32-bit registry view of uninstall entries is read.
-        var reg = "SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-        if (!Environment.Is64BitOperatingSystem) reg = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall";
-        using var key = Registry.LocalMachine.OpenSubKey(reg);
-        if (key != null)
-            foreach (var s2 in key.GetSubKeyNames())
-            {
-                using var subKey = key.OpenSubKey(s2);
-                if (subKey != null)
+        // On 64-bit systems both the 64-bit and the 32-bit registry views of uninstall entries are read.
+        List<string> regs = ["SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Uninstall"];
+        if (Environment.Is64BitOperatingSystem) regs.Add("SOFTWARE\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall");
+        using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine,
+            Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Default);
+        foreach (var reg in regs)
+        {
+            using var key = baseKey.OpenSubKey(reg);
+            if (key != null)
+                foreach (var s2 in key.GetSubKeyNames())
                 {
-                    var nSys = subKey.GetValue("SystemComponent");
-                    var name = subKey.GetValue("DisplayName");
-                    // Only entries flagged SystemComponent = 1 are listed; a non-int value throws
-                    // on the cast.
-                    if (nSys != null && (int)nSys == 1)
-                        if (name != null)
-                            subkeys.Add($"Registry Key Database:{s2} - {name}");
+                    using var subKey = key.OpenSubKey(s2);
+                    if (subKey != null)
+                    {
+                        var nSys = subKey.GetValue("SystemComponent");
+                        var name = subKey.GetValue("DisplayName");
+                        // Entries flagged SystemComponent = 1 are hidden system components and
+                        // are skipped.
+                        if (nSys is not int sys || sys != 1)
+                            if (name != null)
+                                subkeys.Add($"Registry Key Database:{s2} - {name}");
+                    }
                 }
-            }
+        }
         return subkeys;
     }
 
