@@ -86,9 +86,8 @@ namespace DalsaTec.Gaea.Engine
                     // time.
                     if (info.LastWriteTime > DateTime.Now.Subtract(new TimeSpan(7, 0, 0, 0)))
                     {
-                        // Copying without overwrite throws if the target exists. The catch below
-                        // then ends the loop, so later files in the list are not copied.
-                        File.Copy(file, ApplicationDataDirectory + Path.GetFileName(file));
+                        // An existing copy at the target is overwritten with the current file.
+                        File.Copy(file, ApplicationDataDirectory + Path.GetFileName(file), true);
                     }
                 }
                 Log.Information("IO: Snapshot Completed.");
@@ -146,13 +145,15 @@ namespace DalsaTec.Gaea.Engine
             List<string> list = new List<string>();
 
             string registry_key = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
-            // On a 64-bit OS this reads the WOW6432Node view, which lists 32-bit registrations,
-            // instead of the native key.
+            // On a 64-bit OS both the native view and the 32-bit registration view are read.
+            RegistryView[] views = { RegistryView.Default };
             if (Environment.Is64BitOperatingSystem)
             {
-                registry_key = @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall";
+                views = new[] { RegistryView.Registry64, RegistryView.Registry32 };
             }
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(registry_key))
+            foreach (RegistryView view in views)
+            using (RegistryKey baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, view))
+            using (RegistryKey key = baseKey.OpenSubKey(registry_key))
             {
                 if (key != null)
                 {
