@@ -57,7 +57,14 @@ internal class EcoArrayPool<T>
         {
             while (!token.IsCancellationRequested)
             {
-                await Task.Delay(trimInterval);
+                try
+                {
+                    await Task.Delay(trimInterval, token);
+                }
+                catch (OperationCanceledException)
+                {
+                    return;
+                }
                 IdleTrimBuckets();
             }
         }, token);
@@ -67,15 +74,15 @@ internal class EcoArrayPool<T>
         cts ??= new CancellationTokenSource();
         var token = cts.Token;
 
-        // The GC monitor loop depends on this registration. StopMonitor cancels it so that
-        // WaitForFullGCApproach returns Canceled and the loop exits.
+        // The GC monitor loop depends on this registration. The registration is process-wide, so
+        // the loop waits with a timeout and exits once the token is cancelled.
         GC.RegisterForFullGCNotification(10, 10);
 
         GCmonitorTask = Task.Run(async () =>
         {
             while (!token.IsCancellationRequested)
             {
-                var notificationStatus = GC.WaitForFullGCApproach();
+                var notificationStatus = GC.WaitForFullGCApproach(500);
                 switch (notificationStatus)
                 {
                     case GCNotificationStatus.Succeeded:
@@ -106,10 +113,9 @@ internal class EcoArrayPool<T>
     }
     internal void StopMonitor()
     {
-        // Cancelling the GC notification is required for shutdown, because the token alone cannot
-        // wake the blocking WaitForFullGCApproach.
+        // The GC notification is process-wide and stays registered for other pools; the GC monitor
+        // loop sees the cancelled token when its timed WaitForFullGCApproach returns.
         cts.Cancel();
-        GC.CancelFullGCNotification();
         monitorTask.Wait();
         GCmonitorTask.Wait();
     }
