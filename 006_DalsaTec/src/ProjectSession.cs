@@ -531,7 +531,7 @@ internal static partial class ProjectSession
         var target = GetClusterDictionary(cluster);
         var caches = new List<Cache>(ResourceArrays.GetInt32(7));
         // Only collections in which every cache is on disk contribute to the result.
-        foreach (var collection in target.SelectMany(_ => target.Values.Where(cc => cc.Values.All(x => x.State == CacheState.Offloaded))))
+        foreach (var collection in target.Values.Where(cc => cc.Values.All(x => x.State == CacheState.Offloaded)))
         {
             caches.AddRange(collection.Values);
         }
@@ -1040,11 +1040,10 @@ internal static partial class ProjectSession
     /// <param name="resolution"></param>
     internal static void SetSizingResolution(int resolution)
     {
-        // The stored resolution is clamped to the maximum, but listeners receive the requested
-        // value.
+        // The stored resolution is clamped to the maximum, and listeners receive the stored value.
         CurrentBuildDefinition.Sizing.Resolution = Math.Min(resolution, GetMaxResolution());
 
-        RaiseSizingResolutionChanged(resolution);
+        RaiseSizingResolutionChanged(CurrentBuildDefinition.Sizing.Resolution);
     }
 
     internal static bool IsNonInteractiveBuild()

@@ -489,7 +489,7 @@ internal static class EngineSession
 
         // Picks only collections in which every cache is offloaded. An empty collection passes
         // All, but it adds no caches.
-        foreach (Fx.CacheCollection collection in clusters.SelectMany(_ => clusters.Values.Where(cc => cc.Values.All(x => x.State == CacheState.Offloaded))))
+        foreach (Fx.CacheCollection collection in clusters.Values.Where(cc => cc.Values.All(x => x.State == CacheState.Offloaded)))
         {
             caches.AddRange(collection.Values);
         }
@@ -825,9 +825,9 @@ internal static class EngineSession
     internal static void SetOutputResolution(int resolution)
     {
         // The stored value is capped at GetMaxResolution. For example, a request of 8192 against a
-        // cap of 4096 stores 4096. The event receives the requested value as given.
+        // cap of 4096 stores 4096. The event receives the stored value.
         CurrentBuildDefinition.Sizing.Resolution = Math.Min(resolution, GetMaxResolution());
-        RaiseOutputResolutionChanged(resolution);
+        RaiseOutputResolutionChanged(CurrentBuildDefinition.Sizing.Resolution);
     }
 
     internal static bool IsLocalBuild()
@@ -1264,7 +1264,7 @@ internal static class EngineSession
                 return;
             }
 
-            if (!IsReadOnly)
+            if (!IsReadOnly && !fromJson)
             {
                 if (!File.Exists(location))
                 {
@@ -1332,7 +1332,7 @@ In order to properly load your project please add the macro '{macro}' into your 
 
             CurrentProject = loadedProject;
 
-            if (!IsReadOnly) { ProjectPath = location; }
+            if (!IsReadOnly && !fromJson) { ProjectPath = location; }
 
             if (loadedProject.CurrentTerrain.Automation.Expressions == null)
                 loadedProject.CurrentTerrain.Automation.Expressions = new Dictionary<string, string>();
@@ -1476,11 +1476,11 @@ In order to properly load your project please add the macro '{macro}' into your 
         try
         {
             // When no location is given, the file goes to the autosave folder and is named from
-            // the project file and a timestamp on a 12-hour clock. For example, 15:05 appears as
-            // "03 05".
+            // the project file and a timestamp on a 24-hour clock. For example, 15:05 appears as
+            // "15 05".
             if (string.IsNullOrEmpty(location))
                 location = Paths.Autosaves + "/" + Path.GetFileNameWithoutExtension(ProjectPath) + "_" +
-                           DateTime.Now.ToString("yyy_MM_dd hh mm") + ".json";
+                           DateTime.Now.ToString("yyy_MM_dd HH mm") + ".json";
 
             // Any existing file at the target is deleted first, then the project is written
             // atomically as JSON.
