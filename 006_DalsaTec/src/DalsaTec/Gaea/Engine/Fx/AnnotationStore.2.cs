@@ -22,7 +22,7 @@ public sealed class AnnotationStore
 		var a = new Annotation
 		{
 			Kind = kind, UV = Clamp(uv), Name = name ?? kind.ToString(),
-			Icon = kind switch { AnnotationKind.Island => "Island", AnnotationKind.Peak => "Peak", AnnotationKind.Lake => "Water", _ => "Pin" },
+			Icon = "Pin",
 		};
 		// Goes through Add(Annotation) so the id check, clamping and the Added event apply here
 		// too.
