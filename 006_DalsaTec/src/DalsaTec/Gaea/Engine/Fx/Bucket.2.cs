@@ -109,7 +109,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                 }
 
                 // Row-major index over the whole world; with 8 tiles per axis, tile (3,2) is 19.
-                return Position.Y * perAxis + Position.X;
+                return WorldPosition.Y * perAxis + WorldPosition.X;
             }
         }
 

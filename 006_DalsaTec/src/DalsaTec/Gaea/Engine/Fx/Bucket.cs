@@ -137,20 +137,20 @@ namespace DalsaTec.Gaea.Engine.Fx
         }
 
 		/// <summary>
-		/// Calculated from the Position
+		/// Calculated from the WorldPosition
 		/// </summary>
 		public int UniversalPosition
 		{
 			get {
-				// Row-major index from the local Position and the session's tiles per axis, e.g. 4
-				// per axis and position (1,2) give 2*4+1 = 9; throws while the count is not
+				// Row-major index from the WorldPosition and the session's tiles per axis, e.g. 4
+				// per axis and world position (1,2) give 2*4+1 = 9; throws while the count is not
 				// positive.
 				int countPerAxis = EngineSession.CurrentBuildDefinition.Tiles.CountPerAxis;
 				if (countPerAxis <= 0) {
 					throw new InvalidOperationException("Physical tile size has not been generated.");
 				}
 
-				return Position.Y * countPerAxis + Position.X;
+				return WorldPosition.Y * countPerAxis + WorldPosition.X;
 			}
 		}
 
