@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea.Engine.Fx.Containers
 		{
 			for (int i = 0; i < _length; i++)
 			{
-				if (_data[i].Equals(item))
+				if (EqualityComparer<T>.Default.Equals(_data[i], item))
 					return true;
 			}
 			return false;
