@@ -23,9 +23,9 @@ public class Group : IPropable
 
     /// <summary>
     /// Seeded from the tick count, so groups created within the same tick get the same icon. The
-    /// value is cast to GroupIcon from the range 0 to 83.
+    /// value is cast to GroupIcon from the range of defined GroupIcon values.
     /// </summary>
-    public GroupIcon GroupIcon { get; set; } = (GroupIcon)new XorShift64Star(Environment.TickCount).NextInt(0, 84);
+    public GroupIcon GroupIcon { get; set; } = (GroupIcon)new XorShift64Star(Environment.TickCount).NextInt(0, Enum.GetValues<GroupIcon>().Length);
 
     /// <summary>
     /// Holds the ids of the child elements, not references to them.
