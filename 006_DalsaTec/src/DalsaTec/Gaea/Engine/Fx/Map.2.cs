@@ -110,7 +110,7 @@ public class Map<DataType> : IDisposable
 
     ~Map()
     {
-        Dispose(true);
+        Dispose(false);
     }
     public DataType[] Data => __firstChannelData;
 
