@@ -41,6 +41,19 @@ namespace DalsaTec.Gaea.Engine.Fx
         private int _resolutionY;
         private _RGB _rgb;
 
+        // Per-lane column offsets 0, 1, ..., Count - 1
+        private static readonly Vector<float> _laneOffsets = CreateLaneOffsets();
+
+        private static Vector<float> CreateLaneOffsets()
+        {
+            var offsets = new float[Vector<float>.Count];
+            for (var i = 0; i < offsets.Length; i++)
+            {
+                offsets[i] = i;
+            }
+            return new Vector<float>(offsets);
+        }
+
         #region Constructor
 
         /// <summary>
@@ -127,17 +140,16 @@ namespace DalsaTec.Gaea.Engine.Fx
 
         ~Map()
         {
-            // The finalizer also returns channel arrays to the shared pool, so a forgotten map
-            // still gives its memory back, but later.
+            // The finalizer leaves channel arrays to the channels' own finalizers, since a
+            // channel may still be referenced elsewhere.
             Dispose(false);
         }
 
 
         public void Dispose()
         {
-            // Dispose passes false, the same as the finalizer, so there is no difference between
-            // explicit and finalizer paths here.
-            Dispose(false);
+            // Dispose passes true so the channels are disposed now; the finalizer passes false.
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -149,9 +161,12 @@ namespace DalsaTec.Gaea.Engine.Fx
             {
                 // Each channel returns its own array to the pool; the cached references below are
                 // cleared so this map cannot keep using pooled arrays after they are returned.
-                for (var i = 0; i < _channels.Length; i++)
+                if (disposing)
                 {
-                    _channels[i]?.Dispose();
+                    for (var i = 0; i < _channels.Length; i++)
+                    {
+                        _channels[i]?.Dispose();
+                    }
                 }
 
                 __channelsData = null!;
@@ -667,10 +682,9 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     for (var i = 0; i < channelSpan.Length - remainder; i += vectorSize)
                     {
-                        // Every lane gets the same value, the column of the first lane of the
-                        // block, not a per-lane column. For Count 8 and j 16, lanes 16 to 23 all
-                        // see X = 16. Adding Zero does not change the value.
-                        context.X = new Vector<float>(i) + Vector<float>.Zero;
+                        // Each lane gets its own column: the block start plus the lane index.
+                        // For Count 8 and j 16, lanes 16 to 23 see X = 16 to 23.
+                        context.X = new Vector<float>(i) + _laneOffsets;
                         var target = channelSpan.Slice(i, vectorSize);
                         function(context).CopyTo(target);
                     }
@@ -680,9 +694,9 @@ namespace DalsaTec.Gaea.Engine.Fx
                     {
                         var offset = channelSpan.Length - remainder;
                         var target = channelSpan.Slice(offset, remainder);
-                        // The tail block also reports one X for all its lanes: the column where
+                        // The tail block also reports a per-lane X, starting at the column where
                         // the tail starts.
-                        context.X = new Vector<float>(offset) + Vector<float>.Zero;
+                        context.X = new Vector<float>(offset) + _laneOffsets;
                         var vector = function(context);
                         for (var i = 0; i < remainder; i++)
                         {
@@ -806,7 +820,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     for (var j = 0; j < mapAChannelSpan.Length - remainder; j += vectorSize)
                     {
-                        context.X = new Vector<float>(j) + Vector<float>.Zero;
+                        context.X = new Vector<float>(j) + _laneOffsets;
                         var targetMapB = mapAChannelSpan.Slice(j, vectorSize);
                         var target = channelSpan.Slice(j, vectorSize);
                         var vA = new Vector<float>(targetMapB);
@@ -819,7 +833,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     if (remainder > 0)
                     {
                         var offset = mapAChannelSpan.Length - remainder;
-                        context.X = new Vector<float>(offset) + Vector<float>.Zero;
+                        context.X = new Vector<float>(offset) + _laneOffsets;
 
                         var targetMapA = mapAChannelSpan.Slice(offset, remainder);
                         var target = channelSpan.Slice(offset, remainder);
@@ -984,7 +998,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     for (var j = 0; j < channelMapASpan.Length - remainder; j += vectorSize)
                     {
-                        context.X = new Vector<float>(j) + Vector<float>.Zero;
+                        context.X = new Vector<float>(j) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(j, vectorSize);
                         Span<float> targetMapB = channelMapBSpan.Slice(j, vectorSize);
                         Span<float> target = channelSpan.Slice(j, vectorSize);
@@ -999,7 +1013,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     if (remainder > 0)
                     {
                         var offset = channelMapASpan.Length - remainder;
-                        context.X = new Vector<float>(offset) + Vector<float>.Zero;
+                        context.X = new Vector<float>(offset) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(offset, remainder);
                         Span<float> targetMapB = channelMapBSpan.Slice(offset, remainder);
                         Span<float> target = channelSpan.Slice(offset, remainder);
@@ -1192,7 +1206,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     for (var j = 0; j < channelMapASpan.Length - remainder; j += vectorSize)
                     {
-                        context.X = new Vector<float>(j) + Vector<float>.Zero;
+                        context.X = new Vector<float>(j) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(j, vectorSize);
                         Span<float> targetMapB = channelMapBSpan.Slice(j, vectorSize);
                         Span<float> targetMapC = channelMapCSpan.Slice(j, vectorSize);
@@ -1210,7 +1224,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     if (remainder > 0)
                     {
                         var offset = channelMapASpan.Length - remainder;
-                        context.X = new Vector<float>(offset) + Vector<float>.Zero;
+                        context.X = new Vector<float>(offset) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(offset, remainder);
                         Span<float> targetMapB = channelMapBSpan.Slice(offset, remainder);
                         Span<float> targetMapC = channelMapCSpan.Slice(offset, remainder);
@@ -1422,7 +1436,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     for (var j = 0; j < channelMapASpan.Length - remainder; j += vectorSize)
                     {
-                        context.X = new Vector<float>(j) + Vector<float>.Zero;
+                        context.X = new Vector<float>(j) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(j, vectorSize);
                         Span<float> targetMapB = channelMapBSpan.Slice(j, vectorSize);
                         Span<float> targetMapC = channelMapCSpan.Slice(j, vectorSize);
@@ -1443,7 +1457,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     if (remainder > 0)
                     {
                         var offset = channelMapASpan.Length - remainder;
-                        context.X = new Vector<float>(offset) + Vector<float>.Zero;
+                        context.X = new Vector<float>(offset) + _laneOffsets;
                         Span<float> targetMapA = channelMapASpan.Slice(offset, remainder);
                         Span<float> targetMapB = channelMapBSpan.Slice(offset, remainder);
                         Span<float> targetMapC = channelMapCSpan.Slice(offset, remainder);
@@ -1672,10 +1686,10 @@ namespace DalsaTec.Gaea.Engine.Fx
                     // Mirror reflection about the edges without repeating the edge sample: -1
                     // becomes 1 and X becomes X - 2. It handles only one reflection; positions
                     // more than one grid width outside still index out of range.
-                    m0 = m0 < 0 ? -m0 : (m0 < _resolutionX ? m0 : ((_resolutionX - 1) + (_resolutionX - m0)));
-                    m1 = m1 < 0 ? -m1 : (m1 < _resolutionX ? m1 : ((_resolutionX - 1) + (_resolutionX - m1)));
-                    n0 = n0 < 0 ? -n0 : (n0 < _resolutionY ? n0 : ((_resolutionY - 1) + (_resolutionY - n0)));
-                    n1 = n1 < 0 ? -n1 : (n1 < _resolutionY ? n1 : ((_resolutionY - 1) + (_resolutionY - n1)));
+                    m0 = m0 < 0 ? -m0 : (m0 < _resolutionX ? m0 : ((_resolutionX - 1) - (m0 - (_resolutionX - 1))));
+                    m1 = m1 < 0 ? -m1 : (m1 < _resolutionX ? m1 : ((_resolutionX - 1) - (m1 - (_resolutionX - 1))));
+                    n0 = n0 < 0 ? -n0 : (n0 < _resolutionY ? n0 : ((_resolutionY - 1) - (n0 - (_resolutionY - 1))));
+                    n1 = n1 < 0 ? -n1 : (n1 < _resolutionY ? n1 : ((_resolutionY - 1) - (n1 - (_resolutionY - 1))));
                 }
 
                 // Rows are blended first along X, then the two results along Y. For values 0,1 on
