@@ -141,8 +141,9 @@ public partial class CopyNodeWindow
 		}
 
 		// Removes the trailing ",\n\t" (three chars), e.g. "Fx(A: 1,\n\t" becomes "Fx(A: 1" before
-		// ")". With no parameters this cuts into the name and opening parenthesis instead.
-		script = script.Remove(script.Length - 3);
+		// ")". With no parameters there is none to remove.
+		if (script.EndsWith(",\n\t"))
+			script = script.Remove(script.Length - 3);
 		script += ")";
 
 		return script;

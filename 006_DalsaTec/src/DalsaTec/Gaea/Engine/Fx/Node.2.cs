@@ -657,7 +657,7 @@ public class Node : IPropable
             return;
         }
 
-        Jobs.Add(Guid.Empty);
+        Jobs.Add(Guid.NewGuid());
     }
 
     /// <summary>
@@ -870,11 +870,11 @@ public class Node : IPropable
             }
         }
 
-        // With modifiers, the result goes to the "Modifying" cache and ApplyModifiers builds
+        // With modifiers, the result goes to the "Modified" cache and ApplyModifiers builds
         // "PreModified" from it. Without modifiers, the map goes straight to "PreModified".
         if (Modifiers?.Count > 0)
         {
-            Commit("Modifying", map);
+            Commit("Modified", map);
             ApplyModifiers();
         }
         else
@@ -1030,7 +1030,7 @@ public class Node : IPropable
                 var map = ProjectSession.FindPrimaryCache(Id, portAndCache.Name)?.Data?.Copy();
                 if (map == null)
                 {
-                    return;
+                    continue;
                 }
                 BuildOrchestrator.RaiseNodeMessage(this, filename);
                 ExportMap(map, filename, portAndCache);
@@ -1047,7 +1047,8 @@ public class Node : IPropable
                 var map = ProjectSession.FindPrimaryCache(Id, portAndCache.Name)?.Data?.Copy();
                 if (map == null)
                 {
-                    return;
+                    BuildOrchestrator.OutputDirectory = oldPath;
+                    continue;
                 }
 
                 var resolution = ProjectSession.CurrentBuildDefinition.Tiles.Resolution;
@@ -1132,8 +1133,13 @@ public class Node : IPropable
                         BuildOrchestrator.RaiseNodeWarning(this, filename);
                     }
                 }
+                foreach (var mapTile in mapTiles)
+                {
+                    mapTile.Value.Dispose();
+                }
+                map.Dispose();
                 // The shared output directory was redirected for tiling and is restored here for
-                // later exports. An early return above skips this restore.
+                // later exports.
                 BuildOrchestrator.OutputDirectory = oldPath;
             }
         }
@@ -1205,7 +1211,7 @@ public class Node : IPropable
             }
             result += $"{p.Name}/{value} ";
         }
-        result = result.Remove(result.Length - 2);
+        result = result.TrimEnd(' ');
         result += "\n";
         return result;
     }

@@ -959,10 +959,10 @@ namespace DalsaTec.Gaea.Engine.Fx
         /// </summary>
         internal void AddJob()
         {
-            // With job logging off this is a no-op; when on, it appends an empty Guid as the
-            // newest entry.
+            // With job logging off this is a no-op; when on, it appends a new Guid as the newest
+            // entry.
             if (EngineFlags.LogJobs == false) return;
-            Jobs.Add(Guid.Empty);
+            Jobs.Add(Guid.NewGuid());
         }
 
         /// <summary>
@@ -1405,9 +1405,8 @@ namespace DalsaTec.Gaea.Engine.Fx
 
                     // Fetch the resulting map to export
                     var source = EngineSession.FindCache(Id, BuildOrchestrator.CurrentContext.Cluster, port.Name)?.Data?.Copy();
-                    // A missing cache entry ends the whole method at once, so later ports are not
-                    // exported and ExportState is not set to Finished.
-                    if (source == null) return; // If the source is null, there was an error we're already capturing before we step into export here
+                    // A missing cache entry skips this port; later ports are still exported.
+                    if (source == null) continue; // If the source is null, there was an error we're already capturing before we step into export here
 
                     BuildOrchestrator.RaiseNodeMessage(this, filename);
 
@@ -1429,7 +1428,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     if (source == null)
                     {
                         BuildOrchestrator.OutputFolder = previousExportTarget;
-                        return; // If the source is null, there was an error we're already capturing before we step into export here
+                        continue; // If the source is null, there was an error we're already capturing before we step into export here
                     }
 
                     var resolution = EngineSession.CurrentBuildDefinition.Tiles.Resolution;
@@ -1511,6 +1510,9 @@ namespace DalsaTec.Gaea.Engine.Fx
                             BuildOrchestrator.RaiseNodeWarning(this, filename);
                         }
                     }
+
+                    foreach (var map in maps.Values) map.Dispose();
+                    source.Dispose();
 
                     // Restore folder
                     BuildOrchestrator.OutputFolder = previousExportTarget;
@@ -1601,7 +1603,7 @@ namespace DalsaTec.Gaea.Engine.Fx
                     }
                 }
             }
-            script = script.Remove(script.Length - 2);
+            script = script.TrimEnd('¬');
             script += ")";
             return script;
         }
