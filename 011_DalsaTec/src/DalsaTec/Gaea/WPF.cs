@@ -339,7 +339,7 @@ internal static class WPF
             NodeCategory.Colorize => BrushColorize ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
             NodeCategory.Render => BrushRender ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
             NodeCategory.Utility => BrushUtility ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
-            NodeCategory.Macros => BrushMacro ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
+            NodeCategory.Macro => BrushMacro ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
             _ => BrushUtility ??= Application.Current.FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
         };
     }

@@ -396,7 +396,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 			ShortCode = shortcode;
 			_originalShortcode = shortcode;
 			_family = mm.Author;
-			_toolbox = NodeCategory.Macros;
+			_toolbox = NodeCategory.Macro;
 			_classification = Classification.Macro;
 			// Unlike the node constructor, this looks up usage even when the shortcode is empty.
 			Usage = UsageStatistics.GetNodeUsage(Name);
