@@ -69,13 +69,13 @@ public sealed class ParameterLayout
     /// <summary>Adds a sequential row of parameters with no specific layout</summary>
     /// <param name="propertyNames">The property names to add.</param>
     /// <returns></returns>
-    public ParameterLayoutGroup Row(params string[] propertyNames) => Create(ParameterLayoutKind.Row, 0, propertyNames);
+    public ParameterLayoutGroup Row(params string[] propertyNames) => Create(ParameterLayoutKind.Horizontal, 0, propertyNames);
 
     /// <summary>Adds a uniform sized grid with specific columns. A uniform grid expands across available space and each parameter is expanded to available cell area</summary>
     /// <param name="columns">The columns.</param>
     /// <param name="propertyNames">The property names to add.</param>
     /// <returns></returns>
-    public ParameterLayoutGroup Uniform(int columns, params string[] propertyNames) => Create(ParameterLayoutKind.Uniform, columns, propertyNames);
+    public ParameterLayoutGroup Uniform(int columns, params string[] propertyNames) => Create(ParameterLayoutKind.UniformGrid, columns, propertyNames);
 
     /// <summary>Adds a visually laid out dock with a set of properties.</summary>
     /// <param name="children">The child args.</param>
