@@ -141,13 +141,11 @@ public class Variable : IPropable
         {
             if (Value is string vs)
             {
-                Value = new Color(vs);
-                // Default is converted only when Value was a string, so a Color Value paired with
-                // a string Default leaves Default as a string.
-                if (Default is string ds)
-                {
-                    Default = ds.Contains("{") ? ConvertToColor(ds) : new Color(ds);
-                }
+                Value = vs.Contains("{") ? ConvertToColor(vs) : new Color(vs);
+            }
+            if (Default is string ds)
+            {
+                Default = ds.Contains("{") ? ConvertToColor(ds) : new Color(ds);
             }
         }
         else if (t == typeof(bool))

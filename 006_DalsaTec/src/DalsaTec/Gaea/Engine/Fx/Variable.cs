@@ -200,15 +200,14 @@ namespace DalsaTec.Gaea.Engine.Fx
             }
             else if (t == typeof(Color))
             {
-                // A string Value goes straight to the Color string constructor. Default is
-                // converted only inside this block, through ConvertToColor when it contains a
-                // brace anywhere.
+                // A string Value or Default is converted through ConvertToColor when it contains
+                // a brace anywhere, and through the Color string constructor otherwise.
                 if (Value is string val)
                 {
-                    Value = new Color(val);
-                    if (Default is string def)
-                        Default = def.Contains("{") ? ConvertToColor(def) : new Color(def);
+                    Value = val.Contains("{") ? ConvertToColor(val) : new Color(val);
                 }
+                if (Default is string def)
+                    Default = def.Contains("{") ? ConvertToColor(def) : new Color(def);
             }
             else if(t == typeof(bool))
             {
