@@ -479,7 +479,7 @@ internal static class NodeCacheBaker
 
 				case CurrentPortion.Whole:
 				default:
-					if (data.Resolution != ProjectSession.PreviewResolution)
+					if (data.Resolution != previewResolution)
 						data = Transformer.Resize(data, previewResolution, method);
 					break;
 			}

@@ -214,7 +214,7 @@ internal static class BakeService
     internal static void FinishDebakedNodes(bool skipStaleCheck = false)
     {
         Progress.Info("*Finalizing de-baking*");
-        Task.Delay(500);
+        Task.Delay(500).Wait();
 
         Log.Information("Purging preview cache now...");
 
@@ -411,11 +411,11 @@ internal static class BakeService
         foreach (var port in node.Outs)
         {
             var cache = Session.GetCache(node.Id, port.Name);
-            if (cache.State != CacheState.NoCache)
+            if (cache != null && cache.State != CacheState.NoCache)
             {
                 cache.Reload(true);
             }
-            var data = cache?.Data.Copy();
+            var data = cache?.Data?.Copy();
             if (data != null)
             {
                 // Info is saved because cropping and resizing may return a new map. It is restored
@@ -448,7 +448,7 @@ internal static class BakeService
                         break;
                     case CurrentPortion.Whole:
                     default:
-                        if (data.Resolution != Session.PreviewResolution)
+                        if (data.Resolution != resolution)
                         {
                             data = data.Resize(resolution, resizeMethod);
                         }
