@@ -115,6 +115,7 @@ internal static class ExportService
             } catch (Exception e)
             {
                 Log.Error(e, "Export(Raw) error @" + fileName);
+                throw;
             }
             finally
             {
@@ -222,6 +223,9 @@ internal static class ExportService
                 32 => MagickFormat.Tiff64,
                 _ => output.Format
             };
+            if (bitdepth == 8) tex.SetBitDepth(8);
+            else if (bitdepth == 16) tex.SetBitDepth(16);
+            else if (bitdepth == 32) tex.SetBitDepth(32);
         }
 
         if (map.NumberOfChannels != 3)
@@ -284,7 +288,7 @@ internal static class ExportService
         
         //write vertices, steps through each array point
         
-        var posX = settings.Centered? (resX - 1) / 2f + settings.PosX: settings.PosX;
+        var posX = settings.Centered? -(resX - 1) / 2f + settings.PosX: settings.PosX;
         var posY = settings.Centered? (resY - 1) / 2f + settings.PosY: settings.PosY;
         var scale = 1f;
         var ratio = Session.Terrain.Ratio;
@@ -330,10 +334,10 @@ internal static class ExportService
                 var offsetD = ((y + 1) * resX) + x + 1;
 
                 //start by finding the normal for both triangles
-                var vertA = new Vector3((posX + x) * scale , modifiedMap[x, y] * ratio,  (posY - y) * scale);
-                var vertB = new Vector3((posX + x + 1) * scale, modifiedMap[x+1, y] * ratio, (posY - y) * scale);
-                var vertC = new Vector3((posX + x) * scale, modifiedMap[x, y+1] * ratio, (posY - y- 1)* scale);
-                var vertD = new Vector3((posX + x + 1) * scale, modifiedMap[x+1, y+1] * ratio, (posY - y - 1) * scale);
+                var vertA = new Vector3((posX + x) / (resX - 1) * scale , modifiedMap[x, y] * ratio,  (posY - y) / (resY - 1) * scale);
+                var vertB = new Vector3((posX + x + 1) / (resX - 1) * scale, modifiedMap[x+1, y] * ratio, (posY - y) / (resY - 1) * scale);
+                var vertC = new Vector3((posX + x) / (resX - 1) * scale, modifiedMap[x, y+1] * ratio, (posY - y- 1) / (resY - 1) * scale);
+                var vertD = new Vector3((posX + x + 1) / (resX - 1) * scale, modifiedMap[x+1, y+1] * ratio, (posY - y - 1) / (resY - 1) * scale);
                 
                 // Each grid cell is split into two triangles: A-B-C and B-C-D. Their face normals
                 // come from cross products of the triangle edges.
@@ -403,7 +407,7 @@ internal static class ExportService
                 val.Y *= ratio;
                 val.Z *= scale; //scale is uniform
                 
-                output.Write($"v {val.X} {val.Y} {val.Z}{Environment.NewLine}");
+                output.Write(FormattableString.Invariant($"v {val.X} {val.Y} {val.Z}{Environment.NewLine}"));
                 offset += 1;
             }
         
@@ -412,7 +416,7 @@ internal static class ExportService
 
         foreach (var normal in normals)
         {
-            output.Write($"vn {normal.X} {normal.Y} {normal.Z}{Environment.NewLine}");
+            output.Write(FormattableString.Invariant($"vn {normal.X} {normal.Y} {normal.Z}{Environment.NewLine}"));
             offset += 1;
             Progress.SetProgress((offset / (float)offsetEnd));
         }
@@ -427,7 +431,7 @@ internal static class ExportService
            
                     //default starting point
                     var val = new Vector2((float)x/(resX-1), (float)y/(resY-1));
-                    output.Write($"vt {val.X} {val.Y}{Environment.NewLine}");
+                    output.Write(FormattableString.Invariant($"vt {val.X} {val.Y}{Environment.NewLine}"));
                     offset += 1;
                 }
         
@@ -459,7 +463,10 @@ internal static class ExportService
 
                     // The same index is used for the position, texture coordinate and normal,
                     // because all three lists are written in the same grid order.
-                    output.Write($"f {p0}/{p0}/{p0} {p1}/{p1}/{p1} {p2}/{p2}/{p2} {p3}/{p3}/{p3}{Environment.NewLine}");
+                    if (settings.CreateTextureCoordinates)
+                        output.Write($"f {p0}/{p0}/{p0} {p1}/{p1}/{p1} {p2}/{p2}/{p2} {p3}/{p3}/{p3}{Environment.NewLine}");
+                    else
+                        output.Write($"f {p0}//{p0} {p1}//{p1} {p2}//{p2} {p3}//{p3}{Environment.NewLine}");
                     offset += 1;
                     vertoffset += 1;
                 }
@@ -489,7 +496,7 @@ internal static class ExportService
 
             // Removes the last four characters, a dot plus a three-letter extension, before adding
             // the suffix. The first LOD has no suffix, then "_1", "_2" and so on follow.
-            var name = fileName.Remove(fileName.Length - 4) + suffix + "-LOD";
+            var name = fileName.Remove(fileName.Length - 4) + suffix + "-LOD" + fileName.Substring(fileName.Length - 4);
           
             Build.NodeBuilt(Build.nodeBeingBuilt, name);
             ExportObj(name, input, type, settings);
