@@ -282,7 +282,7 @@ internal static class FileService
 		}
 
 		result++;
-		return $"{result:000}";
+		return $"{name}{result:000}";
 	}
 
 	public static bool IsValidPath(string path)
@@ -422,19 +422,21 @@ internal static class FileService
 		}
 		else
 		{
-			using var magickImage = new MagickImage(path);
+			using var magickImage = new MagickImage();
 			if (extension == ".psd")
 			{
 				magickImage.Settings.SetDefine(MagickFormat.Psb, "psd:preserve-opacity-mask", "true");
 				magickImage.Settings.Density = new Density(300.0);
 			}
 
+			magickImage.Read(path);
+
 			if (linearize)
 			{
 				double gamma = magickImage.Gamma;
 				if (gamma < 0.99)
 				{
-					magickImage.GammaCorrect(1.0);
+					magickImage.GammaCorrect(gamma);
 				}
 				else if (gamma > 1.01)
 				{
@@ -460,13 +462,14 @@ internal static class FileService
 
 	internal static MagickImage LoadImage(string path)
 	{
-		var mi = new MagickImage(path);
+		var mi = new MagickImage();
 		if (Path.GetExtension(path).ToLower() == ".psd")
 		{
 			mi.Settings.SetDefine(MagickFormat.Psb, "psd:preserve-opacity-mask", "true");
 			mi.Settings.Density = new Density(300.0);
 		}
 
+		mi.Read(path);
 		return mi;
 	}
 
@@ -592,7 +595,7 @@ internal static class FileService
 		}
 
 		string[] array = Directory.GetDirectories(folder, "*.*", SearchOption.AllDirectories);
-		for (var i = 0; i < array.Length; i++)
+		for (var i = array.Length - 1; i >= 0; i--)
 		{
 			string directory = array[i];
 			if (Directory.GetFileSystemEntries(directory).Length == 0)
@@ -645,7 +648,11 @@ internal static class FileService
 	{
 		try
 		{
-			File.WriteAllText(path, ToJson(obj));
+			string json = ToJson(obj);
+			if (json != null)
+			{
+				File.WriteAllText(path, json);
+			}
 		}
 		catch (IOException ex)
 		{
@@ -716,7 +723,7 @@ internal static class FileService
 		}
 		catch (Exception ex)
 		{
-			Log.Debug($"Error reading the following file, file deserialization canceled for:\r\n{source.ExistingDirectoryOr("null")}");
+			Log.Debug($"Error reading the following file, file deserialization canceled for:\r\n{(File.Exists(source) ? source : "null")}");
 			Log.Error(FileHelper.Anonymize(ex.ToString()));
 			Log.Debug("Falling back to supplied object.");
 		}
