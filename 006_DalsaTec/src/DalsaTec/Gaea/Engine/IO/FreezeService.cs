@@ -191,9 +191,9 @@ namespace DalsaTec.Gaea.Engine.IO
             {
                 try
                 {
-                    // The cache is looked up in the segment cluster, not the output cluster used
-                    // when freezing.
-                    var c = Session.GetCache(node.Id, p.Name, Map.GetPointer(), CacheClusters.Segment);
+                    // The cache is looked up in the output cluster, the same one used when
+                    // freezing.
+                    var c = Session.GetCache(node.Id, p.Name, Map.GetPointer(), CacheClusters.Output);
 
                     // If freeze file is present, load it as authoritative slot content.
                     if (File.Exists(c.Filename))
