@@ -23,6 +23,10 @@ public static class HDService
 
 	private static void OnBuildFinished(Node node, BuildResult a, BuildContext buildContext) 
 	{
+		if (node.Id != HDNodeId)
+			return;
+		Ce.OnNodeChanged -= OnBuildFinished;
+		Ce.OnNodeBuilt -= OnBuildFinished;
 		// Any result other than Success or CacheRetrieve throws inside the event handler.
 		if (a != BuildResult.Success && a != BuildResult.CacheRetrieve)
 			throw new Exception(@"For some reason, the build was unsuccessful.");
