@@ -64,7 +64,11 @@ namespace DalsaTec.Gaea.Engine.IO
             }
 
             var meta = Meta(Path.ChangeExtension(filename, SessionFile.Extensions[SessionType.Meta]));
-            // Read assumes the metadata file exists; a raw file without one leaves meta null here.
+            // A raw file without a metadata file cannot be read.
+            if (meta == null)
+            {
+                return (null, null);
+            }
             var size = meta.Resolution;
             var channels = meta.Channels;
             var intent = meta.RenderIntent;
@@ -75,10 +79,9 @@ namespace DalsaTec.Gaea.Engine.IO
             // restored from the metadata.
             if (meta.Min != 0 || meta.Max != 1)
             {
-                Adjustments.GetRange(map, out var min, out var max);
                 Build.Range = new Float2(meta.Min, meta.Max);
-                // The map's actual min..max is remapped onto the same 1, 0 targets Write used.
-                map = Adjustments.Map(map, min, max, 1, 0);
+                // The 1, 0 range Write produced is remapped back onto the stored max, min.
+                map = Adjustments.Map(map, meta.Max, meta.Min, 1, 0);
             }
 
             map.Info.RenderIntent = intent;
