@@ -206,7 +206,7 @@ public class Sophia
 			{
 				int left = Math.Max(column - sn.fbq(2), sn.fbq(1));
 				int right = Math.Min(column + sn.fbq(2), stride - sn.fbq(2));
-				if (Math.Abs(Terrain[above * stride + left] + Terrain[above * stride + column] + Terrain[above * stride + right] + Terrain[row * stride + left] + Terrain[row * stride + right] + Terrain[below * stride + left] + Terrain[below * stride + column] + Terrain[below * stride + right]) * sn.fym(55) - Terrain[row * stride + column] < sn.fym(192))
+				if (Math.Abs((Terrain[above * stride + left] + Terrain[above * stride + column] + Terrain[above * stride + right] + Terrain[row * stride + left] + Terrain[row * stride + right] + Terrain[below * stride + left] + Terrain[below * stride + column] + Terrain[below * stride + right]) * sn.fym(55) - Terrain[row * stride + column]) < sn.fym(192))
 				{
 					flatCounts[row] += sn.fbq(2);
 				}
@@ -227,6 +227,7 @@ public class Sophia
 		int target = Math.Min(TargetPolycount, (lastIndex - sn.fbq(2)) * (lastIndex - sn.fbq(2)));
 		do
 		{
+			ResetBuffers();
 			FindErrorThreshold(target);
 			ResetBuffers();
 			int iterations = sn.fbq(1);
@@ -247,10 +248,10 @@ public class Sophia
 				MaxError *= Accuracy;
 				ResetBuffers();
 			}
-			// This is the outer loop's only exit. When the pass limit was hit, the target shrinks
-			// by a factor that depends on flatness, and the search repeats from the already
-			// lowered MaxError.
-			if (iterations <= OptimizationThreshold - sn.fbq(2))
+			// This is the outer loop's only exit. When the pass limit was hit short of the target,
+			// the target shrinks by a factor that depends on flatness, and the search repeats from
+			// the already lowered MaxError.
+			if (iterations <= OptimizationThreshold - sn.fbq(2) || vertices.Length >= target)
 			{
 				break;
 			}
@@ -492,7 +493,7 @@ public class Sophia
 				// component.
 				float height = Terrain[vertices[i + sn.fbq(2)] * stride + vertices[i]];
 				height *= heightScale;
-				streamWriter.Write($"{sk.fbk(17419)}{position.X}{sk.fbk(17412)}{height}{sk.fbk(17412)}{position.Y}{Environment.NewLine}");
+				streamWriter.Write(FormattableString.Invariant($"{sk.fbk(17419)}{position.X}{sk.fbk(17412)}{height}{sk.fbk(17412)}{position.Y}{Environment.NewLine}"));
 				done += sn.fbq(2);
 				sinceReport += sn.fbq(2);
 				if (sinceReport > sn.fbq(164))
@@ -508,7 +509,7 @@ public class Sophia
 				uv /= (float)stride;
 				// The texture coordinate's Y is mirrored.
 				uv.Y = sn.fym(11) - uv.Y;
-				streamWriter.Write($"{sk.fbk(17414)}{uv.X}{sk.fbk(17412)}{uv.Y}{Environment.NewLine}");
+				streamWriter.Write(FormattableString.Invariant($"{sk.fbk(17414)}{uv.X}{sk.fbk(17412)}{uv.Y}{Environment.NewLine}"));
 				done += sn.fbq(2);
 				sinceReport += sn.fbq(2);
 				if (sinceReport > sn.fbq(164))

@@ -165,9 +165,9 @@ namespace DalsaTec.Gaea.Engine.Services.Export
         }
 
         /// <summary>
-        /// Returns the fraction, between 0 and 1, of grid points where the absolute neighbour sum
-        /// times 0.125, minus the point's own height, is below 0.25; for example, an all-zero
-        /// terrain gives 1. ProcessMesh uses this value to shrink its target.
+        /// Returns the fraction, between 0 and 1, of grid points where the neighbour sum times
+        /// 0.125, minus the point's own height, is below 0.25 in absolute value; for example, an
+        /// all-zero terrain gives 1. ProcessMesh uses this value to shrink its target.
         /// </summary>
         private float GetCurrentError()
         {
@@ -186,7 +186,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                     var jNeg = Math.Min(j + 1, length - 1);
                     if (
                           Math.Abs(
-                             Terrain[idxPos * length + jPos]
+                             (Terrain[idxPos * length + jPos]
                            + Terrain[idxPos * length + j]
                            + Terrain[idxPos * length + jNeg]
                            + Terrain[i * length + jPos]
@@ -195,7 +195,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                            + Terrain[idxNeg * length + j]
                            + Terrain[idxNeg * length + jNeg]
                            ) * 0.125f
-                           - Terrain[i * length + j] < 0.25f
+                           - Terrain[i * length + j]) < 0.25f
                        )
                     {
                         threadCounts[i]++;
@@ -221,6 +221,7 @@ namespace DalsaTec.Gaea.Engine.Services.Export
             // Each outer round restarts the error search for the current target.
             while (true)
             {
+                ClearMeshData();
                 SetError(polygonCount);
                 ClearMeshData();
                 var breakout = 0;
@@ -230,12 +231,11 @@ namespace DalsaTec.Gaea.Engine.Services.Export
                     // Tessellate uses errors and indicesVertex, so CalculateErrors must have run
                     // first.
                     Tessellate();
-                    // Reaching the target before the pass count reaches OptimizationThreshold
-                    // returns with the arrays from this pass still filled, and CreateTerrainMesh
-                    // reads them.
+                    // Reaching the target returns with the arrays from this pass still filled,
+                    // and CreateTerrainMesh reads them.
                     if (m_numVertices >= polygonCount || breakout > OptimizationThreshold)
                     {
-                        if (breakout > OptimizationThreshold - 1)
+                        if (m_numVertices < polygonCount)
                         {
                             // Example: a target of 65000 with GetCurrentError 0.2 gives 52000.
                             // MaxError is not reset, so the next SetError continues from the
