@@ -32,6 +32,9 @@ public static class Logging
     /// <summary> Messages writer.</summary>
     internal static readonly StringWriter messages = new ();
 
+    /// <summary> Synchronized wrapper over the messages writer.</summary>
+    private static readonly TextWriter syncMessages = TextWriter.Synchronized(messages);
+
     /// <summary> License messages writer.</summary>
     internal static readonly StringWriter licensing = new ();
 
@@ -41,7 +44,7 @@ public static class Logging
     public static Guid SessionId { get; private set; } = Guid.NewGuid();
 
     /// <summary> Gets the logged messages.</summary>
-    public static string Messages => messages.ToString();
+    public static string Messages { get { lock (syncMessages) return messages.ToString(); } }
 
     /// <summary> Gets the logged license messages.</summary>
     public static string Licensing => licensing.ToString();
@@ -81,15 +84,15 @@ public static class Logging
         // Verbose, so the in-memory text always holds every event.
         var level = verbose ? LogEventLevel.Verbose : LogEventLevel.Information; // Core logging level
 
-        // The fifth File argument caps the file at 25*255*255 = 1,625,625 bytes, and the true
-        // after it turns on buffered writes. The file and messages sinks are wrapped in Async,
+        // The fifth File argument caps the file at 25*255*255 = 1,625,625 bytes, and the false
+        // after it keeps writes unbuffered. The file and messages sinks are wrapped in Async,
         // while the licensing sub-logger writes synchronously.
         Log.Logger = new LoggerConfiguration()
             .MinimumLevel.Verbose()
             .Enrich.WithProperty("SessionId", SessionId)
             .Enrich.WithProperty("Role", role)
-            .WriteTo.Async(x => x.File(logPath, level, VerboseFileOutputTemplate, null, 25 * byte.MaxValue * byte.MaxValue, null, true, false, TimeSpan.Zero))
-            .WriteTo.Async(x => x.TextWriter( messages, LogEventLevel.Verbose, PlainTextLogTemplate,null,null))
+            .WriteTo.Async(x => x.File(logPath, level, VerboseFileOutputTemplate, null, 25 * byte.MaxValue * byte.MaxValue, null, false, false, null))
+            .WriteTo.Async(x => x.TextWriter( syncMessages, LogEventLevel.Verbose, PlainTextLogTemplate,null,null))
             .WriteTo.WriteToTextTarget()
             .WriteTo.Logger(x =>
             {
