@@ -409,7 +409,7 @@ namespace DalsaTec.Gaea.Engine
 				width = resolution.X;
 				height = resolution.Y;
 				pixels = Allocate(width * height);
-				ArrayOps.CopyRange(data, 0, pixels, 0, pixels.Length);
+				ArrayOps.CopyRange(data, 0, pixels, 0, width * height);
 			}
 
 			~Channel()
