@@ -5,7 +5,7 @@ internal class PolynomialKernels
 {
   internal static int ScratchCount;
 
-  internal static Vector<float> ScratchVector;
+  internal static Vector<float> ScratchVector = Vector<float>.Indices;
 
   [MethodImpl(MethodImplOptions.AggressiveInlining)]
   internal static Vector<float> EvaluateQuadratic(Vector<float> t)

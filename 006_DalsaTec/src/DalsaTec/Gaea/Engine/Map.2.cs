@@ -140,9 +140,9 @@ namespace DalsaTec.Gaea.Engine
 
 		~Map()
 		{
-			// The finalizer passes true, so channels are disposed from the finalizer thread as
-			// well.
-			Dispose(true);
+			// The finalizer passes false and leaves the channels alone, since they may still be
+			// referenced elsewhere.
+			Dispose(false);
 		}
 
 		/// <summary>

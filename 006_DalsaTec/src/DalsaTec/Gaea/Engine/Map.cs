@@ -126,9 +126,9 @@ public class Map : IDisposable
     }
 
     /// <summary>
-    /// The finalizer routes to the same release path as Dispose.
+    /// The finalizer leaves the channels alone, since they may still be referenced elsewhere.
     /// </summary>
-    ~Map() => this.Dispose(true);
+    ~Map() => this.Dispose(false);
 
     public void Dispose()
     {
@@ -137,7 +137,7 @@ public class Map : IDisposable
     }
 
     /// <summary>
-    /// Disposes every channel, which returns its array to the pool, and then drops all cached
+    /// On Dispose, disposes every channel, which returns its array to the pool, and then drops all cached
     /// views. Any indexer or Process call after this fails because the cached arrays are null.
     /// </summary>
     protected virtual void Dispose(bool disposing)
@@ -149,7 +149,7 @@ public class Map : IDisposable
         for (int index = 0; index < this._channels.Length; ++index)
         {
             Map.Channel channel = this._channels[index];
-            if (channel == null)
+            if (channel == null || !disposing)
                 continue;
             
             channel.Dispose();
@@ -528,7 +528,8 @@ public class Map : IDisposable
           for (int index2 = 0; index2 < span.Length - num3; index2 += count)
           {
             // X is the column of this vector's first element plus PolynomialKernels.ScratchVector,
-            // added lane by lane. Y holds the row in every lane.
+            // the lane indices 0 to Count-1, so each lane gets its own column. Y holds the row in
+            // every lane.
             processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
             Span<float> destination = span.Slice(index2, count);
             System.Numerics.Vector<float> vector = function(processContext);
@@ -1345,23 +1346,23 @@ public class Map : IDisposable
         {
             position.X -= 0.5f;
             position.Y -= 0.5f;
-            // The int cast truncates toward zero. At x = 0.2 the shifted -0.3 gives index 0 with
-            // fraction -0.3.
-            int num1 = (int) position.X;
-            int num2 = (int) position.Y;
+            // Floor rounds toward negative infinity. At x = 0.2 the shifted -0.3 gives index -1 with
+            // fraction 0.7.
+            int num1 = (int) Math.Floor(position.X);
+            int num2 = (int) Math.Floor(position.Y);
             int num3 = num1 + 1;
             int num4 = num2 + 1;
             float num5 = position.X - (float) num1;
             float num6 = position.Y - (float) num2;
             if (edgeBehaviour == EdgeBehaviour.Wrap)
             {
-                // Reflects out-of-range indices. An index of -1 becomes 1, and an index equal to
-                // the width becomes width-1. Each step goes only one reflection deep, so positions
-                // further outside still fall outside the array.
-                num1 = num1 >= 0 ? (num1 < this._resolutionX ? num1 : this._resolutionX - 1 + this._resolutionX - num1) : -num1;
-                num3 = num3 >= 0 ? (num3 < this._resolutionX ? num3 : this._resolutionX - 1 + this._resolutionX - num3) : -num3;
-                num2 = num2 >= 0 ? (num2 < this._resolutionY ? num2 : this._resolutionY - 1 + this._resolutionY - num2) : -num2;
-                num4 = num4 >= 0 ? (num4 < this._resolutionY ? num4 : this._resolutionY - 1 + this._resolutionY - num4) : -num4;
+                // Reflects out-of-range indices without repeating the edge sample. An index of -1
+                // becomes 1, and an index equal to the width becomes width-2. Each step goes only one
+                // reflection deep, so positions further outside still fall outside the array.
+                num1 = num1 >= 0 ? (num1 < this._resolutionX ? num1 : this._resolutionX - 2 + this._resolutionX - num1) : -num1;
+                num3 = num3 >= 0 ? (num3 < this._resolutionX ? num3 : this._resolutionX - 2 + this._resolutionX - num3) : -num3;
+                num2 = num2 >= 0 ? (num2 < this._resolutionY ? num2 : this._resolutionY - 2 + this._resolutionY - num2) : -num2;
+                num4 = num4 >= 0 ? (num4 < this._resolutionY ? num4 : this._resolutionY - 2 + this._resolutionY - num4) : -num4;
             }
             else
             {
@@ -1376,7 +1377,7 @@ public class Map : IDisposable
 
         /// <summary>
         /// Clamp-only form. It clamps the lower corner before adding 1, so the upper corner is at
-        /// most the last column or row. The weights still use the unclamped fraction.
+        /// most the last column or row. Negative fractions are raised to zero.
         /// </summary>
         public float InterpolateBilinear(System.Numerics.Vector2 position)
         {
@@ -1384,8 +1385,8 @@ public class Map : IDisposable
             position.Y -= 0.5f;
             int x1 = (int) position.X;
             int y = (int) position.Y;
-            float vx = position.X - (float) x1;
-            float vy = position.Y - (float) y;
+            float vx = Math.Max(position.X - (float) x1, 0f);
+            float vy = Math.Max(position.Y - (float) y, 0f);
             int x2 = Math.Min(Math.Max(x1, 0), this._resolutionX - 1);
             int num1 = Math.Min(Math.Max(y, 0), this._resolutionY - 1);
             int num2 = x2 + 1;
