@@ -95,7 +95,7 @@ namespace DalsaTec.Gaea.Engine
 		{
 			get
 			{
-				return new Color("#808000");
+				return new Color("#2185d0");
 			}
 		}
 		public static Color Purple
