@@ -127,9 +127,8 @@ public class PoolArray<T> : IDisposable, ICollection<T>, IEnumerable<T>
 	{
 		for(int i = 0; i < _count; i++)
 		{
-			// Compares via Equals on the element, so a null element in a reference-type buffer
-			// throws.
-			if (_buffer[i].Equals(item))
+			// Compares via the default equality comparer, so null elements are handled.
+			if (EqualityComparer<T>.Default.Equals(_buffer[i], item))
 			{
 				return true;
 			}
