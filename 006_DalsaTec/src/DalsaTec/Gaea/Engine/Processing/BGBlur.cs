@@ -167,9 +167,8 @@ namespace DalsaTec.Gaea.Engine.Processing
                 filteredPixelV =
                     Vector.Multiply(filteredPixelV, tempDownV);
 
-                // Note that the sum starts at i = 1, unlike the scalar pass, which starts at i =
-                // 0.
-                for (int i = 1; i < this.radius; i++)
+                // Note that the sum starts at i = 0, as in the scalar pass.
+                for (int i = 0; i < this.radius; i++)
                 {
                     filteredPixelV += this.LoadXFloat(index + i);
                 }
@@ -272,10 +271,10 @@ namespace DalsaTec.Gaea.Engine.Processing
                 filteredPixelV =
                     Vector.Multiply(filteredPixelV, tempDownV);
 
-                for (int i = 1; i < this.radius; i++)
+                for (int i = 0; i < this.radius; i++)
                 {
-                    index += resolution;
                     filteredPixelV += new Vector<float>(h0!, index);
+                    index += resolution;
                 }
 
                 index = rowBegin;
@@ -387,10 +386,10 @@ namespace DalsaTec.Gaea.Engine.Processing
                 filteredPixelV =
                     Vector.Multiply(filteredPixelV, tempDownV);
 
-                for (int i = 1; i < this.radius; i++)
+                for (int i = 0; i < this.radius; i++)
                 {
-                    index += resolution;
                     filteredPixelV += new Vector<float>(h0!, index);
+                    index += resolution;
                 }
 
                 index = rowBegin;
@@ -463,8 +462,8 @@ namespace DalsaTec.Gaea.Engine.Processing
         }
 
         /// <summary>
-        /// Writes exactly four lanes down a column of h1 with a stride of resolution, so it matches
-        /// only a four-wide Vector&lt;float&gt;.
+        /// Writes all Vector&lt;float&gt;.Count lanes down a column of h1 with a stride of
+        /// resolution.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private void StoreXFloat(Vector<float> value, int index)
@@ -477,17 +476,22 @@ namespace DalsaTec.Gaea.Engine.Processing
             index += resolution;
             h1![index] = value[3];
             index += resolution;
+            for (int p = 4; p < Vector<float>.Count; p++)
+            {
+                h1![index] = value[p];
+                index += resolution;
+            }
         }
 
         /// <summary>
-        /// Gathers four vertically spaced samples from h0. The Vector&lt;float&gt;(float[])
-        /// constructor needs at least Vector&lt;float&gt;.Count elements, so this works only where
-        /// the count is 4 or less.
+        /// Gathers Vector&lt;float&gt;.Count vertically spaced samples from h0. The
+        /// Vector&lt;float&gt;(float[]) constructor needs at least Vector&lt;float&gt;.Count elements,
+        /// so the array holds one sample per lane.
         /// </summary>
         [MethodImpl(MethodImplOptions.AggressiveInlining)]
         private Vector<float> LoadXFloat(int index)
         {
-            float[] values = new float[4];
+            float[] values = new float[Vector<float>.Count];
             values[0] = h0![index];
             index += resolution;
             values[1] = h0![index];
@@ -496,6 +500,11 @@ namespace DalsaTec.Gaea.Engine.Processing
             index += resolution;
             values[3] = h0![index];
             index += resolution;
+            for (int p = 4; p < values.Length; p++)
+            {
+                values[p] = h0![index];
+                index += resolution;
+            }
             return new Vector<float>(values);
         }
     }
