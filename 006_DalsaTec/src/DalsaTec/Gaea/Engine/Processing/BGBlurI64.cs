@@ -264,11 +264,9 @@ namespace DalsaTec.Gaea.Engine.Processing
             public static Fixed64 operator *(Fixed64 left, Fixed64 right)
             {
                 Fixed64 result;
-                // The raw product is formed before shifting, so it overflows unless |a|*|b| < 2^63
-                // in raw units. That means the product of the real values must stay under about
-                // 2^-3 * 2^33... in practice both operands need small magnitudes, such as heights
-                // near 0..1 times weights.
-                result.value = (left.value * right.value) >> (pointPosition & 63);
+                // The raw product is formed at full 128-bit width before shifting, so only a
+                // result outside the roughly 30 integer bits is lost.
+                result.value = (long)((Int128)left.value * right.value >> (pointPosition & 63));
                 return result;
             }
 
