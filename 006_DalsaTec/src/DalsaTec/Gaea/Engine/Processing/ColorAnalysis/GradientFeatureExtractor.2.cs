@@ -38,7 +38,7 @@ public sealed class GradientFeatureExtractor
 
     /// <summary>
     /// Requires a non-empty gradient, because Average throws InvalidOperationException on an empty
-    /// sequence. The per-step averages in ColorComplexity and DeltaSmoothness divide by Count - 1.
+    /// sequence. The per-step averages in ColorComplexity and DeltaSmoothness divide by Count - 1, at least 1.
     /// </summary>
     public GradientAnalysis Analyze(Byte3[] gradient)
     {
@@ -208,7 +208,7 @@ public sealed class GradientFeatureExtractor
         {
             delta += Math.Min(1, OklabColorMath.Distance(colors[i - 1], colors[i]) / ResourceArrays.GetDouble(83));
         }
-        return Clamp01(ResourceArrays.GetDouble(59) * entropy / Math.Log(ResourceArrays.GetDouble(115)) + ResourceArrays.GetDouble(61) * delta / (colors.Count - 1));
+        return Clamp01(ResourceArrays.GetDouble(59) * entropy / Math.Log(ResourceArrays.GetDouble(115)) + ResourceArrays.GetDouble(61) * delta / Math.Max(1, colors.Count - 1));
     }
     static double DeltaSmoothness(IReadOnlyList<LabTriple> colors)
     {
@@ -216,7 +216,7 @@ public sealed class GradientFeatureExtractor
         for (int i = 1; i < colors.Count; i++) delta += OklabColorMath.Distance(colors[i - 1], colors[i]);
         // Large average steps between stops lower the score toward 0. A gradient with no change
         // between stops scores 1.
-        return 1 - Clamp01((delta / (colors.Count - 1)) / ResourceArrays.GetDouble(106));
+        return 1 - Clamp01((delta / Math.Max(1, colors.Count - 1)) / ResourceArrays.GetDouble(106));
     }
     /// <summary>
     /// Directionality is the Pearson correlation between stop position and lightness. Its value is
