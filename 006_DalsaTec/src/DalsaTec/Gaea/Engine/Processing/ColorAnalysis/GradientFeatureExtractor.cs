@@ -280,7 +280,7 @@ public sealed class GradientFeatureExtractor
             steps += Math.Min(1, ColorMetrics.ColorDistance(samples[i - 1], samples[i]) / NumericConstants.hqj(84));
         }
 
-        return Clamp01(NumericConstants.hqj(60) * entropy / Math.Log(NumericConstants.hqj(116)) + NumericConstants.hqj(62) * steps / (samples.Count - 1));
+        return Clamp01(NumericConstants.hqj(60) * entropy / Math.Log(NumericConstants.hqj(116)) + NumericConstants.hqj(62) * steps / Math.Max(1, samples.Count - 1));
     }
 
     /// <summary>
@@ -296,7 +296,7 @@ public sealed class GradientFeatureExtractor
             total += ColorMetrics.ColorDistance(samples[i - 1], samples[i]);
         }
 
-        return 1 - Clamp01(total / (samples.Count - 1) / NumericConstants.hqj(107));
+        return 1 - Clamp01(total / Math.Max(1, samples.Count - 1) / NumericConstants.hqj(107));
     }
 
     /// <summary>
