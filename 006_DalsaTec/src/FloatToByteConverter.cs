@@ -127,7 +127,7 @@ internal static class FloatToByteConverter
 
         // alignOffset is the byte distance from destPtr to the next 32-byte boundary: an address
         // 24 bytes past a boundary gives 32-24 = 8. It stays 0 when the address is already
-        // aligned, and every store is shifted by it.
+        // aligned; stores are not shifted by it, as Avx.Store does not require alignment.
         int alignOffset = (int)destPtr % shift;
         if(alignOffset != 0)
         {
@@ -140,7 +140,7 @@ internal static class FloatToByteConverter
         {
             int o = size * j * channels * 16;
             float* i1 = sourcePtr + o;
-            byte* i2 = destPtr + o + alignOffset;
+            byte* i2 = destPtr + o;
             for (int i = 0; i < size * channels * 16; i += stepWidth * 4)
             {
                 Vector256<float> v1 = Avx.LoadVector256(i1 + i);
@@ -161,13 +161,13 @@ internal static class FloatToByteConverter
                 Vector256<int> opow4 = Avx.ConvertToVector256Int32WithTruncation(v4);
 
                 // Packs to 16-bit with signed saturation and then to 8-bit with unsigned
-                // saturation, giving 32 bytes per step.
+                // saturation, giving 32 bytes per step; the packs work within 128-bit lanes, so the
+                // 4-byte groups are permuted back into source order.
                 Vector256<short> short1 = Avx2.PackSignedSaturate(opow1, opow2);
                 Vector256<short> short2 = Avx2.PackSignedSaturate(opow3, opow4);
-                Vector256<byte> eight_byte = Avx2.PackUnsignedSaturate(short1, short2);
+                Vector256<byte> eight_byte = Avx2.PermuteVar8x32(Avx2.PackUnsignedSaturate(short1, short2).AsInt32(), Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7)).AsByte();
 
-                // Writes 32 bytes at the same element index as the source read, offset by
-                // alignOffset.
+                // Writes 32 bytes at the same element index as the source read.
                 Avx.Store(i2 + i, eight_byte);
             }
         });

@@ -100,7 +100,8 @@ internal static class SimdPixelConverter
 		var dataPtr = (float*) floatHandle.AddrOfPinnedObject();
 
 		// offset is the byte count needed to move the output start up to a 32-byte boundary, e.g.
-		// address ending in 0x14 gives 20 and offset 12; it is added to every store address.
+		// address ending in 0x14 gives 20 and offset 12; stores do not add it, as Avx.Store does
+		// not require alignment.
 		var offset = (int) outDataPtr % outStride;
 
 		if (offset != 0)
@@ -120,7 +121,7 @@ internal static class SimdPixelConverter
 		void ConvertRowsAvx(int i)
 		{
 			var src = dataPtr + width * i * channels * 16;
-			var dst = outDataPtr + width * i * channels * 16 + offset;
+			var dst = outDataPtr + width * i * channels * 16;
 
 			// scale && cast to int
 			for (var c = 0; c < width * channels * 16; c += step * 4)
@@ -139,11 +140,11 @@ internal static class SimdPixelConverter
 				var i4 = Avx.ConvertToVector256Int32WithTruncation(v4);
 
 				// Saturating packs clamp to short then to 0..255, so negative and above-1 inputs
-				// end as 0 and 255; AVX2 packs work per 128-bit lane, so bytes come out
-				// lane-interleaved rather than in source order.
+				// end as 0 and 255; AVX2 packs work per 128-bit lane, so the 4-byte groups are
+				// permuted back into source order.
 				var x1a = Avx2.PackSignedSaturate(i1, i2);
 				var x1b = Avx2.PackSignedSaturate(i3, i4);
-				var x3 = Avx2.PackUnsignedSaturate(x1a, x1b);
+				var x3 = Avx2.PermuteVar8x32(Avx2.PackUnsignedSaturate(x1a, x1b).AsInt32(), Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7)).AsByte();
 				Avx.Store(dst + c, x3);
 			}
 		}

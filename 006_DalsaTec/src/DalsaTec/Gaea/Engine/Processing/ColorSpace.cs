@@ -93,6 +93,7 @@ internal static class ColorSpace
 		var v255 = Vector256.Create(255.0f);
 		var vectorSize = Vector256<float>.Count;
 		var alignOn = vectorSize*4;
+		var laneOrder = Vector256.Create(0, 4, 1, 5, 2, 6, 3, 7);
 
 		var result = new byte[resolution * resolution * channels];
 		// Both arrays are pinned so raw pointers stay valid while worker threads read and write;
@@ -111,9 +112,8 @@ internal static class ColorSpace
 		Parallel.For(0, resolution / 16, i =>
 		{
 			var row = (resolution * i * channels * 16) + pData;
-			// Writes are shifted by alignmentOffset, so the output range differs from the input
-			// range by that many bytes.
-			var rowTwo = resolution * i * channels * 16 + pResult+alignmentOffset;
+			// Writes use the same offsets as the reads; Avx.Store does not require alignment.
+			var rowTwo = resolution * i * channels * 16 + pResult;
 			// Each step reads 32 floats and stores 32 bytes, so resolution*3*16 must be a multiple
 			// of 32.
 			for (var j = 0; j < resolution * channels * 16; j += vectorSize * 4)
@@ -129,11 +129,11 @@ internal static class ColorSpace
 				var intGBottom = Avx.ConvertToVector256Int32WithTruncation(bottomColorG);
 				var intGTop = Avx.ConvertToVector256Int32WithTruncation(topColorG);
 				// The signed 16-bit pack followed by the unsigned 8-bit pack clamps values to
-				// 0–255; AVX2 packs work within 128-bit lanes, so byte order follows that lane
-				// grouping.
+				// 0–255; AVX2 packs work within 128-bit lanes, so the 4-byte groups are permuted
+				// back into input order before the store.
 				var valuesLowBits = Avx2.PackSignedSaturate(intRBottom, intRTop);
 				var valuesHighBits = Avx2.PackSignedSaturate(intGBottom, intGTop);
-				var bytes = Avx2.PackUnsignedSaturate(valuesLowBits, valuesHighBits);
+				var bytes = Avx2.PermuteVar8x32(Avx2.PackUnsignedSaturate(valuesLowBits, valuesHighBits).AsInt32(), laneOrder).AsByte();
 				Avx.Store((rowTwo + j), bytes);
 			}
 
