@@ -81,16 +81,16 @@ public struct Fixed
 	public static Fixed operator -(Fixed a) => new() {_raw = -a._raw};
 
 	/// <summary>
-	/// The 32-bit product overflows once |a * b| in raw units passes int range, e.g. 1.0 * 1.0 is
-	/// 65536 * 65536, which already overflows int.
+	/// The raw product is formed in 64 bits before the shift, e.g. 1.0 * 1.0 is 65536 * 65536,
+	/// which would already overflow int.
 	/// </summary>
-	public static Fixed operator *(Fixed a, Fixed b) => new() {_raw = a._raw * b._raw >> Shift};
+	public static Fixed operator *(Fixed a, Fixed b) => new() {_raw = (int) ((long) a._raw * b._raw >> Shift)};
 
 	/// <summary>
-	/// Shifting a left by 16 before dividing overflows for |a| of 0.5 or more; b of zero throws
+	/// a is shifted left by 16 in 64 bits before dividing; b of zero throws
 	/// DivideByZeroException.
 	/// </summary>
-	public static Fixed operator /(Fixed a, Fixed b) => new() {_raw = (a._raw << Shift) / b._raw};
+	public static Fixed operator /(Fixed a, Fixed b) => new() {_raw = (int) (((long) a._raw << Shift) / b._raw)};
 
 	public static Fixed operator +(Fixed a, Fixed b) => new() {_raw = a._raw + b._raw};
 
