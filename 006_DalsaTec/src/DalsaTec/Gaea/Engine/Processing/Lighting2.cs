@@ -254,17 +254,14 @@ class Lighting2
             automaticColors = value;
             if (automaticColors)
             {
-                // Switching to automatic colours reuses the last computed sun colour;
-                // ambientColorAuto is never assigned in this class, so the ambient colour here
-                // stays at its default.
+                // Switching to automatic colours reuses the last computed sun and ambient colours.
                 sunColor = sunColorAuto;
                 ambientColor = ambientColorAuto;
                 return;
             }
             sunColor = CustomSunColor;
-            // The manual branch scales custom ambient by 0.8, while ComputeSunPosition scales it
-            // by 2 instead, so the resulting ambient depends on which was called last.
-            ambientColor = CustomAmbientColor * 0.8f;
+            // The manual branch scales custom ambient by 2, the same as ComputeSunPosition.
+            ambientColor = CustomAmbientColor * 2f;
         }
     }
 
@@ -351,11 +348,11 @@ class Lighting2
 
         sunElevation = alpha / DegToRad;
 
-        // At exact noon the azimuth is fixed at 90 rather than computed, which also avoids the
-        // acos formula at that point.
+        // At exact noon the azimuth is fixed at 180 (or 0 when the declination exceeds the
+        // latitude) rather than computed, which also avoids the acos formula at that point.
         if (hourAngle == 0)
         {
-            sunAzimuth = 90;
+            sunAzimuth = declination > latitudeRad ? 0 : 180;
             return;
         }
 
@@ -366,7 +363,7 @@ class Lighting2
         // morning.
         if (hourAngle > 0)
         {
-            sunAzimuth = 180 - sunAzimuth;
+            sunAzimuth = 360 - sunAzimuth;
         }
     }
 
@@ -463,6 +460,7 @@ class Lighting2
         }
 
         LightSourceFin *= MathF.Exp(2f * (1 / (sunH + 0.25f * MathF.Exp(-10.5f * sunH))) + 0.3f - 0.9f * HazeDensity * 0.5f);
+        ambientColorAuto = LightSourceFin * 2f;
 
         if (automaticColors)
         {
