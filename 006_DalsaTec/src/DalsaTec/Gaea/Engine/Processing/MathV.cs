@@ -47,10 +47,10 @@ public static class MathV
     {
         var absMask = AbsMask;
 
-        var xMask = absMask & Vector.AsVectorUInt32(x);
-        var yMask = absMask & Vector.AsVectorUInt32(y);
+        var xMask = ~absMask & Vector.AsVectorUInt32(x);
+        var yMask = ~absMask & Vector.AsVectorUInt32(y);
 
-        var a = Vector.ConvertToSingle(Vector.ShiftRightLogical(~xMask & yMask, 29) | Vector.ShiftRightLogical(xMask, 31));
+        var a = Vector.ConvertToSingle(Vector.ShiftRightLogical(~xMask & yMask, 29) | Vector.ShiftRightLogical(xMask, 30));
         var b = Vector.Abs(x * y) * 0.273f;
         
         // mN = y² + b and mD = x² + y² + 2b with b ≥ 0, so div lies in [0, 1] for finite inputs.
@@ -86,9 +86,9 @@ public static class MathV
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static Vector<float> Sin(Vector<float> x)
     {
-        x *= MathF.Tau;
+        x *= 1f / MathF.PI;
         
-        x = Vector.MultiplyAddEstimate(Vector.Round(x * 0.5f), new Vector<float>(2f), x);
+        x = Vector.MultiplyAddEstimate(Vector.Round(x * 0.5f), new Vector<float>(-2f), x);
 
         return EvaluateSinPoly(x);
     }
@@ -96,10 +96,10 @@ public static class MathV
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     public static Vector<float> Cos(Vector<float> x)
     {
-        x *= MathF.Tau;
+        x *= 1f / MathF.PI;
         
         // Same path as Sin, with Point5 added to the argument in the reduction step.
-        x = Vector.MultiplyAddEstimate(Vector.Round(x * 0.5f), new Vector<float>(2f), x + Point5);
+        x = Vector.MultiplyAddEstimate(Vector.Round((x + Point5) * 0.5f), new Vector<float>(-2f), x + Point5);
 
         return EvaluateSinPoly(x);
     }
