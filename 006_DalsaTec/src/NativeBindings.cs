@@ -710,9 +710,8 @@ internal static class NativeBindings
             float fx = 0f)
         {
             var variables = BuildVariableDeclarations();
-            // Here fx is appended as a bare number directly after the declarations' trailing
-            // space, with no "param fx" prefix before it.
-            variables += fx.ToString(CultureInfo.InvariantCulture);
+            // fx is appended under the name "fx" after the declarations' trailing space.
+            variables += "param fx " + fx.ToString(CultureInfo.InvariantCulture);
             var result = MathX_Function(out var output, function, variables);
             error = ConvertFromStringPtr(result);
             return output;

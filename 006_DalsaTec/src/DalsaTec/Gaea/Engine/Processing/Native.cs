@@ -563,13 +563,13 @@ internal static class Native
         }
 
         /// <summary>
-        /// Appends x's text directly to the declarations with no name or terminator.
+        /// Appends x to the declarations as a float variable named x.
         /// </summary>
         internal static float Function(string expression, out string error, float x = 0f)
         {
             float result;
             string variables = Native.MathX.BuildVariables();
-            variables += x.ToString(CultureInfo.InvariantCulture);
+            variables += "float x = " + x.ToString(CultureInfo.InvariantCulture) + ";\n";
             IntPtr errorMsgPtr = Native.MathX.MathX_Function(out result, expression, variables);
             error = Native.MathX.ExtractErrorMessage(errorMsgPtr);
             return result;
