@@ -60,6 +60,10 @@ internal class ShaperCore
         if (Math.Abs(max - min) < 0.001f)
             return;
 
+        // a zero shape is the identity curve in the limit, so the data stays as it is
+        if (shape == 0)
+            return;
+
         Parallel.For(0, resolution, i =>
         {
             int start = i * resolution;
