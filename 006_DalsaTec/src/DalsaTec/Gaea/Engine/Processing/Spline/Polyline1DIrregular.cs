@@ -260,6 +260,11 @@ public partial class Polyline1DIrregular : IInterpolator1DIrregular
         // at the ends then lands on the end values, within the epsilon.
         p = Vector.Max(Vector.Min(p, new Vector<float>(segments[segmentCount - 1].X)), new Vector<float>(segments[0].X));
 
+        if (segmentCount == 1)
+        {
+            return new Vector<float>(segments[0].Y);
+        }
+
         if (segmentCount < 32)
         {
             return Linear(p);
