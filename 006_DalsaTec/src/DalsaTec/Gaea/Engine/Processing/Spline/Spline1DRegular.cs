@@ -107,6 +107,9 @@ public class Spline1DRegular
     public float GetDerivative(int index)
     {
         // c is the linear coefficient, which is the slope at the segment's start.
+        // The last node has no segment of its own, so use the end slope of the one before it.
+        if (index == segmentCount - 1 && index > 0)
+            return (segments[index - 1].Derivative(1));
         return (segments[index].c);
     }
     /// <summary>Sets the value of the given node.</summary>
