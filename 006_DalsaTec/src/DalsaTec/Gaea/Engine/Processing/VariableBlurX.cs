@@ -145,6 +145,7 @@ namespace DalsaTec.Gaea.Engine.Processing
                         }
                     }
                 );
+                this.h0_ = Array.ConvertAll(h1!, x => (double)x);
             }
 
             return h1!;
