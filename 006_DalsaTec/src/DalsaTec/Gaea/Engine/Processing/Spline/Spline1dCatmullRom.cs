@@ -67,7 +67,7 @@ internal class Spline1dCatmullRom : ISplineType
 		b_ = 0.5f * ((nex.Y - cvp.Y) / w2 + (fut.Y - nex.Y) / w3);  
 		  
 		// now set coefficients  
-		var (newA, newB, newC, newD) = SolveCoefficients(cvp.X, nex.X, cvp.Y, nex.Y, a_, b_);
+		var (newA, newB, newC, newD) = SolveCoefficients(0, nex.X - cvp.X, cvp.Y, nex.Y, a_, b_);
 		seg.a = newA;
 		seg.b = newB;
 		seg.c = newC;

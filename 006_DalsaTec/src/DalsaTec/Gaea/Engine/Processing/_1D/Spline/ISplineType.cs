@@ -71,7 +71,7 @@ internal class Spline1dCatmullRom : ISplineType
         // (0,0), (1,1) and (3,5) give 0.5·(1 + 2) = 1.5 at the middle node.
         a1 = 0.5F * ((p1.Y - p0.Y) / div1 + (p2.Y - p1.Y) / div2);
         b1 = 0.5F * ((p2.Y - p1.Y) / div2 + (p3.Y - p2.Y) / div3);
-        (seg.CubicTerm, seg.QuadraticTerm, seg.LinearTerm, seg.ConstantTerm) = FindCoefficients(p1.X, p2.X, p1.Y, p2.Y, a1, b1);
+        (seg.CubicTerm, seg.QuadraticTerm, seg.LinearTerm, seg.ConstantTerm) = FindCoefficients(p1.X - p1.X, p2.X - p1.X, p1.Y, p2.Y, a1, b1);
         segments[s] = seg;
     }
 

@@ -907,7 +907,7 @@ internal class Spline1dCatmullRom : ISplineType
         float startSlope = ResourceArrays.GetSingle(2) * ((p1.Y - p0.Y) / previousWidth + (p2.Y - p1.Y) / currentWidth);
         float endSlope = ResourceArrays.GetSingle(2) * ((p2.Y - p1.Y) / currentWidth + (p3.Y - p2.Y) / nextWidth);
 
-        (float cubic, float quadratic, float linear, float constant) = ComputeCubicCoefficients(p1.X, p2.X, p1.Y, p2.Y, startSlope, endSlope);
+        (float cubic, float quadratic, float linear, float constant) = ComputeCubicCoefficients(0f, p2.X - p1.X, p1.Y, p2.Y, startSlope, endSlope);
         target.CoefficientA = cubic;
         target.CoefficientB = quadratic;
         target.CoefficientC = linear;
