@@ -273,6 +273,8 @@ public partial class Spline1DIrregular(ISplineType splineType) : IInterpolator1D
     {
         // Lanes are clamped into the range from the first X to the last X and evaluated there,
         // instead of returning early, so the ends hold flat as they do on the scalar path.
+        if (segmentCount == 1)
+            return new(segments[0].position.Y);
         p = Vector.Max(Vector.Min(p, new(segments[segmentCount - 1].position.X)), new(segments[0].position.X));
         if (segmentCount < 0b1_1110)
             return LinearSearchInterpolate(p);
