@@ -229,7 +229,7 @@ public class Spline2D
 
         // The derivative comes from the reference spline, so spacing follows its speed rather than
         // this spline's.
-        for (float i = 1.5f; i < PointsCount;)
+        for (float i = 1.5f; i < SegmentsCount;)
         {
             spline.AddPoint(Interpolate(i));
             Vector2 derivative = reference.InterpolateDerivative(i);
@@ -261,7 +261,7 @@ public class Spline2D
 
         // Coarse search: only the sampled parameters are compared, so the result is within one
         // step of the true closest parameter.
-        for (float i = 1.5f; i < PointsCount;)
+        for (float i = 1.5f; i < SegmentsCount;)
         {
             distance2_now = Vector2.DistanceSquared(Interpolate(i), point);
 
@@ -335,7 +335,7 @@ public class Spline2D
         }
 
         derivative1 = GetDerivative(index);
-        derivative2 = GetDerivative(next);
+        derivative2 = next == _count - 1 ? _points[index].InterpolateDerivative(1f) : GetDerivative(next);
         fulcrum2 = GetPoint(next);
 
         // 3 is the bezier constant

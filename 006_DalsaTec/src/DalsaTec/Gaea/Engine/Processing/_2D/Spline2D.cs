@@ -283,7 +283,7 @@ public class Spline2D
 			return new BezierSegmentPoints(P0, P0, P0, P0);
 
 		Vector2 S0 = GetDerivative(index);
-		Vector2 S3 = GetDerivative(next_index);
+		Vector2 S3 = next_index == spline_points_count - 1 ? spline_points[index].InterpolateDerivative(1f) : GetDerivative(next_index);
 		Vector2 P3 = GetPoint(next_index);
 
 		// Stored C coefficients act as tangents; a cubic with end tangents S0 and S3 has inner
