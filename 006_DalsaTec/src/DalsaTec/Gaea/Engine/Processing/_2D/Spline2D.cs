@@ -196,7 +196,7 @@ public class Spline2D
 		float deriv_length, step_delta;
 
 		//start creating a new spline scheme with step-by-step velocity computation
-		for (float t = 0f; t < PointsCount; t += step_delta)
+		for (float t = 0f; t < SegmentsCount; t += step_delta)
 		{
 			new_spline.AddPoint(Interpolate(t));
 			// Positions come from this spline but the step size comes from the reference spline's
@@ -221,7 +221,7 @@ public class Spline2D
 		float t = 0f, t_min = -1f;
 		float curr_distance2;
 
-		int p_count = PointsCount;
+		int p_count = SegmentsCount;
 		distance2 = float.MaxValue;
 
 		while (t < p_count)
