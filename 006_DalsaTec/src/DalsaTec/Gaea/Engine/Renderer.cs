@@ -86,6 +86,7 @@ internal static class Renderer
         }
 
         aoLighting.Set_Light_Position(-33f, 0f);
+        aoLighting.GetNormals(map, null);
         // The occlusion output is copied before equalizing so the cached lighting buffer is not
         // altered by the adjustments.
         return Adjustments.Contrast(freeMapAfterUse:false, Adjustments.EqualizeHistogram(
@@ -147,15 +148,16 @@ internal static class Renderer
         // Each row is independent, so rows are processed in parallel without locking.
         Parallel.For(0, map.Resolution.Y, delegate(int y)
         {
-            // Stopping one vector width short of the row end leaves the last pixels of each row
-            // unwritten; with 8-lane vectors and width 512, pixels 504 to 511 are skipped.
-            for (int i = 0; i < map.Resolution.X - count; i += count)
+            // The last iteration is moved back so its four vectors end at the row end, so the
+            // final pixels of each row are written too.
+            for (int i = 0; i <= map.Resolution.X - count; i += count)
             {
                 int index = i + map.Resolution.X * y;
-                Vector<float> vector = new Vector<float>(map.Data, checked(index * 3));
-                Vector<float> vector2 = new Vector<float>(map.Data, checked(index * 3 + count));
-                Vector<float> vector3 = new Vector<float>(map.Data, checked(index * 3 + num));
-                Vector<float> vector4 = new Vector<float>(map.Data, checked(index * 3 + num2));
+                int start = Math.Min(checked(index * 3), checked(map.Resolution.X * (y + 1) * 3 - count * 4));
+                Vector<float> vector = new Vector<float>(map.Data, start);
+                Vector<float> vector2 = new Vector<float>(map.Data, checked(start + count));
+                Vector<float> vector3 = new Vector<float>(map.Data, checked(start + num));
+                Vector<float> vector4 = new Vector<float>(map.Data, checked(start + num2));
                 // Four float vectors scaled to 0..255 are narrowed twice into one byte vector;
                 // values above 255 are not clamped and keep only their low bits.
                 Vector<byte> bytes = Vector.Narrow(
@@ -163,7 +165,7 @@ internal static class Renderer
                     Vector.Narrow(Vector.ConvertToUInt32(vector3 * vec), Vector.ConvertToUInt32(vector4 * vec)));
                 // Bytes land at the same index as their source floats, so the buffer needs three
                 // bytes per pixel.
-                bytes.CopyTo(ldrRgbArray, checked(index * 3));
+                bytes.CopyTo(ldrRgbArray, start);
             }
         });
     }
@@ -182,8 +184,8 @@ internal static class Renderer
         int num2 = count * 3;
         Parallel.For(0, map.Resolution.Y, delegate(int y)
         {
-            // As in the RGB version, the final vector width of each row is left unfilled.
-            for (int i = 0; i < map.Resolution.X - count; i += count)
+            // The loop stops where the four vectors read reach the end of the row.
+            for (int i = 0; i <= map.Resolution.X - count * 4; i += count)
             {
                 int num3 = i + map.Resolution.X * y;
                 // Each iteration reads four vectors but advances by one, so neighbouring
