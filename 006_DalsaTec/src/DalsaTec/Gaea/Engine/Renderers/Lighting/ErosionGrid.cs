@@ -234,7 +234,7 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
           // 1.5 and x = −1 gives about 0.37; the product is capped at 1.
           if (this.Owner.Parent.Parent == null)
           {
-            float num4 = (float) (((double) this.Owner.Parent.Heights[a * this.Size + b] - (double) num2) * (90.0 / (double) this.CellScale) + 100.0 * ((double) this.Owner.Parent.Previous[a * this.Size + b] - (double) num3));
+            float num4 = (float) (((double) this.Owner.Parent.Heights[a * this.Size + b] - (double) num2) * (90.0 / (double) this.CellScale) + (this.Owner.Parent.Previous != null ? 100.0 * ((double) this.Owner.Parent.Previous[a * this.Size + b] - (double) num3) : 0.0));
             float num5 = (double) num4 > 0.0 ? 2f - 1f / (num4 + 1f) : MathF.Exp(num4);
             num1 *= num5;
             num1 = Math.Min(num1, 1f);
@@ -243,7 +243,8 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
           // erosion factor sees its old value.
           this.Owner.Parent.Output[a * this.Size + b] = num1;
           this.Owner.Parent.Smoothed[a * this.Size + b] = num2;
-          this.Owner.Parent.Previous[a * this.Size + b] = num3;
+          if (this.Owner.Parent.Previous != null)
+            this.Owner.Parent.Previous[a * this.Size + b] = num3;
         }
       }
     }
