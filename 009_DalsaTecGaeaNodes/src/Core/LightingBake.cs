@@ -42,7 +42,7 @@ internal sealed class LightingSettings(Resolution resolution)
 
     // Unit vector towards the sun from azimuth and elevation in degrees, as the light renderer computes it.
     internal static Vector3 SunDirection(float azimuth, float elevation) => Vector3.Normalize(new Vector3(
-        MathF.Sin(MathF.PI / 180f * azimuth), -MathF.Cos(MathF.PI / 180f * azimuth), MathF.Tan(MathF.PI / 180f * elevation)));
+        MathF.Sin(MathF.PI / 180f * azimuth) * MathF.Cos(MathF.PI / 180f * elevation), -MathF.Cos(MathF.PI / 180f * azimuth) * MathF.Cos(MathF.PI / 180f * elevation), MathF.Sin(MathF.PI / 180f * elevation)));
 
     internal void SetSunVector(float azimuth, float elevation)
     {

@@ -369,12 +369,11 @@ class Lighting2
 
     private Vector3 ComputeSunDirectionVector(float _ysun, float _zsun)
     {
-        // Azimuth rotates the direction in the horizontal plane and elevation sets the vertical
-        // part through its tangent before normalizing; elevation of exactly 90 would make Tan
-        // unbounded.
-        return Vector3.Normalize(new Vector3(MathF.Sin(MathF.PI / 180f * _ysun),
-          -MathF.Cos(MathF.PI / 180f * _ysun),
-          MathF.Tan(MathF.PI / 180f * _zsun)));
+        // Azimuth rotates the direction in the horizontal plane and elevation tilts it up through
+        // its cosine and sine, so an elevation of 90 points straight up.
+        return Vector3.Normalize(new Vector3(MathF.Sin(MathF.PI / 180f * _ysun) * MathF.Cos(MathF.PI / 180f * _zsun),
+          -MathF.Cos(MathF.PI / 180f * _ysun) * MathF.Cos(MathF.PI / 180f * _zsun),
+          MathF.Sin(MathF.PI / 180f * _zsun)));
 
     }
 

@@ -422,13 +422,13 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
     }
 
     /// <summary>
-    /// After normalising this equals (sin a · cos b, −cos a · cos b, sin b), because the length of
-    /// (sin a, −cos a, tan b) is 1 / cos b. Example: azimuth 90 and elevation 0 give (1, 0, 0);
+    /// This equals (sin a · cos b, −cos a · cos b, sin b), which already has unit length, so
+    /// normalising keeps it. Example: azimuth 90 and elevation 0 give (1, 0, 0);
     /// azimuth 0 gives (0, −1, 0).
     /// </summary>
     private Vector3 ComputeSunDirection(float a, float b)
     {
-      return Vector3.Normalize(new Vector3(MathF.Sin(0.017453292f * a), -MathF.Cos(0.017453292f * a), MathF.Tan(0.017453292f * b)));
+      return Vector3.Normalize(new Vector3(MathF.Sin(0.017453292f * a) * MathF.Cos(0.017453292f * b), -MathF.Cos(0.017453292f * a) * MathF.Cos(0.017453292f * b), MathF.Sin(0.017453292f * b)));
     }
 
     /// <summary>
@@ -506,6 +506,7 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
         // formula, and falls as HorizonOffset rises, so the normalisation above fixes only the
         // hue.
         vector3_15 *= MathF.Exp(NumericConstants.hqi(165) * (1f / (sinElevation + NumericConstants.hqi(166) * MathF.Exp(NumericConstants.hqi(167) * sinElevation))) + NumericConstants.hqi(27) - 0.8f * this.HorizonOffset * 2f);
+        this.spectralAmbientColor = vector3_15;
         if (this.useSpectralSun)
         {
           this.SunColor = this.spectralSunColor;
