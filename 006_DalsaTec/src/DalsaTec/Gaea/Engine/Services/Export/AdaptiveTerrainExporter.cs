@@ -42,7 +42,7 @@ public static class AdaptiveTerrainExporter{
   int sx=(int)((long)tileX*(source.Width-1)/tilesPerAxis),ex=(int)((long)(tileX+1)*(source.Width-1)/tilesPerAxis),sy=(int)((long)tileY*(source.Height-1)/tilesPerAxis),ey=(int)((long)(tileY+1)*(source.Height-1)/tilesPerAxis);
   // segments doubles until it covers the widest tile span or passes half the sample limit. For
   // tileSpan 5 and a limit of 17 it goes 1, 2, 4, 8, so dim is 9 and there are 81 samples.
-  int tileSpan=Math.Max((source.Width-1+tilesPerAxis-1)/tilesPerAxis,(source.Height-1+tilesPerAxis-1)/tilesPerAxis);int segments=1;while(segments<tileSpan&&segments<=(maxSamplesPerSide-1)/2)segments*=2;int dim=segments+1;if((long)dim*dim>150)throw new ArgumentOutOfRangeException(nameof(maxSamplesPerSide),"SamplesPerSide limits exported DTM triangulations to 150x150 vertices per tile.");
+  int tileSpan=Math.Max((source.Width-1+tilesPerAxis-1)/tilesPerAxis,(source.Height-1+tilesPerAxis-1)/tilesPerAxis);int segments=1;while(segments<tileSpan&&segments<=(maxSamplesPerSide-1)/2)segments*=2;int dim=segments+1;if((long)dim*dim>150L*150)throw new ArgumentOutOfRangeException(nameof(maxSamplesPerSide),"SamplesPerSide limits exported DTM triangulations to 150x150 vertices per tile.");
   // Without world scale, X and Y span 0..1 and heights scale by Z/X, which keeps the
   // height-to-width ratio of TerrainSize.
   float sourceStepX=options.UseWorldScale?options.TerrainSize.X/(source.Width-1):1f/(source.Width-1),sourceStepY=options.UseWorldScale?options.TerrainSize.Y/(source.Height-1):1f/(source.Height-1),z=options.UseWorldScale?options.TerrainSize.Z:options.TerrainSize.Z/options.TerrainSize.X;
