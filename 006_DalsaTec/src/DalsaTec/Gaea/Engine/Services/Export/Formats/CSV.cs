@@ -21,7 +21,7 @@ public sealed class CSV : FileFormat
         for(var i = 0; i < points.Length; i++ )
         {
             var p = points[i];
-            o.WriteLine($"{p.X},{p.Y},{p.Z}");
+            o.WriteLine(System.FormattableString.Invariant($"{p.X},{p.Y},{p.Z}"));
         }
     }
 }
