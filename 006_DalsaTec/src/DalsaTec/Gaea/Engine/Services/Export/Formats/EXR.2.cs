@@ -56,7 +56,7 @@ public sealed class EXR : FileFormat
             WriteExr(filename, map.Width, map.Height,
                 map[0].ToArray(),
                 map[1].ToArray(),
-                map[2].ToArray());
+                map.NumberOfChannels > 2 ? map[2].ToArray() : new float[map.Width * map.Height]);
         }
         else
         {
