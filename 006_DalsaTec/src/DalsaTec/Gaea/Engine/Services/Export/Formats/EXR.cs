@@ -50,11 +50,11 @@ public sealed class EXR : FileFormat
 
     public override void WriteMap(string filename, Map map)
     {
-        // A map with more than one channel is written as colour from channels 0, 1 and 2; a single
-        // channel is written as grayscale.
+        // A map with more than one channel is written as colour from channels 0, 1 and 2, a missing
+        // third channel as zeros; a single channel is written as grayscale.
         if (map.NumberOfChannels > 1)
         {
-            WriteExr(filename, map.Width, map.Height, map[0].ToArray(), map[1].ToArray(), map[2].ToArray());
+            WriteExr(filename, map.Width, map.Height, map[0].ToArray(), map[1].ToArray(), map.NumberOfChannels > 2 ? map[2].ToArray() : new float[map.Width * map.Height]);
             return;
         }
 
