@@ -34,9 +34,9 @@ public sealed class XYZ : FileFormat
         for (var index = 0; index < points.Length; index++)
         {
             var v = points[index];
-            // Numbers are formatted with the current culture, so the decimal separator depends on
-            // the machine.
-            writer.WriteLine($"{v.X} {v.Y} {v.Z}");
+            // Numbers are formatted with the invariant culture, so the decimal separator is always
+            // a period.
+            writer.WriteLine(System.FormattableString.Invariant($"{v.X} {v.Y} {v.Z}"));
         }
     }
 }
