@@ -1,6 +1,7 @@
 /*
  * Writes a point cloud as plain text with one point per line, replacing any existing file.
  */
+using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Text;
@@ -39,9 +40,9 @@ public sealed class XYZ : FileFormat
 		for (var i = 0; i < points.Length; i++)
 		{
 			var pt = points[i];
-			// Coordinates are separated by spaces and formatted with the current culture, because
-			// the interpolation passes no culture.
-			sw.WriteLine($"{pt.X} {pt.Y} {pt.Z}");
+			// Coordinates are separated by spaces and formatted with the invariant culture, so the
+			// decimal separator is always a period.
+			sw.WriteLine($"{pt.X.ToString(CultureInfo.InvariantCulture)} {pt.Y.ToString(CultureInfo.InvariantCulture)} {pt.Z.ToString(CultureInfo.InvariantCulture)}");
 		}
 	}
 }
