@@ -193,8 +193,12 @@ public class Sophia
             // cells turn 65000 into 48750.
             if (iterationNumber > OptimizationThreshold - 1)
             {
-                polyCount = (int) (polyCount * (1f - Inflate4()));
-                continue;
+                var lowered = (int) (polyCount * (1f - Inflate4()));
+                if (lowered < polyCount)
+                {
+                    polyCount = lowered;
+                    continue;
+                }
             }
 
             break;
@@ -487,7 +491,7 @@ public class Sophia
             throw new ArgumentException(Restrings.SophiaTopologyNotImplemented, nameof(options));
 
         if (options.SkirtDepth < 0f || !float.IsFinite(options.SkirtDepth))
-            throw new ArgumentOutOfRangeException(Restrings.SophiaSkirtDepthInvalid);
+            throw new ArgumentOutOfRangeException(nameof(options), Restrings.SophiaSkirtDepthInvalid);
         // SolidBase sets the lower ring to BaseHeight, so a skirt depth at the same time is
         // rejected.
         if (options.SolidBase && options.SkirtDepth > 0f)
@@ -721,7 +725,7 @@ public class Sophia
         using var stream = new StreamWriter(filename, false, Encoding.Default, 600);
         stream.Write($"# Gaea Terrain Object File v{BuildInfo.VersionMajorMinor}{Environment.NewLine}");
         stream.Write($"o {Path.GetFileNameWithoutExtension(filename)}{Environment.NewLine}");
-        var total = vertices.Length * 2 + triangles.Length;
+        var total = vertices.Length + triangles.Length / 3;
         var count = 0;
         var frames = 0;
         for (var i = 0; i < vertices.Length; i += 2)
@@ -733,7 +737,7 @@ public class Sophia
             var height = Terrain[vertices[i + 1] * Size + vertices[i]];
             height *= ratio;
             // Height goes in the middle component, so the OBJ is Y-up.
-            stream.Write($"v {vec.X} {height} {vec.Y}{Environment.NewLine}");
+            stream.Write(FormattableString.Invariant($"v {vec.X} {height} {vec.Y}{Environment.NewLine}"));
             count++;
             frames++;
             // Progress is reported once per 601 lines rather than on every line.
@@ -748,11 +752,11 @@ public class Sophia
         for (var i = 0; i < vertices.Length; i += 2)
         {
             var vec = new Vector2(vertices[i], vertices[i + 1]);
-            vec /= Size;
+            vec /= QuadsPerSide;
             // This is flipped because OBJ texture coordinates start at the bottom, which puts
             // heightmap row 0 at the top.
             vec.Y = 1f - vec.Y;
-            stream.Write($"vt {vec.X} {vec.Y}{Environment.NewLine}");
+            stream.Write(FormattableString.Invariant($"vt {vec.X} {vec.Y}{Environment.NewLine}"));
             count++;
             frames++;
             if (frames > 600)

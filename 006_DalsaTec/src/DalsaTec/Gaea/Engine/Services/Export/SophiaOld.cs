@@ -529,7 +529,7 @@ public class SophiaOld
                 float num6 = Terrain[vertices[i + 1] * gridSize + vertices[i]];
                 num6 *= num;
                 // Height is written as the middle component, so the OBJ is y-up.
-                streamWriter.Write($"v {vector2.X} {num6} {vector2.Y}{Environment.NewLine}");
+                streamWriter.Write(FormattableString.Invariant($"v {vector2.X} {num6} {vector2.Y}{Environment.NewLine}"));
                 num4++;
                 num5++;
                 // Progress is reported only every so many lines to limit calls.
@@ -544,10 +544,10 @@ public class SophiaOld
             for (int j = 0; j < vertices.Length; j += 2)
             {
                 Vector2 vector3 = new Vector2(vertices[j], vertices[j + 1]);
-                vector3 /= (float)gridSize;
+                vector3 /= (float)CellsPerSide;
                 // V is flipped so that row 0 maps to the top of the texture.
                 vector3.Y = 1f - vector3.Y;
-                streamWriter.Write($"vt {vector3.X} {vector3.Y}{Environment.NewLine}");
+                streamWriter.Write(FormattableString.Invariant($"vt {vector3.X} {vector3.Y}{Environment.NewLine}"));
                 num4++;
                 num5++;
                 if (num5 > ResourceArrays.GetInt32(152))
