@@ -138,13 +138,13 @@ public class Sophia
             {
                 int jj = Math.Max(j - 1, 0);
                 int jjj = Math.Min(j + 1, Size - 1);
-                var calc = Math.Abs(Terrain[ii * Size + jj] + Terrain[ii * Size + j] + Terrain[ii * Size + jjj] +
+                var calc = Math.Abs((Terrain[ii * Size + jj] + Terrain[ii * Size + j] + Terrain[ii * Size + jjj] +
                                     Terrain[i * Size + jj] +
                                     Terrain[i * Size + jjj] + Terrain[iii * Size + jj] + Terrain[iii * Size + j] +
                                     Terrain[iii * Size + jjj])
-                                 * 0.69f - Terrain[i * Size + j];
-                // A cell is counted when 0.69 times the absolute sum of its eight neighbours,
-                // minus its own height, is under 0.72. The result is that count divided by Size².
+                                 * 0.69f - Terrain[i * Size + j]);
+                // A cell is counted when 0.69 times the sum of its eight neighbours differs from
+                // its own height by under 0.72. The result is that count divided by Size².
                 if (calc < 0.72f)
                     room[i]++;
             }
@@ -171,6 +171,7 @@ public class Sophia
         while (true)
         {
             // errorMap and vertIndex come from CalculateErrors, which must have run before this.
+            Reset();
             Dupe(polyCount);
             Reset();
             var iterationNumber = 0;
@@ -188,10 +189,10 @@ public class Sophia
                 Reset();
             }
 
-            // If OptimizationThreshold passes are reached, the target is lowered by the share of
+            // If more than OptimizationThreshold passes ran, the target is lowered by the share of
             // flat cells and the search restarts from the current MaxError. For example, 25% flat
             // cells turn 65000 into 48750.
-            if (iterationNumber > OptimizationThreshold - 1)
+            if (iterationNumber > OptimizationThreshold)
             {
                 var lowered = (int) (polyCount * (1f - Inflate4()));
                 if (lowered < polyCount)

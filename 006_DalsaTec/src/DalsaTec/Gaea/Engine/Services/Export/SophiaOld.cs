@@ -198,7 +198,7 @@ public class SophiaOld
                 float neighbours = Terrain[above * gridSize + left] + Terrain[above * gridSize + column] + Terrain[above * gridSize + right]
                     + Terrain[row * gridSize + left] + Terrain[row * gridSize + right]
                     + Terrain[below * gridSize + left] + Terrain[below * gridSize + column] + Terrain[below * gridSize + right];
-                if (Math.Abs(neighbours) * ResourceArrays.GetSingle(63) - Terrain[row * gridSize + column] < ResourceArrays.GetSingle(72))
+                if (Math.Abs(neighbours * ResourceArrays.GetSingle(63) - Terrain[row * gridSize + column]) < ResourceArrays.GetSingle(72))
                 {
                     flatCounts[row]++;
                 }
@@ -227,6 +227,7 @@ public class SophiaOld
         {
             // A coarse FinderAccuracy search runs first, then finer Accuracy steps until the
             // target is met or OptimizationThreshold is passed.
+            ResetBuffers();
             FindMaxError(targetCount);
             ResetBuffers();
 
@@ -246,9 +247,9 @@ public class SophiaOld
                 ResetBuffers();
             }
 
-            // The method returns only when the target was met within OptimizationThreshold - 1
+            // The method returns only when the target was met within OptimizationThreshold
             // builds. Otherwise the whole search repeats with a smaller target.
-            if (attempts <= OptimizationThreshold - 1)
+            if (attempts <= OptimizationThreshold)
             {
                 return;
             }
@@ -517,7 +518,7 @@ public class SophiaOld
         {
             streamWriter.Write(string.Concat(ResourceStrings.LookupString(21479), BuildInfo.VersionMajorMinor, ResourceStrings.LookupString(22347), Environment.NewLine));
             streamWriter.Write(string.Concat("o ", Path.GetFileNameWithoutExtension(filename), Environment.NewLine));
-            int num3 = vertices.Length * 2 + triangles.Length;
+            int num3 = vertices.Length + triangles.Length / 3;
             int num4 = 0;
             int num5 = 0;
             for (int i = 0; i < vertices.Length; i += 2)
