@@ -357,7 +357,7 @@ public static class Gaea2NodeMigration
                 });
 
                 context.Warning?.Invoke(
-                    $"{LookupString(30847)}{node[LookupString(30822)]}{LookupString(31131)}{NormalizeTypeName(original[LookupString(30966)]?.Value<string>())}{LookupString(31109)}{LookupString(32325)}{targetType}{LookupString(32653)}");
+                    $"{LookupString(30847)}{node[LookupString(30822)]}{LookupString(31131)}{NormalizeTypeName(original[LookupString(30966)]?.Value<string>() ?? string.Empty)}{LookupString(31109)}{LookupString(32325)}{targetType}{LookupString(32653)}");
             },
             inputPorts,
             outputPorts);

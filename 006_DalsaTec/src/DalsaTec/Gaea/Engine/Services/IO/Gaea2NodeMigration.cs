@@ -674,7 +674,7 @@ public static class Gaea2NodeMigration
         // The warning names the normalized old type and the new short type name.
         context.Warning?.Invoke(
             $"{StringTable.Lookup(60894)}{node[StringTable.Lookup(60885)]}{StringTable.Lookup(60872)}" +
-            $"{NormalizeType(original[StringTable.Lookup(60506)]?.Value<string>()!)}" +
+            $"{NormalizeType(original[StringTable.Lookup(60506)]?.Value<string>() ?? string.Empty)}" +
             $"{StringTable.Lookup(60867)}{StringTable.Lookup(60698)}{newType}{StringTable.Lookup(60683)}");
     }
 
