@@ -346,12 +346,22 @@ public sealed class MigrationReport
     /// <exception cref="InvalidDataException">The payload was missing or malformed.</exception>
     public static MigrationReport ReadPayload(string json)
     {
+        if (json == null)
+            throw new InvalidDataException(ResourceStrings.LookupString(10340));
         var serializer = JsonSerializer.Create(JsonSettings);
         using var sr = new StringReader(json);
         // The depth limit is also set on the reader itself, so it holds no matter how the
         // serializer passes on its settings.
         using var j = new JsonTextReader(sr) { MaxDepth = 32 };
-        var model = serializer.Deserialize<MigrationReport>(j);
+        MigrationReport model;
+        try
+        {
+            model = serializer.Deserialize<MigrationReport>(j);
+        }
+        catch (JsonException ex)
+        {
+            throw new InvalidDataException(ResourceStrings.LookupString(10340), ex);
+        }
         // Null is returned for empty or "null" input, and that is turned into
         // InvalidDataException; null entry lists or null items are rejected the same way.
         if (model == null)
