@@ -89,8 +89,8 @@ namespace DalsaTec.Gaea.Engine.Services.IO
                 var terrainId = (string) finalTerrain["Id"] ?? "";
                 if (!initialTerrains.TryGetValue(terrainId, out var initialTerrain))
                     continue;
-                // Initial nodes are keyed by their $id, and duplicate ids make ToDictionary throw.
-                var initialNodes = Nodes(initialTerrain["Properties"]).ToDictionary(n => (int) n["$id"]);
+                // Initial nodes are keyed by their Id, and duplicate ids make ToDictionary throw.
+                var initialNodes = Nodes(initialTerrain["Properties"]).Where(n => n["Id"] is not null).ToDictionary(n => n["Id"]!.Value<int>());
                 foreach (var finalNode in Nodes(finalTerrain["Properties"]))
                 {
                     var finalNodeId = finalNode["Id"]?.Value<int>();
@@ -195,7 +195,7 @@ namespace DalsaTec.Gaea.Engine.Services.IO
             {
                 var marker = stored.IndexOf("\"$type\":", StringComparison.Ordinal);
                 if (marker >= 0)
-                    stored = stored[(marker + 2)..];
+                    stored = stored[marker..];
                 // JToken.Parse signals malformed text with JsonReaderException, which derives from
                 // JsonException, so the second attempt runs.
                 try { return JToken.Parse(stored).ToString(Newtonsoft.Json.Formatting.Indented); }
