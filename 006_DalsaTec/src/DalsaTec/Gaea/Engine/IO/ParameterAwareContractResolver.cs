@@ -39,7 +39,7 @@ public class ParameterAwareContractResolver : DefaultContractResolver
         {
             // Nodes registered in PluginRegistry.Metadata read the default from their registered instance;
             // otherwise a new instance is created.
-            if (pi.DeclaringType == typeof(Node) && PluginRegistry.Metadata.ContainsKey(pi.DeclaringType.Name))
+            if (typeof(Node).IsAssignableFrom(pi.DeclaringType) && PluginRegistry.Metadata.ContainsKey(pi.DeclaringType.Name))
             {
                 o = PluginRegistry.Metadata[pi.DeclaringType.Name]?.Instance ??
                     Activator.CreateInstance(pi.DeclaringType);
@@ -54,7 +54,7 @@ public class ParameterAwareContractResolver : DefaultContractResolver
         catch (Exception ex)
         {
             Log.Error(ex.ToString());
-            o = Activator.CreateInstance(pi.DeclaringType);
+            return null;
         }
         // The declaring type needs a public parameterless constructor, or this throws.
         return pi.GetValue(o);

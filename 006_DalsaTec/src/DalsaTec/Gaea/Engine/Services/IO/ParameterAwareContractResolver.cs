@@ -49,7 +49,7 @@ public class ParameterAwareContractResolver : DefaultContractResolver
 
         try
         {
-            if (property.DeclaringType == typeof(Node))
+            if (typeof(Node).IsAssignableFrom(property.DeclaringType))
             {
                 // The registry is keyed by the type's short name. A registered template instance
                 // supplies the default; otherwise a fresh instance is built.
@@ -72,7 +72,7 @@ public class ParameterAwareContractResolver : DefaultContractResolver
         catch (Exception ex)
         {
             Log.Error(StringExtensions.Sanitize(ex.ToString()));
-            return property.GetValue(Activator.CreateInstance(property.DeclaringType));
+            return null;
         }
     }
 }
