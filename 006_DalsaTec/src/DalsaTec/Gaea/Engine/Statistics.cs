@@ -92,7 +92,7 @@ internal static class UsageStatistics
 	/// </summary>
 	/// <param name="typeName">The name of the node to look up</param>
 	/// <returns>How many times the node has been built per <see cref="UsageStatistics.Statistics"/></returns>
-	internal static int GetNodeUsage(string typeName) => Statistics.NodeUsage.GetValueOrDefault(typeName, 1);
+	internal static int GetNodeUsage(string typeName) => Statistics.NodeUsage.GetValueOrDefault(typeName, 0);
 	/// <summary>
 	/// Adds a count of node executions to the current session
 	/// </summary>
