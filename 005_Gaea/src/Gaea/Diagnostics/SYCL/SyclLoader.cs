@@ -33,10 +33,10 @@ public static class SyclLoader
             if (device.IsFallbackDevice) continue;
             if (device.RequiresDriverUpdate) continue;
             // This triggers the actual backend/driver loading
-            Sycl.Device.TryActivate(device.Id);
-            // This is logged whether or not TryActivate succeeded, because its result is not
-            // checked.
-            Log.Debug($"\tLoaded backend for device: {device.DeviceName} ({device.BackendName})");
+            if (Sycl.Device.TryActivate(device.Id))
+                Log.Debug($"\tLoaded backend for device: {device.DeviceName} ({device.BackendName})");
+            else
+                Log.Warning($"\tFailed to load backend for device: {device.DeviceName} ({device.BackendName})");
         }
     }
 
@@ -59,8 +59,10 @@ public static class SyclLoader
         // nothing.
         foreach (var id in backendIds)
         {
-            Sycl.Device.TryActivate(id);
-            Log.Debug("\tLoaded SYCL backend: " + id);
+            if (Sycl.Device.TryActivate(id))
+                Log.Debug("\tLoaded SYCL backend: " + id);
+            else
+                Log.Warning("\tFailed to load SYCL backend: " + id);
         }
     }
 }

@@ -31,8 +31,10 @@ public static class SyclLoader
             if (device.RequiresDriverUpdate || device.IsFallbackDevice || device.DeviceType == Sycl.DeviceType.Cpu)
                 continue;
 
-            Sycl.Device.TryActivate(device.Id);
-            Log.Debug($"SYCL {device.DeviceName}:{device.BackendName} Loaded");
+            if (Sycl.Device.TryActivate(device.Id))
+                Log.Debug($"SYCL {device.DeviceName}:{device.BackendName} Loaded");
+            else
+                Log.Warning($"SYCL {device.DeviceName}:{device.BackendName} Failed to Load");
         }
     }
 

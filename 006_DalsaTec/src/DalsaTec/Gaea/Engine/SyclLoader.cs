@@ -34,10 +34,10 @@ namespace DalsaTec.Gaea.Engine
                 if (device.RequiresDriverUpdate || device.IsFallbackDevice || device.DeviceType == DeviceType.Fallback)
                     continue;
 
-                // The boolean result of activation is ignored on this path, and the debug line
-                // follows every attempt.
-                Sycl.Device.TryActivate(device.Id);
-                Log.Debug($"Backend {device.DeviceName} ({device.BackendName}) loaded.");
+                if (Sycl.Device.TryActivate(device.Id))
+                    Log.Debug($"Backend {device.DeviceName} ({device.BackendName}) loaded.");
+                else
+                    Log.Warning($"Backend {device.DeviceName} ({device.BackendName}) not available.");
             }
         }
 
