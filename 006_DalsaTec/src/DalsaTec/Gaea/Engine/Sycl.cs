@@ -305,8 +305,8 @@ public static partial class Sycl {
   public static List<string> GetDeviceIdsByTypes(params DeviceType[] deviceTypes) {
     // Collects ids type by type in the order the types were given, and within a type in
     // registration order; a type passed twice contributes its devices twice. Devices whose
-    // information requires a driver update are left out. Devices built by TryRegister carry false
-    // here, because it leaves that constructor argument at its default.
+    // information requires a driver update are left out. Devices built by TryRegister carry the
+    // flag copied from the native device record.
     var ids = new List<string>();
     foreach (var deviceType in deviceTypes) {
       foreach (var device in _devicesByType![deviceType]) {
@@ -1862,7 +1862,8 @@ public static partial class Sycl {
             deviceInfo.VendorName,
             deviceInfo.DeviceName,
             id,
-            isFallbackDevice),
+            isFallbackDevice,
+            deviceInfo.RequiresDriverUpdate),
           handle,
           sycl);
 
