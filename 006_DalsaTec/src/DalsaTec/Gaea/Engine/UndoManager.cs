@@ -120,8 +120,8 @@ public static class UndoManager {
     /// </summary>
     public static void UndoLast() {
         Undo? MU = UndoList.Last();
-        UndoList.Remove(MU);
         ExecuteUndo(MU);
+        UndoList.Remove(MU);
     }
 
     /// <summary>
@@ -181,8 +181,9 @@ public static class UndoManager {
 
         default: {
             ProjectSession.IsTransient = ResourceArrays.GetInt32(0) != 0;
-            // Other kinds replay Data, the record serialized when the undo was created.
-            ProjectSession.OpenProject(undo.Data, ResourceArrays.GetInt32(0) != 0);
+            // Other kinds replay Data, the record serialized when the undo was created. Node
+            // structure entries hold only the node there, so they replay the full snapshot.
+            ProjectSession.OpenProject(undo.Type == UndoType.NodeStructure ? undo.FullRecord : undo.Data, ResourceArrays.GetInt32(0) != 0);
             break;
         }
     }
