@@ -398,8 +398,8 @@ internal static class MapConversions
     internal static MagickImage ToMagickImage(this Map map)
     {
         MagickImage magickImage = new MagickImage(MagickColors.Black, (uint)map.Resolution.X, (uint)map.Resolution.Y);
-        // Scales [0, 1] floats to the quantum range. The scaled map is never disposed here.
-        Map map2 = map * Quantum.Max;
+        // Scales [0, 1] floats to the quantum range.
+        using Map map2 = map * Quantum.Max;
         switch (map.NumberOfChannels)
         {
             case 1:
@@ -451,14 +451,14 @@ internal static class MapConversions
             {
                 image.Dispose();
             }
-            result /= Quantum.Max;
+            using (var raw = result) result = raw / Quantum.Max;
             return result;
         }
     }
 
     /// <summary>
-    /// Both loops run to Resolution.Y, so non-square maps are read as Y by Y. With ignoreEdges,
-    /// every zero-valued pixel is skipped, not only border ones.
+    /// Rows run to Resolution.Y and columns to Resolution.X. With ignoreEdges, every zero-valued
+    /// pixel is skipped, not only border ones.
     /// </summary>
     internal static Vector3[] ToPointCloud(this Map map, bool elevationAsHeight = false, bool ignoreEdges = true)
     {
@@ -468,7 +468,7 @@ internal static class MapConversions
             float size = map.Resolution.X;
             for (int i = 0; i < map.Resolution.Y; i++)
             {
-                for (int j = 0; j < map.Resolution.Y; j++)
+                for (int j = 0; j < map.Resolution.X; j++)
                 {
                     float num = map[j, i];
                     if (!ignoreEdges || num != 0f)
@@ -484,7 +484,7 @@ internal static class MapConversions
         {
             for (int k = 0; k < map.Resolution.Y; k++)
             {
-                for (int l = 0; l < map.Resolution.Y; l++)
+                for (int l = 0; l < map.Resolution.X; l++)
                 {
                     float num2 = map[l, k];
                     if (!ignoreEdges || num2 != 0f)

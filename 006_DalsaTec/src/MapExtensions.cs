@@ -513,7 +513,7 @@ internal static partial class MapExtensions
         var image = new MagickImage(MagickColors.Black, (uint)map.Resolution.X, (uint)map.Resolution.Y);
         // Scales 0..1 map values up to the Magick quantum range, so 0.5 becomes half of
         // Quantum.Max.
-        var newMap = map * Quantum.Max;
+        using var newMap = map * Quantum.Max;
         // One channel yields a grayscale image without alpha, four yield an sRGB image with alpha,
         // and any other count yields an sRGB image without alpha.
         switch (map.NumberOfChannels)
@@ -569,7 +569,7 @@ internal static partial class MapExtensions
 
         // Divides back from the quantum range so values land in 0..1, undoing the scaling in
         // ToMagickImage.
-        finalMap /= Quantum.Max;
+        using (var raw = finalMap) finalMap = raw / Quantum.Max;
         return finalMap;
     }
 
@@ -589,7 +589,7 @@ internal static partial class MapExtensions
 
             for (var i = 0; i < map.Resolution.Y; i += 1)
             {
-                for (var j = 0; j < map.Resolution.Y; j += 1)
+                for (var j = 0; j < map.Resolution.X; j += 1)
                 {
                     var cell = map[j, i];
                     if (ignoreZero && cell == 0) continue;
@@ -605,7 +605,7 @@ internal static partial class MapExtensions
         {
             for (var i = 0; i < map.Resolution.Y; i += 1)
             {
-                for (var j = 0; j < map.Resolution.Y; j += 1)
+                for (var j = 0; j < map.Resolution.X; j += 1)
                 {
                     var cell = map[j, i];
                     if (ignoreZero && cell == 0) continue;

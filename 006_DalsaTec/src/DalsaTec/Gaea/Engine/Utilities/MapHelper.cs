@@ -281,7 +281,7 @@ internal static class MapHelper
         var image = new MagickImage(MagickColors.Black, (uint)map.Resolution.X, (uint)map.Resolution.Y);
         // Scales values from 0..1 to the quantum range, because SetPixels expects raw quantum
         // values.
-        var scaled = map * Quantum.Max;
+        using var scaled = map * Quantum.Max;
         switch (map.NumberOfChannels)
         {
             // Gray, RGB and other layouts set the colour space before pixels are written, so the
@@ -336,7 +336,7 @@ internal static class MapHelper
             if (dispose) image.Dispose();
 
             // Scales quantum values back to 0..1.
-            map /= Quantum.Max;
+            using (var raw = map) map = raw / Quantum.Max;
 
             return map;
         }
@@ -352,14 +352,14 @@ internal static class MapHelper
     internal static Vector3[] ToPoints(this Map map, bool normalized = false, bool skipZero = true)
     {
         // Emits x, y and height for each pixel, and x and y are divided by the width when
-        // normalized. Only square maps are fully covered.
+        // normalized. Every pixel of the map is covered.
         var ret = new System.Collections.Generic.List<Vector3>(map.Resolution.Area);
         if (normalized)
         {
             float size = map.Resolution.X;
             for (var y = 0; y < map.Resolution.Y; y++)
             {
-                for (var x = 0; x < map.Resolution.Y; x++)
+                for (var x = 0; x < map.Resolution.X; x++)
                 {
                     var height = map[x, y];
                     if (skipZero && height == 0) continue;
@@ -371,7 +371,7 @@ internal static class MapHelper
         {
             for (var y = 0; y < map.Resolution.Y; y++)
             {
-                for (var x = 0; x < map.Resolution.Y; x++)
+                for (var x = 0; x < map.Resolution.X; x++)
                 {
                     var height = map[x, y];
                     if (skipZero && height == 0) continue;
