@@ -369,10 +369,9 @@ internal static partial class NodeExtensions
 
     internal static List<Node> GetSiblingNodes(Node node, bool primaryInputOnly = false)
     {
-        // Throws a NullReferenceException when the primary input is unconnected, because parent is
-        // then null.
+        // An unconnected primary input has no parent, and then no node matches.
         Node parent = NodeGraphHub.GetConnectedNode(node.In);
-        int NodeId = parent.Id;
+        int? NodeId = parent?.Id;
         if (primaryInputOnly)
         {
             return (from x in NodeQueries.NodeArray
@@ -405,11 +404,11 @@ internal static partial class NodeExtensions
         if (primaryInputOnly)
         {
             return (from x in NodeQueries.NodeArray
-                where x.In.Parent!.Id == node2.Id
+                where x.In.GetConnectedNode()?.Id == node2.Id
                 select x).ToList();
         }
         List<Node> list = (from x in NodeQueries.NodeArray
-            where x.Ins.Any((Port y) => y.Parent!.Id == node2.Id)
+            where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node2.Id)
             select x).ToList();
         List<Node> list2 = new List<Node>();
         // Results are grouped by the order of output ports. A node linked from several outputs
@@ -417,7 +416,7 @@ internal static partial class NodeExtensions
         foreach (Port item in node2.Outs.OrderBy(x => x.Order))
         {
             Node[] array = (from x in list
-                where x.Ports.Any((Port y) => (object)y.Connection?.Parent == item)
+                where x.Ports.Any((Port y) => (object)y.Connection?.Target == item)
                 select x).ToArray();
             if (array.Any())
             {

@@ -185,11 +185,11 @@ internal static partial class NodeExtensions
 		if (direct)
 		{
 			return (from x in GraphNodes.All
-					where x.In.Parent.Id == node.Id
+					where x.In.GetConnectedNode()?.Id == node.Id
 					select x).ToList();
 		}
 		List<Node> list = (from x in GraphNodes.All
-						   where x.Ins.Any((Port y) => y.Parent.Id == node.Id)
+						   where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node.Id)
 						   select x).ToList();
 		List<Node> list2 = new List<Node>();
 		// Matches are grouped by output port Order. A child connected from several outputs is
@@ -197,7 +197,7 @@ internal static partial class NodeExtensions
 		foreach (Port item in node.Outs.OrderBy((Port x) => x.Order))
 		{
 			Node[] array = (from x in list
-							where x.Ports.Any((Port y) => y.Connection?.Parent == item)
+							where x.Ports.Any((Port y) => y.Connection?.Target == item)
 							select x).ToArray();
 			if (array.Any())
 			{

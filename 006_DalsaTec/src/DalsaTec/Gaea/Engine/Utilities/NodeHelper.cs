@@ -206,12 +206,12 @@ internal static class NodeHelper
     
     internal static Node GetHighestVerticalNode()
     {
-        return Session.Tab.Nodes.MaxBy(m => m.Position.X);
+        return Session.Tab.Nodes.MaxBy(m => m.Position.Y);
     }
     
     internal static Node GetLowestVerticalNode()
     {
-        return Session.Tab.Nodes.MinBy(m => m.Position.X);
+        return Session.Tab.Nodes.MinBy(m => m.Position.Y);
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ internal static class NodeHelper
     internal static List<Node> GetFanInNodes(Node source, bool includeAll = false)
     {
         var node = source.In.Target();
-        var parentId = node.Id;
+        var parentId = node?.Id;
         if (includeAll)
         {
             return Session.Tab.Nodes.Where(a => a.In.Parent.Id == parentId).ToList();
@@ -247,14 +247,14 @@ internal static class NodeHelper
     {
         if (includeAll)
         {
-            return Session.Tab.Nodes.Where(a => a.In.Parent.Id == source.Id).ToList();
+            return Session.Tab.Nodes.Where(a => a.In.Target()?.Id == source.Id).ToList();
         }
 
-        var nodes = Session.Tab.Nodes.Where(a => a.Ins.Any(b => b.Parent.Id == source.Id)).ToList();
+        var nodes = Session.Tab.Nodes.Where(a => a.Ins.Any(b => b.Target()?.Id == source.Id)).ToList();
         var result = new List<Node>();
         foreach (var p in source.Outs.OrderBy(m => m.Order))
         {
-            var tmpNodes = nodes.Where(a => a.Ports.Any(b => b.Connection.Parent == p)).ToArray();
+            var tmpNodes = nodes.Where(a => a.Ports.Any(b => b.Connection?.Target == p)).ToArray();
             if (tmpNodes.Any()) result.AddRange(tmpNodes);
         }
         return result;
