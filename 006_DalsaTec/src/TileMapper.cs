@@ -157,8 +157,8 @@ internal static class TileMapper
 
 	/// <summary>
 	/// The region bounds are scaled to world tiles and then shrunk by the blend width, so tiles
-	/// only inside the blend margin stay unchanged. The loop only ever clears IsEnabled and never
-	/// sets it back to true.
+	/// only inside the blend margin stay unchanged. The loop only ever sets IsEnabled and never
+	/// clears it.
 	/// </summary>
 	internal static void MarkRegionTilesEnabled(Region region, ref Bucket[] tiles)
 	{
@@ -170,7 +170,7 @@ internal static class TileMapper
 			Bucket bucket = array[j];
 			if (bucket.X >= i.X && bucket.X < i.Z && bucket.Y >= i.Y && bucket.Y < i.W)
 			{
-				bucket.IsEnabled = false;
+				bucket.IsEnabled = true;
 			}
 		}
 	}
@@ -657,7 +657,7 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// Returns null when a coded name has neither an x nor a y token, and an empty array when no
+	/// Returns null when a coded name lacks an x or a y token, and an empty array when no
 	/// set is found, so callers must handle both.
 	/// </summary>
 	internal static string[] FindTileFiles(string a)
@@ -672,7 +672,7 @@ internal static class TileMapper
 		else
 		{
 			ParseTileName(a);
-			if (XToken == null && YToken == null)
+			if (XToken == null || YToken == null)
 			{
 				return null;
 			}
@@ -738,7 +738,7 @@ internal static class TileMapper
 		}
 		if (XToken != null)
 		{
-			int num = Convert.ToInt32(XToken.Replace("x", ""));
+			int num = Convert.ToInt32(XToken.Replace("x", "", StringComparison.OrdinalIgnoreCase));
 			if (num < MinX)
 			{
 				MinX = num;
@@ -750,7 +750,7 @@ internal static class TileMapper
 		}
 		if (YToken != null)
 		{
-			int num2 = Convert.ToInt32(YToken.Replace("y", ""));
+			int num2 = Convert.ToInt32(YToken.Replace("y", "", StringComparison.OrdinalIgnoreCase));
 			if (num2 < MinY)
 			{
 				MinY = num2;

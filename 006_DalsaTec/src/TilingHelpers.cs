@@ -809,9 +809,9 @@ internal static class TilingHelpers
       else
       {
          ParseTileName(path);
-         // With neither a column nor a row token there is nothing to match, so the result is null
+         // Without both a column and a row token there is nothing to match, so the result is null
          // rather than an empty array.
-         if(ColumnToken == null && RowToken == null)
+         if(ColumnToken == null || RowToken == null)
          {
             return null;
          }

@@ -367,9 +367,8 @@ namespace Gaea.Layers.Primitives
 
             if (xPart != null)
             {
-                // Only the lower-case prefix is stripped, so an upper-case "X" token makes Convert
-                // throw.
-                int xValue = Convert.ToInt32(xPart.Replace("x", ""));
+                // The prefix is stripped in either case.
+                int xValue = Convert.ToInt32(xPart.Replace("x", "", StringComparison.OrdinalIgnoreCase));
                 // iX and iY start at 1000 and only ever decrease, giving the smallest index seen
                 // across all parses. xMax and yMax are reset by FindTileFiles.
                 if (xValue < iX)
@@ -385,7 +384,7 @@ namespace Gaea.Layers.Primitives
 
             if (yPart != null)
             {
-                int yValue = Convert.ToInt32(yPart.Replace("y", ""));
+                int yValue = Convert.ToInt32(yPart.Replace("y", "", StringComparison.OrdinalIgnoreCase));
                 if (yValue < iY)
                 {
                     iY = yValue;

@@ -76,7 +76,7 @@ internal static class TileHelper
         }
 
         // A counter length of 2 pads to two digits, so 7 is written as "07".
-        var xFormat = pathTileCounterLength <= 1 ? "{0}" : $"D{pathTileCounterLength}";
+        var xFormat = pathTileCounterLength <= 1 ? "D" : $"D{pathTileCounterLength}";
 
         sX = x.ToString(xFormat);
         sY = y.ToString(xFormat);
@@ -166,14 +166,14 @@ internal static class TileHelper
         paddedRegion.Deflate((int)(withRegion.Width * withRegion.Blend));
 
         // Only buckets whose position falls inside the shrunk region are changed, and they are
-        // always set to disabled. All other buckets are left as they were.
+        // always set to enabled. All other buckets are left as they were.
         foreach (var b in buckets)
         {
             // does region overlap this bucket?
             if (b.X < paddedRegion.X || b.X >= paddedRegion.Z ||
                 b.Y < paddedRegion.Y || b.Y >= paddedRegion.W) continue;
 
-            b.IsEnabled = false;
+            b.IsEnabled = true;
         }
     }
 
@@ -773,13 +773,13 @@ internal static class TileHelper
         }
 
         GetNumerals(selectedFile);
-        if (xPart == null && yPart == null)
+        if (xPart == null || yPart == null)
         {
             // no tiles
             return null!;
         }
 
-        // x and/or y does exist - figure out parameter work by finding the rest of the files
+        // x and y both exist - figure out parameter work by finding the rest of the files
         if (inPath != null)
         {
             // The tile parts, directory and separators are removed to get the base name used in
@@ -853,9 +853,9 @@ internal static class TileHelper
 
         if (xPart != null)
         {
-            // Only a lowercase "x" is removed. Convert.ToInt32 throws if what remains is not a
+            // The "x" is removed in either case. Convert.ToInt32 throws if what remains is not a
             // number.
-            var number = Convert.ToInt32(xPart.Replace("x", ""));
+            var number = Convert.ToInt32(xPart.Replace("x", "", StringComparison.OrdinalIgnoreCase));
 
             if (number < iX)
             {
@@ -870,7 +870,7 @@ internal static class TileHelper
 
         if (yPart != null)
         {
-            var number = Convert.ToInt32(yPart.Replace("y", ""));
+            var number = Convert.ToInt32(yPart.Replace("y", "", StringComparison.OrdinalIgnoreCase));
 
             if (number < iY)
             {
@@ -924,7 +924,8 @@ internal static class TileHelper
             var fileName = Path.GetFileNameWithoutExtension(f);
             var fileMatch = regex.Match(fileName);
             // Only numbers from 1001 to 1099 are kept as tiles.
-            if (fileMatch.Success && int.TryParse(fileMatch.Groups[1].Value, out var udim) && udim is >= 1001 and <= 1099)
+            if (fileMatch.Success && int.TryParse(fileMatch.Groups[1].Value, out var u) && int.TryParse(fileMatch.Groups[2].Value, out var v) &&
+                u is >= 1 and <= 10 && v >= 1 && GetUdim(u - 1, v - 1) is var udim and >= 1001 and <= 1099)
             {
                 var tu = (udim - 1001) % 10;
                 var tv = (udim - 1001) / 10;
