@@ -85,4 +85,23 @@ public class SwarmCliTests
         Assert.False(SwarmProduction.Preflight(report, budget));
         Assert.Equal(new[] { "Fail", "Pass" }, report.Checks.Select(c => c.Status));
     }
+
+    /// <summary>
+    /// A stream may decrypt in place, the same buffer and offset in and out; with a block held back,
+    /// the second call must read its input before it writes over it.
+    /// </summary>
+    [Fact]
+    public void ManagedAesDecryptsInPlace()
+    {
+        byte[] key = new byte[32], iv = new byte[16], plain = [.. Enumerable.Range(0, 48).Select(i => (byte)i)];
+        using var aes = System.Security.Cryptography.Aes.Create();
+        aes.Key = key;
+        byte[] data = aes.EncryptCbc(plain, iv);
+
+        using var decryptor = new ManagedAes().CreateDecryptor(key, iv);
+        int first = decryptor.TransformBlock(data, 0, 32, data, 0);
+        int second = decryptor.TransformBlock(data, 32, 32, data, 32);
+        byte[] last = decryptor.TransformFinalBlock(data, 64, 0);
+        Assert.Equal(plain, data[..first].Concat(data[32..(32 + second)]).Concat(last).ToArray());
+    }
 }
