@@ -1,6 +1,7 @@
 using System.Resources;
 using DalsaTec.Gaea;
 using DalsaTec.Gaea.Engine;
+using DalsaTec.Gaea.Engine.Automation;
 using DalsaTec.Gaea.Engine.Fx;
 
 namespace Gaea.Tests.Engine;
@@ -87,4 +88,15 @@ public class EngineJobsTests
         Assert.Equal(new Float2(1.5f, -2f), Variable.ConvertToFloat2(json));
         Assert.Equal(new Float2(3f, 0f), Variable.ConvertToFloat2("{\"X\":3}"));
     }
+
+    [Fact]
+    public void AParameterDeclarationReadsBackQuotedEnumItemsAndEscapedText()
+    {
+        Assert.Equal(new[] { "Flat", "Two Words" }, ParamSpecParser.Parse("enum:Mode({Flat, 'Two Words'})=1").EnumItems!);
+        Assert.Equal(@"C:\maps\", ParamSpecParser.Parse(@"string:Folder('x')='C:\\maps\\'").Current);
+    }
+
+    [Fact]
+    public void CharCodesReadBackDigitsAndPunctuation() =>
+        Assert.Equal("MAP 2!", CharCodec.FromCharCodes(CharCodec.ToCharCodes("Map 2!")));
 }
