@@ -99,4 +99,16 @@ public class EngineJobsTests
     [Fact]
     public void CharCodesReadBackDigitsAndPunctuation() =>
         Assert.Equal("MAP 2!", CharCodec.FromCharCodes(CharCodec.ToCharCodes("Map 2!")));
+
+    [Fact]
+    public void AColorVariableReadsBackFromItsJsonForm()
+    {
+        // A value that is already a colour still has its JSON default read.
+        var edited = new Variable { Type = VarType.Color, Value = new Color(1f, 0f, 0f), Default = "{\"Green\":1}" };
+        edited.RecastToType();
+        Assert.Equal(new Color(0f, 1f, 0f), edited.Default);
+        var loaded = new Variable { Type = VarType.Color, Value = "{\"Red\":1,\"Green\":0.5,\"Blue\":0}" };
+        loaded.RecastToType();
+        Assert.Equal(new Color(1f, 0.5f, 0f), loaded.Value);
+    }
 }
