@@ -111,4 +111,15 @@ public class EngineJobsTests
         loaded.RecastToType();
         Assert.Equal(new Color(1f, 0.5f, 0f), loaded.Value);
     }
+
+    [Fact]
+    public void TheRoadToolsLastBezierSegmentKeepsItsEndHandle()
+    {
+        // As the road tool draws a road: its points, their coefficients, then a Bezier segment per span.
+        var road = new DalsaTec.Gaea.Engine.Processing._2D.Spline2D();
+        foreach (var x in new[] { 0f, 1f, 2f }) road.AddPoint(new System.Numerics.Vector2(x, 0f));
+        road.CalculateCoefficients();
+        var last = road.GetBezierSegment(1);
+        Assert.True(last.P2.X < last.P3.X, $"end handle {last.P2} lies on the end point {last.P3}");
+    }
 }
