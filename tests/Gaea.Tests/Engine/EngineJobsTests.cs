@@ -82,6 +82,19 @@ public class EngineJobsTests
     }
 
     [Fact]
+    public void AnXyzPointCloudKeepsDecimalPointsOnACommaCulture()
+    {
+        var path = Path.GetTempFileName();
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        var comma = (System.Globalization.CultureInfo)System.Globalization.CultureInfo.InvariantCulture.Clone();
+        comma.NumberFormat.NumberDecimalSeparator = ",";
+        System.Globalization.CultureInfo.CurrentCulture = comma;
+        try { new DalsaTec.Gaea.Engine.Services.Export.Formats.XYZ().WritePointCloud(path, [new System.Numerics.Vector3(1.5f, 2f, 0.25f)], default); }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+        Assert.Equal("1.5 2 0.25", File.ReadAllText(path).Trim());
+    }
+
+    [Fact]
     public void AFloat2VariableReadsBackFromItsJsonForm()
     {
         var json = Newtonsoft.Json.JsonConvert.SerializeObject(new Float2(1.5f, -2f));
