@@ -67,6 +67,23 @@ public class EngineJobsTests
     }
 
     [Fact]
+    public void ALoggedLineReachesTheSessionFileBeforeShutdown()
+    {
+        // Read as after a crash: only what has left the process reaches the file.
+        Logging.Initialize();
+        var marker = Guid.NewGuid().ToString("N");
+        Serilog.Log.Information(marker);
+        bool Written() => Directory.GetFiles(Paths.Logs, "*.log").Any(f =>
+        {
+            using var s = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            return new StreamReader(s).ReadToEnd().Contains(marker);
+        });
+        var written = SpinWait.SpinUntil(Written, 5000);
+        Logging.Shutdown();
+        Assert.True(written);
+    }
+
+    [Fact]
     public void EvaluatingAVariableExpressionStopsInTheSession() =>
         Assert.StartsWith("NumericConstants:", StopsAt(() => ExpressionEvaluator.TryCalculate("1+2")));
 
