@@ -127,27 +127,6 @@ public static class CrashCommentValidator
             return result;
         }
 
-        // Skips spam and low-entropy text, so any other text whose letters all fall outside
-        // ASCII a–z and A–Z returns 100 here.
-        if (HasLetters(text) && HasNoLatinLetters(text) && !IsSpam(text) && !IsLowEntropyText(text))
-        {
-            result.Score = 100;
-            result.Verdict = CommentVerdict.Accept;
-            result.Reasons.Add("crashComment.validator.punctOk");
-            return result;
-        }
-
-        // Also skips spam and low-entropy text. A run of five identical characters, or two
-        // EmotionalNeighbors substrings, accepts the text. The substrings overlap, so the single
-        // word "бля" already counts two hits ("бл" and "бля").
-        if (!IsSpam(text) && !IsLowEntropyText(text) && IsDirtyOrEmotionalContext(text))
-        {
-            result.Score = 100;
-            result.Verdict = CommentVerdict.Accept;
-            result.Reasons.Add("crashComment.validator.dirtyOk");
-            return result;
-        }
-
         if (IsSpam(text))
         {
             result.Score = 0;
@@ -161,6 +140,27 @@ public static class CrashCommentValidator
             result.Score = 0;
             result.Verdict = CommentVerdict.Reject;
             result.Reasons.Add("crashComment.validator.unreadableToken");
+            return result;
+        }
+
+        // Runs after the spam and entropy checks, so any other text whose letters all fall outside
+        // ASCII a–z and A–Z returns 100 here.
+        if (HasLetters(text) && HasNoLatinLetters(text))
+        {
+            result.Score = 100;
+            result.Verdict = CommentVerdict.Accept;
+            result.Reasons.Add("crashComment.validator.punctOk");
+            return result;
+        }
+
+        // Also runs after the spam check. A run of five identical characters, or two
+        // EmotionalNeighbors substrings, accepts the text. The substrings overlap, so the single
+        // word "бля" already counts two hits ("бл" and "бля").
+        if (IsDirtyOrEmotionalContext(text))
+        {
+            result.Score = 100;
+            result.Verdict = CommentVerdict.Accept;
+            result.Reasons.Add("crashComment.validator.dirtyOk");
             return result;
         }
 
