@@ -42,17 +42,7 @@ namespace DalsaTec.Gaea.Engine.Fx
         private _RGB _rgb;
 
         // Per-lane column offsets 0, 1, ..., Count - 1
-        private static readonly Vector<float> _laneOffsets = CreateLaneOffsets();
-
-        private static Vector<float> CreateLaneOffsets()
-        {
-            var offsets = new float[Vector<float>.Count];
-            for (var i = 0; i < offsets.Length; i++)
-            {
-                offsets[i] = i;
-            }
-            return new Vector<float>(offsets);
-        }
+        private static readonly Vector<float> _laneOffsets = Vector<float>.Indices;
 
         #region Constructor
 

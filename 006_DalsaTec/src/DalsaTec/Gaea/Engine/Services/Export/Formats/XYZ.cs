@@ -1,7 +1,6 @@
 /*
  * Writes a point cloud as plain text with one point per line, replacing any existing file.
  */
-using System.Globalization;
 using System.IO;
 using System.Numerics;
 using System.Text;
@@ -42,7 +41,7 @@ public sealed class XYZ : FileFormat
 			var pt = points[i];
 			// Coordinates are separated by spaces and formatted with the invariant culture, so the
 			// decimal separator is always a period.
-			sw.WriteLine($"{pt.X.ToString(CultureInfo.InvariantCulture)} {pt.Y.ToString(CultureInfo.InvariantCulture)} {pt.Z.ToString(CultureInfo.InvariantCulture)}");
+			sw.WriteLine(System.FormattableString.Invariant($"{pt.X} {pt.Y} {pt.Z}"));
 		}
 	}
 }
