@@ -927,7 +927,7 @@ namespace DalsaTec.Gaea.Engine.Utilities
                     Map hold = source;
                     // On this path the caller's source, and mask if given, are disposed and
                     // replaced by crops, so neither may be used after a High-quality call. The
-                    // crops and the resized maps are released at the end of the method.
+                    // crops are released once resized, and the resized maps at the end of the method.
                     source = CropMap(source, cropMinX, cropMinY, new Resolution(cropMaxX - cropMinX, cropMaxY - cropMinY));
                     hold.Dispose();
                     if (mask != null)
@@ -939,9 +939,15 @@ namespace DalsaTec.Gaea.Engine.Utilities
 
                     // Dividing by desiredScale enlarges the crop. The sampling scale and the
                     // cutout offset are then divided by the same factor to stay consistent.
+                    hold = source;
                     source = ResizeInternal(source, new Resolution((int)(source.Resolution.X / desiredScale.X), (int)(source.Resolution.Y / desiredScale.Y)), true);
+                    hold.Dispose();
                     if (mask != null)
+                    {
+                        hold = mask;
                         mask = ResizeInternal(mask, source.Resolution, true);
+                        hold.Dispose();
+                    }
                     scale /= desiredScale;
                     cutoutOffset /= desiredScale;
                 }
@@ -1159,9 +1165,15 @@ namespace DalsaTec.Gaea.Engine.Utilities
                         mask = CropMap(mask, cropMinX, cropMinY, new Resolution(cropMaxX - cropMinX, cropMaxY - cropMinY));
                         o.Dispose();
                     }
+                    old = source;
                     source = ResizeInternal(source, new Resolution((int)(source.Resolution.X / desiredScale.X), (int)(source.Resolution.Y / desiredScale.Y)), true);
+                    old.Dispose();
                     if (mask != null)
+                    {
+                        old = mask;
                         mask = ResizeInternal(mask, source.Resolution, true);
+                        old.Dispose();
+                    }
                     scale /= desiredScale;
                     cutoutOffset /= desiredScale;
                 }
@@ -1626,12 +1638,12 @@ namespace DalsaTec.Gaea.Engine.Utilities
             {
                 if (xPower < yPower)
                 {
-                    result = ScaleWidthByPowers(result, ref xPower, true);
+                    result = ScaleWidthByPowers(result, ref xPower, false);
                     result = ScaleHeightByPowers(result, ref yPower, true);
                 }
                 else
                 {
-                    result = ScaleHeightByPowers(result, ref yPower, true);
+                    result = ScaleHeightByPowers(result, ref yPower, false);
                     result = ScaleWidthByPowers(result, ref xPower, true);
                 }
             }
@@ -1972,11 +1984,11 @@ namespace DalsaTec.Gaea.Engine.Utilities
                 return Transpose(source, consumeSource);
             }
 
-            Map result = isTransposed ? new Map(new Resolution(source.Resolution.Y, source.Resolution.X), 1) : new Map(new Resolution(source.Resolution.X, source.Resolution.Y), 1);
+            Map result = isTransposed ? new Map(new Resolution(source.Resolution.Y, source.Resolution.X), source.NumberOfChannels) : new Map(new Resolution(source.Resolution.X, source.Resolution.Y), source.NumberOfChannels);
             for (int c = 0; c < source.NumberOfChannels; c++)
             {
                 var sourceChannel = source[c];
-                _ = result[c];
+                var destChannel = result[c];
                 Parallel.For(0, sourceChannel.Resolution.Y, row =>
                 {
                     float anchor = 0f;
@@ -2021,9 +2033,9 @@ namespace DalsaTec.Gaea.Engine.Utilities
                             value = smoothed;
                         }
                         if (isTransposed)
-                            result[row, x] = value;
+                            destChannel[row, x] = value;
                         else
-                            result[x, row] = value;
+                            destChannel[x, row] = value;
                         p0 = p1;
                         p1 = p2;
                         p2 = sourceChannel[Math.Min(x + 3, sourceChannel.Resolution.X - 1), row];
