@@ -2299,10 +2299,14 @@ public static partial class Transformer
         // The reduced resolution divides the cropped size by the reduction factor on each axis.
         var reducedResolution = new Resolution((int)(source.Resolution.X / reduction.X),
           (int)(source.Resolution.Y / reduction.Y));
+        var croppedSource = source;
         source = ResizeMultiStep(source, reducedResolution, NumericConstants.GetInt(0) != 0);
+        croppedSource.Dispose();
         if (state.mask is not null)
         {
+          var croppedMask = state.mask;
           state.mask = ResizeMultiStep(state.mask, reducedResolution, NumericConstants.GetInt(0) != 0);
+          croppedMask.Dispose();
         }
 
         // scaleRatio and shift are divided by the reduction so the row renderers address the
@@ -2498,10 +2502,14 @@ public static partial class Transformer
 
         var reducedResolution = new Resolution((int)(source.Resolution.X / reduction.X),
           (int)(source.Resolution.Y / reduction.Y));
+        var croppedSource = source;
         source = ResizeMultiStep(source, reducedResolution, NumericConstants.GetInt(0) != 0);
+        croppedSource.Dispose();
         if (state.mask is not null)
         {
+          var croppedMask = state.mask;
           state.mask = ResizeMultiStep(state.mask, reducedResolution, NumericConstants.GetInt(0) != 0);
+          croppedMask.Dispose();
         }
 
         state.scaleRatio /= reduction;
@@ -2737,8 +2745,8 @@ public static partial class Transformer
     }
     else
     {
-      horizontal = ResizeAxisScaled(source, (float)target.X, filter);
-      result = ResizeAxisScaled(horizontal, (float)target.Y, filter);
+      horizontal = ResizeAxisScaled(source, (float)target.X / source.Resolution.X, filter);
+      result = ResizeAxisScaled(horizontal, (float)target.Y / horizontal.Resolution.X, filter);
     }
 
     horizontal.Dispose();
