@@ -118,9 +118,10 @@ internal static class NoiseMath
         long h = (X_NOISE_GEN * u + Y_NOISE_GEN * v + Z_NOISE_GEN * w + SEED_NOISE_GEN * seed) & 0xffffffffL;
 
         h ^= h >> SHIFT_NOISE_GEN;
-        // h is kept in 0..127, and each table row is four entries wide, of which only the first
-        // three are read.
+        // h is kept within the rows of the table, and each table row is four entries wide, of
+        // which only the first three are read.
         h &= 127;
+        h %= VECTOR_TABLE.Length / 4;
 
         double xg = VECTOR_TABLE[h << 2];
         double yg = VECTOR_TABLE[(h << 2) + 1];
@@ -852,13 +853,13 @@ namespace DalsaTec.Gaea.Engine
         internal int NextInt(int N)
         {
             // NextFloat has only 256 levels, so N above 256 cannot reach every value.
-            return (int)(NextFloat() * N);
+            return (int)(NextFloat() * (byte.MaxValue / (byte.MaxValue + 1f)) * N);
         }
 
         internal int NextInt(int lowerBound, int upperBound)
         {
             var difference = upperBound - lowerBound;
-            var sample01 = NextFloat();
+            var sample01 = NextFloat() * (byte.MaxValue / (byte.MaxValue + 1f));
             return lowerBound + (int)(sample01 * difference);
         }
 
