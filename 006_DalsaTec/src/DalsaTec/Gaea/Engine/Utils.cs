@@ -26,7 +26,7 @@ namespace DalsaTec.Gaea.Engine
 
         /// <summary>
         /// Gradient table read as (x, y, z) triples starting at an even offset, so index*2+2 must
-        /// stay in range for index up to 255.
+        /// stay in range for every index used.
         /// </summary>
         internal static readonly double[] Randoms =
         {
@@ -113,8 +113,8 @@ namespace DalsaTec.Gaea.Engine
         }
 
         /// <summary>
-        /// Hashes the integer corner and seed into 0..255 to pick a gradient, then returns its dot
-        /// product with the offset from that corner, halved.
+        /// Hashes the integer corner and seed into a row of the table to pick a gradient, then
+        /// returns its dot product with the offset from that corner, halved.
         /// </summary>
         internal static double GradientNoise3D(double fx, double fy, double fz, int ix, int iy, int iz, long seed)
         {
@@ -123,6 +123,7 @@ namespace DalsaTec.Gaea.Engine
             var index = (long)1619 * ix + 31337 * iy + 6971 * iz + 1013 * seed & uint.MaxValue;
             index ^= index >> 8;
             index &= 255;
+            index %= (Randoms.Length - 1) / 2;
             // The start offset is index*2, so neighbouring hashes share table entries and the 2
             // index (x, y, z) uses only even starts.
             var gx = Randoms[index << 1];
@@ -193,10 +194,9 @@ namespace DalsaTec.Gaea.Engine
 
         internal static double WrapAngle(double angle)
         {
-            // Brings an angle of magnitude π or more back by using the remainder against π, scaled
-            // by 2.
-            if (angle >= Math.PI) return 2 * Math.IEEERemainder(angle, Math.PI) - Math.PI;
-            if (angle <= -Math.PI) return 2 * Math.IEEERemainder(angle, Math.PI) + Math.PI;
+            // Brings an angle of magnitude π or more back by using the remainder against 2π.
+            if (angle >= Math.PI) return Math.IEEERemainder(angle, 2 * Math.PI);
+            if (angle <= -Math.PI) return Math.IEEERemainder(angle, 2 * Math.PI);
             return angle;
         }
 
@@ -216,8 +216,8 @@ namespace DalsaTec.Gaea.Engine
 
         internal static double ValueNoise3D(int x, int y, int z, int seed)
         {
-            // The integer hash can reach about 4.29e9, so this result is not confined to [-1, 1].
-            return 1 - IntValueNoise3D(x, y, z, seed) / Math.PI;
+            // The integer hash can reach about 4.29e9, so it is scaled by half that range into [-1, 1].
+            return 1 - IntValueNoise3D(x, y, z, seed) / ((double)uint.MaxValue / 2);
         }
 
         internal static long IntValueNoise3D(int x, int y, int z, int seed)
