@@ -111,8 +111,8 @@ public static class TLog
     /// </summary>
     private static bool ShouldLog(string file, int line, int intervalMs)
     {
-        // Nothing is logged while Information-level output is disabled
-        if (!Log.IsEnabled(LogEventLevel.Information))
+        // Nothing is logged while even Fatal-level output is disabled
+        if (!Log.IsEnabled(LogEventLevel.Fatal))
             return false;
 
         var now = System.Diagnostics.Stopwatch.GetTimestamp();
