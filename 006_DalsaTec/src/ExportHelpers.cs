@@ -64,7 +64,7 @@ internal static class ExportHelpers
 
     internal static void SaveJpg(string pathname, DalsaTec.Gaea.Engine.Map sourceMap, bool ignoreColorSpace = true)
     {
-        new JPG().WriteMap(pathname, sourceMap);
+        new JPG { IgnoreColorSpace = ignoreColorSpace }.WriteMap(pathname, sourceMap);
     }
 
     internal static void SavePng(string pathname, DalsaTec.Gaea.Engine.Map sourceMap, int bitDepth = 0, bool ignoreColorSpace = true)
