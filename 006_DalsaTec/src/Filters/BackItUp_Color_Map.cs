@@ -801,12 +801,13 @@ namespace Filters
             this.size = pass.Size;
             this.values = ToDouble(pass.Source);
             this.result = new float[pass.Size * pass.Size];
-            // Every iteration rebuilds the table from the same values.
+            // Every iteration rebuilds the table from the previous iteration's result.
             for (int i = 0; i < iterations; i++)
             {
                 BuildTable(this.values);
                 // The delegate is created once and reused on later iterations.
                 System.Threading.Tasks.Parallel.For(0, pass.Size, pass.Callback ?? (pass.Callback = pass.BlurRow));
+                this.values = ToDouble(this.result);
             }
             return this.result;
         }
