@@ -52,8 +52,8 @@ internal class FixedPointSmoother
 
 	private void SmoothPass()
 	{
-		// Equals 1/(radius+fraction+1). For falloff 2.5 that is 1/3.5.
-		double scale = 2.0 / ((double)(radius + radius) + (double)(fraction + fraction) + 2.0);
+		// Equals 1/(2*radius+2*fraction+1). For falloff 2.5 that is 1/6.
+		double scale = 1.0 / ((double)(radius + radius) + (double)(fraction + fraction) + 1.0);
 		// Each row reads only from source and writes to its own column of target, so rows can run
 		// in parallel without locks.
 		Parallel.For(0, size, delegate(int row)
