@@ -29,6 +29,7 @@ namespace Gaea.Engine.Core.Parameters
         {
             name = n;
             Value = v;
+            type = ParamaterType.Guid;
         }
 
         [XmlAttribute]
