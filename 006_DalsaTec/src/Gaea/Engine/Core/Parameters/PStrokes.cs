@@ -22,7 +22,7 @@ namespace Gaea.Engine.Core.Parameters
         public PStrokes(string n, List<Stroke> s = null)
         {
             name = n;
-            Value = s;
+            Value = s ?? new List<Stroke>();
             type = ParamaterType.Stroke;
         }
 
