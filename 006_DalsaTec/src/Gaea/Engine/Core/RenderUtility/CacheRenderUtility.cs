@@ -372,7 +372,7 @@ namespace Gaea.Engine.Core.RenderUtility
                     {
                         if (length > ResolutionUtils.CalculatingResolutionCap)
                         {
-                            using (var bitmap = HeightmapUtils.GenerateBitmapFromHeightmapPixels(data))
+                            using (var bitmap = BitmapUtils.GenerateBitmapFromPixels(data))
                             {
                                 bitmap.Resize(ResolutionUtils.CalculatingResolutionCap, ResolutionUtils.CalculatingResolutionCap);
                                 bitmap.Alpha(AlphaOption.Set);
