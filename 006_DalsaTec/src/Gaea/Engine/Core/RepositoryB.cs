@@ -63,10 +63,10 @@ namespace Gaea.Engine.Core {
         internal delegate void BuildProgressHandler(int current, int total);
         internal delegate void PreviewProgressHandler(string layer, int p);
         // Giving the Lazy initializer a reference.
-        internal RepositoryB Instance => instance.Value;
+        internal static RepositoryB Instance => instance.Value;
 
         // Making this class a Singleton.
-        private readonly Lazy<RepositoryB> instance = new Lazy<RepositoryB>(() => new RepositoryB());
+        private static readonly Lazy<RepositoryB> instance = new Lazy<RepositoryB>(() => new RepositoryB());
 
         // No one should be calling this except via the singleton class.
         private RepositoryB() { }
@@ -89,8 +89,9 @@ namespace Gaea.Engine.Core {
             // does nothing.
             if (Globals.IsUnityLinked || Globals.IsSwarmServer) {
                 PipeService.Start(port, 1024);
-                // Each call adds another handler, so starting twice logs every received message
-                // twice.
+                // Any earlier handler is removed first, so starting again still logs each received
+                // message once.
+                PipeService.OnReceivedText -= new ReceivedText(OnPipeReceivedText);
                 PipeService.OnReceivedText += new ReceivedText(OnPipeReceivedText);
                 PipeService.IsListening = true;
             }
