@@ -60,6 +60,7 @@ namespace Gaea.Engine.Engine.Color
         MagickColor thisBiome;
         public MagickColor GetBiomeColor(int i)
         {
+            MagickColor thisBiome;
             float val;
             if (bias != null)
             {
@@ -250,8 +251,8 @@ namespace Gaea.Engine.Engine.Color
                 vals[ind + 2] = colors[i].B;
             });
 
-            // The image is made opaque before the pixel write.
-            result.Alpha(AlphaOption.Opaque);
+            // Alpha is turned off before the pixel write, so each pixel takes the three values above.
+            result.Alpha(AlphaOption.Off);
             using (IPixelCollection pixels = result.GetPixelsUnsafe())
             {
                 pixels.SetPixels(vals);
