@@ -59,26 +59,26 @@ namespace Gaea.Engine.Engine.Eroders
             var Start = DateTime.Now;
 
             var zOut = HeightMap;
-            float[][] z2 = XArray.Create(255);
+            float[][] z2 = XArray.Create(zOut.Length);
             // The corner cell is replaced by the mean of its two neighbours before z5 copies the
             // grid, so z5 already holds the changed corner.
             zOut[0][0] = (zOut[0][1] + zOut[1][0]) / 2f;
-            float[][] z3 = XArray.Create(255);
-            float[][] z4 = XArray.Create(255);
-            // All work grids are fixed at 255 rows of 255 cells; the copy loops below only read
-            // the first 255x255 cells of HeightMap.
-            float[][] z5 = XArray.Create(255);
+            float[][] z3 = XArray.Create(zOut.Length);
+            float[][] z4 = XArray.Create(zOut.Length);
+            // All work grids match HeightMap row by row; the copy loops below read every cell
+            // of HeightMap.
+            float[][] z5 = XArray.Create(zOut.Length);
             // prepare mass
-            Parallel.For(0, 255, i =>
+            Parallel.For(0, zOut.Length, i =>
             {
-                z2[i] = new float[255];
-                z4[i] = new float[255];
-                z5[i] = new float[255];
-                z3[i] = new float[255];
+                z2[i] = new float[zOut[i].Length];
+                z4[i] = new float[zOut[i].Length];
+                z5[i] = new float[zOut[i].Length];
+                z3[i] = new float[zOut[i].Length];
             });
-            Parallel.For(0, 255, i =>
+            Parallel.For(0, zOut.Length, i =>
             {
-                Parallel.For(0, 255, j =>
+                Parallel.For(0, zOut[i].Length, j =>
                 {
                     z2[i][j] = 1.0f * zOut[i][j];
                     // z3 is the wetness map returned as Out2 and starts at 1 everywhere; erosion
@@ -92,8 +92,8 @@ namespace Gaea.Engine.Engine.Eroders
 
 
 
-            Random random = new Random(Environment.TickCount);
-            float lastrand = 0.0f;
+            Random random = new Random(seed);
+            float lastrand = 1.0f;
 
 
 
@@ -103,7 +103,7 @@ namespace Gaea.Engine.Engine.Eroders
             int pickerY = rainY;
             var p = new Poisson();
             // Rain points are only built when rain is not 1. With rain == 1, G stays empty,
-            // random.Next(0, -1) throws on the first pass of every step, and the catch swallows
+            // G[0] throws on the first pass of every step, and the catch swallows
             // it, so the grid keeps only the corner change.
             if (rain != 1)
             {
@@ -115,6 +115,8 @@ namespace Gaea.Engine.Engine.Eroders
                 }
             }
 
+            G = G.Where(g => pickerX - rain / 2 + g.X >= 2 && pickerX - rain / 2 + g.X <= zOut[0].Length - 3 && pickerY - rain / 2 + g.Y >= 2 && pickerY - rain / 2 + g.Y <= zOut.Length - 3).ToList();
+
             int dropX = 0;
             int dropY = 0;
 
@@ -124,13 +126,13 @@ namespace Gaea.Engine.Engine.Eroders
                 {
                     int randValue;
                     // Keeps choosing until the drop is at least two cells from every border, since
-                    // the stencils below read one cell beyond the neighbours of the drop. This
-                    // never ends if no candidate can pass that test.
+                    // the stencils below read one cell beyond the neighbours of the drop. G only
+                    // holds candidates that pass that test.
                     do
                     {
-                        // The upper bound of Random.Next is exclusive, so the last entry of G is
-                        // never chosen.
-                        randValue = random.Next(0, G.Count - 1);
+                        // The upper bound of Random.Next is exclusive, so G.Count lets every entry
+                        // of G be chosen.
+                        randValue = random.Next(0, G.Count);
 
                         // Subtracting rain / 2 centres the sample pattern on (pickerX, pickerY).
                         dropX = pickerX - rain / 2 + G[randValue].X;
@@ -198,6 +200,8 @@ namespace Gaea.Engine.Engine.Eroders
                             // gives 2 and -1.6 gives -2.
                             var posx = (int)(dropX + Math.Floor(cnormy + 0.5f));
                             var posy = (int)(dropY + Math.Floor(cnormx + 0.5f));
+                            posx = Math.Max(1, Math.Min(zOut[0].Length - 2, posx));
+                            posy = Math.Max(1, Math.Min(zOut.Length - 2, posy));
 
                             var diffX = Math.Abs(posx - dropX);
                             var xdir = dropX < posx ? 1 : -1;
@@ -351,9 +355,9 @@ namespace Gaea.Engine.Engine.Eroders
 
                     if (tlist.Count > 0)
                     {
-                        // Path cells are handled in parallel and share spreadingVal and zOut with
-                        // no locking, so the order of carving and results can vary between runs.
-                        Parallel.For(0, tlist.Count, k =>
+                        // Path cells are handled in order along the path and share spreadingVal
+                        // and zOut.
+                        for (int k = 0; k < tlist.Count; k++)
                         {
                             int cellX = tlist[k].PosX;
                             int cellY = tlist[k].PosY;
@@ -361,10 +365,8 @@ namespace Gaea.Engine.Engine.Eroders
                             // Both are clamped to at least 0.1 so flat or dry cells still have
                             // some capacity.
                             float cosin = Math.Max(0.1f, tlist[k].Cosin);
-                            // Reads wetness at the final drop cell, not at the path cell. lastrand
-                            // starts at 0, so on the first drop this divides by zero and the clamp
-                            // meets the resulting infinity or NaN.
-                            float wetness = Math.Max(0.1f, z3[dropY][dropX] / lastrand);
+                            // Reads wetness at the path cell. lastrand starts at 1.
+                            float wetness = Math.Max(0.1f, z3[cellY][cellX] / lastrand);
                             float gin = GinFactor * tlist[k].Wout;
                             float hp = tlist[k].Hp;
                             float capacity = Kc * cosin * inorm * wetness * (1 + gin);
@@ -435,7 +437,7 @@ namespace Gaea.Engine.Engine.Eroders
                                     }
                                 }
                             }
-                        });
+                        }
 
                         // Sediment still carried at the path end is dropped around the last
                         // recorded cell with the same cone rule.
