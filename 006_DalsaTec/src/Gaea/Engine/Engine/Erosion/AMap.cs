@@ -40,9 +40,9 @@ namespace Gaea.Engine.Engine.Erosion
             SumaDo = SumaDo * 360;
             float SasMin = Scal * Scal;
             radio = radio * 4;
-            // This is the start margin. With radio 0.5 the step length is 2 cells and the margin
-            // is 2.
-            int radControl = (int)Math.Floor(radio*1);
+            // This is the start margin, one cell more than the whole cells of a step, so a step
+            // stays one cell inside the map. With radio 0.5 the step is 2 cells and the margin 3.
+            int radControl = (int)Math.Floor(radio*1) + 1;
             Gf = Gf * 4;
             InFactor = InFactor * 12;
             Aer1 = Aer1 * 6;
@@ -282,7 +282,7 @@ namespace Gaea.Engine.Engine.Erosion
                     // starts at 1, so the first recorded cell is skipped.
                     if (step0.Count > 2)
                     {
-                        Parallel.For(1, step0.Count, crt =>
+                        for (int crt = 1; crt < step0.Count; crt++)
                                     {
                                         int x = step0[crt].X;
                                         int y = step0[crt].Y;
@@ -347,12 +347,13 @@ namespace Gaea.Engine.Engine.Erosion
                                                     if (current < drop)
                                                     {
                                                         HeChange = HeChange - (drop - current);
+                                                        HeMap[nby][nbx] = drop;
                                                         WaterMap[nby][nbx] = WaterMap[nby][nbx] * Ased + AsedSum;
                                                     }
                                                 }
                                             }
                                         }
-                                    });
+                                    }
 
                         // Whatever is still carried after the path is spread around the last
                         // recorded cell.
@@ -398,6 +399,7 @@ namespace Gaea.Engine.Engine.Erosion
                                         if (bufferValue < match)
                                         {
                                             HeChange = HeChange - (match - bufferValue);
+                                            HeMap[off3y][off3x] = match;
                                             WaterMap[off3y][off3x] = WaterMap[off3y][off3x] * Ased + AsedSum;
                                         }
                                     }
