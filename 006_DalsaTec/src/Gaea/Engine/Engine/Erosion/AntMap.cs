@@ -32,7 +32,7 @@ namespace Gaea.Engine.Engine.Erosion {
 
       radio = radio * 0.5f;
       // w is the margin kept from the border so neighbour lookups stay inside the array.
-      int w = (int)(Math.Floor(radio) - 1);
+      int w = (int)(Math.Floor(radio) + 1);
 
       g *= 0.2f;
       InFactor *= 0.1f;
@@ -229,15 +229,15 @@ namespace Gaea.Engine.Engine.Erosion {
 
 
           if (sedimentList.Count > 0) {
-            // The tasks share water, OutMap and HeightMap without locks, so the order of updates
-            // between path cells is not fixed.
-            System.Threading.Tasks.Parallel.For(0, sedimentList.Count, delegate (int a) {
+            // The path cells share water, OutMap and HeightMap, so they are processed in path
+            // order.
+            for (int a = 0; a < sedimentList.Count; a++) {
               int X = sedimentList[a].X;
               int Y = sedimentList[a].Y;
               float m = sedimentList[a].V;
               float ws = (float)Math.Max(0.01, (double)sedimentList[a].sinA);
-              // Every task reads the same cell, the drop's final position, scaled by Under; while
-              // Under is still zero this divides by zero for the first drop.
+              // Every path cell reads the same cell, the drop's final position, scaled by Under;
+              // while Under is still zero this divides by zero for the first drop.
               float wi = Math.Max(0.0f, OutMap[positionY * sx + positionX] / Under);
               float wm = g * (sedimentList[a].Gin);
               float sedimentCapacity = kc * ws * m * wi * (0.2f + wm);
@@ -287,7 +287,7 @@ namespace Gaea.Engine.Engine.Erosion {
 
                 }
               }
-            });
+            }
 
             // Remaining water is spread once more around the last path cell, with the same talus
             // rule.
@@ -338,10 +338,10 @@ namespace Gaea.Engine.Engine.Erosion {
 
       // Assumes a square map, since X1 and Y1 both equal the side length.
       for (int row = 0; row < X1; row++) {
-        System.Threading.Tasks.Parallel.For(0, Y1, delegate (int col) {
+        for (int col = 0; col < Y1; col++) {
           min = Math.Min(min, OutMap[row * Y1 + col]);
           max = Math.Max(max, OutMap[row * Y1 + col]);
-        });
+        }
       }
 
       // Scales the map to 0 to 4096; a constant map becomes all zeros instead of dividing by zero.
