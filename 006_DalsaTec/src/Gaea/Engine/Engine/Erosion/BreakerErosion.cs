@@ -14,6 +14,14 @@ namespace Gaea.Engine.Engine.Erosion
         private int[] mDirCoeffs;
         private int[] mCardinal_y;
 
+        private static int NextLocked(Random random, int minValue, int maxValue)
+        {
+            lock (random)
+            {
+                return random.Next(minValue, maxValue);
+            }
+        }
+
         /// <summary>
         /// The height map is indexed [row, column], and both dimensions must be at least 3 so that
         /// the start ranges below are not empty. Duration, erPow and sumando are rescaled before
@@ -45,12 +53,8 @@ namespace Gaea.Engine.Engine.Erosion
             // length 1 when it equals 1 and throws when it is below 1.
             int minJump = basLen + variation;
             int defaultJump = basLen;
-            // backBach and backBads hold the next column and row. They are shared by every walk
-            // and, in the parallel path, by every worker.
-            int backBads = 0;
-            int backBach = -1;
             // topl and topc are the largest column and row indices that are clamped to. They leave
-            // one cell of margin at the high edge only, and the low clamp allows 0.
+            // one cell of margin at the high edge, and the low clamp is 1.
             int topl = cols - 2;
             int topc = rows - 2;
             var rseed = new Random(seed);
@@ -73,23 +77,26 @@ namespace Gaea.Engine.Engine.Erosion
             rseed = new Random(seed);
             if (parallel)
             {
-                // All workers share one Random, defaultJump and the backBach/backBads pair, and
-                // they write to heightMap without locking. Results therefore differ from run to
-                // run even when the seed is the same.
+                // All workers share one Random, drawn under a lock, and defaultJump, and they
+                // write to heightMap without locking. Results therefore differ from run to run
+                // even when the seed is the same.
                 Parallel.For(0, Duration, delegate (int a)
                 {
+                    // Each walk keeps its own next column and row.
+                    int backBads = 0;
+                    int backBach = -1;
                     if (variation != 0)
                     {
-                        defaultJump = rseed.Next(1, minJump);
+                        defaultJump = NextLocked(rseed, 1, minJump);
                     }
                     // Because Next's upper bound is exclusive, the last pooled start is never
                     // picked. When Duration / 2 is 0 or 1, Count - 1 is -1 or 0, which throws or
                     // always picks index 0. With an empty pool, index 0 then throws.
-                    int startIndexX = rseed.Next(0, startX.Count - 1);
+                    int startIndexX = NextLocked(rseed, 0, startX.Count - 1);
                     int xini = startX[startIndexX];
                     // x and y are picked with separate indices, so a walk can start at a cell that
                     // was never drawn as a pair.
-                    int startIndexY = rseed.Next(0, startY.Count - 1);
+                    int startIndexY = NextLocked(rseed, 0, startY.Count - 1);
                     int yini = startY[startIndexY];
                     int lastDir = -1;
                     float height = heightMap[yini, xini];
@@ -166,13 +173,15 @@ namespace Gaea.Engine.Engine.Erosion
                                 // three further cells by 1/2, 1/4 and 1/8 of it, all measured from
                                 // the current cell's height rather than from each cell's own
                                 // height. The next position moves one cell along the trail.
+                                try
+                                {
                                 switch (dir)
                                 {
                                     case 0:
                                         // Trail cells up to 3 away are written without bounds
                                         // checks. Starting at column 1 or row 1 with a trail that
                                         // heads toward column 0 or row 0 can therefore index at -2
-                                        // or -3 and throw.
+                                        // or -3, which ends the walk.
                                         heightMap[yini, xini] = height - erosion;
                                         heightMap[yini, xini + 1] = height - erosion * 0.5f;
                                         heightMap[yini, xini + 2] = height - erosion * 0.25f;
@@ -379,16 +388,22 @@ namespace Gaea.Engine.Engine.Erosion
                                             });
                                             // The exclusive upper bound means neighbour 7 is never
                                             // chosen.
-                                            int step = rseed.Next(0, 7);
+                                            int step = NextLocked(rseed, 0, 7);
                                             backBach = xini + mCardinal_x[step];
                                             backBads = yini + mCardinal_y[step];
                                         }
                                         break;
                                 }
-                                // The clamp keeps the position between 0 and topl or topc. A
-                                // position of 0 lets the next scan read index -1, which throws.
-                                xini = Math.Min(Math.Max(backBach, 0), topl);
-                                yini = Math.Min(Math.Max(backBads, 0), topc);
+                                }
+                                catch (IndexOutOfRangeException)
+                                {
+                                    // A trail cell past the map edge ends this walk.
+                                    return;
+                                }
+                                // The clamp keeps the position between 1 and topl or topc, so
+                                // the next scan stays inside the array.
+                                xini = Math.Min(Math.Max(backBach, 1), topl);
+                                yini = Math.Min(Math.Max(backBads, 1), topc);
                                 // Recording the direction lets the next step detect a walk that
                                 // keeps heading the same way.
                                 lastDir = dir;
@@ -402,6 +417,10 @@ namespace Gaea.Engine.Engine.Erosion
                 // The sequential path draws starts fresh from the reseeded generator instead of
                 // from the shared pool. For the same seed, its results therefore differ from those
                 // of the parallel path.
+                // backBach and backBads hold the next column and row and are shared by every walk
+                // on this path.
+                int backBads = 0;
+                int backBach = -1;
                 for (int i = 0; i < Duration; i++)
                 {
                     if (variation != 0)
@@ -471,6 +490,8 @@ namespace Gaea.Engine.Engine.Erosion
                                         break;
                                     }
                                 }
+                                try
+                                {
                                 switch (dir)
                                 {
                                     case 0:
@@ -682,8 +703,14 @@ namespace Gaea.Engine.Engine.Erosion
                                         }
                                         break;
                                 }
-                                xini = Math.Min(Math.Max(backBach, 0), topl);
-                                yini = Math.Min(Math.Max(backBads, 0), topc);
+                                }
+                                catch (IndexOutOfRangeException)
+                                {
+                                    // A trail cell past the map edge ends this walk.
+                                    break;
+                                }
+                                xini = Math.Min(Math.Max(backBach, 1), topl);
+                                yini = Math.Min(Math.Max(backBads, 1), topc);
                                 lastDir = dir;
                             }
                         }
