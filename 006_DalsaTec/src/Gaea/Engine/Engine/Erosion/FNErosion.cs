@@ -71,9 +71,11 @@ namespace Gaea.Engine.Engine.Erosion {
                 // Each of the rainIntensity drops lands on a random cell inside the one-cell
                 // border, since Next's upper bound is exclusive.
                 Parallel.For(0, rainIntensity, r => {
-                    int i = rd.Next(1, terrainSize - 1);
-                    int j = rd.Next(1, terrainSize - 1);
-                    W[i, j] += Kr;
+                    lock (rd) {
+                        int i = rd.Next(1, terrainSize - 1);
+                        int j = rd.Next(1, terrainSize - 1);
+                        W[i, j] += Kr;
+                    }
                 });
             }
 
@@ -211,14 +213,13 @@ namespace Gaea.Engine.Engine.Erosion {
                     }
 
                     // The total outflow is scaled so a cell cannot send more water than it holds,
-                    // with 60 acting as the step divisor. Example: W = 0.5, size 4, flux sum 1
-                    // gives min(1, 8 / 60), about 0.133. If every flux is 0 the division gives
+                    // with 60 acting as the step divisor. Example: W = 0.5, flux sum 1
+                    // gives min(1, 0.5 / 60), about 0.0083. If every flux is 0 the division gives
                     // infinity and min returns 1.
-                    float outScale = Math.Min(1, W[i, row] * terrainSize * terrainSize /
+                    float outScale = Math.Min(1, W[i, row] /
                                                  ((F[i, row].x + F[i, row].y + F[i, row].z + F[i, row].w) *
                                                   60.0f));
-                    // This compares the flux sum times 60 with the water alone, without the
-                    // size-squared factor used in outScale.
+                    // This compares the flux sum times 60 with the water alone, as outScale does.
                     if ((F[i, row].x + F[i, row].y + F[i, row].z + F[i, row].w) * 60.0f >
                         W[i, row]) {
                         F[i, row].x *= outScale;
@@ -238,7 +239,7 @@ namespace Gaea.Engine.Engine.Erosion {
             // 3 Hydraulic erosion
             for (int j = 0; j < terrainSize; j++) {
                 int i = j;
-                Parallel.For(0, terrainSize, row => {
+                for (int row = 0; row < terrainSize; row++) {
                     // Inflow is the flux each neighbour sends toward this cell: the left cell's
                     // right flux, the upper cell's down flux, and so on. Any missing neighbour
                     // adds nothing.
@@ -278,11 +279,12 @@ namespace Gaea.Engine.Engine.Erosion {
                     }
 
                     // 4 Sediment transport
-                    S[i, row] = S[(int) (i - aux.X), (int) (row - aux.Y)];
+                    S[i, row] = S[Math.Min(Math.Max((int) (i - aux.X), 0), terrainSize - 1),
+                        Math.Min(Math.Max((int) (row - aux.Y), 0), terrainSize - 1)];
 
                     // 5 Evaporation
                     W[i, row] *= (1.0f - Ke * 0.5f);
-                }); // row
+                } // row
             } // i
         }
 
@@ -463,7 +465,7 @@ namespace Gaea.Engine.Engine.Erosion {
             Vector3 u = new Vector3(1f, 1f, S[5] - S[3]);
             Vector3 n = Vector3.Cross(t.normalized, u.normalized);
 
-            return Math.Max(1f, 1f - Math.Abs(Vector3.Dot(n, new Vector3(0, 1, 0))));
+            return Math.Min(1f, 1f - Math.Abs(Vector3.Dot(n, new Vector3(0, 1, 0))));
         }
     }
 }
