@@ -185,6 +185,7 @@ namespace Gaea.Engine.Engine.Tools
             {
                ex = ex2;
                LogService.Log(StringTable.Get(710), ex, null, ValueTable.GetInt(49044)!=0, ValueTable.GetInt(49048)!=0);
+               output = heightmap.Clone() as float[];
             }
 
             // Status and progress are reported on both the success and the logged-failure paths,
