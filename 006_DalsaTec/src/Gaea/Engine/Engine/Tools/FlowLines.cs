@@ -68,9 +68,9 @@ namespace Gaea.Engine.Engine.Tools
 			float[] out2 = breaker.Erosion(map.To2D(), Int("Passes"), 4, Int("Distance"), Lerp(1f, 4f, Int("Depth") / 4f), 1f, Int("Seed"), Rain.X, Rain.Y, Int("Hardness"), 1).To1D();
 			OnNotifyProgress(2.0);
 			double num = Float("Sourciness");
-			// The weights sum to 2, so at Sourciness 1 a cell becomes min(eroded, original) +
-			// original. At Sourciness 0 it is twice the original.
-			double num2 = 2.0 - num;
+			// The weights sum to 1, so at Sourciness 1 a cell becomes min(eroded, original).
+			// At Sourciness 0 it is the original.
+			double num2 = 1.0 - num;
 			// Each index is written only by its own iteration, so the parallel loop needs no
 			// locking.
 			Parallel.For(0, out2.Length, delegate (int i)
