@@ -199,7 +199,7 @@ namespace Gaea.Engine.Engine.Utilities
 
             // Every iteration reads and writes the one shared heightMap, so each pass starts from
             // whatever earlier passes have already written.
-            Parallel.For(0, smoothIterations, i =>
+            for (int i = 0; i < smoothIterations; i++)
             {
 
                 for (int y = 0; y < maxY; y++)
@@ -280,7 +280,7 @@ namespace Gaea.Engine.Engine.Utilities
 
                     }
                 }
-            });
+            }
 
             return heightMap;
         }
