@@ -31,7 +31,7 @@ namespace Gaea.Engine.Engine.Utilities
             switch (mode)
             {
                 case 1:
-                    Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] + (a[i] + b[i]) * ratio); });
+                    Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] * ratioA + (a[i] + b[i]) * ratio); });
                     break;
                 case 2:
                     Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] * ratioA + (1 - (1 - b[i]) * (1 - a[i])) * ratio); });
@@ -45,7 +45,7 @@ namespace Gaea.Engine.Engine.Utilities
                 case 5:
                     // Where b is zero this yields infinity, which the final clamp turns into 65535
                     // or -65535.
-                    Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] * ratioA + a[i] / b[i] * ratio); });
+                    Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] * ratioA + (ratio == 0 || (a[i] == 0 && b[i] == 0) ? 0f : a[i] / b[i] * ratio)); });
                     break;
                 case 6:
                     Parallel.For(0, a.Length, i => { output[i] = Math.Abs(a[i] * ratioA + Math.Max(a[i], b[i]) * ratio); });
