@@ -47,9 +47,9 @@ namespace Gaea.Engine.Engine.Utilities
 
             for (var loop = 0; loop < duration; loop++)
             {
-                for (var x = 1; x < lenY; x++)
+                for (var x = 1; x < len; x++)
                 {
-                    for (var i = 1; i < len; i++)
+                    for (var i = 1; i < lenY; i++)
                     {
                         var hDX = heightMap[x + 1, i - 1] - heightMap[x + 1, i + 1];
                         var hDY = heightMap[x, i - 1] - heightMap[x, i + 1];
@@ -109,10 +109,13 @@ namespace Gaea.Engine.Engine.Utilities
                 // The edges are filled only after the inner points are written, so they copy this
                 // pass's values. Each index writes different cells, so the iterations do not
                 // overlap. The four corner cells are never written here.
-                Parallel.For(1, lenY, a =>
+                Parallel.For(1, len, a =>
                 {
                     _tempMap[a, 0] = _tempMap[a, 1];
-                    _tempMap[a, len] = _tempMap[a, len - 1];
+                    _tempMap[a, lenY] = _tempMap[a, lenY - 1];
+                });
+                Parallel.For(1, lenY, a =>
+                {
                     _tempMap[0, a] = _tempMap[1, a];
                     _tempMap[len, a] = _tempMap[len - 1, a];
                 });
@@ -134,6 +137,7 @@ namespace Gaea.Engine.Engine.Utilities
             // This is the last index of a square grid whose side is the square root of the array
             // length.
             var len = (int)Math.Sqrt(heightMap.Length) - 1;
+            var stride = len + 1;
             const float scalerY = 500f;
             const float scale = 1f;
             // This equals about 8.33, the same as the grid overload with a scale of 1.
@@ -148,12 +152,12 @@ namespace Gaea.Engine.Engine.Utilities
                     for (var x = 1; x < len; x++)
                     {
                         // normal derivatives
-                        var hDX = heightMap[(y + 1) * len + x - 1] - heightMap[(y + 1) * len + x + 1];
-                        var hDY = heightMap[y * len + x - 1] - heightMap[y * len + x + 1];
-                        var hDX2 = heightMap[(y - 1) * len + x - 1] - heightMap[(y - 1) * len + x + 1];
-                        var hDY2 = heightMap[(y + 1) * len + x - 1] - heightMap[(y - 1) * len + x - 1];
-                        var hDY3 = heightMap[(y + 1) * len + x] - heightMap[(y - 1) * len + x];
-                        var hDY4 = heightMap[(y + 1) * len + x + 1] - heightMap[(y - 1) * len + x + 1];
+                        var hDX = heightMap[(y + 1) * stride + x - 1] - heightMap[(y + 1) * stride + x + 1];
+                        var hDY = heightMap[y * stride + x - 1] - heightMap[y * stride + x + 1];
+                        var hDX2 = heightMap[(y - 1) * stride + x - 1] - heightMap[(y - 1) * stride + x + 1];
+                        var hDY2 = heightMap[(y + 1) * stride + x - 1] - heightMap[(y - 1) * stride + x - 1];
+                        var hDY3 = heightMap[(y + 1) * stride + x] - heightMap[(y - 1) * stride + x];
+                        var hDY4 = heightMap[(y + 1) * stride + x + 1] - heightMap[(y - 1) * stride + x + 1];
 
                         var hv = (hDX + 2f * hDY + hDX2) * 0.25f;
                         var vv = -(hDY2 + 2f * hDY3 + hDY4) * 0.25f;
@@ -179,29 +183,29 @@ namespace Gaea.Engine.Engine.Utilities
                             y2 = nrm_v < 0.0 ? y - 1 : y + 1;
                         }
 
-                        var h00 = heightMap[y * len + x];
-                        var h10 = heightMap[y2 * len + x];
-                        var h01 = heightMap[y * len + x2];
-                        var h11 = heightMap[y2 * len + x2];
+                        var h00 = heightMap[y * stride + x];
+                        var h10 = heightMap[y2 * stride + x];
+                        var h01 = heightMap[y * stride + x2];
+                        var h11 = heightMap[y2 * stride + x2];
                         var v = opx * h00 + nx * h01;
                         var v2 = opx * h10 + nx * h11;
 
                         var v3 = opy * v + ny * v2;
                         var k = (float)(eroPow * (h00 - v3));
 
-                        _tempMap[y * len + x] = heightMap[y * len + x] - k;
+                        _tempMap[y * stride + x] = heightMap[y * stride + x] - k;
                     }
                 }
 
-                // Only the start and end of each row are copied. The first and last rows are not
+                // The start and end of each row are copied, and the first and last rows are
                 // copied from their neighbours.
                 Parallel.For(1, len, a =>
                 {
-                    _tempMap[a * len] = _tempMap[a * len + 1];
-                    _tempMap[a * len + len] = _tempMap[a * len + len - 1];
+                    _tempMap[a * stride] = _tempMap[a * stride + 1];
+                    _tempMap[a * stride + len] = _tempMap[a * stride + len - 1];
 
-                    _tempMap[a * len] = _tempMap[1 + a * len];
-                    _tempMap[len + a * len] = _tempMap[len - 1 + a * len];
+                    _tempMap[a] = _tempMap[stride + a];
+                    _tempMap[len * stride + a] = _tempMap[(len - 1) * stride + a];
                 });
 
                 heightMap = _tempMap;
