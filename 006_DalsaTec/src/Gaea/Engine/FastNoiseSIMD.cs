@@ -40,6 +40,13 @@ public class FastNoiseSIMD : IDisposable
             // vectors. The sizes default to -1 and samplingScale to 0.
             this.Handle = NewVectorSet(array, array.Length, samplingScale, sizeX, sizeY, sizeZ);
         }
+
+        ~VectorSet()
+        {
+            // A constructor that threw (e.g. the library is missing) leaves no handle to free.
+            if (this.Handle != IntPtr.Zero)
+                NativeFreeVectorSet(this.Handle);
+        }
     }
 
     /// <summary>
@@ -340,11 +347,14 @@ public class FastNoiseSIMD : IDisposable
     public void FillNoiseSetVector(float[] noiseSet, VectorSet vectorSet, float xOffset = 0f, float yOffset = 0f, float zOffset = 0f)
     {
         CFZ.C(this, noiseSet, vectorSet, xOffset, yOffset, zOffset);
+        // The set's finalizer frees its handle, so the set must outlive the native fill.
+        GC.KeepAlive(vectorSet);
     }
 
     public void FillSampledNoiseSetVector(float[] noiseSet, VectorSet vectorSet, float xOffset = 0f, float yOffset = 0f, float zOffset = 0f)
     {
         SFZ.C(this, noiseSet, vectorSet, xOffset, yOffset, zOffset);
+        GC.KeepAlive(vectorSet);
     }
 
     public float[] GetNoiseSet(int xStart, int yStart, int zStart, int xSize, int ySize, int zSize, float scaleModifier = 1f)
