@@ -27,11 +27,10 @@ namespace Gaea.Engine.Internal
         {
             try
             {
-                // The mask seed is not forwarded; it appears only in the error log. The trailing
-                // 0f is passed as a fixed value.
+                // Every parameter, including the mask seed, is forwarded in order.
                 return Wrapper.Warp(source, heightmapRes, frequency, zoom, repeat, seed, typeA, orientation, octaves,
-                    magnitude, directional, passes, mode, edgeBehavior, maskOption, mask, directionalAngle,
-                    powerAB, 0f);
+                    magnitude, directional, passes, mode, edgeBehavior, maskOption, mask, maskSeed,
+                    directionalAngle, powerAB);
             }
             catch (Exception e)
             {
@@ -225,10 +224,10 @@ namespace Gaea.Engine.Internal
                 // Make noise on the fly 
                 hRes = (int)Math.Sqrt(heightmap.Length);
                 
-                // This passes the octave count where the cell variant passes the GPU noise type.
+                // This passes the same GPU noise type as the cell variant.
                 magickImageNoise = GetMagickAlphaImage(Wrapper.Warp(
                     new Vector2D(hRes, hRes), NoiseType.PerlinFBN, frequency, octaves, NoiseType.PerlinFBN,
-                    0, 0, octaves, noiseRes, NoiseTiling.Repeat, FmType.StandardFm,
+                    0, 0, NoiseTypeGpu.White, noiseRes, NoiseTiling.Repeat, FmType.StandardFm,
                     0.0f, 0.0f));
 
                 // The radius is the same side-relative width as in the cell fade: size times the
@@ -447,6 +446,7 @@ namespace Gaea.Engine.Internal
                         LTime.HasDataBeenWrittenToo = true;
                         // When canceled, the method returns with heightmap untouched and flags
                         // that data has been written.
+                        magickImage.Dispose();
                         return;
                     }
                 }
@@ -463,6 +463,7 @@ namespace Gaea.Engine.Internal
                 if (WrapperGlobals.CheckIfCanceled())
                 {
                     LTime.HasDataBeenWrittenToo = true;
+                    magickImage.Dispose();
                     return;
                 }
 
