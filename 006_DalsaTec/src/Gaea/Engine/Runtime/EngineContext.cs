@@ -216,23 +216,33 @@ namespace Gaea.Engine.Runtime
             }
         }
 
+        private static LayerHandler _layerProgressTracker;
+
         /// <summary>
-        /// Each call adds one more handler that is never removed, so repeated calls report every
-        /// layer notification several times over.
+        /// Each call replaces the handler added by the previous call, so every layer notification
+        /// is reported once.
         /// </summary>
         internal static void TrackLayerProgress(int progress)
         {
-            LayerNotified += delegate (LayerBase layer)
+            if (_layerProgressTracker != null)
             {
-                // The int is scaled by 100 here, and ReportLayerProgress scales by 100 again, so 1
-                // arrives as 10000.
-                ReportLayerProgress(Convert.ToDouble(progress) * 100d);
+                LayerNotified -= _layerProgressTracker;
+            }
+            _layerProgressTracker = delegate (LayerBase layer)
+            {
+                // The int is taken as a percentage and passed on as a fraction, which
+                // ReportLayerProgress scales back to a percentage.
+                ReportLayerProgress(Convert.ToDouble(progress) / 100d);
                 ReportBuilt(Convert.ToInt32(_terrain.Layers.IndexOf(layer)), _terrain.Layers.Count);
-                // Gives the layer's position as a percentage of the count, e.g. index 3 of 12
-                // gives 25.0, which ReportBuilt multiplies by 100 again. An empty layer list
-                // divides by zero here and yields infinity or NaN.
-                ReportBuilt(Convert.ToDouble(Convert.ToInt32(_terrain.Layers.IndexOf(layer)) * 100) / Convert.ToDouble(_terrain.Layers.Count));
+                // Gives the layer's position as a fraction of the count, e.g. index 3 of 12
+                // gives 0.25, which ReportBuilt turns into a percentage. An empty layer list
+                // reports nothing here.
+                if (_terrain.Layers.Count > 0)
+                {
+                    ReportBuilt(Convert.ToDouble(Convert.ToInt32(_terrain.Layers.IndexOf(layer))) / Convert.ToDouble(_terrain.Layers.Count));
+                }
             };
+            LayerNotified += _layerProgressTracker;
         }
 
 
