@@ -20,7 +20,7 @@ public class Biome : LayerBase
     {
         Name = "Biome";
         NodeType = NodeClass.Color;
-        MinInput = 2;
+        MinInput = 7;
         UsesCLUTs = true;
     }
 
@@ -59,7 +59,7 @@ public class Biome : LayerBase
     }
 
     /// <summary>
-    /// Needs at least seven inputs, indexes 0 through 6, even though MinInput is 2.
+    /// Needs at least seven inputs, indexes 0 through 6, as MinInput requires.
     /// </summary>
     public override bool ModificationCustomLayer(FZA settings, ref Heightfield[] inputs,
         ref Heightfield output)
