@@ -204,10 +204,10 @@ public class NormalMap : LayerBase
         //  First pass.
         Parallel.For(0, resolution * resolution, index => {
             //  U-axis.
-            float x = ((data[index] - data[Math.Max(index - 1, 0)])/2.0f) + ((data[index] - data[Math.Min(index + 1, last)])/2.0f);
+            float x = (data[Math.Max(index - 1, 0)] - data[Math.Min(index + 1, last)])/2.0f;
 
             //  V-axis.
-            float y = ((data[index] - data[Math.Max(index - resolution, 0)])/2.0f) + ((data[index] - data[Math.Min(index + resolution, last)])/2.0f);
+            float y = (data[Math.Max(index - resolution, 0)] - data[Math.Min(index + resolution, last)])/2.0f;
             
             // The fixed Z of 10 sets how flat the normals are: a difference of 10 in x tilts the
             // normal by 45 degrees. The strength, heights_dimension and up_direction parameters
