@@ -89,11 +89,12 @@ public class Synthesizer : LayerBase
         }
         void process(int row)
         {
-            // Seeded per row with the same seed, so every row draws the same sequence and the
-            // output stays repeatable regardless of thread scheduling.
-            var random = new Random(settings.Seed);
-            // Each row gets a constant shift drawn from the range minus to plus "Alt Shift".
-            float value = Mathf.Lerp(-p[9], p[9], random.NextFloat());
+            // Every row gets the same constant shift, drawn from the range minus to plus "Alt
+            // Shift" with the seed alone.
+            float value = Mathf.Lerp(-p[9], p[9], new Random(settings.Seed).NextFloat());
+            // The jitter is seeded per row from the seed and the row index, so each row draws its
+            // own sequence and the output stays repeatable regardless of thread scheduling.
+            var random = new Random(settings.Seed + row);
             for (int x = 0; x < target.Resolution; x++)
             {
                 float height = sources[0].heightData[x, row];

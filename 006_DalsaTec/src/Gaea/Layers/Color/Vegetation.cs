@@ -146,10 +146,11 @@ public class Vegetation : LayerBase
             settings.UpdateProgress(0);
             void processIndRow(int indRow)
             {
-                // Same seed per row, so rows repeat the same random sequence, keeping results
-                // reproducible under parallel scheduling.
-                var random = new Random(settings.Seed);
-                float value2 = Mathf.Lerp(0.1f, 0.5f, (float)random.NextAll());
+                // value2 is drawn from the seed alone, the same for every row; the per-cell noise is
+                // seeded per row, so rows differ and results stay reproducible under parallel
+                // scheduling.
+                float value2 = Mathf.Lerp(0.1f, 0.5f, (float)new Random(settings.Seed).NextAll());
+                var random = new Random(settings.Seed + indRow);
                 Vector ada = new Vector(0f, 0f, 0.5f);
                 for (int i = 0; i < target.Resolution; i++)
                 {
