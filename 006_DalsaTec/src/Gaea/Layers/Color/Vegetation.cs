@@ -66,11 +66,14 @@ public class Vegetation : LayerBase
                 array[i] = values[num];
             }
 
-            // Progress is reported from parallel workers, so the calls arrive out of order.
+            // Progress is reported once per row, in order.
             settings.UpdateProgress(indY + 1);
         }
 
-        Parallel.For(0, settings.Resolution, processIndY);
+        for (int indY = 0; indY < settings.Resolution; indY++)
+        {
+            processIndY(indY);
+        }
         return array;
     }
 
@@ -115,11 +118,14 @@ public class Vegetation : LayerBase
         var array2 = BuildJumpTable(settings, Params.GetFloat("Y Jump 1"), Params.GetFloat("Y Jump 2"),
             Params.GetVector3("Y Values"));
         ArrayPool<float> shared = ArrayPool<float>.Shared;
-        // Rented arrays may be longer than requested and hold stale data. They are read below
-        // without being filled.
+        // Rented arrays may be longer than requested and hold stale data. They are cleared
+        // before use.
         var array3 = shared.Rent(output.Resolution);
         var array4 = shared.Rent(output.Resolution);
         var array5 = shared.Rent(2);
+        Array.Clear(array3, 0, array3.Length);
+        Array.Clear(array4, 0, array4.Length);
+        Array.Clear(array5, 0, array5.Length);
         Heightfield[] sources = inputs;
         Heightfield target = output;
         try
@@ -165,12 +171,15 @@ public class Vegetation : LayerBase
                     {
                         Vector3 normal = sources[1].normalData[i, indRow];
                         // The normal is flattened to its horizontal direction so the two samples
-                        // step across the slope. A vertical normal has zero magnitude and turns
-                        // into NaN.
+                        // step across the slope. A vertical normal has zero magnitude and
+                        // stays zero.
                         normal.z = 0f;
                         float magnitude = normal.magnitude;
-                        normal.x /= magnitude;
-                        normal.y /= magnitude;
+                        if (magnitude > 0f)
+                        {
+                            normal.x /= magnitude;
+                            normal.y /= magnitude;
+                        }
                         normal.Normalize();
                         Vector3 p1 = sources[0].worldPosData[i, indRow] - normal * array6[0];
                         Vector3 p2 = sources[0].worldPosData[i, indRow] + normal * array6[0];
