@@ -41,65 +41,58 @@ public static class ClutImageLibrary
     public static List<BitmapSource> MaskRows = new List<BitmapSource>();
 
     /// <summary>
-    /// An index of -1 loads all images. Loading stops at the first one that is already present, so
-    /// with -1, any image after an already-loaded one stays unloaded.
+    /// An index of -1 loads all images. Images that are already present are skipped.
     /// </summary>
     public static void Load(int index = -1)
     {
         if (index == 0 || index == -1)
         {
-            if (Rocky != null)
+            if (Rocky == null)
             {
-                return;
+                Rocky = new MagickImage("Resources\\CLUT\\clutRocky.png");
+                // Alpha is turned off so rows convert as three-channel RGB.
+                Rocky.Alpha(AlphaOption.Off);
             }
-            Rocky = new MagickImage("Resources\\CLUT\\clutRocky.png");
-            // Alpha is turned off so rows convert as three-channel RGB.
-            Rocky.Alpha(AlphaOption.Off);
         }
         if (index == 1 || index == -1)
         {
-            if (Sandy != null)
+            if (Sandy == null)
             {
-                return;
+                Sandy = new MagickImage("Resources\\CLUT\\clutSandy.png");
+                Sandy.Alpha(AlphaOption.Off);
             }
-            Sandy = new MagickImage("Resources\\CLUT\\clutSandy.png");
-            Sandy.Alpha(AlphaOption.Off);
         }
         if (index == 2 || index == -1)
         {
-            if (Green != null)
+            if (Green == null)
             {
-                return;
+                Green = new MagickImage("Resources\\CLUT\\clutGreen.png");
+                Green.Alpha(AlphaOption.Off);
             }
-            Green = new MagickImage("Resources\\CLUT\\clutGreen.png");
-            Green.Alpha(AlphaOption.Off);
         }
         if (index == 3 || index == -1)
         {
-            if (Blue != null)
+            if (Blue == null)
             {
-                return;
+                Blue = new MagickImage("Resources\\CLUT\\clutBlue.png");
+                Blue.Alpha(AlphaOption.Off);
             }
-            Blue = new MagickImage("Resources\\CLUT\\clutBlue.png");
-            Blue.Alpha(AlphaOption.Off);
         }
         if (index == 4 || index == -1)
         {
-            if (Colorful != null)
+            if (Colorful == null)
             {
-                return;
+                Colorful = new MagickImage("Resources\\CLUT\\clutColorful.png");
+                Colorful.Alpha(AlphaOption.Off);
             }
-            Colorful = new MagickImage("Resources\\CLUT\\clutColorful.png");
-            Colorful.Alpha(AlphaOption.Off);
         }
         if (index == 5 || index == -1)
         {
-            if (Clut2D != null)
+            if (Clut2D == null)
             {
-                return;
+                Clut2D = new MagickImage("Resources\\CLUT\\clut2D.png");
+                Clut2D.Alpha(AlphaOption.Off);
             }
-            Clut2D = new MagickImage("Resources\\CLUT\\clut2D.png");
-            Clut2D.Alpha(AlphaOption.Off);
         }
         if ((index != 6 && index != -1) || Masks != null)
         {
@@ -110,8 +103,7 @@ public static class ClutImageLibrary
     }
 
     /// <summary>
-    /// Unknown indexes return the rocky image, but only index 0 or -1 loads it, so a different
-    /// index returns null unless it was loaded earlier.
+    /// Unknown indexes load and return the rocky image.
     /// </summary>
     public static MagickImage GetImage(int index)
     {
@@ -133,6 +125,7 @@ public static class ClutImageLibrary
             case 6:
                 return Masks;
             default:
+                Load(0);
                 return Rocky;
         }
     }
@@ -189,6 +182,7 @@ public static class ClutImageLibrary
                 }
                 return MaskRows;
             default:
+                Load(0);
                 if (RockyRows.Count == 0)
                 {
                     SplitRows(Rocky, RockyRows);
