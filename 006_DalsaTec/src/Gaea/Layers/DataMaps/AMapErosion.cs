@@ -35,7 +35,6 @@ namespace Gaea.Layers.DataMaps
                 new PDouble("Relative Rain Falloff", 0.5, -1.0, 1.0, isRange: false),
                 new PDouble("Vertical Noise Amount", 0.0, -1.0, 1.0, isRange: false),
                 new PInt("Smooth", 0, 0, 10),
-                new PBool("Anisotropic", false),
                 new PDouble("Rain Amount", 2.0, 0.0, 5.0, isRange: false) { IsAdvanced = true, IsExposed = true },
                 new PDouble("Sediment Truncation", 1.0, 0.0, 2.0, isRange: false) { IsAdvanced = true, IsExposed = true },
                 new PDouble("Sediment Collapse", 1.0, 0.0, 1.0, isRange: false) { IsExposed = true },
