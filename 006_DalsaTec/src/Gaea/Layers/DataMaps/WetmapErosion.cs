@@ -51,7 +51,7 @@ namespace Gaea.Layers.DataMaps
         }
 
         /// <summary>
-        /// Reads h[0] as the source and h[1] as the commit target, so both slots must be filled.
+        /// Reads h[0] as the source and commits the result against that same slot.
         /// </summary>
         public override bool Process(BuildContext context, ref Heightfield[] h, ref Heightfield mask)
         {
@@ -70,7 +70,7 @@ namespace Gaea.Layers.DataMaps
 
                 // Flattened back into one array for the output Heightfield; the mask is passed
                 // through unchanged.
-                Commit(context, "Source", h[1], new Heightfield(dist.AsVector().AsArray()), mask, false);
+                Commit(context, "Source", h[0], new Heightfield(dist.AsVector().AsArray()), mask, false);
 
                 return true;
             }
