@@ -178,7 +178,7 @@ namespace Gaea.Layers.Erosion
                 DalsaTec.ErosionWrapperS ew = g_Erosion;
                 size = context.Size;
 				int sizeX = size.X;
-				int dilationDistance = Int("Dilation Radius");
+				int dilationDistance = Int("Dilation Distance");
 				double dilationCycles = Int("Dilation Cycles");
 				// Turns the 0 to 10 UI range into a small ratio. The default 0.5 becomes 0.005.
 				double dilationRatio = Double("Fracture Scale") * 0.01;
@@ -197,7 +197,7 @@ namespace Gaea.Layers.Erosion
 				double screeDistance = 0.0;
 				double screeFireKill = 0.0;
 				double talusRate = Float("Talus Rate");
-				double fracture = Double("Fracture") * 100.0;
+				double fracture = Double("Fracture Scale") * 100.0;
 				double talusStrength = Float("Talus Strength");
 				bool screeAvoid = true;
 				bool screeMixing = false;
