@@ -45,7 +45,7 @@ namespace Gaea.Layers.Filter
                 heightfield.FilterType = FilterType.Hermite;
 
                 // The map is rotated first so the fixed diamond kernel can lie at any angle.
-                heightfield.Distort(DistortMethod.ScaleRotateTranslate, new double[] {kAngle, 0, 0, 0, 0});
+                heightfield.Distort(DistortMethod.ScaleRotateTranslate, new double[] {kAngle});
                 // Working at 2048 square keeps the kernel size tied to one resolution, whatever
                 // the input size.
                 heightfield.AdaptiveResize(2048, 2048);
@@ -60,7 +60,7 @@ namespace Gaea.Layers.Filter
                 heightfield.AdaptiveResize(w, h);
                 // Resizing back to w by h and rotating by 360 minus the angle undoes both earlier
                 // steps in reverse order.
-                heightfield.Distort(DistortMethod.ScaleRotateTranslate, new double[] {360 - kAngle, 0, 0, 0, 0});
+                heightfield.Distort(DistortMethod.ScaleRotateTranslate, new double[] {360 - kAngle});
 
                 heightfield.ColorType = ColorType.TrueColor;
 
