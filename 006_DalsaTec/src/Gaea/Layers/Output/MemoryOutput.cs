@@ -12,6 +12,8 @@ namespace Gaea.Layers.Output
     [Serializable]
     public class MemoryOutput : LayerBase
     {
+        [NonSerialized]
+        private SharedArray<float> sharedBlock;
 
         public MemoryOutput()
         {
@@ -46,7 +48,13 @@ namespace Gaea.Layers.Output
             var t = context.BuildSettings.Resolution;
             // The block is named by the Filename parameter, so other processes open it by that
             // same name. It holds X*Y floats plus 4 extra.
+            if (sharedBlock != null)
+            {
+                sharedBlock.Dispose();
+                sharedBlock = null;
+            }
             SharedArray<float> vex = new SharedArray<float>(text, t.X * t.Y + 4);
+            sharedBlock = vex;
             vex.Write(gfloat.d(heightfields[0]));
             // This always reports success.
             return true;
