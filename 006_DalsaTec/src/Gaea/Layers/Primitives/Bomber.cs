@@ -301,6 +301,7 @@ namespace Gaea.Layers.Primitives
 				if (JAA.CancellationPending)
 				{
 					JAA.XC();
+					variants.Dispose();
 					return false;
 				}
 			}
