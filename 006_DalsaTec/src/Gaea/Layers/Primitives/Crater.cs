@@ -118,8 +118,7 @@ namespace Gaea.Layers.Primitives
                     Parameters.U("Lip").IsVisible = false;
                     Parameters.U("Displacement").IsVisible = false;
                     break;
-                // The crater profile leaves "Displacement" with whatever visibility it already
-                // had, even though JT reads it.
+                // The crater profile shows "Displacement", since JT reads it.
                 case 1:
                     Parameters.U("cScale").IsVisible = false;
                     Parameters.U("cDepth").IsVisible = false;
@@ -135,6 +134,7 @@ namespace Gaea.Layers.Primitives
                     Parameters.U("Depth").IsVisible = true;
                     Parameters.U("Modulate").IsVisible = true;
                     Parameters.U("Lip").IsVisible = true;
+                    Parameters.U("Displacement").IsVisible = true;
                     break;
             }
         }
