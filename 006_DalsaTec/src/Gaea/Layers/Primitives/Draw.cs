@@ -181,6 +181,7 @@ namespace Gaea.Layers.Primitives
 				if (A.JAA.CancellationPending)
 				{
 					A.JAA.XC();
+					magickImage2.Dispose();
 					return false;
 				}
 				A.TVE.VS(magickImage2, detail);
@@ -194,6 +195,7 @@ namespace Gaea.Layers.Primitives
 				if (A.JAA.CancellationPending)
 				{
 					A.JAA.XC();
+					magickImage2.Dispose();
 					return false;
 				}
 				detail = A.TVE.MS(magickImage2);
@@ -239,12 +241,13 @@ namespace Gaea.Layers.Primitives
 			float[] array2 = new float[heights.Length];
 			try
 			{
-				// Any exception from the native erosion is swallowed and whatever is in results is
-				// still used.
+				// Any exception from the native erosion is passed on to the caller rather than
+				// using the results buffer.
 				erosionWrapper.ErodeTerrain(ref array, ref array2, false);
 			}
 			catch (Exception)
 			{
+				throw;
 			}
 			return A.TNE.E(A.QPE.MC(erosionWrapper.results), 0f, 1f);
 		}
