@@ -33,8 +33,8 @@ namespace Gaea.Layers.Primitives
         }
 
         /// <summary>
-        /// Builds the parameter list. Entries 2 to 9 drive the Dune Sea method and entries 10 to 14
-        /// drive Random Dunes. GC depends on these indices, so inserting or reordering entries
+        /// Builds the parameter list. Entry 2 drives both methods, entries 3 to 9 drive the Dune Sea
+        /// method and entries 10 to 14 drive Random Dunes. GC depends on these indices, so inserting or reordering entries
         /// shifts which controls it toggles.
         /// </summary>
         public override void DC()
@@ -89,9 +89,9 @@ namespace Gaea.Layers.Primitives
         {
             int mMode = GetValue("Method", 0);
 
-            // These are index-based toggles. With the current list, 2 to 9 are Fast Mode, Single
-            // Pass and the six Dune Sea sliders.
-            Parameters[2].IsVisible = mMode == 0;
+            // These are index-based toggles. With the current list, 2 is Fast Mode, used by both
+            // methods, and 3 to 9 are Single Pass and the six Dune Sea sliders.
+            Parameters[2].IsVisible = true;
             Parameters[3].IsVisible = mMode == 0;
             Parameters[4].IsVisible = mMode == 0;
             Parameters[5].IsVisible = mMode == 0;
