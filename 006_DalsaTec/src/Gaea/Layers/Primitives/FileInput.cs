@@ -78,7 +78,7 @@ namespace Gaea.Layers.Primitives
 			// The path is lower-cased before the existence check, so the extension tests below
 			// only ever see lower-case text.
 			var filePath = Parameters.N("File").Value.ToLower();
-			if (!File.Exists(filePath))
+			if (!QM("Save as relative path", false) && !File.Exists(filePath))
 			{
 				return false;
 			}
@@ -102,9 +102,9 @@ namespace Gaea.Layers.Primitives
 
 			try
 			{
-				// Extensions are matched with Contains rather than EndsWith, so a folder or file
-				// name holding ".raw" anywhere routes the file here.
-				if (filePath.Contains(".raw") || filePath.Contains(".r16") || filePath.Contains(".r32"))
+				// Extensions are matched with EndsWith, so only a file ending in one of these
+				// extensions routes here.
+				if (filePath.EndsWith(".raw") || filePath.EndsWith(".r16") || filePath.EndsWith(".r32"))
 				{
 					var raw = HQE.FC(filePath);
 					switch (scale)
@@ -137,7 +137,7 @@ namespace Gaea.Layers.Primitives
 
 					RM(context, "Output", null, new Heightfield(raw), null, true);
 				}
-				else if (filePath.Contains(".exr") && QM("Gaea produced EXR", false))
+				else if (filePath.EndsWith(".exr") && QM("Gaea produced EXR", false))
 				{
 					TinyEXR.TinyEXR.Load(filePath, isColor ? 3 : 1, out var exr, out var exrSize, out var exrChannels);
 
@@ -165,7 +165,7 @@ namespace Gaea.Layers.Primitives
 
 					RM(context, "Output", null, new Heightfield(exr), null, true);
 				}
-				else if (filePath.Contains(".bdt"))
+				else if (filePath.EndsWith(".bdt"))
 				{
 					float[] raw;
 					using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -250,6 +250,7 @@ namespace Gaea.Layers.Primitives
 			catch (Exception e)
 			{
 				LayerBase.CC.Error(e);
+				return false;
 			}
 
 			if (isColor)
@@ -281,7 +282,7 @@ namespace Gaea.Layers.Primitives
 				if (File.Exists(filePath))
 				{
 					// Convert the full file path to a relative path
-					filePath = Parameters.N("File").Value = Uri.UnescapeDataString(currentDirectory.MakeRelativeUri(new Uri(filePath)).ToString());
+					Parameters.N("File").Value = Uri.UnescapeDataString(currentDirectory.MakeRelativeUri(new Uri(filePath)).ToString());
 				}
 				else
 				{
