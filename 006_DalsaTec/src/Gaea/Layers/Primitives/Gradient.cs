@@ -77,8 +77,8 @@ namespace Gaea.Layers.Primitives
 		public override void GC()
 		{
 			Parameters.M("Direction", 0).IsVisible = Parameters.S("Type", 0).Value == 0;
-			Parameters.U("X", 0).IsVisible = Parameters.S("Type", 0).Value == 1;
-			Parameters.U("Y", 0).IsVisible = Parameters.S("Type", 0).Value == 1;
+			Parameters.U("X", 0).IsVisible = Parameters.S("Type", 0).Value != 0;
+			Parameters.U("Y", 0).IsVisible = Parameters.S("Type", 0).Value != 0;
 			Parameters.M("Start", 0).IsVisible = Parameters.S("Type", 0).Value == 2;
 			Parameters.M("End", 0).IsVisible = Parameters.S("Type", 0).Value == 2;
 		}
