@@ -39,12 +39,13 @@ namespace Gaea.Layers.Primitives
             SharedArray<float> sharedArray = new SharedArray<float>(this.Parameters.N("Buffer Name").Value);
             try
             {
-                // Any read failure is swallowed and the node still returns true, which leaves the
-                // output unset.
+                // Any read failure is caught and the node returns false, since the output was
+                // never set.
                 RM(C, "Output", null, new Engine.Core.Cache.Heightfield(sharedArray.ToArray()), E);
             }
             catch (Exception)
             {
+                return false;
             }
             finally
             {
