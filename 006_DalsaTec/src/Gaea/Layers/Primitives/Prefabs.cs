@@ -92,53 +92,66 @@ public static class ColorTables
         // Index -1 loads every table in order; any single index loads just that one.
         if(i == -1 || i == 0)
         {
-            // An already loaded table returns at once, which also skips every later table when
-            // loading all.
-            if(RockyCLUT != null) return;
-            RockyCLUT = new MagickImage("Resources\\CLUT\\clutRocky.png");
-            // Alpha is turned off so later pixel reads carry only colour channels.
-            RockyCLUT.Alpha(AlphaOption.Off);
+            // An already loaded table is kept as is, and loading moves on to the next table.
+            if(RockyCLUT == null)
+            {
+                RockyCLUT = new MagickImage("Resources\\CLUT\\clutRocky.png");
+                // Alpha is turned off so later pixel reads carry only colour channels.
+                RockyCLUT.Alpha(AlphaOption.Off);
+            }
         }
 
         if(i == -1 || i == 1)
         {
-            if(SandyCLUT != null) return;
-            SandyCLUT = new MagickImage("Resources\\CLUT\\clutSandy.png");
-            SandyCLUT.Alpha(AlphaOption.Off);
+            if(SandyCLUT == null)
+            {
+                SandyCLUT = new MagickImage("Resources\\CLUT\\clutSandy.png");
+                SandyCLUT.Alpha(AlphaOption.Off);
+            }
         }
 
         if(i == -1 || i == 2)
         {
-            if(GreenCLUT != null) return;
-            GreenCLUT = new MagickImage("Resources\\CLUT\\clutGreen.png");
-            GreenCLUT.Alpha(AlphaOption.Off);
+            if(GreenCLUT == null)
+            {
+                GreenCLUT = new MagickImage("Resources\\CLUT\\clutGreen.png");
+                GreenCLUT.Alpha(AlphaOption.Off);
+            }
         }
 
         if(i == -1 || i == 3)
         {
-            if(BlueCLUT != null) return;
-            BlueCLUT = new MagickImage("Resources\\CLUT\\clutBlue.png");
-            BlueCLUT.Alpha(AlphaOption.Off);
+            if(BlueCLUT == null)
+            {
+                BlueCLUT = new MagickImage("Resources\\CLUT\\clutBlue.png");
+                BlueCLUT.Alpha(AlphaOption.Off);
+            }
         }
 
         if(i == -1 || i == 4)
         {
-            if(ColorfulCLUT != null) return;
-            ColorfulCLUT = new MagickImage("Resources\\CLUT\\clutColorful.png");
-            ColorfulCLUT.Alpha(AlphaOption.Off);
+            if(ColorfulCLUT == null)
+            {
+                ColorfulCLUT = new MagickImage("Resources\\CLUT\\clutColorful.png");
+                ColorfulCLUT.Alpha(AlphaOption.Off);
+            }
         }
 
         if(i == -1 || i == 5)
         {
-            if(_2DCLUT != null) return;
-            _2DCLUT = new MagickImage("Resources\\CLUT\\clut2D.png");
-            _2DCLUT.Alpha(AlphaOption.Off);
+            if(_2DCLUT == null)
+            {
+                _2DCLUT = new MagickImage("Resources\\CLUT\\clut2D.png");
+                _2DCLUT.Alpha(AlphaOption.Off);
+            }
         }
         if(i == -1 || i == 6)
         {
-            if(MasksCLUT != null) return;
-            MasksCLUT = new MagickImage("Resources\\CLUT\\clutMasks.png");
-            MasksCLUT.Alpha(AlphaOption.Off);
+            if(MasksCLUT == null)
+            {
+                MasksCLUT = new MagickImage("Resources\\CLUT\\clutMasks.png");
+                MasksCLUT.Alpha(AlphaOption.Off);
+            }
         }
     }
 
