@@ -132,6 +132,7 @@ namespace Gaea.Layers.Primitives
 					magickImage.WaveletDenoise(new Percentage((double)(4f + 4f * num)), (double)num);
 					if (A.JAA.CancellationPending)
 					{
+						magickImage.Dispose();
 						return false;
 					}
 					magickImage.ColorType = ColorType.Grayscale;
