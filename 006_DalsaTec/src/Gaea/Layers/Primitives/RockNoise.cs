@@ -90,7 +90,7 @@ namespace Gaea.Layers.Primitives
 
                 // Each extra pass shifts the seed by one and adds one tile, e.g. with Size 8 the
                 // passes use 3, 4, 5... tiles.
-                float[] pass = GeneratePass(context, currentSeed + 1 + i, tiles + i);
+                float[] pass = GeneratePass(context, currentSeed + 1 + i, tiles + 1 + i);
                 if (JAA.CancellationPending)
                 {
                     return false;
