@@ -81,8 +81,8 @@ public class ShinyWaves : LayerBase
         int iVecSize = Vector<float>.Count;
         int frame = YM("Frame");
 
-        // Integer division: sizes below 512 give 0, which stops the drift offsets.
-        var lod = size / 512;// the new shader was originally designed at 512, this is needed to make the textures identical at different sizes
+        // Float division keeps the drift offsets proportional at every size.
+        var lod = size / 512f;// the new shader was originally designed at 512, this is needed to make the textures identical at different sizes
         var xshift = (float)System.Math.Sin(GM("Direction") / 180d * System.Math.PI) * GM("Speed");
         var yshift = -(float)System.Math.Cos(GM("Direction") / 180d * System.Math.PI) * GM("Speed");
         var xoffset = -frame * (xshift * lod * max * 0.2f);
