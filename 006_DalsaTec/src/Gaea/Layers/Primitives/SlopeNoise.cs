@@ -93,6 +93,8 @@ namespace Gaea.Layers.Primitives
                     // before compositing.
                     if (JAA.CancellationPending)
                     {
+                        noiseM.Dispose();
+                        result.Dispose();
                         return false;
                     }
 
@@ -114,6 +116,8 @@ namespace Gaea.Layers.Primitives
 
                 if (JAA.CancellationPending)
                 {
+                    noise.Dispose();
+                    result.Dispose();
                     return false;
                 }
 
