@@ -75,7 +75,7 @@ namespace Gaea.Layers.Primitives.Variant
             bool  rocky       = QM("Rocky");
             // A.JAA.JC is called after each stage below. Adding or removing a stage means
             // revisiting the count given here.
-            A.JAA.WC(7);
+            A.JAA.WC(6);
             float[] data     = A.XKE.J(process.Size, scale, 0, 2, 0, 0, 0, 0, seed, 0, 0, 1, 1, GM("Shape"));
             data            = A.TNE.E(data, 0, height);
             A.JAA.JC();
