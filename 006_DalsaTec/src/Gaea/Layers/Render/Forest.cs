@@ -119,6 +119,7 @@ namespace Gaea.Layers.Render
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
 
                 // Altitude Limit ranges from 0 to 2, so the threshold ranges from 1 down to -1. A
@@ -134,7 +135,7 @@ namespace Gaea.Layers.Render
                     var width = context.Size.X;
                     var height = context.Size.Y;
                     var heights = h[0].Data.Clone() as float[];
-                    var slopes = new float[height, width];
+                    var slopes = new float[width, height];
                     // The cell size is measured on a unit-wide grid. A width of 1025 gives cellX =
                     // 1/1024.
                     var cellX = 1f / (width - 1f);
@@ -224,7 +225,8 @@ namespace Gaea.Layers.Render
 
                 // Render
                 output = BlendRule.Combine(ref flowMask, ref slopeMask, 1f, 0);
-                BlendRule.Combine(ref curvatureMask, ref output, 1f, 0);
+                output = BlendRule.Combine(ref curvatureMask, ref output, 1f, 0);
+                Commit(context, "Output", h[0], new Heightfield(output), mask, false);
 
                 return true;
             }
@@ -266,7 +268,7 @@ namespace Gaea.Layers.Render
         {
             // Normalised heights are scaled by the project terrain height, so derivatives come out
             // in height units per cell.
-            return data[y * m_height + x] * m_terrainHeight;
+            return data[y * (data.Length / m_height) + x] * m_terrainHeight;
         }
         protected void GetDerivatives(ref float[] data, int x, int y, out Vector2 d1, out Vector3 d2)
         {
@@ -317,7 +319,7 @@ namespace Gaea.Layers.Render
         }
         private static float[,] SimulateFlow(int height, int width, int iterations, ref float[] heights)
         {
-            var water = new float[height, width];
+            var water = new float[width, height];
             var flux = new float[width, height, 4];
 
             // Every cell starts with a uniform 0.1 depth of water before any iteration.
