@@ -379,8 +379,8 @@ namespace Gaea.Layers.Selectors
                                      - 2 * heights[indexLeft] - heights[indexLeft + width] - heights[indexLeft - width];
                     float S010 = 2 * heights[indexUp] + heights[indexUp + 1] + heights[indexUp - 1]
                                      - 2 * heights[indexDown] - heights[indexDown + 1] - heights[indexDown - 1];
-                    float S001 = 2 * heights[0] + heights[1] + heights[width]
-                                     - 2 * heights[indexLeft - width] - heights[indexDown - 1] - heights[indexDown - width];
+                    float S001 = 2 * heights[indexUp + 1] + heights[indexUp] + heights[indexRight]
+                                     - 2 * heights[indexDown - 1] - heights[indexDown] - heights[indexLeft];
                     // Sum of squared directional responses. Its square root is the gradient
                     // magnitude.
                     double S = (S100 * S100 + S010 * S010 + S001 * S001);
