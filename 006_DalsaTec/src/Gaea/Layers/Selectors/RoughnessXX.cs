@@ -80,9 +80,9 @@ namespace Gaea.Layers.Selectors
                 #region Setup
                 int resX = h[HidOut].Length;
                 res = context.OutputSize;
-                // An input larger than the output grid would make the row-by-row loops below index
+                // An input smaller than the output grid would make the row-by-row loops below index
                 // past resX, so the build fails early instead.
-                if (resX > res.X * res.Y)
+                if (resX < res.X * res.Y)
                 {
                     return false;
                 }
@@ -465,8 +465,6 @@ namespace Gaea.Layers.Selectors
             Vector<float> measuredMin = default(Vector<float>);
             float[] measuredMaxArray = null;
             float[] measuredMinArray = null;
-            // Because the lane reduction starts from 0, max is never below 0 and min is never
-            // above 0.
             max = 0f;
             min = 0f;
 
@@ -474,8 +472,10 @@ namespace Gaea.Layers.Selectors
             {
                 int vectorSize = Vector<float>.Count;
 
-                min = 0;
-                max = 0;
+                // The lane reduction below starts from the widest float range, so any measured
+                // value replaces it.
+                min = float.MaxValue;
+                max = float.MinValue;
 
                 rowMax = new Vector<float>[resolution];
                 rowMin = new Vector<float>[resolution];
@@ -498,9 +498,8 @@ namespace Gaea.Layers.Selectors
                 measuredMax = new Vector<float>(-10000000000000);
                 measuredMin = new Vector<float>(10000000000000);
 
-                // The row index advances by the vector width, so only every vectorSize-th row is
-                // merged into the result.
-                for (int i = 0; i < resolution; i += vectorSize)
+                // Every row is merged into the result.
+                for (int i = 0; i < resolution; i++)
                 {
                     measuredMax = Vector.Max(measuredMax, rowMax[i]);
                     measuredMin = Vector.Min(measuredMin, rowMin[i]);
@@ -536,8 +535,10 @@ namespace Gaea.Layers.Selectors
             {
                 int vectorSize = Vector<float>.Count;
 
-                // The offset is minNew - min, and the multiplier then scales the shifted value.
-                var preMin = new Vector<float>(minNew - min);
+                // The offset is -min, the multiplier then scales the shifted value, and minNew is
+                // added last.
+                var preMin = new Vector<float>(-min);
+                var postMin = new Vector<float>(minNew);
                 var preFrac = (maxNew - minNew) / (max - min);
 
                 Parallel.For(0, resolution, new ParallelOptions { MaxDegreeOfParallelism = 512 }, i =>
@@ -546,7 +547,7 @@ namespace Gaea.Layers.Selectors
                     for (int j = 0; j < resolution; j += vectorSize)
                     {
                         var vectorM = new Vector<float>(data, yP + j);
-                        vectorM = (vectorM + preMin) * preFrac;
+                        vectorM = (vectorM + preMin) * preFrac + postMin;
 
                         vectorM.CopyTo(data, yP + j);
                     }
