@@ -127,6 +127,10 @@ namespace Gaea.Layers.Utility
                     // outer catch.
                     if (image != null)
                         image.Dispose();
+                    if (blurred != null)
+                        blurred.Dispose();
+                    if (amped != null)
+                        amped.Dispose();
                 }
 
                 Commit(context, "Source", heightfields[1], new Heightfield(output), mask, false);
