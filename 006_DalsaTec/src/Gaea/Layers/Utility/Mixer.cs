@@ -30,7 +30,7 @@ public class Mixer : LayerBase
         // UseOutputBases is switched on after Clear, so the Mixer preview uses output bases even
         // though other nodes' Clear turns them off.
         Outputs[0].UseOutputBases = true;
-        Outputs[0].Data = Resources.SeedIndicatorBlur;
+        Outputs[0].Data = Resources.SeedIndicatorMixer;
     }
 
     /// <inheritdoc />
