@@ -164,7 +164,7 @@ namespace Gaea.Layers.Water
 			base.WriteOutput(context, "Primary", h[0], Heightfield.FromArray(list[0]), mask, false);
 			base.WriteOutput(context, "Input", h[1], Heightfield.FromArray(list[1]), mask, false);
 			base.WriteOutput(context, "Terrain", h[2], Heightfield.FromArray(list[2]), mask, false);
-			base.WriteOutput(context, "Flow", h[3], Heightfield.FromArray(list[3]), mask, false);
+			base.WriteOutput(context, "Flow", h.Length > 3 ? h[3] : h[0], Heightfield.FromArray(list[3]), mask, false);
 			size = context.Resolution;
 			// A forced, blocking, compacting gen-2 collection frees the large buffers above 4096
 			// pixels wide.
