@@ -162,7 +162,7 @@ namespace Gaea.Layers.Water {
             float v_seaLevel2 = useSeaLevel ? v_seaLevel : 0;
             float expDefFloat = exposureDefinition;
             float cliffMaskFade = 0.0001f;
-            float invert = exposureRelief >= 0 ? 1f : 1f;
+            float invert = exposureRelief >= 0 ? 1f : 0f;
 
 
             // Without exposure, bayMap becomes the same array as map, so both names refer to one
@@ -209,7 +209,7 @@ namespace Gaea.Layers.Water {
 
                         bayMap[x + width * z] = val2;
 
-                        // invert is 1f for either sign of exposureRelief, so this branch always
+                        // invert is 1f for a non-negative exposureRelief, and then this branch
                         // flips the value to 1 - value.
                         switch (invert)
                         {
