@@ -63,9 +63,10 @@ namespace Gaea.Processors.Eroders
 
         protected virtual void OnNotifyProgress(double progress)
         {
-            // Progress goes to MATA.Processors.Progress, not to the NotifyProgress event
+            // Progress goes to MATA.Processors.Progress and to the NotifyProgress event
             // subscribers.
             MATA.Processors.Progress(progress);
+            NotifyProgress?.Invoke(progress);
         }
 
     }
