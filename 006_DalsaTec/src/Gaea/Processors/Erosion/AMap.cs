@@ -315,11 +315,11 @@ namespace Gaea.Processors.Erosion
                             exp.State.Row = NewNodeso;
                         }
 
-                        // Samples are eroded through Parallel.For, so the order in which they
-                        // update the shared height, wear and sediment is not fixed.
+                        // Samples are eroded one after another in path order, each updating
+                        // the shared height, wear and sediment.
                         if (exp.Samples.Count > A.KYU.D(18520))
                         {
-                            Parallel.For(A.KYU.D(18524), exp.Samples.Count, exp.ErodeSample);
+                            for (int sampleIndex = A.KYU.D(18524); sampleIndex < exp.Samples.Count; sampleIndex++) exp.ErodeSample(sampleIndex);
                             if (exp.State.Sediment > A.KYU.dld(18528))
                             {
                                 // Leftover sediment is spread around the last recorded sample.
@@ -369,6 +369,7 @@ namespace Gaea.Processors.Erosion
                                         {
 
                                             exp.State.Sediment -= desp - offseth;
+                                            exp.State.Heights[offsetdy2][offsetdx2] = desp;
 
                                             exp.State.Wear[offsetdy2][offsetdx2] = exp.State.Wear[offsetdy2][offsetdx2] * exp.State.Ased + exp.State.AsedSum;
 
@@ -406,7 +407,7 @@ namespace Gaea.Processors.Erosion
         }
 
         /// <summary>
-        /// State shared by all droplets of one GetAMap call, and by the parallel sample erosion of
+        /// State shared by all droplets of one GetAMap call, and by the sample erosion of
         /// each droplet.
         /// </summary>
         private sealed class MapState
@@ -458,7 +459,7 @@ namespace Gaea.Processors.Erosion
             }
 
             /// <summary>
-            /// Erodes or deposits at one path sample. Several calls run at once against the same
+            /// Erodes or deposits at one path sample. Calls run one at a time against the same
             /// State.
             /// </summary>
             internal void ErodeSample(int index)
@@ -527,6 +528,7 @@ namespace Gaea.Processors.Erosion
                                 if (neighborHeight < target)
                                 {
                                     State.Sediment = State.Sediment - (target - neighborHeight);
+                                    State.Heights[neighborRow2][neighborColumn2] = target;
                                     State.Wear[neighborRow2][neighborColumn2] = State.Wear[neighborRow2][neighborColumn2] * State.Ased + State.AsedSum;
                                 }
                             }
