@@ -24,8 +24,8 @@ namespace Gaea.Processors.Erosion
             int N;
             int M;   // sizes
 
-            M = hf.GetUpperBound(0) + 1;
-            N = hf.GetUpperBound(1) + 1;
+            N = (int)Math.Sqrt(hf.Length);
+            M = hf.Length / N;
 
             hf[0] = (hf[1] + hf[N]) / 2.0f; ;
 
@@ -228,7 +228,7 @@ namespace Gaea.Processors.Erosion
 
                 // Apply the accumulated changes only after the full sweep, then reset O for the
                 // next cycle. Each iteration touches only its own element.
-                Parallel.For(1, M, m =>
+                Parallel.For(0, M, m =>
                 {
                     Parallel.For(0, N, i =>
                     {
