@@ -506,7 +506,7 @@ namespace Gaea.Processors.Erosion
 
 
             // Maps the range onto 0..65534. For example, values 0..2 map with a factor of 32767.
-            float InverseRange = (float)(65534d / (maxh - minh));
+            float InverseRange = (maxh > minh) ? (float)(65534d / (maxh - minh)) : 0f;
 
             for (int a = 0; a < x; a++) Parallel.For(0, y, b =>
 
