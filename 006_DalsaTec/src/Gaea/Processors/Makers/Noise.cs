@@ -727,6 +727,8 @@ namespace Gaea.Processors.Makers
 
                data[y * resolution + x] = currentSample; // Output
             }
+            fnGen.Dispose();
+            fnGen2.Dispose();
          });
 
          return data;
@@ -863,6 +865,8 @@ namespace Gaea.Processors.Makers
                      directionField[rowIndex * mapRes + i] += new Vector2(bufferX[i], bufferY[i]) * warpArea;
                   }
                }
+               tmpGen.Dispose();
+               tmpGen2.Dispose();
             });
          }
          #endregion
@@ -1079,6 +1083,8 @@ namespace Gaea.Processors.Makers
                // rescale
                data[rowIndex * mapRes + x] = currentSample + 0.5f;
             }
+            fnGen.Dispose();
+            fnGen2.Dispose();
          });
          #endregion
 
@@ -1260,6 +1266,7 @@ namespace Gaea.Processors.Makers
                }
                vectorSet = FNSIMD.MakeVectorSet(coords, resolution, 1, 1, 0);
             }
+            fn.Dispose();
          });
          return data;
       }
