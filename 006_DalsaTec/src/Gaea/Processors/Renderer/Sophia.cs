@@ -115,8 +115,9 @@ namespace Gaea.Processors.Renderer {
 				loops++;
 				BuildMesh();
 				// Compares the vertex array length, two ints per vertex, with the polygon target.
-				// Each pass scales the threshold down until the mesh is large enough.
-				if (vertices.Length >= polygons)
+				// Each pass scales the threshold down until the mesh is large enough or the
+				// threshold reaches the lower bound that SetThreshold also stops at.
+				if (vertices.Length >= polygons || CGQ.J(this) <= XGQ.J(this))
 				{
 					break;
 				}
