@@ -252,8 +252,8 @@ namespace Gaea.Processors.Utilities
         }
 
         /// <summary>
-        /// Averages the grid in place; the returned array is heightMap itself. All iterations run
-        /// in parallel on the same array.
+        /// Averages the grid in place; the returned array is heightMap itself. Iterations run one
+        /// after another on the same array.
         /// </summary>
         public static float[,] Smooth(float[,] heightMap, int smoothIterations)
         {
@@ -262,7 +262,7 @@ namespace Gaea.Processors.Utilities
 
             var result = heightMap;
 
-            Parallel.For(0, smoothIterations, t =>
+            for (var t = 0; t < smoothIterations; t++)
             {
                 for (var x = 0; x < yy; x++)
                 {
@@ -297,7 +297,7 @@ namespace Gaea.Processors.Utilities
                         result[y + yFinish + yStart, x + xFinish + xStart] = average;
                     }
                 }
-            });
+            }
 
             return result;
         }
