@@ -46,7 +46,11 @@ namespace Gaea.Processors.Utilities
                     break;
                 case 5:
                     // A zero in b makes a/b infinite before the clamp.
-                    Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x => { result[x] = Math.Abs(a[x] * ratioB + a[x] / b[x] * ratio); });
+                    Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x =>
+                    {
+                        var q = ratio == 0 || (a[x] == 0 && b[x] == 0) ? 0f : a[x] / b[x] * ratio;
+                        result[x] = Math.Abs(a[x] * ratioB + q);
+                    });
 
                     break;
                 case 6:
@@ -109,7 +113,7 @@ namespace Gaea.Processors.Utilities
                     Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x => { result[x] = Math.Abs(a[x] * ratioA + a[x] * b[x] * ratio); });
                     break;
                 case 5:
-                    Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x => { result[x] = Math.Abs(a[x] * ratioA + a[x] / b[x] * ratio); });
+                    Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x => { result[x] = Math.Abs(a[x] * ratioA + (ratio == 0 || (a[x] == 0 && b[x] == 0) ? 0f : a[x] / b[x] * ratio)); });
                     break;
                 case 6:
                     Parallel.For(0, a.Length, new ParallelOptions {MaxDegreeOfParallelism = _threadCount}, x => { result[x] = Math.Abs(a[x] * ratioA + Math.Max(a[x], b[x]) * ratio); });
