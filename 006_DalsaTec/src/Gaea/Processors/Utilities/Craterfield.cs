@@ -294,7 +294,7 @@ namespace Gaea.Processors.Utilities
                 float noise2 = GetHeightTexel(fieldNoise, centerX - r * 0.5f, centerZ - r * 0.5f);
                 float noise3 = GetHeightTexel(fieldNoise, centerX + r * 0.5f, centerZ - r * 0.5f);
                 float noise4 = GetHeightTexel(fieldNoise, centerX - r * 0.5f, centerZ + r * 0.5f);
-                float noise5 = GetHeightTexel(fieldNoise, centerX + r * 0.2f, centerZ + r * 0.5f);
+                float noise5 = GetHeightTexel(fieldNoise, centerX + r * 0.5f, centerZ + r * 0.5f);
                 noise1 += noise2 + noise3 + noise4 + noise5;
                 noise1 *= 0.2f;
 
@@ -531,7 +531,7 @@ namespace Gaea.Processors.Utilities
                     float noise2 = GetHeightTexel(fieldNoise, centerX - r * 0.5f, centerZ - r * 0.5f);
                     float noise3 = GetHeightTexel(fieldNoise, centerX + r * 0.5f, centerZ - r * 0.5f);
                     float noise4 = GetHeightTexel(fieldNoise, centerX - r * 0.5f, centerZ + r * 0.5f);
-                    float noise5 = GetHeightTexel(fieldNoise, centerX + r * 0.2f, centerZ + r * 0.5f);
+                    float noise5 = GetHeightTexel(fieldNoise, centerX + r * 0.5f, centerZ + r * 0.5f);
                     noise1 += noise2 + noise3 + noise4 + noise5;
                     noise1 *= 0.2f;
 
