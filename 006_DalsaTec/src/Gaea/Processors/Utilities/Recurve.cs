@@ -74,16 +74,20 @@ namespace Gaea.Processors.Utilities
 					}
 				}
 				// Edges are copied after the inner pass so they follow the new inner values.
-				Parallel.For(0, upperBound, (Action<int>)(N =>
+				Parallel.For(0, upperBound + 1, (Action<int>)(N =>
 				{
 					outputMap[N, 0] = outputMap[N, 1];
 					outputMap[N, upperBound] = outputMap[N, upperBound - 1];
+				}));
+				Parallel.For(0, upperBound + 1, (Action<int>)(N =>
+				{
 					outputMap[0, N] = outputMap[1, N];
 					outputMap[upperBound, N] = outputMap[upperBound - 1, N];
 				}));
-				// From the second pass on, heightMap and outputMap are the same array, so a pass
-				// reads cells already updated earlier in that same pass.
+				// Each pass reads the previous pass's result and writes into a separate copy,
+				// so no pass reads cells already updated earlier in that same pass.
 				heightMap = outputMap;
+				outputMap = heightMap.Clone() as float[,];
 				// Progress is reported as the fraction before the pass. With 4 passes it reports
 				// 0, 25, 50 and 75.
 				OnNotifyProgress((double) index1 / (double) duration * 100.0);
@@ -154,10 +158,14 @@ namespace Gaea.Processors.Utilities
 				{
 					outputMap[Index(N, 0)] = outputMap[Index(N, 1)];
 					outputMap[Index(N, mapSize - 1)] = outputMap[Index(N, mapSize - 2)];
+				}));
+				Parallel.For(0, mapSize, (Action<int>) (N =>
+				{
 					outputMap[Index(0, N)] = outputMap[Index(1, N)];
 					outputMap[Index(mapSize - 1, N)] = outputMap[Index(mapSize - 2, N)];
 				}));
 				heightMap = outputMap;
+				outputMap = ArrayOps.Clone(heightMap);
 				OnNotifyProgress((double) index1 / (double) duration * 100.0);
 			}
 			return heightMap;
