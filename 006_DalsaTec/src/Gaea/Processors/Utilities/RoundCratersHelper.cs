@@ -87,7 +87,7 @@ namespace Gaea.Processors.Utilities
                 noise2 = GetHeightTexel(heightmap, centerX - r * 0.5f, centerZ - r * 0.5f),
                 noise3 = GetHeightTexel(heightmap, centerX + r * 0.5f, centerZ - r * 0.5f),
                 noise4 = GetHeightTexel(heightmap, centerX - r * 0.5f, centerZ + r * 0.5f),
-                noise5 = GetHeightTexel(heightmap, centerX + r * 0.2f, centerZ + r * 0.5f);
+                noise5 = GetHeightTexel(heightmap, centerX + r * 0.5f, centerZ + r * 0.5f);
             noise1 += noise2 + noise3 + noise4 + noise5;
             noise1 *= 0.2f;
             int startX = (int)(centerX - r - maxDistortion) + 1,
