@@ -160,7 +160,8 @@ namespace Gaea.Processors.Utilities
         {
             int step = Vector<float>.Count;
             float mult = ( maxNew - minNew ) / ( max - min );
-            Vector<float> vMin = new Vector<float> ( minNew - min );
+            Vector<float> vMin = new Vector<float> ( -min );
+            Vector<float> vMinNew = new Vector<float> ( minNew );
 
             Parallel.For ( 0, resolution, ( r ) =>
             {
@@ -169,7 +170,7 @@ namespace Gaea.Processors.Utilities
                 {
                     Vector<float> vVal = new Vector<float> ( data, tStart + s );
 
-                    vVal = ( vVal + vMin ) * mult;
+                    vVal = ( vVal + vMin ) * mult + vMinNew;
                     vVal.CopyTo ( data, tStart + s );
                 }
             } );
