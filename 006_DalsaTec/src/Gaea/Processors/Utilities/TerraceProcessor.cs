@@ -28,7 +28,7 @@ namespace Gaea.Processors.Utilities
             var direct = 1.0f / (num - 1);
             // levels[0] stays 0.
             if (forceZero) levels[1] = 0.001f; //for actual terrace its good to exclude all 0 values so no pixels are lost
-            for (var i = forceZero ? 2 : 1; i < num; i++)
+            for (var i = forceZero ? 2 : 1; i < levels.Length; i++)
             {
                 levels[i] = levels[i - 1] + direct;
             }
