@@ -48,7 +48,7 @@ namespace Gaea.Processors.Utilities
 
         private static float Interpolate(float[] p, int res, float x, float y, EdgeBehaviour edgeType)
         {
-            int xFloor = (int)x, yFloor = (int)y, xCeil = xFloor + 1, yCeil = yFloor + 1;
+            int xFloor = (int)System.Math.Floor(x), yFloor = (int)System.Math.Floor(y), xCeil = xFloor + 1, yCeil = yFloor + 1;
             float dx = x - xFloor, dy = y - yFloor;
             switch (edgeType)
             {
