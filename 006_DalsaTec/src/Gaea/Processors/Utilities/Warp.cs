@@ -865,8 +865,8 @@ namespace Gaea.Processors.Utilities
         {
             x -= 0.5f;
             y -= 0.5f;
-            int x0 = (int)x;
-            int y0 = (int)y;
+            int x0 = (int)Math.Floor(x);
+            int y0 = (int)Math.Floor(y);
             int x1 = x0 + 1;
             int y1 = y0 + 1;
             float tx = x - (float)x0;
@@ -906,8 +906,8 @@ namespace Gaea.Processors.Utilities
         {
             x -= 0.5f;
             y -= 0.5f;
-            int x0 = (int)x;
-            int y0 = (int)y;
+            int x0 = (int)Math.Floor(x);
+            int y0 = (int)Math.Floor(y);
             int x1 = x0 + 1;
             int y1 = y0 + 1;
             float tx = x - (float)x0;
