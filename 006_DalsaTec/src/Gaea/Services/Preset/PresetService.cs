@@ -100,7 +100,16 @@ namespace Gaea.Services.Preset
                 {
                     // First pass: read only the PresetType envelope to learn which concrete type
                     // the file holds.
-                    PresetType p = prefSerialize.Deserialize(fs) as PresetType;
+                    PresetType p;
+                    try
+                    {
+                        p = prefSerialize.Deserialize(fs) as PresetType;
+                    }
+                    catch (Exception ex)
+                    {
+                        log.Debug(ex, "Failed to initialize preset" + file);
+                        continue;
+                    }
                     
                     if (p != null)
                     {
@@ -159,9 +168,9 @@ namespace Gaea.Services.Preset
         /// </summary>
         public static bool ImportPresets(string[] _presets, bool showCount = true)
         {
-            // Counts files whose name-derived TypeName matches no loaded preset. Any such file
+            // Counts files whose name-derived TypeName matches a loaded preset. Any such file
             // triggers the confirmation prompt.
-            int installed = _presets.Count(p => GetPresetByName(ParseInfo(p, ParsePresets.TypeName)) == null);
+            int installed = _presets.Count(p => GetPresetByName(ParseInfo(p, ParsePresets.TypeName)) != null);
             int importing = _presets.Count();
             if (installed > 0)
             {
@@ -236,7 +245,7 @@ namespace Gaea.Services.Preset
 
         /// <summary>
         /// Copies staged files into the user Presets folder and deletes the staging folder
-        /// afterwards. An existing target is replaced only when the source's last access time is
+        /// afterwards. An existing target is replaced only when the source's last write time is
         /// later.
         /// </summary>
         private static void BuildPresetFolders(string startingPath)
@@ -277,7 +286,7 @@ namespace Gaea.Services.Preset
                     {
 
                         sourcePath = file.DirectoryName;
-                        string relativePath = sourcePath.Substring(startingPath.Length + 1);
+                        string relativePath = sourcePath.Substring(dir.FullName.Length).TrimStart(Path.DirectorySeparatorChar);
                         targetPath = Path.Combine(baseFolder, relativePath);
                         if (!Directory.Exists(targetPath))
                             Directory.CreateDirectory(targetPath);
@@ -287,8 +296,8 @@ namespace Gaea.Services.Preset
                         file.CopyTo(final, false);
                     else
                     {
-                        DateTime time = File.GetLastAccessTime(final);
-                        if (file.LastAccessTime > time)
+                        DateTime time = File.GetLastWriteTime(final);
+                        if (file.LastWriteTime > time)
                             file.CopyTo(final, true);
                     }
                     _step++;
