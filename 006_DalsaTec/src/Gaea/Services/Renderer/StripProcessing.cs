@@ -47,6 +47,7 @@ namespace Gaea.Services.Renderer
 			virtualClone.ColorType = ColorType.Grayscale;
 			MagickImage gradient = new MagickImage("gradient:black-white", settings.originalWidth, settings.paddingPixels);
 			virtualClone.Composite(gradient, 0, settings.paddedSize - settings.paddingPixels);
+			gradient.Dispose();
 			virtualClone.Negate();
 			finalImage.VirtualPixelMethod = virtualClone.VirtualPixelMethod = VirtualPixelMethod.Transparent;
 			virtualClone.Alpha(AlphaOption.Copy);
@@ -62,7 +63,8 @@ namespace Gaea.Services.Renderer
 				}
 				i++;
 			}
-			int offsetY = settings.originalWidth;
+			virtualClone.Dispose();
+			int offsetY = finalImage.Height;
 			for (int i2 = tiles.Count - 1; i2 > -1; i2--)
 			{
 				int height = tiles[i2].Height < settings.tileSize ? tiles[i2].Height : settings.tileSize;
