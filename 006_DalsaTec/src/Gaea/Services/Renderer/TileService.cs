@@ -46,7 +46,7 @@ namespace Gaea.Services.Renderer
 			List<A.QAJ> tiles = new List<A.QAJ>();
 			int h = source.GetLength(0);
 			int w = source.GetLength(1);
-			Point size = new Point(h / count, h / count);
+			Point size = new Point(w / count, h / count);
 			PaddingSize = (int)(A.EHJ.J(ref size) * paddingMult);
 			int max = count - 1;
 			for (int row = 0; row < count; row++)
