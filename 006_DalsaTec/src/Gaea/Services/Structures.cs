@@ -121,7 +121,7 @@ namespace Gaea.Services
 	}
 
     /// <summary>
-    /// Collects raw QueryPerformanceCounter readings taken at each Stop and converts them to
+    /// Collects the QueryPerformanceCounter ticks from Start to each Stop and converts them to
     /// milliseconds using the counter frequency.
     /// </summary>
     internal class PerformanceTimer
@@ -132,6 +132,7 @@ namespace Gaea.Services
         private double _millis;
         private long _maxTicks;
         private long _minTicks;
+        private long _startCount;
 
         public PerformanceTimer()
         {
@@ -194,6 +195,7 @@ namespace Gaea.Services
         public void Start()
         {
             Reset();
+            QueryPerformanceCounter(out _startCount);
         }
 
         public void Stop()
@@ -216,6 +218,7 @@ namespace Gaea.Services
             long count;
 
             QueryPerformanceCounter(out count);
+            count -= _startCount;
             _ticks += count;
             _ticksList.Add(count);
             if (count < _minTicks)
@@ -452,7 +455,7 @@ namespace Gaea.Services
 			// = 1.25.
 			float ver = version.Major;
 
-			if ( version.Minor <= 10 )
+			if ( version.Minor < 10 )
 			{
 				ver += (int)version.Minor / 10.0f;
 			}
