@@ -78,7 +78,7 @@ namespace Gaea.Services
             // The first registration for a key wins; later calls with the same key are ignored.
             if (!IOManifest.ContainsKey(str))
             {
-                IOManifest.Add(str, objs.GetType().ToString());
+                IOManifest.Add(str, objs is string text ? text : objs.GetType().ToString());
             }
         }
         internal static string Register(string str)
@@ -134,7 +134,7 @@ namespace Gaea.Services
             MemoryStream str2 = new MemoryStream();
             serializer.Serialize(str2, obj);
             str2.Position = 0L;
-            Register(str);
+            Register(str, new StreamReader(str2).ReadToEnd());
         }
 
         internal static string CleanName(this string str)
@@ -230,11 +230,12 @@ namespace Gaea.Services
                             }
                             case XmlNodeType.Text:
                             {
-                                string origValue = reader.Value.CleanName();
-                                if (!origValue.Equals(reader.Value))
+                                string origValue = reader.Value;
+                                string newValue = origValue.CleanName();
+                                if (!origValue.Equals(newValue))
                                 {
                                     logger.Info($"Replaced: {origValue}");
-                                    processedNode = processedNode.Replace(origValue, reader.Value.CleanName());
+                                    processedNode = processedNode.Replace(origValue, newValue);
                                 }
                                 break;
                             }
