@@ -100,6 +100,8 @@ internal class GcAwareArrayPool<T>
     {
         _trimCancellation = new CancellationTokenSource();
         var cancellationToken = _trimCancellation.Token;
+        var weakPool = new WeakReference<GcAwareArrayPool<T>>(this);
+        TimeSpan trimRate = _trimRate;
 
         _backgroundTrimTask = Task.Run(async () =>
         {
@@ -109,19 +111,31 @@ internal class GcAwareArrayPool<T>
                 {
                     break;
                 }
-                await Task.Delay(_trimRate);
-                TrimHighTrafficPartitions();
+                await Task.Delay(trimRate);
+                if (!TrimIfAlive(weakPool, false))
+                {
+                    break;
+                }
             }
-        }, cancellationToken);
+        });
     }
     /// <summary>Starts the GC callback responsible for trimming excess arrays from the pool.</summary>
     private void CreateGen2GCCallback()
     {
-        _trimCancellation = new CancellationTokenSource();
+        _trimCancellation ??= new CancellationTokenSource();
         var cancellationToken = _trimCancellation.Token;
+        var weakPool = new WeakReference<GcAwareArrayPool<T>>(this);
         // Both thresholds are 10 on the runtime's 1 to 99 scale, one for generation 2 and one for
         // the large object heap.
-        GC.RegisterForFullGCNotification(10, 10);
+        try
+        {
+            GC.RegisterForFullGCNotification(10, 10);
+        }
+        catch (InvalidOperationException)
+        {
+            _gen2Task = Task.CompletedTask;
+            return;
+        }
 
         _gen2Task = Task.Run(async () =>
         {
@@ -131,12 +145,15 @@ internal class GcAwareArrayPool<T>
                 {
                     break;
                 }
-                // Blocks with no timeout until a full collection approaches or the notification is
-                // cancelled.
-                GCNotificationStatus notificationStatus = GC.WaitForFullGCApproach();
+                // The registration is process-wide and stays for other pools, so the wait times out
+                // after half a second and the loop then sees a cancelled token.
+                GCNotificationStatus notificationStatus = GC.WaitForFullGCApproach(500);
                 if (notificationStatus == GCNotificationStatus.Succeeded)
                 {
-                    Trim(Level.High);
+                    if (!TrimIfAlive(weakPool, true))
+                    {
+                        break;
+                    }
                 }
                 else if (notificationStatus == GCNotificationStatus.Canceled)
                 {
@@ -151,13 +168,31 @@ internal class GcAwareArrayPool<T>
 
                 await Task.Delay(1000);
             }
-        }, cancellationToken);
+        });
     }
     internal void Stop()
     {
         _trimCancellation.Cancel();
+        // The loops end on the token; the tasks start without it, so a task that had not begun
+        // yet still runs to its end and the waits below do not throw.
         _backgroundTrimTask.Wait();
         _gen2Task.Wait();
+    }
+    private static bool TrimIfAlive(WeakReference<GcAwareArrayPool<T>> weakPool, bool fullGCApproaching)
+    {
+        if (!weakPool.TryGetTarget(out GcAwareArrayPool<T> pool))
+        {
+            return false;
+        }
+        if (fullGCApproaching)
+        {
+            pool.Trim(Level.High);
+        }
+        else
+        {
+            pool.TrimHighTrafficPartitions();
+        }
+        return true;
     }
     /// <summary>
     /// With the default Low every bucket keeps at most its _quarterCount; High keeps at most
@@ -321,6 +356,10 @@ internal class GcAwareArrayPool<T>
             {
                 _lock.Enter(ref lockTaken);
                 _arrays.Push(array);
+                // Each return restarts the schedule at stage 0, so a bucket that gets arrays back more
+                // often than every two seconds is never trimmed by TrimExpired.
+                _trimStage = 0;
+                _nextTrimTime = DateTime.UtcNow + _trimDelays[0];
             }
             finally
             {
@@ -329,10 +368,6 @@ internal class GcAwareArrayPool<T>
                     _lock.Exit();
                 }
             }
-            // Each return restarts the schedule at stage 0, so a bucket that gets arrays back more
-            // often than every two seconds is never trimmed by TrimExpired.
-            _trimStage = 0;
-            _nextTrimTime = DateTime.UtcNow + _trimDelays[0];
         }
 
         internal void TrimExpired(DateTime now)
@@ -341,11 +376,27 @@ internal class GcAwareArrayPool<T>
             {
                 return;
             }
-            if (now > _nextTrimTime)
+            bool lockTaken = false;
+            try
             {
-                KeepAtMost(_trimTargets[_trimStage]);
-                _trimStage++;
-                _nextTrimTime = now + _trimDelays[_trimStage];
+                _lock.Enter(ref lockTaken);
+                if (now > _nextTrimTime)
+                {
+                    int toRemove = Math.Max(_arrays.Count - _trimTargets[_trimStage], 0);
+                    for (int i = 0; i < toRemove; i++)
+                    {
+                        _arrays.Pop();
+                    }
+                    _trimStage++;
+                    _nextTrimTime = now + _trimDelays[_trimStage];
+                }
+            }
+            finally
+            {
+                if (lockTaken)
+                {
+                    _lock.Exit();
+                }
             }
         }
 
