@@ -182,6 +182,7 @@ internal class GraphBuilder
                 {
                     Log.Error($"{n.Id} {n.Name}: {e.Message}");
                     n.State = NodeState.Invalid;
+                    buildResult = BuildResult.Error;
                 }
                 else
                 {
