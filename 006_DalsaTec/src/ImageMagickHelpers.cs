@@ -7,9 +7,9 @@ static class ImageMagickHelpers
 
     public static void ApplyAlphaAction(MagickImage image, Map map)
     {
-        // Alpha is turned on for every map that does not have exactly four channels.
+        // Alpha is turned off for every map that does not have exactly four channels.
         if (map.NumberOfChannels != 4)
-            image.Alpha(AlphaAction.Activate);
+            image.Alpha(AlphaAction.Off);
     }
     #endregion
 
