@@ -789,7 +789,7 @@ internal static class IoHelpers
         string? tempPath = null;
         try
         {
-            var json = SerializeToJson(config);
+            var json = SerializeToJson(config) ?? throw new InvalidOperationException("Serialization returned no data");
             var fullPath = Path.GetFullPath(path);
             var directory = Path.GetDirectoryName(fullPath)!;
             Directory.CreateDirectory(directory);
@@ -955,7 +955,7 @@ internal static class IoHelpers
             return;
         }
 
-        Log.Debug($"Migration: Error converting path '{args.ErrorContext.Path}' to type {nameof(T)} - {args.ErrorContext.Error.Message}");
+        Log.Debug($"Migration: Error converting path '{args.ErrorContext.Path}' to type {typeof(T).Name} - {args.ErrorContext.Error.Message}");
     }
 
     /// <summary>
