@@ -73,7 +73,7 @@ internal static class JsonRecovery
 
 	internal static bool IsBlank(string? value)
 	{
-		return string.IsNullOrWhiteSpace(value) == false;
+		return string.IsNullOrWhiteSpace(value);
 	}
 
 	/// <summary>
