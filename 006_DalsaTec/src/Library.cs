@@ -204,7 +204,7 @@ internal static class PluginRegistry
                 Log.Information("Could not load plugin {Plugin}", Path.GetFileNameWithoutExtension(file));
                 return;
             }
-            Log.Information("Loaded {Assembly} with plugin {Identifier} with signature {Signature} from {Author} targeting {URL} with version {Version}",
+            Log.Information("Loaded {Assembly} with plugin {Identifier} from {Author} targeting {URL} with version {Version}",
                 assembly.GetName().Name,
                 plugin.Identifier, plugin.Author, plugin.URL, plugin.Version);
             RegisterPlugin(plugin);
