@@ -74,19 +74,20 @@ internal static partial class LightingBaker
     }
 
     /// <summary>
-    /// Repeat each source byte across three slots of a buffer four times its size
+    /// Repeat each source byte across four slots of a buffer four times its size
     /// </summary>
     static internal byte[] QuadrupleBytes(ref byte[] source)
     {
         int size = source.Length;
-        // The output is four times the source length but only three slots per source byte are
-        // written. Every fourth byte is left at zero, and the writes fill only the first three
-        // quarters of the buffer.
+        // The output is four times the source length and four slots per source byte are
+        // written, so the writes fill the whole buffer.
         byte[] rgba = new byte[size * 4];
         int second = 0;
         for (int i = 0; i < size; i += 1)
         {
             byte value = source[i];
+            rgba[second] = value;
+            second += 1;
             rgba[second] = value;
             second += 1;
             rgba[second] = value;
