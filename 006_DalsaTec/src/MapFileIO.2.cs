@@ -71,13 +71,13 @@ internal static class MapFileIO
         int channels = metaDictionary.Channels;
         DalsaTec.Gaea.Engine.RenderIntent renderIntent = metaDictionary.RenderIntent;
         DalsaTec.Gaea.Engine.Map map = MapConversions.FromInterleaved(MapExport.LoadArray<float>(path), resolution, channels);
-        // Restoring the stored range also overwrites BuildOrchestrator.PreviewSize with the loaded
-        // map's range, so loading changes shared state.
+        // Restoring the stored range also overwrites BuildOrchestrator.PreviewSize with that range,
+        // so loading changes shared state.
         if (metaDictionary.Min != 0f || metaDictionary.Max != 1f)
         {
             MapExtensions.GetValueRange(map, out var min, out var max);
-            BuildOrchestrator.PreviewSize = new DalsaTec.Gaea.Engine.Fx.Float2(max, min);
-            map = MapExtensions.RemapValueRange(map, metaDictionary.Min, metaDictionary.Max, 1f, 0f);
+            BuildOrchestrator.PreviewSize = new DalsaTec.Gaea.Engine.Fx.Float2(metaDictionary.Min, metaDictionary.Max);
+            map = MapExtensions.RemapValueRange(map, metaDictionary.Max, metaDictionary.Min, 1f, 0f);
         }
 
         // The intent is read before the map is built and is applied last.
