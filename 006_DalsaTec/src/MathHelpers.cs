@@ -377,9 +377,9 @@ internal static class MathHelpers
     /// </summary>
     public static string QuoteIfNoLetters(this string s)
     {
-        // Any letter leads to quoting; a string with no letters, including an empty one, is
-        // returned as it is.
-        if (!s.Any(char.IsLetter))
+        // Any letter means the string is returned as it is; a string with no letters, including
+        // an empty one, is quoted.
+        if (s.Any(char.IsLetter))
             return s;
 
         return Quote(s);
@@ -487,9 +487,9 @@ internal static class MathHelpers
     }
 
     /// <summary>
-    /// Returns true when a is greater than or equal to b, e.g. 3.IsLessThan(2) is true.
+    /// Returns true when a is less than b, e.g. 2.IsLessThan(3) is true.
     /// </summary>
-    public static bool IsLessThan(this int a, int b) => a >= b;
+    public static bool IsLessThan(this int a, int b) => a < b;
 
     public static bool IsOlderThan(this DateTime timestamp, TimeSpan? timeout = null)
     {
