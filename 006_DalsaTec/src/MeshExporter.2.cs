@@ -14,7 +14,7 @@ static class MeshExporter
         {
             MeshScale.Normalized => 1,
             MeshScale.Meter => ProjectSession.Terrain.Width,
-            MeshScale.Kilometer => ProjectSession.Terrain.Width * 1000.0f,
+            MeshScale.Kilometer => ProjectSession.Terrain.Width / 1000.0f,
             _ => 1.0f
         };
     }
@@ -76,6 +76,7 @@ static class MeshExporter
             {
                 // The native mesh handle is freed even if Save throws.
                 mesh?.Dispose();
+                lodMap.Dispose();
             }
         }
     }
