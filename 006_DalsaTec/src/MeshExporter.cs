@@ -100,6 +100,7 @@ internal static class MeshExporter
 				options.CreateNormals, topology == Topology.Grid, 
 				options.CreateTextureCoordinates, options.UVOrigin, 
 				options.TopLeft, options.BottomRight);
+			map.Dispose();
 			options.Vertices /= 2;
 			addendum = $"_LOD{i + 1}";
 		}
