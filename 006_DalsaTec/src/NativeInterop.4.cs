@@ -186,7 +186,9 @@ internal static partial class NativeInterop
 
             // DangerousGetHandle does not add a reference to the SafeHandle, so h must not be
             // disposed while this call runs.
-            return MeshPort_Save(filename, h.DangerousGetHandle(), parameters, InteropBridge.defaultInteropBridge);
+            var saved = MeshPort_Save(filename, h.DangerousGetHandle(), parameters, InteropBridge.defaultInteropBridge);
+            GC.KeepAlive(h);
+            return saved;
         }
 
         /// <summary>
