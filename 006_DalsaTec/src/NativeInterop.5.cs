@@ -170,9 +170,8 @@ internal static partial class NativeInterop
         internal static float EvaluateWithMessage(string function, out string errorMessage, float x = 0.0f)
         {
             var variables = BuildVariableDeclarations();
-            // x is appended straight after the last declaration, with no name or separator added
-            // here.
-            variables += x.ToString(CultureInfo.InvariantCulture);
+            // x is appended as one more declaration, named x, after the last declaration.
+            variables += "x" + StringTable.Lookup(23647) + x.ToString(CultureInfo.InvariantCulture) + StringTable.Lookup(22561);
             var result = MathX_Function(out var output, function, variables);
             errorMessage = GetMessage(result);
             return output;
