@@ -166,8 +166,8 @@ internal static partial class NodeExtensions
             {
                 object value = parameterInfo.GetValue(Node);
                 // Compares ToString forms, so values that print the same count as unchanged. A
-                // null default or current value throws, and the catch then drops that parameter.
-                if (!IgnoreDefaults || NodeGraphHub.GetPropertyValue(Node.Metadata.Instance, parameterInfo.Name).ToString() != value.ToString())
+                // null default or current value compares as null.
+                if (!IgnoreDefaults || NodeGraphHub.GetPropertyValue(Node.Metadata.Instance, parameterInfo.Name)?.ToString() != value?.ToString())
                 {
                     stringBuilder.AppendLine($"{parameterInfo.Name}: {value}");
                 }
@@ -243,7 +243,7 @@ internal static partial class NodeExtensions
             }
             try
             {
-                val.SetValue(node, NodeGraphHub.FindParameterProperty(node.Metadata.Instance, val.Name));
+                val.SetValue(node, val.GetValue(node.Metadata.Instance));
             }
             catch (Exception)
             {
