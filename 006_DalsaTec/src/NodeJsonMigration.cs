@@ -254,7 +254,7 @@ internal static class NodeJsonMigration
         }
         link["preserved-gaea-1"] = structure;
         link["preserved-gaea-1-data"] = $"<!-- Gaea 1 compatibility preservation: {message}. Original data: {data.ToString(Formatting.Indented)}";
-        link["structure"] = "DalsaTec.Gaea.Nodes.Pause";
+        link["structure"] = DummyType;
     }
 
     private static IEnumerable<JObject> Ports(JToken? data)
