@@ -212,8 +212,12 @@ internal static class NodeJsonMigrator
         // that comes later in the array.
         foreach (var node in candidates)
         {
-            var id = node[StringTable.Lookup(19266)]?.Value<int>() ?? NumericConstants.Get(2);
-            results.TryGetValue(id, out var result);
+            var id = node[StringTable.Lookup(19266)]?.Value<int>();
+            Gaea2NodeMigration.Result result = null;
+            if (id.HasValue)
+            {
+                results.TryGetValue(id.Value, out result);
+            }
             foreach (var port in ChildObjects(node[StringTable.Lookup(20278)]))
             {
                 if (result != null)
