@@ -165,9 +165,9 @@ internal static partial class NodeMigrationHelpers
         // the loop is running.
         foreach (var node in container != null ? container.DescendantsAndSelf().OfType<JObject>().ToArray() : Array.Empty<JObject>())
         {
-            Newtonsoft.Json.Linq.JToken typeToken = node["nodePath"];
+            Newtonsoft.Json.Linq.JToken typeToken = node["$type"];
             var typeName = typeToken == null ? null : typeToken.Value<string>();
-            // Nodes are archived only when the "nodePath" value is a Gaea node type that is not
+            // Nodes are archived only when the "$type" value is a Gaea node type that is not
             // supported and both connection keys are present.
             if (!IsGaeaNodeType(typeName) || node["inputNodeIds"] == null || node["outputNodeId"] == null || IsSupportedNodeType(typeName))
                 continue;
