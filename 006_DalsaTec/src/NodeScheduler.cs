@@ -14,7 +14,7 @@ internal static class NodeScheduler
 {
     /// <summary>
     /// requested starts at 1, and Finish is its value right after a node's cost is added, so a
-    /// first node costing 3 gets Finish 4. Each live node CanRelease rejects then leaves the set,
+    /// first node costing 3 gets Finish 4. Each live node CanRelease accepts then leaves the set,
     /// its cost moved from requested into peak, which is stored as Delay.
     /// </summary>
     internal static List<NodeTiming> ScheduleNodes(IEnumerable<Node> roots, DalsaTec.Gaea.Engine.Resolution resolution)
@@ -44,7 +44,7 @@ internal static class NodeScheduler
             IEnumerable<Node> ready = hashSet.ToArray();
             foreach (Node node in ready)
             {
-                if (!CanRelease(node, nodes, dictionary, hasAccumulation))
+                if (CanRelease(node, nodes, dictionary, hasAccumulation))
                 {
                     long num3 = NodeExtensions.EstimateRenderCost(node, resolution, false);
                     requested -= num3;
