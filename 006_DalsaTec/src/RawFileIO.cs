@@ -50,7 +50,7 @@ internal static class RawFileIO
 			throw new InvalidDataException($"Cannot read data from file. File length ({bytes.Length}) is not evenly divisible by the requested type {typeof(T).Name} which has a size of {size}. Check the type definition in code.");
 		
 		var result = new T[bytes.Length / size];
-		Buffer.BlockCopy(bytes, 0, result, 0, bytes.Length);
+		bytes.AsSpan().CopyTo(MemoryMarshal.AsBytes(result.AsSpan()));
 		return result;
 	}
 }
