@@ -89,13 +89,13 @@ internal partial class SummedAreaBlur
 						var sin_y_raw_pos = y - sinTable[lvl] * value;
 						var sin_y_raw_neg = y + sinTable[lvl] * value;
 
-						var cos_x_cl = Math.Max(cos_x_raw_pos, 0);
+						var cos_x_cl = Math.Min(Math.Max(cos_x_raw_pos, 0), dimension - 1);
 
-						var sin_y_cl = Math.Max(sin_y_raw_pos, 0);
+						var sin_y_cl = Math.Min(Math.Max(sin_y_raw_pos, 0), dimension - 1);
 
-						var cos_x_cl_n = Math.Min(cos_x_raw_neg, dimension - 1);
+						var cos_x_cl_n = Math.Max(Math.Min(cos_x_raw_neg, dimension - 1), 0);
 
-						var sin_y_cl_n = Math.Min(sin_y_raw_neg, dimension - 1);
+						var sin_y_cl_n = Math.Max(Math.Min(sin_y_raw_neg, dimension - 1), 0);
 
 						// Four corners of the summed table give the sum over the clamped
 						// rectangle: bottom-right plus top-left minus the other two.
@@ -180,6 +180,7 @@ internal partial class SummedAreaBlur
 					}
 				}
 			});
+			sourceMap = BitmapToArray(resultMap);
 		}
 
 		return resultMap;
