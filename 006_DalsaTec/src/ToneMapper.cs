@@ -28,8 +28,8 @@ internal static class ToneMapper
     ratio.Y = MathF.Tanh(tc.Y);
     ratio.Z = MathF.Tanh(tc.Z);
     // Divides the curve by its input to get a per-channel gain that keeps hue; a zero channel in
-    // tc gives a NaN gain.
-    ratio /= tc;
+    // tc takes tanh(x)/x's limit, one.
+    ratio = new Vector3(tc.X != 0f ? ratio.X / tc.X : 1f, tc.Y != 0f ? ratio.Y / tc.Y : 1f, tc.Z != 0f ? ratio.Z / tc.Z : 1f);
 
     color *= ratio;
     return color;
@@ -47,8 +47,8 @@ internal static class ToneMapper
     Vector3 numerator = tc * (ResourceArrays.GetSingle(127) * tc + new Vector3(ResourceArrays.GetSingle(2)));
     Vector3 denominator = (tc * (ResourceArrays.GetSingle(127) * tc + new Vector3(ResourceArrays.GetSingle(128)))) + new Vector3(ResourceArrays.GetSingle(129));
     Vector3 ratio = numerator / denominator;
-    // Turns the rational curve into a gain on the original colour; tc of zero gives NaN.
-    ratio /= tc;
+    // Turns the rational curve into a gain on the original colour; tc of zero gives a gain of zero.
+    ratio = new Vector3(tc.X != 0f ? ratio.X / tc.X : 0f, tc.Y != 0f ? ratio.Y / tc.Y : 0f, tc.Z != 0f ? ratio.Z / tc.Z : 0f);
 
     color *= ratio;
     return color;
@@ -137,15 +137,15 @@ internal static class ToneMapper
     // the excess into the headroom.
     if (tc.X > threshold)
     {
-      compressed.X = MathF.Tanh((tc.X - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
+      compressed.X = threshold + MathF.Tanh((tc.X - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
     }
     if (tc.Y > threshold)
     {
-      compressed.Y = MathF.Tanh((tc.Y - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
+      compressed.Y = threshold + MathF.Tanh((tc.Y - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
     }
     if (tc.Z > threshold)
     {
-      compressed.Z = MathF.Tanh((tc.Z - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
+      compressed.Z = threshold + MathF.Tanh((tc.Z - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
     }
     compressed /= tc;
 
