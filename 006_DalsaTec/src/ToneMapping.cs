@@ -40,7 +40,7 @@ static class ToneMapping
 
 		// tanh(x)/x is near one for small x and falls toward 1/x for large x. For example, at x =
 		// 2 it is about 0.964/2 = 0.482.
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 1.0f);
 
 		color *= curve;
 
@@ -64,7 +64,7 @@ static class ToneMapping
 		// Eqn 5
 		Vector3 curve = mixed * (NumericConstants.hqi(133) * mixed + new Vector3(NumericConstants.hqi(2))) / (mixed * (NumericConstants.hqi(133) * mixed + new Vector3(NumericConstants.hqi(134))) + new Vector3(NumericConstants.hqi(135)));
 		// The rational curve is turned into a per-channel gain by dividing by its input.
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 0.0f);
 
 		color *= curve;
 
@@ -203,17 +203,17 @@ static class ToneMapping
 		if (mixed.X > b)
 		{
 			// (1 − b) is both divisor and scale, so b must differ from one.
-			curve.X = MathF.Tanh((mixed.X - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
+			curve.X = b + MathF.Tanh((mixed.X - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
 		}
 
 		if (mixed.Y > b)
 		{
-			curve.Y = MathF.Tanh((mixed.Y - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
+			curve.Y = b + MathF.Tanh((mixed.Y - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
 		}
 
 		if (mixed.Z > b)
 		{
-			curve.Z = MathF.Tanh((mixed.Z - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
+			curve.Z = b + MathF.Tanh((mixed.Z - b) / (NumericConstants.hqi(1) - b)) * (NumericConstants.hqi(1) - b);
 		}
 
 
@@ -222,5 +222,13 @@ static class ToneMapping
 
 
 		return color;
+	}
+
+	private static Vector3 DivideOrDefault(Vector3 value, Vector3 divisor, float fallback)
+	{
+		return new Vector3(
+			divisor.X != 0.0f ? value.X / divisor.X : fallback,
+			divisor.Y != 0.0f ? value.Y / divisor.Y : fallback,
+			divisor.Z != 0.0f ? value.Z / divisor.Z : fallback);
 	}
 }
