@@ -16,7 +16,8 @@ internal static class CacheMonitor
 	private static Task? _loopTask;
 	private static Task? _awaitGcTask;
 	private static TimeSpan _timeBetweenTrims = TimeSpan.FromSeconds(1);
-	private static List<ITrimmable> _trimmableThings = new();
+	private static volatile List<ITrimmable> _trimmableThings = new();
+	private static readonly object _registerLock = new();
 
 	static CacheMonitor()
 	{
@@ -112,8 +113,8 @@ internal static class CacheMonitor
 
 	internal static void Register(ITrimmable givePermission)
 	{
-		lock (_trimmableThings)
-			_trimmableThings.Add(givePermission);
+		lock (_registerLock)
+			_trimmableThings = new List<ITrimmable>(_trimmableThings) { givePermission };
 	}
 
 	private sealed class TrimLoopRunner
