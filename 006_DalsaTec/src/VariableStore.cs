@@ -265,7 +265,7 @@ internal static class VariableStore
         {
             // Choices store the enum's integer value, and ExtraData holds the names in declaration
             // order.
-            v.Value = Convert.ToInt32(c);
+            v.Value = c == null ? Convert.ToInt32(att.Default) : Convert.ToInt32(c);
             v.Type = VarType.Choice;
             v.ExtraData = Enum.GetNames(b.PropertyType).ToList<string>();
         }
