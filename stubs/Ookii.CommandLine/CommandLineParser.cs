@@ -51,6 +51,7 @@ namespace Ookii.CommandLine
         internal Action<object, object?> Setter { get; }
         internal Func<object, object?> Getter { get; }
         internal IReadOnlyList<ArgumentValidationAttribute> Validators { get; init; } = [];
+        internal string? KeyValueSeparator { get; init; }
 
         /// <summary>Builds the argument from a property's attributes (the parser's reflection path).</summary>
         internal static CommandLineArgument FromProperty(CommandLineParser parser, PropertyInfo property, CommandLineArgumentAttribute attribute)
@@ -73,7 +74,10 @@ namespace Ookii.CommandLine
                 MultiValueSeparator = property.GetCustomAttribute<MultiValueSeparatorAttribute>()?.Separator,
                 SetProperty = property.SetValue, GetProperty = property.GetValue,
             })
-            { Validators = property.GetCustomAttributes<ArgumentValidationAttribute>().ToList() };
+            {
+                Validators = property.GetCustomAttributes<ArgumentValidationAttribute>().ToList(),
+                KeyValueSeparator = property.GetCustomAttribute<KeyValueSeparatorAttribute>()?.Separator,
+            };
         }
 
         internal object? ConvertValue(CommandLineParser parser, string text)
@@ -366,13 +370,14 @@ namespace Ookii.CommandLine
                     var dictionary = (System.Collections.IDictionary)Activator.CreateInstance(argument.ArgumentType)!;
                     foreach (string text in texts)
                     {
-                        // A pair is key:value (key=value is read the same way).
-                        int split = text.IndexOfAny([':', '=']);
+                        // A pair is key:value (key=value is read the same way), unless the argument names its separator.
+                        string? separator = argument.KeyValueSeparator;
+                        int split = separator != null ? text.IndexOf(separator, StringComparison.Ordinal) : text.IndexOfAny([':', '=']);
                         if (split <= 0)
                         {
                             throw new CommandLineArgumentException($"The value '{text}' for argument '{argument.Name}' is not a key:value pair.", argument.Name);
                         }
-                        dictionary[text[..split]] = argument.ConvertValue(this, text[(split + 1)..]);
+                        dictionary[text[..split]] = argument.ConvertValue(this, text[(split + (separator?.Length ?? 1))..]);
                     }
                     value = dictionary;
                     break;

@@ -35,4 +35,11 @@ namespace Ookii.CommandLine.Conversion
         public override object? Convert(string value, CultureInfo culture, CommandLineArgument argument)
             => type.IsEnum ? Enum.Parse(type, value, true) : TypeDescriptor.GetConverter(type).ConvertFromString(null, culture, value);
     }
+
+    /// <summary>The text between key and value of a dictionary argument's pair.</summary>
+    [AttributeUsage(AttributeTargets.Property | AttributeTargets.Parameter)]
+    public sealed class KeyValueSeparatorAttribute(string separator) : Attribute
+    {
+        public string Separator { get; } = separator;
+    }
 }

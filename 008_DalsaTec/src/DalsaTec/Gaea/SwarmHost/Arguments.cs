@@ -37,15 +37,16 @@ namespace DalsaTec.Gaea.SwarmHost
         /// It stays null, not empty, when -v never appears.
         /// </summary>
         [CommandLineArgument(IsShort = true, DefaultValue = null, IncludeDefaultInUsageHelp = true)]
+        [KeyValueSeparator(":")]
         [Description("Repeat in key-value pairs to assign variables. Ex: -v foo:0.63.")]
         public Dictionary<string, string>? v { get; set; } = null;
 
         /// <summary>
-        /// MultiValueSeparator with no argument takes Ookii's default separator. Values map to
+        /// MultiValueSeparator takes a comma, so one token holds all values. Values map to
         /// variables by position in name order, so a missing value shifts every later one.
         /// </summary>
         [CommandLineArgument(DefaultValue = null)]
-        [MultiValueSeparator]
+        [MultiValueSeparator(",")]
         [Description("Comma separated variable values alphanumerically-sorted by variable names. Must include all values.")]
         public string[]? va { get; set; } = null;
 
