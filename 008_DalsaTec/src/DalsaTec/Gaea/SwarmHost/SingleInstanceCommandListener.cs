@@ -15,6 +15,7 @@ public class SingleInstanceCommandListener : IDisposable
     private readonly bool _isPrimary;
     private CancellationTokenSource _cts;
     private StreamWriter? _pipeWriter;
+    private readonly object _writerLock = new object();
 
     public bool IsPrimary => _isPrimary;
 
@@ -102,12 +103,12 @@ public class SingleInstanceCommandListener : IDisposable
                 {
                     await Task.Delay(100, ct);
                 }
-
-                // Clearing the writer makes SendToConnectedSecondary a no-op between connections.
-                _pipeWriter = null;
             }
             finally
             {
+                // Clearing the writer makes SendToConnectedSecondary a no-op between connections.
+                lock (_writerLock)
+                    _pipeWriter = null;
                 if (server != null)
                     await server.DisposeAsync();
             }
@@ -116,7 +117,8 @@ public class SingleInstanceCommandListener : IDisposable
 
     public void SendToConnectedSecondary(string message)
     {
-        _pipeWriter?.WriteLine(message);
+        lock (_writerLock)
+            _pipeWriter?.WriteLine(message);
     }
 
     public void Dispose()
