@@ -74,7 +74,7 @@ public class Adjust : Node
 
     /// <summary>
     /// With no input map, isColor is false, so only the height-map controls are shown. Contrast
-    /// shows only for height maps, the HSL and Brightness controls only for color maps.
+    /// shows only for color maps, as do the HSL and Brightness controls.
     /// </summary>
     internal override void UpdateUI()
     {
@@ -85,7 +85,7 @@ public class Adjust : Node
         VisibilityTable[nameof(Lightness)] = isColor;
         VisibilityTable[nameof(Information)] = isColor;
         VisibilityTable["Brightness"] = isColor;
-        VisibilityTable["Contrast"] = !isColor;
+        VisibilityTable["Contrast"] = isColor;
     }
 
     internal override void Build()
