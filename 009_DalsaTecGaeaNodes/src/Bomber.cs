@@ -69,7 +69,7 @@ namespace DalsaTec.Gaea.Nodes
 
             // Grow one input only when every current "In" port is connected, and stop adding ports
             // once the count reaches ten.
-            if (Ins.Count(x => x.Name.StartsWith("In") && x.IsConnected) != PortCount || PortCount >= 10) return;
+            if (Ins.Count(x => x.Name.StartsWith("In") && x.IsConnected) != Ins.Count(x => x.Name.StartsWith("In")) || PortCount >= 10) return;
             Ports.Add(new Port(this, $"In{PortCount + 1}") { Type = PortType.Fixed });
             PortCount++;
             RaisePortCountChanged();
