@@ -23,6 +23,7 @@ public class Canyon : Node
     {
         Name = "Canyon";
         Ports.Add(new Port("Map", PortType.Out) { RenderIntent = RenderIntent.Composite });
+        Ports.Add(new Port(PORT_Depth, PortType.Out));
     }
 
     #region Parameters
