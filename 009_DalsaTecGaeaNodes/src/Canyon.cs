@@ -21,7 +21,7 @@ namespace DalsaTec.Gaea.Nodes {
 
         private int direction;
         private bool alternateStyle;
-        private CanyonStyle style = CanyonStyle.Right;
+        private CanyonStyle style = CanyonStyle.Eroded;
         private float scale = 0.35f;
         private float slot = 0.2f;
         private float valley = 0.4f;
