@@ -187,7 +187,7 @@ namespace DalsaTec.Gaea.Nodes
             map.Clear();
             System.Threading.Tasks.Parallel.For(0, width, i =>
             {
-                for (int j = 0; j < width; j += 2)
+                for (int j = 0; j < width; j++)
                 {
                     // Main lines are tested first, so crossings get only the main intensity and
                     // never main plus sub.
