@@ -466,7 +466,10 @@ public class Cartography : Node
 			};
 			(Map, Map, Map, Map) landMaps = (height, landColor, null, null);
 			ColorTransport.Simulation(op, ref landMaps, ref erodedLand);
+			Map unerodedLand = landColor;
 			landColor = erodedLand.Copy();
+			unerodedLand.Dispose();
+			erodedLand.Dispose();
 		}
 		if (hasWater)
 		{
@@ -494,7 +497,10 @@ public class Cartography : Node
 				};
 				(Map, Map, Map, Map) waterMaps = (height, waterColor, null, null);
 				ColorTransport.Simulation(waterOp, ref waterMaps, ref erodedWater);
+				Map unerodedWater = waterColor;
 				waterColor = erodedWater.Copy();
+				unerodedWater.Dispose();
+				erodedWater.Dispose();
 			}
 		}
 		// waterMask decides where water colour replaces land colour.
