@@ -264,13 +264,20 @@ public class Cartography : Node
             In.Map.GetImageMinimumAndRange(out var inMin, out var inRange);
             gradient.GetImageMinimumAndRange(out var gradMin, out var gradRange);
 
+            if (ReferenceEquals(gradient, hillshade))
+                gradient = hillshade.Copy();
             gradient.Blend(gradMin, gradRange, inMin, inRange);
         }
 
         // Brightness is applied to a copy because gradient may be the same object as hillshade,
         // which the erosion step still reads.
         if (LandBias != 0)
+        {
+            var source = gradient;
             gradient = gradient.Copy().Brightness(LandBias);
+            if (!ReferenceEquals(source, hillshade) && !ReferenceEquals(source, largeContours) && !ReferenceEquals(source, allContours))
+                source.Dispose();
+        }
 
         // A gradient from a Colorize node overrides the palette, and Reverse then has no effect.
         var gradData = GetGradientData(Ins[2]);
@@ -292,13 +299,19 @@ public class Cartography : Node
             Map o = null;
             // The simulation writes its result into o. A copy is kept as the new gradient map.
             ColorTransport.Simulation(param, ref input, ref o);
+            gradientMap.Dispose();
             gradientMap = o.Copy();
+            o.Dispose();
         }
 
         if (doWater)
         {
             if (WaterBias != 0)
+            {
+                var source = water;
                 water = water.Copy().Brightness(WaterBias);
+                source.Dispose();
+            }
 
             var waterGradData = GetGradientData(Ins[3]);
             // Same lookup as for land, but the water palette is never reversed.
@@ -317,7 +330,9 @@ public class Cartography : Node
                 (Map output, Map, Map, Map) input = (hillshade, map, null, null);
                 Map o = null;
                 ColorTransport.Simulation(param, ref input, ref o);
+                map.Dispose();
                 map = o.Copy();
+                o.Dispose();
             }
         }
 
@@ -333,7 +348,9 @@ public class Cartography : Node
         impact?.Dispose();
         map?.Dispose();
         gradientMap?.Dispose();
-        map?.Dispose();
+        if (!ReferenceEquals(gradient, hillshade) && !ReferenceEquals(gradient, largeContours) && !ReferenceEquals(gradient, allContours))
+            gradient.Dispose();
+        hillshade.Dispose();
         // The output switches to colour because the combined result is an RGB map, not a mask.
         RenderAsColor(true);
         Commit(result, true, true);
