@@ -26,7 +26,7 @@ public class Cellular : Node
 
 	private float m_MetricMorph = 1f;
 
-	private DistanceMetric m_DistanceMetric = DistanceMetric.Euclidian;
+	private DistanceMetric m_DistanceMetric = DistanceMetric.Euclidian_Chebyshev;
 
 	private float m_CoordinateAxesJitter = 1f;
 
