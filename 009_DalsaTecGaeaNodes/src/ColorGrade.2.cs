@@ -236,7 +236,7 @@ namespace DalsaTec.Gaea.Nodes
 			}
 			catch (OcioException ex)
 			{
-				ExHelper.NodeFailed(ex.Message);
+				throw ExHelper.NodeFailed(ex.Message);
 			}
 			finally
 			{
