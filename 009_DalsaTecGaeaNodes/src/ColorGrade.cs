@@ -241,7 +241,7 @@ public class ColorGrade : Node
 		}
 		catch (OcioException ex)
 		{
-			ExHelper.NodeFailed(ex.Message);
+			throw ExHelper.NodeFailed(ex.Message);
 		}
 		finally
 		{
