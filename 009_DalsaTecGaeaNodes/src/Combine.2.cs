@@ -151,11 +151,11 @@ public class Combine : Node
 
     internal override void UpdateUI()
     {
-        // The flags pair the Extend slider with Mask and Threshold, Flatten and Boundary with
-        // Extend, while Mask itself consumes Threshold, Flatten and Boundary in Build.
+        // The flags pair the Extend slider with Extend and Threshold, Flatten and Boundary with
+        // Mask, matching the parameters each mechanism consumes in Build.
         bool flag = Mechanism == BlendMechanism.Blend;
-        bool flag2 = Mechanism == BlendMechanism.Mask;
-        bool flag3 = Mechanism == BlendMechanism.Extend;
+        bool flag2 = Mechanism == BlendMechanism.Extend;
+        bool flag3 = Mechanism == BlendMechanism.Mask;
         base.VisibilityTable["Mode"] = flag;
         base.VisibilityTable["Extend"] = flag2;
         base.VisibilityTable["Threshold"] = flag3;
@@ -281,7 +281,7 @@ public class Combine : Node
 
         // The output is flagged as a mask only when both the base and first blend inputs come from
         // mask-intent nodes.
-        if (In.Connection.Target.RenderIntent == RenderIntent.Mask && base.Ins[1].Connection.Target.RenderIntent == RenderIntent.Mask)
+        if (In.Connection.Target.RenderIntent == RenderIntent.Mask && base.Ins[1].IsConnected && base.Ins[1].Connection.Target.RenderIntent == RenderIntent.Mask)
         {
             RenderAsMask(true);
         }
