@@ -277,7 +277,7 @@ public class Combine : Node
 			return;
 		}
 		Map map;
-		if (Enhance != 0)
+		if (Enhance != 0 && base.In.GetMap() != null)
 		{
 			// The primary map is copied before sharpening or contrast so that the upstream map is
 			// not altered.
@@ -338,7 +338,7 @@ public class Combine : Node
 			map2 = Masking.ApplyMask(map, map2, mask);
 		}
 		// The output renders as a mask only when both upstream targets render as masks.
-		if (base.In.Connection.Target.RenderIntent == RenderIntent.Mask && base.Ins[nv.ebp(1)].Connection.Target.RenderIntent == RenderIntent.Mask)
+		if (base.In.Connection.Target.RenderIntent == RenderIntent.Mask && base.Ins[nv.ebp(1)].Connection?.Target.RenderIntent == RenderIntent.Mask)
 		{
 			RenderAsMask(nv.ebp(1) != 0);
 		}
