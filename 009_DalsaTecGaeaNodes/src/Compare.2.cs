@@ -137,6 +137,10 @@ namespace DalsaTec.Gaea.Nodes{
 			                Map sourceMap = this.Swap ? this.In?.GetSourceMap() : this.Ins[global::oa.edr(1)]?.GetSourceMap() ?? this.In.GetSourceNode()?.In?.GetSourceMap();
 			
 			                if (Mode == CompareMode.Difference){
+				                if (map == null || sourceMap == null)
+				                {
+					                throw ExHelper.RequiredNotConnected(global::nv.edl(15645));
+				                }
 				                this.Commit(global::nv.edl(12891), MapMath.Subtract(map, sourceMap));
 				                this.Commit(map.Copy(), global::oa.edr(1) != 0, global::oa.edr(1) != 0);
 				                return;
