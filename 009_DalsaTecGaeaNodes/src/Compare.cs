@@ -119,7 +119,7 @@ public class Compare : Node
             var mapA = Swap ? Ins[1]?.Get() ?? In.FindSource()?.Node?.In?.Get() : In?.Get();
             var mapB = Swap ? In?.Get() : Ins[1]?.Get() ?? In.FindSource()?.Node?.In?.Get();
             Map pass1 = MapOps.Difference(mapA, mapB);
-            Map pass2;
+            Map? pass2 = null;
             try
             {
                 using var temp1 = pass1.Copy().SplitLow();
@@ -147,6 +147,7 @@ public class Compare : Node
                 // pass1 is released here on every exit, including an exception from the splits or
                 // Cluter.Apply; the split copies are released by their using declarations.
                 pass1?.Dispose();
+                pass2?.Dispose();
             }
         }
         if (Colorized)
@@ -189,6 +190,11 @@ public class Compare : Node
         var mapB = Swap ? In?.Get() : Ins[1]?.Get() ?? In.FindSource()?.Node?.In?.Get();
         if (Mode == CompareMode.Difference)
         {
+            if (mapA is null)
+            {
+                throw ExHelper.RequiredNotConnected("Inputs");
+            }
+
             Commit("Difference", MapOps.Difference(mapA, mapB));
             Commit(mapA.Copy());
         }
