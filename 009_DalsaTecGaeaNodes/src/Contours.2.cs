@@ -107,6 +107,7 @@ public class Contours : Node
 	{
 		base.Name = "Contours";
 		base.Ports.Add(new Port("In", PortType.Mask));
+		base.Ports.Add(new Port("Contour Lines", PortType.Out));
 	}
 
 	/// <summary>
