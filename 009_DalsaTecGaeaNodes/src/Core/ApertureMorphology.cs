@@ -134,7 +134,7 @@ internal static class ApertureMorphology
 
                 for (var node = angles.First; node != null; node = node.Next)
                 {
-                    float difference = MathF.Abs(vectorStep * (node.Value - last));
+                    float difference = MathF.Abs(node.Value - last);
 
                     if (symmetric)
                     {
@@ -277,6 +277,7 @@ internal static class ApertureMorphology
                 accumulated = temp;
                 accumulated.Dispose();
             }
+            source.Dispose();
 
             return output;
         }
