@@ -22,10 +22,10 @@ namespace DalsaTec.Gaea.Nodes.Core
 				0f
 			});
 			int resolution = first.Resolution.X;
-			// With more than two bands, ratio is the log of highCutoff/lowCutoff over log(bands -
-			// 2). With the defaults this is ln(7.5)/ln(1), a division by zero, so ratio becomes
-			// infinity. With two bands it is just highCutoff/lowCutoff, for example 300/40 = 7.5.
-			float ratio = (float)((bands > 2) ? (Math.Log((double)(highCutoff / lowCutoff)) / Math.Log((double)(bands - 2))) : (highCutoff / lowCutoff));
+			// With more than two bands, ratio is the (bands - 2)th root of highCutoff/lowCutoff,
+			// so the last filtered band reaches highCutoff. With the defaults this is 7.5.
+			// With two bands it is just highCutoff/lowCutoff, for example 300/40 = 7.5.
+			float ratio = (float)((bands > 2) ? Math.Pow((double)(highCutoff / lowCutoff), 1.0 / (double)(bands - 2)) : (highCutoff / lowCutoff));
 			float cutoff = lowCutoff;
 			Map bandData0 = data0.Copy();
 			Map bandData1 = data1.Copy();
@@ -103,8 +103,9 @@ namespace DalsaTec.Gaea.Nodes.Core
 			float[] bandGains = new float[8];
 			bandGains[0] = gain1;
 			bandGains[1] = gain2;
-			bandGains[3] = gain3;
-			bandGains[2] = gain4;
+			bandGains[2] = gain3;
+			bandGains[3] = gain4;
+			bandGains[4] = 1f;
 			bandGains[5] = gain5;
 			bandGains[6] = gain6;
 			bandGains[7] = gain7;
