@@ -242,7 +242,7 @@ internal class RockScatter
                                 var N2 = XS_TP.Next();
                                 var F2 = RAP * 2f + RAP_LEN * N2 * 1.33333337f;
                                 P += RAP * 0.5f * N_COS / _LEN;
-                                if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.X - 1)
+                                if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.Y - 1)
                                 {
                                     break;
                                 }
@@ -276,7 +276,7 @@ internal class RockScatter
                         break;
                     }
                     P += RAP * 0.5f * N_COS / _LEN;
-                    if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.X - 1)
+                    if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.Y - 1)
                     {
                         break;
                     }
@@ -354,7 +354,7 @@ internal class RockScatter
                 var U = 0;
                 do
                 {
-                    P = new Vector2(XS.NextFloat() * this.resolution.X, XS.NextFloat() * this.resolution.X);
+                    P = new Vector2(XS.NextFloat() * this.resolution.X, XS.NextFloat() * this.resolution.Y);
                 } while (U++ < 235 && this.maskMap[(int)P.X, (int)P.Y] <= 0.0);
                 if (U >= 235)
                 {
@@ -363,7 +363,7 @@ internal class RockScatter
             }
             else
             {
-                P = new Vector2(XS.NextFloat() * this.resolution.X, XS.NextFloat() * this.resolution.X);
+                P = new Vector2(XS.NextFloat() * this.resolution.X, XS.NextFloat() * this.resolution.Y);
             }
             float F;
             if (this.settings.SizeDistribution == 0)
@@ -414,7 +414,7 @@ internal class RockScatter
                     break;
                 }
                 P += RAP * 0.5f * N_COS / _LEN;
-                if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.X - 1)
+                if (P.X < 0f || P.Y < 0f || P.X > this.resolution.X - 1 || P.Y > this.resolution.Y - 1)
                 {
                     break;
                 }
@@ -442,7 +442,7 @@ internal class RockScatter
 
     /// <summary>
     /// Fixed table of values generated once from a seed. Next() cycles through it, wrapping the
-    /// index with a bitmask of count - 1.
+    /// index at count.
     /// </summary>
     private class PresampledRandom<T0>
     {
@@ -465,7 +465,7 @@ internal class RockScatter
 
         internal T0 Next()
         {
-            this.index &= this.mask;
+            this.index %= this.values.Length;
             return this.values[this.index++];
         }
     }
