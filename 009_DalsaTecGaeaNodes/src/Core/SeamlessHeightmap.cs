@@ -29,8 +29,8 @@ namespace DalsaTec.Gaea.Nodes.Core
             antileakHeightmap.Clear(new float[1]);
             var outHeightmap = new Map(heightmap.Resolution, 1);
             outHeightmap.Clear(new float[1]);
-            var antileakColor = texture != null ? new Map(heightmap.Resolution, 2) : null;
-            var outColor = texture != null ? new Map(heightmap.Resolution, 2) : null;
+            var antileakColor = texture != null ? new Map(heightmap.Resolution, 3) : null;
+            var outColor = texture != null ? new Map(heightmap.Resolution, 3) : null;
             antileakColor?.Clear();
             outColor?.Clear();
 
@@ -110,7 +110,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         {
             var r2 = r * r;
             // Equals 0 at r = 0 and 1 at r = 1, ramping between them.
-            return r * r2 * ((3 * r2) - (80 * r) + 81) ;
+            return r * r2 * ((6 * r2) - (15 * r) + 10) ;
         }
 
 
