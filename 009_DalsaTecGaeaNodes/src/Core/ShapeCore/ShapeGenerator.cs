@@ -163,7 +163,7 @@ public static class ShapeGenerator
 		float[] distanceField = CalculateDistanceField(resolution,
 			points,
 			spline.Closed,
-			outlineThickness * 2.0f);
+			outlineThickness);
 
 		if (Vector.IsHardwareAccelerated
 			&& Vector<float>.Count > 1)
@@ -624,14 +624,14 @@ public static class ShapeGenerator
 		}
 
 		// The angle is wrapped to 0..2pi so that first indexes the radii array from 0. At exactly
-		// 2pi, first could reach count, so the modulo on second does not cover first.
+		// 2pi, first could reach count, so first is also wrapped by modulo when indexing.
 		float angle = WrapUnsigned(MathF.Atan2(point.Y, point.X), MathF.Tau);
 		float step = MathF.Tau / count;
 		float scaled = angle / step;
 		int first = (int)MathF.Floor(scaled);
 		int second = (first + 1) % count;
 		float blend = SmoothStep(scaled - first);
-		float radius = circumRadius * Lerp(radii[first], radii[second], blend);
+		float radius = circumRadius * Lerp(radii[first % count], radii[second], blend);
 		return point.Length() - radius;
 	}
 
