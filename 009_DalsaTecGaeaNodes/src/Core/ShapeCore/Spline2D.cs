@@ -223,8 +223,9 @@ public sealed class Spline2D
         SplinePoint b = points[i2];
 
         // With only two points there are no neighbours to use, so every mode other than Linear
-        // falls back to a straight line.
-        if (Interpolation == SplineInterpolation.Linear || points.Count < 3)
+        // and Bezier falls back to a straight line.
+        if (Interpolation == SplineInterpolation.Linear ||
+            (points.Count < 3 && Interpolation != SplineInterpolation.Bezier))
             return Vector2.Lerp(a.Position, b.Position, t);
 
         // Despite its name, HermiteCubic is the cubic Bezier Bernstein form. Handles are relative,
