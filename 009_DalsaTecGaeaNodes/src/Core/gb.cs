@@ -686,7 +686,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
 
         /// <summary>
-        /// Normal map whose loop bounds come from b and c rather than from the map resolution.
+        /// Normal map whose loop bounds come from the map resolution.
         /// </summary>
         internal static Map coe(Map a, float b = 0.5f, float c = 0.5f, bool d = false, bool f = false)
         {
@@ -707,13 +707,13 @@ namespace DalsaTec.Gaea.Nodes.Core
 
             var normals = new Map(data.Resolution, 3);
 
-            for (var y = 0; y < strength; y += 1)
+            for (var y = 0; y < data.Resolution.Y; y += 1)
             {
-                for (var x = 0; x < scalar; x += 1)
+                for (var x = 0; x < data.Resolution.X; x += 1)
                 {
-                    var x1 = x == scalar - 1f ? x : x + 1;
+                    var x1 = x == data.Resolution.X - 1 ? x : x + 1;
                     var x2 = x == 0 ? x : x - 1;
-                    var y1 = y == strength - 1f ? y : y + 1;
+                    var y1 = y == data.Resolution.Y - 1 ? y : y + 1;
                     var y2 = y == 0 ? y : y - 1;
 
                     var height1 = data[x2, y] * xt;
@@ -761,7 +761,7 @@ namespace DalsaTec.Gaea.Nodes.Core
             var height = map.Resolution.Y;
 
             var curveMap = new Map(map.Resolution, 1);
-            curveMap.Clear();
+            curveMap.Clear(1.0f);
 
             var choice = (int)Type;
             var ux = 1f / (width - 1f);
@@ -946,11 +946,15 @@ namespace DalsaTec.Gaea.Nodes.Core
                     {
                         curveMap[x, y] = 1.0f;
                     }
+                    else
+                    {
+                        curveMap[x, y] = 0f;
+                    }
 
                     if (!(falloff > 0)) continue;
 
-                    // Outside the fade ranges the cell keeps its current value: 1 from the fill,
-                    // or 1 set just above.
+                    // Outside the fade ranges the cell keeps its current value: 1 or 0 as set
+                    // just above.
                     curveMap[x, y] = curvature > 1.0f && curvature < falloffMax
                         ? 1.0f - (curvature - 1.0f) / maxFactor
                         : curvature < 0.0f && curvature > falloffMin
