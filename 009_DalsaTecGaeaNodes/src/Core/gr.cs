@@ -76,9 +76,13 @@ namespace DalsaTec.Gaea.Nodes.Core
                 }
                 case BlendMode.Divide2:
                 {
-                    // This uses whole-map operators instead of Generate, and d is scaled by ratio
-                    // before dividing. At ratio 0 every divisor is zero, with no epsilon guard.
-                    result = (c * right) + (c / (d * ratio));
+                    // The quotient c / d is scaled by ratio, and zero divisors become a tiny
+                    // epsilon, so ratio 0 keeps the base map.
+                    result = Map.Generate(c, d, (Vector<float> c1, Vector<float> d1) =>
+                    {
+                        d1 = Vector.ConditionalSelect(Vector.Equals(d1, Vector<float>.Zero), epsilon, d1);
+                        return (c1 * right) + ((c1 / d1) * ratio);
+                    });
                         // Abs is applied to result in place after the arithmetic has built a new
                         // map.
                         result.Process(MathV.Abs);
@@ -342,7 +346,7 @@ namespace DalsaTec.Gaea.Nodes.Core
             Map bandData1Previous = bandData1;
 
 
-            for(int band = 0; band < 5; band++)
+            for(int band = 0; band < 3; band++)
             {
                 float scale = (float)resolution.X / divisor;
                 if(band < 2)
