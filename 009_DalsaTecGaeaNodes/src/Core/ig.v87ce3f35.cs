@@ -418,7 +418,7 @@ internal class MorphologyFilter
 		Parallel.For(oa.edr(0), gridSize, delegate(int x)
 		{
 			int num = oa.edr(0);
-			for (int i = x; i < gridSize; i += oa.edr(1))
+			for (int i = oa.edr(0); i < gridSize; i += oa.edr(1))
 			{
 				float num2 = oa.edt(0);
 				int num3 = ((i - irm < oa.edr(0)) ? oa.edr(0) : (i - irm));
