@@ -1184,13 +1184,13 @@ internal static class jn
 
 		internal void WarpRow(int y)
 		{
-			kl noiseX = new kl(oa.edr(33));
+			using kl noiseX = new kl(oa.edr(33));
 			noiseX.dhb((kl.km)oa.edr(2));
 			noiseX.dhn((kl.kq)oa.edr(0));
 			noiseX.dha(oa.edt(5) / warpSize);
 			noiseX.dhf(warpRoughness);
 			noiseX.dhd(warpOctaves);
-			kl noiseY = new kl(oa.edr(33));
+			using kl noiseY = new kl(oa.edr(33));
 			noiseY.dhb((kl.km)oa.edr(2));
 			noiseY.dhn((kl.kq)oa.edr(0));
 			noiseY.dha(oa.edt(5) / warpSize);
@@ -1236,10 +1236,10 @@ internal static class jn
 			float warpScale = oa.edt(5);
 			int noiseSeed = seed;
 			int variationSeed = seed + oa.edr(119);
-			kl noise = new kl(oa.edr(33));
+			using kl noise = new kl(oa.edr(33));
 			noise.dhb((kl.km)oa.edr(3));
 			noise.dhn((kl.kq)oa.edr(0));
-			kl variationNoise = new kl(oa.edr(33));
+			using kl variationNoise = new kl(oa.edr(33));
 			variationNoise.dhb((kl.km)oa.edr(3));
 			variationNoise.dhn((kl.kq)oa.edr(0));
 			using PoolArray<float> noiseRow = new PoolArray<float>(resolution.X);
