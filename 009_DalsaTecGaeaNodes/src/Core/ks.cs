@@ -202,7 +202,7 @@ internal static class ks
 
 	/// <summary>
 	/// Same pipeline as the type-A branch of djj. Here the shapes are disposed only on the success
-	/// path, and the intermediate maps are reassigned without being disposed.
+	/// path.
 	/// </summary>
 	internal static Map djk(Map input, int variations = 3, float spacing = 0.1f, float density = 0.2f, float steepness = 0f, bool craters = true, int seed = 0, Float2 scaleRange = default(Float2), Float2 heightRange = default(Float2), Float2 rotationRange = default(Float2))
 	{
@@ -211,11 +211,10 @@ internal static class ks
 		XorShift64Star xorShift64Star = new XorShift64Star(seed);
 		for (int variant = oa.edr(0); variant < variations; variant += oa.edr(1))
 		{
-			Map shape = Warps.FractalWarp(map, oa.edt(82), oa.edt(2), oa.edr(1) != 0, oa.edt(0), (WarpNoiseType)oa.edr(0), oa.edt(2), oa.edr(13), oa.edt(2), oa.edr(0) != 0, xorShift64Star.__nf787c247ac9a7b959d7bee4a(oa.edr(1), oa.edr(5)), (IterativeWarpMode)oa.edr(1), (EdgeBehaviour)oa.edr(0), seed + variant, null, oa.edt(0), oa.edt(88), oa.edt(106));
-			shape = Profiles.ComplexTerraces(shape, oa.edt(2), steepness, xorShift64Star.__nf787c247ac9a7b959d7bee4a(spacing, spacing * oa.edt(1)), oa.edt(19), oa.edr(0), oa.edr(13), seed + variant + oa.edr(3))[oa.edr(0)];
-			shape = __n1a2c3890809be7ac33e95ffc.__na3daba0235437da6e8c925c0(shape, oa.edt(120), oa.edt(5));
-			shape = hy.cwp(shape, oa.edt(105));
-			shapes.Add(shape);
+			using Map warped = Warps.FractalWarp(map, oa.edt(82), oa.edt(2), oa.edr(1) != 0, oa.edt(0), (WarpNoiseType)oa.edr(0), oa.edt(2), oa.edr(13), oa.edt(2), oa.edr(0) != 0, xorShift64Star.__nf787c247ac9a7b959d7bee4a(oa.edr(1), oa.edr(5)), (IterativeWarpMode)oa.edr(1), (EdgeBehaviour)oa.edr(0), seed + variant, null, oa.edt(0), oa.edt(88), oa.edt(106));
+			using Map terraced = Profiles.ComplexTerraces(warped, oa.edt(2), steepness, xorShift64Star.__nf787c247ac9a7b959d7bee4a(spacing, spacing * oa.edt(1)), oa.edt(19), oa.edr(0), oa.edr(13), seed + variant + oa.edr(3))[oa.edr(0)];
+			using Map blurred = __n1a2c3890809be7ac33e95ffc.__na3daba0235437da6e8c925c0(terraced, oa.edt(120), oa.edt(5));
+			shapes.Add(hy.cwp(blurred, oa.edt(105)));
 		}
 		Map canvas = new Map(input.Resolution, oa.edr(1));
 		try
@@ -263,7 +262,7 @@ internal static class ks
 	internal static Map djl(Map input, int count = 6, float warpScale = 0.8f, float radius = 0.5f, int seed = 0)
 	{
 		int x = input.Resolution.X;
-		Map map = Gradients.RadialGradient(x, (float)x * oa.edt(2), (float)x * oa.edt(2), (float)x * radius, oa.edt(5));
+		using Map map = Gradients.RadialGradient(x, (float)x * oa.edt(2), (float)x * oa.edt(2), (float)x * radius, oa.edt(5));
 		XorShift64Star xorShift64Star = new XorShift64Star(seed);
 		List<Map> list = new List<Map>();
 		// The loop bound goes through a helper rather than count directly. The stamp loop below
@@ -289,7 +288,13 @@ internal static class ks
 			height *= scale;
 			Transformer.MultiTransform(stamp, canvas, new Vector2(xorShift64Star.__nf787c247ac9a7b959d7bee4a(), xorShift64Star.__nf787c247ac9a7b959d7bee4a()), new Vector2(scale), oa.edt(128) * xorShift64Star.__nf787c247ac9a7b959d7bee4a(oa.edt(0), oa.edt(128)), height, (Transformer.BlendMode)oa.edr(2), (Transformer.TransformQuality)oa.edr(1), null, oa.edr(1) != 0, (Transformer.AnchorPosition)oa.edr(1));
 		}
-		return input + canvas;
+		Map result = input + canvas;
+		canvas.Dispose();
+		foreach (Map item in list)
+		{
+			item.Dispose();
+		}
+		return result;
 	}
 
 	/// <summary>
@@ -310,7 +315,8 @@ internal static class ks
 			// Records the range of the current surface before terracing. Line 252 remaps the
 			// terraced output back into this range, so repeated passes do not drift the overall
 			// height span.
-			__n1a2c3890809be7ac33e95ffc.__ncff557f06abf793b715fb7e7(input.Copy(), out float sourceMin, out float sourceMax);
+			using Map rangeCopy = input.Copy();
+			__n1a2c3890809be7ac33e95ffc.__ncff557f06abf793b715fb7e7(rangeCopy, out float sourceMin, out float sourceMax);
 			// Strength and variation are each clamped into a fixed range before use. Each pass
 			// gets seed + iteration so the terrace pattern changes from pass to pass.
 			Map[] terraced = Profiles.Iterracions2(input, steps, __n504534c7c4a83f3e22b2b4d5.__nc1c36de89c6af2480c2beeba(strength, oa.edt(0), oa.edt(2)), offset, __n504534c7c4a83f3e22b2b4d5.__nc1c36de89c6af2480c2beeba(variation, oa.edt(0), oa.edt(82)), softness, mode, detail, oa.edr(13), seed + iteration);
@@ -328,8 +334,18 @@ internal static class ks
 			}
 			// A copy feeds the next pass. Because of this, the array returned by the terrace call
 			// can be replaced on the next iteration without affecting the carried surface.
+			Map previousInput = input;
 			input = terraced[oa.edr(0)].Copy();
+			if (iteration > oa.edr(0))
+			{
+				previousInput.Dispose();
+			}
+			Map previousDeposits = deposits;
 			deposits = gr.cqi(terraced[oa.edr(1)], deposits);
+			if (!ReferenceEquals(previousDeposits, deposits))
+			{
+				previousDeposits.Dispose();
+			}
 			__nf9c78c741e930feb7c47ced6.__n863ad881ffa776af148535f6(oa.edr(1));
 		}
 		deposits -= gr.cqg(input, original);
@@ -446,7 +462,12 @@ internal static class ks
 		{
 			// The relief draw bounds decide which relief modes a generated rock can use.
 			array[i] = hy.cwp(djn(resolution, oa.edt(2), oa.edt(114), oa.edt(105), oa.edt(76), oa.edt(2), (RockClusters)oa.edr(3), (RockRelief)xorShift64Star.__nf787c247ac9a7b959d7bee4a(oa.edr(0), oa.edr(5)), oa.edt(2), seed + i), oa.edt(114));
+			Map unresized = array[i];
 			array[i] = Transformer.Resize(array[i], __nbadf7074c44790bd13a94527.__n902674e8fbccfbccb2709864(resolution), (Transformer.ResizeMethod)oa.edr(1));
+			if (!ReferenceEquals(unresized, array[i]))
+			{
+				unresized.Dispose();
+			}
 		}
 		return array;
 	}
