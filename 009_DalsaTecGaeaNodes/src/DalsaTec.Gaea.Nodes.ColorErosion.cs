@@ -111,7 +111,7 @@ public class ColorErosion : Node
 
 	internal override void UpdateUI()
 	{
-		EnableTable[nameof(Diffusion)] = (Diffusion == 0);
+		EnableTable[nameof(LaminarFlow)] = (Diffusion == 0);
 	}
 
 	internal override void Build()
@@ -146,7 +146,7 @@ public class ColorErosion : Node
 		}
 		Map? mask = Ins[2]?.GetMap()?.Copy();
 		// Laminar flow is only passed on when Diffusion is exactly zero, in line with UpdateUI,
-		// which enables Diffusion only at zero.
+		// which enables LaminarFlow only when Diffusion is zero.
 		ColorTransport.Parameters arg = new ColorTransport.Parameters
 		{
 			Resolution = context.Resolution,
