@@ -150,7 +150,7 @@ public class Debris : Node
         var elevationMap = GetOutputMap(kPortMask)!.Data;
         var palette = new Color[] { new("#a0f2ff"), new("#FFEBBB") };
         var clusteredMap = Cluter.Cluster(elevationMap, palette);
-        return ColorizeVerticesNodeProcessor.Colorize(colorMap, clusteredMap, GetOutputMap(kPortCustomShape)!.Data)!;
+        return ColorizeVerticesNodeProcessor.Colorize(colorMap, clusteredMap, colorMap.Data)!;
     }
 
     internal override void Build()
