@@ -106,13 +106,13 @@ public class DirectionalWarp : Node
 
 
     /// <summary>
-    /// Direction and BlendMode are shown only when Randomizations is above 1, since BlendMode is
+    /// Seed and BlendMode are shown only when Randomizations is above 1, since they are
     /// used only inside the randomization loop.
     /// </summary>
     internal override void UpdateUI()
     {
         bool flag = Randomizations > 1;
-        VisibilityTable["Direction"] = flag;
+        VisibilityTable["Seed"] = flag;
         VisibilityTable["BlendMode"] = flag;
     }
 
