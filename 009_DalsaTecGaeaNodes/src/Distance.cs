@@ -199,7 +199,7 @@ public class Distance : Node
         VisibilityTable["Skew"] = precise ? false : true;
         VisibilityTable["Angle"] = precise ? false : true;
         VisibilityTable["AngularJitter"] = precise ? false : true;
-        VisibilityTable["Falloff"] = precise ? false : true;
+        VisibilityTable["Falloff"] = true;
         VisibilityTable["FalloffJitter"] = precise ? false : true;
         VisibilityTable["InvertInput"] = precise;
         VisibilityTable["InvertOutput"] = precise;
