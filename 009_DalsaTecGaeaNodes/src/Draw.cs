@@ -603,10 +603,11 @@ Name = global::nv.edl(9299);
 	// raster is never changed by the output.
 	private void CommitMask(Map map)
 	{
+		Map warped = null;
 		if (Scatter > global::oa.edt(0))
 		{
 			float warpSize = global::__n504534c7c4a83f3e22b2b4d5.__nc1c36de89c6af2480c2beeba(Scatter, global::oa.edt(91), global::oa.edt(241));
-			map = Warps.FractalWarp(map, warpSize, Scatter, global::oa.edr(1) != 0, global::oa.edt(0),
+			map = warped = Warps.FractalWarp(map, warpSize, Scatter, global::oa.edr(1) != 0, global::oa.edt(0),
 				(WarpNoiseType)global::oa.edr(0), global::oa.edt(2), global::oa.edr(7), global::oa.edt(5),
 				global::oa.edr(0) != 0, global::oa.edr(1), (IterativeWarpMode)global::oa.edr(1),
 				(EdgeBehaviour)global::oa.edr(0), base.Id, null, global::oa.edt(0), global::oa.edt(88), global::oa.edt(106));
@@ -615,6 +616,7 @@ Name = global::nv.edl(9299);
 		Map result = Soften > global::oa.edt(0)
 			? global::__n1a2c3890809be7ac33e95ffc.__ncff557f06abf793b715fb7e7(map.Copy(), Soften)
 			: map.Copy();
+		warped?.Dispose();
 		// Height scaling is skipped at the edt(5) upper bound, where it would have no effect.
 		if (Height < global::oa.edt(5))
 		{
