@@ -390,12 +390,18 @@ public class Erosion2 : Node
       // The lighting mask result is copied, multiplied into map3, and the copy disposed right
       // after.
       map4 = this.lighting.maskResult.Copy();
-      map3 *= map4;
+      DalsaTec.Gaea.Engine.Map product = map3 * map4;
+      map3.Dispose();
+      map3 = product;
       map4.Dispose();
     }
     // Reverse negates the finished mask, after the shadow factor has been applied.
     if (this.Reverse)
-      map3 = map3.Negated();
+    {
+      DalsaTec.Gaea.Engine.Map negated = map3.Negated();
+      map3.Dispose();
+      map3 = negated;
+    }
     // The slope and height masks are disposed here. Only map3 is handed back to the caller.
     map1.Dispose();
     map2.Dispose();
