@@ -134,6 +134,11 @@ Name = global::nv.edl(9232);
 				cache.Add(inMap);
 			}
 		}
+		if (cache.Count == 0)
+		{
+			Commit(Others.Constant(global::oa.edr(1) != 0));
+			return;
+		}
 		// Frames beyond the last one clamp to the last cached frame.
 		int num = Math.Min(Frame, cache.Count - global::oa.edr(1));
 		// A copy is committed so the cached frame stays unchanged.
