@@ -220,7 +220,7 @@ public class FloodFill : Node
 				// 4294967295.
 				colorSettings.Seed = (uint)Seed;
 				Kernels.FloodFillColor.Run(colorSettings,
-					new System.ValueTuple<Map, Map>(imp, Ins[3]?.GetMap()), out var mapOut2);
+					new System.ValueTuple<Map, Map>(imp, Ins[1].IsConnected ? Ins[1].GetMap() : null), out var mapOut2);
 				Commit(mapOut2, true, true);
 				// This branch sets the colour render mode after committing. It then switches the
 				// mask render to false.
