@@ -216,9 +216,9 @@ public class FractalTerraces : Node
         VisibilityTable[nameof(Direction)] = ApplyTilt;
         VisibilityTable[nameof(TiltAmount)] = ApplyTilt;
         VisibilityTable[nameof(TiltSeed)] = ApplyTilt;
-        // Seed and the warp settings are hidden along with the tilt settings whenever ApplyTilt is
-        // off.
-        VisibilityTable["Seed"] = ApplyTilt;
+        // The warp settings are hidden along with the tilt settings whenever ApplyTilt is off, while
+        // Seed stays visible.
+        VisibilityTable["Seed"] = true;
         VisibilityTable["WarpSize"] = ApplyTilt;
         VisibilityTable["WarpAmount"] = ApplyTilt;
         // WarpStyle and MicroShape appear only when ShapesSeparation is on.
