@@ -98,9 +98,11 @@ public class Fuzz : Node
                 // both channel and iteration: with seed 100, iteration 1 and channel 2 use 103.
                 // Size and Roughness go through MapMath curves before they offset the warp
                 // constants.
+                Map previous = maps[j];
                 maps[j] = Warps.FractalWarp(maps[j].Data.Duplicate(), 25f, 12.6f + MapMath.CurveSize(Size), applyFade: true, 0f,
                     WarpNoiseType.OpenSimplex2, 0.5f, 4, 14.7f + 3.8f * MapMath.CurveRoughness(Roughness), skipTerracingNodes: false, 1,
                     IterativeWarpMode.Incremental, EdgeBehaviour.Off, Seed + j + i);
+                previous.Dispose();
             }
         }
 
