@@ -86,6 +86,7 @@ public class CompositeLayer : IPropable
         var result = mask.color;
         texture.Dispose();
         color.Dispose();
+        mask.mask?.Dispose();
 
         return result;
     }
