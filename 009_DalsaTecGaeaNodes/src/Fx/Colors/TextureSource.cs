@@ -82,9 +82,8 @@ public class TextureSource : IPropable
 
     public Map Natural(Map map)
     {
-        // This local hides the Scale field, so Scale has no effect here and the noise scale is
-        // fixed at 1 × 0.1 + 0.1 = 0.2.
-        float _scale = 1f;
+        // The noise scale is derived from Scale as Scale × 0.1 + 0.1.
+        float _scale = Scale;
 
         // At the default Strength of 0.5 the texture amplitude argument is 0.5 × 20 = 10.
         float _strength = Strength * 1f;
