@@ -12,18 +12,21 @@ internal static class ExpressionEvaluator
 
 	static ExpressionEvaluator()
 	{
-		javaParser = new CalculationEngine();
+		javaParser = new CalculationEngine(new JaceOptions()
+		{
+			CacheEnabled = false
+		});
 		javaParser_Safe = new CalculationEngine(new JaceOptions()
 		{
 			ExecutionMode = Jace.Execution.ExecutionMode.Compiled,
 			OptimizerEnabled = true,
 			CacheEnabled = true
 		});
-		// The final true marks these functions as idempotent for Jace; each one divides by the
+		// The final false marks these functions as not idempotent for Jace; each one divides by the
 		// current terrain height.
-		javaParser.AddFunction(Strings.Function3, c => c / ProjectSession.Terrain.Height, true);
-		javaParser.AddFunction(Strings.Function4, c => c * 1000 / ProjectSession.Terrain.Height, true);
-		javaParser.AddFunction(Strings.Function5, c => c * 1609.344 / ProjectSession.Terrain.Height, true);
+		javaParser.AddFunction(Strings.Function3, c => c / ProjectSession.Terrain.Height, false);
+		javaParser.AddFunction(Strings.Function4, c => c * 1000 / ProjectSession.Terrain.Height, false);
+		javaParser.AddFunction(Strings.Function5, c => c * 1609.344 / ProjectSession.Terrain.Height, false);
 
 	}
 
