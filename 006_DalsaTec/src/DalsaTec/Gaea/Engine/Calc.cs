@@ -19,7 +19,10 @@ namespace DalsaTec.Gaea.Engine
         /// </summary>
         static Calc()
         {
-            engine = new CalculationEngine();
+            engine = new CalculationEngine(new JaceOptions
+            {
+                CacheEnabled = false
+            });
             engineFast = new CalculationEngine(new JaceOptions
             {
                 ExecutionMode = Jace.Execution.ExecutionMode.Compiled,
@@ -29,9 +32,9 @@ namespace DalsaTec.Gaea.Engine
             // The elevation helpers divide by Session.Terrain.Height, and that value is read each
             // time they are called, so they follow the current terrain. A height of zero gives
             // infinity or NaN.
-            engine.AddFunction("elevFromM", (elevation) => elevation / Session.Terrain.Height);
-            engine.AddFunction("elevFromKm", (elevation) => (elevation * 1000) / (Session.Terrain.Height));
-            engine.AddFunction("elevFromMi", (elevation) => elevation * 1609.344 / Session.Terrain.Height);
+            engine.AddFunction("elevFromM", (elevation) => elevation / Session.Terrain.Height, false);
+            engine.AddFunction("elevFromKm", (elevation) => (elevation * 1000) / (Session.Terrain.Height), false);
+            engine.AddFunction("elevFromMi", (elevation) => elevation * 1609.344 / Session.Terrain.Height, false);
         }
 
         /// <summary>
