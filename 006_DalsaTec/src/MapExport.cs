@@ -54,10 +54,10 @@ internal static class MapExport
 		SampleType = (RawSampleType)ResourceArrays.GetInt32(1)
 	}.WriteMap(filename, map);
 
-	/// <summary>
-	/// The colour-space argument is accepted for signature parity but not passed to the writer.
-	/// </summary>
-	internal static void SaveJpg(string filename, Map map, bool ignoreColorSpace = true) => new JPG().WriteMap(filename, map);
+	internal static void SaveJpg(string filename, Map map, bool ignoreColorSpace = true) => new JPG
+	{
+		IgnoreColorSpace = ignoreColorSpace
+	}.WriteMap(filename, map);
 
 	internal static void SavePng(
 		string filename,
