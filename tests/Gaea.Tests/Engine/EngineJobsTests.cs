@@ -152,4 +152,16 @@ public class EngineJobsTests
         var last = road.GetBezierSegment(1);
         Assert.True(last.P2.X < last.P3.X, $"end handle {last.P2} lies on the end point {last.P3}");
     }
+
+    [Fact]
+    public void GradientAndValueNoiseAtOrdinaryCoordinatesStayInsideTheirTablesAndRange()
+    {
+        // Ordinary corners hash to gradient rows, which must lie inside both tables.
+        for (var x = 0.5; x < 40; x += 1.3)
+        {
+            Assert.True(double.IsFinite(NoiseMath.Trivar(x, x * 0.7, 0.25, 7, QualityMode.Low)));
+            Assert.True(double.IsFinite(Utils.GradientCoherentNoise3D(x, x * 0.7, 0.25, 7, QualityMode.Low)));
+            Assert.InRange(Utils.ValueNoise3D((int)x, 3, 1, 7), -1, 1);
+        }
+    }
 }
