@@ -164,4 +164,15 @@ public class EngineJobsTests
             Assert.InRange(Utils.ValueNoise3D((int)x, 3, 1, 7), -1, 1);
         }
     }
+
+    [Fact]
+    public void XorShiftDrawsStayBelowTheirExclusiveUpperBound()
+    {
+        var random = new XorShift64Star2(12345);
+        for (var i = 0; i < 4096; i++)
+        {
+            Assert.InRange(random.NextInt(10), 0, 9);
+            Assert.InRange(random.NextInt(5, 15), 5, 14);
+        }
+    }
 }
