@@ -65,8 +65,8 @@ namespace Gaea.Engine.Engine.Tools
         [HandleProcessCorruptedStateExceptions]
         internal override List<float[]> BakeArray(float[] terrain)
         {
-            // Starts as an empty buffer so the method still returns a list if erosion throws and
-            // is swallowed below.
+            // Starts as an empty buffer; if erosion throws, the prepared terrain is returned
+            // instead, so a failed stroke leaves the terrain as it was.
             var patternGradient = Buffers.Create(0);
             // Erosion works on a clone, so the caller's terrain array stays unchanged and can be
             // merged back below.
@@ -123,6 +123,7 @@ namespace Gaea.Engine.Engine.Tools
             catch (Exception ex)
             {
                 LogService.Log("prevent_crashes", ex, null,false,false);
+                patternGradient = HeightTools.Prepare(terrain.Clone() as float[], true);
             }
 
             CppLogger.Log("done");
