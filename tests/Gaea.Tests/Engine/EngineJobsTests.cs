@@ -175,4 +175,16 @@ public class EngineJobsTests
             Assert.InRange(random.NextInt(5, 15), 5, 14);
         }
     }
+
+    [Fact]
+    public void SmoothingRunsItsPassesOneAfterAnother()
+    {
+        var rng = new Random(1);
+        var map = new float[512, 512];
+        for (var x = 0; x < 512; x++) for (var y = 0; y < 512; y++) map[x, y] = (float)rng.NextDouble();
+        var stepwise = (float[,])map.Clone();
+        var adjustments = new global::Gaea.Engine.Engine.Utilities.Adjustments();
+        for (var i = 0; i < 8; i++) adjustments.Smooth(stepwise, 1);
+        Assert.Equal(stepwise, adjustments.Smooth(map, 8));
+    }
 }
