@@ -142,10 +142,9 @@ namespace Gaea.Layers.Primitives
                 
                 inFile = ResolveFilePath(inFile);
                 
-                if (files.Length == 0)
-                {
-                    files = FindTileFiles(inFile);
-                }
+                // Scanned every time, so that FilesChanged sees tiles added or removed since the
+                // last stitch.
+                files = FindTileFiles(inFile);
 
                 // At least two tiles are required, since one file is not a tile set.
                 if (files.Length <= 1) return false;
@@ -257,7 +256,7 @@ namespace Gaea.Layers.Primitives
                 Uri pathUri = new Uri(Path.GetDirectoryName(JAA.VS));
                 if (File.Exists(fileName))
                 {
-                    fileName = Parameters.N("File").Value = Uri.UnescapeDataString(pathUri.MakeRelativeUri(new Uri(fileName)).ToString());
+                    Parameters.N("File").Value = Uri.UnescapeDataString(pathUri.MakeRelativeUri(new Uri(fileName)).ToString());
                 }
                 else
                 {
@@ -281,12 +280,19 @@ namespace Gaea.Layers.Primitives
 
             ET(fileName);
 
+            if (xPart == null || yPart == null)
+            {
+                return paths;
+            }
+
             var cleanRaw = rawFileName.Replace(xPart, "").Replace(yPart, "").Replace(inPath, "").Replace("__", "").Replace("\\", "");
             
             AT();
 
             xMax = 0;
             yMax = 0;
+            iX = 1000;
+            iY = 1000;
 
             // An underscore is added only on a side where the base name meets an index token, so
             // "name_x0_y0" and "x0_y0_name" both match.
@@ -369,8 +375,8 @@ namespace Gaea.Layers.Primitives
             {
                 // The prefix is stripped in either case.
                 int xValue = Convert.ToInt32(xPart.Replace("x", "", StringComparison.OrdinalIgnoreCase));
-                // iX and iY start at 1000 and only ever decrease, giving the smallest index seen
-                // across all parses. xMax and yMax are reset by FindTileFiles.
+                // iX and iY only ever decrease from 1000, giving the smallest index seen across
+                // the parses since FindTileFiles last reset them along with xMax and yMax.
                 if (xValue < iX)
                 {
                     iX = xValue;
@@ -855,7 +861,7 @@ namespace Gaea.Layers.Primitives
 
             // Every montage cell uses the first neighbour's width. Tiles were already resized to
             // tileSize above, so this normally equals tileSize.
-            var newWidth = new MagickImage(neighbours[0]).Width;
+            var newWidth = neighbours[0].Width;
             switch (tileType)
             {
                 case TileType.TopLeft:
@@ -891,6 +897,7 @@ namespace Gaea.Layers.Primitives
                 VirtualPixelMethod = VirtualPixelMethod.Mirror
             };
             
+            montage.Dispose();
             montage =
                 (MagickImage)imgColl.Montage(new MontageSettings
                 {
@@ -971,7 +978,8 @@ namespace Gaea.Layers.Primitives
             montage.ColorType = ColorType.Grayscale;
             montage.ColorSpace = ColorSpace.LinearGray;
 
-            float[] datas = TVE.MS(montage.Clone(startX, startY, TVE.IC.JC, TVE.IC.JC));
+            using var cropped = montage.Clone(startX, startY, TVE.IC.JC, TVE.IC.JC);
+            float[] datas = TVE.MS(cropped);
 
             montage.Dispose();
             return datas;
