@@ -67,7 +67,7 @@ internal sealed class jz
         float maxDistortion = res / field.TexelSize * 0.03f * MathF.Sqrt(radius) * (0.8f + 9.765625e-05f * (hash & 4095u));
         float depth = 0.15f * (r / res) * depthCoeff, steepness = 1f / r;
         float n2 = Height(field, centerX - r * 0.5f, centerZ - r * 0.5f), n3 = Height(field, centerX + r * 0.5f, centerZ - r * 0.5f);
-        float n4 = Height(field, centerX - r * 0.5f, centerZ + r * 0.5f), n5 = Height(field, centerX + r * 0.2f, centerZ + r * 0.5f);
+        float n4 = Height(field, centerX - r * 0.5f, centerZ + r * 0.5f), n5 = Height(field, centerX + r * 0.5f, centerZ + r * 0.5f);
         float ground = (Height(field, centerX, centerZ) + n2 + n3 + n4 + n5) * 0.2f;
         // The local slope, partly flattened, tilts the crater with the terrain.
         float slopeX = 0.5f * (n3 - n2 + n5 - n4) / (r * 0.5f) * 0.4f, slopeZ = 0.5f * (n4 - n2 + n5 - n3) / (r * 0.5f) * 0.45f;
