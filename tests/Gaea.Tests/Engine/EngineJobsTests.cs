@@ -187,4 +187,15 @@ public class EngineJobsTests
         for (var i = 0; i < 8; i++) adjustments.Smooth(stepwise, 1);
         Assert.Equal(stepwise, adjustments.Smooth(map, 8));
     }
+
+    private sealed class Unwritable { public int Value => throw new InvalidOperationException("unreadable"); }
+
+    [Fact]
+    public void AFailedSerialisationLeavesTheSavedFileAsItWas()
+    {
+        var path = Path.Combine(Run.TempDir(), "preferences.json");
+        File.WriteAllText(path, "{\"Saved\":1}");
+        IoHelpers.WriteJsonAtomically(path, new Unwritable());
+        Assert.Equal("{\"Saved\":1}", File.ReadAllText(path));
+    }
 }
