@@ -198,4 +198,12 @@ public class EngineJobsTests
         IoHelpers.WriteJsonAtomically(path, new Unwritable());
         Assert.Equal("{\"Saved\":1}", File.ReadAllText(path));
     }
+
+    [Fact]
+    public void AnArrayPoolStartsAndStops()
+    {
+        var pool = new GcAwareArrayPool<float>();
+        pool.Return(pool.Rent(100));
+        Assert.True(Task.Run(pool.Stop).Wait(TimeSpan.FromSeconds(30)), "Stop did not return");
+    }
 }
