@@ -572,7 +572,7 @@ internal static partial class Profiles
             terraces[1] = 0.2f;
         }
 
-        for (var i = forceZero ? 2 : 1; i < num; i++)
+        for (var i = forceZero ? 2 : 1; i < terraces.Length; i++)
         {
             terraces[i] = terraces[i - 1] + level;
         }
