@@ -222,7 +222,7 @@ internal class TieredArrayPool<T> : IManagedPool
                 {
                     if (w.TryGetTarget(out var array))
                     {
-                        dead += (ulong)(array.Length * Unsafe.SizeOf<TPool>());
+                        dead += (ulong)array.Length * (ulong)Unsafe.SizeOf<TPool>();
                     }
                 }
 
@@ -252,10 +252,10 @@ internal class TieredArrayPool<T> : IManagedPool
             try
             {
                 _residualLock.Enter(ref gotLock);
-                _rentedBytes += (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
+                _rentedBytes += (ulong)_arrayLength * (ulong)Unsafe.SizeOf<TPool>();
                 if (_stack.Count > 0)
                 {
-                    _pooledBytes -= (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
+                    _pooledBytes -= (ulong)_arrayLength * (ulong)Unsafe.SizeOf<TPool>();
                     return _stack.Pop();
                 }
                 // Only the top weak reference is tried. If its array was collected, the reference
@@ -286,8 +286,8 @@ internal class TieredArrayPool<T> : IManagedPool
             {
                 _residualLock.Enter(ref gotLock);
                 _stack.Push(buffer);
-                _rentedBytes -= (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
-                _pooledBytes += (ulong)(_arrayLength * Unsafe.SizeOf<TPool>());
+                _rentedBytes -= (ulong)_arrayLength * (ulong)Unsafe.SizeOf<TPool>();
+                _pooledBytes += (ulong)_arrayLength * (ulong)Unsafe.SizeOf<TPool>();
             }
             finally
             {
