@@ -472,9 +472,9 @@ internal static class TilingHelpers
       // The output is a single-channel square of side hss.
       var croppedResult = new Map(GeneralExtensions.ToResolution(hss), 1);
 
-      for(int yIndex = startY; yIndex < bss; yIndex++)
+      for(int yIndex = startY; yIndex < (y == 0 ? bss - expansion : bss); yIndex++)
       {
-         for(int xIndex = startX; xIndex < xspan; xIndex++)
+         for(int xIndex = startX; xIndex < (x == 0 ? xspan - expansion : xspan); xIndex++)
          {
             for(int nIndex = 0; nIndex < data.NumberOfChannels; nIndex++)
             {
@@ -747,6 +747,7 @@ internal static class TilingHelpers
          data = expandeddata;
 
          data = Transformer.ExtractRegion(data, xStart, yStart, GeneralExtensions.ToResolution(expandedRegion));
+         expandeddata.Dispose();
       }
 
       // Every window, whatever its size, is resampled to the fixed bucket-with-margin resolution.
