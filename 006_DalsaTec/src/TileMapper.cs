@@ -407,9 +407,9 @@ internal static class TileMapper
 			flag = false;
 		}
 		Map map = new Map(GeneralExtensions.ToResolution(num4), 1);
-		for (int j = num6; j < num5; j++)
+		for (int j = num6; j < ((val4 == 0) ? (num5 - num2) : num5); j++)
 		{
-			for (int k = num7; k < num3; k++)
+			for (int k = num7; k < ((val3 == 0) ? (num3 - num2) : num3); k++)
 			{
 				for (int l = 0; l < a.NumberOfChannels; l++)
 				{
