@@ -377,7 +377,9 @@ internal static class NativeBindings
 
             // DangerousGetHandle does not add a reference, so the mesh handle has to stay alive
             // until this call returns.
-            return MeshPort_Save(filePath, mesh.DangerousGetHandle(), settings, InteropBridge.defaultInteropBridge);
+            var saved = MeshPort_Save(filePath, mesh.DangerousGetHandle(), settings, InteropBridge.defaultInteropBridge);
+            GC.KeepAlive(mesh);
+            return saved;
         }
 
         /// <summary> Creates a heightmap mesh with simple triangularization. </summary>
