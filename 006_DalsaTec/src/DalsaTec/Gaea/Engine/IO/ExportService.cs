@@ -306,8 +306,8 @@ internal static class ExportService
                 ratio = Session.Terrain.Height;
                 break;
             case MeshScale.Kilometer:
-                scale = Session.Terrain.Width * 1000;
-                ratio = Session.Terrain.Height * 1000;
+                scale = Session.Terrain.Width / 1000;
+                ratio = Session.Terrain.Height / 1000;
                 break;
             default:
                 scale = 1f;
@@ -563,7 +563,7 @@ internal static class ExportService
                 scale = Session.Terrain.Width;
                 break;
             case MeshScale.Kilometer:
-                scale = Session.Terrain.Width * 1000;
+                scale = Session.Terrain.Width / 1000;
                 break;
             default:
                 scale = 1f;
@@ -670,7 +670,7 @@ internal static class ExportService
                 scale = Session.Terrain.Width;
                 break;
             case MeshScale.Kilometer:
-                scale = Session.Terrain.Width * 1000;
+                scale = Session.Terrain.Width / 1000;
                 break;
             default:
                 scale = 1f;
