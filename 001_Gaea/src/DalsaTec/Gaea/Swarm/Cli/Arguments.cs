@@ -6,6 +6,7 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using Ookii.CommandLine;
+using Ookii.CommandLine.Conversion;
 
 namespace DalsaTec.Gaea.Swarm.Cli;
 
@@ -37,16 +38,17 @@ public partial class Arguments
     /// null default, the property stays null when no pair is given.
     /// </summary>
     [CommandLineArgument(IsShort = true, DefaultValue = null, IncludeDefaultInUsageHelp = true)]
+    [KeyValueSeparator(":")]
     [Description("Repeat key:value pairs to assign variables.")]
     public Dictionary<string, string> V { get; set; }
 
     /// <summary>
-    /// MultiValueSeparator with no value splits one occurrence at commas, so "1,2,3" yields three
+    /// MultiValueSeparator with a comma splits one occurrence at commas, so "1,2,3" yields three
     /// elements. The array is null when the option is absent.
     /// </summary>
     [CommandLineArgument(DefaultValue = null)]
     [Description("Comma-separated values ordered by variable name.")]
-    [MultiValueSeparator]
+    [MultiValueSeparator(",")]
     public string[] Va { get; set; }
 
     [CommandLineArgument(IsShort = false,DefaultValue = 0)]
