@@ -206,4 +206,23 @@ public class EngineJobsTests
         pool.Return(pool.Rent(100));
         Assert.True(Task.Run(pool.Stop).Wait(TimeSpan.FromSeconds(30)), "Stop did not return");
     }
+
+    [Fact]
+    public void AHalfFloatRawFileReadsBack()
+    {
+        // As the heightmap import reads a half-float raw file: Half is a struct but not a primitive.
+        var path = Path.GetTempFileName();
+        RawFileIO.WriteArray(path, new[] { (Half)0.5f, (Half)1f });
+        Assert.Equal(new[] { (Half)0.5f, (Half)1f }, RawFileIO.ReadArray<Half>(path));
+    }
+
+    [Fact]
+    public void TheSummedAreaBlurStaysInsideTheMapAndEachPassBlursFurther()
+    {
+        var radius = Enumerable.Repeat(1f, 64).ToArray();
+        Assert.All(new SummedAreaBlur().ApplyDirectionalBlur(Enumerable.Repeat(1f, 64).ToArray(), radius, 8), v => Assert.Equal(1f, v, 0.001f));
+        var spot = new float[64];
+        spot[27] = 1f;
+        Assert.NotEqual(new SummedAreaBlur().ApplyIterativeBlur(spot, radius, 8, 1f, 1), new SummedAreaBlur().ApplyIterativeBlur(spot, radius, 8, 1f, 2));
+    }
 }
