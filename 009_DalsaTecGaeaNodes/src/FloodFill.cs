@@ -254,13 +254,13 @@ namespace DalsaTec.Gaea.Nodes
                         Commit(nameof(Out), results.Out, null);
                         break;
                     }
-                // In this branch the constraint comes from Ins[3] through a null-conditional call,
-                // so a null entry gives a null constrainMap.
+                // As in the Color branch, the constraint comes from Ins[1] and stays null while
+                // that port is unconnected.
                 case FloodFillType.Solid:
                     {
 
                         // 1. Ins 
-                        Map constrainMap = Ins[3]?.GetMap();
+                        Map constrainMap = Ins[1].IsConnected ? Ins[1].GetMap() : null;
 
                         // 2. Call Function 
                         var mp = new SolidFloodFillParameters()
