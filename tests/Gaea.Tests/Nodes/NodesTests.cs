@@ -1,10 +1,12 @@
 // Node library (009): the programs register Gaea.Nodes with the engine, and a node turns its input into an
 // output map, or stops where a hidden table, a missing native kernel or the licence stops it.
+using System.Numerics;
 using System.Resources;
 using DalsaTec.Gaea;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes;
+using DalsaTec.Gaea.Nodes.Core.ShapeCore;
 using Xunit;
 
 namespace Gaea.Tests.Nodes;
@@ -53,5 +55,34 @@ public class NodesTests
         Assert.Equal(name, node.Name);
         var stop = Record.Exception(node.Build);
         Assert.StartsWith("NumericConstants:", Assert.IsType<MissingManifestResourceException>(stop?.GetBaseException()).Message);
+    }
+
+    // With two points a Bezier spline still bends along its handles, as its derivative does.
+    [Fact]
+    public void ABezierSplineOfTwoPointsFollowsItsHandles()
+    {
+        var spline = new Spline2D { Interpolation = SplineInterpolation.Bezier };
+        spline.Add(new SplinePoint(Vector2.Zero) { OutHandle = Vector2.UnitY, TangentMode = SplineTangentMode.Free });
+        spline.Add(new SplinePoint(Vector2.UnitX) { InHandle = Vector2.UnitY, TangentMode = SplineTangentMode.Free });
+        Assert.Equal(0.75f, spline.EvaluateSegment(0, 0.5f).Y, 4);
+    }
+
+    // The settings panel builds a node's tables, then the node shows and enables the settings its
+    // build reads.
+    [Fact]
+    public void TheSettingsPanelShowsAndEnablesTheSettingsABuildReads()
+    {
+        static T Panel<T>(T node) where T : Node { node.CreateVisibilityTable(); node.UpdateUI(); return node; }
+        var erosion = Panel(new ColorErosion { Diffusion = 0.5f });
+        Assert.True(erosion.EnableTable["Diffusion"]);
+        Assert.False(erosion.EnableTable["LaminarFlow"]);
+        var warp = Panel(new DirectionalWarp());
+        Assert.True(warp.VisibilityTable["Direction"]);
+        Assert.False(warp.VisibilityTable["Seed"]);
+        var merge = Panel(new Combine { Mechanism = BlendMechanism.Extend });
+        Assert.True(merge.VisibilityTable["Extend"]);
+        Assert.False(merge.VisibilityTable["Threshold"]);
+        Assert.True(Panel(new Distance { Method = DistanceMode.Precise }).VisibilityTable["Falloff"]);
+        Assert.True(Panel(new FractalTerraces()).VisibilityTable["Seed"]);
     }
 }
