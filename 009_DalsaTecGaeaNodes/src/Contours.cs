@@ -26,6 +26,7 @@ public class Contours : Node
     {
         Name = "Contours";
         Ports.Add(new Port("Input", PortType.Mask));
+        Ports.Add(new Port("Sub", PortType.Out));
     }
 
     [Parameter(36, 8, 256)]
