@@ -85,10 +85,11 @@ namespace DalsaTec.Gaea.Nodes
             {
                 for (var j = 0; j < input.NumberOfChannels; j++)
                 {
-                    // Each call gets a fresh clone of the channel's current map, and the result
+                    // Each call warps the channel's current map, which is released once the result
                     // replaces maps[j] for the next pass.
+                    Map previous = maps[j];
                     maps[j] = Warps.FractalWarp(
-                        maps[j].Copy(),
+                        previous,
                         1.4f,
                         0.2f + 0.82f * Size,
                         true,
@@ -102,6 +103,7 @@ namespace DalsaTec.Gaea.Nodes
                         IterativeWarpMode.Linear,
                         EdgeBehaviour.Wrap,
                         Seed + j + i);
+                    previous.Dispose();
                 }
             }
 
