@@ -345,7 +345,9 @@ public class Erosion2 : Node
             // The output is copied before the multiply, and the copy is disposed once it has been
             // applied.
             directionalPrecipitationMap = lighting.Output.Copy();
-            altitudeSlope *= directionalPrecipitationMap;
+            var product = altitudeSlope * directionalPrecipitationMap;
+            altitudeSlope.Dispose();
+            altitudeSlope = product;
             directionalPrecipitationMap.Dispose();
         }
 
