@@ -75,7 +75,6 @@ internal static class MapFileIO
         // so loading changes shared state.
         if (metaDictionary.Min != 0f || metaDictionary.Max != 1f)
         {
-            MapExtensions.GetValueRange(map, out var min, out var max);
             BuildOrchestrator.PreviewSize = new DalsaTec.Gaea.Engine.Fx.Float2(metaDictionary.Min, metaDictionary.Max);
             map = MapExtensions.RemapValueRange(map, metaDictionary.Max, metaDictionary.Min, 1f, 0f);
         }

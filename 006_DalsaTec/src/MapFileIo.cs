@@ -79,7 +79,6 @@ internal static class MapFileIo
 
         if (metadata.Min != 0f || metadata.Max != 1f)
         {
-            MapFlip.GetExtents(map, out var max, out var min);
             BuildOrchestrator.BucketScale = new Float2(metadata.Min, metadata.Max);
             map = MapFlip.Remap(map, metadata.Max, metadata.Min, 1f, 0f);
         }

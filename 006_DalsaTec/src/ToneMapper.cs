@@ -29,7 +29,7 @@ internal static class ToneMapper
     ratio.Z = MathF.Tanh(tc.Z);
     // Divides the curve by its input to get a per-channel gain that keeps hue; a zero channel in
     // tc takes tanh(x)/x's limit, one.
-    ratio = new Vector3(tc.X != 0f ? ratio.X / tc.X : 1f, tc.Y != 0f ? ratio.Y / tc.Y : 1f, tc.Z != 0f ? ratio.Z / tc.Z : 1f);
+    ratio = ToneMapping.DivideOrDefault(ratio, tc, 1f);
 
     color *= ratio;
     return color;
@@ -48,7 +48,7 @@ internal static class ToneMapper
     Vector3 denominator = (tc * (ResourceArrays.GetSingle(127) * tc + new Vector3(ResourceArrays.GetSingle(128)))) + new Vector3(ResourceArrays.GetSingle(129));
     Vector3 ratio = numerator / denominator;
     // Turns the rational curve into a gain on the original colour; tc of zero gives a gain of zero.
-    ratio = new Vector3(tc.X != 0f ? ratio.X / tc.X : 0f, tc.Y != 0f ? ratio.Y / tc.Y : 0f, tc.Z != 0f ? ratio.Z / tc.Z : 0f);
+    ratio = ToneMapping.DivideOrDefault(ratio, tc, 0f);
 
     color *= ratio;
     return color;

@@ -224,7 +224,7 @@ static class ToneMapping
 		return color;
 	}
 
-	private static Vector3 DivideOrDefault(Vector3 value, Vector3 divisor, float fallback)
+	internal static Vector3 DivideOrDefault(Vector3 value, Vector3 divisor, float fallback)
 	{
 		return new Vector3(
 			divisor.X != 0.0f ? value.X / divisor.X : fallback,

@@ -275,7 +275,7 @@ public class Cartography : Node
         {
             var source = gradient;
             gradient = gradient.Copy().Brightness(LandBias);
-            if (!ReferenceEquals(source, hillshade) && !ReferenceEquals(source, largeContours) && !ReferenceEquals(source, allContours))
+            if (!ReferenceEquals(source, hillshade))
                 source.Dispose();
         }
 
@@ -348,8 +348,7 @@ public class Cartography : Node
         impact?.Dispose();
         map?.Dispose();
         gradientMap?.Dispose();
-        if (!ReferenceEquals(gradient, hillshade) && !ReferenceEquals(gradient, largeContours) && !ReferenceEquals(gradient, allContours))
-            gradient.Dispose();
+        gradient.Dispose();
         hillshade.Dispose();
         // The output switches to colour because the combined result is an RGB map, not a mask.
         RenderAsColor(true);

@@ -448,14 +448,11 @@ internal class RockScatter
     {
         private T0[] values;
 
-        private int mask;
-
         private int index;
 
         internal PresampledRandom(int seed, int count, Func<XorShift64Star, T0> generator)
         {
             var X = new XorShift64Star(seed);
-            this.mask = count - 1;
             this.values = new T0[count];
             for (var Y = 0; Y < count; Y += 1)
             {

@@ -853,7 +853,7 @@ namespace DalsaTec.Gaea.Engine
         internal int NextInt(int N)
         {
             // NextFloat has only 256 levels, so N above 256 cannot reach every value.
-            return (int)(NextFloat() * (byte.MaxValue / (byte.MaxValue + 1f)) * N);
+            return NextInt(0, N);
         }
 
         internal int NextInt(int lowerBound, int upperBound)

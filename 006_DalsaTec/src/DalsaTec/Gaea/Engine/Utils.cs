@@ -195,8 +195,7 @@ namespace DalsaTec.Gaea.Engine
         internal static double WrapAngle(double angle)
         {
             // Brings an angle of magnitude π or more back by using the remainder against 2π.
-            if (angle >= Math.PI) return Math.IEEERemainder(angle, 2 * Math.PI);
-            if (angle <= -Math.PI) return Math.IEEERemainder(angle, 2 * Math.PI);
+            if (angle >= Math.PI || angle <= -Math.PI) return Math.IEEERemainder(angle, 2 * Math.PI);
             return angle;
         }
 

@@ -159,10 +159,6 @@ namespace Gaea.Layers.Primitives
                 
                 if (!File.Exists(outputFile) || layerHash != BM(true) || FilesChanged())
                 {
-                    // Re-scanned because the folder may have gained or lost tiles since the last
-                    // scan.
-                    files = FindTileFiles(inFile);
-                    
                     List<float[]> iData = LoadTiles();
                     
                     if (iData == null)
