@@ -440,7 +440,7 @@ public class Parametric : Node
         }
     }
 
-    [Parameter(false, 0f, 1f)]
+    [Parameter(true, 0f, 1f)]
     public bool Clamp
     {
         get
@@ -533,9 +533,9 @@ public class Parametric : Node
         // This is a superset of isShape that adds Polygon, Ring and CraterRim; all of them expose
         // Height and Falloff.
         bool isProfiled = isPolygon || isShape || Mode == ParametricMode.Ring || Mode == ParametricMode.CraterRim;
-        base.VisibilityTable["Mode"] = isProfiled;
+        base.VisibilityTable["Mode"] = true;
         base.VisibilityTable["Profile"] = isShape;
-        base.VisibilityTable["Shape"] = Shape == ParametricShape.StarPolygon && isPolygon;
+        base.VisibilityTable["Shape"] = isPolygon;
         base.VisibilityTable["Sides"] = Shape == ParametricShape.Polygon && isPolygon;
         base.VisibilityTable["Squareness"] = Shape == ParametricShape.SuperEllipse && isPolygon;
         base.VisibilityTable["StarPoints"] = Shape == ParametricShape.StarPolygon && isPolygon;
