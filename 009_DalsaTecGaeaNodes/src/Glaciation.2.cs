@@ -543,7 +543,7 @@ namespace DalsaTec.Gaea.Nodes
 			num5 = Math.Min(num5, resolution);
 			// Resizing is only done when the grid is really smaller, which avoids a needless
 			// resample at full size.
-			bool flag = num < oa.edr(2) && num5 < resolution;
+			bool flag = num5 < resolution;
 			Map source = (flag ? Transformer.Resize(map, num5.__n902674e8fbccfbccb2709864(), (Transformer.ResizeMethod)oa.edr(1)) : map);
 			Map map2 = Simulations.CreateFlowMap(num5, num5, flow_simulation_method, source, noise_factor, oa.edr(0) != 0).__ncfbc42d17fe8f83b51a5c9b4();
 			if (flag)
