@@ -557,10 +557,10 @@ public class Glaciation : Node
 			_ => x, 
 		};
 		num4 = Math.Min(num4, x);
-		// Resampling happens only for Quality 0 or 1 when the working size is below the width. At
+		// Resampling happens only for Quality 0, 1 or 2 when the working size is below the width. At
 		// 512 wide with Quality 1, the terrain is shrunk to 32, the flow map is built at 32, and
 		// it is scaled back to 512 with nearest-neighbour sampling.
-		bool flag = num < 2 && num4 < x;
+		bool flag = num < 3 && num4 < x;
 		Map map2 = (flag ? Transformer.Resize(map, (Resolution)num4, Transformer.ResizeMethod.NearestNeighbor) : map);
 		Map map3 = Simulations.CreateFlowMap(num4, num4, dir, in map2, impact, false).Save();
 		if (flag)
