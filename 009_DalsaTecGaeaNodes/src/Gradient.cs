@@ -124,9 +124,9 @@ namespace DalsaTec.Gaea.Nodes
 
         internal override void UpdateUI()
         {
-            // Only Pyramid, Cone and Radial use a centre point, so X, Y and the gizmo are shown
+            // Only Pyramid, Cone, Radial and Hemisphere use a centre point, so X, Y and the gizmo are shown
             // for those types alone.
-            bool radialBased = (Type == GradientType.Pyramid || Type == GradientType.Cone || Type == GradientType.Radial) ? true : false;
+            bool radialBased = (Type == GradientType.Pyramid || Type == GradientType.Cone || Type == GradientType.Radial || Type == GradientType.Hemisphere) ? true : false;
             VisibilityTable["X"] = radialBased;
             VisibilityTable["Y"] = radialBased;
             VisibilityTable["Direction"] = Type == GradientType.Linear;
