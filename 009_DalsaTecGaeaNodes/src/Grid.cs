@@ -40,13 +40,9 @@ public class Grid : Node
     internal override void Build()
     {
         RenderAsMask(true);
-        // The grid count is fixed at 1. LineIntensity and SubIntensity set the brightness of the
+        // Subdivision sets how each cell is divided. LineIntensity and SubIntensity set the brightness of the
         // main lines and the sub lines.
-        var grid = Cartographer.Grid(context.Resolution, 1, LineIntensity, SubIntensity, LineThickness);
-        // A Subdivision of 1 leaves the grid unchanged. Larger values pass it through DownSample
-        // with that factor.
-        if (Subdivision > 1)
-            grid = grid.DownSample(Subdivision, 1);
+        var grid = Cartographer.Grid(context.Resolution, Subdivision, LineIntensity, SubIntensity, LineThickness);
         Commit(grid, true, true);
     }
 }
