@@ -98,9 +98,8 @@ public class Lake : Node
         // The 2D gizmo is not flipped, so hit.Y 768 gives Y 0.5, unlike GizmoHit.
         this.X          = (hit.X - 512) / 512;
         this.Y          = (hit.Y - 512) / 512;
-        // Convert.ToSByte rounds scale to the nearest integer, so a scale of 0.4 sets WaterLevel
-        // to 0 and 0.6 sets it to 1; a scale outside -128..127 throws.
-        this.WaterLevel = Convert.ToSByte(scale);
+        // The scale is stored as is, so a scale of 0.4 sets WaterLevel to 0.4.
+        this.WaterLevel = scale;
     }
 
     internal override Vector3 GetGizmoPosition()
