@@ -141,7 +141,7 @@ namespace DalsaTec.Gaea.Nodes {
         }
 
         internal override Vector2 GizmoRotateScale() {
-            return new Vector2(0f, WaterFloor);
+            return new Vector2(0f, WaterLevel);
         }
 
         #endregion
@@ -228,8 +228,8 @@ namespace DalsaTec.Gaea.Nodes {
             // This path has no separate ocean mask, so Ocean gets an empty map while the filled
             // result goes to the main output.
             Commit("Ocean", MapFactory.CreateEmpty(true));
-            Commit("River", flow);
-            Commit("Flow", rivers, RenderIntent.Preview);
+            Commit("River", rivers);
+            Commit("Flow", flow, RenderIntent.Preview);
         }
         #endregion
     }
