@@ -197,7 +197,7 @@ namespace DalsaTec.Gaea.Nodes
 
         internal override void Build()
         {
-            Map map = this.In.GetSourceMap().Copy();
+            Map map = this.In.GetSourceMap()?.Copy();
             if (map == null)
             {
                 return;
