@@ -51,7 +51,7 @@ namespace DalsaTec.Gaea.Nodes
             }
         }
 
-        private int complexity = 3;
+        private int complexity = 2;
 
         ///<summary>
         ///How many different paths the lightning will create
