@@ -194,6 +194,7 @@ namespace DalsaTec.Gaea.Nodes
             catch (Exception)
             {
                LoopInProgress = false;
+               throw;
             }
             finally
             {
