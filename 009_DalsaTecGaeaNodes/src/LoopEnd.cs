@@ -264,9 +264,10 @@ public class LoopEnd:Node
             catch (Exception)
             {
                 // Any exception from a pass ends the loop here, including the cancellation
-                // exceptions thrown above; finally then clears the flag and caches the LoopBegin
-                // result.
+                // exceptions thrown above, and is passed on; finally then clears the flag and
+                // caches the LoopBegin result.
                 this.LoopInProgress = (bool)false;
+                throw;
             }
             finally
             {
@@ -275,8 +276,7 @@ public class LoopEnd:Node
             }
         }
 
-        // A cancellation caught above leaves the token set, so it is raised again here instead of
-        // being lost.
+        // A cancellation requested after the last pass, or with no LoopBegin, is raised here.
         if (Global.TokenSource.IsCancellationRequested)
         {
             this.LoopInProgress = (bool)false;
