@@ -367,7 +367,7 @@ public class Macro:Node
                 node.Tree();
             }
             // set inputs
-            foreach (Node node in outputMaps)
+            foreach (Node node in inputMaps)
             {
                 if (inputs.ContainsKey(node.Name))
                 {
@@ -379,7 +379,7 @@ public class Macro:Node
             }
             // execute
             Dictionary<string, Map> outputs = new Dictionary<string, Map>();
-            foreach (Node node in inputMaps)
+            foreach (Node node in outputMaps)
             {
                 // Runs the tree for this MacroPort and then reads the map it cached under
                 // MacroMapExecuted; a copy is returned so that the eviction below does not affect
@@ -389,7 +389,7 @@ public class Macro:Node
                 outputs.Add(node.Name, cache.Data.Copy());
             }
             // clear cache of outputs
-            foreach (Node node in inputMaps)
+            foreach (Node node in outputMaps)
             {
                 // Removes the temporary results so they are not reused by the next run.
                 this.Preferences.AssetProvider.CurrentTerrain.EvictCacheResult(node.Id);
