@@ -114,9 +114,8 @@ public class MacroPort : Node
     /// </summary>
     internal override void UpdateUI()
     {
-        // The "In" port is only shown when IsOptional is true. For a required port it is hidden,
-        // but CheckValidity still reports it as not connected.
-        VisibilityTable["In"] = IsOptional;
+        // The Fallback choice is only shown when IsOptional is true; the "In" port is never hidden.
+        VisibilityTable["Fallback"] = IsOptional;
     }
 
     /// <summary>
