@@ -162,15 +162,15 @@ namespace DalsaTec.Gaea.Nodes
         // Converter for intent types.
         internal static DisplayIntent ToDisplayIntent(RenderIntent intent)
         {
-            // Colorize maps to Color, while Color maps back to Heightfield, so
-            // ToDisplayIntent(ToRenderIntent(Color)) yields Heightfield. Any render intent not
+            // Colorize and Color both map to Color, so
+            // ToDisplayIntent(ToRenderIntent(Color)) yields Color. Any render intent not
             // listed throws ArgumentOutOfRangeException instead of defaulting.
             return intent switch
             {
                 RenderIntent.Heightfield => DisplayIntent.Heightfield,
                 RenderIntent.BlackWhite => DisplayIntent.Mask,
                 RenderIntent.Colorize => DisplayIntent.Color,
-                RenderIntent.Color => DisplayIntent.Heightfield,
+                RenderIntent.Color => DisplayIntent.Color,
                 _ => throw new ArgumentOutOfRangeException(nameof(intent), intent, null)
             };
         }
