@@ -49,7 +49,7 @@ public class Match : Node
 			map2.CalculateMinMax(out var min2, out var max2);
 			// Example: with an input range of 0-10 and a reference range of 100-200, a value of 5
 			// becomes 5 × 100 / 10 + 100 = 150.
-			Map extra = (map - min) * (max2 - min2) / (max - min) + min2;
+			Map extra = (max > min) ? (map - min) * (max2 - min2) / (max - min) + min2 : map - min + min2;
 			Commit(extra);
 		}
 		else
