@@ -575,7 +575,14 @@ namespace DalsaTec.Gaea.Nodes
 				{
 					// Halving only happens between levels, so the last level is not shrunk past
 					// what gets exported.
-					levelVertices = Math.Max(2, (levelVertices + 1) / 2);
+					int nextLevelVertices = Math.Max(2, (levelVertices + 1) / 2);
+
+					if (nextLevelVertices >= levelVertices)
+					{
+						throw new InvalidOperationException("The next LOD does not reduce detail.");
+					}
+
+					levelVertices = nextLevelVertices;
 				}
 			}
 
