@@ -566,7 +566,8 @@ public class Mesher : Node
             throw new ArgumentOutOfRangeException(Bridge.es9(257, 308), Bridge.es9(275, 338));
         // An empty directory part, as when the filename has no folder, is replaced by a fixed
         // fallback path.
-        Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? Bridge.yqj(28) : directory);
+        if (string.IsNullOrEmpty(directory)) directory = Bridge.yqj(28);
+        Directory.CreateDirectory(directory);
 
         // This first pass checks every level before anything is written, so a level that fails
         // midway cannot leave earlier levels already exported.
@@ -589,7 +590,9 @@ public class Mesher : Node
             }
             if (level + 1 < levelCount)
             {
-                levelSide = Math.Max(2, (levelSide + 1) / 2);
+                var nextSide = Math.Max(2, (levelSide + 1) / 2);
+                if (nextSide >= levelSide) throw new InvalidOperationException(Bridge.mS3(102, 98, 242, true));
+                levelSide = nextSide;
             }
         }
 
