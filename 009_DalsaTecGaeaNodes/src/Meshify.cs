@@ -80,7 +80,7 @@ public class Meshify : Node
             MeshRasterizer.RasterizePointCloud(new MeshRasterizer.Parameters { Resolution = resolution }, points, ref outputs, controlMap);
             // The height result goes to the default output and the normal result to a named port.
             Commit(outputs.Height, true, true);
-            Commit("normalOut", outputs.Normal);
+            Commit("heightOut", outputs.Normal);
             if (controlMap != null)
                 Commit("normalOutScale", controlMap, RenderIntent.Color);
         }
@@ -117,9 +117,9 @@ public class Meshify : Node
                 float h = input[x, yPlus];
                 float i = input[xPlus, yPlus];
 
-                // Discrete Laplacian with weights 1/16 for diagonals and 1/8 for edges, so a flat
-                // or linear patch scores near zero and a value of 1 beside zeros scores 1.
-                float curvature = MathF.Abs(e - (a + c + g + i) * 0.0625f - (b + d + f + h) * 0.125f);
+                // Discrete Laplacian with weights 1/16 for diagonals and 1/8 for edges, normalised to
+                // sum to one, so a flat or linear patch scores near zero and a value of 1 beside zeros scores 1.
+                float curvature = MathF.Abs(e - ((a + c + g + i) * 0.0625f + (b + d + f + h) * 0.125f) / 0.75f);
 
                 float sa = slope[xMinus, yMinus];
                 float sb = slope[x, yMinus];
@@ -294,8 +294,8 @@ public class Meshify : Node
                     points[currentPointIndex++] =
                         new Vector3(finalX + 0.5f, finalY + 0.5f, heightmap[finalX, finalY]);
                 
-                // Give the grid point location a very high weight in the probability map
-                probability[finalX, finalY] = 10000;
+                // Give the grid point location zero weight in the probability map so it is not sampled again
+                probability[finalX, finalY] = 0;
             }
         }
 
