@@ -201,7 +201,7 @@ internal static class Migrated
 
     internal static Map OrigamiProcess(Map map, int Seed, float Amount = 0.25f)
     {
-        MagickImage magickImage = map.ToMagickImage();
+        using MagickImage magickImage = map.ToMagickImage();
         // This sets ImageMagick's global random seed, so Spread gives repeatable results for a
         // given Seed.
         ImageMagick.MagickNET.SetRandomSeed((ulong)Seed);
@@ -308,7 +308,7 @@ internal static class Migrated
 
         if (AutolevelInput)
         {
-            heightmap.Normalize();
+            heightmap = heightmap.Copy().Normalize();
         }
 
         if (Bias != 0f)
