@@ -124,23 +124,22 @@ namespace DalsaTec.Gaea.Nodes
             _portCount = 2;
 
             // Layers are looked up by port name "Layer {Index + 1}", so Index picks the ports a
-            // layer reads. No layer here has Index 4, so ports numbered 5 are never read, and
-            // Layer15's Index 15 maps to "Layer 16".
+            // layer reads: Layer1 reads "Layer 1" and Layer15 reads "Layer 15".
             _layer1 = new BlendLayer { Index = 0, Order = 0, Range = new(107, 5) };
             _layer2 = new BlendLayer { Index = 1, Order = 1, Range = new(83, 5) };
             _layer3 = new BlendLayer { Index = 2, Order = 2, Range = new(106, 5) };
             _layer4 = new BlendLayer { Index = 3, Order = 3, Range = new(72, 5) };
-            _layer5 = new BlendLayer { Index = 5, Order = 5, Range = new(69, 5) };
-            _layer6 = new BlendLayer { Index = 6, Order = 6, Range = new(114, 5) };
-            _layer7 = new BlendLayer { Index = 7, Order = 7, Range = new(114, 5) };
-            _layer8 = new BlendLayer { Index = 8, Order = 8, Range = new(114, 5) };
-            _layer9 = new BlendLayer { Index = 9, Order = 9, Range = new(114, 5) };
-            _layer10 = new BlendLayer { Index = 10, Order = 10, Range = new(114, 5) };
-            _layer11 = new BlendLayer { Index = 11, Order = 11, Range = new(114, 5) };
-            _layer12 = new BlendLayer { Index = 12, Order = 12, Range = new(114, 5) };
-            _layer13 = new BlendLayer { Index = 13, Order = 13, Range = new(114, 5) };
-            _layer14 = new BlendLayer { Index = 14, Order = 14, Range = new(114, 5) };
-            _layer15 = new BlendLayer { Index = 15, Order = 15, Range = new(114, 5) };
+            _layer5 = new BlendLayer { Index = 4, Order = 5, Range = new(69, 5) };
+            _layer6 = new BlendLayer { Index = 5, Order = 6, Range = new(114, 5) };
+            _layer7 = new BlendLayer { Index = 6, Order = 7, Range = new(114, 5) };
+            _layer8 = new BlendLayer { Index = 7, Order = 8, Range = new(114, 5) };
+            _layer9 = new BlendLayer { Index = 8, Order = 9, Range = new(114, 5) };
+            _layer10 = new BlendLayer { Index = 9, Order = 10, Range = new(114, 5) };
+            _layer11 = new BlendLayer { Index = 10, Order = 11, Range = new(114, 5) };
+            _layer12 = new BlendLayer { Index = 11, Order = 12, Range = new(114, 5) };
+            _layer13 = new BlendLayer { Index = 12, Order = 13, Range = new(114, 5) };
+            _layer14 = new BlendLayer { Index = 13, Order = 14, Range = new(114, 5) };
+            _layer15 = new BlendLayer { Index = 14, Order = 15, Range = new(114, 5) };
 
             Name = "Mixer";
 
@@ -241,7 +240,7 @@ namespace DalsaTec.Gaea.Nodes
                 Reference = this.GetPort("Reference");
             }
 
-            if (Reference == null || !Reference.IsConnected)
+            if (Reference != null && Reference.IsConnected)
             {
                 if (Reference?.Connection?.TargetNodeId() > 0)
                 {
