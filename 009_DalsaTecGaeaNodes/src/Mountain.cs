@@ -240,7 +240,7 @@ namespace DalsaTec.Gaea.Nodes
 		    var peaks = Mode == Mountain3Mode.Peaks;
 		    var imposing = Mode == Mountain3Mode.Imposing;
 		    base.VisibilityTable["Y"] = imposing;
-		    base.VisibilityTable["LocationCorner"] = imposing;
+		    base.VisibilityTable["Location"] = imposing;
 		    base.VisibilityTable["UpliftRemants"] = imposing;
 		    base.VisibilityTable["Deposits"] = imposing;
 		    base.VisibilityTable["Bulk"] = standard;
@@ -248,8 +248,8 @@ namespace DalsaTec.Gaea.Nodes
 		    base.VisibilityTable["Scale"] = standard;
 		    base.VisibilityTable["Style"] = expansive;
 		    base.VisibilityTable["BalanceSlope"] = expansive;
-		    base.VisibilityTable["Height"] = expansive || classic;
-		    base.VisibilityTable["Downcutting"] = standard || imposing || gentle || peaks;
+		    base.VisibilityTable["Height"] = classic || gentle || peaks || imposing;
+		    base.VisibilityTable["Downcutting"] = standard || imposing || gentle || peaks || expansive;
 		    base.VisibilityTable["StrataThickness"] = Strata;
 		    base.VisibilityTable["Direction"] = Strata;
 		    base.VisibilityTable["Intensity"] = Strata;
