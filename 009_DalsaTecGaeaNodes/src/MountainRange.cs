@@ -181,8 +181,8 @@ namespace DalsaTec.Gaea.Nodes
         internal override void UpdateUI()
         {
             bool iseroded = Type == MountainRangeType.New;
-            VisibilityTable[_("Style")] = iseroded;
-            VisibilityTable[_("Bulk")] = iseroded;
+            VisibilityTable[_("Style")] = !iseroded;
+            VisibilityTable[_("Bulk")] = !iseroded;
             VisibilityTable[_("Stretch")] = iseroded;
             VisibilityTable[_("Scale")] = !iseroded;
             VisibilityTable[_("Sharpness")] = !iseroded;
@@ -203,7 +203,10 @@ namespace DalsaTec.Gaea.Nodes
 
                 // Shrinking to 512 (256 * 2) before the first erosion keeps that heavy pass cheap;
                 // the result is scaled back up afterwards.
+                Map mfebase = mfe;
                 mfe = Transformer.Resize(mfe, 256 * 2, ResizeMethod.MidPoint);
+                if (!ReferenceEquals(mfebase, mfe))
+                    mfebase.Dispose();
                 // PE returns several maps; only the first is kept.
                 Map[] mfes = Erosions.PE(mfe, null, 100, 4, 0, 0.5f, 1f, 0.001f, 0, 0.025f, 0, 0.25f, 1f, 1f, 0.6f, Seed, 0, 0, false);
                 // The kept map is copied before DisposeAll, because disposing the array would
@@ -212,7 +215,10 @@ namespace DalsaTec.Gaea.Nodes
                 mfes.DisposeAll();
                 // Scaling back to context.Resolution puts the final map on the output resolution,
                 // so the second erosion works at full detail.
+                Map mfecopy = mfe;
                 mfe = Transformer.Resize(mfe, context.Resolution, ResizeMethod.BSpline);
+                if (!ReferenceEquals(mfecopy, mfe))
+                    mfecopy.Dispose();
 
                 // This finer pass uses Seed + 4 so its randomness differs from the first pass
                 // while staying reproducible from the same Seed.
