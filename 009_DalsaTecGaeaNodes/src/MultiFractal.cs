@@ -443,8 +443,8 @@ public class MultiFractal : Node
 		// Displacement and AnisotropicAreaWarp are the perturb modes that expose the shared warp
 		// controls.
 		bool flag = this.Perturb == Perturb.Displacement || this.Perturb == Perturb.AnisotropicAreaWarp;
-		base.VisibilityTable["Scale"] = flag;
-		base.VisibilityTable["Size"] = flag;
+		base.VisibilityTable["Scale"] = true;
+		base.VisibilityTable["Size"] = true;
 		base.VisibilityTable["Strength"] = flag;
 		base.VisibilityTable["RelativeAnisotropy"] = flag;
 		// The relative warp size is shown only for the AnisotropicAreaWarp mode.
