@@ -105,6 +105,7 @@ namespace DalsaTec.Gaea.Nodes
                 for (int i = 0; i < allNodes.Length; i++)
                 {
                     var targetNode = allNodes[i];
+                    if (targetNode.Name != node) continue;
                     if (targetNode.ContainsNameTaggedPort(port) is null) continue;
 
                     var data = Project.GetUserInterfaceData(targetNode.Id, port)?.Data;
