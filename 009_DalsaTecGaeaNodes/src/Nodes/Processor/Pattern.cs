@@ -85,7 +85,7 @@ public class Pattern : Node
 
         VisibilityTable["Size"] = isScalarPattern;
         VisibilityTable["Steps"] = isScalarPattern;
-        VisibilityTable["Direction"] = !isScalarPattern;
+        VisibilityTable["Direction"] = isScalarPattern;
 
         VisibilityTable["Spacing"] =
             (isScalarPattern ? false : Type != PatternType.Grid);
