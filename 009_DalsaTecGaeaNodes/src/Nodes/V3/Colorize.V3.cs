@@ -253,8 +253,8 @@ public class Colorize : Node, IParameterLayoutProvider
         VisibilityTable[nameof(Chaos)] = usingStyle;
 
         var usingQuickMask = Mask == MaskMode.Quick;
-        VisibilityTable[nameof(MaskModification)] = usingQuickMask == false;
-        VisibilityTable[nameof(HeightRange)] = usingQuickMask == false;
+        VisibilityTable[nameof(MaskModification)] = usingQuickMask;
+        VisibilityTable[nameof(HeightRange)] = usingQuickMask;
         VisibilityTable[nameof(In)] = usingQuickMask;
 
         // Makes sure a palette is chosen before the editor shows it, and removes the Image flag
@@ -316,7 +316,7 @@ public class Colorize : Node, IParameterLayoutProvider
         // Zero stands for no stored pick, so a random mark color is drawn and then reused on later
         // builds once it is nonzero.
         if (usingCustomColor && CustomColor == 0)
-            CustomColor = Random.Shared.Next(0, MarkColors.randoms.Length);
+            CustomColor = Random.Shared.Next(1, MarkColors.randoms.Length + 1);
 
         if (usingCustomColor == false && Mode == ColorMode.IndirectedGradient)
         {
@@ -662,7 +662,7 @@ public class Colorize : Node, IParameterLayoutProvider
         if (Style != ColorApplicationMode.Default)
         {
             Texture3D.Generate(new Texture3D.Parameters {
-                Size = Utils.Remap(Scale, 0.25f, 0.25f),
+                Size = Utils.Remap(Scale, 0.25f, 1f),
                 LayerCount = 256 / 6,
                 Deformation = Chaos,
                 Correlation = 1f - Chaos,
