@@ -403,11 +403,11 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             this.VisibilityTable["Brush"] = isSwatch;
             this.VisibilityTable["Char"] = isTint;
             this.VisibilityTable["Start"] = isTint;
-            this.VisibilityTable["End"] = isGradient;
+            this.VisibilityTable["End"] = isTint;
             this.VisibilityTable["Reverse"] = !isSwatch;
             this.VisibilityTable["CLUT"] = isSatMap;
             this.VisibilityTable["Library"] = isSatMap;
-            this.VisibilityTable["GradientData"] = isSatMap;
+            this.VisibilityTable["GradientData"] = isGradient;
             this.VisibilityTable["Scale"] = isGradient | isSatMap;
             this.VisibilityTable["Chaos"] = (isGradient | isSatMap) && this.Style != ColorApplicationMode.Default;
             this.VisibilityTable["Offset"] = (isGradient | isSatMap) && this.Style != ColorApplicationMode.Default;
@@ -468,7 +468,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                 return;
             // A CustomColor of zero means unassigned. The color lookup below uses CustomColor - 1.
             if (byId && this.CustomColor == 0)
-                this.CustomColor = Random.Shared.Next(0, MarkColors.randoms.Length);
+                this.CustomColor = Random.Shared.Next(1, MarkColors.randoms.Length + 1);
             if (!byId && this.Mode == ColorMode.SatMap)
             {
                 // This waits for the palette library to load before the CLUT id is checked,
