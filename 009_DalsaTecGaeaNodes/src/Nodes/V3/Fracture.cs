@@ -95,19 +95,19 @@ public class Fracture : Node
         // upstream map.
         var surface = In.GetMap()?.Copy();
 
-        // Mask passes a copy of the input and Invert passes its inverse; any other choice leaves
+        // Guided passes a copy of the input and Inverted passes its inverse; any other choice leaves
         // this guide null.
         Map? cavityControlMap = Shape switch
         {
-            FractureGuide.Mask => surface.Copy(),
-            FractureGuide.Invert => surface.Copy().Invert(),
+            FractureGuide.Guided => surface.Copy(),
+            FractureGuide.Inverted => surface.Copy().Invert(),
             _ => null
         };
 
         Map? voidControlMap = Space switch
         {
-            FractureGuide.Mask => surface.Copy(),
-            FractureGuide.Invert => surface.Copy().Invert(),
+            FractureGuide.Guided => surface.Copy(),
+            FractureGuide.Inverted => surface.Copy().Invert(),
             _ => null
         };
 
