@@ -35,7 +35,7 @@ public class Normals : Node
         Name = "Normals";
     }
 
-    [Parameter(Parameters.Curve3)]
+    [Parameter(Parameters.Enum)]
     public NormalMapType Type
     {
         get
