@@ -284,24 +284,24 @@ public class Obj : Node
         };
         if (!float.IsFinite(offset))
         {
-            throw new ArgumentOutOfRangeException("Height offset must be finite.");
+            throw new ArgumentOutOfRangeException(nameof(offset), "Height offset must be finite.");
         }
         if (solid && !float.IsFinite(base_))
         {
-            throw new ArgumentOutOfRangeException("Base elevation must be finite.");
+            throw new ArgumentOutOfRangeException(nameof(base_), "Base elevation must be finite.");
         }
         // A skirt needs a positive depth; zero or negative would give no or inverted side walls.
         // Base elevation only has to be finite.
         if (skirt && (!float.IsFinite(height) || height <= 0))
         {
-            throw new ArgumentOutOfRangeException("Skirt depth must be greater than zero.");
+            throw new ArgumentOutOfRangeException(nameof(height), "Skirt depth must be greater than zero.");
         }
         int requested = SplitToTiles ? TilesPerAxis : 1;
         // Each tile needs at least one cell along each axis, so tiles per axis must be below the
         // vertex count at LOD 0.
         if (requested < 1 || requested > VerticesPerSide - 1)
         {
-            throw new ArgumentOutOfRangeException("Tiles must be between one and one less than the vertices per side.");
+            throw new ArgumentOutOfRangeException(nameof(TilesPerAxis), "Tiles must be between one and one less than the vertices per side.");
         }
         // Work on a sanitized copy so the caller's map and the input port's data are never changed
         // by export preparation.
@@ -343,11 +343,11 @@ public class Obj : Node
         int cells = VerticesPerSide;
         if (cells is < 2 or > 16385)
         {
-            throw new ArgumentOutOfRangeException("Vertices per side must be from 2 to 16385.");
+            throw new ArgumentOutOfRangeException(nameof(VerticesPerSide), "Vertices per side must be from 2 to 16385.");
         }
         if (LOD is < 0 or > 8)
         {
-            throw new ArgumentOutOfRangeException("LOD levels must be from 0 to 8.");
+            throw new ArgumentOutOfRangeException(nameof(LOD), "LOD levels must be from 0 to 8.");
         }
         // An empty directory means the current folder, and CreateDirectory does not accept an
         // empty string.
@@ -365,7 +365,12 @@ public class Obj : Node
             }
             if (level + 1 < levels)
             {
-                tilesPerAxis = Math.Max(2, (tilesPerAxis + 1) / 2);
+                int nextCheck = Math.Max(2, (tilesPerAxis + 1) / 2);
+                if (nextCheck >= tilesPerAxis)
+                {
+                    throw new InvalidOperationException("Vertices per side stopped decimating.");
+                }
+                tilesPerAxis = nextCheck;
             }
         }
         for (int level = 0; level < levels; level++)
