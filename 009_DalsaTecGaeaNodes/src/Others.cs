@@ -103,15 +103,15 @@ internal static class Others
                     }
                 }
 
-                // Sorts the whole buffer, including entries that were not written for the current
-                // x when part of the window falls outside the map.
-                Array.Sort(neighborhood);
+                // Sorts only the entries written for the current x, since part of the window may
+                // fall outside the map.
+                Array.Sort(neighborhood, 0, index);
 
-                int middleIndex = neighborhood.Length / 2;
+                int middleIndex = index / 2;
                 // Averages the two values on either side of the middle instead of taking the
-                // middle itself, which softens the result slightly. The window always has an odd
-                // count of at least 1.
-                result[x, y] = (neighborhood[middleIndex - 1] + neighborhood[middleIndex + 1]) / 2f;
+                // middle itself, which softens the result slightly. The window always has a
+                // count of at least 1, and the neighbours are kept within the written entries.
+                result[x, y] = (neighborhood[Math.Max(middleIndex - 1, 0)] + neighborhood[Math.Min(middleIndex + 1, index - 1)]) / 2f;
             }
         });
 
@@ -129,6 +129,7 @@ internal static class Others
             for (int x = 0; x < width; x += 1)
             {
                 float averageHeight = 0f;
+                int count = 0;
                 for (int dy = -halfSize; dy <= halfSize; dy += 1)
                 {
                     for (int dx = -halfSize2; dx <= halfSize2; dx += 1)
@@ -139,13 +140,14 @@ internal static class Others
                         if (nx >= 0 && nx < width && ny >= 0 && ny < width)
                         {
                             averageHeight += heightfield[nx, ny];
+                            count += 1;
                         }
                     }
                 }
 
-                // The divisor is always the full window size, even where edge cells were skipped
-                // from the sum.
-                result[x, y] = averageHeight / ((halfSize * 2 + 1) * (halfSize2 * 2 + 1));
+                // The divisor is the number of cells actually summed, so edge cells that were
+                // skipped do not count.
+                result[x, y] = averageHeight / count;
             }
         });
 
@@ -214,8 +216,8 @@ internal static class Others
     internal static Map HardDenoise(Map m)
     {
         var stride = m.Resolution.X;
-        // Reads and writes both use the copy, so cells already changed in this pass affect their
-        // neighbours.
+        // Reads use the original map and writes use the copy, so cells changed in this pass do
+        // not affect their neighbours.
         var hx = m.Copy();
 
         // The one-cell border is never visited, so its heights are passed through unchanged.
@@ -223,10 +225,10 @@ internal static class Others
         {
             for (int x = 1; x < stride - 1; x++)
             {
-                float left = hx[x - 1, y], right = hx[x + 1, y];
-                float down = hx[x, y - 1], up = hx[x, y + 1];
+                float left = m[x - 1, y], right = m[x + 1, y];
+                float down = m[x, y - 1], up = m[x, y + 1];
 
-                float current = hx[x, y];
+                float current = m[x, y];
                 float noise = (left + right + down + up) * 0.19f;
                 if ((current > noise * 1.2f && left <= noise) ||
                     right <= noise ||
