@@ -161,7 +161,7 @@ public class Outcrops : Node
                     {
                         StatusUpdate($"Stamp {i + 1}/{variations}");
                         int stampSeed = seed + i;
-                        using var warped = Transform.Zoom(Morph.DistanceRT(cone,
+                        using var distance = Morph.DistanceRT(cone,
                             style: DistanceRTStyle.Subtract,
                             exponent: 2,
                             amount: 0.75f,
@@ -171,7 +171,8 @@ public class Outcrops : Node
                             sizeY: 0f,
                             useMap: false,
                             flip: false,
-                            seed: seed + i), 0.9f);
+                            seed: seed + i);
+                        using var warped = Transform.Zoom(distance, 0.9f);
                         using var morphed = Warps.FractalWarp(warped,
                             amount: 0.2f,
                             scale: 2f,
@@ -360,10 +361,9 @@ public class Outcrops : Node
 
         var rng = new XorShift64Star(seed);
         // rand normalizes the exponential curve applied to radAmp below: with radAmp = 1, exp(7.9
-        // - 6.3) - 1 = exp(1.6) - 1 ≈ 3.95, and exp(32.9) is about 1.9e14, so rand is about
-        // 5.2e-15 and the product is about 2e-14. For any radAmp in [0, 1] the result stays near
-        // zero, so line 369 lands essentially on size.X.
-        var rand = 1.0f / (MathF.Exp(32.9f) - 1.0f);
+        // - 6.3) - 1 = exp(1.6) - 1 ≈ 3.95, so rand is its reciprocal and the product reaches 1
+        // at radAmp = 1.
+        var rand = 1.0f / (MathF.Exp(7.9f + -6.3f) - 1.0f);
         // The number of stamp placements scales linearly with density, so the default 0.2 gives
         // 400 placements. A density of 0 gives no placements, and the output is only the crumbled
         // input.
@@ -380,11 +380,12 @@ public class Outcrops : Node
 
             float scale = rng.Next(height.X, height.Y);
             float radAmp = rng.Next(size.X, size.Y);
-            // This is an exponential remap of the sampled size. Because of the tiny rand factor,
-            // this step drives radAmp toward 0 rather than spreading it over [0, 1].
-            radAmp = (MathF.Exp(radAmp * 7.9f + -6.3f) - 1.0f) * rand;
+            // This is an exponential remap of the sampled size. With the rand factor, this step
+            // reaches 1 at radAmp = 1 and falls off exponentially below it; below about 0.8 the
+            // curve is negative, so it is floored at 0.
+            radAmp = MathF.Max(0f, (MathF.Exp(radAmp * 7.9f + -6.3f) - 1.0f) * rand);
             // This maps the remapped factor back into [size.X, size.Y]. With the default (0.65, 1)
-            // and a factor near 0, the result is about 0.65.
+            // a factor of 0 gives 0.65.
             radAmp = size.X + (size.Y - size.X) * radAmp;
             // Stamp amplitude is the sampled height times the size factor, so smaller stamps are
             // also lower. For example, height 0.6 and size 0.65 give an amplitude of 0.39.
@@ -412,9 +413,10 @@ public class Outcrops : Node
             using (var dis2 = dis.Copy())
             {
                 var dis3 = Simulations.Crumble(dis2, null, 0.3f, 0.5f, 0.35f, 0.45f, 0f, 0.45f, 0.45f, 0.1f, 0.2f)[0];
-                // Crumble may return the map it was given, so the old map is disposed only when a
-                // new instance came back. Disposing a returned instance would free the result.
-                if (!ReferenceEquals(dis, dis3)) dis.Dispose();
+                // Crumble may return the map it was given, which the using block frees, so that
+                // case keeps a copy. The old map is never passed in and is always disposed.
+                if (ReferenceEquals(dis2, dis3)) dis3 = dis2.Copy();
+                dis.Dispose();
                 dis = dis3;
             }
 
