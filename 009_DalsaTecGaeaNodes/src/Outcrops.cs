@@ -247,7 +247,7 @@ public class Outcrops : Node
 
         XorShift64Star random = new XorShift64Star(seed);
         // A constant scale applied to the exponential size curve two lines below.
-        float normalization = 0.001953125f / (MathF.Exp(5f) - 0.001953125f);
+        float normalization = 1f / (MathF.Exp(4.8f - 0.8f) - 0.001953125f);
         // The stamp count truncates density × 500. Density 0.2 gives 100 stamps, and any density
         // below 0.002 gives none, leaving only the crumble and craters to change the input.
         int count = (int)(density * 500f);
