@@ -44,7 +44,8 @@ internal static class ParametricGenerator
 
         return s.Shape switch
         {
-            ParametricShape.Circle or ParametricShape.Sharp => Vector.Max(ax, ay),
+            ParametricShape.Circle => Vector.SquareRoot(x * x + y * y),
+            ParametricShape.Sharp => Vector.Max(ax, ay),
             ParametricShape.Diamond => ax + ay,
             ParametricShape.Side => ay,
             ParametricShape.Capsule => Vector.SquareRoot(Vector.Max(Zero, ax - new Vector<float>(s.CapsuleLength)) *
@@ -248,6 +249,8 @@ internal static class ParametricGenerator
         switch (s.Shape)
         {
             case ParametricShape.Circle:
+                return MathF.Sqrt(x * x + y * y);
+
             case ParametricShape.Sharp:
                 return MathF.Max(ax, ay);
 
