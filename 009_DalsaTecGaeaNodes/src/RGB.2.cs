@@ -40,6 +40,7 @@ namespace DalsaTec.Gaea.Nodes
 			Ports.Add(new Port("Color", PortType.Data));
 			Ports.Add(new Port("R", PortType.Data));
 			Ports.Add(new Port("G", PortType.Data));
+			Ports.Add(new Port("B", PortType.Data));
 		}
 
 		/// <summary>
