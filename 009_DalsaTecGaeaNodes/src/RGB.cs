@@ -234,13 +234,17 @@ namespace DalsaTec.Gaea.Nodes
             {
                 DisplayName = "Red"
             });
-            base.Ports.Add(new Port("A", PortType.In)
+            base.Ports.Add(new Port("G", PortType.In)
             {
-                DisplayName = "Alpha"
+                DisplayName = "Green"
             });
             base.Ports.Add(new Port("B", PortType.In)
             {
                 DisplayName = "Blue"
+            });
+            base.Ports.Add(new Port("A", PortType.In)
+            {
+                DisplayName = "Alpha"
             });
             base.Ports.Add(new Port("Out", PortType.Fixed));
             base.Ports.Add(new Port("Mask", PortType.Fixed));
