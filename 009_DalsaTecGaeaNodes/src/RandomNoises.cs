@@ -84,15 +84,14 @@ internal static partial class RandomNoises
 		int x = resolution.X;
 		if (relative)
 		{
-			// The float division is truncated before the multiply, so any width below 4096 makes
-			// the count 0.
-			count *= (int)((float)x / 4096f);
+			// Scales the count to the width against a 4096 base.
+			count = (int)(count * ((float)x / 4096f));
 		}
+		int y = resolution.Y;
 		for (int i = 0; i <= count; i++)
 		{
-			// Both coordinates are drawn from the width, so only the square region of a non-square
-			// map is reached.
-			map[rnd.NextInt(0, x), rnd.NextInt(0, x)] = rnd.NextFloat(min, max);
+			// The first coordinate is drawn from the width and the second from the height.
+			map[rnd.NextInt(0, x), rnd.NextInt(0, y)] = rnd.NextFloat(min, max);
 		}
 		return map;
 	}
@@ -105,14 +104,15 @@ internal static partial class RandomNoises
 		int x = resolution.X;
 		if (relative)
 		{
-			count *= (int)((float)x / 4096f);
+			count = (int)(count * ((float)x / 4096f));
 		}
 		int num = x - 1;
+		int num2 = resolution.Y - 1;
 		for (int i = 0; i < count; i++)
 		{
-			// Scaling by x - 1 keeps indices within 0..x-1. The 0.001 nudge guards against a value
+			// Scaling by x - 1 and y - 1 keeps indices within the map. The 0.001 nudge guards against a value
 			// just below a whole number rounding down.
-			map[(int)(rnd.NextFloat() * (float)num + 0.001f), (int)(rnd.NextFloat() * (float)num + 0.001f)] = val;
+			map[(int)(rnd.NextFloat() * (float)num + 0.001f), (int)(rnd.NextFloat() * (float)num2 + 0.001f)] = val;
 		}
 		return map;
 	}
@@ -125,16 +125,30 @@ internal static partial class RandomNoises
 		int x = guide.Resolution.X;
 		if (relative)
 		{
-			count *= (int)((float)x / 4096f);
+			count = (int)(count * ((float)x / 4096f));
 		}
 		int num = x - 1;
+		int num5 = guide.Resolution.Y - 1;
 		int num2 = 0;
-		// Only dots that land on guide values above 0.001 are counted, so a guide with no such
-		// cell never lets this loop end.
+		bool flag = false;
+		for (int i = 0; i < guide.Data.Length; i++)
+		{
+			if (!(guide.Data[i] <= 0.001f))
+			{
+				flag = true;
+				break;
+			}
+		}
+		if (!flag)
+		{
+			return map;
+		}
+		// Only dots that land on guide values above 0.001 are counted, so the map is returned
+		// empty when the guide has no such cell.
 		while (num2 < count)
 		{
 			int num3 = (int)(rnd.NextFloat() * (float)num + 0.001f);
-			int num4 = (int)(rnd.NextFloat() * (float)num + 0.001f);
+			int num4 = (int)(rnd.NextFloat() * (float)num5 + 0.001f);
 			if (!(guide[num3, num4] <= 0.001f))
 			{
 				map[num3, num4] = val;
