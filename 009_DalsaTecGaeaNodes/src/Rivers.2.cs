@@ -111,8 +111,8 @@ public class Rivers : Node
 
     internal override void UpdateUI()
     {
-        // Keyed by the property name as a string, so renaming ExportHeadwaters means changing this
+        // Keyed by the property name as a string, so renaming Information means changing this
         // key too.
-        this.VisibilityTable["ExportHeadwaters"] = this.ExportHeadwaters;
+        this.VisibilityTable["Information"] = this.ExportHeadwaters;
     }
 }
