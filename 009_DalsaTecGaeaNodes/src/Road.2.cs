@@ -50,8 +50,8 @@ public class Road : Node
     private List<Vector2> roadNodes = [];
 
     /// <summary>
-    /// The order of these ports sets the Ins indices that Build reads, so reordering them changes
-    /// which input feeds each role.
+    /// Build reads the texture, road texture and displacement inputs by port name, not by their
+    /// place in Ins.
     /// </summary>
     public Road()
     {
@@ -228,10 +228,10 @@ public class Road : Node
             roadTex = Transformer.Resize(roadTex, context.Resolution);
         }
         
-        Map roadTexInput = Ins[1].Map;
-        Map displaceMap = Ins[2]?.Map;
-        // A connected texture input takes priority over the preset image.
-        Map texture = Ins[3].Map ?? roadTex;
+        Map roadTexInput = GetPort(IN_Texture)?.Map;
+        Map displaceMap = GetPort(IN_Displacement)?.Map;
+        // A connected road texture input takes priority over the preset image.
+        Map texture = GetPort(IN_RoadTexture)?.Map ?? roadTex;
 
         var parameters = new DalsaTec.Gaea.Engine.SyclFunctions.Road.Parameters
         {
