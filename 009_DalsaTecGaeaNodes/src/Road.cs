@@ -339,7 +339,7 @@ namespace DalsaTec.Gaea.Nodes
             // A connected texture takes precedence over the preset here, while texIn, which may be
             // null, is still passed on by itself.
             Map texInOrRoad = texIn ?? this.roadTex;
-            var dispIn = this.Ins[2]?.GetMap();
+            var dispIn = this.Ins[3]?.GetMap();
 
             var roadParams = new SyclRoad.Parameters()
             {
