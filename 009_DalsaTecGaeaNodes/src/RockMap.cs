@@ -59,6 +59,8 @@ public class RockMap : Node
         RenderAsMask();
         // No copy is taken here. The Cliffy result replaces the local reference to the input map.
         var map = In.GetMap();
+        if (map == null)
+            return;
         // Coverage sets how much terrain gets cliff detail, from 0 to 1. Density sets its strength
         // and may be negative, down to -1.
         map = map.Cliffy(Coverage, Density);
