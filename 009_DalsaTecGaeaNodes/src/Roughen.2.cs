@@ -17,16 +17,16 @@ internal class Roughen : Node
 	private bool _oriented;
 
 	/// <summary>
-	/// This field is left at the enum's default value, while the attribute declares Quarter.
+	/// This field starts at Quarter, as the attribute declares.
 	/// </summary>
-	private RelativeQuality _quality;
+	private RelativeQuality _quality = RelativeQuality.Quarter;
 
 	/// <summary>
-	/// The field defaults of 0.3 and 0.4 differ from the declared 0.1 and 0.2 for Width and Depth.
+	/// The field defaults match the declared 0.1 and 0.2 for Width and Depth.
 	/// </summary>
-	private float _width = 0.3f;
+	private float _width = 0.1f;
 
-	private float _depth = 0.4f;
+	private float _depth = 0.2f;
 
 	[Parameter(0.1f, 0f, 1f)]
 	public float Width
