@@ -168,10 +168,9 @@ public class SRivers : Node
         
         // The depth data is copied because this map is disposed at the end, and the committed
         // output must stay untouched.
-        Map depthMap = NodeManager.GetNode(Id, OUT_Depth)?.Data?.Copy();
-        depthMap = Utilities.Thumbnail(depthMap);
-        Map channelMap = NodeManager.GetNode(Id, OUT_Channels)?.Data;
-        Map depositionMap = NodeManager.GetNode(Id, OUT_Deposition)?.Data;
+        Map depthMap = ThumbnailCopy(NodeManager.GetNode(Id, OUT_Depth)?.Data);
+        Map channelMap = ThumbnailCopy(NodeManager.GetNode(Id, OUT_Channels)?.Data);
+        Map depositionMap = ThumbnailCopy(NodeManager.GetNode(Id, OUT_Deposition)?.Data);
 
         using Map terrainClusters = Cluter.Cluster(depthMap, waterLut);
         // Pixels with a channel value above zero take the channel color. The result is then mixed
@@ -193,13 +192,24 @@ public class SRivers : Node
             (texture, depthTextured, depth) => Vector.ConditionalSelect(Vector.GreaterThan(depth, Vector<float>.Zero), depthTextured, texture));
         
         depthMap.Dispose();
+        channelMap?.Dispose();
+        depositionMap?.Dispose();
         
         return colorized;
+    }
+
+    private static Map ThumbnailCopy(Map source)
+    {
+        Map copy = source?.Copy();
+        Map thumb = Utilities.Thumbnail(copy);
+        if (thumb != copy) copy?.Dispose();
+        return thumb;
     }
     
     internal override void Build()
     {
         Map inMap = In.Map;
+        bool ownsInMap = inMap == null;
         
         // create map if we didn't get one
         if(inMap == null)
@@ -214,6 +224,7 @@ public class SRivers : Node
         if(RiverNodes.Count < 3)
         {
             Commit(inMap.Copy(), true, true);
+            if (ownsInMap) inMap.Dispose();
             return;
         }
 
@@ -246,5 +257,6 @@ public class SRivers : Node
         Commit(OUT_Deposition, outT.Item3);
         Commit(OUT_Migration, outT.Item4);
         Commit(OUT_Channels, outT.Item5);
+        if (ownsInMap) inMap.Dispose();
     }
 }
