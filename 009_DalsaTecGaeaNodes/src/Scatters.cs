@@ -23,9 +23,10 @@ namespace DalsaTec.Gaea.Nodes
             var minmax_rot = new Float2(RotationMin, RotationMax);
             var minmax_height = new Float2(HeightMin, HeightMax);
 
-            // Normalises the exponential size curve so that a draw of 1 maps to a size coefficient
-            // of 1. At SizeDistribution 0 the curve is flat, and every coefficient is 1 (SizeMax).
-            float pp0 = 0.001194f / (MathF.Exp(SizeDistribution * -1.749958f + 1.088927f) - 0.001194f);
+            // Normalises the exponential size curve by its peak over draws from 0 to 1, so the size
+            // coefficient never exceeds 1 (SizeMax). With a SizeDistribution of 0 or more the peak
+            // is at a draw of 0; at 0 the curve is flat, and every coefficient is 1.
+            float pp0 = 1f / (MathF.Exp(MathF.Max(SizeDistribution * -1.749958f, 0f) + 1.088927f) - 0.001194f);
 
             if (data is null)
                 data = NullMap.New(true, true);
@@ -91,13 +92,24 @@ namespace DalsaTec.Gaea.Nodes
                 }
 
                 //exposure against inhibition
+                var tries = 0;
+                var blocked = false;
                 while (inhibit != null)
                 {
                     if(inhibit[(int)(pos.X * data.Resolution.X), (int)(pos.Y * data.Resolution.Y)] < 0.5f)
                         break;
 
+                    if (++tries > data.Resolution.X * data.Resolution.Y)
+                    {
+                        blocked = true;
+                        break;
+                    }
+
                     pos = new Vector2(rnd.NextFloat(), rnd.NextFloat());
                 }
+
+                if (blocked)
+                    continue;
 
 
                 if (VariableHeight)
@@ -187,7 +199,7 @@ namespace DalsaTec.Gaea.Nodes
                 int py = (int)cast.Position.Y;
                 if (px >= 0 && px <= heightmap.Resolution.X - 1 && py >= 0 && py <= heightmap.Resolution.Y - 1)
                 {
-                    heightmap[px, py] += offset_height * Height;
+                    heightmap[px, py] += offset_height;
                     rockmap[px, py] = 1f;
                     colorIndex[px, py] = rand.NextFloat();
                 }
@@ -246,7 +258,7 @@ namespace DalsaTec.Gaea.Nodes
             Vector2 facing = new Vector2(l2, l1);
             // Normalises the facing vector and leaves bozo perpendicular to it, so the coordinates
             // rotate without scaling.
-            if (d > 0f) facing *= (1f / d);
+            if (facing.Length() > 0f) facing = Vector2.Normalize(facing);
             var bozo = new Vector2(-facing.Y, facing.X);
 
 
@@ -445,7 +457,7 @@ namespace DalsaTec.Gaea.Nodes
                 float h_bottomRight = heightmap[end_x, end_y];
 
                 // Average the corners to get a stable "pivot" height
-                float pivot = 0.5f * (h_topLeft + h_topRight + h_bottomLeft + h_bottomRight);
+                float pivot = 0.25f * (h_topLeft + h_topRight + h_bottomLeft + h_bottomRight);
 
                 // Compute how fast height changes horizontally and vertically across this region
                 // (division factor depends on half-size to scale the slope appropriately)
