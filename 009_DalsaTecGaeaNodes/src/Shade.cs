@@ -102,15 +102,15 @@ namespace DalsaTec.Gaea.Nodes
         /// </summary>
         internal override void UpdateUI()
         {
-            VisibilityTable["SunAzimuth"] = RenderStyle == ShadeStyle.TableTop;
-            VisibilityTable["SunElevation"] = RenderStyle == ShadeStyle.TableTop;
+            VisibilityTable["SunAzimuth"] = RenderStyle == ShadeStyle.TableTop || RenderStyle == ShadeStyle.SoftLight;
+            VisibilityTable["SunElevation"] = RenderStyle == ShadeStyle.TableTop || RenderStyle == ShadeStyle.SoftLight;
             VisibilityTable["Sunlight"] = RenderStyle != ShadeStyle.Occlusion ? true : false;
             VisibilityTable["ShadeBias"] = RenderStyle == ShadeStyle.TableTop || RenderStyle == ShadeStyle.SoftLight ? true : false;
             VisibilityTable["SoftShadows"] = RenderStyle == ShadeStyle.TableTop || RenderStyle == ShadeStyle.SoftLight ? true : false;
             VisibilityTable["ReflectedLight"] = RenderStyle == ShadeStyle.TableTop ? true : false;
-            // Compares enum order, so HighQuality shows for every style declared after TableTop
-            // and stays hidden for TableTop itself.
-            VisibilityTable["HighQuality"] = RenderStyle > ShadeStyle.TableTop ? true : false;
+            // HighQuality shows for the styles whose occlusion model it selects, TableTop and
+            // Occlusion.
+            VisibilityTable["HighQuality"] = RenderStyle == ShadeStyle.TableTop || RenderStyle == ShadeStyle.Occlusion ? true : false;
         }
 
         internal override void Build()
@@ -157,10 +157,10 @@ namespace DalsaTec.Gaea.Nodes
                         shade.ReflectSky = 0;
                         shade.ShadowsHardness = 1;
                         shade.Sunlight = false;
-                        shade.AoStrength = false ? 1 : 0;
+                        shade.AoStrength = softShadow * 20;
 
-                        // Of all the styles, only this one aims the light with SunAzimuth and
-                        // SunElevation.
+                        // This style and SoftLight are the ones that aim the light with SunAzimuth
+                        // and SunElevation.
                         shade.AmbientLighting(SunAzimuth, SunElevation);
 
                         shade.MakeRenders(shades, baseLayer);
