@@ -75,9 +75,9 @@ namespace DalsaTec.Gaea.Nodes
         {
             // basic
             shape = Shapes.Circle;
-            // The field starts at 6 sides, but the Parameter attribute on Sides declares a default
-            // of 5, so a parameter reset and a new node can give different polygons.
-            sides = 6;
+            // The field starts at 5 sides, matching the default the Parameter attribute on Sides
+            // declares, so a parameter reset and a new node give the same polygon.
+            sides = 5;
             arcStart = 0;
             arcSweep = 180;
             irregularity = 0.35f;
