@@ -240,13 +240,17 @@ public class Snow : Node
         var outputs = Simulations.Snow(input, Duration, Intensity, SettleThaw, Melt, SnowLine, RealScale, TerrainScale, Verticality, SlipOffAngle, AdheredSnowMass, ModelScale, endPoint, melts);
         Commit(outputs[0], true, true);
         // With existing snow included, the hydric accumulation is added to the snow layer; if none
-        // exists, nothing is committed to this key.
+        // exists, the snow layer is committed alone.
         if (IncludeExistingSnow)
         {
             var snow = Texturize.GetAccumulation(AccumulatorType.Hydric, context.Resolution, 0);
             if (snow is not null)
             {
                 Commit(SnowLabels.ResultKey1, outputs[2] + snow);
+            }
+            else
+            {
+                Commit(SnowLabels.ResultKey1, outputs[2]);
             }
         }
         else
