@@ -288,8 +288,9 @@ public class Snow : Node
         // Despite its name, isEmpty holds whether the Data port is connected, and the rules below
         // use it that way.
         bool isEmpty = this.FindPort("Data").IsConnected;
-        this.VisibilityTable["Real Scale"] = this.RealScale == false;
-        // Verticality is shown only while RealScale is off.
+        // Terrain Scale and Verticality are shown only while RealScale is off; the Real Scale
+        // toggle itself always stays visible.
+        this.VisibilityTable["TerrainScale"] = this.RealScale == false;
         this.VisibilityTable["Verticality"] = this.RealScale == false;
         // The Uniform option is hidden while Data is connected. Melt and Melt Remnants stay
         // visible when Data is connected or the melt type is Uniform.
@@ -338,11 +339,15 @@ public class Snow : Node
         if (this.IncludeExistingSnow)
         {
             // Existing snow comes from the positive accumulator at the current resolution. When
-            // none is available, this branch commits no accumulation mask at all.
+            // none is available, the simulated accumulation mask is committed alone.
             var accumulatedSnow =  Texturize.GetAccumulation(AccumulatorType.Positive, context.Resolution);
             if (accumulatedSnow != null)
             {
                 this.Commit("Accumulation mask", masks[2] + accumulatedSnow);
+            }
+            else
+            {
+                this.Commit("Accumulation mask", masks[2]);
             }
         }
         else
@@ -372,7 +377,7 @@ public class Snow : Node
         }
 
         // ColorMapPositive colours the custom mask using the committed accumulation data.
-        return mask.ColorMapPositive(accumulation.Data);
+        return accumulation == null ? null : mask.ColorMapPositive(accumulation.Data);
     }
     #endregion
 }
