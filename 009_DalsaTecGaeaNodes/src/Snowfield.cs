@@ -88,9 +88,9 @@ namespace DalsaTec.Gaea.Nodes
 
         internal override void UpdateUI()
         {
-            // The Direction control is shown only while Flows is on, and TaperAmount only while
+            // The FlowsDepth control is shown only while Flows is on, and TaperAmount only while
             // TaperSnowfall is on.
-            VisibilityTable[PARM_Direction] = Flows;
+            VisibilityTable[PARM_FlowsDepth] = Flows;
             VisibilityTable[PARM_TaperAmount] = TaperSnowfall;
         }
 
