@@ -66,7 +66,7 @@ public class SpectralEmbedder : Node
 
         Map input = In.Map;
         Map refterrain = Ins[1].Map;
-        Map selector = Ins[3].Map;
+        Map selector = Ins[2].Map;
 
         // Both ports are connected here, so missing data is treated as a validation error rather
         // than skipped.
