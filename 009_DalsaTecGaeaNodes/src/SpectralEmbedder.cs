@@ -24,7 +24,7 @@ namespace DalsaTec.Gaea.Nodes;
 public class SpectralEmbedder : Node
 {
     public int PortCount { get; set; } = 3;
-    [Parameter(0.1, 0f, 1f), Curve(4)] public float TransitionWidth { get; set; } = 0.9f;
+    [Parameter(0.1, 0f, 1f), Curve(4)] public float TransitionWidth { get; set; } = 0.1f;
     [Parameter(0f, 0f, 1f)] public float TargetThreshold { get; set; } = 0.0f;
     [Parameter(0f, 0f, 1f)] public float TransitionShape { get; set; } = 0.0f;
     public SpectralEmbedder()
