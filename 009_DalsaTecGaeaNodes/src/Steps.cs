@@ -47,9 +47,8 @@ public class Steps : Node
 
   internal override void Build()
   {
-    var map = PortData.GetMap(In).Copy();
-    // This check comes after Copy, so a missing input is only reported here if GetMap returns a
-    // map.
+    var map = PortData.GetMap(In)?.Copy();
+    // This check comes after Copy; a missing input leaves map null and is reported here.
     if (map == null)
     {
       throw ExHelper.RequiredNotConnected(StringTable.Get(11160));
