@@ -247,10 +247,10 @@ internal static class Surfacer
         var b = GetHeight(ref data, x, y-1);
         var c = GetHeight(ref data, x+1, y-1);
         
-        // Averages three central differences across a span of 2h, hence the 3·h divisor (3 rows ×
-        // 2h / 2).
-        var Dh = (o+k+c-m-i-a) / (3 * h);
-        var Dv = (m+n+o-a-b-c) / (3 * h);
+        // Averages three central differences across a span of 2h, hence the 6·h divisor (3 rows ×
+        // 2h).
+        var Dh = (o+k+c-m-i-a) / (6 * h);
+        var Dv = (m+n+o-a-b-c) / (6 * h);
         var Dxx = (m+i+a+k+o+c-2*(n+j+b)) / (6*h2);
         var Dyy = (m+n+o+a+b+c-2*(i+j+k)) / (6*h2);
         var Dxy = (o+a-m-c) / (4*h2);
