@@ -210,7 +210,7 @@ namespace DalsaTec.Gaea.Nodes
             Map map = In.GetMap();
             if (map == null)
             {
-                ExHelper.RequiredNotConnected("In");
+                throw ExHelper.RequiredNotConnected("In");
             }
             if (Mode == SwirlType.SwirlHeightmap)
             {
