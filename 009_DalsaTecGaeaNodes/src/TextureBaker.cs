@@ -150,7 +150,7 @@ public class TextureBaker : Node
         // below.
         if (base.SaveDefinition == null)
         {
-            base.SaveDefinition = new SaveDefinition();
+            base.SaveDefinition = new SaveDefinition(base.Id, base.Name, (FileFormats)IntTable.Get(10), IntTable.Get(1) != 0, IntTable.Get(0) != 0);
         }
         Port[] exportables = base.Exportables;
         for (int i = IntTable.Get(0); i < exportables.Length; i += IntTable.Get(1))
@@ -359,7 +359,7 @@ public class TextureBaker : Node
             using Map map3 = Transformer.Resize(map2, Resolution.Square(num2), Transformer.ResizeMethod.Smart);
             using MeshBuilder.MeshData mesh = MeshBuilder.FromHeightmap(map3, IntTable.Get(0) != 0, IntTable.Get(0));
             // Called for the uvs it writes; its returned map is not kept.
-            MeshRasterizer.Rasterize(map2, ref uvs, mesh);
+            using Map rasterized = MeshRasterizer.Rasterize(map2, ref uvs, mesh);
             // Samples the given map through this level's uvs, so every output level lines up with
             // that level's mesh.
             Map item = MeshRasterizer.Rasterize(map, uvs);
@@ -392,7 +392,7 @@ public class TextureBaker : Node
         {
             using Map map3 = Transformer.Resize(map2, Resolution.Square(num2), Transformer.ResizeMethod.Smart);
             using MeshBuilder.MeshData mesh = MeshBuilder.FromHeightmap(map3, IntTable.Get(0) != 0, IntTable.Get(0));
-            Map map4 = MeshRasterizer.Rasterize(map2, ref uvs, mesh);
+            using Map map4 = MeshRasterizer.Rasterize(map2, ref uvs, mesh);
             list.Add(map4.Copy());
             // The vertex count shrinks by the table step exactly as in GetLODs, so normal levels
             // match the other exported levels.
