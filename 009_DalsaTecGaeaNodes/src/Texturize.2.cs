@@ -41,6 +41,8 @@ internal static partial class Texturize
         directional.Dispose();
         river.Dispose();
         slopes.Dispose();
+        terrace.Dispose();
+        eqDust.Dispose();
         return warpped;
     }
 
