@@ -57,6 +57,8 @@ namespace DalsaTec.Gaea.Nodes
             t.Dispose();
             flows.Dispose();
             mask.Dispose();
+            slopeMap2.Dispose();
+            soilHeight.Dispose();
 
             return outMap;
         }
