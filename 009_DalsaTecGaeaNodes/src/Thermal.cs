@@ -151,7 +151,7 @@ namespace DalsaTec.Gaea.Nodes
             // routine is told separately whether area and removal maps exist.
             var ainput = Ins[1];
             var area = ainput != null ? ExtractData(ainput) : null;
-            var minput = Ins[3];
+            var minput = Ins[2];
             var removal = minput != null ? ExtractData(minput) : null;
 
             switch (Mode)
@@ -188,9 +188,9 @@ namespace DalsaTec.Gaea.Nodes
 
                 case ThermalMode.V3Experimental:
                 {
-                    // V3 also reads the input at index 2 as the hash map. It is the only branch
+                    // V3 also reads the input at index 3 as the hash map. It is the only branch
                     // that commits the Wear output.
-                    var hash = ExtractData(Ins[2]);
+                    var hash = ExtractData(Ins[3]);
                     // Talus detail output is requested only when RenderTalusDetail equals 1, and
                     // only then is the fourth result committed.
                     var talusDetails = RenderTalusDetail == 1;
