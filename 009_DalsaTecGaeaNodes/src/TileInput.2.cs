@@ -103,6 +103,10 @@ internal class TileInput : Node
     if (map == null)
     {
       List<Map> maps = LoadAllTiles();
+      if (maps != null && maps.Count == 0)
+      {
+        throw ExHelper.NodeFailed("no tiles found");
+      }
       if (maps != null)
       {
         Log.Debug($"load from xyz files");
