@@ -176,7 +176,7 @@ internal class TileInput : Node
         if (covered is null)
         {
             var list = LoadAllTiles();
-            if (list is not null)
+            if (list is not null && list.Count > 0)
             {
                 Serilog.Log.Debug(ns.ebj(13738));
                 covered = MergeTiles(list);
