@@ -195,9 +195,9 @@ public class Transform : Node
     {
         OffsetZ = 1.0f;
         ScaleX = 1.0f;
-        // Off by default, so ScaleX and ScaleY are shown and applied until the user turns Uniform
-        // on.
-        Uniform = false;
+        // On by default, matching the declared default, so only Scale applies until the user turns
+        // Uniform off.
+        Uniform = true;
         Scale = 1.0f;
         ScaleY = 1.0f;
         BlendMode = Transformer.BlendMode.Over;
