@@ -354,15 +354,14 @@ public partial class Trees : Node
         Commit(Visualization == TreeVisualization.Trees
             ? terrain + previewTrees * TreeHeight
             : terrain.Copy(), true, true);
-        Commit("Input", habitat);
+        Commit("Snow", habitat);
         Commit("Moisture", moisture);
         Commit("Forest", forestDensity);
         Commit("Degrade", degrade);
         Commit("Moisture Preference", suitability);
         Commit("Inhibition", inhibition);
         Commit("Clearing Mask", finalDensity);
-        // This second "Input" commit replaces the habitat committed above under the same name with
-        // the final forest density.
+        // The "Input" commit holds the final forest density.
         Commit("Input", forestDensity.Copy());
     }
 
@@ -640,12 +639,12 @@ public partial class Trees : Node
     }
 
     /// <summary>
-    /// Quintic 6t⁵ − 15t⁴ + 10t³. The input is not clamped here, so callers pass values already
-    /// within the intended range.
+    /// Quintic 6t⁵ − 15t⁴ + 10t³. The input is clamped to [0, 1] first, so the result stays
+    /// within [0, 1].
     /// </summary>
     private static float SmootherStep(float value)
     {
-        float t = value;
+        float t = Math.Clamp(value, 0f, 1f);
         return t * t * t * (t * (t * 6 - 15) + 10);
     }
 
@@ -840,7 +839,7 @@ public partial class Trees : Node
         int x = (int)id * 44 + (int)seed + (int)stream;
         x = (x ^ (int)((uint)x >> 17)) * -672_431_293;
         x = (x ^ (int)((uint)x >> 16)) * 2_039_552_773;
-        return (float)(uint)(x ^ (int)((uint)x >> 17) >> 9) * (1f / 8_388_608f);
+        return (float)((uint)(x ^ (int)((uint)x >> 17)) >> 9) * (1f / 8_388_608f);
     }
 
     private Map BuildComposite(Map density)
