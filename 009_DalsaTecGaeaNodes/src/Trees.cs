@@ -801,7 +801,7 @@ public partial class Trees : Node
         Commit((Visualization == TreeVisualization.Trees) ? (terrain + trees * TreeHeight) : terrain.Copy(), true, true);
         Commit("Snow", snow);
         Commit("Moisture", moisture);
-        Commit("Suitability", settlement);
+        Commit("Suitability", suitability);
         Commit("Scree", scree);
         Commit("Habitat", habitat);
         Commit("Inhibition", exclusion);
