@@ -91,15 +91,17 @@ public partial class TriplanarDisplacement : Node
 
         Map input = In.GetData()?.Copy();
 
-        var xMap = GetPort($"In{PORT_X}")?.GetData()?.Copy();
-        var yMap = GetPort($"In{PORT_Y}")?.GetData()?.Copy();
-        var zMap = GetPort($"In{PORT_Z}")?.GetData()?.Copy();
+        var xMap = GetPort(PORT_X)?.GetData()?.Copy();
+        var yMap = GetPort(PORT_Y)?.GetData()?.Copy();
+        var zMap = GetPort(PORT_Z)?.GetData()?.Copy();
 
         // The first connected map of X, Y and Z fills any unconnected direction. For example, with
         // only Y connected, all three directions use the Y map, and with none connected the build
         // throws.
         Map shared = xMap ?? yMap ?? zMap;
         if (shared == null)
+            throw ExHelper.RequiredNotConnected("In");
+        if (input == null)
             throw ExHelper.RequiredNotConnected("In");
 
         // fill in defaults
