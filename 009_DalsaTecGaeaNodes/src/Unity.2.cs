@@ -84,12 +84,16 @@ namespace DalsaTec.Gaea.Nodes
 
             foreach (Port inPort in Ins)
             {
-                // Input is not null-checked here, so every port in Ins must be connected.
+                // Unconnected ports in Ins are skipped.
+                if (!inPort.IsConnected)
+                {
+                    continue;
+                }
+
                 Map inMap = inPort.Input.Copy();
 
-                // The key comes from In.Name, not from inPort, so every port commits under the
-                // same name.
-                Commit(In.Name.Replace("_In", String.Empty), inMap, inMap.Info.RenderIntent);
+                // The key comes from inPort, so each port commits under its own name.
+                Commit(inPort.Name.Replace("_In", String.Empty), inMap, inMap.Info.RenderIntent);
             }
 
             // When Session.Mode has its default value, the maps are committed but the header file
