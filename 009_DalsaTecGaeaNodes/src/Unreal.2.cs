@@ -176,18 +176,8 @@ public class Unreal : Node
         var res = (Resolutions)(context.Output.Type == OutputType.Landscape ? context.Sizing.Resolution : context.Tiles.Resolution);
         if (AutomaticSize == false)
         {
-            // In manual sizing the label reports the project resolution, not TargetSize; any
-            // resolution outside these five shows a size of 0.
-            var resource = res switch
-            {
-                Resolutions.x505 => 505,
-                Resolutions.x1009 => 1009,
-                Resolutions.x2017 => 2017,
-                Resolutions.x4033 => 4033,
-                Resolutions.x8129 => 8129,
-                _ => 0
-            };
-            LODInfo = "LOD0 size:" + resource;
+            // In manual sizing the label reports TargetSize, the size used for resampling.
+            LODInfo = "LOD0 size:" + GetUnrealSize(TargetSize);
         }
         else
         {
