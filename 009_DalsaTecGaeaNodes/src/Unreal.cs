@@ -254,7 +254,7 @@ namespace DalsaTec.Gaea.Nodes
       // Each map-type dropdown appears only with friendly naming on and once the input count
       // passes its threshold.
       VisibilityTable["Map1"] = unrealFriendlyNaming && Ins.Length > 1;
-      VisibilityTable["Map2"] = unrealFriendlyNaming && Ins.Length > 3;
+      VisibilityTable["Map2"] = unrealFriendlyNaming && Ins.Length > 1;
       VisibilityTable["Map3"] = unrealFriendlyNaming && Ins.Length > 2;
       VisibilityTable["Map4"] = unrealFriendlyNaming && Ins.Length > 5;
       VisibilityTable["Map5"] = unrealFriendlyNaming && Ins.Length > 6;
@@ -267,18 +267,8 @@ namespace DalsaTec.Gaea.Nodes
       var num = Module.Project.Output.Type == OutputType.Flat ? Module.Project.Sizing.Resolution : Module.Project.Tiles.Resolution;
       if (!AutomaticSize)
       {
-        // Maps the resolution value straight to an edge size through its own switch, e.g. 31 gives
-        // 2017; a value not listed gives 0.
-        var resolutionSize = num switch
-        {
-          30 => 505,
-          18 => 1009,
-          31 => 2017,
-          36 => 4033,
-          37 => 8129,
-          _ => 0,
-        };
-        LODInfo = "Terrain will be resized to " + resolutionSize;
+        // The info text reports the chosen TargetSize, the size export resamples to.
+        LODInfo = "Terrain will be resized to " + GetUnrealSize(TargetSize);
       }
       else
       {
@@ -316,8 +306,8 @@ namespace DalsaTec.Gaea.Nodes
       }
 
       var num = Module.Project.Output.Type == OutputType.Flat ? Module.Project.Sizing.Resolution : Module.Project.Tiles.Resolution;
-      // Any resolution value above 37 fails the build before any map is copied.
-      if (num > 37)
+      // Any resolution value above 37 that UELookup lacks fails the build before any map is copied.
+      if (num > 37 && !UELookup.ContainsKey(num))
       {
         throw ExHelper.NodeFailed("Memory usage is too high, terrain resolution is over 8k resolution.");
       }
