@@ -50,9 +50,9 @@ public class Uplift : Node
   public int Seed { get => _seed; set => _seed = value; }
 
   /// <summary>
-  /// The node name is set to "Seamless", not "Uplift".
+  /// The node name is set to "Uplift".
   /// </summary>
-  public Uplift() : base() { Name = "Seamless"; }
+  public Uplift() : base() { Name = "Uplift"; }
 
   internal override void Build()
   {
