@@ -1,3 +1,5 @@
+using System;
+using System.Globalization;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using Serilog;
@@ -72,7 +74,7 @@ public class Var : Node
             // 2.
             Variable variable = GraphVariables[VariableName];
             Log.Verbose($"Var Build - Initial variable value {variable.Value}");
-            variable.Value = ((!(variable.Type == VarType.Increment)) ? ((!(variable.Type == VarType.Delta)) ? ((object)variable.Value) : ((object)(int)MathX.EvaluateExpression(Expression, (int)variable.Value))) : ((object)MathX.EvaluateExpression(Expression, (float)variable.Value)));
+            variable.Value = ((!(variable.Type == VarType.Increment)) ? ((!(variable.Type == VarType.Delta)) ? ((object)variable.Value) : ((object)(int)MathX.EvaluateExpression(Expression, Convert.ToInt32(variable.Value, CultureInfo.InvariantCulture)))) : ((object)MathX.EvaluateExpression(Expression, Convert.ToSingle(variable.Value, CultureInfo.InvariantCulture))));
             Log.Verbose($"Var Build - Computed value {variable.Value}");
         }
         Commit(dst, true, true);
