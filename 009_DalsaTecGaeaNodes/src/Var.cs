@@ -4,6 +4,8 @@
  * VariableRegistry, evaluates only float and int variables, and stores the result back on the same
  * entry. SetToDefaultValue writes DefaultValue onto that same entry, again only in modify mode.
  */
+using System;
+using System.Globalization;
 using DalsaTec.Gaea.Engine;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Nodes.Core;
@@ -104,15 +106,15 @@ public class Var : Node
 			Variable variable2 = variable;
 			VarType type = variable.Type;
 			object value;
-			// Float and int values are cast to their stored type and passed to Evaluate as the
+			// Float and int values are converted to their stored type and passed to Evaluate as the
 			// expression's input. Any other type is written back unchanged.
 			if (type == VarType.Float)
 			{
-				value = VariableRegistry.Evaluate(Expression, (float)variable.Value);
+				value = VariableRegistry.Evaluate(Expression, Convert.ToSingle(variable.Value, CultureInfo.InvariantCulture));
 			}
 			else if (type == VarType.Int)
 			{
-				value = VariableRegistry.Evaluate(Expression, (int)variable.Value);
+				value = VariableRegistry.Evaluate(Expression, Convert.ToInt32(variable.Value, CultureInfo.InvariantCulture));
 			}
 			else
 			{
