@@ -191,7 +191,7 @@ public class Warp : Node
     public Warp()
     {
         Name = "Warp";
-        Ports.Add(new Port(Node.PORT_SOURCE, PortType.Optional));
+        Ports.Add(new Port(PORT_MODULATOR, PortType.In | PortType.Optional));
     }
 
     #endregion
