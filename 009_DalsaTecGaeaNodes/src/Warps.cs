@@ -334,8 +334,8 @@ namespace DalsaTec.Gaea.Nodes
                                 {
                                     // The height is read where the current field points, so the
                                     // noise follows terrain that has already been warped. Here the
-                                    // value is not multiplied by zCoeff.
-                                    value = InterpolateBilinear(data, resolution, vectorField[row * resolution + columnIdx].X, vectorField[row * resolution + columnIdx].Y, edgeBehaviour);
+                                    // value is multiplied by zCoeff.
+                                    value = InterpolateBilinear(data, resolution, vectorField[row * resolution + columnIdx].X, vectorField[row * resolution + columnIdx].Y, edgeBehaviour) * zCoeff;
                                 }
                                 uv[columnIdx] = new(columnIdx, row, value);
                             }
@@ -788,7 +788,7 @@ namespace DalsaTec.Gaea.Nodes
                                 var value = 0.0f;
                                 if (zCoeff > 0.0f)
                                 {
-                                    // Unlike FractalWarp's Virtual mode, the sampled height here
+                                    // As in FractalWarp's Virtual mode, the sampled height here
                                     // is multiplied by zCoeff.
                                     value = InterpolateBilinear(data, resolution, vectorField[row * resolution + columnIdx].X, vectorField[row * resolution + columnIdx].Y, edgeBehaviour) * zCoeff;
                                 }
@@ -1172,8 +1172,8 @@ namespace DalsaTec.Gaea.Nodes
         {
             // The coefficients form a cubic through the four samples; at fade 0 it returns sample1
             // exactly.
-            var c = (2.25f * (sample1 - sample2) - sample0 + sample3) * 0.5f;
-            var b = sample2 + sample2 + sample0 - (5.25f * sample1 + sample3) * 0.5f;
+            var c = (3.0f * (sample1 - sample2) - sample0 + sample3) * 0.5f;
+            var b = sample2 + sample2 + sample0 - (5.0f * sample1 + sample3) * 0.5f;
             var a = (sample2 - sample0) * 0.5f;
             return ((((c * fade) + b) * fade) + a) * fade + sample1;
         }
