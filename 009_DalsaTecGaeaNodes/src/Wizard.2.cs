@@ -371,9 +371,9 @@ public class Wizard : Node
         base.VisibilityTable["deposits"] = value;
         base.VisibilityTable["removal"] = value;
         base.VisibilityTable["bulk"] = value;
-        // Weather controls; "depth" gets no entry here, so its visibility is left to whatever the
-        // table already holds.
+        // Weather controls, shown only when Type is Weather.
         base.VisibilityTable["power"] = value2;
+        base.VisibilityTable["depth"] = value2;
         base.VisibilityTable["wea-scale"] = value2;
         base.VisibilityTable["wea-deposits"] = value2;
         base.VisibilityTable["wea-flow"] = value2;
