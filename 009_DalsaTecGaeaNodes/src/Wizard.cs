@@ -236,9 +236,9 @@ namespace DalsaTec.Gaea.Nodes
 
         /// <summary>
         /// The three flags are exclusive because Type holds one value. Visibility is keyed by
-        /// property name, so a later write for the same key replaces an earlier one. Material,
-        /// ChannelWidth and Detail therefore end up visible only when Type is Thermal, even though
-        /// earlier lines tie them to the other groups.
+        /// property name, so a later write for the same key replaces an earlier one. Detail
+        /// therefore ends up visible only when Type is Thermal, even though an earlier line ties it
+        /// to Erosion; Material and ChannelWidth are visible for both Erosion2 and Thermal.
         /// </summary>
         internal override void UpdateUI()
         {
@@ -260,8 +260,8 @@ namespace DalsaTec.Gaea.Nodes
             VisibilityTable[nameof(Flow)] = flag2;
             VisibilityTable[nameof(Shape)] = flag2;
             VisibilityTable[nameof(Detail)] = flag2;
-            VisibilityTable[nameof(Material)] = flag3;
-            VisibilityTable[nameof(ChannelWidth)] = flag3;
+            VisibilityTable[nameof(Material)] = flag || flag3;
+            VisibilityTable[nameof(ChannelWidth)] = flag || flag3;
             // Style needs both Thermal and a Style of Basic or Fractured; for example, Thermal
             // with Style None hides it.
             VisibilityTable[nameof(Style)] = flag3 && (Style == QuickErosion.Basic || Style == QuickErosion.Fractured);
