@@ -77,7 +77,8 @@ internal sealed class BillboardRenderer : System.IDisposable
 
             toCamera = Vector3.Normalize(toCamera);
             up = Camera.WorldUp;
-            right = Vector3.Normalize(Vector3.Cross(up, toCamera));
+            right = Vector3.Cross(up, toCamera);
+            right = right.LengthSquared() < 1e-8f ? camera.Right : Vector3.Normalize(right);
             return;
         }
 
