@@ -120,11 +120,19 @@ void main()
             // Only rotate around world-Z; keep quad upright
             Vector3 toBB = ctx_camera.Position - pos;
             // Dropping Z keeps the facing vector horizontal. When the camera is straight above or
-            // below, what remains is near zero, and the camera's reversed view direction is used
-            // instead.
+            // below, what remains is near zero, and the horizontal part of the camera's reversed
+            // view direction is used instead, or of its reversed up axis when that is vertical too.
             toBB.Z = 0f;
             if (toBB.LengthSquared() < 1e-8f)
+            {
                 toBB = -ctx_camera.Forward;
+                toBB.Z = 0f;
+                if (toBB.LengthSquared() < 1e-8f)
+                {
+                    toBB = -ctx_camera.Up;
+                    toBB.Z = 0f;
+                }
+            }
             toBB = Vector3.Normalize(toBB);
             up    = Camera.WorldUp;
             right = Vector3.Normalize(Vector3.Cross(up, toBB));
