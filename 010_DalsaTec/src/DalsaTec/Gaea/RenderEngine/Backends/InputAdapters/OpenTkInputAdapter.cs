@@ -70,7 +70,7 @@ public sealed class OpenTkInputAdapter : IInputAdapter
         _scene = scene;
         _getRenderContext = getRenderContext;
         _deferred = deferEvents;
-        _lastMousePos = new Vector2(window.Cursor.X, window.Cursor.Y);
+        _lastMousePos = GetMousePos();
 
         window.MouseMove += OnMouseMove;
         window.MouseDown += OnMouseDown;
@@ -126,7 +126,7 @@ public sealed class OpenTkInputAdapter : IInputAdapter
         Vector2 pos = GetMousePos();
         _lastMousePos = pos;
         PointerEvent evt = new(PointerEventType.Leave, 0, pos, Vector2.Zero, 0, _buttonsDown, GetModifiers());
-        _ = evt;
+        Dispatch(in evt);
     }
 
     void OnMouseDown(MouseButtonEventArgs e)
