@@ -285,7 +285,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
 
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
-        var k = ToKey(e.Key);
+        var k = ToKey(e.Key == WpfKey.System ? e.SystemKey : e.Key);
 
         var ev = new KeyEvent(
             type: KeyEventType.Down,
@@ -298,7 +298,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
 
     private void OnKeyUp(object sender, KeyEventArgs e)
     {
-        var k = ToKey(e.Key);
+        var k = ToKey(e.Key == WpfKey.System ? e.SystemKey : e.Key);
 
         var ev = new KeyEvent(
             type: KeyEventType.Up,
@@ -321,7 +321,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
         var ev = new KeyEvent(
             type: KeyEventType.Char,
             key: Interaction.Key.Unknown,
-            modifiers: m_Controller.Input.Modifiers,
+            modifiers: ToModifiers(),
             charUtf32: ch);
 
         Enqueue(in ev);
@@ -503,7 +503,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
         if (v >= (int)WpfKey.F1 && v <= (int)WpfKey.F12)
             return Interaction.Key.F1 + (v - (int)WpfKey.F1);
 
-        // WPF reports Alt and F10 as System, so both are mapped to Alt here.
+        // Callers pass SystemKey for System keys; a bare System value is still mapped to Alt here.
         if (v == (int)WpfKey.System)
             return Interaction.Key.Alt;
 
