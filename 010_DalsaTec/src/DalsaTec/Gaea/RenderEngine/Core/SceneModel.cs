@@ -71,6 +71,7 @@ public sealed class SceneModel
     public void RemoveObject(SceneObject obj)
     {
         objects.Remove(obj);
+        if (pickableById.TryGetValue(obj.Id, out var picked) && ReferenceEquals(picked, obj)) pickableById.Remove(obj.Id);
     }
 
     public void Update(UpdateContext context)
