@@ -197,6 +197,8 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 			// interaction in progress, but smoothing still runs below.
 			bool isInSceneOperation = IsActive && (Scene is null || !Scene.IsInteracting);
 
+			CurrentAction = CameraAction.None;
+
 			// Look (right drag), ignore when UI owns pointer.
 			if (isInSceneOperation && input.IsButtonDown(LookButton) && (!LookRequiresAlt || input.IsKeyDown(Key.Alt)))
 			{
@@ -278,7 +280,7 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 				bool linHasPlanarMove = (move.X != 0.0f || move.Y != 0.0f);
 				bool linHasVerticalMove = (move.Z != 0.0f);
 
-				// The action is only chosen from None; nothing shown resets it.
+				// The action is only chosen from None; it is reset at the start of each Update.
 				if (CurrentAction == CameraAction.None)
 				{
 					if (linHasVerticalMove)
@@ -323,7 +325,7 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 				}
 
 				// Track terrain while in follow mode.
-				if (FollowTerrain)
+				if (lFollow)
 				{
 					if (Scene?.Terrain is not null)
 					{
