@@ -138,9 +138,8 @@ public sealed class FreeLookCameraController : ICameraController
         // Only the returned Z is used; X and Y are taken from the camera's own position.
         Vector3 world = Scene.Terrain.ProjectToTerrain(Position);
         
-        // X and Y are also floored to whole units, so a camera at (12.7, -3.2) ends up at (12, -4)
-        // before its height is set.
-        Position = new Vector3(MathF.Floor(Position.X), MathF.Floor(Position.Y), world.Z + EyeHeight);
+        // X and Y are kept as they are, so only the height is set.
+        Position = new Vector3(Position.X, Position.Y, world.Z + EyeHeight);
         _positionSmoother.Reset(Position);
     }
 
@@ -379,14 +378,14 @@ public sealed class FreeLookCameraController : ICameraController
 
                 // Construct world-space move vector
                 Vector3 move = (
-                    Vector3.Normalize(Vector3.Cross(Camera.WorldUp, forwardHorizontal)) * moveResult.X +
+                    Vector3.Normalize(Vector3.Cross(forwardHorizontal, Camera.WorldUp)) * moveResult.X +
                     forwardHorizontal * moveResult.Y +
                     Camera.WorldUp * moveResult.Z
                 ) * (speed * dtSeconds);
 
                 // The step length is speed times dt; for example, 68.8 m/s over a 16 ms frame
-                // moves about 1.1 m, and the sideways axis is the cross product of world up with
-                // the level forward direction.
+                // moves about 1.1 m, and the sideways axis is the cross product of the level
+                // forward direction with world up.
                 Position += move;
             }
 
@@ -398,8 +397,8 @@ public sealed class FreeLookCameraController : ICameraController
                 Position.Z = world.Z + EyeHeight;
             }
             
-            // Smooth the position
-            camera.Position = _positionSmoother.Update(Position, dtSeconds);
+            // The position is smoothed once, below
+            _positionSmoother.TauSeconds = PositionTauSeconds;
             
             camera.SetYawPitch(Yaw, Pitch);
         }
