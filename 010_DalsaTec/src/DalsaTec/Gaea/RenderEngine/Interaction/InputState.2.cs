@@ -134,14 +134,14 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 		/// <param name="e">Pointer event.</param>
 		public void Apply(in PointerEvent e)
 		{
-			// Each pointer event replaces the delta instead of adding to it, so several events in
-			// one frame keep only the last delta.
-			_pointerDeltaPx = e.DeltaPx;
+			// Each pointer event adds to the delta while the buttons stay the same, so several
+			// events in one frame accumulate their deltas; a press or release starts it afresh.
+			_pointerDeltaPx = (e.Buttons == _buttons) ? _pointerDeltaPx + e.DeltaPx : e.DeltaPx;
 			_pointerPosPx = e.ScreenPosPx;
 			_buttons = e.Buttons;
 			_modifiers = e.Modifiers;
-			// Any event that is not a wheel event clears the wheel delta.
-			_wheelDelta = (e.Type == PointerEventType.Wheel) ? e.WheelDelta : 0.0f;
+			// Only wheel events add to the wheel delta.
+			_wheelDelta += (e.Type == PointerEventType.Wheel) ? e.WheelDelta : 0.0f;
 		}
 
 		/// <summary>
