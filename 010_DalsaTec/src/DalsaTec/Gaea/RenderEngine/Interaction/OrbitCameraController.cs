@@ -385,14 +385,12 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 
 			if (input.IsKeyDown(MoveDown))
 			{
-				if (Target.Z == 0)
+				if (Target.Z != 0)
 				{
-					return;
+					Target -= Vector3.UnitZ * cMoveSpeed;
+					// The target is kept at Z >= 0.
+					Target.Z = Math.Max(0, Target.Z);
 				}
-
-				Target -= Vector3.UnitZ * cMoveSpeed;
-				// The target is kept at Z >= 0.
-				Target.Z = Math.Max(0, Target.Z);
 			}
 
 			bool cIsPlanarMotion = input.IsKeyDown(MoveForward) || input.IsKeyDown(MoveBackward) || input.IsKeyDown(MoveLeft) || input.IsKeyDown(MoveRight);
