@@ -135,8 +135,10 @@ namespace DalsaTec.Gaea.RenderEngine.Rendering
 
             _device.BeginPickPass(context.Viewport.Width, context.Viewport.Height);
 
+            RenderPickPassForLayer(scene, dc, WorldStage.DepthPrepass);
             RenderPickPassForLayer(scene, dc, WorldStage.Overlay);
             RenderPickPassForLayer(scene, dc, WorldStage.Opaque);
+            RenderPickHud(scene, dc);
 
             // MathF.Round rounds halves to even. For example, in an 800x600 viewport (812.6, -3.2)
             // rounds to (813, -3) and then clamps to (799, 0).
