@@ -18,9 +18,18 @@ internal sealed class GlShaderProgram : ShaderProgram
     public GlShaderProgram(OpenTKRenderDevice device, string vertexSource, string fragmentSource) : base(device)
     {
         int vertexShader = CompileShader(ShaderType.VertexShader, vertexSource);
-        int fragmentShader = CompileShader(ShaderType.FragmentShader, fragmentSource);
-        // The shaders compiled separately above; if linking fails they are not deleted here, only
-        // the program is.
+        int fragmentShader;
+        try
+        {
+            fragmentShader = CompileShader(ShaderType.FragmentShader, fragmentSource);
+        }
+        catch
+        {
+            GL.DeleteShader(vertexShader);
+            throw;
+        }
+        // The shaders compiled separately above; if linking fails they are deleted here along with
+        // the program.
         ProgramId = GL.CreateProgram();
         GL.AttachShader(ProgramId, vertexShader);
         GL.AttachShader(ProgramId, fragmentShader);
@@ -29,6 +38,8 @@ internal sealed class GlShaderProgram : ShaderProgram
         if (linkStatus == 0)
         {
             string log = GL.GetProgramInfoLog(ProgramId);
+            GL.DeleteShader(vertexShader);
+            GL.DeleteShader(fragmentShader);
             GL.DeleteProgram(ProgramId);
             // Zeroing the id keeps Dispose from deleting an already deleted program.
             ProgramId = 0;
