@@ -28,7 +28,16 @@ internal sealed class GlShaderProgram : ShaderProgram
         : base(device)
     {
         int vert = Compile(OpenTKShaderType.VertexShader, vertexSource);
-        int frag = Compile(OpenTKShaderType.FragmentShader, fragmentSource);
+        int frag;
+        try
+        {
+            frag = Compile(OpenTKShaderType.FragmentShader, fragmentSource);
+        }
+        catch
+        {
+            GL.DeleteShader(vert);
+            throw;
+        }
         ProgramHandle = GL.CreateProgram();
         GL.AttachShader(ProgramHandle, vert);
         GL.AttachShader(ProgramHandle, frag);
@@ -38,6 +47,8 @@ internal sealed class GlShaderProgram : ShaderProgram
         {
             string log = GL.GetProgramInfoLog(ProgramHandle);
             GL.DeleteProgram(ProgramHandle);
+            GL.DeleteShader(vert);
+            GL.DeleteShader(frag);
             ProgramHandle = 0;
             throw new InvalidOperationException("Shader link failed: " + log);
         }
