@@ -35,7 +35,7 @@ internal readonly struct PassScope : IDisposable
         GL.ActiveTexture(TextureUnit.Texture1);
         GL.BindTexture(TextureTarget.Texture2D, 0);
         GL.ActiveTexture(TextureUnit.Texture0);
-        GL.BindVertexArray(0);
+        GL.BindVertexArray(_vertexArray);
     }
 
     public void Dispose()
