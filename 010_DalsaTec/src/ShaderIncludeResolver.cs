@@ -45,19 +45,19 @@ internal static class ShaderIncludeResolver
         // active-path check instead of being silently skipped.
         if (!isRootShader)
         {
-            // A header already expanded anywhere earlier in this call yields empty text, so its
-            // declarations appear once.
-            if (context.SeenFiles.Contains(shaderPath))
-            {
-                return string.Empty;
-            }
-
             if (context.ActiveFiles.Contains(shaderPath))
             {
                 throw new InvalidOperationException(
                     "Circular shader include detected." +
                     Environment.NewLine +
                     BuildIncludeChain(context.IncludeStack, shaderPath));
+            }
+
+            // A header already expanded anywhere earlier in this call yields empty text, so its
+            // declarations appear once.
+            if (context.SeenFiles.Contains(shaderPath))
+            {
+                return string.Empty;
             }
 
             context.SeenFiles.Add(shaderPath);
@@ -76,7 +76,7 @@ internal static class ShaderIncludeResolver
         try
         {
             string text = _sources.LoadText(shaderPath);
-            if (!isRootShader && ContainsPragmaOnce(text))
+            if (isRootShader && ContainsPragmaOnce(text))
             {
                 throw new InvalidOperationException(
                     "#pragma once is supported only in headers included by another shader: " +
