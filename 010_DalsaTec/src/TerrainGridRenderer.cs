@@ -64,9 +64,8 @@ internal sealed class TerrainGridRenderer : ObjectRendererBase<TerrainGridObject
 			_program.SetUniform("uCameraPos", ctx.Camera.Position);
 
 			_program.SetUniform("uSunDir", Vector3.Normalize(ctx.LightingSettings.SunDirection));
-			// Normalizing keeps the hue and drops the intensity, so (2,2,2) and (1,1,1) both
-			// become about (0.577,0.577,0.577).
-			_program.SetUniform("uSunColor", Vector3.Normalize(ctx.LightingSettings.SunColor));
+			// The colour is passed as is, so its length carries the sun intensity.
+			_program.SetUniform("uSunColor", ctx.LightingSettings.SunColor);
 
 			// The shader receives an int flag, 1 or 0, for contours.
 			_program.SetUniform("uEnableContours", ctx.ContourSettings.EnableContours != false ? 1 : 0);
