@@ -128,9 +128,9 @@ namespace DalsaTec.Gaea.Areas
                     menu.Visibility = Visibility.Visible;
                 }
 
-                // Distinct uses ordinal string equality, so filenames that differ only by letter
-                // case are not counted as duplicates.
-                if (formats.Count != formats.Distinct().Count())
+                // Distinct ignores letter case, so filenames that differ only by letter
+                // case are counted as duplicates.
+                if (formats.Count != formats.Distinct(StringComparer.OrdinalIgnoreCase).Count())
                 {
                     var btn = new Button()
                     {
