@@ -410,8 +410,11 @@ public partial class BuildArea : Area
     definition.Runtime.PreserveTiledCache = chkTilePreserveCache.IsChecked();
     definition.Tiles.FlipY = chkTileFlipY.IsChecked();
     definition.Tiles.Naming.PadDigits = chkTilePadDigits.IsChecked();
-    // This overwrites the defaulted pattern above with the raw box text.
-    definition.Tiles.Naming.Pattern = txtTilePattern.Text;
+    // An empty box keeps the defaulted pattern from above.
+    definition.Tiles.Naming.Pattern =
+      string.IsNullOrWhiteSpace(txtTilePattern.Text)
+        ? "_y%Y%_x%X%"
+        : txtTilePattern.Text;
     definition.Tiles.Naming.ZeroIndex = chkTileZeroIndex.IsChecked();
     definition.Output.ColorSpace = (Colorspace)cboColorSpace.SelectedIndex;
     definition.Output.Type = plan.OutputMode == ExportOutputMode.TileGrid ? OutputType.Multiple : OutputType.Single;
@@ -1309,8 +1312,8 @@ public partial class BuildArea : Area
   }
 
   /// <summary>
-  /// Events are hooked before EnsureDefaults, so the default selections set there also pass through
-  /// UpdateAndSave. LoadFromDefinition then replaces them with the stored values.
+  /// Events are hooked before EnsureDefaults, and the guard keeps the default selections set there
+  /// out of UpdateAndSave. LoadFromDefinition then replaces them with the stored values.
   /// </summary>
   private void OnLoaded(object sender, RoutedEventArgs e)
   {
@@ -1319,7 +1322,15 @@ public partial class BuildArea : Area
     LoadLocationPresets();
     LoadTilePatternPresets();
     HookEvents();
-    EnsureDefaults();
+    updating = true;
+    try
+    {
+      EnsureDefaults();
+    }
+    finally
+    {
+      updating = false;
+    }
     UpdateExportUi();
     UpdateMetricsLabel();
     LoadFromDefinition();
