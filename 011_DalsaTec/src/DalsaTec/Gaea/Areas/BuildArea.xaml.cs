@@ -387,7 +387,7 @@ public partial class BuildArea
             // the 16384 entry is disabled.
             var resolutionByRegionSize = (definition.Scope.Portion as Region)?.Size ?? Math.Min(maxResolution, definition.Sizing.Resolution);
             SelectComboBoxTag(cboResolution, resolutionByRegionSize, maxResolution);
-            lstOutput.SelectedIndex = definition.Output.Type == OutputType.Tiles ? 1 : 0;
+            lstOutput.SelectedIndex = definition.Output.Type == OutputType.Tiles && !EngineFacade.IsTileOutputRestricted() ? 1 : 0;
 
             cboProcessing.SelectedIndex = GetProcessingIndex(definition);
             SelectComboBoxTag(cboBlend, definition.Sizing.EdgeBlending);
@@ -502,7 +502,9 @@ public partial class BuildArea
         definition.Runtime.PreserveTiledCache = chkTilePreserveCache.IsChecked();
         definition.Tiles.FlipY = chkTileFlipY.IsChecked();
         definition.Tiles.Naming.PadDigits = chkTilePadDigits.IsChecked();
-        definition.Tiles.Naming.Pattern = txtTilePattern.Text;
+        definition.Tiles.Naming.Pattern = string.IsNullOrWhiteSpace(txtTilePattern.Text)
+            ? definition.Tiles.Naming.Pattern
+            : txtTilePattern.Text;
         definition.Tiles.Naming.ZeroIndex = chkTileZeroIndex.IsChecked();
         definition.Output.ColorSpace = (Colorspace)cboColorSpace.SelectedIndex;
         // The output type follows the plan, which may differ from the list choice the user made.
@@ -1075,9 +1077,9 @@ public partial class BuildArea
             }
         }
 
-        // This last assignment decides the processing chooser's visibility from the risky build
-        // check alone.
-        cboProcessing.Visibility = EngineFacade.IsRiskyBuild() ? Visibility.Collapsed : Visibility.Visible;
+        // A risky build also hides the processing chooser.
+        if (EngineFacade.IsRiskyBuild())
+            cboProcessing.Visibility = Visibility.Collapsed;
         updating = false;
     }
 
