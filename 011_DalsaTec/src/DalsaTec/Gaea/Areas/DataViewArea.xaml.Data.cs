@@ -238,7 +238,8 @@ namespace DalsaTec.Gaea.Areas
         private void DataViewArea_Loaded(object sender, RoutedEventArgs e)
         {
             // The timer handler is attached on Loaded rather than in the constructor. Loaded can
-            // fire more than once, and each time it adds another subscription.
+            // fire more than once, so any earlier subscription is removed before adding it.
+            RefreshDataViewTimer.Elapsed -= RefreshDataViewTimer_Elapsed;
             RefreshDataViewTimer.Elapsed += RefreshDataViewTimer_Elapsed;
 
             RecreateVariables();
