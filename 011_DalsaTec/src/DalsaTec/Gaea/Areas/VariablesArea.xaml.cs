@@ -231,7 +231,7 @@ public partial class VariablesArea
 
                 // GetInsertIndex returns Count when the cursor is past every child. The clamp
                 // turns that into the last slot, so with 5 children a drop below the list gives 4.
-                insertIndex = Math.Max(0, Math.Min(insertIndex, stackPanel.Children.Count - 1));
+                insertIndex = Math.Max(1, Math.Min(insertIndex, stackPanel.Children.Count - 1));
 
                 if (indexDrag != insertIndex)
                 {
