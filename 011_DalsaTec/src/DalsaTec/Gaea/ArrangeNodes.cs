@@ -129,7 +129,7 @@ internal class MetaGrid
 	internal void StartLayout(Node node)
 	{
 		// The root takes cell (1, 1), so this offset keeps it close to its current position.
-		StartPoint = node.Position - new Float2(BlockWidth, BlockWidth);
+		StartPoint = node.Position - new Float2(BlockWidth, BlockHeight);
 		Assign(node.Id, new Int2(1, 1));
 		LayoutChildren(node, OrganizedNodes[node.Id]);
 		ReorientPrimes(node);
