@@ -410,9 +410,11 @@ public partial class BatchBuildWindow : Window
 	private void Copy_Click(object s, RoutedEventArgs e) => Guard(() =>
 	{
 		var jobs = Jobs();
-		System.Windows.Clipboard.SetData(DataFormats.Serializable, jobs);
+		var data = new System.Windows.DataObject();
+		data.SetData(DataFormats.Serializable, jobs);
 		// jobs[0] is always present because Jobs() throws on an empty list.
-		System.Windows.Clipboard.SetText(SwarmCommandFormatter.Display(jobs[0]));
+		data.SetText(SwarmCommandFormatter.Display(jobs[0]));
+		System.Windows.Clipboard.SetDataObject(data, true);
 		Status.Text = $"Copied {jobs.Length} queue jobs as Gaea serializable objects.";
 	});
 
