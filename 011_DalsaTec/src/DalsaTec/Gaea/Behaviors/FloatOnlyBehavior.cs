@@ -39,12 +39,17 @@ namespace DalsaTec.Gaea.Behaviors
 			AssociatedObject.PreviewTextInput -= OnPreviewTextInput;
 			DataObject.RemovePastingHandler(AssociatedObject, OnPaste);
 			AssociatedObject.PreviewKeyDown -= OnPreviewKeyDown;
+			AssociatedObject.LostFocus -= AssociatedObject_LostFocus;
+			AssociatedObject.LostKeyboardFocus -= AssociatedObject_LostFocus;
 		}
 
 		private static void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
 		{
-			// Only the typed fragment is parsed, not the text it would produce.
-			e.Handled = !FloatOnlyBehavior.IsTextAllowed(e.Text);
+			// The text the input would produce is parsed; a trailing digit is tried so partial
+			// numbers such as "-" or "." can be typed.
+			var textBox = (TextBox)sender;
+			string proposed = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text);
+			e.Handled = !(FloatOnlyBehavior.IsTextAllowed(proposed) || FloatOnlyBehavior.IsTextAllowed(proposed + "0"));
 		}
 
 		private static void OnPaste(object sender, DataObjectPastingEventArgs e)
