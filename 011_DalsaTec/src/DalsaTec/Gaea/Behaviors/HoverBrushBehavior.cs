@@ -42,6 +42,7 @@ namespace DalsaTec.Gaea.Behaviors
 				element.MouseEnter            -= OnMouseEnter;
 				element.MouseLeave            -= OnMouseLeave;
 				element.Unloaded              -= OnUnloaded;
+				element.Loaded                -= OnLoaded;
 				_states.Remove(d);
 			}
 
@@ -93,9 +94,28 @@ namespace DalsaTec.Gaea.Behaviors
 			element.MouseEnter -= OnMouseEnter;
 			element.MouseLeave -= OnMouseLeave;
 			element.Unloaded -= OnUnloaded;
-			// Removing the entry lets the static dictionary release the element; hover stays off
-			// until HoverBrush is set again.
+			element.Loaded -= OnLoaded;
+			element.Loaded += OnLoaded;
+			if (_states.TryGetValue(element, out var state) && state.IsHovered)
+				SetCurrentBrush(element, state.OriginalBrush);
+			// Removing the entry lets the static dictionary release the element; hover resumes
+			// when the element is loaded again.
 			_states.Remove(element);
+		}
+
+		private static void OnLoaded(object sender, RoutedEventArgs e)
+		{
+			if (sender is not FrameworkElement element) return;
+
+			element.Loaded -= OnLoaded;
+			if (GetHoverBrush(element) == null) return;
+			element.MouseEnter -= OnMouseEnter;
+			element.MouseLeave -= OnMouseLeave;
+			element.Unloaded -= OnUnloaded;
+			element.MouseEnter += OnMouseEnter;
+			element.MouseLeave += OnMouseLeave;
+			element.Unloaded += OnUnloaded;
+			_states[element] = new State();
 		}
 
 		// Helpers
