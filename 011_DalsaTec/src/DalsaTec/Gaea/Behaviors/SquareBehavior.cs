@@ -76,11 +76,11 @@ namespace DalsaTec.Gaea.Behaviors
                 SetIsUpdating(fe, true);
 
                 // The 0.5 tolerance skips writes that would change nothing; an unset Width is NaN,
-                // the comparison is false, so a NaN Width is never replaced.
-                if (System.Math.Abs(fe.Width - size) > 0.5)
+                // so a NaN Width is always replaced.
+                if (double.IsNaN(fe.Width) || System.Math.Abs(fe.Width - size) > 0.5)
                     fe.Width = size;
 
-                if (System.Math.Abs(fe.Height - size) > 0.5)
+                if (double.IsNaN(fe.Height) || System.Math.Abs(fe.Height - size) > 0.5)
                     fe.Height = size;
 
             }
