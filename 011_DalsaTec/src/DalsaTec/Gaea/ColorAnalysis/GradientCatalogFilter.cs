@@ -738,8 +738,19 @@ public sealed class GradientCatalogFilter
 		// either source's.
 		var previews = firstItems.Concat(secondItems).ToList();
 
-		return new GradientCatalogFilter(
+		var secondAnalyses = secondItems.Select(x => x.Analysis).ToArray();
+
+		var combined = new GradientCatalogFilter(
 			catalog,
 			previews);
+
+		// Second-catalog previews keep their own indexes, so their analyses are looked up at the
+		// shifted index.
+		for (var i = 0; i < secondItems.Length; i++)
+			secondItems[i].Analysis = combined._analysisByIndex.TryGetValue(secondItems[i].Index + offset, out var analysis)
+				? analysis
+				: secondAnalyses[i];
+
+		return combined;
 	}
 }
