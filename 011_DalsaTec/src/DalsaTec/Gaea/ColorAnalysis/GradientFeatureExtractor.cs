@@ -204,17 +204,17 @@ public sealed class GradientFeatureExtractor
         double jumps = 0;
         for (int i = 1; i < colors.Count; i++) jumps += Math.Min(1, ColorScience.Delta(colors[i - 1], colors[i]) / .08);
         // Entropy is divided by ln 24, its maximum when weight spreads evenly over all bins, so
-        // that term is 0 to 1; a single-stop gradient divides by zero here.
-        return Clamp01(.65 * entropy / Math.Log(24) + .35 * jumps / (colors.Count - 1));
+        // that term is 0 to 1; a single-stop gradient has no steps, so its jumps term is zero.
+        return Clamp01(.65 * entropy / Math.Log(24) + .35 * (colors.Count > 1 ? jumps / (colors.Count - 1) : 0));
     }
 
     private static double Smoothness(IReadOnlyList<Oklch> colors)
     {
         double sum = 0;
         for (int i = 1; i < colors.Count; i++) sum += ColorScience.Delta(colors[i - 1], colors[i]);
-        // Average stop-to-stop Delta of 0.035 or more scores zero smoothness; a single stop gives
-        // 0/0, NaN.
-        return 1 - Clamp01(sum / (colors.Count - 1) / .035);
+        // Average stop-to-stop Delta of 0.035 or more scores zero smoothness; a single stop has no
+        // steps and scores fully smooth.
+        return 1 - Clamp01((colors.Count > 1 ? sum / (colors.Count - 1) : 0) / .035);
     }
 
     private static GradientDirection Direction(IReadOnlyList<Oklch> colors)
