@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Windows.Input;
 
 namespace DalsaTec.Gaea.Commands;
@@ -95,8 +96,9 @@ public sealed class ActionRegistry
          when (exception.InnerException != null)
       {
          // Rethrows the handler's own exception so callers see it instead of the reflection
-         // wrapper; this throw resets its stack trace.
-         throw exception.InnerException;
+         // wrapper, keeping its original stack trace.
+         ExceptionDispatchInfo.Capture(exception.InnerException).Throw();
+         throw;
       }
    }
 
