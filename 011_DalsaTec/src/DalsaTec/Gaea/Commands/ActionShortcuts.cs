@@ -108,6 +108,13 @@ public static class QShortcutParser {
                     StringSplitOptions.RemoveEmptyEntries |
                     StringSplitOptions.TrimEntries);
 
+        string trimmed = text.TrimEnd();
+
+        if (trimmed == "+" ||
+            (trimmed.EndsWith('+') && trimmed[..^1].TrimEnd().EndsWith('+'))) {
+            parts = parts.Append("+").ToArray();
+        }
+
         ModifierKeys modifiers = ModifierKeys.None;
         Key key = Key.None;
 
@@ -162,6 +169,46 @@ public static class QShortcutParser {
                 case "minus":
                 case "-":
                     key = Key.OemMinus;
+                    break;
+
+                case "backspace":
+                    key = Key.Back;
+                    break;
+
+                case ",":
+                    key = Key.OemComma;
+                    break;
+
+                case ".":
+                    key = Key.OemPeriod;
+                    break;
+
+                case "/":
+                    key = Key.OemQuestion;
+                    break;
+
+                case ";":
+                    key = Key.OemSemicolon;
+                    break;
+
+                case "'":
+                    key = Key.OemQuotes;
+                    break;
+
+                case "[":
+                    key = Key.OemOpenBrackets;
+                    break;
+
+                case "]":
+                    key = Key.OemCloseBrackets;
+                    break;
+
+                case "\\":
+                    key = Key.OemPipe;
+                    break;
+
+                case "`":
+                    key = Key.OemTilde;
                     break;
 
                 default:
