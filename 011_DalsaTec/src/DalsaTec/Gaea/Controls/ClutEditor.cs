@@ -365,6 +365,8 @@ namespace DalsaTec.Gaea.Controls
 			}
 
 			Property.SetValue(Target, obj);
+			RefreshFromTarget();
+			RaiseChanged();
 			return false;
 		}
 
@@ -459,14 +461,14 @@ namespace DalsaTec.Gaea.Controls
 		private static Float4[] ColorToFloat4(List<Color> c)
 		{
 			var size = c.Count;
-			var fSize = (float)size;
+			var fSize = (float)Math.Max(size - 1, 1);
 
 			var f4 = new Float4[size];
 			for (int i = 0; i < size; i++)
 			{
 				var cc = c[i];
-                // Positions are rebuilt evenly from i / Count, so the last of 4 stops sits at 0.75
-                // rather than 1. Any earlier positions are discarded.
+                // Positions are rebuilt evenly from i / (Count - 1), so the last of 4 stops sits
+                // at 1. Any earlier positions are discarded.
                 f4[i] = new Float4(cc.R / 255f, cc.G / 255f, cc.B / 255f, (float)i / fSize);
 			}
 
@@ -478,6 +480,7 @@ namespace DalsaTec.Gaea.Controls
 			var c = Float4ToColor(_thumbCanvas.GetColors());
 			ColorSorting.SortByRgb(c);
 			_thumbCanvas.PopulateThumbs(ColorToFloat4(c));
+			RaiseChanged();
 		}
 
 		private static MenuItem CreateMenuItem(string header, RoutedEventHandler handler, string? icon = null)
