@@ -741,7 +741,7 @@ public sealed partial class CurveEditor : UserControl, IEditorControl
             ? 1
             : ordered[index + 1].X - MinimumSpacing;
 
-        return Math.Clamp(x, min, max);
+        return min > max ? point.X : Math.Clamp(x, min, max);
     }
 
     /// <summary>
@@ -832,9 +832,15 @@ public sealed partial class CurveEditor : UserControl, IEditorControl
         }
         else
         {
+            var value = GetChannelValue(CurveChannel.Scalar);
+            var type = Property.PropertyType;
             Property.SetValue(
                 Target,
-                GetChannelValue(CurveChannel.Scalar));
+                type.IsInstanceOfType(value)
+                    ? value
+                    : type.IsArray
+                        ? value.ToArray()
+                        : Activator.CreateInstance(type, value));
         }
 
         RaiseChanged();
