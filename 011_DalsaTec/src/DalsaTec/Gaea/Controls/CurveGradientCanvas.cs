@@ -387,7 +387,8 @@ internal sealed class CurveGradientCanvas : Canvas
             return;
 
         SortPoints();
-        RefreshFromModel(point.Id);
+        PositionThumb(thumb);
+        Redraw();
         PointsChanged?.Invoke(this, EventArgs.Empty);
         EndEdit();
         e.Handled = true;
@@ -494,22 +495,26 @@ internal sealed class CurveGradientCanvas : Canvas
 
     private float ConstrainNewPointX(float x)
     {
+        var lowest = MathF.BitIncrement(MinimumSpacing);
+        var highest = MathF.BitDecrement(1f - MinimumSpacing);
+        x = Math.Clamp(x, lowest, highest);
+
         var previousPoint = _points
             .Where(item => item.X <= x)
             .OrderByDescending(item => item.X)
             .FirstOrDefault();
 
         var nextPoint = _points
-            .Where(item => item.X >= x)
+            .Where(item => item.X > x)
             .OrderBy(item => item.X)
             .FirstOrDefault();
 
-        // Without a neighbour on a side, the bound stays MinimumSpacing inside the strip, so a new
+        // The bounds stay strictly more than MinimumSpacing inside the strip, so a new
         // point never counts as terminal and can always be deleted again.
-        var min = previousPoint is null ? MinimumSpacing : previousPoint.X + MinimumSpacing;
-        var max = nextPoint is null ? 1f - MinimumSpacing : nextPoint.X - MinimumSpacing;
+        var min = previousPoint is null ? lowest : MathF.Max(previousPoint.X + MinimumSpacing, lowest);
+        var max = nextPoint is null ? highest : MathF.Min(nextPoint.X - MinimumSpacing, highest);
 
-        // Returns x unclamped when the neighbours sit closer than twice MinimumSpacing, so a point
+        // Returns x without the neighbour bounds when the neighbours sit closer than twice MinimumSpacing, so a point
         // added between two crowded points may land within MinimumSpacing of one of them.
         return min > max ? x : Math.Clamp(x, min, max);
     }
