@@ -24,12 +24,16 @@ internal sealed class CurveGradientThumb : Thumb
 		// A transparent Border template keeps the whole 18x18 box hit-testable while OnRender
 		// draws the visible ring.
 		Template = TransparentTemplate;
-		// Hover changes the ring size, so a repaint is forced on enter and leave.
+		// Hover and keyboard focus change the ring size, so a repaint is forced when either changes.
 		MouseEnter += delegate
 		{
 			InvalidateVisual();
 		};
 		MouseLeave += delegate
+		{
+			InvalidateVisual();
+		};
+		IsKeyboardFocusedChanged += delegate
 		{
 			InvalidateVisual();
 		};
