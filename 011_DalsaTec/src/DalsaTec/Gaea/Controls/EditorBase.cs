@@ -70,6 +70,7 @@ public partial class EditorBase : DockPanel, IDropTarget
     private readonly List<EditorEntry> editorEntries = [];
     private readonly List<Expander> editorExpanders = [];
     private readonly Dictionary<string, List<IEditorControl>> controlsByProperty = [];
+    private string expanderStateOwner;
     private Style menuStyle;
     private Style resetStyle;
     private readonly Thickness CONTROL_THICKNESS = new Thickness(8, 1, 1, 1);
@@ -119,6 +120,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                 // Clear saves the expander states under the current node's id before the controls
                 // are dropped.
                 Clear();
+                expanderStateOwner = $"{Node?.Id}";
                 // This controls the layout of the overall UI. We want to have some nodes
                 // take up as much right side of the UI as possible (colors, gradients, etc.)
                 // and others occupy little to no space when they have extra room available.
@@ -924,7 +926,7 @@ public partial class EditorBase : DockPanel, IDropTarget
         {
             // The key is the node id followed by the tag or header. Without a node the id is
             // empty, so every node-less editor shares keys by title alone.
-            var str = $"{Node?.Id}{expander.Tag ?? expander.Header}";
+            var str = $"{expanderStateOwner}{expander.Tag ?? expander.Header}";
             if (UIProps.ExpandedState.ContainsKey(str))
                 UIProps.ExpandedState[str] = expander.IsExpanded;
             // When the key already exists, TryAdd does nothing, so the indexer above is the step
@@ -1470,7 +1472,7 @@ public partial class EditorBase : DockPanel, IDropTarget
                 // column 1 with span 2 needs three columns.
                 while (grid.RowDefinitions.Count <= slot.Row)
                     grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                while (grid.ColumnDefinitions.Count <= slot.Column + slot.ColumnSpan - 1)
+                while (grid.ColumnDefinitions.Count <= slot.Column + Math.Max(1, slot.ColumnSpan) - 1)
                     grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
                 Grid.SetRow(element, slot.Row); Grid.SetColumn(element, slot.Column);
                 // Spans of zero or less are treated as 1.
