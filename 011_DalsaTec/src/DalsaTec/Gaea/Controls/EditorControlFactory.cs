@@ -77,7 +77,7 @@ public static class EditorControlFactory {
       // Range is tested after the scalar types, so Float2 and Int2 reach it while a float marked
       // Range has already returned a float editor.
       if (IsRangeEditor(prop, pat)) { return CreateQPRange(target, prop, pat, brush); }
-      if (IsEnumEditor(prop, pat)) { return CreateQPEnum(target, prop, brush); }
+      if (IsEnumEditor(prop, pat) && prop.PropertyType.IsEnum) { return CreateQPEnum(target, prop, brush); }
       if (prop.PropertyType == typeof(bool)) { return CreateQToggle(target, prop, brush); }
 
       return null;
@@ -97,7 +97,7 @@ public static class EditorControlFactory {
     // numeric editor.
     if (prop.PropertyType == typeof(int)) { return CreateIntEditor(target, prop, pat, brush); }
     if (IsRangeEditor(prop, pat)) { return CreateRangeEditor(target, prop, pat, brush); }
-    if (IsEnumEditor(prop, pat)) { return CreateEnumEditor(target, prop, pat); }
+    if (IsEnumEditor(prop, pat) && prop.PropertyType.IsEnum) { return CreateEnumEditor(target, prop, pat); }
     if (prop.PropertyType == typeof(bool)) { return CreateBoolEditor(target, prop, pat); }
     if (prop.PropertyType == typeof(string)) { return CreateStringEditor(target, prop, pat); }
 
@@ -337,8 +337,8 @@ public static class EditorControlFactory {
     if (O.PropertyArea.ActualWidth <= 300 || Features.EditorPreferDropdown) {
       return new DropdownX(target, prop);
     }
-    // Enum.GetNames throws unless the property type is an enum, so Dynamic or other enum-styled
-    // non-enum properties fail here.
+    // Enum.GetNames throws unless the property type is an enum; the caller sends only enum
+    // properties here.
     var count  = Enum.GetNames(prop.PropertyType).Length;
     var isPrime = prop.GetCustomAttribute(typeof(IsPrimeAttribute)) is not null;
     // Order matters: the count limits apply before the general grid case, so Dynamic or DragEnum
