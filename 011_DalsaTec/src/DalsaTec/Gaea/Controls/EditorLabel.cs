@@ -19,6 +19,8 @@ namespace DalsaTec.Gaea.Controls
             }
             set
             {
+                if (_editor != null)
+                    _editor.Updated -= _editor_Updated;
                 _editor = value;
                 // if we are bound to a string parameter, listen to update method
 
@@ -41,9 +43,9 @@ namespace DalsaTec.Gaea.Controls
             {
                 try
                 {
-                    // A null value throws here; the catch reports it rather than letting it escape
-                    // the update handler.
-                    this.Text = Property.GetValue(Target).ToString();
+                    // A null value becomes an empty string; the catch reports other failures rather
+                    // than letting them escape the update handler.
+                    this.Text = Property.GetValue(Target)?.ToString() ?? "";
                 }
                 catch (Exception ex)
                 {
@@ -70,7 +72,7 @@ namespace DalsaTec.Gaea.Controls
                 {
                     if (Property.PropertyType == typeof(string))
                     {
-                        // Unlike the update handler, a null value becomes an empty string instead
+                        // As in the update handler, a null value becomes an empty string instead
                         // of an exception.
                         this.Text = Property.GetValue(Target)?.ToString() ?? "";
                     }
