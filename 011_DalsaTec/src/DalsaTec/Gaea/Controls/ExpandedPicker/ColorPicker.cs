@@ -571,12 +571,12 @@ namespace DalsaTec.Gaea.Controls.ExpandedPicker
                 // committing the cancelled edit.
                 if (dragging && e.Key == Key.Escape) { dragging = false; armed = false; Cancel(); element.ReleaseMouseCapture(); e.Handled = true; }
             };
-            // Each wheel event is its own complete interaction moving one hundredth of the range
-            // up or down, whatever the size of Delta, so every notch commits and records a recent
-            // color.
+            // Outside an open interaction each wheel event is its own complete interaction moving
+            // one hundredth of the range up or down, whatever the size of Delta, so every such
+            // notch commits and records a recent color.
             element.PreviewMouseWheel += (_, e) =>
             {
-                (double min, double max) = ColorFormats.Range(Format, index); Begin(); SetComponent(index, Math.Clamp(ColorFormats.Values(SelectedColor, Format)[index] + Math.Sign(e.Delta) * (max - min) / 100, min, max)); Refresh(true); Commit(); e.Handled = true;
+                (double min, double max) = ColorFormats.Range(Format, index); bool nested = interacting; Begin(); SetComponent(index, Math.Clamp(ColorFormats.Values(SelectedColor, Format)[index] + Math.Sign(e.Delta) * (max - min) / 100, min, max)); Refresh(true); if (!nested) { Commit(); } e.Handled = true;
             };
         }
 
@@ -740,9 +740,10 @@ namespace DalsaTec.Gaea.Controls.ExpandedPicker
         /// </summary>
         private void Choose(Color c)
         {
+            bool nested = interacting;
             Begin();
             SetCurrentValue(SelectedColorProperty, c);
-            Commit();
+            if (!nested) { Commit(); }
         }
 
         private void Commit()
