@@ -1,13 +1,14 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Linq;
 using Microsoft.Xaml.Behaviors;
 
 namespace DalsaTec.Gaea.Controls
 {
     /// <summary>
     /// Keeps a text box to a number clamped into Min..Max, falling back to Default when the text
-    /// does not parse. Typing and pasting admit only text that parses as a whole integer.
+    /// does not parse. Typing and pasting admit a whole integer or only digits, '.' and '-'.
     /// </summary>
     public class FloatOnlyBehavior : Behavior<TextBox>
     {
@@ -39,11 +40,13 @@ namespace DalsaTec.Gaea.Controls
             AssociatedObject.PreviewTextInput -= OnPreviewTextInput;
             DataObject.RemovePastingHandler(AssociatedObject, OnPaste);
             AssociatedObject.PreviewKeyDown -= OnPreviewKeyDown;
+            AssociatedObject.LostFocus -= AssociatedObject_LostFocus;
+            AssociatedObject.LostKeyboardFocus -= AssociatedObject_LostFocus;
         }
 
         private static void OnPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            // Each keystroke is checked alone, so "-" or "." on its own is rejected.
+            // Each keystroke is checked alone against the allowed characters.
             e.Handled = !IsTextAllowed(e.Text);
         }
 
@@ -86,7 +89,7 @@ namespace DalsaTec.Gaea.Controls
         /// </summary>
         private void ContraintValue()
         {
-            if (!float.TryParse(AssociatedObject.Text, out float value))
+            if (!float.TryParse(AssociatedObject.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float value))
             {
                 // Unparseable text, including empty, becomes Default, written with the invariant
                 // culture.
@@ -103,7 +106,7 @@ namespace DalsaTec.Gaea.Controls
 
         private static bool IsTextAllowed(string text)
         {
-            return string.IsNullOrEmpty(text) || int.TryParse(text, out _);
+            return string.IsNullOrEmpty(text) || int.TryParse(text, out _) || text.All(c => (c >= '0' && c <= '9') || c == '.' || c == '-');
         }
 
     }
