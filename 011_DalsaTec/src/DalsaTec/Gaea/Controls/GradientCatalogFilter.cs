@@ -344,6 +344,12 @@ public sealed class GradientCatalogFilter
         AddRange(analysis.Properties.Saturation, Filter.Saturation, 1);
         AddRange(analysis.Properties.Brightness, Filter.Brightness, 1);
         AddRange(analysis.Properties.NeutralCoverage, Filter.NeutralCoverage, 1);
+        AddRange(analysis.Properties.BrightnessRange, Filter.BrightnessRange, 1);
+        AddRange(analysis.Properties.ColorComplexity, Filter.ColorComplexity, 1);
+        AddRange(analysis.Properties.Smoothness, Filter.Smoothness, 1);
+        AddRange(analysis.Direction.DarkToLight, Filter.DarkToLight, 1);
+        AddRange(analysis.Direction.LightToDark, Filter.LightToDark, 1);
+        AddRange(analysis.Direction.NonMonotonic, Filter.NonMonotonic, 1);
         // With no active criteria every item scores 0, so a Match sort falls back to Index order.
         return weight == 0 ? 0 : score / weight;
     }
