@@ -17,7 +17,7 @@ namespace DalsaTec.Gaea.Controls
             double opacity = parameter switch
             {
                 double d => Math.Clamp(d, 0, 1),
-                string s when double.TryParse(s, out double p) => Math.Clamp(p, 0, 1),
+                string s when double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double p) => Math.Clamp(p, 0, 1),
                 _ => 0.33f
             };
 
