@@ -52,7 +52,8 @@ namespace DalsaTec.Gaea.Controls
                 fe.MouseEnter -= OnMouseEnter;
                 fe.MouseLeave -= OnMouseLeave;
                 fe.Unloaded -= OnUnloaded;
-                _states.Remove(d);
+                if (e.NewValue == null)
+                    _states.Remove(d);
             }
 
             if (e.NewValue != null)
@@ -60,7 +61,8 @@ namespace DalsaTec.Gaea.Controls
                 fe.MouseEnter += OnMouseEnter;
                 fe.MouseLeave += OnMouseLeave;
                 fe.Unloaded += OnUnloaded;
-                _states[d] = new State();
+                if (!_states.ContainsKey(d))
+                    _states[d] = new State();
             }
         }
 
