@@ -257,15 +257,37 @@ namespace DalsaTec.Gaea.Controls
         /// write them straight back.
         /// </summary>
         private bool _loading;
+        private readonly EventHandler _valueChangedHandler;
+        private bool _hooked;
         public QRangeParamEditor()
         {
             // The hooks fire on every bound change of either end, so each move writes a new pair
             // to the target.
-            DependencyPropertyDescriptor.FromProperty(LowerValueProperty,typeof(QParamY))
-                .AddValueChanged(this, (_, _) => RaiseChanged());
+            _valueChangedHandler = (_, _) => RaiseChanged();
+            SetValueHooks(true);
+            Loaded += (_, _) => SetValueHooks(true);
+            Unloaded += (_, _) => SetValueHooks(false);
+        }
 
-            DependencyPropertyDescriptor.FromProperty(UpperValueProperty, typeof(QParamY))
-                .AddValueChanged(this, (_, _) => RaiseChanged());
+        private void SetValueHooks(bool on)
+        {
+            if (_hooked == on)
+            {
+                return;
+            }
+            _hooked = on;
+            var lower = DependencyPropertyDescriptor.FromProperty(LowerValueProperty,typeof(QParamY));
+            var upper = DependencyPropertyDescriptor.FromProperty(UpperValueProperty, typeof(QParamY));
+            if (on)
+            {
+                lower.AddValueChanged(this, _valueChangedHandler);
+                upper.AddValueChanged(this, _valueChangedHandler);
+            }
+            else
+            {
+                lower.RemoveValueChanged(this, _valueChangedHandler);
+                upper.RemoveValueChanged(this, _valueChangedHandler);
+            }
         }
 
       
@@ -309,6 +331,7 @@ namespace DalsaTec.Gaea.Controls
             if (defaultValue is Float2)
             {
                 Property.SetValue(Target, defaultValue);
+                LoadFromTarget();
                 Changed?.Invoke(this);
             }
         }
