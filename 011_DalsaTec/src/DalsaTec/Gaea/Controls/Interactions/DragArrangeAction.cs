@@ -10,6 +10,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
     {
         public DragArrangeAction()
         {
+            Type = Actions.DragArrange;
         }
 
         public override void MouseDown(Point position, MouseButton button)
