@@ -284,9 +284,9 @@ namespace DalsaTec.Gaea.Controls.Interactions
         {
             var selectionSize = new Rect(MouseStart, MouseEnd);
             Element[] found;
-            // A box under 10 units wide counts as a click at the start point. Only the width is
-            // checked. found may be null here.
-            if (selectionSize.Width < 10)
+            // A box under 10 units wide and tall counts as a click at the start point. Both sides
+            // are checked. found may be null here.
+            if (selectionSize.Width < 10 && selectionSize.Height < 10)
             {
                 var rectElement = Parent.HitPoint(MouseStart);
                 found = rectElement != null ? [rectElement] : null;
