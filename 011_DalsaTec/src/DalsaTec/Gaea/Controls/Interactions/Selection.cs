@@ -186,6 +186,10 @@ namespace DalsaTec.Gaea.Controls.Interactions
                 {
                     this.Connections.Add(connection);
                 }
+                else if (element is GroupElement group)
+                {
+                    this.Groups.Add(group);
+                }
 
                 element.IsSelected = true;
             }
@@ -227,6 +231,10 @@ namespace DalsaTec.Gaea.Controls.Interactions
             {
                 this.Connections.Remove(connection);
             }
+            else if (element is GroupElement group)
+            {
+                this.Groups.Remove(group);
+            }
 
             // Clear tracking reference if this element was removed
             if (O.Graph?.PreviousElement == element)
@@ -261,6 +269,7 @@ namespace DalsaTec.Gaea.Controls.Interactions
             All.Clear();
             this.Nodes.Clear();
             this.Connections.Clear();
+            this.Groups.Clear();
 
             // Clear canvas visual selection
             if (O.Graph != null)
@@ -306,6 +315,10 @@ namespace DalsaTec.Gaea.Controls.Interactions
                 else if (element is ConnectionElement connection)
                 {
                     this.Connections.Remove(connection);
+                }
+                else if (element is GroupElement group)
+                {
+                    this.Groups.Remove(group);
                 }
 
                 if (Current == element)
