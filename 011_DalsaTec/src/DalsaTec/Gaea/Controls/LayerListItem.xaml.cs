@@ -79,8 +79,9 @@ public partial class LayerListItem : UserControl, IEditorControl
 
         color.ValueChanged += Color_ValueChanged;
 
-        // Unlike the other handlers this one is not removed before adding, so each Loaded adds one
-        // more.
+        // Like the other handlers this one is removed before adding, so Loaded never adds a
+        // duplicate.
+        color.popup.Closed -= Popup_Closed;
         color.popup.Closed += Popup_Closed;
 
         simplify.IsChecked = blendLayer.IsSimplified;
@@ -92,6 +93,7 @@ public partial class LayerListItem : UserControl, IEditorControl
         simplify.Unchecked += Simplify_Unchecked;
 
         // Created paused; UpdateEventFired arms it for a single shot.
+        debounceTimer?.Dispose();
         debounceTimer = new System.Threading.Timer(DebouncedEvent, null, Timeout.Infinite, Timeout.Infinite);
 
     }
@@ -135,7 +137,7 @@ public partial class LayerListItem : UserControl, IEditorControl
 
     private void Popup_Closed(object sender, EventArgs e)
     {
-        if (blendLayer.IsSimplified || (Node as Mixer).ShowSimplified)
+        if (!(blendLayer.IsSimplified || (Node as Mixer).ShowSimplified))
         {
             RaiseChanged();
         }
