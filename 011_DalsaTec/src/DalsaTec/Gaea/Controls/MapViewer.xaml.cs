@@ -30,8 +30,8 @@ public partial class MapViewer
 
     private void MapViewer_Closing(object? sender, System.ComponentModel.CancelEventArgs e)
     {
-        // Every viewer showing this node is removed from the list, not only this window.
-        O.MapViewers.RemoveAll(x => x.NodeId == _nodeId);
+        // Only this window is removed from the list.
+        O.MapViewers.RemoveAll(x => ReferenceEquals(x, this));
     }
 
     /// <summary>
