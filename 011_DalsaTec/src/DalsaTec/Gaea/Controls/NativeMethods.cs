@@ -40,10 +40,10 @@ internal static class NativeMethods
 
         const int pad = 8;
 
-        // On a 1920-wide screen at 0, x ≤ 8 jumps to 1911 and x ≥ 1911 jumps to 8.
+        // On a 1920-wide screen at 0, x ≤ 8 jumps to 1910 and x ≥ 1911 jumps to 9.
         if (currentScreen.X <= minX + pad)
         {
-            NativeMethods.SetCursorPos(maxX - pad, y);
+            NativeMethods.SetCursorPos(maxX - pad - 1, y);
             // The position is read back so the caller holds where the system actually placed the
             // cursor.
             currentScreen = NativeMethods.GetCursorScreen();
@@ -52,7 +52,7 @@ internal static class NativeMethods
 
         if (currentScreen.X >= maxX - pad)
         {
-            NativeMethods.SetCursorPos(minX + pad, y);
+            NativeMethods.SetCursorPos(minX + pad + 1, y);
             currentScreen = NativeMethods.GetCursorScreen();
             return true;
         }
@@ -74,14 +74,14 @@ internal static class NativeMethods
 
         if (currentScreen.Y <= minY + pad)
         {
-            NativeMethods.SetCursorPos(x, maxY - pad);
+            NativeMethods.SetCursorPos(x, maxY - pad - 1);
             currentScreen = NativeMethods.GetCursorScreen();
             return true;
         }
 
         if (currentScreen.Y >= maxY - pad)
         {
-            NativeMethods.SetCursorPos(x, minY + pad);
+            NativeMethods.SetCursorPos(x, minY + pad + 1);
             currentScreen = NativeMethods.GetCursorScreen();
             return true;
         }
