@@ -135,7 +135,7 @@ namespace DalsaTec.Gaea.Controls
 				sortedFoundItems = foundItems
 					.OrderByDescending(x => x.Name.IsSameAs(searchText) || x.Shortcode.IsSameAs(searchText))
 					.ThenByDescending(x => x.SearchWords.Any(y => y == searchText))
-					.ThenByDescending(x => x.Name.ToLower().StartsWith(searchText))
+					.ThenByDescending(x => x.Name.StartsWith(searchText, StringComparison.OrdinalIgnoreCase))
 					.ThenByDescending(x => x.Usage);
 			}
 
