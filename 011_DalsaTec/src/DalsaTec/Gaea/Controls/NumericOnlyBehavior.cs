@@ -41,6 +41,8 @@ namespace DalsaTec.Gaea.Controls
             AssociatedObject.PreviewTextInput -= OnPreviewTextInput;
             DataObject.RemovePastingHandler(AssociatedObject, OnPaste);
             AssociatedObject.PreviewKeyDown -= OnPreviewKeyDown;
+            AssociatedObject.LostFocus -= AssociatedObject_LostFocus;
+            AssociatedObject.LostKeyboardFocus -= AssociatedObject_LostFocus;
         }
 
         private void OnPreviewTextInput(object sender, TextCompositionEventArgs e)
