@@ -29,7 +29,17 @@ namespace DalsaTec.Gaea.Controls
 
         public static readonly DependencyProperty ValueProperty =
             DependencyProperty.Register(nameof(Value), typeof(float), typeof(NumericTextBox),
-                new PropertyMetadata(0f));
+                new PropertyMetadata(0f, OnValuePropertyChanged));
+
+        private static void OnValuePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var control = (NumericTextBox)d;
+            // Guards against assignments made before InitializeComponent has created the text
+            // box.
+            if (control.txt != null)
+                control.txt.Text = control.GetValueAsText();
+            control.RaiseValueChanged();
+        }
 
         public static readonly DependencyProperty DefaultProperty =
             DependencyProperty.Register(nameof(Default), typeof(float), typeof(NumericTextBox),
@@ -73,15 +83,9 @@ namespace DalsaTec.Gaea.Controls
             get => (float)GetValue(ValueProperty);
             set
             {
-                // Setting the property in code goes through this setter and raises ValueChanged on
-                // every assignment, even when the value is unchanged. A binding or style update
-                // calls SetValue directly and skips both the text refresh and the event.
+                // Code, bindings and styles all refresh the text and raise ValueChanged through
+                // the property changed callback when the value changes.
                 SetValue(ValueProperty, value);
-                // Guards against assignments made before InitializeComponent has created the text
-                // box.
-                if (txt != null)
-                    txt.Text = GetValueAsText();
-                RaiseValueChanged();
             }
         }
 
