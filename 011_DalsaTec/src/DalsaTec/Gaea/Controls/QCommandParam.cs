@@ -53,10 +53,10 @@ namespace DalsaTec.Gaea.Controls
 
 		protected override void UpdateDisplay()
 		{
-			// The value slot shows Label rather than Text, and the reset glyph is always set to
+			// The value slot shows Text, and the reset glyph is always set to
 			// true.
 			SetResetGlyph(true);
-			SetValueText(Label);
+			SetValueText(Text);
 		}
 
 		private static void OnDisplayPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
