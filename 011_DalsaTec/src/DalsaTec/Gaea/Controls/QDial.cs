@@ -62,7 +62,8 @@ public class QDial : Control
 	public static readonly DependencyProperty StepProperty =
 		DependencyProperty.Register(nameof(Step), typeof(double), typeof(QDial),
 			new FrameworkPropertyMetadata(
-				0.0));
+				0.0,
+				OnRangeChanged));
 
 	public static readonly DependencyProperty MinimumProperty =
 		DependencyProperty.Register(nameof(Minimum), typeof(double), typeof(QDial),
@@ -81,7 +82,7 @@ public class QDial : Control
 			nameof(Orientation),
 			typeof(Orientation),
 			typeof(QDial),
-			new PropertyMetadata(Orientation.Vertical));
+			new PropertyMetadata(Orientation.Vertical, OnVisualChanged));
 
 	public static readonly DependencyProperty TextProperty =
 		DependencyProperty.Register(nameof(Text), typeof(string), typeof(QDial),
@@ -149,7 +150,7 @@ public class QDial : Control
 
 	public static readonly DependencyProperty HideLabelProperty =
 		DependencyProperty.Register(nameof(HideLabel), typeof(bool), typeof(QDial),
-			new PropertyMetadata(false));
+			new PropertyMetadata(false, OnVisualChanged));
 
 	private bool IsEditingText => this._numericEditPopup.IsOpen;
 
