@@ -60,6 +60,7 @@ namespace DalsaTec.Gaea.Controls
 				: Convert.ToDouble(options.Value, options.Culture).ToString(options.Format, options.Culture);
 
 			_textBox.Text = initial;
+			_textBox.ClearValue(Control.BorderBrushProperty);
 			_textBox.MinWidth = options.MinWidth;
 
 			if (options.FontFamily != null)
@@ -108,6 +109,8 @@ namespace DalsaTec.Gaea.Controls
 				_textBox.BorderBrush = Brushes.IndianRed;
 				return;
 			}
+
+			_textBox.ClearValue(Control.BorderBrushProperty);
 
 			_closing = true;
 			_popup.IsOpen = false;
