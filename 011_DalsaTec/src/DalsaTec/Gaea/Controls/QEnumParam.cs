@@ -206,15 +206,31 @@ namespace DalsaTec.Gaea.Controls
 
 			var wasDragging = _dragging;
 
-			ReleaseMouseCapture();
 			_pressed = false;
 			_dragging = false;
+			ReleaseMouseCapture();
 
 			// A drag ends the interaction it began. A press that never became a drag is a click,
 			// so it opens the menu instead.
 			if (wasDragging) EndInteraction(SelectedIndex); else OpenEnumMenu();
 
 			e.Handled = true;
+		}
+
+		protected override void OnLostMouseCapture(MouseEventArgs e)
+		{
+			base.OnLostMouseCapture(e);
+
+			if (!_pressed)
+				return;
+
+			var wasDragging = _dragging;
+
+			_pressed = false;
+			_dragging = false;
+
+			if (wasDragging)
+				EndInteraction(SelectedIndex);
 		}
 
 		protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
