@@ -193,16 +193,15 @@ public class QFileBrowser : Control
 
     protected override void OnDrop(DragEventArgs e)
     {
-        // IsDragOver is cleared only when file data is present; other drops leave it set until the
-        // next drag leave.
+        // IsDragOver is cleared on every drop, since no drag leave follows a drop.
+        IsDragOver = false;
         if (!e.Data.GetDataPresent(DataFormats.FileDrop))
         {
             return;
         }
-        IsDragOver = false;
         var files = (string[])e.Data.GetData(DataFormats.FileDrop);
         // Only the first dropped item is used; the rest are ignored.
-        if (files is { Length: > 0 })
+        if (files is { Length: > 0 } && IsValidPath(files[0]))
         {
             UpdateSelectedItem(files[0]);
         }
