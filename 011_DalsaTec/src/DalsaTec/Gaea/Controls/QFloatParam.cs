@@ -192,6 +192,7 @@ public class QFloatParam : QParamControl
     private Point _lastCursorScreen;
     private DateTime _mouseDownTime;
     private double _editOriginalValue;
+    private double _dragValue;
 
     private readonly QEditPopup _editPopup = new();
     /// <summary>
@@ -266,6 +267,7 @@ public class QFloatParam : QParamControl
             // BeginInteraction receives the value from before the drag. Every move after this
             // calls SetInteractionValue, and EndInteraction runs once on release.
             BeginInteraction(Value);
+            _dragValue = Value;
         }
 
         var dy = GetVerticalDelta(currentPoint);
@@ -338,8 +340,10 @@ public class QFloatParam : QParamControl
 
         BeginInteraction(Value);
         // The wheel snaps only when Step is in use. With Shift or Alt the increment is
-        // Sensitivity, but snapping still applies when Step > 0.
-        SetInteractionValue(Value + (direction * increment * ModifierScale()), true);
+        // Sensitivity and snapping is skipped.
+        SetInteractionValue(Value + (direction * increment * ModifierScale()),
+            !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
+            !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt));
         MoveDash(direction);
         EndInteraction(Value, false);
         e.Handled = true;
@@ -437,7 +441,8 @@ public class QFloatParam : QParamControl
     private void Drag(double dy)
     {
         // For example, dy 10, scale 1 and Sensitivity 0.05 gives +0.5 per move event.
-        var requestedValue = Value + (dy * ModifierScale() * Sensitivity);
+        _dragValue = Clamp(_dragValue + (dy * ModifierScale() * Sensitivity));
+        var requestedValue = _dragValue;
         var snap = Step > 0 &&
                    !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
                    !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
