@@ -282,7 +282,7 @@ public class QIntParam : QParamControl
         var increment = Math.Max(1, (int)Math.Round(ModifierScale()));
 
         BeginInteraction(Value);
-        SetInteractionValue(Value + (direction * increment));
+        SetInteractionValue((int)Math.Clamp((long)Value + ((long)direction * increment), int.MinValue, int.MaxValue));
         MoveDash(direction);
         EndInteraction(Value, false);
         e.Handled = true;
@@ -298,7 +298,7 @@ public class QIntParam : QParamControl
             var direction = e.Key == Key.Right ? 1 : -1;
 
             BeginInteraction(Value);
-            SetInteractionValue(Value + direction);
+            SetInteractionValue((int)Math.Clamp((long)Value + direction, int.MinValue, int.MaxValue));
             MoveDash(direction);
             EndInteraction(Value, false);
             e.Handled = true;
@@ -375,7 +375,7 @@ public class QIntParam : QParamControl
 
         _dragAccumulator += dy * scale * Sensitivity;
 
-        var value = Value;
+        long value = Value;
 
         // Whole units move from the accumulator into the value, and the fraction stays for later
         // moves. For example, an accumulator of 2.3 adds 2 and keeps 0.3.
@@ -396,7 +396,7 @@ public class QIntParam : QParamControl
         if (value == Value)
             return;
 
-        SetInteractionValue(value);
+        SetInteractionValue((int)Math.Clamp(value, int.MinValue, int.MaxValue));
         MoveDash(dy);
     }
 
@@ -479,7 +479,7 @@ public class QIntParam : QParamControl
         var negative = value < 0;
         // The magnitude is padded and the sign is put back in front. For example, with Maximum
         // 250, -7 becomes "-007".
-        var text = Math.Abs(value).ToString(CultureInfo.InvariantCulture).PadLeft(digits, '0');
+        var text = Math.Abs((long)value).ToString(CultureInfo.InvariantCulture).PadLeft(digits, '0');
 
         return negative ? "-" + text : text;
     }
