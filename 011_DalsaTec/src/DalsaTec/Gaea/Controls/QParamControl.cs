@@ -537,9 +537,9 @@ namespace DalsaTec.Gaea.Controls
             // Read the drag flag before clearing it, because it decides whether the release ends a
             // drag or toggles.
             bool dragged = _dragging;
-            ReleaseMouseCapture();
             _pressed = false;
             _dragging = false;
+            ReleaseMouseCapture();
 
             if (dragged)
             {
@@ -551,6 +551,25 @@ namespace DalsaTec.Gaea.Controls
             }
 
             e.Handled = true;
+        }
+
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+
+            if (!_pressed)
+            {
+                return;
+            }
+
+            bool dragged = _dragging;
+            _pressed = false;
+            _dragging = false;
+
+            if (dragged)
+            {
+                EndInteraction(Value, false);
+            }
         }
 
         protected override void OnKeyDown(KeyEventArgs e)
@@ -565,7 +584,7 @@ namespace DalsaTec.Gaea.Controls
                 BeginInteraction(Value);
                 // Left forces off, Right forces on, and Enter and Space flip the value. A key that
                 // leaves the value unchanged still raises BeginEdit and EndEdit.
-                SetInteractionValue(e.Key != Key.Left && !Value);
+                SetInteractionValue(e.Key == Key.Right || (e.Key != Key.Left && !Value));
                 EndInteraction(Value, false);
                 e.Handled = true;
             }
