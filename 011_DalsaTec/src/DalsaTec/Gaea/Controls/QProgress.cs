@@ -115,6 +115,7 @@ namespace DalsaTec.Gaea.Controls
         public QProgress()
         {
             Loaded += QProgress_Loaded;
+            Unloaded += QProgress_Unloaded;
         }
         /// <summary>
         /// Parameterless calls resolve to the other constructor, so this one only runs when a mode
@@ -124,6 +125,7 @@ namespace DalsaTec.Gaea.Controls
         {
             ProgressMode = progressMode;
             Loaded += QProgress_Loaded;
+            Unloaded += QProgress_Unloaded;
         }
         /// <summary>
         /// System.Timers.Timer fires on a thread-pool thread, which is why Timer_Elapsed marshals
@@ -145,6 +147,13 @@ namespace DalsaTec.Gaea.Controls
         {
             IsControlLoaded = true;
             LoadControl();
+            if (IsInfiniteRunning)
+                timer.Start();
+        }
+
+        private void QProgress_Unloaded(object sender, RoutedEventArgs e)
+        {
+            timer.Stop();
         }
         /// <summary>
         /// Order matters: brushes and styles must exist before the rectangles are created, and
@@ -289,14 +298,14 @@ namespace DalsaTec.Gaea.Controls
                 // A Value below Min gives a negative hotIndex; clamping to 0 leaves every
                 // rectangle empty.
                 hotIndex = Math.Max(0, hotIndex);
-                for (int i = 0; i < DotsCount; i++)
+                for (int i = 0; i < rects.Count; i++)
                 {
                     rects[i].Fill = i < hotIndex ? FillBrush : EmptyBrush;
                 }
             }
             else
             {
-                for (int i = 0; i < DotsCount; i++)
+                for (int i = 0; i < rects.Count; i++)
                 {
                     rects[i].Fill = i <= Value ? FillBrush : EmptyBrush;
 
