@@ -141,6 +141,7 @@ internal class QSelect : Control, IEditorControl
     {
         // The list index is written straight to the property, which relies on it matching the
         // enum's underlying value.
+        SelectionIndex = OptionsList.SelectedIndex;
         Property.SetValue(Target, OptionsList.SelectedIndex);
         RaiseChanged();
     }
@@ -182,7 +183,14 @@ internal class QSelect : Control, IEditorControl
 
     public void RefreshFromTarget()
     {
-        SetValue((int)Property.GetValue(Target), false);
+        var value = (int)Property.GetValue(Target);
+        SetValue(value, false);
+        if (OptionsList is not null)
+        {
+            OptionsList.SelectionChanged -= QSelect_SelectionChanged;
+            OptionsList.SelectedIndex = value;
+            OptionsList.SelectionChanged += QSelect_SelectionChanged;
+        }
     }
 
     /// <summary>
