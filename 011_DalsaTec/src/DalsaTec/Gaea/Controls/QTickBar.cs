@@ -127,7 +127,7 @@ public class QTickBar : TickBar
         {
             doubleCollection!.Add(point1.X - 0.5);
             doubleCollection2!.Add(point1.Y);
-            doubleCollection.Add(point1.X - 0.5);
+            doubleCollection.Add(point2.X - 0.5);
             doubleCollection2.Add(point2.Y + codeNeedsThis);
             doubleCollection2.Add(point2.Y + num3);
         }
