@@ -27,6 +27,11 @@ namespace DalsaTec.Gaea.Controls
             base.OnChecked(e);
             RaiseCheckChanged();
         }
+        protected override void OnIndeterminate(RoutedEventArgs e)
+        {
+            base.OnIndeterminate(e);
+            RaiseCheckChanged();
+        }
         /// <summary>
         /// Icon properties only feed template bindings. IconSize defaults to 16 and IconBrush to
         /// null.
