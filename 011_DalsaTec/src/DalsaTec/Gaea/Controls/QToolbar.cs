@@ -28,6 +28,11 @@ public sealed class QToolbar : Control
 	/// triggers do not re-enter it.
 	/// </summary>
 	private bool _isUpdatingRadioGroup;
+
+	/// <summary>
+	/// Top-level items currently hooked, so they can be unhooked after a Reset.
+	/// </summary>
+	private readonly List<QToolbarItem> _hookedItems = [];
 	
 	public static readonly DependencyProperty ItemsProperty = DependencyProperty.Register(
 		nameof(Items), 
@@ -152,19 +157,21 @@ public sealed class QToolbar : Control
 	private void HookItems(ObservableCollection<QToolbarItem> items)
 	{
 		items.CollectionChanged += Items_CollectionChanged;
-		foreach (var item in EnumerateAll(items))
+		foreach (var item in items)
 		{
 			HookItem(item);
+			_hookedItems.Add(item);
 		}
 	}
 
 	private void UnhookItems(ObservableCollection<QToolbarItem> items)
 	{
 		items.CollectionChanged -= Items_CollectionChanged;
-		foreach (var item in EnumerateAll(items))
+		foreach (var item in items)
 		{
 			UnhookItem(item);
 		}
+		_hookedItems.Clear();
 	}
 
 	/// <summary>
@@ -210,15 +217,32 @@ public sealed class QToolbar : Control
 	}
 
 	/// <summary>
-	/// A Reset action, such as Clear, carries no OldItems, so the removed items stay hooked.
+	/// A Reset action, such as Clear, carries no OldItems, so the previously hooked items are
+	/// unhooked from the tracked list and the current items are hooked again.
 	/// </summary>
 	private void Items_CollectionChanged(object? sender, NotifyCollectionChangedEventArgs e)
 	{
+		if (e.Action == NotifyCollectionChangedAction.Reset)
+		{
+			foreach (var item in _hookedItems)
+			{
+				UnhookItem(item);
+			}
+
+			_hookedItems.Clear();
+			foreach (var item in Items)
+			{
+				HookItem(item);
+				_hookedItems.Add(item);
+			}
+		}
+
 		if (e.OldItems is not null)
 		{
 			foreach (QToolbarItem item in e.OldItems)
 			{
 				UnhookItem(item);
+				_hookedItems.Remove(item);
 			}
 		}
 
@@ -227,6 +251,7 @@ public sealed class QToolbar : Control
 			foreach (QToolbarItem item in e.NewItems)
 			{
 				HookItem(item);
+				_hookedItems.Add(item);
 			}
 		}
 
