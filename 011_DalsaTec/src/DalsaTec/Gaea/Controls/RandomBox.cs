@@ -134,15 +134,14 @@ internal class RandomBox : Control, IEditorControl
         // The upper bound is exclusive, so seeds fall between 0 and 65535.
         var seed = rand.Next(0, 65536);
 
+        // The seed is added before RaiseChanged, so the menu rebuilt there lists it.
+        LocalMemory.Add(seed);
+
         if (PART_Textbox != null)
         {
             PART_Textbox.Content = seed.ToString();
             RaiseChanged();
         }
-
-        // The seed is added after RaiseChanged, so the menu rebuilt there does not list it until
-        // the next update.
-        LocalMemory.Add(seed);
     }
 
     private void PART_Textbox_Click(object sender, RoutedEventArgs e)
@@ -183,8 +182,8 @@ internal class RandomBox : Control, IEditorControl
         // The menu is rebuilt each time because the item handlers capture each seed value.
         PART_MemoryMenu.Items.Clear();
 
-        // SeedMemory is treated as non-null here, while Add creates it only with ??=.
-        if (NODE.SeedMemory.Any())
+        // SeedMemory may be null here, since Add creates it only with ??=.
+        if (NODE?.SeedMemory?.Any() == true)
         {
             var memory = NODE.SeedMemory.ToArray();
             PART_MemoryMenu.Items.Add(new MenuItem { Header = "Saved Seeds", IsEnabled = false });
@@ -264,7 +263,7 @@ internal class RandomBox : Control, IEditorControl
         var clear = new MenuItem { Header = "Clear Memory" };
         clear.Click += (a, b) =>
         {
-            NODE.SeedMemory.Clear();
+            NODE?.SeedMemory?.Clear();
             UpdateMenu();
         };
 
