@@ -189,7 +189,8 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         var ctx =
             new System.Windows.Controls.ContextMenu();
 
-        ctx.ContextMenuOpening +=
+        ContextMenuOpening -= Ctx_ContextMenuOpening;
+        ContextMenuOpening +=
             Ctx_ContextMenuOpening;
 
         mnuFavorite =
@@ -603,6 +604,22 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
 
     private void SelectGradient(Guid gradientId)
     {
+        if (Target is not null && Property is not null && GetSelectedGradientId() != gradientId)
+        {
+            if (Target is Colorize colorize)
+            {
+                colorize.LibraryItem = -1;
+                colorize.Data = null;
+            }
+            else if (Target is Node node)
+            {
+                node.SetPropertyValue("Data", null);
+            }
+
+            Property.SetValue(Target, gradientId);
+            Changed?.Invoke(this);
+        }
+
         RestoreSelection(gradientId);
     }
 
