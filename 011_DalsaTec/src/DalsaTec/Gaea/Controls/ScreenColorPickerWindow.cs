@@ -40,7 +40,8 @@ internal sealed class ScreenColorPickerWindow
         var dispatcher = owner?.Dispatcher ?? Application.Current.Dispatcher;
         // Roughly 60 samples per second at Render priority keep the preview following the cursor
         // even when no overlay raises a mouse event.
-        _sampleTimer = new DispatcherTimer(TimeSpan.FromMilliseconds(16), DispatcherPriority.Render, OnSampleTimerTick, dispatcher);
+        _sampleTimer = new DispatcherTimer(DispatcherPriority.Render, dispatcher) { Interval = TimeSpan.FromMilliseconds(16) };
+        _sampleTimer.Tick += OnSampleTimerTick;
         _preview = new ScreenColorPreviewWindow();
     }
 
