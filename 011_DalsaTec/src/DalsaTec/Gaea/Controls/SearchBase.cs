@@ -209,7 +209,7 @@ public class SearchBase : ContextMenu
 			var node = portalItem.Port.Parent;
 			// Headers are added when the graph index changes, which assumes portals arrive grouped
 			// by graph; a graph seen again later gets a second header.
-			if (node.GraphIndex != currentGraphIndex)
+			if (showGraphHeaders && node.GraphIndex != currentGraphIndex)
 			{
 				currentGraphIndex = node.GraphIndex;
 				AddGraphHeader(currentGraphIndex);
