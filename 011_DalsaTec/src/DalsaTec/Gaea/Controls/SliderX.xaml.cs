@@ -149,7 +149,7 @@ public partial class SliderX
 
         // Typed values are not clamped, so they may fall outside Min..Max; IsValueBeyondRange then
         // becomes true and the track is dimmed.
-        SetValue(value.Value, false);
+        SetValue(ContentType == SliderType.Percent ? value.Value / 100 : value.Value, false);
         UpdateUIElements(true);
         // Raise Changed event to notify about property change
         RaiseChanged();
@@ -420,12 +420,12 @@ public partial class SliderX
             return;
 
         var sliderValue = ContentType == SliderType.Integer
-            ? Math.Round(_slider.Value)
-            : _slider.Value;
+            ? Math.Round(From01((float)_slider.Value))
+            : From01((float)_slider.Value);
 
-        // Integer sliders round the track value because snapping alone can still leave fractional
+        // Integer sliders round the resulting value because snapping alone can still leave fractional
         // values.
-        SetValue(From01((float)sliderValue));
+        SetValue((float)sliderValue);
         UpdateUIElements(true);
         // Raise Changed event to notify about property change
         RaiseChanged();
