@@ -227,7 +227,7 @@ public class SliderY : Control, IEditorControl {
             // raw-change path, and then SetValue applies the same value again. Here units is 1% of
             // the range, so with Min 0 and Max 200, Up10 adds 2 and Up1 adds 0.2.
             var value = command switch {
-                NudgeCommand.Half => MathF.Floor(XValue),
+                NudgeCommand.Half => XValue / 2,
                 NudgeCommand.Double => XValue * 2,
                 NudgeCommand.Min => Min,
                 NudgeCommand.Down10 => XValue -= units,
@@ -242,7 +242,7 @@ public class SliderY : Control, IEditorControl {
             nudgePopup.textBox.Text = FormattedString(XValue, true);
         } else {
             var value = command switch {
-                NudgeCommand.Half => MathF.Floor(YValue),
+                NudgeCommand.Half => YValue / 2,
                 NudgeCommand.Double => YValue * 2,
                 NudgeCommand.Min => Min,
                 NudgeCommand.Down10 => YValue -= units,
@@ -282,10 +282,9 @@ public class SliderY : Control, IEditorControl {
             double currentRelativePosition = e.GetPosition(this).X / ActualWidth;
             float deltaRelativePosition = (float)(currentRelativePosition - lastPos);
 
-            // A fractional delta is scaled by Max rather than Max - Min, so the shift matches
-            // pointer travel only when Min is 0. For example, moving 10% of the width with Max 200
-            // shifts both thumbs by 20.
-            CenterDrag(deltaRelativePosition * Max);
+            // A fractional delta is scaled by Max - Min, so the shift matches pointer travel. For
+            // example, moving 10% of the width with Min 0 and Max 200 shifts both thumbs by 20.
+            CenterDrag(deltaRelativePosition * (Max - Min));
             lastPos = currentRelativePosition;
 
             e.Handled = true;
@@ -399,8 +398,8 @@ public class SliderY : Control, IEditorControl {
         float range = Max - Min;
 
         // Get the actual values of the thumbs in relative positions using range.
-        float thumbX = XValue / range;
-        float thumbY = YValue / range;
+        float thumbX = (XValue - Min) / range;
+        float thumbY = (YValue - Min) / range;
 
         // Get the actual values of the thumbs in window coordinates in this control.
         double left = thumbX * ActualWidth;
@@ -413,21 +412,21 @@ public class SliderY : Control, IEditorControl {
         // moves nothing.
         if (click.X < left) {
             // Clicking left of both sliders. Move _sliderA.
-            _sliderA.Value = e.GetPosition(_sliderA).X / _sliderA.ActualWidth * range;
+            _sliderA.Value = Min + e.GetPosition(_sliderA).X / _sliderA.ActualWidth * range;
         }
         if (click.X > left && click.X < right) {
             // Between the two sliders, which one is closer?
             if (Math.Abs(click.X - left) < Math.Abs(click.X - right)) {
-                _sliderA.Value = e.GetPosition(_sliderA).X / _sliderA.ActualWidth * range;
+                _sliderA.Value = Min + e.GetPosition(_sliderA).X / _sliderA.ActualWidth * range;
             } else {
                 // The upper thumb is mapped from this control's X, but the lower thumb at 393 is
                 // mapped from _sliderA's own X. Both assume the sliders span this control.
-                _sliderB.Value = click.X / _sliderB.ActualWidth * range;
+                _sliderB.Value = Min + click.X / _sliderB.ActualWidth * range;
             }
         }
         if (click.X > right) {
             // Clicking right of both sliders, move _sliderB.
-            _sliderB.Value = click.X / _sliderB.ActualWidth * range;
+            _sliderB.Value = Min + click.X / _sliderB.ActualWidth * range;
         }
     }
 
@@ -460,8 +459,10 @@ public class SliderY : Control, IEditorControl {
                     break;
                 case SliderType.Int:
                 case SliderType.IntRange:
-                    // For integer types only X is read, so YValue starts at 0.
-                    value = ((Int2)Property.GetValue(Target)).X;
+                    // For integer types both X and Y are read from the Int2.
+                    var rawInt = (Int2)Property.GetValue(Target);
+                    value = rawInt.X;
+                    value2 = rawInt.Y;
                     break;
             }
 
@@ -700,10 +701,10 @@ public class SliderY : Control, IEditorControl {
         _valueDisplay.ToolTip = FormattedString(XValue, User.Options.Nodes.PreciseValue);
         _valueMaxDisplay.ToolTip = FormattedString(YValue, User.Options.Nodes.PreciseValue);
 
-        // This computes position as Value / Maximum, which assumes Minimum is 0. If Maximum is 0
-        // the result is NaN, and the check below then falls back to gap.
-        double thumbAPosition = _sliderA.Margin.Left + (_sliderA.Value / _sliderA.Maximum) * (_sliderA.ActualWidth - _sliderA.Margin.Left - _sliderA.Margin.Right);
-        double thumbBPosition = _sliderB.Margin.Left + (_sliderB.Value / _sliderB.Maximum) * (_sliderB.ActualWidth - _sliderB.Margin.Left - _sliderB.Margin.Right);
+        // This computes position as (Value - Minimum) / (Maximum - Minimum). If Maximum equals
+        // Minimum the result can be NaN, and the check below then falls back to gap.
+        double thumbAPosition = _sliderA.Margin.Left + ((_sliderA.Value - _sliderA.Minimum) / (_sliderA.Maximum - _sliderA.Minimum)) * (_sliderA.ActualWidth - _sliderA.Margin.Left - _sliderA.Margin.Right);
+        double thumbBPosition = _sliderB.Margin.Left + ((_sliderB.Value - _sliderB.Minimum) / (_sliderB.Maximum - _sliderB.Minimum)) * (_sliderB.ActualWidth - _sliderB.Margin.Left - _sliderB.Margin.Right);
         double startX = thumbAPosition + gap;
         // NaN never equals itself, so Equals is used here rather than ==. double.Equals treats NaN
         // as equal to NaN.
@@ -742,8 +743,13 @@ public class SliderY : Control, IEditorControl {
     }
 
     public void RefreshFromTarget() {
-        // The Float2 cast throws for Int2-backed properties.
-        var v = (Float2)Property.GetValue(Target);
+        // Int2-backed properties are read as Int2; any other type goes through the Float2 cast.
+        var raw = Property.GetValue(Target);
+        if (raw is Int2 i) {
+            SetValue(i.X, i.Y);
+            return;
+        }
+        var v = (Float2)raw;
         SetValue(v.X, v.Y);
     }
 
