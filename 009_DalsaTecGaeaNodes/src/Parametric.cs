@@ -137,7 +137,7 @@ namespace DalsaTec.Gaea.Nodes
         [Parameter(false, 0.0f, 1.0f)]
         public bool Invert { get => invert; set => invert = value; }
 
-        [Parameter(false, 0.0f, 1.0f)]
+        [Parameter(true, 0.0f, 1.0f)]
         public bool Clamp { get => clamp; set => clamp = value; }
 
         internal override void GizmoHit(Vector3 hit)
