@@ -116,9 +116,8 @@ public class Lake : Node
 
     internal override Vector2 GizmoRotateScale()
     {
-        // The scale handle reports WaterFloor, while a 2D hit writes scale into WaterLevel, so the
-        // two directions touch different parameters.
-        return new Vector2(0f, this.WaterFloor);
+        // The scale handle reports WaterLevel, the parameter a 2D hit writes scale into.
+        return new Vector2(0f, this.WaterLevel);
     }
 
     internal override Map GetCustomColorMap()
