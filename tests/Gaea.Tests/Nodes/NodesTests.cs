@@ -85,4 +85,65 @@ public class NodesTests
         Assert.True(Panel(new Distance { Method = DistanceMode.Precise }).VisibilityTable["Falloff"]);
         Assert.True(Panel(new FractalTerraces()).VisibilityTable["Seed"]);
     }
+
+    static T OnPanel<T>(T node) where T : Node { node.CreateVisibilityTable(); node.UpdateUI(); return node; }
+
+    // Mountain is internal to the node library, so it is made and set by name.
+    static Node MountainOnPanel(string mode)
+    {
+        var type = typeof(Plugin).Assembly.GetType("DalsaTec.Gaea.Nodes.Mountain")!;
+        var node = (Node)Activator.CreateInstance(type, true)!;
+        var property = type.GetProperty("Mode")!;
+        property.SetValue(node, Enum.Parse(property.PropertyType, mode));
+        return OnPanel(node);
+    }
+
+    // Only the Imposing mode places the mountain in a corner.
+    [Fact]
+    public void TheMountainCornerChoiceShowsInImposingModeAlone()
+    {
+        Assert.False(MountainOnPanel("Gentle").VisibilityTable["Location"]);
+    }
+
+    [Fact]
+    public void AMountainShowsHeightInTheModesThatScaleByIt()
+    {
+        Assert.True(MountainOnPanel("Peaks").VisibilityTable["Height"]);
+        Assert.False(MountainOnPanel("Expansive").VisibilityTable["Height"]);
+    }
+
+    [Fact]
+    public void AnExpansiveMountainShowsTheDowncuttingItErodesWith()
+    {
+        Assert.True(MountainOnPanel("Expansive").VisibilityTable["Downcutting"]);
+    }
+
+    // The New type builds without Style and Bulk.
+    [Fact]
+    public void AMountainRangeOfTheNewTypeHidesStyleAndBulk()
+    {
+        var range = OnPanel(new MountainRange { Type = MountainRangeType.New });
+        Assert.False(range.VisibilityTable["Style"]);
+        Assert.False(range.VisibilityTable["Bulk"]);
+    }
+
+    // The noise scale is read by every build, warped or not.
+    [Fact]
+    public void AMultiFractalWithoutAWarpShowsItsScale()
+    {
+        Assert.True(OnPanel(new MultiFractal { Perturb = Perturb.None }).VisibilityTable["Size"]);
+    }
+
+    [Fact]
+    public void ALinesPatternShowsItsDirection()
+    {
+        Assert.True(OnPanel(new DalsaTec.Gaea.Nodes.Nodes.Processor.Pattern { Type = DalsaTec.Gaea.Nodes.Nodes.Processor.PatternType.Lines }).VisibilityTable["Direction"]);
+    }
+
+    // A required port has no fallback map to choose.
+    [Fact]
+    public void ARequiredMacroPortHidesItsFallback()
+    {
+        Assert.False(OnPanel(new MacroPort { IsOptional = false }).VisibilityTable["Fallback"]);
+    }
 }
