@@ -367,7 +367,7 @@ internal static partial class Profiles
                     var cornerA = heightMap[i, j];
                     // The four weights sum to 1, so a flat area (dif 0) is left unchanged.
                     var blend = (1 - MathF.Abs(nz2)) * (1 - MathF.Abs(nx2)) * cornerA
-                        + MathF.Abs(nx2) * heightMap[i, x]
+                        + MathF.Abs(nx2) * (1 - MathF.Abs(nz2)) * heightMap[i, x]
                         + MathF.Abs(nz2) * (1 - MathF.Abs(nx2)) * heightMap[z, j]
                         + MathF.Abs(nx2) * MathF.Abs(nz2) * heightMap[z, x];
 
@@ -781,6 +781,7 @@ internal static partial class Profiles
         bandGains[1] = band2;
         bandGains[2] = band3;
         bandGains[3] = band4;
+        bandGains[4] = 1f;
         bandGains[5] = band5;
         bandGains[6] = band6;
         bandGains[7] = band7;
