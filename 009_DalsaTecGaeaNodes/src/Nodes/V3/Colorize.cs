@@ -414,7 +414,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             this.VisibilityTable["Extra"] = (isGradient | isSatMap) && this.Style != ColorApplicationMode.Default;
             bool isQuick = this.Mask == MaskMode.Quick;
             this.VisibilityTable["Influence"] = !isQuick;
-            this.VisibilityTable["MaskModification"] = !isQuick;
+            this.VisibilityTable["MaskModification"] = isQuick;
             this.VisibilityTable["Blend"] = isQuick;
             // This makes sure a satellite palette is picked as soon as the UI is shown, so the
             // palette list has a selection.
