@@ -36,6 +36,7 @@ namespace DalsaTec.Gaea.Nodes
 			Ports.Add(new Port("R", PortType.Color) { DisplayName = "R" });
 			Ports.Add(new Port("G", PortType.Color) { DisplayName = "G" });
 			Ports.Add(new Port("B", PortType.Color) { DisplayName = "B" });
+			Ports.Add(new Port("A", PortType.Color) { DisplayName = "A" });
 
 			Ports.Add(new Port("Color", PortType.Data));
 			Ports.Add(new Port("R", PortType.Data));
