@@ -145,5 +145,28 @@ public class NodesTests
     public void ARequiredMacroPortHidesItsFallback()
     {
         Assert.False(OnPanel(new MacroPort { IsOptional = false }).VisibilityTable["Fallback"]);
+    // The Shade panel shows the sun for the two styles that aim the light with it, and the
+    // quality switch for the two styles whose occlusion model it picks.
+    [Fact]
+    public void TheShadeSettingsPanelShowsTheSunForSoftLightAndHighQualityForTableTop()
+    {
+        static Shade Panel(ShadeStyle style) { var node = new Shade { RenderStyle = style }; node.CreateVisibilityTable(); node.UpdateUI(); return node; }
+        var soft = Panel(ShadeStyle.SoftLight);
+        Assert.True(soft.VisibilityTable["SunAzimuth"]);
+        Assert.True(soft.VisibilityTable["SunElevation"]);
+        Assert.False(soft.VisibilityTable["HighQuality"]);
+        Assert.True(Panel(ShadeStyle.TableTop).VisibilityTable["HighQuality"]);
+    }
+
+    // With Real Scale on, the build takes the terrain's own size, so the Snow panel hides the
+    // terrain scale it would ignore and keeps the Real Scale switch itself.
+    [Fact]
+    public void TheSnowSettingsPanelHidesTheTerrainScaleWhileRealScaleIsOn()
+    {
+        var snow = new Snow { RealScale = true };
+        snow.CreateVisibilityTable();
+        snow.UpdateUI();
+        Assert.True(snow.VisibilityTable["RealScale"]);
+        Assert.False(snow.VisibilityTable["TerrainScale"]);
     }
 }
