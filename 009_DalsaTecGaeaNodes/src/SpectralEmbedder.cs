@@ -1,5 +1,5 @@
 /*
- * Blends two connected heightfields by handing them, together with a third map from Ins[3] and the
+ * Blends two connected heightfields by handing them, together with a third map from Ins[2] and the
  * three shaping parameters, to SpectralEmbedding.Embed and committing the single map it returns.
  */
 using System;
@@ -47,7 +47,7 @@ public class SpectralEmbedder : Node
 
         Map map1 = In.GetData();
         Map map2 = Ins[1].GetData();
-        Map map3 = Ins[3].GetData();
+        Map map3 = Ins[2].GetData();
         if (map1 == null || map2 == null)
             throw new NodeValidationException();
         SpectralEmbedding.Parameters pars = new SpectralEmbedding.Parameters
