@@ -153,10 +153,10 @@ namespace DalsaTec.Gaea.Nodes
 		internal override void Build()
 		{
 			var incoming = In.GetMap();
-			// The error is raised by the helper; everything below assumes incoming is not null.
+			// The helper's error is thrown, so everything below can assume incoming is not null.
 			if (incoming == null)
 			{
-				ExHelper.RequiredNotConnected("Input");
+				throw ExHelper.RequiredNotConnected("Input");
 			}
 
 			if (Mode == SwirlType.Swirl)
