@@ -388,7 +388,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
                 {
                     using (SyclMesh mesh = resized.ToMesh())
                     {
-                        MeshRasterizer.Rasterize(inMap, ref textureCoords, mesh);
+                        using Map rasterized = MeshRasterizer.Rasterize(inMap, ref textureCoords, mesh);
 
                         Map result = MeshRasterizer.Rasterize(map, textureCoords);
                         lods.Add(result);
@@ -427,7 +427,7 @@ An LOD will be generated for each input map corresponding to the number of LODs 
                         {
                             // The rasterized result is used as the normal map, and a copy is
                             // stored.
-                            Map normalMap = MeshRasterizer.Rasterize(inMap, ref textureCoordinates, mesh);
+                            using Map normalMap = MeshRasterizer.Rasterize(inMap, ref textureCoordinates, mesh);
 
                             normals.Add(normalMap.Copy());
 
