@@ -109,6 +109,8 @@ namespace DalsaTec.Gaea.Nodes
             // Only fails when none of the three axis inputs is connected.
             if (x == null)
                 throw ExHelper.RequiredNotConnected(PORT_X);
+            if (heightMap == null)
+                throw ExHelper.RequiredNotConnected(PORT_IN);
 
             switch (Enhance)
             {
