@@ -1,5 +1,5 @@
 /*
- * Publishes every input map at build time. Unless AppMode is default, it then writes a text
+ * Publishes every connected input map at build time. Unless AppMode is default, it then writes a text
  * terrain definition to DefinitionFile, using a height derived from the primary input. ExportMap
  * stretches each exported map to the square edge from GetUnitySize(TargetSize) and writes it as
  * EXR, named after the connected source port. ExportBucket writes cached tiles for each connected
@@ -84,6 +84,11 @@ namespace DalsaTec.Gaea.Nodes
 		    int i = Nv.Zero;
             foreach (var port in Ins)
 		    {
+			    if (!port.IsConnected)
+			    {
+				    continue;
+			    }
+
 			    var map = port.AsMap().Copy();
 			    // Each map is committed under its port name with Ns.sSc stripped, keeping its own
 			    // render intent.
