@@ -168,5 +168,34 @@ public class NodesTests
         snow.UpdateUI();
         Assert.True(snow.VisibilityTable["RealScale"]);
         Assert.False(snow.VisibilityTable["TerrainScale"]);
+    // A Swirl node built with nothing connected reports its missing input instead of running on.
+    [Fact]
+    public void ASwirlBuiltWithoutInputReportsTheMissingInput()
+    {
+        Assert.Throws<NodeValidationException>(() => new Swirl().Build());
+    }
+
+    // The hash that places the Trees node's clearings and preview trees gives values in [0, 1), so
+    // a position scaled by the map size stays inside the map.
+    [Fact]
+    public void TheTreesHashGivesValuesFromZeroUpToOne()
+    {
+        var randomUnit = typeof(Trees).GetMethod("RandomUnit", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        for (uint id = 0; id < 49; id++)
+        {
+            var value = (float)randomUnit.Invoke(null, [id, 124u, 12u])!;
+            Assert.True(value >= 0f && value < 1f, $"{id}: {value}");
+        }
+    }
+
+    // The warps' cubic interpolation passes through its two middle samples, so neighbouring cells
+    // join: fade 0 gives the second sample and fade 1 the third.
+    [Fact]
+    public void TheWarpCubicPassesThroughItsMiddleSamples()
+    {
+        var cubic = typeof(Trees).Assembly.GetType("DalsaTec.Gaea.Nodes.Warps")!
+            .GetMethod("cubic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        Assert.Equal(0.3f, (float)cubic.Invoke(null, [0.8f, 0.3f, 0.6f, 0.1f, 0f])!, 5);
+        Assert.Equal(0.6f, (float)cubic.Invoke(null, [0.8f, 0.3f, 0.6f, 0.1f, 1f])!, 5);
     }
 }
