@@ -145,17 +145,18 @@ public class NodesTests
     public void ARequiredMacroPortHidesItsFallback()
     {
         Assert.False(OnPanel(new MacroPort { IsOptional = false }).VisibilityTable["Fallback"]);
+    }
+
     // The Shade panel shows the sun for the two styles that aim the light with it, and the
     // quality switch for the two styles whose occlusion model it picks.
     [Fact]
     public void TheShadeSettingsPanelShowsTheSunForSoftLightAndHighQualityForTableTop()
     {
-        static Shade Panel(ShadeStyle style) { var node = new Shade { RenderStyle = style }; node.CreateVisibilityTable(); node.UpdateUI(); return node; }
-        var soft = Panel(ShadeStyle.SoftLight);
+        var soft = OnPanel(new Shade { RenderStyle = ShadeStyle.SoftLight });
         Assert.True(soft.VisibilityTable["SunAzimuth"]);
         Assert.True(soft.VisibilityTable["SunElevation"]);
         Assert.False(soft.VisibilityTable["HighQuality"]);
-        Assert.True(Panel(ShadeStyle.TableTop).VisibilityTable["HighQuality"]);
+        Assert.True(OnPanel(new Shade { RenderStyle = ShadeStyle.TableTop }).VisibilityTable["HighQuality"]);
     }
 
     // With Real Scale on, the build takes the terrain's own size, so the Snow panel hides the
@@ -163,11 +164,11 @@ public class NodesTests
     [Fact]
     public void TheSnowSettingsPanelHidesTheTerrainScaleWhileRealScaleIsOn()
     {
-        var snow = new Snow { RealScale = true };
-        snow.CreateVisibilityTable();
-        snow.UpdateUI();
+        var snow = OnPanel(new Snow { RealScale = true });
         Assert.True(snow.VisibilityTable["RealScale"]);
         Assert.False(snow.VisibilityTable["TerrainScale"]);
+    }
+
     // A Swirl node built with nothing connected reports its missing input instead of running on.
     [Fact]
     public void ASwirlBuiltWithoutInputReportsTheMissingInput()
@@ -197,5 +198,15 @@ public class NodesTests
             .GetMethod("cubic", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
         Assert.Equal(0.3f, (float)cubic.Invoke(null, [0.8f, 0.3f, 0.6f, 0.1f, 0f])!, 5);
         Assert.Equal(0.6f, (float)cubic.Invoke(null, [0.8f, 0.3f, 0.6f, 0.1f, 1f])!, 5);
+    }
+
+    // A Warp node's second input is its modulator: with none connected the panel hides the
+    // settings that only a modulator uses.
+    [Fact]
+    public void TheWarpPanelHidesTheModulatorSettingsWhileNoModulatorIsConnected()
+    {
+        var warp = OnPanel(new Warp());
+        Assert.Equal("Modulator", warp.Ins[1].Name);
+        Assert.False(warp.VisibilityTable["Iterations"]);
     }
 }
