@@ -1,7 +1,7 @@
 /*
  * Keeps the latest pointer and keyboard state built from host events so controllers can poll it
- * each frame. Pointer events overwrite position, buttons, modifiers and delta, and key events add
- * keys to or remove them from a set. The Consume methods return the wheel or pointer delta and
+ * each frame. Pointer events overwrite position, buttons and modifiers and add to the deltas, and
+ * key events add keys to or remove them from a set. The Consume methods return the wheel or pointer delta and
  * zero it, so each motion is used once.
  */
 using System.Numerics;
@@ -49,14 +49,14 @@ public sealed class InputState
 
     public void Apply(in PointerEvent e)
     {
-        // The delta is replaced, not added to, so when several moves arrive before a frame, only
-        // the last one's delta remains.
-        PointerDeltaPx = e.DeltaPx;
+        // The delta is added to while the buttons stay the same, so when several moves arrive
+        // before a frame, all their motion remains; a press or release starts it afresh.
+        PointerDeltaPx = e.Buttons == Buttons ? PointerDeltaPx + e.DeltaPx : e.DeltaPx;
         PointerPosPx = e.ScreenPosPx;
         Buttons = e.Buttons;
         Modifiers = e.Modifiers;
-        // Any non-wheel event clears the wheel value.
-        WheelDelta = e.Type == PointerEventType.Wheel ? e.WheelDelta : 0f;
+        // Only wheel events add to the wheel value; other events leave it as it is.
+        WheelDelta += e.Type == PointerEventType.Wheel ? e.WheelDelta : 0f;
     }
 
     public void Apply(in KeyEvent e)
