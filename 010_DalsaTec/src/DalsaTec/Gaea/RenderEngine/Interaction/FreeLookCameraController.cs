@@ -290,8 +290,8 @@ public sealed class FreeLookCameraController : ICameraController
             }
 
             Vector3 moveResult = Vector3.Zero;
-            // Cleared below while Q or E is held; it only decides whether _terrainSnapApplied is
-            // kept, while the Z pinning further down tests FollowTerrain itself.
+            // Cleared below while Q or E is held, so the Z pinning further down leaves the
+            // vertical move in place for that frame.
             bool followTerrainNow = FollowTerrain;
 
             if (input.IsKeyDown(MoveForward))
@@ -389,7 +389,7 @@ public sealed class FreeLookCameraController : ICameraController
                 Position += move;
             }
 
-            if (FollowTerrain && Scene?.Terrain is not null)
+            if (followTerrainNow && Scene?.Terrain is not null)
             {
                 Vector3 world = Scene.Terrain.ProjectToTerrain(Position);
                 // Z is recomputed from the terrain after the move, so the camera keeps EyeHeight
