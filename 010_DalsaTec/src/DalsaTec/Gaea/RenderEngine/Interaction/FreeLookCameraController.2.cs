@@ -334,9 +334,7 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 					}
 				}
 
-				// The smoother steps twice in a moving frame, here and again below, so it eases
-				// faster while moving.
-				camera.Position = _smoother.Update(Position, dtSeconds);
+				// The position is smoothed once, below.
 				camera.SetYawPitch(Yaw, Pitch);
 			}
 
