@@ -501,12 +501,12 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 			return new Vector3(cYawSin, -cYawCos, 0);
 		}
 
-		// Planar right = up x forward
+		// Planar right = forward x up
 		private Vector3 RightFlatDir()
 		{
 			var cForward = ForwardFlatDir();
 
-			return Vector3.Normalize(Vector3.Cross(Camera.WorldUp, cForward));
+			return Vector3.Normalize(Vector3.Cross(cForward, Camera.WorldUp));
 		}
 
 		private static float Clamp(float cValue, float cMin, float cMax)
