@@ -361,7 +361,7 @@ public sealed class OrbitCameraController : ICameraController
     private Vector3 GetRightVector()
     {
         var forwardPlane = GetForwardPlaneVector();
-        return Vector3.Normalize(Vector3.Cross(Camera.WorldUp, forwardPlane));
+        return Vector3.Normalize(Vector3.Cross(forwardPlane, Camera.WorldUp));
     }
 
     private static float Clamp(float v, float min, float max)
