@@ -137,9 +137,12 @@ public sealed class RenderScene
 
         _device.BeginPickPass(context.Viewport.Width, context.Viewport.Height);
 
-        // Overlay objects are drawn before opaque ones in the pick pass.
+        // Overlay objects are drawn before opaque ones in the pick pass; prepass and HUD objects
+        // are picked too.
+        RenderPickWorldPass(scene, dc, WorldStage.DepthPrepass);
         RenderPickWorldPass(scene, dc, WorldStage.Overlay);
         RenderPickWorldPass(scene, dc, WorldStage.Opaque);
+        RenderPickHudPass(scene, dc);
 
         int px = (int)MathF.Round(screenPx.X);
         int py = (int)MathF.Round(screenPx.Y);
