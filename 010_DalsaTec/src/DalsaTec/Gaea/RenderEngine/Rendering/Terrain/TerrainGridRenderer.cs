@@ -75,10 +75,8 @@ internal sealed class TerrainGridRenderer(RenderDevice device, TerrainGridObject
 
             _shader.SetUniform(ShaderUniforms.CameraPosition, draw.Camera.Position);
             _shader.SetUniform(ShaderUniforms.SunDirection, Vector3.Normalize(draw.LightingSettings.SunDirection));
-            // The sun color is normalized to unit length, so only its proportions reach the shader
-            // and not its brightness; for example (2, 2, 2) and (1, 1, 1) both become about
-            // (0.577, 0.577, 0.577).
-            _shader.SetUniform(ShaderUniforms.SunColor, Vector3.Normalize(draw.LightingSettings.SunColor));
+            // The sun color is passed as is, so its length carries the sun's brightness.
+            _shader.SetUniform(ShaderUniforms.SunColor, draw.LightingSettings.SunColor);
             _shader.SetUniform(ShaderUniforms.EnableContours, draw.ContourSettings.EnableContours ? 1 : 0);
 
             // Bind textures
