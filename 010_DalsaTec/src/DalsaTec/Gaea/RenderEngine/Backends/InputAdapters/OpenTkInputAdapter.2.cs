@@ -104,10 +104,12 @@ namespace DalsaTec.Gaea.RenderEngine.Backends.InputAdapters
 
 		private void OnMouseLeave()
 		{
-			// Leave is not forwarded; it only refreshes the position so the next delta starts from
-			// where the cursor left the window.
+			// Leave also refreshes the position so the next delta starts from where the cursor
+			// left the window.
 			var position = MousePosition();
 			lastPosition = position;
+			var evt = new PointerEvent(PointerEventType.Leave, 0, position, Vector2.Zero, 0f, buttons, CurrentModifiers());
+			Forward(evt);
 		}
 
 		private void OnMouseDown(MouseButtonEventArgs e)
