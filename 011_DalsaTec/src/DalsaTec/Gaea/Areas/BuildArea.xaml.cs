@@ -54,9 +54,9 @@ public partial class BuildArea
     }
 
     /// <summary>
-    /// Presets and event hooks are set up before defaults are chosen, so each default selection in
-    /// EnsureDefaults passes through UpdateAndSave; LoadFromDefinition then replaces the defaults
-    /// with stored values, and the profile menu is built last.
+    /// Presets and event hooks are set up before defaults are chosen, and the guard keeps each
+    /// default selection in EnsureDefaults out of UpdateAndSave; LoadFromDefinition then replaces
+    /// the defaults with stored values, and the profile menu is built last.
     /// </summary>
     private void BuildArea_Loaded(object sender,
         RoutedEventArgs e)
@@ -68,7 +68,15 @@ public partial class BuildArea
         LoadLocationPresets();
         LoadTilePatternPresets();
         HookEvents();
-        EnsureDefaults();
+        updating = true;
+        try
+        {
+            EnsureDefaults();
+        }
+        finally
+        {
+            updating = false;
+        }
         UpdateExportUi();
         UpdateMetricsLabel();
         LoadFromDefinition();
