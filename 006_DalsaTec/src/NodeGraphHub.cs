@@ -229,7 +229,7 @@ static class NodeGraphHub
     internal static void UpdateSaveFilename(Node node)
     {
         if (node.SaveDefinition == null) return;
-        if (NodeQueries.SaveEnabledNodes.Any(x => x.SaveDefinition?.Filename == node.SaveDefinition?.Filename && x.IsSameNode(node)))
+        if (NodeQueries.SaveEnabledNodes.Any(x => string.Equals(x.SaveDefinition?.Filename, node.SaveDefinition?.Filename, StringComparison.OrdinalIgnoreCase) && x.IsSameNode(node)))
             node.SaveDefinition.Filename = $"{node.Name}_{node.Id}";
     }
 
