@@ -127,4 +127,59 @@ public class RenderTests
         Assert.Contains("Gaea.Viewport.Shaders.Grid.grid.vert",
             Assert.Throws<InvalidOperationException>(() => ShaderIncluder.ExpandIncludes("Grid/grid.vert")).Message);
     }
+
+    [Fact]
+    public void RemovedPickableObjectIsNoLongerPicked()
+    {
+        var scene = new SceneModel();
+        var grid = scene.AddObject(new GridObject("grid") { IsPickable = true });
+        Assert.True(scene.TryGetPickable(grid.Id, out _));
+
+        scene.RemoveObject(grid);
+        Assert.False(scene.TryGetPickable(grid.Id, out _));
+    }
+
+    [Fact]
+    public void FreeLookStrafesTowardTheCameraRightOnD()
+    {
+        var camera = new Camera();
+        var freeLook = new FreeLookCameraController();
+        freeLook.SetPose(new CameraPose(new Vector3(0, 0, 100), 0f, 0f), camera);
+        var input = new InputState();
+        input.Apply(new KeyEvent(KeyEventType.Down, Key.D, Modifiers.None));
+
+        freeLook.Update(camera, input, 0.5f, Context(camera));
+
+        // Yaw 0 faces -Y, so the camera's right is -X.
+        AssertNear(new Vector3(-1, 0, 0), camera.Right);
+        Assert.True(freeLook.Position.X < -10f, freeLook.Position.ToString());
+        Assert.Equal(0f, freeLook.Position.Y, 3);
+    }
+
+    [Fact]
+    public void FreeLookSmoothsThePositionOncePerFrame()
+    {
+        var camera = new Camera();
+        var freeLook = new FreeLookCameraController { PositionTauSeconds = 1f };
+        freeLook.SetPose(new CameraPose(new Vector3(0, 0, 100), 0f, 0f), camera);
+        var input = new InputState();
+        input.Apply(new KeyEvent(KeyEventType.Down, Key.W, Modifiers.None));
+
+        freeLook.Update(camera, input, 0.5f, Context(camera));
+
+        // One step with dt 0.5 and tau 1 covers 1 - e^-0.5 of the way to the target.
+        Assert.Equal(1f - MathF.Exp(-0.5f), camera.Position.Y / freeLook.Position.Y, 3);
+    }
+
+    [Fact]
+    public void PointerMovesAndWheelWithinAFrameAddUp()
+    {
+        var input = new InputState();
+        input.Apply(new PointerEvent(PointerEventType.Move, 0, Vector2.Zero, new Vector2(3, 1), 0, PointerButtons.Right, Modifiers.None));
+        input.Apply(new PointerEvent(PointerEventType.Wheel, 0, Vector2.Zero, Vector2.Zero, 1, PointerButtons.Right, Modifiers.None));
+        input.Apply(new PointerEvent(PointerEventType.Move, 0, Vector2.Zero, new Vector2(4, -2), 0, PointerButtons.Right, Modifiers.None));
+
+        Assert.Equal(new Vector2(7, -1), input.ConsumePointerDeltaPx());
+        Assert.Equal(1f, input.ConsumeWheelDelta());
+    }
 }
