@@ -40,19 +40,19 @@ internal static class ShaderIncluder
         // is not skipped as visited.
         if (!isRootFile)
         {
-            // A file already expanded earlier contributes nothing on a second include, which also
-            // covers diamond-shaped include graphs.
-            if (state.VisitedFiles.Contains(path))
-            {
-                return string.Empty;
-            }
-
             if (state.ActiveFiles.Contains(path))
             {
                 throw new InvalidOperationException(
                     "Shader include cycle detected." +
                     Environment.NewLine +
                     BuildIncludeChain(state.IncludeStack, path));
+            }
+
+            // A file already expanded earlier contributes nothing on a second include, which also
+            // covers diamond-shaped include graphs.
+            if (state.VisitedFiles.Contains(path))
+            {
+                return string.Empty;
             }
 
             // Marked visited before its body is read, so a failed load still leaves it in the set
