@@ -52,6 +52,7 @@ namespace DalsaTec.Gaea.Controls
                 fe.MouseEnter -= OnMouseEnter;
                 fe.MouseLeave -= OnMouseLeave;
                 fe.Unloaded -= OnUnloaded;
+                fe.Loaded -= OnLoaded;
                 if (e.NewValue == null)
                     _states.Remove(d);
             }
@@ -110,8 +111,8 @@ namespace DalsaTec.Gaea.Controls
         }
 
         /// <summary>
-        /// Unloaded drops the handlers, so an element reloaded later no longer reacts to hover
-        /// until HoverBrush is set again.
+        /// Unloaded drops the handlers and restores a brush swapped in while hovered; they are
+        /// hooked again when the element is loaded again.
         /// </summary>
         private static void OnUnloaded(object sender, RoutedEventArgs e)
         {
@@ -121,8 +122,29 @@ namespace DalsaTec.Gaea.Controls
             fe.MouseEnter -= OnMouseEnter;
             fe.MouseLeave -= OnMouseLeave;
             fe.Unloaded -= OnUnloaded;
+            fe.Loaded -= OnLoaded;
+            fe.Loaded += OnLoaded;
 
+            if (_states.TryGetValue(fe, out var state) && state.IsHovered)
+                SetCurrentBrush(fe, state.OriginalBrush);
             _states.Remove(fe);
+        }
+
+        private static void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            if (!(sender is FrameworkElement fe))
+                return;
+
+            fe.Loaded -= OnLoaded;
+            if (GetHoverBrush(fe) == null)
+                return;
+            fe.MouseEnter -= OnMouseEnter;
+            fe.MouseLeave -= OnMouseLeave;
+            fe.Unloaded -= OnUnloaded;
+            fe.MouseEnter += OnMouseEnter;
+            fe.MouseLeave += OnMouseLeave;
+            fe.Unloaded += OnUnloaded;
+            _states[fe] = new State();
         }
 
         /// <summary>
