@@ -43,7 +43,8 @@ namespace DalsaTec.Gaea.Behaviors
 				element.MouseLeave            -= OnMouseLeave;
 				element.Unloaded              -= OnUnloaded;
 				element.Loaded                -= OnLoaded;
-				_states.Remove(d);
+				if (e.NewValue == null)
+					_states.Remove(d);
 			}
 
 			if (e.NewValue != null)
@@ -52,7 +53,8 @@ namespace DalsaTec.Gaea.Behaviors
 				element.MouseEnter            += OnMouseEnter;
 				element.MouseLeave            += OnMouseLeave;
 				element.Unloaded              += OnUnloaded;
-				_states[d] = new State();
+				if (!_states.ContainsKey(d))
+					_states[d] = new State();
 			}
 		}
 
