@@ -88,11 +88,11 @@ namespace DalsaTec.Gaea.Controls
                 SetIsUpdating(fe, true);
 
                 // The tolerance avoids rewriting an equal size, which would trigger more layout
-                // passes.
-                if (Math.Abs(fe.Width - size) > 0.01)
+                // passes; an unset (NaN) Width or Height is always written.
+                if (double.IsNaN(fe.Width) || Math.Abs(fe.Width - size) > 0.01)
                     fe.Width = size;
 
-                if (Math.Abs(fe.Height - size) > 0.01)
+                if (double.IsNaN(fe.Height) || Math.Abs(fe.Height - size) > 0.01)
                     fe.Height = size;
             }
             finally
