@@ -118,7 +118,7 @@ namespace DalsaTec.Gaea.Logic
         {
             // The root goes to slot (1,1), so StartPoint is moved back by one block. With the
             // offsets in ApplyLayout, the root stays close to where it already was.
-            StartPoint = node.GetPosition() - new Float2(BlockWidth, BlockWidth);
+            StartPoint = node.GetPosition() - new Float2(BlockWidth, BlockHeight);
             Assign(node.GetId(), new(1, 1));
             // Children are placed before ReorientPrimes, which anchors remaining nodes next to
             // slots that are already organized.
