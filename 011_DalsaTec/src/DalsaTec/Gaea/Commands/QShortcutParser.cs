@@ -15,6 +15,11 @@ public static class QShortcutParser {
 
         // e.g. "Ctrl+Shift+Enter" -> ["Ctrl","Shift","Enter"]
         string[] parts = text.Split('+', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        // The split drops a '+' key, so a trailing '+' after a separator (or alone) is put back.
+        string trimmed = text.TrimEnd();
+        if (trimmed == "+" || (trimmed.EndsWith('+') && trimmed[..^1].TrimEnd().EndsWith('+'))) {
+            parts = [.. parts, "+"];
+        }
         // Modifiers and the key may appear in any order. When several keys are given, the last one
         // wins.
         var modifiers = ModifierKeys.None;
@@ -46,12 +51,21 @@ public static class QShortcutParser {
                 case "pgdn":
                 case "pagedown": key = Key.PageDown; break;
 
-                // A literal '+' cannot reach here, because it is the split separator; "plus" is
-                // the usable spelling.
+                // A literal '+' key is restored after the split above; "plus" works too.
                 case "plus":
                 case "+": key = Key.OemPlus; break;
                 case "minus":
                 case "-": key = Key.OemMinus; break;
+                case "backspace": key = Key.Back; break;
+                case ",": key = Key.OemComma; break;
+                case ".": key = Key.OemPeriod; break;
+                case "/": key = Key.OemQuestion; break;
+                case ";": key = Key.OemSemicolon; break;
+                case "'": key = Key.OemQuotes; break;
+                case "[": key = Key.OemOpenBrackets; break;
+                case "]": key = Key.OemCloseBrackets; break;
+                case "\\": key = Key.OemPipe; break;
+                case "`": key = Key.OemTilde; break;
 
                 default:
                     // Any other word must be a Key enum name, ignoring case, such as "F5" or "a";
