@@ -586,8 +586,9 @@ internal sealed class Spline1DCanvas : Canvas
         }
 
         SortPoints();
-        // Thumbs are rebuilt after a nudge while keeping the nudged point selected.
-        RefreshFromModel(point.Id);
+        // The nudged thumb is moved rather than rebuilt, so it keeps keyboard focus.
+        PositionThumb(thumb);
+        InvalidateVisual();
         RaisePointsChanged();
         EndEdit();
         e.Handled = true;
@@ -633,17 +634,23 @@ internal sealed class Spline1DCanvas : Canvas
 
     private float ConstrainNewPointX(float x)
     {
+        // The bounds stay strictly more than MinimumSpacing inside the strip, so a new point never
+        // counts as terminal.
+        var lowest = MathF.BitIncrement(MinimumSpacing);
+        var highest = MathF.BitDecrement(1f - MinimumSpacing);
+        x = x.Clamp(lowest, highest);
+
         var lower = _points
             .Where(item => item.X <= x)
             .OrderByDescending(item => item.X)
             .FirstOrDefault();
         var upper = _points
-            .Where(item => item.X >= x)
+            .Where(item => item.X > x)
             .OrderBy(item => item.X)
             .FirstOrDefault();
 
-        var min = lower != null ? lower.X + MinimumSpacing : MinimumSpacing;
-        var max = upper != null ? upper.X - MinimumSpacing : 1f - MinimumSpacing;
+        var min = lower != null ? MathF.Max(lower.X + MinimumSpacing, lowest) : lowest;
+        var max = upper != null ? MathF.Min(upper.X - MinimumSpacing, highest) : highest;
         // If the neighbours are closer than twice MinimumSpacing, min exceeds max and no clamp is
         // applied.
         return min <= max ? x.Clamp(min, max) : x;
@@ -686,7 +693,7 @@ internal sealed class Spline1DCanvas : Canvas
     private static bool IsTerminal(CurveEditorPoint point)
     {
         // Any point within 0.001 of either edge counts as an end point. That holds for new points
-        // too, since ConstrainNewPointX keeps them at least that far inside.
+        // too, since ConstrainNewPointX keeps them more than that far inside.
         return point.X <= MinimumSpacing || point.X >= 1f - MinimumSpacing;
     }
 
