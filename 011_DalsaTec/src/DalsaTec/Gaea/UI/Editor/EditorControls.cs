@@ -189,6 +189,8 @@ internal class EditorLabel : TextBlock, IEditorControl
         get => _editor;
         set
         {
+            if (_editor != null)
+                _editor.Updated -= _editor_Updated;
             _editor = value;
             // Only string properties follow editor updates. Removing before adding avoids a double
             // subscription when the same editor is assigned again.
@@ -206,9 +208,9 @@ internal class EditorLabel : TextBlock, IEditorControl
         {
             try
             {
-                // A null property value throws here. It is logged rather than let out of the event
-                // handler.
-                Text = Property.GetValue(Node).ToString();
+                // A null property value becomes an empty string; other failures are logged rather
+                // than let out of the event handler.
+                Text = Property.GetValue(Node)?.ToString() ?? "";
             }
             catch (Exception ex)
             {
