@@ -655,6 +655,32 @@ public sealed class GradientCatalogFilter
 			properties.NeutralCoverage,
 			Filter.NeutralCoverage);
 
+		rangeScore(
+			properties.BrightnessRange,
+			Filter.BrightnessRange);
+
+		rangeScore(
+			properties.ColorComplexity,
+			Filter.ColorComplexity);
+
+		rangeScore(
+			properties.Smoothness,
+			Filter.Smoothness);
+
+		var direction = analysis.Direction;
+
+		rangeScore(
+			direction.DarkToLight,
+			Filter.DarkToLight);
+
+		rangeScore(
+			direction.LightToDark,
+			Filter.LightToDark);
+
+		rangeScore(
+			direction.NonMonotonic,
+			Filter.NonMonotonic);
+
 		return weight == 0
 			? 0
 			: score / weight;
