@@ -17,8 +17,8 @@ public sealed class HalfOpacityBrushConverter : IValueConverter
                 // The parameter is clamped to 0.2 to 0.9, so 1.5 gives 0.9.
                 opacity = Math.Clamp(d, 0.2, 0.9);
                 break;
-            // Parses with the current thread culture, not the converter's culture argument.
-            case string s when double.TryParse(s, out var result):
+            // Parses with the invariant culture, so "0.5" reads the same under any locale.
+            case string s when double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out var result):
                 opacity = Math.Clamp(result, 0.2, 0.9);
                 break;
             default:
