@@ -295,11 +295,11 @@ public class QFloatParam : QParamControl
             Math.Abs(upPoint.X - _downPoint.X) < 5 &&
             Math.Abs(upPoint.Y - _downPoint.Y) < 5;
 
-        // Capture is released and the flags are cleared before EndInteraction or OpenTextEdit
+        // The flags are cleared and capture is released before EndInteraction or OpenTextEdit
         // runs, so handlers they trigger see the control as idle.
-        ReleaseMouseCapture();
         _pressed = false;
         _dragging = false;
+        ReleaseMouseCapture();
 
         if (wasDragging)
         {
@@ -311,6 +311,23 @@ public class QFloatParam : QParamControl
         }
 
         e.Handled = true;
+    }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+
+        if (!_pressed)
+            return;
+
+        var wasDragging = _dragging;
+        _pressed = false;
+        _dragging = false;
+
+        if (wasDragging)
+        {
+            EndInteraction(Value, false);
+        }
     }
     
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
