@@ -251,9 +251,9 @@ public class QIntParam : QParamControl
                         Math.Abs(upPoint.X - _downPoint.X) < 5 &&
                         Math.Abs(upPoint.Y - _downPoint.Y) < 5;
 
-        ReleaseMouseCapture();
         _pressed = false;
         _dragging = false;
+        ReleaseMouseCapture();
 
         if (wasDragging)
             EndInteraction(Value, false);
@@ -261,6 +261,21 @@ public class QIntParam : QParamControl
             OpenTextEdit();
 
         e.Handled = true;
+    }
+
+    protected override void OnLostMouseCapture(MouseEventArgs e)
+    {
+        base.OnLostMouseCapture(e);
+
+        if (!_pressed)
+            return;
+
+        var wasDragging = _dragging;
+        _pressed = false;
+        _dragging = false;
+
+        if (wasDragging)
+            EndInteraction(Value, false);
     }
     
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
