@@ -35,7 +35,7 @@ namespace DalsaTec.Gaea.UI.Editor
     private void LayerListItem_Loaded(object sender, RoutedEventArgs e)
     {
       // Loaded can fire more than once, which is why each handler is removed before it is added
-      // again. Popup.Closed is only added, so it stacks up on each reload.
+      // again.
       this.blendLayer = this.AdditionalObject as BlendLayer;
       this.toggle.IsChecked = new bool?(this.blendLayer.Enabled);
       // The tooltip shows the opposite action to the current state: "Disable" when the layer is
@@ -51,12 +51,14 @@ namespace DalsaTec.Gaea.UI.Editor
       this.simplify.Checked += new RoutedEventHandler(this.Simplify_Checked);
       this.simplify.Unchecked += new RoutedEventHandler(this.Simplify_Unchecked);
       // Creating the timer with no due time leaves it idle until UpdateEventFired arms it.
+      this.debounceTimer?.Dispose();
       this.debounceTimer = new Timer(new TimerCallback(this.DebouncedEvent));
       this.color.mcp.SetColor(this.blendLayer.Color.ToWPFColor());
       this.color.ValueChanged -= new ColorPicker.ValueChangedHandler(this.Color_ValueChanged);
       this.color.ValueChanged += new ColorPicker.ValueChangedHandler(this.Color_ValueChanged);
       this.color.mcp.OnColorUpdate -= new MinimalColorPicker.ColorUpdate(this.LayerListItem_OnColorUpdate);
       this.color.mcp.OnColorUpdate += new MinimalColorPicker.ColorUpdate(this.LayerListItem_OnColorUpdate);
+      this.color.popup.Closed -= new EventHandler(this.Popup_Closed);
       this.color.popup.Closed += new EventHandler(this.Popup_Closed);
     }
 
