@@ -32,7 +32,7 @@ internal static class NativeMethods
         var num = Math.Clamp((int)currentScreen.X, monitorRect.Left + 15, monitorRect.Right - 1 - 15);
         if (currentScreen.Y <= (double)(top + 15))
         {
-            SetCursorPos(num, bottom - 1 - 15);
+            SetCursorPos(num, bottom - 1 - 15 - 1);
             // Reads the position back instead of assuming the requested one was applied.
             currentScreen = GetCursorScreen();
             return true;
@@ -40,7 +40,7 @@ internal static class NativeMethods
 
         if (currentScreen.Y >= (double)(bottom - 1 - 15))
         {
-            SetCursorPos(num, top + 15);
+            SetCursorPos(num, top + 15 + 1);
             currentScreen = GetCursorScreen();
             return true;
         }
