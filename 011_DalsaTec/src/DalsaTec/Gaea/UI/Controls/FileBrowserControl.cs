@@ -183,16 +183,15 @@ public class FileBrowserControl : Control
 
     protected override void OnDrop(DragEventArgs e)
     {
-        // A non-file drop returns before IsDragOver is cleared, so it stays true until the next
-        // drag leaves or a file is dropped.
+        // IsDragOver is cleared on every drop, since no drag leave follows a drop.
+        IsDragOver = false;
         if (!e.Data.GetDataPresent(DataFormats.FileDrop))
         {
             return;
         }
 
-        IsDragOver = false;
         var paths = e.Data.GetData(DataFormats.FileDrop) as string[];
-        if (paths != null && paths.Length > 0)
+        if (paths != null && paths.Length > 0 && IsValidPath(paths[0]))
         {
             // Only the first of several dropped paths is taken.
             UpdateSelectedItem(paths[0]);
