@@ -113,11 +113,13 @@ public class ProgressX : Control
     public ProgressX()
     {
         this.Loaded += ProgressX_Loaded;
+        this.Unloaded += ProgressX_Unloaded;
     }
     public ProgressX(ProgressMode progressMode = ProgressMode.Lines)
     {
         ProgressMode = progressMode;
         this.Loaded += ProgressX_Loaded;
+        this.Unloaded += ProgressX_Unloaded;
     }
 
     public override void OnApplyTemplate()
@@ -130,6 +132,13 @@ public class ProgressX : Control
     {
         IsControlLoaded = true;
         LoadControl();
+        if (IsInfiniteRunning)
+            timer.Start();
+    }
+
+    private void ProgressX_Unloaded(object sender, RoutedEventArgs e)
+    {
+        timer.Stop();
     }
 
     public bool IsControlLoaded = false;
@@ -239,8 +248,8 @@ public class ProgressX : Control
     public void UpdateVisual()
     {
         if (ProgressContainer == null) return;
-        // Fewer rectangles than DotsCount, after DotsCount changes without a reload, would make
-        // the loops index past rects.
+        // The loops walk rects, not DotsCount, so a DotsCount changed without a reload cannot
+        // index past rects.
         if (DotsCount == 0 || rects.Count <= 0) return;
 
 
@@ -256,14 +265,14 @@ public class ProgressX : Control
             // Lines mode: fraction of Min..Max times DotsCount gives the filled count, e.g. Min 0,
             // Max 100, Value 45, DotsCount 20 gives 0.45 * 20 = 9 filled lines. Max equal to Min
             // divides by zero; the float result then casts to an unspecified int.
-            for (int i = 0; i < DotsCount; i++)
+            for (int i = 0; i < rects.Count; i++)
             {
                 rects[i].Fill = (i < index) ? FillBrush : EmptyBrush;
             }
         }
         else
         {
-            for (int i = 0; i < DotsCount; i++)
+            for (int i = 0; i < rects.Count; i++)
             {
                 // Dots mode compares the dot index straight to Value, ignoring Min and Max, so
                 // Value counts dots: Value 3 fills dots 0 to 3.
