@@ -135,7 +135,7 @@ public class TickBarX : TickBar
         {
             list3!.Add(p1.X - 15.0);
             list4!.Add(p1.Y);
-            list3.Add(p1.X - 15.0);
+            list3.Add(p2.X - 15.0);
             list4.Add(p2.Y + num2);
             list4.Add(p2.Y + num5);
         }
