@@ -405,14 +405,14 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
             // Each click draws a new seed from 0 to 99 and records it in LocalMemory, which lives
             // only as long as this control.
             var randy = xorshift.NextInteger(0, 99);
+            // LocalMemory can hold repeats; the menu shows each value once. The seed is added
+            // before RaiseChanged, so the menu rebuilt there lists it.
+            LocalMemory.Add(randy);
             if (PART_Textbox != null)
             {
                 PART_Textbox.Content = randy.ToString();
                 RaiseChanged();
             }
-
-            // LocalMemory can hold repeats; the menu shows each value once.
-            LocalMemory.Add(randy);
         }
 
         private void PART_Textbox_Click(object sender, RoutedEventArgs e)
@@ -463,8 +463,8 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
 
             PART_MemoryMenu.Items.Clear();
 
-            // Node.SeedMemory is read here without a null check.
-            if (Node.SeedMemory.Any())
+            // SeedMemory may be null here, since it is created only with ??=.
+            if (Node.SeedMemory?.Any() == true)
             {
                 var seedMemory = Node.SeedMemory.ToArray();
 
@@ -548,7 +548,7 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
             {
                 // Clear empties the node's saved seeds; seeds drawn in this session stay in the
                 // menu.
-                Node.SeedMemory.Clear();
+                Node.SeedMemory?.Clear();
                 UpdateMenu();
             };
             PART_MemoryMenu.Items.Add(item2);
@@ -575,7 +575,7 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
 
         private void MenuItem_Clear(object sender, RoutedEventArgs e)
         {
-            Node.SeedMemory.Clear();
+            Node.SeedMemory?.Clear();
             UpdateMenu();
         }
     }
