@@ -298,9 +298,9 @@ public partial class SliderX : UserControl, IComponentConnector
 
     private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
-        var value = ContentType == SliderType.IntAsFloat ? Math.Round(_slider.Value) : _slider.Value;
+        var value = ContentType == SliderType.IntAsFloat ? Math.Round(From01((float)_slider.Value)) : From01((float)_slider.Value);
 
-        SetValue(From01((float)value));
+        SetValue((float)value);
 
         UpdateUIElements(true);
 
