@@ -328,7 +328,8 @@ public class SliderY : Control, IEditorControl
 
     /// <summary>
     /// Left-drag with Ctrl held moves the whole span. The cursor's change as a fraction of the
-    /// control width is scaled by Max. For example, 20 px on a 200 px control with Max 1 gives 0.1.
+    /// control width is scaled by Max - Min. For example, 20 px on a 200 px control with Min 0 and
+    /// Max 1 gives 0.1.
     /// The event is marked handled so the thumbs do not also react.
     /// </summary>
     private void SliderY_MouseMove(object sender, MouseEventArgs e)
@@ -338,7 +339,7 @@ public class SliderY : Control, IEditorControl
             var cursorPos = e.GetPosition(this);
             var pos = cursorPos.X / ActualWidth;
             var delta = (float)(pos - lastPos);
-            CenterDrag(delta * Max);
+            CenterDrag(delta * (Max - Min));
             lastPos = pos;
 
             e.Handled = true;
@@ -486,11 +487,12 @@ public class SliderY : Control, IEditorControl
             return;
         }
         // A click outside the span moves the nearer-side handle there. A click inside the span
-        // moves whichever handle is closer. The value is the click's fraction of the slider width
-        // times the range; for example, x = 50 of 200 with range 2 gives 0.5.
+        // moves whichever handle is closer. The value is Min plus the click's fraction of the
+        // slider width times the range; for example, x = 50 of 200 with Min 0 and range 2 gives
+        // 0.5.
         var range = Max - Min;
-        var posA = XValue / range;
-        var posB = YValue / range;
+        var posA = (XValue - Min) / range;
+        var posB = (YValue - Min) / range;
         var left = posA * ActualWidth;
         var right = posB * ActualWidth;
 
@@ -498,7 +500,7 @@ public class SliderY : Control, IEditorControl
         if (posHit.X < left)
         {
             var posCursor = e.GetPosition(_sliderA);
-            _sliderA.Value = (posCursor.X / _sliderA.ActualWidth) * range;
+            _sliderA.Value = Min + (posCursor.X / _sliderA.ActualWidth) * range;
         }
 
         if (posHit.X > left && posHit.X < right)
@@ -506,17 +508,17 @@ public class SliderY : Control, IEditorControl
             if (Math.Abs(posHit.X - left) < Math.Abs(posHit.X - right))
             {
                 var posCursor = e.GetPosition(_sliderA);
-                _sliderA.Value = (posCursor.X / _sliderA.ActualWidth) * range;
+                _sliderA.Value = Min + (posCursor.X / _sliderA.ActualWidth) * range;
             }
             else
             {
-                _sliderB.Value = (posHit.X / _sliderB.ActualWidth) * range;
+                _sliderB.Value = Min + (posHit.X / _sliderB.ActualWidth) * range;
             }
         }
 
         if (posHit.X > right)
         {
-            _sliderB.Value = (posHit.X / _sliderB.ActualWidth) * range;
+            _sliderB.Value = Min + (posHit.X / _sliderB.ActualWidth) * range;
         }
     }
 
@@ -840,13 +842,14 @@ public class SliderY : Control, IEditorControl
         _valueDisplay.ToolTip = FormattedString(XValue, User.Options.PreciseValue);
         _valueMaxDisplay.ToolTip = FormattedString(YValue, User.Options.PreciseValue);
 
-        // The handle position is padding plus Value/Maximum times the inner width. For example,
-        // with padding 0, ActualWidth 200, Maximum 1, A at 0.25 and B at 0.75: posA = 50 and posB
-        // = 150. Then left = 54 and width = 92, so the track is 90 wide with a left margin of 56.
+        // The handle position is padding plus (Value - Minimum)/(Maximum - Minimum) times the inner
+        // width. For example, with padding 0, ActualWidth 200, range 0..1, A at 0.25 and B at
+        // 0.75: posA = 50 and posB = 150. Then left = 54 and width = 92, so the track is 90 wide
+        // with a left margin of 56.
         var posA = _sliderA.Padding.Left +
-                                _sliderA.Value / _sliderA.Maximum * (_sliderA.ActualWidth - _sliderA.Padding.Left - _sliderA.Padding.Right);
+                                (_sliderA.Value - _sliderA.Minimum) / (_sliderA.Maximum - _sliderA.Minimum) * (_sliderA.ActualWidth - _sliderA.Padding.Left - _sliderA.Padding.Right);
         var posB = _sliderB.Padding.Left +
-                                _sliderB.Value / _sliderB.Maximum * (_sliderB.ActualWidth - _sliderB.Padding.Left - _sliderB.Padding.Right);
+                                (_sliderB.Value - _sliderB.Minimum) / (_sliderB.Maximum - _sliderB.Minimum) * (_sliderB.ActualWidth - _sliderB.Padding.Left - _sliderB.Padding.Right);
         var left = posA + gap2;
         var width = posB - left - gap2;
 
