@@ -38,7 +38,16 @@ namespace DalsaTec.Gaea.UI.Controls
 
         public static readonly DependencyProperty ValueProperty = DependencyProperty.Register("Value",
             typeof(float), typeof(NumericTextBox),
-            new PropertyMetadata(0f));
+            new PropertyMetadata(0f, OnValuePropertyChanged));
+
+        private static void OnValuePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        {
+            var control = (NumericTextBox)d;
+            // The text box does not exist before InitializeComponent has run.
+            if (control.txt != null)
+                control.txt.Text = control.GetValueAsText();
+            control.RaiseValueChanged();
+        }
 
         public static readonly DependencyProperty DefaultProperty = DependencyProperty.Register("Default",
             typeof(float), typeof(NumericTextBox),
@@ -90,18 +99,13 @@ namespace DalsaTec.Gaea.UI.Controls
         }
 
         /// <summary>
-        /// Only this CLR setter raises ValueChanged, and it does so on every assignment, even when
-        /// the value is unchanged. Writes that go straight to ValueProperty, such as a binding,
-        /// don't raise it.
+        /// Code, bindings and styles all refresh the text and raise ValueChanged through the
+        /// property changed callback when the value changes.
         /// </summary>
         public float Value
         {
             get => (float)GetValue(ValueProperty);
-            set
-            {
-                SetValue(ValueProperty, value);
-                RaiseValueChanged();
-            }
+            set => SetValue(ValueProperty, value);
         }
 
         public float Default
