@@ -130,16 +130,7 @@ internal static partial class RandomNoises
 		int num = x - 1;
 		int num5 = guide.Resolution.Y - 1;
 		int num2 = 0;
-		bool flag = false;
-		for (int i = 0; i < guide.Data.Length; i++)
-		{
-			if (!(guide.Data[i] <= 0.001f))
-			{
-				flag = true;
-				break;
-			}
-		}
-		if (!flag)
+		if (!Array.Exists(guide.Data, v => !(v <= 0.001f)))
 		{
 			return map;
 		}
