@@ -397,9 +397,6 @@ public sealed class FreeLookCameraController : ICameraController
                 Position.Z = world.Z + EyeHeight;
             }
             
-            // The position is smoothed once, below
-            _positionSmoother.TauSeconds = PositionTauSeconds;
-            
             camera.SetYawPitch(Yaw, Pitch);
         }
 
