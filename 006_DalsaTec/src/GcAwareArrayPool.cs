@@ -376,20 +376,18 @@ internal class GcAwareArrayPool<T>
             {
                 return;
             }
+            int keep;
             bool lockTaken = false;
             try
             {
                 _lock.Enter(ref lockTaken);
-                if (now > _nextTrimTime)
+                if (now <= _nextTrimTime)
                 {
-                    int toRemove = Math.Max(_arrays.Count - _trimTargets[_trimStage], 0);
-                    for (int i = 0; i < toRemove; i++)
-                    {
-                        _arrays.Pop();
-                    }
-                    _trimStage++;
-                    _nextTrimTime = now + _trimDelays[_trimStage];
+                    return;
                 }
+                keep = _trimTargets[_trimStage];
+                _trimStage++;
+                _nextTrimTime = now + _trimDelays[_trimStage];
             }
             finally
             {
@@ -398,6 +396,7 @@ internal class GcAwareArrayPool<T>
                     _lock.Exit();
                 }
             }
+            KeepAtMost(keep);
         }
 
         /// <summary>
