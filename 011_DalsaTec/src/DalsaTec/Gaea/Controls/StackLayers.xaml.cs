@@ -35,7 +35,7 @@ public partial class StackLayers : UserControl, IEditorControl
 		Loaded += StackLayers_Loaded;
 	}
 
-	public StackLayers(IPropable target, PropertyInfo prop)
+	public StackLayers(IPropable target, PropertyInfo prop) : this()
 	{
 		Property = prop;
 		Target = target;
