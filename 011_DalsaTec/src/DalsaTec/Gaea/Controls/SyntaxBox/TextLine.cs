@@ -9,6 +9,6 @@ namespace DalsaTec.Gaea.Controls.SyntaxBox
         public int StartIndex;
         public string Text;
 
-        public int EndIndex => StartIndex + Text?.Length ?? 0;
+        public int EndIndex => StartIndex + (Text?.Length ?? 0);
     }
 }
