@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Windows;
 using System.Windows.Media;
 
@@ -13,7 +14,8 @@ public class TabShape : System.Windows.Shapes.Shape
     /// </summary>
     public static readonly DependencyProperty ShapeTypeProperty =
         DependencyProperty.Register("ShapeType", typeof(TabShapeType), typeof(TabShape),
-                                    new PropertyMetadata(TabShapeType.TabMiddle));
+                                    new FrameworkPropertyMetadata(TabShapeType.TabMiddle,
+                                        FrameworkPropertyMetadataOptions.AffectsRender | FrameworkPropertyMetadataOptions.AffectsMeasure));
 
     /// <summary>
     /// Gets or sets the shape type used for the tab.
@@ -66,14 +68,14 @@ public class TabShape : System.Windows.Shapes.Shape
                 var widthL = width - 12.0;
                 widthL = Math.Max(widthL, 0);
                 // The left edge rises straight from 0,25, and only the right foot flares outward.
-                return $"M0,25 " +
+                return string.Create(CultureInfo.InvariantCulture, $"M0,25 " +
                        $"L0,4" +
                        $"A4,4,0,0,1,4,0 " +
                        $"L{widthL},0 " +
                        $"A4,4,0,0,1,{widthL + 4.0},4 " +
                        $"L{widthL + 4.0},21 " +
                        $"A4,4,0,0,0,{8.0 + widthL},25 " +
-                       $"L{8.0 + widthL},25 ";
+                       $"L{8.0 + widthL},25 ");
 
             case TabShapeType.TabRight:
 
@@ -81,15 +83,15 @@ public class TabShape : System.Windows.Shapes.Shape
                 // width 100 ends at 96.
                 var widthR = width - 20.0;
                 widthR = Math.Max(widthR, 0);
-                return $"M4,25 " +
+                return string.Create(CultureInfo.InvariantCulture, $"M4,25 " +
                        $"L4,4" +
                        $"A4,4,0,0,1,8,0 " +
-                       $"L{widthR},4 " +
+                       $"L{widthR},0 " +
                        $"A4,4,0,0,1,{widthR + 4.0},4 " +
                        $"L{widthR + 4.0},21 " +
                        $"A4,4,0,0,0,{8.0 + widthR},25 " +
                        $"L{8.0 + widthR},25 " +
-                       $"L{16.0 + widthR},25";
+                       $"L{16.0 + widthR},25");
 
             case TabShapeType.TabMiddle:
             default:
@@ -99,7 +101,7 @@ public class TabShape : System.Windows.Shapes.Shape
                 var widthM = width - 12.0;
                 widthM = Math.Max(widthM, 0);
                 // Both bottom corners curve outward with radius 4 arcs, starting from 0,25.
-                return $"M0,25 " +
+                return string.Create(CultureInfo.InvariantCulture, $"M0,25 " +
                        $"L0,25 " +
                        $"A4,4,0,0,0,4,21 " +
                        $"L4,4 " +
@@ -108,7 +110,7 @@ public class TabShape : System.Windows.Shapes.Shape
                        $"A4,4,0,0,1,{widthM + 4.0},4 " +
                        $"L{widthM + 4.0},21 " +
                        $"A4,4,0,0,0,{8.0 + widthM},25 " +
-                       $"L{8.0 + widthM},25 ";
+                       $"L{8.0 + widthM},25 ");
         }
     }
 }
