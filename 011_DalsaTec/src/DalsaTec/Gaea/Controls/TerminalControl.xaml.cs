@@ -53,6 +53,7 @@ public partial class TerminalControl : UserControl
     private int _historyIndex;
     private string _historyDraft = string.Empty;
     private int _pendingPosition;
+    private readonly List<AnimatedStatusLine> _activeStatuses = [];
 
     public TerminalControl()
     {
@@ -450,6 +451,7 @@ public partial class TerminalControl : UserControl
             // first so that queued animated text cannot later land before this offset.
             _start = _console.LogBox.Text.Length;
             UpdateText();
+            _console._activeStatuses.Add(this);
             _timer.Start();
         }
 
@@ -462,6 +464,7 @@ public partial class TerminalControl : UserControl
 
             _removed = true;
             _timer.Stop();
+            _console._activeStatuses.Remove(this);
             ReplaceCurrentText(string.Empty);
         }
 
@@ -505,6 +508,15 @@ public partial class TerminalControl : UserControl
             // everything after the old spinner text. Output written while the command runs
             // therefore stays below the spinner, and Remove leaves it in place.
             _console.LogBox.Text = text[.._start] + replacement + text[(_start + _currentText.Length)..];
+            var delta = replacement.Length - _currentText.Length;
+            foreach (var other in _console._activeStatuses)
+            {
+                if (other != this && other._start > _start)
+                {
+                    other._start += delta;
+                }
+            }
+
             _currentText = replacement;
             _console.LogBox.CaretIndex = _console.LogBox.Text.Length;
             _console.LogBox.ScrollToEnd();
@@ -609,6 +621,9 @@ public partial class TerminalControl : UserControl
                 ResetAutocomplete();
                 await ExecuteAsync(text);
                 break;
+            case Key.LeftShift:
+            case Key.RightShift:
+                break;
             default:
                 // Any other key ends the Tab cycle, so the next Tab recomputes matches from the
                 // edited text.
@@ -689,7 +704,7 @@ public partial class TerminalControl : UserControl
         {
             // Failures of the host-supplied source are swallowed, so a faulty provider only loses
             // its extra candidates instead of breaking Tab.
-            additional = AdditionalAutocompleteSource?.Invoke() ?? Array.Empty<string>();
+            additional = AdditionalAutocompleteSource?.Invoke()?.ToArray() ?? Array.Empty<string>();
         }
         catch
         {
