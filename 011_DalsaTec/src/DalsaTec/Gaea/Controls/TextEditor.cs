@@ -33,6 +33,7 @@ internal class TextEditor : Button, IEditorControl
 	/// </summary>
 	public override void OnApplyTemplate()
 	{
+		editablePopup.EditSuccess -= EditablePopup_EditSuccess;
 		editablePopup.EditSuccess += EditablePopup_EditSuccess;
 		Header = Property.GetDisplayName();
 	}
@@ -66,7 +67,7 @@ internal class TextEditor : Button, IEditorControl
 
 	public void RefreshFromTarget()
 	{
-		Content = Convert.ToInt32(Property.GetValue(Target));
+		Content = Property.GetValue(Target)?.ToString();
 		Property.SetValue(Target, Content);
 	}
 	
@@ -84,7 +85,7 @@ internal class TextEditor : Button, IEditorControl
 		editablePopup.Width = ActualWidth - 90;
 		editablePopup.TextBox.FontSize = 16;
 		editablePopup.TextBox.FontFamily = FontFamily;
-		editablePopup.ShowPopup(Property.GetValue(Target).ToString());
+		editablePopup.ShowPopup(Property.GetValue(Target)?.ToString() ?? string.Empty);
 	}
 	
 	public void RaiseChanged()
