@@ -115,8 +115,8 @@ public static class TicksPlacement
             nonNormalizedTicksValues.Clear();
             var majorTicksGap = majorTicksValues[index++] * power;
             var iterator = majorTicksGap;
-            // When minValue is an exact power of ten, the first tick moves one step above it.
-            if (firstDigit == log)
+            // When the first tick falls exactly on a minValue that is a power of ten, it moves one step above it.
+            if (firstDigit == log && iterator == minValue)
                 iterator += majorTicksGap;
             var limit = power * 10d;
             // Puts the bottom limit of the slider value to an actual major tick.
@@ -129,13 +129,14 @@ public static class TicksPlacement
             {
                 nonNormalizedTicksValues.Add(iterator);
                 iterator += majorTicksGap;
-                // On reaching the decade limit exactly, the gap grows tenfold. From 1 with gap 2:
+                // On reaching the decade limit, the gap grows tenfold. From 1 with gap 2:
                 // 2, 4, 6, 8, then 10 hits the limit, so the gap becomes 20.
-                if (iterator == limit)
+                if (Math.Abs(iterator - limit) < majorTicksGap / 2)
                 {
+                    iterator = limit;
                     majorTicksGap *= 10;
                     limit *= 10;
-                    if (iterator < majorTicksGap)
+                    if (iterator < majorTicksGap && iterator < maxValue)
                     {
                         nonNormalizedTicksValues.Add(iterator);
                         iterator = majorTicksGap;
