@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 
 namespace DalsaTec.Gaea.Controls;
 
@@ -31,6 +32,7 @@ public class ToggleX : Control, IEditorControl
 	
 	private TextBlock _displayName;
 	private ToggleButton _toggleButton;
+	private bool _isRaisingToggled;
 
 	static ToggleX()
 	{
@@ -81,6 +83,11 @@ public class ToggleX : Control, IEditorControl
 	{
 		RaiseToggled(true);
 	}
+
+	private void ToggleX_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+	{
+		ToggleValue();
+	}
 	
 	public override void OnApplyTemplate()
 	{
@@ -92,13 +99,19 @@ public class ToggleX : Control, IEditorControl
 		{
 			_displayName.Text = Header;
 		}
+		if (_toggleButton != null)
+		{
+			_toggleButton.Checked -= _toggleButton_Checked;
+			_toggleButton.Unchecked -= _toggleButton_Unchecked;
+		}
 		_toggleButton = (ToggleButton)Template.FindName("PART_ToggleButton", this);
 		// The initial value is loaded before Checked/Unchecked are subscribed, so loading does not
 		// write back to Target or raise Toggled.
 		RefreshFromTarget();
 		_toggleButton.Checked += _toggleButton_Checked;
 		_toggleButton.Unchecked += _toggleButton_Unchecked;
-		MouseLeftButtonUp += (_,_) => ToggleValue();
+		MouseLeftButtonUp -= ToggleX_MouseLeftButtonUp;
+		MouseLeftButtonUp += ToggleX_MouseLeftButtonUp;
 	}
 	
 	private void ToggleX_SizeChanged(object sender, SizeChangedEventArgs e)
@@ -137,10 +150,16 @@ public class ToggleX : Control, IEditorControl
 	public event ToggledHandler Toggled;
 	protected virtual void RaiseToggled(bool state)
 	{
+		if (_isRaisingToggled)
+		{
+			return;
+		}
+		_isRaisingToggled = true;
 		IsChecked = state;
 		// Changing the inner button's state raises its Checked/Unchecked handlers, which call back
-		// into this method.
+		// into this method; that nested call returns early.
 		_toggleButton.IsChecked = state;
+		_isRaisingToggled = false;
 		Property.SetValue(Target, state);
 		Toggled?.Invoke(this, state);
 		RaiseChanged();
