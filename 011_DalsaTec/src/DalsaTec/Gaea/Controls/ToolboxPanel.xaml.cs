@@ -71,8 +71,8 @@ public partial class ToolboxPanel : ToolboxBase {
 
 	private void ToolboxPanel_Loaded(object sender, RoutedEventArgs e)
 	{
-		// Loaded can fire again after each unload and reload, so the first build is done only once
-		// here.
+		// Loaded can fire more than once; the build runs on the first load and again after each
+		// unload, so options changed while unloaded are applied.
 		if (_isInitialized)
 			return;
 		_isInitialized = true;
@@ -239,6 +239,7 @@ public partial class ToolboxPanel : ToolboxBase {
 	private void Toolbox_Unloaded(object sender, RoutedEventArgs e)
 	{
 		SharedOptionsChanged -= Toolbox_SharedOptionsChanged;
+		_isInitialized = false;
 	}
 
 	private void Toolbox_SharedOptionsChanged(object? sender, EventArgs e)
