@@ -118,8 +118,9 @@ namespace DalsaTec.Gaea.Controls
                 Icon = GetIconFromVar(vr.Type);
             }
 
-            // The handler is attached on every Loaded event, so a control that is loaded more than
-            // once runs each edit that many times.
+            // The handler is detached before it is attached on every Loaded event, so a control
+            // that is loaded more than once still runs each edit once.
+            editablePopup.EditSuccess -= EditablePopup_EditSuccess;
             editablePopup.EditSuccess += EditablePopup_EditSuccess;
         }
 
