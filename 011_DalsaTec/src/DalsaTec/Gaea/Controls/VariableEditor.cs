@@ -32,6 +32,7 @@ namespace DalsaTec.Gaea.Controls
         {
             _ = base.ApplyTemplate();
 
+            editablePopup.EditSuccess -= EditablePopup_EditSuccess;
             editablePopup.EditSuccess += EditablePopup_EditSuccess;
 
             // A numeric content at template time becomes a variable keyed by node id and property
@@ -59,7 +60,7 @@ namespace DalsaTec.Gaea.Controls
                 // result is shown instead of the raw text.
                 if (float.TryParse(text, out var result))
                 {
-                    text = "" + O.Doc.CreateVariable($"{((Node)Target).Id}_{Property.Name}", result).ToString(CultureInfo.InvariantCulture);
+                    text = "" + O.Doc.CreateVariable($"{((Node)Target).Id}_{Property.Name}", result).ToString(CultureInfo.CurrentCulture);
                 }
 
                 Content = text;
