@@ -123,6 +123,7 @@ public partial class EditVariableDialog : Window
         }
         break;
       case VarType.Float:
+      case VarType.Percent:
         numMax.Minimum = numMin.Minimum = 0;
         numMax.Maximum = numMin.Maximum = 65535;
         v.Min = numMin.Value;
