@@ -72,12 +72,15 @@ namespace DalsaTec.Gaea.Dialogs
 				await Task.Run(EnableDevices);
 				_progress.Complete();
 			}
-			catch
+			catch (Exception ex)
 			{
 				_progress.Dispose();
-				// Rethrowing from an async void handler sends the exception to the dispatcher and
-				// leaves the wait cursor set.
-				throw;
+				// The exception is logged here rather than rethrown, so the wait cursor is reset
+				// and the start button is shown.
+				Log.Error(ex.ToString());
+				Mouse.OverrideCursor = null;
+				btnGo.Content = "Start Gaea";
+				WPF.FadeInAndShow(btnGo, 0.15);
 			}
 		}
 
@@ -109,10 +112,13 @@ namespace DalsaTec.Gaea.Dialogs
 					{
 						WriteLine("Version passed!");
 						WriteLine("Creating NVidia profiles...");
-						Process.Start(new ProcessStartInfo("Gaea.Nv.exe")
+						using (var nvProcess = Process.Start(new ProcessStartInfo("Gaea.Nv.exe")
 						{
 							CreateNoWindow = true
-						}).WaitForExit();
+						}))
+						{
+							nvProcess.WaitForExit();
+						}
 					}
 				}
 			}
