@@ -28,9 +28,8 @@ namespace DalsaTec.Gaea.Dialogs
 
 		private void TakeScreenshot()
 		{
-			// A fresh temp name with ".png" appended; the file created by GetTempFileName is left
-			// as it is.
-			screenshotFile = Path.GetTempFileName() + ".png";
+			// A fresh random name with ".png" in the temp folder; no placeholder file is created.
+			screenshotFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
 
 			try
 			{
@@ -48,7 +47,7 @@ namespace DalsaTec.Gaea.Dialogs
 		{
 			var attachment = "";
 			if (File.Exists(screenshotFile))
-				attachment = " --screenshot:" + screenshotFile;
+				attachment = " --screenshot:\"" + screenshotFile + "\"";
 
 			var proc = Process.Start(new ProcessStartInfo("Diagnostics.exe", "--silent" + attachment)
 			{
@@ -64,6 +63,12 @@ namespace DalsaTec.Gaea.Dialogs
 
 		private void Proc_Exited(object sender, EventArgs e)
 		{
+			var shot = screenshotFile;
+			if (shot != null)
+			{
+				try { File.Delete(shot); }
+				catch (Exception ex) { ex.Log("Feedback screenshot cleanup fail."); }
+			}
 			// A nonzero exit code leaves the send button disabled and the status unchanged.
 			if (sender is Process proc && proc.ExitCode == 0)
 			{
@@ -90,6 +95,8 @@ namespace DalsaTec.Gaea.Dialogs
 		{
 			if (WPF.IsChecked(chkScreenshot))
 				TakeScreenshot();
+			else
+				screenshotFile = null;
 
 			LaunchDiagnostics();
 		}
