@@ -45,11 +45,14 @@ public partial class InputBox
 
     void TxbName_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
     {
-        // The warning text is never cleared here, so it stays after invalid characters are
-        // removed.
+        // The warning text is cleared once the invalid characters are removed.
         if (this.EnforceSafeFilename && IsTextInvalid())
         {
             this.txtWarning.Text = "Invalid characters in name.";
+        }
+        else
+        {
+            this.txtWarning.Text = string.Empty;
         }
     }
 
