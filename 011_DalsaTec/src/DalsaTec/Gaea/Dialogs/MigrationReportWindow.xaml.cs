@@ -20,7 +20,7 @@ namespace DalsaTec.Gaea.Dialogs {
         /// navigations.
         /// </summary>
         private const string NodeHost = "migration.gaea.invalid";
-        private string ReportUri { get { return "https://" + reportHost + "/report.html"; } }
+        private string ReportUri { get { return "https://" + reportHost + "/" + (sourcePath == null ? "report.html" : Uri.EscapeDataString(Path.GetFileName(sourcePath))); } }
         private readonly MigrationReport report;
         private readonly string sourcePath;
         private readonly Exception readError;
@@ -38,6 +38,7 @@ namespace DalsaTec.Gaea.Dialogs {
         private void ConfigureWindow() { Dark.Net.DarkNet.Instance.SetWindowThemeWpf((Window)this, Dark.Net.Theme.Dark, null);  StatusText.Text = sourcePath ?? report?.OriginalName ?? "Migration report"; Loaded += OnLoaded; Closed += OnClosed; }
 
         private async void OnLoaded(object sender, RoutedEventArgs e) {
+            if (readError != null) { ShowFallback(readError); return; }
             try {
                 CoreWebView2Environment environment;
                 // A report opened from a path is served from the folder that holds it; an
@@ -60,7 +61,7 @@ namespace DalsaTec.Gaea.Dialogs {
                 core.DownloadStarting += OnDownloadStarting;
                 // Deny access kind means only top-level navigation to the mapped host can load
                 // files; subresource requests from other origins are refused.
-                if (sourcePath != null) { Uri uri = new(sourcePath); core.SetVirtualHostNameToFolderMapping(uri.Host, Path.GetDirectoryName(uri.LocalPath), CoreWebView2HostResourceAccessKind.Deny); Browser.Source = uri; }
+                if (sourcePath != null) { core.SetVirtualHostNameToFolderMapping(reportHost, Path.GetDirectoryName(Path.GetFullPath(sourcePath)), CoreWebView2HostResourceAccessKind.Deny); Browser.Source = new Uri(ReportUri); }
                 else { core.SetVirtualHostNameToFolderMapping(reportHost, temporaryFolder, CoreWebView2HostResourceAccessKind.Deny); Browser.Source = new Uri(ReportUri); }
             } catch (Exception exception) { ShowFallback(exception); }
         }
