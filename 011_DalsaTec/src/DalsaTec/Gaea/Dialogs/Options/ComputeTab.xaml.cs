@@ -38,12 +38,9 @@ namespace DalsaTec.Gaea.Dialogs.Options
 
         private void BtnEnforce_OnClick(object sender, RoutedEventArgs e)
         {
-            var process = Process.Start("Gengine_Enforce_GPU.exe");
-            // Waits at most 60 seconds; if the process is still running then, reading ExitCode
-            // throws.
-            process.WaitForExit(60000);
-
-            if (process.ExitCode == 0)
+            using var process = Process.Start("Gengine_Enforce_GPU.exe");
+            // Waits at most 60 seconds; a process still running then counts as a failure.
+            if (process.WaitForExit(60000) && process.ExitCode == 0)
             {
                 MboxService.MBox(this, "gpu_enforced", "gpu_enforced_t", MessageBoxButton.OK, TaskDialogIcon.Information);
                 return;
@@ -179,9 +176,8 @@ namespace DalsaTec.Gaea.Dialogs.Options
 
                     if (!string.IsNullOrEmpty(parsed))
                     {
-                        // This assigns a control from the background thread, so it runs outside
-                        // the dispatcher unlike the rest of the UI work.
-                        consoleXPU.Text = parsed;
+                        // The control is assigned on the dispatcher, like the rest of the UI work.
+                        this.Dispatcher.BeginInvoke(new System.Action(() => consoleXPU.Text = parsed));
                     }
 
                     try
