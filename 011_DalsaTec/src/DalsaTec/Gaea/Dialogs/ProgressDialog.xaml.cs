@@ -159,8 +159,8 @@ public partial class ProgressDialog : Window, IDisposable
     {
         AppTaskQueue.ProgressTextChanged -= Progress_ProgressTextChanged;
         AppTaskQueue.ProgressUpdated-= Progress_ProgressUpdated;
-        // Close is called only while the window is still loaded.
-        if(IsLoaded)
+        // Close is called only while the window is still loaded or shown.
+        if(IsLoaded || IsVisible)
         {
             Close();
         }
