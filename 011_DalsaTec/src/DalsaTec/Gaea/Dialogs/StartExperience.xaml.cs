@@ -259,6 +259,7 @@ public partial class StartExperience
 
                 Project project;
                 NodeImage node;
+                var panel = new StackPanel();
 
                 // Files are grouped in pairs, each pair in its own horizontal StackPanel. The
                 // inner loop stops early when the count is odd.
@@ -325,7 +326,11 @@ public partial class StartExperience
                             Logger.Log($"Problem scanning example file {Path.GetFileNameWithoutExtension(files[j])}");
                         }
                     }
+
+                    panel.Children.Add(temp);
                 }
+
+                btnOpenExample.Content = panel;
             });
         }
         else
@@ -451,9 +456,11 @@ public partial class StartExperience
             // a project was opened.
             DialogResult = true;
         }
-        catch
+        catch (Exception ex)
         {
-            // ignore
+            Logger.Log("Failed to open example project");
+            Logger.Exception(ex);
+            System.Windows.MessageBox.Show("The example project could not be opened.");
         }
     }
 
