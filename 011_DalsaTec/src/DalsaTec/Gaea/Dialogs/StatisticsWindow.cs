@@ -35,6 +35,8 @@ public partial class StatisticsWindow : Window
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
+        try
+        {
         // The environment is created over the WebView2 data folder before EnsureCoreWebView2Async
         // so that this control uses it.
         var dir = Path.Combine(Paths.Local, "WebView2");
@@ -47,6 +49,11 @@ public partial class StatisticsWindow : Window
         web.NavigationCompleted += OnNavigationCompleted;
         web.ProcessFailed += OnProcessFailed;
         web.NavigateToString(StatisticsHtml.Html);
+        }
+        catch (Exception exception)
+        {
+            ShowBrowserError(exception);
+        }
     }
 
     private void OnProcessFailed(object? sender, CoreWebView2ProcessFailedEventArgs e)
