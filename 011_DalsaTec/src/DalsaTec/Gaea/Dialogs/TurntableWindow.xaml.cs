@@ -75,6 +75,11 @@ public partial class TurntableWindow : Window
     {
         // The output folder is created before the dialog closes. Controls are still read after
         // Close, which only hides them and does not clear their values.
+        if (!int.TryParse(txtFrames.Text, out var turntableFrames))
+        {
+            return;
+        }
+
         Directory.CreateDirectory(Path.GetDirectoryName(fbcTarget.SelectedItem));
         Close();
 
@@ -93,10 +98,6 @@ public partial class TurntableWindow : Window
         O.Viewport.Width = res.X;
         O.Viewport.Height = res.Y;
 
-        // A non-numeric frame count throws here, after the window has already closed and the
-        // viewport has been resized.
-        var turntableFrames = Convert.ToInt32(txtFrames.Text);
-
         // The wait gives the viewport time to resize to the recording resolution before the first
         // frame is captured.
         await Task.Delay(1500);
@@ -110,18 +111,27 @@ public partial class TurntableWindow : Window
         }
 
         Mouse.OverrideCursor = Cursors.Wait;
-        await Animator.TurntableAsync(turntableFrames, fbcTarget.SelectedItem.Replace(".png", ""));
-
-        Mouse.OverrideCursor = null;
-        // NaN sets the size back to automatic, so the viewport fills its area again.
-        O.Viewport.Width = double.NaN;
-        O.Viewport.Height = double.NaN;
-
-        // Grid and ground are restored from the user options rather than from their state before
-        // recording.
-        if (isShowGridOriginalState)
+        try
         {
-            O.Viewport.SetGrid(User.Options.Viewport.ShowGrid, User.Options.Viewport.ShowGround);
+            await Animator.TurntableAsync(turntableFrames, fbcTarget.SelectedItem.Replace(".png", ""));
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(ex.Message);
+        }
+        finally
+        {
+            Mouse.OverrideCursor = null;
+            // NaN sets the size back to automatic, so the viewport fills its area again.
+            O.Viewport.Width = double.NaN;
+            O.Viewport.Height = double.NaN;
+
+            // Grid and ground are restored from the user options rather than from their state before
+            // recording.
+            if (isShowGridOriginalState)
+            {
+                O.Viewport.SetGrid(User.Options.Viewport.ShowGrid, User.Options.Viewport.ShowGround);
+            }
         }
     }
 }
