@@ -36,6 +36,7 @@ public partial class EditMath : Window
         Height *= O.Shell.UIScale;
 
         Loaded += EditExpressionDialog_Loaded;
+        Closed += (s, e) => debounceTimer?.Dispose();
     }
 
     private void EditExpressionDialog_Loaded(object sender, RoutedEventArgs e)
