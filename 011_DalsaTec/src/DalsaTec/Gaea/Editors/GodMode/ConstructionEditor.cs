@@ -381,7 +381,7 @@ public partial class ConstructionEditor : UserControl, IEditorControl, IDropTarg
 		// Restore the pre-toggle state, begin the edit, then reapply the new visibility, so the
 		// layer records the edit from the old value and commit sees a real change. Without a
 		// snapshot (toggle not started by mouse) it only refreshes the layer and preview.
-		if (_layer != null && _visibilitySnapshot != null)
+		if (_layer != null && _visibilitySnapshot != null && _visibilitySnapshot.Id == id)
 		{
 			var newVisible = item.Placement.IsVisible;
 			item.Placement.CopyFrom(_visibilitySnapshot);
