@@ -157,6 +157,14 @@ public sealed class ConstructionLayer : ViewportLayer
             PlacementSelectionChanged?.Invoke(this, null);
         }
 
+        // A placement removed mid-edit (undo, delete) ends its interaction, so IsInteracting does
+        // not stay true.
+        if (_interactionPlacementId is { } interactionId && !validIds.Contains(interactionId))
+        {
+            _interactionSnapshot = null;
+            _interactionPlacementId = null;
+        }
+
         // While any placements exist, one is always selected, and the first one is used as the
         // fallback.
         if (_selectedPlacementId == null && Node.Placements.Count > 0)
@@ -398,6 +406,11 @@ public sealed class ConstructionLayer : ViewportLayer
         // Only one interaction is tracked at a time. A second begin while a snapshot exists keeps
         // the first snapshot, so a cancel restores the state from before the original drag
         // started.
+        if (_interactionSnapshot is not null && _interactionPlacementId is { } current && FindPlacement(current) is null)
+        {
+            _interactionSnapshot = null;
+            _interactionPlacementId = null;
+        }
         if (_interactionSnapshot is not null)
             return;
 
@@ -406,8 +419,8 @@ public sealed class ConstructionLayer : ViewportLayer
             return;
 
         _interactionPlacementId = id;
-        // The snapshot is the state that a cancelled drag restores. It is cleared only by a commit
-        // or cancel for the same placement id.
+        // The snapshot is the state that a cancelled drag restores. It is cleared by a commit or
+        // cancel for the same placement id, or when that placement is removed.
         _interactionSnapshot = placement.Clone(false);
         // Resetting the stamp to MinValue lets the first drag update send a preview at once
         // instead of waiting out the interval.
