@@ -136,8 +136,12 @@ public partial class RoadEditor : Window
 
 	private void RoadEditor_Closed(object? sender, EventArgs e)
 	{
-		// The timer is stopped first so a pending tick cannot write to the node after the window
-		// is gone.
+		// A pending rebuild is run now and the timer stopped, so no tick can write to the node
+		// after the window is gone.
+		if (_renderDebounceTimer.IsEnabled)
+		{
+			RenderDebounceTimer_Tick(this, EventArgs.Empty);
+		}
 		_renderDebounceTimer.Stop();
 		_renderDebounceTimer.Tick -= RenderDebounceTimer_Tick;
 		road.PointsChanged -= Road_PointsChanged;
