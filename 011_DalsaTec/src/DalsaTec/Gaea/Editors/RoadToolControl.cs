@@ -1516,9 +1516,9 @@ public sealed class RoadToolControl : FrameworkElement
         for (int i = 0; i < Points.Count; i++)
         {
             double num2 = Distance(mouse, ToControlPoint(Points[i]));
-            // HitRadius is a pixel distance. The closest point within it wins, and when distances
-            // tie the lower index is kept.
-            if (!(num2 > HitRadius))
+            // HitRadius is in normalized units, scaled here to control pixels. The closest point
+            // within it wins, and when distances tie the lower index is kept.
+            if (!(num2 > HitRadius * base.ActualWidth))
             {
                 double num3 = num2;
                 if (num3 < num)
