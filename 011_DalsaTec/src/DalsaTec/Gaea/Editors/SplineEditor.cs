@@ -52,6 +52,7 @@ public partial class SplineEditor : UserControl
     private bool _editActive;
     private bool _updatingToolbar;
     private readonly DispatcherTimer _splineUpdatedTimer;
+    private Window? _hostWindow;
 
     private const int HistoryLimit = 100;
     private readonly Stack<SplineSnapshot> _undo = new();
@@ -161,11 +162,14 @@ public partial class SplineEditor : UserControl
             UpdateHistoryUi();
             // The square is resized when the window changes state as well as when the control
             // changes size.
-            Window.GetWindow(this)!.StateChanged += (_, _) =>
-            {
-                UpdateSquareSize();
-                Redraw();
-            };
+            _hostWindow = Window.GetWindow(this)!;
+            _hostWindow.StateChanged += HostWindow_StateChanged;
+        };
+        Unloaded += (_, _) =>
+        {
+            if (_hostWindow is not null)
+                _hostWindow.StateChanged -= HostWindow_StateChanged;
+            _hostWindow = null;
         };
         SizeChanged += (_, _) =>
         {
@@ -174,6 +178,12 @@ public partial class SplineEditor : UserControl
         };
         KeyDown += SplineEditor_KeyDown;
         LostMouseCapture += (_, _) => EndDrag();
+    }
+
+    private void HostWindow_StateChanged(object? sender, EventArgs e)
+    {
+        UpdateSquareSize();
+        Redraw();
     }
 
     public bool ShowTerrain
