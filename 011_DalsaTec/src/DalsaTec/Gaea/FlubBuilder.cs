@@ -33,7 +33,7 @@ namespace DalsaTec.Gaea
                     list.Add(new Flub
                     {
                         Name = groupAttribute.Name,
-                        Description = f?.Description,
+                        Description = existingFlubs?.FirstOrDefault((Flub x) => x.IsGroup == true && string.Equals(x.Name, groupAttribute.Name, StringComparison.CurrentCultureIgnoreCase))?.Description,
                         IsGroup = true
                     });
                 }
