@@ -118,6 +118,10 @@ namespace DalsaTec.Gaea
             {
                 InterjectConnection = ce;
             }
+            if (InterjectConnection == null)
+            {
+                return;
+            }
             IsInterjectMode = true;
             // When the current selection is not a connection, the link saved from an earlier
             // interjection is used. The search result is later placed at the midpoint of that
