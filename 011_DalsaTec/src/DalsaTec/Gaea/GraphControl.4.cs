@@ -639,8 +639,7 @@ public sealed partial class GraphControl : Control
 		target.OverrideResolution = source.OverrideResolution;
 		target.CustomColor        = source.CustomColor;
 
-		// The index i follows the source port order. When port layouts differ, the copied port
-		// replaces whatever sits at the same index in the target.
+		// The copied port is written back at the index of the matching target port.
 		var i = 0;
 		foreach (var port in source.Ports)
 		{
@@ -649,7 +648,7 @@ public sealed partial class GraphControl : Control
 			{
 				targetPort.Parent = target;
 				targetPort        = CopyPort(port, targetPort);
-				target.Ports[i]   = targetPort;
+				target.Ports[target.Ports.IndexOf(targetPort)] = targetPort;
 			}
 			else
 			{
@@ -756,7 +755,7 @@ public sealed partial class GraphControl : Control
 		}
 	}
 
-	internal void ResetNode()
+	internal async void ResetNode()
 	{
 		var nodes = Selection.Nodes.ToArray();
 		U.Add(U.GraphModified(nodes.Length == 1 ? nodes[0].Node.Name + Statuses.Undo_ANodeWasReset : Statuses.Undo_NodesWereReset));
@@ -765,9 +764,8 @@ public sealed partial class GraphControl : Control
 			var node = nodes[i];
 			if (node.Node.GetType() == typeof(Macro))
 			{
-				// The macro rebuild is awaited synchronously, which blocks the UI thread until it
-				// finishes.
-				ResetMacro(node).Wait();
+				// The macro rebuild is awaited before moving on to the next node.
+				await ResetMacro(node);
 			}
 			else
 			{
