@@ -222,13 +222,16 @@ public sealed partial class GraphControl : Control
     internal void SelectAll()
     {
         if (GraphCanvas.Children.Count < 1) return;
-        // The selection list is cleared, but only the IsSelected flags are set here; Selection is
-        // not repopulated in this method.
+        // The selection list is cleared, then every element is flagged IsSelected and added back
+        // to Selection.
         Selection.Clear(false);
         foreach (var child in GraphCanvas.Children)
         {
             if (child is Element element)
+            {
                 element.IsSelected = true;
+                Selection.Add(element);
+            }
         }
     }
     
@@ -260,9 +263,8 @@ public sealed partial class GraphControl : Control
     {
         foreach (var port in node.Outs)
         {
-            var connectionElement =
-                Connections.FirstOrDefault(x => x.Connection.Target == port);
-            if (connectionElement is not null)
+            foreach (var connectionElement in
+                Connections.Where(x => x.Connection.Target == port))
             {
                 connectionElement.Opacity = 0.4;
                 // The downstream node is resolved through its element; GetNodeElement returns null
@@ -308,13 +310,12 @@ public sealed partial class GraphControl : Control
 
     public void SelectAncestors(DalsaTec.Gaea.Engine.Fx.Node node)
     {
+        // The node itself is selected before the loop, so a node with no inputs is also selected.
+        var el = GetNodeElement(node.Id);
+        el.IsSelected = true;
+        if (!Selection.All.Contains(el)) Selection.Add(el);
         foreach (var port in node.Ins)
         {
-            // The node itself is selected once per input port; a node with no inputs is never
-            // selected here.
-            var el = GetNodeElement(node.Id);
-            el.IsSelected = true;
-            if (!Selection.All.Contains(el)) Selection.Add(el);
             if (!port.IsConnected) continue;
             if (!Selection.All.Contains(el)) Selection.Add(el);
             SelectAncestors(port.Connection.Target.Parent);
@@ -370,10 +371,11 @@ public sealed partial class GraphControl : Control
         else
             top = GridUnit - top;
 
-        // The snapped coordinates are computed into locals only and are not written back to the
-        // element.
+        // The snapped coordinates are computed and written back to the element.
         left = Canvas.GetLeft(element) + left;
         top = Canvas.GetTop(element) + top;
+        Canvas.SetLeft(element, left);
+        Canvas.SetTop(element, top);
     }
 
     private void CheckAndSnap(ref double closestSnapDistance, double distance, SnapDirection direction,
