@@ -313,13 +313,13 @@ public sealed partial class GraphControl : Control
     public Rect GetBoundingBox(Element[] elements, double inflate = 0)
     {
         // Throws on an empty array, because Min and Max have no element to work from. The right
-        // and bottom edges add the largest width or height to the largest position, even when
-        // those come from different elements, so the box can run past the outermost element.
-        // Example: (0,0,100 wide) and (500,0,20 wide) gives a width of 600 rather than 520.
+        // and bottom edges are the largest sum of each element's position and its width or
+        // height, so the box ends at the outermost element.
+        // Example: (0,0,100 wide) and (500,0,20 wide) gives a width of 520.
         double x1 = elements.Min(x => x.Position.X);
-        double x2 = elements.Max(x => x.Position.X) + elements.Max(x => x.ActualWidth);
+        double x2 = elements.Max(x => x.Position.X + x.ActualWidth);
         double y1 = elements.Min(x => x.Position.Y);
-        double y2 = elements.Max(x => x.Position.Y) + elements.Max(x => x.ActualHeight);
+        double y2 = elements.Max(x => x.Position.Y + x.ActualHeight);
 
         var r = new Rect(x1, y1, x2 - x1, y2 - y1);
         r.Inflate(inflate, inflate);
