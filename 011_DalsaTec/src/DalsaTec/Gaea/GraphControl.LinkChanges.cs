@@ -86,17 +86,17 @@ public sealed partial class GraphControl
         // Swap FROM and TO as needed.
         if (PickedPort.Port.IsIn()) // If the first element we picked is an IN port type, flip the pairing
         {
-            FromPort = PickedPort;
-            FromNode = FromPort.ParentNode;
-            ToPort = port;
-            ToNode = port.ParentNode;
-        }
-        else  // Normal
-        {
             ToPort = PickedPort;
             ToNode = ToPort.ParentNode;
             FromPort = port;
             FromNode = port.ParentNode;
+        }
+        else  // Normal
+        {
+            FromPort = PickedPort;
+            FromNode = FromPort.ParentNode;
+            ToPort = port;
+            ToNode = port.ParentNode;
         }
 
         // Make the connection
@@ -184,9 +184,10 @@ public sealed partial class GraphControl
         using (Dispatcher.DisableProcessing())
         {
 
-            for (int i = 0; i < Selection.All.Count; i++)
+            var selectedElements = Selection.All.ToList();
+            for (int i = 0; i < selectedElements.Count; i++)
             {
-                var element = Selection.All[i];
+                var element = selectedElements[i];
                 switch (element)
                 {
                     case NodeElement nodeElement:
@@ -443,9 +444,6 @@ public sealed partial class GraphControl
 
     internal void DeleteNodeElement(NodeElement nodeElement, bool skipUndo = false)
     {
-        if (!skipUndo)
-            U.Add(U.GraphModified("Node deleted: " + nodeElement.Node.Name + "."));
-
         var group = GetElementGroup(nodeElement);
         bool delete = true;
         if (group != null)
@@ -453,6 +451,9 @@ public sealed partial class GraphControl
             delete = !group.Group.IsLocked;
         }
         if (!delete) return;
+
+        if (!skipUndo)
+            U.Add(U.GraphModified("Node deleted: " + nodeElement.Node.Name + "."));
 
         // CHOKEPOINT/SWASTIKA FIX
         var inputPort = nodeElement.Node.Ports.FirstOrDefault(x => x.Type.HasFlag((PortType.In | PortType.Out)));
