@@ -45,7 +45,7 @@ namespace DalsaTec.Gaea
         /// <summary>
         /// Gets or sets the maximum value of the ViewportZoom prorperty.
         /// </summary>
-        public double MaxViewportZoom { get; set; }
+        public double MaxViewportZoom { get; set; } = 10;
 
         /// <summary>
         /// Gets or sets the location within the canvas of the ViewportZoom.
@@ -172,9 +172,11 @@ namespace DalsaTec.Gaea
         /// <param name="location">The location to zoom on</param>
         public void ZoomAtPosition(double zoom, Point location)
         {
-            // A step that would go below MinViewportZoom is ignored entirely, not clamped. This
-            // method applies no upper limit.
+            // A step that would go below MinViewportZoom or above MaxViewportZoom is ignored
+            // entirely, not clamped.
             if (this.ViewportZoom * zoom < (double)this.MinViewportZoom)
+                return;
+            if (this.ViewportZoom * zoom > (double)this.MaxViewportZoom)
                 return;
 
             double oldViewportZoom = this.ViewportZoom;
