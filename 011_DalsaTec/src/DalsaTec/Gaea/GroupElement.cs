@@ -540,7 +540,6 @@ namespace DalsaTec.Gaea
                         if (diff < this.left)
                         {
                             float ex = (this.left - diff);
-                            groupElement.Width += ex;
                             Bounds.X += ex;
                         }
 
@@ -976,6 +975,7 @@ namespace DalsaTec.Gaea
         }
 
         internal SearchBase? SearchX => O.Graph.ReusableSearchX;
+        private static GroupElement _nodeSearchOwner;
 
         private void PART_AddNode_Click(object sender, RoutedEventArgs e)
         {
@@ -984,6 +984,9 @@ namespace DalsaTec.Gaea
 
         internal void ShowNodeSearch()
         {
+            if (_nodeSearchOwner is not null)
+                SearchX.ItemSelected -= _nodeSearchOwner.SearchX_ItemSelected;
+            _nodeSearchOwner = this;
             SearchX.ItemSelected -= SearchX_ItemSelected;
             SearchX.ItemSelected += SearchX_ItemSelected;
             SearchX.SearchNodes();
@@ -997,14 +1000,13 @@ namespace DalsaTec.Gaea
         private void SearchX_ItemSelected(FoundItem[] items)
         {
             SearchX.ItemSelected -= SearchX_ItemSelected;
-            // Last() throws when the stack has no nodes, so this path assumes at least one child
-            // node already exists.
-            NodeElement lastNode = GetOrderedStackNodes().Last();
-            var oldLast = lastNode.Node;
+            // With no stack nodes there is no old last node and no upstream links to carry over.
+            NodeElement lastNode = GetOrderedStackNodes().LastOrDefault();
+            var oldLast = lastNode?.Node;
 
             // Capture upstream connections so multi-port nodes can fan in
             // after the new stack node is inserted.
-            int[] upstreamConnections = O.Graph.Connections.Where(x => x.Connection?.TargetNodeId() == oldLast.Id)
+            int[] upstreamConnections = oldLast is null ? Array.Empty<int>() : O.Graph.Connections.Where(x => x.Connection?.TargetNodeId() == oldLast.Id)
                                                     .Select(y => y.Connection.ParentId()).Distinct().ToArray();
 
             var nodesToStack = new List<NodeElement>();
@@ -1024,7 +1026,7 @@ namespace DalsaTec.Gaea
             }
 
             AddChildren(nodesToStack);
-            var newLast = GetOrderedStackNodes().Last();
+            var newLast = GetOrderedStackNodes().LastOrDefault() ?? nodesToStack.Last();
             var newLastNode = newLast.Node;
 
             // Preserve existing fan-in connections onto the new terminal stack node.
