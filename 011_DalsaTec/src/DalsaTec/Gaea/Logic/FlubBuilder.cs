@@ -35,7 +35,7 @@ namespace DalsaTec.Gaea.Logic
                     flubs.Add(new Flub
                     {
                         Name = groupFlub.Name,
-                        Description = existingFlub?.Description,
+                        Description = NormalizeDesc(existingFlubs?.FirstOrDefault(x => string.Equals(x.Name, groupFlub.Name, StringComparison.OrdinalIgnoreCase))?.Description),
                         Group = true
                     });
                 }
@@ -60,7 +60,7 @@ namespace DalsaTec.Gaea.Logic
                                 Name = displayName,
                                 Description = NormalizeDesc(existingFlub?.Description),
                                 Type = "List",
-                                Choices = Enum.GetNames(property.PropertyType).Select(name =>
+                                Choices = (property.PropertyType.IsEnum ? Enum.GetNames(property.PropertyType) : Array.Empty<string>()).Select(name =>
                                 {
                                     var existingChoice = existingFlub?.Choices?.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
                                     var desc = NormalizeDesc(existingChoice?.Description);
