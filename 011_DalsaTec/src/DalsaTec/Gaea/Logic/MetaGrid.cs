@@ -69,11 +69,11 @@ namespace DalsaTec.Gaea.Logic
         }
         internal Int2 GetImmediateNextSlot(Int2 current, BlockDirection direction)
         {
-            if (direction == BlockDirection.Right)
+            if (direction == BlockDirection.Horizontal)
             {
                 return new(current.X + 1, current.Y);
             }
-            if (direction == BlockDirection.Down)
+            if (direction == BlockDirection.Vertical)
             {
                 return new(current.X, current.Y + 1);
             }
@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea.Logic
         internal Int2 GetFirstChildPosition(Int2 pos)
         {
             int c = GetChildColumn(pos);
-            var firstSlotBelowParent = GetNextSlot(new(c, pos.Y), BlockDirection.Down);
+            var firstSlotBelowParent = GetNextSlot(new(c, pos.Y), BlockDirection.Vertical);
             // Despite the name, this is the row of the first free cell in the child column.
             var columnOfFirstSlotBelow = firstSlotBelowParent.Y;
             return new(c, columnOfFirstSlotBelow);
@@ -145,7 +145,7 @@ namespace DalsaTec.Gaea.Logic
                     // The search starts one column to the right of the feeding node, then moves
                     // down to the first free row.
                     var nodeSlot = OrganizedNodes[incomingPrimary.GetId()] + new Int2(1, 0);
-                    var unconnectedNewPosition = GetNextSlot(nodeSlot, BlockDirection.Down);
+                    var unconnectedNewPosition = GetNextSlot(nodeSlot, BlockDirection.Vertical);
                     Assign(u.GetId(), unconnectedNewPosition);
                 }
             }
