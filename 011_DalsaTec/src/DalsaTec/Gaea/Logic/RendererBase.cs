@@ -189,7 +189,7 @@ namespace DalsaTec.Gaea.Logic
         public (Map heightfield, byte[] colorfield) GetRender(ref Map? heightfield, Map? colorfield, RenderIntent intent)
         {
             // NOTE: Do not add conditional preview here.  Disables spline visuals.
-            if(intent == RenderIntent.Color || intent == RenderIntent.Previs)
+            if(colorfield != null && (intent == RenderIntent.Color || intent == RenderIntent.Previs))
             {
                 // A single-elevation colour map gets the preview applied first so it still shows
                 // as an image.
