@@ -56,9 +56,9 @@ namespace DalsaTec.Gaea.Logic.Viewport
             var position = Node.GetPosition();
             if(CanScale)
             {
-                // With scaling enabled, the displayed scale always starts at 2 instead of the
-                // node's polar value.
-                Prime.SetPose(position.X, position.Y, 2f);
+                // With scaling enabled, the displayed scale is taken from the node's polar value.
+                var polar = Node.GetPolar();
+                Prime.SetPose(position.X, position.Y, polar.Y);
             }
             else
             {
