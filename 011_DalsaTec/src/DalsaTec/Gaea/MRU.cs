@@ -23,6 +23,7 @@ public sealed class MRUList
     /// </summary>
     public MRUList() 
     { 
+        MaxItems = 5000;
         _items = new List<string>(5000);  
     }
 
@@ -108,7 +109,7 @@ public sealed class MRUList
         catch (Exception ex)
         {
             // A read failure is logged, and the lines read before it stay in the list.
-            Log.Error($"MRU load failed for {FilePath}", ex);
+            Log.Error(ex, "MRU load failed for {FilePath}", FilePath);
         }
     }
 
@@ -179,7 +180,7 @@ public sealed class MRUList
         }
         catch (Exception ex)
         {
-            Log.Error($"MRU save failed for {FilePath}", ex);
+            Log.Error(ex, "MRU save failed for {FilePath}", FilePath);
         }
     }
 
