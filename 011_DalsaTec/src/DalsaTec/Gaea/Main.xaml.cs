@@ -82,8 +82,8 @@ public partial class Shell : Window
     }
 
     /// <summary>
-    /// Terminal has a default pane to find but no creation case, so if its pane is absent this
-    /// throws like any unknown id.
+    /// Terminal gets a new pane in the terminal row when its pane is absent; an unknown id
+    /// throws.
     /// </summary>
     private LayoutAnchorablePane GetOrCreateDefaultPane(string contentId)
     {
@@ -101,11 +101,20 @@ public partial class Shell : Window
                 Variables or
                 Readouts or
                 Connections => CreateBottomPane(DefaultBottomPane.DataView),
+            Terminal => CreateTerminalPane(),
             Properties or
                 Build or
                 Assets => CreatePropertiesPane(),
             _ => throw new InvalidOperationException($"No default dock location is defined for '{contentId}'.")
         };
+    }
+
+    private LayoutAnchorablePane CreateTerminalPane()
+    {
+        var row = GetOrCreateTerminalRow();
+        var pane = new LayoutAnchorablePane();
+        row.Children.Add(pane);
+        return pane;
     }
 
     /// <summary>
@@ -564,8 +573,8 @@ public partial class Shell : Window
         
         files = Directory.GetFiles(Paths.Settings, "*.layout");
         
-        // With no custom layouts the method returns early, so the separator and the "Load from
-        // file..." item are added only when at least one custom layout exists.
+        // With no custom layouts a placeholder label replaces the custom layouts header; the
+        // separator and the "Load from file..." item are always added.
         if (files.Length == 0)
         {
             mnuLayouts.Items.Add(new MenuItem
@@ -573,14 +582,15 @@ public partial class Shell : Window
                                         Tag = "HEADER",
                                         Header = "No custom layouts found",
                                     });
-            return;
         }
-
-        mnuLayouts.Items.Add(new MenuItem
-                             {
-                                 Tag = "HEADER",
-                                 Header = "Custom Layouts",
-                             });
+        else
+        {
+            mnuLayouts.Items.Add(new MenuItem
+                                 {
+                                     Tag = "HEADER",
+                                     Header = "Custom Layouts",
+                                 });
+        }
 
         foreach (var layoutFile in files)
         {
