@@ -101,7 +101,7 @@ namespace DalsaTec.Gaea
             // The placeholder entry becomes an empty name that matches no profile. Its line
             // therefore uses the current settings, with no -p or -r.
             profileName = profileName.Replace(noProfile, string.Empty);
-            var profile = Host.CurrentTerrain.BuildProfiles.FirstOrDefault(x => x.Key == profileName).Value;
+            var profile = Host.CurrentTerrain.BuildProfiles?.FirstOrDefault(x => x.Key == profileName).Value;
 
             string profileParam = profile != null ? $" -p {$@"{profileName}".Enquote()}" : string.Empty;
             string regionParam = profile?.Scope.Portion != null
@@ -156,7 +156,7 @@ namespace DalsaTec.Gaea
         private void BtnStartBatchBuild_OnClick(object sender, RoutedEventArgs e)
         {
             O.UpdateStatus(Statuses.Status_BatchBuild_Started);
-            if (string.IsNullOrEmpty(BatchFile) && !File.Exists(BatchFile))
+            if (string.IsNullOrEmpty(BatchFile) || !File.Exists(BatchFile))
             {
                 BatchFile = Path.GetTempPath() + Guid.NewGuid().ToString() + ".bat";
             }
@@ -170,7 +170,7 @@ namespace DalsaTec.Gaea
                 CreateNoWindow = true,
             };
 
-            Process process = new Process { StartInfo = processInfo };
+            using Process process = new Process { StartInfo = processInfo };
 
             process.Start();
 
