@@ -135,11 +135,15 @@ namespace DalsaTec.Gaea{
             if( scrollView != null )
                 scrollView .Markdown    = Note .Markdown;
 
-            // The menu is rebuilt and handlers are attached on every Loaded. If the element is
-            // loaded more than once, each handler is attached again.
+            // The menu is rebuilt and handlers are attached on every Loaded. Each handler is
+            // detached first, so it is attached only once however often the element loads.
             AddContextMenu();
             ctxNote.Opened += CtxNote_Opened;
 
+            SizeChanged             -= NoteElement_SizeChanged;
+            MouseDoubleClick        -= NoteElement_MouseDoubleClick;
+            ResizeThumb .DragDelta  -= ResizeThumb_DragDelta;
+            MouseEnter              -= NoteElement_MouseEnter;
             SizeChanged             += NoteElement_SizeChanged;
             MouseDoubleClick        += NoteElement_MouseDoubleClick;
             ResizeThumb .DragDelta  += ResizeThumb_DragDelta;
