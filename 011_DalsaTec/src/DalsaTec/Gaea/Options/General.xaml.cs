@@ -118,7 +118,7 @@ public partial class GeneralTab : UserControl, IOptionsTab
 	private void btnDiagnostics_Click(object sender, RoutedEventArgs e)
 	{
 		// This blocks the UI thread until Diagnostics.exe exits.
-		var p = Process.Start("Diagnostics.exe");
+		using var p = Process.Start("Diagnostics.exe");
 		p.WaitForExit();
 	}
 
