@@ -80,7 +80,7 @@ public partial class NodeTab : UserControl, IOptionsTab
 
         // Shortcuts.
         shortcuts.TryGetOverrides(out Dictionary<string, string> overrides, out string error);
-        // When the shortcut overrides fail validation, they are neither saved nor reported. All
+        // When the shortcut overrides fail validation, they are not saved and the error is shown. All
         // the other settings on this page have already been written by this point.
         if (error is null)
         {
@@ -91,6 +91,10 @@ public partial class NodeTab : UserControl, IOptionsTab
             {
                 manager.RebuildIndex();
             }
+        }
+        else
+        {
+            MboxService.MBox(this, error, "Gaea");
         }
     }
 
