@@ -97,13 +97,13 @@ namespace DalsaTec.Gaea.Options
         private void QpCamFOV_OnValueChanged(object sender)
         {
             // Update FOV in mm when FOV changes
-            numCameraFovmm.Value = ViewportControl.FocalLengthToFov(numCameraFov.Value);
+            numCameraFovmm.Value = ViewportControl.FovToFocalLength(numCameraFov.Value);
         }
 
         private void QpCamFOVmm_OnValueChanged(object sender)
         {
             // Update FOV when FOV in mm changes
-            numCameraFov.Value = ViewportControl.FovToFocalLength(numCameraFovmm.Value);
+            numCameraFov.Value = ViewportControl.FocalLengthToFov(numCameraFovmm.Value);
         }
 
         /// <summary>
