@@ -106,6 +106,7 @@ public static class PresetService
     {
         var name = $"{preset.ApplicableType}--{label}";
         var file = $@"{PresetFolder}\{name}{PresetExtension}";
+        var partial = false;
         try
         {
             if (File.Exists(file) && label != "_default")
@@ -116,7 +117,9 @@ public static class PresetService
                 file = $@"{PresetFolder}\{name}{PresetExtension}";
             }
 
+            partial = !File.Exists(file);
             FileHelpers.SaveToFile(file, preset);
+            partial = false;
             LoadAllPresets();
 
         }
@@ -124,7 +127,8 @@ public static class PresetService
         {
             Log.Error("Failed to create Preset.");
             Log.Error(ex.ToString());
-            FileHelpers.TryDelete(file);
+            if (partial)
+                FileHelpers.TryDelete(file);
         }
     }
 
