@@ -93,7 +93,14 @@ internal static class ProtocolWatcher
 
    private static void OnCreated(object sender, FileSystemEventArgs e) => Enqueue(e.FullPath);
 
-   private static void OnRenamed(object sender, RenamedEventArgs e) => Enqueue(e.FullPath);
+   private static void OnRenamed(object sender, RenamedEventArgs e)
+   {
+      // Retries renamed back from a claim are left to the periodic scan.
+      if (!e.OldFullPath.EndsWith(".processing", StringComparison.OrdinalIgnoreCase))
+      {
+         Enqueue(e.FullPath);
+      }
+   }
 
    private static void OnWatcherError(object sender, ErrorEventArgs e)
    {
@@ -218,7 +225,7 @@ internal static class ProtocolWatcher
             return;
          }
 
-         string uri = await File.ReadAllTextAsync(claimedPath, token);
+         string uri = await File.ReadAllTextAsync(claimedPath, StrictUtf8, token);
 
          if (!IsValidUri(uri))
          {
