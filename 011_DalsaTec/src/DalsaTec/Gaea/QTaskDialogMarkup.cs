@@ -59,7 +59,7 @@ public static class QTaskDialogMarkup
         textBlock.Visibility = Visibility.Visible;
         if (!allowHyperlinks)
         {
-            AddPlain(textBlock, StripAnchors(text)!);
+            AddPlain(textBlock, AnchorRegex.Replace(text, match => match.Groups["text"].Value));
             return;
         }
 
