@@ -364,7 +364,15 @@ public partial class QTaskDialogWindow : Window
         // Setting DialogResult ends a ShowDialog call; Close keeps the window from staying open if
         // it was shown modelessly. Result must be assigned before either, so the caller reads it
         // once the dialog returns.
-        DialogResult = true;
+        try
+        {
+            DialogResult = true;
+        }
+        catch (InvalidOperationException)
+        {
+            // A modelessly shown window does not accept DialogResult.
+        }
+
         Close();
     }
 }
