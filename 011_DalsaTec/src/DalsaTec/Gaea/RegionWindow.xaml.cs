@@ -23,6 +23,7 @@ namespace DalsaTec.Gaea
             UIScaler.ScaleY = O.UIScale;
             this.Loaded += RegionWindow_Loaded;
             Closing += RegionWindow_Closing;
+            Closed += (s, args) => O.Shell.RegionSelectionChanged -= Shell_RegionSelectionChanged;
         }
 
         private void RegionWindow_Loaded(object sender, RoutedEventArgs e)
