@@ -618,7 +618,7 @@ public partial class Shell : Window
                     return;
                 }
 
-                if (selection.Connections.Count == 1)
+                if (selection.Groups.Count == 1)
                 {
                     if (selection.Current is GroupElement group)
                     {
