@@ -358,7 +358,7 @@ namespace DalsaTec.Gaea
 				{
 					// The buffer must hold 3 bytes per pixel in RGB order, e.g. 2048 × 2048 needs
 					// 12,582,912 bytes.
-					MagickImage image = new MagickImage((ReadOnlySpan<byte>)rgb, new PixelReadSettings((uint)resolution.X, (uint)resolution.Y, StorageType.Char, PixelMapping.RGB));
+					using MagickImage image = new MagickImage((ReadOnlySpan<byte>)rgb, new PixelReadSettings((uint)resolution.X, (uint)resolution.Y, StorageType.Char, PixelMapping.RGB));
 					// Magick.NET keeps the aspect ratio by default, so the image is fitted inside
 					// a 1024 × 1024 box.
 					image.Resize(new MagickGeometry(1024u, 1024u));
