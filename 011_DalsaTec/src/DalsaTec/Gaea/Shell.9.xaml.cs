@@ -298,21 +298,24 @@ public partial class Shell : Window
     {
         using (new ProgressDialog("Preparing Diagnostics Log", "This log will be added to your feedback to help us understand the state of the software.", true))
         {
-            // If lastLog.txt is missing after diagnostics has run, this placeholder is sent in its
-            // place.
+            // If diagnostics has not rewritten lastLog.txt, this placeholder is sent in its place.
             string logCode = "COULD_NOT_GENERATE";
             Logger.CopyLog(Paths.Local + "\\lastLog.txt");
+            DateTime copiedAt = File.GetLastWriteTimeUtc(Paths.Local + "\\lastLog.txt");
             RecordLoadedModules();
-            await Process.Start(new ProcessStartInfo("Diagnostics.exe", "--silent")
+            using (Process diagnostics = Process.Start(new ProcessStartInfo("Diagnostics.exe", "--silent")
             {
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
-            }).WaitForExitAsync();
-            if (File.Exists(Paths.Local + "\\lastLog.txt"))
+            }))
+            {
+                await diagnostics.WaitForExitAsync();
+            }
+            if (File.Exists(Paths.Local + "\\lastLog.txt") && File.GetLastWriteTimeUtc(Paths.Local + "\\lastLog.txt") != copiedAt)
             {
                 logCode = await File.ReadAllTextAsync(Paths.Local + "\\lastLog.txt");
             }
-            new BrowserWindow("Gaea Early Access Feedback Form", new Uri("https://feedback.example/@public/forms/FORM_ID?log+code=" + logCode, UriKind.Absolute), BrowserWindowMode.Normal, this, null, BrowserCssMode.Append).ShowDialog();
+            new BrowserWindow("Gaea Early Access Feedback Form", new Uri("https://feedback.example/@public/forms/FORM_ID?log+code=" + Uri.EscapeDataString(logCode), UriKind.Absolute), BrowserWindowMode.Normal, this, null, BrowserCssMode.Append).ShowDialog();
         }
     }
 
