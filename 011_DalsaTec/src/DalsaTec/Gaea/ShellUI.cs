@@ -164,9 +164,8 @@ public partial class Shell
     {
         Log.Verbose($"{L()}");
         var bookmarks = G.CurrentTerrain.State.NodeBookmarks;
-        // With a single bookmark there is nothing to jump between, so the shortcut is ignored; an
-        // out-of-range index is ignored too.
-        if (bookmarks.Count <= 1 || bookmarkIndex >= bookmarks.Count) return;
+        // An out-of-range index is ignored.
+        if (bookmarkIndex >= bookmarks.Count) return;
         // Maps a position in the bookmark collection (for example 2 = third bookmark) to the node
         // id stored there.
         GoToBookmark(bookmarks.ToArray()[bookmarkIndex]);
