@@ -39,7 +39,7 @@ namespace DalsaTec.Gaea
             if (element.IsLoaded)
                 Evaluate(element, key);
             else
-                element.Loaded += (_, _) => Evaluate(element, key);
+                element.Loaded += (_, _) => { if (GetResource(element) is string current) Evaluate(element, current); };
         }
 
         private static void Evaluate(FrameworkElement element, string key)
