@@ -140,7 +140,7 @@ public partial class SwarmBuilder
 			if (result.Success)
 			{
 				CurrentProgressBar.Value = 100;
-				OverallProgressBar.Value = 100;
+				OverallProgressBar.Value = OverallProgressBar.Maximum;
 			}
 		}
 		catch (OperationCanceledException) when (_buildCancellation.IsCancellationRequested)
@@ -284,7 +284,7 @@ public partial class SwarmBuilder
 			ReplaceFileNameToken = App.PreviewPath,
 			ProjectFile = App.ActiveProject.ProjectPath,
 			ProjectExportSubfolder = App.ActiveProject.Output.Subfolder,
-			ProjectName = App.ActiveProject.ProjectPath,
+			ProjectName = App.ActiveProject.Name,
 			Scope = App.ActiveProject.Scope.Portion
 		};
 
