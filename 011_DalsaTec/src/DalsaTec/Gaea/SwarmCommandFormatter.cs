@@ -39,7 +39,7 @@ internal static class SwarmCommandFormatter
         foreach (string line in (j.VariablePairs ?? string.Empty).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
         {
             int colon = line.IndexOf(':');
-            if (colon <= 0 || !seenVariableKeys.Add(line[..colon].Trim())) { throw new InvalidOperationException("Variables must be unique key:value lines."); }
+            if (colon <= 0 || string.IsNullOrWhiteSpace(line[..colon]) || !seenVariableKeys.Add(line[..colon].Trim())) { throw new InvalidOperationException("Variables must be unique key:value lines."); }
             Add("-v", line[..colon].Trim() + line[colon..]);
         }
         AddOption("--Report", j.Report);
