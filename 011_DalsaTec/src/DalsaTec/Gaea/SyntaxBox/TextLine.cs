@@ -9,6 +9,6 @@ namespace DalsaTec.Gaea.SyntaxBox
         /// <summary>
         /// Exclusive end of the line, e.g. StartIndex 10 with Text "abc" gives 13.
         /// </summary>
-        public int EndIndex => StartIndex + Text?.Length ?? 0;
+        public int EndIndex => StartIndex + (Text?.Length ?? 0);
     }
 }
