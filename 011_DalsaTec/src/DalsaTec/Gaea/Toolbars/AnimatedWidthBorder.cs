@@ -105,7 +105,9 @@ public class AnimatedWidthBorder : Border
         BeginAnimation(WidthProperty, null);
         ClearValue(WidthProperty);
 
-        var naturalSize = base.MeasureOverride(constraint);
+        // A set Width has already clamped the incoming constraint, so measure against MaxWidth instead.
+        var naturalConstraint = double.IsNaN(prevWidth) ? constraint : new Size(MaxWidth, constraint.Height);
+        var naturalSize = base.MeasureOverride(naturalConstraint);
         var naturalWidth = naturalSize.Width;
 
         // A zero natural width, such as collapsed content, is neither recorded as a change nor
