@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea.Toolbars
             }
 
             miCombineNodes.IsEnabled = O.Graph.Selection.All.Count >= 2;
-            miGroupUnGroup.IsEnabled = (O.Graph.Selection.All.Count >= 1 || O.Graph.Selection.All[0] is GroupElement);
+            miGroupUnGroup.IsEnabled = (O.Graph.Selection.All.Count >= 2 || O.Graph.Selection.All[0] is GroupElement);
 
             Shell.PrepareMoveToMenu(MiMoveSelected);
         }
