@@ -18,9 +18,8 @@ namespace DalsaTec.Gaea.UI.Controls
         {
             string txt = criteria.ToLower();
             FoundItem[] results = SearchNodes(txt.Trim());
-            // With no match the previous list is left on screen, since PopulateItems is the only
-            // place that clears it.
-            if (results != null && results.Length >= 1)
+            // PopulateItems is the only place that clears the list, so it runs even with no match.
+            if (results != null)
             {
 				PopulateItems(results);
 			}
