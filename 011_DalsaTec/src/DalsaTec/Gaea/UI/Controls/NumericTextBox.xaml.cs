@@ -153,7 +153,7 @@ namespace DalsaTec.Gaea.UI.Controls
 
         private string GetValueAsText()
         {
-            if (NumericType != NumericType.Float)
+            if (NumericType == NumericType.Float)
             {
                 return Value.ToString(behavior.Format);
             }
@@ -182,7 +182,7 @@ namespace DalsaTec.Gaea.UI.Controls
 
                 if (_round100)
                 {
-                    newValue = (float)Math.Ceiling(newValue / 400) * 4;
+                    newValue = (float)Math.Round(newValue * 100) / 100;
                 }
 
                 // Math.Clamp throws ArgumentException if Minimum is greater than Maximum.
