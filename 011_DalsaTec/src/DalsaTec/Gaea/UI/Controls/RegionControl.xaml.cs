@@ -499,8 +499,8 @@ namespace DalsaTec.Gaea.UI.Controls
                 // Positions are cut to whole pixels before being stored as two-decimal fractions.
                 var newX = (int)Canvas.GetLeft(this);
                 var newY = (int)Canvas.GetTop(this);
-                Region.Location = new Float2(MathF.Round((float)(newX / ActualWidth), 2, MidpointRounding.ToZero),
-                    MathF.Round((float)(newY / ActualWidth), 2, MidpointRounding.ToZero));
+                Region.Location = new Float2(MathF.Round((float)(newX / parentWidth), 2, MidpointRounding.ToZero),
+                    MathF.Round((float)(newY / parentWidth), 2, MidpointRounding.ToZero));
                 // Marks the project as changed so the new location is treated as unsaved.
                 ProjectState.IsModified = true;
                 UpdateLabels();
