@@ -369,9 +369,9 @@ namespace DalsaTec.Gaea.UI.Controls
                 }
 
                 node.FileName = fileNameTemp;
-                // After a commit the stash is emptied, so a later Escape with no new focus clears
-                // the box instead of restoring the name.
-                fileNameTemp = "";
+                // After a commit the stash holds the committed name, so a later Escape with no new
+                // focus restores it.
+                fileNameTemp = node.FileName;
             }
             else if (k == System.Windows.Input.Key.Escape)
             {
