@@ -168,13 +168,9 @@ public class SearchBase : ContextMenu
                      return BrushUtility;
 
                  return (BrushUtility = this.TryFindResource($"SearchMenuCategory{category}") as SolidColorBrush)!;
-             // Unlisted categories share BrushUtility, so the first lookup made here, under that
-             // category's own key, fills the brush that Utility then uses too.
+             // Unlisted categories are looked up under their own key each time and are not cached.
              default:
-                 if (BrushUtility != null)
-                     return BrushUtility;
-
-                 return (BrushUtility = this.TryFindResource($"SearchMenuCategory{category}") as SolidColorBrush)!;
+                 return (this.TryFindResource($"SearchMenuCategory{category}") as SolidColorBrush)!;
          }
 
      }
@@ -214,9 +210,9 @@ public class SearchBase : ContextMenu
         {
             case Key.Enter:
 
-                // Enter acts only when there are at least five items. It always takes item 1, the
+                // Enter acts only when there is at least one result row. It always takes item 1, the
                 // row just below the search box, as the chosen result.
-                if(Items.Count < 5)
+                if(Items.Count < 2)
                     return;
                 
                 var miFirst = Items.GetItemAt(1) as MenuItem;
@@ -279,10 +275,10 @@ public class SearchBase : ContextMenu
         switch (e.Key)
         {
             // Down moves focus out of the text box into the list: to item 0 if it is highlighted,
-            // otherwise to the first result. Below five items it does nothing.
+            // otherwise to the first result. With no result rows it does nothing.
             case Key.Down:
             {
-                if (Items.Count < 5)
+                if (Items.Count < 2)
                     break;
 
                 if (((MenuItem)Items.GetItemAt(0)).IsHighlighted)
