@@ -136,8 +136,7 @@ namespace DalsaTec.Gaea.UI.Controls
 
         private void MoveSun(double h, double v)
         {
-            // Clamps the thumb's top-left to the canvas bounds widened by MoveFactor on every
-            // side.
+            // Clamps the thumb's top-left so that its centre stays within the canvas bounds.
             if (h < (0.0 - MoveFactor))
             {
                 h = 0.0 - MoveFactor;
@@ -148,14 +147,14 @@ namespace DalsaTec.Gaea.UI.Controls
                 v = 0.0 - MoveFactor;
             }
 
-            if (h > (canvas.ActualWidth + MoveFactor))
+            if (h > (canvas.ActualWidth - MoveFactor))
             {
-                h = canvas.ActualWidth + MoveFactor;
+                h = canvas.ActualWidth - MoveFactor;
             }
 
-            if (v > canvas.ActualHeight + MoveFactor)
+            if (v > canvas.ActualHeight - MoveFactor)
             {
-                v = canvas.ActualHeight + MoveFactor;
+                v = canvas.ActualHeight - MoveFactor;
             }
 
             Canvas.SetLeft(thumb, h);
