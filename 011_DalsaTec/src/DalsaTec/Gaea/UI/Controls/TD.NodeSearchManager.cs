@@ -38,9 +38,9 @@ namespace DalsaTec.Gaea.UI.Controls
             {
                 // Usage statistics drive the suggestions only once some node has been used more
                 // than 105 times, giving the 42 most used; otherwise the user's favorites are
-                // shown without duplicates. The projection is lazy, so a missing key surfaces on
-                // enumeration, not here.
-                topUsedNodes = StatisticsData.NodeUsage is not null && StatisticsData.NodeUsage.Values.Max() > 105 ? StatisticsData.NodeUsage.OrderByDescending(x => x.Value).Take(42).Select(x => Metadata[x.Key]) : User.Options.Favorites.Select(favorite => Metadata[favorite]).Distinct();
+                // shown without duplicates. The projection is materialised here, so a missing key
+                // surfaces in this block.
+                topUsedNodes = StatisticsData.NodeUsage is not null && StatisticsData.NodeUsage.Values.Max() > 105 ? StatisticsData.NodeUsage.OrderByDescending(x => x.Value).Take(42).Select(x => Metadata[x.Key]).ToArray() : User.Options.Favorites.Select(favorite => Metadata[favorite]).Distinct().ToArray();
             }
             catch (Exception e)
             {
@@ -451,7 +451,7 @@ namespace DalsaTec.Gaea.UI.Controls
         private void CreateMultiSelectedNodes(string text)
         {
             // Each name is resolved as a node first, then as a preset; names matching neither are
-            // dropped without a message. The preset lookup uses the untrimmed entry.
+            // dropped without a message. The preset lookup uses the trimmed entry.
             string[] nodes = text.Split(CRITERIA_DELIMITER, StringSplitOptions.RemoveEmptyEntries);
             var items = new List<FoundItem>(nodes.Length);
             foreach (string node in nodes)
@@ -460,7 +460,7 @@ namespace DalsaTec.Gaea.UI.Controls
                 if (Metadata.ContainsKey(name)) items.Add(new FoundItem(Metadata[name]));
                 else
                 {
-                    Preset preset = PresetService.GetPresetByName(node);
+                    Preset preset = PresetService.GetPresetByName(name);
                     if (preset != null) items.Add(new FoundItem(preset));
                 }
             }
