@@ -795,7 +795,10 @@
                         break;
                 }
                 if (eMode != Mode)
+                {
                     SetToolboxMode(eMode);
+                    RecreateContextMenu();
+                }
             }
 
             /// <summary>
