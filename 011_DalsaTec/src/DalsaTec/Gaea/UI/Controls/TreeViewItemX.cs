@@ -257,9 +257,10 @@ namespace DalsaTec.Gaea.UI.Controls
 			CurrentCriteria = criteria;
 			UpdateNodeCriteria();
 			// Build hooks are kept only while a filter is active, since results such as Errors or
-			// Heavy change after each build. Each time a non-None criteria arrives, another
-			// handler is added, so repeated changes stack duplicate handlers until None removes
-			// them one at a time.
+			// Heavy change after each build. Existing handlers are removed first, so at most one
+			// pair stays attached.
+			Engine.Fx.Node.BuildStart -= BuildFinished;
+			Engine.Fx.Node.BuildEnd -= BuildFinished;
 			if (CurrentCriteria != FilterCriteria.None)
             {
                 Engine.Fx.Node.BuildStart += BuildFinished;
