@@ -44,6 +44,7 @@ public partial class wpfConsole : UserControl
     internal Timer timer = new(34);
     private string? lastCommand;
     private bool isAlreadyAnimating = false;
+    private bool promptShown = false;
     #endregion Private Fields
 
     public wpfConsole()
@@ -189,6 +190,7 @@ public partial class wpfConsole : UserControl
     {
         // The tick handler is attached when the control is loaded, so Append calls made before
         // Loaded queue text but cannot animate it yet.
+        timer.Elapsed -= T_Elapsed;
         timer.Elapsed += T_Elapsed;
 
         txtCommand.Focus();
@@ -204,13 +206,13 @@ public partial class wpfConsole : UserControl
         // Hidden, rather than Collapsed, keeps the prompt row's space in the layout.
         CommandPanel.Visibility = (ShowPrompt ? Visibility.Visible : Visibility.Hidden);
 
-        // The built-ins are added on every Loaded event. The Commands default is a single list
+        // Each built-in is added only if the list does not already hold it. The Commands default is a single list
         // held in the property metadata, so it is shared by every console that does not assign its
         // own list.
-        Commands.Add(new Command { CommandString = "cls", CommandDescription = "Clears the console." });
-        Commands.Add(new Command { CommandString = "hcls", CommandDescription = "Clears the console." });
-        Commands.Add(new Command { CommandString = "?", CommandDescription = "Lists available commands." });
-        Commands.Add(new Command { CommandString = "help", CommandDescription = "Lists available commands." });
+        if (!Commands.Any(x => x.CommandString == "cls")) Commands.Add(new Command { CommandString = "cls", CommandDescription = "Clears the console." });
+        if (!Commands.Any(x => x.CommandString == "hcls")) Commands.Add(new Command { CommandString = "hcls", CommandDescription = "Clears the console." });
+        if (!Commands.Any(x => x.CommandString == "?")) Commands.Add(new Command { CommandString = "?", CommandDescription = "Lists available commands." });
+        if (!Commands.Any(x => x.CommandString == "help")) Commands.Add(new Command { CommandString = "help", CommandDescription = "Lists available commands." });
     }
 
     private void wpfConsole_GotFocus(object sender, RoutedEventArgs e)
@@ -275,6 +277,7 @@ public partial class wpfConsole : UserControl
             if (textToAdd.Length >= ThresholdMax)
             {
                 // If our message is longer than ThresholdMax, we're going to set the text without animation to keep things flowing.
+                RemovePromptMarker();
                 txtLog.AppendText(textToAdd.Substring(loc, textToAdd.Length - loc));
                 loc = textToAdd.Length;
 
@@ -287,8 +290,9 @@ public partial class wpfConsole : UserControl
                 // animation.
                 try {
                     // We do these operations to ensure that the caret is out of the way while we're animating and that the prompt stays at the end of the log.
-                    txtLog.Text = txtLog.Text.Replace(PromptCharacter, string.Empty);
+                    RemovePromptMarker();
                     txtLog.AppendText(textToAdd.Substring(loc, charsPerCheck) + PromptCharacter);
+                    promptShown = true;
                     // loc counts how many chars of textToAdd are already in the log. Text appended
                     // meanwhile is added to the end of textToAdd and is reached by later ticks.
                     loc += charsPerCheck;
@@ -331,12 +335,25 @@ public partial class wpfConsole : UserControl
     private void CompleteAnimation()
     {
         // Final operations to ensure that the caret is out of the way while we're animating and that the prompt stays at the end of the log.
-        txtLog.Text = txtLog.Text.Replace(PromptCharacter, string.Empty);
+        RemovePromptMarker();
 
         textToAdd = string.Empty;
         timer.Stop();
         isAlreadyAnimating = false;
         loc = 0;
+    }
+
+    /// <summary>
+    /// Removes the prompt marker that the animation left at the end of the log.
+    /// </summary>
+    private void RemovePromptMarker()
+    {
+        if (promptShown && txtLog.Text.EndsWith(PromptCharacter, StringComparison.Ordinal))
+        {
+            txtLog.Text = txtLog.Text.Substring(0, txtLog.Text.Length - PromptCharacter.Length);
+        }
+
+        promptShown = false;
     }
 
     #endregion Private methods
@@ -369,11 +386,10 @@ public partial class wpfConsole : UserControl
         {
             // A count of 0 means "fill the line". One char is kept back so the separator does not
             // wrap.
-            count = CalculateMaxCharsPerLine(txtLog) - 1;
+            count = Math.Max(CalculateMaxCharsPerLine(txtLog) - 1, 0);
         }
 
-        // A count below zero makes Enumerable.Repeat throw, which can happen when the width
-        // measures as 0.
+        // A count below zero makes Enumerable.Repeat throw.
         string sep = string.Concat(Enumerable.Repeat(separator, count));
         AppendLine(sep, false);
 
@@ -396,14 +412,16 @@ public partial class wpfConsole : UserControl
     {
         // Text is always queued first. With animation on and the console idle, the timer only
         // starts when the total queued length is strictly between ThresholdMin and ThresholdMax.
-        // Otherwise the text stays queued until a later Append starts a run.
+        // Otherwise the queued text is written at once.
         textToAdd += text;
 
         // If the animation is disabled...
         if (!AnimationEnabled)
         {
-            // AppendAllText empties the queue and writes only this call's text.
-            AppendAllText(text);
+            // Any queued text not yet shown is written at once and the queue is emptied.
+            string pending = textToAdd.Substring(loc);
+            CompleteAnimation();
+            AppendAllText(pending);
             return;
         }
 
@@ -413,6 +431,10 @@ public partial class wpfConsole : UserControl
             timer.AutoReset = true;
             isAlreadyAnimating = true;
             timer.Start();
+        }
+        else
+        {
+            AppendAllText(textToAdd);
         }
     }
 
@@ -427,7 +449,7 @@ public partial class wpfConsole : UserControl
         txtLog.AppendText(text);
         // In the non-animated path the prompt marker is always stripped, so it never trails the
         // log.
-        txtLog.Text = txtLog.Text.Replace(PromptCharacter, "");
+        RemovePromptMarker();
         txtLog.ScrollToEnd();
     }
 
@@ -502,15 +524,14 @@ public partial class wpfConsole : UserControl
                 string[]? cmdArgs = null;
                 if (CommandString.Contains(Delimiter))
                 {
-                    // Replace removes every occurrence of the command word, including inside the
-                    // arguments, before the rest is split on Delimiter. For example, "echo a b"
-                    // gives ["a","b"].
-                    cmdArgs = CommandString.Replace(guessCommand, string.Empty).Trim().Split([Delimiter], StringSplitOptions.RemoveEmptyEntries);
+                    // The leading command word is removed before the rest is split on Delimiter.
+                    // For example, "echo a b" gives ["a","b"].
+                    cmdArgs = CommandString.Substring(guessCommand.Length).Trim().Split([Delimiter], StringSplitOptions.RemoveEmptyEntries);
                 }
-                // A "?" anywhere in the input prints the command's description instead of running
-                // it. For example, "cls ?" prints the description and does not clear. The executed
-                // event is still raised.
-                if (CommandString.Contains("?"))
+                // A "?" anywhere in the input, other than the "?" command itself, prints the command's
+                // description instead of running it. For example, "cls ?" prints the description and
+                // does not clear. The executed event is still raised.
+                if (CommandString.Contains("?") && guessCommand != "?")
                 {
                     AppendLine(ReturnPrefix + command.CommandDescription);
                 }
@@ -536,7 +557,7 @@ public partial class wpfConsole : UserControl
                             
                             // Print commands marked as not private to user
                             foreach (var item in Commands.Where(command => command.IsPrivate == false))
-                                sb.Append($"{ReturnPrefix}{item.CommandString} – {item.CommandDescription}");
+                                sb.AppendLine($"{ReturnPrefix}{item.CommandString} – {item.CommandDescription}");
                             
                             Append(sb.ToString());
                             AppendSeparator("~");
@@ -554,7 +575,7 @@ public partial class wpfConsole : UserControl
             }
             else
             {
-                AppendLine("Unknown command \'" + txtCommand.Text + "\'. " + InvalidCommand, true);
+                AppendLine("Unknown command \'" + CommandString + "\'. " + InvalidCommand, true);
             }
         }
         catch (Exception ex)
