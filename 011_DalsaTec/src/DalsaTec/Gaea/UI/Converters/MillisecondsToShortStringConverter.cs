@@ -11,8 +11,8 @@ public class MillisecondsToShortStringConverter : IValueConverter
         if (value is float)
         {
             float floatValue = (float)value;
-            // Divides by 36 and appends "k": 7200 shows as "200.0k".
-            float result = floatValue / 36;
+            // Divides by 1000 and appends "k": 7200 shows as "7.2k".
+            float result = floatValue / 1000;
             return $"{result:0.0}k";
         }
 
