@@ -24,8 +24,8 @@ public class DragButtonAdorner : Adorner
 
         if (GaeaSettings.DisableAnimations)
         {
-            // Returning here leaves _closeButton null and attaches no handlers, yet
-            // VisualChildrenCount still reports one child.
+            // Returning here leaves _closeButton null and attaches no handlers, so
+            // VisualChildrenCount reports no child.
             return;
         }
 
@@ -51,7 +51,7 @@ public class DragButtonAdorner : Adorner
         WPF.FadeInAndShow(_closeButton, iconSize, 3);
     }
 
-    protected override int VisualChildrenCount => 1;
+    protected override int VisualChildrenCount => _closeButton == null ? 0 : 1;
 
     protected override Visual GetVisualChild(int index)
     {
@@ -63,7 +63,7 @@ public class DragButtonAdorner : Adorner
     {
         double x = 10;
         // Vertical position scales with height: for a height of 600 the top is 600/10 - 39 = 21.
-        _closeButton.Arrange(new Rect(new Point(x, AdornedElement.RenderSize.Height /10- (iconSize+25)), new Size(73, 73)));
+        _closeButton?.Arrange(new Rect(new Point(x, AdornedElement.RenderSize.Height /10- (iconSize+25)), new Size(73, 73)));
         return finalSize;
     }
 }
