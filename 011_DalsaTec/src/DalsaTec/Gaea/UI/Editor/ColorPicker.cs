@@ -5,6 +5,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using System.Windows.Media;
 
 namespace DalsaTec.Gaea.UI.Editor
@@ -25,6 +26,11 @@ namespace DalsaTec.Gaea.UI.Editor
         public MinimalColorPicker mcp;
 
         /// <summary>
+        /// Whether the popup last closed on a mouse press over the button.
+        /// </summary>
+        private bool closedOnButton;
+
+        /// <summary>
         /// Initializes a new instance of the <see cref="ColorPicker"/> class.
         /// </summary>
         public ColorPicker()
@@ -33,6 +39,7 @@ namespace DalsaTec.Gaea.UI.Editor
             // button.
             this.popup = new Popup() { PlacementTarget = this, Placement = PlacementMode.Bottom, StaysOpen = false, AllowsTransparency = true, MinHeight = 155 };
             this.popup.Opened += Popup_Opened;
+            this.popup.Closed += Popup_Closed;
             // Width and Height are read before layout here and may be NaN; the Opened handler sets
             // the real size.
             this.mcp = new MinimalColorPicker { Width = this.Width, Height = this.Height };
@@ -49,8 +56,18 @@ namespace DalsaTec.Gaea.UI.Editor
         {
             // Scales the popup content by the shell UI scale so it matches the button's on-screen
             // width.
-            this.mcp.Width = this.Width * O.Shell.UIScale;
+            this.mcp.Width = this.ActualWidth * O.Shell.UIScale;
             this.mcp.Height = this.mcp.ActualHeight;
+        }
+
+        /// <summary>
+        /// Handles the Closed event of the Popup control.
+        /// </summary>
+        /// <param name="sender">The source of the event.</param>
+        /// <param name="e">The <see cref="EventArgs"/> instance containing the event data.</param>
+        private void Popup_Closed(object sender, EventArgs e)
+        {
+            this.closedOnButton = Mouse.LeftButton == MouseButtonState.Pressed && new Rect(this.RenderSize).Contains(Mouse.GetPosition(this));
         }
 
         /// <summary>
@@ -75,7 +92,13 @@ namespace DalsaTec.Gaea.UI.Editor
         /// </summary>
         protected override void OnClick()
         {
-            // A second click closes the popup, since each click flips IsOpen.
+            // A second click closes the popup; the popup has already closed itself, so it is not reopened.
+            if (this.closedOnButton)
+            {
+                this.closedOnButton = false;
+                return;
+            }
+
             this.popup.IsOpen = !this.popup.IsOpen;
         }
 
