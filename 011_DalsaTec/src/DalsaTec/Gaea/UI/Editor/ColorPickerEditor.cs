@@ -143,7 +143,10 @@ namespace DalsaTec.Gaea.UI.Editor
 
             // Created here rather than in the constructor, so UpdateEventFired must not be called
             // before the template is applied.
-            debounceTimer = new Timer(DebouncedEvent);
+            if (debounceTimer == null)
+            {
+                debounceTimer = new Timer(DebouncedEvent);
+            }
 
             this.Content = this.Property.Name;
 
@@ -154,7 +157,9 @@ namespace DalsaTec.Gaea.UI.Editor
 
             // The base constructor already subscribes its own handler, so each update both writes
             // the property and recolours the button.
+            this.mcp.OnColorUpdate -= new MinimalColorPicker.ColorUpdate(Mcp_OnColorUpdate);
             this.mcp.OnColorUpdate += new MinimalColorPicker.ColorUpdate(Mcp_OnColorUpdate);
+            this.Editor.Updated -= new EditorBase.UpdatedHandler(Editor_Updated);
             this.Editor.Updated += new EditorBase.UpdatedHandler(Editor_Updated);
 
             // Deferred to Render priority so the popup is created after layout, when Width is
@@ -317,9 +322,9 @@ namespace DalsaTec.Gaea.UI.Editor
         /// <returns>true if [is all 0 or 1] [the specified s]; otherwise, false.</returns>
         private static bool Is01(params string[] s)
         {
-            // True when every part contains a 0 or 1 digit anywhere, so "100" passes and "25" does
+            // True when every part is exactly 0 or 1, so "1" passes and "100" or "25" do
             // not.
-            return s.All(x => x.Contains("1") || x.Contains("0"));
+            return s.All(x => x.Trim() == "1" || x.Trim() == "0");
         }
 
         /// <summary>
