@@ -74,6 +74,12 @@ namespace DalsaTec.Gaea.UI.Editor
             ];
 
             curveNode.Points = points;
+
+            if (splineCanvas != null)
+            {
+                splineCanvas.points = curveNode.Points;
+                splineCanvas.InvalidateVisual();
+            }
         }
 
         public event IEditorControl.ChangedHandler? Changed;
