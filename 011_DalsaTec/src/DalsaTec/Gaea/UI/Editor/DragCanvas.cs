@@ -45,6 +45,7 @@ namespace DalsaTec.Gaea.UI.Editor
             thumb.DragDelta += Thumb_DragDelta;
             thumb.SetCanvasPosition(pos.X - thumb.Width / 2, pos.Y - thumb.Height / 2);
             Children.Add(thumb);
+            RaiseThumbAdded(thumb);
         }
 
         private void Thumb_DragDelta(object sender, DragDeltaEventArgs e)
