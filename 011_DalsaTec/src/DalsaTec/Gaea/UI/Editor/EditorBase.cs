@@ -120,9 +120,9 @@ public class EditorBase : DockPanel, IDropTarget
 		App.BuildFinished += Build_Finished;
 		App.NodeBuildFinished += Build_Finished;
 		// The timers are created disarmed (due time -1) and fire only when armed by the update
-		// methods. Each call replaces the previous timers.
-		debounceTimerModifiers = new Timer(DebouncedModifierEvent, null, -1, -1);
-		debounceTimer = new Timer(DebouncedEvent, null, -1, -1);
+		// methods. They are created on the first call and reused by later calls.
+		debounceTimerModifiers ??= new Timer(DebouncedModifierEvent, null, -1, -1);
+		debounceTimer ??= new Timer(DebouncedEvent, null, -1, -1);
 		KeyUp += EditorBase_KeyUp;
 		KeyDown += EditorBase_KeyDown;
 	}
@@ -494,7 +494,7 @@ public class EditorBase : DockPanel, IDropTarget
 					{
 						0 => $"ModifierColorA{count + 1}",
 						1 => $"ModifierColorB{count + 1}",
-						2 => $"ModifierColorB{count + 1}"
+						2 => $"ModifierColorC{count + 1}"
 					};
 					object obj = Resources[text];
 					var controlByPropInfo = EditorControlFactory.GetControl(Node, info, obj as Brush);
@@ -537,23 +537,28 @@ public class EditorBase : DockPanel, IDropTarget
 					colorFlip = 0;
 			}
 
-			// The adorner layer may not exist until the item has been laid out. Retry once after a
-			// short wait, and skip the adorners if it is still missing.
-			Dispatcher.Invoke(DispatcherPriority.Render, new Action(() =>
+			// The adorner layer may not exist until the item has been laid out. Retry once after
+			// layout has run, and skip the adorners if it is still missing.
+			bool retried = false;
+			Action attach = null;
+			attach = () =>
 			{
 				var layer = AdornerLayer.GetAdornerLayer(border);
 				if (layer is null)
 				{
-					Thread.Sleep(10);
-					layer = AdornerLayer.GetAdornerLayer(border);
-					if (layer is null)
-						return;
+					if (!retried)
+					{
+						retried = true;
+						Dispatcher.BeginInvoke(DispatcherPriority.Loaded, attach);
+					}
+					return;
 				}
 				var modifierAdorners = new ModifierAdorners(border);
 				modifierAdorners.CloseButtonClick += Adorner_CloseButtonClick;
 				layer.Add(modifierAdorners);
 				layer.Add(new DragButtonAdorner(border));
-			}));
+			};
+			Dispatcher.BeginInvoke(DispatcherPriority.Render, attach);
 		}
 	}
 
