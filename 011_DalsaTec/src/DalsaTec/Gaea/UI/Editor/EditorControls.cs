@@ -105,7 +105,7 @@ public class DropdownX : ComboBox, IEditorControl
     {
         Size newSize = e.NewSize;
         double width = newSize.Width;
-        HasShrunk = width < 64 ? Shrunken.False : width < 26 ? Shrunken.ShowIcon : Shrunken.Shrunk;
+        HasShrunk = width < 26 ? Shrunken.ShowIcon : width < 64 ? Shrunken.Shrunk : Shrunken.False;
     }
 
     private void DropdownX_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -419,7 +419,7 @@ internal class GradientEditor : ContentControl, IEditorControl
             colorEditor.Margin = new Thickness(3.0, 16.0, 3.0, 16.0);
             // The two-way binding keeps the spectrum picker and the slider's selected brush in
             // step. A change on either side reaches the other.
-            BindingOperations.SetBinding(colorEditor.spectrum, SpectrumColorPicker.SelectedColorProperty, new Binding("SelectedBrush")
+            BindingOperations.SetBinding(colorEditor.spectrum, SpectrumColorPicker.SelectedColorProperty, new Binding("SelectedColor")
             {
                 Source = val,
                 Mode = BindingMode.TwoWay,
@@ -461,14 +461,17 @@ internal class GradientEditor : ContentControl, IEditorControl
     private Brush brush;
     private void DebouncedEvent(object state)
     {
-        // This runs on a thread-pool thread, not the UI thread. Each stop becomes r, g, b from the
+        // This runs on a thread-pool thread, not the UI thread, so the brush is read on the
+        // dispatcher. Each stop becomes r, g, b from the
         // colour bytes and the stop offset in the fourth slot. A red stop at offset 0.25 becomes
         // (255, 0, 0, 0.25); colour alpha is not kept.
-        List<Float4> list = (brush as LinearGradientBrush).GradientStops.Select((GradientStop stop) => new Float4(stop.Color.R, stop.Color.G, stop.Color.B, (float)stop.Offset)).ToList();
         // RaiseChanged is queued to the dispatcher because listeners touch WPF objects. The node
-        // property is written here on the timer thread, so the write can land before or after the
-        // queued notification runs.
-        Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(RaiseChanged));
-        Property.SetValue(Node, list);
+        // property is written first in the same queued work, so listeners see the new gradient.
+        Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+        {
+            List<Float4> list = (brush as LinearGradientBrush).GradientStops.Select((GradientStop stop) => new Float4(stop.Color.R, stop.Color.G, stop.Color.B, (float)stop.Offset)).ToList();
+            Property.SetValue(Node, list);
+            RaiseChanged();
+        }));
     }
 }
