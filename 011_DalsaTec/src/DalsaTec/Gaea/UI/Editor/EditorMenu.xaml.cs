@@ -132,7 +132,7 @@ internal class EditorMenu : Button
         {
             menuItem3.Click += delegate
             {
-                WPF.OpenShortlink(Properties.Resources.URL_TD_FxProps);
+                ResetProperty();
             };
         }
 
