@@ -34,6 +34,7 @@ namespace DalsaTec.Gaea.UI.Editor
         private ListBox list = new ListBox();
         private int lastIndex = -1;
         private StackPanel editorPanel = new StackPanel();
+        private readonly Color[] palette = (Color[])brushes.Clone();
         public Node? Node { get; set; }
         private Mixer mixer { get; set; }
         public PropertyInfo Property { get; set; }
@@ -57,9 +58,11 @@ namespace DalsaTec.Gaea.UI.Editor
             }
             // The palette is shuffled with the mixer ID before any items are built, so swatch
             // colors are picked from that order.
-            brushes.Shuffle(mixer.ID);
+            palette.Shuffle(mixer.ID);
             RegenerateEditors();
             Build.TreeNodeBuildFinished += Build_TreeNodeBuildFinished;
+            Loaded += (s, a) => { Build.TreeNodeBuildFinished -= Build_TreeNodeBuildFinished; Build.TreeNodeBuildFinished += Build_TreeNodeBuildFinished; };
+            Unloaded += (s, a) => Build.TreeNodeBuildFinished -= Build_TreeNodeBuildFinished;
             Children.Add(list);
             Children.Add(editorPanel);
             list.SelectionChanged += List_SelectionChanged;
@@ -105,7 +108,7 @@ namespace DalsaTec.Gaea.UI.Editor
                     // This fallback indexes the palette by the layer's ColorIndex, which can
                     // differ from the color the list item shows for the same layer.
                     var brush = GeneralHelper.ToSolidColorBrush(ln.Color.IsEmpty ?
-                        GeneralHelper.ToWPFColor(brushes[ln.ColorIndex], 9) : GeneralHelper.ToWPFColor(ln.Color, 9));
+                        GeneralHelper.ToWPFColor(palette[ln.ColorIndex], 9) : GeneralHelper.ToWPFColor(ln.Color, 9));
 
                     var port = Node.GetProperty(name);
                     var map = port.GetCurrentMap();
@@ -172,17 +175,16 @@ namespace DalsaTec.Gaea.UI.Editor
                 var port = Node.GetProperty(name);
                 var map = port.GetCurrentMap();
 
-                // The fallback swatch index is the layer count, not the layer's position, so every
-                // layer without its own color gets the same palette entry; with 4 layers and 15
-                // colors that is brushes[4].
-                var col = layer.Color.IsEmpty ? brushes[sorted.Count % brushes.Length] : layer.Color;
-                // With no computed map yet, a 16-pixel, 3-channel map filled with the layer color
+                // The fallback swatch index is the layer's position in the sorted list, so layers
+                // without their own color get different palette entries.
+                var col = layer.Color.IsEmpty ? palette[sorted.Keys.ToList().IndexOf(name) % palette.Length] : layer.Color;
+                // With no computed map yet, a 16-pixel, 3-channel map filled with the shown color
                 // stands in as the preview, so writeableBitmap below is never null for layers and
                 // only the mask can request a rebuild from this loop.
                 if (map == null)
                 {
                     map = Map.Create(16, 3);
-                    var val = layer.Color;
+                    var val = col;
                     map.Fill(new float[] { val.R, val.G, val.B });
                 }
                 var writeableBitmap = map == null ? null : WPF.ToWriteableBitmap(map, 16);
