@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea.UI.Editor
         {
             // Marker positions are derived from ActualWidth and ActualHeight, so a resize
             // re-places them from the current colour without raising OnColorUpdate.
-            SetColor(CurrentColor, true);
+            SetColor(CurrentColor, false);
         }
 
         private void ColorPicker_Loaded(object sender, RoutedEventArgs e)
@@ -114,7 +114,7 @@ namespace DalsaTec.Gaea.UI.Editor
                 // failure there is caught and logged below.
                 if (text.Contains("RGB"))
                 {
-                    SetColor(GeneralHelper.ToWPFColor(new FxColor(text), 1.0f));
+                    SetColor(GeneralHelper.ToWPFColor(new FxColor(text), 1.0f), false);
                     OnColorUpdate?.Invoke(CurrentColor);
                     return;
                 }
@@ -128,7 +128,7 @@ namespace DalsaTec.Gaea.UI.Editor
                     {
                         if (byte.TryParse(components[0], out var r) && byte.TryParse(components[1], out var g) && byte.TryParse(components[2], out var b))
                         {
-                            SetColor(GeneralHelper.ToWPFColor(new FxColor(r / 255.0f, g / 255.0f, b / 255.0f), 1.0f));
+                            SetColor(GeneralHelper.ToWPFColor(new FxColor(r / 255.0f, g / 255.0f, b / 255.0f), 1.0f), false);
                             OnColorUpdate?.Invoke(CurrentColor);
                         }
                     }
@@ -148,7 +148,7 @@ namespace DalsaTec.Gaea.UI.Editor
                     // A single byte is read as gray, e.g. "128" sets all channels to about 0.502.
                     if (byte.TryParse(text, out byte gray))
                     {
-                        SetColor(GeneralHelper.ToWPFColor(new FxColor(gray / 255.0f, gray / 255.0f, gray / 255.0f), 1.0f));
+                        SetColor(GeneralHelper.ToWPFColor(new FxColor(gray / 255.0f, gray / 255.0f, gray / 255.0f), 1.0f), false);
                         OnColorUpdate?.Invoke(CurrentColor);
                     }
 
