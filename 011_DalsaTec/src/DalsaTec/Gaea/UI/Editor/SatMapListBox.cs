@@ -83,6 +83,7 @@ namespace DalsaTec.Gaea.UI.Editor
     /// </summary>
     public override void OnApplyTemplate()
     {
+      this.SelectionChanged -= new SelectionChangedEventHandler(this.SatMapListBox_SelectionChanged);
       this.Items.Clear();
       string path = CLUTLibrary.Continuum.GetCaption();
       global::DalsaTec.Gaea.Engine.Fx.Byte3[][] items = global::DalsaTec.Gaea.UI.Editor.SatMapListBox.GetLookupTable(path);
