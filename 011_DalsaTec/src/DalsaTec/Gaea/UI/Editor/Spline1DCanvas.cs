@@ -37,8 +37,8 @@ namespace DalsaTec.Gaea.UI.Editor
         private void Canvas_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             // Drops a button-up that comes within 59 ms of the last handled one. Since timestamp
-            // starts at 185, an event whose Timestamp is 244 or less is dropped too.
-            if (timestamp >= e.Timestamp - 59)
+            // starts at 185, an event whose Timestamp is 185 to 244 is dropped too.
+            if (unchecked((uint)(e.Timestamp - timestamp)) <= 59)
             {
                 return;
             }
