@@ -88,6 +88,7 @@ internal class ThumbCanvas : Canvas
     {
         this.Children.Clear();
         this.Thumbs.Clear();
+        this.SelectedThumb = null;
         if (this.CurrentPosition == null)
         {
             CurrentPosition = new Rectangle
@@ -220,9 +221,9 @@ internal class ThumbCanvas : Canvas
     {
         if (this.SelectedThumb == null || this.SelectedThumb != sender)
             SelectThumb(sender as ColorThumb);
-        // Drag uses the vertical change, not the horizontal one: each pixel moves the stop by
+        // Drag uses the horizontal change: each pixel moves the stop by
         // 0.005, so 20 pixels move it 0.1 of the bar.
-        this.SelectedThumb!.Position += e.VerticalChange * multiplier;
+        this.SelectedThumb!.Position += e.HorizontalChange * multiplier;
         UpdateThumbPosition(this.SelectedThumb);
     }
 
@@ -246,8 +247,8 @@ internal class ThumbCanvas : Canvas
             this.CurrentPosition!.Height = this.ActualHeight;
             // This inverts the average of the stop colour, to keep the position line visible
             // against it.
-            float colorBrightness = 255 - (((SelectedThumb.ColorFx.R + SelectedThumb.ColorFx.G + SelectedThumb.ColorFx.B)) / 3);
-            this.CurrentPosition!.Fill = new SolidColorBrush(System.Windows.Media.Color.FromScRgb(255, colorBrightness, colorBrightness, colorBrightness));
+            float colorBrightness = 1 - (((SelectedThumb.ColorFx.R + SelectedThumb.ColorFx.G + SelectedThumb.ColorFx.B)) / 3);
+            this.CurrentPosition!.Fill = new SolidColorBrush(System.Windows.Media.Color.FromScRgb(1, colorBrightness, colorBrightness, colorBrightness));
             return;
         }
     }
