@@ -3,6 +3,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using System.Windows.Input;
 using DalsaTec.Gaea.Engine.Fx;
 using Type = System.Type;
 
@@ -93,9 +94,15 @@ public class ToggleX : Control, IEditorControl
         _toggleButton.IsChecked = IsChecked;
         _toggleButton.Checked += _toggleButton_Checked;
         _toggleButton.Unchecked += _toggleButton_Unchecked;
-        // A mouse-up anywhere on the control flips the value, and each template application adds
-        // another such handler.
-        MouseUp += (o, args) => { ToggleValue(); };
+        // A mouse-up anywhere on the control flips the value; unsubscribing first keeps a reapplied
+        // template from attaching it twice.
+        MouseUp -= ToggleX_MouseUp;
+        MouseUp += ToggleX_MouseUp;
+    }
+
+    private void ToggleX_MouseUp(object sender, MouseButtonEventArgs e)
+    {
+        ToggleValue();
     }
 
     /// <summary>
@@ -149,12 +156,16 @@ public class ToggleX : Control, IEditorControl
 
     /// <summary>
     /// The single place that pushes a state into the inner button, the node property and both
-    /// events; setting the inner button can re-enter through its Checked or Unchecked handler.
+    /// events; its Checked and Unchecked handlers are detached while the inner button is set.
     /// </summary>
     protected virtual void RaiseToggled(bool state)
     {
         IsChecked = state;
+        _toggleButton.Checked -= _toggleButton_Checked;
+        _toggleButton.Unchecked -= _toggleButton_Unchecked;
         _toggleButton.IsChecked = state;
+        _toggleButton.Checked += _toggleButton_Checked;
+        _toggleButton.Unchecked += _toggleButton_Unchecked;
         Property.SetValue(Node, state);
         Toggled?.Invoke(this, state);
         RaiseChanged();
