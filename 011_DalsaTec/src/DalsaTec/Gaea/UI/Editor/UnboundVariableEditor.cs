@@ -135,8 +135,9 @@ namespace DalsaTec.Gaea.UI.Editor
             
                           
             }
-            // This subscribes on every Loaded event. If the control is unloaded and loaded again,
-            // one edit fires the handler more than once.
+            // This runs on every Loaded event, so any earlier subscription is removed first and one
+            // edit fires the handler once.
+            editablePopup.EditSuccess -= EditablePopup_EditSuccess;
             editablePopup.EditSuccess += EditablePopup_EditSuccess; ;
         }
 
