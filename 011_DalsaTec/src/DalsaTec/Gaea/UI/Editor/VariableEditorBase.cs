@@ -70,6 +70,7 @@ public class VariableEditorBase : StackPanel
       this.VarSource = Graph.GetVariables();
     this.ExpanderStyle = (Style) this.FindResource((object) "ExpanderStyle_Uniform");
     this.Children.Clear();
+    this.currentPanel = (Panel) null;
     // The timer starts disarmed (due time -1). Each edit re-arms it as a one-shot 100 ms timer, so
     // edits that come within 100 ms of each other collapse into a single Update of whichever
     // variable was edited last.
@@ -220,6 +221,8 @@ public class VariableEditorBase : StackPanel
     int controlColor = this.j % 15;
     string brushString = VariableEditorBase.GetBrushString(this.colorFlip, controlColor);
     Control control = this.GetControl(v, WPF.GetSolidColorBrush(brushString));
+    if (control == null)
+      return;
     // Unbound editors and colour pickers get a wider left inset of 59 and taller vertical margins
     // than the uniform 4.
     Thickness thickness = control is UnboundVariableEditor || control is ColorPicker ? new Thickness(59.0, 10.0, 4.0, 10.0) : this.CONTROL_THICKNESS;
@@ -445,7 +448,7 @@ public class VariableEditorBase : StackPanel
     Variable attachedVariable = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
     SliderX sliderX = sender as SliderX;
     // For integer sliders the fractional part is truncated.
-    attachedVariable.Value = (object) (sliderX.ContentType == SliderType.Integer ? (int) sliderX.Value : sliderX.Value);
+    attachedVariable.Value = sliderX.ContentType == SliderType.Integer ? (object) (int) sliderX.Value : (object) sliderX.Value;
     this.UpdateEventFired(attachedVariable);
   }
 
