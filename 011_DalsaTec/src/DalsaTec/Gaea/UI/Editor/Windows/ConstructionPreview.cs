@@ -72,6 +72,7 @@ public sealed partial class ConstructionPreview : IDisposable
         {
             // The difference map is rebuilt on every call while colourising and is left as it was
             // when colourising is off.
+            diff?.Dispose();
             diff = new Map(ConstructionPreviewHelpers.ToResolution(_previewResolution));
             diff.Fill(0f);
         }
@@ -103,7 +104,11 @@ public sealed partial class ConstructionPreview : IDisposable
                 original.Dispose();
                 // Each contribution is scaled by 1/Count of all transforms, including skipped
                 // ones, e.g. four transforms give 0.25 each.
-                diff = diff.Add(colorized.ToNormalizedMap(1f / transforms.Count));
+                Map normalized = colorized.ToNormalizedMap(1f / transforms.Count);
+                Map summed = diff.Add(normalized);
+                diff.Dispose();
+                normalized.Dispose();
+                diff = summed;
                 colorized.Dispose();
                 colTable.Add(t.Color);
             }
@@ -111,7 +116,9 @@ public sealed partial class ConstructionPreview : IDisposable
 
         if (Colorize)
         { // overlay layer colors
-            diff = diff.Add(CreateColormap(colTable));
+            Map withColors = diff.Add(CreateColormap(colTable));
+            diff.Dispose();
+            diff = withColors;
         }
 
         return pixels;
@@ -176,10 +183,13 @@ public sealed partial class ConstructionPreview : IDisposable
             if (!terrain.IsDirty && _cache.ContainsKey(terrain.Id))
                 continue;
 
-            // The old entry is disposed before rebuilding, so every path below must either replace
-            // or remove it, leaving no disposed map in the cache.
+            // The old entry is disposed and removed before rebuilding, leaving no disposed map in
+            // the cache.
             if (_cache.TryGetValue(terrain.Id, out CachedTerrain? cachedMap))
+            {
                 cachedMap.Dispose();
+                _cache.Remove(terrain.Id);
+            }
 
             if (!terrain.IsVisible)
             {
@@ -216,22 +226,30 @@ public sealed partial class ConstructionPreview : IDisposable
 
             if (terrain.Clamping != (int)ClampingMethods.None)
             {
-                resized = resized.Clamp((ClampingMethods)terrain.Clamping);
+                Map clampPrevious = resized;
+                resized = clampPrevious.Clamp((ClampingMethods)terrain.Clamping);
+                clampPrevious.Dispose();
             }
 
             if (terrain.OffsetMapChannels > .0f)
             {
-                resized = resized.Add(terrain.OffsetMapChannels, alpha: terrain.OffsetIncludeAlpha > 0, target: Channel.Red, keepInRange: false, onlyClampTarget: true);
+                Map offsetPrevious = resized;
+                resized = offsetPrevious.Add(terrain.OffsetMapChannels, alpha: terrain.OffsetIncludeAlpha > 0, target: Channel.Red, keepInRange: false, onlyClampTarget: true);
+                offsetPrevious.Dispose();
             }
 
             if (terrain.Opacity != 1)
             {
-                resized = resized.Opacity(v => v.AtC(terrain.Opacity));
+                Map opacityPrevious = resized;
+                resized = opacityPrevious.Opacity(v => v.AtC(terrain.Opacity));
+                opacityPrevious.Dispose();
             }
 
             if (terrain.Invert > 0)
             {
-                resized = resized.Opacity(v => Vector.Abs(v - new Vector<float>(terrain.Invert)));
+                Map invertPrevious = resized;
+                resized = invertPrevious.Opacity(v => Vector.Abs(v - new Vector<float>(terrain.Invert)));
+                invertPrevious.Dispose();
             }
 
             switch (terrain.TerrainMask)
