@@ -546,6 +546,7 @@ namespace DalsaTec.Gaea.UI.Editor.Windows
             // run.
             if (_preview != null) _preview.Colorize = true;
             if (_final != null) _final.Colorize = true;
+            if (_preview == null || _final == null) return;
             Redraw(RebuildPreview(), true);
             Redraw(RebuildPreview(false), false);
         }
@@ -554,6 +555,7 @@ namespace DalsaTec.Gaea.UI.Editor.Windows
         {
             if (_preview != null) _preview.Colorize = false;
             if (_final != null) _final.Colorize = false;
+            if (_preview == null || _final == null) return;
             Redraw(RebuildPreview(), true);
             Redraw(RebuildPreview(false), false);
         }
@@ -606,6 +608,8 @@ namespace DalsaTec.Gaea.UI.Editor.Windows
             }
             // The list items are rebuilt so their Index values come from the reordered transforms.
             // The moved row is then reselected at its drop position.
+            Setup();
+            selectedIndex = -1;
             RegenerateEditors();
             list.SelectedIndex = toIndex;
             Redraw(RebuildPreview(false), false);
