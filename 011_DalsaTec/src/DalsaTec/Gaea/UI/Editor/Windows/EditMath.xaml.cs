@@ -45,6 +45,7 @@ public partial class EditMath : Window
 		// Created stopped; it starts only when the text first changes, so loading the initial
 		// expression does not trigger validation.
 		debounceTimer = new Timer(DebouncedEvent, null, Timeout.Infinite, Timeout.Infinite);
+		Closed += (s, args) => debounceTimer.Dispose();
 	}
 
 	private void TxtExpression_TextChanged(object sender, TextChangedEventArgs e)
