@@ -138,14 +138,9 @@ public partial class Painter
 
     private void Painter_KeyUp(object e, KeyEventArgs args)
     {
-        if (args.Key == Key.RightCtrl)
-        {
-            PopUp.Message("Text Import");
-        }
-
         // This restores the intensity saved on Alt down and puts back the normal stroke colour.
         // Intensity stays 0 only while Alt is held.
-        if (toggle && args.Key == Key.LeftAlt)
+        if (toggle && (args.Key == Key.System ? args.SystemKey : args.Key) == Key.LeftAlt)
         {
             sliIntensity.Value = oldIntensity;
             UpdateBrush();
@@ -159,7 +154,7 @@ public partial class Painter
         // The toggle guard matters because KeyDown repeats while Alt is held. Without it, a repeat
         // would overwrite oldIntensity with the 0 set here, and releasing Alt would not restore
         // the user's intensity.
-        if (!toggle && e.Key == Key.LeftAlt)
+        if (!toggle && (e.Key == Key.System ? e.SystemKey : e.Key) == Key.LeftAlt)
         {
             oldIntensity = sliIntensity.Value;
             cursor.Stroke = new SolidColorBrush(Color.FromArgb(255, 255, 106, 90));
@@ -282,7 +277,6 @@ public partial class Painter
 
         painting = true;
 
-        time = e.Timestamp;
         WPF.FadeIn(imageOverlay);
         // The cursor fill uses the current stroke colour at half alpha, so it shows red while Alt
         // holds intensity at 0.
@@ -362,9 +356,8 @@ public partial class Painter
         if (e.Timestamp - time > 180)
         {
             ForceBuild();
+            time = e.Timestamp;
         }
-
-        time = e.Timestamp;
     }
 
     private Vector2 MousePositionToVector2(MouseEventArgs e)
