@@ -11,7 +11,7 @@ namespace DalsaTec.Gaea.UI.Graph.Elements
     /// Lets WPF find a DotNode template instead of the base Element style.
     /// </summary>
     static DotNode()
-      => DefaultStyleKeyProperty.OverrideMetadata(typeof(DotNode), new(typeof(DotNode)));
+      => DefaultStyleKeyProperty.OverrideMetadata(typeof(DotNode), new FrameworkPropertyMetadata(typeof(DotNode)));
 
     public ConnectionElement ConnectionElement;
     public override ElementType Type => ElementType.DotNode;
