@@ -349,7 +349,7 @@ public class GroupElement : Element
         previousPosition = Position;
         Graph.AffectedConnections.Clear(); // prevents possibly huge build up of affected connections
                                            
-        var currentGroup = Parent as Group;
+        var currentGroup = Group;
         var rngGroupElements = from c in Graph.Connections
                                where currentGroup != null
                                && currentGroup.Elements.Any(x => x == c.Connection.From.Parent.Id || x == c.Connection.To.Parent.Id)
@@ -425,13 +425,13 @@ public class GroupElement : Element
         {
             if (vAlignment == VerticalAlignment.Bottom)
             {
-                heightIncrease = Math.Max(-e.VerticalChange, parentControl.ActualHeight - parentControl.MinHeight);
+                heightIncrease = Math.Min(-e.VerticalChange, parentControl.ActualHeight - parentControl.MinHeight);
                 groupElement.Height -= heightIncrease;
             }
         }
         else
         {
-            heightIncrease = Math.Max(e.VerticalChange, parentControl.ActualHeight - parentControl.MinHeight);
+            heightIncrease = Math.Min(e.VerticalChange, parentControl.ActualHeight - parentControl.MinHeight);
             parentControl.SetValue(Canvas.TopProperty, (double)parentControl.GetValue(Canvas.TopProperty) + heightIncrease);
             groupElement.Height -= heightIncrease;
         }
@@ -445,7 +445,7 @@ public class GroupElement : Element
         {
             if (hAlignment == HorizontalAlignment.Right)
             {
-                widthIncrease = Math.Max(-e.HorizontalChange, parentControl.ActualWidth - parentControl.MinWidth);
+                widthIncrease = Math.Min(-e.HorizontalChange, parentControl.ActualWidth - parentControl.MinWidth);
                 groupElement.Width -= widthIncrease;
                 var currentLeft = (float)(double)parentControl.GetValue(Canvas.LeftProperty);
                 if (currentLeft < left)
@@ -461,7 +461,7 @@ public class GroupElement : Element
             // The left edge is moved only while it stays to the left of the leftmost child, so the
             // contents stay inside the frame. The position is then re-synced and the children are
             // re-laid through UpdatePosition.
-            widthIncrease = Math.Max(e.HorizontalChange, parentControl.ActualWidth - parentControl.MinWidth);
+            widthIncrease = Math.Min(e.HorizontalChange, parentControl.ActualWidth - parentControl.MinWidth);
             var calculatedLeftProp = (double)parentControl.GetValue(Canvas.LeftProperty) + widthIncrease;
             if (calculatedLeftProp < left)
             {
@@ -514,7 +514,10 @@ public class GroupElement : Element
                     UpdateBounds(ref left, ref top, ref right, ref bottom, element);
                 }
             }
-            Bounds = new Float2(Math.Abs(right - left) + (float)ElementsPadding, Math.Abs(bottom - top) + (float)ElementsPadding);
+            if (right >= left)
+            {
+                Bounds = new Float2(Math.Abs(right - left) + (float)ElementsPadding, Math.Abs(bottom - top) + (float)ElementsPadding);
+            }
         }
     }
 
