@@ -250,9 +250,9 @@ public partial class NodeElement : Element
       if (Node.IsTerrainNode())
       {
          mask.Port = Node.Ports["Mask"];
-         // Add throws if "Mask" is already registered, so this path must run only once per
-         // element. SetMaskPort then rewrites the same key through the indexer.
-         _ports.Add("Mask", mask);
+         // The indexer replaces any existing "Mask" entry, so this path may run again when the
+         // template is reapplied. SetMaskPort then rewrites the same key through the indexer.
+         _ports["Mask"] = mask;
          SetMaskPort();
       }
       else if (User.Options.AlwaysShowMaskPort)
@@ -708,10 +708,10 @@ public partial class NodeElement : Element
       // Execution ports are never rewired. Only the dragged connection is removed for them.
       if (portElement.Port.PortType != DalsaTec.Gaea.Engine.Fx.PortType.Execution)
       {
-         // This takes the first connection whose source is this node, reroutes its source into the
+         // This takes the first connection whose target is this node, reroutes its source into the
          // inserted node's first input, and then connects the inserted node's first output to this
          // node's first input.
-         var connection = this.Graph.Connections.FirstOrDefault(x => x.Connection.FromNode.Node == this.Node);
+         var connection = this.Graph.Connections.FirstOrDefault(x => x.Pairing.ToNode == this);
          if (connection is not null)
          {
             this.Graph.FromNode = connection.Pairing.FromNode;
@@ -1019,7 +1019,7 @@ public partial class NodeElement : Element
             var pe = child as PortElement;
             // Ports are matched by their displayed content first, and then by full name in the
             // registered ports. That fallback is the only way to reach the mask element.
-            if (pe is not null && pe.Content.ToString().Equals(name))
+            if (pe is not null && pe.Content is not null && pe.Content.ToString().Equals(name))
                return pe;
          }
       }
