@@ -18,7 +18,8 @@ public class NoteElement : Element, INotifyPropertyChanged
 
     /// <summary>
     /// Setup is done on Loaded rather than in the constructor because it needs Note and the
-    /// template parts. The handlers are added here, so each further Loaded adds them again.
+    /// template parts. The handlers are removed before being added, so a further Loaded does not
+    /// add them twice.
     /// </summary>
     private void NoteElement_Loaded(object sender, RoutedEventArgs e)
     {
@@ -35,16 +36,22 @@ public class NoteElement : Element, INotifyPropertyChanged
         if (NoteTooltipBorder != null) ((MdXaml.MarkdownScrollViewer)NoteTooltipBorder.Child).Text = Note.Text;
 
         AddContextMenu();
+        SizeChanged -= NoteElement_SizeChanged;
         SizeChanged += NoteElement_SizeChanged;
+        MouseEnter -= NoteElement_MouseEnter;
         MouseEnter += NoteElement_MouseEnter;
+        ResizeThumb.DragDelta -= ResizeThumb_DragDelta;
         ResizeThumb.DragDelta += ResizeThumb_DragDelta;
         ctxNote.Opened += CtxNote_Opened;
+        PreviewMouseDown -= NoteElement_PreviewMouseDown;
         PreviewMouseDown += NoteElement_PreviewMouseDown;
+        LostFocus -= NoteElement_LostFocus;
         LostFocus += NoteElement_LostFocus;
         ChangeNoteType(Note.Type);
         // A null or empty color falls back to "Gray", so GetSwatch always gets a name.
         if (Note.Color == null || !Note.Color.Any()) Note.Color = defaultColor;
         Background = ElementHelper.GetSwatch(Note.Color);
+        MouseDoubleClick -= NoteElement_MouseDoubleClick;
         MouseDoubleClick += NoteElement_MouseDoubleClick;
     }
 
@@ -157,9 +164,9 @@ public class NoteElement : Element, INotifyPropertyChanged
                     note.Width -= deltaHorizontal;
                     break;
             }
-            // ActualWidth/ActualHeight may not yet reflect the Width/Height just assigned.
-            // Note.Size can lag one drag step until SizeChanged catches up.
-            Note.Size = new Float2((float)ActualWidth, (float)ActualHeight);
+            // ActualWidth/ActualHeight may not yet reflect the Width/Height just assigned, so
+            // the assigned values are stored.
+            Note.Size = new Float2((float)note.Width, (float)note.Height);
             e.Handled = true;
             IsSizeChanged = false;
         }
