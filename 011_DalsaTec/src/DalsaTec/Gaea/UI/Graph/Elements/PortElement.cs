@@ -177,9 +177,9 @@ namespace DalsaTec.Gaea.UI.Graph.Elements
 
             if (Port != null)
             {
-                // An empty port name is replaced with a new GUID and written back to the Port, so
+                // An empty port name is replaced with a new GUID-based name and written back to the Port, so
                 // the element name and the model name always match and are never empty.
-                Name = Port.Name = string.IsNullOrEmpty(Port.Name) ? Guid.NewGuid().ToString() : Port.Name;
+                Name = Port.Name = string.IsNullOrEmpty(Port.Name) ? "_" + Guid.NewGuid().ToString("N") : Port.Name;
                 DisplayName = Port.FriendlyName ?? Port.Name.Humanize(LetterCasing.Title);
                 if (Port.FriendlyName != null && Port.FriendlyName.ToInt() == 1) DisplayName = Port.FriendlyName;
                 IsConnected = Port.IsConnected;
