@@ -91,9 +91,9 @@ namespace DalsaTec.Gaea.UI.Graph
                     var varname = vb.BindingVariable;
                     var setname = selectedNode.Node.GetName();
 
-                    // The name gets "-" and the node id appended when the current variable name
-                    // does not pass Variables.IsValidName.
-                    if (!Variables.IsValidName(vb.BindingVariable))
+                    // The name gets "-" and the node id appended when the node name does not
+                    // pass Variables.IsValidName.
+                    if (!Variables.IsValidName(setname))
                     {
                         setname = selectedNode.Node.GetName() + "-" + selectedNode.Id;
                     }
@@ -502,7 +502,7 @@ namespace DalsaTec.Gaea.UI.Graph
         {
             var menuItem = new MenuItem()
             {
-                Header = s + " [" + node.GetName(),
+                Header = s + " [" + node.GetName() + "]",
                 Tag = (object)node.Id,
                 ToolTip = isInPort ? "Upstream Output" : "Downstream Output",
                 Foreground = this.DirectionalBrush
