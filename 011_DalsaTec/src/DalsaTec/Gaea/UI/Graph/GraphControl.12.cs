@@ -56,7 +56,7 @@ namespace DalsaTec.Gaea.UI.Graph
             // a parent is added to another.
             if (MainStack.Parent is MenuItem mainFill)
             {
-                mainFill.Items.Remove(MainStack);
+                mainFill.Header = null;
             }
 
             if (OutStack.Parent is StackPanel outFill)
@@ -347,8 +347,11 @@ namespace DalsaTec.Gaea.UI.Graph
                 return;
             }
             var port = (Port)menuItem.Tag;
-            // The dialog has only an OK button, so removal goes ahead whatever the user answers.
-            MessageBox.Show("Are you sure you want to disconnect " + port.Name + "?");
+            // Removal goes ahead only when the user answers Yes.
+            if (MessageBox.Show("Are you sure you want to disconnect " + port.Name + "?", "", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+            {
+                return;
+            }
             var pe = GetNodeElement(port.GetNode().ID);
             if (pe != null)
             {
