@@ -85,7 +85,7 @@ public sealed partial class GraphControl : Control
 
             // Shifting the location by the scaled offset keeps the point under the cursor fixed;
             // e.g. location 0, cursor 100, factor 2 gives a delta of 100 and a new location of 50.
-            ViewportLocation -= viewDelta / zoom;
+            ViewportLocation += viewDelta / zoom;
         }
         ApplyTransform();
     }
