@@ -236,8 +236,7 @@ namespace DalsaTec.Gaea.UI.Graph
             var removed = name.Equals("Remove");
             var originalNode = SelectedItem as NodeElement;
             // Network events stay off while the old node is torn down and the new one is wired in,
-            // and are re-enabled at the end. An early return from the macro catch leaves them
-            // disabled.
+            // and are re-enabled at the end, or in the macro catch before its early return.
             MainWindow.ViewModel.NodeSpace.NodeNetwork.DisableEvents();
             if (originalNode != null)
             {
@@ -262,6 +261,8 @@ namespace DalsaTec.Gaea.UI.Graph
                     catch (Exception e)
                     {
                         e.ExceptionDialog();
+                        ClearConnectionReferences();
+                        MainWindow.ViewModel.NodeSpace.NodeNetwork.EnableEvents();
                         return;
                     }
                     NodeTypes.ReferencesInjector(newNode, true);
