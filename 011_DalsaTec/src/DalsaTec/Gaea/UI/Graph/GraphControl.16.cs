@@ -24,13 +24,12 @@ public sealed partial class GraphControl : Control
     {
         // Min and Max throw on an empty array, so callers must pass at least one element.
         var minX = elements.Min(x => x.Position.X);
-        // Right edge adds the largest position and the largest width, which may come from
-        // different elements, so the box can be wider than the widest element reaches. Example: at
-        // X 0 width 300 and at X 500 width 100 give a right edge of 800.
-        var maxX = elements.Max(x => x.Position.X) + elements.Max(x => x.ActualWidth);
+        // Right edge is the furthest position plus width of any single element. Example: at
+        // X 0 width 300 and at X 500 width 100 give a right edge of 600.
+        var maxX = elements.Max(x => x.Position.X + x.ActualWidth);
 
         var minY = elements.Min(x => x.Position.Y);
-        var maxY = elements.Max(x => x.Position.Y) + elements.Max(x => x.ActualHeight);
+        var maxY = elements.Max(x => x.Position.Y + x.ActualHeight);
 
         var res = new Rect(minX, minY, maxX - minX, maxY - minY);
         // Inflate grows every side, so each dimension grows by twice the amount.
@@ -114,7 +113,7 @@ public sealed partial class GraphControl : Control
 
         if (PortData.IsOptional(child.Port))
         {
-            newMenuItem.SetValue(HeaderedItemsControl.ItemStringFormatProperty, "({0})");
+            newMenuItem.SetValue(HeaderedItemsControl.HeaderStringFormatProperty, "({0})");
             newMenuItem.Foreground = green;
         }
 
@@ -128,7 +127,7 @@ public sealed partial class GraphControl : Control
 
         if (PortData.IsOptional(child.Port))
         {
-            newMenuItem.SetValue(HeaderedItemsControl.ItemStringFormatProperty, "{0}*");
+            newMenuItem.SetValue(HeaderedItemsControl.HeaderStringFormatProperty, "{0}*");
             newMenuItem.Foreground = green;
         }
 
