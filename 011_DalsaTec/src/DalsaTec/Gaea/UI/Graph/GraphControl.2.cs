@@ -66,10 +66,9 @@ namespace DalsaTec.Gaea.UI.Graph
 		internal void LayoutNode(NodeElement ne, bool selectedOnly = false)
 		{
 			List<NodeElement> neChildren = Source.Values
-				.Where(x => x.Node.Definition.OutputPorts
-					.Any(y => Connections
-						.Any(zc => zc.Connection.Input.Node.Id == x.Node.Id
-								 && zc.Connection.Input == y)))
+				.Where(x => Connections
+					.Any(zc => zc.Connection.Output.Node?.Id == ne.Node.Id
+							 && zc.Connection.Input.Node.Id == x.Node.Id))
 				.ToList();
 			// Depth counts this node's children in order and sets their vertical spacing.
 			int depth = 1;
@@ -155,6 +154,9 @@ namespace DalsaTec.Gaea.UI.Graph
 				if (isOrphan)
 					nodes.Add(ne);
 			}
+
+			if (nodes.Count == 0)
+				return;
 
 			// Every orphan shares the X of the first one found.
 			float x = nodes.First().Position.X;
