@@ -380,9 +380,9 @@ public sealed partial class GraphControl : Control
 
     private void CheckAndSnap(ref double closestSnapDistance, double distance, SnapDirection direction, Action performSnap)
     {
-        // Strictly less-than: on a tie the first check, in target and test order, wins. There is
-        // no distance limit here, so the closest target on each axis always snaps.
-        if (distance < closestSnapDistance)
+        // Strictly less-than: on a tie the first check, in target and test order, wins. There
+        // is a limit of GridUnitHalf here, so the closest target on each axis snaps only when near.
+        if (distance < closestSnapDistance && distance <= GridUnitHalf)
         {
             // snapDirection must be set before performSnap, because UpdateSnapLines reads it to
             // choose the line orientation.
