@@ -139,11 +139,17 @@ namespace DalsaTec.Gaea.UI.Graph
 
         // Constructor
         #region Constructor
+        private static bool defaultStyleKeyOverridden;
+
         public GraphControl()
         {
             // Overriding the default style key here lets the control pick up its template, whose
             // named parts are read in OnApplyTemplate.
-            DefaultStyleKeyProperty.OverrideMetadata(typeof(GraphControl), new FrameworkPropertyMetadata(typeof(GraphControl)));
+            if (!defaultStyleKeyOverridden)
+            {
+                DefaultStyleKeyProperty.OverrideMetadata(typeof(GraphControl), new FrameworkPropertyMetadata(typeof(GraphControl)));
+                defaultStyleKeyOverridden = true;
+            }
 
             GraphCanvas = new Canvas();
             MouseLeftButtonUp += Graph_MouseLeftButtonUp;
@@ -212,7 +218,7 @@ namespace DalsaTec.Gaea.UI.Graph
             l.Fill = brush;
             l.VerticalAlignment = VerticalAlignment.Center;
             l.HorizontalAlignment = HorizontalAlignment.Center;
-            l.Width = l.Height = 2;
+            l.Width = l.Height = dragRect.Width - dragRect.Padding.Left - dragRect.Padding.Right;
             dragRect.Child = l;
 
             GraphCanvas.Children.Add(dragRect);
