@@ -203,8 +203,8 @@ namespace DalsaTec.Gaea.UI.Graph
                         // Images
                         foreach (var filePath in filePaths.Where(System.IO.File.Exists))
                         {
-                            var extension = Path.GetExtension(filePath);
-                            // The extension match is case sensitive, so ".PNG" creates no node.
+                            var extension = Path.GetExtension(filePath).ToLowerInvariant();
+                            // The extension is lowered before matching, so ".PNG" matches ".png".
                             if (new[] { ".exr", ".hdr", ".png", ".bmp", ".jpg", ".jpeg", ".tga", ".bt3", ".bt2", ".raw", ".tif", ".tiff" }
                                 .Contains(extension))
                             {
@@ -389,7 +389,7 @@ namespace DalsaTec.Gaea.UI.Graph
                     }
                     if (item is NoteElement noteElement)
                     {
-                        DeleteNote(noteElement);
+                        DeleteNote(noteElement, skipUndo: true);
                     }
                 }
             }
@@ -470,9 +470,8 @@ namespace DalsaTec.Gaea.UI.Graph
         {
             if (skipUndo == false)
             {
-                // The snapshot returned here is not pushed to GraphUndoService, unlike in
-                // ExecuteMassDelete.
-                Transaction.Snapshot("Delete Note '" + NoteElement.Name + "'");
+                // The snapshot is pushed to GraphUndoService, as in ExecuteMassDelete.
+                GraphUndoService.Push(Transaction.Snapshot("Delete Note '" + NoteElement.Name + "'"));
             }
 
             // The note is taken out of its group's member list before being disposed and removed,
