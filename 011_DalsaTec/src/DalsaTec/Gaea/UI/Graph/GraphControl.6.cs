@@ -40,13 +40,7 @@ namespace DalsaTec.Gaea.UI.Graph
         /// <param name="skipUndo">if set to <c>true</c> [skip undo].</param>
         internal void DeleteNodeElement(NodeElement nodeElement, bool skipUndo = false)
         {
-            if (!skipUndo)
-            {
-                Task.UndoStack.Push(new Operation($"Delete Node: {nodeElement.Node} {nodeElement.Id}"));
-            }
-
-            // A node inside a locked group is never deleted. Note that the undo entry has already
-            // been pushed by the time this check returns.
+            // A node inside a locked group is never deleted, and no undo entry is pushed for it.
             var group = GetElementGroup(nodeElement);
             var flag = true;
             if (group != null)
@@ -56,6 +50,10 @@ namespace DalsaTec.Gaea.UI.Graph
             if (!flag)
             {
                 return; // Means that this node should be locked into group
+            }
+            if (!skipUndo)
+            {
+                Task.UndoStack.Push(new Operation($"Delete Node: {nodeElement.Node} {nodeElement.Id}"));
             }
 
             // does this node have any inputs linked into it? If so, we want to link its source to its outputs' targets
@@ -437,12 +435,12 @@ namespace DalsaTec.Gaea.UI.Graph
                     con.GroupEnter = false;
                 }
 
-                // Every connection whose source is inside the group is marked GroupEnter here,
-                // including internal connections that were just cleared above. GroupExit is left
-                // set on connections that leave the group.
+                // Every connection whose source is inside the group has its entry and exit flags
+                // cleared here.
                 if (group.ChildNodes.Any(i => i == con.Connection.FromPort.Node.Id)==true)
                 {
-                    con.GroupEnter = true;
+                    con.GroupEnter = false;
+                    con.GroupExit = false;
                 }
             }
 
