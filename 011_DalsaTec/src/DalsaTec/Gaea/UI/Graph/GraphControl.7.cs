@@ -175,6 +175,7 @@ public sealed partial class GraphControl : Control
                                 {
                                     foreach (var conn in Connections)
                                     {
+                                        if (conn.Connection.OutputSlot is null || conn.Connection.InputSlot is null) continue;
                                         if (conn.Connection.OutputSlot.Owner.GetId() == selectedNodeElement.Id ||
                                             conn.Connection.InputSlot.Owner.GetId() == selectedNodeElement.Id)
                                         {
@@ -368,9 +369,9 @@ public sealed partial class GraphControl : Control
 
         Node[] parentNodes = Array.Empty<Node>();
 
-        // This filter keeps every item, since no element is both a note and a group, so it just
-        // tests for a non-empty selection.
-        if (SelectedItems.Where(x => x is not NoteElement || x is not GroupElement).Count() >= 1)
+        // This filter keeps only items that are neither notes nor groups, so it tests whether
+        // any other element is selected.
+        if (SelectedItems.Where(x => x is not NoteElement && x is not GroupElement).Count() >= 1)
         {
             if (element is not NodeElement nodeElement) return;
 
@@ -463,7 +464,7 @@ public sealed partial class GraphControl : Control
     /// </summary>
     public Node[] GetParents(Node node)
     {
-        foreach (var connection in Connections.Where(x => x.Connection.InputSlot.Owner.GetId() == node.GetId()))
+        foreach (var connection in Connections.Where(x => x.Connection.InputSlot is not null && x.Connection.OutputSlot is not null && x.Connection.InputSlot.Owner.GetId() == node.GetId()))
         {
             var parentNode = connection.Connection.OutputSlot.Owner;
             _nodes.Add(parentNode);
