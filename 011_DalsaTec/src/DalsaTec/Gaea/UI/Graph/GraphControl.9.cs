@@ -119,7 +119,7 @@ public sealed partial class GraphControl : Control
         // below would turn export on.
         if (selectedNodes.All(x => x.Node.Export == null))
         {
-            if (DB.Variables.Values.Any(v => v._Type != PortValueType.ExportedString) && MboxService.MBox(O.Shell, "No exportable parameters were found in the graph. Continue?", "Confirm", MessageBoxButton.YesNo, TaskDialogIcon.Warning, "", TaskDialogIcon.Warning).ButtonType == ButtonType.No)
+            if (!DB.Variables.Values.Any(v => v._Type == PortValueType.ExportedString) && MboxService.MBox(O.Shell, "No exportable parameters were found in the graph. Continue?", "Confirm", MessageBoxButton.YesNo, TaskDialogIcon.Warning, "", TaskDialogIcon.Warning).ButtonType == ButtonType.No)
                 return;
         }
 
