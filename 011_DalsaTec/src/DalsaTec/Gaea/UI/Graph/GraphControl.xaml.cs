@@ -418,8 +418,8 @@ public partial class GraphControl
 		target.IsLocked = source.IsLocked;
 		target.IsBypassed = source.IsBypassed;
 		target.PreviewRender = source.PreviewRender;
-		target.Base = target.Base;
-		target.Hierarchy = target.Hierarchy;
+		target.Base = source.Base;
+		target.Hierarchy = source.Hierarchy;
 		target.Flipped = source.Flipped;
 
 		int i = 0;
@@ -432,7 +432,8 @@ public partial class GraphControl
 			{
 				targetPort.PortNode = target;
 				targetPort = CopyPort(port, targetPort);
-				target.InPorts.Insert(i, targetPort);
+				target.InPorts.Remove(targetPort);
+				target.InPorts.Insert(Math.Min(i, target.InPorts.Count), targetPort);
 			}
 
 			i += 1;
