@@ -170,10 +170,10 @@ public sealed partial class GraphControl
 
         double midX, midY;
         Point point = InterjectConnection.StartPoint;
-        // For a connection from (100, 200) to (300, 400) the search opens at (40, 60), the sum of
-        // the endpoints divided by 10.
-        midX = (point.X + InterjectConnection.EndPoint.X) / 10;
-        midY = (point.Y + InterjectConnection.EndPoint.Y) / 10;
+        // For a connection from (100, 200) to (300, 400) the search opens at (200, 300), the
+        // midpoint of the endpoints.
+        midX = (point.X + InterjectConnection.EndPoint.X) / 2;
+        midY = (point.Y + InterjectConnection.EndPoint.Y) / 2;
         SearchX.SearchNodes(new Point(midX, midY), SearchType.Interjection);
     }
 
@@ -193,7 +193,7 @@ public sealed partial class GraphControl
     internal void CreateInterjectedNode(string node, bool selectNode = false, bool compact = false)
     {
         // Events stay disabled while the node and both connections are built; the early return on
-        // a missing port exits before EnableEvents is reached.
+        // a missing port re-enables events and clears the connection references first.
         O.DisableEvents();
         if (InterjectConnection != null)
         {
@@ -203,6 +203,8 @@ public sealed partial class GraphControl
             var rightPort = rightNode.GetPort(InterjectConnection.Connection.RightPort);
             if (leftPort == null || rightPort == null)
             {
+                O.EnableEvents();
+                ClearConnectionReferences();
                 return;
             }
             Trace.WriteLine(
@@ -212,11 +214,11 @@ public sealed partial class GraphControl
             Node ii = Config.Instance.Metadata.GetNode(node).Create();
             ii.Appearance.AutoSize = true;
             Point point = InterjectConnection.StartPoint;
-            double mouseMidX = (point.X + InterjectConnection.EndPoint.X) / 10;
+            double mouseMidX = (point.X + InterjectConnection.EndPoint.X) / 2;
             point = InterjectConnection.StartPoint;
-            double mouseMidY = (point.Y + InterjectConnection.EndPoint.Y) / 10;
-            // The node is placed at the scaled midpoint shifted by 46 in each axis; endpoints
-            // (100, 200) and (300, 400) give (-6, 14).
+            double mouseMidY = (point.Y + InterjectConnection.EndPoint.Y) / 2;
+            // The node is placed at the midpoint shifted by 46 in each axis; endpoints
+            // (100, 200) and (300, 400) give (154, 254).
             Float2 mouseMid = new Float2(mouseMidX - 46, mouseMidY - 46);
             NodeElement ie;
 
