@@ -44,6 +44,9 @@ public partial class MapViewer
 		// Closing drops the window from the open-viewer list so it is no longer tracked.
 		if (O.MapViewers.Contains(this))
 			O.MapViewers.Remove(this);
+
+		Build.BuildFinished -= Build_BuildFinished;
+		Build.PartialBuildFinished -= Build_BuildFinished;
 	}
 
 	private void Build_BuildFinished(Node node, BuildResult result, BuildContext buildContext)
