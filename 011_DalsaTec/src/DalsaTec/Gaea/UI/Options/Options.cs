@@ -229,7 +229,7 @@ class Options : INotifyPropertyChanged
     public bool SnapToPorts { get; set; } = true;
     public NodeSize DefaultNodeSize { get; set; } = NodeSize.Small; //Initial Size of new widgets
     public NodeDisplay NodeDisplay { get; set; } = new();
-    public IconState DataViewIcons { get; set; } = IconState.Up;
+    public IconState DataViewIcons { get; set; } = IconState.Color;
 
     [DefaultValue(false)]
     public bool PreventHiRes { get; set; } = false;
