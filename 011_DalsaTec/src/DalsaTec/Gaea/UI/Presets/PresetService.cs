@@ -135,7 +135,7 @@ namespace DalsaTec.Gaea.UI.Presets
 			
 			// Determine file location
 			string fileLocation = Path.Combine( PresetFolder, $"{presetName}{PresetExtension}" );
-			
+			bool removable = false;
 
 			try
 			{
@@ -162,7 +162,9 @@ namespace DalsaTec.Gaea.UI.Presets
 				}
 			
 				// Save the preset
+				removable = !File.Exists( fileLocation );
 				FileService.SaveJson(fileLocation, preset);
+				removable = false;
 			
 				// Reload all presets from disk
 				LoadAllPresets();
@@ -172,7 +174,7 @@ namespace DalsaTec.Gaea.UI.Presets
 			{
 				Log.Logger.Warning(@"Preset failed to save.");
 				Log.Logger.Warning(ex.ToDetailedString());
-				File.Delete( fileLocation );
+				if ( removable ) File.Delete( fileLocation );
 			}
 		}
 		
