@@ -87,17 +87,19 @@ public static class ShrunkenMonitor
     private static void Fe_Loaded(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement fe)
+        {
+            fe.SizeChanged -= Fe_SizeChanged;
+            fe.SizeChanged += Fe_SizeChanged;
             UpdateState(fe);
+        }
     }
 
     private static void Fe_Unloaded(object sender, RoutedEventArgs e)
     {
         if (sender is FrameworkElement fe)
         {
-            // prevent memeory leaks by removing attached event handlers.
+            // prevent memeory leaks by removing the size handler; Loaded attaches it again.
             fe.SizeChanged -= Fe_SizeChanged;
-            fe.Loaded -= Fe_Loaded;
-            fe.Unloaded -= Fe_Unloaded;
         }
     }
 
@@ -131,9 +133,9 @@ public static class ShrunkenMonitor
             return;
 
         var lotThreshold = GetLotMaxWidth(fe);
-        // The Little threshold is capped at the Lot threshold. With the defaults 250 and 200, a
+        // The Little threshold is never below the Lot threshold. With the defaults 250 and 200, a
         // width of 240 gives Lot and 260 gives Neither.
-        var littleThreshold = Math.Min(GetLittleMaxWidth(fe), lotThreshold);
+        var littleThreshold = Math.Max(GetLittleMaxWidth(fe), lotThreshold);
 
         Shrunken newState;
 
