@@ -6,7 +6,7 @@ namespace DalsaTec.Gaea.UI.Themes;
 
 public static class ThemeKeys
 {
-    private static readonly string[] KnownSuffixes = new[] { "ColorfulTheme.xaml", "FixedColorfulTheme.xaml", "DarkTheme.xaml", "FixedDarkTheme.xaml" };
+    private static readonly string[] KnownSuffixes = new[] { "ColorfulTheme.xaml", "ColorfulThemeFixed.xaml", "FixedColorfulTheme.xaml", "DarkTheme.xaml", "FixedDarkTheme.xaml" };
 
     public static void ApplyCompact(bool compact)
     {
