@@ -1,3 +1,4 @@
+using System;
 using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
@@ -65,8 +66,8 @@ public static class AttachedProperties
     }
 
     /// <summary>
-    /// Works the same way as SetOption: it copies the option into the control and never writes back
-    /// to the options.
+    /// The reverse of SetOption: it copies the control's value back into the option named by
+    /// OptionsProperty.
     /// </summary>
     public static void GetOption(DependencyObject element, bool central = false)
     {
@@ -75,19 +76,22 @@ public static class AttachedProperties
         var checkBox = element as CheckBox;
         if (checkBox != null)
         {
-            checkBox.IsChecked = (bool)propertyInfo.GetValue(options);
+            propertyInfo.SetValue(options, checkBox.IsChecked == true);
             return;
         }
 
         var textBox = element as TextBox;
         if (textBox != null)
         {
-            textBox.Text = propertyInfo.GetValue(options).ToString();
+            propertyInfo.SetValue(options, Convert.ChangeType(textBox.Text, propertyInfo.PropertyType));
             return;
         }
 
         var comboBox = element as ComboBox;
-        comboBox?.Select(propertyInfo.GetValue(options));
+        if (comboBox != null)
+        {
+            propertyInfo.SetValue(options, comboBox.SelectedValue);
+        }
     }
 
     /// <summary>
