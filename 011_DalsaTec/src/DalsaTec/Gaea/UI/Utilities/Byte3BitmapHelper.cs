@@ -22,6 +22,6 @@ internal static class Byte3BitmapHelper
     public static BitmapSource CreateBitmapSourceFromInterleavedArray(byte[] interleavedArray)
     {
         // Always builds a 64×1 Rgb48 strip at 96 DPI, whatever the array length.
-        return BitmapSource.Create(64, 1, 96.0, 96.0, PixelFormats.Rgb48, null, interleavedArray, 192);
+        return BitmapSource.Create(64, 1, 96.0, 96.0, PixelFormats.Rgb48, null, interleavedArray, 64 * 6);
     }
 }
