@@ -345,8 +345,9 @@ public partial class Gizmo2DControl : UserControl
     {
         if (_activeHandle != null)
         {
-            _activeHandle.ReleaseMouseCapture();
+            UIElement handle = _activeHandle;
             _activeHandle = null;
+            handle.ReleaseMouseCapture();
             // Capture loss and button release both end the drag and reset quality; clearing the
             // active handle first stops the completed event from firing twice when release also
             // drops capture.
