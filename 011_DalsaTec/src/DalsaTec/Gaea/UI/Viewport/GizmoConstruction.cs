@@ -557,7 +557,7 @@ namespace DalsaTec.Gaea.UI.Viewport
             var newScale = System.Math.Max(0.2f, _dragStartScale + (float)(dirDelta * scaleDelta));
             if ((System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Shift) != 0)
             {
-                newScale = (float)(System.Math.Round(newScale / 37.5) * 37.5);
+                if (ScaleStep > 0) newScale = (float)(System.Math.Round(newScale / ScaleStep) * ScaleStep);
                 if (newScale < 0.2f) newScale = 0.2f;
             }
             Scale = newScale;
@@ -609,8 +609,9 @@ namespace DalsaTec.Gaea.UI.Viewport
     {
         if (_activeHandle != null)
         {
-            _activeHandle.ReleaseMouseCapture();
+            var handle = _activeHandle;
             _activeHandle = null;
+            handle.ReleaseMouseCapture();
             B.Current.Quality = Logic.RendererQuality.Preview;
         }
         RaiseChangeCompleted();
