@@ -213,9 +213,9 @@ public partial class GizmoSRT : UserControl
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         if (Activated != null) Activated(this, EventArgs.Empty);
-        // Pressing anywhere on the control switches the renderer to fast mode. Normal mode is
-        // restored only on drag completion, so a press that misses the handles leaves it fast.
-        B.Current.Quality = RendererQuality.Fast;
+        // Only a press that starts a handle drag switches the renderer to fast mode. Normal mode
+        // is restored on drag completion.
+        if (_activeHandle != null) B.Current.Quality = RendererQuality.Fast;
         base.OnMouseLeftButtonDown(e);
     }
 
@@ -284,6 +284,7 @@ public partial class GizmoSRT : UserControl
 
         // Capture keeps move and release events coming to this handle when the cursor leaves it.
         _activeHandle.CaptureMouse();
+        B.Current.Quality = RendererQuality.Fast;
         // ChangeStarted fires only after capture. Its pair, ChangeCompleted, comes from either
         // button up or capture loss, but never both, because _activeHandle is cleared first.
         RaiseChangeStarted();
