@@ -57,7 +57,7 @@ public static class GradientAnalysisCatalogLoader
 			SchemaVersion = packed.FormatVersion,
 			AnalyzerVersion = "binary",
 			GeneratedUtc = File.GetLastWriteTimeUtc(analysisPath),
-			SourceFile = clutPath is null ? string.Empty : Path.GetFullPath(clutPath),
+			SourceFile = string.IsNullOrWhiteSpace(clutPath) ? string.Empty : Path.GetFullPath(clutPath),
 			SourceHash = Convert.ToHexString(packed.ClutHash),
 			StopCount = packed.StopCount,
 			GradientCount = gradients.Length,
