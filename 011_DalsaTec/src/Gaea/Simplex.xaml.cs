@@ -128,12 +128,18 @@ namespace Gaea
 						} 
 						// The passive baker window stays topmost while BakeGraph runs
 						// synchronously, and it is closed right after. If BakeGraph throws, the
-						// window is not closed here.
+						// window is still closed before the exception continues.
 						var PBa = new PassiveBaker();
 						PBa.Topmost = true;
 						PBa.Show();
-						BakeCache.BakeGraph();
-						PBa.Close();
+						try
+						{
+							BakeCache.BakeGraph();
+						}
+						finally
+						{
+							PBa.Close();
+						}
 					}
 
 					SaveProject();
@@ -195,10 +201,14 @@ namespace Gaea
 							foreach( string _currentFile in fileEntries )
 							{
 								// File.Copy without overwrite throws if the target file already
-								// exists, for example when both locations are the same folder. The
+								// exists, so a file is skipped when both locations are the same folder. The
 								// cache path is joined by plain concatenation, so it must end with
 								// a separator.
-								File.Copy( _currentFile, _cachepath + Path.GetFileName( _currentFile ) );
+								var target = _cachepath + Path.GetFileName( _currentFile );
+								if( !string.Equals( Path.GetFullPath( _currentFile ), Path.GetFullPath( target ), StringComparison.OrdinalIgnoreCase ) )
+								{
+									File.Copy( _currentFile, target );
+								}
 							}
 						}
 						
@@ -276,8 +286,8 @@ namespace Gaea
 					// Any running build is stopped before the graph state is read and written.
 					se.ForceImmediateStop(); //stop build!
 					
-					// The wait cursor is reset only at the end of a successful run. If an
-					// exception is thrown, it stays set.
+					// The wait cursor is reset at the end of a successful run, and in the catch
+					// block if an exception is thrown.
 					Mouse.OverrideCursor = Cursors.Wait;
 					
 					Project.Document.Layout = sg.Layout;
@@ -324,7 +334,11 @@ namespace Gaea
 							var fileEntries = Directory.GetFiles( _cachepath );
 							foreach( string _currentFile in fileEntries )
 							{
-								File.Copy( _currentFile, cachepath + Path.GetFileName( _currentFile ) );
+								var target = cachepath + Path.GetFileName( _currentFile );
+								if( !string.Equals( Path.GetFullPath( _currentFile ), Path.GetFullPath( target ), StringComparison.OrdinalIgnoreCase ) )
+								{
+									File.Copy( _currentFile, target, true );
+								}
 							}
 						}
 					}
@@ -348,6 +362,7 @@ namespace Gaea
 				catch (Exception F )
 				{
 					CoreLoggerEx.Error( F, this, forceName, noautoupdate, _cachepath, forUndo, saveFileDialog );
+					Mouse.OverrideCursor = null;
 					throw;
 				}
 			}
