@@ -117,13 +117,14 @@ namespace Gaea.UI.Controls
             var p = Mouse.GetPosition(Nodes);
             // The mouse position is scaled to 0..1 of the node area. Y is flipped because screen
             // coordinates grow downward while curve heights grow upward.
+            reason = "Curve Point Added";
             Points.Add(new CurvePoint((float) (p.X / Nodes.ActualWidth),
                 1f - (float) (p.Y / Nodes.ActualHeight)));
-            reason = "Curve Point Added";
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            Loaded -= MainWindow_Loaded;
             reason = "Curve Loaded";
             // Points are filled before CollectionChanged is hooked, so these initial adds do not
             // each trigger a refresh. A single refresh runs at the end instead.
