@@ -109,13 +109,12 @@ namespace Gaea.UI.Controls
                 // square ViewDistance grid, so the lookup stays correct at any zoom; with
                 // ViewDistance 1024 and a 512-wide image, a cursor at 256 gives row 512. The names
                 // are swapped: "row" is the horizontal index and "col" the vertical one.
-                int row = (int)((e.CursorLeft / imgMap.ActualWidth) * Distance.ViewDistance);
-                int col = (int)((e.CursorTop / imgMap.ActualHeight) * Distance.ViewDistance);
+                int row = Math.Min((int)((e.CursorLeft / imgMap.ActualWidth) * Distance.ViewDistance), Distance.ViewDistance - 1);
+                int col = Math.Min((int)((e.CursorTop / imgMap.ActualHeight) * Distance.ViewDistance), Distance.ViewDistance - 1);
                 var cacheData = Data.ViewCacheData(new WorkerData(GlobalUI.t_layer, Globals.DEFAULTPORT, CacheLevel.View));
                 // The view cache is laid out row by row with ViewDistance cells per line, so the
                 // vertical index times ViewDistance plus the horizontal index picks the cell. A
-                // cursor on the right or bottom edge gives an index equal to ViewDistance, which
-                // runs past the line or the buffer.
+                // cursor on the right or bottom edge is held to the last cell of the line.
                 float z = cacheData[(col * Distance.ViewDistance) + row];
 
                 // Each header and its copy text are assigned together, so the Click handlers built
@@ -161,9 +160,9 @@ namespace Gaea.UI.Controls
                     miSender.Click += MiSave_Click;
                     _miContextMenu.Items.Add(miSender);
 
-                    // RenderViewNodes removes every item after the first, so the Save entry, this
-                    // separator and the Trilinear label are cleared by the first layer render and
-                    // replaced by the view list.
+                    // RenderViewNodes removes every item after the Trilinear label and replaces
+                    // them with the view list, so the Save entry, this separator and the label
+                    // are kept.
                     _miContextMenu.Items.Add(new Separator());
                     MenuItem miTrilinear = new MenuItem { IsEnabled = false, Header = StringsHelper.Get("S_MapViewer_Trilinear") };
                     _miContextMenu.Items.Add(miTrilinear);
@@ -329,7 +328,7 @@ namespace Gaea.UI.Controls
                 this.Dispatcher.BeginInvoke(GlobalUI.Priority, new Action(() =>
                 {
                     // Clear
-                    while (_miContextMenu.Items.Count > 1)
+                    while (_miContextMenu.Items.Count > 4)
                         _miContextMenu.Items.RemoveAt(_miContextMenu.Items.Count - 1);
 
                     // Build
