@@ -60,7 +60,7 @@ namespace Gaea.UI.Controls
             // Target height never drops below 1.65; e.g. an actual height of 2.0 gives max(0.35,
             // 1.65) = 1.65.
             double top = Math.Max(picker.ActualHeight - 1.65, 1.65);
-            if (this.ActualHeight <= top)
+            if (picker.ActualHeight <= top)
             {
                 return;
             }
