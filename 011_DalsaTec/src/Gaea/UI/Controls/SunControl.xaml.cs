@@ -125,8 +125,8 @@ namespace Gaea.UI.Controls
             // it can still be dragged back.
             if (X < -TempOffset) X = -TempOffset;
             if (Y < -TempOffset) Y = -TempOffset;
-            if (X > this.ACanvas.ActualWidth + TempOffset) X = this.ACanvas.ActualWidth + TempOffset;
-            if (Y > this.ACanvas.ActualHeight + TempOffset) Y = this.ACanvas.ActualHeight + TempOffset;
+            if (X > this.ACanvas.ActualWidth - this.Thumb.ActualWidth + TempOffset) X = this.ACanvas.ActualWidth - this.Thumb.ActualWidth + TempOffset;
+            if (Y > this.ACanvas.ActualHeight - this.Thumb.ActualHeight + TempOffset) Y = this.ACanvas.ActualHeight - this.Thumb.ActualHeight + TempOffset;
 
             Canvas.SetLeft(this.Thumb, X);
             Canvas.SetTop(this.Thumb, Y);
@@ -161,10 +161,9 @@ namespace Gaea.UI.Controls
             double offset = 0.01;
             double maxDistance = 0.45f;
             var p = myCenter - thumbCenter;
-            // Distance is in pixels times 100, so elevation reaches the 0.01 * 90 = 0.9 degree
-            // floor about 0.5 px from the centre; e.g. at 0.2 px, 0.45 - 20 * 0.009 = 0.27, giving
-            // 24.3 degrees.
-            var distance = p.Length * 100.0;
+            // Distance is a percentage of the canvas width, so elevation reaches the 0.01 * 90 = 0.9
+            // degree floor at the canvas edge (50%).
+            var distance = p.Length / (myCenter.X * 2.0) * 100.0;
             return System.Math.Max(offset, maxDistance - distance * (2.0 * maxDistance / 100.0)) * 90.0;
         }
         private static Vector2 GetCartesian(double a, double d)
