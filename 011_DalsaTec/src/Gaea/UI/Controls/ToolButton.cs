@@ -65,9 +65,9 @@ namespace Gaea.UI.Controls
             {
                 BuildContextMenu();
 
-                // Requires at least two strokes: the label comes from the second entry while Tag
-                // takes the first, so with fewer than two this throws ArgumentOutOfRangeException.
-                var newitem = tools[1];
+                // Requires at least one stroke: the label and Tag both come from the first entry,
+                // so with an empty list this throws ArgumentOutOfRangeException.
+                var newitem = tools[0];
                 var header = ToolManager.GetInstance().JTC(newitem);
                 text = header;
                 ToolTip = header;
