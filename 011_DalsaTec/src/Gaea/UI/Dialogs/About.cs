@@ -21,11 +21,12 @@ public static class About
             // throws IndexOutOfRangeException here.
             version = channel + "[version-separator]" + build.Split(sp)[1].Replace("[build-suffix]", "");
         }
-        var taskDialog = new TaskDialog
+        using var aboutIcon = new System.Drawing.Icon("[about-icon-path]");
+        using var taskDialog = new TaskDialog
         {
             WindowTitle = "[about-title]" + AppInfo.Version?.ToString(),
             Content = version + "[about-content]",
-            CustomMainIcon = new System.Drawing.Icon("[about-icon-path]"),
+            CustomMainIcon = aboutIcon,
             MainIcon = TaskDialogIcon.Custom,
             Footer = "[about-footer]",
             ExpandedInformation = "[about-details]",
