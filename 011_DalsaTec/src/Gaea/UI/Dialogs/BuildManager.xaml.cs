@@ -556,8 +556,8 @@ public partial class BuildManager
         }
 
         SaveSettings();
-        // The build stops here when no Output node is inactive.
-        if (Globals.Resolve<Terrain>().Layers.All(x => x.IsActive || x.Type != NodeType.Output))
+        // The build stops here when no Output node is active.
+        if (Globals.Resolve<Terrain>().Layers.All(x => !x.IsActive || x.Type != NodeType.Output))
         {
             MboxService.Show(this, "Build Utility Cannot be used.", "The output is identity.", MessageBoxButton.OK, TaskDialogIcon.Information, "", TaskDialogIcon.Custom);
             return;
