@@ -83,7 +83,7 @@ namespace Gaea.UI.Dialogs
 
                     case SharedStrings.WIREHIDE:
                         wpfConsole.ShowWires(false);
-                        throw new Exception("Invalid console command.");
+                        break;
 
                     case SharedStrings.COPY:
                         // Copies the whole output text, including the welcome line.
