@@ -80,16 +80,22 @@ namespace Gaea.UI.Dialogs
                     // The wait cursor is set for the whole application while the preset is
                     // written.
                     Mouse.OverrideCursor = Cursors.Wait;
-                    preset.PresetName = TxbName.Text;
-                    // The file path is derived from the name, so two presets with the same name
-                    // map to the same path.
-                    presetFile = TxbName.Text.ToPresetPath();
-                    preset.Description = TxbDescription.Text;
-                    preset.Write(presetFile);
-                    // Setting DialogResult is only valid when the window was opened with
-                    // ShowDialog.
-                    DialogResult = true;
-                    Mouse.OverrideCursor = null;
+                    try
+                    {
+                        preset.PresetName = TxbName.Text;
+                        // The file path is derived from the name, so two presets with the same name
+                        // map to the same path.
+                        presetFile = TxbName.Text.ToPresetPath();
+                        preset.Description = TxbDescription.Text;
+                        preset.Write(presetFile);
+                        // Setting DialogResult is only valid when the window was opened with
+                        // ShowDialog.
+                        DialogResult = true;
+                    }
+                    finally
+                    {
+                        Mouse.OverrideCursor = null;
+                    }
                     Close();
                 }
                 else
