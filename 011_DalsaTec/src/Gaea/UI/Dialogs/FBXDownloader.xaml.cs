@@ -22,18 +22,27 @@ namespace Gaea.UI.Dialogs
     private void FBXDownloader_Loaded(object xsender, RoutedEventArgs e)
     {
       WebClient wcDownload = new WebClient();
-      string tempFile = Path.GetTempFileName().Replace(".tmp", ".exe");
+      string tempBase = Path.GetTempFileName();
+      string tempFile = tempBase.Replace(".tmp", ".exe");
       wcDownload.DownloadProgressChanged += (s, sp) => {
         ProgressBar.Maximum = (int)sp.TotalBytesToReceive;
         ProgressBar.Value = (int)sp.BytesReceived;
       };
       wcDownload.DownloadFileCompleted += (s, sp) => {
+        wcDownload.Dispose();
+        File.Delete(tempBase);
+        if (sp.Error != null || sp.Cancelled) {
+          File.Delete(tempFile);
+          Close();
+          return;
+        }
         var apppath = Paths.CommonData + @"\FBX2glTF.exe";
         var processInfo = new ProcessStartInfo(tempFile, "/S /D=" + apppath) {
           Verb = "runas"
         };
         Process p = Process.Start(processInfo);
         p.WaitForExit();
+        File.Delete(tempFile);
         MboxService.Show(this, Strings.txtNodeExportSuccess, string.Empty, MessageBoxButton.OK, TaskDialogIcon.Information, "", TaskDialogIcon.Custom);
         Close();
       };
