@@ -47,7 +47,7 @@ namespace Gaea.UI.Dialogs
                 pngEncoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(radBitmap.Bitmap));
                 pngEncoder.Save(stream);
                 stream.Position = 0;
-                bytes = stream.GetBuffer();
+                bytes = stream.ToArray();
             }
             return bytes;
         }
