@@ -44,9 +44,8 @@ namespace Gaea.UI.Dialogs
 
         private void BtnRename_Click(object sender, RoutedEventArgs e)
         {
-            // Confirming always clears the global always-replace preference before closing with a
-            // true result.
-            GlobalUI.Preferences.AlwaysReplaceExistingNodes = false;
+            // Confirming closes with a true result and leaves the global always-replace
+            // preference as the user set it.
             DialogResult = true;
         }
     }
