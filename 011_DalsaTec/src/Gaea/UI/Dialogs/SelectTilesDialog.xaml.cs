@@ -463,14 +463,13 @@ namespace Gaea.UI.Dialogs
                 text = Clipboard.GetText();
                 if (!string.IsNullOrEmpty(text))
                 {
-                    // This check needs at least one "X<n>Y<n>" followed by a space. A single tile
-                    // name with no trailing space, such as "X1Y2", is rejected even though it is
-                    // valid.
-                    if (Regex.IsMatch(text, "(X[0-9]+Y[0-9]+ )"))
+                    // This check needs at least one "X<n>Y<n>". A single tile name with no
+                    // trailing space, such as "X1Y2", is accepted.
+                    if (Regex.IsMatch(text, "(X[0-9]+Y[0-9]+)"))
                     {
                         // Spaces become underscores so that Trim and Split can work on one
                         // separator. Runs of spaces produce empty entries, and those fail the
-                        // two-number test below.
+                        // X..Y.. test below.
                         text = text.Replace(" ", "_");
                         tileNames = text.Trim('_').Split('_');
 
@@ -482,18 +481,20 @@ namespace Gaea.UI.Dialogs
                             for (index = 0; index < tileNamesArray.Length; index++)
                             {
                                 tileNameInArray = tileNamesArray[index];
-                                // An entry needs exactly two runs of digits to count as a tile
-                                // name, and anything else is skipped. The entry is not checked
-                                // again against the full X..Y.. pattern.
-                                if (Regex.Matches(tileNameInArray, "[0-9]+").Count == 2)
+                                // An entry must match the full X..Y.. pattern to count as a tile
+                                // name, and anything else is skipped.
+                                if (Regex.IsMatch(tileNameInArray, "^X[0-9]+Y[0-9]+$"))
                                 {
                                     splitTileName = tileNameInArray.TrimStart('X').Split('Y');
                                     // Only upper bounds are checked. For example, with 4 tiles per
-                                    // side, "X3Y0" is kept and "X4Y0" is dropped. A paste can also
-                                    // add the same name twice.
+                                    // side, "X3Y0" is kept and "X4Y0" is dropped. A name is added
+                                    // only once.
                                     if (Convert.ToInt32(splitTileName[0]) < App.CurrentSession.Resolution.TilesPerSide && Convert.ToInt32(splitTileName[1]) < App.CurrentSession.Resolution.TilesPerSide)
                                     {
-                                        tempTileNames.Add(tileNameInArray ?? "");
+                                        if (!tempTileNames.Contains(tileNameInArray))
+                                        {
+                                            tempTileNames.Add(tileNameInArray ?? "");
+                                        }
                                     }
                                 }
                             }
