@@ -379,9 +379,14 @@ internal sealed class Spline1DCanvas : Canvas
             return;
         }
 
+        var wasSelected = ReferenceEquals(SelectedPoint, point);
         BeginEdit();
         _points.Remove(point);
         RefreshFromModel();
+        if (wasSelected)
+        {
+            SelectThumb(null, true);
+        }
         RaisePointsChanged();
         EndEdit();
     }
@@ -568,9 +573,14 @@ internal sealed class Spline1DCanvas : Canvas
                 // Same rule as right-click delete: end points and the last two points stay.
                 if (!IsTerminal(point) && _points.Count > 2)
                 {
+                    var wasSelected = ReferenceEquals(SelectedPoint, point);
                     BeginEdit();
                     _points.Remove(point);
                     RefreshFromModel();
+                    if (wasSelected)
+                    {
+                        SelectThumb(null, true);
+                    }
                     RaisePointsChanged();
                     EndEdit();
                     e.Handled = true;
@@ -692,9 +702,9 @@ internal sealed class Spline1DCanvas : Canvas
 
     private static bool IsTerminal(CurveEditorPoint point)
     {
-        // Any point within 0.001 of either edge counts as an end point. That holds for new points
-        // too, since ConstrainNewPointX keeps them more than that far inside.
-        return point.X <= MinimumSpacing || point.X >= 1f - MinimumSpacing;
+        // Any point closer than 0.001 to either edge counts as an end point. New points do not,
+        // since ConstrainNewPointX keeps them more than that far inside.
+        return point.X < MinimumSpacing || point.X > 1f - MinimumSpacing;
     }
 
     private void RaisePointsChanged()
