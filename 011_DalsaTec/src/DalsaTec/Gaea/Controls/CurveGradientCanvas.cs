@@ -287,10 +287,13 @@ internal sealed class CurveGradientCanvas : Canvas
         if (IsTerminal(point) || _points.Count <= 2)
             return;
 
+        var wasSelected = ReferenceEquals(SelectedPoint, point);
         BeginEdit();
         _points.Remove(point);
 
         RefreshFromModel();
+        if (wasSelected)
+            SelectThumb(null, true);
         PointsChanged?.Invoke(this, EventArgs.Empty);
         EndEdit();
     }
@@ -358,9 +361,12 @@ internal sealed class CurveGradientCanvas : Canvas
                 if (IsTerminal(point) || _points.Count <= 2)
                     break;
 
+                var wasSelected = ReferenceEquals(SelectedPoint, point);
                 BeginEdit();
                 _points.Remove(point);
                 RefreshFromModel();
+                if (wasSelected)
+                    SelectThumb(null, true);
                 PointsChanged?.Invoke(this, EventArgs.Empty);
                 EndEdit();
                 e.Handled = true;
@@ -568,9 +574,9 @@ internal sealed class CurveGradientCanvas : Canvas
 
     private static bool IsTerminal(CurveEditorPoint point)
     {
-        // Terminal points are the ones within MinimumSpacing of either end; they cannot be moved
+        // Terminal points are the ones closer than MinimumSpacing to either end; they cannot be moved
         // in X or deleted, which keeps the curve defined across the full 0 to 1 range.
-        return point.X <= MinimumSpacing || point.X >= 1f - MinimumSpacing;
+        return point.X < MinimumSpacing || point.X > 1f - MinimumSpacing;
     }
 
     private static byte ToByte(float value)
