@@ -58,9 +58,9 @@ internal class TextEditor : Button, IEditorControl
 	{
 		if (Target is Node n)
 		{
-			// The default comes from the node's metadata instance and must convert to Int32; it is
-			// written back to Target as a boxed int.
-			Content = Convert.ToInt32(Property.GetValue(n.Metadata.Instance));
+			// The default comes from the node's metadata instance and is written back to Target as
+			// text.
+			Content = Property.GetValue(n.Metadata.Instance)?.ToString();
 			Property.SetValue(Target, Content);
 		}
 	}
