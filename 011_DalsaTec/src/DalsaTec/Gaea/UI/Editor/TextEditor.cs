@@ -58,6 +58,7 @@ internal class TextEditor : Button, IEditorControl
 
     public override void OnApplyTemplate()
     {
+        editablePopup.EditSuccess -= EditablePopup_EditSuccess;
         editablePopup.EditSuccess += EditablePopup_EditSuccess;
         // Header is the property name in title case, so Property must be set before the template
         // is applied.
