@@ -131,7 +131,8 @@ public partial class ToolboxMenu : ToolboxBase
     private void ToolboxMenu_Loaded(object sender, RoutedEventArgs e)
     {
         // Loaded can fire again whenever the control is re-parented; the saved mode and the menu
-        // are only loaded once.
+        // are loaded on the first load and again after each unload, so options changed while
+        // unloaded are applied.
         if (_isInitialized)
         {
             return;
@@ -332,6 +333,7 @@ public partial class ToolboxMenu : ToolboxBase
     private void Toolbox_Unloaded(object sender, RoutedEventArgs e)
     {
         SharedOptionsChanged -= Toolbox_SharedOptionsChanged;
+        _isInitialized = false;
     }
 
     private void Toolbox_SharedOptionsChanged(object sender, EventArgs e)
