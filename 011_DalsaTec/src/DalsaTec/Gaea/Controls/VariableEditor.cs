@@ -36,12 +36,12 @@ namespace DalsaTec.Gaea.Controls
             editablePopup.EditSuccess += EditablePopup_EditSuccess;
 
             // A numeric content at template time becomes a variable keyed by node id and property
-            // name, such as "12_Height", and shows its value in invariant culture.
+            // name, such as "12_Height", and shows its value in the current culture it was parsed in.
             if (float.TryParse(Content.ToString(), out var result))
             {
                 // Target must be a Node and Property must be set before the template is applied,
                 // or this cast and lookup fail.
-                Content = "" + O.Doc.CreateVariable($"{((Node)Target).Id}_{Property.Name}", result).ToString(CultureInfo.InvariantCulture);
+                Content = "" + O.Doc.CreateVariable($"{((Node)Target).Id}_{Property.Name}", result).ToString(CultureInfo.CurrentCulture);
             }
         }
 
