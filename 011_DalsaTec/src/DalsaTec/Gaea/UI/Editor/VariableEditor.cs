@@ -56,8 +56,9 @@ namespace DalsaTec.Gaea.UI.Editor
         {
             base.OnApplyTemplate();
 
-            // This subscribes each time a template is applied. Re-templating adds more handlers
-            // for the same pop-up.
+            // This runs each time a template is applied, so any earlier subscription is removed
+            // first and one edit fires the handler once.
+            editablePopup.EditSuccess -= EditablePopup_EditSuccess;
             editablePopup.EditSuccess += EditablePopup_EditSuccess;
 
             // Numeric content is rounded using precision settings keyed by "NodeId.PropertyName".
