@@ -42,6 +42,7 @@ public class VariableEditorBase : StackPanel
         VarSource ??= V.Variables;
         ExpanderStyle = (Style)FindResource("Expander-Variable");
         Children.Clear();
+        currentPanel = null;
 
         // The timer starts disarmed. Each edit re-arms it for 100 ms, so only the last change in a
         // burst raises the event. Regenerating replaces the timer without disposing the old one.
@@ -196,8 +197,10 @@ public class VariableEditorBase : StackPanel
         // wrapping through colours 1 to 8.
         int controlColor = j % 8;
         string brushString = GetBrushString(colorFlip, controlColor);
-        // GetControl returns null for unhandled types, and the Margin assignment would then throw.
+        // GetControl returns null for unhandled types, which get no control.
         var control = GetControl(v, WPF.GetSolidColorBrush(brushString));
+        if (control == null)
+            return;
 
         // Colour pickers and unbound-input editors get a 24-unit left indent. Other controls use a
         // uniform 4.
@@ -410,7 +413,7 @@ public class VariableEditorBase : StackPanel
         SliderX s = sender as SliderX;
         // The slider's value is narrowed to the variable's stored type, int or float, so later
         // Convert calls see the same type.
-        v.Value = s.ContentType == SliderType.Int ? (int)s.Value : (float)s.Value;
+        v.Value = s.ContentType == SliderType.Int ? (object)(int)s.Value : (float)s.Value;
         UpdateEventFired(v);
     }
 
