@@ -41,6 +41,7 @@ public partial class TerminalControl : UserControl
     /// the rest are still waiting.
     /// </summary>
     private readonly StringBuilder _pendingAnimationText = new();
+    private readonly List<AnimatedStatusLine> _activeStatusLines = [];
     /// <summary>
     /// Current Tab candidates. An empty list means the next Tab rebuilds it from the text at the
     /// caret.
@@ -969,6 +970,7 @@ public partial class TerminalControl : UserControl
 
             _startIndex = _owner.LogBox.Text.Length;
             UpdateFrame();
+            _owner._activeStatusLines.Add(this);
             _timer.Start();
         }
 
@@ -985,6 +987,7 @@ public partial class TerminalControl : UserControl
 
             _stopped = true;
             _timer.Stop();
+            _owner._activeStatusLines.Remove(this);
             ReplaceCurrentLine(string.Empty);
         }
 
@@ -1038,6 +1041,15 @@ public partial class TerminalControl : UserControl
             var prefix = currentText[.._startIndex];
             var suffix = currentText[(_startIndex + _currentText.Length)..];
             _owner.LogBox.Text = prefix + newText + suffix;
+            // Spinners further down the log shift with this one's change in length.
+            foreach (var other in _owner._activeStatusLines)
+            {
+                if (other != this && other._startIndex > _startIndex)
+                {
+                    other._startIndex += newText.Length - _currentText.Length;
+                }
+            }
+
             _currentText = newText;
             _owner.LogBox.CaretIndex = _owner.LogBox.Text.Length;
             _owner.LogBox.ScrollToEnd();
