@@ -88,6 +88,7 @@ public partial class TerminalControl : UserControl
     private int pendingOutputIndex;
     private Func<IEnumerable<string>>? additionalAutocompleteSource;
     private string[]? autocompleteCache;
+    private readonly List<AnimatedStatusLine> activeStatusLines = [];
 
     public TerminalControl()
     {
@@ -894,6 +895,7 @@ public partial class TerminalControl : UserControl
             // adds later.
             startIndex = owner.LogBox.Text.Length;
             Render();
+            owner.activeStatusLines.Add(this);
             timer.Start();
         }
 
@@ -906,6 +908,7 @@ public partial class TerminalControl : UserControl
 
             finished = true;
             timer.Stop();
+            owner.activeStatusLines.Remove(this);
             Replace(string.Empty);
         }
 
@@ -948,6 +951,15 @@ public partial class TerminalControl : UserControl
             // the spinner stays below it, and Finish removes the spinner line by replacing it with
             // an empty string.
             owner.LogBox.Text = current[..startIndex] + text + current[(startIndex + currentText.Length)..];
+            // Spinners further down the log shift with this one's change in length.
+            foreach (var other in owner.activeStatusLines)
+            {
+                if (other != this && other.startIndex > startIndex)
+                {
+                    other.startIndex += text.Length - currentText.Length;
+                }
+            }
+
             currentText = text;
             owner.LogBox.CaretIndex = owner.LogBox.Text.Length;
             owner.LogBox.ScrollToEnd();
