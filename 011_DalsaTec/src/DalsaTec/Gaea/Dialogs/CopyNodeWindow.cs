@@ -170,8 +170,8 @@ public partial class CopyNodeWindow
 				if (prop == null) continue;
 
 				// Defaults are matched by their ToString text, so values that format the same
-				// count as equal; a null on either side throws.
-				if (prop.GetValue(Node.Metadata.Instance).ToString() == v.ToString())
+				// count as equal; two nulls also count as equal.
+				if (prop.GetValue(Node.Metadata.Instance)?.ToString() == v?.ToString())
 				{
 					continue;
 				}
