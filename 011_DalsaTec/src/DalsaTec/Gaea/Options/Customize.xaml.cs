@@ -42,8 +42,8 @@ public partial class CustomizeTab : UserControl, IOptionsTab
 
 		// Shortcode overrides
 		shortcuts.TryGetOverrides(out var overrides, out var validationError);
-		// When the editor reports a validation error, nothing is saved and the earlier overrides
-		// stay in force, while the interface options above are still written.
+		// When the editor reports a validation error, nothing is saved and the error is shown; the
+		// earlier overrides stay in force, while the interface options above are still written.
 		if (validationError == null)
 		{
 			NodeShortcodeManager.Save(overrides);
@@ -54,6 +54,10 @@ public partial class CustomizeTab : UserControl, IOptionsTab
 			{
 				manager.RebuildIndex(); 
 			}
+		}
+		else
+		{
+			MboxService.MBox(this, validationError, "Gaea");
 		}
 	}
 	public void ResetDefaults()
