@@ -256,11 +256,10 @@ public partial class ComputeTab : UserControl, IOptionsTab
 
     private void BtnEnforce_OnClick(object sender, RoutedEventArgs e)
     {
-        var p = Process.Start("Gaea.Nv.exe");
+        using var p = Process.Start("Gaea.Nv.exe");
         // Waits at most five seconds for the settings tool before reading its exit code; exit code
-        // 0 counts as success.
-        p.WaitForExit(5000);
-        if (p.ExitCode == 0)
+        // 0 counts as success, and a tool still running then counts as a failure.
+        if (p.WaitForExit(5000) && p.ExitCode == 0)
         {
             MboxService.MBox(this, Messages.Compute_OptimalSettingsCreated_Msg, Messages.Compute_OptimalSettingsCreated_Title);
         }
