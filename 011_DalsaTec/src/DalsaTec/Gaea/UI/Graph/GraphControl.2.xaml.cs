@@ -220,8 +220,7 @@ public sealed partial class GraphControl : Control
         while (num < outputsInOrder.Length)
         {
             Port port = outputsInOrder[num];
-            ConnectionElement connectionElement = System.Linq.Enumerable.FirstOrDefault(Connections, (ConnectionElement x) => x.Connection.OutputPort == port);
-            if (connectionElement != null)
+            foreach (ConnectionElement connectionElement in System.Linq.Enumerable.Where(Connections, (ConnectionElement x) => x.Connection.OutputPort == port))
             {
                 connectionElement.Thickness = 4.0;
                 // The downstream node is found through Source; if it has no element there,
@@ -249,8 +248,7 @@ public sealed partial class GraphControl : Control
         while (num < outputsInOrder.Length)
         {
             Port port = outputsInOrder[num];
-            ConnectionElement connectionElement = System.Linq.Enumerable.FirstOrDefault(Connections, (ConnectionElement x) => x.Connection.OutputPort == port);
-            if (connectionElement != null)
+            foreach (ConnectionElement connectionElement in System.Linq.Enumerable.Where(Connections, (ConnectionElement x) => x.Connection.OutputPort == port))
             {
                 NodeElement nodeElement2 = GetNodeElement(connectionElement.Connection.InputPort.Node.NodeID);
                 nodeElement2.IsSelected = true;
@@ -266,13 +264,19 @@ public sealed partial class GraphControl : Control
 
     public void SelectAncestors(Node node)
     {
+        NodeElement self = GetNodeElement(node.NodeID);
+        self.IsSelected = true;
+        if (!SelectedItems.Contains(self))
+        {
+            SelectedItems.Add(self);
+        }
         Port[] inputsInOrder = node.GetInputsInOrder();
         int num = 0;
         while (num < inputsInOrder.Length)
         {
             Port port = inputsInOrder[num];
-            // The node itself is selected once for each input port, including ports with no
-            // connection; a node with no inputs is not selected here at all.
+            // The node itself is selected before the loop, so a node with no inputs is also
+            // selected.
             NodeElement nodeElement = GetNodeElement(node.NodeID);
             nodeElement.IsSelected = true;
             if (!SelectedItems.Contains(nodeElement))
