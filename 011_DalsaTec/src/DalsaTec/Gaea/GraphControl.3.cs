@@ -505,7 +505,7 @@ namespace DalsaTec.Gaea
                     var validfiles = files.Where(File.Exists);
                     foreach (var dragFile in validfiles)
                     {
-                        string ext = System.IO.Path.GetExtension(dragFile);
+                        string ext = System.IO.Path.GetExtension(dragFile).ToLowerInvariant();
 
                         if (Shell.SupportedFileFormats.Contains(ext))
                         {
