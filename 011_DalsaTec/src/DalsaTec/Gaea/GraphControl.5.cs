@@ -765,8 +765,10 @@ namespace DalsaTec.Gaea
 					catch (Exception e)
 					{
 						Logging.RaiseNotifyUser(e.Message);
-						// Returning here skips the O.EnableEvents call at the end, so events stay
-						// disabled after a failed macro add.
+						// Events are turned back on and the references cleared before returning,
+						// as at the end of the method.
+						this.ClearConnectionReferences();
+						O.EnableEvents();
 						return;
 					}
 				}
