@@ -67,9 +67,10 @@ public sealed partial class GraphControl : Control
 
     public void ZoomAtPosition(double zoom, Point location)
     {
-        // A step that would fall below MinViewportZoom is ignored entirely rather than clamped,
-        // leaving both zoom and location unchanged.
+        // A step that would fall below MinViewportZoom or rise above MaxViewportZoom is ignored
+        // entirely rather than clamped, leaving both zoom and location unchanged.
         if (ViewportZoom * zoom < MinViewportZoom) return;
+        if (ViewportZoom * zoom > MaxViewportZoom) return;
 
         var oldZoom = ViewportZoom;
         ViewportZoom *= zoom;
