@@ -437,8 +437,7 @@ public class GroupElement : Element
         }
 
         // A right thumb changes only the width. If the group's left edge lies to the left of the
-        // leftmost child, the width and Bounds.X grow by that gap, so the right edge still covers
-        // the contents.
+        // leftmost child, Bounds.X grows by that gap, so the right edge still covers the contents.
         var hAlignment = thumb.HorizontalAlignment;
 
         if (hAlignment != HorizontalAlignment.Left)
@@ -451,7 +450,6 @@ public class GroupElement : Element
                 if (currentLeft < left)
                 {
                     var c = left - currentLeft;
-                    groupElement.Width += c;
                     Bounds.X += c;
                 }
             }
