@@ -164,8 +164,9 @@ public sealed partial class GraphControl
         {
             InterjectConnection = connection;
         }
-        // If the selection is not a connection, the InterjectConnection set earlier is reused; it
-        // must be non-null here or StartPoint throws.
+        // If the selection is not a connection, the InterjectConnection set earlier is reused;
+        // when there is none, nothing happens.
+        if (InterjectConnection == null) return;
         IsInterjectMode = true;
 
         double midX, midY;
