@@ -179,6 +179,7 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
                     values[index++] = i;
                 }
 
+                SelectionIndex = Array.IndexOf(values, Value);
                 ((ListBox)OptionsList).SelectedIndex = SelectionIndex;
                 // Detaching before attaching keeps one handler even when the template is applied
                 // more than once.
@@ -194,7 +195,7 @@ namespace DalsaTec.Gaea.UI.Editor.Controls
         private void OptionsX_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             (((ListBox)OptionsList).SelectedItem as ListBoxItem).Content = values[((ListBox)OptionsList).SelectedIndex].ToString();
-            Property.SetValue(Node, values[((ListBox)OptionsList).SelectedIndex]);
+            Property.SetValue((AdditionalObject != null) ? (object)AdditionalObject : Node, values[((ListBox)OptionsList).SelectedIndex]);
 
             RaiseChanged();
         }
