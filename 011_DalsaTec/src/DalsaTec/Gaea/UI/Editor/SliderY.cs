@@ -646,16 +646,16 @@ public class SliderY : Control, IEditorControl
     }
 
     /// <summary>
-    /// For an int property, slider values are rounded to whole numbers before they are stored.
+    /// For an Int2 property, slider values are rounded to whole numbers before they are stored.
     /// </summary>
     private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
     {
         if (Property is not null)
         {
-            var x = Property.PropertyType == typeof(int)
+            var x = Property.PropertyType == typeof(Int2)
                 ? Math.Round(_sliderA.Value)
                 : (float)_sliderA.Value;
-            var y = Property.PropertyType == typeof(int)
+            var y = Property.PropertyType == typeof(Int2)
                 ? Math.Round(_sliderB.Value)
                 : (float)_sliderB.Value;
             SetValue((float)x, (float)y);
