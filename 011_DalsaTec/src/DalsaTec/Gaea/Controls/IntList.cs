@@ -89,8 +89,8 @@ namespace DalsaTec.Gaea.Controls
                     vi++;
                 }
 
-                // SelectionIndex is never updated from Value here, so the list starts at index 0,
-                // which is min, whatever the stored value is.
+                // The list starts at the stored value's position.
+                SelectionIndex = System.Array.IndexOf(values, Value);
                 OptionsList.SelectedIndex = SelectionIndex;
 
                 // start handling selection changes
