@@ -533,10 +533,9 @@ public class SliderY : Control, IEditorControl {
 
     private void Slider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) {
         if (Property != null) {
-            // This compares against int rather than Int2, so the rounding applies only to
-            // properties typed as int.
-            double xProp = Property.PropertyType == typeof(int) ? Math.Round(_sliderA.Value) : (float)_sliderA.Value;
-            double yProp = Property.PropertyType == typeof(int) ? Math.Round(_sliderB.Value) : (float)_sliderB.Value;
+            // Int2 properties are rounded to whole numbers.
+            double xProp = Property.PropertyType == typeof(Int2) ? Math.Round(_sliderA.Value) : (float)_sliderA.Value;
+            double yProp = Property.PropertyType == typeof(Int2) ? Math.Round(_sliderB.Value) : (float)_sliderB.Value;
             SetValue((float)xProp, (float)yProp);
         } else {
             SetValue((float)_sliderA.Value, (float)_sliderB.Value);
