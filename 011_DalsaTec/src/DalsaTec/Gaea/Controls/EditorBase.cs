@@ -625,23 +625,27 @@ public partial class EditorBase : DockPanel, IDropTarget
                 }
                 // Has to be done on the main thread as we're messing with XAML stuff here.
                 // Delete button on top right, and a move button in the middle, for drag and drop.
-                editor.Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
+                bool retried = false;
+                Action attach = null;
+                attach = () =>
                 {
                     AdornerLayer layer = AdornerLayer.GetAdornerLayer(border);
                     if (layer == null)
                     {
-                        // Apparently this can happen, so this is just a failsafe attempt
-                        // on the off chance it does.
-                        Thread.Sleep(debounceInterval);
-                        layer = AdornerLayer.GetAdornerLayer(border);
-                        if (layer == null)
-                            return;
+                        // Apparently this can happen, so retry once after layout has run.
+                        if (!retried)
+                        {
+                            retried = true;
+                            editor.Dispatcher.BeginInvoke(DispatcherPriority.Loaded, attach);
+                        }
+                        return;
                     }
                     ModifierAdorners cad = new(border);
                     cad.CloseButtonClick += editor.Adorner_CloseButtonClick;
                     layer.Add(cad);
                     layer.Add(new DragButtonAdorner(border));
-                });
+                };
+                editor.Dispatcher.BeginInvoke(DispatcherPriority.Render, attach);
             }
         }
     }
