@@ -97,6 +97,11 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         new Color("#f783ac"),
     ];
 
+    /// <summary>
+    /// This panel's copy of <see cref="brushes"/>, shuffled by the node id.
+    /// </summary>
+    private readonly Color[] palette = (Color[])brushes.Clone();
+
     protected override void OnInitialized(EventArgs e)
     {
         base.OnInitialized(e);
@@ -114,13 +119,25 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
             }
         }
 
-        brushes.Shuffle(Node.Id);
+        palette.Shuffle(Node.Id);
 
         RegenerateEditors();
 
         // Subscribed to both build events so previews refresh whichever one fires for this node.
         BuildContext.BuildFinishedNode += Build_TreeNodeBuildFinished;
         BuildContext.BuildFinishedCancelled += Build_TreeNodeBuildFinished;
+        Loaded += (_, _) =>
+        {
+            BuildContext.BuildFinishedNode -= Build_TreeNodeBuildFinished;
+            BuildContext.BuildFinishedCancelled -= Build_TreeNodeBuildFinished;
+            BuildContext.BuildFinishedNode += Build_TreeNodeBuildFinished;
+            BuildContext.BuildFinishedCancelled += Build_TreeNodeBuildFinished;
+        };
+        Unloaded += (_, _) =>
+        {
+            BuildContext.BuildFinishedNode -= Build_TreeNodeBuildFinished;
+            BuildContext.BuildFinishedCancelled -= Build_TreeNodeBuildFinished;
+        };
 
         Children.Add(list);
         Children.Add(editorPanel);
@@ -159,7 +176,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                 var (name, layer) = blendLayers.FirstOrDefault(x => x.Value == blendLayer);
                 // A black color means unset, so the color comes from the palette by the layer's
                 // own Index.
-                var brush = (layer.Color.IsBlack() ? WPF.ToWPFColor(brushes[layer.Index], 1) : WPF.ToWPFColor(layer.Color, 1)).ToSolidColorBrush();
+                var brush = (layer.Color.IsBlack() ? WPF.ToWPFColor(palette[layer.Index], 1) : WPF.ToWPFColor(layer.Color, 1)).ToSolidColorBrush();
                 var port = Node.GetPort(name);
                 var wsrc = port.GetMap()?.ToWriteableBitmap(64);
 
@@ -240,16 +257,16 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
             var map = port.GetMap();
 
 
-            // Here a black color falls back to the palette slot for the layer count, so with 3
-            // layers and 15 colors every black layer gets brushes[3].
-            var imgColor = layer.Color.IsBlack() ? brushes[sortedLayers.Count % brushes.Length] : layer.Color;
+            // Here a black color falls back to the palette slot for the layer's position in the
+            // list, so black layers get different colors.
+            var imgColor = layer.Color.IsBlack() ? palette[sortedLayers.Keys.ToList().IndexOf(name) % palette.Length] : layer.Color;
 
             if (map == null)
             {
-                // Placeholder map filled with the layer color so the row still has a preview
+                // Placeholder map filled with the shown color so the row still has a preview
                 // before the port is built.
                 map = new Map(64, 3);
-                var layerColor = layer.Color;
+                var layerColor = imgColor;
                 map.Clear(new float[] { layerColor.R, layerColor.G, layerColor.B });
             }
 
