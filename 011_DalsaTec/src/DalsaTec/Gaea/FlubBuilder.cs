@@ -42,8 +42,8 @@ namespace DalsaTec.Gaea
                 {
                     continue;
                 }
-                // List, sub-tool, resolution and curve pickers are written as enums too, so their
-                // property type must be an enum or Enum.GetNames throws.
+                // List, sub-tool, resolution and curve pickers are written as enums too; a non-enum
+                // property type gets no enum values.
                 if (p.PropertyType.IsEnum || parameterAttribute.ParameterType == Parameters.List || parameterAttribute.ParameterType == Parameters.SubTool || parameterAttribute.ParameterType == Parameters.ResolutionPicker || parameterAttribute.ParameterType == Parameters.CurvePicker)
                 {
                     Flub item = new Flub
@@ -51,7 +51,7 @@ namespace DalsaTec.Gaea
                         Name = displayName,
                         Description = NormalizeDesc(f?.Description),
                         Type = "Enum",
-                        Flubs = Enum.GetNames(p.PropertyType).Select(delegate (string name)
+                        Flubs = (p.PropertyType.IsEnum ? Enum.GetNames(p.PropertyType) : Array.Empty<string>()).Select(delegate (string name)
                         {
                             string text = NormalizeDesc(f?.Flubs?.FirstOrDefault((Flub x) => string.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase))?.Description);
                             // An enum value never has an empty description; "<desc>" marks it as
