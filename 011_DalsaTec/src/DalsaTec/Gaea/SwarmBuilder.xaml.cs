@@ -175,7 +175,7 @@ public partial class SwarmBuilder : Window
             if (result.Success)
             {
                 CurrentProgressBar.Value = 100;
-                OverallProgressBar.Value = 100;
+                OverallProgressBar.Value = OverallProgressBar.Maximum;
             }
             Mouse.OverrideCursor = null;
         }
