@@ -489,6 +489,7 @@ namespace DalsaTec.Gaea
             // before handlers run.
             this.Loaded += BuildSettingsWindow_Loaded;
             this.Closing += BuildSettingsWindow_Closing;
+            this.Closed += (s, args) => O.Shell.RegionSelectionChanged -= Shell_RegionSelectionChanged;
         }
 
         private void BuildSettingsWindow_Loaded(object sender, RoutedEventArgs e)
