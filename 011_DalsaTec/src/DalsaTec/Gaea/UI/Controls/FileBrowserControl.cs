@@ -51,13 +51,13 @@ public class FileBrowserControl : Control
     }
 
     /// <summary>
-    /// Mode is not set here, so it stays at the registered default of FileBrowser, and Filter stays
-    /// null.
+    /// Mode is not set here, so it stays at the registered default of FileBrowser.
     /// </summary>
     public FileBrowserControl(string selectedItem, string filter = "Gaea|*.tor")
     {
         _header = "Recipe";
         SelectedItem = selectedItem;
+        Filter = filter;
     }
 
     public BrowserMode Mode
