@@ -201,10 +201,10 @@ public class ProgressX : Control
         //Need to do this if event handler is in timer
         this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
         {
+            if (!IsInfiniteRunning) return;
             Value += 10;
-            // Wrap-around needs Value to hit Max exactly after steps of 10 from 0, e.g. Max 100; a
-            // Max that is not a multiple of 10 is passed and the value keeps growing.
-            if (Value == Max)
+            // Wrap-around happens once Value reaches or passes Max after steps of 10 from 0.
+            if (Value >= Max)
                 Value = Min;
         }));
     }
