@@ -534,8 +534,8 @@ namespace DalsaTec.Gaea.Controls
                 int left = (int)Canvas.GetTop(this);
                 // snap element size and positions
                 Region.ProportionatePosition = new Float2(
-                    MathF.Round((float)(top / ActualWidth), 2, MidpointRounding.ToZero),
-                    MathF.Round((float)(left / ActualWidth), 2, MidpointRounding.ToZero));
+                    MathF.Round((float)(top / parentWidth), 2, MidpointRounding.ToZero),
+                    MathF.Round((float)(left / parentWidth), 2, MidpointRounding.ToZero));
 
                 // The graph is marked dirty so the moved position counts as an unsaved change.
                 ProjectSession.MarkModified();
