@@ -17,8 +17,8 @@ namespace DalsaTec.Gaea.Controls
         /// </summary>
         internal Node node;
         /// <summary>
-        /// Text of the file name box when it gained focus, so Escape can restore it; cleared after
-        /// Tab or Enter commits.
+        /// Text of the file name box when it gained focus, so Escape can restore it; after Tab or
+        /// Enter it holds the committed text.
         /// </summary>
         internal string fileNameTemp;
 
@@ -106,11 +106,10 @@ namespace DalsaTec.Gaea.Controls
                     }
                     else
                         node.SaveDefinition.Filename = fileNameTemp;
-                    fileNameTemp = "";
                     break;
                 case Key.Escape:
-                    // Escape restores the text from focus time; after a commit that is "", so the
-                    // box is cleared.
+                    // Escape restores the text from focus time, or the committed text after a
+                    // commit.
                     displayLabel.Text = fileNameTemp;
                     break;
             }
