@@ -635,8 +635,8 @@ public class SearchBase : ContextMenu
 	#region Methods (Non-Public)
 
 	/// <summary>
-	/// Each category brush is looked up once and cached; categories not listed share the utility
-	/// field, so the first such category found fixes the brush for all of them.
+	/// Each listed category brush is looked up once and cached; categories not listed are looked
+	/// up under their own key each time.
 	/// </summary>
 	protected internal SolidColorBrush GetNodeBrush(NodeCategory category)
 	{
@@ -650,7 +650,8 @@ public class SearchBase : ContextMenu
 			NodeCategory.Derive => BrushDerive ??= FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
 			NodeCategory.Colorize => BrushColorize ??= FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
 			NodeCategory.Render => BrushRender ??= FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
-			_ => BrushUtility ??= FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush
+			NodeCategory.Utility => BrushUtility ??= FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush,
+			_ => FindResource($"Swatch-Toolbox-{category}") as SolidColorBrush
 		};
 	}
 
