@@ -58,9 +58,8 @@ namespace DalsaTec.Gaea.UI.Controls
             string search = IsMultiSelect && criteria.Contains(CRITERIA_DELIMITER) ? criteria.Split(CRITERIA_DELIMITER, StringSplitOptions.RemoveEmptyEntries).Last() : criteria.ToLowerInvariant();
             var found = SearchMetadata(search.Trim());
 
-            // An empty result leaves the previous list on screen, because PopulateItems is never
-            // called to clear it.
-            if (found != null && found.Length >= 1) PopulateItems(found);
+            // PopulateItems is the only place that clears the list, so it runs even with no match.
+            if (found != null) PopulateItems(found);
         }
 
         private FoundItem[] SearchMetadata(string searchText)
