@@ -67,8 +67,8 @@ public partial class SunControl
 
     private void SunControl_Loaded(object sender, RoutedEventArgs e)
     {
-        // With the 16 px thumb this is 12, so the thumb's top-left may sit up to 12 px outside the
-        // canvas on any side.
+        // With the 16 px thumb this is 12, so the thumb may sit up to 12 px outside the canvas on
+        // any side.
         MoveFactor = thumb.ActualWidth * 0.75;
         UpdateColors();
     }
@@ -130,8 +130,8 @@ public partial class SunControl
     {
         if (h < -MoveFactor) h = -MoveFactor;
         if (v < -MoveFactor) v = -MoveFactor;
-        if (h > canvas.ActualWidth + MoveFactor) h = canvas.ActualWidth + MoveFactor;
-        if (v > canvas.ActualHeight + MoveFactor) v = canvas.ActualHeight + MoveFactor;
+        if (h > canvas.ActualWidth - thumb.ActualWidth + MoveFactor) h = canvas.ActualWidth - thumb.ActualWidth + MoveFactor;
+        if (v > canvas.ActualHeight - thumb.ActualHeight + MoveFactor) v = canvas.ActualHeight - thumb.ActualHeight + MoveFactor;
         Canvas.SetLeft(thumb, h);
         Canvas.SetTop(thumb, v);
 
