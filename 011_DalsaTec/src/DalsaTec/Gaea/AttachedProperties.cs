@@ -95,23 +95,23 @@ namespace DalsaTec.Gaea
 
         public static void GetOption(DependencyObject element, bool central = false)
         {
-            // This also copies from the options object into the control, with the same cast and
-            // missing-property rules as SetOption.
+            // The reverse of SetOption: copies the control's value back into the options object,
+            // with the same missing-property rule.
             var options = central ? PluginRegistry.Preferences : (object)User.Options;
 
             // Get our Options property.
 
             var propertyInfo = GetPropertyInfo(GetOptionsProperty(element), options);
 
-            // Get our value and place it in the element.
+            // Get the element's value and place it in our option.
 
             if (element is CheckBox checkBox)
-                checkBox.IsChecked = (bool)propertyInfo.GetValue(options);
+                propertyInfo.SetValue(options, checkBox.IsChecked == true);
             else if (element is TextBox textBox)
-                textBox.Text = propertyInfo.GetValue(options).ToString();
+                propertyInfo.SetValue(options, System.Convert.ChangeType(textBox.Text, propertyInfo.PropertyType));
             else
             if (element is ComboBox comboBox)
-                comboBox.SelectedValue = propertyInfo.GetValue(options);
+                propertyInfo.SetValue(options, comboBox.SelectedValue);
         }
 
         // Finds a public property by name, or null if there is none.
