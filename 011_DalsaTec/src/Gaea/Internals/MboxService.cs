@@ -190,17 +190,17 @@ namespace Gaea.Internals
             }
             catch (Exception ex)
             {
-                ex.Data.Add("Args - Window", w);
-                ex.Data.Add("Args - Message", message);
-                ex.Data.Add("Args - Title", title);
-                ex.Data.Add("Args - msgbox button choice", mbb);
-                ex.Data.Add("Args - Icon TaskManager", tdi);
-                ex.Data.Add("Args - Show expanded", showExpanded);
-                ex.Data.Add("Args - expandedText", expandedText);
-                ex.Data.Add("Args - expand button message", expanderText);
-                ex.Data.Add("Args - Extra buttons", extraButtons);
-                ex.Data.Add("Args - Func", func);
-                ex.Data.Add("Args - stayOnFunc", stayOnFunc);
+                ex.Data["Args - Window"] = w;
+                ex.Data["Args - Message"] = message;
+                ex.Data["Args - Title"] = title;
+                ex.Data["Args - msgbox button choice"] = mbb;
+                ex.Data["Args - Icon TaskManager"] = tdi;
+                ex.Data["Args - Show expanded"] = showExpanded;
+                ex.Data["Args - expandedText"] = expandedText;
+                ex.Data["Args - expand button message"] = expanderText;
+                ex.Data["Args - Extra buttons"] = extraButtons;
+                ex.Data["Args - Func"] = func;
+                ex.Data["Args - stayOnFunc"] = stayOnFunc;
                 throw;
             }
         }
