@@ -178,10 +178,6 @@ public partial class Gizmo2DControl : UserControl
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         Activated?.Invoke(this, EventArgs.Empty);
-
-        // Quality goes high on any press on the control and returns to balanced when a handle drag
-        // ends.
-        B.Current.Quality = RendererQuality.Hq;
         base.OnMouseLeftButtonDown(e);
     }
 
@@ -262,6 +258,8 @@ public partial class Gizmo2DControl : UserControl
         // Capture keeps move events coming when the cursor leaves the small handle during a fast
         // drag.
         _activeHandle.CaptureMouse();
+        // Quality goes high only when a handle drag starts and returns to balanced when it ends.
+        B.Current.Quality = RendererQuality.Hq;
         RaiseChangeStarted();
         e.Handled = true;
     }
