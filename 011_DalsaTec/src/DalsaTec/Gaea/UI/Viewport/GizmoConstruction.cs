@@ -392,9 +392,6 @@ namespace DalsaTec.Gaea.UI.Viewport
         {
             eventHandler(this, System.EventArgs.Empty);
         }
-        // Grabbing the gizmo switches rendering to full quality. Mouse-up and capture loss set it
-        // back to Preview.
-        B.Current.Quality = Logic.RendererQuality.Full;
         base.OnMouseLeftButtonDown(e);
     }
 
@@ -467,6 +464,9 @@ namespace DalsaTec.Gaea.UI.Viewport
         // Capturing the mouse keeps MouseMove and MouseLeftButtonUp arriving at the handle when
         // the cursor leaves it during a fast drag.
         _activeHandle.CaptureMouse();
+        // Grabbing a handle switches rendering to full quality. Mouse-up and capture loss set it
+        // back to Preview.
+        B.Current.Quality = Logic.RendererQuality.Full;
         RaiseChangeStarted();
         e.Handled = true;
     }
