@@ -102,7 +102,7 @@ namespace DalsaTec.Gaea.Toolbars
                 User.SetMaskColor();
 
                 qpCamFOV.Value = User.Options.Navigation.CameraFOV;
-                qpCamFOVmm.Value = ViewportControl.FocalLengthToFov(qpCamFOV.Value);
+                qpCamFOVmm.Value = ViewportControl.FovToFocalLength(qpCamFOV.Value);
                 qpCamSpeed.Value = User.Options.Navigation.MoveSensitivity;
                 O.Viewport?.CameraSetFOV((float)qpCamFOV.Value);
                 O.Viewport?.CameraSetSpeed((float)qpCamSpeed.Value);
@@ -658,7 +658,7 @@ namespace DalsaTec.Gaea.Toolbars
         private void QpCamFOV_OnValueChanged(object sender)
         {
             if (_isLoading) return;
-            qpCamFOVmm.Value = ViewportControl.FocalLengthToFov(qpCamFOV.Value);
+            qpCamFOVmm.Value = ViewportControl.FovToFocalLength(qpCamFOV.Value);
             O.Viewport.CameraSetFOV((float)qpCamFOV.Value);
             User.Options.Navigation.CameraFOV = (float)qpCamFOV.Value;
             
@@ -667,7 +667,7 @@ namespace DalsaTec.Gaea.Toolbars
         private void QpCamFOVmm_OnValueChanged(object sender)
         {
             if (_isLoading) return;
-            qpCamFOV.Value = ViewportControl.FovToFocalLength(qpCamFOVmm.Value);
+            qpCamFOV.Value = ViewportControl.FocalLengthToFov(qpCamFOVmm.Value);
             O.Viewport.CameraSetFOV((float)qpCamFOV.Value);
             User.Options.Navigation.CameraFOV = (float)qpCamFOV.Value;
             
@@ -683,7 +683,7 @@ namespace DalsaTec.Gaea.Toolbars
         private void QpResetCam_OnCommandExecuted(object sender, EventArgs e)
         {
             qpCamFOV.Value = 40.0f;
-            qpCamFOVmm.Value = ViewportControl.FocalLengthToFov(qpCamFOV.Value);
+            qpCamFOVmm.Value = ViewportControl.FovToFocalLength(qpCamFOV.Value);
             O.Viewport.CameraSetFOV((float)qpCamFOV.Value);
             User.Options.Navigation.CameraFOV = (float)qpCamFOV.Value;
             QActions.Execute("viewport.reset-position");
