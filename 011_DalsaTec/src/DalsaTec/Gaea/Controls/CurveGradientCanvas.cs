@@ -287,6 +287,11 @@ internal sealed class CurveGradientCanvas : Canvas
         if (IsTerminal(point) || _points.Count <= 2)
             return;
 
+        RemovePoint(point);
+    }
+
+    private void RemovePoint(CurveEditorPoint point)
+    {
         var wasSelected = ReferenceEquals(SelectedPoint, point);
         BeginEdit();
         _points.Remove(point);
@@ -361,14 +366,7 @@ internal sealed class CurveGradientCanvas : Canvas
                 if (IsTerminal(point) || _points.Count <= 2)
                     break;
 
-                var wasSelected = ReferenceEquals(SelectedPoint, point);
-                BeginEdit();
-                _points.Remove(point);
-                RefreshFromModel();
-                if (wasSelected)
-                    SelectThumb(null, true);
-                PointsChanged?.Invoke(this, EventArgs.Empty);
-                EndEdit();
+                RemovePoint(point);
                 e.Handled = true;
                 return;
             case Key.Left:

@@ -379,6 +379,11 @@ internal sealed class Spline1DCanvas : Canvas
             return;
         }
 
+        RemovePoint(point);
+    }
+
+    private void RemovePoint(CurveEditorPoint point)
+    {
         var wasSelected = ReferenceEquals(SelectedPoint, point);
         BeginEdit();
         _points.Remove(point);
@@ -573,16 +578,7 @@ internal sealed class Spline1DCanvas : Canvas
                 // Same rule as right-click delete: end points and the last two points stay.
                 if (!IsTerminal(point) && _points.Count > 2)
                 {
-                    var wasSelected = ReferenceEquals(SelectedPoint, point);
-                    BeginEdit();
-                    _points.Remove(point);
-                    RefreshFromModel();
-                    if (wasSelected)
-                    {
-                        SelectThumb(null, true);
-                    }
-                    RaisePointsChanged();
-                    EndEdit();
+                    RemovePoint(point);
                     e.Handled = true;
                 }
                 // Deletion ends handling here because the nudge path below would refer to a
