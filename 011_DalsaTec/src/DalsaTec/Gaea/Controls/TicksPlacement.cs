@@ -115,9 +115,6 @@ public static class TicksPlacement
             nonNormalizedTicksValues.Clear();
             var majorTicksGap = majorTicksValues[index++] * power;
             var iterator = majorTicksGap;
-            // When the first tick falls exactly on a minValue that is a power of ten, it moves one step above it.
-            if (firstDigit == log && iterator == minValue)
-                iterator += majorTicksGap;
             var limit = power * 10d;
             // Puts the bottom limit of the slider value to an actual major tick.
             while (iterator <= minValue)
