@@ -317,7 +317,6 @@ public sealed partial class GraphControl : Control
         foreach (var port in node.Ins)
         {
             if (!port.IsConnected) continue;
-            if (!Selection.All.Contains(el)) Selection.Add(el);
             SelectAncestors(port.Connection.Target.Parent);
         }
     }
