@@ -264,6 +264,7 @@ public sealed partial class GraphControl : Control
 
     public void SelectAncestors(Node node)
     {
+        // The node itself is selected before the loop, so a node with no inputs is also selected.
         NodeElement self = GetNodeElement(node.NodeID);
         self.IsSelected = true;
         if (!SelectedItems.Contains(self))
@@ -275,20 +276,8 @@ public sealed partial class GraphControl : Control
         while (num < inputsInOrder.Length)
         {
             Port port = inputsInOrder[num];
-            // The node itself is selected before the loop, so a node with no inputs is also
-            // selected.
-            NodeElement nodeElement = GetNodeElement(node.NodeID);
-            nodeElement.IsSelected = true;
-            if (!SelectedItems.Contains(nodeElement))
-            {
-                SelectedItems.Add(nodeElement);
-            }
             if (port.IsConnected)
             {
-                if (!SelectedItems.Contains(nodeElement))
-                {
-                    SelectedItems.Add(nodeElement);
-                }
                 SelectAncestors(port.Connection.OutputPort.Node);
             }
             num++;
