@@ -101,6 +101,7 @@ namespace Gaea.UI.Dialogs
         private void Startup_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // Closing without choosing a project ends the whole application with exit code 502.
+            GlobalUpdates.UpdateChecked -= GlobalUpdates_UpdateChecked;
             if (!load) Environment.Exit(502);
         }
 
@@ -142,7 +143,7 @@ namespace Gaea.UI.Dialogs
                         Content = new StackPanel {
                             Children = {
                                 new TextBlock {
-                                    Text = $"RECOVERED: {Path.GetFileNameWithoutExtension(recover).Replace("_", "__")}", FontSize = 16, FontWeight = FontWeights.Normal,
+                                    Text = $"RECOVERED: {Path.GetFileNameWithoutExtension(recover)}", FontSize = 16, FontWeight = FontWeights.Normal,
                                     Foreground = ColorHelper.CreateBrush ("#dc4646") },
                                 new TextBlock { Text = Path.GetDirectoryName(recover) + "\\", Opacity = .4, TextTrimming = TextTrimming.CharacterEllipsis }
                             }
@@ -164,7 +165,7 @@ namespace Gaea.UI.Dialogs
             foreach (var c in loadedFiles.Select(c => new Button {
                     Content = new StackPanel {
                         Children = {
-                            new TextBlock { Text = Path.GetFileNameWithoutExtension(c).Replace("_", "__"), FontSize = 16, FontWeight = FontWeights.Normal },
+                            new TextBlock { Text = Path.GetFileNameWithoutExtension(c), FontSize = 16, FontWeight = FontWeights.Normal },
                             new TextBlock { Text = Path.GetDirectoryName(c) + "\\", Opacity = .4, TextTrimming = TextTrimming.CharacterEllipsis }
                         }
                     },
