@@ -63,13 +63,13 @@ namespace Gaea.UI.Dialogs
       // Counts only nodes whose Direction is Output, summed across every layer; with no layers the
       // sum is 0, and both size and cache then show zero.
       totPixels = GaeaServices.Layers.Sum(x => x.Nodes.Count(n => n.Direction == PortDirection.Output));
-      // The product is formed before Math.Abs, so an overflowing total becomes a negative value
-      // that Abs then makes positive. For example, 3 outputs × Forks 2 × 1024 × 1024 gives
+      // The product is formed in 64 bits before Math.Abs, so large totals stay in range. For
+      // example, 3 outputs × Forks 2 × 1024 × 1024 gives
       // 6,291,456 bytes, which shows as 6MB.
-      size = Math.Abs(totPixels * Constants.Forks * GaeaServices.WorkingResolution * GaeaServices.WorkingResolution).Bytes();
+      size = Math.Abs((long)totPixels * Constants.Forks * GaeaServices.WorkingResolution * GaeaServices.WorkingResolution).Bytes();
       // Uses the output resolution where the size line uses the working resolution. Math.Abs has
       // the same role here as on the size line.
-      cache = Math.Abs(Constants.CacheMultiplier * GaeaServices.OutputResolution * GaeaServices.OutputResolution * totPixels).Bytes();
+      cache = Math.Abs((long)totPixels * Constants.CacheMultiplier * GaeaServices.OutputResolution * GaeaServices.OutputResolution).Bytes();
 
       LblSize.Text = $"{size.LargestWholeNumberValue}{size.LargestWholeNumberSymbol}";
       LblCacheSize.Text = $"{cache.LargestWholeNumberValue:#,0}{cache.LargestWholeNumberSymbol}";
