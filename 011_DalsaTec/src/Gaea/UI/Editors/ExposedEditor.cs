@@ -191,8 +191,8 @@ namespace Gaea.UI.Editors
                 }
             }
 
-            // Each call to Generate adds another handler, so after n calls one elapsed tick runs
-            // the update n times.
+            // The handler is removed before it is added, so repeated calls keep a single handler.
+            updateTimer.Elapsed -= UpdateTimer_Elapsed;
             updateTimer.Elapsed += UpdateTimer_Elapsed;
         }
 
@@ -210,6 +210,7 @@ namespace Gaea.UI.Editors
             var d = new RangeSlider();
             d.Name = param.Name;
             d.MinValue = param.Min;
+            d.MaxValue = param.Max;
             d.IsSnapToTickEnabled = false;
             d.SmallChange = param.SmallStep;
             d.DataContext = param;
@@ -421,9 +422,9 @@ namespace Gaea.UI.Editors
         {
             var cb = new ComboBox { DataContext = pGuid, Style = this.FindResource("LiteComboBox") as Style };
 
-            // The bound is index - 1, so the layer just before this one is not listed. When the
+            // Every layer before this one is listed. When the
             // layer is not found, index is -1 and the list is empty.
-            for (int i = 0; i < index - 1; i++)
+            for (int i = 0; i < index; i++)
             {
                 cb.Items.Add(new ComboBoxItem() {
                     Content = GraphManager.Instance.Layers[i].Name,
@@ -447,7 +448,7 @@ namespace Gaea.UI.Editors
         {
             var cb = sender as ComboBox;
 
-            string name = (cb.DataContext as PChoice).Name;
+            string name = (cb.DataContext as PGuid).Name;
 
             GaeaLog.Instance.Info($"{name} value changed to {cb.SelectedValue}");
 
