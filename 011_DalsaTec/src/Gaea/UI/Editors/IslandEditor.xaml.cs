@@ -26,6 +26,9 @@ namespace Gaea.UI.Editors
 
         public void Dispose()
         {
+            updateTimer.Stop();
+            updateTimer.Elapsed -= UpdateTimer_Elapsed;
+            updateTimer.Dispose();
             mui = null;
         }
 
@@ -147,6 +150,7 @@ namespace Gaea.UI.Editors
             catch (Exception x)
             {
                 // Seems to fail after the ui is close or about to close.
+                log.Error(x.ToString());
             }
         }
 
