@@ -25,6 +25,9 @@ namespace Gaea.UI.Editors
 
         public void Dispose()
         {
+            updateTimer.Stop();
+            updateTimer.Elapsed -= UpdateTimer_Elapsed;
+            updateTimer.Dispose();
             mui = null;
         }
 
