@@ -106,7 +106,7 @@ namespace Gaea.UI.Editors
                             Gaea.UI.Controls.Ookii.TaskDialog.SetFooterText(ee, "To install manually or to read the EULA for this component, download it from <a href=\"http://images.autodesk.com/adsk/files/fbx20133_converter_win_x64.exe\">the Autodesk Website</a>.\n\nYou MUST install it to:\n" + Path.GetDirectoryName(FBXWrapper.GetConverterPath()).Replace("\\bin", ""));
                             Gaea.UI.Controls.Ookii.TaskDialog.SetExpanded(ee, true);
                             Gaea.UI.Controls.Ookii.TaskDialog.SetAllowCancel(ee, true);
-                            Gaea.UI.Controls.Ookii.TaskDialog.SetEnableHyperlinks(ee, false);
+                            Gaea.UI.Controls.Ookii.TaskDialog.SetEnableHyperlinks(ee, true);
                             Gaea.UI.Controls.Ookii.TaskDialog.Buttons(ee).Add(Utils.MakeQuestionOkCanel(Gaea.UI.Controls.Ookii.ButtonType.Yes));
                             Gaea.UI.Controls.Ookii.TaskDialog.Buttons(ee).Add(Utils.MakeQuestionOkCanel(Gaea.UI.Controls.Ookii.ButtonType.No));
                             Gaea.UI.Controls.Ookii.TaskDialog.SetHyperlinkClicked(ee, new EventHandler<Gaea.UI.Controls.Ookii.HyperlinkClickedEventArgs>((s, e) =>
