@@ -57,12 +57,15 @@ namespace Gaea.UI.Editors {
                     // Only the first node linked to "Generators" is listed. Its Export-type ports
                     // each give one line, so filename "Rock" and port "Height" show as
                     // "Rock-Height" followed by the format.
-                    var corag = Map.GetByUID( node.GetInputLink( "Generators" )[ 0 ].UID );
+                    var links = node.GetInputLink( "Generators" );
                     var name = node.GetString( "Filename" ) ?? "";
-                    var exportableOutputs =
-                        corag.GetPorts( true ).Where( p => p.GetPortType() == PortType.Export );
-                    foreach( var outPort in exportableOutputs ) {
-                        o.AppendLine( " └─ " + name + "-" + outPort.GetName() + format + "\n" );
+                    if( links.Any() ) {
+                        var corag = Map.GetByUID( links[ 0 ].UID );
+                        var exportableOutputs =
+                            corag.GetPorts( true ).Where( p => p.GetPortType() == PortType.Export );
+                        foreach( var outPort in exportableOutputs ) {
+                            o.AppendLine( " └─ " + name + "-" + outPort.GetName() + format + "\n" );
+                        }
                     }
                     lbl.Text = o.ToString();
                 } else {
