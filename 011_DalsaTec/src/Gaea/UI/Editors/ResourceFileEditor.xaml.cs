@@ -36,8 +36,8 @@ namespace Gaea.UI.Editors
         public void Generate()
         {
             Guid value = ((PResource)Parameters.GetParameter("Resource")).Value;
+            cboGuid.SelectionChanged -= CboGuid_SelectionChanged;
             cboGuid.Items.Clear();
-            cboGuid.SelectionChanged += CboGuid_SelectionChanged;
             foreach (IResource resitem in MainWindow.GetMain().resProvider.Resources.Where(r => r.ResourceType == ResourceType.Tag))
             {
                 cboGuid.Items.Add(new ComboBoxItem
@@ -47,6 +47,7 @@ namespace Gaea.UI.Editors
                     IsSelected = (resitem.ResourceId == value)
                 });
             }
+            cboGuid.SelectionChanged += CboGuid_SelectionChanged;
         }
 
         private void CboGuid_SelectionChanged(object sender, SelectionChangedEventArgs e)
