@@ -59,9 +59,11 @@ namespace Gaea.UI.Editors
             foreach (Parameter p in Parameters)
             {
                 /// handle expanders and advanced
-                if (p.ShouldDisplay())
+                if (!p.ShouldDisplay()) continue;
+
+                if (p.Type == ParamaterType.CATEGORY)
                 {
-                    // A displayed parameter opens a new expander; every following slider goes into
+                    // A category opens a new expander; every following slider goes into
                     // it until the next one. It starts expanded only when the parameter is
                     // advanced and ShowAdvanced is on.
                     Expander ex = new Expander() { Header = p.Name, IsExpanded = p.Advanced && ShowAdvanced };
@@ -71,7 +73,7 @@ namespace Gaea.UI.Editors
                     cur = sp;
                     this.Children.Add(ex);
                     // A category only starts a section and has no control of its own.
-                    if (p.Type == ParamaterType.CATEGORY) continue;
+                    continue;
                 }
 
                 // Only DOUBLE and INT get a control; other types are skipped without any
