@@ -208,6 +208,9 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
     public void Dispose()
     {
         UnbindAll();
+        updateTimer.Stop();
+        updateTimer.Elapsed -= UpdateTimer_Elapsed;
+        mnuFav.Click -= MnuFav_Click;
         Children.Clear();
         Layer = null;
     }
@@ -283,6 +286,7 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
     /// </summary>
     private void PopulateSatMaps(bool showFavorites = false)
     {
+        l.SelectionChanged -= L_SelectionChanged;
         l.Items.Clear();
         var num = 0;
         Style style = (Style)l.FindResource("GradientListBoxItem");
@@ -316,9 +320,10 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
 
         if (Parameters != null)
         {
-            // When the favourites filter is on, list positions no longer match image numbers, so
-            // this index refers to the visible row.
-            l.SelectedIndex = Parameters.Get<PInt>("Index").Value;
+            // Selects the tile by its image number, since list positions differ from image
+            // numbers when the favourites filter is on.
+            string selectedName = Parameters.Get<PInt>("Index").Value.ToString("0000");
+            l.SelectedItem = l.Items.Cast<ListBoxItem>().FirstOrDefault(i => (string)i.Content == selectedName);
         }
 
         // Subscribed after SelectedIndex is restored, so loading the list does not report a change
@@ -333,9 +338,12 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
             $"Vegetation Map value changed to : {(sender as ListBox).SelectedIndex} ");
         var pint = Parameters.Get<PInt>("Index");
         (sender as ListBox).ScrollIntoView((sender as ListBox).SelectedItem);
-        // Writes the visible row index back; with the favourites filter on this differs from the
-        // tile's number.
-        pint.Value = l.SelectedIndex;
+        // Writes the selected tile's image number back, which stays correct with the favourites
+        // filter on.
+        if (l.SelectedItem is ListBoxItem selectedItem)
+        {
+            pint.Value = int.Parse(selectedItem.Content.ToString());
+        }
 
         Layer.UpdateParametersAndRefresh(pint);
         OnUpdate();
@@ -451,10 +459,11 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
             Layer.UpdateParametersAndRefresh(param);
             OnUpdate();
         };
-        // Unlike Checked, this path does not call UpdateParametersAndRefresh.
+        // Like Checked, this path calls UpdateParametersAndRefresh.
         checkBox.Unchecked += delegate
         {
             SmallStatus.Show(this, param.Name + " Unchecked");
+            Layer.UpdateParametersAndRefresh(param);
             OnUpdate();
         };
         return checkBox;
