@@ -156,6 +156,7 @@ namespace Gaea.UI.Editors
             }
             catch (Exception ex)
             {
+                Mouse.OverrideCursor = null;
                 LoggingService.LogError(ex);
 #if DEBUG
                 Console.WriteLine(ex.ToString());
