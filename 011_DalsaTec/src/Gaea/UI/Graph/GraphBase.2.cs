@@ -89,13 +89,15 @@ namespace Gaea.UI.Graph
                 {
                     try
                     {
-                        // Elapsed fires on a thread-pool thread, so _toShape may have been cleared
-                        // by then; the exception handler below catches failures of building WPF
-                        // objects off the UI thread and only prints them.
-                        if (_toShape == null) return;
-                        _ctx = CreateConnectionContextMenu(_toShape as NodeVisual);
-                        (_toShape as NodeVisual).ContextMenu = _ctx;
-                        (_toShape as NodeVisual).ContextMenu.IsOpen = true;
+                        // Elapsed fires on a thread-pool thread, so the menu is built on the UI
+                        // thread through the dispatcher; _toShape may have been cleared by then.
+                        Dispatcher.Invoke(() =>
+                        {
+                            if (_toShape == null) return;
+                            _ctx = CreateConnectionContextMenu(_toShape as NodeVisual);
+                            (_toShape as NodeVisual).ContextMenu = _ctx;
+                            (_toShape as NodeVisual).ContextMenu.IsOpen = true;
+                        });
                     }
                     catch (Exception ee)
                     {
@@ -352,22 +354,23 @@ namespace Gaea.UI.Graph
                                                         p.SourceLayer == lbDisconnect.Id)))
                     {
                         Port outport = layer.Ports.FirstOrDefault(
-                            p => p.PortType == PortType.Consumer || p.PortType == PortType.Portal);
+                            p => (p.PortType == PortType.Consumer || p.PortType == PortType.Portal) &&
+                                 p.Name == portnames[1]);
                         string inport = lbDisconnect.Ports
                             .FirstOrDefault(pt => pt.Name == portnames[0]).Name;
                         // Only the layer whose id, port and source port all match the clicked
                         // entry is detached.
                         if (layer.Id == Guid.Parse(portnames[2]) &&
-                            outport.Name == portnames[1] &&
+                            outport?.Name == portnames[1] &&
                             inport == portnames[0]
                             )
                         {
                             // found layer that consumes a portal where we want to break output
-                            layer.Ports.FirstOrDefault(p => p.IsConsuming).PortalState = PortalState.Disconnected;
+                            outport.PortalState = PortalState.Disconnected;
                             // The impact is routed while the layer still names its source, and the
                             // source is cleared afterwards.
                             AppState.ActiveProject.ProjectHost.RouteImpact(layer, GraphContext.PortsChanged);
-                            layer.Ports.FirstOrDefault(p => p.IsConsuming).SourceLayer = Guid.Empty;
+                            outport.SourceLayer = Guid.Empty;
                             layer.IsBroken = true;
                         }
                     }
