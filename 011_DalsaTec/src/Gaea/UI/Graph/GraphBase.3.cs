@@ -242,11 +242,10 @@ namespace Gaea.UI.Graph
                 layer.Fave = !layer.Fave;
                 if (layer.Fave)
                 {
-                    // The new index is the sum of every layer's FaveIndex plus one, not the
-                    // maximum plus one. For example, with existing indices 1 and 2 the new one is
-                    // 4. This keeps the newest favourite above all earlier ones, but the values
-                    // grow quickly as favourites are added.
-                    layer.FaveIndex = engine.Analyzer.LayerList.Sum(lx => lx.FaveIndex) + 1;
+                    // The new index is the largest existing FaveIndex plus one. For example, with
+                    // existing indices 1 and 2 the new one is 3. This keeps the newest favourite
+                    // above all earlier ones.
+                    layer.FaveIndex = engine.Analyzer.LayerList.Select(lx => lx.FaveIndex).DefaultIfEmpty(0).Max() + 1;
                 }
 
             }
@@ -299,7 +298,7 @@ namespace Gaea.UI.Graph
                         // spaces removed. For example, "Hill 2" fed by "Mountain" becomes
                         // "Mountain_Hill2". The file name is set to the same value.
                         Port p = layer.Ports.O("Input");
-                        if (p != null)
+                        if (p != null && p.ConnectedLayers.Any())
                         {
                             // First() throws if no terrain layer matches the connected Id, and the
                             // error handler then rethrows.
