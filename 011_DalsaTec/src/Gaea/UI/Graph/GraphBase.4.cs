@@ -250,13 +250,13 @@ namespace Gaea.UI.Graph
             if (p is null)
                 return;
             layer = (sender as MenuItem).Tag as LayerBase;
-            // Each matching port on a layer with the same Id is handled by graph. In another graph
+            // Each port subscribing to this portal is handled by graph. In another graph
             // the portal link is cut by clearing the source and portal state. The other layer is
             // forced dirty so its portal connection report refreshes. In the same graph, the
             // portal becomes an ordinary connection.
-            foreach (LayerBase mylayer in Terrain.Layers.Where(l => l.Id == layer.Id))
+            foreach (LayerBase mylayer in Terrain.Layers.ToList())
             {
-                foreach (Port myport in mylayer.Ports.Where(port => port.Name == p.Name))
+                foreach (Port myport in mylayer.Ports.Where(port => port.SourceLayer == layer.Id && port.SourcePort == p.Name && port.IsSubscribing()).ToList())
                 {
                     if (AttachedProperties.GetGraphIndex(GetNodeVisual(layer)) !=
                         AttachedProperties.GetGraphIndex(GetNodeVisual(mylayer)))
@@ -429,6 +429,11 @@ namespace Gaea.UI.Graph
                             mnuPortalConnections.Items.Add(menu);
                         }
                     }
+                }
+                else
+                {
+                    mnuPortalConnections.Visibility = Visibility.Collapsed;
+                    mnuPortalConnections.Items.Clear();
                 }
             }
             catch (Exception ex)
