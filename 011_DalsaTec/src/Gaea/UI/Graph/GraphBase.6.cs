@@ -175,7 +175,7 @@ public partial class GraphBase : RadDiagram
                     // Only the last deleted node passes false, so invalidation is suppressed for
                     // every earlier node and runs once for the whole batch. With three nodes, the
                     // first two get true and the third gets false.
-                    layerBase2.SkipInvalidation(num2 == num);
+                    layerBase2.SkipInvalidation(num2 != num);
                     source.AddRange(base.Connections.Where((IConnection c) => c.Source == n || c.Target == n));
                     num2++;
                 }
@@ -183,9 +183,9 @@ public partial class GraphBase : RadDiagram
                 if (selectedItem2 is RadDiagramConnection radDiagramConnection2)
                 {
                     SanitizeOrphanPorts(radDiagramConnection2);
-                    // Assumes the link's target is a NodeVisual; a null target from the cast would
-                    // throw on GetLayer before the null check on the layer.
-                    var layerBase3 = (radDiagramConnection2.Target as NodeVisual).GetLayer();
+                    // A target that is empty or not a NodeVisual yields no layer and is skipped
+                    // by the null check on the layer.
+                    var layerBase3 = (radDiagramConnection2.Target as NodeVisual)?.GetLayer();
                     if (layerBase3 != null)
                     {
                         layerBase3.PostModified(ModifiedType.Connection);
