@@ -80,6 +80,7 @@ namespace Gaea.UI.Graph
 		private ContextMenu _ctx;
 		private RadDiagramConnection _adjCon;
 		private NodeVisual _adjNv;
+		private OceanLayer _oceanLayer;
 
 		/// <summary>
 		/// Overridden Constructor
@@ -122,6 +123,8 @@ namespace Gaea.UI.Graph
 		{
 		    if (!String.IsNullOrEmpty(filepath))
 		    {
+                try
+                {
                 var projectData = await GaeaProject.OpenProjectAsync(filepath);
                 // The prompt is shown only when the version strings differ, and
                 // SagaVersionMismatch asks only for files from an earlier version.
@@ -141,6 +144,11 @@ namespace Gaea.UI.Graph
                 // Data templates are set after the graph assignment, so they are not overwritten
                 // by it.
                 _graphProperties.DataTemplates = projectData.LoadedDataTemplates;
+                }
+                catch (Exception ex)
+                {
+                    log.Error(ex);
+                }
 				
 		    }
         }
@@ -195,8 +203,8 @@ namespace Gaea.UI.Graph
         private Timer _cmTimer;
 
 		/// <summary>
-		/// A one-millisecond System.Timers timer builds the menu on a pool thread. It is not set to
-		/// stop, so it keeps firing until StopMenu or the next StartMenu disposes it.
+		/// A one-millisecond System.Timers timer builds the menu once on a pool thread. StopMenu or
+		/// the next StartMenu disposes it.
 		/// </summary>
 		private void StartMenu()
 		{
@@ -205,6 +213,7 @@ namespace Gaea.UI.Graph
             _cmTimer = new Timer();
 			_cmTimer.Elapsed += MakeGraphContextMenu;
 			_cmTimer.Interval = 1;
+			_cmTimer.AutoReset = false;
 			_cmTimer.Enabled = true;
 			
 		}
@@ -384,7 +393,7 @@ namespace Gaea.UI.Graph
 			int ct = default(int);
 			// Count - 1 gives the index of the last item, for example 2 for three selected items.
 			int t = SelectedItems.Count - 1; // Count - 1 in order to use as indexer (0th)
-			Core.Utility.SafeWaitUntil(() => ct != t);
+			Core.Utility.SafeWaitUntil(() => ct != t || t == 0);
 			try
 			{
 				NodeVisual s = SelectedItems[0] as NodeVisual;
@@ -552,17 +561,17 @@ namespace Gaea.UI.Graph
 			AttachedProperties.SetGraphIndex((RadDiagramConnection)_connection, ComputeConnectionSeed);
 
 			// A link from an ocean node sets _ocean, and the next loaded connection is then
-			// counted against that ocean layer's ports. That connection's source must itself be an
-			// OceanLayer or the cast throws.
+			// counted against that ocean layer's ports, which is kept from that link.
 			if ((_connection.Source as NodeVisual).GetLayer().NodeType == NodeClass.Ocean)
 			{
 				_ocean = true;
 				var viewModel = (OceanLayer)((_connection.Source as NodeVisual).GetLayer());
 				viewModel.ConnectCount++;
+				_oceanLayer = viewModel;
 			}
 			else if (_ocean)
 			{
-				var viewModel = (OceanLayer)((_connection.Source as NodeVisual).GetLayer());
+				var viewModel = _oceanLayer;
 				if (_connection.TargetConnectorPosition == viewModel.OceanHeightPort)
 				{
 					if (viewModel.UseOceanHeightPort) viewModel.ConnectCount++;
@@ -660,7 +669,7 @@ namespace Gaea.UI.Graph
 					_graphSaved = false;
 
 					LayerBase lb = (diagramItem.Items[0] as RadDiagramShape)?.Content as LayerBase; // The layer
-					UpdateLayout(diagramItem.Items[0] as RadDiagramShape);
+					if (lb != null) UpdateLayout(diagramItem.Items[0] as RadDiagramShape);
 
 					if (lb == null)
 					{
@@ -742,7 +751,7 @@ namespace Gaea.UI.Graph
 		{
 			var ConnectionTarget = e.Connection.Target as NodeVisual;
 
-			if (AttachedProperties.GetIsReroutePoint(e.Connection.Source as ConnectorBase))
+			if (AttachedProperties.GetIsReroutePoint(e.Connection.Source as ConnectorBase) && ConnectionTarget != null)
 			{
 				_graphProperties.LinkData.Add(new LinkData(Guid.Empty, ConnectionTarget.NGuid, "Reroute",
 														e.Connection.TargetConnectorPosition));
@@ -879,7 +888,7 @@ namespace Gaea.UI.Graph
 
 					_adjNv = nv;
 					_adjCon = null;
-					Point nodePoint = e.GetPosition(this);
+					Point nodePoint = e.GetPosition(nv);
 					if (!ValidateMenuNodePosition(nodePoint, nv.DesiredSize))
 					{
 						RemoveContextMenu();
@@ -978,10 +987,12 @@ namespace Gaea.UI.Graph
 			if (rds == null) { return null; }
 			if (rds.GetType() != typeof(ConnectorBase))
 			{
-				(((RadDiagramConnection) rds).Content as ContentControl).Background =
-					new SolidColorBrush(Color.FromArgb(255, 161, 41, 41));
-				(((RadDiagramConnection) rds).Content as ContentControl).FontSize = 11;
-				((RadDiagramConnection)rds).FontSize = 11;
+				if (rds is ContentControl cc)
+				{
+					cc.Background = new SolidColorBrush(Color.FromArgb(255, 161, 41, 41));
+					cc.FontSize = 11;
+				}
+				((RadDiagramConnection)_connection).FontSize = 11;
 				UpdateLayout();
 			}
 
@@ -1027,7 +1038,7 @@ namespace Gaea.UI.Graph
 				}
 
 				// Used for debugging
-				var nodeInformation = $"{nv.GetLayer().Name} : {nv.GetLayer().NodeType}:Ports[{nv.GetLayer().Ports.Count}]";
+				var nodeInformation = $"{nv.GetLayer().Name} : {nv.GetLayer().NodeType}:Ports[{nv.GetLayer().Ports?.Count}]";
 
 				File.AppendAllText(currentOutput, $"{nodeInformation}{nv.GetLayer().GetPortInformation()}{Environment.NewLine}");
 
