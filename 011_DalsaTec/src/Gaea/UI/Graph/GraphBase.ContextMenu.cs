@@ -57,9 +57,9 @@ namespace Gaea.UI.Graph {
             _fromPort = _toPort_;
             _toShape = dt;
             _toPort = "Input2";
-            // This test runs after _toPort has been set to "Input2", so the _toPort == "Snow" part
-            // cannot match here.
-            if (fl is Snow && tl is Snow && _fromPort == "Snow" && _toPort == "Snow") {
+            // This test uses the copied port names, because _toPort has already been set to
+            // "Input2" here.
+            if (fl is Snow && tl is Snow && _fromPort_ == "Snow" && _toPort_ == "Snow") {
                 Combine cmb = dl as Combine;
                 // ReSharper disable once PossibleNullReferenceException
                 cmb.Parameters.GetInt("Method", 0).Value = 6;
