@@ -71,9 +71,9 @@ public partial class GraphBase
             _fromShape = nvDroppedNode;
             _fromPort = "Output";
             _toShape = GetNodeVisual(dependent);
-            // The target port is the dependent's first output-type port, so First throws if a
-            // dependent has no output port.
-            _toPort = dependent.Ports.First(p => p.PortType == PortType.Output).Name;
+            // The target port is the dependent's first input-type port, so First throws if a
+            // dependent has no input port.
+            _toPort = dependent.Ports.First(p => p.PortType == PortType.Input).Name;
             
             // The sixth flag is set only when the dropped layer is named "Chokepoint".
             CreateConnection(false, true, true, -1, false, layer.Name == "Chokepoint", false, false);
