@@ -433,9 +433,9 @@ namespace Gaea.UI.Graph
 			nv.Shape.Background = GraphHelper.GetColorFromNodeClass(layer.NodeType);
 			nv.ContentChildren.Clear();
 			Add(nv, layer);
-			var links = from x in Links
+			var links = (from x in Links
 						where x.Source.Equals(nv) || x.Target.Equals(nv)
-						select x;
+						select x).ToList();
 			foreach (IConnection link in links)
 			{
 				int idx = AttachedProperties.GetGraphIndex(link as RadDiagramConnection);
@@ -470,7 +470,7 @@ namespace Gaea.UI.Graph
 					link.SourceConnectorPosition = link.TargetConnectorPosition;
 					link.TargetConnectorPosition = p;
 				}
-				if (tt == PortType.Output)
+				else if (tt == PortType.Output)
 				{
 					var p = link.SourceConnectorPosition;
 					link.SourceConnectorPosition = link.TargetConnectorPosition;
