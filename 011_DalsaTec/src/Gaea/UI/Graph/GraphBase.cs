@@ -339,6 +339,7 @@ namespace Gaea.UI.Graph
 						else
 						{
 							sourcePort = ((NodeVisual)connection.Source).GetLayer().Ports.ByName(_fromPort);
+							port = p2;
 						}
 
 						// When both ports are already fed, the splice is refused.
