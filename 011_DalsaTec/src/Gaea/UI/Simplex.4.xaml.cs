@@ -172,7 +172,7 @@ namespace Gaea.UI
                     {
                         // The Guid.Empty check comes first, so unconnected parents are never
                         // looked up. GetLayer is assumed to return a layer for any other id.
-                        if (port.Parent != Guid.Empty && Project.GetLayer(port.Parent).NodeType == NodeType.BasePortal)
+                        if (layer.NodeType != NodeType.BasePortal && port.Parent != Guid.Empty && Project.GetLayer(port.Parent).NodeType == NodeType.BasePortal)
                         {
                             var portal = Project.GetLayer(port.Parent) as Portal;
                             // A portal's first port holds the link to its partner portal, and the
