@@ -696,14 +696,14 @@ namespace Gaea.UI
         }
 
         /// <summary>
-        /// Records the clicked button's displayed text in mp for MnuFav_Click. This can include the
-        /// prefix CreateLayerButton adds.
+        /// Records the clicked button's plain layer name in mp for MnuFav_Click, without the
+        /// prefix CreateLayerButton may add.
         /// </summary>
         void B_ContextMenuOpening(object sender, ContextMenuEventArgs e)
         {
             try
             {
-                mp = (sender as LayerButton).Content.ToString();
+                mp = ((sender as LayerButton).Tag as NodeVisual).Content.ToString();
                 // The check mark reflects whether mp is currently a favourite.
                 mq.IsChecked = GlobalUI.Preferences.Favorites.Contains(mp);
             }
@@ -775,9 +775,9 @@ namespace Gaea.UI
                     nv1 = item;
                 }
 
-                // The node type comes from the Tag of the sender, created through Activator. The
-                // type needs a public parameterless constructor.
-                nv2 = A.PYY.N(sg, Activator.CreateInstance((sender as NodeVisual).Tag as Type) as LayerBase,
+                // The node type comes from the Tag of the sender's preview visual, created through
+                // Activator. The type needs a public parameterless constructor.
+                nv2 = A.PYY.N(sg, Activator.CreateInstance(((sender as LayerButton).Tag as NodeVisual).Tag as Type) as LayerBase,
                     A.ZV.N(9604) != 0, A.ZV.N(9608) != 0) as NodeVisual;
 
                 nv2.Position = new Point(nv1.Position.X + A.ZV.ffw(9612), nv1.Position.Y);
