@@ -331,7 +331,7 @@ namespace Gaea.UI
                 {
                     state = new SimpleUndo
                     {
-                        ModifiedLayers = groupguids,
+                        ModifiedLayers = groupguids.ToList(),
                         Description = message,
                         LayerIndex = Terrain_.Layers.IndexOf(selectednode)
                     };
@@ -349,7 +349,7 @@ namespace Gaea.UI
                     }
                     xS.Serialize(stream, Services.GetDocument());
                     stream.Position = 0;
-                    state.TerrainState = stream.GetBuffer();
+                    state.TerrainState = stream.ToArray();
                     stream.Close();
                     stream.Dispose();
                     undoList.Add(state);
@@ -626,6 +626,9 @@ namespace Gaea.UI
                 {
                     error = ex;
                     log.Error(error.ToString);
+                    alloweundo = true;
+                    terrain_frozen = false;
+                    SetInterfaceBusy(false);
                 }
                 finally
                 {
