@@ -31,10 +31,10 @@ namespace Gaea.UI
 	{
 		private void CheckMemory()
 		{
-			// Only the Seconds component is compared, not TotalSeconds, so an interval of one
-			// minute and two seconds reads as two.
+			// TotalSeconds is compared, not the Seconds component, so an interval of one
+			// minute and two seconds reads as sixty-two.
 			TimeSpan elapsed = DateTime.Now.Subtract(jt);
-			if (elapsed.Seconds < A.ZV.N(10296))
+			if (elapsed.TotalSeconds < A.ZV.N(10296))
 			{
 				return;
 			}
@@ -182,6 +182,7 @@ namespace Gaea.UI
 					A.PCZ.E = A.ZV.N(10468) != 0;
 					A.HT.N(this, A.YV.N(28152), A.YV.N(28318), (MessageBoxButton)A.ZV.N(10472), (TaskDialogIcon)A.ZV.N(10476), A.ZV.N(10480) != 0, A.YV.N(28377), A.YV.N(2655), null, null, A.ZV.N(10484) != 0);
 					UseInternalViewer();
+					Mouse.OverrideCursor = null;
 					return;
 				}
 			}
