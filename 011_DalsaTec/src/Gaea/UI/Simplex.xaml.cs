@@ -243,7 +243,7 @@ namespace Gaea.UI
 
                 // This tests the full path returned by the dialog. Both Cancel and closing the
                 // dialog abort the open.
-                if (ofd.FileName.StartsWith(@"Examples"))
+                if (ofd.FileName.StartsWith(Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\Gaea\Examples", StringComparison.OrdinalIgnoreCase))
                 {
                     var dialog = MboxService.N((Window)this,
                         "The Project is an Example",
@@ -408,7 +408,7 @@ namespace Gaea.UI
                     // For example, "a.gaea" becomes "a_ref.gaea". The window title keeps the name
                     // that was opened.
                     var preferedFileName = Path.GetExtension(Project.FilePath);
-                    Project.FilePath = Project.FilePath.Replace(preferedFileName, "_ref" + preferedFileName);
+                    Project.FilePath = Project.FilePath.Substring(0, Project.FilePath.Length - preferedFileName.Length) + "_ref" + preferedFileName;
                     og.Text = Path.GetFileName(filePathAndName);
                     FG();
                 }
@@ -470,9 +470,15 @@ namespace Gaea.UI
                 }
 
                 // The preview level is built before the default level.
-                CacheBuilder.Build(CacheLevel.Preview);
-                CacheBuilder.Build(CacheLevel.Default);
-                progress?.Close();
+                try
+                {
+                    CacheBuilder.Build(CacheLevel.Preview);
+                    CacheBuilder.Build(CacheLevel.Default);
+                }
+                finally
+                {
+                    progress?.Close();
+                }
             }
             catch (Exception ex)
             {
@@ -605,7 +611,7 @@ namespace Gaea.UI
 
                 // The legacy parameter resets run only for projects stamped older than the running
                 // engine. Once Def is re-stamped below, they do not run again on the next load.
-                if (p < Project.EngineVersion)
+                if (p < new Version(Project.EngineVersion.ToString(2)))
                 {
                     foreach (var layer in Project.Map.Layers.Where(l => l.IsLegacy))
                     {
