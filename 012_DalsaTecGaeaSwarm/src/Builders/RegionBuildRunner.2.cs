@@ -17,6 +17,7 @@ internal sealed class RegionBuildRunner : BuildRunnerBase {
     /// <inheritdoc />
     public override void Execute() {
         SubscribeBuildEvents();
+        var buildRoot = Build.BuildContext;
 
         try {
             context.Report(new SwarmProgress(SwarmProgressKind.PreparingBuild, "Preparing region build..."));
@@ -29,6 +30,7 @@ internal sealed class RegionBuildRunner : BuildRunnerBase {
             context.BuildReport.NodeCount = context.Project.Nodes.Count;
 
             BuildUtilities.CreateBuildPathWithFallback(context);
+            buildRoot = Build.BuildContext;
             BuildUtilities.CopyTerrainIfRequested();
 
             Build.Config.Mode = BuildMode.Region;
@@ -56,7 +58,7 @@ internal sealed class RegionBuildRunner : BuildRunnerBase {
             if (Build.Config.Runtime.OpenFolder) {
                 // Runs even when the build throws or is cancelled, so the folder opens on failure
                 // too.
-                Process.Start("explorer.exe", Build.BuildContext);
+                Process.Start("explorer.exe", buildRoot);
             }
 
             // Always unsubscribes so handlers do not pile up on the shared Build events across
