@@ -25,7 +25,7 @@ internal sealed class StandardBuildRunner : BuildRunnerBase {
 
             // The cache setting is applied before any node builds, so every node in the loop sees
             // the same AllowNodeCache value.
-            if (!context.Request.IgnoreCache) {
+            if (context.Request.IgnoreCache) {
                 Cache.Clean(false);
                 Build.AllowNodeCache = false;
             } else {
