@@ -21,7 +21,8 @@ namespace DalsaTec.Gaea
             
             var path = $@"{Paths.Macros}\{macroId}.macro";
             var asset = LoadMacro(path);
-            AddToProject(asset);
+            if (asset != null)
+                AddToProject(asset);
         }
         
         internal static void AddToProject(MacroAsset asset)
@@ -122,8 +123,8 @@ namespace DalsaTec.Gaea
                 md = reader.ReadToEnd().DeserializeFromJson<MacroMetadata>();
             }
             
-            // If metadata.json is absent, md stays null and this line throws.
-            if (Metadata.MacroMetadata.ContainsKey(md!.Id))
+            // If metadata.json is absent, md stays null and the file is skipped.
+            if (md == null || Metadata.MacroMetadata.ContainsKey(md.Id))
                 return;
 
             // Only names that Nd.IsItemMacro accepts are registered as nodes. Other ids are also
@@ -243,7 +244,9 @@ namespace DalsaTec.Gaea
                         
                         try
                         {
-                            results.Add(LoadMacro($@"{Paths.Macros}\{id}.macro"));
+                            var dep = LoadMacro($@"{Paths.Macros}\{id}.macro");
+                            if (dep != null)
+                                results.Add(dep);
                         }
                         catch (Exception ex)
                         {
@@ -290,7 +293,7 @@ namespace DalsaTec.Gaea
             {
                 Metadata = metadata, 
                 Terrain = Swarm.Proj.CurrentAsset.Terrain.Clone() as Terrain,
-                Automation = Swarm.Proj.CurrentAsset.Automation,
+                Automation = new MacroAsset { Automation = Swarm.Proj.CurrentAsset.Automation }.Serialize().DeserializeFromJson<MacroAsset>()!.Automation,
                 Type = AssetType.Macro
             };
 
@@ -332,6 +335,8 @@ namespace DalsaTec.Gaea
 
                 // Failures in export are logged, not thrown, so the caller gets no error signal.
                 filename.MakeWritable();
+                if (File.Exists(filename))
+                    File.Delete(filename);
                 ZipFile.CreateFromDirectory(tempPath, filename, CompressionLevel.Fastest, false);
 
                 if (installMacro)
@@ -339,9 +344,8 @@ namespace DalsaTec.Gaea
                     Directory.CreateDirectory(Paths.Macros);
                     var mpath = Paths.Macros + "\\" + Path.GetFileName(metadata.Id) + ".macro";
                     mpath.MakeWritable();
-                    // File.Copy without overwrite throws if the macro is already installed. That
-                    // exception is caught and logged, and the exported file is kept.
-                    File.Copy(filename, mpath);
+                    // File.Copy overwrites a macro that is already installed under the same id.
+                    File.Copy(filename, mpath, true);
                 }
             }
             catch (Exception ex)
