@@ -285,7 +285,7 @@ static class MacroManager
         // The terrain is deep cloned so that clearing groups, notes and tabs below leaves the open
         // project's graph as it was.
         asset.Terrain = Cloner.DeepClone(BuildSession.CurrentProject.CurrentAsset.Terrain) as Terrain;
-        asset.Automation = BuildSession.CurrentProject.CurrentAsset.Automation;
+        asset.Automation = Cloner.DeepClone(BuildSession.CurrentProject.CurrentAsset.Automation) as Automation;
         asset.Type = AssetType.MacroTerrain;
 
         foreach (var item in asset.Automation.Variables)
