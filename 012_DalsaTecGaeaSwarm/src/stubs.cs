@@ -69,7 +69,7 @@ namespace DalsaTec.Gaea.Swarm
             // waiting, so the build does not wait for it to finish.
             var path = System.IO.Path.Combine(Paths.Build, "PostBuildScript.bat");
             System.IO.File.WriteAllText(path, script);
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true });
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = path, UseShellExecute = true })?.Dispose();
         }
 
         public static void SaveReport(SwarmBuildReport report)
