@@ -36,9 +36,8 @@ internal sealed class ReflectionBinder : Binder
 		for (int i = 0; i < array.Length; i++)
 		{
 			FieldInfo fieldInfo = array[i];
-			// Matches on the runtime type of the FieldInfo object itself against the value's type,
-			// not on FieldType; a null value throws here.
-			if (fieldInfo.GetType().Equals(value.GetType()))
+			// Matches the field's FieldType against the value's type; a null value throws here.
+			if (fieldInfo.FieldType.Equals(value.GetType()))
 			{
 				return fieldInfo;
 			}
@@ -146,9 +145,8 @@ internal sealed class ReflectionBinder : Binder
 		PropertyInfo[] array = match;
 		foreach (PropertyInfo propertyInfo in array)
 		{
-			// Compares the runtime type of the PropertyInfo object, not PropertyType, with the
-			// requested return type.
-			if (propertyInfo.GetType().Equals(returnType) && ReflectionBinder.TypesMatch(propertyInfo.GetIndexParameters(), indexes))
+			// Compares PropertyType with the requested return type.
+			if (propertyInfo.PropertyType.Equals(returnType) && ReflectionBinder.TypesMatch(propertyInfo.GetIndexParameters(), indexes))
 			{
 				return propertyInfo;
 			}
