@@ -327,14 +327,14 @@ namespace Gaea.Build {
             string cacheFolder = Preferences.GetCacheFolder();
             DirectoryInfo directory = Directory.CreateDirectory(cacheFolder);
             var formatter = new BinaryFormatter();
-            // The counter starts at 1 and is raised before printing. The number shown is the count
-            // of layers still to go, minus one, and it reaches -1 on the last layer.
-            double processed = 1;
+            // The counter starts at 0 and is raised before printing. The number shown is the count
+            // of layers still to go, and it reaches 0 on the last layer.
+            double processed = 0;
             foreach ( LayerBase layer in buildLayers ) {
                 processed += 1;
-                // This moves the cursor up 40 lines to overwrite earlier output. It throws if the
-                // cursor is less than 40 rows down, because CursorTop cannot go negative.
-                ClearLines(40);
+                // This moves the cursor up to 40 lines to overwrite earlier output, never above the
+                // top row, because CursorTop cannot go negative.
+                ClearLines(Math.Min(40, System.Console.CursorTop));
                 Print(string.Format(@"[HLBuilder] - {0}", (int) (buildLayers.Count - processed)), successColor);
                 // The output is reset before the ports are read, and only ports whose cache is not
                 // Empty are written. The data comes from CacheService, not from the layer.
@@ -572,17 +572,17 @@ namespace Gaea.Build {
             try {
                 System.Console.CursorVisible = false;
                 int left = System.Console.CursorLeft;
-                // The ratio divides by total - 1, so a call with total 100 reaches 100% at current
-                // 99. A total of 1 divides by zero, and the catch swallows the error, so nothing
+                // The ratio divides by total, so a call with total 100 reaches 100% at current
+                // 100. A total of 0 divides by zero, and the catch swallows the error, so nothing
                 // is drawn.
-                decimal ratio = Convert.ToDecimal(current) / Convert.ToDecimal(total - 1);
+                decimal ratio = Convert.ToDecimal(current) / Convert.ToDecimal(total);
                 // This is the number of filled cells out of width, rounded down. For example, 50
-                // of 100 at width 32 gives 50/99, times 32, which is 16 cells.
+                // of 100 at width 32 gives 50/100, times 32, which is 16 cells.
                 int filled = Convert.ToInt32(Math.Floor(ratio / (decimal.One / Convert.ToDecimal(width))));
                 string bar = string.Empty;
                 string rest = string.Empty;
                 bar = bar.PadLeft(filled, fill);
-                // Max prevents a negative pad when current goes past total - 1 and filled goes
+                // Max prevents a negative pad when current goes past total and filled goes
                 // past width.
                 rest = rest.PadLeft(Math.Max(width - filled, 0), ' ');
                 Colorful.Console.Write(label + " ", mutedColor);
@@ -614,12 +614,11 @@ namespace Gaea.Build {
             // caller's working folder.
             Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
 
-            // This is a substring test on the whole command line, so any argument that contains
-            // "-h", such as a path with a hyphenated "h", opens help. Fewer than two arguments
-            // also opens help.
-            bool showHelp = Environment.CommandLine.Contains("-h") ||
-                            Environment.CommandLine.Contains("--h") ||
-                            Environment.CommandLine.Contains("--help") ||
+            // Help opens only for an argument that is exactly "-h", "--h" or "--help". Fewer
+            // than two arguments also opens help.
+            bool showHelp = args.Contains("-h") ||
+                            args.Contains("--h") ||
+                            args.Contains("--help") ||
                             args.Length < 2;
             if ( showHelp ) {
                 ShowHelp();
@@ -776,7 +775,7 @@ namespace Gaea.Build {
         }
 
         private static void ReportProgress(string text, int progress) {
-            // Progress is capped at 80, so the pipeline bar never passes about 81% from this path.
+            // Progress is capped at 80, so the pipeline bar never passes 80% from this path.
             progress = Math.Min(80, progress);
             if ( displayMode >= DisplayMode.Normal ) {
                 if ( !string.IsNullOrEmpty(text) ) {
