@@ -32,6 +32,7 @@ public class WorkerServer
         {
             _listener.Start();
             Console.WriteLine("[Worker] Listening on " + _listener.Prefixes.First());
+            using var registration = token.Register(() => _listener.Stop());
 
             while (!token.IsCancellationRequested)
             {
@@ -40,6 +41,10 @@ public class WorkerServer
             }
 
             _listener.Stop();
+        }
+        catch (Exception) when (token.IsCancellationRequested)
+        {
+            // Stopping the listener on cancellation ends the pending wait with an exception.
         }
         catch (HttpListenerException ex)
         {
