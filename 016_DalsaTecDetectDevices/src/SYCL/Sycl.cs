@@ -292,13 +292,17 @@ public static class Sycl
                 if (!syclLibrary.isInvalid)
                 {
                     libraries.Add(libraryName, syclLibrary);
-                    // The count is raised only when the library is first cached, not on each
-                    // GetLibrary call.
-                    Interlocked.Add(ref syclLibrary.activeDeviceCount, 1);
+                    // The count is raised by AddActiveDevice once per activated device, not on
+                    // GetLibrary calls.
                 }
             }
 
             return syclLibrary;
+        }
+
+        public void AddActiveDevice()
+        {
+            Interlocked.Add(ref activeDeviceCount, 1);
         }
 
         public void ReleaseLibrary()
@@ -482,6 +486,7 @@ public static class Sycl
 
             var newDeviceInfo = new DeviceInfo(originalKey, deviceInfo.DeviceType, deviceInfo.BackendName, deviceInfo.VendorName, deviceInfo.DeviceName, originalDeviceId, originalIsFallbackDevice);
             var device = new Device(newDeviceInfo, syclQueueHandle, library);
+            library.AddActiveDevice();
 
             // The device is stored under its rebuilt composite id; the deviceId argument is not
             // used as a key.
