@@ -41,7 +41,15 @@ public partial class MainWindow : Window
         pid = int.Parse(args[1]);
         uid = int.Parse(args[2]);
 
-        p = Process.GetProcessById(pid);
+        try
+        {
+            p = Process.GetProcessById(pid);
+        }
+        catch (ArgumentException)
+        {
+            Application.Current.Shutdown();
+            return;
+        }
         // A companion ID of 0 means none, and u then stays null.
         if (uid != 0)
             u = Process.GetProcessById(uid);
@@ -50,7 +58,10 @@ public partial class MainWindow : Window
 
         p.Exited += P_Exited;
         if(uid != 0)
+        {
             u.Exited += U_Exited;
+            u.EnableRaisingEvents = true;
+        }
 
         monitor.Elapsed += Monitor_Elapsed;
         monitor.Start();
