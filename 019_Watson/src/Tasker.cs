@@ -157,6 +157,7 @@ namespace Watson
                 // The backup name gets a month-day-year and seconds timestamp, so repeated resets
                 // create separate folders. Directory.Move throws if the target exists.
                 string backupPath = Path.Combine(DataPath, "Settings_" + DateTime.Now.ToString("MMddyyyy-HHmmss"));
+                bool resetFailed = false;
                 try
                 {
                     log.Info("Backing up settings");
@@ -180,15 +181,16 @@ namespace Watson
                     log.Info("Exception");
                     log.Error(ex);
                     hadException = true;
+                    resetFailed = true;
                 }
 
                 TaskDialog n = new TaskDialog();
                 n.WindowTitle = "Gaea";
-                n.Content = "Gaea settings reset.";
-                n.ExpandedInformation = "Your settings were restored to their defaults. The log files were exported to your desktop before the reset.";
+                n.Content = resetFailed ? "Gaea settings could not be reset." : "Gaea settings reset.";
+                n.ExpandedInformation = resetFailed ? "The settings could not be fully reset. Make sure Gaea is closed and try again." : "Your settings were restored to their defaults. The log files were exported to your desktop before the reset.";
                 n.AllowDialogCancellation = true;
                 n.Width = 280;
-                n.MainIcon = TaskDialogIcon.Information;
+                n.MainIcon = resetFailed ? TaskDialogIcon.Error : TaskDialogIcon.Information;
                 n.Buttons.Add(new TaskDialogButton(ButtonType.Close));
                 TaskDialogButton resultstwo = n.ShowDialog(this);
             }
@@ -392,8 +394,8 @@ namespace Watson
                 TaskDialog td = (TaskDialog)sender;
                 if (progressBarValue == 100)
                 {
-                    td.Content = "Log Files Exported";
-                    td.ExpandedInformation = "Gaea completed exporting files to your desktop:\r\n" + zippedFile + "\r\nPlease attach this file to your bug report.";
+                    td.Content = zippedFile != null ? "Log Files Exported" : "Log Files Could Not Be Exported";
+                    td.ExpandedInformation = zippedFile != null ? "Gaea completed exporting files to your desktop:\r\n" + zippedFile + "\r\nPlease attach this file to your bug report." : "Gaea could not create the zip file on your desktop. Please try again.";
                     td.Buttons.Clear();
                     td.Buttons.Add(new TaskDialogButton(ButtonType.Ok));
                     td.ProgressBarState = ProgressBarState.Normal;
@@ -531,6 +533,7 @@ namespace Watson
             catch (Exception e)
             {
                 log.Error(e);
+                zippedFile = null;
             }
         }
 
@@ -547,11 +550,13 @@ namespace Watson
             var nlogFile = new FileTarget("File")
             {
                 FileName = NLOGFILE,
-                Layout = "Destroy()",
+                Layout = "${longdate} ${level:uppercase=true} ${logger} ${message} ${exception:format=tostring}",
+                // Closed after each write, so CreateZip can zip the file and delete its folder.
+                KeepFileOpen = false,
             };
 
-            // Writes from Trace to Fatal for loggers named "Gaea_nlog" to the staging file.
-            config4.AddRule(LogLevel.Trace, LogLevel.Fatal, nlogFile, "Gaea_nlog");
+            // Writes from Trace to Fatal for all loggers to the staging file.
+            config4.AddRule(LogLevel.Trace, LogLevel.Fatal, nlogFile, "*");
 
             // Replaces the whole NLog configuration rather than adding to it.
             LogManager.Configuration = config4;
