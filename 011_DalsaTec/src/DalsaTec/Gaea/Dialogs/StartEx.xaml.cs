@@ -97,6 +97,8 @@ namespace DalsaTec.Gaea.Dialogs
         {
             // Resets to run state when user hasn't loaded a file
             Engine.State.Engine = EngineState.Run;
+            ProjectSession.LicenseMessage -= Session_LicenseStatusUpdated;
+            LicenseService.LicenseAcquired -= Session_RaiseLicenseAcquired;
         }
 
         private void StartEx_Loaded(object sender, RoutedEventArgs e)
