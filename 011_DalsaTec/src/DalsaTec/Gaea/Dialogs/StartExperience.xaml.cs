@@ -39,6 +39,8 @@ public partial class StartExperience
         Closing += StartExperience_Closing;
         ProjectSession.LicenseMessage += Session_LicenseStatusUpdated;
         LicenseService.LicenseAcquired += Session_RaiseLicenseAcquired;
+        // Removed only once the window is really closed; a cancelled Closing just hides it.
+        Closed += (_, _) => { ProjectSession.LicenseMessage -= Session_LicenseStatusUpdated; LicenseService.LicenseAcquired -= Session_RaiseLicenseAcquired; };
         // These controls start transparent and are faded in by StartAnimations. In high-contrast
         // mode the fades are skipped.
         btnNew.Opacity = 0;
