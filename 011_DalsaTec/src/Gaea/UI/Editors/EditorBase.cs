@@ -675,7 +675,7 @@ namespace Gaea.UI.Editors
 				DataContext = pGuid,
 				Style = (Style)base.FindResource("LiteComboBox")
 			};
-			for (int num = 0; num < index - 1; num++)
+			for (int num = 0; num < index; num++)
 			{
 				comboBox.Items.Add(new ComboBoxItem
 				{
