@@ -88,7 +88,7 @@ internal static class BuildUtilities
         {
             FileName = output,
             UseShellExecute = true,
-        });
+        })?.Dispose();
     }
 
     public static void SaveReport(SwarmBuildReport report)
