@@ -23,8 +23,8 @@ namespace DalsaTec.Gaea
 		/// </summary>
 		internal static void AddToProject(string macroId)
 		{
-			if (!ProjectSession.project.Macros.Contains(macroId))
-				AddToProject(LoadMacro($"{Paths.Macros}\\{macroId}.macro"));
+			if (!ProjectSession.project.Macros.Contains(macroId) && LoadMacro($"{Paths.Macros}\\{macroId}.macro") is MacroAsset asset)
+				AddToProject(asset);
 		}
 
 		internal static void AddToProject(MacroAsset asset)
@@ -222,7 +222,9 @@ namespace DalsaTec.Gaea
 					{
 						try
 						{
-							dependents.Add(LoadMacro($"{Paths.Macros}\\{dependentId}.macro"));
+							MacroAsset dependent = LoadMacro($"{Paths.Macros}\\{dependentId}.macro");
+							if (dependent != null)
+								dependents.Add(dependent);
 						}
 						catch (Exception e)
 						{
@@ -270,9 +272,7 @@ namespace DalsaTec.Gaea
 				Metadata = metadata,
 			};
 			asset.Terrain = ProjectSession.project.CurrentAsset.Terrain.CloneObjectThroughJson() as Terrain;
-			// Automation is shared with the open project rather than cloned, so the defaults set
-			// below also change the project's variables.
-			asset.Automation = ProjectSession.project.CurrentAsset.Automation;
+			asset.Automation = ProjectSession.project.CurrentAsset.Automation.CloneObjectThroughJson() as Automation;
 			asset.Type = AssetType.MacroTerrain;
 
 			// defaults == current value
