@@ -22,8 +22,8 @@ static class MacroManager
     {
         // When the id is already listed in the project, nothing is loaded; otherwise the installed
         // archive named after the id is read from the macro folder.
-        if (!BuildSession.CurrentProject.Macros.Contains(macroId))
-            AddToProject(LoadMacro($"{Paths.Macros}\\{macroId}.macro"));
+        if (!BuildSession.CurrentProject.Macros.Contains(macroId) && LoadMacro($"{Paths.Macros}\\{macroId}.macro") is MacroAsset asset)
+            AddToProject(asset);
     }
 
     internal static void AddToProject(MacroAsset asset)
@@ -121,9 +121,9 @@ static class MacroManager
             using (var reader = new StreamReader(metaFile.Open()))
                 metadata = Serializer.Deserialize<MacroMetadata>(reader.ReadToEnd(), null);
 
-        // Ids that are already registered are skipped, so running LoadAllMetadata again adds no
-        // duplicates.
-        if (NodeLibrary.Macros.ContainsKey(metadata.Id))
+        // A file without metadata.json, and ids that are already registered, are skipped, so
+        // running LoadAllMetadata again adds no duplicates.
+        if (metadata is null || NodeLibrary.Macros.ContainsKey(metadata.Id))
         {
             //  Macro is already loaded.. so we'll skip it
             return;
@@ -231,7 +231,8 @@ static class MacroManager
                     {
                         try
                         {
-                            macros.Add(LoadMacro($"{Paths.Macros}\\{item}.macro"));
+                            if (LoadMacro($"{Paths.Macros}\\{item}.macro") is MacroAsset dependent)
+                                macros.Add(dependent);
                         }
                         catch (Exception ex)
                         {
