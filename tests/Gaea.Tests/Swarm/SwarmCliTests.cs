@@ -104,4 +104,17 @@ public class SwarmCliTests
         byte[] last = decryptor.TransformFinalBlock(data, 64, 0);
         Assert.Equal(plain, data[..first].Concat(data[32..(32 + second)]).Concat(last).ToArray());
     }
+
+    /// <summary>
+    /// Every swarm start reads the metadata of each .macro in the macro folder; a file without
+    /// metadata.json is skipped, not a stop for the start.
+    /// </summary>
+    [Fact]
+    public void MacroWithoutMetadataIsSkipped()
+    {
+        string file = Path.Combine(Run.TempDir(), "bare.macro");
+        using (var zip = System.IO.Compression.ZipFile.Open(file, System.IO.Compression.ZipArchiveMode.Create))
+            zip.CreateEntry("data.bin");
+        DalsaTec.Gaea.MacroManager.LoadMetadata(file);
+    }
 }
