@@ -24,6 +24,17 @@ public class BuildManagerTests
         Assert.Equal(2, Run.Exit("Gaea.BuildManager.dll", new Dictionary<string, string>()));
     }
 
+    /// <summary>Ctrl+C cancels the worker's token; the server then stops listening and returns.</summary>
+    [Fact]
+    public async Task WorkerServerStopsWhenCancelled()
+    {
+        Program.Args.Test = true;
+        using var cts = new CancellationTokenSource();
+        var run = new WorkerServer(new Worker { Id = "w", Address = IPAddress.Loopback, Port = FreePort() }).StartAsync(cts.Token);
+        cts.Cancel();
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(10_000)));
+    }
+
     [Fact]
     public async Task ManagerStartsTheWorkerThatAnswersAndItsBucketReachesTheEngine()
     {
