@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using DalsaTec.DetectDevices.SYCL;
 
 namespace Gaea.Tests.DetectDevices;
 
@@ -20,5 +21,17 @@ public class DetectDevicesTests
         Assert.Single(log, l => l.StartsWith("INF Activating: AdaptiveCpp/Cpu/cpu/"));
         Assert.Single(log, l => l.StartsWith("INF Deactivating: AdaptiveCpp/Cpu/cpu/"));
         Assert.Equal("INF End", log[^1]);
+    }
+
+    /// <summary>Two devices share the library: it stays loaded until the last of them is deactivated.</summary>
+    [Fact]
+    public void ASecondDeviceKeepsItsLibraryLoaded()
+    {
+        string id = Sycl.GetActiveDevices()[0].Id;
+        Assert.True(Sycl.Device.TryActivate("AdaptiveCpp/cpu"));
+        Sycl.Device.TryDeactivate(id);
+        Assert.Contains("Gaea.AdaptiveCpp.dll", File.ReadAllText("/proc/self/maps"));
+        Sycl.Device.TryDeactivate(id);
+        Assert.DoesNotContain("Gaea.AdaptiveCpp.dll", File.ReadAllText("/proc/self/maps"));
     }
 }
