@@ -44,7 +44,6 @@ internal static class ParametricGenerator
 
         return s.Shape switch
         {
-            ParametricShape.Circle => Vector.SquareRoot(x * x + y * y),
             ParametricShape.Sharp => Vector.Max(ax, ay),
             ParametricShape.Diamond => ax + ay,
             ParametricShape.Side => ay,
@@ -248,9 +247,6 @@ internal static class ParametricGenerator
 
         switch (s.Shape)
         {
-            case ParametricShape.Circle:
-                return MathF.Sqrt(x * x + y * y);
-
             case ParametricShape.Sharp:
                 return MathF.Max(ax, ay);
 

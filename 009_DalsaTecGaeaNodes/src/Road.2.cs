@@ -228,10 +228,10 @@ public class Road : Node
             roadTex = Transformer.Resize(roadTex, context.Resolution);
         }
         
-        Map roadTexInput = GetPort(IN_Texture)?.Map;
-        Map displaceMap = GetPort(IN_Displacement)?.Map;
+        Map roadTexInput = GetMap(IN_Texture);
+        Map displaceMap = GetMap(IN_Displacement);
         // A connected road texture input takes priority over the preset image.
-        Map texture = GetPort(IN_RoadTexture)?.Map ?? roadTex;
+        Map texture = GetMap(IN_RoadTexture) ?? roadTex;
 
         var parameters = new DalsaTec.Gaea.Engine.SyclFunctions.Road.Parameters
         {

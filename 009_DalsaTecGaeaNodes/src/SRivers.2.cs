@@ -198,13 +198,7 @@ public class SRivers : Node
         return colorized;
     }
 
-    private static Map ThumbnailCopy(Map source)
-    {
-        Map copy = source?.Copy();
-        Map thumb = Utilities.Thumbnail(copy);
-        if (thumb != copy) copy?.Dispose();
-        return thumb;
-    }
+    private static Map ThumbnailCopy(Map source) => Utilities.Thumbnail(source?.Copy());
     
     internal override void Build()
     {
@@ -223,8 +217,7 @@ public class SRivers : Node
         // try a fast exit if we have no control points
         if(RiverNodes.Count < 3)
         {
-            Commit(inMap.Copy(), true, true);
-            if (ownsInMap) inMap.Dispose();
+            Commit(ownsInMap ? inMap : inMap.Copy(), true, true);
             return;
         }
 

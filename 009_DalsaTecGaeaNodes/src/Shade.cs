@@ -157,7 +157,6 @@ namespace DalsaTec.Gaea.Nodes
                         shade.ReflectSky = 0;
                         shade.ShadowsHardness = 1;
                         shade.Sunlight = false;
-                        shade.AoStrength = softShadow * 20;
 
                         // This style and SoftLight are the ones that aim the light with SunAzimuth
                         // and SunElevation.

@@ -241,17 +241,10 @@ public class Snow : Node
         Commit(outputs[0], true, true);
         // With existing snow included, the hydric accumulation is added to the snow layer; if none
         // exists, the snow layer is committed alone.
-        if (IncludeExistingSnow)
+        var snow = IncludeExistingSnow ? Texturize.GetAccumulation(AccumulatorType.Hydric, context.Resolution, 0) : null;
+        if (snow is not null)
         {
-            var snow = Texturize.GetAccumulation(AccumulatorType.Hydric, context.Resolution, 0);
-            if (snow is not null)
-            {
-                Commit(SnowLabels.ResultKey1, outputs[2] + snow);
-            }
-            else
-            {
-                Commit(SnowLabels.ResultKey1, outputs[2]);
-            }
+            Commit(SnowLabels.ResultKey1, outputs[2] + snow);
         }
         else
         {

@@ -336,19 +336,12 @@ public class Snow : Node
         // Result indices: 0 goes to the primary output, 1 to the avalanche mask, 2 to the
         // accumulation mask and 3 to a map committed under Duration.
         this.Commit(masks[0]);
-        if (this.IncludeExistingSnow)
+        // Existing snow comes from the positive accumulator at the current resolution. When it is
+        // not included or none is available, the simulated accumulation mask is committed alone.
+        var accumulatedSnow = this.IncludeExistingSnow ? Texturize.GetAccumulation(AccumulatorType.Positive, context.Resolution) : null;
+        if (accumulatedSnow != null)
         {
-            // Existing snow comes from the positive accumulator at the current resolution. When
-            // none is available, the simulated accumulation mask is committed alone.
-            var accumulatedSnow =  Texturize.GetAccumulation(AccumulatorType.Positive, context.Resolution);
-            if (accumulatedSnow != null)
-            {
-                this.Commit("Accumulation mask", masks[2] + accumulatedSnow);
-            }
-            else
-            {
-                this.Commit("Accumulation mask", masks[2]);
-            }
+            this.Commit("Accumulation mask", masks[2] + accumulatedSnow);
         }
         else
         {
@@ -364,20 +357,20 @@ public class Snow : Node
         // from the accumulation mask alone.
         var mask = this.Custom?.Invoke(In.GetMap());
         var accumulation = this.Cache["Accumulation mask"];
+        if (accumulation == null)
+        {
+            return null;
+        }
+
         if (mask == null)
         {
-            if (accumulation == null)
-            {
-                return null;
-            }
-
             // The accumulation data is copied before easing, so the cached mask stays as Build
             // committed it. The null-conditional calls return null when the entry holds no data.
             return accumulation.Data?.Copy()?.ApplyEasing(Easing.QuarticInOut, 0.95f);
         }
 
         // ColorMapPositive colours the custom mask using the committed accumulation data.
-        return accumulation == null ? null : mask.ColorMapPositive(accumulation.Data);
+        return mask.ColorMapPositive(accumulation.Data);
     }
     #endregion
 }

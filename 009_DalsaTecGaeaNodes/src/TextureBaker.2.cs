@@ -425,11 +425,9 @@ An LOD will be generated for each input map corresponding to the number of LODs 
                     {
                         using (SyclMesh mesh = resized.ToMesh())
                         {
-                            // The rasterized result is used as the normal map, and a copy is
-                            // stored.
-                            using Map normalMap = MeshRasterizer.Rasterize(inMap, ref textureCoordinates, mesh);
-
-                            normals.Add(normalMap.Copy());
+                            // The rasterized result, a new map each call, is stored as the
+                            // normal map.
+                            normals.Add(MeshRasterizer.Rasterize(inMap, ref textureCoordinates, mesh));
 
                             // Reduced inside the using block, with the same one-third step per
                             // level as GetLODs.

@@ -392,8 +392,7 @@ public class TextureBaker : Node
         {
             using Map map3 = Transformer.Resize(map2, Resolution.Square(num2), Transformer.ResizeMethod.Smart);
             using MeshBuilder.MeshData mesh = MeshBuilder.FromHeightmap(map3, IntTable.Get(0) != 0, IntTable.Get(0));
-            using Map map4 = MeshRasterizer.Rasterize(map2, ref uvs, mesh);
-            list.Add(map4.Copy());
+            list.Add(MeshRasterizer.Rasterize(map2, ref uvs, mesh));
             // The vertex count shrinks by the table step exactly as in GetLODs, so normal levels
             // match the other exported levels.
             num2 /= IntTable.Get(3);

@@ -99,9 +99,7 @@ public partial class TriplanarDisplacement : Node
         // only Y connected, all three directions use the Y map, and with none connected the build
         // throws.
         Map shared = xMap ?? yMap ?? zMap;
-        if (shared == null)
-            throw ExHelper.RequiredNotConnected("In");
-        if (input == null)
+        if (shared == null || input == null)
             throw ExHelper.RequiredNotConnected("In");
 
         // fill in defaults
