@@ -644,8 +644,8 @@ namespace DalsaTec.Gaea.Nodes
 
 				if (lod < levelCount - 1)
 				{
-					// (n + 1) / 2 with a floor of 2, e.g. 2049 -> 1025. The check stops the loop
-					// once size 2 cannot shrink further.
+					// (n + 1) / 2 with a floor of 2, e.g. 2049 -> 1025. The check is always false
+					// after the pre-check above; kept as the same guard.
 					int nextVertices = Math.Max(2, (baseVertices + 1) / 2);
 
 					if (nextVertices >= baseVertices)

@@ -658,9 +658,9 @@ public class Mesher : Node
 
             if (level + 1 < levelCount)
             {
-                // The side halves with a floor of 2, for example 1025 becomes 513. At side 2 the
-                // next side is also 2, so this guard throws rather than repeat a level that cannot
-                // shrink.
+                // The side halves with a floor of 2, for example 1025 becomes 513. The guard is
+                // always false after the pre-check above, which already rejects a level that
+                // cannot shrink.
                 var nextLevelSide = Math.Max(2, (perLevelSide + 1) / 2);
                 if (nextLevelSide >= perLevelSide) throw new InvalidOperationException(Bridge.mS3(102, 98, 242, true));
                 perLevelSide = nextLevelSide;

@@ -353,9 +353,9 @@ public class Obj : Node
         // empty string.
         Directory.CreateDirectory(string.IsNullOrEmpty(directory) ? "." : directory);
         int levels = Math.Max(1, LOD + 1);
-        // This pass only checks that every LOD still has at least as many cells as tiles, so no
-        // file is written when a later level would fail. It must halve exactly as the write loop
-        // below does.
+        // This pass checks that every LOD still has at least as many cells as tiles and that
+        // decimation keeps shrinking, so no file is written when a later level would fail. It
+        // must halve exactly as the write loop below does.
         int tilesPerAxis = cells;
         for (int level = 0; level < levels; level++)
         {
@@ -402,8 +402,8 @@ public class Obj : Node
             if (level + 1 < levels)
             {
                 // Halving rounded up, floored at two. At two, (2+1)/2 is 1, clamped to 2, so next
-                // equals cells and decimation would stall; the check turns that into an error
-                // rather than repeated identical levels.
+                // equals cells and decimation would stall. The check is always false after the
+                // pre-check above; kept as the same guard.
                 int next = Math.Max(2, (cells + 1) / 2);
                 if (next >= cells)
                 {
