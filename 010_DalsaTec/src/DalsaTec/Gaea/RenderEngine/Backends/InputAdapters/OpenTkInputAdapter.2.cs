@@ -53,7 +53,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends.InputAdapters
 
 			// The cursor position is seeded here so that the first move event has a delta against
 			// a real position and not against the origin.
-			lastPosition = new Vector2(window.MousePosition.X, window.MousePosition.Y);
+			lastPosition = MousePosition();
 
 			window.MouseMove += OnMouseMove;
 			window.MouseDown += OnMouseDown;

@@ -285,7 +285,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
 
     private void OnKeyDown(object sender, KeyEventArgs e)
     {
-        var k = ToKey(e.Key == WpfKey.System ? e.SystemKey : e.Key);
+        var k = ToKey(e);
 
         var ev = new KeyEvent(
             type: KeyEventType.Down,
@@ -298,7 +298,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
 
     private void OnKeyUp(object sender, KeyEventArgs e)
     {
-        var k = ToKey(e.Key == WpfKey.System ? e.SystemKey : e.Key);
+        var k = ToKey(e);
 
         var ev = new KeyEvent(
             type: KeyEventType.Up,
@@ -489,8 +489,10 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
         [WpfKey.Delete] = Interaction.Key.Delete
     };
 
-    private static Interaction.Key ToKey(WpfKey wpfKey)
+    private static Interaction.Key ToKey(KeyEventArgs e)
     {
+        // WPF reports Alt and F10 as System and holds the real key in SystemKey.
+        var wpfKey = e.Key == WpfKey.System ? e.SystemKey : e.Key;
         var v = (int)wpfKey;
         // This relies on the enum values being contiguous in both WPF and the engine for A–Z,
         // D0–D9 and F1–F12, so each range maps by offset.
@@ -503,7 +505,7 @@ public sealed class WpfInputAdapter : IInputAdapter, IDisposable
         if (v >= (int)WpfKey.F1 && v <= (int)WpfKey.F12)
             return Interaction.Key.F1 + (v - (int)WpfKey.F1);
 
-        // Callers pass SystemKey for System keys; a bare System value is still mapped to Alt here.
+        // A bare System value left after the swap above is still mapped to Alt here.
         if (v == (int)WpfKey.System)
             return Interaction.Key.Alt;
 
