@@ -60,8 +60,6 @@ namespace DalsaTec.Gaea.Controls
 			new PropertyMetadata(false));
 
 		private readonly ContextMenu _menu = new ContextMenu();
-		private bool _pressed;
-		private bool _dragging;
 		private Point _downPoint;
 		private Point _lastPoint;
 		/// <summary>
@@ -217,21 +215,7 @@ namespace DalsaTec.Gaea.Controls
 			e.Handled = true;
 		}
 
-		protected override void OnLostMouseCapture(MouseEventArgs e)
-		{
-			base.OnLostMouseCapture(e);
-
-			if (!_pressed)
-				return;
-
-			var wasDragging = _dragging;
-
-			_pressed = false;
-			_dragging = false;
-
-			if (wasDragging)
-				EndInteraction(SelectedIndex);
-		}
+		protected override object? DragEndValue => SelectedIndex;
 
 		protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
 		{

@@ -184,8 +184,6 @@ public class QFloatParam : QParamControl
 
     #region fields
 
-    private bool _pressed;
-    private bool _dragging;
     private Point _downPoint;
     private Point _lastPoint;
     private Point _mouseDownScreen;
@@ -313,22 +311,7 @@ public class QFloatParam : QParamControl
         e.Handled = true;
     }
 
-    protected override void OnLostMouseCapture(MouseEventArgs e)
-    {
-        base.OnLostMouseCapture(e);
-
-        if (!_pressed)
-            return;
-
-        var wasDragging = _dragging;
-        _pressed = false;
-        _dragging = false;
-
-        if (wasDragging)
-        {
-            EndInteraction(Value, false);
-        }
-    }
+    protected override object? DragEndValue => Value;
     
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
     {
@@ -348,19 +331,16 @@ public class QFloatParam : QParamControl
         // Shift or Alt bypasses snapping and uses the fine Sensitivity increment. For example,
         // with Step 0.5 and Sensitivity 0.05, one notch moves 0.5, or 0.05 with Shift, before
         // ModifierScale is applied.
-        var increment =
+        var snap =
             Step > 0 &&
             !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
-            !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt)
-            ? Step
-            : Sensitivity;
+            !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
+        var increment = snap ? Step : Sensitivity;
 
         BeginInteraction(Value);
         // The wheel snaps only when Step is in use. With Shift or Alt the increment is
         // Sensitivity and snapping is skipped.
-        SetInteractionValue(Value + (direction * increment * ModifierScale()),
-            !Keyboard.Modifiers.HasFlag(ModifierKeys.Shift) &&
-            !Keyboard.Modifiers.HasFlag(ModifierKeys.Alt));
+        SetInteractionValue(Value + (direction * increment * ModifierScale()), snap);
         MoveDash(direction);
         EndInteraction(Value, false);
         e.Handled = true;

@@ -157,8 +157,6 @@ public class QIntParam : QParamControl
 
     #region fields
 
-    private bool _pressed;
-    private bool _dragging;
     private Point _downPoint;
     private Point _lastPoint;
     private Point _mouseDownScreen;
@@ -263,20 +261,7 @@ public class QIntParam : QParamControl
         e.Handled = true;
     }
 
-    protected override void OnLostMouseCapture(MouseEventArgs e)
-    {
-        base.OnLostMouseCapture(e);
-
-        if (!_pressed)
-            return;
-
-        var wasDragging = _dragging;
-        _pressed = false;
-        _dragging = false;
-
-        if (wasDragging)
-            EndInteraction(Value, false);
-    }
+    protected override object? DragEndValue => Value;
     
     protected override void OnMouseRightButtonUp(MouseButtonEventArgs e)
     {
@@ -297,7 +282,7 @@ public class QIntParam : QParamControl
         var increment = Math.Max(1, (int)Math.Round(ModifierScale()));
 
         BeginInteraction(Value);
-        SetInteractionValue((int)Math.Clamp((long)Value + ((long)direction * increment), int.MinValue, int.MaxValue));
+        SetInteractionValue((long)Value + ((long)direction * increment));
         MoveDash(direction);
         EndInteraction(Value, false);
         e.Handled = true;
@@ -313,7 +298,7 @@ public class QIntParam : QParamControl
             var direction = e.Key == Key.Right ? 1 : -1;
 
             BeginInteraction(Value);
-            SetInteractionValue((int)Math.Clamp((long)Value + direction, int.MinValue, int.MaxValue));
+            SetInteractionValue((long)Value + direction);
             MoveDash(direction);
             EndInteraction(Value, false);
             e.Handled = true;
@@ -411,16 +396,17 @@ public class QIntParam : QParamControl
         if (value == Value)
             return;
 
-        SetInteractionValue((int)Math.Clamp(value, int.MinValue, int.MaxValue));
+        SetInteractionValue(value);
         MoveDash(dy);
     }
 
-    private void SetInteractionValue(int value)
+    private void SetInteractionValue(long value)
     {
         var oldValue = Value;
         // Clamping here also pins accumulated motion, and the accumulator is not trimmed when the
-        // limit is hit.
-        var candidate = Math.Clamp(value, Minimum, Maximum);
+        // limit is hit. Minimum and Maximum are ints, so a long sum past the int range is pinned
+        // to them and the cast back to int never wraps.
+        var candidate = (int)Math.Clamp(value, Minimum, Maximum);
 
         if (candidate == oldValue)
             return;

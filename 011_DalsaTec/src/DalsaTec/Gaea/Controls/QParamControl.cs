@@ -225,6 +225,17 @@ namespace DalsaTec.Gaea.Controls
         private double _dashPhase;
 
         /// <summary>
+        /// Set by a subclass while a left press it captured is held, and cleared on release or
+        /// when capture is lost.
+        /// </summary>
+        protected bool _pressed;
+
+        /// <summary>
+        /// Set by a subclass once the press has become a drag and called BeginInteraction.
+        /// </summary>
+        protected bool _dragging;
+
+        /// <summary>
         /// Focusable so keyboard edits reach the control after a click gives it focus.
         /// </summary>
         protected QParamControl()
@@ -331,6 +342,35 @@ namespace DalsaTec.Gaea.Controls
             _interactionOriginalValue = null;
         }
 
+        /// <summary>
+        /// When capture is lost mid-press (e.g. a window switch) the button-up never arrives, so
+        /// the flags are cleared here and a drag ends its edit session. A normal release clears
+        /// the flags before releasing capture, so this does nothing then.
+        /// </summary>
+        protected override void OnLostMouseCapture(MouseEventArgs e)
+        {
+            base.OnLostMouseCapture(e);
+
+            if (!_pressed)
+            {
+                return;
+            }
+
+            bool dragged = _dragging;
+            _pressed = false;
+            _dragging = false;
+
+            if (dragged)
+            {
+                EndInteraction(DragEndValue, false);
+            }
+        }
+
+        /// <summary>
+        /// The value a drag cut short by lost capture reports to EndInteraction.
+        /// </summary>
+        protected virtual object? DragEndValue => null;
+
         protected void MoveDash(double dx)
         {
             if (BorderStyle != QParamBorder.Dotted)
@@ -431,8 +471,6 @@ namespace DalsaTec.Gaea.Controls
         public static readonly DependencyProperty DragThresholdProperty =
             DependencyProperty.Register(nameof(DragThreshold), typeof(double), typeof(QToggleParam), new FrameworkPropertyMetadata(18.0));
 
-        private bool _pressed;
-        private bool _dragging;
         private Point _downPoint;
         private Point _lastPoint;
         private double _dragAccumulator;
@@ -553,24 +591,7 @@ namespace DalsaTec.Gaea.Controls
             e.Handled = true;
         }
 
-        protected override void OnLostMouseCapture(MouseEventArgs e)
-        {
-            base.OnLostMouseCapture(e);
-
-            if (!_pressed)
-            {
-                return;
-            }
-
-            bool dragged = _dragging;
-            _pressed = false;
-            _dragging = false;
-
-            if (dragged)
-            {
-                EndInteraction(Value, false);
-            }
-        }
+        protected override object? DragEndValue => Value;
 
         protected override void OnKeyDown(KeyEventArgs e)
         {
