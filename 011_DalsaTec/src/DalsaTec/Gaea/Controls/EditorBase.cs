@@ -117,8 +117,8 @@ public partial class EditorBase : DockPanel, IDropTarget
             // any weird states.
             using (Dispatcher.DisableProcessing())
             {
-                // Clear saves the expander states under the current node's id before the controls
-                // are dropped.
+                // Clear saves the expander states under expanderStateOwner, the id of the node the
+                // old controls were built for, so the owner is switched to this node only after it.
                 Clear();
                 expanderStateOwner = $"{Node?.Id}";
                 // This controls the layout of the overall UI. We want to have some nodes

@@ -77,7 +77,7 @@ public static class EditorControlFactory {
       // Range is tested after the scalar types, so Float2 and Int2 reach it while a float marked
       // Range has already returned a float editor.
       if (IsRangeEditor(prop, pat)) { return CreateQPRange(target, prop, pat, brush); }
-      if (IsEnumEditor(prop, pat) && prop.PropertyType.IsEnum) { return CreateQPEnum(target, prop, brush); }
+      if (prop.PropertyType.IsEnum) { return CreateQPEnum(target, prop, brush); }
       if (prop.PropertyType == typeof(bool)) { return CreateQToggle(target, prop, brush); }
 
       return null;
@@ -97,7 +97,7 @@ public static class EditorControlFactory {
     // numeric editor.
     if (prop.PropertyType == typeof(int)) { return CreateIntEditor(target, prop, pat, brush); }
     if (IsRangeEditor(prop, pat)) { return CreateRangeEditor(target, prop, pat, brush); }
-    if (IsEnumEditor(prop, pat) && prop.PropertyType.IsEnum) { return CreateEnumEditor(target, prop, pat); }
+    if (prop.PropertyType.IsEnum) { return CreateEnumEditor(target, prop, pat); }
     if (prop.PropertyType == typeof(bool)) { return CreateBoolEditor(target, prop, pat); }
     if (prop.PropertyType == typeof(string)) { return CreateStringEditor(target, prop, pat); }
 
@@ -323,12 +323,6 @@ public static class EditorControlFactory {
         Name       = NewControlName(),
         Background = brush
       };
-  }
-
-  private static bool IsEnumEditor(PropertyInfo prop, ParameterAttribute pat) {
-    return prop.PropertyType.IsEnum
-           || pat.ParameterType is Parameters.Enum or Parameters.Dynamic
-               or Parameters.DragEnum or Parameters.GridEnum or Parameters.RawEnum;
   }
 
   private static IEditorControl CreateEnumEditor(IPropable target, PropertyInfo prop,

@@ -26,9 +26,6 @@ namespace DalsaTec.Gaea.Controls
 
                 if (Property.PropertyType == typeof(string))
                 {
-                    // Removing first keeps one subscription when Editor is assigned more than
-                    // once.
-                    _editor.Updated -= _editor_Updated;
                     _editor.Updated += _editor_Updated;
                 }
 

@@ -251,6 +251,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         }
 
 
+        var position = 0;
         foreach (var (name, layer) in sortedLayers)
         {
             var port = Node.GetPort(name);
@@ -259,15 +260,15 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
 
             // Here a black color falls back to the palette slot for the layer's position in the
             // list, so black layers get different colors.
-            var imgColor = layer.Color.IsBlack() ? palette[sortedLayers.Keys.ToList().IndexOf(name) % palette.Length] : layer.Color;
+            var imgColor = layer.Color.IsBlack() ? palette[position % palette.Length] : layer.Color;
+            position++;
 
             if (map == null)
             {
                 // Placeholder map filled with the shown color so the row still has a preview
                 // before the port is built.
                 map = new Map(64, 3);
-                var layerColor = imgColor;
-                map.Clear(new float[] { layerColor.R, layerColor.G, layerColor.B });
+                map.Clear(new float[] { imgColor.R, imgColor.G, imgColor.B });
             }
 
             var wbmp = map?.ToWriteableBitmap(64);

@@ -110,8 +110,6 @@ namespace DalsaTec.Gaea.Controls
 				return;
 			}
 
-			_textBox.ClearValue(Control.BorderBrushProperty);
-
 			_closing = true;
 			_popup.IsOpen = false;
 			_closing = false;

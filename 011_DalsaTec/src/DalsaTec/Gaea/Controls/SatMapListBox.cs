@@ -605,20 +605,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
     private void SelectGradient(Guid gradientId)
     {
         if (Target is not null && Property is not null && GetSelectedGradientId() != gradientId)
-        {
-            if (Target is Colorize colorize)
-            {
-                colorize.LibraryItem = -1;
-                colorize.Data = null;
-            }
-            else if (Target is Node node)
-            {
-                node.SetPropertyValue("Data", null);
-            }
-
-            Property.SetValue(Target, gradientId);
-            Changed?.Invoke(this);
-        }
+            ApplyGradient(gradientId);
 
         RestoreSelection(gradientId);
     }
@@ -676,6 +663,15 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
         if (GetSelectedGradientId() == item.Id)
             return;
 
+        ApplyGradient(item.Id);
+    }
+
+    /// <summary>
+    /// Writes the gradient to the node and raises Changed. The caller checks that Target and
+    /// Property are set and that the gradient differs from the one held.
+    /// </summary>
+    private void ApplyGradient(Guid gradientId)
+    {
         // Cached output data is cleared so the node is regenerated from the new gradient rather
         // than from stale colours.
         if (Target is Colorize colorize)
@@ -688,7 +684,7 @@ internal class SatMapListBox : System.Windows.Controls.ListBox, IEditorControl
             node.SetPropertyValue("Data", null);
         }
 
-        Property.SetValue(Target, item.Id);
+        Property.SetValue(Target, gradientId);
 
         Changed?.Invoke(this);
     }
