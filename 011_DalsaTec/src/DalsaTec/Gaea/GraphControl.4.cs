@@ -639,16 +639,14 @@ public sealed partial class GraphControl : Control
 		target.OverrideResolution = source.OverrideResolution;
 		target.CustomColor        = source.CustomColor;
 
-		// The copied port is written back at the index of the matching target port.
-		var i = 0;
+		// A matching target port is updated in place by CopyPort; a missing one is added.
 		foreach (var port in source.Ports)
 		{
 			var targetPort = target.Ports.FirstOrDefault(x => x.Name == port.Name);
 			if (targetPort != null)
 			{
 				targetPort.Parent = target;
-				targetPort        = CopyPort(port, targetPort);
-				target.Ports[target.Ports.IndexOf(targetPort)] = targetPort;
+				CopyPort(port, targetPort);
 			}
 			else
 			{
@@ -657,8 +655,6 @@ public sealed partial class GraphControl : Control
 				newPort.Parent = target;
 				target.Ports.Add(newPort);
 			}
-
-			i++;
 		}
 		return target;
 	}

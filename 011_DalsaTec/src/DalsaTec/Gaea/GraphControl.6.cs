@@ -222,14 +222,13 @@ public sealed partial class GraphControl : Control
     internal void SelectAll()
     {
         if (GraphCanvas.Children.Count < 1) return;
-        // The selection list is cleared, then every element is flagged IsSelected and added back
-        // to Selection.
+        // The selection list is cleared, then every element is added back to Selection, which
+        // flags it IsSelected.
         Selection.Clear(false);
         foreach (var child in GraphCanvas.Children)
         {
             if (child is Element element)
             {
-                element.IsSelected = true;
                 Selection.Add(element);
             }
         }

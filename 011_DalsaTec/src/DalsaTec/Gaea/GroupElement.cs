@@ -987,7 +987,6 @@ namespace DalsaTec.Gaea
             if (_nodeSearchOwner is not null)
                 SearchX.ItemSelected -= _nodeSearchOwner.SearchX_ItemSelected;
             _nodeSearchOwner = this;
-            SearchX.ItemSelected -= SearchX_ItemSelected;
             SearchX.ItemSelected += SearchX_ItemSelected;
             SearchX.SearchNodes();
         }

@@ -410,11 +410,6 @@ public partial class BuildArea : Area
     definition.Runtime.PreserveTiledCache = chkTilePreserveCache.IsChecked();
     definition.Tiles.FlipY = chkTileFlipY.IsChecked();
     definition.Tiles.Naming.PadDigits = chkTilePadDigits.IsChecked();
-    // An empty box keeps the defaulted pattern from above.
-    definition.Tiles.Naming.Pattern =
-      string.IsNullOrWhiteSpace(txtTilePattern.Text)
-        ? "_y%Y%_x%X%"
-        : txtTilePattern.Text;
     definition.Tiles.Naming.ZeroIndex = chkTileZeroIndex.IsChecked();
     definition.Output.ColorSpace = (Colorspace)cboColorSpace.SelectedIndex;
     definition.Output.Type = plan.OutputMode == ExportOutputMode.TileGrid ? OutputType.Multiple : OutputType.Single;

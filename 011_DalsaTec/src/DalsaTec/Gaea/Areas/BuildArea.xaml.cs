@@ -510,9 +510,6 @@ public partial class BuildArea
         definition.Runtime.PreserveTiledCache = chkTilePreserveCache.IsChecked();
         definition.Tiles.FlipY = chkTileFlipY.IsChecked();
         definition.Tiles.Naming.PadDigits = chkTilePadDigits.IsChecked();
-        definition.Tiles.Naming.Pattern = string.IsNullOrWhiteSpace(txtTilePattern.Text)
-            ? definition.Tiles.Naming.Pattern
-            : txtTilePattern.Text;
         definition.Tiles.Naming.ZeroIndex = chkTileZeroIndex.IsChecked();
         definition.Output.ColorSpace = (Colorspace)cboColorSpace.SelectedIndex;
         // The output type follows the plan, which may differ from the list choice the user made.

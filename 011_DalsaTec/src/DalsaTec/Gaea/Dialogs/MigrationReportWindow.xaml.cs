@@ -61,8 +61,8 @@ namespace DalsaTec.Gaea.Dialogs {
                 core.DownloadStarting += OnDownloadStarting;
                 // Deny access kind means only top-level navigation to the mapped host can load
                 // files; subresource requests from other origins are refused.
-                if (sourcePath != null) { core.SetVirtualHostNameToFolderMapping(reportHost, Path.GetDirectoryName(Path.GetFullPath(sourcePath)), CoreWebView2HostResourceAccessKind.Deny); Browser.Source = new Uri(ReportUri); }
-                else { core.SetVirtualHostNameToFolderMapping(reportHost, temporaryFolder, CoreWebView2HostResourceAccessKind.Deny); Browser.Source = new Uri(ReportUri); }
+                core.SetVirtualHostNameToFolderMapping(reportHost, sourcePath != null ? Path.GetDirectoryName(Path.GetFullPath(sourcePath)) : temporaryFolder, CoreWebView2HostResourceAccessKind.Deny);
+                Browser.Source = new Uri(ReportUri);
             } catch (Exception exception) { ShowFallback(exception); }
         }
 

@@ -447,9 +447,6 @@ public partial class wpfConsole : UserControl
         timer.Stop();
         textToAdd = "";
         txtLog.AppendText(text);
-        // In the non-animated path the prompt marker is always stripped, so it never trails the
-        // log.
-        RemovePromptMarker();
         txtLog.ScrollToEnd();
     }
 
