@@ -326,9 +326,8 @@ public class VegetationEditor : StackPanel, IPropertyEditor, IDisposable
             l.SelectedItem = l.Items.Cast<ListBoxItem>().FirstOrDefault(i => (string)i.Content == selectedName);
         }
 
-        // Subscribed after SelectedIndex is restored, so loading the list does not report a change
+        // Subscribed after the selection is restored, so loading the list does not report a change
         // back to the layer.
-        l.SelectionChanged -= L_SelectionChanged;
         l.SelectionChanged += L_SelectionChanged;
     }
 

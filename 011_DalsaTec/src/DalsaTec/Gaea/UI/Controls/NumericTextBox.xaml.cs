@@ -143,7 +143,8 @@ namespace DalsaTec.Gaea.UI.Controls
 
         /// <summary>
         /// This overload is separate from DependencyObject.SetValue(dp, value). It assigns Value,
-        /// which raises ValueChanged, and then refreshes the shown text.
+        /// which raises ValueChanged only when the value changes, and then refreshes the shown
+        /// text.
         /// </summary>
         public void SetValue(float value)
         {

@@ -266,11 +266,6 @@ namespace DalsaTec.Gaea.UI.Controls
                 Engine.Fx.Node.BuildStart += BuildFinished;
                 Engine.Fx.Node.BuildEnd += BuildFinished;
             }
-            else
-            {
-                Engine.Fx.Node.BuildStart -= BuildFinished;
-                Engine.Fx.Node.BuildEnd -= BuildFinished;
-            }
         }
 
         internal void UpdateNodeCriteria()

@@ -192,11 +192,10 @@ internal class EditorLabel : TextBlock, IEditorControl
             if (_editor != null)
                 _editor.Updated -= _editor_Updated;
             _editor = value;
-            // Only string properties follow editor updates. Removing before adding avoids a double
-            // subscription when the same editor is assigned again.
+            // Only string properties follow editor updates. The handler was removed from the
+            // previous editor above, so assigning the same editor again does not subscribe twice.
             if (Property.PropertyType == typeof(string))
             {
-                _editor.Updated -= _editor_Updated;
                 _editor.Updated += _editor_Updated;
             }
         }

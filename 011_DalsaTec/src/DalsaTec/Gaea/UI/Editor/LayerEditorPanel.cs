@@ -169,6 +169,7 @@ namespace DalsaTec.Gaea.UI.Editor
                 baseLayer.MouseLeftButtonDown += B_Click;
                 list.Items.Add(baseLayer);
             }
+            var position = 0;
             foreach (var p in sorted)
             {
                 p.Deconstruct(out var name, out var layer);
@@ -177,15 +178,14 @@ namespace DalsaTec.Gaea.UI.Editor
 
                 // The fallback swatch index is the layer's position in the sorted list, so layers
                 // without their own color get different palette entries.
-                var col = layer.Color.IsEmpty ? palette[sorted.Keys.ToList().IndexOf(name) % palette.Length] : layer.Color;
+                var col = layer.Color.IsEmpty ? palette[position % palette.Length] : layer.Color;
                 // With no computed map yet, a 16-pixel, 3-channel map filled with the shown color
                 // stands in as the preview, so writeableBitmap below is never null for layers and
                 // only the mask can request a rebuild from this loop.
                 if (map == null)
                 {
                     map = Map.Create(16, 3);
-                    var val = col;
-                    map.Fill(new float[] { val.R, val.G, val.B });
+                    map.Fill(new float[] { col.R, col.G, col.B });
                 }
                 var writeableBitmap = map == null ? null : WPF.ToWriteableBitmap(map, 16);
 
@@ -212,6 +212,7 @@ namespace DalsaTec.Gaea.UI.Editor
                         return;
                     adornerLayer.Add(new DragButtonAdorner(lbx));
                 });
+                position++;
             }
             var maskMap = Node.GetProperty("Mask")?.GetCurrentMap();
             var writeableBitmap1 = maskMap == null ? null : WPF.ToWriteableBitmap(maskMap, 16);

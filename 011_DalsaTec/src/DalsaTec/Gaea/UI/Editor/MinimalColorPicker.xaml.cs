@@ -114,8 +114,7 @@ namespace DalsaTec.Gaea.UI.Editor
                 // failure there is caught and logged below.
                 if (text.Contains("RGB"))
                 {
-                    SetColor(GeneralHelper.ToWPFColor(new FxColor(text), 1.0f), false);
-                    OnColorUpdate?.Invoke(CurrentColor);
+                    SetColor(GeneralHelper.ToWPFColor(new FxColor(text), 1.0f));
                     return;
                 }
                 var components = text.Split(',', StringSplitOptions.None);
@@ -128,8 +127,7 @@ namespace DalsaTec.Gaea.UI.Editor
                     {
                         if (byte.TryParse(components[0], out var r) && byte.TryParse(components[1], out var g) && byte.TryParse(components[2], out var b))
                         {
-                            SetColor(GeneralHelper.ToWPFColor(new FxColor(r / 255.0f, g / 255.0f, b / 255.0f), 1.0f), false);
-                            OnColorUpdate?.Invoke(CurrentColor);
+                            SetColor(GeneralHelper.ToWPFColor(new FxColor(r / 255.0f, g / 255.0f, b / 255.0f), 1.0f));
                         }
                     }
                     else
@@ -139,7 +137,6 @@ namespace DalsaTec.Gaea.UI.Editor
                         if (float.TryParse(components[0], out var r) && float.TryParse(components[1], out var g) && float.TryParse(components[2], out var b))
                         {
                             SetColor(GeneralHelper.ToWPFColor(new FxColor(r, g, b), 1.0f));
-                            OnColorUpdate?.Invoke(CurrentColor);
                         }
                     }
                 }
@@ -148,8 +145,7 @@ namespace DalsaTec.Gaea.UI.Editor
                     // A single byte is read as gray, e.g. "128" sets all channels to about 0.502.
                     if (byte.TryParse(text, out byte gray))
                     {
-                        SetColor(GeneralHelper.ToWPFColor(new FxColor(gray / 255.0f, gray / 255.0f, gray / 255.0f), 1.0f), false);
-                        OnColorUpdate?.Invoke(CurrentColor);
+                        SetColor(GeneralHelper.ToWPFColor(new FxColor(gray / 255.0f, gray / 255.0f, gray / 255.0f), 1.0f));
                     }
 
                 }
@@ -160,7 +156,6 @@ namespace DalsaTec.Gaea.UI.Editor
                     if (float.TryParse(text, out var val))
                     {
                         SetColor(GeneralHelper.ToWPFColor(new FxColor(val, val, val), 1.0f));
-                        OnColorUpdate?.Invoke(CurrentColor);
                     }
                 }
             }

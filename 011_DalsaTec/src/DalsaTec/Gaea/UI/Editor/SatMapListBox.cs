@@ -101,7 +101,6 @@ namespace DalsaTec.Gaea.UI.Editor
       // The initial selection is set before the handler is attached, so loading the list does not
       // clear SatMap or raise Changed.
       this.SelectedIndex = (int) Convert.ChangeType(this.Property.GetValue(this.Node), typeof (int));
-      this.SelectionChanged -= new SelectionChangedEventHandler(this.SatMapListBox_SelectionChanged);
       this.SelectionChanged += new SelectionChangedEventHandler(this.SatMapListBox_SelectionChanged);
     }
 

@@ -139,18 +139,12 @@ namespace DalsaTec.Gaea.UI.Graph
 
         // Constructor
         #region Constructor
-        private static bool defaultStyleKeyOverridden;
+        // Overriding the default style key here lets the control pick up its template, whose
+        // named parts are read in OnApplyTemplate.
+        static GraphControl() => DefaultStyleKeyProperty.OverrideMetadata(typeof(GraphControl), new FrameworkPropertyMetadata(typeof(GraphControl)));
 
         public GraphControl()
         {
-            // Overriding the default style key here lets the control pick up its template, whose
-            // named parts are read in OnApplyTemplate.
-            if (!defaultStyleKeyOverridden)
-            {
-                DefaultStyleKeyProperty.OverrideMetadata(typeof(GraphControl), new FrameworkPropertyMetadata(typeof(GraphControl)));
-                defaultStyleKeyOverridden = true;
-            }
-
             GraphCanvas = new Canvas();
             MouseLeftButtonUp += Graph_MouseLeftButtonUp;
             GridUnit = User.Options.GridSize;

@@ -431,8 +431,6 @@ namespace DalsaTec.Gaea.UI.Graph
                 {
                     con.CollapsedInGroup = false;
                     AffectedConnections.Add(con);
-                    con.GroupExit = false;
-                    con.GroupEnter = false;
                 }
 
                 // Every connection whose source is inside the group has its entry and exit flags

@@ -213,9 +213,6 @@ public partial class GizmoSRT : UserControl
     protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
     {
         if (Activated != null) Activated(this, EventArgs.Empty);
-        // Only a press that starts a handle drag switches the renderer to fast mode. Normal mode
-        // is restored on drag completion.
-        if (_activeHandle != null) B.Current.Quality = RendererQuality.Fast;
         base.OnMouseLeftButtonDown(e);
     }
 
@@ -284,6 +281,8 @@ public partial class GizmoSRT : UserControl
 
         // Capture keeps move and release events coming to this handle when the cursor leaves it.
         _activeHandle.CaptureMouse();
+        // Only a press that starts a handle drag switches the renderer to fast mode. Normal mode
+        // is restored on drag completion.
         B.Current.Quality = RendererQuality.Fast;
         // ChangeStarted fires only after capture. Its pair, ChangeCompleted, comes from either
         // button up or capture loss, but never both, because _activeHandle is cleared first.

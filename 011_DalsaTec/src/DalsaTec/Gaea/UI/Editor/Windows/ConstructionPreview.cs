@@ -193,7 +193,6 @@ public sealed partial class ConstructionPreview : IDisposable
 
             if (!terrain.IsVisible)
             {
-                _cache.Remove(terrain.Id);
                 continue;
             }
 
@@ -203,7 +202,6 @@ public sealed partial class ConstructionPreview : IDisposable
             Map? mapCopy = source?.Clone();
             if (mapCopy is null)
             {
-                _cache.Remove(terrain.Id);
                 continue;
             }
 

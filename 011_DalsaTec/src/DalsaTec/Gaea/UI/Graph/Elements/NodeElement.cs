@@ -250,9 +250,8 @@ public partial class NodeElement : Element
       if (Node.IsTerrainNode())
       {
          mask.Port = Node.Ports["Mask"];
-         // The indexer replaces any existing "Mask" entry, so this path may run again when the
-         // template is reapplied. SetMaskPort then rewrites the same key through the indexer.
-         _ports["Mask"] = mask;
+         // SetMaskPort registers the mask under "Mask" through the indexer, which replaces any
+         // existing entry, so this path may run again when the template is reapplied.
          SetMaskPort();
       }
       else if (User.Options.AlwaysShowMaskPort)

@@ -117,8 +117,8 @@ public class NoteElement : Element, INotifyPropertyChanged
     private void ResizeThumb_DragDelta(object sender, DragDeltaEventArgs e)
     {
         if (Note.Locked) return;
-        // Set while resizing so NoteElement_SizeChanged also writes the new size back to
-        // Note.Size. Cleared again once the drag step is done.
+        // SizeChanged fires only after this step clears the flag again, so the new size is stored
+        // below.
         IsSizeChanged = true;
         // Update the Width and Height of the Adorned UIElement  
         var designerItem = ResizeThumb.DataContext as Control;
