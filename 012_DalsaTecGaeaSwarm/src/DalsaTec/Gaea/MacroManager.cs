@@ -125,7 +125,7 @@ static class MacroManager
         // running LoadAllMetadata again adds no duplicates.
         if (metadata is null || NodeLibrary.Macros.ContainsKey(metadata.Id))
         {
-            //  Macro is already loaded.. so we'll skip it
+            //  No metadata, or the macro is already loaded, so we'll skip it
             return;
         }
 

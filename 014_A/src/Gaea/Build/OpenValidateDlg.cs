@@ -232,26 +232,24 @@ namespace Gaea.Build
 		{
 			try
 			{
-				using (SaveFileDialog saveFileDialog = new SaveFileDialog())
+				using SaveFileDialog saveFileDialog = new SaveFileDialog();
+				saveFileDialog.Title = UiText.SaveAsText;
+				saveFileDialog.DefaultExt = UiText.DefaultExtension;
+				saveFileDialog.Filter = UiText.FileFilter;
+				// The folder and the file name are applied only when they are non-null and longer
+				// than the pooled minimum. Otherwise SaveFileDialog uses its own defaults.
+				if (Options.InitialDirectory != null && Options.InitialDirectory.Length > ConstantPool.GetInt32(2496))
 				{
-					saveFileDialog.Title = UiText.SaveAsText;
-					saveFileDialog.DefaultExt = UiText.DefaultExtension;
-					saveFileDialog.Filter = UiText.FileFilter;
-					// The folder and the file name are applied only when they are non-null and longer
-					// than the pooled minimum. Otherwise SaveFileDialog uses its own defaults.
-					if (Options.InitialDirectory != null && Options.InitialDirectory.Length > ConstantPool.GetInt32(2496))
-					{
-						saveFileDialog.InitialDirectory = Options.InitialDirectory;
-					}
-					if (Options.FileName != null && Options.FileName.Length > ConstantPool.GetInt32(2500))
-					{
-						saveFileDialog.FileName = Options.FileName;
-					}
-					if ((int)saveFileDialog.ShowDialog() == ConstantPool.GetInt32(2504))
-					{
-						ProjectValidator.SaveAs(Options.Project, saveFileDialog.FileName);
-						Close();
-					}
+					saveFileDialog.InitialDirectory = Options.InitialDirectory;
+				}
+				if (Options.FileName != null && Options.FileName.Length > ConstantPool.GetInt32(2500))
+				{
+					saveFileDialog.FileName = Options.FileName;
+				}
+				if ((int)saveFileDialog.ShowDialog() == ConstantPool.GetInt32(2504))
+				{
+					ProjectValidator.SaveAs(Options.Project, saveFileDialog.FileName);
+					Close();
 				}
 			}
 			catch (Exception ex)

@@ -361,7 +361,7 @@ namespace Gaea.UI.Graph
                         // Only the layer whose id, port and source port all match the clicked
                         // entry is detached.
                         if (layer.Id == Guid.Parse(portnames[2]) &&
-                            outport?.Name == portnames[1] &&
+                            outport != null &&
                             inport == portnames[0]
                             )
                         {

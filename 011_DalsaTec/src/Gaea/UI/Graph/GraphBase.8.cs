@@ -560,16 +560,15 @@ namespace Gaea.UI.Graph
 			_connection = e.Connection;
 			AttachedProperties.SetGraphIndex((RadDiagramConnection)_connection, ComputeConnectionSeed);
 
-			// A link from an ocean node sets _ocean, and the next loaded connection is then
-			// counted against that ocean layer's ports, which is kept from that link.
+			// A link from an ocean node keeps its ocean layer in _oceanLayer, and the next loaded
+			// connection is then counted against that ocean layer's ports.
 			if ((_connection.Source as NodeVisual).GetLayer().NodeType == NodeClass.Ocean)
 			{
-				_ocean = true;
 				var viewModel = (OceanLayer)((_connection.Source as NodeVisual).GetLayer());
 				viewModel.ConnectCount++;
 				_oceanLayer = viewModel;
 			}
-			else if (_ocean)
+			else if (_oceanLayer != null)
 			{
 				var viewModel = _oceanLayer;
 				if (_connection.TargetConnectorPosition == viewModel.OceanHeightPort)
@@ -581,7 +580,7 @@ namespace Gaea.UI.Graph
 					viewModel.ConnectCount++;
 				}
 
-				_ocean = false;
+				_oceanLayer = null;
 			}
 			_connection.BecameDisconnected += ConGotDisconnected;
 		}
@@ -669,7 +668,6 @@ namespace Gaea.UI.Graph
 					_graphSaved = false;
 
 					LayerBase lb = (diagramItem.Items[0] as RadDiagramShape)?.Content as LayerBase; // The layer
-					if (lb != null) UpdateLayout(diagramItem.Items[0] as RadDiagramShape);
 
 					if (lb == null)
 					{
@@ -677,6 +675,7 @@ namespace Gaea.UI.Graph
 						return;
 					}
 
+					UpdateLayout(diagramItem.Items[0] as RadDiagramShape);
 					AttachedProperties.SetGraphIndex(diagramItem.Items[0], lb.Seed);
 
 					// The fullscreen setting is read from the graph properties once and kept
