@@ -1,5 +1,5 @@
 // Example: fetch and read the release feed with Gaea.Formats (017). Run as the README says.
-#:project ../017_GaeaFormats/Gaea.Formats.csproj
+#:project ../Gaea.Formats/Gaea.Formats.csproj
 using Gaea.Formats;
 
 var done = new TaskCompletionSource();

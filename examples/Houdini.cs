@@ -1,5 +1,5 @@
 // Example: read a Houdini input description with Gaea.HoudiniServer (013) and write it back.
-#:project ../013_Gaea/Gaea.HoudiniServer.csproj
+#:project ../Gaea.HoudiniServer/Gaea.HoudiniServer.csproj
 using Gaea2HoudiniServer.JSON;
 
 var input = HoudiniInput.FromJson(File.ReadAllText(args[0]));

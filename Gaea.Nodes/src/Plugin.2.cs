@@ -67,8 +67,8 @@ namespace DalsaTec.Gaea.Nodes
                 new NodeMetadata(new Contours()),
                 new NodeMetadata(new Cracks()),
                 new NodeMetadata(new Craggy()),
-                // new NodeMetadata(new Crater()), -- no current node class (only the left-out old engine layer in 006_DalsaTec/src/Gaea/Layers)
-                // new NodeMetadata(new CraterField()), -- no current node class (only the left-out old engine layer in 006_DalsaTec/src/Gaea/Layers)
+                // new NodeMetadata(new Crater()), -- no current node class (only the left-out old engine layer in Gaea.Engine/src/Gaea/Layers)
+                // new NodeMetadata(new CraterField()), -- no current node class (only the left-out old engine layer in Gaea.Engine/src/Gaea/Layers)
                 new NodeMetadata(new Crumble()),
                 new NodeMetadata(new Curvature()),
                 new NodeMetadata(new Curve()),
