@@ -199,20 +199,20 @@ public class Dusting : Node
 		{
 			// Gritty overlays a rocky surface on the height at weight 0.6 before any snow term is
 			// derived, so every later map inherits the grit.
-			map = gr.cql(map, Surfacer.Rocky(map), 0.6f);
+			map = MapBlends.Screen(map, Surfacer.Rocky(map), 0.6f);
 		}
 		// Both slope coverage bounds are scaled by 400: the default (0, 0.5) gives 0 and 200. Melt
 		// lowers the second value, so Melt 0.4 turns 200 into 120.
 		float item = SlopeCoverage.X * 400f;
 		float steepness = SlopeCoverage.Y * 400f;
-		Map h = gb.cnz(map, item, 0.2f, steepness - steepness * Melt);
-		Map h2 = gb.cnq(map, Snowline, 1f, Falloff);
+		Map h = SurfaceMasks.SlopeMask(map, item, 0.2f, steepness - steepness * Melt);
+		Map h2 = SurfaceMasks.HeightMask(map, Snowline, 1f, Falloff);
 		// Direction in [0, 1] becomes an angle in degrees, so 0.25 gives 90. With Directional off,
 		// a map with no direction is used.
-		Map h3 = Directional ? gn.cqe(gb.cny(map, Direction * 360f, Melt, 1f, Coverage), 100f) : gn.cpn(true, true);
+		Map h3 = Directional ? gn.cqe(SurfaceMasks.AspectMask(map, Direction * 360f, Melt, 1f, Coverage), 100f) : gn.cpn(true, true);
 		Map arg2 = Simulations.Flow2(map, null, 1f, 1f, Seed);
 		// The flow map is combined with the directional term, and the result goes through gc.cqi.
-		h3 = gc.cqi(gr.cqk(h3, arg2, 1f));
+		h3 = gc.cqi(MapBlends.Add(h3, arg2, 1f));
 		Map map2;
 		// The peak term is only built when Peaks is above zero and is added before the product is
 		// scaled by Strength. Its map is disposed right after use.
@@ -245,12 +245,12 @@ public class Dusting : Node
 		Map arg5 = RandomNoises.Perlin(context.Resolution, 1f, Seed);
 		// The transported snow is lightened with Perlin noise and then shifted down by half the
 		// Melt: Melt 0.4 subtracts 0.2.
-		Map map3 = gc.cql(gc.cqi(gr.cpv(BlendMode.Lighten, 1f, results, arg5)), -(Melt * 0.5f));
+		Map map3 = gc.cql(gc.cqi(MapBlends.Apply(BlendMode.Lighten, 1f, results, arg5)), -(Melt * 0.5f));
 		if (ArtisticControl > 0f)
 		{
 			// Artistic control removes a map derived from height, scaled by 150 times its value,
 			// from the snow before gc.cqi is applied again.
-			Map value = gb.cnz(map, 0f, 150f * ArtisticControl, 0f);
+			Map value = SurfaceMasks.SlopeMask(map, 0f, 150f * ArtisticControl, 0f);
 			map3 = gc.cqi(map3 - value);
 		}
 		if (mask == null)
@@ -266,7 +266,7 @@ public class Dusting : Node
 					map3 += val.Data;
 				}
 			}
-			// Without a mask the snow layer is shown as a mask. With a mask, the result of gr.cqh
+			// Without a mask the snow layer is shown as a mask. With a mask, the result of MapBlends.Difference
 			// on the mask and the snow is committed and shown as colour.
 			RenderAsMask(true);
 			Commit(map3, true, true);
@@ -274,7 +274,7 @@ public class Dusting : Node
 		else
 		{
 			RenderAsColor(true);
-			Commit(gr.cqh(mask, map3), true, true);
+			Commit(MapBlends.Difference(mask, map3), true, true);
 		}
 		// The intermediate maps are disposed only after both commit branches have run, because
 		// map3 and the committed results are built from them.

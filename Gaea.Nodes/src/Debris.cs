@@ -226,7 +226,7 @@ public class Debris : Node
         // rock callback painted.
         Map debris = ProjectSession.FindCache(Id, context.Cluster, "Custom").Data;
         Map clustered = Cluter.Cluster(debris, new[] { new Color(0), new Color(1) });
-        return hy.cwh(maskData, clustered, ProjectSession.FindCache(Id, context.Cluster, "Custom").Data);
+        return MaskTools.ColorWhereMasked(maskData, clustered, ProjectSession.FindCache(Id, context.Cluster, "Custom").Data);
     }
 
     internal override void Build()

@@ -39,7 +39,7 @@ public class DetectEdges : Node
         // The curvature is normalized first, so the filter sees values in a fixed range whatever
         // the input's heights. The radius comes from the resolution: with Size 0.05 at a width of
         // 1024 it is 51.2.
-        Map map = ApertureMorphology.Apply(gb.GetCurvature(base.In.GetMap(), 0f, 5f, 5f, CurvatureType.Profile).Normalize(), context.Resolution.X * Size, ApertureKernel.Kernel5, ApertureMode.Mean, 5, true, 0f, 151f);
+        Map map = ApertureMorphology.Apply(SurfaceMasks.GetCurvature(base.In.GetMap(), 0f, 5f, 5f, CurvatureType.Profile).Normalize(), context.Resolution.X * Size, ApertureKernel.Kernel5, ApertureMode.Mean, 5, true, 0f, 151f);
         Commit(map, true, true);
     }
 }

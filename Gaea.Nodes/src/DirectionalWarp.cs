@@ -136,7 +136,7 @@ public class DirectionalWarp : Node
             // random offset into the running result at weight 1 / Randomizations. With
             // Randomizations 4 there are four blends at weight 0.25 on top of the base warp.
             for (int index = 0; index < Randomizations; ++index)
-                map3 = gr.cpv(BlendMode, 1f / Randomizations, map3,
+                map3 = MapBlends.Apply(BlendMode, 1f / Randomizations, map3,
                     Warps.DirectionWarp(map1, map2, Strength, Direction + xorShift64Star.Random(0, 53), EdgeBehaviour));
         }
 

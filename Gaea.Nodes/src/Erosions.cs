@@ -63,7 +63,7 @@ internal static partial class Erosions
                 {
                     // Reversing the bias swaps which end of the range is selected; with Bias 0.7
                     // the ranges are 0.3 to 1 reversed and 0 to 0.3 otherwise.
-                    Map map4 = (ReverseBias ? Core.gb.cnq(map, 1f - Bias, 1f, 0.1f) : Core.gb.cnq(map, 0.0f, 1f - Bias, 0.1f));
+                    Map map4 = (ReverseBias ? Core.SurfaceMasks.HeightMask(map, 1f - Bias, 1f, 0.1f) : Core.SurfaceMasks.HeightMask(map, 0.0f, 1f - Bias, 0.1f));
                     map2 = map4;
                     break;
                 }

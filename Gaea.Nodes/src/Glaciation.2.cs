@@ -433,7 +433,7 @@ namespace DalsaTec.Gaea.Nodes
 			float num3 = oa.edt(173) * Depth;
 			Commit(nv.edl(299), (val2 * num3).__ncff557f06abf793b715fb7e7(oa.edt(1)));
 			Commit(nv.edl(197), CreateEmptyMask());
-			Commit(gr.cqm(map, val2, num3), oa.edr(1) != 0, oa.edr(1) != 0);
+			Commit(MapBlends.Subtract(map, val2, num3), oa.edr(1) != 0, oa.edr(1) != 0);
 		}
 
 		/// <summary>
@@ -563,7 +563,7 @@ namespace DalsaTec.Gaea.Nodes
 			// A copy is committed, so the flow map is kept separate from the committed output.
 			Commit(nv.edl(3093), map2.Copy());
 			Commit(nv.edl(3096), CreateEmptyMask());
-			Commit(gr.cqm(map, map2, num2 * oa.edt(71)), oa.edr(1) != 0, oa.edr(1) != 0);
+			Commit(MapBlends.Subtract(map, map2, num2 * oa.edt(71)), oa.edr(1) != 0, oa.edr(1) != 0);
 		}
 	}
 }

@@ -128,7 +128,7 @@ namespace DalsaTec.Gaea.Nodes
             }
         }
         /// <summary>
-        /// Passed to the drift noise as Direction and Direction + 10, and to ks.djm as Direction.
+        /// Passed to the drift noise as Direction and Direction + 10, and to RockGenerators.Terraces as Direction.
         /// </summary>
         [Parameter(0, 0f, 360)]
         public int Direction
@@ -179,7 +179,7 @@ namespace DalsaTec.Gaea.Nodes
             }
         }
         /// <summary>
-        /// Shown under the label "Smooth", but stored and passed to ks.djm as chipped.
+        /// Shown under the label "Smooth", but stored and passed to RockGenerators.Terraces as chipped.
         /// </summary>
         [Parameter(false, 0f, 1f), Group("Surface"), Name("Smooth")]
         public bool Chipped
@@ -231,7 +231,7 @@ namespace DalsaTec.Gaea.Nodes
             }
         }
         /// <summary>
-        /// Used only when DiagonalBreakage is on, as the second argument to ks.djm.
+        /// Used only when DiagonalBreakage is on, as the second argument to RockGenerators.Terraces.
         /// </summary>
         [Parameter(2, 2, 10)]
         public int BreakageCount
@@ -379,7 +379,7 @@ namespace DalsaTec.Gaea.Nodes
             Map heightDiag = Noises.DriftNoise(
                 context.Resolution.X, 1, 0.99f, Scale2, Formatter.TextScale(Breakage), Scale, Formatter.TextScale(Scale), Direction, Direction + 10, true, Seed);
             // Only element [0] of the returned array is used.
-            Map noise = DalsaTec.Gaea.Nodes.Core.ks.djm(heightDiag, 2, 13, Formatter.TextScale(Scale2), 0.8f, 0f, 0.5f, Direction, 45, Seed, Chipped, 150)[0];
+            Map noise = DalsaTec.Gaea.Nodes.Core.RockGenerators.Terraces(heightDiag, 2, 13, Formatter.TextScale(Scale2), 0.8f, 0f, 0.5f, Direction, 45, Seed, Chipped, 150)[0];
             noise *= mask;
             // Masking first means the thickness factor cannot add ice where the mask is zero.
             noise *= Thickness + 0.9f;
@@ -398,7 +398,7 @@ namespace DalsaTec.Gaea.Nodes
             {
                 // This works on the current height, which already holds the ice blend, using Seed
                 // + 2.
-                Map dx = DalsaTec.Gaea.Nodes.Core.ks.djm(height, BreakageCount, 13, 0.9f, 0.7f, 0, 0.7f, DiagonalBreakageDirection, 135, Seed + 2, false, 150)[0];
+                Map dx = DalsaTec.Gaea.Nodes.Core.RockGenerators.Terraces(height, BreakageCount, 13, 0.9f, 0.7f, 0, 0.7f, DiagonalBreakageDirection, 135, Seed + 2, false, 150)[0];
                 height = MapMath.Div(height, dx);
                 // After the division, the result is multiplied by the unmodified input rather than
                 // by the working copy.
@@ -410,14 +410,14 @@ namespace DalsaTec.Gaea.Nodes
             // gives 0. The size range runs from Scale to Scale + TextScale(Scale).
             if (Substructure)
             {
-                Map structure = DalsaTec.Gaea.Nodes.Core.ks.djp(
+                Map structure = DalsaTec.Gaea.Nodes.Core.RockGenerators.ScatterRocks(
                     context.Resolution.X, 2, (int)(100 * SubstructureDensity), 
                     new Float2(Scale, Scale + Formatter.TextScale(Scale)), Seed) * mask;
                 height = height + structure;
 
                 // Occlusion is taken from a fresh copy of the input, not from the worked height,
                 // then masked.
-                Map structureOcc = MapMath.Blend(DalsaTec.Gaea.Nodes.Core.gb.Occlusion(In.Output(context).Copy(), 0.85f, 1, true), 1) * mask;
+                Map structureOcc = MapMath.Blend(DalsaTec.Gaea.Nodes.Core.SurfaceMasks.Occlusion(In.Output(context).Copy(), 0.85f, 1, true), 1) * mask;
                 // The additive weight is 0.95 * SubstructureDepth; the default 0.25 gives 0.2375.
                 height = MapMath.Fx(BlendMode.Additive, 0.95f * SubstructureDepth, height, structureOcc);
                 structureOcc.Dispose();

@@ -58,7 +58,7 @@ public class Height : Node
         var map = In.GetMap();
         // Keeps heights between Range.X and Range.Y, with Falloff softening both edges. Falloff's
         // minimum of 0.0001 keeps the edge width above zero.
-        map = Core.gb.cnq(map, Range.X, Range.Y, Falloff);
+        map = Core.SurfaceMasks.HeightMask(map, Range.X, Range.Y, Falloff);
         Commit(map);
     }
 }

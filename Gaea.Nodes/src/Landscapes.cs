@@ -9,22 +9,22 @@ namespace DalsaTec.Gaea.Nodes
     {
         internal static Map Crater(Map heightmap, float Scale, float Depth, float Warp, int Seed, float X, float Y)
         {
-            var yal = new Core.jz ( 23, Depth, Seed );
+            var yal = new Core.CraterField ( 23, Depth, Seed );
 
             // The window size is the inverse of Warp * 8, floored at 2, so it never exceeds 0.5.
             // Warp 1 gives 1/8 = 0.125, while any Warp of 0.25 or less gives 0.5.
             float yao_zao = 1.0f / MathF.Max ( Warp * 8, 2 );
             // The window origin is shifted back by half its size so the window is centred on (X,
             // Y) rather than starting there.
-            var yam = new Core.jz.ka ( heightmap, yal,
+            var yam = new Core.CraterField.CraterCanvas ( heightmap, yal,
                                    new Vector2 ( X, Y ) - new Vector2 ( yao_zao / 2 ),
                                    yao_zao, 1, Seed );
-            yam.deg = heightmap.Resolution;
+            yam.MapResolution = heightmap.Resolution;
 
             // The crater list holds one entry: the centre, (X, Y) mapped to pixels through
-            // yam.dem, and a radius from the map width times Scale, mapped through yam.deo. The
+            // yam.ToField, and a radius from the map width times Scale, mapped through yam.ToFieldLength. The
             // input heightmap is handed to yam and returned, not copied first.
-            yal.ddy ( yam, new List <(Vector2, float)> { ( yam.dem ( new Vector2 ( heightmap.Resolution.X * X, heightmap.Resolution.Y * Y ) ), yam.deo ( heightmap.Resolution.X * Scale ) ) } );
+            yal.StampCraters ( yam, new List <(Vector2, float)> { ( yam.ToField ( new Vector2 ( heightmap.Resolution.X * X, heightmap.Resolution.Y * Y ) ), yam.ToFieldLength ( heightmap.Resolution.X * Scale ) ) } );
 
             return heightmap;
         }
@@ -40,12 +40,12 @@ namespace DalsaTec.Gaea.Nodes
             Map output = ((Map) map).Copy();
 
             // Init craters
-            var yam = new Core.jz((int) (Density * 16), Depth, Seed);
+            var yam = new Core.CraterField((int) (Density * 16), Depth, Seed);
 
             // The window size is the inverse of Scale, floored at 2, so it is at most 0.5. Scale 4
             // gives 0.25, and the origin is shifted by half of that to centre on (X, Y).
             float yao_zao = 1.0f / MathF.Max(Scale, 2);
-            yam.ddx(output, new Vector2(X, Y) - new Vector2(yao_zao / 2), yao_zao, 10);
+            yam.StampField(output, new Vector2(X, Y) - new Vector2(yao_zao / 2), yao_zao, 10);
 
             return output;
         }
@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea.Nodes
             {
                 // Alpine skips this warp and goes to its own erosion settings with the unwarped
                 // shape.
-                yao_eja = Core.gr.cqi(yao_eja, Warps.FractalWarp(
+                yao_eja = Core.MapBlends.Hypotenuse(yao_eja, Warps.FractalWarp(
                     yao_eja.Copy(), 0, 0.2f, false, 0,
                     WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 1,
                     IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, 
@@ -147,9 +147,9 @@ namespace DalsaTec.Gaea.Nodes
                     if (Style == MountainStyle.Strata)
                     {
                         // Strata blends the eroded shape with a terraced copy, weighting the mix
-                        // through the mask made by cnq.
+                        // through the mask made by SurfaceMasks.HeightMask.
                         Map cam = Profiles.Iterracions(pif.Copy(), 2, 0.25f)[0];
-                        pif = Core.hy.cwk(pif.Copy(), cam, Core.gb.cnq(pif, 2.0f, 0.3f, 0.4f));
+                        pif = Core.MaskTools.Lerp(pif.Copy(), cam, Core.SurfaceMasks.HeightMask(pif, 2.0f, 0.3f, 0.4f));
                     }
                         
                         rook[0].Dispose();
@@ -207,7 +207,7 @@ namespace DalsaTec.Gaea.Nodes
 
             if (Style != MountainRangeStyle.Alpine)
             {
-                pid = Core.gr.cqi(pid.Copy(), Warps.FractalWarp(
+                pid = Core.MapBlends.Hypotenuse(pid.Copy(), Warps.FractalWarp(
                     pid.Copy(), 0, 0.3f, false, 0,
                     WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 1,
                     IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap,
@@ -271,9 +271,9 @@ namespace DalsaTec.Gaea.Nodes
                     temp2[3].Dispose();
                     temp2[2].Dispose();
 
-                    Map s4 = Core.gb.cnq(dil, 0f, 0.5f, 0.6f);
+                    Map s4 = Core.SurfaceMasks.HeightMask(dil, 0f, 0.5f, 0.6f);
 
-                    dil = Core.hy.cwk(s0, dil, s4);
+                    dil = Core.MaskTools.Lerp(s0, dil, s4);
 
                     break;
 
@@ -334,7 +334,7 @@ namespace DalsaTec.Gaea.Nodes
             Map flaff = Noises.Perlin(resolution, 0.3f, (int)PerlinComplexity.LOW, 4, PerlinNoiseType.Standard, Seed + 1, NoiseWarpType.None, 0, 0, ScaleX: 1, ScaleY: 1);
             Map bop = Profiles.Terrace(flaff, 1, 0.5f, 0.2f, 0, Seed + 3, false);
 
-            bop = Core.gr.cqh(bop, Warps.FractalWarp(bop, 0.75f - (Definition * 0.5f), 1.0f, false, 0,
+            bop = Core.MapBlends.Difference(bop, Warps.FractalWarp(bop, 0.75f - (Definition * 0.5f), 1.0f, false, 0,
                                          WarpNoiseType.Worms, 0.5f, 13, 0.5f, false, iterations: 2,
                                          IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, seed: Seed + 2,
                                          null, 0, 100, 0));
@@ -356,7 +356,7 @@ namespace DalsaTec.Gaea.Nodes
 
             // Clamping at 0 before inverting keeps the inverted result from going above 1 once it
             // is scaled by Height.
-            Map foolz = ((Core.gr.cqi(bip, bug)).MinAll(0).Invert()) * Height;
+            Map foolz = ((Core.MapBlends.Hypotenuse(bip, bug)).MinAll(0).Invert()) * Height;
 
             flaff.Dispose();
             bop.Dispose();
@@ -394,7 +394,7 @@ namespace DalsaTec.Gaea.Nodes
             // Create input
             using (var bub = Gradients.LinearGradient(ges, ges / 3, ges / 3, ges, Direction, GradientEdgeBehaviour.Constant))
             {
-                Map stem = (bub * (Core.gr.cqi(bub.Copy(), bub.Copy().Invert()))).MixScale(bur, 10);
+                Map stem = (bub * (Core.MapBlends.Hypotenuse(bub.Copy(), bub.Copy().Invert()))).MixScale(bur, 10);
                 Map snuf = stem;
 
                 // With voronoi on, the warp ratio follows Scale (15 * Scale); with it off, the
@@ -410,7 +410,7 @@ namespace DalsaTec.Gaea.Nodes
                                             voronoi ? WarpNoiseType.SimplexDistanced : WarpNoiseType.Simplex,
                                             perturbation2, 13, 0.5f, false, 3, IterativeWarpMode.SplitIterations, EdgeBehaviour.Wrap, Seed + 3));
                 bow = (bow * 1).MixScale(dax, 10);
-                Map yej = Core.gr.cqm(bew, bow, Depth);
+                Map yej = Core.MapBlends.Subtract(bew, bow, Depth);
 
                 bew.Dispose();
                 bow.Dispose();
@@ -420,7 +420,7 @@ namespace DalsaTec.Gaea.Nodes
                 {
                     Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.2f, Downcutting: 0.25f, Seed: Seed);
 
-                    yej = Core.gr.cqi(yej.Copy(), rip[0].Copy());
+                    yej = Core.MapBlends.Hypotenuse(yej.Copy(), rip[0].Copy());
                     
                     rip[0].Dispose();
                     rip[1].Dispose();
@@ -432,7 +432,7 @@ namespace DalsaTec.Gaea.Nodes
                 {
                     Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.23f, Downcutting: 0.25f, Seed: Seed + 6);
 
-                    yej = Core.gr.cqi(yej.Copy(), rip[0].Copy());
+                    yej = Core.MapBlends.Hypotenuse(yej.Copy(), rip[0].Copy());
 
                     rip[0].Dispose();
                     rip[1].Dispose();
@@ -448,29 +448,29 @@ namespace DalsaTec.Gaea.Nodes
                         true, true, true, 0.3f, -1, (int)0.46f, 0.25f, 0.25f, 0)[0];
                     // The second terrace runs on the first terrace blended into the canyon, so its
                     // bands follow the first set.
-                    Map pin = Profiles.FractalTerrace(Core.gr.cqi(yej, pim), null, 0.7f, 13, 0.5f, 0f, Seed + 3, false, 10, 0, 0, 0, 0, 0.25f,
+                    Map pin = Profiles.FractalTerrace(Core.MapBlends.Hypotenuse(yej, pim), null, 0.7f, 13, 0.5f, 0f, Seed + 3, false, 10, 0, 0, 0, 0, 0.25f,
                         true, true, true, 0.2f, -1, (int)0.03f, 0.25f, 0.25f, 0)[0];
 
                     
-                    yej = Core.gr.cqi(pim, pin);
+                    yej = Core.MapBlends.Hypotenuse(pim, pin);
 
                     pim.Dispose();
                     pin.Dispose();
 
                     Map[] rip = Erosions.PE(yej.Copy(), Duration: 0.2f, Downcutting: 0.25f, Seed: Seed);
 
-                    yej = Core.gr.cqi(yej, rip[0].Copy());
+                    yej = Core.MapBlends.Hypotenuse(yej, rip[0].Copy());
 
                     rip[0].Dispose();
                     rip[1].Dispose();
                     rip[3].Dispose();
                     rip[2].Dispose();
 
-                    Map mon = Core.gb.cnq(yej, 0.0f, 0.3f, 0.5f);
+                    Map mon = Core.SurfaceMasks.HeightMask(yej, 0.0f, 0.3f, 0.5f);
 
-                    // source holds the canyon before terracing. The mask from cnq selects where
+                    // source holds the canyon before terracing. The mask from HeightMask selects where
                     // the terraced and eroded version replaces it.
-                    yej = Core.hy.cwk(source, yej, mon);
+                    yej = Core.MaskTools.Lerp(source, yej, mon);
                 }
 
                 Map bex = yej.Copy();
@@ -567,7 +567,7 @@ namespace DalsaTec.Gaea.Nodes
                 wn, 0.5f, 13, 0.5f, false, iterations: 2,
                 IterativeWarpMode.SplitIterations, EdgeBehaviour.Repeat, seed: city + 1);
 
-            return (Core.gr.cqi(flaff3, c1)).MixScale(0.5f, 0.5f);
+            return (Core.MapBlends.Hypotenuse(flaff3, c1)).MixScale(0.5f, 0.5f);
         }
 
         
@@ -595,7 +595,7 @@ namespace DalsaTec.Gaea.Nodes
 
                 num += 1;
 
-                map = Core.gr.cqh(map, second);
+                map = Core.MapBlends.Difference(map, second);
 
                 using Map ridgeMap = Ridge(Resolution.X, (Scale + 0.07f) * rand.__nf787c247ac9a7b959d7bee4a(0.3f, 0.9f),
                     0.85f, 0.75f, num);
@@ -605,16 +605,16 @@ namespace DalsaTec.Gaea.Nodes
                 switch (Style)
                 {
                     case ABC.A:
-                        foe = Core.gr.cpv(BlendMode.Mix, 2, map, ridgeMap);
+                        foe = Core.MapBlends.Apply(BlendMode.Mix, 2, map, ridgeMap);
                         break;
                     case ABC.B:
-                        foe = Core.gr.cpv(BlendMode.Freeze, 2, map, ridgeMap);
+                        foe = Core.MapBlends.Apply(BlendMode.Freeze, 2, map, ridgeMap);
                         break;
                     case ABC.C:
-                        foe = Core.gr.cpv(BlendMode.EdgeInvert, 2, map, ridgeMap);
+                        foe = Core.MapBlends.Apply(BlendMode.EdgeInvert, 2, map, ridgeMap);
                         break;
                     default:
-                        foe = Core.gr.cpv(BlendMode.Mix, 2, map, ridgeMap);
+                        foe = Core.MapBlends.Apply(BlendMode.Mix, 2, map, ridgeMap);
                         break;
                 }
 

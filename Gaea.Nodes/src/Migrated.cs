@@ -347,7 +347,7 @@ internal static class Migrated
         // it at the end.
         map.GetMinMax(out minheight, out maxheight);
         Progress.Report(13);
-        Map map2 = Core.ks.djn(map.Resolution.X, 5f - Size, 2f, 2.5f, 0.1f, 0.01f, RockClusters.Full, RockRelief.Full, 2f, Seed);
+        Map map2 = Core.RockGenerators.RockField(map.Resolution.X, 5f - Size, 2f, 2.5f, 0.1f, 0.01f, RockClusters.Full, RockRelief.Full, 2f, Seed);
         Progress.Report(8);
         Map map3 = map.Blend(map2, 5f, 0f);
         Progress.Report(11);

@@ -299,7 +299,7 @@ namespace DalsaTec.Gaea.Nodes
 		    {
 			    map = AddStrata(map, StrataThickness, Seed + 114);
 		    }
-		    map = Core.ks.djm(map, 1, 0, 0.5f, 0.5f, 0.5f, 0.5f, 0, 0.25f, Seed)[0].Clamp01();
+		    map = Core.RockGenerators.Terraces(map, 1, 0, 0.5f, 0.5f, 0.5f, 0.5f, 0, 0.25f, Seed)[0].Clamp01();
 			// The erosion output is scaled down to 0.225 of its range, so a full-height result of
 			// 1.0 ends at 0.225; this mode never uses Height after the initial gradient.
 			map = Erosions.PE(map, null, 0.5f, Downcutting * 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0.5f, 0.25f, 0.5f, 0.25f, 0.5f, 0.1f, 0.25f, Seed, 0.5f, 0f)[0] * 0.225f;
@@ -321,7 +321,7 @@ namespace DalsaTec.Gaea.Nodes
 			    map = AddStrata(map, StrataThickness, Seed);
 		    }
 		    map = Erosions.PE(map, null, 0.25f, Downcutting.Clamped01(), 0f, 0.25f, 0.5f, 0f, 0f, 0f, 0f, 0.25f, 0.5f, 0.1f, 0.5f, Seed, 0.5f, 0f)[0].Copy();
-		    map = Core.ks.djm(map, 1, 0, 0.5f, 0.5f, 1f, 0f, 0, 1f, Seed + 113)[0];
+		    map = Core.RockGenerators.Terraces(map, 1, 0, 0.5f, 0.5f, 1f, 0f, 0, 1f, Seed + 113)[0];
 		    map = Erosions.PE(map, null, 0.75f, 0.25f, 0f, 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.5f, Seed + 6, 0.5f, 0f)[0].Copy();
 		    if (Strata && !Inclusive)
 		    {
@@ -357,7 +357,7 @@ namespace DalsaTec.Gaea.Nodes
 		    _ = Context.GetSnapshot();
 		    map6 = Transformer.Resize(map6, base.context.Resolution, Transformer.ResizeMethod.BiCubic);
 		    _ = Context.GetSnapshot();
-		    map6 = Core.gr.cqi(map6, Erosions.PE(map6, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 3, 0.5f, 0f)[0].Copy());
+		    map6 = Core.MapBlends.Hypotenuse(map6, Erosions.PE(map6, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 3, 0.5f, 0f)[0].Copy());
 		    if (Strata && Inclusive)
 		    {
 			    map6 = AddStrata(map6, StrataThickness, Seed);
@@ -423,7 +423,7 @@ namespace DalsaTec.Gaea.Nodes
 		    // Terraced input is blended with its eroded version only when UpliftRemants exceeds
 		    // 0.01; otherwise the eroded map replaces it outright. Values between 0 and 0.01 still
 		    // terrace but are then discarded by this choice.
-		    map = ((UpliftRemants > 0.01f) ? DalsaTec.Gaea.Nodes.Core.gr.cqi(map, map2) : map2);
+		    map = ((UpliftRemants > 0.01f) ? DalsaTec.Gaea.Nodes.Core.MapBlends.Hypotenuse(map, map2) : map2);
 		    // Height is offset by 0.5 before scaling, so the default 0.85 multiplies by 1.35; the
 		    // clamp that follows keeps the result within 0 to 1.
 		    map *= Height + 0.5f;
@@ -522,7 +522,7 @@ namespace DalsaTec.Gaea.Nodes
 		    // The Old style skips this extra warp blend and keeps the unwarped shape.
 		    if (Style != MountainStyle.Old)
 		    {
-				map4 = Core.gr.cqi(map4, Warps.FractalWarp(map4.Copy(), 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 0x19));
+				map4 = Core.MapBlends.Hypotenuse(map4, Warps.FractalWarp(map4.Copy(), 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 0x19));
 		    }
 		    if (Strata && Inclusive)
 		    {
@@ -559,7 +559,7 @@ namespace DalsaTec.Gaea.Nodes
 			    if (Style == MountainStyle.Strata)
 			    {
 				    var map7 = Profiles.ComplexTerraces(map6.Copy(), 0.5f, 0.25f, 0.5f, 0.1f, 0, 1, Seed)[0].Clamp(0f, 1f);
-				    var map8 = Core.hy.cwk(map6.Copy(), map7, Core.gb.cnq(map6, 0.1f, 0.25f, 0.25f));
+				    var map8 = Core.MaskTools.Lerp(map6.Copy(), map7, Core.SurfaceMasks.HeightMask(map6, 0.1f, 0.25f, 0.25f));
 				    map6 = map8;
 			    }
 			    source.DisposeAll();
@@ -599,8 +599,8 @@ namespace DalsaTec.Gaea.Nodes
 		    // The seed argument is never read; the strata pattern always comes from StrataSeed, so
 		    // every call site gets the same layers whatever seed it passes. Band thickness is
 		    // offset by 0.25, so StrataThickness 0.5 passes 0.75.
-		    var source = Core.ks.djm(map, 1, 0, 0.25f + thickness, Intensity, Convexity, 0.5f, Direction, 0.25f, StrataSeed);
-		    return DalsaTec.Gaea.Nodes.Core.gr.cqi(map, source[0]);
+		    var source = Core.RockGenerators.Terraces(map, 1, 0, 0.25f + thickness, Intensity, Convexity, 0.5f, Direction, 0.25f, StrataSeed);
+		    return DalsaTec.Gaea.Nodes.Core.MapBlends.Hypotenuse(map, source[0]);
 	    }
 	}
 }

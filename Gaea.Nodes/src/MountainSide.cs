@@ -180,12 +180,12 @@ public class MountainSide : Node
 		// The gradient runs from -0.25 to 0.75 of the width. For a width of 1024 that is -256 to
 		// 768, rotated by Direction and clamped at the edges.
 		Map gradient = Gradients.LinearGradient(width, width * -0.25f, width * 0.75f, (float)width, (float)this.Direction, GradientEdgeBehaviour.Clamp);
-		Map slope = gr.cqj(gradient, resized, 0.6f);
-		slope = slope.cqk(EqLogPixelCombine.Max);
+		Map slope = MapBlends.Blend(gradient, resized, 0.6f);
+		slope = slope.CombineChannels(EqLogPixelCombine.Max);
 		// Each warp gets its own seed offset (+3 here, +1 below) so the two displacements do not
 		// line up.
 		slope = Warps.FractalWarp(slope, 0.5f, 0.5f, true, 0f, WarpNoiseType.Billow, 0.5f, 13, 8f, false, 1, IterativeWarpMode.Compound, default(EdgeBehaviour), this.Seed + 3, null, 0f, 0f, 0.3f);
-		slope = gr.cqi(slope, Warps.FractalWarp(slope, 0.5f, 0.5f, true, 0f, default(WarpNoiseType), 0.5f, 13, 0.5f, false, 1, IterativeWarpMode.Compound, default(EdgeBehaviour), this.Seed + 1, null, 0f, 0f, 0.3f));
+		slope = MapBlends.Hypotenuse(slope, Warps.FractalWarp(slope, 0.5f, 0.5f, true, 0f, default(WarpNoiseType), 0.5f, 13, 0.5f, false, 1, IterativeWarpMode.Compound, default(EdgeBehaviour), this.Seed + 1, null, 0f, 0f, 0.3f));
 		// These three intermediates are no longer read after this point. Slope holds the only map
 		// that is still needed.
 		gradient.Dispose();

@@ -34,7 +34,7 @@ namespace DalsaTec.Gaea.Nodes
         {
             // Roughness is passed before Breakage, unlike the property order, and the sixth
             // argument is fixed at zero; keep this order in step with the generator's signature.
-            Map map = Core.ks.djn(
+            Map map = Core.RockGenerators.RockField(
                 context.Resolution.X,
                 Size,
                 Erosion,

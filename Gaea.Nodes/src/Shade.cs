@@ -169,7 +169,7 @@ namespace DalsaTec.Gaea.Nodes
                         // scaled by 20, so a pixel at 0.5 becomes 0.03125 and then 0.625 before
                         // being hard-light blended with the shade pass.
                         if (ReflectedLight)
-                            baseLayer = gr.CombineLighting(BlendMode.HardLight, shade.ShadesOut.Copy(), shade.ReflectiveOut.Copy()
+                            baseLayer = MapBlends.CombineLighting(BlendMode.HardLight, shade.ShadesOut.Copy(), shade.ReflectiveOut.Copy()
                                 .Pow(5 / 1) * 20); // 5 and 20 are arbitrary scales
                         else
                             baseLayer = shade.ShadesOut.Copy();

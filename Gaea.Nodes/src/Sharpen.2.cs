@@ -59,7 +59,7 @@ public class Sharpen : Node
 		{
 			// Convex curvature is added at up to 5% strength, e.g. Amount 0.5 adds 0.025 times the
 			// curvature.
-			Commit(map + Core.gb.GetCurvature(map, 0f, 1f, 0.4f, CurvatureType.Convex) * (0.05f * Amount));
+			Commit(map + Core.SurfaceMasks.GetCurvature(map, 0f, 1f, 0.4f, CurvatureType.Convex) * (0.05f * Amount));
 		}
 		else
 		{

@@ -67,7 +67,7 @@ internal static class Simulations
 		}
 		global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(thermal);
 		// The deposit is built from the original map, not the vertically adjusted copy.
-		var deposit = DalsaTec.Gaea.Nodes.Core.gr.cqm(hx, thermal * global::oa.edt(2), depth);
+		var deposit = DalsaTec.Gaea.Nodes.Core.MapBlends.Subtract(hx, thermal * global::oa.edt(2), depth);
 		return new Map[]
 		{
 			deposit,
@@ -155,7 +155,7 @@ internal static class Simulations
 			map = Transformer.Resize(map, global::__nbadf7074c44790bd13a94527.__n902674e8fbccfbccb2709864(originalSize));
 			input = h.Copy();
 		}
-		var result = DalsaTec.Gaea.Nodes.Core.gr.cqm(input, map, influence * global::oa.edt(71));
+		var result = DalsaTec.Gaea.Nodes.Core.MapBlends.Subtract(input, map, influence * global::oa.edt(71));
 		return result;
 	}
 

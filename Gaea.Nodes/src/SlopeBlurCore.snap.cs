@@ -21,7 +21,7 @@ internal static class SlopeBlurCore
 		var channels = new float[map.NumberOfChannels][];
 		for (var i = global::oa.edr(0); i < map.NumberOfChannels; i += global::oa.edr(1))
 		{
-			channels[i] = Core.ku.dkc(map[i].Data, guideData, null, resolution, Intensity, Iterations, Direction, Normalized, quality, antialiasing, samples);
+			channels[i] = Core.SlopeBlurKernels.Push(map[i].Data, guideData, null, resolution, Intensity, Iterations, Direction, Normalized, quality, antialiasing, samples);
 		}
 		return new Map(map.Resolution, channels);
 	}
@@ -33,14 +33,14 @@ internal static class SlopeBlurCore
 		var guideData = guide.ToArray();
 		var quality = (int)Quality;
 		var antialiasing = (int)Antialiasing;
-		var window = (Core.ku.kv)Window;
+		var window = (Core.SlopeBlurKernels.Window)Window;
 		// Blur uses a larger per-level sample step than Warp, so the same quality setting costs
 		// more here.
 		var samples = (quality + global::oa.edr(1)) * global::oa.edr(7);
 		var channels = new float[map.NumberOfChannels][];
 		for (var i = global::oa.edr(0); i < map.NumberOfChannels; i += global::oa.edr(1))
 		{
-			channels[i] = Core.ku.dju(map[i].Data, guideData, resolution, Intensity, quality, Direction, Asymmetry, Normalized, window, antialiasing, samples, Iterations, global::oa.edr(0) != 0);
+			channels[i] = Core.SlopeBlurKernels.Smear(map[i].Data, guideData, resolution, Intensity, quality, Direction, Asymmetry, Normalized, window, antialiasing, samples, Iterations, global::oa.edr(0) != 0);
 		}
 		return new Map(map.Resolution, channels);
 	}

@@ -66,7 +66,7 @@ public class Steps : Node
     }
 
     // Step detail is added after all terrace passes; only the first returned map is kept.
-    map = Core.ks.djm(map, ConstantTable.Int(1), ConstantTable.Int(11), ConstantTable.Float(93), ConstantTable.Float(2), ConstantTable.Float(0), ConstantTable.Float(2), ConstantTable.Int(0), ConstantTable.Float(107),
+    map = Core.RockGenerators.Terraces(map, ConstantTable.Int(1), ConstantTable.Int(11), ConstantTable.Float(93), ConstantTable.Float(2), ConstantTable.Float(0), ConstantTable.Float(2), ConstantTable.Int(0), ConstantTable.Float(107),
       Seed, ConstantTable.Int(0) != 0, ConstantTable.Float(106))[ConstantTable.Int(0)];
 
     Commit(map, ConstantTable.Int(1) != 0, ConstantTable.Int(1) != 0);

@@ -17,23 +17,23 @@ internal static partial class Texturize
         float Patches = 0.40f, int Seed = 0, Map guide = null)
     {
         // With the default Slope of 0.25 the strength is 0.25 × 20 × 0.15 = 0.75.
-        var slopes = gb.cnz(map, 5, Slope * 20 * 0.15f);
-        var terrace = gb.cnz(map, 3, 0.15f);
+        var slopes = SurfaceMasks.SlopeMask(map, 5, Slope * 20 * 0.15f);
+        var terrace = SurfaceMasks.SlopeMask(map, 3, 0.15f);
         var river = Simulations.Flow2(map, guide, Scale, Soil, Seed);
         river = river.RemapMonotonicImpl();
         // Seeds are offset by 1 and 3 so the noise and warp passes differ from the flow simulation
         // while staying repeatable.
-        river = river.ThermalImpl(gb.cnz(Scale, 0.07f, 5));
+        river = river.ThermalImpl(SurfaceMasks.Clamp(Scale, 0.07f, 5));
         var patterns = Noises.Perlin(map.Resolution.X, 2 * Scale, 13, 0.40f, PerlinNoiseType.FlatHermite, Seed + 1,
             NoiseWarpType.Magnitude, 0.36f,
             2, 11, 5, 5, 0, 0);
         patterns = patterns.RemapMonotonicImpl();
-        var directional = gr.cqk(patterns, slopes + terrace, 2);
-        var masked = gr.cqj(directional, slopes, 0.40f);
+        var directional = MapBlends.Add(patterns, slopes + terrace, 2);
+        var masked = MapBlends.Blend(directional, slopes, 0.40f);
         var warpped = Warps.FractalWarp(masked, Chaos * 5, Patches * 0.70f, true, seed: Seed + 3);
-        warpped = gr.cqi(masked, warpped);
+        warpped = MapBlends.Hypotenuse(masked, warpped);
         Map eqDust = (Profiles.GraphicEQ(map, 0, 0, 0, 0, Soil * 2, Soil * 5, Soil * 1)).RemapMonotonicImpl();
-        warpped = gr.cqk(gr.cqj(warpped, eqDust, Soil), river, 0.05f);
+        warpped = MapBlends.Add(MapBlends.Blend(warpped, eqDust, Soil), river, 0.05f);
         // A small share of the soil profile is added back after blending.
         warpped += eqDust * 0.07f;
         masked.Dispose();

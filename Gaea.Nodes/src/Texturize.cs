@@ -23,8 +23,8 @@ namespace DalsaTec.Gaea.Nodes
         {
             // Slope scales the third argument linearly; the default 0.25 gives 0.25 * 18.75 * 8 =
             // 37.5.
-            Map mask = gb.cnw(map, 6, Slope * 18.75f * 8, 1);
-            Map slopeMap2 = gb.cnw(map, 3, 8, 1);
+            Map mask = SurfaceMasks.BetweenMask(map, 6, Slope * 18.75f * 8, 1);
+            Map slopeMap2 = SurfaceMasks.BetweenMask(map, 3, 8, 1);
             // The flow result is compressed and then gamma-corrected with Scale clamped to 0..5,
             // so the default 0.15 passes 0.15.
             Map flows = Simulations.Flow2(map, guide, Scale, Soil, Seed);
@@ -35,20 +35,20 @@ namespace DalsaTec.Gaea.Nodes
             // * Scale. Seed + 1 keeps it from matching the flow simulation's seed.
             Map baseNoise = Noises.Perlin(map.Resolution.X, 2 * Scale, 0.25f, 8, PerlinNoiseType.RidgedMF, Seed + 1, NoiseWarpType.None, 0.175f, 2, 0.25f, 0.5f, 0.5f, 0, 0);
             baseNoise = baseNoise.Compress();
-            Map t = gr.cqh(baseNoise, mask + slopeMap2, 2);
+            Map t = MapBlends.Difference(baseNoise, mask + slopeMap2, 2);
 
-            Map profileH = gr.cqg(t, mask, 8);
+            Map profileH = MapBlends.Max(t, mask, 8);
 
             // Chaos is halved and Patches is multiplied by 70, so the defaults give 0.05 and 28.
             // Seed + 3 separates this warp from the other seeded steps.
             Map outMap = Warps.FractalWarp(profileH, Chaos * 0.5f, Patches * 70, true, 0, WarpNoiseType.None, 2, 0.25f, 2, false, Seed: Seed + 3);
 
-            outMap = gr.cqf(profileH, outMap);
+            outMap = MapBlends.Divide(profileH, outMap);
 
             // Three of the GraphicEQ bands follow Soil; the default 0.6 gives 1.2, 3.0 and 0.6.
             Map soilHeight = Profiles.GraphicEQ(map, 0, 0, 0, 0, Soil * 2, Soil * 5, Soil).Compress();
 
-            outMap = gr.cqh(gr.cqg(outMap, soilHeight, Soil), flows, 1.5f);
+            outMap = MapBlends.Difference(MapBlends.Max(outMap, soilHeight, Soil), flows, 1.5f);
             outMap += soilHeight * 1f;
             // These intermediates are released once outMap no longer reads them. The returned
             // outMap belongs to the caller.
@@ -175,7 +175,7 @@ namespace DalsaTec.Gaea.Nodes
                 // map stays all zero.
                 if (item.GetExportNodeOutput(nodeName) != null)
                 {
-                    m = gr.cqe(m, item.Id.GetExportNodeOutput(nodeName).Data);
+                    m = MapBlends.Multiply(m, item.Id.GetExportNodeOutput(nodeName).Data);
                 }
             }
             return m;

@@ -292,8 +292,8 @@ public partial class Trees : Node
             // The strict range is a hard product of the slope and altitude bands. Any cell where
             // either band is near zero loses all suitability, instead of the soft falloff used
             // elsewhere.
-            Map hardRange = gb.cnz(terrain.Copy(), Slope.X, Slope.Y, 0) *
-                gb.cnq(terrain.Copy(), Altitude.X, Altitude.Y, 0);
+            Map hardRange = SurfaceMasks.SlopeMask(terrain.Copy(), Slope.X, Slope.Y, 0) *
+                SurfaceMasks.HeightMask(terrain.Copy(), Altitude.X, Altitude.Y, 0);
             Parallel.For(0, suitability.Resolution.Y, y =>
             {
                 for (int x = 0, w = suitability.Resolution.X; x < w; x++)
@@ -430,7 +430,7 @@ public partial class Trees : Node
         // The default band 0 to 1 skips the altitude weighting entirely, so the flow simulation
         // runs unweighted.
         Map weights = MoistureAltitude.X == 0 && MoistureAltitude.Y == 1 ? null
-            : gb.cns(ref terrain, MoistureAltitude.X, MoistureAltitude.Y, 0.1f);
+            : SurfaceMasks.cns(ref terrain, MoistureAltitude.X, MoistureAltitude.Y, 0.1f);
         Map flow = Simulations.Flow2(terrain, weights, FlowStrength, MoistureSpread, Seed);
         Map hydrology = Normalize(flow.Copy());
         Clamp01(hydrology);
@@ -444,7 +444,7 @@ public partial class Trees : Node
             demand = Invert(demand);
         if (MoistureVariation > 0)
         {
-            demand = gr.cqh(demand, Warps.FractalWarp(demand.Copy(), 0.09f * 0.9f,
+            demand = MapBlends.Difference(demand, Warps.FractalWarp(demand.Copy(), 0.09f * 0.9f,
                 MoistureVariation, true, 0, WarpNoiseType.OpenSimplex2, 0.5f, 3, 1 / 9.36765f, false,
                 1, IterativeWarpMode.Self, EdgeBehaviour.Wrap, 41 + Seed,
                 null, 0, 0.666667f, 0.25f));
@@ -452,7 +452,7 @@ public partial class Trees : Node
         demand = Normalize(demand);
         // MoistureSpread also sets the clamp level, so a wider flow spread flattens the demand
         // peaks before the final normalize.
-        demand = Normalize(gr.cqi(demand, Clamp01(demand.Copy(), MoistureSpread * 0.5f)));
+        demand = Normalize(MapBlends.Hypotenuse(demand, Clamp01(demand.Copy(), MoistureSpread * 0.5f)));
         Clamp01(demand);
         return (hydrology, demand);
     }
@@ -883,11 +883,11 @@ public partial class Trees : Node
     /// </summary>
     private (Map Snow, Map Degrade, Map Suitability) BuildHabitat(Map terrain)
     {
-        Map snow = SimulateSnow ? gb.cnq(terrain.Copy(), 1 - Snowline, 1, 0.05f) * (0.5f + 0.5f * SnowAmount) : new Map(terrain.Resolution, 1, 0);
-        Map scree = SimulateScree ? gb.cnz(terrain.Copy(), Slope.Y, 90, SlopeFalloff) * ScreeFlows : new Map(terrain.Resolution, 1, 0);
+        Map snow = SimulateSnow ? SurfaceMasks.HeightMask(terrain.Copy(), 1 - Snowline, 1, 0.05f) * (0.5f + 0.5f * SnowAmount) : new Map(terrain.Resolution, 1, 0);
+        Map scree = SimulateScree ? SurfaceMasks.SlopeMask(terrain.Copy(), Slope.Y, 90, SlopeFalloff) * ScreeFlows : new Map(terrain.Resolution, 1, 0);
         if (SimulateScree && ScreeFlowExpansion > 0) scree = scree.Blur(ScreeFlowExpansion * 16f);
-        Map suitability = gb.coa(terrain.Copy(), Ridges, Slope.X, Slope.Y, SlopeFalloff) *
-            gb.cnq(terrain.Copy(), Altitude.X, Altitude.Y, AltitudeFalloff * 0.1f);
+        Map suitability = SurfaceMasks.CurvedSlopeMask(terrain.Copy(), Ridges, Slope.X, Slope.Y, SlopeFalloff) *
+            SurfaceMasks.HeightMask(terrain.Copy(), Altitude.X, Altitude.Y, AltitudeFalloff * 0.1f);
         return (snow, scree, suitability);
     }
 

@@ -236,7 +236,7 @@ internal static class Lang
 
 internal static class CurvatureTools
 {
-    internal static Map GetCurvature(Map map, float min, float max, float falloff, CurvatureType type) => Core.gb.GetCurvature(map, min, max, falloff, type);
+    internal static Map GetCurvature(Map map, float min, float max, float falloff, CurvatureType type) => Core.SurfaceMasks.GetCurvature(map, min, max, falloff, type);
 }
 
 internal static class MapEx

@@ -80,11 +80,11 @@ internal static partial class MapTools
     internal static float RegionRandom(int seed, int region, int slot) => new Random(HashCode.Combine(seed, region, slot)).NextSingle();
 }
 
-/// <summary>The Cellular node's pattern: the cellular generator of Core/jn.cs as a map.</summary>
+/// <summary>The Cellular node's pattern: the cellular generator of Core/NoiseFields.cs as a map.</summary>
 internal static class CellularNoise
 {
     internal static Map Generate(int resolution, float size, int density, float jitter, int distanceMetric, float metricMorph, float axesJitter, float clustering, float anisotropy, int distanceFunction, int seed) =>
-        MapFactory.New(Core.jn.dax(resolution, size, density, jitter, distanceMetric, metricMorph, axesJitter, clustering, anisotropy, distanceFunction, seed));
+        MapFactory.New(Core.NoiseFields.Cellular(resolution, size, density, jitter, distanceMetric, metricMorph, axesJitter, clustering, anisotropy, distanceFunction, seed));
 }
 
 /// <summary>The FloodFill node's fills: regions found by MapTools.LabelRegions.</summary>

@@ -91,7 +91,7 @@ internal static class FileIO
 
 internal static class HeightCurve
 {
-    internal static Map GetCurvature(Map map, float min, float max, float falloff, CurvatureType type) => Core.gb.GetCurvature(map, min, max, falloff, type);
+    internal static Map GetCurvature(Map map, float min, float max, float falloff, CurvatureType type) => Core.SurfaceMasks.GetCurvature(map, min, max, falloff, type);
 }
 
 internal static class MathEx

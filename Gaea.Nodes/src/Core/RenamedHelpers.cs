@@ -12,7 +12,7 @@ internal static class __nbadf7074c44790bd13a94527
     internal static float __nf9c262a034f920a469cc5346(this float value) => MapTools.Half(value);
 }
 
-// Map range operations (Glaciation.cs names them Clamp, GetMinMax, Remap, ModifyWidth, Save; ks.cs blurs with the two-value form).
+// Map range operations (Glaciation.cs names them Clamp, GetMinMax, Remap, ModifyWidth, Save; RockGenerators.cs blurs with the two-value form).
 internal static class __n1a2c3890809be7ac33e95ffc
 {
     internal static Map __ncff557f06abf793b715fb7e7(this Map map) => MapTools.Clamp(map);
@@ -44,7 +44,7 @@ internal static class __nd82b54c24d40aa09bdf5c4a5
     internal static Map __n017d47e073d259a479e3b242(this bool clear) => MapFactory.CreateEmpty(clear);
 }
 
-// Box blurs of a flat square array (ks.cs and jn.cs smooth with them): the engine's fractional-radius blur.
+// Box blurs of a flat square array (RockGenerators.cs and NoiseFields.cs smooth with them): the engine's fractional-radius blur.
 internal sealed class __n1721288e032b9ad7100122a4
 {
     internal float[] __nc27bc89ffe5c8eab648145b2(float[] data, int resolution, float radius, int passes) => new DalsaTec.Gaea.Engine.Processing.BGBlur().Blur(data, resolution, radius, passes);

@@ -124,11 +124,11 @@ public static class TerrainMaskGenerator
                 case TerrainBlendMask.BandPass:
                     // ApplyEffect may return a different map. It disposes the old one, so result
                     // must be reassigned for the catch block to dispose the right map.
-                    result = ApplyEffect(result, source => source.cwp(bias));
+                    result = ApplyEffect(result, source => source.SquareEdgeFade(bias));
                     break;
 
                 case TerrainBlendMask.Terraced:
-                    result = ApplyEffect(result, source => source.cwl(bias, 1f));
+                    result = ApplyEffect(result, source => source.EllipticalEdgeFade(bias, 1f));
                     break;
             }
 

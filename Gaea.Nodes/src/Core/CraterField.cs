@@ -4,14 +4,14 @@ using DalsaTec.Gaea.Engine;
 
 namespace DalsaTec.Gaea.Nodes.Core;
 
-internal sealed class jz
+internal sealed class CraterField
 {
     private readonly int density;
     private readonly float depthCoeff;
     private readonly int seed;
 
     // density: crater candidates tried per unit tile (those under half a texel are dropped); depth scales every crater.
-    internal jz(int density = 10000, float depth = 1f, int seed = 0)
+    internal CraterField(int density = 10000, float depth = 1f, int seed = 0)
     {
         this.density = density;
         depthCoeff = depth;
@@ -19,9 +19,9 @@ internal sealed class jz
     }
 
     // Stamps every crater of the field square [topLeft, topLeft + fieldSize] into the map, in place.
-    internal void ddx(Map heightmap, Vector2 topLeft, float fieldSize = 1f, float warpStrength = 1f)
+    internal void StampField(Map heightmap, Vector2 topLeft, float fieldSize = 1f, float warpStrength = 1f)
     {
-        var field = new ka(heightmap, this, topLeft, fieldSize, warpStrength, seed);
+        var field = new CraterCanvas(heightmap, this, topLeft, fieldSize, warpStrength, seed);
         float minRadius = field.TexelSize / field.Resolution * 0.5f;
         var craters = new List<(Vector2 Position, float Radius, uint Seed)>();
         // The tile grid reaches one tile past each edge, so craters centred just outside still cut in.
@@ -33,7 +33,7 @@ internal sealed class jz
     }
 
     // Stamps the given craters (field position, field radius), smallest first.
-    internal void ddy(ka field, List<(Vector2, float)> craters)
+    internal void StampCraters(CraterCanvas field, List<(Vector2, float)> craters)
     {
         foreach (var (position, radius) in craters.OrderBy(c => c.Item2)) Stamp(field, position, radius, RandomUint((uint)seed + 13));
     }
@@ -57,7 +57,7 @@ internal sealed class jz
         return result;
     }
 
-    private void Stamp(ka field, Vector2 position, float radius, uint craterSeed)
+    private void Stamp(CraterCanvas field, Vector2 position, float radius, uint craterSeed)
     {
         int res = field.Resolution, size = field.Size;
         var p = field.ToTexel(position);
@@ -128,7 +128,7 @@ internal sealed class jz
     }
 
     // Bilinear height at texel centres; points off the map read the edge texels.
-    private static float Height(ka field, float x, float z)
+    private static float Height(CraterCanvas field, float x, float z)
     {
         int size = field.Resolution;
         x -= 0.5f;
@@ -146,25 +146,25 @@ internal sealed class jz
     private static uint RandomUint(uint value) => unchecked(1402024253u * value + 586950981u);
 
     /// <summary>The heightmap a field is stamped into, its field-space window and the warp offsets of the crater outlines.</summary>
-    internal sealed class ka
+    internal sealed class CraterCanvas
     {
-        internal Resolution deg;
+        internal Resolution MapResolution;
         internal readonly float[] Heights;
-        internal readonly jz Parent;
+        internal readonly CraterField Parent;
         internal readonly Vector2 TopLeft;
         internal readonly float TexelSize;
         internal readonly int Size;
         internal readonly float[] OffsetX, OffsetZ;
 
         // texelSize is the field size the map covers; warpStrength scales the outline warp.
-        internal ka(Map heightmap, jz parent, Vector2 topLeft, float texelSize, float warpStrength, int seed)
+        internal CraterCanvas(Map heightmap, CraterField parent, Vector2 topLeft, float texelSize, float warpStrength, int seed)
         {
-            deg = heightmap.Resolution;
+            MapResolution = heightmap.Resolution;
             Heights = heightmap[0].Data;
             Parent = parent;
             TopLeft = topLeft;
             TexelSize = texelSize;
-            Size = deg.X;
+            Size = MapResolution.X;
             OffsetX = new float[Size * Size];
             OffsetZ = new float[Size * Size];
             const float frequency = 0.5f / 20f;
@@ -190,13 +190,13 @@ internal sealed class jz
             });
         }
 
-        internal int Resolution => deg.X;
+        internal int Resolution => MapResolution.X;
 
         // Texel position to field position (the inverse of ToTexel).
-        internal Vector2 dem(Vector2 texel) => texel * (TexelSize / Resolution) + TopLeft;
+        internal Vector2 ToField(Vector2 texel) => texel * (TexelSize / Resolution) + TopLeft;
 
         // Texel length to field length.
-        internal float deo(float texels) => texels * TexelSize / Resolution;
+        internal float ToFieldLength(float texels) => texels * TexelSize / Resolution;
 
         internal Vector2 ToTexel(Vector2 position) => (position - TopLeft) * (Resolution / TexelSize);
 

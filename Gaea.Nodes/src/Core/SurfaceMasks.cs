@@ -6,13 +6,13 @@ using DalsaTec.Gaea.Engine;
 
 namespace DalsaTec.Gaea.Nodes.Core
 {
-    internal static class gb
+    internal static class SurfaceMasks
     {
         /// <summary>
         /// Height-range mask on the clamped input: 1 inside [b, c], and with d &gt; 0 a linear fade
         /// over a band of width d on each side.
         /// </summary>
-        internal static Map cnq(Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map HeightMask(Map a, float b = 0f, float c = 1f, float d = 0f)
         {
             var min = b;
             var max = c;
@@ -116,7 +116,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Per-channel mask: 1 where the value is strictly greater than b, so a value equal to b
         /// gives 0.
         /// </summary>
-        internal static Map cnu(Map a, float b = 0.5f)
+        internal static Map AboveMask(Map a, float b = 0.5f)
         {
             var map = a;
             var thresholdMap = new Map(map.Resolution, map.NumberOfChannels);
@@ -134,7 +134,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Per-channel mask: 1 where the value is strictly below b.
         /// </summary>
-        internal static Map cnv(Map a, float b = 0.5f)
+        internal static Map BelowMask(Map a, float b = 0.5f)
         {
             var map = a;
             var thresholdMap = new Map(map.Resolution, map.NumberOfChannels);
@@ -150,7 +150,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Per-channel band mask with open limits: values exactly at b or at c give 0.
         /// </summary>
-        internal static Map cnw(Map a, float b = 0.5f, float c = 0.75f)
+        internal static Map BetweenMask(Map a, float b = 0.5f, float c = 0.75f)
         {
             var map = a;
             var min = b;
@@ -172,7 +172,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Peak-relative mask that uses a cutoff of b times the peak.
         /// </summary>
-        internal static Map cnx(Map a, float b = 1f)
+        internal static Map PeakCutoffMask(Map a, float b = 1f)
         {
             var peak = a.Data.Max();
             var vpeak = new Vector<float>(peak);
@@ -185,7 +185,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Aspect mask. The facing direction is shifted by b degrees, passed through sin, and
         /// remapped to [0, 1]. The band limits c and d are then halved before testing.
         /// </summary>
-        internal static Map cny(Map a, float b = 0.0f, float c = 0, float d = 1f, float f = 0f)
+        internal static Map AspectMask(Map a, float b = 0.0f, float c = 0, float d = 1f, float f = 0f)
         {
             var heights = a;
 
@@ -281,16 +281,16 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
 
         // Slope mask from b degrees upward, fading in over c degrees below b.
-        internal static Map cnz(Map a, float b, float c) => cnz(a, b, 90f, c);
+        internal static Map SlopeMask(Map a, float b, float c) => SlopeMask(a, b, 90f, c);
 
         // The value a held within [b, c].
-        internal static float cnz(float a, float b, float c) => Math.Clamp(a, b, c);
+        internal static float Clamp(float a, float b, float c) => Math.Clamp(a, b, c);
 
         /// <summary>
         /// Slope mask in degrees: 1 for slopes in [b, c], with a fade of width d degrees on each
         /// side when d &gt; 0.
         /// </summary>
-        internal static Map cnz(Map a, float b, float c, float d)
+        internal static Map SlopeMask(Map a, float b, float c, float d)
         {
             var data = a;
 
@@ -371,10 +371,10 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
 
         /// <summary>
-        /// Slope mask like cnz. It adds b times a plan-curvature term to the slope before
+        /// Slope mask like SlopeMask. It adds b times a plan-curvature term to the slope before
         /// converting to degrees, so the band tests see the adjusted angle.
         /// </summary>
-        internal static Map coa(Map a, float b, float c, float d, float f)
+        internal static Map CurvedSlopeMask(Map a, float b, float c, float d, float f)
         {
             var data = a;
 
@@ -453,7 +453,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Slope-sine mask. v = s / sqrt(1 + s²) is the sine of the slope angle, in [0, 1).
         /// </summary>
-        internal static Map cob(Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map SlopeSineMask(Map a, float b = 0f, float c = 1f, float d = 0f)
         {
             var width = a.Resolution.X;
             var height = a.Resolution.Y;
@@ -530,7 +530,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
 
         /// <summary>
-        /// Works like cob, but uses central differences on a unit-square domain (cell size 1 / (res
+        /// Works like SlopeSineMask, but uses central differences on a unit-square domain (cell size 1 / (res
         /// - 1)).
         /// </summary>
         internal static Map coc(Map a, float b = 0f, float c = 1f, float d = 0f)
@@ -595,7 +595,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Builds an RGB normal map packed into [0, 1]. Handedness and up axis choose which
         /// component is negated and how the channels are ordered.
         /// </summary>
-        internal static Map cod(Map a, float b = 0.5f, float c = 0.5f, Handedness d = Handedness.Left, UpAxis f = UpAxis.ZUp)
+        internal static Map NormalMap(Map a, float b = 0.5f, float c = 0.5f, Handedness d = Handedness.Left, UpAxis f = UpAxis.ZUp)
         {
             var data = a;
 
@@ -932,14 +932,14 @@ namespace DalsaTec.Gaea.Nodes.Core
             {
                 for (int x = 1; x < m_mapsize - 1; x += 1)
                 {
-                    Core.gb.coo(ref heights,
+                    Core.SurfaceMasks.coo(ref heights,
                         x,
                         y,
                         out System.Numerics.Vector2 gradient,
                         out System.Numerics.Vector3 secondDerivatives,
                         m_terrainHeight);
 
-                    var curvature = gb.com(gradient.X, gradient.Y, secondDerivatives.X, secondDerivatives.Y, secondDerivatives.Z);
+                    var curvature = SurfaceMasks.com(gradient.X, gradient.Y, secondDerivatives.X, secondDerivatives.Y, secondDerivatives.Z);
 
                     // The band is fixed at [0, 1]. Only the fade width comes from the caller.
                     if (curvature >= 0.0 && curvature <= 1.0)

@@ -10,9 +10,9 @@ namespace DalsaTec.Gaea.Nodes.Core;
 /// Splits heights into jittered, recursively subdivided bands and then stretches the result back to
 /// the input's min/max range.
 /// </summary>
-internal static class ht
+internal static class HeightBands
 {
-    internal static Map cvb(Map heightmap, int resolution, float amount = 0.1f, int droplets = 12, float erosion = 0.5f, int seed = 0, float erosionRange = 0f, float depositRange = -2f, int dropletPlacementIterations = 5, float initialSedimentFill = 0f, float minBaseHeight = 0f, float precipitationBias = 0f, Map layers = null, float depositDistanceRange = 0.6f)
+    internal static Map Band(Map heightmap, int resolution, float amount = 0.1f, int droplets = 12, float erosion = 0.5f, int seed = 0, float erosionRange = 0f, float depositRange = -2f, int dropletPlacementIterations = 5, float initialSedimentFill = 0f, float minBaseHeight = 0f, float precipitationBias = 0f, Map layers = null, float depositDistanceRange = 0.6f)
     {
         // Band spacing is clamped to at least 0.01 so InverseSpacing stays finite.
         float spacing = MathF.Max(amount, 0.01f);
@@ -183,7 +183,7 @@ internal static class ht
     }
 
     /// <summary>
-    /// Precomputed parameters shared read-only by all threads in cvb.
+    /// Precomputed parameters shared read-only by all threads in Band.
     /// </summary>
     private sealed class ErosionSettings
     {

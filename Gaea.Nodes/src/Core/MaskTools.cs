@@ -6,10 +6,10 @@ using DalsaTec.Gaea.Engine.Processing;
 
 namespace DalsaTec.Gaea.Nodes.Core;
 
-internal static class hy
+internal static class MaskTools
 {
     // Colours b where c is set (blended by c) over the first channel of a elsewhere; as many channels as b.
-    internal static Map cwh(Map a, Map b, Map c)
+    internal static Map ColorWhereMasked(Map a, Map b, Map c)
     {
         var result = b.Copy();
         var a0 = a[0].Data;
@@ -22,13 +22,13 @@ internal static class hy
         return result;
     }
 
-    internal static Map cwk(Map a, Map b, Map c)
+    internal static Map Lerp(Map a, Map b, Map c)
     {
         // Linear blend: c=0 gives a, c=1 gives b. Values of c outside 0..1 extrapolate.
         return a * (1f - c) + b * c;
     }
 
-    internal static Map cwl(this Map a, float b = 0.5f, float c = 0.25f)
+    internal static Map EllipticalEdgeFade(this Map a, float b = 0.5f, float c = 0.25f)
     {
         // The minimum feather of 0.001 avoids division by zero and gives a near-hard edge.
         var feather = Math.Max(0.001f, Math.Clamp(c, 0.0f, 1.0f));
@@ -52,7 +52,7 @@ internal static class hy
         });
     }
 
-    internal static Map cwm(Map a, float b, float c)
+    internal static Map RectangularEdgeFade(Map a, float b, float c)
     {
         var width = Math.Clamp(b, 0.01f, 1f);
         var feather = new Vector<float>(Math.Max(0.001f, Math.Clamp(c, 0.0f, 1.0f)));
@@ -73,7 +73,7 @@ internal static class hy
         });
     }
 
-    internal static Map cwn(Map a, int b)
+    internal static Map CropBorder(Map a, int b)
     {
         var pixels = b;
         var width = a.Resolution.X;
@@ -94,7 +94,7 @@ internal static class hy
         return a * mask;
     }
 
-    internal static Map cwo(Resolution a, float b = 0.9f)
+    internal static Map SquareEdgeFalloff(Resolution a, float b = 0.9f)
     {
         var cx = new Vector<float>(a.X * 0.5f);
         var cy = new Vector<float>(a.Y * 0.5f);
@@ -116,7 +116,7 @@ internal static class hy
         });
     }
 
-    internal static Map cwp(this Map a, float b = 0.9f)
+    internal static Map SquareEdgeFade(this Map a, float b = 0.9f)
     {
         var cx = new Vector<float>(a.Resolution.X * 0.5f);
         var cy = new Vector<float>(a.Resolution.Y * 0.5f);

@@ -4,14 +4,14 @@ using DalsaTec.Gaea.Engine.Processing;
 
 namespace DalsaTec.Gaea.Nodes.Core
 {
-    internal static class gp
+    internal static class ArrayBlend
     {
         /// <summary>
         /// Mixes array b into array a at strength c using the mode number d; a and b must be the
         /// same length, and a shorter b throws IndexOutOfRangeException. Any d outside 1..10 falls
         /// to a plain linear mix.
         /// </summary>
-        internal static float[] cpi(float[] a, float[] b, float c, int d, bool f = true)
+        internal static float[] Blend(float[] a, float[] b, float c, int d, bool f = true)
         {
             float left  = 1f - c;
             float right = c;

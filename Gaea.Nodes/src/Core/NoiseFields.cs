@@ -5,9 +5,9 @@ using DalsaTec.Gaea.Engine;
 
 namespace DalsaTec.Gaea.Nodes.Core;
 
-internal static class jn
+internal static class NoiseFields
 {
-	internal static float[] dax(int resolution, float size, int density, float jitter, int distanceMetric, float metricMorph, float axesAngularJitter, float cajClustering, float anisotropy, int distanceFunction, int seed = 0)
+	internal static float[] Cellular(int resolution, float size, int density, float jitter, int distanceMetric, float metricMorph, float axesAngularJitter, float cajClustering, float anisotropy, int distanceFunction, int seed = 0)
 	{
 		CellularJob job = new CellularJob();
 		job.resolution = resolution;
@@ -216,7 +216,7 @@ internal static class jn
 		return result;
 	}
 
-	internal static float[] dba(int resolution, float entropy, float noise_entropy, float anisotropy, float anisotropyDirection, int seed = 0, float[]? data = null)
+	internal static float[] Gabor(int resolution, float entropy, float noise_entropy, float anisotropy, float anisotropyDirection, int seed = 0, float[]? data = null)
 	{
 		GaborJob job = new GaborJob();
 		job.Entropy = noise_entropy;
@@ -236,7 +236,7 @@ internal static class jn
 			// The guide data is smoothed before gradients are taken, with a radius that scales
 			// with resolution and size. Without this, pixel noise would steer the wave directions.
 			data = new global::__n664ff020c76f10924911311a().__nffcb85cda641ddaab771c744(data, job.resolution, oa.edt(74) * job.resolution * entropy, oa.edr(2));
-			// When data is null, dir stays null and dbb uses its default direction for every
+			// When data is null, dir stays null and GaborAt uses its default direction for every
 			// point.
 			job.dir = ComputeGradients(data, job.resolution);
 		}
@@ -248,7 +248,7 @@ internal static class jn
 	/// Sparse oriented-wave noise. Random points in the neighbouring cells each add a windowed
 	/// sine. The sum is divided by the total window weight.
 	/// </summary>
-	internal static float dbb(float x, float y, float entropy, float anisotropy, float anisotropyDirection, int seed = 0, Vector2[] directions = null, int resolution = 0, float scale = 1f)
+	internal static float GaborAt(float x, float y, float entropy, float anisotropy, float anisotropyDirection, int seed = 0, Vector2[] directions = null, int resolution = 0, float scale = 1f)
 	{
 		int cellX = (int)x;
 		int cellY = (int)y;
@@ -508,7 +508,7 @@ internal static class jn
 		return (field[resolution * y0 + x0] * (oa.edt(5) - fx) + field[resolution * y0 + x1] * fx) * (oa.edt(5) - fy) + (field[resolution * y1 + x0] * (oa.edt(5) - fx) + field[resolution * y1 + x1] * fx) * fy;
 	}
 
-	internal static Map dbl(int resolution, float scale = 0.5f, int octaves = 10, float gain = 0.5f, PerlinNoiseType noiseType = PerlinNoiseType.FBM, int seed = 0, NoiseWarpType warpType = NoiseWarpType.Complex, float warpStrength = 0.05f, float warpSize = 0.5f, int warpOctaves = 10, float swizzleX = 1f, float swizzleY = 1f, Vector2 offset = default(Vector2), Vector2 topLeft = default(Vector2), Vector2 bottomRight = default(Vector2))
+	internal static Map Perlin(int resolution, float scale = 0.5f, int octaves = 10, float gain = 0.5f, PerlinNoiseType noiseType = PerlinNoiseType.FBM, int seed = 0, NoiseWarpType warpType = NoiseWarpType.Complex, float warpStrength = 0.05f, float warpSize = 0.5f, int warpOctaves = 10, float swizzleX = 1f, float swizzleY = 1f, Vector2 offset = default(Vector2), Vector2 topLeft = default(Vector2), Vector2 bottomRight = default(Vector2))
 	{
 		PerlinJob job = new PerlinJob();
 		job.Resolution = resolution;
@@ -595,7 +595,7 @@ internal static class jn
 		}
 	}
 
-	internal static Map dbm(int resolution, float wavelength, VoronoiFunction function = VoronoiFunction.Euclidean, VoronoiForm form = VoronoiForm.P, int distanceMetric = 2, float metricMorph = 0.1f, float jitter = 0.3f, int octaves = 12, int seed = 0, float cellSizeX = 1f, float cellSizeY = 1f, float cajClustering = 0.45f, Vector2 offset = default(Vector2), Vector2 topLeft = default(Vector2), Vector2 bottomRight = default(Vector2))
+	internal static Map Voronoi(int resolution, float wavelength, VoronoiFunction function = VoronoiFunction.Euclidean, VoronoiForm form = VoronoiForm.P, int distanceMetric = 2, float metricMorph = 0.1f, float jitter = 0.3f, int octaves = 12, int seed = 0, float cellSizeX = 1f, float cellSizeY = 1f, float cajClustering = 0.45f, Vector2 offset = default(Vector2), Vector2 topLeft = default(Vector2), Vector2 bottomRight = default(Vector2))
 	{
 		VoronoiJob job = new VoronoiJob();
 		job.Resolution = resolution;
@@ -1486,7 +1486,7 @@ internal static class jn
 				float weight = oa.edt(5);
 				float weightSum = oa.edt(0);
 				// A single sample with unit weight. The result is remapped into the output range.
-				sum += dbb(x * sizeCoeffGlobal, y * sizeCoeffGlobal, Entropy, anisotropy, anisotropyDirection, seed, dir, resolution, oa.edt(5) / sizeCoeffGlobal) * weight;
+				sum += GaborAt(x * sizeCoeffGlobal, y * sizeCoeffGlobal, Entropy, anisotropy, anisotropyDirection, seed, dir, resolution, oa.edt(5) / sizeCoeffGlobal) * weight;
 				weightSum += weight;
 				value[y * resolution + x] = sum / weightSum * oa.edt(2) + oa.edt(2);
 			}

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace DalsaTec.Gaea.Nodes.Core;
 
-internal static partial class ku
+internal static partial class SlopeBlurKernels
 {
     /// <summary>
     /// Declared here but never read by any method in this class.
@@ -16,7 +16,7 @@ internal static partial class ku
     /// Window shape that weights samples along a traced path. Bell tapers the weight with distance
     /// travelled; Box gives every sample weight 1.
     /// </summary>
-    internal enum kv
+    internal enum Window
     {
         Bell,
         Box
@@ -27,7 +27,7 @@ internal static partial class ku
     /// Each pass allocates a new result array. With iterations &lt;= 0 the input array itself is
     /// returned unchanged.
     /// </summary>
-    internal static float[] dju(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, kv window, int ssaa, int spectralQuality, int iterations, bool adaptive = false)
+    internal static float[] Smear(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, Window window, int ssaa, int spectralQuality, int iterations, bool adaptive = false)
     {
         // The mode is chosen once, so every pass uses the same tracer: adaptive (ConvolveAdaptive)
         // or fixed step (ConvolveFixed).
@@ -53,7 +53,7 @@ internal static partial class ku
     /// flow strength. Samples are gathered forward with a share set by `bias`, and backward with
     /// the rest. Returns a new resolution*resolution array and never writes to `data`.
     /// </summary>
-    private static float[] ConvolveAdaptive(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, kv window, int ssaa, int spectralQuality)
+    private static float[] ConvolveAdaptive(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, Window window, int ssaa, int spectralQuality)
     {
         lc job = new lc();
         job.bias = bias;
@@ -63,7 +63,7 @@ internal static partial class ku
         job.resolution = resolution;
         job.spectralQuality = spectralQuality;
         job.data = data;
-        if (job.window == kv.Bell)
+        if (job.window == Window.Bell)
         {
             // Multiplying by 1 leaves the Bell and Box intensities equal.
             job.intensity *= 1f;
@@ -119,7 +119,7 @@ internal static partial class ku
     /// One smear pass with fixed integer steps along the flow, forward for the `bias` share and
     /// backward for the rest. It reads `data` and writes a new array.
     /// </summary>
-    private static float[] ConvolveFixed(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, kv window, int ssaa, int spectralQuality)
+    private static float[] ConvolveFixed(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, Window window, int ssaa, int spectralQuality)
     {
         ld job = new ld();
         job.bias = bias;
@@ -129,7 +129,7 @@ internal static partial class ku
         job.resolution = resolution;
         job.spectralQuality = spectralQuality;
         job.data = data;
-        if (job.window == kv.Bell)
+        if (job.window == Window.Bell)
         {
             job.intensity *= 1f;
         }
@@ -274,7 +274,7 @@ internal static partial class ku
     /// may be null, which gives full-length pushes everywhere. With iterations &lt;= 0 the input
     /// array is returned unchanged.
     /// </summary>
-    internal static float[] dkc(float[] data, float[] guide, float[] custom, int resolution, float intensity, int iterations, float angle, bool normalize, int octave, int ssaa, int spectralQuality)
+    internal static float[] Push(float[] data, float[] guide, float[] custom, int resolution, float intensity, int iterations, float angle, bool normalize, int octave, int ssaa, int spectralQuality)
     {
         for (int pass = 0; pass < iterations; pass++)
         {
@@ -875,7 +875,7 @@ internal static partial class ku
 
         public float bias;
 
-        public kv window;
+        public Window window;
 
         public int ssaa;
 
@@ -922,7 +922,7 @@ internal static partial class ku
                         {
                             // Bell weight: w = (1 - t / (reach + 1))^2, then w * (1 - w). For
                             // example, t = 0 gives 0, and w = 0.25 gives 0.1875.
-                            if (window == kv.Bell)
+                            if (window == Window.Bell)
                             {
                                 weight = 1f - travelled / (reach + 1f);
                                 weight *= weight;
@@ -996,7 +996,7 @@ internal static partial class ku
                         // below stays inside the grid.
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             weight = 1f - travelled / (reach + 1f);
                             weight *= weight;
@@ -1039,7 +1039,7 @@ internal static partial class ku
                         Vector2 direction;
                         while (true)
                         {
-                            if (window == kv.Bell)
+                            if (window == Window.Bell)
                             {
                                 // Unlike the forward pass, this divides by reach rather than reach
                                 // + 1.
@@ -1103,7 +1103,7 @@ internal static partial class ku
 
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             weight = 1f - travelled / (reach + 1f);
                             weight *= weight;
@@ -1159,7 +1159,7 @@ internal static partial class ku
 
         public float bias;
 
-        public kv window;
+        public Window window;
 
         public int ssaa;
 
@@ -1201,7 +1201,7 @@ internal static partial class ku
                     for (travelled = 0; (float)travelled < reach; travelled += (int)lod.ejw)
                     {
                         float weight;
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             // Bell weight with t measured in whole steps. It is 0 at t = 0 and
                             // rises, then falls, toward the end of the reach.
@@ -1270,7 +1270,7 @@ internal static partial class ku
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
                         float weight;
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             // Unreachable because of the reach > 0 check above. It keeps the
                             // division below from ever seeing 0.
@@ -1307,7 +1307,7 @@ internal static partial class ku
                     for (travelled = 0; (float)travelled < reach; travelled += (int)lod.ejw)
                     {
                         float weight;
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             weight = 1f - (float)travelled / reach;
                             weight *= weight;
@@ -1370,7 +1370,7 @@ internal static partial class ku
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
                         float weight;
-                        if (window == kv.Bell)
+                        if (window == Window.Bell)
                         {
                             if (reach == 0f)
                             {

@@ -5,15 +5,15 @@ using DalsaTec.Gaea.Engine.Processing;
 
 namespace DalsaTec.Gaea.Nodes.Core
 {
-    internal static class gr
+    internal static class MapBlends
     {
         /// <summary>
         /// Blends map d over base map c by mode a at strength b, where 0 keeps c and 1 gives the
         /// full blend. An unlisted mode returns c itself, not a copy, so the caller then shares it.
         /// </summary>
-        internal static Map CombineLighting(BlendMode mode, Map a, Map b) => cpv(mode, 1f, a, b);
+        internal static Map CombineLighting(BlendMode mode, Map a, Map b) => Apply(mode, 1f, a, b);
 
-        internal static Map cpv(BlendMode a, float b, Map c, Map d)
+        internal static Map Apply(BlendMode a, float b, Map c, Map d)
         {
             float ratio = b;
             float right = 1f - ratio;
@@ -302,9 +302,9 @@ namespace DalsaTec.Gaea.Nodes.Core
         {
             float f1 = f * 0.7f;
             // The thresholded mask is softened by a blur of f1 percent of the map width.
-            Map mask = gb.cnu(b, d).GaussianBlur(f1 * b.Width / 100f);
+            Map mask = SurfaceMasks.AboveMask(b, d).GaussianBlur(f1 * b.Width / 100f);
             Map eq = Profiles.GraphicEQ(a, 1f, 1f, 1f - e, 1f - e, 1f - e, 1f - e, 1f - e);
-            eq  = hy.cwk(a, eq, mask);
+            eq  = MaskTools.Lerp(a, eq, mask);
             // The mask is released once the masked EQ result has been built from it.
             mask.Dispose();
 
@@ -319,7 +319,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         {
             a.GetMinMax(out float source, out float result);
                 b = Profiles.Filter(b, 0.69f, 0f, 0f, FilterMode.Gaussian, true).Copy();
-                a = cqk(a, b, offset);
+                a = Add(a, b, offset);
             a.GetMinMax(out float clip, out float mask);
             // Maps the new range [clip, mask] back to the original [source, result], so the offset
             // changes shape rather than the overall height range.
@@ -331,7 +331,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Merges a and b one frequency band at a time, taking the per-cell max (c true) or min (c
         /// false) of each band, then summing the bands.
         /// </summary>
-        internal static Map cpz(Map a, Map b, bool c = true)
+        internal static Map MergeBands(Map a, Map b, bool c = true)
         {
             Map result = new Map(a.Resolution, 1);
             Resolution resolution = a.Resolution;
@@ -394,58 +394,58 @@ namespace DalsaTec.Gaea.Nodes.Core
             return result;
         }
 
-        internal static Map cqa(Map clip, Map mask)
+        internal static Map Blend(Map clip, Map mask)
         {
             // The fixed-strength wrappers below pass 1, which gives the full blend.
-            return cpv(BlendMode.Blend, 1f, clip, mask);
+            return Apply(BlendMode.Blend, 1f, clip, mask);
         }
-        internal static Map cqb(Map clip, Map mask)
+        internal static Map Add(Map clip, Map mask)
         {
-            return cpv(BlendMode.Add, 1f, clip, mask);
+            return Apply(BlendMode.Add, 1f, clip, mask);
         }
-        internal static Map cqc(Map clip, Map mask)
+        internal static Map Screen(Map clip, Map mask)
         {
-            return cpv(BlendMode.Screen, 1f, clip, mask);
+            return Apply(BlendMode.Screen, 1f, clip, mask);
         }
-        internal static Map cqd(Map clip, Map mask)
+        internal static Map Subtract(Map clip, Map mask)
         {
-            return cpv(BlendMode.Subtract, 1f, clip, mask);
+            return Apply(BlendMode.Subtract, 1f, clip, mask);
         }
-        internal static Map cqe(Map clip, Map mask)
+        internal static Map Multiply(Map clip, Map mask)
         {
-            return cpv(BlendMode.Multiply, 1f, clip, mask);
+            return Apply(BlendMode.Multiply, 1f, clip, mask);
         }
-        internal static Map cqf(Map clip, Map mask)
+        internal static Map Divide(Map clip, Map mask)
         {
-            return cpv(BlendMode.Divide, 1f, clip, mask);
+            return Apply(BlendMode.Divide, 1f, clip, mask);
         }
-        internal static Map cqg(Map clip, Map mask)
+        internal static Map Max(Map clip, Map mask)
         {
-            return cpv(BlendMode.Max, 1f, clip, mask);
+            return Apply(BlendMode.Max, 1f, clip, mask);
         }
-        internal static Map cqh(Map clip, Map mask)
+        internal static Map Difference(Map clip, Map mask)
         {
-            return cpv(BlendMode.Difference, 1f, clip, mask);
+            return Apply(BlendMode.Difference, 1f, clip, mask);
         }
-        internal static Map cqi(Map clip, Map mask)
+        internal static Map Hypotenuse(Map clip, Map mask)
         {
-            return cpv(BlendMode.Hypotenuse, 1f, clip, mask);
+            return Apply(BlendMode.Hypotenuse, 1f, clip, mask);
         }
-        internal static Map cqj(Map clip, Map mask, float info)
+        internal static Map Blend(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Blend, info, clip, mask);
+            return Apply(BlendMode.Blend, info, clip, mask);
         }
         /// <summary>
-        /// Strength info follows the cpv range, where 0 returns the base map.
+        /// Strength info follows the Apply range, where 0 returns the base map.
         /// </summary>
-        internal static Map cqk(this Map clip, Map mask, float info)
+        internal static Map Add(this Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Add, info, clip, mask);
+            return Apply(BlendMode.Add, info, clip, mask);
         }
         /// <summary>
         /// Combines the channels of each pixel into a one-channel map (Max keeps the largest).
         /// </summary>
-        internal static Map cqk(this Map map, EqLogPixelCombine mode)
+        internal static Map CombineChannels(this Map map, EqLogPixelCombine mode)
         {
             var result = new Map(map.Resolution, 1);
             result.Clear(float.MinValue);
@@ -453,29 +453,29 @@ namespace DalsaTec.Gaea.Nodes.Core
                 result = result.Zip(map.ChannelCopy((RGBAChannels)Math.Min(c, 3)), MathF.Max);
             return result;
         }
-        internal static Map cql(Map clip, Map mask, float info)
+        internal static Map Screen(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Screen, info, clip, mask);
+            return Apply(BlendMode.Screen, info, clip, mask);
         }
-        internal static Map cqm(Map clip, Map mask, float info)
+        internal static Map Subtract(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Subtract, info, clip, mask);
+            return Apply(BlendMode.Subtract, info, clip, mask);
         }
-        internal static Map cqn(Map clip, Map mask, float info)
+        internal static Map Multiply(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Multiply, info, clip, mask);
+            return Apply(BlendMode.Multiply, info, clip, mask);
         }
-        internal static Map cqo(Map clip, Map mask, float info)
+        internal static Map Max(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Max, info, clip, mask);
+            return Apply(BlendMode.Max, info, clip, mask);
         }
-        internal static Map cqp(Map clip, Map mask, float info)
+        internal static Map Difference(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Difference, info, clip, mask);
+            return Apply(BlendMode.Difference, info, clip, mask);
         }
-        internal static Map cqq(Map clip, Map mask, float info)
+        internal static Map Hypotenuse(Map clip, Map mask, float info)
         {
-            return cpv(BlendMode.Hypotenuse, info, clip, mask);
+            return Apply(BlendMode.Hypotenuse, info, clip, mask);
         }
     }
 }
