@@ -9,22 +9,22 @@ namespace DalsaTec.Gaea.Nodes
     {
         internal static Map Crater(Map heightmap, float Scale, float Depth, float Warp, int Seed, float X, float Y)
         {
-            var yal = new Core.CraterField ( 23, Depth, Seed );
+            var craters = new Core.CraterField ( 23, Depth, Seed );
 
             // The window size is the inverse of Warp * 8, floored at 2, so it never exceeds 0.5.
             // Warp 1 gives 1/8 = 0.125, while any Warp of 0.25 or less gives 0.5.
-            float yao_zao = 1.0f / MathF.Max ( Warp * 8, 2 );
+            float windowSize = 1.0f / MathF.Max ( Warp * 8, 2 );
             // The window origin is shifted back by half its size so the window is centred on (X,
             // Y) rather than starting there.
-            var yam = new Core.CraterField.CraterCanvas ( heightmap, yal,
-                                   new Vector2 ( X, Y ) - new Vector2 ( yao_zao / 2 ),
-                                   yao_zao, 1, Seed );
-            yam.MapResolution = heightmap.Resolution;
+            var canvas = new Core.CraterField.CraterCanvas ( heightmap, craters,
+                                   new Vector2 ( X, Y ) - new Vector2 ( windowSize / 2 ),
+                                   windowSize, 1, Seed );
+            canvas.MapResolution = heightmap.Resolution;
 
             // The crater list holds one entry: the centre, (X, Y) mapped to pixels through
-            // yam.ToField, and a radius from the map width times Scale, mapped through yam.ToFieldLength. The
-            // input heightmap is handed to yam and returned, not copied first.
-            yal.StampCraters ( yam, new List <(Vector2, float)> { ( yam.ToField ( new Vector2 ( heightmap.Resolution.X * X, heightmap.Resolution.Y * Y ) ), yam.ToFieldLength ( heightmap.Resolution.X * Scale ) ) } );
+            // canvas.ToField, and a radius from the map width times Scale, mapped through canvas.ToFieldLength. The
+            // input heightmap is handed to canvas and returned, not copied first.
+            craters.StampCraters ( canvas, new List <(Vector2, float)> { ( canvas.ToField ( new Vector2 ( heightmap.Resolution.X * X, heightmap.Resolution.Y * Y ) ), canvas.ToFieldLength ( heightmap.Resolution.X * Scale ) ) } );
 
             return heightmap;
         }
@@ -40,12 +40,12 @@ namespace DalsaTec.Gaea.Nodes
             Map output = ((Map) map).Copy();
 
             // Init craters
-            var yam = new Core.CraterField((int) (Density * 16), Depth, Seed);
+            var craters = new Core.CraterField((int) (Density * 16), Depth, Seed);
 
             // The window size is the inverse of Scale, floored at 2, so it is at most 0.5. Scale 4
             // gives 0.25, and the origin is shifted by half of that to centre on (X, Y).
-            float yao_zao = 1.0f / MathF.Max(Scale, 2);
-            yam.StampField(output, new Vector2(X, Y) - new Vector2(yao_zao / 2), yao_zao, 10);
+            float windowSize = 1.0f / MathF.Max(Scale, 2);
+            craters.StampField(output, new Vector2(X, Y) - new Vector2(windowSize / 2), windowSize, 10);
 
             return output;
         }
