@@ -209,16 +209,16 @@ public class Dusting : Node
 		Map h2 = SurfaceMasks.HeightMask(map, Snowline, 1f, Falloff);
 		// Direction in [0, 1] becomes an angle in degrees, so 0.25 gives 90. With Directional off,
 		// a map with no direction is used.
-		Map h3 = Directional ? gn.cqe(SurfaceMasks.AspectMask(map, Direction * 360f, Melt, 1f, Coverage), 100f) : gn.cpn(true, true);
+		Map h3 = Directional ? Blurs.Fast(SurfaceMasks.AspectMask(map, Direction * 360f, Melt, 1f, Coverage), 100f) : NullMap.New(true, true);
 		Map arg2 = Simulations.Flow2(map, null, 1f, 1f, Seed);
-		// The flow map is combined with the directional term, and the result goes through gc.cqi.
-		h3 = gc.cqi(MapBlends.Add(h3, arg2, 1f));
+		// The flow map is combined with the directional term, and the result goes through MapTools.Clamp.
+		h3 = MapTools.Clamp(MapBlends.Add(h3, arg2, 1f));
 		Map map2;
 		// The peak term is only built when Peaks is above zero and is added before the product is
 		// scaled by Strength. Its map is disposed right after use.
 		if (Peaks > 0f)
 		{
-			Map arg3 = global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(gc.cql(global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(Profiles.GraphicEQ(map, 0f, 1f, 1f, 1f, 1f, 1f, 0f)), 1f + Peaks));
+			Map arg3 = global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(MapTools.Brightness(global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(Profiles.GraphicEQ(map, 0f, 1f, 1f, 1f, 1f, 1f, 0f)), 1f + Peaks));
 			map2 = (h * h2 * h3 + arg3) * Strength;
 			arg3.Dispose();
 		}
@@ -245,13 +245,13 @@ public class Dusting : Node
 		Map arg5 = RandomNoises.Perlin(context.Resolution, 1f, Seed);
 		// The transported snow is lightened with Perlin noise and then shifted down by half the
 		// Melt: Melt 0.4 subtracts 0.2.
-		Map map3 = gc.cql(gc.cqi(MapBlends.Apply(BlendMode.Lighten, 1f, results, arg5)), -(Melt * 0.5f));
+		Map map3 = MapTools.Brightness(MapTools.Clamp(MapBlends.Apply(BlendMode.Lighten, 1f, results, arg5)), -(Melt * 0.5f));
 		if (ArtisticControl > 0f)
 		{
 			// Artistic control removes a map derived from height, scaled by 150 times its value,
-			// from the snow before gc.cqi is applied again.
+			// from the snow before MapTools.Clamp is applied again.
 			Map value = SurfaceMasks.SlopeMask(map, 0f, 150f * ArtisticControl, 0f);
-			map3 = gc.cqi(map3 - value);
+			map3 = MapTools.Clamp(map3 - value);
 		}
 		if (mask == null)
 		{

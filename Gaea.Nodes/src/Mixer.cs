@@ -230,9 +230,9 @@ namespace DalsaTec.Gaea.Nodes
         /// </summary>
         internal override int GetCustomUnderlay()
         {
-            if (gc.underlay > 0)
+            if (ProjectSession.CurrentTerrainState.UnderlayNode > 0)
             {
-                return gc.underlay;
+                return ProjectSession.CurrentTerrainState.UnderlayNode;
             }
 
             if (Reference == null)

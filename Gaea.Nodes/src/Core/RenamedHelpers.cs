@@ -79,17 +79,3 @@ internal static class StrokeEasing
         return t * t * (new System.Numerics.Vector<float>(3f) - new System.Numerics.Vector<float>(2f) * t);
     }
 }
-
-// Dusting's snow-term steps: blank and smoothed maps (gn), clamping, offset and the project's underlay node (gc).
-internal static class gn
-{
-    internal static Map cpn(bool color, bool clear) => NullMap.New(color, clear);
-    internal static Map cqe(Map map, float radius) => Blurs.Fast(map, radius);
-}
-
-internal static class gc
-{
-    internal static int underlay => ProjectSession.CurrentTerrainState.UnderlayNode;
-    internal static Map cqi(Map map) => MapTools.Clamp(map);
-    internal static Map cql(Map map, float offset) => MapTools.Brightness(map, offset);
-}
