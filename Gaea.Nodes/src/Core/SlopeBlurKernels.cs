@@ -55,7 +55,7 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static float[] ConvolveAdaptive(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, Window window, int ssaa, int spectralQuality)
     {
-        lc job = new lc();
+        AdaptiveSmearJob job = new AdaptiveSmearJob();
         job.bias = bias;
         job.window = window;
         job.ssaa = ssaa;
@@ -88,12 +88,12 @@ internal static partial class SlopeBlurKernels
         }
         // The root level wraps the full-resolution heights and guide. Its coordinate scale is 1
         // and its step is 1.
-        job.rootLod = new kw(job.resolution, job.data, guide, angle, normalize);
+        job.rootLod = new FlowLevel(job.resolution, job.data, guide, angle, normalize);
         // The empty body is enough because the child constructor links itself into parent.ejx.
         // Each level halves the size until it reaches 1. For example, 1024 gives 512, 256 and so
         // on down to 1, and 1000 gives 500, 250, 125, 62, 31, 15, 7, 3, 1. The chain must be
         // complete before tracing starts, because tracers walk ejx without building levels.
-        for (kw lod = job.rootLod; lod.ejy > 1; lod = new kw(lod))
+        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
         {
         }
         // The sub-pixel start offsets define the anti-aliasing pattern. Their count sets the
@@ -121,7 +121,7 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static float[] ConvolveFixed(float[] data, float[] guide, int resolution, float intensity, int octave, float angle, float bias, bool normalize, Window window, int ssaa, int spectralQuality)
     {
-        ld job = new ld();
+        FixedSmearJob job = new FixedSmearJob();
         job.bias = bias;
         job.window = window;
         job.ssaa = ssaa;
@@ -145,8 +145,8 @@ internal static partial class SlopeBlurKernels
             job.length = (float)job.resolution / 3f * MathF.Pow(1f, octave) * job.intensity;
             job.intensity = 666E-05f / MathF.Pow(1f, octave);
         }
-        job.rootLod = new kw(job.resolution, job.data, guide, angle, normalize);
-        for (kw lod = job.rootLod; lod.ejy > 1; lod = new kw(lod))
+        job.rootLod = new FlowLevel(job.resolution, job.data, guide, angle, normalize);
+        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(job.ssaa);
@@ -166,7 +166,7 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static float[] ConvolveAlongGradient(float[] data, float[] guide, int resolution, float distance, float angle, bool bidirectional)
     {
-        le job = new le();
+        GradientAverageJob job = new GradientAverageJob();
         job.data = data;
         job.resolution = resolution;
         job.bidirectional = bidirectional;
@@ -252,7 +252,7 @@ internal static partial class SlopeBlurKernels
     }
 
     /// <summary>
-    /// Bilinear sample with coordinates shifted by -2. This matches the +2 that the callers in `le`
+    /// Bilinear sample with coordinates shifted by -2. This matches the +2 that the callers in `GradientAverageJob`
     /// add to pixel positions. Indices clamp to 0 at the low end and to size - 1 for the far
     /// neighbour.
     /// </summary>
@@ -289,7 +289,7 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static float[] Advect(float[] data, float[] guide, int resolution, float intensity, float angle, bool normalize, int octave, int ssaa, int spectralQuality)
     {
-        la job = new la();
+        AdvectJob job = new AdvectJob();
         job.intensity = intensity;
         job.resolution = resolution;
         job.spectralQuality = spectralQuality;
@@ -309,8 +309,8 @@ internal static partial class SlopeBlurKernels
             job.length = (float)job.resolution / 1f * MathF.Pow(1f, octave) * job.intensity;
             job.intensity = 12f / MathF.Pow(1f, octave);
         }
-        job.rootLod = new kw(job.resolution, data, guide, angle, normalize);
-        for (kw lod = job.rootLod; lod.ejy > 1; lod = new kw(lod))
+        job.rootLod = new FlowLevel(job.resolution, data, guide, angle, normalize);
+        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(ssaa);
@@ -325,7 +325,7 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static float[] AdvectMasked(float[] data, float[] guide, float[] custom, int resolution, float intensity, float angle, bool normalize, int octave, int ssaa, int spectralQuality)
     {
-        lb job = new lb();
+        MaskedAdvectJob job = new MaskedAdvectJob();
         job.custom = custom;
         job.resolution = resolution;
         job.intensity = intensity;
@@ -343,8 +343,8 @@ internal static partial class SlopeBlurKernels
             job.length = (float)job.resolution / 4f * MathF.Pow(1f, octave) * job.intensity;
             job.intensity = 235f / MathF.Pow(1f, octave);
         }
-        job.rootLod = new kw(job.resolution, data, guide, angle, normalize);
-        for (kw lod = job.rootLod; lod.ejy > 1; lod = new kw(lod))
+        job.rootLod = new FlowLevel(job.resolution, data, guide, angle, normalize);
+        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(ssaa);
@@ -354,7 +354,7 @@ internal static partial class SlopeBlurKernels
         return job.result;
     }
 
-    private partial class kw
+    private partial class FlowLevel
     {
         private int dkf;
 
@@ -368,7 +368,7 @@ internal static partial class SlopeBlurKernels
 
         private float dkk;
 
-        private kw dkl;
+        private FlowLevel dkl;
 
         private float dkm;
 
@@ -376,7 +376,7 @@ internal static partial class SlopeBlurKernels
 
         internal float ejw => dkm;
 
-        internal kw ejx => dkl;
+        internal FlowLevel ejx => dkl;
 
         internal int ejy => dkf;
 
@@ -384,7 +384,7 @@ internal static partial class SlopeBlurKernels
         /// Root level. Scale and step are 1, and the direction field is built right away from
         /// `angle`.
         /// </summary>
-        internal kw(int resolution, float[] heights, float[] guide, float angle, bool normalize)
+        internal FlowLevel(int resolution, float[] heights, float[] guide, float angle, bool normalize)
         {
             dkk = 1f;
             dkn = normalize;
@@ -404,7 +404,7 @@ internal static partial class SlopeBlurKernels
         /// as the parent's next level, which is the only thing that grows the chain. With odd sizes
         /// the shift rounds down.
         /// </summary>
-        internal kw(kw parent)
+        internal FlowLevel(FlowLevel parent)
         {
             dkk = parent.dkk * 2f;
             dkf = parent.dkf >> 1;
@@ -603,7 +603,7 @@ internal static partial class SlopeBlurKernels
 
         internal sealed partial class ky
         {
-            public kw dlb;
+            public FlowLevel dlb;
 
             public float cos;
 
@@ -621,7 +621,7 @@ internal static partial class SlopeBlurKernels
 
         internal sealed partial class kz
         {
-            public kw dld;
+            public FlowLevel dld;
 
             public Vector2[] gradientNew;
 
@@ -645,11 +645,11 @@ internal static partial class SlopeBlurKernels
     /// Per-pass state for unmasked advection, shared read-only across rows. `result` rows are
     /// disjoint.
     /// </summary>
-    private sealed class la
+    private sealed class AdvectJob
     {
         public Vector2[] starts;
 
-        public kw rootLod;
+        public FlowLevel rootLod;
 
         public float intensity;
 
@@ -672,7 +672,7 @@ internal static partial class SlopeBlurKernels
                 for (int s = 0; s < offsets.Length; s++)
                 {
                     Vector2 offset = offsets[s];
-                    kw lod = rootLod;
+                    FlowLevel lod = rootLod;
                     int lodSteps = 0;
                     // Each start offset traces its own path from the pixel plus its sub-pixel
                     // offset.
@@ -752,11 +752,11 @@ internal static partial class SlopeBlurKernels
     /// Per-pass state for masked advection. `progress` counts finished rows and is updated
     /// atomically because rows run in parallel.
     /// </summary>
-    private sealed class lb
+    private sealed class MaskedAdvectJob
     {
         public Vector2[] starts;
 
-        public kw rootLod;
+        public FlowLevel rootLod;
 
         public float length;
 
@@ -783,7 +783,7 @@ internal static partial class SlopeBlurKernels
                 for (int s = 0; s < offsets.Length; s++)
                 {
                     Vector2 offset = offsets[s];
-                    kw lod = rootLod;
+                    FlowLevel lod = rootLod;
                     int lodSteps = 0;
                     Vector2 position = new Vector2((float)column + offset.X, (float)row + offset.Y);
                     Vector2 lastPosition = position;
@@ -865,11 +865,11 @@ internal static partial class SlopeBlurKernels
     /// backward for length * (1 - bias), then returns the weighted mean of the heights sampled on
     /// both paths.
     /// </summary>
-    private sealed class lc
+    private sealed class AdaptiveSmearJob
     {
         public Vector2[] starts;
 
-        public kw rootLod;
+        public FlowLevel rootLod;
 
         public float length;
 
@@ -902,7 +902,7 @@ internal static partial class SlopeBlurKernels
                 for (int s = 0; s < offsets.Length; s++)
                 {
                     Vector2 offset = offsets[s];
-                    kw lod = rootLod;
+                    FlowLevel lod = rootLod;
                     int lodSteps = 0;
                     Vector2 position = new Vector2((float)column + offset.X, (float)row + offset.Y);
                     Vector2 lastPosition = new Vector2(0f, 0f);
@@ -1149,11 +1149,11 @@ internal static partial class SlopeBlurKernels
     /// Per-pass state for the fixed-step smear: whole steps forward for length * bias, then
     /// backward for the rest, followed by a fractional end sample on each side.
     /// </summary>
-    private sealed class ld
+    private sealed class FixedSmearJob
     {
         public Vector2[] starts;
 
-        public kw rootLod;
+        public FlowLevel rootLod;
 
         public float length;
 
@@ -1186,7 +1186,7 @@ internal static partial class SlopeBlurKernels
                 for (int s = 0; s < offsets.Length; s++)
                 {
                     Vector2 offset = offsets[s];
-                    kw lod = rootLod;
+                    FlowLevel lod = rootLod;
                     int lodSteps = 0;
                     Vector2 position = new Vector2((float)column + offset.X, (float)row + offset.Y);
                     Vector2 lastPosition = new Vector2(0f, 0f);
@@ -1417,7 +1417,7 @@ internal static partial class SlopeBlurKernels
     /// Per-pass state for the gradient-following average. It reads `data` and `gradient`, and each
     /// row writes only its own part of `result`.
     /// </summary>
-    private sealed class le
+    private sealed class GradientAverageJob
     {
         public float[] data;
 
@@ -1521,7 +1521,7 @@ internal static partial class SlopeBlurKernels
 
         /// <summary>
         /// One row of the full-resolution direction field: the guide's turned gradient at unit
-        /// length (zero stays zero), since `le` steps one pixel along it per sample.
+        /// length (zero stays zero), since `GradientAverageJob` steps one pixel along it per sample.
         /// </summary>
         internal void dlk(int row)
         {
