@@ -1,4 +1,4 @@
-// Example: fetch and read the release feed with Gaea.Formats (017). Run as the README says.
+// Example: fetch and read the release feed with Gaea.Formats. Run as the README says.
 #:project ../Gaea.Formats/Gaea.Formats.csproj
 using Gaea.Formats;
 

@@ -1,4 +1,4 @@
-// Example: read a Houdini input description with Gaea.HoudiniServer (013) and write it back.
+// Example: read a Houdini input description with Gaea.HoudiniServer and write it back.
 #:project ../Gaea.HoudiniServer/Gaea.HoudiniServer.csproj
 using Gaea2HoudiniServer.JSON;
 

@@ -72,7 +72,7 @@ internal static class EngineBootstrapper
             context.Report(new SwarmProgress(SwarmProgressKind.Initializing, "Scanning compute devices..."));
             await LoadDevicesAsync(context);
 
-            // The host (008) registers the nodes in its own start; the registry takes them once per process.
+            // The host (Gaea.SwarmHost) registers the nodes in its own start; the registry takes them once per process.
             if (PluginRegistry.ToolboxFamilies.Count == 0)
             {
                 PluginRegistry.InitCategories();
