@@ -28,15 +28,15 @@ static class MacroManager
 
     internal static void AddToProject(MacroAsset asset)
     {
-        var proj = BuildSession.CurrentProject.GetMacro(asset.Id);
+        var existing = BuildSession.CurrentProject.GetMacro(asset.Id);
         // Returns early only when the project holds a macro with this id whose metadata id and
         // version object compare equal with ==; a different version goes through the full merge
         // again.
-        if (proj is not null)
+        if (existing is not null)
         {
-            if (proj.Metadata.Id == asset.Metadata.Id)
+            if (existing.Metadata.Id == asset.Metadata.Id)
             {
-                if (proj.Metadata.VersionObject == asset.Metadata.VersionObject)
+                if (existing.Metadata.VersionObject == asset.Metadata.VersionObject)
                     return;
             }
         }
@@ -93,8 +93,8 @@ static class MacroManager
         }
         // Bindings are shifted by the same offset so that automation still addresses the
         // renumbered nodes.
-        foreach (var bin in asset.Automation.Bindings)
-            bin.Node += idOffset;
+        foreach (var binding in asset.Automation.Bindings)
+            binding.Node += idOffset;
 
         BuildSession.CurrentProject.AddMacro(asset);
     }
@@ -158,7 +158,7 @@ static class MacroManager
     {
         // The previous engine state is saved so it can be put back after every listed macro has
         // been attempted.
-        var later = State.Engine;
+        var previousState = State.Engine;
         State.Engine = EngineState.Working;
         if (BuildSession.CurrentProject.Macros is null)
             BuildSession.CurrentProject.Macros = new();
@@ -177,7 +177,7 @@ static class MacroManager
             }
         }
 
-        State.Engine = later;
+        State.Engine = previousState;
     }
 
     public static MacroAsset? LoadMacro(string filename)
@@ -248,7 +248,7 @@ static class MacroManager
         return macros;
     }
 
-    public static (bool valid, string message) CanExport(MacroMetadata md)
+    public static (bool valid, string message) CanExport(MacroMetadata metadata)
     {
         // The checks run in order, and the first one that fails supplies the returned message.
         var nodes = BuildSession.Graph;
