@@ -95,20 +95,20 @@ internal sealed class SwarmCommandProcessor
     /// Maps the legacy arguments onto a Swarm build request; an empty or unparsable resolution keeps
     /// the project's own.
     /// </summary>
-    private static DalsaTec.Gaea.Swarm.SwarmRequest ToRequest(Arguments a, string file) => new()
+    private static DalsaTec.Gaea.Swarm.SwarmRequest ToRequest(Arguments arguments, string file) => new()
     {
         ProjectFile = Path.GetFullPath(file),
-        BuildPath = string.IsNullOrWhiteSpace(a.buildpath) ? null : a.buildpath,
-        VariablesFile = string.IsNullOrWhiteSpace(a.vars) ? null : a.vars,
-        Seed = a.seed,
-        Variables = a.v,
-        OrderedVariables = a.va,
-        Resolution = int.TryParse(a.resolution, out int resolution) ? resolution : null,
-        Region = a.region,
-        Profile = a.profile,
-        IgnoreCache = a.ignorecache,
-        SafeMode = a.safemode,
-        TargetNode = a.node,
+        BuildPath = string.IsNullOrWhiteSpace(arguments.buildpath) ? null : arguments.buildpath,
+        VariablesFile = string.IsNullOrWhiteSpace(arguments.vars) ? null : arguments.vars,
+        Seed = arguments.seed,
+        Variables = arguments.v,
+        OrderedVariables = arguments.va,
+        Resolution = int.TryParse(arguments.resolution, out int resolution) ? resolution : null,
+        Region = arguments.region,
+        Profile = arguments.profile,
+        IgnoreCache = arguments.ignorecache,
+        SafeMode = arguments.safemode,
+        TargetNode = arguments.node,
     };
 
     private static bool IsShutdownCommand(string[] args)

@@ -81,34 +81,34 @@ internal static class Program
     /// the engine's start moves the working directory to the program's folder. The network build's
     /// options (Buckets, NetworkBuild, Merge) have no place on SwarmRequest, so they go no further.
     /// </summary>
-    internal static SwarmRequest ToRequest(Arguments a)
+    internal static SwarmRequest ToRequest(Arguments arguments)
     {
-        if (!Enum.TryParse(a.Operation, true, out SwarmOperation operation))
+        if (!Enum.TryParse(arguments.Operation, true, out SwarmOperation operation))
         {
-            throw new ArgumentException($"Unknown operation '{a.Operation}'.");
+            throw new ArgumentException($"Unknown operation '{arguments.Operation}'.");
         }
         static string? Given(string? value) => string.IsNullOrWhiteSpace(value) ? null : value;
         static string? FullPath(string? value) => Given(value) is { } path ? Path.GetFullPath(path) : null;
         return new SwarmRequest
         {
-            ProjectFile = FullPath(a.Filename) ?? "",
-            BuildPath = FullPath(a.BuildPath),
-            VariablesFile = FullPath(a.Vars),
-            Variables = a.V,
-            OrderedVariables = a.Va,
-            Seed = a.Seed,
-            Resolution = a.Resolution > 0 ? a.Resolution : null,
-            TargetNode = a.TargetNode,
-            Region = Given(a.Region),
-            Profile = Given(a.Profile),
-            IgnoreCache = a.IgnoreCache,
-            SafeMode = a.SafeMode,
+            ProjectFile = FullPath(arguments.Filename) ?? "",
+            BuildPath = FullPath(arguments.BuildPath),
+            VariablesFile = FullPath(arguments.Vars),
+            Variables = arguments.V,
+            OrderedVariables = arguments.Va,
+            Seed = arguments.Seed,
+            Resolution = arguments.Resolution > 0 ? arguments.Resolution : null,
+            TargetNode = arguments.TargetNode,
+            Region = Given(arguments.Region),
+            Profile = Given(arguments.Profile),
+            IgnoreCache = arguments.IgnoreCache,
+            SafeMode = arguments.SafeMode,
             Operation = operation,
-            ReportPath = FullPath(a.Report),
-            BudgetPath = FullPath(a.Budget),
-            BaselinePath = FullPath(a.Baseline),
-            ComparisonPath = FullPath(a.Current),
-            DetailedDiagnostics = a.DetailedDiagnostics,
+            ReportPath = FullPath(arguments.Report),
+            BudgetPath = FullPath(arguments.Budget),
+            BaselinePath = FullPath(arguments.Baseline),
+            ComparisonPath = FullPath(arguments.Current),
+            DetailedDiagnostics = arguments.DetailedDiagnostics,
         };
     }
 }
