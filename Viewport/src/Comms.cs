@@ -44,14 +44,14 @@ public class Comms : MonoBehaviour
         lastBytes = buffer[BufferIndex].ToArray();
     }
 
-    private Texture2D r512;
-    private Texture2D r1024;
-    private Texture2D r2048;
-    private Texture2D r4096;
-    private Texture2D t512;
-    private Texture2D t1024;
-    private Texture2D t2048;
-    private Texture2D t4096;
+    private Texture2D color512;
+    private Texture2D color1024;
+    private Texture2D color2048;
+    private Texture2D color4096;
+    private Texture2D height512;
+    private Texture2D height1024;
+    private Texture2D height2048;
+    private Texture2D height4096;
     private void SetColor(string channel)
     {
         try
@@ -596,23 +596,23 @@ public class Comms : MonoBehaviour
 
     private void MakeTextures()
     {
-        r512 = new Texture2D(512, 512, TextureFormat.RGBA32, false, false);
-        r512.wrapMode = TextureWrapMode.Clamp;
-        r1024 = new Texture2D(1024, 1024, TextureFormat.RGBA32, false, false);
-        r1024.wrapMode = TextureWrapMode.Clamp;
-        r2048 = new Texture2D(2048, 2048, TextureFormat.RGBA32, false, false);
-        r2048.wrapMode = TextureWrapMode.Clamp;
-        r4096 = new Texture2D(4096, 4096, TextureFormat.RGBA32, false, false);
-        r4096.wrapMode = TextureWrapMode.Clamp;
+        color512 = new Texture2D(512, 512, TextureFormat.RGBA32, false, false);
+        color512.wrapMode = TextureWrapMode.Clamp;
+        color1024 = new Texture2D(1024, 1024, TextureFormat.RGBA32, false, false);
+        color1024.wrapMode = TextureWrapMode.Clamp;
+        color2048 = new Texture2D(2048, 2048, TextureFormat.RGBA32, false, false);
+        color2048.wrapMode = TextureWrapMode.Clamp;
+        color4096 = new Texture2D(4096, 4096, TextureFormat.RGBA32, false, false);
+        color4096.wrapMode = TextureWrapMode.Clamp;
 
-        t512 = new Texture2D(512, 512, TextureFormat.RFloat, false, true);
-        t512.wrapMode = TextureWrapMode.Clamp;
-        t1024 = new Texture2D(1024, 1024, TextureFormat.RFloat, false, true);
-        t1024.wrapMode = TextureWrapMode.Clamp;
-        t2048 = new Texture2D(2048, 2048, TextureFormat.RFloat, false, true);
-        t2048.wrapMode = TextureWrapMode.Clamp;
-        t4096 = new Texture2D(4096, 4096, TextureFormat.RFloat, false, true);
-        t4096.wrapMode = TextureWrapMode.Clamp;
+        height512 = new Texture2D(512, 512, TextureFormat.RFloat, false, true);
+        height512.wrapMode = TextureWrapMode.Clamp;
+        height1024 = new Texture2D(1024, 1024, TextureFormat.RFloat, false, true);
+        height1024.wrapMode = TextureWrapMode.Clamp;
+        height2048 = new Texture2D(2048, 2048, TextureFormat.RFloat, false, true);
+        height2048.wrapMode = TextureWrapMode.Clamp;
+        height4096 = new Texture2D(4096, 4096, TextureFormat.RFloat, false, true);
+        height4096.wrapMode = TextureWrapMode.Clamp;
     }
 
     private Texture2D GetTexture(int scale, bool isTerrain = false)
@@ -622,29 +622,29 @@ public class Comms : MonoBehaviour
             switch (scale)
             {
                 case 512:
-                    return t512;
+                    return height512;
                 case 1024:
-                    return t1024;
+                    return height1024;
                 case 2048:
-                    return t2048;
+                    return height2048;
                 case 4096:
-                    return t4096;
+                    return height4096;
                 default:
-                    return t512;
+                    return height512;
             }
         }
         switch (scale)
         {
             case 512:
-                return r512;
+                return color512;
             case 1024:
-                return r1024;
+                return color1024;
             case 2048:
-                return r2048;
+                return color2048;
             case 4096:
-                return r4096;
+                return color4096;
             default:
-                return r512;
+                return color512;
         }
     }
 
