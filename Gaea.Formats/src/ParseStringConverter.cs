@@ -15,9 +15,9 @@ namespace Gaea.Formats
         {
             if (reader.TokenType == JsonToken.Null) return null;
             var value = serializer.Deserialize<string>(reader);
-            if (long.TryParse(value, out long l))
+            if (long.TryParse(value, out long number))
             {
-                return l;
+                return number;
             }
             throw new JsonSerializationException("Cannot unmarshal type long");
         }

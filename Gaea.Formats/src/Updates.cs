@@ -24,12 +24,12 @@ namespace Gaea.Formats
         /// </summary>
         public void GetFeed()
         {
-            WebClient wc = new WebClient();
+            WebClient client = new WebClient();
 
-            wc.DownloadStringCompleted += Client_DownloadStringCompleted;
-            wc.DownloadStringAsync(new Uri(FeedAddress));
+            client.DownloadStringCompleted += Client_DownloadStringCompleted;
+            client.DownloadStringAsync(new Uri(FeedAddress));
 
-            wc.Dispose();
+            client.Dispose();
         }
 
         /// <summary>
