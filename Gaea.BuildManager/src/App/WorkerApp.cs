@@ -36,9 +36,8 @@ public static class WorkerApp
 
     private static IPAddress GetLocalIPAddress()
     {
-        var address = Dns.GetHostEntry(Dns.GetHostName()); 
+        var host = Dns.GetHostEntry(Dns.GetHostName()); 
         // Takes the first IPv4 address; null if the host has none.
-        var result = address.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
-        return result;
+        return host.AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork);
     }
 }
