@@ -7,7 +7,7 @@ namespace DalsaTec.Gaea.SwarmHost;
 
 public class SingleInstanceCommandListener : IDisposable
 {
-    private const char Seperatorchar = '\u001F';
+    private const char SeparatorChar = '\u001F';
 
     private readonly string _pipeName;
     private readonly Action<string[]> _onCommandReceived;
@@ -47,7 +47,7 @@ public class SingleInstanceCommandListener : IDisposable
 
         // Arguments are joined with the unit separator U+001F so arguments containing spaces
         // survive; the primary splits on the same character.
-        writer.WriteLine(string.Join(Seperatorchar,args));
+        writer.WriteLine(string.Join(SeparatorChar,args));
         Console.WriteLine("done!");
 
         Task.Run(() =>
@@ -91,7 +91,7 @@ public class SingleInstanceCommandListener : IDisposable
                         var line = await reader.ReadLineAsync(ct);
                         if (line != null)
                         {
-                            var args = line.Split(Seperatorchar);
+                            var args = line.Split(SeparatorChar);
                             _onCommandReceived(args);
                         }
                     }
