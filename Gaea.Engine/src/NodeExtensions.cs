@@ -5,7 +5,7 @@
  * for default values. Connections are rebuilt from or moved between the ConnectionRecord objects
  * stored on ports. Copies are made either by a JSON round trip through FileUtils, by serializing
  * with the class's SerializerSettings, or by creating a fresh node from Metadata and copying its
- * properties. The other piece of the class is NodeExtensions.2.cs, which holds SerializerSettings
+ * properties. The other piece of the class is NodeExtensions.Serialization.cs, which holds SerializerSettings
  * and the members that stood in both pieces.
  */
 using System;
