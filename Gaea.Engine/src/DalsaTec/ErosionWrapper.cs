@@ -9,7 +9,7 @@ namespace DalsaTec
         //define el tipo del delegado
         public delegate void Del(double v);
         //defien el eventohandler
-        private Del eq;
+        private Del handlers;
 
         //define el evento para el desarrollador
         public event CppEvent.Del E {
@@ -19,13 +19,13 @@ namespace DalsaTec
             add{
                 // Delegate.Combine accepts a null field, so the first subscriber needs no special
                 // case. Adding the same handler twice makes it run twice.
-                eq = (CppEvent.Del)Delegate.Combine((System.Delegate)eq, (System.Delegate)value);
+                handlers = (CppEvent.Del)Delegate.Combine(handlers, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove{
                 // Delegate.Remove takes off only the last matching entry, and the field becomes
                 // null once the final handler is gone.
-                eq = (CppEvent.Del)Delegate.Remove((System.Delegate)eq, (System.Delegate)value);
+                handlers = (CppEvent.Del)Delegate.Remove(handlers, value);
             }
         }
 
@@ -35,9 +35,9 @@ namespace DalsaTec
         {
             // Copies the delegate field into a local first, so a handler removed on another thread
             // between the null check and the call cannot cause a null invocation.
-            Del handler1 = eq;
-            if (handler1 != null) {
-                handler1(value0);
+            Del handler = handlers;
+            if (handler != null) {
+                handler(value0);
             }
         }
 
@@ -46,9 +46,9 @@ namespace DalsaTec
         {
             // Uses the same local copy as raise_E, so the null check and the call see the same
             // invocation list.
-            Del handler1 = eq;
-            if (handler1 != null)
-                handler1(i);
+            Del handler = handlers;
+            if (handler != null)
+                handler(i);
         }
 
     }

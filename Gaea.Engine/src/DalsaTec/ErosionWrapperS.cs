@@ -4,7 +4,7 @@ namespace DalsaTec;
 
 public class CppEventS
 {
-    public delegate void Del(double arg0);
+    public delegate void Del(double value);
     public event Del? E;
     /// <summary>
     /// Both this and fire do nothing when no handler is subscribed, because of the null-conditional
