@@ -275,14 +275,13 @@ public class Map : IDisposable
         float[] array = new float[this.Resolution.Area * numberOfChannels];
         // Each tile writes its own range of pixels for one channel, so parallel tasks never write
         // the same interleaved slot.
-        var (num1, num2) = Map.MapUtilities.ComputeTiling(this._resolutionX, this._resolutionY);
+        var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(this._resolutionX, this._resolutionY);
         for (int channel = 0; channel < numberOfChannels; ++channel)
-            Parallel.For(0, num1, (int index)=>{
-        // Tile 'index' covers pixels [index*num2, (index+1)*num2). Despite their names, srcIndex
-        // is the pixel and dstIndex is only the loop end.
-        int num = index * num2;
-        for(int dstIndex = (index + 1) * num2, srcIndex = num; srcIndex < dstIndex; ++srcIndex)
-          array[srcIndex * numberOfChannels + channel] = _channels[channel].Data[srcIndex];
+            Parallel.For(0, tileCount, (int index)=>{
+        // Tile 'index' covers pixels [index*tileLength, (index+1)*tileLength).
+        int tileStart = index * tileLength;
+        for(int tileEnd = (index + 1) * tileLength, pixel = tileStart; pixel < tileEnd; ++pixel)
+          array[pixel * numberOfChannels + channel] = _channels[channel].Data[pixel];
             });
         return array;
     }
@@ -300,14 +299,14 @@ public class Map : IDisposable
             Log.Warning("Length of interleaved array does not match the provided resolution");
             Log.Error(StringExtensions.Sanitize(Environment.StackTrace));
         }
-        var (num1, num2) = Map.MapUtilities.ComputeTiling(resolution.X, resolution.Y);
+        var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(resolution.X, resolution.Y);
         Map map = new Map(resolution, numberOfChannels);
         for (int index = 0; index < numberOfChannels; ++index)
-            Parallel.For(0, num1, (int Index) =>
+            Parallel.For(0, tileCount, (int Index) =>
             {
-        int num = Index * num2;
-        for (int dstIndex = (Index + 1) * num2, srcIndex = num; srcIndex < dstIndex; ++srcIndex)
-          map._channels[index].Data[srcIndex] = array[srcIndex * numberOfChannels + index];
+        int tileStart = Index * tileLength;
+        for (int tileEnd = (Index + 1) * tileLength, pixel = tileStart; pixel < tileEnd; ++pixel)
+          map._channels[index].Data[pixel] = array[pixel * numberOfChannels + index];
             });
         return map;
     }
@@ -423,9 +422,8 @@ public class Map : IDisposable
     /// </summary>
     public static Map Divide(Map map, float scalar)
     {
-        float num = float.Epsilon;
         if ((double) scalar == 0.0)
-            scalar = num;
+            scalar = float.Epsilon;
         return Map.Multiply(map, 1f / scalar);
     }
 
@@ -472,33 +470,33 @@ public class Map : IDisposable
     public void Process(
       Func<System.Numerics.Vector<float>> function)
     {
-        var (num1, num2) = Map.MapUtilities.ComputeTiling(this._resolutionX, this._resolutionY);
+        var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(this._resolutionX, this._resolutionY);
         int count = System.Numerics.Vector<float>.Count;
-        Parallel.For(0, num1, (int index) =>
+        Parallel.For(0, tileCount, (int index) =>
         {
-        int num3 = index * num2;
+        int tileStart = index * tileLength;
         for (int index1 = 0; index1 < this.NumberOfChannels; ++index1)
         {
           Map.Channel channel = this._channels[index1];
-          Span<float> span = ((Span<float>) channel.Data).Slice(num3, num2);
+          Span<float> span = ((Span<float>) channel.Data).Slice(tileStart, tileLength);
           // Remainder that does not fill a whole vector. For example, with Vector<float>.Count 8
           // and a tile of 1003, 1000 floats take full vectors and 3 take the tail path.
-          int num4 = span.Length % count;
-          for (int start = 0; start < span.Length - num4; start += count)
+          int remainder = span.Length % count;
+          for (int start = 0; start < span.Length - remainder; start += count)
           {
             Span<float> destination = span.Slice(start, count);
             new System.Numerics.Vector<float>((ReadOnlySpan<float>) destination);
             System.Numerics.Vector<float> vector = function();
             vector.CopyTo(destination);
           }
-          // The tail writes only the first num4 lanes of one extra result. The rest of the vector
+          // The tail writes only the first remainder lanes of one extra result. The rest of the vector
           // is discarded.
-          if (num4 > 0)
+          if (remainder > 0)
           {
-            int start = ((Span<float>) span).Length - num4;
-            Span<float> span1 = ((Span<float>) span).Slice(start, num4);
+            int start = span.Length - remainder;
+            Span<float> span1 = span.Slice(start, remainder);
             System.Numerics.Vector<float> vector = function();
-            for (int index2 = 0; index2 < num4; ++index2)
+            for (int index2 = 0; index2 < remainder; ++index2)
               span1[index2] = vector[index2];
           }
         }
@@ -524,8 +522,8 @@ public class Map : IDisposable
           processContext.sChannel = index1;
           Map.Channel channel = this._channels[index1];
           Span<float> span = ((Span<float>) channel.Data).Slice(index * this._resolutionX, this._resolutionX);
-          int num3 = span.Length % count;
-          for (int index2 = 0; index2 < span.Length - num3; index2 += count)
+          int remainder = span.Length % count;
+          for (int index2 = 0; index2 < span.Length - remainder; index2 += count)
           {
             // X is the column of this vector's first element plus PolynomialKernels.ScratchVector,
             // the lane indices 0 to Count-1, so each lane gets its own column. Y holds the row in
@@ -535,15 +533,15 @@ public class Map : IDisposable
             System.Numerics.Vector<float> vector = function(processContext);
             vector.CopyTo(destination);
           }
-          if (num3 > 0)
+          if (remainder > 0)
           {
-            int start = ((Span<float>) span).Length - num3;
+            int start = span.Length - remainder;
             // Tail vectors start at Width - remainder. For example, width 1003 with Count 8 starts
             // the tail at column 1000.
             processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
-            Span<float> span1 = ((Span<float>) span).Slice(start, num3);
+            Span<float> span1 = span.Slice(start, remainder);
             System.Numerics.Vector<float> vector = function(processContext);
-            for (int index2 = 0; index2 < num3; ++index2)
+            for (int index2 = 0; index2 < remainder; ++index2)
               span1[index2] = vector[index2];
           }
         }
@@ -577,9 +575,9 @@ public class Map : IDisposable
       Map mapA,
       Func<System.Numerics.Vector<float>, System.Numerics.Vector<float>> function)
     {
-        var (num1, num2) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
+        var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
         int count = System.Numerics.Vector<float>.Count;
-        Parallel.For(0, num1, (int Index) =>
+        Parallel.For(0, tileCount, (int Index) =>
         {
         // One scratch buffer per task, reused for every channel's tail. Lanes past the tail length
         // keep earlier values, or zero on first use, and their results are thrown away.
@@ -591,26 +589,26 @@ public class Map : IDisposable
           // feeds every channel of a 3-channel output.
           Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
           Map.Channel channel2 = this._channels[index1];
-          Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * num2, num2);
-          Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * num2, num2);
-          int num3 = span1.Length % count;
-          for (int start = 0; start < span1.Length - num3; start += count)
+          Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
+          Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
+          int remainder = span1.Length % count;
+          for (int start = 0; start < span1.Length - remainder; start += count)
           {
             Span<float> source1 = span1.Slice(start, count);
             Span<float> destination = span2.Slice(start, count);
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
             function(vector).CopyTo(destination);
           }
-          if (num3 > 0)
+          if (remainder > 0)
           {
-            int index2 = ((Span<float>) span1).Length - num3;
-            Span<float> span3 = ((Span<float>) span1).Slice(index2, num3);
-            Span<float> span4 = ((Span<float>) span2).Slice(index2, num3);
-            for (int index3 = 0; index3 < num3; ++index3)
+            int index2 = span1.Length - remainder;
+            Span<float> span3 = span1.Slice(index2, remainder);
+            Span<float> span4 = span2.Slice(index2, remainder);
+            for (int index3 = 0; index3 < remainder; ++index3)
               buffer[index3] = span3[index3];
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>(buffer);
             System.Numerics.Vector<float> source1 = function(vector);
-            for (int index6 = 0; index6 < num3; ++index6)
+            for (int index6 = 0; index6 < remainder; ++index6)
               span4[index6] = source1[index6];
           }
         }
@@ -640,8 +638,8 @@ public class Map : IDisposable
           Map.Channel channel2 = this._channels[index1];
           Span<float> span1 = ((Span<float>) channel1.Data).Slice(index * this._resolutionX, this._resolutionX);
           Span<float> span2 = ((Span<float>) channel2.Data).Slice(index * this._resolutionX, this._resolutionX);
-          int num3 = span1.Length % count;
-          for (int index2 = 0; index2 < span1.Length - num3; index2 += count)
+          int remainder = span1.Length % count;
+          for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
           {
             processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
             Span<float> source1 = span1.Slice(index2, count);
@@ -649,17 +647,17 @@ public class Map : IDisposable
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
             function(vector, processContext).CopyTo(destination);
           }
-          if (num3 > 0)
+          if (remainder > 0)
           {
-            int index3 = ((Span<float>) span1).Length - num3;
+            int index3 = span1.Length - remainder;
             processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-            Span<float> span3 = ((Span<float>) span1).Slice(index3, num3);
-            Span<float> span4 = ((Span<float>) span2).Slice(index3, num3);
-            for (int index5 = 0; index5 < num3; ++index5)
+            Span<float> span3 = span1.Slice(index3, remainder);
+            Span<float> span4 = span2.Slice(index3, remainder);
+            for (int index5 = 0; index5 < remainder; ++index5)
               buffer[index5] = span3[index5];
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>(buffer);
             System.Numerics.Vector<float> source1 = function(vector, processContext);
-            for (int index4 = 0; index4 < num3; ++index4)
+            for (int index4 = 0; index4 < remainder; ++index4)
               span4[index4] = source1[index4];
           }
         }
@@ -713,10 +711,10 @@ public class Map : IDisposable
       Func<System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>> function)
     {
         Map.ValidateMapResolutions(mapA, mapB);
-    var (num1, num2) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
+    var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, num1, Index =>
+    Parallel.For(0, tileCount, Index =>
     {
       // Per-task tail buffers, so parallel tasks never share scratch memory.
       float[] buffer1 = new float[count];
@@ -726,11 +724,11 @@ public class Map : IDisposable
         Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
         Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
         Map.Channel channel3 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * num2, num2);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * num2, num2);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * num2, num2);
-        int num3 = span1.Length % count;
-        for (int start = 0; start < span1.Length - num3; start += count)
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
+        int remainder = span1.Length % count;
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
           Span<float> source1 = span1.Slice(start, count);
           Span<float> source2 = span2.Slice(start, count);
@@ -741,13 +739,13 @@ public class Map : IDisposable
         }
         // The tail copies only the valid elements into the buffers. The remaining lanes still hold
         // data from earlier tails and are not written back.
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index2 = ((Span<float>) span1).Length - num3;
-          Span<float> span4 = ((Span<float>) span1).Slice(index2, num3);
-          Span<float> span5 = ((Span<float>) span2).Slice(index2, num3);
-          Span<float> span6 = ((Span<float>) span3).Slice(index2, num3);
-          for (int index3 = 0; index3 < num3; ++index3)
+          int index2 = span1.Length - remainder;
+          Span<float> span4 = span1.Slice(index2, remainder);
+          Span<float> span5 = span2.Slice(index2, remainder);
+          Span<float> span6 = span3.Slice(index2, remainder);
+          for (int index3 = 0; index3 < remainder; ++index3)
           {
             buffer1[index3] = span4[index3];
             buffer2[index3] = span5[index3];
@@ -755,7 +753,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = function(vector1, vector2);
-          for (int index8 = 0; index8 < num3; ++index8)
+          for (int index8 = 0; index8 < remainder; ++index8)
             span6[index8] = vector3[index8];
         }
       }
@@ -790,8 +788,8 @@ public class Map : IDisposable
         Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        int num3 = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - num3; index2 += count)
+        int remainder = span1.Length % count;
+        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
         {
           processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
           Span<float> source1 = span1.Slice(index2, count);
@@ -801,14 +799,14 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source2);
           function(vector1, vector2, processContext).CopyTo(destination);
         }
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index3 = ((Span<float>) span1).Length - num3;
+          int index3 = span1.Length - remainder;
           processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span4 = ((Span<float>) span1).Slice(index3, num3);
-          Span<float> span5 = ((Span<float>) span2).Slice(index3, num3);
-          Span<float> span6 = ((Span<float>) span3).Slice(index3, num3);
-          for (int index4 = 0; index4 < num3; ++index4)
+          Span<float> span4 = span1.Slice(index3, remainder);
+          Span<float> span5 = span2.Slice(index3, remainder);
+          Span<float> span6 = span3.Slice(index3, remainder);
+          for (int index4 = 0; index4 < remainder; ++index4)
           {
             buffer1[index4] = span4[index4];
             buffer2[index4] = span5[index4];
@@ -816,7 +814,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = function(vector1, vector2, processContext);
-          for (int index9 = 0; index9 < num3; ++index9)
+          for (int index9 = 0; index9 < remainder; ++index9)
             span6[index9] = vector3[index9];
         }
       }
@@ -877,10 +875,10 @@ public class Map : IDisposable
       Func<System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>> function)
     {
         Map.ValidateMapResolutions(mapA, mapB, mapC);
-    var (num1, num2) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
+    var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, num1, (Index) =>
+    Parallel.For(0, tileCount, (Index) =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
@@ -891,12 +889,12 @@ public class Map : IDisposable
         Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
         Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
         Map.Channel channel4 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * num2, num2);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * num2, num2);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * num2, num2);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * num2, num2);
-        int num3 = span1.Length % count;
-        for (int start = 0; start < span1.Length - num3; start += count)
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * tileLength, tileLength);
+        int remainder = span1.Length % count;
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
           Span<float> source1 = span1.Slice(start, count);
           Span<float> source2 = span2.Slice(start, count);
@@ -907,14 +905,14 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source3);
           function(vector1, vector2, vector3).CopyTo(destination);
         }
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index2 = ((Span<float>) span1).Length - num3;
-          Span<float> span5 = ((Span<float>) span1).Slice(index2, num3);
-          Span<float> span6 = ((Span<float>) span2).Slice(index2, num3);
-          Span<float> span7 = ((Span<float>) span3).Slice(index2, num3);
-          Span<float> span8 = ((Span<float>) span4).Slice(index2, num3);
-          for (int index3 = 0; index3 < num3; ++index3)
+          int index2 = span1.Length - remainder;
+          Span<float> span5 = span1.Slice(index2, remainder);
+          Span<float> span6 = span2.Slice(index2, remainder);
+          Span<float> span7 = span3.Slice(index2, remainder);
+          Span<float> span8 = span4.Slice(index2, remainder);
+          for (int index3 = 0; index3 < remainder; ++index3)
           {
             buffer1[index3] = span5[index3];
             buffer2[index3] = span6[index3];
@@ -924,7 +922,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = function(vector1, vector2, vector3);
-          for (int index10 = 0; index10 < num3; ++index10)
+          for (int index10 = 0; index10 < remainder; ++index10)
             span8[index10] = vector4[index10];
         }
       }
@@ -962,8 +960,8 @@ public class Map : IDisposable
         Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        int num3 = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - num3; index2 += count)
+        int remainder = span1.Length % count;
+        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
         {
           processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
           Span<float> source1 = span1.Slice(index2, count);
@@ -975,15 +973,15 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source3);
           function(vector1, vector2, vector3, processContext).CopyTo(destination);
         }
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index3 = ((Span<float>) span1).Length - num3;
+          int index3 = span1.Length - remainder;
           processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span5 = ((Span<float>) span1).Slice(index3, num3);
-          Span<float> span6 = ((Span<float>) span2).Slice(index3, num3);
-          Span<float> span7 = ((Span<float>) span3).Slice(index3, num3);
-          Span<float> span8 = ((Span<float>) span4).Slice(index3, num3);
-          for (int index4 = 0; index4 < num3; ++index4)
+          Span<float> span5 = span1.Slice(index3, remainder);
+          Span<float> span6 = span2.Slice(index3, remainder);
+          Span<float> span7 = span3.Slice(index3, remainder);
+          Span<float> span8 = span4.Slice(index3, remainder);
+          for (int index4 = 0; index4 < remainder; ++index4)
           {
             buffer1[index4] = span5[index4];
             buffer2[index4] = span6[index4];
@@ -993,7 +991,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = function(vector1, vector2, vector3, processContext);
-          for (int index11 = 0; index11 < num3; ++index11)
+          for (int index11 = 0; index11 < remainder; ++index11)
             span8[index11] = vector4[index11];
         }
       }
@@ -1052,10 +1050,10 @@ public class Map : IDisposable
       Func<System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>, System.Numerics.Vector<float>> function)
     {
         Map.ValidateMapResolutions(mapA, mapB, mapC, mapD);
-    var (num1, num2) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
+    var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, num1, (Index) =>
+    Parallel.For(0, tileCount, (Index) =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
@@ -1068,13 +1066,13 @@ public class Map : IDisposable
         Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
         Map.Channel channel4 = mapD[Math.Min(index1, mapD.NumberOfChannels - 1)];
         Map.Channel channel5 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * num2, num2);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * num2, num2);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * num2, num2);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * num2, num2);
-        Span<float> span5 = ((Span<float>) channel5.Data).Slice(Index * num2, num2);
-        int num3 = span1.Length % count;
-        for (int start = 0; start < span1.Length - num3; start += count)
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * tileLength, tileLength);
+        Span<float> span5 = ((Span<float>) channel5.Data).Slice(Index * tileLength, tileLength);
+        int remainder = span1.Length % count;
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
           Span<float> source1 = span1.Slice(start, count);
           Span<float> source2 = span2.Slice(start, count);
@@ -1087,15 +1085,15 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source4);
           function(vector1, vector2, vector3, vector4).CopyTo(destination);
         }
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index2 = ((Span<float>) span1).Length - num3;
-          Span<float> span6 = ((Span<float>) span1).Slice(index2, num3);
-          Span<float> span7 = ((Span<float>) span2).Slice(index2, num3);
-          Span<float> span8 = ((Span<float>) span3).Slice(index2, num3);
-          Span<float> span9 = ((Span<float>) span4).Slice(index2, num3);
-          Span<float> span10 = ((Span<float>) span5).Slice(index2, num3);
-          for (int index3 = 0; index3 < num3; ++index3)
+          int index2 = span1.Length - remainder;
+          Span<float> span6 = span1.Slice(index2, remainder);
+          Span<float> span7 = span2.Slice(index2, remainder);
+          Span<float> span8 = span3.Slice(index2, remainder);
+          Span<float> span9 = span4.Slice(index2, remainder);
+          Span<float> span10 = span5.Slice(index2, remainder);
+          for (int index3 = 0; index3 < remainder; ++index3)
           {
             buffer1[index3] = span6[index3];
             buffer2[index3] = span7[index3];
@@ -1107,7 +1105,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>(buffer4);
           System.Numerics.Vector<float> vector5 = function(vector1, vector2, vector3, vector4);
-          for (int index12 = 0; index12 < num3; ++index12)
+          for (int index12 = 0; index12 < remainder; ++index12)
             span10[index12] = vector5[index12];
         }
       }
@@ -1149,8 +1147,8 @@ public class Map : IDisposable
         Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * this._resolutionX, this._resolutionX);
         Span<float> span5 = ((Span<float>) channel5.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        int num3 = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - num3; index2 += count)
+        int remainder = span1.Length % count;
+        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
         {
           processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
           Span<float> source1 = span1.Slice(index2, count);
@@ -1164,16 +1162,16 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source4);
           function(vector1, vector2, vector3, vector4, processContext).CopyTo(destination);
         }
-        if (num3 > 0)
+        if (remainder > 0)
         {
-          int index3 = ((Span<float>) span1).Length - num3;
+          int index3 = span1.Length - remainder;
           processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span6 = ((Span<float>) span1).Slice(index3, num3);
-          Span<float> span7 = ((Span<float>) span2).Slice(index3, num3);
-          Span<float> span8 = ((Span<float>) span3).Slice(index3, num3);
-          Span<float> span9 = ((Span<float>) span4).Slice(index3, num3);
-          Span<float> span10 = ((Span<float>) span5).Slice(index3, num3);
-          for (int index4 = 0; index4 < num3; ++index4)
+          Span<float> span6 = span1.Slice(index3, remainder);
+          Span<float> span7 = span2.Slice(index3, remainder);
+          Span<float> span8 = span3.Slice(index3, remainder);
+          Span<float> span9 = span4.Slice(index3, remainder);
+          Span<float> span10 = span5.Slice(index3, remainder);
+          for (int index4 = 0; index4 < remainder; ++index4)
           {
             buffer1[index4] = span6[index4];
             buffer2[index4] = span7[index4];
@@ -1185,7 +1183,7 @@ public class Map : IDisposable
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>(buffer4);
           System.Numerics.Vector<float> vector5 = function(vector1, vector2, vector3, vector4, processContext);
-          for (int index13 = 0; index13 < num3; ++index13)
+          for (int index13 = 0; index13 < remainder; ++index13)
             span10[index13] = vector5[index13];
         }
       }
@@ -1275,9 +1273,9 @@ public class Map : IDisposable
         {
             this._resolutionX = other._resolutionX;
             this._resolutionY = other._resolutionY;
-            int num = this._resolutionX * this._resolutionY;
-            this._data = this.AllocateData(num);
-            Map.MapUtilities.CopyArray(other._data, 0, this._data, 0, num);
+            int area = this._resolutionX * this._resolutionY;
+            this._data = this.AllocateData(area);
+            Map.MapUtilities.CopyArray(other._data, 0, this._data, 0, area);
         }
 
         public Channel(Resolution resolution, float[] data)
@@ -1348,31 +1346,31 @@ public class Map : IDisposable
             position.Y -= 0.5f;
             // Floor rounds toward negative infinity. At x = 0.2 the shifted -0.3 gives index -1 with
             // fraction 0.7.
-            int num1 = (int) Math.Floor(position.X);
-            int num2 = (int) Math.Floor(position.Y);
-            int num3 = num1 + 1;
-            int num4 = num2 + 1;
-            float num5 = position.X - (float) num1;
-            float num6 = position.Y - (float) num2;
+            int x0 = (int) Math.Floor(position.X);
+            int y0 = (int) Math.Floor(position.Y);
+            int x1 = x0 + 1;
+            int y1 = y0 + 1;
+            float fx = position.X - (float) x0;
+            float fy = position.Y - (float) y0;
             if (edgeBehaviour == EdgeBehaviour.Wrap)
             {
                 // Reflects out-of-range indices without repeating the edge sample. An index of -1
                 // becomes 1, and an index equal to the width becomes width-2. Each step goes only one
                 // reflection deep, so positions further outside still fall outside the array.
-                num1 = num1 >= 0 ? (num1 < this._resolutionX ? num1 : this._resolutionX - 2 + this._resolutionX - num1) : -num1;
-                num3 = num3 >= 0 ? (num3 < this._resolutionX ? num3 : this._resolutionX - 2 + this._resolutionX - num3) : -num3;
-                num2 = num2 >= 0 ? (num2 < this._resolutionY ? num2 : this._resolutionY - 2 + this._resolutionY - num2) : -num2;
-                num4 = num4 >= 0 ? (num4 < this._resolutionY ? num4 : this._resolutionY - 2 + this._resolutionY - num4) : -num4;
+                x0 = x0 >= 0 ? (x0 < this._resolutionX ? x0 : this._resolutionX - 2 + this._resolutionX - x0) : -x0;
+                x1 = x1 >= 0 ? (x1 < this._resolutionX ? x1 : this._resolutionX - 2 + this._resolutionX - x1) : -x1;
+                y0 = y0 >= 0 ? (y0 < this._resolutionY ? y0 : this._resolutionY - 2 + this._resolutionY - y0) : -y0;
+                y1 = y1 >= 0 ? (y1 < this._resolutionY ? y1 : this._resolutionY - 2 + this._resolutionY - y1) : -y1;
             }
             else
             {
                 // Any non-Wrap behaviour clamps all four corners to the edge pixels.
-                num1 = Math.Min(Math.Max(num1, 0), this._resolutionX - 1);
-                num2 = Math.Min(Math.Max(num2, 0), this._resolutionY - 1);
-                num3 = Math.Min(Math.Max(num3, 0), this._resolutionX - 1);
-                num4 = Math.Min(Math.Max(num4, 0), this._resolutionY - 1);
+                x0 = Math.Min(Math.Max(x0, 0), this._resolutionX - 1);
+                y0 = Math.Min(Math.Max(y0, 0), this._resolutionY - 1);
+                x1 = Math.Min(Math.Max(x1, 0), this._resolutionX - 1);
+                y1 = Math.Min(Math.Max(y1, 0), this._resolutionY - 1);
             }
-            return (this[num1, num2] * (1f - num5) + this[num3, num2] * num5) * (1f - num6) + (this[num1, num4] * (1f - num5) + this[num3, num4] * num5) * num6;
+            return (this[x0, y0] * (1f - fx) + this[x1, y0] * fx) * (1f - fy) + (this[x0, y1] * (1f - fx) + this[x1, y1] * fx) * fy;
         }
 
         /// <summary>
@@ -1388,12 +1386,12 @@ public class Map : IDisposable
             float vx = Math.Max(position.X - (float) x1, 0f);
             float vy = Math.Max(position.Y - (float) y, 0f);
             int x2 = Math.Min(Math.Max(x1, 0), this._resolutionX - 1);
-            int num1 = Math.Min(Math.Max(y, 0), this._resolutionY - 1);
-            int num2 = x2 + 1;
-            int num3 = num1 + 1;
-            int x3 = Math.Min(num2, this._resolutionX - 1);
-            int y1 = Math.Min(num3, this._resolutionY - 1);
-            return (this[x2, num1] * (1f - vx) + this[x3, num1] * vx) * (1f - vy) + (this[x2, y1] * (1f - vx) + this[x3, y1] * vx) * vy;
+            int y2 = Math.Min(Math.Max(y, 0), this._resolutionY - 1);
+            int nextX = x2 + 1;
+            int nextY = y2 + 1;
+            int x3 = Math.Min(nextX, this._resolutionX - 1);
+            int y1 = Math.Min(nextY, this._resolutionY - 1);
+            return (this[x2, y2] * (1f - vx) + this[x3, y2] * vx) * (1f - vy) + (this[x2, y1] * (1f - vx) + this[x3, y1] * vx) * vy;
         }
 
         /// <summary>
@@ -1403,15 +1401,15 @@ public class Map : IDisposable
         public float AtomicAdd(int x, int y, float value)
         {
             int index = y * this._resolutionX + x;
-            float num1;
-            float num2;
+            float updated;
+            float current;
             do
             {
-                num2 = this._data[index];
-                num1 = num2 + value;
+                current = this._data[index];
+                updated = current + value;
             }
-            while (Interlocked.CompareExchange(ref this._data[index], num1, num2) != num2);
-            return num2;
+            while (Interlocked.CompareExchange(ref this._data[index], updated, current) != current);
+            return current;
         }
 
         /// <summary>
@@ -1503,12 +1501,12 @@ public class Map : IDisposable
             // Sets the forced-collection interval from the array size in bytes (length * 32 bits /
             // 8, plus 64). For example, length 100 gives 100000 / 464 = 215, which the next line
             // caps at 200. A 1024x1024 map gives 0, which is raised to 2.
-            int num1 = (int) (100000.0 / (length * 32.0 / 8.0 + 64.0));
-            int num2 = Math.Min(Math.Max(num1, 2), 200);
-            // Forces a generation-1 collection once in every num2 rents, counted by arrays still
+            int rawInterval = (int) (100000.0 / (length * 32.0 / 8.0 + 64.0));
+            int interval = Math.Min(Math.Max(rawInterval, 2), 200);
+            // Forces a generation-1 collection once in every interval rents, counted by arrays still
             // outstanding. Large arrays therefore trigger collections far more often than small
             // ones.
-            if ((Map.PooledArrays.allocationCount - Map.PooledArrays.returnCount) % num2 == num2 - 1)
+            if ((Map.PooledArrays.allocationCount - Map.PooledArrays.returnCount) % interval == interval - 1)
                 GC.Collect(1, GCCollectionMode.Forced, true, true);
             return SharedArrayPool<float>.Rent(length);
         }
