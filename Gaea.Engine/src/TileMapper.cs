@@ -70,50 +70,47 @@ internal static class TileMapper
 	/// whole column/row pair is folded into one tile id and the other placeholders are left
 	/// untouched.
 	/// </summary>
-	public static string ReplaceTileTokens(int a, int b, string c, bool d, int e, int f, bool g = true)
+	public static string ReplaceTileTokens(int column, int row, string template, bool oneBased, int digits, int rowCount, bool flipRows = true)
 	{
-		if (c.Contains("&z;", StringComparison.OrdinalIgnoreCase))
+		if (template.Contains("&z;", StringComparison.OrdinalIgnoreCase))
 		{
-			// With g set, the row index b is flipped against the row count f, so row 0 becomes f -
-			// 1; for example f = 4 and b = 0 gives 3.
-			int x = (g ? (f - 1 - b) : b);
-			int y = EncodeTileId(a, x);
-			return c.Replace("&z;", $"{ResourceStrings.LookupString(30742)}{y}");
+			// With flipRows set, the row index is flipped against rowCount, so row 0 becomes
+			// rowCount - 1; for example rowCount = 4 and row = 0 gives 3.
+			int flippedRow = (flipRows ? (rowCount - 1 - row) : row);
+			int tileId = EncodeTileId(column, flippedRow);
+			return template.Replace("&z;", $"{ResourceStrings.LookupString(30742)}{tileId}");
 		}
 		// Only the "&x;" and "&y;" path shifts to 1-based indices; the "&z;" path above has
 		// already returned with the 0-based values.
-		if (d)
+		if (oneBased)
 		{
-			a++;
-			b++;
+			column++;
+			row++;
 		}
-		string text;
-		int num;
+		string columnFormat;
 		// A zero or negative digit count falls back to the "000" custom format, which pads to
-		// three digits; otherwise a standard "D" format with e digits is used.
-		if (e <= 0)
+		// three digits; otherwise a standard "D" format with that many digits is used.
+		if (digits <= 0)
 		{
-			text = "000";
+			columnFormat = "000";
 		}
 		else
 		{
-			string text2 = "D";
-			num = e;
-			text = text2 + num;
+			columnFormat = "D" + digits;
 		}
-		string text3 = a.ToString(text);
-		string b2 = ((e <= 0) ? "000" : ("D" + e));
-		string text4 = b.ToString(b2);
-		return c.Replace("&x;", text3).Replace("&y;", text4);
+		string columnText = column.ToString(columnFormat);
+		string rowFormat = ((digits <= 0) ? "000" : ("D" + digits));
+		string rowText = row.ToString(rowFormat);
+		return template.Replace("&x;", columnText).Replace("&y;", rowText);
 	}
 
 	/// <summary>
 	/// Row-major id: a base offset plus column plus row times a fixed row stride. DecodeTileId
-	/// undoes it only while a stays inside 0 to stride - 1.
+	/// undoes it only while column stays inside 0 to stride - 1.
 	/// </summary>
-	public static int EncodeTileId(int a, int b)
+	public static int EncodeTileId(int column, int row)
 	{
-		return ResourceArrays.GetInt32(106) + a + b * ResourceArrays.GetInt32(27);
+		return ResourceArrays.GetInt32(106) + column + row * ResourceArrays.GetInt32(27);
 	}
 
 	internal static int EncodeTileIdFromPoint(Int2 p)
@@ -121,14 +118,14 @@ internal static class TileMapper
 		return EncodeTileId(p.X, p.Y);
 	}
 
-	public static (int X, int Y) DecodeTileId(int a)
+	public static (int X, int Y) DecodeTileId(int tileId)
 	{
 		// The subtraction must come before the modulo and the division; an id below the base
 		// offset gives negative components.
-		int num = a - ResourceArrays.GetInt32(106);
-		int item = num % ResourceArrays.GetInt32(27);
-		int item2 = num / ResourceArrays.GetInt32(27);
-		return (X: item, Y: item2);
+		int offset = tileId - ResourceArrays.GetInt32(106);
+		int column = offset % ResourceArrays.GetInt32(27);
+		int row = offset / ResourceArrays.GetInt32(27);
+		return (X: column, Y: row);
 	}
 
 	/// <summary>
@@ -136,9 +133,9 @@ internal static class TileMapper
 	/// falls in the accepted id range. A run too long for int makes int.Parse throw rather than
 	/// return false.
 	/// </summary>
-	public static bool IsNumberedTileFile(string a)
+	public static bool IsNumberedTileFile(string path)
 	{
-		string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(a);
+		string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(path);
 		if (fileNameWithoutExtension.Contains("planet", StringComparison.OrdinalIgnoreCase))
 		{
 			return true;
@@ -146,8 +143,8 @@ internal static class TileMapper
 		Match match = Regex.Match(fileNameWithoutExtension, "\\d+(?=[^\\d]*$)");
 		if (match.Success)
 		{
-			int num = int.Parse(match.Value);
-			if (num >= ResourceArrays.GetInt32(106) && num < ResourceArrays.GetInt32(107))
+			int number = int.Parse(match.Value);
+			if (number >= ResourceArrays.GetInt32(106) && number < ResourceArrays.GetInt32(107))
 			{
 				return true;
 			}
@@ -162,13 +159,13 @@ internal static class TileMapper
 	/// </summary>
 	internal static void MarkRegionTilesEnabled(Region region, ref Bucket[] tiles)
 	{
-		Int4 i = region.Bounds.ToInt4() * ProjectSession.CurrentBuildDefinition.Tiles.WorldResolution;
-		i.Deflate((int)((float)region.Width * region.Blend));
+		Int4 bounds = region.Bounds.ToInt4() * ProjectSession.CurrentBuildDefinition.Tiles.WorldResolution;
+		bounds.Deflate((int)((float)region.Width * region.Blend));
 		Bucket[] array = tiles;
 		for (int j = 0; j < array.Length; j++)
 		{
 			Bucket bucket = array[j];
-			if (bucket.X >= i.X && bucket.X < i.Z && bucket.Y >= i.Y && bucket.Y < i.W)
+			if (bucket.X >= bounds.X && bucket.X < bounds.Z && bucket.Y >= bounds.Y && bucket.Y < bounds.W)
 			{
 				bucket.IsEnabled = true;
 			}
@@ -181,27 +178,27 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// Builds an a-by-a grid in row-major order, so the list index i * a + j equals the number
-	/// tested against c. A null or empty c enables every tile; otherwise only the listed numbers
-	/// are enabled, and duplicates in c have no effect.
+	/// Builds a count-by-count grid in row-major order, so the list index i * count + j equals the
+	/// number tested against enabledTiles. A null or empty enabledTiles enables every tile; otherwise
+	/// only the listed numbers are enabled, and duplicates in it have no effect.
 	/// </summary>
-	internal static Bucket[] CreateTiles(int a, int b, List<int> c = null)
+	internal static Bucket[] CreateTiles(int count, int width, List<int> enabledTiles = null)
 	{
 		List<Bucket> list = new List<Bucket>();
-		for (int i = 0; i < a; i++)
+		for (int i = 0; i < count; i++)
 		{
-			for (int j = 0; j < a; j++)
+			for (int j = 0; j < count; j++)
 			{
-				int num = i * a + j;
+				int tileNumber = i * count + j;
 				Bucket bucket = new Bucket
 				{
 					Position = new Int2(j, i),
-					Type = ClassifyBucketPosition(j, i, a - 1),
-					Width = b
+					Type = ClassifyBucketPosition(j, i, count - 1),
+					Width = width
 				};
-				if (c != null && c.Count >= 1)
+				if (enabledTiles != null && enabledTiles.Count >= 1)
 				{
-					if (c != null && c.Count >= 1 && c.Contains(num))
+					if (enabledTiles != null && enabledTiles.Count >= 1 && enabledTiles.Contains(tileNumber))
 					{
 						bucket.IsEnabled = true;
 					}
@@ -221,134 +218,134 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// Pads the map by b pixels on each chosen side, with c, d, e and f selecting left, top, right
-	/// and bottom. The padding mirrors the source pixels, so the edge pixel is repeated once next
-	/// to its copy. b must not exceed the source width or height, or the mirrored reads go out of
-	/// range.
+	/// Pads the map by border pixels on each chosen side, with left, top, right and bottom
+	/// selecting the sides. The padding mirrors the source pixels, so the edge pixel is repeated
+	/// once next to its copy. border must not exceed the source width or height, or the mirrored
+	/// reads go out of range.
 	/// </summary>
-	public static Map ExpandMapWithBorders(Map a, int b, bool c = true, bool d = true, bool e = true, bool f = true)
+	public static Map ExpandMapWithBorders(Map source, int border, bool left = true, bool top = true, bool right = true, bool bottom = true)
 	{
-		int x = a.Resolution.X;
-		Resolution resolution = a.Resolution;
-		int numberOfChannels = a.NumberOfChannels;
-		int num = x + (c ? b : 0) + (e ? b : 0);
-		int num2 = resolution.Y + (d ? b : 0) + (f ? b : 0);
+		int x = source.Resolution.X;
+		Resolution resolution = source.Resolution;
+		int numberOfChannels = source.NumberOfChannels;
+		int paddedWidth = x + (left ? border : 0) + (right ? border : 0);
+		int paddedHeight = resolution.Y + (top ? border : 0) + (bottom ? border : 0);
 		// Resolution is given as (Y, X) here, so height comes first.
-		Map map = new Map(new Resolution(num2, num), numberOfChannels);
-		int num3 = (c ? b : 0);
-		int num4 = (d ? b : 0);
+		Map map = new Map(new Resolution(paddedHeight, paddedWidth), numberOfChannels);
+		int leftPad = (left ? border : 0);
+		int topPad = (top ? border : 0);
 		for (int i = 0; i < numberOfChannels; i++)
 		{
 			Parallel.For(0, resolution.Y, delegate(int k)
 			{
 				for (int l = 0; l < x; l++)
 				{
-					map[i][k + num4, l + num3] = a[i][k, l];
+					map[i][k + topPad, l + leftPad] = source[i][k, l];
 				}
 			});
 		}
-		if (c)
+		if (left)
 		{
 			for (int j = 0; j < numberOfChannels; j++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
 					for (int l = 0; l < resolution.Y; l++)
 					{
-						map[j][l + num4, num3 - 1 - k] = a[j][l, k];
+						map[j][l + topPad, leftPad - 1 - k] = source[j][l, k];
 					}
 				});
 			}
 		}
-		if (d)
+		if (top)
 		{
-			for (int num5 = 0; num5 < numberOfChannels; num5++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
 					for (int l = 0; l < x; l++)
 					{
-						map[num5][num4 - 1 - k, l + num3] = a[num5][k, l];
+						map[channel][topPad - 1 - k, l + leftPad] = source[channel][k, l];
 					}
 				});
 			}
 		}
-		if (e)
+		if (right)
 		{
-			for (int num6 = 0; num6 < numberOfChannels; num6++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
 					for (int l = 0; l < resolution.Y; l++)
 					{
-						map[num6][l + num4, num3 + x + k] = a[num6][l, x - 1 - k];
+						map[channel][l + topPad, leftPad + x + k] = source[channel][l, x - 1 - k];
 					}
 				});
 			}
 		}
-		if (f)
+		if (bottom)
 		{
-			for (int num7 = 0; num7 < numberOfChannels; num7++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
 					for (int l = 0; l < x; l++)
 					{
-						map[num7][num4 + resolution.Y + k, l + num3] = a[num7][resolution.Y - 1 - k, l];
+						map[channel][topPad + resolution.Y + k, l + leftPad] = source[channel][resolution.Y - 1 - k, l];
 					}
 				});
 			}
 		}
 		// Corners are filled only when both of their sides are padded, so each corner comes from
 		// mirroring the source in both axes.
-		if (c & d)
+		if (left & top)
 		{
-			for (int num8 = 0; num8 < numberOfChannels; num8++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
-					for (int l = 0; l < b; l++)
+					for (int l = 0; l < border; l++)
 					{
-						map[num8][num4 - 1 - k, num3 - 1 - l] = a[num8][k, l];
+						map[channel][topPad - 1 - k, leftPad - 1 - l] = source[channel][k, l];
 					}
 				});
 			}
 		}
-		if (e & d)
+		if (right & top)
 		{
-			for (int num9 = 0; num9 < numberOfChannels; num9++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
-					for (int l = 0; l < b; l++)
+					for (int l = 0; l < border; l++)
 					{
-						map[num9][num4 - 1 - k, num3 + x + l] = a[num9][k, x - 1 - l];
+						map[channel][topPad - 1 - k, leftPad + x + l] = source[channel][k, x - 1 - l];
 					}
 				});
 			}
 		}
-		if (c & f)
+		if (left & bottom)
 		{
-			for (int num10 = 0; num10 < numberOfChannels; num10++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
-					for (int l = 0; l < b; l++)
+					for (int l = 0; l < border; l++)
 					{
-						map[num10][num4 + resolution.Y + k, num3 - 1 - l] = a[num10][resolution.Y - 1 - k, l];
+						map[channel][topPad + resolution.Y + k, leftPad - 1 - l] = source[channel][resolution.Y - 1 - k, l];
 					}
 				});
 			}
 		}
-		if (e & f)
+		if (right & bottom)
 		{
-			for (int num11 = 0; num11 < numberOfChannels; num11++)
+			for (int channel = 0; channel < numberOfChannels; channel++)
 			{
-				Parallel.For(0, b, delegate(int k)
+				Parallel.For(0, border, delegate(int k)
 				{
-					for (int l = 0; l < b; l++)
+					for (int l = 0; l < border; l++)
 					{
-						map[num11][num4 + resolution.Y + k, num3 + x + l] = a[num11][resolution.Y - 1 - k, x - 1 - l];
+						map[channel][topPad + resolution.Y + k, leftPad + x + l] = source[channel][resolution.Y - 1 - k, x - 1 - l];
 					}
 				});
 			}
@@ -357,116 +354,116 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// Cuts a region from a and surrounds it with a blend margin of num2 pixels, taken from
+	/// Cuts a region from source and surrounds it with a blend margin of margin pixels, taken from
 	/// neighbouring data where it exists. The margin applies only when blend is above the threshold
 	/// and the map holds more than one region across.
 	/// </summary>
-	public static Map ExtractRegionWithBlend(Map a, WorldPortion region, float b = 0f)
+	public static Map ExtractRegionWithBlend(Map source, WorldPortion region, float blend = 0f)
 	{
-		int x = a.Resolution.X;
-		Float4 i = region.Bounds * (float)ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
-		int num = x / region.Width;
-		int num2 = 0;
-		if (b > ResourceArrays.GetSingle(7) && num > 1)
+		int x = source.Resolution.X;
+		Float4 bounds = region.Bounds * (float)ProjectSession.CurrentBuildDefinition.Sizing.Resolution;
+		int regionsAcross = x / region.Width;
+		int margin = 0;
+		if (blend > ResourceArrays.GetSingle(7) && regionsAcross > 1)
 		{
-			num2 = (int)(b * (float)region.Width);
-			i.Inflate(num2);
+			margin = (int)(blend * (float)region.Width);
+			bounds.Inflate(margin);
 		}
-		float val = (float)Math.Max(region.Position.X * region.Width - num2, 0);
-		float val2 = (float)Math.Max(region.Position.Y * region.Width - num2, 0);
-		int val3 = (int)Math.Min((float)Math.Max((int)i.X, 0), val);
-		int val4 = (int)Math.Min((float)Math.Max((int)i.Y, 0), val2);
-		int num3 = (int)(i.Z - i.X);
-		int num4 = num3;
-		int num5 = num3;
-		bool flag = true;
-		bool flag2 = true;
-		bool flag3 = true;
-		bool flag4 = true;
-		int num6 = 0;
-		int num7 = 0;
+		float candidateStartX = (float)Math.Max(region.Position.X * region.Width - margin, 0);
+		float candidateStartY = (float)Math.Max(region.Position.Y * region.Width - margin, 0);
+		int startX = (int)Math.Min((float)Math.Max((int)bounds.X, 0), candidateStartX);
+		int startY = (int)Math.Min((float)Math.Max((int)bounds.Y, 0), candidateStartY);
+		int copyWidth = (int)(bounds.Z - bounds.X);
+		int size = copyWidth;
+		int copyHeight = copyWidth;
+		bool copyRight = true;
+		bool copyTop = true;
+		bool copyBottom = true;
+		bool copyLeft = true;
+		int firstRow = 0;
+		int firstColumn = 0;
 		// On the outer edges of the grid there is no neighbouring data. There the margin keeps its
 		// blank padding, or gets a copy of the nearest interior strip, instead of being read from
 		// the source.
 		if (region.Position.X == 0)
 		{
-			flag4 = false;
+			copyLeft = false;
 		}
 		if (region.Position.Y == 0)
 		{
-			flag2 = false;
+			copyTop = false;
 		}
-		if (region.Position.Y >= num - 1)
+		if (region.Position.Y >= regionsAcross - 1)
 		{
-			num5 -= num2;
-			flag3 = false;
+			copyHeight -= margin;
+			copyBottom = false;
 		}
-		if (region.Position.X >= num - 1)
+		if (region.Position.X >= regionsAcross - 1)
 		{
-			num3 -= num2;
-			flag = false;
+			copyWidth -= margin;
+			copyRight = false;
 		}
-		Map map = new Map(GeneralExtensions.ToResolution(num4), 1);
-		for (int j = num6; j < ((val4 == 0) ? (num5 - num2) : num5); j++)
+		Map map = new Map(GeneralExtensions.ToResolution(size), 1);
+		for (int j = firstRow; j < ((startY == 0) ? (copyHeight - margin) : copyHeight); j++)
 		{
-			for (int k = num7; k < ((val3 == 0) ? (num3 - num2) : num3); k++)
+			for (int k = firstColumn; k < ((startX == 0) ? (copyWidth - margin) : copyWidth); k++)
 			{
-				for (int l = 0; l < a.NumberOfChannels; l++)
+				for (int l = 0; l < source.NumberOfChannels; l++)
 				{
-					int num8 = val3 + k;
-					int num9 = val4 + j;
+					int sourceX = startX + k;
+					int sourceY = startY + j;
 					// When the read starts at the map's first column or row, writes are shifted by
-					// num2 so the margin on that side stays free for the copies below.
-					int num10 = ((val3 == 0) ? (k + num2) : k);
-					int num11 = ((val4 == 0) ? (j + num2) : j);
-					map[l][num10, num11] = a[l][num8, num9];
+					// margin so the margin on that side stays free for the copies below.
+					int targetX = ((startX == 0) ? (k + margin) : k);
+					int targetY = ((startY == 0) ? (j + margin) : j);
+					map[l][targetX, targetY] = source[l][sourceX, sourceY];
 				}
 			}
 		}
 		// These copy passes run after the main copy and read cells it has already written; moving
 		// them earlier would copy empty cells.
-		if (flag)
+		if (copyRight)
 		{
-			int num12 = num4;
-			int x2 = map.Resolution.X;
-			for (int m = 0; m < num2; m++)
+			int height = size;
+			int width = map.Resolution.X;
+			for (int m = 0; m < margin; m++)
 			{
-				for (int n = 0; n < num12; n++)
+				for (int n = 0; n < height; n++)
 				{
-					map[x2 - num2 + m, n] = map[x2 - 2 * num2 + m, n];
+					map[width - margin + m, n] = map[width - 2 * margin + m, n];
 				}
 			}
 		}
-		if (flag3)
+		if (copyBottom)
 		{
-			int num13 = num4;
-			int x3 = map.Resolution.X;
-			for (int num14 = 0; num14 < num2; num14++)
+			int height = size;
+			int width = map.Resolution.X;
+			for (int row = 0; row < margin; row++)
 			{
-				for (int num15 = 0; num15 < x3; num15++)
+				for (int column = 0; column < width; column++)
 				{
-					map[num15, num13 - num2 + num14] = map[num15, num13 - 2 * num2 + num14];
+					map[column, height - margin + row] = map[column, height - 2 * margin + row];
 				}
 			}
 		}
-		if (flag2)
+		if (copyTop)
 		{
-			int x4 = map.Resolution.X;
-			for (int num16 = 0; num16 < num2; num16++)
+			int width = map.Resolution.X;
+			for (int row = 0; row < margin; row++)
 			{
-				for (int num17 = 0; num17 < x4; num17++)
+				for (int column = 0; column < width; column++)
 				{
-					map[num17, num16] = map[num17, num2 + num16];
+					map[column, row] = map[column, margin + row];
 				}
 			}
 		}
-		if (flag4)
+		if (copyLeft)
 		{
-			for (int num18 = 0; num18 < num2; num18++)
+			for (int column = 0; column < margin; column++)
 			{
-				for (int num19 = 0; num19 < num4; num19++)
+				for (int row = 0; row < size; row++)
 				{
-					map[num18, num19] = map[num2 + num18, num19];
+					map[column, row] = map[margin + column, row];
 				}
 			}
 		}
