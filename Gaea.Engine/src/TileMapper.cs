@@ -471,41 +471,41 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// Copies a square region without extra edge handling. The inflated bounds must stay inside a,
-	/// since nothing clamps them.
+	/// Copies a square region without extra edge handling. The inflated bounds must stay inside
+	/// source, since nothing clamps them.
 	/// </summary>
-	public static Map CopyRegionParallel(Map a, WorldPortion region, float b = 0f)
+	public static Map CopyRegionParallel(Map source, WorldPortion region, float blend = 0f)
 	{
-		Float4 i = region.Bounds * (float)ProjectSession.CurrentBuildDefinition.Sizing.BakeResolution;
-		if (b > ResourceArrays.GetSingle(7))
+		Float4 bounds = region.Bounds * (float)ProjectSession.CurrentBuildDefinition.Sizing.BakeResolution;
+		if (blend > ResourceArrays.GetSingle(7))
 		{
-			i.Inflate(b);
+			bounds.Inflate(blend);
 		}
-		int num = (int)i.X;
-		int num2 = (int)i.Y;
-		int num3 = (int)(i.Z - i.X);
-		Map map = new Map(GeneralExtensions.ToResolution(num3), 1);
-		Parallel.For(0, num3, delegate(int j)
+		int startX = (int)bounds.X;
+		int startY = (int)bounds.Y;
+		int size = (int)(bounds.Z - bounds.X);
+		Map map = new Map(GeneralExtensions.ToResolution(size), 1);
+		Parallel.For(0, size, delegate(int j)
 		{
-			for (int k = 0; k < num3; k++)
+			for (int k = 0; k < size; k++)
 			{
-				for (int l = 0; l < a.NumberOfChannels; l++)
+				for (int l = 0; l < source.NumberOfChannels; l++)
 				{
-					int num4 = num + k;
-					int num5 = num2 + j;
-					map[l][k, j] = a[l][num4, num5];
+					int sourceX = startX + k;
+					int sourceY = startY + j;
+					map[l][k, j] = source[l][sourceX, sourceY];
 				}
 			}
 		});
 		return map;
 	}
 
-	public static Int4 GetBucketInflatedBounds(Bucket b, float a = 0.25f)
+	public static Int4 GetBucketInflatedBounds(Bucket bucket, float blend = 0.25f)
 	{
-		Float4 i = b.Bounds * (float)b.WorldWidth;
-		Int4 j = i.ToInt4();
-		j.Inflate((int)((float)b.Width * a));
-		return j;
+		Float4 bounds = bucket.Bounds * (float)bucket.WorldWidth;
+		Int4 inflated = bounds.ToInt4();
+		inflated.Inflate((int)((float)bucket.Width * blend));
+		return inflated;
 	}
 
 	private static void ResetEdgeFlags()
@@ -518,48 +518,48 @@ internal static class TileMapper
 	}
 
 	/// <summary>
-	/// c is the last row and column index. The four corners are tested first, so the edge flags
+	/// last is the last row and column index. The four corners are tested first, so the edge flags
 	/// below only decide the cases that are not corners. Any cell that fits no case falls back to
 	/// TopLeft.
 	/// </summary>
-	internal static BucketPosition ClassifyBucketPosition(int a, int b, int c)
+	internal static BucketPosition ClassifyBucketPosition(int column, int row, int last)
 	{
 		ResetEdgeFlags();
-		if (b == 0 && a == 0)
+		if (row == 0 && column == 0)
 		{
 			return BucketPosition.TopLeft;
 		}
-		if (b == 0 && a == c)
+		if (row == 0 && column == last)
 		{
 			return BucketPosition.TopRight;
 		}
-		if (b == c && a == c)
+		if (row == last && column == last)
 		{
 			return BucketPosition.BottomRight;
 		}
-		if (b == c && a == 0)
+		if (row == last && column == 0)
 		{
 			return BucketPosition.BottomLeft;
 		}
-		// The strict "< c" tests keep the far corner out of the top and left flags. The corners
+		// The strict "< last" tests keep the far corner out of the top and left flags. The corners
 		// have already returned at this point anyway.
-		if (b >= 0 && b < c && b == 0)
+		if (row >= 0 && row < last && row == 0)
 		{
 			IsTopRow = true;
 		}
-		if (a >= 0 && a < c && a == 0)
+		if (column >= 0 && column < last && column == 0)
 		{
 			IsLeftColumn = true;
 		}
-		if (b >= 0 && b < c && a == c)
+		if (row >= 0 && row < last && column == last)
 		{
 			IsRightColumn = true;
 		}
-		if (a >= 0 && a < c && b == c)
+		if (column >= 0 && column < last && row == last)
 		{
 			IsBottomRow = true;
 		}
-		if (a > 0 && a < c && b > 0 && b < c)
+		if (column > 0 && column < last && row > 0 && row < last)
 		{
 			IsInterior = true;
 		}
@@ -588,64 +588,64 @@ internal static class TileMapper
 
 	/// <summary>
 	/// Interior tiles crop directly, margin included, because the neighbouring pixels exist. Edge
-	/// tiles first mirror-pad the whole map by the margin; that padding offsets the crop by num3,
-	/// so the crop origin needs no "- num3".
+	/// tiles first mirror-pad the whole map by the margin; that padding offsets the crop by margin,
+	/// so the crop origin needs no "- margin".
 	/// </summary>
-	public static Map TransformBucketMap(Map a, Bucket bucket)
+	public static Map TransformBucketMap(Map map, Bucket bucket)
 	{
 		float edgeBlending = ProjectSession.CurrentBuildDefinition.Sizing.EdgeBlending;
-		float num = (float)ResolutionSettings.BucketSize / (float)ResolutionSettings.ThumbnailWidth;
-		int num2 = (int)((float)a.Resolution.X * num);
-		int num3 = (int)((float)num2 * edgeBlending);
-		int x = num2 + num3 * 2;
+		float scale = (float)ResolutionSettings.BucketSize / (float)ResolutionSettings.ThumbnailWidth;
+		int bucketPixels = (int)((float)map.Resolution.X * scale);
+		int margin = (int)((float)bucketPixels * edgeBlending);
+		int cropSize = bucketPixels + margin * 2;
 		if (bucket.Type == BucketPosition.Center)
 		{
-			int x2 = bucket.Position.X * num2 - num3;
-			int num4 = bucket.Position.Y * num2 - num3;
-			a = Transformer.ExtractRegion(a, x2, num4, GeneralExtensions.ToResolution(x));
+			int cropX = bucket.Position.X * bucketPixels - margin;
+			int cropY = bucket.Position.Y * bucketPixels - margin;
+			map = Transformer.ExtractRegion(map, cropX, cropY, GeneralExtensions.ToResolution(cropSize));
 		}
 		else
 		{
-			int x3 = bucket.Position.X * num2;
-			int num5 = bucket.Position.Y * num2;
-			Map map = ExpandMapWithBorders(a, num3, true, true, true, true);
+			int cropX = bucket.Position.X * bucketPixels;
+			int cropY = bucket.Position.Y * bucketPixels;
+			Map padded = ExpandMapWithBorders(map, margin, true, true, true, true);
 			// The source map is disposed once the padded copy exists; after this the caller must
 			// not use the Map it passed in.
-			a.Dispose();
-			a = map;
-			a = Transformer.ExtractRegion(a, x3, num5, GeneralExtensions.ToResolution(x));
+			map.Dispose();
+			map = padded;
+			map = Transformer.ExtractRegion(map, cropX, cropY, GeneralExtensions.ToResolution(cropSize));
 		}
-		return Transformer.Resize(a, ResolutionSettings.BucketMarginResolution, Transformer.ResizeMethod.HighQuality);
+		return Transformer.Resize(map, ResolutionSettings.BucketMarginResolution, Transformer.ResizeMethod.HighQuality);
 	}
 
-	public static Map CropRegionMap(Map a, Region region)
+	public static Map CropRegionMap(Map map, Region region)
 	{
-		int x = a.Resolution.X;
-		a = Transformer.ExtractRegion(a, (int)(region.ProportionatePosition.X * (float)x), (int)(region.ProportionatePosition.Y * (float)x), GeneralExtensions.ToResolution((int)((float)x * region.ProportionateWidth)));
-		return a;
+		int width = map.Resolution.X;
+		map = Transformer.ExtractRegion(map, (int)(region.ProportionatePosition.X * (float)width), (int)(region.ProportionatePosition.Y * (float)width), GeneralExtensions.ToResolution((int)((float)width * region.ProportionateWidth)));
+		return map;
 	}
 
 	/// <summary>
 	/// True only when there are at least two files and every one appears in the set found from the
 	/// first file. This resets all shared state first.
 	/// </summary>
-	internal static bool IsSameTileSet(string[] a)
+	internal static bool IsSameTileSet(string[] files)
 	{
 		ResetState();
-		if (a == null || a.Length <= 1)
+		if (files == null || files.Length <= 1)
 		{
 			return false;
 		}
-		string[] array = FindTileFiles(a[0]);
-		if (array == null || array.Length == 0)
+		string[] tileSet = FindTileFiles(files[0]);
+		if (tileSet == null || tileSet.Length == 0)
 		{
 			return false;
 		}
-		string[] array2 = a;
-		for (int i = 0; i < array2.Length; i++)
+		string[] candidates = files;
+		for (int i = 0; i < candidates.Length; i++)
 		{
-			string item = array2[i];
-			if (!array.Contains(item))
+			string item = candidates[i];
+			if (!tileSet.Contains(item))
 			{
 				return false;
 			}
@@ -657,18 +657,18 @@ internal static class TileMapper
 	/// Returns null when a coded name lacks an x or a y token, and an empty array when no
 	/// set is found, so callers must handle both.
 	/// </summary>
-	internal static string[] FindTileFiles(string a)
+	internal static string[] FindTileFiles(string path)
 	{
-		IsNumberedFile = IsNumberedTileFile(a);
-		string[] array = Array.Empty<string>();
-		Directory = Path.GetDirectoryName(a);
+		IsNumberedFile = IsNumberedTileFile(path);
+		string[] files = Array.Empty<string>();
+		Directory = Path.GetDirectoryName(path);
 		if (IsNumberedFile)
 		{
-			array = FindNumberedTileFiles(a);
+			files = FindNumberedTileFiles(path);
 		}
 		else
 		{
-			ParseTileName(a);
+			ParseTileName(path);
 			if (XToken == null || YToken == null)
 			{
 				return null;
@@ -681,48 +681,48 @@ internal static class TileMapper
 				ComputeNameOrder();
 				MaxX = 0;
 				MaxY = 0;
-				string text = (NameFollowsBoth ? "" : "\\d{3}");
-				string text2 = (NamePrecedesBoth ? "" : "\\d{3}");
+				string suffixPattern = (NameFollowsBoth ? "" : "\\d{3}");
+				string prefixPattern = (NamePrecedesBoth ? "" : "\\d{3}");
 				// The search only counts as a set when more than one file matches. A single file
 				// gives back an empty array.
-				if (System.IO.Directory.GetFiles(Directory, "*" + text2 + pattern + text + "*").Length > 1)
+				if (System.IO.Directory.GetFiles(Directory, "*" + prefixPattern + pattern + suffixPattern + "*").Length > 1)
 				{
-					array = System.IO.Directory.GetFiles(Directory, "*" + text2 + pattern + text + "*");
+					files = System.IO.Directory.GetFiles(Directory, "*" + prefixPattern + pattern + suffixPattern + "*");
 				}
 			}
-			string[] array2 = array;
+			string[] found = files;
 			// Parsing each found name widens MinX/MaxX/MinY/MaxY to cover the whole set.
-			foreach (string a2 in array2)
+			foreach (string file in found)
 			{
-				ParseTileName(a2);
+				ParseTileName(file);
 			}
 		}
-		return array;
+		return files;
 	}
 
 	/// <summary>
 	/// Looks for parts starting with "x" or "y" and reads the digits that follow. A token with
 	/// anything other than digits after the letter makes Convert.ToInt32 throw.
 	/// </summary>
-	internal static void ParseTileName(string a)
+	internal static void ParseTileName(string fileName)
 	{
-		Extension = Path.GetExtension(a);
-		BaseName = a.Replace(Extension, "");
+		Extension = Path.GetExtension(fileName);
+		BaseName = fileName.Replace(Extension, "");
 		NameParts = BaseName.Split((char)ResourceArrays.GetInt32(17), StringSplitOptions.None);
-		string text = NameParts.FirstOrDefault((string part) => part.Contains(";"));
-		if (text != null)
+		string codedPart = NameParts.FirstOrDefault((string part) => part.Contains(";"));
+		if (codedPart != null)
 		{
-			string text2 = text.Split((char)ResourceArrays.GetInt32(108), StringSplitOptions.None).Last();
-			NameParts[Array.IndexOf(NameParts, text)] = text2;
+			string lastPiece = codedPart.Split((char)ResourceArrays.GetInt32(108), StringSplitOptions.None).Last();
+			NameParts[Array.IndexOf(NameParts, codedPart)] = lastPiece;
 			XToken = "";
 			YToken = "";
-			if (text2.ToLower().StartsWith("x") && Regex.Match(text2, "&x;").Success)
+			if (lastPiece.ToLower().StartsWith("x") && Regex.Match(lastPiece, "&x;").Success)
 			{
-				XToken = text2;
+				XToken = lastPiece;
 			}
-			if (text2.ToLower().StartsWith("y") && Regex.Match(text2, "&x;").Success)
+			if (lastPiece.ToLower().StartsWith("y") && Regex.Match(lastPiece, "&x;").Success)
 			{
-				YToken = text2;
+				YToken = lastPiece;
 			}
 		}
 		if (string.IsNullOrEmpty(XToken))
@@ -735,51 +735,51 @@ internal static class TileMapper
 		}
 		if (XToken != null)
 		{
-			int num = Convert.ToInt32(XToken.Replace("x", "", StringComparison.OrdinalIgnoreCase));
-			if (num < MinX)
+			int x = Convert.ToInt32(XToken.Replace("x", "", StringComparison.OrdinalIgnoreCase));
+			if (x < MinX)
 			{
-				MinX = num;
+				MinX = x;
 			}
-			if (num > MaxX)
+			if (x > MaxX)
 			{
-				MaxX = num;
+				MaxX = x;
 			}
 		}
 		if (YToken != null)
 		{
-			int num2 = Convert.ToInt32(YToken.Replace("y", "", StringComparison.OrdinalIgnoreCase));
-			if (num2 < MinY)
+			int y = Convert.ToInt32(YToken.Replace("y", "", StringComparison.OrdinalIgnoreCase));
+			if (y < MinY)
 			{
-				MinY = num2;
+				MinY = y;
 			}
-			if (num2 > MaxY)
+			if (y > MaxY)
 			{
-				MaxY = num2;
+				MaxY = y;
 			}
 		}
 	}
 
-	private static string[] FindNumberedTileFiles(string a)
+	private static string[] FindNumberedTileFiles(string path)
 	{
-		if (string.IsNullOrEmpty(a))
+		if (string.IsNullOrEmpty(path))
 		{
 			return Array.Empty<string>();
 		}
-		string directoryName = Path.GetDirectoryName(a);
+		string directoryName = Path.GetDirectoryName(path);
 		if (directoryName == null)
 		{
 			return Array.Empty<string>();
 		}
-		string extension = Path.GetExtension(a);
-		string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(a);
+		string extension = Path.GetExtension(path);
+		string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(path);
 		Match match = Regex.Match(fileNameWithoutExtension, "\\d+(?=[^\\d]*$)");
 		if (!match.Success)
 		{
 			return Array.Empty<string>();
 		}
-		string value = fileNameWithoutExtension.Substring(0, match.Index);
-		string s = fileNameWithoutExtension.Substring(match.Index + match.Length);
-		Regex regex = new Regex("^\\d{1,3}" + Regex.Escape(value) + "\\d{3}" + Regex.Escape(s) + "$", RegexOptions.None);
+		string prefix = fileNameWithoutExtension.Substring(0, match.Index);
+		string suffix = fileNameWithoutExtension.Substring(match.Index + match.Length);
+		Regex regex = new Regex("^\\d{1,3}" + Regex.Escape(prefix) + "\\d{3}" + Regex.Escape(suffix) + "$", RegexOptions.None);
 		List<(string file, int number, int x, int y)> list = new List<(string, int, int, int)>();
 		// The bounds start from fixed extremes here and are then narrowed by the files that match.
 		MinX = ResourceArrays.GetInt32(90);
@@ -790,32 +790,32 @@ internal static class TileMapper
 			where string.Equals(Path.GetExtension(f), extension, StringComparison.OrdinalIgnoreCase)
 			select f)
 		{
-			string fileNameWithoutExtension2 = Path.GetFileNameWithoutExtension(item);
-			Match match2 = regex.Match(fileNameWithoutExtension2);
-			int result;
-			if (!match2.Success || !int.TryParse(match2.Groups[1].Value, out result) || result < ResourceArrays.GetInt32(106) || result > ResourceArrays.GetInt32(110))
+			string candidateName = Path.GetFileNameWithoutExtension(item);
+			Match candidateMatch = regex.Match(candidateName);
+			int number;
+			if (!candidateMatch.Success || !int.TryParse(candidateMatch.Groups[1].Value, out number) || number < ResourceArrays.GetInt32(106) || number > ResourceArrays.GetInt32(110))
 			{
 				continue;
 			}
-			int num = (result - ResourceArrays.GetInt32(106)) % ResourceArrays.GetInt32(27);
-			int num2 = (result - ResourceArrays.GetInt32(106)) / ResourceArrays.GetInt32(27);
-			if (num < MinX)
+			int column = (number - ResourceArrays.GetInt32(106)) % ResourceArrays.GetInt32(27);
+			int row = (number - ResourceArrays.GetInt32(106)) / ResourceArrays.GetInt32(27);
+			if (column < MinX)
 			{
-				MinX = num;
+				MinX = column;
 			}
-			if (num > MaxX)
+			if (column > MaxX)
 			{
-				MaxX = num;
+				MaxX = column;
 			}
-			if (num2 < MinY)
+			if (row < MinY)
 			{
-				MinY = num2;
+				MinY = row;
 			}
-			if (num2 > MaxY)
+			if (row > MaxY)
 			{
-				MaxY = num2;
+				MaxY = row;
 			}
-			list.Add((item, result, num, num2));
+			list.Add((item, number, column, row));
 		}
 		// Results are sorted by row and then by column, which holds as long as the column stays
 		// below the row multiplier.
@@ -831,13 +831,13 @@ internal static class TileMapper
 	/// </summary>
 	internal static void ComputeNameOrder()
 	{
-		int num = Array.IndexOf(NameParts, XToken);
-		int num2 = Array.IndexOf(NameParts, YToken);
-		string text = BaseName.Replace(XToken, "").Replace(YToken, "").Replace("&y;", "")
+		int xIndex = Array.IndexOf(NameParts, XToken);
+		int yIndex = Array.IndexOf(NameParts, YToken);
+		string commonPart = BaseName.Replace(XToken, "").Replace(YToken, "").Replace("&y;", "")
 			.Replace(Directory, "")
 			.Replace("&x;", "");
-		int num3 = Array.IndexOf(NameParts, text);
-		if (num3 > num && num3 > num2)
+		int commonIndex = Array.IndexOf(NameParts, commonPart);
+		if (commonIndex > xIndex && commonIndex > yIndex)
 		{
 			NameFollowsBoth = false;
 		}
@@ -845,7 +845,7 @@ internal static class TileMapper
 		{
 			NameFollowsBoth = true;
 		}
-		if (num3 < num && num3 < num2)
+		if (commonIndex < xIndex && commonIndex < yIndex)
 		{
 			NamePrecedesBoth = false;
 		}
