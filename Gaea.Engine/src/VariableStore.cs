@@ -59,34 +59,34 @@ internal static class VariableStore
         ProjectSession.project.CurrentAsset.Automation.Expressions;
 
     /// <summary>
-    /// Returns b unchanged when no formula is stored under key a.
+    /// Returns fallback unchanged when no formula is stored under key.
     /// </summary>
-    internal static float EvaluateFloat(string a, float b)
+    internal static float EvaluateFloat(string key, float fallback)
     {
-        if (!Expressions.ContainsKey(a))
+        if (!Expressions.ContainsKey(key))
         {
-            return b;
+            return fallback;
         }
 
-        return EvaluateExpression(Expressions[a], b);
+        return EvaluateExpression(Expressions[key], fallback);
     }
 
     /// <summary>
-    /// Any stored "$x" is replaced with b in invariant culture, so 1.5 becomes "1.5" whatever the
-    /// UI locale. A failed or null result lands in the catch and falls back to b.
+    /// Any stored "$x" is replaced with value in invariant culture, so 1.5 becomes "1.5" whatever the
+    /// UI locale. A failed or null result lands in the catch and falls back to value.
     /// </summary>
-    internal static float EvaluateExpression(string a, float b)
+    internal static float EvaluateExpression(string expression, float value)
     {
         try
         {
-            float? f = ExpressionEvaluator.TryCalculate(a.Replace(
+            float? f = ExpressionEvaluator.TryCalculate(expression.Replace(
                 ResourceStrings.LookupString( //"$x",
                     24606
                 ),
-                b.ToString(CultureInfo.InvariantCulture)
+                value.ToString(CultureInfo.InvariantCulture)
             ));
             // Casting a null float? throws InvalidOperationException, which the catch below turns
-            // into a return of b.
+            // into a return of value.
             return (float)f;
         }
         catch (Exception ex)
@@ -96,14 +96,14 @@ internal static class VariableStore
             ));
         }
 
-        return b;
+        return value;
     }
 
-    internal static void RemoveBindingsForNode(int a)
+    internal static void RemoveBindingsForNode(int nodeId)
     {
-        // Removes every binding of node a, whatever variable it uses, then notifies list listeners
+        // Removes every binding of the node, whatever variable it uses, then notifies list listeners
         // without a variable.
-        Bindings.RemoveAll(x => x.Node == a);
+        Bindings.RemoveAll(x => x.Node == nodeId);
         RaiseVariableListChanged();
     }
 
@@ -127,51 +127,51 @@ internal static class VariableStore
     }
 
     /// <summary>
-    /// Throws KeyNotFoundException when a is not defined.
+    /// Throws KeyNotFoundException when name is not defined.
     /// </summary>
-    internal static void SetVariableValue(string a, string b)
+    internal static void SetVariableValue(string name, string value)
     {
         // The undo entry is recorded before the value changes.
         UndoManager.Add(UndoManager.GraphModified(
             ResourceStrings.LookupString( //Variable Value: 
                 29463
-            ) + a + ResourceStrings.LookupString( //  ->
+            ) + name + ResourceStrings.LookupString( //  ->
                 29496
-            ) + b
+            ) + value
         ));
-        Variables[a].Value = b;
+        Variables[name].Value = value;
         // Value arrives as a string and is converted to the variable's declared type.
-        Variables[a].RecastToType();
-        NotifyVariableUpdated(Variables[a]);
+        Variables[name].RecastToType();
+        NotifyVariableUpdated(Variables[name]);
     }
 
     /// <summary>
-    /// Adds or replaces under key a. When b is true, no VariableUpdated event is raised.
+    /// Adds or replaces under key name. When silent is true, no VariableUpdated event is raised.
     /// </summary>
-    internal static void SetVariable(string a, Variable var, bool b = false)
+    internal static void SetVariable(string name, Variable var, bool silent = false)
     {
-        if (Variables.ContainsKey(a))
+        if (Variables.ContainsKey(name))
         {
-            Variables[a] = var;
+            Variables[name] = var;
         }
         else
         {
-            Variables.Add(a, var);
+            Variables.Add(name, var);
         }
 
-        if (!b)
+        if (!silent)
         {
-            NotifyVariableUpdated(Variables[a]);
+            NotifyVariableUpdated(Variables[name]);
         }
     }
 
-    internal static Dictionary<string, string> ParseJsonProperties(string a)
+    internal static Dictionary<string, string> ParseJsonProperties(string json)
     {
         Dictionary<string, string> dict = new();
         // Malformed JSON is logged and yields an empty dictionary rather than an exception.
         try
         {
-            foreach (JProperty x in JObject.Parse(a).Properties())
+            foreach (JProperty x in JObject.Parse(json).Properties())
             {
                 dict.Add(x.Name, x.Value.ToString());
             }
@@ -187,10 +187,10 @@ internal static class VariableStore
         return dict;
     }
 
-    internal static Dictionary<string, string> ReadKeyValueFile(string a)
+    internal static Dictionary<string, string> ReadKeyValueFile(string path)
     {
         // Read outside the try, so missing-file and IO errors always reach the caller.
-        string[] read = File.ReadAllLines(a);
+        string[] read = File.ReadAllLines(path);
 
         Dictionary<string, string> dict = new();
         // Only JSON reader errors are caught. A line without the separator or a repeated key
@@ -217,64 +217,64 @@ internal static class VariableStore
     }
 
     /// <summary>
-    /// Builds a variable from a node parameter's attribute bounds. c is the current value; when
+    /// Builds a variable from a node parameter's attribute bounds. value is the current value; when
     /// null, the attribute default is used.
     /// </summary>
-    internal static Variable CreateVariableFromProperty(string a, PropertyInfo b, object c = null)
+    internal static Variable CreateVariableFromProperty(string name, PropertyInfo property, object value = null)
     {
-        ParameterAttribute att = b.GetCustomAttribute<ParameterAttribute>();
+        ParameterAttribute att = property.GetCustomAttribute<ParameterAttribute>();
 
         Variable v = new()
         {
-            Name = a
+            Name = name
         };
-        if (b.PropertyType == typeof(int))
+        if (property.PropertyType == typeof(int))
         {
             v.Type = VarType.Int;
             v.Min = Convert.ToInt32(att.Min);
             v.Max = Convert.ToInt32(att.Max);
-            v.Value = c == null ? Convert.ToInt32(att.Default) : Convert.ToInt32(c);
+            v.Value = value == null ? Convert.ToInt32(att.Default) : Convert.ToInt32(value);
         }
-        else if (b.PropertyType == typeof(float))
+        else if (property.PropertyType == typeof(float))
         {
             v.Type = VarType.Float;
             v.Min = Convert.ToSingle(att.Min);
             v.Max = Convert.ToSingle(att.Max);
-            v.Value = c == null ? Convert.ToSingle(att.Default) : Convert.ToSingle(c);
+            v.Value = value == null ? Convert.ToSingle(att.Default) : Convert.ToSingle(value);
         }
-        else if (b.PropertyType == typeof(Float2))
+        else if (property.PropertyType == typeof(Float2))
         {
             v.Type = VarType.Range;
             v.Min = Convert.ToSingle(att.Min);
             v.Max = Convert.ToSingle(att.Max);
             // With no current value, a range spans the whole allowed interval, e.g. Min 0 and Max
             // 100 give (0, 100).
-            v.Value = c == null ? new Float2((float)v.Min, (float)v.Max) : (Float2)c;
+            v.Value = value == null ? new Float2((float)v.Min, (float)v.Max) : (Float2)value;
         }
-        else if (b.PropertyType == typeof(bool))
+        else if (property.PropertyType == typeof(bool))
         {
             v.Type = VarType.Bool;
-            v.Value = c == null ? Convert.ChangeType(att.Default, b.PropertyType) : Convert.ChangeType(c, b.PropertyType);
+            v.Value = value == null ? Convert.ChangeType(att.Default, property.PropertyType) : Convert.ChangeType(value, property.PropertyType);
         }
-        else if (b.PropertyType == typeof(string))
+        else if (property.PropertyType == typeof(string))
         {
             v.Type = VarType.Undefined;
-            v.Value = c;
+            v.Value = value;
         }
-        else if (b.PropertyType == typeof(Enum) || b.PropertyType.BaseType == typeof(Enum))
+        else if (property.PropertyType == typeof(Enum) || property.PropertyType.BaseType == typeof(Enum))
         {
             // Choices store the enum's integer value, and ExtraData holds the names in declaration
             // order.
-            v.Value = c == null ? Convert.ToInt32(att.Default) : Convert.ToInt32(c);
+            v.Value = value == null ? Convert.ToInt32(att.Default) : Convert.ToInt32(value);
             v.Type = VarType.Choice;
-            v.ExtraData = Enum.GetNames(b.PropertyType).ToList<string>();
+            v.ExtraData = Enum.GetNames(property.PropertyType).ToList<string>();
         }
-        else if (b.PropertyType == typeof(Color))
+        else if (property.PropertyType == typeof(Color))
         {
-            // Colors take the property's own name, not a.
-            v.Name = b.Name;
+            // Colors take the property's own name, not the given name.
+            v.Name = property.Name;
             v.Type = VarType.Color;
-            v.Value = c;
+            v.Value = value;
         }
         else
         {
@@ -328,16 +328,16 @@ internal static class VariableStore
     }
 
     /// <summary>
-    /// b skips the undo entry. Bindings to a are dropped together with the variable, so none is
+    /// skipUndo skips the undo entry. Bindings to name are dropped together with the variable, so none is
     /// left pointing at a missing name.
     /// </summary>
-    internal static void RemoveVariable(string a, bool b = false)
+    internal static void RemoveVariable(string name, bool skipUndo = false)
     {
-        if (!b)
+        if (!skipUndo)
         {
             string message = "";
             // The indexer throws KeyNotFoundException for an unknown name before any removal.
-            Variable? variable = Variables[a];
+            Variable? variable = Variables[name];
             if (variable != null)
             {
                 if (variable.Type == VarType.Decoration)
@@ -365,7 +365,7 @@ internal static class VariableStore
                 {
                     message = ResourceStrings.LookupString( //"Variable " 
                         30454
-                    ) + a;
+                    ) + name;
                 }
             }
 
@@ -374,35 +374,35 @@ internal static class VariableStore
             )));
         }
 
-        Variables.Remove(a);
-        Bindings.RemoveAll(x => x.Variable == a);
+        Variables.Remove(name);
+        Bindings.RemoveAll(x => x.Variable == name);
         RaiseVariableListChanged();
     }
 
-    internal static void RenameVariable(string a, string b)
+    internal static void RenameVariable(string oldName, string newName)
     {
         UndoManager.Add(UndoManager.GraphModified(
             ResourceStrings.LookupString( //"Variable Rename: " 
                 30627
-            ) + a + ResourceStrings.LookupString( //" to " 
+            ) + oldName + ResourceStrings.LookupString( //" to " 
                 30656
-            ) + b
+            ) + newName
         ));
-        // Throws KeyNotFoundException when a is not defined, and only after the undo entry above
+        // Throws KeyNotFoundException when oldName is not defined, and only after the undo entry above
         // was added.
-        Variable var = Variables[a];
-        var.Name = b;
-        _ = Variables.Remove(a);
+        Variable var = Variables[oldName];
+        var.Name = newName;
+        _ = Variables.Remove(oldName);
         // The old key is removed first, so the dictionary holds the variable only under its new
         // name.
-        SetVariable(b, var, ResourceArrays.GetInt32(0) != 0);
+        SetVariable(newName, var, ResourceArrays.GetInt32(0) != 0);
         // Bindings are retargeted by name, because a binding refers to its variable only through
         // this string.
         Bindings.ForEach(x =>
         {
-            if (x.Variable == a)
+            if (x.Variable == oldName)
             {
-                x.Variable = b;
+                x.Variable = newName;
             }
         });
         RaiseVariableListChanged(var);
