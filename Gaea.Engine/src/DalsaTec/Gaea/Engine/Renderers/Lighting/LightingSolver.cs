@@ -375,60 +375,60 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
     /// Each output channel blends itself with its neighbours, and every row of weights sums to 1,
     /// so a grey input is unchanged. Example with Albedo 0.1: (1, 0, 0) becomes (0.9, 0.1, 0).
     /// </summary>
-    private Vector3 MixChannels(Vector3 a)
+    private Vector3 MixChannels(Vector3 color)
     {
-      return new Vector3(a.X * (1f - this.Albedo) + a.Y * this.Albedo, a.X * this.Albedo + a.Y * (1f - 2f * this.Albedo) + a.Z * this.Albedo, a.Y * this.Albedo + a.Z * (1f - this.Albedo));
+      return new Vector3(color.X * (1f - this.Albedo) + color.Y * this.Albedo, color.X * this.Albedo + color.Y * (1f - 2f * this.Albedo) + color.Z * this.Albedo, color.Y * this.Albedo + color.Z * (1f - this.Albedo));
     }
 
     /// <summary>
-    /// The integer part of b is the day number and the fraction is the time of day in hours: b =
-    /// 172.75 gives day 172 at hour 18. The cast truncates toward zero, so a negative b yields a
-    /// negative hour. c receives the azimuth and d the elevation, in degrees.
+    /// The integer part of dayTime is the day number and the fraction is the time of day in hours:
+    /// dayTime = 172.75 gives day 172 at hour 18. The cast truncates toward zero, so a negative
+    /// dayTime yields a negative hour. azimuth and elevation are in degrees.
     /// </summary>
-    public static void ComputeSolarAngles(float a, float b, out float c, out float d)
+    public static void ComputeSolarAngles(float latitude, float dayTime, out float azimuth, out float elevation)
     {
-      LightingSolver.ComputeSolarAnglesCore(a, (int) b, (b - (float) (int) b) * 24f, out c, out d);
+      LightingSolver.ComputeSolarAnglesCore(latitude, (int) dayTime, (dayTime - (float) (int) dayTime) * 24f, out azimuth, out elevation);
     }
 
     /// <summary>
-    /// a acts as the latitude in degrees, b the day number and c the hour. Declination is 23.4° ·
+    /// latitude is in degrees, day is the day number and hour the hour. Declination is 23.4° ·
     /// sin(360/365 · (284 + day)) and the hour angle is 15° per hour from noon. Example: latitude
     /// 0, day 81 gives 284 + 81 = 365, so declination 0; at hour 12 the hour angle is 0, the
     /// elevation is asin(1) = 90°, and the azimuth is the fixed 180.
     /// </summary>
-    public static void ComputeSolarAnglesCore(float a, int b, float c, out float d, out float e)
+    public static void ComputeSolarAnglesCore(float latitude, int day, float hour, out float azimuth, out float elevation)
     {
-      float num1 = 3.14159274f / 180f;
-      float num2 = a * num1;
-      float num3 = 23.4f * MathF.Sin((float) (360.0 / 365.0 * ((double) (284 + b) * (double) num1))) * num1;
-      float num4 = 15f * (c - 12f);
-      float num5 = num4 * num1;
-      float num6 = MathF.Asin(MathF.Sin(num3) * MathF.Sin(num2) + MathF.Cos(num3) * MathF.Cos(num2) * MathF.Cos(num5));
-      e = num6 / num1;
-      if ((double) num4 == 0.0)
+      float degToRad = 3.14159274f / 180f;
+      float latitudeRad = latitude * degToRad;
+      float declination = 23.4f * MathF.Sin((float) (360.0 / 365.0 * ((double) (284 + day) * (double) degToRad))) * degToRad;
+      float hourAngle = 15f * (hour - 12f);
+      float hourAngleRad = hourAngle * degToRad;
+      float elevationRad = MathF.Asin(MathF.Sin(declination) * MathF.Sin(latitudeRad) + MathF.Cos(declination) * MathF.Cos(latitudeRad) * MathF.Cos(hourAngleRad));
+      elevation = elevationRad / degToRad;
+      if ((double) hourAngle == 0.0)
       {
-        d = 180f;
+        azimuth = 180f;
       }
       else
       {
         // acos only returns 0 to 180°, so for afternoon hours (positive hour angle) the result is
         // replaced by NumericConstants.hqi(45) minus it, which keeps morning and afternoon
         // positions apart.
-        float num7 = MathF.Acos((MathF.Sin(num3) * MathF.Cos(num2) - MathF.Cos(num3) * MathF.Sin(num2) * MathF.Cos(num5)) / MathF.Cos(num6));
-        d = num7 / num1;
-        if ((double) num4 > 0.0)
-          d = NumericConstants.hqi(45) - d;
+        float azimuthRad = MathF.Acos((MathF.Sin(declination) * MathF.Cos(latitudeRad) - MathF.Cos(declination) * MathF.Sin(latitudeRad) * MathF.Cos(hourAngleRad)) / MathF.Cos(elevationRad));
+        azimuth = azimuthRad / degToRad;
+        if ((double) hourAngle > 0.0)
+          azimuth = NumericConstants.hqi(45) - azimuth;
       }
     }
 
     /// <summary>
-    /// This equals (sin a · cos b, −cos a · cos b, sin b), which already has unit length, so
-    /// normalising keeps it. Example: azimuth 90 and elevation 0 give (1, 0, 0);
+    /// This equals (sin azimuth · cos elevation, −cos azimuth · cos elevation, sin elevation), which
+    /// already has unit length, so normalising keeps it. Example: azimuth 90 and elevation 0 give (1, 0, 0);
     /// azimuth 0 gives (0, −1, 0).
     /// </summary>
-    private Vector3 ComputeSunDirection(float a, float b)
+    private Vector3 ComputeSunDirection(float azimuth, float elevation)
     {
-      return Vector3.Normalize(new Vector3(MathF.Sin(0.017453292f * a) * MathF.Cos(0.017453292f * b), -MathF.Cos(0.017453292f * a) * MathF.Cos(0.017453292f * b), MathF.Sin(0.017453292f * b)));
+      return Vector3.Normalize(new Vector3(MathF.Sin(0.017453292f * azimuth) * MathF.Cos(0.017453292f * elevation), -MathF.Cos(0.017453292f * azimuth) * MathF.Cos(0.017453292f * elevation), MathF.Sin(0.017453292f * elevation)));
     }
 
     /// <summary>
@@ -436,35 +436,35 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
     /// result's luma, raised to NumericConstants.hqi(15). The 0.01 floor keeps near-black colours
     /// from dividing by almost zero; the weights are the Rec. 601 luma coefficients.
     /// </summary>
-    private static Vector3 ToLinearPreservingLuminance(Vector3 a)
+    private static Vector3 ToLinearPreservingLuminance(Vector3 color)
     {
       Vector3 luminanceWeights = new Vector3(0.299f, 0.587f, 0.114f);
-      Vector3 vector3_1 = ColorHelper.SRGBToLinear(a);
-      float num1 = Vector3.Dot(a, luminanceWeights);
-      float num2 = Vector3.Dot(vector3_1, luminanceWeights);
-      float b = num1 / MathF.Max(num2, 0.01f);
-      return vector3_1 * MathF.Pow(b, NumericConstants.hqi(15));
+      Vector3 linear = ColorHelper.SRGBToLinear(color);
+      float luma = Vector3.Dot(color, luminanceWeights);
+      float linearLuma = Vector3.Dot(linear, luminanceWeights);
+      float ratio = luma / MathF.Max(linearLuma, 0.01f);
+      return linear * MathF.Pow(ratio, NumericConstants.hqi(15));
     }
 
-    public void UpdateSunState(float a, float b)
+    public void UpdateSunState(float azimuth, float elevation)
     {
       using (this.syncLock.EnterScope())
       {
-        this.sunAzimuth = a;
+        this.sunAzimuth = azimuth;
         // An elevation of exactly zero is replaced by 0.174444452 degrees; every other value,
         // negative ones included, is kept.
-        if ((double) b == 0.0)
-          b = 0.174444452f;
-        this.sunElevation = b;
+        if ((double) elevation == 0.0)
+          elevation = 0.174444452f;
+        this.sunElevation = elevation;
         this.SunDirection = this.ComputeSunDirection(this.sunAzimuth, this.sunElevation);
         // Scattering per channel is 2 · AtmosphereDensity divided by (coefficient / 75) to the
         // fourth power, formed by squaring twice. A coefficient of 75 gives 2 · density; one of
         // 150 gives a sixteenth of that.
-        Vector3 vector3_1 = new Vector3(this.AtmosphereDensity);
-        Vector3 vector3_2 = this.ScatterCoefficients * 0.0133333337f;
-        vector3_2 *= vector3_2;
-        vector3_2 *= vector3_2;
-        this.scattering = 2f * vector3_1 / vector3_2;
+        Vector3 density = new Vector3(this.AtmosphereDensity);
+        Vector3 scaledCoefficients = this.ScatterCoefficients * 0.0133333337f;
+        scaledCoefficients *= scaledCoefficients;
+        scaledCoefficients *= scaledCoefficients;
+        this.scattering = 2f * density / scaledCoefficients;
         float sinElevation = MathF.Sin(0.017453292f * this.sunElevation);
         // Raw air mass is 1 / (s + 0.15 · e^(−1.25 s)) with s = sin(elevation), about 0.96 at the
         // zenith and 6.67 at the horizon. The tanh softly caps it at 0.015, so from 0 to 90° it
@@ -478,39 +478,39 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
         float opticalDepth = 2f + 0.025f / ((0.07f + sinElevation) * NumericConstants.hqi(2) + 0.08f * MathF.Exp(-1.25f * (0.07f + sinElevation) * NumericConstants.hqi(2)));
         // Extinction dims only X and Y, while Z stays 1. This factor, over opticalDepth plus
         // airMass, later dims the sky; the next one, over airMass alone, dims the sun.
-        Vector3 vector3_5 = new Vector3(MathF.Exp(-this.Extinction * 2f * (opticalDepth + airMass)), MathF.Exp(-this.Extinction * NumericConstants.hqi(160) * (opticalDepth + airMass)), 1f);
-        Vector3 vector3_6 = new Vector3(MathF.Exp(-this.Extinction * 2f * airMass), MathF.Exp(-this.Extinction * NumericConstants.hqi(160) * airMass), 1f);
-        this.spectralSunColor *= vector3_6;
-        float num1 = this.AtmosphereDensity / 65535f;
+        Vector3 skyExtinction = new Vector3(MathF.Exp(-this.Extinction * 2f * (opticalDepth + airMass)), MathF.Exp(-this.Extinction * NumericConstants.hqi(160) * (opticalDepth + airMass)), 1f);
+        Vector3 sunExtinction = new Vector3(MathF.Exp(-this.Extinction * 2f * airMass), MathF.Exp(-this.Extinction * NumericConstants.hqi(160) * airMass), 1f);
+        this.spectralSunColor *= sunExtinction;
+        float densityFraction = this.AtmosphereDensity / 65535f;
         // Compresses the depth as density rises: at density 65535 the divisor is 1 + opticalDepth.
-        opticalDepth = NumericConstants.hqi(160) * opticalDepth / (1f + opticalDepth * num1);
-        Vector3 vector3_7 = new Vector3(MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.X + 0.8f * this.HorizonOffset)), MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.Y + 0.8f * this.HorizonOffset)), MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.Z + 0.8f * this.HorizonOffset)));
-        Vector3 vector3_8 = Vector3.One - vector3_7;
+        opticalDepth = NumericConstants.hqi(160) * opticalDepth / (1f + opticalDepth * densityFraction);
+        Vector3 skyTransmittance = new Vector3(MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.X + 0.8f * this.HorizonOffset)), MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.Y + 0.8f * this.HorizonOffset)), MathF.Exp(NumericConstants.hqi(162) * opticalDepth * (this.scattering.Z + 0.8f * this.HorizonOffset)));
+        Vector3 skyScatter = Vector3.One - skyTransmittance;
         // A second term, proportional to the same complement and to the scattering, is damped by
         // e^(−0.1 · depth) and added at a quarter weight. The sum is then attenuated per channel
         // by e^(−0.5 · depth · scattering) and the extinction factor.
-        Vector3 vector3_10 = vector3_8 * (this.scattering + new Vector3(0.8f * this.HorizonOffset)) * new Vector3(0.075f);
-        vector3_10 *= new Vector3(MathF.Exp(-opticalDepth * 0.1f));
-        Vector3 vector3_15 = vector3_8 * NumericConstants.hqi(2) + 0.25f * vector3_10;
-        vector3_15 *= new Vector3(MathF.Exp(-0.5f * opticalDepth * this.scattering.X), MathF.Exp(-0.5f * opticalDepth * this.scattering.Y), MathF.Exp(-0.5f * opticalDepth * this.scattering.Z));
-        vector3_15 *= vector3_5;
+        Vector3 secondTerm = skyScatter * (this.scattering + new Vector3(0.8f * this.HorizonOffset)) * new Vector3(0.075f);
+        secondTerm *= new Vector3(MathF.Exp(-opticalDepth * 0.1f));
+        Vector3 skyColor = skyScatter * NumericConstants.hqi(2) + 0.25f * secondTerm;
+        skyColor *= new Vector3(MathF.Exp(-0.5f * opticalDepth * this.scattering.X), MathF.Exp(-0.5f * opticalDepth * this.scattering.Y), MathF.Exp(-0.5f * opticalDepth * this.scattering.Z));
+        skyColor *= skyExtinction;
         // Rescales the sun colour so X is 1 while keeping channel ratios: (0.8, 0.6, 0.4) becomes
         // (1, 0.75, 0.5). The zero check avoids a division by zero.
         if ((double) this.spectralSunColor.X != 0.0)
           this.spectralSunColor /= this.spectralSunColor.X;
         // Scales the sky colour so its largest channel is 1; an all-zero result is left unchanged.
-        float num2 = MathF.Max(vector3_15.X, MathF.Max(vector3_15.Y, vector3_15.Z));
-        if ((double) num2 != 0.0)
-          vector3_15 /= num2;
+        float maxChannel = MathF.Max(skyColor.X, MathF.Max(skyColor.Y, skyColor.Z));
+        if ((double) maxChannel != 0.0)
+          skyColor /= maxChannel;
         // Brightness is set afterwards from sin(elevation), with the same shape as the air-mass
         // formula, and falls as HorizonOffset rises, so the normalisation above fixes only the
         // hue.
-        vector3_15 *= MathF.Exp(NumericConstants.hqi(165) * (1f / (sinElevation + NumericConstants.hqi(166) * MathF.Exp(NumericConstants.hqi(167) * sinElevation))) + NumericConstants.hqi(27) - 0.8f * this.HorizonOffset * 2f);
-        this.spectralAmbientColor = vector3_15;
+        skyColor *= MathF.Exp(NumericConstants.hqi(165) * (1f / (sinElevation + NumericConstants.hqi(166) * MathF.Exp(NumericConstants.hqi(167) * sinElevation))) + NumericConstants.hqi(27) - 0.8f * this.HorizonOffset * 2f);
+        this.spectralAmbientColor = skyColor;
         if (this.useSpectralSun)
         {
           this.SunColor = this.spectralSunColor;
-          this.AmbientColor = vector3_15;
+          this.AmbientColor = skyColor;
         }
         else
         {
@@ -542,46 +542,47 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
     }
 
     /// <summary>
-    /// a is the height map, b an optional map whose R, G and B channels go to the shader, and c the
-    /// caller's occlusion map by ref. If c matches a's resolution and is not disposed, shading is
-    /// told its occlusion is cached. Otherwise the solver supplies its own map through c and
-    /// occlusion is recomputed. Afterwards c and ambientOcclusionMap are the same object.
+    /// height is the height map, emissive an optional map whose R, G and B channels go to the
+    /// shader, and occlusion the caller's occlusion map by ref. If occlusion matches height's
+    /// resolution and is not disposed, shading is told its occlusion is cached. Otherwise the solver
+    /// supplies its own map through the ref and the occlusion is recomputed. Afterwards occlusion and
+    /// ambientOcclusionMap are the same object.
     /// </summary>
-    public void RenderLighting(Map a, Map b, ref Map c)
+    public void RenderLighting(Map height, Map emissive, ref Map occlusion)
     {
       using (this.syncLock.EnterScope())
       {
-        bool flag;
-        if (c != null)
+        bool isCached;
+        if (occlusion != null)
         {
-          // An empty field adopts c first; if c is then found unusable it is disposed, and
+          // An empty field adopts occlusion first; if it is then found unusable it is disposed, and
           // EnsureAmbientOcclusionMap sees the disposed map and allocates a fresh one.
           if (this.ambientOcclusionMap == null)
-            this.ambientOcclusionMap = c;
-          if (!c.Resolution.Equals(a.Resolution) || c.IsDisposed)
+            this.ambientOcclusionMap = occlusion;
+          if (!occlusion.Resolution.Equals(height.Resolution) || occlusion.IsDisposed)
           {
-            c.Dispose();
+            occlusion.Dispose();
             this.EnsureAmbientOcclusionMap();
-            c = this.ambientOcclusionMap;
-            flag = false;
+            occlusion = this.ambientOcclusionMap;
+            isCached = false;
           }
           else
-            flag = true;
+            isCached = true;
         }
         else
         {
           this.EnsureAmbientOcclusionMap();
-          c = this.ambientOcclusionMap;
-          flag = false;
+          occlusion = this.ambientOcclusionMap;
+          isCached = false;
         }
         // Compared by reference; the map the solver held is disposed when the caller's map
         // replaces it, so that earlier map must not be used afterwards.
-        if ((object) this.ambientOcclusionMap != (object) c)
+        if ((object) this.ambientOcclusionMap != (object) occlusion)
         {
           this.ambientOcclusionMap.Dispose();
-          this.ambientOcclusionMap = c;
+          this.ambientOcclusionMap = occlusion;
         }
-        this.RenderCore(a, b, flag);
+        this.RenderCore(height, emissive, isCached);
       }
     }
 
@@ -589,17 +590,17 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
     /// Passes false for the cached flag, so occlusion is recomputed into whichever map the solver
     /// already holds; no caller map is involved.
     /// </summary>
-    public void RenderCachedLighting(Map a, Map b) => this.RenderCore(a, b, false);
+    public void RenderCachedLighting(Map height, Map emissive) => this.RenderCore(height, emissive, false);
 
     /// <summary>
-    /// c becomes AoCached in the settings. Each missing output is allocated at the solver's
+    /// aoCached becomes AoCached in the settings. Each missing output is allocated at the solver's
     /// Resolution and cleared when the feature that fills it is off.
     /// </summary>
-    private void RenderCore(Map a, Map b, bool c)
+    private void RenderCore(Map height, Map emissive, bool aoCached)
     {
       using (this.syncLock.EnterScope())
       {
-        this.heightMap = a;
+        this.heightMap = height;
         if (this.ColorMap == null)
         {
           this.ColorMap = new Map(this.Resolution, 3);
@@ -627,7 +628,7 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
           SunColor = this.SunColor,
           AmbientColor = this.AmbientColor,
           DefaultColor = this.DefaultColor,
-          AoCached = c,
+          AoCached = aoCached,
           UseDirectLighting = this.UseDirectLighting,
           UseAmbientLighting = this.UseAmbientLighting,
           UseShadows = this.UseShadows,
@@ -658,21 +659,21 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
         // ISPC.
         if (activeDevice.DeviceType == Sycl.DeviceType.Cpu || this.AOModel == LightingAmbientOcclusionModel.RaytracedHybrid && (this.HybridAoOctaves >= NumericConstants.gnd(3) && this.heightMap.Resolution.X <= 720 || this.HybridAoOctaves >= 3 && this.heightMap.Resolution.X <= 200) && !this.UseGI)
         {
-          LightingSolver.ShadeIspc(p0, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, b?.R.Data, b?.G.Data, b?.B.Data, InteropBridge.defaultInteropBridge);
+          LightingSolver.ShadeIspc(p0, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, emissive?.R.Data, emissive?.G.Data, emissive?.B.Data, InteropBridge.defaultInteropBridge);
         }
         else
         {
           List<string> deviceIdsByTypes = Sycl.GetDeviceIdsByTypes(new Sycl.DeviceType[] { Sycl.DeviceType.GpuDiscrete });
           // ShadeX takes the GPU device list and the same arrays as ShadeIspc, with the settings
           // record after the arrays.
-          NativeResult result = Sycl.Functions.ShadeX.Invoke(deviceIdsByTypes, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, b?.R.Data, b?.G.Data, b?.B.Data, p0, InteropBridge.defaultInteropBridge);
+          NativeResult result = Sycl.Functions.ShadeX.Invoke(deviceIdsByTypes, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, emissive?.R.Data, emissive?.G.Data, emissive?.B.Data, p0, InteropBridge.defaultInteropBridge);
           // These three results mean ShadeX already fell back to the CPU; the outputs are then
           // rendered again by ShadeIspc over the same arrays. Any other result leaves the outputs
           // as ShadeX wrote them.
           if (result == NativeResult.ALL_GPUS_FAILED_CPU_FALLBACK_USED || result == NativeResult.CPU_FALLBACK_SUCCESS || result == NativeResult.WARNING_VALIDATION_CPU_FALLBACK_USED)
           {
             Log.Information($"Warning: All GPU devices failed for lighting compute ({BuildOrchestrator.CurrentContext.Resolution}). Falling back to CPU. GPU: {Sycl.FallbackDeviceInfo.DeviceName} ({Sycl.FallbackDeviceInfo.BackendName})");
-            LightingSolver.ShadeIspc(p0, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, b?.R.Data, b?.G.Data, b?.B.Data, InteropBridge.defaultInteropBridge);
+            LightingSolver.ShadeIspc(p0, this.heightMap.Data, this.DirectLightMap.Data, this.ShadowMap.Data, this.ambientOcclusionMap.Data, this.ColorMap.R.Data, this.ColorMap.G.Data, this.ColorMap.B.Data, emissive?.R.Data, emissive?.G.Data, emissive?.B.Data, InteropBridge.defaultInteropBridge);
           }
         }
       }
@@ -713,9 +714,9 @@ namespace DalsaTec.Gaea.Engine.Renderers.Lighting
         this.ambientTotal = (Fixed) 0;
       }
 
-      public void AddToDirect(Fixed a) => this.directTotal.AtomicAdd(a);
+      public void AddToDirect(Fixed value) => this.directTotal.AtomicAdd(value);
 
-      public void AddToAmbient(Fixed a) => this.ambientTotal.AtomicAdd(a);
+      public void AddToAmbient(Fixed value) => this.ambientTotal.AtomicAdd(value);
 
       public void ClearAmbient()
       {
