@@ -19,43 +19,43 @@ internal static class NodeScheduler
     /// </summary>
     internal static List<NodeTiming> ScheduleNodes(IEnumerable<Node> roots, DalsaTec.Gaea.Engine.Resolution resolution)
     {
-        List<Node> list = SortTopologically(roots);
-        Node[] nodes = list.ToArray();
-        Dictionary<Node, NodeState> dictionary = new Dictionary<Node, NodeState>(nodes.Length);
-        HashSet<Node> hashSet = new HashSet<Node>(nodes.Length);
-        List<NodeTiming> list2 = new List<NodeTiming>(list.Count);
+        List<Node> sorted = SortTopologically(roots);
+        Node[] nodes = sorted.ToArray();
+        Dictionary<Node, NodeState> states = new Dictionary<Node, NodeState>(nodes.Length);
+        HashSet<Node> live = new HashSet<Node>(nodes.Length);
+        List<NodeTiming> timings = new List<NodeTiming>(sorted.Count);
         Node[] array = nodes;
         foreach (Node value in array)
         {
-            dictionary[value] = NodeState.NotStarted;
+            states[value] = NodeState.NotStarted;
         }
         bool hasAccumulation = nodes.Any((Node x) => x.Metadata.UsesAccumulation);
         long requested = 1L;
-        long num;
-        foreach (Node item in list)
+        long total;
+        foreach (Node item in sorted)
         {
-            long num2 = NodeExtensions.EstimateRenderCost(item, resolution, false);
-            hashSet.Add(item);
-            requested += num2;
+            long cost = NodeExtensions.EstimateRenderCost(item, resolution, false);
+            live.Add(item);
+            requested += cost;
             long selfExport = requested;
-            dictionary[item] = NodeState.FinalReady;
+            states[item] = NodeState.FinalReady;
             long peak = 1L;
             // Iterates a copy because the loop removes from the set.
-            IEnumerable<Node> ready = hashSet.ToArray();
+            IEnumerable<Node> ready = live.ToArray();
             foreach (Node node in ready)
             {
-                if (CanRelease(node, nodes, dictionary, hasAccumulation))
+                if (CanRelease(node, nodes, states, hasAccumulation))
                 {
-                    long num3 = NodeExtensions.EstimateRenderCost(node, resolution, false);
-                    requested -= num3;
-                    peak += num3;
-                    hashSet.Remove(node);
+                    long releasedCost = NodeExtensions.EstimateRenderCost(node, resolution, false);
+                    requested -= releasedCost;
+                    peak += releasedCost;
+                    live.Remove(node);
                 }
             }
-            num = requested;
-            list2.Add(new NodeTiming(item, num2, peak, num, selfExport));
+            total = requested;
+            timings.Add(new NodeTiming(item, cost, peak, total, selfExport));
         }
-        return list2;
+        return timings;
     }
 
     /// <summary>
@@ -63,12 +63,12 @@ internal static class NodeScheduler
     /// </summary>
     internal static long GetPeakFinish(IEnumerable<NodeTiming> sequence)
     {
-        long num = 1L;
-        foreach (var item2 in sequence)
+        long peak = 1L;
+        foreach (var timing in sequence)
         {
-            num = Math.Max(num, item2.Finish);
+            peak = Math.Max(peak, timing.Finish);
         }
-        return num;
+        return peak;
     }
 
     /// <summary>

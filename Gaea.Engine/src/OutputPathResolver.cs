@@ -102,14 +102,14 @@ internal sealed class OutputPathResolver
             [StringTable.Lookup(15742)] = context.StartTime.ToString(StringTable.Lookup(15724)),
             [StringTable.Lookup(16025)] = context.TargetResolution.X.ToString(StringTable.Lookup(16039))
         };
-        string text = path;
+        string result = path;
         foreach (var item in dictionary)
         {
             string key = item.Key;
             string value = item.Value;
-            text = text.Replace(key, value, StringComparison.OrdinalIgnoreCase);
+            result = result.Replace(key, value, StringComparison.OrdinalIgnoreCase);
         }
-        return text;
+        return result;
     }
 
     /// <summary>
@@ -120,38 +120,38 @@ internal sealed class OutputPathResolver
     /// </summary>
     static string ResolveNumberToken(string path)
     {
-        int num = path.IndexOf(StringTable.Lookup(15982), StringComparison.OrdinalIgnoreCase);
-        if (num < 0)
+        int tokenIndex = path.IndexOf(StringTable.Lookup(15982), StringComparison.OrdinalIgnoreCase);
+        if (tokenIndex < 0)
         {
             return path;
         }
-        if (path.IndexOf(StringTable.Lookup(15982), num + StringTable.Lookup(15982).Length, StringComparison.OrdinalIgnoreCase) >= 0)
+        if (path.IndexOf(StringTable.Lookup(15982), tokenIndex + StringTable.Lookup(15982).Length, StringComparison.OrdinalIgnoreCase) >= 0)
         {
             throw new InvalidOperationException($"Path {path} contains multiple {StringTable.Lookup(15982)} tokens.");
         }
-        int num2 = path.LastIndexOfAny(new char[] { '|', ';' }, num);
-        int num3 = path.IndexOfAny(new char[] { '|', ';' }, num + StringTable.Lookup(15982).Length);
-        string text = ((num2 < 0) ? string.Empty : path[..num2]);
-        string text2;
-        string value;
-        if (num3 < 0)
+        int separatorBefore = path.LastIndexOfAny(new char[] { '|', ';' }, tokenIndex);
+        int separatorAfter = path.IndexOfAny(new char[] { '|', ';' }, tokenIndex + StringTable.Lookup(15982).Length);
+        string prefix = ((separatorBefore < 0) ? string.Empty : path[..separatorBefore]);
+        string segment;
+        string tail;
+        if (separatorAfter < 0)
         {
-            text2 = path[(num2 + 1)..];
-            value = string.Empty;
+            segment = path[(separatorBefore + 1)..];
+            tail = string.Empty;
         }
         else
         {
-            text2 = path[(num2 + 1)..num3];
-            value = path[num3..];
+            segment = path[(separatorBefore + 1)..separatorAfter];
+            tail = path[separatorAfter..];
         }
         // Stops after 2620 tries, 0 through 2619, then throws an IOException.
         for (int i = 0; i <= 2619; i++)
         {
-            string path2 = text2.Replace(StringTable.Lookup(15982), i.ToString(StringTable.Lookup(228)), StringComparison.OrdinalIgnoreCase);
-            string path3 = (string.IsNullOrEmpty(text) ? path2 : Path.Combine(text, path2));
-            if (!Directory.Exists(path3))
+            string numbered = segment.Replace(StringTable.Lookup(15982), i.ToString(StringTable.Lookup(228)), StringComparison.OrdinalIgnoreCase);
+            string candidate = (string.IsNullOrEmpty(prefix) ? numbered : Path.Combine(prefix, numbered));
+            if (!Directory.Exists(candidate))
             {
-                return path3 + value;
+                return candidate + tail;
             }
         }
         throw new IOException(StringTable.Lookup(452) + path + StringTable.Lookup(267));
@@ -168,16 +168,16 @@ internal sealed class OutputPathResolver
         {
             return path;
         }
-        string text = path.Replace(StringTable.Lookup(357), string.Empty, StringComparison.OrdinalIgnoreCase).Replace(StringTable.Lookup(607), string.Empty, StringComparison.OrdinalIgnoreCase).Replace(StringTable.Lookup(365), string.Empty, StringComparison.OrdinalIgnoreCase)
+        string folder = path.Replace(StringTable.Lookup(357), string.Empty, StringComparison.OrdinalIgnoreCase).Replace(StringTable.Lookup(607), string.Empty, StringComparison.OrdinalIgnoreCase).Replace(StringTable.Lookup(365), string.Empty, StringComparison.OrdinalIgnoreCase)
             .TrimEnd(new char[] { '|', ';' });
-        string text2 = StringTable.Lookup(45563);
-        string text3 = Path.Combine(text, text2);
-        while (Directory.Exists(text3))
+        string name = StringTable.Lookup(45563);
+        string candidate = Path.Combine(folder, name);
+        while (Directory.Exists(candidate))
         {
-            text2 = FileUtils.ResolveFilePath(text2, false);
-            text3 = Path.Combine(text, text2);
+            name = FileUtils.ResolveFilePath(name, false);
+            candidate = Path.Combine(folder, name);
         }
-        return text3;
+        return candidate;
     }
 
     /// <summary>
