@@ -22,11 +22,8 @@ internal static class Adjustments
     }
     internal static Map Blur(this Map map, float size)
     {
-        Map map2 = map;
-        float num = 22f;
-        float num2 = size / num;
-        float scale = map2.Resolution.X * num2;
-        return DalsaTec.Gaea.Engine.Processing.Native.FastBlur.Process4(map2, scale);
+        float scale = map.Resolution.X * (size / 22f);
+        return DalsaTec.Gaea.Engine.Processing.Native.FastBlur.Process4(map, scale);
     }
     internal static Map BlurRadius(Map map, float size)
     {
@@ -186,21 +183,21 @@ internal static class Adjustments
             _vectorMin[y] = y2;
         });
         // Rows are folded serially, then the lanes are reduced to one scalar each.
-        Vector<float> vector2 = new Vector<float>(float.MinValue);
-        Vector<float> vector3 = new Vector<float>(float.MaxValue);
+        Vector<float> maxVector = new Vector<float>(float.MinValue);
+        Vector<float> minVector = new Vector<float>(float.MaxValue);
         for (int i = 0; i < resolution; i += 1)
         {
-            vector2 = Vector.Max(vector2, _vectorMax[i]);
-            vector3 = Vector.Min(vector3, _vectorMin[i]);
+            maxVector = Vector.Max(maxVector, _vectorMax[i]);
+            minVector = Vector.Min(minVector, _vectorMin[i]);
         }
-        float[] array = new float[vectorSize];
-        float[] array2 = new float[vectorSize];
-        vector2.CopyTo(array);
-        vector3.CopyTo(array2);
+        float[] maxLanes = new float[vectorSize];
+        float[] minLanes = new float[vectorSize];
+        maxVector.CopyTo(maxLanes);
+        minVector.CopyTo(minLanes);
         for (int j = 0; j < vectorSize; j += 1)
         {
-            max = System.Math.Max(max, array[j]);
-            min = System.Math.Min(min, array2[j]);
+            max = System.Math.Max(max, maxLanes[j]);
+            min = System.Math.Min(min, minLanes[j]);
         }
         ArrayPool<Vector<float>>.Shared.Return(_vectorMax);
         ArrayPool<Vector<float>>.Shared.Return(_vectorMin);
@@ -232,11 +229,11 @@ internal static class Adjustments
 
         System.Threading.Tasks.Parallel.For(0, resolution, Build.ParallelSettings.CreateParallelOptions(-1), delegate(int y)
         {
-            int num = y * resolution;
+            int rowStart = y * resolution;
             for (int j = 0; j < resolution; j += vectorSize)
             {
-                Vector<float> vector = new Vector<float>(data, num + j) * multiplier + multiVector;
-                vector.CopyTo(data, num + j);
+                Vector<float> vector = new Vector<float>(data, rowStart + j) * multiplier + multiVector;
+                vector.CopyTo(data, rowStart + j);
             }
         });
     }
@@ -276,22 +273,22 @@ internal static class Adjustments
     {
         // Subtracting |bottom| instead of bottom matches a shift to zero only when bottom is not
         // positive; with bottom -2 and top 2, a value of 0 becomes 0.5.
-        float num = top - bottom;
-        float num2 = System.Math.Abs(bottom);
+        float range = top - bottom;
+        float shift = System.Math.Abs(bottom);
         for (int i = 0; i < floats.Length; i += 1)
         {
-            floats[i] += num2;
-            floats[i] /= num;
+            floats[i] += shift;
+            floats[i] /= range;
         }
         return floats;
     }
     internal static float[] CompressScale(float[] floats, float min, float max)
     {
         // Inverse of normalization: 0 maps to min and 1 to max, in place.
-        float num = max - min;
+        float range = max - min;
         for (int i = 0; i < floats.Length; i += 1)
         {
-            floats[i] = floats[i] * num + min;
+            floats[i] = floats[i] * range + min;
         }
         return floats;
     }
@@ -396,54 +393,54 @@ internal static class Adjustments
         return data;
     }
     /// <summary>
-    /// For the non-open case values and threshold are negated so the same below-threshold curve
+    /// When open is set, values and threshold are negated so the same below-threshold curve
     /// softens values above t. Below t, a parabola eases toward t - s over a span of 4s; past the
     /// point set by u it continues as a straight line. A zero s divides by zero.
     /// </summary>
     internal static float SoftClipValue(float in_x, bool open, float t, float s, float u)
     {
-        float num = 1f - u;
-        int num2;
+        float knee = 1f - u;
+        int notOpen;
         if (open)
         {
-            num2 = 0;
+            notOpen = 0;
         }
         else
         {
-            num2 = 1;
+            notOpen = 1;
         }
-        if (num2 == 0)
+        if (notOpen == 0)
         {
             in_x = 0f - in_x;
             t = 0f - t;
             if (in_x < t)
             {
-                float num3 = (t - in_x) / (s * 4f);
-                if (num3 > 1f - num)
+                float distance = (t - in_x) / (s * 4f);
+                if (distance > 1f - knee)
                 {
-                    in_x = t - s * (1f - (num * num) + 4f * num * (num3 - 1f + num));
+                    in_x = t - s * (1f - (knee * knee) + 4f * knee * (distance - 1f + knee));
                 }
                 else
                 {
-                    num3 = 1f - num3;
-                    num3 *= num3;
-                    in_x = t + s * (num3 - 1f);
+                    distance = 1f - distance;
+                    distance *= distance;
+                    in_x = t + s * (distance - 1f);
                 }
             }
             in_x = 0f - in_x;
         }
         else if (in_x < t)
         {
-            float num4 = (t - in_x) / (s * 4f);
-            if (num4 > 1f - num)
+            float distance = (t - in_x) / (s * 4f);
+            if (distance > 1f - knee)
             {
-                in_x = t - s * (1f - (num * num) + 4f * num * (num4 - 1f + num));
+                in_x = t - s * (1f - (knee * knee) + 4f * knee * (distance - 1f + knee));
             }
             else
             {
-                num4 = 1f - num4;
-                num4 *= num4;
-                in_x = t + s * (num4 - 1f);
+                distance = 1f - distance;
+                distance *= distance;
+                in_x = t + s * (distance - 1f);
             }
         }
         return in_x;
