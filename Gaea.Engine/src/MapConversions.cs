@@ -210,22 +210,22 @@ internal static class MapConversions
             return map.Copy();
         }
         Resolution resolution = map.Resolution;
-        float[][] array = new float[1][];
+        float[][] leftChannels = new float[1][];
         // The wrappers share the source channel arrays, so the results are computed into new maps
         // and left untouched for the source.
-        float[] channels = map[0].Data;
-        array[0] = channels;
-        using Map left = new Map(resolution, array);
+        float[] red = map[0].Data;
+        leftChannels[0] = red;
+        using Map left = new Map(resolution, leftChannels);
         Resolution resolution2 = map.Resolution;
-        float[][] array2 = new float[1][];
-        float[] channels2 = map[1].Data;
-        array2[0] = channels2;
-        using Map middle = new Map(resolution2, array2);
+        float[][] middleChannels = new float[1][];
+        float[] green = map[1].Data;
+        middleChannels[0] = green;
+        using Map middle = new Map(resolution2, middleChannels);
         Resolution resolution3 = map.Resolution;
-        float[][] array3 = new float[1][];
-        float[] channels3 = map[2].Data;
-        array3[0] = channels3;
-        using Map right = new Map(resolution3, array3);
+        float[][] rightChannels = new float[1][];
+        float[] blue = map[2].Data;
+        rightChannels[0] = blue;
+        using Map right = new Map(resolution3, rightChannels);
         Vector<float> divisor = GeneralExtensions.ToVector(3f);
         Map result = grayscaleConversionMode switch
         {
@@ -342,24 +342,24 @@ internal static class MapConversions
         Map.Channel Ra = right[Math.Min(channel, right.NumberOfChannels - 1)];
         Parallel.For(0, y, delegate(int i)
         {
-            Vector<int> right2 = new Vector<int>(0);
-            Span<float> span = new Span<float>(La.Data, i * x, x);
-            Span<float> span2 = new Span<float>(Ra.Data, i * x, x);
-            int num = 0;
-            while (num < x)
+            Vector<int> matches = new Vector<int>(0);
+            Span<float> leftRow = new Span<float>(La.Data, i * x, x);
+            Span<float> rightRow = new Span<float>(Ra.Data, i * x, x);
+            int column = 0;
+            while (column < x)
             {
                 // Slicing a full vector needs the row width to be a multiple of
                 // Vector<float>.Count; otherwise the last slice throws.
-                Span<float> span3 = span.Slice(num, vectorCount);
-                Span<float> span4 = span2.Slice(num, vectorCount);
-                Vector<float> vector = new Vector<float>(span3);
-                Vector<float> right3 = new Vector<float>(span4);
-                right2 += Vector.Equals(vector, right3);
-                num += vectorCount;
+                Span<float> leftSlice = leftRow.Slice(column, vectorCount);
+                Span<float> rightSlice = rightRow.Slice(column, vectorCount);
+                Vector<float> leftVector = new Vector<float>(leftSlice);
+                Vector<float> rightVector = new Vector<float>(rightSlice);
+                matches += Vector.Equals(leftVector, rightVector);
+                column += vectorCount;
             }
             // Vector.Equals gives -1 per matching lane, so the sum is negated to make the count
             // positive.
-            poolArray[i] = -right2;
+            poolArray[i] = -matches;
         });
         Vector<int> Zero = new Vector<int>(0);
         // Per-row sums are added on one thread after the parallel pass, so no locking is needed.
@@ -462,7 +462,7 @@ internal static class MapConversions
     /// </summary>
     internal static Vector3[] ToPointCloud(this Map map, bool elevationAsHeight = false, bool ignoreEdges = true)
     {
-        List<Vector3> list = new List<Vector3>(map.Resolution.Area);
+        List<Vector3> points = new List<Vector3>(map.Resolution.Area);
         if (elevationAsHeight)
         {
             float size = map.Resolution.X;
@@ -470,12 +470,12 @@ internal static class MapConversions
             {
                 for (int j = 0; j < map.Resolution.X; j++)
                 {
-                    float num = map[j, i];
-                    if (!ignoreEdges || num != 0f)
+                    float value = map[j, i];
+                    if (!ignoreEdges || value != 0f)
                     {
                         // X and Y are divided by the width, so a 512-wide map gives coordinates in
                         // [0, 1), and Z is the raw value.
-                        list.Add(new Vector3(j / size, i / size, num));
+                        points.Add(new Vector3(j / size, i / size, value));
                     }
                 }
             }
@@ -486,15 +486,15 @@ internal static class MapConversions
             {
                 for (int l = 0; l < map.Resolution.X; l++)
                 {
-                    float num2 = map[l, k];
-                    if (!ignoreEdges || num2 != 0f)
+                    float value = map[l, k];
+                    if (!ignoreEdges || value != 0f)
                     {
                         // Without normalising, X and Y are pixel indices.
-                        list.Add(new Vector3(l, k, num2));
+                        points.Add(new Vector3(l, k, value));
                     }
                 }
             }
         }
-        return list.ToArray();
+        return points.ToArray();
     }
 }
