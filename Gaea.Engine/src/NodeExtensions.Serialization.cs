@@ -38,8 +38,8 @@ internal static partial class NodeExtensions
     internal static Node RestoreParameterDefaults(this Node node)
     {
         PropertyInfo[] properties;
-        int num = (properties = node.GetType().GetProperties()).Length;
-        for (var index = 0; index < num; index++)
+        int propertyCount = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < propertyCount; index++)
         {
             PropertyInfo val = properties[index];
             if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute)
@@ -103,8 +103,8 @@ internal static partial class NodeExtensions
         }
         node.UpdateUI();
         PropertyInfo[] properties;
-        int num = (properties = node.GetType().GetProperties()).Length;
-        for (var index = 0; index < num; index++)
+        int propertyCount = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < propertyCount; index++)
         {
             PropertyInfo val = properties[index];
             // The VisibilityTable indexer throws if a parameter name is missing from the table,
@@ -127,10 +127,10 @@ internal static partial class NodeExtensions
     private static IEnumerable<(string Name, object Value)> GetParameterValues(Node Node, bool IgnoreDefaults)
     {
         PropertyInfo[] ParameterInfo = NodeGraphHub.GetAttributedProperties(Node);
-        PropertyInfo[] array = ParameterInfo;
-        for (var index = 0; index < array.Length; index++)
+        PropertyInfo[] parameters = ParameterInfo;
+        for (var index = 0; index < parameters.Length; index++)
         {
-            PropertyInfo parameterInfo = array[index];
+            PropertyInfo parameterInfo = parameters[index];
             if (AttributeHelper.GetAttribute(parameterInfo, typeof(ParameterAttribute)) is ParameterAttribute)
             {
                 object value = parameterInfo.GetValue(Node);
@@ -150,18 +150,18 @@ internal static partial class NodeExtensions
     /// </summary>
     internal static string DescribeNode(Node Node, bool IgnoreDefaults)
     {
-        string text = string.Join("\r\n", GetParameterValues(Node, IgnoreDefaults).Select(x => $"{x.Name}{ResourceStrings.LookupString(29259)}{x.Value}"));
-        return Node.Metadata.Name + "\r\n\r\n" + text + "\r\n";
+        string values = string.Join("\r\n", GetParameterValues(Node, IgnoreDefaults).Select(x => $"{x.Name}{ResourceStrings.LookupString(29259)}{x.Value}"));
+        return Node.Metadata.Name + "\r\n\r\n" + values + "\r\n";
     }
 
     internal static string DescribeChangedParameters(Node Node, bool IgnoreDefaults)
     {
         PropertyInfo[] k = NodeGraphHub.GetAttributedProperties(Node);
         StringBuilder stringBuilder = new StringBuilder();
-        PropertyInfo[] array = k;
-        for (var index = 0; index < array.Length; index++)
+        PropertyInfo[] parameters = k;
+        for (var index = 0; index < parameters.Length; index++)
         {
-            PropertyInfo parameterInfo = array[index];
+            PropertyInfo parameterInfo = parameters[index];
             try
             {
                 object value = parameterInfo.GetValue(Node);
@@ -187,7 +187,7 @@ internal static partial class NodeExtensions
         }
         // Starts at 1 rather than 0, so a node with no counted outputs still reports a cost of 1,
         // the same value returned when export is off.
-        long num = 1L;
+        long cost = 1L;
         long Area = res.Area;
         Port[] outs = node.Outs;
         for (var index = 0; index < outs.Length; index++)
@@ -203,11 +203,11 @@ internal static partial class NodeExtensions
             {
                 // Only heightmap outputs add cost; any other render intent multiplies by zero.
                 // Example: a 1024x1024 heightmap output adds 1048576 * 4 * 2 = 8388608 bytes.
-                int num2 = ((val.RenderIntent == RenderIntent.Heightmap) ? 4 : 0);
-                num += Area * num2 * 2;
+                int bytesPerPixel = ((val.RenderIntent == RenderIntent.Heightmap) ? 4 : 0);
+                cost += Area * bytesPerPixel * 2;
             }
         }
-        return num;
+        return cost;
     }
 
     internal static bool IsBookmarked(this Node node)
@@ -231,8 +231,8 @@ internal static partial class NodeExtensions
     internal static Node FillNullParameterDefaults(this Node node)
     {
         PropertyInfo[] properties;
-        int num = (properties = node.GetType().GetProperties()).Length;
-        for (var index = 0; index < num; index++)
+        int propertyCount = (properties = node.GetType().GetProperties()).Length;
+        for (var index = 0; index < propertyCount; index++)
         {
             PropertyInfo val = properties[index];
             // Only parameters that declare a Default and currently hold null are filled;
@@ -274,13 +274,13 @@ internal static partial class NodeExtensions
         {
             if (dictionary.ContainsKey(port.Name))
             {
-                ConnectionRecord? obj = dictionary[port.Name];
-                if (obj != null)
+                ConnectionRecord? record = dictionary[port.Name];
+                if (record != null)
                 {
                     // The record object is shared, not copied, so repointing To also changes the
                     // record still held by the source port.
-                    obj.To = target.Id;
-                    port.Record = obj;
+                    record.To = target.Id;
+                    port.Record = record;
                 }
             }
         }
@@ -288,11 +288,11 @@ internal static partial class NodeExtensions
         // Ports did not already match "Mask".
         if (node.IsMaskable && node.IsMasked && dictionary.ContainsKey("Mask"))
         {
-            ConnectionRecord? obj2 = dictionary["Mask"];
-            if (obj2 != null)
+            ConnectionRecord? maskRecord = dictionary["Mask"];
+            if (maskRecord != null)
             {
-                obj2.To = target.Id;
-                NodeGraphHub.FindInputPort(target, "Mask").Record = obj2;
+                maskRecord.To = target.Id;
+                NodeGraphHub.FindInputPort(target, "Mask").Record = maskRecord;
             }
         }
     }
@@ -322,12 +322,12 @@ internal static partial class NodeExtensions
 
     internal static List<Modifier> CloneModifiers(this Node node)
     {
-        List<Modifier> list = new List<Modifier>();
+        List<Modifier> clones = new List<Modifier>();
         foreach (Modifier modifier in node.Modifiers)
         {
-            list.Add(CloneObjectThroughJson(modifier) as Modifier);
+            clones.Add(CloneObjectThroughJson(modifier) as Modifier);
         }
-        return list;
+        return clones;
     }
 
     internal static string SerializeNode(this Node node)
@@ -342,12 +342,12 @@ internal static partial class NodeExtensions
 
     internal static Node CreateNodeCopy(this Node node)
     {
-        Node node2 = node.Metadata.Create();
-        NodeGraphHub.CopyNodeParameters(node2, node);
+        Node copy = node.Metadata.Create();
+        NodeGraphHub.CopyNodeParameters(copy, node);
         // Keeping the source Id means the copy would collide with the original if both were placed
         // in the same graph.
-        node2.Id = node.Id;
-        return node2;
+        copy.Id = node.Id;
+        return copy;
     }
 
     internal static float Lerp(this float x, float Min, float Max)
@@ -385,17 +385,17 @@ internal static partial class NodeExtensions
 
     internal static List<Node> GetInputNodes(Node node)
     {
-        List<Node> list = new List<Node>();
+        List<Node> inputs = new List<Node>();
         Port[] ins = node.Ins;
         for (var index = 0; index < ins.Length; index++)
         {
             Node val = NodeGraphHub.GetConnectedNode(ins[index]);
             if (val != null)
             {
-                list.Add(val);
+                inputs.Add(val);
             }
         }
-        return list;
+        return inputs;
     }
 
     internal static List<Node> GetDownstreamNodes(Node node, bool primaryInputOnly = false)
@@ -407,22 +407,22 @@ internal static partial class NodeExtensions
                 where x.In.GetConnectedNode()?.Id == node2.Id
                 select x).ToList();
         }
-        List<Node> list = (from x in NodeQueries.NodeArray
+        List<Node> children = (from x in NodeQueries.NodeArray
             where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node2.Id)
             select x).ToList();
-        List<Node> list2 = new List<Node>();
+        List<Node> ordered = new List<Node>();
         // Results are grouped by the order of output ports. A node linked from several outputs
         // appears once per output.
         foreach (Port item in node2.Outs.OrderBy(x => x.Order))
         {
-            Node[] array = (from x in list
+            Node[] linked = (from x in children
                 where x.Ports.Any((Port y) => (object)y.Connection?.Target == item)
                 select x).ToArray();
-            if (array.Any())
+            if (linked.Any())
             {
-                list2.AddRange(array);
+                ordered.AddRange(linked);
             }
         }
-        return list2;
+        return ordered;
     }
 }

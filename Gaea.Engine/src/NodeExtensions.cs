@@ -51,8 +51,8 @@ internal static partial class NodeExtensions
 		}
 		Port inPort = node.Ins[index];
 		// Whichever map is found is copied, so the caller never changes the map held by a port.
-		Map obj = inPort == null ? null : NodeOps.GetResult(inPort)?.Copy();
-		if (obj == null)
+		Map map = inPort == null ? null : NodeOps.GetResult(inPort)?.Copy();
+		if (map == null)
 		{
 			if (stackfather == null)
 			{
@@ -65,14 +65,14 @@ internal static partial class NodeExtensions
 			{
 				return null;
 			}
-			Map obj2 = NodeOps.GetResult(port);
-			if (obj2 == null)
+			Map headMap = NodeOps.GetResult(port);
+			if (headMap == null)
 			{
 				return null;
 			}
-			obj = obj2.Copy();
+			map = headMap.Copy();
 		}
-		return obj;
+		return map;
 	}
 
 	internal static Node FindConnectedSameTypeNode(this Node node, int index, int nextInPort = 1)
@@ -159,11 +159,11 @@ internal static partial class NodeExtensions
 
 	internal static Node CreateCopy(this Node node)
 	{
-		Node node2 = node.Metadata.Create();
-		NodeGraphHub.CopyNodeParameters(node2, node);
+		Node copy = node.Metadata.Create();
+		NodeGraphHub.CopyNodeParameters(copy, node);
 		// The copy keeps the original's Id, so both nodes carry the same identity.
-		node2.Id = node.Id;
-		return node2;
+		copy.Id = node.Id;
+		return copy;
 	}
 
 	internal static Node FindRightmostNode()
@@ -188,23 +188,23 @@ internal static partial class NodeExtensions
 					where x.In.GetConnectedNode()?.Id == node.Id
 					select x).ToList();
 		}
-		List<Node> list = (from x in GraphNodes.All
+		List<Node> children = (from x in GraphNodes.All
 						   where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node.Id)
 						   select x).ToList();
-		List<Node> list2 = new List<Node>();
+		List<Node> ordered = new List<Node>();
 		// Matches are grouped by output port Order. A child connected from several outputs is
 		// added once for each of those outputs.
 		foreach (Port item in node.Outs.OrderBy((Port x) => x.Order))
 		{
-			Node[] array = (from x in list
+			Node[] linked = (from x in children
 							where x.Ports.Any((Port y) => y.Connection?.Target == item)
 							select x).ToArray();
-			if (array.Any())
+			if (linked.Any())
 			{
-				list2.AddRange(array);
+				ordered.AddRange(linked);
 			}
 		}
-		return list2;
+		return ordered;
 	}
 
 	private static IEnumerable<(string, object)> EnumerateParameters(Node Node, bool skipUnchanged)
