@@ -367,7 +367,7 @@ public static partial class Sycl
         public GetDeviceInfoDelegate GetDeviceInfo;
         public FreeDeviceInfoDelegate FreeDeviceInfo;
         public FreeStringDelegate FreeString;
-        public GetAvailableDeviceMemoryDelegate GetAvailableMemory2;
+        public GetAvailableDeviceMemoryDelegate GetAvailableMemory;
         public GetAvailableDeviceMemoryRelaxedDelegate GetAvailableMemoryRelaxed;
     }
     
@@ -705,7 +705,7 @@ public static partial class Sycl
                 return foundDevice.syclLibrary!.SyclUtilityFunctions.GetAvailableMemoryRelaxed(foundDevice.syclQueue!.DangerousGetHandle());
             }
 
-            return foundDevice.syclLibrary!.SyclUtilityFunctions.GetAvailableMemory2(foundDevice.syclQueue!.DangerousGetHandle());
+            return foundDevice.syclLibrary!.SyclUtilityFunctions.GetAvailableMemory(foundDevice.syclQueue!.DangerousGetHandle());
         }
 
         #region IDisposable

@@ -78,7 +78,7 @@ public static partial class Sycl
                         GetDeviceInfo = GetFunction<GetDeviceInfoDelegate>(libraryHandle, "GetDeviceInfo"),
                         FreeDeviceInfo = GetFunction<FreeDeviceInfoDelegate>(libraryHandle, "FreeDeviceInfo"),
                         FreeString = GetFunction<FreeStringDelegate>(libraryHandle, "FreeString"),
-                        GetAvailableMemory2 = GetFunction<GetAvailableDeviceMemoryDelegate>(libraryHandle, "GetAvailableDeviceMemory"),
+                        GetAvailableMemory = GetFunction<GetAvailableDeviceMemoryDelegate>(libraryHandle, "GetAvailableDeviceMemory"),
                         GetAvailableMemoryRelaxed = GetFunction<GetAvailableDeviceMemoryRelaxedDelegate>(libraryHandle, "GetAvailableDeviceMemoryRelaxed")
                     };
                 }
