@@ -1290,9 +1290,9 @@ public sealed class ViewportControl : GLWpfControl
 			CorePixelFormat.Format32bppArgb);
 		// Drawing onto a 32-bit ARGB bitmap over a transparent background converts any source
 		// pixel format (paletted, 24-bit and so on) into one layout the loop below can read.
-		using (CoreGraphics gb = CoreGraphics.FromImage(alphaWhite) ) { 
-		gb.Clear(CoreColor.Transparent);
-		gb.DrawImage(loaded, 0, 0, loaded.Width, loaded.Height);
+		using (CoreGraphics graphics = CoreGraphics.FromImage(alphaWhite) ) { 
+		graphics.Clear(CoreColor.Transparent);
+		graphics.DrawImage(loaded, 0, 0, loaded.Width, loaded.Height);
 		}
 
 		// The resolution is reported through the out parameter so callers know how to read the

@@ -299,7 +299,7 @@ namespace DalsaTec.Gaea.RenderEngine.Backends
             ViewportType viewportType, int viewportWidth, int viewportHeight)
         {
             float aspect = (viewportWidth > 0 && viewportHeight > 0)
-                ? (float)viewportWidth / (float)viewportHeight
+                ? (float)viewportWidth / viewportHeight
                 : 1f;
 
             if (viewportType == ViewportType.View2DTopDown)

@@ -58,7 +58,7 @@ namespace DalsaTec.Gaea.RenderEngine.Interaction
 		private void Pan(Camera camera, in RenderContext render, Vector2 deltaPx)
 		{
 			// World units per pixel in Y (same as X for square pixels)
-			float cWorldPerPixelY = camera.OrthoHeight / Math.Max(1f, (float)render.Viewport.Height);
+			float cWorldPerPixelY = camera.OrthoHeight / Math.Max(1f, render.Viewport.Height);
 
 			// Move the camera center so that the world follows the cursor.
 			// (+X right, +Y up on screen)
