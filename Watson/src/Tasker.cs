@@ -25,7 +25,7 @@ namespace Watson
         /// run first.
         /// </summary>
         internal static string SettingsFolder;
-        private static string path;
+        private static string stagingFolder;
         private static string DataPath;
         private static string NLOGFILE;
         internal static string CommonData = AppDomain.CurrentDomain.BaseDirectory;
@@ -42,8 +42,8 @@ namespace Watson
             Loaded += Tasker_Loaded;
             // Staging folder that every collector writes into. CreateZip zips it and then deletes
             // it. It must be set before ConfigureLog, because the log file lives inside it.
-            path = Path.Combine(Path.GetTempPath(), @"Gaea");
-            var di = Directory.CreateDirectory(path);
+            stagingFolder = Path.Combine(Path.GetTempPath(), @"Gaea");
+            Directory.CreateDirectory(stagingFolder);
             ConfigureLog();
         }
 
@@ -79,8 +79,8 @@ namespace Watson
 
             // The radio button indexes below follow the order they were added: 0 export, 1
             // benchmark, 2 clean, 3 reset. Reordering the Add calls changes which action runs.
-            TaskDialogButton ResultsTD = td.ShowDialog();
-            if (ResultsTD.ButtonType != ButtonType.Cancel)
+            TaskDialogButton pressedButton = td.ShowDialog();
+            if (pressedButton.ButtonType != ButtonType.Cancel)
             {
                 if (td.RadioButtons[0].Checked)
                 {
@@ -116,18 +116,18 @@ namespace Watson
             DeleteOldFilesAndFolders(Globals.LogFolder, 30, SearchOption.AllDirectories, true);
             DeleteOldFilesAndFolders(Globals.SystemLogFolder, 30, SearchOption.AllDirectories, true);
 
-            TaskDialog td2 = new TaskDialog();
-            td2.WindowTitle = "Gaea";
-            td2.Content = "Old log files removed.";
+            TaskDialog summaryDialog = new TaskDialog();
+            summaryDialog.WindowTitle = "Gaea";
+            summaryDialog.Content = "Old log files removed.";
             // Bytes() formats the summed length with Humanizer, so 1,572,864 bytes shows as "1.5
             // MB".
-            td2.ExpandedInformation = string.Format("Files removed from the log folder: {0}\r\nFiles removed from the system log folder: {1}\r\nSpace freed: {2}", filesOrig.Item1, filesOrigSys.Item1, (filesOrig.Item2 + filesOrigSys.Item2).Bytes());
-            td2.AllowDialogCancellation = true;
-            td2.Width = 280;
-            td2.MainIcon = TaskDialogIcon.Information;
-            td2.Buttons.Add(new TaskDialogButton(ButtonType.Close));
+            summaryDialog.ExpandedInformation = string.Format("Files removed from the log folder: {0}\r\nFiles removed from the system log folder: {1}\r\nSpace freed: {2}", filesOrig.Item1, filesOrigSys.Item1, (filesOrig.Item2 + filesOrigSys.Item2).Bytes());
+            summaryDialog.AllowDialogCancellation = true;
+            summaryDialog.Width = 280;
+            summaryDialog.MainIcon = TaskDialogIcon.Information;
+            summaryDialog.Buttons.Add(new TaskDialogButton(ButtonType.Close));
 
-            TaskDialogButton n1 = td2.ShowDialog(this);
+            summaryDialog.ShowDialog(this);
         }
 
         private void ResetSettings()
@@ -184,15 +184,15 @@ namespace Watson
                     resetFailed = true;
                 }
 
-                TaskDialog n = new TaskDialog();
-                n.WindowTitle = "Gaea";
-                n.Content = resetFailed ? "Gaea settings could not be reset." : "Gaea settings reset.";
-                n.ExpandedInformation = resetFailed ? "The settings could not be fully reset. Make sure Gaea is closed and try again." : "Your settings were restored to their defaults. The log files were exported to your desktop before the reset.";
-                n.AllowDialogCancellation = true;
-                n.Width = 280;
-                n.MainIcon = resetFailed ? TaskDialogIcon.Error : TaskDialogIcon.Information;
-                n.Buttons.Add(new TaskDialogButton(ButtonType.Close));
-                TaskDialogButton resultstwo = n.ShowDialog(this);
+                TaskDialog resultDialog = new TaskDialog();
+                resultDialog.WindowTitle = "Gaea";
+                resultDialog.Content = resetFailed ? "Gaea settings could not be reset." : "Gaea settings reset.";
+                resultDialog.ExpandedInformation = resetFailed ? "The settings could not be fully reset. Make sure Gaea is closed and try again." : "Your settings were restored to their defaults. The log files were exported to your desktop before the reset.";
+                resultDialog.AllowDialogCancellation = true;
+                resultDialog.Width = 280;
+                resultDialog.MainIcon = resetFailed ? TaskDialogIcon.Error : TaskDialogIcon.Information;
+                resultDialog.Buttons.Add(new TaskDialogButton(ButtonType.Close));
+                resultDialog.ShowDialog(this);
             }
         }
 
@@ -236,11 +236,11 @@ namespace Watson
                 td.Buttons.Add(new TaskDialogButton("Run Benchmark"));
                 td.Buttons.Add(new TaskDialogButton(ButtonType.Cancel));
 
-                TaskDialogButton ResultsTD = td.ShowDialog();
+                TaskDialogButton pressedButton = td.ShowDialog();
                 // Fallback value only. Each radio pair below sets it to 1, 2, 4 or 8, with the odd
                 // index of each pair adding extended mode.
                 int size = 1;
-                if (ResultsTD.ButtonType != ButtonType.Cancel)
+                if (pressedButton.ButtonType != ButtonType.Cancel)
                 {
                     bool extended = false;
                     if (td.RadioButtons[0].Checked)
@@ -283,7 +283,7 @@ namespace Watson
                     // The whole "--output=..." token is quoted below, so a temp path with spaces
                     // stays one argument. Example: "bench" --mode=extended
                     // "--output=C:\Users\x\AppData\Local\Temp\Gaea" --size=4.
-                    string outputArg = "--output=" + path;
+                    string outputArg = "--output=" + stagingFolder;
                     string mode = extended ? "extended" : "standard";
                     string label = extended ? "Extended" : "Standard";
 
@@ -300,7 +300,7 @@ namespace Watson
                     DateTime end = DateTime.Now;
                     TimeSpan elapsed = end - start;
                     double seconds = elapsed.TotalSeconds;
-                    string resultFile = Path.Combine(path, "benchmark.txt");
+                    string resultFile = Path.Combine(stagingFolder, "benchmark.txt");
                     string reportName = string.Format("Gaea_Benchmark_{0:MMddyyyy-HHmmss}.txt", end);
 
                     // Success is judged only by benchmark.txt existing in the staging folder. The
@@ -312,11 +312,11 @@ namespace Watson
                         string report = string.Format("{0} benchmark finished in {1:0.00} seconds\r\n\r\n", label.ToUpper(), seconds) + HardwareInfo.GatherDeviceInfo(false) + "\r\n" + File.ReadAllText(resultFile);
                         File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), reportName), report);
 
-                        TaskDialog n = new TaskDialog();
-                        n.WindowTitle = "Gaea";
+                        TaskDialog resultDialog = new TaskDialog();
+                        resultDialog.WindowTitle = "Gaea";
                         // Humanize with at most 2 units, from hours down to seconds, so 125 s
                         // reads "2 minutes, 5 seconds".
-                        n.ExpandedInformation = string.Concat(new string[]
+                        resultDialog.ExpandedInformation = string.Concat(new string[]
                         {
                             "The ",
                             label,
@@ -326,25 +326,25 @@ namespace Watson
                             reportName,
                             "."
                         });
-                        n.Content = string.Format("{0} benchmark: {1:0.00} seconds", label, seconds);
-                        n.Width = 280;
-                        n.Footer = "Please attach the report to your support request.";
-                        n.WindowIcon = new System.Drawing.Icon("Gaea.ico");
-                        n.MainIcon = TaskDialogIcon.Information;
-                        n.Buttons.Add(new TaskDialogButton(ButtonType.Close));
-                        TaskDialogButton resultstwo = n.ShowDialog();
+                        resultDialog.Content = string.Format("{0} benchmark: {1:0.00} seconds", label, seconds);
+                        resultDialog.Width = 280;
+                        resultDialog.Footer = "Please attach the report to your support request.";
+                        resultDialog.WindowIcon = new System.Drawing.Icon("Gaea.ico");
+                        resultDialog.MainIcon = TaskDialogIcon.Information;
+                        resultDialog.Buttons.Add(new TaskDialogButton(ButtonType.Close));
+                        resultDialog.ShowDialog();
                     }
                     else
                     {
-                        TaskDialog n = new TaskDialog();
-                        n.WindowTitle = "Gaea";
-                        n.ExpandedInformation = "The benchmark did not produce any results. Make sure Gaea is installed correctly and closed, then run the benchmark again. If the problem persists, export your log files and send them with your bug report.";
-                        n.Content = "The benchmark failed.";
-                        n.Width = 280;
-                        n.WindowIcon = new System.Drawing.Icon("Gaea.ico");
-                        n.MainIcon = TaskDialogIcon.Error;
-                        n.Buttons.Add(new TaskDialogButton(ButtonType.Close));
-                        TaskDialogButton resultstwo = n.ShowDialog();
+                        TaskDialog resultDialog = new TaskDialog();
+                        resultDialog.WindowTitle = "Gaea";
+                        resultDialog.ExpandedInformation = "The benchmark did not produce any results. Make sure Gaea is installed correctly and closed, then run the benchmark again. If the problem persists, export your log files and send them with your bug report.";
+                        resultDialog.Content = "The benchmark failed.";
+                        resultDialog.Width = 280;
+                        resultDialog.WindowIcon = new System.Drawing.Icon("Gaea.ico");
+                        resultDialog.MainIcon = TaskDialogIcon.Error;
+                        resultDialog.Buttons.Add(new TaskDialogButton(ButtonType.Close));
+                        resultDialog.ShowDialog();
                     }
                 }
             }
@@ -358,36 +358,36 @@ namespace Watson
 
         private void ExportLogs()
         {
-            TaskDialog by = new TaskDialog();
-            by.WindowTitle = "Gaea";
-            by.Content = "Gaea log files are being exported.";
-            by.ExpandedInformation = "Please wait while the log files are collected.";
-            by.AllowDialogCancellation = true;
-            by.Width = 280;
-            by.WindowIcon = new System.Drawing.Icon("Gaea.ico");
-            by.MainIcon = TaskDialogIcon.Information;
-            by.ProgressBarMarqueeAnimationSpeed = 30;
-            by.ProgressBarState = ProgressBarState.Normal;
-            by.ProgressBarStyle = ProgressBarStyle.MarqueeProgressBar;
-            by.RaiseTimerEvent = true;
-            by.Buttons.Add(new TaskDialogButton(ButtonType.Close));
+            TaskDialog progressDialog = new TaskDialog();
+            progressDialog.WindowTitle = "Gaea";
+            progressDialog.Content = "Gaea log files are being exported.";
+            progressDialog.ExpandedInformation = "Please wait while the log files are collected.";
+            progressDialog.AllowDialogCancellation = true;
+            progressDialog.Width = 280;
+            progressDialog.WindowIcon = new System.Drawing.Icon("Gaea.ico");
+            progressDialog.MainIcon = TaskDialogIcon.Information;
+            progressDialog.ProgressBarMarqueeAnimationSpeed = 30;
+            progressDialog.ProgressBarState = ProgressBarState.Normal;
+            progressDialog.ProgressBarStyle = ProgressBarStyle.MarqueeProgressBar;
+            progressDialog.RaiseTimerEvent = true;
+            progressDialog.Buttons.Add(new TaskDialogButton(ButtonType.Close));
 
             // The export runs on a worker thread and is started before ShowDialog, because
             // ShowDialog blocks the UI thread until the dialog closes. Progress reaches the dialog
             // only through the timer handler below.
             _ = Task.Run(new Action(RunExport));
 
-            by.Timer += Td_Timer;
+            progressDialog.Timer += ProgressDialog_Timer;
             // The Close button stays available while the export runs; closing does not stop the
             // worker.
-            TaskDialogButton n1 = by.ShowDialog();
+            progressDialog.ShowDialog();
         }
 
         /// <summary>
         /// Raised on the dialog's thread by RaiseTimerEvent. It polls the flags that RunExport
         /// sets, since the worker cannot touch the dialog directly.
         /// </summary>
-        private void Td_Timer(object sender, TimerEventArgs e)
+        private void ProgressDialog_Timer(object sender, TimerEventArgs e)
         {
             if (taskRunning)
             {
@@ -418,8 +418,8 @@ namespace Watson
             {
                 log.Info("Creating log off listener - Start Console Backup");
             }
-            string md = "";
-            string id;
+            string macAddress = "";
+            string machineId;
             try
             {
                 // Only the first interface that is Up contributes its address, which tags the zip
@@ -428,7 +428,7 @@ namespace Watson
                 {
                     if (networkInterface.OperationalStatus == OperationalStatus.Up)
                     {
-                        md += networkInterface.GetPhysicalAddress().ToString();
+                        macAddress += networkInterface.GetPhysicalAddress().ToString();
                         break;
                     }
                 }
@@ -437,25 +437,25 @@ namespace Watson
             {
                 // The random 8-character suffix keeps file names distinct when addresses cannot be
                 // read.
-                md = "FailedGetMacAddresses_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                macAddress = "FailedGetMacAddresses_" + Guid.NewGuid().ToString("N").Substring(0, 8);
             }
-            id = "Studio";
+            machineId = "Studio";
             try
             {
                 // A missing or empty machine.id throws, and the throw is swallowed, leaving the
                 // default "Studio".
-                id = File.ReadAllLines(Path.Combine(Globals.ConfigFolder, "machine.id"))[0];
+                machineId = File.ReadAllLines(Path.Combine(Globals.ConfigFolder, "machine.id"))[0];
             }
             catch (Exception)
             {
             }
             // Example: Gaea_Log_Studio_<address>_<MMddyyyy-HHmmss>.zip. The time has one-second
             // resolution, and CreateFromDirectory throws if a zip of that name already exists.
-            this.zippedFile = $"{prefix}{id}_{md}_{DateTime.Now:MMddyyyy-HHmmss}.zip";
-            ZipFile.CreateFromDirectory(path, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), zippedFile));
+            this.zippedFile = $"{prefix}{machineId}_{macAddress}_{DateTime.Now:MMddyyyy-HHmmss}.zip";
+            ZipFile.CreateFromDirectory(stagingFolder, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), zippedFile));
             // Deletes the staging folder, log file included. Anything collected after this point
             // would need the folder recreated.
-            Directory.Delete(path, true);
+            Directory.Delete(stagingFolder, true);
         }
 
         internal static string ReadLogFile()
@@ -539,13 +539,13 @@ namespace Watson
 
         internal static void ConfigureLog()
         {
-            // Depends on path, so it must run after the constructor sets it.
-            NLOGFILE = Path.Combine(path, @"nlog_done.txt");
+            // Depends on stagingFolder, so it must run after the constructor sets it.
+            NLOGFILE = Path.Combine(stagingFolder, @"nlog_done.txt");
             if (File.Exists(Path.Combine(Globals.LogFolder, @"nlog_done.txt")))
             {
                 File.Delete(Path.Combine(Globals.LogFolder, @"nlog_done.txt"));
             }
-            var config4 = new LoggingConfiguration();
+            var config = new LoggingConfiguration();
 
             var nlogFile = new FileTarget("File")
             {
@@ -556,10 +556,10 @@ namespace Watson
             };
 
             // Writes from Trace to Fatal for all loggers to the staging file.
-            config4.AddRule(LogLevel.Trace, LogLevel.Fatal, nlogFile, "*");
+            config.AddRule(LogLevel.Trace, LogLevel.Fatal, nlogFile, "*");
 
             // Replaces the whole NLog configuration rather than adding to it.
-            LogManager.Configuration = config4;
+            LogManager.Configuration = config;
         }
 
         private void CollectDataFolder()
@@ -567,8 +567,8 @@ namespace Watson
             log.Info("Exporting Data folder ");
             try
             {
-                // copyAll throws if Config is missing. The throw is logged and flags hadException.
-                copyAll(Path.Combine(DataPath, @"Config"), Path.Combine(path, @"Data"), true);
+                // CopyAll throws if Config is missing. The throw is logged and flags hadException.
+                CopyAll(Path.Combine(DataPath, @"Config"), Path.Combine(stagingFolder, @"Data"), true);
                 log.Info("Finished Export ");
             }
             catch (Exception ex) { log.Info("Exception"); log.Error(ex); hadException = true; }
@@ -580,10 +580,10 @@ namespace Watson
             log.Info("Exporting ProgramData folder ");
             try
             {
-                DirectoryInfo di = Directory.CreateDirectory(Path.Combine(path, @"ProgramData"));
+                Directory.CreateDirectory(Path.Combine(stagingFolder, @"ProgramData"));
                 // Copies the machine-wide CommonApplicationData\Logs tree into ProgramData in the
                 // staging folder.
-                copyAll(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Logs"), Path.Combine(path, @"ProgramData"), true);
+                CopyAll(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Logs"), Path.Combine(stagingFolder, @"ProgramData"), true);
                 log.Info("Finished Export ");
             }
             catch (Exception ex)
@@ -600,7 +600,7 @@ namespace Watson
             log.Info("Exporting System & Hardware Info ");
             try
             {
-                File.WriteAllText(Path.Combine(path, @"sys_info.txt"), HardwareInfo.GatherDeviceInfo(true));
+                File.WriteAllText(Path.Combine(stagingFolder, @"sys_info.txt"), HardwareInfo.GatherDeviceInfo(true));
                 log.Info("Finished Export ");
             }
             catch (Exception ex)
@@ -658,7 +658,7 @@ namespace Watson
                     {
                         // File.Copy does not overwrite: a name already in the staging folder
                         // throws and ends this loop.
-                        File.Copy(file, Path.Combine(path, Path.GetFileName(file)));
+                        File.Copy(file, Path.Combine(stagingFolder, Path.GetFileName(file)));
                     }
                 }
                 log.Info("Finished Export ");
@@ -710,7 +710,7 @@ namespace Watson
                     // Example: 1234567 becomes "1,234,567 bytes".
                     sb.AppendLine("\t" + new FileInfo(file).Length.ToString("#,##0 bytes"));
                 }
-                File.WriteAllText(Path.Combine(path, @"install_files.txt"), sb.ToString());
+                File.WriteAllText(Path.Combine(stagingFolder, @"install_files.txt"), sb.ToString());
                 log.Info("Finished Export ");
             }
             catch (Exception ex)
@@ -729,7 +729,7 @@ namespace Watson
             {
                 // Absolute paths, one per line.
                 string[] files = Directory.GetFiles(DataPath ?? "", "*.*", SearchOption.AllDirectories);
-                File.WriteAllLines(Path.Combine(path, @"data_files.txt"), files);
+                File.WriteAllLines(Path.Combine(stagingFolder, @"data_files.txt"), files);
                 log.Info("Finished Export ");
             }
             catch (Exception ex)
@@ -750,7 +750,7 @@ namespace Watson
             taskRunning = true;
         }
 
-        private static void copyAll(string sourceDirName, string destDirName, bool copySubDirs)
+        private static void CopyAll(string sourceDirName, string destDirName, bool copySubDirs)
         {
             DirectoryInfo source = new DirectoryInfo(sourceDirName);
             if (!source.Exists)
@@ -781,26 +781,26 @@ namespace Watson
                 foreach (DirectoryInfo directoryInfo in subDirs)
                 {
                     string dest = Path.Combine(destDirName, directoryInfo.Name);
-                    copyAll(directoryInfo.FullName, dest, true);
+                    CopyAll(directoryInfo.FullName, dest, true);
                 }
             }
         }
 
         internal static Tuple<int, long> FindOldFiles(string mainPath, int daysBack)
         {
-            int findFiles = 0;
-            long memoryRemoved = 0;
+            int fileCount = 0;
+            long totalBytes = 0;
             string[] files = Directory.GetFiles(mainPath, "*.*", SearchOption.AllDirectories);
-            foreach (string FileOrFolderName in files)
+            foreach (string fileName in files)
             {
                 try
                 {
                     // TimeSpan.Days truncates whole days, and the test is strictly greater, so
                     // with 30 a file must be at least 31 whole days old.
-                    if ((DateTime.Now - File.GetLastWriteTime(FileOrFolderName)).Days > daysBack)
+                    if ((DateTime.Now - File.GetLastWriteTime(fileName)).Days > daysBack)
                     {
-                        findFiles += 1;
-                        memoryRemoved += new FileInfo(FileOrFolderName).Length;
+                        fileCount += 1;
+                        totalBytes += new FileInfo(fileName).Length;
                     }
                 }
                 catch (IOException)
@@ -813,19 +813,19 @@ namespace Watson
 
             // Item1 is the file count and Item2 the total bytes. Files that throw IO or access
             // errors are left out of both.
-            return Tuple.Create(findFiles, memoryRemoved);
+            return Tuple.Create(fileCount, totalBytes);
         }
 
         internal static void DeleteOldFilesAndFolders(string mainPath, int daysBack, SearchOption SearchOptions = SearchOption.AllDirectories, bool ToDelete = false)
         {
             string[] files = Directory.GetFiles(mainPath, "*.*", SearchOptions);
-            foreach (string FileOrFolderName in files)
+            foreach (string fileName in files)
             {
                 try
                 {
-                    if ((DateTime.Now - File.GetLastWriteTime(FileOrFolderName)).Days > daysBack)
+                    if ((DateTime.Now - File.GetLastWriteTime(fileName)).Days > daysBack)
                     {
-                        File.Delete(FileOrFolderName);
+                        File.Delete(fileName);
                     }
                 }
                 catch (IOException)
@@ -863,12 +863,12 @@ namespace Watson
             }
 
             string[] files = Directory.GetFiles(mainPath, "*.*", SearchOptions);
-            foreach (string FileOrFolderName in files)
+            foreach (string fileName in files)
             {
                 try
                 {
                     // Locked or protected files are skipped, so the folder may not end up empty.
-                    File.Delete(FileOrFolderName);
+                    File.Delete(fileName);
                 }
                 catch (IOException)
                 {
