@@ -1136,8 +1136,7 @@ public sealed class ViewportControl : GLWpfControl
 	/// <returns>The generated heightmap.</returns>
 	public static Map GenerateHeightmap(Resolution res, float factor = 10f)
 	{
-		Map m = new Map(res, 1, new float[1]);
-		return m;
+		return new Map(res, 1, new float[1]);
 	}
 
 	/// <summary>
