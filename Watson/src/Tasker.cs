@@ -27,7 +27,7 @@ namespace Watson
         internal static string SettingsFolder;
         private static string stagingFolder;
         private static string DataPath;
-        private static string NLOGFILE;
+        private static string logFilePath;
         internal static string CommonData = AppDomain.CurrentDomain.BaseDirectory;
         internal static Logger log = LogManager.GetCurrentClassLogger();
         private bool hadException = false;
@@ -109,8 +109,8 @@ namespace Watson
         {
             // Counts and sizes are taken before deleting, because the files are gone afterwards.
             // This uses the same "more than 30 whole days" rule as the delete.
-            var filesOrig = FindOldFiles(Globals.LogFolder, 30);
-            var filesOrigSys = FindOldFiles(Globals.SystemLogFolder, 30);
+            var oldLogs = FindOldFiles(Globals.LogFolder, 30);
+            var oldSystemLogs = FindOldFiles(Globals.SystemLogFolder, 30);
             // Both folders must exist: FindOldFiles and DeleteOldFilesAndFolders call
             // Directory.GetFiles without checking and throw if the folder is missing.
             DeleteOldFilesAndFolders(Globals.LogFolder, 30, SearchOption.AllDirectories, true);
@@ -121,7 +121,7 @@ namespace Watson
             summaryDialog.Content = "Old log files removed.";
             // Bytes() formats the summed length with Humanizer, so 1,572,864 bytes shows as "1.5
             // MB".
-            summaryDialog.ExpandedInformation = string.Format("Files removed from the log folder: {0}\r\nFiles removed from the system log folder: {1}\r\nSpace freed: {2}", filesOrig.Item1, filesOrigSys.Item1, (filesOrig.Item2 + filesOrigSys.Item2).Bytes());
+            summaryDialog.ExpandedInformation = string.Format("Files removed from the log folder: {0}\r\nFiles removed from the system log folder: {1}\r\nSpace freed: {2}", oldLogs.Item1, oldSystemLogs.Item1, (oldLogs.Item2 + oldSystemLogs.Item2).Bytes());
             summaryDialog.AllowDialogCancellation = true;
             summaryDialog.Width = 280;
             summaryDialog.MainIcon = TaskDialogIcon.Information;
@@ -460,7 +460,7 @@ namespace Watson
 
         internal static string ReadLogFile()
         {
-            return File.ReadAllText(NLOGFILE);
+            return File.ReadAllText(logFilePath);
         }
 
         private void ExportLogsData(string prefix = "Gaea_Log_")
@@ -493,7 +493,7 @@ namespace Watson
             //pull down program data folder
             try
             {
-                CollectApplicationsDataProg();
+                CollectProgramDataLogs();
             }
             catch (Exception e)
             {
@@ -540,7 +540,7 @@ namespace Watson
         internal static void ConfigureLog()
         {
             // Depends on stagingFolder, so it must run after the constructor sets it.
-            NLOGFILE = Path.Combine(stagingFolder, @"nlog_done.txt");
+            logFilePath = Path.Combine(stagingFolder, @"nlog_done.txt");
             if (File.Exists(Path.Combine(Globals.LogFolder, @"nlog_done.txt")))
             {
                 File.Delete(Path.Combine(Globals.LogFolder, @"nlog_done.txt"));
@@ -549,7 +549,7 @@ namespace Watson
 
             var nlogFile = new FileTarget("File")
             {
-                FileName = NLOGFILE,
+                FileName = logFilePath,
                 Layout = "${longdate} ${level:uppercase=true} ${logger} ${message} ${exception:format=tostring}",
                 // Closed after each write, so CreateZip can zip the file and delete its folder.
                 KeepFileOpen = false,
@@ -575,7 +575,7 @@ namespace Watson
             log.Info("Done");
         }
 
-        private void CollectApplicationsDataProg()
+        private void CollectProgramDataLogs()
         {
             log.Info("Exporting ProgramData folder ");
             try
