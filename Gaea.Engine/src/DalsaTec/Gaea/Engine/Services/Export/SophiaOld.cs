@@ -110,12 +110,12 @@ public class SophiaOld
         Terrain = PadToSquare(terrain);
 
         // Forces Integer to round down
-        int num = (int)Math.Sqrt(Terrain.Length);
+        int samplesPerSide = (int)Math.Sqrt(Terrain.Length);
         // Terrain now has CellsPerSide + 1 samples per side. Split midpoints use >> 1, so every
         // split lands on a sample only when CellsPerSide is a power of two. For example, a 1024 x
         // 1024 input pads to 1025 samples and gives 1024 cells.
-        CellsPerSide = num - 1;
-        gridSize = num;
+        CellsPerSide = samplesPerSide - 1;
+        gridSize = samplesPerSide;
 
         TargetPolycount = polygonCount;
 
@@ -126,54 +126,54 @@ public class SophiaOld
     }
 
     /// <summary>
-    /// Builds a grid whose side is one sample longer than floor(sqrt(length)). The first num * num
-    /// samples are copied row by row, and then the last row and column repeat their neighbours. For
-    /// example, 1024 x 1024 becomes 1025 x 1025. When the length already equals (num + 1)^2, the
+    /// Builds a grid whose side is one sample longer than floor(sqrt(length)). The first cells *
+    /// cells samples are copied row by row, and then the last row and column repeat their neighbours. For
+    /// example, 1024 x 1024 becomes 1025 x 1025. When the length already equals (cells + 1)^2, the
     /// samples are copied unchanged.
     /// </summary>
     internal float[] PadToSquare(float[] source)
     {
-        int num = (int)Math.Sqrt(source.Length);
-        int num2 = num + 1;
-        bool flag = num2 * num2 == source.Length;
-        float[] array = new float[(num + 1) * (num + 1)];
-        int num3 = 0;
-        if (!flag)
+        int cells = (int)Math.Sqrt(source.Length);
+        int paddedSide = cells + 1;
+        bool alreadyPadded = paddedSide * paddedSide == source.Length;
+        float[] padded = new float[(cells + 1) * (cells + 1)];
+        int sourceIndex = 0;
+        if (!alreadyPadded)
         {
-            // The stride is num2 but only num columns are written, which leaves the last row and
-            // column for the edge copies below.
-            for (int i = 0; i < num; i++)
+            // The stride is paddedSide but only cells columns are written, which leaves the last
+            // row and column for the edge copies below.
+            for (int i = 0; i < cells; i++)
             {
-                for (int j = 0; j < num; j++)
+                for (int j = 0; j < cells; j++)
                 {
-                    array[i * num2 + j] = source[num3];
-                    num3++;
+                    padded[i * paddedSide + j] = source[sourceIndex];
+                    sourceIndex++;
                 }
             }
 
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < paddedSide; i++)
             {
-                array[num2 * (num2 - 1) + i] = array[num2 * (num2 - 2) + i];
+                padded[paddedSide * (paddedSide - 1) + i] = padded[paddedSide * (paddedSide - 2) + i];
             }
 
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < paddedSide; i++)
             {
-                array[num2 * i + num2 - 1] = array[num2 * i + num2 - 2];
+                padded[paddedSide * i + paddedSide - 1] = padded[paddedSide * i + paddedSide - 2];
             }
         }
         else
         {
-            for (int i = 0; i < num2; i++)
+            for (int i = 0; i < paddedSide; i++)
             {
-                for (int j = 0; j < num2; j++)
+                for (int j = 0; j < paddedSide; j++)
                 {
-                    array[i * num2 + j] = source[num3];
-                    num3++;
+                    padded[i * paddedSide + j] = source[sourceIndex];
+                    sourceIndex++;
                 }
             }
         }
 
-        return array;
+        return padded;
     }
 
     /// <summary>
@@ -205,13 +205,13 @@ public class SophiaOld
             }
         });
 
-        int num = 0;
+        int flatCount = 0;
         for (int i = 0; i < gridSize; i++)
         {
-            num += flatCounts[i];
+            flatCount += flatCounts[i];
         }
 
-        return num / (float)(gridSize * gridSize);
+        return flatCount / (float)(gridSize * gridSize);
     }
 
     /// <summary>
@@ -277,27 +277,27 @@ public class SophiaOld
     {
         // The coarse search stops once vertices.Length reaches half the target. ProcessMesh then
         // closes the remaining gap.
-        int num = polygonCount / 2;
-        float num2 = 1f;
+        int halfTarget = polygonCount / 2;
+        float lastError = 1f;
         while (MaxError > SafetyThreshold)
         {
             // If repeated scaling reaches exactly zero, the last nonzero value is restored. At
             // zero, any triangle with a nonzero error would split.
             if (MaxError == 0f)
             {
-                MaxError = num2;
+                MaxError = lastError;
                 return;
             }
 
             BuildMesh();
-            if (vertices.Length >= num)
+            if (vertices.Length >= halfTarget)
             {
                 // The buffers stay filled here, and ProcessMesh resets them straight after this
                 // call.
                 break;
             }
 
-            num2 = MaxError;
+            lastError = MaxError;
             MaxError *= FinderAccuracy;
             ResetBuffers();
         }
@@ -313,14 +313,15 @@ public class SophiaOld
     {
         errors = new float[gridSize * gridSize];
         // The count covers every level of the split tree except the one made of single-cell
-        // halves. For example, with CellsPerSide 4, num is 30 (ids 2 to 31) and num2 is 14.
-        int num = CellsPerSide * CellsPerSide * 2 - 2;
-        int num2 = num - CellsPerSide * CellsPerSide;
+        // halves. For example, with CellsPerSide 4, parentCount is 30 (ids 2 to 31) and
+        // finestParentStart is 14.
+        int parentCount = CellsPerSide * CellsPerSide * 2 - 2;
+        int finestParentStart = parentCount - CellsPerSide * CellsPerSide;
         indices = new int[gridSize * gridSize];
 
         // Children have larger ids than their parents, so walking downwards finishes each child
         // before its parent reads it.
-        for (int i = num - 1; i >= 0; i--)
+        for (int i = parentCount - 1; i >= 0; i--)
         {
             GetTriangleCoordinates(i, out var ax, out var ay,
                 out var bx, out var by);
@@ -335,9 +336,10 @@ public class SophiaOld
             // The two triangles that share a hypotenuse share this midpoint. Taking the maximum
             // makes both read the same value, so they split together.
             errors[middleIndex] = MathF.Max(errors[middleIndex], error);
-            // Triangles from num2 to num - 1 split only into single-cell halves, whose hypotenuse
-            // midpoints fall between samples, so they have no child errors to take.
-            if (i < num2)
+            // Triangles from finestParentStart to parentCount - 1 split only into single-cell
+            // halves, whose hypotenuse midpoints fall between samples, so they have no child
+            // errors to take.
+            if (i < finestParentStart)
             {
                 // These are the hypotenuse midpoints of the two children, a-c and b-c. After this
                 // step each entry holds the maximum over its whole subtree, so one test in
@@ -355,11 +357,11 @@ public class SophiaOld
     private void BuildMesh()
     {
         // Zero marks a sample with no vertex yet, and stored vertex numbers are 1-based.
-        int num = 0;
-        while (num < indices.Length)
+        int i = 0;
+        while (i < indices.Length)
         {
-            indices[num] = 0;
-            num++;
+            indices[i] = 0;
+            i++;
         }
 
         // Counting first sizes the arrays exactly. Both passes must take identical splits, so
@@ -387,25 +389,25 @@ public class SophiaOld
             return;
         }
 
-        int num3 = ay * gridSize + ax;
-        int num4 = by * gridSize + bx;
-        int num5 = cy * gridSize + cx;
-        if (indices[num3] == 0)
+        int aIndex = ay * gridSize + ax;
+        int bIndex = by * gridSize + bx;
+        int cIndex = cy * gridSize + cx;
+        if (indices[aIndex] == 0)
         {
             vertexCount++;
-            indices[num3] = vertexCount;
+            indices[aIndex] = vertexCount;
         }
 
-        if (indices[num4] == 0)
+        if (indices[bIndex] == 0)
         {
             vertexCount++;
-            indices[num4] = vertexCount;
+            indices[bIndex] = vertexCount;
         }
 
-        if (indices[num5] == 0)
+        if (indices[cIndex] == 0)
         {
             vertexCount++;
-            indices[num5] = vertexCount;
+            indices[cIndex] = vertexCount;
         }
 
         triangleCount++;
@@ -424,20 +426,20 @@ public class SophiaOld
 
         // The 1-based numbers are converted back to 0-based. Shared vertices are written more than
         // once with the same coordinates.
-        int num3 = indices[ay * gridSize + ax] - 1;
-        int num4 = indices[by * gridSize + bx] - 1;
-        int num5 = indices[cy * gridSize + cx] - 1;
-        vertices[2 * num3] = ax;
-        vertices[2 * num3 + 1] = ay;
-        vertices[2 * num4] = bx;
-        vertices[2 * num4 + 1] = by;
-        vertices[2 * num5] = cx;
-        vertices[2 * num5 + 1] = cy;
-        triangles[triangleIndex] = num3;
+        int aVertex = indices[ay * gridSize + ax] - 1;
+        int bVertex = indices[by * gridSize + bx] - 1;
+        int cVertex = indices[cy * gridSize + cx] - 1;
+        vertices[2 * aVertex] = ax;
+        vertices[2 * aVertex + 1] = ay;
+        vertices[2 * bVertex] = bx;
+        vertices[2 * bVertex + 1] = by;
+        vertices[2 * cVertex] = cx;
+        vertices[2 * cVertex + 1] = cy;
+        triangles[triangleIndex] = aVertex;
         triangleIndex++;
-        triangles[triangleIndex] = num4;
+        triangles[triangleIndex] = bVertex;
         triangleIndex++;
-        triangles[triangleIndex] = num5;
+        triangles[triangleIndex] = cVertex;
         triangleIndex++;
     }
 
@@ -496,65 +498,65 @@ public class SophiaOld
     /// <param name="scale">Optional scale to output as</param>
     public void SaveOBJ(string filename, MeshScale scale = MeshScale.Normalized)
     {
-        float num = ProjectSession.Terrain.Height / ProjectSession.Terrain.Width;
-        float num2 = 1f;
+        float heightScale = ProjectSession.Terrain.Height / ProjectSession.Terrain.Width;
+        float widthScale = 1f;
         switch (scale)
         {
             case MeshScale.Normalized:
-                num2 = ProjectSession.Terrain.Width;
-                num = ProjectSession.Terrain.Height;
+                widthScale = ProjectSession.Terrain.Width;
+                heightScale = ProjectSession.Terrain.Height;
                 break;
             case MeshScale.WorldMachine:
-                num2 = ProjectSession.Terrain.Width * ResourceArrays.GetSingle(71);
-                num = ProjectSession.Terrain.Height * ResourceArrays.GetSingle(71);
+                widthScale = ProjectSession.Terrain.Width * ResourceArrays.GetSingle(71);
+                heightScale = ProjectSession.Terrain.Height * ResourceArrays.GetSingle(71);
                 break;
         }
 
         // Positions are divided by gridSize and then centred. For example, with gridSize 1025, x =
         // 1024 gives about 0.499.
-        Vector2 vector = new Vector2(0.5f, 0.5f);
+        Vector2 centre = new Vector2(0.5f, 0.5f);
         StreamWriter streamWriter = new StreamWriter(filename, append: false, Encoding.Default, ResourceArrays.GetInt32(151));
         try
         {
             streamWriter.Write(string.Concat(ResourceStrings.LookupString(21479), BuildInfo.VersionMajorMinor, ResourceStrings.LookupString(22347), Environment.NewLine));
             streamWriter.Write(string.Concat("o ", Path.GetFileNameWithoutExtension(filename), Environment.NewLine));
-            int num3 = vertices.Length + triangles.Length / 3;
-            int num4 = 0;
-            int num5 = 0;
+            int totalLines = vertices.Length + triangles.Length / 3;
+            int linesWritten = 0;
+            int linesSinceReport = 0;
             for (int i = 0; i < vertices.Length; i += 2)
             {
-                Vector2 vector2 = new Vector2(vertices[i], vertices[i + 1]);
-                vector2 /= (float)gridSize;
-                vector2 -= vector;
-                vector2 *= num2;
-                float num6 = Terrain[vertices[i + 1] * gridSize + vertices[i]];
-                num6 *= num;
+                Vector2 position = new Vector2(vertices[i], vertices[i + 1]);
+                position /= gridSize;
+                position -= centre;
+                position *= widthScale;
+                float height = Terrain[vertices[i + 1] * gridSize + vertices[i]];
+                height *= heightScale;
                 // Height is written as the middle component, so the OBJ is y-up.
-                streamWriter.Write(FormattableString.Invariant($"v {vector2.X} {num6} {vector2.Y}{Environment.NewLine}"));
-                num4++;
-                num5++;
+                streamWriter.Write(FormattableString.Invariant($"v {position.X} {height} {position.Y}{Environment.NewLine}"));
+                linesWritten++;
+                linesSinceReport++;
                 // Progress is reported only every so many lines to limit calls.
-                if (num5 > ResourceArrays.GetInt32(152))
+                if (linesSinceReport > ResourceArrays.GetInt32(152))
                 {
-                    num5 = 0;
-                    ProgressTracker.SetProgress((float)num4 / (float)num3);
+                    linesSinceReport = 0;
+                    ProgressTracker.SetProgress((float)linesWritten / totalLines);
                 }
             }
 
             streamWriter.Flush();
             for (int j = 0; j < vertices.Length; j += 2)
             {
-                Vector2 vector3 = new Vector2(vertices[j], vertices[j + 1]);
-                vector3 /= (float)CellsPerSide;
+                Vector2 uv = new Vector2(vertices[j], vertices[j + 1]);
+                uv /= CellsPerSide;
                 // V is flipped so that row 0 maps to the top of the texture.
-                vector3.Y = 1f - vector3.Y;
-                streamWriter.Write(FormattableString.Invariant($"vt {vector3.X} {vector3.Y}{Environment.NewLine}"));
-                num4++;
-                num5++;
-                if (num5 > ResourceArrays.GetInt32(152))
+                uv.Y = 1f - uv.Y;
+                streamWriter.Write(FormattableString.Invariant($"vt {uv.X} {uv.Y}{Environment.NewLine}"));
+                linesWritten++;
+                linesSinceReport++;
+                if (linesSinceReport > ResourceArrays.GetInt32(152))
                 {
-                    num5 = 0;
-                    ProgressTracker.SetProgress((float)num4 / (float)num3);
+                    linesSinceReport = 0;
+                    ProgressTracker.SetProgress((float)linesWritten / totalLines);
                 }
             }
 
@@ -564,12 +566,12 @@ public class SophiaOld
                 // OBJ indices are 1-based. v and vt share the same index because exactly one vt
                 // was written per v, in the same order.
                 streamWriter.Write($"f {triangles[k] + 1}/{triangles[k] + 1} {triangles[k + 1] + 1}/{triangles[k + 1] + 1} {triangles[k + 2] + 1}/{triangles[k + 2] + 1}{Environment.NewLine}");
-                num4++;
-                num5++;
-                if (num5 > ResourceArrays.GetInt32(152))
+                linesWritten++;
+                linesSinceReport++;
+                if (linesSinceReport > ResourceArrays.GetInt32(152))
                 {
-                    num5 = 0;
-                    ProgressTracker.SetProgress((float)num4 / (float)num3);
+                    linesSinceReport = 0;
+                    ProgressTracker.SetProgress((float)linesWritten / totalLines);
                 }
             }
         }
@@ -577,7 +579,7 @@ public class SophiaOld
         {
             if (streamWriter != null)
             {
-                ((IDisposable)streamWriter).Dispose();
+                streamWriter.Dispose();
             }
         }
     }
@@ -599,7 +601,7 @@ public class SophiaOld
         UVOrigin uVOrigin = UVOrigin.BottomLeft,
         Vector2 topLeft = default(Vector2), Vector2 bottomRight = default(Vector2))
     {
-        float num = ProjectSession.Terrain.Ratio;
+        float heightScale = ProjectSession.Terrain.Ratio;
         float unitScale = 1f;
         switch (scale)
         {
@@ -611,26 +613,26 @@ public class SophiaOld
                 break;
         }
 
-        Vector3[] array = new Vector3[vertices.Length / 2];
+        Vector3[] positions = new Vector3[vertices.Length / 2];
         for (int i = 0; i < vertices.Length; i += 2)
         {
-            Vector2 vector = new Vector2(vertices[i], vertices[i + 1]);
-            vector /= (float)gridSize;
-            float num2 = Terrain[vertices[i + 1] * gridSize + vertices[i]];
-            num2 *= num;
+            Vector2 position = new Vector2(vertices[i], vertices[i + 1]);
+            position /= gridSize;
+            float height = Terrain[vertices[i + 1] * gridSize + vertices[i]];
+            height *= heightScale;
             // Height is stored as Z here, unlike the y-up layout in SaveOBJ.
-            array[i / 2] = new Vector3(vector.X, vector.Y, num2);
+            positions[i / 2] = new Vector3(position.X, position.Y, height);
         }
 
-        NativeBindings.MeshPort.MeshTriangle[] array2 = new NativeBindings.MeshPort.MeshTriangle[triangles.Length / 3];
+        NativeBindings.MeshPort.MeshTriangle[] meshTriangles = new NativeBindings.MeshPort.MeshTriangle[triangles.Length / 3];
         for (int j = 0; j < triangles.Length; j += 3)
         {
             // The native triangles keep 0-based indices.
-            array2[j / 3] = new NativeBindings.MeshPort.MeshTriangle((uint)triangles[j], (uint)triangles[j + 1],
+            meshTriangles[j / 3] = new NativeBindings.MeshPort.MeshTriangle((uint)triangles[j], (uint)triangles[j + 1],
                 (uint)triangles[j + 2]);
         }
 
-        NativeBindings.MeshPort.MeshHandle mesh = NativeBindings.MeshPort.TrianglesToMesh(array, array2, new Resolution(gridSize, gridSize), false);
+        NativeBindings.MeshPort.MeshHandle mesh = NativeBindings.MeshPort.TrianglesToMesh(positions, meshTriangles, new Resolution(gridSize, gridSize), false);
         try
         {
             NativeBindings.MeshPort.Save(filename, mesh, unitScale, centered, exportNormals, false,
@@ -640,7 +642,7 @@ public class SophiaOld
         {
             if (mesh != null)
             {
-                ((IDisposable)mesh).Dispose();
+                mesh.Dispose();
             }
         }
     }
