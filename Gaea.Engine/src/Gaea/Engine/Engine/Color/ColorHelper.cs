@@ -71,111 +71,111 @@ private static char[] codes = new char[16]
 /// Strips every non-hex character, keeps at most 8 digits, then pads with '0' to length 3, 4, 6 or
 /// 8. Empty input gives "000"; "12345" gives "123450".
 /// </summary>
-public static string MakeValidColorString(string S)
+public static string MakeValidColorString(string hex)
 {
-string Q = S;
-for (int T = 0; T < Q.Length; T++)
+string digits = hex;
+for (int i = 0; i < digits.Length; i++)
 {
-char c = Q[T];
+char c = digits[i];
 if ((c < 'a' || c > 'f') && (c < 'A' || c > 'F') && (c < '0' || c > '9'))
 {
-Q = Q.Remove(T, 1);
-T--;
+digits = digits.Remove(i, 1);
+i--;
 }
 }
-if (Q.Length > 8)
+if (digits.Length > 8)
 {
-Q = Q.Substring(0, 8);
+digits = digits.Substring(0, 8);
 }
-while (Q.Length <= 8 && Q.Length != 3 && Q.Length != 4 && Q.Length != 6 && Q.Length != 8)
+while (digits.Length <= 8 && digits.Length != 3 && digits.Length != 4 && digits.Length != 6 && digits.Length != 8)
 {
-Q += "0";
+digits += "0";
 }
-return Q;
+return digits;
 }
 public static System.Drawing.Color ToColor<TQuantumType>(this IMagickColor<TQuantumType> self) where TQuantumType : unmanaged
 {
 if (self == null) return default(System.Drawing.Color);
 // Non-CMYK bytes are read as R, G, B, alpha; CMYK bytes as C, M, Y, K, alpha.
-byte[] F = self.ToByteArray();
+byte[] bytes = self.ToByteArray();
 if (!self.IsCmyk)
 {
-return System.Drawing.Color.FromArgb((int)F[3], (int)F[0], (int)F[1], (int)F[2]);
+return System.Drawing.Color.FromArgb(bytes[3], bytes[0], bytes[1], bytes[2]);
 }
-byte r = CMYKTORGB(F, 0);
-byte o = CMYKTORGB(F, 1);
-byte b = CMYKTORGB(F, 2);
-return System.Drawing.Color.FromArgb((int)F[4], (int)r, (int)o, (int)b);
+byte red = CMYKTORGB(bytes, 0);
+byte green = CMYKTORGB(bytes, 1);
+byte blue = CMYKTORGB(bytes, 2);
+return System.Drawing.Color.FromArgb(bytes[4], red, green, blue);
 }
-private static byte CMYKTORGB(byte[] B, int index)
+private static byte CMYKTORGB(byte[] cmyk, int index)
 {
-// N is 1/255, so this is 255 - (C*(255-K)/255 + K), truncated: C=255, K=0 gives 0; C=0, K=128
-// gives 127.
-double N = 0.00392156862745098;
-return (byte)((double)byte.MaxValue - (N * (double)B[index] * ((double)byte.MaxValue - (double)B[3]) + (double)B[3]));
+// inverse255 is 1/255, so this is 255 - (C*(255-K)/255 + K), truncated: C=255, K=0 gives 0;
+// C=0, K=128 gives 127.
+double inverse255 = 0.00392156862745098;
+return (byte)((double)byte.MaxValue - (inverse255 * (double)cmyk[index] * ((double)byte.MaxValue - (double)cmyk[3]) + (double)cmyk[3]));
 }
 public static System.Windows.Media.Color ColorFromString(string s)
 {
 // The parsed alpha is dropped, so the result is always opaque.
-System.Drawing.Color F = new MagickColor(s).ToColor();
-return System.Windows.Media.Color.FromRgb(F.R, F.G, F.B);
+System.Drawing.Color color = new MagickColor(s).ToColor();
+return System.Windows.Media.Color.FromRgb(color.R, color.G, color.B);
 }
-public static System.Windows.Media.Color ColorFromHex(string S)
+public static System.Windows.Media.Color ColorFromHex(string hex)
 {
-string Q = MakeValidColorString(S);
+string digits = MakeValidColorString(hex);
 // Alpha defaults to 255. Only the 4- and 8-digit forms set it, and they put it first, as AARRGGBB.
 // Short forms double each digit: "f80" gives FF, 88, 00.
-byte G = byte.MaxValue;
-byte R = 0;
-byte B = 0;
-byte F = 0;
-if (Q.Length == 3)
+byte alpha = byte.MaxValue;
+byte red = 0;
+byte green = 0;
+byte blue = 0;
+if (digits.Length == 3)
 {
-R = byte.Parse(Q.Substring(0, 1) + Q.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
-B = byte.Parse(Q.Substring(1, 1) + Q.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
-F = byte.Parse(Q.Substring(2, 1) + Q.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
+red = byte.Parse(digits.Substring(0, 1) + digits.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
+green = byte.Parse(digits.Substring(1, 1) + digits.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
+blue = byte.Parse(digits.Substring(2, 1) + digits.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
 }
-if (Q.Length == 4)
+if (digits.Length == 4)
 {
-G = byte.Parse(Q.Substring(0, 1) + Q.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
-R = byte.Parse(Q.Substring(1, 1) + Q.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
-B = byte.Parse(Q.Substring(2, 1) + Q.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
-F = byte.Parse(Q.Substring(3, 1) + Q.Substring(3, 1), System.Globalization.NumberStyles.HexNumber);
+alpha = byte.Parse(digits.Substring(0, 1) + digits.Substring(0, 1), System.Globalization.NumberStyles.HexNumber);
+red = byte.Parse(digits.Substring(1, 1) + digits.Substring(1, 1), System.Globalization.NumberStyles.HexNumber);
+green = byte.Parse(digits.Substring(2, 1) + digits.Substring(2, 1), System.Globalization.NumberStyles.HexNumber);
+blue = byte.Parse(digits.Substring(3, 1) + digits.Substring(3, 1), System.Globalization.NumberStyles.HexNumber);
 }
-if (Q.Length == 6)
+if (digits.Length == 6)
 {
-R = byte.Parse(Q.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-B = byte.Parse(Q.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-F = byte.Parse(Q.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
+red = byte.Parse(digits.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+green = byte.Parse(digits.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+blue = byte.Parse(digits.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
 }
-if (Q.Length == 8)
+if (digits.Length == 8)
 {
-G = byte.Parse(Q.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
-R = byte.Parse(Q.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
-B = byte.Parse(Q.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
-F = byte.Parse(Q.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
+alpha = byte.Parse(digits.Substring(0, 2), System.Globalization.NumberStyles.HexNumber);
+red = byte.Parse(digits.Substring(2, 2), System.Globalization.NumberStyles.HexNumber);
+green = byte.Parse(digits.Substring(4, 2), System.Globalization.NumberStyles.HexNumber);
+blue = byte.Parse(digits.Substring(6, 2), System.Globalization.NumberStyles.HexNumber);
 }
-return System.Windows.Media.Color.FromArgb(G, R, B, F);
+return System.Windows.Media.Color.FromArgb(alpha, red, green, blue);
 }
 /// <summary>
 /// Six digits with no '#' and no alpha, so ColorFromHex reads the result back as opaque.
 /// </summary>
 public static string StringFromColor(System.Windows.Media.Color c)
 {
-byte[] array = new byte[3]
+byte[] channels = new byte[3]
 {
 c.R,
 c.G,
 c.B
 };
-char[] array2 = new char[array.Length * 2];
-for (int i = 0; i < array.Length; i++)
+char[] hexDigits = new char[channels.Length * 2];
+for (int i = 0; i < channels.Length; i++)
 {
-int num = array[i];
-array2[i * 2] = codes[num >> 4];
-array2[i * 2 + 1] = codes[num & 0xF];
+int value = channels[i];
+hexDigits[i * 2] = codes[value >> 4];
+hexDigits[i * 2 + 1] = codes[value & 0xF];
 }
-return new string(array2);
+return new string(hexDigits);
 }
 public static System.Windows.Media.Color ColorFromRGB(float red, float green, float blue)
 {
@@ -199,19 +199,18 @@ return ColorFromRGB(color);
 }
 public static System.Windows.Media.Color ColorFromHSB(double H, double S, double B)
 {
-double num = 0.0;
-double num2 = 0.0;
-double num3 = 0.0;
+double red = 0.0;
+double green = 0.0;
+double blue = 0.0;
 byte b;
 byte g;
 byte r;
 // Zero saturation gives a grey with every channel equal to B.
 if (S == 0.0)
 {
-double num4 = B;
-num = num4;
-num3 = num4;
-num2 = num4;
+red = B;
+blue = B;
+green = B;
 }
 else
 {
@@ -222,50 +221,50 @@ while (H >= 360.0)
 H -= 360.0;
 }
 H /= 60.0;
-// Sector 0-5 of the wheel, with num6 the position inside it. H=0.5 gives sector 3, num6=0, so
-// (B(1-S), B, B).
-int num5 = (int)H;
-double num6 = H - (double)num5;
-double num7 = B * (1.0 - S);
-double num8 = B * (1.0 - S * num6);
-double num9 = B * (1.0 - S * (1.0 - num6));
-switch (num5)
+// Sector 0-5 of the wheel, with fraction the position inside it. H=0.5 gives sector 3,
+// fraction=0, so (B(1-S), B, B).
+int sector = (int)H;
+double fraction = H - (double)sector;
+double p = B * (1.0 - S);
+double q = B * (1.0 - S * fraction);
+double t = B * (1.0 - S * (1.0 - fraction));
+switch (sector)
 {
 case 0:
-num = B;
-num2 = num9;
-num3 = num7;
+red = B;
+green = t;
+blue = p;
 break;
 case 1:
-num = num8;
-num2 = B;
-num3 = num7;
+red = q;
+green = B;
+blue = p;
 break;
 case 2:
-num = num7;
-num2 = B;
-num3 = num9;
+red = p;
+green = B;
+blue = t;
 break;
 case 3:
-num = num7;
-num2 = num8;
-num3 = B;
+red = p;
+green = q;
+blue = B;
 break;
 case 4:
-num = num9;
-num2 = num7;
-num3 = B;
+red = t;
+green = p;
+blue = B;
 break;
 case 5:
-num = B;
-num2 = num7;
-num3 = num8;
+red = B;
+green = p;
+blue = q;
 break;
 }
 }
-r = (byte)(num * 255.0);
-g = (byte)(num2 * 255.0);
-b = (byte)(num3 * 255.0);
+r = (byte)(red * 255.0);
+g = (byte)(green * 255.0);
+b = (byte)(blue * 255.0);
 return System.Windows.Media.Color.FromRgb(r, g, b);
 }
 public static void HSBFromColor(System.Windows.Media.Color C, ref double H, ref double S, ref double B)
@@ -273,47 +272,47 @@ public static void HSBFromColor(System.Windows.Media.Color C, ref double H, ref 
 byte r = C.R;
 byte g = C.G;
 byte b = C.B;
-int num = r;
-int num2 = r;
-if (g > num)
+int max = r;
+int min = r;
+if (g > max)
 {
-num = g;
+max = g;
 }
-else if (g < num2)
+else if (g < min)
 {
-num2 = g;
+min = g;
 }
-if (b > num)
+if (b > max)
 {
-num = b;
+max = b;
 }
-else if (b < num2)
+else if (b < min)
 {
-num2 = b;
+min = b;
 }
-double num3 = (double)num / 255.0;
-double num4 = (double)num2 / 255.0;
-double num5 = num3;
+double maxValue = (double)max / 255.0;
+double minValue = (double)min / 255.0;
+double brightness = maxValue;
 // Black gets saturation 0, avoiding division by zero.
-double num6 = (num3 > 0.0) ? ((num3 - num4) / num3) : 0.0;
-double num7 = 0.0;
+double saturation = (maxValue > 0.0) ? ((maxValue - minValue) / maxValue) : 0.0;
+double hue = 0.0;
 // Greys keep hue 0.
-if (num > num2)
+if (max > min)
 {
-// num8 times a byte difference divides by max-min in bytes: pure green (0,255,0) gives 2, so 120
+// scale times a byte difference divides by max-min in bytes: pure green (0,255,0) gives 2, so 120
 // degrees, H=1/3.
-double num8 = 1.0 / ((num3 - num4) * 255.0);
-num7 = ((num == r) ? (0.0 + num8 * (double)(g - b)) : ((num == g) ? (2.0 + num8 * (double)(b - r)) : (4.0 + num8 * (double)(r - g))));
-num7 *= 60.0;
-if (num7 < 0.0)
+double scale = 1.0 / ((maxValue - minValue) * 255.0);
+hue = ((max == r) ? (0.0 + scale * (double)(g - b)) : ((max == g) ? (2.0 + scale * (double)(b - r)) : (4.0 + scale * (double)(r - g))));
+hue *= 60.0;
+if (hue < 0.0)
 {
-num7 += 360.0;
+hue += 360.0;
 }
 }
 // Returned as a fraction of a turn, the form ColorFromHSB takes.
-H = num7 / 360.0;
-S = num6;
-B = num5;
+H = hue / 360.0;
+S = saturation;
+B = brightness;
 }
 public static System.Windows.Media.Color ColorFromAHSB(double A, double H, double S, double B)
 {
