@@ -113,22 +113,22 @@ public class Spline1DRegular
 		// The position is clamped so the segment index always falls inside the list. Positions
 		// outside the range extrapolate the first or last segment's cubic rather than throwing.
 		int i = (int)Math.Max(Math.Min(p, segmentCount - ResourceArrays.GetInt32(3)), ResourceArrays.GetSingle(7));
-		float t2 = p - i;
-		return segments[i].Evaluate(t2);
+		float t = p - i;
+		return segments[i].Evaluate(t);
 	}
 
 	private float InterpolateSlope(float t)
 	{
 		// Unlike Interpolate, there is no clamping here, so t must already lie within the segment
 		// range.
-		int num = (int)t;
-		return segments[num].EvaluateDerivative(t - num);
+		int i = (int)t;
+		return segments[i].EvaluateDerivative(t - i);
 	}
 
 	private float InterpolateCurve(float t)
 	{
-		int num = (int)t;
-		return segments[num].EvaluateSecondDerivative(t - num);
+		int i = (int)t;
+		return segments[i].EvaluateSecondDerivative(t - i);
 	}
 
 
@@ -210,124 +210,124 @@ public class Spline1DRegular
 	/// Same Hermite solve as the irregular version, but in float. Callers pass the segment as
 	/// running from 0 to 1, so t in Evaluate is the fraction between nodes.
 	/// </summary>
-	private static (float, float, float, float) HermiteCoefficients(float a, float b, float c, float d, float e, float f)
+	private static (float, float, float, float) HermiteCoefficients(float x0, float x1, float y0, float y1, float slope0, float slope1)
 	{
-		float num = ResourceArrays.GetSingle(1) / (b - a);
-		float num2 = num * num;
-		float num3 = b * b;
-		float num4 = a * a;
-		float num5 = ResourceArrays.GetSingle(117) * (f + ResourceArrays.GetSingle(0) * e) * num + ResourceArrays.GetSingle(8) * (d - c) * num2;
-		float num6 = ResourceArrays.GetSingle(0) * (ResourceArrays.GetSingle(0) * f + e) * num - ResourceArrays.GetSingle(8) * (d - c) * num2;
-		float num7 = (num6 - num5) / ResourceArrays.GetSingle(8) * num;
-		float num8 = (b * num5 - a * num6) / ResourceArrays.GetSingle(0) * num;
-		float num9 = (d - c - num8 * (num3 - num4) - num7 * (b * num3 - a * num4)) * num;
-		float num10 = c - num9 * a - num8 * num4 - num7 * num4 * a;
-		return (num7, num8, num9, num10);
+		float inverseWidth = ResourceArrays.GetSingle(1) / (x1 - x0);
+		float inverseWidthSquared = inverseWidth * inverseWidth;
+		float x1Squared = x1 * x1;
+		float x0Squared = x0 * x0;
+		float curvatureStart = ResourceArrays.GetSingle(117) * (slope1 + ResourceArrays.GetSingle(0) * slope0) * inverseWidth + ResourceArrays.GetSingle(8) * (y1 - y0) * inverseWidthSquared;
+		float curvatureEnd = ResourceArrays.GetSingle(0) * (ResourceArrays.GetSingle(0) * slope1 + slope0) * inverseWidth - ResourceArrays.GetSingle(8) * (y1 - y0) * inverseWidthSquared;
+		float cubic = (curvatureEnd - curvatureStart) / ResourceArrays.GetSingle(8) * inverseWidth;
+		float quadratic = (x1 * curvatureStart - x0 * curvatureEnd) / ResourceArrays.GetSingle(0) * inverseWidth;
+		float linear = (y1 - y0 - quadratic * (x1Squared - x0Squared) - cubic * (x1 * x1Squared - x0 * x0Squared)) * inverseWidth;
+		float constant = y0 - linear * x0 - quadratic * x0Squared - cubic * x0Squared * x0;
+		return (cubic, quadratic, linear, constant);
 	}
 
 	public void CalculateCoefficientsCatmullRom(int segment)
 	{
-		int num = segments.Count;
-		int num2 = segment - ResourceArrays.GetInt32(0);
-		int num3 = segment;
-		int num4 = segment + ResourceArrays.GetInt32(0);
-		int num5 = segment + ResourceArrays.GetInt32(3);
-		if (num2 < ResourceArrays.GetInt32(1))
+		int count = segments.Count;
+		int beforeIndex = segment - ResourceArrays.GetInt32(0);
+		int startIndex = segment;
+		int endIndex = segment + ResourceArrays.GetInt32(0);
+		int afterIndex = segment + ResourceArrays.GetInt32(3);
+		if (beforeIndex < ResourceArrays.GetInt32(1))
 		{
-			num2 = ResourceArrays.GetInt32(1);
+			beforeIndex = ResourceArrays.GetInt32(1);
 		}
-		if (num4 > num - ResourceArrays.GetInt32(0))
+		if (endIndex > count - ResourceArrays.GetInt32(0))
 		{
-			num4 = num - ResourceArrays.GetInt32(0);
+			endIndex = count - ResourceArrays.GetInt32(0);
 		}
-		if (num5 > num - ResourceArrays.GetInt32(0))
+		if (afterIndex > count - ResourceArrays.GetInt32(0))
 		{
-			num5 = num - ResourceArrays.GetInt32(0);
+			afterIndex = count - ResourceArrays.GetInt32(0);
 		}
-		float value = segments[num2].value;
-		float value2 = segments[num3].value;
-		float value3 = segments[num4].value;
-		float value4 = segments[num5].value;
+		float before = segments[beforeIndex].value;
+		float start = segments[startIndex].value;
+		float end = segments[endIndex].value;
+		float after = segments[afterIndex].value;
 		_Spline1dRegularSegment spline1dRegularSegment = segments[segment];
 		// Catmull-Rom slope: a scaled sum of the differences on either side of the node, with
 		// spacing taken as one. Clamped neighbours make the end differences zero.
-		float num6 = ResourceArrays.GetSingle(2) * (value2 - value + (value3 - value2));
-		float num7 = ResourceArrays.GetSingle(2) * (value3 - value2 + (value4 - value3));
-		var (a, b, c, d) = HermiteCoefficients(ResourceArrays.GetSingle(7), ResourceArrays.GetSingle(1), value2, value3, num6, num7);
-		spline1dRegularSegment.Cubic = a;
-		spline1dRegularSegment.Quadratic = b;
-		spline1dRegularSegment.Linear = c;
-		spline1dRegularSegment.Constant = d;
+		float startSlope = ResourceArrays.GetSingle(2) * (start - before + (end - start));
+		float endSlope = ResourceArrays.GetSingle(2) * (end - start + (after - end));
+		var (cubic, quadratic, linear, constant) = HermiteCoefficients(ResourceArrays.GetSingle(7), ResourceArrays.GetSingle(1), start, end, startSlope, endSlope);
+		spline1dRegularSegment.Cubic = cubic;
+		spline1dRegularSegment.Quadratic = quadratic;
+		spline1dRegularSegment.Linear = linear;
+		spline1dRegularSegment.Constant = constant;
 		segments[segment] = spline1dRegularSegment;
 	}
 
 	public void CalculateCoefficientsConstrained(int segment)
 	{
-		int num = segments.Count;
-		int num2 = segment - ResourceArrays.GetInt32(0);
-		int num3 = segment;
-		int num4 = segment + ResourceArrays.GetInt32(0);
-		int num5 = segment + ResourceArrays.GetInt32(3);
-		if (num2 < ResourceArrays.GetInt32(1))
+		int count = segments.Count;
+		int beforeIndex = segment - ResourceArrays.GetInt32(0);
+		int startIndex = segment;
+		int endIndex = segment + ResourceArrays.GetInt32(0);
+		int afterIndex = segment + ResourceArrays.GetInt32(3);
+		if (beforeIndex < ResourceArrays.GetInt32(1))
 		{
-			num2 = ResourceArrays.GetInt32(1);
+			beforeIndex = ResourceArrays.GetInt32(1);
 		}
-		if (num4 > num - ResourceArrays.GetInt32(0))
+		if (endIndex > count - ResourceArrays.GetInt32(0))
 		{
-			num4 = num - ResourceArrays.GetInt32(0);
+			endIndex = count - ResourceArrays.GetInt32(0);
 		}
-		if (num5 > num - ResourceArrays.GetInt32(0))
+		if (afterIndex > count - ResourceArrays.GetInt32(0))
 		{
-			num5 = num - ResourceArrays.GetInt32(0);
+			afterIndex = count - ResourceArrays.GetInt32(0);
 		}
-		float value = segments[num2].value;
-		float value2 = segments[num3].value;
-		float value3 = segments[num4].value;
-		float value4 = segments[num5].value;
+		float before = segments[beforeIndex].value;
+		float start = segments[startIndex].value;
+		float end = segments[endIndex].value;
+		float after = segments[afterIndex].value;
 		_Spline1dRegularSegment spline1dRegularSegment = segments[segment];
-		float num9, num10;
-		if (num > ResourceArrays.GetInt32(3))
+		float startSlope, endSlope;
+		if (count > ResourceArrays.GetInt32(3))
 		{
 			// Zero slope at local extrema and flats keeps the curve monotone between nodes. The
 			// strict comparisons ensure no division by zero below.
-			if (value2 > value && value2 < value3 || value2 < value && value2 > value3)
+			if (start > before && start < end || start < before && start > end)
 			{
-				num9 = ResourceArrays.GetSingle(0) / (ResourceArrays.GetSingle(1) / (value3 - value2) + ResourceArrays.GetSingle(1) / (value2 - value));
+				startSlope = ResourceArrays.GetSingle(0) / (ResourceArrays.GetSingle(1) / (end - start) + ResourceArrays.GetSingle(1) / (start - before));
 			}
 			else
 			{
-				num9 = ResourceArrays.GetSingle(7);
+				startSlope = ResourceArrays.GetSingle(7);
 			}
-			if (value3 > value2 && value3 < value4 || value3 < value2 && value3 > value4)
+			if (end > start && end < after || end < start && end > after)
 			{
-				num10 = ResourceArrays.GetSingle(0) / (ResourceArrays.GetSingle(1) / (value4 - value3) + ResourceArrays.GetSingle(1) / (value3 - value2));
+				endSlope = ResourceArrays.GetSingle(0) / (ResourceArrays.GetSingle(1) / (after - end) + ResourceArrays.GetSingle(1) / (end - start));
 			}
 			else
 			{
-				num10 = ResourceArrays.GetSingle(7);
+				endSlope = ResourceArrays.GetSingle(7);
 			}
 			// End segments derive their outer slope from the chord and the inner slope, since no
 			// outer neighbour exists.
 			if (segment == 0)
 			{
-				num9 = ResourceArrays.GetSingle(55) * (value3 - value2) - ResourceArrays.GetSingle(2) * num10;
+				startSlope = ResourceArrays.GetSingle(55) * (end - start) - ResourceArrays.GetSingle(2) * endSlope;
 			}
-			if (segment == num - ResourceArrays.GetInt32(3))
+			if (segment == count - ResourceArrays.GetInt32(3))
 			{
-				num10 = ResourceArrays.GetSingle(55) * (value3 - value2) - ResourceArrays.GetSingle(2) * num9;
+				endSlope = ResourceArrays.GetSingle(55) * (end - start) - ResourceArrays.GetSingle(2) * startSlope;
 			}
 		}
 		else
 		{
 			// With too few nodes to estimate slopes, the segment falls back to a straight line.
-			num9 = value3 - value2;
-			num10 = num9;
+			startSlope = end - start;
+			endSlope = startSlope;
 		}
-		var (a, b, c, d) = HermiteCoefficients(ResourceArrays.GetSingle(7), ResourceArrays.GetSingle(1), value2, value3, num9, num10);
-		spline1dRegularSegment.Cubic = a;
-		spline1dRegularSegment.Quadratic = b;
-		spline1dRegularSegment.Linear = c;
-		spline1dRegularSegment.Constant = d;
+		var (cubic, quadratic, linear, constant) = HermiteCoefficients(ResourceArrays.GetSingle(7), ResourceArrays.GetSingle(1), start, end, startSlope, endSlope);
+		spline1dRegularSegment.Cubic = cubic;
+		spline1dRegularSegment.Quadratic = quadratic;
+		spline1dRegularSegment.Linear = linear;
+		spline1dRegularSegment.Constant = constant;
 		// Write-back is required because the list holds structs and the changes were made to a
 		// copy.
 		segments[segment] = spline1dRegularSegment;
