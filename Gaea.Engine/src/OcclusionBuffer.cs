@@ -61,10 +61,10 @@ internal class OcclusionBuffer
             // needed. normals must hold at least size*size entries.
             Parallel.For(ResourceArrays.GetInt32(1), size, delegate(int row)
             {
-                int num = row * size;
+                int rowStart = row * size;
                 for (int i = ResourceArrays.GetInt32(1); i < size; i += ResourceArrays.GetInt32(0))
                 {
-                    NormalZ[num + i] = normals[num + i].Z;
+                    NormalZ[rowStart + i] = normals[rowStart + i].Z;
                 }
             });
         }
@@ -105,15 +105,15 @@ internal class OcclusionBuffer
     /// <returns>float.</returns>
     private float SampleResult(int x, int y)
     {
-        int num = x >> ResourceArrays.GetInt32(0);
-        int num2 = y >> ResourceArrays.GetInt32(0);
+        int nearX = x >> ResourceArrays.GetInt32(0);
+        int nearY = y >> ResourceArrays.GetInt32(0);
         // A parent position maps to the nearest coarse sample plus one neighbour. The neighbour is
         // chosen by the low bit of x, so even and odd positions lean to opposite sides.
-        int num3 = num - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
-        int num4 = num2 - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
+        int neighbourX = nearX - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
+        int neighbourY = nearY - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
         // Weighted blend of the four taps, divided by the weight total so a flat input stays
         // unchanged.
-        return (ResourceArrays.GetSingle(46) * ResultAt(num, num2) + ResourceArrays.GetSingle(31) * ResultAt(num3, num2) + ResourceArrays.GetSingle(31) * ResultAt(num, num4) + ResourceArrays.GetSingle(1) * ResultAt(num3, num4)) / ResourceArrays.GetSingle(161);
+        return (ResourceArrays.GetSingle(46) * ResultAt(nearX, nearY) + ResourceArrays.GetSingle(31) * ResultAt(neighbourX, nearY) + ResourceArrays.GetSingle(31) * ResultAt(nearX, neighbourY) + ResourceArrays.GetSingle(1) * ResultAt(neighbourX, neighbourY)) / ResourceArrays.GetSingle(161);
     }
 
     /// <summary>
@@ -124,11 +124,11 @@ internal class OcclusionBuffer
     /// <returns>float.</returns>
     private float SampleHeights(int x, int y)
     {
-        int num = x >> ResourceArrays.GetInt32(0);
-        int num2 = y >> ResourceArrays.GetInt32(0);
-        int num3 = num - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
-        int num4 = num2 - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
-        return (ResourceArrays.GetSingle(46) * HeightAt(num, num2) + ResourceArrays.GetSingle(31) * HeightAt(num3, num2) + ResourceArrays.GetSingle(31) * HeightAt(num, num4) + ResourceArrays.GetSingle(1) * HeightAt(num3, num4)) / ResourceArrays.GetSingle(161);
+        int nearX = x >> ResourceArrays.GetInt32(0);
+        int nearY = y >> ResourceArrays.GetInt32(0);
+        int neighbourX = nearX - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
+        int neighbourY = nearY - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
+        return (ResourceArrays.GetSingle(46) * HeightAt(nearX, nearY) + ResourceArrays.GetSingle(31) * HeightAt(neighbourX, nearY) + ResourceArrays.GetSingle(31) * HeightAt(nearX, neighbourY) + ResourceArrays.GetSingle(1) * HeightAt(neighbourX, neighbourY)) / ResourceArrays.GetSingle(161);
     }
 
     /// <summary>
@@ -139,11 +139,11 @@ internal class OcclusionBuffer
     /// <returns>float.</returns>
     private float SampleBlurred(int x, int y)
     {
-        int num = x >> ResourceArrays.GetInt32(0);
-        int num2 = y >> ResourceArrays.GetInt32(0);
-        int num3 = num - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
-        int num4 = num2 - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
-        return (ResourceArrays.GetSingle(46) * BlurredAt(num, num2) + ResourceArrays.GetSingle(31) * BlurredAt(num3, num2) + ResourceArrays.GetSingle(31) * BlurredAt(num, num4) + ResourceArrays.GetSingle(1) * BlurredAt(num3, num4)) / ResourceArrays.GetSingle(161);
+        int nearX = x >> ResourceArrays.GetInt32(0);
+        int nearY = y >> ResourceArrays.GetInt32(0);
+        int neighbourX = nearX - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
+        int neighbourY = nearY - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
+        return (ResourceArrays.GetSingle(46) * BlurredAt(nearX, nearY) + ResourceArrays.GetSingle(31) * BlurredAt(neighbourX, nearY) + ResourceArrays.GetSingle(31) * BlurredAt(nearX, neighbourY) + ResourceArrays.GetSingle(1) * BlurredAt(neighbourX, neighbourY)) / ResourceArrays.GetSingle(161);
     }
 
     /// <summary>
@@ -154,11 +154,11 @@ internal class OcclusionBuffer
     /// <returns>float.</returns>
     private float SampleNormalZ(int x, int y)
     {
-        int num = x >> ResourceArrays.GetInt32(0);
-        int num2 = y >> ResourceArrays.GetInt32(0);
-        int num3 = num - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
-        int num4 = num2 - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
-        return (ResourceArrays.GetSingle(46) * NormalZAt(num, num2) + ResourceArrays.GetSingle(31) * NormalZAt(num3, num2) + ResourceArrays.GetSingle(31) * NormalZAt(num, num4) + ResourceArrays.GetSingle(1) * NormalZAt(num3, num4)) / ResourceArrays.GetSingle(161);
+        int nearX = x >> ResourceArrays.GetInt32(0);
+        int nearY = y >> ResourceArrays.GetInt32(0);
+        int neighbourX = nearX - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (x & ResourceArrays.GetInt32(0));
+        int neighbourY = nearY - ResourceArrays.GetInt32(0) + ResourceArrays.GetInt32(3) * (y & ResourceArrays.GetInt32(0));
+        return (ResourceArrays.GetSingle(46) * NormalZAt(nearX, nearY) + ResourceArrays.GetSingle(31) * NormalZAt(neighbourX, nearY) + ResourceArrays.GetSingle(31) * NormalZAt(nearX, neighbourY) + ResourceArrays.GetSingle(1) * NormalZAt(neighbourX, neighbourY)) / ResourceArrays.GetSingle(161);
     }
 
     /// <summary>
@@ -286,37 +286,37 @@ internal class OcclusionBuffer
         {
             for (int i = ResourceArrays.GetInt32(1); i < parentSize; i += ResourceArrays.GetInt32(0))
             {
-                float num = SampleResult(i, row);
-                float num2 = SampleBlurred(i, row);
-                float num3 = SampleNormalZ(i, row);
+                float occlusion = SampleResult(i, row);
+                float blurred = SampleBlurred(i, row);
+                float normalZ = SampleNormalZ(i, row);
                 // Occlusion is sharpened only when the parent is the finest level. Coarser parents
                 // receive plain upsampled values.
                 if (Parent.Parent == null)
                 {
                     // Positive when the fine height stands above the upsampled blurred height,
                     // with normal Z differences adding to it.
-                    float num4 = (Parent.Heights[row * parentSize + i] - num2) * (ResourceArrays.GetSingle(129) / scale) + ResourceArrays.GetSingle(163) * (Parent.NormalZ[row * parentSize + i] - num3);
-                    float num5;
+                    float difference = (Parent.Heights[row * parentSize + i] - blurred) * (ResourceArrays.GetSingle(129) / scale) + ResourceArrays.GetSingle(163) * (Parent.NormalZ[row * parentSize + i] - normalZ);
+                    float factor;
                     // Positive differences use a rational curve and the rest use exp. A large
                     // negative difference drives the factor toward zero.
-                    if (num4 > ResourceArrays.GetSingle(7))
+                    if (difference > ResourceArrays.GetSingle(7))
                     {
-                        num5 = ResourceArrays.GetSingle(0) - ResourceArrays.GetSingle(1) / (num4 + ResourceArrays.GetSingle(1));
+                        factor = ResourceArrays.GetSingle(0) - ResourceArrays.GetSingle(1) / (difference + ResourceArrays.GetSingle(1));
                     }
                     else
                     {
-                        num5 = MathF.Exp(num4);
+                        factor = MathF.Exp(difference);
                     }
-                    num *= num5;
+                    occlusion *= factor;
                     // Caps the composed occlusion so raised points cannot push it above the
                     // constant.
-                    num = Math.Min(num, ResourceArrays.GetSingle(1));
+                    occlusion = Math.Min(occlusion, ResourceArrays.GetSingle(1));
                 }
-                Parent.Result[row * parentSize + i] = num;
+                Parent.Result[row * parentSize + i] = occlusion;
                 // Blurred and NormalZ of the parent are overwritten with upsampled values. A
                 // second call therefore starts from those values, not from the originals.
-                Parent.Blurred[row * parentSize + i] = num2;
-                Parent.NormalZ[row * parentSize + i] = num3;
+                Parent.Blurred[row * parentSize + i] = blurred;
+                Parent.NormalZ[row * parentSize + i] = normalZ;
             }
         });
     }
@@ -349,28 +349,28 @@ internal class OcclusionBuffer
         {
             // Each coarse sample reads a 4x4 block of the parent around twice its coordinates.
             // Edge blocks are clamped by HeightAt.
-            int num = i << ResourceArrays.GetInt32(0);
-            int num2 = row << ResourceArrays.GetInt32(0);
-            float num3 = ResourceArrays.GetSingle(1) * Parent.HeightAt(num - ResourceArrays.GetInt32(0), num2 - ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num, num2 - ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num + ResourceArrays.GetInt32(0), num2 - ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(1) * Parent.HeightAt(num + ResourceArrays.GetInt32(3), num2 - ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num - ResourceArrays.GetInt32(0), num2);
-            num3 += ResourceArrays.GetSingle(46) * Parent.HeightAt(num, num2);
-            num3 += ResourceArrays.GetSingle(46) * Parent.HeightAt(num + ResourceArrays.GetInt32(0), num2);
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num + ResourceArrays.GetInt32(3), num2);
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num - ResourceArrays.GetInt32(0), num2 + ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(46) * Parent.HeightAt(num, num2 + ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(46) * Parent.HeightAt(num + ResourceArrays.GetInt32(0), num2 + ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num + ResourceArrays.GetInt32(3), num2 + ResourceArrays.GetInt32(0));
-            num3 += ResourceArrays.GetSingle(1) * Parent.HeightAt(num - ResourceArrays.GetInt32(0), num2 + ResourceArrays.GetInt32(3));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num, num2 + ResourceArrays.GetInt32(3));
-            num3 += ResourceArrays.GetSingle(31) * Parent.HeightAt(num + ResourceArrays.GetInt32(0), num2 + ResourceArrays.GetInt32(3));
-            num3 += ResourceArrays.GetSingle(1) * Parent.HeightAt(num + ResourceArrays.GetInt32(3), num2 + ResourceArrays.GetInt32(3));
+            int parentX = i << ResourceArrays.GetInt32(0);
+            int parentY = row << ResourceArrays.GetInt32(0);
+            float height = ResourceArrays.GetSingle(1) * Parent.HeightAt(parentX - ResourceArrays.GetInt32(0), parentY - ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX, parentY - ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(0), parentY - ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(1) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(3), parentY - ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX - ResourceArrays.GetInt32(0), parentY);
+            height += ResourceArrays.GetSingle(46) * Parent.HeightAt(parentX, parentY);
+            height += ResourceArrays.GetSingle(46) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(0), parentY);
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(3), parentY);
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX - ResourceArrays.GetInt32(0), parentY + ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(46) * Parent.HeightAt(parentX, parentY + ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(46) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(0), parentY + ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(3), parentY + ResourceArrays.GetInt32(0));
+            height += ResourceArrays.GetSingle(1) * Parent.HeightAt(parentX - ResourceArrays.GetInt32(0), parentY + ResourceArrays.GetInt32(3));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX, parentY + ResourceArrays.GetInt32(3));
+            height += ResourceArrays.GetSingle(31) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(0), parentY + ResourceArrays.GetInt32(3));
+            height += ResourceArrays.GetSingle(1) * Parent.HeightAt(parentX + ResourceArrays.GetInt32(3), parentY + ResourceArrays.GetInt32(3));
             // Divides by the sum of the sixteen weights so a flat parent produces the same height
             // here.
-            num3 /= ResourceArrays.GetSingle(162);
-            Heights[row * size + i] = num3;
+            height /= ResourceArrays.GetSingle(162);
+            Heights[row * size + i] = height;
         }
     }
 }
