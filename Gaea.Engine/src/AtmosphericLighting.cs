@@ -963,34 +963,34 @@ internal class AtmosphericLighting
     /// <param name="elevation">The elevation.</param>
     public static void ComputeSolarAngles(float latitude, int day, float hour, out float azimuth, out float elevation)
     {
-        // num converts the input angle unit to the radians MathF expects. Results are divided by
-        // it again so azimuth and elevation come back in the input unit.
-        float num = ResourceArrays.GetSingle(41);
-        float num2 = latitude * num;
-        // Declination modelled as a sinusoid of the day number, then converted with num.
-        float num3 = ResourceArrays.GetSingle(142) * MathF.Sin(ResourceArrays.GetSingle(143) * (ResourceArrays.GetSingle(144) + day) * num) * num;
+        // toRadians converts the input angle unit to the radians MathF expects. Results are divided
+        // by it again so azimuth and elevation come back in the input unit.
+        float toRadians = ResourceArrays.GetSingle(41);
+        float latitudeRadians = latitude * toRadians;
+        // Declination modelled as a sinusoid of the day number, then converted with toRadians.
+        float declination = ResourceArrays.GetSingle(142) * MathF.Sin(ResourceArrays.GetSingle(143) * (ResourceArrays.GetSingle(144) + day) * toRadians) * toRadians;
         // Hour angle grows linearly with the distance of hour from a reference hour. Its sign
         // decides the azimuth half-plane further down.
-        float num4 = ResourceArrays.GetSingle(9) * (hour - ResourceArrays.GetSingle(45));
-        float num5 = num4 * num;
+        float hourAngle = ResourceArrays.GetSingle(9) * (hour - ResourceArrays.GetSingle(45));
+        float hourAngleRadians = hourAngle * toRadians;
         // Elevation from declination, latitude and hour angle using the spherical sine rule. Asin
         // keeps the result within a quarter turn either side of the horizon.
-        float num6 = MathF.Asin(MathF.Sin(num3) * MathF.Sin(num2) + MathF.Cos(num3) * MathF.Cos(num2) * MathF.Cos(num5));
-        elevation = num6 / num;
+        float elevationRadians = MathF.Asin(MathF.Sin(declination) * MathF.Sin(latitudeRadians) + MathF.Cos(declination) * MathF.Cos(latitudeRadians) * MathF.Cos(hourAngleRadians));
+        elevation = elevationRadians / toRadians;
         // At exactly the reference hour the azimuth is set to a fixed value and Acos is skipped.
         // The comparison is exact, so only that hour takes this path.
-        if (num4 == ResourceArrays.GetSingle(7))
+        if (hourAngle == ResourceArrays.GetSingle(7))
         {
             azimuth = ResourceArrays.GetSingle(145);
             return;
         }
         // Dividing by cos of the elevation gives infinity or NaN when the sun is straight
         // overhead. Acos only returns one half of the circle.
-        float num7 = MathF.Acos((MathF.Sin(num3) * MathF.Cos(num2) - MathF.Cos(num3) * MathF.Sin(num2) * MathF.Cos(num5)) / MathF.Cos(num6));
-        azimuth = num7 / num;
+        float azimuthRadians = MathF.Acos((MathF.Sin(declination) * MathF.Cos(latitudeRadians) - MathF.Cos(declination) * MathF.Sin(latitudeRadians) * MathF.Cos(hourAngleRadians)) / MathF.Cos(elevationRadians));
+        azimuth = azimuthRadians / toRadians;
         // Acos cannot tell the two sides of the reference hour apart. One side is mirrored so
         // azimuth covers the full circle.
-        if (num4 > ResourceArrays.GetSingle(7))
+        if (hourAngle > ResourceArrays.GetSingle(7))
         {
             azimuth = ResourceArrays.GetSingle(38) - azimuth;
         }
@@ -1027,45 +1027,45 @@ internal class AtmosphericLighting
         }
         sunElevation = elevation;
         SunDirection = DirectionFromAngles(sunAzimuth, sunElevation);
-        Vector3 vector = new Vector3(ScatterDensity);
+        Vector3 density = new Vector3(ScatterDensity);
         // Weights are scaled and then squared twice, so the scattering below falls with the fourth
         // power of the scaled weight.
-        Vector3 vector2 = WavelengthWeights * ResourceArrays.GetSingle(71);
-        vector2 *= vector2;
-        vector2 *= vector2;
+        Vector3 scaledWeights = WavelengthWeights * ResourceArrays.GetSingle(71);
+        scaledWeights *= scaledWeights;
+        scaledWeights *= scaledWeights;
         // Per-channel scattering coefficients: ScatterDensity over the fourth power of the scaled
         // wavelength weights. Halving a weight multiplies that channel's coefficient by sixteen.
-        scatteringCoefficients = ResourceArrays.GetSingle(147) * vector / vector2;
-        float num2 = MathF.Sin(ResourceArrays.GetSingle(41) * sunElevation);
+        scatteringCoefficients = ResourceArrays.GetSingle(147) * density / scaledWeights;
+        float sinElevation = MathF.Sin(ResourceArrays.GetSingle(41) * sunElevation);
         // Air-mass style path length that grows as sin(elevation) shrinks. The exponential term
         // keeps the denominator away from zero near the horizon.
-        float num3 = ResourceArrays.GetSingle(1) / (num2 + ResourceArrays.GetSingle(148) * MathF.Exp(ResourceArrays.GetSingle(149) * num2));
+        float sunPath = ResourceArrays.GetSingle(1) / (sinElevation + ResourceArrays.GetSingle(148) * MathF.Exp(ResourceArrays.GetSingle(149) * sinElevation));
         // Tanh caps the path length smoothly below the constant, so horizon and below-horizon suns
         // do not blow the extinction up.
-        num3 = ResourceArrays.GetSingle(150) * MathF.Tanh(num3 / ResourceArrays.GetSingle(150));
-        num3 *= ResourceArrays.GetSingle(61);
+        sunPath = ResourceArrays.GetSingle(150) * MathF.Tanh(sunPath / ResourceArrays.GetSingle(150));
+        sunPath *= ResourceArrays.GetSingle(61);
         // Transmittance per channel, computed as exp of minus path times coefficient. Channels
         // with larger coefficients lose more light along longer paths.
-        atmosphericSunColor = new Vector3(MathF.Exp(-num3 * scatteringCoefficients.X), MathF.Exp(-num3 * scatteringCoefficients.Y), MathF.Exp(-num3 * scatteringCoefficients.Z));
-        float num4 = ResourceArrays.GetSingle(0) + ResourceArrays.GetSingle(20) / ((ResourceArrays.GetSingle(151) + num2) * ResourceArrays.GetSingle(2) + ResourceArrays.GetSingle(141) * MathF.Exp(ResourceArrays.GetSingle(149) * (ResourceArrays.GetSingle(151) + num2) * ResourceArrays.GetSingle(2)));
+        atmosphericSunColor = new Vector3(MathF.Exp(-sunPath * scatteringCoefficients.X), MathF.Exp(-sunPath * scatteringCoefficients.Y), MathF.Exp(-sunPath * scatteringCoefficients.Z));
+        float skyPath = ResourceArrays.GetSingle(0) + ResourceArrays.GetSingle(20) / ((ResourceArrays.GetSingle(151) + sinElevation) * ResourceArrays.GetSingle(2) + ResourceArrays.GetSingle(141) * MathF.Exp(ResourceArrays.GetSingle(149) * (ResourceArrays.GetSingle(151) + sinElevation) * ResourceArrays.GetSingle(2)));
         // Extra attenuation from AirDensity on X and Y only. Z is held at a fixed factor, so
         // AirDensity shifts the color balance as well as the brightness.
-        Vector3 vector3 = new Vector3(MathF.Exp(-AirDensity * ResourceArrays.GetSingle(152) * (num4 + num3)), MathF.Exp(-AirDensity * ResourceArrays.GetSingle(153) * (num4 + num3)), ResourceArrays.GetSingle(1));
-        Vector3 vector4 = new Vector3(MathF.Exp(-AirDensity * ResourceArrays.GetSingle(152) * num3), MathF.Exp(-AirDensity * ResourceArrays.GetSingle(153) * num3), ResourceArrays.GetSingle(1));
-        atmosphericSunColor *= vector4;
-        float num5 = ScatterDensity / ResourceArrays.GetSingle(154);
+        Vector3 airAttenuation = new Vector3(MathF.Exp(-AirDensity * ResourceArrays.GetSingle(152) * (skyPath + sunPath)), MathF.Exp(-AirDensity * ResourceArrays.GetSingle(153) * (skyPath + sunPath)), ResourceArrays.GetSingle(1));
+        Vector3 sunAirAttenuation = new Vector3(MathF.Exp(-AirDensity * ResourceArrays.GetSingle(152) * sunPath), MathF.Exp(-AirDensity * ResourceArrays.GetSingle(153) * sunPath), ResourceArrays.GetSingle(1));
+        atmosphericSunColor *= sunAirAttenuation;
+        float densityFactor = ScatterDensity / ResourceArrays.GetSingle(154);
         // Rescales the sky path term and divides it by a term that grows with ScatterDensity. This
         // keeps it bounded as density rises.
-        num4 = ResourceArrays.GetSingle(153) * num4 / (ResourceArrays.GetSingle(1) + num4 * num5);
-        Vector3 vector5 = new Vector3(MathF.Exp(ResourceArrays.GetSingle(155) * num4 * (scatteringCoefficients.X + ResourceArrays.GetSingle(57) * Altitude)), MathF.Exp(ResourceArrays.GetSingle(155) * num4 * (scatteringCoefficients.Y + ResourceArrays.GetSingle(57) * Altitude)), MathF.Exp(ResourceArrays.GetSingle(155) * num4 * (scatteringCoefficients.Z + ResourceArrays.GetSingle(57) * Altitude)));
+        skyPath = ResourceArrays.GetSingle(153) * skyPath / (ResourceArrays.GetSingle(1) + skyPath * densityFactor);
+        Vector3 skyTransmittance = new Vector3(MathF.Exp(ResourceArrays.GetSingle(155) * skyPath * (scatteringCoefficients.X + ResourceArrays.GetSingle(57) * Altitude)), MathF.Exp(ResourceArrays.GetSingle(155) * skyPath * (scatteringCoefficients.Y + ResourceArrays.GetSingle(57) * Altitude)), MathF.Exp(ResourceArrays.GetSingle(155) * skyPath * (scatteringCoefficients.Z + ResourceArrays.GetSingle(57) * Altitude)));
         // Fraction of light scattered along the sky path, one minus the transmittance. Altitude
         // adds to every channel's coefficient equally.
-        Vector3 vector6 = Vector3.One - vector5;
-        Vector3 vector7 = vector6 * (scatteringCoefficients + new Vector3(ResourceArrays.GetSingle(57) * Altitude)) * new Vector3(ResourceArrays.GetSingle(156));
-        vector7 *= new Vector3(MathF.Exp(-num4 * ResourceArrays.GetSingle(54)));
-        Vector3 vector8 = vector6 * ResourceArrays.GetSingle(2) + ResourceArrays.GetSingle(55) * vector7;
-        vector8 *= new Vector3(MathF.Exp(ResourceArrays.GetSingle(157) * num4 * scatteringCoefficients.X), MathF.Exp(ResourceArrays.GetSingle(157) * num4 * scatteringCoefficients.Y), MathF.Exp(ResourceArrays.GetSingle(157) * num4 * scatteringCoefficients.Z));
-        vector8 *= vector3;
+        Vector3 scattered = Vector3.One - skyTransmittance;
+        Vector3 weightedScatter = scattered * (scatteringCoefficients + new Vector3(ResourceArrays.GetSingle(57) * Altitude)) * new Vector3(ResourceArrays.GetSingle(156));
+        weightedScatter *= new Vector3(MathF.Exp(-skyPath * ResourceArrays.GetSingle(54)));
+        Vector3 ambient = scattered * ResourceArrays.GetSingle(2) + ResourceArrays.GetSingle(55) * weightedScatter;
+        ambient *= new Vector3(MathF.Exp(ResourceArrays.GetSingle(157) * skyPath * scatteringCoefficients.X), MathF.Exp(ResourceArrays.GetSingle(157) * skyPath * scatteringCoefficients.Y), MathF.Exp(ResourceArrays.GetSingle(157) * skyPath * scatteringCoefficients.Z));
+        ambient *= airAttenuation;
         // Sun color is normalised so its X channel becomes one. The guard skips the division when
         // X equals the constant, keeping the values finite.
         if (atmosphericSunColor.X != ResourceArrays.GetSingle(7))
@@ -1074,21 +1074,21 @@ internal class AtmosphericLighting
         }
         // Ambient color is normalised by its largest channel, leaving hue only. Overall brightness
         // is then set by the exponential factor on the next step.
-        float num6 = MathF.Max(vector8.X, MathF.Max(vector8.Y, vector8.Z));
-        if (num6 != ResourceArrays.GetSingle(7))
+        float maxChannel = MathF.Max(ambient.X, MathF.Max(ambient.Y, ambient.Z));
+        if (maxChannel != ResourceArrays.GetSingle(7))
         {
-            vector8 /= num6;
+            ambient /= maxChannel;
         }
         // Ambient brightness depends on elevation through an air-mass style term and falls as
         // Altitude rises.
-        vector8 *= MathF.Exp(ResourceArrays.GetSingle(158) * (ResourceArrays.GetSingle(1) / (num2 + ResourceArrays.GetSingle(159) * MathF.Exp(ResourceArrays.GetSingle(160) * num2))) + ResourceArrays.GetSingle(22) - ResourceArrays.GetSingle(57) * Altitude * ResourceArrays.GetSingle(0));
-        atmosphericAmbientColor = vector8 * ResourceArrays.GetSingle(2);
+        ambient *= MathF.Exp(ResourceArrays.GetSingle(158) * (ResourceArrays.GetSingle(1) / (sinElevation + ResourceArrays.GetSingle(159) * MathF.Exp(ResourceArrays.GetSingle(160) * sinElevation))) + ResourceArrays.GetSingle(22) - ResourceArrays.GetSingle(57) * Altitude * ResourceArrays.GetSingle(0));
+        atmosphericAmbientColor = ambient * ResourceArrays.GetSingle(2);
         // Atmospheric colors are computed and stored even when the model is off. This lets the
         // AtmosphericEnabled setter switch to them later without recomputing.
         if (atmosphericEnabled)
         {
             SunColor = atmosphericSunColor;
-            AmbientColor = vector8;
+            AmbientColor = ambient;
         }
         else
         {
@@ -1131,7 +1131,7 @@ internal class AtmosphericLighting
         // the same map, and this object owns it.
         using (Lock.Scope scope = syncRoot.EnterScope())
         {
-            bool flag;
+            bool aoCached;
             if (cache != null)
             {
                 // Adopt the caller's map only when no cache exists yet. An existing cache is
@@ -1150,20 +1150,20 @@ internal class AtmosphericLighting
                     // one. If it was a different live map, that map is reused as is.
                     EnsureOcclusionCache();
                     cache = OcclusionCache;
-                    // flag becomes RenderCore's aoCached argument. Its value here and in the
+                    // aoCached is passed on to RenderCore. Its value here and in the
                     // no-cache branch differs from the reused-cache branch.
-                    flag = ResourceArrays.GetInt32(1) != 0;
+                    aoCached = ResourceArrays.GetInt32(1) != 0;
                 }
                 else
                 {
-                    flag = ResourceArrays.GetInt32(0) != 0;
+                    aoCached = ResourceArrays.GetInt32(0) != 0;
                 }
             }
             else
             {
                 EnsureOcclusionCache();
                 cache = OcclusionCache;
-                flag = ResourceArrays.GetInt32(1) != 0;
+                aoCached = ResourceArrays.GetInt32(1) != 0;
             }
             // When the caller supplied a different map, the previous own cache is disposed before
             // being replaced. Only one occlusion map stays alive per instance.
@@ -1173,7 +1173,7 @@ internal class AtmosphericLighting
                 OcclusionCache = cache;
             }
             // RenderCore takes syncRoot again; Lock re-entry lets this nested call proceed.
-            RenderCore(heights, colors, flag);
+            RenderCore(heights, colors, aoCached);
         }
     }
 
