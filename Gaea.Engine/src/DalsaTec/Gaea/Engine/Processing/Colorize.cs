@@ -52,70 +52,68 @@ public static class Colorize
     /// </summary>
     internal static Vector3 Apply(float x, ref Vector3[] colors)
     {
-        int num = colors.Length;
-        // x in 0..1 spans num-1 gaps, e.g. x = 0.5 with 7 colours gives 3.0, which lands exactly
+        int count = colors.Length;
+        // x in 0..1 spans count-1 gaps, e.g. x = 0.5 with 7 colours gives 3.0, which lands exactly
         // on colour 3.
-        x *= (float)(num - 1);
-        int num2 = (int)x;
+        x *= count - 1;
+        int lower = (int)x;
         // The clamp keeps the index valid when x is 1 or outside 0..1. Below 0 the lerp weight
         // goes negative, so the result extrapolates past the first colour.
-        num2 = Math.Max(Math.Min(num2, num - 1), 0);
-        int num3 = num2 + 1;
+        lower = Math.Max(Math.Min(lower, count - 1), 0);
+        int upper = lower + 1;
         // At x = 1 both indices point at the last colour, so the lerp returns that colour and
         // never reads past the end.
-        num3 = Math.Min(num3, num - 1);
-        float x2 = x - (float)num2;
-        return Vector3.Lerp(colors[num2], colors[num3], x2);
+        upper = Math.Min(upper, count - 1);
+        float t = x - lower;
+        return Vector3.Lerp(colors[lower], colors[upper], t);
     }
 
     internal static float[] Apply(float[] map, Vector3[] colors)
     {
-        Vector3[] v = new Vector3[map.Length];
+        Vector3[] pixels = new Vector3[map.Length];
         // Each pixel is coloured independently, so the parallel writes never touch the same slot.
         Parallel.For(0, map.Length, (i) =>
         {
-            v[i] = Apply(map[i], ref colors);
+            pixels[i] = Apply(map[i], ref colors);
         });
         // Output is interleaved RGB, three floats per input value in input order.
-        float[] map2 = new float[map.Length * 3];
-        int i2 = 0;
+        float[] rgb = new float[map.Length * 3];
+        int k = 0;
         for (int j = 0; j < map.Length; j += 1)
         {
-            map2[i2] = v[j].X;
-            i2 += 1;
-            map2[i2] = v[j].Y;
-            i2 += 1;
-            map2[i2] = v[j].Z;
-            i2 += 1;
+            rgb[k] = pixels[j].X;
+            k += 1;
+            rgb[k] = pixels[j].Y;
+            k += 1;
+            rgb[k] = pixels[j].Z;
+            k += 1;
         }
 
-        return map2;
+        return rgb;
     }
 
     /// <summary>
-    /// Data is read row-major at index j * width + i, and the colours are written into a
+    /// Data is read row-major at index y * width + x, and the colours are written into a
     /// three-channel Map indexed by channel, column and row.
     /// </summary>
     internal static Map Apply(Map map, Vector3[] colors)
     {
-        Vector3[] v = new Vector3[map.Resolution.Area];
+        Vector3[] pixels = new Vector3[map.Resolution.Area];
         Parallel.For(0, map.Resolution.Area, (i) =>
         {
-            v[i] = Apply(map.Data[i], ref colors);
+            pixels[i] = Apply(map.Data[i], ref colors);
         });
         Map result = new Map(map.Resolution, 3);
         int width = map.Resolution.X;
         // Rows are written in parallel, and each row touches only its own pixels.
-        Parallel.For(0, map.Resolution.Y, (j) =>
+        Parallel.For(0, map.Resolution.Y, (y) =>
         {
-            int num = 0;
-
-            for (int i = 0; i < map.Resolution.X; i += 1)
+            for (int x = 0; x < map.Resolution.X; x += 1)
             {
-                num = j * width + i;
-                result[0, i, j] = v[num].X;
-                result[1, i, j] = v[num].Y;
-                result[2, i, j] = v[num].Z;
+                int index = y * width + x;
+                result[0, x, y] = pixels[index].X;
+                result[1, x, y] = pixels[index].Y;
+                result[2, x, y] = pixels[index].Z;
             }
         });
 
