@@ -215,11 +215,11 @@ internal static class BuildOrchestrator
     /// </summary>
     internal static void BuildDependencies(Node node)
     {
-        var n = GetDependencyNodes(node).ToArray();
-        for (var index = 0; index < n.Length; index += 1)
+        var dependents = GetDependencyNodes(node).ToArray();
+        for (var index = 0; index < dependents.Length; index += 1)
         {
-            var n2 = n[index];
-            n2.InvalidateNode();
+            var dependent = dependents[index];
+            dependent.InvalidateNode();
         }
     }
 
@@ -242,12 +242,11 @@ internal static class BuildOrchestrator
         var propertyInfoArray = NodeOps.GetProperties(node);
         if (varBindings.Any())
         {
-            var array1 = varBindings;
-            var length = array1.Length;
+            var length = varBindings.Length;
             var index = 0;
             while (index < length)
             {
-                var varBinding = array1[index];
+                var varBinding = varBindings[index];
                 // Matches on the exact property Name. A binding whose property does not exist is
                 // logged and skipped.
                 var propertyInfo = propertyInfoArray.FirstOrDefault(a => a.Name == varBinding.Property);
@@ -273,8 +272,8 @@ internal static class BuildOrchestrator
                             propertyInfo.SetValue(node, Variable.ConvertToColor(variable.Value));
                         else if (variable.Type == VarType.Enum && propertyInfo.PropertyType != typeof(int))
                         {
-                            var num = int.Parse(variable.Value.ToString());
-                            propertyInfo.SetValue(node, Enum.ToObject(propertyInfo.PropertyType, num));
+                            var enumValue = int.Parse(variable.Value.ToString());
+                            propertyInfo.SetValue(node, Enum.ToObject(propertyInfo.PropertyType, enumValue));
                         }
                         else
                             propertyInfo.SetValue(node, Convert.ChangeType(variable.Value, propertyInfo.PropertyType));
@@ -293,15 +292,15 @@ internal static class BuildOrchestrator
         {
             // With no bindings, only float properties that have a registered expression are
             // touched, and each is resolved starting from the value the property already holds.
-            foreach (var propertyInfo1 in propertyInfoArray)
+            foreach (var propertyInfo in propertyInfoArray)
             {
-                if (AssetAutomation.Expressions.ContainsKey($"{node.Id}{StringTable.Lookup(25745)}{propertyInfo1.Name}") &&
-                    propertyInfo1.PropertyType == typeof(float))
+                if (AssetAutomation.Expressions.ContainsKey($"{node.Id}{StringTable.Lookup(25745)}{propertyInfo.Name}") &&
+                    propertyInfo.PropertyType == typeof(float))
                 {
-                    var single = (float)propertyInfo1.GetValue(node)!;
-                    var prefix = $"{node.Id}{StringTable.Lookup(25745)}{propertyInfo1.Name}";
-                    var n5 = AssetAutomation.ResolveFloat(prefix, single);
-                    propertyInfo1.SetValue(node, n5);
+                    var single = (float)propertyInfo.GetValue(node)!;
+                    var prefix = $"{node.Id}{StringTable.Lookup(25745)}{propertyInfo.Name}";
+                    var resolved = AssetAutomation.ResolveFloat(prefix, single);
+                    propertyInfo.SetValue(node, resolved);
                 }
             }
         }
@@ -407,14 +406,14 @@ internal static class BuildOrchestrator
 
         // Nodes in NodeQueries.SaveEnabledNodes are deferred for export. Every other node in GraphNodes.hbz,
         // found with Except using default equality, is turned off.
-        var array = NodeQueries.SaveEnabledNodes;
-        var array2 = GraphNodes.hbz.Except(NodeQueries.SaveEnabledNodes).ToArray();
+        var saveEnabled = NodeQueries.SaveEnabledNodes;
+        var others = GraphNodes.hbz.Except(NodeQueries.SaveEnabledNodes).ToArray();
 
-        foreach (var node in array)
+        foreach (var node in saveEnabled)
             node.ExportState = ExportState.Defer;
 
-        foreach (var node1 in array2)
-            node1.ExportState = ExportState.Off;
+        foreach (var node in others)
+            node.ExportState = ExportState.Off;
     }
 
     /// <summary>
@@ -553,37 +552,37 @@ internal static class BuildOrchestrator
     /// Falls back to the current context's tile and returns an empty string when there is none.
     /// Otherwise the key holds the position's X and then Y.
     /// </summary>
-    public static string TileKey(Bucket? t = null)
+    public static string TileKey(Bucket? tile = null)
     {
-        if (t == null)
-            t = CurrentContext.Tile;
+        if (tile == null)
+            tile = CurrentContext.Tile;
 
-        if (t == null)
+        if (tile == null)
             return String.Empty;
 
-        return $"{StringTable.Lookup(18398)}{t.Position.X}{StringTable.Lookup(18184)}{t.Position.Y}";
+        return $"{StringTable.Lookup(18398)}{tile.Position.X}{StringTable.Lookup(18184)}{tile.Position.Y}";
     }
 
     /// <summary>
     /// The coordinates go into the name as Y then X, the same order BucketPath uses, but with
     /// different separator strings, so the two helpers never produce the same name.
     /// </summary>
-    private static string BucketNodePortPath(Node n, Port p, Int2 t, string ex = "")
+    private static string BucketNodePortPath(Node node, Port port, Int2 position, string suffix = "")
     {
-        return $"{TempDirectory}{StringTable.Lookup(18560)}{NodePortName(n, p)}{StringTable.Lookup(18611)}{t.Y}{StringTable.Lookup(18484)}{t.X}{ex}{StringTable.Lookup(18465)}";
+        return $"{TempDirectory}{StringTable.Lookup(18560)}{NodePortName(node, port)}{StringTable.Lookup(18611)}{position.Y}{StringTable.Lookup(18484)}{position.X}{suffix}{StringTable.Lookup(18465)}";
     }
 
-    private static string BucketPath(string w, Int2 t, string ex = "")
+    private static string BucketPath(string name, Int2 position, string suffix = "")
     {
-        return $"{TempDirectory}{StringTable.Lookup(19505)}{w}{StringTable.Lookup(19521)}{t.Y}{StringTable.Lookup(19579)}{t.X}{ex}{StringTable.Lookup(19856)}";
+        return $"{TempDirectory}{StringTable.Lookup(19505)}{name}{StringTable.Lookup(19521)}{position.Y}{StringTable.Lookup(19579)}{position.X}{suffix}{StringTable.Lookup(19856)}";
     }
 
     /// <summary>
     /// The node id comes first, so two nodes with the same name and port still get different names.
     /// </summary>
-    private static string NodePortName(Node n, Port p)
+    private static string NodePortName(Node node, Port port)
     {
-        return $"{n.Id}{StringTable.Lookup(20721)}{n.Name}{StringTable.Lookup(20721)}{p.Name}";
+        return $"{node.Id}{StringTable.Lookup(20721)}{node.Name}{StringTable.Lookup(20721)}{port.Name}";
     }
 
     /// <summary>
@@ -592,8 +591,8 @@ internal static class BuildOrchestrator
     /// </summary>
     private static float SmootherStep(float x)
     {
-        var x1 = x * x;
-        return x * x1 * (6 * x1 - 15 * x + 10);
+        var xSquared = x * x;
+        return x * xSquared * (6 * xSquared - 15 * x + 10);
     }
 
     /// <summary>
@@ -948,10 +947,10 @@ internal static class BuildOrchestrator
                     tileReferences.Add(new TileVertexBorder.Tile(tile.Position.X, tile.Position.Y, map, path));
                 }
 
-                var list = TileVertexBorder.Expand(tileReferences, EngineSession.CurrentBuildDefinition.Tiles.CountPerAxis,
+                var expandedTiles = TileVertexBorder.Expand(tileReferences, EngineSession.CurrentBuildDefinition.Tiles.CountPerAxis,
                     overlappingStrip);
 
-                foreach (var (map, tile) in list)
+                foreach (var (map, tile) in expandedTiles)
                 {
                     if (EngineSession.CurrentBuildDefinition.Tiles.FlipY)
                         ExportHelpers.SaveGraw(tile.filename, MapFlip.byy(map));
@@ -1105,23 +1104,23 @@ internal static class BuildOrchestrator
     /// </summary>
     internal static IEnumerable<Node> GetTerminalNodes()
     {
-        var mapNodes = new List<Node>();
-        var tiledRoots = GraphNodes.hbz;
+        var terminalNodes = new List<Node>();
+        var graphNodes = GraphNodes.hbz;
 
-        foreach (var t1 in GraphNodes.hbz)
+        foreach (var candidate in GraphNodes.hbz)
         {
-            bool isTerminal = tiledRoots.All(x => x.Ins.All(y =>
-                                  y.Connection?.TargetNode()?.Id == t1.Id || y.Connection?.ParentId() != t1.Id))
-                              && t1.Metadata.Classification != Classification.RenderOutput;
+            bool isTerminal = graphNodes.All(x => x.Ins.All(y =>
+                                  y.Connection?.TargetNode()?.Id == candidate.Id || y.Connection?.ParentId() != candidate.Id))
+                              && candidate.Metadata.Classification != Classification.RenderOutput;
 
             if (isTerminal)
-                isTerminal = t1.SaveDefinition is not { IsEnabled: true };
+                isTerminal = candidate.SaveDefinition is not { IsEnabled: true };
 
             if (isTerminal)
-                mapNodes.Add(t1);
+                terminalNodes.Add(candidate);
         }
 
-        return mapNodes;
+        return terminalNodes;
     }
 
     /// <summary>
@@ -1132,14 +1131,14 @@ internal static class BuildOrchestrator
     /// </summary>
     internal static Node? FindOutputNode(ref Node node)
     {
-        if (GraphNodes.hby.TryGetValue(EngineSession.CurrentNodeId, out var value))
-            return value;
+        if (GraphNodes.hby.TryGetValue(EngineSession.CurrentNodeId, out var currentNode))
+            return currentNode;
 
-        var list = CollectUpstreamNodes(node);
-        if (list.Contains(node))
-            list.Remove(node);
+        var upstream = CollectUpstreamNodes(node);
+        if (upstream.Contains(node))
+            upstream.Remove(node);
 
-        return list.LastOrDefault(x => x.State == NodeState.Built && x.IsHeightfield && !x.IgnoreUnderlay);
+        return upstream.LastOrDefault(x => x.State == NodeState.Built && x.IsHeightfield && !x.IgnoreUnderlay);
     }
 
     /// <summary>
@@ -1252,11 +1251,11 @@ internal static class BuildOrchestrator
     {
         var stringBuilder = new StringBuilder();
 
-        foreach (var node1 in (all
+        foreach (var inputNode in (all
                      ? CollectInputNodes(node).ToArray()
                      : CollectInputNodes(node).Where(x => x.Id == node.Id).ToArray())
                  .OrderBy(x => x.Id))
-            stringBuilder.Append(node1.GetParityString());
+            stringBuilder.Append(inputNode.GetParityString());
 
         return stringBuilder.ToString();
     }
@@ -1269,11 +1268,11 @@ internal static class BuildOrchestrator
     {
         var bytes = new List<byte>();
 
-        foreach (var node1 in (all
+        foreach (var inputNode in (all
                      ? CollectInputNodes(node).ToArray()
                      : CollectInputNodes(node).Where(x => x.Id == node.Id).ToArray())
                  .OrderBy(x => x.Id))
-            bytes.AddRange(node1.Thumbprint.ToByteArray());
+            bytes.AddRange(inputNode.Thumbprint.ToByteArray());
 
         return bytes.ToArray();
     }
@@ -1288,7 +1287,7 @@ internal static class BuildOrchestrator
     {
         try
         {
-            var nodeArray = new List<Node>();
+            var dependents = new List<Node>();
             var stack = new Stack<Node>();
             var visited = new HashSet<Node>();
             stack.Push(node);
@@ -1297,20 +1296,20 @@ internal static class BuildOrchestrator
             while (stack.Count > 0)
             {
                 var currentNode = stack.Pop();
-                nodeArray.Add(currentNode);
-                foreach (var node1 in graphNodes.Where(x => x.Ins.Any(y => y.Connection?.TargetNodeId() == currentNode.Id)))
+                dependents.Add(currentNode);
+                foreach (var dependent in graphNodes.Where(x => x.Ins.Any(y => y.Connection?.TargetNodeId() == currentNode.Id)))
                 {
-                    if (!visited.Contains(node1))
+                    if (!visited.Contains(dependent))
                     {
-                        stack.Push(node1);
-                        visited.Add(node1);
+                        stack.Push(dependent);
+                        visited.Add(dependent);
                     }
                 }
             }
 
-            if (nodeArray.Contains(node))
-                nodeArray.Remove(node);
-            return nodeArray.ToArray();
+            if (dependents.Contains(node))
+                dependents.Remove(node);
+            return dependents.ToArray();
         }
         catch (Exception ex)
         {
@@ -1605,24 +1604,24 @@ internal static class BuildOrchestrator
     /// An empty result passes straight back. Any issues are logged, the node is marked Error and
     /// not pending, and BuildGraph turns the returned lines into a NodeValidationException.
     /// </summary>
-    private static string[] ValidateNode(Node n)
+    private static string[] ValidateNode(Node node)
     {
-        var values = n.CheckValidity();
+        var issues = node.CheckValidity();
 
-        if (values.Length == 0)
-            return values;
+        if (issues.Length == 0)
+            return issues;
 
-        Log.Information(StringTable.Lookup(11967), n.Name);
+        Log.Information(StringTable.Lookup(11967), node.Name);
 
-        foreach (var t in values)
+        foreach (var issue in issues)
         {
-            Log.Information($"{n}{StringTable.Lookup(12351)}{t}", n.Name, t);
+            Log.Information($"{node}{StringTable.Lookup(12351)}{issue}", node.Name, issue);
         }
 
-        n.State = NodeState.Error;
-        n.LastUpdate = DateTime.Now;
+        node.State = NodeState.Error;
+        node.LastUpdate = DateTime.Now;
         IsBuildPending = false;
-        return values;
+        return issues;
     }
 
     /// <summary>
