@@ -400,23 +400,22 @@ internal static partial class NodeExtensions
 
     internal static List<Node> GetDownstreamNodes(Node node, bool primaryInputOnly = false)
     {
-        Node node2 = node;
         if (primaryInputOnly)
         {
             return (from x in NodeQueries.NodeArray
-                where x.In.GetConnectedNode()?.Id == node2.Id
+                where x.In.GetConnectedNode()?.Id == node.Id
                 select x).ToList();
         }
         List<Node> children = (from x in NodeQueries.NodeArray
-            where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node2.Id)
+            where x.Ins.Any((Port y) => y.GetConnectedNode()?.Id == node.Id)
             select x).ToList();
         List<Node> ordered = new List<Node>();
         // Results are grouped by the order of output ports. A node linked from several outputs
         // appears once per output.
-        foreach (Port item in node2.Outs.OrderBy(x => x.Order))
+        foreach (Port output in node.Outs.OrderBy(x => x.Order))
         {
             Node[] linked = (from x in children
-                where x.Ports.Any((Port y) => (object)y.Connection?.Target == item)
+                where x.Ports.Any((Port y) => (object)y.Connection?.Target == output)
                 select x).ToArray();
             if (linked.Any())
             {
