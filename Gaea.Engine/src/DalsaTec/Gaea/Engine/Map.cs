@@ -62,14 +62,14 @@ public class Map : IDisposable
         for (int index = 0; index < maps.Length; ++index)
             length += maps[index].NumberOfChannels;
         this._channels = new Map.Channel[length];
-        int index1 = 0;
-        for (int index2 = 0; index2 < maps.Length; ++index2)
+        int next = 0;
+        for (int m = 0; m < maps.Length; ++m)
         {
             // A resolution mismatch is only logged and construction continues, so every input must
             // already match maps[0].
-            Map.ValidateMapResolutions(this, maps[index2]);
-            for (int channel = 0; channel < maps[index2].NumberOfChannels; ++channel)
-                this._channels[index1++] = new Map.Channel(maps[index2][channel]);
+            Map.ValidateMapResolutions(this, maps[m]);
+            for (int channel = 0; channel < maps[m].NumberOfChannels; ++channel)
+                this._channels[next++] = new Map.Channel(maps[m][channel]);
         }
         this.Info.RenderIntent = maps[0].Info.RenderIntent;
         this.InitializeChannelViews();
@@ -327,12 +327,12 @@ public class Map : IDisposable
     /// </summary>
     public void Clear(params float[] values)
     {
-        int index1 = 0;
+        int valueIndex = 0;
         // The clamp lets a short values array cover every channel. An empty values array throws on
         // values[0].
-        for (int index2 = 0; index2 < this._channels.Length; index1 = Math.Min(index1 + 1, values.Length - 1),
-        ++index2)
-            this._channels[index2].Clear(values[index1]);
+        for (int c = 0; c < this._channels.Length; valueIndex = Math.Min(valueIndex + 1, values.Length - 1),
+        ++c)
+            this._channels[c].Clear(values[valueIndex]);
     }
 
     public void Clear()
@@ -472,12 +472,12 @@ public class Map : IDisposable
     {
         var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(this._resolutionX, this._resolutionY);
         int count = System.Numerics.Vector<float>.Count;
-        Parallel.For(0, tileCount, (int index) =>
+        Parallel.For(0, tileCount, (int tile) =>
         {
-        int tileStart = index * tileLength;
-        for (int index1 = 0; index1 < this.NumberOfChannels; ++index1)
+        int tileStart = tile * tileLength;
+        for (int c = 0; c < this.NumberOfChannels; ++c)
         {
-          Map.Channel channel = this._channels[index1];
+          Map.Channel channel = this._channels[c];
           Span<float> span = ((Span<float>) channel.Data).Slice(tileStart, tileLength);
           // Remainder that does not fill a whole vector. For example, with Vector<float>.Count 8
           // and a tile of 1003, 1000 floats take full vectors and 3 take the tail path.
@@ -496,8 +496,8 @@ public class Map : IDisposable
             int start = span.Length - remainder;
             Span<float> span1 = span.Slice(start, remainder);
             System.Numerics.Vector<float> vector = function();
-            for (int index2 = 0; index2 < remainder; ++index2)
-              span1[index2] = vector[index2];
+            for (int i = 0; i < remainder; ++i)
+              span1[i] = vector[i];
           }
         }
         });
@@ -512,24 +512,24 @@ public class Map : IDisposable
     {
         int count = System.Numerics.Vector<float>.Count;
         int numberOfChannels = this.NumberOfChannels;
-        Parallel.For(0, this._resolutionY, (int index) =>
+        Parallel.For(0, this._resolutionY, (int y) =>
         {
         Map.ProcessContext processContext = default(Map.ProcessContext);
-        processContext.Y = new System.Numerics.Vector<float>((float) index);
-        for (int index1 = 0; index1 < numberOfChannels; ++index1)
+        processContext.Y = new System.Numerics.Vector<float>((float) y);
+        for (int c = 0; c < numberOfChannels; ++c)
         {
-          processContext.Channel = new System.Numerics.Vector<float>((float) index1);
-          processContext.sChannel = index1;
-          Map.Channel channel = this._channels[index1];
-          Span<float> span = ((Span<float>) channel.Data).Slice(index * this._resolutionX, this._resolutionX);
+          processContext.Channel = new System.Numerics.Vector<float>((float) c);
+          processContext.sChannel = c;
+          Map.Channel channel = this._channels[c];
+          Span<float> span = ((Span<float>) channel.Data).Slice(y * this._resolutionX, this._resolutionX);
           int remainder = span.Length % count;
-          for (int index2 = 0; index2 < span.Length - remainder; index2 += count)
+          for (int start = 0; start < span.Length - remainder; start += count)
           {
             // X is the column of this vector's first element plus PolynomialKernels.ScratchVector,
             // the lane indices 0 to Count-1, so each lane gets its own column. Y holds the row in
             // every lane.
-            processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
-            Span<float> destination = span.Slice(index2, count);
+            processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+            Span<float> destination = span.Slice(start, count);
             System.Numerics.Vector<float> vector = function(processContext);
             vector.CopyTo(destination);
           }
@@ -541,8 +541,8 @@ public class Map : IDisposable
             processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
             Span<float> span1 = span.Slice(start, remainder);
             System.Numerics.Vector<float> vector = function(processContext);
-            for (int index2 = 0; index2 < remainder; ++index2)
-              span1[index2] = vector[index2];
+            for (int i = 0; i < remainder; ++i)
+              span1[i] = vector[i];
           }
         }
         });
@@ -577,20 +577,20 @@ public class Map : IDisposable
     {
         var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
         int count = System.Numerics.Vector<float>.Count;
-        Parallel.For(0, tileCount, (int Index) =>
+        Parallel.For(0, tileCount, (int tile) =>
         {
         // One scratch buffer per task, reused for every channel's tail. Lanes past the tail length
         // keep earlier values, or zero on first use, and their results are thrown away.
         float[] buffer = new float[count];
         int numberOfChannels = this.NumberOfChannels;
-        for (int index1 = 0; index1 < numberOfChannels; ++index1)
+        for (int c = 0; c < numberOfChannels; ++c)
         {
           // Clamped channel lookup repeats the input's last channel. A 1-channel input therefore
           // feeds every channel of a 3-channel output.
-          Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-          Map.Channel channel2 = this._channels[index1];
-          Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
-          Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
+          Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+          Map.Channel channel2 = this._channels[c];
+          Span<float> span1 = ((Span<float>) channel1.Data).Slice(tile * tileLength, tileLength);
+          Span<float> span2 = ((Span<float>) channel2.Data).Slice(tile * tileLength, tileLength);
           int remainder = span1.Length % count;
           for (int start = 0; start < span1.Length - remainder; start += count)
           {
@@ -601,15 +601,15 @@ public class Map : IDisposable
           }
           if (remainder > 0)
           {
-            int index2 = span1.Length - remainder;
-            Span<float> span3 = span1.Slice(index2, remainder);
-            Span<float> span4 = span2.Slice(index2, remainder);
-            for (int index3 = 0; index3 < remainder; ++index3)
-              buffer[index3] = span3[index3];
+            int start = span1.Length - remainder;
+            Span<float> span3 = span1.Slice(start, remainder);
+            Span<float> span4 = span2.Slice(start, remainder);
+            for (int i = 0; i < remainder; ++i)
+              buffer[i] = span3[i];
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>(buffer);
             System.Numerics.Vector<float> source1 = function(vector);
-            for (int index6 = 0; index6 < remainder; ++index6)
-              span4[index6] = source1[index6];
+            for (int i = 0; i < remainder; ++i)
+              span4[i] = source1[i];
           }
         }
         });
@@ -625,40 +625,40 @@ public class Map : IDisposable
     {
         int count = System.Numerics.Vector<float>.Count;
         int numberOfChannels = this.NumberOfChannels;
-        Parallel.For(0, this._resolutionY, (int index) =>
+        Parallel.For(0, this._resolutionY, (int y) =>
         {
         float[] buffer = new float[count];
         Map.ProcessContext processContext = default(Map.ProcessContext);
-        processContext.Y = new System.Numerics.Vector<float>((float) index);
-        for (int index1 = 0; index1 < numberOfChannels; ++index1)
+        processContext.Y = new System.Numerics.Vector<float>((float) y);
+        for (int c = 0; c < numberOfChannels; ++c)
         {
-          processContext.Channel = new System.Numerics.Vector<float>((float) index1);
-          processContext.sChannel = index1;
-          Map.Channel channel1 = mapA._channels[Math.Min(index1, mapA.NumberOfChannels - 1)];
-          Map.Channel channel2 = this._channels[index1];
-          Span<float> span1 = ((Span<float>) channel1.Data).Slice(index * this._resolutionX, this._resolutionX);
-          Span<float> span2 = ((Span<float>) channel2.Data).Slice(index * this._resolutionX, this._resolutionX);
+          processContext.Channel = new System.Numerics.Vector<float>((float) c);
+          processContext.sChannel = c;
+          Map.Channel channel1 = mapA._channels[Math.Min(c, mapA.NumberOfChannels - 1)];
+          Map.Channel channel2 = this._channels[c];
+          Span<float> span1 = ((Span<float>) channel1.Data).Slice(y * this._resolutionX, this._resolutionX);
+          Span<float> span2 = ((Span<float>) channel2.Data).Slice(y * this._resolutionX, this._resolutionX);
           int remainder = span1.Length % count;
-          for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
+          for (int start = 0; start < span1.Length - remainder; start += count)
           {
-            processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
-            Span<float> source1 = span1.Slice(index2, count);
-            Span<float> destination = span2.Slice(index2, count);
+            processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+            Span<float> source1 = span1.Slice(start, count);
+            Span<float> destination = span2.Slice(start, count);
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
             function(vector, processContext).CopyTo(destination);
           }
           if (remainder > 0)
           {
-            int index3 = span1.Length - remainder;
-            processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-            Span<float> span3 = span1.Slice(index3, remainder);
-            Span<float> span4 = span2.Slice(index3, remainder);
-            for (int index5 = 0; index5 < remainder; ++index5)
-              buffer[index5] = span3[index5];
+            int start = span1.Length - remainder;
+            processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+            Span<float> span3 = span1.Slice(start, remainder);
+            Span<float> span4 = span2.Slice(start, remainder);
+            for (int i = 0; i < remainder; ++i)
+              buffer[i] = span3[i];
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>(buffer);
             System.Numerics.Vector<float> source1 = function(vector, processContext);
-            for (int index4 = 0; index4 < remainder; ++index4)
-              span4[index4] = source1[index4];
+            for (int i = 0; i < remainder; ++i)
+              span4[i] = source1[i];
           }
         }
         });
@@ -714,19 +714,19 @@ public class Map : IDisposable
     var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, tileCount, Index =>
+    Parallel.For(0, tileCount, tile =>
     {
       // Per-task tail buffers, so parallel tasks never share scratch memory.
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(tile * tileLength, tileLength);
         int remainder = span1.Length % count;
         for (int start = 0; start < span1.Length - remainder; start += count)
         {
@@ -741,20 +741,20 @@ public class Map : IDisposable
         // data from earlier tails and are not written back.
         if (remainder > 0)
         {
-          int index2 = span1.Length - remainder;
-          Span<float> span4 = span1.Slice(index2, remainder);
-          Span<float> span5 = span2.Slice(index2, remainder);
-          Span<float> span6 = span3.Slice(index2, remainder);
-          for (int index3 = 0; index3 < remainder; ++index3)
+          int start = span1.Length - remainder;
+          Span<float> span4 = span1.Slice(start, remainder);
+          Span<float> span5 = span2.Slice(start, remainder);
+          Span<float> span6 = span3.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index3] = span4[index3];
-            buffer2[index3] = span5[index3];
+            buffer1[i] = span4[i];
+            buffer2[i] = span5[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = function(vector1, vector2);
-          for (int index8 = 0; index8 < remainder; ++index8)
-            span6[index8] = vector3[index8];
+          for (int i = 0; i < remainder; ++i)
+            span6[i] = vector3[i];
         }
       }
     });
@@ -772,50 +772,50 @@ public class Map : IDisposable
         Map.ValidateMapResolutions(mapA, mapB);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, this._resolutionY, Index =>
+    Parallel.For(0, this._resolutionY, y =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
       Map.ProcessContext processContext = default(Map.ProcessContext);
-      processContext.Y = new System.Numerics.Vector<float>((float) Index);
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      processContext.Y = new System.Numerics.Vector<float>((float) y);
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        processContext.Channel = new System.Numerics.Vector<float>((float) index1);
-        processContext.sChannel = index1;
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
+        processContext.Channel = new System.Numerics.Vector<float>((float) c);
+        processContext.sChannel = c;
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(y * this._resolutionX, this._resolutionX);
         int remainder = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
-          processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
-          Span<float> source1 = span1.Slice(index2, count);
-          Span<float> source2 = span2.Slice(index2, count);
-          Span<float> destination = span3.Slice(index2, count);
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> source1 = span1.Slice(start, count);
+          Span<float> source2 = span2.Slice(start, count);
+          Span<float> destination = span3.Slice(start, count);
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source2);
           function(vector1, vector2, processContext).CopyTo(destination);
         }
         if (remainder > 0)
         {
-          int index3 = span1.Length - remainder;
-          processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span4 = span1.Slice(index3, remainder);
-          Span<float> span5 = span2.Slice(index3, remainder);
-          Span<float> span6 = span3.Slice(index3, remainder);
-          for (int index4 = 0; index4 < remainder; ++index4)
+          int start = span1.Length - remainder;
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> span4 = span1.Slice(start, remainder);
+          Span<float> span5 = span2.Slice(start, remainder);
+          Span<float> span6 = span3.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index4] = span4[index4];
-            buffer2[index4] = span5[index4];
+            buffer1[i] = span4[i];
+            buffer2[i] = span5[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = function(vector1, vector2, processContext);
-          for (int index9 = 0; index9 < remainder; ++index9)
-            span6[index9] = vector3[index9];
+          for (int i = 0; i < remainder; ++i)
+            span6[i] = vector3[i];
         }
       }
     });
@@ -878,21 +878,21 @@ public class Map : IDisposable
     var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, tileCount, (Index) =>
+    Parallel.For(0, tileCount, (tile) =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
       float[] buffer3 = new float[count];
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
-        Map.Channel channel4 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * tileLength, tileLength);
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = mapC[Math.Min(c, mapC.NumberOfChannels - 1)];
+        Map.Channel channel4 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(tile * tileLength, tileLength);
         int remainder = span1.Length % count;
         for (int start = 0; start < span1.Length - remainder; start += count)
         {
@@ -907,23 +907,23 @@ public class Map : IDisposable
         }
         if (remainder > 0)
         {
-          int index2 = span1.Length - remainder;
-          Span<float> span5 = span1.Slice(index2, remainder);
-          Span<float> span6 = span2.Slice(index2, remainder);
-          Span<float> span7 = span3.Slice(index2, remainder);
-          Span<float> span8 = span4.Slice(index2, remainder);
-          for (int index3 = 0; index3 < remainder; ++index3)
+          int start = span1.Length - remainder;
+          Span<float> span5 = span1.Slice(start, remainder);
+          Span<float> span6 = span2.Slice(start, remainder);
+          Span<float> span7 = span3.Slice(start, remainder);
+          Span<float> span8 = span4.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index3] = span5[index3];
-            buffer2[index3] = span6[index3];
-            buffer3[index3] = span7[index3];
+            buffer1[i] = span5[i];
+            buffer2[i] = span6[i];
+            buffer3[i] = span7[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = function(vector1, vector2, vector3);
-          for (int index10 = 0; index10 < remainder; ++index10)
-            span8[index10] = vector4[index10];
+          for (int i = 0; i < remainder; ++i)
+            span8[i] = vector4[i];
         }
       }
     });
@@ -941,33 +941,33 @@ public class Map : IDisposable
         Map.ValidateMapResolutions(mapA, mapB, mapC);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, this._resolutionY, Index =>
+    Parallel.For(0, this._resolutionY, y =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
       float[] buffer3 = new float[count];
       Map.ProcessContext processContext = default(Map.ProcessContext);
-      processContext.Y = new System.Numerics.Vector<float>((float) Index);
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      processContext.Y = new System.Numerics.Vector<float>((float) y);
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        processContext.Channel = new System.Numerics.Vector<float>((float) index1);
-        processContext.sChannel = index1;
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
-        Map.Channel channel4 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * this._resolutionX, this._resolutionX);
+        processContext.Channel = new System.Numerics.Vector<float>((float) c);
+        processContext.sChannel = c;
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = mapC[Math.Min(c, mapC.NumberOfChannels - 1)];
+        Map.Channel channel4 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(y * this._resolutionX, this._resolutionX);
         int remainder = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
-          processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
-          Span<float> source1 = span1.Slice(index2, count);
-          Span<float> source2 = span2.Slice(index2, count);
-          Span<float> source3 = span3.Slice(index2, count);
-          Span<float> destination = span4.Slice(index2, count);
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> source1 = span1.Slice(start, count);
+          Span<float> source2 = span2.Slice(start, count);
+          Span<float> source3 = span3.Slice(start, count);
+          Span<float> destination = span4.Slice(start, count);
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source3);
@@ -975,24 +975,24 @@ public class Map : IDisposable
         }
         if (remainder > 0)
         {
-          int index3 = span1.Length - remainder;
-          processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span5 = span1.Slice(index3, remainder);
-          Span<float> span6 = span2.Slice(index3, remainder);
-          Span<float> span7 = span3.Slice(index3, remainder);
-          Span<float> span8 = span4.Slice(index3, remainder);
-          for (int index4 = 0; index4 < remainder; ++index4)
+          int start = span1.Length - remainder;
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> span5 = span1.Slice(start, remainder);
+          Span<float> span6 = span2.Slice(start, remainder);
+          Span<float> span7 = span3.Slice(start, remainder);
+          Span<float> span8 = span4.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index4] = span5[index4];
-            buffer2[index4] = span6[index4];
-            buffer3[index4] = span7[index4];
+            buffer1[i] = span5[i];
+            buffer2[i] = span6[i];
+            buffer3[i] = span7[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = function(vector1, vector2, vector3, processContext);
-          for (int index11 = 0; index11 < remainder; ++index11)
-            span8[index11] = vector4[index11];
+          for (int i = 0; i < remainder; ++i)
+            span8[i] = vector4[i];
         }
       }
     });
@@ -1053,24 +1053,24 @@ public class Map : IDisposable
     var (tileCount, tileLength) = Map.MapUtilities.ComputeTiling(mapA._resolutionX, mapA._resolutionY);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, tileCount, (Index) =>
+    Parallel.For(0, tileCount, (tile) =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
       float[] buffer3 = new float[count];
       float[] buffer4 = new float[count];
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
-        Map.Channel channel4 = mapD[Math.Min(index1, mapD.NumberOfChannels - 1)];
-        Map.Channel channel5 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * tileLength, tileLength);
-        Span<float> span5 = ((Span<float>) channel5.Data).Slice(Index * tileLength, tileLength);
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = mapC[Math.Min(c, mapC.NumberOfChannels - 1)];
+        Map.Channel channel4 = mapD[Math.Min(c, mapD.NumberOfChannels - 1)];
+        Map.Channel channel5 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(tile * tileLength, tileLength);
+        Span<float> span5 = ((Span<float>) channel5.Data).Slice(tile * tileLength, tileLength);
         int remainder = span1.Length % count;
         for (int start = 0; start < span1.Length - remainder; start += count)
         {
@@ -1087,26 +1087,26 @@ public class Map : IDisposable
         }
         if (remainder > 0)
         {
-          int index2 = span1.Length - remainder;
-          Span<float> span6 = span1.Slice(index2, remainder);
-          Span<float> span7 = span2.Slice(index2, remainder);
-          Span<float> span8 = span3.Slice(index2, remainder);
-          Span<float> span9 = span4.Slice(index2, remainder);
-          Span<float> span10 = span5.Slice(index2, remainder);
-          for (int index3 = 0; index3 < remainder; ++index3)
+          int start = span1.Length - remainder;
+          Span<float> span6 = span1.Slice(start, remainder);
+          Span<float> span7 = span2.Slice(start, remainder);
+          Span<float> span8 = span3.Slice(start, remainder);
+          Span<float> span9 = span4.Slice(start, remainder);
+          Span<float> span10 = span5.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index3] = span6[index3];
-            buffer2[index3] = span7[index3];
-            buffer3[index3] = span8[index3];
-            buffer4[index3] = span9[index3];
+            buffer1[i] = span6[i];
+            buffer2[i] = span7[i];
+            buffer3[i] = span8[i];
+            buffer4[i] = span9[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>(buffer4);
           System.Numerics.Vector<float> vector5 = function(vector1, vector2, vector3, vector4);
-          for (int index12 = 0; index12 < remainder; ++index12)
-            span10[index12] = vector5[index12];
+          for (int i = 0; i < remainder; ++i)
+            span10[i] = vector5[i];
         }
       }
     });
@@ -1125,37 +1125,37 @@ public class Map : IDisposable
         Map.ValidateMapResolutions(mapA, mapB, mapC, mapD);
     int count = System.Numerics.Vector<float>.Count;
     int numberOfChannels = this.NumberOfChannels;
-    Parallel.For(0, this._resolutionY, Index =>
+    Parallel.For(0, this._resolutionY, y =>
     {
       float[] buffer1 = new float[count];
       float[] buffer2 = new float[count];
       float[] buffer3 = new float[count];
       float[] buffer4 = new float[count];
       Map.ProcessContext processContext = default(Map.ProcessContext);
-      processContext.Y = new System.Numerics.Vector<float>((float) Index);
-      for (int index1 = 0; index1 < numberOfChannels; ++index1)
+      processContext.Y = new System.Numerics.Vector<float>((float) y);
+      for (int c = 0; c < numberOfChannels; ++c)
       {
-        processContext.Channel = new System.Numerics.Vector<float>((float) index1);
-        processContext.sChannel = index1;
-        Map.Channel channel1 = mapA[Math.Min(index1, mapA.NumberOfChannels - 1)];
-        Map.Channel channel2 = mapB[Math.Min(index1, mapB.NumberOfChannels - 1)];
-        Map.Channel channel3 = mapC[Math.Min(index1, mapC.NumberOfChannels - 1)];
-        Map.Channel channel4 = mapD[Math.Min(index1, mapD.NumberOfChannels - 1)];
-        Map.Channel channel5 = this._channels[index1];
-        Span<float> span1 = ((Span<float>) channel1.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span2 = ((Span<float>) channel2.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span3 = ((Span<float>) channel3.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span4 = ((Span<float>) channel4.Data).Slice(Index * this._resolutionX, this._resolutionX);
-        Span<float> span5 = ((Span<float>) channel5.Data).Slice(Index * this._resolutionX, this._resolutionX);
+        processContext.Channel = new System.Numerics.Vector<float>((float) c);
+        processContext.sChannel = c;
+        Map.Channel channel1 = mapA[Math.Min(c, mapA.NumberOfChannels - 1)];
+        Map.Channel channel2 = mapB[Math.Min(c, mapB.NumberOfChannels - 1)];
+        Map.Channel channel3 = mapC[Math.Min(c, mapC.NumberOfChannels - 1)];
+        Map.Channel channel4 = mapD[Math.Min(c, mapD.NumberOfChannels - 1)];
+        Map.Channel channel5 = this._channels[c];
+        Span<float> span1 = ((Span<float>) channel1.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span2 = ((Span<float>) channel2.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span3 = ((Span<float>) channel3.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span4 = ((Span<float>) channel4.Data).Slice(y * this._resolutionX, this._resolutionX);
+        Span<float> span5 = ((Span<float>) channel5.Data).Slice(y * this._resolutionX, this._resolutionX);
         int remainder = span1.Length % count;
-        for (int index2 = 0; index2 < span1.Length - remainder; index2 += count)
+        for (int start = 0; start < span1.Length - remainder; start += count)
         {
-          processContext.X = new System.Numerics.Vector<float>((float) index2) + PolynomialKernels.ScratchVector;
-          Span<float> source1 = span1.Slice(index2, count);
-          Span<float> source2 = span2.Slice(index2, count);
-          Span<float> source3 = span3.Slice(index2, count);
-          Span<float> source4 = span4.Slice(index2, count);
-          Span<float> destination = span5.Slice(index2, count);
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> source1 = span1.Slice(start, count);
+          Span<float> source2 = span2.Slice(start, count);
+          Span<float> source3 = span3.Slice(start, count);
+          Span<float> source4 = span4.Slice(start, count);
+          Span<float> destination = span5.Slice(start, count);
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>((ReadOnlySpan<float>) source3);
@@ -1164,27 +1164,27 @@ public class Map : IDisposable
         }
         if (remainder > 0)
         {
-          int index3 = span1.Length - remainder;
-          processContext.X = new System.Numerics.Vector<float>((float) index3) + PolynomialKernels.ScratchVector;
-          Span<float> span6 = span1.Slice(index3, remainder);
-          Span<float> span7 = span2.Slice(index3, remainder);
-          Span<float> span8 = span3.Slice(index3, remainder);
-          Span<float> span9 = span4.Slice(index3, remainder);
-          Span<float> span10 = span5.Slice(index3, remainder);
-          for (int index4 = 0; index4 < remainder; ++index4)
+          int start = span1.Length - remainder;
+          processContext.X = new System.Numerics.Vector<float>((float) start) + PolynomialKernels.ScratchVector;
+          Span<float> span6 = span1.Slice(start, remainder);
+          Span<float> span7 = span2.Slice(start, remainder);
+          Span<float> span8 = span3.Slice(start, remainder);
+          Span<float> span9 = span4.Slice(start, remainder);
+          Span<float> span10 = span5.Slice(start, remainder);
+          for (int i = 0; i < remainder; ++i)
           {
-            buffer1[index4] = span6[index4];
-            buffer2[index4] = span7[index4];
-            buffer3[index4] = span8[index4];
-            buffer4[index4] = span9[index4];
+            buffer1[i] = span6[i];
+            buffer2[i] = span7[i];
+            buffer3[i] = span8[i];
+            buffer4[i] = span9[i];
           }
           System.Numerics.Vector<float> vector1 = new System.Numerics.Vector<float>(buffer1);
           System.Numerics.Vector<float> vector2 = new System.Numerics.Vector<float>(buffer2);
           System.Numerics.Vector<float> vector3 = new System.Numerics.Vector<float>(buffer3);
           System.Numerics.Vector<float> vector4 = new System.Numerics.Vector<float>(buffer4);
           System.Numerics.Vector<float> vector5 = function(vector1, vector2, vector3, vector4, processContext);
-          for (int index13 = 0; index13 < remainder; ++index13)
-            span10[index13] = vector5[index13];
+          for (int i = 0; i < remainder; ++i)
+            span10[i] = vector5[i];
         }
       }
     });
@@ -1572,14 +1572,14 @@ public class Map : IDisposable
         {
             System.Numerics.Vector<float> vector = new System.Numerics.Vector<float>(value);
             int count = System.Numerics.Vector<float>.Count;
-            int index1 = 0;
-            for (int length = arr.Length - count; index1 <= length; index1 += count)
+            int i = 0;
+            for (int length = arr.Length - count; i <= length; i += count)
             {
-                Span<float> destination = arr.AsSpan(index1, count);
+                Span<float> destination = arr.AsSpan(i, count);
                 vector.CopyTo(destination);
             }
-            for (; index1 < arr.Length; ++index1)
-                arr[index1] = value;
+            for (; i < arr.Length; ++i)
+                arr[i] = value;
         }
     }
 }
