@@ -278,32 +278,32 @@ internal static class FileUtils
     /// <returns> The binary data. </returns>
     internal static List<Byte3[]> ReadByteTriplets(string path)
     {
-        List<Byte3[]> list = new List<Byte3[]>();
+        List<Byte3[]> result = new List<Byte3[]>();
 
         using (var fileStream = new FileStream(path: path, mode: FileMode.Open, access: FileAccess.Read))
         {
             using (var binaryReader = new BinaryReader(input: fileStream))
             {
-                var num = binaryReader.ReadInt32();
+                var count = binaryReader.ReadInt32();
 
-                for (var index1 = 0; index1 < num; ++index1)
+                for (var i = 0; i < count; ++i)
                 {
-                    var byte3Array = new Byte3[27];
+                    var triplets = new Byte3[27];
 
-                    for (var index2 = 0; index2 < 27; ++index2)
+                    for (var j = 0; j < 27; ++j)
                     {
                         var byteR = binaryReader.ReadByte();
                         var byteG = binaryReader.ReadByte();
                         var byteB = binaryReader.ReadByte();
-                        byte3Array[index2] = new Byte3(byteR, byteG, byteB);
+                        triplets[j] = new Byte3(byteR, byteG, byteB);
                     }
 
-                    list.Add(item: byte3Array);
+                    result.Add(item: triplets);
                 }
             }
         }
 
-        return list;
+        return result;
     }
 
     internal static string InvokeLoadByName(string source)
@@ -332,11 +332,11 @@ internal static class FileUtils
 
             memoryStream.Position = 0L;
 
-            byte[] array = memoryStream.ToArray();
-            byte[] destinationArray = new byte[array.Length + 4];
-            Buffer.BlockCopy(src: BitConverter.GetBytes(value: bytes.Length), srcOffset: 0, dst: destinationArray, dstOffset: 0, count: 4);
-            Buffer.BlockCopy(src: array, srcOffset: 0, dst: destinationArray, dstOffset: 4, count: array.Length);
-            return Convert.ToBase64String(inArray: destinationArray);
+            byte[] compressed = memoryStream.ToArray();
+            byte[] prefixed = new byte[compressed.Length + 4];
+            Buffer.BlockCopy(src: BitConverter.GetBytes(value: bytes.Length), srcOffset: 0, dst: prefixed, dstOffset: 0, count: 4);
+            Buffer.BlockCopy(src: compressed, srcOffset: 0, dst: prefixed, dstOffset: 4, count: compressed.Length);
+            return Convert.ToBase64String(inArray: prefixed);
         }
     }
 
@@ -563,7 +563,7 @@ internal static class FileUtils
     /// </remarks>
     public static long GetDirectorySize(string path)
     {
-        long num = 0;
+        long totalSize = 0;
         if (!Directory.Exists(path: path))
             return 0L;
         try
@@ -571,13 +571,13 @@ internal static class FileUtils
             string[] files = Directory.GetFiles(path: path, searchPattern: "*.*",
                 searchOption: SearchOption.AllDirectories);
             for (int index = 0; index < files.Length; ++index)
-                num += new FileInfo(fileName: files[index]).Length;
+                totalSize += new FileInfo(fileName: files[index]).Length;
         }
         catch (Exception)
         {
         }
 
-        return num;
+        return totalSize;
     }
 
     /// <summary>
