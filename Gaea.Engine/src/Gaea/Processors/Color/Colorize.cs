@@ -12,17 +12,17 @@ public static class Colorize
     /// </summary>
     internal static Vector3 SampleGradient(float position, ref Vector3[] gradient)
     {
-        int num = gradient.Length - 1;
-        position *= num;
+        int lastIndex = gradient.Length - 1;
+        position *= lastIndex;
         int lower = (int)position;
-        lower = Math.Max(Math.Min(lower, num), 0);
+        lower = Math.Max(Math.Min(lower, lastIndex), 0);
         int upper = lower + 1;
         // Clamping upper keeps a position of exactly 1 inside the array, where lower and upper
         // both hit the last stop.
-        upper = Math.Min(upper, num);
+        upper = Math.Min(upper, lastIndex);
         // Amount comes from the unclamped position, so values outside 0..1 extrapolate past the
         // end stops instead of stopping at them.
-        float amount = position - (float)lower;
+        float amount = position - lower;
         return Vector3.Lerp(gradient[lower], gradient[upper], amount);
     }
 
@@ -35,19 +35,19 @@ public static class Colorize
         // Each index writes only its own Results slot, so the parallel loop needs no locking.
         Parallel.For(0, sampler.Values.Length, sampler.Sample);
         // Output is interleaved RGB, three floats per input value, in input order.
-        float[] array = new float[sampler.Values.Length*3];
-        int num = 0;
+        float[] rgb = new float[sampler.Values.Length*3];
+        int k = 0;
         for (int i = 0; i < sampler.Values.Length; i++)
         {
-            array[num] = sampler.Results[i].X;
-            num++;
-            array[num] = sampler.Results[i].Y;
-            num++;
-            array[num] = sampler.Results[i].Z;
-            num++;
+            rgb[k] = sampler.Results[i].X;
+            k++;
+            rgb[k] = sampler.Results[i].Y;
+            k++;
+            rgb[k] = sampler.Results[i].Z;
+            k++;
         }
 
-        return array;
+        return rgb;
     }
 
     private sealed class GradientSampler
