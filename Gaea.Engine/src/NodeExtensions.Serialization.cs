@@ -41,14 +41,14 @@ internal static partial class NodeExtensions
         int propertyCount = (properties = node.GetType().GetProperties()).Length;
         for (var index = 0; index < propertyCount; index++)
         {
-            PropertyInfo val = properties[index];
-            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute)
+            PropertyInfo property = properties[index];
+            if (property.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute)
             {
                 try
                 {
                     // Default values come from the metadata's template instance. Properties that
                     // cannot be set, such as read-only ones, are skipped silently.
-                    val.SetValue(node, val.GetValue(node.Metadata.Instance));
+                    property.SetValue(node, property.GetValue(node.Metadata.Instance));
                 }
                 catch (Exception)
                 {
@@ -106,14 +106,14 @@ internal static partial class NodeExtensions
         int propertyCount = (properties = node.GetType().GetProperties()).Length;
         for (var index = 0; index < propertyCount; index++)
         {
-            PropertyInfo val = properties[index];
+            PropertyInfo property = properties[index];
             // The VisibilityTable indexer throws if a parameter name is missing from the table,
             // and that lookup sits outside the try, so the table must hold every parameter name.
-            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute && !node.VisibilityTable[val.Name])
+            if (property.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is ParameterAttribute && !node.VisibilityTable[property.Name])
             {
                 try
                 {
-                    val.SetValue(node, val.GetValue(node.Metadata.Instance));
+                    property.SetValue(node, property.GetValue(node.Metadata.Instance));
                 }
                 catch (Exception)
                 {
@@ -188,23 +188,23 @@ internal static partial class NodeExtensions
         // Starts at 1 rather than 0, so a node with no counted outputs still reports a cost of 1,
         // the same value returned when export is off.
         long cost = 1L;
-        long Area = res.Area;
+        long area = res.Area;
         Port[] outs = node.Outs;
         for (var index = 0; index < outs.Length; index++)
         {
-            Port val = outs[index];
+            Port port = outs[index];
             // In export-only mode a port counts only while it is exporting; otherwise a port that
             // is merely connected to another node also counts.
-            if (exportOnly && !val.IsExporting)
+            if (exportOnly && !port.IsExporting)
             {
                 continue;
             }
-            if (val.IsExporting || BuildOrchestrator.IsPortConnected(val))
+            if (port.IsExporting || BuildOrchestrator.IsPortConnected(port))
             {
                 // Only heightmap outputs add cost; any other render intent multiplies by zero.
                 // Example: a 1024x1024 heightmap output adds 1048576 * 4 * 2 = 8388608 bytes.
-                int bytesPerPixel = ((val.RenderIntent == RenderIntent.Heightmap) ? 4 : 0);
-                cost += Area * bytesPerPixel * 2;
+                int bytesPerPixel = ((port.RenderIntent == RenderIntent.Heightmap) ? 4 : 0);
+                cost += area * bytesPerPixel * 2;
             }
         }
         return cost;
@@ -234,16 +234,16 @@ internal static partial class NodeExtensions
         int propertyCount = (properties = node.GetType().GetProperties()).Length;
         for (var index = 0; index < propertyCount; index++)
         {
-            PropertyInfo val = properties[index];
+            PropertyInfo property = properties[index];
             // Only parameters that declare a Default and currently hold null are filled;
             // parameters that are already set keep their values.
-            if (val.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is not ParameterAttribute parameterAttribute || parameterAttribute.Default == null || val.GetValue(node) != null)
+            if (property.GetCustomAttributes().FirstOrDefault(a => a is ParameterAttribute) is not ParameterAttribute parameterAttribute || parameterAttribute.Default == null || property.GetValue(node) != null)
             {
                 continue;
             }
             try
             {
-                val.SetValue(node, val.GetValue(node.Metadata.Instance));
+                property.SetValue(node, property.GetValue(node.Metadata.Instance));
             }
             catch (Exception)
             {
@@ -256,11 +256,11 @@ internal static partial class NodeExtensions
     internal static void ReconnectPorts(this Node node)
     {
         Port[] ports = node.Ports.ToArray();
-        foreach (Port val in ports)
+        foreach (Port port in ports)
         {
-            if (val.Record != null)
+            if (port.Record != null)
             {
-                val.Connection = NodeGraphHub.ToConnection(val.Record);
+                port.Connection = NodeGraphHub.ToConnection(port.Record);
             }
         }
     }
@@ -389,10 +389,10 @@ internal static partial class NodeExtensions
         Port[] ins = node.Ins;
         for (var index = 0; index < ins.Length; index++)
         {
-            Node val = NodeGraphHub.GetConnectedNode(ins[index]);
-            if (val != null)
+            Node input = NodeGraphHub.GetConnectedNode(ins[index]);
+            if (input != null)
             {
-                inputs.Add(val);
+                inputs.Add(input);
             }
         }
         return inputs;
