@@ -26,40 +26,40 @@ internal class MorphologyFilter
 
 	public static Map Dilate(Map map, KernalType kernal, float size, int iterations = 1, float shape = 0f)
 	{
-		int num = map.Resolution.X;
-		float[] array = map.Data;
+		int resolution = map.Resolution.X;
+		float[] data = map.Data;
 		MorphologyFilter dilator = new MorphologyFilter();
-		float num2 = (float)num * size;
-		// shape sets how size is split between the two rectangle axes. num3 and num4 are that
+		float length = resolution * size;
+		// shape sets how size is split between the two rectangle axes. width and height are that
 		// split, each scaled by the grid width.
-		float num3 = shape * oa.edt(333) + oa.edt(432);
-		float num4 = oa.edt(1) - num3;
-		num4 *= num2;
-		num3 *= num2;
+		float width = shape * oa.edt(333) + oa.edt(432);
+		float height = oa.edt(1) - width;
+		height *= length;
+		width *= length;
 		for (int i = oa.edr(0); i < iterations; i += oa.edr(1))
 		{
 			float[] input;
 			switch (kernal)
 			{
 			case KernalType.Cross:
-				input = dilator.CrossDilate(array, num, num2);
+				input = dilator.CrossDilate(data, resolution, length);
 				break;
 			case KernalType.Rectangle:
-				input = dilator.RectangleDilate(array, num, num4, num3);
+				input = dilator.RectangleDilate(data, resolution, height, width);
 				break;
 			case KernalType.Line:
-				input = dilator.LineDilate(array, num, num2);
+				input = dilator.LineDilate(data, resolution, length);
 				break;
 			case KernalType.LineVertical:
-				input = dilator.RectangleDilate(array, num, num2, oa.edt(5));
+				input = dilator.RectangleDilate(data, resolution, length, oa.edt(5));
 				break;
 			default:
-				input = array;
+				input = data;
 				break;
 			}
-			array = input;
+			data = input;
 		}
-		return __nd82b54c24d40aa09bdf5c4a5.__n017d47e073d259a479e3b242(array);
+		return __nd82b54c24d40aa09bdf5c4a5.__n017d47e073d259a479e3b242(data);
 	}
 
 	internal float[] LineDilate(float[] input, int resolution, float linelength)
@@ -123,78 +123,78 @@ internal class MorphologyFilter
 	/// </summary>
 	private void EnvelopeMaxPass(float kernelSize, bool transposeOutput = false, bool maxMerge = false, bool transposeInput = false)
 	{
-		float[] h0new = new float[gridSize * gridSize];
+		float[] transposedInput = new float[gridSize * gridSize];
 		if (transposeInput)
 		{
-			h0new = new float[gridSize * gridSize];
+			transposedInput = new float[gridSize * gridSize];
 		}
 		// Each row holds one more bound than it has samples, because every kept interval needs
 		// both a start and an end entry.
 		int resolution1 = gridSize + oa.edr(1);
 		Parallel.For(oa.edr(0), gridSize, delegate(int row)
 		{
-			int num = oa.edr(0);
+			int top = oa.edr(0);
 			envelopeIndices[row * gridSize] = oa.edr(0);
 			envelopeBounds[row * resolution1] = 0f - kernelSize;
 			envelopeBounds[row * resolution1 + oa.edr(1)] = kernelSize;
 			for (int i = oa.edr(1); i < gridSize; i += oa.edr(1))
 			{
-				float num2 = (float)i - kernelSize;
+				float start = (float)i - kernelSize;
 				// A sample no higher than the current top of the stack only takes over where that
 				// top's interval ends.
-				if (source[row * gridSize + i] <= source[row * gridSize + envelopeIndices[row * gridSize + num]])
+				if (source[row * gridSize + i] <= source[row * gridSize + envelopeIndices[row * gridSize + top]])
 				{
-					num2 = envelopeBounds[row * resolution1 + num + oa.edr(1)];
+					start = envelopeBounds[row * resolution1 + top + oa.edr(1)];
 				}
 				// Pop intervals whose start lies past the new start. Their cells are now covered
 				// by a sample that is at least as high.
-				while (num2 < envelopeBounds[row * resolution1 + num])
+				while (start < envelopeBounds[row * resolution1 + top])
 				{
-					num -= oa.edr(1);
-					num2 = (float)i - kernelSize;
-					if (source[row * gridSize + i] <= source[row * gridSize + envelopeIndices[row * gridSize + num]])
+					top -= oa.edr(1);
+					start = (float)i - kernelSize;
+					if (source[row * gridSize + i] <= source[row * gridSize + envelopeIndices[row * gridSize + top]])
 					{
-						num2 = envelopeBounds[row * resolution1 + num + oa.edr(1)];
+						start = envelopeBounds[row * resolution1 + top + oa.edr(1)];
 					}
 				}
-				num += oa.edr(1);
-				envelopeIndices[row * gridSize + num] = i;
-				envelopeBounds[row * resolution1 + num] = num2;
-				envelopeBounds[row * resolution1 + num + oa.edr(1)] = (float)i + kernelSize;
+				top += oa.edr(1);
+				envelopeIndices[row * gridSize + top] = i;
+				envelopeBounds[row * resolution1 + top] = start;
+				envelopeBounds[row * resolution1 + top + oa.edr(1)] = (float)i + kernelSize;
 			}
-			num = oa.edr(0);
-			int num3 = oa.edr(0);
-			while (num3 < gridSize)
+			top = oa.edr(0);
+			int cell = oa.edr(0);
+			while (cell < gridSize)
 			{
 				// Advance to the interval whose end is not left of this cell. Ends grow along the
 				// stack, so the scan only moves forward.
-				while (envelopeBounds[row * resolution1 + num + oa.edr(1)] < (float)num3)
+				while (envelopeBounds[row * resolution1 + top + oa.edr(1)] < (float)cell)
 				{
-					num += oa.edr(1);
+					top += oa.edr(1);
 				}
 				// A transposed write stores the result column-major, so the next pass can treat
 				// columns as rows.
-				int num4 = (transposeOutput ? (num3 * gridSize + row) : (row * gridSize + num3));
-				float num5 = source[row * gridSize + envelopeIndices[gridSize * row + num]];
+				int index = (transposeOutput ? (cell * gridSize + row) : (row * gridSize + cell));
+				float value = source[row * gridSize + envelopeIndices[gridSize * row + top]];
 				// maxMerge keeps whatever target already holds wherever that is higher. This is
 				// how a second pass is combined with the first.
 				if (maxMerge)
 				{
-					num5 = Math.Max(target[num4], num5);
+					value = Math.Max(target[index], value);
 				}
-				target[num4] = num5;
+				target[index] = value;
 				// The transposed copy of the input is taken while the row is read. The next pass
 				// then reads columns without an extra loop.
 				if (transposeInput)
 				{
-					h0new[num3 * gridSize + row] = source[row * gridSize + num3];
+					transposedInput[cell * gridSize + row] = source[row * gridSize + cell];
 				}
-				num3 += oa.edr(1);
+				cell += oa.edr(1);
 			}
 		});
 		if (transposeInput)
 		{
-			source = h0new;
+			source = transposedInput;
 		}
 	}
 
@@ -231,12 +231,12 @@ internal class MorphologyFilter
 				// The passes hold squared pixel distances. The root gives Euclidean pixels, which
 				// are then divided by scale.
 				source[y * resolution + j] = MathF.Sqrt(source[y * resolution + j]);
-				float num = Math.Max(source[y * resolution + j] / this.scale, oa.edt(0));
+				float distance = Math.Max(source[y * resolution + j] / this.scale, oa.edt(0));
 				if (clamp)
 				{
-					num = Math.Min(num, oa.edt(5));
+					distance = Math.Min(distance, oa.edt(5));
 				}
-				source[y * resolution + j] = (invertOutput ? (oa.edt(5) - num) : num);
+				source[y * resolution + j] = (invertOutput ? (oa.edt(5) - distance) : distance);
 			}
 		});
 		return source;
@@ -296,33 +296,33 @@ internal class MorphologyFilter
 		int resolution1 = gridSize + oa.edr(1);
 		Parallel.For(oa.edr(0), gridSize, delegate(int y)
 		{
-			int num = oa.edr(0);
+			int top = oa.edr(0);
 			envelopeIndices[y * gridSize] = oa.edr(0);
 			envelopeBounds[y * resolution1] = oa.edt(433);
 			envelopeBounds[y * resolution1 + oa.edr(1)] = oa.edt(434);
 			for (int i = oa.edr(1); i < gridSize; i += oa.edr(1))
 			{
-				float num2 = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + num]] + (float)(envelopeIndices[y * gridSize + num] * envelopeIndices[y * gridSize + num]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + num]);
-				while (num2 <= envelopeBounds[y * resolution1 + num])
+				float crossing = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + top]] + (float)(envelopeIndices[y * gridSize + top] * envelopeIndices[y * gridSize + top]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + top]);
+				while (crossing <= envelopeBounds[y * resolution1 + top])
 				{
-					num -= oa.edr(1);
-					num2 = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + num]] + (float)(envelopeIndices[y * gridSize + num] * envelopeIndices[y * gridSize + num]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + num]);
+					top -= oa.edr(1);
+					crossing = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + top]] + (float)(envelopeIndices[y * gridSize + top] * envelopeIndices[y * gridSize + top]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + top]);
 				}
-				num += oa.edr(1);
-				envelopeIndices[y * gridSize + num] = i;
-				envelopeBounds[y * resolution1 + num] = num2;
-				envelopeBounds[y * resolution1 + num + oa.edr(1)] = oa.edt(434);
+				top += oa.edr(1);
+				envelopeIndices[y * gridSize + top] = i;
+				envelopeBounds[y * resolution1 + top] = crossing;
+				envelopeBounds[y * resolution1 + top + oa.edr(1)] = oa.edt(434);
 			}
-			num = oa.edr(0);
-			int num3 = oa.edr(0);
-			while (num3 < gridSize)
+			top = oa.edr(0);
+			int cell = oa.edr(0);
+			while (cell < gridSize)
 			{
-				while (envelopeBounds[y * resolution1 + num + oa.edr(1)] < (float)num3)
+				while (envelopeBounds[y * resolution1 + top + oa.edr(1)] < (float)cell)
 				{
-					num += oa.edr(1);
+					top += oa.edr(1);
 				}
-				source[num3 * gridSize + y] = (num3 - envelopeIndices[gridSize * y + num]) * (num3 - envelopeIndices[gridSize * y + num]) + target[y * gridSize + envelopeIndices[gridSize * y + num]];
-				num3 += oa.edr(1);
+				source[cell * gridSize + y] = (cell - envelopeIndices[gridSize * y + top]) * (cell - envelopeIndices[gridSize * y + top]) + target[y * gridSize + envelopeIndices[gridSize * y + top]];
+				cell += oa.edr(1);
 			}
 		});
 	}
@@ -332,7 +332,7 @@ internal class MorphologyFilter
 		int resolution1 = gridSize + oa.edr(1);
 		Parallel.For(oa.edr(0), gridSize, delegate(int y)
 		{
-			int num = oa.edr(0);
+			int top = oa.edr(0);
 			envelopeIndices[y * gridSize] = oa.edr(0);
 			envelopeBounds[y * resolution1] = oa.edt(433);
 			envelopeBounds[y * resolution1 + oa.edr(1)] = oa.edt(434);
@@ -341,30 +341,30 @@ internal class MorphologyFilter
 				// x-coordinate where the parabola rooted at i crosses the parabola at the top of
 				// the stack. This is the lower-envelope step of a separable squared distance
 				// transform.
-				float num2 = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + num]] + (float)(envelopeIndices[y * gridSize + num] * envelopeIndices[y * gridSize + num]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + num]);
+				float crossing = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + top]] + (float)(envelopeIndices[y * gridSize + top] * envelopeIndices[y * gridSize + top]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + top]);
 				// A crossing at or before the top's start means the top parabola is never lowest,
 				// so it is dropped.
-				while (num2 <= envelopeBounds[y * resolution1 + num])
+				while (crossing <= envelopeBounds[y * resolution1 + top])
 				{
-					num -= oa.edr(1);
-					num2 = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + num]] + (float)(envelopeIndices[y * gridSize + num] * envelopeIndices[y * gridSize + num]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + num]);
+					top -= oa.edr(1);
+					crossing = (target[y * gridSize + i] + (float)(i * i) - (target[y * gridSize + envelopeIndices[y * gridSize + top]] + (float)(envelopeIndices[y * gridSize + top] * envelopeIndices[y * gridSize + top]))) / (float)(oa.edr(3) * i - oa.edr(3) * envelopeIndices[y * gridSize + top]);
 				}
-				num += oa.edr(1);
-				envelopeIndices[y * gridSize + num] = i;
-				envelopeBounds[y * resolution1 + num] = num2;
-				envelopeBounds[y * resolution1 + num + oa.edr(1)] = oa.edt(434);
+				top += oa.edr(1);
+				envelopeIndices[y * gridSize + top] = i;
+				envelopeBounds[y * resolution1 + top] = crossing;
+				envelopeBounds[y * resolution1 + top + oa.edr(1)] = oa.edt(434);
 			}
-			num = oa.edr(0);
-			int num3 = oa.edr(0);
-			while (num3 < gridSize)
+			top = oa.edr(0);
+			int cell = oa.edr(0);
+			while (cell < gridSize)
 			{
-				while (envelopeBounds[y * resolution1 + num + oa.edr(1)] < (float)num3)
+				while (envelopeBounds[y * resolution1 + top + oa.edr(1)] < (float)cell)
 				{
-					num += oa.edr(1);
+					top += oa.edr(1);
 				}
 				// Squared distance to the chosen root plus that root's value, written transposed.
-				source[num3 * gridSize + y] = (num3 - envelopeIndices[gridSize * y + num]) * (num3 - envelopeIndices[gridSize * y + num]) + target[y * gridSize + envelopeIndices[gridSize * y + num]];
-				num3 += oa.edr(1);
+				source[cell * gridSize + y] = (cell - envelopeIndices[gridSize * y + top]) * (cell - envelopeIndices[gridSize * y + top]) + target[y * gridSize + envelopeIndices[gridSize * y + top]];
+				cell += oa.edr(1);
 			}
 		});
 	}
@@ -385,12 +385,12 @@ internal class MorphologyFilter
 
 	private void ConeRowPass()
 	{
-		float[] array = source;
+		float[] buffer = source;
 		source = target;
-		target = array;
-		int[] array2 = offsets;
+		target = buffer;
+		int[] offsetBuffer = offsets;
 		offsets = offsetsNext;
-		offsetsNext = array2;
+		offsetsNext = offsetBuffer;
 		Parallel.For(oa.edr(0), gridSize, ConeRow);
 	}
 
@@ -406,50 +406,50 @@ internal class MorphologyFilter
 
 	private void ConeColumnPass()
 	{
-		float[] array = source;
+		float[] buffer = source;
 		source = target;
-		target = array;
-		int[] array2 = offsets;
+		target = buffer;
+		int[] offsetBuffer = offsets;
 		offsets = offsetsNext;
-		offsetsNext = array2;
-		// The column search only looks irm cells either way, and only at sources whose row offset
+		offsetsNext = offsetBuffer;
+		// The column search only looks radius cells either way, and only at sources whose row offset
 		// lies within that radius.
-		int irm = (int)Math.Ceiling(scale);
+		int radius = (int)Math.Ceiling(scale);
 		Parallel.For(oa.edr(0), gridSize, delegate(int x)
 		{
-			int num = oa.edr(0);
+			int offset = oa.edr(0);
 			for (int i = oa.edr(0); i < gridSize; i += oa.edr(1))
 			{
-				float num2 = oa.edt(0);
-				int num3 = ((i - irm < oa.edr(0)) ? oa.edr(0) : (i - irm));
-				int num4 = ((i + irm < gridSize - oa.edr(1)) ? (i + irm) : (gridSize - oa.edr(1)));
-				for (int j = num3; j < num4; j += oa.edr(1))
+				float best = oa.edt(0);
+				int start = ((i - radius < oa.edr(0)) ? oa.edr(0) : (i - radius));
+				int end = ((i + radius < gridSize - oa.edr(1)) ? (i + radius) : (gridSize - oa.edr(1)));
+				for (int j = start; j < end; j += oa.edr(1))
 				{
-					num = offsets[gridSize * x + j];
-					if (num * num <= irm * irm)
+					offset = offsets[gridSize * x + j];
+					if (offset * offset <= radius * radius)
 					{
-						int num5 = x + num;
-						float num6 = scale * source[gridSize * num5 + j] - Distance(j, num5, i, x);
-						if (num6 >= num2)
+						int sourceRow = x + offset;
+						float cone = scale * source[gridSize * sourceRow + j] - Distance(j, sourceRow, i, x);
+						if (cone >= best)
 						{
-							num2 = num6;
+							best = cone;
 						}
 					}
 				}
 				// The result is never below the value from the row pass.
-				target[i * gridSize + x] = Math.Max(num2 / scale, source[i * gridSize + x]);
+				target[i * gridSize + x] = Math.Max(best / scale, source[i * gridSize + x]);
 			}
 		});
 	}
 
 	private void ConeColumnPassFast()
 	{
-		float[] array = source;
+		float[] buffer = source;
 		source = target;
-		target = array;
-		int[] array2 = offsets;
+		target = buffer;
+		int[] offsetBuffer = offsets;
 		offsets = offsetsNext;
-		offsetsNext = array2;
+		offsetsNext = offsetBuffer;
 		Parallel.For(oa.edr(0), gridSize, ConeColumnFast);
 	}
 
