@@ -376,29 +376,29 @@ public class Glaciation : Node
 	/// </summary>
 	internal override void UpdateUI()
 	{
-		bool flag = Mode == GlaciationMode.Glaciation;
-		bool flag2 = Mode == GlaciationMode.Crumble;
-		bool flag3 = Mode == GlaciationMode.FlowLines;
-		base.VisibilityTable["Strength"] = flag;
-		base.VisibilityTable["Scale"] = flag;
-		base.VisibilityTable["Depth"] = flag;
-		base.VisibilityTable["Duration"] = flag2;
-		base.VisibilityTable["CrumbleStrength"] = flag2;
-		base.VisibilityTable["Coverage"] = flag2;
-		base.VisibilityTable["Horizontal"] = flag2;
-		base.VisibilityTable["Vertical"] = flag2;
-		base.VisibilityTable["RockHardness"] = flag2;
-		base.VisibilityTable["Edge"] = flag2;
-		base.VisibilityTable["Downcutting"] = flag2;
-		base.VisibilityTable["CrumbleDepth"] = flag2;
+		bool glaciation = Mode == GlaciationMode.Glaciation;
+		bool crumble = Mode == GlaciationMode.Crumble;
+		bool flowLines = Mode == GlaciationMode.FlowLines;
+		base.VisibilityTable["Strength"] = glaciation;
+		base.VisibilityTable["Scale"] = glaciation;
+		base.VisibilityTable["Depth"] = glaciation;
+		base.VisibilityTable["Duration"] = crumble;
+		base.VisibilityTable["CrumbleStrength"] = crumble;
+		base.VisibilityTable["Coverage"] = crumble;
+		base.VisibilityTable["Horizontal"] = crumble;
+		base.VisibilityTable["Vertical"] = crumble;
+		base.VisibilityTable["RockHardness"] = crumble;
+		base.VisibilityTable["Edge"] = crumble;
+		base.VisibilityTable["Downcutting"] = crumble;
+		base.VisibilityTable["CrumbleDepth"] = crumble;
 		// Direction is read by the glaciation and crumble routes but not by the flow-lines route.
-		base.VisibilityTable["Direction"] = flag2 || flag;
-		base.VisibilityTable["Impact"] = flag3;
-		base.VisibilityTable["Width"] = flag3;
-		base.VisibilityTable["FlowDepth"] = flag3;
-		base.VisibilityTable["FlowDowncutting"] = flag3;
-		base.VisibilityTable["Quality"] = flag3;
-		base.VisibilityTable["SmoothEdges"] = flag3;
+		base.VisibilityTable["Direction"] = crumble || glaciation;
+		base.VisibilityTable["Impact"] = flowLines;
+		base.VisibilityTable["Width"] = flowLines;
+		base.VisibilityTable["FlowDepth"] = flowLines;
+		base.VisibilityTable["FlowDowncutting"] = flowLines;
+		base.VisibilityTable["Quality"] = flowLines;
+		base.VisibilityTable["SmoothEdges"] = flowLines;
 	}
 
 	internal override void Build()
@@ -437,12 +437,12 @@ public class Glaciation : Node
 
 	private void BuildGlaciation(Map map)
 	{
-		// This value sets both snow amounts (num and half of num), and after a second remap to
+		// This value sets both snow amounts (snowAmount and half of it), and after a second remap to
 		// 4..25 it also sets the dune Duration.
-		float num = Strength.Remap(0.1f, 1f);
+		float snowAmount = Strength.Remap(0.1f, 1f);
 		// This angle offset is added both to the gradient angle of 160 and to the wind azimuth of
 		// 170. For example, Y gives 430 and 440, and any direction not listed gives 160 and 170.
-		int num2 = Direction switch
+		int angleOffset = Direction switch
 		{
 			GradientDirection.X => 180, 
 			GradientDirection.Y => 270, 
@@ -450,38 +450,38 @@ public class Glaciation : Node
 			_ => 0, 
 		};
 		PolynomialMask polynomialMask = new PolynomialMask(base.context.Resolution);
-		polynomialMask.PolynomialGradient(map, 5, 50, 80f, 160f + (float)num2);
+		polynomialMask.PolynomialGradient(map, 5, 50, 80f, 160f + (float)angleOffset);
 		// The inverted polynomial gradient, clamped twice, becomes the mask passed to the snow
 		// simulation.
 		Map mask = MapFlip.Invert(polynomialMask.Result).Clamp(0.71f).Clamp();
 		// Only entries 1 and 2 of the snow result are used, as the second and third map slots of
 		// the dune simulation.
-		Map[] array = Simulations.Snow(map, num, num * 0.5f, 0.75f, 0f, 0f, RealScale: true, 100f, 170f, 0f, 0f, 20f, null, mask);
+		Map[] snowMaps = Simulations.Snow(map, snowAmount, snowAmount * 0.5f, 0.75f, 0f, 0f, RealScale: true, 100f, 170f, 0f, 0f, 20f, null, mask);
 		// Emission grows with Scale (labelled Width) up to 15, and Removal is fixed at 0.
 		Arrakis.Parameters parameters = new Arrakis.Parameters
 		{
 			Resolution = map.Resolution,
-			Duration = num.Remap(4f, 25f),
+			Duration = snowAmount.Remap(4f, 25f),
 			FeatureScale = 70f,
 			ProfileAsymmetry = 0f,
-			WindAzimuth = 170f + (float)num2,
+			WindAzimuth = 170f + (float)angleOffset,
 			ReposeAngle = 15f,
 			HeightmapSize = base.Ins[0].Terrain.Width,
 			HeightmapHeight = base.Ins[0].Terrain.Height,
 			Emission = Scale * 15f,
 			Removal = 0f
 		};
-		(Map, Map, Map, Map) maps = (map, array[1], array[2], null);
+		(Map, Map, Map, Map) maps = (map, snowMaps[1], snowMaps[2], null);
 		(Map, Map, Map) heights = default;
 		// The simulation fills heights by ref, and only its second item is used afterwards.
 		Arrakis.DuneSimulation(parameters, ref maps, ref heights, Array.Empty<float>());
-		Map map4 = heights.Item2.Save();
+		Map duneHeight = heights.Item2.Save();
 		// With Depth at 0.3 the factor is 9. Out shows the dune height times 9, clamped at 1, and
 		// the same factor of 9 sets how much SetMinus removes from the terrain.
-		float num3 = 30f * Depth;
-		Commit("Out", (map4 * num3).Clamp(1f));
+		float depthFactor = 30f * Depth;
+		Commit("Out", (duneHeight * depthFactor).Clamp(1f));
 		Commit("Mask", CreateEmptyMask());
-		Commit(BuildingBlocks.SetMinus(map, map4, num3), true, true);
+		Commit(BuildingBlocks.SetMinus(map, duneHeight, depthFactor), true, true);
 	}
 
 	private void BuildCrumble(Map map)
@@ -491,7 +491,7 @@ public class Glaciation : Node
 		// the same table as in the glaciation route, so Y gives 270.
 		if (Direction > GradientDirection.X)
 		{
-			int num = Direction switch
+			int angle = Direction switch
 			{
 				GradientDirection.X => 180, 
 				GradientDirection.Y => 270, 
@@ -500,19 +500,19 @@ public class Glaciation : Node
 			};
 			// The gradient is added before the simulation and subtracted from its main result
 			// afterwards, so it steers the crumbling without staying in the output.
-			fade = Gradients.LinearGradient(base.context.Resolution, num, GradientEdgeBehaviour.None);
+			fade = Gradients.LinearGradient(base.context.Resolution, angle, GradientEdgeBehaviour.None);
 			map += fade;
 		}
 		// When the second input is missing, null is passed. Entry 0 of the result is the terrain
 		// and entry 1 is committed to In2.
-		Map[] array = Simulations.Crumble(map, base.Ins[1]?.Copy(), Duration, CrumbleStrength, Coverage, Horizontal, Vertical, RockHardness, Edge, Downcutting, CrumbleDepth);
+		Map[] results = Simulations.Crumble(map, base.Ins[1]?.Copy(), Duration, CrumbleStrength, Coverage, Horizontal, Vertical, RockHardness, Edge, Downcutting, CrumbleDepth);
 		if (fade != null)
 		{
-			array[0] -= fade;
+			results[0] -= fade;
 		}
-		Commit("In2", array[1]);
+		Commit("In2", results[1]);
 		Commit("buildingblocks CreateEmptyMapMaybeFill", CreateEmptyMask());
-		Commit(array[0], true, true);
+		Commit(results[0], true, true);
 	}
 
 	private void BuildFlowLines(Map map)
@@ -520,9 +520,9 @@ public class Glaciation : Node
 		int x = base.context.Resolution.X;
 		// The integer value of Quality picks a working size of 16, 32 or 64 for 0, 1 or 2; any
 		// other value uses the full width x.
-		int num = (int)Quality;
+		int qualityLevel = (int)Quality;
 		float impact = Impact * 20f;
-		float num2 = FlowDepth * 0.5f;
+		float cutDepth = FlowDepth * 0.5f;
 		// Each downcutting style maps to a code passed to CreateFlowMap, and values not listed
 		// fall back to 15, the same as Flows.
 		int dir = FlowDowncutting switch
@@ -541,47 +541,45 @@ public class Glaciation : Node
 		// The depth is FlowDepth times 0.5, then times 200 for Grooves or 0.75 for Flows, and
 		// times 0 for every other style. For example, FlowDepth 0.2 under Flows gives 0.075, and
 		// the final SetMinus amount is 0.075 × 0.71 ≈ 0.053.
-		float num3 = num2;
-		num3 *= FlowDowncutting switch
+		cutDepth *= FlowDowncutting switch
 		{
 			FlowLinesDowncutting.Grooves => 200f, 
 			FlowLinesDowncutting.Flows => 0.75f, 
 			_ => 0f, 
 		};
-		num2 = num3;
-		int num4 = num switch
+		int size = qualityLevel switch
 		{
 			0 => 16, 
 			1 => 32, 
 			2 => 64, 
 			_ => x, 
 		};
-		num4 = Math.Min(num4, x);
+		size = Math.Min(size, x);
 		// Resampling happens only for Quality 0, 1 or 2 when the working size is below the width. At
 		// 512 wide with Quality 1, the terrain is shrunk to 32, the flow map is built at 32, and
 		// it is scaled back to 512 with nearest-neighbour sampling.
-		bool flag = num < 3 && num4 < x;
-		Map map2 = (flag ? Transformer.Resize(map, (Resolution)num4, Transformer.ResizeMethod.NearestNeighbor) : map);
-		Map map3 = Simulations.CreateFlowMap(num4, num4, dir, in map2, impact, false).Save();
-		if (flag)
+		bool resample = qualityLevel < 3 && size < x;
+		Map input = (resample ? Transformer.Resize(map, (Resolution)size, Transformer.ResizeMethod.NearestNeighbor) : map);
+		Map flowMap = Simulations.CreateFlowMap(size, size, dir, in input, impact, false).Save();
+		if (resample)
 		{
-			map3 = Transformer.Resize(map3, base.context.Resolution, Transformer.ResizeMethod.NearestNeighbor);
+			flowMap = Transformer.Resize(flowMap, base.context.Resolution, Transformer.ResizeMethod.NearestNeighbor);
 		}
 		// The flow map's width is adjusted by Width after any upscaling, so the width change is
 		// applied at full resolution.
-		map3 = map3.ModifyWidth(Width);
+		flowMap = flowMap.ModifyWidth(Width);
 		// SmoothEdges runs two passes of the 3-by-3 smoothed median blur.
 		if (SmoothEdges)
 		{
-			map3 = Others.SmoothedMedianBlur(map3, 3, 3, map3.Resolution.X);
-			map3 = Others.SmoothedMedianBlur(map3, 3, 3, map3.Resolution.X);
+			flowMap = Others.SmoothedMedianBlur(flowMap, 3, 3, flowMap.Resolution.X);
+			flowMap = Others.SmoothedMedianBlur(flowMap, 3, 3, flowMap.Resolution.X);
 		}
-		// The Flow port receives map3.Copy(), while map3 itself is used as the amount map in
+		// The Flow port receives flowMap.Copy(), while flowMap itself is used as the amount map in
 		// SetMinus.
-		Commit("Flow", map3.Copy());
+		Commit("Flow", flowMap.Copy());
 		Commit("buildingblocks CreateEmptyMapMaybeFill", CreateEmptyMask());
 		// The 0.71 factor scales the depth worked out above before the flow map is subtracted from
 		// the terrain.
-		Commit(BuildingBlocks.SetMinus(map, map3, num2 * 0.71f), true, true);
+		Commit(BuildingBlocks.SetMinus(map, flowMap, cutDepth * 0.71f), true, true);
 	}
 }
