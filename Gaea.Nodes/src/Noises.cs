@@ -14,14 +14,14 @@ internal static partial class Noises
     {
         // A None type is swapped for a fixed concrete type, and only that result is auto-levelled
         // afterwards.
-        bool flag = false;
+        bool autoLevel = false;
         if (Type == PerlinNoiseType.None)
         {
             Type = (PerlinNoiseType)NumberTable.Int(3);
-            flag = true;
+            autoLevel = true;
         }
         Map map = Core.Generators.Noise(Resolution, Scale, Octaves, Gain, Type, Seed, WarpType, Frequency, Amplitude, WarpOctaves, ScaleX, ScaleY, new Vector2(X, Y), new Vector2(), new Vector2());
-        return flag ? MapOps.AutoLevel(map) : map;
+        return autoLevel ? MapOps.AutoLevel(map) : map;
     }
 
     internal static Map Gabor(Resolution resolution, float size, float Entropy, float anisotropy, float anisotropyDirection, int seed = 0, Map anisoMod = null)
@@ -56,51 +56,51 @@ internal static partial class Noises
         int resolution2 = resolution;
         float[] waterSurface = new float[resolution * resolution];
         float[] noise = new float[resolution * resolution];
-        float num = NumberTable.Float(93) * Size * resolution;
-        Core.SimplexNoise simplexNoise = new Core.SimplexNoise(NumberTable.Int(33));
-        simplexNoise.SetDimension((Core.SimplexNoise.Dimension)NumberTable.Int(3));
-        simplexNoise.SetDrift(NumberTable.Float(5), NumberTable.Float(5), NumberTable.Float(120) * AnimationSpeed * num);
+        float wavelength = NumberTable.Float(93) * Size * resolution;
+        Core.SimplexNoise waveNoise = new Core.SimplexNoise(NumberTable.Int(33));
+        waveNoise.SetDimension((Core.SimplexNoise.Dimension)NumberTable.Int(3));
+        waveNoise.SetDrift(NumberTable.Float(5), NumberTable.Float(5), NumberTable.Float(120) * AnimationSpeed * wavelength);
         // The amplitude is scaled by the terrain's width to height ratio, and further divided
         // below by a factor that grows with the octave count, because each octave doubles amp.
-        float amp = NumberTable.Float(2) * Amplitude * num / resolution * Session.Terrain.Width / Session.Terrain.Height;
-        float scale = NumberTable.Float(5) / num;
+        float amp = NumberTable.Float(2) * Amplitude * wavelength / resolution * Session.Terrain.Width / Session.Terrain.Height;
+        float scale = NumberTable.Float(5) / wavelength;
         int vectorSize = Vector<float>.Count;
         int frame = Frame;
-        int num2 = resolution / NumberTable.Int(29);
-        float num3 = MathF.Sin(Direction / NumberTable.Float(75) * NumberTable.Float(129)) * Speed;
-        float num4 = -MathF.Cos(Direction / NumberTable.Float(75) * NumberTable.Float(129)) * Speed;
+        int offsetScale = resolution / NumberTable.Int(29);
+        float windX = MathF.Sin(Direction / NumberTable.Float(75) * NumberTable.Float(129)) * Speed;
+        float windY = -MathF.Cos(Direction / NumberTable.Float(75) * NumberTable.Float(129)) * Speed;
         // The offsets are proportional to frame, so the ripples move with the frame number and
         // stay the same for a fixed frame.
-        float offsetX = -(float)frame * (num3 * num2 * num * NumberTable.Float(82));
-        float offsetY = -(float)frame * (num4 * num2 * num * NumberTable.Float(82));
+        float offsetX = -(float)frame * (windX * offsetScale * wavelength * NumberTable.Float(82));
+        float offsetY = -(float)frame * (windY * offsetScale * wavelength * NumberTable.Float(82));
         amp /= (MathF.Pow(NumberTable.Float(2), Octaves) - NumberTable.Float(5)) / NumberTable.Float(150);
-        Core.SimplexNoise simplexNoise2 = new Core.SimplexNoise(NumberTable.Int(33));
+        Core.SimplexNoise windNoise = new Core.SimplexNoise(NumberTable.Int(33));
         float[] windPatch = new float[resolution * resolution];
         float windPatchEffect = WindPatchIntensity;
         // Wind patch noise is computed only when the intensity is positive; otherwise windPatch
         // stays all zeros and is never read.
         if (windPatchEffect > 0f)
         {
-            simplexNoise2.SetNoiseType(Core.SimplexNoise.NoiseKind.Simplex);
-            simplexNoise2.SetDimension((Core.SimplexNoise.Dimension)NumberTable.Int(2));
-            simplexNoise2.SetFractalType(Core.SimplexNoise.FractalKind.FBM);
-            simplexNoise2.SetGain(NumberTable.Float(5));
-            simplexNoise2.SetLacunarity(NumberTable.Float(76));
-            simplexNoise2.SetFrequency(scale / WindPatchSize);
-            simplexNoise2.SetSeed(Seed);
-            simplexNoise2.SetDrift(NumberTable.Float(5), NumberTable.Float(5), NumberTable.Float(97) * WindPatchAnimationSpeed * num * WindPatchSize);
+            windNoise.SetNoiseType(Core.SimplexNoise.NoiseKind.Simplex);
+            windNoise.SetDimension((Core.SimplexNoise.Dimension)NumberTable.Int(2));
+            windNoise.SetFractalType(Core.SimplexNoise.FractalKind.FBM);
+            windNoise.SetGain(NumberTable.Float(5));
+            windNoise.SetLacunarity(NumberTable.Float(76));
+            windNoise.SetFrequency(scale / WindPatchSize);
+            windNoise.SetSeed(Seed);
+            windNoise.SetDrift(NumberTable.Float(5), NumberTable.Float(5), NumberTable.Float(97) * WindPatchAnimationSpeed * wavelength * WindPatchSize);
             float windPatchContrast = NumberTable.Float(5) + NumberTable.Float(1) * Contrast;
             Parallel.For(0, resolution, row =>
             {
-                float[] array = new float[resolution2];
-                simplexNoise2.FillRow(array, 0, row, frame, resolution2, 1, 1, NumberTable.Float(5));
+                float[] patchRow = new float[resolution2];
+                windNoise.FillRow(patchRow, 0, row, frame, resolution2, 1, 1, NumberTable.Float(5));
                 int col = 0;
                 // Whole vector widths are copied, so resolution must be a multiple of
                 // Vector<float>.Count or the last load or store runs past the array.
                 while (col < resolution2)
                 {
-                    Vector<float> vector = new Vector<float>(array, col);
-                    vector.CopyTo(windPatch, row * resolution + col);
+                    Vector<float> patchChunk = new Vector<float>(patchRow, col);
+                    patchChunk.CopyTo(windPatch, row * resolution + col);
                     col += vectorSize;
                 }
                 for (int i = 0; i < resolution2; i++)
@@ -116,33 +116,33 @@ internal static partial class Noises
         }
         // The sample coordinates for each row are built once and reused by every octave; only the
         // frequency, seed and offsets change between octaves.
-        Core.SimplexNoise.VectorSet[] array2 = new Core.SimplexNoise.VectorSet[resolution];
+        Core.SimplexNoise.VectorSet[] rowCoordinates = new Core.SimplexNoise.VectorSet[resolution];
         Parallel.For(0, resolution, delegate (int y)
         {
-            Vector3[] array3 = new Vector3[resolution2];
+            Vector3[] coordinates = new Vector3[resolution2];
             for (int x = 0; x < resolution2; x++)
             {
-                array3[x] = new Vector3(x, y, frame);
+                coordinates[x] = new Vector3(x, y, frame);
             }
-            array2[y] = new Core.SimplexNoise.VectorSet(array3, resolution2, 1, 1, 0);
+            rowCoordinates[y] = new Core.SimplexNoise.VectorSet(coordinates, resolution2, 1, 1, 0);
         });
         // Each octave doubles its frequency, amplitude and offsets, so higher octaves are finer,
         // stronger and drift faster.
         for (int octave = 0; octave < Octaves; octave++)
         {
-            simplexNoise.SetFrequency(scale);
-            simplexNoise.SetSeed(octave + Seed);
+            waveNoise.SetFrequency(scale);
+            waveNoise.SetSeed(octave + Seed);
             // Rows write to separate slices of noise, so no locking is needed, but the fill has to
             // finish before the accumulation pass reads noise.
             Parallel.For(0, resolution, delegate (int row)
             {
-                float[] array4 = new float[resolution2];
-                simplexNoise.FillVectors(array4, array2[row], offsetX, offsetY, 0f);
+                float[] noiseRow = new float[resolution2];
+                waveNoise.FillVectors(noiseRow, rowCoordinates[row], offsetX, offsetY, 0f);
                 int col = 0;
                 while (col < resolution2)
                 {
-                    Vector<float> vector2 = new Vector<float>(array4, col);
-                    vector2.CopyTo(noise, row * resolution + col);
+                    Vector<float> noiseChunk = new Vector<float>(noiseRow, col);
+                    noiseChunk.CopyTo(noise, row * resolution + col);
                     col += vectorSize;
                 }
             });
@@ -152,22 +152,22 @@ internal static partial class Noises
                 int col = 0;
                 while (col < resolution2)
                 {
-                    Vector<float> vector3 = new Vector<float>(noise, row * resolution + col);
-                    Vector<float> vector4 = new Vector<float>(waterSurface, row * resolution + col);
+                    Vector<float> octaveValue = new Vector<float>(noise, row * resolution + col);
+                    Vector<float> surface = new Vector<float>(waterSurface, row * resolution + col);
                     if (windPatchEffect > 0f)
                     {
-                        Vector<float> vector5 = new Vector<float>(windPatch, row * resolution + col);
-                        vector3 *= vector5;
+                        Vector<float> patch = new Vector<float>(windPatch, row * resolution + col);
+                        octaveValue *= patch;
                     }
                     // The octave is shifted and squared before scaling, which turns signed noise
                     // into sharper ripple crests, and is then added onto the running surface.
-                    vector3 += Vector<float>.One;
-                    vector3 *= vector3;
-                    vector3 *= NumberTable.Float(2);
-                    vector3 -= half;
-                    vector3 *= amp;
-                    vector3 += vector4;
-                    vector3.CopyTo(waterSurface, row * resolution + col);
+                    octaveValue += Vector<float>.One;
+                    octaveValue *= octaveValue;
+                    octaveValue *= NumberTable.Float(2);
+                    octaveValue -= half;
+                    octaveValue *= amp;
+                    octaveValue += surface;
+                    octaveValue.CopyTo(waterSurface, row * resolution + col);
                     col += vectorSize;
                 }
             });
@@ -191,23 +191,23 @@ internal static partial class Noises
         map.Clear(new float[1]);
         for (int i = 0; i < octaves; i++)
         {
-            Map map2 = Noises.Voronoi(resolution.X, scale, VoronoiFunction.Euclidean, (VoronoiForm)NumberTable.Int(8), NumberTable.Float(2), 0, 0f, 0f, 0, seed + i * NumberTable.Int(3), 0f, 0f, scaleX, scaleY, jitter);
+            Map layer = Noises.Voronoi(resolution.X, scale, VoronoiFunction.Euclidean, (VoronoiForm)NumberTable.Int(8), NumberTable.Float(2), 0, 0f, 0f, 0, seed + i * NumberTable.Int(3), 0f, 0f, scaleX, scaleY, jitter);
             if (warpSize > 0f && warpStrength > 0f)
             {
-                map2 = Warps.FractalWarp(map2, warpSize, warpStrength, true, 0f, WarpNoiseType.Gabor, NumberTable.Float(123), NumberTable.Int(13), NumberTable.Float(2), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Clamp, seed + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
+                layer = Warps.FractalWarp(layer, warpSize, warpStrength, true, 0f, WarpNoiseType.Gabor, NumberTable.Float(123), NumberTable.Int(13), NumberTable.Float(2), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Clamp, seed + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
             }
-            map = Core.Combine.Max(map, map2);
+            map = Core.Combine.Max(map, layer);
         }
         // Depth is clamped and split across the octaves; a larger depth lowers the clamp floor and
         // leaves more of the range after normalizing.
         map = MapOps.Normalize(MapOps.Clamp(map, NumberTable.Float(5) - NumberTable.Float(83) * (MathUtil.Clamp(depth, 0f, NumberTable.Float(1)) / octaves), NumberTable.Float(5)));
         if ((int)style == 0)
         {
-            Map map3 = MapTools.Power(map.Copy(), NumberTable.Float(2));
-            // The map is disposed here because it is replaced by the filtered result, while map3
+            Map powered = MapTools.Power(map.Copy(), NumberTable.Float(2));
+            // The map is disposed here because it is replaced by the filtered result, while powered
             // holds the powered copy that gets filtered.
             map.Dispose();
-            map = MapFactory.New(new Core.CrackFilter().Apply(map3.ToArray(), resolution.X, resolution.X * NumberTable.Float(2), NumberTable.Float(2), true, false, true));
+            map = MapFactory.New(new Core.CrackFilter().Apply(powered.ToArray(), resolution.X, resolution.X * NumberTable.Float(2), NumberTable.Float(2), true, false, true));
             map = MapOps.Normalize(map);
         }
         else if ((int)style == 1)
@@ -228,7 +228,7 @@ internal static partial class Noises
         map = Warps.FractalWarp(map, ScaleSmall, TurbulenceSmall * NumberTable.Float(154), true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(2), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + 1, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
         map = MapOps.Shear(map, 0f, NumberTable.Float(120));
         map = Profiles.Recurve(map, NumberTable.Float(5), OverlapShapes ? NumberTable.Int(3) : NumberTable.Int(11), false, false, NumberTable.Float(71));
-        Map map2 = null;
+        Map layers = null;
         // A single pass skips the large-scale layers and returns the small-scale streaks alone.
         if (Passes > 1)
         {
@@ -236,25 +236,25 @@ internal static partial class Noises
             {
                 // The first pass keeps a fixed angle offset and no extra turbulence; later passes
                 // get random offsets scaled by Chaos.
-                float num = ((i == 0) ? NumberTable.Float(5) : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
-                float num2 = ((i == 0) ? 0f : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
-                Map map3 = Gradients.LinearGradient(resolution, resolution / NumberTable.Float(1), resolution / NumberTable.Float(1), resolution * ScaleCurve.Large(ScaleLarge), WindDirectionLarge + num, OverlapShapes ? GradientEdgeBehaviour.Wrap : (GradientEdgeBehaviour)NumberTable.Int(3));
-                map3 = Warps.FractalWarp(map3, ScaleLarge + NumberTable.Float(107), num2 + TurbulenceLarge * NumberTable.Float(1), true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(74), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + NumberTable.Int(3) + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
-                map3 = MapOps.Shear(map3, 0f, NumberTable.Float(120));
+                float angleOffset = ((i == 0) ? NumberTable.Float(5) : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
+                float turbulence = ((i == 0) ? 0f : ((NumberTable.Float(2) + xorShift64Star.Next()) * Chaos));
+                Map layer = Gradients.LinearGradient(resolution, resolution / NumberTable.Float(1), resolution / NumberTable.Float(1), resolution * ScaleCurve.Large(ScaleLarge), WindDirectionLarge + angleOffset, OverlapShapes ? GradientEdgeBehaviour.Wrap : (GradientEdgeBehaviour)NumberTable.Int(3));
+                layer = Warps.FractalWarp(layer, ScaleLarge + NumberTable.Float(107), turbulence + TurbulenceLarge * NumberTable.Float(1), true, 0f, WarpNoiseType.Simplex, NumberTable.Float(2), NumberTable.Int(13), NumberTable.Float(74), false, 1, IterativeWarpMode.Cascade, EdgeBehaviour.Wrap, Seed + NumberTable.Int(3) + i, null, 0f, NumberTable.Float(88), NumberTable.Float(106));
+                layer = MapOps.Shear(layer, 0f, NumberTable.Float(120));
                 // The first layer is copied rather than aliased, so later Add calls never build on
-                // map3 itself.
-                map2 = ((map2 != null) ? Core.Combine.Add(map2, map3) : map3.Copy());
+                // layer itself.
+                layers = ((layers != null) ? Core.Combine.Add(layers, layer) : layer.Copy());
             }
 
-            map2 = Profiles.Recurve(map2, NumberTable.Float(5), NumberTable.Int(2), false, true, NumberTable.Float(93));
-            map2 = Core.Combine.Add(map2, map);
+            layers = Profiles.Recurve(layers, NumberTable.Float(5), NumberTable.Int(2), false, true, NumberTable.Float(93));
+            layers = Core.Combine.Add(layers, map);
         }
         else
         {
-            map2 = map;
+            layers = map;
         }
 
-        return map2;
+        return layers;
     }
 
     internal static List<ScatterInstance> Scatter(int density, float scale, Vector2 offset = default(Vector2), int seed = 0, Vector2 maxObjectSizePossible = default(Vector2))
@@ -275,16 +275,16 @@ internal static partial class Noises
         List<ScatterInstance> list = new List<ScatterInstance>();
         // Rounding up means the count can exceed density; only perfect squares produce exactly
         // density points.
-        int num = (int)Math.Ceiling(Math.Sqrt(density));
+        int cellsPerSide = (int)Math.Ceiling(Math.Sqrt(density));
         XorShift64Star xorShift64Star = new XorShift64Star(seed);
         jitter *= NumberTable.Float(1);
-        for (int i = 0; i < num; i++)
+        for (int i = 0; i < cellsPerSide; i++)
         {
-            for (int j = 0; j < num; j++)
+            for (int j = 0; j < cellsPerSide; j++)
             {
                 ScatterInstance item = new ScatterInstance
                 {
-                    Position = new Vector2((j + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / num, (i + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / num),
+                    Position = new Vector2((j + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / cellsPerSide, (i + NumberTable.Float(5) + (xorShift64Star.Next() - NumberTable.Float(5)) * jitter) / cellsPerSide),
                     Hash = xorShift64Star.NextInt(),
                     ScaleMultipler = new Vector2(NumberTable.Float(5), NumberTable.Float(5))
                 };
@@ -303,50 +303,50 @@ internal static partial class Noises
     {
         // Scaling is done about a fixed centre point: the corners are shifted to it, divided by
         // scale, and shifted back.
-        Vector2 vector = new Vector2(NumberTable.Float(2));
-        topLeft -= vector;
-        bottomRight -= vector;
+        Vector2 centre = new Vector2(NumberTable.Float(2));
+        topLeft -= centre;
+        bottomRight -= centre;
         topLeft /= scale;
         bottomRight /= scale;
-        topLeft += vector;
-        bottomRight += vector;
+        topLeft += centre;
+        bottomRight += centre;
         topLeft += offset;
         bottomRight += offset;
-        int num = (int)topLeft.X;
-        int num2 = (int)topLeft.Y;
-        int num3 = (int)(bottomRight.X - NumberTable.Float(155));
-        int num4 = (int)(bottomRight.Y - NumberTable.Float(155));
+        int minX = (int)topLeft.X;
+        int minY = (int)topLeft.Y;
+        int maxX = (int)(bottomRight.X - NumberTable.Float(155));
+        int maxY = (int)(bottomRight.Y - NumberTable.Float(155));
         // The capacity estimate multiplies the row span by itself, so it is only a hint and may
         // differ from the number of points actually added.
-        List<ScatterInstance> list = new List<ScatterInstance>(density * ((num4 + 1 - num2) * (num4 + 1 - num2)));
+        List<ScatterInstance> list = new List<ScatterInstance>(density * ((maxY + 1 - minY) * (maxY + 1 - minY)));
         // One extra cell is scanned on each side so that points just outside the window can still
         // be kept within the margin below.
-        for (int i = num2 - 1; i <= num4 + 1; i++)
+        for (int i = minY - 1; i <= maxY + 1; i++)
         {
-            for (int j = num - 1; j <= num3 + 1; j++)
+            for (int j = minX - 1; j <= maxX + 1; j++)
             {
-                uint num5 = Hashing.HashFunctions.Hash(j, i, seed);
+                uint hash = Hashing.HashFunctions.Hash(j, i, seed);
                 // The generator is seeded by the cell hash, which makes each cell's points depend
                 // only on the cell and the seed.
-                XorShift64Star xorShift64Star = new XorShift64Star((int)num5);
+                XorShift64Star xorShift64Star = new XorShift64Star((int)hash);
                 for (int k = 0; k < density; k++)
                 {
-                    Vector2 vector2 = new Vector2(xorShift64Star.Next() + j, xorShift64Star.Next() + i);
-                    vector2 -= topLeft;
+                    Vector2 position = new Vector2(xorShift64Star.Next() + j, xorShift64Star.Next() + i);
+                    position -= topLeft;
                     // Positions are mapped into the window's unit space, where zero to one covers
                     // the requested area.
-                    vector2 /= bottomRight - topLeft;
-                    vector2 -= vector;
-                    vector2 += vector;
+                    position /= bottomRight - topLeft;
+                    position -= centre;
+                    position += centre;
                     ScatterInstance item = new ScatterInstance
                     {
-                        Position = vector2,
+                        Position = position,
                         Hash = xorShift64Star.NextInt(),
                         ScaleMultipler = new Vector2(scale) / (bottomRight - topLeft)
                     };
                     // Points are kept up to one maximum object size beyond the window, so objects
                     // that straddle the edge are not cut off.
-                    if (vector2.X > -maxObjectSizePossible.X && vector2.X < NumberTable.Float(5) + maxObjectSizePossible.X && vector2.Y > -maxObjectSizePossible.Y && vector2.Y < NumberTable.Float(5) + maxObjectSizePossible.Y)
+                    if (position.X > -maxObjectSizePossible.X && position.X < NumberTable.Float(5) + maxObjectSizePossible.X && position.Y > -maxObjectSizePossible.Y && position.Y < NumberTable.Float(5) + maxObjectSizePossible.Y)
                     {
                         list.Add(item);
                     }
