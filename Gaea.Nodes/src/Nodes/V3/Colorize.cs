@@ -458,12 +458,12 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             // Swatch and color-by-ID fill a flat color and never need the grayscale texture.
             bool requireDistortMap = !byId && !isSwatch;
             bool hasSaturation = this.Mode == ColorMode.Gradient || this.Mode == ColorMode.SatMap;
-            // arg2 depends on the enum order of ColorApplicationMode: any style after Default
+            // needsHeight depends on the enum order of ColorApplicationMode: any style after Default
             // needs a height map, and styles after ColorTransport also run a second flow pass once
             // blending is done.
-            bool arg2 = hasSaturation && this.Style > ColorApplicationMode.Default;
-            bool arg3 = hasSaturation && this.Style > ColorApplicationMode.ColorTransport;
-            bool isEffecting = this.HasQuickMask || (!byId && arg2) || arg3;
+            bool needsHeight = hasSaturation && this.Style > ColorApplicationMode.Default;
+            bool needsPostFlow = hasSaturation && this.Style > ColorApplicationMode.ColorTransport;
+            bool isEffecting = this.HasQuickMask || (!byId && needsHeight) || needsPostFlow;
             if (!byId && this.Mode == ColorMode.Gradient && this.GradientData == null)
                 return;
             // A CustomColor of zero means unassigned. The color lookup below uses CustomColor - 1.
@@ -547,7 +547,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             // Blending with the previous color comes before the post pass, so the final flow moves
             // the blended colors and not the raw result.
             result = this.BlendWithMask(inMap, result, mask);
-            if (arg3)
+            if (needsPostFlow)
                 result = this.ProcessSatMapPost(height, result, mask);
             this.Commit(result, true, true);
         }
@@ -594,8 +594,8 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                         Map mapA = Texturize.TextureBase(map, 3f, 0.15f, 0.1f, 0.35f, 0.3f, this.Seed, null).AutoLevel();
                         // In C, a 0.3 share of a flat-profile copy is added to the noise, and the
                         // sum is equalized to spread the values again.
-                        Map map2 = Profiles.GraphicEQ(map, 0.0f, 1f, 1f, 1f, 1f, 1f, 1f).AutoLevel() * 0.3f;
-                        Map mapB = mapA + map2;
+                        Map profile = Profiles.GraphicEQ(map, 0.0f, 1f, 1f, 1f, 1f, 1f, 1f).AutoLevel() * 0.3f;
+                        Map mapB = mapA + profile;
                         mapB.Equalize();
                         map = mapB;
                         break;
@@ -692,34 +692,33 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                     Seed = this.Seed + 6,
                     DisplayMode = Texture3D.DisplayMode.Default,
                 };
-                Map map1 = null;
-                Texture3D.Generate(@params, ref height, ref map1);
-                map = Mixer.AddWeighted(map, map1, 0.4f).Normalize();
+                Map texture = null;
+                Texture3D.Generate(@params, ref height, ref texture);
+                map = Mixer.AddWeighted(map, texture, 0.4f).Normalize();
             }
-            Map operand1 = Migrated.CluterProcess(map, this.GradientData, this.gradient, false, this.Reverse, this.Bias, 0.0f, 0.0f, 0.0f);
+            Map colored = Migrated.CluterProcess(map, this.GradientData, this.gradient, false, this.Reverse, this.Bias, 0.0f, 0.0f, 0.0f);
             if (this.Style > ColorApplicationMode.Default)
             {
-                Map operand2 = height.Copy();
-                int num1;
+                Map noisyHeight = height.Copy();
+                int pixelsPerDot;
                 switch (this.Style)
                 {
                     case ColorApplicationMode.Texturize:
-                        num1 = 13;
+                        pixelsPerDot = 13;
                         break;
                     case ColorApplicationMode.ColorTransport:
-                        num1 = 9;
+                        pixelsPerDot = 9;
                         break;
                     case ColorApplicationMode.SatMap:
-                        num1 = 5;
+                        pixelsPerDot = 5;
                         break;
                     default:
-                        num1 = 13;
+                        pixelsPerDot = 13;
                         break;
                 }
-                int num2 = num1;
                 if (this.Style == ColorApplicationMode.ColorTransport)
-                    operand2 = operand2.Normalize().MapLevels(0.1f);
-                operand2 = operand2 + RandomNoises.Fixed(this.context.Resolution, this.context.Resolution.Area / num2, true, 0.0f, 0.375f, this.Seed);
+                    noisyHeight = noisyHeight.Normalize().MapLevels(0.1f);
+                noisyHeight = noisyHeight + RandomNoises.Fixed(this.context.Resolution, this.context.Resolution.Area / pixelsPerDot, true, 0.0f, 0.375f, this.Seed);
                 ColorTransport.Parameters @params = new ColorTransport.Parameters()
                 {
                     Resolution = this.context.Resolution,
@@ -731,15 +730,15 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                     LaminarFlow = false,
                     Seed = this.Seed + 8
                 };
-                (Map, Map, Map, Map) inMaps = (operand2, operand1, this.Style == ColorApplicationMode.SatMap && this.Extra ? mask : null, null);
+                (Map, Map, Map, Map) inMaps = (noisyHeight, colored, this.Style == ColorApplicationMode.SatMap && this.Extra ? mask : null, null);
                 Map outMap = null;
                 ColorTransport.Simulation(@params, ref inMaps, ref outMap);
-                operand1 = outMap.Copy();
+                colored = outMap.Copy();
                 // The temporary noisy height is released here. The caller's height map is left
                 // untouched.
-                operand2.Dispose();
+                noisyHeight.Dispose();
             }
-            return operand1;
+            return colored;
         }
 
         private Map ProcessSatMap(Map height, Map map, Map mask)
@@ -749,22 +748,22 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             if (this.Style != ColorApplicationMode.Default && height == null)
                 throw ExHelper.RequiredNotConnected("Height");
             // If the chosen CLUT id is not in the library, the first built-in gradient is used.
-            Byte3[] byte3Array = SatMaps.Instance.Get(this.CLUT) != null ? SatMaps.Instance.GetColors(this.CLUT).ToArray() : SatMaps.Instance.Gradients.First().Colors.ToByte3();
-            int length = byte3Array.Length;
+            Byte3[] palette = SatMaps.Instance.Get(this.CLUT) != null ? SatMaps.Instance.GetColors(this.CLUT).ToArray() : SatMaps.Instance.Gradients.First().Colors.ToByte3();
+            int length = palette.Length;
             // Range picks a slice of the palette. For example, 256 colors with Range (0.25, 0.75)
             // gives a start of 64 and a count of 128 - 64 = 64. If Range.Y is below Range.X the
             // count is negative and Data stays empty.
-            int num1 = (int)(length * this.Range.X);
-            int num2 = (int)(length * this.Range.Y) - num1;
-            this.Data = new List<Float4>(Math.Max(0, num2));
-            for (int index = 0; index < num2; ++index)
+            int start = (int)(length * this.Range.X);
+            int count = (int)(length * this.Range.Y) - start;
+            this.Data = new List<Float4>(Math.Max(0, count));
+            for (int index = 0; index < count; ++index)
             {
                 // Reverse reads the same slice from the other end of the palette.
-                int num3 = this.Reverse ? length - 1 - (index + num1) : index + num1;
-                Byte3 byte3 = byte3Array[num3];
+                int paletteIndex = this.Reverse ? length - 1 - (index + start) : index + start;
+                Byte3 color = palette[paletteIndex];
                 // W is the curve position index / count, so it runs from 0 up to, but not
                 // reaching, 1. For example, 63/64 is the last value for a count of 64.
-                this.Data.Add(new Float4(byte3.R / 255f, byte3.G / 255f, byte3.B / 255f, (float)index / (float)num2));
+                this.Data.Add(new Float4(color.R / 255f, color.G / 255f, color.B / 255f, (float)index / (float)count));
             }
             // The R, G and B curves are keyed on W and rebuilt on every build, so they always
             // match the current Data.
@@ -785,23 +784,23 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                     Seed = this.Seed + 6,
                     DisplayMode = Texture3D.DisplayMode.Default,
                 };
-                Map map1 = null;
-                Texture3D.Generate(@params, ref height, ref map1);
-                map = Mixer.AddWeighted(map, map1, 0.4f).Normalize();
+                Map texture = null;
+                Texture3D.Generate(@params, ref height, ref texture);
+                map = Mixer.AddWeighted(map, texture, 0.4f).Normalize();
             }
             // Styles after Texturize also add a leveled height profile into the lookup value,
             // which makes color follow elevation more.
             if (this.Style > ColorApplicationMode.Texturize)
             {
-                Map operand2 = Profiles.GraphicEQ(height, 0.0f, 1f, 1f, 1f, 1f, 1f, 1f).AutoLevel().MapLevels(0.7f);
-                map = Mixer.Add(map, operand2).AutoLevel();
+                Map profile = Profiles.GraphicEQ(height, 0.0f, 1f, 1f, 1f, 1f, 1f, 1f).AutoLevel().MapLevels(0.7f);
+                map = Mixer.Add(map, profile).AutoLevel();
             }
             // Bias shifts the levels of the lookup value before the palette is sampled.
             if (this.Bias != 0.0f)
                 map = map.MapLevels(this.Bias);
             // Each channel samples its own curve at the same lookup value, which gives a 3-channel
             // color map.
-            Map operand3 = new Map(new Map[]
+            Map colored = new Map(new Map[]
             {
                 Map.Generate(map, h => this.lineR.Interpolate(h)),
                 Map.Generate(map, h => this.lineG.Interpolate(h)),
@@ -809,27 +808,26 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
             });
             if (this.Style != ColorApplicationMode.Default)
             {
-                Map operand4 = height.Copy();
-                int num4;
+                Map noisyHeight = height.Copy();
+                int pixelsPerDot;
                 switch (this.Style)
                 {
                     case ColorApplicationMode.Texturize:
-                        num4 = 9;
+                        pixelsPerDot = 9;
                         break;
                     case ColorApplicationMode.ColorTransport:
-                        num4 = 5;
+                        pixelsPerDot = 5;
                         break;
                     case ColorApplicationMode.SatMap:
-                        num4 = 5;
+                        pixelsPerDot = 5;
                         break;
                     default:
-                        num4 = 13;
+                        pixelsPerDot = 13;
                         break;
                 }
-                int num5 = num4;
                 if (this.Style == ColorApplicationMode.ColorTransport)
-                    operand4 = operand4.Normalize().MapLevels(0.1f);
-                operand4 = operand4 + RandomNoises.Fixed(this.context.Resolution, this.context.Resolution.Area / num5, true, 0.0f, 0.375f, this.Seed);
+                    noisyHeight = noisyHeight.Normalize().MapLevels(0.1f);
+                noisyHeight = noisyHeight + RandomNoises.Fixed(this.context.Resolution, this.context.Resolution.Area / pixelsPerDot, true, 0.0f, 0.375f, this.Seed);
                 ColorTransport.Parameters params1 = new ColorTransport.Parameters()
                 {
                     Resolution = this.context.Resolution,
@@ -841,7 +839,7 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                     LaminarFlow = this.Style == ColorApplicationMode.ColorTransport,
                     Seed = this.Seed + 8
                 };
-                (Map, Map, Map, Map) inMapArray1 = (operand4, operand3, this.Style > ColorApplicationMode.Texturize && this.Extra ? mask : null, null);
+                (Map, Map, Map, Map) inMapArray1 = (noisyHeight, colored, this.Style > ColorApplicationMode.Texturize && this.Extra ? mask : null, null);
                 Map transported = null;
                 ColorTransport.Simulation(params1, ref inMapArray1, ref transported);
                 // Texturize runs a second, gentler transport pass at half blend and hold on a new
@@ -862,17 +860,17 @@ namespace DalsaTec.Gaea.Nodes.Nodes.V3
                     (Map, Map, Map, Map) inMapArray2 = (height.Copy(), transported, this.Extra ? mask : null, null);
                     Map refined = null;
                     ColorTransport.Simulation(params2, ref inMapArray2, ref refined);
-                    operand3 = refined.Copy();
+                    colored = refined.Copy();
                 }
                 else
                 {
-                    operand3 = transported.Copy();
+                    colored = transported.Copy();
                 }
                 // The temporary noisy height is released; the caller's height map and the returned
                 // map stay valid.
-                operand4.Dispose();
+                noisyHeight.Dispose();
             }
-            return operand3;
+            return colored;
         }
     }
 }
