@@ -42,16 +42,16 @@ internal static partial class RandomNoises
 		{
 			return map;
 		}
-		uint num = (uint)seed;
-		float num2 = max - min;
+		uint state = (uint)seed;
+		float range = max - min;
 		// The bound is inclusive, so count + 1 dots are written, and a count of 0 still writes
 		// one. Dots at the same cell overwrite each other.
 		for (int i = 0; i <= count; i++)
 		{
-			uint num3 = Next(ref num) % (uint)x;
-			uint num4 = Next(ref num) % (uint)y;
-			float num5 = min + NextFloat(ref num) * num2;
-			map[(int)num3, (int)num4] = num5;
+			uint column = Next(ref state) % (uint)x;
+			uint row = Next(ref state) % (uint)y;
+			float value = min + NextFloat(ref state) * range;
+			map[(int)column, (int)row] = value;
 		}
 		return map;
 	}
@@ -62,10 +62,9 @@ internal static partial class RandomNoises
 		// Adds the 32-bit golden-ratio increment before mixing, so the state is a Weyl sequence
 		// and every call yields a new value even from seed 0.
 		state += 2654435769u;
-		uint num = state;
-		int num2 = (int)((num ^ (num >> 17)) * 477197009);
-		int num3 = (num2 ^ (num2 >>> 14)) * 662998931;
-		return (uint)(num3 ^ (num3 >>> 17));
+		int mixed = (int)((state ^ (state >> 17)) * 477197009);
+		int remixed = (mixed ^ (mixed >>> 14)) * 662998931;
+		return (uint)(remixed ^ (remixed >>> 17));
 	}
 
 	[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
@@ -106,13 +105,13 @@ internal static partial class RandomNoises
 		{
 			count = (int)(count * ((float)x / 4096f));
 		}
-		int num = x - 1;
-		int num2 = resolution.Y - 1;
+		int maxX = x - 1;
+		int maxY = resolution.Y - 1;
 		for (int i = 0; i < count; i++)
 		{
 			// Scaling by x - 1 and y - 1 keeps indices within the map. The 0.001 nudge guards against a value
 			// just below a whole number rounding down.
-			map[(int)(rnd.NextFloat() * (float)num + 0.001f), (int)(rnd.NextFloat() * (float)num2 + 0.001f)] = val;
+			map[(int)(rnd.NextFloat() * (float)maxX + 0.001f), (int)(rnd.NextFloat() * (float)maxY + 0.001f)] = val;
 		}
 		return map;
 	}
@@ -127,23 +126,23 @@ internal static partial class RandomNoises
 		{
 			count = (int)(count * ((float)x / 4096f));
 		}
-		int num = x - 1;
-		int num5 = guide.Resolution.Y - 1;
-		int num2 = 0;
+		int maxX = x - 1;
+		int maxY = guide.Resolution.Y - 1;
+		int placed = 0;
 		if (!Array.Exists(guide.Data, v => !(v <= 0.001f)))
 		{
 			return map;
 		}
 		// Only dots that land on guide values above 0.001 are counted, so the map is returned
 		// empty when the guide has no such cell.
-		while (num2 < count)
+		while (placed < count)
 		{
-			int num3 = (int)(rnd.NextFloat() * (float)num + 0.001f);
-			int num4 = (int)(rnd.NextFloat() * (float)num5 + 0.001f);
-			if (!(guide[num3, num4] <= 0.001f))
+			int column = (int)(rnd.NextFloat() * (float)maxX + 0.001f);
+			int row = (int)(rnd.NextFloat() * (float)maxY + 0.001f);
+			if (!(guide[column, row] <= 0.001f))
 			{
-				map[num3, num4] = val;
-				num2++;
+				map[column, row] = val;
+				placed++;
 			}
 		}
 		return map;
