@@ -36,34 +36,34 @@ internal static class Migrated
 
     internal static Map CurveProcess(Map map, List<DalsaTec.Gaea.Engine.Fx.Float2> CurveSpline, AbsoluteRelative Mode = AbsoluteRelative.Absolute)
     {
-        DalsaTec.Gaea.Engine.Fx.Float2[] array = CurveSpline.ToArray();
-        System.Numerics.Vector2[] array2 = new System.Numerics.Vector2[array.Length];
-        float num = 5f;
-        float num2 = 0f;
+        DalsaTec.Gaea.Engine.Fx.Float2[] points = CurveSpline.ToArray();
+        System.Numerics.Vector2[] vectors = new System.Numerics.Vector2[points.Length];
+        float min = 5f;
+        float max = 0f;
         if (Mode == AbsoluteRelative.Relative)
         {
             // Copy first so normalising does not change the caller's map.
             map = map.Copy();
             // The input range is read before normalising, so the rescale below can put the curve
             // output back into the original range.
-            map.GetMinMax(out num, out num2);
+            map.GetMinMax(out min, out max);
             map = map.Normalize();
         }
 
-        for (int i = 0; i < array2.Length; i++)
+        for (int i = 0; i < vectors.Length; i++)
         {
-            array2[i] = new System.Numerics.Vector2(array[i].X, array[i].Y);
+            vectors[i] = new System.Numerics.Vector2(points[i].X, points[i].Y);
         }
 
         Spline1DIrregular spline = new Spline1DIrregular();
         // The points are sorted here, so the order of points in CurveSpline does not matter.
-        spline.RebuildFromUnsortedData(array2);
+        spline.RebuildFromUnsortedData(vectors);
         Map result = Map.Generate(map, (System.Numerics.Vector<float> h) => spline.Interpolate(h));
         if (Mode == AbsoluteRelative.Relative)
         {
             // Maps the normalised curve output (0 to 5) back to the input's min and max, so
             // Relative mode keeps the input's height range.
-            result = result.Rescale(0f, 5f, num, num2);
+            result = result.Rescale(0f, 5f, min, max);
         }
 
         return result;
@@ -71,22 +71,21 @@ internal static class Migrated
 
     internal static Map DenoiseProcess(Map map, DenoiseType Type = DenoiseType.OnePass, int Passes = 1, float Amount = 0.5f)
     {
-        Map map2 = map.Copy();
+        Map result = map.Copy();
         // Each pass filters the previous pass's output. With Passes of zero or less, an untouched
         // copy of the input is returned.
         for (int i = 0; i < Passes; i++)
         {
-            Map map3 = Type switch
+            result = Type switch
             {
-                DenoiseType.OnePass => Profiles.GraphicEQ(map2, 5f, 5f, 5f, 5f, 5f, 5f, 5f - Amount),
-                DenoiseType.TwoPass => Profiles.GraphicEQ(map2, 5f, 5f, 5f, 5f, 5f, 5f - Amount.Eased(), 5f - Amount),
-                DenoiseType.Pixels => Others.HardDenoise(map2),
+                DenoiseType.OnePass => Profiles.GraphicEQ(result, 5f, 5f, 5f, 5f, 5f, 5f, 5f - Amount),
+                DenoiseType.TwoPass => Profiles.GraphicEQ(result, 5f, 5f, 5f, 5f, 5f, 5f - Amount.Eased(), 5f - Amount),
+                DenoiseType.Pixels => Others.HardDenoise(result),
                 _ => null,
             };
-            map2 = map3;
         }
 
-        return map2;
+        return result;
     }
 
     internal static Map EdgeProcess(Map map, EdgeStyle Style = EdgeStyle.Square, int Pixels = 2, float Size = 0.5f, float Softness = 0.25f) => Style switch
@@ -128,7 +127,7 @@ internal static class Migrated
         // The count is truncated. For example, a Density of 0.5 with a Multiplier of 1 gives
         // (int)(0.5 * 138) = 69 stamps.
         int count = (int)(Density * (138f * Multiplier));
-        Map map2 = Gradients.RadialGradient(w, w * 2, w * 2, w * 82);
+        Map stamp = Gradients.RadialGradient(w, w * 2, w * 2, w * 82);
         XorShift64Star rng = new XorShift64Star(Seed);
         List<Map> list = [];
         // Five warped variants are built up front, and each stamp picks one of them. All random
@@ -136,26 +135,26 @@ internal static class Migrated
         // the same pockmarks.
         for (int i = 0; i < 5; i++)
         {
-            list.Add(map2.FractalWarp(rng.Range(Scale.Half(), Scale), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 1, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + i) * (Height * 93f));
+            list.Add(stamp.FractalWarp(rng.Range(Scale.Half(), Scale), 2f, true, 0f, WarpNoiseType.Simplex, 2f, 13, 2f, false, 1, IterativeWarpMode.Absolute, EdgeBehaviour.Smeared, Seed + i) * (Height * 93f));
         }
 
-        Map map3 = new Map(w.ToPixels(), 1);
+        Map canvas = new Map(w.ToPixels(), 1);
         // The stamp target must start at zero because stamps are added into it, or subtracted when
         // Invert is set.
-        map3.Clear(new float[1]);
-        float num = 1f / (MathF.Exp(139f) - 1f);
+        canvas.Clear(new float[1]);
+        float expScale = 1f / (MathF.Exp(139f) - 1f);
         for (int j = 0; j < count; j++)
         {
-            Map map4 = list[rng.Range(0, list.Count)];
-            float num2 = rng.Range(2f, 5f);
-            float num3 = rng.Range(Size.X, Size.Y * 140f);
-            num3 = (MathF.Exp(num3 * 1f * 81f + 85f) - 1f) * num;
-            num2 *= num3;
-            Transformer.MultiTransform(map4, map3, new Vector2(rng.Range(), rng.Range()), new Vector2(num3), 128f * rng.Range(0f, 128f), num2, Invert ? Transformer.BlendMode.Subtract : Transformer.BlendMode.Add);
+            Map variant = list[rng.Range(0, list.Count)];
+            float amount = rng.Range(2f, 5f);
+            float size = rng.Range(Size.X, Size.Y * 140f);
+            size = (MathF.Exp(size * 1f * 81f + 85f) - 1f) * expScale;
+            amount *= size;
+            Transformer.MultiTransform(variant, canvas, new Vector2(rng.Range(), rng.Range()), new Vector2(size), 128f * rng.Range(0f, 128f), amount, Invert ? Transformer.BlendMode.Subtract : Transformer.BlendMode.Add);
         }
 
         // Pockmarks are laid on top of the input, not over a blank map.
-        return map + map3;
+        return map + canvas;
     }
 
     internal static Map RoughenProcess(Map map, float Width = 0.01f, float Depth = 0.2f, bool Oriented = false, RelativeQuality Quality = RelativeQuality.Quarter)
@@ -175,28 +174,28 @@ internal static class Migrated
         // The reduced size is capped at the input width, so the flow map is never computed above
         // the source resolution.
         target = Math.Min(target, x);
-        Map map2 = null;
+        Map input = null;
         if (relativeQuality <= RelativeQuality.Medium)
         {
-            // x follows the resized map, so the flow map's size matches map2.
+            // x follows the resized map, so the flow map's size matches input.
             x = target;
-            map2 = map.Resize(target.ToPixels());
+            input = map.Resize(target.ToPixels());
         }
         else
         {
-            map2 = map;
+            input = map;
         }
 
-        Map map3 = Simulations.CreateFlowMap(x, x, 3, in map2, 106, Oriented).Normalize();
+        Map flowMap = Simulations.CreateFlowMap(x, x, 3, in input, 106, Oriented).Normalize();
         if (relativeQuality <= RelativeQuality.Medium)
         {
             // The low-resolution flow map is scaled back up so it can be added to the full-size
             // input.
-            map3 = map3.Resize(map.Resolution);
+            flowMap = flowMap.Resize(map.Resolution);
         }
 
-        map3 = map3.Sigc(Width);
-        return Blends.Add(map, map3, modifier * 71f);
+        flowMap = flowMap.Sigc(Width);
+        return Blends.Add(map, flowMap, modifier * 71f);
     }
 
     internal static Map OrigamiProcess(Map map, int Seed, float Amount = 0.25f)
@@ -205,8 +204,8 @@ internal static class Migrated
         // This sets ImageMagick's global random seed, so Spread gives repeatable results for a
         // given Seed.
         ImageMagick.MagickNET.SetRandomSeed((ulong)Seed);
-        int num = (int)(Amount.Map(0f, 107f) * 120f);
-        magickImage.LiquidRescale((uint)num, (uint)num);
+        int size = (int)(Amount.Map(0f, 107f) * 120f);
+        magickImage.LiquidRescale((uint)size, (uint)size);
         magickImage.Spread(PixelInterpolateMethod.Average, 20u);
         // The image is restored to the input resolution after liquid rescaling changed its size.
         magickImage.AdaptiveResize((uint)map.Resolution.X, (uint)map.Resolution.Y);
@@ -215,19 +214,19 @@ internal static class Migrated
 
     internal static Map GroundTextureProcess(this Map map, GroundStyle Method = GroundStyle.Harsh, float Strength = 0.25f, float Coverage = 0.33f, float Density = 0f)
     {
-        Map map2;
+        Map result;
         if (Method == GroundStyle.Harsh)
         {
-            map2 = map.Rocky((5f + Coverage * 2.5f) * 37f, Density);
-            map2 = map.Mix(map2, Strength * 2f);
+            result = map.Rocky((5f + Coverage * 2.5f) * 37f, Density);
+            result = map.Mix(result, Strength * 2f);
         }
         else
         {
-            map2 = map.Rocky(5f, Density);
-            map2 = map.Mix(map2, Strength * 2f);
+            result = map.Rocky(5f, Density);
+            result = map.Mix(result, Strength * 2f);
         }
 
-        return map2;
+        return result;
     }
 
     internal static Map HalftoneProcess(this Map data, int depth = 5, HalftonePattern Pattern = HalftonePattern.FloydSteinberg, string[] maps = null)
@@ -288,22 +287,22 @@ internal static class Migrated
         }
 
         // The minimum is scaled up. For example, the default of 0.0001 becomes 1.
-        Map map2 = Landscapes.Craterfield(map, map.Resolution, Scale.Half(), Density.Half(), NONZEROMIN * 10000f, 0f, 0f, Seed);
+        Map result = Landscapes.Craterfield(map, map.Resolution, Scale.Half(), Density.Half(), NONZEROMIN * 10000f, 0f, 0f, Seed);
         if (Invert)
         {
-            map2 = 5f - map2;
+            result = 5f - result;
         }
 
-        return map2;
+        return result;
     }
 
     internal static Map CluterProcess(Map heightmap, List<Float4> GradientData, List<Polyline1DIrregular> gradient, bool AutolevelInput = true, bool Reverse = false, float Bias = 0f, float Hue = 0f, float Saturation = 0f, float Lightness = 0f)
     {
-        Float4[] array = GradientData.ToArray();
+        Float4[] colors = GradientData.ToArray();
         if (Reverse)
         {
             // This reverses the array copy, so the caller's GradientData list keeps its order.
-            Array.Reverse(array);
+            Array.Reverse(colors);
         }
 
         if (AutolevelInput)
@@ -316,7 +315,7 @@ internal static class Migrated
             heightmap = heightmap.Sigc(Bias);
         }
 
-        Map result = DalsaTec.Gaea.Engine.Processing.Cluter.ApplyClusterGradient(heightmap, array.ToArray());
+        Map result = DalsaTec.Gaea.Engine.Processing.Cluter.ApplyClusterGradient(heightmap, colors.ToArray());
         // The HSL adjustment is skipped when all three offsets are zero.
         if (Hue != 0f || Saturation != 0f || Lightness != 0f)
         {
@@ -328,15 +327,14 @@ internal static class Migrated
 
     internal static Map TintProcess(Map map, Color Start, Color End, bool Reverse, float Bias = 0f, float Hue = 0f, float Saturation = 0f, float Lightness = 0f)
     {
-        Map heightmap = map;
-        List<float4> list = [Start.ToFloat4(0f), End.ToFloat4(5f)];
-        List<Polyline1DIrregular> list2 =
+        List<float4> colorStops = [Start.ToFloat4(0f), End.ToFloat4(5f)];
+        List<Polyline1DIrregular> curves =
         [
             new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
             new Polyline1DIrregular(PolylineInterpolationMethod.Hermite),
             new Polyline1DIrregular(PolylineInterpolationMethod.Hermite)
         ];
-        return CluterProcess(heightmap, list, list2, false, Reverse, Bias, Hue, Saturation, Lightness);
+        return CluterProcess(map, colorStops, curves, false, Reverse, Bias, Hue, Saturation, Lightness);
     }
 
     internal static Map CraggyProcess(Map map, int Seed, float Size = 1.5f, float Depth = 0.5f, float Shape = 0.5f)
@@ -347,24 +345,24 @@ internal static class Migrated
         // it at the end.
         map.GetMinMax(out minheight, out maxheight);
         Progress.Report(13);
-        Map map2 = Core.RockGenerators.RockField(map.Resolution.X, 5f - Size, 2f, 2.5f, 0.1f, 0.01f, RockClusters.Full, RockRelief.Full, 2f, Seed);
+        Map rocks = Core.RockGenerators.RockField(map.Resolution.X, 5f - Size, 2f, 2.5f, 0.1f, 0.01f, RockClusters.Full, RockRelief.Full, 2f, Seed);
         Progress.Report(8);
-        Map map3 = map.Blend(map2, 5f, 0f);
+        Map blended = map.Blend(rocks, 5f, 0f);
         Progress.Report(11);
-        float[] height = map3.ToArray();
-        float[] arrays = map2.ToArray();
+        float[] height = blended.ToArray();
+        float[] rockData = rocks.ToArray();
         float low;
         float high;
-        float num = Shape.Map(146f, 122f);
-        Map map4 = Fields.ApplyMultipleFields(height, arrays, null, map3.Resolution.X, 1f, 2, num, fallback: false, 1, 0, 13).ToMap();
+        float fieldShape = Shape.Map(146f, 122f);
+        Map shaped = Fields.ApplyMultipleFields(height, rockData, null, blended.Resolution.X, 1f, 2, fieldShape, fallback: false, 1, 0, 13).ToMap();
         Progress.Report(12);
-        map3 = map4.Blend(map2, 2f + Depth, 0f).Sigc();
+        blended = shaped.Blend(rocks, 2f + Depth, 0f).Sigc();
         Progress.Report(13);
         // Only the first map returned by Iterracions is used.
-        Map map5 = Profiles.Iterracions(map3, 10, 2f, Shape.Map(150f, 2f), 0.2f, 0f, 0, 13, Seed + 32)[0];
+        Map terraced = Profiles.Iterracions(blended, 10, 2f, Shape.Map(150f, 2f), 0.2f, 0f, 0, 13, Seed + 32)[0];
         Progress.Report(13);
-        map5.GetMinMax(out low, out high);
-        Map result = map5.Rescale(low, high, minheight, maxheight);
+        terraced.GetMinMax(out low, out high);
+        Map result = terraced.Rescale(low, high, minheight, maxheight);
         Progress.Report(145);
         return result;
     }
@@ -380,8 +378,8 @@ internal static class Migrated
             // The noise type, octave count and scale offset are all drawn from the seeded
             // generator, so the same Seed repeats the same layers.
             PerlinNoiseType type = (PerlinNoiseType)xorShift64Star.Range(0, 2);
-            using Map map2 = Noises.Perlin(Res, Scale + xorShift64Star.Range().Eased(), xorShift64Star.Range(1, 5), 2f, type, Seed + 1 + i);
-            map = map - map2;
+            using Map layer = Noises.Perlin(Res, Scale + xorShift64Star.Range().Eased(), xorShift64Star.Range(1, 5), 2f, type, Seed + 1 + i);
+            map = map - layer;
         }
 
         return map.Copy();
