@@ -207,32 +207,32 @@ namespace DalsaTec.Gaea.Nodes
 			Directory.CreateDirectory(path);
 			// A fresh GUID per build keeps concurrent or repeated builds from reading each other's
 			// temporary files.
-			string text = Guid.NewGuid().ToString("N");
-			string text2 = Path.Combine(path, text + ".exr");
-			string text3 = Path.Combine(path, text + "_converted.exr");
+			string fileId = Guid.NewGuid().ToString("N");
+			string inputPath = Path.Combine(path, fileId + ".exr");
+			string outputPath = Path.Combine(path, fileId + "_converted.exr");
 			try
 			{
 				// A nonzero ResultCode means the file was not written, and the converter would
 				// then fail on a missing input.
-				ResultCode num = Exr.SaveEXR(map.Data, map.Width, map.Height, map.NumberOfChannels, false, text2);
-				if (num != 0)
+				ResultCode saveResult = Exr.SaveEXR(map.Data, map.Width, map.Height, map.NumberOfChannels, false, inputPath);
+				if (saveResult != 0)
 				{
-					throw new InvalidOperationException($"Failed to save OCIO input EXR. ResultCode={num}");
+					throw new InvalidOperationException($"Failed to save OCIO input EXR. ResultCode={saveResult}");
 				}
-				this.ProcessOcio(text2, text3);
+				this.ProcessOcio(inputPath, outputPath);
 				// The converter output is read back from a fixed path, so ProcessOcio must have
 				// written it before this point.
-				ResultCode res = Exr.LoadEXR(text3, out var out_rgba, out var width, out var height);
+				ResultCode res = Exr.LoadEXR(outputPath, out var out_rgba, out var width, out var height);
 				if (res != 0)
 				{
 					throw new InvalidOperationException($"Failed to load OCIO output EXR. ResultCode={res}");
 				}
 				// The result is always treated as four-channel RGBA, whatever the channel count of
 				// the input.
-				Map map2 = out_rgba.AsMap(width, 4);
+				Map result = out_rgba.AsMap(width, 4);
 				// The output is color, so the render intent is switched before committing.
 				base.SetIntent(RenderIntent.Color, true);
-				base.Commit(map2, true, true);
+				base.Commit(result, true, true);
 			}
 			catch (OcioException ex)
 			{
@@ -240,8 +240,8 @@ namespace DalsaTec.Gaea.Nodes
 			}
 			finally
 			{
-				TryDelete(text2);
-				TryDelete(text3);
+				TryDelete(inputPath);
+				TryDelete(outputPath);
 			}
 		}
 
@@ -285,15 +285,15 @@ namespace DalsaTec.Gaea.Nodes
 			base.UpdateUI();
 			// Mode decides which target settings are shown. The source space and config controls
 			// are independent of it.
-			bool flag = this.Mode == ColorGradeMode.ColorSpace;
-			bool flag2 = this.Mode == ColorGradeMode.DisplayView;
+			bool colorSpaceMode = this.Mode == ColorGradeMode.ColorSpace;
+			bool displayViewMode = this.Mode == ColorGradeMode.DisplayView;
 			base.VisibilityTable["CustomSourceSpace"] = (this.SourceSpace == OcioColorSpace.Custom);
-			base.VisibilityTable["DestinationSpace"] = flag;
-			base.VisibilityTable["CustomDestinationSpace"] = (flag && this.DestinationSpace == OcioColorSpace.Custom);
-			base.VisibilityTable["Display"] = flag2;
-			base.VisibilityTable["CustomDisplay"] = (flag2 && this.Display == OcioDisplay.Custom);
-			base.VisibilityTable["View"] = flag2;
-			base.VisibilityTable["CustomView"] = (flag2 && this.View == OcioView.Custom);
+			base.VisibilityTable["DestinationSpace"] = colorSpaceMode;
+			base.VisibilityTable["CustomDestinationSpace"] = (colorSpaceMode && this.DestinationSpace == OcioColorSpace.Custom);
+			base.VisibilityTable["Display"] = displayViewMode;
+			base.VisibilityTable["CustomDisplay"] = (displayViewMode && this.Display == OcioDisplay.Custom);
+			base.VisibilityTable["View"] = displayViewMode;
+			base.VisibilityTable["CustomView"] = (displayViewMode && this.View == OcioView.Custom);
 			base.VisibilityTable["CustomConfig"] = (this.ConfigSource == OcioConfigSource.Custom);
 		}
 
