@@ -19,39 +19,39 @@ internal class RockShapeWarp
     {
         warpX = new Map(new Resolution(18, 18), 1);
         warpY = new Map(new Resolution(18, 18), 1);
-        var n = new kl(33);
-        var n2 = new kl(33);
-        // Shape 0 uses base scale 170 and parameter 3. Any other shape uses 255 and 12. The
+        var noiseX = new kl(33);
+        var noiseY = new kl(33);
+        // Shape 0 uses base scale 170 and gain 3. Any other shape uses 255 and 12. The
         // generators receive the reciprocal, 1/170 or 1/255.
-        var num = 170f * (shape == 0 ? 1f : 1.5f);
-        var num2 = shape == 0 ? 3f : 12f;
-        var num3 = 1f / num;
-        n.dhg(kl.kn._base);
-        n2.dhg(kl.kn._base);
-        n.dhb(kl.km.chapter);
-        n2.dhb(kl.km.chapter);
-        n.dhd(10);
-        n.dha(num3);
-        n.dhf(num2);
-        n2.dhd(10);
-        n2.dha(num3);
-        n2.dhf(num2);
-        n.dgz(seed + 9);
-        n2.dgz(seed + 10);
+        var baseScale = 170f * (shape == 0 ? 1f : 1.5f);
+        var gain = shape == 0 ? 3f : 12f;
+        var frequency = 1f / baseScale;
+        noiseX.dhg(kl.kn._base);
+        noiseY.dhg(kl.kn._base);
+        noiseX.dhb(kl.km.chapter);
+        noiseY.dhb(kl.km.chapter);
+        noiseX.dhd(10);
+        noiseX.dha(frequency);
+        noiseX.dhf(gain);
+        noiseY.dhd(10);
+        noiseY.dha(frequency);
+        noiseY.dhf(gain);
+        noiseX.dgz(seed + 9);
+        noiseY.dgz(seed + 10);
 
         // Each row j is generated into its own buffers and written to distinct cells, so the rows
         // can run in parallel.
         Parallel.For(0, 18, delegate(int j)
         {
-            var array = new float[18];
-            var array2 = new float[18];
-            n.dhu(array, 0, j, 0, 18, 1, 1, 1f);
-            n2.dhu(array2, 0, j, 0, 18, 1, 1, 1f);
+            var rowX = new float[18];
+            var rowY = new float[18];
+            noiseX.dhu(rowX, 0, j, 0, 18, 1, 1, 1f);
+            noiseY.dhu(rowY, 0, j, 0, 18, 1, 1, 1f);
             for (var i = 0; i < 18; i++)
             {
                 // Warp amplitude is 2.5 for shape 0 and 1.5 otherwise.
-                warpX[i, j] = array[i] * (shape == 0 ? 2.5f : 1.5f);
-                warpY[i, j] = array2[i] * (shape == 0 ? 2.5f : 1.5f);
+                warpX[i, j] = rowX[i] * (shape == 0 ? 2.5f : 1.5f);
+                warpY[i, j] = rowY[i] * (shape == 0 ? 2.5f : 1.5f);
             }
         });
     }
@@ -70,10 +70,10 @@ public struct Plane
     /// </summary>
     public Plane(Vector3 A, Vector3 B, Vector3 C)
     {
-        var num = 1f / ((B.X - A.X) * C.Y + (A.Y - B.Y) * C.X + A.X * B.Y - A.Y * B.X);
-        a = (0f - ((B.Y - A.Y) * C.Z + (A.Z - B.Z) * C.Y + A.Y * B.Z - A.Z * B.Y)) * num;
-        b = ((B.X - A.X) * C.Z + (A.Z - B.Z) * C.X + A.X * B.Z - A.Z * B.X) * num;
-        c = ((A.X * B.Y - A.Y * B.X) * C.Z + (A.Z * B.X - A.X * B.Z) * C.Y + (A.Y * B.Z - A.Z * B.Y) * C.X) * num;
+        var inverseDeterminant = 1f / ((B.X - A.X) * C.Y + (A.Y - B.Y) * C.X + A.X * B.Y - A.Y * B.X);
+        a = (0f - ((B.Y - A.Y) * C.Z + (A.Z - B.Z) * C.Y + A.Y * B.Z - A.Z * B.Y)) * inverseDeterminant;
+        b = ((B.X - A.X) * C.Z + (A.Z - B.Z) * C.X + A.X * B.Z - A.Z * B.X) * inverseDeterminant;
+        c = ((A.X * B.Y - A.Y * B.X) * C.Z + (A.Z * B.X - A.X * B.Z) * C.Y + (A.Y * B.Z - A.Z * B.Y) * C.X) * inverseDeterminant;
     }
 
     public float Z(Vector2 coordinates)
@@ -105,29 +105,29 @@ public struct FacetedRock
     public FacetedRock(int seed)
     {
         var xorShift64Star = new XorShift64Star(seed - 114);
-        var num = (int)(xorShift64Star.NextInt() & 0x82);
-        var vec = new Vector3(offsetArray[num + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var vec2 = new Vector3(offsetArray[num + 9 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var vec3 = new Vector3(offsetArray[num + 17 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var vec4 = new Vector3(offsetArray[num + 22 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var f = xorShift64Star.NextFloat() * 20f + 4f;
-        var f2 = xorShift64Star.NextFloat() * 20f + 4f;
-        var normal = (vec * f + vec2 * (1f - f)) * f2 + (1f - f2) * (vec3 * f + vec4 * (1f - f));
-        normal.Z = 1f;
-        float item;
-        float item2;
-        float item3;
+        var start = (int)(xorShift64Star.NextInt() & 0x82);
+        var corner1 = new Vector3(offsetArray[start + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var corner2 = new Vector3(offsetArray[start + 9 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var corner3 = new Vector3(offsetArray[start + 17 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var corner4 = new Vector3(offsetArray[start + 22 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        var blend = xorShift64Star.NextFloat() * 20f + 4f;
+        var blend2 = xorShift64Star.NextFloat() * 20f + 4f;
+        var apex = (corner1 * blend + corner2 * (1f - blend)) * blend2 + (1f - blend2) * (corner3 * blend + corner4 * (1f - blend));
+        apex.Z = 1f;
+        float heightA;
+        float heightB;
+        float heightC;
         if ((xorShift64Star.NextInt() & 1u) == 0)
         {
-            item = xorShift64Star.NextFloat();
-            item2 = xorShift64Star.NextFloat();
-            item3 = xorShift64Star.NextFloat();
+            heightA = xorShift64Star.NextFloat();
+            heightB = xorShift64Star.NextFloat();
+            heightC = xorShift64Star.NextFloat();
         }
         else
         {
-            item3 = xorShift64Star.NextFloat();
-            item2 = xorShift64Star.NextFloat();
-            item = xorShift64Star.NextFloat();
+            heightC = xorShift64Star.NextFloat();
+            heightB = xorShift64Star.NextFloat();
+            heightA = xorShift64Star.NextFloat();
         }
 
         Vector3 a;
@@ -135,21 +135,21 @@ public struct FacetedRock
         Vector3 c;
         if ((xorShift64Star.NextInt() & 1u) == 0)
         {
-            a = new Vector3(0f, 0f, item);
-            b = new Vector3(0.01f, 0.01f, item2);
-            c = new Vector3(0.01f, 0.01f, item3);
+            a = new Vector3(0f, 0f, heightA);
+            b = new Vector3(0.01f, 0.01f, heightB);
+            c = new Vector3(0.01f, 0.01f, heightC);
         }
         else
         {
-            a = new Vector3(0f, 1f, item);
-            b = new Vector3(0.01f, 0.01f, item2);
-            c = new Vector3(0.01f, 0.01f, item3);
+            a = new Vector3(0f, 1f, heightA);
+            b = new Vector3(0.01f, 0.01f, heightB);
+            c = new Vector3(0.01f, 0.01f, heightC);
         }
 
-        facet00 = new Plane(vec, vec2, normal);
-        facet01 = new Plane(vec2, vec3, normal);
-        facet02 = new Plane(vec3, vec4, normal);
-        facet03 = new Plane(vec4, vec, normal);
+        facet00 = new Plane(corner1, corner2, apex);
+        facet01 = new Plane(corner2, corner3, apex);
+        facet02 = new Plane(corner3, corner4, apex);
+        facet03 = new Plane(corner4, corner1, apex);
         facet10 = new Plane(a, b, c);
     }
 
