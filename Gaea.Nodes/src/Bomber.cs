@@ -168,9 +168,9 @@ namespace DalsaTec.Gaea.Nodes
                 // height, size and rotation stable for that instance. These draws must stay in
                 // this order, or every instance changes.
                 var rng = new XorShift64Star(instance.Hash);
-                var map1 = stamps[rng.Next(stamps.Count)];
+                var stamp = stamps[rng.Next(stamps.Count)];
                 var rand = rng.Next();
-                var num = variableHeight
+                var stampHeight = variableHeight
                     ? height.Value.X + rand * (height.Value.Y - height.Value.X)
                     : 1f;
                 // This uses the same curve as the coefficient, so s is close to 1 when r is 0. A
@@ -178,16 +178,16 @@ namespace DalsaTec.Gaea.Nodes
                 // range.
                 var s = (MathF.Exp(rng.Next() * sizeDistribution * 0.3f + 0.5f) - 1f) *
                         sizeDistributionCoeff;
-                var num2 = size.Value.X + s * (size.Value.Y - size.Value.X);
+                var stampSize = size.Value.X + s * (size.Value.Y - size.Value.X);
                 // With proportions kept, a stamp's height scales with its drawn size and its
                 // horizontal scale factor.
                 if (maintainProportions)
-                    num *= num2 * instance.ScaleMultipler.X;
+                    stampHeight *= stampSize * instance.ScaleMultipler.X;
 
-                Transformer.MultiTransform(map1, map, instance.Position,
-                    new Vector2(num2) * instance.ScaleMultipler, MathF.PI *
+                Transformer.MultiTransform(stamp, map, instance.Position,
+                    new Vector2(stampSize) * instance.ScaleMultipler, MathF.PI *
                                                                  rng.Next(rotation.Value.X, rotation.Value.Y),
-                    num, blendMode, quality, mask);
+                    stampHeight, blendMode, quality, mask);
             }
 
             return map;

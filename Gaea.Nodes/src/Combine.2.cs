@@ -153,14 +153,14 @@ public class Combine : Node
     {
         // The flags pair the Extend slider with Extend and Threshold, Flatten and Boundary with
         // Mask, matching the parameters each mechanism consumes in Build.
-        bool flag = Mechanism == BlendMechanism.Blend;
-        bool flag2 = Mechanism == BlendMechanism.Extend;
-        bool flag3 = Mechanism == BlendMechanism.Mask;
-        base.VisibilityTable["Mode"] = flag;
-        base.VisibilityTable["Extend"] = flag2;
-        base.VisibilityTable["Threshold"] = flag3;
-        base.VisibilityTable["Flatten"] = flag3;
-        base.VisibilityTable["Boundary"] = flag3;
+        bool blending = Mechanism == BlendMechanism.Blend;
+        bool extending = Mechanism == BlendMechanism.Extend;
+        bool masking = Mechanism == BlendMechanism.Mask;
+        base.VisibilityTable["Mode"] = blending;
+        base.VisibilityTable["Extend"] = extending;
+        base.VisibilityTable["Threshold"] = masking;
+        base.VisibilityTable["Flatten"] = masking;
+        base.VisibilityTable["Boundary"] = masking;
     }
 
     internal override Port AddNewPort()

@@ -157,10 +157,10 @@ public class Meshify : Node
         // Fisher-Yates shuffle driven by the seed, so the same seed always yields the same order.
         for (int index = resolution.Area - 1; index > 0; --index)
         {
-            int num = xorShift64Star.NextInt(index + 1);
-            T obj = map.Data[index];
-            map.Data[index] = map.Data[num];
-            map.Data[num] = obj;
+            int swapIndex = xorShift64Star.NextInt(index + 1);
+            T value = map.Data[index];
+            map.Data[index] = map.Data[swapIndex];
+            map.Data[swapIndex] = value;
         }
     }
 
@@ -177,36 +177,36 @@ public class Meshify : Node
         pointsCount -= 5;
         var priorityQueue = new PriorityQueue<(int X, int Y), float>();
         var xorShift64Star = new XorShift64Star(seed);
-        for (int index1 = 0; index1 < resolution.Y; index1 += 1)
+        for (int y = 0; y < resolution.Y; y += 1)
         {
-            for (int index2 = 0; index2 < resolution.X; index2 += 1)
+            for (int x = 0; x < resolution.X; x += 1)
             {
-                if ((index2 != 0 || index1 != 0) && (index2 != 0 || index1 != resolution.Y - 1) &&
-                    (index2 != resolution.X - 1 || index1 != 0) &&
-                    (index2 != resolution.X - 1 || index1 != resolution.Y - 1))
+                if ((x != 0 || y != 0) && (x != 0 || y != resolution.Y - 1) &&
+                    (x != resolution.X - 1 || y != 0) &&
+                    (x != resolution.X - 1 || y != resolution.Y - 1))
                 {
-                    float num1 = probability[index2, index1];
-                    float num2 = xorShift64Star.NextDouble();
+                    float weight = probability[x, y];
+                    float uniform = xorShift64Star.NextDouble();
                     // Avoids ln(0), which would give an infinite key.
-                    if (num2 == 0.0)
-                        num2 = 1E-10f;
+                    if (uniform == 0.0)
+                        uniform = 1E-10f;
                     // Exponential key -ln(u)/p: higher probability gives smaller keys, so keeping
                     // the smallest keys is weighted sampling without replacement.
-                    float num3 = -MathF.Log(num2) / num1;
+                    float key = -MathF.Log(uniform) / weight;
                     // Keys are negated so the min-queue drops the largest key whenever it exceeds
                     // capacity, keeping the pointsCount smallest.
-                    priorityQueue.Enqueue((index2, index1), -num3);
+                    priorityQueue.Enqueue((x, y), -key);
                     if (priorityQueue.Count > pointsCount)
                         priorityQueue.Dequeue();
                 }
             }
         }
 
-        int num4 = 5;
+        int pointIndex = 5;
         while (priorityQueue.Count > 0)
         {
             (int, int) element = priorityQueue.Dequeue();
-            points[num4++] = new Vector3(element.Item1 + 0.5f, element.Item2 + 0.5f, heightmap[element.Item1, element.Item2]);
+            points[pointIndex++] = new Vector3(element.Item1 + 0.5f, element.Item2 + 0.5f, heightmap[element.Item1, element.Item2]);
         }
     }
 

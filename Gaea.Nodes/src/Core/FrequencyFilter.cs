@@ -89,11 +89,11 @@ internal static class FrequencyFilter
 	/// </summary>
 	internal static float[] Run(float[] dataIn, int resolution, float scale, float gain, float profile, FilterMode mode, bool removeDC)
 	{
-		float num = 0f;
-		float num2 = 0f;
+		float dcBefore = 0f;
+		float dcAfter = 0f;
 		if (removeDC)
 		{
-			num = MeasureDC(dataIn, resolution);
+			dcBefore = MeasureDC(dataIn, resolution);
 		}
 		float sigma = (1.2f - scale * 0.9f) * (float)resolution * 0.005f;
 		float[] a = null;
@@ -125,8 +125,8 @@ internal static class FrequencyFilter
 			break;
 		case FilterMode.BandPass:
 		{
-			float num3 = MathF.Exp(profile * profile * 3f);
-			dataIn = Combine(i, -1f * num3, o, num3, resolution);
+			float bandGain = MathF.Exp(profile * profile * 3f);
+			dataIn = Combine(i, -1f * bandGain, o, bandGain, resolution);
 			break;
 		}
 		case FilterMode.Notch:
@@ -140,8 +140,8 @@ internal static class FrequencyFilter
 		}
 		if (removeDC)
 		{
-			num2 = MeasureDC(dataIn, resolution);
-			dataIn = Add(dataIn, num - num2, resolution);
+			dcAfter = MeasureDC(dataIn, resolution);
+			dataIn = Add(dataIn, dcBefore - dcAfter, resolution);
 		}
 		return dataIn;
 	}
@@ -196,7 +196,7 @@ internal static class FrequencyFilter
 		x.data = data;
 		x.resolution = resolution;
 		x.vectorSize = Vector<float>.Count;
-		float num = 0f;
+		float sum = 0f;
 		x._dc = new PoolArray<Vector<float>>(x.resolution);
 		try
 		{
@@ -206,14 +206,14 @@ internal static class FrequencyFilter
 			{
 				vector += x._dc[i];
 			}
-			float[] array = new float[x.vectorSize];
-			vector.CopyTo(array);
+			float[] lanes = new float[x.vectorSize];
+			vector.CopyTo(lanes);
 			for (int j = 0; j < x.vectorSize; j++)
 			{
-				num += array[j];
+				sum += lanes[j];
 			}
 			// Divides by the element count, e.g. 512 * 512 = 262144.
-			return num / (float)(x.resolution * x.resolution);
+			return sum / (float)(x.resolution * x.resolution);
 		}
 		finally
 		{
