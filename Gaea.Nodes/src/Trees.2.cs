@@ -430,7 +430,7 @@ public partial class Trees : Node
         // The default band 0 to 1 skips the altitude weighting entirely, so the flow simulation
         // runs unweighted.
         Map weights = MoistureAltitude.X == 0 && MoistureAltitude.Y == 1 ? null
-            : SurfaceMasks.cns(ref terrain, MoistureAltitude.X, MoistureAltitude.Y, 0.1f);
+            : SurfaceMasks.RelativeHeightMask(ref terrain, MoistureAltitude.X, MoistureAltitude.Y, 0.1f);
         Map flow = Simulations.Flow2(terrain, weights, FlowStrength, MoistureSpread, Seed);
         Map hydrology = Normalize(flow.Copy());
         Clamp01(hydrology);

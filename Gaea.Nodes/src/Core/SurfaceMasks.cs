@@ -58,16 +58,16 @@ namespace DalsaTec.Gaea.Nodes.Core
             return result;
         }
 
-        internal static Map cnr(Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map RelativeHeightMask(Map a, float b = 0f, float c = 1f, float d = 0f)
         {
-            return cns(ref a, b, c, d);
+            return RelativeHeightMask(ref a, b, c, d);
         }
 
         /// <summary>
         /// Height-range mask whose limits are fractions of the map's peak. Example: peak 200, c 0.5
         /// gives an upper limit of 100, and d 0.1 gives a fade width of 20.
         /// </summary>
-        internal static Map cns(ref Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map RelativeHeightMask(ref Map a, float b = 0f, float c = 1f, float d = 0f)
         {
             // The peak is read once before generation. On an empty Data array Max throws.
             var peak = a.Data.Max();
@@ -91,10 +91,10 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
 
         /// <summary>
-        /// Shaped like cns, but here the fade edges sit inside the limits and the numerator adds
+        /// Shaped like RelativeHeightMask, but here the fade edges sit inside the limits and the numerator adds
         /// bound.
         /// </summary>
-        internal static Map cnt(Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map InsetRelativeHeightMask(Map a, float b = 0f, float c = 1f, float d = 0f)
         {
             var peak = a.Data.Max();
             var vpeak = new Vector<float>(peak);
@@ -533,7 +533,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Works like SlopeSineMask, but uses central differences on a unit-square domain (cell size 1 / (res
         /// - 1)).
         /// </summary>
-        internal static Map coc(Map a, float b = 0f, float c = 1f, float d = 0f)
+        internal static Map UnitSlopeSineMask(Map a, float b = 0f, float c = 1f, float d = 0f)
         {
             var res = a.Resolution.X;
 
@@ -688,7 +688,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Normal map whose loop bounds come from the map resolution.
         /// </summary>
-        internal static Map coe(Map a, float b = 0.5f, float c = 0.5f, bool d = false, bool f = false)
+        internal static Map CentralNormalMap(Map a, float b = 0.5f, float c = 0.5f, bool d = false, bool f = false)
         {
             var data = a;
 
@@ -910,7 +910,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Curvature band mask over [0, 1], with a fade width of b * 0.05 and optional smoothing by
         /// c. Border cells are skipped and keep the fill value 1.
         /// </summary>
-        internal static Map coi(Map a, float b, float c)
+        internal static Map CurvatureBandMask(Map a, float b, float c)
         {
             var heights = a;
 
@@ -926,20 +926,20 @@ namespace DalsaTec.Gaea.Nodes.Core
             var curveMap = new Map(heights.Resolution, 1);
             curveMap.Clear(1.0f);
 
-            // The loop starts one cell in from each edge so that coo's 3×3 window stays inside the
+            // The loop starts one cell in from each edge so that FitDerivatives' 3×3 window stays inside the
             // map.
             Parallel.For(1, m_mapsize - 1, y =>
             {
                 for (int x = 1; x < m_mapsize - 1; x += 1)
                 {
-                    Core.SurfaceMasks.coo(ref heights,
+                    Core.SurfaceMasks.FitDerivatives(ref heights,
                         x,
                         y,
                         out System.Numerics.Vector2 gradient,
                         out System.Numerics.Vector3 secondDerivatives,
                         m_terrainHeight);
 
-                    var curvature = SurfaceMasks.com(gradient.X, gradient.Y, secondDerivatives.X, secondDerivatives.Y, secondDerivatives.Z);
+                    var curvature = SurfaceMasks.MinPrincipalCurvature(gradient.X, gradient.Y, secondDerivatives.X, secondDerivatives.Y, secondDerivatives.Z);
 
                     // The band is fixed at [0, 1]. Only the fade width comes from the caller.
                     if (curvature >= 0.0 && curvature <= 1.0)
@@ -987,7 +987,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Sign function returning -1, 0 or 1. NaN falls into the last branch and returns 0.
         /// </summary>
-        internal static float coj(float a)
+        internal static float Sign(float a)
         {
             int result;
             if (a > 0.0f)
@@ -1010,7 +1010,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Mean curvature from the first derivatives a, b and the second derivatives c (xx), d
         /// (yy), f (xy).
         /// </summary>
-        internal static float cok(float a, float b, float c, float d, float f)
+        internal static float SurfaceMeanCurvature(float a, float b, float c, float d, float f)
         {
             var a2 = a * a;
             var b2 = b * b;
@@ -1025,7 +1025,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// <summary>
         /// Gaussian curvature: (fxx·fyy − fxy²) / (1 + |∇z|²)².
         /// </summary>
-        internal static float col(float a, float b, float c, float d, float f)
+        internal static float GaussianCurvature(float a, float b, float c, float d, float f)
         {
             var a2 = a * a;
             var b2 = b * b;
@@ -1042,11 +1042,11 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Returns mean minus the root of (mean² − gaussian), which is the smaller principal
         /// curvature.
         /// </summary>
-        internal static float com(float a, float b, float c, float d, float f)
+        internal static float MinPrincipalCurvature(float a, float b, float c, float d, float f)
         {
-            var mean = cok(a, b, c, d, f);
+            var mean = SurfaceMeanCurvature(a, b, c, d, f);
 
-            var gaussian = col(a, b, c, d, f);
+            var gaussian = GaussianCurvature(a, b, c, d, f);
 
             var discriminant = mean * mean - gaussian;
 
@@ -1055,7 +1055,7 @@ namespace DalsaTec.Gaea.Nodes.Core
             return mean - root;
         }
 
-        internal static float con(ref Map a, int b, int c, float d)
+        internal static float ScaledHeight(ref Map a, int b, int c, float d)
         {
             return a[b, c] * d;
         }
@@ -1064,30 +1064,30 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Computes a 3×3 polynomial fit at (b, c) with heights scaled by g. Callers must keep b
         /// and c at least one cell in from every edge.
         /// </summary>
-        internal static void coo(ref Map a, int b, int c, out System.Numerics.Vector2 d, out System.Numerics.Vector3 f, float g)
+        internal static void FitDerivatives(ref Map a, int b, int c, out System.Numerics.Vector2 d, out System.Numerics.Vector3 f, float g)
         {
             // The cell size is fixed at 3 whatever the resolution.
             var cellSize = 3.0f;
 
             var cellSizeSq = cellSize * cellSize;
 
-            var a1 = con(ref a, b - 1, c + 1, g);
+            var a1 = ScaledHeight(ref a, b - 1, c + 1, g);
 
-            var a2 = con(ref a, b, c + 1, g);
+            var a2 = ScaledHeight(ref a, b, c + 1, g);
 
-            var a3 = con(ref a, b + 1, c + 1, g);
+            var a3 = ScaledHeight(ref a, b + 1, c + 1, g);
 
-            var a4 = con(ref a, b - 1, c, g);
+            var a4 = ScaledHeight(ref a, b - 1, c, g);
 
-            var a5 = con(ref a, b, c, g);
+            var a5 = ScaledHeight(ref a, b, c, g);
 
-            var a6 = con(ref a, b + 1, c, g);
+            var a6 = ScaledHeight(ref a, b + 1, c, g);
 
-            var a7 = con(ref a, b - 1, c - 1, g);
+            var a7 = ScaledHeight(ref a, b - 1, c - 1, g);
 
-            var a8 = con(ref a, b, c - 1, g);
+            var a8 = ScaledHeight(ref a, b, c - 1, g);
 
-            var a9 = con(ref a, b + 1, c - 1, g);
+            var a9 = ScaledHeight(ref a, b + 1, c - 1, g);
 
             var dzdx = (a3 + a6 + a9 - a1 - a4 - a7) / (6f * cellSize);
 
