@@ -271,7 +271,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Subtracts shadow-weighted detail from clip. The mask is copied first, so the caller's
         /// mask is left unchanged.
         /// </summary>
-        internal static Map cpw(Map clip, Map mask, float source = 1f, float offset = 0.0f)
+        internal static Map SubtractShadows(Map clip, Map mask, float source = 1f, float offset = 0.0f)
         {
             // The boost starts only above an offset of 0.93. Example: offset 1.0 gives 0.07, so
             // shadows are scaled by 1.07.
@@ -298,7 +298,7 @@ namespace DalsaTec.Gaea.Nodes.Core
         /// Sets b's contribution with c. d and f (scaled by 0.7) shape the mask; e sets the EQ
         /// levels, so e = 0 passes 1 to every EQ level.
         /// </summary>
-        internal static Map cpx(Map a, Map b, float c, float d, float e, float f)
+        internal static Map AddMaskedDetail(Map a, Map b, float c, float d, float e, float f)
         {
             float f1 = f * 0.7f;
             // The thresholded mask is softened by a blur of f1 percent of the map width.
@@ -312,18 +312,17 @@ namespace DalsaTec.Gaea.Nodes.Core
         }
         
         /// <summary>
-        /// Adds a filtered copy of b onto a, then restores a's original min/max range. The name
-        /// mask holds the new maximum, not a mask.
+        /// Adds a filtered copy of b onto a, then restores a's original min/max range.
         /// </summary>
-        internal static Map cpy(Map a, Map b, float offset)
+        internal static Map AddFilteredKeepRange(Map a, Map b, float offset)
         {
-            a.GetMinMax(out float source, out float result);
+            a.GetMinMax(out float min, out float max);
                 b = Profiles.Filter(b, 0.69f, 0f, 0f, FilterMode.Gaussian, true).Copy();
                 a = Add(a, b, offset);
-            a.GetMinMax(out float clip, out float mask);
-            // Maps the new range [clip, mask] back to the original [source, result], so the offset
+            a.GetMinMax(out float newMin, out float newMax);
+            // Maps the new range [newMin, newMax] back to the original [min, max], so the offset
             // changes shape rather than the overall height range.
-            a = a.Remap(clip, mask, source, result);
+            a = a.Remap(newMin, newMax, min, max);
             return a;
         }
         
