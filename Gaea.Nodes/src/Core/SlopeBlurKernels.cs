@@ -89,11 +89,11 @@ internal static partial class SlopeBlurKernels
         // The root level wraps the full-resolution heights and guide. Its coordinate scale is 1
         // and its step is 1.
         job.rootLod = new FlowLevel(job.resolution, job.data, guide, angle, normalize);
-        // The empty body is enough because the child constructor links itself into parent.ejx.
+        // The empty body is enough because the child constructor links itself into parent.Next.
         // Each level halves the size until it reaches 1. For example, 1024 gives 512, 256 and so
         // on down to 1, and 1000 gives 500, 250, 125, 62, 31, 15, 7, 3, 1. The chain must be
-        // complete before tracing starts, because tracers walk ejx without building levels.
-        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
+        // complete before tracing starts, because tracers walk Next without building levels.
+        for (FlowLevel lod = job.rootLod; lod.Size > 1; lod = new FlowLevel(lod))
         {
         }
         // The sub-pixel start offsets define the anti-aliasing pattern. Their count sets the
@@ -146,7 +146,7 @@ internal static partial class SlopeBlurKernels
             job.intensity = 666E-05f / MathF.Pow(1f, octave);
         }
         job.rootLod = new FlowLevel(job.resolution, job.data, guide, angle, normalize);
-        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
+        for (FlowLevel lod = job.rootLod; lod.Size > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(job.ssaa);
@@ -241,13 +241,13 @@ internal static partial class SlopeBlurKernels
     /// </summary>
     private static Vector2[] ComputeGradient(float[] guide, int resolution, float angle)
     {
-        lf job = new lf();
+        UnitDirectionRowsJob job = new UnitDirectionRowsJob();
         job.data = guide;
         job.resolution = resolution;
         job.gradient = new Vector2[job.resolution * job.resolution];
         job.sin = MathF.Sin(angle);
         job.cos = MathF.Cos(angle);
-        Parallel.For(0, job.resolution, job.dlk);
+        Parallel.For(0, job.resolution, job.ProcessRow);
         return job.gradient;
     }
 
@@ -256,7 +256,7 @@ internal static partial class SlopeBlurKernels
     /// add to pixel positions. Indices clamp to 0 at the low end and to size - 1 for the far
     /// neighbour.
     /// </summary>
-    private static float dkb(float[] values, int size, float x, float y)
+    private static float SampleBilinear(float[] values, int size, float x, float y)
     {
         x -= 2f;
         y -= 2f;
@@ -310,7 +310,7 @@ internal static partial class SlopeBlurKernels
             job.intensity = 12f / MathF.Pow(1f, octave);
         }
         job.rootLod = new FlowLevel(job.resolution, data, guide, angle, normalize);
-        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
+        for (FlowLevel lod = job.rootLod; lod.Size > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(ssaa);
@@ -344,7 +344,7 @@ internal static partial class SlopeBlurKernels
             job.intensity = 235f / MathF.Pow(1f, octave);
         }
         job.rootLod = new FlowLevel(job.resolution, data, guide, angle, normalize);
-        for (FlowLevel lod = job.rootLod; lod.ejy > 1; lod = new FlowLevel(lod))
+        for (FlowLevel lod = job.rootLod; lod.Size > 1; lod = new FlowLevel(lod))
         {
         }
         job.starts = GetSampleOffsets(ssaa);
@@ -356,29 +356,29 @@ internal static partial class SlopeBlurKernels
 
     private partial class FlowLevel
     {
-        private int dkf;
+        private int size;
 
-        private float[] dkg;
+        private float[] levelHeights;
 
-        private float[] dkh;
+        private float[] levelGuide;
 
-        private Vector2[] dki;
+        private Vector2[] directions;
 
-        private float dkj;
+        private float levelAngle;
 
-        private float dkk;
+        private float scale;
 
-        private FlowLevel dkl;
+        private FlowLevel next;
 
-        private float dkm;
+        private float step;
 
-        private bool dkn;
+        private bool normalizeDirections;
 
-        internal float ejw => dkm;
+        internal float Step => step;
 
-        internal FlowLevel ejx => dkl;
+        internal FlowLevel Next => next;
 
-        internal int ejy => dkf;
+        internal int Size => size;
 
         /// <summary>
         /// Root level. Scale and step are 1, and the direction field is built right away from
@@ -386,17 +386,17 @@ internal static partial class SlopeBlurKernels
         /// </summary>
         internal FlowLevel(int resolution, float[] heights, float[] guide, float angle, bool normalize)
         {
-            dkk = 1f;
-            dkn = normalize;
-            dkf = resolution;
-            dkg = heights;
-            dkh = guide;
-            dkj = angle;
-            // Builds the direction field. Size and angle must already be set, because dkw reads
+            scale = 1f;
+            normalizeDirections = normalize;
+            size = resolution;
+            levelHeights = heights;
+            levelGuide = guide;
+            levelAngle = angle;
+            // Builds the direction field. Size and angle must already be set, because BuildDirections reads
             // both.
-            dkw();
-            dkl = null;
-            dkm = 1f;
+            BuildDirections();
+            next = null;
+            step = 1f;
         }
 
         /// <summary>
@@ -406,89 +406,89 @@ internal static partial class SlopeBlurKernels
         /// </summary>
         internal FlowLevel(FlowLevel parent)
         {
-            dkk = parent.dkk * 2f;
-            dkf = parent.dkf >> 1;
-            // dkf must be halved before these allocations and before dkv runs, because dkv
-            // iterates over the child size and reads the parent as size dkf << 1.
-            dkg = new float[dkf * dkf];
-            dkh = new float[dkf * dkf];
-            dkv(parent.dkg, dkg);
-            dkv(parent.dkh, dkh);
-            dkj = parent.dkj;
-            dkn = parent.dkn;
-            dkw();
-            dkl = null;
-            parent.dkl = this;
+            scale = parent.scale * 2f;
+            size = parent.size >> 1;
+            // size must be halved before these allocations and before Downsample runs, because
+            // Downsample iterates over the child size and reads the parent as size << 1.
+            levelHeights = new float[size * size];
+            levelGuide = new float[size * size];
+            Downsample(parent.levelHeights, levelHeights);
+            Downsample(parent.levelGuide, levelGuide);
+            levelAngle = parent.levelAngle;
+            normalizeDirections = parent.normalizeDirections;
+            BuildDirections();
+            next = null;
+            parent.next = this;
             // The step stays 1 at every level, because it is multiplied by 1.
-            dkm = parent.dkm * 1f;
+            step = parent.step * 1f;
         }
 
         /// <summary>
         /// Bilinear height lookup at a full-resolution position. The position is scaled to this
-        /// level and shifted by -2, with the same clamping as dkb.
+        /// level and shifted by -2, with the same clamping as SampleBilinear.
         /// </summary>
-        internal float dkr(float x, float y)
+        internal float SampleHeight(float x, float y)
         {
-            x *= dkk;
-            y *= dkk;
+            x *= scale;
+            y *= scale;
             x -= 2f;
             y -= 2f;
             int x0 = Math.Max(0, (int)x);
             int y0 = Math.Max(0, (int)y);
-            int x1 = Math.Min(x0 + 1, dkf - 1);
-            int y1 = Math.Min(y0 + 1, dkf - 1);
+            int x1 = Math.Min(x0 + 1, size - 1);
+            int y1 = Math.Min(y0 + 1, size - 1);
             float fx = x - (float)x0;
             float fy = y - (float)y0;
-            return ((dkg[dkf * y0 + x0] * (1f - fx) + dkg[dkf * y0 + x1] * fx) * (1f - fy) + (dkg[dkf * y1 + x0] * (1f - fx) + dkg[dkf * y1 + x1] * fx) * fy) ;
+            return ((levelHeights[size * y0 + x0] * (1f - fx) + levelHeights[size * y0 + x1] * fx) * (1f - fy) + (levelHeights[size * y1 + x0] * (1f - fx) + levelHeights[size * y1 + x1] * fx) * fy) ;
         }
 
         /// <summary>
-        /// The same bilinear lookup as dkr, but on the guide values.
+        /// The same bilinear lookup as SampleHeight, but on the guide values.
         /// </summary>
-        internal float dks(float x, float y)
+        internal float SampleGuide(float x, float y)
         {
-            x *= dkk;
-            y *= dkk;
+            x *= scale;
+            y *= scale;
             x -= 2f;
             y -= 2f;
             int x0 = Math.Max(0, (int)x);
             int y0 = Math.Max(0, (int)y);
-            int x1 = Math.Min(x0 + 1, dkf - 1);
-            int y1 = Math.Min(y0 + 1, dkf - 1);
+            int x1 = Math.Min(x0 + 1, size - 1);
+            int y1 = Math.Min(y0 + 1, size - 1);
             float fx = x - (float)x0;
             float fy = y - (float)y0;
-            return((dkh[dkf * y0 + x0] * (1f - fx) + dkh[dkf * y0 + x1] * fx) * (1f - fy) + (dkh[dkf * y1 + x0] * (1f - fx) + dkh[dkf * y1 + x1] * fx) * fy);
+            return((levelGuide[size * y0 + x0] * (1f - fx) + levelGuide[size * y0 + x1] * fx) * (1f - fy) + (levelGuide[size * y1 + x0] * (1f - fx) + levelGuide[size * y1 + x1] * fx) * fy);
         }
 
         /// <summary>
         /// Nearest-cell direction lookup with no -2 shift and no clamping. The caller must keep the
-        /// scaled position inside [0, dkf).
+        /// scaled position inside [0, size).
         /// </summary>
-        internal Vector2 dkt(float x, float y)
+        internal Vector2 NearestDirection(float x, float y)
         {
-            x *= dkk;
-            y *= dkk;
-            return dki[(int)y * dkf + (int)x];
+            x *= scale;
+            y *= scale;
+            return directions[(int)y * size + (int)x];
         }
 
         /// <summary>
-        /// Bilinear direction lookup. When dkn is set the result is scaled to unit length. A zero
+        /// Bilinear direction lookup. When normalizeDirections is set the result is scaled to unit length. A zero
         /// vector is returned as zero instead of being divided.
         /// </summary>
-        internal Vector2 dku(float x, float y)
+        internal Vector2 SampleDirection(float x, float y)
         {
-            x *= dkk;
-            y *= dkk;
+            x *= scale;
+            y *= scale;
             x -= 2f;
             y -= 2f;
             int x0 = Math.Max(0, (int)x);
             int y0 = Math.Max(0, (int)y);
-            int x1 = Math.Min(x0 + 1, dkf - 1);
-            int y1 = Math.Min(y0 + 1, dkf - 1);
+            int x1 = Math.Min(x0 + 1, size - 1);
+            int y1 = Math.Min(y0 + 1, size - 1);
             float fx = x - (float)x0;
             float fy = y - (float)y0;
-            Vector2 vector = (dki[dkf * y0 + x0] * (1f - fx) + dki[dkf * y0 + x1] * fx) * (1f - fy) + (dki[dkf * y1 + x0] * (1f - fx) + dki[dkf * y1 + x1] * fx) * fy;
-            if (dkn)
+            Vector2 vector = (directions[size * y0 + x0] * (1f - fx) + directions[size * y0 + x1] * fx) * (1f - fy) + (directions[size * y1 + x0] * (1f - fx) + directions[size * y1 + x1] * fx) * fy;
+            if (normalizeDirections)
             {
                 float length = vector.Length();
                 if (length != 0f)
@@ -501,35 +501,35 @@ internal static partial class SlopeBlurKernels
         }
 
         /// <summary>
-        /// Downsamples `source` (size dkf * 2) into `destination` (size dkf) with a 4x4 weighted
-        /// tap around each 2x2 block. Reads past the edge are clamped by dky.
+        /// Downsamples `source` (size * 2 wide) into `destination` (size wide) with a 4x4 weighted
+        /// tap around each 2x2 block. Reads past the edge are clamped by ClampedTap.
         /// </summary>
-        private void dkv(float[] source, float[] destination)
+        private void Downsample(float[] source, float[] destination)
         {
-            Parallel.For(0, dkf, delegate (int row)
+            Parallel.For(0, size, delegate (int row)
             {
-                for (int column = 0; column < dkf; column++)
+                for (int column = 0; column < size; column++)
                 {
                     int sx = column << 1;
                     int sy = row << 1;
-                    float value = -0.09f * dky(source, dkf << 1, sx - 1, sy - 1);
-                    value += 0.15f * dky(source, dkf << 1, sx, sy - 1);
-                    value += 0.15f * dky(source, dkf << 1, sx + 1, sy - 1);
-                    value += -0.09f * dky(source, dkf << 1, sx + 2, sy - 1);
-                    value += 0.15f * dky(source, dkf << 1, sx - 1, sy);
-                    value += 0.22f * dky(source, dkf << 1, sx, sy);
-                    value += 0.22f * dky(source, dkf << 1, sx + 1, sy);
-                    value += 0.15f * dky(source, dkf << 1, sx + 2, sy);
-                    value += 0.15f * dky(source, dkf << 1, sx - 1, sy + 1);
-                    value += 0.22f * dky(source, dkf << 1, sx, sy + 1);
-                    value += 0.22f * dky(source, dkf << 1, sx + 1, sy + 1);
-                    value += 0.15f * dky(source, dkf << 1, sx + 2, sy + 1);
-                    value += -0.09f * dky(source, dkf << 1, sx - 1, sy + 2);
-                    value += 0.15f * dky(source, dkf << 1, sx, sy + 2);
-                    value += 0.15f * dky(source, dkf << 1, sx + 1, sy + 2);
-                    value += -0.09f * dky(source, dkf << 1, sx + 2, sy + 2);
+                    float value = -0.09f * ClampedTap(source, size << 1, sx - 1, sy - 1);
+                    value += 0.15f * ClampedTap(source, size << 1, sx, sy - 1);
+                    value += 0.15f * ClampedTap(source, size << 1, sx + 1, sy - 1);
+                    value += -0.09f * ClampedTap(source, size << 1, sx + 2, sy - 1);
+                    value += 0.15f * ClampedTap(source, size << 1, sx - 1, sy);
+                    value += 0.22f * ClampedTap(source, size << 1, sx, sy);
+                    value += 0.22f * ClampedTap(source, size << 1, sx + 1, sy);
+                    value += 0.15f * ClampedTap(source, size << 1, sx + 2, sy);
+                    value += 0.15f * ClampedTap(source, size << 1, sx - 1, sy + 1);
+                    value += 0.22f * ClampedTap(source, size << 1, sx, sy + 1);
+                    value += 0.22f * ClampedTap(source, size << 1, sx + 1, sy + 1);
+                    value += 0.15f * ClampedTap(source, size << 1, sx + 2, sy + 1);
+                    value += -0.09f * ClampedTap(source, size << 1, sx - 1, sy + 2);
+                    value += 0.15f * ClampedTap(source, size << 1, sx, sy + 2);
+                    value += 0.15f * ClampedTap(source, size << 1, sx + 1, sy + 2);
+                    value += -0.09f * ClampedTap(source, size << 1, sx + 2, sy + 2);
                     value /= 1.72f;
-                    destination[row * dkf + column] = value;
+                    destination[row * size + column] = value;
                 }
             });
         }
@@ -538,28 +538,28 @@ internal static partial class SlopeBlurKernels
         /// Recomputes the direction field for this level's size and angle. Rows are filled in
         /// parallel by the builder.
         /// </summary>
-        private void dkw()
+        private void BuildDirections()
         {
-            ky builder = new ky();
-            builder.dlb = this;
-            dki = new Vector2[dkf * dkf];
-            builder.sin = MathF.Sin(dkj);
-            builder.cos = MathF.Cos(dkj);
-            Parallel.For(0, dkf, builder.dlc);
+            DirectionRowsJob builder = new DirectionRowsJob();
+            builder.level = this;
+            directions = new Vector2[size * size];
+            builder.sin = MathF.Sin(levelAngle);
+            builder.cos = MathF.Cos(levelAngle);
+            Parallel.For(0, size, builder.ProcessRow);
         }
 
         /// <summary>
         /// Fills a new direction array in parallel and then swaps it in. Readers see either the old
         /// array or the complete new one, never a half-written one.
         /// </summary>
-        private void dkx()
+        private void SmoothDirections()
         {
-            kz resampler = new kz();
-            resampler.dld = this;
-            resampler.gradientNew = new Vector2[dkf * dkf];
-            Parallel.For(0, dkf, resampler.dle);
-            Vector2[] previous = dki;
-            dki = resampler.gradientNew;
+            SmoothDirectionRowsJob resampler = new SmoothDirectionRowsJob();
+            resampler.level = this;
+            resampler.gradientNew = new Vector2[size * size];
+            Parallel.For(0, size, resampler.ProcessRow);
+            Vector2[] previous = directions;
+            directions = resampler.gradientNew;
             resampler.gradientNew = previous;
         }
 
@@ -567,7 +567,7 @@ internal static partial class SlopeBlurKernels
         /// Clamps each coordinate separately to [0, size - 1], so taps outside the grid reuse the
         /// edge value.
         /// </summary>
-        private float dky(float[] values, int size, int x, int y)
+        private float ClampedTap(float[] values, int size, int x, int y)
         {
             if (x < 0)
             {
@@ -601,40 +601,40 @@ internal static partial class SlopeBlurKernels
             return new Vector2(gx * cos - gy * sin, gx * sin + gy * cos);
         }
 
-        internal sealed partial class ky
+        internal sealed partial class DirectionRowsJob
         {
-            public FlowLevel dlb;
+            public FlowLevel level;
 
             public float cos;
 
             public float sin;
 
             /// <summary>One row of the level's direction field, from the level's guide values.</summary>
-            internal void dlc(int row)
+            internal void ProcessRow(int row)
             {
-                for (int x = 0; x < dlb.dkf; x++)
+                for (int x = 0; x < level.size; x++)
                 {
-                    dlb.dki[row * dlb.dkf + x] = RotatedGradient(dlb.dkh, dlb.dkf, x, row, sin, cos);
+                    level.directions[row * level.size + x] = RotatedGradient(level.levelGuide, level.size, x, row, sin, cos);
                 }
             }
         }
 
-        internal sealed partial class kz
+        internal sealed partial class SmoothDirectionRowsJob
         {
-            public FlowLevel dld;
+            public FlowLevel level;
 
             public Vector2[] gradientNew;
 
             /// <summary>One row of the new direction field: the 3x3 mean of the current one, edges clamped.</summary>
-            internal void dle(int row)
+            internal void ProcessRow(int row)
             {
-                int size = dld.dkf;
+                int size = level.size;
                 for (int x = 0; x < size; x++)
                 {
                     Vector2 sum = Vector2.Zero;
                     for (int dy = -1; dy <= 1; dy++)
                         for (int dx = -1; dx <= 1; dx++)
-                            sum += dld.dki[Math.Clamp(row + dy, 0, size - 1) * size + Math.Clamp(x + dx, 0, size - 1)];
+                            sum += level.directions[Math.Clamp(row + dy, 0, size - 1) * size + Math.Clamp(x + dx, 0, size - 1)];
                     gradientNew[row * size + x] = sum / 9f;
                 }
             }
@@ -679,13 +679,13 @@ internal static partial class SlopeBlurKernels
                     Vector2 position = new Vector2((float)column + offset.X, (float)row + offset.Y);
                     float travelled = 0f;
                     // The return value is discarded.
-                    lod.dku(position.X, position.Y);
+                    lod.SampleDirection(position.X, position.Y);
                     float speed = 1f;
                     float sample;
                     while (travelled < length)
                     {
-                        float step = lod.ejw;
-                        Vector2 direction = lod.dku(position.X, position.Y);
+                        float step = lod.Step;
+                        Vector2 direction = lod.SampleDirection(position.X, position.Y);
                         float magnitude = direction.Length();
                         float previous = travelled;
                         // Weak flow slows the tracer down to the flow's magnitude. Flow of
@@ -732,14 +732,14 @@ internal static partial class SlopeBlurKernels
                         if (lodSteps > spectralQuality)
                         {
                             lodSteps = 0;
-                            if (lod.ejx != null)
+                            if (lod.Next != null)
                             {
-                                lod = lod.ejx;
+                                lod = lod.Next;
                             }
                         }
                     }
 
-                    sample = rootLod.dkr(position.X, position.Y);
+                    sample = rootLod.SampleHeight(position.X, position.Y);
                     sum += sample * QCoeff;
                 }
 
@@ -807,15 +807,15 @@ internal static partial class SlopeBlurKernels
                     }
 
                     int travelled = 0;
-                    // The count goes up in whole steps of (int)ejw, which is 1 at every level. A
+                    // The count goes up in whole steps of (int)Step, which is 1 at every level. A
                     // distance of 0 or less skips the loop and leaves only the fractional step
                     // below.
-                    for (; (float)travelled < distance; travelled += (int)lod.ejw)
+                    for (; (float)travelled < distance; travelled += (int)lod.Step)
                     {
-                        float step = lod.ejw;
+                        float step = lod.Step;
                         // Displacement is the flow vector times step * intensity * strength. Its
                         // length follows the flow magnitude unless the level normalizes it.
-                        position += lod.dku(position.X, position.Y) * step * intensity * strength;
+                        position += lod.SampleDirection(position.X, position.Y) * step * intensity * strength;
                         if (position.X < 0f || position.X >= (float)resolution || position.Y < 0f || position.Y >= (float)resolution)
                         {
                             position = Vector2.Max(position, Vector2.Zero);
@@ -828,9 +828,9 @@ internal static partial class SlopeBlurKernels
                         if (lodSteps > spectralQuality)
                         {
                             lodSteps = 0;
-                            if (lod.ejx != null)
+                            if (lod.Next != null)
                             {
-                                lod = lod.ejx;
+                                lod = lod.Next;
                             }
                         }
 
@@ -841,14 +841,14 @@ internal static partial class SlopeBlurKernels
                     // clamping keeps the read inside the grid.
                     if (!hitEdge)
                     {
-                        float step = lod.ejw;
-                        float fraction = (distance - (float)(travelled - (int)lod.ejw)) / lod.ejw;
-                        position = lastPosition + lod.dku(lastPosition.X, lastPosition.Y) * step * intensity * fraction * strength;
+                        float step = lod.Step;
+                        float fraction = (distance - (float)(travelled - (int)lod.Step)) / lod.Step;
+                        position = lastPosition + lod.SampleDirection(lastPosition.X, lastPosition.Y) * step * intensity * fraction * strength;
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
                     }
 
-                    sample = rootLod.dkr(position.X, position.Y);
+                    sample = rootLod.SampleHeight(position.X, position.Y);
                     sum += sample * QCoeff;
                 }
 
@@ -933,7 +933,7 @@ internal static partial class SlopeBlurKernels
                                 weight = 1f;
                             }
 
-                            step = lod.ejw;
+                            step = lod.Step;
                             // The very first sample is scaled by this direction's share.
                             if (travelled == 0f)
                             {
@@ -942,7 +942,7 @@ internal static partial class SlopeBlurKernels
 
                             // With ssaa = 0 the nearest-cell direction is used, and with
                             // anti-aliasing on it is interpolated.
-                            direction = ((ssaa != 0) ? lod.dku(position.X, position.Y) : lod.dkt(position.X, position.Y));
+                            direction = ((ssaa != 0) ? lod.SampleDirection(position.X, position.Y) : lod.NearestDirection(position.X, position.Y));
                             float damping = 1f;
                             // Damping is 72 + 74 * |flow|. Stronger flow takes shorter steps and
                             // counts less in the mean. For example, |flow| = 1 gives 146.
@@ -954,7 +954,7 @@ internal static partial class SlopeBlurKernels
                             // previous sample is reused.
                             if (lastPosition != position)
                             {
-                                sample = lod.dkr(position.X, position.Y);
+                                sample = lod.SampleHeight(position.X, position.Y);
                             }
 
                             weightedSum += sample * step * weight;
@@ -985,9 +985,9 @@ internal static partial class SlopeBlurKernels
                             if (lodSteps > spectralQuality)
                             {
                                 lodSteps = 0;
-                                if (lod.ejx != null)
+                                if (lod.Next != null)
                                 {
-                                    lod = lod.ejx;
+                                    lod = lod.Next;
                                 }
                             }
                         }
@@ -1007,15 +1007,15 @@ internal static partial class SlopeBlurKernels
                             weight = 1f;
                         }
 
-                        step = lod.ejw;
-                        direction = lod.dku(position.X, position.Y);
+                        step = lod.Step;
+                        direction = lod.SampleDirection(position.X, position.Y);
                         float magnitude = direction.Length();
                         // The end sample is weighted by 1 / (|flow| + 1) instead of the 72 + 74 *
                         // |flow| damping used on the path.
                         weight /= magnitude + 1f;
                         if (lastPosition != position)
                         {
-                            sample = lod.dkr(position.X, position.Y);
+                            sample = lod.SampleHeight(position.X, position.Y);
                         }
 
                         weightedSum += sample * step * weight;
@@ -1057,8 +1057,8 @@ internal static partial class SlopeBlurKernels
                                 weight *= 1f - bias;
                             }
 
-                            step = lod.ejw;
-                            direction = ((ssaa != 0) ? lod.dku(position.X, position.Y) : lod.dkt(position.X, position.Y));
+                            step = lod.Step;
+                            direction = ((ssaa != 0) ? lod.SampleDirection(position.X, position.Y) : lod.NearestDirection(position.X, position.Y));
                             magnitude = direction.Length();
                             // Backward steps are damped by 1 / (|flow| + 1). For example, |flow| =
                             // 1 halves the step.
@@ -1066,7 +1066,7 @@ internal static partial class SlopeBlurKernels
                             weight /= magnitude + 1f;
                             if (lastPosition != position)
                             {
-                                sample = lod.dkr(position.X, position.Y);
+                                sample = lod.SampleHeight(position.X, position.Y);
                             }
 
                             weightedSum += sample * step * weight;
@@ -1094,9 +1094,9 @@ internal static partial class SlopeBlurKernels
                             if (lodSteps > spectralQuality)
                             {
                                 lodSteps = 0;
-                                if (lod.ejx != null)
+                                if (lod.Next != null)
                                 {
-                                    lod = lod.ejx;
+                                    lod = lod.Next;
                                 }
                             }
                         }
@@ -1114,13 +1114,13 @@ internal static partial class SlopeBlurKernels
                             weight = 1f;
                         }
 
-                        step = lod.ejw;
-                        direction = lod.dku(position.X, position.Y);
+                        step = lod.Step;
+                        direction = lod.SampleDirection(position.X, position.Y);
                         magnitude = direction.Length();
                         weight /= magnitude + 1f;
                         if (lastPosition != position)
                         {
-                            sample = lod.dkr(position.X, position.Y);
+                            sample = lod.SampleHeight(position.X, position.Y);
                         }
 
                         weightedSum += sample * step * weight;
@@ -1196,9 +1196,9 @@ internal static partial class SlopeBlurKernels
                     int travelled;
                     float sample = 0f;
                     float reach = length * bias;
-                    // `travelled` counts whole steps of (int)ejw, which is 1. A fractional reach
+                    // `travelled` counts whole steps of (int)Step, which is 1. A fractional reach
                     // is finished by the tail block below.
-                    for (travelled = 0; (float)travelled < reach; travelled += (int)lod.ejw)
+                    for (travelled = 0; (float)travelled < reach; travelled += (int)lod.Step)
                     {
                         float weight;
                         if (window == Window.Bell)
@@ -1219,10 +1219,10 @@ internal static partial class SlopeBlurKernels
                             weight *= bias;
                         }
 
-                        float step = lod.ejw;
+                        float step = lod.Step;
                         if (lastPosition != position)
                         {
-                            sample = lod.dkr(position.X, position.Y);
+                            sample = lod.SampleHeight(position.X, position.Y);
                         }
 
                         weightedSum += sample * step * weight;
@@ -1233,11 +1233,11 @@ internal static partial class SlopeBlurKernels
                         // interpolated direction otherwise.
                         if (ssaa == 0)
                         {
-                            velocity = lod.dkt(position.X, position.Y) * intensity;
+                            velocity = lod.NearestDirection(position.X, position.Y) * intensity;
                         }
                         else
                         {
-                            velocity = lod.dku(position.X, position.Y) * intensity;
+                            velocity = lod.SampleDirection(position.X, position.Y) * intensity;
                         }
 
                         position += velocity * step;
@@ -1252,9 +1252,9 @@ internal static partial class SlopeBlurKernels
                         if (lodSteps > spectralQuality)
                         {
                             lodSteps = 0;
-                            if (lod.ejx != null)
+                            if (lod.Next != null)
                             {
-                                lod = lod.ejx;
+                                lod = lod.Next;
                             }
                         }
                     }
@@ -1264,9 +1264,9 @@ internal static partial class SlopeBlurKernels
                     // 0.4.
                     if (!hitEdge && reach > 0f)
                     {
-                        float fraction = (reach - (float)(travelled - (int)lod.ejw)) / lod.ejw;
-                        float step = lod.ejw;
-                        position = lastPosition + lod.dku(lastPosition.X, lastPosition.Y) * step * intensity * fraction;
+                        float fraction = (reach - (float)(travelled - (int)lod.Step)) / lod.Step;
+                        float step = lod.Step;
+                        position = lastPosition + lod.SampleDirection(lastPosition.X, lastPosition.Y) * step * intensity * fraction;
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
                         float weight;
@@ -1292,7 +1292,7 @@ internal static partial class SlopeBlurKernels
 
                         // The tail sample is weighted by its fraction of a step, matching step *
                         // weight on the full steps.
-                        weightedSum += fraction * lod.dkr(position.X, position.Y) * weight;
+                        weightedSum += fraction * lod.SampleHeight(position.X, position.Y) * weight;
                         weightTotal += fraction * weight;
                     }
 
@@ -1304,7 +1304,7 @@ internal static partial class SlopeBlurKernels
                     lod = rootLod;
                     lodSteps = 0;
                     lastPosition = new Vector2(0f, 0f);
-                    for (travelled = 0; (float)travelled < reach; travelled += (int)lod.ejw)
+                    for (travelled = 0; (float)travelled < reach; travelled += (int)lod.Step)
                     {
                         float weight;
                         if (window == Window.Bell)
@@ -1323,10 +1323,10 @@ internal static partial class SlopeBlurKernels
                             weight *= 1f - bias;
                         }
 
-                        float step = lod.ejw;
+                        float step = lod.Step;
                         if (lastPosition != position)
                         {
-                            sample = lod.dkr(position.X, position.Y);
+                            sample = lod.SampleHeight(position.X, position.Y);
                         }
 
                         weightedSum += sample * step * weight;
@@ -1335,11 +1335,11 @@ internal static partial class SlopeBlurKernels
                         Vector2 velocity;
                         if (ssaa == 0)
                         {
-                            velocity = lod.dkt(position.X, position.Y) * intensity;
+                            velocity = lod.NearestDirection(position.X, position.Y) * intensity;
                         }
                         else
                         {
-                            velocity = lod.dku(position.X, position.Y) * intensity;
+                            velocity = lod.SampleDirection(position.X, position.Y) * intensity;
                         }
 
                         // Moves against the flow.
@@ -1354,19 +1354,19 @@ internal static partial class SlopeBlurKernels
                         if (lodSteps > spectralQuality)
                         {
                             lodSteps = 0;
-                            if (lod.ejx != null)
+                            if (lod.Next != null)
                             {
-                                lod = lod.ejx;
+                                lod = lod.Next;
                             }
                         }
                     }
 
                     if (!hitEdge && reach > 0f)
                     {
-                        float fraction = (reach - (float)(travelled - (int)lod.ejw)) / lod.ejw;
-                        float step = lod.ejw;
+                        float fraction = (reach - (float)(travelled - (int)lod.Step)) / lod.Step;
+                        float step = lod.Step;
                         // The end point is projected along +flow from the last position.
-                        position = lastPosition + lod.dku(lastPosition.X, lastPosition.Y) * step * intensity * fraction;
+                        position = lastPosition + lod.SampleDirection(lastPosition.X, lastPosition.Y) * step * intensity * fraction;
                         position = Vector2.Max(position, Vector2.Zero);
                         position = Vector2.Min(position, new Vector2((float)resolution - 2f));
                         float weight;
@@ -1390,7 +1390,7 @@ internal static partial class SlopeBlurKernels
                             weight = 1f;
                         }
 
-                        weightedSum += fraction * lod.dkr(position.X, position.Y) * weight;
+                        weightedSum += fraction * lod.SampleHeight(position.X, position.Y) * weight;
                         weightTotal += fraction * weight;
                     }
 
@@ -1437,14 +1437,14 @@ internal static partial class SlopeBlurKernels
         {
             for (int column = 0; column < resolution; column++)
             {
-                // The +2 cancels dkb's -2 shift, so the first sample lands on the pixel itself.
+                // The +2 cancels SampleBilinear's -2 shift, so the first sample lands on the pixel itself.
                 Vector2 position = new Vector2((float)column + 2f, (float)row + 2f);
                 float total = 0f;
                 float count = 0f;
                 bool hitEdge = false;
                 for (int step = 0; step < length; step++)
                 {
-                    total += dkb(data, resolution, position.X, position.Y);
+                    total += SampleBilinear(data, resolution, position.X, position.Y);
                     count += 1f;
                     // The next offset is looked up at the truncated current position, with no
                     // interpolation.
@@ -1459,7 +1459,7 @@ internal static partial class SlopeBlurKernels
                 // The fractional tail is added only if the path stayed inside the grid.
                 if (!hitEdge)
                 {
-                    total += remainder * dkb(data, resolution, position.X, position.Y);
+                    total += remainder * SampleBilinear(data, resolution, position.X, position.Y);
                     count += remainder;
                 }
 
@@ -1473,7 +1473,7 @@ internal static partial class SlopeBlurKernels
                         // side, is not counted twice.
                         if (step != 0)
                         {
-                            total += dkb(data, resolution, position.X, position.Y);
+                            total += SampleBilinear(data, resolution, position.X, position.Y);
                             count += 1f;
                         }
 
@@ -1487,7 +1487,7 @@ internal static partial class SlopeBlurKernels
 
                     if (!hitEdge)
                     {
-                        total += remainder * dkb(data, resolution, position.X, position.Y);
+                        total += remainder * SampleBilinear(data, resolution, position.X, position.Y);
                         count += remainder;
                     }
                 }
@@ -1507,7 +1507,7 @@ internal static partial class SlopeBlurKernels
         }
     }
 
-    private sealed partial class lf
+    private sealed partial class UnitDirectionRowsJob
     {
         public float[] data;
 
@@ -1523,7 +1523,7 @@ internal static partial class SlopeBlurKernels
         /// One row of the full-resolution direction field: the guide's turned gradient at unit
         /// length (zero stays zero), since `GradientAverageJob` steps one pixel along it per sample.
         /// </summary>
-        internal void dlk(int row)
+        internal void ProcessRow(int row)
         {
             for (int x = 0; x < resolution; x++)
             {
