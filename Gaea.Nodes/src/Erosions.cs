@@ -35,7 +35,7 @@ internal static partial class Erosions
     {
         // Aggressive mode scales Strength and Downcutting by 14 before they reach the wrapper;
         // with the defaults 0.5 and 0.1 that gives 7 and 1.4.
-        float num = AggressiveMode ? 14f : 1f;
+        float aggressiveFactor = AggressiveMode ? 14f : 1f;
 
         CppEvent eventDelegate = new CppEvent();
         // The handler forwards native progress to NodeEventNotifier and is detached once erosion
@@ -44,18 +44,18 @@ internal static partial class Erosions
 
         ErosionWrapper erosionWrapper = new ErosionWrapper();
         erosionWrapper.SetEvent(eventDelegate);
-        erosionWrapper.SetVars(map.Resolution.X, Seed, TerrainScale, FeatureScale, Duration, RockSoftness, Strength * num, Downcutting * num, BaseLevel, Inhibition, false, 0.0, TerrainScale, TerrainScale, 0.0, Volume, AreaEffect != AreaEffect.Normal, false, (int)AreaEffect + 1, false, 0, SedimentRemoval, false, 0.0, TerrainScale, TerrainScale, TerrainScale, false, Debris, 0.0, 0.0, false, 0.0, Verticality);
+        erosionWrapper.SetVars(map.Resolution.X, Seed, TerrainScale, FeatureScale, Duration, RockSoftness, Strength * aggressiveFactor, Downcutting * aggressiveFactor, BaseLevel, Inhibition, false, 0.0, TerrainScale, TerrainScale, 0.0, Volume, AreaEffect != AreaEffect.Normal, false, (int)AreaEffect + 1, false, 0, SedimentRemoval, false, 0.0, TerrainScale, TerrainScale, TerrainScale, false, Debris, 0.0, 0.0, false, 0.0, Verticality);
         float[] erosionMap = map.ToArray();
         
-        Map map2 = areaMask?.Copy();
+        Map areaMap = areaMask?.Copy();
         // Without a sediment-removal mask, the source-rock map scaled by SedimentRemoval is used,
         // so the default amount of 0 gives an all-zero mask.
-        Map map3 = srMask?.Copy() ?? new NodeSycl().SourceRockMap(false).Copy() * SedimentRemoval;
+        Map removalMap = srMask?.Copy() ?? new NodeSycl().SourceRockMap(false).Copy() * SedimentRemoval;
         float[] mask;
         float[] resMask;
         // An area mask, when given, replaces the bias mask entirely; BiasType, Bias and
         // ReverseBias are then ignored.
-        if (map2 == null)
+        if (areaMap == null)
         {
             switch (BiasType)
             {
@@ -63,32 +63,29 @@ internal static partial class Erosions
                 {
                     // Reversing the bias swaps which end of the range is selected; with Bias 0.7
                     // the ranges are 0.3 to 1 reversed and 0 to 0.3 otherwise.
-                    Map map4 = (ReverseBias ? Core.SurfaceMasks.HeightMask(map, 1f - Bias, 1f, 0.1f) : Core.SurfaceMasks.HeightMask(map, 0.0f, 1f - Bias, 0.1f));
-                    map2 = map4;
+                    areaMap = (ReverseBias ? Core.SurfaceMasks.HeightMask(map, 1f - Bias, 1f, 0.1f) : Core.SurfaceMasks.HeightMask(map, 0.0f, 1f - Bias, 0.1f));
                     break;
                 }
                 case BiasType.Position:
                 {
-                    Map map4 = (ReverseBias ? Normal.R(map, 0f, 1f - Bias, 0.1f) : Normal.R(map, Bias, 1f, 0.1f));
-                    map2 = map4;
+                    areaMap = (ReverseBias ? Normal.R(map, 0f, 1f - Bias, 0.1f) : Normal.R(map, Bias, 1f, 0.1f));
                     break;
                 }
                 default:
                 {
                     // Bias types other than altitude and position use white noise, so the mask
                     // does not depend on the input terrain.
-                    Map map4 = RandomNoises.WhiteNoise(false).Copy();
-                    map2 = map4;
+                    areaMap = RandomNoises.WhiteNoise(false).Copy();
                     break;
                 }
             }
         }
 
         // Both masks are started before their data is read into arrays for the native call.
-        map2.Begin();
-        map3.Begin();
-        mask = map2.ToArray();
-        resMask = map3.ToArray();
+        areaMap.Begin();
+        removalMap.Begin();
+        mask = areaMap.ToArray();
+        resMask = removalMap.ToArray();
 
         erosionWrapper.ErodeTerrain(ref erosionMap, ref mask, ref resMask, Deterministic);
         eventDelegate.E -= Ev_E;
@@ -103,9 +100,9 @@ internal static partial class Erosions
         ];
     }
 
-    private static void Ev_E(double A_0)
+    private static void Ev_E(double progress)
     {
-        ProgressTracker.SetProgress((float)A_0);
+        ProgressTracker.SetProgress((float)progress);
     }
 
     internal static Map[] PE(Map map, 
@@ -284,68 +281,68 @@ internal static partial class Erosions
     
     internal static Map Lichtenberg(Map map, ABCD style, float scale = 0.4f, int complexity = 2, float depth = 0.2f, float expand = 0.0f, float bias = 0f, int seed = 0)
     {
-        Map map2;
-        Map map3;
-        Map map4;
+        Map cracks;
+        Map result;
+        Map source;
         switch (style)
         {
             case ABCD.A:
                 // Fewer octaves are used as complexity rises; complexity 2 gives 4 minus 2, which
                 // is 2 octaves.
-                map4 = Noises.Perlin(map.Resolution.X, scale.Remap(50f, 202f), 4 - complexity, 2.0f, PerlinNoiseType.Simple, seed, NoiseWarpType.None, 0.1f, 2.0f, 0, 1f, 1f, 0.0f, 0f);
+                source = Noises.Perlin(map.Resolution.X, scale.Remap(50f, 202f), 4 - complexity, 2.0f, PerlinNoiseType.Simple, seed, NoiseWarpType.None, 0.1f, 2.0f, 0, 1f, 1f, 0.0f, 0f);
                 break;
             
             case ABCD.B:
-                map4 = Landscapes.Ridge(map.Resolution.X, scale.Remap(142f, 202f), 50f, 4f, seed, 1f, 1f);
+                source = Landscapes.Ridge(map.Resolution.X, scale.Remap(142f, 202f), 50f, 4f, seed, 1f, 1f);
                 break;
             
             case ABCD.C:
-                map4 = Landscapes.Slump(map.Resolution.X, scale.Remap(4f, 202f), ABC.A, ABC.A, seed);
+                source = Landscapes.Slump(map.Resolution.X, scale.Remap(4f, 202f), ABC.A, ABC.A, seed);
                 break;
             
             case ABCD.D:
-                map4 = map.Copy();
+                source = map.Copy();
                 break;
             
             // An unknown style leaves the source map null, which is then passed into PE.
             default:
-                map4 = null;
+                source = null;
                 break;
         }
         // The second PE output is squared through Power2 to form the crack pattern; the duration
         // grows with complexity, so complexity 2 gives 2/3 times 2.5, about 1.67.
-        map2 = Mix.Power2(PE(map4, null, complexity / 3f * 2.5f, 1.5f, 0.0f, scale.Remap(120f, 480f), 1f, 2f, 0.0f, 10f, 0f, 1.25f, 0.0f, 50f, 0f, seed, 0f, 0f, NoErosion: false)[1]);
+        cracks = Mix.Power2(PE(source, null, complexity / 3f * 2.5f, 1.5f, 0.0f, scale.Remap(120f, 480f), 1f, 2f, 0.0f, 10f, 0f, 1.25f, 0.0f, 50f, 0f, seed, 0f, 0f, NoErosion: false)[1]);
         if (bias != 0f)
         {
-            map2 = Texturize.Brush(map2, bias);
+            cracks = Texturize.Brush(cracks, bias);
         }
         // The crack pattern is subtracted from the input after being scaled by the reversed depth.
-        map3 = map - map2 * (1f - depth);
+        result = map - cracks * (1f - depth);
         if (expand > 0f)
         {
-            map3 = Morph.DistanceRT(map3, DistanceRTStyle.Round, 90, 0f, 0f, 0f, expand.Remap(0f, 40f), 0f, false, false, seed);
+            result = Morph.DistanceRT(result, DistanceRTStyle.Round, 90, 0f, 0f, 0f, expand.Remap(0f, 40f), 0f, false, false, seed);
         }
-        return map3;
+        return result;
     }
     
     internal static (Map, Map) Hillify(Map map, float Coverage = 0.5f, HillCoverage Creep = HillCoverage.Moderate, HillSurface Surface = HillSurface.Eroded, int Seed = 0)
     {
-        Map map2 = map.Copy();
+        Map original = map.Copy();
         // Flat creep raises the low point of the curve by 1 minus Coverage; the other modes shape
         // the middle of the curve from a remapped coverage instead.
         if (Creep == HillCoverage.Flat)
         {
-            float num = 1f - Coverage;
-            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, num, (1f - num), 1f, 0f, 0f, 0f, 0f));
+            float low = 1f - Coverage;
+            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, low, (1f - low), 1f, 0f, 0f, 0f, 0f));
         }
         else
         {
-            float num2 = 1f - Coverage.Remap(40f, 1f);
-            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, 1f, num2, 1f, 0f, 0f, 0f, 0f));
+            float mid = 1f - Coverage.Remap(40f, 1f);
+            map = Graphic.BrightContrast(map, Profiles.GraphicEQ(map, 1f, mid, 1f, 0f, 0f, 0f, 0f));
         }
-        // map2 still holds the untouched input, so this mask records how much the curve lowered
+        // original still holds the untouched input, so this mask records how much the curve lowered
         // each point.
-        Map map3 = Balance.Auto(Mix.Add(map2 - map, 0f, 1f), 19.Remap(10.0, 100.0));
+        Map lowered = Balance.Auto(Mix.Add(original - map, 0f, 1f), 19.Remap(10.0, 100.0));
         // The first check is already covered by the equality test; only the eroded surface runs
         // PE.
         if (Surface != 0 && Surface == HillSurface.Eroded)
@@ -353,66 +350,66 @@ internal static partial class Erosions
             // The PE result is added on top of the reshaped terrain, not swapped in for it.
             map = Mix.Add(map.Copy(), PE(map.Copy(), null, 5.5f, 0f, 0f, 800f, 0f, 18f, 1f, 18f, 0f, 50f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false)[0]);
         }
-        return (map, map3);
+        return (map, lowered);
     }
     
     internal static (Map, Map, Map) SedimentsOld(Map map, AB Style = AB.A, float Scale = 0.5f, bool GrainyDeposits = false, int Seed = 0)
     {
-        Map map2;
+        Map result;
         if (Style == AB.A)
         {
-            map2 = Slope.Add(map.Copy());
-            map2 = Graphic.BrightContrast(map2, Profiles.GraphicEQ(map2, 1f, 1f - Scale, 1f, 0f, 0f, 0f, 0f));
-            map2 = Slope.Blur(Slope.Add(map2));
+            result = Slope.Add(map.Copy());
+            result = Graphic.BrightContrast(result, Profiles.GraphicEQ(result, 1f, 1f - Scale, 1f, 0f, 0f, 0f, 0f));
+            result = Slope.Blur(Slope.Add(result));
         }
         else
         {
-            map2 = Texturize.Soil2(map.Copy(), 1.5f);
+            result = Texturize.Soil2(map.Copy(), 1.5f);
             // The deposition radius grows with resolution; Scale 0.5 on a 1024 map gives 50 times
             // 1024, which is 51200.
-            map2 = new ErosionWrapper().SedimentDeposition(map.ToArray(), map2.ToArray(), map.Resolution.X, Scale.Remap(0.0, 100.0) * map.Resolution.X, 10000);
+            result = new ErosionWrapper().SedimentDeposition(map.ToArray(), result.ToArray(), map.Resolution.X, Scale.Remap(0.0, 100.0) * map.Resolution.X, 10000);
         }
         if (GrainyDeposits)
         {
-            Map map4 = RandomNoises.Perlin(map.Resolution, 4f, Seed);
+            Map grain = RandomNoises.Perlin(map.Resolution, 4f, Seed);
             // Grain noise is weighted by where deposits formed, so bare ground gets almost no
             // grain.
-            Map add = Normal.M(map2 - map, 2f);
-            Map map5 = Balance.Auto(add);
-            map4 *= map5;
-            map2 += map4;
+            Map add = Normal.M(result - map, 2f);
+            Map depositWeight = Balance.Auto(add);
+            grain *= depositWeight;
+            result += grain;
         }
         // The raw height difference is returned as the third map, while the second is its
         // auto-balanced form.
-        Map map6 = map2 - map;
-        return (map2, Balance.Auto(map6), map6.Copy());
+        Map difference = result - map;
+        return (result, Balance.Auto(difference), difference.Copy());
     }
     
     internal static (Map, Map, Map) Sediments(Map map, int Passes = 1, float Scale = 0.5f, int Seed = 0)
     {
-        Map[] array = PE(map, null, 10f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false);
-        Map map2 = array[0].Copy();
-        Map map3 = array[2].Copy();
+        Map[] outputs = PE(map, null, 10f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false);
+        Map eroded = outputs[0].Copy();
+        Map deposits = outputs[2].Copy();
 
         if (Passes > 1)
         {
             // Each later pass erodes the input plus the previous pass's result and uses seed plus
-            // i, so passes differ. Deposit maps add up, but map2 keeps only the latest pass.
+            // i, so passes differ. Deposit maps add up, but eroded keeps only the latest pass.
             for (int i = 1; i < Passes; i += 1)
             {
-                array = PE(Mix.Add(map, map2), null, 10.5f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0f, Seed + i, 0f, 0f, NoErosion: false);
-                map2 = array[0].Copy();
-                map3 = Mix.Add(map3, array[2]);
+                outputs = PE(Mix.Add(map, eroded), null, 10.5f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0f, Seed + i, 0f, 0f, NoErosion: false);
+                eroded = outputs[0].Copy();
+                deposits = Mix.Add(deposits, outputs[2]);
             }
         }
 
-        map2 = Mix.Add(map, map2);
-        // Adding map to itself inside the sum means this compares map plus map2 plus map against
+        eroded = Mix.Add(map, eroded);
+        // Adding map to itself inside the sum means this compares map plus eroded plus map against
         // map.
-        Map map4 = Balance.Auto(Mix.Diff(Mix.Add(map, map2), map));
+        Map changeMask = Balance.Auto(Mix.Diff(Mix.Add(map, eroded), map));
         
         // The deposit total is weighted by the balanced difference mask before it is returned.
-        map3 *= map4;
-        return (map2, map4, map3);
+        deposits *= changeMask;
+        return (eroded, changeMask, deposits);
     }
 }
