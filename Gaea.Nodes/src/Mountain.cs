@@ -340,43 +340,43 @@ namespace DalsaTec.Gaea.Nodes
 		    // amplitude before the rivers pass.
 		    var map = Migrated.CutNoiseProcess(base.context.Resolution.X, 0.5f + Scale * Scale, 2, Seed) * Gain;
 		    // Only the third element of the rivers result is used and copied, clamped to 0 to 1.
-		    var map2 = Waters.Rivers(map, null, 159, 0.5f, 0.5f, Downcutting, Downcutting, 0, false, Seed + 1, false).Item3.Clamp01().Copy();
+		    var rivers = Waters.Rivers(map, null, 159, 0.5f, 0.5f, Downcutting, Downcutting, 0, false, Seed + 1, false).Item3.Clamp01().Copy();
 		    _ = Context.GetSnapshot();
 		    if (Standalone)
 		    {
 			    // In standalone mode the river map is faded toward the edges by a radial gradient
 			    // raised to 1.5, steepening the falloff.
-			    var map3 = Gradients.RadialGradient(base.context.Resolution.X, 0.5f, 0.5f).Power(1.5f);
-			    map2 *= map3;
+			    var fade = Gradients.RadialGradient(base.context.Resolution.X, 0.5f, 0.5f).Power(1.5f);
+			    rivers *= fade;
 		    }
-		    var map4 = Morph.DistanceRT(map2, DistanceRTStyle.Smooth, 5, BalanceSlope, 0f, 0f, 0.5f, 0.5f, InvertInput: true, true, Seed);
+		    var distance = Morph.DistanceRT(rivers, DistanceRTStyle.Smooth, 5, BalanceSlope, 0f, 0f, 0.5f, 0.5f, InvertInput: true, true, Seed);
 		    _ = Context.GetSnapshot();
-		    var map5 = Warps.FractalWarp(map4, 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 5);
+		    var warped = Warps.FractalWarp(distance, 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 5);
 		    _ = Context.GetSnapshot();
-		    var map6 = Erosions.PE(map5, null, 0.1f, Downcutting * 0.25f, 0f, Scale * 0.1f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed, 0f, 0f)[0].Copy();
+		    var result = Erosions.PE(warped, null, 0.1f, Downcutting * 0.25f, 0f, Scale * 0.1f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed, 0f, 0f)[0].Copy();
 		    _ = Context.GetSnapshot();
-		    map6 = Transformer.Resize(map6, base.context.Resolution, Transformer.ResizeMethod.BiCubic);
+		    result = Transformer.Resize(result, base.context.Resolution, Transformer.ResizeMethod.BiCubic);
 		    _ = Context.GetSnapshot();
-		    map6 = Core.MapBlends.Hypotenuse(map6, Erosions.PE(map6, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 3, 0.5f, 0f)[0].Copy());
+		    result = Core.MapBlends.Hypotenuse(result, Erosions.PE(result, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 3, 0.5f, 0f)[0].Copy());
 		    if (Strata && Inclusive)
 		    {
-			    map6 = AddStrata(map6, StrataThickness, Seed);
+			    result = AddStrata(result, StrataThickness, Seed);
 		    }
 		    // Gain is applied a second time here, so the overall amplitude scales with Gain
 		    // squared; 0.5 gives a quarter.
-		    map6 = Erosions.PE(map6, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 2, 0f, 0f)[0].Copy() * Gain;
+		    result = Erosions.PE(result, null, 0.25f, Downcutting * 0.25f, 0f, 0.2f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.5f, 0.1f, 0.75f, Seed + 2, 0f, 0f)[0].Copy() * Gain;
 		    _ = Context.GetSnapshot();
-		    // Intermediate maps are released only after every stage that reads them has run; map6
+		    // Intermediate maps are released only after every stage that reads them has run; result
 		    // is the one result committed.
 		    map.Dispose();
-		    map2.Dispose();
-		    map4.Dispose();
-		    map5.Dispose();
+		    rivers.Dispose();
+		    distance.Dispose();
+		    warped.Dispose();
 		    if (Strata && !Inclusive)
 		    {
-			    map6 = AddStrata(map6, StrataThickness, Seed);
+			    result = AddStrata(result, StrataThickness, Seed);
 		    }
-		    Commit(map6, true, true);
+		    Commit(result, true, true);
 	    }
 
 	    private void ProcessImposing()
@@ -419,11 +419,11 @@ namespace DalsaTec.Gaea.Nodes
 		    }
 		    // Erosion strength grows with Deposits, from 0.25 at 0 to 0.95 at 1, and Downcutting
 		    // is squared, so 0.5 acts as 0.25.
-		    var map2 = Erosions.PE(map, null, 0.25f + 0.7f * Deposits, Downcutting * Downcutting, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.25f, 0.5f, 0.1f, 0.25f, Seed + 3, UpliftRemants * UpliftRemants + Deposits * Deposits, 0f)[0];
+		    var eroded = Erosions.PE(map, null, 0.25f + 0.7f * Deposits, Downcutting * Downcutting, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.25f, 0.5f, 0.1f, 0.25f, Seed + 3, UpliftRemants * UpliftRemants + Deposits * Deposits, 0f)[0];
 		    // Terraced input is blended with its eroded version only when UpliftRemants exceeds
 		    // 0.01; otherwise the eroded map replaces it outright. Values between 0 and 0.01 still
 		    // terrace but are then discarded by this choice.
-		    map = ((UpliftRemants > 0.01f) ? DalsaTec.Gaea.Nodes.Core.MapBlends.Hypotenuse(map, map2) : map2);
+		    map = ((UpliftRemants > 0.01f) ? DalsaTec.Gaea.Nodes.Core.MapBlends.Hypotenuse(map, eroded) : eroded);
 		    // Height is offset by 0.5 before scaling, so the default 0.85 multiplies by 1.35; the
 		    // clamp that follows keeps the result within 0 to 1.
 		    map *= Height + 0.5f;
@@ -503,95 +503,94 @@ namespace DalsaTec.Gaea.Nodes
 		    var lacunarity = r.Between(0.05f, 0.25f);
 		    var gain = 0.25f;
 		    var seed = Seed + 1;
-		    var map2 = Landscapes.Ridge(x, lacunarity, gain, r.Between(0.5f, 1f), seed);
+		    var midRidge = Landscapes.Ridge(x, lacunarity, gain, r.Between(0.5f, 1f), seed);
 		    var x2 = base.context.Resolution.X;
 		    var lacunarity2 = r.Between(0.5f, 1.25f);
 		    var gain2 = 0.25f;
 		    seed = Seed + 3;
-		    var map3 = Landscapes.Ridge(x2, lacunarity2, gain2, r.Between(0.1f, 0.25f), seed);
+		    var fineRidge = Landscapes.Ridge(x2, lacunarity2, gain2, r.Between(0.1f, 0.25f), seed);
 		    // The three ridge layers are summed element-wise and then released, since only the sum
 		    // is used afterwards.
-		    var map4 = Map.Generate(map, map2, map3, (Vector<float> a, Vector<float> b, Vector<float> c) => a + b + c);
+		    var shape = Map.Generate(map, midRidge, fineRidge, (Vector<float> a, Vector<float> b, Vector<float> c) => a + b + c);
 		    map.Dispose();
-		    map2.Dispose();
-		    map3.Dispose();
+		    midRidge.Dispose();
+		    fineRidge.Dispose();
 		    // The falloff gradient is centred at X and Y as fractions of the resolution, with a
 		    // radius of Scale times the width.
-		    var map5 = Gradients.RadialGradient(base.context.Resolution.X, base.context.Resolution.X * X, base.context.Resolution.Y * Y, Scale * base.context.Resolution.X);
-		    map4 *= map5;
+		    var falloff = Gradients.RadialGradient(base.context.Resolution.X, base.context.Resolution.X * X, base.context.Resolution.Y * Y, Scale * base.context.Resolution.X);
+		    shape *= falloff;
 		    // The Old style skips this extra warp blend and keeps the unwarped shape.
 		    if (Style != MountainStyle.Old)
 		    {
-				map4 = Core.MapBlends.Hypotenuse(map4, Warps.FractalWarp(map4.Copy(), 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 0x19));
+				shape = Core.MapBlends.Hypotenuse(shape, Warps.FractalWarp(shape.Copy(), 0.5f, 0.5f, true, 0f, WarpNoiseType.Voronoi, 0.5f, 1, 0.5f, false, 1, IterativeWarpMode.Add, 0, Seed + 0x19));
 		    }
 		    if (Strata && Inclusive)
 		    {
-			    map4 = AddStrata(map4, StrataThickness, Seed);
+			    shape = AddStrata(shape, StrataThickness, Seed);
 		    }
 		    // Height scales the shape before erosion, so it also changes how strongly the erosion
 		    // acts.
-		    map4 *= Height;
-		    Map map6 = null;
+		    shape *= Height;
+		    Map result = null;
 		    switch (Style)
 		    {
 		    case MountainStyle.Eroded:
 		    {
-			    Map[] source = Erosions.PE(map4, null, 0.25f, 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.25f, 0.1f, 0.25f, Seed, 0f, 0f);
-			    map6 = source[0].Copy();
+			    Map[] source = Erosions.PE(shape, null, 0.25f, 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0f, 0.25f, 0.25f, 0.1f, 0.25f, Seed, 0f, 0f);
+			    result = source[0].Copy();
 			    source.DisposeAll();
 			    break;
 		    }
 		    case MountainStyle.Old:
 		    {
-			    Map[] source = Erosions.PE(map4, null, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.1f, 0.25f, 0.5f, 0.5f, 0.25f, Seed, 0f, 0f);
-			    map6 = source[0].Copy();
+			    Map[] source = Erosions.PE(shape, null, 0.5f, 0.25f, 0f, 0.25f, 0.5f, 0.25f, 0f, 0.25f, 0.1f, 0.25f, 0.5f, 0.5f, 0.25f, Seed, 0f, 0f);
+			    result = source[0].Copy();
 			    source.DisposeAll();
 			    break;
 		    }
 		    case MountainStyle.Alpine:
 		    case MountainStyle.Strata:
 		    {
-			    Map[] source = Erosions.PE(map4, null, 0.25f, 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0.25f, 0.25f, 0f, 0.25f, 0.25f, 0.5f, 0f, Seed, 0f, 0f);
-			    map6 = source[0].Copy();
+			    Map[] source = Erosions.PE(shape, null, 0.25f, 0.5f, 0f, 0.25f, 0.5f, 0.25f, 0.25f, 0.25f, 0f, 0.25f, 0.25f, 0.5f, 0f, Seed, 0f, 0f);
+			    result = source[0].Copy();
 			    // Alpine and Strata boost the eroded result by 1.5, which can push values above 1;
 			    // only the Strata terraces are clamped.
-			    map6 *= 1.5f;
+			    result *= 1.5f;
 			    if (Style == MountainStyle.Strata)
 			    {
-				    var map7 = Profiles.ComplexTerraces(map6.Copy(), 0.5f, 0.25f, 0.5f, 0.1f, 0, 1, Seed)[0].Clamp(0f, 1f);
-				    var map8 = Core.MaskTools.Lerp(map6.Copy(), map7, Core.SurfaceMasks.HeightMask(map6, 0.1f, 0.25f, 0.25f));
-				    map6 = map8;
+				    var terraced = Profiles.ComplexTerraces(result.Copy(), 0.5f, 0.25f, 0.5f, 0.1f, 0, 1, Seed)[0].Clamp(0f, 1f);
+				    result = Core.MaskTools.Lerp(result.Copy(), terraced, Core.SurfaceMasks.HeightMask(result, 0.1f, 0.25f, 0.25f));
 			    }
 			    source.DisposeAll();
 			    break;
 		    }
 		    case MountainStyle.Basic:
-			    map6 = map4.Copy();
+			    result = shape.Copy();
 			    break;
 		    }
-		    map4.Dispose();
+		    shape.Dispose();
 		    // Low bulk raises values to 0.75, lifting mid heights (0.5 becomes about 0.59); High
 		    // uses 1.25, lowering them (0.5 becomes about 0.42). Medium leaves the map unchanged.
 		    switch (Bulk)
 		    {
 		    case MountainBulk.Low:
-			    map6 = map6.Power(0.75f);
+			    result = result.Power(0.75f);
 			    break;
 		    case MountainBulk.High:
-			    map6 = map6.Power(1.25f);
+			    result = result.Power(1.25f);
 			    break;
 		    }
-		    var map9 = map6.Copy();
+		    var final = result.Copy();
 		    if (Strata && !Inclusive)
 		    {
-			    map9 = AddStrata(map9, StrataThickness, Seed);
+			    final = AddStrata(final, StrataThickness, Seed);
 		    }
 		    // A connected input acts as a multiplicative mask on the final heights.
 		    if (In.IsConnected)
 		    {
-			    map9 *= In.GetSingleMap();
+			    final *= In.GetSingleMap();
 		    }
-		    Commit(map9, true, true);
+		    Commit(final, true, true);
 	    }
 
 	    private Map AddStrata(Map map, float thickness, int seed)
