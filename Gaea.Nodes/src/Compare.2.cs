@@ -77,40 +77,39 @@ namespace DalsaTec.Gaea.Nodes{
 				                // input stands in for it.
 				                Map map = this.Swap ? this.Ins[global::oa.edr(1)]?.GetSourceMap() ?? this.In.GetSourceNode()?.In?.GetSourceMap() : this.In?.GetSourceMap();
 				                Map sourceMap = this.Swap ? this.In?.GetSourceMap() : this.Ins[global::oa.edr(1)]?.GetSourceMap() ?? this.In.GetSourceNode()?.In?.GetSourceMap();
-				                using (Map map2 = MapMath.Subtract(map, sourceMap))
-				                using (Map map3 = map2.Copy().Abs())
+				                using (Map difference = MapMath.Subtract(map, sourceMap))
+				                using (Map absolute = difference.Copy().Abs())
 				                {
-					                Map map4;
+					                Map mask;
 					                // The slider is split in two. The lower part compares the
 					                // signed difference against its absolute value, and the upper
 					                // part compares the absolute value against the inverted
 					                // difference, each with a rescaled threshold.
 					                if (Comparison <= global::oa.edu(18))
 					                {
-						                map4 = MapMath.WhiteIfGreaterOrEqual(map2, map3, MathEx.Clamp01(Comparison * global::oa.edt(1)));
+						                mask = MapMath.WhiteIfGreaterOrEqual(difference, absolute, MathEx.Clamp01(Comparison * global::oa.edt(1)));
 					                }
 					                else
 					                {
-						                using (Map map5 = map2.Copy().Invert())
+						                using (Map inverted = difference.Copy().Invert())
 						                {
-							                map4 = MapMath.WhiteIfGreaterOrEqual(map3, map5, MathEx.Clamp01((Comparison - global::oa.edt(2)) * global::oa.edt(1)));
+							                mask = MapMath.WhiteIfGreaterOrEqual(absolute, inverted, MathEx.Clamp01((Comparison - global::oa.edt(2)) * global::oa.edt(1)));
 						                }
 					                }
-					                Map map6 = map4;
 					                Color[] colors = new Color[global::oa.edr(3)];
 					                colors[global::oa.edr(0)] = new Color(global::oa.edt(19));
 					                colors[global::oa.edr(1)] = new Color(global::oa.edt(72), global::oa.edt(82), global::oa.edt(82));
-					                return map6.ColorizeWith(colors);
+					                return mask.ColorizeWith(colors);
 				                }
 			                }
 			                if(Colorized){
 				                // Reads the map this node stored in the buffer cache under its own
 				                // Id, so it shows nothing new until Build has run.
-				                Map map7 = NodeCache.Get(this.Id, global::nv.edl(12643)).Data;
+				                Map cached = NodeCache.Get(this.Id, global::nv.edl(12643)).Data;
 				                Color[] colors = new Color[global::oa.edr(3)];
 				                colors[global::oa.edr(0)] = new Color(global::oa.edt(19));
 				                colors[global::oa.edr(1)] = new Color(global::oa.edt(72), global::oa.edt(82), global::oa.edt(82));
-				                return map7.ColorizeWith(colors);
+				                return cached.ColorizeWith(colors);
 			                }
 			                // Fallback when colouring is off: a flat map cleared to a single
 			                // value.
@@ -154,31 +153,31 @@ namespace DalsaTec.Gaea.Nodes{
 			                }
 			
 			                // This is the split column. For example, with a resolution X of 1024
-			                // and Comparison 0.5, num is 512, and every column from 512 onward
+			                // and Comparison 0.5, splitColumn is 512, and every column from 512 onward
 			                // gets the mask value.
-			                var num = (int)((float)this.context.Resolution.X * Comparison);
-			                var map2 = new Map(this.context.Resolution, global::oa.edr(1));
-			                map2.Clear(new float[global::oa.edr(1)]);
+			                var splitColumn = (int)((float)this.context.Resolution.X * Comparison);
+			                var splitMask = new Map(this.context.Resolution, global::oa.edr(1));
+			                splitMask.Clear(new float[global::oa.edr(1)]);
 			                if (Perpendicular){
 				                // Perpendicular swaps the index order, so the split runs along the
 				                // other axis.
-				                Parallel.For(global::oa.edr(0), map2.Resolution.Y, delegate(int y){
-				                        for (int x = num; x < map2.Resolution.X; x += global::oa.edr(1)){
-					                        map2[y, x] = global::oa.edt(5);
+				                Parallel.For(global::oa.edr(0), splitMask.Resolution.Y, delegate(int y){
+				                        for (int x = splitColumn; x < splitMask.Resolution.X; x += global::oa.edr(1)){
+					                        splitMask[y, x] = global::oa.edt(5);
 				                        }
 				                });
 			                } else {
-				                Parallel.For(global::oa.edr(0), map2.Resolution.Y, delegate(int y){
-				                        for (int x = num; x < map2.Resolution.X; x += global::oa.edr(1)){
-					                        map2[x, y] = global::oa.edt(5);
+				                Parallel.For(global::oa.edr(0), splitMask.Resolution.Y, delegate(int y){
+				                        for (int x = splitColumn; x < splitMask.Resolution.X; x += global::oa.edr(1)){
+					                        splitMask[x, y] = global::oa.edt(5);
 				                        }
 				                });
 			                }
 			
 			                // The mask is committed under its own name before the main output.
-			                this.Commit(global::nv.edl(12891), map2);
+			                this.Commit(global::nv.edl(12891), splitMask);
 			                // The mask picks, per pixel, which of the two inputs shows through.
-			                this.Commit(Blends.Blend(map, sourceMap, map2), global::oa.edr(1) != 0, global::oa.edr(1) != 0);
+			                this.Commit(Blends.Blend(map, sourceMap, splitMask), global::oa.edr(1) != 0, global::oa.edr(1) != 0);
                 }
         }
 }

@@ -203,32 +203,32 @@ public class Dusting : Node
 		}
 		// Both slope coverage bounds are scaled by 400: the default (0, 0.5) gives 0 and 200. Melt
 		// lowers the second value, so Melt 0.4 turns 200 into 120.
-		float item = SlopeCoverage.X * 400f;
+		float slopeMin = SlopeCoverage.X * 400f;
 		float steepness = SlopeCoverage.Y * 400f;
-		Map h = SurfaceMasks.SlopeMask(map, item, 0.2f, steepness - steepness * Melt);
-		Map h2 = SurfaceMasks.HeightMask(map, Snowline, 1f, Falloff);
+		Map slopeMask = SurfaceMasks.SlopeMask(map, slopeMin, 0.2f, steepness - steepness * Melt);
+		Map heightMask = SurfaceMasks.HeightMask(map, Snowline, 1f, Falloff);
 		// Direction in [0, 1] becomes an angle in degrees, so 0.25 gives 90. With Directional off,
 		// a map with no direction is used.
-		Map h3 = Directional ? Blurs.Fast(SurfaceMasks.AspectMask(map, Direction * 360f, Melt, 1f, Coverage), 100f) : NullMap.New(true, true);
-		Map arg2 = Simulations.Flow2(map, null, 1f, 1f, Seed);
+		Map directionMask = Directional ? Blurs.Fast(SurfaceMasks.AspectMask(map, Direction * 360f, Melt, 1f, Coverage), 100f) : NullMap.New(true, true);
+		Map flowMap = Simulations.Flow2(map, null, 1f, 1f, Seed);
 		// The flow map is combined with the directional term, and the result goes through MapTools.Clamp.
-		h3 = MapTools.Clamp(MapBlends.Add(h3, arg2, 1f));
-		Map map2;
+		directionMask = MapTools.Clamp(MapBlends.Add(directionMask, flowMap, 1f));
+		Map snowAmount;
 		// The peak term is only built when Peaks is above zero and is added before the product is
 		// scaled by Strength. Its map is disposed right after use.
 		if (Peaks > 0f)
 		{
-			Map arg3 = global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(MapTools.Brightness(global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(Profiles.GraphicEQ(map, 0f, 1f, 1f, 1f, 1f, 1f, 0f)), 1f + Peaks));
-			map2 = (h * h2 * h3 + arg3) * Strength;
-			arg3.Dispose();
+			Map peaks = global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(MapTools.Brightness(global::__n1a2c3890809be7ac33e95ffc.__ncfbc42d17fe8f83b51a5c9b4(Profiles.GraphicEQ(map, 0f, 1f, 1f, 1f, 1f, 1f, 0f)), 1f + Peaks));
+			snowAmount = (slopeMask * heightMask * directionMask + peaks) * Strength;
+			peaks.Dispose();
 		}
 		else
 		{
-			map2 = h * h2 * h3 * Strength;
+			snowAmount = slopeMask * heightMask * directionMask * Strength;
 		}
 		// Dusting reuses the colour transport with fixed settings to carry the snow layer along
 		// flow. Flow 1 gives a transport distance of 2.5.
-		ColorTransport.Parameters arg4 = new ColorTransport.Parameters
+		ColorTransport.Parameters transport = new ColorTransport.Parameters
 		{
 			Resolution = context.Resolution,
 			TransportDistance = Flow * 2.5f,
@@ -239,19 +239,19 @@ public class Dusting : Node
 			LaminarFlow = true,
 			Seed = Seed
 		};
-		(Map, Map, Map?, Map?) item2 = (map, map2, null, null);
+		(Map, Map, Map?, Map?) maps = (map, snowAmount, null, null);
 		Map? results = null;
-		ColorTransport.Simulation(arg4, ref item2, ref results);
-		Map arg5 = RandomNoises.Perlin(context.Resolution, 1f, Seed);
+		ColorTransport.Simulation(transport, ref maps, ref results);
+		Map noise = RandomNoises.Perlin(context.Resolution, 1f, Seed);
 		// The transported snow is lightened with Perlin noise and then shifted down by half the
 		// Melt: Melt 0.4 subtracts 0.2.
-		Map map3 = MapTools.Brightness(MapTools.Clamp(MapBlends.Apply(BlendMode.Lighten, 1f, results, arg5)), -(Melt * 0.5f));
+		Map snowLayer = MapTools.Brightness(MapTools.Clamp(MapBlends.Apply(BlendMode.Lighten, 1f, results, noise)), -(Melt * 0.5f));
 		if (ArtisticControl > 0f)
 		{
 			// Artistic control removes a map derived from height, scaled by 150 times its value,
 			// from the snow before MapTools.Clamp is applied again.
 			Map value = SurfaceMasks.SlopeMask(map, 0f, 150f * ArtisticControl, 0f);
-			map3 = MapTools.Clamp(map3 - value);
+			snowLayer = MapTools.Clamp(snowLayer - value);
 		}
 		if (mask == null)
 		{
@@ -263,25 +263,25 @@ public class Dusting : Node
 				Cache val = ProjectSession.GetClusterDictionary(context.Cluster).Values.SelectMany(x => x.Values).FirstOrDefault(x => x.Node == node.Id && x.Port == "Output -- Snow");
 				if (val != null)
 				{
-					map3 += val.Data;
+					snowLayer += val.Data;
 				}
 			}
 			// Without a mask the snow layer is shown as a mask. With a mask, the result of MapBlends.Difference
 			// on the mask and the snow is committed and shown as colour.
 			RenderAsMask(true);
-			Commit(map3, true, true);
+			Commit(snowLayer, true, true);
 		}
 		else
 		{
 			RenderAsColor(true);
-			Commit(MapBlends.Difference(mask, map3), true, true);
+			Commit(MapBlends.Difference(mask, snowLayer), true, true);
 		}
 		// The intermediate maps are disposed only after both commit branches have run, because
-		// map3 and the committed results are built from them.
-		h.Dispose();
-		h2.Dispose();
-		h3?.Dispose();
-		map2.Dispose();
-		arg5.Dispose();
+		// snowLayer and the committed results are built from them.
+		slopeMask.Dispose();
+		heightMask.Dispose();
+		directionMask?.Dispose();
+		snowAmount.Dispose();
+		noise.Dispose();
 	}
 }

@@ -111,22 +111,22 @@ public class DirectionalWarp : Node
     /// </summary>
     internal override void UpdateUI()
     {
-        bool flag = Randomizations > 1;
-        VisibilityTable["Seed"] = flag;
-        VisibilityTable["BlendMode"] = flag;
+        bool randomized = Randomizations > 1;
+        VisibilityTable["Seed"] = randomized;
+        VisibilityTable["BlendMode"] = randomized;
     }
 
     internal override void Build()
     {
-        Map? map1 = In;
-        Map? map2 = Ins[1];
+        Map? input = In;
+        Map? directionMap = Ins[1];
         // Both ports are required; a missing map throws before any warping starts.
-        if (map1 == null)
+        if (input == null)
             throw ExHelper.RequiredNotConnected("Input");
-        if (map2 == null)
+        if (directionMap == null)
             throw ExHelper.RequiredNotConnected("Direction");
         // The base warp at the exact Direction; it is the result as-is when Randomizations is 1.
-        Map map3 = Warps.DirectionWarp(map1, map2, Strength, Direction, EdgeBehaviour);
+        Map result = Warps.DirectionWarp(input, directionMap, Strength, Direction, EdgeBehaviour);
         if (Randomizations > 1)
         {
             // Seeding from Seed makes the sequence of angle offsets repeat on every build with the
@@ -136,10 +136,10 @@ public class DirectionalWarp : Node
             // random offset into the running result at weight 1 / Randomizations. With
             // Randomizations 4 there are four blends at weight 0.25 on top of the base warp.
             for (int index = 0; index < Randomizations; ++index)
-                map3 = MapBlends.Apply(BlendMode, 1f / Randomizations, map3,
-                    Warps.DirectionWarp(map1, map2, Strength, Direction + xorShift64Star.Random(0, 53), EdgeBehaviour));
+                result = MapBlends.Apply(BlendMode, 1f / Randomizations, result,
+                    Warps.DirectionWarp(input, directionMap, Strength, Direction + xorShift64Star.Random(0, 53), EdgeBehaviour));
         }
 
-        Commit(map3);
+        Commit(result);
     }
 }
