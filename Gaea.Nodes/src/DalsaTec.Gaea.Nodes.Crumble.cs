@@ -152,34 +152,33 @@ public class Crumble : Node
 		Map? map = In.GetMap().Copy();
 		// Each direction maps to a gradient code for LinearGradient; any other value gives 0, but
 		// no gradient is built then.
-		Int32 num = Direction switch
+		Int32 angle = Direction switch
 		{
 			GradientDirection.X => 196, 
 			GradientDirection.Y => 270, 
 			GradientDirection.XY => 197, 
 			_ => 0, 
 		};
-		Map? map2 = null;
+		Map? tilt = null;
 		// Directions above No add a linear gradient to tilt the height before crumbling, so the
 		// effect gains a directional bias.
 		if (Direction > GradientDirection.No)
 		{
-			map2 = Gradients.LinearGradient(context.Resolution, num);
-			map += map2;
+			tilt = Gradients.LinearGradient(context.Resolution, angle);
+			map += tilt;
 		}
 		// The mask on Ins[1] is optional and copied when present; the result array holds the main
 		// height at index 0 and the difference at index 1.
-		Map?[] array = Simulations.Crumble(map, Ins[1].GetMap()?.Copy(), Duration, Strength, Coverage, Horizontal, Vertical, RockHardness, Edge, Downcutting, Depth);
+		Map?[] results = Simulations.Crumble(map, Ins[1].GetMap()?.Copy(), Duration, Strength, Coverage, Horizontal, Vertical, RockHardness, Edge, Downcutting, Depth);
 		if (Direction > GradientDirection.No)
 		{
 			// The same gradient is subtracted again after the simulation, so only the crumbling
 			// remains in the main output while the tilt is removed. Index 1 is left alone.
-			Map?[] array2 = array;
-			array2[0] -= map2;
+			results[0] -= tilt;
 		}
-		Commit(array[0], true, true);
+		Commit(results[0], true, true);
 		// The Difference output goes to the extra port declared in the constructor, rendered as a
 		// mask.
-		Commit("Difference", array[1]);
+		Commit("Difference", results[1]);
 	}
 }

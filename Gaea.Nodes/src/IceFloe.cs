@@ -167,20 +167,20 @@ public class IceFloe : Node
 		// The inputs are copied so that the normalizing, reversing and arithmetic below never
 		// change the upstream maps.
 		Map map = In.GetMap()?.Copy();
-		Map map2 = Ins[1].GetMap()?.Copy();
-		Map map3 = Ins[3].GetMap()?.Copy();
+		Map noise2 = Ins[1].GetMap()?.Copy();
+		Map mask2 = Ins[3].GetMap()?.Copy();
 		if (map == null)
 		{
 			throw ExHelper.RequiredNotConnected("Noise");
 		}
-		if (map2 == null)
+		if (noise2 == null)
 		{
 			throw ExHelper.RequiredNotConnected("Noise2");
 		}
-		Map map4 = map2.Copy().Normalize();
-		Map src = map4.Copy();
+		Map src2 = noise2.Copy().Normalize();
+		Map src = src2.Copy();
 		// The two variants are reversed independently: src is reversed when Reverse is off, and
-		// map4 when Reverse2 is on, so leaving both off gives one inverted copy and one plain
+		// src2 when Reverse2 is on, so leaving both off gives one inverted copy and one plain
 		// copy.
 		if (!Reverse)
 		{
@@ -188,7 +188,7 @@ public class IceFloe : Node
 		}
 		if (Reverse2)
 		{
-			map4 = map4.Reverse();
+			src2 = src2.Reverse();
 		}
 		// BaseFrequency is 5 divided by the converted Size, so a larger converted Size gives a
 		// lower frequency.
@@ -209,18 +209,18 @@ public class IceFloe : Node
 			Contrast = Session.Terrain.Height,
 			Octaves = 1
 		};
-		(Map, Map) inputs = (src.Profile(Shaper1), map4.Profile(Shaper2));
+		(Map, Map) inputs = (src.Profile(Shaper1), src2.Profile(Shaper2));
 		(Map, Map) outputs = default;
 		DalsaTec.Gaea.Engine.SyclFunctions.Cellular3D.Render(paras, ref inputs, ref outputs);
 		Map item = outputs.Item1;
 		item = Profiles.Recurve(item, 0.5f, 2, true, false, 0.1f);
-		item *= map2.Normalize(true);
+		item *= noise2.Normalize(true);
 		// Mask2 is committed before the Thickness scaling, so it comes from the unscaled floe
 		// layer; without the third input, a zeroed two-channel map is published so that the output
 		// still exists.
-		if (map3 != null)
+		if (mask2 != null)
 		{
-			Commit("Mask2", (map3 / item.Normalize()).Clamp(0f, 1f));
+			Commit("Mask2", (mask2 / item.Normalize()).Clamp(0f, 1f));
 		}
 		else
 		{

@@ -158,14 +158,14 @@ namespace DalsaTec.Gaea.Nodes
         {
             // The number of layers is derived from the input count, and each blend slider is
             // hidden until its layer exists.
-            int num = base.Ins.Length / global::oa.edr(3) + global::oa.edr(1);
-            this.VisibilityTable[global::nv.edl(12866)] = (num < global::oa.edr(3) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12910)] = (num < global::oa.edr(2) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12926)] = (num < global::oa.edr(5) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12809)] = (num < global::oa.edr(6) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12818)] = (num < global::oa.edr(7) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12827)] = (num < global::oa.edr(8) ? 1 : 0) == global::oa.edr(0);
-            this.VisibilityTable[global::nv.edl(12828)] = (num < global::oa.edr(9) ? 1 : 0) == global::oa.edr(0);
+            int layerCount = base.Ins.Length / global::oa.edr(3) + global::oa.edr(1);
+            this.VisibilityTable[global::nv.edl(12866)] = (layerCount < global::oa.edr(3) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12910)] = (layerCount < global::oa.edr(2) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12926)] = (layerCount < global::oa.edr(5) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12809)] = (layerCount < global::oa.edr(6) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12818)] = (layerCount < global::oa.edr(7) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12827)] = (layerCount < global::oa.edr(8) ? 1 : 0) == global::oa.edr(0);
+            this.VisibilityTable[global::nv.edl(12828)] = (layerCount < global::oa.edr(9) ? 1 : 0) == global::oa.edr(0);
         }
 
         internal override Port AddNewPort()
@@ -176,14 +176,14 @@ namespace DalsaTec.Gaea.Nodes
             {
                 // A layer port and its mask port share the same number, and Build pairs them by
                 // that number.
-                int num = this.PortCount / global::oa.edr(3) + global::oa.edr(1);
-                Port port = new Port(this, $"{(global::nv.edl(12837))}{num}")
+                int layerNumber = this.PortCount / global::oa.edr(3) + global::oa.edr(1);
+                Port port = new Port(this, $"{(global::nv.edl(12837))}{layerNumber}")
                 {
                     Type = (PortType)global::oa.edr(1)
                 };
                 base.Ports.Add(port);
                 this.PortCount += global::oa.edr(1);
-                base.Ports.Add(new Port(this, $"{(global::nv.edl(12861))}{num}")
+                base.Ports.Add(new Port(this, $"{(global::nv.edl(12861))}{layerNumber}")
                 {
                     Type = (PortType)global::oa.edr(1)
                 });
