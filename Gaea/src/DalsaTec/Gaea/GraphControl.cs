@@ -464,9 +464,9 @@ public sealed partial class GraphControl : Control
         // from their metadata instead, and any other tag gets a fresh instance of its own type.
         if (item.Type == SearchItemType.Presets)
         {
-            Node node2 = Activator.CreateInstance(type) as Node;
-            PresetService.ApplyPreset(node2, item.Preset, true);
-            return node2;
+            Node presetNode = Activator.CreateInstance(type) as Node;
+            PresetService.ApplyPreset(presetNode, item.Preset, true);
+            return presetNode;
         }
         if (item.Metadata.Toolbox != NodeCategory.Macro)
         {
@@ -512,8 +512,8 @@ public sealed partial class GraphControl : Control
             // cover at least 10% of the node's area, e.g. a 200x100 node needs 2000 of overlap.
             if (!x.IsStackMode)
             {
-                System.Windows.Rect boundingBox2 = x.GetBoundingBox(-1.0, 0.0);
-                return boundingBox2.Contains(sender.Position.X, sender.Position.Y);
+                System.Windows.Rect boundingBox = x.GetBoundingBox(-1.0, 0.0);
+                return boundingBox.Contains(sender.Position.X, sender.Position.Y);
             }
             System.Windows.Rect rect = System.Windows.Rect.Intersect(x.GetBoundingBox(0.0, 0.0), nodeBounds);
             // The nodeArea > 0 test keeps a zero-size node from matching, since 0 >= 0 would pass
@@ -524,8 +524,7 @@ public sealed partial class GraphControl : Control
 
     private void NodeElement_Loaded(object sender, RoutedEventArgs e)
     {
-        NodeElement nodeElement = sender as NodeElement;
-        OnNodeAdded(nodeElement);
+        OnNodeAdded(sender as NodeElement);
     }
 
     internal void OnNodeAdded(NodeElement nodeElement)
@@ -693,20 +692,20 @@ public sealed partial class GraphControl : Control
                     // next run.
                     if (StackedNodes.Count > 1)
                     {
-                        int[] array = (from x in StackedNodes
+                        int[] groupIds = (from x in StackedNodes
                                        where x.Group > 0
                                        select x.Group).Distinct().ToArray();
-                        for (int i = 0; i < array.Length; i++)
+                        for (int i = 0; i < groupIds.Length; i++)
                         {
-                            int num = array[i];
-                            GroupElement groupElement = Groups.FirstOrDefault((GroupElement x) => x.Id == num);
+                            int groupId = groupIds[i];
+                            GroupElement groupElement = Groups.FirstOrDefault((GroupElement x) => x.Id == groupId);
                             if (groupElement != null && groupElement.IsStackMode)
                             {
-                                NodeElement nodeElement2 = groupElement.GetOrderedStackNodes().FirstOrDefault();
-                                if (nodeElement2 != null)
+                                NodeElement firstNode = groupElement.GetOrderedStackNodes().FirstOrDefault();
+                                if (firstNode != null)
                                 {
-                                    groupElement.Position = nodeElement2.Position;
-                                    groupElement.UpdatePosition(nodeElement2.Position, true);
+                                    groupElement.Position = firstNode.Position;
+                                    groupElement.UpdatePosition(firstNode.Position, true);
                                 }
                                 groupElement.RefreshNodeStack();
                             }
@@ -731,37 +730,37 @@ public sealed partial class GraphControl : Control
     {
         // Gathers the nodes that take input from ne, meaning its downstream neighbours, and places
         // them to its right.
-        List<NodeElement> list = (from x in Source.Values
+        List<NodeElement> children = (from x in Source.Values
                                   where x.Node.Ins.Any((Port y) => y.Connection?.Target.Parent.Id == ne.Id)
                                   select x).ToList();
-        int num = 1;
-        foreach (NodeElement item in list)
+        int childNumber = 1;
+        foreach (NodeElement child in children)
         {
-            if (item.IsInStack)
+            if (child.IsInStack)
             {
-                StackedNodes.Add(item);
+                StackedNodes.Add(child);
             }
-            // 70 here and below matches nodeGap. Each child goes right of ne, or right of its
-            // primary-input source when that source lies further right.
-            float num2 = (float)(ne.Position.X + ne.ActualWidth + 70.0);
-            Connection connection = item.Node.Ins.FirstOrDefault((Port x) => x.Type.HasFlag(PortType.PrimaryIn))?.Connection;
+            // Each child goes nodeGap right of ne, or right of its primary-input source when that
+            // source lies further right.
+            float childX = (float)(ne.Position.X + ne.ActualWidth + nodeGap);
+            Connection connection = child.Node.Ins.FirstOrDefault((Port x) => x.Type.HasFlag(PortType.PrimaryIn))?.Connection;
             if (connection != null)
             {
-                NodeElement nodeElement = Source[connection.Target.Parent.Id];
+                NodeElement sourceElement = Source[connection.Target.Parent.Id];
                 Float2 position = connection.Target.Parent.Position;
-                if (num2 <= position.X)
+                if (childX <= position.X)
                 {
-                    num2 = (float)(position.X + nodeElement.ActualWidth + 70.0);
+                    childX = (float)(position.X + sourceElement.ActualWidth + nodeGap);
                 }
             }
             // The first child shares ne's Y. A later child with index n is placed at ne.Y +
-            // ne.ActualHeight + 70*n; for example the second child lands at ne.Y + height + 140.
-            float num3 = (float)(ne.Position.Y + ((num != 1) ? ne.ActualHeight : 0.0) + ((num == 1) ? 0f : (70f * (float)num)));
-            if (verticalHeight < num3)
+            // ne.ActualHeight + nodeGap*n; for example the second child lands at ne.Y + height + 140.
+            float childY = (float)(ne.Position.Y + ((childNumber != 1) ? ne.ActualHeight : 0.0) + ((childNumber == 1) ? 0f : (nodeGap * childNumber)));
+            if (verticalHeight < childY)
             {
-                verticalHeight = num3;
+                verticalHeight = childY;
             }
-            ConnectionElement connectionElement = Connections.FirstOrDefault((ConnectionElement x) => x.Connection.Target.Parent.Id == item.Id);
+            ConnectionElement connectionElement = Connections.FirstOrDefault((ConnectionElement x) => x.Connection.Target.Parent.Id == child.Id);
             if (connectionElement != null)
             {
                 // Children whose feeding port is consuming are skipped and keep their position and
@@ -770,73 +769,73 @@ public sealed partial class GraphControl : Control
                 {
                     continue;
                 }
-                NodeElement nodeElement2 = Source[connectionElement.Connection.Parent.Parent.Id];
-                if (nodeElement2.Position.X < item.Position.X)
+                NodeElement consumerElement = Source[connectionElement.Connection.Parent.Parent.Id];
+                if (consumerElement.Position.X < child.Position.X)
                 {
-                    nodeElement2.Position = new Float2(item.Position.X + nodeElement2.ActualWidth + 70.0, (float)nodeElement2.Position.Y);
-                    nodeElement2.Node.Position = nodeElement2.Position;
-                    nodeElement2.SetCanvasPosition(nodeElement2.Position);
-                    if (verticalHeight < (float)nodeElement2.Position.Y)
+                    consumerElement.Position = new Float2(child.Position.X + consumerElement.ActualWidth + nodeGap, consumerElement.Position.Y);
+                    consumerElement.Node.Position = consumerElement.Position;
+                    consumerElement.SetCanvasPosition(consumerElement.Position);
+                    if (verticalHeight < consumerElement.Position.Y)
                     {
-                        verticalHeight = nodeElement2.Position.Y;
+                        verticalHeight = consumerElement.Position.Y;
                     }
                 }
             }
-            item.Position = new Float2(num2, num3);
-            item.Node.Position = item.Position;
-            item.SetCanvasPosition(item.Position);
+            child.Position = new Float2(childX, childY);
+            child.Node.Position = child.Position;
+            child.SetCanvasPosition(child.Position);
             // With selectedOnly, recursion continues only through selected children, so a
             // multi-selection layout touches only selected branches.
-            if (!selectedOnly || Selection.All.Contains(item))
+            if (!selectedOnly || Selection.All.Contains(child))
             {
-                LayoutNode(item);
+                LayoutNode(child);
             }
-            num++;
+            childNumber++;
         }
     }
 
     internal void LayoutAllNodes()
     {
-        // An empty graph returns before list.First(), which would throw on an empty list.
+        // An empty graph returns before roots.First(), which would throw on an empty list.
         if (Source.Count == 0)
         {
             return;
         }
         U.Add(U.GraphModified("Layout node applied on all nodes"));
         verticalHeight = 0f;
-        List<NodeElement> list = new List<NodeElement>();
+        List<NodeElement> roots = new List<NodeElement>();
         // Root nodes are the ones with no connected input; each root begins a layout pass.
-        foreach (NodeElement value in Source.Values)
+        foreach (NodeElement nodeElement in Source.Values)
         {
-            bool flag = true;
-            foreach (Port @in in value.Node.Ins)
+            bool isRoot = true;
+            foreach (Port input in nodeElement.Node.Ins)
             {
-                if (@in.IsConnected)
+                if (input.IsConnected)
                 {
-                    flag = false;
+                    isRoot = false;
                     break;
                 }
             }
-            if (flag)
+            if (isRoot)
             {
-                list.Add(value);
+                roots.Add(nodeElement);
             }
         }
-        float num = list.First().Position.X;
-        foreach (NodeElement item in list)
+        float rootX = roots.First().Position.X;
+        foreach (NodeElement root in roots)
         {
             // Roots after the first are stacked below the lowest Y reached so far, plus the node's
-            // height and a 70 gap; the first root keeps its place.
+            // height and nodeGap; the first root keeps its place.
             if (verticalHeight != 0f)
             {
-                item.Position = new Float2(num, (float)(verticalHeight + item.ActualHeight + 70.0));
+                root.Position = new Float2(rootX, (float)(verticalHeight + root.ActualHeight + nodeGap));
             }
-            item.Node.Position = item.Position;
-            item.SetCanvasPosition(item.Position);
+            root.Node.Position = root.Position;
+            root.SetCanvasPosition(root.Position);
             // Each root is laid out twice; the second pass starts from positions the first pass
             // already moved.
-            LayoutNode(item);
-            LayoutNode(item);
+            LayoutNode(root);
+            LayoutNode(root);
         }
     }
 
