@@ -109,13 +109,13 @@ internal class MetaGrid
 			Node node = O.Nodes[item.Key];
 			NodeElement ele = O.Graph.Source[node.Id];
 
-			double actualWidth = ele.ActualWidth / 2;
+			double halfWidth = ele.ActualWidth / 2;
 
 			// Centres the element horizontally in its block. For example, with BlockWidth 288 and
 			// an element 200 wide, diff = 144 - 100 = 44, so cell (2, 3) lands at (620, 588)
 			// before StartPoint is added.
 			float blockHalf = Half(BlockWidth);
-			float diff = blockHalf - (float)actualWidth;
+			float diff = blockHalf - (float)halfWidth;
 
 			Float2 pos = new(item.Value.X * BlockWidth + diff, (item.Value.Y * BlockHeight));
 			pos += StartPoint;
@@ -140,27 +140,27 @@ internal class MetaGrid
 	{
 		// Nodes with no connected inputs, other than the root, go one column left of the topmost
 		// node that consumes their output, and only if that consumer was already laid out.
-		var nodez = O.Nodes.Values.Where((x) => x.Ins.All((p) => !p.IsConnected) && x.Id != node.Id);
-		foreach (Node item in nodez)
+		var unfedNodes = O.Nodes.Values.Where((x) => x.Ins.All((p) => !p.IsConnected) && x.Id != node.Id);
+		foreach (Node unfedNode in unfedNodes)
 		{
-			var o = item.Out;
-			Node node2 = (from x in O.Nodes.Values
-						  where x.Ins.Any((p) => p.Connection?.Target == o)
+			var output = unfedNode.Out;
+			Node consumer = (from x in O.Nodes.Values
+						  where x.Ins.Any((p) => p.Connection?.Target == output)
 						  orderby x.Position.Y
 						  select x).FirstOrDefault();
 
-			if (node2 != null && OrganizedNodes.ContainsKey(node2.Id))
+			if (consumer != null && OrganizedNodes.ContainsKey(consumer.Id))
 			{
-				Int2 current = OrganizedNodes[node2.Id] - new Int2(1, 0);
+				Int2 current = OrganizedNodes[consumer.Id] - new Int2(1, 0);
 				Int2 nextSlot = GetNextSlot(current, BlockDirection.Vertical);
-				Assign(item.Id, nextSlot);
+				Assign(unfedNode.Id, nextSlot);
 			}
 		}
 	}
 	internal void LayoutChildren(Node node, Int2 parentPos)
 	{
 		List<Node> childNodes = [];
-		int num = 0;
+		int row = 0;
 		Int2 firstChildPosition = GetFirstChildPosition(parentPos);
 		int x = firstChildPosition.X;
 
@@ -180,26 +180,26 @@ internal class MetaGrid
 		for (int i = 0; i < outs.Length; i++)
 		{
 			Port port = outs[i];
-			Node[] array = [.. (from n in O.Nodes.Values
+			Node[] consumers = [.. (from n in O.Nodes.Values
 							 where n.In.Connection != null && n.In.Connection.Target == port
 							 select n)];
-			childNodes.AddRange(array);
-			if (array.Any()) 
+			childNodes.AddRange(consumers);
+			if (consumers.Any()) 
 			{
-				foreach (var item in array)
+				foreach (var consumer in consumers)
 				{
 					// Children of all outputs are stacked in consecutive rows of one column,
 					// starting at the first free row.
-					Assign(item.Id, new Int2(firstChildPosition.X, firstChildPosition.Y + num));
-					num++;
+					Assign(consumer.Id, new Int2(firstChildPosition.X, firstChildPosition.Y + row));
+					row++;
 				}			
 			}
 		}
 
 		// Recursion waits until every sibling is placed so that siblings keep adjacent rows.
-		foreach (Node item2 in childNodes)
+		foreach (Node child in childNodes)
 		{
-			LayoutChildren(item2, OrganizedNodes[item2.Id]);
+			LayoutChildren(child, OrganizedNodes[child.Id]);
 		}
 	}
 }
