@@ -316,9 +316,9 @@ public sealed partial class GraphControl : Control
 
 		foreach (var group in Groups.Where(x => !x.Group.IsCollapsed))
 		{
-			if (@group.Group.Children.Contains(Element.Id))
+			if (group.Group.Children.Contains(Element.Id))
 			{
-				retGroup = @group;
+				retGroup = group;
 			}
 		}
 
@@ -329,7 +329,7 @@ public sealed partial class GraphControl : Control
 	{
 		foreach (var group in Groups.Where(x => !x.IsCollapsed))
 		{
-			if (@group.Group.Children.Contains(node.Id))
+			if (group.Group.Children.Contains(node.Id))
 			{
 				return true;
 			}

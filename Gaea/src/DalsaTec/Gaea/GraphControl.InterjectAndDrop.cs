@@ -849,10 +849,10 @@ namespace DalsaTec.Gaea
                     return;
                 }
 
-                Float2 position2 = new Float2(parent.Position.X + parent.ActualWidth + 60, parent.Position.Y);
-                WPF.SetCanvasPosition(nodeElement, position2);
-                nodeElement.Position = position2;
-                nodeElement.Node.Position = position2;
+                Float2 besideParent = new Float2(parent.Position.X + parent.ActualWidth + 60, parent.Position.Y);
+                WPF.SetCanvasPosition(nodeElement, besideParent);
+                nodeElement.Position = besideParent;
+                nodeElement.Node.Position = besideParent;
                 O.Graph.PanToNodeIfRequired(nodeElement);
 
                 CreateConnection(parent, pf, nodeElement, pt);
@@ -872,8 +872,8 @@ namespace DalsaTec.Gaea
             {
                 // Move the visual element with the mouse
                 Point mousePosition = e.GetPosition(GraphCanvas);
-                Canvas.SetLeft(dragRect, mousePosition.X - 8);
-                Canvas.SetTop(dragRect, mousePosition.Y - 8);
+                Canvas.SetLeft(dragRect, mousePosition.X - draggedObjectOffset);
+                Canvas.SetTop(dragRect, mousePosition.Y - draggedObjectOffset);
             }
         }
         #endregion

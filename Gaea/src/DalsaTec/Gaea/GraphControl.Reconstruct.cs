@@ -72,7 +72,7 @@ public sealed partial class GraphControl : Control
         {
             graphIndex = group.GraphIndex;
             GroupMode mode = group.IsStack ? GroupMode.Stack : GroupMode.Free;
-            AddGroup(group, @group.Position, @group.Size, mode);
+            AddGroup(group, group.Position, group.Size, mode);
             var groupElement = Groups.FirstOrDefault(x => x.Id == id);
             if (groupElement != null)
             {
@@ -414,20 +414,19 @@ public sealed partial class GraphControl : Control
         var pA = ReturnPoint(offset);
         offset = TranslatePoint(new Point(Viewport.ActualWidth, Viewport.ActualHeight), this);
         var pB = ReturnPoint(offset);
-        var r = new Rect(pA, pB);
-        return r;
+        return new Rect(pA, pB);
     }
 
     #region Helpers
 
     internal static MenuItem CreateColorMenuItem(int colorIndex, string? header = null)
     {
-        var child2 = new MenuItem{ Header = header, Icon = "generic-stripes" };
-        QA.SetActionId(child2, "node.set-node-color");
-        QA.SetParameter(child2, colorIndex.ToString());
-        child2.Click += Execute;
+        var menuItem = new MenuItem{ Header = header, Icon = "generic-stripes" };
+        QA.SetActionId(menuItem, "node.set-node-color");
+        QA.SetParameter(menuItem, colorIndex.ToString());
+        menuItem.Click += Execute;
 
-        return child2;
+        return menuItem;
     }
 
     /// <summary>The node colour entries of a menu: "Clear Color", then the 16 mark brushes.</summary>

@@ -708,8 +708,7 @@ namespace DalsaTec.Gaea
         {
             var vpfrustum = GetViewportFrustum();
             vpfrustum.Inflate(1024/ViewportZoom, 512/ViewportZoom);
-            var connections = Connections.Where(x => vpfrustum.Contains(x.StartPoint) || vpfrustum.Contains(x.EndPoint)).ToArray();
-            return connections;
+            return Connections.Where(x => vpfrustum.Contains(x.StartPoint) || vpfrustum.Contains(x.EndPoint)).ToArray();
         }
 
         /// <summary>

@@ -174,9 +174,9 @@ namespace DalsaTec.Gaea
         {
             // A step that would go below MinViewportZoom or above MaxViewportZoom is ignored
             // entirely, not clamped.
-            if (this.ViewportZoom * zoom < (double)this.MinViewportZoom)
+            if (this.ViewportZoom * zoom < this.MinViewportZoom)
                 return;
-            if (this.ViewportZoom * zoom > (double)this.MaxViewportZoom)
+            if (this.ViewportZoom * zoom > this.MaxViewportZoom)
                 return;
 
             double oldViewportZoom = this.ViewportZoom;
