@@ -29,7 +29,7 @@ namespace DalsaTec.Gaea
    		// outputs is wired to the matching input, so a node with fewer than two outputs is left
    		// alone. With several nodes selected, at most nine are taken, sorted top to bottom then
    		// left to right, and output 0 of each feeds the next input in that order.
-   		Serilog.Log.Verbose("action-F11E11"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement nodeElement = null; int num = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); NodeElement nodeElement2; switch (num) { case 0: State.Engine = engineState; return; case 1: nodeElement2 = GraphArea.graph.SelectedItem as NodeElement; if (nodeElement2 != null) { int num2 = nodeElement2.Node.Outs.Length; if (num2 < 2) { State.Engine = engineState; return; } Float2 position = nodeElement2.Position; float x2 = (float)(position.X + nodeElement2.ActualWidth * 1.5); position = nodeElement2.Position; Float2 position2 = new Float2(x2, position.Y); nodeElement = AddNode(new Combine(), position2); nodeElement.ApplyTemplate(); for (int i = num2 - nodeElement.InPortsGrid.Children.Count; i > 0; i--) { nodeElement.Node.AddNewPort(); } for (int i = 0; i < num2; i++) { PortElement port = nodeElement.InPort(i); GraphArea.graph.CreateConnection(nodeElement2, nodeElement2.OutPort(i), nodeElement, port, false); } } break; default: { Element[] array = Enumerable.ToArray<Element>(Enumerable.ThenBy<Element, float>(Enumerable.OrderBy<Element, float>(Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement), (Element x) => x.Position.Y), (Element x) => x.Position.X)); if (array.Length > 9) { State.Engine = engineState; return; } NodeElement nodeElement3 = (NodeElement)array[0]; NodeElement nodeElement4 = (NodeElement)array[array.Length - 1]; double num3 = Math.Max(nodeElement3.Position.X, nodeElement4.Position.X); double num4 = Math.Abs(Math.Min(nodeElement3.Position.Y, nodeElement4.Position.Y) - Math.Max(nodeElement3.Position.Y, nodeElement4.Position.Y)); double num5 = Math.Min(nodeElement3.Position.Y, nodeElement4.Position.Y) + num4 / 2.0; Float2 position3 = new Float2((float)(num3 + nodeElement3.ActualWidth * 1.5), (float)num5); nodeElement = O.Graph.AddNode(NodeGraphHub.AddNode(new Combine(), skipEvent: true), position3, true); nodeElement.Position = position3; nodeElement.ApplyTemplate(); for (int i = num - nodeElement.InPortsGrid.Children.Count; i > 0; i--) { nodeElement.Node.AddNewPort(); } for (int i = 0; i < array.Length; i++) { nodeElement4 = (NodeElement)array[i]; O.Graph.CreateConnection(nodeElement4, nodeElement4.OutPort(0), nodeElement, nodeElement.InPort(i), false); } break; } } State.Engine = engineState; O.Graph.ClearConnectionReferences(); if (nodeElement != null) { nodeElement.Select(); } }
+   		Serilog.Log.Verbose("action-F11E11"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement combineElement = null; int selectedCount = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); NodeElement selectedElement; switch (selectedCount) { case 0: State.Engine = engineState; return; case 1: selectedElement = GraphArea.graph.SelectedItem as NodeElement; if (selectedElement != null) { int outputCount = selectedElement.Node.Outs.Length; if (outputCount < 2) { State.Engine = engineState; return; } Float2 position = selectedElement.Position; float besideX = (float)(position.X + selectedElement.ActualWidth * 1.5); position = selectedElement.Position; Float2 besidePosition = new Float2(besideX, position.Y); combineElement = AddNode(new Combine(), besidePosition); combineElement.ApplyTemplate(); for (int i = outputCount - combineElement.InPortsGrid.Children.Count; i > 0; i--) { combineElement.Node.AddNewPort(); } for (int i = 0; i < outputCount; i++) { PortElement port = combineElement.InPort(i); GraphArea.graph.CreateConnection(selectedElement, selectedElement.OutPort(i), combineElement, port, false); } } break; default: { Element[] sortedElements = Enumerable.ToArray<Element>(Enumerable.ThenBy<Element, float>(Enumerable.OrderBy<Element, float>(Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement), (Element x) => x.Position.Y), (Element x) => x.Position.X)); if (sortedElements.Length > 9) { State.Engine = engineState; return; } NodeElement firstElement = (NodeElement)sortedElements[0]; NodeElement lastElement = (NodeElement)sortedElements[sortedElements.Length - 1]; double rightmostX = Math.Max(firstElement.Position.X, lastElement.Position.X); double verticalSpan = Math.Abs(Math.Min(firstElement.Position.Y, lastElement.Position.Y) - Math.Max(firstElement.Position.Y, lastElement.Position.Y)); double middleY = Math.Min(firstElement.Position.Y, lastElement.Position.Y) + verticalSpan / 2.0; Float2 combinePosition = new Float2((float)(rightmostX + firstElement.ActualWidth * 1.5), (float)middleY); combineElement = O.Graph.AddNode(NodeGraphHub.AddNode(new Combine(), skipEvent: true), combinePosition, true); combineElement.Position = combinePosition; combineElement.ApplyTemplate(); for (int i = selectedCount - combineElement.InPortsGrid.Children.Count; i > 0; i--) { combineElement.Node.AddNewPort(); } for (int i = 0; i < sortedElements.Length; i++) { NodeElement inputElement = (NodeElement)sortedElements[i]; O.Graph.CreateConnection(inputElement, inputElement.OutPort(0), combineElement, combineElement.InPort(i), false); } break; } } State.Engine = engineState; O.Graph.ClearConnectionReferences(); if (combineElement != null) { combineElement.Select(); } }
 		}
 
 		public void MultiMixer()
@@ -38,14 +38,14 @@ namespace DalsaTec.Gaea
    		// order goes to "In" and the rest go to "Layer1", "Layer2" and so on, with a new port
    		// added only from the third node on, so two layer ports already exist after ApplyTemplate.
    		// Layers 1 to 14 get brushes 1 to 14 and Layer15 wraps around to brush 0.
-   		Serilog.Log.Verbose("action-E2FAE6"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement nodeElement = null; int num = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); Element[] array; NodeElement nodeElement2; NodeElement nodeElement3; double width; double num2; double num3; Float2 position; Mixer mixer; if (num <= 1) { State.Engine = engineState; return; } array = Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement).OrderBy((Element x) => x.Position.Y).ThenBy((Element x) => x.Position.X) .ToArray(); if (array.Length > 9) { State.Engine = engineState; return; } nodeElement2 = (NodeElement)array[0]; nodeElement3 = (NodeElement)array[array.Length - 1]; width = nodeElement2.ActualWidth; num2 = Math.Max(nodeElement2.Position.X, nodeElement3.Position.X); num3 = Math.Abs(Math.Min(nodeElement2.Position.Y, nodeElement3.Position.Y) - Math.Max(nodeElement2.Position.Y, nodeElement3.Position.Y)); double num4 = Math.Min(nodeElement2.Position.Y, nodeElement3.Position.Y) + num3 / 2.0; position = new Float2((float)(num2 + width * 1.5), (float)num4); mixer = new Mixer(); nodeElement = O.Graph.AddNode(NodeGraphHub.AddNode(mixer, skipEvent: true), position, true); nodeElement.Position = position; nodeElement.ApplyTemplate(); for (int i = 0; i < array.Length; i++) { nodeElement3 = (NodeElement)array[i]; if (i > 1) { nodeElement.Node.AddNewPort(); } O.Graph.CreateConnection(nodeElement3, nodeElement3.OutPort(0), nodeElement, nodeElement.GetPort((i == 0) ? "In" : $"Layer{i}"), false); } mixer.Layer1.Color = LayerEditorPanel.brushes[1]; mixer.Layer2.Color = LayerEditorPanel.brushes[2]; mixer.Layer3.Color = LayerEditorPanel.brushes[3]; mixer.Layer4.Color = LayerEditorPanel.brushes[4]; mixer.Layer5.Color = LayerEditorPanel.brushes[5]; mixer.Layer6.Color = LayerEditorPanel.brushes[6]; mixer.Layer7.Color = LayerEditorPanel.brushes[7]; mixer.Layer8.Color = LayerEditorPanel.brushes[8]; mixer.Layer9.Color = LayerEditorPanel.brushes[9]; mixer.Layer10.Color = LayerEditorPanel.brushes[10]; mixer.Layer11.Color = LayerEditorPanel.brushes[11]; mixer.Layer12.Color = LayerEditorPanel.brushes[12]; mixer.Layer13.Color = LayerEditorPanel.brushes[13]; mixer.Layer14.Color = LayerEditorPanel.brushes[14]; mixer.Layer15.Color = LayerEditorPanel.brushes[0]; State.Engine = engineState; nodeElement.Select(); }
+   		Serilog.Log.Verbose("action-E2FAE6"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement mixerElement = null; int selectedCount = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); Element[] sortedElements; NodeElement firstElement; NodeElement lastElement; double width; double rightmostX; double verticalSpan; Float2 position; Mixer mixer; if (selectedCount <= 1) { State.Engine = engineState; return; } sortedElements = Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement).OrderBy((Element x) => x.Position.Y).ThenBy((Element x) => x.Position.X) .ToArray(); if (sortedElements.Length > 9) { State.Engine = engineState; return; } firstElement = (NodeElement)sortedElements[0]; lastElement = (NodeElement)sortedElements[sortedElements.Length - 1]; width = firstElement.ActualWidth; rightmostX = Math.Max(firstElement.Position.X, lastElement.Position.X); verticalSpan = Math.Abs(Math.Min(firstElement.Position.Y, lastElement.Position.Y) - Math.Max(firstElement.Position.Y, lastElement.Position.Y)); double middleY = Math.Min(firstElement.Position.Y, lastElement.Position.Y) + verticalSpan / 2.0; position = new Float2((float)(rightmostX + width * 1.5), (float)middleY); mixer = new Mixer(); mixerElement = O.Graph.AddNode(NodeGraphHub.AddNode(mixer, skipEvent: true), position, true); mixerElement.Position = position; mixerElement.ApplyTemplate(); for (int i = 0; i < sortedElements.Length; i++) { NodeElement inputElement = (NodeElement)sortedElements[i]; if (i > 1) { mixerElement.Node.AddNewPort(); } O.Graph.CreateConnection(inputElement, inputElement.OutPort(0), mixerElement, mixerElement.GetPort((i == 0) ? "In" : $"Layer{i}"), false); } mixer.Layer1.Color = LayerEditorPanel.brushes[1]; mixer.Layer2.Color = LayerEditorPanel.brushes[2]; mixer.Layer3.Color = LayerEditorPanel.brushes[3]; mixer.Layer4.Color = LayerEditorPanel.brushes[4]; mixer.Layer5.Color = LayerEditorPanel.brushes[5]; mixer.Layer6.Color = LayerEditorPanel.brushes[6]; mixer.Layer7.Color = LayerEditorPanel.brushes[7]; mixer.Layer8.Color = LayerEditorPanel.brushes[8]; mixer.Layer9.Color = LayerEditorPanel.brushes[9]; mixer.Layer10.Color = LayerEditorPanel.brushes[10]; mixer.Layer11.Color = LayerEditorPanel.brushes[11]; mixer.Layer12.Color = LayerEditorPanel.brushes[12]; mixer.Layer13.Color = LayerEditorPanel.brushes[13]; mixer.Layer14.Color = LayerEditorPanel.brushes[14]; mixer.Layer15.Color = LayerEditorPanel.brushes[0]; State.Engine = engineState; mixerElement.Select(); }
 		}
 
 		public void MultiLayers()
 		{
    		// This uses the same placement and wiring rules as MultiMixer, but makes a Layers node and
    		// sets no layer colours.
-   		Serilog.Log.Verbose("action-9395BD"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement nodeElement = null; int num = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); if (num <= 1) { State.Engine = engineState; return; } Element[] array = Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement).OrderBy((Element x) => x.Position.Y).ThenBy((Element x) => x.Position.X) .ToArray(); if (array.Length > 9) { State.Engine = engineState; return; } NodeElement nodeElement2 = (NodeElement)array[0]; NodeElement nodeElement3 = (NodeElement)array[array.Length - 1]; double num2 = Math.Max(nodeElement2.Position.X, nodeElement3.Position.X); double num3 = Math.Abs(Math.Min(nodeElement2.Position.Y, nodeElement3.Position.Y) - Math.Max(nodeElement2.Position.Y, nodeElement3.Position.Y)); double num4 = Math.Min(nodeElement2.Position.Y, nodeElement3.Position.Y) + num3 / 2.0; Float2 position = new Float2((float)(num2 + nodeElement2.ActualWidth * 1.5), (float)num4); Layers layers = new Layers(); nodeElement = O.Graph.AddNode(NodeGraphHub.AddNode(layers, skipEvent: true), position, true); nodeElement.Position = position; nodeElement.ApplyTemplate(); for (int i = 0; i < array.Length; i++) { nodeElement3 = (NodeElement)array[i]; if (i > 1) { nodeElement.Node.AddNewPort(); } O.Graph.CreateConnection(nodeElement3, nodeElement3.OutPort(0), nodeElement, nodeElement.GetPort((i == 0) ? "In" : $"Layer{i}"), false); } State.Engine = engineState; nodeElement.Select(); }
+   		Serilog.Log.Verbose("action-9395BD"); using (this.Dispatcher.DisableProcessing()) { EngineState engineState = State.Engine; State.Engine = EngineState.Standby; NodeElement layersElement = null; int selectedCount = Enumerable.Count<Element>(O.Graph.Selection.All, (Element x) => x.GetType() == typeof(NodeElement)); if (selectedCount <= 1) { State.Engine = engineState; return; } Element[] sortedElements = Enumerable.Where<Element>(O.Graph.Selection.All, (Element x) => x is NodeElement).OrderBy((Element x) => x.Position.Y).ThenBy((Element x) => x.Position.X) .ToArray(); if (sortedElements.Length > 9) { State.Engine = engineState; return; } NodeElement firstElement = (NodeElement)sortedElements[0]; NodeElement lastElement = (NodeElement)sortedElements[sortedElements.Length - 1]; double rightmostX = Math.Max(firstElement.Position.X, lastElement.Position.X); double verticalSpan = Math.Abs(Math.Min(firstElement.Position.Y, lastElement.Position.Y) - Math.Max(firstElement.Position.Y, lastElement.Position.Y)); double middleY = Math.Min(firstElement.Position.Y, lastElement.Position.Y) + verticalSpan / 2.0; Float2 position = new Float2((float)(rightmostX + firstElement.ActualWidth * 1.5), (float)middleY); Layers layers = new Layers(); layersElement = O.Graph.AddNode(NodeGraphHub.AddNode(layers, skipEvent: true), position, true); layersElement.Position = position; layersElement.ApplyTemplate(); for (int i = 0; i < sortedElements.Length; i++) { NodeElement inputElement = (NodeElement)sortedElements[i]; if (i > 1) { layersElement.Node.AddNewPort(); } O.Graph.CreateConnection(inputElement, inputElement.OutPort(0), layersElement, layersElement.GetPort((i == 0) ? "In" : $"Layer{i}"), false); } State.Engine = engineState; layersElement.Select(); }
 		}
 
 		public bool ShowRegionUnbakeWarning(Node node = null)
@@ -56,12 +56,12 @@ namespace DalsaTec.Gaea
    		Serilog.Log.Verbose("action-90CA36");        bool result = (ProjectSession.project?.CurrentTerrain?.State != null && Enumerable.Any<Node>(GraphNodes.All, (Node x) => x.StateOverride == StateOverride.Baked && x.Metadata.RequiresBaking)) || (node != null && node.Metadata.RequiresBaking && ProjectSession.project?.CurrentTerrain?.State != null); if (result) { MboxService.MBox(this, Messages.Region_UnbakeWarning_Msg, Messages.Region_UnbakeWarning_Title, MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); } return result;
 		}
 
-		internal void LoadNodePresets(MenuItem PresetMenuItem, string Type)
+		internal void LoadNodePresets(MenuItem presetMenu, string nodeType)
 		{
    		// The menu is rebuilt from scratch each time. "Create Preset" always comes first, and the
    		// disabled "No presets found..." entry is added only when the type has no presets, because
    		// the loop returns early otherwise.
-   		Serilog.Log.Verbose("action-6E4B40");        PresetMenuItem.Items.Clear(); MenuItem item = new MenuItem { Header = "Create Preset" }; item.Click += MiCreatePreset_Click; PresetMenuItem.Items.Add(item); List<Preset> presetsByType = PresetService.GetPresetsByType(Type.Trim()); if (presetsByType.Count > 0) { PresetMenuItem.Items.Add(new Separator()); using (List<Preset>.Enumerator enumerator = presetsByType.GetEnumerator()) { while (enumerator.MoveNext()) { Preset p = enumerator.Current; MenuItem item2 = new MenuItem { Header = p.Name, ToolTip = (string.IsNullOrEmpty(p.Description) ? p.Name : p.Description) }; item2.Click += MiApplyPreset_Click; PresetMenuItem.Items.Add(item2); } return; } } MenuItem item3 = new MenuItem { Header = "No presets found...", IsEnabled = false }; PresetMenuItem.Items.Add(item3);
+   		Serilog.Log.Verbose("action-6E4B40");        presetMenu.Items.Clear(); MenuItem createItem = new MenuItem { Header = "Create Preset" }; createItem.Click += MiCreatePreset_Click; presetMenu.Items.Add(createItem); List<Preset> presetsByType = PresetService.GetPresetsByType(nodeType.Trim()); if (presetsByType.Count > 0) { presetMenu.Items.Add(new Separator()); using (List<Preset>.Enumerator enumerator = presetsByType.GetEnumerator()) { while (enumerator.MoveNext()) { Preset preset = enumerator.Current; MenuItem presetItem = new MenuItem { Header = preset.Name, ToolTip = (string.IsNullOrEmpty(preset.Description) ? preset.Name : preset.Description) }; presetItem.Click += MiApplyPreset_Click; presetMenu.Items.Add(presetItem); } return; } } MenuItem emptyItem = new MenuItem { Header = "No presets found...", IsEnabled = false }; presetMenu.Items.Add(emptyItem);
 		}
 
 		private void MiCreatePreset_Click(object sender, RoutedEventArgs e)
@@ -69,14 +69,14 @@ namespace DalsaTec.Gaea
    		// After a preset is saved, all three preset menus are refreshed, the property area's, the
    		// shell's and the node toolbar's, so none of them shows a stale list. "none" is used when
    		// the node has no metadata name.
-   		Serilog.Log.Verbose("action-DED37E");        if (O.Graph.SelectedItem is NodeElement nodeElement) { Preset preset = CreatePreset(nodeElement); CreatePresetWindow createPresetWindow = new CreatePresetWindow(preset) { Owner = this }; createPresetWindow.ShowDialog(); bool? dialogResult = createPresetWindow.DialogResult; if (dialogResult.GetValueOrDefault()) { ProjectSession.Shell.LoadNodePresets(O.PropertyArea.miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); ProjectSession.Shell.LoadNodePresets(miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); ProjectSession.Shell.LoadNodePresets(O.GraphArea.NodeToolbar.miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); } }
+   		Serilog.Log.Verbose("action-DED37E");        if (O.Graph.SelectedItem is NodeElement nodeElement) { Preset preset = CreatePreset(nodeElement); CreatePresetWindow createPresetWindow = new CreatePresetWindow(preset) { Owner = this }; createPresetWindow.ShowDialog(); if (createPresetWindow.DialogResult.GetValueOrDefault()) { ProjectSession.Shell.LoadNodePresets(O.PropertyArea.miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); ProjectSession.Shell.LoadNodePresets(miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); ProjectSession.Shell.LoadNodePresets(O.GraphArea.NodeToolbar.miNodePresets, nodeElement.Node?.Metadata?.Name ?? "none"); } }
 		}
 
 		private void MiApplyPreset_Click(object sender, RoutedEventArgs e)
 		{
    		// The preset is found by the clicked item's header text, so preset names must be unique
    		// within a node type for the right one to be applied.
-   		Serilog.Log.Verbose("action-93B225");        if (O.Graph.SelectedItem is NodeElement nodeElement) { string text = ((sender is MenuItem menuItem) ? menuItem.Header.ToString() : null); Preset presetByName = PresetService.GetPresetByName(text, nodeElement.Node.Metadata.Name); if (presetByName != null) { PresetService.ApplyPreset(nodeElement.Node, presetByName, false); } }
+   		Serilog.Log.Verbose("action-93B225");        if (O.Graph.SelectedItem is NodeElement nodeElement) { string presetName = ((sender is MenuItem menuItem) ? menuItem.Header.ToString() : null); Preset preset = PresetService.GetPresetByName(presetName, nodeElement.Node.Metadata.Name); if (preset != null) { PresetService.ApplyPreset(nodeElement.Node, preset, false); } }
 		}
 
 		private static Preset CreatePreset(NodeElement nodeElement)
@@ -88,7 +88,7 @@ namespace DalsaTec.Gaea
 		{
    			// The file name joins the project file title with a timestamp. The alert's action
    			// opens Explorer with the saved file selected.
-   			Serilog.Log.Verbose("action-D193B2"); string text = $"{Paths.Screenshots}\\{PathHelper.GetFileTitle(Project.CurrentFile)}_{PathHelper.Timestamp()}.png"; TakeScreenshot(text, screenshotSupersample); ShowAlert("Screenshot saved", Path.GetFileName(text) + " saved.", AlertType.Information, true, delegate { Process.Start("explorer.exe", "/select,\"" + text + "\""); }, "Open Folder", null, true, null);
+   			Serilog.Log.Verbose("action-D193B2"); string screenshotPath = $"{Paths.Screenshots}\\{PathHelper.GetFileTitle(Project.CurrentFile)}_{PathHelper.Timestamp()}.png"; TakeScreenshot(screenshotPath, screenshotSupersample); ShowAlert("Screenshot saved", Path.GetFileName(screenshotPath) + " saved.", AlertType.Information, true, delegate { Process.Start("explorer.exe", "/select,\"" + screenshotPath + "\""); }, "Open Folder", null, true, null);
 		}
 
 		private void StartTimers()
@@ -107,11 +107,11 @@ namespace DalsaTec.Gaea
    				// folder and the runtime directory are logged. A failure on one module is logged
    				// and the loop goes on, and unreadable version info leaves the company, product
    				// and version fields empty.
-   				using (Process currentProcess = Process.GetCurrentProcess()) { string[] trustedRoots = new string[] { AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.System), Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\dotnet", RuntimeEnvironment.GetRuntimeDirectory() }; foreach (ProcessModule module in currentProcess.Modules) { try { string text = module.FileName ?? string.Empty; if (string.IsNullOrWhiteSpace(text) || PathHelper.PathHasRoot(text, trustedRoots)) { continue; } FileVersionInfo fileVersionInfo = null; try { fileVersionInfo = FileVersionInfo.GetVersionInfo(text); } catch { } Log.Information("External module: {Module} | Path: {Path} | Company: {Company} | Product: {Product} | Version: {Version}", module.ModuleName, text, fileVersionInfo?.CompanyName ?? "", fileVersionInfo?.ProductName ?? "", fileVersionInfo?.FileVersion ?? ""); } catch (Exception ex) { Log.Error(ex, "Module logging error: " + module.ModuleName); } } }
+   				using (Process currentProcess = Process.GetCurrentProcess()) { string[] trustedRoots = new string[] { AppContext.BaseDirectory, Environment.GetFolderPath(Environment.SpecialFolder.System), Environment.GetFolderPath(Environment.SpecialFolder.SystemX86), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + "\\dotnet", RuntimeEnvironment.GetRuntimeDirectory() }; foreach (ProcessModule module in currentProcess.Modules) { try { string modulePath = module.FileName ?? string.Empty; if (string.IsNullOrWhiteSpace(modulePath) || PathHelper.PathHasRoot(modulePath, trustedRoots)) { continue; } FileVersionInfo fileVersionInfo = null; try { fileVersionInfo = FileVersionInfo.GetVersionInfo(modulePath); } catch { } Log.Information("External module: {Module} | Path: {Path} | Company: {Company} | Product: {Product} | Version: {Version}", module.ModuleName, modulePath, fileVersionInfo?.CompanyName ?? "", fileVersionInfo?.ProductName ?? "", fileVersionInfo?.FileVersion ?? ""); } catch (Exception ex) { Log.Error(ex, "Module logging error: " + module.ModuleName); } } }
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
-				Log.Error(ex2, "Module logging failed.");
+				Log.Error(ex, "Module logging failed.");
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace DalsaTec.Gaea
    		// Each item's command parameter is parsed as the resolution X it stands for. With no
    		// override set, every item is cleared and mnuOverride0 is checked. A parameter that is not
    		// an integer makes int.Parse throw.
-   		MenuItem[] source = new MenuItem[] { mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6 }; Resolution? overrideResolution = O.ActiveNode?.OverrideResolution; foreach (MenuItem item in source) { if (!overrideResolution.HasValue) { item.IsChecked = false; } else { MenuItem menuItem = item; MenuItem sender = item; int? num = overrideResolution?.X; int? num2 = int.Parse(DalsaTec.Gaea.Commands.QA.GetParameter(sender).ToString()); menuItem.IsChecked = (num.GetValueOrDefault() == num2.GetValueOrDefault() && num.HasValue == num2.HasValue); } } if (!overrideResolution.HasValue) { mnuOverride0.IsChecked = true; }
+   		MenuItem[] overrideItems = new MenuItem[] { mnuOverride0, mnuOverride1, mnuOverride2, mnuOverride3, mnuOverride4, mnuOverride5, mnuOverride6 }; Resolution? overrideResolution = O.ActiveNode?.OverrideResolution; foreach (MenuItem item in overrideItems) { if (!overrideResolution.HasValue) { item.IsChecked = false; } else { int? overrideX = overrideResolution?.X; int? itemX = int.Parse(DalsaTec.Gaea.Commands.QA.GetParameter(item).ToString()); item.IsChecked = (overrideX.GetValueOrDefault() == itemX.GetValueOrDefault() && overrideX.HasValue == itemX.HasValue); } } if (!overrideResolution.HasValue) { mnuOverride0.IsChecked = true; }
 		}
 
 		internal void SetBakeResolutionMenuItem()
@@ -155,37 +155,37 @@ namespace DalsaTec.Gaea
 		private bool ValidateRequiredBakeNodes()
 		{
    		// Orphaned nodes are left out, so only connected nodes that need baking are checked.
-   		Serilog.Log.Verbose("action-490A60");        var incompatibleNodesResult = U.GetOrphans(); return ValidateBakeChain(Enumerable.ToArray(Enumerable.Where(GraphNodes.All, (Node x) => x.Metadata.RequiresBaking && Enumerable.All(incompatibleNodesResult, (Node y) => y.Id != x.Id))));
+   		Serilog.Log.Verbose("action-490A60");        var orphans = U.GetOrphans(); return ValidateBakeChain(Enumerable.ToArray(Enumerable.Where(GraphNodes.All, (Node x) => x.Metadata.RequiresBaking && Enumerable.All(orphans, (Node y) => y.Id != x.Id))));
 		}
 
 		private static bool ValidateBakeChain(IEnumerable<Node> nodesToValidate)
 		{
-   		Serilog.Log.Verbose("action-963529");            foreach (Node item in nodesToValidate)
+   		Serilog.Log.Verbose("action-963529");            foreach (Node node in nodesToValidate)
 			{
 				// Dependencies that are already baked are ignored, so a bypassed or Macro node
 				// behind a baked node does not block baking.
-				Node[] array = Enumerable.ToArray(Enumerable.Where(BuildOrchestrator.CollectInputNodes(item), (Node x) => x.CacheStatus != NodeCacheStatus.Baked));
-				if (Enumerable.FirstOrDefault(array, (Node x) => x.StateOverride == StateOverride.Bypassed) != null)
+				Node[] unbakedInputs = Enumerable.ToArray(Enumerable.Where(BuildOrchestrator.CollectInputNodes(node), (Node x) => x.CacheStatus != NodeCacheStatus.Baked));
+				if (Enumerable.FirstOrDefault(unbakedInputs, (Node x) => x.StateOverride == StateOverride.Bypassed) != null)
 				{
-					QTaskDialogButton qTaskDialogButton = QTaskDialogButton.Primary("filterBypassed", "Filter Bypassed nodes", null, null);
-					QTaskDialogButton qTaskDialogButton2 = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary, null);
-					List<QTaskDialogButton> buttons = new List<QTaskDialogButton> { qTaskDialogButton, qTaskDialogButton2 };
-					QTaskDialogOptions qTaskDialogOptions = new QTaskDialogOptions();
-					qTaskDialogOptions.Title = "Cannot Start Baking";
-					qTaskDialogOptions.MainInstruction = "Cannot Start Baking";
-					qTaskDialogOptions.Content = "Some nodes required for baking are currently bypassed. Please enable those nodes and try again.\n\n";
-					qTaskDialogOptions.FooterText = "";
-					qTaskDialogOptions.Icon = QTaskDialogIcon.Warning;
-					qTaskDialogOptions.Buttons = buttons;
-					qTaskDialogOptions.ButtonLayout = QTaskDialogButtonLayout.Classic;
-					qTaskDialogOptions.DefaultButtonId = qTaskDialogButton.Id;
-					qTaskDialogOptions.CancelButtonId = qTaskDialogButton2.Id;
-					qTaskDialogOptions.AllowHyperlinks = true;
-					qTaskDialogOptions.Width = 520.0;
+					QTaskDialogButton filterButton = QTaskDialogButton.Primary("filterBypassed", "Filter Bypassed nodes", null, null);
+					QTaskDialogButton closeButton = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary, null);
+					List<QTaskDialogButton> buttons = new List<QTaskDialogButton> { filterButton, closeButton };
+					QTaskDialogOptions options = new QTaskDialogOptions();
+					options.Title = "Cannot Start Baking";
+					options.MainInstruction = "Cannot Start Baking";
+					options.Content = "Some nodes required for baking are currently bypassed. Please enable those nodes and try again.\n\n";
+					options.FooterText = "";
+					options.Icon = QTaskDialogIcon.Warning;
+					options.Buttons = buttons;
+					options.ButtonLayout = QTaskDialogButtonLayout.Classic;
+					options.DefaultButtonId = filterButton.Id;
+					options.CancelButtonId = closeButton.Id;
+					options.AllowHyperlinks = true;
+					options.Width = 520.0;
 					// The first node in the list that fails stops the whole check. Choosing the
 					// primary button filters the explorer to bypassed nodes, but baking is still
 					// refused either way.
-					if (QTaskDialog.Show(ProjectSession.Shell, qTaskDialogOptions).ButtonId == qTaskDialogButton.Id)
+					if (QTaskDialog.Show(ProjectSession.Shell, options).ButtonId == filterButton.Id)
 					{
 						ProjectSession.Shell.ExplorerArea.FilterCriteria = FilterCriteria.Bypassed;
 						ProjectSession.Shell.ExplorerArea.ApplyFilterCriteria();
@@ -193,7 +193,7 @@ namespace DalsaTec.Gaea
 					}
 					return false;
 				}
-				if (Enumerable.Any(array, (Node x) => x is Macro))
+				if (Enumerable.Any(unbakedInputs, (Node x) => x is Macro))
 				{
    		Serilog.Log.Verbose("action-F05E38");                    MboxService.MBox(ProjectSession.Shell, "This node depends on a Macro and cannot be baked.", "Macro Detected in Bake Chain", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information);
 					return false;

@@ -678,21 +678,21 @@ namespace DalsaTec.Gaea
 				{
 					// Bypassed nodes, and nodes already Finished or Script, are refreshed first.
 					// Only a refresh that returns true rebuilds the 8K preview.
-					bool flag = node.StateOverride == StateOverride.Bypassed;
-					if (!flag)
+					bool needsRefresh = node.StateOverride == StateOverride.Bypassed;
+					if (!needsRefresh)
 					{
 						switch (node.State)
 						{
 						case NodeState.Finished:
 						case NodeState.Script:
-							flag = true;
+							needsRefresh = true;
 							break;
 						default:
-							flag = false;
+							needsRefresh = false;
 							break;
 						}
 					}
-					if (flag && NodeUtility.Refresh(node))
+					if (needsRefresh && NodeUtility.Refresh(node))
 					{
 						Shell.Recreate8KPreview(node);
 					}
@@ -711,8 +711,7 @@ namespace DalsaTec.Gaea
 				// States are restored and IsHQ set only when the build returns OK.
 				if (BuildOrchestrator.RunBuild(ProjectSession.ActiveNode, BuildOrchestrator.CurrentContext) == BuildResult.OK)
 				{
-					DalsaTec.Gaea.Engine.Fx.Node[] array = tree;
-					foreach (DalsaTec.Gaea.Engine.Fx.Node node in array)
+					foreach (DalsaTec.Gaea.Engine.Fx.Node node in tree)
 					{
 						if (ProjectSession.GetOutput(node.Id, "Out") != null)
 						{
@@ -735,8 +734,7 @@ namespace DalsaTec.Gaea
 			{
 				shell._px?.Close();
 				shell._px = null;
-				DalsaTec.Gaea.Engine.Fx.Node[] array = tree;
-				foreach (DalsaTec.Gaea.Engine.Fx.Node node in array)
+				foreach (DalsaTec.Gaea.Engine.Fx.Node node in tree)
 				{
 					if (node.IsHQ)
 					{
@@ -766,12 +764,12 @@ namespace DalsaTec.Gaea
 
 			internal void ShowResult()
 			{
-				long num = Process.GetCurrentProcess().WorkingSet64;
+				long memNow = Process.GetCurrentProcess().WorkingSet64;
 				// Freed bytes are the earlier working set minus the current one. For example,
 				// 1,200,000,000 − 900,000,000 gives 300,000,000 bytes, shown in humanized form. A
 				// gain of 5000 bytes or less, or a growth, shows the negative message.
-				long num2 = memAll - num;
-				shell.ShowAlert("Cache", (num2 > 5000) ? string.Format(Messages.Shell_ClearCache_ResultPositive, num2.Bytes().Humanize()) : Messages.Shell_ClearCache_ResultNegative, AlertType.Information, autoDismiss: false);
+				long freed = memAll - memNow;
+				shell.ShowAlert("Cache", (freed > 5000) ? string.Format(Messages.Shell_ClearCache_ResultPositive, freed.Bytes().Humanize()) : Messages.Shell_ClearCache_ResultNegative, AlertType.Information, autoDismiss: false);
 			}
 		}
 
