@@ -180,14 +180,14 @@ namespace DalsaTec.Gaea
             ConnectionView.ShowPopup(Globals.HoveredConnectionView);
         }
 
-        private void CommandSetGroupIcon(int obj)
+        private void CommandSetGroupIcon(int icon)
         {
             if (O.Graph.SelectedItem is not GroupElement groupElement)
                 return;
             
             // The int is cast straight to GroupIcon without a range check, so the caller must pass
             // a defined enum value.
-            groupElement.Group.GroupIcon = (GroupIcon)obj;
+            groupElement.Group.GroupIcon = (GroupIcon)icon;
             groupElement.Refresh();
         }
 
@@ -459,8 +459,8 @@ namespace DalsaTec.Gaea
                     O.AssetArea?.RecreateExportView();
                     // A Colorize node in ColorByID mode depends on node colours, so it is rebuilt
                     // when its own colour changes.
-                    if (nodeElement.Node is Colorize {ColorByID: true} cb)
-                        cb.SafelyBuildNode(true);
+                    if (nodeElement.Node is Colorize {ColorByID: true} colorize)
+                        colorize.SafelyBuildNode(true);
                 }
             }
         }
@@ -564,8 +564,8 @@ namespace DalsaTec.Gaea
 
             foreach (var map in memoryMaps)
             {
-                // The dictionary key is cast to int to look up the graph element for that node.
-                var element = O.Graph.GetNodeElement((int)map.Key);
+                // The dictionary key is the node id, which looks up the graph element for that node.
+                var element = O.Graph.GetNodeElement(map.Key);
                 element.MetricsText = $"{map.Value.Item1.Bytes()}/{map.Value.Item2.Bytes()}".Replace(" ", "");
                 element.ShowMetrics = true;
             }

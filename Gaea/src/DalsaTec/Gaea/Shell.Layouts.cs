@@ -249,9 +249,9 @@ public partial class Shell
 	/// Receives the new checked state of the menu toggle. The getter given at registration reads
 	/// the same option back.
 	/// </summary>
-	private static void CommandRememberLayout(bool obj)
+	private static void CommandRememberLayout(bool remember)
 	{
-		User.Options.Application.RememberLayout = obj;
+		User.Options.Application.RememberLayout = remember;
 	}
 
 	/// <summary>

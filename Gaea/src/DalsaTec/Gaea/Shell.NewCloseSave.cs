@@ -24,24 +24,24 @@ namespace DalsaTec.Gaea
         internal void ShowCommandLine(Window window)
         {
             Log.Verbose("action-560E55");
-            var variable = new StringBuilder();
+            var variableLines = new StringBuilder();
             foreach (var ec in VariableStore.Variables)
             {
-                variable.Append($"\n    -v {ec.Key}={ec.Value.Value.ToString().QuoteIfNeeded()} ");
+                variableLines.Append($"\n    -v {ec.Key}={ec.Value.Value.ToString().QuoteIfNeeded()} ");
             }
             // Single-line form built from VariableStore.ToCommandLine(), trimmed so that an empty
             // variable set leaves no trailing space. This is what finally reaches the clipboard.
-            var regular = $"\"{Paths.Root}\\Gaea.Swarm.exe\" --filename {ProjectSession.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
+            var oneLineCommand = $"\"{Paths.Root}\\Gaea.Swarm.exe\" --filename {ProjectSession.Filename.Surround()} {VariableStore.ToCommandLine()}".TrimEnd();
             // Multi-line form shown in the dialog, with one "-v key=value" per line and values
             // quoted when needed. With no variables it is just the exe path and the filename.
-            var gamer = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    --filename {ProjectSession.Filename.Surround()}{variable.ToString().TrimEnd()}";
+            var multiLineCommand = $"\"{Paths.Root}\\Gaea.Swarm.exe\"\n    --filename {ProjectSession.Filename.Surround()}{variableLines.ToString().TrimEnd()}";
             var save = QTaskDialogButton.Primary("copy", "Copy to Clipboard");
             var close = QTaskDialogButton.Close("_Close", QTaskDialogButtonKind.Secondary);
             var options = new QTaskDialogOptions
             {
                 Title = "Build Command Line",
                 MainInstruction = "Build Command Line",
-                Content = gamer,
+                Content = multiLineCommand,
                 FooterText = "You can use this command line directly from any command prompt.",
                 Icon = QTaskDialogIcon.Information,
                 Buttons = new List<QTaskDialogButton> { save, close },
@@ -55,11 +55,11 @@ namespace DalsaTec.Gaea
             if (result.ButtonId == "close")
                 return;
             if (result.ButtonId == "copy")
-                System.Windows.Clipboard.SetText(gamer);
+                System.Windows.Clipboard.SetText(multiLineCommand);
             // Unless the dialog was closed, the clipboard ends up holding the one-line form. Any
             // other button result also reaches this line, so the multi-line text set just above is
             // always overwritten.
-            System.Windows.Clipboard.SetText(regular);
+            System.Windows.Clipboard.SetText(oneLineCommand);
         }
 
         private void CommandToggleTilePreview()
@@ -409,12 +409,12 @@ namespace DalsaTec.Gaea
                 {
                     // One recovered tab is made per distinct orphan index, reusing that index so
                     // the orphans reappear under it. Order is appended at the end.
-                    foreach (var grp in orphans.Select(x => x.GraphIndex).Distinct().ToArray())
+                    foreach (var graphIndex in orphans.Select(x => x.GraphIndex).Distinct().ToArray())
                     {
                         ProjectSession.Terrain.GraphTabs.Add(new GraphTab
                         {
-                            Name = $"Recovered Graph {grp}",
-                            Index = grp,
+                            Name = $"Recovered Graph {graphIndex}",
+                            Index = graphIndex,
                             Order = ProjectSession.Terrain.GraphTabs.Count
                         });
                     }
@@ -460,16 +460,15 @@ namespace DalsaTec.Gaea
             try
             {
                 // The viewport is captured at its own size; the thumbnail is fitted to 1024 when written.
-                var prev = await O.Viewport.CaptureScreenshotAsync();
+                var screenshot = await O.Viewport.CaptureScreenshotAsync();
                 var filename = GetScreenshotFilename(PathHelper.GetFileTitle(ProjectSession.ProjectPath));
                 if (filename != null)
                 {
-                    var f = prev;
                     try
                     {
-                        await new ThumbnailScope { filename = System.IO.Path.ChangeExtension(filename, "jpg"), rgb = f.Item1, resolution = f.Item2 }.SaveThumbnailAsync();
+                        await new ThumbnailScope { filename = System.IO.Path.ChangeExtension(filename, "jpg"), rgb = screenshot.Item1, resolution = screenshot.Item2 }.SaveThumbnailAsync();
                         // Disposed once the write has finished (a failed write is swallowed by it).
-                        f.Item1.Dispose();
+                        screenshot.Item1.Dispose();
                     }
                     catch (Exception ex)
                     {
@@ -527,46 +526,46 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("action-EA9AAF");
             // An explicit name wins. Otherwise only the file part of the session path is used.
-            var tmpName = name ?? Path.GetFileName(ProjectSession.Filename);
-            txbFileName.Text = Path.GetFileNameWithoutExtension(tmpName);
-            Title = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) - {tmpName}";
+            var fileName = name ?? Path.GetFileName(ProjectSession.Filename);
+            txbFileName.Text = Path.GetFileNameWithoutExtension(fileName);
+            Title = $"Gaea {App.GaeaVersion} ({App.GaeaVersion.Revision}) - {fileName}";
         }
 
         private void CommandImportImage()
         {
             Log.Verbose("action-E98419");
-            var d = new Microsoft.Win32.OpenFileDialog
+            var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Filter = BuildFilterString(typeof(Engine.Services.Export.FileFormats)),
                 InitialDirectory = MRULocations.GetLocation("open", ""),
                 DefaultDirectory = Paths.Projects
             };
-            User.AssignCustomLocations(d);
-            d.ShowDialog();
-            var file = d.FileName;
+            User.AssignCustomLocations(dialog);
+            dialog.ShowDialog();
+            var file = dialog.FileName;
             if (!File.Exists(file)) return;
             var import = new Nodes.Import { Id = O.Graph.GetNextId(), Filename = file };
             PropertiesView.WrapElement(import, false);
             import.Filename = file;
             // The import node is placed at the centre of the visible graph area of the current
             // tab.
-            var tab = ProjectSession.Terrain.GraphTabs[PropertiesView.SelectedDocumentId].ViewportLocation;
+            var position = ProjectSession.Terrain.GraphTabs[PropertiesView.SelectedDocumentId].ViewportLocation;
             // Offset by half the graph control's size from the tab's viewport location.
-            tab.X += (float)O.Graph.ActualWidth / 2;
-            tab.Y += (float)O.Graph.ActualHeight / 2;
-            O.Graph.AddNode(import, tab, true);
+            position.X += (float)O.Graph.ActualWidth / 2;
+            position.Y += (float)O.Graph.ActualHeight / 2;
+            O.Graph.AddNode(import, position, true);
         }
 
         private void CommandImportGraph()
         {
             Log.Verbose("action-91859A");
-            var d = new Microsoft.Win32.OpenFileDialog
+            var dialog = new Microsoft.Win32.OpenFileDialog
             {
                 Filter = "Gaea Project File (*.terrain)|*.terrain|Gaea Graph Fragment (*.tfrag)|*.tfrag",
                 InitialDirectory = MRULocations.GetLocation("open", "")
             };
-            d.ShowDialog();
-            var file = d.FileName;
+            dialog.ShowDialog();
+            var file = dialog.FileName;
             if (!File.Exists(file)) return;
             // Only the current terrain of the loaded project is imported. A load that does not
             // yield a Project is ignored.

@@ -24,7 +24,6 @@ using Babel.Licensing;
 using DalsaTec.Gaea.Areas;
 using Process = System.Diagnostics.Process;
 using ExecutionContext = DalsaTec.Gaea.Engine.ExecutionContext;
-using EntryPoint = DalsaTec.Gaea.O;
 
 namespace DalsaTec.Gaea
 {
@@ -53,25 +52,25 @@ namespace DalsaTec.Gaea
             // a dictionary mapping original tab index to new tab index
             var mapping = new Dictionary<int, int>();
 
-            // Tab indexes are handed out starting at 1. For each imported tab the value moves up
-            // past every taken index. Because every assigned value joins tabIndexes, tabs that
+            // Tab indexes are handed out starting at 1. For each imported tab nextTabIndex moves up
+            // past every taken index. Because every assigned index joins tabIndexes, tabs that
             // arrive later never reuse it. Example: taken {1,2,4} and three imported tabs get 3, 5
             // and 6.
-            var value = 1;
+            var nextTabIndex = 1;
 
             // we have to change imported graph tabs because there may be collisions
             foreach (var importedTab in importedTerrain.GraphTabs)
             {
-                while (tabIndexes.Contains(value))
+                while (tabIndexes.Contains(nextTabIndex))
                 {
-                    value++;
+                    nextTabIndex++;
                 }
 
                 // create mapping
-                mapping.Add(importedTab.Index, value);
+                mapping.Add(importedTab.Index, nextTabIndex);
 
                 // update index
-                importedTab.Index = value;
+                importedTab.Index = nextTabIndex;
 
                 // update the name but only if we aren't repairing
                 if (!repair)
@@ -86,14 +85,14 @@ namespace DalsaTec.Gaea
                 ProjectSession.Terrain.GraphTabs.Add(importedTab);
 
                 // track we added this tab
-                tabIndexes.Add(value);
+                tabIndexes.Add(nextTabIndex);
             }
 
             // create the imported tabs
-            EntryPoint.GraphArea.CreateGraphTabs();
+            O.GraphArea.CreateGraphTabs();
 
             // disable events during this period
-            EntryPoint.AreEventsDisabled = true;
+            O.AreEventsDisabled = true;
 
             // for establishing connections
             var nodeIdRemapping = new Dictionary<int, int>();
@@ -133,7 +132,7 @@ namespace DalsaTec.Gaea
             }
 
             // connections
-            foreach (var node in nodeIdRemapping.Select(x => EntryPoint.Graph.Source[x.Value].Node))
+            foreach (var node in nodeIdRemapping.Select(x => O.Graph.Source[x.Value].Node))
             {
                 // Only the records of input ports are rewritten. Each connection is stored once,
                 // on its receiving port.
@@ -152,8 +151,8 @@ namespace DalsaTec.Gaea
                     {
                         // Both ends are rewritten together, and only when both remapped ids are in
                         // the live graph. A record is therefore never left half remapped.
-                        if (EntryPoint.Graph.Source.ContainsKey(nodeIdRemapping[@in.Record.From]) &&
-                            EntryPoint.Graph.Source.ContainsKey(nodeIdRemapping[@in.Record.To]))
+                        if (O.Graph.Source.ContainsKey(nodeIdRemapping[@in.Record.From]) &&
+                            O.Graph.Source.ContainsKey(nodeIdRemapping[@in.Record.To]))
                         {
                             @in.Record.From = nodeIdRemapping[@in.Record.From];
                             @in.Record.To = nodeIdRemapping[@in.Record.To];
@@ -176,18 +175,18 @@ namespace DalsaTec.Gaea
                         // transform port to portal
 
                         @in.PortalState = PortalState.WriteTarget;
-                        EntryPoint.Graph.Source[node.Id].GetPort(@in.Name).SetPortalState(PortalState.WriteTarget);
-                        EntryPoint.Graph.Refresh();
+                        O.Graph.Source[node.Id].GetPort(@in.Name).SetPortalState(PortalState.WriteTarget);
+                        O.Graph.Refresh();
                     }
                 }
             }
 
             // Events are switched back on before the connection elements are added. That way
             // adding the connections to the graph raises its normal events.
-            EntryPoint.AreEventsDisabled = false;
+            O.AreEventsDisabled = false;
 
             // queue up connection creation
-            foreach (var node in nodeIdRemapping.Select(x => EntryPoint.Graph.Source[x.Value].Node))
+            foreach (var node in nodeIdRemapping.Select(x => O.Graph.Source[x.Value].Node))
             {
                 foreach (var @in in node.Ins)
                 {
@@ -200,8 +199,8 @@ namespace DalsaTec.Gaea
                     // source port), and all four are looked up among the live node elements by id.
                     var connection = new ConnectionElement
                     {
-                        Graph = EntryPoint.Graph,
-                        Pairing = new Pairing(EntryPoint.Graph.Source[@in.Connection.Target.Parent.Id].GetPort(@in.Connection.Target.Name), EntryPoint.Graph.Source[@in.Connection.Target.Parent.Id], EntryPoint.Graph.Source[@in.Connection.Parent.Parent.Id], EntryPoint.Graph.Source[@in.Connection.Parent.Parent.Id].GetPort(@in.Connection.Parent.Name)),
+                        Graph = O.Graph,
+                        Pairing = new Pairing(O.Graph.Source[@in.Connection.Target.Parent.Id].GetPort(@in.Connection.Target.Name), O.Graph.Source[@in.Connection.Target.Parent.Id], O.Graph.Source[@in.Connection.Parent.Parent.Id], O.Graph.Source[@in.Connection.Parent.Parent.Id].GetPort(@in.Connection.Parent.Name)),
                         Connection = @in.Connection
                     };
 
@@ -212,8 +211,8 @@ namespace DalsaTec.Gaea
                         connection.GraphIndex = connection.Pairing.FromNode.Node.GraphIndex;
                     }
 
-                    EntryPoint.Graph.Connections.Add(connection);
-                    EntryPoint.Graph.AddToGraph(connection);
+                    O.Graph.Connections.Add(connection);
+                    O.Graph.AddToGraph(connection);
                 }
             }
 
@@ -229,7 +228,7 @@ namespace DalsaTec.Gaea
                 // Size.
                 group.AutomaticResize(importedTerrain);
 
-                var newGroup = EntryPoint.Graph.AddGroup(group, group.Position, group.Size, GroupMode.Group);
+                var newGroup = O.Graph.AddGroup(group, group.Position, group.Size, GroupMode.Group);
                 groupIdRemapping.Add(originalId, newGroup.Id);
 
                 newGroup.SetGraphIndex(mapping[index]);
@@ -242,7 +241,7 @@ namespace DalsaTec.Gaea
             {
                 var index = note.GraphIndex;
 
-                var newNote = EntryPoint.Graph.AddNote(note, note.Position);
+                var newNote = O.Graph.AddNote(note, note.Position);
 
                 newNote.SetGraphIndex(mapping[index]);
                 newNote.ApplyTemplate();
@@ -253,7 +252,7 @@ namespace DalsaTec.Gaea
             {
                 // Groups are looked up by their new id, which was recorded in groupIdRemapping
                 // when AddGroup returned.
-                var groupElement = EntryPoint.Graph.Groups.FirstOrDefault(x => x.Id == importedGroup.Value);
+                var groupElement = O.Graph.Groups.FirstOrDefault(x => x.Id == importedGroup.Value);
 
                 if (groupElement.DataContext is not Group group)
                 {
@@ -263,7 +262,7 @@ namespace DalsaTec.Gaea
                 // Group tags the connection by its target's node and Group2 by its source's node.
                 // Here the children may still hold original node ids, because the remap happens
                 // below.
-                foreach (var connectionElement in EntryPoint.Graph.Connections)
+                foreach (var connectionElement in O.Graph.Connections)
                 {
                     if (group.Children.Any(i => i == connectionElement.Connection.Target.Parent.Id))
                     {
@@ -305,22 +304,22 @@ namespace DalsaTec.Gaea
                 }
 
                 // update child nodes to have a reference to the group
-                foreach (var nodeElement in EntryPoint.Graph.Source.Values.Where(nodeElement => groupElement.Group.Children.Contains(nodeElement.Id)))
+                foreach (var nodeElement in O.Graph.Source.Values.Where(nodeElement => groupElement.Group.Children.Contains(nodeElement.Id)))
                 {
                     nodeElement.Group = groupElement.Id;
                     nodeElement.Node.Group = groupElement.Id;
                 }
 
-                foreach (var noteElement in EntryPoint.Graph.Notes.Where(noteElement => groupElement.Group.Children.Contains(noteElement.Id)))
+                foreach (var noteElement in O.Graph.Notes.Where(noteElement => groupElement.Group.Children.Contains(noteElement.Id)))
                 {
                     noteElement.Group = groupElement.Id;
                     noteElement.Note.Group = groupElement.Id;
                 }
             }
 
-            // After the loop, value holds the last index assigned to an imported tab. When nothing
+            // After the loop, nextTabIndex holds the last index assigned to an imported tab. When nothing
             // was imported it stays at the first free index, or at 1.
-            EntryPoint.GraphArea.SelectGraphTab(value);
+            O.GraphArea.SelectGraphTab(nextTabIndex);
 
             // restore state
             Terrain.State = ExecutionContext.Unknown;
@@ -364,8 +363,8 @@ namespace DalsaTec.Gaea
 
             var tab = ProjectSession.Terrain.GraphTabs.Last();
 
-            EntryPoint.GraphArea.SelectGraphTab(tab.Index);
-            EntryPoint.Graph.ZoomExtents();
+            O.GraphArea.SelectGraphTab(tab.Index);
+            O.Graph.ZoomExtents();
         }
 
         /// <summary>
@@ -380,7 +379,7 @@ namespace DalsaTec.Gaea
 
             // Only items on the current tab are exported. Their GraphIndex is set to 0, so the
             // exported file holds a single tab with index 0.
-            foreach (var node in EntryPoint.Graph.Source.Values)
+            foreach (var node in O.Graph.Source.Values)
             {
                 if (node.GraphIndex != G.GraphTabIndex)
                 {
@@ -393,7 +392,7 @@ namespace DalsaTec.Gaea
                 terrain.Nodes[node.Id].GraphIndex = 0;
             }
 
-            foreach (var groupElement in EntryPoint.Graph.Groups)
+            foreach (var groupElement in O.Graph.Groups)
             {
                 if (groupElement.GraphIndex != G.GraphTabIndex)
                 {
@@ -404,7 +403,7 @@ namespace DalsaTec.Gaea
                 terrain.Groups[groupElement.Id].GraphIndex = 0;
             }
 
-            foreach (var noteElement in EntryPoint.Graph.Notes)
+            foreach (var noteElement in O.Graph.Notes)
             {
                 if (noteElement.GraphIndex != G.GraphTabIndex)
                 {
@@ -709,7 +708,7 @@ namespace DalsaTec.Gaea
 
                 ImportTerrain(terrain, file, true);
 
-                EntryPoint.GraphArea.DeleteGraphTab(0);
+                O.GraphArea.DeleteGraphTab(0);
 
                 ShowAlert("Repaired", "Repair attempt was successful.", AlertType.Success);
             }
@@ -801,9 +800,9 @@ namespace DalsaTec.Gaea
                     details.AppendLine("These must be installed as well or this macro will not function.");
                 }
 
-                var result2 = MboxService.MBox(this, details.ToString(), $"Install Macro {data.Metadata.Name}?", MessageBoxButton.YesNo, tdi: QTaskDialogIcon.Shield, footer: "WARNING: Do not install macros from sources you do not trust.", icon: QTaskDialogIcon.Warning).Result;
+                var installResult = MboxService.MBox(this, details.ToString(), $"Install Macro {data.Metadata.Name}?", MessageBoxButton.YesNo, tdi: QTaskDialogIcon.Shield, footer: "WARNING: Do not install macros from sources you do not trust.", icon: QTaskDialogIcon.Warning).Result;
 
-                if (result2 == QTaskDialogButtonResult.Cancel || result2 == QTaskDialogButtonResult.No)
+                if (installResult == QTaskDialogButtonResult.Cancel || installResult == QTaskDialogButtonResult.No)
                 {
                     return;
                 }
@@ -875,7 +874,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("86F1BE398A3B1923C125E86EE5C3E1DECEC7748B43799B0D3C3FC72B0C7080E1");
 
-            if (!EntryPoint.Shell.CloseFileWithPrompt())
+            if (!O.Shell.CloseFileWithPrompt())
             {
                 return;
             }
@@ -897,7 +896,7 @@ namespace DalsaTec.Gaea
         {
             Log.Verbose("8B00462E76D9961E7ABBC4C77024C53E8492570FD4E30E5D884F3CB9CAE76D8F");
 
-            if (!EntryPoint.Shell.CloseFileWithPrompt())
+            if (!O.Shell.CloseFileWithPrompt())
             {
                 return;
             }

@@ -43,13 +43,12 @@ namespace DalsaTec.Gaea
             // Only nodes with no connected outputs are built; building each end node pulls in its
             // upstream graph, so intermediate nodes are not built directly.
             Node[] readyNodes = O.Nodes.Values.Where(x => x.Outs.All(y => !y.IsConnected)).ToArray();
-            ProgressDialog ProgressDialog = new ProgressDialog("Refreshing all nodes. Please wait, this may take a few moments...", "Please wait, this may take some time...", false);
+            ProgressDialog progressDialog = new ProgressDialog("Refreshing all nodes. Please wait, this may take a few moments...", "Please wait, this may take some time...", false);
             try
             {
-                Node[] nodeArray = readyNodes;
-                for (int i = 0; i < nodeArray.Length; i++)
+                for (int i = 0; i < readyNodes.Length; i++)
                 {
-                    Node lastNode = nodeArray[i];
+                    Node node = readyNodes[i];
                     // Cancellation is checked between nodes only, so a node already building runs
                     // to completion before the loop stops.
                     if (Cancellation.IsCancelled)
@@ -61,12 +60,12 @@ namespace DalsaTec.Gaea
                     }
                     // Each build runs off the UI thread, and the awaits keep the builds strictly
                     // one after another.
-                    await Task.Run(() => BuildOrchestrator.BuildNode(lastNode, false, null));
+                    await Task.Run(() => BuildOrchestrator.BuildNode(node, false, null));
                 }
             }
             catch (OperationCanceledException)
             {
-                ProgressDialog?.Close();
+                progressDialog?.Close();
             }
             catch (Exception exception)
             {
@@ -76,7 +75,7 @@ namespace DalsaTec.Gaea
             }
             finally
             {
-                ((IDisposable)ProgressDialog)?.Dispose();
+                progressDialog?.Dispose();
             }
         }
 
@@ -107,11 +106,11 @@ namespace DalsaTec.Gaea
             }
 
             var devices = Sycl.GetActiveDevices();
-            int num = 0;
+            bool benchmarkUnusable = false;
             try
             {
-                string path = await File.ReadAllTextAsync(Paths.Data + "\\Benchmark.json");
-                Dictionary<string, double> scores = JsonConvert.DeserializeObject<Dictionary<string, double>>(path) ?? new Dictionary<string, double>();
+                string json = await File.ReadAllTextAsync(Paths.Data + "\\Benchmark.json");
+                Dictionary<string, double> scores = JsonConvert.DeserializeObject<Dictionary<string, double>>(json) ?? new Dictionary<string, double>();
                 // The highest benchmark score wins. An empty score map makes Aggregate throw,
                 // which sends control to the fallback below.
                 string bestDevice = scores.Aggregate((l, r) => l.Value > r.Value ? l : r).Key;
@@ -130,9 +129,9 @@ namespace DalsaTec.Gaea
             {
                 // A missing file, bad JSON or empty scores all end up here and switch to the
                 // discrete-GPU check.
-                num = 1;
+                benchmarkUnusable = true;
             }
-            if (num == 1)
+            if (benchmarkUnusable)
             {
                 Log.Verbose("action-0965BA");
                 Sycl.DeviceInfo[] discreteGpus = Sycl.GetAvailableDevices(false)
