@@ -139,15 +139,15 @@ public partial class Shell
     private void CommandSetBakeResolutionFromMenu(object sender, RoutedEventArgs e)
     {
         // Get the bake resolution from the menu.
-        var mi = sender as MenuItem;
-        if (mi?.Tag == null) return;
+        var menuItem = sender as MenuItem;
+        if (menuItem?.Tag == null) return;
         // The menu item's Tag must be a numeric string; int.Parse throws on anything else.
-        var res = int.Parse(mi.Tag as string);
+        var resolution = int.Parse(menuItem.Tag as string);
 
         if (ShowRegionUnbakeWarning(null))
             return;
 
-        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Baked) && EngineFacade.BuildDefinition.Sizing.BakeResolution != res)
+        if (U.Nodes.Any(x => x.StateOverride == StateOverride.Baked) && EngineFacade.BuildDefinition.Sizing.BakeResolution != resolution)
         {
             var result = MboxService.MBox(this, "Are you sure you want to continue?", "Changing baking resolution will unbake any baked nodes!",
                 MessageBoxButton.YesNo, QTaskDialogIcon.Warning).Result;
@@ -155,7 +155,7 @@ public partial class Shell
             // check marks keep matching the unchanged resolution.
             if (result == QTaskDialogButtonResult.Cancel || result == QTaskDialogButtonResult.No)
             {
-                mi.IsChecked = false;
+                menuItem.IsChecked = false;
                 e.Handled = true;
                 return;
             }
@@ -166,11 +166,11 @@ public partial class Shell
             }
         }
         // Set the new bake resolution.
-        EngineFacade.BuildDefinition.Sizing.BakeResolution = res;
+        EngineFacade.BuildDefinition.Sizing.BakeResolution = resolution;
         // Checks the clicked item and updates both the main menu and the node toolbar copies, so
         // the two menus stay in step.
-        WPF.Check(mi, miBakeResolution1, miBakeResolution2, miBakeResolution3, miBakeResolution4, miBakeResolution5);
-        WPF.Check(mi, O.GraphArea.NodeToolbar.miBakeResolution1, O.GraphArea.NodeToolbar.miBakeResolution2, O.GraphArea.NodeToolbar.miBakeResolution3,
+        WPF.Check(menuItem, miBakeResolution1, miBakeResolution2, miBakeResolution3, miBakeResolution4, miBakeResolution5);
+        WPF.Check(menuItem, O.GraphArea.NodeToolbar.miBakeResolution1, O.GraphArea.NodeToolbar.miBakeResolution2, O.GraphArea.NodeToolbar.miBakeResolution3,
             O.GraphArea.NodeToolbar.miBakeResolution4, O.GraphArea.NodeToolbar.miBakeResolution5);
         EstimateBakeSizeForMenu();
         Project.RefreshMessages();
@@ -182,8 +182,7 @@ public partial class Shell
         // to the plain label.
         if (miBakeSelected.IsEnabled)
         {
-            (int, long) result = NodeCacheBaker.CountAndSize(O.SelectedNode, TextExtensions.ToRes(EngineFacade.BuildDefinition.Sizing.BakeResolution));
-            (var nodeCount, var bakeSize) = result;
+            var (nodeCount, bakeSize) = NodeCacheBaker.CountAndSize(O.SelectedNode, TextExtensions.ToRes(EngineFacade.BuildDefinition.Sizing.BakeResolution));
             miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";
             O.GraphArea.NodeToolbar.miBakeSelected.Header = $"Bake Selected ({nodeCount} nodes, {bakeSize.Megabytes()})";
         }
@@ -306,9 +305,9 @@ public partial class Shell
         var res   = resolution.ToRes();
         // The estimate at the requested resolution decides whether the RAM check warns; anything
         // but Yes cancels the build.
-        var capacity = NodeCacheBaker.CountAndSize(O.ActiveNode, res);
+        var estimate = NodeCacheBaker.CountAndSize(O.ActiveNode, res);
 
-        if (!HasRamFor(capacity.resolutionLength))
+        if (!HasRamFor(estimate.resolutionLength))
         {
             var result = MboxService.MBox(this, Messages.Shell_Build_HighRamOperation_ContinueQ, Messages.Shell_Build_HighRamOperation_Title,
                 MessageBoxButton.YesNoCancel, QTaskDialogIcon.Warning).Result;
@@ -415,8 +414,7 @@ public partial class Shell
         if (!U.UndoList.Any())
             return;
 
-        var items = U.UndoList;
-        U.Undo(items[^1].Id);
+        U.Undo(U.UndoList[^1].Id);
         O.Graph.RedrawConnections();
     }
 
@@ -492,7 +490,7 @@ public partial class Shell
         Log.Information("GC Memory: " + sizeGc.Humanize("0.0 GB") + " / " + sizeTotalAllocated.Humanize("0.0 GB"));
         Log.Information("Total Memory: " + totalMemory.Humanize("0.0 GB"));
 
-        var tResult = QTaskDialog.Show(this, new QTaskDialogOptions
+        var choice = QTaskDialog.Show(this, new QTaskDialogOptions
         {
             ButtonLayout = QTaskDialogButtonLayout.CommandLinks,
             Icon = QTaskDialogIcon.Shield,
@@ -516,10 +514,10 @@ public partial class Shell
         });
         // Each button maps to one cleanup level; Cancel or closing the dialog returns without the
         // delayed memory report.
-        if (tResult.ButtonId == bReleaseResources.Id) MemoryOptimizationSimple();
-        else if (tResult.ButtonId == bMaximizeMemory.Id) MemoryOptimizationMaximum();
-        else if (tResult.ButtonId == bDeleteAllCache.Id) MemoryOptimizationDumpCache();
-        else if (tResult.ButtonId == bDeleteViewportCache.Id) MemoryOptimizationDumpViewportCache();
+        if (choice.ButtonId == bReleaseResources.Id) MemoryOptimizationSimple();
+        else if (choice.ButtonId == bMaximizeMemory.Id) MemoryOptimizationMaximum();
+        else if (choice.ButtonId == bDeleteAllCache.Id) MemoryOptimizationDumpCache();
+        else if (choice.ButtonId == bDeleteViewportCache.Id) MemoryOptimizationDumpViewportCache();
         else return;
 
         // Measured 1500 ms later so the freed memory has time to show in the working set; the
@@ -602,8 +600,8 @@ public partial class Shell
         Mouse.OverrideCursor = null;
         // Timer fires once (AutoReset false) after 1.5 s on a thread-pool thread, not the UI
         // thread, so the working-set delta covers the forced collection above.
-        var t = new Timer(1500) { AutoReset = false };
-        t.Elapsed += delegate
+        var timer = new Timer(1500) { AutoReset = false };
+        timer.Elapsed += delegate
         {
             var memAllAfter = Process.GetCurrentProcess().WorkingSet64;
             var memDif = memAll - memAllAfter;
@@ -611,7 +609,7 @@ public partial class Shell
                 memDif > 5 * 1000 ? Messages.Shell_ClearCache_ResultPart1 + " " + (memDif).Bytes().Humanize() + " " + Messages.Shell_ClearCache_ResultPart2 : Messages.Shell_ClearCache_ResultNegative);
             UpdateMemoryUsage();
         };
-        t.Start();
+        timer.Start();
 
         // Runs after the sweep and collection, so baked nodes are unbaked even when the alert has
         // not yet been shown.

@@ -674,13 +674,13 @@ public partial class Shell
    {
       // The interval is divided by 60 to get minutes; for example 600 becomes 10 and checks the
       // 10-minute item. The value 999 matches the "99" item.
-      int t = _autosaveInterval / 60;
+      int minutes = _autosaveInterval / 60;
 
-      SetChecked (mnuSaveTime5, t == 5);
-      SetChecked (mnuSaveTime10, t == 10);
-      SetChecked (mnuSaveTime15, t == 15);
-      SetChecked (mnuSaveTime30, t == 30);
-      SetChecked (mnuSaveTime99, t == 999);
+      SetChecked (mnuSaveTime5, minutes == 5);
+      SetChecked (mnuSaveTime10, minutes == 10);
+      SetChecked (mnuSaveTime15, minutes == 15);
+      SetChecked (mnuSaveTime30, minutes == 30);
+      SetChecked (mnuSaveTime99, minutes == 999);
    }
 
    private void RefreshUiScaleCommandUiCore ()

@@ -540,11 +540,11 @@ namespace DalsaTec.Gaea
 		{
 			public Shell shell;
 
-			public int bookmarkIndex;
+			public int nodeId;
 
 			internal void Go()
 			{
-				shell.GoToBookmark(bookmarkIndex);
+				shell.GoToBookmark(nodeId);
 			}
 		}
 

@@ -174,9 +174,9 @@ public partial class Shell : Window
                         B.SafelyBuildNode(O.SelectedNode, false, false);
                     }
                     // The node elements copy the cache status that was restored from their nodes.
-                    foreach (KeyValuePair<int, NodeElement> current in O.Graph.Source)
+                    foreach (KeyValuePair<int, NodeElement> entry in O.Graph.Source)
                     {
-                        current.Value.CacheStatus = current.Value.Node.CacheStatus;
+                        entry.Value.CacheStatus = entry.Value.Node.CacheStatus;
                     }
                     SetOverrideResolutionMenuItem();
                     SetBakeResolutionMenuItem();

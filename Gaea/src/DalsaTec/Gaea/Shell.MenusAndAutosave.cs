@@ -315,11 +315,11 @@ namespace DalsaTec.Gaea
             // cache scan runs on every sixth call.
             if (touch == 5)
             {
-                var nodes = S.GetAllCaches();
+                var caches = S.GetAllCaches();
 
-                foreach (var node in nodes)
+                foreach (var cache in caches)
                 {
-                    if (node.State == CacheState.Dirty)
+                    if (cache.State == CacheState.Dirty)
                     {
                         touch = 0;
                     }
@@ -422,17 +422,17 @@ namespace DalsaTec.Gaea
             BookmarkClicked(bookmark);
         }
 
-		private void BookmarkMenu_Opened(MenuItem m)
+		private void BookmarkMenu_Opened(MenuItem menu)
 		{
 			Log.Verbose("action-BCACF2");
 			// The handler is removed before it is added, so reopening the menu never attaches it
 			// twice.
-			m.SubmenuClosed -= BookmarkMenu_SubmenuClosed;
-			m.SubmenuClosed += BookmarkMenu_SubmenuClosed;
+			menu.SubmenuClosed -= BookmarkMenu_SubmenuClosed;
+			menu.SubmenuClosed += BookmarkMenu_SubmenuClosed;
 
             // The menu is rebuilt from scratch on each open, so added or removed bookmarks show up
             // without extra bookkeeping.
-            m.Items.Clear();
+            menu.Items.Clear();
 
 			var addBookmark = new MenuItem
 			{
@@ -442,7 +442,7 @@ namespace DalsaTec.Gaea
 
 			addBookmark.Click += AddBookmark_Click;
 
-			m.Items.Add(addBookmark);
+			menu.Items.Add(addBookmark);
 
 			var bookmarks = S.CurrentTerrainState.NodeBookmarks;
 
@@ -450,7 +450,7 @@ namespace DalsaTec.Gaea
 			// bookmark".
 			if (bookmarks.Any())
 			{
-                m.Items.Add(new Separator());
+                menu.Items.Add(new Separator());
 
                 foreach (var bookmark in bookmarks)
 				{
@@ -471,7 +471,7 @@ namespace DalsaTec.Gaea
 							BorderBrush = WPF.GetToolboxBrush(node.Metadata.Toolbox)
 						};
 
-						m.Items.Add(item);
+						menu.Items.Add(item);
 
 					}
 					catch (Exception ex)

@@ -69,7 +69,7 @@ public partial class Shell
 			var bakeMemoryWarningResult = TD.YesNo(
 				"Memory Warning!",
 				"This bake may run out of RAM!",
-				$"You need to bake {nodeCount} nodes, resulting in approximately {((long)estimatedMemory).Megabytes()}." +
+				$"You need to bake {nodeCount} nodes, resulting in approximately {estimatedMemory.Megabytes()}." +
 				$"\n\nYou may not have enough memory. Do you still wish to proceed?",
 				"Alternatively, you can bake a few nodes at a time, starting from the earliest node in the graph, and save memory.",
 				QTaskDialogIcon.Warning);
@@ -185,7 +185,7 @@ public partial class Shell
 				var uiResult =
 					TD.YesNo(
 						"Memory Warning!", Messages.Shell_BakeGates_MemWarning_Title,
-						string.Format(Messages.Shell_BakeGates_MemWarning_Msg, count, ((long)mem).Megabytes()),
+						string.Format(Messages.Shell_BakeGates_MemWarning_Msg, count, mem.Megabytes()),
 						Messages.Shell_BakeGates_MemWarning_Footer,
 						QTaskDialogIcon.Warning);
 				if (uiResult.Result == QTaskDialogButtonResult.No)
@@ -222,11 +222,11 @@ public partial class Shell
 		{
 			Mouse.OverrideCursor = Cursors.Wait;
 			// A manifest already fetched is reused instead of querying the update service again.
-			var resp = UpdateService.LastManifest ?? await UpdateService.GetUpdateToken();
+			var manifest = UpdateService.LastManifest ?? await UpdateService.GetUpdateToken();
 			Mouse.OverrideCursor = null;
 
 			// A null response falls through to the up-to-date dialog.
-			if (resp != null && resp.Version > Assembly.GetExecutingAssembly()
+			if (manifest != null && manifest.Version > Assembly.GetExecutingAssembly()
 													   .GetName()
 													   .Version)
 			{

@@ -62,9 +62,9 @@ public partial class Shell : Window
         Log.Verbose("action-9A4FB6");
         if (Keyboard.IsKeyDown(Key.LeftShift))
         {
-            foreach (KeyValuePair<int, CacheCollection> cc in ProjectSession.GetClusterDictionary(CacheClusters.Default))
+            foreach (KeyValuePair<int, CacheCollection> nodeCaches in ProjectSession.GetClusterDictionary(CacheClusters.Default))
             {
-                foreach (Cache cache in cc.Value.Values) cache.Offload();
+                foreach (Cache cache in nodeCaches.Value.Values) cache.Offload();
             }
         }
         else
@@ -740,11 +740,11 @@ public partial class Shell : Window
         O.PropertyArea.HidePropertyToolbar();
         // Puts tree selection back on the graph document that is showing, so the explorer does not
         // point at the element that was cleared.
-        var tvi = O.Explorer.TreeGraphs.FirstOrDefault(x =>
+        var graphItem = O.Explorer.TreeGraphs.FirstOrDefault(x =>
             x.Id == PropertiesView.SelectedDocumentId);
-        if (tvi is not null)
+        if (graphItem is not null)
         {
-            tvi.IsSelected = true;
+            graphItem.IsSelected = true;
         }
     }
 

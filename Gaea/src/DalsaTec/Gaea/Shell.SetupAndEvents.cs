@@ -427,8 +427,8 @@ public partial class Shell : global::System.Windows.Window
 			return;
 		}
 		// Blocking on .Result waits here for the user's answer; Cancel or No stops the build.
-		QTaskDialogButtonResult tdbr = TD.YesNo("Execute Network Build", "Are you sure you want to execute a Network Build for this terrain?", "Ensure all workers are running and their addresses have been entered in the Options.\n\nIt is important that the Network Jobs path has been set up on this computer as well as on all the Workers, and the same path is centrally available to all. Otherwise the build may fail.", "See the User Guide for specific instructions.", QTaskDialogIcon.Information).Result;
-		if (tdbr == QTaskDialogButtonResult.Cancel || tdbr == QTaskDialogButtonResult.No)
+		QTaskDialogButtonResult answer = TD.YesNo("Execute Network Build", "Are you sure you want to execute a Network Build for this terrain?", "Ensure all workers are running and their addresses have been entered in the Options.\n\nIt is important that the Network Jobs path has been set up on this computer as well as on all the Workers, and the same path is centrally available to all. Otherwise the build may fail.", "See the User Guide for specific instructions.", QTaskDialogIcon.Information).Result;
+		if (answer == QTaskDialogButtonResult.Cancel || answer == QTaskDialogButtonResult.No)
 		{
 			return;
 		}

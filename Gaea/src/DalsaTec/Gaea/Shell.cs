@@ -205,15 +205,15 @@ namespace DalsaTec.Gaea
             category = CommandStrings.ResourceManager.GetString(id.Split('.')[0]) ?? category;
             string description = CommandDescriptions.ResourceManager.GetString(id);
 
-            var b = QActions.Register(id, execute)
+            var builder = QActions.Register(id, execute)
                 .Title(title)
                 .Category(category)
                 .Description(description);
             // Key.None means the action has no shortcut, so no binding is added. Modifiers are
             // ignored in that case.
             if (shortcutKey != Key.None)
-                b.Shortcut(shortcutKey, modifiers);
-            return b.Build();
+                builder.Shortcut(shortcutKey, modifiers);
+            return builder.Build();
         }
 
         /// <summary>
@@ -224,12 +224,12 @@ namespace DalsaTec.Gaea
             title = CommandStrings.ResourceManager.GetString(id) ?? title;
             category = CommandStrings.ResourceManager.GetString(id.Split('.')[0]) ?? category;
 
-            var b = QActions.Register(id, execute)
+            var builder = QActions.Register(id, execute)
                 .Title(title)
                 .Category(category);
             if (getState != null)
-                b.State(getState);
-            return b.Build();
+                builder.State(getState);
+            return builder.Build();
         }
 
 
@@ -367,14 +367,14 @@ namespace DalsaTec.Gaea
             var rows = QActions.Registry.All.Where(x => !x.Shortcut.IsEmpty).OrderBy(x => x.Category);
             // Starts empty so the first row always opens a section, as long as no category is
             // itself empty.
-            string cat = "";
-            foreach (var r in rows)
+            string category = "";
+            foreach (var action in rows)
             {
-                if (cat != r.Category)
+                if (category != action.Category)
                 {
-                    cat = r.Category;
+                    category = action.Category;
                     md.AppendLine();
-                    md.AppendLine($"## {cat}");
+                    md.AppendLine($"## {category}");
                     md.AppendLine();
                     md.AppendLine("| Command | Description | Shortcut |");
                     md.AppendLine("| ------- | ----------- | -------: |");
@@ -382,7 +382,7 @@ namespace DalsaTec.Gaea
 
                 // Title and description are inserted as-is. A pipe character in either would add
                 // an extra table column.
-                md.AppendLine($"{r.Title} | {r.Description} | `{r.Shortcut.GetDisplayString()}` |");
+                md.AppendLine($"{action.Title} | {action.Description} | `{action.Shortcut.GetDisplayString()}` |");
             }
 
             BrowserWindow bw = new BrowserWindow("Shortcut Guide", md.ToString(), Paths.Root, null, BrowserCssMode.Append, BrowserWindowMode.Normal);

@@ -27,9 +27,9 @@ namespace DalsaTec.Gaea
             MenuItem? mi = sender as MenuItem;
             if (mi == null)
                 return;
-            foreach (var impactItem in mi.Items)
+            foreach (var item in mi.Items)
             {
-                MenuItem? child = impactItem as MenuItem;
+                MenuItem? child = item as MenuItem;
                 if (child == null)
                     continue;
                 // Items without a tag are left untouched; a tagged item is first cleared, then
@@ -187,9 +187,9 @@ namespace DalsaTec.Gaea
                     IsCheckable = true,
                     IsEnabled = Features.Regions
                 };
-                if (Terrain.Region is Region cp)
+                if (Terrain.Region is Region activeRegion)
                 {
-                    if (cp.Name == region.Name)
+                    if (activeRegion.Name == region.Name)
                         mi.IsChecked = true;
                 }
                 mi.Click += MiRegion_Click;
@@ -275,30 +275,30 @@ namespace DalsaTec.Gaea
 
         private void MiNode_SubmenuOpened(object sender, RoutedEventArgs e)
         {
-            var flag = PGraph.SelectedNode != null;
-            miRefresh.IsEnabled = flag;
-            miRename.IsEnabled = flag;
-            miRenameNode.IsEnabled = flag;
-            miReset.IsEnabled = flag;
-            miDuplicate.IsEnabled = flag;
-            miDuplicateNode.IsEnabled = flag;
-            miBypass.IsEnabled = flag;
-            miBookmark.IsEnabled = flag;
-            miPin.IsEnabled = flag;
-            miPinUnderlay.IsEnabled = flag;
-            miIgnoreUnderlay.IsEnabled = flag;
-            miExport.IsEnabled = flag;
-            MiReplaceNode.IsEnabled = flag;
-            miInsertChokepoint.IsEnabled = flag;
-            miPortals.IsEnabled = flag;
-            miDeleteNode.IsEnabled = flag;
-            miDelete.IsEnabled = flag;
-            miCopyNodeProperties.IsEnabled = flag;
-            miSetNodeColor.IsEnabled = flag;
-            miOverrideResolution.IsEnabled = flag;
-            miNodeViewport.IsEnabled = flag;
-            miMutate.IsEnabled = flag;
-            miNodePresets.IsEnabled = flag;
+            var hasSelectedNode = PGraph.SelectedNode != null;
+            miRefresh.IsEnabled = hasSelectedNode;
+            miRename.IsEnabled = hasSelectedNode;
+            miRenameNode.IsEnabled = hasSelectedNode;
+            miReset.IsEnabled = hasSelectedNode;
+            miDuplicate.IsEnabled = hasSelectedNode;
+            miDuplicateNode.IsEnabled = hasSelectedNode;
+            miBypass.IsEnabled = hasSelectedNode;
+            miBookmark.IsEnabled = hasSelectedNode;
+            miPin.IsEnabled = hasSelectedNode;
+            miPinUnderlay.IsEnabled = hasSelectedNode;
+            miIgnoreUnderlay.IsEnabled = hasSelectedNode;
+            miExport.IsEnabled = hasSelectedNode;
+            MiReplaceNode.IsEnabled = hasSelectedNode;
+            miInsertChokepoint.IsEnabled = hasSelectedNode;
+            miPortals.IsEnabled = hasSelectedNode;
+            miDeleteNode.IsEnabled = hasSelectedNode;
+            miDelete.IsEnabled = hasSelectedNode;
+            miCopyNodeProperties.IsEnabled = hasSelectedNode;
+            miSetNodeColor.IsEnabled = hasSelectedNode;
+            miOverrideResolution.IsEnabled = hasSelectedNode;
+            miNodeViewport.IsEnabled = hasSelectedNode;
+            miMutate.IsEnabled = hasSelectedNode;
+            miNodePresets.IsEnabled = hasSelectedNode;
 
             // Check marks are cleared first so a menu opened with no node element selected never
             // shows marks left over from an earlier node.
@@ -338,13 +338,13 @@ namespace DalsaTec.Gaea
                     miSetNodeColor.IsEnabled = true;
                     miExport.IsChecked = O.Graph.Selection.All.Where(x => x is NodeElement).All(n =>
                     {
-                        var en = (NodeElement)n;
-                        return en.Node.SaveDefinition != null;
+                        var nodeElement = (NodeElement)n;
+                        return nodeElement.Node.SaveDefinition != null;
                     });
                     miBypass.IsChecked = O.Graph.Selection.All.Where(x => x is NodeElement).All(n =>
                     {
-                        var en = (NodeElement)n;
-                        return en.NodeState == NodeState.Disabled;
+                        var nodeElement = (NodeElement)n;
+                        return nodeElement.NodeState == NodeState.Disabled;
                     });
                     // Pinning, the node viewport and presets act on one node, so they are turned
                     // off for a multi-node selection.

@@ -87,7 +87,7 @@ public partial class Shell
                 try
                 {
                     var bmNode = ProjectSession.FindNodeById(bookmark);
-                    var b = new Button
+                    var button = new Button
                     {
                         Background = WPF.GetToolboxBrush(bmNode.Metadata.Toolbox),
                         Tag = bookmark,
@@ -96,8 +96,8 @@ public partial class Shell
                     };
                     // The node id is read back from the button's Tag rather than captured, so the
                     // handler stays tied to the button it belongs to.
-                    b.Click += (sender, _) => BookmarkClicked((int)((FrameworkElement)sender).Tag);
-                    O.GraphArea.stackBookmarks.Children.Add(b);
+                    button.Click += (sender, _) => BookmarkClicked((int)((FrameworkElement)sender).Tag);
+                    O.GraphArea.stackBookmarks.Children.Add(button);
                 }
                 catch (Exception e)
                 {
@@ -116,9 +116,9 @@ public partial class Shell
         if (sender is not MenuItem m) return;
         // Returns every removable item to its normal state whenever the submenu closes, so a
         // half-started removal does not persist to the next opening.
-        foreach (var rmi in m.Items.OfType<RemovableMenuItem>())
+        foreach (var item in m.Items.OfType<RemovableMenuItem>())
         {
-            rmi.Reset();
+            item.Reset();
         }
     }
 
@@ -134,27 +134,26 @@ public partial class Shell
     }
 
     /// <summary>
-    /// The value is a node id used as a key into the graph source and the bookmark collection,
-    /// despite the parameter name.
+    /// The value is a node id used as a key into the graph source and the bookmark collection.
     /// </summary>
-    private void BookmarkClicked(int bookmarkIndex, bool remove = false)
+    private void BookmarkClicked(int nodeId, bool remove = false)
     {
         Log.Verbose($"{L()}");
-        var ne = O.Graph.Source[bookmarkIndex];
+        var ne = O.Graph.Source[nodeId];
         if (ne == null) return;
         
         if (!remove)
         {
             // Navigation is queued at Render priority so it runs after the menu click has finished
             // and the menu has closed.
-            Dispatcher.BeginInvoke(DispatcherPriority.Render,(Action)(() => GoToBookmark(bookmarkIndex)));
+            Dispatcher.BeginInvoke(DispatcherPriority.Render,(Action)(() => GoToBookmark(nodeId)));
             return;
         }
         
         // The undo entry is recorded before the bookmark is removed, while the node name is still
         // reachable through the graph element.
         U.Add(U.GraphModified($"Node {ne.Node.Name} removed from bookmarks"));
-        G.CurrentTerrain.State.NodeBookmarks.Remove(bookmarkIndex);
+        G.CurrentTerrain.State.NodeBookmarks.Remove(nodeId);
         // The menu is rebuilt later because this call comes from inside one of the menu's own
         // items, which Items.Clear would remove mid-click.
         Dispatcher.BeginInvoke(DispatcherPriority.Render, (Action)UpdateBookmarkMenu);
@@ -171,10 +170,10 @@ public partial class Shell
         GoToBookmark(bookmarks.ToArray()[bookmarkIndex]);
     }
 
-    internal void GoToBookmark(int bookmarkIndex)
+    internal void GoToBookmark(int nodeId)
     {
         Log.Verbose($"{L()}");
-        var ne = O.Graph.Source[bookmarkIndex];
+        var ne = O.Graph.Source[nodeId];
         if (ne == null) return;
 
         if (G.CurrentTabIndex != ne.GraphIndex) O.GraphArea.SelectGraphTab(ne.GraphIndex);
@@ -199,15 +198,15 @@ public partial class Shell
 
     private void MiGraph_OnSubmenuOpened(object sender, RoutedEventArgs e)
     {
-        var isGraphSelected = G.CurrentNode != null;
+        var isNodeSelected = G.CurrentNode != null;
 
         Log.Verbose($"{L()}");
         miZoomSelection2.IsEnabled = O.Graph.Selection.All.Count >= 1;
         miShowGrid2.IsChecked = User.Options.Graph.ShowGrid;
         miSnapToGrid2.IsChecked = User.Options.Graph.SnapToGrid;
         miSnapToItems2.IsChecked = User.Options.Graph.SnapToItems;
-        miSelectAncestors.IsEnabled = isGraphSelected;
-        miSelectDescendants.IsEnabled = isGraphSelected;
+        miSelectAncestors.IsEnabled = isNodeSelected;
+        miSelectDescendants.IsEnabled = isNodeSelected;
         PrepareMoveToMenu(MiMoveSelected2);
 
         // With at most one element selected and no group or stack, grouping, combining, moving and
@@ -237,12 +236,12 @@ public partial class Shell
         m.IsEnabled = true;
         m.Items.Clear();
 
-        foreach (var gt in ProjectSession.Terrain.GraphTabs)
+        foreach (var tab in ProjectSession.Terrain.GraphTabs)
         {
             // The current tab is skipped because items cannot be moved to the tab they are already
             // in.
-            if (gt.Index == G.CurrentTabIndex) continue;
-            var miGraph = new MenuItem { Header = gt.Name, Tag = gt.Index};
+            if (tab.Index == G.CurrentTabIndex) continue;
+            var miGraph = new MenuItem { Header = tab.Name, Tag = tab.Index};
             miGraph.Click += MoveSelectedItemClicked;
             m.Items.Add(miGraph);
         }
@@ -337,20 +336,20 @@ public partial class Shell
         var selectedPort = mi.Tag as Port;
         if (O.Graph.Selection.All[0] is NodeElement ne)
         {
-            var ps = ne.GetPort(selectedPort!.Name);
+            var portElement = ne.GetPort(selectedPort!.Name);
             // Each click toggles the portal state, and the node is reconstructed afterwards so the
             // changed port appears in the graph.
-            if (!ps.IsPortal)
+            if (!portElement.IsPortal)
             {
                 U.Add(U.GraphModified($"{selectedPort.Name} converted to portal."));
-                ps.SetPortalState(PortalState.SetByUser);
-                ps.IsPortal = true;
+                portElement.SetPortalState(PortalState.SetByUser);
+                portElement.IsPortal = true;
             }
             else
             {
                 U.Add(U.GraphModified($"{selectedPort.Name} portal removed."));
-                ps.SetPortalState(PortalState.NetSelectable);
-                ps.IsPortal = false;
+                portElement.SetPortalState(PortalState.NetSelectable);
+                portElement.IsPortal = false;
             }
 
             ne.Construct();
