@@ -311,9 +311,9 @@ namespace DalsaTec.Gaea
 				NodeCacheManager.OffloadOutdatedNodes();
 			}
 
-            // touch counts calls and resets after the call on which it equals 5, so the
-            // cache scan runs on every sixth call.
-            if (touch == 5)
+            // touch counts calls and resets after the call on which it equals touchThreshold (5),
+            // so the cache scan runs on every sixth call.
+            if (touch == touchThreshold)
             {
                 var caches = S.GetAllCaches();
 
