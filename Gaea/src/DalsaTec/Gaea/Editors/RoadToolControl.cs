@@ -330,30 +330,30 @@ public sealed class RoadToolControl : FrameworkElement
     /// </summary>
     protected override Size MeasureOverride(Size availableSize)
     {
-        double num;
+        double side;
         if (double.IsInfinity(availableSize.Width))
         {
-            num = availableSize.Height;
+            side = availableSize.Height;
         }
         else if (double.IsInfinity(availableSize.Height))
         {
-            num = availableSize.Width;
+            side = availableSize.Width;
         }
         else
         {
-            num = Math.Min(availableSize.Width, availableSize.Height);
+            side = Math.Min(availableSize.Width, availableSize.Height);
         }
-        if (double.IsInfinity(num))
+        if (double.IsInfinity(side))
         {
-            num = 0.0;
+            side = 0.0;
         }
-        return new Size(num, num);
+        return new Size(side, side);
     }
 
     protected override Size ArrangeOverride(Size finalSize)
     {
-        double num = Math.Min(finalSize.Width, finalSize.Height);
-        return new Size(num, num);
+        double side = Math.Min(finalSize.Width, finalSize.Height);
+        return new Size(side, side);
     }
 
     protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
@@ -385,18 +385,18 @@ public sealed class RoadToolControl : FrameworkElement
         _spline.Clear();
         foreach (Vector2 item in points)
         {
-            Vector2 vector = Clamp(item);
-            Points.Add(vector);
-            _spline.AddPoint(vector);
+            Vector2 point = Clamp(item);
+            Points.Add(point);
+            _spline.AddPoint(point);
         }
         _selection.Clear();
-        foreach (int item2 in selection)
+        foreach (int index in selection)
         {
             // The uint cast rejects negative indices and indices past the end in a single
             // comparison.
-            if ((uint)item2 < (uint)Points.Count)
+            if ((uint)index < (uint)Points.Count)
             {
-                _selection.Add(item2);
+                _selection.Add(index);
             }
         }
         // The primary index is kept only if it survived the filter; otherwise the first remaining
@@ -414,9 +414,9 @@ public sealed class RoadToolControl : FrameworkElement
     public void AddPoint(Vector2 position)
     {
         PushUndo();
-        Vector2 vector = ApplyPositionConstraints(Clamp(position), -1);
-        Points.Add(vector);
-        _spline.AddPoint(vector);
+        Vector2 point = ApplyPositionConstraints(Clamp(position), -1);
+        Points.Add(point);
+        _spline.AddPoint(point);
         SetSelection(new int[1] { Points.Count - 1 }, Points.Count - 1);
         RecalculateAffectedSegments(SelectedIndex);
         RequestFullRedraw();
@@ -428,9 +428,9 @@ public sealed class RoadToolControl : FrameworkElement
         // Out-of-range indices are clamped, so an index past the end appends rather than throwing.
         index = Math.Clamp(index, 0, Points.Count);
         PushUndo();
-        Vector2 vector = Clamp(position);
-        Points.Insert(index, vector);
-        _spline.InsertPoint(index, vector);
+        Vector2 point = Clamp(position);
+        Points.Insert(index, point);
+        _spline.InsertPoint(index, point);
         ShiftSelectionForInsert(index);
         SetSelection(new int[1] { index }, index);
         RecalculateAffectedSegments(index);
@@ -444,13 +444,13 @@ public sealed class RoadToolControl : FrameworkElement
         {
             return;
         }
-        Vector2 vector = Clamp(position);
+        Vector2 point = Clamp(position);
         // Writing the same value again raises no event and does not redraw. SetPoint records no
         // undo entry.
-        if (!(Points[index] == vector))
+        if (!(Points[index] == point))
         {
-            Points[index] = vector;
-            _spline.SetPoint(index, vector);
+            Points[index] = point;
+            _spline.SetPoint(index, point);
             RecalculateAffectedSegments(index);
             RequestFullRedraw();
             OnPointsChanged(RoadPointsChangeType.Modified, index, isFinal);
@@ -482,11 +482,11 @@ public sealed class RoadToolControl : FrameworkElement
         // Indices are removed from highest to lowest so that each RemoveAt leaves the lower
         // indices still to be removed in place; removing in ascending order would delete the wrong
         // points.
-        int[] array = _selection.OrderByDescending((int x) => x).ToArray();
-        foreach (int num in array)
+        int[] descendingIndices = _selection.OrderByDescending((int x) => x).ToArray();
+        foreach (int index in descendingIndices)
         {
-            Points.RemoveAt(num);
-            _spline.DeletePoint(num);
+            Points.RemoveAt(index);
+            _spline.DeletePoint(index);
         }
         ClearSelection(redraw: false);
         if (Points.Count >= 2)
@@ -496,9 +496,9 @@ public sealed class RoadToolControl : FrameworkElement
         RequestFullRedraw();
         // The Removed events carry the original indices in descending order, and each index is
         // only valid against the list as it was before the preceding removals.
-        foreach (int num2 in array)
+        foreach (int removedIndex in descendingIndices)
         {
-            OnPointsChanged(RoadPointsChangeType.Removed, num2);
+            OnPointsChanged(RoadPointsChangeType.Removed, removedIndex);
         }
     }
 
@@ -522,16 +522,15 @@ public sealed class RoadToolControl : FrameworkElement
             return;
         }
         PushUndo();
-        int[] array = _selection.ToArray();
+        int[] selected = _selection.ToArray();
         int selectedIndex = SelectedIndex;
         Points.Reverse();
         _selection.Clear();
-        int[] array2 = array;
-        foreach (int item in array2)
+        foreach (int index in selected)
         {
             // Selected indices are mirrored so the same points stay selected after the list is
             // reversed.
-            _selection.Add(Points.Count - 1 - item);
+            _selection.Add(Points.Count - 1 - index);
         }
         SelectedIndex = ((selectedIndex >= 0) ? (Points.Count - 1 - selectedIndex) : (-1));
         // The whole spline is rebuilt because reversing changes every point's position in the
@@ -547,9 +546,9 @@ public sealed class RoadToolControl : FrameworkElement
         {
             // The current state is captured before popping, so Undo and Redo swap states between
             // the two stacks and each can reverse the other.
-            Snapshot item = CaptureSnapshot();
+            Snapshot current = CaptureSnapshot();
             Snapshot snapshot = _undo.Pop();
-            _redo.Push(item);
+            _redo.Push(current);
             RestoreSnapshot(snapshot);
             OnHistoryChanged();
         }
@@ -559,9 +558,9 @@ public sealed class RoadToolControl : FrameworkElement
     {
         if (CanRedo)
         {
-            Snapshot item = CaptureSnapshot();
+            Snapshot current = CaptureSnapshot();
             Snapshot snapshot = _redo.Pop();
-            _undo.Push(item);
+            _undo.Push(current);
             RestoreSnapshot(snapshot);
             OnHistoryChanged();
         }
@@ -629,7 +628,7 @@ public sealed class RoadToolControl : FrameworkElement
     {
         // Ctrl toggles a point in or out of the selection and Shift adds it; both work only when
         // AllowMultiSelect is set. Otherwise a click replaces the selection.
-        bool flag = AllowMultiSelect && (modifiers & ModifierKeys.Shift) != 0;
+        bool addToSelection = AllowMultiSelect && (modifiers & ModifierKeys.Shift) != 0;
         if (AllowMultiSelect && (modifiers & ModifierKeys.Control) != 0)
         {
             if (!_selection.Add(index))
@@ -639,7 +638,7 @@ public sealed class RoadToolControl : FrameworkElement
             SelectedIndex = (_selection.Contains(index) ? index : ((_selection.Count > 0) ? _selection.First() : (-1)));
             RequestPointsRedraw();
         }
-        else if (flag)
+        else if (addToSelection)
         {
             _selection.Add(index);
             SelectedIndex = index;
@@ -661,32 +660,32 @@ public sealed class RoadToolControl : FrameworkElement
             e.Handled = true;
             return;
         }
-        int num = HitTestPoint(position);
-        if (num >= 0)
+        int hitIndex = HitTestPoint(position);
+        if (hitIndex >= 0)
         {
-            ApplyClickSelection(num, Keyboard.Modifiers);
+            ApplyClickSelection(hitIndex, Keyboard.Modifiers);
             // After a Ctrl toggle the clicked point may no longer be selected, and then no drag
             // starts.
-            if (_selection.Contains(num))
+            if (_selection.Contains(hitIndex))
             {
-                BeginPointsDrag(num, position);
+                BeginPointsDrag(hitIndex, position);
             }
             e.Handled = true;
         }
         else
         {
-            Vector2 position2 = ToNormalizedPoint(position);
+            Vector2 normalized = ToNormalizedPoint(position);
             // Ctrl-click near the curve inserts after the segment's start point, so the new point
             // falls between the two points that bound that segment.
-            if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 && Points.Count >= 2 && TryFindNearestSplinePoint(position, out var segmentIndex, out var position3))
+            if ((Keyboard.Modifiers & ModifierKeys.Control) != 0 && Points.Count >= 2 && TryFindNearestSplinePoint(position, out var segmentIndex, out var splinePoint))
             {
                 // The inserted position comes from the curve and bypasses grid and point snapping,
                 // unlike AddPoint.
-                InsertPoint(segmentIndex + 1, position3);
+                InsertPoint(segmentIndex + 1, splinePoint);
             }
             else
             {
-                AddPoint(position2);
+                AddPoint(normalized);
             }
             e.Handled = true;
         }
@@ -705,14 +704,14 @@ public sealed class RoadToolControl : FrameworkElement
     private void OnMouseRightButtonDown(object sender, MouseButtonEventArgs e)
     {
         Focus();
-        int num = HitTestPoint(e.GetPosition(this));
-        if (num >= 0)
+        int hitIndex = HitTestPoint(e.GetPosition(this));
+        if (hitIndex >= 0)
         {
             // Right-clicking a point outside the selection deletes only that point; right-clicking
             // a selected point deletes the whole selection.
-            if (!_selection.Contains(num))
+            if (!_selection.Contains(hitIndex))
             {
-                SetSelection(new int[1] { num }, num);
+                SetSelection(new int[1] { hitIndex }, hitIndex);
             }
             DeleteSelected();
             e.Handled = true;
@@ -746,8 +745,8 @@ public sealed class RoadToolControl : FrameworkElement
         }
         // A shape drag follows the left or the middle button, because it can start from either; a
         // point drag follows only the left button.
-        bool num = ((_dragKind != DragKind.Shape) ? (e.LeftButton == MouseButtonState.Pressed) : (e.LeftButton == MouseButtonState.Pressed || e.MiddleButton == MouseButtonState.Pressed));
-        if (num)
+        bool buttonHeld = ((_dragKind != DragKind.Shape) ? (e.LeftButton == MouseButtonState.Pressed) : (e.LeftButton == MouseButtonState.Pressed || e.MiddleButton == MouseButtonState.Pressed));
+        if (buttonHeld)
         {
             Point position = e.GetPosition(this);
             if (_dragKind == DragKind.Shape)
@@ -768,24 +767,24 @@ public sealed class RoadToolControl : FrameworkElement
         {
             // Each wheel notch scales by 8 percent, and zooming in then out by one notch each
             // cancels out exactly.
-            float num = ((e.Delta > 0) ? 1.08f : 1f / 1.08f);
+            float factor = ((e.Delta > 0) ? 1.08f : 1f / 1.08f);
             // With Shift held, the pivot is the cursor (unclamped, so it may lie outside the map);
             // otherwise it is the centre of the bounding box.
-            Vector2 vector = (((Keyboard.Modifiers & ModifierKeys.Shift) != 0) ? ToNormalizedPointUnclamped(e.GetPosition(this)) : GetShapeCenter(Points));
-            if (ClampTo01 && num > 1f)
+            Vector2 pivot = (((Keyboard.Modifiers & ModifierKeys.Shift) != 0) ? ToNormalizedPointUnclamped(e.GetPosition(this)) : GetShapeCenter(Points));
+            if (ClampTo01 && factor > 1f)
             {
                 // Only growth is capped, because shrinking toward an origin inside the map cannot
                 // push points outside it. Once the cap is reached the factor can fall to 1, and
                 // the step below is then skipped.
-                num = MathF.Min(num, GetMaximumScale(vector, Points));
+                factor = MathF.Min(factor, GetMaximumScale(pivot, Points));
             }
-            if (!(Math.Abs(num - 1f) <= 1E-06f))
+            if (!(Math.Abs(factor - 1f) <= 1E-06f))
             {
                 PushUndo();
                 for (int i = 0; i < Points.Count; i++)
                 {
-                    Vector2 value = vector + (Points[i] - vector) * num;
-                    Points[i] = Clamp(value);
+                    Vector2 scaled = pivot + (Points[i] - pivot) * factor;
+                    Points[i] = Clamp(scaled);
                     _spline.SetPoint(i, Points[i]);
                 }
                 if (Points.Count >= 2)
@@ -866,26 +865,25 @@ public sealed class RoadToolControl : FrameworkElement
         }
         // The mouse delta is measured from the drag start each time and added to the start
         // positions, so errors from snapping and clamping never build up across moves.
-        Vector2 value = ToNormalizedPointUnclamped(mouse) - ToNormalizedPointUnclamped(_dragStartMouse);
-        Vector2 vector = _dragStartPositions[_dragPrimaryIndex];
+        Vector2 mouseDelta = ToNormalizedPointUnclamped(mouse) - ToNormalizedPointUnclamped(_dragStartMouse);
+        Vector2 primaryStart = _dragStartPositions[_dragPrimaryIndex];
         // Snapping and clamping act on the primary point alone, and the delta that results is
         // applied to every selected point, so the group keeps its shape while the primary point
         // lands on the grid or on another point.
-        Vector2 value2 = ApplyPositionConstraints(vector + value, _dragPrimaryIndex) - vector;
+        Vector2 delta = ApplyPositionConstraints(primaryStart + mouseDelta, _dragPrimaryIndex) - primaryStart;
         if (ClampTo01)
         {
             // With ClampTo01 set, the delta is narrowed until every point in the group stays
             // inside [0,1]; clamping each point separately would squash the group against the
             // edge.
-            value2 = ClampGroupDelta(value2, _dragStartPositions.Values);
+            delta = ClampGroupDelta(delta, _dragStartPositions.Values);
         }
         foreach (KeyValuePair<int, Vector2> dragStartPosition in _dragStartPositions)
         {
-            dragStartPosition.Deconstruct(out var key, out var value3);
-            int num = key;
-            Vector2 vector2 = value3 + value2;
-            Points[num] = vector2;
-            _spline.SetPoint(num, vector2);
+            dragStartPosition.Deconstruct(out var index, out var start);
+            Vector2 moved = start + delta;
+            Points[index] = moved;
+            _spline.SetPoint(index, moved);
         }
         if (Points.Count >= 2)
         {
@@ -915,25 +913,24 @@ public sealed class RoadToolControl : FrameworkElement
         {
             return;
         }
-        Vector2 value = ToNormalizedPointUnclamped(mouse) - ToNormalizedPointUnclamped(_dragStartMouse);
+        Vector2 delta = ToNormalizedPointUnclamped(mouse) - ToNormalizedPointUnclamped(_dragStartMouse);
         if ((Keyboard.Modifiers & ModifierKeys.Alt) == 0 && SnapToGrid)
         {
             Vector2 shapeCenter = GetShapeCenter(_dragStartPositions.Values);
             // Grid snapping during a shape drag snaps the bounding-box centre, so the whole shape
             // moves in grid steps.
-            value = SnapGrid(shapeCenter + value) - shapeCenter;
+            delta = SnapGrid(shapeCenter + delta) - shapeCenter;
         }
         if (ClampTo01)
         {
-            value = ClampGroupDelta(value, _dragStartPositions.Values);
+            delta = ClampGroupDelta(delta, _dragStartPositions.Values);
         }
         foreach (KeyValuePair<int, Vector2> dragStartPosition in _dragStartPositions)
         {
-            dragStartPosition.Deconstruct(out var key, out var value2);
-            int num = key;
-            Vector2 vector = value2 + value;
-            Points[num] = vector;
-            _spline.SetPoint(num, vector);
+            dragStartPosition.Deconstruct(out var index, out var start);
+            Vector2 moved = start + delta;
+            Points[index] = moved;
+            _spline.SetPoint(index, moved);
         }
         if (Points.Count >= 2)
         {
@@ -998,13 +995,11 @@ public sealed class RoadToolControl : FrameworkElement
             {
                 // Once the stack exceeds the limit, ToArray returns newest first, so pushing
                 // entries 99 down to 0 keeps the 100 newest snapshots and drops the oldest one.
-                Snapshot[] array = _undo.ToArray();
+                Snapshot[] snapshots = _undo.ToArray();
                 _undo.Clear();
-                // The loop starts at 99, so it only matches HistoryLimit while that constant stays
-                // 100.
-                for (int num = 99; num >= 0; num--)
+                for (int i = HistoryLimit - 1; i >= 0; i--)
                 {
-                    _undo.Push(array[num]);
+                    _undo.Push(snapshots[i]);
                 }
             }
             _redo.Clear();
@@ -1047,17 +1042,17 @@ public sealed class RoadToolControl : FrameworkElement
         {
             return;
         }
-        int num = pointIndex - 1;
-        int num2 = pointIndex;
-        if (num >= 0 && num < segmentsCount)
+        int previousSegment = pointIndex - 1;
+        int nextSegment = pointIndex;
+        if (previousSegment >= 0 && previousSegment < segmentsCount)
         {
-            _spline.CalculateCoefficients(num);
+            _spline.CalculateCoefficients(previousSegment);
         }
-        if (num2 >= 0 && num2 < segmentsCount)
+        if (nextSegment >= 0 && nextSegment < segmentsCount)
         {
-            if (num2 != num)
+            if (nextSegment != previousSegment)
             {
-                _spline.CalculateCoefficients(num2);
+                _spline.CalculateCoefficients(nextSegment);
             }
         }
     }
@@ -1073,17 +1068,17 @@ public sealed class RoadToolControl : FrameworkElement
         }
         // SplineHitRadius is compared against control-pixel distances, unlike the normalized
         // positions used elsewhere.
-        double num = SplineHitRadius * SplineHitRadius;
+        double bestDistanceSquared = SplineHitRadius * SplineHitRadius;
         float nearestT = 0f;
         for (int i = 0; i < segmentsCount; i++)
         {
             BezierSegmentPoints bezierSegment = _spline.GetBezierSegment(i);
-            if (TryFindNearestPointOnBezier(bezierSegment, mouse, num, out var nearestT2, out var nearestDistanceSquared))
+            if (TryFindNearestPointOnBezier(bezierSegment, mouse, bestDistanceSquared, out var segmentT, out var nearestDistanceSquared))
             {
                 // Passing the best distance so far as the limit for the next segment makes each
                 // later segment beat it to be chosen.
-                num = nearestDistanceSquared;
-                nearestT = nearestT2;
+                bestDistanceSquared = nearestDistanceSquared;
+                nearestT = segmentT;
                 segmentIndex = i;
             }
         }
@@ -1091,8 +1086,8 @@ public sealed class RoadToolControl : FrameworkElement
         {
             return false;
         }
-        BezierSegmentPoints bezierSegment2 = _spline.GetBezierSegment(segmentIndex);
-        position = EvaluateBezier(bezierSegment2, nearestT);
+        BezierSegmentPoints nearestSegment = _spline.GetBezierSegment(segmentIndex);
+        position = EvaluateBezier(nearestSegment, nearestT);
         return true;
     }
 
@@ -1105,55 +1100,55 @@ public sealed class RoadToolControl : FrameworkElement
     {
         nearestT = 0f;
         nearestDistanceSquared = maximumDistanceSquared;
-        int num = -1;
+        int bestSample = -1;
         for (int i = 0; i <= 24; i++)
         {
-            float num2 = (float)i / 24f;
-            Point mouse2 = ToControlPoint(EvaluateBezier(segment, num2));
-            double num3 = DistanceSquared(mouse, mouse2);
+            float t = (float)i / 24f;
+            Point samplePoint = ToControlPoint(EvaluateBezier(segment, t));
+            double distanceSquared = DistanceSquared(mouse, samplePoint);
             // Samples are accepted only when closer than the current best, which starts at the
             // caller's limit, so the first segment within SplineHitRadius wins until a closer
             // segment beats it.
-            if (!(num3 >= nearestDistanceSquared))
+            if (!(distanceSquared >= nearestDistanceSquared))
             {
-                nearestDistanceSquared = num3;
-                nearestT = num2;
-                num = i;
+                nearestDistanceSquared = distanceSquared;
+                nearestT = t;
+                bestSample = i;
             }
         }
-        if (num < 0)
+        if (bestSample < 0)
         {
             return false;
         }
-        float num4 = 1f / 24f;
-        float num5 = Math.Max(0f, nearestT - num4);
-        float num6 = Math.Min(1f, nearestT + num4);
+        float sampleStep = 1f / 24f;
+        float low = Math.Max(0f, nearestT - sampleStep);
+        float high = Math.Min(1f, nearestT + sampleStep);
         for (int j = 0; j < 8; j++)
         {
-            float num7 = num5 + (num6 - num5) / 3f;
-            float num8 = num6 - (num6 - num5) / 3f;
-            double num9 = DistanceSquared(mouse, ToControlPoint(EvaluateBezier(segment, num7)));
-            double num10 = DistanceSquared(mouse, ToControlPoint(EvaluateBezier(segment, num8)));
-            if (num9 <= num10)
+            float lowerThird = low + (high - low) / 3f;
+            float upperThird = high - (high - low) / 3f;
+            double distanceLow = DistanceSquared(mouse, ToControlPoint(EvaluateBezier(segment, lowerThird)));
+            double distanceHigh = DistanceSquared(mouse, ToControlPoint(EvaluateBezier(segment, upperThird)));
+            if (distanceLow <= distanceHigh)
             {
-                num6 = num8;
+                high = upperThird;
             }
             else
             {
-                num5 = num7;
+                low = lowerThird;
             }
         }
-        nearestT = (num5 + num6) * 0.5f;
+        nearestT = (low + high) * 0.5f;
         nearestDistanceSquared = DistanceSquared(mouse, ToControlPoint(EvaluateBezier(segment, nearestT)));
         return nearestDistanceSquared <= maximumDistanceSquared;
     }
 
     private static Vector2 EvaluateBezier(BezierSegmentPoints segment, float t)
     {
-        float num = 1f - t;
-        float num2 = num * num;
-        float num3 = t * t;
-        return segment.P0 * (num2 * num) + segment.P1 * (3f * num2 * t) + segment.P2 * (3f * num * num3) + segment.P3 * (num3 * t);
+        float oneMinusT = 1f - t;
+        float oneMinusTSquared = oneMinusT * oneMinusT;
+        float tSquared = t * t;
+        return segment.P0 * (oneMinusTSquared * oneMinusT) + segment.P1 * (3f * oneMinusTSquared * t) + segment.P2 * (3f * oneMinusT * tSquared) + segment.P3 * (tSquared * t);
     }
 
     /// <summary>
@@ -1166,12 +1161,12 @@ public sealed class RoadToolControl : FrameworkElement
         {
             value = Clamp(value);
         }
-        bool num = (Keyboard.Modifiers & ModifierKeys.Alt) != 0;
-        if (!num && SnapToGrid)
+        bool altHeld = (Keyboard.Modifiers & ModifierKeys.Alt) != 0;
+        if (!altHeld && SnapToGrid)
         {
             value = SnapGrid(value);
         }
-        if (!num && SnapToPoints)
+        if (!altHeld && SnapToPoints)
         {
             value = SnapPoints(value, movingIndex);
         }
@@ -1188,13 +1183,13 @@ public sealed class RoadToolControl : FrameworkElement
         {
             return value;
         }
-        double value2 = (double)value.X * base.ActualWidth;
-        double value3 = (double)value.Y * base.ActualHeight;
+        double pixelX = (double)value.X * base.ActualWidth;
+        double pixelY = (double)value.Y * base.ActualHeight;
         // Snapping happens in control pixels, because GridSize is a pixel spacing, and the result
         // is converted back to normalized coordinates.
-        double x = Math.Round(value2 / GridSize) * GridSize;
-        value3 = Math.Round(value3 / GridSize) * GridSize;
-        return new Vector2((float)(x / base.ActualWidth), (float)(value3 / base.ActualHeight));
+        double x = Math.Round(pixelX / GridSize) * GridSize;
+        pixelY = Math.Round(pixelY / GridSize) * GridSize;
+        return new Vector2((float)(x / base.ActualWidth), (float)(pixelY / base.ActualHeight));
     }
 
     private Vector2 SnapPoints(Vector2 value, int movingIndex)
@@ -1205,7 +1200,7 @@ public sealed class RoadToolControl : FrameworkElement
         }
         // SnapDistance is squared and compared against control-pixel distances, so the snap reach
         // is in pixels, not normalized units.
-        double num = SnapDistance * SnapDistance;
+        double bestDistanceSquared = SnapDistance * SnapDistance;
         Vector2 result = value;
         for (int i = 0; i < Points.Count; i++)
         {
@@ -1213,14 +1208,14 @@ public sealed class RoadToolControl : FrameworkElement
             // drag they move along with the point being snapped.
             if (i != movingIndex && !_selection.Contains(i))
             {
-                Vector2 vector = Points[i];
-                double num2 = ((double)vector.X - (double)value.X) * base.ActualWidth;
-                double num3 = ((double)vector.Y - (double)value.Y) * base.ActualHeight;
-                double num4 = num2 * num2 + num3 * num3;
-                if (!(num4 >= num))
+                Vector2 candidate = Points[i];
+                double dx = ((double)candidate.X - (double)value.X) * base.ActualWidth;
+                double dy = ((double)candidate.Y - (double)value.Y) * base.ActualHeight;
+                double distanceSquared = dx * dx + dy * dy;
+                if (!(distanceSquared >= bestDistanceSquared))
                 {
-                    num = num4;
-                    result = vector;
+                    bestDistanceSquared = distanceSquared;
+                    result = candidate;
                 }
             }
         }
@@ -1234,18 +1229,18 @@ public sealed class RoadToolControl : FrameworkElement
     /// </summary>
     private static Vector2 ClampGroupDelta(Vector2 delta, IEnumerable<Vector2> points)
     {
-        float num = float.NegativeInfinity;
-        float num2 = float.PositiveInfinity;
-        float num3 = float.NegativeInfinity;
-        float num4 = float.PositiveInfinity;
+        float minX = float.NegativeInfinity;
+        float maxX = float.PositiveInfinity;
+        float minY = float.NegativeInfinity;
+        float maxY = float.PositiveInfinity;
         foreach (Vector2 point in points)
         {
-            num = MathF.Max(num, 0f - point.X);
-            num2 = MathF.Min(num2, 1f - point.X);
-            num3 = MathF.Max(num3, 0f - point.Y);
-            num4 = MathF.Min(num4, 1f - point.Y);
+            minX = MathF.Max(minX, 0f - point.X);
+            maxX = MathF.Min(maxX, 1f - point.X);
+            minY = MathF.Max(minY, 0f - point.Y);
+            maxY = MathF.Min(maxY, 1f - point.Y);
         }
-        return new Vector2(Math.Clamp(delta.X, num, num2), Math.Clamp(delta.Y, num3, num4));
+        return new Vector2(Math.Clamp(delta.X, minX, maxX), Math.Clamp(delta.Y, minY, maxY));
     }
 
     /// <summary>
@@ -1254,24 +1249,24 @@ public sealed class RoadToolControl : FrameworkElement
     /// </summary>
     private static Vector2 GetShapeCenter(IEnumerable<Vector2> points)
     {
-        bool flag = false;
-        float num = float.MaxValue;
-        float num2 = float.MaxValue;
-        float num3 = float.MinValue;
-        float num4 = float.MinValue;
+        bool any = false;
+        float minX = float.MaxValue;
+        float minY = float.MaxValue;
+        float maxX = float.MinValue;
+        float maxY = float.MinValue;
         foreach (Vector2 point in points)
         {
-            flag = true;
-            num = MathF.Min(num, point.X);
-            num2 = MathF.Min(num2, point.Y);
-            num3 = MathF.Max(num3, point.X);
-            num4 = MathF.Max(num4, point.Y);
+            any = true;
+            minX = MathF.Min(minX, point.X);
+            minY = MathF.Min(minY, point.Y);
+            maxX = MathF.Max(maxX, point.X);
+            maxY = MathF.Max(maxY, point.Y);
         }
-        if (!flag)
+        if (!any)
         {
             return new Vector2(0.5f);
         }
-        return new Vector2((num + num3) * 0.5f, (num2 + num4) * 0.5f);
+        return new Vector2((minX + maxX) * 0.5f, (minY + maxY) * 0.5f);
     }
 
     /// <summary>
@@ -1281,41 +1276,40 @@ public sealed class RoadToolControl : FrameworkElement
     /// </summary>
     private static float GetMaximumScale(Vector2 origin, IEnumerable<Vector2> points)
     {
-        float num = float.MaxValue;
+        float maximumScale = float.MaxValue;
         foreach (Vector2 point in points)
         {
-            Vector2 vector = point - origin;
-            if (vector.X > 0f)
+            Vector2 offset = point - origin;
+            if (offset.X > 0f)
             {
-                num = MathF.Min(num, (1f - origin.X) / vector.X);
+                maximumScale = MathF.Min(maximumScale, (1f - origin.X) / offset.X);
             }
-            else if (vector.X < 0f)
+            else if (offset.X < 0f)
             {
-                num = MathF.Min(num, (0f - origin.X) / vector.X);
+                maximumScale = MathF.Min(maximumScale, (0f - origin.X) / offset.X);
             }
-            if (vector.Y > 0f)
+            if (offset.Y > 0f)
             {
-                num = MathF.Min(num, (1f - origin.Y) / vector.Y);
+                maximumScale = MathF.Min(maximumScale, (1f - origin.Y) / offset.Y);
             }
-            else if (vector.Y < 0f)
+            else if (offset.Y < 0f)
             {
-                num = MathF.Min(num, (0f - origin.Y) / vector.Y);
+                maximumScale = MathF.Min(maximumScale, (0f - origin.Y) / offset.Y);
             }
         }
-        return num;
+        return maximumScale;
     }
 
     private void ShiftSelectionForInsert(int index)
     {
         if (_selection.Count != 0)
         {
-            int[] array = _selection.ToArray();
+            int[] selected = _selection.ToArray();
             _selection.Clear();
-            int[] array2 = array;
-            foreach (int item in array2)
+            foreach (int selectedIndex in selected)
             {
                 // Indices at or after the insert position move up by one to follow their points.
-                _selection.Add((item >= index) ? (item + 1) : item);
+                _selection.Add((selectedIndex >= index) ? (selectedIndex + 1) : selectedIndex);
             }
         }
     }
@@ -1326,14 +1320,13 @@ public sealed class RoadToolControl : FrameworkElement
     /// </summary>
     private void ShiftSelectionForRemove(int index)
     {
-        int[] array = _selection.ToArray();
+        int[] selected = _selection.ToArray();
         _selection.Clear();
-        int[] array2 = array;
-        foreach (int num in array2)
+        foreach (int selectedIndex in selected)
         {
-            if (num != index)
+            if (selectedIndex != index)
             {
-                _selection.Add((num > index) ? (num - 1) : num);
+                _selection.Add((selectedIndex > index) ? (selectedIndex - 1) : selectedIndex);
             }
         }
         if (_selection.Count == 0)
@@ -1353,9 +1346,9 @@ public sealed class RoadToolControl : FrameworkElement
 
     private static double DistanceSquared(Point a, Point b)
     {
-        double num = a.X - b.X;
-        double num2 = a.Y - b.Y;
-        return num * num + num2 * num2;
+        double dx = a.X - b.X;
+        double dy = a.Y - b.Y;
+        return dx * dx + dy * dy;
     }
 
     private void RequestFullRedraw()
@@ -1434,19 +1427,19 @@ public sealed class RoadToolControl : FrameworkElement
         GridSize = base.ActualWidth / 4.0 / 5.0;
         if (ShowGrid && !(GridSize <= 0.0))
         {
-            int num = 0;
-            for (double num2 = 0.0; num2 <= base.ActualWidth; num2 += GridSize)
+            int column = 0;
+            for (double x = 0.0; x <= base.ActualWidth; x += GridSize)
             {
                 // Every fifth line is drawn with the major pen, which gives four major cells
                 // across the control, each split into five minor cells.
-                drawingContext.DrawLine((num % 5 == 0) ? MajorGridPen : GridPen, new Point(num2, 0.0), new Point(num2, base.ActualHeight));
-                num++;
+                drawingContext.DrawLine((column % 5 == 0) ? MajorGridPen : GridPen, new Point(x, 0.0), new Point(x, base.ActualHeight));
+                column++;
             }
-            int num3 = 0;
-            for (double num4 = 0.0; num4 <= base.ActualHeight; num4 += GridSize)
+            int row = 0;
+            for (double y = 0.0; y <= base.ActualHeight; y += GridSize)
             {
-                drawingContext.DrawLine((num3 % 5 == 0) ? MajorGridPen : GridPen, new Point(0.0, num4), new Point(base.ActualWidth, num4));
-                num3++;
+                drawingContext.DrawLine((row % 5 == 0) ? MajorGridPen : GridPen, new Point(0.0, y), new Point(base.ActualWidth, y));
+                row++;
             }
         }
     }
@@ -1467,27 +1460,27 @@ public sealed class RoadToolControl : FrameworkElement
             streamGeometryContext.BezierTo(ToControlPoint(bezierSegment.P1), ToControlPoint(bezierSegment.P2), ToControlPoint(bezierSegment.P3), isStroked: true, isSmoothJoin: true);
             for (int i = 1; i < segmentsCount; i++)
             {
-                BezierSegmentPoints bezierSegment2 = _spline.GetBezierSegment(i);
-                streamGeometryContext.BezierTo(ToControlPoint(bezierSegment2.P1), ToControlPoint(bezierSegment2.P2), ToControlPoint(bezierSegment2.P3), isStroked: true, isSmoothJoin: true);
+                BezierSegmentPoints segment = _spline.GetBezierSegment(i);
+                streamGeometryContext.BezierTo(ToControlPoint(segment.P1), ToControlPoint(segment.P2), ToControlPoint(segment.P3), isStroked: true, isSmoothJoin: true);
             }
         }
         streamGeometry.Freeze();
         // The outline is drawn first at three times the thickness, then the spline on top, which
         // leaves a border on each side.
-        Pen pen = new Pen(SplineOutlineBrush, SplineThickness * 3.0)
+        Pen outlinePen = new Pen(SplineOutlineBrush, SplineThickness * 3.0)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round,
             LineJoin = PenLineJoin.Round
         };
-        Pen pen2 = new Pen(SplineBrush, SplineThickness)
+        Pen splinePen = new Pen(SplineBrush, SplineThickness)
         {
             StartLineCap = PenLineCap.Round,
             EndLineCap = PenLineCap.Round,
             LineJoin = PenLineJoin.Round
         };
-        drawingContext.DrawGeometry(null, pen, streamGeometry);
-        drawingContext.DrawGeometry(null, pen2, streamGeometry);
+        drawingContext.DrawGeometry(null, outlinePen, streamGeometry);
+        drawingContext.DrawGeometry(null, splinePen, streamGeometry);
     }
 
     private void DrawPoints()
@@ -1495,12 +1488,12 @@ public sealed class RoadToolControl : FrameworkElement
         using DrawingContext drawingContext = _pointsVisual.RenderOpen();
         for (int i = 0; i < Points.Count; i++)
         {
-            bool num = _selection.Contains(i);
-            double num2 = (num ? SelectedPointRadius : PointRadius);
+            bool isSelected = _selection.Contains(i);
+            double radius = (isSelected ? SelectedPointRadius : PointRadius);
             Point point = ToControlPoint(Points[i]);
-            Brush brush = (num ? SelectedPointBrush : PointBrush);
-            Pen pen = (num ? SelectedPointPen : PointPen);
-            drawingContext.DrawEllipse(brush, pen, point, num2, num2);
+            Brush brush = (isSelected ? SelectedPointBrush : PointBrush);
+            Pen pen = (isSelected ? SelectedPointPen : PointPen);
+            drawingContext.DrawEllipse(brush, pen, point, radius, radius);
         }
     }
 
@@ -1512,19 +1505,18 @@ public sealed class RoadToolControl : FrameworkElement
     private int HitTestPoint(Point mouse)
     {
         int result = -1;
-        double num = double.MaxValue;
+        double bestDistance = double.MaxValue;
         for (int i = 0; i < Points.Count; i++)
         {
-            double num2 = Distance(mouse, ToControlPoint(Points[i]));
+            double distance = Distance(mouse, ToControlPoint(Points[i]));
             // HitRadius is in normalized units, scaled here to control pixels. The closest point
             // within it wins, and when distances tie the lower index is kept.
-            if (!(num2 > HitRadius * base.ActualWidth))
+            if (!(distance > HitRadius * base.ActualWidth))
             {
-                double num3 = num2;
-                if (num3 < num)
+                if (distance < bestDistance)
                 {
                     result = i;
-                    num = num2;
+                    bestDistance = distance;
                 }
             }
         }
@@ -1568,9 +1560,9 @@ public sealed class RoadToolControl : FrameworkElement
 
     private static double Distance(Point a, Point b)
     {
-        double num = a.X - b.X;
-        double num2 = a.Y - b.Y;
-        return Math.Sqrt(num * num + num2 * num2);
+        double dx = a.X - b.X;
+        double dy = a.Y - b.Y;
+        return Math.Sqrt(dx * dx + dy * dy);
     }
 
     private void OnLostMouseCapture(object sender, MouseEventArgs e)
