@@ -155,12 +155,12 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 			// missing port, missing data or an exception falls back to a 1-based "Terrain n"
 			// label.
 			Engine.Fx.Port port = Node.Ins[index];
-			string text = port.GetConnectedNode()?.Name;
-			if (text == null)
+			string name = port.GetConnectedNode()?.Name;
+			if (name == null)
 			{
 				return $"Terrain {placement.SourceIndex + 1}";
 			}
-			return text;
+			return name;
 		}
 		catch
 		{
@@ -226,7 +226,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 	{
 		// The preview selection cache is rebuilt only when the selected Id actually changes.
 		// Reselecting the same placement just refreshes the gizmo highlight and the editor.
-		bool flag = _selectedPlacementId != id;
+		bool selectionChanged = _selectedPlacementId != id;
 		_selectedPlacementId = id;
 		foreach (GizmoConstruction item in gz.Children.OfType<GizmoConstruction>())
 		{
@@ -239,7 +239,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 		{
 			ShowEditor(constructionPlacement);
 		}
-		if (flag)
+		if (selectionChanged)
 		{
 			CacheSelection();
 		}
@@ -370,17 +370,16 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 				IsActive = (placement.Id == _selectedPlacementId),
 				Visibility = (placement.IsVisible ? Visibility.Visible : Visibility.Collapsed)
 			};
-			GizmoConstruction gizmoConstruction2 = gizmoConstruction;
-			ApplySnapSettings(gizmoConstruction2);
-			gizmoConstruction2.Activated += GizmoActivated;
-			gizmoConstruction2.ChangeStarted += GizmoChangeStarted;
-			gizmoConstruction2.Changed += GizmoChanged;
-			gizmoConstruction2.ChangeCompleted += GizmoChangeCompleted;
-			gizmoConstruction2.ChangeCancelled += GizmoChangeCancelled;
-			gz.Children.Add(gizmoConstruction2);
+			ApplySnapSettings(gizmoConstruction);
+			gizmoConstruction.Activated += GizmoActivated;
+			gizmoConstruction.ChangeStarted += GizmoChangeStarted;
+			gizmoConstruction.Changed += GizmoChanged;
+			gizmoConstruction.ChangeCompleted += GizmoChangeCompleted;
+			gizmoConstruction.ChangeCancelled += GizmoChangeCancelled;
+			gz.Children.Add(gizmoConstruction);
 			// UpdateVisual is queued at Render priority rather than called now, so it runs after
 			// the gizmo has been added to the canvas.
-			base.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(gizmoConstruction2.UpdateVisual));
+			base.Dispatcher.BeginInvoke(DispatcherPriority.Render, new Action(gizmoConstruction.UpdateVisual));
 		}
 	}
 
@@ -471,14 +470,14 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 
 	private void SyncGizmoFromPlacement(Guid? id)
 	{
-		if (id is not Guid id2)
+		if (id is not Guid placementId)
 		{
 			return;
 		}
-		ConstructionPlacement? constructionPlacement = FindPlacement(id2);
+		ConstructionPlacement? constructionPlacement = FindPlacement(placementId);
 		if (constructionPlacement != null)
 		{
-			GizmoConstruction? gizmoConstruction = gz.Children.OfType<GizmoConstruction>().FirstOrDefault((GizmoConstruction x) => x.Tag is Guid guid && guid == id2);
+			GizmoConstruction? gizmoConstruction = gz.Children.OfType<GizmoConstruction>().FirstOrDefault((GizmoConstruction x) => x.Tag is Guid guid && guid == placementId);
 			if (gizmoConstruction != null)
 			{
 				ConstructionTransform transform = constructionPlacement.Transform;
@@ -631,27 +630,27 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 		{
 			return false;
 		}
-		int num = -1;
-		int num2 = -1;
+		int placementIndex = -1;
+		int selectedIndex = -1;
 		for (int i = 0; i < Node.Placements.Count; i++)
 		{
 			Guid id = Node.Placements[i].Id;
 			if (id == placementId)
 			{
-				num = i;
+				placementIndex = i;
 			}
 			if (id == selectedId)
 			{
-				num2 = i;
+				selectedIndex = i;
 			}
-			if (num >= 0 && num2 >= 0)
+			if (placementIndex >= 0 && selectedIndex >= 0)
 			{
 				break;
 			}
 		}
-		if (num >= 0 && num2 >= 0)
+		if (placementIndex >= 0 && selectedIndex >= 0)
 		{
-			return num < num2;
+			return placementIndex < selectedIndex;
 		}
 		return false;
 	}
@@ -712,19 +711,19 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 
 	public void Drop(IDropInfo dropInfo)
 	{
-		if (dropInfo.Data is not PlacementListItem placementListItem || dropInfo.TargetItem is not PlacementListItem placementListItem2)
+		if (dropInfo.Data is not PlacementListItem placementListItem || dropInfo.TargetItem is not PlacementListItem targetItem)
 		{
 			return;
 		}
 		// Removes the item, then inserts it at the target's original index. With five items,
 		// moving index 1 onto index 3 puts it after the old item 3. Moving index 3 onto index 1
 		// puts it before the old item 1.
-		int num = Node.Placements.IndexOf(placementListItem.Placement);
-		int num2 = Node.Placements.IndexOf(placementListItem2.Placement);
-		if (num >= 0 && num2 >= 0 && num != num2)
+		int sourceIndex = Node.Placements.IndexOf(placementListItem.Placement);
+		int targetIndex = Node.Placements.IndexOf(targetItem.Placement);
+		if (sourceIndex >= 0 && targetIndex >= 0 && sourceIndex != targetIndex)
 		{
-			Node.Placements.RemoveAt(num);
-			Node.Placements.Insert(num2, placementListItem.Placement);
+			Node.Placements.RemoveAt(sourceIndex);
+			Node.Placements.Insert(targetIndex, placementListItem.Placement);
 			// The dragged placement becomes the selection, so the rebuilt list and the gizmos
 			// reselect it.
 			_selectedPlacementId = placementListItem.Placement.Id;
