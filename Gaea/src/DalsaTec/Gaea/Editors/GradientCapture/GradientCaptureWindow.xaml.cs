@@ -79,10 +79,10 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
         return;
       // Converting to a 32-bit BGRA format lets the sampler read four bytes per pixel whatever the
       // clipboard format was.
-      BitmapSource bitmap2 = GradientCaptureWindow.EnsureBgra32(bitmap);
-      if (bitmap2.CanFreeze)
-        bitmap2.Freeze();
-      _bitmap = bitmap2;
+      BitmapSource converted = GradientCaptureWindow.EnsureBgra32(bitmap);
+      if (converted.CanFreeze)
+        converted.Freeze();
+      _bitmap = converted;
       SourceImage.Source=_bitmap;
       DropHint.Visibility=Visibility.Collapsed;
       _samples.Clear();
@@ -272,25 +272,25 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       path = null;
       if (!data.GetDataPresent(DataFormats.FileDrop))
         return false;
-      string[]? data1 = data.GetData(DataFormats.FileDrop) as string[];
-      if (data1 == null || data1.Length == 0)
+      string[]? files = data.GetData(DataFormats.FileDrop) as string[];
+      if (files == null || files.Length == 0)
         return false;
       // Only the first dropped file is checked; any other files are ignored.
-      string lowerInvariant = System.IO.Path.GetExtension(data1[0]).ToLowerInvariant();
-      if (lowerInvariant != ".png" && lowerInvariant != ".jpg" && lowerInvariant != ".jpeg" && lowerInvariant != ".bmp" && lowerInvariant != ".tif" && lowerInvariant != ".webp" && lowerInvariant != ".tiff")
+      string extension = System.IO.Path.GetExtension(files[0]).ToLowerInvariant();
+      if (extension != ".png" && extension != ".jpg" && extension != ".jpeg" && extension != ".bmp" && extension != ".tif" && extension != ".webp" && extension != ".tiff")
         return false;
-      path = data1[0];
+      path = files[0];
       return true;
     }
 
     private void ReduceStops_Click(object sender,RoutedEventArgs e)
     {
-      List<Color> colorList = [];
+      List<Color> kept = [];
       // Keeps the even-indexed stops, so 7 stops become 4 (indices 0, 2, 4, 6) and the first stop
       // always survives.
       for (int index = 0; index < _samples.Count; index += 2)
-        colorList.Add(this._samples[index]);
-      this._samples = colorList;
+        kept.Add(this._samples[index]);
+      this._samples = kept;
       this.UpdateGradientPreview();
     }
 
@@ -299,17 +299,17 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       // The 15-stop minimum leaves at least 5 stops after ten removals.
       if (this._samples.Count < 15)
         return;
-      XorShift64Star xorShift64Star = new(Environment.TickCount);
+      XorShift64Star random = new(Environment.TickCount);
       for (int index = 0; index < 10; ++index)
-        this._samples.RemoveAt(xorShift64Star.NextInt(0,this._samples.Count - 1));
+        this._samples.RemoveAt(random.NextInt(0,this._samples.Count - 1));
       this.UpdateGradientPreview();
     }
 
     private void Randomize_Click(object sender,RoutedEventArgs e)
     {
-      Color[] array = this._samples.ToArray();
-      Random.Shared.Shuffle(array);
-      this._samples = array.ToList();
+      Color[] shuffled = this._samples.ToArray();
+      Random.Shared.Shuffle(shuffled);
+      this._samples = shuffled.ToList();
       this.UpdateGradientPreview();
     }
 
@@ -344,21 +344,21 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
     }
 
     private static byte LerpByte(byte a,byte b,double amount) =>
-      (byte) Math.Clamp(Math.Round(a + (b - a) * amount),0.0,(double) byte.MaxValue);
+      (byte) Math.Clamp(Math.Round(a + (b - a) * amount),0.0,byte.MaxValue);
 
     private void CaptureHorizontal_Click(object sender,RoutedEventArgs e)
     {
       if (this._bitmap == null)
         return;
       int pixelWidth = this._bitmap.PixelWidth;
-      int num = this._bitmap.PixelHeight/2;
+      int middleRow = this._bitmap.PixelHeight/2;
       this._samples.Clear();
       for (int index = 0; index < GradientCaptureWindow.CaptureSamples; ++index)
       {
         // Spreads 512 columns over the full width along the middle row; on a 1024-pixel-wide image
         // index 511 maps to x = 1023. Narrow images repeat columns.
         int x = (int) Math.Round(index*(pixelWidth - 1)/(double) (GradientCaptureWindow.CaptureSamples - 1));
-        this._samples.Add(WPF.Sample(this._bitmap, x, num));
+        this._samples.Add(WPF.Sample(this._bitmap, x, middleRow));
       }
       this.UpdateGradientPreview();
     }
@@ -369,12 +369,12 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
         return;
       int pixelWidth = this._bitmap.PixelWidth;
       int pixelHeight = this._bitmap.PixelHeight;
-      int num = pixelWidth/2;
+      int middleColumn = pixelWidth/2;
       this._samples.Clear();
       for (int index = 0; index < GradientCaptureWindow.CaptureSamples; ++index)
       {
         int y = (int) Math.Round(index*(pixelHeight - 1)/(double) (GradientCaptureWindow.CaptureSamples - 1));
-        this._samples.Add(WPF.Sample(this._bitmap, num, y));
+        this._samples.Add(WPF.Sample(this._bitmap, middleColumn, y));
       }
       this.UpdateGradientPreview();
     }
@@ -390,9 +390,9 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       {
         // Runs from the top-left corner (t = 0) to the bottom-right corner (t = 1) in 512 even
         // steps.
-        double num = index/(double) (GradientCaptureWindow.CaptureSamples - 1);
-        int x = (int) Math.Round(num*(pixelWidth - 1));
-        int y = (int) Math.Round(num*(pixelHeight - 1));
+        double t = index/(double) (GradientCaptureWindow.CaptureSamples - 1);
+        int x = (int) Math.Round(t*(pixelWidth - 1));
+        int y = (int) Math.Round(t*(pixelHeight - 1));
         this._samples.Add(WPF.Sample(this._bitmap, x, y));
       }
       this.UpdateGradientPreview();
@@ -405,22 +405,22 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
       int pixelWidth = this._bitmap.PixelWidth;
       int pixelHeight = this._bitmap.PixelHeight;
       this._samples.Clear();
-      Random shared = Random.Shared;
+      Random random = Random.Shared;
       // 64 random seed pixels, each followed by 7 neighbours offset up to ±12 pixels along one
       // axis, give 512 stops in total.
-      for (int index1 = 0; index1 < 64; ++index1)
+      for (int seed = 0; seed < 64; ++seed)
       {
-        int x1 = shared.Next(pixelWidth);
-        int y1 = shared.Next(pixelHeight);
-        this._samples.Add(WPF.Sample(this._bitmap, x1, y1));
-        for (int index2 = 1; index2 < 8; ++index2)
+        int seedX = random.Next(pixelWidth);
+        int seedY = random.Next(pixelHeight);
+        this._samples.Add(WPF.Sample(this._bitmap, seedX, seedY));
+        for (int neighbour = 1; neighbour < 8; ++neighbour)
         {
-          bool flag = shared.Next(2) == 0;
-          int num = shared.Next(-12,13);
+          bool alongX = random.Next(2) == 0;
+          int offset = random.Next(-12,13);
           // Clamping keeps neighbours of edge seeds inside the bitmap.
-          int x2 = flag ? Math.Clamp(x1 + num,0,pixelWidth - 1) : x1;
-          int y2 = flag ? y1 : Math.Clamp(y1 + num,0,pixelHeight-1);
-          this._samples.Add(WPF.Sample(this._bitmap, x2, y2));
+          int x = alongX ? Math.Clamp(seedX + offset,0,pixelWidth - 1) : seedX;
+          int y = alongX ? seedY : Math.Clamp(seedY + offset,0,pixelHeight-1);
+          this._samples.Add(WPF.Sample(this._bitmap, x, y));
         }
       }
       this.UpdateGradientPreview();
@@ -508,7 +508,7 @@ namespace DalsaTec.Gaea.Editors.GradientCapture
         var sample = _samples[i];
         // The fourth component is a position in [0, 1): with 4 stops the positions are 0, 0.25,
         // 0.5 and 0.75, so the last stop never reaches 1.
-        data.Add(new Float4(sample.R/255f,sample.G/255.0f,sample.B/255.0f,(float)i/(float)_samples.Count));
+        data.Add(new Float4(sample.R/255f,sample.G/255.0f,sample.B/255.0f,(float)i/_samples.Count));
       }
       // The gradient is applied only when the attached node is a Colorize; for any other node, or
       // none, the property area is just refreshed.
