@@ -961,9 +961,9 @@ namespace DalsaTec.Gaea
         {
             var maxres = EngineFacade.GetMaxRenderableResolution();
             int res;
-            if (def.Scope.Portion is Region region2)
+            if (def.Scope.Portion is Region region)
             {
-                res = region2.Size;
+                res = region.Size;
             }
             else
             {
@@ -986,12 +986,12 @@ namespace DalsaTec.Gaea
 
             foreach (ComboBoxItem item in cboBlend.Items)
             {
-                double val;
-                if (double.TryParse(item.Tag.ToString(), out val))
+                double blend;
+                if (double.TryParse(item.Tag.ToString(), out blend))
                 {
                     // Exact float comparison works because both sides are parsed from the same
                     // small set of literal tags.
-                    if (val == def.Sizing.EdgeBlending)
+                    if (blend == def.Sizing.EdgeBlending)
                     {
                         cboBlend.SelectedItem = item;
                         break;
@@ -1004,9 +1004,9 @@ namespace DalsaTec.Gaea
             cboRegionSelector.SelectionChanged -= cboRegionSelector_SelectionChanged;
             
             cboRegionSelector.Items.Clear();
-            ComboBoxItem li2 = new ComboBoxItem();
-            li2.Content = "No Region - Based on build settings";
-            cboRegionSelector.Items.Add(li2);
+            ComboBoxItem noRegionItem = new ComboBoxItem();
+            noRegionItem.Content = "No Region - Based on build settings";
+            cboRegionSelector.Items.Add(noRegionItem);
                        
             if (!LicenseInfo.IsCommunityEdition && EngineFacade.Terrain.Regions != null)
             {
@@ -1080,10 +1080,10 @@ namespace DalsaTec.Gaea
 
             if (li != null)
             {
-                float val;
-                if (float.TryParse(li.Tag.ToString(), out val))
+                float blend;
+                if (float.TryParse(li.Tag.ToString(), out blend))
                 {
-                    def.Sizing.EdgeBlending = val;
+                    def.Sizing.EdgeBlending = blend;
                 }
             }
         }
