@@ -803,8 +803,8 @@ public partial class GraphArea : Area
             // Selection prefers the tab just below the deleted index and falls back to the lowest
             // index when that index no longer exists. Deleting index 3 from {0,2,3} selects 2, and
             // deleting 0 from {0,4} selects 4.
-            var newIndex1 = Math.Max(newIndex, index - 1);
-            G.GraphTabIndex = ProjectSession.Terrain.GraphTabs.Any(x => x.Index == newIndex1) ? newIndex1 : newIndex;
+            var preferredIndex = Math.Max(newIndex, index - 1);
+            G.GraphTabIndex = ProjectSession.Terrain.GraphTabs.Any(x => x.Index == preferredIndex) ? preferredIndex : newIndex;
             // The tab Index is used as a list position here, which matches the intended tab only
             // while indexes run contiguously from 0.
             GraphTabsListBox.SelectedIndex = G.GraphTabIndex;

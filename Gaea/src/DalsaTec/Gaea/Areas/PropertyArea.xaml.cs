@@ -872,12 +872,12 @@ public partial class PropertyArea : Area
                 break;
 
             case "OpenEditor":
-                if (node is Nodes.VX.Vector vector1)
+                if (node is Nodes.VX.Vector vectorNode)
                 {
                     WPF.ShowSingle(() => new SplineEditorWindow
                     {
                         Owner = O.Shell,
-                        Node = vector1,
+                        Node = vectorNode,
                         Topmost = true
                     });
                 }
@@ -893,24 +893,24 @@ public partial class PropertyArea : Area
                 break;
 
             case "DrawRoad":
-                if (node is Road vector2)
+                if (node is Road road)
                 {
                     WPF.ShowSingle(() => new RoadEditor()
                     {
                         Owner = O.Shell,
-                        Node = vector2
+                        Node = road
                     });
                 }
 
                 break;
 
             case "DrawRivers":
-                if (node is SRivers vector)
+                if (node is SRivers rivers)
                 {
                     WPF.ShowSingle(() => new RiverEditor()
                     {
                         Owner = O.Shell,
-                        Node = vector
+                        Node = rivers
                     });
                 }
 
