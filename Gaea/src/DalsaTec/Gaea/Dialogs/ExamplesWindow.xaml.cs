@@ -220,11 +220,11 @@ public partial class ExamplesWindow : Window
 
     // A thumbnail is a jpg beside the project with the same base name, e.g. canyon.terrain uses
     // canyon.jpg.
-    string img1 = Path.ChangeExtension(s, "jpg");
+    string thumbnailPath = Path.ChangeExtension(s, "jpg");
     string img = "";
-    if (File.Exists(img1))
+    if (File.Exists(thumbnailPath))
     {
-      img = img1;
+      img = thumbnailPath;
     }
     BitmapImage? bi = null;
     if (File.Exists(img))

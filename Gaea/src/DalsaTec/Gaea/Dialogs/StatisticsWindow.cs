@@ -116,7 +116,7 @@ public partial class StatisticsWindow : Window
         download.Click += (_, _) =>
         {
             try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("https://go.microsoft.com/fwlink/p/?LinkId=2124703") { UseShellExecute = true }); }
-            catch (Exception exception1) { Serilog.Log.Warning(exception1, "Could not open the WebView2 download URL"); MboxService.MBox(this, "Could not open the download link.\n\nhttps://go.microsoft.com/fwlink/p/?LinkId=2124703", "WebView2 Runtime", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); }
+            catch (Exception launchError) { Serilog.Log.Warning(launchError, "Could not open the WebView2 download URL"); MboxService.MBox(this, "Could not open the download link.\n\nhttps://go.microsoft.com/fwlink/p/?LinkId=2124703", "WebView2 Runtime", MessageBoxButton.OK, QTaskDialogIcon.Information, "", QTaskDialogIcon.Information); }
         };
         var close = new Button { Content = "Close", Padding = new Thickness(16, 8, 16, 8) };
         close.Click += (_, _) => Close();

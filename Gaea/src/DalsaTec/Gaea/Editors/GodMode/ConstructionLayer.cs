@@ -151,7 +151,7 @@ public sealed class ConstructionLayer : ViewportLayer
 
         // If the selected placement no longer exists, the selection is cleared and listeners are
         // told before a fallback selection is made.
-        if (_selectedPlacementId is { } id2 && !validIds.Contains(id2))
+        if (_selectedPlacementId is { } selectedId && !validIds.Contains(selectedId))
         {
             _selectedPlacementId = null;
             PlacementSelectionChanged?.Invoke(this, null);
