@@ -502,15 +502,15 @@ namespace DalsaTec.Gaea.Areas
                 _ => VarType.String
             };
 
-            string text = "Variable_" + 3.RandomChars();
+            string variableName = "Variable_" + 3.RandomChars();
             string displayName = vName == "AddVarSplit" ? "Split"
                 : vName == "AddVarHeader" ? "Header"
-                : "Variable " + text;
+                : "Variable " + variableName;
 
             Log.Information("Adding " + displayName + ".");
 
             Variable variable = new Variable();
-            variable.Name = text;
+            variable.Name = variableName;
             variable.Type = type;
             switch (variable.Type)
             {
@@ -548,15 +548,15 @@ namespace DalsaTec.Gaea.Areas
                         variable.Value = VarUIDecoration.Separator;
                         // Split and Header get their own key prefixes. Name is reassigned below
                         // so that the key and the name stay identical for every type.
-                        text = "Split_" + 3.RandomChars();
+                        variableName = "Split_" + 3.RandomChars();
                     }
                     else
                     {
                         variable.Value = VarUIDecoration.Header;
-                        text = "Header_" + 3.RandomChars();
+                        variableName = "Header_" + 3.RandomChars();
                     }
 
-                    variable.Name = text;
+                    variable.Name = variableName;
                     break;
             }
 
@@ -565,9 +565,9 @@ namespace DalsaTec.Gaea.Areas
             variable.Order = V.Variables.Count;
             variable.RecastToType();
             // Dictionary.Add throws if the random key already exists.
-            V.Variables.Add(text, variable);
-            V.RaiseVariablesRefreshed(V.Variables[text]);
-            new EditVariableDialog { Variable = text }.Show();
+            V.Variables.Add(variableName, variable);
+            V.RaiseVariablesRefreshed(V.Variables[variableName]);
+            new EditVariableDialog { Variable = variableName }.Show();
         }
 
         /// <summary>

@@ -707,8 +707,8 @@ public partial class GraphArea : Area
         if (ctx is GraphTab gd)
         {
             // First throws if the tab was deleted while the popup was open.
-            var temp = ProjectSession.Terrain.GraphTabs.First(g => g.Index == gd.Index);
-            temp.Name = text;
+            var tab = ProjectSession.Terrain.GraphTabs.First(g => g.Index == gd.Index);
+            tab.Name = text;
             CreateGraphTabs();
         }
     }
@@ -790,9 +790,9 @@ public partial class GraphArea : Area
         // the SelectedIndex change below from running a tab switch against a half-updated tab
         // list.
         isDeleting = true;
-        var temp = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == index);
-        if (temp != null)
-            ProjectSession.Terrain.GraphTabs.Remove(temp);
+        var tab = ProjectSession.Terrain.GraphTabs.FirstOrDefault(x => x.Index == index);
+        if (tab != null)
+            ProjectSession.Terrain.GraphTabs.Remove(tab);
 
         // Min throws on an empty list, so this depends on MiDeleteGraphTab_Click refusing to
         // delete the last remaining tab.

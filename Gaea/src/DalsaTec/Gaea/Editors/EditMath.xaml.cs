@@ -93,18 +93,18 @@ public partial class EditMath : Window
         // Test runs on a small map with the same map as every input; empty text means it evaluated
         // without error.
         var map = new Map(16);
-        var text = Node.RunComputation(txtExpression.Text, map, map, map);
+        var error = Node.RunComputation(txtExpression.Text, map, map, map);
         // UI update goes here
         Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
         {
-            if (WPF.IsEmpty(text))
+            if (WPF.IsEmpty(error))
             {
                 result.Text = "Expression is valid.";
                 result.Foreground = WPF.GetBrush(BrushName.Green, BrushSet.Muted);
             }
             else
             {
-                result.Text = text;
+                result.Text = error;
                 result.Foreground = WPF.GetBrush(BrushName.Red, BrushSet.Muted);
             }
         }));
