@@ -349,13 +349,12 @@ public partial class PropertyArea
         if (O.Graph.Selection.All.Count > 1)
             return;
 
-        if (sender is MenuItem { DataContext: NodeMetadata meta1 } mi && O.Graph.SelectedItem is NodeElement)
+        if (sender is MenuItem { DataContext: NodeMetadata metadata } && O.Graph.SelectedItem is NodeElement)
         {
-            var mt = mi.DataContext as NodeMetadata;
             // Choosing the node's own type does nothing.
-            if (ProjectSession.LastSelectedNode.Metadata.Name == mt?.Name)
+            if (ProjectSession.LastSelectedNode.Metadata.Name == metadata.Name)
                 return;
-            O.Graph.ReplaceNode(mt?.Name);
+            O.Graph.ReplaceNode(metadata.Name);
         }
     }
 
