@@ -155,8 +155,8 @@ namespace DalsaTec.Gaea.Editors
         }
         private void Help_Click(object sender, RoutedEventArgs e)
         {
-            var bw = new BrowserWindow("Vector Editor Help", new Uri("Resources\\Documentation\\PathEditor.md", UriKind.Relative), BrowserWindowMode.Sidebar, null, null, BrowserCssMode.Append);
-            bw.Show();
+            var helpWindow = new BrowserWindow("Vector Editor Help", new Uri("Resources\\Documentation\\PathEditor.md", UriKind.Relative), BrowserWindowMode.Sidebar, null, null, BrowserCssMode.Append);
+            helpWindow.Show();
         }
         #endregion
     }

@@ -154,8 +154,8 @@ public partial class RoadEditor : Window
 	private void Help_Click(object sender, RoutedEventArgs e)
 	{
 		var uri = new Uri("Resources\\Documentation\\PathEditor.md", UriKind.Relative);
-		var md = new BrowserWindow(title: "Vector Editor Help", uri, BrowserWindowMode.Sidebar, owner: null, style: null, BrowserCssMode.Append);
-		md.Show();
+		var helpWindow = new BrowserWindow(title: "Vector Editor Help", uri, BrowserWindowMode.Sidebar, owner: null, style: null, BrowserCssMode.Append);
+		helpWindow.Show();
 	}
 }
 
