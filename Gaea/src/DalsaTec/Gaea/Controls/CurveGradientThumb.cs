@@ -89,25 +89,25 @@ internal sealed class CurveGradientThumb : Thumb
 	{
 		base.OnRender(dc);
 		// Center of the control; all rings are concentric around it.
-		Point point = new Point(base.ActualWidth * 0.5, base.ActualHeight * 0.5);
-		bool flag = IsSelected || base.IsMouseOver || base.IsKeyboardFocused;
+		Point center = new Point(base.ActualWidth * 0.5, base.ActualHeight * 0.5);
+		bool isHighlighted = IsSelected || base.IsMouseOver || base.IsKeyboardFocused;
 		// Ring radius grows when selected, hovered or focused.
-		double num = (flag ? 6.25 : 5.5);
+		double radius = (isHighlighted ? 6.25 : 5.5);
 		// Dark halo one unit outside the ring so the handle stays visible on light gradients.
-		dc.DrawEllipse((Brush)null, new Pen(new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)), 4.0), point, num + 1.0, num + 1.0);
+		dc.DrawEllipse(null, new Pen(new SolidColorBrush(Color.FromArgb(150, 0, 0, 0)), 4.0), center, radius + 1.0, radius + 1.0);
 		// Height is clamped to 0..1 before scaling, e.g. Y = 0.5 gives 128, Y = 1.4 gives 255.
-		byte num2 = (byte)Math.Round(Math.Clamp(Point.Y, 0f, 1f) * 255f);
-		Brush brush = new SolidColorBrush(Color.FromRgb(num2, num2, num2));
-		dc.DrawEllipse(brush, new Pen(AccentBrush, flag ? 2.25 : 1.75), point, num, num);
+		byte gray = (byte)Math.Round(Math.Clamp(Point.Y, 0f, 1f) * 255f);
+		Brush brush = new SolidColorBrush(Color.FromRgb(gray, gray, gray));
+		dc.DrawEllipse(brush, new Pen(AccentBrush, isHighlighted ? 2.25 : 1.75), center, radius, radius);
 		if (IsSelected)
 		{
 			// Inner white ring 2.5 inside the main ring marks selection.
-			dc.DrawEllipse((Brush)null, new Pen(Brushes.White, 1.0), point, num - 2.5, num - 2.5);
+			dc.DrawEllipse(null, new Pen(Brushes.White, 1.0), center, radius - 2.5, radius - 2.5);
 		}
 		if (IsTerminal)
 		{
 			// Small fixed-size ring marks an end point.
-			dc.DrawEllipse((Brush)null, new Pen(new SolidColorBrush(Color.FromArgb(190, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 1.0), point, 2.0, 2.0);
+			dc.DrawEllipse(null, new Pen(new SolidColorBrush(Color.FromArgb(190, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 1.0), center, 2.0, 2.0);
 		}
 	}
 

@@ -92,31 +92,31 @@ internal sealed class CurvePointThumb : Thumb
 	protected override void OnRender(DrawingContext dc)
 	{
 		base.OnRender(dc);
-		Point point = new Point(base.ActualWidth * 0.5, base.ActualHeight * 0.5);
-		bool flag = IsSelected || base.IsKeyboardFocused || base.IsMouseOver;
-		double num = (flag ? 6.25 : 5.5);
+		Point center = new Point(base.ActualWidth * 0.5, base.ActualHeight * 0.5);
+		bool isHighlighted = IsSelected || base.IsKeyboardFocused || base.IsMouseOver;
+		double radius = (isHighlighted ? 6.25 : 5.5);
 		// Dot radius used when the point is selected or focused.
-		double num2 = (flag ? 3.25 : 2.75);
+		double dotRadius = (isHighlighted ? 3.25 : 2.75);
 		// Dark halo drawn at the full radius behind the accent ring, which sits one unit inside
 		// it.
-		dc.DrawEllipse((Brush)null, new Pen(new SolidColorBrush(Color.FromArgb(155, 0, 0, 0)), flag ? 4.5 : 4.0), point, num, num);
+		dc.DrawEllipse(null, new Pen(new SolidColorBrush(Color.FromArgb(155, 0, 0, 0)), isHighlighted ? 4.5 : 4.0), center, radius, radius);
 		// End points get a brighter fill (alpha 65 against 32).
-		dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(IsTerminal ? ((byte)65) : ((byte)32), byte.MaxValue, byte.MaxValue, byte.MaxValue)), new Pen(AccentBrush, flag ? 2.25 : 1.75), point, num - 1.0, num - 1.0);
+		dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(IsTerminal ? ((byte)65) : ((byte)32), byte.MaxValue, byte.MaxValue, byte.MaxValue)), new Pen(AccentBrush, isHighlighted ? 2.25 : 1.75), center, radius - 1.0, radius - 1.0);
 		// Hover alone only enlarges the ring; the accent dot appears only for selection or
 		// keyboard focus.
 		if (IsSelected || base.IsKeyboardFocused)
 		{
-			dc.DrawEllipse(AccentBrush, (Pen)null, point, num2, num2);
+			dc.DrawEllipse(AccentBrush, null, center, dotRadius, dotRadius);
 		}
 		else
 		{
 			// Otherwise a faint fixed 1.5 dot marks the center.
-			dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(150, byte.MaxValue, byte.MaxValue, byte.MaxValue)), (Pen)null, point, 1.5, 1.5);
+			dc.DrawEllipse(new SolidColorBrush(Color.FromArgb(150, byte.MaxValue, byte.MaxValue, byte.MaxValue)), null, center, 1.5, 1.5);
 		}
 		if (IsTerminal)
 		{
 			// End-point ring is drawn last so it stays on top of the dot.
-			dc.DrawEllipse((Brush)null, new Pen(new SolidColorBrush(Color.FromArgb(190, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 1.0), point, 2.2, 2.2);
+			dc.DrawEllipse(null, new Pen(new SolidColorBrush(Color.FromArgb(190, byte.MaxValue, byte.MaxValue, byte.MaxValue)), 1.0), center, 2.2, 2.2);
 		}
 	}
 

@@ -29,14 +29,14 @@ public class QTickBar : TickBar
     {
         Size actualSize = new(ActualWidth, ActualHeight);
         double tickFrequency = 1f;
-        double codeNeedsThis = 0.0;
+        double endTickLength = 0.0;
         double tickBarScale = 1.0;
-        double num = 1.0;
-        Point point1 = new(0.0, 0.0);
-        Point point2 = new(0.0, 0.0);
+        double directionSign = 1.0;
+        Point startPoint = new(0.0, 0.0);
+        Point endPoint = new(0.0, 0.0);
         // Half the reserved space insets each end, keeping the ticks aligned with the thumb
         // centre.
-        double num2 = ReservedSpace * 0.5;
+        double halfReservedSpace = ReservedSpace * 0.5;
         switch (Placement)
         {
             case TickBarPlacement.Top:
@@ -45,58 +45,58 @@ public class QTickBar : TickBar
                     return;
                 
                 actualSize.Width -= ReservedSpace;
-                codeNeedsThis = -actualSize.Height;
-                point1 = new Point(num2, actualSize.Height);
-                point2 = new Point(num2 + actualSize.Width, actualSize.Height);
+                endTickLength = -actualSize.Height;
+                startPoint = new Point(halfReservedSpace, actualSize.Height);
+                endPoint = new Point(halfReservedSpace + actualSize.Width, actualSize.Height);
                 tickBarScale = actualSize.Width / tickFrequency;
-                num = 1.0;
+                directionSign = 1.0;
                 break;
             case TickBarPlacement.Bottom:
                 if (DoubleUtil.GreaterThanOrClose(ReservedSpace, actualSize.Width))
                     return;
                 
                 actualSize.Width -= ReservedSpace;
-                codeNeedsThis = actualSize.Height;
-                point1 = new Point(num2, 0.0);
-                point2 = new Point(num2 + actualSize.Width, 0.0);
+                endTickLength = actualSize.Height;
+                startPoint = new Point(halfReservedSpace, 0.0);
+                endPoint = new Point(halfReservedSpace + actualSize.Width, 0.0);
                 tickBarScale = actualSize.Width / tickFrequency;
-                num = 1.0;
+                directionSign = 1.0;
                 break;
             case TickBarPlacement.Left:
                 if (DoubleUtil.GreaterThanOrClose(ReservedSpace, actualSize.Height))
                     return;
                 
                 actualSize.Height -= ReservedSpace;
-                codeNeedsThis = -actualSize.Width;
-                point1 = new Point(actualSize.Width, actualSize.Height + num2);
-                point2 = new Point(actualSize.Width, num2);
+                endTickLength = -actualSize.Width;
+                startPoint = new Point(actualSize.Width, actualSize.Height + halfReservedSpace);
+                endPoint = new Point(actualSize.Width, halfReservedSpace);
                 // Vertical bars run from bottom to top, so both the scale and the direction sign
                 // are negative.
                 tickBarScale = actualSize.Height / tickFrequency * -1.0;
-                num = -1.0;
+                directionSign = -1.0;
                 break;
             case TickBarPlacement.Right:
                 if (DoubleUtil.GreaterThanOrClose(ReservedSpace, actualSize.Height))
                     return;
                 
                 actualSize.Height -= ReservedSpace;
-                codeNeedsThis = actualSize.Width;
-                point1 = new Point(0.0, actualSize.Height + num2);
-                point2 = new Point(0.0, num2);
+                endTickLength = actualSize.Width;
+                startPoint = new Point(0.0, actualSize.Height + halfReservedSpace);
+                endPoint = new Point(0.0, halfReservedSpace);
                 tickBarScale = actualSize.Height / tickFrequency * -1.0;
-                num = -1.0;
+                directionSign = -1.0;
                 break;
         }
 
         // Interior ticks are three quarters of the end ticks' length.
-        double num3 = codeNeedsThis * 0.75;
+        double interiorTickLength = endTickLength * 0.75;
         if (IsDirectionReversed)
         {
-            num = -num;
+            directionSign = -directionSign;
             tickBarScale *= -1.0;
-            Point point3 = point2;
-            point2 = point1;
-            point1 = point3;
+            Point swappedPoint = endPoint;
+            endPoint = startPoint;
+            startPoint = swappedPoint;
         }
 
         Pen pen = new(Fill, 1.0)
@@ -106,30 +106,30 @@ public class QTickBar : TickBar
             LineJoin = PenLineJoin.Round
         };
         bool snapsToDevicePixels = SnapsToDevicePixels;
-        DoubleCollection? doubleCollection = snapsToDevicePixels ? new DoubleCollection() : null;
-        DoubleCollection? doubleCollection2 = snapsToDevicePixels ? new DoubleCollection() : null;
+        DoubleCollection? xGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
+        DoubleCollection? yGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
         // Clamps the step to at least (Maximum - Minimum) / width. With a range of 100 across 50
         // px, a step below 2 becomes 2.
-        double minPixelsBetweenTicks = TickFrequency;
-        if (minPixelsBetweenTicks > 0.0)
+        double tickStep = TickFrequency;
+        if (tickStep > 0.0)
         {
-            double num5 = (Maximum - Minimum) / actualSize.Width;
-            if (minPixelsBetweenTicks < num5)
+            double minStep = (Maximum - Minimum) / actualSize.Width;
+            if (tickStep < minStep)
             {
-                minPixelsBetweenTicks = num5;
+                tickStep = minStep;
             }
         }
 
         // The two end ticks are always drawn at full length, whatever Ticks holds.
-        dc.DrawLine(pen, point1, new Point(point1.X, point1.Y + codeNeedsThis));
-        dc.DrawLine(pen, new Point(point2.X, point1.Y), new Point(point2.X, point1.Y + codeNeedsThis));
+        dc.DrawLine(pen, startPoint, new Point(startPoint.X, startPoint.Y + endTickLength));
+        dc.DrawLine(pen, new Point(endPoint.X, startPoint.Y), new Point(endPoint.X, startPoint.Y + endTickLength));
         if (snapsToDevicePixels)
         {
-            doubleCollection!.Add(point1.X - 0.5);
-            doubleCollection2!.Add(point1.Y);
-            doubleCollection.Add(point2.X - 0.5);
-            doubleCollection2.Add(point2.Y + codeNeedsThis);
-            doubleCollection2.Add(point2.Y + num3);
+            xGuidelines!.Add(startPoint.X - 0.5);
+            yGuidelines!.Add(startPoint.Y);
+            xGuidelines.Add(endPoint.X - 0.5);
+            yGuidelines.Add(endPoint.Y + endTickLength);
+            yGuidelines.Add(endPoint.Y + interiorTickLength);
         }
 
         DoubleCollection? ticks = Ticks;
@@ -141,21 +141,21 @@ public class QTickBar : TickBar
                 if (DoubleUtil.LessThanOrClose(ticks[i], Minimum) || DoubleUtil.GreaterThanOrClose(ticks[i], Maximum))
                     continue;
                 
-                double num8 = (ticks[i] - Minimum) * tickBarScale + point1.X;
-                dc.DrawLine(pen, new Point(num8, point1.Y), new Point(num8, point1.Y + num3));
+                double tickX = (ticks[i] - Minimum) * tickBarScale + startPoint.X;
+                dc.DrawLine(pen, new Point(tickX, startPoint.Y), new Point(tickX, startPoint.Y + interiorTickLength));
                 if (snapsToDevicePixels)
-                    doubleCollection!.Add(num8 - 0.5);
+                    xGuidelines!.Add(tickX - 0.5);
             }
-        else if (minPixelsBetweenTicks > 0.0)
+        else if (tickStep > 0.0)
         {
             // Steps run only within (0, 1), so the fallback ticks work only when the step is a
             // fraction of the normalized range.
-            for (double num9 = minPixelsBetweenTicks; num9 < tickFrequency; num9 += minPixelsBetweenTicks)
+            for (double tickValue = tickStep; tickValue < tickFrequency; tickValue += tickStep)
             {
-                double num10 = num9 * tickBarScale + point1.X;
-                dc.DrawLine(pen, new Point(num10, point1.Y), new Point(num10, point1.Y + num3));
+                double tickX = tickValue * tickBarScale + startPoint.X;
+                dc.DrawLine(pen, new Point(tickX, startPoint.Y), new Point(tickX, startPoint.Y + interiorTickLength));
                 if (snapsToDevicePixels)
-                    doubleCollection!.Add(num10 - 0.5);
+                    xGuidelines!.Add(tickX - 0.5);
             }
         }
 
@@ -163,31 +163,29 @@ public class QTickBar : TickBar
         // toward the other end.
         if (IsSelectionRangeEnabled)
         {
-            double num11 = (SelectionStart - Minimum) * tickBarScale + point1.X;
-            Point point4 = point1;
-            point4.X = num11;
-            Point point5 = point4;
-            Point point6 = new(num11, point1.Y + num3);
-            Point point7 = new(num11 + Math.Abs(num3) * num, point1.Y + num3);
+            double selectionX = (SelectionStart - Minimum) * tickBarScale + startPoint.X;
+            Point tipPoint = startPoint;
+            tipPoint.X = selectionX;
+            Point baseStart = new(selectionX, startPoint.Y + interiorTickLength);
+            Point baseEnd = new(selectionX + Math.Abs(interiorTickLength) * directionSign, startPoint.Y + interiorTickLength);
             PathSegment[] segments1 = new PathSegment[]
             {
-                new LineSegment(point7, isStroked: true),
-                new LineSegment(point5, isStroked: true)
+                new LineSegment(baseEnd, isStroked: true),
+                new LineSegment(tipPoint, isStroked: true)
             };
-            PathGeometry geometry = new([new PathFigure(point6, segments1, closed: true)]);
+            PathGeometry geometry = new([new PathFigure(baseStart, segments1, closed: true)]);
             dc.DrawGeometry(Fill, pen, geometry);
-            num11 = (SelectionEnd - Minimum) * tickBarScale + point1.X;
-            point4 = point1;
-            point4.X = num11;
-            point5 = point4;
-            point6 = new Point(num11, point1.Y + num3);
-            point7 = new Point(num11 - Math.Abs(num3) * num, point1.Y + num3);
+            selectionX = (SelectionEnd - Minimum) * tickBarScale + startPoint.X;
+            tipPoint = startPoint;
+            tipPoint.X = selectionX;
+            baseStart = new Point(selectionX, startPoint.Y + interiorTickLength);
+            baseEnd = new Point(selectionX - Math.Abs(interiorTickLength) * directionSign, startPoint.Y + interiorTickLength);
             PathSegment[] segments2 = new PathSegment[]
             {
-                new LineSegment(point7, isStroked: true),
-                new LineSegment(point5, isStroked: true)
+                new LineSegment(baseEnd, isStroked: true),
+                new LineSegment(tipPoint, isStroked: true)
             };
-            geometry = new PathGeometry([new PathFigure(point6, segments2, closed: true)]);
+            geometry = new PathGeometry([new PathFigure(baseStart, segments2, closed: true)]);
             dc.DrawGeometry(Fill, pen, geometry);
         }
 
@@ -196,10 +194,10 @@ public class QTickBar : TickBar
         
         // Closing guidelines at the full actual size bound the snapping to the whole control,
         // including the reserved space.
-        doubleCollection!.Add(ActualWidth);
-        doubleCollection2!.Add(ActualHeight);
-        VisualXSnappingGuidelines = doubleCollection;
-        VisualYSnappingGuidelines = doubleCollection2;
+        xGuidelines!.Add(ActualWidth);
+        yGuidelines!.Add(ActualHeight);
+        VisualXSnappingGuidelines = xGuidelines;
+        VisualYSnappingGuidelines = yGuidelines;
     }
 
 }
