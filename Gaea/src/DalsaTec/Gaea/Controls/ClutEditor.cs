@@ -358,13 +358,13 @@ namespace DalsaTec.Gaea.Controls
 			var targetType = Property.PropertyType;
 			// Deserialises straight into the declared property type. Malformed JSON throws, and
 			// the caller's catch logs the exception.
-			var obj = Newtonsoft.Json.JsonConvert.DeserializeObject(json, targetType);
-			if (obj == null && targetType.IsValueType && Nullable.GetUnderlyingType(targetType) == null)
+			var value = Newtonsoft.Json.JsonConvert.DeserializeObject(json, targetType);
+			if (value == null && targetType.IsValueType && Nullable.GetUnderlyingType(targetType) == null)
 			{
 				return true;
 			}
 
-			Property.SetValue(Target, obj);
+			Property.SetValue(Target, value);
 			RefreshFromTarget();
 			RaiseChanged();
 			return false;
@@ -463,16 +463,16 @@ namespace DalsaTec.Gaea.Controls
 			var size = c.Count;
 			var fSize = (float)Math.Max(size - 1, 1);
 
-			var f4 = new Float4[size];
+			var stops = new Float4[size];
 			for (int i = 0; i < size; i++)
 			{
 				var cc = c[i];
                 // Positions are rebuilt evenly from i / (Count - 1), so the last of 4 stops sits
                 // at 1. Any earlier positions are discarded.
-                f4[i] = new Float4(cc.R / 255f, cc.G / 255f, cc.B / 255f, (float)i / fSize);
+                stops[i] = new Float4(cc.R / 255f, cc.G / 255f, cc.B / 255f, (float)i / fSize);
 			}
 
-			return f4;
+			return stops;
 		}
 
 		private void SortByRgb_Click(object sender, RoutedEventArgs e)

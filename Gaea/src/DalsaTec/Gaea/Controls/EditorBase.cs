@@ -780,10 +780,10 @@ public partial class EditorBase : DockPanel, IDropTarget
             return;
 
         // Now the UI considers it changed
-        var t2 = temp;
+        var pending = temp;
         temp = null;
-        RaiseUpdated(t2.Target, t2.Property);
-        if (t2.Target is Node node)
+        RaiseUpdated(pending.Target, pending.Property);
+        if (pending.Target is Node node)
             node.AddJob();
     }));
 

@@ -271,7 +271,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                 map.Clear(new float[] { imgColor.R, imgColor.G, imgColor.B });
             }
 
-            var wbmp = map?.ToWriteableBitmap(64);
+            var layerBitmap = map?.ToWriteableBitmap(64);
 
 
             var editor = new LayerListItem
@@ -282,7 +282,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
 
                 imgPreview =
                 {
-                    Source = wbmp
+                    Source = layerBitmap
                 },
 
                 Label =
@@ -297,7 +297,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                 }
             };
 
-            if (wbmp == null)
+            if (layerBitmap == null)
             {
                 needsRegen = true;
             }
@@ -329,9 +329,9 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         }
 
         var inputMap = Node.In.GetMap();
-        var wbmp2 = inputMap?.ToWriteableBitmap(64);
+        var inputBitmap = inputMap?.ToWriteableBitmap(64);
 
-        if (wbmp2 == null)
+        if (inputBitmap == null)
         {
             needsRegen = true;
         }
@@ -353,7 +353,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
                     
                     Child = new Image
                     {
-                        Source = wbmp2,
+                        Source = inputBitmap,
                         Stretch = System.Windows.Media.Stretch.UniformToFill,
                     }
                 },

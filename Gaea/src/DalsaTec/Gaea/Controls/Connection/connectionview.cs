@@ -141,12 +141,12 @@ namespace DalsaTec.Gaea.Controls.Connection
             return portStack;
         }
 
-        static void Q2_Click(object sender, RoutedEventArgs e)
+        static void DisconnectButton_Click(object sender, RoutedEventArgs e)
         {
             // Both buttons carry the port as DataContext, so a click with any other context does
             // nothing.
-            var cont = (sender as FrameworkElement).DataContext;
-            if (cont is Port port)
+            var dataContext = (sender as FrameworkElement).DataContext;
+            if (dataContext is Port port)
             {
                 // The graph entry is looked up by matching connection; the port's owner is then
                 // flagged dirty and invalidated so its inputs reflect the removal before the popup closes.
@@ -157,7 +157,7 @@ namespace DalsaTec.Gaea.Controls.Connection
             }
         }
 
-        private static void Q_Click(object sender, RoutedEventArgs e)
+        private static void JumpButton_Click(object sender, RoutedEventArgs e)
         {
             // Jumps to the node owning the linking port, not the sender, then zooms to it.
             O.Graph.Source[((Port)(sender as QButton).DataContext).Parent.Id].Select();
@@ -168,7 +168,7 @@ namespace DalsaTec.Gaea.Controls.Connection
         static DockPanel GetOutButton(this Port port)
         {
             var dp = new DockPanel();
-            var q = new QButton
+            var jumpButton = new QButton
             {
                 Content = $"{port.Connection.Target.DisplayName} ▸ {port.Parent?.Name}/{port.Connection.Parent.DisplayName}",
                 DataContext = port,
@@ -177,8 +177,8 @@ namespace DalsaTec.Gaea.Controls.Connection
                 Icon = "node-set-connection-color",
                 ToolTip = null
             };
-            q.Click += Q_Click;
-            var q2 = new QButton
+            jumpButton.Click += JumpButton_Click;
+            var disconnectButton = new QButton
             {
                 DataContext = port,
                 Margin = new Thickness(2, 4, 4, 4),
@@ -188,12 +188,12 @@ namespace DalsaTec.Gaea.Controls.Connection
                 Icon = "node-disconnect",
                 ToolTip = "Disconnect"
             };
-            q2.Click += Q2_Click;
+            disconnectButton.Click += DisconnectButton_Click;
             // The disconnect button is docked right and added first so the jump button fills the
             // remaining width.
-            DockPanel.SetDock(q2, Dock.Right);
-            dp.Children.Add(q2);
-            dp.Children.Add(q);
+            DockPanel.SetDock(disconnectButton, Dock.Right);
+            dp.Children.Add(disconnectButton);
+            dp.Children.Add(jumpButton);
             return dp;
         }
     }

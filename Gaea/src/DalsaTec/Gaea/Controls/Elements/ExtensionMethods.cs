@@ -71,14 +71,14 @@ namespace DalsaTec.Gaea.Controls.Elements
 					}
 					else if (e.Type == result.Type)
 					{
-						int z = Panel.GetZIndex(e);
-						int z2 = Panel.GetZIndex(result);
+						int elementZ = Panel.GetZIndex(e);
+						int resultZ = Panel.GetZIndex(result);
 
-						if (z > z2)
+						if (elementZ > resultZ)
 						{
 							result = e;
 						}
-						else if (z == z2 && e.Parent is Panel panel && e.Parent == result.Parent && panel.Children.IndexOf(e) > panel.Children.IndexOf(result))
+						else if (elementZ == resultZ && e.Parent is Panel panel && e.Parent == result.Parent && panel.Children.IndexOf(e) > panel.Children.IndexOf(result))
 						{
 							// Same type, same zindex, same parent, higher index = on top
 							result = e;
