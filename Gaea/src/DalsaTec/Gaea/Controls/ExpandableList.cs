@@ -29,7 +29,7 @@ namespace DalsaTec.Gaea.Controls
         /// Icon Size: Default = 18
         /// </summary>
         public static readonly DependencyProperty IconSizeProperty =
-            DependencyProperty.Register("IconSize", typeof(double), typeof(ExpandableList), new PropertyMetadata((double)18.0));
+            DependencyProperty.Register("IconSize", typeof(double), typeof(ExpandableList), new PropertyMetadata(18.0));
 
         /// <summary>
         /// No default icon, so templates bound to this receive null until it is set.

@@ -153,7 +153,7 @@ public partial class SunControl
     {
         // Adding 450 keeps the value positive before the modulo and gives clockwise degrees from
         // the top: above centre is 0, right 90, below 180, left 270.
-        return (450.0f + MathF.Atan2((float)(origin.Y - target.Y), (float)(origin.X - target.X)) * 180.0f / 3.14159265358979323846f) % 360.0f;
+        return (450.0f + MathF.Atan2((float)(origin.Y - target.Y), (float)(origin.X - target.X)) * 180.0f / MathF.PI) % 360.0f;
     }
 
     private static float GetDistance(Point p1, Point p2)
