@@ -75,8 +75,7 @@ public static class PresetService
 
     internal static Dictionary<string, object> GetProperties(string json, Node node)
     {
-        var p = JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
-        return p;
+        return JsonConvert.DeserializeObject<Dictionary<string, object>>(json);
     }
 
     public static void LoadAllPresets()
@@ -154,14 +153,14 @@ public static class PresetService
 
     public static Preset CreatePreset(string name, Node node, string shortcode = "")
     {
-        var p = CreatePreset(node, node.GetProperties(), shortcode);
-        p.Name = name;
-        return p;
+        var preset = CreatePreset(node, node.GetProperties(), shortcode);
+        preset.Name = name;
+        return preset;
     }
     
     public static Preset CreatePreset(Node node, PropertyInfo[] properties, string shortcode = "")
     {
-        var p = new Preset
+        return new Preset
         {
             // only supporting node presets
             ApplicableType = node.Metadata.Name,
@@ -169,13 +168,12 @@ public static class PresetService
             ShortCode = shortcode,
             Json = StoreProperties(properties, node)
         };
-        return p;
     }
 
     public static void ApplyPreset(Node node, Preset preset, bool skipEvent = false)
     {
-        var q = GetProperties(preset.Json, node);
-        node.ApplyParameterValues(q);
+        var values = GetProperties(preset.Json, node);
+        node.ApplyParameterValues(values);
 
         if (!skipEvent)
             OnNodePresetApplied();

@@ -143,8 +143,7 @@ namespace DalsaTec.Gaea.Controls
             return await Task.Run(() =>
             {
                 // Get the number of files in the directory and subdirectories  
-                var dirFiles = Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Length;  
-                return dirFiles;
+                return Directory.GetFiles(path, "*.*", SearchOption.AllDirectories).Length;
             });
         }
 

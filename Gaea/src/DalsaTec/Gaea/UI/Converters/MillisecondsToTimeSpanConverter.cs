@@ -19,11 +19,9 @@ public class MillisecondsToTimeSpanConverter : IValueConverter
 
             // One unit of precision between milliseconds and minutes, so 90500 ms reads as one
             // minute, dropping the seconds.
-            string humanizedString = timeSpan.Humanize(precision: 1, culture: null,
+            return timeSpan.Humanize(precision: 1, culture: null,
                 minUnit: Humanizer.TimeUnit.Millisecond, maxUnit: Humanizer.TimeUnit.Minute,
                 toWords: false);
-            
-            return humanizedString;
         }
         
         return null;
