@@ -335,8 +335,8 @@ public class SearchBase : ContextMenu
 		if (!PluginRegistry.Metadata.ContainsKey(item.Preset.ApplicableType)) return null;
 		var applicableMetadata = PluginRegistry.Metadata[item.Preset.ApplicableType];
 		var panel = new DockPanel();
-		var textBlock = new TextBlock { FontSize = 12.0, Text = item.Name, Foreground = FindResource("Label-Emphasis") as Brush };
-		var textBlock2 = new TextBlock
+		var nameBlock = new TextBlock { FontSize = 12.0, Text = item.Name, Foreground = FindResource("Label-Emphasis") as Brush };
+		var nodeTypeBlock = new TextBlock
 		{
 			FontSize = 10.0,
 			Text = applicableMetadata.Name,
@@ -344,7 +344,7 @@ public class SearchBase : ContextMenu
 			TextAlignment = TextAlignment.Right,
 			Margin = new Thickness(0, 1, 0, 0)
 		};
-		var textBlock3 = new TextBlock
+		var shortcodeBlock = new TextBlock
 		{
 			FontSize = 10.0,
 			Text = item.Shortcode ?? "⁋".PadLeft(3),
@@ -356,11 +356,11 @@ public class SearchBase : ContextMenu
 		};
 		// Right-docked children are laid out from the right edge in the order added, so the short
 		// code is outermost and the name fills the rest.
-		panel.Children.Add(textBlock3);
-		DockPanel.SetDock(textBlock3, Dock.Right);
-		panel.Children.Add(textBlock2);
-		DockPanel.SetDock(textBlock2, Dock.Right);
-		panel.Children.Add(textBlock);
+		panel.Children.Add(shortcodeBlock);
+		DockPanel.SetDock(shortcodeBlock, Dock.Right);
+		panel.Children.Add(nodeTypeBlock);
+		DockPanel.SetDock(nodeTypeBlock, Dock.Right);
+		panel.Children.Add(nameBlock);
 		var mi = new MenuItem { Header = panel };
 		if (User.Options.Search.ShowIcons)
 		{
@@ -377,8 +377,8 @@ public class SearchBase : ContextMenu
 	{
 		var metadata = item.Metadata;
 		var panel = new DockPanel();
-		var textBlock = new TextBlock { FontSize = 12.0, Text = metadata.Instance.Name, Foreground = FindResource("Label-Emphasis") as Brush };
-		var textBlock2 = new TextBlock
+		var nameBlock = new TextBlock { FontSize = 12.0, Text = metadata.Instance.Name, Foreground = FindResource("Label-Emphasis") as Brush };
+		var familyBlock = new TextBlock
 		{
 			FontSize = 10.0,
 			Text = metadata.Family,
@@ -387,30 +387,30 @@ public class SearchBase : ContextMenu
 			Margin = new Thickness(0, 1, 0, 0)
 		};
 		// Opacity 0 rather than collapsing keeps the family column width so rows still line up.
-		textBlock2.Opacity = User.Options.Search.ShowFamilyName ? 1.0 : 0.0;
+		familyBlock.Opacity = User.Options.Search.ShowFamilyName ? 1.0 : 0.0;
 		if (metadata.ShortCode != null)
 		{
 			// Codes under three characters are left-padded to three, e.g. "Er" becomes " Er", so
 			// they right-align in the monospace column.
-			var text = metadata.ShortCode.Length < 3
+			var shortcode = metadata.ShortCode.Length < 3
 				? metadata.ShortCode.PadLeft(3)
 				: metadata.ShortCode;
-			var textBlock3 = new TextBlock
+			var shortcodeBlock = new TextBlock
 			{
 				FontSize = 10.0,
-				Text = text,
+				Text = shortcode,
 				Foreground = Brushes.SlateGray,
 				Opacity = 0.6,
 				FontFamily = FindResource("Font-Monospace") as FontFamily,
 				TextAlignment = TextAlignment.Right,
 				Margin = new Thickness(4, 2, -8, 0)
 			};
-			panel.Children.Add(textBlock3);
-			DockPanel.SetDock(textBlock3, Dock.Right);
+			panel.Children.Add(shortcodeBlock);
+			DockPanel.SetDock(shortcodeBlock, Dock.Right);
 		}
-		panel.Children.Add(textBlock2);
-		DockPanel.SetDock(textBlock2, Dock.Right);
-		panel.Children.Add(textBlock);
+		panel.Children.Add(familyBlock);
+		DockPanel.SetDock(familyBlock, Dock.Right);
+		panel.Children.Add(nameBlock);
 		{
 			var mi = new MenuItem
 			{
@@ -435,21 +435,21 @@ public class SearchBase : ContextMenu
 	private MenuItem CreateMacroMenuItem(FoundItem item)
 	{
 		var metadata = item.Metadata;
-		var metadata2 = PluginRegistry.Macros[item.ExtraData];
+		var macro = PluginRegistry.Macros[item.ExtraData];
 		var panel = new DockPanel();
-		var textBlock = new TextBlock { FontSize = 12.0, Text = metadata2.Name, Foreground = FindResource("Label-Emphasis") as Brush };
-		var textBlock2 = new TextBlock
+		var nameBlock = new TextBlock { FontSize = 12.0, Text = macro.Name, Foreground = FindResource("Label-Emphasis") as Brush };
+		var authorBlock = new TextBlock
 		{
 			FontSize = 10.0,
-			Text = metadata2.Author,
+			Text = macro.Author,
 			Foreground = FindResource("Label-Search-Family") as Brush,
 			TextAlignment = TextAlignment.Right,
 			Margin = new Thickness(0, 1, 0, 0)
 		};
-		textBlock2.Opacity = User.Options.Search.ShowFamilyName ? 1.0 : 0.0;
-		panel.Children.Add(textBlock2);
-		DockPanel.SetDock(textBlock2, Dock.Right);
-		panel.Children.Add(textBlock);
+		authorBlock.Opacity = User.Options.Search.ShowFamilyName ? 1.0 : 0.0;
+		panel.Children.Add(authorBlock);
+		DockPanel.SetDock(authorBlock, Dock.Right);
+		panel.Children.Add(nameBlock);
 		{
 			var mi = new MenuItem { Header = panel, MinWidth = 230.0, DataContext = item, Tag = "SearchNode", ToolTip = metadata.Description };
 			mi.MinWidth = 230.0;

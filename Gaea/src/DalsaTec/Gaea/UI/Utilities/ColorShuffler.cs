@@ -34,9 +34,9 @@ public class ColorShuffler
         {
             // Fisher–Yates step: swaps i with a random index from i up to the end. Next must
             // return less than its argument.
-            var num = i + (int)random.Next(colors.Count - i);
-            var value = colors[num];
-            colors[num] = colors[i];
+            var swapIndex = i + (int)random.Next(colors.Count - i);
+            var value = colors[swapIndex];
+            colors[swapIndex] = colors[i];
             colors[i] = value;
         }
 
