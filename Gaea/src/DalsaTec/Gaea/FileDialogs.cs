@@ -25,21 +25,21 @@ internal static class FileDialogs
         private static string GetDroppableFormats()
         {
             var extensions = Shell.SupportedFileFormats;
-            var filter1 = new StringBuilder();
-            var filter2 = new StringBuilder();
+            var perFormatFilters = new StringBuilder();
+            var allPatterns = new StringBuilder();
 
             foreach (var extension in extensions)
             {
-                filter1.Append($"*{extension}|*{extension}|");
-                filter2.Append($"*{extension};");
+                perFormatFilters.Append($"*{extension}|*{extension}|");
+                allPatterns.Append($"*{extension};");
             }
 
             // Trimming removes the trailing separator left by the loop; an empty format list
             // yields "All Files ()||".
-            var joined = filter2.ToString().TrimEnd(';');
+            var joined = allPatterns.ToString().TrimEnd(';');
             // Stripping the asterisks makes the label show bare extensions while the pattern part
             // keeps the wildcards.
-            return $"All Files ({joined.Replace("*", string.Empty).Replace(";", ",")})|{joined}|{filter1.ToString().TrimEnd('|')}";
+            return $"All Files ({joined.Replace("*", string.Empty).Replace(";", ",")})|{joined}|{perFormatFilters.ToString().TrimEnd('|')}";
         }
     }
 

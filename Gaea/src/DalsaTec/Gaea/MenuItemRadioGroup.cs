@@ -86,12 +86,12 @@ namespace DalsaTec.Gaea
             if (parent == null)
                 return;
 
-            foreach (var obj in parent.Items)
+            foreach (var sibling in parent.Items)
             {
                 // Items without a realized container, or whose container is not a MenuItem, are
                 // skipped.
                 if (parent.ItemContainerGenerator
-                    .ContainerFromItem(obj) is not MenuItem other)
+                    .ContainerFromItem(sibling) is not MenuItem other)
                     continue;
 
                 if (other == item)

@@ -52,9 +52,9 @@ public static class PresetService
         foreach (var property in properties)
         {
             var key = property.Name;
-            var val = property.GetValue(node);
+            var value = property.GetValue(node);
             
-            dictionary.Add(key, val);
+            dictionary.Add(key, value);
         }
 
         return JsonConvert.SerializeObject(dictionary);

@@ -300,17 +300,17 @@ public partial class EditorBase : DockPanel, IDropTarget
                 panel.Children.Add(button);
                 break;
             case StateOverride.Baked:
-                Button button2 = new()
+                Button unbakeButton = new()
                 {
                     Content = "Unbake Node",
                     Padding = new Thickness(8),
                     Margin = new Thickness(16, 8, 16, 8)
                 };
-                button2.Click += (_, _) =>
+                unbakeButton.Click += (_, _) =>
                 {
                     RaiseCommandExecuted(Target, null, "Unbake");
                 };
-                panel.Children.Add(button2);
+                panel.Children.Add(unbakeButton);
                 break;
         }
     }

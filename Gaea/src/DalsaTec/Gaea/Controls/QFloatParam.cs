@@ -386,7 +386,7 @@ public class QFloatParam : QParamControl
 
         var cursor = NativeMethods.GetCursorScreen();
         // Screen-pixel delta measured from the last recorded cursor position. Up is positive.
-        var overflow2 = _lastCursorScreen.Y - cursor.Y;
+        var screenDelta = _lastCursorScreen.Y - cursor.Y;
 
         // Determine the actual monitor of the cursor
         var bounds = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)cursor.X, (int)cursor.Y))
@@ -410,7 +410,7 @@ public class QFloatParam : QParamControl
         }
 
         _lastPoint = localPoint;
-        return overflow2;
+        return screenDelta;
     }
 
     private static Point GetSafeWrapPoint(Point p)

@@ -323,7 +323,7 @@ public class QIntParam : QParamControl
         }
 
         var cursor = NativeMethods.GetCursorScreen();
-        var overflow2 = _lastCursorScreen.Y - cursor.Y;
+        var screenDelta = _lastCursorScreen.Y - cursor.Y;
         var bounds = System.Windows.Forms.Screen.FromPoint(new System.Drawing.Point((int)cursor.X, (int)cursor.Y)).Bounds;
 
         var isTop = cursor.Y <= bounds.Top + 8;
@@ -334,12 +334,12 @@ public class QIntParam : QParamControl
             NativeMethods.SetCursorScreen(_mouseDownScreen);
             _lastCursorScreen = _mouseDownScreen;
             _lastPoint = localPoint;
-            return overflow2;
+            return screenDelta;
         }
 
         _lastCursorScreen = cursor;
         _lastPoint = localPoint;
-        return overflow2;
+        return screenDelta;
     }
 
     private Point GetSafeWrapPoint(Point p)

@@ -187,18 +187,18 @@ internal class RandomBox : Control, IEditorControl
         {
             var memory = NODE.SeedMemory.ToArray();
             PART_MemoryMenu.Items.Add(new MenuItem { Header = "Saved Seeds", IsEnabled = false });
-            foreach (var memory1 in memory)
+            foreach (var seed in memory)
             {
                 var item = new MenuItem
                 {
-                    Header = memory1.ToString(),
-                    Tag = memory1
+                    Header = seed.ToString(),
+                    Tag = seed
                 };
                 item.Click += (a, b) =>
                 {
                     if (PART_Textbox != null)
                     {
-                        PART_Textbox.Content = memory1.ToString();
+                        PART_Textbox.Content = seed.ToString();
                         RaiseChanged();
                     }
                 };

@@ -111,11 +111,11 @@ namespace DalsaTec.Gaea.Controls
             // handler is still attached.
             if (V.Variables.ContainsKey(VariableKey))
             {
-                var vr = V.Variables[VariableKey];
+                var variable = V.Variables[VariableKey];
                 SetContentFromVariable();
 
-                IsDecoration = vr.Type == VarType.Decoration;
-                Icon = GetIconFromVar(vr.Type);
+                IsDecoration = variable.Type == VarType.Decoration;
+                Icon = GetIconFromVar(variable.Type);
             }
 
             // The handler is detached before it is attached on every Loaded event, so a control
@@ -158,18 +158,18 @@ namespace DalsaTec.Gaea.Controls
 
         private void SetContentFromVariable()
         {
-            var vr = V.Variables[VariableKey];
+            var variable = V.Variables[VariableKey];
 
             // Floats are shown to two decimals, so 3.14159 shows as "3.14"; every other value uses
             // its own ToString and null shows nothing.
-            if (vr.Value is float)
+            if (variable.Value is float)
             {
-                var val = (float)vr.Value;
-                Content = val.ToString("#0.00");
+                var floatValue = (float)variable.Value;
+                Content = floatValue.ToString("#0.00");
             }
             else
             {
-                Content = vr.Value?.ToString();
+                Content = variable.Value?.ToString();
             }
         }
 

@@ -87,29 +87,29 @@ namespace DalsaTec.Gaea.UI.Controls
                 figure.StartPoint = GetPoint(cx, cy, degree, OuterRadius);
                 figure.IsClosed = true;
 
-                var PC = figure.Segments;
+                var segments = figure.Segments;
 
-                var arcSegment = new ArcSegment();
-                arcSegment.Point = GetPoint(cx, cy, degree + div, OuterRadius);
-                arcSegment.Size = new Size(OuterRadius, OuterRadius);
-                arcSegment.SweepDirection = SweepDirection.Clockwise;
+                var outerArc = new ArcSegment();
+                outerArc.Point = GetPoint(cx, cy, degree + div, OuterRadius);
+                outerArc.Size = new Size(OuterRadius, OuterRadius);
+                outerArc.SweepDirection = SweepDirection.Clockwise;
                 // ArcSegment otherwise takes the shorter way between its end points, so sweeps
                 // over 180 degrees need the large-arc flag.
-                arcSegment.IsLargeArc = (div > 180);
-                PC.Add(arcSegment);
+                outerArc.IsLargeArc = (div > 180);
+                segments.Add(outerArc);
 
                 var lineSegment = new LineSegment();
                 lineSegment.Point = GetPoint(cx, cy, degree + div, InnerRadius);
-                PC.Add(lineSegment);
+                segments.Add(lineSegment);
 
                 // The inner arc runs counterclockwise back to the start angle, and IsClosed adds
                 // the line out to the outer start point.
-                var arcSegment2 = new ArcSegment();
-                arcSegment2.Point = GetPoint(cx, cy, degree, InnerRadius);
-                arcSegment2.Size = new Size(InnerRadius, InnerRadius);
-                arcSegment2.SweepDirection = SweepDirection.Counterclockwise;
-                arcSegment2.IsLargeArc = (div > 180);
-                PC.Add(arcSegment2);
+                var innerArc = new ArcSegment();
+                innerArc.Point = GetPoint(cx, cy, degree, InnerRadius);
+                innerArc.Size = new Size(InnerRadius, InnerRadius);
+                innerArc.SweepDirection = SweepDirection.Counterclockwise;
+                innerArc.IsLargeArc = (div > 180);
+                segments.Add(innerArc);
 
                 geometry.Figures.Add(figure);
 

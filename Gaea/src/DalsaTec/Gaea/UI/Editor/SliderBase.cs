@@ -18,9 +18,9 @@ namespace DalsaTec.Gaea.UI.Editor
     {
       if (e.LeftButton == MouseButtonState.Pressed)
       {
-        MouseButtonEventArgs e1 = new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left);
-        e1.RoutedEvent = UIElement.MouseLeftButtonDownEvent;
-        (sender as Thumb).RaiseEvent(e1);
+        MouseButtonEventArgs mouseDownArgs = new MouseButtonEventArgs(e.MouseDevice, e.Timestamp, MouseButton.Left);
+        mouseDownArgs.RoutedEvent = UIElement.MouseLeftButtonDownEvent;
+        (sender as Thumb).RaiseEvent(mouseDownArgs);
       }
     }
   }
