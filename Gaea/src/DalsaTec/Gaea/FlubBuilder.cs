@@ -17,77 +17,77 @@ namespace DalsaTec.Gaea
     {
         public static Flub[] BuildFlubs(IEnumerable<PropertyInfo> properties, Flub[] existingFlubs = null)
         {
-            List<Flub> list = new List<Flub>();
-            foreach (PropertyInfo p in properties)
+            List<Flub> flubs = new List<Flub>();
+            foreach (PropertyInfo property in properties)
             {
-                string displayName = p.GetDisplayName();
+                string displayName = property.GetDisplayName();
                 // Earlier entries are matched by display name ignoring case, so descriptions
                 // written before survive a rebuild; with no earlier entries every description
                 // comes out empty.
-                Flub f = (existingFlubs != null) ? existingFlubs.FirstOrDefault((Flub x) => string.Equals(x.Name, displayName, StringComparison.CurrentCultureIgnoreCase)) : null;
-                GroupAttribute groupAttribute = p.FindAttribute(typeof(GroupAttribute)) as GroupAttribute;
+                Flub existingFlub = (existingFlubs != null) ? existingFlubs.FirstOrDefault(x => string.Equals(x.Name, displayName, StringComparison.CurrentCultureIgnoreCase)) : null;
+                GroupAttribute groupAttribute = property.FindAttribute(typeof(GroupAttribute)) as GroupAttribute;
                 // A group header goes in ahead of the property that starts the group, even when
                 // that property turns out not to be a parameter.
                 if (groupAttribute != null)
                 {
-                    list.Add(new Flub
+                    flubs.Add(new Flub
                     {
                         Name = groupAttribute.Name,
-                        Description = existingFlubs?.FirstOrDefault((Flub x) => x.IsGroup == true && string.Equals(x.Name, groupAttribute.Name, StringComparison.CurrentCultureIgnoreCase))?.Description,
+                        Description = existingFlubs?.FirstOrDefault(x => x.IsGroup == true && string.Equals(x.Name, groupAttribute.Name, StringComparison.CurrentCultureIgnoreCase))?.Description,
                         IsGroup = true
                     });
                 }
-                ParameterAttribute parameterAttribute = p.GetCustomAttributes(inherit: false).OfType<ParameterAttribute>().FirstOrDefault();
+                ParameterAttribute parameterAttribute = property.GetCustomAttributes(inherit: false).OfType<ParameterAttribute>().FirstOrDefault();
                 if (parameterAttribute == null)
                 {
                     continue;
                 }
                 // List, sub-tool, resolution and curve pickers are written as enums too; a non-enum
                 // property type gets no enum values.
-                if (p.PropertyType.IsEnum || parameterAttribute.ParameterType == Parameters.List || parameterAttribute.ParameterType == Parameters.SubTool || parameterAttribute.ParameterType == Parameters.ResolutionPicker || parameterAttribute.ParameterType == Parameters.CurvePicker)
+                if (property.PropertyType.IsEnum || parameterAttribute.ParameterType == Parameters.List || parameterAttribute.ParameterType == Parameters.SubTool || parameterAttribute.ParameterType == Parameters.ResolutionPicker || parameterAttribute.ParameterType == Parameters.CurvePicker)
                 {
-                    Flub item = new Flub
+                    Flub enumFlub = new Flub
                     {
                         Name = displayName,
-                        Description = NormalizeDesc(f?.Description),
+                        Description = NormalizeDesc(existingFlub?.Description),
                         Type = "Enum",
-                        Flubs = (p.PropertyType.IsEnum ? Enum.GetNames(p.PropertyType) : Array.Empty<string>()).Select(delegate (string name)
+                        Flubs = (property.PropertyType.IsEnum ? Enum.GetNames(property.PropertyType) : Array.Empty<string>()).Select(delegate (string name)
                         {
-                            string text = NormalizeDesc(f?.Flubs?.FirstOrDefault((Flub x) => string.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase))?.Description);
+                            string description = NormalizeDesc(existingFlub?.Flubs?.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.CurrentCultureIgnoreCase))?.Description);
                             // An enum value never has an empty description; "<desc>" marks it as
                             // still needing text.
-                            if (string.IsNullOrEmpty(text))
+                            if (string.IsNullOrEmpty(description))
                             {
-                                text = "<desc>";
+                                description = "<desc>";
                             }
                             return new Flub
                             {
                                 Name = name,
-                                Description = text,
+                                Description = description,
                                 Type = "EnumValue"
                             };
                         }).ToArray()
                     };
-                    list.Add(item);
+                    flubs.Add(enumFlub);
                 }
                 else
                 {
-                    string type = p.PropertyType.Name;
+                    string type = property.PropertyType.Name;
                     // Macro and action parameters are listed as commands whatever their property
                     // type.
                     if (parameterAttribute.ParameterType == Parameters.Macro || parameterAttribute.ParameterType == Parameters.Action)
                     {
                         type = "Command";
                     }
-                    list.Add(new Flub
+                    flubs.Add(new Flub
                     {
                         Name = displayName,
-                        Description = NormalizeDesc(f?.Description),
+                        Description = NormalizeDesc(existingFlub?.Description),
                         Type = type
                     });
                 }
             }
-            return list.ToArray();
+            return flubs.ToArray();
         }
         public static void SaveFlubsJson(String path, Flub[] flubs)
         {

@@ -380,11 +380,11 @@ namespace DalsaTec.Gaea
         {
             //test what change has happened for position change
             bool isPositiveX = Position.X > previousPosition.X;
-            bool isPositiveX2 = Position.Y > previousPosition.Y;
+            bool isPositiveY = Position.Y > previousPosition.Y;
 
             //determine change in either direction
             var x = isPositiveX ? Position.X - previousPosition.X : previousPosition.X - Position.X;
-            var y = isPositiveX2 ? Position.Y - previousPosition.Y : previousPosition.Y - Position.Y;
+            var y = isPositiveY ? Position.Y - previousPosition.Y : previousPosition.Y - Position.Y;
 
             // The direction and distance are worked out before this check, but nothing moves
             // without a snapshot.
@@ -395,7 +395,7 @@ namespace DalsaTec.Gaea
             {
                 //calc new pos
                 var posX = isPositiveX ? element.Position.X + x : element.Position.X - x;
-                var posY = isPositiveX2 ? element.Position.Y + y : element.Position.Y - y;
+                var posY = isPositiveY ? element.Position.Y + y : element.Position.Y - y;
 
                 WPF.SetCanvasPosition(element, posX, posY);
 
