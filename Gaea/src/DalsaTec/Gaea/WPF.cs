@@ -383,7 +383,7 @@ internal static class WPF
 
     internal static Brush GetBrush(BrushName name, BrushSet set = BrushSet.Standard)
     {
-        var brushes = Application.Current;
+        var application = Application.Current;
         string brushName;
         if (set == BrushSet.Standard)
         {
@@ -395,7 +395,7 @@ internal static class WPF
             // "Accent-Muted-Teal", while Standard looks up "Accent-Teal".
             brushName = "Accent-" + Enum.GetName(typeof(BrushSet), set) + "-" + Enum.GetName(typeof(BrushName), name);
         }
-        return brushes.FindResource(brushName) as Brush;
+        return application.FindResource(brushName) as Brush;
     }
 
     // Each entry is the brush key in App.xaml;

@@ -483,22 +483,22 @@ public partial class EditorBase : DockPanel, IDropTarget
 
     private ContextMenu MakeExpanderMenu()
     {
-        ContextMenu cm = new();
-        var mIEA = new MenuItem() { Header = "Expand All" };
-        var mICA = new MenuItem() { Header = "Collapse All" };
-        var mSoloMode = new MenuItem() { Header = "Solo Mode", IsChecked = Features.ExpanderSoloMode };
+        ContextMenu menu = new();
+        var expandAllItem = new MenuItem() { Header = "Expand All" };
+        var collapseAllItem = new MenuItem() { Header = "Collapse All" };
+        var soloModeItem = new MenuItem() { Header = "Solo Mode", IsChecked = Features.ExpanderSoloMode };
 
         // Events
-        mIEA.Click += MExpandAll_Click;
-        mICA.Click += MCollapseAll_Click;
-        mSoloMode.Click += MSoloMode_Click;
+        expandAllItem.Click += MExpandAll_Click;
+        collapseAllItem.Click += MCollapseAll_Click;
+        soloModeItem.Click += MSoloMode_Click;
 
-        cm.Items.Add(mIEA);
-        cm.Items.Add(mICA);
+        menu.Items.Add(expandAllItem);
+        menu.Items.Add(collapseAllItem);
         // Separator
-        cm.Items.Add(new Separator());
-        cm.Items.Add(mSoloMode);
-        return cm;
+        menu.Items.Add(new Separator());
+        menu.Items.Add(soloModeItem);
+        return menu;
     }
 
     #region Modifier UI
@@ -703,7 +703,7 @@ public partial class EditorBase : DockPanel, IDropTarget
 
     private void ModifierMenu_Click(object sender, RoutedEventArgs e)
     {
-        var mm = sender as ModifierMenu;
+        var modifierMenu = sender as ModifierMenu;
         // Left Shift requests skipping the confirmation dialog.
         if (!Keyboard.IsKeyDown(Key.LeftShift))
         {
@@ -712,7 +712,7 @@ public partial class EditorBase : DockPanel, IDropTarget
             if (result.Result == QTaskDialogButtonResult.No)
                 return;
         }
-        CurrentNode.Modifiers.Remove(mm.Modifier);
+        CurrentNode.Modifiers.Remove(modifierMenu.Modifier);
         RaiseModifierRemoved();
     }
     #endregion
@@ -930,12 +930,12 @@ public partial class EditorBase : DockPanel, IDropTarget
         {
             // The key is the node id followed by the tag or header. Without a node the id is
             // empty, so every node-less editor shares keys by title alone.
-            var str = $"{expanderStateOwner}{expander.Tag ?? expander.Header}";
-            if (UIProps.ExpandedState.ContainsKey(str))
-                UIProps.ExpandedState[str] = expander.IsExpanded;
+            var stateKey = $"{expanderStateOwner}{expander.Tag ?? expander.Header}";
+            if (UIProps.ExpandedState.ContainsKey(stateKey))
+                UIProps.ExpandedState[stateKey] = expander.IsExpanded;
             // When the key already exists, TryAdd does nothing, so the indexer above is the step
             // that updates the saved value.
-            UIProps.ExpandedState.TryAdd(str, expander.IsExpanded);
+            UIProps.ExpandedState.TryAdd(stateKey, expander.IsExpanded);
         }
         currentControls.Clear();
         editorEntries.Clear();
@@ -1119,11 +1119,11 @@ public partial class EditorBase : DockPanel, IDropTarget
     /// <param name="dropInfo">Reorder information from the Drag/Drop library.</param>
     public void DragOver(IDropInfo dropInfo)
     {
-        if (dropInfo.Data is ListBoxItem lsb && dropInfo.TargetItem is ListBoxItem)
+        if (dropInfo.Data is ListBoxItem draggedItem && dropInfo.TargetItem is ListBoxItem)
         {
             // Modifiers with Order 66 are pinned in place. When one of them is dragged, the drop
             // is refused.
-            if (lsb.Tag is Modifier { Order: FORCE_LAST_ORDER })
+            if (draggedItem.Tag is Modifier { Order: FORCE_LAST_ORDER })
             {
                 // Can't move this modifier
                 dropInfo.Effects = DragDropEffects.None;
@@ -1145,24 +1145,24 @@ public partial class EditorBase : DockPanel, IDropTarget
             return;
         if (dropInfo.Data is ListBoxItem sourceItem && dropInfo.TargetItem is ListBoxItem targetItem)
         {
-            var lsb = modList;
+            var modifierList = modList;
             // Keep forced-final modifiers fixed even when drag/drop metadata is malformed.
             if (sourceItem.Tag is Modifier { Order: FORCE_LAST_ORDER })
                 return; // Attempt was made to move this modifier
             // The undo entry records the list before anything moves.
             U.Add(U.ModifiersEdited(CurrentNode, CurrentNode.Modifiers, $"{CurrentNode.Name} modifier order changed"));
-            var oldIndex = lsb.Items.IndexOf(sourceItem);
-            var newIndex = lsb.Items.IndexOf(targetItem);
+            var oldIndex = modifierList.Items.IndexOf(sourceItem);
+            var newIndex = modifierList.Items.IndexOf(targetItem);
             // Removing first and then inserting at the target's old index places the item at the
             // target's position. Moving down, it lands just after the target.
             if (oldIndex != -1 && newIndex != -1 && oldIndex != newIndex)
             {
-                lsb.Items.Remove(sourceItem);
-                lsb.Items.Insert(newIndex, sourceItem);
+                modifierList.Items.Remove(sourceItem);
+                modifierList.Items.Insert(newIndex, sourceItem);
             }
             int i = 0;
             Style style = (Style)FindResource("ModifierListBoxItem");
-            foreach (ListBoxItem item in lsb.Items)
+            foreach (ListBoxItem item in modifierList.Items)
             {
                 if (item.Tag is Modifier modifier)
                 {
@@ -1179,7 +1179,7 @@ public partial class EditorBase : DockPanel, IDropTarget
             }
             // This moves the modifiers together so whatever their intended order is, is
             // saved into the node's modifier list.
-            CurrentNode.Modifiers = lsb.Items.OfType<ListBoxItem>().Select(item => item.Tag as Modifier).Where(m => m != null).ToList();
+            CurrentNode.Modifiers = modifierList.Items.OfType<ListBoxItem>().Select(item => item.Tag as Modifier).Where(m => m != null).ToList();
             O.PropertyArea.RefreshModifierUI();
             O.PropertyArea.RefreshModifiers();
         }
