@@ -110,12 +110,12 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         var props = Node.GetProperties().Where(x => x.PropertyType == typeof(BlendLayer));
         mixer = Node as Mixer;
 
-        foreach (var pp in props)
+        foreach (var property in props)
         {
             // Properties without a port are skipped so they never show up in the list.
-            if (Node.GetPort(pp.Name) != null)
+            if (Node.GetPort(property.Name) != null)
             {
-                blendLayers.Add(pp.Name, pp.GetValue(Node) as BlendLayer);
+                blendLayers.Add(property.Name, property.GetValue(Node) as BlendLayer);
             }
         }
 
@@ -245,9 +245,9 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         // The add row appears only below 30 ports, so it is absent from 30 on.
         if (mixer.PortCount < 30)
         {
-            var b = new TextBlock { Text = "Add layer", Foreground = WPF.GetBrush(BrushName.Gray, BrushSet.Standard), Margin = new Thickness(0), TextAlignment = TextAlignment.Center, Padding = new Thickness(4), };
-            b.MouseLeftButtonUp += B_Click;
-            list.Items.Add(b);
+            var addLayerText = new TextBlock { Text = "Add layer", Foreground = WPF.GetBrush(BrushName.Gray, BrushSet.Standard), Margin = new Thickness(0), TextAlignment = TextAlignment.Center, Padding = new Thickness(4), };
+            addLayerText.MouseLeftButtonUp += AddLayer_Click;
+            list.Items.Add(addLayerText);
         }
 
 
@@ -304,13 +304,13 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
 
             editor.Changed += Editor_Changed;
 
-            var lb = new ListBoxItem()
+            var layerItem = new ListBoxItem()
             {
                 Content = editor,
                 Tag = layer
             };
 
-            list.Items.Add(lb);
+            list.Items.Add(layerItem);
 
             // Deferred to render priority so the item is in the visual tree; before that no
             // adorner layer may exist and the method returns without adding the drag handle.
@@ -318,13 +318,13 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
             {
                 editor.color?.SetColor(WPF.ToWPFColor(imgColor, 1), true);
 
-                var adornerLayer = AdornerLayer.GetAdornerLayer(lb);
+                var adornerLayer = AdornerLayer.GetAdornerLayer(layerItem);
                 if (adornerLayer == null)
                 {
                     return;
                 }
 
-                adornerLayer.Add(new DragButtonAdorner(lb));
+                adornerLayer.Add(new DragButtonAdorner(layerItem));
             });
         }
 
@@ -381,18 +381,18 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         };
 
         // Disabled so the ground row cannot be selected.
-        var lbx = new ListBoxItem
+        var groundItem = new ListBoxItem
         {
             Content = row,
             IsEnabled = false
         };
 
 
-        list.Items.Add(lbx);
+        list.Items.Add(groundItem);
 
         Dispatcher.BeginInvoke(DispatcherPriority.Render, () =>
         {
-            DragDrop.SetIsDragSource(lbx, false);
+            DragDrop.SetIsDragSource(groundItem, false);
 
             // Runs after the rebuilt items exist; lastIndex starts at -1, which leaves nothing
             // selected.
@@ -400,7 +400,7 @@ internal class LayerEditorPanel : StackPanel, IDropTarget, IEditorControl
         });
     }
 
-    private void B_Click(object sender, RoutedEventArgs e)
+    private void AddLayer_Click(object sender, RoutedEventArgs e)
     {
         mixer.AddNewPort();
         O.PropertyArea.editor.GenerateControls();

@@ -53,10 +53,10 @@ public partial class MapViewer
 
         // If the requested port doesn't exist, the first output is used; with no outputs, the port
         // name stays "Out".
-        var po = node.Outs.FirstOrDefault(x => x.Name == port) ??
+        var outPort = node.Outs.FirstOrDefault(x => x.Name == port) ??
                  node.Outs.FirstOrDefault();
 
-        _port = po?.Name ?? "Out";
+        _port = outPort?.Name ?? "Out";
 
         surface.Node = _nodeId;
         surface.Port = _port;

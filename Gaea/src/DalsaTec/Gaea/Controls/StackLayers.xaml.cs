@@ -143,13 +143,13 @@ public partial class StackLayers : UserControl, IEditorControl
 
 	private void BtnByID_OnClick(object sender, RoutedEventArgs e)
 	{
-		var cs = Children.OfType<Colorize>().ToArray();
+		var colorizers = Children.OfType<Colorize>().ToArray();
 		// If all are off, turn all on; otherwise turn all off. With 2 of 3 on, all 3 go off.
-		var t = cs.All(x => x.ColorByID == false);
-		btnByID.IsChecked = t;
-		foreach (var colorize in cs)
+		var turnOn = colorizers.All(x => x.ColorByID == false);
+		btnByID.IsChecked = turnOn;
+		foreach (var colorize in colorizers)
 		{
-			colorize.ColorByID = t;
+			colorize.ColorByID = turnOn;
 		}
 		
 		RefreshChildren();
@@ -176,13 +176,13 @@ public partial class StackLayers : UserControl, IEditorControl
 	private void RefreshChildren()
 	{
 		// Nodes are refreshed left to right by X position, and only the rightmost is then built.
-		var ns = Children.OrderBy(x => x.Position.X).ToArray();
-		foreach (var n in ns)
+		var nodes = Children.OrderBy(x => x.Position.X).ToArray();
+		foreach (var node in nodes)
 		{
-			n.InvalidateNode();
+			node.InvalidateNode();
 		}
 
-		B.SafelyBuildNode(ns.Last(), true);
+		B.SafelyBuildNode(nodes.Last(), true);
 	}
 
 	private void BtnMoveUp_Click(object sender, RoutedEventArgs e)

@@ -65,11 +65,11 @@ public class VariableEditorBase : StackPanel
         // Only variables bound to exactly one node are grouped here. Multi-bound and unbound
         // variables are added afterwards in their own expanders.
         var filter = VarSource.Values.Where(x => x.Bindings.Count() == 1);
-        var keyValuePairs = OrderByPosition ? filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Position.X) : filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Name);
+        var orderedVariables = OrderByPosition ? filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Position.X) : filter.OrderBy(x => O.Nodes[x.Bindings.First().Node].Name);
 
-        foreach (Variable kv in keyValuePairs)
+        foreach (Variable variable in orderedVariables)
         {
-            int currentNode = kv.Bindings.First().Node;
+            int currentNode = variable.Bindings.First().Node;
 
             // A new expander opens whenever the node changes. Two nodes with the same X position
             // or name can interleave in the sort, giving repeated expanders for one node.
@@ -79,7 +79,7 @@ public class VariableEditorBase : StackPanel
                 CreateExpander(O.Nodes[prevNode].Name);
             }
 
-            AddControl(kv);
+            AddControl(variable);
         }
 
         // Special group. 
@@ -90,14 +90,14 @@ public class VariableEditorBase : StackPanel
 
     private void GenerateUngroupedControls()
     {
-        foreach (Variable kv in VarSource.Values.OrderBy(x => x.Order))
+        foreach (Variable variable in VarSource.Values.OrderBy(x => x.Order))
         {
-            if (kv.Type == VarType.Decoration)
+            if (variable.Type == VarType.Decoration)
             {
                 // A decoration opens a group if its value is the StartGroup enum or stringifies to
                 // "StartGroup". Any other decoration becomes a separator in the current panel.
-                if (kv.Value is VarUIDecoration d && d == VarUIDecoration.StartGroup || kv.Value.ToString() == "StartGroup")
-                    CreateExpander(kv.Name);
+                if (variable.Value is VarUIDecoration d && d == VarUIDecoration.StartGroup || variable.Value.ToString() == "StartGroup")
+                    CreateExpander(variable.Name);
                 else
                 {
                     // A separator needs a panel to live in, so a default expander is created first
@@ -127,7 +127,7 @@ public class VariableEditorBase : StackPanel
                         CreateExpander(ExpanderLabel);
                 }
 
-                AddControl(kv);
+                AddControl(variable);
             }
         }
     }
@@ -169,9 +169,9 @@ public class VariableEditorBase : StackPanel
 
         CreateExpander("Others");
 
-        foreach (Variable kv in VarSource.Values.Where(x => x.Bindings.Count() > 1))
+        foreach (Variable variable in VarSource.Values.Where(x => x.Bindings.Count() > 1))
         {
-            AddControl(kv);
+            AddControl(variable);
         }
     }
 
@@ -182,9 +182,9 @@ public class VariableEditorBase : StackPanel
 
         CreateExpander("Unbound");
 
-        foreach (Variable kv in VarSource.Values.Where(x => !x.Bindings.Any()))
+        foreach (Variable variable in VarSource.Values.Where(x => !x.Bindings.Any()))
         {
-            AddControl(kv);
+            AddControl(variable);
         }
     }
 
@@ -346,9 +346,9 @@ public class VariableEditorBase : StackPanel
         if (!ready)
             return;
 
-        Variable v = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
-        v.Value = WPF.ToColor(color);
-        UpdateEventFired(v);
+        Variable variable = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
+        variable.Value = WPF.ToColor(color);
+        UpdateEventFired(variable);
     }
 
     public void UpdateEventFired(object sender)
@@ -380,8 +380,8 @@ public class VariableEditorBase : StackPanel
         if (!ready)
             return;
 
-        Variable v = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
-        v.Value = (sender as ComboBox).SelectedIndex;
+        Variable variable = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
+        variable.Value = (sender as ComboBox).SelectedIndex;
         // Passes the sender, and the overload reads the attached variable again.
         UpdateEventFired(sender);
     }
@@ -409,12 +409,12 @@ public class VariableEditorBase : StackPanel
         if (!ready)
             return;
 
-        Variable v = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
-        SliderX s = sender as SliderX;
+        Variable variable = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
+        SliderX slider = sender as SliderX;
         // The slider's value is narrowed to the variable's stored type, int or float, so later
         // Convert calls see the same type.
-        v.Value = s.ContentType == SliderType.Int ? (object)(int)s.Value : (float)s.Value;
-        UpdateEventFired(v);
+        variable.Value = slider.ContentType == SliderType.Int ? (object)(int)slider.Value : (float)slider.Value;
+        UpdateEventFired(variable);
     }
 
     private void Y_Changed(object sender)
@@ -422,9 +422,9 @@ public class VariableEditorBase : StackPanel
         if (!ready)
             return;
 
-        Variable v = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
-        SliderY s = sender as SliderY;
-        v.Value = new Float2(s.XValue, s.YValue);
-        UpdateEventFired(v);
+        Variable variable = AttachedProperties.GetAttachedVariable(sender as DependencyObject);
+        SliderY slider = sender as SliderY;
+        variable.Value = new Float2(slider.XValue, slider.YValue);
+        UpdateEventFired(variable);
     }
 }
