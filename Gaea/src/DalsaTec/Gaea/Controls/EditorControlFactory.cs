@@ -130,7 +130,7 @@ public static class EditorControlFactory {
       min = pt.Min;
       max = pt.Max;
     }
-    var res = new QRangeParamEditor {
+    var editor = new QRangeParamEditor {
       Label      = prop.LabelText(),
       Target     = target,
       Property   = prop,
@@ -140,8 +140,8 @@ public static class EditorControlFactory {
     };
     // The range editor reads its two values from the target itself instead of having them assigned
     // here.
-    res.LoadFromTarget();
-    return res;
+    editor.LoadFromTarget();
+    return editor;
   }
 
   private static IEditorControl CreateQPEnum(IPropable target, PropertyInfo prop, Brush brush) {
@@ -229,11 +229,11 @@ public static class EditorControlFactory {
   }
 
   private static IEditorControl? CreateCustomEditor(IPropable target, PropertyInfo prop) {
-    var ce = prop.GetCustomAttribute<CustomEditorAttribute>();
-    if (ce is null || string.IsNullOrWhiteSpace(ce.Editor)) { return null; }
+    var customEditor = prop.GetCustomAttribute<CustomEditorAttribute>();
+    if (customEditor is null || string.IsNullOrWhiteSpace(customEditor.Editor)) { return null; }
     // Tries the type name as given, then every loaded assembly, since Type.GetType alone only
     // searches the calling assembly and core library.
-    var type = ResolveType(ce.Editor);
+    var type = ResolveType(customEditor.Editor);
     if (type is null) { return null; }
 
     // These editors need constructor arguments, so they are built explicitly; any other type must
@@ -256,22 +256,22 @@ public static class EditorControlFactory {
   }
 
   private static Type? ResolveType(string typeName) {
-    var t = Type.GetType(typeName);
-    if (t is not null) { return t; }
-    foreach (var a in AppDomain.CurrentDomain.GetAssemblies()) {
-      var lookup = a.GetType(typeName);
+    var type = Type.GetType(typeName);
+    if (type is not null) { return type; }
+    foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies()) {
+      var lookup = assembly.GetType(typeName);
       if (lookup is not null) { return lookup; }
     }
     return null;
   }
 
   private static IEditorControl CreateVariableEditorControl(IPropable target, PropertyInfo prop) {
-    var e = new VariableEditorControl(target, prop) { Nested = true };
+    var editor = new VariableEditorControl(target, prop) { Nested = true };
     // Only macros supply their own variable source; for other targets the control keeps its
     // default.
-    if (target is Macro macro) { e.VarSource = macro.Variables; }
-    e.GenerateControls();
-    return e;
+    if (target is Macro macro) { editor.VarSource = macro.Variables; }
+    editor.GenerateControls();
+    return editor;
   }
 
   private static IEditorControl CreateDescriptionLabel(IPropable target, PropertyInfo prop) {
@@ -383,18 +383,18 @@ public static class EditorControlFactory {
   }
 
   private static IEditorControl CreateComputedStringLabel(IPropable target, PropertyInfo prop) {
-    var value = new EditorLabel { Target = target, Property = prop,
+    var label = new EditorLabel { Target = target, Property = prop,
       TextWrapping = TextWrapping.Wrap,
       Margin       = new Thickness(22, 16, 22, 16),
       Text         = prop.GetValue(target) as string
     };
     var fmt = prop.GetCustomAttribute<TextFormatAttribute>();
-    if (fmt is null) { return value; }
-    if (fmt.IsRightAligned) { value.TextAlignment = TextAlignment.Right; }
-    if (fmt.IsMonospaced) { value.FontFamily = MonoFont; }
+    if (fmt is null) { return label; }
+    if (fmt.IsRightAligned) { label.TextAlignment = TextAlignment.Right; }
+    if (fmt.IsMonospaced) { label.FontFamily = MonoFont; }
     // BrushString names an application resource; an unknown key throws from FindResource.
-    if (!string.IsNullOrWhiteSpace(fmt.BrushString)) { value.Foreground = FindResource<Brush>(fmt.BrushString); }
-    return value;
+    if (!string.IsNullOrWhiteSpace(fmt.BrushString)) { label.Foreground = FindResource<Brush>(fmt.BrushString); }
+    return label;
   }
 }
 

@@ -53,8 +53,8 @@ namespace DalsaTec.Gaea.Controls
             Loaded += RegionControl_Loaded;
 
             // Color menus
-            UniformGrid ug = new() { Rows = 2 };
-            ug.Margin = new Thickness(0);
+            UniformGrid swatchGrid = new() { Rows = 2 };
+            swatchGrid.Margin = new Thickness(0);
             Style vwStyle = FindResource("ColorSwatchMenu") as Style;
 
             foreach (var swatch in ElementHelper.Swatches)
@@ -70,10 +70,10 @@ namespace DalsaTec.Gaea.Controls
                     Background = ElementHelper.GetSwatch(swatch),
                     Tag = swatch
                 };
-                ug.Children.Add(mi);
+                swatchGrid.Children.Add(mi);
                 mi.Click += MiColorMenuItem_Click;
             }
-            miColor.Header = ug;
+            miColor.Header = swatchGrid;
         }
 
         public RegionControl(Region region) : this()
@@ -118,11 +118,11 @@ namespace DalsaTec.Gaea.Controls
             grid.MouseUp += Canvas_MouseUp;
             grid.MouseMove += Canvas_MouseMove;
 
-            foreach (var th in new[] { resizeThumb, thumbTopLeft, thumbTopRight, thumbBottomLeft })
+            foreach (var thumb in new[] { resizeThumb, thumbTopLeft, thumbTopRight, thumbBottomLeft })
             {
-                th!.DragStarted += ResizeThumb_DragStarted;
-                th.DragDelta += ResizeThumb_DragDelta;
-                th.DragCompleted += ResizeThumb_DragCompleted;
+                thumb!.DragStarted += ResizeThumb_DragStarted;
+                thumb.DragDelta += ResizeThumb_DragDelta;
+                thumb.DragCompleted += ResizeThumb_DragCompleted;
             }
         }
 

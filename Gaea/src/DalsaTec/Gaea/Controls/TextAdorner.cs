@@ -32,8 +32,8 @@ public class TextAdorner : Adorner
   public TextAdorner(UIElement adornedElement, string text) : base(adornedElement)
   {
     Text = text;
-    FontFamily ff = (FontFamily)Application.Current.Resources["Font-Monospace"];
-    _typeface = new(ff, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
+    FontFamily monospaceFont = (FontFamily)Application.Current.Resources["Font-Monospace"];
+    _typeface = new(monospaceFont, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal);
     _textBrush = (Brush)Application.Current.Resources["ParamsN-Color6"];
     _fontSize = 10;
     IsHitTestVisible = false;

@@ -126,14 +126,14 @@ namespace DalsaTec.Gaea.Controls
         /// </summary>
         protected static bool IsExpanderClick(MouseButtonEventArgs e)
         {
-            DependencyObject d = e.OriginalSource as DependencyObject;
-            while (d != null)
+            DependencyObject element = e.OriginalSource as DependencyObject;
+            while (element != null)
             {
-                if (d is System.Windows.Controls.Primitives.ToggleButton tb &&
+                if (element is System.Windows.Controls.Primitives.ToggleButton tb &&
                     tb.Name == "Expander")
                     return true;
 
-                d = System.Windows.Media.VisualTreeHelper.GetParent(d);
+                element = System.Windows.Media.VisualTreeHelper.GetParent(element);
             }
             return false;
         }

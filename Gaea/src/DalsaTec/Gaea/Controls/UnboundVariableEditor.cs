@@ -101,8 +101,8 @@ namespace DalsaTec.Gaea.Controls
 
         private void MnuEdit_Click(object sender, RoutedEventArgs e)
         {
-            var f = new EditVariableDialog { Variable = VariableKey };
-            _ = f.ShowDialog();
+            var dialog = new EditVariableDialog { Variable = VariableKey };
+            _ = dialog.ShowDialog();
         }
 
         private void UnboundVariableEditor_Loaded(object sender, RoutedEventArgs e)
@@ -182,11 +182,11 @@ namespace DalsaTec.Gaea.Controls
             editablePopup.TextBox.FontSize = 16;
             editablePopup.TextBox.FontFamily = FontFamily;
 
-            var mp = Mouse.GetPosition(this);
+            var mousePosition = Mouse.GetPosition(this);
 
             // Clicks on the left 100 pixels edit the display name and clicks further right edit
             // the value, so the popup's offset and width must match the button's layout.
-            if (mp.X < 100)
+            if (mousePosition.X < 100)
             {
                 // In design time the name popup never opens, but a click on the value area still
                 // opens the value popup.
