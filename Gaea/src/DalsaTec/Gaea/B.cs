@@ -660,14 +660,14 @@ namespace DalsaTec.Gaea
 			// Nodes whose output connects nowhere are treated as chain ends; orders count up
 			// across all chains in sequence, starting at 0.
 			var roots = PGraph.Nodes.Values.Where(x => x.Out.IsConnected == false);
-			var x = 0;
+			var buildOrder = 0;
 			foreach (var node in roots)
 			{
 				var comprehensive = BuildOrchestrator.GetBuildOrder(node).ToArray();
-				foreach (var n in comprehensive)
+				foreach (var orderedNode in comprehensive)
 				{
-					n.BuildOrder = x;
-					x++;
+					orderedNode.BuildOrder = buildOrder;
+					buildOrder++;
 				}
 			}
 		}

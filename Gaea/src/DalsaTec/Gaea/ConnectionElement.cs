@@ -99,9 +99,9 @@ public class ConnectionElement : Element
 		{
 			// The color lives on the input port's record, so it follows the link when it is
 			// redrawn or rebuilt.
-			var c = Pairing.ToPort.Port.Record;
-			if (c is null) return;
-			c.Color = i;
+			var record = Pairing.ToPort.Port.Record;
+			if (record is null) return;
+			record.Color = i;
 			AssignBrush();
 		}
 	}

@@ -31,7 +31,7 @@ internal static class Animator
     internal static int    Frames    { get; set; } = 360;
     internal static bool   Clockwise { get; set; } = true;
 
-    private static string f = "";
+    private static string capturePath = "";
 
 
     internal static void Start()
@@ -175,14 +175,14 @@ internal static class Animator
             string path = $"{Paths.Screenshots}\\{Node.Name}\\";
             Directory.CreateDirectory(path);
 
-            B.Current.RenderCompleted -= Current_RenderCompleted1;
-            B.Current.RenderCompleted += Current_RenderCompleted1;
+            B.Current.RenderCompleted -= SavePropertyFrame;
+            B.Current.RenderCompleted += SavePropertyFrame;
 
             for (int i = 0; i < iterations; i++)
             {
-                 // The shared field f names the file that the render-completed handler writes, so
+                 // The shared field capturePath names the file that the render-completed handler writes, so
                  // it must be set before B.Render is called.
-                 f = $"{path}{Property.Name}_{i:000}.png";
+                 capturePath = $"{path}{Property.Name}_{i:000}.png";
                 float newValue = start + (i * step);
 
                 Property.SetValue(Node, newValue);
@@ -192,7 +192,7 @@ internal static class Animator
                 B.Render(Node, "Out");
             }
 
-            B.Current.RenderCompleted -= Current_RenderCompleted1;
+            B.Current.RenderCompleted -= SavePropertyFrame;
         }
     }
 
@@ -214,9 +214,9 @@ internal static class Animator
         B.Current.RenderCompleted += SaveNodeForCaptureAll;
 
         int         i  = 0;
-        StringBuilder md = new StringBuilder();
-        md.AppendLine($"# {Path.GetFileNameWithoutExtension(S.Document.FilePath)} - Sequence");
-        md.AppendLine();
+        StringBuilder markdown = new StringBuilder();
+        markdown.AppendLine($"# {Path.GetFileNameWithoutExtension(S.Document.FilePath)} - Sequence");
+        markdown.AppendLine();
 
         foreach (Node outputNode in graph)
         {
@@ -227,13 +227,13 @@ internal static class Animator
                 if (!capturedNodes.Contains(node))
                 {
                     string cmd = NodeExtensions.DescribeNode(node, true);
-                     // The field f is read by SaveNodeForCaptureAll when the render completes, so
+                     // The field capturePath is read by SaveNodeForCaptureAll when the render completes, so
                      // it holds the path of the node being captured at that moment.
-                     f = $"{location}_{i:000}_{node.Name}.png";
+                     capturePath = $"{location}_{i:000}_{node.Name}.png";
 
-                    md.AppendLine($"## {i:000} {node.Name}\n\n");
-                    md.AppendLine($"![]({Path.GetFileName(f)})\n");
-                    md.AppendLine(cmd);
+                    markdown.AppendLine($"## {i:000} {node.Name}\n\n");
+                    markdown.AppendLine($"![]({Path.GetFileName(capturePath)})\n");
+                    markdown.AppendLine(cmd);
 
                     // Selection happens on the graph control's dispatcher at Render priority,
                     // because the graph UI may only be touched from its own thread.
@@ -243,14 +243,14 @@ internal static class Animator
 
                     capturedNodes.Add(node);
                     Task.Run(() => Task.Delay(500)).Wait();
-                    File.WriteAllText(f.Replace(".png", ".txt"), cmd);
-                    md.AppendLine();
-                    md.AppendLine();
+                    File.WriteAllText(capturePath.Replace(".png", ".txt"), cmd);
+                    markdown.AppendLine();
+                    markdown.AppendLine();
                     i++;
                 }
             }
         }
-        File.WriteAllText($"{location}\\sequence.md", md.ToString());
+        File.WriteAllText($"{location}\\sequence.md", markdown.ToString());
 
         B.Current.RenderCompleted -= SaveNodeForCaptureAll;
     }
@@ -258,12 +258,12 @@ internal static class Animator
 
     private static void SaveNodeForCaptureAll((Map, PoolArray<byte>) output, Node node)
     {
-        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(f);
+        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(capturePath);
     }
 
-    private static void Current_RenderCompleted1((Map, PoolArray<byte>) output, Node node)
+    private static void SavePropertyFrame((Map, PoolArray<byte>) output, Node node)
     {
-        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(f);
+        MapExtensions.ToWriteableBitmap(output.Item2, output.Item1.Resolution, 3).SaveAsPng(capturePath);
     }
 
     private static void Current_RenderCompleted((Map, PoolArray<byte>) output, Node node)

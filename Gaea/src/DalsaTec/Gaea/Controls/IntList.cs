@@ -68,7 +68,7 @@ namespace DalsaTec.Gaea.Controls
             // build the row
             if (OptionsList != null)
             {
-                var vi = 0;
+                var valueIndex = 0;
                 for (var i = min; i < max + 1; i++)
                 {
                     // Inner items show only an arrow; the exact number is in the tooltip.
@@ -85,8 +85,8 @@ namespace DalsaTec.Gaea.Controls
                         Margin = new Thickness(1),
                         Padding = new Thickness(0)
                     });
-                    values[vi] = i;
-                    vi++;
+                    values[valueIndex] = i;
+                    valueIndex++;
                 }
 
                 // The list starts at the stored value's position.

@@ -256,10 +256,10 @@ public sealed class QuickMaskControl : ContentControl, IEditorControl
     {
         slider.Target = Target;
         slider.Property = GetPropertyInfo(propertyName);
-        slider.Changed += Slider_Changed1;
+        slider.Changed += SliderY_Changed;
     }
 
-    private void Slider_Changed1(object sender)
+    private void SliderY_Changed(object sender)
     {
         Property = (sender as SliderY).Property;
         RaiseChanged();
