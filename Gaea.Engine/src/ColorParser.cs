@@ -106,12 +106,12 @@ internal static class ColorParser
 
 	internal static bool TryParseHslArray(string[] args, out float r, out float g, out float b, out float a)
 	{
-		return TryParseHsl(args, useHsl: false, out r, out g, out b, out a);
+		return TryParseHsl(args, useHsl: true, out r, out g, out b, out a);
 	}
 
 	internal static bool TryParseHwbArray(string[] args, out float r, out float g, out float b, out float a)
 	{
-		return TryParseHsl(args, useHsl: true, out r, out g, out b, out a);
+		return TryParseHsl(args, useHsl: false, out r, out g, out b, out a);
 	}
 
 	/// <summary>

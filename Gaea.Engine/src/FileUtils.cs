@@ -685,12 +685,16 @@ internal static class FileUtils
             return data;
         using (Aes instance = Aes.Create())
         {
-            instance.Key = Encoding.UTF8.GetBytes(s: password);
-            instance.IV = new byte[16];
+            // The key is derived from the password with a random salt; salt and IV lead the output.
+            byte[] salt = RandomNumberGenerator.GetBytes(count: 16);
+            instance.Key = Rfc2898DeriveBytes.Pbkdf2(password: password, salt: salt, iterations: 100_000, hashAlgorithm: HashAlgorithmName.SHA256, outputLength: 32);
+            instance.GenerateIV();
             using (ICryptoTransform encryptor = instance.CreateEncryptor())
             {
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
+                    memoryStream.Write(buffer: salt);
+                    memoryStream.Write(buffer: instance.IV);
                     using (var cryptoStream = new CryptoStream(stream: memoryStream, transform: encryptor, mode: CryptoStreamMode.Write))
                     {
                         cryptoStream.Write(buffer: data, offset: 0, count: data.Length);
@@ -708,11 +712,11 @@ internal static class FileUtils
             return data;
         using (Aes instance = Aes.Create())
         {
-            instance.Key = Encoding.UTF8.GetBytes(s: password);
-            instance.IV = new byte[16];
+            instance.Key = Rfc2898DeriveBytes.Pbkdf2(password: password, salt: data[..16], iterations: 100_000, hashAlgorithm: HashAlgorithmName.SHA256, outputLength: 32);
+            instance.IV = data[16..32];
             using (ICryptoTransform decryptor = instance.CreateDecryptor())
             {
-                using (MemoryStream destination = new MemoryStream(buffer: data))
+                using (MemoryStream destination = new MemoryStream(buffer: data, index: 32, count: data.Length - 32))
                 {
                     using (CryptoStream cryptoStream = new CryptoStream(stream: destination, transform: decryptor, mode: CryptoStreamMode.Read))
                     {

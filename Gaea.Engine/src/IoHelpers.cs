@@ -678,13 +678,17 @@ internal static class IoHelpers
 
         using (var aes = Aes.Create())
         {
-	        aes.Key = Encoding.UTF8.GetBytes(password);
-	        aes.IV = new byte[16];
+	        // The key is derived from the password with a random salt; salt and IV lead the output.
+	        var salt = RandomNumberGenerator.GetBytes(16);
+	        aes.Key = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+	        aes.GenerateIV();
 	        
 	        using (var encryptor = aes.CreateEncryptor())
 	        using (var ms = new MemoryStream())
 	        using (var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
 	        {
+		        ms.Write(salt);
+		        ms.Write(aes.IV);
 		        cs.Write(data, 0, data.Length);
 		        cs.FlushFinalBlock();
                 
@@ -702,11 +706,11 @@ internal static class IoHelpers
 
         using (var aes = Aes.Create())
         {
-	        aes.Key = Encoding.UTF8.GetBytes(password);
-	        aes.IV = new byte[16];
+	        aes.Key = Rfc2898DeriveBytes.Pbkdf2(password, data[..16], 100_000, HashAlgorithmName.SHA256, 32);
+	        aes.IV = data[16..32];
 	        
 	        using (var decryptor = aes.CreateDecryptor())
-	        using (var ms = new MemoryStream(data))
+	        using (var ms = new MemoryStream(data, 32, data.Length - 32))
 	        using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
 	        {
 		        using (var outputMs = new MemoryStream())

@@ -115,44 +115,42 @@ namespace A
                         {
                             if (HighAltitude < SeaLevel / 3)
                             {
-                                // Each SetPixels call repaints the whole image, so whichever
-                                // branch runs last decides the colour of every pixel.
-                                primary.SetPixels((x, y) => Ocean);
+                                primary.SetPixel(i, 0, Ocean);
                             }
                             else if (HighAltitude < SeaLevel / 2)
                             {
-                                primary.SetPixels((x, y) => COAST);
+                                primary.SetPixel(i, 0, COAST);
                             }
                             else if (HighAltitude < SeaLevel * 2 / 3)
                             {
-                                primary.SetPixels((x, y) => LAKESHORE);
+                                primary.SetPixel(i, 0, LAKESHORE);
                             }
                             else if (hu < 0.5)
                             {
-                                primary.SetPixels((x, y) => Lake);
+                                primary.SetPixel(i, 0, Lake);
                             }
                             else if (hu < 0.95)
                             {
-                                primary.SetPixels((x, y) => RIVER);
+                                primary.SetPixel(i, 0, RIVER);
                             }
                             else if (MidAltitude > 0.9)
                             {
-                                primary.SetPixels((x, y) => Marsh);
+                                primary.SetPixel(i, 0, Marsh);
                             }
                             else if (MidAltitude < 0.1)
                             {
-                                primary.SetPixels((x, y) => Ice);
+                                primary.SetPixel(i, 0, Ice);
                             }
                             else
                             { 
-                                primary.SetPixels((x, y) => Lake);
+                                primary.SetPixel(i, 0, Lake);
                             }
                             // The Precise check repeats the outer comparison, so it depends only
                             // on Precise.
                             continue;
                         }
 
-                        primary.SetPixels((x, y) => Ocean);
+                        primary.SetPixel(i, 0, Ocean);
                         continue;
                     }
                 }
@@ -165,7 +163,7 @@ namespace A
                 {
                     if (MidAltitude < 0.16f)
                     { 
-                        primary.SetPixels((x, y) => Beach);
+                        primary.SetPixel(i, 0, Beach);
                         continue; 
                     }
                 }
@@ -176,11 +174,11 @@ namespace A
                     {
                         if (MidAltitude > 0.83f)
                         {
-                            primary.SetPixels((x, y) => Snow);
+                            primary.SetPixel(i, 0, Snow);
                         }
                         else if (MidAltitude > 0.50f)// sub-nival/glacial zone
                         {
-                            primary.SetPixels((x, y) => Tundra);
+                            primary.SetPixel(i, 0, Tundra);
                         }
                         else //subalpine
                         {
@@ -188,7 +186,7 @@ namespace A
 
                             if (mHUt > 0.95f)
                             {
-                                primary.SetPixels((x, y) => Grassland);
+                                primary.SetPixel(i, 0, Grassland);
                             }
 
                             mHUt += 0.5f;
@@ -200,15 +198,15 @@ namespace A
 
                             if (mHUt > 0.95f)
                             {
-                                primary.SetPixels((x, y) => Taiga);
+                                primary.SetPixel(i, 0, Taiga);
                             }
                             if (mHUt < 0.05f)
                             {
-                                primary.SetPixels((x, y) => Snow);
+                                primary.SetPixel(i, 0, Snow);
                             }
                             else
                             {
-                                primary.SetPixels((x, y) => Taiga);
+                                primary.SetPixel(i, 0, Taiga);
                             }
                         }
                         continue;
@@ -221,15 +219,15 @@ namespace A
                     {
                         if (MidAltitude < 0.33f)// lowland/Basal Zone
                         {
-                            primary.SetPixels((x, y) => SubtropicalDesert);
+                            primary.SetPixel(i, 0, SubtropicalDesert);
                         }
                         else if (MidAltitude < 0.40f)// montane zone
                         {
-                            primary.SetPixels((x, y) => Grassland);
+                            primary.SetPixel(i, 0, Grassland);
                         }
                         else //foothill
                         {
-                            primary.SetPixels((x, y) => TemperateDeciduousForest);
+                            primary.SetPixel(i, 0, TemperateDeciduousForest);
                         }
                         continue;
                     }
@@ -244,12 +242,12 @@ namespace A
                 // An exact float comparison; only specific values of a and hu reach exactly 1.
                 if (mHU == 1)
                 {
-                    primary.SetPixels((x, y) => TropicalRainForest);
+                    primary.SetPixel(i, 0, TropicalRainForest);
                     continue;
                 }
                 if (mHU < 0.05f)
                 {
-                    primary.SetPixels((x, y) => TemperateRainForest);
+                    primary.SetPixel(i, 0, TemperateRainForest);
                     continue;
                 }
 
@@ -257,7 +255,7 @@ namespace A
                 {
                     if (mHU < 0.95f)
                     {
-                        primary.SetPixels((x, y) => TemperateDeciduousForest);
+                        primary.SetPixel(i, 0, TemperateDeciduousForest);
                     }
 
                     var mHUt = hu;
@@ -268,39 +266,39 @@ namespace A
 
                     if (mHUt == 1)
                     {
-                        primary.SetPixels((x, y) => TropicalRainForest);
+                        primary.SetPixel(i, 0, TropicalRainForest);
                     }
                     else if (mHUt > 0.95f)
                     {
-                        primary.SetPixels((x, y) => TropicalSeasonalForest);
+                        primary.SetPixel(i, 0, TropicalSeasonalForest);
                     }
                     else
                     {
-                        primary.SetPixels((x, y) => TemperateDeciduousForest);
+                        primary.SetPixel(i, 0, TemperateDeciduousForest);
                     }
                     continue;
                 }
                 if (mHU < 0.5f)
                 {
-                    primary.SetPixels((x, y) => Scorched);
+                    primary.SetPixel(i, 0, Scorched);
                 }
                 else if (mHU < 0.70f)
                 {
-                    primary.SetPixels((x, y) => Bare);
+                    primary.SetPixel(i, 0, Bare);
                 }
                 else if (mHU < 0.9f)
                 {
-                    primary.SetPixels((x, y) => Tundra);
+                    primary.SetPixel(i, 0, Tundra);
                 }
                 else
                 {
-                    primary.SetPixels((x, y) => Scorched);
+                    primary.SetPixel(i, 0, Scorched);
                 }
                 // This check runs after the chain above, so Snow takes priority over those
                 // colours.
                 if (mHU > 0.95f)
                 {
-                    primary.SetPixels((x, y) => Snow);
+                    primary.SetPixel(i, 0, Snow);
                 }
                 continue;
             }
@@ -319,17 +317,15 @@ namespace A
     }
 
     /// <summary>
-    /// The SetPixels overload HumidityColors calls, which no Magick.NET version has: paints every
-    /// pixel with the colour given for its x, y (the colour's first ChannelCount bytes, RGBA order).
+    /// Paints the pixel at x, y with a colour (its first ChannelCount bytes, RGBA order), as
+    /// GetSplatMap does for each cell.
     /// </summary>
     internal static class HumidityColorsImageExtensions
     {
-        internal static void SetPixels(this MagickImage image, Func<int, int, MagickColor> color)
+        internal static void SetPixel(this MagickImage image, int x, int y, MagickColor color)
         {
             using IPixelCollection<byte> pixels = image.GetPixels();
-            for (int y = 0; y < image.Height; y++)
-                for (int x = 0; x < image.Width; x++)
-                    pixels.SetPixel(x, y, color(x, y).ToByteArray().AsSpan(0, (int)image.ChannelCount));
+            pixels.SetPixel(x, y, color.ToByteArray().AsSpan(0, (int)image.ChannelCount));
         }
     }
 }

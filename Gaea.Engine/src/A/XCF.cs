@@ -26,11 +26,10 @@ namespace A
             ym = heights;
             yn = IVB.D(copier.Size * copier.Size);
             yl = YCB.D;
+            // yp exists on every level; without vectors it stays zero, as on the coarser levels.
+            yp = IVB.D(copier.Size * copier.Size);
             if (copier.Vectors != null)
             {
-                // yp exists only when vectors are given. Without it, GetNormalZ and the
-                // propagation step would fail on this level.
-                yp = IVB.D(copier.Size * copier.Size);
                 // Each row writes a separate slice of yp, so the parallel rows need no locking.
                 System.Threading.Tasks.Parallel.For(KYU.D(17484), copier.Size, new Action<int>(copier.CopyRow));
             }
@@ -164,8 +163,6 @@ namespace A
                 {
                     y = size - KYU.D(17196);
                 }
-                // Clamping fixes x and y but not the array. A level built without vectors still
-                // has a null yp here.
                 return yp[size * y + x];
             }
             catch (Exception ex)

@@ -217,6 +217,26 @@ public class EngineJobsTests
     }
 
     [Fact]
+    public void DataEncryptedWithAnOrdinaryPasswordReadsBackAndDiffersEachTime()
+    {
+        var data = System.Text.Encoding.UTF8.GetBytes("heightfield");
+        Assert.Equal(data, FileUtils.DecryptAes(FileUtils.EncryptAes(data, "secret"), "secret"));
+        Assert.Equal(data, IoHelpers.DecryptBytes(IoHelpers.EncryptBytes(data, "secret"), "secret"));
+        Assert.NotEqual(IoHelpers.EncryptBytes(data, "sixteen-char-key"), IoHelpers.EncryptBytes(data, "sixteen-char-key"));
+    }
+
+    [Fact]
+    public void ASplatMapColoursEachCellByItsOwnClass()
+    {
+        // Cell 0 lies below its bias (water), cell 1 high above it (snow).
+        var colors = new A.HumidityColors { source = [0f, 1f], wet = [0.5f, 0.5f], bias = [0.2f, 0.2f], YScale = 10f };
+        using var map = colors.GetSplatMap(0);
+        using var pixels = map.GetPixels();
+        Assert.Equal(colors.Ocean, pixels.GetPixel(0, 0).ToColor());
+        Assert.Equal(colors.Snow, pixels.GetPixel(1, 0).ToColor());
+    }
+
+    [Fact]
     public void TheSummedAreaBlurStaysInsideTheMapAndEachPassBlursFurther()
     {
         var radius = Enumerable.Repeat(1f, 64).ToArray();

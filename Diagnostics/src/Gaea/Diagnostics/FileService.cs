@@ -240,13 +240,17 @@ namespace Gaea.Diagnostics
             if (string.IsNullOrEmpty(password)) return datas;
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Encoding.UTF8.GetBytes(password);
-                aesAlg.IV = new byte[16];
+                // The key is derived from the password with a random salt; salt and IV lead the output.
+                byte[] salt = RandomNumberGenerator.GetBytes(16);
+                aesAlg.Key = Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
+                aesAlg.GenerateIV();
                 byte[]? encrypted = null;
                 using (ICryptoTransform encryptor = aesAlg.CreateEncryptor())
                 {
                     using (MemoryStream msEncrypt = new MemoryStream())
                     {
+                        msEncrypt.Write(salt);
+                        msEncrypt.Write(aesAlg.IV);
                         using (CryptoStream csEncrypt = new CryptoStream(msEncrypt, encryptor, CryptoStreamMode.Write))
                         {
                             csEncrypt.Write(datas, 0, datas.Length);
@@ -264,11 +268,11 @@ namespace Gaea.Diagnostics
             if (string.IsNullOrEmpty(password)) return cypherText;
             using (Aes aesAlg = Aes.Create())
             {
-                aesAlg.Key = Encoding.UTF8.GetBytes(password);
-                aesAlg.IV = new byte[16];
+                aesAlg.Key = Rfc2898DeriveBytes.Pbkdf2(password, cypherText[..16], 100_000, HashAlgorithmName.SHA256, 32);
+                aesAlg.IV = cypherText[16..32];
                 using (ICryptoTransform decryptor = aesAlg.CreateDecryptor())
                 {
-                    using (MemoryStream msDecrypt = new MemoryStream(cypherText))
+                    using (MemoryStream msDecrypt = new MemoryStream(cypherText, 32, cypherText.Length - 32))
                     {
                         using (CryptoStream csDecrypt = new CryptoStream(msDecrypt, decryptor, CryptoStreamMode.Read))
                         {

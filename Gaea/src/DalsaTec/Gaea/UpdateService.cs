@@ -186,7 +186,8 @@ internal static class UpdateService
 
     private static Task<string> DownloadUpdate(UpdateToken token, IProgress<double> progress, CancellationToken cancellationToken)
     {
-        return DownloadUpdateCore(token.URL, GetExpectedHash(token), progress, cancellationToken);
+        // A manifest without a hash for the package gives an empty one, which fails verification.
+        return DownloadUpdateCore(token.URL, GetExpectedHash(token) ?? string.Empty, progress, cancellationToken);
     }
 
     private static async Task<string> DownloadUpdateCore(string url, string expectedHash, IProgress<double> progress, CancellationToken cancellationToken)
@@ -255,7 +256,7 @@ internal static class UpdateService
                 return null;
             }
 
-            if (!string.IsNullOrWhiteSpace(expectedHash))
+            if (expectedHash != null)
             {
                 if (!await VerifyHash(tempPath, expectedHash, cancellationToken))
                 {

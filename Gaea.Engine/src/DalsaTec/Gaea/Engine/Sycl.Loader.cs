@@ -26,9 +26,7 @@ public static class SyclLoader
         var devices = Sycl.GetAvailableDevices(false);
         foreach (var device in devices)
         {
-            // CPU devices are skipped along with fallback devices and devices needing a driver
-            // update, so only non-CPU devices are activated here.
-            if (device.RequiresDriverUpdate || device.IsFallbackDevice || device.DeviceType == Sycl.DeviceType.Cpu)
+            if (device.RequiresDriverUpdate || device.IsFallbackDevice)
                 continue;
 
             if (Sycl.Device.TryActivate(device.Id))

@@ -1143,11 +1143,11 @@ namespace DalsaTec.Gaea.Engine.Fx
             // are already in cache.
             BuildOrchestrator.BuildDependencies(this);
 
-            // Without modifiers the unmodified map is copied straight into PREAPP.
+            // Without modifiers the unmodified map is copied straight into OUT.
             if (Modifiers == null || Modifiers.Count == 0)
             {
                 var map = src.Data.Copy();
-                Commit(PortBuild.PREAPP, map);
+                Commit(PortBuild.OUT, map);
             }
             else
             {
@@ -1161,9 +1161,8 @@ namespace DalsaTec.Gaea.Engine.Fx
                     map = m.Process(map.Copy());
                 }
 
-                // The modified map replaces the PREAPP entry, while MODONLY keeps the unmodified
-                // source.
-                Commit(PortBuild.PREAPP, map);
+                // The modified map goes to OUT, while MODONLY keeps the unmodified source.
+                Commit(PortBuild.OUT, map);
             }
         }
 

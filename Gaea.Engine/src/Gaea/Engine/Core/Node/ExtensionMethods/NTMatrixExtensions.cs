@@ -6,10 +6,11 @@ namespace Gaea.Engine.Core.Node.ExtensionMethods
 {
     internal static class NTMatrixExtensions
     {
-        internal static void Create(this ushort[][] data, int width, int height)
+        /// <summary>
+        /// Returns the new rows, since an extension cannot replace the caller's array.
+        /// </summary>
+        internal static ushort[][] Create(this ushort[][] data, int width, int height)
         {
-            // The new array is assigned only to the parameter, so the caller's reference is not
-            // changed by this call.
             data = new ushort[height][];
 
             // Each row is allocated independently, so rows can be created in parallel; -1 means no
@@ -18,9 +19,10 @@ namespace Gaea.Engine.Core.Node.ExtensionMethods
             {
                 data[y] = new ushort[width];
             });
+            return data;
         }
 
-        internal static void Create(this bool[][] data, int width, int height)
+        internal static bool[][] Create(this bool[][] data, int width, int height)
         {
             data = new bool[height][];
 
@@ -28,6 +30,7 @@ namespace Gaea.Engine.Core.Node.ExtensionMethods
             {
                 data[y] = new bool[width];
             });
+            return data;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ public sealed class GRAW : FileFormat
 	/// <summary>
 	/// <inheritdoc/>
 	/// </summary>
-	public override string Extension => ".raw";
+	public override string Extension => ".graw";
 
 	/// <summary>
 	/// <inheritdoc/>
