@@ -80,6 +80,7 @@ namespace A
             // A one-row image with one pixel per wet entry. wet, source and bias must be at least
             // as long as wet, or indexing throws.
             MagickImage primary = new MagickImage(colors[index], (uint)wet.Length, 1);
+            using IPixelCollection<byte> pixels = primary.GetPixels();
 
             int smoother = 0;
 
@@ -115,42 +116,42 @@ namespace A
                         {
                             if (HighAltitude < SeaLevel / 3)
                             {
-                                primary.SetPixel(i, 0, Ocean);
+                                pixels.SetPixel(i, 0, Ocean);
                             }
                             else if (HighAltitude < SeaLevel / 2)
                             {
-                                primary.SetPixel(i, 0, COAST);
+                                pixels.SetPixel(i, 0, COAST);
                             }
                             else if (HighAltitude < SeaLevel * 2 / 3)
                             {
-                                primary.SetPixel(i, 0, LAKESHORE);
+                                pixels.SetPixel(i, 0, LAKESHORE);
                             }
                             else if (hu < 0.5)
                             {
-                                primary.SetPixel(i, 0, Lake);
+                                pixels.SetPixel(i, 0, Lake);
                             }
                             else if (hu < 0.95)
                             {
-                                primary.SetPixel(i, 0, RIVER);
+                                pixels.SetPixel(i, 0, RIVER);
                             }
                             else if (MidAltitude > 0.9)
                             {
-                                primary.SetPixel(i, 0, Marsh);
+                                pixels.SetPixel(i, 0, Marsh);
                             }
                             else if (MidAltitude < 0.1)
                             {
-                                primary.SetPixel(i, 0, Ice);
+                                pixels.SetPixel(i, 0, Ice);
                             }
                             else
                             { 
-                                primary.SetPixel(i, 0, Lake);
+                                pixels.SetPixel(i, 0, Lake);
                             }
                             // The Precise check repeats the outer comparison, so it depends only
                             // on Precise.
                             continue;
                         }
 
-                        primary.SetPixel(i, 0, Ocean);
+                        pixels.SetPixel(i, 0, Ocean);
                         continue;
                     }
                 }
@@ -163,7 +164,7 @@ namespace A
                 {
                     if (MidAltitude < 0.16f)
                     { 
-                        primary.SetPixel(i, 0, Beach);
+                        pixels.SetPixel(i, 0, Beach);
                         continue; 
                     }
                 }
@@ -174,11 +175,11 @@ namespace A
                     {
                         if (MidAltitude > 0.83f)
                         {
-                            primary.SetPixel(i, 0, Snow);
+                            pixels.SetPixel(i, 0, Snow);
                         }
                         else if (MidAltitude > 0.50f)// sub-nival/glacial zone
                         {
-                            primary.SetPixel(i, 0, Tundra);
+                            pixels.SetPixel(i, 0, Tundra);
                         }
                         else //subalpine
                         {
@@ -186,7 +187,7 @@ namespace A
 
                             if (mHUt > 0.95f)
                             {
-                                primary.SetPixel(i, 0, Grassland);
+                                pixels.SetPixel(i, 0, Grassland);
                             }
 
                             mHUt += 0.5f;
@@ -198,15 +199,15 @@ namespace A
 
                             if (mHUt > 0.95f)
                             {
-                                primary.SetPixel(i, 0, Taiga);
+                                pixels.SetPixel(i, 0, Taiga);
                             }
                             if (mHUt < 0.05f)
                             {
-                                primary.SetPixel(i, 0, Snow);
+                                pixels.SetPixel(i, 0, Snow);
                             }
                             else
                             {
-                                primary.SetPixel(i, 0, Taiga);
+                                pixels.SetPixel(i, 0, Taiga);
                             }
                         }
                         continue;
@@ -219,15 +220,15 @@ namespace A
                     {
                         if (MidAltitude < 0.33f)// lowland/Basal Zone
                         {
-                            primary.SetPixel(i, 0, SubtropicalDesert);
+                            pixels.SetPixel(i, 0, SubtropicalDesert);
                         }
                         else if (MidAltitude < 0.40f)// montane zone
                         {
-                            primary.SetPixel(i, 0, Grassland);
+                            pixels.SetPixel(i, 0, Grassland);
                         }
                         else //foothill
                         {
-                            primary.SetPixel(i, 0, TemperateDeciduousForest);
+                            pixels.SetPixel(i, 0, TemperateDeciduousForest);
                         }
                         continue;
                     }
@@ -242,12 +243,12 @@ namespace A
                 // An exact float comparison; only specific values of a and hu reach exactly 1.
                 if (mHU == 1)
                 {
-                    primary.SetPixel(i, 0, TropicalRainForest);
+                    pixels.SetPixel(i, 0, TropicalRainForest);
                     continue;
                 }
                 if (mHU < 0.05f)
                 {
-                    primary.SetPixel(i, 0, TemperateRainForest);
+                    pixels.SetPixel(i, 0, TemperateRainForest);
                     continue;
                 }
 
@@ -255,7 +256,7 @@ namespace A
                 {
                     if (mHU < 0.95f)
                     {
-                        primary.SetPixel(i, 0, TemperateDeciduousForest);
+                        pixels.SetPixel(i, 0, TemperateDeciduousForest);
                     }
 
                     var mHUt = hu;
@@ -266,39 +267,39 @@ namespace A
 
                     if (mHUt == 1)
                     {
-                        primary.SetPixel(i, 0, TropicalRainForest);
+                        pixels.SetPixel(i, 0, TropicalRainForest);
                     }
                     else if (mHUt > 0.95f)
                     {
-                        primary.SetPixel(i, 0, TropicalSeasonalForest);
+                        pixels.SetPixel(i, 0, TropicalSeasonalForest);
                     }
                     else
                     {
-                        primary.SetPixel(i, 0, TemperateDeciduousForest);
+                        pixels.SetPixel(i, 0, TemperateDeciduousForest);
                     }
                     continue;
                 }
                 if (mHU < 0.5f)
                 {
-                    primary.SetPixel(i, 0, Scorched);
+                    pixels.SetPixel(i, 0, Scorched);
                 }
                 else if (mHU < 0.70f)
                 {
-                    primary.SetPixel(i, 0, Bare);
+                    pixels.SetPixel(i, 0, Bare);
                 }
                 else if (mHU < 0.9f)
                 {
-                    primary.SetPixel(i, 0, Tundra);
+                    pixels.SetPixel(i, 0, Tundra);
                 }
                 else
                 {
-                    primary.SetPixel(i, 0, Scorched);
+                    pixels.SetPixel(i, 0, Scorched);
                 }
                 // This check runs after the chain above, so Snow takes priority over those
                 // colours.
                 if (mHU > 0.95f)
                 {
-                    primary.SetPixel(i, 0, Snow);
+                    pixels.SetPixel(i, 0, Snow);
                 }
                 continue;
             }
@@ -317,15 +318,14 @@ namespace A
     }
 
     /// <summary>
-    /// Paints the pixel at x, y with a colour (its first ChannelCount bytes, RGBA order), as
+    /// Paints the pixel at x, y with a colour (its first Channels bytes, RGBA order), as
     /// GetSplatMap does for each cell.
     /// </summary>
     internal static class HumidityColorsImageExtensions
     {
-        internal static void SetPixel(this MagickImage image, int x, int y, MagickColor color)
+        internal static void SetPixel(this IPixelCollection<byte> pixels, int x, int y, MagickColor color)
         {
-            using IPixelCollection<byte> pixels = image.GetPixels();
-            pixels.SetPixel(x, y, color.ToByteArray().AsSpan(0, (int)image.ChannelCount));
+            pixels.SetPixel(x, y, color.ToByteArray().AsSpan(0, (int)pixels.Channels));
         }
     }
 }

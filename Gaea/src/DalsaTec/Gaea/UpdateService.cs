@@ -186,8 +186,14 @@ internal static class UpdateService
 
     private static Task<string> DownloadUpdate(UpdateToken token, IProgress<double> progress, CancellationToken cancellationToken)
     {
-        // A manifest without a hash for the package gives an empty one, which fails verification.
-        return DownloadUpdateCore(token.URL, GetExpectedHash(token) ?? string.Empty, progress, cancellationToken);
+        var expectedHash = GetExpectedHash(token);
+        // A manifest without a hash for the package is refused before anything is downloaded.
+        if (string.IsNullOrWhiteSpace(expectedHash))
+        {
+            Serilog.Log.Error("Update manifest has no hash for the package.");
+            return Task.FromResult<string>(null);
+        }
+        return DownloadUpdateCore(token.URL, expectedHash, progress, cancellationToken);
     }
 
     private static async Task<string> DownloadUpdateCore(string url, string expectedHash, IProgress<double> progress, CancellationToken cancellationToken)
@@ -256,7 +262,7 @@ internal static class UpdateService
                 return null;
             }
 
-            if (expectedHash != null)
+            if (!string.IsNullOrWhiteSpace(expectedHash))
             {
                 if (!await VerifyHash(tempPath, expectedHash, cancellationToken))
                 {
