@@ -200,14 +200,14 @@ internal static class MapConversions
     }
 
     /// <summary>
-    /// Maps with three or more channels are reduced using only channels 0 to 2, and the caller owns
-    /// the result. An unknown mode returns null.
+    /// Maps with three or more channels are reduced using only channels 0 to 2, and a two-channel
+    /// map gives its first channel; the caller owns the result. An unknown mode returns null.
     /// </summary>
     internal static Map ToGrayscale(this Map map, GrayscaleConversion grayscaleConversionMode = GrayscaleConversion.RedChannel)
     {
-        if (map.NumberOfChannels == 1)
+        if (map.NumberOfChannels < 3)
         {
-            return map.Copy();
+            return map.NumberOfChannels == 1 ? map.Copy() : new Map(map[0]);
         }
         Resolution resolution = map.Resolution;
         float[][] leftChannels = new float[1][];

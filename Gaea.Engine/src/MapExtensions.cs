@@ -238,10 +238,10 @@ internal static partial class MapExtensions
     {
         var oneOverThree = new Vector<float>(1f / 3f);
 
-        // A single-channel map is returned as a copy whatever the conversion, so the caller owns
-        // the result.
-        if (map.NumberOfChannels == 1)
-            return map.Copy();
+        // A single-channel map is returned as a copy whatever the conversion, and a two-channel
+        // map as a copy of its first channel, so the caller owns the result.
+        if (map.NumberOfChannels < 3)
+            return map.NumberOfChannels == 1 ? map.Copy() : new Map(map[0]);
 
         // Wraps channels 0, 1 and 2 as single-channel maps for Map.Generate, so at least three
         // channels are needed here. These wrappers are disposed on return, which is why the

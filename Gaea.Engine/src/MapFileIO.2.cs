@@ -70,7 +70,7 @@ internal static class MapFileIO
         int resolution = metaDictionary.Resolution;
         int channels = metaDictionary.Channels;
         DalsaTec.Gaea.Engine.RenderIntent renderIntent = metaDictionary.RenderIntent;
-        DalsaTec.Gaea.Engine.Map map = MapConversions.FromInterleaved(MapExport.LoadArray<float>(path), resolution, channels);
+        DalsaTec.Gaea.Engine.Map map = MapConversions.FromInterleaved(System.Array.ConvertAll(MapExport.LoadArray<ushort>(path), sample => sample / (float)ushort.MaxValue), resolution, channels);
         // Restoring the stored range also overwrites BuildOrchestrator.PreviewSize with that range,
         // so loading changes shared state.
         if (metaDictionary.Min != 0f || metaDictionary.Max != 1f)

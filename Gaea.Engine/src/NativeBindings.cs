@@ -822,7 +822,7 @@ internal static class NativeBindings
             output.redOut.Clear();
             output.alphaOut.Clear();
 
-            GradientFill_Fill(
+            bool success = GradientFill_Fill(
                 param,
                 input.red.Data,
                 input.alpha?.Data,
@@ -831,7 +831,7 @@ internal static class NativeBindings
                 InteropBridge.defaultInteropBridge
             );
 
-            return false;
+            return success;
         }
 
         /// <summary>
@@ -846,7 +846,7 @@ internal static class NativeBindings
             redOut = new Map(red.Resolution);
             redOut.Clear();
 
-            GradientFill_Fill(
+            bool success = GradientFill_Fill(
                 param,
                 red.Data,
                 null,
@@ -855,7 +855,7 @@ internal static class NativeBindings
                 InteropBridge.defaultInteropBridge
             );
 
-            return false;
+            return success;
         }
 
         internal struct GradientFillParameters

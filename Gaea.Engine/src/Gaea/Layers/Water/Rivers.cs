@@ -133,7 +133,7 @@ namespace Gaea.Layers.Water {
             return true;
         }
 
-        (float[] map, float[] output2, float[] output3) SeaLevelEqualization(int size, bool useSeaLevel, float v_seaLevel, float encasedRemoval, float exposureRelief, float exposureDefinition, bool doExposure, float[] cliffMap, float[] coastMask, float[] blurredMask, bool doCliffPass, bool doRockPass)
+        (float[] map, float[] output2, float[] output3) SeaLevelEqualization(float[] heights, int size, bool useSeaLevel, float v_seaLevel, float encasedRemoval, float exposureRelief, float exposureDefinition, bool doExposure, float[] cliffMap, float[] coastMask, float[] blurredMask, bool doCliffPass, bool doRockPass)
         {
             // size is the total cell count, and width is its square root. For example, 262,144
             // gives 512.
@@ -153,7 +153,7 @@ namespace Gaea.Layers.Water {
                 doRockPass = false;
             }
 
-            float[] map = new float[width * width];
+            float[] map = heights;
             float[] bayMap = new float[width * width];
             float[] rockMap = new float[width * width];
 

@@ -31,7 +31,6 @@ namespace Gaea.Services.Renderer
             int resolution = (int)Math.Sqrt(heightData.Length);
             if (A.JYQ.J(this))
                 return null;
-            A.HNQ.J(this, true);
             float[] renderMask = null;
             int selectedPalette = GetInt("Index");
             if (!noDataForRenderOnly)
@@ -109,6 +108,7 @@ namespace Gaea.Services.Renderer
             }
             SetSunValues(resolution);
             renderedBytes = null;
+            A.HNQ.J(this, true);
             try
             {
                 if (A.PCZ.WY == ApplicationMode.ErosionStudio)
