@@ -75,7 +75,7 @@ internal static class MapFileIo
         var channels = metadata.Channels;
         var renderIntent = metadata.RenderIntent;
 
-        var map = MapExtensions.ToMapInterleaved(ExportHelpers.LoadArray<float>(path), resolution, channels);
+        var map = MapExtensions.ToMapInterleaved(System.Array.ConvertAll(ExportHelpers.LoadArray<ushort>(path), sample => sample / (float)ushort.MaxValue), resolution, channels);
 
         if (metadata.Min != 0f || metadata.Max != 1f)
         {

@@ -29,7 +29,7 @@ internal static partial class NativeInterop
         /// <param name="params">The parameters.</param>
         /// <param name="input">Input data/mask.</param>
         /// <param name="result">Resultant fill.</param>
-        /// <returns>Always false.</returns>
+        /// <returns>The native fill's result.</returns>
         internal static bool FillGradient(GradientFillParameters @params, (Map input, Map? mask) input, out (Map result, Map resultMask) result)
         {
             // Whatever resolution the caller set is overwritten, so the native call always sees
@@ -40,9 +40,7 @@ internal static partial class NativeInterop
             // keeps the cleared value.
             result.result.Clear();
             result.resultMask.Clear();
-            // The native return value is discarded.
-            GradientFill_Fill(@params, input.input.Data, input.mask?.Data, result.result.Data, result.resultMask.Data, InteropBridge.defaultInteropBridge);
-            return false;
+            return GradientFill_Fill(@params, input.input.Data, input.mask?.Data, result.result.Data, result.resultMask.Data, InteropBridge.defaultInteropBridge);
         }
 
         /// <summary>
@@ -51,7 +49,7 @@ internal static partial class NativeInterop
         /// <param name="params">The parameters.</param>
         /// <param name="input">Input data.</param>
         /// <param name="result">Resultant fill.</param>
-        /// <returns>Always false.</returns>
+        /// <returns>The native fill's result.</returns>
         internal static bool FillGradient(GradientFillParameters @params, Map input, out Map result)
         {
             // As in the masked overload, the caller's resolution is replaced by the input's.
@@ -59,8 +57,7 @@ internal static partial class NativeInterop
             result = new Map(input.Resolution, 1);
             result.Clear();
             // With no mask and no mask output, the native call fills only result.
-            GradientFill_Fill(@params, input.Data, null, result.Data, null, InteropBridge.defaultInteropBridge);
-            return false;
+            return GradientFill_Fill(@params, input.Data, null, result.Data, null, InteropBridge.defaultInteropBridge);
         }
 
         /// <summary>

@@ -111,8 +111,9 @@ internal static class MapHelper
 
     internal static Map ToGrayscale(this Map map, GrayscaleConversion conversion = GrayscaleConversion.RedChannel)
     {
-        // A single-channel input is returned as a copy, so the caller always owns the result.
-        if (map.NumberOfChannels == 1) return map.Copy();
+        // A single-channel input is returned as a copy, and a two-channel input as a copy of its
+        // first channel, so the caller always owns the result.
+        if (map.NumberOfChannels < 3) return map.NumberOfChannels == 1 ? map.Copy() : new Map(map[0]);
 
         // Holds the divisor for averaging three channels per vector lane.
         var c = new Vector<float>(3f);
