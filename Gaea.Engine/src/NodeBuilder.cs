@@ -184,15 +184,16 @@ internal class NodeBuilder
                     NodeOps.ReleaseInputs(n);
 
                     // Only an error that is not caused by cancellation is logged and marks the
-                    // node Invalid.
+                    // node Invalid; one caused by cancellation reports Aborted.
                     if (!Cancellation.IsCancelled)
                     {
                         Log.Error($"{n.Id}({n.Name}): Execution error. {ex.Message}");
                         n.State = NodeState.Invalid;
+                        buildResult = BuildResult.Failed;
                     }
                     else
                     {
-                        buildResult = BuildResult.Failed;
+                        buildResult = BuildResult.Aborted;
                     }
                 }
                 finally

@@ -133,12 +133,12 @@ internal static class NodeCacheBaker
 	}
 
 	/// <summary>
-	/// Cancelled counts as success here: the node is still marked baked. Any other result throws
-	/// from inside the build's event.
+	/// Only a finished build marks the node baked. Any other result, a cancelled one included,
+	/// throws from inside the build's event.
 	/// </summary>
 	private static void bakeEvent(Node node, BuildResult buildResult, BuildContext buildContext)
 	{
-		if (buildResult == BuildResult.Done || buildResult == BuildResult.Cancelled)
+		if (buildResult == BuildResult.Done)
 		{
 			node.StateOverride = StateOverride.Baked;
 			node.State         = NodeState.Baked;

@@ -36,9 +36,12 @@ internal static class PoolManager
             if (IsEnabled)
             {
                 ulong bytes = 0;
-                foreach (var p in _pools)
+                lock (_pools)
                 {
-                    bytes += p.RentedBytes;
+                    foreach (var p in _pools)
+                    {
+                        bytes += p.RentedBytes;
+                    }
                 }
                 return bytes;
 
@@ -55,9 +58,12 @@ internal static class PoolManager
             if (IsEnabled)
             {
                 ulong bytes = 0;
-                foreach (var p in _pools)
+                lock (_pools)
                 {
-                    bytes += p.PooledBytes;
+                    foreach (var p in _pools)
+                    {
+                        bytes += p.PooledBytes;
+                    }
                 }
 
                 return bytes;
@@ -75,9 +81,12 @@ internal static class PoolManager
             if (IsEnabled)
             {
                 ulong bytes = 0;
-                foreach (var p in _pools)
+                lock (_pools)
                 {
-                    bytes += p.DeadBytes;
+                    foreach (var p in _pools)
+                    {
+                        bytes += p.DeadBytes;
+                    }
                 }
 
                 return bytes;
@@ -92,9 +101,12 @@ internal static class PoolManager
     {
         if (IsEnabled)
         {
-            foreach (var p in _pools)
+            lock (_pools)
             {
-                p.Trim(s);
+                foreach (var p in _pools)
+                {
+                    p.Trim(s);
+                }
             }
         }
     }
@@ -111,9 +123,12 @@ internal static class PoolManager
             while (cc.IsCancellationRequested == false)
             {
                 await Task.Delay(_timeSpan).ConfigureAwait(false);
-                foreach (var p in _pools)
+                lock (_pools)
                 {
-                    p.TrimTime();
+                    foreach (var p in _pools)
+                    {
+                        p.TrimTime();
+                    }
                 }
             }
         }, cc);
@@ -140,9 +155,12 @@ internal static class PoolManager
                 var gcStatus = GC.WaitForFullGCApproach();
                 if (gcStatus == GCNotificationStatus.Succeeded)
                 {
-                    foreach (var p in _pools)
+                    lock (_pools)
                     {
-                        p.Trim(MemoryPressure.Aggressive);
+                        foreach (var p in _pools)
+                        {
+                            p.Trim(MemoryPressure.Aggressive);
+                        }
                     }
                 }
                 else if (gcStatus == GCNotificationStatus.Canceled)
@@ -169,6 +187,9 @@ internal static class PoolManager
 
     internal static void Register(IManagedPool p)
     {
-        _pools.Add(p);
+        lock (_pools)
+        {
+            _pools.Add(p);
+        }
     }
 }

@@ -489,10 +489,10 @@ internal static partial class ProjectSession
         var result = new List<Cache>(ResourceArrays.GetInt32(28));
         foreach (var collection in target.Values)
         {
-            var stale = false;
+            var stale = true;
             foreach (var cache in collection.Values)
             {
-                // A collection is returned whole as soon as one of its caches does not meet all
+                // A collection is returned whole only when every one of its caches meets all
                 // three conditions. The NodeMap indexer throws if a cached node is no longer in
                 // the map.
                 if (NodeQueries.NodeMap[cache.Node].StateOverride == StateOverride.None
@@ -502,7 +502,7 @@ internal static partial class ProjectSession
                     continue;
                 }
 
-                stale = true;
+                stale = false;
                 break;
             }
 

@@ -779,7 +779,7 @@ internal static class TileMapper
 		}
 		string prefix = fileNameWithoutExtension.Substring(0, match.Index);
 		string suffix = fileNameWithoutExtension.Substring(match.Index + match.Length);
-		Regex regex = new Regex("^\\d{1,3}" + Regex.Escape(prefix) + "\\d{3}" + Regex.Escape(suffix) + "$", RegexOptions.None);
+		Regex regex = new Regex("^" + Regex.Escape(prefix) + "(\\d+)" + Regex.Escape(suffix) + "$", RegexOptions.None);
 		List<(string file, int number, int x, int y)> list = new List<(string, int, int, int)>();
 		// The bounds start from fixed extremes here and are then narrowed by the files that match.
 		MinX = ResourceArrays.GetInt32(90);
