@@ -184,7 +184,7 @@ internal class NodeBuilder
                     NodeOps.ReleaseInputs(n);
 
                     // Only an error that is not caused by cancellation is logged and marks the
-                    // node Invalid; one caused by cancellation reports Aborted.
+                    // node Invalid; either way the build reports Failed.
                     if (!Cancellation.IsCancelled)
                     {
                         Log.Error($"{n.Id}({n.Name}): Execution error. {ex.Message}");
@@ -193,7 +193,7 @@ internal class NodeBuilder
                     }
                     else
                     {
-                        buildResult = BuildResult.Aborted;
+                        buildResult = BuildResult.Failed;
                     }
                 }
                 finally
