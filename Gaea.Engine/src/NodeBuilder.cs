@@ -184,11 +184,12 @@ internal class NodeBuilder
                     NodeOps.ReleaseInputs(n);
 
                     // Only an error that is not caused by cancellation is logged and marks the
-                    // node Invalid.
+                    // node Invalid; either way the build reports Failed.
                     if (!Cancellation.IsCancelled)
                     {
                         Log.Error($"{n.Id}({n.Name}): Execution error. {ex.Message}");
                         n.State = NodeState.Invalid;
+                        buildResult = BuildResult.Failed;
                     }
                     else
                     {
