@@ -144,7 +144,7 @@ namespace DalsaTec.Gaea.Nodes
                 case GradientType.Linear:
                    // Linear ignores X and Y, and its width is Scale times the resolution, so Scale
                    // 2 at 1024 pixels spans 2048 pixels before Edge decides the repeat.
-                   result = Gradients.LinearGradient(resolution, resolution.Saturate(), resolution.Saturate(), Scale * resolution, Direction, Edge) * this.Height;
+                   result = Gradients.LinearGradient(resolution, resolution / 2, resolution / 2, Scale * resolution, Direction, Edge) * this.Height;
                     break;
                 case GradientType.Radial:
                     // Radial, Cone and Pyramid take the centre and radius in pixels, with Scale

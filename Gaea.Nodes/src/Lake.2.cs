@@ -43,6 +43,7 @@ public class Lake : Node
         this.lightBlue     = new Color(0.917647064f, 0.9490196f, 0.882352948f);
         this.Name          = "Lake";
         this.Ports.Add(new Port("In", PortType.In));
+        this.Ports.Add(new Port("Precipitation", PortType.In));
         this.Ports.Add(new Port("Out", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
         this.Ports.Add(new Port("Visualization", PortType.Out){ RenderIntent = RenderIntent.ColorMap});
         this.Ports.Add(new Port("Water", PortType.Out){ RenderIntent = RenderIntent.ColorMap});

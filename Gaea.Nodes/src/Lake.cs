@@ -109,6 +109,7 @@ namespace DalsaTec.Gaea.Nodes {
             // Lakes, Ocean and River are exported, and Flow is preview-only; GetCustomColorMap
             // looks these ports up by the same names.
             Ports.Add(new Port("Input", PortType.In));
+            Ports.Add(new Port("Precipitation", PortType.In));
             Ports.Add(new Port("Lakes", PortType.BitMask) { RenderIntent = RenderIntent.Export });
             Ports.Add(new Port("Ocean", PortType.BitMask) { RenderIntent = RenderIntent.Export });
             Ports.Add(new Port("River", PortType.BitMask) { RenderIntent = RenderIntent.Export });

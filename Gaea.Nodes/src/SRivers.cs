@@ -141,8 +141,8 @@ public class SRivers : Node
         new Vector3( 0.9874f, 0.9939f, 0.7884f),
     };
 
-    private readonly float[] channelColor;
-    private readonly float[] depositionColor;
+    private readonly float[] channelColor = { 0f, 0.2f, 0.4f, 0.6f };
+    private readonly float[] depositionColor = { 0f, 0.4f, 0.55f, 0.3f };
 
     /// <summary>
     /// Build commits the extra outputs under these keys and GetCustomColorMap fetches them back by

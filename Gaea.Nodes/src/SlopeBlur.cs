@@ -100,7 +100,7 @@ public class SlopeBlur : Node
 
     // All parameters are passed straight through, so range limits come only from the Parameter
     // attributes.
-    map = Blur(mGuide, map, Intensity, Iterations, Direction, Asymmetry, Normalized, Window, Quality, Antialiasing);
+    map = Blur(map, mGuide, Intensity, Iterations, Direction, Asymmetry, Normalized, Window, Quality, Antialiasing);
 
     // Maps with more than one channel are shown as colour instead of greyscale.
     if (map.NumberOfChannels > ConstantTable.Int(1))

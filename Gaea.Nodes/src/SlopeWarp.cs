@@ -82,7 +82,7 @@ public class SlopeWarp : Node
 
     // Unlike SlopeBlur this map is not copied; Warp receives the upstream map directly.
     var map = PortData.GetMap(Ins[ConstantTable.Int(1)]);
-    map = Warp(guide, map, Intensity, Iterations, Direction, Normalized, Quality, Antialiasing);
+    map = Warp(map, guide, Intensity, Iterations, Direction, Normalized, Quality, Antialiasing);
 
     // A multi-channel result is previewed as colour.
     if (map.NumberOfChannels > ConstantTable.Int(1))

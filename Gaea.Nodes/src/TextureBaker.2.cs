@@ -239,9 +239,9 @@ An LOD will be generated for each input map corresponding to the number of LODs 
                     continue;
                 }
 
-                // A connected node is reported only when its SaveDefinition is enabled; nodes with
-                // no SaveDefinition are skipped.
-                if (n.SaveDefinition?.IsEnabled != true)
+                // A connected node is reported unless its SaveDefinition is enabled; a node with no
+                // SaveDefinition is not exported either, so it is reported too.
+                if (n.SaveDefinition?.IsEnabled == true)
                 {
                     continue;
                 }

@@ -105,11 +105,12 @@ public struct FacetedRock
     public FacetedRock(int seed)
     {
         var xorShift64Star = new XorShift64Star(seed - 114);
-        var start = (int)(xorShift64Star.NextInt() & 0x82);
-        var corner1 = new Vector3(offsetArray[start + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var corner2 = new Vector3(offsetArray[start + 9 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var corner3 = new Vector3(offsetArray[start + 17 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
-        var corner4 = new Vector3(offsetArray[start + 22 + (int)(xorShift64Star.NextInt() & 8) & 0x82], 0f);
+        // Indices wrap around the 21 points, so every one stays inside offsetArray.
+        var start = (int)(xorShift64Star.NextInt() % 21);
+        var corner1 = new Vector3(offsetArray[(start + (int)(xorShift64Star.NextInt() & 8)) % 21], 0f);
+        var corner2 = new Vector3(offsetArray[(start + 9 + (int)(xorShift64Star.NextInt() & 8)) % 21], 0f);
+        var corner3 = new Vector3(offsetArray[(start + 17 + (int)(xorShift64Star.NextInt() & 8)) % 21], 0f);
+        var corner4 = new Vector3(offsetArray[(start + 22 + (int)(xorShift64Star.NextInt() & 8)) % 21], 0f);
         var blend = xorShift64Star.NextFloat() * 20f + 4f;
         var blend2 = xorShift64Star.NextFloat() * 20f + 4f;
         var apex = (corner1 * blend + corner2 * (1f - blend)) * blend2 + (1f - blend2) * (corner3 * blend + corner4 * (1f - blend));

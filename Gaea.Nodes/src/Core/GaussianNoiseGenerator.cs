@@ -20,8 +20,9 @@ public class GaussianNoiseGenerator
 
     private float NextGaussian()
     {
-        // Next gives a 0..1 sample. u1 must be positive, or Log would give infinity.
-        var u1 = 1.0f - random.Next();
+        // Next gives k / 255 for k from 0 to 255, so 1 is included. u1 must be positive, or Log
+        // would give infinity: scaled by 255 / 256, u1 runs from 1 / 256 to 1.
+        var u1 = 1.0f - random.Next() * (byte.MaxValue / 256f);
         var u2 = 1.0f - random.Next();
         // Box–Muller transform: a standard-normal sample is built from two uniforms and then
         // scaled by stdDev and shifted by mean.

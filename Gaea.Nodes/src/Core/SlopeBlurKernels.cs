@@ -400,13 +400,13 @@ internal static partial class SlopeBlurKernels
         }
 
         /// <summary>
-        /// Coarser level at half the parent's size and double the coordinate scale. It links itself
+        /// Coarser level at half the parent's size and half the coordinate scale. It links itself
         /// as the parent's next level, which is the only thing that grows the chain. With odd sizes
         /// the shift rounds down.
         /// </summary>
         internal FlowLevel(FlowLevel parent)
         {
-            scale = parent.scale * 2f;
+            scale = parent.scale * 0.5f;
             size = parent.size >> 1;
             // size must be halved before these allocations and before Downsample runs, because
             // Downsample iterates over the child size and reads the parent as size << 1.
@@ -461,14 +461,16 @@ internal static partial class SlopeBlurKernels
         }
 
         /// <summary>
-        /// Nearest-cell direction lookup with no -2 shift and no clamping. The caller must keep the
-        /// scaled position inside [0, size).
+        /// Nearest-cell direction lookup with the same -2 shift as SampleDirection, so it reads the
+        /// cell the +2 start offset points at; cells left of or above the grid clamp to 0.
         /// </summary>
         internal Vector2 NearestDirection(float x, float y)
         {
             x *= scale;
             y *= scale;
-            return directions[(int)y * size + (int)x];
+            x -= 2f;
+            y -= 2f;
+            return directions[Math.Max(0, (int)y) * size + Math.Max(0, (int)x)];
         }
 
         /// <summary>

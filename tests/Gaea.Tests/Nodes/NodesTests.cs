@@ -209,4 +209,54 @@ public class NodesTests
         Assert.Equal("Modulator", warp.Ins[1].Name);
         Assert.False(warp.VisibilityTable["Iterations"]);
     }
+
+    const System.Reflection.BindingFlags Hidden = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+
+    // The uniform draw can be 1, which must not give the Box-Muller log a zero.
+    [Fact]
+    public void GaussianNoiseGivesOnlyFiniteSamples()
+    {
+        var next = typeof(DalsaTec.Gaea.Nodes.Core.GaussianNoiseGenerator).GetMethod("NextGaussian", Hidden)!;
+        var noise = new DalsaTec.Gaea.Nodes.Core.GaussianNoiseGenerator(0f, 1f, 7);
+        for (var i = 0; i < 4096; i++)
+            Assert.True(float.IsFinite((float)next.Invoke(noise, null)!), $"sample {i}");
+    }
+
+    // A faceted rock picks its four corners from a ring of 21 points, whatever the seed.
+    [Fact]
+    public void AFacetedRockIsMadeForEverySeed()
+    {
+        for (var seed = 0; seed < 64; seed++)
+            new DalsaTec.Gaea.Nodes.Core.FacetedRock(seed);
+    }
+
+    // Slope warp (Push) and slope blur (Smear, antialiasing off) trace each pixel down ever coarser
+    // levels; a flat map stays flat.
+    [Fact]
+    public void SlopeWarpAndBlurKeepAFlatMapFlat()
+    {
+        var kernels = typeof(Plugin).Assembly.GetType("DalsaTec.Gaea.Nodes.Core.SlopeBlurKernels")!;
+        const int n = 64;
+        var data = Enumerable.Repeat(0.5f, n * n).ToArray();
+        var guide = Enumerable.Range(0, n * n).Select(i => (i % n) / (float)n).ToArray();
+        var bell = Enum.ToObject(kernels.GetNestedType("Window", Hidden)!, 0);
+        var pushed = (float[])kernels.GetMethod("Push", Hidden)!.Invoke(null, [data, guide, null, n, 0.25f, 1, 0f, false, 0, 0, 0])!;
+        var smeared = (float[])kernels.GetMethod("Smear", Hidden)!.Invoke(null, [data, guide, n, 0.25f, 0, 0f, 1f, false, bell, 0, 0, 1, false])!;
+        Assert.All(pushed.Concat(smeared), v => Assert.Equal(0.5f, v, 4));
+    }
+
+    // The Texture Baker warns of a connected map whose node will not export its file.
+    [Fact]
+    public void TheTextureBakerWarnsOfAConnectedNodeWhoseExportIsDisabled()
+    {
+        static string[] Check(bool enabled)
+        {
+            var source = new Constant { Id = 9003, SaveDefinition = new SaveDefinition(9003, "map", DalsaTec.Gaea.Engine.Services.Export.FileFormats.PNG, enabled) };
+            var baker = new TextureBaker();
+            baker.Ports.Add(new Port(baker, "Color_0") { Type = PortType.In, Connection = new Connection { Target = new Port(source, "Out") } });
+            return baker.CheckValidity();
+        }
+        Assert.Equal("Constant is disabled. File will not be exported.", Assert.Single(Check(false)));
+        Assert.Empty(Check(true));
+    }
 }

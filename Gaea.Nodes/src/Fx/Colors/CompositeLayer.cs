@@ -10,7 +10,7 @@ public class CompositeLayer : IPropable
     private int _index;
     private int _order;
     private ColorSourceType _type;
-    private TextureSource _basePattern;
+    private TextureSource _basePattern = new TextureSource();
     private ColorSource _colorSource;
     private MaskSource _maskSource = new MaskSource();
 
@@ -74,8 +74,7 @@ public class CompositeLayer : IPropable
     /// </summary>
     public Map Build(Map height, Map previous)
     {
-        // Texture and Color must be set before Build runs; the parameterless constructor leaves
-        // both unset.
+        // Color must be set before Build runs; the parameterless constructor leaves it unset.
         var texture = Texture.Build(height);
         // Color builds from the texture map, not from height, so a constant colour takes the
         // texture's resolution.
