@@ -212,8 +212,8 @@ public class PrivateSky : Node
       // Three values are read from the project state in sequence. Any exception is swallowed, so
       // values read before the failure stay applied and the rest keep their current values.
       this.OverlayChoice = (OverlayImage) State.ReadState<int>(Project.Current.GetState());
-      this.OverlayFilename = State.ReadState<string>(Project.Current.GetState());
       this.Opacity = (OverlayOpacity) State.ReadState<int>(Project.Current.GetState());
+      this.OverlayFilename = State.ReadState<string>(Project.Current.GetState());
     }
     catch (Exception ex)
     {
