@@ -10,8 +10,8 @@ namespace DalsaTec.Gaea.Controls;
 
 /// <summary>
 /// Rotary numeric dial. Every assignment to Value is clamped to the Minimum–Maximum range and
-/// snapped to Step through CoerceValue. Dragging left or right, the wheel, a double-click, or a
-/// typed value all change it.
+/// snapped to Step through CoerceValue, except where Alt, Ctrl or a double-click skips the snap.
+/// Dragging left or right, the wheel, a double-click, or a typed value all change it.
 /// </summary>
 public class QDial : Control
 {
@@ -41,6 +41,8 @@ public class QDial : Control
 
 	private DateTime _mouseDownTime;
 	private bool _dragMoved;
+	// Set around the dial's own sets that skip snapping, so CoerceValue only clamps them.
+	private bool _bypassStep;
 
 	/// <summary>
 	/// The coerce callback runs on every set, so bound values outside the range or off the step are
@@ -330,7 +332,9 @@ public class QDial : Control
 					// typed value snaps. It is clamped either way.
 					var expanded = Keyboard.Modifiers.HasFlag(ModifierKeys.Control);
 					var normalized = this.NormalizeValue((double)value, expanded);
+					this._bypassStep = expanded;
 					this.SetCurrentValue(ValueProperty, normalized);
+					this._bypassStep = false;
 				}
 			},
 			this._valueText);
@@ -429,7 +433,9 @@ public class QDial : Control
 		// rounding. Returning to the start point restores the start value.
 		var target = this._dragStartValue + (horizontalDelta * valueDelta);
 		var normalized = this.NormalizeValue(target, bypassStep);
+		this._bypassStep = bypassStep;
 		this.SetCurrentValue(ValueProperty, normalized);
+		this._bypassStep = false;
 
 		e.Handled = true;
 	}
@@ -511,7 +517,9 @@ public class QDial : Control
 		var bypassStep = Keyboard.Modifiers.HasFlag(ModifierKeys.Alt);
 		var value = this.Value + (direction * delta);
 		var normalized = this.NormalizeValue(value, bypassStep);
+		this._bypassStep = bypassStep;
 		this.SetCurrentValue(ValueProperty, normalized);
+		this._bypassStep = false;
 
 		e.Handled = true;
 	}
@@ -527,7 +535,9 @@ public class QDial : Control
 
 		// Double-click resets to DefaultValue, clamped into the range.
 		var normalized = this.NormalizeValue(this.DefaultValue, true);
+		this._bypassStep = true;
 		this.SetCurrentValue(ValueProperty, normalized);
+		this._bypassStep = false;
 
 		e.Handled = true;
 	}
@@ -677,7 +687,7 @@ public class QDial : Control
 	private static object CoerceValue(DependencyObject d, object baseValue)
 	{
 		var dial = (QDial)d;
-		return dial.NormalizeValue((double)baseValue, false);
+		return dial.NormalizeValue((double)baseValue, dial._bypassStep);
 	}
 
 	private double NormalizeValue(double value, bool bypassStep)

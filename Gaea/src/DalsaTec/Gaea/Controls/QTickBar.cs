@@ -68,8 +68,10 @@ public class QTickBar : TickBar
                 
                 actualSize.Height -= ReservedSpace;
                 endTickLength = -actualSize.Width;
-                startPoint = new Point(actualSize.Width, actualSize.Height + halfReservedSpace);
-                endPoint = new Point(actualSize.Width, halfReservedSpace);
+                // Vertical points are given with X along the bar; the transform pushed below turns
+                // them onto Y.
+                startPoint = new Point(actualSize.Height + halfReservedSpace, actualSize.Width);
+                endPoint = new Point(halfReservedSpace, actualSize.Width);
                 // Vertical bars run from bottom to top, so both the scale and the direction sign
                 // are negative.
                 tickBarScale = actualSize.Height / tickFrequency * -1.0;
@@ -81,8 +83,8 @@ public class QTickBar : TickBar
                 
                 actualSize.Height -= ReservedSpace;
                 endTickLength = actualSize.Width;
-                startPoint = new Point(0.0, actualSize.Height + halfReservedSpace);
-                endPoint = new Point(0.0, halfReservedSpace);
+                startPoint = new Point(actualSize.Height + halfReservedSpace, 0.0);
+                endPoint = new Point(halfReservedSpace, 0.0);
                 tickBarScale = actualSize.Height / tickFrequency * -1.0;
                 directionSign = -1.0;
                 break;
@@ -105,15 +107,19 @@ public class QTickBar : TickBar
             StartLineCap = PenLineCap.Round,
             LineJoin = PenLineJoin.Round
         };
+        // Left and Right bars are drawn as horizontal ones with X and Y swapped.
+        bool vertical = Placement is TickBarPlacement.Left or TickBarPlacement.Right;
+        if (vertical)
+            dc.PushTransform(new MatrixTransform(0.0, 1.0, 1.0, 0.0, 0.0, 0.0));
         bool snapsToDevicePixels = SnapsToDevicePixels;
         DoubleCollection? xGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
         DoubleCollection? yGuidelines = snapsToDevicePixels ? new DoubleCollection() : null;
-        // Clamps the step to at least (Maximum - Minimum) / width. With a range of 100 across 50
+        // Clamps the step to at least (Maximum - Minimum) / length. With a range of 100 across 50
         // px, a step below 2 becomes 2.
         double tickStep = TickFrequency;
         if (tickStep > 0.0)
         {
-            double minStep = (Maximum - Minimum) / actualSize.Width;
+            double minStep = (Maximum - Minimum) / (vertical ? actualSize.Height : actualSize.Width);
             if (tickStep < minStep)
             {
                 tickStep = minStep;
@@ -187,6 +193,12 @@ public class QTickBar : TickBar
             };
             geometry = new PathGeometry([new PathFigure(baseStart, segments2, closed: true)]);
             dc.DrawGeometry(Fill, pen, geometry);
+        }
+
+        if (vertical)
+        {
+            dc.Pop();
+            (xGuidelines, yGuidelines) = (yGuidelines, xGuidelines);
         }
 
         if (!snapsToDevicePixels)

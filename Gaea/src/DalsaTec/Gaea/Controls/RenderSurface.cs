@@ -139,7 +139,7 @@ internal sealed class RenderSurface : Image {
 			case RenderSurfaceMode.LastRender:
 				if (LastRender.Bytes is null)
 					return;
-				// Last renders always have 3 channels, drawn as Rgb24.
+				// As for the selected node, the channel count follows from the byte count.
 				DrawFromBytes(LastRender.Bytes, LastRender.Width, LastRender.Height);
 				break;
 		}
@@ -173,8 +173,10 @@ internal sealed class RenderSurface : Image {
 			return;
 
 		try {
-			EnsureBitmap(width, height, 3);
-			WritePixels(pixels.Data, width, height, 3);
+			// Renders come as 1, 3 or 4 bytes per pixel, so the count is read from the buffer.
+			int channels = pixels.Length / (width * height);
+			EnsureBitmap(width, height, channels);
+			WritePixels(pixels.Data, width, height, channels);
 		}
 		catch (Exception ex) {
 			ex.Log("Last render redraw failed.");

@@ -66,7 +66,7 @@ namespace DalsaTec.Gaea.Controls
 
         /// <summary>
         /// Rebuilds the whole control from the node's save settings; safe to call again because the
-        /// port menu is cleared first.
+        /// port menu and the format list are cleared first.
         /// </summary>
         internal void Refresh()
         {
@@ -402,6 +402,9 @@ namespace DalsaTec.Gaea.Controls
                 WPF.Collapse(cboFormat);
                 return;
             }
+
+            // Cleared first, so a second Refresh or Loaded does not list every format again.
+            cboFormat.Items.Clear();
 
             // One item per FileFormats value, in declaration order; the current format is
             // preselected before the handler is attached, so that never triggers a write.

@@ -1207,10 +1207,9 @@ public partial class SplineEditor : UserControl
     private void DrawGrid()
     {
         double width = PART_Canvas.ActualWidth;
-        // The grid drawn has 20 cells across the canvas width, whatever GridSize is; major lines
-        // mark every fifth cell. Example: a 400 px canvas gives 20 px cells with major lines every
-        // 100 px.
-        double gridSize = width / 4 / 5;
+        // Cells are GridSize pixels, the step SnapGrid snaps to; major lines mark every fifth
+        // cell. Example: the default 32 px gives major lines every 160 px.
+        double gridSize = GridSize;
 
         double height = PART_Canvas.ActualHeight;
 

@@ -127,7 +127,7 @@ public partial class Constructor : Window, GongSolutions.Wpf.DragDrop.IDropTarge
 	private void ApplyRendererQuality()
 	{
 		// One quality setting drives both renderers, taken from the Fast Lighting menu item.
-		RendererQuality quality = (tglFastLighting.IsChecked == true) ? RendererQuality.Normal : RendererQuality.FastAO;
+		RendererQuality quality = (tglFastLighting.IsChecked == true) ? RendererQuality.FastAO : RendererQuality.Normal;
 		_fastRenderer.Quality = quality;
 		_finalRenderer.Quality = quality;
 	}

@@ -73,8 +73,10 @@ public class TickBarX : TickBar
 
                 finalSize.Height -= ReservedSpace;
                 num2 = 0.0 - finalSize.Width;
-                p1 = new Point(finalSize.Width, finalSize.Height + num4);
-                p2 = new Point(finalSize.Width, num4);
+                // Vertical points are given with X along the bar; the transform pushed below turns
+                // them onto Y.
+                p1 = new Point(finalSize.Height + num4, finalSize.Width);
+                p2 = new Point(num4, finalSize.Width);
                 offset = finalSize.Height / num1 * 5.5;
                 num3 = 5.5;
                 break;
@@ -86,8 +88,8 @@ public class TickBarX : TickBar
 
                 finalSize.Height -= ReservedSpace;
                 num2 = finalSize.Width;
-                p1 = new Point(3.0, finalSize.Height + num4);
-                p2 = new Point(3.0, num4);
+                p1 = new Point(finalSize.Height + num4, 3.0);
+                p2 = new Point(num4, 3.0);
                 offset = finalSize.Height / num1 * 5.5;
                 num3 = 5.5;
                 break;
@@ -112,6 +114,13 @@ public class TickBarX : TickBar
             EndLineCap = PenLineCap.Round,
             LineJoin = PenLineJoin.Round
         };
+        // Left and Right bars are drawn as horizontal ones with X and Y swapped.
+        bool vertical = Placement is TickBarPlacement.Left or TickBarPlacement.Right;
+        if (vertical)
+        {
+            dc.PushTransform(new MatrixTransform(0.0, 1.0, 1.0, 0.0, 0.0, 0.0));
+        }
+
         bool snapsToDevicePixels = SnapsToDevicePixels;
         DoubleCollection? list3 = snapsToDevicePixels ? new DoubleCollection() : null;
         DoubleCollection? list4 = snapsToDevicePixels ? new DoubleCollection() : null;
@@ -120,7 +129,7 @@ public class TickBarX : TickBar
         // over 200 px gives 5.
         if (tickFrequency > 3.0)
         {
-            double num6 = (Maximum - Minimum) / finalSize.Width;
+            double num6 = (Maximum - Minimum) / (vertical ? finalSize.Height : finalSize.Width);
             if (tickFrequency < num6)
             {
                 tickFrequency = num6;
@@ -130,7 +139,7 @@ public class TickBarX : TickBar
         // Both end marks are always drawn, before any individual tick.
         dc.DrawLine(pen, p1, new Point(p1.X, p1.Y + num2));
         dc.DrawLine(pen, new Point(p2.X, p1.Y), new Point(p2.X, p1.Y + num2));
-        // The X guidelines sit 15 units left of each mark.
+        // The X guidelines (Y ones for Left and Right) sit 15 units before each mark.
         if (snapsToDevicePixels)
         {
             list3!.Add(p1.X - 15.0);
@@ -197,6 +206,12 @@ public class TickBarX : TickBar
                 }, closed: true)
             });
             dc.DrawGeometry(Fill, pen, geometry);
+        }
+
+        if (vertical)
+        {
+            dc.Pop();
+            (list3, list4) = (list4, list3);
         }
 
         // The guidelines are assigned only while snapping; otherwise the previous ones are left as
