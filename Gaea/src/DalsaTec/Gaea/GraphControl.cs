@@ -532,10 +532,10 @@ public sealed partial class GraphControl : Control
         if (ConnectNode)
         {
             ToNode = nodeElement;
-            // When the drag started from an Out port, the new node is joined by its first Out
+            // When the drag started from an In port, the new node is joined by its first Out
             // port, otherwise by its first In port. CreateConnection then reorders the ends by
             // port type.
-            if (FromPort != null && FromPort.Port.Type.HasFlag(PortType.Out))
+            if (FromPort != null && !FromPort.Port.Type.HasFlag(PortType.Out))
             {
                 ToPort = nodeElement.OutPort(0);
             }

@@ -207,7 +207,7 @@ public partial class Shell
 			MessageBoxButton.OK, QTaskDialogIcon.Information);
 
 		// Raise event
-		O.ActiveNode.RaiseNodeBakeCompleted(EventArgs.Empty);
+		O.ActiveNode?.RaiseNodeBakeCompleted(EventArgs.Empty);
 	}
 
 	#endregion Baking

@@ -119,7 +119,7 @@ namespace DalsaTec.Gaea
         internal void SetupNewFile()
         {
             Log.Verbose("action-AA66F4");
-            // Returns early only when a build is running and the user answers Yes.
+            // Returns early only when a build is running and the user does not answer Yes.
             if (PreventCloseWhileBuilding())
                 return;
             // IsLoading stays true while the UI is rebuilt and is switched off before the toolbar
@@ -157,7 +157,7 @@ namespace DalsaTec.Gaea
         private bool PreventCloseWhileBuilding()
         {
             Log.Verbose("action-911C35");
-            if(BuildOrchestrator.IsBuildPending && MboxService.MBox(this, "Nodes are building, are you sure you want close the existing project?", "Nodes are building?", MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result== QTaskDialogButtonResult.Yes)
+            if(BuildOrchestrator.IsBuildPending && MboxService.MBox(this, "Nodes are building, are you sure you want close the existing project?", "Nodes are building?", MessageBoxButton.YesNo, QTaskDialogIcon.Information).Result!= QTaskDialogButtonResult.Yes)
                 return true;
             return false;
         }

@@ -176,10 +176,9 @@ internal class NudgePopup : Popup
 
     private void TextBox_PreviewKeyUp(object sender, KeyEventArgs e)
     {
-        // Escape commits the text just as Enter does, handled in the preview pass.
+        // Escape closes the popup without raising EditSuccess, so the edit is abandoned.
         if (e.Key == Key.Escape)
         {
-            RaiseEditSuccess(TextBox.Text);
             IsOpen = false;
         }
     }

@@ -166,13 +166,13 @@ public sealed partial class GraphControl
         if ( ne.Node.IsBookmarked() )
         {
             // Un-Bookmark all bookmarks referencing this guy
-            TxtOut.Output( "Removing bookmark on node #{0} - {1}", ne.Id );
+            TxtOut.Output( "Removing bookmark on node #{0} - {1}", ne.Id, ne.Node.Name );
             O.AppPreferences.RemoveBookmark( O.Compositor.Graph.Id, ne.Id );
         }
         else
         {
             // Bookmark this guy
-            TxtOut.Output( "Creating bookmark on node #{0} - {1}", ne.Id );
+            TxtOut.Output( "Creating bookmark on node #{0} - {1}", ne.Id, ne.Node.Name );
             O.AppPreferences.AddBookmark( O.Compositor.Graph.Id, ne.Id );
         }
 

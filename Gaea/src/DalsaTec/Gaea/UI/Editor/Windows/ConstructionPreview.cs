@@ -205,8 +205,8 @@ public sealed partial class ConstructionPreview : IDisposable
                 continue;
             }
 
-            // Check extreme size
-            if (mapCopy.Length > 1)
+            // Check extreme size: more elements than one 16384 x 16384 image
+            if (mapCopy.Length > 16384L * 16384)
             {
                 mapCopy.Dispose();
                 throw new ArgumentNullException(nameof(active), "Too large resolution!");

@@ -303,9 +303,9 @@ public partial class NodeElement : Element
       Build.BuildFinished += Build_BuildFinished;
       Build.BuildCancelled += Build_BuildFinished;
       Node.BuildTimeUpdated += Node_BuildTimeUpdated;
-      UseModernTemplate = User.Options.ClassicNodeStyle;
+      UseModernTemplate = !User.Options.ClassicNodeStyle;
       // The property callback only runs when the value actually changes, so it is invoked by hand
-      // here to set the three effective brushes even when the option matches the default of true.
+      // here to set the three effective brushes even when the value matches the default of true.
       OnUseModernTemplateChanged(
    this,
    new DependencyPropertyChangedEventArgs(UseModernTemplateProperty, null, UseModernTemplate));
