@@ -411,16 +411,25 @@ namespace Gaea
 					if( CheckReloadMB1Result == CheckReloadMB1Button2 )
 					{
 						GlobalUI.CurrentPath = ResaveInfo.FilePath;
-						// The file is truncated to empty before CheckSave runs, so File.Exists
-						// holds and the forced Save As starts with an existing path.
-						File.WriteAllText( ResaveInfo.FilePath, "" );
+						// An empty file is written only when none is there, so File.Exists holds
+						// and the forced Save As starts with an existing path. An existing project
+						// file is left as it is.
+						if( !File.Exists( ResaveInfo.FilePath ) )
+						{
+							File.WriteAllText( ResaveInfo.FilePath, "" );
+						}
 						// forceName is true, so the Save As dialog opens and the project gets a
-						// new ID.
+						// new ID. A cancelled Save As leaves the ID as it was; then nothing is
+						// reported and the window stays open.
+						var oldId = Project.Document.ID;
 						CheckSave( true, true );
 						
-						MboxService.Show( this, "All set! You can continue working now.", "No Worries", MessageBoxButton.OK, TaskDialogIcon.Warning );
-						
-						this.Close( true );
+						if( Project.Document.ID != oldId )
+						{
+							MboxService.Show( this, "All set! You can continue working now.", "No Worries", MessageBoxButton.OK, TaskDialogIcon.Warning );
+							
+							this.Close( true );
+						}
 					}
 					
 					// Choosing No deletes the file at ResaveInfo.FilePath. Cancel changes nothing

@@ -223,20 +223,20 @@ namespace Gaea.UI
             A.HI.N(this, A.ZV.N(3960) != 0);
             O(A.YV.N(15505));
 
-            var terrain = A.LNJ.WY(typeof(Terrain), fileName, GlobalUI._types, fileName.ToLower().EndsWith(A.YV.N(7127))) as Terrain;
-            List<IResource> resources = null;
-
-            if (A.NU.N(terrain) || File.Exists(fileName + A.YV.N(7136)))
-            {
-                using (FileStream resourceFileStream = new FileStream(fileName + A.YV.N(7136), (FileMode)A.ZV.N(3964),
-                    (FileAccess)A.ZV.N(3968), (FileShare)A.ZV.N(3972)))
-                {
-                    resources = new BinaryFormatter().Deserialize(resourceFileStream) as List<IResource>;
-                }
-            }
-
             try
             {
+                var terrain = A.LNJ.WY(typeof(Terrain), fileName, GlobalUI._types, fileName.ToLower().EndsWith(A.YV.N(7127))) as Terrain;
+                List<IResource> resources = null;
+
+                if (A.NU.N(terrain) || File.Exists(fileName + A.YV.N(7136)))
+                {
+                    using (FileStream resourceFileStream = new FileStream(fileName + A.YV.N(7136), (FileMode)A.ZV.N(3964),
+                        (FileAccess)A.ZV.N(3968), (FileShare)A.ZV.N(3972)))
+                    {
+                        resources = new BinaryFormatter().Deserialize(resourceFileStream) as List<IResource>;
+                    }
+                }
+
                 var preview = new List<Guid>();
                 foreach (var id in A.FI.N(terrain).LayerIDs)
                 {

@@ -256,10 +256,9 @@ namespace Gaea.UI.Controls
                 {
                     try
                     {
-                        // The handler under the Copy header copies the selection and then clears
-                        // the whole name box.
+                        // The handler under the Copy header only copies the selection and leaves
+                        // the text as it is.
                         Clipboard.SetText(DisplayLabel.SelectedText);
-                        DisplayLabel.Text = Constants.Empty;
                     }
 
                     catch (Exception ex)
@@ -274,9 +273,10 @@ namespace Gaea.UI.Controls
                 {
                     try
                     {
-                        // The handler under the Cut header only copies the selection and leaves
-                        // the text as it is.
+                        // The handler under the Cut header copies the selection and then removes
+                        // it from the name box.
                         Clipboard.SetText(DisplayLabel.SelectedText);
+                        DisplayLabel.SelectedText = Constants.Empty;
                     }
 
                     catch (Exception ex)

@@ -518,11 +518,11 @@ namespace Gaea.UI.Editors
         {
             // Nothing is raised or written back once Dispose has started.
             if (isUnloading) return;
+            (Parameters["Curve"] as PCurve).Points = new List<CurvePoint>(Points);
+
             // Listeners get the softupdate flag. False is passed from the timer, the range slider
             // and the checkboxes.
             _onupdate?.Invoke(softupdate);
-
-            (Parameters["Curve"] as PCurve).Points = new List<CurvePoint>(Points);
         }
     }
 }
