@@ -21,6 +21,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using EngineSession = global::ProjectSession;
 
 // ReSharper disable once CheckNamespace
@@ -61,10 +62,11 @@ static class AssetAutomation
     {
         try
         {
-            // Invariant culture keeps the decimal point a dot, so 2.5 turns "x+1" into "2.5+1"
-            // (3.5) even in locales that write "2,5".
+            // Invariant culture keeps the decimal point a dot, so 2.5 turns "x+1" into "(2.5)+1"
+            // (3.5) even in locales that write "2,5". Only a standalone x is replaced, so names
+            // such as max keep their x, and the brackets keep a negative value whole in "x^2".
             var result =
-                ExpressionEvaluator.TryCalculate(expression.Replace("x", parentValue.ToString(CultureInfo.InvariantCulture))
+                ExpressionEvaluator.TryCalculate(Regex.Replace(expression, @"\bx\b", "(" + parentValue.ToString(CultureInfo.InvariantCulture) + ")")
                 )!.Value;
 
             return result;

@@ -72,8 +72,9 @@ internal static class VariableStore
     }
 
     /// <summary>
-    /// Any stored "$x" is replaced with value in invariant culture, so 1.5 becomes "1.5" whatever the
-    /// UI locale. A failed or null result lands in the catch and falls back to value.
+    /// Any stored "$x" is replaced with value in invariant culture and in brackets, so 1.5 becomes
+    /// "(1.5)" whatever the UI locale and a negative value stays whole in "$x^2". A failed or null
+    /// result lands in the catch and falls back to value.
     /// </summary>
     internal static float EvaluateExpression(string expression, float value)
     {
@@ -83,7 +84,7 @@ internal static class VariableStore
                 ResourceStrings.LookupString( //"$x",
                     24606
                 ),
-                value.ToString(CultureInfo.InvariantCulture)
+                "(" + value.ToString(CultureInfo.InvariantCulture) + ")"
             ));
             // Casting a null float? throws InvalidOperationException, which the catch below turns
             // into a return of value.

@@ -27,10 +27,9 @@ internal static class Progress
 
     internal static void StartNew(ProgressType type, int tasks = 0)
     {
-        // Clear resets Type to Single, so the type set here is overwritten; StartNew always ends
-        // with Single.
-        Type = type;
+        // Clear resets Type to Single, so the requested type is set after it.
         Clear();
+        Type = type;
         TaskCount = tasks;
     }
 

@@ -225,7 +225,7 @@ namespace A
                 job.Settings.SecondBiasHigh = KYU.dld(7692) * Math.Min(KYU.dld(7696), job.Settings.SecondBias * KYU.dld(7700) + KYU.dld(7704));
                 job.Settings.SwitchIteration = i;
                 job.Settings.EdgeBlend = l;
-                e *= KYU.dld(7708);
+                job.Settings.Strength *= KYU.dld(7708);
 
                 job.Output = IVB.D(job.Size * job.Size);
                 random = new Random(f);

@@ -34,4 +34,14 @@ public class DetectDevicesTests
         Sycl.Device.TryDeactivate(id);
         Assert.DoesNotContain("Gaea.AdaptiveCpp.dll", File.ReadAllText("/proc/self/maps"));
     }
+
+    [Fact]
+    public void ANewMultipleTaskProgressKeepsItsType()
+    {
+        var progress = typeof(Sycl).Assembly.GetType("DalsaTec.DetectDevices.SYCL.Progress")!;
+        var type = progress.GetProperty("Type", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!;
+        var multiple = Enum.Parse(type.PropertyType, "Multiple");
+        progress.GetMethod("StartNew", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static)!.Invoke(null, [multiple, 3]);
+        Assert.Equal(multiple, type.GetValue(null));
+    }
 }

@@ -505,13 +505,13 @@ internal static class Adjustments
     {
         // The histogram is built on a copy normalized to [0, 1], and the fixed map stays in that
         // range.
-        var mapCompressed = map.CompressHdr();
+        var mapCompressed = map.Copy().CompressHdr();
         var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Of(mapCompressed, bucketSize);
         return histSelf.Equalize(mapCompressed);
     }
     internal static Map HistogramMatching(Map src, Map dest, int bucketSize = 65536)
     {
-        var mapCompressed = src.CompressHdr();
+        var mapCompressed = src.Copy().CompressHdr();
         var histSelf = DalsaTec.Gaea.Engine.Processing.Histogram.Of(mapCompressed, bucketSize);
 
         // The target is normalized on a copy so both histograms share [0, 1]; afterwards the match

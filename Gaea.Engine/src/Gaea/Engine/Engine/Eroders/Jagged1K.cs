@@ -103,8 +103,7 @@ namespace Gaea.Engine.Engine.Eroders
             int pickerY = rainY;
             var p = new Poisson();
             // Rain points are only built when rain is not 1. With rain == 1, G stays empty,
-            // G[0] throws on the first pass of every step, and the catch swallows
-            // it, so the grid keeps only the corner change.
+            // and G[0] throws on the first pass, which the catch passes on to the caller.
             if (rain != 1)
             {
                 // Sampling repeats until there are at least 30 candidate offsets for drop
@@ -497,7 +496,7 @@ namespace Gaea.Engine.Engine.Eroders
                 }
                 catch (Exception e)
                 {
-                    //ignore
+                    throw;
                 }
             }
 
