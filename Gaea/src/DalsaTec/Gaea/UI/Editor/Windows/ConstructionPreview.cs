@@ -1,4 +1,5 @@
 using System.Numerics;
+using DalsaTec.Gaea.Engine.Builders;
 using DalsaTec.Gaea.Engine.Fx;
 using DalsaTec.Gaea.Engine.Logging;
 using DalsaTec.Gaea.Engine.Noise.BasisFunctions;
@@ -205,8 +206,8 @@ public sealed partial class ConstructionPreview : IDisposable
                 continue;
             }
 
-            // Check extreme size: more elements than one 16384 x 16384 image
-            if (mapCopy.Length > 16384L * 16384)
+            // Check extreme size: more elements than the largest single image the export writes
+            if (mapCopy.Length > (long)ExportPlan.MaxSingleImageResolution * ExportPlan.MaxSingleImageResolution)
             {
                 mapCopy.Dispose();
                 throw new ArgumentNullException(nameof(active), "Too large resolution!");
