@@ -76,7 +76,7 @@ internal static class ExportHelpers
 
     internal static void SaveExr(string pathname, DalsaTec.Gaea.Engine.Map sourceMap, int bitDepth = 1, TinyEXR.PixelType pixelType = TinyEXR.PixelType.Float, TinyEXR.CompressionType compressionType = TinyEXR.CompressionType.None)
     {
-        new EXR().WriteMap(pathname, sourceMap);
+        new EXR { PixelType = pixelType, Compression = compressionType }.WriteMap(pathname, sourceMap);
     }
 
     internal static string CombinePaths(string folder, string filename, string extension)

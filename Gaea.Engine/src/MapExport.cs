@@ -70,15 +70,15 @@ internal static class MapExport
 		}.WriteMap(filename, map);
 
 	/// <summary>
-	/// The channel, pixel type and compression arguments do not reach the writer, which always uses
-	/// the EXR defaults.
+	/// The pixel type and compression arguments reach the writer; the channels written follow the
+	/// map's own channel count.
 	/// </summary>
 	internal static void SaveExr(
 		string filename,
 		Map map,
 		int channels = 1,
 		TinyEXR.PixelType pixelType = TinyEXR.PixelType.Float,
-		TinyEXR.CompressionType compressionType = TinyEXR.CompressionType.None) => new EXR().WriteMap(filename, map);
+		TinyEXR.CompressionType compressionType = TinyEXR.CompressionType.None) => new EXR { PixelType = pixelType, Compression = compressionType }.WriteMap(filename, map);
 
 	internal static string CombinePaths(
 		string applicationPath,

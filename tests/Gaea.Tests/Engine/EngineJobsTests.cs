@@ -245,4 +245,13 @@ public class EngineJobsTests
         spot[27] = 1f;
         Assert.NotEqual(new SummedAreaBlur().ApplyIterativeBlur(spot, radius, 8, 1f, 1), new SummedAreaBlur().ApplyIterativeBlur(spot, radius, 8, 1f, 2));
     }
+
+    [Fact]
+    public void TwoLookupLayersKeepTheirOwnSourceLayerPositionClipAndFade()
+    {
+        // As a saved list of lookup layers reads back and is written again.
+        const string json = "[{\"SourceLayer\":1,\"Position\":2,\"Clip\":{\"X\":0.1,\"Y\":0.9},\"Fade\":{\"X\":0.2,\"Y\":0.8},\"IsEnabled\":true,\"Flip\":false},"
+            + "{\"SourceLayer\":3,\"Position\":4,\"Clip\":{\"X\":0.3,\"Y\":0.7},\"Fade\":{\"X\":0.4,\"Y\":0.6},\"IsEnabled\":false,\"Flip\":true}]";
+        Assert.Equal(json, Newtonsoft.Json.JsonConvert.SerializeObject(Newtonsoft.Json.JsonConvert.DeserializeObject<CLUTLayer[]>(json)));
+    }
 }

@@ -58,14 +58,21 @@ namespace Gaea.Engine.Internal
                 noise = Normalize(noise, 1f - 0.5f * orientation, 0.5f);
                 noise = MapTo0_1(noise, size);
 
-                // Only the parallel path thresholds at 0.5 into a 0/1 mask. With parallel false,
-                // the mapped continuous values are returned unchanged.
+                // Both paths threshold at 0.5 into a 0/1 mask; parallel only chooses whether the
+                // cells are visited on many threads or on one.
                 if (parallel)
                 {
                     Parallel.For(0, noise.Length, i =>
                     {
                         noise[i] = noise[i] > 0.5f ? 1f : 0f;
                     });
+                }
+                else
+                {
+                    for (int i = 0; i < noise.Length; i++)
+                    {
+                        noise[i] = noise[i] > 0.5f ? 1f : 0f;
+                    }
                 }
 
                 return noise;

@@ -11,24 +11,24 @@ namespace DalsaTec.Gaea.Engine.Fx
 		/// <summary>
 		/// Source layer for this definition
 		/// </summary>
-		private static int _sourceLayer;
+		private int _sourceLayer;
 
 		/// <summary>
 		/// Position in the reduce color array if lower than final, or graph if not
 		/// </summary>
-		private static int _position;
+		private int _position;
 
 		/// <summary>
 		/// Position.X = Clip Base
 		/// Position.Y = Clip Top
 		/// </summary>
-		private static Float2 _clip;
+		private Float2 _clip;
 
 		/// <summary>
 		/// Position.X = Fade Base
 		/// Position.Y = Fade Top
 		/// </summary>
-		private static Float2 _fade;
+		private Float2 _fade;
 
         // bool definitions
         private bool _isEnabled;
@@ -37,10 +37,8 @@ namespace DalsaTec.Gaea.Engine.Fx
         /// <summary>
         /// Source layer for this definition
         /// </summary>
-        public static int SourceLayer
+        public int SourceLayer
 		{
-			// Backed by a static field, like Position, Clip and Fade: every CLUTLayer reads and
-			// writes the same value, so only IsEnabled and Flip differ between instances.
 			get => _sourceLayer;
             set => _sourceLayer = value;
         }
@@ -48,7 +46,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 		/// <summary>
 		/// Position in the reduce color array if lower than final, or graph if not
 		/// </summary>
-		public static int Position
+		public int Position
 		{
 			get => _position;
             set => _position = value;
@@ -58,7 +56,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 		/// Position.X = Clip Base
 		/// Position.Y = Clip Top
 		/// </summary>
-		public static Float2 Clip
+		public Float2 Clip
 		{
 			// X holds the clip base and Y the clip top; Fade uses the same X/Y split for its base
 			// and top.
@@ -70,7 +68,7 @@ namespace DalsaTec.Gaea.Engine.Fx
 		/// Position.X = Fade Base
 		/// Position.Y = Fade Top
 		/// </summary>
-		public static Float2 Fade
+		public Float2 Fade
 		{
 			get => _fade;
             set => _fade = value;

@@ -102,8 +102,8 @@ namespace Gaea.Engine.Engine.Eroders
             int pickerX = rainX;
             int pickerY = rainY;
             var p = new Poisson();
-            // Rain points are only built when rain is not 1. With rain == 1, G stays empty,
-            // and G[0] throws on the first pass, which the catch passes on to the caller.
+            // Rain points are only sampled when rain is not 1. With rain == 1, G holds the one
+            // offset (0, 0), so every drop falls on (pickerX, pickerY) itself.
             if (rain != 1)
             {
                 // Sampling repeats until there are at least 30 candidate offsets for drop
@@ -112,6 +112,10 @@ namespace Gaea.Engine.Engine.Eroders
                 {
                     G.AddRange(p.ResamplePoints(p.SampleCircle(new Vector2(0, 0), 1, 1, 360), rain, rain, true));
                 }
+            }
+            else
+            {
+                G.Add(new Point(0, 0));
             }
 
             G = G.Where(g => pickerX - rain / 2 + g.X >= 2 && pickerX - rain / 2 + g.X <= zOut[0].Length - 3 && pickerY - rain / 2 + g.Y >= 2 && pickerY - rain / 2 + g.Y <= zOut.Length - 3).ToList();

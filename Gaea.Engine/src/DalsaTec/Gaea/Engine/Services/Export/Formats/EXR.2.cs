@@ -18,6 +18,16 @@ public sealed class EXR : FileFormat
 
     public override bool CanWriteMap => true;
 
+    /// <summary>
+    /// Sample type the channels are stored as; the values handed in stay 32-bit float.
+    /// </summary>
+    public PixelType PixelType { get; set; } = PixelType.Float;
+
+    /// <summary>
+    /// Compression named in the header the file is written with.
+    /// </summary>
+    public CompressionType Compression { get; set; } = CompressionType.None;
+
     public static ExrHeader ReadExrHeader(string path)
     {
         ResultCode header = Exr.ParseEXRHeaderFromFile(path, out var version, out var exrHeader);
@@ -53,19 +63,19 @@ public sealed class EXR : FileFormat
         // channel is dropped.
         if (map.NumberOfChannels > 1)
         {
-            WriteExr(filename, map.Width, map.Height,
+            WriteExr(filename, map.Width, map.Height, PixelType, Compression,
                 map[0].ToArray(),
                 map[1].ToArray(),
                 map.NumberOfChannels > 2 ? map[2].ToArray() : new float[map.Width * map.Height]);
         }
         else
         {
-            WriteExr(filename, map.Width, map.Height,
+            WriteExr(filename, map.Width, map.Height, PixelType, Compression,
                 map.ToArray());
         }
     }
 
-    public static void WriteExr(string path, int width, int height, params float[][] channels)
+    public static void WriteExr(string path, int width, int height, PixelType pixelType, CompressionType compression, params float[][] channels)
     {
         ArgumentNullException.ThrowIfNull(channels);
         if (width <= 0 || height <= 0)
@@ -92,7 +102,7 @@ public sealed class EXR : FileFormat
         var dataWindow = new ExrBox2i(0, 0, width - 1, height - 1);
         var header = new ExrHeader
         {
-            Compression = CompressionType.None,
+            Compression = compression,
             DataWindow = dataWindow,
             DisplayWindow = dataWindow
         };
@@ -105,7 +115,7 @@ public sealed class EXR : FileFormat
             value: Encoding.UTF8.GetBytes("angleOfView:0x3fde147b\nequirectangular:0x00" + BuildInfo.VersionMajorMinor)
         ));
 
-        // Prepare 32 bit float per channel output
+        // Prepare 32 bit float per channel input
         // Channel names are in bgr order
         var outImageChannels = new ExrImageChannel[channels.Length];
         // Names are listed in B, G, R order, so channel i takes input index 2 - i to keep R paired
@@ -122,10 +132,10 @@ public sealed class EXR : FileFormat
             Buffer.BlockCopy(channels[idx], 0, bytes, 0, byteCount);
 
             // Define the EXR channel
-            var ch = new ExrChannel(names[i], ExrPixelType.Float);
+            var ch = new ExrChannel(names[i], (ExrPixelType)pixelType);
             header.Channels.Add(ch);
 
-            // Attach data as ExrImageChannel (pixel type must match the header)
+            // Attach data as ExrImageChannel (the data stays float; the header's pixel type is the one stored)
             outImageChannels[i] = new ExrImageChannel(
                 ch,
                 pixelType: ExrPixelType.Float,
