@@ -346,10 +346,10 @@ internal static class MapConversions
             Span<float> leftRow = new Span<float>(La.Data, i * x, x);
             Span<float> rightRow = new Span<float>(Ra.Data, i * x, x);
             int column = 0;
-            while (column < x)
+            // Full vectors are compared while they fit in the row; the rest of the row is
+            // compared one value at a time below.
+            while (column + vectorCount <= x)
             {
-                // Slicing a full vector needs the row width to be a multiple of
-                // Vector<float>.Count; otherwise the last slice throws.
                 Span<float> leftSlice = leftRow.Slice(column, vectorCount);
                 Span<float> rightSlice = rightRow.Slice(column, vectorCount);
                 Vector<float> leftVector = new Vector<float>(leftSlice);
@@ -357,9 +357,17 @@ internal static class MapConversions
                 matches += Vector.Equals(leftVector, rightVector);
                 column += vectorCount;
             }
+            int tail = 0;
+            for (; column < x; column += 1)
+            {
+                if (leftRow[column] == rightRow[column])
+                {
+                    tail += 1;
+                }
+            }
             // Vector.Equals gives -1 per matching lane, so the sum is negated to make the count
-            // positive.
-            poolArray[i] = -matches;
+            // positive. The scalar matches of the row's remainder go into the first lane.
+            poolArray[i] = -matches + Vector<int>.Zero.WithElement(0, tail);
         });
         Vector<int> Zero = new Vector<int>(0);
         // Per-row sums are added on one thread after the parallel pass, so no locking is needed.

@@ -436,10 +436,9 @@ internal static partial class MapExtensions
                 var rowB = new Span<float>(t1.Data, y * width, width);
 
                 var x = 0;
-                // Steps a full vector at a time with no scalar tail, so the width must be a
-                // multiple of Vector<float>.Count or the final Slice throws. b must be at least as
-                // large as a.
-                while (x < width)
+                // Steps a full vector at a time while one fits in the row; the rest of the row is
+                // compared one value at a time below. b must be at least as large as a.
+                while (x + localLanes <= width)
                 {
                     var spanA = rowA.Slice(x, localLanes);
                     var spanB = rowB.Slice(x, localLanes);
@@ -454,9 +453,17 @@ internal static partial class MapExtensions
                     x += localLanes;
                 }
 
+                var tail = 0;
+                for (; x < width; x += 1)
+                {
+                    if (rowA[x] == rowB[x])
+                        tail += 1;
+                }
+
                 // Negation makes the counts positive: with 8 lanes and a fully matching 16-wide
-                // row, each lane holds -2 and is stored as 2.
-                parallelSumBuffer[y] = -perRowMatchesVector;
+                // row, each lane holds -2 and is stored as 2. The remainder's matches go into the
+                // first lane.
+                parallelSumBuffer[y] = -perRowMatchesVector + Vector<int>.Zero.WithElement(0, tail);
             });
 
             var laneAccumulator = new Vector<int>(0);

@@ -557,7 +557,7 @@ internal static partial class ProjectSession
         var nodes = NodeQueries.NodeArray;
         foreach (var node in nodes)
         {
-            if (IsPurgeable(node, nodes) == false)
+            if (IsPurgeable(node, nodes))
             {
                 RemoveNodeCaches(node.Id, GetClusterDictionary(cluster));
                 Log.Debug($"Throttled cache of node {node.Id} - {node.Name}{ResourceStrings.LookupString(16957)}");

@@ -69,9 +69,10 @@ internal static class ToneMapper
     float l = ResourceArrays.GetSingle(123) * color.X + ResourceArrays.GetSingle(124) * color.Y + ResourceArrays.GetSingle(125) * color.Z;
     Vector3 tc = Vector3.Lerp(color, new Vector3(l), saturation);
 
-    // Reinhard x/(x+1) as a gain, so very bright values approach one; zero input gives NaN.
+    // Reinhard x/(x+1) as a gain, so very bright values approach one; a zero channel in tc takes
+    // the limit, one.
     Vector3 ratio = tc / (tc + Vector3.One);
-    ratio /= tc;
+    ratio = ToneMapping.DivideOrDefault(ratio, tc, 1f);
 
     color *= ratio;
     return color;
@@ -87,7 +88,7 @@ internal static class ToneMapper
     // Clamping before the smoothstep keeps the curve flat above one.
     ratio = Vector3.Clamp(ratio, Vector3.Zero, Vector3.One);
     ratio *= ratio * (new Vector3(ResourceArrays.GetSingle(31)) - new Vector3(ResourceArrays.GetSingle(0)) * ratio);
-    ratio /= tc;
+    ratio = ToneMapping.DivideOrDefault(ratio, tc, 0f);
 
     color *= ratio;
     return color;
@@ -112,7 +113,7 @@ internal static class ToneMapper
     Vector3 baseline = new Vector3(MathF.Tanh(offset));
     ratio -= baseline;
     ratio /= Vector3.One - baseline;
-    ratio /= tc;
+    ratio = ToneMapping.DivideOrDefault(ratio, tc, 0f);
 
     // Only part of the tone-mapped colour is blended in before the gamma power; negative channels
     // give NaN from Pow.
@@ -147,7 +148,7 @@ internal static class ToneMapper
     {
       compressed.Z = threshold + MathF.Tanh((tc.Z - threshold) / (ResourceArrays.GetSingle(1) - threshold)) * (ResourceArrays.GetSingle(1) - threshold);
     }
-    compressed /= tc;
+    compressed = ToneMapping.DivideOrDefault(compressed, tc, 1f);
 
     color *= compressed;
     return color;

@@ -101,7 +101,7 @@ static class ToneMapping
 		// input.
 		Vector3 curve = mixed / (mixed + Vector3.One);
 
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 1.0f);
 
 		color *= curve;
 
@@ -130,7 +130,7 @@ static class ToneMapping
 		curve = Vector3.Clamp(curve, Vector3.Zero, Vector3.One);
 		// c·c·(a − b·c) is a cubic in the clamped value and is evaluated per channel.
 		curve *= curve * (new Vector3(NumericConstants.hqi(38)) - new Vector3(NumericConstants.hqi(0)) * curve);
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 0.0f);
 
 		color *= curve;
 
@@ -162,7 +162,7 @@ static class ToneMapping
 		curve -= offset;
 		curve /= Vector3.One - offset;
 
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 0.0f);
 
 		// The curve is only partly applied: the result moves a fixed fraction of the way from the
 		// input toward the mapped colour.
@@ -217,7 +217,7 @@ static class ToneMapping
 		}
 
 
-		curve /= mixed;
+		curve = DivideOrDefault(curve, mixed, 1.0f);
 		color *= curve;
 
 

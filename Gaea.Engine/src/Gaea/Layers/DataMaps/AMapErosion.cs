@@ -65,7 +65,7 @@ namespace Gaea.Layers.DataMaps
             // The eroded rows go back through a single-dimension array into a new heightfield,
             // which is written to "Output" using the second input slot and the incoming mask.
             FloatOutput(context, "Output", h[1], EEx.CreateHeightfield(UtilsMM.ToTwoDim(UtilsMM.ToSingleDim(b))), mask, invert: false);
-            return false;
+            return true;
         }
     }
 }

@@ -263,9 +263,9 @@ namespace Gaea.Processors.Utilities
                                 for (int X = 0; X < N; X++)
                                 {
                                     // When z weighting is on, the noise is looked up using the
-                                    // height at the pixel's current warped source.
+                                    // weighted height at the pixel's current warped source.
                                     var d = weight > 0 ? Sample(N0, N, xy_old[N * Y + X].X,
-                                        xy_old[N * Y + X].Y, edge_behaviour) : 0f;
+                                        xy_old[N * Y + X].Y, edge_behaviour) * weight : 0f;
                                     vsd_t[X] = new Vector3((float)X, (float)Y, d);
                                 }
 
@@ -642,7 +642,7 @@ namespace Gaea.Processors.Utilities
 
                                 for (int X = 0; X < N; X++)
                                 {
-                                    // Unlike FractalWarp's Virtual mode, the sampled height is
+                                    // As in FractalWarp's Virtual mode, the sampled height is
                                     // scaled by the z weight here.
                                     var d = weight > 0 ? Sample(N0, N, xy_old[N * Y + X].X,
                                         xy_old[N * Y + X].Y, edge_behaviour) * weight : 0f;
