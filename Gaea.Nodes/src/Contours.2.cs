@@ -117,7 +117,7 @@ public class Contours : Node
 	{
 		RenderAsMask(true);
 		RenderAsMask(false);
-		(Map, Map, Map) tuple = Cartographer.Contours(base.In.GetMap().Copy(), Count, Subdivision, Accuracy, LineIntensity, SubIntensity, LineThickness);
+		(Map, Map, Map) tuple = Cartographer.Contours((base.In.GetMap() ?? throw ExHelper.RequiredNotConnected("In")).Copy(), Count, Subdivision, Accuracy, LineIntensity, SubIntensity, LineThickness);
 		Map contours = tuple.Item1;
 		Map lines = tuple.Item2;
 		Commit(contours, true, true);

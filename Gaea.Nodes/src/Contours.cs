@@ -55,7 +55,7 @@ public class Contours : Node
         // A copy of the input is contoured so the upstream map is not altered. Count sets the main
         // lines and Subdivision the finer lines between them. The third result, all contours, is
         // not used here.
-        var (contour, subContour, _) = Cartographer.Contours(In.Map.Copy(), Count, Subdivision, Accuracy, LineIntensity, SubIntensity, LineThickness);
+        var (contour, subContour, _) = Cartographer.Contours((In.Map ?? throw ExHelper.RequiredNotConnected("In")).Copy(), Count, Subdivision, Accuracy, LineIntensity, SubIntensity, LineThickness);
         Commit(contour, true, true);
         Commit("Sub", subContour);
     }

@@ -166,10 +166,10 @@ namespace DalsaTec.Gaea.Nodes
 			Map map3 = base.Ins[2];
 			bool disposeSource;
 			Map map4;
-			// Below 0.5 the sand input is scaled by Amount, e.g. 0.25 turns a value of 0.8 into
-			// 0.2. It is scaled on a copy so the upstream map is left unchanged. At 0.5 and above
-			// the input is passed through unscaled.
-			if (this.Amount < 0.5f)
+			// Below 1 the sand input is scaled by Amount, e.g. 0.25 turns a value of 0.8 into
+			// 0.2. It is scaled on a copy so the upstream map is left unchanged. At 1, where scaling
+			// changes nothing, the input is passed through unscaled.
+			if (this.Amount < 1f)
 			{
 				map4 = base.Ins[1]?.Copy();
 				map4?.Process((Vector<float> x) => x * this.Amount);

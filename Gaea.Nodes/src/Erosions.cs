@@ -210,8 +210,7 @@ internal static partial class Erosions
         }
         else
         {
-            // Callers that index the result directly, such as Lichtenberg, Hillify and Sediments,
-            // will throw on this null.
+            // Lichtenberg, Hillify and Sediments report this null as a node failure.
             return null;
         }
     }
@@ -311,7 +310,7 @@ internal static partial class Erosions
         }
         // The second PE output is squared through Power2 to form the crack pattern; the duration
         // grows with complexity, so complexity 2 gives 2/3 times 2.5, about 1.67.
-        cracks = Mix.Power2(PE(source, null, complexity / 3f * 2.5f, 1.5f, 0.0f, scale.Remap(120f, 480f), 1f, 2f, 0.0f, 10f, 0f, 1.25f, 0.0f, 50f, 0f, seed, 0f, 0f, NoErosion: false)[1]);
+        cracks = Mix.Power2((PE(source, null, complexity / 3f * 2.5f, 1.5f, 0.0f, scale.Remap(120f, 480f), 1f, 2f, 0.0f, 10f, 0f, 1.25f, 0.0f, 50f, 0f, seed, 0f, 0f, NoErosion: false) ?? throw ExHelper.NodeFailed("Erosion simulation failed."))[1]);
         if (bias != 0f)
         {
             cracks = Texturize.Brush(cracks, bias);
@@ -348,7 +347,7 @@ internal static partial class Erosions
         if (Surface != 0 && Surface == HillSurface.Eroded)
         {
             // The PE result is added on top of the reshaped terrain, not swapped in for it.
-            map = Mix.Add(map.Copy(), PE(map.Copy(), null, 5.5f, 0f, 0f, 800f, 0f, 18f, 1f, 18f, 0f, 50f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false)[0]);
+            map = Mix.Add(map.Copy(), (PE(map.Copy(), null, 5.5f, 0f, 0f, 800f, 0f, 18f, 1f, 18f, 0f, 50f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false) ?? throw ExHelper.NodeFailed("Erosion simulation failed."))[0]);
         }
         return (map, lowered);
     }
@@ -387,7 +386,7 @@ internal static partial class Erosions
     
     internal static (Map, Map, Map) Sediments(Map map, int Passes = 1, float Scale = 0.5f, int Seed = 0)
     {
-        Map[] outputs = PE(map, null, 10f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false);
+        Map[] outputs = PE(map, null, 10f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0.25f, Seed, 0f, 0f, NoErosion: false) ?? throw ExHelper.NodeFailed("Erosion simulation failed.");
         Map eroded = outputs[0].Copy();
         Map deposits = outputs[2].Copy();
 
@@ -397,7 +396,7 @@ internal static partial class Erosions
             // i, so passes differ. Deposit maps add up, but eroded keeps only the latest pass.
             for (int i = 1; i < Passes; i += 1)
             {
-                outputs = PE(Mix.Add(map, eroded), null, 10.5f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0f, Seed + i, 0f, 0f, NoErosion: false);
+                outputs = PE(Mix.Add(map, eroded), null, 10.5f * Scale, 0f, 0f, 7f, 1f, 4f, 0f, 8f, 1f, 8f, 0f, 50f, 0f, Seed + i, 0f, 0f, NoErosion: false) ?? throw ExHelper.NodeFailed("Erosion simulation failed.");
                 eroded = outputs[0].Copy();
                 deposits = Mix.Add(deposits, outputs[2]);
             }

@@ -138,13 +138,13 @@ public struct FacetedRock
         {
             a = new Vector3(0f, 0f, heightA);
             b = new Vector3(0.01f, 0.01f, heightB);
-            c = new Vector3(0.01f, 0.01f, heightC);
+            c = new Vector3(0f, 0.01f, heightC);
         }
         else
         {
             a = new Vector3(0f, 1f, heightA);
             b = new Vector3(0.01f, 0.01f, heightB);
-            c = new Vector3(0.01f, 0.01f, heightC);
+            c = new Vector3(0f, 0.01f, heightC);
         }
 
         facet00 = new Plane(corner1, corner2, apex);

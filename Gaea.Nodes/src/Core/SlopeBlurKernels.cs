@@ -102,10 +102,10 @@ internal static partial class SlopeBlurKernels
         // Each start offset contributes an equal share, so the shares sum to 1. Mode 0 gives 1,
         // mode 1 gives 1/5, mode 2 gives 1/25.
         job.QCoeff = 1f / (float)job.starts.Length;
-        // Maps bias b to 2b + 2. For example, 0 becomes 2 and 1 becomes 4. This must come after
-        // the fields above and before the rows run, because ProcessRow reads it as the forward
-        // share.
-        job.bias = job.bias * 2f + 2f;
+        // Maps bias b to b / 2 + 0.5. For example, -1 becomes 0, 0 becomes 0.5 and 1 becomes 1.
+        // This must come after the fields above and before the rows run, because ProcessRow reads
+        // it as the forward share.
+        job.bias = job.bias * 0.5f + 0.5f;
         // Per-step travel scale for the adaptive tracer. It is 0.01 in plain mode and 0.01 * 2e-5
         // = 2e-7 when normalized.
         job.q = 0.01f / MathF.Pow(1f, octave) * (normalize ? 2E-05f : 1f);
@@ -153,9 +153,9 @@ internal static partial class SlopeBlurKernels
         job.QCoeff = 1f / (float)job.starts.Length;
         // Reset before the rows start. ProcessRow increments it atomically as each row finishes.
         job.progress = 0;
-        // Same 2b + 2 remapping as the adaptive pass. The row code reads the result as the forward
-        // share.
-        job.bias = job.bias * 2f + 2f;
+        // Same b / 2 + 0.5 remapping as the adaptive pass. The row code reads the result as the
+        // forward share.
+        job.bias = job.bias * 0.5f + 0.5f;
         Parallel.For(0, job.resolution, job.ProcessRow);
         return job.result;
     }

@@ -259,4 +259,38 @@ public class NodesTests
         Assert.Equal("Constant is disabled. File will not be exported.", Assert.Single(Check(false)));
         Assert.Empty(Check(true));
     }
+
+    // A Contours node built with nothing connected reports its missing input instead of crashing.
+    [Fact]
+    public void AContoursNodeBuiltWithoutInputReportsTheMissingInput()
+    {
+        Assert.Throws<NodeValidationException>(() => new Contours().Build());
+    }
+
+    // The plane under a faceted rock's four facets runs through three points that do not share a
+    // place, so it has a height everywhere.
+    [Fact]
+    public void TheFloorPlaneOfAFacetedRockIsDefinedForEverySeed()
+    {
+        var floor = typeof(DalsaTec.Gaea.Nodes.Core.FacetedRock).GetField("facet10", Hidden)!;
+        for (var seed = 0; seed < 64; seed++)
+        {
+            var plane = (DalsaTec.Gaea.Nodes.Core.Plane)floor.GetValue(new DalsaTec.Gaea.Nodes.Core.FacetedRock(seed))!;
+            Assert.True(float.IsFinite(plane.Z(new Vector2(1f, 2f))), $"seed {seed}");
+        }
+    }
+
+    // An even asymmetry of 0 smears half forward and half backward along the slope, so a smeared
+    // step keeps its low and high sides apart.
+    [Fact]
+    public void AnEvenAdaptiveSlopeSmearKeepsBothSidesOfAStep()
+    {
+        var kernels = typeof(Plugin).Assembly.GetType("DalsaTec.Gaea.Nodes.Core.SlopeBlurKernels")!;
+        const int n = 64;
+        var step = Enumerable.Range(0, n * n).Select(i => i % n >= n / 2 ? 1f : 0f).ToArray();
+        var guide = Enumerable.Range(0, n * n).Select(i => (i % n) / (float)n).ToArray();
+        var bell = Enum.ToObject(kernels.GetNestedType("Window", Hidden)!, 0);
+        var smeared = (float[])kernels.GetMethod("Smear", Hidden)!.Invoke(null, [step, guide, n, 0.25f, 0, 0f, 0f, false, bell, 0, 0, 1, true])!;
+        Assert.True(smeared[32 * n + 20] + 0.1f < smeared[32 * n + 43], $"{smeared[32 * n + 20]} {smeared[32 * n + 43]}");
+    }
 }
