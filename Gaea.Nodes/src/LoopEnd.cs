@@ -43,7 +43,7 @@ public class LoopEnd:Node
         _mutateSeeds = (bool)true;
         _seed = Gaea.Engine.Global.GetRandomSeed();
         Name = (string)"LoopEnd";
-        Ports.Add(new Port((string)"Out", PortType.Out));
+        Ports.Add(new Port((string)"In", PortType.In));
     }
 
     #endregion

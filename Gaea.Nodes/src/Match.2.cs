@@ -19,7 +19,7 @@ public class Match : Node
     public Match()
     {
         this.Name = string.Intern("Match");
-        this.Ports.Add(new Port(string.Intern("From"), PortType.ScatterOutput));
+        this.Ports.Add(new Port(string.Intern("From"), PortType.In));
     }
 
     

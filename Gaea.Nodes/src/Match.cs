@@ -31,7 +31,7 @@ public class Match : Node
 	public Match()
 	{
 		base.Name = "Match";
-		Ports.Add(new Port("Reference", PortType.Any));
+		Ports.Add(new Port("Reference", PortType.In | PortType.Any));
 	}
 
 	internal override void Build()

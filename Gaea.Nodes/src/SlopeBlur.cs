@@ -32,7 +32,7 @@ public class SlopeBlur : Node
         Name = StringTable.Get(10386);
         // The extra port carries the map that gets blurred; it accepts any port type, so colour
         // maps can arrive.
-        Ports.Add(new Port(StringTable.Get(10406), PortType.Any));
+        Ports.Add(new Port(StringTable.Get(10406), PortType.In | PortType.Any));
     }
 
     [Parameter(0.25f, 0f, 1f)]

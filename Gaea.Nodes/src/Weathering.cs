@@ -310,9 +310,9 @@ public class Weathering : Node
             lightingproperties.SetRadiusCurve(oa.edt(254), oa.edt(151));
             lightingproperties.SetInputs(c, null);
             Map heightSharp = lightingproperties.AmbientOcclusionModel.Copy();
-            // With Darker set the occlusion is raised to a negative exponent, which inverts its
+            // With Darker set the occlusion is raised to an exponent above one, which deepens its
             // falloff and darkens sheltered areas instead of lightening them.
-            heightSharp = heightSharp.Power(Darker ? -Dirt : oa.edt(5) - Dirt);
+            heightSharp = heightSharp.Power(Darker ? oa.edt(5) + Dirt : oa.edt(5) - Dirt);
             // The incoming colour is multiplied by the occlusion term before blending, so dirt
             // only tints the base colour and the streaks are mixed over it at Amount.
             at = Blends.Mix(i * heightSharp, f, Amount);

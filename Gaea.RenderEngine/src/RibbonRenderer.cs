@@ -56,6 +56,17 @@ void main()
 }
 ";
 
+    private const string PickFragmentSource = @"
+#version 450
+out vec4 FragColor;
+uniform uint _pickId;
+
+void main()
+{
+    FragColor = vec4(uintBitsToFloat(_pickId));
+}
+";
+
     private readonly OpenTKRenderDevice _device;
     private int _vao, _ssbo;
     private int _ssboCapacity;
@@ -67,10 +78,8 @@ void main()
         _vao     = GL.GenVertexArray();
         _ssbo    = GL.GenBuffer();
         _ssboCapacity = 0;
-        ShaderProgram normal = device.CreateProgram(
-            ShaderIncludeResolver.Resolve(VertexSource), ShaderIncludeResolver.Resolve(FragmentSource));
-        ShaderProgram picking = device.CreateProgram(
-            ShaderIncludeResolver.Resolve(VertexSource), ShaderIncludeResolver.Resolve(FragmentSource));
+        ShaderProgram normal = device.CreateProgram(VertexSource, FragmentSource);
+        ShaderProgram picking = device.CreateProgram(VertexSource, PickFragmentSource);
         _shaders = new PickingShaderPair(normal, picking);
     }
 
@@ -149,7 +158,10 @@ void main()
         var vpDims = new Vector2(ctx.Viewport.Width, ctx.Viewport.Height);
         shader.SetUniform("_viewportSize", in vpDims);
         shader.SetUniform("_thickness", thickness);
-        shader.SetUniform("_tintColor",   in tint);
+        if (ctx.IsPicking)
+            shader.SetUniform("_pickId", ctx.PickId);
+        else
+            shader.SetUniform("_tintColor",   in tint);
 
         // This vertex array has no attributes, but core-profile GL still needs one bound for a
         // draw.

@@ -28,6 +28,14 @@ public class NodesTests
         Assert.All(Enum.GetNames<NodeCategory>(), name => Assert.True(PluginRegistry.ToolboxFamilies.ContainsKey(name)));
     }
 
+    // Match reads its reference from its second input; unconnected, it reports that input missing.
+    [Fact]
+    public void AnUnconnectedMatchReportsItsReferenceNotConnected()
+    {
+        var stop = Record.Exception(new DalsaTec.Gaea.Nodes.Match().Build);
+        Assert.Contains("'Reference' is not connected", Assert.IsType<NodeValidationException>(stop).Message);
+    }
+
     [Fact]
     public void ANodeBuildTurnsItsInputIntoAnOutputOrStopsInTheSession()
     {

@@ -182,4 +182,22 @@ public class RenderTests
         Assert.Equal(new Vector2(7, -1), input.ConsumePointerDeltaPx());
         Assert.Equal(1f, input.ConsumeWheelDelta());
     }
+
+    // In the pick pass a ribbon writes the pick id, as the other renderers do, not its tint.
+    [Fact]
+    public void ARibbonDrawnWhilePickingSetsThePickId()
+    {
+        var device = new OpenTKRenderDevice();
+        var ctx = new DrawContext(Context(new Camera(), device));
+        ctx.BeginPicking(7);
+        device.DrawPolyline(ctx, Matrix4x4.Identity, new[] { Vector3.Zero, Vector3.UnitX }, 2f, Vector4.One, false);
+
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance;
+        var ribbon = typeof(OpenTKRenderDevice).GetField("_polyline", flags)!.GetValue(device);
+        var shaders = (PickingShaderPair)typeof(RibbonRenderer).GetField("_shaders", flags)!.GetValue(ribbon)!;
+        // The program looks up each uniform it is given once, so its cache names what was set.
+        var set = (Dictionary<string, int>)typeof(GlShaderProgram).GetField("_uniformLocations", flags)!.GetValue(shaders.PickingProgram)!;
+        Assert.Contains("_pickId", set.Keys);
+        Assert.DoesNotContain("_tintColor", set.Keys);
+    }
 }

@@ -614,9 +614,10 @@ public class Colorize : Node, IParameterLayoutProvider
 
     /// <summary>
     /// Noise reused across builds; ProcessSatMap regenerates it only when it is missing or the
-    /// resolution changes, and its seed does not follow Seed.
+    /// resolution or Style changes, and its seed does not follow Seed.
     /// </summary>
     private Map noise;
+    private ColorApplicationMode noiseStyle;
 
     /// <summary>
     /// Builds per-channel splines from a slice of the library palette and maps texture values
@@ -715,8 +716,11 @@ public class Colorize : Node, IParameterLayoutProvider
             transportHeight = transportHeight.Clamped().ReinforcedEdge(0.5f);
 
         // it is intentional that I am using a different seed value here than in ProcessCLUT
-        if (noise is null || noise.Resolution != context.Resolution)
+        if (noise is null || noise.Resolution != context.Resolution || noiseStyle != Style)
+        {
             noise = RandomNoises.Fixed(context.Resolution, context.Resolution.Area / density, true, 0f, 0.25f, 51);
+            noiseStyle = Style;
+        }
 
         // The cached noise is added to a copy of the height, so the caller's height map stays
         // unchanged.
