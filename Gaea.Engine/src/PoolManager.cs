@@ -144,15 +144,8 @@ internal static class PoolManager
         _cancelMonitor = ct;
 
         // Both thresholds are 50, within the 1 to 99 range the runtime requires. A smaller number
-        // gives notice later. A runtime that refuses the registration under concurrent collection
-        // throws here; the wait below then reports NotApplicable and the timed trims go on.
-        try
-        {
-            GC.RegisterForFullGCNotification(50, 50);
-        }
-        catch (InvalidOperationException)
-        {
-        }
+        // gives notice later.
+        GC.RegisterForFullGCNotification(50, 50);
         _gcMonitor = Task.Run(async () =>
         {
             while (cc.IsCancellationRequested == false)
