@@ -230,14 +230,6 @@ public class NodesTests
             Assert.True(float.IsFinite((float)next.Invoke(noise, null)!), $"sample {i}");
     }
 
-    // A faceted rock picks its four corners from a ring of 21 points, whatever the seed.
-    [Fact]
-    public void AFacetedRockIsMadeForEverySeed()
-    {
-        for (var seed = 0; seed < 64; seed++)
-            new DalsaTec.Gaea.Nodes.Core.FacetedRock(seed);
-    }
-
     // Slope warp (Push) and slope blur (Smear, antialiasing off) trace each pixel down ever coarser
     // levels; a flat map stays flat.
     [Fact]
@@ -275,8 +267,9 @@ public class NodesTests
         Assert.Throws<NodeValidationException>(() => new Contours().Build());
     }
 
-    // The plane under a faceted rock's four facets runs through three points that do not share a
-    // place, so it has a height everywhere.
+    // A faceted rock picks its four corners from a ring of 21 points, whatever the seed, and the
+    // plane under its four facets runs through three points that do not share a place, so it has
+    // a height everywhere.
     [Fact]
     public void TheFloorPlaneOfAFacetedRockIsDefinedForEverySeed()
     {
